@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+internal class LookupTable
+{
+	internal static Dictionary<string, int> Entries;
+}

@@ -1,0 +1,137 @@
+namespace TalmeVio.WebServiceClient.BingGeocode {
+    using System;
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    public class GeocodeServiceClient : System.ServiceModel.ClientBase<IGeocodeService>, IGeocodeService {
+        private BeginOperationDelegate onBeginGeocodeDelegate;
+        private EndOperationDelegate onEndGeocodeDelegate;
+        private System.Threading.SendOrPostCallback onGeocodeCompletedDelegate;
+        private BeginOperationDelegate onBeginReverseGeocodeDelegate;
+        private EndOperationDelegate onEndReverseGeocodeDelegate;
+        private System.Threading.SendOrPostCallback onReverseGeocodeCompletedDelegate;
+        
+        public GeocodeServiceClient() {
+        }
+
+        public GeocodeServiceClient(string endpointConfigurationName) : 
+                base(endpointConfigurationName) {
+        }
+
+        public GeocodeServiceClient(string endpointConfigurationName, string remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+
+        public GeocodeServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+
+        public GeocodeServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
+                base(binding, remoteAddress) {
+        }
+
+        public event System.EventHandler<GeocodeCompletedEventArgs> GeocodeCompleted;
+
+        public event System.EventHandler<ReverseGeocodeCompletedEventArgs> ReverseGeocodeCompleted;
+
+        public GeocodeResponse Geocode(GeocodeRequest request) {
+            return base.Channel.Geocode(request);
+        }
+
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        public System.IAsyncResult BeginGeocode(GeocodeRequest request, System.AsyncCallback callback, object asyncState) {
+            return base.Channel.BeginGeocode(request, callback, asyncState);
+        }
+
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        public GeocodeResponse EndGeocode(System.IAsyncResult result) {
+            return base.Channel.EndGeocode(result);
+        }
+
+        private System.IAsyncResult OnBeginGeocode(object[] inValues, System.AsyncCallback callback, object asyncState) {
+            GeocodeRequest request = ((GeocodeRequest)(inValues[0]));
+            return this.BeginGeocode(request, callback, asyncState);
+        }
+
+        private object[] OnEndGeocode(System.IAsyncResult result) {
+            GeocodeResponse retVal = this.EndGeocode(result);
+            return new object[] {
+                    retVal};
+        }
+
+        private void OnGeocodeCompleted(object state) {
+            if ((this.GeocodeCompleted != null)) {
+                InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
+                this.GeocodeCompleted(this, new GeocodeCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+            }
+        }
+
+        public void GeocodeAsync(GeocodeRequest request) {
+            this.GeocodeAsync(request, null);
+        }
+
+        public void GeocodeAsync(GeocodeRequest request, object userState) {
+            if ((this.onBeginGeocodeDelegate == null)) {
+                this.onBeginGeocodeDelegate = new BeginOperationDelegate(this.OnBeginGeocode);
+            }
+            if ((this.onEndGeocodeDelegate == null)) {
+                this.onEndGeocodeDelegate = new EndOperationDelegate(this.OnEndGeocode);
+            }
+            if ((this.onGeocodeCompletedDelegate == null)) {
+                this.onGeocodeCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnGeocodeCompleted);
+            }
+            base.InvokeAsync(this.onBeginGeocodeDelegate, new object[] {
+                        request}, this.onEndGeocodeDelegate, this.onGeocodeCompletedDelegate, userState);
+        }
+
+        public GeocodeResponse ReverseGeocode(ReverseGeocodeRequest request) {
+            return base.Channel.ReverseGeocode(request);
+        }
+
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        public System.IAsyncResult BeginReverseGeocode(ReverseGeocodeRequest request, System.AsyncCallback callback, object asyncState) {
+            return base.Channel.BeginReverseGeocode(request, callback, asyncState);
+        }
+
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        public GeocodeResponse EndReverseGeocode(System.IAsyncResult result) {
+            return base.Channel.EndReverseGeocode(result);
+        }
+
+        private System.IAsyncResult OnBeginReverseGeocode(object[] inValues, System.AsyncCallback callback, object asyncState) {
+            ReverseGeocodeRequest request = ((ReverseGeocodeRequest)(inValues[0]));
+            return this.BeginReverseGeocode(request, callback, asyncState);
+        }
+
+        private object[] OnEndReverseGeocode(System.IAsyncResult result) {
+            GeocodeResponse retVal = this.EndReverseGeocode(result);
+            return new object[] {
+                    retVal};
+        }
+
+        private void OnReverseGeocodeCompleted(object state) {
+            if ((this.ReverseGeocodeCompleted != null)) {
+                InvokeAsyncCompletedEventArgs e = ((InvokeAsyncCompletedEventArgs)(state));
+                this.ReverseGeocodeCompleted(this, new ReverseGeocodeCompletedEventArgs(e.Results, e.Error, e.Cancelled, e.UserState));
+            }
+        }
+
+        public void ReverseGeocodeAsync(ReverseGeocodeRequest request) {
+            this.ReverseGeocodeAsync(request, null);
+        }
+
+        public void ReverseGeocodeAsync(ReverseGeocodeRequest request, object userState) {
+            if ((this.onBeginReverseGeocodeDelegate == null)) {
+                this.onBeginReverseGeocodeDelegate = new BeginOperationDelegate(this.OnBeginReverseGeocode);
+            }
+            if ((this.onEndReverseGeocodeDelegate == null)) {
+                this.onEndReverseGeocodeDelegate = new EndOperationDelegate(this.OnEndReverseGeocode);
+            }
+            if ((this.onReverseGeocodeCompletedDelegate == null)) {
+                this.onReverseGeocodeCompletedDelegate = new System.Threading.SendOrPostCallback(this.OnReverseGeocodeCompleted);
+            }
+            base.InvokeAsync(this.onBeginReverseGeocodeDelegate, new object[] {
+                        request}, this.onEndReverseGeocodeDelegate, this.onReverseGeocodeCompletedDelegate, userState);
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TalmeVio.Data.ProxyClient {
+    
+    
+    public enum AuthenticationModes
+    {
+        Unknown,
+        Ntlm,
+        Basic,
+        Windows,
+        Forms
+    }
+}

@@ -1,0 +1,10 @@
+namespace TalmeVio.View.Tabular
+{
+    /// <summary>
+    /// The display folder of a tabular object.
+    /// </summary>
+    public interface IObjectWithDisplayFolder
+    {
+        string DisplayFolder { get; }
+    }
+}

@@ -1,0 +1,2 @@
+namespace TalmeVio.Data.Dorrilia
+{}

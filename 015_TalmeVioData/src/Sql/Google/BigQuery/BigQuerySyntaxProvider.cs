@@ -1,0 +1,23 @@
+using System.Data.OleDb;
+using ActiveQueryBuilder.Core;
+using TalmeVio.Data.Sql.ActiveQueryBuilderEx;
+using static ActiveQueryBuilder.Core.SQL2003SyntaxProvider;
+
+
+namespace TalmeVio.Data.Sql.Google.BigQuery
+{
+	/// <summary>
+	/// Declares that both LIMIT count and LIMIT offset are supported.
+	/// </summary>
+	public class BigQuerySyntaxProvider : AutoSyntaxProvider
+	{
+		public override bool IsSupportLimitCount()
+		{
+			return true;
+		}
+		public override bool IsSupportLimitOffset()
+		{
+			return true;
+		}
+	}
+}

@@ -1,0 +1,23 @@
+using TalmeVio.Extensions;
+using System;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using TalmeVio.Core;
+using TalmeVio.Data.ReportDefinition;
+using TalmeVio.Model;
+using SolreNix.Site;
+
+namespace SolreNix.UserControl.Dialogs
+{
+	/// <summary>
+	/// The parameter table is left empty here.
+	/// </summary>
+	public class ExecutableScriptParametersDialog : SolreNix.Site.WebControls.UserControl
+	{
+		protected HtmlTable parametertable;
+
+		protected void Page_Load(object sender, EventArgs e)
+		{
+		}
+	}
+}

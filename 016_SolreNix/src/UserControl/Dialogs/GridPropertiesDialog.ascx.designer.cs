@@ -1,0 +1,7 @@
+namespace SolreNix.UserControl.Dialogs
+{
+    public partial class GridPropertiesDialog
+    {
+        protected GridOptionsEditor gridopts;
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolreNix.UserControl.Dialogs
+{
+    public partial class LevelSelectionDialog
+    {
+        protected LevelSelectorGrid grid;
+    }
+}

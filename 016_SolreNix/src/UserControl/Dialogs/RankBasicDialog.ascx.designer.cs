@@ -1,0 +1,7 @@
+namespace SolreNix.UserControl.Dialogs
+{
+    public partial class RankBasicDialog
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlInputText val;
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolreNix.UserControl
+{
+    public partial class LevelSelectorGrid
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlTable levelsgrid;
+    }
+}

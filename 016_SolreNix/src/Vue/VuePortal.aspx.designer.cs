@@ -1,0 +1,7 @@
+namespace SolreNix.Vue
+{
+    public partial class VuePortal
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

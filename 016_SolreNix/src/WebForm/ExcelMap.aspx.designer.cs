@@ -1,0 +1,5 @@
+namespace SolreNix.WebForm {
+    public partial class ExcelMap {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolreNix.WebForm
+{
+    public partial class iThingSlicers
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm Form1;
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Security;
+using SolreNix.Core;
+using SolreNix.Extensions;
+using SolreNix.Repository;
+using SolreNix.Site.WebControls;
+
+namespace SolreNix.WebForm
+{
+	/// <summary>
+	/// Page with no server-side logic; its content comes from the markup.
+	/// </summary>
+	public class Tabs : SolreNix.Site.WebControls.Page
+	{
+		protected HtmlForm Form1;
+		protected void Page_Load (object sender, EventArgs e)
+		{
+		}
+	}
+}

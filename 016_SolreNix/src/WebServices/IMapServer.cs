@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+
+using SolreNix.Mvc.Model.Extensions;
+
+namespace SolreNix.WebServices
+{
+    /// <summary>
+    /// The namespace is part of the WCF contract identity; changing it breaks existing clients.
+    /// </summary>
+    [ServiceContract(Namespace = "http://talmevio.com/")]
+    public interface IMapServer
+    {
+        /// <summary>
+        /// Returns place name sets for the given company and culture.
+        /// </summary>
+        [OperationContract]
+        PlaceNameSetFolder GetPlaceNameSets(string CompanyName, string CultureName);
+
+        [OperationContract]
+        List<MarkerCreatorType> GetMarkerExtensions();
+
+        [OperationContract]
+        List<InfoWindowType> GetInfoWindowExtensions();
+    }
+}

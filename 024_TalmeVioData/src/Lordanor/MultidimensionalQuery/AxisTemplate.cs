@@ -1,0 +1,5 @@
+using TalmeVio.Data.Lordanor.Queries;
+
+namespace TalmeVio.Data.Lordanor.MultidimensionalQuery
+{
+}

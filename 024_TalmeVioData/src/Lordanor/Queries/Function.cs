@@ -1,0 +1,3 @@
+namespace TalmeVio.Data.Lordanor.Queries
+{
+}

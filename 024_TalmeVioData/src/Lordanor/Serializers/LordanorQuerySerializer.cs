@@ -1,0 +1,7 @@
+using System.Xml.Serialization;
+using Newtonsoft.Json;
+using TalmeVio.Data.Lordanor.Queries; 
+
+namespace TalmeVio.Data.Lordanor.Serializers
+{
+}

@@ -1,0 +1,52 @@
+namespace TalmeVio.Web.SpreadsheetFunctions.TM1
+{
+    using System;
+
+    using SpreadsheetGear.CustomFunctions;
+    using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+
+    using TalmeVio.Data;
+    using TalmeVio.Controller;
+
+    using Queries = global::TalmeVio.SpreadsheetFunctions.TM1.Queries;
+
+    /// <summary>
+    /// Class for the DIMSIZ function - Dimension Size in the Database.
+    /// </summary>
+    internal class DIMSIZ : XL3FunctionBase
+    {
+        public DIMSIZ(FunctionRuntime FuncRuntime, string Prefix)
+            : base(FuncRuntime, Prefix + "DIMSIZ", Volatility.Invariant, ValueType.Text)
+        {
+        }
+
+        /// <summary>
+        /// Requires only the connection as text and writes the size as a number.
+        /// </summary>
+        protected override void EvaluateImpl(IArguments arguments, IValue result)
+        {
+            try
+            {
+                if (!CheckMandatoryArguments(arguments, result, new int[] { 0 }, new ValueType[] { ValueType.Text }))
+                {
+                    return;
+                }
+
+                string connection = arguments[0].Text;
+
+                result.Number = Queries.TM1.DIMSIZ(GetCaller(arguments), connection);
+            }
+            catch (TalmeVio.Data.Access.MetadataException)
+            {
+                // A metadata failure writes the text "#mem!" into a cell that otherwise holds a
+                // number.
+                result.Text = "#mem!";
+            }
+            catch (Exception ex)
+            {
+                Logger.Verbose(ex, "Exception in function {Name}", Name);
+                result.Error = ValueError.ValueNotAvailable;
+            }
+        }
+    }
+}

@@ -1,0 +1,49 @@
+namespace TalmeVio.Web.SpreadsheetFunctions.TM1
+{
+    using System;
+
+    using SpreadsheetGear.CustomFunctions;
+    using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+
+    using TalmeVio.Data;
+    using TalmeVio.Controller;
+
+    using Queries = global::TalmeVio.SpreadsheetFunctions.TM1.Queries;
+
+    internal class ELSLEN : XL3FunctionBase
+    {
+        public ELSLEN(FunctionRuntime FuncRuntime, string Prefix)
+            : base(FuncRuntime, Prefix + "ELSLEN", Volatility.Invariant, ValueType.Text)
+        {
+        }
+
+        /// <summary>
+        /// The connection and the element are required text; the result is written as a number.
+        /// </summary>
+        protected override void EvaluateImpl(IArguments arguments, IValue result)
+        {
+            try
+            {
+                if (!CheckMandatoryArguments(arguments, result, new int[] { 0, 1 }, new ValueType[] { ValueType.Text, ValueType.Text }))
+                {
+                    return;
+                }
+
+                string connection = arguments[0].Text;
+                string element = arguments[1].Text;
+
+                result.Number = Queries.TM1.ELSLEN(GetCaller(arguments), connection, element);
+            }
+            catch (TalmeVio.Data.Access.MetadataException)
+            {
+                // A metadata failure writes "#mem!" instead of the number.
+                result.Text = "#mem!";
+            }
+            catch (Exception ex)
+            {
+                Logger.Verbose(ex, "Exception in function {Name}", Name);
+                result.Error = ValueError.ValueNotAvailable;
+            }
+        }
+    }
+}

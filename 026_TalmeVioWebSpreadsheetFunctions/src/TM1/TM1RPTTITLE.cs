@@ -1,0 +1,47 @@
+using SpreadsheetGear.CustomFunctions;
+using Serilog;
+using System;
+using TalmeVio.Data.Access;
+using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+
+namespace TalmeVio.Web.SpreadsheetFunctions.TM1
+{
+	/// <summary>
+	/// Spreadsheet function that returns a report title from two text arguments.
+	/// </summary>
+	internal class TM1RPTTITLE : XL3FunctionBase
+	{
+		public TM1RPTTITLE(FunctionRuntime FuncRuntime, string Prefix)
+			: base(FuncRuntime, Prefix + "TM1RPTTITLE", Volatility.Invariant, SpreadsheetGear.CustomFunctions.ValueType.Text)
+		{
+		}
+
+		protected override void EvaluateImpl(IArguments arguments, IValue result)
+		{
+			try
+			{
+				// Check the arguments given
+				if (!Function.CheckMandatoryArguments(arguments, result, new int[] { 0, 1 }, new SpreadsheetGear.CustomFunctions.ValueType[] { SpreadsheetGear.CustomFunctions.ValueType.Text, SpreadsheetGear.CustomFunctions.ValueType.Text }))
+				{
+					return;
+				}
+
+				string arg1 = arguments[0].Text;
+				string arg2 = arguments[1].Text;
+
+				result.Text = Queries.TM1.TM1RPTTITLE(GetCaller(arguments), arg1, arg2);
+			}
+			catch (MetadataException)
+			{
+				// A metadata failure shows as the text "#mem!" instead of an error value.
+				result.Text = "#mem!";
+			}
+			catch (Exception ex)
+			{
+				Logger.Verbose(ex, "Exception in function {Name}", Name);
+				// Any other failure becomes #VALUE!, logged only at verbose level.
+				result.Error = SpreadsheetGear.ValueError.Value;
+			}
+		}
+	}
+}

@@ -1,0 +1,56 @@
+using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
+using TalmeVio.SpreadsheetFunctions.AnalysisServices;
+using TalmeVio.SpreadsheetFunctions.TupleSetQueries;
+using TalmeVio.Controller.XL3Controller;
+using TalmeVio.Data.Access;
+
+namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
+{
+    /// <summary>
+    /// Returns the text of a calculated-member expression for a year-to-date average of a measure.
+    /// </summary>
+    internal class XL3CalcAvgYtd : XL3FunctionBase
+    {
+        protected override void EvaluateImpl(IArguments arguments, IValue result)
+        {
+            try
+            {
+                if (!CheckForErrors(arguments, result))
+                {
+                    return;
+                }
+
+				// The order is measure first, then the year hierarchy, both as text.
+				if (!CheckMandatoryArguments(arguments, result, new[] { 0, 1 }, new[] { ValueType.Text, ValueType.Text }))
+				{
+					return;
+				}
+
+				string measure = arguments[0].Text;
+				string yearHier = arguments[1].Text;
+				// Stop circular reference
+				result.Text = Queries.CalcAvgYtd(measure, yearHier, arguments.CurrentWorksheet.Name, arguments.CurrentColumn, arguments.CurrentRow);
+
+				if (RaiseEvents)
+				{
+					FuncRuntime.SignalFunctionCalled(this, arguments);
+				}
+			}
+			catch (MetadataException)
+            {
+                // Metadata failures show as "#mem!" text instead of a spreadsheet error.
+                result.Text = "#mem!";
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Verbose(ex, "Exception in function {Name}", Name);
+                result.Error = ValueError.Ref;
+            }
+        }
+        internal XL3CalcAvgYtd(FunctionRuntime FuncRuntime, string Prefix)
+			: base(FuncRuntime, Prefix + "XL3CalcAvgYtd", Volatility.Invariant, ValueType.Text)
+        {
+        }
+    }
+}

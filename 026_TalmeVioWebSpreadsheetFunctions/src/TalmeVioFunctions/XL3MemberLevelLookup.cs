@@ -1,0 +1,70 @@
+using System;
+using SpreadsheetGear.CustomFunctions;
+using TalmeVio.Controller;
+using TalmeVio.Data;
+using TalmeVio.Data.Access;
+using TalmeVio.SpreadsheetFunctions.TupleSetQueries;
+using Logger = Serilog.Log;
+
+namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
+{
+    /// <summary>
+    /// Returns the member at a one-based level position for a member, or empty text when the
+    /// position is below one.
+    /// </summary>
+    class XL3MemberLevelLookup : XL3FunctionBase
+    {
+        protected override void EvaluateImpl(IArguments arguments, IValue result)
+        {
+            try
+            {
+                if (!CheckForErrors(arguments, result))
+                    return;
+
+                int connectionID;
+                if (!TryGetConnectionID(arguments, result, out connectionID))
+                    return;
+
+                if (!CheckMandatoryArguments(arguments, result, new[] { 1, 2, 3 }, new[] { ValueType.Number, ValueType.Text, ValueType.Text }))
+                    return;
+
+                if (!CheckOptionalArguments(arguments, result, new[] { 4 }, new[] { ValueType.Number }))
+                    return;
+
+                int maxReturned = 0;
+                if (arguments.Count >= 5 && arguments[4].IsNumber)
+                    maxReturned = (int)arguments[4].Number;
+
+                int depth = (int)arguments[1].Number;
+                // One-based position from the formula becomes the zero-based depth the query
+                // expects; a position of 0 gives -1 and empty text.
+                depth--;
+                if (depth < 0)
+                    result.Text = "";
+                else
+                {
+                    var res = Queries.GetMemberLevel(connectionID, depth, arguments[2].Text, arguments[3].Text, maxReturned, this.GetCaller(arguments));
+                    // A null result becomes empty text so the cell never receives a null string.
+                    result.Text = res == null ? "" : res;
+                }
+
+                if (RaiseEvents)
+                    FuncRuntime.SignalFunctionCalled(this, arguments);
+            }
+            catch (MetadataException)
+            {
+                result.Text = "#mem!";
+            }
+            catch (Exception ex)
+            {
+                Logger.Verbose(ex, "Exception in function {Name}", this.Name);
+                result.Error = ValueError.NotAvailable;
+            }
+        }
+
+        internal XL3MemberLevelLookup(FunctionRuntime FuncRuntime, string Prefix)
+            : base(FuncRuntime, Prefix + "XL3MemberLevelLookup", Volatility.Volatile, ValueType.Text)
+        {
+        }
+    }
+}

@@ -1,0 +1,201 @@
+namespace TalmeVio.Data.Providers
+{
+  using System;
+  using System.Collections.Generic;
+
+  using TalmeVio.Data.Access;
+  using TalmeVio.Data.AnalysisServices;
+  using TalmeVio.Data.AnalysisServices.LocalCubes;
+  using TalmeVio.Data.AnalysisServices.Settings;
+  using TalmeVio.Data.Google.Analytics;
+  using TalmeVio.Data.Google.BigQuery;
+  using TalmeVio.Data.Britevio;
+  using TalmeVio.Data.InterSystems.Iris;
+  using TalmeVio.Data.OData;
+  using TalmeVio.Data.PivotTable;
+  using TalmeVio.Data.ProxyClient;
+  using TalmeVio.Data.Qlik;
+  using TalmeVio.Data.Rest;
+  using TalmeVio.Data.Salesforce;
+  using TalmeVio.Data.Sql;
+  using TalmeVio.Data.Sql.Essbase;
+  using TalmeVio.Data.Sql.SapHana;
+  using TalmeVio.Data.TM1;
+  using TalmeVio.Data.XmlaDataAccessors.Azure;
+  using TalmeVio.Data.XmlaDataAccessors.Essbase;
+  using TalmeVio.Data.XmlaDataAccessors.Jedox;
+  using TalmeVio.Data.XmlaDataAccessors.Mondrian;
+  using TalmeVio.Data.XmlaDataAccessors.PowerBI;
+
+  /// <summary>
+  /// Registers the standard data providers with the given registrar.
+  /// </summary>
+  public static partial class StandardDataProviders
+  {
+    /// <summary>
+    /// Initialises the data providers with the supplied bin directory.
+    /// </summary>
+    /// <param name="binDirectory">The bin directory (used for the Azure libraries).</param>
+    public static void Initialise(string binDirectory)
+    {
+      // This is cached and should be done before DataEngineInitialise()
+      AnalysisServicesAzureSettings.BinDirectory = binDirectory;
+
+      // Create the Xmla singleton (It will handle the exceptions internally)
+      XmlaProviderFactories.EnsureXmlaSingleton();
+
+      // Register Qlik as a custom XMLA
+      DataEngine.RegisterCustomXmlReader("qlik", Qlik.DataAccessor.TryReadCustomXml);
+    }
+
+    /// <summary>
+    /// Sets whether to use the name of a cube index as its caption.
+    /// </summary>
+    /// <param name="value">true to use the name of a cube index as its caption; otherwise false.</param>
+    public static void SetUseIndexNameAsCaption(bool value)
+    {
+        DataAccessorBase.UseIndexNameAsCaption = value;
+    }
+
+    /// <summary>
+    /// Registers the standard data-providers with the supplied <paramref name="registrar"/>.
+    /// </summary>
+    /// <param name="registrar">The registrar.</param>
+    /// <param name="options">Options to configure the registered accessors.</param>
+    public static void Register(IDataAccessorRegistrar registrar, DataProviderOptions options = null)
+    {
+      // A null registrar is rejected before the options are defaulted or any factories are
+      // created.
+      if (registrar is null)
+      {
+        throw new ArgumentNullException(nameof(registrar));
+      }
+
+      // Must be done before registering with registar, as custom factories are created when accessors are created.
+      if (options == null)
+      {
+        options = new DataProviderOptions();
+      }
+
+      // The factory overrides are read here, so they must be set on the options before Register is
+      // called.
+      XmlaProviderFactories xmla = new XmlaProviderFactories(options.FactoryTypes);
+
+      // When no protocols are set on the options, the process-wide current settings are used.
+      ConnectionProtocolSettings protocols = options.Protocols ?? ConnectionProtocolSettings.Current;
+
+      if (options.CanConnectToCubes)
+      {
+        RegisterCubeAccessors(registrar, xmla, protocols);
+      }
+
+      // Unlicensed cube accessors are registered whatever CanConnectToCubes says, so these
+      // connection types stay available even when cube access is switched off.
+      RegisterUnlicensedCubeAccessors(registrar, xmla);
+
+      if (options.CanConnectToTables)
+      {
+        RegisterTableAccessors(registrar, protocols);
+      }
+
+      RegisterUnlicensedTableAccessors(registrar);
+    }
+
+    /// <summary>
+    /// Registers the unlicensed cube accessors with the supplied <paramref name="r"/>.
+    /// </summary>
+    /// <param name="r">The registrar.</param>
+    /// <param name="xmla">The XMLA factory instances for internal providers.</param>
+    private static void RegisterUnlicensedCubeAccessors(IDataAccessorRegistrar r, XmlaProviderFactories xmla)
+    {
+      // Each lambda captures the same xmla instance, so every accessor created later uses the
+      // factory overrides taken from the options at registration time.
+      r.Register(ConnectionType.PersparDataMashup, ctx => new XmlaDataAccessors.Azure.AzureDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PersparDataMashup)));
+      r.Register(ConnectionType.Jedox, ctx => new JedoxDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Jedox)));
+      r.Register(ConnectionType.MondrianDataMashup, ctx => new MondrianDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.MondrianDataMashup)));
+
+      r.Register(ConnectionType.Essbase, ctx => CreateEssbaseAccessor(ctx, xmla));
+      // The trailing Essbase argument is passed alongside EssbaseRest, linking the REST accessor
+      // to the Essbase connection type.
+      r.Register(ConnectionType.EssbaseRest, ctx => new EssbaseRestDataAccessor(ctx.Culture), ConnectionType.Essbase);
+      r.Register(ConnectionType.GoogleAnalytics, ctx => new Google.Analytics.DataAccessor(ctx.Culture));
+    }
+
+    /// <summary>
+    /// Registers the a selection of table accessors with the supplied <paramref name="r"/>.
+    /// </summary>
+    /// <param name="r">The registrar.</param>
+    private static void RegisterTableAccessors(IDataAccessorRegistrar r, ConnectionProtocolSettings protocols)
+    {
+      var drivers = new List<RelationalConnectionType> { RelationalConnectionType.OleDb, RelationalConnectionType.Odbc, RelationalConnectionType.Oracle, RelationalConnectionType.SqlServer, RelationalConnectionType.SqlServerCompact, RelationalConnectionType.SqlServerFile, RelationalConnectionType.Volt, RelationalConnectionType.AxerosExpanse, RelationalConnectionType.Azure };
+
+      // Teradata is handled by exactly one accessor: the generic SQL accessor unless the protocol
+      // is JDBC, in which case the dedicated Teradata accessor further down is used.
+      bool teradataJdbc = protocols.Teradata == ConnectionProtocols.Jdbc;
+      if (!teradataJdbc)
+      {
+        // == TERADATA NET START ==
+        drivers.Add(RelationalConnectionType.Teradata);
+        // == TERADATA NET END ==
+      }
+
+      r.Register(drivers, ctx => new Sql.DataAccessor(ctx.Culture));
+
+      // SqlServer also appears in the generic driver list above, so it is registered twice; which
+      // registration applies depends on how the registrar treats repeated types.
+      r.Register(new[] { RelationalConnectionType.SqlServer, RelationalConnectionType.SqlServerNativeClient, RelationalConnectionType.SqlServerMdx }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.OData, ctx => new OData.DataAccessor());
+      r.Register(RelationalConnectionType.Snowflake, ctx => new Rest.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.PostgreSQL, RelationalConnectionType.Redshift }, ctx => new Sql.PostgreSQL.DataAccessor(ctx.Culture));
+
+      // SAP HANA over ODBC goes to the generic SQL accessor rather than a dedicated one.
+      r.Register(RelationalConnectionType.SapHanaOdbc, ctx => new Sql.DataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.Ingres, ctx => new Sql.Ingres.DataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.Vertica, ctx => new Sql.Vertica.DataAccessor(ctx.Culture));
+
+      // Registered after the generic list so that, in JDBC mode, Teradata is never also in that
+      // list.
+      if (teradataJdbc)
+      {
+        r.Register(RelationalConnectionType.Teradata, ctx => new Sql.Teradata.DataAccessor(ctx.Culture));
+      }
+
+      // The second Salesforce constructor argument is always null here.
+      r.Register(RelationalConnectionType.Salesforce, ctx => new Salesforce.DataAccessor(ctx.Culture, null));
+    }
+
+    /// <summary>
+    /// Registers the unlicensed table accessors.
+    /// </summary>
+    /// <param name="r">The registrar.</param>
+    private static void RegisterUnlicensedTableAccessors(IDataAccessorRegistrar r)
+    {
+      r.Register(RelationalConnectionType.BigQuery, ctx => new Google.BigQuery.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.Spark, RelationalConnectionType.AzureSql }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.Exasol, ctx => new Sql.Exasol.DataAccessor(ctx.Culture));
+    }
+
+    /// <summary>
+    /// Creates the Essbase data accessor, falling back to the built-in XMLA provider when the configured provider cannot be loaded.
+    /// </summary>
+    /// <param name="ctx">The context.</param>
+    /// <param name="xmla">The XMLA provider factories.</param>
+    /// <returns>An Essbase data accessor.</returns>
+    private static IDataAccessor CreateEssbaseAccessor(IDataAccessorContext ctx, XmlaProviderFactories xmla)
+    {
+      // Only the configured provider is tried first; a load failure there falls back once, and any
+      // other exception propagates to the caller.
+      try
+      {
+        return new XmlaDataAccessors.Essbase.EssbaseDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Essbase));
+      }
+      catch (Exception exception) when (xmla.GetFactoryType(ConnectionType.Essbase) != XmlaFactoryTypes.TalmeVio && (exception is TypeLoadException || exception is System.Reflection.ReflectionTypeLoadException))
+      {
+        ctx.Logger.Warning(exception, "Error creating EssbaseDataAccessor, trying TalmeVioXmla provider");
+        // The fallback uses the static factory lookup by type, bypassing the per-connection
+        // overrides held by xmla.
+        return new XmlaDataAccessors.Essbase.EssbaseDataAccessor(ctx.Culture, XmlaProviderFactories.GetFactory(XmlaFactoryTypes.TalmeVio));
+      }
+    }
+  }
+}

@@ -1,0 +1,18 @@
+namespace TalmeVio.Data.ReportDefinition
+{
+    /// <summary>
+    /// Numbers fix the order of axes; Axis5 is 8, not 5.
+    /// </summary>
+    public enum Axes
+    {
+        Filters = 0,
+        Columns = 1,
+        Rows = 2,
+        Pages = 3,
+        Unused = 4,
+        User = 5,
+        Sections = 6,
+        Chapters = 7,
+        Axis5 = 8
+    }
+}

@@ -1,0 +1,13 @@
+namespace TalmeVio.Data.ReportDefinition
+{
+    /// <summary>
+    /// Expand is zero and therefore the default drill mode.
+    /// </summary>
+    public enum DrillModes
+    {
+        Expand,
+        Replace,
+        Asymmetric,
+        Into
+    }
+}

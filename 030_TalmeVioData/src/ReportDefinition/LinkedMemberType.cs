@@ -1,0 +1,12 @@
+namespace TalmeVio.Data.ReportDefinition
+{
+    /// <summary>
+    /// Member is zero, so an unset field links to a specific member.
+    /// </summary>
+    public enum LinkedMemberType
+    {
+        Member, // linked to a specific member
+        EndPosition, // linked to first or last position on an axis
+        FixedPosition // linked to a specific position on an axis
+    }
+}

@@ -1,0 +1,13 @@
+namespace TalmeVio.Data.ReportDefinition
+{
+  /// <summary>
+  /// Member is zero and therefore the default calculation type.
+  /// </summary>
+  public enum SessionCalculationType
+  {
+    Member,
+    Set,
+    Script,
+    DaxMeasure
+  }
+}

@@ -1,0 +1,44 @@
+using System.Xml.Serialization;
+
+using TalmeVio.Collections;
+using TalmeVio.Data;
+using TalmeVio.Data.Client.Extensions;
+using TalmeVio.Data.Query;
+using TalmeVio.Model.Functions;
+using TalmeVio.SpreadsheetFunctions.Connections;
+using TalmeVio.SpreadsheetFunctions.Queries;
+using TalmeVio.Xml;
+using TalmeVio.Xml.Serialization;
+
+namespace TalmeVio.SpreadsheetFunctions
+{
+    public abstract partial class TwoPassQueryOptimiser : SerialisableObject, IQueryOptimiser, IHierarchyNameFixer
+    {
+        /// <summary>
+        /// Navigation steps from one member to a related member or set; the names follow the usual
+        /// MDX member functions.
+        /// </summary>
+        public enum MemberNavigateTypes
+        {
+            Members,
+            FirstMember,
+            LastMember,
+            Parent,
+            ParentAtLevel,
+            Next,
+            Previous,
+            Siblings,
+            FirstSibling,
+            LastSibling,
+            Children,
+            FirstChild,
+            LastChild,
+            FirstDescendantAtLevel,
+            LastDescendantAtLevel,
+            FirstDescendantAtDistance,
+            LastDescendantAtDistance,
+            DefaultMember,
+            Item
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using JetBrains.Annotations;
+using System.Globalization;
+using System.Xml;
+
+namespace TalmeVio
+{
+    /// <summary>
+    /// Contains a single variable parameter.
+    /// </summary>
+    public class CaseSensitivityVariable : Variable<CaseSensitivities>
+    {
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public CaseSensitivityVariable () { }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="value"></param>
+        public CaseSensitivityVariable (CaseSensitivities value) : base (value) { }
+
+        /// <summary>
+        /// Tag of the type
+        /// </summary>
+        protected override string TypeString => "CaseSensitivities";
+
+        protected override void ReadValue (XmlReader reader)
+        {
+            // Any integer is accepted, even one that matches no named member. Saved files hold the
+            // number, not the member name.
+            Value = (CaseSensitivities)reader.ReadElementContentAsInt();
+        }
+
+        protected override void WriteValue (XmlWriter writer)
+        {
+            // The value is written as an invariant-culture integer, so it reads back the same
+            // under any locale. Renumbering the enum would change what saved files mean.
+            writer.WriteElementString ( "value" , ( ( int ) Value ).ToString ( CultureInfo.InvariantCulture ) );
+        }
+
+       
+    }
+}

@@ -1,0 +1,46 @@
+using JetBrains.Annotations;
+using System.Globalization;
+using System.Xml;
+
+namespace TalmeVio
+{
+    /// <summary>
+    /// Contains a single variable parameter.
+    /// </summary>
+    public class SearchStringTypeVariable : Variable<SearchStringTypes >
+    {
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public SearchStringTypeVariable () { }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        /// <param name="value"></param>
+        public SearchStringTypeVariable (SearchStringTypes value) : base (value) { }
+
+        /// <summary>
+        /// Tag of the type
+        /// </summary>
+        protected override string TypeString => "SearchStringType";
+
+        protected override void ReadValue (XmlReader reader)
+        {
+            // Any integer is accepted, even one that matches no named member. Saved files hold the
+            // number, not the member name.
+            Value = (SearchStringTypes)reader.ReadElementContentAsInt();
+        }
+
+        protected override void WriteValue (XmlWriter writer)
+        {
+            // The value is written as an invariant-culture integer, so it reads back the same
+            // under any locale. Renumbering the enum would change what saved files mean.
+            writer.WriteElementString ( "value" , ( ( int ) Value ).ToString ( CultureInfo.InvariantCulture ) );
+        }
+
+       
+
+
+    }
+}

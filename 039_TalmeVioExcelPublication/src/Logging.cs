@@ -1,0 +1,27 @@
+using TalmeVio.Excel.Model.Settings;
+namespace TalmeVio.Excel.Publication
+{
+internal static class Logging
+{
+    static TalmeVioLogger _logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
+    private static bool m_blnLogging;
+
+    /// <summary>
+    /// This must be called before GetLoggingEnabled, which returns false until it is.
+    /// </summary>
+    public static void CheckLogging(UserSettings settings)
+    {
+        m_blnLogging = settings.LogPublishing;
+    }
+
+    public static bool GetLoggingEnabled()
+    {
+        bool GetLoggingEnabledRet = default;
+        GetLoggingEnabledRet = m_blnLogging;
+        return GetLoggingEnabledRet;
+    }
+
+
+}
+
+}

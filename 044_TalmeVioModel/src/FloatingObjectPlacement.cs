@@ -1,0 +1,13 @@
+namespace TalmeVio.Model
+{
+    /// <summary>	Values that represent how a floating object is placed on the sheet. </summary>
+    public enum FloatingObjectPlacement
+    {
+        /// <summary>
+        /// The values start at 1, so a zero-initialised field holds none of the named placements.
+        /// </summary>
+        MoveAndSize = 1,
+        Move = 2,
+        FreeFloating = 3
+    }
+}

@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+namespace TalmeVio.ViewModel
+{
+  public static class Extensions {
+    public static void AddRange<T>(this ObservableCollection<T> coll, IEnumerable<T> items) {
+      foreach (T obj in items)
+        coll.Add(obj);
+    }
+
+    /// <summary>
+    /// Items keep their enumeration order because insertAt advances after each insert. Inserting
+    /// [a, b] at 2 puts a at 2 and b at 3.
+    /// </summary>
+    public static void InsertRange<T>(this ObservableCollection<T> coll, int insertAt, IEnumerable<T> items) {
+      foreach (T obj in items) {
+        coll.Insert(insertAt, obj);
+        ++insertAt;
+      }
+    }
+
+    /// <summary>
+    /// Same behaviour as above, for the synced collection type.
+    /// </summary>
+    public static void AddRange<TModel, TViewModel>(this SyncedObservableCollection<TModel, TViewModel> coll, IEnumerable<TViewModel> items) where TViewModel : ViewModelBase {
+      foreach (TViewModel obj in items)
+        coll.Add(obj);
+    }
+
+    public static void InsertRange<TModel, TViewModel>(this SyncedObservableCollection<TModel, TViewModel> coll, int insertAt, IEnumerable<TViewModel> items) where TViewModel : ViewModelBase {
+      foreach (TViewModel obj in items) {
+        coll.Insert(insertAt, obj);
+        ++insertAt;
+      }
+    }
+  }
+}

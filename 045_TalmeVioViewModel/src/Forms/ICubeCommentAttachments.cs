@@ -1,0 +1,10 @@
+namespace TalmeVio.ViewModel.Forms
+{
+	/// <summary>
+	/// Attachments of one comment.
+	/// </summary>
+	public interface ICubeCommentAttachments : TalmeVio.ViewModel.Forms.IForm
+	{
+		CubeCommentViewModel CubeCommentViewModel { get; set; }
+	}
+}

@@ -1,0 +1,12 @@
+using TalmeVio.Model;
+
+namespace TalmeVio.ViewModel.Forms
+{
+	/// <summary>
+	/// Edits the grid assigned.
+	/// </summary>
+	public interface IGridEditor : TalmeVio.ViewModel.Forms.IForm
+	{
+		Grid Grid { get; set; }
+	}
+}

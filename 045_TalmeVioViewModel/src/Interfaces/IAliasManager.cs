@@ -1,0 +1,15 @@
+using TalmeVio.Model;
+using TalmeVio.View.DataView.Panes;
+using TalmeVio.ViewModel.Forms;
+
+namespace TalmeVio.ViewModel.Interfaces
+{
+	public interface IAliasManager : IVueForm
+	{
+		/// <summary>
+		/// The resulting template is read back from Template.
+		/// </summary>
+		void Init(AliasManagerContext ctx);
+		string Template { get; }
+	}
+}

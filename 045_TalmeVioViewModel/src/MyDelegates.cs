@@ -1,0 +1,3 @@
+namespace TalmeVio.ViewModel
+{
+}

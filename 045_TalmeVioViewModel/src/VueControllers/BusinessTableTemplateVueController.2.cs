@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace TalmeVio.ViewModel.VueControllers
+{
+    public partial class BusinessTableTemplateVueController : ReportVueController
+    {
+        private string SetTemplateTableDef(Dictionary<string, string> query, string json)
+        {
+            // Untyped parse: a misspelled or missing key fails at run time, not compile time.
+            dynamic visitUserTemplate = JsonConvert.DeserializeObject(json);
+
+            ViewModel.UserTemplateIsDate = (bool)visitUserTemplate.userTemplateIsDate;
+            ViewModel.UserTemplateIsScenarioPlan = (bool)visitUserTemplate.isScenarioPlan;
+            // A missing or null year count becomes 0; the two flags above have no such default and
+            // throw if absent.
+            ViewModel.CurrentYearCount = ((int?)visitUserTemplate.currentYearCount).GetValueOrDefault();
+
+            SetRuleSelection(query, ViewModel.ActualRule, visitUserTemplate.rules.actual); //Rules - Actual
+            SetRuleSelection(query, ViewModel.PlanRule, visitUserTemplate.rules.plan); //Rules - Plan
+            SetRuleSelection(query, ViewModel.ForecastRule, visitUserTemplate.rules.forecast); //Rules - Forecast
+            SetRuleSelection(query, ViewModel.CurrentYearRule, visitUserTemplate.rules.currentyear); //Rules - Current Year
+            SetRuleSelection(query, ViewModel.CurrentMonthRule, visitUserTemplate.rules.currentmonth); //Rules - Current Month
+
+            ViewModel.TimeHierarchiesSeparate = (bool)visitUserTemplate.timeHierarchiesSeparate.timeYear; //Time Hierarchies Stored Separately - Time Year
+            SetTimeCalculation(ViewModel.TimeYearPicker, visitUserTemplate.timeYear); //Time Hierarchies Calculation - Time Year
+            SetTimeCalculation(ViewModel.TimeMonthPicker, visitUserTemplate.timeMonth); //Time Hierarchies Calculation - Time Month
+
+            // Runs over the view model's columns, not the template's, so the template must hold at
+            // least as many columns; fewer throws, extra template columns are ignored.
+            for (int i = 0; i < ViewModel.Columns.Count; i++) //columns
+            {
+                SetColumn(ViewModel.Columns[i], query, visitUserTemplate.columns[i]);
+            }
+
+            var ok = new { status = "ok" };
+            // Runs only after every setting above is applied, so listeners see the finished table.
+            OnTableChanged();
+            return JsonConvert.SerializeObject(ok);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace TalmeVio.ViewModel.VueControllers
+{
+	public partial class BusinessTableTemplateVueController : ReportVueController
+	{
+	}
+}

@@ -1,0 +1,229 @@
+using System.Collections.Generic;
+using System;
+using System.Linq;
+using System.Globalization;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using TalmeVio.Model;
+using TalmeVio.Model.PublishedFiles;
+using TalmeVio.Data;
+using TalmeVio.Controller;
+using TalmeVio.Core.Utility;
+using TalmeVio.Core.Net;
+using TalmeVio.Extensions;
+using TalmeVio.View.Controller;
+using TalmeVio.View;
+using TalmeVio.View.Utility;
+using TalmeVio.View.FileLocations;
+using TalmeVio.ViewModel.BaseClasses;
+using TalmeVio.ViewModel.ModelHelpers;
+using TalmeVio.ViewModel.Utility;
+using TalmeVio.Core.Header;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+
+namespace TalmeVio.ViewModel.VueControllers
+{
+	public abstract partial class ConnectionVueController : VueController
+	{
+		/// <summary>
+		/// Builds the connection model by trying two shortcuts first: an existing workbook
+		/// connection (tabId plus connId), then the connection of a data-sourced object found by
+		/// objectId. Only when neither matches is the JSON definition read.
+		/// </summary>
+		public async Task<ConnectionViewModel> BuildConnectionFromJson(Dictionary<string,string> query,string json, bool authorise)
+		{
+			if (query.ContainsKey("tabId") && query.ContainsKey("connId") && !string.IsNullOrEmpty(query["connId"]))
+			{
+				Workbook workbook = this._ctrl.GetWorkbook(query);
+				if (workbook != null)
+				{
+					// connId is parsed with the invariant culture, so a non-numeric value throws
+					// instead of falling through to the JSON path.
+					int connId = int.Parse(query["connId"], CultureInfo.InvariantCulture);
+					TalmeVio.Data.Connection connection = workbook.Connections[connId];
+					if (connection != null)
+					{
+						return new ConnectionViewModel(base.dhl, connection);
+					}
+				}
+			}
+			if (query.ContainsKey("objectId") && query["objectId"] != null)
+			{
+				Workbook workbook2 = this._ctrl.GetWorkbook(query);
+				if (workbook2 != null)
+				{
+					// A malformed objectId throws here. A well-formed one that matches no object
+					// falls through to the JSON path.
+					Guid objGuid = new Guid(query["objectId"]);
+					// Searches every worksheet's data-sourced objects. Objects that are not
+					// IGuidObject can never match.
+					IDataSourcedObject dataSourcedObject = ((from ws in workbook2.Worksheets
+					from o in ws.DataSourcedObjects
+					select new { ws, o }).Where(a =>
+					{
+						IGuidObject guidObject = a.o as IGuidObject;
+						return guidObject != null && guidObject.Guid == objGuid;
+					}).Select(a => a.o)).FirstOrDefault();
+					bool flag = dataSourcedObject != null;
+					if (flag)
+					{
+						return new ConnectionViewModel(base.dhl, dataSourcedObject.Report.Connection);
+					}
+				}
+			}
+			dynamic d = JsonConvert.DeserializeObject(json);
+			// Cube auto-loading is turned off so that SetDatabaseAndCube, further down, picks the
+			// database and cube from the JSON.
+			ConnectionViewModel viewModel = new ConnectionViewModel(base.dhl, null)
+			{
+				AutoLoadCubesIfOnlyOneDatabase = false
+			};
+			bool flag2 = this.HasProperty(d, "connId");
+			if (flag2)
+			{
+				viewModel.ConnectionID = d.connId;
+			}
+			RelationalConnectionType isRelational;
+			// A relational type takes precedence. The dimension check runs only when the
+			// definition is not relational.
+			bool flag3 = this.IsRelationalConnectionDef(d, out isRelational);
+			if (flag3)
+			{
+				viewModel.SetConnectionType(isRelational);
+			}
+			else
+			{
+				ConnectionType isOlapConnection;
+				bool flag4 = this.IsDimensionConnectionDef(d, out isOlapConnection);
+				if (flag4)
+				{
+					viewModel.SetConnectionType(isOlapConnection);
+				}
+			}
+			viewModel.Server = d.server.name;
+			ResolverTypes resolverTypes;
+			// An unknown or missing resolver type name leaves ResolverType at its default instead
+			// of failing.
+			bool flag5 = Enum.TryParse<ResolverTypes>((string)d.resolverType.type, out resolverTypes);
+			if (flag5)
+			{
+				viewModel.ResolverType = resolverTypes;
+			}
+			bool flag6 = d.properties != null;
+			if (flag6)
+			{
+				this.AddConnectionProperties(viewModel, d.properties, d.propertiesNonPersistedKeys);
+			}
+			viewModel.LimitTenants = false;
+			// requireslogon and authenticationtype are cast without null checks, so the JSON must
+			// carry both. authenticationtype is sent as a numeric string, for example "2".
+			viewModel.RequiresLogon = new bool?((bool)d.requireslogon);
+			bool flag7 = viewModel.RequiresLogon.Value;
+			if (flag7)
+			{
+				string userId = (string)d.userId;
+				bool flag8 = !userId.IsNullOrEmpty();
+				if (flag8)
+				{
+					viewModel.Connection.Username = userId;
+				}
+			}
+			viewModel.AuthenticationType = new AuthenticationTypes?((AuthenticationTypes)int.Parse((string)d.authenticationtype));
+			viewModel.ExtraInfo = d.extrainfo;
+			bool flag9 = base.IsUploadedConnection(json);
+			if (flag9)
+			{
+				// The SAP HANA tenant fields are read only for uploaded connections.
+				viewModel.IsSapHanaMultiTenant = (bool)d.isSapHanaMultiTenant;
+				viewModel.SapHanaDatabase = d.sapHanaDatabase;
+			}
+			TalmeVio.Data.Connection _conn;
+			if ((_conn = (viewModel.Connection as TalmeVio.Data.Connection)) != null)
+			{
+				bool flag11 = _conn.Type == ConnectionType.Excel;
+				if (flag11)
+				{
+					// Excel connections always require logon. Authentication is checked on the
+					// current dispatcher, and any credentials in the JSON are ignored.
+					viewModel.RequiresLogon = new bool?(true);
+					DataAccessAuthenticationChecker access = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
+					await Dispatcher.CurrentDispatcher.InvokeAsync(new Action(() => access.EnsureAuthenticated(viewModel)));
+				}
+				else
+				{
+					if (!string.IsNullOrEmpty((string)d.userId))
+					{
+						_conn.UserID = d.userId;
+						// The user name is saved so it can be reused, but the password is only set
+						// on the connection.
+						this.SaveUserName(_conn, (string)d.userId);
+					}
+					bool flag12 = !string.IsNullOrEmpty((string)d.password);
+					if (flag12)
+					{
+						_conn.Password = d.password;
+					}
+				}
+			}
+			if (RelationalConnectionType.Excel.Equals(viewModel.ConnectionType) && d.excelrange != null)
+			{
+				// A range address that cannot be parsed is dropped silently, and the connection
+				// range stays unset.
+				try
+				{
+					dynamic excelRange = d.excelrange;
+					RangeViewModel rangeViewModel = new RangeViewModel(base.dhl, true);
+					rangeViewModel.CheckTypedAddress((string)excelRange.range.address);
+					viewModel.ExcelConnectionRange.SetRange(rangeViewModel.Range);
+				}
+				catch
+				{
+				}
+			}
+			ConnectionTypeViewModel connectionType = new ConnectionTypeViewModel(base.dhl, viewModel.ConnectionType, viewModel.ResolverType);
+			viewModel.UseConnectionStringOverride = (bool)d.useConnectionStringOverride;
+			bool flag13 = viewModel.UseConnectionStringOverride && d.customConnectionString != null;
+			// A type that has a custom connection string always reads it, even when the override
+			// flag is off.
+			if (flag13 || connectionType.HasCustomConnectionString)
+			{
+				viewModel.CustomConnectionString = this.GetRangeVariableFromJson<IVariable<string>>(d.customConnectionString);
+			}
+			ConnectionType? connectionType2 = viewModel.ConnectionType as ConnectionType?;
+			bool flag14 = connectionType2 != null && connectionType2.GetValueOrDefault() == ConnectionType.File;
+			// File connections point to a repository file whose path comes from database.name.
+			// They skip connecting and database selection.
+			if (flag14)
+			{
+				ApplicationContext dhl = base.dhl;
+				string name = (string)d.server.name;
+				bool isOnlineRepository = false;
+				RepositoryFile file = new RepositoryFile
+				{
+					Path = (string)d.database.name
+				};
+				RepositoryConnectionItemViewModel repositoryConnectionItemViewModel = new RepositoryConnectionItemViewModel(dhl, name, isOnlineRepository, file);
+				viewModel.SetPublishedConnection(repositoryConnectionItemViewModel);
+			}
+			else
+			{
+				bool flag15 = viewModel.Connection != null && authorise;
+				if (flag15)
+				{
+					// The connection is made only when the caller asks for authorisation. Its
+					// properties are then copied back into the view model.
+					await this.Connect(viewModel, query);
+					viewModel.Properties = new SyncedDictionaryCollection<string, string>(viewModel.Connection.Properties);
+				}
+				await this.SetDatabaseAndCube(viewModel, d);
+				base.AddRecentServer(viewModel.ConnectionType, viewModel.Server);
+			}
+			this.ConnectionViewModel = viewModel;
+			return viewModel;
+		}
+	}
+}

@@ -1,0 +1,106 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Autofac;
+using Newtonsoft.Json;
+using System.Windows;
+using TalmeVio.Data;
+
+using TalmeVio.View;
+using TalmeVio.ViewModel.Interfaces;
+
+namespace TalmeVio.ViewModel.VueControllers
+{
+    /// <summary>
+    /// Serves the hierarchy picker's requests: the full hierarchy tree with measure groups, and a
+    /// standalone measure group list, both as JSON strings.
+    /// </summary>
+    public class HierarchyPickerVueController : VueController
+    {
+        private ApplicationContext _ctx;
+        private Connection _conn;
+
+        public HierarchyPickerVueController(ApplicationContext ctx, IVueController ctrl, Connection conn) : base(ctx, ctrl)
+        {
+            _ctx = ctx;
+            _conn = conn;
+            Handlers.Add("/inithierarchypicker", args => InitHierarchyPicker(args.parms));
+            Handlers.Add("/getmeasuregroups", args => GetMeasureGroups(args.parms));
+        }
+
+        private string InitHierarchyPicker(Dictionary<string, string> query)
+        {
+            var projectHierarchies = _ctx.DataEngine.GetHierarchies(_conn).Select(d => d["HIERARCHY_UNIQUE_NAME"]).ToArray();
+            var reservedHierarchies = new List<string>();
+
+            // bool.Parse throws if "excludeMeasures" is missing or is not "true"/"false", so
+            // callers must always send it.
+            if (bool.Parse(query["excludeMeasures"]))
+            {
+                // The measures hierarchy is looked up by its unique name for this connection and
+                // passed as reserved, keeping it out of the picker.
+                var uniqueName = _ctx.DataEngine.GetCubeProp(_conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
+                reservedHierarchies.Add(uniqueName);
+            }
+
+            var vm = new HierarchyPickerViewModel(_ctx, _conn, projectHierarchies, reservedHierarchies.ToArray(), null);
+
+            if (query.ContainsKey("measureGroup"))
+            {
+                var group = query["measureGroup"];
+                // The filter is set before the tree is walked, so the tree reflects the chosen
+                // measure group.
+                vm.MeasureGroupFilter.SelectedValue = group;
+            }
+
+            var tree = new List<object>();
+            LoadChildren(vm.Items, tree);
+            var groupList = GetMeasureGroupJson(vm.MeasureGroupFilter);
+
+            return JsonConvert.SerializeObject(new { tree, measureGroups = groupList });
+        }
+
+        /// <summary>
+        /// Depth-first walk that forces every node's children to load, so the returned tree is
+        /// complete rather than lazy. Nodes that are not OlapNodeViewModel are skipped.
+        /// </summary>
+        private void LoadChildren(IEnumerable<OlapNodeViewModel> children, List<object> tree)
+        {
+            foreach (var child in children)
+            {
+                var childTree = new List<object>();
+                if (!child.ChildrenLoaded)
+                    child.LoadChildren();
+                LoadChildren(child.Children.OfType<OlapNodeViewModel>(), childTree);
+                tree.Add(HierarchyVueController.CreateJsonNode(_ctx.DataEngine, _conn, child, childTree, null));
+            }
+        }
+
+        /// <summary>
+        /// Later requests use the new connection; already built view models keep the old one.
+        /// </summary>
+        public void SetConnection(Connection conn)
+        {
+            _conn = conn;
+        }
+
+        private string GetMeasureGroups(Dictionary<string, string> query)
+        {
+            var showAll = bool.Parse(query["showall"]);
+            var mgvm = new MeasureGroupPickerViewModel(_ctx);
+            mgvm.SetContext(_conn, showAll);
+            return JsonConvert.SerializeObject(GetMeasureGroupJson(mgvm));
+        }
+
+        private List<object> GetMeasureGroupJson(MeasureGroupPickerViewModel groups)
+        {
+            var groupList = new List<object>();
+            foreach (var g in groups.Items)
+            {
+                groupList.Add(new { name = g.Name, caption = g.Caption, type = OlapObjectType.MeasureGroup.ToString(), img = OlapObjectImageType.MeasureGroup.ToString() });
+            }
+
+            return groupList;
+        }
+    }
+}

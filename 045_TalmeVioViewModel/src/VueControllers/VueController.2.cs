@@ -1,0 +1,201 @@
+global using System.Collections.ObjectModel;
+global using System.ComponentModel;
+global using System.Data;
+global using System.Diagnostics;
+global using System.Drawing;
+global using System.IO;
+global using System.Linq;
+global using System.Net.Http;
+global using System.Reflection;
+global using System.Runtime.CompilerServices;
+global using System.Runtime.InteropServices;
+global using System.Security.Principal;
+global using System.Text;
+global using System.Threading;
+global using System.Threading.Tasks;
+global using System.Windows.Data;
+global using System.Windows.Input;
+global using System.Windows.Media;
+global using System.Xml;
+global using System.Xml.Linq;
+global using TalmeVio.Controller;
+global using TalmeVio.Data;
+global using TalmeVio.Data.AnalysisServices;
+global using TalmeVio.Data.Client;
+global using TalmeVio.Data.QueryManager;
+global using TalmeVio.Excel.Vba;
+global using TalmeVio.Extensions;
+global using TalmeVio.Model;
+global using TalmeVio.Model.Helpers;
+global using TalmeVio.Repository;
+global using TalmeVio.Resources;
+global using TalmeVio.View;
+global using TalmeVio.View.Helpers;
+global using TalmeVio.View.UserControls;
+global using TalmeVio.View.Views;
+global using TalmeVio.ViewModel.VueComponents;
+global using TalmeVio.ViewModel.VueControllers;
+global using TalmeVio.ViewModel.ViewModelManagers;
+global using TalmeVio.ViewModel.ViewModels;
+global using TalmeVio.ViewModel.ViewModels.Connections;
+global using TalmeVio.ViewModel.ViewModels.Connections.Dsv;
+global using TalmeVio.ViewModel.ViewModels.Dialogs;
+global using TalmeVio.ViewModel.ViewModels.ExcelRange;
+global using TalmeVio.ViewModel.ViewModels.FieldSelectorTreeItemViewModels;
+global using TalmeVio.ViewModel.ViewModels.General;
+global using TalmeVio.ViewModel.ViewModels.ReportElements;
+global using TalmeVio.ViewModel.ViewModels.Views;
+global using System.Runtime.Serialization;
+
+namespace TalmeVio.ViewModel.VueControllers
+{
+    public abstract partial class VueController
+    {
+        /// <summary>
+        /// Picks the variable type by comparing T against fixed IVariable types. Any other T, or a
+        /// setting with neither a range address nor a value, returns default(T), which is null for
+        /// these interface types.
+        /// </summary>
+        protected T GetRangeVariableFromJson<T>(dynamic rangevariable)
+        {
+            if (typeof(T) == typeof(IVariable<int>))
+            {
+                // A cell address in range takes precedence over a fixed value; the value is read
+                // only when no address is present.
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    // The starting value 0 only seeds the view model. CheckTypedAddress applies
+                    // the typed address, and GetVariable then returns whatever the view model
+                    // resolved from it.
+                    IntRangeViewModel atvm = new IntRangeViewModel(data, new IntVariable(0));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)atvm.GetVariable();
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    // The explicit cast converts the JSON value to int, so a non-numeric or
+                    // out-of-range value throws here rather than returning null.
+                    return (T)(object)new IntVariable((int)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<double>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    DoubleRangeViewModel atvm = new DoubleRangeViewModel(data, new DoubleVariable(0));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)atvm.GetVariable();
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new DoubleVariable((double)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<bool>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    BoolRangeViewModel atvm = new BoolRangeViewModel(data, new BoolVariable(false));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)atvm.GetVariable();
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new BoolVariable((bool)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<string>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    StringRangeViewModel atvm = new StringRangeViewModel(data, new StringVariable());
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)atvm.GetVariable();
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new StringVariable((string)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<string[]>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+
+                    // The text list is read through a single-string range view model. The result
+                    // is then widened to an array variable, so a linked cell range becomes a
+                    // range-backed list.
+                    StringRangeViewModel atvm = new StringRangeViewModel(data, new StringArrayVariable());
+                    atvm.CheckTypedAddress((string)rangevariable.range.address); IVariable<string> singel_file_var = atvm.GetVariable();
+                    // If the address resolved to a linked range, the whole range is wrapped so
+                    // each cell becomes a list entry. Otherwise the single resolved string becomes
+                    // a one-element list.
+                    if (singel_file_var is IRangeVariable RefVar)
+                        return (T)(object)new StringRangeVariableArray(((IRangeContainer)RefVar).Range);
+                    else
+                        return (T)(object)new StringArrayVariable(new string[] { singel_file_var.Value });
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    // ToObject is used because a direct cast from a JSON array to string[] is not
+                    // available on the dynamic value.
+                    return (T)(object)new StringArrayVariable((string[])rangevariable.value.ToObject<string[]>());
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<SortingDirection>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    // Sort direction and the other enum settings have no typed range view model.
+                    // The plain RangeViewModel only validates the address, and the range-backed
+                    // variable is built from its Range.
+                    RangeViewModel atvm = new RangeViewModel(data, new SortingDirectionVariable(SortingDirection.AscEnd));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)new SortingDirectionRangeVariable(atvm.Range);
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    // The JSON number is cast straight to the enum. An integer outside the defined
+                    // members is still accepted as an undefined enum value.
+                    return (T)(object)new SortingDirectionVariable((SortingDirection)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<ComparisonOperators>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    RangeViewModel atvm = new RangeViewModel(data, new ComparisonOperatorVariable(ComparisonOperators.Contains));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)new ComparisonOperatorRangeVariable(atvm.Range);
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new ComparisonOperatorVariable((ComparisonOperators)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<SearchStringTypes>))
+            {
+                if (HasProperty(rangevariable.range, "address"))
+                {
+                    RangeViewModel atvm = new RangeViewModel(data, new SearchStringTypeVariable(SearchStringTypes.Full));
+                    atvm.CheckTypedAddress((string)rangevariable.range.address);
+                    return (T)(object)new SearchStringTypeRangeVariable(atvm.Range);
+                }
+                else if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new SearchStringTypeVariable((SearchStringTypes)rangevariable.value);
+                }
+            }
+            else if (typeof(T) == typeof(IVariable<CaseSensitivities>))
+            {
+                // Case sensitivity is only read as a fixed value. A setting that carries only a
+                // range address for it falls through to default(T).
+                if (HasProperty(rangevariable, "value"))
+                {
+                    return (T)(object)new CaseSensitivityVariable((CaseSensitivities)rangevariable.value);
+                }
+            }
+            return default(T);
+        }
+    }
+}

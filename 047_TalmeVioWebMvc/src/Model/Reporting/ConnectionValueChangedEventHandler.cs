@@ -1,0 +1,10 @@
+using TalmeVio.Model;
+using TalmeVio.Web.Mvc.Model.Parameters;
+
+namespace TalmeVio.Web.Mvc.Model.Reporting
+{
+    /// <summary>
+    /// Raised when a connection has been chosen.
+    /// </summary>
+    public delegate void ConnectionChosenEventHandler(object sender, ConnectionChosenEventArgs e);
+}

@@ -1,0 +1,27 @@
+using Microsoft.Office.Interop.Excel;
+using TalmeVio.Data.Core;
+using TalmeVio.Excel.Extensions;
+using TalmeVio.Model;
+using TalmeVio.Model.CredentialManagement;
+using TalmeVio.Model.Registry;
+
+namespace TalmeVio.Excel.Model
+{
+    /// <summary>
+    /// Callbacks required when connection factory cannot be initialized
+    /// </summary>
+    public interface IConnectionCallbacks
+    {
+        /// <summary>
+        /// Each property supplies a delegate, typed in ConnectionCallbacks, that callers use when
+        /// the connection factory cannot be initialized.
+        /// </summary>
+        ConnectionCallbacks.UpdateConnectionFunction UpdateConnection { get; }
+
+        ConnectionCallbacks.UpdateSQLConnectionFunction UpdateSQLConnection { get; }
+
+        ConnectionCallbacks.ValidateConnectionsFunction ValidateConnections { get; }
+
+        ConnectionCallbacks.DisableBookAfterConnectionCancelFunction DisableBookAfterConnectionCancel { get; }
+    }
+}

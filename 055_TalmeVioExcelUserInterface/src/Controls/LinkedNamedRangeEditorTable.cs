@@ -1,0 +1,104 @@
+using TalmeVio.Data;
+using TalmeVio.Excel.Model;
+using TalmeVio.Excel.UserInterface.Forms;
+using TalmeVio.Resources;
+using TalmeVio.Model;
+
+namespace TalmeVio.Excel.UserInterface.Controls
+{
+    /// <summary>
+    /// Lists the named ranges linked to one report table and describes each by its range type,
+    /// adding the column caption for per-column types.
+    /// </summary>
+    public class LinkedNamedRangeEditorTable : LinkedNamedRangeEditor<Table.NamedRangeTypes>
+    {
+        private Table _tbl;
+
+        public void Init(WorkbookSet wbs, Workbook wb, Table tbl)
+        {
+            // Assigned before the base Init so the table is already set for anything that runs
+            // during it.
+            _tbl = tbl;
+            Init(wbs, wb, _tbl.NamedRanges);
+        }
+
+        protected override void UpdateItem(NamedRangeItem nr)
+        {
+            nr.Update(GenerateDescription(nr.NamedRange, _wbs.DataEngine, _tbl));
+        }
+
+        /// <summary>
+        /// Column variants append " - " and a caption. Any range type without a case here throws
+        /// NotImplementedException, so a new type needs a case.
+        /// </summary>
+        private string GenerateDescription(LinkedNamedRange<Table.NamedRangeTypes> nr,
+            DataEngine de, Table tbl)
+        {
+            string description;
+            switch (nr.Type)
+            {
+                case Table.NamedRangeTypes.Headers_and_Data:
+                    description = TextResources.GetString("rdHeadersAndData");
+                    break;
+                case Table.NamedRangeTypes.Headers:
+                    description = TextResources.GetString("rdHeaders");
+                    break;
+                case Table.NamedRangeTypes.Data:
+                    description = TextResources.GetString("rdData");
+                    break;
+                case Table.NamedRangeTypes.Last_CellData:
+                    description = TextResources.GetString("rdLastDataCell");
+                    break;
+                case Table.NamedRangeTypes.HeaderAndData_For_A_Column:
+                    description = TextResources.GetString("rdHeadersAndData") + " - "
+                                                                              + GetColumnCaption(tbl,
+                                                                                  TryGetVariableValue<string>(
+                                                                                      nr.Options["column"]));
+                    break;
+                case Table.NamedRangeTypes.Headers_For_A_Column:
+                    description = TextResources.GetString("rdHeaders") + " - "
+                                                                       + GetColumnCaption(tbl,
+                                                                           TryGetVariableValue<string>(
+                                                                               nr.Options["column"]));
+                    break;
+                case Table.NamedRangeTypes.Data_For_A_Column:
+                    description = TextResources.GetString("rdData") + " - "
+                                                                    + GetColumnCaption(tbl,
+                                                                        TryGetVariableValue<string>(
+                                                                            nr.Options["column"]));
+                    break;
+                default:
+                    throw new System.NotImplementedException();
+            }
+
+            return description;
+        }
+
+        /// <summary>
+        /// A column id that parses as a GUID and matches a client calculation shows that
+        /// calculation's Title. Otherwise the id itself is returned. A null id fails TryParse and
+        /// comes back as null, which the concatenation treats as empty.
+        /// </summary>
+        private string GetColumnCaption(Table tbl, string columnId)
+        {
+            if (System.Guid.TryParse(columnId, out System.Guid id))
+            {
+                if (tbl.ClientCalculations[id] != null)
+                {
+                    return tbl.ClientCalculations[id].Title;
+                }
+            }
+
+            return columnId;
+        }
+
+        protected override bool EditNamedRange(LinkedNamedRange<Table.NamedRangeTypes> nr)
+        {
+            // Returns true only when the dialog closes with OK. The form is disposed either way.
+            using (TableNamedRangeForm f = new TableNamedRangeForm(_wbs, _tbl, nr))
+            {
+                return f.ShowDialog(this) == System.Windows.Forms.DialogResult.OK;
+            }
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using System.Reflection;
+using Autofac;
+using Autofac.Core;
+using Autofac.Core.Lifetime;
+using TalmeVio.View;
+using TalmeVio.ViewModel.Forms;
+using TalmeVio.ViewModel.HostedControls;
+using TalmeVio.ViewModel.Interfaces;
+using TalmeVio.Core;
+using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Environment;
+using TalmeVio.Excel.UserInterface.Forms;
+using TalmeVio.Excel.UserInterface.Forms.Designer;
+using TalmeVio.Excel.UserInterface.Forms.DesignerWizard;
+using TalmeVio.Excel.UserInterface.Wpf;
+using TalmeVio.WebServiceInterfaces;
+using TalmeVio.Excel.Model.MenuItems;
+using TalmeVio.Excel.UserInterface.ViewBuilders;
+using TalmeVio.Excel.UserInterface.Wpf.HostedControls;
+using TalmeVio.Excel.Publication;
+using TalmeVio.Excel.UserInterface.Forms.Wpf;
+using TalmeVio.Excel.UserInterface.Forms.Model.Wpf;
+using TalmeVio.ViewModel;
+using TalmeVio.ViewModel.Forms.Wpf;
+using TalmeVio.Excel.Controller;
+using TalmeVio.Controller;
+using TalmeVio.Forms;
+using TalmeVio.Excel.UserInterface.Forms.Model;
+using TalmeVio.Licensing;
+using TalmeVio.Controller.Views;
+using TalmeVio.ViewModel.MenuItems;
+using TalmeVio.Controller.Views.Guided;
+using TalmeVio.Controller.Reporting;
+using TalmeVio.Controller.ViewBuilders;
+using TalmeVio.Licensing.Excel;
+
+namespace TalmeVio.Excel.UserInterface;
+
+/// <summary>
+/// Registers every form, user control and hosted control type in this assembly so they can be
+/// resolved by interface rather than by concrete type.
+/// </summary>
+public static class DependencyInjection
+{
+    public static void Inject()
+    {
+        var thisAssembly = Assembly.GetExecutingAssembly();
+        var builder = new ContainerBuilder();
+        // AsImplementedInterfaces exposes each type under all the interfaces it implements, so one
+        // class may answer more than one interface request.
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IForm>()).AsImplementedInterfaces();
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IUserControl>()).AsImplementedInterfaces();
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IHostedControl>()).AsImplementedInterfaces();
+        // Any further registrations and the building of the container are left to ServiceProvider;
+        // the builder is only filled here.
+        ServiceProvider.RegisterTypes(builder);
+    }
+}

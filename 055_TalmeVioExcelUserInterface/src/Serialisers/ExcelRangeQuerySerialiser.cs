@@ -1,0 +1,87 @@
+using System;
+using System.Drawing;
+using TalmeVio.Data;
+using TalmeVio.Excel.Model;
+using TalmeVio.Model;
+using TalmeVio.View.Tabular;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
+
+
+namespace TalmeVio.Excel.UserInterface.Serialisers
+{
+	/// Provides Excel specific overrides for a Range query to, amongst other things, store the range in the table for Hide/UnHide.
+	internal class ExcelRangeQuerySerialiser : RangeQuerySerialiser
+	{
+		/// <summary>
+		/// Every spreadsheet-specific override below forwards to this helper, which is shared with
+		/// the other query serialisers.
+		/// </summary>
+		protected ExcelTableSerialiserCommon _helper;
+
+		/// <summary>
+		/// Construct a RangeQuerySerialiser, which presents the results of a query of a Range source to the user source.
+		/// </summary>
+		/// <param name="de">Data engine partially constructed to permit serialising some data.</param>
+		/// <param name="book">Workbook containing the Sheet.</param>
+		/// <param name="sheet">Worksheet the tbl is within.</param>
+		/// <param name="tbl">Table defining the location of the area to fill with data.</param>
+		/// <param name="wbs">WorkbookSet to which the workbook belongs, needed for Excel UI hooks.</param>
+		public ExcelRangeQuerySerialiser(DataEngine de, Workbook book, Worksheet sheet, Table tbl, WorkbookSet wbs)
+			: base(de, book, sheet, tbl)
+		{
+			// this is passed so the helper can call back into the serialiser, whose base state
+			// already exists here.
+			_helper = new ExcelTableSerialiserCommon(wbs, book, sheet, tbl, this);
+		}
+
+		public override void Serialise()
+		{
+			// The helper gets base.Serialise as a delegate and chooses when the base fill happens.
+			_helper.Serialise(base.Serialise);
+		}
+
+		protected override void OnBeforeSerialise(out bool cancelled)
+		{
+			// The helper receives base.ClearTable to clear with, and it sets cancelled for the
+			// caller.
+			_helper.OnBeforeSerialise(base.ClearTable, out cancelled);
+		}
+
+		protected override void OnAfterData()
+		{
+			// Formula client calculations are recomputed only after the data step has finished.
+			_helper.RecalculateFormulaClientCalculations();
+		}
+
+		protected override void OnFormatRangeBegin()
+		{
+			_helper.OnFormatRangeBegin();
+		}
+
+		protected override void OnFormatRangeEnd()
+		{
+			_helper.OnFormatRangeEnd();
+		}
+
+		protected override void FormatRange(Rectangle oRect, Range CellFmtSource)
+		{
+			_helper.FormatRange(oRect, CellFmtSource);
+		}
+
+		protected override void FormatRange(Rectangle oRect, CellFormat CellFmt)
+		{
+			_helper.FormatRange(oRect, CellFmt);
+		}
+
+		protected override void FormatRangeAlternate(Rectangle oRect, Range CellFmtSource, TableDisplayHelper displayHelper, bool even)
+		{
+			_helper.FormatRangeAlternate(oRect, CellFmtSource, displayHelper, even);
+		}
+
+		protected override void UpdateTableCharts()
+		{
+			_helper.UpdateTableCharts();
+		}
+	}
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Drawing;
+using TalmeVio.Data;
+using TalmeVio.Excel.Model;
+using TalmeVio.Model;
+using TalmeVio.View.Tabular;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
+
+
+namespace TalmeVio.Excel.UserInterface.Serialisers
+{
+	/// Provides Excel specific overrides for a SQL query to, amongst other things, store the range in the table for Hide/UnHide.
+	internal class ExcelSQLSerialiser : SQLSerialiser
+	{
+		/// <summary>
+		/// The helper holds the spreadsheet-specific behaviour, and every override forwards to it,
+		/// matching the other query serialisers.
+		/// </summary>
+		protected ExcelTableSerialiserCommon _helper;
+
+		/// <summary>
+		/// Construct a SQLSerialiser, which presents the results of a query of a SQL source to the user source.
+		/// </summary>
+		/// <param name="de">Data engine partially constructed to permit serialising some data.</param>
+		/// <param name="book">Workbook containing the Sheet.</param>
+		/// <param name="sheet">Worksheet the tbl is within.</param>
+		/// <param name="tbl">Table defining the location of the area to fill with data.</param>
+		/// <param name="wbs">WorkbookSet to which the workbook belongs, needed for Excel UI hooks.</param>
+		public ExcelSQLSerialiser(DataEngine de, Workbook book, Worksheet sheet, Table tbl, WorkbookSet wbs)
+			: base(de, book, sheet, tbl)
+		{
+			// The helper gets this so it can call back into the serialiser after the base
+			// constructor has set it up.
+			_helper = new ExcelTableSerialiserCommon(wbs, book, sheet, tbl, this);
+		}
+
+		public override void Serialise()
+		{
+			// base.Serialise is passed as a delegate, so the helper wraps the fill and decides
+			// when it runs.
+			_helper.Serialise(base.Serialise);
+		}
+
+		protected override void OnBeforeSerialise(out bool cancelled)
+		{
+			// Clearing is done by the helper through base.ClearTable, and the helper alone decides
+			// cancelled.
+			_helper.OnBeforeSerialise(base.ClearTable, out cancelled);
+		}
+
+		protected override void OnAfterData()
+		{
+			// Runs after the data step so formula client calculations use the freshly written
+			// values.
+			_helper.RecalculateFormulaClientCalculations();
+		}
+
+		protected override void OnFormatRangeBegin()
+		{
+			_helper.OnFormatRangeBegin();
+		}
+
+		protected override void OnFormatRangeEnd()
+		{
+			_helper.OnFormatRangeEnd();
+		}
+
+		protected override void FormatRange(Rectangle oRect, Range CellFmtSource)
+		{
+			_helper.FormatRange(oRect, CellFmtSource);
+		}
+
+		protected override void FormatRange(Rectangle oRect, CellFormat CellFmt)
+		{
+			_helper.FormatRange(oRect, CellFmt);
+		}
+
+		protected override void FormatRangeAlternate(Rectangle oRect, Range CellFmtSource, TableDisplayHelper displayHelper, bool even)
+		{
+			_helper.FormatRangeAlternate(oRect, CellFmtSource, displayHelper, even);
+		}
+
+		protected override void UpdateTableCharts()
+		{
+			_helper.UpdateTableCharts();
+		}
+	}
+}

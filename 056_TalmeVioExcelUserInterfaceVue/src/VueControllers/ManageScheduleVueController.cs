@@ -1,0 +1,117 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Windows;
+using TalmeVio.Model;
+using TalmeVio.Model.Scheduling;
+using TalmeVio.ViewModel;
+using TalmeVio.ViewModel.Forms;
+using TalmeVio.ViewModel.VueControllers;
+using TalmeVio.WebServiceClient;
+using TalmeVio.WebServiceClient.Repository;
+
+namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
+{
+  /// <summary>
+  /// Overrides the shared schedule controller so every repository call goes to the server address
+  /// the Vue page supplies.
+  /// </summary>
+  public class ManageScheduleVueController : TalmeVio.ViewModel.VueControllers.ManageScheduleVueController
+  {
+		private string _serverAddress;
+		public ManageScheduleVueController(ApplicationContext ctx) : base(ctx, new VueController(ctx))
+		{
+			AsyncHandlers.Add("/showreporteditor", (args) => ShowReportEditor(args.incomingJson));
+		}
+
+		public string ServerAddress
+		{
+			get // Used for Vue
+			{
+				return _serverAddress;
+			}
+			set // Set from Vue
+			{
+				_serverAddress = value;
+				// Changing the address reloads the distribution lists from that server, so the
+				// address must be set before SetSelectedSchedule, which attaches these lists to
+				// the schedule.
+				SetupDistributionsLists();
+			}
+		}
+
+		public override string SetSelectedSchedule(string id)
+		{
+			Schedule = _ctx.Repository.GetSchedule(ServerAddress, id);
+			// The schedule's lists are resolved against the lists loaded for the current server.
+			Schedule.SetupLists(_lists);
+			return JsonConvert.SerializeObject("ok");
+		}
+
+		protected override void SetupDistributionsLists()
+		{
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				_lists = new DistributionListCollection();
+				_lists.Xml = client.GetDistributionLists();
+			}
+		}
+
+		protected override string GetUserFields()
+		{
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				return JsonConvert.SerializeObject(client.GetRepositoryUserFields());
+			}
+		}
+
+		protected override string GetRunHistory()
+		{
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				// Run history and messages are keyed by the currently selected schedule, so a
+				// schedule must be selected first.
+				return JsonConvert.SerializeObject(client.GetScheduleRunHistory(Schedule.Guid));
+			}
+		}
+		protected override string GetScheduleRunMessages(Dictionary<string, string> query)
+		{
+			int runId = short.Parse(query["runId"]);
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				return JsonConvert.SerializeObject(client.GetScheduleRunMessages(Schedule.Guid, runId));
+			}
+		}
+		protected override bool UpdateSchedule()
+		{
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				return client.UpdateReportSchedule(Schedule.Xml);
+			}
+		}
+
+		private async Task<string> ShowReportEditor(string json)
+		{
+			ReportDetails report = null;
+			await Task.Run(() =>
+			{
+				// The editor is a modal dialog and must open on the UI thread; Task.Run keeps the
+				// async handler from blocking while Invoke hands the work to the dispatcher.
+				Application.Current.Dispatcher.Invoke(() =>
+				{
+					if (!string.IsNullOrEmpty(json))
+						report = JsonConvert.DeserializeObject<ReportDetails>(json);
+
+					// Any result other than true discards the edits, so Vue receives the JSON
+					// literal null.
+					if (FormExtensions.ShowDialog<IVueScheduleReportEditor>((f) => f.Init(report, ServerAddress),
+																																(f) => report = f.ReportDetails) != true)
+						report = null;
+				});
+			});
+
+			return JsonConvert.SerializeObject(report);
+		}
+	}
+}

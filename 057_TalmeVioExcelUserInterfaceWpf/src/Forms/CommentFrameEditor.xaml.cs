@@ -1,0 +1,36 @@
+using System.Windows;
+using TalmeVio.ViewModel;
+using TalmeVio.ViewModel.Forms;
+using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+
+namespace TalmeVio.Excel.UserInterface.Wpf.Forms
+{
+  /// <summary>
+  /// Interaction logic for CommentFrameEditor.xaml
+  /// </summary>
+  public partial class CommentFrameEditor : Window, ICommentFrameEditor
+	{
+    private ApplicationContext _ctx;
+		public CommentFrameEditor(ApplicationContext ctx)
+		{
+      InitializeComponent();
+      _ctx = ctx;
+      InitialiseWindow(this);
+		}
+
+    public CommentFrameEditorViewModel ViewModel => DataContext as CommentFrameEditorViewModel;
+
+    /// <summary>
+    /// Setting a frame builds a new view model around it, so the getter returns null until the
+    /// setter has run once.
+    /// </summary>
+    public CommentFrameViewModel CommentFrame
+    {
+      get { return ViewModel.CommentFrame; }
+      set
+      {
+        InitialiseViewModel(this, new CommentFrameEditorViewModel(_ctx, value));
+      }
+    }
+  }
+}

@@ -8,8 +8,8 @@ namespace TalmeVio.Logging
     public sealed class NullMetricRecorder : IMetricRecorder
     {
         public static readonly NullMetricRecorder Instance = new NullMetricRecorder();
-        public void Count(string name, double value, (string Key, string Value)[] labels) { }
-        public void Gauge(string name, double value, (string Key, string Value)[] labels) { }
-        public void Histogram(string name, double value, (string Key, string Value)[] labels) { }
+        public void Count(string name, double value, (string, string)[] labels) { }
+        public void Gauge(string name, double value, (string, string)[] labels) { }
+        public void Histogram(string name, double value, (string, string)[] labels) { }
     }
 }

@@ -1,0 +1,11 @@
+namespace TalmeVio
+{
+    /// <summary>
+    /// How conditions are combined.
+    /// </summary>
+    public enum LogicalTypes
+    {
+        And,
+        Or
+    }
+}

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace TalmeVio.Excel.Installer.Utility {
 internal class TalmeVioRibbonHelperAddinSettings : AddinSettings
 {
@@ -15,5 +17,7 @@ internal class TalmeVioRibbonHelperAddinSettings : AddinSettings
 	public override ExcelVersion[] ApplicableExcelVersions { get { return new [] { ExcelVersion.Excel2007, ExcelVersion.Excel2010x86, ExcelVersion.Excel2010x64, ExcelVersion.Excel2013x86, ExcelVersion.Excel2013x64 }; } }
 
 	protected override bool ExcelStartupModeCanBeSet { get { return false; } }
+
+	protected override string GetFullAddinPath(string addinDir) { return Path.Combine(addinDir, AddinName); }
 }
 }

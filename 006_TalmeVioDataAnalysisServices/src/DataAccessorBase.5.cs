@@ -24,13 +24,9 @@ namespace TalmeVio.Data.AnalysisServices
 {
     public abstract partial class DataAccessorBase : AccessorBase, IDataAccessor, IRawDataAccessor, IDisposable, IRelationalAccessor
     {
-        protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, QueryReaderHandler Handler, MdxCommandPropertyCollection commandProperties = null);
 
-        public abstract Stream ExecuteQueryReader(Connection Conn, string Mdx);
 
-        protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, RowsetReaderHandler Handler, bool isDrillthrough);
 
-        public abstract void ExecuteWriteback(Connection Conn, IEnumerable<CustomInstruction> Instructions);
 
         private void UpdateVariableValues(Connection Conn, IEnumerable<Variable> variables)
         {

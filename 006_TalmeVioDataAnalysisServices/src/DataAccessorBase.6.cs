@@ -23,17 +23,11 @@ namespace TalmeVio.Data.AnalysisServices
 	/// <summary>Class that encapsulates a connection to an OLAP data source via an OleDbConnection. Can be used both for micro-level queries and full standalone queries built through a <see cref="T:TalmeVio.Data.ReportDefinition.Report" />.</summary>
 	public abstract partial class DataAccessorBase : AccessorBase, IDataAccessor, IRawDataAccessor, IDisposable, IRelationalAccessor
 	{
-		protected abstract void CloseConnection(Connection Conn, bool keepSessions);
 
-		public abstract object ExecuteNonQuery(Connection Conn, string Mdx);
 
-		protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, QueryReaderHandler Handler, MdxCommandPropertyCollection commandProperties = null);
 
-		public abstract Stream ExecuteQueryReader(Connection Conn, string Mdx);
 
-		protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, RowsetReaderHandler Handler, bool isDrillthrough);
 
-		protected abstract void ExecuteDataReader(Connection Conn, string Mdx, Action<IDataReader> action);
 
 		public virtual bool TryGetPivotDataDefinition(Connection Conn, out Database Db)
 		{

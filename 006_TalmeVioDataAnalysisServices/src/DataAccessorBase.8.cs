@@ -28,11 +28,8 @@ namespace TalmeVio.Data.AnalysisServices
     // Abstract members
     //
 
-    protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, QueryReaderHandler Handler, MdxCommandPropertyCollection commandProperties = null);
 
-    public abstract Stream ExecuteQueryReader(Connection Conn, string Mdx);
 
-    protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, RowsetReaderHandler Handler, bool isDrillthrough);
 
 
     //

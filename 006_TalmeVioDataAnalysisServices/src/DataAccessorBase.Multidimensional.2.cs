@@ -26,16 +26,7 @@ namespace TalmeVio.Data.AnalysisServices
         /// </summary>
         private static PolicyItem MemberFromCaptionOrKey_CachePolicy = new() { duration = 300, priority = enCachePriority.High };
 
-        protected abstract bool TryConvertException(Exception originalEx, out Exception newException);
 
-        protected abstract List<Dictionary<string, string>> GetMemberChildrenImpl(Connection Conn, string UniqueName);
-        protected abstract List<Dictionary<string, string>> GetMemberChildrenImpl(Connection Conn, string UniqueName, long start, long count);
-        protected abstract List<Dictionary<string, string>> GetLevelMembersImpl(Connection Conn, string UniqueName);
-        protected abstract List<Dictionary<string, string>> GetLevelMembersImpl(Connection Conn, string UniqueName, long start, long count);
-        protected abstract List<Dictionary<string, string>> GetLevelMembersImpl(Connection Conn, string Hierarchy, int LevelNumber);
-        protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, QueryReaderHandler Handler, MdxCommandPropertyCollection commandProperties = null);
-        public abstract Stream ExecuteQueryReader(Connection Conn, string Mdx);
-        protected abstract void ExecuteQueryReader(Connection Conn, string Mdx, RowsetReaderHandler Handler, bool isDrillthrough);
 
         /* ** GENERIC ADODB STUFF ** */
 

@@ -32,7 +32,6 @@ namespace TalmeVio.Data.AnalysisServices
         protected static ConcurrentDictionary<string, ObjectPool<object>> _connectioncache = new ConcurrentDictionary<string, ObjectPool<object>>(StringComparer.CurrentCultureIgnoreCase);
         private static string m_ConfigFilePath;
 
-        private static PolicyItem MemberFromCaptionOrKey_CachePolicy;
 
         protected const int SessionInvalidDueToStructuralChangesErrorCode               = -1056309094;
         protected const int OperationCancelledByLockingConflictsErrorCode               = -1055129591;
@@ -73,8 +72,6 @@ namespace TalmeVio.Data.AnalysisServices
         internal static Guid TableKpiPartsGuid = new Guid("D9EB05E3-B5F3-4C4B-88BE-7850E35BC233");
 
         protected abstract object CreateConnectionObject(Connection Conn, SessionHandling sessionHandling);
-        protected abstract void CloseConnections(bool keepServerSessions, bool keepClientSessions);
-        protected abstract void CloseConnection(Connection Conn, bool keepSessions);
         public abstract string GetServerVersionString(Connection Conn);
         protected abstract List<Dictionary<string, string>> RetrieveOlapRowsetImpl(Connection Conn, Guid Schema, object[] Restrictions);
         protected abstract List<Dictionary<string, string>> RetrieveOlapRowsetImpl(Connection Conn, string Schema, params Tuple<string, object>[] Restrictions);

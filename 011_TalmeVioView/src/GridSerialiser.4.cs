@@ -21,8 +21,6 @@ namespace TalmeVio.View
 {
 	public abstract partial class GridSerialiser : SerialiserBase
 	{
-		protected abstract void FormatRange(Rectangle oRect, CellFormat CellFmt);
-		protected abstract void FormatRange(Rectangle oRect, TalmeVio.Model.Range CellFmtSource);
 
 		/// <summary>
 		/// Replace placeholder values with the actual caption values for saving.

@@ -16,8 +16,6 @@ namespace TalmeVio.SpreadsheetFunctions
 {
 	public abstract partial class TwoPassQueryOptimiser : SerialisableObject, IQueryOptimiser, IHierarchyNameFixer
 	{
-		public abstract MemberInfo GetMemberNavigate(Connection conn, string hierarchy, string itemUN, string navigateType, int? offset, string[] tuple);
-
 		/// <summary>
 		/// Returns one unique name normally. If the lookup throws MetadataException, the text is
 		/// split on commas and each part is resolved, so a failure in any part still propagates.

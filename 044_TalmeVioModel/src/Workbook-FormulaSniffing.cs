@@ -9,27 +9,6 @@ namespace TalmeVio.Model
 
         public abstract partial class ArgumentSnifferInfo
         {
-            public enum FormulaSniffingTypes
-            {
-                XL3Lookup,
-                XL3LookupLegacy,
-                XL3LookupRW,
-                XL3MemberLookup,
-                XL3Member,
-                XL3MemberAlias,
-                XL3FlexMember,
-                XL3ValueRankLookup,
-                XL3SetProperty,
-                XL3MemberNavigate,
-                XL3CubeComment,
-                XL3PropertyLookup,
-                XL3Link,
-                TM1RPTVIEW,
-                SUBNM,
-                DBR,
-                DBRW
-            };
-
             public bool EvaluateTM1RPTVIEW(Range cell, out string view)
             {
                 if (TrySniff(cell, FormulaSniffingTypes.TM1RPTVIEW))

@@ -14,15 +14,6 @@ namespace TalmeVio.Model
 {
     public abstract partial class Workbook : SerialisableObject, IDisposable, IWorkbook
     {
-        protected TalmeVioLogger _logger;
-
-        protected DataEngine DataEngine;
-        
-        public abstract string Name{ get; }
-        public abstract SpreadsheetFunctions.IQueryClient QueryClient { get; }
-        public SessionCalculationCollectionByConnection SessionCalculations { get; set; }
-
-        public ReadOnlyDictionary<Guid, IWorkbookExtension> Extensions { get; }
 
         /// <summary>
         /// Triggers the ApplyParametersRequired event.
@@ -1026,6 +1017,10 @@ namespace TalmeVio.Model
                 XL3QueryVersion,
                 XL3QueryVersionMember,
                 XL3UploadStatus,
+                TM1RPTVIEW,
+                SUBNM,
+                DBR,
+                DBRW,
 
             }
 

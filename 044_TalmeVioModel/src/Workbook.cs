@@ -98,8 +98,6 @@ namespace TalmeVio.Model
         /// </summary>
         public abstract bool MustUnmergePartialMergesCellByCell { get; }
 
-        protected abstract CubeCommentCollection GetCubeComments(string key, CubeCommentMemberCollection members, bool inclDesc, bool merge);
-        protected abstract CubeCommentCollection GetCubeCommentsByKey(List<string> keys, bool merge, bool exactMatch);
 
         /// <summary>
         /// When the range is invalid but named, only the name and scope are written so it can be

@@ -29,9 +29,6 @@ namespace TalmeVio.Excel.Addin
     public partial class Core
     {
         List<int> _workbooksOpenFired;
-        private bool UseVueUI { get; }
-
-        internal bool TaskPaneVisible { get; }
 
 
         private List<Tuple<string, string>> GetExcelDetails()

@@ -11,7 +11,6 @@ namespace TalmeVio.Excel.Addin
 
 	public static partial class Functions
 	{
-		public static TalmeVio.Excel.Model.WorkbookSet WorkbookSet { get; set; }
 
 		static object XL3DataSeriesLookup_Impl(int connection, string memberSet, string measure, params object[] hiermems)
 		{

@@ -253,14 +253,4 @@ namespace TalmeVio.Data.ReportDefinition
 			}
 		}
 	}
-
-	/// <summary>
-	/// A collection of member selection objects.
-	/// </summary>
-	public class MemberSelectionCollection : ReportObjectCollection<MemberSelection>
-	{
-		public MemberSelectionCollection(string xmlNodeName) : base(xmlNodeName)
-		{
-		}
-	}
 }

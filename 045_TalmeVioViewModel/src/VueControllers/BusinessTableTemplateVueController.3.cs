@@ -9,7 +9,6 @@ namespace TalmeVio.ViewModel.VueControllers
 {
     public partial class BusinessTableTemplateVueController : ReportVueController
     {
-        protected BusinessTableTemplateViewModel ViewModel;
 
         private string SetReport(Dictionary<string, string> query, string json)
         {

@@ -28,10 +28,8 @@ namespace TalmeVio.ViewModel.VueControllers
     /// Base for connection dialog controllers. It answers the page's requests with JSON strings,
     /// and subclasses supply the connect step, auth and user-name storage.
     /// </summary>
-    public abstract class ConnectionVueController : VueController
+    public abstract partial class ConnectionVueController : VueController
     {
-        protected abstract Task Connect(ConnectionViewModel conn, Dictionary<string, string> query);
-
         private async Task<string> GetDatabases(Dictionary<string, string> query, string json)
         {
             try

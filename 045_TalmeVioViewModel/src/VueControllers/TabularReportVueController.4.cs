@@ -23,9 +23,6 @@ namespace TalmeVio.ViewModel.VueControllers
     public partial class TabularReportVueController : VueController
     {
 
-        public TabularReportEditorViewModel Editor { get; set; }
-
-        public Column Column { get; set; }
 
         /// <summary>
         /// Checks run in order and the first match wins: a non-null hierarchy takes precedence over

@@ -24,7 +24,6 @@ namespace TalmeVio.ViewModel.VueControllers
 
   public partial class TabularReportVueController : VueController
   {
-    public TabularReportEditorViewModel Editor { get; set; }
 
     private string MoveColumn( Dictionary<string, string> query, string coldef )
     {

@@ -22,7 +22,6 @@ namespace TalmeVio.ViewModel.VueControllers
         private static readonly HSLColor _avantColour = new HSLColor(151, 0.47, 0.41);
         private static readonly HSLColor _dorriliaColour = new HSLColor(225, 0.81, 0.58);
 
-        protected ApplicationContext dhl;
 
         /// <summary>
         /// Precedence is range, then current member, then unique name. If none is set, the picker

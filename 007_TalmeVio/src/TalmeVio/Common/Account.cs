@@ -73,17 +73,6 @@ namespace TalmeVio.Common
         private static string policy;
         private static bool creator;
         private static Hashtable _Exporter;
-        private static string _Proccesor;
-        private static bool _Indexer;
-        private static string interpreter;
-        private static bool _Value;
-        private static string identifier;
-        private static bool _Wrapper;
-        private static Hashtable m_Config;
-        private static string _Descriptor;
-        private static bool page;
-        private static string _Dic;
-        private static bool _Facade;
         [DllImport("user32.dll", EntryPoint = "EnableWindow")]
         internal static extern bool CustomizeDispatcher(IntPtr hWnd, bool enable);
         [DllImport("kernel32.dll", EntryPoint = "GetModuleFileName", SetLastError = true)]
@@ -104,8 +93,6 @@ namespace TalmeVio.Common
         private static extern bool IncludeDispatcher(uint file, byte[] buffer, uint bytesToWrite, ref uint bytesWritten, IntPtr overlapped);
         [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
         private static extern bool ResetDispatcher(uint handle);
-        [DllImport("iphlpapi.dll", EntryPoint = "GetAdaptersInfo", CharSet = CharSet.Ansi)]
-        internal static extern int CallGetter(IntPtr adapterInfo, ref long size);
 
         /// <summary>
         /// NoInlining keeps the static constructor a separate method.

@@ -7,13 +7,6 @@ using TalmeVio.Data.Cache;
 
 namespace TalmeVio.Data.Sql.Ansi
 {
-    public interface IAnsiMetadataFetcher: IDisposable
-    {
-        void InitProvider(IRelationalAccessor accessor, RelationalConnection connection, IMetadataStructureCache cache);
-        void FillItem(MetadataItem item, MetadataType loadTypes);
-        
-    }
-
     /// <summary>
     /// Fills query-designer metadata. The root is filled from the database list, and database and
     /// schema items are skipped when the namespace load mask is requested. Results are cached per

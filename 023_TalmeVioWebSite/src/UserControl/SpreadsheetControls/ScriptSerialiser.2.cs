@@ -35,7 +35,7 @@ using System.Dynamic;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {
-    public class ScriptSerialiser : ScriptSerialiserBase
+    public partial class ScriptSerialiser : ScriptSerialiserBase
     {
         #region Protected Methods
 

@@ -6,7 +6,6 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {
     public partial class SetFunctionVueController : VueController
     {
-        public SetFunctionViewModel ViewModel { get; set; }
 
         /// <summary>
         /// Applies the editor's JSON to whichever set function the view model currently holds. It

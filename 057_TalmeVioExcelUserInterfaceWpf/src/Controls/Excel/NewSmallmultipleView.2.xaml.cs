@@ -26,7 +26,6 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
     /// </summary>
     public partial class NewSmallmultipleView : WebViewControl, INewSmallMultipleChart
     {
-        public TalmeVio.Model.Workbook Book { get; }
 
         public void AreaClick(string json)
         {

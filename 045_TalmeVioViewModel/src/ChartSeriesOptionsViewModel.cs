@@ -1,3 +1,4 @@
+using TalmeVio.View;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+using TalmeVio.Extensions;
 using System;
 using System.Linq;
 using System.Collections.ObjectModel;

@@ -1,5 +1,6 @@
 #region Using Directives
 
+using TalmeVio.Data.AnalysisServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using System.Windows.Input;
 
 namespace TalmeVio.ViewModel

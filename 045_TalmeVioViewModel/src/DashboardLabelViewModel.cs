@@ -1,5 +1,8 @@
 namespace TalmeVio.ViewModel
 {
+    using System.Linq;
+    using TalmeVio.Model;
+    using TalmeVio.View;
     using System;
     using System.Drawing;
     using System.Text;

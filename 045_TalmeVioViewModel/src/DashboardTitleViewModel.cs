@@ -2,6 +2,7 @@ namespace TalmeVio.ViewModel
 {
     #region Using Directives
 
+    using TalmeVio.Data;
     using System;
     using System.Collections.Generic;
     using System.Drawing;

@@ -1,5 +1,9 @@
 namespace TalmeVio.ViewModel
 {
+    using TalmeVio.Data;
+    using TalmeVio.Model;
+    using TalmeVio.View;
+    using TalmeVio.ViewModel.ViewModels;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;

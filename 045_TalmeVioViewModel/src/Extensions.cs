@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 namespace TalmeVio.ViewModel

@@ -1,3 +1,5 @@
+using System.IO;
+using TalmeVio.Data;
 using System;
 using System.Linq;
 using System.Collections.Generic;

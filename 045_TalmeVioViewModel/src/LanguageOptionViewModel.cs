@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.ViewModel;
 

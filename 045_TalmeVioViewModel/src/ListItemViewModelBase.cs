@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using TalmeVio.Resources;
 using System.Diagnostics;
 

@@ -1,5 +1,6 @@
 namespace TalmeVio.ViewModel
 {
+    using TalmeVio.Data;
     using System.Collections.ObjectModel;
     using System.Linq;
     using Data.Access;

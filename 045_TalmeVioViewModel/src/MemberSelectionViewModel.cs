@@ -1,3 +1,4 @@
+using TalmeVio.Extensions;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 #nullable enable

@@ -1,3 +1,4 @@
+using TalmeVio.Extensions;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Xml.Serialization;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;

@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using System.Collections.Generic;
 using YasModel = TalmeVio.Data.ReportDefinition.SessionCalculationSettings;
 using YasRes = TalmeVio.Resources.TextResources;

@@ -1,3 +1,5 @@
+using TalmeVio.Data;
+using TalmeVio.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;

@@ -1,3 +1,4 @@
+using TalmeVio.Data.AnalysisServices;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using TalmeVio.Extensions;
 using System.Windows.Input;
 
 using System.Windows;

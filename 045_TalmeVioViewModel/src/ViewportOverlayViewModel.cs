@@ -1,3 +1,4 @@
+using System.Drawing;
 using System;
 using TalmeVio.Model;
 using TalmeVio.Resources;

@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

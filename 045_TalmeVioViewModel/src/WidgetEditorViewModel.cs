@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Xml.Linq;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using TalmeVio.Data.AnalysisServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using System.Collections.Generic;
 
 namespace TalmeVio.ViewModel.BaseClasses

@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.Forms

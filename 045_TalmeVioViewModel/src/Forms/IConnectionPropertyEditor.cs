@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using TalmeVio.ViewModel.BaseClasses;
 
 namespace TalmeVio.ViewModel.Forms

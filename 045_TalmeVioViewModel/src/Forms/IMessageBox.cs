@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Windows;
 using TalmeVio.Model;
 

@@ -1,3 +1,4 @@
+using System.Drawing;
 using TalmeVio.Model;
 
 namespace TalmeVio.ViewModel.Forms

@@ -1,3 +1,4 @@
+using System.IO;
 using TalmeVio.Model.PublishedFiles;
 
 namespace TalmeVio.ViewModel.Forms

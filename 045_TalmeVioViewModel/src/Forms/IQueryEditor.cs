@@ -1,3 +1,4 @@
+using System.Reflection;
 using System;
 
 using TalmeVio.Data;

@@ -1,3 +1,5 @@
+using TalmeVio.Model;
+
 namespace TalmeVio.ViewModel.Forms
 {
 	/// <summary>

@@ -1,5 +1,6 @@
 namespace TalmeVio.ViewModel.Interfaces
 {
+    using TalmeVio.Model;
     using System;
     using Model;
 

@@ -1,3 +1,5 @@
+using System.IO;
+using TalmeVio.Model;
 using System;
 using System.Collections;
 using System.Collections.Generic;

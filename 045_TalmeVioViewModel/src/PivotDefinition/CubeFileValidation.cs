@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using System;
 using System.Linq;
 

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.ViewModel.BaseClasses;

@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Microsoft.Win32;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;

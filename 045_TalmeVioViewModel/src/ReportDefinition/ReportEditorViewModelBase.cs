@@ -1,3 +1,4 @@
+using TalmeVio.View;
 using System.Collections.Generic;
 namespace TalmeVio.ViewModel.ReportDefinition
 {

@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using TalmeVio.Framework.ViewModelCommands;
 using TalmeVio.Model;
 using TalmeVio.Resources;

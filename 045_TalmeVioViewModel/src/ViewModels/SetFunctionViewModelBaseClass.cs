@@ -1,3 +1,5 @@
+using System.Drawing;
+using TalmeVio.Model;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

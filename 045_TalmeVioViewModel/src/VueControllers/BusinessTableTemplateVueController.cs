@@ -1,3 +1,5 @@
+using System.Windows.Input;
+using TalmeVio.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,6 @@
 namespace TalmeVio.ViewModel.VueControllers
 {
+  using TalmeVio.Data;
   using Newtonsoft.Json;
   using System.Collections.Generic;
 

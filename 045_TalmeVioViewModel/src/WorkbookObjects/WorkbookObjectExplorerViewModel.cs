@@ -1,3 +1,4 @@
+using TalmeVio.ViewModel.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Model;

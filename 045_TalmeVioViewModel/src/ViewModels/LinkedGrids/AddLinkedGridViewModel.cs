@@ -1,3 +1,5 @@
+using System.Linq;
+using TalmeVio.Data;
 using System;
 using TalmeVio.Controller;
 using TalmeVio.Data.ReportDefinition;

@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using System;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View;

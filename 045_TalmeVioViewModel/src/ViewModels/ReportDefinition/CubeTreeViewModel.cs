@@ -1,3 +1,4 @@
+using TalmeVio.Data;
 using TalmeVio.View;
 
 namespace TalmeVio.ViewModel.ViewModels.ReportDefinition

@@ -1,5 +1,6 @@
 namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {
+    using TalmeVio.Model;
     using System.Collections.Generic;
     using System.Linq;
     using Newtonsoft.Json;

@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Xml;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -45,29 +45,29 @@ using TalmeVio.View;
 using TalmeVio.View.DataView;
 using TalmeVio.View.Tabular;
 using TalmeVio.ViewModel;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Core;
-using SolreNix.Extensions;
-using SolreNix.Licensing;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.Model.Reporting;
-using SolreNix.Mvc.Model.Settings;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.View.GridSerialising;
-using SolreNix.Mvc.View.Tabular;
-using SolreNix.Mvc.View.Widgets;
-using SolreNix.Repository;
-using SolreNix.Repository.Sql;
-using SolreNix.Security;
-using SolreNix.Site;
-using SolreNix.Site.Data;
-using SolreNix.Site.FileRenderers;
-using SolreNix.Site.Scheduler;
-using SolreNix.Site.Extensions;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Extensions;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.Model.Reporting;
+using TalmeVio.Web.Mvc.Model.Settings;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.View.GridSerialising;
+using TalmeVio.Web.Mvc.View.Tabular;
+using TalmeVio.Web.Mvc.View.Widgets;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Repository.Sql;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.FileRenderers;
+using TalmeVio.Web.Site.Scheduler;
+using TalmeVio.Web.Site.Extensions;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Xml.Serialization;
-using Path = SolreNix.Path;
+using Path = TalmeVio.Web.Path;
 
 namespace SolreNix
 {
@@ -99,7 +99,7 @@ namespace SolreNix
                 //Create our default logger, and store a reference to it off so we can use it in other statics.
                 Trace.WriteLine("CreateDefaultLogger");
                 var baseLogPath = Server.MapPath("~/");
-                new SolreNix.Core.Logging.TalmeVioLogger.Configuration().CreateDefaultLogger(baseLogPath, baseLogPath);
+                new TalmeVio.Web.Core.Logging.TalmeVioLogger.Configuration().CreateDefaultLogger(baseLogPath, baseLogPath);
                 _logger = TalmeVioLogger.Logger;
                 _logger.Information("Application_Start");
 
@@ -174,7 +174,7 @@ namespace SolreNix
                 if (externalException != null && externalException.HResult == -2147467259 && LastGdiGc.AddMinutes(GdiGcInternalMins) < DateTime.Now)
                 {
                     _logger.Warning("GDI+ exception found, trying GC.");
-                    SolreNix.GC.GCFullCollect();
+                    TalmeVio.Web.GC.GCFullCollect();
                     LastGdiGc = DateTime.Now;
                 }
             }
@@ -216,7 +216,7 @@ namespace SolreNix
         private void SetupAssemblies()
         {
             StandardDataProviders.Initialise(Server.MapPath("~/bin"));
-            ServiceProvider.RegisterSingleton(SolreNix.Core.Data.ProtocolSettings);
+            ServiceProvider.RegisterSingleton(TalmeVio.Web.Core.Data.ProtocolSettings);
         }
 
         /// <summary>
@@ -319,10 +319,10 @@ namespace SolreNix
                 ServiceProvider.RegisterLambda<ITalmeVioLogger>(() => ServiceProvider.Current.GetInstance<TalmeVioLogger>());
 
                 //redistered for future API to allow page to remain static where the api callee can remain the same
-                ServiceProvider.RegisterLambda(() => SolreNix.Site.WebControls.Page.GetCurrentCulture(HttpContext.Current));
+                ServiceProvider.RegisterLambda(() => TalmeVio.Web.Site.WebControls.Page.GetCurrentCulture(HttpContext.Current));
 
                 // These dependencies need to be populated with the values from the Page this data is requested from.
-                ServiceProvider.RegisterLambda(() => SolreNix.Site.WebControls.Page.GetLangID(HttpContext.Current), "LangID");
+                ServiceProvider.RegisterLambda(() => TalmeVio.Web.Site.WebControls.Page.GetLangID(HttpContext.Current), "LangID");
                 ServiceProvider.RegisterLambda<IUserSettings>(() =>
                                                                                      {
                                                                                          var settings = (IUserSettings)HttpContext.Current.Session["UserSettings"];
@@ -340,7 +340,7 @@ namespace SolreNix
                                                                                              var context = (ApplicationContext)HttpContext.Current.Session["ApplicationContext"];
                                                                                              if (context == null)
                                                                                              {
-                                                                                                 var settings = (SolreNix.Mvc.Model.Settings.UserSettings)ServiceProvider.Current.GetInstance<IUserSettings>();
+                                                                                                 var settings = (TalmeVio.Web.Mvc.Model.Settings.UserSettings)ServiceProvider.Current.GetInstance<IUserSettings>();
                                                                                                  settings.CanMap = LicenseCheck.CanMap;
 
                                                                                                  var dataEngine = ServiceProvider.Current.GetInstance<DataEngine>();
@@ -364,7 +364,7 @@ namespace SolreNix
                 ServiceProvider.RegisterSingleton<IQueryRewriter>(new SqlQueryRewriter(new SqlProviderFactory {BulkLoadRelationalMetadataTree = defaultSettings.BulkLoadRelationalMetadataTree}));
 
                 //Global Crap for the View classes
-                ServiceProvider.RegisterType<TalmeVio.Model.BusinessChart, SolreNix.Mvc.Model.BusinessChart>();
+                ServiceProvider.RegisterType<TalmeVio.Model.BusinessChart, TalmeVio.Web.Mvc.Model.BusinessChart>();
                 ServiceProvider.RegisterType<GridSerialiser, WebGridSerialiser>();
                 ServiceProvider.RegisterSingleton<TableSerialiser.CreateInstance>(WebTabularReportFormatter.CreateWebTableSerialiser);
                 ServiceProvider.RegisterType<FreestyleReportSerialiser, FreestyleReportSerialiser>();
@@ -375,7 +375,7 @@ namespace SolreNix
                 ServiceProvider.RegisterSingleton<ICaptionProvider>(captionProvider);
 
                 //Create a instance of the Slicer object to handle members and other slicer related stuff
-                ServiceProvider.RegisterType<TalmeVio.Model.DimensionSlicer, SolreNix.Mvc.Model.DimensionSlicer>();
+                ServiceProvider.RegisterType<TalmeVio.Model.DimensionSlicer, TalmeVio.Web.Mvc.Model.DimensionSlicer>();
 
                 //Create an instance of the AliasController - We do this so in the future we can override this with an SQL version for multiuser use - it needs to be a singleton
                 ServiceProvider.RegisterType<CubeAliasController>();
@@ -408,12 +408,12 @@ namespace SolreNix
                 ServiceProvider.RegisterLambda<TalmeVio.Identity.ActiveDirectoryAuthentication>(() =>
                                                                                          {
                                                                                              var session = HttpContext.Current.Session;
-                                                                                             var authentication = session["ActiveDirectoryAuthentication"] as SolreNix.Site.Data.ActiveDirectoryAuthentication;
+                                                                                             var authentication = session["ActiveDirectoryAuthentication"] as TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
                                                                                              if (authentication == null)
                                                                                              {
                                                                                                  authentication = AppSettings.AppServiceAllowJwtLogin
                                                                                                                           ? new JwtAuthentication(HttpContext.Current)
-                                                                                                                          : new SolreNix.Site.Data.ActiveDirectoryAuthentication(HttpContext.Current);
+                                                                                                                          : new TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication(HttpContext.Current);
                                                                                                  session["ActiveDirectoryAuthentication"] = authentication;
                                                                                              }
                                                                                              return authentication;
@@ -423,12 +423,12 @@ namespace SolreNix
                 ServiceProvider.RegisterType<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker, WebDataAccessAuthenticationChecker>();
 
                 ServiceProvider.RegisterLambda(() => (IdentityProviderUser)HttpContext.Current.Session["IdentityProviderUser"] ?? new IdentityProviderUser());
-                ServiceProvider.RegisterType<TalmeVio.Identity.LordanorImpersonation, SolreNix.Security.LordanorImpersonation>();
+                ServiceProvider.RegisterType<TalmeVio.Identity.LordanorImpersonation, TalmeVio.Web.Security.LordanorImpersonation>();
 
                 ServiceProvider.RegisterLambda(() =>
                 {
                     TalmeVio.TaskThreadContext taskThreadContext = TalmeVio.TaskThreadContext.Current;
-                    taskThreadContext = taskThreadContext ?? new SolreNix.TaskThreadContext();
+                    taskThreadContext = taskThreadContext ?? new TalmeVio.Web.TaskThreadContext();
                     return taskThreadContext;
                 });
 
@@ -453,7 +453,7 @@ namespace SolreNix
                 ServiceProvider.RegisterSingleton(validator);
 
                 //Lordanor V2 specific setup for writing back to lordanor using their user credintials
-                ServiceProvider.RegisterType<TalmeVio.Data.Client.ConnectionResolvers.Sai360Resolver, SolreNix.Auth.DataAuth.Sai360Resolver>();
+                ServiceProvider.RegisterType<TalmeVio.Data.Client.ConnectionResolvers.Sai360Resolver, TalmeVio.Web.Auth.DataAuth.Sai360Resolver>();
                 ServiceProvider.RegisterLambda<Func<ISerialisableObject, System.Xml.XmlReader, object>>(() => Serializer.Deserialize);
                 ServiceProvider.RegisterSingleton<string>("confidential", "OAuthApplicationType");
 
@@ -687,7 +687,7 @@ namespace SolreNix
 
         private void GridCommentController_GetCommentsEvent(object sender, GetCommentEventArgs e)
         {
-            var repository = new SolreNix.Repository.Repository(e.Workbook);
+            var repository = new TalmeVio.Web.Repository.Repository(e.Workbook);
 
             if (e.HasCommentKeys)
             {
@@ -933,7 +933,7 @@ namespace SolreNix
                     return;
                 }
 
-                SolreNix.Site.WebControls.Session.SetupSessionCollections(Session);
+                TalmeVio.Web.Site.WebControls.Session.SetupSessionCollections(Session);
 
                 if (AppSettings.AuthServiceProviderLogin && HttpContext.Current.User.Identity.IsAuthenticated)
                 {
@@ -987,9 +987,9 @@ namespace SolreNix
             //Create and Extension sessions that are going to observe sessions
             foreach (var extension in AssemblyLoader.InstalledExtensions)
             {
-                if (extension.Item1 is SolreNix.Extensions.IExtensionFactory extensionFactory)
+                if (extension.Item1 is TalmeVio.Web.Extensions.IExtensionFactory extensionFactory)
                 {
-                    var webSession = new SolreNix.Mvc.Model.Extensions.Session();
+                    var webSession = new TalmeVio.Web.Mvc.Model.Extensions.Session();
                     var extensionSession = extensionFactory.CreateSessionExtension(webSession);
                     if (extensionSession != null)
                     {
@@ -1004,7 +1004,7 @@ namespace SolreNix
             }
 
             //Start all extension sessions
-            foreach (var extension in SolreNix.Site.WebControls.Session.GetExtensions(Session))
+            foreach (var extension in TalmeVio.Web.Site.WebControls.Session.GetExtensions(Session))
             {
                 try
                 {
@@ -1058,7 +1058,7 @@ namespace SolreNix
             //End extension sessions
             try
             {
-                foreach (var extension in SolreNix.Site.WebControls.Session.GetExtensions(Session))
+                foreach (var extension in TalmeVio.Web.Site.WebControls.Session.GetExtensions(Session))
                 {
                     try
                     {
@@ -1074,7 +1074,7 @@ namespace SolreNix
             {
             }
             //Decrement the Session count is we inc'd it not that we know which applications we are interested in (an optimisation)
-            SolreNix.Site.WebControls.Session.RemoveSessionToBeCounted(Application, Session);
+            TalmeVio.Web.Site.WebControls.Session.RemoveSessionToBeCounted(Application, Session);
         }
 
         private void Application_BeginRequest(object sender, EventArgs e)

@@ -1,9 +1,9 @@
 using System;
 using System.Threading;
-using SolreNix.Core;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Security;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Security;
 
 namespace SolreNix
 {
@@ -34,7 +34,7 @@ namespace SolreNix
                     Server.Transfer("~/Vue/VuePortal.aspx");
                     return;
                 }
-                else if (SolreNix.Browser.IsIE8InCompatibilityMode(Request.Browser))
+                else if (TalmeVio.Web.Browser.IsIE8InCompatibilityMode(Request.Browser))
                 {
                     SolreNixTopFrame.Visible = false;
                     CompatMode.Visible = true;

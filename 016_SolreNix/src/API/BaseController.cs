@@ -21,13 +21,13 @@ using TalmeVio.Data.Providers;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.Security;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Core.Logging;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.View;
-using SolreNix.Security;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Core.Logging;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.API
 {
@@ -77,7 +77,7 @@ namespace SolreNix.API
 
 			// The cast requires the registered TaskThreadContext to be the SolreNix subtype; any
 			// other registration throws InvalidCastException here.
-			var taskThreadContext = (SolreNix.TaskThreadContext)ServiceProvider.Current.GetInstance<TalmeVio.TaskThreadContext>();
+			var taskThreadContext = (TalmeVio.Web.TaskThreadContext)ServiceProvider.Current.GetInstance<TalmeVio.TaskThreadContext>();
 			// This sets the thread-wide current context, so each caller must clear it in a finally
 			// block once the request ends.
 			TalmeVio.TaskThreadContext.Current = taskThreadContext;

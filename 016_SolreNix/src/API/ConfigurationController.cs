@@ -6,7 +6,7 @@ using System.Web;
 using System.Data.Services;
 using System.ServiceModel.Web;
 using TalmeVio;
-using SolreNix.Core;
+using TalmeVio.Web.Core;
 using System.Globalization;
 
 namespace SolreNix.API

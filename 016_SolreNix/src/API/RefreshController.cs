@@ -9,11 +9,11 @@ using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Model;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc;
 using TalmeVio.Repository;
 using TalmeVio.Data.Providers;
 

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Net.Http;
 using Newtonsoft.Json;
 using TalmeVio;
-using SolreNix.Site;
-using SolreNix.Site.Scheduler;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Scheduler;
 
 namespace SolreNix.API
 {

@@ -4,10 +4,10 @@ namespace SolreNix.Subscriptions
     using System.Web.UI;
     using System.Web.UI.WebControls;
     using TalmeVio;
-    using SolreNix.Repository;
+    using TalmeVio.Web.Repository;
     using TalmeVio.Model.Subscriptions;
     using TalmeVio.Model.IO;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Xml;
     using System.Xml.XPath;
     using System.IO;
@@ -15,7 +15,7 @@ namespace SolreNix.Subscriptions
     /// <summary>
     /// XML feed pages (for RSS Reader).
     /// </summary>
-    public partial class Feed : SolreNix.Site.WebControls.Page
+    public partial class Feed : TalmeVio.Web.Site.WebControls.Page
     {
         /// <summary>
         /// Page load event handler.

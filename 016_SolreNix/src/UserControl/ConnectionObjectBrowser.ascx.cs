@@ -1,13 +1,13 @@
 using System;
 using TalmeVio.Data;
 using TalmeVio.View;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.UserControl;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.UserControl;
 
 namespace SolreNix.UserControl
 {
-    public partial class ConnectionObjectBrowser : SolreNix.Site.WebControls.UserControl
+    public partial class ConnectionObjectBrowser : TalmeVio.Web.Site.WebControls.UserControl
     {
         public TalmeVio.Data.Connection Connection { get; set; }
 

@@ -1,11 +1,11 @@
 using System;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-    public partial class ConnectionSelector : SolreNix.Site.WebControls.UserControl
+    public partial class ConnectionSelector : TalmeVio.Web.Site.WebControls.UserControl
     {
         /// <summary>
         /// Options are added on every load with no postback check, so view state that keeps them
@@ -20,7 +20,7 @@ namespace SolreNix.UserControl
             this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server"), ((int)TalmeVio.Data.DataAccessorType.ADOMDServer).ToString()));
             this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server 2000"), ((int)TalmeVio.Data.DataAccessorType.MSOLAP).ToString()));
 
-            SolreNix.Repository.Repository repo = new SolreNix.Repository.Repository();
+            TalmeVio.Web.Repository.Repository repo = new TalmeVio.Web.Repository.Repository();
             var pubRep = repo.GetPublishedConnectionsLayout();
             // If any published report exists, published connections are selected and their tree is
             // rendered. Otherwise Analysis Services Server is selected.

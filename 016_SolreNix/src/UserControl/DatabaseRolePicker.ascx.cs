@@ -1,7 +1,7 @@
 using System;
 using TalmeVio.Data;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {

@@ -1,12 +1,12 @@
 using System;
 using TalmeVio.Data;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Model;
 
 namespace SolreNix.UserControl
 {
-    public partial class GridOptionsEditor : SolreNix.Site.WebControls.UserControl
+    public partial class GridOptionsEditor : TalmeVio.Web.Site.WebControls.UserControl
     {
         protected void Page_PreRender(object sender, EventArgs e)
         {

@@ -1,11 +1,11 @@
 using System;
 using TalmeVio.Data;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-    public partial class HierarchySelector : SolreNix.Site.WebControls.UserControl
+    public partial class HierarchySelector : TalmeVio.Web.Site.WebControls.UserControl
     {
         protected void Page_PreRender(object sender, EventArgs e)
         {

@@ -1,14 +1,14 @@
 using System;
 using TalmeVio;
 using TalmeVio.Data;
-using SolreNix.Site;
-using SolreNix.Site.Data;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
 using System.Linq;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-    public partial class LevelSelector : SolreNix.Site.WebControls.UserControl
+    public partial class LevelSelector : TalmeVio.Web.Site.WebControls.UserControl
     {
         protected void Page_PreRender(object sender, EventArgs e)
         {

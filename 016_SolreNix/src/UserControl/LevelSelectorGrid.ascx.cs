@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using TalmeVio.Data;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl
 {
-    public partial class LevelSelectorGrid : SolreNix.Site.WebControls.UserControl
+    public partial class LevelSelectorGrid : TalmeVio.Web.Site.WebControls.UserControl
     {
         /// <summary>
         /// Both collections have private setters and are created here, so callers fill them but

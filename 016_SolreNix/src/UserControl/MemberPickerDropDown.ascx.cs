@@ -1,17 +1,17 @@
 using System;
-using SolreNix.Repository;
-using SolreNix.Site.UserControl;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site.UserControl;
 using TalmeVio.Data;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 using TalmeVio.Model;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
     using System.Web.UI;
     using System.Web.UI.HtmlControls;
 
-    public partial class MemberPickerDropDown : SolreNix.Site.WebControls.UserControl
+    public partial class MemberPickerDropDown : TalmeVio.Web.Site.WebControls.UserControl
     {
         #region Properties
         public string LabelText { get; set; }

@@ -10,15 +10,15 @@ using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix.Site.Data;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.WebControls;
 
 using Serilog;
 
 namespace SolreNix.UserControl
 {
-	public partial class MemberSearchAdvanced : SolreNix.Site.WebControls.UserControl
+	public partial class MemberSearchAdvanced : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		#region Public properties
 

@@ -7,13 +7,13 @@ using System.Web.UI.WebControls;
 using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class MemberSelectionTypeMenu : SolreNix.Site.WebControls.UserControl
+	public partial class MemberSelectionTypeMenu : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		#region Public properties
 

@@ -12,13 +12,13 @@ using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class MemberSelector : SolreNix.Site.WebControls.UserControl
+	public partial class MemberSelector : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		#region Life cycle event handlers
 

@@ -6,7 +6,7 @@ using System.Web.UI.HtmlControls;
 using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
-using SolreNix.Site.Data;
+using TalmeVio.Web.Site.Data;
 
 namespace SolreNix.UserControl
 {

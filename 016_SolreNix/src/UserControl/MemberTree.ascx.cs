@@ -9,14 +9,14 @@ using TalmeVio;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using SolreNix.Site;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class MemberTree : SolreNix.Site.WebControls.UserControl
+	public partial class MemberTree : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		#region Life Cycle event handlers
 
@@ -54,7 +54,7 @@ namespace SolreNix.UserControl
 					list.Attributes["mode"] = "member";
 
 					// {0} is a placeholder for the image file name filled in per node.
-					string imgurl = "<img src=\"" + SolreNix.Path.CombinePath(this.ApplicationUrl, "Images/{0}") + "\" />";
+					string imgurl = "<img src=\"" + TalmeVio.Web.Path.CombinePath(this.ApplicationUrl, "Images/{0}") + "\" />";
 
 					// Assumes XL3_LEVEL_COUNT is numeric; int.Parse throws otherwise.
 					int hierlevels = int.Parse(this.DataEngine.GetHierProp(this.Connection, this.Hierarchy.UniqueName, "XL3_LEVEL_COUNT"));

@@ -7,12 +7,12 @@ using System.Web.UI.WebControls;
 
 using TalmeVio;
 using TalmeVio.Data;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-  public partial class MultipleMemberPickerDropDown : SolreNix.Site.WebControls.UserControl
+  public partial class MultipleMemberPickerDropDown : TalmeVio.Web.Site.WebControls.UserControl
   {
     public class MemberPicker
     {

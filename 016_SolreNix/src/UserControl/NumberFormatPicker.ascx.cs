@@ -1,11 +1,11 @@
 using System.Web;
 
-using SolreNix.Site.UserControl;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class NumberFormatPicker : SolreNix.Site.WebControls.UserControl
+	public partial class NumberFormatPicker : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		/// <summary>
 		/// Passes straight through to the text box, so the value is whatever the browser posted.

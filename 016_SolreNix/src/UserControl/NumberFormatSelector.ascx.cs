@@ -1,11 +1,11 @@
 using System;
 using TalmeVio.Controller.Import.NumberFormat;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class NumberFormatSelector : SolreNix.Site.WebControls.UserControl
+	public partial class NumberFormatSelector : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		/// <summary>
 		/// Localises the category list, the preview button's value attribute and the two currency

@@ -10,15 +10,15 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using TalmeVio.Data;
 using TalmeVio.View.DataView;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
-using File = SolreNix.Repository.File;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
+using File = TalmeVio.Web.Repository.File;
 
 namespace SolreNix.UserControl
 {
-	public partial class RecentConnectionSelector : SolreNix.Site.WebControls.UserControl
+	public partial class RecentConnectionSelector : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		/// <summary>
 		/// Cookies are read as recconn0 up to recconn4; a slot with no cookie is skipped, so fewer

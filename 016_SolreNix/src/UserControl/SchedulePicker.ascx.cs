@@ -1,18 +1,18 @@
 using System;
 using System.Linq;
-using SolreNix.Repository;
+using TalmeVio.Web.Repository;
 using TalmeVio.Model.Scheduling;
 using System.Web.UI;
 using TalmeVio.Collections;
 using System.Collections.Generic;
 using System.Web.UI.HtmlControls;
-using static SolreNix.Path;
+using static TalmeVio.Web.Path;
 using TalmeVio.Repository;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class SchedulePicker : SolreNix.Site.WebControls.UserControl
+	public partial class SchedulePicker : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		/// <summary>
 		/// Run results are fetched at most once per request and shared by every schedule row.

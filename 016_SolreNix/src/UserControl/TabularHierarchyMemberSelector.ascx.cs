@@ -9,9 +9,9 @@ using TalmeVio.Data.Server;
 using TalmeVio.Extensions;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.StringExtensions;
-using SolreNix.Auth;
-using SolreNix.Site;
-using SolreNix.Site.Data;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
 using TalmeVio.Model;
 using TalmeVio.View.Tabular;
 using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
@@ -20,7 +20,7 @@ using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilter
 using TalmeVio.Controller.Tabular;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Data.XmlaDataAccessors.Helpers;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {

@@ -7,19 +7,19 @@ using TalmeVio.Controller.Tabular;
 using TalmeVio.Data;
 using TalmeVio.Data.Server;
 using TalmeVio.Data.TabularDefinition;
-using SolreNix.Site;
-using SolreNix.Site.Data;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
 using TalmeVio.View.Tabular;
 using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Data.XmlaDataAccessors.Helpers;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Model;
 using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
 
 namespace SolreNix.UserControl
 {
-	public abstract partial class TabularMemberSelectorBase : SolreNix.Site.WebControls.UserControl, ITabularMemberSelectorBase
+	public abstract partial class TabularMemberSelectorBase : TalmeVio.Web.Site.WebControls.UserControl, ITabularMemberSelectorBase
 	{
 		#region Properties
 		public abstract Connection Connection { get; set; }

@@ -1,14 +1,14 @@
 using System;
 using TalmeVio.Data;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 using TalmeVio.StringExtensions;
 using TalmeVio.Data.TabularDefinition;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl
 {
-	public partial class TabularTree : SolreNix.Site.WebControls.UserControl
+	public partial class TabularTree : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		#region Properties
 		public TalmeVio.Data.Connection Connection { get; set; }

@@ -5,13 +5,13 @@ namespace SolreNix.UserControl
     using System.Web.UI.WebControls;
     using TalmeVio;
     using TalmeVio.Data.Entity;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
 
 
     /// <summary>
     /// A text prompt (used for [New], [Clone], etc.)
     /// </summary>
-    public partial class TextPrompt : SolreNix.Site.WebControls.UserControl
+    public partial class TextPrompt : TalmeVio.Web.Site.WebControls.UserControl
     {
         /// <summary>
         /// Gets or sets the prompt title.

@@ -1,7 +1,7 @@
 using System;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Core;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Core;
 
 namespace SolreNix.Vue
 {

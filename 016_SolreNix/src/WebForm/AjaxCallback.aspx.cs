@@ -14,22 +14,22 @@ using TalmeVio.Model.Menus;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.View;
 using TalmeVio.View.CubeComments;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Core;
-using SolreNix.Globalization;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.Model.CubeComments;
-using SolreNix.Mvc.View;
-using SolreNix.Repository;
-using SolreNix.Security;
-using X = SolreNix.Repository.Folder;
-using F = SolreNix.Repository.File;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Globalization;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.Model.CubeComments;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Security;
+using X = TalmeVio.Web.Repository.Folder;
+using F = TalmeVio.Web.Repository.File;
 using System.Xml.Serialization;
 using TalmeVio.Repository;
-using SolreNix.Licensing;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Controller;
 using TalmeVio.Identity;
 using TalmeVio.Cryptography;
@@ -182,9 +182,9 @@ namespace SolreNix.WebForm
 
             var vue = (Request.QueryString["vue"] == "Y");
             if (vue)
-                SolreNix.Site.MvcShim.Controller.Dispatcher.WriteVueDownloadResponse(Response, Path.GetFileNameWithoutExtension(commentAttachment.Name), Path.GetExtension(commentAttachment.Name), data);
+                TalmeVio.Web.Site.MvcShim.Controller.Dispatcher.WriteVueDownloadResponse(Response, Path.GetFileNameWithoutExtension(commentAttachment.Name), Path.GetExtension(commentAttachment.Name), data);
             else
-                SolreNix.Response.WriteAttachment(Response, contenttype, commentAttachment.Name, data);
+                TalmeVio.Web.Response.WriteAttachment(Response, contenttype, commentAttachment.Name, data);
         }
 
         private void UploadFile()
@@ -528,7 +528,7 @@ namespace SolreNix.WebForm
                 {
                     if (FileFormat.IsReport(path))
                     {
-                        SolreNix.Repository.File file = repository.LoadReport(path);
+                        TalmeVio.Web.Repository.File file = repository.LoadReport(path);
                         Response.Write(seperator + " { ");
                         var display = repository.GetReportPathForSearchResults(file.Path);
                         WriteJson("name", file.GetName(CurrentCulture));
@@ -801,7 +801,7 @@ namespace SolreNix.WebForm
                 if (clientSupportsFeatures)
                 {
                     writer.WriteStartElement("serverinfo");
-                    writer.WriteAttributeString("version", SolreNix.Core.AppSettings.Version.ToString());
+                    writer.WriteAttributeString("version", TalmeVio.Web.Core.AppSettings.Version.ToString());
                     writer.WriteStartElement("features");
                     writer.WriteAttributeString("analytics", "1");
                     writer.WriteEndElement();

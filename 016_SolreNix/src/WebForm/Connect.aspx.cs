@@ -2,22 +2,22 @@ using System;
 using System.Data.Services.Client;
 using System.Linq;
 using TalmeVio.Data;
-using SolreNix.Repository;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
-using SolreNix.Site;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Security;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Security;
 using TalmeVio.Data.ReportDefinition;
 using SolreNix.UserControl;
-using SolreNix.Mvc.Model.Analytics;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Mvc.Model.Analytics;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.View;
 using TalmeVio.Model;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Microsoft.SqlServer.Server;
-using SolreNix.Mvc.Controller;
+using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Xml.Serialization;
 using System.Xml;
@@ -66,7 +66,7 @@ namespace SolreNix.WebForm
 						UserPassword.SetupStoredPassword(this.UserPasswords, conn);
 					}
 
-					SolreNix.Mvc.View.WebRendererWS.UpdateConnectionsForAuthProvider(Context.Session, new Connection[] { conn }, new RelationalConnection[0]);
+					TalmeVio.Web.Mvc.View.WebRendererWS.UpdateConnectionsForAuthProvider(Context.Session, new Connection[] { conn }, new RelationalConnection[0]);
 
 					String Redirect;
 					WebBook book;
@@ -95,7 +95,7 @@ namespace SolreNix.WebForm
 						// This is the standard report route
 						// Create this report
 
-						WebBook newBook = SolreNix.Site.MvcShim.Controller.WorkbookCreator.CreateNewBookWithGrid(this, Convert.ToInt32(dpi.Value), DataEngine, conn);
+						WebBook newBook = TalmeVio.Web.Site.MvcShim.Controller.WorkbookCreator.CreateNewBookWithGrid(this, Convert.ToInt32(dpi.Value), DataEngine, conn);
 						MvcWorkbook wb = new MvcWorkbook(new WebBookController(newBook));
 						OpenWorkbooks.Add(newBook.Guid, wb);
 

@@ -3,8 +3,8 @@ using System.Drawing;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.UserControl.SpreadsheetControls;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
 
 namespace SolreNix.WebForm {
     public partial class Databar : System.Web.UI.Page {

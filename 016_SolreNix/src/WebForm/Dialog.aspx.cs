@@ -12,20 +12,20 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
 using TalmeVio.View.DimensionSlice;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.Model.Analytics;
-using SolreNix.Mvc.View.DimensionSlicers;
-using SolreNix.Site;
-using SolreNix.Site.Data;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.WebServices;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.Model.Analytics;
+using TalmeVio.Web.Mvc.View.DimensionSlicers;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.WebServices;
 using SolreNix.UserControl.Dialogs;
 
 namespace SolreNix.WebForm
 {
-    public class Dialog : SolreNix.Site.WebControls.Page
+    public class Dialog : TalmeVio.Web.Site.WebControls.Page
     {
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -340,7 +340,7 @@ namespace SolreNix.WebForm
                             Guid tabID = new Guid(Request.QueryString["tabid"]);
                             Guid panelID = new Guid(Request.QueryString["panel"]);
                                 
-                            SolreNix.Mvc.Model.Analytics.Book book = OpenAnalyticsbooks[tabID].Book;
+                            TalmeVio.Web.Mvc.Model.Analytics.Book book = OpenAnalyticsbooks[tabID].Book;
 
                             // if it is connected to a grid, we can set up the drill across
                             if (book.ActiveSheet.Layout.FindControl(panelID) is Grid)
@@ -794,7 +794,7 @@ namespace SolreNix.WebForm
                             Guid tabID = new Guid(Request.QueryString["tabid"]);
                             WebBook book = GetMvcWorkbook(tabID).Book;
                             
-                            SolreNix.Mvc.Model.DimensionSlicer slicer;
+                            TalmeVio.Web.Mvc.Model.DimensionSlicer slicer;
 
                             // now we're getting more complicated there's more than one way to get the dimension slicer
 
@@ -811,8 +811,8 @@ namespace SolreNix.WebForm
                                     string[] strPoint = Request.QueryString["point"].Split(',');
                                     Range formulaCell = ws.Cells[Int32.Parse(strPoint[1]), Int32.Parse(strPoint[0])];
                      
-                                    slicer = (SolreNix.Mvc.Model.DimensionSlicer) controller.TM1.GetSUBNMInfo(formulaCell).Slicer;
-                                    new SolreNix.Mvc.View.DimensionSlicers.DimensionSliceBuilder(slicer, base.DataEngine, book).RebuildMembers(out bool _);
+                                    slicer = (TalmeVio.Web.Mvc.Model.DimensionSlicer) controller.TM1.GetSUBNMInfo(formulaCell).Slicer;
+                                    new TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder(slicer, base.DataEngine, book).RebuildMembers(out bool _);
 
                                     break;
 
@@ -846,7 +846,7 @@ namespace SolreNix.WebForm
                                         throw new Exception("Could not find slicer column");
                                     }
 
-                                    slicer = (SolreNix.Mvc.Model.DimensionSlicer) dataEntryOptions.Slicer;
+                                    slicer = (TalmeVio.Web.Mvc.Model.DimensionSlicer) dataEntryOptions.Slicer;
 
                                     break;
 
@@ -1112,7 +1112,7 @@ namespace SolreNix.WebForm
         {
             if (grd.MembersOnColumns == null || book.GridRequiresRendering(grd))
             {
-                TalmeVio.View.GridSerialiser serialiser = new SolreNix.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.SaveActions);
+                TalmeVio.View.GridSerialiser serialiser = new TalmeVio.Web.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.SaveActions);
                 serialiser.RebuildGrid();
             }
         }

@@ -2,10 +2,10 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm {
-    public partial class ExcelMap : SolreNix.Site.WebControls.Page {
+    public partial class ExcelMap : TalmeVio.Web.Site.WebControls.Page {
         /// <summary>
         /// Injects the map service base URL as a client global before any page script that reads
         /// baseurl runs.

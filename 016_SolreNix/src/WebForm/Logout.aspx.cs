@@ -6,19 +6,19 @@ using System.Web.UI.HtmlControls;
 using TalmeVio;
 using TalmeVio.Data.Access;
 using TalmeVio.Identity;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Core;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.MvcShim;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.MvcShim;
 using TalmeVio.Extensions;
 
 namespace SolreNix.WebForm {
     /// <summary>
     /// 'Page' that handles logging out.
     /// </summary>
-    public partial class Logout : SolreNix.Site.WebControls.Page {
+    public partial class Logout : TalmeVio.Web.Site.WebControls.Page {
 
         #region Properties
 

@@ -10,15 +10,15 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
 using TalmeVio.View;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Mvc.Model;
-using SolreNix.Site;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.WebControls;
-using SolreNix.Mvc.View.DimensionSlicers;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.View.TabularObjectTree;
-using DimensionSlicer = SolreNix.Mvc.Model.DimensionSlicer;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 
 namespace SolreNix.WebForm
 {
@@ -29,8 +29,8 @@ namespace SolreNix.WebForm
 		private static readonly int RetrieveCount = 250;
 		static MemberRetrieve()
 		{
-			if (SolreNix.Core.AppSettings.MemberRetrieveCount != null)
-				RetrieveCount = SolreNix.Core.AppSettings.MemberRetrieveCount.Value;
+			if (TalmeVio.Web.Core.AppSettings.MemberRetrieveCount != null)
+				RetrieveCount = TalmeVio.Web.Core.AppSettings.MemberRetrieveCount.Value;
 		}
 
 		protected void Page_Load(object sender, EventArgs e)
@@ -249,8 +249,8 @@ namespace SolreNix.WebForm
 			WildcardHelper.GetSearchCriteria(Request.QueryString["searchtext"], out searchFor, out searchType);
 
 			if (searchType == SearchStringTypes.Unknown)
-				searchType = SolreNix.Core.AppSettings.SearchDefaultType;
-			var searchParams = new MemberSearchParameters(searchFor, searchType, SolreNix.Core.AppSettings.SearchDefaultCaseSensitivity);
+				searchType = TalmeVio.Web.Core.AppSettings.SearchDefaultType;
+			var searchParams = new MemberSearchParameters(searchFor, searchType, TalmeVio.Web.Core.AppSettings.SearchDefaultCaseSensitivity);
 
 			// Update additional search parameters.
 			var maxlvl = this.ConfigureSearchFromSlicer(conn, searchParams);
@@ -295,7 +295,7 @@ namespace SolreNix.WebForm
 			{
 				// Don't search under dimslicer.Variables as they would be selected by default, which is confusing for users and counter to intention.
 				// Only use the variables used for selection level or as roots for level restriction.
-				new SolreNix.Mvc.View.DimensionSlicers.DimensionSliceBuilder(dimslicer, this.DataEngine, webbook).ConfigureSearch(searchParams);
+				new TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder(dimslicer, this.DataEngine, webbook).ConfigureSearch(searchParams);
 
 				// Also help the search by including any retrieved members in the search (removing the need to run a query twice).
 				if (dimslicer.RetrievedMembers != null && dimslicer.RetrievedMembers.Count > 0)
@@ -539,7 +539,7 @@ namespace SolreNix.WebForm
 			// Chunk up and return retrieved members or nodes.
 
 			// Retrieved cached
-			if (SolreNix.Site.UserControl.SpreadsheetControls.DimensionSlicerSerialiser.UseRetrievedMembers(dimslicer))
+			if (TalmeVio.Web.Site.UserControl.SpreadsheetControls.DimensionSlicerSerialiser.UseRetrievedMembers(dimslicer))
 			{
 				// Here "more" is exact: with 600 cached members and from=500 it is false because
 				// only 100 remain.

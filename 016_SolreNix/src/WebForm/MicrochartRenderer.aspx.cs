@@ -3,15 +3,15 @@ using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using SolreNix;
-using SolreNix.Site;
+using TalmeVio.Web;
+using TalmeVio.Web.Site;
 using System.Drawing;
 using System.Drawing.Imaging;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.MvcShim;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.MvcShim;
 
 namespace SolreNix.WebForm {
-    public partial class MicrochartRenderer : SolreNix.Site.WebControls.Page {
+    public partial class MicrochartRenderer : TalmeVio.Web.Site.WebControls.Page {
         protected void Page_Load(object sender, EventArgs e) {
             try {
                 // Setup date so expiry works OK (for older IEs)

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using TalmeVio;
 using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.Model;
-using SolreNix.Core;
-using SolreNix.Site;
-using SolreNix.Repository;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Repository;
 
 
 // Disable "Missing XML comment" for controller actions-- 

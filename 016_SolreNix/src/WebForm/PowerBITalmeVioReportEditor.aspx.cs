@@ -1,9 +1,9 @@
 using System;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using SolreNix.Site.WebControls;
-using SolreNix.Repository;
-using SolreNix.Mvc.Controller;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Model;
 
 // Disable "Missing XML comment" for controller actions-- 

@@ -1,4 +1,4 @@
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 using System;
 using System.Web;

@@ -4,17 +4,17 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using SolreNix.Mvc.Model;
+using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Extensions;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 using SpreadsheetGear;
-using SolreNix.Mvc;
-using SolreNix.Mvc.View;
-using SolreNix.Browser;
-using SolreNix.Site.MvcShim;
+using TalmeVio.Web.Mvc;
+using TalmeVio.Web.Mvc.View;
+using static TalmeVio.Web.Browser;
+using TalmeVio.Web.Site.MvcShim;
 
 namespace SolreNix.WebForm {
     public class WorkbookPrint : IFramePage {
@@ -36,13 +36,13 @@ namespace SolreNix.WebForm {
                 string area = Request.QueryString["area"];
                 string imageQuality = Request.QueryString["imgquality"];
 
-                SolreNix.Site.PdfRenderer.PdfRenderers pdfRenderer;
+                TalmeVio.Web.Site.PdfRenderer.PdfRenderers pdfRenderer;
 
                 switch (AppSettings.PdfRenderer.ToLower()) {
-                    case "spreadsheetgear": pdfRenderer = SolreNix.Site.PdfRenderer.PdfRenderers.SpreadsheetGear; break;
-                    case "fastpdf": pdfRenderer = SolreNix.Site.PdfRenderer.PdfRenderers.FastPdf; break;
-                    case "abcpdf": pdfRenderer = SolreNix.Site.PdfRenderer.PdfRenderers.AbcPdf; break;
-                    default: pdfRenderer = SolreNix.Site.PdfRenderer.PdfRenderers.SpreadsheetGear; break;
+                    case "spreadsheetgear": pdfRenderer = TalmeVio.Web.Site.PdfRenderer.PdfRenderers.SpreadsheetGear; break;
+                    case "fastpdf": pdfRenderer = TalmeVio.Web.Site.PdfRenderer.PdfRenderers.FastPdf; break;
+                    case "abcpdf": pdfRenderer = TalmeVio.Web.Site.PdfRenderer.PdfRenderers.AbcPdf; break;
+                    default: pdfRenderer = TalmeVio.Web.Site.PdfRenderer.PdfRenderers.SpreadsheetGear; break;
                 }
 
                 switch (outputType) {
@@ -72,15 +72,15 @@ namespace SolreNix.WebForm {
             return null;
         }
 
-        private void RenderPdf(string area, string imageQuality, SolreNix.Site.PdfRenderer.PdfRenderers pdfRenderer) {
+        private void RenderPdf(string area, string imageQuality, TalmeVio.Web.Site.PdfRenderer.PdfRenderers pdfRenderer) {
             try {
                 DateTime now = DateTime.Now;
-                byte[] pdfBuffer = SolreNix.Site.PdfRenderer.RenderPdf(this, ApplicationUrl, OpenWorkbooks, now, area, imageQuality, new Guid(Request.QueryString["id"]), pdfRenderer, out string reportName);
-                SolreNix.Response.WriteAttachment(Response, "application/pdf", reportName, ".pdf", pdfBuffer);
+                byte[] pdfBuffer = TalmeVio.Web.Site.PdfRenderer.RenderPdf(this, ApplicationUrl, OpenWorkbooks, now, area, imageQuality, new Guid(Request.QueryString["id"]), pdfRenderer, out string reportName);
+                TalmeVio.Web.Response.WriteAttachment(Response, "application/pdf", reportName, ".pdf", pdfBuffer);
             }
             catch (System.Threading.ThreadAbortException) { /*not really an exception*/ }
             catch (Exception ex) {
-                SolreNix.Site.ExceptionHandler.LogAndWriteError(ex, Response);
+                TalmeVio.Web.Site.ExceptionHandler.LogAndWriteError(ex, Response);
             }
         }
 
@@ -116,7 +116,7 @@ namespace SolreNix.WebForm {
                 AddControlsForPrinterFriendlyView(mvcBook, AllSheets, renderMode, forPdf);
             }
             catch (System.Exception ex) {
-                SolreNix.Site.ExceptionHandler.LogAndWriteError(ex, Response);
+                TalmeVio.Web.Site.ExceptionHandler.LogAndWriteError(ex, Response);
             }
         }
 
@@ -138,7 +138,7 @@ namespace SolreNix.WebForm {
 
         private void AddControlsForPrinterFriendlyView(MvcWorkbook mvcBook, bool AllSheets, RenderModes renderMode, bool ForPdf) {
             WebBook book = mvcBook.Book;
-            List<RenderArea> pages = SolreNix.Site.PdfRenderer.GetPagesToRender(book, AllSheets, ForPdf);
+            List<RenderArea> pages = TalmeVio.Web.Site.PdfRenderer.GetPagesToRender(book, AllSheets, ForPdf);
             bool first = true;
 
             foreach (RenderArea page in pages) {
@@ -146,8 +146,8 @@ namespace SolreNix.WebForm {
                     form1.Controls.Add(new PageBreak());
                 }
 
-                SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView ss;
-                ss = new SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView(mvcBook);
+                TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView ss;
+                ss = new TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView(mvcBook);
                 ss.RenderMode = renderMode;
                 ss.Range = book.Workbook.Worksheets[page.Sheet.Name].EvaluateRange(page.Range);
                 ss.Zoom = page.Zoom;

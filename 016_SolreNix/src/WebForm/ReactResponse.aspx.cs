@@ -3,16 +3,16 @@ using System.Linq;
 using System.Web;
 using Newtonsoft.Json;
 using TalmeVio;
-using SolreNix.Site.ViewModel;
+using TalmeVio.Web.Site.ViewModel;
 using System.Collections.Generic;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 using System.IO;
-using SolreNix.Core;
+using TalmeVio.Web.Core;
 using TalmeVio.Resources;
 using System.Threading.Tasks;
 using TalmeVio.Model;
-using SolreNix.Site;
-using SolreNix.Site.MvcShim.Controller;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.MvcShim.Controller;
 
 namespace SolreNix.WebForm
 {
@@ -162,7 +162,7 @@ namespace SolreNix.WebForm
 
 
             new TalmeVio.Controller.WorkbookController(wb, DataEngine).ConnectionAdded(newConn);
-            var newMvcWb = new SolreNix.Site.MvcWorkbook(new SolreNix.Mvc.Controller.WebBookController(wb));
+            var newMvcWb = new TalmeVio.Web.Site.MvcWorkbook(new TalmeVio.Web.Mvc.Controller.WebBookController(wb));
 
             OpenWorkbooks.Add(wb.Guid, newMvcWb);
 

@@ -7,15 +7,15 @@ using System.Web.UI.WebControls;
 using TalmeVio;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix.Mvc.Model.Reporting;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.MvcShim;
-using SolreNix.Site;
+using TalmeVio.Web.Mvc.Model.Reporting;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.MvcShim;
+using TalmeVio.Web.Site;
 using System.Text;
-using SolreNix.Core;
+using TalmeVio.Web.Core;
 
 namespace SolreNix.WebForm {
-    public partial class ReportDesigner : SolreNix.Site.WebControls.Page {
+    public partial class ReportDesigner : TalmeVio.Web.Site.WebControls.Page {
         ///<summary>
         ///Loads the report designer, showing either the new or the legacy layout.
         ///</summary>       
@@ -61,7 +61,7 @@ namespace SolreNix.WebForm {
 
                     this.SerialiseAxes(_grid.Report);
                     this.ClientScript.RegisterClientScriptBlock(typeof(ReportDesigner), "wbInit", "<script>baseurl = \"" + this.ApplicationUrl + "\";\n"
-                        + "keepAlive = " + SolreNix.Core.AppSettings.KeepAlive.ToString().ToLower() + ";\n"
+                        + "keepAlive = " + TalmeVio.Web.Core.AppSettings.KeepAlive.ToString().ToLower() + ";\n"
                         + "isEmbedPBI = " + _isEmbedPBI.ToString().ToLower() + ";\n"
                         + (_isEmbedPBI ? "sess = " + Session.SessionID.EscapeString(true) + ";\n" : "")
                     + "</script>");
@@ -263,7 +263,7 @@ namespace SolreNix.WebForm {
         /// <summary>
         /// The WebBook being accessed.
         /// </summary>
-        private SolreNix.Mvc.Model.WebBook _book;
+        private TalmeVio.Web.Mvc.Model.WebBook _book;
         /// <summary>
         /// The grid being worked on.
         /// </summary>

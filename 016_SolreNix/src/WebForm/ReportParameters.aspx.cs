@@ -5,12 +5,12 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using TalmeVio.Model;
-using SolreNix.Site.WebControls;
-using SolreNix.Repository;
-using SolreNix.Security;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Security;
 
 namespace SolreNix.WebForm {
-    public partial class ReportParameters : SolreNix.Site.WebControls.Page {
+    public partial class ReportParameters : TalmeVio.Web.Site.WebControls.Page {
         protected void Page_Load(object sender, EventArgs e) {
             // The rescue button stays visible only for users with the rescue permission.
             if (!Permissions.IsAllowed("rescue"))

@@ -2,8 +2,8 @@ using System;
 using System.Globalization;
 using System.Threading;
 using TalmeVio;
-using SolreNix.Core;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm
 {

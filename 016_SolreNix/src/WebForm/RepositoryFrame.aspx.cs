@@ -1,9 +1,9 @@
 using System;
 using System.Globalization;
 using TalmeVio.Extensions;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm
 {

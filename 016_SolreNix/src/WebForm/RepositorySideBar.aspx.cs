@@ -5,18 +5,18 @@ using System.Web.UI.HtmlControls;
 using TalmeVio;
 using TalmeVio.Model.IO;
 using TalmeVio.Model.PublishedFiles;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Extensions;
 
 namespace SolreNix.WebForm {
     /// <summary>
     /// Webform for rendering front end report tree.
     /// </summary>
-    public partial class RepositorySideBar : SolreNix.Site.WebControls.Page {
+    public partial class RepositorySideBar : TalmeVio.Web.Site.WebControls.Page {
         protected void Page_Load(object sender, EventArgs e) {
             // don't preserve the viewstate
             this.RepTree.EnableViewState = false;

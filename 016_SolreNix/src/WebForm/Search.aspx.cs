@@ -6,10 +6,10 @@ using System.IO;
 using System.Web;
 using System.Xml;
 
-using SolreNix.Site.WebControls;
-using SolreNix.Repository;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Repository;
 
-using File = SolreNix.Repository.File;
+using File = TalmeVio.Web.Repository.File;
 
 #endregion
 

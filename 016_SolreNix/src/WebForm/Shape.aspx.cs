@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Web.UI;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Mvc.View;
 
 namespace SolreNix.WebForm
 {

@@ -10,18 +10,18 @@ using System.Web.UI.WebControls;
 using SpreadsheetGear;
 using TalmeVio.Controls;
 using TalmeVio.Security.Cryptography;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Extensions;
-using SolreNix.Licensing;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.View.Charts;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.PdfRenderer;
-using SolreNix.SpreadsheetFunctions;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Extensions;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.View.Charts;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using static TalmeVio.Web.Site.PdfRenderer;
+using TalmeVio.Web.SpreadsheetFunctions;
 using TalmeVio;
 using Parameter = TalmeVio.Model.Parameter;
 using ParameterCollection = TalmeVio.Model.ParameterCollection;
@@ -32,7 +32,7 @@ namespace SolreNix.WebForm
 	/// Request passing does not work on IIS7 integrated mode, it only works in classic mode as the authentication module has already run.
 	/// So, we have to use Server.Transfer, which treats the path relative to our directory (WebForm), so page details have to be specified in this form!
 	/// </summary>
-	public partial class ShowReport : SolreNix.Site.WebControls.Page
+	public partial class ShowReport : TalmeVio.Web.Site.WebControls.Page
     {
 		static String[] CommonParameters = new string[] { "iApp", "v9app", "Toolbar" };
 
@@ -107,7 +107,7 @@ namespace SolreNix.WebForm
 						continue;
 
 					Parameter param = new Parameter(key);
-					if (SolreNix.Request.HasMultipleParameters(Request, key))
+					if (TalmeVio.Web.Request.HasMultipleParameters(Request, key))
 						param.Values = Request.QueryString.GetValues(i);
 					else
 					{
@@ -213,9 +213,9 @@ namespace SolreNix.WebForm
 							this.Response.Clear();
 
 							if (Request.QueryString["vue"] == "Y")
-								SolreNix.Site.MvcShim.Controller.Dispatcher.WriteVueDownloadResponse(this.Response, fileNameWithoutExtension, "." + extension, data);
+								TalmeVio.Web.Site.MvcShim.Controller.Dispatcher.WriteVueDownloadResponse(this.Response, fileNameWithoutExtension, "." + extension, data);
 							else
-								SolreNix.Response.WriteAttachment(this.Response, contentType, fileNameWithoutExtension, extension, data);
+								TalmeVio.Web.Response.WriteAttachment(this.Response, contentType, fileNameWithoutExtension, extension, data);
 
 							break;
 						}
@@ -223,7 +223,7 @@ namespace SolreNix.WebForm
 					// generic catch logs the error and writes it to the response.
 					case "rescue":
 						{
-							if (!SolreNix.Security.Permissions.IsAllowed("rescue"))
+							if (!TalmeVio.Web.Security.Permissions.IsAllowed("rescue"))
 							{
 								throw new Exception("Permission Denied");
 							}
@@ -245,7 +245,7 @@ namespace SolreNix.WebForm
 							string contentType = TalmeVio.MimeTypes.GetMimeType(extension, true);
 
 							this.Response.Clear();
-							SolreNix.Response.WriteAttachment(this.Response, contentType, filename, data);
+							TalmeVio.Web.Response.WriteAttachment(this.Response, contentType, filename, data);
 
 							break;
 						}
@@ -254,7 +254,7 @@ namespace SolreNix.WebForm
 							Repository repository = new Repository();
 							byte[] data = repository.GetBackup(strFileName);
 							this.Response.Clear();
-							SolreNix.Response.WriteAttachment(this.Response, TalmeVio.MimeTypes.GetMimeType(".xlsx", true), "backup.xlsx", data);
+							TalmeVio.Web.Response.WriteAttachment(this.Response, TalmeVio.MimeTypes.GetMimeType(".xlsx", true), "backup.xlsx", data);
 							break;
 						}
 					default:
@@ -372,7 +372,7 @@ namespace SolreNix.WebForm
 				default:
 					if (Request.QueryString["iApp"] == "true")
 						return "iThing.aspx";
-					else if (Request.QueryString["XL3Portal"] == "true" && SolreNix.Core.AppSettings.UseNewPortal)
+					else if (Request.QueryString["XL3Portal"] == "true" && TalmeVio.Web.Core.AppSettings.UseNewPortal)
 						return "../Default.aspx";
 					else if (!ForExcel)
 						return "WorkbookMain.aspx";
@@ -388,7 +388,7 @@ namespace SolreNix.WebForm
 		/// </summary>
 		private void FixSharedWebserverUrl(ref string redirect)
 		{
-			var AlternateWebsites = SolreNix.Core.AppSettings.WebSiteAlternateUrls?.Split(',');
+			var AlternateWebsites = TalmeVio.Web.Core.AppSettings.WebSiteAlternateUrls?.Split(',');
 			if (AlternateWebsites != null)
 			{
 				foreach (string WebSite in AlternateWebsites)
@@ -396,7 +396,7 @@ namespace SolreNix.WebForm
 					// we could be situated in the alternative website. Check whether the redirect path is rooted in this site.
 					if (!string.IsNullOrEmpty(WebSite) && redirect.StartsWith(WebSite, StringComparison.OrdinalIgnoreCase))
 					{
-						redirect = SolreNix.Path.CombinePath(redirect.Substring(WebSite.Length));
+						redirect = TalmeVio.Web.Path.CombinePath(redirect.Substring(WebSite.Length));
 						break;
 					}
 				}
@@ -412,7 +412,7 @@ namespace SolreNix.WebForm
 		private void AddCommonParametersToRedirect(ref String redirect)
 		{
 			//if we are going to XL3Web add back the common paramters
-			if (redirect.Contains(SolreNix.Path.AppDir + "/"))
+			if (redirect.Contains(TalmeVio.Web.Path.AppDir + "/"))
 			{
 				foreach (string Param in CommonParameters)
 				{
@@ -584,7 +584,7 @@ namespace SolreNix.WebForm
     /// <summary>
     /// This renders a small multiple as an image
     /// </summary>
-    public partial class SmallMultipleChartRenderer : SolreNix.Site.WebControls.Page
+    public partial class SmallMultipleChartRenderer : TalmeVio.Web.Site.WebControls.Page
     {
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -594,8 +594,8 @@ namespace SolreNix.WebForm
 
         protected override void Render(HtmlTextWriter writer)
         {
-            SolreNix.Mvc.Controller.IBookController ctrl;
-            SolreNix.Mvc.Model.SmallMultipleChart smc;
+            TalmeVio.Web.Mvc.Controller.IBookController ctrl;
+            TalmeVio.Web.Mvc.Model.SmallMultipleChart smc;
             string type = Request.QueryString["bt"];
             // The guid and s values are required: new Guid throws on null or bad input, while a
             // missing sm converts to 0.
@@ -732,14 +732,14 @@ namespace SolreNix.WebForm
 
                 base.Render(writer);
             }
-            catch (SolreNix.LoggedException ex)
+            catch (TalmeVio.Web.LoggedException ex)
             {
                 ex.LogException();
                 throw ex;
             }
             catch (Exception ex)
             {
-                var loggedex = new SolreNix.LoggedException(ex);
+                var loggedex = new TalmeVio.Web.LoggedException(ex);
                 loggedex.LogException();
                 throw loggedex;
             }
@@ -754,7 +754,7 @@ namespace SolreNix.WebForm
         /// The controller is given this page as its context only while the action runs, and it is
         /// always cleared afterwards, even if the action throws.
         /// </summary>
-        private void UpdateSmallMultiple(SolreNix.Mvc.Controller.IBookController ctrl, Action action)
+        private void UpdateSmallMultiple(TalmeVio.Web.Mvc.Controller.IBookController ctrl, Action action)
         {
             WebBookController wBookCtrl = null;
             try
@@ -773,7 +773,7 @@ namespace SolreNix.WebForm
         }
     }
 
-    public partial class SpreadsheetGearChartRenderer : SolreNix.Site.WebControls.Page
+    public partial class SpreadsheetGearChartRenderer : TalmeVio.Web.Site.WebControls.Page
     {
         protected void Page_Load(object sender, EventArgs e)
         {

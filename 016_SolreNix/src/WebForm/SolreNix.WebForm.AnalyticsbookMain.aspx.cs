@@ -10,13 +10,13 @@ namespace SolreNix.WebForm
     using TalmeVio.Repository;
     using TalmeVio.Security.Cryptography;
     using TalmeVio.SpreadsheetFunctions.Client;
-    using SolreNix;
-    using SolreNix.Auth;
-    using SolreNix.Core;
-    using SolreNix.Licensing;
-    using SolreNix.Security;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web;
+    using TalmeVio.Web.Auth;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Security;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for opening and hosting an Analytic Workbook

@@ -7,11 +7,11 @@ namespace SolreNix.WebForm
     using TalmeVio.Data;
     using TalmeVio.Model;
     using TalmeVio.SpreadsheetFunctions.Client;
-    using SolreNix;
-    using SolreNix.Mvc.Model;
-    using SolreNix.Site;
-    using SolreNix.Site.MvcShim.Controller;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web;
+    using TalmeVio.Web.Mvc.Model;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.MvcShim.Controller;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Dispatcher for Analytic Workbooks

@@ -10,18 +10,18 @@ namespace SolreNix.WebForm
     using TalmeVio.Json;
     using TalmeVio.Repository;
     using TalmeVio.Security.Cryptography;
-    using SolreNix;
-    using SolreNix.Auth;
-    using SolreNix.Core;
-    using SolreNix.Licensing;
-    using SolreNix.Security;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
-    using Path = SolreNix.Path;
+    using TalmeVio.Web;
+    using TalmeVio.Web.Auth;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Security;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
+    using Path = TalmeVio.Web.Path;
     using System.Net.Http;
     using System.Runtime.Caching;
-    using static SolreNix.Core.AppSettings;
-    using SolreNix.Site.Extensions;
+    using static TalmeVio.Web.Core.AppSettings;
+    using TalmeVio.Web.Site.Extensions;
 
     /// <summary>
     /// Page for handling authentication requests from external systems
@@ -111,7 +111,7 @@ namespace SolreNix.WebForm
                 MemberOf = "~"
             };
             System.Web.HttpContext.Current.Session["IdentityProviderUser"] = identityProviderUser;
-            var repIdentity = new RepositoryIdentity(SolreNix.Security.Identity.GetCurrentIdentity(), impersonationRequest);
+            var repIdentity = new RepositoryIdentity(TalmeVio.Web.Security.Identity.GetCurrentIdentity(), impersonationRequest);
             System.Web.HttpContext.Current.Session["SQLIdentity"] = repIdentity;
             return identityProviderUser;
         }
@@ -130,7 +130,7 @@ namespace SolreNix.WebForm
                 if (httpCtx != null && jwtValidator.DoesRequestHaveToken(httpCtx.Request))
                 {
                     var impersonateUser = jwtValidator.CheckAndUpdateToken(httpCtx.Request);
-                    var repIdentity = new RepositoryIdentity(SolreNix.Security.Identity.GetCurrentIdentity(), impersonateUser.EffectiveUser ?? impersonateUser.UserName);
+                    var repIdentity = new RepositoryIdentity(TalmeVio.Web.Security.Identity.GetCurrentIdentity(), impersonateUser.EffectiveUser ?? impersonateUser.UserName);
                     System.Web.HttpContext.Current.Session["SQLIdentity"] = repIdentity;
                     return impersonateUser;
                 }
@@ -143,7 +143,7 @@ namespace SolreNix.WebForm
             }
         }
 
-        public static bool HandleAppServiceLogin(String RepoConnString, SolreNix.Security.UserData user = null, string userClaim = null)
+        public static bool HandleAppServiceLogin(String RepoConnString, TalmeVio.Web.Security.UserData user = null, string userClaim = null)
         {
             var logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
             logger.Verbose($"In {nameof(HandleAppServiceLogin)}");
@@ -256,7 +256,7 @@ namespace SolreNix.WebForm
 
             if (parts[0] == Environment.MachineName && timeNow >= requestTime && timeNow <= requestTime + 60000 && parts[2] == AppSettings.AuthSchedulerSecret)
             {
-                SolreNix.Site.WebControls.Session.SetSchedulerIdentity(System.Web.HttpContext.Current);
+                TalmeVio.Web.Site.WebControls.Session.SetSchedulerIdentity(System.Web.HttpContext.Current);
                 System.Web.Security.FormsAuthentication.SetAuthCookie("talmevioscheduler", false);
             }
             else

@@ -2,7 +2,7 @@ namespace SolreNix.WebForm
 {
     using System;
     using System.Diagnostics;
-    using SolreNix;
+    using TalmeVio.Web;
 
     public partial class AuthPostLogin : System.Web.UI.Page
     {
@@ -11,7 +11,7 @@ namespace SolreNix.WebForm
             System.Diagnostics.Trace.TraceInformation("In AuthPostLogin.aspx");
             var ssoReturnPath = this.Request["ret"];
 
-            if (Auth.HandleAppServiceLogin(SolreNix.Core.AppSettings.SQLRepositoryConnectionString, null, SolreNix.Core.AppSettings.AppServiceUserClaim))
+            if (Auth.HandleAppServiceLogin(TalmeVio.Web.Core.AppSettings.SQLRepositoryConnectionString, null, TalmeVio.Web.Core.AppSettings.AppServiceUserClaim))
             {
                 if (ssoReturnPath.StartsWith(Path.GetApplicationUrl(Request)))
                 {

@@ -4,10 +4,10 @@ namespace SolreNix.WebForm
     using Newtonsoft.Json;
     using TalmeVio;
     using TalmeVio.Model;
-    using SolreNix;
-    using SolreNix.Mvc.View;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web;
+    using TalmeVio.Web.Mvc.View;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
     using static SolreNix.WebForm.Auth;
 
     /// <summary>

@@ -4,13 +4,13 @@ namespace SolreNix.WebForm
     using System.Text;
     using TalmeVio;
     using TalmeVio.Extensions.UI;
-    using SolreNix;
-    using SolreNix.Core;
-    using SolreNix.Licensing;
-    using SolreNix.Security;
-    using SolreNix.Site;
-    using SolreNix.Site.Extensions;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Security;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.Extensions;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for displaying the banner along the top of the screen

@@ -2,8 +2,8 @@ namespace SolreNix.WebForm
 {
     using System;
     using TalmeVio.Model;
-    using SolreNix.Repository;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Repository;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for generating dynamic images for use in TalmeVio spreadsheets

@@ -6,7 +6,7 @@ namespace SolreNix.WebForm
     using TalmeVio.Json;
     using TalmeVio.Model;
     using TalmeVio.View;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for generating image of gradient colors

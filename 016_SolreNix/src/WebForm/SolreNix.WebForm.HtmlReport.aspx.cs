@@ -3,9 +3,9 @@ namespace SolreNix.WebForm
     using System;
     using System.Linq;
     using TalmeVio.Model;
-    using SolreNix.Licensing;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
     using SolreNix.WebServices;
 
     /// <summary>

@@ -3,9 +3,9 @@ namespace SolreNix.WebForm
     using System;
     using System.Text;
     using TalmeVio;
-    using SolreNix.Licensing;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for opening and hosting an TalmeVio Workbook in a Frameless Environment
@@ -54,7 +54,7 @@ namespace SolreNix.WebForm
             return "sessionid = \"" + this.Session.SessionID +
                 "\";\nfilepath = " + strRep.EscapeString(true) +
                 ";\nbaseurl = \"" + this.ApplicationUrl +
-                "\";\nkeepAlive = " + SolreNix.Core.AppSettings.KeepAlive.ToString().ToLower() + ";\n";
+                "\";\nkeepAlive = " + TalmeVio.Web.Core.AppSettings.KeepAlive.ToString().ToLower() + ";\n";
         }
     }
 }

@@ -2,9 +2,9 @@ namespace SolreNix.WebForm
 {
     using System;
     using System.Text;
-    using SolreNix.Licensing;
-    using SolreNix.Site;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Licensing;
+    using TalmeVio.Web.Site;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Page for opening and hosting an TalmeVio Workbook in a Frameless Environment

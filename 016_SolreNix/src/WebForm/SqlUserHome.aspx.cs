@@ -5,20 +5,19 @@ using System.Web;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Controller;
-using SolreNix.Extensions;
-using SolreNix.Licensing;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.SpreadsheetFunctions;
-using SolreNix.Site.Repository;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Extensions;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.SpreadsheetFunctions;
+using TalmeVio.Web.Site.Repository;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
-using SolreNix.Security;
+using TalmeVio.Web.Security;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 
 namespace SolreNix.WebForm
@@ -27,7 +26,7 @@ namespace SolreNix.WebForm
     /// Personal home page for repositories that track recent reports: lists the active tab's
     /// reports as preview tiles with e-mail, parameter and bookmark links.
     /// </summary>
-    public class SQLUserHome : SolreNix.Site.WebControls.Page
+    public class SQLUserHome : TalmeVio.Web.Site.WebControls.Page
     {
       
         string _activeView;

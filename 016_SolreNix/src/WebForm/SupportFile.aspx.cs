@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Web.UI.HtmlControls;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm
 {

@@ -3,20 +3,19 @@ using System.ComponentModel;
 using System.Web;
 using TalmeVio.Extensions;
 using TalmeVio.Model.PublishedFiles;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Controller;
-using SolreNix.Extensions;
-using SolreNix.Licensing;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.SpreadsheetFunctions;
-using SolreNix.Site.Repository;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Extensions;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.SpreadsheetFunctions;
+using TalmeVio.Web.Site.Repository;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Web.UI;
-using SolreNix.Security;
+using TalmeVio.Web.Security;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 
 namespace SolreNix.WebForm
@@ -25,7 +24,7 @@ namespace SolreNix.WebForm
     /// Home page for repositories that do not track recent reports; it forwards to the SQL home
     /// page when they do.
     /// </summary>
-    public class UserHomePage : SolreNix.Site.WebControls.Page
+    public class UserHomePage : TalmeVio.Web.Site.WebControls.Page
     {
 
 
@@ -70,7 +69,7 @@ namespace SolreNix.WebForm
     				return;
 	            }
 
-                SolreNix.Repository.File[] recentReports = RecentReports.GetRecentReports(Context);
+                TalmeVio.Web.Repository.File[] recentReports = RecentReports.GetRecentReports(Context);
 
                 if (recentReports.Length == 0)
                 {
@@ -84,7 +83,7 @@ namespace SolreNix.WebForm
                 // history array needs to be added in chronological order.
                 Array.Sort(recentReports);
                 
-                foreach (SolreNix.Repository.File f in recentReports)
+                foreach (TalmeVio.Web.Repository.File f in recentReports)
                 {
                     if (f != null)
                     {

@@ -1,7 +1,7 @@
 using System;
 using System.Web.UI.WebControls;
 using TalmeVio;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm
 {

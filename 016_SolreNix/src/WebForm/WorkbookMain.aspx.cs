@@ -12,15 +12,14 @@ using GemBox.Spreadsheet;
 
 using TalmeVio;
 using TalmeVio.Data;
-using SolreNix.Core;
-using SolreNix.Controller;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.Controller;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.MvcShim;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Security;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.MvcShim;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Security;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Model;
 
@@ -36,7 +35,7 @@ namespace SolreNix.WebForm
 	/// <summary>
 	/// Implements the main browser app.
 	/// </summary>
-	public class WorkbookMain : SolreNix.Site.WebControls.Page
+	public class WorkbookMain : TalmeVio.Web.Site.WebControls.Page
 	{
 		protected HtmlHead Head1;
 		protected HtmlForm Form1;
@@ -115,7 +114,7 @@ namespace SolreNix.WebForm
                 foreach (string name in req.QueryString.AllKeys)
                 {
                     object queryStringValue;
-                    if (SolreNix.Request.HasMultipleParameters(req, name))
+                    if (TalmeVio.Web.Request.HasMultipleParameters(req, name))
                     {
                         queryStringValue = req.QueryString.GetValues(name);
                     }

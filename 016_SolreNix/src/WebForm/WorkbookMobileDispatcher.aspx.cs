@@ -1,19 +1,18 @@
 using System;
 using TalmeVio.Data;
-using SolreNix;
-using SolreNix.Controller;
-using SolreNix.Core;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.Model;
-using SolreNix.Repository;
-using SolreNix.SpreadsheetFunctions;
-using SolreNix.Site;
-using SolreNix.Site.MvcShim;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Site.WebControls;
-using SolreNix.Security;
-using SolreNix.Mvc;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.SpreadsheetFunctions;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.MvcShim;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Mvc;
 using TalmeVio.Extensions;
 
 namespace SolreNix.WebForm
@@ -30,7 +29,7 @@ namespace SolreNix.WebForm
 		{
 			private WorkbookMobileDispatcher m_Page;
 
-			public MobileDispatcherParameters(IExtensionContext ExtensionContext, DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks, MvcWorkbook Report, IRenderer Renderer, DataEngine DataEngine, string ServerEvent, SolreNix.Security.UserData UserData, WorkbookMobileDispatcher Page) : base(ExtensionContext, OpenWorkbooks, Report, Renderer, DataEngine, ServerEvent, UserData)
+			public MobileDispatcherParameters(IExtensionContext ExtensionContext, DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks, MvcWorkbook Report, IRenderer Renderer, DataEngine DataEngine, string ServerEvent, TalmeVio.Web.Security.UserData UserData, WorkbookMobileDispatcher Page) : base(ExtensionContext, OpenWorkbooks, Report, Renderer, DataEngine, ServerEvent, UserData)
 			{
 				m_Page = Page;
 			}

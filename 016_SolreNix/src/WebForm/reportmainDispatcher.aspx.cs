@@ -1,18 +1,18 @@
 using System;
 
-using SolreNix;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.View;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm {
     public class WorkbookMainDispatcher : IFramePage {
-        private sealed class DispatcherParameters : SolreNix.Site.MvcShim.Controller.DispatcherParametersBase {
+        private sealed class DispatcherParameters : TalmeVio.Web.Site.MvcShim.Controller.DispatcherParametersBase {
             private WorkbookMainDispatcher m_Page;
             public DispatcherParameters(IExtensionContext ExtensionContext, DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks,
-                MvcWorkbook Report, IRenderer Renderer, TalmeVio.Data.DataEngine DataEngine, string ServerEvent, SolreNix.Security.UserData UserData,
+                MvcWorkbook Report, IRenderer Renderer, TalmeVio.Data.DataEngine DataEngine, string ServerEvent, TalmeVio.Web.Security.UserData UserData,
                 WorkbookMainDispatcher Page
             )
                 : base(ExtensionContext, OpenWorkbooks, Report, Renderer, DataEngine, ServerEvent, UserData) {
@@ -42,7 +42,7 @@ namespace SolreNix.WebForm {
 
             try {
                 AttachEventHandlers(rep);
-                SolreNix.Site.MvcShim.Controller.Dispatcher.DispatchEventToController(Parameters);
+                TalmeVio.Web.Site.MvcShim.Controller.Dispatcher.DispatchEventToController(Parameters);
             }
             catch (System.Threading.ThreadAbortException) { /*Not actually an error - no message*/ }
             catch (Exception ex) {

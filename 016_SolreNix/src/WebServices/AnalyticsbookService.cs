@@ -12,28 +12,25 @@ using Newtonsoft.Json;
 
 using TalmeVio;
 using TalmeVio.Collections;
-using SolreNix.Site;
-using SolreNix.Site.WebServices;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Mvc.Common;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.Model.Analytics;
-using SolreNix.Mvc.Model.Analytics.Common;
-using SolreNix.Mvc.ViewModel.Analytics;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebServices;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.Model.Analytics;
+using TalmeVio.Web.Mvc.View;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Controller;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.UserControl.AnalyticsControls;
-using SolreNix.Site.WebControls;
-using SolreNix.Site.Data;
-using SolreNix.Repository;
-using static SolreNix.Path;
-using Book = SolreNix.Mvc.Model.Analytics.Book;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.UserControl.AnalyticsControls;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Site.Data;
+using TalmeVio.Web.Repository;
+using static TalmeVio.Web.Path;
+using Book = TalmeVio.Web.Mvc.Model.Analytics.Book;
 
 namespace SolreNix.WebServices
 {
@@ -308,7 +305,7 @@ namespace SolreNix.WebServices
 
 						SharepointController spController = new SharepointController(Server.MapPath(CombinePath("/temp")));
 
-						spController.UploadAnalyticsbook(SolreNix.Core.AppSettings.SharePointServerUrl, name, path, content, description);
+						spController.UploadAnalyticsbook(TalmeVio.Web.Core.AppSettings.SharePointServerUrl, name, path, content, description);
 					}
 					else
 					{
@@ -317,7 +314,7 @@ namespace SolreNix.WebServices
 							path = path.Substring(0, path.LastIndexOf('/'));
 						}
 
-						SolreNix.Repository.Repository repository = new SolreNix.Repository.Repository();
+						TalmeVio.Web.Repository.Repository repository = new TalmeVio.Web.Repository.Repository();
 						repository.AddAnalyticsbook(path, m_Analyticsbook.Book);
 					}
 				}
@@ -398,7 +395,7 @@ namespace SolreNix.WebServices
 
 		private string GetUserControl(string controlName, string id, Action<System.Web.UI.UserControl> initCtrl)
 		{
-			SolreNix.Site.WebControls.Page userControlPage = new SolreNix.Site.WebControls.Page();
+			TalmeVio.Web.Site.WebControls.Page userControlPage = new TalmeVio.Web.Site.WebControls.Page();
 			string connCtlSource = "~/UserControl/" + controlName;
 			System.Web.UI.UserControl connCtrl = (System.Web.UI.UserControl) userControlPage.LoadControl( connCtlSource );
 			connCtrl.ID = id;
@@ -455,7 +452,7 @@ namespace SolreNix.WebServices
 
 				SharepointController spController = new SharepointController(HttpContext.Current.Server.MapPath( CombinePath("/temp") ));
 
-				byte[] file = spController.CreateAnalyticsbook(SolreNix.Core.AppSettings.SharePointServerUrl, name, path, content, description);
+				byte[] file = spController.CreateAnalyticsbook(TalmeVio.Web.Core.AppSettings.SharePointServerUrl, name, path, content, description);
 
 				converted.Add( FileFormat.GetFileExtension(FileFormats.Analyticsbook), file );
 			}

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ServiceModel;
 
-using SolreNix.Mvc.Model.Extensions;
 
 namespace SolreNix.WebServices
 {

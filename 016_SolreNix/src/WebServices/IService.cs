@@ -9,8 +9,8 @@ using TalmeVio.Model;
 using TalmeVio.Model.WorkbookComments;
 using TalmeVio.SpreadsheetFunctions.Client;
 using TalmeVio.ViewModel;
-using SolreNix.Mvc;
-using SolreNix.Repository;
+using TalmeVio.Web.Mvc;
+using TalmeVio.Web.Repository;
 
 namespace SolreNix.WebServices
 {
@@ -24,7 +24,7 @@ namespace SolreNix.WebServices
         //------------------------------------------------------------------------------------------------
         //Repository fetching.
         [OperationContract]
-        SolreNix.Repository.Folder GetRepository(string[] FileTypes, string UserID, string Directory, bool Recursive);
+        TalmeVio.Web.Repository.Folder GetRepository(string[] FileTypes, string UserID, string Directory, bool Recursive);
         /// <summary>
         /// WCF uses each method name as the operation name, so overloading a method in this
         /// interface is not allowed unless OperationContract sets a distinct Name. Renaming a
@@ -32,13 +32,13 @@ namespace SolreNix.WebServices
         /// clients send.
         /// </summary>
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedGrids();
+        TalmeVio.Web.Repository.Folder GetPublishedGrids();
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedConnections();
+        TalmeVio.Web.Repository.Folder GetPublishedConnections();
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedSqlQueries();
+        TalmeVio.Web.Repository.Folder GetPublishedSqlQueries();
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedTemplateWorkbooks(string path);
+        TalmeVio.Web.Repository.Folder GetPublishedTemplateWorkbooks(string path);
         [OperationContract]
         bool FileExists(string Folder, string Name, string Extension);
 
@@ -177,7 +177,7 @@ namespace SolreNix.WebServices
         string GetSmtpServers();
 
         [OperationContract]
-        SolreNix.Repository.Folder GetScheduleFolders(string folder);
+        TalmeVio.Web.Repository.Folder GetScheduleFolders(string folder);
 
         /// <summary>
         /// A DataTable only serializes over WCF if it has a TableName. An unnamed table makes the
@@ -277,7 +277,7 @@ namespace SolreNix.WebServices
         /// never sent to the service.
         /// </summary>
         [OperationContract]
-        List<SolreNix.Repository.File> GetHomeItems(string activeView, out string defaultView);
+        List<TalmeVio.Web.Repository.File> GetHomeItems(string activeView, out string defaultView);
 
         [OperationContract]
         string GetCubeComments(string connectionKey, string gridMemberXml, bool includeDescs, bool mergeComments);
@@ -336,7 +336,7 @@ namespace SolreNix.WebServices
         void DeleteCubeCommentAttachment(int commentID, int attachmentID);
 
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedPowerpointTemplates();
+        TalmeVio.Web.Repository.Folder GetPublishedPowerpointTemplates();
 
         [OperationContract]
         string GetAuthPackage(string id);
@@ -381,7 +381,7 @@ namespace SolreNix.WebServices
         string GetServerMessage();
 
         [OperationContract]
-        SolreNix.Repository.Folder GetPublishedMessages(string folder);
+        TalmeVio.Web.Repository.Folder GetPublishedMessages(string folder);
 
         [OperationContract]
         string PublishMessage(string path, string targetType, string Name, byte[] XmlFile);

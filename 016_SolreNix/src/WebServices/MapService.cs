@@ -9,21 +9,21 @@ using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Text;
 using System.Xml.Serialization;
-using SolreNix.Mvc;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.View.Maps;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Mvc;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.View.Maps;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Model;
 using System.Xml.Schema;
 using System.Drawing;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.WebServices
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class MapServer : SolreNix.Site.WebServices.WcfService , IMapServer
+    public class MapServer : TalmeVio.Web.Site.WebServices.WcfService , IMapServer
     {
-        public SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder GetPlaceNameSets(string CompanyName , string CultureName)
+        public TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder GetPlaceNameSets(string CompanyName , string CultureName)
         {
             string filepath = System.Web.Hosting.HostingEnvironment.MapPath("~/Xml/Maps.xml");
             System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
@@ -32,14 +32,14 @@ namespace SolreNix.WebServices
             // and CultureName do not affect the result.
             XmlNode rootnode = xDoc.DocumentElement.SelectSingleNode("polygons/folder[@name='root']");
 
-            SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder rootfolder = new SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder("root");
+            TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder rootfolder = new TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder("root");
 
             LoadPlaceNameSets(rootnode, rootfolder);
 
             return rootfolder;
         }
 
-        private void LoadPlaceNameSets(XmlNode foldernode , SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder folder)
+        private void LoadPlaceNameSets(XmlNode foldernode , TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder folder)
         {
             XmlNodeList childfolders = foldernode.SelectNodes("folder");
             XmlNodeList childfiles = foldernode.SelectNodes("file");
@@ -48,7 +48,7 @@ namespace SolreNix.WebServices
             {
                 // Each child folder is filled recursively before it is added, so the returned tree
                 // is complete at every level.
-                SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder newfolder = new SolreNix.Mvc.Model.Extensions.PlaceNameSetFolder(childfolder.Attributes["name"].Value);
+                TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder newfolder = new TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder(childfolder.Attributes["name"].Value);
                 LoadPlaceNameSets(childfolder , newfolder);
                 folder.SubFolders.Add(newfolder);
             }
@@ -56,28 +56,28 @@ namespace SolreNix.WebServices
             foreach (XmlElement childfile in childfiles)
             {
                 // The file name doubles as the text resource key for the display caption.
-                SolreNix.Mvc.Model.Extensions.PlaceNameSet newfile = new SolreNix.Mvc.Model.Extensions.PlaceNameSet(childfile.Attributes["name"].Value , TalmeVio.Resources.TextResources.GetString(childfile.Attributes["name"].Value));
+                TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSet newfile = new TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSet(childfile.Attributes["name"].Value , TalmeVio.Resources.TextResources.GetString(childfile.Attributes["name"].Value));
 
                 folder.Files.Add(newfile);
             }
         }
 
-        public List<SolreNix.Mvc.Model.Extensions.MarkerCreatorType> GetMarkerExtensions()
+        public List<TalmeVio.Web.Mvc.Model.Extensions.MarkerCreatorType> GetMarkerExtensions()
         {
             // No marker creator extensions are offered; an empty list is always returned.
-            return new List<SolreNix.Mvc.Model.Extensions.MarkerCreatorType>();
+            return new List<TalmeVio.Web.Mvc.Model.Extensions.MarkerCreatorType>();
         }
 
-        public List<SolreNix.Mvc.Model.Extensions.InfoWindowType> GetInfoWindowExtensions()
+        public List<TalmeVio.Web.Mvc.Model.Extensions.InfoWindowType> GetInfoWindowExtensions()
         {
-            return new List<SolreNix.Mvc.Model.Extensions.InfoWindowType>();
+            return new List<TalmeVio.Web.Mvc.Model.Extensions.InfoWindowType>();
         }
 
     }
 
     [ServiceContract(Namespace = "TalmeVio")]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class MapService : SolreNix.Site.WebServices.WcfService
+    public class MapService : TalmeVio.Web.Site.WebServices.WcfService
     {
         [OperationContract]
         public void Close(Guid TabID)
@@ -88,7 +88,7 @@ namespace SolreNix.WebServices
             }
         }
 
-        private class WebInfoWindowContext : SolreNix.Mvc.Model.Map.IMapExtensionContext
+        private class WebInfoWindowContext : TalmeVio.Web.Mvc.Model.Map.IMapExtensionContext
         {
             private Guid TabID;
             private Guid MapID;
@@ -242,7 +242,7 @@ namespace SolreNix.WebServices
             {
                 TalmeVio.Model.Map map = this.OpenWorkbooks[TabID].Book.FindMap(MapID);
 
-                SolreNix.Mvc.Model.Map.IWebInfoWindow wiw = (SolreNix.Mvc.Model.Map.IWebInfoWindow)(object)map.InfoWindows[map.Markers.InfoWindowName];
+                TalmeVio.Web.Mvc.Model.Map.IWebInfoWindow wiw = (TalmeVio.Web.Mvc.Model.Map.IWebInfoWindow)(object)map.InfoWindows[map.Markers.InfoWindowName];
 
                 // The slicer must be set to the member before rendering, so the window shows that
                 // member's data.

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel.Activation;
 using TalmeVio.Model.Scheduling;
-using SolreNix.Site.WebServices;
-using Site = SolreNix.Site;
+using TalmeVio.Web.Site.WebServices;
+using Site = TalmeVio.Web.Site;
 using Web = SolreNix;
 
 namespace SolreNix.WebServices

@@ -22,9 +22,9 @@ namespace SolreNix.WebServices
         /// <summary>
         /// Gets the assembled repository repository
         /// </summary>
-        private SolreNix.Repository.Repository _repo;
+        private TalmeVio.Web.Repository.Repository _repo;
 
-        public SolreNix.Repository.Repository Repository
+        public TalmeVio.Web.Repository.Repository Repository
         {
             get { return _repo; }
         }
@@ -35,7 +35,7 @@ namespace SolreNix.WebServices
         public RepositoryData()
         {
             // Create general TalmeVio repository repository
-            _repo = new SolreNix.Repository.Repository();
+            _repo = new TalmeVio.Web.Repository.Repository();
         }
 
         /// <summary>

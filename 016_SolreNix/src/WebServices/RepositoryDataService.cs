@@ -5,7 +5,7 @@ using System.Data.Services;
 using System.Data.Services.Common;
 using System.Linq;
 using System.ServiceModel.Web;
-using SolreNix.Repository;
+using TalmeVio.Web.Repository;
 
 
 namespace SolreNix.WebServices

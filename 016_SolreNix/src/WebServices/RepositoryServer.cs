@@ -23,21 +23,19 @@ using TalmeVio.Model.Subscriptions;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.WorkbookComments;
 using TalmeVio.View;
-using SolreNix;
-using SolreNix.Auth;
-using SolreNix.Core;
-using SolreNix.Extensions;
-using SolreNix.GUID;
-using SolreNix.Licensing;
-using SolreNix.Mvc.Helper;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.View;
-using SolreNix.Mvc.View.ExcelCompatibility;
-using SolreNix.Mvc.View.Widgets;
-using SolreNix.Repository;
-using SolreNix.Security;
-using SolreNix.Site;
-using SolreNix.Site.WebServices;
+using TalmeVio.Web;
+using TalmeVio.Web.Auth;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Extensions;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.View;
+using TalmeVio.Web.Mvc.View.ExcelCompatibility;
+using TalmeVio.Web.Mvc.View.Widgets;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebServices;
 using TalmeVio.Xml.Serialization;
 
 namespace SolreNix.WebServices
@@ -54,7 +52,7 @@ namespace SolreNix.WebServices
         /// <returns></returns>
         public string GetAppDir()
         {
-            return SolreNix.Path.AppDir; 
+            return TalmeVio.Web.Path.AppDir; 
         }
 
         public string GetVersion()
@@ -329,7 +327,7 @@ namespace SolreNix.WebServices
             var fullPath = repository.MapPath(Folder);
             // The full collection runs before any existing cube file is deleted or overwritten.
             // Keep it ahead of the delete loop.
-            SolreNix.GC.GCFullCollect();
+            TalmeVio.Web.GC.GCFullCollect();
             // Delete any existing cubes with matching path before truncating
             var pattern = SanitiseCubeFileName(Name) + ".*.cub";
             foreach (var fileName in System.IO.Directory.GetFiles(fullPath, pattern))
@@ -1065,7 +1063,7 @@ namespace SolreNix.WebServices
         /// <param name="activeView"></param>
         /// <param name="defaultView"></param>
         /// <returns></returns>
-        public List<SolreNix.Repository.File> GetHomeItems(string activeView, out string defaultView)
+        public List<TalmeVio.Web.Repository.File> GetHomeItems(string activeView, out string defaultView)
         {
             return new Repository().GetHomeReports(activeView, out defaultView);
         }

@@ -1,15 +1,15 @@
 using System.ServiceModel;
 using System.ServiceModel.Activation;
-using SolreNix.Mvc;
-using SolreNix.Mvc.Controller;
-using SolreNix.Site;
+using TalmeVio.Web.Mvc;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Site;
 using TalmeVio.Repository;
-using SolreNix.Site.Scheduler;
+using TalmeVio.Web.Site.Scheduler;
 
 namespace SolreNix.WebServices
 {
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
-    public class SchedulingServer : SolreNix.Site.WebServices.WcfService, ISchedulingServer
+    public class SchedulingServer : TalmeVio.Web.Site.WebServices.WcfService, ISchedulingServer
     {
         /// <summary>
         /// All schedules whose names match the pattern are run inside one request scope, so

@@ -25,33 +25,30 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Repository;
 using TalmeVio.View;
-using SolreNix;
-using SolreNix.Core;
-using SolreNix.Mvc.CustomisedModel.WebSheetCharts;
-using SolreNix.Mvc.Controller;
-using SolreNix.Mvc.Model;
-using SolreNix.Mvc.Model.Charts;
-using SolreNix.Mvc.View;
+using TalmeVio.Web;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Mvc.Controller;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Mvc.View;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel;
 using TalmeVio.Math;
-using SolreNix.Repository;
-using SolreNix.Security;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Security;
 using Workbook = TalmeVio.Model.Workbook;
 using System.ServiceModel.Activation;
 using System.ServiceModel;
-using SolreNix.Mvc.Controller.Charts;
-using SolreNix.Site;
-using SolreNix.Site.MvcShim.Controller;
-using SolreNix.Site.UserControl;
-using SolreNix.Site.WebServices;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.MvcShim.Controller;
+using TalmeVio.Web.Site.UserControl;
+using TalmeVio.Web.Site.WebServices;
 using Capabilities;
 using System.Runtime.Caching;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
-using SolreNix.Site.Data;
+using TalmeVio.Web.Site.Data;
 using TalmeVio.Identity;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Controller.PowerBI;
 using TalmeVio.Data.ExternalSources;
 using TalmeVio.Extensions;
@@ -60,7 +57,7 @@ using TalmeVio.ViewModel.Utility;
 using TalmeVio.Data.Server.Logging;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Model.ExternalSource;
-using SolreNix.Licensing;
+using TalmeVio.Web.Licensing;
 using TalmeVio.Logging;
 using Serilog.Context;
 using System.Web.Hosting;
@@ -156,7 +153,7 @@ namespace SolreNix.WebServices
 		private List<QueryTableConnection> m_DBConnectionsNeedingPasswords;
 		private List<RelationalConnection> m_SqlConnectionsNeedingPasswords;
 		private List<(object, AuthenticationRequest)> m_AuthenticationRequests;
-		List<SolreNix.Mvc.UIMessage> _messages;
+		List<TalmeVio.Web.Mvc.UIMessage> _messages;
 		[OperationContract]
 		public 	string GetExecutableScriptParameters(Guid TabID, string sheetName, string sender)
 		{
@@ -339,7 +336,7 @@ namespace SolreNix.WebServices
 					DetatchRendererEvents();
 				
 				// log usage details
-				var repo = new SolreNix.Repository.Repository(); 
+				var repo = new TalmeVio.Web.Repository.Repository(); 
 				string activeSheet = "";
 				if (m_Workbook != null && m_Workbook.Book != null && m_Workbook.Book.ActiveWorksheet != null)
 				{
@@ -354,7 +351,7 @@ namespace SolreNix.WebServices
 		{
 			if (m_Renderer.Book.DimensionSlicers.Count > 0)
 			{
-				var wsvsc = (m_Renderer.Book.DimensionSlicers as SolreNix.Mvc.Model.WorkbookDimensionSlicerCollection);
+				var wsvsc = (m_Renderer.Book.DimensionSlicers as TalmeVio.Web.Mvc.Model.WorkbookDimensionSlicerCollection);
 				wsvsc.SetDpi((float)m_Renderer.Book.WindowInfo.Dpi);
 				var slicerPaneSize = wsvsc.SizeWithoutAdornments;
 				var dockPosition = m_Renderer.Book.DimensionSlicers.DockPosition;
@@ -435,14 +432,14 @@ namespace SolreNix.WebServices
 
 		private void AttachWorkbookUpdateEvents()
 		{
-			_messages = new List<SolreNix.Mvc.UIMessage>();
+			_messages = new List<TalmeVio.Web.Mvc.UIMessage>();
 			m_Workbook.Controller.Message += Controller_Message;
 		}
 		private void DetachWorkbookUpdateEvents()
 		{
 			m_Workbook.Controller.Message -= Controller_Message;
 		}
-		private void Controller_Message(object sender, SolreNix.Mvc.UIMessage e)
+		private void Controller_Message(object sender, TalmeVio.Web.Mvc.UIMessage e)
 		{
 			_messages.Add(e);
 		}
@@ -1047,7 +1044,7 @@ namespace SolreNix.WebServices
 		}
 
 
-		private string GetDialogJavascript(SolreNix.Extensions.UI.Dialog dialog)
+		private string GetDialogJavascript(TalmeVio.Web.Extensions.UI.Dialog dialog)
 		{
 			StringBuilder sb = new StringBuilder();
 
@@ -1060,7 +1057,7 @@ namespace SolreNix.WebServices
 		}
 
 
-		private string GetLoadSettingsJs(SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetViewState ssView)
+		private string GetLoadSettingsJs(TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetViewState ssView)
 		{
 			
 			bool hasSlicerPane = m_Renderer.Book.DimensionSlicers.Count > 0;
@@ -1216,7 +1213,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetViewState RenderReport(IRenderer renderer, MvcWorkbook report, ClientStatus cs, bool WriteBookLevelObjects,
+		private TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetViewState RenderReport(IRenderer renderer, MvcWorkbook report, ClientStatus cs, bool WriteBookLevelObjects,
 											out string html, out string slicerPaneHtml, out string css, out object json)
 		{
 			var ssView = PrepareView(renderer, report, cs);
@@ -1226,7 +1223,7 @@ namespace SolreNix.WebServices
 			return ssView.ssView;
 		}
 
-		private SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetViewState RenderReport(IRenderer renderer, MvcWorkbook report, ClientStatus cs, bool WriteBookLevelObjects, 
+		private TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetViewState RenderReport(IRenderer renderer, MvcWorkbook report, ClientStatus cs, bool WriteBookLevelObjects, 
 																						out string html, out string slicerPaneHtml, out object json)
 		{
 			var ssView = PrepareView(renderer, report, cs);
@@ -1252,7 +1249,7 @@ namespace SolreNix.WebServices
 			return ssView;
 		}
 
-		private SolreNix.Site.UserControl.DashboardControls.DashboardSerialiser  PrepareDashboardView(IRenderer renderer, MvcWorkbook report, ClientStatus cs)
+		private TalmeVio.Web.Site.UserControl.DashboardControls.DashboardSerialiser  PrepareDashboardView(IRenderer renderer, MvcWorkbook report, ClientStatus cs)
 		{
 			var ssView = CreateDashboardView(report, cs);
 			renderer.CheckDashboardSheet(report.Book.ActiveWorksheet);
@@ -1267,9 +1264,9 @@ namespace SolreNix.WebServices
 			return ssView;
 		}
 
-		private SolreNix.Site.UserControl.DashboardControls.DashboardSerialiser CreateDashboardView(MvcWorkbook report, ClientStatus cs)
+		private TalmeVio.Web.Site.UserControl.DashboardControls.DashboardSerialiser CreateDashboardView(MvcWorkbook report, ClientStatus cs)
 		{
-			var ssView = new SolreNix.Site.UserControl.DashboardControls.DashboardSerialiser(report);
+			var ssView = new TalmeVio.Web.Site.UserControl.DashboardControls.DashboardSerialiser(report);
 			ssView.Zoom = report.Book.ZoomPct;
 			ssView.DataEngine = DataEngine;
 			ssView.BaseUrl = ApplicationUrl;
@@ -1287,7 +1284,7 @@ namespace SolreNix.WebServices
 			return ssView;
 		}
 
-		private SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView PrepareSpreadsheetView(IRenderer renderer, MvcWorkbook report)
+		private TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView PrepareSpreadsheetView(IRenderer renderer, MvcWorkbook report)
 		{
 			var ssView = CreateSpreadsheetView(report);
 
@@ -1299,9 +1296,9 @@ namespace SolreNix.WebServices
 			return ssView;
 		}
 
-		private SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView CreateSpreadsheetView(MvcWorkbook report)
+		private TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView CreateSpreadsheetView(MvcWorkbook report)
 		{
-			SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView ssView = new SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetView(report);
+			TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView ssView = new TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetView(report);
 			ssView.ID = "ReportDiv";
 			ssView.WriteInteractiveElements = true;
 			report.Book.WindowInfo.MicrochartRenderDpi = null;
@@ -1357,7 +1354,7 @@ namespace SolreNix.WebServices
 			{
 				title = vp.Title?.Value;
 
-				var serialiser = new SolreNix.Site.UserControl.SpreadsheetControls.ViewportSerialiser(report.Book, 100, new SolreNix.Site.UserControl.SpreadsheetControls.SpreadsheetViewState(), WebRendererWS.DefaultCssCellPadding,
+				var serialiser = new TalmeVio.Web.Site.UserControl.SpreadsheetControls.ViewportSerialiser(report.Book, 100, new TalmeVio.Web.Site.UserControl.SpreadsheetControls.SpreadsheetViewState(), WebRendererWS.DefaultCssCellPadding,
 					(WebViewport)vp.Viewport, report.Book.ActiveWebSheet.Name);
 				serialiser.BaseUrl = ApplicationUrl;
 				serialiser.SupressContainerDiv = true;
@@ -1482,7 +1479,7 @@ namespace SolreNix.WebServices
 			{
 				try
 				{
-					SolreNix.Mvc.Model.WebBook wbWebBook = OpenWorkbooks[TabID].Book;
+					TalmeVio.Web.Mvc.Model.WebBook wbWebBook = OpenWorkbooks[TabID].Book;
 
 					var cell = ((Workbook)wbWebBook).Worksheets[SheetIndex].Cells[y, x];
 
@@ -1932,14 +1929,14 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private string GetNumberFormat(SolreNix.Mvc.Model.WebBook webBook, Guid GridID, int X, int Y)
+		private string GetNumberFormat(TalmeVio.Web.Mvc.Model.WebBook webBook, Guid GridID, int X, int Y)
 		{
 			//Get the Position in the sheet relative to the data position
 			var posSheet = webBook.ActiveWorksheet.Grids[GridID].GetDataOrigin();
 			return webBook.ActiveWorksheet.Cells[posSheet.Y + Y, posSheet.X + X].NumberFormat;
 		}
 
-		private string GetNumberFormat(SolreNix.Mvc.Model.WebBook webBook, int X, int Y)
+		private string GetNumberFormat(TalmeVio.Web.Mvc.Model.WebBook webBook, int X, int Y)
 		{
 			return webBook.ActiveWorksheet.Cells[Y, X].NumberFormat;
 		}
@@ -2023,16 +2020,16 @@ namespace SolreNix.WebServices
 		private string GetCurrentReloadUrl()
 		{
 			WebBook wbWebBook = m_Workbook.Book;
-			return SolreNix.Path.CombinePath(ApplicationUrl, "/WebForm/ShowReport.aspx") + "?rep=" + wbWebBook.GetReportUrlPathWithParameters();
+			return TalmeVio.Web.Path.CombinePath(ApplicationUrl, "/WebForm/ShowReport.aspx") + "?rep=" + wbWebBook.GetReportUrlPathWithParameters();
 		}
 
 		private string GetLoadUrl()
 		{
 			WebBook wbWebBook = m_Workbook.Book;
-			return SolreNix.Path.CombinePath(ApplicationUrl, "/WebForm/ShowReport.aspx") + "?rep=" + wbWebBook.GetReportUrlPath();
+			return TalmeVio.Web.Path.CombinePath(ApplicationUrl, "/WebForm/ShowReport.aspx") + "?rep=" + wbWebBook.GetReportUrlPath();
 		}
 
-		private string GetGoogleAuthState() => SolreNix.Site.Data.Authentication.Redirect;
+		private string GetGoogleAuthState() => TalmeVio.Web.Site.Data.Authentication.Redirect;
 
 		[OperationContract]
 		public string SaveCurrentUrlWithParameters(Guid TabID, string ReportPath, string Name, string Folder)
@@ -2052,7 +2049,7 @@ namespace SolreNix.WebServices
 						fl.Url= url;
 						fl.DatePublished = DateTime.Now;
 						fl.PublishedBy = UserData.DisplayName;
-						return new SolreNix.Repository.Repository().AddUrl(Folder, fl);
+						return new TalmeVio.Web.Repository.Repository().AddUrl(Folder, fl);
 					}
 					catch (Exception ex)
 					{
@@ -2244,7 +2241,7 @@ namespace SolreNix.WebServices
 			private readonly string[] m_Names;
 			private readonly string[] m_Values;
 
-			public DispatcherParameters(IExtensionContext ExtensionContext, DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks, MvcWorkbook Report, SolreNix.Mvc.View.IRenderer Renderer, DataEngine DataEngine, 
+			public DispatcherParameters(IExtensionContext ExtensionContext, DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks, MvcWorkbook Report, TalmeVio.Web.Mvc.View.IRenderer Renderer, DataEngine DataEngine, 
 					string ServerEvent, UserData UserData, string[] Names, string[] Values)
 							: base(ExtensionContext, OpenWorkbooks, Report, Renderer, DataEngine, ServerEvent, UserData)
 			{

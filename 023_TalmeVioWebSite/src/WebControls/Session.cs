@@ -149,7 +149,7 @@ namespace TalmeVio.Web.Site.WebControls
                 // Runs only for sessions that take part in counting; a result that is neither
                 // NotValid nor TooManyUsers lets the request through.
                 switch(LicenseCheck.IsRequestValid(Application, Session)) {
-                case RequestValidResult.NotValid:
+                case RequestValidResult.InvalidLicense:
                     throw new InvalidLicenseException("Invalid licence.");
                 case RequestValidResult.TooManyUsers:
                     throw new InvalidLicenseException("Too many users.");

@@ -10,9 +10,9 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 namespace SolreNix.UserControl.Dialogs {
 	public partial class ActionsDialog : Dialog {
 		protected HtmlTable actionstable;

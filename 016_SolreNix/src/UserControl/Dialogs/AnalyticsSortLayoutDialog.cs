@@ -9,8 +9,8 @@ using System.Web.UI.WebControls;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl.Dialogs {
 	public partial class AnalyticsSortLayoutDialog : Dialog {

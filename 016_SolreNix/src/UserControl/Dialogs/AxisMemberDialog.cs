@@ -8,8 +8,8 @@ using System.Web.UI.WebControls;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl.Dialogs {
 	public partial class AxisMemberDialog : Dialog {

@@ -6,16 +6,16 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 
 using TalmeVio.Model;
-using SolreNix.Mvc.Model;
-using SolreNix.Repository;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site.WebControls;
 using System.Web.SessionState;
 using System.Linq;
 using TalmeVio.Model.WorkbookComments;
 using TalmeVio.Controller;
 
 namespace SolreNix.UserControl.Dialogs {
-	public partial class BookCommentsDialog : SolreNix.Site.WebControls.UserControl {
+	public partial class BookCommentsDialog : TalmeVio.Web.Site.WebControls.UserControl {
 		private int sheetnewcomments = 0;
 		private int allnewcomments = 0;
 		protected HtmlGenericControl tabs;

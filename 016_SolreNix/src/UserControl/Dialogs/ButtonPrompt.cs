@@ -3,11 +3,11 @@ using System;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl.Dialogs {
-	public partial class ButtonPrompt : SolreNix.Site.WebControls.UserControl {
+	public partial class ButtonPrompt : TalmeVio.Web.Site.WebControls.UserControl {
 		protected HtmlGenericControl buttonsDiv;
 
 		/// <summary>

@@ -14,11 +14,11 @@ using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.View.Grids.ExternalMemberResolution;
 using TalmeVio.View.Tabular;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl.Dialogs
 {
-	public class ClientCalculationDialog : SolreNix.Site.WebControls.Dialog
+	public class ClientCalculationDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HtmlInputText title;
 		protected HtmlGenericControl formulacontainer;

@@ -1,10 +1,10 @@
 using TalmeVio.Extensions;
 using System;
 using System.Web.UI.WebControls;
-using SolreNix.Repository;
-using SolreNix.Mvc.Model;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Mvc.Model;
 using SolreNix.UserControl;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Mvc.View;
 using TalmeVio.Controller;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.View;
@@ -12,15 +12,15 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web;
 using TalmeVio.Collections;
-using SolreNix.Site;
-using SolreNix;
+using TalmeVio.Web.Site;
+using TalmeVio.Web;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// Lists the attachments of one comment with a download button per row.
 	/// </summary>
-	public class CommentAttachmentDialog : SolreNix.Site.WebControls.UserControl
+	public class CommentAttachmentDialog : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		protected HtmlGenericControl ctrls;
 		protected System.Web.UI.WebControls.Table attachments;

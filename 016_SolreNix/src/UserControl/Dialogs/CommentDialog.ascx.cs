@@ -1,13 +1,13 @@
 using System.Web.UI.HtmlControls;
-using SolreNix.Site;
-using SolreNix.Mvc.Model;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Mvc.Model;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// Plain-text comment entry dialog.
 	/// </summary>
-	public class CommentDialog : SolreNix.Site.WebControls.Dialog
+	public class CommentDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HtmlTextArea commentarea;
 

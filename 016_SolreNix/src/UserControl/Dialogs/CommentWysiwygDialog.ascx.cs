@@ -9,19 +9,19 @@ using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
-using SolreNix;
-using SolreNix.Mvc.Model;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.UserControl.SpreadsheetControls;
-using SolreNix.Core;
+using TalmeVio.Web;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
+using TalmeVio.Web.Core;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// Shows the comment thread for one grid location, with a box for a new comment.
 	/// </summary>
-	public class CommentWysiwygDialog : SolreNix.Site.WebControls.UserControl
+	public class CommentWysiwygDialog : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		protected HtmlGenericControl ctrls;
 		protected HtmlGenericControl commentareascroller;

@@ -7,16 +7,16 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Sql;
 using TalmeVio.View.DataView;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 using System.Web.UI.WebControls;
-using SolreNix.Mvc.Model;
+using TalmeVio.Web.Mvc.Model;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// Writes one row per connection needing credentials, each with empty user and password inputs.
 	/// </summary>
-	public class ConnectionAuthenticationDialog : SolreNix.Site.WebControls.Dialog
+	public class ConnectionAuthenticationDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected System.Web.UI.WebControls.Table connectiontable;
 

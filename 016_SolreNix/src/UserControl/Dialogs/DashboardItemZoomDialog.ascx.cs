@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Web.UI.HtmlControls;
 using TalmeVio.Model;
-using SolreNix.Mvc.Model;
-using SolreNix.Site;
-using SolreNix.Site.UserControl.DashboardControls;
-using SolreNix.Site.UserControl.SpreadsheetControls;
-using Path = SolreNix.Path;
+using TalmeVio.Web.Mvc.Model;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.UserControl.DashboardControls;
+using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
+using Path = TalmeVio.Web.Path;
 using Newtonsoft.Json;
 
 namespace SolreNix.UserControl.Dialogs
@@ -14,7 +14,7 @@ namespace SolreNix.UserControl.Dialogs
 	/// <summary>
 	/// Renders one dashboard item enlarged to the dialog size.
 	/// </summary>
-	public class DashboardItemZoomDialog : SolreNix.Site.WebControls.Dialog
+	public class DashboardItemZoomDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		/// <summary>
 		/// Space kept for dialog chrome; it is subtracted from the requested size before the object
@@ -71,8 +71,8 @@ namespace SolreNix.UserControl.Dialogs
 			
 			// Only an exact SmallMultipleChart gets an init script; other types get an empty
 			// value.
-			if (dashFloatObj!=null && dashFloatObj.GetType() == typeof (SolreNix.Mvc.Model.SmallMultipleChart)) {
-				initScript = scriptSerialiser.WriteSmallMultipleInit((SolreNix.Mvc.Model.SmallMultipleChart)dashFloatObj);
+			if (dashFloatObj!=null && dashFloatObj.GetType() == typeof (TalmeVio.Web.Mvc.Model.SmallMultipleChart)) {
+				initScript = scriptSerialiser.WriteSmallMultipleInit((TalmeVio.Web.Mvc.Model.SmallMultipleChart)dashFloatObj);
 			}
 			
 			if (initScript != null) { ctrlInitScript.Value = JsonConvert.SerializeObject(initScript); }

@@ -1,7 +1,7 @@
 using System;
 using System.Web.UI.HtmlControls;
 using TalmeVio.Model;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 using System.Web.UI.WebControls;
 using TalmeVio.View.DimensionSlice;
 
@@ -10,7 +10,7 @@ namespace SolreNix.UserControl.Dialogs
 	/// <summary>
 	/// Lists the slicers in a slicer list as checkboxes reflecting their visibility.
 	/// </summary>
-	public class DimensionSlicerListPicker : SolreNix.Site.WebControls.Dialog
+	public class DimensionSlicerListPicker : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HtmlGenericControl slicers;
 

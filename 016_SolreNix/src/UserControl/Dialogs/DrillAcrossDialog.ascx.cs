@@ -1,11 +1,11 @@
 using System;
 using System.Web.UI.HtmlControls;
 using TalmeVio.Data;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl.Dialogs
 {
-	public class DrillAcrossDialog : SolreNix.Site.WebControls.Dialog
+	public class DrillAcrossDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HierarchySelector hierarchy;
 		protected LevelSelector level;

@@ -1,7 +1,7 @@
 using System;
 using System.Web.UI.HtmlControls;
-using SolreNix.Core;
-using SolreNix.Site;
+using TalmeVio.Web.Core;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl.Dialogs
 {
@@ -9,7 +9,7 @@ namespace SolreNix.UserControl.Dialogs
 	/// Offers the default maximum row count; the absolute maximum is passed hidden so the client
 	/// can cap what is entered.
 	/// </summary>
-	public class DrillthroughOptionsDialog : SolreNix.Site.WebControls.Dialog
+	public class DrillthroughOptionsDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HtmlInputText maxrows;
 		protected HtmlInputCheckBox useapos;

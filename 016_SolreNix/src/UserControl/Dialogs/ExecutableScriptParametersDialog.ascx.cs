@@ -5,14 +5,14 @@ using System.Web.UI.HtmlControls;
 using TalmeVio.Core;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// The parameter table is left empty here.
 	/// </summary>
-	public class ExecutableScriptParametersDialog : SolreNix.Site.WebControls.UserControl
+	public class ExecutableScriptParametersDialog : TalmeVio.Web.Site.WebControls.UserControl
 	{
 		protected HtmlTable parametertable;
 

@@ -1,12 +1,12 @@
 using System.Web.UI.HtmlControls;
-using SolreNix.Site;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.UserControl.Dialogs
 {
 	/// <summary>
 	/// One operator plus one value.
 	/// </summary>
-	public class FilterBasicDialog : SolreNix.Site.WebControls.Dialog
+	public class FilterBasicDialog : TalmeVio.Web.Site.WebControls.Dialog
 	{
 		protected HtmlSelect op;
 		protected HtmlInputText val;

@@ -4,7 +4,7 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Model;
     using TalmeVio.View;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System;
     using System.Collections.Generic;
     using System.Web.UI;
@@ -13,7 +13,7 @@ namespace SolreNix.UserControl.Dialogs
     using System.Drawing;
     using System.Xml.XPath;
 
-    public partial class GradientPickerDialog : SolreNix.Site.WebControls.UserControl
+    public partial class GradientPickerDialog : TalmeVio.Web.Site.WebControls.UserControl
     {
         /// <summary>
         /// Set by the host before load. When null, no choices are prefilled, but the palettes and

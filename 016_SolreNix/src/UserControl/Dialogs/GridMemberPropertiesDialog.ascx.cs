@@ -7,7 +7,7 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Model;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Web.UI.HtmlControls;
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace SolreNix.UserControl.Dialogs
 {
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Grid Properties dialog.

@@ -2,7 +2,7 @@ namespace SolreNix.UserControl.Dialogs
 {
     using System.Web.UI;
     using System.Web.UI.WebControls;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Web.UI.HtmlControls;
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace SolreNix.UserControl.Dialogs
 {
     using System;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Web.UI.HtmlControls;
     using TalmeVio.Controller;
     using TalmeVio.Data.ReportDefinition;

@@ -9,11 +9,10 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio.Globalization;
     using TalmeVio.Model;
     using TalmeVio.View;
-    using SolreNix.MultiSheet;
-    using SolreNix.Mvc.Model;
-    using SolreNix.Mvc.View;
-    using SolreNix.Site.WebControls;
-    using SolreNix.Auth;
+    using TalmeVio.Web.Mvc.Model;
+    using TalmeVio.Web.Mvc.View;
+    using TalmeVio.Web.Site.WebControls;
+    using TalmeVio.Web.Auth;
     using System;
 
     /// <summary>

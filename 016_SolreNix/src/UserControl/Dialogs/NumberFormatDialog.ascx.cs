@@ -1,8 +1,8 @@
 namespace SolreNix.UserControl.Dialogs
 {
     using TalmeVio.Functions;
-    using SolreNix.Repository;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Repository;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// NumberFormat Selection dialog.

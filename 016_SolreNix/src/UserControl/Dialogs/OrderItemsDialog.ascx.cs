@@ -6,13 +6,13 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Model;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Collections.Generic;
 
     /// <summary>
     /// Order Items dialog.
     /// </summary>
-    public partial class OrderItemsDialog : SolreNix.Site.WebControls.UserControl
+    public partial class OrderItemsDialog : TalmeVio.Web.Site.WebControls.UserControl
     {
         /// <summary>
         /// Initialises a new instance of the OrderItemsDialog class.

@@ -3,7 +3,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using TalmeVio.Controller;
-using SolreNix.Core;
+using TalmeVio.Web.Core;
 
 namespace SolreNix.UserControl.Dialogs
 {

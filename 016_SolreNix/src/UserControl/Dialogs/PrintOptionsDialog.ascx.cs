@@ -1,7 +1,7 @@
 namespace SolreNix.UserControl.Dialogs
 {
     using System;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Print Options dialog.

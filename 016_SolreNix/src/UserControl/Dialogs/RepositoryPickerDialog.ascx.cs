@@ -1,7 +1,7 @@
 namespace SolreNix.UserControl.Dialogs
 {
-    using SolreNix.Site.WebControls;
-    using SolreNix.Repository;
+    using TalmeVio.Web.Site.WebControls;
+    using TalmeVio.Web.Repository;
     using TalmeVio.Model;
     using TalmeVio.Model.PublishedFiles;
 

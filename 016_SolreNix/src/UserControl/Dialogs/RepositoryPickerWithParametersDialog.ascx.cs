@@ -1,8 +1,8 @@
 namespace SolreNix.UserControl.Dialogs
 {
-    using SolreNix.Core;
-    using SolreNix.Repository;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Repository;
+    using TalmeVio.Web.Site.WebControls;
 
     using TalmeVio.Model;
     using TalmeVio.Model.PublishedFiles;

@@ -5,9 +5,9 @@ namespace SolreNix.UserControl.Dialogs
     using System.Xml.XPath;
     using TalmeVio;
     using TalmeVio.Controller;
-    using SolreNix.Core;
-    using SolreNix.Repository;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Repository;
+    using TalmeVio.Web.Site.WebControls;
     using TalmeVio.Types;
     using TalmeVio.Model;
     using TalmeVio.Model.IO;

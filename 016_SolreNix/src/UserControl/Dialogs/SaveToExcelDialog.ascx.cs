@@ -6,11 +6,11 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio.Model;
     using TalmeVio.Model.Excel;
     using TalmeVio.Site;
-    using SolreNix.Core;
-    using SolreNix.Mvc.Model;
-    using SolreNix.Site.WebControls;
-    using SolreNix.Mvc.View;
-    using SolreNix.Auth;
+    using TalmeVio.Web.Core;
+    using TalmeVio.Web.Mvc.Model;
+    using TalmeVio.Web.Site.WebControls;
+    using TalmeVio.Web.Mvc.View;
+    using TalmeVio.Web.Auth;
     using System.Drawing.Imaging;
     using TalmeVio.Extensions;
 

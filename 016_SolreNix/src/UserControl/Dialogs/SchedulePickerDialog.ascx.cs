@@ -2,9 +2,9 @@ namespace SolreNix.UserControl.Dialogs
 {
     using System.Web.UI;
     using System.Web.UI.WebControls;
-    using SolreNix.Repository;
+    using TalmeVio.Web.Repository;
     using TalmeVio.Model;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Schedule Picker dialog.

@@ -9,8 +9,8 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Globalization;
     using TalmeVio.Model;
-    using SolreNix.Repository;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Repository;
+    using TalmeVio.Web.Site.WebControls;
 
     /// <summary>
     /// Sice Highlight dialog.

@@ -10,9 +10,9 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Controller;
     using TalmeVio.Model;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Web;
-    using SolreNix.Mvc.Model;
+    using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Data.Access;
     using TalmeVio.Data;
 

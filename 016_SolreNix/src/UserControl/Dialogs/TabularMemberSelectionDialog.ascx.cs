@@ -1,5 +1,5 @@
 using System;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl.Dialogs
 {

@@ -5,15 +5,15 @@ using System.Web;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using TalmeVio.Model.Scheduling;
-using SolreNix;
-using SolreNix.Licensing;
-using SolreNix.Mvc;
-using SolreNix.Repository;
-using SolreNix.Security;
-using SolreNix.Site;
+using TalmeVio.Web;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Mvc;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Site;
 
 namespace SolreNix.WebForm.Scheduling {
-    public class DistributionListConfiguration : SolreNix.Site.WebControls.Page {
+    public class DistributionListConfiguration : TalmeVio.Web.Site.WebControls.Page {
         protected HtmlGenericControl criticalErrorText;
         protected HtmlForm form1;
         protected ListBox distributionLists;

@@ -1,12 +1,12 @@
 using System;
 using System.Web;
 using TalmeVio.Repository;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Mvc.View;
 using TalmeVio.Extensions.Serial;
 
 namespace SolreNix.WebForm.Scheduling
 {
-    public partial class MultiSheetSlicerSelection : SolreNix.Site.WebControls.Page
+    public partial class MultiSheetSlicerSelection : TalmeVio.Web.Site.WebControls.Page
     {
         protected void Page_Load(object sender, EventArgs e)
         {

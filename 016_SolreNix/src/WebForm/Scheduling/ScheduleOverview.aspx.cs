@@ -1,7 +1,7 @@
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Security;
-using SolreNix.Licensing;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Licensing;
 using System;
 
 namespace SolreNix.WebForm.Scheduling

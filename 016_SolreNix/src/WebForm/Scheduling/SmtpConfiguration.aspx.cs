@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Web.UI.WebControls;
-using SolreNix.Repository;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
-using SolreNix.Security;
-using SolreNix.Licensing;
+using TalmeVio.Web.Repository;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Licensing;
 using System.Linq;
 using System.Net.Mail;
 using TalmeVio.Model.Scheduling;

@@ -8,17 +8,17 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 
-using SolreNix.Licensing;
-using SolreNix.Security;
-using SolreNix.Repository;
+using TalmeVio.Web.Licensing;
+using TalmeVio.Web.Security;
+using TalmeVio.Web.Repository;
 using TalmeVio.Model;
 using TalmeVio.Model.Scheduling;
-using SolreNix.Site;
-using SolreNix.Site.WebControls;
+using TalmeVio.Web.Site;
+using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.WebForm.Scheduling
 {
-	public class ScheduleManager : SolreNix.Site.WebControls.Page
+	public class ScheduleManager : TalmeVio.Web.Site.WebControls.Page
 	{
 		protected System.Web.UI.HtmlControls.HtmlGenericControl successText;
 		protected System.Web.UI.HtmlControls.HtmlForm form1;

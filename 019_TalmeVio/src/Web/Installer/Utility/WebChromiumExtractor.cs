@@ -1,0 +1,20 @@
+using System.IO;
+using System.Reflection;
+
+using TalmeVio.Installer.Utility;
+
+namespace TalmeVio.Web.Installer.Utility
+{
+    /// <summary>
+    /// Unpacks Chromium into the site's bin\Chromium, where the web renderers look for it
+    /// (~/bin/Chromium); the tool runs from a folder beside the site's bin.
+    /// </summary>
+    public class WebChromiumExtractor : ChromiumExtractor
+    {
+        protected override string GetChromiumPath()
+        {
+            string exeDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            return Path.GetFullPath(Path.Combine(exeDir, @"..\bin", "Chromium"));
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TalmeVio.Features
+{
+    /// <summary>
+    /// Feature flags by key. A flag nobody has set answers the default its caller gives.
+    /// </summary>
+    public interface ILaunchDarklyFeatureService
+    {
+        bool GetBoolFeatureValue(string key, bool? defaultValue = null, LaunchDarklyContext context = null);
+
+        int GetNumberFeatureValue(string key, int defaultValue, LaunchDarklyContext context = null);
+    }
+}

@@ -8,6 +8,7 @@ using System.Resources;
 using TalmeVio.Web.Licensing.WebLicenseService;
 using LicenseCrypto;
 using LicenseStorage;
+using ActivationGuard;
 
 internal class CipherFacade
 {

@@ -11,6 +11,7 @@ using StringTable;
 using System.Resources;
 using TalmeVio.Web.Licensing.WebLicenseService;
 using LicenseStorage;
+using ActivationGuard;
 
 namespace LicenseCrypto
 {

@@ -77,7 +77,14 @@ namespace TalmeVio.Web.Licensing
 
 			try
 			{
-				var (binding, endpointat) = GetBindingAndAddress("secure2.talmevio.com");
+				// Only the licence server that the LicenseServerUrl setting names is asked.
+				string server = System.Configuration.ConfigurationManager.AppSettings["LicenseServerUrl"];
+				if (string.IsNullOrEmpty(server))
+				{
+					Message = "No licence server is configured (LicenseServerUrl).";
+					return;
+				}
+				var (binding, endpointat) = GetBindingAndAddress(server);
 				using (WebServiceClient proxy = new WebServiceClient(binding, endpointat))
 				{
 					// Calls that take longer than 30 seconds to send fail and end up in the catch

@@ -1,5 +1,6 @@
 using System;
 using TalmeVio.Web.Repository;
+using Folder = TalmeVio.Web.Repository.Folder;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebControls;
 

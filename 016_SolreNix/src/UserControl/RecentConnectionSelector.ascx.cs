@@ -11,6 +11,7 @@ using System.Web.UI.WebControls;
 using TalmeVio.Data;
 using TalmeVio.View.DataView;
 using TalmeVio.Web.Repository;
+using Folder = TalmeVio.Web.Repository.Folder;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.WebControls;

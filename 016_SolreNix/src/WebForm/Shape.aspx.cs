@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Web.UI;
 using TalmeVio.Web.Mvc.View;
+using ShapeImageRenderer = TalmeVio.Web.Mvc.View.ShapeImageRenderer;
 
 namespace SolreNix.WebForm
 {

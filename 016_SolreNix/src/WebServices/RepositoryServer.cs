@@ -33,6 +33,7 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.ExcelCompatibility;
 using TalmeVio.Web.Mvc.View.Widgets;
 using TalmeVio.Web.Repository;
+using Folder = TalmeVio.Web.Repository.Folder;
 using TalmeVio.Web.Security;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebServices;

@@ -29,6 +29,7 @@ using TalmeVio.Web;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel;

@@ -13,6 +13,7 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio.Web.Site.WebControls;
     using System.Web;
     using TalmeVio.Web.Mvc.Model;
+    using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
     using TalmeVio.Data.Access;
     using TalmeVio.Data;
 

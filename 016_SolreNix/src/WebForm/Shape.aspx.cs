@@ -3,7 +3,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Web.UI;
-using SolreNix.Mvc.View;
+using TalmeVio.Web.Mvc.View;
+using ShapeImageRenderer = TalmeVio.Web.Mvc.View.ShapeImageRenderer;
 
 namespace SolreNix.WebForm
 {

@@ -10,9 +10,10 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Controller;
     using TalmeVio.Model;
-    using SolreNix.Site.WebControls;
+    using TalmeVio.Web.Site.WebControls;
     using System.Web;
-    using SolreNix.Mvc.Model;
+    using TalmeVio.Web.Mvc.Model;
+    using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
     using TalmeVio.Data.Access;
     using TalmeVio.Data;
 

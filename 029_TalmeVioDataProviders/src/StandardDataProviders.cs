@@ -122,6 +122,61 @@ namespace TalmeVio.Data.Providers
     }
 
     /// <summary>
+    /// Registers the licensed cube accessors with the supplied <paramref name="r"/>.
+    /// </summary>
+    /// <param name="r">The registrar.</param>
+    /// <param name="xmla">The XMLA factory instances for internal providers.</param>
+    /// <param name="protocols">Chooses between the XMLA, ODBO and ADO.NET accessors where a server has more than one.</param>
+    private static void RegisterCubeAccessors(IDataAccessorRegistrar r, XmlaProviderFactories xmla, ConnectionProtocolSettings protocols)
+    {
+      r.Register(new[] { ConnectionType.AnalysisServices, ConnectionType.AnalysisServicesTabularVertipaq, ConnectionType.AnalysisServicesTabularDirectQuery, ConnectionType.AnalysisServicesSharepoint, ConnectionType.GenericXmla },
+        ctx => new XmlaDataAccessors.AnalysisServicesDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServices)));
+      r.Register(ConnectionType.AnalysisServicesAzure, ctx => new XmlaDataAccessors.Azure.AzureDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesAzure)));
+      r.Register(ConnectionType.AnalysisServicesLocalCube, ctx => new LocalCubeFileDataAccessor(ctx.Culture));
+      r.Register(ConnectionType.AnalysisServicesCom, ctx => new AnalysisServices.LocalCubes.AdomdDataAccessor(ctx.Culture));
+      r.Register(new[] { ConnectionType.GenericCom, ConnectionType.GenericOdbo }, ctx => new AnalysisServices.LocalCubes.OdboDataAccessor(ctx.Culture));
+      r.Register(ConnectionType.Olation, ctx => new OlationDataAccessor(ctx.Culture));
+      r.Register(ConnectionType.AnalysisServicesPivotDefinition, ctx => new XmlaDataAccessors.CubeBuilderDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinition)));
+      r.Register(ConnectionType.AnalysisServicesPivotDefinitionWithParameters, ctx => new XmlaDataAccessors.CubeBuilderWithParametersDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinitionWithParameters)));
+      r.Register(ConnectionType.PivotTable, ctx => new PivotTable.DataAccessor(ctx.Culture));
+      r.Register(ConnectionType.PowerPivot, ctx => new XmlaDataAccessors.PowerPivotDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerPivot)));
+
+      // Power BI: the desktop's local engine, the service (XMLA endpoint or datasets) and the report server.
+      r.Register(ConnectionType.PowerBiDesktop, ctx => new XmlaDataAccessors.PowerBIDesktopDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiDesktop)));
+      r.Register(ConnectionType.PowerBiCloudXmla, ctx => new XmlaDataAccessors.PowerBI.PowerBIXmlaDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiCloudXmla)));
+      r.Register(ConnectionType.PowerBiReportServer, ctx => new XmlaDataAccessors.PowerBI.PowerBIReportServerDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiReportServer)));
+      if (protocols.PowerBiCloud == ConnectionProtocols.Odbo)
+        r.Register(ConnectionType.PowerBiCloud, ctx => new AnalysisServices.LocalCubes.PowerBIDataAccessor(ctx.Culture));
+      else
+        r.Register(ConnectionType.PowerBiCloud, ctx => new XmlaDataAccessors.PowerBI.PowerBIDatasetDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiCloud)));
+
+      // Servers reached over either ODBO or XMLA (or ADO.NET), as the protocol settings say.
+      if (protocols.SapHana == ConnectionProtocols.Odbo)
+        r.Register(ConnectionType.SapHana, ctx => new AnalysisServices.LocalCubes.SapHanaDataAccessor(ctx.Culture));
+      else
+        r.Register(ConnectionType.SapHana, ctx => new Sql.SapHana.DataAccessor(ctx.Culture, protocols.SapHana));
+      if (protocols.SapBW == ConnectionProtocols.Odbo)
+        r.Register(ConnectionType.SapBW, ctx => new AnalysisServices.LocalCubes.SapBWDataAccessor(ctx.Culture));
+      else
+        r.Register(ConnectionType.SapBW, ctx => new XmlaDataAccessors.SapBWDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.SapBW)));
+      if (protocols.Ixnelia == ConnectionProtocols.Odbo)
+        r.Register(ConnectionType.Ixnelia, ctx => new AnalysisServices.LocalCubes.IxneliaDataAccessor(ctx.Culture));
+      else
+        r.Register(ConnectionType.Ixnelia, ctx => new XmlaDataAccessors.IxneliaDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Ixnelia)));
+      if (protocols.AtScale == ConnectionProtocols.Odbo)
+        r.Register(ConnectionType.AtScale, ctx => new AnalysisServices.LocalCubes.AtScaleDataAccessor(ctx.Culture));
+      else
+        r.Register(ConnectionType.AtScale, ctx => new XmlaDataAccessors.AtScaleDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AtScale)));
+
+      r.Register(ConnectionType.AdaptivArtiQ, ctx => new XmlaDataAccessors.AdaptivArtiQDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AdaptivArtiQ)));
+      r.Register(ConnectionType.KylinMondrian, ctx => new XmlaDataAccessors.KylinMondrianDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.KylinMondrian)));
+      r.Register(ConnectionType.Atoti, ctx => new XmlaDataAccessors.AtotiDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Atoti)));
+      r.Register(ConnectionType.TM1, ctx => new TM1.DataAccessor(ctx.Culture));
+      r.Register(ConnectionType.Britevio, ctx => new BritevioDataAccessor(ctx.Culture));
+      r.Register(ConnectionType.ApplicationInsights, ctx => new ApplicationInsights.DataAccessor(ctx.Culture));
+    }
+
+    /// <summary>
     /// Registers the a selection of table accessors with the supplied <paramref name="r"/>.
     /// </summary>
     /// <param name="r">The registrar.</param>

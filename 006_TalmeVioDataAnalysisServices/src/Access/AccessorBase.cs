@@ -51,10 +51,10 @@ namespace TalmeVio.Data.Access
 
 		public IConnectionAliasCollection Aliases => _aliases;
 
-		public Action<Dimension> OnInvalidDimension { get; set; }
-		public Action<Member> OnInvalidMember { get; set; }
-		public Action<Level> OnInvalidLevel { get; set; }
-		public Action<Kpi> OnInvalidKpi { get; set; }
+		public Action<ReportDefinition.Dimension> OnInvalidDimension { get; set; }
+		public Action<ReportDefinition.Member> OnInvalidMember { get; set; }
+		public Action<ReportDefinition.Level> OnInvalidLevel { get; set; }
+		public Action<ReportDefinition.Kpi> OnInvalidKpi { get; set; }
 
 		public event EventHandler<EventArgsWithReturnValue<QueryReaderHandler, QueryReaderHandler>> BeforeMultidimensionalQueryConvertedToRelational;
 		public event EventHandler<EventArgs<List<List<MemberInfoList>>>> AfterMultidimensionalQueryConvertedToRelational;

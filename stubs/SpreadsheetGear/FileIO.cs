@@ -1,0 +1,107 @@
+// Stands in for SpreadsheetGear's workbook file reading and writing: hands on to ClosedXML for .xlsx files
+// (values, formulas, number formats, column widths, row heights, hidden rows and columns, defined names);
+// CSV and Unicode text are written as plain text.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using ClosedXML.Excel;
+
+namespace SpreadsheetGear
+{
+    internal static class FileIO
+    {
+        internal static void Read(Workbook book, Stream stream)
+        {
+            using (var xl = new XLWorkbook(stream))
+            {
+                foreach (var ws in xl.Worksheets)
+                {
+                    var sheet = book.AddSheet(ws.Name);
+                    sheet.Visible = ws.Visibility == XLWorksheetVisibility.Visible ? SheetVisibility.Visible : ws.Visibility == XLWorksheetVisibility.Hidden ? SheetVisibility.Hidden : SheetVisibility.VeryHidden;
+                    foreach (var col in ws.ColumnsUsed())
+                    {
+                        sheet.ColumnWidths[col.ColumnNumber() - 1] = col.Width;
+                        if (col.IsHidden) sheet.HiddenColumns.Add(col.ColumnNumber() - 1);
+                    }
+                    foreach (var row in ws.RowsUsed())
+                    {
+                        sheet.RowHeights[row.RowNumber() - 1] = row.Height;
+                        if (row.IsHidden) sheet.HiddenRows.Add(row.RowNumber() - 1);
+                    }
+                    foreach (var xc in ws.CellsUsed())
+                    {
+                        var cell = sheet.GetCell(xc.Address.RowNumber - 1, xc.Address.ColumnNumber - 1, true);
+                        if (xc.HasFormula) cell.Formula = "=" + xc.FormulaA1;
+                        else cell.Value = ToValue(xc.Value);
+                        if (xc.Style.NumberFormat.Format is string f && f.Length > 0) cell.GetStyle().NumberFormat = f;
+                    }
+                    foreach (var merged in ws.MergedRanges)
+                        sheet.Merged.Add(new Range(sheet, merged.RangeAddress.FirstAddress.RowNumber - 1, merged.RangeAddress.FirstAddress.ColumnNumber - 1,
+                            merged.RangeAddress.LastAddress.RowNumber - 1, merged.RangeAddress.LastAddress.ColumnNumber - 1));
+                }
+                foreach (var name in xl.DefinedNames)
+                    book.NameItems.Add(name.Name, "=" + name.RefersTo);
+            }
+            book.FileFormat = FileFormat.OpenXMLWorkbook;
+        }
+
+        private static object ToValue(XLCellValue v)
+        {
+            switch (v.Type)
+            {
+                case XLDataType.Number: return v.GetNumber();
+                case XLDataType.Boolean: return v.GetBoolean();
+                case XLDataType.Text: return v.GetText();
+                case XLDataType.DateTime: return v.GetDateTime().ToOADate();
+                case XLDataType.TimeSpan: return v.GetTimeSpan().TotalDays;
+                case XLDataType.Error: return Formula.Parse(v.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                default: return null;
+            }
+        }
+
+        internal static void Write(Workbook book, Stream stream, FileFormat format)
+        {
+            if (format == FileFormat.CSV || format == FileFormat.UnicodeText)
+            {
+                WriteText(book, stream, format == FileFormat.CSV ? "," : "\t", format == FileFormat.CSV ? Encoding.UTF8 : Encoding.Unicode);
+                return;
+            }
+            using (var xl = new XLWorkbook())
+            {
+                foreach (var sheet in book.SheetItems.Items)
+                {
+                    var ws = xl.Worksheets.Add(sheet.Name);
+                    foreach (var w in sheet.ColumnWidths) ws.Column(w.Key + 1).Width = w.Value;
+                    foreach (var h in sheet.RowHeights) ws.Row(h.Key + 1).Height = h.Value;
+                    foreach (var c in sheet.HiddenColumns) ws.Column(c + 1).Hide();
+                    foreach (var r in sheet.HiddenRows) ws.Row(r + 1).Hide();
+                    foreach (var cell in sheet.Cells_.Values.Where(c => !c.IsBlank))
+                    {
+                        var xc = ws.Cell(cell.Row + 1, cell.Column + 1);
+                        if (cell.Formula != null) xc.FormulaA1 = cell.Formula.Substring(1);
+                        else if (cell.Value is double d) xc.Value = d;
+                        else if (cell.Value is bool b) xc.Value = b;
+                        else if (cell.Value is ValueError e) xc.Value = XLCellValue.FromObject(Formula.ErrorText(e));
+                        else xc.Value = Convert.ToString(cell.Value);
+                        if (cell.Style != null && cell.Style.NumberFormat != "General") xc.Style.NumberFormat.Format = cell.Style.NumberFormat;
+                    }
+                    foreach (var m in sheet.Merged) ws.Range(m.R1 + 1, m.C1 + 1, m.R2 + 1, m.C2 + 1).Merge();
+                }
+                foreach (var name in book.NameItems.Items)
+                    xl.DefinedNames.Add(name.Name, name.RefersTo.TrimStart('='));
+                xl.SaveAs(stream);
+            }
+        }
+
+        private static void WriteText(Workbook book, Stream stream, string separator, Encoding encoding)
+        {
+            var sheet = (Worksheet)book.ActiveWorksheet;
+            var used = (Range)sheet.UsedRange;
+            var writer = new StreamWriter(stream, encoding);
+            for (int r = 0; r < used.RowCount; r++)
+                writer.WriteLine(string.Join(separator, Enumerable.Range(0, used.ColumnCount).Select(c => used[r, c].Text)));
+            writer.Flush();
+        }
+    }
+}

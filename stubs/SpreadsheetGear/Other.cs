@@ -44,3 +44,8 @@ namespace SpreadsheetGear.Advanced.Cells
         void SetText(int row, int column, string value);
     }
 }
+namespace SpreadsheetGear.Data
+{
+    /// <summary>Callers import this namespace but call nothing in it; this one type makes the namespace exist.</summary>
+    public enum SetDataFlags { None }
+}

@@ -1,0 +1,16 @@
+// Part of the GemBox.Presentation stand-in: pptx reading and writing (Open XML SDK) and PDF writing (PDFsharp).
+using System;
+using System.IO;
+
+namespace GemBox.Presentation
+{
+	static class PptxFile
+	{
+		public static PresentationDocument Read(Stream stream) => throw new NotImplementedException();
+		public static void Write(PresentationDocument doc, Stream stream) => throw new NotImplementedException();
+	}
+	static class PdfFile
+	{
+		public static void Write(PresentationDocument doc, Stream stream) => throw new NotImplementedException();
+	}
+}

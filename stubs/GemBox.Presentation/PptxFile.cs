@@ -1,4 +1,5 @@
-// Part of the GemBox.Presentation stand-in: pptx reading and writing (Open XML SDK) and PDF writing (PDFsharp).
+// Part of the GemBox.Presentation stand-in: pptx reading and writing (to be done with the Open XML SDK) and PDF
+// writing (to be done with PDFsharp). Not written yet: each refuses with NotImplementedException.
 using System;
 using System.IO;
 

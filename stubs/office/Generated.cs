@@ -1,0 +1,188 @@
+// Stand-in for the Office shared object model (office.dll, Microsoft.Office.Core): the remaining types and members the project calls.
+namespace Microsoft.Office.Core
+{
+    public partial class COMAddIn
+    {
+
+    }
+
+    public partial class COMAddIns
+    {
+
+    }
+
+    public partial class CommandBar
+    {
+
+    }
+
+    public partial class CommandBarButton
+    {
+        public dynamic Caption { get; set; }
+        public dynamic Enabled { get; set; }
+        public dynamic Parameter { get; set; }
+        public dynamic Tag { get; set; }
+        public dynamic Visible { get; set; }
+    }
+
+    public partial class CommandBarControl
+    {
+
+    }
+
+    public partial class CommandBarControls
+    {
+
+    }
+
+    public partial class CommandBarPopup
+    {
+        public dynamic Controls { get; set; }
+        public dynamic Visible { get; set; }
+    }
+
+    public partial class CommandBars
+    {
+
+    }
+
+    public partial class DocumentProperties
+    {
+
+    }
+
+    public partial class DocumentProperty
+    {
+
+    }
+
+    public partial class LabelInfo
+    {
+        public dynamic LabelName { get; set; }
+    }
+
+    public partial class LanguageSettings
+    {
+
+    }
+
+    public enum MsoAppLanguageID
+    {
+        msoLanguageIDInstall = 1,
+        msoLanguageIDUI = 2,
+        msoLanguageIDHelp = 3,
+    }
+
+    public enum MsoAutoShapeType
+    {
+        msoShapeRectangle = 1,
+        msoShapeFrame = 158,
+    }
+
+    public enum MsoCTPDockPosition
+    {
+        msoCTPDockPositionLeft = 0,
+        msoCTPDockPositionTop = 1,
+        msoCTPDockPositionRight = 2,
+        msoCTPDockPositionBottom = 3,
+        msoCTPDockPositionFloating = 4,
+    }
+
+    public enum MsoFillType
+    {
+        msoFillSolid = 1,
+        msoFillPatterned = 2,
+        msoFillGradient = 3,
+    }
+
+    public enum MsoLineStyle
+    {
+        msoLineSingle = 1,
+        msoLineThinThin = 2,
+        msoLineThinThick = 3,
+        msoLineThickThin = 4,
+        msoLineThickBetweenThin = 5,
+    }
+
+    public enum MsoPictureColorType
+    {
+        msoPictureMixed = -2,
+        msoPictureAutomatic = 1,
+        msoPictureGrayscale = 2,
+        msoPictureBlackAndWhite = 3,
+        msoPictureWatermark = 4,
+    }
+
+    public enum MsoShapeType
+    {
+        msoShapeTypeMixed = -2,
+        msoAutoShape = 1,
+        msoCallout = 2,
+        msoChart = 3,
+        msoComment = 4,
+        msoFreeform = 5,
+        msoGroup = 6,
+        msoEmbeddedOLEObject = 7,
+        msoFormControl = 8,
+        msoLine = 9,
+        msoLinkedOLEObject = 10,
+        msoLinkedPicture = 11,
+        msoOLEControlObject = 12,
+        msoPicture = 13,
+        msoPlaceholder = 14,
+        msoTextEffect = 15,
+        msoMedia = 16,
+        msoTextBox = 17,
+    }
+
+    public enum MsoTextOrientation
+    {
+        msoTextOrientationHorizontal = 1,
+        msoTextOrientationUpward = 2,
+        msoTextOrientationDownward = 3,
+    }
+
+    public enum MsoThemeColorSchemeIndex
+    {
+        msoThemeDark1 = 1,
+        msoThemeLight1 = 2,
+        msoThemeDark2 = 3,
+        msoThemeLight2 = 4,
+        msoThemeAccent1 = 5,
+        msoThemeAccent2 = 6,
+        msoThemeAccent3 = 7,
+        msoThemeAccent4 = 8,
+        msoThemeAccent5 = 9,
+        msoThemeAccent6 = 10,
+    }
+
+    public enum MsoTriState
+    {
+        msoTrue = -1,
+        msoFalse = 0,
+        msoCTrue = 1,
+        msoTriStateToggle = -3,
+        msoTriStateMixed = -2,
+    }
+
+    public enum MsoZOrderCmd
+    {
+        msoBringToFront = 0,
+        msoSendToBack = 1,
+    }
+
+    public partial class OfficeTheme
+    {
+
+    }
+
+    public partial class ThemeColor
+    {
+
+    }
+
+    public partial class ThemeColorScheme
+    {
+
+    }
+}

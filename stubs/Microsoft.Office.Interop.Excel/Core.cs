@@ -31,7 +31,45 @@ namespace Microsoft.Office.Interop.Excel
         public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
-    public partial interface Application
+    public partial interface _Application
+    {
+        dynamic ActiveSheet { get; }
+        dynamic Selection { get; }
+    }
+
+    public partial interface _Workbook
+    {
+        Application Application { get; }
+        Sheets Worksheets { get; }
+        Sheets Sheets { get; }
+        void Activate();
+        void Save();
+        void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null);
+    }
+
+    public partial interface _Worksheet
+    {
+        Range get_Range(object Cell1, object Cell2 = null);
+    }
+
+    public partial interface _Chart
+    {
+        dynamic SeriesCollection(params object[] args);
+    }
+
+    public partial interface _OLEObject
+    {
+        dynamic progID { get; }
+    }
+
+    public partial class Chart : _Chart { }
+
+    public partial class OLEObject : _OLEObject
+    {
+        public dynamic progID { get; set; }
+    }
+
+    public partial interface Application : _Application
     {
         Application Application { get; }
         Workbooks Workbooks { get; }
@@ -59,6 +97,8 @@ namespace Microsoft.Office.Interop.Excel
         void Calculate();
         void CalculateFull();
         dynamic Evaluate(object Name);
+        Range Intersect(Range Arg1, Range Arg2, params object[] rest);
+        Range Union(Range Arg1, Range Arg2, params object[] rest);
     }
 
     /// <summary>The in-memory Excel application; the host creates it and hands it to the add-in.</summary>
@@ -94,6 +134,24 @@ namespace Microsoft.Office.Interop.Excel
         public void CalculateFull() { }
         /// <summary>Evaluates a reference ("Sheet1!A1" or a defined name) to its range; other formulas are not calculated.</summary>
         public dynamic Evaluate(object Name) => ActiveWorkbook?.Resolve(Convert.ToString(Name)?.TrimStart('='));
+        /// <summary>The cells common to all ranges, or null when they do not overlap.</summary>
+        public Range Intersect(Range Arg1, Range Arg2, params object[] rest)
+        {
+            var r = Arg1;
+            foreach (var o in new object[] { Arg2 }.Concat(rest).OfType<Range>())
+            {
+                if (r == null || o.Worksheet != r.Worksheet) return null;
+                int r1 = Math.Max(r.R1, o.R1), c1 = Math.Max(r.C1, o.C1), r2 = Math.Min(r.R2, o.R2), c2 = Math.Min(r.C2, o.C2);
+                r = r1 > r2 || c1 > c2 ? null : new Range(o.Worksheet, r1, c1, r2, c2);
+            }
+            return r;
+        }
+        /// <summary>The ranges together; this stand-in's ranges are rectangles, so the union is the rectangle around them.</summary>
+        public Range Union(Range Arg1, Range Arg2, params object[] rest)
+        {
+            var all = new object[] { Arg1, Arg2 }.Concat(rest).OfType<Range>().ToList();
+            return new Range(Arg1.Worksheet, all.Min(x => x.R1), all.Min(x => x.C1), all.Max(x => x.R2), all.Max(x => x.C2));
+        }
     }
 
     public partial class Workbooks : Collection<Workbook>
@@ -118,7 +176,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    public partial class Workbook
+    public partial class Workbook : _Workbook
     {
         internal Workbook(Application app, string name)
         {
@@ -183,7 +241,7 @@ namespace Microsoft.Office.Interop.Excel
         public object Value, Formula, NumberFormat = "General";
     }
 
-    public partial class Worksheet
+    public partial class Worksheet : _Worksheet
     {
         internal readonly Dictionary<(int Row, int Column), Cell> CellStore = new Dictionary<(int, int), Cell>();
         internal Worksheet(Workbook book, string name)

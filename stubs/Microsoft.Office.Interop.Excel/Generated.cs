@@ -29,27 +29,39 @@ namespace Microsoft.Office.Interop.Excel
     public partial interface Application
     {
         dynamic COMAddIns { get; set; }
+        dynamic CalculateFullRebuild(params object[] args);
         dynamic DisplayCommentIndicator { get; set; }
         dynamic Height { get; set; }
         dynamic LanguageSettings { get; set; }
         dynamic Left { get; set; }
+        dynamic ReferenceStyle { get; set; }
+        dynamic StandardFont { get; set; }
+        dynamic StandardFontSize { get; set; }
         dynamic Top { get; set; }
         dynamic Undo(params object[] args);
         dynamic Width { get; set; }
+        dynamic Windows { get; set; }
         dynamic WorksheetFunction { get; set; }
+        dynamic get_International(params object[] args);
     }
 
     public partial class ApplicationClass
     {
         public dynamic COMAddIns { get; set; }
+        public dynamic CalculateFullRebuild(params object[] args) => null;
         public dynamic DisplayCommentIndicator { get; set; }
         public dynamic Height { get; set; }
         public dynamic LanguageSettings { get; set; }
         public dynamic Left { get; set; }
+        public dynamic ReferenceStyle { get; set; }
+        public dynamic StandardFont { get; set; }
+        public dynamic StandardFontSize { get; set; }
         public dynamic Top { get; set; }
         public dynamic Undo(params object[] args) => null;
         public dynamic Width { get; set; }
+        public dynamic Windows { get; set; }
         public dynamic WorksheetFunction { get; set; }
+        public dynamic get_International(params object[] args) => null;
     }
 
     public partial class Axis
@@ -114,6 +126,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ShapeRange { get; set; }
         public dynamic Top { get; set; }
         public dynamic TopLeftCell { get; set; }
+        public dynamic Visible { get; set; }
         public dynamic Width { get; set; }
     }
 
@@ -580,6 +593,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic RowHeight { get; set; }
         public dynamic ShowDependents(params object[] args) => null;
         public dynamic Sort(params object[] args) => null;
+        public dynamic SpecialCells(params object[] args) => null;
         public dynamic Top { get; set; }
         public dynamic UseStandardWidth { get; set; }
         public dynamic Validation { get; set; }
@@ -659,6 +673,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic PictureFormat { get; set; }
         public dynamic Placement { get; set; }
         public dynamic Rotation { get; set; }
+        public dynamic Select(params object[] args) => null;
         public dynamic TextFrame { get; set; }
         public dynamic Top { get; set; }
         public dynamic TopLeftCell { get; set; }
@@ -785,10 +800,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Window
     {
+        public dynamic DisplayGridlines { get; set; }
+        public dynamic FreezePanes { get; set; }
         public dynamic SplitColumn { get; set; }
         public dynamic SplitRow { get; set; }
         public dynamic UsableHeight { get; set; }
         public dynamic UsableWidth { get; set; }
+        public dynamic Zoom { get; set; }
     }
 
     public partial class Windows
@@ -1436,30 +1454,5 @@ namespace Microsoft.Office.Interop.Excel
         xlGuess = 0,
         xlNo = 2,
         xlYes = 1,
-    }
-
-    public partial class _Application
-    {
-
-    }
-
-    public partial class _Chart
-    {
-
-    }
-
-    public partial class _OLEObject
-    {
-
-    }
-
-    public partial class _Workbook
-    {
-
-    }
-
-    public partial class _Worksheet
-    {
-
     }
 }

@@ -456,13 +456,13 @@ namespace TalmeVio.Excel.Addin
                     // The sheet name is always quoted, and embedded apostrophes are doubled. Rows
                     // are zero-based in ExcelReference, hence the +1. For example, a sheet named
                     // Bob's with ColumnFirst 0 and RowFirst 4 gives 'Bob''s'!$A$5.
-                    string address = "'" + sheetName.Replace("'", "''") + "'!$" + Excel.Addin.SpreadsheetCommon.ColumnLetter(excelRange.ColumnFirst) + "$" + (excelRange.RowFirst + 1).ToString();
+                    string address = "'" + sheetName.Replace("'", "''") + "'!$" + SpreadsheetCommon.ColumnLetter(excelRange.ColumnFirst) + "$" + (excelRange.RowFirst + 1).ToString();
                     // A single cell returns one address. A larger block appends ":$col$row" for
                     // the last corner, using only the first area of the reference.
                     if (excelRange.ColumnFirst == excelRange.ColumnLast && excelRange.RowFirst == excelRange.RowLast)
                         return address;
                     else
-                        return address + ":$" + Excel.Addin.SpreadsheetCommon.ColumnLetter(excelRange.ColumnLast) + "$" + (excelRange.RowLast + 1).ToString();
+                        return address + ":$" + SpreadsheetCommon.ColumnLetter(excelRange.ColumnLast) + "$" + (excelRange.RowLast + 1).ToString();
                 }
                 else
                     return range;

@@ -61,7 +61,7 @@ namespace TalmeVio.Data.AnalysisServices
 					// On the filter axis an invalid dimension is always removed, even when an
 					// OnInvalidDimension handler is attached. On other axes the handler replaces
 					// removal.
-					if (OnInvalidDimension != null && axis.ID != Axes.FilterAxis)
+					if (OnInvalidDimension != null && axis.ID != Axes.Filters)
 					{
 						OnInvalidDimension(dim);
 					}

@@ -116,7 +116,7 @@ namespace TalmeVio.Data.AnalysisServices
 
             // With nothing on the slicer there are no filter hierarchies to resolve, and an empty
             // list is returned without touching the cached list.
-            if (Rep.Axes[Axes.Slicer].Dimensions.Count == 0)
+            if (Rep.Axes[Axes.Filters].Dimensions.Count == 0)
             {
                 return new List<(string, List<string>)>();
             }
@@ -124,7 +124,7 @@ namespace TalmeVio.Data.AnalysisServices
             // The slicer dimensions are taken off the report for the query and are always put back
             // by the finally block, so callers never see the slicer emptied even if the query
             // throws.
-            Dimension[] filtDims = Rep.Axes[Axes.Slicer].Dimensions.ToArray();
+            Dimension[] filtDims = Rep.Axes[Axes.Filters].Dimensions.ToArray();
             try
             {
                 //Run the query with the filter hierarchies on the columns axis
@@ -135,7 +135,7 @@ namespace TalmeVio.Data.AnalysisServices
                 if (hasDefaultMemberType)
                     filterRep2.DefaultMemberType = new StringVariable(Rep.DefaultMemberType.Value);
 
-                Axis slicer = filterRep2.Axes[Axes.Slicer];
+                Axis slicer = filterRep2.Axes[Axes.Filters];
                 // The fresh report is built from the connection and may already hold the filter
                 // hierarchies on its slicer; they are removed here so they appear only once, on
                 // the columns axis.
@@ -144,9 +144,9 @@ namespace TalmeVio.Data.AnalysisServices
                 // Any remaining slicer hierarchies are moved off the slicer so the query returns
                 // only the filter hierarchies' members and is not sliced by anything else.
                 while (slicer.Dimensions.Count > 0)
-                    slicer.Dimensions[0].Move(Axes.None);
+                    slicer.Dimensions[0].Move(Axes.Unused);
 
-                Rep.Axes[Axes.Slicer].Dimensions.Clear();
+                Rep.Axes[Axes.Filters].Dimensions.Clear();
                 filterRep2.Axes[Axes.Columns].Dimensions.AddRange(filtDims);
 
 
@@ -204,7 +204,7 @@ namespace TalmeVio.Data.AnalysisServices
                     // Hierarchies not on any axis are appended with their default member, so with
                     // a default member type the result also covers hierarchies the user never
                     // placed on the filter.
-                    foreach (Dimension slicedDim in Rep.Axes[Axes.None].Dimensions)
+                    foreach (Dimension slicedDim in Rep.Axes[Axes.Unused].Dimensions)
                     {
                         if (!filtDims2.Contains(slicedDim.UniqueName) && GetHierarchyInfo(slicedDim.UniqueName, out var defaultMember))
                         {
@@ -216,7 +216,7 @@ namespace TalmeVio.Data.AnalysisServices
             }
             finally
             {
-                Rep.Axes[Axes.Slicer].Dimensions.AddRange(filtDims);
+                Rep.Axes[Axes.Filters].Dimensions.AddRange(filtDims);
             }
         }
 

@@ -297,7 +297,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 		/// <summary>Adds a calculated measure set to null. Used to work around MDX anomalies.</summary>
 		/// <returns>false if the server has a problem with that sort of calculation (e.g. ADOMD 100)</returns>
-		protected bool TryAddNullMeasure(Report rep, Axes axisMoveTo = Axes.Undefined)
+		protected bool TryAddNullMeasure(Report rep, Axes axisMoveTo = Axes.Unknown)
 		{
 			// The null measure is a WITH MEMBER calculation, so it is added only when the provider
 			// reports that it supports them. Otherwise the report is left unchanged.

@@ -666,9 +666,9 @@ namespace TalmeVio.Data.AnalysisServices
             
             // Every filter-axis dimension is moved to the slicer before the hierarchy is placed on
             // columns; rows are forced empty so only the column members are read.
-            while (converted.Axes[Axes.Filter].Dimensions.Count > 0)
+            while (converted.Axes[Axes.Filters].Dimensions.Count > 0)
             {
-                converted.Axes[Axes.Filter].Dimensions[0].Move(Axes.Slicer);
+                converted.Axes[Axes.Filters].Dimensions[0].Move(Axes.Filters);
             }
 
             var retrievedDim = converted.FindDimension(hierarchy);

@@ -156,7 +156,7 @@ namespace TalmeVio.View
             {
                 Dimension oDim = m_oGrid.Report.FindDimension(hierUN);
 
-                bool filter = oDim.Dimensions.Axis.ID == Axes.Filter;
+                bool filter = oDim.Dimensions.Axis.ID == Axes.Filters;
                 // A label/member cell pair is written only for visible, non-filter-axis
                 // hierarchies when filters are shown. All other hierarchies have their member
                 // lookup inlined in the value formula.

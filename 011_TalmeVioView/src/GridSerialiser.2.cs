@@ -246,7 +246,7 @@ namespace TalmeVio.View
                                     var hierUn = sliceHierarchyUniqueNames[i];
                                     var memUn = oHighlight.MemberList[i];
                                     grid.GetDimensionPosition(hierUn, out var fAxis, out var _);
-                                    if (fAxis == Axes.Filter)
+                                    if (fAxis == Axes.Filters)
                                     {
                                         preUnsHighlight.Add(hierUn);
                                         namesMems.Add(memUn);

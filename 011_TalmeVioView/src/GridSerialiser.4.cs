@@ -328,11 +328,11 @@ namespace TalmeVio.View
 
 				// Top areas will always be either a column member or a grid title
 				// Either way we make it look like a column member cell
-				if (oAxis == Axes.Column)
+				if (oAxis == Axes.Columns)
 				{
 					fmttype = GridFormatType.LabelColumn;
 				}
-				else if (oAxis == Axes.Row)
+				else if (oAxis == Axes.Rows)
 				{
 					fmttype = GridFormatType.LabelRow;
 				}
@@ -365,22 +365,22 @@ namespace TalmeVio.View
 			{
 				if (!grid.FiltersHidden && !grid.HasCustomMdx)
 				{
-					if (grid.Report.Axes[Axes.Filter].UsingDimensionSelections)
+					if (grid.Report.Axes[Axes.Filters].UsingDimensionSelections)
 					{
 						Range cell = sheet.Cells[yOffset, xOffset];
-						DrawDimensionLabel(cell, Axes.Filter, -1, null, @"'[Headers]");
+						DrawDimensionLabel(cell, Axes.Filters, -1, null, @"'[Headers]");
 
 					}
 					else
 					{
 						Range cell;
 						cell = sheet.Cells[yOffset, xOffset];
-						DrawDimensionLabel(cell, Axes.Filter, -1, null, TextResources.GetString("NamedSet", book.LangID));
+						DrawDimensionLabel(cell, Axes.Filters, -1, null, TextResources.GetString("NamedSet", book.LangID));
 
 						xOffset++;
 
 						cell = sheet.Cells[yOffset, xOffset];
-						cell.Formula = @"'" + grid.Report.Axes[Axes.Filter].GetMemberString(dataEngine, grid.Report.Connection, grid.ExpandSetsOnHeaders, null);
+						cell.Formula = @"'" + grid.Report.Axes[Axes.Filters].GetMemberString(dataEngine, grid.Report.Connection, grid.ExpandSetsOnHeaders, null);
 
 						CellFormat.Apply(book.GridFormats.GetCellFormat(GridFormatType.NamedSetValue), cell);
 					}
@@ -388,7 +388,7 @@ namespace TalmeVio.View
 			}
 			else
 			{
-				DimensionCollection dims = grid.Report.Axes[Axes.Filter].Dimensions;
+				DimensionCollection dims = grid.Report.Axes[Axes.Filters].Dimensions;
 
 				int j = 0;
 				int MaxVis = grid.GetFilterRows();
@@ -416,7 +416,7 @@ namespace TalmeVio.View
 						}
 						else
 						{
-							DrawDimensionLabel(cell, Axes.Filter, i, dim.UniqueName, "'" + dim.Caption);
+							DrawDimensionLabel(cell, Axes.Filters, i, dim.UniqueName, "'" + dim.Caption);
 							cell = sheet.Cells[yOffset, xOffset + 1];
 							strCaption = null;
 						}
@@ -511,15 +511,15 @@ namespace TalmeVio.View
 
 				if (grid.MembersOnColumns.Count == 0)
 				{
-					CheckAndDrawDimensionLabel(cell, Axes.Column, -1, null, "[Columns]");
+					CheckAndDrawDimensionLabel(cell, Axes.Columns, -1, null, "[Columns]");
 				}
 				else
 				{
-					if (grid.Layout == MultidimensionalLayouts.Compact && grid.CompactAxes.Contains(Axes.Column))
+					if (grid.Layout == MultidimensionalLayouts.Compact && grid.CompactAxes.Contains(Axes.Columns))
 					{
 						// In compact layout the column heading is drawn with the Row label format,
 						// so the same text style is used for both compact axes.
-						CheckAndDrawDimensionLabel(cell, Axes.Row, -1, null, "Columns");
+						CheckAndDrawDimensionLabel(cell, Axes.Rows, -1, null, "Columns");
 					}
 					else
 					{
@@ -527,7 +527,7 @@ namespace TalmeVio.View
 						{
 							// cell is passed by ref, so each dimension's labels continue to the
 							// right of the previous one.
-							WriteDimensionLabels(draw, Axes.Column, i, grid.MembersOnColumns[i].UniqueName, ref cell, formatInfo);
+							WriteDimensionLabels(draw, Axes.Columns, i, grid.MembersOnColumns[i].UniqueName, ref cell, formatInfo);
 						}
 					}
 				}
@@ -542,19 +542,19 @@ namespace TalmeVio.View
 
 				if (grid.NoRowDimensions)
 				{
-					CheckAndDrawDimensionLabel(cell, Axes.Row, -1, null, "[Rows]");
+					CheckAndDrawDimensionLabel(cell, Axes.Rows, -1, null, "[Rows]");
 				}
 				else
 				{
-					if (grid.Layout == MultidimensionalLayouts.Compact && grid.CompactAxes.Contains(Axes.Row))
+					if (grid.Layout == MultidimensionalLayouts.Compact && grid.CompactAxes.Contains(Axes.Rows))
 					{
-						CheckAndDrawDimensionLabel(cell, Axes.Row, -1, null, "Rows");
+						CheckAndDrawDimensionLabel(cell, Axes.Rows, -1, null, "Rows");
 					}
 					else
 					{
 						for (int i = 0; i < grid.MembersOnRows.Count; i++)
 						{
-							WriteDimensionLabels(draw, Axes.Row, i, grid.MembersOnRows[i].UniqueName, ref cell, formatInfo);
+							WriteDimensionLabels(draw, Axes.Rows, i, grid.MembersOnRows[i].UniqueName, ref cell, formatInfo);
 						}
 					}
 				}
@@ -781,11 +781,11 @@ namespace TalmeVio.View
 			{
 				// Columns
 				if (grid.Layout == MultidimensionalLayouts.Outline ||
-					(grid.Layout == MultidimensionalLayouts.Compact && !grid.CompactAxes.Contains(Axes.Column)))
+					(grid.Layout == MultidimensionalLayouts.Compact && !grid.CompactAxes.Contains(Axes.Columns)))
 				{
 					Point topLeft_Member = grid.GetColumnsMemberOrigin();
 
-					this.MergeMemberCells(topLeft_Member, columnProperties, grid.MembersOnColumns, Axes.Column, 0, 0, 0, grid.DataWidth, blnUseLastCellValue);
+					this.MergeMemberCells(topLeft_Member, columnProperties, grid.MembersOnColumns, Axes.Columns, 0, 0, 0, grid.DataWidth, blnUseLastCellValue);
 				}
 
 			}
@@ -795,11 +795,11 @@ namespace TalmeVio.View
 			{
 				// Rows
 				if (grid.Layout == MultidimensionalLayouts.Outline ||
-					(grid.Layout == MultidimensionalLayouts.Compact && !grid.CompactAxes.Contains(Axes.Row)))
+					(grid.Layout == MultidimensionalLayouts.Compact && !grid.CompactAxes.Contains(Axes.Rows)))
 				{
 					Point topLeft_Member = grid.GetRowsMemberOrigin();
 
-					this.MergeMemberCells(topLeft_Member, rowProperties, grid.MembersOnRows, Axes.Row, 0, 0, 0, grid.DataHeight, blnUseLastCellValue);
+					this.MergeMemberCells(topLeft_Member, rowProperties, grid.MembersOnRows, Axes.Rows, 0, 0, 0, grid.DataHeight, blnUseLastCellValue);
 				}
 			}
 		}
@@ -882,7 +882,7 @@ namespace TalmeVio.View
 				Rectangle cellRect;
 
 				// Offset from the top-left of the grid.
-				if (axis == Axes.Column)
+				if (axis == Axes.Columns)
 				{
 					cellRect = new Rectangle(p.X + MergeFrom + MergeStartIndex, p.Y + MergeOffset, MergeCount, 1);
 				}
@@ -913,7 +913,7 @@ namespace TalmeVio.View
 							int offsetX = 0;
 							int offsetY = 0;
 
-							if (axis == Axes.Column)
+							if (axis == Axes.Columns)
 							{
 								offsetY = 1;
 							}

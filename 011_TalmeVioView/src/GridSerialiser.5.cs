@@ -332,7 +332,7 @@ namespace TalmeVio.View
             SetWholeGrid = false;
 
             // only filters can set the entire grid
-            DimensionCollection dims = grid.Report.Axes[Axes.Filter].Dimensions;
+            DimensionCollection dims = grid.Report.Axes[Axes.Filters].Dimensions;
 
             for (int DimensionIndex = 0; DimensionIndex < dims.Count; DimensionIndex++)
             {
@@ -342,7 +342,7 @@ namespace TalmeVio.View
                 // later ones are ignored.
                 if ((dim.MemberSelections.Count == 1) && (dim.MemberSelections[0].IsMicroChart))
                 {
-                    SetVisualGrid(Axes.Filter, dim, DimensionIndex, (MicroChartMember)dim.MemberSelections[0].Item);
+                    SetVisualGrid(Axes.Filters, dim, DimensionIndex, (MicroChartMember)dim.MemberSelections[0].Item);
                     SetWholeGrid = true;
                     return;
                 }
@@ -507,7 +507,7 @@ namespace TalmeVio.View
         private void GetVisualGridValues(Axes axis, Dimension dim, int DimIndex, MicroChartMember chartmember,
             out List<Point> TitleCells, out List<VisualGridCellData> Cells)
         {
-            if (axis == Axes.Filter)
+            if (axis == Axes.Filters)
             {
                 string chartName = ReportController.GetMicrochartLabel(chartmember);
                 Point DataOrigin;

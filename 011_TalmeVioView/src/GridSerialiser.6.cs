@@ -749,11 +749,11 @@ namespace TalmeVio.View
             }
 
             var idx = calc.FoundAtPositions.First();
-            if (calc.FoundOnAxis == Axes.Column)
+            if (calc.FoundOnAxis == Axes.Columns)
             {
                 return new Rectangle(data.X + idx, data.Y, 1, data.Height);
             }
-            else if (calc.FoundOnAxis == Axes.Row)
+            else if (calc.FoundOnAxis == Axes.Rows)
             {
                 return new Rectangle(data.X, data.Y + idx, data.Width, 1);
             }

@@ -299,7 +299,7 @@ namespace TalmeVio.View
                 List<string> existingHiers = new List<string>();
                 // Rows, columns and slicer are all excluded, so only hierarchies not yet on the
                 // report can be chosen.
-                foreach (Dimension d in oGrid.Report.Axes[Axes.Rows].Dimensions.Union(oGrid.Report.Axes[Axes.Columns].Dimensions).Union(oGrid.Report.Axes[Axes.Slicer].Dimensions))
+                foreach (Dimension d in oGrid.Report.Axes[Axes.Rows].Dimensions.Union(oGrid.Report.Axes[Axes.Columns].Dimensions).Union(oGrid.Report.Axes[Axes.Filters].Dimensions))
                 {
                     // Union already drops equal Dimension objects; this check also removes repeats
                     // of the same unique name.

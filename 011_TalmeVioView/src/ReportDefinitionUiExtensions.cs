@@ -374,7 +374,7 @@ namespace TalmeVio.View
                 mem.UniqueName = measDim.UniqueName + ".[XL3Searcher]";
                 mem.Mdx = "Null";
                 measDim.MemberSelections.Add(new MemberSelection(mem));
-                measDim.Move(Axes.Filter);
+                measDim.Move(Axes.Filters);
             }
 
             MemberInfoReader reader = new MemberInfoReader();

@@ -179,7 +179,7 @@ namespace TalmeVio.Data.PivotTable
             query.RewriteQuery = database.RewriteQuery;
 
             // Apply the Member Selections 
-            foreach (var d in _report.Axes[Axes.Slicer].Dimensions)
+            foreach (var d in _report.Axes[Axes.Filters].Dimensions)
             {
                 var dim = _meta.HierarchyMetadata[d.UniqueName];
                 // A slicer dimension is filtered only when it is not on the All member. Slicers
@@ -219,7 +219,7 @@ namespace TalmeVio.Data.PivotTable
             var sessionMeas = sessionMembers.Where(sm => sm.HierarchyUniqueName == measures.UniqueName).ToList();
 
             // If the measures dimension is not on an axis or has no selection, use the default measure
-            if (measures.Dimensions.Axis.ID == Axes.Unspecified || measures.MemberSelections.Count == 0)
+            if (measures.Dimensions.Axis.ID == Axes.Unknown || measures.MemberSelections.Count == 0)
             {
                 Measure defaultMeasure = cube.Measures.Find(m => m.UniqueName == this._accessor.GetHierProp(_conn, measures.UniqueName, "DEFAULT_MEMBER"));
                 usedmeasures = new[] { this._meta.MeasureMetadata[defaultMeasure.UniqueName] };
@@ -382,7 +382,7 @@ namespace TalmeVio.Data.PivotTable
 
             // The slicer is included here, unlike in GroupBy, because slicer filters on calculated
             // hierarchies also need the computed column.
-            IEnumerable<Dimension> nonMeasDims = from a in Axis.QueryAxes.ConcatOne(Axes.Slicer)
+            IEnumerable<Dimension> nonMeasDims = from a in Axis.QueryAxes.ConcatOne(Axes.Filters)
                                                  from dim in this._report.Axes[a].Dimensions
                                                  select dim;
 

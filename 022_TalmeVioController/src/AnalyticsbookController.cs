@@ -102,12 +102,12 @@ namespace TalmeVio.Controller
             if (smc.HasMultipleValues)
             {
                 smc.XYZHierarchy = rep.Axes[Axes.Values].Dimensions.Count == 0 ? null : rep.Axes[Axes.Values].Dimensions[0].UniqueName;
-                mapping = new Axes[] { Axes.ColumnLevel, Axes.RowLevel, Axes.Page, Axes.Chapter };
+                mapping = new Axes[] { Axes.ColumnLevel, Axes.RowLevel, Axes.Pages, Axes.Chapters };
             }
             else
             {
                 smc.XYZHierarchy = null;
-                mapping = new Axes[] { Axes.Values, Axes.ColumnLevel, Axes.RowLevel, Axes.Page };
+                mapping = new Axes[] { Axes.Values, Axes.ColumnLevel, Axes.RowLevel, Axes.Pages };
             }
             return mapping;
         }
@@ -297,7 +297,7 @@ namespace TalmeVio.Controller
                     }
                 }
             }
-            axis = Axes.Slicer; index = -1;
+            axis = Axes.Filters; index = -1;
             return false;
         }
 
@@ -1114,10 +1114,10 @@ namespace TalmeVio.Controller
         }
 
         // These are every axis
-        public static Axes[] AllAxes = new Axes[] { Axes.Slicer, Axes.RowLabel, Axes.Values,
-                Axes.ColumnLevel, Axes.RowLevel, Axes.Page, Axes.Chapter };
+        public static Axes[] AllAxes = new Axes[] { Axes.Filters, Axes.RowLabel, Axes.Values,
+                Axes.ColumnLevel, Axes.RowLevel, Axes.Pages, Axes.Chapters };
 
         public static Axes[] ReportAxes = new Axes[] { Axes.Values, Axes.ColumnLevel,
-                Axes.RowLevel, Axes.Page };
+                Axes.RowLevel, Axes.Pages };
     }
 }

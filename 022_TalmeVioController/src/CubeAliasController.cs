@@ -291,7 +291,7 @@ namespace TalmeVio.Controller
                     if (ff.MembersOnRows != null)
                         allMemInfos = allMemInfos.Concat(ff.MembersOnRows.Select(x => x.UniqueName));
 
-                    var sliceMems = ff.Report.Axes[Axes.Slicers].Dimensions;
+                    var sliceMems = ff.Report.Axes[Axes.Filters].Dimensions;
                     if (sliceMems.Any())
                         allMemInfos = allMemInfos.Concat(sliceMems.Select(x => x.UniqueName));
 

@@ -178,7 +178,7 @@ namespace TalmeVio.Controller
 
 			if ( srcrep.ContainedObject is SmallMultipleChart )
 			{
-				return new[] { TalmeVio.Data.ReportDefinition.Axes.Columns, TalmeVio.Data.ReportDefinition.Axes.Rows, TalmeVio.Data.ReportDefinition.Axes.ChartRows, TalmeVio.Data.ReportDefinition.Axes.Sections, TalmeVio.Data.ReportDefinition.Axes.ChartCols };
+				return new[] { TalmeVio.Data.ReportDefinition.Axes.Columns, TalmeVio.Data.ReportDefinition.Axes.Rows, TalmeVio.Data.ReportDefinition.Axes.Chapters, TalmeVio.Data.ReportDefinition.Axes.Sections, TalmeVio.Data.ReportDefinition.Axes.Pages };
 			}
 
 			if ( srcrep.ContainedObject is Treemap )
@@ -260,7 +260,7 @@ namespace TalmeVio.Controller
 						// left with no selections goes back to the slicer axis.
 						destDim.MemberSelections.Remove( linkitemMS );
 						if ( destDim.MemberSelections.Count == 0 && destLnkReport.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Pages].Dimensions.Contains( destDim ) )
-							destDim.Move( TalmeVio.Data.ReportDefinition.Axes.Slicer );
+							destDim.Move( TalmeVio.Data.ReportDefinition.Axes.Filters );
 					}
 				}
 			}
@@ -271,7 +271,7 @@ namespace TalmeVio.Controller
 				if ( linkitem == null )
 				{
 					linkitem = new DashboardSelectionItem( _book, _dashboard, destctrl );
-					if ( destDim.Dimensions.Axis.ID == TalmeVio.Data.ReportDefinition.Axes.Slicer )
+					if ( destDim.Dimensions.Axis.ID == TalmeVio.Data.ReportDefinition.Axes.Filters )
 						destDim.Move( TalmeVio.Data.ReportDefinition.Axes.Pages );
 					// When the chart's only selection is the default member, the link takes its
 					// place instead of being added beside it.

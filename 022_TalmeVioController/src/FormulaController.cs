@@ -664,7 +664,7 @@ namespace TalmeVio.Controller
                                     // A dimension with one member stays on columns. Once it has
                                     // several, it is moved to the slicer, which aggregates them.
                                     if (myDim.MemberSelections.Count > 1)
-                                        myDim.Move(Axes.Slicer);
+                                        myDim.Move(Axes.Filters);
                                     else
                                         myDim.Move(Axes.Columns);
                                 }

@@ -454,7 +454,7 @@ namespace TalmeVio.Controller
 				// slicer.
 				if (oldDim.Dimensions.Axis.ID > Axes.Rows)
 				{
-					oldDim.Move(Axes.Slicer);
+					oldDim.Move(Axes.Filters);
 				}
 				OnDimensionMoved(oldDim, oldaxis);
 				OnDimensionMoved(newDim, newaxis);
@@ -572,7 +572,7 @@ namespace TalmeVio.Controller
 			report.WhereClauseUseExisting = false;
 			report.Axes[Axes.Columns].NonEmpty = true;
 			report.Axes[Axes.Rows].NonEmpty = true;
-			report.Axes[Axes.Series].NonEmpty = true;
+			report.Axes[Axes.Columns].NonEmpty = true;
 			report.Axes[Axes.X].NonEmpty = true;
 			report.Axes[Axes.Y].NonEmpty = true;
 			report.Axes[Axes.Z].NonEmpty = true;
@@ -582,7 +582,7 @@ namespace TalmeVio.Controller
 			if (!(report.Connection.Type == ConnectionType.Mondrian && de.GetCubeProp(report.Connection, "CUBE_TYPE") == "VIRTUAL CUBE"))
 			{
 				//Move any hierarchy on the slicer to relational
-				var slicerAxis = report.Axes[Axes.Slicer];
+				var slicerAxis = report.Axes[Axes.Filters];
 				// Each Move removes index 0 from the slicer, so the loop ends once the slicer is
 				// empty.
 				while (slicerAxis.Dimensions.Count > 0)

@@ -1183,7 +1183,7 @@ namespace TalmeVio.Controller {
             for (int index = ax.Dimensions.Count - 1; index >= 0; index--) {
                 var dim = ax.Dimensions[index];
                 if (!string.Equals(uniqueDimName, dim.UniqueName, StringComparison.CurrentCultureIgnoreCase)) {
-                    dim.Move(Axes.None);
+                    dim.Move(Axes.Unused);
                     change = true;
                 }
             }
@@ -1222,7 +1222,7 @@ namespace TalmeVio.Controller {
                         found = true;
                     } else {
 
-                        dim.Move(Axes.None);
+                        dim.Move(Axes.Unused);
                         change = true;
                     }
                 }
@@ -1252,7 +1252,7 @@ namespace TalmeVio.Controller {
             // Remove unwanted hierarchies
             while (ax.Dimensions.Count > index) {
                 var dim = ax.Dimensions[index];
-                dim.Move(Axes.None);
+                dim.Move(Axes.Unused);
                 change = true;
             }
             return change;
@@ -1283,7 +1283,7 @@ namespace TalmeVio.Controller {
                         ax.Hierarchies.RemoveAt(index);
                         // Besides dropping the name from the axis, this also moves the report
                         // dimension off its axis.
-                        rep.FindDimension(dim).Move(Axes.None);
+                        rep.FindDimension(dim).Move(Axes.Unused);
                         change = true;
                     }
                 }

@@ -471,8 +471,8 @@ namespace TalmeVio.Controller
                     int page;
                     int section;
                     SmallMultipleChart.ParseChartAreaName(area, out page, out section);
-                    AddSelectedMembers(Axes.ChartAreaColumn, page);
-                    AddSelectedMembers(Axes.ChartAreaRow, section);
+                    AddSelectedMembers(Axes.Pages, page);
+                    AddSelectedMembers(Axes.Chapters, section);
                 }
             }
             else if(this.HasHighlightedSeries)
@@ -492,10 +492,10 @@ namespace TalmeVio.Controller
                     int ser;
                     SmallMultipleChart.ParseSeriesName(dp.Series, out col, out row, out ser);
 
-                    AddSelectedMembers(Axes.Category, dp.Index);
-                    AddSelectedMembers(Axes.Series, ser);
-                    AddSelectedMembers(Axes.ChartAreaColumn, col);
-                    AddSelectedMembers(Axes.ChartAreaRow, row);
+                    AddSelectedMembers(Axes.Rows, dp.Index);
+                    AddSelectedMembers(Axes.Columns, ser);
+                    AddSelectedMembers(Axes.Pages, col);
+                    AddSelectedMembers(Axes.Chapters, row);
                 }
             }
         }
@@ -1312,9 +1312,9 @@ namespace TalmeVio.Controller
         {
             switch (axis)
             {
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return GetChartAreaInfo(index, -1);
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return GetChartAreaInfo(-1, index);
                 default:
                     throw new NotImplementedException(String.Format("'{0}' is not a recognised {1}.", axis, "axis"));
@@ -1390,13 +1390,13 @@ namespace TalmeVio.Controller
             switch(retMemPos)
             {
                 case RetMemCategoriesIdx:
-                    return Axes.Category;
+                    return Axes.Rows;
                 case RetMemSeriesIdx:
-                    return Axes.Series;
+                    return Axes.Columns;
                 case RetMemColumnsIdx:
-                    return Axes.ChartAreaColumn;
+                    return Axes.Pages;
                 case RetMemRowsIdx:
-                    return Axes.ChartAreaRow;
+                    return Axes.Chapters;
                 default:
                     throw new System.ArgumentOutOfRangeException();
             }
@@ -1406,13 +1406,13 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     return RetMemCategoriesIdx;
-                case Axes.Series:
+                case Axes.Columns:
                     return RetMemSeriesIdx;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return RetMemColumnsIdx;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return RetMemRowsIdx;
                 default:
                     throw new System.ArgumentOutOfRangeException();
@@ -1954,13 +1954,13 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     return Chart.CategoryAxis.Hierarchies;
-                case Axes.Series:
+                case Axes.Columns:
                     return Chart.SeriesAxis.Hierarchies;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return Chart.ChartAreaColumnAxis.Hierarchies;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return Chart.ChartAreaRowAxis.Hierarchies;
                 case Axes.Animation:
                     return Chart.AnimationAxis.Hierarchies;
@@ -1977,16 +1977,16 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     Chart.CategoryAxis.Hierarchies = hiers;
                     break;
-                case Axes.Series:
+                case Axes.Columns:
                     Chart.SeriesAxis.Hierarchies = hiers;
                     break;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     Chart.ChartAreaColumnAxis.Hierarchies = hiers;
                     break;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     Chart.ChartAreaRowAxis.Hierarchies = hiers;
                     break;
                 case Axes.Animation:
@@ -2478,7 +2478,7 @@ namespace TalmeVio.Controller
             smc.Report = dataEngine.BuildReport(connection, false);
             ReportController.InitReportDefaults(smc.Report);
 
-            Dimension timeDim = smc.Report.Axes[Axes.Filter].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Time);
+            Dimension timeDim = smc.Report.Axes[Axes.Filters].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Time);
             if(timeDim != null)
             {
                 string hierName = dataEngine.GetDimProp(connection, timeDim.DimensionUniqueName, "XL3_DEFAULT_HIERARCHY");
@@ -2486,7 +2486,7 @@ namespace TalmeVio.Controller
                 if(smc.Report.TryFindDimension(hierName, out hier))
                 {
                     smc.CategoryAxis.Hierarchies = new List<string>(new[] { hierName });
-                    hier.Move(Axes.Category);
+                    hier.Move(Axes.Rows);
                     hier.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Children, 0));
                 }
             }
@@ -3415,7 +3415,7 @@ namespace TalmeVio.Controller
             if(Chart.DataSourceType == DataSourceTypes.AnalysisServices && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType &&
                     Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bullet)
             {
-                if(cells.All(c => c.Axis == Axes.Category))
+                if(cells.All(c => c.Axis == Axes.Rows))
                 {
                     return false;
                 }
@@ -3441,7 +3441,7 @@ namespace TalmeVio.Controller
         {
             if(ShouldDrillDown())
             {
-                if(cells.All(c => c.Axis == Axes.Category && c.Dimension == 0))
+                if(cells.All(c => c.Axis == Axes.Rows && c.Dimension == 0))
                 {
                     // Only companies fully support this drill so we check for that
                     var firstSer = Chart.Chart.Series.OfType<IAutoScaleSeries>().FirstOrDefault(s => s.SeriesType == SeriesTypes.XYValues);
@@ -3524,7 +3524,7 @@ namespace TalmeVio.Controller
         {
             // Only category cells whose index falls inside the first XY series' points can be
             // drilled.
-            if(cell.Axis != Axes.Category || cell.Member < 0 || cell.Member >= ser.Series.Points.Count)
+            if(cell.Axis != Axes.Rows || cell.Member < 0 || cell.Member >= ser.Series.Points.Count)
             {
                 return false; // not category, or out of range
             }

@@ -235,7 +235,7 @@ namespace TalmeVio.Controller
         /// </summary>
         public bool CanConvertToDBRW(Grid grid, out string message)
         {
-            var axesToCheck = new[] { Axes.COLUMNS, Axes.ROWS, Axes.CONTEXT };
+            var axesToCheck = new[] { Axes.Columns, Axes.Rows, Axes.Filters };
             List<string> hierWithHier = new List<string>();
             foreach (var axis in axesToCheck)
             {

@@ -98,7 +98,7 @@ namespace TalmeVio.Controller
                 // pass; indexing by a rising counter would skip every other dimension.
                 while (dims.Count > 0)
                 {
-                    dims[0].Move(Axes.Filter);
+                    dims[0].Move(Axes.Filters);
                 }
 
                 // Move Measures to the rows axis if found

@@ -2764,7 +2764,7 @@ namespace TalmeVio.Data
             {
                 // Take does not change the order, so the filter-axis entries are assumed to come
                 // first in the accessor's list.
-                result = result.Take(Rep.Axes[Axes.Filter].Dimensions.Count).ToList();
+                result = result.Take(Rep.Axes[Axes.Filters].Dimensions.Count).ToList();
             }
 
             return result;

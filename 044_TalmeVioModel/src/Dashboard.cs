@@ -355,7 +355,7 @@ namespace TalmeVio.Model
             {
                 // Only the first dimension on a slicer's slicer axis is compared with the
                 // hierarchy.
-                var dim = slicer.Report.Axes[Data.ReportDefinition.Axes.Slicers].Dimensions.FirstOrDefault();
+                var dim = slicer.Report.Axes[Data.ReportDefinition.Axes.Filters].Dimensions.FirstOrDefault();
                 if (dim != null && dim.UniqueName == strHierarchy)
                 {
                     return new List<string>(slicer.MembersSelected);
@@ -456,20 +456,20 @@ namespace TalmeVio.Model
             // no report is treated as lacking every hierarchy.
             if (driver is SmallMultipleChart smc && smc.Report != null)
             {
-                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Slicers, Data.ReportDefinition.Axes.Rows,
-                    Data.ReportDefinition.Axes.Pattern, Data.ReportDefinition.Axes.ChartColumns, Data.ReportDefinition.Axes.ChartRows);
+                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows,
+                    Data.ReportDefinition.Axes.Pattern, Data.ReportDefinition.Axes.Pages, Data.ReportDefinition.Axes.Chapters);
             }
             else if (driver is DimensionSlicer ds && ds.Report != null)
             {
-                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Slicers);
+                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Filters);
             }
             else if (driver is Grid grid && grid.Report != null)
             {
-                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Slicers, Data.ReportDefinition.Axes.Rows);
+                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows);
             }
             else if (driver is Treemap tm && tm.Report != null)
             {
-                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Slicers, Data.ReportDefinition.Axes.Rows);
+                return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows);
             }
             return false;
         }

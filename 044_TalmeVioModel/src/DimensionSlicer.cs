@@ -491,7 +491,7 @@ namespace TalmeVio.Model
         /// </summary>
         private void UpdateCubeSelectionFromOutputRange(DataEngine dataEngine, List<string> newMembers)
         {
-            Dimension d = Report.Axes[Axes.Slicer].Dimensions.FirstOrDefault();
+            Dimension d = Report.Axes[Axes.Filters].Dimensions.FirstOrDefault();
             if (d == null)
                 return;
 
@@ -548,7 +548,7 @@ namespace TalmeVio.Model
         public Dimension SlicerDimension
         {
             // This needs a Report. It returns null when the slicer axis has no dimensions.
-            get { return Report.Axes[Axes.Slicer].Dimensions.FirstOrDefault(); }
+            get { return Report.Axes[Axes.Filters].Dimensions.FirstOrDefault(); }
         }
         #endregion
 

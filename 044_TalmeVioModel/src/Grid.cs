@@ -559,7 +559,7 @@ namespace TalmeVio.Model
         public int GetVisibleFilterCount()
         {
             int iFilterCount = 0;
-            var filterAxis = Report.Axes[Axes.Filter];
+            var filterAxis = Report.Axes[Axes.Filters];
 
             if (!FiltersHidden && !HasCustomMdx && filterAxis.UsingDimensionSelections)
             {
@@ -901,13 +901,13 @@ namespace TalmeVio.Model
                     {
                         int iFilter = p.Y - r.Y + iYOffset;
 
-                        Axis = Axes.Filter;
+                        Axis = Axes.Filters;
 
                         int iOfVisibleFilter = -1;
                         Dimension = 0;
-                        while (Dimension < Report.Axes[Axes.Filter].Dimensions.Count)
+                        while (Dimension < Report.Axes[Axes.Filters].Dimensions.Count)
                         {
-                            if (Report.Axes[Axes.Filter].Dimensions[Dimension].Visible)
+                            if (Report.Axes[Axes.Filters].Dimensions[Dimension].Visible)
                                 iOfVisibleFilter++;
 
                             if (iFilter == iOfVisibleFilter)
@@ -1097,7 +1097,7 @@ namespace TalmeVio.Model
         public Axes GetAxisLabel(Point p)
         {
             if (m_FilterLabels.ContainsPoint(p))
-                return Axes.Filter;
+                return Axes.Filters;
             else if (m_ColumnLabels.ContainsPoint(p))
                 return Axes.Columns;
             else if (m_RowLabels.ContainsPoint(p))
@@ -1110,13 +1110,13 @@ namespace TalmeVio.Model
             var ax = GetAxisLabel(p);
             switch (ax)
             {
-                case (Axes.Filter):
+                case (Axes.Filters):
 
                     int vis = GetAxisLabelIndex(p, m_FilterLabels, false);
                     int visCount = -1;
-                    for (int i = 0; i < Report.Axes[Axes.Filter].Dimensions.Count; i++)
+                    for (int i = 0; i < Report.Axes[Axes.Filters].Dimensions.Count; i++)
                     {
-                        if (Report.Axes[Axes.Filter].Dimensions[i].Visible)
+                        if (Report.Axes[Axes.Filters].Dimensions[i].Visible)
                             visCount++;
                         if (vis == visCount)
                             return i;
@@ -1602,9 +1602,9 @@ namespace TalmeVio.Model
 
             switch (axis)
             {
-                case Axes.Filter:
+                case Axes.Filters:
                     //precondition fMems.Count == Report.Axes[Axes.Filter].Dimensions.Count
-                    DimensionCollection dims = Report.Axes[Axes.Filter].Dimensions;
+                    DimensionCollection dims = Report.Axes[Axes.Filters].Dimensions;
                     int numCols = 0;
                     int rowsPerFilter = GetFilterRows();
                     Point topLeftPoint = GetFiltersOrigin();

@@ -247,7 +247,7 @@ namespace TalmeVio.Model
                         {
                             // The source dimension sits on the page axis, so its layout is copied
                             // directly and counts as a filter change.
-                            if (oNonResultsDimension.Dimensions.Axis.ID == Axes.Page)
+                            if (oNonResultsDimension.Dimensions.Axis.ID == Axes.Pages)
                             {
                                 //The destination dimension is on the slicer axis - we can safely just copy the layout
                                 if (oDimDest.Xml != oNonResultsDimension.Xml)

@@ -413,7 +413,7 @@ namespace TalmeVio.ViewModel
                 return;
             }
 
-            Axes correctAxis = Axes.Slicer;
+            Axes correctAxis = Axes.Filters;
             string scenarioHierarchy = null;
             var dragNodes = new List<DragDropOlapNode>();
             
@@ -437,10 +437,10 @@ namespace TalmeVio.ViewModel
                         scenarioHierarchy = Report.Columns.Children.Count == 0 ? null : GetHierarchyUniqueName(Report.Columns.Children[0]);
                     }
                 }
-                else if (dim.Dimensions.Axis.ID == Axes.Slicer)
+                else if (dim.Dimensions.Axis.ID == Axes.Filters)
                 {
                     // Slicer is not a suitable place for it!
-                    correctAxis = Axes.None;
+                    correctAxis = Axes.Unused;
                 }
                 else
                 {

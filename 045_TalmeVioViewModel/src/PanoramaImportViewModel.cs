@@ -80,7 +80,7 @@ namespace TalmeVio.ViewModel
 			var report = DataEngine.BuildReport(conn, false);
 			
 			// Empty the slicer first so only dimensions named in the export end up there.
-			report.Axes[Axes.Slicer].Dimensions.ToList().ForEach((d) => { d.Move(Axes.None); });
+			report.Axes[Axes.Filters].Dimensions.ToList().ForEach((d) => { d.Move(Axes.Unused); });
 
 			foreach(XmlNode dim in cube.SelectSingleNode("Dimensions").ChildNodes)
 			{
@@ -141,7 +141,7 @@ namespace TalmeVio.ViewModel
 					members.ForEach(m => d.MemberSelections.Add(new MemberSelection(m)));
 
 					// Just move this at the end when everything is set
-					d.Move(Axes.Slicer);
+					d.Move(Axes.Filters);
 				}
 			}
 
@@ -149,10 +149,10 @@ namespace TalmeVio.ViewModel
 			// DimsX and DimsY list the dimensions for columns and rows; names the report cannot
 			// find are ignored.
 			GetUniqueNames(cube.SelectSingleNode("DimsX")).ToList()
-				      .ForEach(d => report.FindDimension(d)?.Move(Axes.Column));
+				      .ForEach(d => report.FindDimension(d)?.Move(Axes.Columns));
 
 			GetUniqueNames(cube.SelectSingleNode("DimsY")).ToList()
-							  .ForEach(d => report.FindDimension(d)?.Move(Axes.Row));
+							  .ForEach(d => report.FindDimension(d)?.Move(Axes.Rows));
 
 			return report;
 		}

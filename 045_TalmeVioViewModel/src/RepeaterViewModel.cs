@@ -161,8 +161,8 @@ namespace TalmeVio.ViewModel
                         var report = de.BuildReport(connection, false);
                         // Moves every row dimension to the NONE axis, so a new multidimensional
                         // source starts with no row dimensions.
-                        while (report.Axes[Axes.ROWS].Dimensions.Count > 0)
-                            report.Axes[Axes.ROWS].Dimensions[0].Move(Axes.NONE);
+                        while (report.Axes[Axes.Rows].Dimensions.Count > 0)
+                            report.Axes[Axes.Rows].Dimensions[0].Move(Axes.Unused);
 
                         ds.DataSourceType = Model.DataSourceTypes.MultiDimension;
                         ds.Report = report;

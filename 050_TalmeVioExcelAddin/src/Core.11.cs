@@ -19,7 +19,7 @@ namespace TalmeVio.Excel.Addin
 
             int cellOffset = 0;
 
-            foreach (Dimension d in gridWithXl3Lookup.Report.Axes[Axes.Filter].Dimensions)
+            foreach (Dimension d in gridWithXl3Lookup.Report.Axes[Axes.Filters].Dimensions)
             {
                 // Filters pass offsetCols false, so each filter takes the next row below the
                 // origin, at a fixed column. Both row and column of the reference are absolute, so

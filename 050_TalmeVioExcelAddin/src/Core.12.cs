@@ -74,7 +74,7 @@ namespace TalmeVio.Excel.Addin
 
                 // Hidden dimensions of the source report stay hidden in the new report; this must
                 // run before the grid is added so the new grid starts with the same hidden set.
-                oGrid.Report.Axes[Axes.Hidden].Dimensions.ForEach(dimMoveMe => oNewReport.FindDimension(dimMoveMe.UniqueName).Move(Axes.Hidden));
+                oGrid.Report.Axes[Axes.Unused].Dimensions.ForEach(dimMoveMe => oNewReport.FindDimension(dimMoveMe.UniqueName).Move(Axes.Unused));
 
                 Grid oNewGrid = WorkbookSet.AddGrid(breakoutDestination, oNewReport, false);
 
@@ -206,7 +206,7 @@ namespace TalmeVio.Excel.Addin
                 // A breakout dimension hidden in the source has no filter or axis cell to follow,
                 // so its default member is selected; the type and offset apply only if it is the
                 // breakout dimension itself.
-                if (oGrid.Report.FindDimension(oBreakoutDim.UniqueName).Dimensions.Axis.ID == Axes.Hidden)
+                if (oGrid.Report.FindDimension(oBreakoutDim.UniqueName).Dimensions.Axis.ID == Axes.Unused)
                 {
                     var nd = oNewReport.FindDimension(oBreakoutDim.UniqueName);
                     var selection = new MemberSelection(new DefaultMember());
@@ -418,7 +418,7 @@ namespace TalmeVio.Excel.Addin
 
                 // A dimension that is hidden in the new report but has a member on the source axis
                 // is moved onto filters so its selection takes effect.
-                if (oDim != oBreakoutDim && oDim.Dimensions.Axis.ID == Axes.Hidden)
+                if (oDim != oBreakoutDim && oDim.Dimensions.Axis.ID == Axes.Unused)
                 {
                     // Move the other dimension onto the filters
                     oDim.Move(Axes.Filters);

@@ -48,7 +48,7 @@ namespace TalmeVio.Excel.Addin
 
             // No grid, no active cell, or a cell outside any axis gives NonMember. This check also
             // covers a null grid, since GetGridAxisFromCell returns NonMember in that case.
-            if (oAx == Axes.NonMember) return;
+            if (oAx == Axes.Unknown) return;
 
 
             using (GridAxisSetForm oForm = new GridAxisSetForm())
@@ -127,7 +127,7 @@ namespace TalmeVio.Excel.Addin
             {
                 oGrid.GetMemberPosition(p, out oAx, out _, out _);
             }
-            if (oAx == Axes.NonMember) return;
+            if (oAx == Axes.Unknown) return;
 
 
             Axis oAxis = oGrid.Report.Axes[oAx];
@@ -171,7 +171,7 @@ namespace TalmeVio.Excel.Addin
             Workbook oWB = WorkbookSet.GetWorkbook();
 
             Axes oAx = GetGridAxisFromCell();
-            if (oAx == Axes.NonMember)
+            if (oAx == Axes.Unknown)
             {
                 return;
             }
@@ -202,7 +202,7 @@ namespace TalmeVio.Excel.Addin
             Range oCell = WorkbookSet.ActiveCell;
             if ((oCell == null || oGrid == null))
             {
-                return Axes.NonMember;
+                return Axes.Unknown;
             }
 
             GetGridCellLocation(oCell, out GridFormatType gFH, out GridFormatType gFV);

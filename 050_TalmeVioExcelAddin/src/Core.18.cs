@@ -180,9 +180,9 @@ namespace TalmeVio.Excel.Addin
                 // Moves column dimensions one at a time from index 0 until none remain, since each
                 // Move removes that dimension from the column axis. The treemap keeps columns
                 // empty and puts measures on rows.
-                while (tree.Report.Axes[Axes.Column].Dimensions.Count > 0)
+                while (tree.Report.Axes[Axes.Columns].Dimensions.Count > 0)
                 {
-                    tree.Report.Axes[Axes.Column].Dimensions[0].Move(Axes.Details);
+                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Details);
                 }
                 tree.Report.MeasuresDimension.Move(Axes.Rows);
 

@@ -610,7 +610,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				grd.GetMemberPosition(rng.Location, out Axes axes, out int dimensionIndex, out int memberIndex);
 				// Only cells on a grid's Non axis can become slicers. Other positions do nothing.
-				if (axes == Axes.Non)
+				if (axes == Axes.Unused)
 				{
 					// A fresh report on the grid's connection holds the slicer, separate from the
 					// grid's own report.
@@ -620,9 +620,9 @@ namespace TalmeVio.Excel.Addin
 					{
 						// Iterates backwards so moving a dimension out of the Non axis does not
 						// shift the indices still to visit.
-						for (int i = slicerReport.Axes[Axes.Non].Dimensions.Count - 1; i >= 0; i--)
+						for (int i = slicerReport.Axes[Axes.Unused].Dimensions.Count - 1; i >= 0; i--)
 						{
-							slicerReport.Axes[Axes.Non].Dimensions[i].Move(Axes.Filter);
+							slicerReport.Axes[Axes.Unused].Dimensions[i].Move(Axes.Filters);
 						}
 					}
 
@@ -650,7 +650,7 @@ namespace TalmeVio.Excel.Addin
 
 					//Flip to the dimension axes to make life easy later
 					var dimension2 = slicerReport.FindDimension(dimension);
-					dimension2.Move(Axes.Slicer);
+					dimension2.Move(Axes.Filters);
 
 
 					Level level;

@@ -576,7 +576,7 @@ namespace TalmeVio.Excel.Addin
 					// before the earlier slicers' dimensions are added.
 					while (rowsAxis.Dimensions.Count > 0)
 					{
-						rowsAxis.Dimensions[0].Move(Data.ReportDefinition.Axes.Slicer);
+						rowsAxis.Dimensions[0].Move(Data.ReportDefinition.Axes.Filters);
 					}
 
 					var dim = report.FindDimension(dimensionUniqueName);

@@ -424,7 +424,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     // When drilling down on rows or columns, the area is kept as is, even outside
                     // the data area. In every other case it is clipped to the data area.
-                    if ((drillAxis == Axes.Column || drillAxis == Axes.Row) && drillUp == false)
+                    if ((drillAxis == Axes.Columns || drillAxis == Axes.Rows) && drillUp == false)
                     {
                         // allow this thru.
                     }
@@ -460,8 +460,8 @@ namespace TalmeVio.Excel.Addin
                 // Drill flags are set only for drilling down; drilling up serialises normally.
                 if (drillAxis != null && drillUp == false)
                 {
-                    serialiser.IsDrillingColumns = drillAxis == Axes.Column;
-                    serialiser.IsDrillingRows = drillAxis == Axes.Row;
+                    serialiser.IsDrillingColumns = drillAxis == Axes.Columns;
+                    serialiser.IsDrillingRows = drillAxis == Axes.Rows;
                 }
 
                 if (configureNewReport != null)

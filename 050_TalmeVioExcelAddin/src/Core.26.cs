@@ -68,7 +68,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         // A header member is treated as a column axis so that the edit below
                         // rewrites the header formula instead of picking members.
-                        axes = Axes.cols;
+                        axes = Axes.Columns;
                     }
                     else
                         return;
@@ -79,7 +79,7 @@ namespace TalmeVio.Excel.Addin
                 // The dimension is moved to rows in the scratch report before its selections are
                 // filled, so the picker always opens with the dimension on rows, whatever its axis
                 // in the report.
-                gp.dim.Move(Axes.rows);
+                gp.dim.Move(Axes.Rows);
                 foreach (var mem in gp.memsSelected)
                 {
                     var m = de.InitMember(gp.conn, mem);
@@ -104,7 +104,7 @@ namespace TalmeVio.Excel.Addin
                     Rectangle area;
                     Axes? newAxis;
 
-                    if (axes == Axes.cols)
+                    if (axes == Axes.Columns)
                     {
                         var rows = gp.rep.FindDimension(dimName);
                         // Only the first generated formula is used for the header. When none is

@@ -25,7 +25,7 @@ namespace TalmeVio.Excel.Addin
 			IOrderedEnumerable<Tuple<Grid, MemberInfo, GridMemberCell>> selectedMembersImpl = GetSelectedMembersImpl(cells, true).OrderBy((Tuple<Grid, MemberInfo, GridMemberCell> item) => item.Item1.Guid).ThenBy((Tuple<Grid, MemberInfo, GridMemberCell> item) => item.Item3.Axis).ThenBy((Tuple<Grid, MemberInfo, GridMemberCell> item) => item.Item3.Member).ThenBy((Tuple<Grid, MemberInfo, GridMemberCell> item) => item.Item3.Dimension);
 			Dictionary<Grid, Dictionary<Axes, List<MemberInfo[]>>> ret = new Dictionary<Grid, Dictionary<Axes, List<MemberInfo[]>>>();
 			Grid lastGrid = null;
-			Axes lastAx = Axes.NonAxis;
+			Axes lastAx = Axes.Unused;
 			int lastMem = -1;
 			List<MemberInfo> mems = null;
 			Action addMems = delegate

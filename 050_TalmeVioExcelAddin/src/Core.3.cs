@@ -363,7 +363,7 @@ namespace TalmeVio.Excel.Addin
                 }
                 else if (oTbl.Query is TalmeVio.Data.ReportDefinition.Report)
                 {
-                    editdim = ((TalmeVio.Data.ReportDefinition.Report)oTbl.Query).Axes[Axes.Filter].Dimensions[colIndex];
+                    editdim = ((TalmeVio.Data.ReportDefinition.Report)oTbl.Query).Axes[Axes.Filters].Dimensions[colIndex];
                 }
             }
             else if (oTbl.HeaderArea.Contains(targetCell.Location) || oTbl.DataArea.Contains(targetCell.Location))
@@ -527,7 +527,7 @@ namespace TalmeVio.Excel.Addin
                 }
                 else
                 {
-                    var dims = oDetailReport.Axes[Axes.Column].Dimensions;
+                    var dims = oDetailReport.Axes[Axes.Columns].Dimensions;
                     // This cast assumes every non-detail Report table is a TableOlap.
                     if (((TableOlap)tbl).DisplayMode == TableOlap.DisplayModes.PivotOnMeasures)
                     {

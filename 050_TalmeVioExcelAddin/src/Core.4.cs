@@ -478,7 +478,7 @@ namespace TalmeVio.Excel.Addin
 
 							oGrid.GetMemberPosition(oXLTarget.Location, out axes, out iAxisMemberIdx, out iMemberPositionIdx);
 
-							var axisMembers = axes == Axes.Column ? oGrid.MembersOnColumns : oGrid.MembersOnRows;
+							var axisMembers = axes == Axes.Columns ? oGrid.MembersOnColumns : oGrid.MembersOnRows;
 							
 							// The alias is also written into the in-memory axis so the grid shows
 							// it without reloading the cube.

@@ -136,9 +136,9 @@ namespace TalmeVio.Excel.Addin
         {
             switch (ax)
             {
-                case Data.ReportDefinition.Axes.PAGE: return GridPermissions.OlapChangePageFields;
-                case Data.ReportDefinition.Axes.COLUMNS: return GridPermissions.OlapChangeColumnMembers;
-                case Data.ReportDefinition.Axes.ROWS: return GridPermissions.OlapChangeRowMembers;
+                case Data.ReportDefinition.Axes.Pages: return GridPermissions.OlapChangePageFields;
+                case Data.ReportDefinition.Axes.Columns: return GridPermissions.OlapChangeColumnMembers;
+                case Data.ReportDefinition.Axes.Rows: return GridPermissions.OlapChangeRowMembers;
                 // Any axis other than columns or rows is treated like the page axis.
                 default: return GridPermissions.OlapChangePageFields;
             }
@@ -153,7 +153,7 @@ namespace TalmeVio.Excel.Addin
             int memberIndex;
 
             oGrid.GetMemberPosition(Range.GetLocation(Target), out axis, out dimIndex, out memberIndex);
-			if (axis != Data.ReportDefinition.Axes.NONE)
+			if (axis != Data.ReportDefinition.Axes.Unused)
 			{
 				Data.ReportDefinition.Axis dimAxis = oGrid.Report.Axes[axis];
 				if (dimAxis.UsingDimensionSelections)
@@ -198,20 +198,20 @@ namespace TalmeVio.Excel.Addin
 
                     switch (axis)
                     {
-                        case Data.ReportDefinition.Axes.PAGE:
+                        case Data.ReportDefinition.Axes.Pages:
                             // When restrictions are not applied in Excel, every axis edit is
                             // allowed regardless of the permissions.
                             blnCanOpenDef = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangePageFields);
                             break;
-                        case Data.ReportDefinition.Axes.COLUMNS:
+                        case Data.ReportDefinition.Axes.Columns:
                             blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeColumns);
                             break;
-                        case Data.ReportDefinition.Axes.ROWS:
+                        case Data.ReportDefinition.Axes.Rows:
                             blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeRows);
                             break;
                         default:
                             Data.ReportDefinition.Axes labelAxis = oGrid.GetAxisLabel(gridLocation);
-                            if (labelAxis == Data.ReportDefinition.Axes.COLUMNS || labelAxis == Data.ReportDefinition.Axes.ROWS)
+                            if (labelAxis == Data.ReportDefinition.Axes.Columns || labelAxis == Data.ReportDefinition.Axes.Rows)
                             {
                                 Data.ReportDefinition.Axis labelAxes = oGrid.Report.Axes[oGrid.GetAxisLabel(gridLocation)];
                                 if (UserInterface.Forms.TupleSetDesigner.CanEditAxis(labelAxes))
@@ -330,7 +330,7 @@ namespace TalmeVio.Excel.Addin
                         if (memberInfo.MemberType == Data.MemberInfo.MemberTypes.Calculation)
                         {
                             blnToggleDrill = true;
-                            if (axis == Data.ReportDefinition.Axes.COLUMNS || axis == Data.ReportDefinition.Axes.ROWS)
+                            if (axis == Data.ReportDefinition.Axes.Columns || axis == Data.ReportDefinition.Axes.Rows)
                             {
                                 // The calculation editor is tried first. A drill or toggle is
                                 // considered only when the editor returns false.
@@ -352,13 +352,13 @@ namespace TalmeVio.Excel.Addin
                                         int columnOffset = -1;
                                         int columnCount = -1;
                                         List<Data.MemberInfoList> calcMemSource = null;
-                                        if (axis == Data.ReportDefinition.Axes.COLUMNS)
+                                        if (axis == Data.ReportDefinition.Axes.Columns)
                                         {
                                             columnOffset = range.Column - oGrid.GetColumnsMemberOrigin().X;
                                             columnCount = range.ColumnCount;
                                             calcMemSource = oGrid.MembersOnColumns;
                                         }
-                                        else if (axis == Data.ReportDefinition.Axes.ROWS)
+                                        else if (axis == Data.ReportDefinition.Axes.Rows)
                                         {
                                             columnOffset = range.Row - oGrid.GetRowsMemberOrigin().Y;
                                             columnCount = range.RowCount;
@@ -399,7 +399,7 @@ namespace TalmeVio.Excel.Addin
                                     // All dimensions are read at memberIndex because the member
                                     // lists of one axis run in parallel, one entry per axis
                                     // position.
-                                    TupleToSelect[lx] = (axis == Data.ReportDefinition.Axes.COLUMNS ? oGrid.MembersOnColumns : oGrid.MembersOnRows)[lx][memberIndex].UniqueName;
+                                    TupleToSelect[lx] = (axis == Data.ReportDefinition.Axes.Columns ? oGrid.MembersOnColumns : oGrid.MembersOnRows)[lx][memberIndex].UniqueName;
                                 }
                             }
 
@@ -431,7 +431,7 @@ namespace TalmeVio.Excel.Addin
         }
 		private void SelectGridCell(Grid oGrid, Data.ReportDefinition.Axes nAxis, string[] TupleToSelect, int nDimension)
 		{
-			List<Data.MemberInfoList> lstAxis = nAxis == Data.ReportDefinition.Axes.COLUMNS ? oGrid.MembersOnColumns : oGrid.MembersOnRows;
+			List<Data.MemberInfoList> lstAxis = nAxis == Data.ReportDefinition.Axes.Columns ? oGrid.MembersOnColumns : oGrid.MembersOnRows;
 			Data.MemberInfoList oMemList = lstAxis[0];
 			bool blnSelected = false;
 			// Matching requires the stored tuple to have the same number of dimensions as the axis
@@ -456,7 +456,7 @@ namespace TalmeVio.Excel.Addin
 						{
 							// Select cell at X = nMember, Y = nDimension;
 							Point oLoc;
-							if (nAxis == Data.ReportDefinition.Axes.COLUMNS)
+							if (nAxis == Data.ReportDefinition.Axes.Columns)
 							{
 								oLoc = oGrid.GetColumnsMemberOrigin();
 								// On columns, members run along X and dimensions run down Y. Rows
@@ -502,7 +502,7 @@ namespace TalmeVio.Excel.Addin
 					{
 						Grid tmpGrid;
 						List<Data.MemberInfo> tupleList;
-						bool isColumns = axis == Data.ReportDefinition.Axes.COLUMNS;
+						bool isColumns = axis == Data.ReportDefinition.Axes.Columns;
 						Range dataCell = Range.CreateRange(WorkbookSet.GetWorkbook(), oSelection);
 						if (isColumns)
 						{

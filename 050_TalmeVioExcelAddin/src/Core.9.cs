@@ -714,7 +714,7 @@ namespace TalmeVio.Excel.Addin
 
             // The defaults mean "not found": axis NA, index -1, a null dimension and an empty
             // member.
-            nAxis = Data.ReportDefinition.Axes.NA;
+            nAxis = Data.ReportDefinition.Axes.Unknown;
 
             // Get the parent control that the cell sits in
             oGrid = GetActiveGrid(oTarget);
@@ -756,7 +756,7 @@ namespace TalmeVio.Excel.Addin
             oGrid = null;
             nDimension = -1;
             nPropIdx = -1;
-            nAxis = Data.ReportDefinition.Axes.NA;
+            nAxis = Data.ReportDefinition.Axes.Unknown;
 
             // Get the parent report that the cell sits in
             oGrid = GetActiveGrid(oTarget);
@@ -768,7 +768,7 @@ namespace TalmeVio.Excel.Addin
                 oGrid.GetMemberPropertyPosition(oTarget.Location, out nAxis, out nDimension, out nPropIdx, out nMemIdx);
 
                 // If we found a position then return that we found a Member property position
-                blnRetVal = nAxis != TalmeVio.Data.ReportDefinition.Axes.NA;
+                blnRetVal = nAxis != TalmeVio.Data.ReportDefinition.Axes.Unknown;
             }
 
             return blnRetVal;

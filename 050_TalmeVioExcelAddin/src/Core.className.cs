@@ -260,10 +260,10 @@ namespace TalmeVio.Excel.Addin
                     ToggleGridCompactStyle(Pressed);
                     return;
                 case "grdmnunonemptycol":
-                    ToggleGridNonEmpty(Axes.COLUMNS, Pressed);
+                    ToggleGridNonEmpty(Axes.Columns, Pressed);
                     return;
                 case "grdmnunonemptyrow":
-                    ToggleGridNonEmpty(Axes.ROWS, Pressed);
+                    ToggleGridNonEmpty(Axes.Rows, Pressed);
                     return;
                 case "dashribdesignmode":
                     SetDashboardDesignMode(Pressed);
@@ -525,9 +525,9 @@ namespace TalmeVio.Excel.Addin
                 case "D_AA":
                     return grid.Report.DrillMode == DrillModes.ASYMMETRIC && grid.Report.UseDrillableAttributePaths;
                 case "NE_C":
-                    return grid.Report.Axes[Axes.COLUMNS].NonEmpty;
+                    return grid.Report.Axes[Axes.Columns].NonEmpty;
                 case "NE_R":
-                    return grid.Report.Axes[Axes.ROWS].NonEmpty;
+                    return grid.Report.Axes[Axes.Rows].NonEmpty;
                 case "COMPACT":
                     return grid.Layout == MultidimensionalLayouts.COMPACTA;
             }
@@ -701,7 +701,7 @@ namespace TalmeVio.Excel.Addin
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
 
-                bool blnCol = (oDim == Axes.COLUMNS);
+                bool blnCol = (oDim == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridSort(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, blnAsc, blnPreserve))
                 {
@@ -713,7 +713,7 @@ namespace TalmeVio.Excel.Addin
             {
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
 
-                bool blnCol = (oDim == Axes.COLUMNS);
+                bool blnCol = (oDim == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridSort(nDimIndex, nPropIndex, blnCol, blnAsc, blnPreserve))
                 {
@@ -757,7 +757,7 @@ namespace TalmeVio.Excel.Addin
                 }
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
-                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.COLUMNS);
+                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridRank(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, blnTop, nRank))
                 {
@@ -783,7 +783,7 @@ namespace TalmeVio.Excel.Addin
                 }
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
-                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.COLUMNS);
+                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.Columns);
 
                 var controller = GetGridController(wb, oGrid);
 

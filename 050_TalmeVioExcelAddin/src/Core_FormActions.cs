@@ -205,7 +205,7 @@ namespace TalmeVio.Excel.Addin
 
 			var axisType = this.GetGridAxisFromCell();
 			// A cell outside any visible axis defaults to editing the column axis.
-			if(axisType == Axes.Invisible )
+			if(axisType == Axes.Unused )
 			{
 				axisType = Axes.Columns;
 			}
@@ -239,7 +239,7 @@ namespace TalmeVio.Excel.Addin
 
 					// The tuple array now defines the whole axis, so its dimensions are moved to
 					// the invisible axis and no longer drive the layout themselves.
-					axis.Dimensions.MoveAll(Axes.Invisible);
+					axis.Dimensions.MoveAll(Axes.Unused);
 				}
 			}
 
@@ -328,7 +328,7 @@ namespace TalmeVio.Excel.Addin
 				// Hierarchy names are collected in POV, then column, then row order to scope the
 				// comment search. The grid is refreshed after the form closes, whatever the dialog
 				// result, since comments may have been edited during the search.
-				grid.Report.Axes[Axes.Pov].Dimensions.ForEach(dim => hiers.Add(dim.UniqueName));
+				grid.Report.Axes[Axes.Filters].Dimensions.ForEach(dim => hiers.Add(dim.UniqueName));
 				grid.Report.Axes[Axes.Columns].Dimensions.ForEach(dim => hiers.Add(dim.UniqueName));
 				grid.Report.Axes[Axes.Rows].Dimensions.ForEach(dim => hiers.Add(dim.UniqueName));
 				using (CubeCommentSearch frm = new CubeCommentSearch(this.WorkbookSet, bk, grid.Report.Connection, hiers))

@@ -480,7 +480,7 @@ namespace TalmeVio.Excel.Addin
 
 			public GridFormatType SubSection = GridFormatType.UNKNOWN;
 
-			public Axes Axis = Axes.SLICER;
+			public Axes Axis = Axes.Filters;
 
 			public bool InDatabaseWorksheetTable;
 

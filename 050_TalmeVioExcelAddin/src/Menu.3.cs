@@ -95,7 +95,7 @@ namespace TalmeVio.Excel.Addin
                 // Items with the "microchart" parameter are always hidden in this branch.
                 menuItemInfo.Visible = menuItemInfo.Visible && menuItemInfo.Parameter != "microchart";
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "offline" || (menuCreationInfo.Grid != null && menuCreationInfo.Grid.WritebackOptions.AllowWriteback && menuCreationInfo.Grid.WritebackOptions.EntryMode == WritebackEntryMode.Offline));
-                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "axiscolumnrow" || ((menuCreationInfo.IsDimLabel || menuCreationInfo.IsAxisCommentCell) && (menuCreationInfo.Axis == Axes.Column || menuCreationInfo.Axis == Axes.Row)));
+                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "axiscolumnrow" || ((menuCreationInfo.IsDimLabel || menuCreationInfo.IsAxisCommentCell) && (menuCreationInfo.Axis == Axes.Columns || menuCreationInfo.Axis == Axes.Rows)));
 
                 switch (menuItemInfo.Tag)
                 {
@@ -637,11 +637,11 @@ namespace TalmeVio.Excel.Addin
 
                     switch (infoToReturn.Axis)
                     {
-                        case Axes.Page:
+                        case Axes.Pages:
                             infoToReturn.FilterMember = true;
                             break;
 
-                        case Axes.Row:
+                        case Axes.Rows:
                             // A MemberIndex of -1 means the cell is on the axis but not on a
                             // member.
                             infoToReturn.RowMember = infoToReturn.MemberIndex != -1;
@@ -654,7 +654,7 @@ namespace TalmeVio.Excel.Addin
                             }
                             break;
 
-                        case Axes.Column:
+                        case Axes.Columns:
                             infoToReturn.ColumnMember = infoToReturn.MemberIndex != -1;
                             if (infoToReturn.ColumnMember)
                             {

@@ -619,8 +619,8 @@ namespace TalmeVio.Excel.Addin
 
             // The unique names from the row and column axes are merged without duplicates. The
             // builder receives this list together with the chosen dimension.
-            List<string> rowAndColumnDimNames = mcContext.Grid.Report.Axes[Axes.Row].Dimensions
-                .Concat(mcContext.Grid.Report.Axes[Axes.Column].Dimensions)
+            List<string> rowAndColumnDimNames = mcContext.Grid.Report.Axes[Axes.Rows].Dimensions
+                .Concat(mcContext.Grid.Report.Axes[Axes.Columns].Dimensions)
                 .Select(hier => hier.UniqueName).Distinct().ToList();
             
             MenuBuilder menuBuilder = new MenuBuilder(m_oWorkbookSet.DataEngine, TextResources.LangID);

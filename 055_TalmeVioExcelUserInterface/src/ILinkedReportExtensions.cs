@@ -88,7 +88,7 @@ namespace TalmeVio.Excel.UserInterface
                 case DataSourceTypes.OLAP:
                     // The caption shows only the first hierarchy on the FILTER axis. With no
                     // hierarchy there, "No hierarchy" is shown.
-                    var dimension = dimensionSlicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.FILTER].Dimensions.FirstOrDefault();
+                    var dimension = dimensionSlicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Filters].Dimensions.FirstOrDefault();
                     return $"{location} - {dimension?.Caption ?? "No hierarchy"}";
 
                 case DataSourceTypes.Tabular:

@@ -84,7 +84,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 query.AddAxis(ax, asc);
             }
 
-            var wax = rep.Axes[Axes.Slicers];
+            var wax = rep.Axes[Axes.Filters];
             query.SetWhere(wax, GetWhereClause(query, wax, InsertDefMeasureInSlicers, true));
 
             return query.GetMdx();
@@ -152,7 +152,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     Axis.NonEmpty = false;
                 }
 
-                if (Axis.ID == Axes.Slicers)
+                if (Axis.ID == Axes.Filters)
                 {
                     var wc = GetWhereClause(query, Axis, false, false);
                     return wc.Mdx;
@@ -405,7 +405,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             string MaxRowsClause = (MaxRows.HasValue ? "MaxRows " + MaxRows + " " : "");
             var drillthrough = "Drillthrough " + MaxRowsClause;
 
-            var slicers = Query.Report.Axes[Axes.Slicers];
+            var slicers = Query.Report.Axes[Axes.Filters];
             foreach (var axi in Axis.QueryAxes)
             {
                 var ax = Query.Report.Axes[axi];
@@ -1738,7 +1738,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             // mdim is not used in the checks that follow.
             var mdim = query.Report.MeasuresDimension;
-            foreach (var dim in query.Report.Axes[Axes.Slicers].Dimensions)
+            foreach (var dim in query.Report.Axes[Axes.Filters].Dimensions)
             {
                 // Drillthrough needs at most one selection per filter hierarchy, of type
                 // Selections, and custom ranges must resolve to one member.
@@ -2478,7 +2478,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 if (hier != null)
                 {
                     var dim = rep.FindDimension(hier);
-                    if (dim.Closest<Axis>().ID != Axes.Hidden && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.MeasuresDimension)
+                    if (dim.Closest<Axis>().ID != Axes.Unused && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.MeasuresDimension)
                     {
                         aggType = dim.AggregateFunction;
                     }

@@ -773,9 +773,9 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     string dma = m_Query.DataEngine.GetHierProp(m_Query.Report.Connection, originalDimension.UniqueName, "DEFAULT_MEMBER");
                     switch (originalDimension.Dimensions.Axis.ID)
                     {
-                        case Axes.Slicer:
+                        case Axes.Filters:
                             return dma;
-                        case Axes.None:
+                        case Axes.Unused:
                         {
                             if (originalDimension.FindAllSetsRecursive(s => true).Count() == 0)
                             {

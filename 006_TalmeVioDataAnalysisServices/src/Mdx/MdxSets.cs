@@ -164,7 +164,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 
       //Then add any from the report slicers not already include, not a CalculationSet and not used in the innerset function
-      foreach (Dimension d in m_Query.Report.Axes[ReportDefinition.Axes.Slicers].Dimensions)
+      foreach (Dimension d in m_Query.Report.Axes[ReportDefinition.Axes.Filters].Dimensions)
       {
         // Because '|' binds tighter than '&&', this reads as notInMerged && requiresWriting &&
         // (notMeasures | MergeMeasures). A measures slicer is therefore added only when

@@ -1333,7 +1333,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			}
 
 			// End without an axis
-			State.Writing.Axis = Axes.None;
+			State.Writing.Axis = Axes.Unused;
 			WriteFromClause(sbMdx);
 			WriteWhereClause(sbMdx);
 
@@ -1450,7 +1450,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			switch (axes)
 			{
-				case Axes.None:
+				case Axes.Unused:
 					break;
 				case Axes.Columns:
 					return "Columns";
@@ -1462,11 +1462,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					break;
 				case Axes.QueryAxisCount:
 					break;
-				case Axes.SectionAxis:
+				case Axes.Sections:
 					return "Sections";
-				case Axes.ChapterAxis:
+				case Axes.Chapters:
 					return "Chapters";
-				case Axes.PagedAxis:
+				case Axes.Pages:
 					return GetMdxAxisNumber(axes).ToString();
 				case Axes.QueryPlusSlicerAxes:
 					break;
@@ -1481,7 +1481,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			switch (axes)
 			{
-				case Axes.None:
+				case Axes.Unused:
 					break;
 				case Axes.Columns:
 					return 0;
@@ -1493,11 +1493,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					break;
 				case Axes.QueryAxisCount:
 					break;
-				case Axes.SectionAxis:
+				case Axes.Sections:
 					return 3;
-				case Axes.ChapterAxis:
+				case Axes.Chapters:
 					return 4;
-				case Axes.PagedAxis:
+				case Axes.Pages:
 					return 5;
 				case Axes.QueryPlusSlicerAxes:
 					break;

@@ -64,7 +64,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 InSubselect = false;
                 // Invalid until an axis is being written.
-                Axis = Axes.Invalid;
+                Axis = Axes.Unknown;
             }
 
             /// <summary>

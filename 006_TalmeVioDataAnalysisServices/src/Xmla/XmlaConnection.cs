@@ -961,7 +961,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                 };
                 qr.ReadAll();
             }
-            if(memberInfoReader.AxisMembers.TryGetValue(ReportDefinition.Axes.Row, out var mems) && mems.Count>0) {
+            if(memberInfoReader.AxisMembers.TryGetValue(ReportDefinition.Axes.Rows, out var mems) && mems.Count>0) {
                 
                 return mems[0].Select(mem => new Dictionary<string, string> {
                     ["MEMBER_UNIQUE_NAME"] = mem.UniqueName,

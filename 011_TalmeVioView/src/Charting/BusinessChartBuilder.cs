@@ -442,7 +442,7 @@ namespace TalmeVio.View.Charting
                 if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
                 {
                     Dictionary<string, List<string>> filterMembers = null;
-                    var filterAxis = _smc.Report.Axes[Axes.Filter];
+                    var filterAxis = _smc.Report.Axes[Axes.Filters];
                     for (var i = 0; i < filterAxis.Dimensions.Count; i++)
                     {
                         var dim = filterAxis.Dimensions[i];
@@ -642,7 +642,7 @@ namespace TalmeVio.View.Charting
                             var got = false;
                             // If the only item inside the [MEASURES] axis is one measure then we should use it's format string instead.
                             // This scenario happens when you drill via a link in a KPI and this creates the S_Indicators cube with just one measure
-                            if (dim.Dimensions.Axis.ID != Axes.Hidden && dim.MemberSelections.Count == 1)
+                            if (dim.Dimensions.Axis.ID != Axes.Unused && dim.MemberSelections.Count == 1)
                             {
                                 try
                                 {

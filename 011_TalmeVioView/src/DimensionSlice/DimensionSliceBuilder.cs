@@ -321,7 +321,7 @@ namespace TalmeVio.View.DimensionSlice
 					// slicers default to today, stored as an invariant OA date string.
 					if (m_oSlicer.DataSourceType == DataSourceTypes.Cube)
 						uns.Add(m_oDataEngine.GetHierProp(m_oSlicer.Report.Connection,
-							m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].UniqueName, "DEFAULT_MEMBER"));
+							m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].UniqueName, "DEFAULT_MEMBER"));
                     else if (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.Date)
                     {
                         uns.Add(DateTime.Today.ToOADate().ToString(CultureInfo.InvariantCulture));
@@ -359,14 +359,14 @@ namespace TalmeVio.View.DimensionSlice
                                             // Evaluate the set to update the m_Members,
                                             // so that the initial members selected call works properly
                                             Report rep = m_oDataEngine.BuildReport(m_oSlicer.Report.Connection, false);
-                                            Dimension dim = rep.FindDimension(m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].UniqueName);
-                                            dim.Move(Axes.rows);
+                                            Dimension dim = rep.FindDimension(m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].UniqueName);
+                                            dim.Move(Axes.Rows);
                                             dim.MemberSelections.Add(new MemberSelection(new NamedSet(dummy)));
 
                                             var mr = new TalmeVio.Data.Readers.MemberReader();
                                             m_oDataEngine.ExecuteQueryReader(rep, mr);
 
-                                            if (mr.AxisDimensions.TryGetValue(Axes.rows, out var mems) &&
+                                            if (mr.AxisDimensions.TryGetValue(Axes.Rows, out var mems) &&
                                                  0 < mems.Count)
                                             {
                                                 uns.AddRange(mems[0]);
@@ -379,7 +379,7 @@ namespace TalmeVio.View.DimensionSlice
 										// on the row hierarchy. Names that cannot be resolved
 										// raise MetadataException, and they are ignored.
 										uns.Add(m_oDataEngine.GetMemberProp(m_oSlicer.Report.Connection, m_oDataEngine.FixMemberName(m_oSlicer.Report.Connection, cap,
-						                    m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].UniqueName), DimProps.MemberUniqueName));
+						                    m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].UniqueName), DimProps.MemberUniqueName));
 	                            	}
 								}
 								catch (MetadataException) { }
@@ -637,8 +637,8 @@ namespace TalmeVio.View.DimensionSlice
 
                 m_oDataEngine.RebuildReport(rep);
 
-                Dimension dim = rep.FindDimension(m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].UniqueName);
-                dim.Move(Axes.rows);
+                Dimension dim = rep.FindDimension(m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].UniqueName);
+                dim.Move(Axes.Rows);
                 foreach (var opt in otherSelections)
                 {
                     try
@@ -1074,14 +1074,14 @@ namespace TalmeVio.View.DimensionSlice
 
             // Checks that the cube is reachable first, so an unreachable connection reports that
             // problem before the missing-hierarchy error.
-            if (m_oSlicer.Report.Axes[Axes.rows].Dimensions.Count == 0)
+            if (m_oSlicer.Report.Axes[Axes.Rows].Dimensions.Count == 0)
             {
                 m_oDataEngine.CheckCubeIsAvailable(m_oSlicer.Report.Connection);
 
                 throw new Exception("No Hierarchy selected for slicer '" + GetTitle() + "'.");
             }
 
-            var mps = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].MemberProperties;
+            var mps = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].MemberProperties;
             if (m_oDataEngine.GetProviderSupportsProp(m_oSlicer.Report.Connection, DimProps.MemberType))
             {
                 if (!mps.Any(mp => mp.MemberPropertyType == MemberPropertyTypes.Standard && mp.Name == DimProps.MemberType))
@@ -1092,12 +1092,12 @@ namespace TalmeVio.View.DimensionSlice
 
             // Named sets are given temporary unique GUID captions for the query, so their result
             // rows can be recognised and mapped back afterwards.
-            var setAggregates = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0].MemberSelections
+            var setAggregates = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].MemberSelections
                 .Where(IsSetAggregateSelection).Select(sel => (NamedSet)sel.Item).ToList();
             var originalCaptions = SafeConvertSetCaptions(setAggregates);
 
             var calcLookup = Formulae.MemberLookupSerialiser.GetCalculations(
-                m_oDataEngine, m_oSlicer.Report.Connection, m_oSlicer.Report.Axes[Axes.rows].Dimensions[0]);
+                m_oDataEngine, m_oSlicer.Report.Connection, m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0]);
 
             TalmeVio.Data.Readers.MemberInfoReader meminfo;
 
@@ -1146,7 +1146,7 @@ namespace TalmeVio.View.DimensionSlice
 
             RevertSetNames(setAggregates, originalCaptions);
 
-            if (meminfo.AxisMembers.TryGetValue(Axes.rows, out var mms))
+            if (meminfo.AxisMembers.TryGetValue(Axes.Rows, out var mms))
             {
                 List<MemberInfo> mis = mms[0];
                 if (m_oSlicer.HierarchizeMembers)
@@ -1206,7 +1206,7 @@ namespace TalmeVio.View.DimensionSlice
 
         List<MemberInfo> GetHierarchizedTopLevelMembers(List<MemberInfo> infos)
         {
-            var rows = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0];
+            var rows = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0];
             var memPropName = m_oDataEngine.FixAttributeName(m_oSlicer.Report.Connection, DimProps.ParentUniqueName, rows.UniqueName);
             // A member is top level when it has no parent property, a null parent, or a parent
             // that is not among the results.
@@ -1217,7 +1217,7 @@ namespace TalmeVio.View.DimensionSlice
         }
         List<MemberInfo> GetHierarchizedChildMembers(List<MemberInfo> infos, string parentUniqueName)
         {
-            var rows = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0];
+            var rows = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0];
             var memPropName = m_oDataEngine.FixAttributeName(m_oSlicer.Report.Connection, DimProps.ParentUniqueName, rows.UniqueName);
             return infos.Where(info =>
                 info.Props is object && info.Props.TryGetValue(memPropName, out string parent) && parent == parentUniqueName
@@ -1358,7 +1358,7 @@ namespace TalmeVio.View.DimensionSlice
                     case DataSourceTypes.Cube:
                         if (m_Members != null)
                         {
-                            var rowdim = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0];
+                            var rowdim = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0];
                             // The level count is read once per enumeration and passed to each
                             // member's metadata.
                             int levelcount = int.Parse(
@@ -1515,7 +1515,7 @@ namespace TalmeVio.View.DimensionSlice
             switch (m_oSlicer.DataSourceType)
             {
                 case Model.DataSourceTypes.Cube:
-                    Dimension dim = m_oSlicer.Report.Axes[Axes.rows].Dimensions.FirstOrDefault();
+                    Dimension dim = m_oSlicer.Report.Axes[Axes.Rows].Dimensions.FirstOrDefault();
                     if (dim == null) { return ""; }
                     return dim.Caption;
                 case Model.DataSourceTypes.Range:
@@ -1656,7 +1656,7 @@ namespace TalmeVio.View.DimensionSlice
             // any existing selection on the dimension.
             if (!m_oSlicer.Report.DefaultMemberType?.Value.IsNullOrEmpty() ?? false) return null;
 
-            var dim = m_oSlicer.Report.Axes[Axes.rows].Dimensions[0];
+            var dim = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0];
             if (dim.HasSelectionItems()) return null;
 
             // Selects level 0 of the row hierarchy only for the duration of the query. The

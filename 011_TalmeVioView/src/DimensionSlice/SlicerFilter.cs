@@ -103,8 +103,8 @@ namespace TalmeVio.View.DimensionSlice
       // excluded one.
       return GetSlicers(slicer =>
         (slicer.DataSourceType == DataSourceTypes.SSAS
-        && slicer.Report.Axes[Axes.FilterAxis].Dimensions.Any()
-        && slicer.Report.Axes[Axes.FilterAxis].Dimensions[0].UniqueName == dimension
+        && slicer.Report.Axes[Axes.Filters].Dimensions.Any()
+        && slicer.Report.Axes[Axes.Filters].Dimensions[0].UniqueName == dimension
         && slicer != excludedSlicer)|| 
          (slicer.DataSourceType== DataSourceTypes.Relational && slicer.Query is TalmeVio.Data.Relational.SqlQuery && ((TalmeVio.Data.Relational.SqlQuery)slicer.Query).CompatibleHierarchy == dimension)
         );

@@ -117,8 +117,8 @@ namespace TalmeVio.View.Grids
         public GridSerialisationHandler(DataEngine de, Grid grd, Workbook book, Worksheet sheet, bool ApplyGridFormat, bool UpdateNumbersOnly) : base(de, book, sheet, grd)
         {
             this.MemberFormatter = new Member();
-            m_ColFmtInfo = this.CalculateAxisFormattingInfo(grd.Report.Axes[Axes.COLUMNS]);
-            m_RowFmtInfo = this.CalculateAxisFormattingInfo(grd.Report.Axes[Axes.ROWS]);
+            m_ColFmtInfo = this.CalculateAxisFormattingInfo(grd.Report.Axes[Axes.Columns]);
+            m_RowFmtInfo = this.CalculateAxisFormattingInfo(grd.Report.Axes[Axes.Rows]);
             m_MaxColumns = sheet.MaxColumns;
             m_MaxRows = sheet.MaxRows;
             _applyGridFormat = ApplyGridFormat;
@@ -289,11 +289,11 @@ namespace TalmeVio.View.Grids
                     continue;
                 }
 
-                if (calc.FoundOnAxis == Axes.COLUMNS)
+                if (calc.FoundOnAxis == Axes.Columns)
                 {
                     _previousCalcColumns.AddRange(calc.FoundAtPositions);
                 }
-                else if (calc.FoundOnAxis == Axes.ROWS)
+                else if (calc.FoundOnAxis == Axes.Rows)
                 {
                     _previousCalcRows.AddRange(calc.FoundAtPositions);
                 }
@@ -310,7 +310,7 @@ namespace TalmeVio.View.Grids
             {
                 yield return chartMemb;
             }
-            foreach (var axis in new [] { Axes.COLUMNS, Axes.ROWS })
+            foreach (var axis in new [] { Axes.Columns, Axes.Rows })
             {
                 foreach (var dim in m_Grid.Report.Axes[axis].Dimensions)
                 {
@@ -476,23 +476,23 @@ namespace TalmeVio.View.Grids
             columnAreaWidth = m_Grid.MembersOnColumns.Count == 0 ? 0 : m_Grid.MembersOnColumns[0].Count;
             if (m_Grid.MemberPropertyInSeperateCell)
             {
-                columnAreaHeight += GetManualMdxPropCount(Axes.COLUMNS);
+                columnAreaHeight += GetManualMdxPropCount(Axes.Columns);
             }
 
             rowAreaWidth = m_Grid.MembersOnRows.Count;
             rowAreaHeight = m_Grid.MembersOnRows.Count == 0 ? 0 : m_Grid.MembersOnRows[0].Count;
             if (m_Grid.MemberPropertyInSeperateCell)
             {
-                rowAreaWidth += GetManualMdxPropCount(Axes.ROWS);
+                rowAreaWidth += GetManualMdxPropCount(Axes.Rows);
             }
 
             if (m_Grid.Layout == MultidimensionalLayouts.Compact)
             {
-                if (m_Grid.CompactAxes.Contains(Axes.COLUMNS))
+                if (m_Grid.CompactAxes.Contains(Axes.Columns))
                 {
                     columnAreaHeight = 1;
                 }
-                if (m_Grid.CompactAxes.Contains(Axes.ROWS))
+                if (m_Grid.CompactAxes.Contains(Axes.Rows))
                 {
                     rowAreaWidth = 1;
                 }
@@ -638,7 +638,7 @@ namespace TalmeVio.View.Grids
                     continue;
                 }
 
-                if (res.Axis == Axes.COLUMNS)
+                if (res.Axis == Axes.Columns)
                 {
                     foreach (ExternalMemberResolver.ExternalMemberInsertion insertion in res.Insertions)
                     {
@@ -672,7 +672,7 @@ namespace TalmeVio.View.Grids
                         }
                     }
                 }
-                else if (res.Axis == Axes.ROWS)
+                else if (res.Axis == Axes.Rows)
                 {
                     foreach (ExternalMemberResolver.ExternalMemberInsertion insertion in res.Insertions)
                     {
@@ -870,13 +870,13 @@ namespace TalmeVio.View.Grids
                 return;
             }
 
-            if (m_Grid.Layout == MultidimensionalLayouts.Compact && m_Grid.CompactAxes.Contains(Axes.COLUMNS))
+            if (m_Grid.Layout == MultidimensionalLayouts.Compact && m_Grid.CompactAxes.Contains(Axes.Columns))
             {
-                SerialiseCompactAxis(Axes.COLUMNS);
+                SerialiseCompactAxis(Axes.Columns);
             }
             else
             {
-                SerialiseStandardAxis(Axes.COLUMNS);
+                SerialiseStandardAxis(Axes.Columns);
             }
 		}
 
@@ -890,13 +890,13 @@ namespace TalmeVio.View.Grids
                 return;
             }
 
-            if (m_Grid.Layout == MultidimensionalLayouts.Compact && m_Grid.CompactAxes.Contains(Axes.ROWS))
+            if (m_Grid.Layout == MultidimensionalLayouts.Compact && m_Grid.CompactAxes.Contains(Axes.Rows))
             {
-                SerialiseCompactAxis(Axes.ROWS);
+                SerialiseCompactAxis(Axes.Rows);
             }
             else
             {
-                SerialiseStandardAxis(Axes.ROWS);
+                SerialiseStandardAxis(Axes.Rows);
             }
         }
 
@@ -905,8 +905,8 @@ namespace TalmeVio.View.Grids
             var report = m_Grid.Report;
             var dimsOnAxis = report.Axes[axis].Dimensions;
 
-            var targetCell = axis == Axes.COLUMNS ? m_ColumnMemberCell : m_RowMemberCell;
-            var axisDimensions = axis == Axes.COLUMNS ? m_MemsOnColumns : m_MemsOnRows;
+            var targetCell = axis == Axes.Columns ? m_ColumnMemberCell : m_RowMemberCell;
+            var axisDimensions = axis == Axes.Columns ? m_MemsOnColumns : m_MemsOnRows;
 
             var format = this.GetHighlightFormat();
 
@@ -986,7 +986,7 @@ namespace TalmeVio.View.Grids
                     {
                         this.WriteMemberWithProperties(axis, position, propSpace, member, propValues, propTexts, value);
                     }
-                    if (axis == Axes.COLUMNS)
+                    if (axis == Axes.Columns)
                     {
                         // Writing stops at the last sheet column or row; further members on that
                         // dimension are dropped.
@@ -1005,7 +1005,7 @@ namespace TalmeVio.View.Grids
                 // Inline properties replace the caption in the same cell, so no blank line is
                 // added between dimensions.
                 int blankLine = (propSpace > 0 && m_Grid.MemberPropertyDisplayStyle == Grid.MemberPropertyDisplayStyles.Inline) ? 0 : 1;
-                if (axis == Axes.COLUMNS)
+                if (axis == Axes.Columns)
                     targetCell.Offset(0, blankLine + propSpace);
                 else
                     targetCell.Offset(blankLine + propSpace, 0);
@@ -1026,8 +1026,8 @@ namespace TalmeVio.View.Grids
             var report = m_Grid.Report;
             var dimsOnAxis = report.Axes[axis].Dimensions;
 
-            var targetCell = axis == Axes.COLUMNS ? m_ColumnMemberCell : m_RowMemberCell;
-            var axisDimensions = axis == Axes.COLUMNS ? m_MemsOnColumns : m_MemsOnRows;
+            var targetCell = axis == Axes.Columns ? m_ColumnMemberCell : m_RowMemberCell;
+            var axisDimensions = axis == Axes.Columns ? m_MemsOnColumns : m_MemsOnRows;
 
             var format = this.GetHighlightFormat();
 
@@ -1135,7 +1135,7 @@ namespace TalmeVio.View.Grids
 
                     SetMemberText(axis, targetCell, value);
 
-                    if (axis == Axes.COLUMNS)
+                    if (axis == Axes.Columns)
                     {
                         targetCell.Offset(1, 0);
                     }
@@ -1171,7 +1171,7 @@ namespace TalmeVio.View.Grids
         /// <returns></returns>
         protected int GetManualMdxPropCount(Axes axis)
         {
-            var dims = axis == Axes.COLUMNS ? m_ColumnDimesions : m_RowDimensions;
+            var dims = axis == Axes.Columns ? m_ColumnDimesions : m_RowDimensions;
             return dims == null ? 0 : dims.Sum(h => h.Item2?.Count ?? 0);
         }
 
@@ -1182,7 +1182,7 @@ namespace TalmeVio.View.Grids
         /// <returns></returns>
         protected int GetManualMdxPropCount(Axes axis, int dim)
         {
-            var dims = axis == Axes.COLUMNS ? m_ColumnDimesions : m_RowDimensions;
+            var dims = axis == Axes.Columns ? m_ColumnDimesions : m_RowDimensions;
             if (dims == null || dim >= dims.Count)
             {
                 return 0;
@@ -1192,7 +1192,7 @@ namespace TalmeVio.View.Grids
 
         private void WriteMemberWithProperties(Axes axis, Point currentMemberCell, int PropCount, MemberInfo info, ICollection<object> propValues, ICollection<string> propTexts, string MemCaption)
         {
-            bool isColumns = axis == Axes.COLUMNS;
+            bool isColumns = axis == Axes.Columns;
             int MoveLeft = isColumns ? 0 : 1;
             int MoveDown = isColumns ? 1 : 0;
             switch (m_Grid.MemberPropertyDisplayStyle)
@@ -1969,7 +1969,7 @@ namespace TalmeVio.View.Grids
         {
             if (info.MemberType == MemberInfo.MemberTypes.Member)
             {
-                var idxsTuple = Axis == Axes.COLUMNS
+                var idxsTuple = Axis == Axes.Columns
                     ? this.m_ColFmtInfo?[dimIdx]
                     : this.m_RowFmtInfo?[dimIdx];
 
@@ -1986,11 +1986,11 @@ namespace TalmeVio.View.Grids
 
                 var distinctProps = idxsTuple?.Item2;
 
-                string indentStr = Axis == Axes.ROWS && m_Grid.IndentDrilledMembers && !m_Grid.IndentUsingCellIndent
+                string indentStr = Axis == Axes.Rows && m_Grid.IndentDrilledMembers && !m_Grid.IndentUsingCellIndent
                        ? this.MemberFormatter.GetIndentation(dispLevel, m_Grid.IndentSpaces)
                        : null;
 
-                if (Axis == Axes.ROWS && FormatInfo.RowIndents != null)
+                if (Axis == Axes.Rows && FormatInfo.RowIndents != null)
                 {
                     FormatInfo.RowIndents[dimIdx][memIdx] = dispLevel;
                 }

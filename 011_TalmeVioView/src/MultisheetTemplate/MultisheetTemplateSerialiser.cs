@@ -725,7 +725,7 @@ namespace TalmeVio.View.MultisheetTemplate
             // Set column visibility from col vis.
             hiddenColumns = new HashSet<int>();
             hiddenRows = new HashSet<int>();
-            bool[] colVis = GetVisSettings(InputRange_ColumnVisible, InputRange_ColumnHidden, Axes.Column);
+            bool[] colVis = GetVisSettings(InputRange_ColumnVisible, InputRange_ColumnHidden, Axes.Columns);
             if (colVis != null)
             {
                 for (int i = 0; i < colVis.Length; i++)
@@ -742,7 +742,7 @@ namespace TalmeVio.View.MultisheetTemplate
             }
 
             // Set row visibility from row vis.
-            bool[] rowVis = GetVisSettings(InputRange_RowVisible, InputRange_RowHidden, Axes.Row);
+            bool[] rowVis = GetVisSettings(InputRange_RowVisible, InputRange_RowHidden, Axes.Rows);
             if (rowVis != null)
             {
                 for (int i = 0; i < rowVis.Length; i++)
@@ -841,8 +841,8 @@ namespace TalmeVio.View.MultisheetTemplate
             var sheet = cfg.SourceWorksheet;
             freestyleRep.DataArea = sheet.Cells[inputDataRect];
 
-            var colSettingsRng = GetTupleSettingsRange(InputRange_ColumnNumberScaling, cfg, Axes.Column);
-            var rowSettingsRng = GetTupleSettingsRange(InputRange_RowNumberScaling, cfg, Axes.Row);
+            var colSettingsRng = GetTupleSettingsRange(InputRange_ColumnNumberScaling, cfg, Axes.Columns);
+            var rowSettingsRng = GetTupleSettingsRange(InputRange_RowNumberScaling, cfg, Axes.Rows);
 
             var colNumScaling = GetNumberScaling(colSettingsRng);
             var rowNumScaling = GetNumberScaling(rowSettingsRng);
@@ -1160,7 +1160,7 @@ namespace TalmeVio.View.MultisheetTemplate
             // from the settings and the span from the members. For rows the column is taken from
             // the settings and the span from the members.
             var areaSetTopLeft = areaSettings.Location;
-            if (axis == Axes.Column)
+            if (axis == Axes.Columns)
             {
                 var memTopLeft = cfg.ColumnsRange.Location;
                 var s = cfg.ColumnsRange.ColumnCount;

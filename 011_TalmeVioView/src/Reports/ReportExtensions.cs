@@ -116,7 +116,7 @@ namespace TalmeVio.View.Reports
 			}
 			wb.UpdateConnection(report);
 			de.RebuildReport(report);
-			Dimension dimension = report.Axes[Axes.ROWS].Dimensions[0];
+			Dimension dimension = report.Axes[Axes.Rows].Dimensions[0];
 			// Starts at the level directly under the member, then walks past any hidden levels so
 			// the children come from the first visible level.
 			int childLevel = int.Parse(de.GetMemberProp(report.Connection, UniqueName, "LEVEL_NUMBER")) + 1;
@@ -176,7 +176,7 @@ namespace TalmeVio.View.Reports
 			de.ExecuteQueryReader(report, memberInfoReader);
 			// Results are used only when the rows axis produced exactly one member list; anything
 			// else yields an empty list.
-			if (memberInfoReader.AxisMembers.TryGetValue(Axes.ROWS, out var axisMembers) && axisMembers.Count == 1)
+			if (memberInfoReader.AxisMembers.TryGetValue(Axes.Rows, out var axisMembers) && axisMembers.Count == 1)
 			{
 				return axisMembers[0];
 			}
@@ -281,12 +281,12 @@ namespace TalmeVio.View.Reports
 				// The placeholder is added only when the provider supports calculated members,
 				// measures sit on the slicer, rows are not NON EMPTY, and columns use dimension
 				// selections but hold no dimensions.
-				if (!_de.GetProviderSupportsProp(_rep.Connection, "WITH_MEMBERS_SUPPORT") || _rep.MeasuresDimension.Dimensions.Axis.ID != Axes.SLICER || _rep.Axes[Axes.ROWS].NonEmpty || !_rep.Axes[Axes.COLUMNS].UsingDimensionSelections || _rep.Axes[Axes.COLUMNS].Dimensions.Any())
+				if (!_de.GetProviderSupportsProp(_rep.Connection, "WITH_MEMBERS_SUPPORT") || _rep.MeasuresDimension.Dimensions.Axis.ID != Axes.Filters || _rep.Axes[Axes.Rows].NonEmpty || !_rep.Axes[Axes.Columns].UsingDimensionSelections || _rep.Axes[Axes.Columns].Dimensions.Any())
 				{
 					return false;
 				}
 				NullMeasureAllowedIterator iterator = new NullMeasureAllowedIterator(_rep);
-				iterator.FindObjects(ReportObjectIterator.ObjectTypes.All, new Axes[] { Axes.ROWS });
+				iterator.FindObjects(ReportObjectIterator.ObjectTypes.All, new Axes[] { Axes.Rows });
 				if (!iterator.AllowNullMeasure)
 				{
 					return false;
@@ -300,7 +300,7 @@ namespace TalmeVio.View.Reports
 				nullMeasure.UniqueName = _de.FixMemberName(_rep.Connection, "XL3Searcher", measures.UniqueName);
 				nullMeasure.Mdx = "Null";
 				measures.MemberSelections.Add(new MemberSelection(nullMeasure));
-				measures.Move(Axes.COLUMNS);
+				measures.Move(Axes.Columns);
 				return true;
 			}
 
@@ -308,7 +308,7 @@ namespace TalmeVio.View.Reports
 			{
 				Dimension measures = _rep.MeasuresDimension;
 				measures.Clear();
-				measures.Move(Axes.SLICER);
+				measures.Move(Axes.Filters);
 			}
 		}
 

@@ -505,11 +505,11 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 				// Any report axis after the ones used by the chart is emptied into Hidden so
 				// leftover dimensions do not add extra rows or columns to the query.
-				for (; axis != Axes.Hidden; axis = GetNextAxis(axis))
+				for (; axis != Axes.Unused; axis = GetNextAxis(axis))
 				{
 					Axis report_axis = SmallMultipleChart.Report.Axes[axis];
 					while (report_axis.Dimensions.Count > 0)
-						report_axis.Dimensions[0].Move(Axes.Hidden);
+						report_axis.Dimensions[0].Move(Axes.Unused);
 				}
 			}
 
@@ -518,7 +518,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				if (SmallMultipleChart.HasMultipleValues)
 					MoveReportAxis(SmallMultipleChart.XYZHierarchy, false, ref axis);
 				else if (!String.IsNullOrEmpty(SmallMultipleChart.XYZHierarchy))
-					SmallMultipleChart.Report.FindDimension(SmallMultipleChart.XYZHierarchy).Move(Axes.Hidden);
+					SmallMultipleChart.Report.FindDimension(SmallMultipleChart.XYZHierarchy).Move(Axes.Unused);
 
 			}
 
@@ -540,7 +540,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 					// hidden until the right one is in place or the axis runs out.
 					while (reportaxis.Dimensions.Count > index && ((Dimension)reportaxis.Dimensions[index]).UniqueName != smallmultaxis.Hierarchies[index])
 					{
-						((Dimension)reportaxis.Dimensions[index]).Move(Axes.Hidden);
+						((Dimension)reportaxis.Dimensions[index]).Move(Axes.Unused);
 					}
 
 					if (reportaxis.Dimensions.Count > index && ((Dimension)reportaxis.Dimensions[index]).UniqueName == smallmultaxis.Hierarchies[index])
@@ -557,7 +557,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				// Trailing dimensions beyond the defined hierarchies are hidden so the axis holds
 				// exactly the chart's hierarchies.
 				while (reportaxis.Dimensions.Count > smallmultaxis.Hierarchies.Count)
-					reportaxis.Dimensions[reportaxis.Dimensions.Count - 1].Move(Axes.Hidden);
+					reportaxis.Dimensions[reportaxis.Dimensions.Count - 1].Move(Axes.Unused);
 				return reportaxis;
 			}
 
@@ -568,11 +568,11 @@ namespace TalmeVio.View.SmallMultipleCharts
 				var report_axis = SmallMultipleChart.Report.Axes[axis];
 				report_axis.NonEmpty = nonEmpty;
 				while (report_axis.Dimensions.Count > 0 && ((Dimension)report_axis.Dimensions[0]).UniqueName != Hierarchy)
-					report_axis.Dimensions[0].Move(Axes.Hidden);
+					report_axis.Dimensions[0].Move(Axes.Unused);
 				if (!(report_axis.Dimensions.Count > 0 && ((Dimension)report_axis.Dimensions[0]).UniqueName == Hierarchy))
 					SmallMultipleChart.Report.FindDimension(Hierarchy).Move(axis);
 				while (report_axis.Dimensions.Count > 1)
-					report_axis.Dimensions[report_axis.Dimensions.Count - 1].Move(Axes.Hidden);
+					report_axis.Dimensions[report_axis.Dimensions.Count - 1].Move(Axes.Unused);
 
 				// The XYZ hierarchy takes up one report axis, so later chart axes start on the
 				// next one.

@@ -70,7 +70,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             }
             internal override Paging GetPagingFromAxis(int Axis)
             {
-                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.ChartAreaRows)
+                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.Chapters)
                 {
                     return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.PageRows);
                 }
@@ -113,7 +113,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             }
             internal override Paging GetPagingFromAxis(int Axis)
             {
-                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.ChartAreaRows)
+                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.Chapters)
                 {
                     return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.Rows);
                 }

@@ -126,13 +126,13 @@ namespace TalmeVio.View.SmallMultipleCharts
                 // calculations.
                 Axes measureSelectionAxis = SmallMultipleChart.Report.WhichAxis(measHier.UniqueName);
 
-                if (measureSelectionAxis == Axes.None)
+                if (measureSelectionAxis == Axes.Unused)
                 {
                     // Just use any default measure.
                     measureSelectionCommandText = measHier.DefaultMember;
                     found = true;
                 }
-                else if (measureSelectionAxis == Axes.Filter)
+                else if (measureSelectionAxis == Axes.Filters)
                 {
                     int selCount = measHier.GetSelectionCount();
 

@@ -101,7 +101,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         {
                             yaxis = ReportDefinitionUiExtensions.GetMemberGroupCaption(de, Chart.Report.Connection, dim.MemberSelections[0], false, null);
                         }
-                        else if (dim.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Void)
+                        else if (dim.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Unknown)
                         {
                             yaxis = dim.GetDefaultMemberCaption(de, Chart.Report.Connection, null as DateTime?, null as Data.ReportDefinition.ReportDefinition);
                         }

@@ -299,7 +299,7 @@ namespace TalmeVio.View.Tabular
             // The original column hierarchies are hidden and the column axis is rebuilt as one
             // member set of template columns. ResetReport clears that set and moves these same
             // hierarchies back.
-            rep.Axes[Axes.Columns].Dimensions.MoveAll(Axes.Hidden);
+            rep.Axes[Axes.Columns].Dimensions.MoveAll(Axes.Unused);
 
             string[] columnsHierarcies = _originalColumnSelections.Select(h => h.UniqueName).ToArray();
             MemberSet memberSet = new MemberSet();
@@ -573,7 +573,7 @@ namespace TalmeVio.View.Tabular
         {
             List<Tuple<string, string>> where = new List<Tuple<string, string>>();
 
-            foreach(Dimension dim in Report.Axes[Axes.Filter].Dimensions)
+            foreach(Dimension dim in Report.Axes[Axes.Filters].Dimensions)
             {
                 string name = dim.Caption;
                 string mem = dim.GetMemberString(_de, Report);

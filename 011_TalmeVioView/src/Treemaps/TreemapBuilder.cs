@@ -498,7 +498,7 @@ namespace TalmeVio.View.Treemaps
                     while (pagedims.Count > 0)
                     {
                         dims.Add(pagedims[0]);
-                        pagedims[0].Move(Axes.Slicers);
+                        pagedims[0].Move(Axes.Filters);
                     }
 
                     var handler = new ParentHandler();

@@ -133,7 +133,7 @@ public static class VueReportGrid {
 
 			// A measure on the filter axis applies one format to every numeric cell, but only when
 			// exactly one measure is selected.
-			if (report.Axes[Axes.Filter].Dimensions.Contains(dim) && measuresUsed.Count() == 1) {
+			if (report.Axes[Axes.Filters].Dimensions.Contains(dim) && measuresUsed.Count() == 1) {
 				string defFormat = measureFormatMap.First().Value;
 				foreach (VueGridCell dataValue in numberOnlyValues) {
 					dataValue.value = VueReportGrid.FormatValue(Convert.ToDouble(dataValue.value), defFormat);

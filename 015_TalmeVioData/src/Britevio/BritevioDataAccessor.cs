@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Britevio
 		{
 			var results = new List<(string, List<string>)>();
 			var mqg = new MultidimensionalQueryGenerator(this, _logger);
-			foreach (var dim in Rep.Axes[Axes.Filter].Dimensions)
+			foreach (var dim in Rep.Axes[Axes.Filters].Dimensions)
 			{
 				var members = mqg.GetMemberUniqueNames(dim);
 				results.Add((dim.UniqueName, members.ToList()));

@@ -416,8 +416,8 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
         var colHiers = GetAxisHiers(query.columns, allColumns, hiersByTableAndColumn);
         var rowHiers = GetAxisHiers(query.rows, allColumns, hiersByTableAndColumn);
 
-        colInfos = GetAxisInfo(Axes.Column, colHiers, data.colHeaders);
-        rowInfos = GetAxisInfo(Axes.Row, rowHiers, data.rowHeaders);
+        colInfos = GetAxisInfo(Axes.Columns, colHiers, data.colHeaders);
+        rowInfos = GetAxisInfo(Axes.Rows, rowHiers, data.rowHeaders);
     }
 
     private (Dictionary<string, string>, SelectField[])[] GetAxisHiers(SelectField[] axisFields,

@@ -327,7 +327,7 @@ namespace TalmeVio.Data.Britevio
             }
           }
         }
-        return (false, Axes.Hidden, -1);
+        return (false, Axes.Unused, -1);
       }
 
       HierarchyInfo hierInfo;
@@ -860,7 +860,7 @@ namespace TalmeVio.Data.Britevio
 
         // A dimension that sits on a visible axis in the original query but has no selections
         // returns no filter, so the query is left open.
-        if (originalReportDim.Dimensions.Axis.ID != Axes.Hidden)
+        if (originalReportDim.Dimensions.Axis.ID != Axes.Unused)
         {
           if (!originalReportDim.HasSelectionItems() || originalReportDim.GetSelectionCount() == 0)
           {

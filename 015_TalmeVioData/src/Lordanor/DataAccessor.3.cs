@@ -230,7 +230,7 @@ namespace TalmeVio.Data.Lordanor
                 return Rep.FilterHierarchiesAndMembers;
             }
 
-            var dims = Rep.Axes[ReportDefinition.Axes.Filter].Dimensions.ToArray();
+            var dims = Rep.Axes[ReportDefinition.Axes.Filters].Dimensions.ToArray();
             if (!HasCustomDefaultMemberType(Rep.DefaultMemberType?.Value))
             {
                 //Overall structure sql friendly - try the simple approach for performance reasons - if there's something we can't support we'll use the normal methods again.

@@ -330,13 +330,13 @@ namespace TalmeVio.Data.Lordanor
             // Every dimension ends up on the column axis so that each detail row lists one member
             // from each dimension.
             HashSet<string> seenAxes = new HashSet<string>();
-            foreach (var d in Report.Axes[Axes.Column].Dimensions)
+            foreach (var d in Report.Axes[Axes.Columns].Dimensions)
             {
                 seenAxes.Add(d.DimensionUniqueName);
             }
-            foreach (var d in (Report.Axes[Axes.Row].Dimensions.Union(Report.Axes[Axes.Page].Dimensions)).ToArray())
+            foreach (var d in (Report.Axes[Axes.Rows].Dimensions.Union(Report.Axes[Axes.Pages].Dimensions)).ToArray())
             {
-                d.Move(Axes.Column);
+                d.Move(Axes.Columns);
                 seenAxes.Add(d.DimensionUniqueName);
             }
 
@@ -349,11 +349,11 @@ namespace TalmeVio.Data.Lordanor
                     var defaultHierarchyUn = GetDimProp(Report.Connection, d.DimensionUniqueName, "DEFAULT_HIERARCHY");
                     var dim = Report.FindDimension(defaultHierarchyUn);
                     seenAxes.Add(d.DimensionUniqueName);
-                    dim.Move(Axes.Column);
+                    dim.Move(Axes.Columns);
                 }
             }
 
-            foreach (var d in Report.Axes[Axes.Column].Dimensions.ToArray())
+            foreach (var d in Report.Axes[Axes.Columns].Dimensions.ToArray())
             {
                 // Wildcard "[*]" selections are dropped; a dimension left with no selection then
                 // gets the children of its first level.
@@ -389,16 +389,16 @@ namespace TalmeVio.Data.Lordanor
             // Measures go on rows with the column axis non-empty, so only member combinations that
             // hold data appear.
             var measuresDim = Report.FindDimension(d => d.DimensionType == DimensionTypes.Measures);
-            measuresDim.Move(Axes.Row);
+            measuresDim.Move(Axes.Rows);
 
             Report.IncludeSessionCalculations = false;
             Report.LayoutType = Report.LayoutTypes.Default;
-            Report.Axes[Axes.Column].NonEmpty = true;
+            Report.Axes[Axes.Columns].NonEmpty = true;
             Report.LayoutOptions.ConvertRowMemberPropertiesToColumns = false;
 
             // One convertor pair per column dimension in axis order; for time dimensions with a
             // FirstDate property, the date is read from that property.
-            var rowToColTuple = Report.Axes[Axes.Column].Dimensions.Select(dim =>
+            var rowToColTuple = Report.Axes[Axes.Columns].Dimensions.Select(dim =>
             {
                 if (dim.DimensionType == DimensionTypes.Time)
                 {

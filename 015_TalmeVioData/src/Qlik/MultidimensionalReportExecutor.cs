@@ -36,7 +36,7 @@ namespace TalmeVio.Data.Qlik
         private List<string> _colFmtStr;
         private List<string> _rowFmtStr;
 
-        private static Axes[] PivotTableAxes = new Axes[] { Axes.AxisRow, Axes.AxisCol };
+        private static Axes[] PivotTableAxes = new Axes[] { Axes.Rows, Axes.Columns };
 
         private List<Dictionary<string, string>> _measuresMetadata;
 
@@ -87,7 +87,7 @@ namespace TalmeVio.Data.Qlik
             // -1 and the filter axis mean no axis carries measures; AddMeasures then treats
             // measures as filter-only.
             _measHierIndex = -1;
-            _measAxis = Axes.AxisFilter;
+            _measAxis = Axes.Filters;
             foreach (var axisKey in PivotTableAxes)
             {
                 var axis = _report.Axes[axisKey];
@@ -124,7 +124,7 @@ namespace TalmeVio.Data.Qlik
             var intColSortOrder = GetInterColumnSortOrder(dims, _measHierIndex);
             var expansionState = GetExpansionState();
 
-            bool hasNonEmptyAxes = _report.Axes[Axes.AxisCol].NonEmpty || _report.Axes[Axes.AxisRow].NonEmpty;
+            bool hasNonEmptyAxes = _report.Axes[Axes.Columns].NonEmpty || _report.Axes[Axes.Rows].NonEmpty;
             var def = new PivottableProperties
             {
                 Info = new NxInfo { Id = id, Type = "pivot-table" },
@@ -142,7 +142,7 @@ namespace TalmeVio.Data.Qlik
                     InterColumnSortOrder = intColSortOrder,
                     Mode = NxHypercubeMode.DATA_MODE_PIVOT,
                     IndentMode = true,
-                    ShowTotalsAbove = !_report.Axes[Axes.AxisRow].Dimensions.Any(d => d.DrillHierarchyReversed),
+                    ShowTotalsAbove = !_report.Axes[Axes.Rows].Dimensions.Any(d => d.DrillHierarchyReversed),
                     ExpansionState = expansionState
                 }
             };
@@ -160,7 +160,7 @@ namespace TalmeVio.Data.Qlik
             {
                 // Filter-axis dimensions and non-measure axis dimensions both contribute
                 // selections; overridden axes add theirs through overrideSelections.
-                IEnumerable<Dimension> dimDefDimensions = _report.Axes[Axes.AxisFilter].Dimensions.Concat(hierarchies);
+                IEnumerable<Dimension> dimDefDimensions = _report.Axes[Axes.Filters].Dimensions.Concat(hierarchies);
                 FilterMembersByElementId(dimDefDimensions,overrideSelections);
             }
         }
@@ -198,11 +198,11 @@ namespace TalmeVio.Data.Qlik
                 axisDims = new Dimension[0];
             }
 
-            if (axis.ID == Axes.AxisCol)
+            if (axis.ID == Axes.Columns)
             {
                 _colHierOverride = axisDims;
             }
-            else if (axis.ID == Axes.AxisRow)
+            else if (axis.ID == Axes.Rows)
             {
                 _rowHierOverride = axisDims;
             }
@@ -701,12 +701,12 @@ namespace TalmeVio.Data.Qlik
         /// <summary>
         /// An axis override replaces the report's dimensions for headers and level lookup.
         /// </summary>
-        IList<Dimension> ColHiers => (IList<Dimension>)_colHierOverride ?? _report.Axes[Axes.AxisCol].Dimensions;
-        IList<Dimension> RowHiers=> (IList<Dimension>)_rowHierOverride ?? _report.Axes[Axes.AxisRow].Dimensions;
+        IList<Dimension> ColHiers => (IList<Dimension>)_colHierOverride ?? _report.Axes[Axes.Columns].Dimensions;
+        IList<Dimension> RowHiers=> (IList<Dimension>)_rowHierOverride ?? _report.Axes[Axes.Rows].Dimensions;
 
-        IList<Dimension> GetDimensions(Axes axis) => axis == Axes.AxisCol
+        IList<Dimension> GetDimensions(Axes axis) => axis == Axes.Columns
                 ? ColHiers
-                : (axis == Axes.AxisRow ? RowHiers:throw new ArgumentOutOfRangeException());
+                : (axis == Axes.Rows ? RowHiers:throw new ArgumentOutOfRangeException());
 
         private void ReadAll(QueryReaderHandler handler)
         {
@@ -749,11 +749,11 @@ namespace TalmeVio.Data.Qlik
             _measuresMetadata = _accessor.GetMeasures(Connection);
             // look at the data for measure formatting if either axis contains measures
             // in order to correctly format cells.
-            if (_measAxis == Axes.AxisCol)
+            if (_measAxis == Axes.Columns)
             {
                 _colFmtStr = new List<string>();
             }
-            else if (_measAxis == Axes.AxisRow)
+            else if (_measAxis == Axes.Rows)
             {
                 _rowFmtStr = new List<string>();
             }
@@ -772,8 +772,8 @@ namespace TalmeVio.Data.Qlik
             {
                 handler.OnBeforeAxesInfo();
                 // The column
-                OnAxesInfo(handler, Axes.AxisCol, colDimCount, colRealDimCount);
-                OnAxesInfo(handler, Axes.AxisRow, rowDimCount, rowRealDimCount);
+                OnAxesInfo(handler, Axes.Columns, colDimCount, colRealDimCount);
+                OnAxesInfo(handler, Axes.Rows, rowDimCount, rowRealDimCount);
                 handler.OnAfterAxesInfo();
             }
 
@@ -793,7 +793,7 @@ namespace TalmeVio.Data.Qlik
                         if (d.Area.Top == 0)
                         {
                             int tupleIdx = d.Area.Left;
-                            OnAxes(handler, ref tupleIdx, d.Top, Axes.AxisCol, colDimCount, colRealDimCount, axis0LevelNumbers,
+                            OnAxes(handler, ref tupleIdx, d.Top, Axes.Columns, colDimCount, colRealDimCount, axis0LevelNumbers,
                                 0, Enumerable.Empty<NxPivotDimensionCell>());
                         }
                     }
@@ -806,7 +806,7 @@ namespace TalmeVio.Data.Qlik
                         if (d.Area.Left == 0)
                         {
                             int tupleIdx = d.Area.Top;
-                            OnAxes(handler, ref tupleIdx, d.Left, Axes.AxisRow, rowDimCount, rowRealDimCount, axis1LevelNumbers,
+                            OnAxes(handler, ref tupleIdx, d.Left, Axes.Rows, rowDimCount, rowRealDimCount, axis1LevelNumbers,
                                 0, Enumerable.Empty<NxPivotDimensionCell>());
                         }
                     }

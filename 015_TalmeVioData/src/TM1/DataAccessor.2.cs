@@ -350,7 +350,7 @@ namespace TalmeVio.Data.TM1
 
             // This assumes the empty report has at least one slicer dimension to use as the
             // carrier for the set expression.
-            var selDim = report.Axes[Axes.Slicer].Dimensions[0];
+            var selDim = report.Axes[Axes.Filters].Dimensions[0];
             selDim.Move(Axes.Rows);
             var memSel = new MemberSelection(new MdxStringSelectionItem() { MdxVariable = new StringVariable(sessSet.Expression) }, MemberSelectionType.Where, 0);
             selDim.MemberSelections.Add(memSel);

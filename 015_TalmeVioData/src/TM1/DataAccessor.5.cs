@@ -177,7 +177,7 @@ namespace TalmeVio.Data.TM1
 				// The hierarchy of each coordinate member has to be found in the report.
 				// FindDimension is called with the hierarchy unique name, not the member name.
 				var dim = rep.FindDimension(hierUnqName);
-				dim.Move(Axes.Filter);
+				dim.Move(Axes.Filters);
 				var sel = new MemberSelection(InitMember(Conn, unqName));
 				dim.MemberSelections.Add(sel);
 			}
@@ -221,7 +221,7 @@ namespace TalmeVio.Data.TM1
 				// TM1 does not support measures not on an axis - move another dimension to columns
 				if (dim.Dimensions.Axis.ID == Axes.Unused)
 				{
-					dim = Report.Axes[Axes.Filter].Dimensions[0];
+					dim = Report.Axes[Axes.Filters].Dimensions[0];
 				}
 				dim.Move(Axes.Columns);
 			}
@@ -295,7 +295,7 @@ namespace TalmeVio.Data.TM1
 		{
 			var conn = Report.Connection;
 			var dims = GetDimensions(conn);
-			Axis axis = Report.Axes[Axes.Filter];
+			Axis axis = Report.Axes[Axes.Filters];
 			var refPath = new ProcessReference(drillthroughProcess["SCRIPT_NAME"]).GetReferencePath();
 			var process = JsonRequest<Process>(conn, refPath, null);
 
@@ -355,7 +355,7 @@ namespace TalmeVio.Data.TM1
 		Dictionary<string, string> GetDrillthroughProcess(Report rep)
 		{
 			// This function will look for the first applicable drillthrough for a cube and return it
-			var coords = StringExtensions.Join(rep.Axes[Axes.Filter].Dimensions
+			var coords = StringExtensions.Join(rep.Axes[Axes.Filters].Dimensions
 				.Where(d => (d.MemberSelections.Count == 1))
 
 				.Select(d => d.MemberSelections[0].Item.UniqueName), ",", "(", ")");
@@ -607,7 +607,7 @@ namespace TalmeVio.Data.TM1
 				// errors.
 				if (rep.TryFindDimension(title.Subset.Hierarchy.UniqueName, out dim))
 				{
-					dim.Move(Axes.Filter);
+					dim.Move(Axes.Filters);
 					var selectedElement = title.Selected?.UniqueName;
 					// A title without a selected element is still moved to the filter axis, but
 					// with no member selection.

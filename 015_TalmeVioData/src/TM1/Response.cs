@@ -55,7 +55,7 @@ namespace TalmeVio.Data.TM1
             // The member is added as a selection before the dimension is moved to the filter axis,
             // so the selection travels with the dimension.
             dim.MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(mem, TalmeVio.Data.ReportDefinition.MemberSelectionType.Unknown));
-            dim.Move(TalmeVio.Data.ReportDefinition.Axes.Filter);
+            dim.Move(TalmeVio.Data.ReportDefinition.Axes.Filters);
         }
 
         public override void OnAxes(int Axis, int DimensionIndex, string UniqueName, string Caption,

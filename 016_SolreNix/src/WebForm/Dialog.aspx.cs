@@ -222,7 +222,7 @@ namespace SolreNix.WebForm
                             TalmeVio.Data.ReportDefinition.Dimension hier = grid.Report.FindDimension(paramUniqueName);
                             MemberSelectionDialog msDialog = CreateMemberSelector("gms", grid.Report.Connection, hier, true, false);
                             msDialog.MemberSelector.SingleSelect = hier.SingleMembers;
-                            msDialog.MemberSelector.SingleSelectEditable = hier.Dimensions.Axis.ID == Axes.Filter;
+                            msDialog.MemberSelector.SingleSelectEditable = hier.Dimensions.Axis.ID == Axes.Filters;
                             dialog = msDialog;
                             break;
                         }
@@ -709,7 +709,7 @@ namespace SolreNix.WebForm
 
                             MemberSelectionDialog memberSelectionDialog = CreateMemberSelector("sms", smcReport.Connection, hier, true, false);
                             memberSelectionDialog.MemberSelector.SingleSelect = hier.SingleMembers;
-                            memberSelectionDialog.MemberSelector.SingleSelectEditable = hier.Dimensions.Axis.ID == Axes.Filter;
+                            memberSelectionDialog.MemberSelector.SingleSelectEditable = hier.Dimensions.Axis.ID == Axes.Filters;
                             dialog = memberSelectionDialog;
                             break;
                         }
@@ -859,7 +859,7 @@ namespace SolreNix.WebForm
 
                             Report slicerReport = slicer.Report;
 
-                            TalmeVio.Data.ReportDefinition.Dimension hier = slicerReport.Axes[Axes.ColumnAxis].Dimensions[0];
+                            TalmeVio.Data.ReportDefinition.Dimension hier = slicerReport.Axes[Axes.Columns].Dimensions[0];
 
                             dialog = CreateMemberSelector("sms", slicerReport.Connection, hier, false, false);
 
@@ -1141,14 +1141,14 @@ namespace SolreNix.WebForm
 
                 if (area == "w")
                 {
-                    colAxis = TalmeVio.Data.ReportDefinition.Axes.Filter;
+                    colAxis = TalmeVio.Data.ReportDefinition.Axes.Filters;
                     dimIndex = columnIndex;
                 }
                 else // Select array index is shifted by the pivot position
                 {
                     new TableController(this.DataEngine, tbl).AdjustColumnFromRender(ref columnIndex);
 
-                    colAxis = TalmeVio.Data.ReportDefinition.Axes.RowAxis;
+                    colAxis = TalmeVio.Data.ReportDefinition.Axes.Rows;
                     dimIndex = columnIndex;
                 }
 

@@ -82,11 +82,11 @@ namespace SolreNix.WebForm {
             // Produces {"AxisSelections":[F,C,R]} in that fixed order, each entry made by
             // SerialiseAxis.
             axes.Append("{\"AxisSelections\":[");
-            this.SerialiseAxis(rep.Axes[Axes.Filter], axes);
+            this.SerialiseAxis(rep.Axes[Axes.Filters], axes);
             axes.Append(",");
-            this.SerialiseAxis(rep.Axes[Axes.Column], axes);
+            this.SerialiseAxis(rep.Axes[Axes.Columns], axes);
             axes.Append(",");
-            this.SerialiseAxis(rep.Axes[Axes.Row], axes);
+            this.SerialiseAxis(rep.Axes[Axes.Rows], axes);
             axes.Append("]}");
 
             this.initialaxes.Value = axes.ToString();
@@ -116,11 +116,11 @@ namespace SolreNix.WebForm {
         /// <returns>The single character string, initial character of the axis.</returns>
         private string GetAxisInitial(Axes ax) {
             switch (ax) {
-                case Axes.Filter:
+                case Axes.Filters:
                     return "F";
-                case Axes.Column:
+                case Axes.Columns:
                     return "C";
-                case Axes.Row:
+                case Axes.Rows:
                     return "R";
                 // Only Filter, Column and Row have initials; Unused or any other axis throws.
                 default:
@@ -163,14 +163,14 @@ namespace SolreNix.WebForm {
                     return;
 
                 // move all the dims back to unused (to delete them), then move the correct dims to the correct axes
-                this.MoveToUnused(Axes.Filter);
+                this.MoveToUnused(Axes.Filters);
                 // Every axis is emptied before any is refilled, so a dimension moved between axes
                 // is never left on its old axis.
-                this.MoveToUnused(Axes.Column);
-                this.MoveToUnused(Axes.Row);
-                this.MoveToAxis(Axes.Filter);
-                this.MoveToAxis(Axes.Column);
-                this.MoveToAxis(Axes.Row);
+                this.MoveToUnused(Axes.Columns);
+                this.MoveToUnused(Axes.Rows);
+                this.MoveToAxis(Axes.Filters);
+                this.MoveToAxis(Axes.Columns);
+                this.MoveToAxis(Axes.Rows);
                 
                 // now recreate all the modified dims, using the Form vars the member selector client has set
                 foreach (string key in Request.Form.Keys) {

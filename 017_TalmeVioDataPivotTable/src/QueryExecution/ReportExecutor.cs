@@ -100,11 +100,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			string measure = measures.Length == 1 ? measures[0] : defaultMeasure;
 
 			// A measure on the slicer always reads the default measure and ignores any selections.
-			if (measDim.Dimensions.Axis.ID == Axes.Slicer)
+			if (measDim.Dimensions.Axis.ID == Axes.Filters)
 			{
 				return new ReadSingleMeasure(defaultMeasure);
 			}
-			if (measDim.Dimensions.Axis.ID == Axes.Filter)
+			if (measDim.Dimensions.Axis.ID == Axes.Filters)
 			{
 				// Several measures on the filter axis collapse into one value per cell, namely
 				// their sum.
@@ -203,7 +203,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			// and a flat list of tuples defining the content of each axis. 
 
 			_cellset = new CellsetDefinition();
-			AddHeaders(_report.Axes[Axes.Filter]);
+			AddHeaders(_report.Axes[Axes.Filters]);
 
 			List<AxisDefinition> cellsetAxes = new List<AxisDefinition>();
 			

@@ -31,11 +31,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
             var rep = _accessor.BuildReport(conn);
 
             // Clear out the default report setup
-            while (rep.Axes[Axes.Slicer].Dimensions.Count > 0)
+            while (rep.Axes[Axes.Filters].Dimensions.Count > 0)
             {
                 // Move takes the dimension off the slicer, so index 0 is always the next one to
                 // move.
-                rep.Axes[Axes.Slicer].Dimensions[0].Move(Axes.None);
+                rep.Axes[Axes.Filters].Dimensions[0].Move(Axes.Unused);
             }
 
             // Put the where clauses into the slicer
@@ -43,7 +43,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
             {
                 // FindDimension must find each name, or the Move call throws.
                 var dim = rep.FindDimension(item.Key);
-                dim.Move(Axes.Slicer);
+                dim.Move(Axes.Filters);
                 AddMembers(dim, item.Value);
             }
 
@@ -51,14 +51,14 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
             for (int i = 0; i < _tsi.Hierarchies.Count; i++)
             {
                 var dim = rep.FindDimension(_tsi.Hierarchies[i]);
-                dim.Move(Axes.Row);
+                dim.Move(Axes.Rows);
                 // Distinct members from each tuple position are used, so the rows form a cross
                 // product. The handler then picks out the requested combinations.
                 var members = _tsi.Tuples.Select(t => t[i]).Distinct();
                 AddMembers(dim, members);
             }
 
-            if (rep.Axes[Axes.Row].Dimensions.Count == 0)
+            if (rep.Axes[Axes.Rows].Dimensions.Count == 0)
             {
                 onlyOneCell = true;
                 // With two or more measures on the slicer, the measures cannot go on rows alone,
@@ -66,18 +66,18 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                 if (rep.MeasuresDimension.MemberSelections.Count >= 2)
                 {
                     // Put onto any 1 member dimension, or failing that, any 0 member dimension
-                    var dim = rep.Axes[Axes.Slicer].Dimensions.FirstOrDefault(d => d.MemberSelections.Count == 1) ??
-                        rep.Axes[Axes.None].Dimensions.FirstOrDefault(d => d.MemberSelections.Count == 0);
+                    var dim = rep.Axes[Axes.Filters].Dimensions.FirstOrDefault(d => d.MemberSelections.Count == 1) ??
+                        rep.Axes[Axes.Unused].Dimensions.FirstOrDefault(d => d.MemberSelections.Count == 0);
                     if (dim == null)
                     {
                         throw new ArgumentException("Could not find a hierarchy with 0 or 1 selections.");
                     }
-                    dim.Move(Axes.Row);
+                    dim.Move(Axes.Rows);
                 }
                 else
                 {
                     // With one measure or none, the measures dimension fills the row axis.
-                    rep.MeasuresDimension.Move(Axes.Row);
+                    rep.MeasuresDimension.Move(Axes.Rows);
                 }
             }
 

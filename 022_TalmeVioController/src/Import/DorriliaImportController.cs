@@ -379,7 +379,7 @@ namespace TalmeVio.Controller.Import
 							switch (report.MeasuresDimension.Dimensions.Axis.ID)
 							{
 								case Axes.Filters:
-								case Axes.None:
+								case Axes.Unused:
 									measDimension = report.MeasuresDimension;
 									break;
 								default:

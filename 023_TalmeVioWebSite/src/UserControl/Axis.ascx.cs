@@ -39,15 +39,15 @@ namespace TalmeVio.Web.Site.UserControl
         {
             switch (axis)
             {
-                case TalmeVio.Data.ReportDefinition.Axes.Page:
+                case TalmeVio.Data.ReportDefinition.Axes.Pages:
                     return "Headers";
-                case TalmeVio.Data.ReportDefinition.Axes.Column:
+                case TalmeVio.Data.ReportDefinition.Axes.Columns:
                     return "Columns";
-                case TalmeVio.Data.ReportDefinition.Axes.Row:
+                case TalmeVio.Data.ReportDefinition.Axes.Rows:
                     return "Rows";
                 case TalmeVio.Data.ReportDefinition.Axes.X:
                     return "Unused";
-                case TalmeVio.Data.ReportDefinition.Axes.Hidden:
+                case TalmeVio.Data.ReportDefinition.Axes.Unused:
                     return "Hidden";
                 default:
                     // Any axis value not listed throws, so a new Axes member needs a case here.

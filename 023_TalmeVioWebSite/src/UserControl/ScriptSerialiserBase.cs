@@ -66,8 +66,8 @@ namespace TalmeVio.Web.Site.UserControl
             gridobj.RowPlaceHolders = placeholders.Item3;
             List<Object> Dimensions = new List<Object>();
             Dimensions.AddRange(AddClientGridDimensions(grid, Axes.Filters));
-            Dimensions.AddRange(AddClientGridDimensions(grid, Axes.X_COLUMNS));
-            Dimensions.AddRange(AddClientGridDimensions(grid, Axes.Y_ROWS));
+            Dimensions.AddRange(AddClientGridDimensions(grid, Axes.Columns));
+            Dimensions.AddRange(AddClientGridDimensions(grid, Axes.Rows));
             gridobj.Dimensions = Dimensions;
 
             var offset = grid.GetFiltersOrigin();
@@ -104,8 +104,8 @@ namespace TalmeVio.Web.Site.UserControl
                 }
             }
 
-            props.ColumnCount = grid.Report.Axes[Axes.X_COLUMNS].Dimensions.Count;
-            props.RowCount = grid.Report.Axes[Axes.Y_ROWS].Dimensions.Count;
+            props.ColumnCount = grid.Report.Axes[Axes.Columns].Dimensions.Count;
+            props.RowCount = grid.Report.Axes[Axes.Rows].Dimensions.Count;
             props.IsQuickBreakoutDefined = grid.QuickBreakoutDef.IsValid;
             props.MemPropStyle = (int)grid.MemberPropertyDisplayStyle;
 
@@ -246,11 +246,11 @@ namespace TalmeVio.Web.Site.UserControl
                 string s = member.Formula + sep + member.Caption + sep + member.InsertBefore.ToString().ToLower() + sep + member.UniqueName + sep + Convert.ToInt32(true).ToString();
                 PlaceHolders.Add(s);
 
-                if (member.FoundOnAxis == Axes.X_COLUMNS || member.FoundOnAxis == Axes.Y_ROWS)
+                if (member.FoundOnAxis == Axes.Columns || member.FoundOnAxis == Axes.Rows)
                 {
                     if (member.FoundAtPositions != null && member.FoundAtPositions.Count > 0)
                     {
-                        if (member.FoundOnAxis == Axes.X_COLUMNS)
+                        if (member.FoundOnAxis == Axes.Columns)
                         {
                             foreach (int position in member.FoundAtPositions)
                             {
@@ -263,7 +263,7 @@ namespace TalmeVio.Web.Site.UserControl
                                 sep1 = Convert.ToChar(1).ToString();
                             }
                         }
-                        else if (member.FoundOnAxis == Axes.Y_ROWS)
+                        else if (member.FoundOnAxis == Axes.Rows)
                         {
                             foreach (int position in member.FoundAtPositions)
                             {
@@ -318,7 +318,7 @@ namespace TalmeVio.Web.Site.UserControl
                 connstr = slicer.Report.Connection.Serialise('|');
                 // In-memory slicers read the first column dimension, so the report must have at
                 // least one dimension on the column axis.
-                hier = slicer.Report.Axes[Axes.X_COLUMNS].Dimensions[0].UniqueName;
+                hier = slicer.Report.Axes[Axes.Columns].Dimensions[0].UniqueName;
             }
             else if (slicer.DataSourceType == DataSourceTypes.TopValues)
             {
@@ -507,7 +507,7 @@ namespace TalmeVio.Web.Site.UserControl
                 { "design", smc.Permissions.IsPermissionAllowed(SmallMultiplePermissions.Design) }
             };
             var axes = new List<object>();
-            foreach (Axes ax in new Axes[] { Axes.X_COLUMNS, Axes.Y_ROWS, Axes.Z_CHAPTERS, Axes.Free })
+            foreach (Axes ax in new Axes[] { Axes.Columns, Axes.Rows, Axes.Chapters, Axes.Free })
             {
                 bool hasselection = false;
                 bool candrill = false;
@@ -520,13 +520,13 @@ namespace TalmeVio.Web.Site.UserControl
                     SmallMultiplePermissions dimperm;
                     switch (ax)
                     {
-                        case Axes.X_COLUMNS:
+                        case Axes.Columns:
                             dimperm = SmallMultiplePermissions.XAxis;
                             break;
-                        case Axes.Y_ROWS:
+                        case Axes.Rows:
                             dimperm = SmallMultiplePermissions.YAxis;
                             break;
-                        case Axes.Z_CHAPTERS:
+                        case Axes.Chapters:
                             dimperm = SmallMultiplePermissions.ZAxis;
                             break;
                         default:

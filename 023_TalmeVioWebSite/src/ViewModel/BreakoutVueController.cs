@@ -122,13 +122,13 @@ namespace TalmeVio.Web.Site.ViewModel
         private string GetDefaultHierarchy(Report report)
         {
             string hierarchyToSelect = null;
-            if (report.Axes[Ax.Column].Dimensions.Count > 0)
+            if (report.Axes[Ax.Columns].Dimensions.Count > 0)
             {
-                hierarchyToSelect = report.Axes[Ax.Column].Dimensions.Last().UniqueName;
+                hierarchyToSelect = report.Axes[Ax.Columns].Dimensions.Last().UniqueName;
             }
-            else if (report.Axes[Ax.Row].Dimensions.Count > 0)
+            else if (report.Axes[Ax.Rows].Dimensions.Count > 0)
             {
-                hierarchyToSelect = report.Axes[Ax.Row].Dimensions.Last().UniqueName;
+                hierarchyToSelect = report.Axes[Ax.Rows].Dimensions.Last().UniqueName;
             }
             return hierarchyToSelect;
         }

@@ -46,7 +46,7 @@ namespace TalmeVio.Data.Dorrilia
             }
         }
 
-        private Axes measAxis = Axes.None;
+        private Axes measAxis = Axes.Unused;
         private int measHierIdx = -1;
 
         public QueryResultReader(DorriliaDataAccessor accessor, Report report, QueryDataRequest query, QueryReaderHandler handler)
@@ -183,13 +183,13 @@ namespace TalmeVio.Data.Dorrilia
 
             // With no measures on a query axis, the measure comes from the filter when exactly one
             // filter member is chosen, else from the hierarchy default; these apply to all cells.
-            if (measAxis == Axes.None)
+            if (measAxis == Axes.Unused)
             {
                 string measAnaId = _accessor.GetHierProp(conn, _report.MeasuresHierarchyUniqueName, "ANA_ID");
                 measHierIdx = Array.IndexOf(_query.axesByAxisPosition[0].dimensions, measAnaId);
                 if (measHierIdx != -1)
                 {
-                    measAxis = Axes.Filter;
+                    measAxis = Axes.Filters;
                     if (_query.axesByAxisPosition[0].members[measHierIdx].Length == 1)
                     {
                         HierarchyMembers measMembers = _accessor.GetHierarchyMembers(conn, _report.MeasuresHierarchyUniqueName);
@@ -398,7 +398,7 @@ namespace TalmeVio.Data.Dorrilia
 
                 // When the measures dimension is in the filter, the format string of its first
                 // filter member applies to all cells.
-                if ((int)measuresDim.Dimensions.Axis.ID == (int)Axes.Filter)
+                if ((int)measuresDim.Dimensions.Axis.ID == (int)Axes.Filters)
                 {
                     string measAnaId = _accessor.GetHierProp(conn, measuresDim.UniqueName, "ANA_ID");
                     int filterIdx = Array.IndexOf(filterAxis.dimensions, measAnaId);

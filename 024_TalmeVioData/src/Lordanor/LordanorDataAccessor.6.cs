@@ -333,22 +333,22 @@ namespace TalmeVio.Data.Lordanor
             }
 
             var firstRet = new HashSet<string>();
-            foreach (var dim in Report.Axes[Axes.COLUMNS].Dimensions)
+            foreach (var dim in Report.Axes[Axes.Columns].Dimensions)
             {
                 firstRet.Add(dim.DimensionUniqueName);
             }
             // Page and row dimensions are moved onto columns, so the report becomes one flat
             // column axis.
-            var rho = Report.Axes[Axes.PAGES].Dimensions.Union(Report.Axes[Axes.ROWS].Dimensions).ToArray();
+            var rho = Report.Axes[Axes.Pages].Dimensions.Union(Report.Axes[Axes.Rows].Dimensions).ToArray();
             foreach (var dim in rho)
             {
-                dim.Move(Axes.COLUMNS);
+                dim.Move(Axes.Columns);
                 firstRet.Add(dim.DimensionUniqueName);
             }
             // The array copy allows dimensions to be moved while AXIS3 is being iterated.
             // Dimensions already placed are skipped, and for the others the default hierarchy is
             // moved instead.
-            foreach (var dim in Report.Axes[Axes.AXIS3].Dimensions.ToArray())
+            foreach (var dim in Report.Axes[Axes.Sections].Dimensions.ToArray())
             {
                 if (firstRet.Contains(dim.DimensionUniqueName))
                     continue;
@@ -356,9 +356,9 @@ namespace TalmeVio.Data.Lordanor
                 var hierUniqueName = GetDimProp(Report.Connection, dim.DimensionUniqueName, "DEFAULT_HIERARCHY");
                 var hier = Report.FindDimension(hierUniqueName);
                 firstRet.Add(dim.DimensionUniqueName);
-                hier.Move(Axes.COLUMNS);
+                hier.Move(Axes.Columns);
             }
-            var cols = Report.Axes[Axes.COLUMNS].Dimensions.ToArray();
+            var cols = Report.Axes[Axes.Columns].Dimensions.ToArray();
             for (var i = 0; i < cols.Length; ++i)
             {
                 var col = cols[i];
@@ -389,13 +389,13 @@ namespace TalmeVio.Data.Lordanor
             // Measures go to rows, leaving every other dimension on columns for the tabular
             // layout.
             Report.FindDimension(d => d.DimensionType == DimensionTypes.Measures)
-                  .Move(Axes.ROWS);
+                  .Move(Axes.Rows);
 
             Report.IncludeSessionCalculations = false;
             Report.LayoutType = Report.LayoutTypes.Tabular;
-            Report.Axes[Axes.COLUMNS].NonEmpty = true;
+            Report.Axes[Axes.Columns].NonEmpty = true;
             Report.LayoutOptions.ConvertRowMemberPropertiesToColumns = false;
-            Report.LayoutOptions.RowMemberConvertors = Report.Axes[Axes.COLUMNS].Dimensions.Select(dim =>
+            Report.LayoutOptions.RowMemberConvertors = Report.Axes[Axes.Columns].Dimensions.Select(dim =>
             {
                 // Standard dimensions that have a FirstDate property add it to the query and
                 // convert members to dates through that property. Other dimensions get no

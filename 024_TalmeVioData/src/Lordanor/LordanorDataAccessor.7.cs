@@ -30,7 +30,7 @@ namespace TalmeVio.Data.Lordanor
 
             // Unlike for MDQ/SessionCalcs, Drillback generates the full query, so let's overwrite any sets with implicit_all
             // or calculated members with implicit_all. But check if the Set is supported by Lordanor first!
-            var setsToForce = from dim in Report.Axes[Axes.Slicer].Dimensions
+            var setsToForce = from dim in Report.Axes[Axes.Filters].Dimensions
                               from setfunc in dim.FindAllSetsRecursive(x => !SupportedByLordanorApi(x))
                               select (dim, setfunc);
 
@@ -379,7 +379,7 @@ namespace TalmeVio.Data.Lordanor
         {
             Report report = base.BuildReport(oConn);
 
-            Axis slicer = report.Axes[Axes.Slicer];
+            Axis slicer = report.Axes[Axes.Filters];
 
             // The view is read from the connection's "JSON" cube property. The View argument is
             // only compared with its name.
@@ -422,7 +422,7 @@ namespace TalmeVio.Data.Lordanor
                 {
                     ViewAxis.Columns => Axes.Columns,
                     ViewAxis.Rows => Axes.Rows,
-                    ViewAxis.Slicer => Axes.Slicer,
+                    ViewAxis.Slicer => Axes.Filters,
                     _ => Axes.Unknown,
                 };
 

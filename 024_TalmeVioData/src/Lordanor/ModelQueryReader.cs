@@ -140,7 +140,7 @@ namespace TalmeVio.Data.Lordanor
                             AxisHierarchy[] curCellSetHier = ReadAxisHierarchies(axis);
                             // Add throws if the same axis appears twice in one response.
                             cellsetHiers.Add(axis, curCellSetHier);
-                            if (axis!= Axes.Slicers)
+                            if (axis!= Axes.Filters)
                             {
                                 // Instead of using Count() of the cellsetHiers, move the derived array position (as all axis will be included in a query)
                                 int axisPos = axis.GetAxisPosition();
@@ -526,7 +526,7 @@ namespace TalmeVio.Data.Lordanor
                 case "rowDimensions":
                     return Axes.Rows;
                 case "slicerDimensions":
-                    return Axes.Slicers;
+                    return Axes.Filters;
                 default:
                     throw new ArgumentOutOfRangeException("Invalid axis " + axisJsonName);
             }
@@ -573,7 +573,7 @@ namespace TalmeVio.Data.Lordanor
             // An empty axis other than the slicer is filled from the query's dimension specs, with
             // empty metadata. This way axis info can still be sent and the axis size comes out as
             // 0.
-            if (hiers.Count <= 0 && axis != Axes.Slicers)
+            if (hiers.Count <= 0 && axis != Axes.Filters)
             {
                 var axispecs = _query.GetQueryAxisSpec(axis);
 
@@ -591,7 +591,7 @@ namespace TalmeVio.Data.Lordanor
         {
             // Slicers, and axes whose query spec lists no dimensions, are matched by dimension
             // name to that dimension's "DefaultHierarchy".
-            if (axis == Axes.Slicers || _query.GetQueryAxisSpec(axis).Dimensions.Count == 0)
+            if (axis == Axes.Filters || _query.GetQueryAxisSpec(axis).Dimensions.Count == 0)
             {
                 var defaultHier = _accessor.GetHierarchies(_conn).FirstOrDefault(h => "DefaultHierarchy" == h["HIERARCHY_NAME"] && hier.name == _accessor.GetDimProp(_conn, h["DIMENSION_UNIQUE_NAME"], "DIMENSION_NAME"));
                 if (defaultHier == null)
@@ -902,7 +902,7 @@ namespace TalmeVio.Data.Lordanor
             {
                 thisslice[hier.name] = hier.metaData[row].attributes["Key"]?.ToString() ?? "";
             }
-            foreach (var hier in cellsetHiers[Axes.Slicers])
+            foreach (var hier in cellsetHiers[Axes.Filters])
             {
                 thisslice[hier.name] = string.Join(",", hier.metaData.Select(m => m.attributes["Key"]?.ToString() ?? ""));
             }

@@ -13,6 +13,7 @@ namespace TalmeVio.Data.ReportDefinition
         User = 5,
         Sections = 6,
         Chapters = 7,
-        Axis5 = 8
+        Axis5 = 8,
+        Unknown = -1
     }
 }

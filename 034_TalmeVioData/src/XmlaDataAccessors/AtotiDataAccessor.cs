@@ -361,7 +361,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 TryAddNullMeasure(rep, Data.ReportDefinition.Axes.Rows);
             }
             // An empty filter set keeps the report's slicer from restricting the lookup.
-            rep.Axes[Data.ReportDefinition.Axes.Filter].MdxOverride = new StringVariable("{ }");
+            rep.Axes[Data.ReportDefinition.Axes.Filters].MdxOverride = new StringVariable("{ }");
             var reader = new Data.Readers.MemberInfoReader();
             ExecuteQueryReader(rep, reader);
             // A result is returned only when exactly one column-axis member collection comes back.

@@ -423,7 +423,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 ListSelectionItem lsi = new ListSelectionItem();
                 lsi.Items.Add(CaptionOrKey);
                 dim.MemberSelections.Add(new MemberSelection(lsi, MemberSelectionType.Children, 0));
-                dim.Move(Axes.Slicer);
+                dim.Move(Axes.Filters);
                 rep.Axes[Axes.Columns].MdxOverride = new StringVariable(" { } ");
                 // Any failure of the resolution query leaves uniqueName null, which is cached and
                 // then reported as not found.
@@ -431,7 +431,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 {
                     var mir = new Readers.MemberInfoReader();
                     ExecuteQueryReader(rep, mir);
-                    if (mir.AxisMembers.TryGetValue(Axes.Slicer, out var axisMembersList)
+                    if (mir.AxisMembers.TryGetValue(Axes.Filters, out var axisMembersList)
                         && axisMembersList.Count > 0
                         && axisMembersList[0].Count > 0)
                     {

@@ -43,7 +43,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
         internal override Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures)
         {
             Report report = de.BuildReport(conn, false);
-            DimensionCollection cols = report.Axes[Axes.AxisRows].Dimensions;
+            DimensionCollection cols = report.Axes[Axes.Rows].Dimensions;
 
             // Moving a dimension removes it from the collection, so index 0 is taken until rows
             // are empty.
@@ -53,7 +53,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
             }
 
             Dimension dimSetSource = GetDimensionForSet(de, report, SetQuery.SetExpression, SetQuery.SortOrder);
-            dimSetSource.Move(Axes.AxisColumns);
+            dimSetSource.Move(Axes.Columns);
             dimSetSource.MdxOverrideMethod = MdxOverrideMethods.REPLACE;
             // The set expression replaces the dimension's own MDX, so the dimension only supplies
             // the position and sort.

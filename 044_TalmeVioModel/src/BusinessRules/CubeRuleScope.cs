@@ -175,7 +175,7 @@ namespace TalmeVio.Model.BusinessRules
       hierDim.MemberSets[0].SetFunctions.Add(filter);
 
       // An empty set overrides the filter axis so slicers do not affect the result.
-      rep.Axes[Axes.Filter].MdxOverride = new StringVariable("{ }");
+      rep.Axes[Axes.Filters].MdxOverride = new StringVariable("{ }");
 
       // The calculation goes on rows while the tested hierarchy stays on columns.
       dim.Move(Axes.Rows);

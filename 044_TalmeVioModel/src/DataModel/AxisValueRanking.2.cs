@@ -34,8 +34,8 @@ namespace TalmeVio.Model.DataModel
         /// </summary>
         public AxisValueRanking()
         {
-            this.Axis = MDX.Axes.Row;
-            this.TupleAxis = MDX.Axes.Column;
+            this.Axis = MDX.Axes.Rows;
+            this.TupleAxis = MDX.Axes.Columns;
             this.Tuple = new MDX.Tuple();
             this.IsTop = new BoolVariable(true);
             this.Count = new IntVariable(10);

@@ -23,8 +23,8 @@ namespace TalmeVio.Model.DataModel
         /// </summary>
         public AxisValueSorting()
         {
-            this.Axis = MDX.Axes.Row;
-            this.TupleAxis = MDX.Axes.Column;
+            this.Axis = MDX.Axes.Rows;
+            this.TupleAxis = MDX.Axes.Columns;
             this.Tuple = new MDX.Tuple();
         }
 

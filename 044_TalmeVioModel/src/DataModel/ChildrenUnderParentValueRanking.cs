@@ -24,7 +24,7 @@ namespace TalmeVio.Model.DataModel
         /// </summary>
         public ChildrenUnderParentValueRanking()
         {
-            this.TupleAxis = MDX.Axes.Column;
+            this.TupleAxis = MDX.Axes.Columns;
             this.Tuple = new MDX.Tuple();
             this.IsTop = new BoolVariable(true);
             this.Count = new IntVariable(10);

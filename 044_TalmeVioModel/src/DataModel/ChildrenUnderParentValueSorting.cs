@@ -17,7 +17,7 @@ namespace TalmeVio.Model.DataModel
         {
             // The constructor sets no Direction, so WriteXml depends on one having been set or
             // read first.
-            this.TupleAxis = MDX.Axes.Column;
+            this.TupleAxis = MDX.Axes.Columns;
             this.Tuple = new MDX.Tuple();
         }
 

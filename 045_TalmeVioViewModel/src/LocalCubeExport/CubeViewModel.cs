@@ -586,7 +586,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
                 var measHier = rep.FindDimension(measHierUn);
 
                 // Measures that sit on the slicer axis are not collected from that report.
-                if (measHier.Dimensions.Axis.ID != Axes.Slicers)
+                if (measHier.Dimensions.Axis.ID != Axes.Filters)
                 {
                     // Get specific measures
 
@@ -615,7 +615,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
 
                 // Only axes that use dimension selections add hierarchies, and the slicer axis and
                 // the measures hierarchy are excluded.
-                var hier = rep.Axes.Where(ax => ax.ID != Axes.Slicers && ax.UsingDimensionSelections).SelectMany(ax => ax.Dimensions, (ax, dim) => new { ax = ax, dim = dim }).Where(a => a.dim.UniqueName != measHierUn).Select(a => a.dim);
+                var hier = rep.Axes.Where(ax => ax.ID != Axes.Filters && ax.UsingDimensionSelections).SelectMany(ax => ax.Dimensions, (ax, dim) => new { ax = ax, dim = dim }).Where(a => a.dim.UniqueName != measHierUn).Select(a => a.dim);
                 hierarachies.AddRange(hier.Select(d => d.UniqueName));
             }
         }

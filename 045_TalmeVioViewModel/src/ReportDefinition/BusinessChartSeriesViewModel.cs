@@ -118,7 +118,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
         {
             // The slicer axis has no editor, and a click with nothing selected does nothing. Node
             // types not listed below are ignored.
-            if (this.Axis.ID == Axes.SlicerAxis || this.SelectedItem == null)
+            if (this.Axis.ID == Axes.Filters || this.SelectedItem == null)
                 return ;
 
             switch(this.SelectedItem.Type)
@@ -339,12 +339,12 @@ namespace TalmeVio.ViewModel.ReportDefinition
             //Clear any MemberSet/MemberSelections from the target.
             targetAxis.MemberSets.Clear();
             targetAxis.MdxOverride = null;
-            if (targetAxis.ID != Axes.SlicerAxis)
+            if (targetAxis.ID != Axes.Filters)
             {
                 // Member selections on other non-slicer axes that conflict with the moved
                 // hierarchies are dropped, so the report does not keep filters on a hierarchy that
                 // has changed axis.
-                foreach (Axis headerOrSortAxis in report.Axes.Where(a => a != targetAxis && a.ID != Axes.SlicerAxis))
+                foreach (Axis headerOrSortAxis in report.Axes.Where(a => a != targetAxis && a.ID != Axes.Filters))
                 {
                     foreach (var mset in headerOrSortAxis.MemberSets)
                     {
@@ -389,12 +389,12 @@ namespace TalmeVio.ViewModel.ReportDefinition
             // Everything already on a single-select axis is pushed to the slicer first, and the
             // insert position is discarded because the axis is empty by then. The loop re-reads
             // First() each time because Move removes the item from this collection.
-            if (targetAxisIsSingleSelect && targetAxis != Axes.SlicerAxis)
+            if (targetAxisIsSingleSelect && targetAxis != Axes.Filters)
             {
                 DimensionCollection dims = report.Axes[targetAxis].Dimensions;
                 while (dims.Any())
                 {
-                    dims.First().Move(Axes.SlicerAxis);
+                    dims.First().Move(Axes.Filters);
                 }
                 insertBeforeUniqueName = null;
             }
@@ -415,9 +415,9 @@ namespace TalmeVio.ViewModel.ReportDefinition
             //Remove any sets that reference dimensions we're about to drop.
             //Remove our dimensions from anywhere else on the report.
             string[] referencedDims = e.NamedSets.SelectMany(ns => ns.UsedDimensionsForNamedSet).Distinct().ToArray();
-            foreach (var headerOrSortAxis in report.Axes.Where(a => a != targetAxis && a.ID != Axes.SlicerAxis))
+            foreach (var headerOrSortAxis in report.Axes.Where(a => a != targetAxis && a.ID != Axes.Filters))
             {
-                if (e.TargetAxis != Axes.SlicerAxis)
+                if (e.TargetAxis != Axes.Filters)
                 {
                     // Iterates backwards because Move removes the dimension from this collection,
                     // which would otherwise skip the next index.
@@ -425,9 +425,9 @@ namespace TalmeVio.ViewModel.ReportDefinition
                     {
                         if (referencedDims.Contains(headerOrSortAxis.Dimensions[i].UniqueName))
                         {
-                            headerOrSortAxis.Dimensions[i].Move(Axes.SlicerAxis);
+                            headerOrSortAxis.Dimensions[i].Move(Axes.Filters);
                             axesToRefresh.Add(headerOrSortAxis.ID);
-                            axesToRefresh.Add(Axes.SlicerAxis);
+                            axesToRefresh.Add(Axes.Filters);
                         }
                     }
                 }
@@ -444,13 +444,13 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 headerOrSortAxis.MemberSets.RemoveAll(mset => mset.IsEmpty);
             }
 
-            if (e.TargetAxis != Axes.SlicerAxis)
+            if (e.TargetAxis != Axes.Filters)
             {
                 //Clear any existing hierarchies.
                 for (int i = targetAxis.Dimensions.Count - 1; i >= 0; --i)
                 {
-                    targetAxis.Dimensions[i].Move(Axes.SlicerAxis);
-                    axesToRefresh.Add(Axes.SlicerAxis);
+                    targetAxis.Dimensions[i].Move(Axes.Filters);
+                    axesToRefresh.Add(Axes.Filters);
                 }
 
                 //Reset MdxOverride and clear the target's member sets

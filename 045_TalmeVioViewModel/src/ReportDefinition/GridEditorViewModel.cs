@@ -100,12 +100,12 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
 		public void OnEditRowAxisFilter()
 		{
-			OnEditAxisFilter(Axes.RowAxis, "HasRowAxisFilter");
+			OnEditAxisFilter(Axes.Rows, "HasRowAxisFilter");
 		}
 
 		public void OnEditColumnAxisFilter()
 		{
-			OnEditAxisFilter(Axes.ColumnAxis, "HasColumnAxisFilter");
+			OnEditAxisFilter(Axes.Columns, "HasColumnAxisFilter");
 		}
 
 		/// <summary>
@@ -162,7 +162,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			get
 			{
 				string tooltipop;
-				var axisHasExpressions = Grid.Report.AxisHasOperations(Axes.RowAxis, out tooltipop);
+				var axisHasExpressions = Grid.Report.AxisHasOperations(Axes.Rows, out tooltipop);
 				RowAxisToolTip = tooltipop + "\n\n" + this.GetString("repEditAxisPrompt");
 				return axisHasExpressions;
 			}
@@ -203,7 +203,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			get
 			{
 				string tooltipop;
-				var axisHasExpressions = Grid.Report.AxisHasOperations(Axes.ColumnAxis, out tooltipop);
+				var axisHasExpressions = Grid.Report.AxisHasOperations(Axes.Columns, out tooltipop);
 				ColumnAxisToolTip = tooltipop + "\n\n" + this.GetString("repEditAxisPrompt");
 				return axisHasExpressions;
 			}
@@ -425,10 +425,10 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			GridPermissions editPerm;
 			switch (axis)
 			{
-				case Axes.ColumnAxis:
+				case Axes.Columns:
 					editPerm = GridPermissions.CanEditColumnSelections;
 					break;
-				case Axes.RowAxis:
+				case Axes.Rows:
 					editPerm = GridPermissions.CanEditRowSelections;
 					break;
 				default:

@@ -159,22 +159,22 @@ namespace TalmeVio.ViewModel.ReportDefinition
 				{
 					switch (axis)
 					{
-						case Axes.FilterAxis:
+						case Axes.Filters:
 							Report.Filters.UpdateChildren();
 							break;
-						case Axes.ColumnAxis:
+						case Axes.Columns:
 							Report.Columns.UpdateChildren();
 							break;
-						case Axes.RowAxis:
+						case Axes.Rows:
 							Report.Rows.UpdateChildren();
 							break;
-						case Axes.ChapterAxis:
+						case Axes.Chapters:
 							Report.Chapters.UpdateChildren();
 							break;
-						case Axes.PageAxis:
+						case Axes.Pages:
 							Report.Pages.UpdateChildren();
 							break;
-						case Axes.SectionAxis:
+						case Axes.Sections:
 							Report.Sections.UpdateChildren();
 							break;
 						case Axes.Axis5:
@@ -186,12 +186,12 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
 				switch (e.TargetAxis)
 				{
-					case Axes.FilterAxis:
-					case Axes.ColumnAxis:
-					case Axes.RowAxis:
-					case Axes.ChapterAxis:
-					case Axes.SectionAxis:
-					case Axes.PageAxis:
+					case Axes.Filters:
+					case Axes.Columns:
+					case Axes.Rows:
+					case Axes.Chapters:
+					case Axes.Sections:
+					case Axes.Pages:
 					case Axes.Axis5:
 						// Only the first moved hierarchy is reported. It stays null for target
 						// axes not listed, such as the unused axis.
@@ -231,7 +231,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			try
 			{
 				_dimensionBeingSelected = true;
-				var axis = Axes.UnusedAxis;
+				var axis = Axes.Unused;
 				Dimension d = null;
 				Axis setAxis = null;
 				var r = Report.Report;
@@ -266,31 +266,31 @@ namespace TalmeVio.ViewModel.ReportDefinition
 				}
 				// Clears the selected item on every axis except the one holding the new selection,
 				// so only one axis shows a selection.
-				if (axis != Axes.RowAxis)
+				if (axis != Axes.Rows)
 				{
 					Report.Rows.SelectedItem = null;
 				}
 
-				if (axis != Axes.ColumnAxis)
+				if (axis != Axes.Columns)
 				{
 					Report.Columns.SelectedItem = null;
 				}
 
-				if (axis != Axes.FilterAxis)
+				if (axis != Axes.Filters)
 				{
 					Report.Filters.SelectedItem = null;
 				}
-				if (axis != Axes.ChapterAxis)
+				if (axis != Axes.Chapters)
 				{
 					Report.Chapters.SelectedItem = null;
 				}
 
-				if (axis != Axes.SectionAxis)
+				if (axis != Axes.Sections)
 				{
 					Report.Sections.SelectedItem = null;
 				}
 
-				if (axis != Axes.PageAxis)
+				if (axis != Axes.Pages)
 				{
 					Report.Pages.SelectedItem = null;
 				}

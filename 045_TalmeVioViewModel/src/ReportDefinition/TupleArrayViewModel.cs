@@ -132,7 +132,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         public bool IsOrientationColumns
         {
-            get { return TupleArray.Orientation == Axes.Column; }
+            get { return TupleArray.Orientation == Axes.Columns; }
             set
             {
                 if (value == IsOrientationColumns)
@@ -140,7 +140,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
                 // Orientation has only two states, so a change here also raises the event for
                 // IsOrientationRows.
-                TupleArray.Orientation = value ? Axes.Column : Axes.Row;
+                TupleArray.Orientation = value ? Axes.Columns : Axes.Rows;
 
                 OnPropertyChanged(nameof(IsOrientationColumns));
                 OnPropertyChanged(nameof(IsOrientationRows));

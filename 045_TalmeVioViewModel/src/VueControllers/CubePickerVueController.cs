@@ -196,9 +196,9 @@ namespace TalmeVio.ViewModel.VueControllers
             SetSelectedView(parameters);
             Report report = dhl.DataEngine.BuildReport(conn, ViewModel.SelectedView.Name, false, false);
             dynamic result = new {
-                rows = report.Axes[Axes.Row].Dimensions.Select(d => d.Caption),
-                cols = report.Axes[Axes.Column].Dimensions.Select(d => d.Caption),
-                filters = report.Axes[Axes.None].Dimensions.Select(d => d.Caption),
+                rows = report.Axes[Axes.Rows].Dimensions.Select(d => d.Caption),
+                cols = report.Axes[Axes.Columns].Dimensions.Select(d => d.Caption),
+                filters = report.Axes[Axes.Unused].Dimensions.Select(d => d.Caption),
             };
             return JsonConvert.SerializeObject(result);
         }

@@ -340,7 +340,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
 				// Remove the dimensions from the axis
 				while (axis.Dimensions.Count > 0)
-					axis.Dimensions[0].Move(Axes.Filter);
+					axis.Dimensions[0].Move(Axes.Filters);
 
 				// Add member set @ top
 				var mset = new MemberSet();

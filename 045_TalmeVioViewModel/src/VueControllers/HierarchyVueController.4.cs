@@ -124,7 +124,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     TalmeVio.Data.ReportDefinition.Dimension dim;
                     if (g.Report.TryFindDimension(dimension, out dim) && dim != null)
                     {
-                        if (dim.Dimensions.Axis.ID == Axes.xlColumns || dim.Dimensions.Axis.ID == Axes.xlRows)
+                        if (dim.Dimensions.Axis.ID == Axes.Columns || dim.Dimensions.Axis.ID == Axes.Rows)
                         {
                             yield return new SlicerSelectionViewModel.ActiveCellItem(g, dimension);
                         }

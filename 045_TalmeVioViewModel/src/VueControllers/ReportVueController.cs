@@ -195,7 +195,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				connection = _connections.GetConnectionInfoJson(conn, book != null ? _ctrl.GetBookGuid(book) : null, qtypesDU),
 				axes = diminfo,
 				canGenerateProp = DataEngine.GetProviderSupportsProp(report.Connection, "GENERATE"),
-				axisSetCombinationReversible = report.Axes[Axes.COLUMNS].SetCombinationMode == AxisSetCombinationModes.Cross,
+				axisSetCombinationReversible = report.Axes[Axes.Columns].SetCombinationMode == AxisSetCombinationModes.Cross,
 				canSwitchCube = DatabaseCapabilities.Enabled(DataEngine, report.Connection, DatabaseCapabilities.Capabilities.Switch_Cube),
 				canShowVariables = DataEngine.GetProviderSupportsProp(report.Connection, "VARIABLES") || report.Connection.Type == ConnectionType.XMLA,
 				canShowViews = DataEngine.GetProviderSupportsProp(report.Connection, "VIEWS"),
@@ -227,12 +227,12 @@ namespace TalmeVio.ViewModel.VueControllers
 				// Rows and columns swap by axis: on COLUMNS the first index walks hierarchies and
 				// the second walks tuples; on other axes it is the reverse. A null array gives
 				// bounds 0..0.
-				int dimLb = mems?.GetLowerBound(ax == Axes.COLUMNS ? 0 : 1) ?? 0;
-				int dimUb = mems?.GetUpperBound(ax == Axes.COLUMNS ? 0 : 1) ?? 0;
-				int tupLb = mems?.GetLowerBound(ax == Axes.COLUMNS ? 1 : 0) ?? 0;
-				int tupUb = mems?.GetUpperBound(ax == Axes.COLUMNS ? 1 : 0) ?? 0;
+				int dimLb = mems?.GetLowerBound(ax == Axes.Columns ? 0 : 1) ?? 0;
+				int dimUb = mems?.GetUpperBound(ax == Axes.Columns ? 0 : 1) ?? 0;
+				int tupLb = mems?.GetLowerBound(ax == Axes.Columns ? 1 : 0) ?? 0;
+				int tupUb = mems?.GetUpperBound(ax == Axes.Columns ? 1 : 0) ?? 0;
 
-				(int, int) dfi(int dimIdx, int memIdx) => ax == Axes.COLUMNS ? (dimIdx, memIdx) : (memIdx, dimIdx);
+				(int, int) dfi(int dimIdx, int memIdx) => ax == Axes.Columns ? (dimIdx, memIdx) : (memIdx, dimIdx);
 
 				foreach (string d in dims)
 				{
@@ -344,7 +344,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				// A missing or false feedresults means Nest. Both row and column axes always share
 				// the same mode.
 				AxisSetCombinationModes combinationMode = repstuff.repdef.feedresults != null && (bool)repstuff.repdef.feedresults ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Nest;
-				report.Axes[Axes.COLUMNS].SetCombinationMode = report.Axes[Axes.ROWS].SetCombinationMode = combinationMode;
+				report.Axes[Axes.Columns].SetCombinationMode = report.Axes[Axes.Rows].SetCombinationMode = combinationMode;
 
 				foreach (dynamic axis in repstuff.repdef.axes)
 				{
@@ -382,7 +382,7 @@ namespace TalmeVio.ViewModel.VueControllers
 							int tupCnt = mems.Length;
 
 							// Convert the tuples to a 2D array oriented for the axis
-							(int, int) dfi(int dimIdx, int memIdx) => axisid == Axes.COLUMNS ? (dimIdx, memIdx) : (memIdx, dimIdx);
+							(int, int) dfi(int dimIdx, int memIdx) => axisid == Axes.Columns ? (dimIdx, memIdx) : (memIdx, dimIdx);
 
 							(int dimCnt, int memCnt) = dfi(tupDims, tupCnt);
 							string[,] tups = new string[dimCnt, memCnt];
@@ -440,7 +440,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
 					// The UNUSED axis has no axis view model to refresh, but it still raises
 					// OnAxisUpdated.
-					if (axisid != Axes.UNUSED)
+					if (axisid != Axes.Unused)
 					{
 						reportvm.Report.AxisVMs[axisid].SetDimensions(report.Axes[axisid].Dimensions);
 					}
@@ -576,7 +576,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 
 			int rws, cls;
-			if (axis == Axes.COLUMNS)
+			if (axis == Axes.Columns)
 			{
 				// This is the size of the block including the header line of hierarchy names. For
 				// example, 2 hierarchies and 3 tuples on COLUMNS give 4 rows by 2 columns.
@@ -605,7 +605,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			string[,] names;
 			Range tRngD, rng;
 			// Transpose if columns
-			if (axis == Axes.COLUMNS)
+			if (axis == Axes.Columns)
 			{
 				names = new string[dims.Length, 1];
 				for (int i = 0; i < dims.Length; i++)

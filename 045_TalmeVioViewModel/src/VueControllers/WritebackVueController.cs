@@ -1030,7 +1030,7 @@ public event EventHandler<WritebackRefreshGridArgs> RefreshGrid;
 				if (allAxesMatchNum)
 				{
 					Axes axis = valueTuple.Axes[i];
-					if (axis != Axes.COLUMNS && axis != Axes.ROWS)
+					if (axis != Axes.Columns && axis != Axes.Rows)
 					{
 						continue;
 					}

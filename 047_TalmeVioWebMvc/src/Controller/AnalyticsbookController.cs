@@ -127,7 +127,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					SmallMultipleChart chart = AddSmallMultpleChart(firstPane, isScatter);
 					layout.TaskPaneMode = isScatter ? TaskPaneModes.SMallMultipleChartScatterSelect : TaskPaneModes.SmallMultipleChart;
 					if (!string.IsNullOrEmpty(chart.XYZHierarchy))
-						chart.Report.FindDimension(chart.XYZHierarchy).Move(Axes.Row);
+						chart.Report.FindDimension(chart.XYZHierarchy).Move(Axes.Rows);
  					break;
 			}
 
@@ -187,7 +187,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			if ( dim == null )
 				dim = dims.OrderBy( d => int.Parse( d[ "DIMENSION_ORDINAL" ], CultureInfo.InvariantCulture ) ).FirstOrDefault() ;
 
-			Axes xaxis = Axes.Row ;
+			Axes xaxis = Axes.Rows ;
 
 			string xhiername = _de.GetDimProp( conn, dim[ "DIMENSION_UNIQUE_NAME" ], "XL3_DEFAULT_HIERARCHY" ) ;
 
@@ -206,9 +206,9 @@ namespace TalmeVio.Web.Mvc.Controller
 				HierarchyInfo testInfo = new HierarchyInfo( measurehiername, false, sels ) ;
 				newhierlist.Add( testInfo ) ;
 
-				hierOnAxis.Add( Axes.Row, newhierlist ) ;
+				hierOnAxis.Add( Axes.Rows, newhierlist ) ;
 				// When measures take the row axis, the default hierarchy moves to the column axis.
-				xaxis = Axes.Column ;
+				xaxis = Axes.Columns ;
 			}
 
 			hierOnAxis.Add( xaxis, new List<HierarchyInfo> { new( xhiername, false ) } ) ;
@@ -495,8 +495,8 @@ namespace TalmeVio.Web.Mvc.Controller
 			}
 
 			// Make sure the member is not on the row or column axis, and place it in the filter
-			Axes drillToAxis = Axes.Column ;
-			Axes foundAxis = Axes.Filter ;
+			Axes drillToAxis = Axes.Columns ;
+			Axes foundAxis = Axes.Filters ;
 			int hierIndex = 0 ;
 
 			string[] curmemberagain = null;
@@ -520,7 +520,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				// The member's hierarchy moves to the filter axis, sliced to that member. The
 				// drill-to hierarchy is later placed on the axis this hierarchy came from.
 				dapHiers[ foundAxis ].RemoveAt( hierIndex );
-				dapHiers[ Axes.Filter ].Add( valueToInsert );
+				dapHiers[ Axes.Filters ].Add( valueToInsert );
 
 				if (hiername == drillToHierarchy)
 					curmemberagain = new string[] { member };
@@ -565,7 +565,7 @@ namespace TalmeVio.Web.Mvc.Controller
 						HierarchyInfo measInfo = new HierarchyInfo( _de.GetCubeProp( conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME" ), false );
 						dapHiers[ foundAxis ].Add( measInfo );
 					}
-					else if ( foundAxis2 == Axes.Measures || foundAxis2 == Axes.Filter )
+					else if ( foundAxis2 == Axes.Measures || foundAxis2 == Axes.Filters )
 					{
 						HierarchyInfo swapInfo = dapHiers[ foundAxis2 ][ hierIndex2 ];
 						dapHiers[ foundAxis2 ].RemoveAt(hierIndex2);
@@ -624,7 +624,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			Dictionary<string, string> valsToRestore = StoreMemberSelectionsForFilterChanges( fstRep, axisHierarchries: axisHierarchies ) ;
 
 			// Setup the filter axis next, because one slicer per hierarchy - update the member selections if any selections are specified for that hierarchy
-			axisHierarchies.TryGetValue( Axes.Filter, out List<HierarchyInfo> filters ) ;
+			axisHierarchies.TryGetValue( Axes.Filters, out List<HierarchyInfo> filters ) ;
 
 			DimensionSlicer[] filterSlicers = filters == null ? null : new DimensionSlicer[ filters.Count ] ;
 
@@ -645,7 +645,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					HierarchyInfo filterHier = filters[i];
 
 					// Look through the required slicers for one with a match
-					int idx = requiredSlicers.FindIndex((s => s.Report.Axes[Axes.Row].Dimensions[0].UniqueName == filterHier.UniqueName));
+					int idx = requiredSlicers.FindIndex((s => s.Report.Axes[Axes.Rows].Dimensions[0].UniqueName == filterHier.UniqueName));
 
 					TalmeVio.Web.Mvc.Model.DimensionSlicer newSlicer ;
 					Dimension newHier ;
@@ -664,7 +664,7 @@ namespace TalmeVio.Web.Mvc.Controller
 							Report = _de.BuildReport( conn, false )
 						};
 						newHier = newSlicer.Report.FindDimension( filterHier.UniqueName ) ;
-						newHier.Move( Axes.Row ) ;
+						newHier.Move( Axes.Rows ) ;
 						newSlicer.ShowTitle = true ;
 						newSlicer.Name = newHier.Caption ;
 
@@ -679,7 +679,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					else
 					{
 						newSlicer = (TalmeVio.Web.Mvc.Model.DimensionSlicer)requiredSlicers[ idx ];
-						newHier = newSlicer.Report.Axes[ Axes.Row ].Dimensions[0] ;
+						newHier = newSlicer.Report.Axes[ Axes.Rows ].Dimensions[0] ;
 						sht.Slicers.Add( newSlicer ) ;
 						requiredSlicers.RemoveAt( idx ) ;
 					}
@@ -761,10 +761,10 @@ namespace TalmeVio.Web.Mvc.Controller
 
 		private Dictionary<string,string> StoreMemberSelectionsForFilterChanges(TalmeVio.Data.ReportDefinition.Report rep, Dictionary<Axes, List<HierarchyInfo>> axisHierarchries )
 		{
-			IEnumerable<string> requiredFilterHiers = from d in rep.Axes[Axes.Filter].Dimensions select d.UniqueName;
+			IEnumerable<string> requiredFilterHiers = from d in rep.Axes[Axes.Filters].Dimensions select d.UniqueName;
 			IEnumerable<string> existingNonFilterHiers = from a in rep.Axes where ReportAxes.Contains(a.ID) from d in a.Dimensions  select d.UniqueName;
 			IEnumerable<string> mainlyNonFilterHiers = from kvp in axisHierarchries where ReportAxes.Contains(kvp.Key) from hiers in kvp.Value select hiers.UniqueName;
-			IEnumerable<string> mainlyFilterHiers = from kvp in axisHierarchries where kvp.Key == Axes.Filter from hiers in kvp.Value select hiers.UniqueName;
+			IEnumerable<string> mainlyFilterHiers = from kvp in axisHierarchries where kvp.Key == Axes.Filters from hiers in kvp.Value select hiers.UniqueName;
 			HashSet<string> curFiltHiers = new HashSet<string>(requiredFilterHiers) ;
 			HashSet<string> curNonFiltHiers = new HashSet<string>(existingNonFilterHiers) ;
 			HashSet<string> reqFiltHiers = new HashSet<string>(mainlyFilterHiers) ;
@@ -785,7 +785,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				// Each hierarchy on the filter axis is expected to hold a single selection
 				// pointing at its slicer. Its real selections are therefore read from that
 				// slicer's own report rather than from this report.
-				DimensionSlicerSelectionItem item = (DimensionSlicerSelectionItem) rep.Axes[Axes.Filter].Dimensions[needsrestore].MemberSelections[0].Item;
+				DimensionSlicerSelectionItem item = (DimensionSlicerSelectionItem) rep.Axes[Axes.Filters].Dimensions[needsrestore].MemberSelections[0].Item;
 				retxml[needsrestore] = GetDimensionMemberSelectionXml(item.Slicer.Report, needsrestore );
 			}
 
@@ -850,7 +850,7 @@ namespace TalmeVio.Web.Mvc.Controller
 						// SetupAxes has already aligned it.
 						Dimension dimension = ax == Axes.Measures ? rep.FindDimension(r.UniqueName) : axinstance.Dimensions[i];
 
-						if ( ax == Axes.Filter )
+						if ( ax == Axes.Filters )
 						{
 							// Check if it's there, and not just an item, then change it to point to the slicer
 							if ( 

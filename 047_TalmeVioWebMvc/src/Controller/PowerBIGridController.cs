@@ -294,7 +294,7 @@ namespace TalmeVio.Web.Mvc.Controller
             // and joined by "~" in filter, row and column order, differ from the requested names.
             // Union drops duplicates, so a name asked for twice is compared once.
             if (
-                (StringExtensions.Join((from h in (from d in rep.Axes[Axes.Filter].Dimensions
+                (StringExtensions.Join((from h in (from d in rep.Axes[Axes.Filters].Dimensions
                                                    select d).Union(from d in rep.Axes[Axes.Rows].Dimensions
                                                                    select d).Union(from d in rep.Axes[Axes.Columns].Dimensions
                                                                                     select d)
@@ -308,7 +308,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 _book.Parameters.Clear();
                 // Each axis continues from the cell where the previous one stopped. For example, 2
                 // filters and 1 row use A1:A2 for the filters and A3 for the row.
-                updated = this.SetupAxis(filters, Axes.Filter, updated, parmsheet, grid, rep, rng, out rng);
+                updated = this.SetupAxis(filters, Axes.Filters, updated, parmsheet, grid, rep, rng, out rng);
                 updated = this.SetupAxis(rows, Axes.Rows, updated, parmsheet, grid, rep, rng, out rng);
                 updated = this.SetupAxis(cols, Axes.Columns, updated, parmsheet, grid, rep, rng, out rng);
             }

@@ -607,7 +607,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					var member = DataEngine.InitMember(newReport.Connection, hier);
 					filterDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
 				}
-				filterDim.Move(Axes.Filter);
+				filterDim.Move(Axes.Filters);
 			}
 			// Inner takes priority
 			var x = new List<string>();
@@ -653,7 +653,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					Dimension dim = newReport.FindDimension(hier);
 					var member = DataEngine.InitMember(newReport.Connection, mem);
 					dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
-					dim.Move(Axes.Filter);
+					dim.Move(Axes.Filters);
 				}
 			}
 

@@ -57,9 +57,9 @@ namespace TalmeVio.Web.Mvc.View
             {
                 case DataSourceTypes.StandardReport:
                     // With no slicer dimensions the caption stays plain "Slicer".
-                    if (slicer.Report.Axes[Axes.Slicer].Dimensions.Count > 0)
+                    if (slicer.Report.Axes[Axes.Filters].Dimensions.Count > 0)
                     {
-                        caption += " - " + slicer.Report.Axes[Axes.Slicer].Dimensions[0].Caption;
+                        caption += " - " + slicer.Report.Axes[Axes.Filters].Dimensions[0].Caption;
                     }
                     break;
                 case DataSourceTypes.TabularReport:

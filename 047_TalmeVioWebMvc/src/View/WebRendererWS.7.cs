@@ -581,7 +581,7 @@ public partial class WebRendererWS : IRendererWS
 
 	protected ReportInputTypes HasInputs(Grid grd)
 	{
-		return (Book.FindPagersForReport(grd).Any((TalmeVio.Model.Pager pgr) => HasXL3SetProperty("pager", pgr.Name)) ? ReportInputTypes.SetProperty : ReportInputTypes.None) | HasInputs(grd.Report, "grid", grd.Name, Data.ReportDefinition.Axes.Filter, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns) | HasNonQueryInputs(grd);
+		return (Book.FindPagersForReport(grd).Any((TalmeVio.Model.Pager pgr) => HasXL3SetProperty("pager", pgr.Name)) ? ReportInputTypes.SetProperty : ReportInputTypes.None) | HasInputs(grd.Report, "grid", grd.Name, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns) | HasNonQueryInputs(grd);
 	}
 
 	protected ReportInputTypes HasInputs(TalmeVio.Model.Table tbl)
@@ -596,7 +596,7 @@ public partial class WebRendererWS : IRendererWS
 
 	protected ReportInputTypes HasInputs(QueryGenerator gen)
 	{
-		return HasInputs(gen.Report, "querygenerator", gen.Caption, Data.ReportDefinition.Axes.Filter, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns);
+		return HasInputs(gen.Report, "querygenerator", gen.Caption, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns);
 	}
 
 	protected ReportInputTypes HasInputs(FreestyleReport freeRep)
@@ -626,7 +626,7 @@ public partial class WebRendererWS : IRendererWS
 	{
 		if (query is Data.ReportDefinition.Report report)
 		{
-			return HasInputs(report, ObjectType, ObjectID, Data.ReportDefinition.Axes.Filter, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns);
+			return HasInputs(report, ObjectType, ObjectID, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns);
 		}
 		return ITableQueryHasInputs(query, ObjectType, ObjectID);
 	}

@@ -35,7 +35,7 @@ namespace TalmeVio.Web.Mvc.View
 			Axes[] axes;
 			if (smallmult.DataSourceType == DataSourceTypes.Talmevio)
 			{
-				axes = new[] { Axes.Page, Axes.Row, Axes.Column, Axes.Tree, Axes.Backwards };
+				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
 				inputType = this.HasInputs(smallmult.Report, "smallmultiple", smallmult.Title, axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.SQL)
@@ -114,7 +114,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			if (tree.DataSourceType == DataSourceTypes.Talmevio)
 			{
-				Axes[] axes = { Axes.Page, Axes.Row, Axes.Column, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
 				return this.HasInputs(tree.Report, "treemap", tree.Caption, axes);
 			}
 			else if (tree.DataSourceType == DataSourceTypes.SQL)
@@ -165,7 +165,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			if (ds.DataSourceType == DataSourceTypes.Talmevio)
 			{
-				Axes[] axes = { Axes.Row, Axes.Column };
+				Axes[] axes = { Axes.Rows, Axes.Columns };
 				return this.HasInputs(ds.Report, "repeater", repeater.Caption, axes);
 			}
 			else if (ds.DataSourceType == DataSourceTypes.SQL)
@@ -200,7 +200,7 @@ namespace TalmeVio.Web.Mvc.View
 			switch (slicer.DataSourceType)
 			{
 				case DataSourceTypes.Talmevio:
-					Axes[] axes = { Axes.Row, Axes.Column };
+					Axes[] axes = { Axes.Rows, Axes.Columns };
 					return this.HasInputs(slicer.Report, "slicer", slicer.Name, axes);
 
 				case DataSourceTypes.Range:
@@ -560,7 +560,7 @@ namespace TalmeVio.Web.Mvc.View
 				if (inputType != ReportInputTypes.None)
 				{
 					// Grids look for drivers on the page, row and column axes only.
-					Axes[] axes = { Axes.Page, Axes.Row, Axes.Column };
+					Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns };
 					this.GatherInputs(grd, item, inputType, () => this.Book.GridChanged(grd), axes);
 				}
 			}
@@ -634,7 +634,7 @@ namespace TalmeVio.Web.Mvc.View
 			ReportInputTypes inputType = this.HasInputs(gen);
 			if (inputType != ReportInputTypes.None)
 			{
-				Axes[] axes = { Axes.Page, Axes.Row, Axes.Column };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns };
 				this.GatherInputs(gen, item, inputType, () => this.Book.QueryGeneratorChanged(gen), axes);
 			}
 		}
@@ -668,7 +668,7 @@ namespace TalmeVio.Web.Mvc.View
 			// ignored.
 			if (query is Report rep)
 			{ // This is the same a GatherInputs for reports!
-				Axes[] axes = { Axes.Page, Axes.Row, Axes.Column };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns };
 				this.GatherInputs(obj, rep, item, inputType, OnUpdate, axes);
 			}
 			else if (query is TabularReport trep)
@@ -717,7 +717,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (smallmult.DataSourceType == DataSourceTypes.Talmevio)
 			{
-				Axes[] axes = { Axes.Page, Axes.Row, Axes.Column, Axes.Tree, Axes.Backwards };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
 				this.GatherInputs(smallmult, item, inputType, () => this.Book.SmallMultipleChartChanged(smallmult), axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.SQL)
@@ -779,7 +779,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (tree.DataSourceType == DataSourceTypes.Talmevio)
 			{
-				Axes[] axes = { Axes.Page, Axes.Row, Axes.Column, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
 				DependentItem item = null;
 				this.GatherInputs(tree, item, inputType, () => this.Book.TreemapChanged(tree), axes);
 			}
@@ -841,7 +841,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				if (ds.DataSourceType == DataSourceTypes.Talmevio)
 				{
-					Axes[] axes = { Axes.Row, Axes.Column };
+					Axes[] axes = { Axes.Rows, Axes.Columns };
 					this.GatherInputs(ds, null, inputType, () => this.Book.RepeaterChanged(repeater), axes);
 				}
 				else if (ds.DataSourceType == DataSourceTypes.SQL)
@@ -886,7 +886,7 @@ namespace TalmeVio.Web.Mvc.View
 			{
 				if (slicer.DataSourceType == DataSourceTypes.Talmevio)
 				{
-					Axes[] axes = { Axes.Row, Axes.Column };
+					Axes[] axes = { Axes.Rows, Axes.Columns };
 					this.GatherInputs(slicer, item, inputType, () => this.Book.DimensionSlicerChanged(slicer), axes);
 				}
 				else if (slicer.DataSourceType == DataSourceTypes.SQL)

@@ -554,7 +554,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 								
 								// A target on Axis0 is split vertically, giving above/below
 								// cursors. Any other axis gives left/right cursors.
-								bool sourcePosisHorizontal = buttonUnderMouse.Dimension.Dimensions.Axis.ID == Axes.Axis0;
+								bool sourcePosisHorizontal = buttonUnderMouse.Dimension.Dimensions.Axis.ID == Axes.Columns;
 
 								switch (dragDropType)
 								{
@@ -744,9 +744,9 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			GridPermissions dim;
 			switch (ax)
 			{
-				case TalmeVio.Data.ReportDefinition.Axes.Axis2:
+				case TalmeVio.Data.ReportDefinition.Axes.Pages:
 					dim = GridPermissions.Columns; break;
-				case TalmeVio.Data.ReportDefinition.Axes.Axis1:
+				case TalmeVio.Data.ReportDefinition.Axes.Rows:
 					dim = GridPermissions.Rows; break;
 				default:
 					dim = GridPermissions.Edit; break;
@@ -936,7 +936,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			try
 			{
 				int swapSection;
-				if (buttonUnderMouse.Dimension.Dimensions.Axis.ID == Axes.Axis0)
+				if (buttonUnderMouse.Dimension.Dimensions.Axis.ID == Axes.Columns)
 				{
 					//Change Co-ordinates because label LeftTopPosition!=(0,0) as in RangeCell
 					double yPos = y + (double)_oleObject.TopLeftCell.Top - (double)buttonUnderMouse._oleObject.TopLeftCell.Top;

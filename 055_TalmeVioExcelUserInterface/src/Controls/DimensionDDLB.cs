@@ -41,7 +41,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
 				// If oDefaultDim is given but matches no unique name, nothing is selected. With
 				// duplicate unique names, the first match wins.
-				foreach (TalmeVio.Data.ReportDefinition.Dimension oDimension in Report.Axes[TalmeVio.Data.ReportDefinition.Axes.COLUMN].Dimensions)
+				foreach (TalmeVio.Data.ReportDefinition.Dimension oDimension in Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Columns].Dimensions)
 				{
 					Items.Add(oDimension);
 

@@ -223,7 +223,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     if (srcgrid.Report.TryFindDimension(_dimension, out srcdim) && srcdim != null)
                     {
 
-                        if (srcdim.Dimensions.Axis.ID == Axes.Column || srcdim.Dimensions.Axis.ID == Axes.Row)
+                        if (srcdim.Dimensions.Axis.ID == Axes.Columns || srcdim.Dimensions.Axis.ID == Axes.Rows)
                         {
                             //  Ensure that multiple measures cannot be selected,
                             //  which would  result in an odd ordering of positions

@@ -84,7 +84,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             Report oReport = oWorkbookset.DataEngine.BuildReport(oConn, false);
 
-            DimensionCollection d = oReport.Axes[Axes.FilterAxis].Dimensions;
+            DimensionCollection d = oReport.Axes[Axes.Filters].Dimensions;
             // Walks from the end so that moving a dimension out of this collection does not shift
             // the indices still to visit. Every filter hierarchy of the new report ends up in the
             // unused list.
@@ -125,7 +125,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private void ReportUpdated()
         {
-            axisFilters.SetOlapContext(WorkbookSet.DataEngine, Report.Connection, Report.Axes[Axes.FilterAxis], WorkbookSet.UserSettings);
+            axisFilters.SetOlapContext(WorkbookSet.DataEngine, Report.Connection, Report.Axes[Axes.Filters], WorkbookSet.UserSettings);
             axisUnused.SetOlapContext(WorkbookSet.DataEngine, Report.Connection, Report.Axes[Axes.Unused], WorkbookSet.UserSettings);
 
             // Rebinds every registered single-axis control to the current report, e.g. after the
@@ -172,7 +172,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 oDim.Move(e.TargetAxis, e.InsertBeforeUniqueName);
 
                 // force only one per axis except filters or unused
-                if (e.TargetAxis != Axes.FilterAxis && e.TargetAxis != Axes.Unused)
+                if (e.TargetAxis != Axes.Filters && e.TargetAxis != Axes.Unused)
                 {
                     var dims = Report.Axes[e.TargetAxis].Dimensions;
                     if(dims.Count > 1)
@@ -218,7 +218,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // Of the tree views, only the filter tree is redrawn here.
             switch (axis)
             {
-                case Axes.FilterAxis:
+                case Axes.Filters:
                     axisFilters.UpdateTreeView();
                     break;
             }

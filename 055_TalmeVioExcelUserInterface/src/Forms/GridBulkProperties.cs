@@ -21,25 +21,25 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			ShiftRows = _grid.ShiftRows;
 			FillFormulua = _grid.FillFormulaeNextToGrid;
 
-			RemoveEmptyColumns = _grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].NonEmpty;
-			RemoveEmptyRows = _grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].NonEmpty;
+			RemoveEmptyColumns = _grid.Report.Axes[Data.ReportDefinition.Axes.Columns].NonEmpty;
+			RemoveEmptyRows = _grid.Report.Axes[Data.ReportDefinition.Axes.Rows].NonEmpty;
 			VisualTotals = _grid.Report.VisualTotals;
 			// Shown as checked only when the report converts values equal to exactly 0 to null.
 			// Any other operator or threshold shows as unchecked.
 			ReplaceZeroWithNull = _grid.Report.ConvertToNullOperator.Value == ComparisonOperators.EqualTo && _grid.Report.ConvertToNullValue.Value == 0d;
 			// Read from the horizontal axis only. ApplyProperties writes the chosen mode to both
 			// axes.
-			SetFunctionLink = _grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].SetCombinationMode == AxisSetCombinationModes.Cross;
+			SetFunctionLink = _grid.Report.Axes[Data.ReportDefinition.Axes.Columns].SetCombinationMode == AxisSetCombinationModes.Cross;
 			// Checked only when both axes have the flag. Applying writes one value to both axes,
 			// so mixed axes become uniform. For example, horizontal true and vertical false shows
 			// false, and applying sets both to false.
-			ForceNonEmpty = _grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].ForceNonEmptyCrossjoin &&
-					  _grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].ForceNonEmptyCrossjoin;
+			ForceNonEmpty = _grid.Report.Axes[Data.ReportDefinition.Axes.Columns].ForceNonEmptyCrossjoin &&
+					  _grid.Report.Axes[Data.ReportDefinition.Axes.Rows].ForceNonEmptyCrossjoin;
 			// Same rule as ForceNonEmpty: both axes must agree for the box to show as checked.
-			NonEmptyOuterFirst = _grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].CrossjoinOuterDimensionsFirst &&
-					   _grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].CrossjoinOuterDimensionsFirst;
+			NonEmptyOuterFirst = _grid.Report.Axes[Data.ReportDefinition.Axes.Columns].CrossjoinOuterDimensionsFirst &&
+					   _grid.Report.Axes[Data.ReportDefinition.Axes.Rows].CrossjoinOuterDimensionsFirst;
 			// Same rule as ForceNonEmpty: both axes must agree for the box to show as checked.
-			ExcludeCalcMems = _grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].ExcludeCalcMembers && _grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].ExcludeCalcMembers;
+			ExcludeCalcMems = _grid.Report.Axes[Data.ReportDefinition.Axes.Columns].ExcludeCalcMembers && _grid.Report.Axes[Data.ReportDefinition.Axes.Rows].ExcludeCalcMembers;
 			WhereClauseStyle = _grid.Report.WhereClauseStyle;
 			DrillMode = _grid.Report.DrillMode;
 			UseDefaultMemberForEmptySelections = _grid.Report.UseDefaultMemberForEmptySelections;
@@ -411,8 +411,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_grid.ShiftRows = ShiftRows;
 			_grid.FillFormulaeNextToGrid = FillFormulua;
 
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].NonEmpty = RemoveEmptyColumns;
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].NonEmpty = RemoveEmptyRows;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].NonEmpty = RemoveEmptyColumns;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].NonEmpty = RemoveEmptyRows;
 			_grid.Report.VisualTotals = VisualTotals;
 			// Sets only the operator. Unchecked maps to Uninitialised. Checked uses EqualTo with
 			// whatever threshold value the report already holds.
@@ -420,15 +420,15 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			// Unchecked always means Concatenate on both axes, not the previous mode.
 			var scm = SetFunctionLink ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Concatenate;
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].SetCombinationMode =
-						_grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].SetCombinationMode = scm;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].SetCombinationMode =
+						_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].SetCombinationMode = scm;
 
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].ForceNonEmptyCrossjoin =
-					_grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].ForceNonEmptyCrossjoin = ForceNonEmpty;
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].CrossjoinOuterDimensionsFirst =
-					_grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].CrossjoinOuterDimensionsFirst = NonEmptyOuterFirst;
-			_grid.Report.Axes[Data.ReportDefinition.Axes.Horizontal].ExcludeCalcMembers =
-					_grid.Report.Axes[Data.ReportDefinition.Axes.Vertical].ExcludeCalcMembers = ExcludeCalcMems;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].ForceNonEmptyCrossjoin =
+					_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].ForceNonEmptyCrossjoin = ForceNonEmpty;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].CrossjoinOuterDimensionsFirst =
+					_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].CrossjoinOuterDimensionsFirst = NonEmptyOuterFirst;
+			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].ExcludeCalcMembers =
+					_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].ExcludeCalcMembers = ExcludeCalcMems;
 			_grid.Report.WhereClauseStyle = WhereClauseStyle;
 			_grid.Report.UseDefaultMemberForEmptySelections = UseDefaultMemberForEmptySelections;
 			// An empty title-like entry clears the default member type rather than storing an

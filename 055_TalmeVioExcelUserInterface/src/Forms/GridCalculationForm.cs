@@ -300,8 +300,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
 
             if (
-                this.m_oCalc.LinkedAxis == Data.ReportDefinition.Axes.ColumnAxis
-                || this.m_oCalc.LinkedAxis == Data.ReportDefinition.Axes.RowAxis)
+                this.m_oCalc.LinkedAxis == Data.ReportDefinition.Axes.Columns
+                || this.m_oCalc.LinkedAxis == Data.ReportDefinition.Axes.Rows)
             {
                 this.rdAttachAxis.Checked = true;
             }
@@ -382,7 +382,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             {
                 // In axis mode the axis follows the dialog's orientation, and no members or
                 // hierarchies are stored.
-                this.m_oCalc.LinkedAxis = this.m_blnOnCols ? Data.ReportDefinition.Axes.ColumnAxis : Data.ReportDefinition.Axes.RowAxis;
+                this.m_oCalc.LinkedAxis = this.m_blnOnCols ? Data.ReportDefinition.Axes.Columns : Data.ReportDefinition.Axes.Rows;
             }
 
             // Update the caption in case a new one was created from a clicked member

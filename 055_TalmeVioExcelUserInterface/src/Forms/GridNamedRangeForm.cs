@@ -86,11 +86,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			UpdateForm(this);
 
 			ddlbAxisMemsAxis.Items.Clear();
-			ddlbAxisMemsAxis.Items.Add(DropDownWrapperItemHelper.Create(Axes.COLUMNS, TextResources.GetString("repColumns")));
-			ddlbAxisMemsAxis.Items.Add(DropDownWrapperItemHelper.Create(Axes.ROWS, TextResources.GetString("repRows")));
+			ddlbAxisMemsAxis.Items.Add(DropDownWrapperItemHelper.Create(Axes.Columns, TextResources.GetString("repColumns")));
+			ddlbAxisMemsAxis.Items.Add(DropDownWrapperItemHelper.Create(Axes.Rows, TextResources.GetString("repRows")));
 			// Rows is the default for new ranges. SetupControls overrides it for an existing axis
 			// range.
-			DropDownWrapperItemHelper.SetSelectedItem(ddlbAxisMemsAxis, Axes.ROWS);
+			DropDownWrapperItemHelper.SetSelectedItem(ddlbAxisMemsAxis, Axes.Rows);
 
 			ddlbScope.Items.Clear();
 			ddlbScope.Items.Add(

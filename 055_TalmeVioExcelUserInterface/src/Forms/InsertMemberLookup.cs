@@ -274,7 +274,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 Dimension oDim = m_oReport.FindDimension(ddlbDimension.UniqueName);
                 // The chosen hierarchy is moved to ROWS because the results are read back from the
                 // ROWS axis below.
-                oDim.Move(Axes.ROWS);
+                oDim.Move(Axes.Rows);
 
                 MemberReader oMemberReader = new MemberReader();
                 m_oWorkbookSet.DataEngine.ExecuteQueryReader(m_oReport, oMemberReader);
@@ -284,7 +284,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 using (new XL3.ExcelHideUpdate(m_oWorkbookSet.Application))
                 {
                     List<List<string>> listAxisResults;
-                    bool blnAlreadyFixed = oMemberReader.AxisDimensions.TryGetValue(Axes.ROWS, out listAxisResults);
+                    bool blnAlreadyFixed = oMemberReader.AxisDimensions.TryGetValue(Axes.Rows, out listAxisResults);
 
                     //special case - if all member selections are xlselectionitems (i.e. ranges)
                     //then just convert into a static selection (since they typed it in manually)

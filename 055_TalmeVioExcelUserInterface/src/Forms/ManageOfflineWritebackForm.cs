@@ -174,8 +174,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     {
                         // Although we only store row and column axes in the value tuple the model (saved tuples) dont have this yet, so for writeback
                         // in destinations we can only do the prop lookup for Unknown axis - one day when we lookup the model it might make sense to add Filter axes.
-                        case ValueTupleReportDefinition.Axes.Row:
-                        case ValueTupleReportDefinition.Axes.Column:
+                        case ValueTupleReportDefinition.Axes.Rows:
+                        case ValueTupleReportDefinition.Axes.Columns:
                             break;
                         default:
                             continue;

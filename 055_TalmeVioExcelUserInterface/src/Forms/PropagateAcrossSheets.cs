@@ -268,7 +268,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 // collection, the indexes not yet visited stay valid.
                 for (int iIndex = oDims.Count - 1; iIndex >= 0; iIndex--)
                 {
-                    oDims[iIndex].Move(Axes.Filter);
+                    oDims[iIndex].Move(Axes.Filters);
                 }
 
                 m_oReport.Axes[Axes.Columns].NonEmpty = true;

@@ -81,7 +81,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
         {
             var report = _workbookSet.DataEngine.BuildReport(_connection, false);
 
-            report.Axes[Axes.Row].NonEmpty = true;
+            report.Axes[Axes.Rows].NonEmpty = true;
 
             var colAxis = report.Axes[Axes.Other].Dimensions;
 
@@ -95,7 +95,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                     if (dimNew != null)
                     {
-                        dimNew.Move(Axes.None);
+                        dimNew.Move(Axes.Unused);
                     }
                 }
             }
@@ -103,7 +103,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             //Move the rest
             while (colAxis.Any())
             {
-                colAxis.First().Move(Axes.None);
+                colAxis.First().Move(Axes.Unused);
             }
 
             var table = new TableOlap
@@ -135,8 +135,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                 // Each list gets a ToList copy of its axis, so later moves do not change the list
                 // it was given.
-                _unusedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.None].Dimensions.ToList());
-                _selectedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Row].Dimensions.ToList());
+                _unusedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Unused].Dimensions.ToList());
+                _selectedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Rows].Dimensions.ToList());
                 _whereHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Other].Dimensions.ToList());
 
             }
@@ -155,10 +155,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                 // Any sender other than the selected or filter list is the available list, which
                 // maps to the None axis.
-                Axes axis = Axes.None;
+                Axes axis = Axes.Unused;
                 if (PopulateControl == _selectedHierarchies)
                 {
-                    axis = Axes.Row;
+                    axis = Axes.Rows;
                 }
                 else if (PopulateControl == _whereHierarchies)
                 {
@@ -235,14 +235,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
         private void _okButton_Click(object sender, EventArgs e)
         {
             //We need a hierarchy on the row axis, or it won`t work
-            if (!Table.Report.Axes[Axes.Row].Dimensions.Any())
+            if (!Table.Report.Axes[Axes.Rows].Dimensions.Any())
             {
                 MessageBox.Show(TextResources.GetString("trepNoRowHierarchiesError"));
                 return;
             }
 
             //Hierarchies on the row axis without member selections get their lowest level selected
-            foreach (var dim in Table.Report.Axes[Axes.Row].Dimensions)
+            foreach (var dim in Table.Report.Axes[Axes.Rows].Dimensions)
             {
                 // Hierarchies that already have any member selection are left unchanged.
                 if (!dim.MemberSelections.Any())

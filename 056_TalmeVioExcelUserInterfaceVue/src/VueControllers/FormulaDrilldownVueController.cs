@@ -84,7 +84,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             else if (el is FormulaDrilldownResult.GridDashboardElement grid)
             {
                 string cubeDesc = ObjectDescriptionHelper.GetCubeDescription(grid.Report.Connection);
-                string dimDesc = grid.Report.Axes[Axes.Slicers].Dimensions.Where(d => d.DimensionType == DimensionTypes.Normal).Select(d => d.GetMemberString(_ctx.DataEngine, grid.Report.Connection)).Join(",");
+                string dimDesc = grid.Report.Axes[Axes.Filters].Dimensions.Where(d => d.DimensionType == DimensionTypes.Normal).Select(d => d.GetMemberString(_ctx.DataEngine, grid.Report.Connection)).Join(",");
                 ele.type = "grid";
                 ele.cells = TalmeVio.View.Vue.VueReportGrid.GetGridCellLayout(_ctx.DataEngine, grid.Report, grid.QueryReader);
                 // Text reads "members: cube", or just the cube description when no normal slicer
@@ -121,7 +121,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             var columnTuple = selectedGrid.QueryReader.GetAxisTupleFromIndex(Axes.Columns, column);
             var rowTuple = selectedGrid.QueryReader.GetAxisTupleFromIndex(Axes.Rows, row);
             //make this artificial selection of members to trigger drilldown
-            var selections = selectedGrid.Report.Axes[Axes.Slicers].Dimensions.SelectMany(d => d.MemberSelections).Select(ms => ms.Item.UniqueName);
+            var selections = selectedGrid.Report.Axes[Axes.Filters].Dimensions.SelectMany(d => d.MemberSelections).Select(ms => ms.Item.UniqueName);
             var allDimNames = columnTuple.Concat(rowTuple).Concat(selections).ToArray();
 
             FormulaDrilldownResult fd = _ctx.DataEngine.GetFormulaDrilldown(selectedGrid.Report.Connection, allDimNames);

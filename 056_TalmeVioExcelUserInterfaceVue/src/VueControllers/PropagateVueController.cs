@@ -102,7 +102,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			_hierCtrl.SetHierarchyFromJson(_report, _book, _report.Connection, def.hierarchy, _dim);
 			// The dimension is placed on rows so that the query below returns its members on the
 			// row axis.
-			_dim.Move(Axes.ROWS);
+			_dim.Move(Axes.Rows);
 			Dimension = _dim.UniqueName;
 
 			//Read the members
@@ -111,7 +111,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			MemberList.Clear();
 			// Only the first row-axis dimension's members are used; if no row axis is returned,
 			// the list stays empty.
-			if (mReader.AxisDimensions.TryGetValue(Axes.ROWS, out var list) && list.Count > 0)
+			if (mReader.AxisDimensions.TryGetValue(Axes.Rows, out var list) && list.Count > 0)
 				MemberList.AddRange(list[0]);
 
 

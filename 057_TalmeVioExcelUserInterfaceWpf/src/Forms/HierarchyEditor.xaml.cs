@@ -72,7 +72,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             // Only the first dimension on the slicer axis is used; with none, the method does
             // nothing.
-            var hier = slicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Slicer].Dimensions.FirstOrDefault();
+            var hier = slicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Filters].Dimensions.FirstOrDefault();
             if (hier != null)
             {
                 var ctx = ServiceProvider.Current.GetInstance<ApplicationContext>();

@@ -40,7 +40,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             // Pressing OK is refused while the filter axis has no dimensions. The window stays
             // open and shows a message instead. Cancelling, or closing without a result, always
             // goes through.
-            if (DialogResult.GetValueOrDefault() && ViewModel.Report.Report.Axes[Axes.Filter].Dimensions.Count == 0)
+            if (DialogResult.GetValueOrDefault() && ViewModel.Report.Report.Axes[Axes.Filters].Dimensions.Count == 0)
             {
                 e.Cancel = true;
                 FormExtensions.MessageBox(TextResources.GetString("slicerNoDim"), null);

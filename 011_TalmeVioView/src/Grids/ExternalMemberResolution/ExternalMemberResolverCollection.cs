@@ -298,7 +298,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                     }
                     else
                     {
-                        res.ExternalMember.FoundOnAxis = Axes.None;
+                        res.ExternalMember.FoundOnAxis = Axes.Unused;
                     }
                 }
             }

@@ -255,7 +255,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
             if (LinkedMember.LinkedMemberType == LinkedMemberType.Fixed
                 || LinkedMember.LinkedMemberType == LinkedMemberType.Start)
             {
-                if (LinkedMember.LinkedAxis != Axes.None)
+                if (LinkedMember.LinkedAxis != Axes.Unused)
                 {
                     axis = LinkedMember.LinkedAxis;
                     SliceDimensionIndexes = null;
@@ -270,7 +270,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                 string GridDim = LinkedMember.LinkedDimensions[i];
                 if (string.IsNullOrEmpty(GridDim))
                 {
-                    axis = Axes.None;
+                    axis = Axes.Unused;
                     return false;
                 }
                 Axes nextDimAxis;
@@ -282,7 +282,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                     case Axes.Rows:
                         break;
                     default:
-                        axis = Axes.None;
+                        axis = Axes.Unused;
                         return false;
                 }
                 // Every linked dimension must sit on the same axis, either rows or columns.
@@ -294,7 +294,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                 else if (foundAxis.Value != nextDimAxis)
                 {
                     // mixed axes
-                    axis = Axes.None;
+                    axis = Axes.Unused;
                     return false;
                 }
                 SliceDimensionIndexes[i] = indexInAxis;
@@ -302,7 +302,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
             // An empty dimension list leaves no axis, so resolution fails.
             if (foundAxis == null)
             {
-                axis = Axes.None;
+                axis = Axes.Unused;
                 return false;
             }
             axis = foundAxis.Value;

@@ -290,7 +290,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			{
 				dictionary.Add(keyValuePair.Key, keyValuePair.Value);
 			}
-			Axes[] array = new Axes[] { Axes.Slicer, Axes.Column, Axes.Row, Axes.Page, Axes.Section, Axes.TransientSlicer };
+			Axes[] array = new Axes[] { Axes.Filters, Axes.Columns, Axes.Rows, Axes.Pages, Axes.Sections, Axes.TransientSlicer };
 			Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>> dictionary2 = new Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>>();
 			foreach (Axes axes in array)
 			{
@@ -302,7 +302,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 					List<AnalyticsbookController.HierarchyInfo> list = new List<AnalyticsbookController.HierarchyInfo>(axisHierarchies.Length);
 					// Only the slicer axis carries "requires slicer" flags. Every other axis gets
 					// an all-false array of matching length.
-					bool[] array3 = ((axes == Axes.Slicer) ? param.GetAxisHierarchiesRequiresSlicers(axes) : new bool[axisHierarchies.Length]);
+					bool[] array3 = ((axes == Axes.Filters) ? param.GetAxisHierarchiesRequiresSlicers(axes) : new bool[axisHierarchies.Length]);
 					for (int j = 0; j < axisHierarchies.Length; j++)
 					{
 						string text = axisHierarchies[j];
@@ -339,7 +339,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 					// Hidden hierarchies never require a slicer.
 					list2.Add(new AnalyticsbookController.HierarchyInfo(keyValuePair2.Key, false, keyValuePair2.Value));
 				}
-				dictionary2.Add(Axes.Hidden, list2);
+				dictionary2.Add(Axes.Unused, list2);
 			}
 			param.Analyticsbook.Controller.ApplySelections(dictionary2);
 		}
@@ -416,10 +416,10 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			List<MemberInfoList> list;
 			switch (axis)
 			{
-				case Axes.Column:
+				case Axes.Columns:
 					list = grid.MembersOnColumns;
 					break;
-				case Axes.Row:
+				case Axes.Rows:
 					list = grid.MembersOnRows;
 					break;
 				default:
@@ -491,10 +491,10 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		{
 			switch (axis)
 			{
-				case Axes.Column:
-					return Axes.Row;
-				case Axes.Row:
-					return Axes.Column;
+				case Axes.Columns:
+					return Axes.Rows;
+				case Axes.Rows:
+					return Axes.Columns;
 				default:
 					throw new NotImplementedException();
 			}

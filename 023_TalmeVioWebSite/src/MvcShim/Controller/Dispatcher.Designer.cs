@@ -759,7 +759,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             {
                 int serverColIndex = -1;
                 int clientColIndex = 0;
-                foreach (Dimension dim in grd.Report.Axes[Axes.Slicer].Dimensions)
+                foreach (Dimension dim in grd.Report.Axes[Axes.Filters].Dimensions)
                 {
                     if (dim.Visible) serverColIndex++;
                     if (serverColIndex == DimensionIndex) break;

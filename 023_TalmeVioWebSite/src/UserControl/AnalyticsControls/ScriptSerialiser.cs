@@ -200,7 +200,7 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
 				Tuple.Create(Axes.Rows, false),
 				Tuple.Create(Axes.Columns, false),
 				Tuple.Create(Axes.Select, false),
-				Tuple.Create(Axes.Where, false),
+				Tuple.Create(Axes.Filters, false),
 				Tuple.Create(Axes.Ztop, false),
 			};
 

@@ -55,7 +55,7 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
             // A measures dimension on the point-of-view axis shows only its default member; on any
             // other axis its explicit selections are used, falling back to the default when
             // nothing is selected.
-            if (dim.Dimensions.Axis.ID == Axes.Pov)
+            if (dim.Dimensions.Axis.ID == Axes.Filters)
                 AddDefaultMember(de, r.Connection, dim, sb, ref sep);
             else
                 AddMembers(de, r.Connection, dim, sb, ref sep, addDefaultMember: true);
@@ -66,7 +66,7 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
             sep = " for ";
 
             //Get the selected members of the row axis dimensions, other than measures
-            foreach(Dimension d in r.Axes[Axes.Row].Dimensions)
+            foreach(Dimension d in r.Axes[Axes.Rows].Dimensions)
             {
                 // Measures were already described above, so they are skipped here to avoid listing
                 // them twice.

@@ -191,7 +191,7 @@ namespace TalmeVio.Data.Lordanor.Queries
 
             // The slicer has no NonEmpty setting and no override check, so it goes straight to
             // axis setup.
-            SetupAxis(_query.Slicers, _rep.Axes[Axes.Slicer]);
+            SetupAxis(_query.Slicers, _rep.Axes[Axes.Filters]);
             SetupQueryAxis(_query.Columns, _rep.Axes[Axes.Columns]);
             SetupQueryAxis(_query.Rows, _rep.Axes[Axes.Rows]);
 
@@ -273,7 +273,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void SetupAxisFromDimensions(AxisSpec queryAxis, Axis reportAxis)
         {
             //Should we drill the selected members?
-            bool drillAfter = reportAxis.ID != Axes.Slicer;
+            bool drillAfter = reportAxis.ID != Axes.Filters;
 
             foreach (Dim repDim in reportAxis.Dimensions)
             {
@@ -326,7 +326,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void AddDefaultSelections(HierarchicalSpec hierSpec, Dim repDim, Axes axis)
         {
             // Select the default
-            MemberSelectionType selType = (axis == Axes.Slicer || repDim.DimensionType == DimensionTypes.Measures)
+            MemberSelectionType selType = (axis == Axes.Filters || repDim.DimensionType == DimensionTypes.Measures)
                 ? MemberSelectionType.None
                 : MemberSelectionType.SelfAndChildren;
             string defMem = GetDefaultMember(repDim.UniqueName);
@@ -663,7 +663,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void SetupAxisFromAxisSelections(AxisSpec queryAxis, Axis reportAxis)
         {
             // Should we drill the selected members?
-            bool drillAfter = reportAxis.ID != Axes.Slicer;
+            bool drillAfter = reportAxis.ID != Axes.Filters;
             string[] dimNames;
 
             if (reportAxis.MemberSets.Count == 1 && reportAxis.MemberSets[0].MemberSelections.Count == 1 &&

@@ -126,7 +126,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Mondrian
 					// from the axis, not from the member count.
 					ax.SetFunctions.Add(new Subset { TakeFrom = Subset.TakeFromPlaces.First, Start = new IntVariable(0) , Count = new IntVariable(1) });
 
-					Axis slicer = report.Axes[Axes.Slicer];
+					Axis slicer = report.Axes[Axes.Filters];
 					// An empty slicer set keeps the report's default slicer out of the probe
 					// query.
 					slicer.MdxOverride = new StringVariable("{ }");

@@ -70,7 +70,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			dimen.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.SelectedMember, 0));
 
 			// Moving the dimension to the filter axis keeps it out of the rows and columns.
-			dimen.Move(Axes.Filter);
+			dimen.Move(Axes.Filters);
 		}
 
 		#region QueryReaderHandler

@@ -80,11 +80,11 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
             Report rep = dataEngine.BuildReport(conn, true);
             // Non-empty on both axes means missing combinations come back with no cell;
             // OnAfterCells turns those into null results.
-            rep.Axes[Axes.COLUMNS].NonEmpty = rep.Axes[Axes.ROWS].NonEmpty = true;
+            rep.Axes[Axes.Columns].NonEmpty = rep.Axes[Axes.Rows].NonEmpty = true;
 
             string colsUn = GetColumnsHierarchy(dataEngine, conn);
             var colsDim = rep.FindDimension(colsUn);
-            colsDim.Move(Axes.COLUMNS);
+            colsDim.Move(Axes.Columns);
             int colsIdx = Array.IndexOf(hierarchyUniqueNames, colsDim.UniqueName);
             // The query has no measures hierarchy, so columns hold just its default member and
             // each tuple's column key uses that default.
@@ -102,7 +102,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
                 {
                     var hierarchy = hierarchyUniqueNames[i];
                     var dim = rep.FindDimension(hierarchy);
-                    dim.Move(Axes.ROWS);
+                    dim.Move(Axes.Rows);
                     rowDims.Add(dim);
                 }
             }
@@ -194,7 +194,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
                     SelectionItem mem = GetSelectionItemFromUniqueName(firstTuple[i], dim, ref dataEngine, ref conn, withMembers, rep);
                     dim.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.AsFilter, 0));
-                    dim.Move(Axes.SLICERS);
+                    dim.Move(Axes.Filters);
                 }
             }
 

@@ -67,11 +67,11 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
 			// All methods suppored by this handler will want XML specified axis results sorted (especially when using filtering),
 			// A rowselection argument passed, or ordering true on any row dimensions
-			r.Axes[Axes.COLUMNS].NonEmpty = false;
-			r.Axes[Axes.ROWS].NonEmpty = NonEmptyRows; // false = data problem, true = server side empty row suppression
+			r.Axes[Axes.Columns].NonEmpty = false;
+			r.Axes[Axes.Rows].NonEmpty = NonEmptyRows; // false = data problem, true = server side empty row suppression
 
 			var measuresDim = r.MeasuresDimension;
-			measuresDim.Move(Axes.COLUMNS);
+			measuresDim.Move(Axes.Columns);
 			var measIdx = Array.IndexOf(query.Hierarchies, measuresDim.UniqueName);
 
 			var measWithMems = (List<WithMember>)null;
@@ -199,12 +199,12 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
 			var rowTupData = new TupleArray()
 			{
-				Orientation = Axes.ROWS,
+				Orientation = Axes.Rows,
 				Dimensionality = new StringArrayVariable(rowHierarchies.ToArray()),
 				Tuples = new StringVariableArray2D(rowTuples)
 			};
 
-			var rowAxis = r.Axes[Axes.ROWS];
+			var rowAxis = r.Axes[Axes.Rows];
 			var rowMemberSet = new MemberSet();
 			rowMemberSet.MemberSelections.Add(new MemberSelection(rowTupData, MemberSelectionType.ChildrenOf));
 			rowAxis.MemberSets.Clear();
@@ -232,7 +232,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 				foreach (var member in CreateFilterSelectionItems(dataEngine, conn, firstResultInTuple[i], hierWithMems))
 					filterDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.ChildrenOf));
 
-				filterDimension.Move(Axes.FILTER);
+				filterDimension.Move(Axes.Filters);
 			}
 
 			dataEngine.ExecuteQueryReader(r, this);

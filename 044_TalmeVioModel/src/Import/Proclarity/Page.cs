@@ -874,7 +874,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						return report;
 
 					case "Background":
-						ReadAxisXML(reader, report.Axes[Axes.Slice]);
+						ReadAxisXML(reader, report.Axes[Axes.Filters]);
 						break;
 
 					case "Columns":
@@ -929,7 +929,7 @@ namespace TalmeVio.Model.Import.Proclarity
 							// On the background (slice) axis, a dimension with no selected members
 							// is dropped, so only dimensions that actually constrain the slice are
 							// kept.
-							if (dimensions.Axis.ID == Axes.Slice)
+							if (dimensions.Axis.ID == Axes.Filters)
 							{
 								if (dim.MemberSelections.Count <= 0)
 								{

@@ -227,7 +227,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
             if (AxisFunction == null)
             {
                 QlikAxisFunction axisFunction = new QlikAxisFunction() { QlikCubeDef = new HyperCubeDef() };
-                Report.Axes[Axes.RowAxis].SetFunctions.Add(axisFunction);
+                Report.Axes[Axes.Rows].SetFunctions.Add(axisFunction);
             }
 
             OnPropertyChanged("AxisFunction");
@@ -275,7 +275,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
         {
             get
             {
-                return this.Report.Axes[Axes.RowAxis].SetFunctions.FirstOrDefault(f => f.GetType() == typeof(QlikAxisFunction)) as QlikAxisFunction;
+                return this.Report.Axes[Axes.Rows].SetFunctions.FirstOrDefault(f => f.GetType() == typeof(QlikAxisFunction)) as QlikAxisFunction;
             }
         }
 

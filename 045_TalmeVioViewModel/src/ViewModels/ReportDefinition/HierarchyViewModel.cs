@@ -413,7 +413,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             }
         }
 
-        public bool SingleMembersOnlyEnabled => Hierarchy?.Dimensions?.Axis?.ID == Axes.Filter;
+        public bool SingleMembersOnlyEnabled => Hierarchy?.Dimensions?.Axis?.ID == Axes.Filters;
 
         public bool ForceSingleMembersOnly
         {

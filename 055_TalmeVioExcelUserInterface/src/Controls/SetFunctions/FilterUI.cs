@@ -158,7 +158,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             slice.AddRange(oFilter.LeftDimensions);
 
             if (oBaseDim != null && oBaseReport != null)
-                foreach (Dimension oDim in oBaseReport.Axes[oBaseDim.Dimensions.Axis.ID == Axes.ROWS ? Axes.COLUMNS : Axes.ROWS].Dimensions)
+                foreach (Dimension oDim in oBaseReport.Axes[oBaseDim.Dimensions.Axis.ID == Axes.Rows ? Axes.Columns : Axes.Rows].Dimensions)
                 {
                     if (!slice.Exists(rankdim => rankdim.UniqueName == oDim.UniqueName))
                     {

@@ -229,8 +229,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			SetupInitialAxisPositions(_chartCopy, Axes.MEASURES);
 			SetupInitialAxisPositions(_chartCopy, Axes.Y);
 			SetupInitialAxisPositions(_chartCopy, Axes.Z);
-			SetupInitialAxisPositions(_chartCopy, Axes.FILTER);
-			SetupInitialAxisPositions(_chartCopy, Axes.SLICER);
+			SetupInitialAxisPositions(_chartCopy, Axes.Filters);
+			SetupInitialAxisPositions(_chartCopy, Axes.Filters);
 			SetupInitialAxisPositions(_chartCopy, _chartCopy.CategoryAxis);
 			SetupInitialAxisPositions(_chartCopy, _chartCopy.SeriesAxis);
 			SetupInitialAxisPositions(_chartCopy, _chartCopy.ChartAreaColumnAxis);
@@ -396,7 +396,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			{
 				foreach (string currUniqueName in axis.Hierarchies)
 				{
-					_chartCopy.Report.FindDimension(currUniqueName).Move(Axes.columns);
+					_chartCopy.Report.FindDimension(currUniqueName).Move(Axes.Columns);
 				}
 			}
 		}
@@ -415,7 +415,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			// change and the loop would not end.
 			while (rowsAxis.Dimensions.Count > 0)
 			{
-				rowsAxis.Dimensions[0].Move(Axes.ROWS);
+				rowsAxis.Dimensions[0].Move(Axes.Rows);
 			}
 		}
 
@@ -712,7 +712,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 				var measures = _chartCopy.Report.Axes[Axes.MEASURES];
 				while (measures.Dimensions.Count > 0)
 				{
-					measures.Dimensions[0].Move(Axes.ROWS);
+					measures.Dimensions[0].Move(Axes.Rows);
 				}
 				_chartCopy.XYZHierarchy = null;
 				xyzHierarchy.UpdateText();
@@ -748,7 +748,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 					if (dimension != null)
 					{
 						// Dropping on the tree returns the hierarchy to rows, the unused pool.
-						dimension.Move(Axes.ROWS);
+						dimension.Move(Axes.Rows);
 						RemoveDimensionFromOtherAxes(_hierarchiesTreeView, dimension);
 						HierarchiesMoved(false);
 					}
@@ -869,7 +869,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 					{
 						switch (oldhier.Value)
 						{
-							case Axes.columns:
+							case Axes.Columns:
 
 								// foundhier holds Axes values only as tags for which chart axis
 								// held the incoming hierarchy, as the second switch below shows:
@@ -882,7 +882,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 								else if (CheckForDimension(_chartCopy.ChartAreaColumnAxis, e.NewHierarchy.UniqueName))
 									foundhier = Axes.Z;
 								else if (CheckForDimension(_chartCopy.ChartAreaRowAxis, e.NewHierarchy.UniqueName))
-									foundhier = Axes.FILTER;
+									foundhier = Axes.Filters;
 								break;
 						}
 					}
@@ -930,7 +930,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 							case Axes.OLAP_HEADERS:
 								SetupHeaderDimCombos(_chartCopy);
 								break;
-							case Axes.columns:
+							case Axes.Columns:
 								// The incoming hierarchy came from another chart axis, so that
 								// axis now holds the outgoing one.
 								switch (foundhier.Value)
@@ -938,7 +938,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 									case Axes.MEASURES: MoveDimension(_chartCopy, _chartCopy.CategoryAxis, _ColumnsDimensions, e.OldHierarchy.UniqueName); break;
 									case Axes.Y: MoveDimension(_chartCopy, _chartCopy.SeriesAxis, _RowsDimensions, e.OldHierarchy.UniqueName); break;
 									case Axes.Z: MoveDimension(_chartCopy, _chartCopy.ChartAreaColumnAxis, _PagesDimensions, e.OldHierarchy.UniqueName); break;
-									case Axes.FILTER: MoveDimension(_chartCopy, _chartCopy.ChartAreaRowAxis, _SectionsDimensions, e.OldHierarchy.UniqueName); break;
+									case Axes.Filters: MoveDimension(_chartCopy, _chartCopy.ChartAreaRowAxis, _SectionsDimensions, e.OldHierarchy.UniqueName); break;
 								}
 								break;
 						}
@@ -978,7 +978,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		private void GetAxisHolderTarget(object sender, out SmallMultipleChart.Axis ax, out Axes moveTo)
 		{
 			ax = null;
-			moveTo = Axes.columns;
+			moveTo = Axes.Columns;
 			if (sender == _HeadersDimensions)
 			{
 				moveTo = Axes.OLAP_HEADERS;

@@ -50,7 +50,7 @@ namespace TalmeVio.SpreadsheetFunctions.Dorrilia.QueryExecutors
 				measDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Member, 0));
 				// The measure dimension must hold a default member before it leaves the measures
 				// axis, or the query would have no measure.
-				measDim.Move(Axes.None);    // move measure dim off the measures axis first
+				measDim.Move(Axes.Unused);    // move measure dim off the measures axis first
 			}
 			// ensure both these axes exist to satisfy vqm data provider - not have a 2nd axis
 			rep.Axes[Axes.Rows].NonEmpty = rep.Axes[Axes.Columns].NonEmpty = false;

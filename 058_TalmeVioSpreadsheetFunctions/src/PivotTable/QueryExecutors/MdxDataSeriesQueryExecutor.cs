@@ -28,7 +28,7 @@ namespace TalmeVio.SpreadsheetFunctions.PivotTable.QueryExecutors
 
 			MemberSet ms = new MemberSet ();
 			ms.MemberSelections.Add ( new MemberSelection ( YAxis ) );
-			rep.Axes [Axes.rows].MemberSets.Add ( ms );
+			rep.Axes [Axes.Rows].MemberSets.Add ( ms );
 
 			for ( int ix = 0; ix < query.Tuples.Count; ++ix )
 			{

@@ -197,7 +197,7 @@ namespace TalmeVio.Excel.Controller
                         Grid.GetMemberPropertyPosition(cell.Location, out var axis, out int axisIndex, out int tupleId, out int propertyIndex);
                         // Filter-axis headers and cells with no property index (-1) carry no
                         // editable member property.
-                        if (axis != Axes.FILTER && propertyIndex > -1)
+                        if (axis != Axes.Filters && propertyIndex > -1)
                         {
                             var d = Grid.MembersOnAxis(axis)[axisIndex];
                             var m = d[propertyIndex];

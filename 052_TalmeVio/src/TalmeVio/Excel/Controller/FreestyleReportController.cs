@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Controller
 		{
 			// The index is kept with each dimension because it is both the list index into
 			// filterMemberValues and the row offset below the filters origin.
-			var nonTotalFilters = grid.Report.Axes[Axes.Filter].Dimensions.Select((dim, idx) => (dim, idx)).Where(dimAndIdx => dimAndIdx.dim.GetSelectionCount() > 1);
+			var nonTotalFilters = grid.Report.Axes[Axes.Filters].Dimensions.Select((dim, idx) => (dim, idx)).Where(dimAndIdx => dimAndIdx.dim.GetSelectionCount() > 1);
 			if (nonTotalFilters.Any())
 			{
 				// Get where the Filters member area starts

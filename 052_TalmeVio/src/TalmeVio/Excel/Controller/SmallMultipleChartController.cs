@@ -727,7 +727,7 @@ namespace TalmeVio.Excel.Controller
                     OutputCell(Chart.ColumnOutputCell, TalmeVio.Data.ReportDefinition.Axes.Columns, cells);
                     OutputCell(Chart.RowOutputCell, TalmeVio.Data.ReportDefinition.Axes.Rows, cells);
                     OutputCell(Chart.PageOutputCell, TalmeVio.Data.ReportDefinition.Axes.Pages, cells);
-                    OutputCell(Chart.SectionOutputCell, TalmeVio.Data.ReportDefinition.Axes.Section, cells);
+                    OutputCell(Chart.SectionOutputCell, TalmeVio.Data.ReportDefinition.Axes.Sections, cells);
 
                     if (Chart.LinkToCell != null)
                     {

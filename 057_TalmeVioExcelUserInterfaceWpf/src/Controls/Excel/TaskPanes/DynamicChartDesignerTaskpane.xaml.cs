@@ -300,7 +300,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             // Now we need to calculate the Colour Shading Dimension requirement...
             if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChart)
             {
-                var sc = _chartCopy.Report.Axes[Axes.Series].Dimensions.FirstOrDefault();
+                var sc = _chartCopy.Report.Axes[Axes.Columns].Dimensions.FirstOrDefault();
                 if (sc != null)
                 {
                     // Assume that the Calc cols are used by at most the members going through the colour shading dimension:
@@ -507,7 +507,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             // Spot if this is the Business charts Y-Index Value (The compare by Dimension) so I can move to the Series Tab
             // when rewriting the contents of the smc.XYZ collection
             if (ViewModel.SmallMultipleEditorViewModel.Chart.CustomChartType == XC.SmallMultipleChart.CustomChartTypes.BusinessChart &&
-                e.TargetAxis == Axes.Series)
+                e.TargetAxis == Axes.Columns)
             {
                 this._dimensionDraggedToCompareBy = true;
             }

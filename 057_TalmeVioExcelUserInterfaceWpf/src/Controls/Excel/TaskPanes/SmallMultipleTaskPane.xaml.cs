@@ -237,7 +237,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
 
             if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Combination)
             {
-                var compareBy = _chartCopy.Report.Axes[Axes.Filter].Dimensions.FirstOrDefault();
+                var compareBy = _chartCopy.Report.Axes[Axes.Filters].Dimensions.FirstOrDefault();
                 if (compareBy != null)
                 {
                     // The series count is the highest calculation column index plus one. For
@@ -417,7 +417,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             ViewModel.SmallMultipleEditorViewModel.OnMoveHierarchies(e);
             SmallMultipleChanged();
 
-            if ((ViewModel.SmallMultipleEditorViewModel.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Combination) && (e.TargetAxis == Axes.Filter))
+            if ((ViewModel.SmallMultipleEditorViewModel.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Combination) && (e.TargetAxis == Axes.Filters))
             {
                 _dimensionDraggedToCompareBy = true;
             }

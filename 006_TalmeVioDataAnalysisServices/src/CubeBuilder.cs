@@ -696,7 +696,7 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					// Without data, measures are typed as float and all other columns as text; the
 					// file gets headers only.
-					var type = (measures.Any(measure => measure.Field == columnName) ? DataTypes.Float : DataTypes.Unknown);
+					var type = (measures.Any(measure => measure.Field == columnName) ? DataTypes.Numeric : DataTypes.Unknown);
 					writer.OnHeader(new RowsetColumn(i, columnName, columnName, type, 0));
 					++i;
 				}
@@ -866,7 +866,7 @@ namespace TalmeVio.Data.AnalysisServices
 				// A date column that a plain level uses also gets a text column holding the date
 				// formatted in the user's culture; the level keys on the raw date and shows that
 				// text.
-				if (Column.DataType == DataTypes.Date)
+				if (Column.DataType == DataTypes.DateTime)
 				{
 					foreach (var level in (from dim in CubeBuilder.GetCube(_db).Dimensions
 										   from hier in dim.Hierarchies
@@ -907,7 +907,7 @@ namespace TalmeVio.Data.AnalysisServices
 					if (textColumn.HasSort)
 					{
 						var sortField = $"XL3_ColumnCalculation_{_calcIndex}";
-						sortColumn = new RowsetColumn(Schema.Count, sortField, sortField, DataTypes.Float, 0);
+						sortColumn = new RowsetColumn(Schema.Count, sortField, sortField, DataTypes.Numeric, 0);
 						_headerWriter.WriteLine("Col" + (sortColumn.Index + 1) + "=\"" + EscapeFieldName(sortColumn) + "\" " + GetDataType(sortColumn.DataType));
 						Schema.Add(sortColumn);
 						_calcIndex++;
@@ -936,11 +936,11 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				switch (dataType)
 				{
-					case DataTypes.Bool:
+					case DataTypes.Boolean:
 						return "Bit";
-					case DataTypes.Float:
+					case DataTypes.Numeric:
 						return "Double";
-					case DataTypes.Date:
+					case DataTypes.DateTime:
 						return "DateTime";
 					case DataTypes.Unknown:
 					default:
@@ -1654,13 +1654,13 @@ namespace TalmeVio.Data.AnalysisServices
 						case BindingTypes.Default:
 							switch (column.DataType)
 							{
-								case DataTypes.Float:
+								case DataTypes.Numeric:
 									colChild.SetAttribute("type", "xs:double");
 									break;
-								case DataTypes.Bool:
+								case DataTypes.Boolean:
 									colChild.SetAttribute("type", "xs:boolean");
 									break;
-								case DataTypes.Date:
+								case DataTypes.DateTime:
 									colChild.SetAttribute("type", "xs:dateTime");
 									break;
 								case DataTypes.Unknown:
@@ -1694,7 +1694,7 @@ namespace TalmeVio.Data.AnalysisServices
 				var calcKey = _calculatedColumns.Where(kvp => kvp.Value.KeyField?.FieldName == fieldName).Select(kvp => new { level = kvp.Key, field = kvp.Value.KeyField });
 				var calcName = _calculatedColumns.Where(kvp => kvp.Value.NameField?.FieldName == fieldName).Select(kvp => new { level = kvp.Key, field = kvp.Value.NameField });
 				var firstCalc = (from a in calcKey.Concat(calcName) select a).FirstOrDefault();
-				if (firstCalc != null && firstCalc.level.Calculation != CalculationTypes.None && firstCalc.field.DataType == DataTypes.Float)
+				if (firstCalc != null && firstCalc.level.Calculation != CalculationTypes.None && firstCalc.field.DataType == DataTypes.Numeric)
 				{
 					return BindingTypes.Integer;
 				}
@@ -2085,12 +2085,12 @@ namespace TalmeVio.Data.AnalysisServices
 								}
 								else
 								{
-									if (columns.First(c => c.FieldName == key).DataType == DataTypes.Float)
+									if (columns.First(c => c.FieldName == key).DataType == DataTypes.Numeric)
 									{
 										name = key;
 										hasName = true;
 									}
-									else if (columns.First(c => c.FieldName == key).DataType == DataTypes.Date)
+									else if (columns.First(c => c.FieldName == key).DataType == DataTypes.DateTime)
 									{
 										name = key;
 										hasName = true;
@@ -2238,7 +2238,7 @@ namespace TalmeVio.Data.AnalysisServices
 				// We can fix this if slow
 				foreach (var hier in (from hier in dim.Hierarchies where !hier.IsParentChild from l in hier.Levels select l))
 				{
-					if (GetFieldDataType(columns, hier.Field) == DataTypes.Date)
+					if (GetFieldDataType(columns, hier.Field) == DataTypes.DateTime)
 					{
 						return "Time";
 					}
@@ -2248,7 +2248,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 			private string GetLevelType(Level level)
 			{
-				if (GetFieldDataType(columns, level.Field) == DataTypes.Date)
+				if (GetFieldDataType(columns, level.Field) == DataTypes.DateTime)
 				{
 					switch (level.Calculation)
 					{
@@ -2367,15 +2367,15 @@ namespace TalmeVio.Data.AnalysisServices
 				}
 				switch (dt)
 				{
-					case DataTypes.Float:
+					case DataTypes.Numeric:
 						dataType = "Double";
 						dataSize = -1;
 						return;
-					case DataTypes.Bool:
+					case DataTypes.Boolean:
 						dataType = "Boolean";
 						dataSize = -1;
 						return;
-					case DataTypes.Date:
+					case DataTypes.DateTime:
 						dataType = "Date";
 						dataSize = -1;
 						return;

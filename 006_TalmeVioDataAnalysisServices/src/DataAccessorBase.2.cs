@@ -155,7 +155,7 @@ namespace TalmeVio.Data.AnalysisServices
             // listed here.
             switch (connType)
             {
-                case ConnectionType.Bw:
+                case ConnectionType.SapBW:
                     return ServerTypes.Hyperion;
                 case ConnectionType.ISOLAPUtil:
                     return ServerTypes.OLE;
@@ -193,7 +193,7 @@ namespace TalmeVio.Data.AnalysisServices
                     return ServerTypes.AdoXmlaWindows;
                 case ConnectionType.AdoMdWindows:
                     return ServerTypes.AdoMdWindows;
-                case ConnectionType.PowerBiXmla:
+                case ConnectionType.PowerBiCloudXmla:
                     return ServerTypes.PowerBiXmla;
                 case ConnectionType.AacAdoXmlaUnsecure:
                     return ServerTypes.AacAdoXmlaUnsecure;

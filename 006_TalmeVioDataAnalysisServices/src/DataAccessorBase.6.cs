@@ -606,7 +606,7 @@ namespace TalmeVio.Data.AnalysisServices
 			ConnectionType type = GetServerConnectionType(Conn);
 			switch (type)
 			{
-			case ConnectionType.ExcelPowerPivot:
+			case ConnectionType.PowerPivot:
 			case ConnectionType.PowerBIAdomd:
 			case ConnectionType.LocalDataRetrieverModel:
 			case ConnectionType.LocalDataRetrieverRawData:
@@ -617,8 +617,8 @@ namespace TalmeVio.Data.AnalysisServices
 				return QueryTypes.All;
 			case ConnectionType.PowerBIAsApi:
 				return QueryTypes.DaxOnly;
-			case ConnectionType.MicrosoftAS:
-			case ConnectionType.AnalysisServicesOle:
+			case ConnectionType.AnalysisServices:
+			case ConnectionType.AnalysisServicesCom:
 			case ConnectionType.Excel:
 				break;
 			default:
@@ -690,7 +690,7 @@ namespace TalmeVio.Data.AnalysisServices
 		/// <summary>Determines if a connection type can be tabular.  Although a definite answer requires checking the database, this is a useful shortcut.</summary>
 		protected bool CouldBeTabular(ConnectionType type)
 		{
-			if (type != ConnectionType.MicrosoftAS && type != ConnectionType.Excel && type != ConnectionType.ExcelPowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesOle)
+			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesCom)
 			{
 				return false;
 			}

@@ -330,7 +330,7 @@ namespace TalmeVio.Data.AnalysisServices
 				mc.DisplayFolder = Props["CALROTIA_COLUMN_DISPLAYFOLDER"];
 				// Metric and aggregation values are always reported as floating point, whatever
 				// the source column's type.
-				mc.DataType = DataTypes.Float;
+				mc.DataType = DataTypes.Numeric;
 				mc.Index = int.Parse(Props["CALROTIA_COLUMN_INDEX"]);
 			}
 			else if (col is ColumnAggregation)
@@ -341,7 +341,7 @@ namespace TalmeVio.Data.AnalysisServices
 				// Aggregation is held in report
 
 				col.DisplayFolder = Props["CALROTIA_COLUMN_DISPLAYFOLDER"];
-				col.DataType = DataTypes.Float;
+				col.DataType = DataTypes.Numeric;
 				col.Index = int.Parse(Props["CALROTIA_COLUMN_INDEX"]);
 
 			}
@@ -358,7 +358,7 @@ namespace TalmeVio.Data.AnalysisServices
 				kpi.Part = (KpiParts)Int32.Parse(partProps["CALROTIA_TABLEKPI_PART"]);
 				kpi.Caption = partProps["CALROTIA_TABLEKPI_CAPTION"];
 				kpi.DisplayFolder = partProps["CALROTIA_TABLEKPI_DISPLAYFOLDER"];
-				kpi.DataType = DataTypes.Float;
+				kpi.DataType = DataTypes.Numeric;
 			}
 		}
 		#endregion
@@ -427,7 +427,7 @@ namespace TalmeVio.Data.AnalysisServices
 			// such as an int with Float throws InvalidCastException.
 			switch (dt)
 			{
-				case DataTypes.Float:
+				case DataTypes.Numeric:
 					return ToDaxString((double)value);
 				case DataTypes.DateTime:
 					return ToDaxString((DateTime)value);
@@ -572,7 +572,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 				switch (dt)
 				{
-					case DataTypes.Float:
+					case DataTypes.Numeric:
 						// An empty caption for a number, date or boolean means no value; for any
 						// other type the empty string is returned unchanged.
 						if (partValue == "")
@@ -621,7 +621,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 			switch (dt)
 			{
-				case DataTypes.Float:
+				case DataTypes.Numeric:
 					var f = value as IFormattable;
 					if (f == null)
 						return value.ToString();

@@ -339,7 +339,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 			switch (colinfo.DataType)
 			{
-				case DataTypes.Double:
+				case DataTypes.Numeric:
 					datetime = null; bln = null;
 					TryReadElementContentAsNumber(out strVal, out num); //AS nearly always sends number data as a string
 					OnData(colinfo.Index, Row, strVal, num, datetime, bln);
@@ -367,7 +367,7 @@ namespace TalmeVio.Data.AnalysisServices
                         var colreader=(RowsetColumnWithXsdDataTypeGuess)colinfo;
                         if (num != null)
                         {
-                            colreader.GuessDataType(DataTypes.Double);
+                            colreader.GuessDataType(DataTypes.Numeric);
                         }
                         else if (datetime != null)
                         {
@@ -427,7 +427,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				switch (m_Fields[c].DataType)
 				{
-					case DataTypes.Double:
+					case DataTypes.Numeric:
 						m_handler.OnData(c, Row, (double?)null);
 						break;
 					case DataTypes.DateTime:

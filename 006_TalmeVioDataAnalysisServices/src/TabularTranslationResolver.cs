@@ -443,11 +443,11 @@ namespace TalmeVio.Data.AnalysisServices
                 IFilterItem criteria;
                 switch (colType)
                 {
-                    case DataTypes.Real:
+                    case DataTypes.Numeric:
                         {
                             // Captions that do not parse as the column's type are dropped by
                             // OfType, so a level whose captions all fail sends no query.
-                            var searchStrings = new DoubleArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Real, false)).OfType<double>().ToArray());
+                            var searchStrings = new DoubleArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Numeric, false)).OfType<double>().ToArray());
                             criteria = searchStrings.Value.Length == 0 ? null : new DoubleArrayFilterItem(searchStrings);
                             break;
                         }
@@ -457,9 +457,9 @@ namespace TalmeVio.Data.AnalysisServices
                             criteria = searchStrings.Value.Length == 0 ? null : new DateTimeArrayFilterItem(searchStrings);
                             break;
                         }
-                    case DataTypes.Bool:
+                    case DataTypes.Boolean:
                         {
-                            var searchStrings = new BoolArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Bool, false)).OfType<Boolean>().ToArray());
+                            var searchStrings = new BoolArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Boolean, false)).OfType<Boolean>().ToArray());
                             criteria = searchStrings.Value.Length == 0 ? null : new BoolArrayFilterItem(searchStrings);
                             break;
                         }

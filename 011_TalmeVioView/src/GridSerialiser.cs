@@ -410,7 +410,7 @@ namespace TalmeVio.View
 				{
 					foreach ((ReportDefinition.Axes axis, Point point, DataTypes dataType) in formatInfo.MemberPropertyTypes)
 					{
-						if (dataType == DataTypes.Date)
+						if (dataType == DataTypes.DateTime)
 						{
 							var rect = axis == ReportDefinition.Axes.Columns ? new Rectangle(point, new Size(Data.Width, 1)) : new Rectangle(point, new Size(1, Data.Height));
 							sheet.Cells[rect].NumberFormat = book.CurrentCulture.DateTimeFormat.ShortDatePattern;

@@ -589,7 +589,7 @@ namespace TalmeVio.View
 		{
 			// The whole column must be typed Double. Any other column type yields no value for
 			// every row.
-			if (vals.Columns[col].DataType == DataTypes.Double)
+			if (vals.Columns[col].DataType == DataTypes.Numeric)
 				return TryGetDouble(vals[row, col], out d);
 			else
 			{

@@ -504,7 +504,7 @@ namespace TalmeVio.View
             string memberSetFunction = "";
             switch (_memberSelection.SelectionType)
             {
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.SameLevel:
                     {
                         
                         // Finds the level whose LEVEL_NUMBER text equals the selection offset and
@@ -516,12 +516,12 @@ namespace TalmeVio.View
                         })["LEVEL_UNIQUE_NAME"] + "\"";
                         break;
                     }
-                case MemberSelectionType.Next:
+                case MemberSelectionType.NextX:
                     {
                         memberSetFunction = "\"Next\",\"" + _memberSelection.Offset.Value + "\"";
                         break;
                     }
-                case MemberSelectionType.Prev:
+                case MemberSelectionType.PrevX:
                     {
                         memberSetFunction = "\"Prev\",\"" + _memberSelection.Offset.Value + "\"";
                         break;

@@ -192,7 +192,7 @@ namespace TalmeVio.View
 
         public static string GetMemberCaption(DataEngine de, Connection conn, SelectionItem item, bool expandSets = false, string displayProp = null)
         {
-            return GetMemberGroupCaption(de, conn, new MemberSelection(item, MemberSelectionType.SingleMember, 0), expandSets, displayProp);
+            return GetMemberGroupCaption(de, conn, new MemberSelection(item, MemberSelectionType.Member, 0), expandSets, displayProp);
         }
 
         public static string GetMemberGroupCaption(DataEngine de, Connection conn, MemberSelection sel,
@@ -412,7 +412,7 @@ namespace TalmeVio.View
         {
             switch (sel.SelectionType)
             {
-                case MemberSelectionType.SingleMember:
+                case MemberSelectionType.Member:
                     return Caption;
                 case MemberSelectionType.Children:
                     return "Children of " + Caption;
@@ -422,15 +422,15 @@ namespace TalmeVio.View
                     return "Last Child of " + Caption;
                 case MemberSelectionType.Descendants:
                     return "Descendants of " + Caption;
-                case MemberSelectionType.LeafDescendants:
+                case MemberSelectionType.LowestDescendants:
                     return "Lowest Descendants of " + Caption;
-                case MemberSelectionType.DescendantsToLevel:
+                case MemberSelectionType.DescendantsAt:
                     // Looks up the level whose LEVEL_NUMBER equals Offset; this throws when Offset
                     // is null or no level matches.
                     return "Descendants of " + Caption + " from " + de.GetHierLevels(conn, sel.MemberSelections.Dimension.UniqueName).Find(lvl => lvl["LEVEL_NUMBER"] == sel.Offset.Value.ToString())["LEVEL_CAPTION"];
-                case MemberSelectionType.Next:
+                case MemberSelectionType.NextX:
                     return "Next " + sel.Offset.Value.ToString() + " from " + Caption;
-                case MemberSelectionType.Prev:
+                case MemberSelectionType.PrevX:
                     return "Previous " + sel.Offset.Value.ToString() + " from " + Caption;
                 case MemberSelectionType.All:
                     return "Members of " + Caption;

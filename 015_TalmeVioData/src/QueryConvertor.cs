@@ -164,7 +164,7 @@ namespace TalmeVio.Data
 							intraVal.Items.Add(new DateTimeFilterItem(new DateTimeVariable((DateTime)val)));
 							break;
 
-						case DataTypes.Bool:
+						case DataTypes.Boolean:
 							intraVal.Items.Add(new BoolFilterItem(new BoolVariable((bool)val)));
 							break;
 

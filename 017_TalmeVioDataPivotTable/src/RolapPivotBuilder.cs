@@ -608,7 +608,7 @@ namespace TalmeVio.Data.PivotTable
                         break;
                     case MemberSelectionType.FilterMember:
                     case MemberSelectionType.Member:
-                    case MemberSelectionType.Self:
+                    case MemberSelectionType.Member:
                     case MemberSelectionType.SelfAndChildren:
                         // These selection types count as "all" only when they resolve to the All
                         // member itself.

@@ -184,14 +184,14 @@ namespace TalmeVio.Controller
                 // Index -1 marks a category column that the fixed array does not have. This sets
                 // ser.CategoryColumn to -1 in every chart definition.
                 catCol = new RowsetSchemaColumn(-1, null, null, DataTypes.Variant);
-                numericCol = new RowsetSchemaColumn(0, null, null, DataTypes.Double);
+                numericCol = new RowsetSchemaColumn(0, null, null, DataTypes.Numeric);
                 var currentNumericCol = numericCol;
                 // For a fixed array there are only the numeric columns 0 and 1. The first call
                 // returns column 1, and any later call throws.
                 getNextNumericCol = () =>
                     {
                         Debug.Assert(currentNumericCol != null);
-                        currentNumericCol = new RowsetSchemaColumn(currentNumericCol.Index + 1, null, null, DataTypes.Double);
+                        currentNumericCol = new RowsetSchemaColumn(currentNumericCol.Index + 1, null, null, DataTypes.Numeric);
                         if (currentNumericCol.Index >= 2)
                             throw new InvalidOperationException("Can not get another numeric column for the Business chart.");
                         return currentNumericCol;
@@ -200,7 +200,7 @@ namespace TalmeVio.Controller
             else
             {
                 var schema = DataEngine.GetColumns(Chart.Query);
-                numericCol = schema.FirstOrDefault(c => c.DataType == DataTypes.Double);
+                numericCol = schema.FirstOrDefault(c => c.DataType == DataTypes.Numeric);
                 // The category column is the last Variant column before the first Double column.
                 // If the query has no Double column, numericCol is null and this line throws.
                 catCol = schema.LastOrDefault(c => (c.DataType == DataTypes.Variant) && c.Index < numericCol.Index);
@@ -211,7 +211,7 @@ namespace TalmeVio.Controller
                 {
                     if (null == currentNumericCol)
                         return null;
-                    currentNumericCol = schema.FirstOrDefault(c => (c.DataType == DataTypes.Double && c.Index > currentNumericCol.Index));
+                    currentNumericCol = schema.FirstOrDefault(c => (c.DataType == DataTypes.Numeric && c.Index > currentNumericCol.Index));
                     return currentNumericCol;
                 };
             }

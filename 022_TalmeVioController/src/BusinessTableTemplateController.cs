@@ -451,7 +451,7 @@ namespace TalmeVio.Controller
             var selection = _de.InitMember(conn, member);
             // An explicit selection of just this member, added to a new dimension for the member's
             // own hierarchy.
-            dim.MemberSelections.Add(new MemberSelection(selection, MemberSelectionType.Explicit));
+            dim.MemberSelections.Add(new MemberSelection(selection, MemberSelectionType.Member));
             col.OuterTuple.Add(dim);
         }
 
@@ -494,7 +494,7 @@ namespace TalmeVio.Controller
                 var hier = _de.GetMemberProp(conn, mem, "HIERARCHY_UNIQUE_NAME");
                 var timeYearDim = rep.FindDimension(hier);
                 var member = _de.InitMember(conn, mem);
-                timeYearDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Explicit));
+                timeYearDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
                 timeYearDim.Move(Data.ReportDefinition.Axes.Filters);
 
                 //See if the time year is on a different hierarchy
@@ -510,7 +510,7 @@ namespace TalmeVio.Controller
                         hier = _de.GetMemberProp(conn, mem, "HIERARCHY_UNIQUE_NAME");
                         timeMonthDim = rep.FindDimension(hier);
                         member = _de.InitMember(conn, mem);
-                        timeMonthDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Explicit));
+                        timeMonthDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
                         timeMonthDim.Move(Data.ReportDefinition.Axes.Filters);
                     }
                 }
@@ -542,7 +542,7 @@ namespace TalmeVio.Controller
                 var hier = _de.GetMemberProp(conn, mem, "HIERARCHY_UNIQUE_NAME");
                 var timeYearDim = rep.FindDimension(hier);
                 var member = _de.InitMember(conn, mem);
-                timeYearDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Explicit));
+                timeYearDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
                 timeYearDim.Move(Data.ReportDefinition.Axes.Columns);
 
                 return (timeYearDim, timeYearDim);
@@ -626,7 +626,7 @@ namespace TalmeVio.Controller
         {
             void SelectOneMember(Dimension dim)
             {
-                dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Explicit));
+                dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
             }
 
             // Returns the first member of the explicit selection, or null when the query gives
@@ -640,7 +640,7 @@ namespace TalmeVio.Controller
             {
                 // Previous selection of count members relative to the given member. Their order
                 // and whether the member itself is included follow MemberSelectionType.Previous.
-                dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Previous, count));
+                dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.PrevX, count));
             }
 
             return GetMembers(conn, timeDimension, SelectPreviousMembers);

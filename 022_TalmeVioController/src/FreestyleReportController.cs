@@ -580,7 +580,7 @@ namespace TalmeVio.Controller
 		{
 			return DrillTo(cell, out axis, out recalcArea, drilledMemUn =>
 				new MemberSelection(dataEngine.InitMember(freeRep.Connection, drilledMemUn),
-					MemberSelectionType.Level, level));
+					MemberSelectionType.SameLevel, level));
 		}
 
 		public bool DrillToDescendants(Range cell, out Axes axis, out Rectangle recalcArea)
@@ -594,7 +594,7 @@ namespace TalmeVio.Controller
 		{
 			return DrillTo(cell, out axis, out recalcArea, drilledMemUn =>
 				new MemberSelection(dataEngine.InitMember(freeRep.Connection, drilledMemUn),
-					MemberSelectionType.Leaves, 0));
+					MemberSelectionType.LowestDescendants, 0));
 		}
 
 		public bool DrillToParent(Range cell, out Axes axis, out Rectangle recalcArea)

@@ -41,7 +41,7 @@ namespace TalmeVio.Controller
             // get a unique database name
             db.Name = "TalmeVio".GetNextUniqueOrdinal(null, cap => !_book.PivotDatabases.Any(d => d.Name == cap));
             db.DataSource = (ISerialisableObject)query;
-            db.Type = ConnectionType.Pivot;
+            db.Type = ConnectionType.PivotTable;
             db.TrimSafeNameParts = true;
 
             // decide whether the database should be stored in memory or disk
@@ -49,7 +49,7 @@ namespace TalmeVio.Controller
             {
                 // cube connections are always in memory
                 // vertipaq connections are always on disk
-                if (query.Connection.Type == ConnectionType.Vertipaq)
+                if (query.Connection.Type == ConnectionType.AnalysisServicesTabularVertipaq)
                     db.StorageMode = StorageModes.OnDisk;
                 else
                     db.StorageMode = StorageModes.InMemory;
@@ -135,12 +135,12 @@ namespace TalmeVio.Controller
 
                 // measures handled below
                 // this allow non-measure columns to be on rows and measures both
-                if (col.DataType != DataTypes.Number)
+                if (col.DataType != DataTypes.Numeric)
                     AddHierarchy(cub, col, caption);
 
                 // don't add other measures for non-numeric columns - you can't do Sum etc. 
                 // and shouldn't be able to do Average
-                if (col.DataType == DataTypes.Number)
+                if (col.DataType == DataTypes.Numeric)
                 {
                     // Each numeric column gives two measures in this order. For example, a caption
                     // "Sales" gives one Sum measure and one Average measure, both in display

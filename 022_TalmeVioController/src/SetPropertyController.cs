@@ -1496,7 +1496,7 @@ namespace TalmeVio.Controller {
                 case "firstsibling": sel = MemberSelectionType.FirstSibling; break;
                 case "lastchild": sel = MemberSelectionType.LastChild; break;
                 case "lastsibling": sel = MemberSelectionType.LastSibling; break;
-                case "lowestdescendants": sel = MemberSelectionType.LowestDescendents; break;
+                case "lowestdescendants": sel = MemberSelectionType.LowestDescendants; break;
                 case "parent": sel = MemberSelectionType.Parent; break;
                 case "samelevel": sel = MemberSelectionType.SameLevel; break;
                 case "siblings": sel = MemberSelectionType.Siblings; break;
@@ -1504,13 +1504,13 @@ namespace TalmeVio.Controller {
                     // "next:n" and "prev:n" carry an offset. If the number cannot be read,
                     // TryParse leaves the offset at 0.
                     if (grouping.StartsWith("next:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.Next;
+                        sel = MemberSelectionType.NextX;
                         int.TryParse(grouping.Substring("next:".Length), out offset);
                     } else if (grouping.StartsWith("prev:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.Previous;
+                        sel = MemberSelectionType.PrevX;
                         int.TryParse(grouping.Substring("prev:".Length), out offset);
                     } else if (grouping.StartsWith("descendantsat:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.DescendentsAt;
+                        sel = MemberSelectionType.DescendantsAt;
                         // A numeric depth is entered from 1, so "descendantsat:2" is stored as
                         // offset 1. Any other text is read as a level name, and its LEVEL_NUMBER
                         // is used. If that level cannot be found, the offset stays 0.

@@ -286,7 +286,7 @@ namespace TalmeVio.Controller
             IVariable value;
             switch (dataType)
             {
-                case DataTypes.Number:
+                case DataTypes.Numeric:
                     value = new DoubleRangeVariable(cell);
                     break;
                 case DataTypes.DateTime:
@@ -506,7 +506,7 @@ namespace TalmeVio.Controller
             {
                 switch (lvl.DataType)
                 {
-                    case DataTypes.Number:
+                    case DataTypes.Numeric:
                         members = new DoubleRangeVariableArray(rng).Value.Cast<object>();
                         break;
                     case DataTypes.DateTime:
@@ -533,7 +533,7 @@ namespace TalmeVio.Controller
                 var lvl = ((HierarchyColumn)col).DrillLevels.CurrentSelectionLevel;
                 switch (lvl.DataType)
                 {
-                    case DataTypes.Number:
+                    case DataTypes.Numeric:
                         // Members of the wrong type are silently dropped by OfType, and duplicates
                         // are removed before they are added.
                         lvl.DrilledMembers.AddRange(members.OfType<double>().Distinct().Cast<object>());

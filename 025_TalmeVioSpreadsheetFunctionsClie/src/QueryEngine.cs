@@ -1093,11 +1093,11 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
                 switch (SetFunction.ToLower()) {
                     case "next":
-                        selfunc = MemberSelectionType.MemberNext;
+                        selfunc = MemberSelectionType.NextX;
                         break;
                     case "prev":
                     case "previous":
-                        selfunc = MemberSelectionType.MemberPrevious;
+                        selfunc = MemberSelectionType.PrevX;
                         break;
                     default:
                         // Names other than next, prev and previous must match a

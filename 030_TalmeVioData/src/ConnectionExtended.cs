@@ -449,6 +449,7 @@ namespace TalmeVio.Data
         Numeric,
         DateTime,
         Boolean,
+        String,
         /// <summary>
         /// Pinned at 999 so members inserted before it keep it unchanged; a member added after it
         /// would take 1000 unless given its own value.

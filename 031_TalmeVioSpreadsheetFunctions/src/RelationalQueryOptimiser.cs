@@ -71,7 +71,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 //for date columns - convert to OA times
                 for (int c = 0; c < Rowset.Columns.Count; c++)
                 {
-                    if (Rowset.Columns[c].DataType == DataTypes.Date)
+                    if (Rowset.Columns[c].DataType == DataTypes.DateTime)
                     {
                         // Starts below the header so header text is never cast to DateTime. Null
                         // dates stay null (empty cells) and the rest become OLE Automation serial

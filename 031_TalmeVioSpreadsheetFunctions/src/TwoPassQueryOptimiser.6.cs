@@ -787,7 +787,7 @@ namespace TalmeVio.SpreadsheetFunctions
                                 return false;
                             }
                         }
-                    case DataTypes.Date:
+                    case DataTypes.DateTime:
                         {
                             if (val.GetType() == typeof(DateTime))
                                 continue;
@@ -816,7 +816,7 @@ namespace TalmeVio.SpreadsheetFunctions
                                 return false;
                             }
                         }
-                    case DataTypes.Bool:
+                    case DataTypes.Boolean:
                         {
                             if (val.GetType() == typeof(bool))
                                 continue;

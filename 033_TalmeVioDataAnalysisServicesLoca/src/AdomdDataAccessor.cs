@@ -1009,7 +1009,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 				// returned it.
 				switch (ReaderHelper.GetValue(prop.Value, out dval, out bval, out dtval, out sval))
 				{
-				case DataTypes.Number:
+				case DataTypes.Numeric:
 					value = dval;
 					break;
 				case DataTypes.Boolean:
@@ -1264,7 +1264,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 						case DataTypeEnum.adSmallInt:
 						case DataTypeEnum.adBigInt:
 						case DataTypeEnum.adCurrency:
-							dataType = DataTypes.Number;
+							dataType = DataTypes.Numeric;
 							break;
 						case DataTypeEnum.adBoolean:
 							dataType = DataTypes.Boolean;
@@ -1323,7 +1323,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 							var type = ReaderHelper.GetValue(rows[colIndex, rowIndex], out dval, out bval, out dtval, out sval);
 							switch (type)
 							{
-							case DataTypes.Number:
+							case DataTypes.Numeric:
 								// RowIndex is not reset between rowsets. A second rowset continues
 								// numbering where the first one stopped.
 								Handler.OnData(colIndex, RowIndex, dval);

@@ -48,13 +48,13 @@ namespace TalmeVio.Data.Server
                 case ConnectionType.AnalysisServices2014:
                 case ConnectionType.AnalysisServices2016:
                 case ConnectionType.AnalysisServices2019:
-                case ConnectionType.AzureAnalysisServices:
-                case ConnectionType.AnalysisServicesTabular:
+                case ConnectionType.AnalysisServicesAzure:
+                case ConnectionType.AnalysisServicesTabularVertipaq:
                 case ConnectionType.Denodo:
                 case ConnectionType.DenodoRelationalView:
                 case ConnectionType.DenodoView:
                 case ConnectionType.DenodoWebService:
-                case ConnectionType.EssbaseEss:
+                case ConnectionType.Essbase:
                 case ConnectionType.HyperionFinancialReporting:
                 case ConnectionType.LabeledDirectQuery:
                 case ConnectionType.LabeledDirectQueryRetail:

@@ -935,7 +935,7 @@ namespace TalmeVio.Data
             // For MSOLAP, the server type is read from server properties, and a SQL MDX services
             // server is routed to its own accessor type. That route bypasses the licence check for
             // that type.
-            if (Conn.Type == ConnectionType.MSOLAP)
+            if (Conn.Type == ConnectionType.AnalysisServicesCom)
             {
                 var serverType = GetServerType(Conn);
                 if (serverType == AnalysisServices.ServerTypes.SQLMDXSERVICES)

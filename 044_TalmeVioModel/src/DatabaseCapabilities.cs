@@ -93,7 +93,7 @@ namespace TalmeVio.Model
 				case ConnectionType.ProxyServer:
 					type = GetProxyUnderlyingConnectionType(de, conn);
 					break;
-				case ConnectionType.Proxy:
+				case ConnectionType.TalmeVioDataProxy:
 					// With no data engine the database stays null and the type-based rules apply.
 					de?.TryGetDatabase(conn, out dbd);
 					break;
@@ -116,25 +116,25 @@ namespace TalmeVio.Model
 					{
 						return dbd.StorageMode == StorageModes.MDX;
 					}
-					return type != ConnectionType.EssbaseNet;       // all others support
+					return type != ConnectionType.Essbase;       // all others support
                 case Capabilities.SetFunctionsOnAxis:
-                    return type != ConnectionType.EssbaseNet;       // all others support
+                    return type != ConnectionType.Essbase;       // all others support
 				case Capabilities.SearchOnDimension:
-					return type != ConnectionType.EssbaseNet;       // all others support
+					return type != ConnectionType.Essbase;       // all others support
                 case Capabilities.PreserveHierarchyOnAxisSort:
                     // Defined as the inverse of TalmeVioMdxCalculations, so changing that rule also
                     // changes this one.
                     return !Enabled(de, conn, Capabilities.TalmeVioMdxCalculations);       // TalmeVio calculations do no support this
 				case Capabilities.TextQueries:
-					return type != ConnectionType.Proxy;
+					return type != ConnectionType.TalmeVioDataProxy;
 				case Capabilities.MdxInCellCharts:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy
 					       && !type.IsEssbase()
 					       && type != ConnectionType.LordanorACx
-					       && type != ConnectionType.OracleHyperion
-					       && type != ConnectionType.PaloNet
-					       && type != ConnectionType.AnalysisServicesMultidimensional
+					       && type != ConnectionType.Essbase
+					       && type != ConnectionType.Jedox
+					       && type != ConnectionType.AnalysisServices
 					       && !type.IsLordanor()
 					       && !type.IsQlik()
 					       && type != ConnectionType.Mondrian;
@@ -143,20 +143,20 @@ namespace TalmeVio.Model
 					// here.
 					return de.GetConnectionSupportsProp(conn, "SESSION_CALCS");
 				case Capabilities.SubsetGrouping:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy;
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy;
 				case Capabilities.RankMember:
 				case Capabilities.CurrentMember:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy
-                           && type != ConnectionType.AnalysisServicesMultidimensional
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy
+                           && type != ConnectionType.AnalysisServices
                            && type != ConnectionType.TalmeVioOlap
                            && type != ConnectionType.AdomdNet
 				           && type != ConnectionType.Mondrian;
                 case Capabilities.ExcludeTuple:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy
-                           && type != ConnectionType.AnalysisServicesMultidimensional;
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy
+                           && type != ConnectionType.AnalysisServices;
 
 				case Capabilities.MdxTables:
 					// Qlik does not implement, so disable
@@ -167,22 +167,22 @@ namespace TalmeVio.Model
 					}
 					return true;
 				case Capabilities.Drillthrough:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy
-					       && type != ConnectionType.AnalysisServicesMultidimensional
-					       && type != ConnectionType.PaloNet
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy
+					       && type != ConnectionType.AnalysisServices
+					       && type != ConnectionType.Jedox
 					       && type != ConnectionType.Mondrian;
 				case Capabilities.Writeback:
-					return type != ConnectionType.EssbaseNet
-					       && type != ConnectionType.Proxy
-					       && type != ConnectionType.AnalysisServicesMultidimensional
-					       && type != ConnectionType.PaloNet;
+					return type != ConnectionType.Essbase
+					       && type != ConnectionType.TalmeVioDataProxy
+					       && type != ConnectionType.AnalysisServices
+					       && type != ConnectionType.Jedox;
 				case Capabilities.RankingOnDimensionOrAxis:
 					// Supported whenever either kind of set function is, so both rules feed into
 					// ranking.
 					return (Enabled(de, conn, Capabilities.SetFunctionsOnDimension) || Enabled(de, conn, Capabilities.SetFunctionsOnAxis));       // all others support
 				case Capabilities.FormulaCalculations:
-					return type == ConnectionType.Proxy;
+					return type == ConnectionType.TalmeVioDataProxy;
 				case Capabilities.AggregateTableColumns:
 					return type != ConnectionType.R3;           // SAP v2 does not allow it
 				case Capabilities.WithMembersSessionCalculations:
@@ -191,14 +191,14 @@ namespace TalmeVio.Model
 
 					switch (type)
 					{
-						case ConnectionType.EssbaseNet:
+						case ConnectionType.Essbase:
 						case ConnectionType.LordanorACx:
 
 							return de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT");
 
 						default:
 
-                            if (type.IsEssbase() || type == ConnectionType.OracleHyperion || type == ConnectionType.Sybase || type == ConnectionType.AnalysisServicesMultidimensional)
+                            if (type.IsEssbase() || type == ConnectionType.Essbase || type == ConnectionType.Sybase || type == ConnectionType.AnalysisServices)
 							{
 								return de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT");
 							}
@@ -212,38 +212,38 @@ namespace TalmeVio.Model
 				case Capabilities.WithMemberParent:
 				    return true;
 				case Capabilities.WithMemberMeasureGroupAndDisplayFolder:
-					return type == ConnectionType.AnalysisServicesMultidimensional
+					return type == ConnectionType.AnalysisServices
                         || de.GetProviderSupportsProp(conn, "SUPPORTSCALCULATEDMEASUREGROUPSANDFOLDERS");
 				case Capabilities.VisualTotals:
 					return de.GetProviderSupportsProp(conn, "VISUALTOTALS");
                 case Capabilities.ExecutableScripts:
 					return type.IsEssbase()
-						   || type == ConnectionType.OracleHyperion
+						   || type == ConnectionType.Essbase
 						   || type.IsLordanor()
                            || type == ConnectionType.Mondrian;
 				case Capabilities.ShowSingleHierarchyNamedSetsInTree:
-					return type != ConnectionType.OracleHyperion;
+					return type != ConnectionType.Essbase;
 				case Capabilities.AliasesByLevel:
-					return type != ConnectionType.OracleHyperion
+					return type != ConnectionType.Essbase
 						&& !type.IsLordanor();
 				case Capabilities.AliasesByHierarchy:
-					return type == ConnectionType.OracleHyperion
+					return type == ConnectionType.Essbase
 						|| type.IsLordanor();
 				case Capabilities.AddCalculatedMembersInAnalysis:
-					return type != ConnectionType.OracleHyperion;
+					return type != ConnectionType.Essbase;
 				case Capabilities.WritebackMemberProperties:
 				case Capabilities.CreateMembers:
 				case Capabilities.CubeAliases:
 				case Capabilities.DrillthroughOnCellset:
 				case Capabilities.TraceCellCalculation:
-					return type == ConnectionType.OracleHyperion; // Note: Hyperion-Essbase doesn't support these.
+					return type == ConnectionType.Essbase; // Note: Hyperion-Essbase doesn't support these.
 				case Capabilities.DataPicklist:
-					return type == ConnectionType.OracleHyperion
+					return type == ConnectionType.Essbase
 						   || type == ConnectionType.Mondrian;
 				case Capabilities.TabularTranslations:
 					return type.IsAnalysisServices() && de.GetUsableQueryTypes(conn).HasFlag(QueryTypes.Table);
 				case Capabilities.WritebackText:
-					return type == ConnectionType.OracleHyperion
+					return type == ConnectionType.Essbase
 						   || conn.WritebackType == ConnectionWritebackType.CloudHyperion
 						   || type == ConnectionType.TalmeVioOlap
                            || type == ConnectionType.Mondrian;
@@ -265,7 +265,7 @@ namespace TalmeVio.Model
 						return true;
 
 				case Capabilities.Spreading:
-					if (type == ConnectionType.OracleHyperion)
+					if (type == ConnectionType.Essbase)
 						return true;
 					else if (type == ConnectionType.MultidimensionalMashup)
 						return MashupHasAnyEnabled(de, conn, capability);
@@ -277,9 +277,9 @@ namespace TalmeVio.Model
 						   && Enabled(de, conn, Capabilities.Spreading);
 
 				case Capabilities.CatalogDisplayFolders:
-					return (type == ConnectionType.HyperionEssbase || type == ConnectionType.Mondrian);
+					return (type == ConnectionType.Essbase || type == ConnectionType.Mondrian);
 				case Capabilities.SubtotalsUsingMdx:
-					if (type.IsLordanor() || type == ConnectionType.Palo)
+					if (type.IsLordanor() || type == ConnectionType.Jedox)
 					{
 						return false;
 					}
@@ -294,7 +294,7 @@ namespace TalmeVio.Model
 						return (de.GetUsableQueryTypes(conn) & QueryTypes.Table) != QueryTypes.Table;
 					}
 				case Capabilities.SmallMultipleChartBump:
-					return type != ConnectionType.PaloNet;
+					return type != ConnectionType.Jedox;
                 case Capabilities.MultidimensionalNamedSets:
 					return type != ConnectionType.TalmeVioOlap
 						&&  type != ConnectionType.AdomdNet;
@@ -336,10 +336,10 @@ namespace TalmeVio.Model
 				case Capabilities.BusinessTableTemplates:
 
 					return type.IsAnalysisServices()
-					       || type == ConnectionType.OracleHyperion
-					       || type == ConnectionType.PaloNet
+					       || type == ConnectionType.Essbase
+					       || type == ConnectionType.Jedox
 					       || type.IsTalmeVioMultidimensional()
-					       || type == ConnectionType.Palo;
+					       || type == ConnectionType.Jedox;
 
 				case Capabilities.TalmeVioMdxCalculations:
 					return type.IsTalmeVioMultidimensional();

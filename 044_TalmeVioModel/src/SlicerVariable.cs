@@ -116,18 +116,18 @@ namespace TalmeVio.Model
 			// rather than converting.
 			switch (dt)
 			{
-				case DataTypes.NumericValue:
+				case DataTypes.Numeric:
 					// The invariant culture keeps the decimal separator a point, so 1234.5 is
 					// written as "1234.5" on every machine and FromString can read it back.
 					return ((double)value).ToString(CultureInfo.InvariantCulture);
-				case DataTypes.Date:
+				case DataTypes.DateTime:
 					// This pattern has no time zone and no fractional seconds. Milliseconds are
 					// lost in the round trip through FromString.
 					return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					// Produces "True" or "False", which bool.Parse in FromString accepts.
 					return ((bool)value).ToString(CultureInfo.InvariantCulture);
-				case DataTypes.Text:
+				case DataTypes.String:
 				default:
 					// Text and any unlisted type fall back to the object's own ToString, which may
 					// depend on the current culture.
@@ -151,11 +151,11 @@ namespace TalmeVio.Model
 			// no format matches.
 			switch (dt)
 			{
-				case DataTypes.NumericValue:
+				case DataTypes.Numeric:
 					// This expects invariant formatting such as "1234.5". A comma decimal
 					// separator fails or is read as a thousands separator.
 					return double.Parse(value, CultureInfo.InvariantCulture);
-				case DataTypes.Date:
+				case DataTypes.DateTime:
 
 					// A number is tried first and is read as an OLE Automation date, so "45000"
 					// becomes a DateTime rather than failing as a date string. The current culture
@@ -177,11 +177,11 @@ namespace TalmeVio.Model
 
 					// Text that is neither a number nor a date yields null instead of throwing.
 					return null;
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					// Only "True" or "False" are accepted, ignoring case and surrounding white
 					// space. Anything else throws FormatException.
 					return bool.Parse(value);
-				case DataTypes.Text:
+				case DataTypes.String:
 				default:
 					return value;
 			}

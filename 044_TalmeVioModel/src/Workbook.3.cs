@@ -646,7 +646,7 @@ namespace TalmeVio.Model
                         // Members-of-level selections that carry a membermarker keep their format
                         // on the dimension's level selection, not on the member. Two entries are
                         // added there, one without the format and one with it.
-                        if (m.MemberSelectionType == MemberSelectionType.MembersOfLevel && !string.IsNullOrEmpty(descAt))
+                        if (m.MemberSelectionType == MemberSelectionType.SameLevel && !string.IsNullOrEmpty(descAt))
                         {
                             var parentMember = parentdim.CombinedMemberSelections.Find(selection => selection.IsLevel);
                             if (parentMember != null)
@@ -893,7 +893,7 @@ namespace TalmeVio.Model
             switch (type)
             {
                 case 0://member
-                    return MemberSelectionType.SelectedMember;
+                    return MemberSelectionType.Member;
                 case 1://FILTER VALUE
                     return MemberSelectionType.FilterValue;
                 case 2://GROUPING
@@ -907,17 +907,17 @@ namespace TalmeVio.Model
                 case 6://CUSTOM MDX
                     return MemberSelectionType.CustomChart;
                 case 7://PERIOD
-                    return MemberSelectionType.MembersOfLevel;
+                    return MemberSelectionType.SameLevel;
                 case 8://TEXT
                     return MemberSelectionType.Text;
                 case 9://LEVEL
                     isLevel = true;
-                    return MemberSelectionType.MembersOfLevel;
+                    return MemberSelectionType.SameLevel;
                 case 10://MEMBER PLACEHOLDER
                     return MemberSelectionType.PlaceholderMember;
                 // Code 15 is read the same way as code 0.
                 case 15://Measures?
-                    return MemberSelectionType.SelectedMember;
+                    return MemberSelectionType.Member;
                 default:
                     throw new NotImplementedException();
             }

@@ -83,7 +83,7 @@ namespace TalmeVio.ViewModel
             {
                 // False when the axis has no enclosing report or the report has no connection.
                 var report = Axis.Closest<Report>();
-                return report?.Connection?.Type == Data.ConnectionType.SQLServerAnalysisServices && Axis.ID == Axes.Rows;
+                return report?.Connection?.Type == Data.ConnectionType.AnalysisServices && Axis.ID == Axes.Rows;
             }
         }
 

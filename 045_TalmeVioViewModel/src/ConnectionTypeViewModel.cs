@@ -86,9 +86,9 @@ namespace TalmeVio.ViewModel
                         case ConnectionType.IcCube:
                         case ConnectionType.Mondrian:
                         case ConnectionType.AtScale:
-                        case ConnectionType.TalmeVioProxy:
-                        case ConnectionType.Palo:
+                        case ConnectionType.TalmeVioDataProxy:
                         case ConnectionType.Jedox:
+                        case ConnectionType.Palo:
                         case ConnectionType.Lordanor:
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
                         case ConnectionType.IMS2005:
@@ -97,7 +97,7 @@ namespace TalmeVio.ViewModel
                         case ConnectionType.MicrosoftAS2005:
                         case ConnectionType.OracleOlap:
                             return false;
-                        case ConnectionType.Qlik:
+                        case ConnectionType.QlikSense:
                         case ConnectionType.QlikCloud:
                         case ConnectionType.PowerPivot:
                         case ConnectionType.EssbaseCloud:
@@ -257,14 +257,14 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsPowerBiCloud
         {
-            get { return ConnectionType.PowerBICloud.Equals(Type) || ConnectionType.PowerBIXmla.Equals(Type); }
+            get { return ConnectionType.PowerBiCloud.Equals(Type) || ConnectionType.PowerBiCloudXmla.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsAnalysisServicesAzure
         {
-            get { return ConnectionType.AnalysisServicesAAS.Equals(Type); }
+            get { return ConnectionType.AnalysisServicesAzure.Equals(Type); }
         }
 
 
@@ -363,7 +363,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTalmeVioDemo
         {
-            get { return ConnectionType.AnalysisServicesAAS.Equals(Type) && ResolverType == ResolverTypes.Public; }
+            get { return ConnectionType.AnalysisServicesAzure.Equals(Type) && ResolverType == ResolverTypes.Public; }
         }
 
 
@@ -432,7 +432,7 @@ namespace TalmeVio.ViewModel
         public bool HasHiddenServer
         {
             // Type must be non-null here, because Equals is called on it directly.
-            get { return Type.Equals(ConnectionType.PowerBICloud) || Type.Equals(ConnectionType.PowerPivot) || (Type is ConnectionType && ((ConnectionType)Type).IsAnalysisServicesLocalCube()) || ResolverType.Equals(ResolverTypes.Public); }
+            get { return Type.Equals(ConnectionType.PowerBiCloud) || Type.Equals(ConnectionType.PowerPivot) || (Type is ConnectionType && ((ConnectionType)Type).IsAnalysisServicesLocalCube()) || ResolverType.Equals(ResolverTypes.Public); }
         }
 
 
@@ -446,7 +446,7 @@ namespace TalmeVio.ViewModel
                     || IsMSExcel
                     || IsCsv
                     || ConnectionType.MicrosoftSQLAzure.Equals(Type)
-                    || ConnectionType.PowerBICloud.Equals(Type)
+                    || ConnectionType.PowerBiCloud.Equals(Type)
                     || IsOdcFile
                     )
                     return true;
@@ -545,12 +545,12 @@ namespace TalmeVio.ViewModel
                 if (IsSai360)
                     return false;
 
-                if( ConnectionType.AnalysisServicesAAS.Equals( Type ))
+                if( ConnectionType.AnalysisServicesAzure.Equals( Type ))
                 {
                     return true;
                 }
 
-                if( ConnectionType.PowerBIXmla.Equals( Type ))
+                if( ConnectionType.PowerBiCloudXmla.Equals( Type ))
                 {
                     return true;
                 }
@@ -585,7 +585,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( ConnectionType.PowerBICloud.Equals( Type ))
+                if( ConnectionType.PowerBiCloud.Equals( Type ))
                 {
                     return true;
                 }
@@ -853,7 +853,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTalmeVioProxy
         {
-            get { return RelationalConnectionType.PowerBICloud.Equals(Type) || ConnectionType.TalmeVioProxy.Equals(Type); }
+            get { return RelationalConnectionType.PowerBICloud.Equals(Type) || ConnectionType.TalmeVioDataProxy.Equals(Type); }
         }
 
 
@@ -928,7 +928,7 @@ namespace TalmeVio.ViewModel
         {
             // A null type is treated as Microsoft_AS, so it yields "MDX". The private
             // ReplaceQueryLanguage depends on this to find the word it replaces.
-            var type = connType ?? ConnectionType.Microsoft_AS;
+            var type = connType ?? ConnectionType.AnalysisServices;
             switch (type)
             {
                 case ConnectionType.Lordanor:

@@ -1388,14 +1388,14 @@ namespace TalmeVio.ViewModel
                 {
                     var types = new List<object>
                     {
-                        TalmeVio.Data.ConnectionType.PowerBI,
+                        TalmeVio.Data.ConnectionType.PowerBiCloud,
                         TalmeVio.Data.ConnectionType.AnalysisServices,
                         RelationalConnectionType.SqlServer,
-                        TalmeVio.Data.ConnectionType.AzureAnalysisServices,
-                        TalmeVio.Data.ConnectionType.PowerBIPremium,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesAzure,
+                        TalmeVio.Data.ConnectionType.PowerBiCloud,
                         RelationalConnectionType.AzureSql,
                         RelationalConnectionType.Oracle,
-                        TalmeVio.Data.ConnectionType.AnalysisServicesFile,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
                         RelationalConnectionType.MySql,
                         RelationalConnectionType.Access,
                         RelationalConnectionType.Snowflake,
@@ -1431,13 +1431,13 @@ namespace TalmeVio.ViewModel
                         RelationalConnectionType.Synapse,
                         RelationalConnectionType.Fabric,
                         TalmeVio.Data.ConnectionType.Jedox,
-                        TalmeVio.Data.ConnectionType.Palo,
+                        TalmeVio.Data.ConnectionType.Jedox,
                         TalmeVio.Data.ConnectionType.Xmla,
                         RelationalConnectionType.Web,
                         RelationalConnectionType.Text,
-                        TalmeVio.Data.ConnectionType.LocalCube,
-                        TalmeVio.Data.ConnectionType.OfflineCube,
-                        TalmeVio.Data.ConnectionType.Tabular,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesTabularVertipaq,
                         OdcFileConnection
                     };
                     // For some white-label editions their own source type is moved to the front.

@@ -339,10 +339,10 @@ namespace TalmeVio.ViewModel
         // Types not listed here keep their previous variable.
         switch (Parameter.DataType)
         {
-          case DataTypes.Decimal:
+          case DataTypes.Numeric:
             Parameter.Variable = new DoubleRangeVariableArray(Range.Range);
             break;
-          case DataTypes.Date:
+          case DataTypes.DateTime:
             Parameter.Variable = new DateTimeRangeVariableArray(Range.Range);
             break;
           case DataTypes.Boolean:
@@ -431,8 +431,8 @@ namespace TalmeVio.ViewModel
         if (ParameterDefinition != null)
         switch (ParameterDefinition.DataType)
         {
-          case DataTypes.Decimal:
-          case DataTypes.Date:
+          case DataTypes.Numeric:
+          case DataTypes.DateTime:
             list.Add(ComparisonOperators.Equal);
             list.Add(ComparisonOperators.IsBlank);
             list.Add(ComparisonOperators.GreaterThan);

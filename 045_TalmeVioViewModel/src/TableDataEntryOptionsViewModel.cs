@@ -61,7 +61,7 @@ namespace TalmeVio.ViewModel
                 // A new slicer can be created only for SQL queries on SQL Server or SAP HANA
                 // connections. For any other query type, editing does nothing while no slicer is
                 // set.
-                if (_query is SqlQuery qry && (qry.Connection?.Type == ConnectionType.SqlServer || qry.Connection?.Type == ConnectionType.SAPHana))
+                if (_query is SqlQuery qry && (qry.Connection?.Type == ConnectionType.SqlServer || qry.Connection?.Type == ConnectionType.SapHana))
                 {
                     DimensionSlicer result = null;
                     if (FormExtensions.ShowDialog<IDimensionSlicerEditor>(

@@ -184,7 +184,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.Tabular);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.AnalysisServicesTabularVertipaq);
 			}
 		}
 
@@ -275,7 +275,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.QlikEngine) || _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense) || _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense);
 			}
 		}
 

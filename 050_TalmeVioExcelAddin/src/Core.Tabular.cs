@@ -477,17 +477,17 @@ namespace TalmeVio.Excel.Addin
             // fall back to a string array.
             switch (slicerType)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     var doubles = new DimensionSlicerDoubleNullArrayVariable(workbook, st);
                     cf.Items.Add(new DoubleNullArrayFilterItem(doubles));
                     break;
 
-                case DataTypes.Date:
+                case DataTypes.DateTime:
                     var dates = new DimensionSlicerDateTimeNullArrayVariable(workbook, st);
                     cf.Items.Add(new DateTimeNullArrayFilterItem(dates));
                     break;
 
-                case DataTypes.Bool:
+                case DataTypes.Boolean:
                     var bools = new DimensionSlicerBoolNullArrayVariable(workbook, st);
                     cf.Items.Add(new BoolNullArrayFilterItem(bools));
                     break;

@@ -156,7 +156,7 @@ namespace TalmeVio.Excel.Model
 
                         if (reader.NodeType == XmlNodeType.Element)
                         {
-                            curConnCalcs = new TalmeVio.Data.ReportDefinition.SessionCalculationCollection(Convert.ToInt32(reader.GetAttribute("connectionid")), TalmeVio.Data.ConnectionType.PTSheet);
+                            curConnCalcs = new TalmeVio.Data.ReportDefinition.SessionCalculationCollection(Convert.ToInt32(reader.GetAttribute("connectionid")), TalmeVio.Data.ConnectionType.PivotTable);
                             allSessionCalcs.Add(curConnCalcs);
                         }
                         else
@@ -2999,7 +2999,7 @@ namespace TalmeVio.Excel.Model
             {
                 // Connections of type ExcelPT are also passed to the connection callback after the
                 // base update, before the refresh-on-load objects are refreshed.
-                if (conn.Type == ConnectionType.ExcelPT)
+                if (conn.Type == ConnectionType.PivotTable)
                 {
                     WorkbookSet.ConnectionCallbacks.UpdateConnection(this, conn, false);
                 }

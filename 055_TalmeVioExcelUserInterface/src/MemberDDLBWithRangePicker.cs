@@ -351,7 +351,7 @@ namespace TalmeVio.Excel.UserInterface
 			}
 			else
 			{
-				return new MemberSelection(sel, MemberSelectionType.SpecificMember, 0);
+				return new MemberSelection(sel, MemberSelectionType.Member, 0);
 			}
 		}
 

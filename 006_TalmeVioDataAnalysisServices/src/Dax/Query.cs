@@ -628,13 +628,13 @@ namespace TalmeVio.Data.AnalysisServices.Dax
 				case DataTypes.Boolean:
 					filterItem = new BoolArrayFilterItem(new BoolArrayVariable(drillLevel.DrilledMembers.OfType<bool>().ToArray()));
 					break;
-				case DataTypes.Date:
+				case DataTypes.DateTime:
 					filterItem = new DateTimeArrayFilterItem(new DateTimeArrayVariable(drillLevel.DrilledMembers.OfType<DateTime>().ToArray()));
 					break;
-				case DataTypes.Double:
+				case DataTypes.Numeric:
 					filterItem = new DoubleArrayFilterItem(new DoubleArrayVariable(drillLevel.DrilledMembers.OfType<double>().ToArray()));
 					break;
-				case DataTypes.Text:
+				case DataTypes.String:
 					filterItem = new StringArrayFilterItem(new StringArrayVariable(drillLevel.DrilledMembers.OfType<string>().ToArray()));
 					break;
 				default:

@@ -2154,11 +2154,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             string props;
             switch (Conn.Type)
             {
-                case ConnectionType.SAP_BW:
+                case ConnectionType.SapBW:
                 case ConnectionType.SAP_BW_Offline:
                     props = "SAP VARIABLES";
                     break;
-                case ConnectionType.AP_Essbase:
+                case ConnectionType.Essbase:
                     return;
                 default:
                     throw new NotImplementedException();

@@ -333,21 +333,21 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                             case MemberSelectionType.FirstSibling:
                             case MemberSelectionType.LastSibling:
                             case MemberSelectionType.SessionSet:
-                            case MemberSelectionType.SameLevelAsCurrentMember:
+                            case MemberSelectionType.SameLevel:
                                 return false;
                             case MemberSelectionType.Children:
                             case MemberSelectionType.ChildrenToLevel:
-                            case MemberSelectionType.LowestDescendant:
-                            case MemberSelectionType.DescendantsToLevel:
+                            case MemberSelectionType.LowestDescendants:
+                            case MemberSelectionType.DescendantsAt:
                             case MemberSelectionType.LeadMember:
                             case MemberSelectionType.LagMember:
-                            case MemberSelectionType.Level:
+                            case MemberSelectionType.SameLevel:
                             case MemberSelectionType.Siblings:
-                            case MemberSelectionType.ParentsToRoot:
+                            case MemberSelectionType.Ancestors:
                             case MemberSelectionType.Ascendants:
                             case MemberSelectionType.RangeBetweenLevels:
                             case MemberSelectionType.FirstVisibleAncestorLevel:
-                            case MemberSelectionType.DescendantsFromLevel:
+                            case MemberSelectionType.DescendantsAt:
                                 return true;
                             // A new MemberSelectionType must be added to this switch and to
                             // AppendSelectionMdx, or both will throw.
@@ -549,11 +549,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             switch (selectionType)
             {
                 case MemberSelectionType.ChildrenToLevel:
-                case MemberSelectionType.LowestDescendant:
-                case MemberSelectionType.DescendantsToLevel:
+                case MemberSelectionType.LowestDescendants:
+                case MemberSelectionType.DescendantsAt:
                 case MemberSelectionType.SessionSet:
                 case MemberSelectionType.RangeBetweenLevels:
-                case MemberSelectionType.DescendantsFromLevel:
+                case MemberSelectionType.DescendantsAt:
                     {
                         string caption = null;
                         // Session set level selections get a caption of "<caption> Level" in the
@@ -609,19 +609,19 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         ? un + ".Level" : m_Query.DataEngine.GetMemberProp(m_Query.Report.Connection, un, "LEVEL_UNIQUE_NAME");
                     sbMdx.Append(strSep + "Descendants(" + un + "," + lun + ",AFTER)");
                     break;
-                case MemberSelectionType.LowestDescendant:
+                case MemberSelectionType.LowestDescendants:
                     // The distance is formatted with the invariant culture so the number in the
                     // query never picks up locale digit grouping.
                     string lowestLevelDistance = m_Query.ProviderInfo.LowestDescendantsDistance.ToString(CultureInfo.InvariantCulture);
                     sbMdx.Append(strSep + "Descendants(" + un + "," + lowestLevelDistance + ",LEAVES)");
                     break;
-                case MemberSelectionType.DescendantsFromLevel:
+                case MemberSelectionType.DescendantsAt:
                     {
                         string levelUn = m_Query.DataEngine.GetLevelProp(m_Query.Report.Connection, dim.UniqueName, mem.Offset.Value, "LEVEL_UNIQUE_NAME");
                         sbMdx.Append(strSep + "Descendants(" + un + "," + levelUn + ",LEAVES)");
                     }
                     break;
-                    case MemberSelectionType.DescendantsToLevel:
+                    case MemberSelectionType.DescendantsAt:
                         {
                             string levelUn = m_Query.DataEngine.GetLevelProp(m_Query.Report.Connection, dim.UniqueName, mem.Offset.Value, "LEVEL_UNIQUE_NAME");
                             sbMdx.Append(strSep + "Descendants(" + un + "," + levelUn + ",SELF)");
@@ -651,7 +651,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     // gives un.Lag(2):un, three members ending at the selected member.
                     sbMdx.Append(strSep + un + ".Lag(" + mem.Offset.Value.ToString() + "):" + un);
                     break;
-                case MemberSelectionType.Level:
+                case MemberSelectionType.SameLevel:
                     sbMdx.Append(strSep + un + ".Level.Members");
                     break;
                 case MemberSelectionType.Siblings:
@@ -660,7 +660,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 case MemberSelectionType.Parent:
                     sbMdx.Append(strSep + un + ".Parent");
                     break;
-                case MemberSelectionType.ParentsToRoot:
+                case MemberSelectionType.Ancestors:
                     {
                         // LEVEL_NUMBER 0 is the top level, so a top-level member has no parents to
                         // list and only the member itself is written.
@@ -718,7 +718,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         sbMdx.Append(MeasureName);
                     }
                     break;
-                case MemberSelectionType.SameLevelAsCurrentMember:
+                case MemberSelectionType.SameLevel:
                     {
                         // With a positive Offset, each leaf descendant is walked up Offset levels
                         // and the results are generated into one set, e.g. Offset 2 yields
@@ -726,7 +726,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         // the leaf descendants are written.
                         if (mem.Offset.Value > 0)
                         {
-                            MemberSelection ms = new MemberSelection(mem.Item, MemberSelectionType.LowestDescendant, 0);
+                            MemberSelection ms = new MemberSelection(mem.Item, MemberSelectionType.LowestDescendants, 0);
                             sbMdx.Append(strSep + "Generate(");
                             // The nested leaf selection gets an empty separator because the
                             // separator was already written before "Generate(".
@@ -736,7 +736,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         }
                         else
                         {
-                            MemberSelection ms = new MemberSelection(mem.Item, MemberSelectionType.LowestDescendant, 0);
+                            MemberSelection ms = new MemberSelection(mem.Item, MemberSelectionType.LowestDescendants, 0);
                             AppendSelectionMdx(sbMdx, dim, ms, strSep, un);
                         }
                     }

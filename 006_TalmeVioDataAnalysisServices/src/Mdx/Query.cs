@@ -1466,7 +1466,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return "Sections";
 				case Axes.Chapters:
 					return "Chapters";
-				case Axes.Pages:
+				case Axes.Axis5:
 					return GetMdxAxisNumber(axes).ToString();
 				case Axes.QueryPlusSlicerAxes:
 					break;
@@ -1497,7 +1497,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return 3;
 				case Axes.Chapters:
 					return 4;
-				case Axes.Pages:
+				case Axes.Axis5:
 					return 5;
 				case Axes.QueryPlusSlicerAxes:
 					break;

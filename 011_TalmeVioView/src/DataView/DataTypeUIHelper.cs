@@ -24,7 +24,7 @@ namespace TalmeVio.View.DataView
     {
       switch (dt)
       {
-        case DataTypes.Float:
+        case DataTypes.Numeric:
           ToUIValue((double)o, out value, out caption);
           break;
         case DataTypes.DateTime:
@@ -45,7 +45,7 @@ namespace TalmeVio.View.DataView
       // Here the type is found from the value itself, so no caller-supplied type can mismatch.
       switch (ReaderHelper.GetValue(o, out double dValue, out bool bValue, out DateTime dtValue, out string sValue))
       {
-        case DataTypes.Float:
+        case DataTypes.Numeric:
           ToUIValue(dValue, out value, out caption);
           return;
         case DataTypes.Boolean:

@@ -166,7 +166,7 @@ namespace TalmeVio.View.Reports
 			Member member = de.InitMember(report.Connection, UniqueName);
 			// After hidden levels are skipped, the target level is no longer a direct child, so a
 			// level-based selection is used instead of CHILDREN.
-			MemberSelection selection = (skippedHiddenLevels ? new MemberSelection(member, MemberSelectionType.LEVEL_OR_BELOW, childLevel) : new MemberSelection(member, MemberSelectionType.CHILDREN, 0));
+			MemberSelection selection = (skippedHiddenLevels ? new MemberSelection(member, MemberSelectionType.LEVEL_OR_BELOW, childLevel) : new MemberSelection(member, MemberSelectionType.Children, 0));
 			dimension.MemberSelections.Add(selection);
 			MemberInfoReader memberInfoReader = new MemberInfoReader();
 			if (mustCreateProps)

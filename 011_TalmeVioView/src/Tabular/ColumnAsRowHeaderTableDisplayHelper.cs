@@ -81,7 +81,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                         // Index j is shifted by ColumnCount because totalRow lacks the leading
                         // columns. Non-double columns stay null, and nulls or non-double values
                         // are skipped in the sum.
-                        if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.@double)
+                        if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.Numeric)
                         {
                             totalRow[j] = modifiableRows.Where(sr => sr[j] is double).Select(sr => (double)sr[j]).Sum();
                         }
@@ -109,7 +109,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                     {
                         hasSection = true;
 
-                        if (columns[j].DataType == DataTypes.datetime)
+                        if (columns[j].DataType == DataTypes.DateTime)
                         {
                             val = ReaderHelper.GetDateTime(val);
                         }

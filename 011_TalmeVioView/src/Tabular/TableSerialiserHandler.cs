@@ -104,12 +104,12 @@ namespace TalmeVio.View.Tabular
 					// column is appended instead of being inserted.
 					if (insertAtIndex >= this.Columns.Count) //insert as last column
 					{
-						var newcol = new CalculatedRowsetColumn(calc.Guid, this.Columns.Count, calc.Guid.ToString(), calc.Title, DataTypes.Text);
+						var newcol = new CalculatedRowsetColumn(calc.Guid, this.Columns.Count, calc.Guid.ToString(), calc.Title, DataTypes.String);
 						AddColumn(newcol);
 					}
 					else
 					{
-						var newcol = new CalculatedRowsetColumn(calc.Guid, insertAtIndex, calc.Guid.ToString(), calc.Title, DataTypes.Text);
+						var newcol = new CalculatedRowsetColumn(calc.Guid, insertAtIndex, calc.Guid.ToString(), calc.Title, DataTypes.String);
 						InsertColumn(insertAtIndex, newcol);
 					}
 				}

@@ -175,9 +175,9 @@ namespace TalmeVio.View.Tabular
 			if (o == null) return GetNullCaption(culture);
 			switch (dt)
 			{
-				case DataTypes.Double:
+				case DataTypes.Numeric:
 					return GetCaption(culture, (double)o);
-				case DataTypes.Date:
+				case DataTypes.DateTime:
 					return GetCaption(culture, (DateTime)o);
 				case DataTypes.Boolean:
 					return GetCaption(culture, (bool)o);

@@ -456,7 +456,7 @@ namespace TalmeVio.View.Tabular
         {
             switch (dt)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     return OlapObjectImageType.ColumnNumeric;
                 case DataTypes.DateTime:
                     return OlapObjectImageType.ColumnDateTime;

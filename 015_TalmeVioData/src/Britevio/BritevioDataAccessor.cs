@@ -1626,12 +1626,12 @@ namespace TalmeVio.Data.Britevio
 			var dt = Properties.Column.GetDataType(dataType);
 			switch (dt)
 			{
-				case DataTypes.DOUBLE:
+				case DataTypes.Numeric:
 					return new[]
 					{
 						new FieldFormat { type = "num", format = "0" }
 					};
-				case DataTypes.DATETIME:
+				case DataTypes.DateTime:
 					return new[]
 					{
 						new FieldFormat { type = "date", format = "SHORT" }
@@ -1909,7 +1909,7 @@ namespace TalmeVio.Data.Britevio
 
 		private static TabularAggregateTypes GetDefaultAggregateType(DataTypes dataType)
 		{
-			if (dataType == DataTypes.DOUBLE)
+			if (dataType == DataTypes.Numeric)
 			{
 				return TabularAggregateTypes.Sum;
 			}

@@ -871,14 +871,14 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
             switch (dataType)
             {
-                case DataTypes.dtNumeric:
+                case DataTypes.Numeric:
                     _handler.OnCell(row_start + c, (double?)rowData[c], null, null);
                     break;
-                case DataTypes.dtDate:
+                case DataTypes.DateTime:
                     // Dates go to the handler as OLE Automation doubles.
                     _handler.OnCell(row_start + c, ((DateTime?)rowData[c])?.ToOADate(), null, null);
                     break;
-                case DataTypes.dtBoolean:
+                case DataTypes.Boolean:
                     _handler.OnCell(row_start + c, (bool?)rowData[c], null);
                     break;
                 default:

@@ -91,7 +91,7 @@ namespace TalmeVio.Data.Lordanor
                 {
                     switch (GetMeasureDataType(measureMeta))
                     {
-                        case DataTypes.Numerical:
+                        case DataTypes.Numeric:
                             newValue = dt.ToOADate();
                             break;
                         case DataTypes.Time:
@@ -183,9 +183,9 @@ namespace TalmeVio.Data.Lordanor
                 switch (dtString)
                 {
                     case "int":
-                        return DataTypes.Numerical;
+                        return DataTypes.Numeric;
                     case "float":
-                        return DataTypes.Numerical;
+                        return DataTypes.Numeric;
                     case "date":
                         return DataTypes.Time;
                     case "bool":
@@ -361,7 +361,7 @@ namespace TalmeVio.Data.Lordanor
 
                 if (d.MemberSelections.Count == 0)
                 {
-                    var set = new MemberSelection(InitLevel(Report.Connection, d.UniqueName, 0), MemberSelectionType.OnlyChildren);
+                    var set = new MemberSelection(InitLevel(Report.Connection, d.UniqueName, 0), MemberSelectionType.Children);
 
                     d.MemberSelections.Add(set);
                 }
@@ -382,7 +382,7 @@ namespace TalmeVio.Data.Lordanor
                     // Except on "group"-role dimensions, selections are widened to children so
                     // that the detail rows come out below the selected members.
                     if (GetDimProp(Report.Connection, d.DimensionUniqueName, "ROLE").ToLower() != "group")
-                        sel.SelectionType = MemberSelectionType.OnlyChildren;
+                        sel.SelectionType = MemberSelectionType.Children;
                 }
             }
 

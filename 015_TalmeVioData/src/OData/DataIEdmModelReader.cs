@@ -116,7 +116,7 @@ namespace TalmeVio.Data.OData
             switch (type.PrimitiveKind())
             {
                 case EdmPrimitiveTypeKind.Boolean:
-                    return DataTypes.Bool;
+                    return DataTypes.Boolean;
                 case EdmPrimitiveTypeKind.Decimal:
                 case EdmPrimitiveTypeKind.Double:
                 case EdmPrimitiveTypeKind.Single:
@@ -129,9 +129,9 @@ namespace TalmeVio.Data.OData
                 // Date.
                 case EdmPrimitiveTypeKind.DateTimeOffset:
                 case EdmPrimitiveTypeKind.Time:
-                    return DataTypes.Num;
+                    return DataTypes.Numeric;
                 case EdmPrimitiveTypeKind.DateTime:
-                    return DataTypes.Date;
+                    return DataTypes.DateTime;
                 default:
                     return DataTypes.Unknown;
             }

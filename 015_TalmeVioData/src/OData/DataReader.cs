@@ -75,11 +75,11 @@ namespace TalmeVio.Data.OData
 
             switch (schemaCol.DataType)
             {
-                case DataTypes.Num:
+                case DataTypes.Numeric:
                     return ReaderHelper.GetNumber(val);
-                case DataTypes.Date:
+                case DataTypes.DateTime:
                     return ReaderHelper.GetDateTime(val);
-                case DataTypes.Bool:
+                case DataTypes.Boolean:
                     return ReaderHelper.GetBoolean(val);
                 default:
                     return ReaderHelper.GetString(val);

@@ -115,7 +115,7 @@ namespace TalmeVio.Data.OData
             switch (type.PrimitiveKind())
             {
                 case EdmPrimitiveTypeKind.Boolean:
-                    return DataTypes.Bool;
+                    return DataTypes.Boolean;
                 case EdmPrimitiveTypeKind.Double:
                 case EdmPrimitiveTypeKind.Single:
                 case EdmPrimitiveTypeKind.SByte:
@@ -125,10 +125,10 @@ namespace TalmeVio.Data.OData
                 case EdmPrimitiveTypeKind.Byte:
                 case EdmPrimitiveTypeKind.DateTimeOffset:
                 case EdmPrimitiveTypeKind.Decimal:
-                    return DataTypes.Num;
+                    return DataTypes.Numeric;
                 // Only the version 4 Date kind maps to Date; DateTimeOffset is read as a number.
                 case EdmPrimitiveTypeKind.Date:
-                    return DataTypes.Date;
+                    return DataTypes.DateTime;
                 default:
                     return DataTypes.Unknown;
             }

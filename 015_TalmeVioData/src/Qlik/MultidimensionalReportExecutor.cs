@@ -1012,7 +1012,7 @@ namespace TalmeVio.Data.Qlik
                             break;
                         }
                         goto default;
-                    case DataTypes.Date:
+                    case DataTypes.DateTime:
                         val = mem.Value;
                         if (!double.IsNaN(val))
                         {

@@ -312,12 +312,12 @@ namespace TalmeVio.Data.Salesforce
         {
             switch (sfType)
             {
-                case "currency": return DataTypes.Number;
-                case "int": return DataTypes.Number;
-                case "double": return DataTypes.Number;
+                case "currency": return DataTypes.Numeric;
+                case "int": return DataTypes.Numeric;
+                case "double": return DataTypes.Numeric;
                 case "boolean": return DataTypes.Boolean;
-                case "datetime": return DataTypes.Date;
-                case "date": return DataTypes.Date;
+                case "datetime": return DataTypes.DateTime;
+                case "date": return DataTypes.DateTime;
                 default: return DataTypes.String;
             }
         }
@@ -462,10 +462,10 @@ namespace TalmeVio.Data.Salesforce
                 {
                     switch (dt)
                     {
-                        case DataTypes.Number:
+                        case DataTypes.Numeric:
                             Handler.OnData(0, r, GetNumber(vals[r].Value));
                             break;
-                        case DataTypes.Date:
+                        case DataTypes.DateTime:
                             Handler.OnData(0, r, ReaderHelper.GetDateTime(vals[r].Value));
                             break;
                         case DataTypes.Boolean:
@@ -530,10 +530,10 @@ namespace TalmeVio.Data.Salesforce
                         {
                             switch (cols[row].DataType)
                             {
-                                case DataTypes.Number:
+                                case DataTypes.Numeric:
                                     Handler.OnData(row, r, GetNumber(result.Records[rec].Values[row]));
                                     break;
-                                case DataTypes.Date:
+                                case DataTypes.DateTime:
                                     Handler.OnData(row, r, ReaderHelper.GetDateTime(result.Records[rec].Values[row]));
                                     break;
                                 case DataTypes.Boolean:
@@ -964,10 +964,10 @@ namespace TalmeVio.Data.Salesforce
                         var pos = repFilters.Count;
                         switch (param.DataType)
                         {
-                            case DataTypes.Number:
+                            case DataTypes.Numeric:
                                 AddReportFilters<double>(param, repFilters, this.ParameterToString);
                                 break;
-                            case DataTypes.Date:
+                            case DataTypes.DateTime:
                                 AddReportFilters<DateTime>(param, repFilters, this.ParameterToString);
                                 break;
                             case DataTypes.Boolean:
@@ -1167,10 +1167,10 @@ namespace TalmeVio.Data.Salesforce
                     {
                         switch (cols[c].DataType)
                         {
-                            case DataTypes.Number:
+                            case DataTypes.Numeric:
                                 Handler.OnData(c, r, GetNumber(mapVal.Rows[r].DataCells[c].Value));
                                 break;
-                            case DataTypes.Date:
+                            case DataTypes.DateTime:
                                 Handler.OnData(c, r, ReaderHelper.GetDateTime(mapVal.Rows[r].DataCells[c].Value));
                                 break;
                             case DataTypes.Boolean:

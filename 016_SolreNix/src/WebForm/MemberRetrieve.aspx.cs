@@ -890,13 +890,13 @@ namespace SolreNix.WebForm
 			// throws InvalidCastException on a mismatch.
 			switch (dt)
 			{
-				case DataTypes.Floats:
+				case DataTypes.Numeric:
 					this.WriteTabularColumnMembers(members.Cast<double>(), dtui.ToUIValue, null, ref sep);
 					break;
-				case DataTypes.DateTimes:
+				case DataTypes.DateTime:
 					this.WriteTabularColumnMembers(members.Cast<DateTime>(), dtui.ToUIValue, null, ref sep);
 					break;
-				case DataTypes.Booleans:
+				case DataTypes.Boolean:
 					this.WriteTabularColumnMembers(members.Cast<bool>(), dtui.ToUIValue, null, ref sep);
 					break;
 				default:
@@ -911,13 +911,13 @@ namespace SolreNix.WebForm
 			var dtui = new TalmeVio.View.DataView.DataTypeUIHelper(this.CurrentCulture);
 			switch (dt)
 			{
-				case DataTypes.Floats:
+				case DataTypes.Numeric:
 					this.WriteTabularColumnMembers(members.Cast<double>(), dtui.ToUIValue, idConvertor, ref sep);
 					break;
-				case DataTypes.DateTimes:
+				case DataTypes.DateTime:
 					this.WriteTabularColumnMembers(members.Cast<DateTime>(), dtui.ToUIValue, idConvertor, ref sep);
 					break;
-				case DataTypes.Booleans:
+				case DataTypes.Boolean:
 					this.WriteTabularColumnMembers(members.Cast<bool>(), dtui.ToUIValue, idConvertor, ref sep);
 					break;
 				default:
@@ -954,13 +954,13 @@ namespace SolreNix.WebForm
 			var dtui = new TalmeVio.View.DataView.DataTypeUIHelper(this.CurrentCulture);
 			switch (dt)
 			{
-				case DataTypes.Floats:
+				case DataTypes.Numeric:
 					this.WriteTabularColumnMembers<double>(conn, members, dtui.ToUIValue, lvl, col, hasChildren, parents);
 					break;
-				case DataTypes.DateTimes:
+				case DataTypes.DateTime:
 					this.WriteTabularColumnMembers<DateTime>(conn, members, dtui.ToUIValue, lvl, col, hasChildren, parents);
 					break;
-				case DataTypes.Booleans:
+				case DataTypes.Boolean:
 					this.WriteTabularColumnMembers<bool>(conn, members, dtui.ToUIValue, lvl, col, hasChildren, parents);
 					break;
 				default:

@@ -91,7 +91,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                 Member m = new Member();
                 m.UniqueName = item;
                 // Each member is added as an explicit selection by unique name only.
-                hier.MemberSelections.Add(new MemberSelection(m, MemberSelectionType.Explicit, 0));
+                hier.MemberSelections.Add(new MemberSelection(m, MemberSelectionType.Member, 0));
             }
         }
     }

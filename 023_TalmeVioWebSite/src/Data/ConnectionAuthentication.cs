@@ -45,7 +45,7 @@ namespace TalmeVio.Web.Site.Data
 				result.Add(webAuthConn.Id);
 				result.Add(AppSettings.TM1WebAuthInNewWindow);
 			}
-			else if (connection is { Type: ConnectionType.PowerBI })
+			else if (connection is { Type: ConnectionType.PowerBiCloud })
 			{
 				string endpoint = DataEngine.GetSecurityTokenEndpoint(webAuthConn);
 				string resource = ActiveDirectoryAuthentication.GetQlikClientInfo(new Uri(endpoint)).Item1;

@@ -63,7 +63,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 			var ctvm = new TalmeVio.ViewModel.ConnectionViewModelBase(_ctx);
 
 			types.Add(GetConnectionTypeJson(new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ResolverTypes.Private), false));
-			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.ADONet, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ConnectionType.ODBC, TalmeVio.Data.ConnectionType.SharePoint, TalmeVio.Data.ConnectionType.DrillThroughProxy, TalmeVio.Data.ConnectionType.OLAP, TalmeVio.Data.ConnectionType.PowerBI }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
+			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.ADONet, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ConnectionType.ODBC, TalmeVio.Data.ConnectionType.SharePoint, TalmeVio.Data.ConnectionType.DrillThroughProxy, TalmeVio.Data.ConnectionType.OLAP, TalmeVio.Data.ConnectionType.PowerBiCloud }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
 				types.Add(GetConnectionTypeJson(vm, false));
 
 			return JsonConvert.SerializeObject(types);
@@ -284,7 +284,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 			{
 				var authToken = ServiceProvider.Current.GetInstance<ActiveDirectoryAuthentication>();
 				string val;
-				if (conn is TalmeVio.Data.Connection señal && señal.Type == TalmeVio.Data.ConnectionType.PowerBI)
+				if (conn is TalmeVio.Data.Connection señal && señal.Type == TalmeVio.Data.ConnectionType.PowerBiCloud)
 				{
 					val = authToken.GetQlikAccessToken(señal.Server.Value, AppSettings.PowerBiRedirectUrl, token);
 				}

@@ -483,7 +483,7 @@ namespace TalmeVio.Data.Dorrilia
                                                 setString = false;
                                             }
                                             break;
-                                        case DataTypes.Date:
+                                        case DataTypes.DateTime:
                                             if (prop.itemValue != null &&
                                                 DateTime.TryParseExact(prop.itemValue, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateVal))
                                             {
@@ -543,7 +543,7 @@ namespace TalmeVio.Data.Dorrilia
                 case "NUMBER":
                     return DataTypes.Numeric;
                 case "DATE":
-                    return DataTypes.Date;
+                    return DataTypes.DateTime;
                 case "BOOLEAN":
                     return DataTypes.Boolean;
                 default:

@@ -353,7 +353,7 @@ namespace TalmeVio.Data.Dorrilia
 				HasCaption = !levelProps.isNumberedList,
 				Attributes =
 {
-					new CreateMemberAttribute("CODE", "Code", true, DataTypes.mdqText, null, null, null)
+					new CreateMemberAttribute("CODE", "Code", true, DataTypes.String, null, null, null)
 				}
 			};
 			createProps.Attributes.AddRange(
@@ -434,9 +434,9 @@ namespace TalmeVio.Data.Dorrilia
 									levelUniqueName = GetMemberProp(lsConn, GetMemberUniqueName(hier, firstMember), "LEVEL_UNIQUE_NAME");
 								}
 
-								return new CreateMemberAttribute(code, name, true, DataTypes.mdqText, hier, levelUniqueName, moduleConn);
+								return new CreateMemberAttribute(code, name, true, DataTypes.String, hier, levelUniqueName, moduleConn);
 							case "TEXT":
-								return new CreateMemberAttribute(code, name, true, DataTypes.mdqText, null, null, null);
+								return new CreateMemberAttribute(code, name, true, DataTypes.String, null, null, null);
 							case "NUMBER":
 								return new CreateMemberAttribute(code, name, true, DataTypes.mdqInt, null, null, null);
 						}

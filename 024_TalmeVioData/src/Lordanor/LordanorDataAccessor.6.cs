@@ -94,10 +94,10 @@ namespace TalmeVio.Data.Lordanor
                 {
                     switch (GetMeasureDataType(measureMeta))
                     {
-                        case DataTypes.Float:
+                        case DataTypes.Numeric:
                             newValue = date.ToOADate();
                             break;
-                        case DataTypes.Date:
+                        case DataTypes.DateTime:
                             newValue = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                             break;
                     }
@@ -180,13 +180,13 @@ namespace TalmeVio.Data.Lordanor
                 switch (type)
                 {
                     case "int":
-                        return DataTypes.Float;
+                        return DataTypes.Numeric;
                     case "float":
-                        return DataTypes.Float;
+                        return DataTypes.Numeric;
                     case "date":
-                        return DataTypes.Date;
+                        return DataTypes.DateTime;
                     case "bool":
-                        return DataTypes.Bool;
+                        return DataTypes.Boolean;
                 }
             }
 
@@ -407,7 +407,7 @@ namespace TalmeVio.Data.Lordanor
                     return ((QueryToRowsetReaderConvertor.MemberConvertor)null,
                             new QueryToRowsetReaderConvertor.MemberConvertor()
                             {
-                                DataType = DataTypes.Date,
+                                DataType = DataTypes.DateTime,
                                 TryConvert = mi => TryConvertToDate(mi, propName),
                             });
                 }

@@ -791,7 +791,7 @@ namespace TalmeVio.Data.Lordanor
             switch (relationShip)
             {
                 case "self":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     break;
 
                 case "children":
@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfandchildren":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.Children);
                     break;
 
@@ -808,7 +808,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfanddescendants":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.ChildAndDescendants);
                     break;
 
@@ -825,7 +825,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfandancestors":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.ParentAndDescendants);
                     break;
 

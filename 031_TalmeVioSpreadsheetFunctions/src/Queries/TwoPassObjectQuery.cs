@@ -48,9 +48,9 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 			// InvalidCastException.
 			switch (ColumnTypes[idx])
 			{
-				case DataTypes.DOUBLE:  return (double)o1 == (double)o2;
-				case DataTypes.DATE:    return (DateTime)o1 == (DateTime)o2;
-				case DataTypes.BOOLEAN: return (bool)o1 == (bool)o2;
+				case DataTypes.Numeric:  return (double)o1 == (double)o2;
+				case DataTypes.DateTime:    return (DateTime)o1 == (DateTime)o2;
+				case DataTypes.Boolean: return (bool)o1 == (bool)o2;
 
 				default:
 					return string.Equals((string)o1, (string)o2, _comparison);

@@ -35,7 +35,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 			string hier = DataEngine.GetLevelProp(conn, descLevel, "HIERARCHY_UNIQUE_NAME");
 			int lvlNo = Int32.Parse(DataEngine.GetLevelProp(conn, descLevel, "LEVEL_NUMBER"));
 			var selections = new MemberSelectionCollection("selections");
-			selections.Add(new MemberSelection(mem, MemberSelectionType.DescendantsByLevel, lvlNo));
+			selections.Add(new MemberSelection(mem, MemberSelectionType.DescendantsAt, lvlNo));
 			return XmlColon(hier, selections);
 		}
 

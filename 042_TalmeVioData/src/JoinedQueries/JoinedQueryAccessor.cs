@@ -146,11 +146,11 @@ namespace TalmeVio.Data.JoinedQueries
 					var selectedColumns = cf.Fields.Select(f => columns.FirstOrDefault(c => c.QueryGuid == f.QueryGuid && c.FieldName == f.FieldName)).Where(c => c != null).ToArray();
 
 					// Guess the data type
-					var guessType = (selectedColumns.Length == 0 ? DataTypes.Text : selectedColumns[0].DataType);
+					var guessType = (selectedColumns.Length == 0 ? DataTypes.String : selectedColumns[0].DataType);
 
 					// A coalesced column keeps a type only when every matched source agrees on it;
 					// any mix, or no match at all, gives Text.
-					dt = (selectedColumns.All(f => f.DataType == guessType) ? guessType : DataTypes.Text);
+					dt = (selectedColumns.All(f => f.DataType == guessType) ? guessType : DataTypes.String);
 				}
 				else
 				{

@@ -217,7 +217,7 @@ namespace TalmeVio.Data.JoinedQueries
 
 					// A key compares as text when it is Text or when the two sides differ in type,
 					// so 5 and "5" can match through their string forms.
-					_textFields[i] = (typeX == DataTypes.Text || typeX != typeY);
+					_textFields[i] = (typeX == DataTypes.String || typeX != typeY);
 				}
 			}
 
@@ -420,7 +420,7 @@ namespace TalmeVio.Data.JoinedQueries
 
 		protected object ResolveCalcType(object val, DataTypes dataType)
 		{
-			if (dataType == DataTypes.Text)
+			if (dataType == DataTypes.String)
 			{
 				var str = val as string;
 				if (!(val is string))

@@ -56,7 +56,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
         void OnEditParameters()
         {
-            Database.Type = ConnectionType.AnalysisServicesCubeFile;
+            Database.Type = ConnectionType.AnalysisServicesLocalCube;
             FormExtensions.ShowDialog<IPivotViewParameterEditor>(f => f.SetContext(Database.DataSource as SqlQuery));
         }
 
@@ -367,7 +367,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
                             ? TypeAndStorageModes.PivotTableMolap
                             : TypeAndStorageModes.PivotTableRolap;
                     case ConnectionType.AnalysisServicesDirect:
-                    case ConnectionType.AnalysisServicesCubeFile:
+                    case ConnectionType.AnalysisServicesLocalCube:
                         if (Database.StorageMode == StorageModes.MultiDimensional)
                         {
                             return TypeAndStorageModes.AnalysisServicesMolap;

@@ -435,7 +435,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                             return _rep.Rows;
                         case Axes.Pages:
                             return _rep.Pages;
-                        case Axes.Filters:
+                        case Axes.Unused:
                             return _rep.Unused;
                         case Axes.Sections:
                             return _rep.Sections;
@@ -461,7 +461,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             // Variables unset.
             if (Report != null)
             {
-                Unused = new AvailableHierarchiesViewModel(_ctx, Report.Axes[Axes.Filters], Report);
+                Unused = new AvailableHierarchiesViewModel(_ctx, Report.Axes[Axes.Unused], Report);
                 Rows = new AxisViewModel(_ctx, Report.Axes[Axes.Rows], Report);
                 Filters = new AxisViewModel(_ctx, Report.Axes[Axes.Filters], Report);
                 Columns = new AxisViewModel(_ctx, Report.Axes[Axes.Columns], Report);

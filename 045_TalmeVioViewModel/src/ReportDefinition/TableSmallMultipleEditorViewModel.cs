@@ -60,13 +60,13 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 AvailableColumns.Add(new FieldViewModel(_ctx, col));
                 // Only float columns can be measures; they appear both as plain fields and as
                 // measures, as separate view models.
-                if (col.DataType == DataTypes.Float)
+                if (col.DataType == DataTypes.Numeric)
                     AvailableMeasures.Add(new FieldViewModel(_ctx, col));
             }
 
             // Synthetic field that stands for all selected measures; only it may sit in the value
             // slot, and an axis holding it uses measures.
-            var measuresColumn = new RowsetSchemaColumn(0, "__dummyxl3measureshierarchy__", GetString("Measures"), DataTypes.Float);
+            var measuresColumn = new RowsetSchemaColumn(0, "__dummyxl3measureshierarchy__", GetString("Measures"), DataTypes.Numeric);
             _measuresField = new FieldViewModel(_ctx, measuresColumn);
             _measuresField.IsFakeMeasureField = true;
             AvailableColumns.Add(_measuresField);

@@ -700,7 +700,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             {
                 v = new StringArrayVariable(values.ToArray());
             }
-            else if (DataType != DataTypes.Number)
+            else if (DataType != DataTypes.Numeric)
             {
                 v = new StringArrayVariable(values.ToArray());
             }

@@ -201,7 +201,7 @@ namespace TalmeVio.ViewModel.Tabular
       // Aggregations and calculated measures have no source column to query, so they are treated
       // as double.
       if (MeasureColumn is ColumnAggregation || MeasureColumn is CalculatedMeasure)
-        dataType = DataTypes.Double;
+        dataType = DataTypes.Numeric;
       else
         dataType = DataEngine.GetTableColumn(_connection, MeasureColumn.TableName, MeasureColumn.ColumnName).GetDataType();
 
@@ -214,7 +214,7 @@ namespace TalmeVio.ViewModel.Tabular
           if (variable is IRangeVariable)
             dtfi.Value = new DateTimeRangeVariable((variable as IRangeVariable).Range);
           return dtfi;
-        case DataTypes.Bool:
+        case DataTypes.Boolean:
           BoolFilterItem bfi = new BoolFilterItem();
           if (variable is IRangeVariable)
             bfi.Value = new BoolRangeVariable((variable as IRangeVariable).Range);

@@ -267,12 +267,12 @@ namespace TalmeVio.ViewModel.Tabular
 					filteritem = new DateTimeNullFilterItem { Value = new DateTimeNullVariable(dt) };
 					break;
 
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					var b = Value as bool?;
 					filteritem = new BoolNullFilterItem { Value = new BoolNullVariable(b) };
 					break;
 
-				case DataTypes.Number:
+				case DataTypes.Numeric:
 					// A boxed int keeps an integer filter. Anything else is read as a nullable
 					// double, so a value that is not a double becomes null.
 					if (Value is int)
@@ -309,11 +309,11 @@ namespace TalmeVio.ViewModel.Tabular
 					filteritem = new DateTimeNullArrayFilterItem() { Values = new DimensionSlicerDateTimeNullArrayVariable(_ctx.Workbook, slicer) };
 					break;
 
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					filteritem = new BoolNullArrayFilterItem { Values = new DimensionSlicerBoolNullArrayVariable(_ctx.Workbook, slicer) };
 					break;
 
-				case DataTypes.Number:
+				case DataTypes.Numeric:
 					filteritem = new DoubleNullArrayFilterItem { Values = new DimensionSlicerDoubleNullArrayVariable(_ctx.Workbook, slicer) };
 					break;
 
@@ -341,11 +341,11 @@ namespace TalmeVio.ViewModel.Tabular
 					filteritem = new DateTimeArrayFilterItem { Values = new DateTimeRangeVariableArray(rng) };
 					break;
 
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					filteritem = new BoolArrayFilterItem { Values = new BoolRangeVariableArray(rng) };
 					break;
 
-				case DataTypes.Number:
+				case DataTypes.Numeric:
 					filteritem = new DoubleArrayFilterItem { Values = new DoubleRangeVariableArray(rng) };
 					break;
 

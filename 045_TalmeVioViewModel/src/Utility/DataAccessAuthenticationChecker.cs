@@ -1119,7 +1119,7 @@ namespace TalmeVio.ViewModel.Utility
                     endpoint = null;
                     resource = _de.GetSecurityTokenResource(conn);
                     return true;
-                case ConnectionType.PowerBIService:
+                case ConnectionType.PowerBiCloud:
                 case ConnectionType.PowerBIPremium:
                     type = WebAuthenticationTypes.AzureActiveDirectory;
                     endpoint = null;
@@ -1130,7 +1130,7 @@ namespace TalmeVio.ViewModel.Utility
                     endpoint = _de.GetSecurityTokenEndpoint(conn);
                     resource = null;
                     return endpoint != null;
-                case ConnectionType.Qlik:
+                case ConnectionType.QlikSense:
                     type = WebAuthenticationTypes.Qlik;
                     endpoint = connection.Server.Value;
                     conn.Properties.TryGetValue("XL3_PROXY_AUTHENTICATED_HEADER", out requiredHeader);

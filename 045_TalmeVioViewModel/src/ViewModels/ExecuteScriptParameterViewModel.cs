@@ -24,14 +24,14 @@ namespace TalmeVio.ViewModel.ViewModels
 
             switch (dataType)
             {
-                case DataTypes.Bool:
+                case DataTypes.Boolean:
                     // Unparseable text falls back to false or 0 instead of failing. Numbers are
                     // parsed with the invariant culture, so "1.5" reads the same in every locale.
                     bool.TryParse(value, out var b);
                     Value = b;
                     Picker = new BoolRangeViewModel(ctx, new BoolVariable(b), true, OnValueChanged);
                     break;
-                case DataTypes.Number:
+                case DataTypes.Numeric:
                     double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d);
                     Value = d;
                     Picker = new DoubleRangeViewModel(ctx, new DoubleVariable(d), true);

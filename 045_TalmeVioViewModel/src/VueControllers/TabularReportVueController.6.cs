@@ -51,17 +51,17 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             // Whole numbers stay int so "5" becomes 5, not 5.0; "5.5" fails here and falls through
             // to double.
-            if (col.DataType == TalmeVio.Data.DataTypes.Number && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intValue))
+            if (col.DataType == TalmeVio.Data.DataTypes.Numeric && int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intValue))
             {
                 return intValue;
             }
 
-            if (col.DataType == TalmeVio.Data.DataTypes.Number && double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double doubleValue))
+            if (col.DataType == TalmeVio.Data.DataTypes.Numeric && double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double doubleValue))
             {
                 return doubleValue;
             }
 
-            if (col.DataType == TalmeVio.Data.DataTypes.Bool && bool.TryParse(value, out bool boolValue))
+            if (col.DataType == TalmeVio.Data.DataTypes.Boolean && bool.TryParse(value, out bool boolValue))
             {
                 return boolValue;
             }
@@ -85,11 +85,11 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 switch (col.DataType)
                 {
-                    case TalmeVio.Data.DataTypes.Number:
+                    case TalmeVio.Data.DataTypes.Numeric:
                         return new DoubleNullFilterItem { Value = new DoubleNullVariable() };
                     case TalmeVio.Data.DataTypes.DateTime:
                         return new DateTimeNullFilterItem { Value = new DateTimeNullVariable() };
-                    case TalmeVio.Data.DataTypes.Bool:
+                    case TalmeVio.Data.DataTypes.Boolean:
                         return new BoolNullFilterItem { Value = new BoolNullVariable() };
                 }
             }

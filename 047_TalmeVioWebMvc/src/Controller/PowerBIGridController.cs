@@ -185,7 +185,7 @@ namespace TalmeVio.Web.Mvc.Controller
             _book.Connections.Clear();
             Data.Connection conn = new Data.Connection();
             conn.Id = 1;
-            conn.Type = Data.ConnectionType.PowerBI;
+            conn.Type = Data.ConnectionType.PowerBiCloud;
             conn.Server = new StringVariable(Controller.PowerBIController.Resource);
             conn.Database = new StringVariable("sobe_wowvirtualserver-29d29f91-9272-4cd3-a3fe-716dca9a51b2");
             conn.Cube = new StringVariable("Model");

@@ -605,7 +605,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				foreach (var hier in filters)
 				{
 					var member = DataEngine.InitMember(newReport.Connection, hier);
-					filterDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
+					filterDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children, 0));
 				}
 				filterDim.Move(Axes.Filters);
 			}
@@ -652,7 +652,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
 					Dimension dim = newReport.FindDimension(hier);
 					var member = DataEngine.InitMember(newReport.Connection, mem);
-					dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
+					dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children, 0));
 					dim.Move(Axes.Filters);
 				}
 			}

@@ -374,7 +374,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 					//Restrict what is available
 					m = new List<MemberSelectionType> {
 						MemberSelectionType.All,
-						MemberSelectionType.Level_Members,
+						MemberSelectionType.SameLevel,
 						MemberSelectionType.RelativeLevel,
 						MemberSelectionType.RelativeLevelRange,
 						MemberSelectionType.CustomNoDefault,
@@ -566,7 +566,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
 						button = oOptions;
 					}
-					else if(m.Count >= 5 && type != MemberSelectionType.All && type != MemberSelectionType.Single && type != MemberSelectionType.Children && type != MemberSelectionType.Level_Members)
+					else if(m.Count >= 5 && type != MemberSelectionType.All && type != MemberSelectionType.Member && type != MemberSelectionType.Children && type != MemberSelectionType.SameLevel)
 					{
 						button = moreDDLB.DropDownItems.Add(tip);
 					}
@@ -650,7 +650,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			{
 				this.butBaseMenu.DropDownItems.Add(new ToolStripSeparator());
 				var dataType = column.GetDataType();
-				if(dataType == DataTypes.Number)
+				if(dataType == DataTypes.Numeric)
 				{
 					this.butBaseMenu.DropDownItems.Add(CreateTabularAggregateDDItem(tabagg, TabularAggregateTypes.Sum, "TabularAggregateTypes.Sum"));
 					this.butBaseMenu.DropDownItems.Add(CreateTabularAggregateDDItem(tabagg, TabularAggregateTypes.Average, "TabularAggregateTypes.Average"));

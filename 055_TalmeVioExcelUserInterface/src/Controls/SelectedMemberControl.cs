@@ -66,7 +66,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				{
 					// Set after the drop-down is initialised; limits the choices to a single
 					// member.
-					ddlbMemberSelection.ValidSelectionTypes = new List<MemberSelectionType> { MemberSelectionType.SelMember };
+					ddlbMemberSelection.ValidSelectionTypes = new List<MemberSelectionType> { MemberSelectionType.Member };
 				}
 				ddlbMemberSelection.Visible = true;
 				ddlbKpiSelection.Visible = false;

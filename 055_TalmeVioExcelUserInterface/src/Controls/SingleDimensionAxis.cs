@@ -240,7 +240,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     if (oDim.MemberSelections.Count == 0 && oDim.DimensionType != DimensionTypes.Attribute)
                     {
                         var oDefMem = m_oWorkbookSet.DataEngine.InitMember(m_oReport.Connection, oDim.DefaultMember);
-                        oDim.MemberSelections.Add(new MemberSelection(oDefMem, MemberSelectionType.Explicit, 0));
+                        oDim.MemberSelections.Add(new MemberSelection(oDefMem, MemberSelectionType.Member, 0));
                     }
                 }
             }

@@ -128,7 +128,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				
 				if (i < oSelections.Count)
 				{
-					MemberSelection isel = new MemberSelection(oSelections[i], MemberSelectionType.MDMEMBER);
+					MemberSelection isel = new MemberSelection(oSelections[i], MemberSelectionType.Member);
 					oDim.MemberSelections.Add(isel);
 				}
 				oSlice.Add(oDim);
@@ -173,7 +173,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 					// member name.
 					if (kvp.Value is RangeVariable<string> range)
 					{
-						ms = new MemberSelection(new RangeSelectionItem(range.Range), MemberSelectionType.MDMEMBER);
+						ms = new MemberSelection(new RangeSelectionItem(range.Range), MemberSelectionType.Member);
 					}
 					else
 					{
@@ -201,7 +201,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
 			try
 			{
-				return new MemberSelection(m_oWorkbookSet.DataEngine.InitMember(m_oConn, memberName), MemberSelectionType.MDMEMBER);
+				return new MemberSelection(m_oWorkbookSet.DataEngine.InitMember(m_oConn, memberName), MemberSelectionType.Member);
 			}
 			catch (MetadataException ex)
 			{
@@ -239,7 +239,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 						if (cell != null)
 						{
 							oDim.MemberSelections.Clear();
-							oDim.MemberSelections.Add(new MemberSelection(cell, MemberSelectionType.MDMEMBER));
+							oDim.MemberSelections.Add(new MemberSelection(cell, MemberSelectionType.Member));
 							dims.Add(oDim);
 						}
 					}

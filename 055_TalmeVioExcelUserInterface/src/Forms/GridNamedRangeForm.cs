@@ -208,7 +208,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 								var dim = _wbs.DataEngine.InitDimension(_grid.Report.Connection, variable.Name);
 								// Each loaded dimension gets one explicit selection, matching the
 								// single-selection shape that ok_Click saves.
-								dim.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.Explicit, 0));
+								dim.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.Member, 0));
 								slice.Add(dim);
 							}
 							catch (MetadataException)

@@ -244,7 +244,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				{
 					// Only the first OneMember selection per dimension counts; other selection
 					// types are skipped.
-					var selection = dimension.MemberSelections.FirstOrDefault(m => m.SelectionType == MemberSelectionType.OneMember);
+					var selection = dimension.MemberSelections.FirstOrDefault(m => m.SelectionType == MemberSelectionType.Member);
 					if (selection != null)
 					{
 						// Use the MemberLookupSerialiser to get a IVariable from the member selection item

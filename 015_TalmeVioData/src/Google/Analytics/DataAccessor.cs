@@ -892,7 +892,7 @@ namespace TalmeVio.Data.Google.Analytics
     {
       List<Dictionary<string, string>> olapRowset = this.GetOlapRowset(Query.Connection, Schemas.Segments);
       Rowset rowset = new Rowset();
-      rowset.Columns.Add(new RowsetColumn(0, DataAccessor.SegmentsColumnName, DataAccessor.SegmentsColumnName, DataTypes.TextDim, 0));
+      rowset.Columns.Add(new RowsetColumn(0, DataAccessor.SegmentsColumnName, DataAccessor.SegmentsColumnName, DataTypes.String, 0));
       foreach (Dictionary<string, string> dictionary in olapRowset)
         ((List<object[]>) rowset.Data).Add(new object[1]
         {

@@ -272,7 +272,7 @@ namespace TalmeVio.Data.Google.Analytics
             if (!request.OrderBys.Any(o => o.FieldName == colName))
             {
                 string orderType =
-                    Properties.Column.GetDataType(colProps) == DataTypes.Number
+                    Properties.Column.GetDataType(colProps) == DataTypes.Numeric
                     ? "DIMENSION_AS_INTEGER"
                     : "VALUE"
                     ;

@@ -150,7 +150,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             else
             {
                 // No trailing member selection information - the whole id is the member name
-                return new MemberSelection(DataEngine.InitMember(conn, id), MemberSelectionType.SelfMem, 0);
+                return new MemberSelection(DataEngine.InitMember(conn, id), MemberSelectionType.Member, 0);
             }
         }
 

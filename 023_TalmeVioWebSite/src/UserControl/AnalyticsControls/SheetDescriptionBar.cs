@@ -154,7 +154,7 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
 
             // The default member is always described as an explicit selection, whatever its
             // source.
-            TryAppendMember(sb, ref sep, defaultMemberCaption, MemberSelectionType.Explicit);
+            TryAppendMember(sb, ref sep, defaultMemberCaption, MemberSelectionType.Member);
         }
 
         /// <summary>

@@ -1072,7 +1072,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                     el.Count = sel.Offset.Value;
                     break;
 
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.SameLevel:
                     // LevelMembers is a single-level range, so FromLevel equals ToLevel.
                     el.FromLevel = sel.Offset.Value + 1;
                     el.ToLevel = sel.Offset.Value + 1;
@@ -1177,7 +1177,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 { return RelationshipTypes.Children; }
 
                 case MemberSelectionType.DescendantsOnKeepHierarchy:
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.SameLevel:
                     { return RelationshipTypes.Descendants; }
 
                 case MemberSelectionType.LeafLevelDescendantsOnKeepHierarchy:
@@ -1192,7 +1192,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.SelfAndSiblings:
                 { return RelationshipTypes.SameLevel; }
 
-                case MemberSelectionType.AllSiblings:
+                case MemberSelectionType.Siblings:
                 { return RelationshipTypes.Siblings; }
 
                 case MemberSelectionType.Parent:

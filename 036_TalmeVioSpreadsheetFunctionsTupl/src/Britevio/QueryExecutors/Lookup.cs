@@ -75,7 +75,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors
 
          switch (dt)
          {
-            case DataTypes.Number:
+            case DataTypes.Numeric:
                // Invariant culture, so "1,234.5" parses as 1234.5 regardless of the workbook
                // locale; failures fall through to the base conversion.
                if (double.TryParse(memName, NumberStyles.Any, CultureInfo.InvariantCulture, out var d)) { return d; }

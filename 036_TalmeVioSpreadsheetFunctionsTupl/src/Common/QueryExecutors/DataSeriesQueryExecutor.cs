@@ -67,7 +67,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			string hierName = dataEngine.GetMemberProp(rep.Connection, mem.UniqueName, "HIERARCHY_UNIQUE_NAME");
 			var dimen = rep.FindDimension(hierName);
 
-			dimen.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.SelectedMember, 0));
+			dimen.MemberSelections.Add(new MemberSelection(mem, MemberSelectionType.Member, 0));
 
 			// Moving the dimension to the filter axis keeps it out of the rows and columns.
 			dimen.Move(Axes.Filters);

@@ -198,11 +198,11 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
         {
             switch (dt)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     return double.Parse(memName);
                 case DataTypes.DateTime:
                     return DateTime.Parse(memName);
-                case DataTypes.Bool:
+                case DataTypes.Boolean:
                     return bool.Parse(memName);
                 default:
                     return memName;
@@ -213,7 +213,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
             switch (dataType)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     if (!AllowNullInFilters)
                     {
                         return new DoubleArrayFilterItem(new DoubleArrayVariable(values.Cast<double>().ToArray()));
@@ -225,7 +225,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
                         return new DateTimeArrayFilterItem(new DateTimeArrayVariable(values.Cast<DateTime>().ToArray()));
                     }
                     return new DateTimeNullArrayFilterItem(new DateTimeNullArrayVariable(values.Cast<DateTime?>().ToArray()));
-                case DataTypes.Bool:
+                case DataTypes.Boolean:
                     if (!AllowNullInFilters)
                     {
                         return new BoolArrayFilterItem(new BoolArrayVariable(values.Cast<bool>().ToArray()));

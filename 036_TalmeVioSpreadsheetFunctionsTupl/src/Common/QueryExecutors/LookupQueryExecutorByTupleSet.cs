@@ -78,7 +78,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			if (withMembers != null) withMembers.TryGetValue(measuresDim.UniqueName, out measWithMems);
 
 			// There are no 'Measure' hierarchies selected in this query, so select the default Measure hierarchy
-			if (measIdx == -1) measuresDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.ChildrenOf));
+			if (measIdx == -1) measuresDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Children));
 
 			// For performance reasons keep all tuples in one query and ignore common member sets (roll-up if rows exists = double).
 			// Only omit the Measures (not the Hierarchy - this would break everything) if none of the other edge dimensions have common members
@@ -151,7 +151,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 					if (measIdxFinal == -1)
 					{
 						var measureSelectionItem = CreateSelectionItem(dataEngine, conn, measure, measWithMems);
-						measuresDim.MemberSelections.Add(new MemberSelection(measureSelectionItem, MemberSelectionType.ChildrenOf));
+						measuresDim.MemberSelections.Add(new MemberSelection(measureSelectionItem, MemberSelectionType.Children));
 						measIdxFinal = measuresDim.MemberSelections.Count - 1;
 					}
 				}
@@ -206,7 +206,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
 			var rowAxis = r.Axes[Axes.Rows];
 			var rowMemberSet = new MemberSet();
-			rowMemberSet.MemberSelections.Add(new MemberSelection(rowTupData, MemberSelectionType.ChildrenOf));
+			rowMemberSet.MemberSelections.Add(new MemberSelection(rowTupData, MemberSelectionType.Children));
 			rowAxis.MemberSets.Clear();
 			rowAxis.MemberSets.Add(rowMemberSet);
 			// Common hierarchies hold the same member in every tuple, so the first tuple is enough
@@ -230,7 +230,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 				// A filter can get several selections when a with member expands into multiple
 				// unique names.
 				foreach (var member in CreateFilterSelectionItems(dataEngine, conn, firstResultInTuple[i], hierWithMems))
-					filterDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.ChildrenOf));
+					filterDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children));
 
 				filterDimension.Move(Axes.Filters);
 			}

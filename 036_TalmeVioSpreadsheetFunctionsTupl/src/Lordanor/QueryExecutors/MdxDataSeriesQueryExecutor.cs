@@ -48,7 +48,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Lordanor.QueryExecutors
 			var ms = new MemberSet();
 			// One member set holding every remaining tuple keeps the row positions in the same
 			// order as query.Tuples, which OnAfterCells relies on.
-			ms.MemberSelections.Add(new MemberSelection(ts, MemberSelectionType.SelectedMember, 0));
+			ms.MemberSelections.Add(new MemberSelection(ts, MemberSelectionType.Member, 0));
 			rep.Axes[Axes.Rows].MemberSets.Add(ms);
 		}
 	}

@@ -37,8 +37,8 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Qlik.QueryExecutors
             switch (dt)
             {
                 // TalmeVio.Data.DataTypes
-                case DataTypes.NUMBER: if (double.TryParse(memName, NumberStyles.Any, CultureInfo.InvariantCulture, out var numRes)) return numRes; break;
-                case DataTypes.DATETIME: if (DateTime.TryParse(memName, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dtRes)) return dtRes; break;
+                case DataTypes.Numeric: if (double.TryParse(memName, NumberStyles.Any, CultureInfo.InvariantCulture, out var numRes)) return numRes; break;
+                case DataTypes.DateTime: if (DateTime.TryParse(memName, CultureInfo.InvariantCulture, DateTimeStyles.None, out var dtRes)) return dtRes; break;
             }
             return base.MemberCaptionToObject(memName, dt);
         }

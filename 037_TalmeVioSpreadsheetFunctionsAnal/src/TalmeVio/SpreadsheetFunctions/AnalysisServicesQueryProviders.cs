@@ -15,7 +15,7 @@ namespace TalmeVio.SpreadsheetFunctions
         private static readonly ConnectionType[] _analysisServicesTypes = new[]
         {
             ConnectionType.AnalysisServices,
-            ConnectionType.AsTabular,
+            ConnectionType.AnalysisServicesTabularVertipaq,
             #if !XL_Essbase
             ConnectionType.Essbase,
             #endif

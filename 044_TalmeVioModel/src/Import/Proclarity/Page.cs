@@ -1144,7 +1144,7 @@ namespace TalmeVio.Model.Import.Proclarity
 							Member mem = ReadMemberXML(reader, "Children");
 							if (mem != null)
 							{
-								var sel = new MemberSelection(mem, MemberSelectionType.AllChildren, 0);
+								var sel = new MemberSelection(mem, MemberSelectionType.Children, 0);
 								memsels.Add(sel);
 							}
 							reader.Read();
@@ -1214,7 +1214,7 @@ namespace TalmeVio.Model.Import.Proclarity
 					case "Provider":
 						var caption = reader["Caption"];
 						// Every provider caption maps to Analysis Services.
-						Connection.Type = caption == "MSOLAP" ? ConnectionType.AS : ConnectionType.AS;
+						Connection.Type = caption == "MSOLAP" ? ConnectionType.AnalysisServices : ConnectionType.AnalysisServices;
 						reader.Read();
 						break;
 

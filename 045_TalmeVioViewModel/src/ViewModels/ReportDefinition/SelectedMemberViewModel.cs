@@ -515,7 +515,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 // Custom items also allow All. MDX and level items get a fixed list, because
                 // member-relative types don't apply to them.
                 if (clickedItem is CustomSelectionItem) { selectionTypes.Add(MemberSelectionType.All); }
-                else if (clickedItem is MdxSelectionItem || clickedItem is Level) { selectionTypes = new List<MemberSelectionType>() { MemberSelectionType.AllMembers, MemberSelectionType.AllChildren, MemberSelectionType.DescendantsAt, MemberSelectionType.DescendantsBetween, MemberSelectionType.All, MemberSelectionType.PercentThroughLevel }; }
+                else if (clickedItem is MdxSelectionItem || clickedItem is Level) { selectionTypes = new List<MemberSelectionType>() { MemberSelectionType.AllMembers, MemberSelectionType.Children, MemberSelectionType.DescendantsAt, MemberSelectionType.DescendantsBetween, MemberSelectionType.All, MemberSelectionType.PercentThroughLevel }; }
 
                 string itemCaption = clickedItem.GetCaption();
                 foreach (MemberSelectionType type in selectionTypes)
@@ -595,7 +595,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                         // Short type lists (under five) are shown in full. Longer lists keep only
                         // these common types at the top level and move the rest under "More:".
-                        if (selectionTypes.Count < 5 || type == MemberSelectionType.AllMembers || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.AllDescendants || type == MemberSelectionType.AllChildren)
+                        if (selectionTypes.Count < 5 || type == MemberSelectionType.AllMembers || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
                         {
                             items.Add(newItem);
                         }
@@ -652,7 +652,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                     // Sum, average, minimum and maximum are offered only for numeric columns.
                     // CountA and DistinctCount work on any type.
-                    if (TalmeVio.Data.Properties.Column.GetDataType(column) == DataTypes.Number)
+                    if (TalmeVio.Data.Properties.Column.GetDataType(column) == DataTypes.Numeric)
                     {
                         items.AddRange(new MemberSelectionItem[]
                         {

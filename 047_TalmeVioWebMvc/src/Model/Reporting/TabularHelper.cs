@@ -144,7 +144,7 @@ namespace TalmeVio.Web.Mvc.Model.Reporting
         {
             switch (dt)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     DoubleNullFilterItem notSliceFilterDouble = new DoubleNullFilterItem();
                     notSliceFilterDouble.Value = new DoubleNullVariable(decoder.DoubleOrNullFromUIValue(mem));
                     return notSliceFilterDouble;
@@ -167,7 +167,7 @@ namespace TalmeVio.Web.Mvc.Model.Reporting
         {
             switch (dt)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     DoubleArrayFilterItem rangeFilterDouble = new DoubleArrayFilterItem();
                     rangeFilterDouble.Values = new DoubleRangeVariableArray(MakeRange(book, mem));
                     return rangeFilterDouble;
@@ -193,7 +193,7 @@ namespace TalmeVio.Web.Mvc.Model.Reporting
         {
             switch (dt)
             {
-                case DataTypes.Double:
+                case DataTypes.Numeric:
                     DoubleNullArrayFilterItem inFilterDouble = new DoubleNullArrayFilterItem();
                     inFilterDouble.Values = new DimensionSlicerDoubleNullArrayVariable(book, book.FindDimensionSlicer(new Guid(mem)));
                     return inFilterDouble;

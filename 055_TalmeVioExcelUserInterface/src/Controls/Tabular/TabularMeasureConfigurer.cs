@@ -102,7 +102,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 		{
 			switch(TalmeVio.Data.Properties.Column.GetDataType(_wbs.DataEngine.GetTableColumn(_conn, _mc!.TableName, _mc.ColumnName)))
 			{
-				case DataTypes.Bool:
+				case DataTypes.Boolean:
 					{
 						BoolFilterItem bt = new BoolFilterItem();
 						if (variable is IRangeVariable)

@@ -212,13 +212,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			{
 				switch (dt)
 				{
-					case DataTypes.Double:
+					case DataTypes.Numeric:
 						txt = TabularCaptionHelper.GetCaption(this._currentculture, (double)value);
 						break;
 					case DataTypes.DateTime:
 						txt = TabularCaptionHelper.GetCaption(this._currentculture, (DateTime)value);
 						break;
-					case DataTypes.Bool:
+					case DataTypes.Boolean:
 						txt = TabularCaptionHelper.GetCaption(this._currentculture, (bool)value);
 						break;
 					case DataTypes.UnsetValue:

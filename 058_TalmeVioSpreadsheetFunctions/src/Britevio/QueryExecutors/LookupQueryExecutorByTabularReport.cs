@@ -67,13 +67,13 @@ namespace TalmeVio.SpreadsheetFunctions.Britevio.QueryExecutors
 
             switch (dt)
             {
-                case DataTypes.DOUBLE:
+                case DataTypes.Numeric:
                     //Measure, must have value
                     if (double.TryParse(memName, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d))
                         return d;
 
                     break;
-                case DataTypes.DATE:
+                case DataTypes.DateTime:
                     // Use invariant culture to ensure it matches date format of MDX query - otherwise would match if same culture
                     if ( DateTime.TryParse ( memName, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime dt2 ) )
                         return dt2;

@@ -155,7 +155,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 			IFilterItem filterItem;
 			switch (LookupTabularQuery.ColumnTypes[colIdx])
 			{
-				case DataTypes.NumericData:
+				case DataTypes.Numeric:
 					// Values arrive as objects of mixed types, so each is converted to the
 					// column's data type under the engine's culture before it becomes a filter.
 					filterItem = new DoubleFilterItem(new DoubleVariable(ObjectToDouble(de.CurrentCulture, objVal)));
@@ -165,7 +165,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 					filterItem = new DateTimeFilterItem(new DateTimeVariable(ObjectToDateTime(de.CurrentCulture, objVal)));
 					break;
 
-				case DataTypes.BoolData:
+				case DataTypes.Boolean:
 					filterItem = new BoolFilterItem(new BoolVariable(ObjectToBool(de.CurrentCulture, objVal)));
 					break;
 
@@ -184,7 +184,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 			IFilterItem filterItem;
 			switch (LookupTabularQuery.ColumnTypes[colIdx])
 			{
-				case DataTypes.NumericData:
+				case DataTypes.Numeric:
 					filterItem = new DoubleArrayFilterItem(new DoubleArrayVariable(objVals.Select(o => ObjectToDouble(de.CurrentCulture, o)).ToArray()));
 					break;
 
@@ -192,7 +192,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 					filterItem = new DateTimeArrayFilterItem(new DateTimeArrayVariable(objVals.Select(o => ObjectToDateTime(de.CurrentCulture, o)).ToArray()));
 					break;
 
-				case DataTypes.BoolData:
+				case DataTypes.Boolean:
 					filterItem = new BoolArrayFilterItem(new BoolArrayVariable(objVals.Select(o => ObjectToBool(de.CurrentCulture, o)).ToArray()));
 					break;
 

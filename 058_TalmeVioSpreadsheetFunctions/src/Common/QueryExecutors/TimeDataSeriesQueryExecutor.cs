@@ -34,7 +34,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 			var startMember = dataEngine.FixMemberName(rep.Connection, TimeQuery.StartMember, TimeQuery.TimeHierarchy);
 			var m = dataEngine.InitMember(rep.Connection, startMember);
 			// A negative count reads backwards from the start member, a positive one forwards.
-			var type = TimeQuery.Count < 0 ? MemberSelectionType.Preceding : MemberSelectionType.Following;
+			var type = TimeQuery.Count < 0 ? MemberSelectionType.PrevX : MemberSelectionType.NextX;
 			// The selection counts members beyond the start, so a count of 3 or -3 gives the start
 			// member plus two more; a count of 0 gives an offset of -1.
 			var sel = new MemberSelection(m, type, System.Math.Abs(TimeQuery.Count) - 1);

@@ -38,12 +38,12 @@ namespace TalmeVio.SpreadsheetFunctions.Qlik.QueryExecutors
 		{
 			switch (dt)
 			{
-				case DataTypes.Number:
+				case DataTypes.Numeric:
 					if (double.TryParse(memName, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
 						return num;
 					break;
 
-				case DataTypes.Date:
+				case DataTypes.DateTime:
 					if (DateTime.TryParse(memName, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date))
 						return date;
 					break;

@@ -885,7 +885,7 @@ namespace TalmeVio.Excel.Licensing
                     case Data.ConnectionType.Analysis2016:
                     case Data.ConnectionType.Analysis2016MD:
                     case Data.ConnectionType.Analysis2016MDM:
-                    case Data.ConnectionType.AnalysisAzure:
+                    case Data.ConnectionType.AnalysisServicesAzure:
                         return CanConnectToAS;
 
                     case Data.ConnectionType.Generic:
@@ -899,7 +899,7 @@ namespace TalmeVio.Excel.Licensing
                     case Data.ConnectionType.Planning_Officer:
                         return CanConnectToPO;
 
-                    case Data.ConnectionType.SAP_Hana:
+                    case Data.ConnectionType.SapHana:
                         return CanConnectToSapHana;
 
                     // The Excel connection type is governed by the TM1 flag.

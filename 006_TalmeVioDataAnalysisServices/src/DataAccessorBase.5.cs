@@ -41,7 +41,7 @@ namespace TalmeVio.Data.AnalysisServices
                 object value = null;
                 object value2 = null;
 
-                ComparisonOperators op = ComparisonOperators.Undefined;
+                ComparisonOperators op = ComparisonOperators.None;
 
                 if (currentValues.Count > 0)
                 {

@@ -258,7 +258,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				// Measures default to List aggregation only when no function was already set, so a
 				// saved choice is kept.
-				if (dim.AggregateFunction == AggregateTypes.Unknown)
+				if (dim.AggregateFunction == AggregateTypes.None)
 				{
 					dim.AggregateFunction = AggregateTypes.List;
 				}

@@ -144,7 +144,7 @@ namespace TalmeVio.Data.AnalysisServices
                     SchemaAliasByLevel alias = (SchemaAliasByLevel)Aliases;
                     if (alias.AliasProperties.Count > 0)
                     {
-                        MemberSearchParameters SearchParams = new MemberSearchParameters(Caption, SearchStringTypes.Exact, CaseSensitivities.Ignore);
+                        MemberSearchParameters SearchParams = new MemberSearchParameters(Caption, SearchStringTypes.Exact, CaseSensitivities.Insensitive);
                         foreach (KeyValuePair<string, string> KeyVal in alias.AliasProperties)
                         {
                             //Find the right hierarchy

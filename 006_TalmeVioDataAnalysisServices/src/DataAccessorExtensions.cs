@@ -387,7 +387,7 @@ namespace TalmeVio.Data.AnalysisServices
         /// </summary>
         public static string SearchForMemberUniqueNameFromCaptionOrKey(this DataAccessorBase accessor, Connection Conn, string Hierarchy, string CaptionOrKey)
         {
-            var captionSearch = new TalmeVio.Data.Access.MemberSearchParameters("MEMBER_CAPTION", CaptionOrKey, SearchStringTypes.Exactly, CaseSensitivities.Insensitive, null);
+            var captionSearch = new TalmeVio.Data.Access.MemberSearchParameters("MEMBER_CAPTION", CaptionOrKey, SearchStringTypes.Exact, CaseSensitivities.Insensitive, null);
             var dicts = accessor.SearchMembers(Conn, Hierarchy, captionSearch, null);
 
             if (dicts.Count > 0)

@@ -848,7 +848,7 @@ namespace TalmeVio.Data.AnalysisServices
             SearchStringTypes transSearchType = isNotSearch ? searchType.Negate() : searchType;
             // For a positive search the found source values are matched exactly and combined with
             // Or.
-            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.BeginsWith : SearchStringTypes.Equal;
+            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.StartsWith : SearchStringTypes.Exact;
 
             var queries = new List<TabularReport>();
             var translators = new List<RowsetReader>();
@@ -905,7 +905,7 @@ namespace TalmeVio.Data.AnalysisServices
                 else
                 {
                     // Use single table query for exact matches
-                    var query = transSearchType == SearchStringTypes.Equal
+                    var query = transSearchType == SearchStringTypes.Exact
                         ? CreateSingleTableQuery()
                         : CreateStandardTableQuery();
 
@@ -931,7 +931,7 @@ namespace TalmeVio.Data.AnalysisServices
                     else
                         criteria = new StringArrayFilterItem(new StringArrayVariable(search.Texts.Value));
                     criteria.SearchType = transSearchType;
-                    criteria.Operator = ComparisonOperators.Unspecified;
+                    criteria.Operator = ComparisonOperators.None;
 
                     captionColRef.Function = new TableFilter { Filter = criteria };
 

@@ -83,28 +83,28 @@ namespace TalmeVio.View
 
             // DoFormatting values other than Yes and No write nothing, so inherited styling
             // applies.
-            if (fmt.Bold == DoFormatting.Yes)
+            if (fmt.Bold == DoFormatting.On)
                 writecss("font-weight", "bold");
-            else if (fmt.Bold == DoFormatting.No)
+            else if (fmt.Bold == DoFormatting.Off)
                 writecss("font-weight", "normal");
 
-            if (fmt.Italic == DoFormatting.Yes)
+            if (fmt.Italic == DoFormatting.On)
                 writecss("font-style", "italic");
-            else if (fmt.Italic == DoFormatting.No)
+            else if (fmt.Italic == DoFormatting.Off)
                 writecss("font-style", "normal");
 
-            if (fmt.Underline == DoFormatting.Yes)
+            if (fmt.Underline == DoFormatting.On)
                 writecss("text-decoration", "underline");
-            else if (fmt.Underline == DoFormatting.No)
+            else if (fmt.Underline == DoFormatting.Off)
                 writecss("text-decoration", "none");
 
-            if (fmt.WrapText == DoFormatting.Yes)
+            if (fmt.WrapText == DoFormatting.On)
             {
                 writecss("white-space", "pre-wrap");
                 writecss("word-wrap", "break-word");
                 writecss("word-break", "break-word");
             }
-            else if (fmt.WrapText == DoFormatting.No)
+            else if (fmt.WrapText == DoFormatting.Off)
             {
                 writecss("white-space", "pre");
             }

@@ -123,22 +123,22 @@ namespace TalmeVio.View
         {
             // X is computed from column 0 before the width, so the size cache has filled every
             // earlier index before the width is summed.
-            float x = GetSize(Directions.Down, 0, config.Column);
+            float x = GetSize(Directions.Vertical, 0, config.Column);
             // The span is clipped to the grid edge: column 3 with span 5 in a 5-column grid uses 2
             // columns.
-            float width = GetSize(Directions.Down, config.Column, System.Math.Min(config.ColumnSpan, _tgt.Columns - config.Column));
+            float width = GetSize(Directions.Vertical, config.Column, System.Math.Min(config.ColumnSpan, _tgt.Columns - config.Column));
 
-            float y = GetSize(Directions.Across, 0, config.Row);
-            float height = GetSize(Directions.Across, config.Row, System.Math.Min(config.RowSpan, _tgt.Rows - config.Row));
+            float y = GetSize(Directions.Horizontal, 0, config.Row);
+            float height = GetSize(Directions.Horizontal, config.Row, System.Math.Min(config.RowSpan, _tgt.Rows - config.Row));
 
             return new RectangleF(x, y, width, height);
         }
 
         float GetSize(Directions dir, int from, int count)
         {
-            float varSize = (dir == Directions.Down) ? _variableColSize : _variableRowSize;
-            List<float> sizes = dir == Directions.Down ? _colSizes : _rowSizes;
-            var fixedIndices = (dir == Directions.Down) ? _tgt.FixedColumns : _tgt.FixedRows;
+            float varSize = (dir == Directions.Vertical) ? _variableColSize : _variableRowSize;
+            List<float> sizes = dir == Directions.Vertical ? _colSizes : _rowSizes;
+            var fixedIndices = (dir == Directions.Vertical) ? _tgt.FixedColumns : _tgt.FixedRows;
 
             float total = 0;
 

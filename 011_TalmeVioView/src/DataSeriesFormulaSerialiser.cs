@@ -120,7 +120,7 @@ namespace TalmeVio.View
 
 			switch (_memberSet.SelectionType)
 			{
-				case MemberSelectionType.SameLevel:
+				case MemberSelectionType.Level:
 					// Levels are sorted by numeric LEVEL_NUMBER so that Offset can index them by
 					// depth.
 					var mhLevels = _dataEngine.GetHierLevels(_connection, _memberSetHierarchy).OrderBy(lvl => int.Parse(lvl["LEVEL_NUMBER"], CultureInfo.InvariantCulture)).ToList();

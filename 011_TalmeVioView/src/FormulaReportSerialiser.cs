@@ -293,7 +293,7 @@ namespace TalmeVio.View
                 var address = rng.GetAddress(true, true);
 
                 SetHierarchyArg(mil.UniqueName, address);
-                rng = rng.Offset(1, Directions.Down);
+                rng = rng.Offset(1, Directions.Vertical);
 
                 if (m_oGrid.MemberPropertyInSeperateCell && mil.Properties != null)
                 {
@@ -310,7 +310,7 @@ namespace TalmeVio.View
                             ux(rng, strProperty);
                         }
 
-                        rng = rng.Offset(1, Directions.Down);
+                        rng = rng.Offset(1, Directions.Vertical);
                     }
                 }
             }
@@ -641,7 +641,7 @@ namespace TalmeVio.View
                         {
                             // Property cells run perpendicular to the member run. For a column
                             // member they go right, and for a row member they go down.
-                            propCell = propCell.Offset(1, blnIsCols ? Directions.Right : Directions.Down);
+                            propCell = propCell.Offset(1, blnIsCols ? Directions.Horizontal : Directions.Vertical);
                             propCell.Formula = GetMemberPropertyLookupFormula(oDim, prop, propMemberAddress);
                         }
                     }
@@ -651,7 +651,7 @@ namespace TalmeVio.View
                     if(blnBlankMe && setMem == oMembers.Last())
                     {
                         // there are no subsequent members to overwrite the blank cell, so we do it now
-                        rng.Offset(1, blnIsCols ? Directions.Right : Directions.Down).Formula = "";
+                        rng.Offset(1, blnIsCols ? Directions.Horizontal : Directions.Vertical).Formula = "";
                     }
 
                     // A skipped member keeps its sheet row or column out of the value formula

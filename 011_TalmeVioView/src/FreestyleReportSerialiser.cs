@@ -1083,13 +1083,13 @@ namespace TalmeVio.View
             }
             else
             {
-                existRep = LookForMemberArea(Directions.Down, x => x.RowMembers);
+                existRep = LookForMemberArea(Directions.Vertical, x => x.RowMembers);
                 if (existRep != null) { return existRep; }
 
-                existRep = LookForMemberArea(Directions.Right, x => x.ColumnMembers);
+                existRep = LookForMemberArea(Directions.Horizontal, x => x.ColumnMembers);
                 if (existRep != null) { return existRep; }
 
-                existRep = LookForMemberArea(Directions.Down, x => x.HeaderMembers);
+                existRep = LookForMemberArea(Directions.Vertical, x => x.HeaderMembers);
                 if (existRep is not null) { return existRep; }
             }
 
@@ -1349,7 +1349,7 @@ namespace TalmeVio.View
         private List<int> CheckAxisFormulae(TalmeVio.Data.ReportDefinition.Axes axis, TupleArray tuples, Range dataOrigin, Range dataArea)
         {
             var offRng = axis == TalmeVio.Data.ReportDefinition.Axes.Columns ? _sheet.Cells[_freestyleRep.DataOrigin.Row, dataOrigin.Column] : _sheet.Cells[dataOrigin.Row, _freestyleRep.DataOrigin.Column];
-            var axisTraverseDir = axis == TalmeVio.Data.ReportDefinition.Axes.Columns ? Directions.Right : Directions.Down;
+            var axisTraverseDir = axis == TalmeVio.Data.ReportDefinition.Axes.Columns ? Directions.Horizontal : Directions.Vertical;
             var tupArray = tuples.Tuples.Value;
             var colLen = tupArray.GetLength(1);
             var rowLen = tupArray.GetLength(0);
@@ -1371,7 +1371,7 @@ namespace TalmeVio.View
             // Only check for mixed, data rows or columns if this is the case, and the formulae exist in the row / label column as they'll also show up
             if (formulae.Count == axisSize)
             {
-                var axisPerpDir = axisTraverseDir == Directions.Right ? Directions.Down : Directions.Right;
+                var axisPerpDir = axisTraverseDir == Directions.Horizontal ? Directions.Vertical : Directions.Horizontal;
                 var perpSize = axis == TalmeVio.Data.ReportDefinition.Axes.Columns ? dataArea.Area.Height : dataArea.Area.Width;
                 var idx2 = 0;
                 foreach (var cell in AxisCells.Walk(offRng, axisTraverseDir, axisSize))
@@ -1413,11 +1413,11 @@ namespace TalmeVio.View
             var origin = _freestyleRep.DataOrigin;
             foreach (var col in colFormulae)
             {
-                formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Columns, col, origin.Offset(col, Directions.Right).FormulaR1C1));
+                formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Columns, col, origin.Offset(col, Directions.Horizontal).FormulaR1C1));
             }
             foreach (var row in rowFormulae)
             {
-                formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Rows, row, origin.Offset(row, Directions.Down).FormulaR1C1));
+                formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Rows, row, origin.Offset(row, Directions.Vertical).FormulaR1C1));
             }
 
             // Order the formulae, so that a formula is applied before the formulae that depend on it.
@@ -1455,11 +1455,11 @@ namespace TalmeVio.View
                 var colLength = _freestyleRep.DataArea.RowCount;
                 var colFormula = new string[colLength];
 
-                var firstCell = origin.Offset(col, Directions.Right);
+                var firstCell = origin.Offset(col, Directions.Horizontal);
                 for (int i = 0; i < colLength; i++)
                 {
                     colFormula[i] = firstCell.FormulaR1C1;
-                    firstCell = firstCell.Offset(1, Directions.Down);
+                    firstCell = firstCell.Offset(1, Directions.Vertical);
                 }
 
                 formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Columns, col, colFormula));
@@ -1468,11 +1468,11 @@ namespace TalmeVio.View
             {
                 var rowLength = _freestyleRep.DataArea.ColumnCount;
                 var rowFormula = new string[rowLength];
-                var firstCell = origin.Offset(row, Directions.Down);
+                var firstCell = origin.Offset(row, Directions.Vertical);
                 for (int i = 0; i < rowLength; i++)
                 {
                     rowFormula[i] = firstCell.FormulaR1C1;
-                    firstCell = firstCell.Offset(1, Directions.Right);
+                    firstCell = firstCell.Offset(1, Directions.Horizontal);
                 }
 
                 formulae.Add((TalmeVio.Data.ReportDefinition.Axes.Rows, row, rowFormula));
@@ -1730,8 +1730,8 @@ namespace TalmeVio.View
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Filters;
 
             // Find the closest cells and get the area.
-            var firstRowCell = this.FirstTextCell(cell, Directions.Down, -1);
-            var firstColCell = this.FirstTextCell(cell, Directions.Right, -1);
+            var firstRowCell = this.FirstTextCell(cell, Directions.Vertical, -1);
+            var firstColCell = this.FirstTextCell(cell, Directions.Horizontal, -1);
 
             if (firstRowCell is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindMembers", TalmeVio.Data.ReportDefinition.Axes.Columns); return false; }
             if (firstColCell is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindMembers", TalmeVio.Data.ReportDefinition.Axes.Rows); return false; }
@@ -1742,22 +1742,22 @@ namespace TalmeVio.View
             // cross the gap above the row labels.
             var blankAllowed = firstRowCell.Column - firstColCell.Column - 1;
 
-            var lastColHier = LastTextCell(firstRowCell, Directions.Right, -1, blankAllowed);
-            lastColHier = LastTextCell(lastColHier, Directions.Down, -1);
+            var lastColHier = LastTextCell(firstRowCell, Directions.Horizontal, -1, blankAllowed);
+            lastColHier = LastTextCell(lastColHier, Directions.Vertical, -1);
 
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Rows;
-            var lastRowHier = LastTextCell(firstColCell, Directions.Down, -1);
-            lastRowHier = LastTextCell(lastRowHier, Directions.Right, -1);
+            var lastRowHier = LastTextCell(firstColCell, Directions.Vertical, -1);
+            lastRowHier = LastTextCell(lastRowHier, Directions.Horizontal, -1);
 
             if (lastColHier is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindHierarchies", TalmeVio.Data.ReportDefinition.Axes.Columns); return false; }
             if (lastRowHier is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindHierarchies", TalmeVio.Data.ReportDefinition.Axes.Rows); return false; }
 
             TraceMode = TraceModes.FindLastHierarchy;
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Columns;
-            var lastColDim = LastTextCell(lastColHier, Directions.Right, 1);
+            var lastColDim = LastTextCell(lastColHier, Directions.Horizontal, 1);
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Rows;
             var allowedBlanks = lastColHier.Column - lastRowHier.Column - 1;
-            var lastRowDim = LastTextCell(lastRowHier, Directions.Right, 1, allowedBlanks);
+            var lastRowDim = LastTextCell(lastRowHier, Directions.Horizontal, 1, allowedBlanks);
 
             TraceMode = TraceModes.HierarchyAreas;
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Columns;
@@ -1778,9 +1778,9 @@ namespace TalmeVio.View
 
             TraceMode = TraceModes.FirstMemInLastDim;
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Columns;
-            var firstColMem = lastColHier.Offset(colHierDims, Directions.Down);
+            var firstColMem = lastColHier.Offset(colHierDims, Directions.Vertical);
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Rows;
-            var firstRowMem = lastRowDim.Offset(1, Directions.Down);
+            var firstRowMem = lastRowDim.Offset(1, Directions.Vertical);
             if (TraceLayout)
             {
                 TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Columns;
@@ -1793,21 +1793,21 @@ namespace TalmeVio.View
             var colMemPropLabels = EndMemPropLabelCount(_freestyleRep.ColumnHierarchies.LastCell, hierCaptions);
             // Property labels under the last hierarchy are skipped so the member scan starts on a
             // real member row.
-            var lastColHierStartCell = firstColMem.Offset(-colMemPropLabels, Directions.Down);
+            var lastColHierStartCell = firstColMem.Offset(-colMemPropLabels, Directions.Vertical);
             var rowMemPropLabels = EndMemPropLabelCount(_freestyleRep.RowHierarchies.LastCell, hierCaptions);
-            var lastRowHierStartCell = firstRowMem.Offset(-rowMemPropLabels, Directions.Right);
+            var lastRowHierStartCell = firstRowMem.Offset(-rowMemPropLabels, Directions.Horizontal);
 
             TraceMode = TraceModes.LastMemInLastDim;
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Columns;
-            var lastColMem = LastTextCell(lastColHierStartCell, Directions.Right, 1, int.MaxValue, _freestyleRep.Columns.MaxBlanksAllowedBeforeBreak, false);
+            var lastColMem = LastTextCell(lastColHierStartCell, Directions.Horizontal, 1, int.MaxValue, _freestyleRep.Columns.MaxBlanksAllowedBeforeBreak, false);
             TraceAxis = TalmeVio.Data.ReportDefinition.Axes.Rows;
-            var lastRowMem = LastTextCell(lastRowHierStartCell, Directions.Down, 1, int.MaxValue, _freestyleRep.Rows.MaxBlanksAllowedBeforeBreak, false);
+            var lastRowMem = LastTextCell(lastRowHierStartCell, Directions.Vertical, 1, int.MaxValue, _freestyleRep.Rows.MaxBlanksAllowedBeforeBreak, false);
 
             if (lastColMem is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindLastMember", TalmeVio.Data.ReportDefinition.Axes.Columns); return false; }
             if (lastRowMem is null) { message = GetMessage("Freeform_FindAreas_CouldNotFindLastMember", TalmeVio.Data.ReportDefinition.Axes.Rows); return false; }
 
-            var lastColMemWithProps = lastColMem.Offset(colMemPropLabels, Directions.Down);
-            var lastRowMemWithProps = lastRowMem.Offset(rowMemPropLabels, Directions.Right);
+            var lastColMemWithProps = lastColMem.Offset(colMemPropLabels, Directions.Vertical);
+            var lastRowMemWithProps = lastRowMem.Offset(rowMemPropLabels, Directions.Horizontal);
 
             if (TraceLayout)
             {
@@ -1837,11 +1837,11 @@ namespace TalmeVio.View
             // Looks up to three cells above the hierarchy labels for filter headers, and falls
             // back to the column labels.
             var maxLookBack = colHierDims + 3;
-            var rowLabel = FirstTextCell(_freestyleRep.RowHierarchies[0, 0], Directions.Down, -1, maxLookBack);
+            var rowLabel = FirstTextCell(_freestyleRep.RowHierarchies[0, 0], Directions.Vertical, -1, maxLookBack);
             if (rowLabel == null)
             {
                 maxLookBack = 3;
-                rowLabel = FirstTextCell(_freestyleRep.ColumnHierarchies[0, 0], Directions.Down, -1, maxLookBack);
+                rowLabel = FirstTextCell(_freestyleRep.ColumnHierarchies[0, 0], Directions.Vertical, -1, maxLookBack);
             }
             if (rowLabel == null)
             {
@@ -1849,7 +1849,7 @@ namespace TalmeVio.View
             }
             else
             {
-                var filterStart = LastTextCell(rowLabel, Directions.Down, -1);
+                var filterStart = LastTextCell(rowLabel, Directions.Vertical, -1);
                 var filterEnd = rowLabel;
 
                 // Get Hierarchies only - could be there could be multiple hierarchies as well, having headers on multiple rows.
@@ -1858,7 +1858,7 @@ namespace TalmeVio.View
 
                 // Get Members only
                 TraceMode = TraceModes.FilterMembers;
-                _freestyleRep.HeaderMembers = _freestyleRep.HeaderHierarchies.Offset(1, Directions.Right);
+                _freestyleRep.HeaderMembers = _freestyleRep.HeaderHierarchies.Offset(1, Directions.Horizontal);
                 if (TraceLayout)
                 {
                     TraceMode = TraceModes.FilterHierarchies;
@@ -1884,7 +1884,7 @@ namespace TalmeVio.View
             var count = 0;
             while (startCell.Value is string str && str != null && str.IndexOf(':') > -1 && hierCaps.ContainsKey(str.Split(':')[0]))
             {
-                startCell = startCell.Offset(-1, Directions.Down);
+                startCell = startCell.Offset(-1, Directions.Vertical);
                 count++;
             }
 
@@ -1895,11 +1895,11 @@ namespace TalmeVio.View
         {
             if (cell == null) { return null; }
             // Don't look beyond the range of the spreadsheet
-            if (dir == Directions.Right)
+            if (dir == Directions.Horizontal)
             {
                 if ((offset == -1 && cell.Column == 0) || (offset == 1 && cell.Column == _sheet.MaxColumns - 1)) { return null; }
             }
-            if (dir == Directions.Down)
+            if (dir == Directions.Vertical)
             {
                 if ((offset == -1 && cell.Row == 0) || (offset == 1 && cell.Row == _sheet.MaxRows - 1))
                 {
@@ -2200,8 +2200,8 @@ namespace TalmeVio.View
             var axisMembers = _freestyleRep.MembersOnAxis(axis);
             var memRng = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? _freestyleRep.RowMembers : _freestyleRep.ColumnMembers;
             var memCount = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? memRng.RowCount : memRng.ColumnCount;
-            var dimDir = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? Directions.Right : Directions.Down;
-            var memDir = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? Directions.Down : Directions.Right;
+            var dimDir = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? Directions.Horizontal : Directions.Vertical;
+            var memDir = axis == TalmeVio.Data.ReportDefinition.Axes.Rows ? Directions.Vertical : Directions.Horizontal;
             var ctrl = new FreestyleReportController(_de, _book, _freestyleRep);
 
             for (var dimIdx = 0; dimIdx < axisMembers.Count; dimIdx++)

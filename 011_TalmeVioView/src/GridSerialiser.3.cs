@@ -943,7 +943,7 @@ namespace TalmeVio.View
                     {
                         cellCursor.Formula = line;
                         // Each further title line goes into the next cell to the right.
-                        cellCursor = cellCursor.Offset(1, Directions.Right);
+                        cellCursor = cellCursor.Offset(1, Directions.Horizontal);
                     }
                 }
 

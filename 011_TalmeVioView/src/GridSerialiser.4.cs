@@ -261,19 +261,19 @@ namespace TalmeVio.View
 								// Satisfy comparison expression
 								switch (op)
 								{
-									case ComparisonOperators.Gt:
+									case ComparisonOperators.GreaterThan:
 										issatisfied = val > Val1;
 										break;
-									case ComparisonOperators.Eq:
+									case ComparisonOperators.EqualTo:
 										issatisfied = val == Val1;
 										break;
-									case ComparisonOperators.Lt:
+									case ComparisonOperators.LessThan:
 										issatisfied = val < Val1;
 										break;
-									case ComparisonOperators.Geq:
+									case ComparisonOperators.GreaterThanOrEqualTo:
 										issatisfied = val >= Val1;
 										break;
-									case ComparisonOperators.Leq:
+									case ComparisonOperators.LessThanOrEqualTo:
 										issatisfied = val <= Val1;
 										break;
 									// Between is inclusive at both ends. NotBetween is its exact
@@ -282,7 +282,7 @@ namespace TalmeVio.View
 									case ComparisonOperators.Between:
 										issatisfied = val >= Val1 && val <= Val2;
 										break;
-									case ComparisonOperators.Neq:
+									case ComparisonOperators.NotEqualTo:
 										// Written as the negation of equality so that NaN counts
 										// as not equal.
 										issatisfied = !(val == Val1);

@@ -186,7 +186,7 @@ namespace TalmeVio.View
             {
                 if (properties[DimIndex].Width > 0)
                 {
-                    Directions dir = axis == Axes.Rows ? Directions.Right : Directions.Down;
+                    Directions dir = axis == Axes.Rows ? Directions.Horizontal : Directions.Vertical;
                     for (int j = 0; j < properties[DimIndex].Width; j++)
                     {
                         copyFromRange = copyFromRange.Offset(1, dir);
@@ -209,7 +209,7 @@ namespace TalmeVio.View
                 foreach(var fmt in grid.FormatInfo.DefaultColumnNumberFormats)
                 {
                     if (fmt.Value == CheckboxNumberFormat)
-                        SetRangeAsCheckbox(fmt.Key, Directions.Down);
+                        SetRangeAsCheckbox(fmt.Key, Directions.Vertical);
                 }
             }
             // When every column format is a checkbox, the whole data area is already covered, so
@@ -221,7 +221,7 @@ namespace TalmeVio.View
             }
             void SetRangeAsCheckbox(int index, Directions dir)
             {
-                Rectangle rect = dir == Directions.Down ?
+                Rectangle rect = dir == Directions.Vertical ?
                     new Rectangle(index, dataArea.Top, 1, dataArea.Height) :
                     new Rectangle(dataArea.Left, index, dataArea.Width, 1);
 
@@ -236,7 +236,7 @@ namespace TalmeVio.View
                 if (grid.WritebackOptions.AllowWriteback)
                 {
                     int toggles, andChangeRow, andNext;
-                    if (dir == Directions.Down)
+                    if (dir == Directions.Vertical)
                     {
                         toggles = rect.Height;
                         andChangeRow = 0;
@@ -275,7 +275,7 @@ namespace TalmeVio.View
                                 int Count = i - lastC;
                                 string formula = LinkController.GetToggleBooleanFormula(lastVal);
                                 Rectangle apply;
-                                if (dir == Directions.Down)
+                                if (dir == Directions.Vertical)
                                 {
                                     apply = new Rectangle(rect.Left, rect.Top + lastC, 1, Count);
                                 }
@@ -299,7 +299,7 @@ namespace TalmeVio.View
                 foreach(var fmt in grid.FormatInfo.DefaultRowNumberFormats)
                 {
                     if (fmt.Value == CheckboxNumberFormat)
-                        SetRangeAsCheckbox(fmt.Key, Directions.Right);
+                        SetRangeAsCheckbox(fmt.Key, Directions.Horizontal);
                 }
             }
 
@@ -307,7 +307,7 @@ namespace TalmeVio.View
             {
                 foreach(var rect in GetCheckboxRectangles(grid.FormatInfo.CellNumberFormats))
                 {
-                    SetRectAsCheckbox(rect, Directions.Down);
+                    SetRectAsCheckbox(rect, Directions.Vertical);
                 }
             }
         }
@@ -426,22 +426,22 @@ namespace TalmeVio.View
                 default:
                     AddMicroLines(Cells, chartmember);
                     break;
-                case MicroChartTypes.CompareChart:
+                case MicroChartTypes.Compare:
                     AddCompareCharts(Cells, chartmember);
                     break;
-                case MicroChartTypes.MicroColumns:
+                case MicroChartTypes.Columns:
                     AddMicroColumns(Cells, chartmember);
                     break;
-                case MicroChartTypes.WinLoss:
+                case MicroChartTypes.WinLose:
                     AddMicroWinLose(Cells, chartmember);
                     break;
-                case MicroChartTypes.BarMicroChart:
+                case MicroChartTypes.Bar:
                     AddMicroBar(TitleCells, Cells, chartmember);
                     break;
                 case MicroChartTypes.Bullet:
                     AddMicroBullet(TitleCells, Cells, chartmember);
                     break;
-                case MicroChartTypes.Icons:
+                case MicroChartTypes.Icon:
                     AddMicroIcon(Cells, chartmember);
                     break;
                 case MicroChartTypes.Horizon:
@@ -456,7 +456,7 @@ namespace TalmeVio.View
                 case MicroChartTypes.Lolliplot:
                     AddLolliplot(TitleCells, Cells, chartmember);
                     break;
-                case MicroChartTypes.HeatMap:
+                case MicroChartTypes.Heatmap:
                     AddHeatMap(Cells, chartmember);
                     break;
             }

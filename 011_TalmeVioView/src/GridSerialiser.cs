@@ -805,11 +805,11 @@ namespace TalmeVio.View
 				// FontFlags is a bit set: 1 is bold, 2 is italic and 4 is underline, so 5 gives
 				// bold and underline. Flags can only switch these on here, never off.
 				if ((fmt.FontFlags & 0x1) == 0x1)
-					rng.Bold = CellFormat.DoFormatting.Yes;
+					rng.Bold = CellFormat.DoFormatting.On;
 				if ((fmt.FontFlags & 0x2) == 0x2)
-					rng.Italic = CellFormat.DoFormatting.Yes;
+					rng.Italic = CellFormat.DoFormatting.On;
 				if ((fmt.FontFlags & 0x4) == 0x4)
-					rng.Underline = CellFormat.DoFormatting.Yes;
+					rng.Underline = CellFormat.DoFormatting.On;
 			}
 			if (!string.IsNullOrEmpty(fmt.FontName))
 				rng.FontFamily = fmt.FontName;

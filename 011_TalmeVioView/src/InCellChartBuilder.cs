@@ -189,9 +189,9 @@ namespace TalmeVio.View
                 case MicroChartTypes.Bullet: BuildBulletGraph(); break;
                 case MicroChartTypes.Line: case MicroChartTypes.Points: case MicroChartTypes.Spread: BuildSparkLines(); break;
                 case MicroChartTypes.Bar: BuildSparkBars(); break;
-                case MicroChartTypes.Column: BuildSparkColumns(); break;
+                case MicroChartTypes.Columns: BuildSparkColumns(); break;
                 case MicroChartTypes.Icon: BuildSparkIcon(); break;
-                case MicroChartTypes.Win_loss: BuildSparkWinLose(); break;
+                case MicroChartTypes.WinLose: BuildSparkWinLose(); break;
             }
         }
 

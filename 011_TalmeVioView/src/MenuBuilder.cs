@@ -267,10 +267,10 @@ namespace TalmeVio.View
                         FormulaController fctrl = new FormulaController(_dataEngine, wb);
                         // The lookup formula is searched one cell to the left first, then one cell
                         // up; its hierarchies are the ones already in use.
-                        Range xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Left, 1).FirstOrDefault();
+                        Range xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Horizontal, 1).FirstOrDefault();
                         if (xl3Lookup == null)
                         {
-                            xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Up, 1).FirstOrDefault();
+                            xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Vertical, 1).FirstOrDefault();
                         }
                         // Empty, not null, so with no lookup found nothing is disabled but
                         // Contains still works.
@@ -476,10 +476,10 @@ namespace TalmeVio.View
 
             Workbook wb = targetRange.Worksheet.Workbook;
             FormulaController fctrl = new FormulaController(_dataEngine, wb);
-            Range xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Left, 1).FirstOrDefault();
+            Range xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Horizontal, 1).FirstOrDefault();
             if (xl3Lookup == null)
             {
-                xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Up, 1).FirstOrDefault();
+                xl3Lookup = fctrl.FindCellsWithFormula(targetRange, "xl3lookup", Directions.Vertical, 1).FirstOrDefault();
             }
             // Null rather than empty here; GetMenuItemForHierarchy then enables every hierarchy.
             string[] existingHiers = null;

@@ -247,7 +247,7 @@ namespace TalmeVio.View
             usedRange = currentCell;  //only used 1 cell!
 
             // Fails only when there is no row below the title to move to.
-            return currentCell.TryOffset(1, Directions.Down, out currentCell);
+            return currentCell.TryOffset(1, Directions.Vertical, out currentCell);
         }
 
         private bool WriteHeadings(ref Range currentCell, out Range usedRange)
@@ -284,21 +284,21 @@ namespace TalmeVio.View
             // past the last column, so this is exactly the table width.
             usedRange = currentCell.Worksheet.RangeFromRectangle(currentCell.Row, currentCell.Column, currentCell.Row, rowCell.Column);
 
-            return currentCell.TryOffset(1, Directions.Down, out currentCell);
+            return currentCell.TryOffset(1, Directions.Vertical, out currentCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
         private bool WriteRankingNumberHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Rank";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
         private bool WriteRankingMemberHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Member";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WriteRankingValueHeading(ref Range rowCell)
@@ -306,13 +306,13 @@ namespace TalmeVio.View
             rowCell.Value = (object)"'Value";  //escape any formulae
             // The cursor moves right only when another column follows, so a last column on the
             // sheet's edge does not fail for lack of a cell beyond it.
-            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WritePercentagesHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Percentage";  //escape any formulae
-            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -366,7 +366,7 @@ namespace TalmeVio.View
 
             // The cursor moves down past the body only when a totals row follows, for the same
             // reason of not needing a row past the sheet's edge.
-            return (!_includeTotals) || currentCell.TryOffset(_rowCount, Directions.Down, out currentCell);
+            return (!_includeTotals) || currentCell.TryOffset(_rowCount, Directions.Vertical, out currentCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -383,7 +383,7 @@ namespace TalmeVio.View
                 }
                 else
                 {
-                    if (!cell.TryOffset(1, Directions.Down, out cell))
+                    if (!cell.TryOffset(1, Directions.Vertical, out cell))
                     {
                         return false;
                     }
@@ -394,7 +394,7 @@ namespace TalmeVio.View
             CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
             column.NumberFormat = "0";
 
-            return column.TryOffset(1, Directions.Right, out column);
+            return column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -406,7 +406,7 @@ namespace TalmeVio.View
             CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
             column.NumberFormat = ""; //Ignore the number format calculated in the formula because it is frequently wrong and we don't store the correct one.
 
-            return column.TryOffset(1, Directions.Right, out column);
+            return column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         private bool WriteRankingValueColumn(ref Range column, string constantPart)
@@ -414,7 +414,7 @@ namespace TalmeVio.View
             column.Formula = "=XL3ValueRankLookup" + constantPart;
             CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
 
-            return (!_includePercentages && !_includeCumulativePercentages) || column.TryOffset(1, Directions.Right, out column);
+            return (!_includePercentages && !_includeCumulativePercentages) || column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -426,7 +426,7 @@ namespace TalmeVio.View
             CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
             column.NumberFormat = "0.00%";
 
-            return !_includeCumulativePercentages || column.TryOffset(1, Directions.Right, out column);
+            return !_includeCumulativePercentages || column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -434,7 +434,7 @@ namespace TalmeVio.View
         {
             // The anchor is the cell above the first body row, so a body starting on the sheet's
             // first row cannot be written and the ranking fails.
-            if (!column.First().TryOffset(-1, Directions.Down, out Range anchorCell))
+            if (!column.First().TryOffset(-1, Directions.Vertical, out Range anchorCell))
             {
                 return false;
             }
@@ -504,7 +504,7 @@ namespace TalmeVio.View
             string memberSetFunction = "";
             switch (_memberSelection.SelectionType)
             {
-                case MemberSelectionType.SameLevel:
+                case MemberSelectionType.Level:
                     {
                         
                         // Finds the level whose LEVEL_NUMBER text equals the selection offset and
@@ -589,14 +589,14 @@ namespace TalmeVio.View
         private bool WriteRankingNumberTotal(ref Range rowCell)
         {
             rowCell.Value = (object)"'Total";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WriteRankingMemberTotal(ref Range rowCell)
         {
             // The label reads Top even when a bottom ranking is written.
             rowCell.Value = (object)("'Top " + _rowCount.ToString());  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -611,7 +611,7 @@ namespace TalmeVio.View
                 rowCell.Formula = "=SUM(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
                 CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
             }
-            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -625,7 +625,7 @@ namespace TalmeVio.View
                 CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
                 rowCell.NumberFormat = "0.00%";
             }
-            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]

@@ -243,8 +243,8 @@ namespace TalmeVio.View
 					{
 						destCol.ColumnWidth = sourceRow.ColumnWidth;
 					}
-					sourceRow = sourceRow.Offset(1, Directions.Right);
-					destCol = destCol.Offset(1, Directions.Right);
+					sourceRow = sourceRow.Offset(1, Directions.Horizontal);
+					destCol = destCol.Offset(1, Directions.Horizontal);
 				}
 
 				double totalHeight = 0;
@@ -256,7 +256,7 @@ namespace TalmeVio.View
 				{
 					heights[i] = sourceCol.RowHeight;
 					totalHeight += heights[i];
-					sourceCol = sourceCol.Offset(1, Directions.Down);
+					sourceCol = sourceCol.Offset(1, Directions.Vertical);
 				}
 
 				// Shapes move down by the point height of one block plus the spacer, the same as
@@ -336,7 +336,7 @@ namespace TalmeVio.View
 						runRenderRange = destCell.Worksheet.Cells[destCell.Row, destCell.Column, destCell.Row + Repeater.RepeatRange.RowCount - 1, destCell.Column + Repeater.RepeatRange.ColumnCount - 1];
 					}
 
-					destCell = destCell.Offset(szRender.Height, Directions.Down);
+					destCell = destCell.Offset(szRender.Height, Directions.Vertical);
 					totalOffset += szRender;
 					shapeBaseLocation += shapeOffset;
 				}
@@ -376,7 +376,7 @@ namespace TalmeVio.View
 						CopyShape(info.Shape, sheet, totalOffset, shapeBaseLocation + info.Offset, serialiseCount, shapeIdx);
 					}
 
-					destCell = destCell.Offset(szRender.Height, Directions.Down);
+					destCell = destCell.Offset(szRender.Height, Directions.Vertical);
 					totalOffset += szRender;
 					shapeBaseLocation += shapeOffset;
 				}
@@ -417,7 +417,7 @@ namespace TalmeVio.View
 				{
 					destRow.RowHeight = heights[i];
 				}
-				destRow = destRow.Offset(1, Directions.Down);
+				destRow = destRow.Offset(1, Directions.Vertical);
 			}
 			// The spacer rows between blocks are forced to SpacerHeight, so the point step of the
 			// shapes matches the row step.
@@ -427,7 +427,7 @@ namespace TalmeVio.View
 				{
 					destRow.RowHeight = SpacerHeight;
 				}
-				destRow = destRow.Offset(1, Directions.Down);
+				destRow = destRow.Offset(1, Directions.Vertical);
 			}
 		}
 
@@ -603,7 +603,7 @@ namespace TalmeVio.View
 			// Location and driving ranges move down one block step after each serialise, so the
 			// next input renders into the next block. Because of this, each pass must be run
 			// exactly once per input.
-			grid.Location = grid.Location.Offset(sz.Height, Directions.Down);
+			grid.Location = grid.Location.Offset(sz.Height, Directions.Vertical);
 			grid.Report.UpdateDrivingRanges(cell.Worksheet.Name, sz, false);
 		}
 
@@ -633,7 +633,7 @@ namespace TalmeVio.View
 			var ts = ServiceProvider.Current.GetInstance<TableSerialiser.CreateInstance>().Invoke(cell.Worksheet, tbl);
 			ts.MaxRow = cell.Row + repeatSz.Height;
 			ts.Serialise();
-			tbl.Location = tbl.Location.Offset(sz.Height, Directions.Down);
+			tbl.Location = tbl.Location.Offset(sz.Height, Directions.Vertical);
 			tbl.Query.UpdateDrivingRanges(cell.Worksheet.Name, sz);
 		}
 
@@ -664,7 +664,7 @@ namespace TalmeVio.View
 			// at the block height.
 			var gs = new QueryGeneratorSerialiser(DataEngine, Workbook, gen);
 			gs.Serialise();
-			gen.Location = gen.Location.Offset(sz.Height, Directions.Down);
+			gen.Location = gen.Location.Offset(sz.Height, Directions.Vertical);
 			gen.Query.UpdateDrivingRanges(cell.Worksheet.Name, sz);
 		}
 

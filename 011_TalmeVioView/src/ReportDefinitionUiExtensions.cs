@@ -424,7 +424,7 @@ namespace TalmeVio.View
                     return "Descendants of " + Caption;
                 case MemberSelectionType.LowestDescendants:
                     return "Lowest Descendants of " + Caption;
-                case MemberSelectionType.DescendantsAt:
+                case MemberSelectionType.DescendantsToLevel:
                     // Looks up the level whose LEVEL_NUMBER equals Offset; this throws when Offset
                     // is null or no level matches.
                     return "Descendants of " + Caption + " from " + de.GetHierLevels(conn, sel.MemberSelections.Dimension.UniqueName).Find(lvl => lvl["LEVEL_NUMBER"] == sel.Offset.Value.ToString())["LEVEL_CAPTION"];

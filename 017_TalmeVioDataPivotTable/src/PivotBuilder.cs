@@ -443,10 +443,10 @@ namespace TalmeVio.Data.PivotTable
                 case AggregateTypes.Average:
                     return new AverageAggregatorFactory(field);
 
-                case AggregateTypes.Minimum:
+                case AggregateTypes.Min:
                     return new MinAggregatorFactory(field);
 
-                case AggregateTypes.Maximum:
+                case AggregateTypes.Max:
                     return new MaxAggregatorFactory(field);
 
                 case AggregateTypes.Count:
@@ -455,10 +455,10 @@ namespace TalmeVio.Data.PivotTable
                 case AggregateTypes.CountNonNull:
                     return new CountNonNullAggregatorFactory(field);
 
-                case AggregateTypes.DistinctCount:
+                case AggregateTypes.CountDistinct:
                     return new CountUniqueAggregatorFactory(field);
 
-                case AggregateTypes.NoAggregation:
+                case AggregateTypes.None:
                     return new NoAggregatorFactory(field);
 
                 default:

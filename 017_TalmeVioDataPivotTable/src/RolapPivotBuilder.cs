@@ -416,7 +416,7 @@ namespace TalmeVio.Data.PivotTable
             switch (m.Aggregate)
             {
                 case AggregateTypes.Count: return new AggregateCountAggregatorFactory(field);
-                case AggregateTypes.Unspecified: return new NoAggregatorFactory(field);
+                case AggregateTypes.None: return new NoAggregatorFactory(field);
                 case AggregateTypes.CountNonNull: return new AggregateCountNonNullAggregatorFactory(field);
                 default: return base.CreateAggregateFatory(m, field);
             }
@@ -531,7 +531,7 @@ namespace TalmeVio.Data.PivotTable
 
                     var dateClause = new Relational.AggregateQuery.LogicalClause(LogicalTypes.And);
 
-                    dateClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.GreaterThanOrEqual) { Value = adjusted });
+                    dateClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.GreaterThanOrEqualTo) { Value = adjusted });
                     dateClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.LessThan) { Value = afterResult });
 
                     mainClause.Clauses.Add(dateClause);
@@ -608,7 +608,7 @@ namespace TalmeVio.Data.PivotTable
                         break;
                     case MemberSelectionType.FilterMember:
                     case MemberSelectionType.Member:
-                    case MemberSelectionType.Member:
+                    case MemberSelectionType.Self:
                     case MemberSelectionType.SelfAndChildren:
                         // These selection types count as "all" only when they resolve to the All
                         // member itself.

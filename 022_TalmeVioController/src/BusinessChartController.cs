@@ -50,12 +50,12 @@ namespace TalmeVio.Controller
             // right before the search starts.
             if (cell.ValueType == CellValueTypes.Error &&
                 HasWaterfall(def))
-                cell = cell.Offset(1, Directions.Right);         // start at the next column
+                cell = cell.Offset(1, Directions.Horizontal);         // start at the next column
 
             // here we need to guess the orientation of the data
             colAreVertical = true;
-            var dn = Directions.Down;
-            var r = Directions.Right;
+            var dn = Directions.Vertical;
+            var r = Directions.Horizontal;
             var up = cell;
             // This walks up and then down from the seed while the neighbouring cell is not an
             // error. It stops at the sheet edges, row 0 and MaxRows.
@@ -493,7 +493,7 @@ namespace TalmeVio.Controller
             // Bar charts stack their parts left to right. All other chart types stack them top to
             // bottom.
             Chart.Layout.Direction = type == SeriesChartType.Bar ?
-                Directions.Right : Directions.Down;
+                Directions.Horizontal : Directions.Vertical;
             // The default appearance is applied first, and the marker fix-ups for each chart type
             // come after it.
             SetupTemplatesDefaultAppearance(axisColor, gridColor);
@@ -636,7 +636,7 @@ namespace TalmeVio.Controller
                 SetupForecastPointFormatting(ser, usePosNegColors);
 
             // Scatter-line series use line formatting, whatever their extended type is.
-            if (ser.ChartType == SeriesChartType.ScatterLine)
+            if (ser.ChartType == SeriesChartType.Line)
                 SetupLinePointFormatting(part, ser, usePosNegColors);
 
             else

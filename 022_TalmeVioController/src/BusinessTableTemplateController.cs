@@ -959,7 +959,7 @@ namespace TalmeVio.Controller
             {
                 var format = GetDefaultCellFormat();
                 format.VerticalAlignment = Model.CellFormat.VerticalAlignments.Center;
-                format.Bold = Model.CellFormat.DoFormatting.True;
+                format.Bold = Model.CellFormat.DoFormatting.On;
 
                 SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Bottom);
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { rowSubtotalName }, null, format);
@@ -969,7 +969,7 @@ namespace TalmeVio.Controller
             {
                 var format = GetDefaultCellFormat();
                 format.VerticalAlignment = Model.CellFormat.VerticalAlignments.Center;
-                format.Bold = Model.CellFormat.DoFormatting.True;
+                format.Bold = Model.CellFormat.DoFormatting.On;
 
                 SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Bottom, Model.Borders.BorderPositions.Vertical);
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { rowTotalName }, null, format);

@@ -232,7 +232,7 @@ namespace TalmeVio.Controller
         {
             // The _xll. prefix is removed so that prefixed formulas can also be drilled.
             string formula = cell.Formula.Replace("_xll.", "");
-            if (Book.Permissions.IsAllowed[BookPermissions.Formulae] != PermissionAllowed.None && !string.IsNullOrEmpty(formula))
+            if (Book.Permissions.IsAllowed[BookPermissions.Formulae] != PermissionAllowed.Unset && !string.IsNullOrEmpty(formula))
                 if ((formula.StartsWith("=xl3member", StringComparison.InvariantCultureIgnoreCase))
                     || (formula.StartsWith("=xl3flexmember", StringComparison.InvariantCultureIgnoreCase)))
                     return GetDrillDirection(cell).HasValue;
@@ -259,24 +259,24 @@ namespace TalmeVio.Controller
             // Lookups to the right mean the cell sits in a row-header column, so children go in as
             // new rows (drill Down). Lookups below mean a column header, so children go in as new
             // columns (drill Right). The directions are swapped on purpose.
-            if (!lastColumn && HasLookupIgnoringAcceptableFormulae(drillCell, Directions.Right))
-                direction = Directions.Down;
-            else if (!lastRow && HasLookupIgnoringAcceptableFormulae(drillCell, Directions.Down))
-                direction = Directions.Right;
+            if (!lastColumn && HasLookupIgnoringAcceptableFormulae(drillCell, Directions.Horizontal))
+                direction = Directions.Vertical;
+            else if (!lastRow && HasLookupIgnoringAcceptableFormulae(drillCell, Directions.Vertical))
+                direction = Directions.Horizontal;
             else if (!lastColumn && IsMemberLookupCellOnSameHierarchy(drillCell, drillCell.Offset(0, 1)))
-                direction = Directions.Right;
+                direction = Directions.Horizontal;
             else if (drillCell.Column > 0 && IsMemberLookupCellOnSameHierarchy(drillCell, drillCell.Offset(0, -1)))
-                direction = Directions.Right;
+                direction = Directions.Horizontal;
             else if (!lastRow && IsMemberLookupCellOnSameHierarchy(drillCell, drillCell.Offset(1, 0)))
-                direction = Directions.Down;
+                direction = Directions.Vertical;
             else if (drillCell.Row > 0 && IsMemberLookupCellOnSameHierarchy(drillCell, drillCell.Offset(-1, 0)))
-                direction = Directions.Down;
+                direction = Directions.Vertical;
             else
                 return null;
 
             // A direction can be chosen from a neighbour on the far side, so check again that the
             // sheet has room to insert in the chosen direction.
-            if ((direction == Directions.Right && lastColumn) || (direction == Directions.Down && lastRow))
+            if ((direction == Directions.Horizontal && lastColumn) || (direction == Directions.Vertical && lastRow))
                 return null;
 
             return direction;
@@ -551,7 +551,7 @@ namespace TalmeVio.Controller
             foreach (Range newCell in newMems)
             {
                 Range drilledRange;
-                if (drillDir.Value == Directions.Down)
+                if (drillDir.Value == Directions.Vertical)
                     drilledRange = cell.Worksheet.Cells[newCell.Row, column1Offset, newCell.Row, column2Offset];
                 else
                     drilledRange = cell.Worksheet.Cells[row1Offset, newCell.Column, row2Offset, newCell.Column];
@@ -578,7 +578,7 @@ namespace TalmeVio.Controller
                             // replace below inserts the new hierarchy after the old one.
                             if (oldHierarchy == hierarchy)
                                 strFormula = strFormula.Substring(0, index - 1)
-                                    + strPattern + newCell.GetAddress(drillDir.Value != Directions.Down, drillDir.Value == Directions.Down)
+                                    + strPattern + newCell.GetAddress(drillDir.Value != Directions.Vertical, drillDir.Value == Directions.Vertical)
                                     + strFormula.Substring(lastIndex + 1);
                             else
                                 strFormula = strFormula.Substring(0, index - 1) + strFormula.Substring(lastIndex);
@@ -635,7 +635,7 @@ namespace TalmeVio.Controller
 
                 // Lookups run across the drill direction. A row member has its lookups to the
                 // right, and the loop walks them until the first empty cell.
-                Directions lookupDir = drillDir.Value == Directions.Down ? Directions.Right : Directions.Down;
+                Directions lookupDir = drillDir.Value == Directions.Vertical ? Directions.Horizontal : Directions.Vertical;
                 Range lookupCell = cell.Offset(1, lookupDir);
 
                 Report rep = DataEngine.BuildReport(conn, false);
@@ -884,8 +884,8 @@ namespace TalmeVio.Controller
             column1DeleteOffset = firstFormulaCell.Column;
             // The block spans the full width of the formula area across the drill direction, and
             // runs up to the last removable member along it.
-            row2DeleteOffset = drillDir == Directions.Down ? lastRemovableMemberCell.Row : lastFormulaCell.Row;
-            column2DeleteOffset = drillDir == Directions.Down ? lastFormulaCell.Column : lastRemovableMemberCell.Column;
+            row2DeleteOffset = drillDir == Directions.Vertical ? lastRemovableMemberCell.Row : lastFormulaCell.Row;
+            column2DeleteOffset = drillDir == Directions.Vertical ? lastFormulaCell.Column : lastRemovableMemberCell.Column;
             return true;
         }
 
@@ -919,7 +919,7 @@ namespace TalmeVio.Controller
         {
             // Cells shift back against the drill direction to close the gap: left for columns, up
             // for rows.
-            sheet.DeleteCells(row1Offset, column1Offset, row2Offset, column2Offset, drillDir == Directions.Right ? DeleteShiftDirection.Left : DeleteShiftDirection.Up);
+            sheet.DeleteCells(row1Offset, column1Offset, row2Offset, column2Offset, drillDir == Directions.Horizontal ? DeleteShiftDirection.Left : DeleteShiftDirection.Up);
         }
 
         private List<Range> InsertFormulaReportBlock(Worksheet sheet, Directions drillDir, IEnumerable<string> membersToInsert, FormulaSniffingTypes formulaType, int connectionId, string hierarchy, int? format, int? aggregateFunction, int drillCellRow, int drillCellColumn, int insertStartRangeRow, int insertStartRangeColumn, int endRangeRow, int endRangeColumn, bool suppressNulls, bool suppressZeros, DrillFormulaMemberResult result)
@@ -928,12 +928,12 @@ namespace TalmeVio.Controller
 
             switch (drillDir)
             {
-                case Directions.Down:
+                case Directions.Vertical:
                     // Cells are inserted, not whole rows or columns, so content outside the report
                     // block is not shifted.
                     sheet.InsertCells(insertStartRangeRow, insertStartRangeColumn, endRangeRow, endRangeColumn, InsertShiftDirection.Down, InsertedValueHandling.SmartValue);
                     break;
-                case Directions.Right:
+                case Directions.Horizontal:
                     sheet.InsertCells(insertStartRangeRow, insertStartRangeColumn, endRangeRow, endRangeColumn, InsertShiftDirection.Right, InsertedValueHandling.SmartValue);
                     break;
                 default:
@@ -943,7 +943,7 @@ namespace TalmeVio.Controller
             Range cell = sheet.Cells[drillCellRow, drillCellColumn];
 
             CellFormat isolatedFormat = null;
-            if (drillDir == Directions.Down && Book.FormulaOptions.IndentOnDrill)
+            if (drillDir == Directions.Vertical && Book.FormulaOptions.IndentOnDrill)
             {
                 CellFormat initialFormat = CellFormat.Get(cell);
                 isolatedFormat = new CellFormat();
@@ -969,7 +969,7 @@ namespace TalmeVio.Controller
                 Range neighbourCell;
                 // The neighbour across the drill direction gives the data area's colour, which is
                 // lightened separately for the new data cells.
-                if (cell.TryOffset(1, drillDir == Directions.Down ? Directions.Right : Directions.Down, out neighbourCell))
+                if (cell.TryOffset(1, drillDir == Directions.Vertical ? Directions.Horizontal : Directions.Vertical, out neighbourCell))
                 {
                     CellFormat neighbourInitialFormat = CellFormat.Get(neighbourCell);
                     if (neighbourInitialFormat.BackColorOle != -1)
@@ -994,7 +994,7 @@ namespace TalmeVio.Controller
                     CellFormat.Apply(isolatedFormat, cell);
             }
 
-            if (drillDir == Directions.Down)
+            if (drillDir == Directions.Vertical)
             {
                 // A block one column wide has only the member column, so there is nothing to fill.
                 if (insertStartRangeColumn != endRangeColumn) //If there was nothing in the report drilling into, then there's no need to fill subsequent cells
@@ -1040,7 +1040,7 @@ namespace TalmeVio.Controller
             {
                 // The first row or column of the area holds the member formulas, so only the data
                 // cells get the lightened background.
-                Range newRange = sheet.Cells[insertStartRangeRow + (drillDir == Directions.Right ? 1 : 0), insertStartRangeColumn + (drillDir == Directions.Right ? 0 : 1), endRangeRow, endRangeColumn];
+                Range newRange = sheet.Cells[insertStartRangeRow + (drillDir == Directions.Horizontal ? 1 : 0), insertStartRangeColumn + (drillDir == Directions.Horizontal ? 0 : 1), endRangeRow, endRangeColumn];
                 CellFormat.Apply(lightenedFormat, newRange);
             }
 
@@ -1132,7 +1132,7 @@ namespace TalmeVio.Controller
         {
             // Auto-fit runs only when columns were added or their content changed, so not after a
             // collapse across columns. Example: Column1 3 and Column2 5 fit 3 columns.
-            if (LastDrillResult != null && Book.FormulaOptions.AutoResizeColumnsOnDrill && (LastDrillResult.DrillType == DrillType.Down || LastDrillResult.Direction == Directions.Down))
+            if (LastDrillResult != null && Book.FormulaOptions.AutoResizeColumnsOnDrill && (LastDrillResult.DrillType == DrillType.Down || LastDrillResult.Direction == Directions.Vertical))
                 Book.Worksheets[LastDrillResult.Sheet].AutoFitColumns(LastDrillResult.Column1, LastDrillResult.Column2 - LastDrillResult.Column1 + 1);
         }
 
@@ -1181,7 +1181,7 @@ namespace TalmeVio.Controller
             for (int i = rows.Count - 1; i >= 0; i--)
             {
                 Range row = rows[i];
-                drillSheet.DeleteCells(row.Row, row.Column, row.Row + row.RowCount - 1, row.Column + row.ColumnCount - 1, drillDir == Directions.Right ? DeleteShiftDirection.Left : DeleteShiftDirection.Up);
+                drillSheet.DeleteCells(row.Row, row.Column, row.Row + row.RowCount - 1, row.Column + row.ColumnCount - 1, drillDir == Directions.Horizontal ? DeleteShiftDirection.Left : DeleteShiftDirection.Up);
             }
 
             // Shrinks the recorded block so undo and auto-fit cover only what is left. The flag is
@@ -1189,7 +1189,7 @@ namespace TalmeVio.Controller
             result.InsertedRangesSupressed |= (rows.Count > 0);
             if (result.InsertedRangesSupressed)
             {
-                if (drillDir == Directions.Right)
+                if (drillDir == Directions.Horizontal)
                     result.Column2 -= rows.Count;
                 else
                     result.Row2 -= rows.Count;
@@ -1218,11 +1218,11 @@ namespace TalmeVio.Controller
             Range drillingArea = drillSheet.Cells[insertStartRangeRow, insertStartRangeColumn, endRangeRow, endRangeColumn];
             switch (drillDir)
             {
-                case Directions.Right:
+                case Directions.Horizontal:
                     for (int i = 0; i < drillingArea.ColumnCount; i++)
                         yield return drillSheet.Cells[drillingArea.Row, drillingArea.Column + i, drillingArea.Row + drillingArea.RowCount - 1, drillingArea.Column + i];
                     break;
-                case Directions.Down:
+                case Directions.Vertical:
                     for (int i = 0; i < drillingArea.RowCount; i++)
                         yield return drillSheet.Cells[drillingArea.Row + i, drillingArea.Column, drillingArea.Row + i, drillingArea.Column + drillingArea.ColumnCount - 1];
                     break;
@@ -1240,11 +1240,11 @@ namespace TalmeVio.Controller
             Directions? findDirection;
             switch (drillDir)
             {
-                case Directions.Right:
-                    findDirection = Directions.Down;
+                case Directions.Horizontal:
+                    findDirection = Directions.Vertical;
                     break;
-                case Directions.Down:
-                    findDirection = Directions.Right;
+                case Directions.Vertical:
+                    findDirection = Directions.Horizontal;
                     break;
                 default:
                     throw new InvalidEnumArgumentException("drillDir", (int)drillDir, typeof(Directions));
@@ -1707,8 +1707,8 @@ namespace TalmeVio.Controller
             {
                 // Both directions are checked, because flex members can expand as rows or as
                 // columns.
-                CheckFlexMember(flexMember, drilledMembers, drilledRootMembers, Directions.Down, 1);
-                CheckFlexMember(flexMember, drilledMembers, drilledRootMembers, Directions.Right, 1);
+                CheckFlexMember(flexMember, drilledMembers, drilledRootMembers, Directions.Vertical, 1);
+                CheckFlexMember(flexMember, drilledMembers, drilledRootMembers, Directions.Horizontal, 1);
             }
 
             // Roots are drilled first, so the recorded descendants reappear and can be matched
@@ -1778,8 +1778,8 @@ namespace TalmeVio.Controller
             {
                 // Starting from each referencing cell, the scan walks back to collect the flex
                 // members in that header line.
-                flexMembers.AddRange(FindCellsWithFormula(cell, "xl3flexmember", Directions.Right, -1));
-                flexMembers.AddRange(FindCellsWithFormula(cell, "xl3flexmember", Directions.Down, -1));
+                flexMembers.AddRange(FindCellsWithFormula(cell, "xl3flexmember", Directions.Horizontal, -1));
+                flexMembers.AddRange(FindCellsWithFormula(cell, "xl3flexmember", Directions.Vertical, -1));
             }
 
             return flexMembers.Distinct();
@@ -1849,9 +1849,9 @@ namespace TalmeVio.Controller
 
         private bool FindFlexMemberFormula(Range flexMember, int nTargetLevel, int nOffset, out string strParent)
         {
-            if (FindFlexMemberFormula(flexMember, nTargetLevel, Directions.Right, nOffset, out strParent))
+            if (FindFlexMemberFormula(flexMember, nTargetLevel, Directions.Horizontal, nOffset, out strParent))
                 return true;
-            return FindFlexMemberFormula(flexMember, nTargetLevel, Directions.Down, nOffset, out strParent);
+            return FindFlexMemberFormula(flexMember, nTargetLevel, Directions.Vertical, nOffset, out strParent);
         }
 
         private bool FindFlexMemberFormula(Range flexMember, int nTargetLevel, Directions direction, int nOffset, out string strParent) 

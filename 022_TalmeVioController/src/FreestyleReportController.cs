@@ -346,12 +346,12 @@ namespace TalmeVio.Controller
 				int amt;
 				if(freeRep.ColumnMembers?.Intersect(cl) != null)
 				{
-					dir = Directions.Down;
+					dir = Directions.Vertical;
 					amt = cl.Column - freeRep.ColumnMembers.Column;
 				}
 				else
 				{
-					dir = Directions.Across;
+					dir = Directions.Horizontal;
 					amt = cl.Row - freeRep.RowMembers.Row;
 				}
 				for (int i = 0 ; i < amt ; i++)
@@ -519,7 +519,7 @@ namespace TalmeVio.Controller
 				return false;
 			}
 
-			var offsetDir = (axis == Axes.Columns) ? Directions.Down : Directions.Across;
+			var offsetDir = (axis == Axes.Columns) ? Directions.Vertical : Directions.Horizontal;
 			// With a reversed drill hierarchy, children are placed before their parent, so the
 			// check looks back one cell rather than forward.
 			var offsetAmt = this.freeRep.GetAxis(axis).DrillHierarchyReversed ? -1 : 1;
@@ -580,7 +580,7 @@ namespace TalmeVio.Controller
 		{
 			return DrillTo(cell, out axis, out recalcArea, drilledMemUn =>
 				new MemberSelection(dataEngine.InitMember(freeRep.Connection, drilledMemUn),
-					MemberSelectionType.SameLevel, level));
+					MemberSelectionType.Level, level));
 		}
 
 		public bool DrillToDescendants(Range cell, out Axes axis, out Rectangle recalcArea)

@@ -354,7 +354,7 @@ namespace TalmeVio.Controller
 								// plain members; e.g. with 4 levels a member on level 2 (2 + 1 ==
 								// 4 - 1 is false, 3 == 4) uses Member only on level 3. A member
 								// with no children always stays a Member selection.
-								MemberSelectionType selType = hierLevelCount == memLevelNum + 1 ? MemberSelectionType.Member : MemberSelectionType.SameLevel;
+								MemberSelectionType selType = hierLevelCount == memLevelNum + 1 ? MemberSelectionType.Member : MemberSelectionType.Level;
 								if (!DataEngine.SchemaStringToBool(DataEngine.GetMemberProp(Report.Connection, member.UniqueName, "XL3_HAS_CHILDREN")))
 								{
 									selType = MemberSelectionType.Member;
@@ -362,7 +362,7 @@ namespace TalmeVio.Controller
 								// With hidden levels, the drill skips to the first visible level
 								// below the member by index; if every lower level is hidden, the
 								// member itself is kept.
-								if (selType == MemberSelectionType.SameLevel && dim.HiddenLevels.Count > 0)
+								if (selType == MemberSelectionType.Level && dim.HiddenLevels.Count > 0)
 								{
 									string[] levelUns = DataEngine.GetHierLevels(Report.Connection, dim.UniqueName).OrderBy(l => int.Parse(l["LEVEL_NUMBER"])).Select(l => l["LEVEL_UNIQUE_NAME"]).ToArray();
 
@@ -862,7 +862,7 @@ namespace TalmeVio.Controller
 
 		public static AggregateSetMember SetupDefaults(AggregateSetMember agg)
 		{
-			agg.Type = AggregateTypes.DistinctCount;
+			agg.Type = AggregateTypes.CountDistinct;
 			return agg;
 		}
 
@@ -933,7 +933,7 @@ namespace TalmeVio.Controller
 					i = 3;
 					break;
 
-				case MicroChartTypes.Sparkline:
+				case MicroChartTypes.SparkLine:
 					i = 22;
 					break;
 
@@ -1323,7 +1323,7 @@ namespace TalmeVio.Controller
 				string hierUn = DataEngine.GetLevelProp(Report.Connection, levelUniqueName, "HIERARCHY_UNIQUE_NAME");
 
 				dim = DataEngine.InitDimension(Report.Connection, hierUn);
-				dim.MemberSelections.Add(new MemberSelection(DataEngine.InitLevel(Report.Connection, levelUniqueName), MemberSelectionType.SameLevel, 0));
+				dim.MemberSelections.Add(new MemberSelection(DataEngine.InitLevel(Report.Connection, levelUniqueName), MemberSelectionType.Level, 0));
 
 				if (measure is null)
 				{
@@ -1721,7 +1721,7 @@ namespace TalmeVio.Controller
 						var typeList = new List<MemberSelectionType>() { MemberSelectionType.Member };
 						if (includeChildren)
 						{
-							typeList.Add(MemberSelectionType.SameLevel);
+							typeList.Add(MemberSelectionType.Level);
 						}
 						foreach (MemberSelectionType selType in typeList)
 						{

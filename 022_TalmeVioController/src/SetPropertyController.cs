@@ -549,9 +549,9 @@ namespace TalmeVio.Controller {
                     PermissionAllowed allow = unchecked((PermissionAllowed)(-1));
                     bool? perArg0 = GetOptionalBool(Args, 0);
                     if (perArg0 ?? false) {
-                        allow = PermissionAllowed.Allow;
+                        allow = PermissionAllowed.Allowed;
                     } else if (perArg0 == false) {
-                        allow = PermissionAllowed.Disallow;
+                        allow = PermissionAllowed.Denied;
                     }
                     // Permission listeners are notified only when the stored value actually
                     // changes.
@@ -1757,7 +1757,7 @@ namespace TalmeVio.Controller {
             return opts.SpreadMethod != old;
         }
         private static void SetPermission(Grid grd, GridPermissions permission, bool b) {
-            grd.Permissions.IsAllowed[permission] = b ? PermissionAllowed.Allow : PermissionAllowed.Disallow;
+            grd.Permissions.IsAllowed[permission] = b ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
         }
         #endregion
         #endregion

@@ -1686,7 +1686,7 @@ namespace TalmeVio.Controller
                 case SeriesChartType.Spline:
                     switch(markerStyleEx)
                     {
-                        case MarkerStyleEx.Normal:
+                        case MarkerStyleEx.None:
                             if (custType == SmallMultipleChart.CustomChartTypes.SankeyType)
                             {
                                 isReversed = true;
@@ -1713,7 +1713,7 @@ namespace TalmeVio.Controller
                     isXYChart = true;
                     switch(markerStyleEx)
                     {
-                        case MarkerStyleEx.Normal:
+                        case MarkerStyleEx.None:
                             markerSize = 5;
                             break;
                         case MarkerStyleEx.ZColors:
@@ -1859,7 +1859,7 @@ namespace TalmeVio.Controller
                 // Business charts need the newer small multiples, so they are converted to a fast
                 // chart type, keeping Map if the chart is a map and using Column otherwise.
                 SeriesChartType newType = (Chart.Template.ChartArea.AxisY.SeriesTemplate.Type == SeriesChartType.Map) ? SeriesChartType.Map : SeriesChartType.Column;
-                this.SetChartType(SmallMultipleChart.CustomChartTypes.FastChartType, newType, MarkerStyle.None, MarkerStyleEx.Normal, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.City);
+                this.SetChartType(SmallMultipleChart.CustomChartTypes.FastChartType, newType, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.City);
             }
         }
 
@@ -3393,7 +3393,7 @@ namespace TalmeVio.Controller
                     TupleCoordinates = new Dictionary<int, IVariable<int>>() {{dim, new IntVariable(GetTupleCoordinateFromIndex(catIdx))}},
                     Format = new CellFormat()
                 };
-                tuple.Format.Bold = CellFormat.DoFormatting.Enable;
+                tuple.Format.Bold = CellFormat.DoFormatting.On;
                 IBorder b = tuple.Format.Borders[Borders.BorderPositions.Bottom];
                 b.Color = lineColor;
                 b.Style = Borders.BorderStyles.SolidLine;

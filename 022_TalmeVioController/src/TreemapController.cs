@@ -64,9 +64,9 @@ namespace TalmeVio.Controller
             Treemap.TextFormat.ForeColor = Color.Empty;
             Treemap.TextFormat.FontFamily = "Verdana";
             Treemap.TextFormat.FontSize = 8;
-            Treemap.TextFormat.Bold = CellFormat.DoFormatting.DontChange;
-            Treemap.TextFormat.Italic = CellFormat.DoFormatting.DontChange;
-            Treemap.TextFormat.Underline = CellFormat.DoFormatting.DontChange;
+            Treemap.TextFormat.Bold = CellFormat.DoFormatting.Automatic;
+            Treemap.TextFormat.Italic = CellFormat.DoFormatting.Automatic;
+            Treemap.TextFormat.Underline = CellFormat.DoFormatting.Automatic;
         }
 
         public void SetupDefaultAppearance(IEnumerable<Color> SegmentColors, bool blnSetupReport)

@@ -786,18 +786,18 @@ namespace TalmeVio.Web.Site
                         break;
                     case "font-weight":
                         if (kvp.Value.ToLower() == "bold")
-                            fmt.Bold = TalmeVio.Model.CellFormat.DoFormatting.Yes;
+                            fmt.Bold = TalmeVio.Model.CellFormat.DoFormatting.On;
                         break;
                     case "color":
                         fmt.ForeColor = ColorTranslator.FromHtml(kvp.Value);
                         break;
                     case "font-style":
                         if (kvp.Value.ToLower() == "italic")
-                            fmt.Italic = TalmeVio.Model.CellFormat.DoFormatting.Yes;
+                            fmt.Italic = TalmeVio.Model.CellFormat.DoFormatting.On;
                         break;
                     case "text-decoration":
                         if (kvp.Value.ToLower() == "underline")
-                            fmt.Underline = TalmeVio.Model.CellFormat.DoFormatting.Yes;
+                            fmt.Underline = TalmeVio.Model.CellFormat.DoFormatting.On;
                         break;
                     case "font-family":
                         fmt.FontFamily = kvp.Value;
@@ -987,7 +987,7 @@ namespace TalmeVio.Web.Site
             var paragraph = targetCell.Text.AddParagraph();
 
             paragraph.Format.Character.Spacing = Length.From(-.38, LengthUnit.Point); // to reduce space between character from fixwidth font will affect if there is no custom font has been used.
-            targetCell.Text.Format.WrapText = fmt.WrapText == TalmeVio.Model.CellFormat.DoFormatting.Yes;
+            targetCell.Text.Format.WrapText = fmt.WrapText == TalmeVio.Model.CellFormat.DoFormatting.On;
             // An in-cell chart is left as a 1-point blank, since the chart itself is drawn as a
             // shape.
             if (ssgCell?.Value?.ToString() == "InCell Chart")
@@ -1032,8 +1032,8 @@ namespace TalmeVio.Web.Site
 
             // The right and bottom borders are read as the left and top borders of the
             // neighbouring cell past the span.
-            SetBorder(targetCell.Format.RightBorderLine, rng.Offset(mcolumns, TalmeVio.Model.Directions.Left), TalmeVio.Model.Borders.BorderPositions.Left);
-            SetBorder(targetCell.Format.BottomBorderLine, rng.Offset(mrows, TalmeVio.Model.Directions.Up), TalmeVio.Model.Borders.BorderPositions.Top);
+            SetBorder(targetCell.Format.RightBorderLine, rng.Offset(mcolumns, TalmeVio.Model.Directions.Horizontal), TalmeVio.Model.Borders.BorderPositions.Left);
+            SetBorder(targetCell.Format.BottomBorderLine, rng.Offset(mrows, TalmeVio.Model.Directions.Vertical), TalmeVio.Model.Borders.BorderPositions.Top);
         }
 
         static void SetBorder(LineFormat dest, Range rng, TalmeVio.Model.Borders.BorderPositions pos)
@@ -1101,13 +1101,13 @@ namespace TalmeVio.Web.Site
                 else
                 {
                     run = paragragh.AddRun(text);
-                    run.Format.Bold = fmt.Bold == TalmeVio.Model.CellFormat.DoFormatting.Yes;
+                    run.Format.Bold = fmt.Bold == TalmeVio.Model.CellFormat.DoFormatting.On;
                     if (!string.IsNullOrEmpty(fmt.FontFamily))
                         run.Format.Font = fmt.FontFamily;
                     if (fmt.FontSize > 0)
                         run.Format.Size = fmt.FontSize * fontscale;
-                    run.Format.Italic = fmt.Italic == TalmeVio.Model.CellFormat.DoFormatting.Yes;
-                    run.Format.UnderlineStyle = fmt.Underline == TalmeVio.Model.CellFormat.DoFormatting.Yes ? GemBox.Presentation.UnderlineStyle.Single : GemBox.Presentation.UnderlineStyle.None;
+                    run.Format.Italic = fmt.Italic == TalmeVio.Model.CellFormat.DoFormatting.On;
+                    run.Format.UnderlineStyle = fmt.Underline == TalmeVio.Model.CellFormat.DoFormatting.On ? GemBox.Presentation.UnderlineStyle.Single : GemBox.Presentation.UnderlineStyle.None;
                 }
 
                 if (!fmt.ForeColor.IsEmpty)

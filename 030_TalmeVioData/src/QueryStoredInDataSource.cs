@@ -153,7 +153,7 @@ namespace TalmeVio.Data
 			public Parameter()
 			{
 				Optional = true;
-				Operator = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+				Operator = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 				SearchStringType = new SearchStringTypeVariable(SearchStringTypes.Unknown);
 			}
 

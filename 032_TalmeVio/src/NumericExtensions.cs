@@ -168,7 +168,7 @@ namespace TalmeVio {
             switch(op) {
                 case ComparisonOperators.None:
                     return false;
-                case ComparisonOperators.Equals:
+                case ComparisonOperators.EqualTo:
                     return value == compareTo;
                 case ComparisonOperators.LessThan:
                     return value < compareTo;
@@ -201,7 +201,7 @@ namespace TalmeVio {
             // None shares the Equals branch here, unlike Compare, where None always yields false.
             switch(op) {
                 case ComparisonOperators.None:
-                case ComparisonOperators.Equals:
+                case ComparisonOperators.EqualTo:
                     return d => Eq(d, compareTo);
                 case ComparisonOperators.LessThan:
                     return d => Lt(d, compareTo);

@@ -13,6 +13,7 @@ namespace TalmeVio
         EndsWith,
         NotEndsWith,
         Exact,
-        NotExact
+        NotExact,
+        RegularExpression
     }
 }

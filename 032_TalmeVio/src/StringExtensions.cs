@@ -277,7 +277,7 @@ public static class StringExtensions
 
     public static bool IsNotSearch(this SearchStringTypes sst)
     {
-        return sst == SearchStringTypes.NotEquals || sst == SearchStringTypes.NotBeginsWith ||
+        return sst == SearchStringTypes.NotExact || sst == SearchStringTypes.NotStartsWith ||
                sst == SearchStringTypes.NotContains || sst == SearchStringTypes.NotEndsWith;
     }
 
@@ -285,18 +285,18 @@ public static class StringExtensions
     {
         switch (sst)
         {
-            case SearchStringTypes.Equals:
-                return SearchStringTypes.NotEquals;
-            case SearchStringTypes.BeginsWith:
-                return SearchStringTypes.NotBeginsWith;
+            case SearchStringTypes.Exact:
+                return SearchStringTypes.NotExact;
+            case SearchStringTypes.StartsWith:
+                return SearchStringTypes.NotStartsWith;
             case SearchStringTypes.Contains:
                 return SearchStringTypes.NotContains;
             case SearchStringTypes.EndsWith:
                 return SearchStringTypes.NotEndsWith;
-            case SearchStringTypes.NotEquals:
-                return SearchStringTypes.Equals;
-            case SearchStringTypes.NotBeginsWith:
-                return SearchStringTypes.BeginsWith;
+            case SearchStringTypes.NotExact:
+                return SearchStringTypes.Exact;
+            case SearchStringTypes.NotStartsWith:
+                return SearchStringTypes.StartsWith;
             case SearchStringTypes.NotContains:
                 return SearchStringTypes.Contains;
             case SearchStringTypes.NotEndsWith:

@@ -29,27 +29,27 @@ namespace TalmeVio.Model
       switch (strOper)
       {
         case "=":
-          value = ComparisonOperators.Equal;
+          value = ComparisonOperators.EqualTo;
           return true;
         case ">":
           value = ComparisonOperators.GreaterThan;
           return true;
         case ">=":
-          value = ComparisonOperators.GreaterThanOrEqual;
+          value = ComparisonOperators.GreaterThanOrEqualTo;
           return true;
         case "<":
           value = ComparisonOperators.LessThan;
           return true;
         case "<=":
-          value = ComparisonOperators.LessThanOrEqual;
+          value = ComparisonOperators.LessThanOrEqualTo;
           return true;
         case "<>":
-          value = ComparisonOperators.NotEqual;
+          value = ComparisonOperators.NotEqualTo;
           return true;
         default:
           // Equal is returned alongside false so that GetValueFromRange still has a value when the
           // cell is invalid.
-          value = ComparisonOperators.Equal;
+          value = ComparisonOperators.EqualTo;
           return false;
       }
     }

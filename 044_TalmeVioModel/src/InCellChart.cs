@@ -79,7 +79,7 @@ namespace TalmeVio.Model
         case MicroChartTypes.SparkBar:
           this.AddDrivingRanges(ranges, this.DataSource.Worksheet, 17, 18, 19);
           break;
-        case MicroChartTypes.BulletGraph:
+        case MicroChartTypes.Bullet:
           this.AddDrivingRanges(ranges, this.DataSource.Worksheet, 1, 10, 12, 14, 15, 17);
           break;
         case MicroChartTypes.SparkIcon:

@@ -284,12 +284,12 @@ namespace TalmeVio.Model
 				case MicroChartTypes.SparkBar:
 					n = 6;
 					break;
-				case MicroChartTypes.BulletGraph:
+				case MicroChartTypes.Bullet:
 				case MicroChartTypes.SparkIcon:
 					n = 4;
 					bPositive = true;
 					break;
-				case MicroChartTypes.CompareCharts:
+				case MicroChartTypes.Compare:
 					n = 2;
 					break;
 			}
@@ -336,7 +336,7 @@ namespace TalmeVio.Model
 					return GenerateIconPreviewBitmap(oSheet, vals[0], nFontSize, oParms, ExcelColours, backColour);
 				case MicroChartTypes.SparkWinLose:
 					return GenerateWinLosePreviewBitmap(oSheet, vals, nFontSize, oParms, ExcelColours, backColour);
-				case MicroChartTypes.BulletGraph:
+				case MicroChartTypes.Bullet:
 					// The four positive samples become the value, the first reference, the second
 					// reference and the projection, in that order.
 					return GenerateBulletPreviewBitmap(oSheet, vals[0], vals[1], vals[2], vals[3], nFontSize, oParms, ExcelColours, backColour);
@@ -344,13 +344,13 @@ namespace TalmeVio.Model
 					// The pie preview always uses the same three slices, so it looks the same each
 					// time. These fractions add up to 0.74, not 1.
 					return GeneratePiePreviewBitmap(oSheet, new double[] { 0.33, 0.22, 0.19 }, nFontSize, oParms, ExcelColours, backColour);
-				case MicroChartTypes.LolliPlot:
+				case MicroChartTypes.Lolliplot:
 					return GenerateLolliplotPreviewBitmap(oSheet, vals[0], nFontSize, oParms, ExcelColours, backColour);
-				case MicroChartTypes.CompareCharts:
+				case MicroChartTypes.Compare:
 					// The compare preview always draws the fixed pair 10 and 5 rather than random
 					// samples.
 					return GenerateComparePreviewBitmap(oSheet, 10, 5, nFontSize, oParms, ExcelColours, backColour);
-				case MicroChartTypes.SparkHeatMap:
+				case MicroChartTypes.Heatmap:
 					return GenerateHeatMapPreviewBitmap(oSheet, vals[0], nFontSize, oParms, ExcelColours, backColour);
 				// Unhandled chart types get a blank 10 by 10 bitmap instead of null, so callers
 				// always receive an image.

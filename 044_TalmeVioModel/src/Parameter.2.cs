@@ -400,7 +400,7 @@ namespace TalmeVio.Model
 			switch (this.IsAllowed[permissionRequested])
 			{
 				case PermissionAllowed.Allowed: return true;
-				case PermissionAllowed.Disallowed: return false;
+				case PermissionAllowed.Denied: return false;
 				case PermissionAllowed.Unset:
 				default:
 					return allowedByDefault;

@@ -28,33 +28,33 @@ namespace TalmeVio.Model
       {
         case "equals":
         case "=":
-          value = SearchStringTypes.Equal;
+          value = SearchStringTypes.Exact;
           return true;
         case "begin":
         case "beginswith":
-          value = SearchStringTypes.Begin;
+          value = SearchStringTypes.StartsWith;
           return true;
         case "contains":
           value = SearchStringTypes.Contains;
           return true;
         case "endswith":
         case "end":
-          value = SearchStringTypes.End;
+          value = SearchStringTypes.EndsWith;
           return true;
         case "notequals":
         case "<>":
-          value = SearchStringTypes.NotEqual;
+          value = SearchStringTypes.NotExact;
           return true;
         case "notbegin":
         case "notbeginswith":
-          value = SearchStringTypes.NotBegin;
+          value = SearchStringTypes.NotStartsWith;
           return true;
         case "notcontains":
           value = SearchStringTypes.NotContains;
           return true;
         case "notend":
         case "notendswith":
-          value = SearchStringTypes.NotEnd;
+          value = SearchStringTypes.NotEndsWith;
           return true;
       }
       // On failure the result is -1, which no case above produces, so an invalid cell cannot pass

@@ -1990,7 +1990,7 @@ namespace TalmeVio.Model
                 return SeriesTypes.Comparison;
             }
 
-            return SeriesTypes.Standard;
+            return SeriesTypes.Data;
         }
 
         /// <summary>

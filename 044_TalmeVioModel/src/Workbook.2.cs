@@ -300,7 +300,7 @@ namespace TalmeVio.Model
                                     NewFilterOperation = ComparisonOperators.GreaterThan;
                                     break;
                                 case 5:
-                                    NewFilterOperation = ComparisonOperators.DifferentFrom;
+                                    NewFilterOperation = ComparisonOperators.NotEqualTo;
                                     break;
                                 default:
                                     throw new NotImplementedException();

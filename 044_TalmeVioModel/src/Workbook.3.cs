@@ -646,7 +646,7 @@ namespace TalmeVio.Model
                         // Members-of-level selections that carry a membermarker keep their format
                         // on the dimension's level selection, not on the member. Two entries are
                         // added there, one without the format and one with it.
-                        if (m.MemberSelectionType == MemberSelectionType.SameLevel && !string.IsNullOrEmpty(descAt))
+                        if (m.MemberSelectionType == MemberSelectionType.Level && !string.IsNullOrEmpty(descAt))
                         {
                             var parentMember = parentdim.CombinedMemberSelections.Find(selection => selection.IsLevel);
                             if (parentMember != null)
@@ -907,12 +907,12 @@ namespace TalmeVio.Model
                 case 6://CUSTOM MDX
                     return MemberSelectionType.CustomChart;
                 case 7://PERIOD
-                    return MemberSelectionType.SameLevel;
+                    return MemberSelectionType.Level;
                 case 8://TEXT
                     return MemberSelectionType.Text;
                 case 9://LEVEL
                     isLevel = true;
-                    return MemberSelectionType.SameLevel;
+                    return MemberSelectionType.Level;
                 case 10://MEMBER PLACEHOLDER
                     return MemberSelectionType.PlaceholderMember;
                 // Code 15 is read the same way as code 0.

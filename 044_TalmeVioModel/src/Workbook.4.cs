@@ -134,7 +134,7 @@ namespace TalmeVio.Model
 			// three listed options are allowed.
 			permissions.IsAllowed[BookPermissions.ConvertShapesToImagesOnPublish] = PermissionAllowed.Allowed;
 			permissions.IsAllowed[BookPermissions.UseRefreshOnDrivingCellChangeOnWeb] = PermissionAllowed.Allowed;
-			permissions.IsAllowed[BookPermissions.SaveToPowerPoint] = PermissionAllowed.Disallowed;
+			permissions.IsAllowed[BookPermissions.SaveToPowerPoint] = PermissionAllowed.Denied;
 			permissions.IsAllowed[BookPermissions.UseEmbeddedImages] = PermissionAllowed.Allowed;
 		}
 

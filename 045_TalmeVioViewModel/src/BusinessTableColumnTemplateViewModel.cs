@@ -57,7 +57,7 @@ namespace TalmeVio.ViewModel
 				// The null entry means a plain number with no chart. The index chooses which
 				// mcChartType resource string supplies the caption.
 				ChartTypes = new (MicroChartTypes? chartType, int? index)[]
-						{ (null, null), (MicroChartTypes.LineChart, 4), (MicroChartTypes.BarChart, 11), (MicroChartTypes.BulletChart, 15) }.Select(
+						{ (null, null), (MicroChartTypes.Line, 4), (MicroChartTypes.Bar, 11), (MicroChartTypes.Bullet, 15) }.Select(
 						( x, i ) => new ListItemViewModel<MicroChartTypes?>( Context, !x.chartType.HasValue ? GetString( "Number" ) : GetString( $"mcChartType{x.index}" ), x.chartType ) )
 					.ToList();
 				// The null entry stands for no rule type and has no caption.

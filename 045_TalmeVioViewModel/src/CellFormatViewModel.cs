@@ -111,14 +111,14 @@ namespace TalmeVio.ViewModel
         {
             // Any state other than Yes reads as false, so an unset (non-Yes, non-No) value shows
             // as not bold.
-            get { return Format.Bold == CellFormat.DoFormatting.Yes; }
+            get { return Format.Bold == CellFormat.DoFormatting.On; }
             set
             {
                 if (value != IsBold)
                 {
                     // Writing always produces Yes or No, so once the user toggles, any other
                     // stored state is replaced.
-                    Format.Bold = value ? CellFormat.DoFormatting.Yes : CellFormat.DoFormatting.No;
+                    Format.Bold = value ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
                     OnPropertyChanged("IsBold");
                 }
             }
@@ -130,12 +130,12 @@ namespace TalmeVio.ViewModel
         public bool IsItalic
         {
             // As with bold, only Yes counts as italic; every other state reads as false.
-            get { return Format.Italic == CellFormat.DoFormatting.Yes; }
+            get { return Format.Italic == CellFormat.DoFormatting.On; }
             set
             {
                 if (value != IsItalic)
                 {
-                    Format.Italic = value ? CellFormat.DoFormatting.Yes : CellFormat.DoFormatting.No;
+                    Format.Italic = value ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
                     OnPropertyChanged("IsItalic");
                 }
                 

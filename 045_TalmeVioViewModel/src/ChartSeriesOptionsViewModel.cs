@@ -683,13 +683,13 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                return Format.Bold == CellFormat.DoFormatting.Set;
+                return Format.Bold == CellFormat.DoFormatting.On;
             }
             set
             {
                 if (Bold != value)
                 {
-                    Format.Bold = value ? CellFormat.DoFormatting.Set : CellFormat.DoFormatting.Off;
+                    Format.Bold = value ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
                     this.Edited = true;
                     OnPropertyChanged("Bold");
                 }
@@ -699,13 +699,13 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                return Format.Italic == CellFormat.DoFormatting.Set;
+                return Format.Italic == CellFormat.DoFormatting.On;
             }
             set
             {
                 if (Italic != value)
                 {
-                    Format.Italic = value ? CellFormat.DoFormatting.Set : CellFormat.DoFormatting.Off;
+                    Format.Italic = value ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
                     this.Edited = true;
                     OnPropertyChanged("Italic");
                 }
@@ -715,13 +715,13 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                return Format.Underline == CellFormat.DoFormatting.Set;
+                return Format.Underline == CellFormat.DoFormatting.On;
             }
             set
             {
                 if (Underline != value)
                 {
-                    Format.Underline = value ? CellFormat.DoFormatting.Set : CellFormat.DoFormatting.Off;
+                    Format.Underline = value ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
                     this.Edited = true;
                     OnPropertyChanged("Underline");
                 }

@@ -553,7 +553,7 @@ namespace TalmeVio.ViewModel
         {
             foreach (GridPermissionViewModel model in GridPermissions)
             {
-                model.Permission = PermissionAllowed.Default;
+                model.Permission = PermissionAllowed.Unset;
             }
         }
 
@@ -561,7 +561,7 @@ namespace TalmeVio.ViewModel
         {
             foreach (GridPermissionViewModel model in GridPermissions)
             {
-                model.Permission = PermissionAllowed.None;
+                model.Permission = PermissionAllowed.Unset;
             }
         }
 

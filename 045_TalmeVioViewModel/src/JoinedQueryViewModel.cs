@@ -477,12 +477,12 @@ namespace TalmeVio.ViewModel
 				get
 				{
 					// Any sensitivity other than CaseSensitive reads as not case sensitive.
-					return this.CaseSensitivity == CaseSensitivities.CaseSensitive;
+					return this.CaseSensitivity == CaseSensitivities.Sensitive;
 				}
 				set
 				{
 					// Setting false always stores NotCaseSensitive.
-					this.CaseSensitivity = (value ? CaseSensitivities.CaseSensitive : CaseSensitivities.NotCaseSensitive);
+					this.CaseSensitivity = (value ? CaseSensitivities.Sensitive : CaseSensitivities.Insensitive);
 				}
 			}
 

@@ -87,7 +87,7 @@ namespace TalmeVio.ViewModel
 
             PickPowerpointTemplate = new RelayCommand(_ => OnPickPowerpointTemplate());
 
-            PowerPointMultiSheet = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] == PermissionAllowed.On;
+            PowerPointMultiSheet = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] == PermissionAllowed.Allowed;
 
             MoveSlicerUp = new RelayCommand(s => ChangeOrder((DimensionSlicerViewModel)s, true));
             MoveSlicerDown = new RelayCommand(s => ChangeOrder((DimensionSlicerViewModel)s, false));
@@ -210,7 +210,7 @@ namespace TalmeVio.ViewModel
                 slide.AcceptEdit();
             }
 
-            Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] = PowerPointMultiSheet ? PermissionAllowed.On : PermissionAllowed.Off;
+            Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] = PowerPointMultiSheet ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
 
             _options.UseMultiSheetSlicerToSheet = UseMultiSheetToSlicer;
             // The map is cleared and rebuilt only from checked, non-label cells. Mappings for

@@ -369,12 +369,12 @@ namespace TalmeVio.ViewModel
             // mutually exclusive, the unused one set to Unknown.
             if (CompareMethod == null)
             {
-              Parameter.Operator = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+              Parameter.Operator = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
               Parameter.SearchStringType = new SearchStringTypeVariable(SearchStringTypes.Unknown); // Set less confusing value for debugging
             }
             else if (CompareMethod is SearchStringTypes)
             {
-              Parameter.Operator = new ComparisonOperatorVariable(ComparisonOperators.Unknown); // Set less confusing value for debugging
+              Parameter.Operator = new ComparisonOperatorVariable(ComparisonOperators.None); // Set less confusing value for debugging
               Parameter.SearchStringType = new SearchStringTypeVariable((SearchStringTypes)CompareMethod);
             }
             else
@@ -433,24 +433,24 @@ namespace TalmeVio.ViewModel
         {
           case DataTypes.Numeric:
           case DataTypes.DateTime:
-            list.Add(ComparisonOperators.Equal);
+            list.Add(ComparisonOperators.EqualTo);
             list.Add(ComparisonOperators.IsBlank);
             list.Add(ComparisonOperators.GreaterThan);
-            list.Add(ComparisonOperators.GreaterThanEqualTo);
+            list.Add(ComparisonOperators.GreaterThanOrEqualTo);
             list.Add(ComparisonOperators.LessThan);
-            list.Add(ComparisonOperators.LessThanEqualTo);
+            list.Add(ComparisonOperators.LessThanOrEqualTo);
             break;
           case DataTypes.Boolean:
-            list.Add(ComparisonOperators.Equal);
+            list.Add(ComparisonOperators.EqualTo);
             list.Add(ComparisonOperators.IsBlank);
             break;
           case DataTypes.String:
-            list.Add(ComparisonOperators.Equal);
+            list.Add(ComparisonOperators.EqualTo);
             list.Add(ComparisonOperators.IsBlank);
             list.Add(ComparisonOperators.GreaterThan);
-            list.Add(ComparisonOperators.GreaterThanEqualTo);
+            list.Add(ComparisonOperators.GreaterThanOrEqualTo);
             list.Add(ComparisonOperators.LessThan);
-            list.Add(ComparisonOperators.LessThanEqualTo);
+            list.Add(ComparisonOperators.LessThanOrEqualTo);
             // Only text inputs offer search-style matches next to the plain comparisons.
             list.Add(SearchStringTypes.Contains);
             list.Add(SearchStringTypes.StartsWith);

@@ -787,7 +787,7 @@ namespace TalmeVio.ViewModel
 				// A new sequence of items is built each time the property is read.
 				yield return ListItemViewModel.Create(Context, SearchStringTypes.StartsWith, this.GetString("searchStartsWith"));
 				yield return ListItemViewModel.Create(Context, SearchStringTypes.Contains, this.GetString("searchContains"));
-				yield return ListItemViewModel.Create(Context, SearchStringTypes.ExactMatch, this.GetString("searchExactMatch"));
+				yield return ListItemViewModel.Create(Context, SearchStringTypes.Exact, this.GetString("searchExactMatch"));
 			}
 		}
 

@@ -109,7 +109,7 @@ namespace TalmeVio.ViewModel
 
             // PowerPoint download is kept as a separate flag. AcceptEdit writes it after the
             // permission loop, so it wins over any listed entry for the same permission.
-            PowerPointDownloadEnabled = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointDownload] == PermissionAllowed.Yes;
+            PowerPointDownloadEnabled = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointDownload] == PermissionAllowed.Allowed;
 
             WorkbookSlicerOptions = new WorkbookSlicersOptionsViewModel(ctx, workbook.DimensionSlicers);
 
@@ -463,7 +463,7 @@ namespace TalmeVio.ViewModel
         {
             foreach (WebPermissionViewModel vm in PublicationPermissions)
             {
-                vm.Permission = PermissionAllowed.No;
+                vm.Permission = PermissionAllowed.Denied;
             }
         }
 
@@ -479,7 +479,7 @@ namespace TalmeVio.ViewModel
             {
                 var before = _wb.Permissions.IsAllowed[BookPermissions.Edit];
                 var after = editSave.Permission;
-                if (before != PermissionAllowed.Yes && after == PermissionAllowed.Yes)
+                if (before != PermissionAllowed.Allowed && after == PermissionAllowed.Allowed)
                 {
                     TextResources.GetString("VirtualGridRendererWarning").MessageBox();
                 }
@@ -516,7 +516,7 @@ namespace TalmeVio.ViewModel
             {
                 _wb.Permissions.IsAllowed[pvm.BookPermission] = pvm.Permission;
             }
-            _wb.Permissions.IsAllowed[BookPermissions.PowerPointDownload] = PowerPointDownloadEnabled ? PermissionAllowed.Yes : PermissionAllowed.No;
+            _wb.Permissions.IsAllowed[BookPermissions.PowerPointDownload] = PowerPointDownloadEnabled ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
         }
 
         /// <summary>

@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.Addin
 
                     // The highlight is keyed on the caption, so the "% of total" members of every
                     // breakout share one percent format.
-                    oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { pm.Caption }, null, new CellFormat() { NumberFormat = "0.00%", FontSize = oBreakoutCell.FontSize, Protected = CellFormat.DoFormatting.Yes });
+                    oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { pm.Caption }, null, new CellFormat() { NumberFormat = "0.00%", FontSize = oBreakoutCell.FontSize, Protected = CellFormat.DoFormatting.On });
 
 
                     if (showBar)
@@ -347,7 +347,7 @@ namespace TalmeVio.Excel.Addin
                         // number format hides the cell's text so only the bar shows.
                         barMember.Formula = $"=Xl3SparkBarM(RC[-1],1)";
                         oNewGrid.Report.ClientCalculatedMembers.Add(barMember);
-                        oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { barMember.Caption }, new CellFormat() { NumberFormat = ";;;" }, new CellFormat() { ForeColor = System.Drawing.Color.FromArgb(83, 141, 213), Protected = CellFormat.DoFormatting.Yes });
+                        oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { barMember.Caption }, new CellFormat() { NumberFormat = ";;;" }, new CellFormat() { ForeColor = System.Drawing.Color.FromArgb(83, 141, 213), Protected = CellFormat.DoFormatting.On });
 
                     }
 

@@ -187,7 +187,7 @@ namespace TalmeVio.Excel.Addin
                             {
                                 trackerAction = true;
                             }
-                            else if (excelRange.Protected == TalmeVio.Model.CellFormat.DoFormatting.False)
+                            else if (excelRange.Protected == TalmeVio.Model.CellFormat.DoFormatting.Off)
                             {
                                 // Editing is tried only when the cell's Protected setting is
                                 // False; whether a refresh follows depends on what HandleCellEdit

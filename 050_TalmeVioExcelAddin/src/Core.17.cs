@@ -284,7 +284,7 @@ namespace TalmeVio.Excel.Addin
       {
         case TalmeVio.Model.BusinessChart.ChartDefs.Vertical_WaterfallChart:
         case TalmeVio.Model.BusinessChart.ChartDefs.Horizontal_WaterfallChart:
-          type = TalmeVio.Model.Charting.SeriesChartType.ColumnRange;
+          type = TalmeVio.Model.Charting.SeriesChartType.RangeColumn;
           break;
       }
 

@@ -780,7 +780,7 @@ namespace TalmeVio.Excel.Addin
                 chart.Destination.GetAddressForFormula(), });
 
             // brackets issue for KPIBullet
-            if (chart.ChartType == MicroChartTypes.KPIBullet)
+            if (chart.ChartType == MicroChartTypes.KpiBullet)
             {
                 // This check runs after the three leading arguments are inserted, so index 4 is
                 // the chart's second parameter, not the fifth. A KPIBullet chart with fewer than

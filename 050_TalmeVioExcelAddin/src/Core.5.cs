@@ -590,15 +590,15 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             if (id == "mnuSMCBold")
             {
-                return designingElement.Formats.Bold == DoFormatting.Yes;
+                return designingElement.Formats.Bold == DoFormatting.On;
             }
             else if (id == "mnuSMCItalic")
             {
-                return designingElement.Formats.Italic == DoFormatting.Yes;
+                return designingElement.Formats.Italic == DoFormatting.On;
             }
             else if (id == "mnuSMCUnderline")
             {
-                return designingElement.Formats.Underline == DoFormatting.Yes;
+                return designingElement.Formats.Underline == DoFormatting.On;
             }
             else if (id == "mnuSMCFormattingPane")
             {
@@ -661,17 +661,17 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             bool changed = false;
             if (strID == "mnuSMCBold")
             {
-                designingElement.Formats.Bold = pressed ? DoFormatting.Yes : DoFormatting.No;
+                designingElement.Formats.Bold = pressed ? DoFormatting.On : DoFormatting.Off;
                 changed = true;
             }
             if (strID == "mnuSMCItalic")
             {
-                designingElement.Formats.Italic = pressed ? DoFormatting.Yes : DoFormatting.No;
+                designingElement.Formats.Italic = pressed ? DoFormatting.On : DoFormatting.Off;
                 changed = true;
             }
             if (strID == "mnuSMCUnderline")
             {
-                designingElement.Formats.Underline = pressed ? DoFormatting.Yes : DoFormatting.No;
+                designingElement.Formats.Underline = pressed ? DoFormatting.On : DoFormatting.Off;
                 changed = true;
             }
             if (strID == "mnuSMCFormattingPane")

@@ -852,12 +852,12 @@ namespace TalmeVio.Excel.Addin
         {
             switch (op)
             {
-                case "=": return ComparisonOperators.EQUAL;
-                case "<": return ComparisonOperators.LESS_THAN;
-                case "<=": return ComparisonOperators.LESS_THAN_OR_EQUAL;
-                case ">": return ComparisonOperators.GREATER_THAN;
-                case ">=": return ComparisonOperators.GREATER_THAN_OR_EQUAL;
-                case "<>": return ComparisonOperators.NOT_EQUAL;
+                case "=": return ComparisonOperators.EqualTo;
+                case "<": return ComparisonOperators.LessThan;
+                case "<=": return ComparisonOperators.LessThanOrEqualTo;
+                case ">": return ComparisonOperators.GreaterThan;
+                case ">=": return ComparisonOperators.GreaterThanOrEqualTo;
+                case "<>": return ComparisonOperators.NotEqualTo;
             }
             throw new ArgumentException("ComparisonOperators GetOperator");
         }

@@ -357,7 +357,7 @@ namespace TalmeVio.Excel.Addin
             var filter = new Search();
             // Label searches start case-sensitive with the requested match type. The form edits
             // this same object, so its fields are read back after OK.
-            filter.CaseSensitivity = CaseSensitivities.CaseSensitive;
+            filter.CaseSensitivity = CaseSensitivities.Sensitive;
             filter.SearchStringType = sst;
 
             using (var form = new LabelFilter(WorkbookSet, grid, lup, filter))

@@ -1463,42 +1463,42 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "gridmnufilterpivottablelabelnequal":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NExact);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NotExact);
                         break;
 
                     case "gridmnufilterpivottablelabelbegin":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.Begin);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.StartsWith);
                         break;
 
                     case "gridmnufilterpivottablelabelnbegin":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NBegin);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NotStartsWith);
                         break;
 
                     case "gridmnufilterpivottablelabelend":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.End);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.EndsWith);
                         break;
 
                     case "gridmnufilterpivottablelabelnend":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NEnd);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NotEndsWith);
                         break;
 
                     case "gridmnufilterpivottablelabelcontain":
                     case "gridmnugroupapplypivottablelabel":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.Contain);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.Contains);
                         break;
 
                     case "gridmnufilterpivottablelabelncontain":
-                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NContain);
+                        m_oCore.GridPivotTableLabelFilter(SearchStringTypes.NotContains);
                         break;
 
                     //Filter Value
                     //
                     case "gridmnufilterpivottablevalueequals":
-                        m_oCore.GridPivotTableValueFilter(ComparisonOperators.Equals);
+                        m_oCore.GridPivotTableValueFilter(ComparisonOperators.EqualTo);
                         break;
 
                     case "gridmnufilterpivottablevaluenequals":
-                        m_oCore.GridPivotTableValueFilter(ComparisonOperators.NotEquals);
+                        m_oCore.GridPivotTableValueFilter(ComparisonOperators.NotEqualTo);
                         break;
 
                     case "gridmnufilterpivottablevaluegreater":
@@ -1717,7 +1717,7 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell5":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Column);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Columns);
                         break;
 
                     case "mnuinsertincell6":

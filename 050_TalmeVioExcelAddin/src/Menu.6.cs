@@ -17,7 +17,7 @@ namespace TalmeVio.Excel.Addin
 		private Tuple<int, SeriesChartType> GetBusinessChartParameters(string strOption)
 		{
 			int intSeriesIndex = 1;
-			SeriesChartType seriesChartType = SeriesChartType.SmoothLine;
+			SeriesChartType seriesChartType = SeriesChartType.Spline;
 
 			return Tuple.Create(intSeriesIndex, seriesChartType);
 		}

@@ -279,19 +279,19 @@ namespace TalmeVio.Excel.Model
                 case Ex.XlFormatConditionOperator.xlBetween:
                     return ComparisonOperators.Between;
                 case Ex.XlFormatConditionOperator.xlEqual:
-                    return ComparisonOperators.Equal;
+                    return ComparisonOperators.EqualTo;
                 case Ex.XlFormatConditionOperator.xlGreater:
                     return ComparisonOperators.GreaterThan;
                 case Ex.XlFormatConditionOperator.xlGreaterEqual:
-                    return ComparisonOperators.GreaterThanOrEqual;
+                    return ComparisonOperators.GreaterThanOrEqualTo;
                 case Ex.XlFormatConditionOperator.xlLess:
                     return ComparisonOperators.LessThan;
                 case Ex.XlFormatConditionOperator.xlLessEqual:
-                    return ComparisonOperators.LessThanOrEqual;
+                    return ComparisonOperators.LessThanOrEqualTo;
                 case Ex.XlFormatConditionOperator.xlNotBetween:
                     return ComparisonOperators.NotBetween;
                 case Ex.XlFormatConditionOperator.xlNotEqual:
-                    return ComparisonOperators.NotEqual;
+                    return ComparisonOperators.NotEqualTo;
                 default:
                     return ComparisonOperators.None;
             }
@@ -303,19 +303,19 @@ namespace TalmeVio.Excel.Model
             {
                 case ComparisonOperators.Between:
                     return Ex.XlFormatConditionOperator.xlBetween;
-                case ComparisonOperators.Equal:
+                case ComparisonOperators.EqualTo:
                     return Ex.XlFormatConditionOperator.xlEqual;
                 case ComparisonOperators.GreaterThan:
                     return Ex.XlFormatConditionOperator.xlGreater;
-                case ComparisonOperators.GreaterThanOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return Ex.XlFormatConditionOperator.xlGreaterEqual;
                 case ComparisonOperators.LessThan:
                     return Ex.XlFormatConditionOperator.xlLess;
-                case ComparisonOperators.LessThanOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return Ex.XlFormatConditionOperator.xlLessEqual;
                 case ComparisonOperators.NotBetween:
                     return Ex.XlFormatConditionOperator.xlNotBetween;
-                case ComparisonOperators.NotEqual:
+                case ComparisonOperators.NotEqualTo:
                     return Ex.XlFormatConditionOperator.xlNotEqual;
                 // None and any unlisted value map to xlEqual. A model rule with no operator
                 // therefore comes back as Equal after a round trip.
@@ -329,15 +329,15 @@ namespace TalmeVio.Excel.Model
             switch (op)
             {
                 case Ex.XlContainsOperator.xlBeginsWith:
-                    return SearchStringTypes.BeginsWith;
+                    return SearchStringTypes.StartsWith;
                 case Ex.XlContainsOperator.xlContains:
                     return SearchStringTypes.Contains;
                 case Ex.XlContainsOperator.xlDoesNotContain:
-                    return SearchStringTypes.DoesNotContain;
+                    return SearchStringTypes.NotContains;
                 case Ex.XlContainsOperator.xlEndsWith:
                     return SearchStringTypes.EndsWith;
                 default:
-                    return SearchStringTypes.None;
+                    return SearchStringTypes.Unknown;
             }
         }
 
@@ -346,11 +346,11 @@ namespace TalmeVio.Excel.Model
         {
             switch (op)
             {
-                case SearchStringTypes.BeginsWith:
+                case SearchStringTypes.StartsWith:
                     return Ex.XlContainsOperator.xlBeginsWith;
                 case SearchStringTypes.Contains:
                     return Ex.XlContainsOperator.xlContains;
-                case SearchStringTypes.DoesNotContain:
+                case SearchStringTypes.NotContains:
                     return Ex.XlContainsOperator.xlDoesNotContain;
                 case SearchStringTypes.EndsWith:
                     return Ex.XlContainsOperator.xlEndsWith;
@@ -606,16 +606,16 @@ namespace TalmeVio.Excel.Model
             set {
                 // Only YesFormatting and NoFormatting write to Excel. Any other DoFormatting value
                 // leaves the rule's bold setting as it is.
-                if (value == CellFormat.DoFormatting.YesFormatting) XlFont.Bold = true;
-                else if (value == CellFormat.DoFormatting.NoFormatting) XlFont.Bold = false;
+                if (value == CellFormat.DoFormatting.On) XlFont.Bold = true;
+                else if (value == CellFormat.DoFormatting.Off) XlFont.Bold = false;
             }
         }
 
         public override TalmeVio.Model.CellFormat.DoFormatting Strikethrough {
             get { return XlFont.Strikethrough.ConvertFontFormatting(); }
             set {
-                if (value == CellFormat.DoFormatting.YesFormatting) XlFont.Strikethrough = true;
-                else if (value == CellFormat.DoFormatting.NoFormatting) XlFont.Strikethrough = false;
+                if (value == CellFormat.DoFormatting.On) XlFont.Strikethrough = true;
+                else if (value == CellFormat.DoFormatting.Off) XlFont.Strikethrough = false;
             }
         }
 
@@ -689,8 +689,8 @@ namespace TalmeVio.Excel.Model
         public override TalmeVio.Model.CellFormat.DoFormatting Italic {
             get { return XlFont.Italic.ConvertFontFormatting(); }
             set {
-                if (value == CellFormat.DoFormatting.YesFormatting) XlFont.Italic = true;
-                else if (value == CellFormat.DoFormatting.NoFormatting) XlFont.Italic = false;
+                if (value == CellFormat.DoFormatting.On) XlFont.Italic = true;
+                else if (value == CellFormat.DoFormatting.Off) XlFont.Italic = false;
             }
         }
 
@@ -706,8 +706,8 @@ namespace TalmeVio.Excel.Model
             get { return XlFont.Underline.ConvertFontFormatting(); }
             set
             {
-                if (value == CellFormat.DoFormatting.YesFormatting) XlFont.Underline = true;
-                else if (value == CellFormat.DoFormatting.NoFormatting) XlFont.Underline = false;
+                if (value == CellFormat.DoFormatting.On) XlFont.Underline = true;
+                else if (value == CellFormat.DoFormatting.Off) XlFont.Underline = false;
             }
         }
 

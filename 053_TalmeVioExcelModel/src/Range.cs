@@ -1474,7 +1474,7 @@ namespace TalmeVio.Excel.Model {
         }
 
         public override void Sort(Directions direction, bool caseSensitive, params RangeSortKey[] keys) {
-            var xlsortdir = direction == Directions.Columns ? XlSortOrientation.xlSortColumns : XlSortOrientation.xlSortRows;
+            var xlsortdir = direction == Directions.Horizontal ? XlSortOrientation.xlSortColumns : XlSortOrientation.xlSortRows;
             // Range.Sort takes at most three keys, so longer key lists go through the worksheet
             // Sort object instead.
             if (keys.Length > 3) {
@@ -1536,7 +1536,7 @@ namespace TalmeVio.Excel.Model {
         /// opposite the sort direction.
         /// </summary>
         void GetSortOptions(Directions direction, RangeSortKey sortkey, out object key, out XlSortOrder order) {
-            var offsetDir = direction == Directions.Rows ? Directions.Columns : Directions.Rows;
+            var offsetDir = direction == Directions.Vertical ? Directions.Horizontal : Directions.Vertical;
             key = ((Range)this[0, 0].Offset(sortkey.CellIndex, offsetDir)).ExcelRange;
             order = sortkey.Direction == SortingDirection.Ascending ? XlSortOrder.xlAscending : XlSortOrder.xlDescending;
         }

@@ -2317,7 +2317,7 @@ namespace TalmeVio.Excel.Model
                     hiddenSheetCell.Formula = null;
                 }
 
-                hiddenSheetCell = hiddenSheetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                hiddenSheetCell = hiddenSheetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
         }
 
@@ -2390,14 +2390,14 @@ namespace TalmeVio.Excel.Model
                     }
                 }
 
-                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
 
             // An empty formula (for example, a refresh with no driving ranges) is never written.
             // If an entry with the same prefix already exists, it is kept rather than cleared.
             if (!found && !string.IsNullOrEmpty(formula))
             {
-                refreshNameCell.Offset(emptyRow, TalmeVio.Model.Directions.Right).Formula = formula;
+                refreshNameCell.Offset(emptyRow, TalmeVio.Model.Directions.Horizontal).Formula = formula;
             }
         }
 
@@ -2434,7 +2434,7 @@ namespace TalmeVio.Excel.Model
                     }
                 }
 
-                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
         }
 

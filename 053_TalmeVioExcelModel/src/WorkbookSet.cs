@@ -729,16 +729,16 @@ namespace TalmeVio.Excel.Model
                 wb.FormulaOptions.Xml = UserSettings.FormulaOptions.Xml;
 
             wb.IgnoreMultiMembersForAvailableActions = UserSettings.DefaultActionsIgnoreMulti;
-            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.OverrideTotalForPageEdgeOnly] = TalmeVio.Model.PermissionAllowed.False;
-            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowSelectDimensionFromPageSlicer] = TalmeVio.Model.PermissionAllowed.True;
-            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowResizeDimensionSlicer] = TalmeVio.Model.PermissionAllowed.True;
+            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.OverrideTotalForPageEdgeOnly] = TalmeVio.Model.PermissionAllowed.Denied;
+            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowSelectDimensionFromPageSlicer] = TalmeVio.Model.PermissionAllowed.Allowed;
+            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowResizeDimensionSlicer] = TalmeVio.Model.PermissionAllowed.Allowed;
         }
 
         private void UpdateOptionsToNewWorkbookDefaults(Workbook wb)
         {
             wb.FormulaOptions.WhereClauseUseExisting = false;
 
-            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowSelectDimensionFromDimensionSlicer] = TalmeVio.Model.PermissionAllowed.True;
+            wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.AllowSelectDimensionFromDimensionSlicer] = TalmeVio.Model.PermissionAllowed.Allowed;
 
             wb.AllowFormatToOverride = true;
 

@@ -184,14 +184,14 @@ namespace TalmeVio.Data.AnalysisServices.Dax
             foreach (QueryColumn col in measures)
             {
                 BooleanAndExpression matchZero = new BooleanAndExpression(_qry);
-                matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new DoubleNullFilterItem(new DoubleNullVariable(null)) { Operator=ComparisonOperators.NotEquals} });
+                matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new DoubleNullFilterItem(new DoubleNullVariable(null)) { Operator=ComparisonOperators.NotEqualTo} });
                 switch (col.ReportColumn.DataType)
                 {
                     case DataTypes.Numeric:
-                        matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new DoubleNullFilterItem(new DoubleNullVariable(0.0)) { Operator = ComparisonOperators.NotEquals } });
+                        matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new DoubleNullFilterItem(new DoubleNullVariable(0.0)) { Operator = ComparisonOperators.NotEqualTo } });
                         break;
                     case DataTypes.String:
-                        matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new StringFilterItem(new StringVariable(string.Empty)) { Operator = ComparisonOperators.NotEquals, SearchType = SearchStringTypes.NotExact } });
+                        matchZero.Expressions.Add(new ColumnFilterExpression(_qry) { Column = col.DaxColumn, Filter = new StringFilterItem(new StringVariable(string.Empty)) { Operator = ComparisonOperators.NotEqualTo, SearchType = SearchStringTypes.NotExact } });
                         break;
                 }
                 logical.Expressions.Add(matchZero);

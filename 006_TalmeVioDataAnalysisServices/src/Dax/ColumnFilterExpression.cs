@@ -64,11 +64,11 @@ namespace TalmeVio.Data.AnalysisServices.Dax
             // to close both brackets.
             switch (st)
             {
-                case SearchStringTypes.Unspecified:
+                case SearchStringTypes.Unknown:
                     AddMatch(sbDax, colExpr, match, op);
                     break;
                 case SearchStringTypes.Exact:
-                    AddMatch(sbDax, colExpr, match, ComparisonOperators.Equals);
+                    AddMatch(sbDax, colExpr, match, ComparisonOperators.EqualTo);
                     break;
                 // Search with start 1 and a not-found value of 0 yields a nonzero position only on
                 // a hit; a null match means no condition, so TRUE.
@@ -90,7 +90,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
                 case SearchStringTypes.NotExact:
                     isNot = true;
                     sbDax.Append("(Not(");
-                    AddMatch(sbDax, colExpr, match, ComparisonOperators.Equals);
+                    AddMatch(sbDax, colExpr, match, ComparisonOperators.EqualTo);
                     break;
                 case SearchStringTypes.NotContains:
                     isNot = true;
@@ -170,8 +170,8 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         /// </summary>
         private static void AddBlankMatch(StringBuilder sbDax, string colExpr, ComparisonOperators op)
         {
-            if (op == ComparisonOperators.Equals) sbDax.Append( "IsBlank(" + colExpr + ")");
-            else if (op == ComparisonOperators.NotEquals) sbDax.Append("Not(IsBlank(" + colExpr + "))");
+            if (op == ComparisonOperators.EqualTo) sbDax.Append( "IsBlank(" + colExpr + ")");
+            else if (op == ComparisonOperators.NotEqualTo) sbDax.Append("Not(IsBlank(" + colExpr + "))");
             else sbDax.Append(colExpr + GetComparisonText(op) + "Blank()");
         }
 
@@ -185,12 +185,12 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         {
             switch (op)
             {
-                case ComparisonOperators.Equals: return " = ";
+                case ComparisonOperators.EqualTo: return " = ";
                 case ComparisonOperators.LessThan: return " < ";
                 case ComparisonOperators.GreaterThan: return " > ";
-                case ComparisonOperators.LessThanOrEquals: return " <= ";
-                case ComparisonOperators.GreaterThanOrEquals: return " >= ";
-                case ComparisonOperators.NotEquals: return " <> ";
+                case ComparisonOperators.LessThanOrEqualTo: return " <= ";
+                case ComparisonOperators.GreaterThanOrEqualTo: return " >= ";
+                case ComparisonOperators.NotEqualTo: return " <> ";
             }
             throw new NotImplementedException();
         }
@@ -199,9 +199,9 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         {
             switch (comb)
             {
-                case LogicalTypes.OR:
+                case LogicalTypes.Or:
                     return " || ";
-                case LogicalTypes.AND:
+                case LogicalTypes.And:
                     return " && ";
             }
             throw new NotImplementedException();
@@ -302,7 +302,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         /// </summary>
         private bool UseInClause(StringArrayFilterItem f, IList<string> matches)
         {
-            return UseInClause<string>(f, matches) && (f.SearchType == SearchStringTypes.Unspecified || f.SearchType == SearchStringTypes.Exact);
+            return UseInClause<string>(f, matches) && (f.SearchType == SearchStringTypes.Unknown || f.SearchType == SearchStringTypes.Exact);
         }
         /// <summary>
         /// Needs the report option, engine support, at least two values, OR joining and an equality
@@ -311,8 +311,8 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         private bool UseInClause<T>(ArrayFilterItem<T> f, IList<T> matches)
         {
             return this.m_Query.Report.UseInInsteadOfOr && m_Query.SupportsIn &&
-                matches.Count > 1 && f.Combinator == LogicalTypes.OR &&
-                (f.Operator == ComparisonOperators.Unspecified || f.Operator == ComparisonOperators.Equals);
+                matches.Count > 1 && f.Combinator == LogicalTypes.Or &&
+                (f.Operator == ComparisonOperators.None || f.Operator == ComparisonOperators.EqualTo);
         }
     }
 }

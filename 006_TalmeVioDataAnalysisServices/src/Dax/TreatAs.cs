@@ -141,7 +141,7 @@ internal class TreatAs : TableExpression
             var str = filter as IStringFilterItem;
             if (str != null)
             {
-                if (str.SearchType == SearchStringTypes.StartWith || (str.SearchType == SearchStringTypes.Normal && str.Operator == ComparisonOperators.Equal))
+                if (str.SearchType == SearchStringTypes.StartsWith || (str.SearchType == SearchStringTypes.Normal && str.Operator == ComparisonOperators.EqualTo))
                 {
                     return true;
                 }
@@ -151,7 +151,7 @@ internal class TreatAs : TableExpression
                 var val = filter as IComparisonFilterItem;
                 if (val != null)
                 {
-                    if (val.Operator == ComparisonOperators.Equal)
+                    if (val.Operator == ComparisonOperators.EqualTo)
                     {
                         return true;
                     }

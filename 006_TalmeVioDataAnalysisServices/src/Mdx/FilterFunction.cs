@@ -123,10 +123,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
                 if (Filter.FilterOperation.Value == ComparisonOperators.Between) {
                     // >= Value1 and <= Value2
                     sbMdx.Append(expr);
-                    sbMdx.Append(FilterOperationToString(ComparisonOperators.GreaterOrEqual) + Value);
+                    sbMdx.Append(FilterOperationToString(ComparisonOperators.GreaterThanOrEqualTo) + Value);
                     sbMdx.Append(" And ");
                     sbMdx.Append(expr);
-                    sbMdx.Append(FilterOperationToString(ComparisonOperators.LessOrEqual) + Value2);
+                    sbMdx.Append(FilterOperationToString(ComparisonOperators.LessThanOrEqualTo) + Value2);
                 } else {
                     sbMdx.Append(expr);
                     sbMdx.Append(FilterOperationToString(ComparisonOperators.LessThan) + Value);
@@ -139,7 +139,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
                 // The "Null" marker is matched by string value. It becomes IsEmpty only for Equal
                 // when null comparison is allowed, and Not IsEmpty in every other case.
                 if (Value == "Null") {
-                    if (Filter.AllowNullComparison && Filter.FilterOperation.Value == ComparisonOperators.Equal) {
+                    if (Filter.AllowNullComparison && Filter.FilterOperation.Value == ComparisonOperators.EqualTo) {
                         sbMdx.Append("IsEmpty(");
                         AddTupleClauseWithMeasure(sbMdx, MergeDimensions(Filter.LeftDimensions, false), false);
                         sbMdx.Append(")");
@@ -208,17 +208,17 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
 		internal static string FilterOperationToString(ComparisonOperators Op)
 		{
 			switch (Op) {
-				case ComparisonOperators.Equal:
+				case ComparisonOperators.EqualTo:
 					return " = ";
 				case ComparisonOperators.LessThan:
 					return " < ";
 				case ComparisonOperators.GreaterThan:
 					return " > ";
-				case ComparisonOperators.LessOrEqual:
+				case ComparisonOperators.LessThanOrEqualTo:
 					return " <= ";
-				case ComparisonOperators.GreaterOrEqual:
+				case ComparisonOperators.GreaterThanOrEqualTo:
 					return " >= ";
-				case ComparisonOperators.NotEqual:
+				case ComparisonOperators.NotEqualTo:
 					return " <> ";
 				// Operators not listed here, including Between, fall back to equality.
 				default:

@@ -300,7 +300,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			const int MemberTypeRegular = 1;
 			const int MemberTypeAll = 2;
 
-			if (obj.Item is Level || obj.SelectionType == MemberSelectionType.SameLevel)
+			if (obj.Item is Level || obj.SelectionType == MemberSelectionType.Level)
 			{
 				string defMemUn = m_Query.DataEngine.GetHierProp(m_Query.Report.Connection, dim.UniqueName, "DEFAULT_MEMBER");
 				string memType = m_Query.DataEngine.GetMemberProp(m_Query.Report.Connection, defMemUn, "MEMBER_TYPE");

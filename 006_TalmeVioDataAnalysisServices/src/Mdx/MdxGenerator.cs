@@ -2258,11 +2258,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     return "=";
                 case ComparisonOperators.GreaterThan:
                     return ">";
-                case ComparisonOperators.GreaterThanOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return ">=";
                 case ComparisonOperators.LessThan:
                     return "<";
-                case ComparisonOperators.LessThanOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return "<=";
                 case ComparisonOperators.NotEqualTo:
                     return "<>";

@@ -249,10 +249,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 case AggregateTypes.Average:
                     return new AverageFunction(q);
 
-                case AggregateTypes.Minimum:
+                case AggregateTypes.Min:
                     return new MinimumFunction(q);
 
-                case AggregateTypes.Maximum:
+                case AggregateTypes.Max:
                     return new MaximumFunction(q);
 
                 case AggregateTypes.Count:
@@ -338,10 +338,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                             case MemberSelectionType.Children:
                             case MemberSelectionType.ChildrenToLevel:
                             case MemberSelectionType.LowestDescendants:
-                            case MemberSelectionType.DescendantsAt:
+                            case MemberSelectionType.DescendantsToLevel:
                             case MemberSelectionType.LeadMember:
                             case MemberSelectionType.LagMember:
-                            case MemberSelectionType.SameLevel:
+                            case MemberSelectionType.Level:
                             case MemberSelectionType.Siblings:
                             case MemberSelectionType.Ancestors:
                             case MemberSelectionType.Ascendants:
@@ -550,7 +550,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 case MemberSelectionType.ChildrenToLevel:
                 case MemberSelectionType.LowestDescendants:
-                case MemberSelectionType.DescendantsAt:
+                case MemberSelectionType.DescendantsToLevel:
                 case MemberSelectionType.SessionSet:
                 case MemberSelectionType.RangeBetweenLevels:
                 case MemberSelectionType.DescendantsAt:
@@ -621,7 +621,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         sbMdx.Append(strSep + "Descendants(" + un + "," + levelUn + ",LEAVES)");
                     }
                     break;
-                    case MemberSelectionType.DescendantsAt:
+                    case MemberSelectionType.DescendantsToLevel:
                         {
                             string levelUn = m_Query.DataEngine.GetLevelProp(m_Query.Report.Connection, dim.UniqueName, mem.Offset.Value, "LEVEL_UNIQUE_NAME");
                             sbMdx.Append(strSep + "Descendants(" + un + "," + levelUn + ",SELF)");
@@ -651,7 +651,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     // gives un.Lag(2):un, three members ending at the selected member.
                     sbMdx.Append(strSep + un + ".Lag(" + mem.Offset.Value.ToString() + "):" + un);
                     break;
-                case MemberSelectionType.SameLevel:
+                case MemberSelectionType.Level:
                     sbMdx.Append(strSep + un + ".Level.Members");
                     break;
                 case MemberSelectionType.Siblings:

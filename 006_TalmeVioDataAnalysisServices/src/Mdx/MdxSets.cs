@@ -679,7 +679,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
           // An ascending direction gives a plain Hierarchize. Any other direction adds Post, so
           // children come before their parents.
-          if (Sorting.Direction.Value == SortingDirection.Asc)
+          if (Sorting.Direction.Value == SortingDirection.Ascending)
           {
             sbMdx.Append(")");
           }
@@ -755,10 +755,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
       switch (Sort.Direction.Value)
       {
-        case SortingDirection.Asc:
+        case SortingDirection.Ascending:
           strMdx += "ASC";
           break;
-        case SortingDirection.Desc:
+        case SortingDirection.Descending:
           strMdx += "DESC";
           break;
         default:

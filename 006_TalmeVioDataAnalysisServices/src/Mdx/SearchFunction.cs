@@ -190,18 +190,18 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // ends are specified
             if (!string.IsNullOrEmpty(Search.MinimumLevel) && Search.MinimumLevel == Search.MaximumLevel)
             {
-                conditions.Add(GetLevelClause(Search.MinimumLevel, ComparisonOperators.Equal));
+                conditions.Add(GetLevelClause(Search.MinimumLevel, ComparisonOperators.EqualTo));
             }
             else
             {
                 if (!string.IsNullOrEmpty(Search.MinimumLevel))
                 {
-                    conditions.Add(GetLevelClause(Search.MinimumLevel, ComparisonOperators.GreaterThanOrEqual));
+                    conditions.Add(GetLevelClause(Search.MinimumLevel, ComparisonOperators.GreaterThanOrEqualTo));
                 }
 
                 if (!string.IsNullOrEmpty(Search.MaximumLevel))
                 {
-                    conditions.Add(GetLevelClause(Search.MaximumLevel, ComparisonOperators.LessThanOrEqual));
+                    conditions.Add(GetLevelClause(Search.MaximumLevel, ComparisonOperators.LessThanOrEqualTo));
                 }
             }
 
@@ -300,13 +300,13 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     {
                         switch (Search.CaseSensitivity)
                         {
-                            case CaseSensitivities.CaseInsensitive:
+                            case CaseSensitivities.Insensitive:
                                 caseSensitive = ", 1";
                                 break;
-                            case CaseSensitivities.CaseSensitive:
+                            case CaseSensitivities.Sensitive:
                                 caseSensitive = ", 0";
                                 break;
-                            case CaseSensitivities.DefaultCaseSensitivity:
+                            case CaseSensitivities.Database:
                                 caseSensitive = "";
                                 break;
                             default:
@@ -328,7 +328,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     break;
                 // The negated types reuse their positive case and set invert, so each result is
                 // wrapped in Not.
-                case SearchStringTypes.NotEquals:
+                case SearchStringTypes.NotExact:
                     invert = true;
                     goto default;
                 case SearchStringTypes.NotContains:
@@ -388,20 +388,20 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             var CaseSensitivity = Search.CaseSensitivity;
             // A requested case mode the provider cannot express falls back to the default
             // comparison.
-            if ((CaseSensitivity == CaseSensitivities.CaseInsensitive && !m_Query.DataEngine.GetProviderSupportsProp(m_Query.Report.Connection, "LCase"))
-                || (CaseSensitivity == CaseSensitivities.CaseSensitive && !m_Query.DataEngine.GetProviderSupportsProp(m_Query.Report.Connection, "StrComp")))
-                CaseSensitivity = CaseSensitivities.DefaultCaseSensitivity;
+            if ((CaseSensitivity == CaseSensitivities.Insensitive && !m_Query.DataEngine.GetProviderSupportsProp(m_Query.Report.Connection, "LCase"))
+                || (CaseSensitivity == CaseSensitivities.Sensitive && !m_Query.DataEngine.GetProviderSupportsProp(m_Query.Report.Connection, "StrComp")))
+                CaseSensitivity = CaseSensitivities.Database;
 
             switch (CaseSensitivity)
             {
-                case CaseSensitivities.CaseInsensitive:
+                case CaseSensitivities.Insensitive:
                     // Only the constant is lowered in C#; the property is lowered on the server.
                     return LCaseFunction + "(" + property + ") = " + conststr.ToLower();
 
-                case CaseSensitivities.CaseSensitive:
+                case CaseSensitivities.Sensitive:
                     return "StrComp(" + property + ", " + conststr + ", 0) = 0";
 
-                case CaseSensitivities.DefaultCaseSensitivity:
+                case CaseSensitivities.Database:
                     return property + " = " + conststr;
                 default:
                     throw new System.NotImplementedException();

@@ -507,7 +507,7 @@ namespace TalmeVio.View.Charting
                 {
                     // For these chart types the value labels run horizontally, so Y labels are
                     // checked against the plot width instead of its height.
-                    if (HasSeriesType(SeriesChartType.Spectogram) || HasSeriesType(SeriesChartType.BarStacked) || HasSeriesType(SeriesChartType.BarBullet))
+                    if (HasSeriesType(SeriesChartType.Spectogram) || HasSeriesType(SeriesChartType.StackedBar) || HasSeriesType(SeriesChartType.BarBullet))
                     {
                         double width = CalculateMaxLabelWidth(axis, minmax, unit);
                         // A single label wider than half the plot cannot be helped by a wider

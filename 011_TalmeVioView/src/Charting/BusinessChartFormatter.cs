@@ -102,7 +102,7 @@ namespace TalmeVio.View.Charting
             }
         }
 
-        private IEnumerable<SmallMultipleChart.IYSmallMultipleSeries> SmallMultipleStandardSeries => _smc.Chart.Series.Cast<SmallMultipleChart.IYSmallMultipleSeries>().Where(s=>s.SeriesType == SeriesTypes.Standard);
+        private IEnumerable<SmallMultipleChart.IYSmallMultipleSeries> SmallMultipleStandardSeries => _smc.Chart.Series.Cast<SmallMultipleChart.IYSmallMultipleSeries>().Where(s=>s.SeriesType == SeriesTypes.Data);
 
         private void FormatPoints(ChartBuilder cb, SmallMultipleChart.IYSmallMultipleSeries yseries, Series ser, CustomSeriesTemplate serTemplate, IEnumerable<int> positions)
         {                        

@@ -225,7 +225,7 @@ namespace TalmeVio.View.Charting
 
             var ser = new Series
             {
-                seriesType = SeriesTypes.Simple.ToString(),
+                seriesType = SeriesTypes.Data.ToString(),
                 type = s.ChartType.ToString(),
                 typeEx = serIndex.ChartTypeEx.ToString(),
                 name = s.Name,

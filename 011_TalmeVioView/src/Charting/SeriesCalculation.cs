@@ -56,10 +56,10 @@ namespace TalmeVio.View.Charting
         {
             switch (Type)
             {
-                case SeriesChartType.StackColumn:
-                case SeriesChartType.HundredPercentStackColumn:
-                case SeriesChartType.StackBar:
-                case SeriesChartType.HundredPercentStackBar:
+                case SeriesChartType.StackedColumn:
+                case SeriesChartType.StackedColumn100:
+                case SeriesChartType.StackedBar:
+                case SeriesChartType.StackedBar100:
                 case SeriesChartType.Funnel:
                 case SeriesChartType.Bubble:
                     return true;
@@ -156,7 +156,7 @@ namespace TalmeVio.View.Charting
         {
 
             // STACKED SERIES 
-            if (IsStackedPositiveAndNegative || Type == SeriesChartType.StackColumn || Type == SeriesChartType.StackBar)
+            if (IsStackedPositiveAndNegative || Type == SeriesChartType.StackedColumn || Type == SeriesChartType.StackedBar)
             {
                 if (calculationValues.HasNegative && calculationValues.HasPositive)
                 {
@@ -184,7 +184,7 @@ namespace TalmeVio.View.Charting
             }
 
             // PERCENTAGE 100 SERIES
-            if (IsStackedPositiveAndNegative100 || Type == SeriesChartType.Bubble || TypeEx == SeriesChartTypeEx.HundredPercentStack || Type == SeriesChartType.HundredPercentStackColumn || Type == SeriesChartType.HundredPercentStackBar)
+            if (IsStackedPositiveAndNegative100 || Type == SeriesChartType.Bubble || TypeEx == SeriesChartTypeEx.HundredPercentStack || Type == SeriesChartType.StackedColumn100 || Type == SeriesChartType.StackedBar100)
             {
                 MinMax tmp = new MinMax(calculationValues.MinMax.Min, calculationValues.MinMax.Max);
 
@@ -520,9 +520,9 @@ namespace TalmeVio.View.Charting
                 || Type == SeriesChartType.Funnel
                 || Type == SeriesChartType.Spline
                 || Type == SeriesChartType.Column
-                || Type == SeriesChartType.StackColumn
+                || Type == SeriesChartType.StackedColumn
                 || Type == SeriesChartType.ErrorBar
-                || Type == SeriesChartType.StackBar
+                || Type == SeriesChartType.StackedBar
                 || Type == SeriesChartType.Area && TypeEx == SeriesChartTypeEx.Stacked)
             {
                 return true;

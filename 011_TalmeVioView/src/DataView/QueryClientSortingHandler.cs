@@ -289,7 +289,7 @@ namespace TalmeVio.View.DataView {
 		void SortMembersByCaption(List<MemberWithChildren> memsToSort, IClientSorting thisSort) {
 	
 			// Direction must have a value, or Value throws.
-			int sign = (thisSort.Direction.Value == SortingDirection.Asc ? 1 : -1);
+			int sign = (thisSort.Direction.Value == SortingDirection.Ascending ? 1 : -1);
 	
 			memsToSort.Sort((m1, m2) => 
 				string.Compare(m1.Member.Caption, m2.Member.Caption, StringComparison.CurrentCultureIgnoreCase) * sign
@@ -303,7 +303,7 @@ namespace TalmeVio.View.DataView {
 		void RankMembersByValue<T>(List<T> tuplesToRank, IClientRanking thisRank) where T : TalmeVio.Data.Access.QuerySortingHandler.ITuple {
 			// Top ranking sorts descending so the kept items come first; bottom ranking sorts
 			// ascending.
-			SortMembersByValue(tuplesToRank, (ITupleLookupClientSet)thisRank, thisRank.IsTop.Value ? SortingDirection.Desc : SortingDirection.Asc);
+			SortMembersByValue(tuplesToRank, (ITupleLookupClientSet)thisRank, thisRank.IsTop.Value ? SortingDirection.Descending : SortingDirection.Ascending);
 			int count = thisRank.Count.Value;
 			if (thisRank.RankBy == Ranking.RankByTypes.Members) {
 				// A negative count keeps nothing.
@@ -366,7 +366,7 @@ namespace TalmeVio.View.DataView {
 		void SortMembersByValue<T>(List<T> tuplesToSort, ITupleLookupClientSet thisSet, SortingDirection dir) where T : TalmeVio.Data.Access.QuerySortingHandler.ITuple {
 			int tupPos = _allsorts.Find(s => s.Set == thisSet).TuplePosition;
 			if (tupPos > -1) {
-				int sign = (dir == SortingDirection.Asc ? 1 : -1);
+				int sign = (dir == SortingDirection.Ascending ? 1 : -1);
 				tuplesToSort.Sort((m1, m2) =>
 					Compare(GetCellValue(tupPos, m1.Index), GetCellValue(tupPos, m2.Index)) * sign);
 			}

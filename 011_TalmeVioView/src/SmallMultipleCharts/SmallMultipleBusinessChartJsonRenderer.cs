@@ -189,7 +189,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                 switch (type)
                 {
-                    case SeriesTypes.Standard:
+                    case SeriesTypes.Data:
                          
                         Series js = GetStandardSeries(s, yser, index);
                         jsonSeries.Add(js);

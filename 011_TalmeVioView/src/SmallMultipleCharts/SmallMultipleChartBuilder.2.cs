@@ -191,14 +191,14 @@ namespace TalmeVio.View.SmallMultipleCharts
                             DataPoint p = ys.Series.Points[i];
                             double? value = z.ZValues[i];
 
-                            if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Colour ||
+                            if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.ZColors ||
                                 this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Ring)
                             {
                                 // Null Z values get NullColor instead of a colour interpolated
                                 // along the value gradient.
                                 Color color = value.HasValue ? ColorGenerator.InterpolateColor(zMinimum, zMaximum, value.Value, this.SmallMultipleChart.ValueColorGradient) : NullColor;
 
-                                if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Colour)
+                                if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.ZColors)
                                 {
                                     p.Color = p.BorderColor = p.MarkerColor = p.MarkerBorderColor = color;
                                 }
@@ -208,7 +208,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                                     p.MarkerImage = image;
                                 }
                             }
-                            else if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Size)
+                            else if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.VariableSize)
                             {
                                 // Null Z values are drawn at MinSize. Otherwise the size is
                                 // interpolated between MinSize and Size from the Z range.

@@ -160,7 +160,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				IYSmallMultipleSeries series = (IYSmallMultipleSeries)ser;
 				// Only normal series are clustered; reference and other helper series are left
 				// out.
-				if (series.SeriesType == SeriesTypes.Normal)
+				if (series.SeriesType == SeriesTypes.Data)
 				{
 					List<DataPoint> clusterdata_points;
 					string key = onePerChartArea ? series.ChartAreaPage.ToString() + ":" + series.ChartAreaSection.ToString() : "all";

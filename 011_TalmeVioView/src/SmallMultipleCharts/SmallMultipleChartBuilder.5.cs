@@ -675,7 +675,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     return;
 
                 // Transform the blanks and errors of every frame according to the blank value handling
-                foreach (var ser in _chart.Chart.Series.OfType<ITypedSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Simple).OfType<IAnimatedSeries>())
+                foreach (var ser in _chart.Chart.Series.OfType<ITypedSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Data).OfType<IAnimatedSeries>())
                 {
                     double[][] bindable = new double[ser.YValues.Length][];
                     for (int anim = 0; anim < ser.YValues.Length; anim++)

@@ -54,7 +54,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 resultSeries.Series.Points.DataBindXY(XValues, new IEnumerable[] { yDataPoints });
                 resultSeries.BindableYValues = yDataPoints;
 
-                resultSeries.SeriesType = IsDummySeries ? SeriesTypes.Dummy : SeriesTypes.Normal;
+                resultSeries.SeriesType = IsDummySeries ? SeriesTypes.Dummy : SeriesTypes.Data;
                 CustomisedTuple customisedTuple = null;
                 CustomisedTuple rowTuple = null;
                 // A tuple that puts the series on the secondary axis takes its base styling from
@@ -206,7 +206,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 {
                     IYSmallMultipleSeries series = (IYSmallMultipleSeries)Chart.Series[i];
 
-                    if (series.SeriesType == SeriesTypes.Normal)
+                    if (series.SeriesType == SeriesTypes.Data)
                     {
                         int Page, Section, Row;
                         SmallMultipleChart.ParseSeriesName(series.Series.Name, out Page, out Section, out Row);

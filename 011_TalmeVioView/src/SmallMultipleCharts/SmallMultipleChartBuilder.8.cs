@@ -36,7 +36,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 
 				foreach (var s in chart.Chart.Series) {
 					var asc = s as IAutoScaleSeries;
-					if (asc is null || asc.SeriesType != SeriesTypes.Normal)
+					if (asc is null || asc.SeriesType != SeriesTypes.Data)
 						continue;
 
 					SmallMultipleChart.ParseSeriesName(s.Name, out var yIndex, out var xIndex, out var seriesIndex);
@@ -229,7 +229,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 			}
 
 			foreach (TalmeVio.Model.Charting.Series ser in _smc.Chart.Series) {
-				if (ser is not TalmeVio.Model.Charting.ITypedSeries ts || ts.SeriesType != TalmeVio.Model.Charting.SeriesTypes.Normal)
+				if (ser is not TalmeVio.Model.Charting.ITypedSeries ts || ts.SeriesType != TalmeVio.Model.Charting.SeriesTypes.Data)
 					continue;
 
 				List<string> newRow = new List<string>();

@@ -382,7 +382,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			// Work through all the series and apply based on the criteria for the chart customs and %tooltip1...%tooltipN
 			for (int ser = 0; ser < Chart.Series.Count; ser++)
 			{
-				if (Chart.Series[ser] is IYSmallMultipleSeries ysSer && ysSer.SeriesType == SeriesTypes.Standard)
+				if (Chart.Series[ser] is IYSmallMultipleSeries ysSer && ysSer.SeriesType == SeriesTypes.Data)
 				{
 					SmallMultipleChart.ParseSeriesName(ysSer.Series.Name, out var colIdx, out var rowIdx, out var catIdx);
 

@@ -404,7 +404,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             foreach (var c in orderedTuples)
             {
 
-                foreach (TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries yseries in Chart.Series.Cast<TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Normal))
+                foreach (TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries yseries in Chart.Series.Cast<TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Data))
                 {
                     Series series = yseries.Series;
                     int row, col, ser;
@@ -485,7 +485,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             foreach (var c in orderedTuples)
             {
 
-                foreach (TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries yseries in Chart.Series.Cast<TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Normal))
+                foreach (TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries yseries in Chart.Series.Cast<TalmeVio.Model.SmallMultipleChart.IYSmallMultipleSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Data))
                 {
                     Series series = yseries.Series;
                     int row, col, ser;

@@ -808,7 +808,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 					}
 					items.Add(new LegendItem
 					{
-						type = SeriesTypes.Standard.ToString(),
+						type = SeriesTypes.Data.ToString(),
 						color = ToHtml(color),
 						text = caption,
 						index = pos,
@@ -981,7 +981,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				var yser = s as SmallMultipleChart.IYSmallMultipleSeries;
 				if(ChartSupportSeries(yser))
 				{
-					if(yser.SeriesType == SeriesTypes.Standard)
+					if(yser.SeriesType == SeriesTypes.Data)
 					{
 						var ser = GetStandardSeries(s, yser);
 						if(ser != null)
@@ -1040,7 +1040,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				// only standard and comparison series are supported
 				switch(yser.SeriesType)
 				{
-					case SeriesTypes.Standard:
+					case SeriesTypes.Data:
 						break;
 					case SeriesTypes.Dummy:
 					case SeriesTypes.Trendline:
@@ -1449,7 +1449,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			if(type == SeriesChartType.FastLine ||
 
-			   (type >= SeriesChartType.Column && type <= SeriesChartType.CandleStick) ||
+			   (type >= SeriesChartType.Column && type <= SeriesChartType.Candlestick) ||
 			   type == SeriesChartType.RangeColumn ||
 			   type == SeriesChartType.RangeBar)
 			{
@@ -1532,7 +1532,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				}
 			}
 
-			if(s.ChartType == SeriesChartType.BoxPlot || s.ChartType == SeriesChartType.CandleStick)
+			if(s.ChartType == SeriesChartType.BoxPlot || s.ChartType == SeriesChartType.Candlestick)
 			{
 				ser.borderWidth = 1;
 				ser.borderWidths = null;

@@ -46,7 +46,7 @@ namespace TalmeVio.View.Tabular
                     if (sortRows == null)
                     {
                         // first sort line then
-                        if(sortCol.Direction == SortingDirection.ASC)
+                        if(sortCol.Direction == SortingDirection.Ascending)
                         {
                             // Each cell is cast by the column's declared type, so a cell holding
                             // another type throws while the sort is being enumerated.
@@ -92,7 +92,7 @@ namespace TalmeVio.View.Tabular
                     else
                     {
                         // secondary items in sort order
-                        if (sortCol.Direction == SortingDirection.ASC)
+                        if (sortCol.Direction == SortingDirection.Ascending)
                         {
                             switch (column.DataType)
                             {

@@ -63,14 +63,14 @@ namespace TalmeVio.View.Tabular
 			// The search prefix is checked before the comparison prefix, so an item implementing
 			// both interfaces gets only the search prefix when its SearchType is not None.
 			string ret = GetItemCaption(de, conn, culture, col, item, showObjectDescription);
-			if (item is IStringFilterItem && ((IStringFilterItem)item).SearchType != SearchStringTypes.None)
+			if (item is IStringFilterItem && ((IStringFilterItem)item).SearchType != SearchStringTypes.Unknown)
 			{
 				switch (((IStringFilterItem)item).SearchType)
 				{
 					case SearchStringTypes.StartsWith: return TextResources.GetString("searchStartsWith") + " " + ret;
 					case SearchStringTypes.Contains: return TextResources.GetString("searchContains") + " " + ret;
 					case SearchStringTypes.EndsWith: return TextResources.GetString("searchEndsWith") + " " + ret;
-					case SearchStringTypes.NotExactMatch: return TextResources.GetString("searchNotExactMatch") + " " + ret;
+					case SearchStringTypes.NotExact: return TextResources.GetString("searchNotExactMatch") + " " + ret;
 					case SearchStringTypes.NotStartsWith: return TextResources.GetString("searchNotStartsWith") + " " + ret;
 					case SearchStringTypes.NotContains: return TextResources.GetString("searchNotContains") + " " + ret;
 					case SearchStringTypes.NotEndsWith: return TextResources.GetString("searchNotEndsWith") + " " + ret;
@@ -351,7 +351,7 @@ namespace TalmeVio.View.Tabular
 					switch (cfi.Operator)
 					{
 						case ComparisonOperators.None: return TextResources.GetString("ComparisonOperators.None");
-						case ComparisonOperators.Equals: return TextResources.GetString("ComparisonOperators.Equals") + " " + cfi.Value;
+						case ComparisonOperators.EqualTo: return TextResources.GetString("ComparisonOperators.EqualTo") + " " + cfi.Value;
 						case ComparisonOperators.LessThan: return TextResources.GetString("ComparisonOperators.LessThan") + " " + cfi.Value;
 						case ComparisonOperators.GreaterThan: return TextResources.GetString("ComparisonOperators.GreaterThan") + " " + cfi.Value;
 						case ComparisonOperators.LessThanOrEqualTo: return TextResources.GetString("ComparisonOperators.LessThanOrEqualTo") + " " + cfi.Value;

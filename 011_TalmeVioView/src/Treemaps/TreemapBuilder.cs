@@ -916,7 +916,7 @@ namespace TalmeVio.View.Treemaps
                                 ret = total / countofvalues;
                             break;
                         }
-                    case AggregateTypes.Maximum:
+                    case AggregateTypes.Max:
                         {
                             var maxval = double.MinValue;
                             foreach (var val in vals)
@@ -932,7 +932,7 @@ namespace TalmeVio.View.Treemaps
                                 ret = maxval;
                             break;
                         }
-                    case AggregateTypes.Minimum:
+                    case AggregateTypes.Min:
                         {
                             var minval = double.MaxValue;
                             foreach (var val in vals)

@@ -375,7 +375,7 @@ namespace TalmeVio.Data.ApplicationInsights
 
             // Items with no string search type fall back to a comparison, and a missing comparison
             // operator defaults to equal.
-            if (stringOp == SearchStringTypes.NA)
+            if (stringOp == SearchStringTypes.Unknown)
                 return GetComparison(memCol, val, compOp);
                 
             return GetStringComparison(memCol, val, strOp);
@@ -388,7 +388,7 @@ namespace TalmeVio.Data.ApplicationInsights
 
         SearchStringTypes GetStringOperator(IStringFilterItem strOp)
         {
-            return strOp?.SearchType ?? SearchStringTypes.NA;
+            return strOp?.SearchType ?? SearchStringTypes.Unknown;
         }
 
         string GetColumnFieldName(MemberColumn memCol)
@@ -419,28 +419,28 @@ namespace TalmeVio.Data.ApplicationInsights
             switch (strOp.SearchType)
             {
                 case SearchStringTypes.StartsWith:
-                case SearchStringTypes.StartsWithNot:
+                case SearchStringTypes.NotStartsWith:
                     comp = "startswith(" + GetColumnFieldName(memCol) + ", " + EscapeString(val) + ")";
                     break;
 
                 case SearchStringTypes.EndsWith:
-                case SearchStringTypes.EndsWithNot:
+                case SearchStringTypes.NotEndsWith:
                     comp = "endswith(" + GetColumnFieldName(memCol) + ", " + EscapeString(val) + ")";
                     break;
 
                 case SearchStringTypes.Contains:
-                case SearchStringTypes.ContainsNot:
+                case SearchStringTypes.NotContains:
                     // Contains and ContainsNot both emit substringof with the field name first and
                     // the value second.
                     comp = "substringof(" + GetColumnFieldName(memCol) + ", " + EscapeString(val) + ")";
                     break;
 
-                case SearchStringTypes.Equals:
-                    comp = GetColumnFieldName(memCol) + GetComparison(ComparisonOperators.Equal) + EscapeString(val);
+                case SearchStringTypes.Exact:
+                    comp = GetColumnFieldName(memCol) + GetComparison(ComparisonOperators.EqualTo) + EscapeString(val);
                     break;
 
-                case SearchStringTypes.EqualsNot:
-                    comp = GetColumnFieldName(memCol) + GetComparison(ComparisonOperators.Unequal) + EscapeString(val);
+                case SearchStringTypes.NotExact:
+                    comp = GetColumnFieldName(memCol) + GetComparison(ComparisonOperators.NotEqualTo) + EscapeString(val);
                     break;
 
                 // Search types not listed here throw.
@@ -450,12 +450,12 @@ namespace TalmeVio.Data.ApplicationInsights
 
             switch (strOp.SearchType)
             {
-                case SearchStringTypes.StartsWithNot:
-                case SearchStringTypes.EndsWithNot:
-                case SearchStringTypes.ContainsNot:
+                case SearchStringTypes.NotStartsWith:
+                case SearchStringTypes.NotEndsWith:
+                case SearchStringTypes.NotContains:
                     // Negated string searches append " eq  false" after the function call, so "not
                     // starts with 'x'" becomes "startswith(name, 'x') eq  false".
-                    comp += GetComparison(ComparisonOperators.Equal) + " false";
+                    comp += GetComparison(ComparisonOperators.EqualTo) + " false";
                     break;
             }
 
@@ -464,7 +464,7 @@ namespace TalmeVio.Data.ApplicationInsights
 
         string GetComparison(IComparisonFilterItem compOp)
         {
-            ComparisonOperators comp = compOp?.Operator ?? ComparisonOperators.Equal;
+            ComparisonOperators comp = compOp?.Operator ?? ComparisonOperators.EqualTo;
 
             return GetComparison(comp);
         }
@@ -473,16 +473,16 @@ namespace TalmeVio.Data.ApplicationInsights
         {
             switch (comp)
             {
-                case ComparisonOperators.Equal: return " eq ";
+                case ComparisonOperators.EqualTo: return " eq ";
 
                 // Each operator is emitted as its mirror, so a MoreThan item yields " lt ": the
                 // field sits on the left of the expression, so this inverts the condition as read
                 // left to right.
-                case ComparisonOperators.MoreThan: return " lt ";
+                case ComparisonOperators.GreaterThan: return " lt ";
                 case ComparisonOperators.LessThan: return " gt ";
-                case ComparisonOperators.MoreThanOrEqual: return " le ";
-                case ComparisonOperators.LessThanOrEqual: return " ge ";
-                case ComparisonOperators.Unequal: return " ne ";
+                case ComparisonOperators.GreaterThanOrEqualTo: return " le ";
+                case ComparisonOperators.LessThanOrEqualTo: return " ge ";
+                case ComparisonOperators.NotEqualTo: return " ne ";
             }
 
             throw new NotImplementedException();

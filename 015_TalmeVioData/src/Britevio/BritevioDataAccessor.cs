@@ -1087,7 +1087,7 @@ namespace TalmeVio.Data.Britevio
 			if (Hierarchy == GetCubeProp(Conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"))
 			{
 				var pred = WildcardHelper.GetPredicate(parameters.SearchType);
-				var comp = parameters.CaseSensitivity == CaseSensitivities.CaseInsensitive ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture;
+				var comp = parameters.CaseSensitivity == CaseSensitivities.Insensitive ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture;
 
 				return GetLevelMembers(Conn, Hierarchy, 0).Where(m => pred(m[parameters.Property], parameters.Value, comp)).ToList();
 			}

@@ -98,18 +98,18 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     break;
-                case ComparisonOperators.Equal:
+                case ComparisonOperators.EqualTo:
                 case ComparisonOperators.Select:
                     return "=";
                 case ComparisonOperators.LessThan:
                     return "<";
                 case ComparisonOperators.GreaterThan:
                     return ">";
-                case ComparisonOperators.LessThanOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return "<=";
-                case ComparisonOperators.GreaterThanOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return ">=";
-                case ComparisonOperators.NotEqual:
+                case ComparisonOperators.NotEqualTo:
                     return "!=";
             }
 
@@ -122,7 +122,7 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     break;
-                case SearchStringTypes.Equal:
+                case SearchStringTypes.Exact:
                 case SearchStringTypes.MatchBest:
                     return "=";
                 case SearchStringTypes.StartsWith:
@@ -131,9 +131,9 @@ namespace TalmeVio.Data.Britevio
                     return "CONTAINS";
                 case SearchStringTypes.EndsWith:
                     return "ENDS_WITH";
-                case SearchStringTypes.NotEqual:
+                case SearchStringTypes.NotExact:
                     return "!=";
-                case SearchStringTypes.NotStartWith:
+                case SearchStringTypes.NotStartsWith:
                     return "NOT_STARTS_WITH";
                 case SearchStringTypes.NotContains:
                     return "NOT_CONTAINS";

@@ -468,7 +468,7 @@ namespace TalmeVio.Data.Britevio
 					// A string search or comparison item returns at once with only its own values,
 					// and later items in the same filter are dropped.
 					if ( filterPair.item is IStringFilterItem strFilt &&
-						 strFilt.SearchType != SearchStringTypes.None )
+						 strFilt.SearchType != SearchStringTypes.Unknown )
 					{
 						IEnumerable<string> vals;
 

@@ -78,13 +78,13 @@ namespace TalmeVio.Data.Qlik
         {
             switch (value.Value)
             {
-                case ComparisonOperators.Greater:
+                case ComparisonOperators.GreaterThan:
                     return global::Qlik.Engine.OtherLimitMode.OTHER_GT_LIMIT;
-                case ComparisonOperators.GreaterOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return global::Qlik.Engine.OtherLimitMode.OTHER_GE_LIMIT;
-                case ComparisonOperators.LessOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return global::Qlik.Engine.OtherLimitMode.OTHER_LE_LIMIT;
-                case ComparisonOperators.Less:
+                case ComparisonOperators.LessThan:
                     return global::Qlik.Engine.OtherLimitMode.OTHER_LT_LIMIT;
                 // Any other operator, including equality, falls back to greater-or-equal.
                 default:

@@ -1081,17 +1081,17 @@ namespace TalmeVio.Data.Salesforce
                 case SearchStringTypes.SingleValue:
                     switch(p.Operator.Value)
                     {
-                        case ComparisonOperators.Equal: return "equals";
-                        case ComparisonOperators.Less: return "lessThan";
-                        case ComparisonOperators.Greater: return "greaterThan";
-                        case ComparisonOperators.LessOrEqual: return "lessOrEqual";
-                        case ComparisonOperators.GreaterOrEqual: return "greaterOrEqual";
-                        case ComparisonOperators.NotEqual: return "notEqual";
+                        case ComparisonOperators.EqualTo: return "equals";
+                        case ComparisonOperators.LessThan: return "lessThan";
+                        case ComparisonOperators.GreaterThan: return "greaterThan";
+                        case ComparisonOperators.LessThanOrEqualTo: return "lessOrEqual";
+                        case ComparisonOperators.GreaterThanOrEqualTo: return "greaterOrEqual";
+                        case ComparisonOperators.NotEqualTo: return "notEqual";
                     }
                     break;
                 case SearchStringTypes.StartsWith: return "startsWith";
                 case SearchStringTypes.Contains: return "contains";
-                case SearchStringTypes.DoesNotContain: return "notContain";
+                case SearchStringTypes.NotContains: return "notContain";
             }
             throw new NotImplementedException("Could not get Operator for " + p.Operator.Value + ", " + p.SearchStringType.Value);
         }

@@ -141,7 +141,7 @@ namespace TalmeVio.Data.TM1
             string propValue = EscapeForODataUrl(parameters.Value);
             // Case-insensitive search lowercases both sides. The value is lowercased after OData
             // escaping, so the escaped form must survive ToLower unchanged.
-            if (parameters.CaseSensitivity == CaseSensitivities.CaseInsensitive)
+            if (parameters.CaseSensitivity == CaseSensitivities.Insensitive)
             {
                 propValue = propValue.ToLower();
                 propField = $"tolower({propField})";
@@ -162,7 +162,7 @@ namespace TalmeVio.Data.TM1
                     // contained in the value.
                     filterString = $"substringof({propValue}, {propField})";
                     break;
-                case SearchStringTypes.Equals:
+                case SearchStringTypes.Exact:
                 default:
                     // Equality negates through "ne" rather than not(...). isNot is cleared so line
                     // 161 does not wrap it again, because a double negation would turn a NotEquals
@@ -252,7 +252,7 @@ namespace TalmeVio.Data.TM1
         /// </summary>
         private bool CanUseRestSearch(Connection Conn, string Hierarchy, TalmeVio.Data.Access.MemberSearchParameters parameters)
         {
-            if (parameters.SearchType == SearchStringTypes.Contains || parameters.SearchType == SearchStringTypes.ContainsNot)
+            if (parameters.SearchType == SearchStringTypes.Contains || parameters.SearchType == SearchStringTypes.NotContains)
             {
                 if (!GetConnectionSupportsProp(Conn, "TM1_REST_SUBSTRINGOF"))
                     return false;

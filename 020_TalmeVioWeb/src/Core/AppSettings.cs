@@ -354,7 +354,7 @@ namespace TalmeVio.Web.Core
                 string cs = GetString("SearchDefaultCaseSensitivity");
                 // Enum names must match a CaseSensitivities member. An empty value uses eNoCase
                 // instead of being parsed.
-                return !string.IsNullOrEmpty(cs) ? Enum.ParseEnum<CaseSensitivities>(cs) : CaseSensitivities.eNoCase;
+                return !string.IsNullOrEmpty(cs) ? Enum.ParseEnum<CaseSensitivities>(cs) : CaseSensitivities.Insensitive;
             }
         }
 
@@ -365,7 +365,7 @@ namespace TalmeVio.Web.Core
                 string cs = GetString("SearchDefaultType");
                 // An empty or missing value defaults to eStartsWith. Other values go through the
                 // enum parser unchanged.
-                return !string.IsNullOrEmpty(cs) ? Enum.ParseEnum<SearchStringTypes>(cs) : SearchStringTypes.eStartsWith;
+                return !string.IsNullOrEmpty(cs) ? Enum.ParseEnum<SearchStringTypes>(cs) : SearchStringTypes.StartsWith;
             }
         }
 

@@ -326,7 +326,7 @@ namespace TalmeVio.Controller.Import
 						return null;
 					}
 						
-					d.SetFunctions.Add(new Sorting() { Type = SetFunctionType.Sorting, Direction = new SortingDirectionVariable(SortingDirection.Asc) });
+					d.SetFunctions.Add(new Sorting() { Type = SetFunctionType.Sorting, Direction = new SortingDirectionVariable(SortingDirection.Ascending) });
 					var dims = new WorkbookDimensionSlicer { AvailableOnAllSheets = false };
 					dims.AvailableSheets.Add(sheet.Name);
 					var slicer = dims.NewSlicer();
@@ -442,8 +442,8 @@ namespace TalmeVio.Controller.Import
 					TalmeVio.Model.Range calcCell = calculationsRange.FirstCell;
 					// Column headers run to the right, so the number of lines is the column count
 					// and the header depth is the row count. Row headers are the reverse.
-					int lineCount = dir == Directions.Right ? calculationsRange.ColumnCount : calculationsRange.RowCount;
-					int headerHeight = dir == Directions.Right ? calculationsRange.RowCount : calculationsRange.ColumnCount;
+					int lineCount = dir == Directions.Horizontal ? calculationsRange.ColumnCount : calculationsRange.RowCount;
+					int headerHeight = dir == Directions.Horizontal ? calculationsRange.RowCount : calculationsRange.ColumnCount;
 
 					bool[] isMember = new bool[lineCount];
 					for (int pass = 0; pass < lineCount; pass++)
@@ -514,7 +514,7 @@ namespace TalmeVio.Controller.Import
 						this.logger.Warning("Header on {axis} has {depth} strips but the axis has {dimCount} dimensions, calculation will use a fixed position.", axis, depth, dims.Count);
 						return null;
 					}
-					Directions headerDir = dir == Directions.Right ? Directions.Down : Directions.Right;
+					Directions headerDir = dir == Directions.Horizontal ? Directions.Vertical : Directions.Horizontal;
 					List<string?> memberUids = new List<string?>(depth);
 					for (int i = 0; i < depth; i++)
 					{
@@ -555,8 +555,8 @@ namespace TalmeVio.Controller.Import
 						return null;
 				}
 
-				FindCalculations(Axes.Columns, Directions.Right, ColumnRangeName);
-				FindCalculations(Axes.Rows, Directions.Down, RowRangeName);
+				FindCalculations(Axes.Columns, Directions.Horizontal, ColumnRangeName);
+				FindCalculations(Axes.Rows, Directions.Vertical, RowRangeName);
 			}
 
 			/// <summary>
@@ -570,7 +570,7 @@ namespace TalmeVio.Controller.Import
 				titleOnOuterDimension = false;
 				for (int i = 0; i < depth; i++)
 				{
-					Range memberCell = calccell.Offset(i, axis == Axes.Columns ? Directions.Down : Directions.Right);
+					Range memberCell = calccell.Offset(i, axis == Axes.Columns ? Directions.Vertical : Directions.Horizontal);
 					if (!string.IsNullOrEmpty(memberCell.Text))
 					{
 						result = memberCell.Text;

@@ -276,7 +276,7 @@ namespace TalmeVio.Controller.Writeback
       }
 
       Model.Range range1 = ws.Cells[0, 0, 0, _fieldColumns.Count - 1];
-      range1.Bold = CellFormat.DoFormatting.on;
+      range1.Bold = CellFormat.DoFormatting.On;
       range1.VerticalAlignment = CellFormat.VerticalAlignments.Top;
       return ws;
     }

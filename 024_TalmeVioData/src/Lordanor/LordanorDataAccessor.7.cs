@@ -599,7 +599,7 @@ namespace TalmeVio.Data.Lordanor
         {
             var srch = new Search
             {
-                CaseSensitivity = CaseSensitivities.CaseInsensitive,
+                CaseSensitivity = CaseSensitivities.Insensitive,
                 Text = new StringVariable(value),
                 Property = property,
                 SearchStringType = this.LordanorRelationshipToXL3SearchStringType(relationship),

@@ -225,7 +225,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
                 case MicroChartTypes.Columns:
                 case MicroChartTypes.WinLose:
                 case MicroChartTypes.Bar:
-                case MicroChartTypes.Bulletgraph:
+                case MicroChartTypes.Bullet:
                 default:
                     return fontSize;
             }
@@ -1063,7 +1063,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
 
                 output.Renderers.Add(new RenderInfo(
                     (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) => InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateBulletBitmap(
-                          val, ConvertFontSize(MicroChartTypes.Bulletgraph, cellInfo.FontSize), (int)colourPerformance, qualRange, new int[] { (int)colour1, (int)colour2, (int)colour3, (int)colour4, (int)colour5 }, (InCellBulletType)bulletGraphType, (int)width,
+                          val, ConvertFontSize(MicroChartTypes.Bullet, cellInfo.FontSize), (int)colourPerformance, qualRange, new int[] { (int)colour1, (int)colour2, (int)colour3, (int)colour4, (int)colour5 }, (InCellBulletType)bulletGraphType, (int)width,
                           (int)colourReference, reference, (int)colourProjection, projection, (int)colourReference2, reference2, rangeOrder, ExcelColours, cellInfo.BackgroundColor, FuncRuntime.Workbook.CurrentCulture, fmtsOnly, out formats), cellInfo.TextOrientation),
                     MicroChartsFunctionType.Bulletgraph, 0, (int)width, 0));
             }
@@ -1112,7 +1112,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
 
                     output.Renderers.Add(new RenderInfo(
                             (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) => InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateBulletBitmap(
-                                    new double?(val), ConvertFontSize(MicroChartTypes.Bulletgraph, cellInfo.FontSize), (int)colourPerformance, qualRange, new int[] { (int)colour1, (int)colour2, (int)colour3, (int)colour4, (int)colour5 }, (InCellBulletType)bulletGraphType, (int)width,
+                                    new double?(val), ConvertFontSize(MicroChartTypes.Bullet, cellInfo.FontSize), (int)colourPerformance, qualRange, new int[] { (int)colour1, (int)colour2, (int)colour3, (int)colour4, (int)colour5 }, (InCellBulletType)bulletGraphType, (int)width,
                                       (int)colourReference, r, (int)colourProjection, p, (int)colourReference2, r2, rng, ExcelColours, cellInfo.BackgroundColor, FuncRuntime.Workbook.CurrentCulture, fmtsOnly, out formats), cellInfo.TextOrientation),
                             MicroChartsFunctionType.Bulletgraph, 0, (int)width, 0));
                 }

@@ -1062,7 +1062,7 @@ namespace TalmeVio.Data.Access
 						}
 					}
 					return (countCount != 0) ? countCount : (double?)null;
-				case AggregateTypes.Minimum:
+				case AggregateTypes.Min:
 					// Starting at MaxValue keeps any real value below it, and the flag tells an
 					// empty input apart from a true MaxValue.
 					double minMin = double.MaxValue;
@@ -1076,7 +1076,7 @@ namespace TalmeVio.Data.Access
 						}
 					}
 					return (anyMin) ? minMin : (double?)null;
-				case AggregateTypes.Maximum:
+				case AggregateTypes.Max:
 					double maxMin = double.MinValue;
 					bool anyMax = false;
 					for (int i = 0; i < vals.Length; i++)

@@ -1996,7 +1996,7 @@ namespace TalmeVio.Data.MultidimensionalQuery
                         switch (agg)
                         {
                             case AggregateTypes.Sum: return "Sum";
-                            case AggregateTypes.Avg: return "Avg";
+                            case AggregateTypes.Average: return "Avg";
                             case AggregateTypes.Min: return "Min";
                             case AggregateTypes.Max: return "Max";
                             case AggregateTypes.Count: return "Count";

@@ -195,7 +195,7 @@ namespace TalmeVio.Data.PivotDefinition
                     case AggregateTypes.Sum:
                     case AggregateTypes.Min:
                     case AggregateTypes.Max:
-                    case AggregateTypes.Avg:
+                    case AggregateTypes.Average:
                         RowsetColumn rc = schema.FirstOrDefault(f => f.FieldName == m.Field);
                         // A measure whose field is absent from the schema is skipped here, since
                         // the first loop has already put it in missingFields; only Double counts

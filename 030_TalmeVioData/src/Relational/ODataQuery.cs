@@ -417,22 +417,22 @@ namespace TalmeVio.Data.Relational
 				var op = "eq";
 				switch (Operator)
 				{
-				case ComparisonOperators.Equals: 
+				case ComparisonOperators.EqualTo: 
 					op = "eq";
 					break;
 				case ComparisonOperators.GreaterThan: 
 					op = "gt";
 					break;
-				case ComparisonOperators.GreaterThanOrEqual: 
+				case ComparisonOperators.GreaterThanOrEqualTo: 
 					op = "ge";
 					break;
 				case ComparisonOperators.LessThan: 
 					op = "lt";
 					break;
-				case ComparisonOperators.LessThanOrEqual: 
+				case ComparisonOperators.LessThanOrEqualTo: 
 					op = "le";
 					break;
-				case ComparisonOperators.NotEquals: 
+				case ComparisonOperators.NotEqualTo: 
 					op = "ne";
 					break;
 				}

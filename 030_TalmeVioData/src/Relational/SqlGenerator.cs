@@ -422,7 +422,7 @@ namespace TalmeVio.Data.Relational
             string sql;
 
             var isContains = searchClause.SearchStringType == SearchStringTypes.Contains ||
-                             searchClause.SearchStringType == SearchStringTypes.DoesNotContain;
+                             searchClause.SearchStringType == SearchStringTypes.NotContains;
 
             if (isContains)
             {
@@ -438,20 +438,20 @@ namespace TalmeVio.Data.Relational
 
                 switch (searchClause.SearchStringType)
                 {
-                    case SearchStringTypes.Begins:
-                    case SearchStringTypes.DoesNotBegin:
+                    case SearchStringTypes.StartsWith:
+                    case SearchStringTypes.NotStartsWith:
                         // A prefix test compares the first n characters with the text, e.g. "abc"
                         // gives (Left(f,3) = 'abc').
                         field_e = "Left(" + field_e + "," + textlen.ToString(CultureInfo.InvariantCulture) + ")"; ;
                         break;
 
-                    case SearchStringTypes.Ends:
-                    case SearchStringTypes.DoesNotEnd:
+                    case SearchStringTypes.EndsWith:
+                    case SearchStringTypes.NotEndsWith:
                         field_e = "Right(" + field_e + "," + textlen.ToString(CultureInfo.InvariantCulture) + ")";
                         break;
 
-                    case SearchStringTypes.Equal:
-                    case SearchStringTypes.DoesNotEqual:
+                    case SearchStringTypes.Exact:
+                    case SearchStringTypes.NotExact:
                     default:
                         break;
                 }
@@ -463,10 +463,10 @@ namespace TalmeVio.Data.Relational
             switch (searchClause.SearchStringType)
             {
                 // negation
-                case SearchStringTypes.DoesNotBegin:
-                case SearchStringTypes.DoesNotContain:
-                case SearchStringTypes.DoesNotEnd:
-                case SearchStringTypes.DoesNotEqual:
+                case SearchStringTypes.NotStartsWith:
+                case SearchStringTypes.NotContains:
+                case SearchStringTypes.NotEndsWith:
+                case SearchStringTypes.NotExact:
                     sql = " Not " + sql;
                     break;
 
@@ -605,8 +605,8 @@ namespace TalmeVio.Data.Relational
                 case ComparisonOperators.NotEqualTo: return value == null ? " IS NOT " : " <> ";
                 case ComparisonOperators.LessThan: return " < ";
                 case ComparisonOperators.GreaterThan: return " > ";
-                case ComparisonOperators.LessThanEqualTo: return " <= ";
-                case ComparisonOperators.GreaterThanEqualTo: return " >= ";
+                case ComparisonOperators.LessThanOrEqualTo: return " <= ";
+                case ComparisonOperators.GreaterThanOrEqualTo: return " >= ";
                 case ComparisonOperators.None: default: return " = ";
             }
         }
@@ -692,7 +692,7 @@ namespace TalmeVio.Data.Relational
             switch (agg.Type)
             {
                 case AggregateTypes.Sum: func = "Sum"; break;
-                case AggregateTypes.Avg: func = "Avg"; break;
+                case AggregateTypes.Average: func = "Avg"; break;
                 case AggregateTypes.Min: func = "Min"; break;
                 case AggregateTypes.Max: func = "Max"; break;
                 case AggregateTypes.Count: func = "Count"; break;

@@ -29,13 +29,13 @@ namespace TalmeVio.Data.ReportDefinition
 			LeftDimensions.Parent = this;
 			RightDimensions.Parent = this;
 
-			FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Equals);
+			FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 			Value = new DoubleVariable(0.0);
 			Value2 = null;
 			ValueComparisonType = ValueComparisonTypes.UseValue;
 
 			Texts = new StringArrayVariable(new string[] { });
-			SearchType = new SearchStringTypeVariable(SearchStringTypes.ExactMatch);
+			SearchType = new SearchStringTypeVariable(SearchStringTypes.Exact);
 			CaseSensitivity = new CaseSensitivityVariable(CaseSensitivities.Insensitive);
 			AllowNullText = new BoolVariable(false);
 		}
@@ -213,14 +213,14 @@ namespace TalmeVio.Data.ReportDefinition
 		{
 			switch (op)
 			{
-				case ComparisonOperators.Equals:
+				case ComparisonOperators.EqualTo:
 					return "=";
 				case ComparisonOperators.GreaterThan:
 					return ">";
-				case ComparisonOperators.GreaterThanOrEqual: return ">=";
+				case ComparisonOperators.GreaterThanOrEqualTo: return ">=";
 				case ComparisonOperators.LessThan: return "<";
-				case ComparisonOperators.LessThanOrEqual: return "<=";
-				case ComparisonOperators.NotEquals: return "<>";
+				case ComparisonOperators.LessThanOrEqualTo: return "<=";
+				case ComparisonOperators.NotEqualTo: return "<>";
 			}
 			return "";
 		}
@@ -232,14 +232,14 @@ namespace TalmeVio.Data.ReportDefinition
 		{
 			switch (Operation)
 			{
-				case "=": return ComparisonOperators.Equals;
+				case "=": return ComparisonOperators.EqualTo;
 				case ">": return ComparisonOperators.GreaterThan;
-				case ">=": return ComparisonOperators.GreaterThanOrEqual;
+				case ">=": return ComparisonOperators.GreaterThanOrEqualTo;
 				case "<": return ComparisonOperators.LessThan;
-				case "<=": return ComparisonOperators.LessThanOrEqual;
-				case "<>": return ComparisonOperators.NotEquals;
+				case "<=": return ComparisonOperators.LessThanOrEqualTo;
+				case "<>": return ComparisonOperators.NotEqualTo;
 				default:
-					return ComparisonOperators.Equals;
+					return ComparisonOperators.EqualTo;
 			}
 		}
 
@@ -271,7 +271,7 @@ namespace TalmeVio.Data.ReportDefinition
 					// instead.
 					switch (SearchType.Value)
 					{
-						case SearchStringTypes.ExactMatch:
+						case SearchStringTypes.Exact:
 						case SearchStringTypes.Custom:
 							texts = new string[] { null };
 							break;

@@ -26,6 +26,7 @@ namespace TalmeVio.Data.ReportDefinition
         DescendantsBetween,
         FirstVisibleAncestorLevel,
         LowestDescendantsAt,
-        LowestDescendantAncestorAtDistance
+        LowestDescendantAncestorAtDistance,
+        Level
     }
 }

@@ -17,12 +17,12 @@ namespace TalmeVio.Data.ReportDefinition
         /// </summary>
         public Search()
         {
-            CaseSensitivity = CaseSensitivities.IgnoreCase;
+            CaseSensitivity = CaseSensitivities.Insensitive;
             AddCalculatedMembers = false;
             SearchStringType = SearchStringTypes.Contains;
             MinimumLevel = null;
             MaximumLevel = null;
-            TextsCombinator = LogicalTypes.AND;
+            TextsCombinator = LogicalTypes.And;
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace TalmeVio.Data.ReportDefinition
                         break;
                     // older ignorecase is still here because of caches that may exist
                     case "ignorecase":
-                        CaseSensitivity = SerialisableObject.IsTrue(reader.Value) ? CaseSensitivities.IgnoreCase : CaseSensitivities.MatchCase;
+                        CaseSensitivity = SerialisableObject.IsTrue(reader.Value) ? CaseSensitivities.Insensitive : CaseSensitivities.Sensitive;
                         break;
                     case "casesensitivity":
                         CaseSensitivity = (CaseSensitivities)Convert.ToInt32(reader.Value);

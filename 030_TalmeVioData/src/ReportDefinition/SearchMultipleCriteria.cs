@@ -18,7 +18,7 @@ namespace TalmeVio.Data.ReportDefinition
         public SearchMultipleCriteria() : base()
         {
             Searches = new List<Search>();
-            Combinator = LogicalTypes.AND;
+            Combinator = LogicalTypes.And;
         }
 
         public override void WriteXml(XmlWriter writer)

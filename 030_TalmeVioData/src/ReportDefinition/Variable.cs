@@ -15,7 +15,7 @@ namespace TalmeVio.Data.ReportDefinition
         public Variable()
         {
             Include = new BoolVariable(true);
-            Comparison = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+            Comparison = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
         }
 
         public string Name { get; set; }

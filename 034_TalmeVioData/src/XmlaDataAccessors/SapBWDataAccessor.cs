@@ -89,7 +89,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 
 			string[] propNames = { "MEMBER_CAPTION" };
 
-			var searchParam = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.Same, CaseSensitivities.Insensitive);
+			var searchParam = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.Exact, CaseSensitivities.Insensitive);
 
 			foreach (var pn in propNames)
 			{

@@ -172,14 +172,14 @@ namespace TalmeVio.Data.JoinedQueries
 			jInfo = new JoinInformation(columns.Count, rs.Columns.Count);
 			// Only an explicit CaseSensitive setting compares text by ordinal; anything else
 			// matches case-insensitively under the current culture.
-			strcomp = qj.Join.CaseSensitivity == CaseSensitivities.CaseSensitive ? StringComparer.Ordinal : StringComparer.CurrentCultureIgnoreCase;
+			strcomp = qj.Join.CaseSensitivity == CaseSensitivities.Sensitive ? StringComparer.Ordinal : StringComparer.CurrentCultureIgnoreCase;
 		}
 
 		protected static bool CanUseDefaultComparer(CaseSensitivities sensitivity, IList<Relational.JoinedQueryRowsetColumn> fromColumns, IList<RowsetColumn> toColumns, int[] fromIdxs, int[] toIdxs)
 		{
 			// Case-insensitive text keys need JoinFieldsComparer, so the default comparer is used
 			// only for case-sensitive joins whose key columns share a type on both sides.
-			if (sensitivity != CaseSensitivities.CaseSensitive)
+			if (sensitivity != CaseSensitivities.Sensitive)
 			{
 				return false;
 			}

@@ -164,7 +164,7 @@ namespace TalmeVio.Model.BusinessRules
       hierDim.MemberSelections.Add(new MemberSelection(memsToQuery));
 
       Filter filter = new Filter();
-      filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.GreaterThanEqualTo);
+      filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo);
       filter.Value = new DoubleVariable(0);
 
       Dimension measures = de.InitDimension(conn, dim.UniqueName);

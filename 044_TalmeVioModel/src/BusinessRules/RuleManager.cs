@@ -853,11 +853,11 @@ namespace TalmeVio.Model.BusinessRules
 				// the member and later.
 				case RuleTypes.FutureMonth:
 					{
-						return CreatePositionComparisonRule<IbcsFormattingRuleAction>(rt, ComparisonOperators.LessThanOrEqual);
+						return CreatePositionComparisonRule<IbcsFormattingRuleAction>(rt, ComparisonOperators.LessThanOrEqualTo);
 					}
 				case RuleTypes.PastYear:
 					{
-						return CreatePositionComparisonRule<IbcsPastYearFormattingRuleAction>(rt, ComparisonOperators.GreaterThanOrEqual);
+						return CreatePositionComparisonRule<IbcsPastYearFormattingRuleAction>(rt, ComparisonOperators.GreaterThanOrEqualTo);
 					}
 				case RuleTypes.Actual:
 					{

@@ -126,7 +126,7 @@ namespace TalmeVio.Model.Charting
 							break;
 						case SeriesChartType.Line:
 						case SeriesChartType.Area:
-						case SeriesChartType.ScatterLine:
+						case SeriesChartType.Line:
 							gs = GradientStyle.VerticalCenter;
 							break;
 						default:

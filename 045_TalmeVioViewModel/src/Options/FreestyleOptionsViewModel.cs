@@ -266,13 +266,13 @@ namespace TalmeVio.ViewModel.Options
         {
             // Zero replacement is on exactly when the rule is "equal to 0". Any other operator or
             // value reads as off.
-            get { return Report.ConvertToNullOperator.Value == ComparisonOperators.Equal && Report.ConvertToNullValue.Value == 0; }
+            get { return Report.ConvertToNullOperator.Value == ComparisonOperators.EqualTo && Report.ConvertToNullValue.Value == 0; }
             set
             {
                 if (value != ReplaceZeroWithNull)
                 {
                     // Turning off sets the operator to NULL; the value is reset to 0 either way.
-                    ComparisonOperators op = value ? ComparisonOperators.Equal : ComparisonOperators.NULL;
+                    ComparisonOperators op = value ? ComparisonOperators.EqualTo : ComparisonOperators.None;
                     Report.ConvertToNullOperator = new ComparisonOperatorVariable(op);
                     Report.ConvertToNullValue = new DoubleVariable(0);
                     this.OnPropertyChanged("ReplaceZeroWithNull");

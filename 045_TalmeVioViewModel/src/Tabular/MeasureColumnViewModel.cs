@@ -59,7 +59,7 @@ namespace TalmeVio.ViewModel.Tabular
         // BetweenEqual.
         if (Filter is CombinationFilterItem)
         {
-          if (FilterItem1.Operator == ComparisonOperators.GreaterOrEqual)
+          if (FilterItem1.Operator == ComparisonOperators.GreaterThanOrEqualTo)
             return ComparisonOperators.Between;
           else
             return ComparisonOperators.BetweenEqual;
@@ -153,10 +153,10 @@ namespace TalmeVio.ViewModel.Tabular
           else
             cif = new OrFilterItem();
           var item1 = GetFilterItem(value1);
-          ((IComparisonFilterItem)item1).Operator = op == ComparisonOperators.Between ? ComparisonOperators.GreaterOrEqual : ComparisonOperators.Greater;
+          ((IComparisonFilterItem)item1).Operator = op == ComparisonOperators.Between ? ComparisonOperators.GreaterThanOrEqualTo : ComparisonOperators.GreaterThan;
           cif.Items.Add(item1);
           var item2 = GetFilterItem(value2);
-          ((IComparisonFilterItem)item2).Operator = op == ComparisonOperators.Between ? ComparisonOperators.Less : ComparisonOperators.LessOrEqual;
+          ((IComparisonFilterItem)item2).Operator = op == ComparisonOperators.Between ? ComparisonOperators.LessThan : ComparisonOperators.LessThanOrEqualTo;
           cif.Items.Add(item2);
           var tf = new TableFilter();
           tf.Filter = cif;
@@ -221,7 +221,7 @@ namespace TalmeVio.ViewModel.Tabular
           return bfi;
         case DataTypes.String:
           StringFilterItem sfi = new StringFilterItem();
-          sfi.SearchType = SearchStringTypes.Undefined;
+          sfi.SearchType = SearchStringTypes.Unknown;
           if (variable is IRangeVariable)
             sfi.Value = new StringRangeVariable((variable as IRangeVariable).Range);
           return sfi;

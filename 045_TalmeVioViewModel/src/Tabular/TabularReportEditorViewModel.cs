@@ -392,12 +392,12 @@ namespace TalmeVio.ViewModel.Tabular
 			var compfilteritem = filteritem as IComparisonFilterItem;
 			if (compfilteritem != null)
 			{
-				mnu.Add("= " + TextResources.GetString("ComparisonOperators.Equals"), ComparisonOperators.Equal);
+				mnu.Add("= " + TextResources.GetString("ComparisonOperators.Equals"), ComparisonOperators.EqualTo);
 				mnu.Add("< " + TextResources.GetString("ComparisonOperators.LessThan"), ComparisonOperators.GreaterThan);
-				mnu.Add("<= " + TextResources.GetString("ComparisonOperators.LessThanOrEqualTo"), ComparisonOperators.GreaterThanOrEqual);
+				mnu.Add("<= " + TextResources.GetString("ComparisonOperators.LessThanOrEqualTo"), ComparisonOperators.GreaterThanOrEqualTo);
 				mnu.Add("> " + TextResources.GetString("ComparisonOperators.GreaterThan"), ComparisonOperators.LessThan);
-				mnu.Add(">= " + TextResources.GetString("ComparisonOperators.GreaterThanOrEqualTo"), ComparisonOperators.LessThanOrEqual);
-				mnu.Add("<> " + TextResources.GetString("ComparisonOperators.NotEqualTo"), ComparisonOperators.NotEqual);
+				mnu.Add(">= " + TextResources.GetString("ComparisonOperators.GreaterThanOrEqualTo"), ComparisonOperators.LessThanOrEqualTo);
+				mnu.Add("<> " + TextResources.GetString("ComparisonOperators.NotEqualTo"), ComparisonOperators.NotEqualTo);
 
 				if (compfilteritem is IStringFilterItem)
 				{
@@ -412,8 +412,8 @@ namespace TalmeVio.ViewModel.Tabular
 				if (compfilteritem is IArrayFilterItem)
 				{
 					mnu.Add("divider2", null);
-					mnu.Add(TextResources.GetString("Or"), LogicalTypes.OrCondition);
-					mnu.Add(TextResources.GetString("And"), LogicalTypes.AndCondition);
+					mnu.Add(TextResources.GetString("Or"), LogicalTypes.Or);
+					mnu.Add(TextResources.GetString("And"), LogicalTypes.And);
 				}
 			}
 
@@ -432,12 +432,12 @@ namespace TalmeVio.ViewModel.Tabular
 
 				if (filteritem is IStringFilterItem)
 				{
-					((IStringFilterItem)filteritem).SearchType = SearchStringTypes.NotSet;
+					((IStringFilterItem)filteritem).SearchType = SearchStringTypes.Unknown;
 				}
 			}
 			else if (val is SearchStringTypes)
 			{
-				((IComparisonFilterItem)filteritem).Operator = ComparisonOperators.NotSet;
+				((IComparisonFilterItem)filteritem).Operator = ComparisonOperators.None;
 				((IStringFilterItem)filteritem).SearchType = (SearchStringTypes)val;
 			}
 			else if (val is LogicalTypes)

@@ -860,7 +860,7 @@ namespace TalmeVio.ViewModel.ViewModels
                         using (ServiceProvider.Current.GetInstance<ISaveActiveWindow>())
                         using (FormExtensions.ShowQueryCanceller(DataEngine, 100, "Searching...", "Cancel Search"))
                         {
-                            _searchResults = DataEngine.SearchMembers(Connection, Hierarchy, new MemberSearchParameters(SearchText, SearchStringTypes.ContainsText, Settings.CaseSensitivity));
+                            _searchResults = DataEngine.SearchMembers(Connection, Hierarchy, new MemberSearchParameters(SearchText, SearchStringTypes.Contains, Settings.CaseSensitivity));
                         }
                     }
 

@@ -73,7 +73,7 @@ namespace TalmeVio.ViewModel.VueControllers
                         break;
                     case OlapObjectType.Level:
                         // A Parse request on a level is treated as a Level selection.
-                        if (seltype == MemberSelectionType.Parse) seltype = MemberSelectionType.SameLevel;
+                        if (seltype == MemberSelectionType.Parse) seltype = MemberSelectionType.Level;
                         ret = new TalmeVio.Data.ReportDefinition.MemberSelection(
                             _context.DataEngine.InitLevel(conn, uniqueName))
                         {

@@ -149,7 +149,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // Sort direction and the other enum settings have no typed range view model.
                     // The plain RangeViewModel only validates the address, and the range-backed
                     // variable is built from its Range.
-                    RangeViewModel atvm = new RangeViewModel(data, new SortingDirectionVariable(SortingDirection.AscEnd));
+                    RangeViewModel atvm = new RangeViewModel(data, new SortingDirectionVariable(SortingDirection.Ascending));
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)new SortingDirectionRangeVariable(atvm.Range);
                 }

@@ -554,7 +554,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			{
 				newSheet.CellGrid[row, col] = new WebCellInfo
 				{
-					OverrideFormat = new CellFormat() { ForeColor = Color.Blue, Underline = CellFormat.DoFormatting.Yes }
+					OverrideFormat = new CellFormat() { ForeColor = Color.Blue, Underline = CellFormat.DoFormatting.On }
 				};
 			}
 

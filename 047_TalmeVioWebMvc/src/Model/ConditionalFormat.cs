@@ -110,12 +110,12 @@ namespace TalmeVio.Web.Mvc.Model {
             get {
                 // Reports Yes only when bold is both defined and on, so an undefined value reads
                 // the same as an explicit No.
-                if (_fmtcnd.Font.BoldDefined && _fmtcnd.Font.Bold) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.BoldDefined && _fmtcnd.Font.Bold) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes, including inherit, writes an explicit false.
-                _fmtcnd.Font.Bold = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Bold = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -125,12 +125,12 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Strikethrough {
             get {
                 // Undefined strikethrough reads as No, the same as an explicit false.
-                if (_fmtcnd.Font.StrikethroughDefined && _fmtcnd.Font.Strikethrough) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.StrikethroughDefined && _fmtcnd.Font.Strikethrough) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes writes an explicit false.
-                _fmtcnd.Font.Strikethrough = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Strikethrough = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -190,12 +190,12 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Italic {
             get {
                 // Undefined italic reads as No, the same as an explicit false.
-                if (_fmtcnd.Font.ItalicDefined && _fmtcnd.Font.Italic) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.ItalicDefined && _fmtcnd.Font.Italic) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes writes an explicit false.
-                _fmtcnd.Font.Italic = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Italic = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -222,11 +222,11 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Underline {
             get {
                 // Only single underline counts as Yes; double or other styles read as No.
-                if (_fmtcnd.Font.UnderlineDefined && _fmtcnd.Font.Underline == SpreadsheetGear.UnderlineStyle.Single) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.UnderlineDefined && _fmtcnd.Font.Underline == SpreadsheetGear.UnderlineStyle.Single) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
-                if (value == CellFormat.DoFormatting.Yes) _fmtcnd.Font.Underline = SpreadsheetGear.UnderlineStyle.Single;
+                if (value == CellFormat.DoFormatting.On) _fmtcnd.Font.Underline = SpreadsheetGear.UnderlineStyle.Single;
             }
         }
 

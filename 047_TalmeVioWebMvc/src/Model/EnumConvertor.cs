@@ -229,14 +229,14 @@ namespace TalmeVio.Web.Mvc.Model
             switch (op)
             {
                 case FormatConditionOperator.Between: return ComparisonOperators.Between;
-                case FormatConditionOperator.NotEqual: return ComparisonOperators.Neq;
-                case FormatConditionOperator.GreaterThan: return ComparisonOperators.Greater;
-                case FormatConditionOperator.LessThanOrEqual: return ComparisonOperators.LeEq;
-                case FormatConditionOperator.LessThan: return ComparisonOperators.Less;
-                case FormatConditionOperator.GreaterThanOrEqual: return ComparisonOperators.GrEq;
-                case FormatConditionOperator.Equal: return ComparisonOperators.Equal;
+                case FormatConditionOperator.NotEqual: return ComparisonOperators.NotEqualTo;
+                case FormatConditionOperator.GreaterThan: return ComparisonOperators.GreaterThan;
+                case FormatConditionOperator.LessThanOrEqual: return ComparisonOperators.LessThanOrEqualTo;
+                case FormatConditionOperator.LessThan: return ComparisonOperators.LessThan;
+                case FormatConditionOperator.GreaterThanOrEqual: return ComparisonOperators.GreaterThanOrEqualTo;
+                case FormatConditionOperator.Equal: return ComparisonOperators.EqualTo;
                 case FormatConditionOperator.NotBetween: return ComparisonOperators.NotBetween;
-                case FormatConditionOperator.None: return ComparisonOperators.Unknown;
+                case FormatConditionOperator.None: return ComparisonOperators.None;
                 default: throw new ArgumentException();
             }
         }
@@ -248,13 +248,13 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (op)
             {
-                case ComparisonOperators.Unknown: return SpreadsheetGear.FormatConditionOperator.None;
-                case ComparisonOperators.Equal: return SpreadsheetGear.FormatConditionOperator.Equal;
-                case ComparisonOperators.Neq: return SpreadsheetGear.FormatConditionOperator.NotEqual;
-                case ComparisonOperators.Greater: return SpreadsheetGear.FormatConditionOperator.GreaterThan;
-                case ComparisonOperators.GrEq: return SpreadsheetGear.FormatConditionOperator.GreaterThanOrEqual;
-                case ComparisonOperators.Less: return SpreadsheetGear.FormatConditionOperator.LessThan;
-                case ComparisonOperators.LeEq: return SpreadsheetGear.FormatConditionOperator.LessThanOrEqual;
+                case ComparisonOperators.None: return SpreadsheetGear.FormatConditionOperator.None;
+                case ComparisonOperators.EqualTo: return SpreadsheetGear.FormatConditionOperator.Equal;
+                case ComparisonOperators.NotEqualTo: return SpreadsheetGear.FormatConditionOperator.NotEqual;
+                case ComparisonOperators.GreaterThan: return SpreadsheetGear.FormatConditionOperator.GreaterThan;
+                case ComparisonOperators.GreaterThanOrEqualTo: return SpreadsheetGear.FormatConditionOperator.GreaterThanOrEqual;
+                case ComparisonOperators.LessThan: return SpreadsheetGear.FormatConditionOperator.LessThan;
+                case ComparisonOperators.LessThanOrEqualTo: return SpreadsheetGear.FormatConditionOperator.LessThanOrEqual;
                 case ComparisonOperators.Between: return SpreadsheetGear.FormatConditionOperator.Between;
                 case ComparisonOperators.NotBetween: return SpreadsheetGear.FormatConditionOperator.NotBetween;
                 default: throw new ArgumentException();
@@ -268,7 +268,7 @@ namespace TalmeVio.Web.Mvc.Model
         public static TalmeVio.SearchStringTypes Convert(SpreadsheetGear.ContainsOperator op)
         {
             switch (op) {
-                case SpreadsheetGear.ContainsOperator.BeginsWith: return SearchStringTypes.BeginsWith;
+                case SpreadsheetGear.ContainsOperator.BeginsWith: return SearchStringTypes.StartsWith;
                 case SpreadsheetGear.ContainsOperator.Contains: return SearchStringTypes.Contains;
                 case SpreadsheetGear.ContainsOperator.EndsWith: return SearchStringTypes.EndsWith;
                 case SpreadsheetGear.ContainsOperator.NotContains: return SearchStringTypes.NotContains;
@@ -280,7 +280,7 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (op)
             {
-                case SearchStringTypes.BeginsWith: return SpreadsheetGear.ContainsOperator.BeginsWith;
+                case SearchStringTypes.StartsWith: return SpreadsheetGear.ContainsOperator.BeginsWith;
                 case SearchStringTypes.Contains: return SpreadsheetGear.ContainsOperator.Contains;
                 case SearchStringTypes.EndsWith: return SpreadsheetGear.ContainsOperator.EndsWith;
                 case SearchStringTypes.NotContains: return SpreadsheetGear.ContainsOperator.NotContains;

@@ -327,7 +327,7 @@ namespace TalmeVio.Web.Mvc.Model
             IRange r = qtRange.Worksheet.Range[qtRange.Row + (FieldNames ? 1 : 0), qtRange.Column + qtRange.ColumnCount];
 
             // Count the number of columns with formulas immediately to the right of the query range
-            while (r.HasFormula && r.TryOffset(1, Directions.Right, out r))
+            while (r.HasFormula && r.TryOffset(1, Directions.Horizontal, out r))
                 columns++;
 
             return columns;

@@ -512,10 +512,10 @@ namespace TalmeVio.Web.Mvc.Model
 				WrapText = src.WrapText;
 
 			if(src.Bold != CellFormat.DoFormatting.None) // true or false
-				_rng.Font.Bold = src.Bold == CellFormat.DoFormatting.DoTrue;
+				_rng.Font.Bold = src.Bold == CellFormat.DoFormatting.On;
 
 			if(src.Italic != CellFormat.DoFormatting.None) // true or false
-				_rng.Font.Italic = src.Italic == CellFormat.DoFormatting.DoTrue;
+				_rng.Font.Italic = src.Italic == CellFormat.DoFormatting.On;
 
 			if(src._rng.OrientationDefined)
 				_rng.Orientation = src._rng.Orientation;
@@ -615,11 +615,11 @@ namespace TalmeVio.Web.Mvc.Model
 			}
 			if(format.Bold != CellFormat.DoFormatting.None)
 			{
-				_rng.Font.Bold = format.Bold == CellFormat.DoFormatting.DoTrue;
+				_rng.Font.Bold = format.Bold == CellFormat.DoFormatting.On;
 			}
 			if(format.Italic != CellFormat.DoFormatting.None)
 			{
-				_rng.Font.Italic = format.Italic == CellFormat.DoFormatting.DoTrue;
+				_rng.Font.Italic = format.Italic == CellFormat.DoFormatting.On;
 			}
 			if(format.Orientation != 0)
 			{
@@ -627,7 +627,7 @@ namespace TalmeVio.Web.Mvc.Model
 			}
 			if(format.Protected != CellFormat.DoFormatting.None)
 			{
-				_rng.Locked = format.Protected == CellFormat.DoFormatting.DoTrue;
+				_rng.Locked = format.Protected == CellFormat.DoFormatting.On;
 			}
 			
 			// Border edges go into the override format, not into SpreadsheetGear. When
@@ -1297,20 +1297,20 @@ namespace TalmeVio.Web.Mvc.Model
 				if(_book.AllowFormatToOverride == true && _rng.Font.BoldDefined)
 				{
 					if(_rng.Font.Bold)
-						return CellFormat.DoFormatting.DoTrue;
-					return CellFormat.DoFormatting.DoFalse;
+						return CellFormat.DoFormatting.On;
+					return CellFormat.DoFormatting.Off;
 				}
 				if(_rng.Font.BoldDefined && _rng.Font.Bold)
-					return CellFormat.DoFormatting.DoTrue;
+					return CellFormat.DoFormatting.On;
 				return CellFormat.DoFormatting.None;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.Font.Bold = true;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.Font.Bold = false;
 				}
@@ -1471,17 +1471,17 @@ namespace TalmeVio.Web.Mvc.Model
 				if(!_rng.LockedDefined)
 					return CellFormat.DoFormatting.None;
 				else if(!_rng.Locked)
-					return CellFormat.DoFormatting.DoFalse;
+					return CellFormat.DoFormatting.Off;
 				else
-					return CellFormat.DoFormatting.DoTrue;
+					return CellFormat.DoFormatting.On;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.Locked = true;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.Locked = false;
 				}
@@ -1501,20 +1501,20 @@ namespace TalmeVio.Web.Mvc.Model
 				if(_book.AllowFormatToOverride == true && _rng.Font.ItalicDefined)
 				{
 					if(_rng.Font.Italic)
-						return CellFormat.DoFormatting.DoTrue;
-					return CellFormat.DoFormatting.DoFalse;
+						return CellFormat.DoFormatting.On;
+					return CellFormat.DoFormatting.Off;
 				}
 				if(_rng.Font.ItalicDefined && _rng.Font.Italic)
-					return CellFormat.DoFormatting.DoTrue;
+					return CellFormat.DoFormatting.On;
 				return CellFormat.DoFormatting.None;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.Font.Italic = true;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.Font.Italic = false;
 				}
@@ -1552,20 +1552,20 @@ namespace TalmeVio.Web.Mvc.Model
 				if(_book.AllowFormatToOverride == true && _rng.Font.StrikethroughDefined)
 				{
 					if(_rng.Font.Strikethrough)
-						return CellFormat.DoFormatting.DoTrue;
-					return CellFormat.DoFormatting.DoFalse;
+						return CellFormat.DoFormatting.On;
+					return CellFormat.DoFormatting.Off;
 				}
 				if(_rng.Font.StrikethroughDefined && _rng.Font.Strikethrough)
-					return CellFormat.DoFormatting.DoTrue;
+					return CellFormat.DoFormatting.On;
 				return CellFormat.DoFormatting.None;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.Font.Strikethrough = true;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.Font.Strikethrough = false;
 				}
@@ -1587,20 +1587,20 @@ namespace TalmeVio.Web.Mvc.Model
 					// Only single underline maps to DoTrue. Double and other styles read as
 					// DoFalse here.
 					if(_rng.Font.Underline != UnderlineStyle.Single)
-						return CellFormat.DoFormatting.DoFalse;
-					return CellFormat.DoFormatting.DoTrue;
+						return CellFormat.DoFormatting.Off;
+					return CellFormat.DoFormatting.On;
 				}
 				if(_rng.Font.UnderlineDefined && _rng.Font.Underline == UnderlineStyle.Single)
-					return CellFormat.DoFormatting.DoTrue;
+					return CellFormat.DoFormatting.On;
 				return CellFormat.DoFormatting.None;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.Font.Underline = UnderlineStyle.Single;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.Font.Underline = UnderlineStyle.None;
 				}
@@ -1616,17 +1616,17 @@ namespace TalmeVio.Web.Mvc.Model
 			get
 			{
 				// When wrap is not defined on the range, it is reported as DoFalse, not None.
-				if(!_rng.WrapTextDefined) return CellFormat.DoFormatting.DoFalse; //Assume set to false, would default to false otherwise
-				if(_rng.WrapText) return CellFormat.DoFormatting.DoTrue;
-				return CellFormat.DoFormatting.DoFalse;
+				if(!_rng.WrapTextDefined) return CellFormat.DoFormatting.Off; //Assume set to false, would default to false otherwise
+				if(_rng.WrapText) return CellFormat.DoFormatting.On;
+				return CellFormat.DoFormatting.Off;
 			}
 			set
 			{
-				if(value == CellFormat.DoFormatting.DoTrue)
+				if(value == CellFormat.DoFormatting.On)
 				{
 					_rng.WrapText = true;
 				}
-				else if(value == CellFormat.DoFormatting.DoFalse)
+				else if(value == CellFormat.DoFormatting.Off)
 				{
 					_rng.WrapText = false;
 				}

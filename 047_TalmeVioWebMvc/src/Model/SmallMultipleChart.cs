@@ -294,7 +294,7 @@ namespace TalmeVio.Web.Mvc.Model
 
             public SeriesTypes SeriesType { get; set; }
 
-            public bool IgnoreForAutoScaling { get { return SeriesType != SeriesTypes.Standard; } }
+            public bool IgnoreForAutoScaling { get { return SeriesType != SeriesTypes.Data; } }
 
             public double?[] YValues { get; set; } //A single column of Data ,single dimensional
             public double?[][] TooltipValues { get; set; }

@@ -2824,7 +2824,7 @@ namespace TalmeVio.Web.Mvc.Model
         {
             base.PermissionsUpdated();
             // Workbook tabs are hidden when the worksheet permission is Yes.
-            if (this.Permissions.IsAllowed[BookPermissions.Worksheets] == PermissionAllowed.Yes)
+            if (this.Permissions.IsAllowed[BookPermissions.Worksheets] == PermissionAllowed.Allowed)
             {
                 Workbook.WindowInfo.DisplayWorkbookTabs = false;
             }

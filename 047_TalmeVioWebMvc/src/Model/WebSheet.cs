@@ -1029,13 +1029,13 @@ namespace TalmeVio.Web.Mvc.Model
         private static bool[] GetRangeHiddenStatus(bool IsCols, IRange rng)
         {
             List<bool> hideall = new List<bool>();
-            Directions dir = IsCols ? Directions.Up : Directions.Left;
+            Directions dir = IsCols ? Directions.Vertical : Directions.Horizontal;
             var offsetrange = rng.Offset(-1, dir);
             var outlineLevel = offsetrange.OutlineLevel;
             while (offsetrange.OutlineLevel >= outlineLevel)
             {
                 hideall.Add(offsetrange.Hidden);
-                if ((dir == Directions.Up && offsetrange.Column == 0) || (dir == Directions.Left && offsetrange.Row == 0))
+                if ((dir == Directions.Vertical && offsetrange.Column == 0) || (dir == Directions.Horizontal && offsetrange.Row == 0))
                 {
                     break;
                 }

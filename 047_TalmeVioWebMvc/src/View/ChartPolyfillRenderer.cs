@@ -2304,7 +2304,7 @@ namespace TalmeVio.Web.Mvc.View
                                     if (cat.Row > 0)
                                     {
                                         int rempos = transposeRange ? (range.RowCount - (cr.Row - range.Row)) : (range.ColumnCount - (cr.Column - range.Column));
-                                        TalmeVio.Model.Directions dr = transposeRange ? TalmeVio.Model.Directions.Down : TalmeVio.Model.Directions.Right;
+                                        TalmeVio.Model.Directions dr = transposeRange ? TalmeVio.Model.Directions.Vertical : TalmeVio.Model.Directions.Horizontal;
                                         for (var next = 1; next < rempos; ++next)
                                         {
                                             if (cr.Offset(next, dr).ValueType != SpreadsheetGear.ValueType.Empty)

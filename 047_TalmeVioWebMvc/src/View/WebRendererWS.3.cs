@@ -67,7 +67,7 @@ namespace TalmeVio.Web.Mvc.View
 					// without an error.
 					PreparedWorkbook = CreateBookWithSheets(sheetNames);
 				}
-				else if (Book.Permissions.IsAllowed[BookPermissions.UseActiveSheetOnly] == PermissionAllowed.Yes)
+				else if (Book.Permissions.IsAllowed[BookPermissions.UseActiveSheetOnly] == PermissionAllowed.Allowed)
 				{
 					PreparedWorkbook = CreateBookWithActiveSheetOnly();
 				}

@@ -824,10 +824,10 @@ namespace TalmeVio.Excel.Model.Settings
             PowerBiCloudProtocol = ConnectionProtocols.XmlA;
             EssbaseUseTalmeVioXmla = false;
             DataEngineFactoryTypesJson = null;
-            CaseSensitivity = CaseSensitivities.CaseInsensitive;
+            CaseSensitivity = CaseSensitivities.Insensitive;
             DefaultGridTitle = "";
             LimitForQuickSearch = 10000;
-            MemberSearchType = SearchStringTypes.Begins;
+            MemberSearchType = SearchStringTypes.StartsWith;
             SearchShowAdvanced = false;
             LongQueryCancelTimeout = 20000;
             LongQueryCancelTimeoutEnabled = true;

@@ -61,7 +61,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 PopulateCombo(PrefilterComparisonOperators.None, TextResources.GetString("PrefilterComparisonOperators.None"));
             }
 
-            PopulateCombo(ComparisonOperators.Equals, TextResources.GetString("ComparisonOperators.Equals"));
+            PopulateCombo(ComparisonOperators.EqualTo, TextResources.GetString("ComparisonOperators.EqualTo"));
             PopulateCombo(ComparisonOperators.LessThan, TextResources.GetString("ComparisonOperators.LessThan"));
             PopulateCombo(ComparisonOperators.LessThanOrEqualTo, TextResources.GetString("ComparisonOperators.LessThanOrEqualTo"));
             PopulateCombo(ComparisonOperators.GreaterThan, TextResources.GetString("ComparisonOperators.GreaterThan"));

@@ -251,29 +251,29 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				// STARTSWITH.
 				switch (ddlbType.SelectedIndex)
 				{
-					case 0: return SearchStringTypes.STARTSWITH;
-					case 1: return SearchStringTypes.EXACT;
-					case 2: return SearchStringTypes.CONTAINS;
-					case 3: return SearchStringTypes.ENDSWITH;
-					case 4: return SearchStringTypes.NOTSTARTSWITH;
-					case 5: return SearchStringTypes.NOTEXACT;
-					case 6: return SearchStringTypes.NOTCONTAINS;
-					case 7: return SearchStringTypes.NOTENDSWITH;
-					default: return SearchStringTypes.STARTSWITH;
+					case 0: return SearchStringTypes.StartsWith;
+					case 1: return SearchStringTypes.Exact;
+					case 2: return SearchStringTypes.Contains;
+					case 3: return SearchStringTypes.EndsWith;
+					case 4: return SearchStringTypes.NotStartsWith;
+					case 5: return SearchStringTypes.NotExact;
+					case 6: return SearchStringTypes.NotContains;
+					case 7: return SearchStringTypes.NotEndsWith;
+					default: return SearchStringTypes.StartsWith;
 				}
 			}
 			set
 			{
 				switch (value)
 				{
-					case SearchStringTypes.STARTSWITH: ddlbType.SelectedIndex = 0; break;
-					case SearchStringTypes.EXACT: ddlbType.SelectedIndex = 1; break;
-					case SearchStringTypes.CONTAINS: ddlbType.SelectedIndex = 2; break;
-					case SearchStringTypes.ENDSWITH: ddlbType.SelectedIndex = 3; break;
-					case SearchStringTypes.NOTSTARTSWITH: ddlbType.SelectedIndex = 4; break;
-					case SearchStringTypes.NOTEXACT: ddlbType.SelectedIndex = 5; break;
-					case SearchStringTypes.NOTCONTAINS: ddlbType.SelectedIndex = 6; break;
-					case SearchStringTypes.NOTENDSWITH: ddlbType.SelectedIndex = 7; break;
+					case SearchStringTypes.StartsWith: ddlbType.SelectedIndex = 0; break;
+					case SearchStringTypes.Exact: ddlbType.SelectedIndex = 1; break;
+					case SearchStringTypes.Contains: ddlbType.SelectedIndex = 2; break;
+					case SearchStringTypes.EndsWith: ddlbType.SelectedIndex = 3; break;
+					case SearchStringTypes.NotStartsWith: ddlbType.SelectedIndex = 4; break;
+					case SearchStringTypes.NotExact: ddlbType.SelectedIndex = 5; break;
+					case SearchStringTypes.NotContains: ddlbType.SelectedIndex = 6; break;
+					case SearchStringTypes.NotEndsWith: ddlbType.SelectedIndex = 7; break;
 					default: ddlbType.SelectedIndex = 0; break;
 				}
 			}

@@ -374,7 +374,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 					//Restrict what is available
 					m = new List<MemberSelectionType> {
 						MemberSelectionType.All,
-						MemberSelectionType.SameLevel,
+						MemberSelectionType.Level,
 						MemberSelectionType.RelativeLevel,
 						MemberSelectionType.RelativeLevelRange,
 						MemberSelectionType.CustomNoDefault,
@@ -566,7 +566,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
 						button = oOptions;
 					}
-					else if(m.Count >= 5 && type != MemberSelectionType.All && type != MemberSelectionType.Member && type != MemberSelectionType.Children && type != MemberSelectionType.SameLevel)
+					else if(m.Count >= 5 && type != MemberSelectionType.All && type != MemberSelectionType.Member && type != MemberSelectionType.Children && type != MemberSelectionType.Level)
 					{
 						button = moreDDLB.DropDownItems.Add(tip);
 					}

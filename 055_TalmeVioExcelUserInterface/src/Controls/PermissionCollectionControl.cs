@@ -131,7 +131,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 {
                     // The column is set by name here but read back by index 1 when saving. Both
                     // refer to colLevel only while it stays the second column.
-                    grdOptions["colLevel", iRow].Value = PermissionAllowed.Disallowed;
+                    grdOptions["colLevel", iRow].Value = PermissionAllowed.Denied;
                 }
             }
         }

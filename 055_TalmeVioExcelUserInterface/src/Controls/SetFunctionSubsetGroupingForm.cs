@@ -87,8 +87,8 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Sum, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Sum")), 
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Average, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Average")), 
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Count, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Count")), 
-                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Minimum, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Minimum")), 
-                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Maximum, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Maximum")) 
+                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Min, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Min")), 
+                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Max, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Max")) 
             });
 
             Forms.BaseForm.UpdateForm(this);

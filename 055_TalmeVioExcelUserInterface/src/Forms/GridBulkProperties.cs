@@ -416,7 +416,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_grid.Report.VisualTotals = VisualTotals;
 			// Sets only the operator. Unchecked maps to Uninitialised. Checked uses EqualTo with
 			// whatever threshold value the report already holds.
-			_grid.Report.ConvertToNullOperator = new ComparisonOperatorVariable(ReplaceZeroWithNull ? ComparisonOperators.EqualTo : ComparisonOperators.Uninitialised);
+			_grid.Report.ConvertToNullOperator = new ComparisonOperatorVariable(ReplaceZeroWithNull ? ComparisonOperators.EqualTo : ComparisonOperators.None);
 
 			// Unchecked always means Concatenate on both axes, not the previous mode.
 			var scm = SetFunctionLink ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Concatenate;

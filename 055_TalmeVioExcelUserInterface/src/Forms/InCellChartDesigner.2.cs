@@ -1003,31 +1003,31 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     case MicroChartTypes.Bar:
                         GetParametersForBarChart(paramList);
                         break;
-                    case MicroChartTypes.BulletChart:
+                    case MicroChartTypes.Bullet:
                         GetParametersForBulletChart(paramList);
                         break;
                     case MicroChartTypes.Icon:
                         GetParametersForIconChart(paramList);
                         break;
-                    case MicroChartTypes.HorizonChart:
+                    case MicroChartTypes.Horizon:
                         GetParametersForHorizonChart(paramList);
                         break;
                     case MicroChartTypes.Pie:
                         GetParametersForPieChart(paramList);
                         break;
-                    case MicroChartTypes.BoxPlot:
+                    case MicroChartTypes.Box:
                         GetParametersForBoxPlot(paramList);
                         break;
-                    case MicroChartTypes.DotPlot:
+                    case MicroChartTypes.Dot:
                         GetParametersForDotPlot(paramList);
                         break;
                     case MicroChartTypes.Lolliplot:
                         GetParametersForLolliplot(paramList);
                         break;
-                    case MicroChartTypes.HeatMapChart:
+                    case MicroChartTypes.Heatmap:
                         GetParametersForHeatMap(paramList);
                         break;
-                    case MicroChartTypes.CompareChart:
+                    case MicroChartTypes.Compare:
                         GetParametersForCompareChart(paramList);
                         break;
                     default:

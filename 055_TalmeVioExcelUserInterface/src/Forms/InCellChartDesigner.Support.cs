@@ -214,7 +214,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     InitForBulletChart();
                     break;
 
-                case MicroChartTypes.Icons:
+                case MicroChartTypes.Icon:
                     InitForIconChart();
                     break;
 
@@ -226,11 +226,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     InitForPieChart();
                     break;
 
-                case MicroChartTypes.BoxPlot:
+                case MicroChartTypes.Box:
                     InitForBoxPlot();
                     break;
 
-                case MicroChartTypes.DotPlot:
+                case MicroChartTypes.Dot:
                     InitForDotPlot();
                     break;
 
@@ -238,7 +238,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     InitForLolliplot();
                     break;
 
-                case MicroChartTypes.HeatMap:
+                case MicroChartTypes.Heatmap:
                     InitForHeatMap();
                     break;
 

@@ -53,7 +53,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
             _viewmodel.EditingObject = Filter;
             
             // A new filter starts with the Equal comparison.
-            Filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+            Filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
             this.InitialiseViewModel(_viewmodel);
             // Init is async void, so callers cannot await it and exceptions from Setup are not
             // observed by them.

@@ -245,7 +245,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 			{
 				case AggregateTypes.Sum:
 					return "SUM";
-				case AggregateTypes.Avg:
+				case AggregateTypes.Average:
 					return "AVERAGE";
 				case AggregateTypes.Max:
 					return "MAX";
@@ -269,7 +269,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 			{
 				case AggregateTypes.Sum:
 					return TextResources.GetString("Total", this._langID);
-				case AggregateTypes.Avg:
+				case AggregateTypes.Average:
 					return TextResources.GetString("Average", this._langID);
 				case AggregateTypes.Max:
 					return TextResources.GetString("Max", this._langID);

@@ -659,10 +659,10 @@ namespace TalmeVio.Data.Google.Analytics
       if (Properties.Column.GetDataType(this.GetColumn(conn, metric)["XL3_COLUMN_DATATYPE"]) == DataTypes.Numeric)
       {
         if (metric.StartsWith("ga:avg") || metric.Contains("Rate"))
-          return AggregateTypes.Avg;
+          return AggregateTypes.Average;
         return AggregateTypes.Sum;
       }
-      return AggregateTypes.Avg;
+      return AggregateTypes.Average;
     }
 
     /// <summary>Returns true for GA columns which appear as hierarchies in TalmeVio and are

@@ -397,7 +397,7 @@ namespace TalmeVio.Data.Google.Analytics
             not = false;
             switch (searchType)
             {
-                case SearchStringTypes.Equal:
+                case SearchStringTypes.Exact:
                     return "EXACT";
                 case SearchStringTypes.StartsWith:
                     return "BEGINS_WITH";
@@ -406,7 +406,7 @@ namespace TalmeVio.Data.Google.Analytics
                 case SearchStringTypes.EndsWith:
                     return "ENDS_WITH";
 
-                case SearchStringTypes.NotEqual:
+                case SearchStringTypes.NotExact:
                     not = true;
                     return "EXACT";
                 case SearchStringTypes.NotStartsWith:

@@ -230,7 +230,7 @@ namespace TalmeVio.Data.Sql.SapHana
         private static List<Access.VariableValue> CreateSingleVariableValue(bool isParameter, string def)
         {
             var list = new List<VariableValue>();
-            var op = isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.Equal;
+            var op = isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
             list.Add(new VariableValue(def, null, op));
             return list;
         }
@@ -278,11 +278,11 @@ namespace TalmeVio.Data.Sql.SapHana
             switch (op)
             {
                 case "GE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThanOrEqual;
+                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThanOrEqualTo;
                 case "GT":
                     return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThan;
                 case "LE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThanOrEqual;
+                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThanOrEqualTo;
                 case "LT":
                     return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThan;
                 case "BT":
@@ -297,11 +297,11 @@ namespace TalmeVio.Data.Sql.SapHana
                 default:
                     if (sign == "E")
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotEqual;
+                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotEqualTo;
                     }
                     else
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.Equal;
+                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
                     }
             }
         }
@@ -737,7 +737,7 @@ namespace TalmeVio.Data.Sql.SapHana
                 meta["SAPHANA_VARTYPE"] = meta["PLACEHOLDER_NAME"].IsNullOrEmpty() ? "VARIABLE" : "PARAMETER";
                 meta["SAPHANA_PLACEHOLDER"] = meta["PLACEHOLDER_NAME"];
 
-                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.OO_ALL : ComparisonOperators.Equal;
+                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
                 meta["DEFAULT_OPERATOR"] = ((int)defop).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }

@@ -228,7 +228,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		{
 			// An ID of 0 inserts the new sheet to the left, and any other value inserts it to the
 			// right.
-			Directions directions = ((param.ID == 0) ? Directions.Left : Directions.Right);
+			Directions directions = ((param.ID == 0) ? Directions.Horizontal : Directions.Horizontal);
 			param.Analyticsbook.Controller.AddSheet(param.Name, param.Type, directions);
 		}
 
@@ -261,7 +261,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		{
 			Sheet sheet = param.Analyticsbook.Book.Sheets[param.X];
 			// A type of "h" maps to Left and anything else maps to Right.
-			Directions layoutType = ((param.Type == "h") ? Directions.Left : Directions.Right);
+			Directions layoutType = ((param.Type == "h") ? Directions.Horizontal : Directions.Horizontal);
 			int[] ids = param.IDs;
 			// Mode must be an integer string, or int.Parse throws before the layout is touched.
 			DrillModes drillModes = (DrillModes)int.Parse(param.Mode);
@@ -621,7 +621,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 				case "ScatterDot":
 					seriesChartType = SeriesChartType.Point;
 					markerStyle = MarkerStyle.None;
-					markerStyleEx = MarkerStyleEx.FilledCircle;
+					markerStyleEx = MarkerStyleEx.Circle;
 					break;
 				case "ScatterBubble":
 					seriesChartType = SeriesChartType.Point;

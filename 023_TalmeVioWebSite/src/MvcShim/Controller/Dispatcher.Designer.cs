@@ -2691,17 +2691,17 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             switch (op)
             {
                 case "e":
-                    return ComparisonOperators.Equals;
+                    return ComparisonOperators.EqualTo;
                 case "lt":
                     return ComparisonOperators.LessThan;
                 case "lte":
-                    return ComparisonOperators.LessThanEquals;
+                    return ComparisonOperators.LessThanOrEqualTo;
                 case "gt":
                     return ComparisonOperators.GreaterThan;
                 case "gte":
-                    return ComparisonOperators.GreaterThanEquals;
+                    return ComparisonOperators.GreaterThanOrEqualTo;
                 case "ne":
-                    return ComparisonOperators.NotEqual;
+                    return ComparisonOperators.NotEqualTo;
                 default:
                     throw new ArgumentException("ComparisonOperators GetOperator");
             }
@@ -2751,7 +2751,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     aggFunc = AggregateTypes.None;
                     break;
                 case "Aggregate":
-                    aggFunc = AggregateTypes.DefaultAggregate;
+                    aggFunc = AggregateTypes.Default;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -108,7 +108,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				if(m_BookSlicer != null)
 				{
 					Size slicerSize = SlicerCol.SizeWithoutAdornments;
-					if(Book.DimensionSlicers.FlowDirection == Directions.Down)
+					if(Book.DimensionSlicers.FlowDirection == Directions.Vertical)
 					{
 						m_Slicer.Width = slicerSize.Width;
 					}
@@ -198,7 +198,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			if(bookSlicer != null)
 			{
 				Margin useMargin = new Margin(bookSlicer.Margin);
-				if(Book.DimensionSlicers.FlowDirection == Directions.Across)
+				if(Book.DimensionSlicers.FlowDirection == Directions.Horizontal)
 				{
 					useMargin.Bottom = 0;
 				}

@@ -183,7 +183,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         // underlining when the title is underlined.
                         if (!LeafLevel)
                             writer.WriteCss(titlestyle, div.Style);
-                        else if (titlestyle.Underline == CellFormat.DoFormatting.True)
+                        else if (titlestyle.Underline == CellFormat.DoFormatting.On)
                             div.Style["text-decoration"] = "inherit";
 
 

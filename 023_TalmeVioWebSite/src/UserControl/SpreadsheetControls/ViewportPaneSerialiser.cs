@@ -95,9 +95,9 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             PermissionAllowed canFreeHand = book.Permissions.IsAllowed[BookPermissions.CanFreehand];
             switch (canFreeHand)
             {
-                case PermissionAllowed.Deny:
+                case PermissionAllowed.Denied:
                     return table;
-                case PermissionAllowed.Allow:
+                case PermissionAllowed.Allowed:
                     return @virtual;
             }
 
@@ -347,7 +347,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         if (ColumnGroupings != null)
                         {
                             var columnDecoration = new SheetDecorationSerialiser();
-                            columnDecoration.Direction = Directions.X;
+                            columnDecoration.Direction = Directions.Horizontal;
                             columnDecoration.Book = Book;
                             columnDecoration.Range = Range;
                             columnDecoration.Layout = ColumnGroupings;
@@ -359,7 +359,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         if (RowGroupings != null)
                         {
                             var rowDecoration = new SheetDecorationSerialiser();
-                            rowDecoration.Direction = Directions.Y;
+                            rowDecoration.Direction = Directions.Vertical;
                             rowDecoration.Book = Book;
                             rowDecoration.Range = Range;
                             rowDecoration.Layout = RowGroupings;

@@ -1072,7 +1072,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                     el.Count = sel.Offset.Value;
                     break;
 
-                case MemberSelectionType.SameLevel:
+                case MemberSelectionType.Level:
                     // LevelMembers is a single-level range, so FromLevel equals ToLevel.
                     el.FromLevel = sel.Offset.Value + 1;
                     el.ToLevel = sel.Offset.Value + 1;
@@ -1177,7 +1177,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 { return RelationshipTypes.Children; }
 
                 case MemberSelectionType.DescendantsOnKeepHierarchy:
-                case MemberSelectionType.SameLevel:
+                case MemberSelectionType.Level:
                     { return RelationshipTypes.Descendants; }
 
                 case MemberSelectionType.LeafLevelDescendantsOnKeepHierarchy:
@@ -1232,12 +1232,12 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case SearchStringTypes.StartsWith:
                 { return "like"; }
 
-                case SearchStringTypes.DoesNotContain:
-                case SearchStringTypes.DoesNotEndWith:
-                case SearchStringTypes.DoesNotStartWith:
+                case SearchStringTypes.NotContains:
+                case SearchStringTypes.NotEndsWith:
+                case SearchStringTypes.NotStartsWith:
                 { return "not like"; }
 
-                case SearchStringTypes.NotEqualTo:
+                case SearchStringTypes.NotExact:
                 { return "<>"; }
 
                 // EqualTo and RegEx both fall through to "=".
@@ -1250,7 +1250,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         {
             // Equality and RegEx searches send the text unescaped. Only like-based searches are
             // escaped and wrapped in wildcards.
-            if (searchType == SearchStringTypes.EqualTo || searchType == SearchStringTypes.NotEqualTo || searchType == SearchStringTypes.RegEx)
+            if (searchType == SearchStringTypes.Exact || searchType == SearchStringTypes.NotExact || searchType == SearchStringTypes.RegularExpression)
                 return searchFor;
 
             // Using like, so need to escape any like characters
@@ -1261,16 +1261,16 @@ namespace TalmeVio.Data.Lordanor.Queries
             switch (searchType)
             {
                 case SearchStringTypes.StartsWith:
-                case SearchStringTypes.DoesNotStartWith:
+                case SearchStringTypes.NotStartsWith:
                 { return escapedContent + "%"; }
 
 
                 case SearchStringTypes.Contains:
-                case SearchStringTypes.DoesNotContain:
+                case SearchStringTypes.NotContains:
                 { return "%" + escapedContent + "%"; }
 
                 case SearchStringTypes.EndsWith:
-                case SearchStringTypes.DoesNotEndWith:
+                case SearchStringTypes.NotEndsWith:
                 { return "%" + escapedContent; }
 
                 default:

@@ -73,7 +73,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 				AggregateTypes.Count =>
 					(double?)noOfMems,
 
-				AggregateTypes.Avg =>
+				AggregateTypes.Average =>
 					valueCount == 0 ? null : sum / valueCount,
 
 				AggregateTypes.Min =>

@@ -740,7 +740,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						break;
 
 					case "AboveInclusive":
-						cmp = ComparisonOperators.GreaterThanOrEqual;
+						cmp = ComparisonOperators.GreaterThanOrEqualTo;
 						break;
 
 					case "BelowExclusive":
@@ -748,7 +748,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						break;
 
 					case "BelowInclusive":
-						cmp = ComparisonOperators.LessThanOrEqual;
+						cmp = ComparisonOperators.LessThanOrEqualTo;
 						break;
 
 					default:
@@ -803,7 +803,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						Filter newFilter = new Filter();						
 						newFilter.CombinationMode = SetFunctionCombinationModes.Intersect;
 
-						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 						newFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
 
                         // The measures hierarchy name comes from the cube, so this needs a live

@@ -204,11 +204,11 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
                 // falls back to greater than or equal.
                 operatorRangeValue = Function.QlikDimensionDef.OtherTotalSpec.OtherLimitMode switch
                 {
-                    OtherLimitMode.OTHER_GT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GraterThen),
-                    OtherLimitMode.OTHER_LE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThenOrEqualTo),
-                    OtherLimitMode.OTHER_LT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThen),
-                    OtherLimitMode.OTHER_GE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GraterThenOrEqualTo),
-                    _ => new ComparisonOperatorVariable(ComparisonOperators.GraterThenOrEqualTo),
+                    OtherLimitMode.OTHER_GT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GreaterThan),
+                    OtherLimitMode.OTHER_LE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThanOrEqualTo),
+                    OtherLimitMode.OTHER_LT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThan),
+                    OtherLimitMode.OTHER_GE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo),
+                    _ => new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo),
                 };
             }
 

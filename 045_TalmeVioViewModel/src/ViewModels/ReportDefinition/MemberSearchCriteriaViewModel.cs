@@ -42,7 +42,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             _hierarchy = hierarchy;
             EditingObject = searchObject;
             SearchTypes = EnumViewModelHelper.CreateEnumCollectionSubset(GetAvailableSearchTypes(connection));
-            SelectedSearchType = EnumViewModelHelper.SetSelectedItem(SearchTypes, SearchStringTypes.STARTS_WITH);
+            SelectedSearchType = EnumViewModelHelper.SetSelectedItem(SearchTypes, SearchStringTypes.StartsWith);
             // Refreshing replaces the property items, so the old selection is kept by name and
             // matched again against the new list.
             var oldSelectedMemberProperty = SelectedMemberProperty;
@@ -62,13 +62,13 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             var csTypes = new List<CaseSensitivities>();
             if (Context.DataEngine.GetProviderSupportsProp(_connection, "LCase"))
             {
-                csTypes.Add(CaseSensitivities.CaseInsensitive);
+                csTypes.Add(CaseSensitivities.Insensitive);
             }
             if (Context.DataEngine.GetProviderSupportsProp(_connection, "StrComp"))
             {
-                csTypes.Add(CaseSensitivities.CaseSensitive);
+                csTypes.Add(CaseSensitivities.Sensitive);
             }
-            csTypes.Add(CaseSensitivities.UseConnection);
+            csTypes.Add(CaseSensitivities.Database);
 
             CaseSensitivityTypes = EnumViewModelHelper.CreateEnumCollectionSubset(csTypes);
 
@@ -93,7 +93,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             // supports, so UseConnection is the fallback and is always present.
             if (SelectedCaseSensitivity == null)
             {
-                SelectedCaseSensitivity = EnumViewModelHelper.SetSelectedItem(CaseSensitivityTypes, CaseSensitivities.UseConnection);
+                SelectedCaseSensitivity = EnumViewModelHelper.SetSelectedItem(CaseSensitivityTypes, CaseSensitivities.Database);
             }
             // ForSelectionObject depends on EditingObject, which has no setter notification here.
             OnPropertyChanged("ForSelectionObject");
@@ -174,17 +174,17 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         /// </summary>
         IEnumerable<Tuple<SearchStringTypes, string>> GetAvailableSearchTypes(TalmeVio.Data.Connection connection)
         {
-            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.STARTS_WITH, TalmeVio.Resources.TextResources.GetString("searchStartsWith"));
-            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.EXACT_MATCH, TalmeVio.Resources.TextResources.GetString("searchExactMatch"));
-            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.CONTAINS, TalmeVio.Resources.TextResources.GetString("searchContains"));
-            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.ENDS_WITH, TalmeVio.Resources.TextResources.GetString("searchEndsWith"));
+            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.StartsWith, TalmeVio.Resources.TextResources.GetString("searchStartsWith"));
+            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.Exact, TalmeVio.Resources.TextResources.GetString("searchExactMatch"));
+            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.Contains, TalmeVio.Resources.TextResources.GetString("searchContains"));
+            yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.EndsWith, TalmeVio.Resources.TextResources.GetString("searchEndsWith"));
 
             if (connection != null && DataEngine.GetProviderSupportsProp(connection, "Not"))
             {
-                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NOT_STARTS_WITH, TalmeVio.Resources.TextResources.GetString("searchNotStartsWith"));
-                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NOT_EXACT_MATCH, TalmeVio.Resources.TextResources.GetString("searchNotExactMatch"));
-                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NOT_CONTAINS, TalmeVio.Resources.TextResources.GetString("searchNotContains"));
-                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NOT_ENDS_WITH, TalmeVio.Resources.TextResources.GetString("searchNotEndsWith"));
+                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NotStartsWith, TalmeVio.Resources.TextResources.GetString("searchNotStartsWith"));
+                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NotExact, TalmeVio.Resources.TextResources.GetString("searchNotExactMatch"));
+                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NotContains, TalmeVio.Resources.TextResources.GetString("searchNotContains"));
+                yield return new Tuple<SearchStringTypes, string>(SearchStringTypes.NotEndsWith, TalmeVio.Resources.TextResources.GetString("searchNotEndsWith"));
             }
         }
 

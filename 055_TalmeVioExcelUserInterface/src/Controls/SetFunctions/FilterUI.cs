@@ -130,12 +130,12 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             m_oFilter = oFilter;
 
             ddlbOperation.Items.Clear();
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.Equals));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.NotEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.EqualTo));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.NotEqualTo));
             ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThan));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThanOrEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThanOrEqualTo));
             ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThan));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThanOrEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThanOrEqualTo));
             ddlbOperation.SelectedItem = Filter.GetOperation(oFilter.FilterOperation.Value);
             if (oFilter.FilterOperation is TalmeVio.Model.ComparisonOperatorRangeVariable)
             {

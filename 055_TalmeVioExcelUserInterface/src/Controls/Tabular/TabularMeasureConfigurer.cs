@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				case DataTypes.String:
 					{
 						StringFilterItem st = new StringFilterItem();
-                        st.SearchType = SearchStringTypes.None;
+                        st.SearchType = SearchStringTypes.Unknown;
 						if (variable is IRangeVariable)
 						{
 							((IFilterItem<string>)st).Value = new StringRangeVariable(((IRangeVariable)variable).Range);
@@ -231,11 +231,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 						CombinationFilterItem cf = new AndFilterItem();
 
 						IFilterItem item1 = GetFilterItem(excelRangeDoublePicker1.Value);
-						((IComparisonFilterItem)item1).Operator = comparisonOperatorsComboBox1.SelectedOperator == ComparisonOperators.BetweenExclusive ? ComparisonOperators.GreaterThan : ComparisonOperators.GreaterThanOrEqual;
+						((IComparisonFilterItem)item1).Operator = comparisonOperatorsComboBox1.SelectedOperator == ComparisonOperators.BetweenExclusive ? ComparisonOperators.GreaterThan : ComparisonOperators.GreaterThanOrEqualTo;
 						cf.Items.Add(item1);
 
 						IFilterItem item2 = GetFilterItem(excelRangeDoublePicker2.Value);
-						((IComparisonFilterItem)item2).Operator = comparisonOperatorsComboBox1.SelectedOperator == ComparisonOperators.BetweenExclusive ? ComparisonOperators.LessThan : ComparisonOperators.LessThanOrEqual;
+						((IComparisonFilterItem)item2).Operator = comparisonOperatorsComboBox1.SelectedOperator == ComparisonOperators.BetweenExclusive ? ComparisonOperators.LessThan : ComparisonOperators.LessThanOrEqualTo;
 						cf.Items.Add(item2);
 
 						TableFilter tf = new TableFilter();

@@ -179,7 +179,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			if (FilterItem is IComparisonFilterItem)
 			{
 				butBaseMenu.DropDownItems.Add("= " + TextResources.GetString("ComparisonOperators.Equals"))
-					.Tag = ComparisonOperators.Equals;
+					.Tag = ComparisonOperators.EqualTo;
 
 				butBaseMenu.DropDownItems.Add("< " + TextResources.GetString("ComparisonOperators.LessThan"))
 					.Tag = ComparisonOperators.LessThan;
@@ -201,10 +201,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 					butBaseMenu.DropDownItems.Add(new ToolStripSeparator());
 
 					butBaseMenu.DropDownItems.Add(TextResources.GetString("SearchStringTypes.BeginsWith"))
-						.Tag = SearchStringTypes.BeginsWith;
+						.Tag = SearchStringTypes.StartsWith;
 
 					butBaseMenu.DropDownItems.Add(TextResources.GetString("SearchStringTypes.NotBeginsWith"))
-						.Tag = SearchStringTypes.NotBeginsWith;
+						.Tag = SearchStringTypes.NotStartsWith;
 
 					butBaseMenu.DropDownItems.Add(TextResources.GetString("SearchStringTypes.Contains"))
 						.Tag = SearchStringTypes.Contains;
@@ -252,12 +252,12 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				((IComparisonFilterItem)FilterItem).Operator = (ComparisonOperators)tag;
 				if (FilterItem is IStringFilterItem)
 				{
-					((IStringFilterItem)FilterItem).SearchType = SearchStringTypes.UnSetValue;
+					((IStringFilterItem)FilterItem).SearchType = SearchStringTypes.Unknown;
 				}
 			}
 			else if (tag is SearchStringTypes)
 			{
-				((IComparisonFilterItem)FilterItem).Operator = ComparisonOperators.UnSetValue;
+				((IComparisonFilterItem)FilterItem).Operator = ComparisonOperators.None;
 				((IStringFilterItem)FilterItem).SearchType = (SearchStringTypes)tag;
 			}
 			else if (tag is LogicalTypes)

@@ -336,7 +336,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 				= lblGradient.Enabled
 				= _chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Chart
 				&& _chartCopy.HasZValues
-				&& !(_chartCopy.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Size);	// can't use colour if using bubble chart
+				&& !(_chartCopy.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.VariableSize);	// can't use colour if using bubble chart
 		}
 
 		private void xyzAxisMember_SelectionChanged(object sender, EventArgs e)
@@ -1085,7 +1085,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 				chkUseZValue.Enabled = false;
 				gradientPicker.Enabled = false;
 			}
-			else if (_chartCopy.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Size)
+			else if (_chartCopy.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.VariableSize)
 			{
 				// Sized markers always use the Z value as the marker size, so it is forced on and
 				// the colour gradient is unavailable.

@@ -95,7 +95,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 				}
 			}
 
-			private CellFormat.DoFormatting _chartBold = CellFormat.DoFormatting.Inherit;
+			private CellFormat.DoFormatting _chartBold = CellFormat.DoFormatting.Automatic;
 			public CellFormat.DoFormatting Bold
 			{
 				get { return ActiveFormat?.Bold ?? _chartBold; }
@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 				}
 			}
 
-			private CellFormat.DoFormatting _chartItalic = CellFormat.DoFormatting.Inherit;
+			private CellFormat.DoFormatting _chartItalic = CellFormat.DoFormatting.Automatic;
 			public CellFormat.DoFormatting Italic
 			{
 				get { return ActiveFormat?.Italic ?? _chartItalic; }
@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 				}
 			}
 
-			private CellFormat.DoFormatting _chartUnderline = CellFormat.DoFormatting.Inherit;
+			private CellFormat.DoFormatting _chartUnderline = CellFormat.DoFormatting.Automatic;
 			public CellFormat.DoFormatting Underline
 			{
 				get { return ActiveFormat?.Underline ?? _chartUnderline; }

@@ -301,8 +301,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     var th2 = new Thickness(0, 0, 1, 1);
                     var whiteBrush = new SolidColorBrush(System.Windows.Media.Colors.White);
 
-                    var fstyle = ViewModel.Style.Italic == CellFormat.DoFormatting.Always ? FontStyles.Italic : FontStyles.Normal;
-                    var fweight = ViewModel.Style.Bold == CellFormat.DoFormatting.Always ? FontWeights.Bold : FontWeights.Normal;
+                    var fstyle = ViewModel.Style.Italic == CellFormat.DoFormatting.On ? FontStyles.Italic : FontStyles.Normal;
+                    var fweight = ViewModel.Style.Bold == CellFormat.DoFormatting.On ? FontWeights.Bold : FontWeights.Normal;
                     var fnt = new Typeface(new System.Windows.Media.FontFamily(ViewModel.Style.FontFamily), fstyle, fweight, FontStretches.Normal);
 
                     var fnt_title = new Typeface(new System.Windows.Media.FontFamily(ViewModel.TitleStyle.FontFamily), fstyle, fweight, FontStretches.Normal);

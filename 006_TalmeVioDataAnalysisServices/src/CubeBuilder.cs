@@ -582,8 +582,8 @@ namespace TalmeVio.Data.AnalysisServices
 			var response = query.RelationalConnection.Type;
 			switch (response)
 			{
-				case RelationalConnectionType.OLEDB:
-				case RelationalConnectionType.MySql:
+				case RelationalConnectionType.OleDB:
+				case RelationalConnectionType.MySQL:
 				case RelationalConnectionType.PostgreSQL:
 				case RelationalConnectionType.Snowflake:
 				case RelationalConnectionType.SQLServer:

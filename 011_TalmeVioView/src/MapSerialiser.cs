@@ -57,7 +57,7 @@ namespace TalmeVio.View
 		{
 			_map = map;
 			_currentCulture = CurrentCulture;
-			_resolver = new TextResolver(_currentCulture, DataSourceTypes.Excel);
+			_resolver = new TextResolver(_currentCulture, DataSourceTypes.Range);
 			// Number formats are converted from spreadsheet syntax to .NET syntax before they
 			// reach the resolver, so it is told to expect .NET format strings.
 			_resolver.FormatStringsConvertedToDotNet = true;
@@ -74,7 +74,7 @@ namespace TalmeVio.View
 		{
 			// Only spreadsheet-backed maps can be read here; any other data source type throws
 			// rather than returning an empty map.
-			if (_map.DataSourceType != DataSourceTypes.Excel)
+			if (_map.DataSourceType != DataSourceTypes.Range)
 				throw new ArgumentException();
 			if (_map.DataRange == null || !_map.DataRange.IsValid)
 				return GetEmptyResult();

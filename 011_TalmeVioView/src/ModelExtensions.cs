@@ -13,7 +13,7 @@ namespace TalmeVio.View
 		public static void UpdateDrivingCells(this IWysiwygLabel label, Workbook wb, string format)
 		{
 			List<Range> cells = new List<Range>();
-			TextResolver res = new TextResolver(wb.CurrentCulture, DataSourceTypes.Excel);
+			TextResolver res = new TextResolver(wb.CurrentCulture, DataSourceTypes.Range);
 
 			string text;
 

@@ -946,7 +946,7 @@ namespace TalmeVio.View
 					rs = cmReader.Rowset;
 					break;
 
-				case DataSourceTypes.PivotTable:
+				case DataSourceTypes.PivotViewSource:
 
 					RowsetReader prReader = new RowsetReader();
 					DataEngine.ExecuteQueryReader(ds.Query, prReader);

@@ -113,7 +113,7 @@ namespace TalmeVio.View
 
         public String ResolveExcelPlaceholders(Workbook book, String text, String textType)
         {
-            var res = New(book.CurrentCulture, DataSourceTypes.Excel);
+            var res = New(book.CurrentCulture, DataSourceTypes.Range);
             return res.ResolvePlaceholders(text, (string txt, string reference) =>
             {
                 var rangeValue = EvalRange(book, reference, textType)?.Text;
@@ -176,7 +176,7 @@ namespace TalmeVio.View
             // The format is treated as already .NET when the flag is set; otherwise it is
             // converted from OLAP or Excel syntax according to the source type.
             String dotnetfmt = FormatStringsConvertedToDotNet ? fmt :
-                            _fmtSource == DataSourceTypes.OLAP ? NumberFormatConvertor.ConvertOlapFormatStringToDotNet(fmt, _currentCulture) :
+                            _fmtSource == DataSourceTypes.Cube ? NumberFormatConvertor.ConvertOlapFormatStringToDotNet(fmt, _currentCulture) :
                             NumberFormatConvertor.ConvertExcelFormatStringToDotNet(fmt, _currentCulture);
 
             return num.Value.ToString(dotnetfmt, _currentCulture);

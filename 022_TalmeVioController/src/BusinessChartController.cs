@@ -179,7 +179,7 @@ namespace TalmeVio.Controller
             RowsetSchemaColumn numericCol;
             RowsetSchemaColumn catCol;
             Func<RowsetSchemaColumn> getNextNumericCol;
-            if (Chart.DataSourceType == DataSourceTypes.FixedArray)
+            if (Chart.DataSourceType == DataSourceTypes.Range)
             {
                 // Index -1 marks a category column that the fixed array does not have. This sets
                 // ser.CategoryColumn to -1 in every chart definition.
@@ -636,7 +636,7 @@ namespace TalmeVio.Controller
                 SetupForecastPointFormatting(ser, usePosNegColors);
 
             // Scatter-line series use line formatting, whatever their extended type is.
-            if (ser.ChartType == SeriesChartType.Line)
+            if (ser.ChartType == SeriesChartType.ScatterLine)
                 SetupLinePointFormatting(part, ser, usePosNegColors);
 
             else

@@ -610,7 +610,7 @@ namespace TalmeVio.Controller
 
             //If that doesn't find it, re-use time from another connection
             var timeHierarchy2 = (from a in _wb.Worksheets.SelectMany(ws => ws.Tables, (ws, tbl) => new { ws, tbl })
-                                  where a.tbl.DataSourceType == Model.DataSourceTypes.RemoteQuery && a.tbl.Report.Connection.Id == conn.Id &&
+                                  where a.tbl.DataSourceType == Model.DataSourceTypes.TableQuery && a.tbl.Report.Connection.Id == conn.Id &&
                                         a.tbl.HasBusinessTableTemplate && getTemplateHier(a.tbl.BusinessTableTemplate) != null
                                   select getTemplateHier(a.tbl.BusinessTableTemplate)).FirstOrDefault();
 

@@ -89,7 +89,7 @@ namespace TalmeVio.Controller
             var commentframeBasedOnGrids = allCFs
                 .Select(frame => new { commentFrame = frame, commentRep = GetCommentSource(frame) })
                 .Select(a => new { a.commentFrame, dso = a.commentRep as IDataSourcedObject })
-                .Where(a => a.dso != null && a.dso.DataSourceType == DataSourceTypes.Report && a.dso.Report.Connection.Id == conn.Id)
+                .Where(a => a.dso != null && a.dso.DataSourceType == DataSourceTypes.Cube && a.dso.Report.Connection.Id == conn.Id)
                 .Select(a => a.commentFrame);
             commentFrames = commentframesUsingConnection.Concat(commentframeBasedOnGrids);
 

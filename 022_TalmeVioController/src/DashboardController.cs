@@ -387,7 +387,7 @@ namespace TalmeVio.Controller
 					item.AssignedCategories[i] = guidMap[item.AssignedCategories[i]];
 				}
 			}
-			foreach ( IDataSourcedObject ctrl in worksheet.AllGuidObjects.OfType<IDataSourcedObject>().Where( ds => ds.DataSourceType == DataSourceTypes.CubeReportDefinition ) )
+			foreach ( IDataSourcedObject ctrl in worksheet.AllGuidObjects.OfType<IDataSourcedObject>().Where( ds => ds.DataSourceType == DataSourceTypes.Cube ) )
 			{
 				// Every cube report on the sheet is walked so each dashboard selection points at
 				// the copied dashboard.

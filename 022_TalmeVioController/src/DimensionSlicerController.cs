@@ -148,7 +148,7 @@ namespace TalmeVio.Controller
 				case DataSourceTypes.DataSource:
 					wbController.CheckConnectionIsInWorkbook(clSlicer.Report, sourceSlicer.Report.Connection);
 					break;
-				case DataSourceTypes.SqlQuery:
+				case DataSourceTypes.TableQuery:
 					wbController.CheckConnectionIsInWorkbook(clSlicer.Query, clSlicer.Query.Connection);
 					break;
 			}

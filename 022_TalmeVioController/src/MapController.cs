@@ -48,7 +48,7 @@ namespace TalmeVio.Controller
 
             // Guessing only happens when a fifth column exists, because GuessColourType reads
             // column index 4.
-            if (Map.DataSourceType == DataSourceTypes.Spreadsheet
+            if (Map.DataSourceType == DataSourceTypes.Range
                 && Map.DataRange != null
                 && Map.DataRange.ColumnCount > 4)
             {

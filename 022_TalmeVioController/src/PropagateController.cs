@@ -183,7 +183,7 @@ namespace TalmeVio.Controller {
             wc.UpdateNewDuplicatedSheet(newSheet);
             // After duplication, the OLAP-sourced objects on the new sheet have their reports
             // rebuilt before the grid code changes them.
-            foreach (IDataSourcedObject dso in newSheet.DataSourcedObjects.Where(o => o.DataSourceType == DataSourceTypes.Olap)) {
+            foreach (IDataSourcedObject dso in newSheet.DataSourcedObjects.Where(o => o.DataSourceType == DataSourceTypes.Cube)) {
                 _dataEngine.RebuildReport(dso.Report);
             }
             return newSheet;

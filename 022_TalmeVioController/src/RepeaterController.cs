@@ -147,7 +147,7 @@ namespace TalmeVio.Controller
             int dimIndex = 0;
             foreach (Repeater.DataSource ds in _repeater.DataSources)
             {
-                if (ds.DataSourceType == DataSourceTypes.Report)
+                if (ds.DataSourceType == DataSourceTypes.Cube)
                 {
                     // Any lookup failure just skips this data source, including a member that does
                     // not belong to it or a dimension that is not found.

@@ -1772,7 +1772,7 @@ namespace TalmeVio.Controller
             {
                 if(!smc.IsXYChart)
                 {
-                    if(smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if(smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         smc.HasZValues = !String.IsNullOrEmpty(smc.XYZHierarchy);
                     }
@@ -2350,7 +2350,7 @@ namespace TalmeVio.Controller
         private CustomisedTuple CreateTuple(IList<string> tuple)
         {
             var customised = new CustomisedTuple();
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 // An Analysis Services tuple is only added when the build succeeds; even on
                 // failure the object is still returned, but it is not kept in the collection.
@@ -2468,7 +2468,7 @@ namespace TalmeVio.Controller
 
         public static void SetupNewSqlChart(SmallMultipleChart smc, ITableQuery query, List<RowsetColumn> availableColumns)
         {
-            smc.DataSourceType = DataSourceTypes.Sql;
+            smc.DataSourceType = DataSourceTypes.TableQuery;
             smc.Query = query;
             SetupDefaultMeasureColumns(smc, availableColumns);
         }
@@ -2713,7 +2713,7 @@ namespace TalmeVio.Controller
         /// </summary>
         private void ClearDrillsExec()
         {
-            if(Chart.DataSourceType != DataSourceTypes.AnalysisServices)
+            if(Chart.DataSourceType != DataSourceTypes.Cube)
             {
                 return;
             }
@@ -3412,7 +3412,7 @@ namespace TalmeVio.Controller
         {
             // A bullet business chart on a cube does not drill into cells that are all categories;
             // everything else can be drilled.
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType &&
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType &&
                     Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bullet)
             {
                 if(cells.All(c => c.Axis == Axes.Rows))
@@ -3425,7 +3425,7 @@ namespace TalmeVio.Controller
 
         public bool ShouldDrillDown()
         {
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
             {
                 // Only waterfall and squeeze business charts on a cube support drilling down, and
                 // only when the chart has an XY series.
@@ -3652,7 +3652,7 @@ namespace TalmeVio.Controller
             // hierarchy at that index.
             List<string> mems = membs.Select(dim => dim[catIndex].UniqueName).ToList();
 
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 IEnumerable<ILinkedCalculation> cuscals = this.Chart.Report.ClientCalculatedMembers.Where
                     (
@@ -3709,7 +3709,7 @@ namespace TalmeVio.Controller
 
         private void AddClientCalculatedMemberExec(ILinkedCalculation calc)
         {
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 this.Chart.Report.ClientCalculatedMembers.Add(calc);
             }
@@ -3717,7 +3717,7 @@ namespace TalmeVio.Controller
 
         private void RemoveClientCalculatedMemberExec(ILinkedCalculation calc)
         {
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 Chart.Report.ClientCalculatedMembers.Remove(calc);
             }

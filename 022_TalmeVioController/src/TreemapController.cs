@@ -370,7 +370,7 @@ namespace TalmeVio.Controller
         {
             // For other data source types the call does nothing, so SetSelectedMembers then leaves
             // the selection empty.
-            if (Treemap.DataSourceType == DataSourceTypes.OLAPServer)
+            if (Treemap.DataSourceType == DataSourceTypes.Cube)
             {
                 foreach (string un in uniqueNames)
                 {

@@ -362,7 +362,7 @@ namespace TalmeVio.Controller
                 // A slicer is invalid only when it is backed by a table and its report has no
                 // dimensions on the row axis; slicers of any other data source type are always
                 // kept.
-                var invalid = slicer.DataSourceType == DataSourceTypes.Table && slicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Rows].Dimensions.Count == 0;
+                var invalid = slicer.DataSourceType == DataSourceTypes.TableQuery && slicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Rows].Dimensions.Count == 0;
                 if (invalid)
                     removedSlicers.Add(slicer.Guid);
                 return invalid;

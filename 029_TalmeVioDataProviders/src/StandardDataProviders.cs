@@ -127,7 +127,7 @@ namespace TalmeVio.Data.Providers
     /// <param name="r">The registrar.</param>
     private static void RegisterTableAccessors(IDataAccessorRegistrar r, ConnectionProtocolSettings protocols)
     {
-      var drivers = new List<RelationalConnectionType> { RelationalConnectionType.OleDb, RelationalConnectionType.Odbc, RelationalConnectionType.Oracle, RelationalConnectionType.SqlServer, RelationalConnectionType.SqlServerCompact, RelationalConnectionType.SqlServerFile, RelationalConnectionType.Volt, RelationalConnectionType.AxerosExpanse, RelationalConnectionType.Azure };
+      var drivers = new List<RelationalConnectionType> { RelationalConnectionType.OleDB, RelationalConnectionType.ODBC, RelationalConnectionType.Oracle, RelationalConnectionType.SQLServer, RelationalConnectionType.SqlServerCompact, RelationalConnectionType.SqlServerFile, RelationalConnectionType.Volt, RelationalConnectionType.AxerosExpanse, RelationalConnectionType.Azure };
 
       // Teradata is handled by exactly one accessor: the generic SQL accessor unless the protocol
       // is JDBC, in which case the dedicated Teradata accessor further down is used.
@@ -143,10 +143,10 @@ namespace TalmeVio.Data.Providers
 
       // SqlServer also appears in the generic driver list above, so it is registered twice; which
       // registration applies depends on how the registrar treats repeated types.
-      r.Register(new[] { RelationalConnectionType.SqlServer, RelationalConnectionType.SqlServerNativeClient, RelationalConnectionType.SqlServerMdx }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.SQLServer, RelationalConnectionType.SqlServerNativeClient, RelationalConnectionType.SqlServerMdx }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.OData, ctx => new OData.DataAccessor());
       r.Register(RelationalConnectionType.Snowflake, ctx => new Rest.DataAccessor(ctx.Culture));
-      r.Register(new[] { RelationalConnectionType.PostgreSQL, RelationalConnectionType.Redshift }, ctx => new Sql.PostgreSQL.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.PostgreSQL, RelationalConnectionType.AmazonRedshift }, ctx => new Sql.PostgreSQL.DataAccessor(ctx.Culture));
 
       // SAP HANA over ODBC goes to the generic SQL accessor rather than a dedicated one.
       r.Register(RelationalConnectionType.SapHanaOdbc, ctx => new Sql.DataAccessor(ctx.Culture));
@@ -170,8 +170,8 @@ namespace TalmeVio.Data.Providers
     /// <param name="r">The registrar.</param>
     private static void RegisterUnlicensedTableAccessors(IDataAccessorRegistrar r)
     {
-      r.Register(RelationalConnectionType.BigQuery, ctx => new Google.BigQuery.DataAccessor(ctx.Culture));
-      r.Register(new[] { RelationalConnectionType.Spark, RelationalConnectionType.AzureSql }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.GoogleBigQuery, ctx => new Google.BigQuery.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.SparkSql, RelationalConnectionType.Azure }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Exasol, ctx => new Sql.Exasol.DataAccessor(ctx.Culture));
     }
 

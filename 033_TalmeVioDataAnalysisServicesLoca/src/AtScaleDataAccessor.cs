@@ -82,7 +82,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 						builder["Host"] = serverUri.Host;
 					}
 				}
-				var result = new RelationalConnection(RelationalConnectionType.Odbc, new StringVariable(builder.ToString()));
+				var result = new RelationalConnection(RelationalConnectionType.ODBC, new StringVariable(builder.ToString()));
 
 				// Credentials are carried over for prompting only when the OLAP connection
 				// requires a password.

@@ -681,7 +681,7 @@ namespace TalmeVio.Excel.Publication
                     bool bInclude = false;
 
                     depItem = new DependentMap(ws.Name);
-                    if (map.DataSourceType == DataSourceTypes.Query)
+                    if (map.DataSourceType == DataSourceTypes.TableQuery)
                     {
                         bInclude = true;
                         // Guid is set only for query-backed maps, so a map with output cells only

@@ -4280,7 +4280,7 @@ namespace TalmeVio.Data
         /// <summary>
         /// The BigQuery accessor.
         /// </summary>
-        private IBigQueryAccessor BigQueryAccessor => (IBigQueryAccessor)GetAccessor(RelationalConnectionType.BigQueryBQ);
+        private IBigQueryAccessor BigQueryAccessor => (IBigQueryAccessor)GetAccessor(RelationalConnectionType.GoogleBigQuery);
 
         /// <summary>
         /// Gets projects for a BigQuery connection.

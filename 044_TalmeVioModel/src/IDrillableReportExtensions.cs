@@ -9,7 +9,7 @@ namespace TalmeVio.Model
 		{
 			// OLAP and pivot-view sources can always query for children; a table query can only
 			// when it qualifies as a tabular tree.
-			if (report.DataSourceType == DataSourceTypes.OlapQuery || report.CanUseTabularTree ||
+			if (report.DataSourceType == DataSourceTypes.Cube || report.CanUseTabularTree ||
 				report.DataSourceType == DataSourceTypes.PivotViewSource)
 				return true;
 

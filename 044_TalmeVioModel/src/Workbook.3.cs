@@ -971,7 +971,7 @@ namespace TalmeVio.Model
             // In V9 we streamlined the SQL Server connection types by merging SqlServerAAD into SqlServer.
             foreach (var connection in RelationalConnections)
             {
-                if (connection.Type != RelationalConnectionType.SqlServer)
+                if (connection.Type != RelationalConnectionType.SQLServer)
                 {
                     // We're only interested in SQL Server connections.
                     continue;

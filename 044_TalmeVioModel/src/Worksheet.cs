@@ -649,7 +649,7 @@ namespace TalmeVio.Model
                 {
                     // Only these four source types are reported. An object of one of these types
                     // that does not implement ILinkedReport is skipped without error.
-                    if (o.DataSourceType == DataSourceTypes.CognosReport || o.DataSourceType == DataSourceTypes.Tm1Report || o.DataSourceType == DataSourceTypes.ExcelSource || o.DataSourceType == DataSourceTypes.AnalysisServicesReport)
+                    if (o.DataSourceType == DataSourceTypes.CognosReport || o.DataSourceType == DataSourceTypes.Tm1Report || o.DataSourceType == DataSourceTypes.Range || o.DataSourceType == DataSourceTypes.Cube)
                     {
                         var iReport = o as ILinkedReport;
                         if (iReport != null)

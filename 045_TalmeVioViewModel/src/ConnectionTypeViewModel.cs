@@ -119,7 +119,7 @@ namespace TalmeVio.ViewModel
                             break;
                         case RelationalConnectionType.PowerBICloud:
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
-                        case RelationalConnectionType.Spark:
+                        case RelationalConnectionType.SparkSql:
                             return true;
                         case RelationalConnectionType.OracleOci:
                         case RelationalConnectionType.SybaseAnywhere:
@@ -278,21 +278,21 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsMSAccess
         {
-            get { return RelationalConnectionType.MSAccess.Equals(Type); }
+            get { return RelationalConnectionType.Access.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsMSExcel
         {
-            get { return RelationalConnectionType.MSExcel.Equals(Type); }
+            get { return RelationalConnectionType.Excel.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsCsv
         {
-            get { return RelationalConnectionType.CSV.Equals(Type); }
+            get { return RelationalConnectionType.Csv.Equals(Type); }
         }
 
 
@@ -327,7 +327,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsSqlServerAzure
         {
-            get { return RelationalConnectionType.MicrosoftSQLAzure.Equals(Type); }
+            get { return RelationalConnectionType.Azure.Equals(Type); }
         }
 
 
@@ -555,7 +555,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( RelationalConnectionType.MicrosoftSQLAzure.Equals( Type ))
+                if( RelationalConnectionType.Azure.Equals( Type ))
                 {
                     return true;
                 }

@@ -369,7 +369,7 @@ namespace TalmeVio.ViewModel
 
                 slicer = new DimensionSlicer()
                 {
-                    DataSourceType = DataSourceTypes.Relational,
+                    DataSourceType = DataSourceTypes.TableQuery,
                     Query = query,
                     SlicerType = DimensionSlicer.DimensionSlicerType.MultipleItem
                 };

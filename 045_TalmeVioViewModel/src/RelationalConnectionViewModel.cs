@@ -45,7 +45,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                if (SelectedConnectionType.Type is RelationalConnectionType type && type == RelationalConnectionType.OleDb)
+                if (SelectedConnectionType.Type is RelationalConnectionType type && type == RelationalConnectionType.OleDB)
                 {
                     // don't try and set the connection string for an OLE DB connection
                     return false;
@@ -319,7 +319,7 @@ namespace TalmeVio.ViewModel
                 // Redshift needs a server and a live connection before OK is enabled. Other types
                 // need a server only when they have one, and a database only when they list
                 // databases.
-                if (RelationalConnectionType.Redshift.Equals(ConnectionType))
+                if (RelationalConnectionType.AmazonRedshift.Equals(ConnectionType))
                 {
                     return !string.IsNullOrEmpty(Server) && IsConnected;
                 }

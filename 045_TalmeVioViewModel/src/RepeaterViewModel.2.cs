@@ -39,7 +39,7 @@ namespace TalmeVio.ViewModel
         {
             // Report data sources open the report editor with both repeater and data source; every
             // other type edits only the query.
-            if (_ds.DataSourceType == DataSourceTypes.Report)
+            if (_ds.DataSourceType == DataSourceTypes.Cube)
             {
                 FormExtensions.ShowDialog<IRepeaterReportEditor>(f =>
                 {
@@ -210,9 +210,9 @@ namespace TalmeVio.ViewModel
 
                 switch (DataSource.DataSourceType)
                 {
-                    case DataSourceTypes.Report:
+                    case DataSourceTypes.Cube:
                         return DataEngine.GetCommandText(DataSource.Report);
-                    case DataSourceTypes.Query:
+                    case DataSourceTypes.TableQuery:
                         return DataEngine.GetCommandText(DataSource.Query);
                     case DataSourceTypes.Range:
                         // A range data source shows its address instead of a command.

@@ -164,7 +164,7 @@ namespace TalmeVio.ViewModel
                         while (report.Axes[Axes.Rows].Dimensions.Count > 0)
                             report.Axes[Axes.Rows].Dimensions[0].Move(Axes.Unused);
 
-                        ds.DataSourceType = Model.DataSourceTypes.MultiDimension;
+                        ds.DataSourceType = Model.DataSourceTypes.Cube;
                         ds.Report = report;
 
                         // Returns false if the editor dialog is cancelled or closed with a null
@@ -197,7 +197,7 @@ namespace TalmeVio.ViewModel
                         if (query == null)
                             return false;
 
-                        ds.DataSourceType = Model.DataSourceTypes.Relational;
+                        ds.DataSourceType = Model.DataSourceTypes.TableQuery;
                         ds.Query = query;
                         break;
                     }
@@ -262,11 +262,11 @@ namespace TalmeVio.ViewModel
             {
                 switch (ds.DataSourceType)
                 {
-                    case DataSourceTypes.MultiDimension:
+                    case DataSourceTypes.Cube:
                         this.Workbook.UpdateConnection(ds.Report, true);
                         break;
 
-                    case DataSourceTypes.Relational:
+                    case DataSourceTypes.TableQuery:
                         this.Workbook.UpdateConnection(ds.Query, true);
                         break;
                 }

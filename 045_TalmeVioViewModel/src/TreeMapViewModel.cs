@@ -248,7 +248,7 @@ namespace TalmeVio.ViewModel
                         {
                             // For sources other than XL3 and Query, the depth limit also counts as
                             // lowest. This test ignores topPlottingLevel.
-                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.XL3 && Treemap.DataSourceType != DataSourceTypes.Query && tm.Depth >= (Treemap.PlotMaxLevels - 1));
+                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.XL3 && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels - 1));
                             // Parent rectangles are shown only when ParentPlottingModes.AllPlotted
                             // is set.
                             if (isLowest || Treemap.ParentPlottingMode == TalmeVio.Model.Treemap.ParentPlottingModes.AllPlotted)

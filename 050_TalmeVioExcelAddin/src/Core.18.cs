@@ -152,7 +152,7 @@ namespace TalmeVio.Excel.Addin
 
             // Only cube and table sources need a connection; a manual treemap goes ahead without
             // one. If a connection is needed but none is obtained, nothing is inserted.
-            if (dst == DataSourceTypes.Cube || dst == DataSourceTypes.Table)
+            if (dst == DataSourceTypes.Cube || dst == DataSourceTypes.TableQuery)
             {
                 NeedsConn = true;
                 TryGetConnection(out connection);
@@ -198,7 +198,7 @@ namespace TalmeVio.Excel.Addin
             else
             {
                 bool ready = false;
-                if (tree.DataSourceType == DataSourceTypes.Table)
+                if (tree.DataSourceType == DataSourceTypes.TableQuery)
                 {
                     // The table query is created with the treemap's Guid so it belongs to this
                     // treemap; a null result means the user cancelled and the table form is not
@@ -340,7 +340,7 @@ namespace TalmeVio.Excel.Addin
             wb.CreateHiddenSheet("@@TALMEVIODEFS@@");
 
             TALMEVIO.BusinessChart chart = new TALMEVIO.BusinessChart();
-            chart.DataSourceType = DataSourceTypes.Table;
+            chart.DataSourceType = DataSourceTypes.TableQuery;
             chart.Query = new RangeTable { Range = data, DataRangeHasHeaders = hasHeaders, DataColumnsAreVertical = colsAreVertical };
 
             BusinessChartController cc = new BusinessChartController(WorkbookSet.DataEngine, wb, chart);

@@ -35,7 +35,7 @@ namespace TalmeVio.Excel.Addin
 
         public void GuessDataSettings(Workbook wb, IDataSourcedObject obj)
         {
-            if (obj.DataSourceType == DataSourceTypes.Worksheet)
+            if (obj.DataSourceType == DataSourceTypes.Range)
             {
                 ExcelDataReader d = new ExcelDataReader(obj, wb.CurrentCulture, new TalmeVio.Data.Access.DummyRowsetReaderHandler());
                 d.InitialiseColumns();

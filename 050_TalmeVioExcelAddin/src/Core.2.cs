@@ -349,8 +349,8 @@ namespace TalmeVio.Excel.Addin
                     DialogResult dialogResult = DialogResult.Cancel;
                     // Only table and relational sources open an editor; any other source type
                     // leaves the result as Cancel and returns false.
-                    if (slicerToEdit.DataSourceType == DataSourceTypes.Table ||
-                        slicerToEdit.DataSourceType == DataSourceTypes.RelationalDB)
+                    if (slicerToEdit.DataSourceType == DataSourceTypes.TableQuery ||
+                        slicerToEdit.DataSourceType == DataSourceTypes.TableQuery)
                     {
                         using (DimensionSlicerTableForm form = new (workbookSet, workbook, slicerToEdit))
                         {

@@ -167,7 +167,7 @@ namespace TalmeVio.Excel.Addin
 					return null;
 				}
 				slicer.Query = tableQuery;
-				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Query;
+				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.TableQuery;
 				// A published name on a relational SQL query replaces the slicer's default name.
 				if (tableQuery is TalmeVio.Data.Relational.SqlQuery relationalSqlQuery1 && !string.IsNullOrEmpty(relationalSqlQuery1.PublishedName))
 				{

@@ -1044,7 +1044,7 @@ namespace TalmeVio.Excel.Model
                     // We have connections and one or more of them requires authentication.
                     if (
                         Connections.Any(c => c.Type == ConnectionType.XLCAS)
-                        || RelationalConnections.Any(c => c.Type == RelationalConnectionType.MSSQLServer)
+                        || RelationalConnections.Any(c => c.Type == RelationalConnectionType.SQLServer)
                     )
                     {
                         error = "#auth!";

@@ -85,13 +85,13 @@ namespace TalmeVio.Excel.UserInterface
             // Append the name of selected hierarchies (and measure in case of SQL)
             switch (dimensionSlicer.DataSourceType)
             {
-                case DataSourceTypes.OLAP:
+                case DataSourceTypes.Cube:
                     // The caption shows only the first hierarchy on the FILTER axis. With no
                     // hierarchy there, "No hierarchy" is shown.
                     var dimension = dimensionSlicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Filters].Dimensions.FirstOrDefault();
                     return $"{location} - {dimension?.Caption ?? "No hierarchy"}";
 
-                case DataSourceTypes.Tabular:
+                case DataSourceTypes.TableQuery:
                     if (dimensionSlicer.Query is TabularReport report)
                     {
                         // The last selected column is the one named in the caption. An empty

@@ -68,7 +68,7 @@ namespace TalmeVio.View.Charting
             // Without cached data the cache is cleared, so the query always runs fresh below.
             if (!useCachedData) Chart.CachedData = null;
             // Only tabular sources are cached. Other sources fall through and query on every call.
-            if (useCachedData && Chart.CachedData == null && Chart.DataSourceType == DataSourceTypes.Tabular)
+            if (useCachedData && Chart.CachedData == null && Chart.DataSourceType == DataSourceTypes.TableQuery)
             {
                 var rdr = new RowsetReader();
                 DataEngine.ExecuteQueryReader(Chart.Query, rdr);
@@ -424,7 +424,7 @@ namespace TalmeVio.View.Charting
 
             private IEnumerable<IRule> GetSmallMultipleRules(int axis)
             {
-                if (_smc != null && _smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                if (_smc != null && _smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     var axisMembers = _smc.RetrievedMembers[axis];
                     // No retrieved members on this axis means no rules apply.
@@ -439,7 +439,7 @@ namespace TalmeVio.View.Charting
 
             internal bool HasRuleOnFilters(Predicate<IRule> predicate, out IRule applicableRule)
             {
-                if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     Dictionary<string, List<string>> filterMembers = null;
                     var filterAxis = _smc.Report.Axes[Axes.Filters];
@@ -634,7 +634,7 @@ namespace TalmeVio.View.Charting
                     int meas = _smc.RetrievedMembers[1].FindIndex(list => list.UniqueName == _smc.Report.MeasuresHierarchyUniqueName);
 
                     string noMeasFmt = null;
-                    if (_smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if (_smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         try
                         {
@@ -2077,7 +2077,7 @@ namespace TalmeVio.View.Charting
                     IValueCalculator previous = null;
                     IValueCalculator current = null;
 
-                    if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         var conn = _smc.Report.Connection;
 
@@ -2406,7 +2406,7 @@ namespace TalmeVio.View.Charting
                         firstForecastMember = GetFirstForecastMemberIndex(smc, lookFor);
                     }
 
-                    if (smc?.UseBusinessRules == true && smc.DataSourceType == DataSourceTypes.AnalysisServices) // Could be custom data too!
+                    if (smc?.UseBusinessRules == true && smc.DataSourceType == DataSourceTypes.Cube) // Could be custom data too!
                     {
                         var catsMems = smc.RetrievedMembers[0].FirstOrDefault();
                         if (catsMems != null)

@@ -292,7 +292,7 @@ namespace TalmeVio.View.Charting
             string label;
             // Only Excel sources resolve the measure caption; all other source types get the
             // literal "Series".
-            if (dataSrc.DataSourceType == DataSourceTypes.Excel)
+            if (dataSrc.DataSourceType == DataSourceTypes.Range)
             {
                 label = GetDefaultMeasure(dataSrc);
             }

@@ -85,7 +85,7 @@ namespace TalmeVio.View.Charting
             subtotalAction = null;
             // Subtotal rules are looked up only for Excel sources with business rules switched on;
             // otherwise both outputs stay null.
-            if (_smallmultiplechart.UseBusinessRules && _smallmultiplechart.DataSourceType == DataSourceTypes.Excel)
+            if (_smallmultiplechart.UseBusinessRules && _smallmultiplechart.DataSourceType == DataSourceTypes.Range)
             {
                 subtotalRule = Book.BusinessRuleManager.FindRule(DataEngine, _smallmultiplechart.Report.Connection, RuleTypes.Subtotal, catMems.UniqueName);
                 if (subtotalRule != null)

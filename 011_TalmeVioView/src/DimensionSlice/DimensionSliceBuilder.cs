@@ -152,7 +152,7 @@ namespace TalmeVio.View.DimensionSlice
                 case DataSourceTypes.TableQuery:
                     RebuildTableQueryMembers(m_oSlicer.Query);
                     break;
-                case DataSourceTypes.PivotSource:
+                case DataSourceTypes.PivotViewSource:
                     RebuildPivotViewSourceMembers();
                     break;
                 default:
@@ -1382,7 +1382,7 @@ namespace TalmeVio.View.DimensionSlice
                         break;
                     case DataSourceTypes.Range:
                     case DataSourceTypes.TableQuery:
-                    case DataSourceTypes.PivotSource:
+                    case DataSourceTypes.PivotViewSource:
                         {
                             // For non-cube sources, tree nodes are flattened depth-first, parent
                             // before children.
@@ -1532,7 +1532,7 @@ namespace TalmeVio.View.DimensionSlice
                         return GetTitle(rab.Range);
                     }
                     return "TableQuery";
-                case DataSourceTypes.PivotSource:
+                case DataSourceTypes.PivotViewSource:
                     return m_oSlicer.PivotDBField;
                 default:
                     throw new NotImplementedException("Unknown InputType.");
@@ -1548,7 +1548,7 @@ namespace TalmeVio.View.DimensionSlice
 
         public List<MemberInfo> GetChildren(string UniqueName, string[] ancestors, out bool couldHaveChildren)
         {
-            if (m_oSlicer.DataSourceType == DataSourceTypes.PivotSource)
+            if (m_oSlicer.DataSourceType == DataSourceTypes.PivotViewSource)
             {
                 return GetPivotViewSourceChildren(UniqueName, out couldHaveChildren);
             }

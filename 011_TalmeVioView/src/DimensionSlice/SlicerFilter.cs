@@ -45,7 +45,7 @@ namespace TalmeVio.View.DimensionSlice
       // A slicer matches only when its first select column is a MemberColumn with the same table
       // and column names; later select columns are never looked at.
       return GetSlicers(slicer =>
-        slicer.DataSourceType == DataSourceTypes.Relational
+        slicer.DataSourceType == DataSourceTypes.TableQuery
         && slicer.Query is TabularReport
           && ((TabularReport)slicer.Query).SelectColumns.Any()
           && ((TabularReport)slicer.Query).SelectColumns[0] is MemberColumn
@@ -74,7 +74,7 @@ namespace TalmeVio.View.DimensionSlice
       // Same shape as the column match, but the first select column must be a HierarchyColumn with
       // matching table and hierarchy names.
       return GetSlicers(slicer =>
-        slicer.DataSourceType == DataSourceTypes.Relational
+        slicer.DataSourceType == DataSourceTypes.TableQuery
         && slicer.Query is TabularReport
           && ((TabularReport)slicer.Query).SelectColumns.Any()
           && ((TabularReport)slicer.Query).SelectColumns[0] is HierarchyColumn
@@ -102,11 +102,11 @@ namespace TalmeVio.View.DimensionSlice
       // is only skipped on the SSAS branch, so a relational match is returned even when it is the
       // excluded one.
       return GetSlicers(slicer =>
-        (slicer.DataSourceType == DataSourceTypes.SSAS
+        (slicer.DataSourceType == DataSourceTypes.Cube
         && slicer.Report.Axes[Axes.Filters].Dimensions.Any()
         && slicer.Report.Axes[Axes.Filters].Dimensions[0].UniqueName == dimension
         && slicer != excludedSlicer)|| 
-         (slicer.DataSourceType== DataSourceTypes.Relational && slicer.Query is TalmeVio.Data.Relational.SqlQuery && ((TalmeVio.Data.Relational.SqlQuery)slicer.Query).CompatibleHierarchy == dimension)
+         (slicer.DataSourceType== DataSourceTypes.TableQuery && slicer.Query is TalmeVio.Data.Relational.SqlQuery && ((TalmeVio.Data.Relational.SqlQuery)slicer.Query).CompatibleHierarchy == dimension)
         );
     }
 

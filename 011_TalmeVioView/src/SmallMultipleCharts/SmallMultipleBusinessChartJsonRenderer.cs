@@ -96,7 +96,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
             // Waterfall sign handling and drill-down indentation depend on OLAP member
             // information, so other data sources keep the base categories unchanged.
-            if (categories != null && Chart.DataSourceType == DataSourceTypes.OLAP)
+            if (categories != null && Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 if (Part.ChartType == BusinessChartPart.ChartTypes.WaterfallVariance)
                 {

@@ -656,7 +656,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             else
             {
                 measurehier = "Measures";
-                if (measure != null && this.SmallMultipleChart.DataSourceType == Model.DataSourceTypes.XlPivotTable && this.SmallMultipleChart.QueryColumns != null)
+                if (measure != null && this.SmallMultipleChart.DataSourceType == Model.DataSourceTypes.PivotViewSource && this.SmallMultipleChart.QueryColumns != null)
                 {
                     // Only the pivot-table source reads a format from the data range; other
                     // relational sources leave numberFormat null and fall through to the grid

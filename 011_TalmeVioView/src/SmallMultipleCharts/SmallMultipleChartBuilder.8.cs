@@ -321,7 +321,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 
 		private void CreateHierarchyColumns(DataTable dt, MemberInfoList hier, Type type) {
 			string name = hier.UniqueName;
-			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Analysis_Services)
+			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
 				name = _de.GetHierProp(_smc.Report.Connection, name, "HIERARCHY_CAPTION");
 
 			DataColumn hierCol;
@@ -349,7 +349,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 		/// default member supplies the format.
 		/// </summary>
 		public string GetNumberFormatString() {
-			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Analysis_Services) {
+			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube) {
 				try {
 					var dim = _smc.Report.MeasuresDimension;
 					if (dim is not null) {

@@ -365,7 +365,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 return;
             }
 
-            if (SmallMultipleChart.DataSourceType != DataSourceTypes.Query)
+            if (SmallMultipleChart.DataSourceType != DataSourceTypes.TableQuery)
             {
                 return;
 

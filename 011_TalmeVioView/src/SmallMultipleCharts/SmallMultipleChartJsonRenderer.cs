@@ -147,7 +147,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 		private string ResolveHTML(string htmlIn, Workbook book)
 		{
-			var renderer = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.Relational);
+			var renderer = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.TableQuery);
 			var html = renderer.ResolveExcelPlaceholders(book, htmlIn, "HTML");
 			return renderer.GetBodyHtml(html);
 		}

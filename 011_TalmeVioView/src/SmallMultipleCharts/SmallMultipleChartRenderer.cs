@@ -55,7 +55,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
             if (Chart.IsXYChart)
             {
-                if (Chart.DataSourceType == DataSourceTypes.CubeOLAP)
+                if (Chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     Data.ReportDefinition.Dimension measuresdim;
                     // For XY charts the first two member selections of the XYZ hierarchy give the
@@ -81,7 +81,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             else
             {
                 xaxis = null;
-                if (Chart.DataSourceType == DataSourceTypes.CubeOLAP)
+                if (Chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     var measuresUN = Chart.Report.MeasuresHierarchyUniqueName;
 

@@ -1901,7 +1901,7 @@ namespace TalmeVio.View.Treemaps
                     handler.AfterExecute();
                 }
             }
-            else if( Treemap.DataSourceType == DataSourceTypes.Tabular )
+            else if( Treemap.DataSourceType == DataSourceTypes.TableQuery )
             {
                 // Only the part of the range that is used is read. Size and colour formats come
                 // from the first row's number formats unless the treemap sets its own.
@@ -1930,7 +1930,7 @@ namespace TalmeVio.View.Treemaps
                 Rectangles = cdr.Values;
                 NumericColumns = cdr.NumericColumns;
             }
-            else if (Treemap.DataSourceType == DataSourceTypes.Query)
+            else if (Treemap.DataSourceType == DataSourceTypes.TableQuery)
             {
                 Treemap.Query.Comment = Treemap.HasUserDefinedCaption ? Treemap.Caption : "Treemap";
 
@@ -1978,8 +1978,8 @@ namespace TalmeVio.View.Treemaps
             List<TreemapValue> showvalues = null;
             switch (Treemap.DataSourceType)
             {
-                case DataSourceTypes.Tabular:
-                case DataSourceTypes.Query:
+                case DataSourceTypes.TableQuery:
+                case DataSourceTypes.TableQuery:
                     if (Treemap.DrillPath.Count == 0)
                         showvalues = values;
                     else

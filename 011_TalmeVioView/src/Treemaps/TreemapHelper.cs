@@ -92,7 +92,7 @@ namespace TalmeVio.View.Treemaps
             _currentCulture = currentCulture;
             // Cube format strings are used only for AS sources with UseCubeFormats set; every
             // other case formats as TM1.
-            var resoverType = _tree.DataSourceType == DataSourceTypes.AS && _tree.UseCubeFormats ? DataSourceTypes.AS : DataSourceTypes.TM1;
+            var resoverType = _tree.DataSourceType == DataSourceTypes.Cube && _tree.UseCubeFormats ? DataSourceTypes.Cube : DataSourceTypes.TM1;
             _resolver = new TextResolver(_currentCulture, resoverType);
             _selectedValues = _tree.SelectedMembers?.Values.ToArray();
         }

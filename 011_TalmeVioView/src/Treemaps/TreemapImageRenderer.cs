@@ -73,7 +73,7 @@ namespace TalmeVio.View.Treemaps
 
             // For TM1 and relational sources, drawing also stops at PlotMaxLevels, e.g. with
             // PlotMaxLevels 2 depth 1 is treated as lowest.
-            if (!isLowest && (Treemap.DataSourceType == DataSourceTypes.TM1 || Treemap.DataSourceType == DataSourceTypes.Relational))
+            if (!isLowest && (Treemap.DataSourceType == DataSourceTypes.TM1 || Treemap.DataSourceType == DataSourceTypes.TableQuery))
             {
                 isLowest = depth >= Treemap.PlotMaxLevels - 1;
             }

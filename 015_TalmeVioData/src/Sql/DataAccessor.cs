@@ -276,7 +276,7 @@ namespace TalmeVio.Data.Sql
                         OdbcConnStrBld["Database"] = Conn.Database;
                     }
                     break;
-                case RelationalConnectionType.MSAccess:
+                case RelationalConnectionType.Access:
                     OdbcConnStrBld.Driver = "{Microsoft Access Driver (*.mdb, *.accdb)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
@@ -378,7 +378,7 @@ namespace TalmeVio.Data.Sql
                 case RelationalConnectionType.PostgreSQL_ODBC:
                     comStrBld.Provider = "PGNP";
                     break;
-                case RelationalConnectionType.OLEDB:
+                case RelationalConnectionType.OleDB:
                     // A generic OLE DB connection keeps the user's own string and returns early,
                     // so the data source, catalog and trusted-connection settings below are not
                     // applied.

@@ -331,7 +331,7 @@ namespace TalmeVio.Controller.Import
 					dims.AvailableSheets.Add(sheet.Name);
 					var slicer = dims.NewSlicer();
 					dims.Slicer = slicer;
-					slicer.DataSourceType = DataSourceTypes.AnalysisServices;
+					slicer.DataSourceType = DataSourceTypes.Cube;
 					slicer.Report = pageRep;
 					slicer.SetMembersSelected(memberID(d, page.SelectedMemberId));
 					slicer.SlicerType = DimensionSlicer.DimensionSlicerType.MultipleSelectListBox;

@@ -78,7 +78,7 @@ namespace TalmeVio.Controller.Writeback
           cb[tVals2[0]] = tVals2[1];
         }
       }
-      return new RelationalConnection(RelationalConnectionType.SqlServer, new StringVariable(cb.ConnectionString)) { CommandTimeout = conn.WritebackTimeout };
+      return new RelationalConnection(RelationalConnectionType.SQLServer, new StringVariable(cb.ConnectionString)) { CommandTimeout = conn.WritebackTimeout };
     }
 
     protected void WritebackCells(Connection conn, IEnumerable<ValueTuple> Writes, RelationalConnection dbconn)

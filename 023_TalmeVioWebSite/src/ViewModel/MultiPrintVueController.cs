@@ -118,11 +118,11 @@ namespace TalmeVio.Web.Site.ViewModel
 
                 switch (newSlicer.DataSourceType)
                 {
-                    case DataSourceTypes.Report:
+                    case DataSourceTypes.Cube:
                         _ctx.DataEngine.RebuildReport(newSlicer.Report);
                         break;
 
-                    case DataSourceTypes.Query:
+                    case DataSourceTypes.TableQuery:
                         _ctx.DataEngine.RebuildQuery(newSlicer.Query);
                         break;
                 }

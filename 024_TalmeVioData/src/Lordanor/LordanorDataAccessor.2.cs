@@ -58,7 +58,7 @@ namespace TalmeVio.Data.Lordanor
         {
             return new RelationalConnection
             {
-                Type = RelationalConnectionType.Postgres
+                Type = RelationalConnectionType.PostgreSQL
             };
         }
 

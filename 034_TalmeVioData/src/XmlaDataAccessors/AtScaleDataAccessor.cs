@@ -329,7 +329,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                     }
                 }
 
-                var r = new RelationalConnection(RelationalConnectionType.Odbc, new StringVariable(cs.ToString()));
+                var r = new RelationalConnection(RelationalConnectionType.ODBC, new StringVariable(cs.ToString()));
                 // When a password is needed, the credentials are passed on for prompting and are
                 // not written into the connection string.
                 if (conn.RequiresPassword.Value)

@@ -141,7 +141,7 @@ namespace TalmeVio.Model.Analytics
                     sli =>
                     {
                         // Slicers with any other data source type keep their current connection.
-                        if (sli.DataSourceType == DataSourceTypes.SSASQuery)
+                        if (sli.DataSourceType == DataSourceTypes.Cube)
                         {
                             UpdateReportConnection(de, sli.Report, rebuildReports);
                         }

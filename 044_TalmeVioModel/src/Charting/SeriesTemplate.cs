@@ -126,7 +126,7 @@ namespace TalmeVio.Model.Charting
 							break;
 						case SeriesChartType.Line:
 						case SeriesChartType.Area:
-						case SeriesChartType.Line:
+						case SeriesChartType.ScatterLine:
 							gs = GradientStyle.VerticalCenter;
 							break;
 						default:

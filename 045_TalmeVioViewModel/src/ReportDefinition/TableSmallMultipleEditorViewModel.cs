@@ -52,7 +52,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 Chart.Query = d;
                 // DataRange is cleared only after its settings are copied into the query.
                 Chart.DataRange = null;
-                Chart.DataSourceType = DataSourceTypes.Query;
+                Chart.DataSourceType = DataSourceTypes.TableQuery;
             }
             var cols = DataEngine.GetColumns(Chart.Query);
             foreach (var col in cols)
@@ -418,7 +418,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             {
                 // Only OLAP charts keep the base handling; table charts simply drop the series
                 // field.
-                if (Chart.DataSourceType == DataSourceTypes.Olap)
+                if (Chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     base.FixupUsedAxes();
                 }

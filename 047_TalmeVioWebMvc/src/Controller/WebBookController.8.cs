@@ -167,7 +167,7 @@ namespace TalmeVio.Web.Mvc.Controller
             {
                 slicer.SetMembersSelected(SelectedMembers);
 
-                if (slicer.CanUseTabularTree || slicer.DataSourceType == DataSourceTypes.TabularCube)
+                if (slicer.CanUseTabularTree || slicer.DataSourceType == DataSourceTypes.Cube)
                 {
                     slicer.MembersSelectedCaptionOverride = captionOverride;
                 }

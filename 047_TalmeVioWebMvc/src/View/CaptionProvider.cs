@@ -55,14 +55,14 @@ namespace TalmeVio.Web.Mvc.View
             string caption = "Slicer";
             switch (slicer.DataSourceType)
             {
-                case DataSourceTypes.StandardReport:
+                case DataSourceTypes.Cube:
                     // With no slicer dimensions the caption stays plain "Slicer".
                     if (slicer.Report.Axes[Axes.Filters].Dimensions.Count > 0)
                     {
                         caption += " - " + slicer.Report.Axes[Axes.Filters].Dimensions[0].Caption;
                     }
                     break;
-                case DataSourceTypes.TabularReport:
+                case DataSourceTypes.TableQuery:
 
 
                     if (slicer.Query is TabularReport)

@@ -212,7 +212,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 				SheetChanged = slicer.OutputRange != null;
 			}
 
-			if (slicer.DataSourceType == DataSourceTypes.Olap)
+			if (slicer.DataSourceType == DataSourceTypes.Cube)
 			{
 				// For OLAP slicers, the level count is read from the first dimension on the
 				// report's row axis, so that axis must hold at least one dimension.
@@ -232,7 +232,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 			slicer.RetrievedMembersChangedLastRender = false;
 
 		// Captions are rebuilt on every call, even when the slicer itself did not need rendering.
-		if (slicer.DataSourceType == DataSourceTypes.Olap)
+		if (slicer.DataSourceType == DataSourceTypes.Cube)
 		{
 			slicer.MembersSelectedCaptions = GetSlicerSelectedCaptions(slicer);
 		}

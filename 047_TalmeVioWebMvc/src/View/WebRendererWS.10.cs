@@ -246,7 +246,7 @@ namespace TalmeVio.Web.Mvc.View
                     }
 
                     // Measure column field names are inputs only for table and OData sources.
-                    if ((_smallmult.DataSourceType == DataSourceTypes.Table) || (_smallmult.DataSourceType == DataSourceTypes.OData))
+                    if ((_smallmult.DataSourceType == DataSourceTypes.TableQuery) || (_smallmult.DataSourceType == DataSourceTypes.OData))
                     {
                         foreach (var msc in _smallmult.MeasureColumns)
                         {
@@ -292,7 +292,7 @@ namespace TalmeVio.Web.Mvc.View
                 }
 
                 // Find report with driving ranges (if no rangevariables found);
-                if ((_smallmult.DataSourceType == DataSourceTypes.Query) && _smallmult.Report.GetDrivingRanges(axes).Any())
+                if ((_smallmult.DataSourceType == DataSourceTypes.TableQuery) && _smallmult.Report.GetDrivingRanges(axes).Any())
                 {
                     return true;
                 }

@@ -33,12 +33,12 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			ReportInputTypes inputType;
 			Axes[] axes;
-			if (smallmult.DataSourceType == DataSourceTypes.Talmevio)
+			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
 				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
 				inputType = this.HasInputs(smallmult.Report, "smallmultiple", smallmult.Title, axes);
 			}
-			else if (smallmult.DataSourceType == DataSourceTypes.SQL)
+			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				// An SQL source has no OLAP axes, so the iterator below is passed an empty axis
 				// list.
@@ -78,7 +78,7 @@ namespace TalmeVio.Web.Mvc.View
 		/// <returns>All driving ranges.</returns>
 		protected ReportInputTypes HasInputs(BusinessChart buschart)
 		{
-			if (buschart.DataSourceType == DataSourceTypes.Talmevio)
+			if (buschart.DataSourceType == DataSourceTypes.Cube)
 			{
 				// Business charts on a Talmevio source are rejected here, as they are in
 				// GatherInputs(BusinessChart).
@@ -88,7 +88,7 @@ namespace TalmeVio.Web.Mvc.View
 			{
 				ReportInputTypes inputType;
 
-				if (buschart.DataSourceType == DataSourceTypes.SQL)
+				if (buschart.DataSourceType == DataSourceTypes.TableQuery)
 				{
 					inputType = this.HasInputs(buschart.Query, "businesschart", buschart.Title);
 				}
@@ -112,12 +112,12 @@ namespace TalmeVio.Web.Mvc.View
 		/// <returns>All driving ranges.</returns>
 		protected ReportInputTypes HasInputs(TalmeVio.Model.Treemap tree)
 		{
-			if (tree.DataSourceType == DataSourceTypes.Talmevio)
+			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
 				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
 				return this.HasInputs(tree.Report, "treemap", tree.Caption, axes);
 			}
-			else if (tree.DataSourceType == DataSourceTypes.SQL)
+			else if (tree.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				return this.HasInputs(tree.Query, "treemap", tree.Caption);
 			}
@@ -163,12 +163,12 @@ namespace TalmeVio.Web.Mvc.View
 		/// <returns>Types of report driving</returns>
 		protected ReportInputTypes HasInputs(Repeater repeater, Repeater.DataSource ds)
 		{
-			if (ds.DataSourceType == DataSourceTypes.Talmevio)
+			if (ds.DataSourceType == DataSourceTypes.Cube)
 			{
 				Axes[] axes = { Axes.Rows, Axes.Columns };
 				return this.HasInputs(ds.Report, "repeater", repeater.Caption, axes);
 			}
-			else if (ds.DataSourceType == DataSourceTypes.SQL)
+			else if (ds.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				return this.HasInputs(ds.Query, "repeater", repeater.Caption);
 			}
@@ -199,19 +199,19 @@ namespace TalmeVio.Web.Mvc.View
 
 			switch (slicer.DataSourceType)
 			{
-				case DataSourceTypes.Talmevio:
+				case DataSourceTypes.Cube:
 					Axes[] axes = { Axes.Rows, Axes.Columns };
 					return this.HasInputs(slicer.Report, "slicer", slicer.Name, axes);
 
 				case DataSourceTypes.Range:
 					return ReportInputTypes.DrivenRange;
 
-				case DataSourceTypes.SQL:
+				case DataSourceTypes.TableQuery:
 					return this.HasInputs(slicer.Query, "slicer", slicer.Name);
 
 				// Tabular slicers never report inputs, so GatherInputs(DimensionSlicer) returns
 				// early for them.
-				case DataSourceTypes.Tabular:
+				case DataSourceTypes.TableQuery:
 					return ReportInputTypes.None;
 
 				default:
@@ -715,12 +715,12 @@ namespace TalmeVio.Web.Mvc.View
 				return;
 			}
 
-			if (smallmult.DataSourceType == DataSourceTypes.Talmevio)
+			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
 				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
 				this.GatherInputs(smallmult, item, inputType, () => this.Book.SmallMultipleChartChanged(smallmult), axes);
 			}
-			else if (smallmult.DataSourceType == DataSourceTypes.SQL)
+			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				this.GatherInputs(item, inputType, smallmult, smallmult.Query, () => this.Book.SmallMultipleChartChanged(smallmult));
 			}
@@ -748,12 +748,12 @@ namespace TalmeVio.Web.Mvc.View
 				return;
 			}
 
-			if (buschart.DataSourceType == DataSourceTypes.Talmevio)
+			if (buschart.DataSourceType == DataSourceTypes.Cube)
 			{
 				// Talmevio business charts never get this far, because HasInputs throws first.
 				throw new NotImplementedException();
 			}
-			else if (buschart.DataSourceType == DataSourceTypes.SQL)
+			else if (buschart.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				DependentItem item = null;
 				this.GatherInputs(item, inputType, buschart, buschart.Query, () => this.Book.BusinessChartChanged(buschart));
@@ -777,13 +777,13 @@ namespace TalmeVio.Web.Mvc.View
 				return;
 			}
 
-			if (tree.DataSourceType == DataSourceTypes.Talmevio)
+			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
 				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
 				DependentItem item = null;
 				this.GatherInputs(tree, item, inputType, () => this.Book.TreemapChanged(tree), axes);
 			}
-			else if (tree.DataSourceType == DataSourceTypes.SQL)
+			else if (tree.DataSourceType == DataSourceTypes.TableQuery)
 			{
 				DependentItem item = null;
 				this.GatherInputs(item, inputType, tree, tree.Query, () => this.Book.TreemapChanged(tree));
@@ -839,12 +839,12 @@ namespace TalmeVio.Web.Mvc.View
 					return;
 				}
 
-				if (ds.DataSourceType == DataSourceTypes.Talmevio)
+				if (ds.DataSourceType == DataSourceTypes.Cube)
 				{
 					Axes[] axes = { Axes.Rows, Axes.Columns };
 					this.GatherInputs(ds, null, inputType, () => this.Book.RepeaterChanged(repeater), axes);
 				}
-				else if (ds.DataSourceType == DataSourceTypes.SQL)
+				else if (ds.DataSourceType == DataSourceTypes.TableQuery)
 				{
 					DependentItem item = null;
 					this.GatherInputs(item, inputType, ds, ds.Query, () => this.Book.RepeaterChanged(repeater));
@@ -884,12 +884,12 @@ namespace TalmeVio.Web.Mvc.View
 			}
 			else
 			{
-				if (slicer.DataSourceType == DataSourceTypes.Talmevio)
+				if (slicer.DataSourceType == DataSourceTypes.Cube)
 				{
 					Axes[] axes = { Axes.Rows, Axes.Columns };
 					this.GatherInputs(slicer, item, inputType, () => this.Book.DimensionSlicerChanged(slicer), axes);
 				}
-				else if (slicer.DataSourceType == DataSourceTypes.SQL)
+				else if (slicer.DataSourceType == DataSourceTypes.TableQuery)
 				{
 					this.GatherInputs(item, inputType, slicer, slicer.Query, () => this.Book.DimensionSlicerChanged(slicer));
 				}

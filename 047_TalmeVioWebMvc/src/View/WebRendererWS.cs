@@ -580,7 +580,7 @@ namespace TalmeVio.Web.Mvc.View
 			RelationalProxyAccessor relProxyAccessor = null;
 			foreach (RelationalConnection conn in Book.RelationalConnections)
 			{
-				if (conn.Type == RelationalConnectionType.TalmeVioProxy)
+				if (conn.Type == RelationalConnectionType.TalmeVioDataProxy)
 				{
 					if (relProxyAccessor == null)
 					{

@@ -400,7 +400,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // doubles, so each is unboxed to double before narrowing to float.
             DimensionSlicer newSlicer = new DimensionSlicer()
             {
-                DataSourceType = DataSourceTypes.SQL,
+                DataSourceType = DataSourceTypes.TableQuery,
                 Query = query,
                 SlicerType = DimensionSlicer.DimensionSlicerType.Single,
                 Name = name,

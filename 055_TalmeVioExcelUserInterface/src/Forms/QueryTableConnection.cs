@@ -173,7 +173,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					cb["Port"] = this.txtMySQLPort.Text;
 				}
 			}
-			else if(type == RelationalConnectionType.MSAccess)
+			else if(type == RelationalConnectionType.Access)
 			{
 				cb.Driver = "{Microsoft Access Driver (*.mdb, *.accdb)}";
 				cb["Dbq"] = this.txtFileName.Text;
@@ -217,7 +217,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					cb.Provider = "TDOLEDB";
 					break;
 
-				case RelationalConnectionType.MSAccess:
+				case RelationalConnectionType.Access:
 					break;
 			}
 	
@@ -283,7 +283,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					ddlbAuthType.Visible = false;
 					break;
 
-				case RelationalConnectionType.MSAccess:
+				case RelationalConnectionType.Access:
 					ddlbAuthType.Items.AddRange(new object[] { "No authentication", "Requires Authentication"});
 					ddlbAuthType.SelectedIndex = 0;
 
@@ -378,7 +378,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					dbs.ForEach(db => listDBs.Items.Add(db["CATALOG_NAME"], 0));
 
 					// Save successful servers in the user data model.
-					if (listDBs.Items.Count > 0 && _connection.Type != RelationalConnectionType.MSAccess)
+					if (listDBs.Items.Count > 0 && _connection.Type != RelationalConnectionType.Access)
 					{
 						_wbs.UserSettings.RecentRelationalServers.AddServer(_connection.Type, txtServer.Text);
 					}
@@ -393,7 +393,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					Cursor = Cursors.Default;
 				}
 
-				if(listDBs.Items.Count > 0 && _connection.Type != RelationalConnectionType.MSAccess)
+				if(listDBs.Items.Count > 0 && _connection.Type != RelationalConnectionType.Access)
 				{
 					_wbs.UserSettings.RecentRelationalServers.AddServer(_connection.Type, txtServer.Text);
 				}
@@ -421,7 +421,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				case RelationalConnectionType.MSSQL2000:
 				case RelationalConnectionType.MSSQL2005:
 					return new MSSQLSyntaxProvider();
-				case RelationalConnectionType.MSAccess:
+				case RelationalConnectionType.Access:
 					return new MSAccessSyntaxProvider();
 				case RelationalConnectionType.Oracle:
 					return new OracleSyntaxProvider();

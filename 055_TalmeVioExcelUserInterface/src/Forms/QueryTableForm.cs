@@ -215,7 +215,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
             queryBuilder.SyntaxProvider = new UniversalSyntaxProvider();
 
-            _connection = new RelationalConnection(RelationalConnectionType.OleDb,
+            _connection = new RelationalConnection(RelationalConnectionType.OleDB,
                                                    new StringVariable(queryBuilder.MetadataProvider.Connection.ConnectionString));
             
             // Editing a cell-bound query table keeps its own connection. The combo only displays

@@ -56,7 +56,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
                 // field is stored but the window stays without content. Assigning null throws
                 // here.
                 if (this._slicer!.DataSourceType == DataSourceTypes.Cube
-                    || this._slicer.DataSourceType == DataSourceTypes.Excel)
+                    || this._slicer.DataSourceType == DataSourceTypes.Range)
                 {
                     var vm = new DimensionSlicerEditorViewModel(this._ctx, value);
 

@@ -376,7 +376,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 }, null, null, null);
             }
 
-            if (relConn.Type == RelationalConnectionType.Lordanor)
+            if (relConn.Type == RelationalConnectionType.LordanorRelational)
             {
                 var conn = (Connection)this.Connection ?? this.Query.Connection;
                 var accessor = (DataAccessor)(_ctx.DataEngine.GetAccessor(conn));
@@ -422,7 +422,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             var relConn = (RelationalConnection)QueryEditorViewModel.RelationalConnection.Connection;
             var metaProv = _sqlController.GetMetadataProvider(_ctx.DataEngine, QueryEditorViewModel.Type);
-            if (QueryEditorViewModel.Type == RelationalConnectionType.Lordanor)
+            if (QueryEditorViewModel.Type == RelationalConnectionType.LordanorRelational)
             {
                 var conn = (Connection)this.Connection ?? this.Query.Connection;
 

@@ -102,7 +102,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             // the DataContext is left as it was.
             switch (DataSource.DataSourceType)
             {
-                case DataSourceTypes.OLAP:
+                case DataSourceTypes.Cube:
                     var vm = new RepeaterEditorViewModel(_ctx, Repeater, DataSource);
                     WindowBase.InitialiseViewModel(this, vm);
                     vm.PropertyChanged += Vm_PropertyChanged;

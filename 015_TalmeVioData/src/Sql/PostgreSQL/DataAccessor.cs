@@ -39,7 +39,7 @@ namespace TalmeVio.Data.Sql.PostgreSQL
             }
 
             // Redshift needs Npgsql's Redshift compatibility mode, and its port is set to 5439.
-            if (Conn.Type == RelationalConnectionType.AmazonRedShift)
+            if (Conn.Type == RelationalConnectionType.AmazonRedshift)
             {
                 cs.ServerCompatibilityMode = ServerCompatibilityMode.Redshift;
                 cs.Port = 5439;
@@ -50,7 +50,7 @@ namespace TalmeVio.Data.Sql.PostgreSQL
 
         private string GetDefaultDatabase(RelationalConnection Conn)
         {
-            return (Conn.Type == RelationalConnectionType.AmazonRedShift) ? "padb_harvest" : "postgres";
+            return (Conn.Type == RelationalConnectionType.AmazonRedshift) ? "padb_harvest" : "postgres";
         }
 
         public override string GetManagedProviderType(RelationalConnection Conn)

@@ -1928,7 +1928,7 @@ namespace TalmeVio.Data.Sql.SapHana
                     }
                 }
                 
-                var relconn = new RelationalConnection(RelationalConnectionType.SAPHANA, new StringVariable(builder.ToString()));
+                var relconn = new RelationalConnection(RelationalConnectionType.SapHana, new StringVariable(builder.ToString()));
                 // Credentials are handed over as prompted values, so they are applied when the
                 // connection string is built with credentials.
                 if (conn.RequiresPassword.Value)

@@ -2286,7 +2286,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2301,7 +2301,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2314,7 +2314,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int pageIndex = param.X;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryDrillInto(chart, pageIndex);
         }
@@ -2326,7 +2326,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleDrillInto(chart, axis, memberIndex);
         }
@@ -2337,7 +2337,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesDrillInto(chart, memberIndex);
         }
@@ -2347,7 +2347,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             var chartId = param.Guid;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleClearDrills(chart);
         }
@@ -2358,7 +2358,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2372,7 +2372,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleKeepOnly(chart, axis, memberIndex);
         }
@@ -2383,7 +2383,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesKeepOnly(chart, memberIndex);
         }
@@ -2394,7 +2394,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryKeepOnly(chart, memberIndex);
         }
@@ -2405,7 +2405,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2419,7 +2419,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleKeepAllExcept(chart, axis, memberIndex);
         }
@@ -2430,7 +2430,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesKeepAllExcept(chart, memberIndex);
         }
@@ -2441,7 +2441,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryKeepAllExcept(chart, memberIndex);
         }

@@ -204,7 +204,7 @@ namespace TalmeVio.Web.Site.UserControl.DashboardControls
 
         protected override void Render(HtmlTextWriter writer)
         {
-            var txtResolver = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.Olap);
+            var txtResolver = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.Cube);
             // The HTML-colon option is on if either this instance or the application setting
             // enables it.
             txtResolver.AllowHtmlColon = AllowHtmlColon || AppSettings.AllowHtmlColon;

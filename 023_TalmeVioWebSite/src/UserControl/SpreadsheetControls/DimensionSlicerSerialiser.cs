@@ -398,7 +398,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 		/// </summary>
 		public static bool UseRetrievedMembers(Mvc.Model.DimensionSlicer slicer)
 		{
-			return slicer.DataSourceType == DataSourceTypes.BISM || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
+			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
 		}
 
 		/// <summary>

@@ -132,8 +132,8 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             {
                 switch (m_Treemap.DataSourceType)
                 {
-                    case DataSourceTypes.OLAP:
-                    case DataSourceTypes.Relational:
+                    case DataSourceTypes.Cube:
+                    case DataSourceTypes.TableQuery:
                         LeafLevel = depth >= m_Treemap.PlotMaxLevels - 1;
                         break;
                 }

@@ -9,7 +9,7 @@ namespace TalmeVio.Web.Mvc.View.DimensionSlicers {
         /// need null unique names replaced by the placeholder text.
         /// </summary>
         public static bool RequiresNullUniqueNameReplacement(DimensionSlicer slicer) {
-            return slicer.DataSourceType == DataSourceTypes.Database
+            return slicer.DataSourceType == DataSourceTypes.TableQuery
                     && (slicer.Query is TalmeVio.Data.Relational.SqlQuery
                         || slicer.Query is TalmeVio.Data.TabularDefinition.TabularReport);
         }

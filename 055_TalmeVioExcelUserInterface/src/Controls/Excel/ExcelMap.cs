@@ -650,7 +650,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
                 case TalmeVio.Model.DataSourceTypes.Manual:
                     Browser.Document.InvokeScript("UpdateMapDefinition", new object[] { Map.Xml });
                     break;
-                case TalmeVio.Model.DataSourceTypes.NamedRange:
+                case TalmeVio.Model.DataSourceTypes.Range:
                     RefreshFromRange();
                     break;
             }

@@ -150,7 +150,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             }
             // The indent checkbox's enabled state is only managed for cube pivot tables. For other
             // sources it is left as is.
-            if (_slicer.DataSourceType == DataSourceTypes.CubePivotTable)
+            if (_slicer.DataSourceType == DataSourceTypes.PivotViewSource)
             {
                 chkIndentMembers.Enabled = hasHierarchies;
             }
@@ -178,7 +178,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             _slicer.PrintObject = chkPrint.Checked;
             _slicer.InPlaceSearch = chkInPlaceSearch.Checked;
 
-            if (_slicer.DataSourceType == DataSourceTypes.CubePivotTable && Report != null)
+            if (_slicer.DataSourceType == DataSourceTypes.PivotViewSource && Report != null)
             {
                 // True exactly for List, ListMultiple and Range, the same types that enable the
                 // indent checkbox.
@@ -198,7 +198,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
         TalmeVio.Data.ReportDefinition.Report Report
         {
             // Reads _slicer, so it must not be used before Init.
-            get { return (_slicer.DataSourceType == DataSourceTypes.CubePivotTable) ? _slicer.Report : null; }
+            get { return (_slicer.DataSourceType == DataSourceTypes.PivotViewSource) ? _slicer.Report : null; }
         }
 
         private void chkShowTitle_CheckedChanged(object sender, System.EventArgs e)

@@ -179,7 +179,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 
 				SetChartTypeComboFromChart();
 
-				if (_chartCopy.DataSourceType == DataSourceTypes.Olap)
+				if (_chartCopy.DataSourceType == DataSourceTypes.Cube)
 				{
 					// The report's dimensions must reach their start positions before the combos
 					// and member pickers read them from the report axes.

@@ -181,7 +181,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
         SetChartTypeComboFromChart();
 
         // Initialise stuff that doesn't change from the chart - needs doing every time we select a new smallmultiple object.
-        if (_chartCopy.DataSourceType == DataSourceTypes.DataRange)
+        if (_chartCopy.DataSourceType == DataSourceTypes.Range)
         {
           #region Select Range From Column List
           // Read just 6 rows for speed.

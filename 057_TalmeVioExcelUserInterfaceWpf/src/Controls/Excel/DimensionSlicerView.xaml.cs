@@ -507,7 +507,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                         // come after this so formulas see the new cell values.
                         SetOutputRange(Slicer.MembersSelected);
 
-                        if (Slicer.DataSourceType == DataSourceTypes.Olap)
+                        if (Slicer.DataSourceType == DataSourceTypes.Cube)
                         {
                             ((TalmeVio.Model.Workbook)book).ApplyResultLinks(Slicer);
                         }
@@ -616,7 +616,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                         }
                         else
                         {
-                            if (Slicer.DataSourceType == DataSourceTypes.Olap)
+                            if (Slicer.DataSourceType == DataSourceTypes.Cube)
                             {
                                 // check for caption:mem uname
                                 if(_ctx.DataEngine.IsMdxColonMemberOrSet(Slicer.Report.Connection, oMembers[nPos], ref dimName, ref caption, ref isSet))

@@ -433,7 +433,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             }
 
             //IF Data source is By Report, we should update the report on the Task pane so it is in sync.
-            if (Chart.DataSourceType == DataSourceTypes.Report && Chart.Report != null)
+            if (Chart.DataSourceType == DataSourceTypes.Cube && Chart.Report != null)
             {
                 _wbs.DataEngine.RebuildReport(Chart.Report);
             }            
@@ -730,7 +730,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             // charts also record every filter member.
             List<string> areaTuple = GetContextMenuPointTuple(false, false, true, true);
             overlay.ChartAreaTuple = areaTuple;
-            if (Chart.DataSourceType == DataSourceTypes.Report)
+            if (Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 var filterTuple = Controller.GetFilterMembers().SelectMany(dim => dim, (dim, mem) => mem).ToList();
                 overlay.FilterTuple = filterTuple;

@@ -254,7 +254,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     // A point needs both a category and a series, so this item only shows when
                     // both indexes were set.
                     smcView.FormatPointMenuItem.Visibility = CategoryIndex == -1 || SeriesIndex == -1 || smcView.HideDesignItems ? Visibility.Collapsed : Visibility.Visible;
-                    smcView.CategoryGapAfter.Visibility = smcView.Chart.DataSourceType == DataSourceTypes.AnalysisServices ? Visibility.Visible : Visibility.Collapsed;
+                    smcView.CategoryGapAfter.Visibility = smcView.Chart.DataSourceType == DataSourceTypes.Cube ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.Visibility = smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar && !smcView.HideDesignItems &&
                         (smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bar || smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.VarianceWaterfallBar) ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.IsEnabled = IsPoint;

@@ -412,7 +412,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             // Skips while SetRefreshFormula is writing the formula, which keeps a refresh from
             // re-entering during that write. It also skips when the selected data source type has
             // no report, query or range assigned.
-            if (SettingRefreshFormula || (Treemap.DataSourceType == DataSourceTypes.Pivot && Treemap.Report == null || (Treemap.DataSourceType == DataSourceTypes.Cube && Treemap.Query == null || Treemap.DataSourceType == DataSourceTypes.Range && Treemap.DataRange == null)))
+            if (SettingRefreshFormula || (Treemap.DataSourceType == DataSourceTypes.PivotViewSource && Treemap.Report == null || (Treemap.DataSourceType == DataSourceTypes.Cube && Treemap.Query == null || Treemap.DataSourceType == DataSourceTypes.Range && Treemap.DataRange == null)))
             {
                 return;
             }

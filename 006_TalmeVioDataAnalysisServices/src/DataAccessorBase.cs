@@ -616,7 +616,7 @@ namespace TalmeVio.Data.AnalysisServices
             TryAddPropToConnectionString(Conn, sb, "Application Name", "TalmeVio");
             TryAddPropToConnectionString(Conn, sb, "LocaleIdentifier", GetLCID().ToString());
             TryAddPropToConnectionString(Conn, sb, "MDX Compatibility", "2");
-            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.UidPwd)
+            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
             {
                 TryAddPropToConnectionString(Conn, sb, "User ID", Conn.UserID);
                 TryAddPropToConnectionString(Conn, sb, "Password", Conn.Password);

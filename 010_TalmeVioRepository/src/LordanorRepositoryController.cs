@@ -491,7 +491,7 @@ namespace TalmeVio.Repository
         /// </summary>
         bool UseDefaultController(string Path)
         {
-            if (Path.EndsWith(FileFormat.GetFileExtension(FileFormats.StoredXmlGrid)))
+            if (Path.EndsWith(FileFormat.GetFileExtension(FileFormats.Grid)))
                 return true;
             return false;
         }

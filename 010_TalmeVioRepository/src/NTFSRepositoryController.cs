@@ -547,7 +547,7 @@ namespace TalmeVio.Repository
 				Indi = new RepositoryFile();
 				SetupFileProps(Indi, Path);
 
-				if( fileType == FileFormats.PowerPointTemplate )
+				if( fileType == FileFormats.PowerpointTemplate )
 				{
 					//PowerPoint templates carry no publish info, so the name comes from the file name
 					Indi.Name = System.IO.Path.GetFileNameWithoutExtension(Indi.FileName);
@@ -952,7 +952,7 @@ namespace TalmeVio.Repository
 
 		public override RepositoryFolder GetPublishedPowerpointTemplatesLayout()
 		{
-			string fileExt = "*." + FileFormat.GetFileExtension(FileFormats.PowerPointTemplate);
+			string fileExt = "*." + FileFormat.GetFileExtension(FileFormats.PowerpointTemplate);
 			return GetRepositoryLayout(new[] { fileExt }, m_PublishedPowerPointTemplatesDirectoryMapped, true);
 		}
 

@@ -499,7 +499,7 @@ namespace TalmeVio.Repository
             var root = new RepositoryFolder();
 
             // -3 is the fixed folder id used for published connections.
-            PopulateFolder(root, -3, true, FileFormats.RCN);
+            PopulateFolder(root, -3, true, FileFormats.Connection);
 
             return root;
         }
@@ -602,7 +602,7 @@ namespace TalmeVio.Repository
             RepositoryFolder root = new RepositoryFolder();
 
             // -6 is the fixed folder id used for published SQL queries.
-            PopulateFolder(root, -6, true, FileFormats.SQL);
+            PopulateFolder(root, -6, true, FileFormats.SqlQuery);
 
             return root;
         }

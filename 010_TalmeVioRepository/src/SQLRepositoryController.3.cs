@@ -200,7 +200,7 @@ namespace TalmeVio.Repository
             foreach (DataRow row in homeReports.Rows)
             {
                 string strType = GetString(row["cReportType"]);
-                FileFormats formatType = strType == "absql" ? FileFormats.ABSQL : FileFormats.XL3;
+                FileFormats formatType = strType == "absql" ? FileFormats.SQLAnalyticsbook : FileFormats.Analyticsbook;
                 RepositoryFile newFile = CreateRepoFile(row, formatType);
                 result.Add(newFile);
             }
@@ -555,7 +555,7 @@ namespace TalmeVio.Repository
         {
             DataTable folderData = ExecuteProcedure(_connectionString, "ap_XL3_GetPowerBiVisualReportPath", new object[,] { { "nWhoAmI", _userIdentity.UserID }, { "uniqueid", Guid.Parse(guid) } });
             if (folderData.Rows.Count > 0) { 
-                return GetReportPath(folderData.Rows[0]["uniqueid"].ToString(), FileFormats.XL3);
+                return GetReportPath(folderData.Rows[0]["uniqueid"].ToString(), FileFormats.Analyticsbook);
             }
 
             return null;
@@ -682,7 +682,7 @@ namespace TalmeVio.Repository
             }
             else
             {
-                result.Path = GetReportPath(row["reportuniqueid"].ToString(), FileFormats.XL3);
+                result.Path = GetReportPath(row["reportuniqueid"].ToString(), FileFormats.Analyticsbook);
                 result.Name = row["cName"].ToString();
             }
 

@@ -470,13 +470,13 @@ namespace TalmeVio.Repository
                 switch (ft)
                 {
                     case "*.xml":
-                        filetypes.Add(FileFormats.XML);
+                        filetypes.Add(FileFormats.Workbook);
                         break;
                     case "*.xl3ab":
                         filetypes.Add(FileFormats.Formatting);
                         break;
                     case "*.url":
-                        filetypes.Add(FileFormats.URL);
+                        filetypes.Add(FileFormats.Url);
                         break;
                 }
             }
@@ -559,7 +559,7 @@ namespace TalmeVio.Repository
                     // Plain XLS and XLSX rows are listed under the XML filter, so a request for
                     // "*.xml" returns workbooks too.
                     if (cType == "XLS" || cType == "XLSX")
-                        fileType = FileFormats.XML;
+                        fileType = FileFormats.Workbook;
 
                     if (filetypes.Contains(fileType))
                     {
@@ -632,7 +632,7 @@ namespace TalmeVio.Repository
             var repPath = GetReportPath(row["uniqueID"].ToString(), fileType);
 
             //create the appropriate rep file object
-            if (fileType == FileFormats.URL)
+            if (fileType == FileFormats.Url)
                 repFile = new RepositoryUrlFile() { Url = GetUrlFileAddress(repPath) };
             else
                 repFile = new RepositoryFile();
@@ -669,7 +669,7 @@ namespace TalmeVio.Repository
 
                 if (dt.Rows.Count > 0)
                 {
-                    repFile = CreateRepoFile(dt.Rows[0], FileFormats.XML);
+                    repFile = CreateRepoFile(dt.Rows[0], FileFormats.Workbook);
                 }
             }
             return repFile;

@@ -117,7 +117,7 @@ namespace TalmeVio.View
 
             // The named sets root is added only when the option is on and the database reports
             // named-set support, and it always comes after the dimensions.
-            if(options.ShowNamedSetsInUnusedAxis && DatabaseCapabilities.Enabled(dataEngine, connection, DatabaseCapabilities.Capabilities.NamedSets))
+            if(options.ShowNamedSetsInUnusedAxis && DatabaseCapabilities.Enabled(dataEngine, connection, DatabaseCapabilities.Capabilities.MultidimensionalNamedSets))
                 allTopLevelNodes.AddRange(GetNamedSetsRootNode(dataEngine, connection, options));
 
             return allTopLevelNodes;

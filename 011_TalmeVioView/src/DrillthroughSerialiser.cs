@@ -125,7 +125,7 @@ namespace TalmeVio.View
 			if (grid != null)
 			{
 				//New flag is used here - we need to keep old models backwards compatible
-				if (DatabaseCapabilities.Enabled(_de, grid.Report.Connection, DatabaseCapabilities.Capabilities.DrillthroughFromCellset) && grid.Report.ServerResourceID != null && grid.Report.SelectedCellOrdinal != -1)
+				if (DatabaseCapabilities.Enabled(_de, grid.Report.Connection, DatabaseCapabilities.Capabilities.DrillthroughOnCellset) && grid.Report.ServerResourceID != null && grid.Report.SelectedCellOrdinal != -1)
 				{
 					//grid is cellset and we have edited cells
 					Serialise(ExecuteGridFromCellset(), out rows);

@@ -569,12 +569,12 @@ namespace TalmeVio.View
             if (grid.WritebackOptions.AllowWriteback)
             {
                 AddCellProperty("UPDATEABLE");
-                if (DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.SupportsPicklistDisplay))
+                if (DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.DataPicklist))
                     AddCellProperty("HASPICKLIST");
             }
 
             if (grid.ShowComments &&
-                DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.SupportsDataComments))
+                DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.DataComments))
                 AddCellProperty("HASDATACOMMENTS");
         }
 
@@ -949,7 +949,7 @@ namespace TalmeVio.View
 
                 if (m_ApplyGridFormat)
                 {
-                    FormatRange(rTitleRect, book.GridFormats.GetCellFormatRange(GridFormatType.Title));
+                    FormatRange(rTitleRect, book.GridFormats.GetCellFormatRange(GridFormatType.GridTitle));
                 }
             }
         }

@@ -425,24 +425,24 @@ namespace TalmeVio.View
 				else {
 					// format the top members
 					if (!grid.HideColumnMembers) {
-						colFmt = book.GridFormats.GetCellFormatRange(GridFormatType.ColMembers);
+						colFmt = book.GridFormats.GetCellFormatRange(GridFormatType.ColumnMember);
 						FormatRange(ColumnMembers, colFmt);
 						FormatRange(ColumnPropMembers, colFmt);
 					}
 
 					// format the left members
 					if (!grid.HideRowMembers) {
-						rowFmt = book.GridFormats.GetCellFormatRange(GridFormatType.RowMembers);
+						rowFmt = book.GridFormats.GetCellFormatRange(GridFormatType.RowMember);
 						FormatRange(RowMembers, rowFmt);
 						FormatRange(RowPropMembers, rowFmt);
 
 						// and alternate if exist
-						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMembersAlt) != null) {
+						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMemberAlternate) != null) {
 							// This is the same rule as for V9: alternating row formats need
 							// unmerged rows, or a single row dimension.
 							if (!grid.MergeRowCells || grid.RowDimensionCount == 1) {
-								FormatRangeAlternate(RowMembers, GridFormatType.RowMembersAlt);
-								FormatRangeAlternate(RowPropMembers, GridFormatType.RowMembersAlt);
+								FormatRangeAlternate(RowMembers, GridFormatType.RowMemberAlternate);
+								FormatRangeAlternate(RowPropMembers, GridFormatType.RowMemberAlternate);
 							}
 						}
 					}
@@ -458,25 +458,25 @@ namespace TalmeVio.View
 				{
 					if (!grid.HideColumnMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.ColMembersCanWrite));
+						FormatMembersByMemberInfo(ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.WriteableColumnMember));
 					}
 					if (!grid.HideRowMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.RowMembersCanWrite));
+						FormatMembersByMemberInfo(ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.WriteableRowMember));
 					}
 				}
 
 				// format the column labels
 				if (!grid.HideColumnLabels)
 				{
-					Range rColLabels = book.GridFormats.GetCellFormatRange(GridFormatType.ColLabels);
+					Range rColLabels = book.GridFormats.GetCellFormatRange(GridFormatType.ColumnDimensionLabel);
 					FormatRange(ColumnLabels, rColLabels);
 				}
 
 				// format the row labels
 				if (!grid.HideRowLabels)
 				{
-					Range rRowLabels = book.GridFormats.GetCellFormatRange(GridFormatType.RowLabels);
+					Range rRowLabels = book.GridFormats.GetCellFormatRange(GridFormatType.RowDimensionLabel);
 					FormatRange(RowLabels, rRowLabels);
 				}
 
@@ -685,11 +685,11 @@ namespace TalmeVio.View
 						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Bottom - 1, rect.Width, 1), GridFormatType.LeftBottomMember);
 
 						// and alternate if exist
-						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMembersAlt) != null) {
+						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMemberAlternate) != null) {
 							// Alternating row formats are skipped when row cells are merged across
 							// more than one row dimension.
 							if (!grid.MergeRowCells || grid.RowDimensionCount == 1) {
-								FormatRangeAlternate(rect, GridFormatType.RowMembersAlt);
+								FormatRangeAlternate(rect, GridFormatType.RowMemberAlternate);
 							}
 						}
 					}

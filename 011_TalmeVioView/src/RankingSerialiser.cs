@@ -391,7 +391,7 @@ namespace TalmeVio.View
                 cell.Value = i + 1;
             }
 
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0";
 
             return column.TryOffset(1, Directions.Horizontal, out column);
@@ -403,7 +403,7 @@ namespace TalmeVio.View
             // One formula is assigned to the whole column; relative row references in the constant
             // part adjust per row.
             column.Formula = "=XL3RankLookup" + constantPart;
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = ""; //Ignore the number format calculated in the formula because it is frequently wrong and we don't store the correct one.
 
             return column.TryOffset(1, Directions.Horizontal, out column);
@@ -412,7 +412,7 @@ namespace TalmeVio.View
         private bool WriteRankingValueColumn(ref Range column, string constantPart)
         {
             column.Formula = "=XL3ValueRankLookup" + constantPart;
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
 
             return (!_includePercentages && !_includeCumulativePercentages) || column.TryOffset(1, Directions.Horizontal, out column);
         }
@@ -423,7 +423,7 @@ namespace TalmeVio.View
             // The row part of topLeftCellReference is relative, so each row divides its own value
             // cell by the total; an empty value gives an empty cell instead of a division result.
             column.Formula = "=IF(" + topLeftCellReference + "=\"\",\"\"," + topLeftCellReference + "/" + _totalString + ")";
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0.00%";
 
             return !_includeCumulativePercentages || column.TryOffset(1, Directions.Horizontal, out column);
@@ -446,7 +446,7 @@ namespace TalmeVio.View
             // is the heading, title or row above the table, which ISNUMBER turns into 0. Example:
             // shares 0.5, 0.3, 0.2 give 0.5, 0.8, 1.0.
             column.Formula = "=IF(" + topLeftCellReference + "=\"\",\"\",(" + topLeftCellReference + "/" + _totalString + ")+IF(ISNUMBER(" + anchorReference + ")," + anchorReference + ",0))";
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0.00%";
 
             return true;
@@ -609,7 +609,7 @@ namespace TalmeVio.View
             if (bodyUsedInthisColumn != null)
             {
                 rowCell.Formula = "=SUM(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
             }
             return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
@@ -622,7 +622,7 @@ namespace TalmeVio.View
             if (bodyUsedInthisColumn != null)
             {
                 rowCell.Formula = "=SUM(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
                 rowCell.NumberFormat = "0.00%";
             }
             return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
@@ -638,7 +638,7 @@ namespace TalmeVio.View
                 // The cumulative total uses MAX, which is the last running share, rather than SUM,
                 // which would count earlier rows again.
                 rowCell.Formula = "=MAX(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
                 rowCell.NumberFormat = "0.00%";
             }
             return true;  //Last so never more to do!

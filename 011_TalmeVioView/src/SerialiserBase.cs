@@ -477,66 +477,66 @@ namespace TalmeVio.View
                     if (dataRowsMerged)
                     {
                          // Left column
-                         format(new Rectangle(Data.Left, Data.Top, 1, Data.Height), GridFormatType.Data_Left_Column);
+                         format(new Rectangle(Data.Left, Data.Top, 1, Data.Height), GridFormatType.FirstColumnData);
 
                          // Middle column(s)
                          if (Data.Width > 2)
-                              format(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, Data.Height), GridFormatType.Data_Mid_Column);
+                              format(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, Data.Height), GridFormatType.MiddleColumnData);
 
                          // Right column
-                         format(new Rectangle(Data.Right - 1, Data.Top, 1, Data.Height), GridFormatType.Data_Right_Column);
+                         format(new Rectangle(Data.Right - 1, Data.Top, 1, Data.Height), GridFormatType.LastColumnData);
                     }
                     else
                     {
                          // Top left cell
-                         format(new Rectangle(Data.Left, Data.Top, 1, 1), GridFormatType.Data_Top_Left_Cell);
+                         format(new Rectangle(Data.Left, Data.Top, 1, 1), GridFormatType.FirstRowFirstColData);
 
                          // top middle cells
                          if (Data.Width > 2)
-                              format(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, 1), GridFormatType.Data_Top_Mid_Cell);
+                              format(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, 1), GridFormatType.FirstRowMiddleColData);
 
                          // top right cell
-                         format(new Rectangle(Data.Right - 1, Data.Top, 1, 1), GridFormatType.Data_Top_Right_Cell);
+                         format(new Rectangle(Data.Right - 1, Data.Top, 1, 1), GridFormatType.FirstRowLastColData);
 
                          // Middle rows exist only from a height of 3 upward. At height 1 the top
                          // and bottom calls hit the same row.
                          if (Data.Height > 2)
                          {
                               // middle left cells
-                              format(new Rectangle(Data.Left, Data.Top + 1, 1, Data.Height - 2), GridFormatType.Data_Left_Column);
+                              format(new Rectangle(Data.Left, Data.Top + 1, 1, Data.Height - 2), GridFormatType.FirstColumnData);
 
                               // middle middle cells
                               if (Data.Width > 2)
-                                   format(new Rectangle(Data.Left + 1, Data.Top + 1, Data.Width - 2, Data.Height - 2), GridFormatType.Data_Mid_Column);
+                                   format(new Rectangle(Data.Left + 1, Data.Top + 1, Data.Width - 2, Data.Height - 2), GridFormatType.MiddleColumnData);
 
                               // middle right cells
-                              format(new Rectangle(Data.Right - 1, Data.Top + 1, 1, Data.Height - 2), GridFormatType.Data_Right_Column);
+                              format(new Rectangle(Data.Right - 1, Data.Top + 1, 1, Data.Height - 2), GridFormatType.LastColumnData);
                          }
 
                          // bottom left cell
-                         format(new Rectangle(Data.Left, Data.Bottom - 1, 1, 1), GridFormatType.Data_Bottom_Left_Cell);
+                         format(new Rectangle(Data.Left, Data.Bottom - 1, 1, 1), GridFormatType.LastRowFirstColData);
 
                          // bottom middle cells
                          if (Data.Width > 2)
-                              format(new Rectangle(Data.Left + 1, Data.Bottom - 1, Data.Width - 2, 1), GridFormatType.Data_Bottom_Mid_Cell);
+                              format(new Rectangle(Data.Left + 1, Data.Bottom - 1, Data.Width - 2, 1), GridFormatType.LastRowMiddleColData);
 
                          // bottom right cell
-                         format(new Rectangle(Data.Right - 1, Data.Bottom - 1, 1, 1), GridFormatType.Data_Bottom_Right_Cell);
+                         format(new Rectangle(Data.Right - 1, Data.Bottom - 1, 1, 1), GridFormatType.LastRowLastColData);
                     }
                }
 
                // zebra stripe - applied over the top of other Data row formats
-               if (formats.GetCellFormatRange(GridFormatType.Data_Left_Column_Alt) != null)
+               if (formats.GetCellFormatRange(GridFormatType.FirstColumnDataAlternate) != null)
                {
                     // left alt
-                    formatAlt(new Rectangle(Data.Left, Data.Top, 1, Data.Height), GridFormatType.Data_Left_Column_Alt);
+                    formatAlt(new Rectangle(Data.Left, Data.Top, 1, Data.Height), GridFormatType.FirstColumnDataAlternate);
 
                     // mid alt
                     if (Data.Width > 2)
-                         formatAlt(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, Data.Height), GridFormatType.Data_Mid_Column_Alt);
+                         formatAlt(new Rectangle(Data.Left + 1, Data.Top, Data.Width - 2, Data.Height), GridFormatType.MiddleColumnDataAlternate);
 
                     // right alt
-                    formatAlt(new Rectangle(Data.Right - 1, Data.Top, 1, Data.Height), GridFormatType.Data_Right_Column_Alt);
+                    formatAlt(new Rectangle(Data.Right - 1, Data.Top, 1, Data.Height), GridFormatType.LastColumnDataAlternate);
                }
           }
 

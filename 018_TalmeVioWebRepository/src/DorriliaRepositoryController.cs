@@ -202,7 +202,7 @@ namespace TalmeVio.Web.Repository
             var prefix = type[0] == '.' ? "." : string.Empty;
             if (type.TrimStart('.') == "xml")
             {
-                return prefix + Model.PublishedFiles.FileFormat.GetFileExtension(FileFormats.XML);
+                return prefix + Model.PublishedFiles.FileFormat.GetFileExtension(FileFormats.Workbook);
             }
 
             return type;

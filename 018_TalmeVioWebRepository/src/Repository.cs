@@ -848,7 +848,7 @@ namespace TalmeVio.Web.Repository
 
         public String AddConnection(String Folder, String ReportName, byte[] xml)
         {
-            return AddFile(Folder, ReportName, xml, FileFormats.RepositoryConnectionFile);
+            return AddFile(Folder, ReportName, xml, FileFormats.Connection);
         }
 
         public String AddPowerPivotConnection(String Folder, String ReportName, byte[] xml)
@@ -858,12 +858,12 @@ namespace TalmeVio.Web.Repository
         
         public String AddGrid(String Folder, String ReportName, byte[] xml)
         {
-            return AddFile(Folder, ReportName, xml, FileFormats.RepositoryGridFile);
+            return AddFile(Folder, ReportName, xml, FileFormats.Grid);
         }
 
         public String AddSqlQuery(String Folder, String Name, byte[] xml)
         {
-            return AddFile(Folder, Name, xml, FileFormats.RepositorySqlQueryFile);
+            return AddFile(Folder, Name, xml, FileFormats.SqlQuery);
         }
 
         public String AddAnalyticsbook(String Folder, Book book)
@@ -876,7 +876,7 @@ namespace TalmeVio.Web.Repository
                 {
                     book.WriteXml(xmlWriter);
                 }
-                return AddFile(Folder, book.PublicationInfo.Name, Writer.ToArray(), FileFormats.AnalyticsBook);
+                return AddFile(Folder, book.PublicationInfo.Name, Writer.ToArray(), FileFormats.Analyticsbook);
             }            
         }
 
@@ -1039,7 +1039,7 @@ namespace TalmeVio.Web.Repository
 
         public File LoadReport(String Path)
         {
-            if (FileFormat.GetFileFormat(Path) == FileFormats.ReportingServicesReport)
+            if (FileFormat.GetFileFormat(Path) == FileFormats.ReportingServicesLink)
             {
                 // With no Reporting Services URL configured, links are treated as absent rather
                 // than raising an error.

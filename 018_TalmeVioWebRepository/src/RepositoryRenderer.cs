@@ -249,11 +249,11 @@ namespace TalmeVio.Web.Repository
             string src;
             switch (FileFormat.GetFileFormat(rep.Path))
             {
-                case FileFormats.Report:
+                case FileFormats.Workbook:
                     src = _fileSvg;
                     break;
 
-                case FileFormats.UrlFile:
+                case FileFormats.Url:
                     src = _fileShortCutSvg;
                     // The cast assumes every path that FileFormat reports as UrlFile belongs to a
                     // UrlFile object. Any other IFile with that format would throw
@@ -262,13 +262,13 @@ namespace TalmeVio.Web.Repository
 
                     break;
 
-                case FileFormats.ReportRS:
+                case FileFormats.ReportingServicesLink:
                     // Unlike the other cases this is an image URL, not inline SVG, yet it is
                     // appended as raw markup the same way.
                     src = _ReportPicRS;
                     break;
 
-                case FileFormats.Analytics:
+                case FileFormats.Analyticsbook:
                 case FileFormats.AnalyticsShortcut:
                     src = _fileAnalyticsSvg;
                     break;

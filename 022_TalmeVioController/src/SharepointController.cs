@@ -124,7 +124,7 @@ namespace TalmeVio.Controller
             };
 
             return CreateReport(website, destName, destPath, filePathsAndNames, null, description,
-                Model.PublishedFiles.FileFormats.AnalyticsBook, action);
+                Model.PublishedFiles.FileFormats.Analyticsbook, action);
         }
 
 
@@ -150,7 +150,7 @@ namespace TalmeVio.Controller
             };
 
             return CreateReport(website, destName, destPath, filePathsAndNames, null, description,
-                Model.PublishedFiles.FileFormats.AnalyticsBook, action);
+                Model.PublishedFiles.FileFormats.Analyticsbook, action);
         }
 
         /// <summary>

@@ -244,7 +244,7 @@ namespace TalmeVio.Controller
 
 		public WebDavFolder GetPublishedSQLQueries(string uri)
 		{
-			return GetPublishedFiles(uri, "PublishedSQLQueries", FileFormat.GetFileExtension(FileFormats.SQLQuery));
+			return GetPublishedFiles(uri, "PublishedSQLQueries", FileFormat.GetFileExtension(FileFormats.SqlQuery));
 		}
 
 		public void SetCookies(Uri uri, CookieContainer cookieContainer)

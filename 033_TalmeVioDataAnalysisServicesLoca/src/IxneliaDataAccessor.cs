@@ -50,7 +50,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 
             // OAuth passes the ID token in the query string, so a missing XL3_SECURITYTOKEN fails
             // the logon here rather than sending an unauthenticated request.
-            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.AzureADOAuth)
+            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.AzureEndpoint)
             {
                 if (!Conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var securityToken))
                     throw new ConnectionException("No access token found", ConnectionException.Reasons.LogonFailed);
@@ -96,7 +96,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
         {
             // A COM failure on an OAuth connection that already holds a token is mapped to a fixed
             // error code, so the caller can treat it as an expired logon.
-            if (conn.AuthenticationType == AuthenticationTypes.AzureADOAuth &&
+            if (conn.AuthenticationType == AuthenticationTypes.AzureEndpoint &&
                 conn.Properties.ContainsKey("XL3_SECURITYTOKEN") &&
                 IsUnauthorizedException(ex))
             {

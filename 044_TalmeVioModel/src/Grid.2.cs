@@ -143,6 +143,8 @@ namespace TalmeVio.Model
         DataEntryAdded,
 
         /// <summary> Colours the back cells red formatting for a failed validation</summary>
-        DataEntryFailedValidation
+        DataEntryFailedValidation,
+        /// <summary> The first column formatting (Data cells) </summary>
+        FirstColumnData
     }
 }

@@ -38,7 +38,7 @@ namespace TalmeVio.ViewModel
             // Find Enabled multi-dimensional connections
             Connections = new ObservableCollection<ConnectionViewModelBase>(
                 from c in Context.Workbook.Connections
-                where DatabaseCapabilities.Enabled(DataEngine, c, DatabaseCapabilities.Capabilities.Script)
+                where DatabaseCapabilities.Enabled(DataEngine, c, DatabaseCapabilities.Capabilities.ExecutableScripts)
                 select new MultiDimensionalConnectionViewModel(Context, c));
 
             Scripts = new ObservableCollection<ExecutableScriptViewModel>();

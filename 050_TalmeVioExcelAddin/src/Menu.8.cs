@@ -616,7 +616,7 @@ namespace TalmeVio.Excel.Addin
         {
             // True when any workbook connection supports script execution under the current data
             // engine. An empty list gives false.
-            return m_oWorkbookSet.GetWorkbook().Connections.Any(c => DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, c, DatabaseCapabilities.Capabilities.ExecuteScript));
+            return m_oWorkbookSet.GetWorkbook().Connections.Any(c => DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, c, DatabaseCapabilities.Capabilities.ExecutableScripts));
         }
 
         private XElement GetRibbonToolsGroupCydavanSimple()

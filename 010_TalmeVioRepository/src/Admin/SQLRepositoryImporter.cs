@@ -205,7 +205,7 @@ namespace TalmeVio.Repository.Admin
 						url = url.Substring(4);
 
           var htmlbytes = System.Text.Encoding.UTF8.GetBytes(url);
-					_sqlController.AddFile(newfolder, file.Name, htmlbytes, FileFormats.Xml);
+					_sqlController.AddFile(newfolder, file.Name, htmlbytes, FileFormats.Workbook);
 				}
 			}
 			else

@@ -364,7 +364,7 @@ namespace TalmeVio.Data.Britevio
 			{
 				switch (conn.AuthenticationType)
 				{
-					case AuthenticationTypes.Basic:
+					case AuthenticationTypes.UsernamePassword:
 					case AuthenticationTypes.Anonymous:
 						if (config.useSession)
 						{
@@ -456,7 +456,7 @@ namespace TalmeVio.Data.Britevio
 
 			if (conn.RequiresPassword.Value)
 			{
-				if (conn.AuthenticationType == AuthenticationTypes.Basic)
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
 				{
 					if (conn.UserID.IsNullOrEmpty() || conn.Password.IsNullOrEmpty())
 					{
@@ -567,7 +567,7 @@ namespace TalmeVio.Data.Britevio
 			// expired, which the retry logic then acts on.
 			if (req.RequestUri.AbsolutePath?.EndsWith("/error.html", StringComparison.OrdinalIgnoreCase) ?? false)
 			{
-				var reason = conn.AuthenticationType == AuthenticationTypes.Basic ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
+				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
 
 				throw new ConnectionException($"Unexpected response from {req.RequestUri}.", reason);
 			}
@@ -626,7 +626,7 @@ namespace TalmeVio.Data.Britevio
 				conn.Password != null
 				)
 			{
-				if (conn.AuthenticationType == AuthenticationTypes.Basic || conn.AuthenticationType == AuthenticationTypes.Anonymous)
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword || conn.AuthenticationType == AuthenticationTypes.Anonymous)
 				{
 					CloseConnection(conn);
 					return true;
@@ -660,7 +660,7 @@ namespace TalmeVio.Data.Britevio
 			{
 				// we probably got an html response (404 page) from britevio
 				// this might not even be a login request, so don't retry...				
-				if (conn.AuthenticationType == AuthenticationTypes.Basic && conn.Properties.ContainsKey("XL3_AUTHTOKEN"))
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword && conn.Properties.ContainsKey("XL3_AUTHTOKEN"))
 				{
 					errorCode = ConnectionErrorCode;
 					return true;

@@ -270,7 +270,7 @@ namespace SolreNix.WebForm
             FileFormats format = FileFormat.GetFileFormat(rep.Path);
 
             HtmlGenericControl buttons = new HtmlGenericControl("span");
-            if (format == FileFormats.ReportingServicesReport)
+            if (format == FileFormats.ReportingServicesLink)
             {
                 HtmlAnchor emailLink = new HtmlAnchor();
                

@@ -176,7 +176,7 @@ namespace SolreNix.WebForm
             
             HtmlGenericControl buttons = new HtmlGenericControl("span");
             buttons.Style["display"] = "none";
-            if (format == FileFormats.ReportingServicesReport)
+            if (format == FileFormats.ReportingServicesLink)
             {
                 HtmlAnchor emailLink = new HtmlAnchor();
 

@@ -2081,7 +2081,7 @@ namespace SolreNix.WebServices
 			
 			switch (frmt)
 			{
-				case FileFormats.SharePoint:
+				case FileFormats.SharepointLink:
 					string previewpath = "__preview__/" + Guid.NewGuid().ToString() + ".zip";
 					
 					List<string> iParameterNames = new List<string>();
@@ -2098,13 +2098,13 @@ namespace SolreNix.WebServices
 					var sDownLoad = Dispatcher.CreateForRepository(new DispatcherParameters(this, OpenWorkbooks, m_Workbook, m_Renderer, DataEngine,
 						 "SaveToRepository", UserData, iParameterNames.ToArray(), iParameterValues.ToArray()));
 
-					files.Add(FileFormat.GetFileExtension(FileFormats.SharePoint), sDownLoad);
+					files.Add(FileFormat.GetFileExtension(FileFormats.SharepointLink), sDownLoad);
 					break;
-				case FileFormats.SharePointUrl:
+				case FileFormats.SharepointLink:
 					//Don't save the workbook in SharePoint
 					string url = GetSharePointUrlWithParametersAndName(TabID, path, name);
 					var file = Encoding.UTF8.GetBytes(url);
-					files.Add(FileFormat.GetFileExtension(FileFormats.SharePointUrl), file);
+					files.Add(FileFormat.GetFileExtension(FileFormats.SharepointLink), file);
 					break;
 				default:
 					throw new NotImplementedException("Unknown format " + format);

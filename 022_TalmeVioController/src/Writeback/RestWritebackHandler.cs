@@ -187,7 +187,7 @@ namespace TalmeVio.Controller.Writeback
                 {
                     switch (conn.AuthenticationType)
                     {
-                        case AuthenticationTypes.Basic:
+                        case AuthenticationTypes.UsernamePassword:
 
                             // Basic credentials are "user:password" encoded as ASCII and then
                             // Base64, so non-ASCII characters in either part are not kept.

@@ -352,7 +352,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 canMove = canModify,
                 canProperties = canModify,
                 canAdminister = true,
-                webLink = format == FileFormats.WebLink ? ((Repository.UrlFile)(object)file).Url : null
+                webLink = format == FileFormats.Url ? ((Repository.UrlFile)(object)file).Url : null
             };
         }
         private static bool CanModify(Repository.File file)
@@ -404,8 +404,8 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             var repFormats = new[]
             {
-                "*." + FileFormat.GetFileExtension(FileFormats.Report),
-                "*." + FileFormat.GetFileExtension(FileFormats.WebLink),
+                "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
+                "*." + FileFormat.GetFileExtension(FileFormats.Url),
                 "*." + FileFormat.GetFileExtension(FileFormats.Excel),
             };
             // Need a task here so an async wrapper is awaited residing in an async function

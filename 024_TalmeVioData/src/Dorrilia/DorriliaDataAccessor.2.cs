@@ -656,7 +656,7 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
         {
             // OAuth tokens cannot be obtained here. The caller has to run the interactive OAuth
             // flow after this exception.
-            if (conn.AuthenticationType == AuthenticationTypes.OAuth2)
+            if (conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 throw new ConnectionException("No token for connection", ConnectionException.Reasons.OAuthRequired);
             }
@@ -938,7 +938,7 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
     {
         TokenInfo tokenInfo;
 
-        if (conn.AuthenticationType == AuthenticationTypes.OAuth2)
+        if (conn.AuthenticationType == AuthenticationTypes.OAuth)
         {
             tokenInfo = GetOAuthToken(conn, path);
         }

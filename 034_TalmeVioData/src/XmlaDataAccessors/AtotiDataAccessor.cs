@@ -109,7 +109,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             base.AddStandardConnectionProperties(Conn, sb);
             // A token is needed only for OAuth2 connections that require credentials. Other
             // connections get just the base properties.
-            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.OAuth2)
+            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 // A missing token fails fast as a security failure, before any request is sent.
                 if (!Conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var token))
@@ -262,7 +262,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             // A 401 Unauthorized on an OAuth2 connection is reported with this fixed error code,
             // so the caller can treat it as a claims or token problem.
             if (ex is HttpRequestExceptionWithDetails httpEx && httpEx.StatusCode == HttpStatusCode.Unauthorized
-                && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.OAuth2)
+                && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 // https://learn.microsoft.com/en-us/entra/msal/dotnet/advanced/exceptions/wwwauthenticate-header-for-exceptions
                 // claim issues

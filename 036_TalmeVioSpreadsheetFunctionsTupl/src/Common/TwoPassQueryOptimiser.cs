@@ -98,7 +98,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 					props = currMembers.Count - shiftAmount > -1 ? currMembers[currMembers.Count - shiftAmount] : null;
 					break;
 
-				case MemberNavigateTypes.MemberParent:
+				case MemberNavigateTypes.Parent:
 					props = de.GetMemberProps(conn, itemUN);
 
 					for (int i = 0; i < shiftAmount; i++)
@@ -117,7 +117,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 
 					break;
 
-				case MemberNavigateTypes.MemberParentAtLevel:
+				case MemberNavigateTypes.ParentAtLevel:
 					props = de.GetMemberProps(conn, itemUN);
 
 					// Climbs until the level number equals offset minus one, so offset 1 asks for
@@ -137,8 +137,8 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 
 					break;
 
-				case MemberNavigateTypes.MemberNext:
-				case MemberNavigateTypes.MemberPrevious:
+				case MemberNavigateTypes.Next:
+				case MemberNavigateTypes.Previous:
 					string levUN = de.GetMemberProp(conn, itemUN, "LEVEL_UNIQUE_NAME");
 					var levMems = de.GetLevelMembers(conn, levUN);
 					int itemIdx = levMems.FindIndex(m => m["MEMBER_UNIQUE_NAME"] == itemUN);
@@ -147,7 +147,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 					{
 						int shiftedIdx;
 
-						if (nvType == MemberNavigateTypes.MemberNext)
+						if (nvType == MemberNavigateTypes.Next)
 						{
 							// Moving past either end of the level clamps to the first or last
 							// member instead of failing.
@@ -226,10 +226,10 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 
 					break;
 
-				case MemberNavigateTypes.MemberFirstChild:
-				case MemberNavigateTypes.MemberLastChild:
+				case MemberNavigateTypes.FirstChild:
+				case MemberNavigateTypes.LastChild:
 				case MemberNavigateTypes.MemberNthChild:
-					if (nvType == MemberNavigateTypes.MemberLastChild)
+					if (nvType == MemberNavigateTypes.LastChild)
 					{
 						shiftAmount *= -1;
 					}
@@ -292,7 +292,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 					break;
 				}
 
-				case MemberNavigateTypes.MemberDefault:
+				case MemberNavigateTypes.DefaultMember:
 					string defMemberUN = de.GetHierProp(conn, hierarchy, "DEFAULT_MEMBER");
 					props = de.GetMemberProps(conn, defMemberUN);
 					break;

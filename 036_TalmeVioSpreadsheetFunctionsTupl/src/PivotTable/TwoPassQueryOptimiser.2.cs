@@ -109,8 +109,8 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable
                 case MemberNavigateTypes.ClosingPeriod:
                 case MemberNavigateTypes.LeadPeriod:
                 case MemberNavigateTypes.LagPeriod:
-                case MemberNavigateTypes.NextMember:
-                case MemberNavigateTypes.PreviousMember:
+                case MemberNavigateTypes.Next:
+                case MemberNavigateTypes.Previous:
                 case MemberNavigateTypes.ParallelPeriod:
                     // Period navigation works only from the default member, which is redirected to
                     // level 1 and then shifted by offset. For any other member, member stays null
@@ -134,11 +134,11 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable
                         {
                             goto case MemberNavigateTypes.LevelMemberByOffset;
                         }
-                        else if (navigation == MemberNavigateTypes.NextMember)
+                        else if (navigation == MemberNavigateTypes.Next)
                         {
                             goto case MemberNavigateTypes.LevelMemberToEndByOffset;
                         }
-                        else if (navigation == MemberNavigateTypes.PreviousMember)
+                        else if (navigation == MemberNavigateTypes.Previous)
                         {
                             goto case MemberNavigateTypes.LevelMemberByOffset;
                         }

@@ -36,7 +36,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             ClearDrills = new RelayCommand(_ => OnClearDrills());
             EditVariables = new RelayCommand(_ => OnEditVariables());
             EditSubCube = new RelayCommand(_ => OnEditSubCube(),
-                _ => DatabaseCapabilities.Enabled(DataEngine, Report.Connection, DatabaseCapabilities.Capabilities.SubCube));
+                _ => DatabaseCapabilities.Enabled(DataEngine, Report.Connection, DatabaseCapabilities.Capabilities.SubCubes));
             PickView = new RelayCommand(_ => OnPickView());
 
             // Set before ReportUpdated so the accessor exists as soon as the axis view models are

@@ -590,8 +590,8 @@ namespace TalmeVio.ViewModel.Utility
                                     f =>
                                     {
                                         _cache.DorriliaAuthenticationType = f.AuthenticationType;
-                                        _cache.DorriliaUserName = _cache.DorriliaAuthenticationType == AuthenticationTypes.UserPassword ? f.Connection.UserID : null;
-                                        _cache.DorriliaPassword = _cache.DorriliaAuthenticationType == AuthenticationTypes.UserPassword ? f.Connection.Password : null;
+                                        _cache.DorriliaUserName = _cache.DorriliaAuthenticationType == AuthenticationTypes.UsernamePassword ? f.Connection.UserID : null;
+                                        _cache.DorriliaPassword = _cache.DorriliaAuthenticationType == AuthenticationTypes.UsernamePassword ? f.Connection.Password : null;
                                         token = f.Token;
                                     });
                             }
@@ -791,7 +791,7 @@ namespace TalmeVio.ViewModel.Utility
                             catch
                             {
                                 // User was logged in with password, and then logged in on onther session with OAuth.
-                                if (conn.AuthenticationType == AuthenticationTypes.UserPassword && String.IsNullOrEmpty(conn.Username) == false && String.IsNullOrEmpty(conn.Password) == false)
+                                if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword && String.IsNullOrEmpty(conn.Username) == false && String.IsNullOrEmpty(conn.Password) == false)
                                 {
                                     try
                                     {
@@ -950,7 +950,7 @@ namespace TalmeVio.ViewModel.Utility
                     case ConnectionType.Snowflake:
                         break;
                     case ConnectionType.Britevio:
-                        if (connection.AuthenticationType == AuthenticationTypes.UserPassword)
+                        if (connection.AuthenticationType == AuthenticationTypes.UsernamePassword)
                         {
                             // We are using user/pass - Test Connectivity
                             return false;

@@ -291,9 +291,9 @@ namespace TalmeVio.ViewModel.VueControllers
             // Azure is offered only when a license check object exists and it allows a
             // Native-resolver Azure connection for this type. With no license check the option is
             // dropped.
-            if (ct.HasAzureAuthenticationType && DataExtensions.dhl.LicenseCheck != null && DataExtensions.dhl.LicenseCheck.CanConnect(ct, ResolverTypes.Native, AuthenticationTypes.Azure))
+            if (ct.HasAzureAuthenticationType && DataExtensions.dhl.LicenseCheck != null && DataExtensions.dhl.LicenseCheck.CanConnect(ct, ResolverTypes.Native, AuthenticationTypes.AzureEndpoint))
             {
-                ret.Add(AuthenticationTypes.Azure);
+                ret.Add(AuthenticationTypes.AzureEndpoint);
             }
             if (ct.HasSamlAuthenticationType)
             {
@@ -305,7 +305,7 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             if (ct.HasPatAuthenticationType)
             {
-                ret.Add(AuthenticationTypes.PAT);
+                ret.Add(AuthenticationTypes.Pat);
             }
 
             return ret;

@@ -164,7 +164,7 @@ namespace TalmeVio.Web.Mvc.View
 					&& !string.IsNullOrEmpty(Core.AppSettings.SQLRepositoryConnectionString)
 					&& !Core.AppSettings.UseMixedModeSql)
 				{
-					_fileFormat = FileFormats.QuerySQL;
+					_fileFormat = FileFormats.SqlQuery;
 				}
 				switch (_fileFormat)
 				{
@@ -174,16 +174,16 @@ namespace TalmeVio.Web.Mvc.View
 					case FileFormats.AnalyticsbookZip:
 						LoadedBook = LoadReport_AnalyticsbookZip(FileName, ExtensionContext, options);
 						break;
-					case FileFormats.LordanorWBZ:
+					case FileFormats.LordanorWorkbookZip:
 						LoadLordanor_WBZ(FileName, ExtensionContext, options);
 						break;
-					case FileFormats.XL3WBZ:
+					case FileFormats.WorkbookZip:
 						LoadReport_XL3WBZ(FileName, ExtensionContext, options);
 						break;
-					case FileFormats.QuerySQL:
+					case FileFormats.SqlQuery:
 						LoadReport_SQLWorkbook(FileName, ExtensionContext, options, fromEmeddedScheduler);
 						break;
-					case FileFormats.QuerySQLAnalyticsBook:
+					case FileFormats.SQLAnalyticsbook:
 						LoadedBook = LoadReport_SQLAnalysticsBook(FileName, ExtensionContext, options);
 						break;
 					case FileFormats.Folder:

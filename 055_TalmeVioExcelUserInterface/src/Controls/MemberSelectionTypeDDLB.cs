@@ -618,7 +618,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 					button.Tag = new MemberSelection(oMCMem);
 					button.ToolTipText = button.Text;
 					button.Enabled = DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, m_oConnection,
-						DatabaseCapabilities.Capabilities.SupportsMicrocharts);
+						DatabaseCapabilities.Capabilities.MdxInCellCharts);
 					button.Click += oNewItem_Click;
 					if(m_oEditMemSel.IsMicroChart)
 					{

@@ -347,11 +347,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
     {
       // Early exit if we have all password information.
       if (!(oConn.RequiresLogon &&
-        (oConn.AuthenticationType != AuthenticationTypes.StandardAuth || oConn.Password == null) &&
-        (oConn.AuthenticationType != AuthenticationTypes.PAT || oConn.Password == null) &&
+        (oConn.AuthenticationType != AuthenticationTypes.UsernamePassword || oConn.Password == null) &&
+        (oConn.AuthenticationType != AuthenticationTypes.Pat || oConn.Password == null) &&
         (oConn.AuthenticationType != AuthenticationTypes.WebApp || !oConn.Properties.ContainsKey("XL3_AUTHTOKEN")) &&
         (oConn.AuthenticationType != AuthenticationTypes.Windows || !oConn.Properties.ContainsKey("XL3_SECURITYTOKEN")) &&
-        !(oConn.AuthenticationType == AuthenticationTypes.EntraIdIntegrated && oConn.Properties.ContainsKey("XL3_SECURITYTOKEN"))))
+        !(oConn.AuthenticationType == AuthenticationTypes.AzureEndpoint && oConn.Properties.ContainsKey("XL3_SECURITYTOKEN"))))
       {
         return true;
       }
@@ -365,8 +365,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         switch (oConn.AuthenticationType)
         {
-          case AuthenticationTypes.StandardAuth:
-          case AuthenticationTypes.PAT:
+          case AuthenticationTypes.UsernamePassword:
+          case AuthenticationTypes.Pat:
             {
               // A session-cached pair for this key is applied without prompting.
               if (wbs.UserSettings.SessionUserAndPasswords.TryGetValue(UserPassword.GetPasswordKey(oConn), out Tuple<string, string> userPassword))
@@ -377,7 +377,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
               else
               {
-                if (oConn.AuthenticationType == AuthenticationTypes.PAT)
+                if (oConn.AuthenticationType == AuthenticationTypes.Pat)
                 {
                   // The PAT prompt asks only for the token; the existing user name is kept and
                   // cached with it.
@@ -471,7 +471,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
 
           case AuthenticationTypes.Windows:
-          case AuthenticationTypes.EntraIdIntegrated:
+          case AuthenticationTypes.AzureEndpoint:
             {
               var checker = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
               try

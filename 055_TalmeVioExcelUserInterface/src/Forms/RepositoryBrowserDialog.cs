@@ -164,7 +164,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			{
 				switch (m_fileType)
 				{
-					case FileFormats.GridReport:
+					case FileFormats.Grid:
 						repositoryTree1.LoadPublishedGrids(m_website, IsSharePoint);
 						break;
 					case FileFormats.Workbook:

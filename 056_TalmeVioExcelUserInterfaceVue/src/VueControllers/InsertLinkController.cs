@@ -36,7 +36,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
     {
       // The ExecuteScript option is offered only when at least one workbook connection supports
       // script execution.
-      if (_ctx.Workbook.Connections.Any(c => TalmeVio.Model.DatabaseCapabilities.Enabled(_ctx.DataEngine, c, TalmeVio.Model.DatabaseCapabilities.Capabilities.ExecuteScript)))
+      if (_ctx.Workbook.Connections.Any(c => TalmeVio.Model.DatabaseCapabilities.Enabled(_ctx.DataEngine, c, TalmeVio.Model.DatabaseCapabilities.Capabilities.ExecutableScripts)))
       {
         ViewModel.LinkTypes.Add(
           new EnumViewModelHelper.EnumDropDownItemViewModel<TalmeVio.Model.SpreadsheetFunctions.LinkType>(

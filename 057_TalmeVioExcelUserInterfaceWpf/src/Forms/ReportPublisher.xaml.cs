@@ -442,7 +442,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 ctx.Repository.PublishFile(ViewModel.Repository.ServerAddress, destName, destPath, zipFile);
                 // The zip URL uses a single slash and the zipped-workbook extension, unlike the
                 // double-slash URL returned for SharePoint.
-                url = destPath + "/" + destName + "." + FileFormat.GetFileExtension(FileFormats.ZippedExcelWorkbook);
+                url = destPath + "/" + destName + "." + FileFormat.GetFileExtension(FileFormats.WorkbookZip);
             }
 
             // Temp images are deleted only on success; an exception above leaves them behind.

@@ -879,7 +879,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
         }
@@ -1353,7 +1353,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -1514,7 +1514,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -3489,7 +3489,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 {
                     value = number;
                 }
-                else if (DatabaseCapabilities.Enabled(param.DataEngine, gridDef.Item1.Report.Connection, DatabaseCapabilities.Capabilities.StringWriteback))
+                else if (DatabaseCapabilities.Enabled(param.DataEngine, gridDef.Item1.Report.Connection, DatabaseCapabilities.Capabilities.WritebackText))
                 {
                     value = gridDef.Item4;
                 }

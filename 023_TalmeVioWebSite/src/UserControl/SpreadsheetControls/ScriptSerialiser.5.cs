@@ -69,7 +69,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 connObj.props.Id = connection.Id;
                 connObj.SerialisedConnStr = connection.Serialise();
                 connObj.props.DrillthroughEnabled = IsDrillthroughEnabled(connection);
-                connObj.props.CanWritebackText = DatabaseCapabilities.Enabled(DataEngine, connection, DatabaseCapabilities.Capabilities.WriteBack);
+                connObj.props.CanWritebackText = DatabaseCapabilities.Enabled(DataEngine, connection, DatabaseCapabilities.Capabilities.Writeback);
                 // True only when breakout definitions are keyed by this exact connection.
                 connObj.props.IsQuickBreakoutDefined = Book.FormulaBreakoutDefinitions.ContainsKey(connection);
                 connectionStr.Add(connObj);

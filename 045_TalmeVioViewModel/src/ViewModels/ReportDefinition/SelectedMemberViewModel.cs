@@ -620,7 +620,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                     var mcMemberItem = new MemberSelectionItem(Context, TextResources.GetString("memSelTypeMicrochart"))
                     {
                         MemberSelection = new MemberSelection(new MicroChartMember()),
-                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.InCellCharts),
+                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MdxInCellCharts),
                         Click = OnDropdownItemClicked,
                     };
                     mcMemberItem.Tooltip = mcMemberItem.Caption;

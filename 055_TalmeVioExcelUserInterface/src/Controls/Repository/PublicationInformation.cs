@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                         return "__talmevio__/__connections__";
                     case FileFormats.Grid:
                         return "__talmevio__/__grids__";
-                    case FileFormats.SQLquery:
+                    case FileFormats.SqlQuery:
                         return "__talmevio__/__sqlqueries__";
                     default:
                         throw new ArgumentException();
@@ -266,7 +266,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 case FileFormats.Grid:
                     repositoryTree.LoadPublishedGrids(Website, IsSharePoint);
                     break;
-                case FileFormats.SQLquery:
+                case FileFormats.SqlQuery:
                     repositoryTree.LoadPublishedSqlQueries(Website, IsSharePoint);
                     break;
                 default:
@@ -431,7 +431,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 else if (selectedNode is RepositoryTree.GridNode)
                     type = FileFormats.Grid;
                 else if (selectedNode is RepositoryTree.SqlQueryNode)
-                    type = FileFormats.SQLquery;
+                    type = FileFormats.SqlQuery;
                 else
                     throw new ArgumentException(@"Invalid node type.");
 
@@ -515,7 +515,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 else if (selectedNode is RepositoryTree.GridNode)
                     type = FileFormats.Grid;
                 else if (selectedNode is RepositoryTree.SqlQueryNode)
-                    type = FileFormats.SQLquery;
+                    type = FileFormats.SqlQuery;
                 else
                     throw new ArgumentException(@"Invalid node type.");
 

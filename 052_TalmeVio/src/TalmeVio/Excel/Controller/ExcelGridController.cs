@@ -192,7 +192,7 @@ namespace TalmeVio.Excel.Controller
                         }
                     }
                     else if (Grid.WritebackOptions.AllowWritebackMemberProperties &&
-                        DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.AllowWritebackMemberProperties))
+                        DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.WritebackMemberProperties))
                     {
                         Grid.GetMemberPropertyPosition(cell.Location, out var axis, out int axisIndex, out int tupleId, out int propertyIndex);
                         // Filter-axis headers and cells with no property index (-1) carry no

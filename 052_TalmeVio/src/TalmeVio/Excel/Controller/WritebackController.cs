@@ -35,7 +35,7 @@ namespace TalmeVio.Excel.Controller
         public void HighlightWritebackFormulaCells(Excel.Model.Worksheet worksheet)
         {
 
-            ApplyFormatToSheetCells(worksheet.WritebackHighlightDataRange, GridFormatType.WritebackData);
+            ApplyFormatToSheetCells(worksheet.WritebackHighlightDataRange, GridFormatType.WriteableData);
             ApplyFormatToSheetCells(worksheet.WritebackHighlightMemberRange, GridFormatType.WritebackMember);
             ApplyFormatToSheetCells(worksheet.WritebackUnhighlightRange, GridFormatType.NoWriteback);
 

@@ -154,11 +154,11 @@ namespace TalmeVio.Web.Repository
         {
             switch (action)
             {
-                case RepositoryAction.Get:
+                case RepositoryAction.Read:
                     return "READ";
-                case RepositoryAction.AddFileorFolder:
+                case RepositoryAction.Write:
                     return "CREATE";
-                case RepositoryAction.RenameFileorFolder:
+                case RepositoryAction.Modify:
                     return "UPDATE";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(action));
@@ -212,7 +212,7 @@ namespace TalmeVio.Web.Repository
         // Adapted from API.Repository.ToolProvider.RepositoryController.GetRepositoryLayout
         public override RepositoryFolder GetRepositoryLayout(string[] FileTypes, string Directory, bool Recursive)
         {
-            CheckPermissionOnFolder(RepositoryAction.Get, Directory);
+            CheckPermissionOnFolder(RepositoryAction.Read, Directory);
 
             TryParseRepositoryDirectory(Directory, out RepositoryFolderType folderType, out string relativePathFromTypeRoot);
 
@@ -548,7 +548,7 @@ namespace TalmeVio.Web.Repository
 
         public override string RenameDirectory(string Path, string Name)
         {
-            CheckPermissionOnFolder(RepositoryAction.RenameFileorFolder, Path);
+            CheckPermissionOnFolder(RepositoryAction.Modify, Path);
             ValidateDirectoryName(Name);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativePath);
@@ -581,7 +581,7 @@ namespace TalmeVio.Web.Repository
         public override void DeleteDirectory(string Path)
         {
             // Delete uses the Rename permission, the same UPDATE operation.
-            CheckPermissionOnFolder(RepositoryAction.RenameFileorFolder, Path);
+            CheckPermissionOnFolder(RepositoryAction.Modify, Path);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativePath);
 
@@ -628,7 +628,7 @@ namespace TalmeVio.Web.Repository
 
         public override string AddSubDirectory(string Path, string Name)
         {
-            CheckPermissionOnFolder(RepositoryAction.AddFileorFolder, Path);
+            CheckPermissionOnFolder(RepositoryAction.Write, Path);
             ValidateDirectoryName(Name);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativePath);
@@ -639,8 +639,8 @@ namespace TalmeVio.Web.Repository
 
         public override void MoveFolder(string folderPath, string destPath)
         {
-            CheckPermissionOnFolder(RepositoryAction.RenameFileorFolder, folderPath);
-            CheckPermissionOnFolder(RepositoryAction.AddFileorFolder, destPath);
+            CheckPermissionOnFolder(RepositoryAction.Modify, folderPath);
+            CheckPermissionOnFolder(RepositoryAction.Write, destPath);
 
             // A folder can never be moved across types, since every type has its own root folder
             // that is owned by the repository and cannot therefore be re-parented.
@@ -685,7 +685,7 @@ namespace TalmeVio.Web.Repository
 
         public override RepositoryFile LoadReport(string Path)
         {
-            CheckPermissionOnReport(RepositoryAction.Get, Path);
+            CheckPermissionOnReport(RepositoryAction.Read, Path);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativeReportPath);
 
@@ -707,7 +707,7 @@ namespace TalmeVio.Web.Repository
             RepositoryFolderType folderType,
             bool includetypeRootPath = false)
         {
-            CheckGenericPermissionsForRole(RepositoryAction.Get);
+            CheckGenericPermissionsForRole(RepositoryAction.Read);
 
             // An input that is blank or made only of "*" returns nothing, rather than a wildcard
             // query that would list every file.
@@ -798,7 +798,7 @@ namespace TalmeVio.Web.Repository
 
         public override string AddReport(string Folder, string ReportName, bool IsXlsx, byte[] excel, byte[] xml, byte[] css)
         {
-            CheckPermissionOnFolder(RepositoryAction.AddFileorFolder, Folder);
+            CheckPermissionOnFolder(RepositoryAction.Write, Folder);
 
             TryParseRepositoryDirectory(Folder, out var folderType, out var relativePathFromTypeRoot);
 
@@ -922,7 +922,7 @@ namespace TalmeVio.Web.Repository
 
         public override bool FileExists(string Folder, string ReportName, string Extension)
         {
-            CheckPermissionOnFolder(RepositoryAction.Get, Folder);
+            CheckPermissionOnFolder(RepositoryAction.Read, Folder);
 
             TryParseRepositoryDirectory(Folder, out var folderType, out var relativePathFromTypeRoot);
 
@@ -951,7 +951,7 @@ namespace TalmeVio.Web.Repository
                 throw new ArgumentException("File name cannot be null or blank.", nameof(Name));
             }
 
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, Path);
+            CheckPermissionOnReport(RepositoryAction.Modify, Path);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativeReportPath);
 
@@ -982,7 +982,7 @@ namespace TalmeVio.Web.Repository
 
         public override void DeleteFile(FileFormats Type, string Path, bool AbsolutePath)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, Path);
+            CheckPermissionOnReport(RepositoryAction.Modify, Path);
 
             TryParseRepositoryDirectory(Path, out var folderType, out var relativeReportPath);
 
@@ -1002,8 +1002,8 @@ namespace TalmeVio.Web.Repository
 
         public override void MoveReport(string reportPath, string destPath)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, reportPath);
-            CheckPermissionOnFolder(RepositoryAction.AddFileorFolder, destPath);
+            CheckPermissionOnReport(RepositoryAction.Modify, reportPath);
+            CheckPermissionOnFolder(RepositoryAction.Write, destPath);
 
             // File moves are scoped to a single type.
             TryParseRepositoryDirectory(reportPath, out var sourceType, out var relativeReportPath);
@@ -1049,8 +1049,8 @@ namespace TalmeVio.Web.Repository
         // versions for the source file are copied to new blob paths (in parallel) so both reports can saved independently.
         public async Task CopyReportAsync(string reportPath, string destPath)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, reportPath);
-            CheckPermissionOnFolder(RepositoryAction.AddFileorFolder, destPath);
+            CheckPermissionOnReport(RepositoryAction.Modify, reportPath);
+            CheckPermissionOnFolder(RepositoryAction.Write, destPath);
 
             TryParseRepositoryDirectory(reportPath, out var sourceType, out var relativeReportPath);
             TryParseRepositoryDirectory(destPath, out var destType, out var relativeDestPath);
@@ -1254,7 +1254,7 @@ namespace TalmeVio.Web.Repository
 
         public override void UpdateItemComment(string path, int version, string comment)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, path);
+            CheckPermissionOnReport(RepositoryAction.Modify, path);
 
             TryParseRepositoryDirectory(path, out var folderType, out var relativeReportPath);
 
@@ -1269,7 +1269,7 @@ namespace TalmeVio.Web.Repository
 
         public override void UpdateItemLiveVersion(string path, int liveversion)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, path);
+            CheckPermissionOnReport(RepositoryAction.Modify, path);
 
             TryParseRepositoryDirectory(path, out var folderType, out var relativeReportPath);
 
@@ -1284,7 +1284,7 @@ namespace TalmeVio.Web.Repository
 
         public override void UpdateItemVersionLocked(string path, bool isLocked)
         {
-            CheckPermissionOnReport(RepositoryAction.RenameFileorFolder, path);
+            CheckPermissionOnReport(RepositoryAction.Modify, path);
 
             TryParseRepositoryDirectory(path, out var folderType, out var relativeReportPath);
 
@@ -1580,7 +1580,7 @@ namespace TalmeVio.Web.Repository
         // file_versions row.
         public override bool AddBackup(string path, byte[] backupFile)
         {
-            CheckPermissionOnReport(RepositoryAction.AddFileorFolder, path);
+            CheckPermissionOnReport(RepositoryAction.Write, path);
 
             if (backupFile == null || backupFile.Length == 0)
             {
@@ -1607,7 +1607,7 @@ namespace TalmeVio.Web.Repository
 
         public override byte[] GetBackup(string path)
         {
-            CheckPermissionOnReport(RepositoryAction.Get, path);
+            CheckPermissionOnReport(RepositoryAction.Read, path);
 
             var (file, fileVersion) = GetLiveVersionForPath(path, throwIfMissing: false);
             if (fileVersion == null)
@@ -1626,7 +1626,7 @@ namespace TalmeVio.Web.Repository
 
         public override Dictionary<string, byte[]> DownloadReport(string path)
         {
-            CheckPermissionOnReport(RepositoryAction.Get, path);
+            CheckPermissionOnReport(RepositoryAction.Read, path);
 
             // Unlike GetBackup, this throws FileNotFoundException when the file or its live
             // version is missing.

@@ -658,7 +658,7 @@ namespace TalmeVio.Controller
                         break;
                     case "ALPHA":
                         s.Direction = new SortingDirectionVariable(SortingDirection.Ascending);
-                        s.Type = SortingType.Alpha;
+                        s.Type = SortingType.Caption;
                         break;
                     default:
                         throw new NotImplementedException("'" + sortType + "' is not a recognised sortType.");

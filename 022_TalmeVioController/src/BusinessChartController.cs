@@ -123,11 +123,11 @@ namespace TalmeVio.Controller
             {
                 case BusinessChart.ChartDefs.TrendWithBudget:
                 case BusinessChart.ChartDefs.Trend:
-                    return BusinessChartPart.ChartTypes.Actuals;
+                    return BusinessChartPart.ChartTypes.Value;
 
                 case BusinessChart.ChartDefs.Variance:
                 case BusinessChart.ChartDefs.VarianceRelative:
-                    return BusinessChartPart.ChartTypes.Varience;
+                    return BusinessChartPart.ChartTypes.Variance;
 
                 case BusinessChart.ChartDefs.VarianceRebased:
                     return BusinessChartPart.ChartTypes.Rebase;
@@ -223,7 +223,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.VarianceRelative:
                 case BusinessChart.ChartDefs.VarianceRebased:
                     {
-                        var chartType = BusinessChartPart.ChartTypes.Actuals;
+                        var chartType = BusinessChartPart.ChartTypes.Value;
                         var calc = BusinessChartSeries.CalculationTypes.Actuals;
                         var cx = SeriesChartTypeEx.Column;
                         switch (def)
@@ -232,11 +232,11 @@ namespace TalmeVio.Controller
                                 cx = SeriesChartTypeEx.Lolliplot;
                                 break;
                             case BusinessChart.ChartDefs.Variance:
-                                chartType = BusinessChartPart.ChartTypes.Varience;
+                                chartType = BusinessChartPart.ChartTypes.Variance;
                                 calc = BusinessChartSeries.CalculationTypes.Varience;
                                 break;
                             case BusinessChart.ChartDefs.VarianceRelative:
-                                chartType = BusinessChartPart.ChartTypes.Varience;
+                                chartType = BusinessChartPart.ChartTypes.Variance;
                                 calc = BusinessChartSeries.CalculationTypes.Varience;
                                 cx = SeriesChartTypeEx.Lolliplot;
                                 break;
@@ -430,7 +430,7 @@ namespace TalmeVio.Controller
 
                 case BusinessChart.ChartDefs.TrendWithBudget:
                     {
-                        var part = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Actuals, type,
+                        var part = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Value, type,
                             SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
@@ -569,7 +569,7 @@ namespace TalmeVio.Controller
         private void AddVarianceParts(IEnumerable<Color> seriesColors, SeriesChartType type,
             RowsetSchemaColumn catCol, RowsetSchemaColumn numericCol, RowsetSchemaColumn numericCol2)
         {
-            var ser = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Varience,
+            var ser = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Variance,
                 type, SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Varience, null, true).Item2;
             ser.CategoryColumn = catCol.Index;
             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);

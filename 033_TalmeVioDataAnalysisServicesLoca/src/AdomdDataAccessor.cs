@@ -975,11 +975,11 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 			}
 			if (mem.DrilledDown)
 			{
-				result |= MemberDisplayInfo.Expanded;
+				result |= MemberDisplayInfo.IsDrilled;
 			}
 			if (mem.ParentSameAsPrev)
 			{
-				result |= MemberDisplayInfo.ParentSameAsPrevious;
+				result |= MemberDisplayInfo.ParentSameAsPrev;
 			}
 			// HasChildren and IsLeaf are mutually exclusive, because both depend only on
 			// ChildCount.

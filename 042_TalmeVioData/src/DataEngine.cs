@@ -184,9 +184,9 @@ namespace TalmeVio.Data
 
         private void RegisterResolvers()
         {
-            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.IMS);
-            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TALMEVIO_DEMO);
-            _resolvers.Register(CreateSai360Resolver, ResolverTypes.FENRORO);
+            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.Ims);
+            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TalmeVioDemo);
+            _resolvers.Register(CreateSai360Resolver, ResolverTypes.Fenroro);
         }
 
         #endregion IDataAccessorRegistrar
@@ -866,7 +866,7 @@ namespace TalmeVio.Data
 
         private IConnectionResolver GetResolver(ResolverTypes type)
         {
-            if (type == ResolverTypes.NONE)
+            if (type == ResolverTypes.None)
             {
                 return null;
             }

@@ -14,6 +14,7 @@ namespace TalmeVio.Model
         Range,
         /// <summary>	The table query.	</summary>
         TableQuery,
-        PivotViewSource
+        PivotViewSource,
+        Tabular
     }
 }

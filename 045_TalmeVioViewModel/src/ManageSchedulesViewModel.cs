@@ -82,7 +82,7 @@ namespace TalmeVio.ViewModel
 
             // If the user may not add to the destination, copy mode stays on so another folder can
             // be picked.
-            if (this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.AddFile, false, null))
+            if (this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, null))
             {
                 // Cleared before the awaits so a further selection change during the copy does not
                 // start a second copy.
@@ -151,7 +151,7 @@ namespace TalmeVio.ViewModel
         private bool CanRunNow()
         {
             // Running a schedule requires the same AddFile permission as editing it.
-            return !IsCopying && this.Repository.SelectedItem is RepositoryScheduleItemViewModel && this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.AddFile, false, null);
+            return !IsCopying && this.Repository.SelectedItem is RepositoryScheduleItemViewModel && this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, null);
         }
 
         private bool CanManageLists()
@@ -194,7 +194,7 @@ namespace TalmeVio.ViewModel
             // repository's own manage action.
             if (this.Repository.SelectedItem is RepositoryScheduleItemViewModel)
             {
-                return this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.AddFile, false, null);
+                return this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, null);
             }
 
             return this.Repository.CanManage();
@@ -261,7 +261,7 @@ namespace TalmeVio.ViewModel
 
         private bool CanAddNewSchedule()
         {
-            return !IsCopying && SelectedFolder != null && this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.AddFile, false, SelectedFolder);
+            return !IsCopying && SelectedFolder != null && this.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, SelectedFolder);
         }
 
         private void OnNewSchedule()

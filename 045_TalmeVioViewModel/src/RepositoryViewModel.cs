@@ -1011,7 +1011,7 @@ namespace TalmeVio.ViewModel
 
         public bool CanManage()
         {
-            return CanPerformAction(RepositoryController.RepositoryAction.Manage, true);
+            return CanPerformAction(RepositoryController.RepositoryAction.Administer, true);
         }
 
         internal System.Threading.Tasks.Task OnManageAsync()

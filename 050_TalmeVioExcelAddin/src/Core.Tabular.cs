@@ -450,7 +450,7 @@ namespace TalmeVio.Excel.Addin
             var st = new DimensionSlicer();
             DimensionSlicer.SetDefaults(st, this.WorkbookSet.UserSettings.SlicerDefaults);
             st.SlicerType = dimensionSlicerType;
-            st.DataSourceType = DataSourceTypes.TableQuery;
+            st.DataSourceType = DataSourceTypes.Tabular;
             st.Query = report;
 
             RectangleF anchor;

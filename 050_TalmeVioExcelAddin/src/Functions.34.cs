@@ -473,11 +473,11 @@ namespace TalmeVio.Excel.Addin
                     caller.ColumnFirst, caller.RowFirst,
                     report2,
                     false,
-                    LinkType.WebReport,
+                    LinkType.WebReportLink,
                     queryParameters,
                     false);
 
-                UpdateLink(caller, worksheetname, book, link, newLink, LinkType.WebReport);
+                UpdateLink(caller, worksheetname, book, link, newLink, LinkType.WebReportLink);
 
                 object linkNameObject = GetOptionalStringParameter(friendlyName);
 

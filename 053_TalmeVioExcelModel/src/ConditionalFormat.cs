@@ -208,11 +208,11 @@ namespace TalmeVio.Excel.Model
                 case Ex.XlFormatConditionType.xlColorScale:
                     return TalmeVio.Model.ConditionalFormatType.ColorScale;
                 case Ex.XlFormatConditionType.xlDatabar:
-                    return TalmeVio.Model.ConditionalFormatType.DataBar;
+                    return TalmeVio.Model.ConditionalFormatType.Databar;
                 case Ex.XlFormatConditionType.xlTextString:
-                    return TalmeVio.Model.ConditionalFormatType.Text;
+                    return TalmeVio.Model.ConditionalFormatType.TextString;
                 case Ex.XlFormatConditionType.xlBlanksCondition:
-                    return TalmeVio.Model.ConditionalFormatType.Blanks;
+                    return TalmeVio.Model.ConditionalFormatType.BlanksCondition;
                 case Ex.XlFormatConditionType.xlTimePeriod:
                     return TalmeVio.Model.ConditionalFormatType.TimePeriod;
                 case Ex.XlFormatConditionType.xlAboveAverageCondition:
@@ -220,11 +220,11 @@ namespace TalmeVio.Excel.Model
                 case Ex.XlFormatConditionType.xlUniqueValues:
                     return TalmeVio.Model.ConditionalFormatType.UniqueValues;
                 case Ex.XlFormatConditionType.xlTop10:
-                    return TalmeVio.Model.ConditionalFormatType.TopTenCondition;
+                    return TalmeVio.Model.ConditionalFormatType.Top10;
                 case Ex.XlFormatConditionType.xlErrorsCondition:
                     return TalmeVio.Model.ConditionalFormatType.ErrorsCondition;
                 case Ex.XlFormatConditionType.xlIconSets:
-                    return ConditionalFormatType.IconSet;
+                    return ConditionalFormatType.IconSets;
                 case Ex.XlFormatConditionType.xlNoBlanksCondition:
                     return ConditionalFormatType.NoBlanksCondition;
                 case Ex.XlFormatConditionType.xlNoErrorsCondition:
@@ -246,11 +246,11 @@ namespace TalmeVio.Excel.Model
                     return Ex.XlFormatConditionType.xlExpression;
                 case ConditionalFormatType.ColorScale:
                     return Ex.XlFormatConditionType.xlColorScale;
-                case ConditionalFormatType.DataBar:
+                case ConditionalFormatType.Databar:
                     return Ex.XlFormatConditionType.xlDatabar;
-                case ConditionalFormatType.Text:
+                case ConditionalFormatType.TextString:
                     return Ex.XlFormatConditionType.xlTextString;
-                case ConditionalFormatType.Blanks:
+                case ConditionalFormatType.BlanksCondition:
                     return Ex.XlFormatConditionType.xlBlanksCondition;
                 case ConditionalFormatType.TimePeriod:
                     return Ex.XlFormatConditionType.xlTimePeriod;
@@ -258,11 +258,11 @@ namespace TalmeVio.Excel.Model
                     return Ex.XlFormatConditionType.xlAboveAverageCondition;
                 case ConditionalFormatType.UniqueValues:
                     return Ex.XlFormatConditionType.xlUniqueValues;
-                case ConditionalFormatType.TopTenCondition:
+                case ConditionalFormatType.Top10:
                     return Ex.XlFormatConditionType.xlTop10;
                 case ConditionalFormatType.ErrorsCondition:
                     return Ex.XlFormatConditionType.xlErrorsCondition;
-                case ConditionalFormatType.IconSet:
+                case ConditionalFormatType.IconSets:
                     return Ex.XlFormatConditionType.xlIconSets;
                 case ConditionalFormatType.NoBlanksCondition:
                     return Ex.XlFormatConditionType.xlNoBlanksCondition;

@@ -949,27 +949,27 @@ namespace TalmeVio.Excel.Model {
             object formatCondition = null;
 
             switch (copyFromCfmt.Type) {
-                case TalmeVio.Model.ConditionalFormatType.Cells:
-                case TalmeVio.Model.ConditionalFormatType.Text:
-                case TalmeVio.Model.ConditionalFormatType.Blanks:
-                case TalmeVio.Model.ConditionalFormatType.NoBlanks:
-                case TalmeVio.Model.ConditionalFormatType.Errors:
-                case TalmeVio.Model.ConditionalFormatType.NoErrors:
+                case TalmeVio.Model.ConditionalFormatType.CellValue:
+                case TalmeVio.Model.ConditionalFormatType.TextString:
+                case TalmeVio.Model.ConditionalFormatType.BlanksCondition:
+                case TalmeVio.Model.ConditionalFormatType.NoBlanksCondition:
+                case TalmeVio.Model.ConditionalFormatType.ErrorsCondition:
+                case TalmeVio.Model.ConditionalFormatType.NoErrorsCondition:
                     cfmt = (ConditionalFormat)AddConditionalFormat(copyFromCfmt.Type, copyFromCfmt.Operation, copyFromCfmt.Formula1, copyFromCfmt.Formula2);
                     break;
                 case TalmeVio.Model.ConditionalFormatType.ColorScale:
                     formatCondition = ExcelRange.FormatConditions.AddColorScale(copyFromCfmt.ColorScaleType);
                     break;
-                case TalmeVio.Model.ConditionalFormatType.DataBar:
+                case TalmeVio.Model.ConditionalFormatType.Databar:
                     formatCondition = ExcelRange.FormatConditions.AddDatabar();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.IconSetCondition:
+                case TalmeVio.Model.ConditionalFormatType.IconSets:
                     formatCondition = ExcelRange.FormatConditions.AddIconSetCondition();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.TopBottom:
+                case TalmeVio.Model.ConditionalFormatType.Top10:
                     formatCondition = ExcelRange.FormatConditions.AddTop10();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.AboveAverage:
+                case TalmeVio.Model.ConditionalFormatType.AboveAverageCondition:
                     formatCondition = ExcelRange.FormatConditions.AddAboveAverage();
                     break;
                 case TalmeVio.Model.ConditionalFormatType.UniqueValues:

@@ -91,7 +91,7 @@ namespace TalmeVio.Excel.UserInterface
                     var dimension = dimensionSlicer.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Filters].Dimensions.FirstOrDefault();
                     return $"{location} - {dimension?.Caption ?? "No hierarchy"}";
 
-                case DataSourceTypes.TableQuery:
+                case DataSourceTypes.Tabular:
                     if (dimensionSlicer.Query is TabularReport report)
                     {
                         // The last selected column is the one named in the caption. An empty

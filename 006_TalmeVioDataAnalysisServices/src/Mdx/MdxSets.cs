@@ -503,14 +503,14 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
     {
       switch (Sorting.Type)
       {
-        case SortingType.MemberCaption:
+        case SortingType.Caption:
         case SortingType.MemberKey:
           // Caption and key sorts nest one Order per hierarchy. For example, 2 hierarchies give
           // "Order ( Order ( ", and AddSortEndClause must close exactly the same number.
           sbMdx.Append(StringExtensions.Repeat("Order ( ", HierarchyUniqueNames.Length));
           break;
 
-        case SortingType.MemberProperty:
+        case SortingType.Property:
           if (MemberProperty.IsSystemProperty(Sorting.Property.Value))
           {
             sbMdx.Append(StringExtensions.Repeat("Order ( ", HierarchyUniqueNames.Length));
@@ -523,7 +523,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           }
           break;
 
-        case SortingType.MemberValue:
+        case SortingType.Value:
           sbMdx.Append("Order ( ");
           break;
 
@@ -531,7 +531,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           sbMdx.Append("Hierarchize ( ");
           break;
 
-        case SortingType.Reversal:
+        case SortingType.Reverse:
           if (m_Query.ServerType != ServerTypes.MSOLAP)
           {
             // Reversal opens Generate here. The matching end clause names the set and indexes it
@@ -564,10 +564,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
     {
       switch (Sorting.Type)
       {
-        case SortingType.MemberCaption:
+        case SortingType.Caption:
         case SortingType.MemberKey:
           string propertyToSort;
-          if (Sorting.Type == SortingType.MemberCaption)
+          if (Sorting.Type == SortingType.Caption)
           {
             propertyToSort = "Member_Caption";
           }
@@ -593,7 +593,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           }
           break;
 
-        case SortingType.MemberProperty:
+        case SortingType.Property:
           {
             // IsPropertyTyped is read through .Value, so it must have a value for property sorts.
             // For example, a typed property writes Properties("X", TYPED).
@@ -657,7 +657,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
           }
 
-        case SortingType.MemberValue:
+        case SortingType.Value:
           sbMdx.Append(", ");
           if (Sorting.Slice.Count == 0)
           {
@@ -690,7 +690,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
           break;
 
-        case SortingType.Reversal:
+        case SortingType.Reverse:
           if (m_Query.ServerType != ServerTypes.MSOLAP)
           {
             // Take the Last N members from an ordered set, and select each member again so the result is not hierarchical (no parent members).
@@ -788,7 +788,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
       {
         // TM1 reversal replaces the Order/Generate form with TM1SORTBYINDEX( set, DESC ). All
         // other sort types use the base output.
-        if (Sorting.Type == SortingType.Reversal)
+        if (Sorting.Type == SortingType.Reverse)
         {
           sbMdx.Append("TM1SORTBYINDEX ( ");
         }
@@ -800,7 +800,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
       protected override void AddSortEndClause(StringBuilder sbMdx)
       {
-        if (Sorting.Type == SortingType.Reversal)
+        if (Sorting.Type == SortingType.Reverse)
         {
           sbMdx.Append(", DESC ) ");
         }

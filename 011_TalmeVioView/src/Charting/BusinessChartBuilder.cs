@@ -68,7 +68,7 @@ namespace TalmeVio.View.Charting
             // Without cached data the cache is cleared, so the query always runs fresh below.
             if (!useCachedData) Chart.CachedData = null;
             // Only tabular sources are cached. Other sources fall through and query on every call.
-            if (useCachedData && Chart.CachedData == null && Chart.DataSourceType == DataSourceTypes.TableQuery)
+            if (useCachedData && Chart.CachedData == null && Chart.DataSourceType == DataSourceTypes.Tabular)
             {
                 var rdr = new RowsetReader();
                 DataEngine.ExecuteQueryReader(Chart.Query, rdr);
@@ -178,7 +178,7 @@ namespace TalmeVio.View.Charting
             {
                 // Category and value comparisons need calculators that handle forecast periods.
                 // Any other calculation type falls through to the general switch below.
-                if (_part.ChartType == BusinessChartPart.ChartTypes.CategoryComparison || _part.ChartType == BusinessChartPart.ChartTypes.ValueComparison)
+                if (_part.ChartType == BusinessChartPart.ChartTypes.WaterfallCategoryComparison || _part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars)
                 {
                     switch (_series.Calculation)
                     {
@@ -209,8 +209,8 @@ namespace TalmeVio.View.Charting
                 formatters.Add(new DefaultSeriesFormatter(this, _chartBuilder));
                 switch (_part.ChartType)
                 {
-                    case BusinessChartPart.ChartTypes.ValueComparison:
-                    case BusinessChartPart.ChartTypes.CategoryComparison:
+                    case BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars:
+                    case BusinessChartPart.ChartTypes.WaterfallCategoryComparison:
                         infoCalcs.Add(new ValueAndVarianceInfo(this, pointTypes));
                         break;
                     case BusinessChartPart.ChartTypes.Forecasts:
@@ -226,7 +226,7 @@ namespace TalmeVio.View.Charting
                             infoCalcs.Add(new CumulativeInfo(this, pointTypes));
                         formatters.Add(new LinesCompareSeriesFormatter(this, _chartBuilder));
                         break;
-                    case BusinessChartPart.ChartTypes.PeriodComparison:
+                    case BusinessChartPart.ChartTypes.WaterfallPeriodComparison:
                         infoCalcs.Add(new PeriodComparisonInfo(this, pointTypes));
                         break;
                     case BusinessChartPart.ChartTypes.TupleComparison:

@@ -201,7 +201,7 @@ namespace TalmeVio.View.DataView
             }
 
             // Try to get the IMS Auth Server.
-            if (conn.ResolverType == ResolverTypes.IMS && conn.Properties.TryGetValue("XL3_IMS_AUTHSERVER", out ServerCaption))
+            if (conn.ResolverType == ResolverTypes.Ims && conn.Properties.TryGetValue("XL3_IMS_AUTHSERVER", out ServerCaption))
             {
                 return ServerCaption;
             }
@@ -226,7 +226,7 @@ namespace TalmeVio.View.DataView
             }
 
             // Try to get the IMS Customer.
-            if (conn.ResolverType == ResolverTypes.IMS && conn.Properties.TryGetValue("XL3_IMS_CUSTOMER", out DatabaseCaption))
+            if (conn.ResolverType == ResolverTypes.Ims && conn.Properties.TryGetValue("XL3_IMS_CUSTOMER", out DatabaseCaption))
             {
                 return DatabaseCaption;
             }

@@ -531,7 +531,7 @@ namespace TalmeVio.View.Grids
                 {
                     // A tuple position is writable only when every dimension's member at that
                     // position has the Writeable flag.
-                    if (!MemberDisplay.IsFlagSet(oAxisMems[j][i].DisplayInfo, MemberDisplayInfo.Writeable))
+                    if (!MemberDisplay.IsFlagSet(oAxisMems[j][i].DisplayInfo, MemberDisplayInfo.IsWriteable))
                     {
                         blnWriteable = false;
                         break;
@@ -1127,7 +1127,7 @@ namespace TalmeVio.View.Grids
                              dim < drillableElements.Length - 1 &&
                              drillableElements[dim + 1].IsDrilledAsymetrically(fullMdx)))
                         {
-                            dispInfo |= MemberDisplayInfo.Drilled;
+                            dispInfo |= MemberDisplayInfo.IsDrilled;
                         }
                     }
 

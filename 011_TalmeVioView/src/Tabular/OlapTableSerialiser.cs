@@ -498,12 +498,12 @@ namespace TalmeVio.View.Tabular
                     // DAX measures are reused when caption and expression both match, so the same
                     // measure is added to the report at most once.
                     var scm = tbl.Report.ServerCalculatedMembers.FirstOrDefault(
-                        c => c.QueryType == QueryTypes.DAX && c.Caption == daxCap && c.Mdx == daxExpr);
+                        c => c.QueryType == QueryTypes.Dax && c.Caption == daxCap && c.Mdx == daxExpr);
                     if (scm == null)
                     {
                         scm = new ServerCalculatedMember
                         {
-                            QueryType = QueryTypes.DAX,
+                            QueryType = QueryTypes.Dax,
                             Caption = daxCap,
                             Mdx = daxExpr,
                             UniqueName = de.FixMemberName(con, daxCap, hier)

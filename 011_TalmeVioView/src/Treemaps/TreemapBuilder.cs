@@ -1901,7 +1901,7 @@ namespace TalmeVio.View.Treemaps
                     handler.AfterExecute();
                 }
             }
-            else if( Treemap.DataSourceType == DataSourceTypes.TableQuery )
+            else if( Treemap.DataSourceType == DataSourceTypes.Tabular )
             {
                 // Only the part of the range that is used is read. Size and colour formats come
                 // from the first row's number formats unless the treemap sets its own.
@@ -1978,7 +1978,7 @@ namespace TalmeVio.View.Treemaps
             List<TreemapValue> showvalues = null;
             switch (Treemap.DataSourceType)
             {
-                case DataSourceTypes.TableQuery:
+                case DataSourceTypes.Tabular:
                 case DataSourceTypes.TableQuery:
                     if (Treemap.DrillPath.Count == 0)
                         showvalues = values;

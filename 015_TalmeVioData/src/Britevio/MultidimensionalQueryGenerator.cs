@@ -1220,8 +1220,8 @@ namespace TalmeVio.Data.Britevio
             {
               // Parent-child dimensions ignore sorting by member value or caption; other sorts
               // still apply.
-              if ( sort.Type == SortingType.ByMemberValue ||
-                   sort.Type == SortingType.ByCaption )
+              if ( sort.Type == SortingType.Value ||
+                   sort.Type == SortingType.Caption )
               {
                 good = false;
               }
@@ -1231,7 +1231,7 @@ namespace TalmeVio.Data.Britevio
               Dictionary<string, string> sortHierProps = null;
               try
               {
-                if ( sort.Type == SortingType.ByProperty )
+                if ( sort.Type == SortingType.Property )
                 {
                   sortHierProps = _accessor.GetHierProps(_conn, sort.Property.Value);
                 }

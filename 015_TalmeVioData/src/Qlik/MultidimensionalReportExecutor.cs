@@ -1051,9 +1051,9 @@ namespace TalmeVio.Data.Qlik
             // A collapsible member is reported as expanded; expand is only reported when collapse
             // is not possible.
             if (mem.CanCollapse)
-                info |= MemberDisplayInfo.Expanded | MemberDisplayInfo.CanCollapse;
+                info |= MemberDisplayInfo.IsDrilled | MemberDisplayInfo.CanCollapse;
             else if (mem.CanExpand)
-                info |= MemberDisplayInfo.CanExpand;
+                info |= MemberDisplayInfo.HasChildren;
             return info;
         }
 

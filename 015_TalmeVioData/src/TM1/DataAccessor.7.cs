@@ -629,7 +629,7 @@ namespace TalmeVio.Data.TM1
 
                 if (isDrilled)
                 {
-                    result |= MemberDisplayInfo.Drilled;
+                    result |= MemberDisplayInfo.IsDrilled;
                 }
                 if (isAttribute)
                 {

@@ -158,7 +158,7 @@ namespace TalmeVio.Data.TM1
             MemberDisplayInfo di = mem.DisplayInfo;
             if (drilled)
             {
-                di |= MemberDisplayInfo.Drilled;
+                di |= MemberDisplayInfo.IsDrilled;
             }
             _originalHandler.OnAxes(_currentAxis, dimIdx, mem.UniqueName, mem.Caption, mem.LevelName, mem.LevelNumber, di, mem.Props);
         }

@@ -2081,7 +2081,7 @@ namespace SolreNix.WebServices
 			
 			switch (frmt)
 			{
-				case FileFormats.SharepointLink:
+				case FileFormats.WorkbookZip:
 					string previewpath = "__preview__/" + Guid.NewGuid().ToString() + ".zip";
 					
 					List<string> iParameterNames = new List<string>();
@@ -2098,7 +2098,7 @@ namespace SolreNix.WebServices
 					var sDownLoad = Dispatcher.CreateForRepository(new DispatcherParameters(this, OpenWorkbooks, m_Workbook, m_Renderer, DataEngine,
 						 "SaveToRepository", UserData, iParameterNames.ToArray(), iParameterValues.ToArray()));
 
-					files.Add(FileFormat.GetFileExtension(FileFormats.SharepointLink), sDownLoad);
+					files.Add(FileFormat.GetFileExtension(FileFormats.WorkbookZip), sDownLoad);
 					break;
 				case FileFormats.SharepointLink:
 					//Don't save the workbook in SharePoint

@@ -1142,7 +1142,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			protected int _measureIdx;
 			protected MemberDisplayInfo _memberDisplayInfo = MemberDisplayInfo.None;
 			protected MemberDisplayInfo _allDisplayInfo = MemberDisplayInfo.HasChildren;
-			protected MemberDisplayInfo _allDrilledDisplayInfo = MemberDisplayInfo.HasChildren | MemberDisplayInfo.DrilledDown;
+			protected MemberDisplayInfo _allDrilledDisplayInfo = MemberDisplayInfo.HasChildren | MemberDisplayInfo.IsDrilled;
 
 			internal ReadSingleMeasure(string measure)
 			{

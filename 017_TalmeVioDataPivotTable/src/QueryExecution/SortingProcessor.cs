@@ -56,13 +56,13 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
             {
                 case SortingType.None:
                     return members;
-                case SortingType.Name:
+                case SortingType.Caption:
                     // Captions are compared with the current culture and without case, so the
                     // order can change with the thread culture.
                     return members.Order(m => meta.ToCap(m), DefaultComparer, this._sort.Direction.Value);
-                case SortingType.Key:
+                case SortingType.MemberKey:
                     return members.Order(o => o, NaturalSortKeyComparer.Instance, this._sort.Direction.Value);
-                case SortingType.Hierarchical:
+                case SortingType.Hierarchize:
                     {
                         // The hierarchy's own comparer wins if it has one, for example a
                         // DayOfWeekComparer. Otherwise keys are compared naturally.
@@ -73,7 +73,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                         // always ascend.
                         return members.OrderBy(o => o, hierarchicalComparer);
                     }
-                case SortingType.Backwards:
+                case SortingType.Reverse:
                     // The input order is reversed, whatever Direction is set to.
                     return members.Reverse();
 
@@ -113,14 +113,14 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
             {
                 case SortingType.None:
                     return tuples;
-                case SortingType.Name:
+                case SortingType.Caption:
                     {
                         Func<object, string>[] convertors = mm.Select(m => m.ToCap).ToArray();
                         IComparer<string>[] comparers = Enumerable.Repeat(DefaultComparer, convertors.Length).ToArray();
                         var c = new ArrayComparer<string>(convertors, comparers);
                         return tuples.Order(t => t, c, this._sort.Direction.Value);
                     }
-                case SortingType.Key:
+                case SortingType.MemberKey:
                     {
                         // Key order uses the raw member objects without converting them, and every
                         // position gets the natural key comparer.
@@ -129,7 +129,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                         var c = new ArrayComparer<object>(convertors, comparers);
                         return tuples.Order(t => t, c, this._sort.Direction.Value);
                     }
-                case SortingType.Hierarchical:
+                case SortingType.Hierarchize:
                     {
                         Func<object, object>[] convertors = Enumerable.Repeat(new Func<object, object>(Select), mm.Length).ToArray();
                         var comparers = mm.Select(m =>
@@ -143,7 +143,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                         // position, and members still ascend.
                         return tuples.OrderBy(t => t, c);
                     }
-                case SortingType.Backwards:
+                case SortingType.Reverse:
                     return tuples.Reverse();
 
                 case SortingType.Property:

@@ -281,9 +281,9 @@ namespace TalmeVio.Web.Site.ViewModel
         internal static dynamic GetFolderJson(Repository.Folder folder, IEnumerable<object> reports, Func<Repository.Folder, object> createSubFolder)
         {
             bool isshared = string.IsNullOrEmpty(folder.Path) || folder.Path.StartsWith("-");
-            var candelete = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Delete);
+            var candelete = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Modify);
 
-            var canModify = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Delete);
+            var canModify = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Modify);
 
             string sendto = GetCanUseSendTo();
 
@@ -357,7 +357,7 @@ namespace TalmeVio.Web.Site.ViewModel
         }
         private static bool CanModify(Repository.File file)
         {
-            return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Delete);
+            return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Modify);
         }
         private bool CanAdminister(Repository.File file)
         {

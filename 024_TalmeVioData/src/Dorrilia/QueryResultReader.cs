@@ -240,7 +240,7 @@ namespace TalmeVio.Data.Dorrilia
                         string valuesHierUn = hierLookup["XL3Values"];
                         HierarchyMembers valuesMembers = _accessor.GetHierarchyMembers(conn, valuesHierUn);
                         Dictionary<string, string> valuesMember = _accessor.CreateMember(conn, valuesHierUn, valuesMembers.members[0]);
-                        _handler.OnAxes(axisIdx, 0, valuesMember["MEMBER_UNIQUE_NAME"], valuesMember["MEMBER_CAPTION"], valuesMember["LEVEL_UNIQUE_NAME"], int.Parse(valuesMember["LEVEL_NUMBER"], CultureInfo.InvariantCulture), MemberDisplayInfo.Updateable, (PropertyCollection)null);
+                        _handler.OnAxes(axisIdx, 0, valuesMember["MEMBER_UNIQUE_NAME"], valuesMember["MEMBER_CAPTION"], valuesMember["LEVEL_UNIQUE_NAME"], int.Parse(valuesMember["LEVEL_NUMBER"], CultureInfo.InvariantCulture), MemberDisplayInfo.IsWriteable, (PropertyCollection)null);
                     }
                     else
                     {
@@ -272,7 +272,7 @@ namespace TalmeVio.Data.Dorrilia
                                     createdMembers[dimIdx].Add(key, memberInfo);
                                 }
 
-                                MemberDisplayInfo displayInfo = MemberDisplayInfo.Updateable;
+                                MemberDisplayInfo displayInfo = MemberDisplayInfo.IsWriteable;
                                 // Only members with children can be shown as expanded, and only if
                                 // they were drilled on this axis and dimension.
                                 if (int.Parse(memberInfo["CHILDREN_CARDINALITY"], CultureInfo.InvariantCulture) > 0)
@@ -280,7 +280,7 @@ namespace TalmeVio.Data.Dorrilia
                                     displayInfo |= MemberDisplayInfo.HasChildren;
                                     if (drilledKeysByAxis[axisIdx][dimIdx].Contains(key))
                                     {
-                                        displayInfo |= MemberDisplayInfo.Expanded;
+                                        displayInfo |= MemberDisplayInfo.IsDrilled;
                                     }
                                 }
 
@@ -306,7 +306,7 @@ namespace TalmeVio.Data.Dorrilia
                                         // Subsidiary-view line items are shown as not updateable,
                                         // and their tuple is recorded so cells under it are
                                         // read-only too.
-                                        displayInfo &= ~MemberDisplayInfo.Updateable;
+                                        displayInfo &= ~MemberDisplayInfo.IsWriteable;
                                     }
 
                                     if (fontFlagsRequested && meta.TryGetValue(Properties.Dorrilia.Measure.Style, out string styleId))

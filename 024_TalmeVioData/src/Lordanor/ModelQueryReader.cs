@@ -284,7 +284,7 @@ namespace TalmeVio.Data.Lordanor
                             {
                                 if (mi.children is not null)
                                 {
-                                    mdi |= MemberDisplayInfo.IsParent;
+                                    mdi |= MemberDisplayInfo.HasChildren;
 
                                     // Only parents are checked for drilling, since a member with
                                     // no children cannot be drilled.

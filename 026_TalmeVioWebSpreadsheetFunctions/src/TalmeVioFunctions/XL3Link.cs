@@ -82,12 +82,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                             LinkTypeValue       = LinkType.AddCommentRow;
                             break;
                         default:
-                            LinkTypeValue       = LinkType.WriteBack;
+                            LinkTypeValue       = LinkType.DoWritebackLink;
                             break;
                     }
                 }
                 else
-                    LinkTypeValue = LinkType.WriteBack;
+                    LinkTypeValue = LinkType.DoWritebackLink;
 
                 string[] scCells         = null;
                 object[] arrValues       = null;

@@ -167,7 +167,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                     result.Text = formatted;
                 }
 
-                Link link = FuncRuntime.RegisterWebReportLink(arguments.CurrentFormula, formatted, LinkType.WebReport,
+                Link link = FuncRuntime.RegisterWebReportLink(arguments.CurrentFormula, formatted, LinkType.WebReportLink,
                     parameters, arguments.CurrentWorksheet.Name, arguments.CurrentColumn, arguments.CurrentRow, logoff);
                 // Logoff links open in a new window; the others use the New target.
                 link.Target = logoff ? Link.Targets.NewWindow : Link.Targets.New;

@@ -304,7 +304,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common
 			}
 
 			return new MemberInfo(props["MEMBER_UNIQUE_NAME"], props["MEMBER_CAPTION"],
-				Int32.Parse(props["LEVEL_NUMBER"], System.Globalization.CultureInfo.InvariantCulture), TalmeVio.Data.Access.MemberDisplayInfo.Regular, null);
+				Int32.Parse(props["LEVEL_NUMBER"], System.Globalization.CultureInfo.InvariantCulture), TalmeVio.Data.Access.MemberDisplayInfo.None, null);
 		}
 	}
 }

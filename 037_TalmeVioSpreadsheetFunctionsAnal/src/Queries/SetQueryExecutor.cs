@@ -104,7 +104,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 5:
                     sort = new Sorting();
-                    sort.Type = SortingType.Default;
+                    sort.Type = SortingType.None;
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
                     SetQuery.ReverseOrder = false;
@@ -112,7 +112,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 6:
                     sort = new Sorting();
-                    sort.Type = SortingType.Default;
+                    sort.Type = SortingType.None;
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
                     SetQuery.ReverseOrder = true;

@@ -183,12 +183,12 @@ namespace TalmeVio.ViewModel.Charts
         {
             // This needs Part to be set whenever the series is a waterfall series, because Part is
             // read without a null check.
-            get { return IsWaterfallSeries && Part.ChartType == BusinessChartPart.ChartTypes.WaterfallChart; }
+            get { return IsWaterfallSeries && Part.ChartType == BusinessChartPart.ChartTypes.Waterfall; }
         }
 
         public bool IsOverlappingBars
         {
-            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.OverlappingBarChart; }
+            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars; }
         }
 
         public bool IsLolliplot

@@ -171,7 +171,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // LicenseAllowed starts from isDefault and is only ever raised to true, for Dorrilia
             // under the Dorrilia white label.
             var enabled = isDefault;
-            if (ct.ResolverType == ResolverTypes.IMS)
+            if (ct.ResolverType == ResolverTypes.Ims)
             {
                 type = "IMS";
             }

@@ -91,7 +91,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			// false for it except canAddTopLevelFolder, which is asked of the repository
 			// regardless.
 			bool personal = string.IsNullOrEmpty(folder.Path) || folder.Path == "-1";
-			bool canContribute = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Contribute, true, folder);
+			bool canContribute = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Write, true, folder);
 			bool isPersonalFolder = folder.IsPersonalFolder;
 			// Favourites are recognised by suffix, so "x/@favs@" counts; entries beneath
 			// favourites are matched by the "@favs@/" prefix and always reported as leaves.
@@ -104,10 +104,10 @@ namespace TalmeVio.ViewModel.VueControllers
 				children = children,
 				leaf = folder.Path.StartsWith(FavouritePath + "/") || (folder.ChildrenLoaded && folder.Children.Count(c => c is RepositoryFolderItemViewModel) == 0),
 				canPut = canContribute,
-				canPutPersonal = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Contribute, false, folder),
+				canPutPersonal = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Write, false, folder),
 				canAddTopLevelFolder = Repository.CanAddTopFolder(),
 				canCopy = canContribute,
-				canShare = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Share, true, folder),
+				canShare = !personal && Repository.CanPerformAction(RepositoryController.RepositoryAction.Administer, true, folder),
 				canDownload = canContribute && !isFav && !personal && !isPersonalFolder,
 				canDelete = !isFav && !personal && !isPersonalFolder
 			};

@@ -92,7 +92,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // A slicer matches only when its query is a tabular report whose first select column
             // is a member column with the same table and column name; other select columns are
             // ignored.
-            var slicerList = filter.GetSlicers(slicer => slicer.DataSourceType == DataSourceTypes.TableQuery
+            var slicerList = filter.GetSlicers(slicer => slicer.DataSourceType == DataSourceTypes.Tabular
                 && slicer.Query is TabularReport
                 && ((TabularReport)slicer.Query).SelectColumns.Any()
                 && ((TabularReport)slicer.Query).SelectColumns[0] is MemberColumn

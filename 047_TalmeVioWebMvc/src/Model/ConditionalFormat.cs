@@ -261,7 +261,7 @@ namespace TalmeVio.Web.Mvc.Model {
             // icon sets carry no font, fill or stop-if-true settings here, so CellFormat.Apply is
             // not called for them.
             switch (Type) {
-                case ConditionalFormatType.ConditionalExpression:
+                case ConditionalFormatType.Expression:
                 case ConditionalFormatType.CellValue:
                 default: {
                     CellFormat.Apply(from, this);
@@ -297,7 +297,7 @@ namespace TalmeVio.Web.Mvc.Model {
 
                     break;
                 }
-                case ConditionalFormatType.DataBar: {
+                case ConditionalFormatType.Databar: {
                     Modify(from._fmtcnd.Databar.MinPoint, _fmtcnd.Databar.MinPoint);
                     Modify(from._fmtcnd.Databar.MaxPoint, _fmtcnd.Databar.MaxPoint);
                     Modify(from._fmtcnd.Databar.BarColor, _fmtcnd.Databar.BarColor);
@@ -319,7 +319,7 @@ namespace TalmeVio.Web.Mvc.Model {
                     if (_fmtcnd.Databar.NegativeBarFormat.BorderColorType == SpreadsheetGear.DataBarNegativeColorType.Color) Modify(from._fmtcnd.Databar.NegativeBarFormat.BorderColor, _fmtcnd.Databar.NegativeBarFormat.BorderColor);
                     break;
                 }
-                case ConditionalFormatType.IconSet: {
+                case ConditionalFormatType.IconSets: {
                     _fmtcnd.IconSetCondition.ReverseOrder = from._fmtcnd.IconSetCondition.ReverseOrder;
                     _fmtcnd.IconSetCondition.ShowIconOnly = from._fmtcnd.IconSetCondition.ShowIconOnly;
                     // A custom icon set cannot be assigned directly, so a built-in arrow set of
@@ -371,7 +371,7 @@ namespace TalmeVio.Web.Mvc.Model {
                     _fmtcnd.Top10.TopBottom = from._fmtcnd.Top10.TopBottom;
                     break;
                 }
-                case ConditionalFormatType.AboveAverage: {
+                case ConditionalFormatType.AboveAverageCondition: {
                     CellFormat.Apply(from, this);
                     _fmtcnd.StopIfTrue = from._fmtcnd.StopIfTrue;
                     _fmtcnd.AboveAverage.AboveBelow = from._fmtcnd.AboveAverage.AboveBelow;

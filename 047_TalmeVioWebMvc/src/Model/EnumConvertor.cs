@@ -175,22 +175,22 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case SpreadsheetGear.FormatConditionType.CellValue: return ConditionalFormatType.Comparison;
                 case SpreadsheetGear.FormatConditionType.Expression: return ConditionalFormatType.Expression;
-                case SpreadsheetGear.FormatConditionType.ColorScale: return ConditionalFormatType.GradientScale;
-                case SpreadsheetGear.FormatConditionType.DataBar: return ConditionalFormatType.DataBar;
-                case SpreadsheetGear.FormatConditionType.Top10: return ConditionalFormatType.Top;
-                case SpreadsheetGear.FormatConditionType.IconSets: return ConditionalFormatType.IconSet;
+                case SpreadsheetGear.FormatConditionType.ColorScale: return ConditionalFormatType.ColorScale;
+                case SpreadsheetGear.FormatConditionType.DataBar: return ConditionalFormatType.Databar;
+                case SpreadsheetGear.FormatConditionType.Top10: return ConditionalFormatType.Top10;
+                case SpreadsheetGear.FormatConditionType.IconSets: return ConditionalFormatType.IconSets;
                 // UniqueValues corresponds to the model's Duplicate type. The reverse method maps
                 // Duplicate back to UniqueValues.
-                case SpreadsheetGear.FormatConditionType.UniqueValues: return ConditionalFormatType.Duplicate;
+                case SpreadsheetGear.FormatConditionType.UniqueValues: return ConditionalFormatType.UniqueValues;
                 // TextString rules become Contains. The text operator itself is converted
                 // separately by the ContainsOperator overloads.
                 case SpreadsheetGear.FormatConditionType.TextString: return ConditionalFormatType.Contains;
-                case SpreadsheetGear.FormatConditionType.BlanksCondition: return ConditionalFormatType.Blanks;
-                case SpreadsheetGear.FormatConditionType.TimePeriod: return ConditionalFormatType.DateOccurring;
-                case SpreadsheetGear.FormatConditionType.AboveAverageCondition: return ConditionalFormatType.AboveOrBelowAverage;
-                case SpreadsheetGear.FormatConditionType.NoBlanksCondition: return ConditionalFormatType.NoBlanks;
-                case SpreadsheetGear.FormatConditionType.ErrorsCondition: return ConditionalFormatType.Errors;
-                case SpreadsheetGear.FormatConditionType.NoErrorsCondition: return ConditionalFormatType.NoErrors;
+                case SpreadsheetGear.FormatConditionType.BlanksCondition: return ConditionalFormatType.BlanksCondition;
+                case SpreadsheetGear.FormatConditionType.TimePeriod: return ConditionalFormatType.TimePeriod;
+                case SpreadsheetGear.FormatConditionType.AboveAverageCondition: return ConditionalFormatType.AboveAverageCondition;
+                case SpreadsheetGear.FormatConditionType.NoBlanksCondition: return ConditionalFormatType.NoBlanksCondition;
+                case SpreadsheetGear.FormatConditionType.ErrorsCondition: return ConditionalFormatType.ErrorsCondition;
+                case SpreadsheetGear.FormatConditionType.NoErrorsCondition: return ConditionalFormatType.NoErrorsCondition;
                 default: throw new ArgumentException();
             }
         }
@@ -204,18 +204,18 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case ConditionalFormatType.Comparison: return SpreadsheetGear.FormatConditionType.CellValue;
                 case ConditionalFormatType.Expression: return SpreadsheetGear.FormatConditionType.Expression;
-                case ConditionalFormatType.GradientScale: return SpreadsheetGear.FormatConditionType.ColorScale;
-                case ConditionalFormatType.DataBar: return SpreadsheetGear.FormatConditionType.DataBar;
-                case ConditionalFormatType.Top: return SpreadsheetGear.FormatConditionType.Top10;
-                case ConditionalFormatType.IconSet: return SpreadsheetGear.FormatConditionType.IconSets;
-                case ConditionalFormatType.Duplicate: return SpreadsheetGear.FormatConditionType.UniqueValues;
+                case ConditionalFormatType.ColorScale: return SpreadsheetGear.FormatConditionType.ColorScale;
+                case ConditionalFormatType.Databar: return SpreadsheetGear.FormatConditionType.DataBar;
+                case ConditionalFormatType.Top10: return SpreadsheetGear.FormatConditionType.Top10;
+                case ConditionalFormatType.IconSets: return SpreadsheetGear.FormatConditionType.IconSets;
+                case ConditionalFormatType.UniqueValues: return SpreadsheetGear.FormatConditionType.UniqueValues;
                 case ConditionalFormatType.Contains: return SpreadsheetGear.FormatConditionType.TextString;
-                case ConditionalFormatType.Blanks: return SpreadsheetGear.FormatConditionType.BlanksCondition;
-                case ConditionalFormatType.DateOccurring: return SpreadsheetGear.FormatConditionType.TimePeriod;
-                case ConditionalFormatType.AboveOrBelowAverage: return SpreadsheetGear.FormatConditionType.AboveAverageCondition;
-                case ConditionalFormatType.NoBlanks: return SpreadsheetGear.FormatConditionType.NoBlanksCondition;
-                case ConditionalFormatType.Errors: return SpreadsheetGear.FormatConditionType.ErrorsCondition;
-                case ConditionalFormatType.NoErrors: return SpreadsheetGear.FormatConditionType.NoErrorsCondition;
+                case ConditionalFormatType.BlanksCondition: return SpreadsheetGear.FormatConditionType.BlanksCondition;
+                case ConditionalFormatType.TimePeriod: return SpreadsheetGear.FormatConditionType.TimePeriod;
+                case ConditionalFormatType.AboveAverageCondition: return SpreadsheetGear.FormatConditionType.AboveAverageCondition;
+                case ConditionalFormatType.NoBlanksCondition: return SpreadsheetGear.FormatConditionType.NoBlanksCondition;
+                case ConditionalFormatType.ErrorsCondition: return SpreadsheetGear.FormatConditionType.ErrorsCondition;
+                case ConditionalFormatType.NoErrorsCondition: return SpreadsheetGear.FormatConditionType.NoErrorsCondition;
                 default: throw new ArgumentException();
             }
         }

@@ -1086,10 +1086,10 @@ namespace TalmeVio.Web.Mvc.Model
 			{
 				case ConditionalFormatType.Expression:
 				case ConditionalFormatType.CellValue:
-				case ConditionalFormatType.BlanksOnly:
-				case ConditionalFormatType.ErrorsOnly:
-				case ConditionalFormatType.NonBlanksOnly:
-				case ConditionalFormatType.NonErrorsOnly:
+				case ConditionalFormatType.BlanksCondition:
+				case ConditionalFormatType.ErrorsCondition:
+				case ConditionalFormatType.NoBlanksCondition:
+				case ConditionalFormatType.NoErrorsCondition:
 					cf = (ConditionalFormat)AddConditionalFormat(cs.Type, cs.Operation, cs.Formula1, cs.Formula2);
 					break;
 				case ConditionalFormatType.ColorScale:
@@ -1098,13 +1098,13 @@ namespace TalmeVio.Web.Mvc.Model
 				case ConditionalFormatType.Databar:
 					condition = this._rng.FormatConditions.AddDatabar();
 					break;
-				case ConditionalFormatType.IconSet:
+				case ConditionalFormatType.IconSets:
 					condition = this._rng.FormatConditions.AddIconSetCondition();
 					break;
 				case ConditionalFormatType.Top10:
 					condition = this._rng.FormatConditions.AddTop10();
 					break;
-				case ConditionalFormatType.AboveAverage:
+				case ConditionalFormatType.AboveAverageCondition:
 					condition = this._rng.FormatConditions.AddAboveAverage();
 					break;
 				case ConditionalFormatType.UniqueValues:
@@ -1136,7 +1136,7 @@ namespace TalmeVio.Web.Mvc.Model
 		public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(ConditionalFormatType Type, ComparisonOperators Operation, String Formula1, String Formula2)
 		{
 			SpreadsheetGear.IFormatCondition condition;
-			if(Type == ConditionalFormatType.BlanksOnly || Type == ConditionalFormatType.ErrorsOnly || Type == ConditionalFormatType.NonBlanksOnly || Type == ConditionalFormatType.NonErrorsOnly)
+			if(Type == ConditionalFormatType.BlanksCondition || Type == ConditionalFormatType.ErrorsCondition || Type == ConditionalFormatType.NoBlanksCondition || Type == ConditionalFormatType.NoErrorsCondition)
 			{
 				// These types take no operator or formulas.
 				condition = this._rng.FormatConditions.Add(Type.Convert());	// Not all params used

@@ -62,7 +62,7 @@ namespace TalmeVio.Web.Mvc.View
                         caption += " - " + slicer.Report.Axes[Axes.Filters].Dimensions[0].Caption;
                     }
                     break;
-                case DataSourceTypes.TableQuery:
+                case DataSourceTypes.Tabular:
 
 
                     if (slicer.Query is TabularReport)

@@ -211,7 +211,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				// Tabular slicers never report inputs, so GatherInputs(DimensionSlicer) returns
 				// early for them.
-				case DataSourceTypes.TableQuery:
+				case DataSourceTypes.Tabular:
 					return ReportInputTypes.None;
 
 				default:

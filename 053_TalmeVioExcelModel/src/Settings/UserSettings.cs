@@ -1070,7 +1070,7 @@ namespace TalmeVio.Excel.Model.Settings
                 return (string.Equals(strCaption1, strCaption2, StringComparison.OrdinalIgnoreCase) &&
                         string.Equals(conn1.Cube.Value, conn2.Cube.Value, StringComparison.OrdinalIgnoreCase));
             }
-            if (conn1.ResolverType == ResolverTypes.IMS)
+            if (conn1.ResolverType == ResolverTypes.Ims)
             {
                 string authUrl1, customer1, authUrl2, customer2;
                 conn1.Properties.TryGetValue("XL3_IMS_AUTHSERVER", out authUrl1);
@@ -2009,7 +2009,7 @@ namespace TalmeVio.Excel.Model.Settings
 		{
 			if (type is ConnectionType)
 			{
-				if (resolverType == ResolverTypes.IMS)
+				if (resolverType == ResolverTypes.Ims)
 				{
 					return !String.IsNullOrEmpty(Ims.AuthServerUrl) ? new List<string> { Ims.AuthServerUrl } : new List<string>();
 				}
@@ -2032,7 +2032,7 @@ namespace TalmeVio.Excel.Model.Settings
 		{
 			if (type is ConnectionType)
 			{
-				if (resolverType == ResolverTypes.IMS)
+				if (resolverType == ResolverTypes.Ims)
 				{
 					Ims.AuthServerUrl = server;
 				}

@@ -83,7 +83,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 		private void publish_Click(object sender, System.EventArgs e)
 		{
-			if (pubInfo.CheckPermission(TalmeVio.Repository.RepositoryController.RepositoryAction.Save))
+			if (pubInfo.CheckPermission(TalmeVio.Repository.RepositoryController.RepositoryAction.Write))
 			{
 				string Path = pubInfo.RepositoryTree.SelectedFolderPath;
 				string Name = pubInfo.PublishName;

@@ -320,7 +320,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         foreach (RepositoryItemViewModelBase item in folder?.Children.OfType<RepositoryItemViewModelBase>())
         {
-          bool canEdit = Repository.CanPerformAction(RepositoryController.RepositoryAction.ManageItem, true, item);
+          bool canEdit = Repository.CanPerformAction(RepositoryController.RepositoryAction.Administer, true, item);
 
           if (item is RepositoryScheduleItemViewModel)
           {
@@ -329,7 +329,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             result.Add(CreateScheduleItem(schedule.Caption,
                 schedule.Path,
                 canEdit,
-                Repository.CanPerformAction(RepositoryController.RepositoryAction.DownloadItem, true, schedule)));
+                Repository.CanPerformAction(RepositoryController.RepositoryAction.Read, true, schedule)));
           }
           else if (item is RepositoryConnectionItemViewModel)
           {
@@ -353,15 +353,15 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
               Description = (item as RepositoryReportItemViewModel)?.Description,
 
               CanEdit = canEdit,
-              CanAddSubFolder = Repository.CanPerformAction(RepositoryController.RepositoryAction.ManageItem, false, item) && item is RepositoryFolderItemViewModel,
+              CanAddSubFolder = Repository.CanPerformAction(RepositoryController.RepositoryAction.Administer, false, item) && item is RepositoryFolderItemViewModel,
               CanAddTopFolder = Repository.CanAddTopFolder(),
               CanRename = canEdit,
-              CanDelete = Repository.CanPerformAction(RepositoryController.RepositoryAction.DownloadItem, true, item),
+              CanDelete = Repository.CanPerformAction(RepositoryController.RepositoryAction.Read, true, item),
               IsReadOnly = item.IsReadOnly,
               CanMove = canEdit && !item.Path.EndsWith(FavouritePath) && item.Path != Repository.RootFolder.Path && !bPersonalFolder,
               CanCopy = !item.Path.EndsWith(FavouritePath) && item.Path != Repository.RootFolder.Path && !bPersonalFolder,
               CanApprove = (item.LatestRevision < item.MaxRevision),
-              CanPaste = Repository.CanPerformAction(RepositoryController.RepositoryAction.ManageItem,false, folder),
+              CanPaste = Repository.CanPerformAction(RepositoryController.RepositoryAction.Administer,false, folder),
               HasLatestRevision = (item.LatestRevision >= 0)
             });
           }

@@ -113,7 +113,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             // Publishing needs Create permission on the selected repository item; otherwise only a
             // message is shown.
-            if (ViewModel.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Create, false, null))
+            if (ViewModel.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, null))
             {
                 PublishBook(ViewModel.FolderPath, ViewModel.Name, ViewModel.Description);
             }

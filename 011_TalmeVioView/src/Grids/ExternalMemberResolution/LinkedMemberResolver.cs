@@ -160,8 +160,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 
         private void GetMemberInfos(out MemberInfo newItemWithTitle, out MemberInfo newItem)
         {
-            newItemWithTitle = new MemberInfo(LinkedMember.UniqueName, LinkedMember.Caption, -1, MemberDisplayInfo.Normal, null, m_MemberType);
-            newItem = new MemberInfo(LinkedMember.UniqueName, "", -1, MemberDisplayInfo.Normal, null, m_MemberType);
+            newItemWithTitle = new MemberInfo(LinkedMember.UniqueName, LinkedMember.Caption, -1, MemberDisplayInfo.None, null, m_MemberType);
+            newItem = new MemberInfo(LinkedMember.UniqueName, "", -1, MemberDisplayInfo.None, null, m_MemberType);
         }
         private MemberInfo GetMemberInfo(int dimIndex, MemberInfo newItemWithTitle, MemberInfo newItem)
         {

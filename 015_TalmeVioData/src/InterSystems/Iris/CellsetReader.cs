@@ -187,7 +187,7 @@ namespace TalmeVio.Data.InterSystems.Iris
 							levelNum = int.Parse(levelRow["LEVEL_NUMBER"], CultureInfo.InvariantCulture);
 							// if this member is not the leaf member, then record that it's "Expandable"
 							if (levelNum < _axisLevelCounts[axisOrdinal][memIdx] - 1)
-								displayInfo |= MemberDisplayInfo.Expandable;
+								displayInfo |= MemberDisplayInfo.HasChildren;
 
 						}
 						var memberUniqueName = _accessor.GetMemberUniqueName(memInfo);

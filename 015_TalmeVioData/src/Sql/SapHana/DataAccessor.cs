@@ -49,7 +49,7 @@ namespace TalmeVio.Data.Sql.SapHana
 
         public override QueryTypes GetUsableQueryTypes(Connection Conn)
         {
-            return QueryTypes.SQL;
+            return QueryTypes.Sql;
         }
 
         private bool UseRelationalAccessorForQuery(ITableQuery Query)

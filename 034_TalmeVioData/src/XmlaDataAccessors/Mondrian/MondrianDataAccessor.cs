@@ -156,10 +156,10 @@ namespace TalmeVio.Data.XmlaDataAccessors.Mondrian
 			string type = null;
 			switch (queryType)
 			{
-				case QueryTypes.MD:
+				case QueryTypes.Multidimensional:
 					type = "Multidimensional";
 					break;
-				case QueryTypes.DAX:
+				case QueryTypes.Dax:
 					type = "Tabular";
 					break;
 			}

@@ -296,7 +296,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			var withMemberSelectionItem = new ServerCalculatedMember();
 			withMemberSelectionItem.UniqueName = calcItem.UniqueName;
 			withMemberSelectionItem.Caption = calcItem.Caption;
-			withMemberSelectionItem.QueryType = calcItem.IsDax ? QueryTypes.DAX : QueryTypes.MDX;
+			withMemberSelectionItem.QueryType = calcItem.IsDax ? QueryTypes.Dax : QueryTypes.Mdx;
 			withMemberSelectionItem.Mdx = calcItem.Mdx;
 			return withMemberSelectionItem;
 		}
@@ -316,7 +316,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 					Caption = cellWithMem.Caption,
 					UniqueName = cellWithMem.UniqueName,
 					Mdx = cellWithMem.Mdx,
-					QueryType = cellWithMem.IsDax ? QueryTypes.DAX : QueryTypes.MDX
+					QueryType = cellWithMem.IsDax ? QueryTypes.Dax : QueryTypes.Mdx
 				});
 			}
 		}

@@ -651,7 +651,7 @@ namespace TalmeVio.Model.Import.Proclarity
 									Sorting set = new Sorting();
 									SetupSlice(mems, de, conn, set.Slice);
 
-									set.Type = SortingType.ByValue;
+									set.Type = SortingType.Value;
 									// A SortType beginning with "Desc" gives descending order and
 									// anything else gives ascending. A value ending in "Grouping"
 									// keeps members under their parents.

@@ -60,7 +60,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
                 AutoSort = true;
                 ManualSort = false;
 
-                SortingType type = _captionAttribute != null ? SortingType.Caption : SortingType.Key;
+                SortingType type = _captionAttribute != null ? SortingType.Caption : SortingType.MemberKey;
 
                 existingSorts.Add(new Sorting() { Direction = new SortingDirectionVariable(SortingDirection.Ascending), Type = type });
             }
@@ -115,7 +115,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
                     {
                         // A field that matches the key or caption attribute maps to that sort
                         // type. Any other field is sorted as a named property.
-                        var type = sorts.Field == _keyAttribute ? SortingType.Key : sorts.Field == _captionAttribute ? SortingType.Caption : SortingType.Property;
+                        var type = sorts.Field == _keyAttribute ? SortingType.MemberKey : sorts.Field == _captionAttribute ? SortingType.Caption : SortingType.Property;
                         StringVariable prop = type ==  SortingType.Property? new StringVariable(sorts.Field) : null;
                         var dir = sorts.GetDirectionVariable();
                         var s = new Sorting() { Type = type, Property = prop, Direction = dir };

@@ -25,7 +25,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
             Sort = sort;
             // Key and caption sorts store no field name, so the field is shown as the matching
             // attribute. It can be null when that attribute was not found.
-            if (sort.Type == SortingType.Key)
+            if (sort.Type == SortingType.MemberKey)
                 Field = keyAttr;
             else if (sort.Type == SortingType.Caption)
                 Field = capAttr;

@@ -344,7 +344,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             if (repositoryTree.SelectedNode == null)
             {
                 // Creating a top-level folder depends on root access, not on the selection.
-                mnuAddFolderToolStripMenuItem.Enabled = RepositoryController.CanPerformAction(repositoryTree.RootNodeAccess, RepositoryController.RepositoryAction.FolderCreate);
+                mnuAddFolderToolStripMenuItem.Enabled = RepositoryController.CanPerformAction(repositoryTree.RootNodeAccess, RepositoryController.RepositoryAction.Write);
                 addSubFolderToolStripMenuItem.Enabled = false;
                 renameToolStripMenuItem.Enabled = false;
                 deleteToolStripMenuItem.Enabled = false;
@@ -352,10 +352,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             else
             {
                 var node = (RepositoryTree.RepositoryNode)repositoryTree.SelectedNode;
-                bool bHasRights = RepositoryController.CanPerformAction(node.AccessRight, RepositoryController.RepositoryAction.FolderCreate);
+                bool bHasRights = RepositoryController.CanPerformAction(node.AccessRight, RepositoryController.RepositoryAction.Write);
 
                 addSubFolderToolStripMenuItem.Enabled = repositoryTree.SelectedNode is RepositoryTree.FolderNode && bHasRights;
-                mnuAddFolderToolStripMenuItem.Enabled = RepositoryController.CanPerformAction(repositoryTree.RootNodeAccess, RepositoryController.RepositoryAction.FolderCreate);
+                mnuAddFolderToolStripMenuItem.Enabled = RepositoryController.CanPerformAction(repositoryTree.RootNodeAccess, RepositoryController.RepositoryAction.Write);
                 // A top-level node whose path contains "__userfolders__", in any letter case,
                 // cannot be renamed, deleted or managed. Nodes nested below it fall through to the
                 // normal rights check.
@@ -368,7 +368,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 {
                     renameToolStripMenuItem.Enabled = bHasRights;
                     deleteToolStripMenuItem.Enabled = bHasRights;
-                    mnuManage.Enabled = RepositoryController.CanPerformAction(node.AccessRight, RepositoryController.RepositoryAction.ManageItem);
+                    mnuManage.Enabled = RepositoryController.CanPerformAction(node.AccessRight, RepositoryController.RepositoryAction.Administer);
                 }
                 // Copy is hidden each time the menu opens, so only cut and paste are offered.
                 mnuCopy.Visible = false;

@@ -415,7 +415,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             foreach (Folder objFolder in folders)
             {
                 FolderNode objFolderNode;
-                if (RepositoryController.CanPerformAction(objFolder.m_AccessRights, RepositoryController.RepositoryAction.ManageRepository))
+                if (RepositoryController.CanPerformAction(objFolder.m_AccessRights, RepositoryController.RepositoryAction.Administer))
                 {
                     objFolderNode = new FolderNode();
                 }
@@ -435,7 +435,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             foreach (File objFile in files)
             {
                 RepositoryNode objArtifact;
-                if (RepositoryController.CanPerformAction(objFile.m_AccessRights, RepositoryController.RepositoryAction.ManageRepository))
+                if (RepositoryController.CanPerformAction(objFile.m_AccessRights, RepositoryController.RepositoryAction.Administer))
                 {
                     objArtifact = new T();
                 }

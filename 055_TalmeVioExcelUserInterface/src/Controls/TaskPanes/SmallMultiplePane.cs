@@ -1075,7 +1075,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			// A temporary controller over the copy applies the type, so the live chart is
 			// untouched until Apply.
 			TalmeVio.Controller.SmallMultipleChartController smcfr = new TalmeVio.Controller.SmallMultipleChartController(_workbookset.DataEngine, _workbook, _chartCopy);
-			smcfr.SetChartType(cct, sct, mrkr, mrkrEx, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Marker, TalmeVio.Model.BusinessChart.ChartDefs.NoChart);
+			smcfr.SetChartType(cct, sct, mrkr, mrkrEx, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Marker, TalmeVio.Model.BusinessChart.ChartDefs.None);
 
 			if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Flat)
 			{

@@ -854,7 +854,7 @@ namespace TalmeVio.Excel.Licensing
             }
             else 
             {
-                if (resolverType == Data.ResolverTypes.ImsResolver && !CanConnectToImsResolver)
+                if (resolverType == Data.ResolverTypes.Ims && !CanConnectToImsResolver)
                     return false;
             }
 

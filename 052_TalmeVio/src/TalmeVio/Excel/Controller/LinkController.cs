@@ -57,13 +57,13 @@ namespace TalmeVio.Excel.Controller
         private readonly Dictionary<LinkType, int> _clickCount = new Dictionary<LinkType, int>
         {
             { LinkType.SlicerOption,    1 },
-            { LinkType.WebReport,       2 },
+            { LinkType.WebReportLink,       2 },
             { LinkType.Parameter,       1 },
             { LinkType.PropertyLinks,   1 },
             { LinkType.NotApplicable,   1 },
             { LinkType.DrillThrough,    1 },
             { LinkType.DrillUp,         1 },
-            { LinkType.RunScript,       1 },
+            { LinkType.ExecuteScript,       1 },
             { LinkType.Hyperlink,       1 },
             { LinkType.ToggleBoolean,   1 },
         };
@@ -434,7 +434,7 @@ namespace TalmeVio.Excel.Controller
                         }
                     }
                     break;
-                case LinkType.RunScript:
+                case LinkType.ExecuteScript:
                     {
                         Connection connection;
                         ExecutableScriptInstruction instr;

@@ -239,9 +239,9 @@ namespace TalmeVio.View
         {
             switch (style)
             {
-                case Borders.BorderStyles.Continuous: return "solid";
-                case Borders.BorderStyles.Dot: return "dotted";
-                case Borders.BorderStyles.Dash: return "dashed";
+                case Borders.BorderStyles.Solid: return "solid";
+                case Borders.BorderStyles.Dotted: return "dotted";
+                case Borders.BorderStyles.Dashed: return "dashed";
                 case Borders.BorderStyles.Double: return "double";
                 // Styles with no CSS counterpart fall back to a solid line.
                 default: return "solid";

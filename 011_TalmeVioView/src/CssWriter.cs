@@ -218,7 +218,7 @@ namespace TalmeVio.View
                     return "solid";
                 case BorderStyles.HairLine:
                     return "dotted";
-                case BorderStyles.Dash:
+                case BorderStyles.Dashed:
                     return "dashed";
                 case BorderStyles.Medium:
                     return "double";

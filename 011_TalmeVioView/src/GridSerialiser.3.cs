@@ -834,7 +834,7 @@ namespace TalmeVio.View
             }
 
             // In asymetric drill mode, we need to use a special handler
-            if (grid.Report.DrillMode == DrillModes.Asymetric)
+            if (grid.Report.DrillMode == DrillModes.Asymmetric)
             {
                 IDataAccessor accessor = dataEngine.GetAccessor(grid.Report.Connection);
                 // Only this wrapper is passed back, because it is the only one the caller must

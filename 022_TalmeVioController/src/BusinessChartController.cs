@@ -472,7 +472,7 @@ namespace TalmeVio.Controller
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
-                        ser.Styles["series"].BorderStyle = Model.Borders.BorderStyles.Dot;
+                        ser.Styles["series"].BorderStyle = Model.Borders.BorderStyles.Dotted;
                         ser.Styles["background"] = new CustomSeriesTemplate { Color = BackgroundColor };
                         // The series colour is cleared here, so the styles set on the series
                         // decide the colour.

@@ -169,7 +169,7 @@ namespace TalmeVio.Controller
 				case DrillModes.ExpandAsymmetric:
 					changedDimensions = DrillAndExpandMembersAsymmetric(cells, outerMembers);
 					break;
-				case DrillModes.DrillInto:
+				case DrillModes.Into:
 					changedDimensions = DrillIntoMembers(cells, false);
 					break;
 			}

@@ -100,11 +100,11 @@ namespace TalmeVio.Controller
             this.Chart.Template.ChartArea.AxisX.Enabled = this.Chart.Template.ChartArea.AxisY.Enabled = true;
             this.Chart.Template.ChartArea.AxisY2.Enabled = false;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type = SeriesChartType.Column;
-            this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderStyle = Borders.BorderStyles.NoBorder;
+            this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderStyle = Borders.BorderStyles.None;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderWidth = 0;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.DefaultLineBorderWidth = DefaultLineBorderWidth;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.Type = SeriesChartType.Line;
-            this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderStyle = Borders.BorderStyles.SolidLine;
+            this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderStyle = Borders.BorderStyles.Solid;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderWidth = DefaultLineBorderWidth;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.DefaultLineBorderWidth = DefaultLineBorderWidth;
             this.Chart.WrapChartAreas = true;
@@ -238,7 +238,7 @@ namespace TalmeVio.Controller
             this.Chart.ReferenceInfo.Template.BorderColor = Color.Empty;
             this.Chart.ReferenceInfo.Template.Type = SeriesChartType.Line;
 
-            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 this.SetupBusinessChartDefaultAppearance();
             }
@@ -258,7 +258,7 @@ namespace TalmeVio.Controller
 
         public void SetBusinessChartDefaultSelections()
         {
-            if (Chart.CustomChartType != SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType != SmallMultipleChart.CustomChartTypes.Business)
             {
                 return;
             }
@@ -1498,7 +1498,7 @@ namespace TalmeVio.Controller
 
         private void UpdateMemberPosition(ref int retmemAx, ref int dim, ref int mem)
         {
-            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 // The business-chart remapping is done by a new business chart controller created
                 // for this chart.
@@ -1671,7 +1671,7 @@ namespace TalmeVio.Controller
             // Lines don't have marker colours
             // Bubbles and Scatters do but they get overwritten by the actual data values anyway so makes no odds
             Color nonMarkerColor = Color.Empty;
-            Borders.BorderStyles borderStyle = Borders.BorderStyles.NoBorder;
+            Borders.BorderStyles borderStyle = Borders.BorderStyles.None;
             int borderWidth = 0;
             int markerSize = 0;
             bool isXYChart = false;
@@ -1695,7 +1695,7 @@ namespace TalmeVio.Controller
                             }
                             nonMarkerColor = Color.Black;
                             markerStyle = MarkerStyle.None;
-                            borderStyle = Borders.BorderStyles.SolidLine;
+                            borderStyle = Borders.BorderStyles.Solid;
                             // A stored default width of 0 falls back to DefaultLineBorderWidth (3)
                             // so line series stay visible.
                             borderWidth = axis.SeriesTemplate.DefaultLineBorderWidth == 0 ? DefaultLineBorderWidth : axis.SeriesTemplate.DefaultLineBorderWidth;
@@ -1728,7 +1728,7 @@ namespace TalmeVio.Controller
                 default:
                     nonMarkerColor = Color.Black;
                     markerStyle = MarkerStyle.None;
-                    borderStyle = Borders.BorderStyles.NoBorder;
+                    borderStyle = Borders.BorderStyles.None;
                     borderWidth = 0;
                     break;
             }
@@ -1870,7 +1870,7 @@ namespace TalmeVio.Controller
 
         private static bool RequiresNewSmallMultiples(SmallMultipleChart.CustomChartTypes cct)
         {
-            return cct == SmallMultipleChart.CustomChartTypes.BusinessChartType;
+            return cct == SmallMultipleChart.CustomChartTypes.Business;
         }
 
         public void UpdateChart(SmallMultipleChart chartCopy)
@@ -1915,7 +1915,7 @@ namespace TalmeVio.Controller
             bool newHasSeries = SmallMultipleChart.AxisDefined(Chart.SeriesAxis);
             // The legend follows whether the series axis is defined, except on business charts;
             // undo does not reverse this.
-            if(oldHasSeries != newHasSeries && chartCopy.CustomChartType != SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if(oldHasSeries != newHasSeries && chartCopy.CustomChartType != SmallMultipleChart.CustomChartTypes.Business)
             {
                 //technically should be undoable too, but changes to axis are not undoable either
                 // changes too many places to do now, not worth it
@@ -2146,9 +2146,9 @@ namespace TalmeVio.Controller
             }
             else if(type == SeriesChartType.Line)
             {
-                if((customised.SeriesTemplate.BorderStyle ?? Borders.BorderStyles.NoBorder) == Borders.BorderStyles.NoBorder)
+                if((customised.SeriesTemplate.BorderStyle ?? Borders.BorderStyles.None) == Borders.BorderStyles.None)
                 {
-                    customised.SeriesTemplate.BorderStyle = Borders.BorderStyles.SolidLine;
+                    customised.SeriesTemplate.BorderStyle = Borders.BorderStyles.Solid;
                 }
                 // A line with no border width set takes the primary axis DefaultLineBorderWidth,
                 // so it draws as a visible line.
@@ -2646,9 +2646,9 @@ namespace TalmeVio.Controller
         {
             switch(borderStyle)
             {
-                case Borders.BorderStyles.DottedLine:
+                case Borders.BorderStyles.Dotted:
                     return System.Drawing.Drawing2D.DashStyle.Dot;
-                case Borders.BorderStyles.DashedLine:
+                case Borders.BorderStyles.Dashed:
                     return System.Drawing.Drawing2D.DashStyle.Dash;
             }
             return System.Drawing.Drawing2D.DashStyle.Solid;
@@ -2741,7 +2741,7 @@ namespace TalmeVio.Controller
                 fmt = line.TextFormat;
                 line.Text = new StringVariable("line");
                 line.LineColor = Color.Black;
-                line.LineStyle = Borders.BorderStyles.SolidLine;
+                line.LineStyle = Borders.BorderStyles.Solid;
                 line.LineWidth = 2;
             }
 
@@ -2983,7 +2983,7 @@ namespace TalmeVio.Controller
                 // overrides that one.
                 if (config.TryGetValueAs("CatAxisReverseIfBusinessBar", out b))
                 {
-                    if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+                    if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
                     {
                         if (template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
                         {
@@ -3396,7 +3396,7 @@ namespace TalmeVio.Controller
                 tuple.Format.Bold = CellFormat.DoFormatting.On;
                 IBorder b = tuple.Format.Borders[Borders.BorderPositions.Bottom];
                 b.Color = lineColor;
-                b.Style = Borders.BorderStyles.SolidLine;
+                b.Style = Borders.BorderStyles.Solid;
                 b.Weight = Borders.BorderWeights.Thin;
                 Chart.CustomisedTuples.Add(tuple);
             }
@@ -3412,7 +3412,7 @@ namespace TalmeVio.Controller
         {
             // A bullet business chart on a cube does not drill into cells that are all categories;
             // everything else can be drilled.
-            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType &&
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business &&
                     Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bullet)
             {
                 if(cells.All(c => c.Axis == Axes.Rows))
@@ -3425,7 +3425,7 @@ namespace TalmeVio.Controller
 
         public bool ShouldDrillDown()
         {
-            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 // Only waterfall and squeeze business charts on a cube support drilling down, and
                 // only when the chart has an XY series.

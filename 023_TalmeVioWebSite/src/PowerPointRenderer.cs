@@ -1047,13 +1047,13 @@ namespace TalmeVio.Web.Site
                 case TalmeVio.Model.Borders.BorderStyles.Ghost:
                     dest.Fill.SetNone();
                     return;
-                case TalmeVio.Model.Borders.BorderStyles.Dash:
+                case TalmeVio.Model.Borders.BorderStyles.Dashed:
                     dest.DashType = LineDashType.Dash;
                     break;
-                case TalmeVio.Model.Borders.BorderStyles.Dot:
+                case TalmeVio.Model.Borders.BorderStyles.Dotted:
                     dest.DashType = LineDashType.Dot;
                     break;
-                case TalmeVio.Model.Borders.BorderStyles.Continuous:
+                case TalmeVio.Model.Borders.BorderStyles.Solid:
                 case TalmeVio.Model.Borders.BorderStyles.Double:
                     dest.DashType = LineDashType.Solid;
                     break;

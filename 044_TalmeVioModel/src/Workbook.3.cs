@@ -557,7 +557,7 @@ namespace TalmeVio.Model
                             // Excluded members go into an extra set that is subtracted from the
                             // first set. This indexes MemberSets[0], so the dimension must already
                             // have at least one set.
-                            parentdim.MemberSets[0].CombinationMode = SetFunctionCombinationModes.Subtract;
+                            parentdim.MemberSets[0].CombinationMode = SetFunctionCombinationModes.Exclude;
 
                             parentdim.MemberSets.Add(set);
                         }

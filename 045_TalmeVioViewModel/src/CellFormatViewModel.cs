@@ -224,7 +224,7 @@ namespace TalmeVio.ViewModel
             { 
                 // Both NoBorder and Default count as no border, so a format that never set a style
                 // reads as unbordered.
-                return AllBorder.Style != Borders.BorderStyles.NoBorder &&
+                return AllBorder.Style != Borders.BorderStyles.None &&
                     AllBorder.Style != Borders.BorderStyles.Default;
             }
             set
@@ -233,7 +233,7 @@ namespace TalmeVio.ViewModel
                 {
                     // Turning borders on always gives thin lines; any previous style is lost.
                     // Turning off writes NoBorder, not Default.
-                    var style = value ? Borders.BorderStyles.ThinLine : Borders.BorderStyles.NoBorder;
+                    var style = value ? Borders.BorderStyles.ThinLine : Borders.BorderStyles.None;
                     SetAllBorders(b => b.Style = style);
                     OnPropertyChanged("HasBorder");
                 }

@@ -486,7 +486,7 @@ namespace TalmeVio.ViewModel
         SizeF srctSize = new SizeF(Viewport.Width, Viewport.Height);
         switch (Viewport.FloatingObjectType)
         {
-          case FloatingObjectTypes.SmallMultiple:
+          case FloatingObjectTypes.SmallMultipleChart:
             {
               // The Guid constructor throws on a malformed ID. The catch below turns that into a
               // null image.
@@ -500,7 +500,7 @@ namespace TalmeVio.ViewModel
               control = Workbook.GetOleObject<ITreemap>(c => (c.Guid == guid));
               break;
             }
-          case FloatingObjectTypes.Chart:
+          case FloatingObjectTypes.SpreadsheetChart:
           case FloatingObjectTypes.Image:
             return Workbook.GetImage(Viewport.FloatingObjectType, Viewport.FloatingObjectSheetName, Viewport.FloatingObjectID, srctSize);
           default:

@@ -294,7 +294,7 @@ namespace TalmeVio.Excel.Addin
             var book = WorkbookSet.GetWorkbook();
             var chartController = new TalmeVio.Excel.Controller.SmallMultipleChartController(WorkbookSet, book, smc);
 
-            chartController.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.BusinessType,
+            chartController.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Business,
                 type, TalmeVio.Model.Charting.MarkerStyle.None, TalmeVio.Model.Charting.MarkerStyleEx.None, TalmeVio.Model.Charting.AxisType.Primary,
                 default, def);
 
@@ -351,7 +351,7 @@ namespace TalmeVio.Excel.Addin
       var defaults = WorkbookSet.UserSettings.SmallMultipleChartDefaults;
       if (defaults != null)
       {
-        if (smc.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.BusinessType)
+        if (smc.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Business)
         {
           chartController.SetChartType(
               defaults.CustomChartType,

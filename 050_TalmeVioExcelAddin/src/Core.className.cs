@@ -275,10 +275,10 @@ namespace TalmeVio.Excel.Addin
                     SetGridDrillMode(DrillModes.STANDARD);
                     return;
                 case "grdmnuasymetricdrill":
-                    SetGridDrillMode(DrillModes.ASYMMETRIC);
+                    SetGridDrillMode(DrillModes.Asymmetric);
                     return;
                 case "grdmnureplacedrill":
-                    SetGridDrillMode(DrillModes.REPLACE);
+                    SetGridDrillMode(DrillModes.Replace);
                     return;
                 case "grdmnuasymetricattributedrill":
                     SetupGridDrillableAttributePaths();
@@ -337,11 +337,11 @@ namespace TalmeVio.Excel.Addin
                     return;
 
                 case "tblmnuasymetricdrill":
-                    SetTableDrillMode(DrillModes.ASYMMETRIC);
+                    SetTableDrillMode(DrillModes.Asymmetric);
                     return;
 
                 case "tblmnureplacedrill":
-                    SetTableDrillMode(DrillModes.REPLACE);
+                    SetTableDrillMode(DrillModes.Replace);
                     return;
 
                 case "tblmnuasymetricattributedrill":
@@ -519,11 +519,11 @@ namespace TalmeVio.Excel.Addin
                 case "D_A":
                     // Asymmetric drill maps to two buttons, with attribute paths (D_AA) or without
                     // (D_A), so exactly one of them shows pressed.
-                    return grid.Report.DrillMode == DrillModes.ASYMMETRIC && !grid.Report.UseDrillableAttributePaths;
+                    return grid.Report.DrillMode == DrillModes.Asymmetric && !grid.Report.UseDrillableAttributePaths;
                 case "D_R":
-                    return grid.Report.DrillMode == DrillModes.REPLACE;
+                    return grid.Report.DrillMode == DrillModes.Replace;
                 case "D_AA":
-                    return grid.Report.DrillMode == DrillModes.ASYMMETRIC && grid.Report.UseDrillableAttributePaths;
+                    return grid.Report.DrillMode == DrillModes.Asymmetric && grid.Report.UseDrillableAttributePaths;
                 case "NE_C":
                     return grid.Report.Axes[Axes.Columns].NonEmpty;
                 case "NE_R":
@@ -586,14 +586,14 @@ namespace TalmeVio.Excel.Addin
                 case "D_S":
                     return tbl.Report.DrillMode == DrillModes.STANDARD;
                 case "D_A":
-                    if (tbl.Report.DrillMode == DrillModes.ASYMMETRIC)
+                    if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return !tbl.Report.UseDrillableAttributePaths;
                     else
                         return false;
                 case "D_R":
-                    return tbl.Report.DrillMode == DrillModes.REPLACE;
+                    return tbl.Report.DrillMode == DrillModes.Replace;
                 case "D_AA":
-                    if (tbl.Report.DrillMode == DrillModes.ASYMMETRIC)
+                    if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return tbl.Report.UseDrillableAttributePaths;
                     else
                         return false;

@@ -59,8 +59,8 @@ namespace TalmeVio.Excel.Model
                 {
                     switch (FloatingObjectType)
                     {
-                        case FloatingObjectTypes.Chart:
-                        case FloatingObjectTypes.Group:
+                        case FloatingObjectTypes.SpreadsheetChart:
+                        case FloatingObjectTypes.ShapeGroup:
                             var ws = book.Worksheets[FloatingObjectSheetName];
 							// If the sheet or shape is missing, Shape ends up null and is not left
 							// unchanged.
@@ -83,7 +83,7 @@ namespace TalmeVio.Excel.Model
         {
 			if (Type == Types.Shape)
 			{
-				if (FloatingObjectType == FloatingObjectTypes.Chart || FloatingObjectType == FloatingObjectTypes.Group)
+				if (FloatingObjectType == FloatingObjectTypes.SpreadsheetChart || FloatingObjectType == FloatingObjectTypes.ShapeGroup)
 				{
 					List<Range> res = new List<Range>();
 
@@ -91,7 +91,7 @@ namespace TalmeVio.Excel.Model
 					{
 						var spreadsheetCommon = Shape.Worksheet.Workbook.QueryEngine.SpreadsheetCommon;
 
-						if (FloatingObjectType == FloatingObjectTypes.Chart)
+						if (FloatingObjectType == FloatingObjectTypes.SpreadsheetChart)
 						{
 							var chartObj = ChartFromShape(FloatingObjectID);
 							if (chartObj != null)
@@ -99,7 +99,7 @@ namespace TalmeVio.Excel.Model
 								AddRanges(Shape.Worksheet, chartObj.Chart, spreadsheetCommon, res);
 							}
 						}
-						else if (FloatingObjectType == FloatingObjectTypes.Group)
+						else if (FloatingObjectType == FloatingObjectTypes.ShapeGroup)
 						{
 							// Only chart items in the group add ranges. Other shapes in the group
 							// are skipped.
@@ -146,8 +146,8 @@ namespace TalmeVio.Excel.Model
 				{
 					switch (FloatingObjectType)
 					{
-						case FloatingObjectTypes.Chart:
-						case FloatingObjectTypes.Group:
+						case FloatingObjectTypes.SpreadsheetChart:
+						case FloatingObjectTypes.ShapeGroup:
 							if (Shape != null)
 							{
 								return Shape.Worksheet.Name;
@@ -184,8 +184,8 @@ namespace TalmeVio.Excel.Model
 				{
 					switch (FloatingObjectType)
 					{
-						case FloatingObjectTypes.Chart:
-						case FloatingObjectTypes.Group:
+						case FloatingObjectTypes.SpreadsheetChart:
+						case FloatingObjectTypes.ShapeGroup:
 							if (Shape != null)
 							{
 								try

@@ -1341,7 +1341,7 @@ namespace TalmeVio.Excel.Model
 
         public override Image GetImage(FloatingObjectTypes floatingObjectType, string floatingObjectSheetName, string floatingObjectID, SizeF size)
         {
-            if (floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SmallMultiple || floatingObjectType == TalmeVio.Model.FloatingObjectTypes.Chart)
+            if (floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SmallMultipleChart || floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SpreadsheetChart)
             {
                 var shp = Worksheets[floatingObjectSheetName]?.Shapes.FirstOrDefault(s => s.Name == floatingObjectID) as Shape;
                 return TryGetShapeImage(size, shp);

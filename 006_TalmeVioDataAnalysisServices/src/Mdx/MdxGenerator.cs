@@ -1715,9 +1715,9 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 case SetFunctionCombinationModes.AddDistinct:
                     // All is only set for AddDistinct, and Add leaves it false.
                     return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.AddDistinct) };
-                case SetFunctionCombinationModes.Intersect:
+                case SetFunctionCombinationModes.Intersection:
                     return new IntersectSetsFunction(query);
-                case SetFunctionCombinationModes.Except:
+                case SetFunctionCombinationModes.Exclude:
                     return new ExceptSetsFunction(query);
                 default:
                     throw new ArgumentException("Invalid RankOrFilterCombinationModes");

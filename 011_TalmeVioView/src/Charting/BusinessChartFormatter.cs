@@ -15,7 +15,7 @@ namespace TalmeVio.View.Charting
         private Workbook _workbook;
         private SmallMultipleChart _smc;
 
-        private bool IsBusinessChart => _smc.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChart;
+        private bool IsBusinessChart => _smc.CustomChartType == SmallMultipleChart.CustomChartTypes.Business;
         private BusinessChartPart Part => _smc.BusinessChart.Parts[0];
 
         public BusinessChartFormatter(DataEngine de, Workbook workbook, SmallMultipleChart smc)

@@ -209,7 +209,7 @@ namespace TalmeVio.View.DimensionSlice
                     case DimensionSlicer.DimensionSlicerType.Date:
                         has_changed = CheckDateMembers;
                         break;
-                    case DimensionSlicer.DimensionSlicerType.Tree:
+                    case DimensionSlicer.DimensionSlicerType.DropDownTree:
                     case DimensionSlicer.DimensionSlicerType.LevelList:
                     case DimensionSlicer.DimensionSlicerType.TreeTable:
                     case DimensionSlicer.DimensionSlicerType.UITable:
@@ -705,7 +705,7 @@ namespace TalmeVio.View.DimensionSlice
             m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.ParentChildList;
             if (p.ValueSelectionType == Parameter.ValueSelectionTypes.Range)
             {
-                m_oSlicer.SlicerType = DimensionSlicer.DimensionSlicerType.Range;
+                m_oSlicer.SlicerType = DimensionSlicer.DimensionSlicerType.DateRange;
             }
             if (p.LoadOnDemand)
             {
@@ -776,7 +776,7 @@ namespace TalmeVio.View.DimensionSlice
 
             // Load-on-demand trees are kept flat, and their members are marked as parents so they
             // can be expanded.
-            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.Tree ||
+            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree ||
                             m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable ||
                             m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.UITable) &&
                            m_oSlicer.TreeTableLayout != DimensionSlicer.TreeTableLayouts.LoadedOnDemand;
@@ -845,7 +845,7 @@ namespace TalmeVio.View.DimensionSlice
         private void RebuildRangeMembers()
         {
             bool gotKeyType = false;
-            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.Tree || m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable);
+            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable);
             if (UseTreeNodes)
             {
                 if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn ||

@@ -863,7 +863,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				}
 
 				// Rank Charts, always make a zMember - default to Sales
-				if(members.zMember == null && Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Rank)
+				if(members.zMember == null && Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 				{
 					var def = GetDefaultMeasure(builder, Model.Charting.AxisName.XYZ1);
 					members.yMember.cap = TextResources.GetString("Rank");
@@ -1035,7 +1035,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			// On territory charts only standard and comparison series are emitted. Any other type
 			// not listed in the switch falls through and is allowed.
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Territories)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Map)
 			{
 				// only standard and comparison series are supported
 				switch(yser.SeriesType)
@@ -1311,7 +1311,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				SetColourByPoint(s, ser);
 			}
 
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Territories)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Map)
 			{
 				SetupMapSeries(s, yser, template, ser);
 
@@ -1382,7 +1382,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				{
 					GetMinMax(yser, true, out minz, out maxz);
 
-					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.CategoryComparison && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Rank)
+					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.CategoryComparison && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 					{
 						if(Chart.HasZValues && Chart.HasZColors && template.MarkerStyleEx != MarkerStyleEx.Flag)
 						{
@@ -1646,7 +1646,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				c[i] = jsonArea;
 			}
 
-			if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Rank)
+			if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Bump)
 			{
 				AddBumpInfo(c);
 			}

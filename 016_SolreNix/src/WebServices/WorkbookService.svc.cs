@@ -1066,9 +1066,9 @@ namespace SolreNix.WebServices
 			bool hasSlicerPane = m_Renderer.Book.DimensionSlicers.Count > 0;
 			bool hasExcelMaps = m_Renderer.Book.ActiveWebSheet.Maps.Count > 0;
 			bool hasBingMaps = m_Renderer.Book.ActiveWebSheet.SmallMultipleCharts.Concat(
-								m_Renderer.Book.ActiveWebSheet.VisibleViewports.Where(vp => vp.FloatingObjectType == FloatingObjectTypes.Chart)
+								m_Renderer.Book.ActiveWebSheet.VisibleViewports.Where(vp => vp.FloatingObjectType == FloatingObjectTypes.SpreadsheetChart)
 								.Select(vp => m_Renderer.Book.FindSmallMultipleChart(new Guid(vp.FloatingObjectID))))
-								.Any(smc => smc.CustomChartType == SmallMultipleChart.CustomChartTypes.BingMap);
+								.Any(smc => smc.CustomChartType == SmallMultipleChart.CustomChartTypes.Map);
 			bool hasMaps = (hasExcelMaps || hasBingMaps);
 			bool preloadimages = this.m_Renderer.Book.ActiveWebSheet.IsDashboard && this.m_Renderer.Book.ActiveWebSheet.SmallMultipleCharts.Count != 0;
 

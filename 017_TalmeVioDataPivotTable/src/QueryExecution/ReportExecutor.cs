@@ -857,11 +857,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 					var set = new HashSet<object>(list1);
 					list1.AddRange(list2.Where(o => !set.Contains(o)));
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					var set2 = new HashSet<object>(list2);
 					list1.RemoveAll(o => !(set2.Contains(o)));
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					var set3 = new HashSet<object>(list2);
 					list1.RemoveAll(o => (set3.Contains(o)));
 					break;
@@ -880,11 +880,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 					var set = new HashSet<ValueKey>(list1.Select(o => new ValueKey(o)));
 					list1.AddRange(list2.Where(o => !set.Contains(new ValueKey(o))));
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					var set2 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
 					list1.RemoveAll(o => !set2.Contains(new ValueKey(o)));
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					var set3 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
 					list1.RemoveAll(o => set3.Contains(new ValueKey(o)));
 					break;
@@ -900,10 +900,10 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				case SetFunctionCombinationModes.Union:
 					list1.UnionWith(list2);
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					list1.IntersectWith(list2);
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					list1.ExceptWith(list2);
 					break;
 				default:

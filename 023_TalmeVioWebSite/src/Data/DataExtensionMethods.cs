@@ -235,7 +235,7 @@ namespace TalmeVio.Web.Site.Data
 
             // Cube and local cube connections share one settings object: a per-user cache path
             // plus the site-wide shared cache.
-            engine.Settings[ConnectionType.Cube] = engine.Settings[ConnectionType.AnalysisServicesLocalCube] = new CubeBuilderSettings
+            engine.Settings[TalmeVio.Data.ConnectionType.Cube] = engine.Settings[TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube] = new CubeBuilderSettings
             {
                 Path = userPivotViewCache,
                 SharedCachePath = SharedPivotViewCache,

@@ -291,7 +291,7 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.Hadoop:
                                 continue;
 
-                            case ConnectionType.AnalysisServicesAzure:
+                            case TalmeVio.Data.ConnectionType.AnalysisServicesAzure:
                                 _logger.Verbose("In {caller} for ASAzure", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
                                 connection.AuthenticationType = AuthenticationTypes.Custom;

@@ -687,7 +687,7 @@ namespace TalmeVio.Data.Lordanor
             // Any mode other than exclude or intersect, including "element", combines as a union.
             return mode.ToLowerInvariant() switch
             {
-                "exclude" => SetFunctionCombinationModes.Except,
+                "exclude" => SetFunctionCombinationModes.Exclude,
                 "intersect" => SetFunctionCombinationModes.Intersection,
                 _ => SetFunctionCombinationModes.Union,
             };

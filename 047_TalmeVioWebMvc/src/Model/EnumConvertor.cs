@@ -55,8 +55,8 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case TalmeVio.Model.Borders.BorderStyles.None: return SpreadsheetGear.LineStyle.None;
                 case TalmeVio.Model.Borders.BorderStyles.Double: return SpreadsheetGear.LineStyle.Double;
-                case TalmeVio.Model.Borders.BorderStyles.Dash: return SpreadsheetGear.LineStyle.Dash;
-                case TalmeVio.Model.Borders.BorderStyles.Dot: return SpreadsheetGear.LineStyle.Dot;
+                case TalmeVio.Model.Borders.BorderStyles.Dashed: return SpreadsheetGear.LineStyle.Dash;
+                case TalmeVio.Model.Borders.BorderStyles.Dotted: return SpreadsheetGear.LineStyle.Dot;
                 case TalmeVio.Model.Borders.BorderStyles.DashDotDot: return SpreadsheetGear.LineStyle.DashDotDot;
                 default: throw new NotImplementedException();
             }

@@ -112,7 +112,7 @@ namespace TalmeVio.Web.Mvc.View
 				case Viewport.Types.Chart:
 					switch (renderViewport.FloatingObjectType)
 					{
-						case FloatingObjectTypes.Chart:
+						case FloatingObjectTypes.SpreadsheetChart:
 							IShape shape = Book.FindSsgChartShape(renderViewport.FloatingObjectSheetName, renderViewport.FloatingObjectID, StringComparison.Ordinal);
 							if (shape == null)
 								return null;
@@ -133,7 +133,7 @@ namespace TalmeVio.Web.Mvc.View
 								shape.Height = h;
 							}
 
-						case FloatingObjectTypes.GroupedObject:
+						case FloatingObjectTypes.ShapeGroup:
 							WebSheet sheet;
 							TalmeVio.Model.Shapes.GroupedShape groupShape = this.Book.FindGroupedShape(this.Book.ActiveWorksheet.Name, renderViewport.FloatingObjectID, out sheet);
 							if (groupShape == null)

@@ -236,7 +236,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 		{
 			slicer.MembersSelectedCaptions = GetSlicerSelectedCaptions(slicer);
 		}
-		else if (slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Time)
+		else if (slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Date)
 		{
 			var values = new List<string>();
 

@@ -255,7 +255,7 @@ namespace TalmeVio.Web.Mvc.View
                     }
 
                     yield return _smallmult.ReferenceInfoValues;
-                    if (_smallmult.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChart)
+                    if (_smallmult.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
                     {
                         // Only the first part of the business chart is scanned for variables; this
                         // throws if Parts is empty.

@@ -632,7 +632,7 @@ namespace TalmeVio.Web.Mvc.View
 
 					if (conn is Connection talmeVioConn)
 					{
-						if (talmeVioConn.Type == ConnectionType.PowerBiCloud)
+						if (talmeVioConn.Type == TalmeVio.Data.ConnectionType.PowerBiCloud)
 						{
 							token = ad.GetQlikAccessToken(talmeVioConn.Server.Value, AppSettings.PowerBiRedirectUrl, authCode);
 						}

@@ -559,7 +559,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			ProxyAccessor proxyAccessor = null;
 			foreach (Connection conn in Book.Connections) {
-				if (conn.Type == ConnectionType.TalmeVioDataProxy) {
+				if (conn.Type == TalmeVio.Data.ConnectionType.TalmeVioDataProxy) {
 					
 					//need to create a talmevio field in the connection that keeps the details of the user overridden connection
 					//before calling our call back proxy web service to create the service connections
@@ -693,8 +693,8 @@ namespace TalmeVio.Web.Mvc.View
 				{
 					case ConnectionType.RDBRelationship:
 					case ConnectionType.Olap:
-					case ConnectionType.AnalysisServicesCom:
-					case ConnectionType.AnalysisServices:
+					case TalmeVio.Data.ConnectionType.AnalysisServicesCom:
+					case TalmeVio.Data.ConnectionType.AnalysisServices:
 					case ConnectionType.AnalysisServicesAzure:
 						conn.Properties.Remove("EffectiveUserName");
 						conn.Properties.Remove("Roles");

@@ -142,7 +142,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 AddSlicerFormatStyles();
 
                 // For buttons we provide a specific element size
-                foreach (DimensionSlicer buttonSlicer in allDimensionSlicers.Where(slicer => slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Button))
+                foreach (DimensionSlicer buttonSlicer in allDimensionSlicers.Where(slicer => slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Buttons))
                 {
                     // One rule per button slicer, keyed by its selector, which holds the slicer's
                     // guid; two slicers sharing a guid would make Add throw.

@@ -121,18 +121,18 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				HtmlControl Control;
 				switch (m_Slicer.SlicerType)
 				{
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Combo:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboBox:
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboEx:
 						Control = CreateComboPicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Tree:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownTree:
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.TreeEx:
 						Control = CreateTreePicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.MemberButton:
 						Control = CreateMemberButtonPicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ListBox:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Listbox:
 						Control = CreateListboxPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Date:

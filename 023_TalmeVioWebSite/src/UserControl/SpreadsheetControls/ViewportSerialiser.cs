@@ -79,13 +79,13 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 							case Model.FloatingObjectTypes.Region:
 								// do nothing
 								break;
-							case Model.FloatingObjectTypes.Chart:
+							case Model.FloatingObjectTypes.SpreadsheetChart:
 								_floatingObject = book.FindWebChart(m_Viewport.FloatingObjectSheetName, m_Viewport.FloatingObjectID, out _objectSheet);
 								break;
 							case Model.FloatingObjectTypes.Shape:
 								_shapeObject = book.FindGroupedShape(m_Viewport.FloatingObjectSheetName, m_Viewport.FloatingObjectID, out _objectSheet);
 								break;
-							case Model.FloatingObjectTypes.Smallmultiple:
+							case Model.FloatingObjectTypes.SmallMultipleChart:
 								// Guid.Parse throws if the stored ID is not a GUID.
 								var smc = (WebModel.SmallMultipleChart)book.FindSmallMultipleChart(Guid.Parse(m_Viewport.FloatingObjectID));
 								_floatingObject = smc;

@@ -474,9 +474,9 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case SetFunctionCombinationModes.IntersectModel:
                 case SetFunctionCombinationModes.XHierarchyUnion:
                     return new Union();
-                case SetFunctionCombinationModes.Intersect:
+                case SetFunctionCombinationModes.Intersection:
                     return new Intersect();
-                case SetFunctionCombinationModes.Except:
+                case SetFunctionCombinationModes.Exclude:
                     return new Exclude();
                 default:
                     throw new ArgumentException("Invalid RankOrFilterCombinationModes");

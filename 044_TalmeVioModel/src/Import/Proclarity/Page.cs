@@ -801,7 +801,7 @@ namespace TalmeVio.Model.Import.Proclarity
 					{
 						
 						Filter newFilter = new Filter();						
-						newFilter.CombinationMode = SetFunctionCombinationModes.Intersect;
+						newFilter.CombinationMode = SetFunctionCombinationModes.Intersection;
 
 						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 						newFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
@@ -823,7 +823,7 @@ namespace TalmeVio.Model.Import.Proclarity
 					{
 						// If set functions already exist, the deepest leaf is switched to
 						// intersect mode instead of seeding a new filter.
-						oAxis.SetFunctions.FindRecursive(set => { return set.SetFunctions.Count == 0; }).CombinationMode = SetFunctionCombinationModes.Intersect;
+						oAxis.SetFunctions.FindRecursive(set => { return set.SetFunctions.Count == 0; }).CombinationMode = SetFunctionCombinationModes.Intersection;
 					}
 				}
 

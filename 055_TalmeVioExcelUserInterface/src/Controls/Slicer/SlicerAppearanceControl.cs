@@ -126,10 +126,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
                 case DimensionSlicer.DimensionSlicerType.ListMultiple:
                     hasHierarchies = true;
                     break;
-                case DimensionSlicer.DimensionSlicerType.Tree:
+                case DimensionSlicer.DimensionSlicerType.DropDownTree:
                 case DimensionSlicer.DimensionSlicerType.TreeMultiple:
                 case DimensionSlicer.DimensionSlicerType.TreeCheckBoxes:
-                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.Tree || slicerType == DimensionSlicer.DimensionSlicerType.TreeMultiple;
+                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || slicerType == DimensionSlicer.DimensionSlicerType.TreeMultiple;
                     break;
                 // On a type change, a Menu forces the title on and takes the slicer out of the
                 // sheet.
@@ -140,7 +140,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
                         placementPicker.Placement = TalmeVio.Model.FloatingObjectPlacement.NotPlacedInExcel;
                     }
                     break;
-                case DimensionSlicer.DimensionSlicerType.Range:
+                case DimensionSlicer.DimensionSlicerType.DateRange:
                     if (initialiseSettingsForType)
                     {
                         placementPicker.Placement = TalmeVio.Model.FloatingObjectPlacement.NotPlacedInExcel;
@@ -182,7 +182,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             {
                 // True exactly for List, ListMultiple and Range, the same types that enable the
                 // indent checkbox.
-                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.List && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.ListMultiple) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Range)
+                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.List && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.ListMultiple) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.DateRange)
                 {
                     _slicer.IndentMembers = chkIndentMembers.Checked;
                 }

@@ -187,7 +187,7 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
           }
           else if (floatingObjectNode.Tag is SmallMultipleChart)
           {
-            _vp.FloatingObjectType = TalmeVio.Model.FloatingObjectTypes.SmallMultiple;
+            _vp.FloatingObjectType = TalmeVio.Model.FloatingObjectTypes.SmallMultipleChart;
           }
           else if (floatingObjectNode.Tag is Treemap)
           {

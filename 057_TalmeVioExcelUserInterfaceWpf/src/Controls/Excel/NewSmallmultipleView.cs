@@ -229,7 +229,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     smcView.SeriesMenu.IsEnabled = IsSeriesSelected;
 
                     smcView.RowTypeMenu.IsEnabled =
-                      smcView.RowEditMenu.IsEnabled = IsAreaSelected && smcView.Chart.RetrievedMembers[3].Count > 0 && smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Standard && smcView.Chart.Chart.IsColumnLineArea;
+                      smcView.RowEditMenu.IsEnabled = IsAreaSelected && smcView.Chart.RetrievedMembers[3].Count > 0 && smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.None && smcView.Chart.Chart.IsColumnLineArea;
 
                     if (smcView.Chart.CanHaveTrendlines)
                     {

@@ -298,7 +298,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             }
 
             // Now we need to calculate the Colour Shading Dimension requirement...
-            if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChart)
+            if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 var sc = _chartCopy.Report.Axes[Axes.Columns].Dimensions.FirstOrDefault();
                 if (sc != null)
@@ -506,7 +506,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
 
             // Spot if this is the Business charts Y-Index Value (The compare by Dimension) so I can move to the Series Tab
             // when rewriting the contents of the smc.XYZ collection
-            if (ViewModel.SmallMultipleEditorViewModel.Chart.CustomChartType == XC.SmallMultipleChart.CustomChartTypes.BusinessChart &&
+            if (ViewModel.SmallMultipleEditorViewModel.Chart.CustomChartType == XC.SmallMultipleChart.CustomChartTypes.Business &&
                 e.TargetAxis == Axes.Columns)
             {
                 this._dimensionDraggedToCompareBy = true;

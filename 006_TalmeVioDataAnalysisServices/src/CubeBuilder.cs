@@ -272,7 +272,7 @@ namespace TalmeVio.Data.AnalysisServices
 		protected virtual void BuildCubeFile(Connection Conn, IXmlaConnection XmlaConn, DatabaseInfo info, string path)
 		{
 			// Only MOLAP storage is supported.
-			if (info.Database.StorageMode != StorageModes.MOLAP) throw new NotImplementedException("Invalid storage mode.");
+			if (info.Database.StorageMode != StorageModes.Molap) throw new NotImplementedException("Invalid storage mode.");
 
 			string dataPath = null;
 			string dataSchemaPath = null;
@@ -1561,7 +1561,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 				foreach (XmlElement measGrp in measgrpsChild.ChildNodes)
 				{
-					AddChild(doc, measGrp, "StorageMode", db.StorageMode == StorageModes.ROLAP ? "Rolap" : "Molap");
+					AddChild(doc, measGrp, "StorageMode", db.StorageMode == StorageModes.Rolap ? "Rolap" : "Molap");
 
 					AddChild(doc, measGrp, "ProcessingMode", "Regular");
 					// Add dimension link...

@@ -517,7 +517,7 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					// Only the first measure dimension found on any axis is used. The method
 					// returns right after handling it.
-					if (dim.DimensionType == DimensionTypes.Measure)
+					if (dim.DimensionType == DimensionTypes.Measures)
 					{
 						try
 						{

@@ -274,16 +274,16 @@ namespace TalmeVio.Data.AnalysisServices
                                     defaultAggregateFunction = TabularAggregateTypes.Sum;
                                     break;
                                 case "Average":
-                                    defaultAggregateFunction = TabularAggregateTypes.Avg;
+                                    defaultAggregateFunction = TabularAggregateTypes.Average;
                                     break;
                                 case "Count":
-                                    defaultAggregateFunction = TabularAggregateTypes.Count;
+                                    defaultAggregateFunction = TabularAggregateTypes.CountA;
                                     break;
                                 case "Min":
-                                    defaultAggregateFunction = TabularAggregateTypes.Min;
+                                    defaultAggregateFunction = TabularAggregateTypes.Minimum;
                                     break;
                                 case "Max":
-                                    defaultAggregateFunction = TabularAggregateTypes.Max;
+                                    defaultAggregateFunction = TabularAggregateTypes.Maximum;
                                     break;
                                 case "DistinctCount":
                                     defaultAggregateFunction = TabularAggregateTypes.DistinctCount;
@@ -488,7 +488,7 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 // Numeric columns default to Sum and all others to Count, so a text column
                 // "Region" becomes a count of its rows.
-                aggregate = TalmeVio.Data.Properties.Column.GetDataType(col) == DataTypes.Numeric ? TabularAggregateTypes.Sum : TabularAggregateTypes.Count;
+                aggregate = TalmeVio.Data.Properties.Column.GetDataType(col) == DataTypes.Numeric ? TabularAggregateTypes.Sum : TabularAggregateTypes.CountA;
             }
 
             // Check the column caption is unique, and if not, add the table caption to the column caption

@@ -589,7 +589,7 @@ namespace TalmeVio.Data.AnalysisServices
             var hierarchies = GetOlapRowset(Conn, Schemas.Hierarchies, "HIERARCHY_UNIQUE_NAME", 5);
             foreach (var hier in hierarchies)
             {
-                if (DimensionTypeFromProvider(hier["DIMENSION_TYPE"]) == DimensionTypes.Measure)
+                if (DimensionTypeFromProvider(hier["DIMENSION_TYPE"]) == DimensionTypes.Measures)
                 {
                     return hier;
                 }

@@ -86,7 +86,7 @@ namespace TalmeVio.Data.AnalysisServices
                 // hierarchies schema rowset expects them.
                 FixRestrictions(Conn, restrictions);
                 var hierarchies = RetrieveOlapRowset(Conn, Schemas.Hierarchies, restrictions);
-                var measHier = hierarchies.Find(hier => DimensionTypeFromProvider(hier["DIMENSION_TYPE"])== ReportDefinition.DimensionTypes.MEASURES);
+                var measHier = hierarchies.Find(hier => DimensionTypeFromProvider(hier["DIMENSION_TYPE"])== ReportDefinition.DimensionTypes.Measures);
                 var possibleDummyMeasures = new string[] { "__No measures defined", "__XL_Count of Models", "__Count of Models", "__Default measure" };
                 // A default member counts as a dummy only when it matches one of these names once
                 // made into a full member name of the measures hierarchy, compared without regard

@@ -646,11 +646,11 @@ namespace TalmeVio.View
         {
             switch (cell.ValueType)
             {
-                case CellValueTypes.Double:
+                case CellValueTypes.Number:
                     // The number is turned into text in the current culture, which is the
                     // serialisation culture when called from the chart readers.
                     return new[] { ((double)cell.Value).ToString() };
-                case CellValueTypes.String:
+                case CellValueTypes.Text:
                     string makeup = (string)cell.Value;
                     if (string.IsNullOrEmpty(makeup))
                         return null;

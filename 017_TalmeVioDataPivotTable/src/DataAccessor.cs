@@ -234,7 +234,7 @@ namespace TalmeVio.Data.PivotTable
 		{
 			// Every non-OLAP storage mode gets the relational builder, while the other dispatches
 			// in this class reject modes other than OLAP and ROLAP.
-			if (GetDatabase(conn).StorageMode != StorageModes.OLAP)
+			if (GetDatabase(conn).StorageMode != StorageModes.Molap)
 				return new RolapPivotBuilder(this);
 
 			return new PivotBuilder(this);
@@ -668,10 +668,10 @@ namespace TalmeVio.Data.PivotTable
 
 			switch (db.StorageMode)
 			{
-				case StorageModes.OLAP:
+				case StorageModes.Molap:
 					source = db.PreparedDataSource; // from schema
 					break;
-				case StorageModes.ROLAP:
+				case StorageModes.Rolap:
 					// For ROLAP, the command text is built from the report itself, not from the
 					// prepared source.
 					source = ((RolapPivotBuilder)CreatePivotBuilder(Report.Connection)).CreateQuery(Report);
@@ -695,11 +695,11 @@ namespace TalmeVio.Data.PivotTable
 
 			switch (db.StorageMode)
 			{
-				case StorageModes.OLAP:
+				case StorageModes.Molap:
 					executor = new QueryExecution.ReportExecutor(this, Report);
 					break;
 
-				case StorageModes.ROLAP:
+				case StorageModes.Rolap:
 					executor = new QueryExecution.ReportExecutorRolap(this, Report);
 					break;
 
@@ -885,7 +885,7 @@ namespace TalmeVio.Data.PivotTable
 
 				switch (db.StorageMode)
 				{
-					case StorageModes.OLAP:
+					case StorageModes.Molap:
 						{
 							QueryExecution.TupleSetExecutor executor = new QueryExecution.TupleSetExecutor(this, Conn, tsi);
 
@@ -893,7 +893,7 @@ namespace TalmeVio.Data.PivotTable
 							break;
 						}
 
-					case StorageModes.ROLAP:
+					case StorageModes.Rolap:
 						{
 							QueryExecution.TupleSetConvertor convertor = new QueryExecution.TupleSetConvertor(this);
 
@@ -1483,7 +1483,7 @@ namespace TalmeVio.Data.PivotTable
 		{
 			DatabaseInfo dbi = GetDatabaseInfo(Conn);
 			HierarchyMetadata metadata = GetPivotMetadata(Conn).HierarchyMetadata[Hierarchy];
-			if (dbi.Database.StorageMode == StorageModes.ROLAP)
+			if (dbi.Database.StorageMode == StorageModes.Rolap)
 			{
 				// ROLAP keys are loaded once per HierarchyMetadata and kept in Keys. That metadata
 				// belongs to the cached pivot, so the keys are reloaded only after the pivot is

@@ -89,7 +89,7 @@ namespace TalmeVio.Controller
             // headers. For an empty row count the flag stays true.
             for (int i = 0; i < dataRange.ColumnCount; ++i)
             {
-                if (dataRange[0, i].ValueType != CellValueTypes.String)
+                if (dataRange[0, i].ValueType != CellValueTypes.Text)
                 {
                     hasHeaders = false;
                     break;

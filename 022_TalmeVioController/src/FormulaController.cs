@@ -292,7 +292,7 @@ namespace TalmeVio.Controller
             int? aggregate;
             if (IsMemberLookupCell(drillCell)
             && Book.ArgumentSniffer.EvaluateXL3MemberFormula(drillCell, out formulaType, out connectionId, out hierarchy, out memberArgs, out format, out aggregate)
-            && DataEngine.GetHierType(Book.Connections[connectionId], hierarchy) == DimensionTypes.Measure)
+            && DataEngine.GetHierType(Book.Connections[connectionId], hierarchy) == DimensionTypes.Measures)
             {
                 return true;
             }
@@ -1159,7 +1159,7 @@ namespace TalmeVio.Controller
                     if (IsLookupCell(cell))
                     {
                         hasLookups = true;
-                        if (cell.ValueType != CellValueTypes.Null)
+                        if (cell.ValueType != CellValueTypes.Empty)
                         {
                             if (!suppressNulls || !CellIsNull(cell, nullLookRanges))
                             {
@@ -1683,7 +1683,7 @@ namespace TalmeVio.Controller
         {
             Range curCell = startCell;
             // The scan stops at the first empty cell.
-            while (curCell != null && curCell.ValueType != CellValueTypes.Null)
+            while (curCell != null && curCell.ValueType != CellValueTypes.Empty)
             {
                 if (IsFormulaCell(curCell, function))
                     yield return curCell;

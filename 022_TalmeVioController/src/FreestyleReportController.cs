@@ -367,7 +367,7 @@ namespace TalmeVio.Controller
 			// come from. Any other non-member value type can't be resolved.
 			if (cell.ValueType != CellValueTypes.Member)
 			{
-				if (cell.ValueType != CellValueTypes.Label)
+				if (cell.ValueType != CellValueTypes.Text)
 					return false;
 
 				if (!offsetUp(ref cell))
@@ -1017,7 +1017,7 @@ namespace TalmeVio.Controller
 								if (!insertAcrossDestFirst)
 								{
 									var cellAfterInserted = sheet.Cells[firstRow + i, memLastCol];
-									if (cellAfterInserted.ValueType == CellValueTypes.Label // destination
+									if (cellAfterInserted.ValueType == CellValueTypes.Text // destination
 										&& !IsBlankArea(sheet.Cells[firstRow, cellAfterInserted.Column, firstRow + freeRep.ColumnMembers.RowCount - 1, cellAfterInserted.Column])) // other row member labels aren't blank
 									{
 										var origText = cell.Value as string;
@@ -1129,7 +1129,7 @@ namespace TalmeVio.Controller
 								if (!insertAcrossDestFirst)
 								{
 									var cellAfterInserted = sheet.Cells[memLastRow, firstCol + i];
-									if (cellAfterInserted.ValueType == CellValueTypes.Label // destination
+									if (cellAfterInserted.ValueType == CellValueTypes.Text // destination
 										&& !IsBlankArea(sheet.Cells[cellAfterInserted.Row, firstCol, cellAfterInserted.Row, firstCol + freeRep.RowMembers.ColumnCount - 1])) // other row member labels aren't blank
 									{
 										var origText = cell.Value as string;

@@ -72,7 +72,7 @@ namespace TalmeVio.Controller
                     case CellValueTypes.Empty:
                         break;
 
-                    case CellValueTypes.Numeric:
+                    case CellValueTypes.Number:
                         valueTypeColour = false;
                         break;
 

@@ -2478,7 +2478,7 @@ namespace TalmeVio.Controller
             smc.Report = dataEngine.BuildReport(connection, false);
             ReportController.InitReportDefaults(smc.Report);
 
-            Dimension timeDim = smc.Report.Axes[Axes.Filters].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Time);
+            Dimension timeDim = smc.Report.Axes[Axes.Filters].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Date);
             if(timeDim != null)
             {
                 string hierName = dataEngine.GetDimProp(connection, timeDim.DimensionUniqueName, "XL3_DEFAULT_HIERARCHY");

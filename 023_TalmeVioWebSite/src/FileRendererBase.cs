@@ -92,7 +92,7 @@ namespace TalmeVio.Web.Site
 				var pm = book.Book.Parameters[mustBeTrueParamName] as Mvc.Model.CellParameter;
 				// Returns false only when the parameter exists, holds a Boolean and that Boolean
 				// is false; a missing or non-Boolean parameter lets output go ahead.
-				if (pm != null && pm.Range.ValueType == CellValueTypes.Boolean && !(bool)pm.Range.Value)
+				if (pm != null && pm.Range.ValueType == CellValueTypes.Logical && !(bool)pm.Range.Value)
 				{
 					return false;
 				}

@@ -1250,7 +1250,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                 {
                     if (cell1 != null)
                     {
-                        if (cell1.ValueType != CellValueTypes.Boolean || (bool)cell1.Value == true)
+                        if (cell1.ValueType != CellValueTypes.Logical || (bool)cell1.Value == true)
                         {
                             cell1.Value = false;
                         }

@@ -535,15 +535,15 @@ namespace TalmeVio.Excel.Model {
                     }
 
                     if (value is double) {
-                        return CellValueTypes.Numeric;
+                        return CellValueTypes.Number;
                     }
 
                     if (value is string) {
-                        return CellValueTypes.String;
+                        return CellValueTypes.Text;
                     }
 
                     if (value is bool) {
-                        return CellValueTypes.Boolean;
+                        return CellValueTypes.Logical;
                     }
 
                     if (value is int || value is Microsoft.Office.Interop.Excel.Error) {

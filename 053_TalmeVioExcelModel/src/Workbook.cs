@@ -340,7 +340,7 @@ namespace TalmeVio.Excel.Model
 
             while (addr.Row <= lastRow)
             {
-                if (addr.Value != null && addr.ValueType == CellValueTypes.Numeric)
+                if (addr.Value != null && addr.ValueType == CellValueTypes.Number)
                 {
                     // Column layout per grid row: the chunk count, the first XML chunk, the grid
                     // number, then up to that many further chunks. The first empty chunk stops the

@@ -2478,7 +2478,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 if (hier != null)
                 {
                     var dim = rep.FindDimension(hier);
-                    if (dim.Closest<Axis>().ID != Axes.Unused && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.MeasuresDimension)
+                    if (dim.Closest<Axis>().ID != Axes.Unused && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.Measures)
                     {
                         aggType = dim.AggregateFunction;
                     }

@@ -86,7 +86,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // A dimension needs writing when it has selections or an override. Measures are also
             // written when AlwaysIncludeMeasures is true, even with nothing selected, so a measure
             // always appears in the tuple.
-            return dim.MemberSelections.Count > 0 || dim.MdxOverrideMethod != MdxOverrideMethods.None || (dim.DimensionType == DimensionTypes.Measure && AlwaysIncludeMeasures) ;
+            return dim.MemberSelections.Count > 0 || dim.MdxOverrideMethod != MdxOverrideMethods.None || (dim.DimensionType == DimensionTypes.Measures && AlwaysIncludeMeasures) ;
         }
 
         internal static bool RequiresWriting(Dimension dim, bool AlwaysIncludeMeasures, string DimensionToIgnore)
@@ -228,7 +228,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
             else
             {
-                if (dim.DimensionType == DimensionTypes.Measure && AlwaysIncludeMeasures)
+                if (dim.DimensionType == DimensionTypes.Measures && AlwaysIncludeMeasures)
                 {
                     sb.Append(GetDefaultMemberMdx(dim));
                 }

@@ -652,7 +652,7 @@ namespace TalmeVio.View.DimensionSlice
                 }
 
                 var tmr = new TreeMemberReader();
-                using (rep.WithNullMeasure(m_oDataEngine, () => dim.DimensionType == DimensionTypes.Measure))
+                using (rep.WithNullMeasure(m_oDataEngine, () => dim.DimensionType == DimensionTypes.Measures))
 				{
 					m_oDataEngine.ExecuteQueryReader(rep, tmr);
 				}

@@ -412,7 +412,7 @@ namespace TalmeVio.View.Grids
 
 				// 3.0 - for Tabular, Fix up any "usage" measure selections
 
-				if (dim.DimensionType == Data.ReportDefinition.DimensionTypes.Measure)
+				if (dim.DimensionType == Data.ReportDefinition.DimensionTypes.Measures)
 				{
 					foreach (var ms in dim.MemberSelections)
 					{

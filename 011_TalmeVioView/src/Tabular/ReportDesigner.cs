@@ -53,7 +53,7 @@ namespace TalmeVio.View.Tabular
                     if (tCol != null && tpos != null && tpos.Item1 != ColumnPositions.Undefined) 
                     {
                         // measures go in as a default aggregation type
-                        TabularAggregateTypes agg = TalmeVio.Data.Properties.Column.GetDataType(_de.GetTableColumn(_rep.Connection, tc.TableName, tc.ColumnName)) == DataTypes.String ? TabularAggregateTypes.Count : TabularAggregateTypes.Sum;
+                        TabularAggregateTypes agg = TalmeVio.Data.Properties.Column.GetDataType(_de.GetTableColumn(_rep.Connection, tc.TableName, tc.ColumnName)) == DataTypes.String ? TabularAggregateTypes.CountA : TabularAggregateTypes.Sum;
                         ColumnAggregation newCol = InitColumnAggregation(tc, agg);
 
                         if (destIdx == -1)

@@ -508,7 +508,7 @@ namespace TalmeVio.Data.ApplicationInsights
 				case "avg":
 					return TabularAggregateTypes.Average;
 				case "count":
-					return TabularAggregateTypes.Count;
+					return TabularAggregateTypes.CountA;
 				case "max":
 					return TabularAggregateTypes.Maximum;
 				case "min":
@@ -516,7 +516,7 @@ namespace TalmeVio.Data.ApplicationInsights
 				case "sum":
 					return TabularAggregateTypes.Sum;
 				case "unique":
-					return TabularAggregateTypes.Unique;
+					return TabularAggregateTypes.DistinctCount;
 				default:
 					throw new ArgumentException("Invalid aggregation type - " + str);
 			}
@@ -527,7 +527,7 @@ namespace TalmeVio.Data.ApplicationInsights
 			{
 				case TabularAggregateTypes.Average:
 					return "avg";
-				case TabularAggregateTypes.Count:
+				case TabularAggregateTypes.CountA:
 					return "count";
 				case TabularAggregateTypes.Maximum:
 					return "max";
@@ -535,7 +535,7 @@ namespace TalmeVio.Data.ApplicationInsights
 					return "min";
 				case TabularAggregateTypes.Sum:
 					return "sum";
-				case TabularAggregateTypes.Unique:
+				case TabularAggregateTypes.DistinctCount:
 					return "unique";
 				default:
 					throw new ArgumentException("Invalid aggregation type - " + agg.ToString());

@@ -187,8 +187,8 @@ namespace TalmeVio.Data.ApplicationInsights
           case TabularAggregateTypes.Minimum: rowValues[colIdx++] = value.Aggregations.Minimum; break;
           case TabularAggregateTypes.Maximum: rowValues[colIdx++] = value.Aggregations.Maximum; break;
           case TabularAggregateTypes.Sum:     rowValues[colIdx++] = value.Aggregations.Sum;     break;
-          case TabularAggregateTypes.Count:   rowValues[colIdx++] = value.Aggregations.Count;   break;
-          case TabularAggregateTypes.Unique:  rowValues[colIdx++] = value.Aggregations.Unique;  break;
+          case TabularAggregateTypes.CountA:   rowValues[colIdx++] = value.Aggregations.Count;   break;
+          case TabularAggregateTypes.DistinctCount:  rowValues[colIdx++] = value.Aggregations.Unique;  break;
           // Only reached for an aggregate type with no case here, which stops the read.
           default: throw new NotImplementedException();
           }

@@ -1599,7 +1599,7 @@ namespace TalmeVio.Data.Britevio
 			if (Expression == null)
 			{
 				report.SelectColumns.Add(new TableColumn(TableName, ColumnName));
-				report.SelectColumns.Add(new ColumnAggregation(TableName, ColumnName, TabularAggregateTypes.Count, null));
+				report.SelectColumns.Add(new ColumnAggregation(TableName, ColumnName, TabularAggregateTypes.CountA, null));
 			}
 			else
 			{
@@ -1915,7 +1915,7 @@ namespace TalmeVio.Data.Britevio
 			}
 			else
 			{
-				return TabularAggregateTypes.Count;
+				return TabularAggregateTypes.CountA;
 			}
 		}
 

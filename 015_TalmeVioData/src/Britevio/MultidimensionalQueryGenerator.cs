@@ -209,7 +209,7 @@ namespace TalmeVio.Data.Britevio
       {
         new Measure
         {
-          aggregation = GetAggregation( TabularAggregateTypes.Count ),
+          aggregation = GetAggregation( TabularAggregateTypes.CountA ),
           @field = fld.@field,
           formula = fld.formula,
           label = "__xl3dummy__",

@@ -72,24 +72,24 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     throw new NotImplementedException();
-                case TabularAggregateTypes.Count:
+                case TabularAggregateTypes.CountA:
                     return "count";
                 case TabularAggregateTypes.Sum:
                     return "sum";
                 case TabularAggregateTypes.Average:
                     return "average";
-                case TabularAggregateTypes.Min:
+                case TabularAggregateTypes.Minimum:
                     return "min";
-                case TabularAggregateTypes.Max:
+                case TabularAggregateTypes.Maximum:
                     return "max";
-                case TabularAggregateTypes.Distinct:
+                case TabularAggregateTypes.DistinctCount:
                     return "distinct";
             }
         }
 
         protected static TabularAggregateTypes GetDefaultAggregationType(string dataType)
         {
-            return (Properties.Column.GetDataType(dataType) != DataTypes.Numeric) ? TabularAggregateTypes.Count : TabularAggregateTypes.Sum;
+            return (Properties.Column.GetDataType(dataType) != DataTypes.Numeric) ? TabularAggregateTypes.CountA : TabularAggregateTypes.Sum;
         }
 
         protected static string GetFilterOp(ComparisonOperators type)

@@ -639,7 +639,7 @@ namespace TalmeVio.Data.Britevio
 			query.measures = new[]
 			{
 				new Measure {
-					aggregation = GetAggregation( TabularAggregateTypes.Count ),
+					aggregation = GetAggregation( TabularAggregateTypes.CountA ),
 					field = row.field,
 					formula = row.formula,
 					label = "__xl3dummy__"

@@ -400,7 +400,7 @@ namespace TalmeVio.Data.Lordanor
             // FirstDate property, the date is read from that property.
             var rowToColTuple = Report.Axes[Axes.Columns].Dimensions.Select(dim =>
             {
-                if (dim.DimensionType == DimensionTypes.Time)
+                if (dim.DimensionType == DimensionTypes.Date)
                 {
                     var dimProps = GetMemberPropertiesByHierarchyForAllLevels(Report.Connection, dim.UniqueName, false);
                     if (dimProps.Any(p => p["PROPERTY_NAME"] == "FirstDate"))

@@ -65,15 +65,15 @@ namespace TalmeVio.Data.Qlik
             string colQry = _accessor.GetTableColumn(Connection, tableName, columnName)["XL3_COLUMN_QUERY_NAME"];
             switch (agg)
             {
-                case (TabularAggregateTypes.Count):
+                case (TabularAggregateTypes.CountA):
                     return "Count(" + colQry + ")";
                 case (TabularAggregateTypes.DistinctCount):
                     return "Count(distinct " + colQry + ")";
-                case (TabularAggregateTypes.Avg):
+                case (TabularAggregateTypes.Average):
                     return "Avg(" + colQry + ")";
-                case (TabularAggregateTypes.Max):
+                case (TabularAggregateTypes.Maximum):
                     return "Max(" + colQry + ")";
-                case (TabularAggregateTypes.Min):
+                case (TabularAggregateTypes.Minimum):
                     return "Min(" + colQry + ")";
                 default:
                     return "Sum(" + colQry + ")";

@@ -656,15 +656,15 @@ namespace TalmeVio.Data.TM1
 					return "P";
 				case SpreadInstruction.SpreadingMethods.EqualSpread:
 					return "S";
-				case SpreadInstruction.SpreadingMethods.RepeatValue:   // Repeat value
+				case SpreadInstruction.SpreadingMethods.Repeat:   // Repeat value
 					return "R";
 				case SpreadInstruction.SpreadingMethods.PercentageSpread:
 					return "P%";
 				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
 					return "SL";
-				case SpreadInstruction.SpreadingMethods.GrowPercentageSpread:
+				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
 					return "GR";
-				case SpreadInstruction.SpreadingMethods.ClearValues:
+				case SpreadInstruction.SpreadingMethods.Clear:
 					return "C";
 				case SpreadInstruction.SpreadingMethods.ReferenceProportionalSpread:
 					return "RP";
@@ -698,16 +698,16 @@ namespace TalmeVio.Data.TM1
 			{
 				case SpreadInstruction.SpreadingMethods.ProportionalSpread:    // Normal spread
 				case SpreadInstruction.SpreadingMethods.EqualSpread:
-				case SpreadInstruction.SpreadingMethods.RepeatValue:   // Repeat value
+				case SpreadInstruction.SpreadingMethods.Repeat:   // Repeat value
 				case SpreadInstruction.SpreadingMethods.PercentageSpread:
 				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
-				case SpreadInstruction.SpreadingMethods.GrowPercentageSpread:
+				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
 				case SpreadInstruction.SpreadingMethods.ReferenceProportionalSpread:
 				case SpreadInstruction.SpreadingMethods.ReferencePercentageSpread:
 				case SpreadInstruction.SpreadingMethods.LastReferenceSpread:
 				case SpreadInstruction.SpreadingMethods.LeastReferenceSpread:
 					return true;
-				case SpreadInstruction.SpreadingMethods.ClearValues:
+				case SpreadInstruction.SpreadingMethods.Clear:
 				case SpreadInstruction.SpreadingMethods.Holdup:
 				case SpreadInstruction.SpreadingMethods.ReverseHoldup:
 				case SpreadInstruction.SpreadingMethods.HoldupClear:
@@ -726,7 +726,7 @@ namespace TalmeVio.Data.TM1
 		{
 			switch (method)
 			{
-				case SpreadInstruction.SpreadingMethods.ClearValues:
+				case SpreadInstruction.SpreadingMethods.Clear:
 				case SpreadInstruction.SpreadingMethods.Holdup:
 				case SpreadInstruction.SpreadingMethods.ReverseHoldup:
 				case SpreadInstruction.SpreadingMethods.HoldupClear:
@@ -747,7 +747,7 @@ namespace TalmeVio.Data.TM1
 			switch (method)
 			{
 				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
-				case SpreadInstruction.SpreadingMethods.GrowPercentageSpread:
+				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
 					return true;
 				default:
 					return false;

@@ -60,7 +60,7 @@ namespace SolreNix.UserControl
                     // dimension click to a hierarchy.
                     node.Attributes["defaulthier"] = DataEngine.GetDimProp(Connection, olapobj.UniqueName, "XL3_DEFAULT_HIERARCHY");
                 }
-                else if (olapobj.Type == OlapObjectType.Folder)
+                else if (olapobj.Type == OlapObjectType.DisplayFolder)
                     node.Attributes["objtype"] = "F";
 
                 // Children are loaded on demand, so loading must finish before the children are

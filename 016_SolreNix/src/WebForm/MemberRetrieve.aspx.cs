@@ -236,7 +236,7 @@ namespace SolreNix.WebForm
 				lvlno = Math.Min(lvlno, 12); // There are max 12 of those gifs supplied.
 				this.Response.Write(sep + "{\"text\":" + lvl["LEVEL_CAPTION"].EscapeString(true)
 					+ ", \"id\":" + lvl["LEVEL_UNIQUE_NAME"].EscapeString(true)
-					+ ", \"hasChildren\":true, \"img\":\"Level" + lvlno.ToString() + ".gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.DimensionLevel.GetObjTypeString() + "\",\"lvlno\":" + int.Parse(lvl["LEVEL_NUMBER"], CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",\"asyncinfo\":\"IsLevel\"}}");
+					+ ", \"hasChildren\":true, \"img\":\"Level" + lvlno.ToString() + ".gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.Level.GetObjTypeString() + "\",\"lvlno\":" + int.Parse(lvl["LEVEL_NUMBER"], CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",\"asyncinfo\":\"IsLevel\"}}");
 				sep = ",";
 			}
 			this.Response.Write("]}");
@@ -642,7 +642,7 @@ namespace SolreNix.WebForm
 				lvlno = Math.Min(lvlno, 12); // There are max 12 of those gifs supplied.
 				this.Response.Write(sep + "{\"text\":" + lvl["XL3_TABLEHIERLVL_CAPTION"].EscapeString(true)
 					+ ", \"id\":" + lvl["XL3_TABLEHIERLVL_NAME"].EscapeString(true)
-					+ ", \"hasChildren\":true, \"img\":\"Level" + lvlno.ToString() + ".gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.DimensionLevel.GetObjTypeString() + "\",\"lvlno\":" + int.Parse(lvl["XL3_TABLEHIERLVL_NUMBER"], CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",\"asyncinfo\":\"IsLevel\"}}");
+					+ ", \"hasChildren\":true, \"img\":\"Level" + lvlno.ToString() + ".gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.Level.GetObjTypeString() + "\",\"lvlno\":" + int.Parse(lvl["XL3_TABLEHIERLVL_NUMBER"], CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + ",\"asyncinfo\":\"IsLevel\"}}");
 				sep = ",";
 			}
 			this.Response.Write("]}");

@@ -133,7 +133,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 
 			foreach (var d in slice)
 			{
-				if (d.DimensionType == DimensionTypes.MeasuresHierarchy) continue;
+				if (d.DimensionType == DimensionTypes.Measures) continue;
 
 				var members = new HashSet<object>(GetMembers(d, null));
 				members.Remove(Key.Empty);
@@ -290,7 +290,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 		{
 			HeaderDimensionDefinition head = null;
 
-			if (dim.DimensionType == DimensionTypes.MeasuresHierarchy)
+			if (dim.DimensionType == DimensionTypes.Measures)
 			{
 				var measIdxs = GetMeasureIndexes(dim, false);
 
@@ -380,7 +380,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				ax.Dimensions[d].AllMemberIsDrilled = AllMemberDrilled(dim);
 
 				Func<AxisContext, IEnumerable<object>> getInnerMembers;
-				if (dim.DimensionType == DimensionTypes.MeasuresHierarchy)
+				if (dim.DimensionType == DimensionTypes.Measures)
 				{
 					ax.MeasureHierarchyIndex = d;
 					getInnerMembers = ctx => GetMeasureIndexes(dim, true);

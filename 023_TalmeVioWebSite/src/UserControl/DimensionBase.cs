@@ -91,7 +91,7 @@ namespace TalmeVio.Web.Site.UserControl
                 else
                 {
                     // always the measure dimension
-                    Include = !(dim.DimensionType == DimensionTypes.Measure);
+                    Include = !(dim.DimensionType == DimensionTypes.Measures);
                 }
                 if (Include)
                 {

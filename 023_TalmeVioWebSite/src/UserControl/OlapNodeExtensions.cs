@@ -46,7 +46,7 @@ namespace TalmeVio.Web.Site.UserControl
 				// Local calculated measure groups map to the same code as calculated measures.
 				case TalmeVio.View.OlapObjectType.LocalCalculatedMeasureGroup: return ("M");
 				case TalmeVio.View.OlapObjectType.Hierarchy: return ("L");
-				case TalmeVio.View.OlapObjectType.KPI: return ("K");
+				case TalmeVio.View.OlapObjectType.Kpi: return ("K");
                 case TalmeVio.View.OlapObjectType.NamedSet: return ("NS");
 				// Object types without a code throw, so callers must pass only the listed kinds.
 				default: throw new ArgumentException();

@@ -45,7 +45,7 @@ namespace TalmeVio.Data.Dorrilia
             new Dictionary<string, DimensionTypes>(StringComparer.OrdinalIgnoreCase)
             {
                 { "20000000012", DimensionTypes.Measures },
-                { "20000000003", DimensionTypes.Time }
+                { "20000000003", DimensionTypes.Date }
             };
 
         /// <summary>

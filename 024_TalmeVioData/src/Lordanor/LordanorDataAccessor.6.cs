@@ -400,7 +400,7 @@ namespace TalmeVio.Data.Lordanor
                 // Standard dimensions that have a FirstDate property add it to the query and
                 // convert members to dates through that property. Other dimensions get no
                 // converter, so they use the default handling.
-                if (dim.DimensionType == DimensionTypes.StandardDimension && this.GetMemberPropertiesByHierarchyForAllLevels(Report.Connection, dim.UniqueName, false, false).Any(p => p["PROPERTY_NAME"] == "FirstDate"))
+                if (dim.DimensionType == DimensionTypes.Standard && this.GetMemberPropertiesByHierarchyForAllLevels(Report.Connection, dim.UniqueName, false, false).Any(p => p["PROPERTY_NAME"] == "FirstDate"))
                 {
                     var propName = this.FixAttributeName("FirstDate", dim.UniqueName);
                     dim.MemberProperties.Add(new MemberProperty(dim.UniqueName, "FirstDate"));

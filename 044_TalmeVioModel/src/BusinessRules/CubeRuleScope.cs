@@ -321,7 +321,7 @@ namespace TalmeVio.Model.BusinessRules
 
       // by default, our "Search" functionality unfortunately ignores any calculated members
       // So by adding a dummy calc member as a work around, we can trick the "Search" functionality into including them
-      if (dim.DimensionType != DimensionTypes.Time && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
+      if (dim.DimensionType != DimensionTypes.Date && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
       {
         Dimension measures = rep.MeasuresDimension;
         var searcher = new ServerCalculatedMember();
@@ -358,7 +358,7 @@ namespace TalmeVio.Model.BusinessRules
       dim.Move(Axes.Columns);
       // by default, our "Search" functionality unfortunately ignores any calculated members
       // So by adding a dummy calc member as a work around, we can trick the "Search" functionality into including them
-      if (dim.DimensionType != DimensionTypes.Time && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
+      if (dim.DimensionType != DimensionTypes.Date && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
       {
         Dimension measures = rep.MeasuresDimension;
         var searcher = new ServerCalculatedMember();

@@ -170,7 +170,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
                         node.ToolTipText = "Can not use Distinct Counts";
                     }
                 }
-                else if (node.Type == OlapObjectType.Folder && node.ChildrenLoaded)
+                else if (node.Type == OlapObjectType.DisplayFolder && node.ChildrenLoaded)
                 {
                     UpdateMeasures(node.Children.Cast<OlapNodeViewModel>());
                 }
@@ -473,7 +473,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
             var measDim = Cube.Report.MeasuresDimension;
             foreach (var node in measureNodes)
             {
-                if (node.Type == OlapObjectType.Folder)
+                if (node.Type == OlapObjectType.DisplayFolder)
                 {
                     // A folder that has loaded children with some checked is handled one measure
                     // at a time. A checked folder whose children are not loaded takes every usable

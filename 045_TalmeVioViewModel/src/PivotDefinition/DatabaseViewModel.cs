@@ -363,12 +363,12 @@ namespace TalmeVio.ViewModel.PivotDefinition
                 switch (Database.Type)
                 {
                     case ConnectionType.Native:
-                        return Database.StorageMode == StorageModes.MultiDimensional
+                        return Database.StorageMode == StorageModes.Molap
                             ? TypeAndStorageModes.PivotTableMolap
                             : TypeAndStorageModes.PivotTableRolap;
                     case ConnectionType.AnalysisServicesDirect:
                     case ConnectionType.AnalysisServicesLocalCube:
-                        if (Database.StorageMode == StorageModes.MultiDimensional)
+                        if (Database.StorageMode == StorageModes.Molap)
                         {
                             return TypeAndStorageModes.AnalysisServicesMolap;
                         }
@@ -386,17 +386,17 @@ namespace TalmeVio.ViewModel.PivotDefinition
                         {
                             case TypeAndStorageModes.PivotTableMolap:
                                 Database.Type = ConnectionType.Native;
-                                Database.StorageMode = StorageModes.MultiDimensional;
+                                Database.StorageMode = StorageModes.Molap;
 
                                 break;
                             case TypeAndStorageModes.PivotTableRolap:
                                 Database.Type = ConnectionType.Native;
-                                Database.StorageMode = StorageModes.Relational;
+                                Database.StorageMode = StorageModes.Rolap;
 
                                 break;
                             case TypeAndStorageModes.AnalysisServicesMolap:
                                 Database.Type = ConnectionType.AnalysisServicesDirect;
-                                Database.StorageMode = StorageModes.MultiDimensional;
+                                Database.StorageMode = StorageModes.Molap;
                                 break;
                         }
                         OnPropertyChanged("TypeAndStorageMode");

@@ -271,7 +271,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
         {
             // Parent-child setup is offered only for multidimensional storage; with no database
             // this is false.
-            get { return Database?.StorageMode == PD.StorageModes.MultidimensionalDatabase; }
+            get { return Database?.StorageMode == PD.StorageModes.Molap; }
         }
 
         public ICommand EditParentChildDef { get; set; }

@@ -188,8 +188,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
                 // in sub-selects and the relational calculation types; multidimensional storage
                 // always allows calculations once the field does.
                 return Field?.AllowsCalculations == true &&
-                        (((Database?.StorageMode == PD.StorageModes.RelationalDatabase) && (Database.DataSource as ITableQuery)?.RelationalConnection is var conn && conn != null && DataEngine.GetProviderSupportsProp(conn, "EXPR_IN_SUB_SELECT") && DataEngine.GetProviderSupportsProp(conn, "REL_CALC_TYPES"))
-                       || (Database?.StorageMode == PD.StorageModes.MultidimensionalDatabase)
+                        (((Database?.StorageMode == PD.StorageModes.Rolap) && (Database.DataSource as ITableQuery)?.RelationalConnection is var conn && conn != null && DataEngine.GetProviderSupportsProp(conn, "EXPR_IN_SUB_SELECT") && DataEngine.GetProviderSupportsProp(conn, "REL_CALC_TYPES"))
+                       || (Database?.StorageMode == PD.StorageModes.Molap)
                        );
             }
         }

@@ -35,7 +35,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 string uniqueName = (string)item.uniqueName;
                 switch (type)
                 {
-                    case OlapObjectType.CellRange:
+                    case OlapObjectType.Range:
                         var extref = new RangeViewModel(_context, true);
                         // An address that fails the check leaves ret null.
                         if (extref.CheckTypedAddress(uniqueName))

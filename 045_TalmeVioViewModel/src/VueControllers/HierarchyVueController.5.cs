@@ -146,7 +146,7 @@ namespace TalmeVio.ViewModel.VueControllers
             var firstItem = memberSelections.FirstOrDefault();
             // The measure flag is taken from the first selection's dimension and applied to all;
             // an empty list gives false.
-            var isMeasure = firstItem?.Closest<Dimension>()?.DimensionType == DimensionTypes.Measure;
+            var isMeasure = firstItem?.Closest<Dimension>()?.DimensionType == DimensionTypes.Measures;
             foreach (var memberSelection in memberSelections)
             {
                 // Only plain members in a measure dimension are treated as measures, so sets or

@@ -184,7 +184,7 @@ namespace TalmeVio.ViewModel.VueControllers
 		{
 			List<object> selections = GetMemberSelectionsJson(d.MemberSelections.ToList(), conn, displayProperty);
 			View.OlapObjectImageType imgType = View.OlapObjectImageType.Dimension_Hierarchy;
-			View.OlapObjectType olapObjectType = View.OlapObjectType.HIERARCHY;
+			View.OlapObjectType olapObjectType = View.OlapObjectType.Hierarchy;
 
 			Dictionary<string, string> hierProps = DataEngine.GetHierProps(conn, d.UniqueName);
 			// Levels, members, named sets and slicers are all switched off because the node is

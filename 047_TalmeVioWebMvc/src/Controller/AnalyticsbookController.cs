@@ -180,7 +180,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
 			//Find the first ordered time dimension and set it to x axis
 
-			Dictionary<string, string> dim = dims.Where( d => _de.GetDimType( conn, d[ "DIMENSION_UNIQUE_NAME" ] ) == DimensionTypes.Time ).OrderBy( d => int.Parse( d[ "DIMENSION_ORDINAL" ], CultureInfo.InvariantCulture ) ).FirstOrDefault() ;
+			Dictionary<string, string> dim = dims.Where( d => _de.GetDimType( conn, d[ "DIMENSION_UNIQUE_NAME" ] ) == DimensionTypes.Date ).OrderBy( d => int.Parse( d[ "DIMENSION_ORDINAL" ], CultureInfo.InvariantCulture ) ).FirstOrDefault() ;
 
 			// If no time dimension exists, the dimension with the lowest ordinal is used. If the
 			// cube has no dimensions, dim stays null and the next lookup throws.

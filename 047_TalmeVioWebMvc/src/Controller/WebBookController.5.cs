@@ -138,7 +138,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 double? initialValue = null;
                 // The prior value is recorded only when the cell is numeric. Text, errors and
                 // blanks give a null initial value.
-                if (cell.ValueType == CellValueTypes.Numeric)
+                if (cell.ValueType == CellValueTypes.Number)
                 {
                     initialValue = (double)cell.Value;
                 }
@@ -313,7 +313,7 @@ namespace TalmeVio.Web.Mvc.Controller
             }
             if (initialValue == null)
             {
-                if (cell.ValueType == CellValueTypes.Numeric)
+                if (cell.ValueType == CellValueTypes.Number)
                 {
                     initialValue = (Double)cell.Value;
                 }

@@ -664,7 +664,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 				if (!spkgrp.DisplayHidden && (r.EntireColumn.Hidden || r.EntireRow.Hidden || r.Width == 0))
 					continue;
 
-				if (r.ValueType == CellValueTypes.Numeric)
+				if (r.ValueType == CellValueTypes.Number)
 				{
 					double y = (double)r.Value;
 

@@ -70,7 +70,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         {
             _membersListView.Items.Clear();
 
-            if(_hierarchy.DimensionType == DimensionTypes.Measure)
+            if(_hierarchy.DimensionType == DimensionTypes.Measures)
             {
                 _fullItemList = _workbookSet.DataEngine.GetMeasures(_connection).Select((memInfo) => new MemberListViewItem(memInfo, memInfo["MEASURE_CAPTION"])).ToArray();
                 _membersListView.Items.AddRange(_fullItemList);
@@ -184,7 +184,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
             if(selectedListViewItems.Any())
             {
-                if(_hierarchy.DimensionType == DimensionTypes.Measure)
+                if(_hierarchy.DimensionType == DimensionTypes.Measures)
                 {
                     nodes = selectedListViewItems.Select((mlvi) => new OlapTreeNode(new MeasureNode(_workbookSet.DataEngine, _connection, (MeasureMetadata)mlvi.MemberInfo, new OlapNodeOptions(TextResources.LangID)))).ToArray();
                 }

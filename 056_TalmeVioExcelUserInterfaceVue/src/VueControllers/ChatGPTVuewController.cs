@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                         case TalmeVio.Model.CellValueTypes.Number:
                             ln.Add(nItem.Value.ToString());
                             break;
-                        case TalmeVio.Model.CellValueTypes.String:
+                        case TalmeVio.Model.CellValueTypes.Text:
                             // String cells are wrapped in double quotes so they read as text
                             // fields in the comma-separated data.
                             ln.Add($"\"{nItem.Value}\"");

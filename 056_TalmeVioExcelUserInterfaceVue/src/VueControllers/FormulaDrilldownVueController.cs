@@ -84,7 +84,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             else if (el is FormulaDrilldownResult.GridDashboardElement grid)
             {
                 string cubeDesc = ObjectDescriptionHelper.GetCubeDescription(grid.Report.Connection);
-                string dimDesc = grid.Report.Axes[Axes.Filters].Dimensions.Where(d => d.DimensionType == DimensionTypes.Normal).Select(d => d.GetMemberString(_ctx.DataEngine, grid.Report.Connection)).Join(",");
+                string dimDesc = grid.Report.Axes[Axes.Filters].Dimensions.Where(d => d.DimensionType == DimensionTypes.Standard).Select(d => d.GetMemberString(_ctx.DataEngine, grid.Report.Connection)).Join(",");
                 ele.type = "grid";
                 ele.cells = TalmeVio.View.Vue.VueReportGrid.GetGridCellLayout(_ctx.DataEngine, grid.Report, grid.QueryReader);
                 // Text reads "members: cube", or just the cube description when no normal slicer

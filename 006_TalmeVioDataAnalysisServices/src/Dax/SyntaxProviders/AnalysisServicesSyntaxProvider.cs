@@ -16,11 +16,11 @@ internal class AnalysisServicesSyntaxProvider : ISyntaxProvider
                 return "Sum(" + colQueryName + ")";
             case TabularAggregateTypes.Average:
                 return "Average(" + colQueryName + ")";
-            case TabularAggregateTypes.Max:
+            case TabularAggregateTypes.Maximum:
                 return "Max(" + colQueryName + ")";
-            case TabularAggregateTypes.Min:
+            case TabularAggregateTypes.Minimum:
                 return "Min(" + colQueryName + ")";
-            case TabularAggregateTypes.Count:
+            case TabularAggregateTypes.CountA:
                 // Count maps to CountA, so non-blank values of any type are counted.
                 return "CountA(" + colQueryName + ")";
             case TabularAggregateTypes.DistinctCount:

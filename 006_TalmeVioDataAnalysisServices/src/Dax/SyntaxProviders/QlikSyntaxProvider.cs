@@ -11,7 +11,7 @@ internal class QlikSyntaxProvider : AnalysisServicesSyntaxProvider
     {
         switch (agg)
         {
-            case TabularAggregateTypes.Count:
+            case TabularAggregateTypes.CountA:
                 return "Count(" + colQueryName + ")";
             case TabularAggregateTypes.DistinctCount:
                 // Written as "Count(distinct col)" rather than a DistinctCount function.

@@ -24,7 +24,7 @@ namespace TalmeVio.Data.Google.Analytics
             var db = new Database
             {
                 Type = ConnectionType.GenericODataStore,
-                StorageMode = StorageModes.ROLAP,
+                StorageMode = StorageModes.Rolap,
                 Name = "Google Analytics"
             };
 

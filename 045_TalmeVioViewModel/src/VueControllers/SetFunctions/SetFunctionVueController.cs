@@ -161,7 +161,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
         /// </summary>
         private Data.ReportDefinition.Dimension GetMeasureFromSlice(DimensionCollection slice)
         {
-            Data.ReportDefinition.Dimension measHierarchy = slice.FirstOrDefault(d => d.DimensionType == DimensionTypes.Measure);
+            Data.ReportDefinition.Dimension measHierarchy = slice.FirstOrDefault(d => d.DimensionType == DimensionTypes.Measures);
 
             // When the slice has no measure dimension, one is built from the cube's measures
             // hierarchy with a single CurrentMember union selection. Callers can then always take

@@ -113,7 +113,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 
 			// Measures cannot serve as value members, so all three member pickers refuse measure
 			// nodes.
-			OlapObjectType[] unselectables = new OlapObjectType[] { OlapObjectType.MEASURES_HIERARCHY_LEVEL, OlapObjectType.MEASURE };
+			OlapObjectType[] unselectables = new OlapObjectType[] { OlapObjectType.MEASURES_HIERARCHY_LEVEL, OlapObjectType.Measure };
 			xAxisMember.UnselectableNodeTypes.AddRange(unselectables);
 			yAxisMember.UnselectableNodeTypes.AddRange(unselectables);
 			zAxisMember.UnselectableNodeTypes.AddRange(unselectables);

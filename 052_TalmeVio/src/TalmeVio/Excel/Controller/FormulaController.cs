@@ -19,7 +19,7 @@ namespace TalmeVio.Excel.Controller
                 var xlRange = (TalmeVio.Excel.Model.Range)targetRange;
                 // Large ranges, formulas and non-text values are never checked, which bounds the
                 // per-character interop calls.
-                if (targetRange.Count > 100 || targetRange.HasFormula || targetRange.ValueType != TalmeVio.Model.CellValueTypes.String) { return false; }
+                if (targetRange.Count > 100 || targetRange.HasFormula || targetRange.ValueType != TalmeVio.Model.CellValueTypes.Text) { return false; }
 
                 if (IsFontFamilySparkChartFont(targetRange.FontFamily)) { return true; }
 

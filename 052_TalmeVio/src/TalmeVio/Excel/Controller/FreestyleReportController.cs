@@ -234,7 +234,7 @@ namespace TalmeVio.Excel.Controller
 							var caption = new Point(topLeft.X + i, topLeft.Y);
 							TalmeVio.Model.Range range = sheet.Cells[caption];
 							// Empty cells are left empty instead of receiving a caption.
-							if (range.ValueType != CellValueTypes.IsEmpty)
+							if (range.ValueType != CellValueTypes.Empty)
 							{
 								range.Value = "'" + dimMems[i].Caption;
 							}
@@ -263,7 +263,7 @@ namespace TalmeVio.Excel.Controller
 							// top-left cell.
 							var caption = new Point(topLeft.X, topLeft.Y + i);
 							TalmeVio.Model.Range range = sheet.Cells[caption];
-							if (range.ValueType != CellValueTypes.IsEmpty)
+							if (range.ValueType != CellValueTypes.Empty)
 							{
 								range.Value = "'" + dimMems[i].Caption;
 							}
@@ -625,7 +625,7 @@ namespace TalmeVio.Excel.Controller
 
 		private bool CheckEmptyCell(TalmeVio.Model.Range range)
 		{
-			if (range.ValueType == CellValueTypes.IsEmpty)
+			if (range.ValueType == CellValueTypes.Empty)
 			{
 				if (freeRep.WritebackOptions.WriteOnlyMode && freeRep.WritebackOptions.DeleteClearsNulls)
 				{

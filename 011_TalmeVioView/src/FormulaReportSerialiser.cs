@@ -355,7 +355,7 @@ namespace TalmeVio.View
                 if (oDim.MemberSets.Count == 0 || oDim.MemberSets[0].SetFunctions.Count == 0)
                 {
                     return oDim.MemberSelections.All((sel) =>
-                        sel.SelectionType == MemberSelectionType.Selected && sel.Offset.Value == 0 && IsSimpleMemberSelectionItem(sel.Item)
+                        sel.SelectionType == MemberSelectionType.Member && sel.Offset.Value == 0 && IsSimpleMemberSelectionItem(sel.Item)
                     );
                 }
             }

@@ -573,7 +573,7 @@ namespace TalmeVio.Data.PivotTable
 
         private bool AllMember(MemberSelection sel, DataAccessor.HierarchyMetadata meta)
         {
-            if (sel.SelectionType == MemberSelectionType.AllMembers)
+            if (sel.SelectionType == MemberSelectionType.All)
             {
                 foreach (var s in this.GetMembers(sel, meta))
                 {

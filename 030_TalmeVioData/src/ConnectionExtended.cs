@@ -250,6 +250,18 @@ namespace TalmeVio.Data
         /// Connect to Hyperion Essbase via REST API
         /// </summary>
         EssbaseRest,
+        Excel,
+        TalmeVioDemoExcel2013,
+        TalmeVioOlap,
+        TalmeVioOlapOverHttp,
+        Repository,
+        Cube,
+        AdomdNet,
+        Snowflake,
+        QlikCloud,
+        EssbaseCloud,
+        Databricks,
+        BigQuery,
     }
 
     /// <summary>

@@ -361,7 +361,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
         }
         else if (_ctx.LicenseCheck.IsEvaulation)
         {
-            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, ConnectionType.Azure, ResolverTypes.OpenSharpTM1);
+            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, ConnectionType.AnalysisServicesAzure, ResolverTypes.OpenSharpTM1);
         }
         await ShowAddDialog<IConnectionEditor>(newConnection);
     }
@@ -430,7 +430,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
                 var lordanorManager = new LordanorConnectionController(DataEngine, Workbook);
                 var name = lordanorManager.GetAzureSsasDatabaseName(conn);
 
-                var relatedConn = new Connection(ConnectionType.Azure, ssasConnection, name);
+                var relatedConn = new Connection(ConnectionType.AnalysisServicesAzure, ssasConnection, name);
 
                 var relatedConnVm = new ConnectionViewModel(_ctx, relatedConn);
 

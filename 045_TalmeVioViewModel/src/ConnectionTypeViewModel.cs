@@ -208,7 +208,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTM1
         {
-            get { return ConnectionType.CogIBM_TM1.Equals(Type); }
+            get { return ConnectionType.TM1.Equals(Type); }
         }
 
 
@@ -565,7 +565,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( ConnectionType.CogIBM_TM1.Equals( Type ))
+                if( ConnectionType.TM1.Equals( Type ))
                 {
                     return true;
                 }

@@ -1404,7 +1404,7 @@ namespace TalmeVio.ViewModel
                         TalmeVio.Data.ConnectionType.SapHana,
                         TalmeVio.Data.ConnectionType.Essbase,
                         TalmeVio.Data.ConnectionType.Ixnelia,
-                        TalmeVio.Data.ConnectionType.LordanorBackend,
+                        TalmeVio.Data.ConnectionType.Lordanor,
                         TalmeVio.Data.ConnectionType.Dorrilia,
                         TalmeVio.Data.ConnectionType.Britevio,
                         RelationalConnectionType.PostgreSQL,
@@ -1453,15 +1453,15 @@ namespace TalmeVio.ViewModel
                         }
                         else if (WhiteLabelController.IsLordanorBackend(_ctx.LicenseCheck.WhiteLabelType))
                         {
-                            types.Remove(TalmeVio.Data.ConnectionType.LordanorBackend);
-                            types.Insert(0, TalmeVio.Data.ConnectionType.LordanorBackend);
+                            types.Remove(TalmeVio.Data.ConnectionType.Lordanor);
+                            types.Insert(0, TalmeVio.Data.ConnectionType.Lordanor);
                         }
                         else if (WhiteLabelController.IsDorrilia(_ctx.LicenseCheck.WhiteLabelType))
                         {
                             types.Remove(TalmeVio.Data.ConnectionType.Dorrilia);
                             types.Insert(0, TalmeVio.Data.ConnectionType.Dorrilia);
-                            types.Remove(TalmeVio.Data.ConnectionType.LordanorBackend);
-                            types.Insert(1, TalmeVio.Data.ConnectionType.LordanorBackend);
+                            types.Remove(TalmeVio.Data.ConnectionType.Lordanor);
+                            types.Insert(1, TalmeVio.Data.ConnectionType.Lordanor);
                         }
                     }
                     // The Britevio and Avant editions replace the whole list with a fixed short
@@ -1478,7 +1478,7 @@ namespace TalmeVio.ViewModel
                     {
                         _connectionTypes = new List<ConnectionTypeViewModel>
                         {
-                            new ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.LordanorBackend, ResolverTypes.None)
+                            new ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.Lordanor, ResolverTypes.None)
                         };
                     }
                     else
@@ -1583,7 +1583,7 @@ namespace TalmeVio.ViewModel
                     connection.Properties.Remove("XL3_TM1_DB_URL");
                     return;
                 }
-                if (connection.Type == TalmeVio.Data.ConnectionType.LordanorBackend || connection.Type == TalmeVio.Data.ConnectionType.Lordanor)
+                if (connection.Type == TalmeVio.Data.ConnectionType.Lordanor || connection.Type == TalmeVio.Data.ConnectionType.Lordanor)
                 {
                     connection.Properties.Remove("XL3_WEB_API_URL");
                 }

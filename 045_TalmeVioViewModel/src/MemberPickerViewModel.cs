@@ -246,7 +246,7 @@ namespace TalmeVio.ViewModel
 				return;
 
 			// With no selection given, the default member is used, which shows as blank.
-			_memberSelection = selectedMember ?? new MemberSelection(new DefaultMember(), MemberSelectionType.Unknown, 0);
+			_memberSelection = selectedMember ?? new MemberSelection(new DefaultMember(), MemberSelectionType.None, 0);
 
 			if (_memberSelection.Item is IRangeContainer ITableMember)
 			{

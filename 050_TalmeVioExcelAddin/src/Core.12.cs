@@ -513,7 +513,7 @@ namespace TalmeVio.Excel.Addin
                 case 1:
                     MemberSelectionType type = oDim.MemberSelections[0].SelectionType;
                     return type == MemberSelectionType.MemberExpression ||
-                        type == MemberSelectionType.Null ||
+                        type == MemberSelectionType.None ||
                         type == MemberSelectionType.Currentmember ||
                         type == MemberSelectionType.AsciiExpression ||
                         type == MemberSelectionType.Parent ||

@@ -54,7 +54,7 @@ namespace TalmeVio.Data.TM1
             TalmeVio.Data.ReportDefinition.Dimension dim = _rep.FindDimension(HierUniqueName);
             // The member is added as a selection before the dimension is moved to the filter axis,
             // so the selection travels with the dimension.
-            dim.MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(mem, TalmeVio.Data.ReportDefinition.MemberSelectionType.Unknown));
+            dim.MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(mem, TalmeVio.Data.ReportDefinition.MemberSelectionType.None));
             dim.Move(TalmeVio.Data.ReportDefinition.Axes.Filters);
         }
 
@@ -66,7 +66,7 @@ namespace TalmeVio.Data.TM1
             // Indexes the report's existing axis layout by position. This relies on OnAxesInfo
             // having already placed the dimensions in the same order the query reports them,
             // otherwise DimensionIndex can point at the wrong dimension or fall out of range.
-            _rep.Axes[axe].Dimensions[DimensionIndex].MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(mem, TalmeVio.Data.ReportDefinition.MemberSelectionType.Unknown));
+            _rep.Axes[axe].Dimensions[DimensionIndex].MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(mem, TalmeVio.Data.ReportDefinition.MemberSelectionType.None));
         }
     }
 

@@ -518,7 +518,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				{
 					switch (mem.SelectionType)
 					{
-						case MemberSelectionType.Selected:
+						case MemberSelectionType.Member:
 							{
 								object val;
 								if (_accessor.TryGetObjectFromUniqueNameOrCaption(_report.Connection, m, min, out val))

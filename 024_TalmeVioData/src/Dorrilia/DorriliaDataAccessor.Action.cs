@@ -684,7 +684,7 @@ namespace TalmeVio.Data.Dorrilia
 
 			        var lineItemsDimension = InitDimension(dc, lineItemHierarchyUniqueName);
 
-			        lineItemsDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Selected));
+			        lineItemsDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
 
                     var targetAxis =
                         report.Axes[Axes.Rows].Dimensions.Count == 0 ? Axes.Rows :

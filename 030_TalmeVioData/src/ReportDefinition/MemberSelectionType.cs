@@ -27,6 +27,25 @@ namespace TalmeVio.Data.ReportDefinition
         FirstVisibleAncestorLevel,
         LowestDescendantsAt,
         LowestDescendantAncestorAtDistance,
-        Level
+        Level,
+        All,
+        Range,
+        None,
+        Include,
+        SessionSet,
+        RelativeLevel,
+        RelativeLevelRange,
+        RangeBetweenLevels,
+        PercentThroughLevel,
+        NTop,
+        NBottom,
+        ChildrenToLevel,
+        SelfAndChildren,
+        Root,
+        DescendantsToLevel,
+        LeadMember,
+        LagMember,
+        AsFilter,
+        CustomNoDefault
     }
 }

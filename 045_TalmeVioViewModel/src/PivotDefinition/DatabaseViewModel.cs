@@ -366,7 +366,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
                         return Database.StorageMode == StorageModes.Molap
                             ? TypeAndStorageModes.PivotTableMolap
                             : TypeAndStorageModes.PivotTableRolap;
-                    case ConnectionType.AnalysisServicesDirect:
+                    case ConnectionType.AnalysisServices:
                     case ConnectionType.AnalysisServicesLocalCube:
                         if (Database.StorageMode == StorageModes.Molap)
                         {
@@ -395,7 +395,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
                                 break;
                             case TypeAndStorageModes.AnalysisServicesMolap:
-                                Database.Type = ConnectionType.AnalysisServicesDirect;
+                                Database.Type = ConnectionType.AnalysisServices;
                                 Database.StorageMode = StorageModes.Molap;
                                 break;
                         }

@@ -165,7 +165,7 @@ namespace TalmeVio.ViewModel.VueControllers
             else if (WhiteLabelController.IsLordanorBackend(dhl.LicenseCheck.WhiteLabelType))
             {
                 // Return connection type for Lordanor Backend
-                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.LordanorBackend, ResolverTypes.Standard);
+                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Lordanor, ResolverTypes.Standard);
             }
             else if (WhiteLabelController.IsDorrilia(dhl.LicenseCheck.WhiteLabelType))
             {

@@ -60,7 +60,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 if (selectionvm.SelectedItem.Selection.Item is Kpi)
                 {
                     // Add the KPI parts
-                    itemMenu.AddRange(Enumerable.Cast<KpiParts>(Enum.GetOrderedValues(typeof(KpiParts))).Select(p => new { caption = selectionvm.GetCaptionForKpiPart(p), selectionType = MemberSelectionType.Null, part = p, offset = 0, lagOffset = 0, isEnabled = true, isMeasure = false }));
+                    itemMenu.AddRange(Enumerable.Cast<KpiParts>(Enum.GetOrderedValues(typeof(KpiParts))).Select(p => new { caption = selectionvm.GetCaptionForKpiPart(p), selectionType = MemberSelectionType.None, part = p, offset = 0, lagOffset = 0, isEnabled = true, isMeasure = false }));
                 }
                 else
                 {

@@ -197,7 +197,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				canGenerateProp = DataEngine.GetProviderSupportsProp(report.Connection, "GENERATE"),
 				axisSetCombinationReversible = report.Axes[Axes.Columns].SetCombinationMode == AxisSetCombinationModes.Cross,
 				canSwitchCube = DatabaseCapabilities.Enabled(DataEngine, report.Connection, DatabaseCapabilities.Capabilities.Switch_Cube),
-				canShowVariables = DataEngine.GetProviderSupportsProp(report.Connection, "VARIABLES") || report.Connection.Type == ConnectionType.XMLA,
+				canShowVariables = DataEngine.GetProviderSupportsProp(report.Connection, "VARIABLES") || report.Connection.Type == ConnectionType.GenericXmla,
 				canShowViews = DataEngine.GetProviderSupportsProp(report.Connection, "VIEWS"),
 				canShowDateSuppression = DatabaseCapabilities.Enabled(DataEngine, report.Connection, DatabaseCapabilities.Capabilities.DateSuppression),
 				canUseOperations = DatabaseCapabilities.Enabled(DataEngine, report.Connection, DatabaseCapabilities.Capabilities.Operations),

@@ -515,7 +515,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 // Custom items also allow All. MDX and level items get a fixed list, because
                 // member-relative types don't apply to them.
                 if (clickedItem is CustomSelectionItem) { selectionTypes.Add(MemberSelectionType.All); }
-                else if (clickedItem is MdxSelectionItem || clickedItem is Level) { selectionTypes = new List<MemberSelectionType>() { MemberSelectionType.AllMembers, MemberSelectionType.Children, MemberSelectionType.DescendantsAt, MemberSelectionType.DescendantsBetween, MemberSelectionType.All, MemberSelectionType.PercentThroughLevel }; }
+                else if (clickedItem is MdxSelectionItem || clickedItem is Level) { selectionTypes = new List<MemberSelectionType>() { MemberSelectionType.All, MemberSelectionType.Children, MemberSelectionType.DescendantsAt, MemberSelectionType.DescendantsBetween, MemberSelectionType.All, MemberSelectionType.PercentThroughLevel }; }
 
                 string itemCaption = clickedItem.GetCaption();
                 foreach (MemberSelectionType type in selectionTypes)
@@ -595,7 +595,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                         // Short type lists (under five) are shown in full. Longer lists keep only
                         // these common types at the top level and move the rest under "More:".
-                        if (selectionTypes.Count < 5 || type == MemberSelectionType.AllMembers || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
+                        if (selectionTypes.Count < 5 || type == MemberSelectionType.All || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
                         {
                             items.Add(newItem);
                         }
@@ -607,7 +607,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                     // AllMembers stays enabled whatever the capabilities. Every other type also
                     // needs the MemberOperations capability, and &= keeps any earlier disablement.
-                    newItem.IsEnabled &= type == MemberSelectionType.AllMembers || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberOperations);
+                    newItem.IsEnabled &= type == MemberSelectionType.All || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberOperations);
                 }
             }
 
@@ -787,7 +787,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 }
             }
 
-            public FontWeight FontWeight => (MemberSelectionType == TalmeVio.Data.ReportDefinition.MemberSelectionType.AllMembers) ? FontWeights.Bold : FontWeights.Normal;
+            public FontWeight FontWeight => (MemberSelectionType == TalmeVio.Data.ReportDefinition.MemberSelectionType.All) ? FontWeights.Bold : FontWeights.Normal;
             public Action<MemberSelectionItem> Click { get; set; }
 
             public MemberSelectionType? MemberSelectionType { get; set; }

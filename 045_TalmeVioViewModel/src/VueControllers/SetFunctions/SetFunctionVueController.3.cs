@@ -33,7 +33,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 				TalmeVio.Data.ReportDefinition.ListSelectionItem selectedItem = listSelectionItem;
 				dimension.MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(
 					selectedItem,
-					TalmeVio.Data.ReportDefinition.MemberSelectionType.Selected,
+					TalmeVio.Data.ReportDefinition.MemberSelectionType.Member,
 					0));
 			}
 			else

@@ -92,7 +92,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 				case ConnectionType.Repository:
 					return 9;
 
-                case ConnectionType.XMLA:
+                case ConnectionType.GenericXmla:
 				case ConnectionType.Adomd:
 				case ConnectionType.XMLADataset:
 				    return 6;

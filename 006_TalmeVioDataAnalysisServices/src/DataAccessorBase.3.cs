@@ -61,7 +61,7 @@ namespace TalmeVio.Data.AnalysisServices
 					// On the filter axis an invalid dimension is always removed, even when an
 					// OnInvalidDimension handler is attached. On other axes the handler replaces
 					// removal.
-					if (OnInvalidDimension != null && axis.ID != Axes.FilterAxis)
+					if (OnInvalidDimension != null && axis.ID != Axes.Filters)
 					{
 						OnInvalidDimension(dim);
 					}
@@ -517,7 +517,7 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					// Only the first measure dimension found on any axis is used. The method
 					// returns right after handling it.
-					if (dim.DimensionType == DimensionTypes.Measure)
+					if (dim.DimensionType == DimensionTypes.Measures)
 					{
 						try
 						{

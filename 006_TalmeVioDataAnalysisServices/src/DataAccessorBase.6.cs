@@ -291,7 +291,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 		/// <summary>Adds a calculated measure set to null. Used to work around MDX anomalies.</summary>
 		/// <returns>false if the server has a problem with that sort of calculation (e.g. ADOMD 100)</returns>
-		protected bool TryAddNullMeasure(Report rep, Axes axisMoveTo = Axes.Undefined)
+		protected bool TryAddNullMeasure(Report rep, Axes axisMoveTo = Axes.Unknown)
 		{
 			// The null measure is a WITH MEMBER calculation, so it is added only when the provider
 			// reports that it supports them. Otherwise the report is left unchanged.
@@ -600,7 +600,7 @@ namespace TalmeVio.Data.AnalysisServices
 			ConnectionType type = GetServerConnectionType(Conn);
 			switch (type)
 			{
-			case ConnectionType.ExcelPowerPivot:
+			case ConnectionType.PowerPivot:
 			case ConnectionType.PowerBIAdomd:
 			case ConnectionType.LocalDataRetrieverModel:
 			case ConnectionType.LocalDataRetrieverRawData:
@@ -611,8 +611,8 @@ namespace TalmeVio.Data.AnalysisServices
 				return QueryTypes.All;
 			case ConnectionType.PowerBIAsApi:
 				return QueryTypes.DaxOnly;
-			case ConnectionType.MicrosoftAS:
-			case ConnectionType.AnalysisServicesOle:
+			case ConnectionType.AnalysisServices:
+			case ConnectionType.AnalysisServicesCom:
 			case ConnectionType.Excel:
 				break;
 			default:
@@ -684,7 +684,7 @@ namespace TalmeVio.Data.AnalysisServices
 		/// <summary>Determines if a connection type can be tabular.  Although a definite answer requires checking the database, this is a useful shortcut.</summary>
 		protected bool CouldBeTabular(ConnectionType type)
 		{
-			if (type != ConnectionType.MicrosoftAS && type != ConnectionType.Excel && type != ConnectionType.ExcelPowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesOle)
+			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesCom)
 			{
 				return false;
 			}

@@ -443,11 +443,11 @@ namespace TalmeVio.Data.AnalysisServices
                 IFilterItem criteria;
                 switch (colType)
                 {
-                    case DataTypes.Real:
+                    case DataTypes.Numeric:
                         {
                             // Captions that do not parse as the column's type are dropped by
                             // OfType, so a level whose captions all fail sends no query.
-                            var searchStrings = new DoubleArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Real, false)).OfType<double>().ToArray());
+                            var searchStrings = new DoubleArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Numeric, false)).OfType<double>().ToArray());
                             criteria = searchStrings.Value.Length == 0 ? null : new DoubleArrayFilterItem(searchStrings);
                             break;
                         }
@@ -457,9 +457,9 @@ namespace TalmeVio.Data.AnalysisServices
                             criteria = searchStrings.Value.Length == 0 ? null : new DateTimeArrayFilterItem(searchStrings);
                             break;
                         }
-                    case DataTypes.Bool:
+                    case DataTypes.Boolean:
                         {
-                            var searchStrings = new BoolArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Bool, false)).OfType<Boolean>().ToArray());
+                            var searchStrings = new BoolArrayVariable(captions.Value.Select(cap => DataAccessorBase.FromDaxCaption(cap, DataTypes.Boolean, false)).OfType<Boolean>().ToArray());
                             criteria = searchStrings.Value.Length == 0 ? null : new BoolArrayFilterItem(searchStrings);
                             break;
                         }
@@ -666,9 +666,9 @@ namespace TalmeVio.Data.AnalysisServices
             
             // Every filter-axis dimension is moved to the slicer before the hierarchy is placed on
             // columns; rows are forced empty so only the column members are read.
-            while (converted.Axes[Axes.Filter].Dimensions.Count > 0)
+            while (converted.Axes[Axes.Filters].Dimensions.Count > 0)
             {
-                converted.Axes[Axes.Filter].Dimensions[0].Move(Axes.Slicer);
+                converted.Axes[Axes.Filters].Dimensions[0].Move(Axes.Filters);
             }
 
             var retrievedDim = converted.FindDimension(hierarchy);
@@ -848,7 +848,7 @@ namespace TalmeVio.Data.AnalysisServices
             SearchStringTypes transSearchType = isNotSearch ? searchType.Negate() : searchType;
             // For a positive search the found source values are matched exactly and combined with
             // Or.
-            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.BeginsWith : SearchStringTypes.Equal;
+            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.StartsWith : SearchStringTypes.Exact;
 
             var queries = new List<TabularReport>();
             var translators = new List<RowsetReader>();
@@ -905,7 +905,7 @@ namespace TalmeVio.Data.AnalysisServices
                 else
                 {
                     // Use single table query for exact matches
-                    var query = transSearchType == SearchStringTypes.Equal
+                    var query = transSearchType == SearchStringTypes.Exact
                         ? CreateSingleTableQuery()
                         : CreateStandardTableQuery();
 
@@ -931,7 +931,7 @@ namespace TalmeVio.Data.AnalysisServices
                     else
                         criteria = new StringArrayFilterItem(new StringArrayVariable(search.Texts.Value));
                     criteria.SearchType = transSearchType;
-                    criteria.Operator = ComparisonOperators.Unspecified;
+                    criteria.Operator = ComparisonOperators.None;
 
                     captionColRef.Function = new TableFilter { Filter = criteria };
 

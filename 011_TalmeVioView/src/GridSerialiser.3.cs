@@ -569,12 +569,12 @@ namespace TalmeVio.View
             if (grid.WritebackOptions.AllowWriteback)
             {
                 AddCellProperty("UPDATEABLE");
-                if (DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.SupportsPicklistDisplay))
+                if (DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.DataPicklist))
                     AddCellProperty("HASPICKLIST");
             }
 
             if (grid.ShowComments &&
-                DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.SupportsDataComments))
+                DatabaseCapabilities.Enabled(dataEngine, grid.Report.Connection, DatabaseCapabilities.Capabilities.DataComments))
                 AddCellProperty("HASDATACOMMENTS");
         }
 
@@ -834,7 +834,7 @@ namespace TalmeVio.View
             }
 
             // In asymetric drill mode, we need to use a special handler
-            if (grid.Report.DrillMode == DrillModes.Asymetric)
+            if (grid.Report.DrillMode == DrillModes.Asymmetric)
             {
                 IDataAccessor accessor = dataEngine.GetAccessor(grid.Report.Connection);
                 // Only this wrapper is passed back, because it is the only one the caller must
@@ -943,13 +943,13 @@ namespace TalmeVio.View
                     {
                         cellCursor.Formula = line;
                         // Each further title line goes into the next cell to the right.
-                        cellCursor = cellCursor.Offset(1, Directions.Right);
+                        cellCursor = cellCursor.Offset(1, Directions.Horizontal);
                     }
                 }
 
                 if (m_ApplyGridFormat)
                 {
-                    FormatRange(rTitleRect, book.GridFormats.GetCellFormatRange(GridFormatType.Title));
+                    FormatRange(rTitleRect, book.GridFormats.GetCellFormatRange(GridFormatType.GridTitle));
                 }
             }
         }

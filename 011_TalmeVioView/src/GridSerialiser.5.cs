@@ -186,7 +186,7 @@ namespace TalmeVio.View
             {
                 if (properties[DimIndex].Width > 0)
                 {
-                    Directions dir = axis == Axes.Rows ? Directions.Right : Directions.Down;
+                    Directions dir = axis == Axes.Rows ? Directions.Horizontal : Directions.Vertical;
                     for (int j = 0; j < properties[DimIndex].Width; j++)
                     {
                         copyFromRange = copyFromRange.Offset(1, dir);
@@ -209,7 +209,7 @@ namespace TalmeVio.View
                 foreach(var fmt in grid.FormatInfo.DefaultColumnNumberFormats)
                 {
                     if (fmt.Value == CheckboxNumberFormat)
-                        SetRangeAsCheckbox(fmt.Key, Directions.Down);
+                        SetRangeAsCheckbox(fmt.Key, Directions.Vertical);
                 }
             }
             // When every column format is a checkbox, the whole data area is already covered, so
@@ -221,7 +221,7 @@ namespace TalmeVio.View
             }
             void SetRangeAsCheckbox(int index, Directions dir)
             {
-                Rectangle rect = dir == Directions.Down ?
+                Rectangle rect = dir == Directions.Vertical ?
                     new Rectangle(index, dataArea.Top, 1, dataArea.Height) :
                     new Rectangle(dataArea.Left, index, dataArea.Width, 1);
 
@@ -236,7 +236,7 @@ namespace TalmeVio.View
                 if (grid.WritebackOptions.AllowWriteback)
                 {
                     int toggles, andChangeRow, andNext;
-                    if (dir == Directions.Down)
+                    if (dir == Directions.Vertical)
                     {
                         toggles = rect.Height;
                         andChangeRow = 0;
@@ -275,7 +275,7 @@ namespace TalmeVio.View
                                 int Count = i - lastC;
                                 string formula = LinkController.GetToggleBooleanFormula(lastVal);
                                 Rectangle apply;
-                                if (dir == Directions.Down)
+                                if (dir == Directions.Vertical)
                                 {
                                     apply = new Rectangle(rect.Left, rect.Top + lastC, 1, Count);
                                 }
@@ -299,7 +299,7 @@ namespace TalmeVio.View
                 foreach(var fmt in grid.FormatInfo.DefaultRowNumberFormats)
                 {
                     if (fmt.Value == CheckboxNumberFormat)
-                        SetRangeAsCheckbox(fmt.Key, Directions.Right);
+                        SetRangeAsCheckbox(fmt.Key, Directions.Horizontal);
                 }
             }
 
@@ -307,7 +307,7 @@ namespace TalmeVio.View
             {
                 foreach(var rect in GetCheckboxRectangles(grid.FormatInfo.CellNumberFormats))
                 {
-                    SetRectAsCheckbox(rect, Directions.Down);
+                    SetRectAsCheckbox(rect, Directions.Vertical);
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace TalmeVio.View
             SetWholeGrid = false;
 
             // only filters can set the entire grid
-            DimensionCollection dims = grid.Report.Axes[Axes.Filter].Dimensions;
+            DimensionCollection dims = grid.Report.Axes[Axes.Filters].Dimensions;
 
             for (int DimensionIndex = 0; DimensionIndex < dims.Count; DimensionIndex++)
             {
@@ -342,7 +342,7 @@ namespace TalmeVio.View
                 // later ones are ignored.
                 if ((dim.MemberSelections.Count == 1) && (dim.MemberSelections[0].IsMicroChart))
                 {
-                    SetVisualGrid(Axes.Filter, dim, DimensionIndex, (MicroChartMember)dim.MemberSelections[0].Item);
+                    SetVisualGrid(Axes.Filters, dim, DimensionIndex, (MicroChartMember)dim.MemberSelections[0].Item);
                     SetWholeGrid = true;
                     return;
                 }
@@ -426,22 +426,22 @@ namespace TalmeVio.View
                 default:
                     AddMicroLines(Cells, chartmember);
                     break;
-                case MicroChartTypes.CompareChart:
+                case MicroChartTypes.Compare:
                     AddCompareCharts(Cells, chartmember);
                     break;
-                case MicroChartTypes.MicroColumns:
+                case MicroChartTypes.Columns:
                     AddMicroColumns(Cells, chartmember);
                     break;
-                case MicroChartTypes.WinLoss:
+                case MicroChartTypes.WinLose:
                     AddMicroWinLose(Cells, chartmember);
                     break;
-                case MicroChartTypes.BarMicroChart:
+                case MicroChartTypes.Bar:
                     AddMicroBar(TitleCells, Cells, chartmember);
                     break;
                 case MicroChartTypes.Bullet:
                     AddMicroBullet(TitleCells, Cells, chartmember);
                     break;
-                case MicroChartTypes.Icons:
+                case MicroChartTypes.Icon:
                     AddMicroIcon(Cells, chartmember);
                     break;
                 case MicroChartTypes.Horizon:
@@ -456,7 +456,7 @@ namespace TalmeVio.View
                 case MicroChartTypes.Lolliplot:
                     AddLolliplot(TitleCells, Cells, chartmember);
                     break;
-                case MicroChartTypes.HeatMap:
+                case MicroChartTypes.Heatmap:
                     AddHeatMap(Cells, chartmember);
                     break;
             }
@@ -507,7 +507,7 @@ namespace TalmeVio.View
         private void GetVisualGridValues(Axes axis, Dimension dim, int DimIndex, MicroChartMember chartmember,
             out List<Point> TitleCells, out List<VisualGridCellData> Cells)
         {
-            if (axis == Axes.Filter)
+            if (axis == Axes.Filters)
             {
                 string chartName = ReportController.GetMicrochartLabel(chartmember);
                 Point DataOrigin;
@@ -646,11 +646,11 @@ namespace TalmeVio.View
         {
             switch (cell.ValueType)
             {
-                case CellValueTypes.Double:
+                case CellValueTypes.Number:
                     // The number is turned into text in the current culture, which is the
                     // serialisation culture when called from the chart readers.
                     return new[] { ((double)cell.Value).ToString() };
-                case CellValueTypes.String:
+                case CellValueTypes.Text:
                     string makeup = (string)cell.Value;
                     if (string.IsNullOrEmpty(makeup))
                         return null;

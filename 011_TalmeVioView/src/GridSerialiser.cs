@@ -410,7 +410,7 @@ namespace TalmeVio.View
 				{
 					foreach ((ReportDefinition.Axes axis, Point point, DataTypes dataType) in formatInfo.MemberPropertyTypes)
 					{
-						if (dataType == DataTypes.Date)
+						if (dataType == DataTypes.DateTime)
 						{
 							var rect = axis == ReportDefinition.Axes.Columns ? new Rectangle(point, new Size(Data.Width, 1)) : new Rectangle(point, new Size(1, Data.Height));
 							sheet.Cells[rect].NumberFormat = book.CurrentCulture.DateTimeFormat.ShortDatePattern;
@@ -425,24 +425,24 @@ namespace TalmeVio.View
 				else {
 					// format the top members
 					if (!grid.HideColumnMembers) {
-						colFmt = book.GridFormats.GetCellFormatRange(GridFormatType.ColMembers);
+						colFmt = book.GridFormats.GetCellFormatRange(GridFormatType.ColumnMember);
 						FormatRange(ColumnMembers, colFmt);
 						FormatRange(ColumnPropMembers, colFmt);
 					}
 
 					// format the left members
 					if (!grid.HideRowMembers) {
-						rowFmt = book.GridFormats.GetCellFormatRange(GridFormatType.RowMembers);
+						rowFmt = book.GridFormats.GetCellFormatRange(GridFormatType.RowMember);
 						FormatRange(RowMembers, rowFmt);
 						FormatRange(RowPropMembers, rowFmt);
 
 						// and alternate if exist
-						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMembersAlt) != null) {
+						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMemberAlternate) != null) {
 							// This is the same rule as for V9: alternating row formats need
 							// unmerged rows, or a single row dimension.
 							if (!grid.MergeRowCells || grid.RowDimensionCount == 1) {
-								FormatRangeAlternate(RowMembers, GridFormatType.RowMembersAlt);
-								FormatRangeAlternate(RowPropMembers, GridFormatType.RowMembersAlt);
+								FormatRangeAlternate(RowMembers, GridFormatType.RowMemberAlternate);
+								FormatRangeAlternate(RowPropMembers, GridFormatType.RowMemberAlternate);
 							}
 						}
 					}
@@ -458,25 +458,25 @@ namespace TalmeVio.View
 				{
 					if (!grid.HideColumnMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.ColMembersCanWrite));
+						FormatMembersByMemberInfo(ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.WriteableColumnMember));
 					}
 					if (!grid.HideRowMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.RowMembersCanWrite));
+						FormatMembersByMemberInfo(ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.WriteableRowMember));
 					}
 				}
 
 				// format the column labels
 				if (!grid.HideColumnLabels)
 				{
-					Range rColLabels = book.GridFormats.GetCellFormatRange(GridFormatType.ColLabels);
+					Range rColLabels = book.GridFormats.GetCellFormatRange(GridFormatType.ColumnDimensionLabel);
 					FormatRange(ColumnLabels, rColLabels);
 				}
 
 				// format the row labels
 				if (!grid.HideRowLabels)
 				{
-					Range rRowLabels = book.GridFormats.GetCellFormatRange(GridFormatType.RowLabels);
+					Range rRowLabels = book.GridFormats.GetCellFormatRange(GridFormatType.RowDimensionLabel);
 					FormatRange(RowLabels, rRowLabels);
 				}
 
@@ -685,11 +685,11 @@ namespace TalmeVio.View
 						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Bottom - 1, rect.Width, 1), GridFormatType.LeftBottomMember);
 
 						// and alternate if exist
-						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMembersAlt) != null) {
+						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMemberAlternate) != null) {
 							// Alternating row formats are skipped when row cells are merged across
 							// more than one row dimension.
 							if (!grid.MergeRowCells || grid.RowDimensionCount == 1) {
-								FormatRangeAlternate(rect, GridFormatType.RowMembersAlt);
+								FormatRangeAlternate(rect, GridFormatType.RowMemberAlternate);
 							}
 						}
 					}
@@ -805,11 +805,11 @@ namespace TalmeVio.View
 				// FontFlags is a bit set: 1 is bold, 2 is italic and 4 is underline, so 5 gives
 				// bold and underline. Flags can only switch these on here, never off.
 				if ((fmt.FontFlags & 0x1) == 0x1)
-					rng.Bold = CellFormat.DoFormatting.Yes;
+					rng.Bold = CellFormat.DoFormatting.On;
 				if ((fmt.FontFlags & 0x2) == 0x2)
-					rng.Italic = CellFormat.DoFormatting.Yes;
+					rng.Italic = CellFormat.DoFormatting.On;
 				if ((fmt.FontFlags & 0x4) == 0x4)
-					rng.Underline = CellFormat.DoFormatting.Yes;
+					rng.Underline = CellFormat.DoFormatting.On;
 			}
 			if (!string.IsNullOrEmpty(fmt.FontName))
 				rng.FontFamily = fmt.FontName;

@@ -247,7 +247,7 @@ namespace TalmeVio.View
             usedRange = currentCell;  //only used 1 cell!
 
             // Fails only when there is no row below the title to move to.
-            return currentCell.TryOffset(1, Directions.Down, out currentCell);
+            return currentCell.TryOffset(1, Directions.Vertical, out currentCell);
         }
 
         private bool WriteHeadings(ref Range currentCell, out Range usedRange)
@@ -284,21 +284,21 @@ namespace TalmeVio.View
             // past the last column, so this is exactly the table width.
             usedRange = currentCell.Worksheet.RangeFromRectangle(currentCell.Row, currentCell.Column, currentCell.Row, rowCell.Column);
 
-            return currentCell.TryOffset(1, Directions.Down, out currentCell);
+            return currentCell.TryOffset(1, Directions.Vertical, out currentCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
         private bool WriteRankingNumberHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Rank";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
         private bool WriteRankingMemberHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Member";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WriteRankingValueHeading(ref Range rowCell)
@@ -306,13 +306,13 @@ namespace TalmeVio.View
             rowCell.Value = (object)"'Value";  //escape any formulae
             // The cursor moves right only when another column follows, so a last column on the
             // sheet's edge does not fail for lack of a cell beyond it.
-            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WritePercentagesHeading(ref Range rowCell)
         {
             rowCell.Value = (object)"'Percentage";  //escape any formulae
-            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -366,7 +366,7 @@ namespace TalmeVio.View
 
             // The cursor moves down past the body only when a totals row follows, for the same
             // reason of not needing a row past the sheet's edge.
-            return (!_includeTotals) || currentCell.TryOffset(_rowCount, Directions.Down, out currentCell);
+            return (!_includeTotals) || currentCell.TryOffset(_rowCount, Directions.Vertical, out currentCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -383,7 +383,7 @@ namespace TalmeVio.View
                 }
                 else
                 {
-                    if (!cell.TryOffset(1, Directions.Down, out cell))
+                    if (!cell.TryOffset(1, Directions.Vertical, out cell))
                     {
                         return false;
                     }
@@ -391,10 +391,10 @@ namespace TalmeVio.View
                 cell.Value = i + 1;
             }
 
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0";
 
-            return column.TryOffset(1, Directions.Right, out column);
+            return column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -403,18 +403,18 @@ namespace TalmeVio.View
             // One formula is assigned to the whole column; relative row references in the constant
             // part adjust per row.
             column.Formula = "=XL3RankLookup" + constantPart;
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = ""; //Ignore the number format calculated in the formula because it is frequently wrong and we don't store the correct one.
 
-            return column.TryOffset(1, Directions.Right, out column);
+            return column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         private bool WriteRankingValueColumn(ref Range column, string constantPart)
         {
             column.Formula = "=XL3ValueRankLookup" + constantPart;
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
 
-            return (!_includePercentages && !_includeCumulativePercentages) || column.TryOffset(1, Directions.Right, out column);
+            return (!_includePercentages && !_includeCumulativePercentages) || column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -423,10 +423,10 @@ namespace TalmeVio.View
             // The row part of topLeftCellReference is relative, so each row divides its own value
             // cell by the total; an empty value gives an empty cell instead of a division result.
             column.Formula = "=IF(" + topLeftCellReference + "=\"\",\"\"," + topLeftCellReference + "/" + _totalString + ")";
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0.00%";
 
-            return !_includeCumulativePercentages || column.TryOffset(1, Directions.Right, out column);
+            return !_includeCumulativePercentages || column.TryOffset(1, Directions.Horizontal, out column);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -434,7 +434,7 @@ namespace TalmeVio.View
         {
             // The anchor is the cell above the first body row, so a body starting on the sheet's
             // first row cannot be written and the ranking fails.
-            if (!column.First().TryOffset(-1, Directions.Down, out Range anchorCell))
+            if (!column.First().TryOffset(-1, Directions.Vertical, out Range anchorCell))
             {
                 return false;
             }
@@ -446,7 +446,7 @@ namespace TalmeVio.View
             // is the heading, title or row above the table, which ISNUMBER turns into 0. Example:
             // shares 0.5, 0.3, 0.2 give 0.5, 0.8, 1.0.
             column.Formula = "=IF(" + topLeftCellReference + "=\"\",\"\",(" + topLeftCellReference + "/" + _totalString + ")+IF(ISNUMBER(" + anchorReference + ")," + anchorReference + ",0))";
-            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), column);
+            CellFormat.Apply(column.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), column);
             column.NumberFormat = "0.00%";
 
             return true;
@@ -504,7 +504,7 @@ namespace TalmeVio.View
             string memberSetFunction = "";
             switch (_memberSelection.SelectionType)
             {
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.Level:
                     {
                         
                         // Finds the level whose LEVEL_NUMBER text equals the selection offset and
@@ -516,12 +516,12 @@ namespace TalmeVio.View
                         })["LEVEL_UNIQUE_NAME"] + "\"";
                         break;
                     }
-                case MemberSelectionType.Next:
+                case MemberSelectionType.NextX:
                     {
                         memberSetFunction = "\"Next\",\"" + _memberSelection.Offset.Value + "\"";
                         break;
                     }
-                case MemberSelectionType.Prev:
+                case MemberSelectionType.PrevX:
                     {
                         memberSetFunction = "\"Prev\",\"" + _memberSelection.Offset.Value + "\"";
                         break;
@@ -589,14 +589,14 @@ namespace TalmeVio.View
         private bool WriteRankingNumberTotal(ref Range rowCell)
         {
             rowCell.Value = (object)"'Total";  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         private bool WriteRankingMemberTotal(ref Range rowCell)
         {
             // The label reads Top even when a bottom ranking is written.
             rowCell.Value = (object)("'Top " + _rowCount.ToString());  //escape any formulae
-            return rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -609,9 +609,9 @@ namespace TalmeVio.View
             if (bodyUsedInthisColumn != null)
             {
                 rowCell.Formula = "=SUM(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
             }
-            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return (!_includePercentages && !_includeCumulativePercentages) || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -622,10 +622,10 @@ namespace TalmeVio.View
             if (bodyUsedInthisColumn != null)
             {
                 rowCell.Formula = "=SUM(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
                 rowCell.NumberFormat = "0.00%";
             }
-            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Right, out rowCell);
+            return !_includeCumulativePercentages || rowCell.TryOffset(1, Directions.Horizontal, out rowCell);
         }
 
         [SuppressMessage("Performance", "CA1822:Mark members as static", Justification = "reviewed")]
@@ -638,7 +638,7 @@ namespace TalmeVio.View
                 // The cumulative total uses MAX, which is the last running share, rather than SUM,
                 // which would count earlier rows again.
                 rowCell.Formula = "=MAX(" + bodyUsedInthisColumn.GetAddress(false, false) + ")";
-                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.DataValue), rowCell);
+                CellFormat.Apply(rowCell.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.Data), rowCell);
                 rowCell.NumberFormat = "0.00%";
             }
             return true;  //Last so never more to do!

@@ -50,12 +50,12 @@ namespace TalmeVio.Controller
             // right before the search starts.
             if (cell.ValueType == CellValueTypes.Error &&
                 HasWaterfall(def))
-                cell = cell.Offset(1, Directions.Right);         // start at the next column
+                cell = cell.Offset(1, Directions.Horizontal);         // start at the next column
 
             // here we need to guess the orientation of the data
             colAreVertical = true;
-            var dn = Directions.Down;
-            var r = Directions.Right;
+            var dn = Directions.Vertical;
+            var r = Directions.Horizontal;
             var up = cell;
             // This walks up and then down from the seed while the neighbouring cell is not an
             // error. It stops at the sheet edges, row 0 and MaxRows.
@@ -89,7 +89,7 @@ namespace TalmeVio.Controller
             // headers. For an empty row count the flag stays true.
             for (int i = 0; i < dataRange.ColumnCount; ++i)
             {
-                if (dataRange[0, i].ValueType != CellValueTypes.String)
+                if (dataRange[0, i].ValueType != CellValueTypes.Text)
                 {
                     hasHeaders = false;
                     break;
@@ -123,11 +123,11 @@ namespace TalmeVio.Controller
             {
                 case BusinessChart.ChartDefs.TrendWithBudget:
                 case BusinessChart.ChartDefs.Trend:
-                    return BusinessChartPart.ChartTypes.Actuals;
+                    return BusinessChartPart.ChartTypes.Value;
 
                 case BusinessChart.ChartDefs.Variance:
                 case BusinessChart.ChartDefs.VarianceRelative:
-                    return BusinessChartPart.ChartTypes.Varience;
+                    return BusinessChartPart.ChartTypes.Variance;
 
                 case BusinessChart.ChartDefs.VarianceRebased:
                     return BusinessChartPart.ChartTypes.Rebase;
@@ -179,19 +179,19 @@ namespace TalmeVio.Controller
             RowsetSchemaColumn numericCol;
             RowsetSchemaColumn catCol;
             Func<RowsetSchemaColumn> getNextNumericCol;
-            if (Chart.DataSourceType == DataSourceTypes.FixedArray)
+            if (Chart.DataSourceType == DataSourceTypes.Range)
             {
                 // Index -1 marks a category column that the fixed array does not have. This sets
                 // ser.CategoryColumn to -1 in every chart definition.
                 catCol = new RowsetSchemaColumn(-1, null, null, DataTypes.Variant);
-                numericCol = new RowsetSchemaColumn(0, null, null, DataTypes.Double);
+                numericCol = new RowsetSchemaColumn(0, null, null, DataTypes.Numeric);
                 var currentNumericCol = numericCol;
                 // For a fixed array there are only the numeric columns 0 and 1. The first call
                 // returns column 1, and any later call throws.
                 getNextNumericCol = () =>
                     {
                         Debug.Assert(currentNumericCol != null);
-                        currentNumericCol = new RowsetSchemaColumn(currentNumericCol.Index + 1, null, null, DataTypes.Double);
+                        currentNumericCol = new RowsetSchemaColumn(currentNumericCol.Index + 1, null, null, DataTypes.Numeric);
                         if (currentNumericCol.Index >= 2)
                             throw new InvalidOperationException("Can not get another numeric column for the Business chart.");
                         return currentNumericCol;
@@ -200,7 +200,7 @@ namespace TalmeVio.Controller
             else
             {
                 var schema = DataEngine.GetColumns(Chart.Query);
-                numericCol = schema.FirstOrDefault(c => c.DataType == DataTypes.Double);
+                numericCol = schema.FirstOrDefault(c => c.DataType == DataTypes.Numeric);
                 // The category column is the last Variant column before the first Double column.
                 // If the query has no Double column, numericCol is null and this line throws.
                 catCol = schema.LastOrDefault(c => (c.DataType == DataTypes.Variant) && c.Index < numericCol.Index);
@@ -211,7 +211,7 @@ namespace TalmeVio.Controller
                 {
                     if (null == currentNumericCol)
                         return null;
-                    currentNumericCol = schema.FirstOrDefault(c => (c.DataType == DataTypes.Double && c.Index > currentNumericCol.Index));
+                    currentNumericCol = schema.FirstOrDefault(c => (c.DataType == DataTypes.Numeric && c.Index > currentNumericCol.Index));
                     return currentNumericCol;
                 };
             }
@@ -223,7 +223,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.VarianceRelative:
                 case BusinessChart.ChartDefs.VarianceRebased:
                     {
-                        var chartType = BusinessChartPart.ChartTypes.Actuals;
+                        var chartType = BusinessChartPart.ChartTypes.Value;
                         var calc = BusinessChartSeries.CalculationTypes.Actuals;
                         var cx = SeriesChartTypeEx.Column;
                         switch (def)
@@ -232,11 +232,11 @@ namespace TalmeVio.Controller
                                 cx = SeriesChartTypeEx.Lolliplot;
                                 break;
                             case BusinessChart.ChartDefs.Variance:
-                                chartType = BusinessChartPart.ChartTypes.Varience;
+                                chartType = BusinessChartPart.ChartTypes.Variance;
                                 calc = BusinessChartSeries.CalculationTypes.Varience;
                                 break;
                             case BusinessChart.ChartDefs.VarianceRelative:
-                                chartType = BusinessChartPart.ChartTypes.Varience;
+                                chartType = BusinessChartPart.ChartTypes.Variance;
                                 calc = BusinessChartSeries.CalculationTypes.Varience;
                                 cx = SeriesChartTypeEx.Lolliplot;
                                 break;
@@ -430,7 +430,7 @@ namespace TalmeVio.Controller
 
                 case BusinessChart.ChartDefs.TrendWithBudget:
                     {
-                        var part = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Actuals, type,
+                        var part = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Value, type,
                             SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
@@ -472,7 +472,7 @@ namespace TalmeVio.Controller
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
-                        ser.Styles["series"].BorderStyle = Model.Borders.BorderStyles.Dot;
+                        ser.Styles["series"].BorderStyle = Model.Borders.BorderStyles.Dotted;
                         ser.Styles["background"] = new CustomSeriesTemplate { Color = BackgroundColor };
                         // The series colour is cleared here, so the styles set on the series
                         // decide the colour.
@@ -493,7 +493,7 @@ namespace TalmeVio.Controller
             // Bar charts stack their parts left to right. All other chart types stack them top to
             // bottom.
             Chart.Layout.Direction = type == SeriesChartType.Bar ?
-                Directions.Right : Directions.Down;
+                Directions.Horizontal : Directions.Vertical;
             // The default appearance is applied first, and the marker fix-ups for each chart type
             // come after it.
             SetupTemplatesDefaultAppearance(axisColor, gridColor);
@@ -569,7 +569,7 @@ namespace TalmeVio.Controller
         private void AddVarianceParts(IEnumerable<Color> seriesColors, SeriesChartType type,
             RowsetSchemaColumn catCol, RowsetSchemaColumn numericCol, RowsetSchemaColumn numericCol2)
         {
-            var ser = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Varience,
+            var ser = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Variance,
                 type, SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Varience, null, true).Item2;
             ser.CategoryColumn = catCol.Index;
             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);

@@ -346,12 +346,12 @@ namespace TalmeVio.Controller
 				int amt;
 				if(freeRep.ColumnMembers?.Intersect(cl) != null)
 				{
-					dir = Directions.Down;
+					dir = Directions.Vertical;
 					amt = cl.Column - freeRep.ColumnMembers.Column;
 				}
 				else
 				{
-					dir = Directions.Across;
+					dir = Directions.Horizontal;
 					amt = cl.Row - freeRep.RowMembers.Row;
 				}
 				for (int i = 0 ; i < amt ; i++)
@@ -367,7 +367,7 @@ namespace TalmeVio.Controller
 			// come from. Any other non-member value type can't be resolved.
 			if (cell.ValueType != CellValueTypes.Member)
 			{
-				if (cell.ValueType != CellValueTypes.Label)
+				if (cell.ValueType != CellValueTypes.Text)
 					return false;
 
 				if (!offsetUp(ref cell))
@@ -519,7 +519,7 @@ namespace TalmeVio.Controller
 				return false;
 			}
 
-			var offsetDir = (axis == Axes.Columns) ? Directions.Down : Directions.Across;
+			var offsetDir = (axis == Axes.Columns) ? Directions.Vertical : Directions.Horizontal;
 			// With a reversed drill hierarchy, children are placed before their parent, so the
 			// check looks back one cell rather than forward.
 			var offsetAmt = this.freeRep.GetAxis(axis).DrillHierarchyReversed ? -1 : 1;
@@ -594,7 +594,7 @@ namespace TalmeVio.Controller
 		{
 			return DrillTo(cell, out axis, out recalcArea, drilledMemUn =>
 				new MemberSelection(dataEngine.InitMember(freeRep.Connection, drilledMemUn),
-					MemberSelectionType.Leaves, 0));
+					MemberSelectionType.LowestDescendants, 0));
 		}
 
 		public bool DrillToParent(Range cell, out Axes axis, out Rectangle recalcArea)
@@ -1017,7 +1017,7 @@ namespace TalmeVio.Controller
 								if (!insertAcrossDestFirst)
 								{
 									var cellAfterInserted = sheet.Cells[firstRow + i, memLastCol];
-									if (cellAfterInserted.ValueType == CellValueTypes.Label // destination
+									if (cellAfterInserted.ValueType == CellValueTypes.Text // destination
 										&& !IsBlankArea(sheet.Cells[firstRow, cellAfterInserted.Column, firstRow + freeRep.ColumnMembers.RowCount - 1, cellAfterInserted.Column])) // other row member labels aren't blank
 									{
 										var origText = cell.Value as string;
@@ -1129,7 +1129,7 @@ namespace TalmeVio.Controller
 								if (!insertAcrossDestFirst)
 								{
 									var cellAfterInserted = sheet.Cells[memLastRow, firstCol + i];
-									if (cellAfterInserted.ValueType == CellValueTypes.Label // destination
+									if (cellAfterInserted.ValueType == CellValueTypes.Text // destination
 										&& !IsBlankArea(sheet.Cells[cellAfterInserted.Row, firstCol, cellAfterInserted.Row, firstCol + freeRep.RowMembers.ColumnCount - 1])) // other row member labels aren't blank
 									{
 										var origText = cell.Value as string;

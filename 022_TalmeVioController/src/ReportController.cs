@@ -169,7 +169,7 @@ namespace TalmeVio.Controller
 				case DrillModes.ExpandAsymmetric:
 					changedDimensions = DrillAndExpandMembersAsymmetric(cells, outerMembers);
 					break;
-				case DrillModes.DrillInto:
+				case DrillModes.Into:
 					changedDimensions = DrillIntoMembers(cells, false);
 					break;
 			}
@@ -454,7 +454,7 @@ namespace TalmeVio.Controller
 				// slicer.
 				if (oldDim.Dimensions.Axis.ID > Axes.Rows)
 				{
-					oldDim.Move(Axes.Slicer);
+					oldDim.Move(Axes.Filters);
 				}
 				OnDimensionMoved(oldDim, oldaxis);
 				OnDimensionMoved(newDim, newaxis);
@@ -572,7 +572,7 @@ namespace TalmeVio.Controller
 			report.WhereClauseUseExisting = false;
 			report.Axes[Axes.Columns].NonEmpty = true;
 			report.Axes[Axes.Rows].NonEmpty = true;
-			report.Axes[Axes.Series].NonEmpty = true;
+			report.Axes[Axes.Columns].NonEmpty = true;
 			report.Axes[Axes.X].NonEmpty = true;
 			report.Axes[Axes.Y].NonEmpty = true;
 			report.Axes[Axes.Z].NonEmpty = true;
@@ -582,7 +582,7 @@ namespace TalmeVio.Controller
 			if (!(report.Connection.Type == ConnectionType.Mondrian && de.GetCubeProp(report.Connection, "CUBE_TYPE") == "VIRTUAL CUBE"))
 			{
 				//Move any hierarchy on the slicer to relational
-				var slicerAxis = report.Axes[Axes.Slicer];
+				var slicerAxis = report.Axes[Axes.Filters];
 				// Each Move removes index 0 from the slicer, so the loop ends once the slicer is
 				// empty.
 				while (slicerAxis.Dimensions.Count > 0)
@@ -862,7 +862,7 @@ namespace TalmeVio.Controller
 
 		public static AggregateSetMember SetupDefaults(AggregateSetMember agg)
 		{
-			agg.Type = AggregateTypes.DistinctCount;
+			agg.Type = AggregateTypes.CountDistinct;
 			return agg;
 		}
 
@@ -933,7 +933,7 @@ namespace TalmeVio.Controller
 					i = 3;
 					break;
 
-				case MicroChartTypes.Sparkline:
+				case MicroChartTypes.SparkLine:
 					i = 22;
 					break;
 
@@ -1054,7 +1054,7 @@ namespace TalmeVio.Controller
 				CreateSetObjects(levelUniqueName, measure, out Dimension dim, out Dimension dimmeas);
 
 				//Selection item for this dimension is the level
-				dim.MemberSelections.First().SelectionType = MemberSelectionType.LevelDescendants;
+				dim.MemberSelections.First().SelectionType = MemberSelectionType.DescendantsAt;
 
 				Ranking rank = new()
 				{
@@ -1323,7 +1323,7 @@ namespace TalmeVio.Controller
 				string hierUn = DataEngine.GetLevelProp(Report.Connection, levelUniqueName, "HIERARCHY_UNIQUE_NAME");
 
 				dim = DataEngine.InitDimension(Report.Connection, hierUn);
-				dim.MemberSelections.Add(new MemberSelection(DataEngine.InitLevel(Report.Connection, levelUniqueName), MemberSelectionType.LevelMembers, 0));
+				dim.MemberSelections.Add(new MemberSelection(DataEngine.InitLevel(Report.Connection, levelUniqueName), MemberSelectionType.Level, 0));
 
 				if (measure is null)
 				{

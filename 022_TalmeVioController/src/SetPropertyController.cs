@@ -549,9 +549,9 @@ namespace TalmeVio.Controller {
                     PermissionAllowed allow = unchecked((PermissionAllowed)(-1));
                     bool? perArg0 = GetOptionalBool(Args, 0);
                     if (perArg0 ?? false) {
-                        allow = PermissionAllowed.Allow;
+                        allow = PermissionAllowed.Allowed;
                     } else if (perArg0 == false) {
-                        allow = PermissionAllowed.Disallow;
+                        allow = PermissionAllowed.Denied;
                     }
                     // Permission listeners are notified only when the stored value actually
                     // changes.
@@ -1183,7 +1183,7 @@ namespace TalmeVio.Controller {
             for (int index = ax.Dimensions.Count - 1; index >= 0; index--) {
                 var dim = ax.Dimensions[index];
                 if (!string.Equals(uniqueDimName, dim.UniqueName, StringComparison.CurrentCultureIgnoreCase)) {
-                    dim.Move(Axes.None);
+                    dim.Move(Axes.Unused);
                     change = true;
                 }
             }
@@ -1222,7 +1222,7 @@ namespace TalmeVio.Controller {
                         found = true;
                     } else {
 
-                        dim.Move(Axes.None);
+                        dim.Move(Axes.Unused);
                         change = true;
                     }
                 }
@@ -1252,7 +1252,7 @@ namespace TalmeVio.Controller {
             // Remove unwanted hierarchies
             while (ax.Dimensions.Count > index) {
                 var dim = ax.Dimensions[index];
-                dim.Move(Axes.None);
+                dim.Move(Axes.Unused);
                 change = true;
             }
             return change;
@@ -1283,7 +1283,7 @@ namespace TalmeVio.Controller {
                         ax.Hierarchies.RemoveAt(index);
                         // Besides dropping the name from the axis, this also moves the report
                         // dimension off its axis.
-                        rep.FindDimension(dim).Move(Axes.None);
+                        rep.FindDimension(dim).Move(Axes.Unused);
                         change = true;
                     }
                 }
@@ -1496,7 +1496,7 @@ namespace TalmeVio.Controller {
                 case "firstsibling": sel = MemberSelectionType.FirstSibling; break;
                 case "lastchild": sel = MemberSelectionType.LastChild; break;
                 case "lastsibling": sel = MemberSelectionType.LastSibling; break;
-                case "lowestdescendants": sel = MemberSelectionType.LowestDescendents; break;
+                case "lowestdescendants": sel = MemberSelectionType.LowestDescendants; break;
                 case "parent": sel = MemberSelectionType.Parent; break;
                 case "samelevel": sel = MemberSelectionType.SameLevel; break;
                 case "siblings": sel = MemberSelectionType.Siblings; break;
@@ -1504,13 +1504,13 @@ namespace TalmeVio.Controller {
                     // "next:n" and "prev:n" carry an offset. If the number cannot be read,
                     // TryParse leaves the offset at 0.
                     if (grouping.StartsWith("next:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.Next;
+                        sel = MemberSelectionType.NextX;
                         int.TryParse(grouping.Substring("next:".Length), out offset);
                     } else if (grouping.StartsWith("prev:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.Previous;
+                        sel = MemberSelectionType.PrevX;
                         int.TryParse(grouping.Substring("prev:".Length), out offset);
                     } else if (grouping.StartsWith("descendantsat:", StringComparison.InvariantCultureIgnoreCase)) {
-                        sel = MemberSelectionType.DescendentsAt;
+                        sel = MemberSelectionType.DescendantsAt;
                         // A numeric depth is entered from 1, so "descendantsat:2" is stored as
                         // offset 1. Any other text is read as a level name, and its LEVEL_NUMBER
                         // is used. If that level cannot be found, the offset stays 0.
@@ -1730,7 +1730,7 @@ namespace TalmeVio.Controller {
             //Make sure it is different
             if (oldChartType != newChartType || oldMarkerStyle != markerStyle || oldMarkerSubStyle != markerSubstyle) {
                 SmallMultipleChartController smcc = new SmallMultipleChartController(this.DataEngine, this.Book, smc);
-                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.Normal, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Normal, BusinessChart.ChartDefs.Default);
+                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.None, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Normal, BusinessChart.ChartDefs.Default);
                 return true;
             }
 
@@ -1757,7 +1757,7 @@ namespace TalmeVio.Controller {
             return opts.SpreadMethod != old;
         }
         private static void SetPermission(Grid grd, GridPermissions permission, bool b) {
-            grd.Permissions.IsAllowed[permission] = b ? PermissionAllowed.Allow : PermissionAllowed.Disallow;
+            grd.Permissions.IsAllowed[permission] = b ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
         }
         #endregion
         #endregion

@@ -100,11 +100,11 @@ namespace TalmeVio.Controller
             this.Chart.Template.ChartArea.AxisX.Enabled = this.Chart.Template.ChartArea.AxisY.Enabled = true;
             this.Chart.Template.ChartArea.AxisY2.Enabled = false;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type = SeriesChartType.Column;
-            this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderStyle = Borders.BorderStyles.NoBorder;
+            this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderStyle = Borders.BorderStyles.None;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.BorderWidth = 0;
             this.Chart.Template.ChartArea.AxisY.SeriesTemplate.DefaultLineBorderWidth = DefaultLineBorderWidth;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.Type = SeriesChartType.Line;
-            this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderStyle = Borders.BorderStyles.SolidLine;
+            this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderStyle = Borders.BorderStyles.Solid;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.BorderWidth = DefaultLineBorderWidth;
             this.Chart.Template.ChartArea.AxisY2.SeriesTemplate.DefaultLineBorderWidth = DefaultLineBorderWidth;
             this.Chart.WrapChartAreas = true;
@@ -238,7 +238,7 @@ namespace TalmeVio.Controller
             this.Chart.ReferenceInfo.Template.BorderColor = Color.Empty;
             this.Chart.ReferenceInfo.Template.Type = SeriesChartType.Line;
 
-            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 this.SetupBusinessChartDefaultAppearance();
             }
@@ -258,7 +258,7 @@ namespace TalmeVio.Controller
 
         public void SetBusinessChartDefaultSelections()
         {
-            if (Chart.CustomChartType != SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType != SmallMultipleChart.CustomChartTypes.Business)
             {
                 return;
             }
@@ -471,8 +471,8 @@ namespace TalmeVio.Controller
                     int page;
                     int section;
                     SmallMultipleChart.ParseChartAreaName(area, out page, out section);
-                    AddSelectedMembers(Axes.ChartAreaColumn, page);
-                    AddSelectedMembers(Axes.ChartAreaRow, section);
+                    AddSelectedMembers(Axes.Pages, page);
+                    AddSelectedMembers(Axes.Chapters, section);
                 }
             }
             else if(this.HasHighlightedSeries)
@@ -492,10 +492,10 @@ namespace TalmeVio.Controller
                     int ser;
                     SmallMultipleChart.ParseSeriesName(dp.Series, out col, out row, out ser);
 
-                    AddSelectedMembers(Axes.Category, dp.Index);
-                    AddSelectedMembers(Axes.Series, ser);
-                    AddSelectedMembers(Axes.ChartAreaColumn, col);
-                    AddSelectedMembers(Axes.ChartAreaRow, row);
+                    AddSelectedMembers(Axes.Rows, dp.Index);
+                    AddSelectedMembers(Axes.Columns, ser);
+                    AddSelectedMembers(Axes.Pages, col);
+                    AddSelectedMembers(Axes.Chapters, row);
                 }
             }
         }
@@ -1312,9 +1312,9 @@ namespace TalmeVio.Controller
         {
             switch (axis)
             {
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return GetChartAreaInfo(index, -1);
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return GetChartAreaInfo(-1, index);
                 default:
                     throw new NotImplementedException(String.Format("'{0}' is not a recognised {1}.", axis, "axis"));
@@ -1390,13 +1390,13 @@ namespace TalmeVio.Controller
             switch(retMemPos)
             {
                 case RetMemCategoriesIdx:
-                    return Axes.Category;
+                    return Axes.Rows;
                 case RetMemSeriesIdx:
-                    return Axes.Series;
+                    return Axes.Columns;
                 case RetMemColumnsIdx:
-                    return Axes.ChartAreaColumn;
+                    return Axes.Pages;
                 case RetMemRowsIdx:
-                    return Axes.ChartAreaRow;
+                    return Axes.Chapters;
                 default:
                     throw new System.ArgumentOutOfRangeException();
             }
@@ -1406,13 +1406,13 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     return RetMemCategoriesIdx;
-                case Axes.Series:
+                case Axes.Columns:
                     return RetMemSeriesIdx;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return RetMemColumnsIdx;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return RetMemRowsIdx;
                 default:
                     throw new System.ArgumentOutOfRangeException();
@@ -1498,7 +1498,7 @@ namespace TalmeVio.Controller
 
         private void UpdateMemberPosition(ref int retmemAx, ref int dim, ref int mem)
         {
-            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if (Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 // The business-chart remapping is done by a new business chart controller created
                 // for this chart.
@@ -1671,7 +1671,7 @@ namespace TalmeVio.Controller
             // Lines don't have marker colours
             // Bubbles and Scatters do but they get overwritten by the actual data values anyway so makes no odds
             Color nonMarkerColor = Color.Empty;
-            Borders.BorderStyles borderStyle = Borders.BorderStyles.NoBorder;
+            Borders.BorderStyles borderStyle = Borders.BorderStyles.None;
             int borderWidth = 0;
             int markerSize = 0;
             bool isXYChart = false;
@@ -1686,7 +1686,7 @@ namespace TalmeVio.Controller
                 case SeriesChartType.Spline:
                     switch(markerStyleEx)
                     {
-                        case MarkerStyleEx.Normal:
+                        case MarkerStyleEx.None:
                             if (custType == SmallMultipleChart.CustomChartTypes.SankeyType)
                             {
                                 isReversed = true;
@@ -1695,7 +1695,7 @@ namespace TalmeVio.Controller
                             }
                             nonMarkerColor = Color.Black;
                             markerStyle = MarkerStyle.None;
-                            borderStyle = Borders.BorderStyles.SolidLine;
+                            borderStyle = Borders.BorderStyles.Solid;
                             // A stored default width of 0 falls back to DefaultLineBorderWidth (3)
                             // so line series stay visible.
                             borderWidth = axis.SeriesTemplate.DefaultLineBorderWidth == 0 ? DefaultLineBorderWidth : axis.SeriesTemplate.DefaultLineBorderWidth;
@@ -1713,7 +1713,7 @@ namespace TalmeVio.Controller
                     isXYChart = true;
                     switch(markerStyleEx)
                     {
-                        case MarkerStyleEx.Normal:
+                        case MarkerStyleEx.None:
                             markerSize = 5;
                             break;
                         case MarkerStyleEx.ZColors:
@@ -1728,7 +1728,7 @@ namespace TalmeVio.Controller
                 default:
                     nonMarkerColor = Color.Black;
                     markerStyle = MarkerStyle.None;
-                    borderStyle = Borders.BorderStyles.NoBorder;
+                    borderStyle = Borders.BorderStyles.None;
                     borderWidth = 0;
                     break;
             }
@@ -1772,7 +1772,7 @@ namespace TalmeVio.Controller
             {
                 if(!smc.IsXYChart)
                 {
-                    if(smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if(smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         smc.HasZValues = !String.IsNullOrEmpty(smc.XYZHierarchy);
                     }
@@ -1859,7 +1859,7 @@ namespace TalmeVio.Controller
                 // Business charts need the newer small multiples, so they are converted to a fast
                 // chart type, keeping Map if the chart is a map and using Column otherwise.
                 SeriesChartType newType = (Chart.Template.ChartArea.AxisY.SeriesTemplate.Type == SeriesChartType.Map) ? SeriesChartType.Map : SeriesChartType.Column;
-                this.SetChartType(SmallMultipleChart.CustomChartTypes.FastChartType, newType, MarkerStyle.None, MarkerStyleEx.Normal, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.City);
+                this.SetChartType(SmallMultipleChart.CustomChartTypes.FastChartType, newType, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.City);
             }
         }
 
@@ -1870,7 +1870,7 @@ namespace TalmeVio.Controller
 
         private static bool RequiresNewSmallMultiples(SmallMultipleChart.CustomChartTypes cct)
         {
-            return cct == SmallMultipleChart.CustomChartTypes.BusinessChartType;
+            return cct == SmallMultipleChart.CustomChartTypes.Business;
         }
 
         public void UpdateChart(SmallMultipleChart chartCopy)
@@ -1915,7 +1915,7 @@ namespace TalmeVio.Controller
             bool newHasSeries = SmallMultipleChart.AxisDefined(Chart.SeriesAxis);
             // The legend follows whether the series axis is defined, except on business charts;
             // undo does not reverse this.
-            if(oldHasSeries != newHasSeries && chartCopy.CustomChartType != SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if(oldHasSeries != newHasSeries && chartCopy.CustomChartType != SmallMultipleChart.CustomChartTypes.Business)
             {
                 //technically should be undoable too, but changes to axis are not undoable either
                 // changes too many places to do now, not worth it
@@ -1954,13 +1954,13 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     return Chart.CategoryAxis.Hierarchies;
-                case Axes.Series:
+                case Axes.Columns:
                     return Chart.SeriesAxis.Hierarchies;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     return Chart.ChartAreaColumnAxis.Hierarchies;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     return Chart.ChartAreaRowAxis.Hierarchies;
                 case Axes.Animation:
                     return Chart.AnimationAxis.Hierarchies;
@@ -1977,16 +1977,16 @@ namespace TalmeVio.Controller
         {
             switch(axis)
             {
-                case Axes.Category:
+                case Axes.Rows:
                     Chart.CategoryAxis.Hierarchies = hiers;
                     break;
-                case Axes.Series:
+                case Axes.Columns:
                     Chart.SeriesAxis.Hierarchies = hiers;
                     break;
-                case Axes.ChartAreaColumn:
+                case Axes.Pages:
                     Chart.ChartAreaColumnAxis.Hierarchies = hiers;
                     break;
-                case Axes.ChartAreaRow:
+                case Axes.Chapters:
                     Chart.ChartAreaRowAxis.Hierarchies = hiers;
                     break;
                 case Axes.Animation:
@@ -2146,9 +2146,9 @@ namespace TalmeVio.Controller
             }
             else if(type == SeriesChartType.Line)
             {
-                if((customised.SeriesTemplate.BorderStyle ?? Borders.BorderStyles.NoBorder) == Borders.BorderStyles.NoBorder)
+                if((customised.SeriesTemplate.BorderStyle ?? Borders.BorderStyles.None) == Borders.BorderStyles.None)
                 {
-                    customised.SeriesTemplate.BorderStyle = Borders.BorderStyles.SolidLine;
+                    customised.SeriesTemplate.BorderStyle = Borders.BorderStyles.Solid;
                 }
                 // A line with no border width set takes the primary axis DefaultLineBorderWidth,
                 // so it draws as a visible line.
@@ -2350,7 +2350,7 @@ namespace TalmeVio.Controller
         private CustomisedTuple CreateTuple(IList<string> tuple)
         {
             var customised = new CustomisedTuple();
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 // An Analysis Services tuple is only added when the build succeeds; even on
                 // failure the object is still returned, but it is not kept in the collection.
@@ -2468,7 +2468,7 @@ namespace TalmeVio.Controller
 
         public static void SetupNewSqlChart(SmallMultipleChart smc, ITableQuery query, List<RowsetColumn> availableColumns)
         {
-            smc.DataSourceType = DataSourceTypes.Sql;
+            smc.DataSourceType = DataSourceTypes.TableQuery;
             smc.Query = query;
             SetupDefaultMeasureColumns(smc, availableColumns);
         }
@@ -2478,7 +2478,7 @@ namespace TalmeVio.Controller
             smc.Report = dataEngine.BuildReport(connection, false);
             ReportController.InitReportDefaults(smc.Report);
 
-            Dimension timeDim = smc.Report.Axes[Axes.Filter].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Time);
+            Dimension timeDim = smc.Report.Axes[Axes.Filters].Dimensions.FirstOrDefault(d => d.DimensionType == DimensionTypes.Date);
             if(timeDim != null)
             {
                 string hierName = dataEngine.GetDimProp(connection, timeDim.DimensionUniqueName, "XL3_DEFAULT_HIERARCHY");
@@ -2486,7 +2486,7 @@ namespace TalmeVio.Controller
                 if(smc.Report.TryFindDimension(hierName, out hier))
                 {
                     smc.CategoryAxis.Hierarchies = new List<string>(new[] { hierName });
-                    hier.Move(Axes.Category);
+                    hier.Move(Axes.Rows);
                     hier.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Children, 0));
                 }
             }
@@ -2646,9 +2646,9 @@ namespace TalmeVio.Controller
         {
             switch(borderStyle)
             {
-                case Borders.BorderStyles.DottedLine:
+                case Borders.BorderStyles.Dotted:
                     return System.Drawing.Drawing2D.DashStyle.Dot;
-                case Borders.BorderStyles.DashedLine:
+                case Borders.BorderStyles.Dashed:
                     return System.Drawing.Drawing2D.DashStyle.Dash;
             }
             return System.Drawing.Drawing2D.DashStyle.Solid;
@@ -2713,7 +2713,7 @@ namespace TalmeVio.Controller
         /// </summary>
         private void ClearDrillsExec()
         {
-            if(Chart.DataSourceType != DataSourceTypes.AnalysisServices)
+            if(Chart.DataSourceType != DataSourceTypes.Cube)
             {
                 return;
             }
@@ -2741,7 +2741,7 @@ namespace TalmeVio.Controller
                 fmt = line.TextFormat;
                 line.Text = new StringVariable("line");
                 line.LineColor = Color.Black;
-                line.LineStyle = Borders.BorderStyles.SolidLine;
+                line.LineStyle = Borders.BorderStyles.Solid;
                 line.LineWidth = 2;
             }
 
@@ -2983,7 +2983,7 @@ namespace TalmeVio.Controller
                 // overrides that one.
                 if (config.TryGetValueAs("CatAxisReverseIfBusinessBar", out b))
                 {
-                    if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+                    if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
                     {
                         if (template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
                         {
@@ -3393,10 +3393,10 @@ namespace TalmeVio.Controller
                     TupleCoordinates = new Dictionary<int, IVariable<int>>() {{dim, new IntVariable(GetTupleCoordinateFromIndex(catIdx))}},
                     Format = new CellFormat()
                 };
-                tuple.Format.Bold = CellFormat.DoFormatting.Enable;
+                tuple.Format.Bold = CellFormat.DoFormatting.On;
                 IBorder b = tuple.Format.Borders[Borders.BorderPositions.Bottom];
                 b.Color = lineColor;
-                b.Style = Borders.BorderStyles.SolidLine;
+                b.Style = Borders.BorderStyles.Solid;
                 b.Weight = Borders.BorderWeights.Thin;
                 Chart.CustomisedTuples.Add(tuple);
             }
@@ -3412,10 +3412,10 @@ namespace TalmeVio.Controller
         {
             // A bullet business chart on a cube does not drill into cells that are all categories;
             // everything else can be drilled.
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType &&
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business &&
                     Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bullet)
             {
-                if(cells.All(c => c.Axis == Axes.Category))
+                if(cells.All(c => c.Axis == Axes.Rows))
                 {
                     return false;
                 }
@@ -3425,7 +3425,7 @@ namespace TalmeVio.Controller
 
         public bool ShouldDrillDown()
         {
-            if(Chart.DataSourceType == DataSourceTypes.AnalysisServices && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChartType)
+            if(Chart.DataSourceType == DataSourceTypes.Cube && Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
             {
                 // Only waterfall and squeeze business charts on a cube support drilling down, and
                 // only when the chart has an XY series.
@@ -3441,7 +3441,7 @@ namespace TalmeVio.Controller
         {
             if(ShouldDrillDown())
             {
-                if(cells.All(c => c.Axis == Axes.Category && c.Dimension == 0))
+                if(cells.All(c => c.Axis == Axes.Rows && c.Dimension == 0))
                 {
                     // Only companies fully support this drill so we check for that
                     var firstSer = Chart.Chart.Series.OfType<IAutoScaleSeries>().FirstOrDefault(s => s.SeriesType == SeriesTypes.XYValues);
@@ -3524,7 +3524,7 @@ namespace TalmeVio.Controller
         {
             // Only category cells whose index falls inside the first XY series' points can be
             // drilled.
-            if(cell.Axis != Axes.Category || cell.Member < 0 || cell.Member >= ser.Series.Points.Count)
+            if(cell.Axis != Axes.Rows || cell.Member < 0 || cell.Member >= ser.Series.Points.Count)
             {
                 return false; // not category, or out of range
             }
@@ -3652,7 +3652,7 @@ namespace TalmeVio.Controller
             // hierarchy at that index.
             List<string> mems = membs.Select(dim => dim[catIndex].UniqueName).ToList();
 
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 IEnumerable<ILinkedCalculation> cuscals = this.Chart.Report.ClientCalculatedMembers.Where
                     (
@@ -3709,7 +3709,7 @@ namespace TalmeVio.Controller
 
         private void AddClientCalculatedMemberExec(ILinkedCalculation calc)
         {
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 this.Chart.Report.ClientCalculatedMembers.Add(calc);
             }
@@ -3717,7 +3717,7 @@ namespace TalmeVio.Controller
 
         private void RemoveClientCalculatedMemberExec(ILinkedCalculation calc)
         {
-            if(this.Chart.DataSourceType == DataSourceTypes.AnalysisServices)
+            if(this.Chart.DataSourceType == DataSourceTypes.Cube)
             {
                 Chart.Report.ClientCalculatedMembers.Remove(calc);
             }

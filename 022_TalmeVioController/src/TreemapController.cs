@@ -64,9 +64,9 @@ namespace TalmeVio.Controller
             Treemap.TextFormat.ForeColor = Color.Empty;
             Treemap.TextFormat.FontFamily = "Verdana";
             Treemap.TextFormat.FontSize = 8;
-            Treemap.TextFormat.Bold = CellFormat.DoFormatting.DontChange;
-            Treemap.TextFormat.Italic = CellFormat.DoFormatting.DontChange;
-            Treemap.TextFormat.Underline = CellFormat.DoFormatting.DontChange;
+            Treemap.TextFormat.Bold = CellFormat.DoFormatting.Automatic;
+            Treemap.TextFormat.Italic = CellFormat.DoFormatting.Automatic;
+            Treemap.TextFormat.Underline = CellFormat.DoFormatting.Automatic;
         }
 
         public void SetupDefaultAppearance(IEnumerable<Color> SegmentColors, bool blnSetupReport)
@@ -98,7 +98,7 @@ namespace TalmeVio.Controller
                 // pass; indexing by a rising counter would skip every other dimension.
                 while (dims.Count > 0)
                 {
-                    dims[0].Move(Axes.Filter);
+                    dims[0].Move(Axes.Filters);
                 }
 
                 // Move Measures to the rows axis if found
@@ -370,7 +370,7 @@ namespace TalmeVio.Controller
         {
             // For other data source types the call does nothing, so SetSelectedMembers then leaves
             // the selection empty.
-            if (Treemap.DataSourceType == DataSourceTypes.OLAPServer)
+            if (Treemap.DataSourceType == DataSourceTypes.Cube)
             {
                 foreach (string un in uniqueNames)
                 {

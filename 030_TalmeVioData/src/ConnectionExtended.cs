@@ -250,6 +250,18 @@ namespace TalmeVio.Data
         /// Connect to Hyperion Essbase via REST API
         /// </summary>
         EssbaseRest,
+        Excel,
+        TalmeVioDemoExcel2013,
+        TalmeVioOlap,
+        TalmeVioOlapOverHttp,
+        Repository,
+        Cube,
+        AdomdNet,
+        Snowflake,
+        QlikCloud,
+        EssbaseCloud,
+        Databricks,
+        BigQuery,
     }
 
     /// <summary>
@@ -449,6 +461,7 @@ namespace TalmeVio.Data
         Numeric,
         DateTime,
         Boolean,
+        String,
         /// <summary>
         /// Pinned at 999 so members inserted before it keep it unchanged; a member added after it
         /// would take 1000 unless given its own value.

@@ -184,9 +184,9 @@ namespace TalmeVio.Data
 
         private void RegisterResolvers()
         {
-            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.IMS);
-            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TALMEVIO_DEMO);
-            _resolvers.Register(CreateSai360Resolver, ResolverTypes.FENRORO);
+            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.Ims);
+            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TalmeVioDemo);
+            _resolvers.Register(CreateSai360Resolver, ResolverTypes.Fenroro);
         }
 
         #endregion IDataAccessorRegistrar
@@ -866,7 +866,7 @@ namespace TalmeVio.Data
 
         private IConnectionResolver GetResolver(ResolverTypes type)
         {
-            if (type == ResolverTypes.NONE)
+            if (type == ResolverTypes.None)
             {
                 return null;
             }
@@ -935,7 +935,7 @@ namespace TalmeVio.Data
             // For MSOLAP, the server type is read from server properties, and a SQL MDX services
             // server is routed to its own accessor type. That route bypasses the licence check for
             // that type.
-            if (Conn.Type == ConnectionType.MSOLAP)
+            if (Conn.Type == ConnectionType.AnalysisServicesCom)
             {
                 var serverType = GetServerType(Conn);
                 if (serverType == AnalysisServices.ServerTypes.SQLMDXSERVICES)
@@ -2764,7 +2764,7 @@ namespace TalmeVio.Data
             {
                 // Take does not change the order, so the filter-axis entries are assumed to come
                 // first in the accessor's list.
-                result = result.Take(Rep.Axes[Axes.Filter].Dimensions.Count).ToList();
+                result = result.Take(Rep.Axes[Axes.Filters].Dimensions.Count).ToList();
             }
 
             return result;
@@ -4280,7 +4280,7 @@ namespace TalmeVio.Data
         /// <summary>
         /// The BigQuery accessor.
         /// </summary>
-        private IBigQueryAccessor BigQueryAccessor => (IBigQueryAccessor)GetAccessor(RelationalConnectionType.BigQueryBQ);
+        private IBigQueryAccessor BigQueryAccessor => (IBigQueryAccessor)GetAccessor(RelationalConnectionType.GoogleBigQuery);
 
         /// <summary>
         /// Gets projects for a BigQuery connection.

@@ -87,9 +87,9 @@ namespace TalmeVio.ViewModel
                         case ConnectionType.IcCube:
                         case ConnectionType.Mondrian:
                         case ConnectionType.AtScale:
-                        case ConnectionType.TalmeVioProxy:
-                        case ConnectionType.Palo:
+                        case ConnectionType.TalmeVioDataProxy:
                         case ConnectionType.Jedox:
+                        case ConnectionType.Palo:
                         case ConnectionType.Lordanor:
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
                         case ConnectionType.IMS2005:
@@ -98,7 +98,7 @@ namespace TalmeVio.ViewModel
                         case ConnectionType.MicrosoftAS2005:
                         case ConnectionType.OracleOlap:
                             return false;
-                        case ConnectionType.Qlik:
+                        case ConnectionType.QlikSense:
                         case ConnectionType.QlikCloud:
                         case ConnectionType.PowerPivot:
                         case ConnectionType.EssbaseCloud:
@@ -120,7 +120,7 @@ namespace TalmeVio.ViewModel
                             break;
                         case RelationalConnectionType.PowerBICloud:
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
-                        case RelationalConnectionType.Spark:
+                        case RelationalConnectionType.SparkSql:
                             return true;
                         case RelationalConnectionType.OracleOci:
                         case RelationalConnectionType.SybaseAnywhere:
@@ -209,7 +209,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTM1
         {
-            get { return ConnectionType.CogIBM_TM1.Equals(Type); }
+            get { return ConnectionType.TM1.Equals(Type); }
         }
 
 
@@ -258,14 +258,14 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsPowerBiCloud
         {
-            get { return ConnectionType.PowerBICloud.Equals(Type) || ConnectionType.PowerBIXmla.Equals(Type); }
+            get { return ConnectionType.PowerBiCloud.Equals(Type) || ConnectionType.PowerBiCloudXmla.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsAnalysisServicesAzure
         {
-            get { return ConnectionType.AnalysisServicesAAS.Equals(Type); }
+            get { return ConnectionType.AnalysisServicesAzure.Equals(Type); }
         }
 
 
@@ -279,21 +279,21 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsMSAccess
         {
-            get { return RelationalConnectionType.MSAccess.Equals(Type); }
+            get { return RelationalConnectionType.Access.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsMSExcel
         {
-            get { return RelationalConnectionType.MSExcel.Equals(Type); }
+            get { return RelationalConnectionType.Excel.Equals(Type); }
         }
 
 
         //......................................................
         public bool IsCsv
         {
-            get { return RelationalConnectionType.CSV.Equals(Type); }
+            get { return RelationalConnectionType.Csv.Equals(Type); }
         }
 
 
@@ -328,7 +328,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsSqlServerAzure
         {
-            get { return RelationalConnectionType.MicrosoftSQLAzure.Equals(Type); }
+            get { return RelationalConnectionType.Azure.Equals(Type); }
         }
 
 
@@ -364,7 +364,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTalmeVioDemo
         {
-            get { return ConnectionType.AnalysisServicesAAS.Equals(Type) && ResolverType == ResolverTypes.Public; }
+            get { return ConnectionType.AnalysisServicesAzure.Equals(Type) && ResolverType == ResolverTypes.Public; }
         }
 
 
@@ -433,7 +433,7 @@ namespace TalmeVio.ViewModel
         public bool HasHiddenServer
         {
             // Type must be non-null here, because Equals is called on it directly.
-            get { return Type.Equals(ConnectionType.PowerBICloud) || Type.Equals(ConnectionType.PowerPivot) || (Type is ConnectionType && ((ConnectionType)Type).IsAnalysisServicesLocalCube()) || ResolverType.Equals(ResolverTypes.Public); }
+            get { return Type.Equals(ConnectionType.PowerBiCloud) || Type.Equals(ConnectionType.PowerPivot) || (Type is ConnectionType && ((ConnectionType)Type).IsAnalysisServicesLocalCube()) || ResolverType.Equals(ResolverTypes.Public); }
         }
 
 
@@ -447,7 +447,7 @@ namespace TalmeVio.ViewModel
                     || IsMSExcel
                     || IsCsv
                     || ConnectionType.MicrosoftSQLAzure.Equals(Type)
-                    || ConnectionType.PowerBICloud.Equals(Type)
+                    || ConnectionType.PowerBiCloud.Equals(Type)
                     || IsOdcFile
                     )
                     return true;
@@ -546,17 +546,17 @@ namespace TalmeVio.ViewModel
                 if (IsSai360)
                     return false;
 
-                if( ConnectionType.AnalysisServicesAAS.Equals( Type ))
+                if( ConnectionType.AnalysisServicesAzure.Equals( Type ))
                 {
                     return true;
                 }
 
-                if( ConnectionType.PowerBIXmla.Equals( Type ))
+                if( ConnectionType.PowerBiCloudXmla.Equals( Type ))
                 {
                     return true;
                 }
 
-                if( RelationalConnectionType.MicrosoftSQLAzure.Equals( Type ))
+                if( RelationalConnectionType.Azure.Equals( Type ))
                 {
                     return true;
                 }
@@ -566,7 +566,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( ConnectionType.CogIBM_TM1.Equals( Type ))
+                if( ConnectionType.TM1.Equals( Type ))
                 {
                     return true;
                 }
@@ -586,7 +586,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( ConnectionType.PowerBICloud.Equals( Type ))
+                if( ConnectionType.PowerBiCloud.Equals( Type ))
                 {
                     return true;
                 }
@@ -854,7 +854,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsTalmeVioProxy
         {
-            get { return RelationalConnectionType.PowerBICloud.Equals(Type) || ConnectionType.TalmeVioProxy.Equals(Type); }
+            get { return RelationalConnectionType.PowerBICloud.Equals(Type) || ConnectionType.TalmeVioDataProxy.Equals(Type); }
         }
 
 
@@ -929,7 +929,7 @@ namespace TalmeVio.ViewModel
         {
             // A null type is treated as Microsoft_AS, so it yields "MDX". The private
             // ReplaceQueryLanguage depends on this to find the word it replaces.
-            var type = connType ?? ConnectionType.Microsoft_AS;
+            var type = connType ?? ConnectionType.AnalysisServices;
             switch (type)
             {
                 case ConnectionType.Lordanor:

@@ -1388,15 +1388,15 @@ namespace TalmeVio.ViewModel
                 {
                     var types = new List<object>
                     {
-                        TalmeVio.Data.ConnectionType.PowerBI,
+                        TalmeVio.Data.ConnectionType.PowerBiCloud,
                         TalmeVio.Data.ConnectionType.AnalysisServices,
-                        RelationalConnectionType.SqlServer,
-                        TalmeVio.Data.ConnectionType.AzureAnalysisServices,
-                        TalmeVio.Data.ConnectionType.PowerBIPremium,
-                        RelationalConnectionType.AzureSql,
+                        RelationalConnectionType.SQLServer,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesAzure,
+                        TalmeVio.Data.ConnectionType.PowerBiCloud,
+                        RelationalConnectionType.Azure,
                         RelationalConnectionType.Oracle,
-                        TalmeVio.Data.ConnectionType.AnalysisServicesFile,
-                        RelationalConnectionType.MySql,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
+                        RelationalConnectionType.MySQL,
                         RelationalConnectionType.Access,
                         RelationalConnectionType.Snowflake,
                         Settings.PowerPivotConnectionType,
@@ -1404,10 +1404,10 @@ namespace TalmeVio.ViewModel
                         TalmeVio.Data.ConnectionType.SapHana,
                         TalmeVio.Data.ConnectionType.Essbase,
                         TalmeVio.Data.ConnectionType.Ixnelia,
-                        TalmeVio.Data.ConnectionType.LordanorBackend,
+                        TalmeVio.Data.ConnectionType.Lordanor,
                         TalmeVio.Data.ConnectionType.Dorrilia,
                         TalmeVio.Data.ConnectionType.Britevio,
-                        RelationalConnectionType.PostgreSql,
+                        RelationalConnectionType.PostgreSQL,
                         RelationalConnectionType.Teradata,
                         TalmeVio.Data.ConnectionType.Mondrian,
                         RelationalConnectionType.Db2,
@@ -1415,29 +1415,29 @@ namespace TalmeVio.ViewModel
                         TalmeVio.Data.ConnectionType.Databricks,
                         TalmeVio.Data.ConnectionType.AtScale,
                         TalmeVio.Data.ConnectionType.Dremio,
-                        RelationalConnectionType.OleDb,
-                        RelationalConnectionType.Odbc,
+                        RelationalConnectionType.OleDB,
+                        RelationalConnectionType.ODBC,
                         RelationalConnectionType.Excel,
                         RelationalConnectionType.Csv,
                         TalmeVio.Data.ConnectionType.AnalysisServicesAdomd,
                         TalmeVio.Data.ConnectionType.Repository,
-                        RelationalConnectionType.Redshift,
+                        RelationalConnectionType.AmazonRedshift,
                         RelationalConnectionType.Sybase,
                         TalmeVio.Data.ConnectionType.EssbaseCloud,
                         TalmeVio.Data.ConnectionType.IcCube,
                         TalmeVio.Data.ConnectionType.TM1,
-                        RelationalConnectionType.BigQuery,
+                        RelationalConnectionType.GoogleBigQuery,
                         RelationalConnectionType.DatabricksSql,
-                        RelationalConnectionType.Synapse,
+                        RelationalConnectionType.AzureSynapseAnalytics,
                         RelationalConnectionType.Fabric,
                         TalmeVio.Data.ConnectionType.Jedox,
-                        TalmeVio.Data.ConnectionType.Palo,
+                        TalmeVio.Data.ConnectionType.Jedox,
                         TalmeVio.Data.ConnectionType.Xmla,
                         RelationalConnectionType.Web,
                         RelationalConnectionType.Text,
-                        TalmeVio.Data.ConnectionType.LocalCube,
-                        TalmeVio.Data.ConnectionType.OfflineCube,
-                        TalmeVio.Data.ConnectionType.Tabular,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
+                        TalmeVio.Data.ConnectionType.AnalysisServicesTabularVertipaq,
                         OdcFileConnection
                     };
                     // For some white-label editions their own source type is moved to the front.
@@ -1453,15 +1453,15 @@ namespace TalmeVio.ViewModel
                         }
                         else if (WhiteLabelController.IsLordanorBackend(_ctx.LicenseCheck.WhiteLabelType))
                         {
-                            types.Remove(TalmeVio.Data.ConnectionType.LordanorBackend);
-                            types.Insert(0, TalmeVio.Data.ConnectionType.LordanorBackend);
+                            types.Remove(TalmeVio.Data.ConnectionType.Lordanor);
+                            types.Insert(0, TalmeVio.Data.ConnectionType.Lordanor);
                         }
                         else if (WhiteLabelController.IsDorrilia(_ctx.LicenseCheck.WhiteLabelType))
                         {
                             types.Remove(TalmeVio.Data.ConnectionType.Dorrilia);
                             types.Insert(0, TalmeVio.Data.ConnectionType.Dorrilia);
-                            types.Remove(TalmeVio.Data.ConnectionType.LordanorBackend);
-                            types.Insert(1, TalmeVio.Data.ConnectionType.LordanorBackend);
+                            types.Remove(TalmeVio.Data.ConnectionType.Lordanor);
+                            types.Insert(1, TalmeVio.Data.ConnectionType.Lordanor);
                         }
                     }
                     // The Britevio and Avant editions replace the whole list with a fixed short
@@ -1478,7 +1478,7 @@ namespace TalmeVio.ViewModel
                     {
                         _connectionTypes = new List<ConnectionTypeViewModel>
                         {
-                            new ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.LordanorBackend, ResolverTypes.None)
+                            new ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.Lordanor, ResolverTypes.None)
                         };
                     }
                     else
@@ -1583,7 +1583,7 @@ namespace TalmeVio.ViewModel
                     connection.Properties.Remove("XL3_TM1_DB_URL");
                     return;
                 }
-                if (connection.Type == TalmeVio.Data.ConnectionType.LordanorBackend || connection.Type == TalmeVio.Data.ConnectionType.Lordanor)
+                if (connection.Type == TalmeVio.Data.ConnectionType.Lordanor || connection.Type == TalmeVio.Data.ConnectionType.Lordanor)
                 {
                     connection.Properties.Remove("XL3_WEB_API_URL");
                 }

@@ -184,7 +184,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.Tabular);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.AnalysisServicesTabularVertipaq);
 			}
 		}
 
@@ -275,7 +275,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.QlikEngine) || _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense) || _ctx.LicenseCheck.CanConnect(ConnectionType.QlikSense);
 			}
 		}
 
@@ -787,7 +787,7 @@ namespace TalmeVio.ViewModel
 				// A new sequence of items is built each time the property is read.
 				yield return ListItemViewModel.Create(Context, SearchStringTypes.StartsWith, this.GetString("searchStartsWith"));
 				yield return ListItemViewModel.Create(Context, SearchStringTypes.Contains, this.GetString("searchContains"));
-				yield return ListItemViewModel.Create(Context, SearchStringTypes.ExactMatch, this.GetString("searchExactMatch"));
+				yield return ListItemViewModel.Create(Context, SearchStringTypes.Exact, this.GetString("searchExactMatch"));
 			}
 		}
 

@@ -74,7 +74,7 @@ namespace TalmeVio.Excel.Addin
 
                 // Hidden dimensions of the source report stay hidden in the new report; this must
                 // run before the grid is added so the new grid starts with the same hidden set.
-                oGrid.Report.Axes[Axes.Hidden].Dimensions.ForEach(dimMoveMe => oNewReport.FindDimension(dimMoveMe.UniqueName).Move(Axes.Hidden));
+                oGrid.Report.Axes[Axes.Unused].Dimensions.ForEach(dimMoveMe => oNewReport.FindDimension(dimMoveMe.UniqueName).Move(Axes.Unused));
 
                 Grid oNewGrid = WorkbookSet.AddGrid(breakoutDestination, oNewReport, false);
 
@@ -206,7 +206,7 @@ namespace TalmeVio.Excel.Addin
                 // A breakout dimension hidden in the source has no filter or axis cell to follow,
                 // so its default member is selected; the type and offset apply only if it is the
                 // breakout dimension itself.
-                if (oGrid.Report.FindDimension(oBreakoutDim.UniqueName).Dimensions.Axis.ID == Axes.Hidden)
+                if (oGrid.Report.FindDimension(oBreakoutDim.UniqueName).Dimensions.Axis.ID == Axes.Unused)
                 {
                     var nd = oNewReport.FindDimension(oBreakoutDim.UniqueName);
                     var selection = new MemberSelection(new DefaultMember());
@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.Addin
 
                     // The highlight is keyed on the caption, so the "% of total" members of every
                     // breakout share one percent format.
-                    oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { pm.Caption }, null, new CellFormat() { NumberFormat = "0.00%", FontSize = oBreakoutCell.FontSize, Protected = CellFormat.DoFormatting.Yes });
+                    oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { pm.Caption }, null, new CellFormat() { NumberFormat = "0.00%", FontSize = oBreakoutCell.FontSize, Protected = CellFormat.DoFormatting.On });
 
 
                     if (showBar)
@@ -347,7 +347,7 @@ namespace TalmeVio.Excel.Addin
                         // number format hides the cell's text so only the bar shows.
                         barMember.Formula = $"=Xl3SparkBarM(RC[-1],1)";
                         oNewGrid.Report.ClientCalculatedMembers.Add(barMember);
-                        oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { barMember.Caption }, new CellFormat() { NumberFormat = ";;;" }, new CellFormat() { ForeColor = System.Drawing.Color.FromArgb(83, 141, 213), Protected = CellFormat.DoFormatting.Yes });
+                        oWB.GridFormats.GetOrAddSliceHighlight("", new List<string> { measures.UniqueName }, new List<string> { barMember.Caption }, new CellFormat() { NumberFormat = ";;;" }, new CellFormat() { ForeColor = System.Drawing.Color.FromArgb(83, 141, 213), Protected = CellFormat.DoFormatting.On });
 
                     }
 
@@ -418,7 +418,7 @@ namespace TalmeVio.Excel.Addin
 
                 // A dimension that is hidden in the new report but has a member on the source axis
                 // is moved onto filters so its selection takes effect.
-                if (oDim != oBreakoutDim && oDim.Dimensions.Axis.ID == Axes.Hidden)
+                if (oDim != oBreakoutDim && oDim.Dimensions.Axis.ID == Axes.Unused)
                 {
                     // Move the other dimension onto the filters
                     oDim.Move(Axes.Filters);
@@ -513,7 +513,7 @@ namespace TalmeVio.Excel.Addin
                 case 1:
                     MemberSelectionType type = oDim.MemberSelections[0].SelectionType;
                     return type == MemberSelectionType.MemberExpression ||
-                        type == MemberSelectionType.Null ||
+                        type == MemberSelectionType.None ||
                         type == MemberSelectionType.Currentmember ||
                         type == MemberSelectionType.AsciiExpression ||
                         type == MemberSelectionType.Parent ||

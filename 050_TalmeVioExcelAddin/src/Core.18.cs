@@ -152,7 +152,7 @@ namespace TalmeVio.Excel.Addin
 
             // Only cube and table sources need a connection; a manual treemap goes ahead without
             // one. If a connection is needed but none is obtained, nothing is inserted.
-            if (dst == DataSourceTypes.Cube || dst == DataSourceTypes.Table)
+            if (dst == DataSourceTypes.Cube || dst == DataSourceTypes.TableQuery)
             {
                 NeedsConn = true;
                 TryGetConnection(out connection);
@@ -180,9 +180,9 @@ namespace TalmeVio.Excel.Addin
                 // Moves column dimensions one at a time from index 0 until none remain, since each
                 // Move removes that dimension from the column axis. The treemap keeps columns
                 // empty and puts measures on rows.
-                while (tree.Report.Axes[Axes.Column].Dimensions.Count > 0)
+                while (tree.Report.Axes[Axes.Columns].Dimensions.Count > 0)
                 {
-                    tree.Report.Axes[Axes.Column].Dimensions[0].Move(Axes.Details);
+                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Details);
                 }
                 tree.Report.MeasuresDimension.Move(Axes.Rows);
 
@@ -198,7 +198,7 @@ namespace TalmeVio.Excel.Addin
             else
             {
                 bool ready = false;
-                if (tree.DataSourceType == DataSourceTypes.Table)
+                if (tree.DataSourceType == DataSourceTypes.TableQuery)
                 {
                     // The table query is created with the treemap's Guid so it belongs to this
                     // treemap; a null result means the user cancelled and the table form is not
@@ -340,7 +340,7 @@ namespace TalmeVio.Excel.Addin
             wb.CreateHiddenSheet("@@TALMEVIODEFS@@");
 
             TALMEVIO.BusinessChart chart = new TALMEVIO.BusinessChart();
-            chart.DataSourceType = DataSourceTypes.Table;
+            chart.DataSourceType = DataSourceTypes.TableQuery;
             chart.Query = new RangeTable { Range = data, DataRangeHasHeaders = hasHeaders, DataColumnsAreVertical = colsAreVertical };
 
             BusinessChartController cc = new BusinessChartController(WorkbookSet.DataEngine, wb, chart);

@@ -260,10 +260,10 @@ namespace TalmeVio.Excel.Addin
                     ToggleGridCompactStyle(Pressed);
                     return;
                 case "grdmnunonemptycol":
-                    ToggleGridNonEmpty(Axes.COLUMNS, Pressed);
+                    ToggleGridNonEmpty(Axes.Columns, Pressed);
                     return;
                 case "grdmnunonemptyrow":
-                    ToggleGridNonEmpty(Axes.ROWS, Pressed);
+                    ToggleGridNonEmpty(Axes.Rows, Pressed);
                     return;
                 case "dashribdesignmode":
                     SetDashboardDesignMode(Pressed);
@@ -275,10 +275,10 @@ namespace TalmeVio.Excel.Addin
                     SetGridDrillMode(DrillModes.STANDARD);
                     return;
                 case "grdmnuasymetricdrill":
-                    SetGridDrillMode(DrillModes.ASYMMETRIC);
+                    SetGridDrillMode(DrillModes.Asymmetric);
                     return;
                 case "grdmnureplacedrill":
-                    SetGridDrillMode(DrillModes.REPLACE);
+                    SetGridDrillMode(DrillModes.Replace);
                     return;
                 case "grdmnuasymetricattributedrill":
                     SetupGridDrillableAttributePaths();
@@ -337,11 +337,11 @@ namespace TalmeVio.Excel.Addin
                     return;
 
                 case "tblmnuasymetricdrill":
-                    SetTableDrillMode(DrillModes.ASYMMETRIC);
+                    SetTableDrillMode(DrillModes.Asymmetric);
                     return;
 
                 case "tblmnureplacedrill":
-                    SetTableDrillMode(DrillModes.REPLACE);
+                    SetTableDrillMode(DrillModes.Replace);
                     return;
 
                 case "tblmnuasymetricattributedrill":
@@ -519,15 +519,15 @@ namespace TalmeVio.Excel.Addin
                 case "D_A":
                     // Asymmetric drill maps to two buttons, with attribute paths (D_AA) or without
                     // (D_A), so exactly one of them shows pressed.
-                    return grid.Report.DrillMode == DrillModes.ASYMMETRIC && !grid.Report.UseDrillableAttributePaths;
+                    return grid.Report.DrillMode == DrillModes.Asymmetric && !grid.Report.UseDrillableAttributePaths;
                 case "D_R":
-                    return grid.Report.DrillMode == DrillModes.REPLACE;
+                    return grid.Report.DrillMode == DrillModes.Replace;
                 case "D_AA":
-                    return grid.Report.DrillMode == DrillModes.ASYMMETRIC && grid.Report.UseDrillableAttributePaths;
+                    return grid.Report.DrillMode == DrillModes.Asymmetric && grid.Report.UseDrillableAttributePaths;
                 case "NE_C":
-                    return grid.Report.Axes[Axes.COLUMNS].NonEmpty;
+                    return grid.Report.Axes[Axes.Columns].NonEmpty;
                 case "NE_R":
-                    return grid.Report.Axes[Axes.ROWS].NonEmpty;
+                    return grid.Report.Axes[Axes.Rows].NonEmpty;
                 case "COMPACT":
                     return grid.Layout == MultidimensionalLayouts.COMPACTA;
             }
@@ -586,14 +586,14 @@ namespace TalmeVio.Excel.Addin
                 case "D_S":
                     return tbl.Report.DrillMode == DrillModes.STANDARD;
                 case "D_A":
-                    if (tbl.Report.DrillMode == DrillModes.ASYMMETRIC)
+                    if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return !tbl.Report.UseDrillableAttributePaths;
                     else
                         return false;
                 case "D_R":
-                    return tbl.Report.DrillMode == DrillModes.REPLACE;
+                    return tbl.Report.DrillMode == DrillModes.Replace;
                 case "D_AA":
-                    if (tbl.Report.DrillMode == DrillModes.ASYMMETRIC)
+                    if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return tbl.Report.UseDrillableAttributePaths;
                     else
                         return false;
@@ -701,7 +701,7 @@ namespace TalmeVio.Excel.Addin
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
 
-                bool blnCol = (oDim == Axes.COLUMNS);
+                bool blnCol = (oDim == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridSort(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, blnAsc, blnPreserve))
                 {
@@ -713,7 +713,7 @@ namespace TalmeVio.Excel.Addin
             {
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
 
-                bool blnCol = (oDim == Axes.COLUMNS);
+                bool blnCol = (oDim == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridSort(nDimIndex, nPropIndex, blnCol, blnAsc, blnPreserve))
                 {
@@ -757,7 +757,7 @@ namespace TalmeVio.Excel.Addin
                 }
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
-                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.COLUMNS);
+                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.Columns);
 
                 if (GetGridController(wb, oGrid).ApplyGridRank(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, blnTop, nRank))
                 {
@@ -783,7 +783,7 @@ namespace TalmeVio.Excel.Addin
                 }
 
                 Excel.Model.Workbook wb = WorkbookSet.GetWorkbook();
-                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.COLUMNS);
+                bool blnCol = (oDim.Dimensions.Axis.ID == Axes.Columns);
 
                 var controller = GetGridController(wb, oGrid);
 
@@ -852,12 +852,12 @@ namespace TalmeVio.Excel.Addin
         {
             switch (op)
             {
-                case "=": return ComparisonOperators.EQUAL;
-                case "<": return ComparisonOperators.LESS_THAN;
-                case "<=": return ComparisonOperators.LESS_THAN_OR_EQUAL;
-                case ">": return ComparisonOperators.GREATER_THAN;
-                case ">=": return ComparisonOperators.GREATER_THAN_OR_EQUAL;
-                case "<>": return ComparisonOperators.NOT_EQUAL;
+                case "=": return ComparisonOperators.EqualTo;
+                case "<": return ComparisonOperators.LessThan;
+                case "<=": return ComparisonOperators.LessThanOrEqualTo;
+                case ">": return ComparisonOperators.GreaterThan;
+                case ">=": return ComparisonOperators.GreaterThanOrEqualTo;
+                case "<>": return ComparisonOperators.NotEqualTo;
             }
             throw new ArgumentException("ComparisonOperators GetOperator");
         }

@@ -535,15 +535,15 @@ namespace TalmeVio.Excel.Model {
                     }
 
                     if (value is double) {
-                        return CellValueTypes.Numeric;
+                        return CellValueTypes.Number;
                     }
 
                     if (value is string) {
-                        return CellValueTypes.String;
+                        return CellValueTypes.Text;
                     }
 
                     if (value is bool) {
-                        return CellValueTypes.Boolean;
+                        return CellValueTypes.Logical;
                     }
 
                     if (value is int || value is Microsoft.Office.Interop.Excel.Error) {
@@ -949,27 +949,27 @@ namespace TalmeVio.Excel.Model {
             object formatCondition = null;
 
             switch (copyFromCfmt.Type) {
-                case TalmeVio.Model.ConditionalFormatType.Cells:
-                case TalmeVio.Model.ConditionalFormatType.Text:
-                case TalmeVio.Model.ConditionalFormatType.Blanks:
-                case TalmeVio.Model.ConditionalFormatType.NoBlanks:
-                case TalmeVio.Model.ConditionalFormatType.Errors:
-                case TalmeVio.Model.ConditionalFormatType.NoErrors:
+                case TalmeVio.Model.ConditionalFormatType.CellValue:
+                case TalmeVio.Model.ConditionalFormatType.TextString:
+                case TalmeVio.Model.ConditionalFormatType.BlanksCondition:
+                case TalmeVio.Model.ConditionalFormatType.NoBlanksCondition:
+                case TalmeVio.Model.ConditionalFormatType.ErrorsCondition:
+                case TalmeVio.Model.ConditionalFormatType.NoErrorsCondition:
                     cfmt = (ConditionalFormat)AddConditionalFormat(copyFromCfmt.Type, copyFromCfmt.Operation, copyFromCfmt.Formula1, copyFromCfmt.Formula2);
                     break;
                 case TalmeVio.Model.ConditionalFormatType.ColorScale:
                     formatCondition = ExcelRange.FormatConditions.AddColorScale(copyFromCfmt.ColorScaleType);
                     break;
-                case TalmeVio.Model.ConditionalFormatType.DataBar:
+                case TalmeVio.Model.ConditionalFormatType.Databar:
                     formatCondition = ExcelRange.FormatConditions.AddDatabar();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.IconSetCondition:
+                case TalmeVio.Model.ConditionalFormatType.IconSets:
                     formatCondition = ExcelRange.FormatConditions.AddIconSetCondition();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.TopBottom:
+                case TalmeVio.Model.ConditionalFormatType.Top10:
                     formatCondition = ExcelRange.FormatConditions.AddTop10();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.AboveAverage:
+                case TalmeVio.Model.ConditionalFormatType.AboveAverageCondition:
                     formatCondition = ExcelRange.FormatConditions.AddAboveAverage();
                     break;
                 case TalmeVio.Model.ConditionalFormatType.UniqueValues:
@@ -1474,7 +1474,7 @@ namespace TalmeVio.Excel.Model {
         }
 
         public override void Sort(Directions direction, bool caseSensitive, params RangeSortKey[] keys) {
-            var xlsortdir = direction == Directions.Columns ? XlSortOrientation.xlSortColumns : XlSortOrientation.xlSortRows;
+            var xlsortdir = direction == Directions.Horizontal ? XlSortOrientation.xlSortColumns : XlSortOrientation.xlSortRows;
             // Range.Sort takes at most three keys, so longer key lists go through the worksheet
             // Sort object instead.
             if (keys.Length > 3) {
@@ -1536,7 +1536,7 @@ namespace TalmeVio.Excel.Model {
         /// opposite the sort direction.
         /// </summary>
         void GetSortOptions(Directions direction, RangeSortKey sortkey, out object key, out XlSortOrder order) {
-            var offsetDir = direction == Directions.Rows ? Directions.Columns : Directions.Rows;
+            var offsetDir = direction == Directions.Vertical ? Directions.Horizontal : Directions.Vertical;
             key = ((Range)this[0, 0].Offset(sortkey.CellIndex, offsetDir)).ExcelRange;
             order = sortkey.Direction == SortingDirection.Ascending ? XlSortOrder.xlAscending : XlSortOrder.xlDescending;
         }

@@ -156,7 +156,7 @@ namespace TalmeVio.Excel.Model
 
                         if (reader.NodeType == XmlNodeType.Element)
                         {
-                            curConnCalcs = new TalmeVio.Data.ReportDefinition.SessionCalculationCollection(Convert.ToInt32(reader.GetAttribute("connectionid")), TalmeVio.Data.ConnectionType.PTSheet);
+                            curConnCalcs = new TalmeVio.Data.ReportDefinition.SessionCalculationCollection(Convert.ToInt32(reader.GetAttribute("connectionid")), TalmeVio.Data.ConnectionType.PivotTable);
                             allSessionCalcs.Add(curConnCalcs);
                         }
                         else
@@ -340,7 +340,7 @@ namespace TalmeVio.Excel.Model
 
             while (addr.Row <= lastRow)
             {
-                if (addr.Value != null && addr.ValueType == CellValueTypes.Numeric)
+                if (addr.Value != null && addr.ValueType == CellValueTypes.Number)
                 {
                     // Column layout per grid row: the chunk count, the first XML chunk, the grid
                     // number, then up to that many further chunks. The first empty chunk stops the
@@ -1044,7 +1044,7 @@ namespace TalmeVio.Excel.Model
                     // We have connections and one or more of them requires authentication.
                     if (
                         Connections.Any(c => c.Type == ConnectionType.XLCAS)
-                        || RelationalConnections.Any(c => c.Type == RelationalConnectionType.MSSQLServer)
+                        || RelationalConnections.Any(c => c.Type == RelationalConnectionType.SQLServer)
                     )
                     {
                         error = "#auth!";
@@ -1341,7 +1341,7 @@ namespace TalmeVio.Excel.Model
 
         public override Image GetImage(FloatingObjectTypes floatingObjectType, string floatingObjectSheetName, string floatingObjectID, SizeF size)
         {
-            if (floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SmallMultiple || floatingObjectType == TalmeVio.Model.FloatingObjectTypes.Chart)
+            if (floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SmallMultipleChart || floatingObjectType == TalmeVio.Model.FloatingObjectTypes.SpreadsheetChart)
             {
                 var shp = Worksheets[floatingObjectSheetName]?.Shapes.FirstOrDefault(s => s.Name == floatingObjectID) as Shape;
                 return TryGetShapeImage(size, shp);
@@ -2317,7 +2317,7 @@ namespace TalmeVio.Excel.Model
                     hiddenSheetCell.Formula = null;
                 }
 
-                hiddenSheetCell = hiddenSheetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                hiddenSheetCell = hiddenSheetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
         }
 
@@ -2390,14 +2390,14 @@ namespace TalmeVio.Excel.Model
                     }
                 }
 
-                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
 
             // An empty formula (for example, a refresh with no driving ranges) is never written.
             // If an entry with the same prefix already exists, it is kept rather than cleared.
             if (!found && !string.IsNullOrEmpty(formula))
             {
-                refreshNameCell.Offset(emptyRow, TalmeVio.Model.Directions.Right).Formula = formula;
+                refreshNameCell.Offset(emptyRow, TalmeVio.Model.Directions.Horizontal).Formula = formula;
             }
         }
 
@@ -2434,7 +2434,7 @@ namespace TalmeVio.Excel.Model
                     }
                 }
 
-                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Right);
+                offsetCell = offsetCell.Offset(1, TalmeVio.Model.Directions.Horizontal);
             }
         }
 
@@ -2999,7 +2999,7 @@ namespace TalmeVio.Excel.Model
             {
                 // Connections of type ExcelPT are also passed to the connection callback after the
                 // base update, before the refresh-on-load objects are refreshed.
-                if (conn.Type == ConnectionType.ExcelPT)
+                if (conn.Type == ConnectionType.PivotTable)
                 {
                     WorkbookSet.ConnectionCallbacks.UpdateConnection(this, conn, false);
                 }

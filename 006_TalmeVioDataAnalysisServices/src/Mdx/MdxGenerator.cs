@@ -84,7 +84,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 query.AddAxis(ax, asc);
             }
 
-            var wax = rep.Axes[Axes.Slicers];
+            var wax = rep.Axes[Axes.Filters];
             query.SetWhere(wax, GetWhereClause(query, wax, InsertDefMeasureInSlicers, true));
 
             return query.GetMdx();
@@ -152,7 +152,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     Axis.NonEmpty = false;
                 }
 
-                if (Axis.ID == Axes.Slicers)
+                if (Axis.ID == Axes.Filters)
                 {
                     var wc = GetWhereClause(query, Axis, false, false);
                     return wc.Mdx;
@@ -405,7 +405,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             string MaxRowsClause = (MaxRows.HasValue ? "MaxRows " + MaxRows + " " : "");
             var drillthrough = "Drillthrough " + MaxRowsClause;
 
-            var slicers = Query.Report.Axes[Axes.Slicers];
+            var slicers = Query.Report.Axes[Axes.Filters];
             foreach (var axi in Axis.QueryAxes)
             {
                 var ax = Query.Report.Axes[axi];
@@ -1715,9 +1715,9 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 case SetFunctionCombinationModes.AddDistinct:
                     // All is only set for AddDistinct, and Add leaves it false.
                     return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.AddDistinct) };
-                case SetFunctionCombinationModes.Intersect:
+                case SetFunctionCombinationModes.Intersection:
                     return new IntersectSetsFunction(query);
-                case SetFunctionCombinationModes.Except:
+                case SetFunctionCombinationModes.Exclude:
                     return new ExceptSetsFunction(query);
                 default:
                     throw new ArgumentException("Invalid RankOrFilterCombinationModes");
@@ -1738,7 +1738,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             // mdim is not used in the checks that follow.
             var mdim = query.Report.MeasuresDimension;
-            foreach (var dim in query.Report.Axes[Axes.Slicers].Dimensions)
+            foreach (var dim in query.Report.Axes[Axes.Filters].Dimensions)
             {
                 // Drillthrough needs at most one selection per filter hierarchy, of type
                 // Selections, and custom ranges must resolve to one member.
@@ -2154,11 +2154,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             string props;
             switch (Conn.Type)
             {
-                case ConnectionType.SAP_BW:
+                case ConnectionType.SapBW:
                 case ConnectionType.SAP_BW_Offline:
                     props = "SAP VARIABLES";
                     break;
-                case ConnectionType.AP_Essbase:
+                case ConnectionType.Essbase:
                     return;
                 default:
                     throw new NotImplementedException();
@@ -2258,11 +2258,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     return "=";
                 case ComparisonOperators.GreaterThan:
                     return ">";
-                case ComparisonOperators.GreaterThanOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return ">=";
                 case ComparisonOperators.LessThan:
                     return "<";
-                case ComparisonOperators.LessThanOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return "<=";
                 case ComparisonOperators.NotEqualTo:
                     return "<>";
@@ -2478,7 +2478,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 if (hier != null)
                 {
                     var dim = rep.FindDimension(hier);
-                    if (dim.Closest<Axis>().ID != Axes.Hidden && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.MeasuresDimension)
+                    if (dim.Closest<Axis>().ID != Axes.Unused && dim.DimensionType != TalmeVio.Data.ReportDefinition.DimensionTypes.Measures)
                     {
                         aggType = dim.AggregateFunction;
                     }

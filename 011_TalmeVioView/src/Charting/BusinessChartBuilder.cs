@@ -178,7 +178,7 @@ namespace TalmeVio.View.Charting
             {
                 // Category and value comparisons need calculators that handle forecast periods.
                 // Any other calculation type falls through to the general switch below.
-                if (_part.ChartType == BusinessChartPart.ChartTypes.CategoryComparison || _part.ChartType == BusinessChartPart.ChartTypes.ValueComparison)
+                if (_part.ChartType == BusinessChartPart.ChartTypes.WaterfallCategoryComparison || _part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars)
                 {
                     switch (_series.Calculation)
                     {
@@ -209,8 +209,8 @@ namespace TalmeVio.View.Charting
                 formatters.Add(new DefaultSeriesFormatter(this, _chartBuilder));
                 switch (_part.ChartType)
                 {
-                    case BusinessChartPart.ChartTypes.ValueComparison:
-                    case BusinessChartPart.ChartTypes.CategoryComparison:
+                    case BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars:
+                    case BusinessChartPart.ChartTypes.WaterfallCategoryComparison:
                         infoCalcs.Add(new ValueAndVarianceInfo(this, pointTypes));
                         break;
                     case BusinessChartPart.ChartTypes.Forecasts:
@@ -226,7 +226,7 @@ namespace TalmeVio.View.Charting
                             infoCalcs.Add(new CumulativeInfo(this, pointTypes));
                         formatters.Add(new LinesCompareSeriesFormatter(this, _chartBuilder));
                         break;
-                    case BusinessChartPart.ChartTypes.PeriodComparison:
+                    case BusinessChartPart.ChartTypes.WaterfallPeriodComparison:
                         infoCalcs.Add(new PeriodComparisonInfo(this, pointTypes));
                         break;
                     case BusinessChartPart.ChartTypes.TupleComparison:
@@ -424,7 +424,7 @@ namespace TalmeVio.View.Charting
 
             private IEnumerable<IRule> GetSmallMultipleRules(int axis)
             {
-                if (_smc != null && _smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                if (_smc != null && _smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     var axisMembers = _smc.RetrievedMembers[axis];
                     // No retrieved members on this axis means no rules apply.
@@ -439,10 +439,10 @@ namespace TalmeVio.View.Charting
 
             internal bool HasRuleOnFilters(Predicate<IRule> predicate, out IRule applicableRule)
             {
-                if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     Dictionary<string, List<string>> filterMembers = null;
-                    var filterAxis = _smc.Report.Axes[Axes.Filter];
+                    var filterAxis = _smc.Report.Axes[Axes.Filters];
                     for (var i = 0; i < filterAxis.Dimensions.Count; i++)
                     {
                         var dim = filterAxis.Dimensions[i];
@@ -634,7 +634,7 @@ namespace TalmeVio.View.Charting
                     int meas = _smc.RetrievedMembers[1].FindIndex(list => list.UniqueName == _smc.Report.MeasuresHierarchyUniqueName);
 
                     string noMeasFmt = null;
-                    if (_smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if (_smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         try
                         {
@@ -642,7 +642,7 @@ namespace TalmeVio.View.Charting
                             var got = false;
                             // If the only item inside the [MEASURES] axis is one measure then we should use it's format string instead.
                             // This scenario happens when you drill via a link in a KPI and this creates the S_Indicators cube with just one measure
-                            if (dim.Dimensions.Axis.ID != Axes.Hidden && dim.MemberSelections.Count == 1)
+                            if (dim.Dimensions.Axis.ID != Axes.Unused && dim.MemberSelections.Count == 1)
                             {
                                 try
                                 {
@@ -2077,7 +2077,7 @@ namespace TalmeVio.View.Charting
                     IValueCalculator previous = null;
                     IValueCalculator current = null;
 
-                    if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.AnalysisServices)
+                    if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                     {
                         var conn = _smc.Report.Connection;
 
@@ -2406,7 +2406,7 @@ namespace TalmeVio.View.Charting
                         firstForecastMember = GetFirstForecastMemberIndex(smc, lookFor);
                     }
 
-                    if (smc?.UseBusinessRules == true && smc.DataSourceType == DataSourceTypes.AnalysisServices) // Could be custom data too!
+                    if (smc?.UseBusinessRules == true && smc.DataSourceType == DataSourceTypes.Cube) // Could be custom data too!
                     {
                         var catsMems = smc.RetrievedMembers[0].FirstOrDefault();
                         if (catsMems != null)

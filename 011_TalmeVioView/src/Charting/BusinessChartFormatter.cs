@@ -15,7 +15,7 @@ namespace TalmeVio.View.Charting
         private Workbook _workbook;
         private SmallMultipleChart _smc;
 
-        private bool IsBusinessChart => _smc.CustomChartType == SmallMultipleChart.CustomChartTypes.BusinessChart;
+        private bool IsBusinessChart => _smc.CustomChartType == SmallMultipleChart.CustomChartTypes.Business;
         private BusinessChartPart Part => _smc.BusinessChart.Parts[0];
 
         public BusinessChartFormatter(DataEngine de, Workbook workbook, SmallMultipleChart smc)
@@ -102,7 +102,7 @@ namespace TalmeVio.View.Charting
             }
         }
 
-        private IEnumerable<SmallMultipleChart.IYSmallMultipleSeries> SmallMultipleStandardSeries => _smc.Chart.Series.Cast<SmallMultipleChart.IYSmallMultipleSeries>().Where(s=>s.SeriesType == SeriesTypes.Standard);
+        private IEnumerable<SmallMultipleChart.IYSmallMultipleSeries> SmallMultipleStandardSeries => _smc.Chart.Series.Cast<SmallMultipleChart.IYSmallMultipleSeries>().Where(s=>s.SeriesType == SeriesTypes.Data);
 
         private void FormatPoints(ChartBuilder cb, SmallMultipleChart.IYSmallMultipleSeries yseries, Series ser, CustomSeriesTemplate serTemplate, IEnumerable<int> positions)
         {                        

@@ -191,14 +191,14 @@ namespace TalmeVio.View.SmallMultipleCharts
                             DataPoint p = ys.Series.Points[i];
                             double? value = z.ZValues[i];
 
-                            if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Colour ||
+                            if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.ZColors ||
                                 this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Ring)
                             {
                                 // Null Z values get NullColor instead of a colour interpolated
                                 // along the value gradient.
                                 Color color = value.HasValue ? ColorGenerator.InterpolateColor(zMinimum, zMaximum, value.Value, this.SmallMultipleChart.ValueColorGradient) : NullColor;
 
-                                if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Colour)
+                                if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.ZColors)
                                 {
                                     p.Color = p.BorderColor = p.MarkerColor = p.MarkerBorderColor = color;
                                 }
@@ -208,7 +208,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                                     p.MarkerImage = image;
                                 }
                             }
-                            else if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Size)
+                            else if (this.SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.VariableSize)
                             {
                                 // Null Z values are drawn at MinSize. Otherwise the size is
                                 // interpolated between MinSize and Size from the Z range.
@@ -656,7 +656,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             else
             {
                 measurehier = "Measures";
-                if (measure != null && this.SmallMultipleChart.DataSourceType == Model.DataSourceTypes.XlPivotTable && this.SmallMultipleChart.QueryColumns != null)
+                if (measure != null && this.SmallMultipleChart.DataSourceType == Model.DataSourceTypes.PivotViewSource && this.SmallMultipleChart.QueryColumns != null)
                 {
                     // Only the pivot-table source reads a format from the data range; other
                     // relational sources leave numberFormat null and fall through to the grid

@@ -70,7 +70,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             }
             internal override Paging GetPagingFromAxis(int Axis)
             {
-                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.ChartAreaRows)
+                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.Chapters)
                 {
                     return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.PageRows);
                 }
@@ -113,7 +113,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             }
             internal override Paging GetPagingFromAxis(int Axis)
             {
-                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.ChartAreaRows)
+                if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.Chapters)
                 {
                     return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.Rows);
                 }
@@ -675,7 +675,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     return;
 
                 // Transform the blanks and errors of every frame according to the blank value handling
-                foreach (var ser in _chart.Chart.Series.OfType<ITypedSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Simple).OfType<IAnimatedSeries>())
+                foreach (var ser in _chart.Chart.Series.OfType<ITypedSeries>().Where(s => s.SeriesType == TalmeVio.Model.Charting.SeriesTypes.Data).OfType<IAnimatedSeries>())
                 {
                     double[][] bindable = new double[ser.YValues.Length][];
                     for (int anim = 0; anim < ser.YValues.Length; anim++)

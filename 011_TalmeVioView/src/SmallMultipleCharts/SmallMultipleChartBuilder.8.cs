@@ -36,7 +36,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 
 				foreach (var s in chart.Chart.Series) {
 					var asc = s as IAutoScaleSeries;
-					if (asc is null || asc.SeriesType != SeriesTypes.Normal)
+					if (asc is null || asc.SeriesType != SeriesTypes.Data)
 						continue;
 
 					SmallMultipleChart.ParseSeriesName(s.Name, out var yIndex, out var xIndex, out var seriesIndex);
@@ -229,7 +229,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 			}
 
 			foreach (TalmeVio.Model.Charting.Series ser in _smc.Chart.Series) {
-				if (ser is not TalmeVio.Model.Charting.ITypedSeries ts || ts.SeriesType != TalmeVio.Model.Charting.SeriesTypes.Normal)
+				if (ser is not TalmeVio.Model.Charting.ITypedSeries ts || ts.SeriesType != TalmeVio.Model.Charting.SeriesTypes.Data)
 					continue;
 
 				List<string> newRow = new List<string>();
@@ -321,7 +321,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 
 		private void CreateHierarchyColumns(DataTable dt, MemberInfoList hier, Type type) {
 			string name = hier.UniqueName;
-			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Analysis_Services)
+			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
 				name = _de.GetHierProp(_smc.Report.Connection, name, "HIERARCHY_CAPTION");
 
 			DataColumn hierCol;
@@ -349,7 +349,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 		/// default member supplies the format.
 		/// </summary>
 		public string GetNumberFormatString() {
-			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Analysis_Services) {
+			if (_smc.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube) {
 				try {
 					var dim = _smc.Report.MeasuresDimension;
 					if (dim is not null) {

@@ -147,7 +147,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 		private string ResolveHTML(string htmlIn, Workbook book)
 		{
-			var renderer = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.Relational);
+			var renderer = new HtmlTextResolver(book.CurrentCulture, DataSourceTypes.TableQuery);
 			var html = renderer.ResolveExcelPlaceholders(book, htmlIn, "HTML");
 			return renderer.GetBodyHtml(html);
 		}
@@ -808,7 +808,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 					}
 					items.Add(new LegendItem
 					{
-						type = SeriesTypes.Standard.ToString(),
+						type = SeriesTypes.Data.ToString(),
 						color = ToHtml(color),
 						text = caption,
 						index = pos,
@@ -863,7 +863,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				}
 
 				// Rank Charts, always make a zMember - default to Sales
-				if(members.zMember == null && Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Rank)
+				if(members.zMember == null && Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 				{
 					var def = GetDefaultMeasure(builder, Model.Charting.AxisName.XYZ1);
 					members.yMember.cap = TextResources.GetString("Rank");
@@ -981,7 +981,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				var yser = s as SmallMultipleChart.IYSmallMultipleSeries;
 				if(ChartSupportSeries(yser))
 				{
-					if(yser.SeriesType == SeriesTypes.Standard)
+					if(yser.SeriesType == SeriesTypes.Data)
 					{
 						var ser = GetStandardSeries(s, yser);
 						if(ser != null)
@@ -1035,12 +1035,12 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			// On territory charts only standard and comparison series are emitted. Any other type
 			// not listed in the switch falls through and is allowed.
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Territories)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Map)
 			{
 				// only standard and comparison series are supported
 				switch(yser.SeriesType)
 				{
-					case SeriesTypes.Standard:
+					case SeriesTypes.Data:
 						break;
 					case SeriesTypes.Dummy:
 					case SeriesTypes.Trendline:
@@ -1311,7 +1311,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				SetColourByPoint(s, ser);
 			}
 
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Territories)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Map)
 			{
 				SetupMapSeries(s, yser, template, ser);
 
@@ -1382,7 +1382,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				{
 					GetMinMax(yser, true, out minz, out maxz);
 
-					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.CategoryComparison && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Rank)
+					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.CategoryComparison && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 					{
 						if(Chart.HasZValues && Chart.HasZColors && template.MarkerStyleEx != MarkerStyleEx.Flag)
 						{
@@ -1449,7 +1449,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			if(type == SeriesChartType.FastLine ||
 
-			   (type >= SeriesChartType.Column && type <= SeriesChartType.CandleStick) ||
+			   (type >= SeriesChartType.Column && type <= SeriesChartType.Candlestick) ||
 			   type == SeriesChartType.RangeColumn ||
 			   type == SeriesChartType.RangeBar)
 			{
@@ -1532,7 +1532,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				}
 			}
 
-			if(s.ChartType == SeriesChartType.BoxPlot || s.ChartType == SeriesChartType.CandleStick)
+			if(s.ChartType == SeriesChartType.BoxPlot || s.ChartType == SeriesChartType.Candlestick)
 			{
 				ser.borderWidth = 1;
 				ser.borderWidths = null;
@@ -1646,7 +1646,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				c[i] = jsonArea;
 			}
 
-			if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Rank)
+			if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Bump)
 			{
 				AddBumpInfo(c);
 			}

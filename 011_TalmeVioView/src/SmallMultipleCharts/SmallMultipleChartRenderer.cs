@@ -55,7 +55,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
             if (Chart.IsXYChart)
             {
-                if (Chart.DataSourceType == DataSourceTypes.CubeOLAP)
+                if (Chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     Data.ReportDefinition.Dimension measuresdim;
                     // For XY charts the first two member selections of the XYZ hierarchy give the
@@ -81,7 +81,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             else
             {
                 xaxis = null;
-                if (Chart.DataSourceType == DataSourceTypes.CubeOLAP)
+                if (Chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     var measuresUN = Chart.Report.MeasuresHierarchyUniqueName;
 
@@ -101,7 +101,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         {
                             yaxis = ReportDefinitionUiExtensions.GetMemberGroupCaption(de, Chart.Report.Connection, dim.MemberSelections[0], false, null);
                         }
-                        else if (dim.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Void)
+                        else if (dim.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Unknown)
                         {
                             yaxis = dim.GetDefaultMemberCaption(de, Chart.Report.Connection, null as DateTime?, null as Data.ReportDefinition.ReportDefinition);
                         }

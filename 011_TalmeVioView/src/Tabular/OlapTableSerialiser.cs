@@ -299,7 +299,7 @@ namespace TalmeVio.View.Tabular
             // The original column hierarchies are hidden and the column axis is rebuilt as one
             // member set of template columns. ResetReport clears that set and moves these same
             // hierarchies back.
-            rep.Axes[Axes.Columns].Dimensions.MoveAll(Axes.Hidden);
+            rep.Axes[Axes.Columns].Dimensions.MoveAll(Axes.Unused);
 
             string[] columnsHierarcies = _originalColumnSelections.Select(h => h.UniqueName).ToArray();
             MemberSet memberSet = new MemberSet();
@@ -498,12 +498,12 @@ namespace TalmeVio.View.Tabular
                     // DAX measures are reused when caption and expression both match, so the same
                     // measure is added to the report at most once.
                     var scm = tbl.Report.ServerCalculatedMembers.FirstOrDefault(
-                        c => c.QueryType == QueryTypes.DAX && c.Caption == daxCap && c.Mdx == daxExpr);
+                        c => c.QueryType == QueryTypes.Dax && c.Caption == daxCap && c.Mdx == daxExpr);
                     if (scm == null)
                     {
                         scm = new ServerCalculatedMember
                         {
-                            QueryType = QueryTypes.DAX,
+                            QueryType = QueryTypes.Dax,
                             Caption = daxCap,
                             Mdx = daxExpr,
                             UniqueName = de.FixMemberName(con, daxCap, hier)
@@ -573,7 +573,7 @@ namespace TalmeVio.View.Tabular
         {
             List<Tuple<string, string>> where = new List<Tuple<string, string>>();
 
-            foreach(Dimension dim in Report.Axes[Axes.Filter].Dimensions)
+            foreach(Dimension dim in Report.Axes[Axes.Filters].Dimensions)
             {
                 string name = dim.Caption;
                 string mem = dim.GetMemberString(_de, Report);

@@ -498,7 +498,7 @@ namespace TalmeVio.View.Treemaps
                     while (pagedims.Count > 0)
                     {
                         dims.Add(pagedims[0]);
-                        pagedims[0].Move(Axes.Slicers);
+                        pagedims[0].Move(Axes.Filters);
                     }
 
                     var handler = new ParentHandler();
@@ -916,7 +916,7 @@ namespace TalmeVio.View.Treemaps
                                 ret = total / countofvalues;
                             break;
                         }
-                    case AggregateTypes.Maximum:
+                    case AggregateTypes.Max:
                         {
                             var maxval = double.MinValue;
                             foreach (var val in vals)
@@ -932,7 +932,7 @@ namespace TalmeVio.View.Treemaps
                                 ret = maxval;
                             break;
                         }
-                    case AggregateTypes.Minimum:
+                    case AggregateTypes.Min:
                         {
                             var minval = double.MaxValue;
                             foreach (var val in vals)
@@ -1930,7 +1930,7 @@ namespace TalmeVio.View.Treemaps
                 Rectangles = cdr.Values;
                 NumericColumns = cdr.NumericColumns;
             }
-            else if (Treemap.DataSourceType == DataSourceTypes.Query)
+            else if (Treemap.DataSourceType == DataSourceTypes.TableQuery)
             {
                 Treemap.Query.Comment = Treemap.HasUserDefinedCaption ? Treemap.Caption : "Treemap";
 
@@ -1979,7 +1979,7 @@ namespace TalmeVio.View.Treemaps
             switch (Treemap.DataSourceType)
             {
                 case DataSourceTypes.Tabular:
-                case DataSourceTypes.Query:
+                case DataSourceTypes.TableQuery:
                     if (Treemap.DrillPath.Count == 0)
                         showvalues = values;
                     else

@@ -364,7 +364,7 @@ namespace TalmeVio.Data.Britevio
 			{
 				switch (conn.AuthenticationType)
 				{
-					case AuthenticationTypes.Basic:
+					case AuthenticationTypes.UsernamePassword:
 					case AuthenticationTypes.Anonymous:
 						if (config.useSession)
 						{
@@ -456,7 +456,7 @@ namespace TalmeVio.Data.Britevio
 
 			if (conn.RequiresPassword.Value)
 			{
-				if (conn.AuthenticationType == AuthenticationTypes.Basic)
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
 				{
 					if (conn.UserID.IsNullOrEmpty() || conn.Password.IsNullOrEmpty())
 					{
@@ -567,7 +567,7 @@ namespace TalmeVio.Data.Britevio
 			// expired, which the retry logic then acts on.
 			if (req.RequestUri.AbsolutePath?.EndsWith("/error.html", StringComparison.OrdinalIgnoreCase) ?? false)
 			{
-				var reason = conn.AuthenticationType == AuthenticationTypes.Basic ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
+				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
 
 				throw new ConnectionException($"Unexpected response from {req.RequestUri}.", reason);
 			}
@@ -626,7 +626,7 @@ namespace TalmeVio.Data.Britevio
 				conn.Password != null
 				)
 			{
-				if (conn.AuthenticationType == AuthenticationTypes.Basic || conn.AuthenticationType == AuthenticationTypes.Anonymous)
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword || conn.AuthenticationType == AuthenticationTypes.Anonymous)
 				{
 					CloseConnection(conn);
 					return true;
@@ -660,7 +660,7 @@ namespace TalmeVio.Data.Britevio
 			{
 				// we probably got an html response (404 page) from britevio
 				// this might not even be a login request, so don't retry...				
-				if (conn.AuthenticationType == AuthenticationTypes.Basic && conn.Properties.ContainsKey("XL3_AUTHTOKEN"))
+				if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword && conn.Properties.ContainsKey("XL3_AUTHTOKEN"))
 				{
 					errorCode = ConnectionErrorCode;
 					return true;
@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Britevio
 		{
 			var results = new List<(string, List<string>)>();
 			var mqg = new MultidimensionalQueryGenerator(this, _logger);
-			foreach (var dim in Rep.Axes[Axes.Filter].Dimensions)
+			foreach (var dim in Rep.Axes[Axes.Filters].Dimensions)
 			{
 				var members = mqg.GetMemberUniqueNames(dim);
 				results.Add((dim.UniqueName, members.ToList()));
@@ -1087,7 +1087,7 @@ namespace TalmeVio.Data.Britevio
 			if (Hierarchy == GetCubeProp(Conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"))
 			{
 				var pred = WildcardHelper.GetPredicate(parameters.SearchType);
-				var comp = parameters.CaseSensitivity == CaseSensitivities.CaseInsensitive ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture;
+				var comp = parameters.CaseSensitivity == CaseSensitivities.Insensitive ? StringComparison.CurrentCultureIgnoreCase : StringComparison.CurrentCulture;
 
 				return GetLevelMembers(Conn, Hierarchy, 0).Where(m => pred(m[parameters.Property], parameters.Value, comp)).ToList();
 			}
@@ -1599,7 +1599,7 @@ namespace TalmeVio.Data.Britevio
 			if (Expression == null)
 			{
 				report.SelectColumns.Add(new TableColumn(TableName, ColumnName));
-				report.SelectColumns.Add(new ColumnAggregation(TableName, ColumnName, TabularAggregateTypes.Count, null));
+				report.SelectColumns.Add(new ColumnAggregation(TableName, ColumnName, TabularAggregateTypes.CountA, null));
 			}
 			else
 			{
@@ -1626,12 +1626,12 @@ namespace TalmeVio.Data.Britevio
 			var dt = Properties.Column.GetDataType(dataType);
 			switch (dt)
 			{
-				case DataTypes.DOUBLE:
+				case DataTypes.Numeric:
 					return new[]
 					{
 						new FieldFormat { type = "num", format = "0" }
 					};
-				case DataTypes.DATETIME:
+				case DataTypes.DateTime:
 					return new[]
 					{
 						new FieldFormat { type = "date", format = "SHORT" }
@@ -1909,13 +1909,13 @@ namespace TalmeVio.Data.Britevio
 
 		private static TabularAggregateTypes GetDefaultAggregateType(DataTypes dataType)
 		{
-			if (dataType == DataTypes.DOUBLE)
+			if (dataType == DataTypes.Numeric)
 			{
 				return TabularAggregateTypes.Sum;
 			}
 			else
 			{
-				return TabularAggregateTypes.Count;
+				return TabularAggregateTypes.CountA;
 			}
 		}
 

@@ -209,7 +209,7 @@ namespace TalmeVio.Data.Britevio
       {
         new Measure
         {
-          aggregation = GetAggregation( TabularAggregateTypes.Count ),
+          aggregation = GetAggregation( TabularAggregateTypes.CountA ),
           @field = fld.@field,
           formula = fld.formula,
           label = "__xl3dummy__",
@@ -327,7 +327,7 @@ namespace TalmeVio.Data.Britevio
             }
           }
         }
-        return (false, Axes.Hidden, -1);
+        return (false, Axes.Unused, -1);
       }
 
       HierarchyInfo hierInfo;
@@ -860,7 +860,7 @@ namespace TalmeVio.Data.Britevio
 
         // A dimension that sits on a visible axis in the original query but has no selections
         // returns no filter, so the query is left open.
-        if (originalReportDim.Dimensions.Axis.ID != Axes.Hidden)
+        if (originalReportDim.Dimensions.Axis.ID != Axes.Unused)
         {
           if (!originalReportDim.HasSelectionItems() || originalReportDim.GetSelectionCount() == 0)
           {
@@ -1220,8 +1220,8 @@ namespace TalmeVio.Data.Britevio
             {
               // Parent-child dimensions ignore sorting by member value or caption; other sorts
               // still apply.
-              if ( sort.Type == SortingType.ByMemberValue ||
-                   sort.Type == SortingType.ByCaption )
+              if ( sort.Type == SortingType.Value ||
+                   sort.Type == SortingType.Caption )
               {
                 good = false;
               }
@@ -1231,7 +1231,7 @@ namespace TalmeVio.Data.Britevio
               Dictionary<string, string> sortHierProps = null;
               try
               {
-                if ( sort.Type == SortingType.ByProperty )
+                if ( sort.Type == SortingType.Property )
                 {
                   sortHierProps = _accessor.GetHierProps(_conn, sort.Property.Value);
                 }

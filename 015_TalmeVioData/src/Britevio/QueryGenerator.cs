@@ -72,24 +72,24 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     throw new NotImplementedException();
-                case TabularAggregateTypes.Count:
+                case TabularAggregateTypes.CountA:
                     return "count";
                 case TabularAggregateTypes.Sum:
                     return "sum";
                 case TabularAggregateTypes.Average:
                     return "average";
-                case TabularAggregateTypes.Min:
+                case TabularAggregateTypes.Minimum:
                     return "min";
-                case TabularAggregateTypes.Max:
+                case TabularAggregateTypes.Maximum:
                     return "max";
-                case TabularAggregateTypes.Distinct:
+                case TabularAggregateTypes.DistinctCount:
                     return "distinct";
             }
         }
 
         protected static TabularAggregateTypes GetDefaultAggregationType(string dataType)
         {
-            return (Properties.Column.GetDataType(dataType) != DataTypes.Numeric) ? TabularAggregateTypes.Count : TabularAggregateTypes.Sum;
+            return (Properties.Column.GetDataType(dataType) != DataTypes.Numeric) ? TabularAggregateTypes.CountA : TabularAggregateTypes.Sum;
         }
 
         protected static string GetFilterOp(ComparisonOperators type)
@@ -98,18 +98,18 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     break;
-                case ComparisonOperators.Equal:
+                case ComparisonOperators.EqualTo:
                 case ComparisonOperators.Select:
                     return "=";
                 case ComparisonOperators.LessThan:
                     return "<";
                 case ComparisonOperators.GreaterThan:
                     return ">";
-                case ComparisonOperators.LessThanOrEqual:
+                case ComparisonOperators.LessThanOrEqualTo:
                     return "<=";
-                case ComparisonOperators.GreaterThanOrEqual:
+                case ComparisonOperators.GreaterThanOrEqualTo:
                     return ">=";
-                case ComparisonOperators.NotEqual:
+                case ComparisonOperators.NotEqualTo:
                     return "!=";
             }
 
@@ -122,7 +122,7 @@ namespace TalmeVio.Data.Britevio
             {
                 default:
                     break;
-                case SearchStringTypes.Equal:
+                case SearchStringTypes.Exact:
                 case SearchStringTypes.MatchBest:
                     return "=";
                 case SearchStringTypes.StartsWith:
@@ -131,9 +131,9 @@ namespace TalmeVio.Data.Britevio
                     return "CONTAINS";
                 case SearchStringTypes.EndsWith:
                     return "ENDS_WITH";
-                case SearchStringTypes.NotEqual:
+                case SearchStringTypes.NotExact:
                     return "!=";
-                case SearchStringTypes.NotStartWith:
+                case SearchStringTypes.NotStartsWith:
                     return "NOT_STARTS_WITH";
                 case SearchStringTypes.NotContains:
                     return "NOT_CONTAINS";

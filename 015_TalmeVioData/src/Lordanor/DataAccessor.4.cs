@@ -91,7 +91,7 @@ namespace TalmeVio.Data.Lordanor
                 {
                     switch (GetMeasureDataType(measureMeta))
                     {
-                        case DataTypes.Numerical:
+                        case DataTypes.Numeric:
                             newValue = dt.ToOADate();
                             break;
                         case DataTypes.Time:
@@ -183,9 +183,9 @@ namespace TalmeVio.Data.Lordanor
                 switch (dtString)
                 {
                     case "int":
-                        return DataTypes.Numerical;
+                        return DataTypes.Numeric;
                     case "float":
-                        return DataTypes.Numerical;
+                        return DataTypes.Numeric;
                     case "date":
                         return DataTypes.Time;
                     case "bool":
@@ -330,13 +330,13 @@ namespace TalmeVio.Data.Lordanor
             // Every dimension ends up on the column axis so that each detail row lists one member
             // from each dimension.
             HashSet<string> seenAxes = new HashSet<string>();
-            foreach (var d in Report.Axes[Axes.Column].Dimensions)
+            foreach (var d in Report.Axes[Axes.Columns].Dimensions)
             {
                 seenAxes.Add(d.DimensionUniqueName);
             }
-            foreach (var d in (Report.Axes[Axes.Row].Dimensions.Union(Report.Axes[Axes.Page].Dimensions)).ToArray())
+            foreach (var d in (Report.Axes[Axes.Rows].Dimensions.Union(Report.Axes[Axes.Pages].Dimensions)).ToArray())
             {
-                d.Move(Axes.Column);
+                d.Move(Axes.Columns);
                 seenAxes.Add(d.DimensionUniqueName);
             }
 
@@ -349,11 +349,11 @@ namespace TalmeVio.Data.Lordanor
                     var defaultHierarchyUn = GetDimProp(Report.Connection, d.DimensionUniqueName, "DEFAULT_HIERARCHY");
                     var dim = Report.FindDimension(defaultHierarchyUn);
                     seenAxes.Add(d.DimensionUniqueName);
-                    dim.Move(Axes.Column);
+                    dim.Move(Axes.Columns);
                 }
             }
 
-            foreach (var d in Report.Axes[Axes.Column].Dimensions.ToArray())
+            foreach (var d in Report.Axes[Axes.Columns].Dimensions.ToArray())
             {
                 // Wildcard "[*]" selections are dropped; a dimension left with no selection then
                 // gets the children of its first level.
@@ -361,7 +361,7 @@ namespace TalmeVio.Data.Lordanor
 
                 if (d.MemberSelections.Count == 0)
                 {
-                    var set = new MemberSelection(InitLevel(Report.Connection, d.UniqueName, 0), MemberSelectionType.OnlyChildren);
+                    var set = new MemberSelection(InitLevel(Report.Connection, d.UniqueName, 0), MemberSelectionType.Children);
 
                     d.MemberSelections.Add(set);
                 }
@@ -382,25 +382,25 @@ namespace TalmeVio.Data.Lordanor
                     // Except on "group"-role dimensions, selections are widened to children so
                     // that the detail rows come out below the selected members.
                     if (GetDimProp(Report.Connection, d.DimensionUniqueName, "ROLE").ToLower() != "group")
-                        sel.SelectionType = MemberSelectionType.OnlyChildren;
+                        sel.SelectionType = MemberSelectionType.Children;
                 }
             }
 
             // Measures go on rows with the column axis non-empty, so only member combinations that
             // hold data appear.
             var measuresDim = Report.FindDimension(d => d.DimensionType == DimensionTypes.Measures);
-            measuresDim.Move(Axes.Row);
+            measuresDim.Move(Axes.Rows);
 
             Report.IncludeSessionCalculations = false;
             Report.LayoutType = Report.LayoutTypes.Default;
-            Report.Axes[Axes.Column].NonEmpty = true;
+            Report.Axes[Axes.Columns].NonEmpty = true;
             Report.LayoutOptions.ConvertRowMemberPropertiesToColumns = false;
 
             // One convertor pair per column dimension in axis order; for time dimensions with a
             // FirstDate property, the date is read from that property.
-            var rowToColTuple = Report.Axes[Axes.Column].Dimensions.Select(dim =>
+            var rowToColTuple = Report.Axes[Axes.Columns].Dimensions.Select(dim =>
             {
-                if (dim.DimensionType == DimensionTypes.Time)
+                if (dim.DimensionType == DimensionTypes.Date)
                 {
                     var dimProps = GetMemberPropertiesByHierarchyForAllLevels(Report.Connection, dim.UniqueName, false);
                     if (dimProps.Any(p => p["PROPERTY_NAME"] == "FirstDate"))

@@ -1064,9 +1064,9 @@ namespace SolreNix.WebServices
 			bool hasSlicerPane = m_Renderer.Book.DimensionSlicers.Count > 0;
 			bool hasExcelMaps = m_Renderer.Book.ActiveWebSheet.Maps.Count > 0;
 			bool hasBingMaps = m_Renderer.Book.ActiveWebSheet.SmallMultipleCharts.Concat(
-								m_Renderer.Book.ActiveWebSheet.VisibleViewports.Where(vp => vp.FloatingObjectType == FloatingObjectTypes.Chart)
+								m_Renderer.Book.ActiveWebSheet.VisibleViewports.Where(vp => vp.FloatingObjectType == FloatingObjectTypes.SpreadsheetChart)
 								.Select(vp => m_Renderer.Book.FindSmallMultipleChart(new Guid(vp.FloatingObjectID))))
-								.Any(smc => smc.CustomChartType == SmallMultipleChart.CustomChartTypes.BingMap);
+								.Any(smc => smc.CustomChartType == SmallMultipleChart.CustomChartTypes.Map);
 			bool hasMaps = (hasExcelMaps || hasBingMaps);
 			bool preloadimages = this.m_Renderer.Book.ActiveWebSheet.IsDashboard && this.m_Renderer.Book.ActiveWebSheet.SmallMultipleCharts.Count != 0;
 
@@ -2079,7 +2079,7 @@ namespace SolreNix.WebServices
 			
 			switch (frmt)
 			{
-				case FileFormats.SharePoint:
+				case FileFormats.WorkbookZip:
 					string previewpath = "__preview__/" + Guid.NewGuid().ToString() + ".zip";
 					
 					List<string> iParameterNames = new List<string>();
@@ -2096,13 +2096,13 @@ namespace SolreNix.WebServices
 					var sDownLoad = Dispatcher.CreateForRepository(new DispatcherParameters(this, OpenWorkbooks, m_Workbook, m_Renderer, DataEngine,
 						 "SaveToRepository", UserData, iParameterNames.ToArray(), iParameterValues.ToArray()));
 
-					files.Add(FileFormat.GetFileExtension(FileFormats.SharePoint), sDownLoad);
+					files.Add(FileFormat.GetFileExtension(FileFormats.WorkbookZip), sDownLoad);
 					break;
-				case FileFormats.SharePointUrl:
+				case FileFormats.SharepointLink:
 					//Don't save the workbook in SharePoint
 					string url = GetSharePointUrlWithParametersAndName(TabID, path, name);
 					var file = Encoding.UTF8.GetBytes(url);
-					files.Add(FileFormat.GetFileExtension(FileFormats.SharePointUrl), file);
+					files.Add(FileFormat.GetFileExtension(FileFormats.SharepointLink), file);
 					break;
 				default:
 					throw new NotImplementedException("Unknown format " + format);

@@ -100,11 +100,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			string measure = measures.Length == 1 ? measures[0] : defaultMeasure;
 
 			// A measure on the slicer always reads the default measure and ignores any selections.
-			if (measDim.Dimensions.Axis.ID == Axes.Slicer)
+			if (measDim.Dimensions.Axis.ID == Axes.Filters)
 			{
 				return new ReadSingleMeasure(defaultMeasure);
 			}
-			if (measDim.Dimensions.Axis.ID == Axes.Filter)
+			if (measDim.Dimensions.Axis.ID == Axes.Filters)
 			{
 				// Several measures on the filter axis collapse into one value per cell, namely
 				// their sum.
@@ -133,7 +133,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 
 			foreach (var d in slice)
 			{
-				if (d.DimensionType == DimensionTypes.MeasuresHierarchy) continue;
+				if (d.DimensionType == DimensionTypes.Measures) continue;
 
 				var members = new HashSet<object>(GetMembers(d, null));
 				members.Remove(Key.Empty);
@@ -203,7 +203,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			// and a flat list of tuples defining the content of each axis. 
 
 			_cellset = new CellsetDefinition();
-			AddHeaders(_report.Axes[Axes.Filter]);
+			AddHeaders(_report.Axes[Axes.Filters]);
 
 			List<AxisDefinition> cellsetAxes = new List<AxisDefinition>();
 			
@@ -290,7 +290,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 		{
 			HeaderDimensionDefinition head = null;
 
-			if (dim.DimensionType == DimensionTypes.MeasuresHierarchy)
+			if (dim.DimensionType == DimensionTypes.Measures)
 			{
 				var measIdxs = GetMeasureIndexes(dim, false);
 
@@ -380,7 +380,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				ax.Dimensions[d].AllMemberIsDrilled = AllMemberDrilled(dim);
 
 				Func<AxisContext, IEnumerable<object>> getInnerMembers;
-				if (dim.DimensionType == DimensionTypes.MeasuresHierarchy)
+				if (dim.DimensionType == DimensionTypes.Measures)
 				{
 					ax.MeasureHierarchyIndex = d;
 					getInnerMembers = ctx => GetMeasureIndexes(dim, true);
@@ -518,7 +518,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				{
 					switch (mem.SelectionType)
 					{
-						case MemberSelectionType.Selected:
+						case MemberSelectionType.Member:
 							{
 								object val;
 								if (_accessor.TryGetObjectFromUniqueNameOrCaption(_report.Connection, m, min, out val))
@@ -857,11 +857,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 					var set = new HashSet<object>(list1);
 					list1.AddRange(list2.Where(o => !set.Contains(o)));
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					var set2 = new HashSet<object>(list2);
 					list1.RemoveAll(o => !(set2.Contains(o)));
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					var set3 = new HashSet<object>(list2);
 					list1.RemoveAll(o => (set3.Contains(o)));
 					break;
@@ -880,11 +880,11 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 					var set = new HashSet<ValueKey>(list1.Select(o => new ValueKey(o)));
 					list1.AddRange(list2.Where(o => !set.Contains(new ValueKey(o))));
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					var set2 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
 					list1.RemoveAll(o => !set2.Contains(new ValueKey(o)));
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					var set3 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
 					list1.RemoveAll(o => set3.Contains(new ValueKey(o)));
 					break;
@@ -900,10 +900,10 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				case SetFunctionCombinationModes.Union:
 					list1.UnionWith(list2);
 					break;
-				case SetFunctionCombinationModes.Intersect:
+				case SetFunctionCombinationModes.Intersection:
 					list1.IntersectWith(list2);
 					break;
-				case SetFunctionCombinationModes.Except:
+				case SetFunctionCombinationModes.Exclude:
 					list1.ExceptWith(list2);
 					break;
 				default:
@@ -1142,7 +1142,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			protected int _measureIdx;
 			protected MemberDisplayInfo _memberDisplayInfo = MemberDisplayInfo.None;
 			protected MemberDisplayInfo _allDisplayInfo = MemberDisplayInfo.HasChildren;
-			protected MemberDisplayInfo _allDrilledDisplayInfo = MemberDisplayInfo.HasChildren | MemberDisplayInfo.DrilledDown;
+			protected MemberDisplayInfo _allDrilledDisplayInfo = MemberDisplayInfo.HasChildren | MemberDisplayInfo.IsDrilled;
 
 			internal ReadSingleMeasure(string measure)
 			{

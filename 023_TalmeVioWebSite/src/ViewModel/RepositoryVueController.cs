@@ -281,9 +281,9 @@ namespace TalmeVio.Web.Site.ViewModel
         internal static dynamic GetFolderJson(Repository.Folder folder, IEnumerable<object> reports, Func<Repository.Folder, object> createSubFolder)
         {
             bool isshared = string.IsNullOrEmpty(folder.Path) || folder.Path.StartsWith("-");
-            var candelete = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Delete);
+            var candelete = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Modify);
 
-            var canModify = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Delete);
+            var canModify = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Modify);
 
             string sendto = GetCanUseSendTo();
 
@@ -352,12 +352,12 @@ namespace TalmeVio.Web.Site.ViewModel
                 canMove = canModify,
                 canProperties = canModify,
                 canAdminister = true,
-                webLink = format == FileFormats.WebLink ? ((Repository.UrlFile)(object)file).Url : null
+                webLink = format == FileFormats.Url ? ((Repository.UrlFile)(object)file).Url : null
             };
         }
         private static bool CanModify(Repository.File file)
         {
-            return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Delete);
+            return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Modify);
         }
         private bool CanAdminister(Repository.File file)
         {
@@ -404,8 +404,8 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             var repFormats = new[]
             {
-                "*." + FileFormat.GetFileExtension(FileFormats.Report),
-                "*." + FileFormat.GetFileExtension(FileFormats.WebLink),
+                "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
+                "*." + FileFormat.GetFileExtension(FileFormats.Url),
                 "*." + FileFormat.GetFileExtension(FileFormats.Excel),
             };
             // Need a task here so an async wrapper is awaited residing in an async function

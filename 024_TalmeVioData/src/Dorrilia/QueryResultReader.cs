@@ -46,7 +46,7 @@ namespace TalmeVio.Data.Dorrilia
             }
         }
 
-        private Axes measAxis = Axes.None;
+        private Axes measAxis = Axes.Unused;
         private int measHierIdx = -1;
 
         public QueryResultReader(DorriliaDataAccessor accessor, Report report, QueryDataRequest query, QueryReaderHandler handler)
@@ -183,13 +183,13 @@ namespace TalmeVio.Data.Dorrilia
 
             // With no measures on a query axis, the measure comes from the filter when exactly one
             // filter member is chosen, else from the hierarchy default; these apply to all cells.
-            if (measAxis == Axes.None)
+            if (measAxis == Axes.Unused)
             {
                 string measAnaId = _accessor.GetHierProp(conn, _report.MeasuresHierarchyUniqueName, "ANA_ID");
                 measHierIdx = Array.IndexOf(_query.axesByAxisPosition[0].dimensions, measAnaId);
                 if (measHierIdx != -1)
                 {
-                    measAxis = Axes.Filter;
+                    measAxis = Axes.Filters;
                     if (_query.axesByAxisPosition[0].members[measHierIdx].Length == 1)
                     {
                         HierarchyMembers measMembers = _accessor.GetHierarchyMembers(conn, _report.MeasuresHierarchyUniqueName);
@@ -240,7 +240,7 @@ namespace TalmeVio.Data.Dorrilia
                         string valuesHierUn = hierLookup["XL3Values"];
                         HierarchyMembers valuesMembers = _accessor.GetHierarchyMembers(conn, valuesHierUn);
                         Dictionary<string, string> valuesMember = _accessor.CreateMember(conn, valuesHierUn, valuesMembers.members[0]);
-                        _handler.OnAxes(axisIdx, 0, valuesMember["MEMBER_UNIQUE_NAME"], valuesMember["MEMBER_CAPTION"], valuesMember["LEVEL_UNIQUE_NAME"], int.Parse(valuesMember["LEVEL_NUMBER"], CultureInfo.InvariantCulture), MemberDisplayInfo.Updateable, (PropertyCollection)null);
+                        _handler.OnAxes(axisIdx, 0, valuesMember["MEMBER_UNIQUE_NAME"], valuesMember["MEMBER_CAPTION"], valuesMember["LEVEL_UNIQUE_NAME"], int.Parse(valuesMember["LEVEL_NUMBER"], CultureInfo.InvariantCulture), MemberDisplayInfo.IsWriteable, (PropertyCollection)null);
                     }
                     else
                     {
@@ -272,7 +272,7 @@ namespace TalmeVio.Data.Dorrilia
                                     createdMembers[dimIdx].Add(key, memberInfo);
                                 }
 
-                                MemberDisplayInfo displayInfo = MemberDisplayInfo.Updateable;
+                                MemberDisplayInfo displayInfo = MemberDisplayInfo.IsWriteable;
                                 // Only members with children can be shown as expanded, and only if
                                 // they were drilled on this axis and dimension.
                                 if (int.Parse(memberInfo["CHILDREN_CARDINALITY"], CultureInfo.InvariantCulture) > 0)
@@ -280,7 +280,7 @@ namespace TalmeVio.Data.Dorrilia
                                     displayInfo |= MemberDisplayInfo.HasChildren;
                                     if (drilledKeysByAxis[axisIdx][dimIdx].Contains(key))
                                     {
-                                        displayInfo |= MemberDisplayInfo.Expanded;
+                                        displayInfo |= MemberDisplayInfo.IsDrilled;
                                     }
                                 }
 
@@ -306,7 +306,7 @@ namespace TalmeVio.Data.Dorrilia
                                         // Subsidiary-view line items are shown as not updateable,
                                         // and their tuple is recorded so cells under it are
                                         // read-only too.
-                                        displayInfo &= ~MemberDisplayInfo.Updateable;
+                                        displayInfo &= ~MemberDisplayInfo.IsWriteable;
                                     }
 
                                     if (fontFlagsRequested && meta.TryGetValue(Properties.Dorrilia.Measure.Style, out string styleId))
@@ -398,7 +398,7 @@ namespace TalmeVio.Data.Dorrilia
 
                 // When the measures dimension is in the filter, the format string of its first
                 // filter member applies to all cells.
-                if ((int)measuresDim.Dimensions.Axis.ID == (int)Axes.Filter)
+                if ((int)measuresDim.Dimensions.Axis.ID == (int)Axes.Filters)
                 {
                     string measAnaId = _accessor.GetHierProp(conn, measuresDim.UniqueName, "ANA_ID");
                     int filterIdx = Array.IndexOf(filterAxis.dimensions, measAnaId);

@@ -30,7 +30,7 @@ namespace TalmeVio.Data.Lordanor
 
             // Unlike for MDQ/SessionCalcs, Drillback generates the full query, so let's overwrite any sets with implicit_all
             // or calculated members with implicit_all. But check if the Set is supported by Lordanor first!
-            var setsToForce = from dim in Report.Axes[Axes.Slicer].Dimensions
+            var setsToForce = from dim in Report.Axes[Axes.Filters].Dimensions
                               from setfunc in dim.FindAllSetsRecursive(x => !SupportedByLordanorApi(x))
                               select (dim, setfunc);
 
@@ -379,7 +379,7 @@ namespace TalmeVio.Data.Lordanor
         {
             Report report = base.BuildReport(oConn);
 
-            Axis slicer = report.Axes[Axes.Slicer];
+            Axis slicer = report.Axes[Axes.Filters];
 
             // The view is read from the connection's "JSON" cube property. The View argument is
             // only compared with its name.
@@ -422,7 +422,7 @@ namespace TalmeVio.Data.Lordanor
                 {
                     ViewAxis.Columns => Axes.Columns,
                     ViewAxis.Rows => Axes.Rows,
-                    ViewAxis.Slicer => Axes.Slicer,
+                    ViewAxis.Slicer => Axes.Filters,
                     _ => Axes.Unknown,
                 };
 
@@ -599,7 +599,7 @@ namespace TalmeVio.Data.Lordanor
         {
             var srch = new Search
             {
-                CaseSensitivity = CaseSensitivities.CaseInsensitive,
+                CaseSensitivity = CaseSensitivities.Insensitive,
                 Text = new StringVariable(value),
                 Property = property,
                 SearchStringType = this.LordanorRelationshipToXL3SearchStringType(relationship),
@@ -687,7 +687,7 @@ namespace TalmeVio.Data.Lordanor
             // Any mode other than exclude or intersect, including "element", combines as a union.
             return mode.ToLowerInvariant() switch
             {
-                "exclude" => SetFunctionCombinationModes.Except,
+                "exclude" => SetFunctionCombinationModes.Exclude,
                 "intersect" => SetFunctionCombinationModes.Intersection,
                 _ => SetFunctionCombinationModes.Union,
             };
@@ -791,7 +791,7 @@ namespace TalmeVio.Data.Lordanor
             switch (relationShip)
             {
                 case "self":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     break;
 
                 case "children":
@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfandchildren":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.Children);
                     break;
 
@@ -808,7 +808,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfanddescendants":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.ChildAndDescendants);
                     break;
 
@@ -825,7 +825,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "selfandancestors":
-                    retVal.Add(MemberSelectionType.Self);
+                    retVal.Add(MemberSelectionType.Member);
                     retVal.Add(MemberSelectionType.ParentAndDescendants);
                     break;
 

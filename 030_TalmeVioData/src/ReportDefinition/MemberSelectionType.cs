@@ -26,6 +26,26 @@ namespace TalmeVio.Data.ReportDefinition
         DescendantsBetween,
         FirstVisibleAncestorLevel,
         LowestDescendantsAt,
-        LowestDescendantAncestorAtDistance
+        LowestDescendantAncestorAtDistance,
+        Level,
+        All,
+        Range,
+        None,
+        Include,
+        SessionSet,
+        RelativeLevel,
+        RelativeLevelRange,
+        RangeBetweenLevels,
+        PercentThroughLevel,
+        NTop,
+        NBottom,
+        ChildrenToLevel,
+        SelfAndChildren,
+        Root,
+        DescendantsToLevel,
+        LeadMember,
+        LagMember,
+        AsFilter,
+        CustomNoDefault
     }
 }

@@ -172,14 +172,14 @@ namespace TalmeVio.Data.JoinedQueries
 			jInfo = new JoinInformation(columns.Count, rs.Columns.Count);
 			// Only an explicit CaseSensitive setting compares text by ordinal; anything else
 			// matches case-insensitively under the current culture.
-			strcomp = qj.Join.CaseSensitivity == CaseSensitivities.CaseSensitive ? StringComparer.Ordinal : StringComparer.CurrentCultureIgnoreCase;
+			strcomp = qj.Join.CaseSensitivity == CaseSensitivities.Sensitive ? StringComparer.Ordinal : StringComparer.CurrentCultureIgnoreCase;
 		}
 
 		protected static bool CanUseDefaultComparer(CaseSensitivities sensitivity, IList<Relational.JoinedQueryRowsetColumn> fromColumns, IList<RowsetColumn> toColumns, int[] fromIdxs, int[] toIdxs)
 		{
 			// Case-insensitive text keys need JoinFieldsComparer, so the default comparer is used
 			// only for case-sensitive joins whose key columns share a type on both sides.
-			if (sensitivity != CaseSensitivities.CaseSensitive)
+			if (sensitivity != CaseSensitivities.Sensitive)
 			{
 				return false;
 			}
@@ -217,7 +217,7 @@ namespace TalmeVio.Data.JoinedQueries
 
 					// A key compares as text when it is Text or when the two sides differ in type,
 					// so 5 and "5" can match through their string forms.
-					_textFields[i] = (typeX == DataTypes.Text || typeX != typeY);
+					_textFields[i] = (typeX == DataTypes.String || typeX != typeY);
 				}
 			}
 
@@ -420,7 +420,7 @@ namespace TalmeVio.Data.JoinedQueries
 
 		protected object ResolveCalcType(object val, DataTypes dataType)
 		{
-			if (dataType == DataTypes.Text)
+			if (dataType == DataTypes.String)
 			{
 				var str = val as string;
 				if (!(val is string))

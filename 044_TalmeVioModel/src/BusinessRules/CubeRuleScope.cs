@@ -164,7 +164,7 @@ namespace TalmeVio.Model.BusinessRules
       hierDim.MemberSelections.Add(new MemberSelection(memsToQuery));
 
       Filter filter = new Filter();
-      filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.GreaterThanEqualTo);
+      filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo);
       filter.Value = new DoubleVariable(0);
 
       Dimension measures = de.InitDimension(conn, dim.UniqueName);
@@ -175,7 +175,7 @@ namespace TalmeVio.Model.BusinessRules
       hierDim.MemberSets[0].SetFunctions.Add(filter);
 
       // An empty set overrides the filter axis so slicers do not affect the result.
-      rep.Axes[Axes.Filter].MdxOverride = new StringVariable("{ }");
+      rep.Axes[Axes.Filters].MdxOverride = new StringVariable("{ }");
 
       // The calculation goes on rows while the tested hierarchy stays on columns.
       dim.Move(Axes.Rows);
@@ -321,7 +321,7 @@ namespace TalmeVio.Model.BusinessRules
 
       // by default, our "Search" functionality unfortunately ignores any calculated members
       // So by adding a dummy calc member as a work around, we can trick the "Search" functionality into including them
-      if (dim.DimensionType != DimensionTypes.Time && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
+      if (dim.DimensionType != DimensionTypes.Date && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
       {
         Dimension measures = rep.MeasuresDimension;
         var searcher = new ServerCalculatedMember();
@@ -358,7 +358,7 @@ namespace TalmeVio.Model.BusinessRules
       dim.Move(Axes.Columns);
       // by default, our "Search" functionality unfortunately ignores any calculated members
       // So by adding a dummy calc member as a work around, we can trick the "Search" functionality into including them
-      if (dim.DimensionType != DimensionTypes.Time && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
+      if (dim.DimensionType != DimensionTypes.Date && de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT"))
       {
         Dimension measures = rep.MeasuresDimension;
         var searcher = new ServerCalculatedMember();

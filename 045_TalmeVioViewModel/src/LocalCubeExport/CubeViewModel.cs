@@ -172,7 +172,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
                         node.ToolTipText = "Can not use Distinct Counts";
                     }
                 }
-                else if (node.Type == OlapObjectType.Folder && node.ChildrenLoaded)
+                else if (node.Type == OlapObjectType.DisplayFolder && node.ChildrenLoaded)
                 {
                     UpdateMeasures(node.Children.Cast<OlapNodeViewModel>());
                 }
@@ -475,7 +475,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
             var measDim = Cube.Report.MeasuresDimension;
             foreach (var node in measureNodes)
             {
-                if (node.Type == OlapObjectType.Folder)
+                if (node.Type == OlapObjectType.DisplayFolder)
                 {
                     // A folder that has loaded children with some checked is handled one measure
                     // at a time. A checked folder whose children are not loaded takes every usable
@@ -588,7 +588,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
                 var measHier = rep.FindDimension(measHierUn);
 
                 // Measures that sit on the slicer axis are not collected from that report.
-                if (measHier.Dimensions.Axis.ID != Axes.Slicers)
+                if (measHier.Dimensions.Axis.ID != Axes.Filters)
                 {
                     // Get specific measures
 
@@ -617,7 +617,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
 
                 // Only axes that use dimension selections add hierarchies, and the slicer axis and
                 // the measures hierarchy are excluded.
-                var hier = rep.Axes.Where(ax => ax.ID != Axes.Slicers && ax.UsingDimensionSelections).SelectMany(ax => ax.Dimensions, (ax, dim) => new { ax = ax, dim = dim }).Where(a => a.dim.UniqueName != measHierUn).Select(a => a.dim);
+                var hier = rep.Axes.Where(ax => ax.ID != Axes.Filters && ax.UsingDimensionSelections).SelectMany(ax => ax.Dimensions, (ax, dim) => new { ax = ax, dim = dim }).Where(a => a.dim.UniqueName != measHierUn).Select(a => a.dim);
                 hierarachies.AddRange(hier.Select(d => d.UniqueName));
             }
         }

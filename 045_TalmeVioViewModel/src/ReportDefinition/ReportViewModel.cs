@@ -36,7 +36,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             ClearDrills = new RelayCommand(_ => OnClearDrills());
             EditVariables = new RelayCommand(_ => OnEditVariables());
             EditSubCube = new RelayCommand(_ => OnEditSubCube(),
-                _ => DatabaseCapabilities.Enabled(DataEngine, Report.Connection, DatabaseCapabilities.Capabilities.SubCube));
+                _ => DatabaseCapabilities.Enabled(DataEngine, Report.Connection, DatabaseCapabilities.Capabilities.SubCubes));
             PickView = new RelayCommand(_ => OnPickView());
 
             // Set before ReportUpdated so the accessor exists as soon as the axis view models are
@@ -435,7 +435,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                             return _rep.Rows;
                         case Axes.Pages:
                             return _rep.Pages;
-                        case Axes.Slicers:
+                        case Axes.Unused:
                             return _rep.Unused;
                         case Axes.Sections:
                             return _rep.Sections;
@@ -461,7 +461,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             // Variables unset.
             if (Report != null)
             {
-                Unused = new AvailableHierarchiesViewModel(_ctx, Report.Axes[Axes.Slicers], Report);
+                Unused = new AvailableHierarchiesViewModel(_ctx, Report.Axes[Axes.Unused], Report);
                 Rows = new AxisViewModel(_ctx, Report.Axes[Axes.Rows], Report);
                 Filters = new AxisViewModel(_ctx, Report.Axes[Axes.Filters], Report);
                 Columns = new AxisViewModel(_ctx, Report.Axes[Axes.Columns], Report);

@@ -59,7 +59,7 @@ namespace TalmeVio.ViewModel.Tabular
         // BetweenEqual.
         if (Filter is CombinationFilterItem)
         {
-          if (FilterItem1.Operator == ComparisonOperators.GreaterOrEqual)
+          if (FilterItem1.Operator == ComparisonOperators.GreaterThanOrEqualTo)
             return ComparisonOperators.Between;
           else
             return ComparisonOperators.BetweenEqual;
@@ -153,10 +153,10 @@ namespace TalmeVio.ViewModel.Tabular
           else
             cif = new OrFilterItem();
           var item1 = GetFilterItem(value1);
-          ((IComparisonFilterItem)item1).Operator = op == ComparisonOperators.Between ? ComparisonOperators.GreaterOrEqual : ComparisonOperators.Greater;
+          ((IComparisonFilterItem)item1).Operator = op == ComparisonOperators.Between ? ComparisonOperators.GreaterThanOrEqualTo : ComparisonOperators.GreaterThan;
           cif.Items.Add(item1);
           var item2 = GetFilterItem(value2);
-          ((IComparisonFilterItem)item2).Operator = op == ComparisonOperators.Between ? ComparisonOperators.Less : ComparisonOperators.LessOrEqual;
+          ((IComparisonFilterItem)item2).Operator = op == ComparisonOperators.Between ? ComparisonOperators.LessThan : ComparisonOperators.LessThanOrEqualTo;
           cif.Items.Add(item2);
           var tf = new TableFilter();
           tf.Filter = cif;
@@ -201,7 +201,7 @@ namespace TalmeVio.ViewModel.Tabular
       // Aggregations and calculated measures have no source column to query, so they are treated
       // as double.
       if (MeasureColumn is ColumnAggregation || MeasureColumn is CalculatedMeasure)
-        dataType = DataTypes.Double;
+        dataType = DataTypes.Numeric;
       else
         dataType = DataEngine.GetTableColumn(_connection, MeasureColumn.TableName, MeasureColumn.ColumnName).GetDataType();
 
@@ -214,14 +214,14 @@ namespace TalmeVio.ViewModel.Tabular
           if (variable is IRangeVariable)
             dtfi.Value = new DateTimeRangeVariable((variable as IRangeVariable).Range);
           return dtfi;
-        case DataTypes.Bool:
+        case DataTypes.Boolean:
           BoolFilterItem bfi = new BoolFilterItem();
           if (variable is IRangeVariable)
             bfi.Value = new BoolRangeVariable((variable as IRangeVariable).Range);
           return bfi;
         case DataTypes.String:
           StringFilterItem sfi = new StringFilterItem();
-          sfi.SearchType = SearchStringTypes.Undefined;
+          sfi.SearchType = SearchStringTypes.Unknown;
           if (variable is IRangeVariable)
             sfi.Value = new StringRangeVariable((variable as IRangeVariable).Range);
           return sfi;

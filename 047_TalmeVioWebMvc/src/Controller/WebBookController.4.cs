@@ -554,7 +554,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			{
 				newSheet.CellGrid[row, col] = new WebCellInfo
 				{
-					OverrideFormat = new CellFormat() { ForeColor = Color.Blue, Underline = CellFormat.DoFormatting.Yes }
+					OverrideFormat = new CellFormat() { ForeColor = Color.Blue, Underline = CellFormat.DoFormatting.On }
 				};
 			}
 
@@ -605,9 +605,9 @@ namespace TalmeVio.Web.Mvc.Controller
 				foreach (var hier in filters)
 				{
 					var member = DataEngine.InitMember(newReport.Connection, hier);
-					filterDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
+					filterDim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children, 0));
 				}
-				filterDim.Move(Axes.Filter);
+				filterDim.Move(Axes.Filters);
 			}
 			// Inner takes priority
 			var x = new List<string>();
@@ -652,8 +652,8 @@ namespace TalmeVio.Web.Mvc.Controller
 
 					Dimension dim = newReport.FindDimension(hier);
 					var member = DataEngine.InitMember(newReport.Connection, mem);
-					dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelChildren, 0));
-					dim.Move(Axes.Filter);
+					dim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children, 0));
+					dim.Move(Axes.Filters);
 				}
 			}
 

@@ -110,12 +110,12 @@ namespace TalmeVio.Web.Mvc.Model {
             get {
                 // Reports Yes only when bold is both defined and on, so an undefined value reads
                 // the same as an explicit No.
-                if (_fmtcnd.Font.BoldDefined && _fmtcnd.Font.Bold) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.BoldDefined && _fmtcnd.Font.Bold) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes, including inherit, writes an explicit false.
-                _fmtcnd.Font.Bold = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Bold = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -125,12 +125,12 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Strikethrough {
             get {
                 // Undefined strikethrough reads as No, the same as an explicit false.
-                if (_fmtcnd.Font.StrikethroughDefined && _fmtcnd.Font.Strikethrough) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.StrikethroughDefined && _fmtcnd.Font.Strikethrough) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes writes an explicit false.
-                _fmtcnd.Font.Strikethrough = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Strikethrough = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -190,12 +190,12 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Italic {
             get {
                 // Undefined italic reads as No, the same as an explicit false.
-                if (_fmtcnd.Font.ItalicDefined && _fmtcnd.Font.Italic) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.ItalicDefined && _fmtcnd.Font.Italic) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
                 // Any value other than Yes writes an explicit false.
-                _fmtcnd.Font.Italic = value == CellFormat.DoFormatting.Yes;
+                _fmtcnd.Font.Italic = value == CellFormat.DoFormatting.On;
             }
         }
 
@@ -222,11 +222,11 @@ namespace TalmeVio.Web.Mvc.Model {
         public override CellFormat.DoFormatting Underline {
             get {
                 // Only single underline counts as Yes; double or other styles read as No.
-                if (_fmtcnd.Font.UnderlineDefined && _fmtcnd.Font.Underline == SpreadsheetGear.UnderlineStyle.Single) return CellFormat.DoFormatting.Yes;
-                return CellFormat.DoFormatting.No;
+                if (_fmtcnd.Font.UnderlineDefined && _fmtcnd.Font.Underline == SpreadsheetGear.UnderlineStyle.Single) return CellFormat.DoFormatting.On;
+                return CellFormat.DoFormatting.Off;
             }
             set {
-                if (value == CellFormat.DoFormatting.Yes) _fmtcnd.Font.Underline = SpreadsheetGear.UnderlineStyle.Single;
+                if (value == CellFormat.DoFormatting.On) _fmtcnd.Font.Underline = SpreadsheetGear.UnderlineStyle.Single;
             }
         }
 
@@ -261,7 +261,7 @@ namespace TalmeVio.Web.Mvc.Model {
             // icon sets carry no font, fill or stop-if-true settings here, so CellFormat.Apply is
             // not called for them.
             switch (Type) {
-                case ConditionalFormatType.ConditionalExpression:
+                case ConditionalFormatType.Expression:
                 case ConditionalFormatType.CellValue:
                 default: {
                     CellFormat.Apply(from, this);
@@ -297,7 +297,7 @@ namespace TalmeVio.Web.Mvc.Model {
 
                     break;
                 }
-                case ConditionalFormatType.DataBar: {
+                case ConditionalFormatType.Databar: {
                     Modify(from._fmtcnd.Databar.MinPoint, _fmtcnd.Databar.MinPoint);
                     Modify(from._fmtcnd.Databar.MaxPoint, _fmtcnd.Databar.MaxPoint);
                     Modify(from._fmtcnd.Databar.BarColor, _fmtcnd.Databar.BarColor);
@@ -319,7 +319,7 @@ namespace TalmeVio.Web.Mvc.Model {
                     if (_fmtcnd.Databar.NegativeBarFormat.BorderColorType == SpreadsheetGear.DataBarNegativeColorType.Color) Modify(from._fmtcnd.Databar.NegativeBarFormat.BorderColor, _fmtcnd.Databar.NegativeBarFormat.BorderColor);
                     break;
                 }
-                case ConditionalFormatType.IconSet: {
+                case ConditionalFormatType.IconSets: {
                     _fmtcnd.IconSetCondition.ReverseOrder = from._fmtcnd.IconSetCondition.ReverseOrder;
                     _fmtcnd.IconSetCondition.ShowIconOnly = from._fmtcnd.IconSetCondition.ShowIconOnly;
                     // A custom icon set cannot be assigned directly, so a built-in arrow set of
@@ -371,7 +371,7 @@ namespace TalmeVio.Web.Mvc.Model {
                     _fmtcnd.Top10.TopBottom = from._fmtcnd.Top10.TopBottom;
                     break;
                 }
-                case ConditionalFormatType.AboveAverage: {
+                case ConditionalFormatType.AboveAverageCondition: {
                     CellFormat.Apply(from, this);
                     _fmtcnd.StopIfTrue = from._fmtcnd.StopIfTrue;
                     _fmtcnd.AboveAverage.AboveBelow = from._fmtcnd.AboveAverage.AboveBelow;

@@ -55,8 +55,8 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case TalmeVio.Model.Borders.BorderStyles.None: return SpreadsheetGear.LineStyle.None;
                 case TalmeVio.Model.Borders.BorderStyles.Double: return SpreadsheetGear.LineStyle.Double;
-                case TalmeVio.Model.Borders.BorderStyles.Dash: return SpreadsheetGear.LineStyle.Dash;
-                case TalmeVio.Model.Borders.BorderStyles.Dot: return SpreadsheetGear.LineStyle.Dot;
+                case TalmeVio.Model.Borders.BorderStyles.Dashed: return SpreadsheetGear.LineStyle.Dash;
+                case TalmeVio.Model.Borders.BorderStyles.Dotted: return SpreadsheetGear.LineStyle.Dot;
                 case TalmeVio.Model.Borders.BorderStyles.DashDotDot: return SpreadsheetGear.LineStyle.DashDotDot;
                 default: throw new NotImplementedException();
             }
@@ -175,22 +175,22 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case SpreadsheetGear.FormatConditionType.CellValue: return ConditionalFormatType.Comparison;
                 case SpreadsheetGear.FormatConditionType.Expression: return ConditionalFormatType.Expression;
-                case SpreadsheetGear.FormatConditionType.ColorScale: return ConditionalFormatType.GradientScale;
-                case SpreadsheetGear.FormatConditionType.DataBar: return ConditionalFormatType.DataBar;
-                case SpreadsheetGear.FormatConditionType.Top10: return ConditionalFormatType.Top;
-                case SpreadsheetGear.FormatConditionType.IconSets: return ConditionalFormatType.IconSet;
+                case SpreadsheetGear.FormatConditionType.ColorScale: return ConditionalFormatType.ColorScale;
+                case SpreadsheetGear.FormatConditionType.DataBar: return ConditionalFormatType.Databar;
+                case SpreadsheetGear.FormatConditionType.Top10: return ConditionalFormatType.Top10;
+                case SpreadsheetGear.FormatConditionType.IconSets: return ConditionalFormatType.IconSets;
                 // UniqueValues corresponds to the model's Duplicate type. The reverse method maps
                 // Duplicate back to UniqueValues.
-                case SpreadsheetGear.FormatConditionType.UniqueValues: return ConditionalFormatType.Duplicate;
+                case SpreadsheetGear.FormatConditionType.UniqueValues: return ConditionalFormatType.UniqueValues;
                 // TextString rules become Contains. The text operator itself is converted
                 // separately by the ContainsOperator overloads.
                 case SpreadsheetGear.FormatConditionType.TextString: return ConditionalFormatType.Contains;
-                case SpreadsheetGear.FormatConditionType.BlanksCondition: return ConditionalFormatType.Blanks;
-                case SpreadsheetGear.FormatConditionType.TimePeriod: return ConditionalFormatType.DateOccurring;
-                case SpreadsheetGear.FormatConditionType.AboveAverageCondition: return ConditionalFormatType.AboveOrBelowAverage;
-                case SpreadsheetGear.FormatConditionType.NoBlanksCondition: return ConditionalFormatType.NoBlanks;
-                case SpreadsheetGear.FormatConditionType.ErrorsCondition: return ConditionalFormatType.Errors;
-                case SpreadsheetGear.FormatConditionType.NoErrorsCondition: return ConditionalFormatType.NoErrors;
+                case SpreadsheetGear.FormatConditionType.BlanksCondition: return ConditionalFormatType.BlanksCondition;
+                case SpreadsheetGear.FormatConditionType.TimePeriod: return ConditionalFormatType.TimePeriod;
+                case SpreadsheetGear.FormatConditionType.AboveAverageCondition: return ConditionalFormatType.AboveAverageCondition;
+                case SpreadsheetGear.FormatConditionType.NoBlanksCondition: return ConditionalFormatType.NoBlanksCondition;
+                case SpreadsheetGear.FormatConditionType.ErrorsCondition: return ConditionalFormatType.ErrorsCondition;
+                case SpreadsheetGear.FormatConditionType.NoErrorsCondition: return ConditionalFormatType.NoErrorsCondition;
                 default: throw new ArgumentException();
             }
         }
@@ -204,18 +204,18 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case ConditionalFormatType.Comparison: return SpreadsheetGear.FormatConditionType.CellValue;
                 case ConditionalFormatType.Expression: return SpreadsheetGear.FormatConditionType.Expression;
-                case ConditionalFormatType.GradientScale: return SpreadsheetGear.FormatConditionType.ColorScale;
-                case ConditionalFormatType.DataBar: return SpreadsheetGear.FormatConditionType.DataBar;
-                case ConditionalFormatType.Top: return SpreadsheetGear.FormatConditionType.Top10;
-                case ConditionalFormatType.IconSet: return SpreadsheetGear.FormatConditionType.IconSets;
-                case ConditionalFormatType.Duplicate: return SpreadsheetGear.FormatConditionType.UniqueValues;
+                case ConditionalFormatType.ColorScale: return SpreadsheetGear.FormatConditionType.ColorScale;
+                case ConditionalFormatType.Databar: return SpreadsheetGear.FormatConditionType.DataBar;
+                case ConditionalFormatType.Top10: return SpreadsheetGear.FormatConditionType.Top10;
+                case ConditionalFormatType.IconSets: return SpreadsheetGear.FormatConditionType.IconSets;
+                case ConditionalFormatType.UniqueValues: return SpreadsheetGear.FormatConditionType.UniqueValues;
                 case ConditionalFormatType.Contains: return SpreadsheetGear.FormatConditionType.TextString;
-                case ConditionalFormatType.Blanks: return SpreadsheetGear.FormatConditionType.BlanksCondition;
-                case ConditionalFormatType.DateOccurring: return SpreadsheetGear.FormatConditionType.TimePeriod;
-                case ConditionalFormatType.AboveOrBelowAverage: return SpreadsheetGear.FormatConditionType.AboveAverageCondition;
-                case ConditionalFormatType.NoBlanks: return SpreadsheetGear.FormatConditionType.NoBlanksCondition;
-                case ConditionalFormatType.Errors: return SpreadsheetGear.FormatConditionType.ErrorsCondition;
-                case ConditionalFormatType.NoErrors: return SpreadsheetGear.FormatConditionType.NoErrorsCondition;
+                case ConditionalFormatType.BlanksCondition: return SpreadsheetGear.FormatConditionType.BlanksCondition;
+                case ConditionalFormatType.TimePeriod: return SpreadsheetGear.FormatConditionType.TimePeriod;
+                case ConditionalFormatType.AboveAverageCondition: return SpreadsheetGear.FormatConditionType.AboveAverageCondition;
+                case ConditionalFormatType.NoBlanksCondition: return SpreadsheetGear.FormatConditionType.NoBlanksCondition;
+                case ConditionalFormatType.ErrorsCondition: return SpreadsheetGear.FormatConditionType.ErrorsCondition;
+                case ConditionalFormatType.NoErrorsCondition: return SpreadsheetGear.FormatConditionType.NoErrorsCondition;
                 default: throw new ArgumentException();
             }
         }
@@ -229,14 +229,14 @@ namespace TalmeVio.Web.Mvc.Model
             switch (op)
             {
                 case FormatConditionOperator.Between: return ComparisonOperators.Between;
-                case FormatConditionOperator.NotEqual: return ComparisonOperators.Neq;
-                case FormatConditionOperator.GreaterThan: return ComparisonOperators.Greater;
-                case FormatConditionOperator.LessThanOrEqual: return ComparisonOperators.LeEq;
-                case FormatConditionOperator.LessThan: return ComparisonOperators.Less;
-                case FormatConditionOperator.GreaterThanOrEqual: return ComparisonOperators.GrEq;
-                case FormatConditionOperator.Equal: return ComparisonOperators.Equal;
+                case FormatConditionOperator.NotEqual: return ComparisonOperators.NotEqualTo;
+                case FormatConditionOperator.GreaterThan: return ComparisonOperators.GreaterThan;
+                case FormatConditionOperator.LessThanOrEqual: return ComparisonOperators.LessThanOrEqualTo;
+                case FormatConditionOperator.LessThan: return ComparisonOperators.LessThan;
+                case FormatConditionOperator.GreaterThanOrEqual: return ComparisonOperators.GreaterThanOrEqualTo;
+                case FormatConditionOperator.Equal: return ComparisonOperators.EqualTo;
                 case FormatConditionOperator.NotBetween: return ComparisonOperators.NotBetween;
-                case FormatConditionOperator.None: return ComparisonOperators.Unknown;
+                case FormatConditionOperator.None: return ComparisonOperators.None;
                 default: throw new ArgumentException();
             }
         }
@@ -248,13 +248,13 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (op)
             {
-                case ComparisonOperators.Unknown: return SpreadsheetGear.FormatConditionOperator.None;
-                case ComparisonOperators.Equal: return SpreadsheetGear.FormatConditionOperator.Equal;
-                case ComparisonOperators.Neq: return SpreadsheetGear.FormatConditionOperator.NotEqual;
-                case ComparisonOperators.Greater: return SpreadsheetGear.FormatConditionOperator.GreaterThan;
-                case ComparisonOperators.GrEq: return SpreadsheetGear.FormatConditionOperator.GreaterThanOrEqual;
-                case ComparisonOperators.Less: return SpreadsheetGear.FormatConditionOperator.LessThan;
-                case ComparisonOperators.LeEq: return SpreadsheetGear.FormatConditionOperator.LessThanOrEqual;
+                case ComparisonOperators.None: return SpreadsheetGear.FormatConditionOperator.None;
+                case ComparisonOperators.EqualTo: return SpreadsheetGear.FormatConditionOperator.Equal;
+                case ComparisonOperators.NotEqualTo: return SpreadsheetGear.FormatConditionOperator.NotEqual;
+                case ComparisonOperators.GreaterThan: return SpreadsheetGear.FormatConditionOperator.GreaterThan;
+                case ComparisonOperators.GreaterThanOrEqualTo: return SpreadsheetGear.FormatConditionOperator.GreaterThanOrEqual;
+                case ComparisonOperators.LessThan: return SpreadsheetGear.FormatConditionOperator.LessThan;
+                case ComparisonOperators.LessThanOrEqualTo: return SpreadsheetGear.FormatConditionOperator.LessThanOrEqual;
                 case ComparisonOperators.Between: return SpreadsheetGear.FormatConditionOperator.Between;
                 case ComparisonOperators.NotBetween: return SpreadsheetGear.FormatConditionOperator.NotBetween;
                 default: throw new ArgumentException();
@@ -268,7 +268,7 @@ namespace TalmeVio.Web.Mvc.Model
         public static TalmeVio.SearchStringTypes Convert(SpreadsheetGear.ContainsOperator op)
         {
             switch (op) {
-                case SpreadsheetGear.ContainsOperator.BeginsWith: return SearchStringTypes.BeginsWith;
+                case SpreadsheetGear.ContainsOperator.BeginsWith: return SearchStringTypes.StartsWith;
                 case SpreadsheetGear.ContainsOperator.Contains: return SearchStringTypes.Contains;
                 case SpreadsheetGear.ContainsOperator.EndsWith: return SearchStringTypes.EndsWith;
                 case SpreadsheetGear.ContainsOperator.NotContains: return SearchStringTypes.NotContains;
@@ -280,7 +280,7 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (op)
             {
-                case SearchStringTypes.BeginsWith: return SpreadsheetGear.ContainsOperator.BeginsWith;
+                case SearchStringTypes.StartsWith: return SpreadsheetGear.ContainsOperator.BeginsWith;
                 case SearchStringTypes.Contains: return SpreadsheetGear.ContainsOperator.Contains;
                 case SearchStringTypes.EndsWith: return SpreadsheetGear.ContainsOperator.EndsWith;
                 case SearchStringTypes.NotContains: return SpreadsheetGear.ContainsOperator.NotContains;

@@ -113,7 +113,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             // Publishing needs Create permission on the selected repository item; otherwise only a
             // message is shown.
-            if (ViewModel.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Create, false, null))
+            if (ViewModel.Repository.CanPerformAction(TalmeVio.Repository.RepositoryController.RepositoryAction.Write, false, null))
             {
                 PublishBook(ViewModel.FolderPath, ViewModel.Name, ViewModel.Description);
             }
@@ -442,7 +442,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 ctx.Repository.PublishFile(ViewModel.Repository.ServerAddress, destName, destPath, zipFile);
                 // The zip URL uses a single slash and the zipped-workbook extension, unlike the
                 // double-slash URL returned for SharePoint.
-                url = destPath + "/" + destName + "." + FileFormat.GetFileExtension(FileFormats.ZippedExcelWorkbook);
+                url = destPath + "/" + destName + "." + FileFormat.GetFileExtension(FileFormats.WorkbookZip);
             }
 
             // Temp images are deleted only on success; an exception above leaves them behind.

@@ -98,8 +98,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 		#region Create MemberInfos suitable for adding to the grid/database
 		private void CreateMemberInfos(Subtotal subtotal, AggregateTypes aggType, out MemberInfo newItemWithTitle, out MemberInfo newItem)
 		{
-			newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", GetFunctionDescription(aggType), -1, MemberDisplayInfo.Default, null, MemberInfo.MemberTypes.GrandTotal);
-			newItem = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", "", -1, MemberDisplayInfo.Default, null, MemberInfo.MemberTypes.GrandTotal);
+			newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", GetFunctionDescription(aggType), -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.GrandTotal);
+			newItem = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", "", -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.GrandTotal);
 		}
 		#endregion
 		#region Private Classes
@@ -245,7 +245,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 			{
 				case AggregateTypes.Sum:
 					return "SUM";
-				case AggregateTypes.Avg:
+				case AggregateTypes.Average:
 					return "AVERAGE";
 				case AggregateTypes.Max:
 					return "MAX";
@@ -269,7 +269,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 			{
 				case AggregateTypes.Sum:
 					return TextResources.GetString("Total", this._langID);
-				case AggregateTypes.Avg:
+				case AggregateTypes.Average:
 					return TextResources.GetString("Average", this._langID);
 				case AggregateTypes.Max:
 					return TextResources.GetString("Max", this._langID);

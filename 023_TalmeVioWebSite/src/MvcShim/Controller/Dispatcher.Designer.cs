@@ -759,7 +759,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             {
                 int serverColIndex = -1;
                 int clientColIndex = 0;
-                foreach (Dimension dim in grd.Report.Axes[Axes.Slicer].Dimensions)
+                foreach (Dimension dim in grd.Report.Axes[Axes.Filters].Dimensions)
                 {
                     if (dim.Visible) serverColIndex++;
                     if (serverColIndex == DimensionIndex) break;
@@ -879,7 +879,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
         }
@@ -1353,7 +1353,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -1514,7 +1514,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Report, propagateBook.Book.XmlFilePath);
+                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -2286,7 +2286,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2301,7 +2301,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2314,7 +2314,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int pageIndex = param.X;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryDrillInto(chart, pageIndex);
         }
@@ -2326,7 +2326,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleDrillInto(chart, axis, memberIndex);
         }
@@ -2337,7 +2337,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesDrillInto(chart, memberIndex);
         }
@@ -2347,7 +2347,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             var chartId = param.Guid;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleClearDrills(chart);
         }
@@ -2358,7 +2358,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2372,7 +2372,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleKeepOnly(chart, axis, memberIndex);
         }
@@ -2383,7 +2383,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesKeepOnly(chart, memberIndex);
         }
@@ -2394,7 +2394,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryKeepOnly(chart, memberIndex);
         }
@@ -2405,7 +2405,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int page = param.X, section = param.Y;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             CheckSmallMultipleChartArea(chart, ref page, ref section);
 
@@ -2419,7 +2419,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleTitleKeepAllExcept(chart, axis, memberIndex);
         }
@@ -2430,7 +2430,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleSeriesKeepAllExcept(chart, memberIndex);
         }
@@ -2441,7 +2441,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             int memberIndex = param.Member;
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            if (chart.DataSourceType != DataSourceTypes.Report) return;
+            if (chart.DataSourceType != DataSourceTypes.Cube) return;
 
             param.Controller.SmallMultipleCategoryKeepAllExcept(chart, memberIndex);
         }
@@ -2691,17 +2691,17 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             switch (op)
             {
                 case "e":
-                    return ComparisonOperators.Equals;
+                    return ComparisonOperators.EqualTo;
                 case "lt":
                     return ComparisonOperators.LessThan;
                 case "lte":
-                    return ComparisonOperators.LessThanEquals;
+                    return ComparisonOperators.LessThanOrEqualTo;
                 case "gt":
                     return ComparisonOperators.GreaterThan;
                 case "gte":
-                    return ComparisonOperators.GreaterThanEquals;
+                    return ComparisonOperators.GreaterThanOrEqualTo;
                 case "ne":
-                    return ComparisonOperators.NotEqual;
+                    return ComparisonOperators.NotEqualTo;
                 default:
                     throw new ArgumentException("ComparisonOperators GetOperator");
             }
@@ -2751,7 +2751,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     aggFunc = AggregateTypes.None;
                     break;
                 case "Aggregate":
-                    aggFunc = AggregateTypes.DefaultAggregate;
+                    aggFunc = AggregateTypes.Default;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -3489,7 +3489,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 {
                     value = number;
                 }
-                else if (DatabaseCapabilities.Enabled(param.DataEngine, gridDef.Item1.Report.Connection, DatabaseCapabilities.Capabilities.StringWriteback))
+                else if (DatabaseCapabilities.Enabled(param.DataEngine, gridDef.Item1.Report.Connection, DatabaseCapabilities.Capabilities.WritebackText))
                 {
                     value = gridDef.Item4;
                 }

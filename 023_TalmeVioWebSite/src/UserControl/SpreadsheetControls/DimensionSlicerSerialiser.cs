@@ -108,7 +108,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				if(m_BookSlicer != null)
 				{
 					Size slicerSize = SlicerCol.SizeWithoutAdornments;
-					if(Book.DimensionSlicers.FlowDirection == Directions.Down)
+					if(Book.DimensionSlicers.FlowDirection == Directions.Vertical)
 					{
 						m_Slicer.Width = slicerSize.Width;
 					}
@@ -121,18 +121,18 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				HtmlControl Control;
 				switch (m_Slicer.SlicerType)
 				{
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Combo:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboBox:
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboEx:
 						Control = CreateComboPicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Tree:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownTree:
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.TreeEx:
 						Control = CreateTreePicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.MemberButton:
 						Control = CreateMemberButtonPicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ListBox:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Listbox:
 						Control = CreateListboxPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Date:
@@ -198,7 +198,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			if(bookSlicer != null)
 			{
 				Margin useMargin = new Margin(bookSlicer.Margin);
-				if(Book.DimensionSlicers.FlowDirection == Directions.Across)
+				if(Book.DimensionSlicers.FlowDirection == Directions.Horizontal)
 				{
 					useMargin.Bottom = 0;
 				}
@@ -398,7 +398,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 		/// </summary>
 		public static bool UseRetrievedMembers(Mvc.Model.DimensionSlicer slicer)
 		{
-			return slicer.DataSourceType == DataSourceTypes.BISM || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
+			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
 		}
 
 		/// <summary>

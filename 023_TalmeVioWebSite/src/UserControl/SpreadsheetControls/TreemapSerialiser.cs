@@ -132,8 +132,8 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             {
                 switch (m_Treemap.DataSourceType)
                 {
-                    case DataSourceTypes.OLAP:
-                    case DataSourceTypes.Relational:
+                    case DataSourceTypes.Cube:
+                    case DataSourceTypes.TableQuery:
                         LeafLevel = depth >= m_Treemap.PlotMaxLevels - 1;
                         break;
                 }
@@ -183,7 +183,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         // underlining when the title is underlined.
                         if (!LeafLevel)
                             writer.WriteCss(titlestyle, div.Style);
-                        else if (titlestyle.Underline == CellFormat.DoFormatting.True)
+                        else if (titlestyle.Underline == CellFormat.DoFormatting.On)
                             div.Style["text-decoration"] = "inherit";
 
 

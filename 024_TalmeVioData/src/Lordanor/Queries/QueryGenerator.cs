@@ -191,7 +191,7 @@ namespace TalmeVio.Data.Lordanor.Queries
 
             // The slicer has no NonEmpty setting and no override check, so it goes straight to
             // axis setup.
-            SetupAxis(_query.Slicers, _rep.Axes[Axes.Slicer]);
+            SetupAxis(_query.Slicers, _rep.Axes[Axes.Filters]);
             SetupQueryAxis(_query.Columns, _rep.Axes[Axes.Columns]);
             SetupQueryAxis(_query.Rows, _rep.Axes[Axes.Rows]);
 
@@ -273,7 +273,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void SetupAxisFromDimensions(AxisSpec queryAxis, Axis reportAxis)
         {
             //Should we drill the selected members?
-            bool drillAfter = reportAxis.ID != Axes.Slicer;
+            bool drillAfter = reportAxis.ID != Axes.Filters;
 
             foreach (Dim repDim in reportAxis.Dimensions)
             {
@@ -326,7 +326,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void AddDefaultSelections(HierarchicalSpec hierSpec, Dim repDim, Axes axis)
         {
             // Select the default
-            MemberSelectionType selType = (axis == Axes.Slicer || repDim.DimensionType == DimensionTypes.Measures)
+            MemberSelectionType selType = (axis == Axes.Filters || repDim.DimensionType == DimensionTypes.Measures)
                 ? MemberSelectionType.None
                 : MemberSelectionType.SelfAndChildren;
             string defMem = GetDefaultMember(repDim.UniqueName);
@@ -474,9 +474,9 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case SetFunctionCombinationModes.IntersectModel:
                 case SetFunctionCombinationModes.XHierarchyUnion:
                     return new Union();
-                case SetFunctionCombinationModes.Intersect:
+                case SetFunctionCombinationModes.Intersection:
                     return new Intersect();
-                case SetFunctionCombinationModes.Except:
+                case SetFunctionCombinationModes.Exclude:
                     return new Exclude();
                 default:
                     throw new ArgumentException("Invalid RankOrFilterCombinationModes");
@@ -663,7 +663,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         private void SetupAxisFromAxisSelections(AxisSpec queryAxis, Axis reportAxis)
         {
             // Should we drill the selected members?
-            bool drillAfter = reportAxis.ID != Axes.Slicer;
+            bool drillAfter = reportAxis.ID != Axes.Filters;
             string[] dimNames;
 
             if (reportAxis.MemberSets.Count == 1 && reportAxis.MemberSets[0].MemberSelections.Count == 1 &&
@@ -1072,7 +1072,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                     el.Count = sel.Offset.Value;
                     break;
 
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.Level:
                     // LevelMembers is a single-level range, so FromLevel equals ToLevel.
                     el.FromLevel = sel.Offset.Value + 1;
                     el.ToLevel = sel.Offset.Value + 1;
@@ -1177,7 +1177,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 { return RelationshipTypes.Children; }
 
                 case MemberSelectionType.DescendantsOnKeepHierarchy:
-                case MemberSelectionType.LevelMembers:
+                case MemberSelectionType.Level:
                     { return RelationshipTypes.Descendants; }
 
                 case MemberSelectionType.LeafLevelDescendantsOnKeepHierarchy:
@@ -1192,7 +1192,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.SelfAndSiblings:
                 { return RelationshipTypes.SameLevel; }
 
-                case MemberSelectionType.AllSiblings:
+                case MemberSelectionType.Siblings:
                 { return RelationshipTypes.Siblings; }
 
                 case MemberSelectionType.Parent:
@@ -1232,12 +1232,12 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case SearchStringTypes.StartsWith:
                 { return "like"; }
 
-                case SearchStringTypes.DoesNotContain:
-                case SearchStringTypes.DoesNotEndWith:
-                case SearchStringTypes.DoesNotStartWith:
+                case SearchStringTypes.NotContains:
+                case SearchStringTypes.NotEndsWith:
+                case SearchStringTypes.NotStartsWith:
                 { return "not like"; }
 
-                case SearchStringTypes.NotEqualTo:
+                case SearchStringTypes.NotExact:
                 { return "<>"; }
 
                 // EqualTo and RegEx both fall through to "=".
@@ -1250,7 +1250,7 @@ namespace TalmeVio.Data.Lordanor.Queries
         {
             // Equality and RegEx searches send the text unescaped. Only like-based searches are
             // escaped and wrapped in wildcards.
-            if (searchType == SearchStringTypes.EqualTo || searchType == SearchStringTypes.NotEqualTo || searchType == SearchStringTypes.RegEx)
+            if (searchType == SearchStringTypes.Exact || searchType == SearchStringTypes.NotExact || searchType == SearchStringTypes.RegularExpression)
                 return searchFor;
 
             // Using like, so need to escape any like characters
@@ -1261,16 +1261,16 @@ namespace TalmeVio.Data.Lordanor.Queries
             switch (searchType)
             {
                 case SearchStringTypes.StartsWith:
-                case SearchStringTypes.DoesNotStartWith:
+                case SearchStringTypes.NotStartsWith:
                 { return escapedContent + "%"; }
 
 
                 case SearchStringTypes.Contains:
-                case SearchStringTypes.DoesNotContain:
+                case SearchStringTypes.NotContains:
                 { return "%" + escapedContent + "%"; }
 
                 case SearchStringTypes.EndsWith:
-                case SearchStringTypes.DoesNotEndWith:
+                case SearchStringTypes.NotEndsWith:
                 { return "%" + escapedContent; }
 
                 default:

@@ -67,18 +67,18 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
 			// All methods suppored by this handler will want XML specified axis results sorted (especially when using filtering),
 			// A rowselection argument passed, or ordering true on any row dimensions
-			r.Axes[Axes.COLUMNS].NonEmpty = false;
-			r.Axes[Axes.ROWS].NonEmpty = NonEmptyRows; // false = data problem, true = server side empty row suppression
+			r.Axes[Axes.Columns].NonEmpty = false;
+			r.Axes[Axes.Rows].NonEmpty = NonEmptyRows; // false = data problem, true = server side empty row suppression
 
 			var measuresDim = r.MeasuresDimension;
-			measuresDim.Move(Axes.COLUMNS);
+			measuresDim.Move(Axes.Columns);
 			var measIdx = Array.IndexOf(query.Hierarchies, measuresDim.UniqueName);
 
 			var measWithMems = (List<WithMember>)null;
 			if (withMembers != null) withMembers.TryGetValue(measuresDim.UniqueName, out measWithMems);
 
 			// There are no 'Measure' hierarchies selected in this query, so select the default Measure hierarchy
-			if (measIdx == -1) measuresDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.ChildrenOf));
+			if (measIdx == -1) measuresDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Children));
 
 			// For performance reasons keep all tuples in one query and ignore common member sets (roll-up if rows exists = double).
 			// Only omit the Measures (not the Hierarchy - this would break everything) if none of the other edge dimensions have common members
@@ -151,7 +151,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 					if (measIdxFinal == -1)
 					{
 						var measureSelectionItem = CreateSelectionItem(dataEngine, conn, measure, measWithMems);
-						measuresDim.MemberSelections.Add(new MemberSelection(measureSelectionItem, MemberSelectionType.ChildrenOf));
+						measuresDim.MemberSelections.Add(new MemberSelection(measureSelectionItem, MemberSelectionType.Children));
 						measIdxFinal = measuresDim.MemberSelections.Count - 1;
 					}
 				}
@@ -199,14 +199,14 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 
 			var rowTupData = new TupleArray()
 			{
-				Orientation = Axes.ROWS,
+				Orientation = Axes.Rows,
 				Dimensionality = new StringArrayVariable(rowHierarchies.ToArray()),
 				Tuples = new StringVariableArray2D(rowTuples)
 			};
 
-			var rowAxis = r.Axes[Axes.ROWS];
+			var rowAxis = r.Axes[Axes.Rows];
 			var rowMemberSet = new MemberSet();
-			rowMemberSet.MemberSelections.Add(new MemberSelection(rowTupData, MemberSelectionType.ChildrenOf));
+			rowMemberSet.MemberSelections.Add(new MemberSelection(rowTupData, MemberSelectionType.Children));
 			rowAxis.MemberSets.Clear();
 			rowAxis.MemberSets.Add(rowMemberSet);
 			// Common hierarchies hold the same member in every tuple, so the first tuple is enough
@@ -230,9 +230,9 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 				// A filter can get several selections when a with member expands into multiple
 				// unique names.
 				foreach (var member in CreateFilterSelectionItems(dataEngine, conn, firstResultInTuple[i], hierWithMems))
-					filterDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.ChildrenOf));
+					filterDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Children));
 
-				filterDimension.Move(Axes.FILTER);
+				filterDimension.Move(Axes.Filters);
 			}
 
 			dataEngine.ExecuteQueryReader(r, this);
@@ -296,7 +296,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			var withMemberSelectionItem = new ServerCalculatedMember();
 			withMemberSelectionItem.UniqueName = calcItem.UniqueName;
 			withMemberSelectionItem.Caption = calcItem.Caption;
-			withMemberSelectionItem.QueryType = calcItem.IsDax ? QueryTypes.DAX : QueryTypes.MDX;
+			withMemberSelectionItem.QueryType = calcItem.IsDax ? QueryTypes.Dax : QueryTypes.Mdx;
 			withMemberSelectionItem.Mdx = calcItem.Mdx;
 			return withMemberSelectionItem;
 		}
@@ -316,7 +316,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 					Caption = cellWithMem.Caption,
 					UniqueName = cellWithMem.UniqueName,
 					Mdx = cellWithMem.Mdx,
-					QueryType = cellWithMem.IsDax ? QueryTypes.DAX : QueryTypes.MDX
+					QueryType = cellWithMem.IsDax ? QueryTypes.Dax : QueryTypes.Mdx
 				});
 			}
 		}

@@ -651,7 +651,7 @@ namespace TalmeVio.Model.Import.Proclarity
 									Sorting set = new Sorting();
 									SetupSlice(mems, de, conn, set.Slice);
 
-									set.Type = SortingType.ByValue;
+									set.Type = SortingType.Value;
 									// A SortType beginning with "Desc" gives descending order and
 									// anything else gives ascending. A value ending in "Grouping"
 									// keeps members under their parents.
@@ -740,7 +740,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						break;
 
 					case "AboveInclusive":
-						cmp = ComparisonOperators.GreaterThanOrEqual;
+						cmp = ComparisonOperators.GreaterThanOrEqualTo;
 						break;
 
 					case "BelowExclusive":
@@ -748,7 +748,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						break;
 
 					case "BelowInclusive":
-						cmp = ComparisonOperators.LessThanOrEqual;
+						cmp = ComparisonOperators.LessThanOrEqualTo;
 						break;
 
 					default:
@@ -801,9 +801,9 @@ namespace TalmeVio.Model.Import.Proclarity
 					{
 						
 						Filter newFilter = new Filter();						
-						newFilter.CombinationMode = SetFunctionCombinationModes.Intersect;
+						newFilter.CombinationMode = SetFunctionCombinationModes.Intersection;
 
-						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Equal);
+						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 						newFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
 
                         // The measures hierarchy name comes from the cube, so this needs a live
@@ -823,7 +823,7 @@ namespace TalmeVio.Model.Import.Proclarity
 					{
 						// If set functions already exist, the deepest leaf is switched to
 						// intersect mode instead of seeding a new filter.
-						oAxis.SetFunctions.FindRecursive(set => { return set.SetFunctions.Count == 0; }).CombinationMode = SetFunctionCombinationModes.Intersect;
+						oAxis.SetFunctions.FindRecursive(set => { return set.SetFunctions.Count == 0; }).CombinationMode = SetFunctionCombinationModes.Intersection;
 					}
 				}
 
@@ -874,7 +874,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						return report;
 
 					case "Background":
-						ReadAxisXML(reader, report.Axes[Axes.Slice]);
+						ReadAxisXML(reader, report.Axes[Axes.Filters]);
 						break;
 
 					case "Columns":
@@ -929,7 +929,7 @@ namespace TalmeVio.Model.Import.Proclarity
 							// On the background (slice) axis, a dimension with no selected members
 							// is dropped, so only dimensions that actually constrain the slice are
 							// kept.
-							if (dimensions.Axis.ID == Axes.Slice)
+							if (dimensions.Axis.ID == Axes.Filters)
 							{
 								if (dim.MemberSelections.Count <= 0)
 								{
@@ -1144,7 +1144,7 @@ namespace TalmeVio.Model.Import.Proclarity
 							Member mem = ReadMemberXML(reader, "Children");
 							if (mem != null)
 							{
-								var sel = new MemberSelection(mem, MemberSelectionType.AllChildren, 0);
+								var sel = new MemberSelection(mem, MemberSelectionType.Children, 0);
 								memsels.Add(sel);
 							}
 							reader.Read();
@@ -1214,7 +1214,7 @@ namespace TalmeVio.Model.Import.Proclarity
 					case "Provider":
 						var caption = reader["Caption"];
 						// Every provider caption maps to Analysis Services.
-						Connection.Type = caption == "MSOLAP" ? ConnectionType.AS : ConnectionType.AS;
+						Connection.Type = caption == "MSOLAP" ? ConnectionType.AnalysisServices : ConnectionType.AnalysisServices;
 						reader.Read();
 						break;
 

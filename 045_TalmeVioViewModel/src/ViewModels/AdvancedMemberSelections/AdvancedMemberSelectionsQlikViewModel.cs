@@ -204,11 +204,11 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
                 // falls back to greater than or equal.
                 operatorRangeValue = Function.QlikDimensionDef.OtherTotalSpec.OtherLimitMode switch
                 {
-                    OtherLimitMode.OTHER_GT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GraterThen),
-                    OtherLimitMode.OTHER_LE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThenOrEqualTo),
-                    OtherLimitMode.OTHER_LT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThen),
-                    OtherLimitMode.OTHER_GE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GraterThenOrEqualTo),
-                    _ => new ComparisonOperatorVariable(ComparisonOperators.GraterThenOrEqualTo),
+                    OtherLimitMode.OTHER_GT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GreaterThan),
+                    OtherLimitMode.OTHER_LE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThanOrEqualTo),
+                    OtherLimitMode.OTHER_LT_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.LessThan),
+                    OtherLimitMode.OTHER_GE_LIMIT => new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo),
+                    _ => new ComparisonOperatorVariable(ComparisonOperators.GreaterThanOrEqualTo),
                 };
             }
 
@@ -227,7 +227,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
             if (AxisFunction == null)
             {
                 QlikAxisFunction axisFunction = new QlikAxisFunction() { QlikCubeDef = new HyperCubeDef() };
-                Report.Axes[Axes.RowAxis].SetFunctions.Add(axisFunction);
+                Report.Axes[Axes.Rows].SetFunctions.Add(axisFunction);
             }
 
             OnPropertyChanged("AxisFunction");
@@ -275,7 +275,7 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
         {
             get
             {
-                return this.Report.Axes[Axes.RowAxis].SetFunctions.FirstOrDefault(f => f.GetType() == typeof(QlikAxisFunction)) as QlikAxisFunction;
+                return this.Report.Axes[Axes.Rows].SetFunctions.FirstOrDefault(f => f.GetType() == typeof(QlikAxisFunction)) as QlikAxisFunction;
             }
         }
 

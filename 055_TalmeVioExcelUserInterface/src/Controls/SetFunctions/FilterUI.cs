@@ -130,12 +130,12 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             m_oFilter = oFilter;
 
             ddlbOperation.Items.Clear();
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.Equals));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.NotEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.EqualTo));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.NotEqualTo));
             ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThan));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThanOrEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.GreaterThanOrEqualTo));
             ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThan));
-            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThanOrEquals));
+            ddlbOperation.Items.Add(Filter.GetOperation(ComparisonOperators.LessThanOrEqualTo));
             ddlbOperation.SelectedItem = Filter.GetOperation(oFilter.FilterOperation.Value);
             if (oFilter.FilterOperation is TalmeVio.Model.ComparisonOperatorRangeVariable)
             {
@@ -158,7 +158,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             slice.AddRange(oFilter.LeftDimensions);
 
             if (oBaseDim != null && oBaseReport != null)
-                foreach (Dimension oDim in oBaseReport.Axes[oBaseDim.Dimensions.Axis.ID == Axes.ROWS ? Axes.COLUMNS : Axes.ROWS].Dimensions)
+                foreach (Dimension oDim in oBaseReport.Axes[oBaseDim.Dimensions.Axis.ID == Axes.Rows ? Axes.Columns : Axes.Rows].Dimensions)
                 {
                     if (!slice.Exists(rankdim => rankdim.UniqueName == oDim.UniqueName))
                     {

@@ -126,10 +126,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
                 case DimensionSlicer.DimensionSlicerType.ListMultiple:
                     hasHierarchies = true;
                     break;
-                case DimensionSlicer.DimensionSlicerType.Tree:
+                case DimensionSlicer.DimensionSlicerType.DropDownTree:
                 case DimensionSlicer.DimensionSlicerType.TreeMultiple:
                 case DimensionSlicer.DimensionSlicerType.TreeCheckBoxes:
-                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.Tree || slicerType == DimensionSlicer.DimensionSlicerType.TreeMultiple;
+                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || slicerType == DimensionSlicer.DimensionSlicerType.TreeMultiple;
                     break;
                 // On a type change, a Menu forces the title on and takes the slicer out of the
                 // sheet.
@@ -140,7 +140,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
                         placementPicker.Placement = TalmeVio.Model.FloatingObjectPlacement.NotPlacedInExcel;
                     }
                     break;
-                case DimensionSlicer.DimensionSlicerType.Range:
+                case DimensionSlicer.DimensionSlicerType.DateRange:
                     if (initialiseSettingsForType)
                     {
                         placementPicker.Placement = TalmeVio.Model.FloatingObjectPlacement.NotPlacedInExcel;
@@ -150,7 +150,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             }
             // The indent checkbox's enabled state is only managed for cube pivot tables. For other
             // sources it is left as is.
-            if (_slicer.DataSourceType == DataSourceTypes.CubePivotTable)
+            if (_slicer.DataSourceType == DataSourceTypes.PivotViewSource)
             {
                 chkIndentMembers.Enabled = hasHierarchies;
             }
@@ -178,11 +178,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             _slicer.PrintObject = chkPrint.Checked;
             _slicer.InPlaceSearch = chkInPlaceSearch.Checked;
 
-            if (_slicer.DataSourceType == DataSourceTypes.CubePivotTable && Report != null)
+            if (_slicer.DataSourceType == DataSourceTypes.PivotViewSource && Report != null)
             {
                 // True exactly for List, ListMultiple and Range, the same types that enable the
                 // indent checkbox.
-                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.List && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.ListMultiple) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Range)
+                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.List && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.ListMultiple) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.DateRange)
                 {
                     _slicer.IndentMembers = chkIndentMembers.Checked;
                 }
@@ -198,7 +198,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
         TalmeVio.Data.ReportDefinition.Report Report
         {
             // Reads _slicer, so it must not be used before Init.
-            get { return (_slicer.DataSourceType == DataSourceTypes.CubePivotTable) ? _slicer.Report : null; }
+            get { return (_slicer.DataSourceType == DataSourceTypes.PivotViewSource) ? _slicer.Report : null; }
         }
 
         private void chkShowTitle_CheckedChanged(object sender, System.EventArgs e)

@@ -229,7 +229,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     smcView.SeriesMenu.IsEnabled = IsSeriesSelected;
 
                     smcView.RowTypeMenu.IsEnabled =
-                      smcView.RowEditMenu.IsEnabled = IsAreaSelected && smcView.Chart.RetrievedMembers[3].Count > 0 && smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Standard && smcView.Chart.Chart.IsColumnLineArea;
+                      smcView.RowEditMenu.IsEnabled = IsAreaSelected && smcView.Chart.RetrievedMembers[3].Count > 0 && smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.None && smcView.Chart.Chart.IsColumnLineArea;
 
                     if (smcView.Chart.CanHaveTrendlines)
                     {
@@ -254,9 +254,9 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     // A point needs both a category and a series, so this item only shows when
                     // both indexes were set.
                     smcView.FormatPointMenuItem.Visibility = CategoryIndex == -1 || SeriesIndex == -1 || smcView.HideDesignItems ? Visibility.Collapsed : Visibility.Visible;
-                    smcView.CategoryGapAfter.Visibility = smcView.Chart.DataSourceType == DataSourceTypes.AnalysisServices ? Visibility.Visible : Visibility.Collapsed;
+                    smcView.CategoryGapAfter.Visibility = smcView.Chart.DataSourceType == DataSourceTypes.Cube ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.Visibility = smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar && !smcView.HideDesignItems &&
-                        (smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bar || smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.VarianceWaterfallBar) ? Visibility.Visible : Visibility.Collapsed;
+                        (smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bar || smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.WaterfallVariance) ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.IsEnabled = IsPoint;
 
                     BusinessChartPart.PointInfo point;

@@ -192,12 +192,12 @@ namespace TalmeVio.Excel.Controller
                         }
                     }
                     else if (Grid.WritebackOptions.AllowWritebackMemberProperties &&
-                        DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.AllowWritebackMemberProperties))
+                        DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.WritebackMemberProperties))
                     {
                         Grid.GetMemberPropertyPosition(cell.Location, out var axis, out int axisIndex, out int tupleId, out int propertyIndex);
                         // Filter-axis headers and cells with no property index (-1) carry no
                         // editable member property.
-                        if (axis != Axes.FILTER && propertyIndex > -1)
+                        if (axis != Axes.Filters && propertyIndex > -1)
                         {
                             var d = Grid.MembersOnAxis(axis)[axisIndex];
                             var m = d[propertyIndex];

@@ -531,7 +531,7 @@ namespace TalmeVio
 				if (fileConfigProvider.TryGet($"Serilog:WriteTo:{fileConfigProviderIndex}:Args:formatter", out string formatter))
 				{
 					// This is the type name of the formatter, from the config parameters.
-					string[] nametype = formatter.Split(",").Select(x => x.Trim()).ToArray();
+					string[] nametype = formatter.Split(',').Select(x => x.Trim()).ToArray();
 					// Create type of the formatter
 					var type = Assembly.Load(nametype[1]).GetType(nametype[0]);
 					// Find the first constructor

@@ -516,6 +516,16 @@ public class ObjectVariableArray2D : VariableArray2D<object>
     /// Only the type name is supplied; item conversion is left to the base class.
     /// </summary>
     protected override string TypeString { get { return "Object[,]"; } }
+
+    protected override string ToString(object t)
+    {
+        return t == null ? null : Convert.ToString(t, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    protected override object FromString(string s)
+    {
+        return s;
+    }
 }
 
 public class ComparisonOperatorVariable : Variable<ComparisonOperators>

@@ -14,6 +14,7 @@ using TalmeVio.Utility;
 using TalmeVio.View.DataView;
 using TalmeVio.View.Tabular;
 using TalmeVio.View.Reports;
+using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.View
 {

@@ -12,7 +12,7 @@ using TalmeVio.Model.BusinessRules;
 using TalmeVio.ViewModel.ReportDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using Axis = TalmeVio.Data.ReportDefinition.Axis;
-using IVariable = TalmeVio.Model.IVariable;
+using IVariable = TalmeVio.IVariable;
 
 namespace TalmeVio.ViewModel
 {
@@ -115,7 +115,7 @@ namespace TalmeVio.ViewModel
 			}
 		}
 
-		internal Dictionary<string, TalmeVio.Model.IVariable<string>> GetSlice( IEnumerable<string> hiers, CubeSliceViewModel existingSlice, DimensionCollection previousDimensions )
+		internal Dictionary<string, TalmeVio.IVariable<string>> GetSlice( IEnumerable<string> hiers, CubeSliceViewModel existingSlice, DimensionCollection previousDimensions )
 		{
 			Connection cube = _table.Report.Connection;
 			return BusinessTableTemplateViewModel.GetSlice( DataEngine, cube, hiers, existingSlice, previousDimensions );

@@ -13,6 +13,7 @@ using TalmeVio.View.DataView;
 using TalmeVio;
 using TalmeVio.View;
 using System.Globalization;
+using TalmeVio.Collections;
 
 namespace TalmeVio.View.Treemaps
 {

@@ -368,7 +368,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private IDisposable AddBookLogging(params ITimer[] timers)
+		private IDisposable AddBookLogging(params TalmeVio.ITimer[] timers)
 		{
 			List<(string, object)> props = new List<(string, object)> {
 			("Workbook-Path", m_Renderer.Book.FilePath),

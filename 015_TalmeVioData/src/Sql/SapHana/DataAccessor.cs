@@ -273,7 +273,7 @@ namespace TalmeVio.Data.Sql.SapHana
         /// NotBetween and any other option into NotEqual. Options outside GE, GT, LE, LT and BT are
         /// treated as equality. Parameters always map to OO_ALL.
         /// </summary>
-        private static Access.ComparisonOperators GetOp(bool isParameter, string op, string sign)
+        private static TalmeVio.ComparisonOperators GetOp(bool isParameter, string op, string sign)
         {
             switch (op)
             {

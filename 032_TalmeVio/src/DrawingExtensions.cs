@@ -33,7 +33,7 @@ namespace TalmeVio
         /// IndexOutOfRangeException, extras are ignored, and a null string throws
         /// NullReferenceException.
         /// </summary>
-        public static System.Drawing.Rectangle RectangleFromXmlString(String s)
+        public static System.Drawing.Rectangle RectangleFromXmlString(this String s)
         {
             String[] tokens = s.Split(',');
 
@@ -79,7 +79,7 @@ namespace TalmeVio
         /// Needs at least two tokens in X,Y order; the invariant culture keeps output from
         /// ToXmlString readable back regardless of locale.
         /// </summary>
-        public static System.Drawing.Point PointFromXmlString(String s)
+        public static System.Drawing.Point PointFromXmlString(this String s)
         {
             String[] tokens = s.Split(',');
 
@@ -111,7 +111,7 @@ namespace TalmeVio
                    sz.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static System.Drawing.Size SizeFromXmlString(String s)
+        public static System.Drawing.Size SizeFromXmlString(this String s)
         {
             String[] tokens = s.Split(',');
 
@@ -127,7 +127,7 @@ namespace TalmeVio
                    sz.Height.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
-        public static System.Drawing.SizeF SizeFFromXmlString(String s)
+        public static System.Drawing.SizeF SizeFFromXmlString(this String s)
         {
             String[] tokens = s.Split(',');
 
@@ -186,7 +186,7 @@ namespace TalmeVio
             return newImage;
         }
 
-        public static Bitmap GetImageFromByteArray(Byte[] byteArray)
+        public static Bitmap GetImageFromByteArray(this Byte[] byteArray)
         {
             ImageConverter ic = new ImageConverter();
             Bitmap bm = (Bitmap) ic.ConvertFrom(byteArray);
@@ -355,7 +355,7 @@ namespace TalmeVio
             return GetVisibleColor(( IEnumerable<Color> ) colors);
         }
         
-        public static Color GetVisibleColor(IEnumerable<Color> colors)
+        public static Color GetVisibleColor(this IEnumerable<Color> colors)
         {
             // Returns default(Color), i.e. Color.Empty, when no colour has non-zero alpha or the
             // sequence is empty.
@@ -389,7 +389,7 @@ namespace TalmeVio
         /// </summary>
         /// <param name = "htmlColor"></param>
         /// <returns></returns>
-        public static System.Drawing.Color FromHtml(String htmlColor)
+        public static System.Drawing.Color FromHtml(this String htmlColor)
         {
             // A five-character #RGBA value uses one hex digit per channel doubled; e.g. "#F08C" is
             // A=CC, R=FF, G=00, B=88. Note the alpha digit is last here.
@@ -444,12 +444,12 @@ namespace TalmeVio
         /// Compares only channel values; Color.Equals would also compare the name and known-colour
         /// state.
         /// </summary>
-        public static Boolean EqualsArgb(System.Drawing.Color c1, System.Drawing.Color c2)
+        public static Boolean EqualsArgb(this System.Drawing.Color c1, System.Drawing.Color c2)
         {
             return c1.A == c2.A && c1.R == c2.R && c1.G == c2.G && c1.B == c2.B;
         }
 
-        public static Color GetValueOrDefaultIfEmpty(Color color, Color defaultColor)
+        public static Color GetValueOrDefaultIfEmpty(this Color color, Color defaultColor)
         {
             return EqualsArgb(color, System.Drawing.Color.Empty) ? defaultColor : color;
         }

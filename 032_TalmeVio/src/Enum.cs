@@ -14,12 +14,12 @@ namespace TalmeVio
         /// <summary>
         /// Convert an enum entry from string to an enum value.
         /// </summary>
-        public static T ParseEnum<T>(String s) where T : struct
+        public static T ParseEnum<T>(this String s) where T : struct
         {
             return ParseEnum<T>(s, false);
         }
 
-        public static T ParseEnum<T>(String s, Boolean IgnoreCase) where T : struct
+        public static T ParseEnum<T>(this String s, Boolean IgnoreCase) where T : struct
         {
             return ( T ) System.Enum.Parse(typeof (T), s, IgnoreCase);
         }

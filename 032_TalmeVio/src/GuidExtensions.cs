@@ -13,7 +13,7 @@ namespace TalmeVio
         /// </summary>
         /// <param name="guid">The guid to convert.</param>
         /// <returns>A 31 character string representing the guid.</returns>
-        public static String ToShortString(System.Guid guid)
+        public static String ToShortString(this System.Guid guid)
         {
             // The default "D" format yields 32 hex digits with hyphens; index 12 after removing
             // them is the version digit, so dropping it leaves 31 characters.

@@ -70,12 +70,12 @@ public class BoolVariable : Variable<bool>
     protected override void ReadValue(System.Xml.XmlReader reader)
     {
         // Text is interpreted by IsTrue, so it must stay paired with BoolToString on write.
-        Value = Xml.Serialization.SerialisableObject.IsTrue(reader.ReadElementContentAsString());
+        Value = TalmeVio.Xml.Serialization.SerialisableObject.IsTrue(reader.ReadElementContentAsString());
     }
 
     protected override void WriteValue(System.Xml.XmlWriter writer)
     {
-        writer.WriteElementString("value", Xml.Serialization.SerialisableObject.BoolToString(Value));
+        writer.WriteElementString("value", TalmeVio.Xml.Serialization.SerialisableObject.BoolToString(Value));
     }
 }
 
@@ -205,14 +205,14 @@ public class BoolNullVariable : Variable<bool?>
     protected override void ReadValue(System.Xml.XmlReader reader)
     {
         // Always yields true or false; the null case rests on the element not being written.
-        Value = Xml.Serialization.SerialisableObject.IsTrue(reader.ReadElementContentAsString());
+        Value = TalmeVio.Xml.Serialization.SerialisableObject.IsTrue(reader.ReadElementContentAsString());
     }
 
     protected override void WriteValue(System.Xml.XmlWriter writer)
     {
         if (Value != null)
         {
-            writer.WriteElementString("value", Xml.Serialization.SerialisableObject.BoolToString(Value.Value));
+            writer.WriteElementString("value", TalmeVio.Xml.Serialization.SerialisableObject.BoolToString(Value.Value));
         }
     }
 }

@@ -687,7 +687,7 @@ public static class Net
     /// Removes any CR/LF or control characters that could be used for header splitting or response tampering.
     /// Allows printable ASCII characters plus tab. Non-allowed characters are replaced with underscore.
     /// </summary>
-    public static string SanitizeHeaderValue(string value)
+    public static string SanitizeHeaderValue(this string value)
     {
         // Null and empty values are returned unchanged.
         if (string.IsNullOrEmpty(value))
@@ -732,7 +732,7 @@ public static class Net
     /// </summary>
     /// <param name="uri"></param>
     /// <returns></returns>
-    public static Uri SanitizeUri(Uri uri) 
+    public static Uri SanitizeUri(this Uri uri) 
     {
         SanitizeHost(uri.Host);
         // Returns the same instance. Validation only throws and never rewrites.
@@ -840,7 +840,7 @@ public static class Net
             {
                 var sanitized = builder.Uri.ToString();
                 return isRelativeUri
-                    ? sanitized[RelativeUriBase.GetLeftPart(UriPartial.Authority).Length..]
+                    ? sanitized.Substring(RelativeUriBase.GetLeftPart(UriPartial.Authority).Length)
                     : sanitized;
             }
 

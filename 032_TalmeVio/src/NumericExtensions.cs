@@ -274,7 +274,7 @@ namespace TalmeVio {
         /// <param name="val">The value.</param>
         /// <returns></returns>
         [ExcludeFromCodeCoverage]
-        public static bool IsInteger(double val) {
+        public static bool IsInteger(this double val) {
             // The cast truncates toward zero, so 3.0 gives true and 3.5 gives false; values
             // outside the int range and NaN cast to an unspecified value and compare false.
             return val == (int)val;

@@ -6,12 +6,12 @@ namespace TalmeVio {
     /// Extends system process capabilities/utilities
     /// </summary>
     public static class ProcessExtensions {
-        public static bool TryOpenWebsite(string url) {
+        public static bool TryOpenWebsite(this string url) {
             Process _;
             return TryOpenWebsite(url, out _);
         }
 
-        public static bool TryOpenWebsite(string url, out Process process) {
+        public static bool TryOpenWebsite(this string url, out Process process) {
             // The Uri constructor throws for a null or relative string rather than returning
             // false.
             var uri = new Uri(url);

@@ -192,12 +192,12 @@ public static class StringExtensions
         return System.Text.RegularExpressions.Regex.Replace(str, "(?<!\r)\n", "\r\n");
     }
 
-    public static string GetNextUniqueOrdinal(string baseString, int? maxLength, Predicate<string> isUniqueFunc)
+    public static string GetNextUniqueOrdinal(this string baseString, int? maxLength, Predicate<string> isUniqueFunc)
     {
         return GetNextUniqueOrdinal(baseString, maxLength, true, isUniqueFunc);
     }
 
-    public static string GetNextUniqueOrdinal(string baseString, int? maxLength, bool includeParens,
+    public static string GetNextUniqueOrdinal(this string baseString, int? maxLength, bool includeParens,
         Predicate<string> isUniqueFunc)
     {
         int i = 1;
@@ -223,27 +223,27 @@ public static class StringExtensions
 
     #region Internet Address Analysis
 
-    public static bool IsInternetAddress(string possibleAddr)
+    public static bool IsInternetAddress(this string possibleAddr)
     {
         return possibleAddr.IsNullOrEmpty() == false &&
                (possibleAddr.StartsWith("www.", StringComparison.InvariantCultureIgnoreCase) == true
                 || System.Text.RegularExpressions.Regex.IsMatch(possibleAddr, "^[a-z]+://", System.Text.RegularExpressions.RegexOptions.IgnoreCase));
     }
 
-    public static bool IsRelativeInternetAddress(string possibleAddr)
+    public static bool IsRelativeInternetAddress(this string possibleAddr)
     {
         return (possibleAddr != null
                 // specifically start with "./" or "../"
                 && (possibleAddr.StartsWith("./") || possibleAddr.StartsWith("../")));
     }
 
-    public static bool IsMailToAddress(string possibleAddr)
+    public static bool IsMailToAddress(this string possibleAddr)
     {
         return (possibleAddr != null
                 && possibleAddr.StartsWith("mailto:", StringComparison.InvariantCultureIgnoreCase) == true);
     }
 
-    public static bool IsPhoneAddress(string possibleAddr)
+    public static bool IsPhoneAddress(this string possibleAddr)
     {
         return (possibleAddr != null
                 && (possibleAddr.StartsWith("callto:", StringComparison.InvariantCultureIgnoreCase) == true
@@ -309,12 +309,12 @@ public static class StringExtensions
 
     #endregion
 
-    public static string RemoveWhiteSpace(string str)
+    public static string RemoveWhiteSpace(this string str)
     {
         return new string(str.Where(c => !char.IsWhiteSpace(c)).ToArray());
     }
 
-    public static string RemoveCrLf(string str)
+    public static string RemoveCrLf(this string str)
     {
         return new string(str.Where(c => c != '\r' && c != '\n').ToArray());
     }

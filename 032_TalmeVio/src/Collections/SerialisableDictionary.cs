@@ -132,8 +132,8 @@ namespace TalmeVio.Collections
             }
             reader.Read();
             // A list value: its items are the val children.
-            var itemType = typeof(TValue).IsGenericType && typeof(IList).IsAssignableFrom(typeof(TValue)) ? typeof(TValue).GetGenericArguments()[0] : null;
-            var list = itemType != null ? (IList)Activator.CreateInstance(typeof(TValue)) : null;
+            var itemType = typeof(TValue).IsGenericType && typeof(System.Collections.IList).IsAssignableFrom(typeof(TValue)) ? typeof(TValue).GetGenericArguments()[0] : null;
+            var list = itemType != null ? (System.Collections.IList)Activator.CreateInstance(typeof(TValue)) : null;
             object value = list;
             while (reader.NodeType != XmlNodeType.EndElement)
             {

@@ -481,7 +481,7 @@ namespace TalmeVio.Identity
             // The region is the third host label from the end. "tenant.eu.example.com" splits into
             // 4 parts, and [^3] gives "eu". A host with three or fewer labels gets null and falls
             // to the US client.
-            string env = hostParts.Length > 3 ? hostParts[^3] : null;
+            string env = hostParts.Length > 3 ? hostParts[hostParts.Length - 3] : null;
             switch (env?.ToLowerInvariant())
             {
                 case "ap":

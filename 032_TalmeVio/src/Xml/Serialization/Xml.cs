@@ -456,7 +456,7 @@ namespace TalmeVio.Xml.Serialization
         /// <param name="obj">The object to convert</param>
         /// <param name="type">The coded type to indicate what the resulting string was</param>
         /// <returns></returns>
-        public static string GetObjectString(object obj, out string type)
+        public static string GetObjectString(this object obj, out string type)
         {
             if (obj == null)
             {
@@ -602,7 +602,7 @@ namespace TalmeVio.Xml.Serialization
         /// <param name="writer">The xml stream writer</param>
         /// <param name="dict">The dictionary to write from</param>
         /// <param name="names">Collection name</param>
-        public static void WriteVariableDictionary(XmlWriter writer, IDictionary<string, IVariable> dict, string names)
+        public static void WriteVariableDictionary(this XmlWriter writer, IDictionary<string, IVariable> dict, string names)
         {
             writer.WriteStartElement(names);
             foreach (var kvp in dict)
@@ -621,7 +621,7 @@ namespace TalmeVio.Xml.Serialization
         /// <param name="reader">The xml stream reader</param>
         /// <param name="dict">The dictionary to read data into</param>
         /// <param name="names">Collection name</param>
-        public static void ReadVariableDictionary(SerialisableObject so, XmlReader reader, IDictionary<string, IVariable> dict, string names)
+        public static void ReadVariableDictionary(this SerialisableObject so, XmlReader reader, IDictionary<string, IVariable> dict, string names)
         {
             dict.Clear();
             // Unlike the other readers, this one does not check the element name; the reader must

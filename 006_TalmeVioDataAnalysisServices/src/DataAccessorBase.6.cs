@@ -12,7 +12,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices.Dax;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.PivotDefinition;
-using TalmeVio.Data.PushDownOperations;
+using static TalmeVio.Data.PushDownOperations;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.TabularDefinition;

@@ -7,7 +7,7 @@ using System.Globalization;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using System.Linq;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Collections;
 
 namespace TalmeVio.Data.AnalysisServices

@@ -12,7 +12,7 @@ using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Data.AnalysisServices.Dax;
 

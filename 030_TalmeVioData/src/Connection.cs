@@ -11,6 +11,7 @@ namespace TalmeVio.Data
     using TalmeVio.Collections;
     using TalmeVio.Extensions;
     using TalmeVio.Xml.Serialization;
+    using Extensions = TalmeVio.Extensions;
 
     [SerialisationHelper("connection", "Definition of a connection", false)]
     public class Connection : ConnectionBase, IEquatable<Connection>, IComparable<Connection>, Extensions.IConnection, IConnection

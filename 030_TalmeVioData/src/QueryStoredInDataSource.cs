@@ -130,7 +130,17 @@ namespace TalmeVio.Data
 		/// <summary>
 		/// Always null: this query type never takes sorting or paging push-down.
 		/// </summary>
-		public PushDownOperations PushDownOperations => null;
+		public PushDownOperations PushDownOperations { get => null; set { } }
+
+		public int MemberColumnCount => 0;
+
+		/// <summary>
+		/// The query text lives in the data source, so it cannot be replaced.
+		/// </summary>
+		public void SetCustomQueryText(string query)
+		{
+			throw new NotSupportedException();
+		}
 
 
 

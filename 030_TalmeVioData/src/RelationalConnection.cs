@@ -14,7 +14,7 @@ namespace TalmeVio.Data
 	/// Equality, ordering and the hash code all rest on Type, Server and Database alone, so two
 	/// connections with different ids or credentials can still be equal.
 	/// </summary>
-	public class RelationalConnection : ConnectionBase, ISqlConnection, IEquatable<RelationalConnection>, IComparable<RelationalConnection>
+	public class RelationalConnection : ConnectionBase, ISqlConnection, IConnection, IEquatable<RelationalConnection>, IComparable<RelationalConnection>
 	{
 		public RelationalConnection()
 		{

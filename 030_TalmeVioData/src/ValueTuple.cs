@@ -1,7 +1,6 @@
 using System.Linq;
 using Newtonsoft.Json;
 using TalmeVio.Extensions;
-using TalmeVio.Utilities.Constants;
 using Microsoft.CodeAnalysis.Text;
 
 namespace TalmeVio.Data

@@ -19,18 +19,16 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Alias;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Client;
 using TalmeVio.Data.Client.ConnectionResolvers;
 using TalmeVio.Data.JoinedQueries;
 using TalmeVio.Data.OfflineCubeExport;
-using TalmeVio.Data.Properties;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Identity;
-using TalmeVio.Login;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
+using CalculatedMember = TalmeVio.Data.ReportDefinition.CalculatedMember;
 
 namespace TalmeVio.Data
 {
@@ -184,9 +182,9 @@ namespace TalmeVio.Data
 
         private void RegisterResolvers()
         {
-            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.IMS);
-            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TALMEVIO_DEMO);
-            _resolvers.Register(CreateSai360Resolver, ResolverTypes.FENRORO);
+            _resolvers.Register(() => new ImsConnectionResolver(), ResolverTypes.Ims);
+            _resolvers.Register(() => new TalmeVioDemoResolver(), ResolverTypes.TalmeVioDemo);
+            _resolvers.Register(CreateSai360Resolver, ResolverTypes.Fenroro);
         }
 
         #endregion IDataAccessorRegistrar
@@ -866,7 +864,7 @@ namespace TalmeVio.Data
 
         private IConnectionResolver GetResolver(ResolverTypes type)
         {
-            if (type == ResolverTypes.NONE)
+            if (type == ResolverTypes.None)
             {
                 return null;
             }
@@ -3815,7 +3813,7 @@ namespace TalmeVio.Data
         /// <param name="Tables"></param>
         /// <param name="direction"></param>
         /// <returns></returns>
-        public List<Dictionary<string, string>> GetRelatedTables(Connection Conn, string[] Tables, Properties.Relationship.RelationshipCardinality direction = Properties.Relationship.RelationshipCardinality.BiDirectional)
+        public List<Dictionary<string, string>> GetRelatedTables(Connection Conn, string[] Tables, Properties.Relationship.RelationshipCardinality direction = Properties.Relationship.RelationshipCardinality.All)
         {
             return GetAccessor(Conn).GetRelatedTables(Conn, Tables, direction);
         }

@@ -1,6 +1,5 @@
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.Xmla;
-using TalmeVio.Data.AnalysisServices.AdomdClient;
 using TalmeVio.Data.XmlaDataAccessors;
 
 namespace TalmeVio.Data

@@ -3,7 +3,7 @@ using TalmeVio.Data.Access;
 
 using System;
 using System.Linq;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Data;
 using Serilog;
 using TalmeVio.Data.TabularDefinition;

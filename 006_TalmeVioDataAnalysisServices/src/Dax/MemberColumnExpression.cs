@@ -1,5 +1,5 @@
 using System.Text;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 
 namespace TalmeVio.Data.AnalysisServices.Dax
 {

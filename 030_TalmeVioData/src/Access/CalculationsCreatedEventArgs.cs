@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalmeVio.Contract;
-using TalmeVio.Data.Commands;
-using TalmeVio.Data.Connections;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Diagnostics;
 using TalmeVio.Extensions;
 
 namespace TalmeVio.Data.Access

@@ -1,6 +1,5 @@
 using System;
 using TalmeVio.Data;
-using TalmeVio.Data.MdxQuery;
 using TalmeVio.Data.PivotDefinition;
 
 namespace TalmeVio.Data.Access

@@ -6,12 +6,12 @@ using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Serilog;
 using TalmeVio.Data.Alias;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Exceptions;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Identity;
-using TalmeVio.Utilities;
+using CalculatedMember = TalmeVio.Data.ReportDefinition.CalculatedMember;
+using Member = TalmeVio.Data.ReportDefinition.Member;
 
 namespace TalmeVio.Data.Access;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using TalmeVio.Framework.ServiceProviders;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Data.Alias

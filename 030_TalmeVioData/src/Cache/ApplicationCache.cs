@@ -9,7 +9,6 @@ using TalmeVio.Collections;
 using TalmeVio.Data.Cache.Collections;
 
 using TalmeVio.Data.Access;
-using TalmeVio.Extensions.SharedResources;
 
 namespace TalmeVio.Data.Cache
 {

@@ -69,7 +69,7 @@ namespace TalmeVio.Data.Cache
         /// Clears the shared cache for this connection and culture first, then this user's private
         /// entries under the same connection key.
         /// </summary>
-        public void Clear(TalmeVio.Data.Access.Connection Conn)
+        public void Clear(TalmeVio.Data.Connection Conn)
         {
             ApplicationCache.Clear(Conn, m_currentCulture);
 
@@ -86,7 +86,7 @@ namespace TalmeVio.Data.Cache
             ApplicationCache.RemoveAllKeys(m_ObjectCache, cacheKey);
             ApplicationCache.RemoveAllKeys(m_KnownObjects, cacheKey);
         }
-        public void ClearAllCubes(TalmeVio.Data.Access.Connection Conn)
+        public void ClearAllCubes(TalmeVio.Data.Connection Conn)
         {
             // The shared cache is cleared for all cubes before the private dictionaries are
             // cleared.
@@ -105,7 +105,7 @@ namespace TalmeVio.Data.Cache
         /// this policy's connection key. Other policies' keys for the same connection keep their
         /// entries.
         /// </summary>
-        public void Clear(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy)
+        public void Clear(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy)
         {
             ApplicationCache.Clear(Conn, m_currentCulture, Schema);
 
@@ -133,7 +133,7 @@ namespace TalmeVio.Data.Cache
         /// Removes one schema across every private entry found for the cubeless, culture-less key.
         /// The connection key entries themselves are kept, even if they become empty.
         /// </summary>
-        public void ClearAllCubes(TalmeVio.Data.Access.Connection Conn, Guid Schema)
+        public void ClearAllCubes(TalmeVio.Data.Connection Conn, Guid Schema)
         {
             ApplicationCache.ClearAllCubes(Conn, Schema);
 
@@ -163,7 +163,7 @@ namespace TalmeVio.Data.Cache
         /// for Off and whenever no permission was recorded. AllowUncheckedAccess is checked before
         /// the policy, so it also overrides Off.
         /// </summary>
-        public CachePermission IsAllowed(TalmeVio.Data.Access.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy)
+        public CachePermission IsAllowed(TalmeVio.Data.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy)
         {
             if (this.AllowUncheckedAccess == true)
             {
@@ -193,7 +193,7 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// Returns the first cached row of the schema that satisfies predicate.
         /// </summary>
-        public bool TryGetValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, Func<Dictionary<string, string>, bool> predicate, PolicyItem Policy, out Dictionary<string, string> values)
+        public bool TryGetValues(TalmeVio.Data.Connection Conn, Guid Schema, Func<Dictionary<string, string>, bool> predicate, PolicyItem Policy, out Dictionary<string, string> values)
         {
             switch (Policy.PolicyType)
             {
@@ -211,7 +211,7 @@ namespace TalmeVio.Data.Cache
                     throw new ArgumentException("Invalid PolicyTypes");
             }
         }
-        public bool TryGetValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, out Dictionary<string, string> values)
+        public bool TryGetValues(TalmeVio.Data.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, out Dictionary<string, string> values)
         {
             switch (Policy.PolicyType)
             {
@@ -229,7 +229,7 @@ namespace TalmeVio.Data.Cache
                     throw new ArgumentException("Invalid PolicyTypes");
             }
         }
-        public bool TryGetValue<T>(TalmeVio.Data.Access.Connection Conn, Guid Schema, string key, PolicyItem Policy, out T value)
+        public bool TryGetValue<T>(TalmeVio.Data.Connection Conn, Guid Schema, string key, PolicyItem Policy, out T value)
         {
             switch (Policy.PolicyType)
             {
@@ -248,7 +248,7 @@ namespace TalmeVio.Data.Cache
             }
         }
 
-        public bool Clear(TalmeVio.Data.Access.Connection Conn, Guid Schema, string key, PolicyItem Policy)
+        public bool Clear(TalmeVio.Data.Connection Conn, Guid Schema, string key, PolicyItem Policy)
         {
             switch (Policy.PolicyType)
             {
@@ -269,7 +269,7 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// A miss at any of the three levels returns false with values null.
         /// </summary>
-        private bool TryGetPrivateValues(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName, out Dictionary<string, string> values)
+        private bool TryGetPrivateValues(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName, out Dictionary<string, string> values)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -294,7 +294,7 @@ namespace TalmeVio.Data.Cache
 
             return true;
         }
-        private bool TryGetPrivateValues(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, Func<Dictionary<string, string>, bool> predicate, out Dictionary<string, string> values)
+        private bool TryGetPrivateValues(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, Func<Dictionary<string, string>, bool> predicate, out Dictionary<string, string> values)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -320,7 +320,7 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// Returns every cached row of the schema.
         /// </summary>
-        private bool TryGetPrivateValues(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, out List<Dictionary<string, string>> values)
+        private bool TryGetPrivateValues(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, out List<Dictionary<string, string>> values)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -348,7 +348,7 @@ namespace TalmeVio.Data.Cache
         /// Typed lookup in m_ObjectCache. A stored object of another type is reported as a miss
         /// rather than throwing.
         /// </summary>
-        private bool TryGetPrivateValue<T>(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string key, out T value)
+        private bool TryGetPrivateValue<T>(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string key, out T value)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -375,7 +375,7 @@ namespace TalmeVio.Data.Cache
         /// Removes the key from m_ObjectCache only. Rows in m_Cache under the same name are not
         /// affected.
         /// </summary>
-        private bool Clear(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string key)
+        private bool Clear(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string key)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -393,7 +393,7 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// Makes sure the cache containers exist for this schema without adding any value.
         /// </summary>
-        public bool EnsureCache(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema)
+        public bool EnsureCache(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema)
         {
             switch (Policy.PolicyType)
             {
@@ -411,7 +411,7 @@ namespace TalmeVio.Data.Cache
             }
         }
 
-        public bool TryAddValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, Dictionary<string, string> values)
+        public bool TryAddValues(TalmeVio.Data.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, Dictionary<string, string> values)
         {
             switch (Policy.PolicyType)
             {
@@ -428,7 +428,7 @@ namespace TalmeVio.Data.Cache
                     throw new ArgumentException("Invalid PolicyTypes");
             }
         }
-        public bool TryAddValue<T>(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string key, T value)
+        public bool TryAddValue<T>(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string key, T value)
         {
             switch (Policy.PolicyType)
             {
@@ -446,13 +446,13 @@ namespace TalmeVio.Data.Cache
             }
         }
 
-        private bool EnsurePrivateCache(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema)
+        private bool EnsurePrivateCache(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema)
         {
             // Goes through AddPrivateValues with a null name and null values, which creates the
             // connection and schema levels as a side effect.
             return AddPrivateValues(Conn, Policy, Schema, null, null);
         }
-        private bool AddPrivateValues(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName, Dictionary<string, string> values)
+        private bool AddPrivateValues(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName, Dictionary<string, string> values)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -485,7 +485,7 @@ namespace TalmeVio.Data.Cache
         /// Stores a typed object for the private policies. It always returns true, whether or not
         /// the key was already present.
         /// </summary>
-        private bool AddPrivateValue<T>(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string key, T value)
+        private bool AddPrivateValue<T>(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string key, T value)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -520,7 +520,7 @@ namespace TalmeVio.Data.Cache
         /// Three outcomes: recorded true gives Allowed, recorded false gives Denied, and no record
         /// at any level gives Undefined.
         /// </summary>
-        private CachePermission CheckKnownObjects(TalmeVio.Data.Access.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName)
+        private CachePermission CheckKnownObjects(TalmeVio.Data.Connection Conn, PolicyItem Policy, Guid Schema, string UniqueName)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -554,7 +554,7 @@ namespace TalmeVio.Data.Cache
         /// Unlike values, the indexer overwrites, so the latest permission decision for a name
         /// wins. With Off nothing is recorded.
         /// </summary>
-        public void AddPermission(TalmeVio.Data.Access.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, bool Allowed)
+        public void AddPermission(TalmeVio.Data.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy, bool Allowed)
         {
             if (Policy.PolicyType == PolicyTypes.Off)
             {
@@ -581,7 +581,7 @@ namespace TalmeVio.Data.Cache
         /// Forgets the decision, so CheckKnownObjects returns Undefined for this name again.
         /// Missing levels are a no-op.
         /// </summary>
-        public void RemovePermission(TalmeVio.Data.Access.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy)
+        public void RemovePermission(TalmeVio.Data.Connection Conn, Guid Schema, string UniqueName, PolicyItem Policy)
         {
             if (Policy.PolicyType == PolicyTypes.Off)
             {
@@ -610,7 +610,7 @@ namespace TalmeVio.Data.Cache
         /// the result is false. The return value is the completeness flag, not whether any names
         /// were found.
         /// </summary>
-        public bool GetEntireRowsetCached(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy, out List<string> Objects)
+        public bool GetEntireRowsetCached(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy, out List<string> Objects)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -636,7 +636,7 @@ namespace TalmeVio.Data.Cache
         /// Creates the containers if needed, so the flag has somewhere to live before any
         /// permission is added.
         /// </summary>
-        public void SetEntireRowsetCached(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy, bool IsComplete)
+        public void SetEntireRowsetCached(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy, bool IsComplete)
         {
             string cacheKey = ApplicationCache.GetConnectionCacheKey(Conn, m_currentCulture, Policy);
 
@@ -720,7 +720,7 @@ namespace TalmeVio.Data.Cache
         /// Returns the whole list of cached rows for the schema, through the same policy routing as
         /// the single-row lookups.
         /// </summary>
-        public bool TryGetValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy, out List<Dictionary<string, string>> values)
+        public bool TryGetValues(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy, out List<Dictionary<string, string>> values)
         {
             switch (Policy.PolicyType)
             {
@@ -741,7 +741,7 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// XML documents are only ever cached in the shared cache. Private policies always miss.
         /// </summary>
-        public bool TryGetValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy, out XmlDocument doc)
+        public bool TryGetValues(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy, out XmlDocument doc)
         {
             switch (Policy.PolicyType)
             {
@@ -766,7 +766,7 @@ namespace TalmeVio.Data.Cache
         /// Private policies never store the document and return false, which mirrors the getter
         /// above.
         /// </summary>
-        public bool TryAddValues(TalmeVio.Data.Access.Connection Conn, Guid Schema, PolicyItem Policy, XmlDocument doc)
+        public bool TryAddValues(TalmeVio.Data.Connection Conn, Guid Schema, PolicyItem Policy, XmlDocument doc)
         {
             switch (Policy.PolicyType)
             {
@@ -787,12 +787,12 @@ namespace TalmeVio.Data.Cache
         /// <summary>
         /// Rowsets ignore policy and always use the shared cache for this culture.
         /// </summary>
-        public bool TryGetRowset(TalmeVio.Data.Access.Connection Conn, Guid Schema, out List<Dictionary<string, string>> rowset)
+        public bool TryGetRowset(TalmeVio.Data.Connection Conn, Guid Schema, out List<Dictionary<string, string>> rowset)
         {
             return ApplicationCache.TryGetSharedRowset(Conn, m_currentCulture, Schema, out rowset);
         }
 
-        public bool TryAddRowset(TalmeVio.Data.Access.Connection Conn, Guid Schema, List<Dictionary<string, string>> rowset)
+        public bool TryAddRowset(TalmeVio.Data.Connection Conn, Guid Schema, List<Dictionary<string, string>> rowset)
         {
             return ApplicationCache.TryAddSharedRowset(Conn, m_currentCulture, Schema, rowset);
         }

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Diagnostics;
 using Serilog;
 
 namespace TalmeVio.Data.MultidimensionalQuery

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Mdx;
 using TalmeVio.Data.MultidimensionalQuery.CalculationReaders;
 using TalmeVio.Data.MultidimensionalQuery.CalculationResolvers;
 using TalmeVio.Data.MultidimensionalQuery.Convertors;

@@ -4,7 +4,6 @@ using System;
 using Serilog;
 
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Diagnostics;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 

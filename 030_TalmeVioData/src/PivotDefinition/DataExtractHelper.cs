@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using TalmeVio.Data.Relational;
-using TalmeVio.Comparers;
 
 namespace TalmeVio.Data.PivotDefinition
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Utilities;
 
 namespace TalmeVio.Data.PivotDefinition
 {

@@ -1,6 +1,7 @@
 using System;
 using TalmeVio.Collections;
 using System.Collections.Generic;
+using TalmeVio.Data.Access;
 
 namespace TalmeVio.Data.Readers
 {

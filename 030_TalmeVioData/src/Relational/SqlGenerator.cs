@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using TalmeVio.Data.Maps;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 

@@ -4,12 +4,10 @@ using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using TalmeVio.Core;
-using TalmeVio.MultilingualResources;
 using TalmeVio.Collections;
 using TalmeVio.Data.Readers;
 using TalmeVio.Data.Relational;
 using TalmeVio.Extensions;
-using TalmeVio.Runtime;
 using TalmeVio.Xml.Serialization;
 
 

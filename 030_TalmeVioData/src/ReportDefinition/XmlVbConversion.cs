@@ -14,7 +14,7 @@ namespace TalmeVio.Data.ReportDefinition
       return (b ? "1" : "0");
     }
 
-    public static string ToXml(Enum e)
+    public static string ToXml(System.Enum e)
     {
       // Enums are written as their integer value, for example a value of 2 becomes "2".
       return (ToXml(Convert.ToInt32(e)));

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Olap.Administration;
 using TalmeVio.Data.Relational;
 
 namespace TalmeVio.Data.JoinedQueries

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Helpers;
 using TalmeVio.Data.Relational;
 
 namespace TalmeVio.Data.JoinedQueries

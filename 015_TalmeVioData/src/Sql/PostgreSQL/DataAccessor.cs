@@ -4,12 +4,9 @@ namespace TalmeVio.Data.Sql.PostgreSQL
     using System.Collections.Generic;
     using System.Data;
     using System.Data.Common;
-    using TalmeVio.Sql;
     using Npgsql;
     using NpgsqlTypes;
     using ReportDefinition;
-    using ReportFilter;
-    using Instrumentation;
     using System.Globalization;
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using TalmeVio.Data.PersistenceMdx;
 
 namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 {

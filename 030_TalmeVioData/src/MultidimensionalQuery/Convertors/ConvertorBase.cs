@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Mdx;
 using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Data.MultidimensionalQuery.Convertors

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.MultidimensionalQuery.CalculationResolvers;
-using TalmeVio.Data.Mdx;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Query;
 using Newtonsoft.Json.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Resources;
-using TalmeVio.Semantics;
 using TalmeVio.Serialization;
 
 namespace TalmeVio.Data.MultidimensionalQuery.Convertors

@@ -209,6 +209,13 @@ namespace TalmeVio.Data.AnalysisServices
                     }
                 }
                 return Rep.FilterHierarchiesAndMembers;
+
+                // The hierarchy's default member for the report's default member type; false when it has none.
+                bool GetHierarchyInfo(string hierarchy, out string defaultMember)
+                {
+                    defaultMember = GetDefaultMember(Rep.Connection, hierarchy, Rep.DefaultMemberType.Value);
+                    return !string.IsNullOrEmpty(defaultMember);
+                }
             }
             finally
             {

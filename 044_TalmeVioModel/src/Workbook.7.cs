@@ -708,7 +708,7 @@ namespace TalmeVio.Model
 
       if (!string.IsNullOrEmpty(this.SheetPassword))
       {
-        writer.WriteElementString("sheetpassword", StringCipher.Encrypt_PasswordEncoder(this.SheetPassword, "SHEET_PASSWORD_KEY_PLACEHOLDER"));
+        writer.WriteElementString("sheetpassword", StringCipher.Encrypt_PasswordEncoder(this.SheetPassword, ""));
       }
 
       if (this.WebDownloadFilename != null)

@@ -29,6 +29,13 @@ namespace TalmeVio.Data.TM1
         private static bool CheckSslCertificates;
 
         private IHttpClient _httpClient;
+
+        public DataAccessor(CultureInfo currentCulture) : base(currentCulture)
+        {
+            _httpClient = new HttpClientWrapper(Net.GetHttpClient(redirect: true, backgroundConnectionManagement: true));
+        }
+
+        protected override IHttpClient HttpClient => _httpClient;
         private const string inFix = "api/v1/";
 
         private const string AttributesPath = "/LocalizedAttributes('Default')/Attributes";

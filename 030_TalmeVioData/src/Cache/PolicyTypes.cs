@@ -11,7 +11,13 @@ namespace TalmeVio.Data.Cache
         Private,
         PrivateBySession,
         PrivateBySessionConnection,
-        Off
+        Off,
+        Compressed,
+        KeepUntilChanged,
+        PrefetchAllReferenced,
+        CellsOnly,
+        UserData,
+        Expires
 
     }
 }

@@ -33,7 +33,7 @@ namespace TalmeVio.Model.ExternalSource
             writer.WriteElementString("container", Container);
             if (!string.IsNullOrEmpty(ConnectionString))
             {
-                writer.WriteElementString("connectionstring", StringCipher.Encrypt_PasswordEncoder(ConnectionString, "<encryption-password>"));
+                writer.WriteElementString("connectionstring", StringCipher.Encrypt_PasswordEncoder(ConnectionString, ""));
             }
             writer.WriteElementString("tenant", Tenant);
             writer.WriteElementString("siteurl", SiteUrl);

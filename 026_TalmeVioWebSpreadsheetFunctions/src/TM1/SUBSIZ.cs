@@ -3,6 +3,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TM1
     using System;
 
     using SpreadsheetGear.CustomFunctions;
+    using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
     using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 
     using TalmeVio.Data;

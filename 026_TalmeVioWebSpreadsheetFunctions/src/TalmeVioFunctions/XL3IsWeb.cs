@@ -1,4 +1,5 @@
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using System;
 using TalmeVio.SpreadsheetFunctions;
 

@@ -4,6 +4,7 @@ using TalmeVio.Extensions;
 using TalmeVio.SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {

@@ -3,6 +3,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {

@@ -3,6 +3,7 @@ using TalmeVio.Data;
 using TalmeVio.SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Extensions;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions

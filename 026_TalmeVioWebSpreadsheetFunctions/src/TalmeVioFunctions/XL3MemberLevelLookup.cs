@@ -1,5 +1,6 @@
 using System;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries;

@@ -1,5 +1,6 @@
 using System;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions

@@ -1,5 +1,6 @@
 using System;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 

@@ -9,6 +9,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using static TalmeVio.SpreadsheetFunctions.TalmeVioFunctions.FunctionsMetadataExtensions;
 
 #endregion

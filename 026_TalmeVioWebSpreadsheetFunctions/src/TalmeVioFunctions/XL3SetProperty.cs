@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller.EventArgsTypes;
 
 #endregion

@@ -2,6 +2,7 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.SpreadsheetFunctions;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {

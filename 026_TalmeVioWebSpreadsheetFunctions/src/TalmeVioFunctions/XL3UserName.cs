@@ -14,6 +14,7 @@ using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.Security;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
+using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 #endregion
 

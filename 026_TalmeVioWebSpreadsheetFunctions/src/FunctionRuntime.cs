@@ -16,6 +16,8 @@ using TalmeVio.Controller;
 using TalmeVio.Controller.Writeback;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
+using IWorksheet = SpreadsheetGear.IWorksheet;
+using IWorkbook = SpreadsheetGear.IWorkbook;
 using TalmeVio.Logging;
 using TalmeVio.Model;
 using TalmeVio.Model.InCellChartFormulaArgumentMapper;

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Web;
 using Newtonsoft.Json;
 using SpreadsheetGear;
+using FileFormat = TalmeVio.Model.PublishedFiles.FileFormat;
 using TalmeVio;
 using TalmeVio.Data;
 using TalmeVio.Model;

@@ -48,6 +48,8 @@ using TalmeVio.QueryCache;
 using TalmeVio.Web.Site.Extensions;
 using TalmeVio.Web.Extensions.Functions;
 using TalmeVio.Extensions;
+using IWorkbook = SpreadsheetGear.IWorkbook;
+using Factory = SpreadsheetGear.Factory;
 
 namespace TalmeVio.Web.Site.WebControls
 {

@@ -21,6 +21,8 @@ using TalmeVio.Data;
 using TalmeVio.Data.Tuple;
 using TalmeVio.Controller;
 using TalmeVio.Extensions;
+using IName = SpreadsheetGear.IName;
+using IWorksheet = SpreadsheetGear.IWorksheet;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Web.Mvc.Controller;
 

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.Collections.Generic;
 
 using SpreadsheetGear;
+using IName = SpreadsheetGear.IName;
 using SpreadsheetGear.Data;
 
 using TalmeVio.Model;

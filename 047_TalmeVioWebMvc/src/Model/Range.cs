@@ -1139,24 +1139,24 @@ namespace TalmeVio.Web.Mvc.Model
 			if(Type == ConditionalFormatType.BlanksOnly || Type == ConditionalFormatType.ErrorsOnly || Type == ConditionalFormatType.NonBlanksOnly || Type == ConditionalFormatType.NonErrorsOnly)
 			{
 				// These types take no operator or formulas.
-				condition = this._rng.FormatConditions.Add(Type.Convert());	// Not all params used
+				condition = this._rng.FormatConditions.Add(EnumConvertor.Convert(Type));	// Not all params used
 			}
 			else
 			{
-				condition = this._rng.FormatConditions.Add(Type.Convert(), Operation.Convert(), Formula1, Formula2);
+				condition = this._rng.FormatConditions.Add(EnumConvertor.Convert(Type), EnumConvertor.Convert(Operation), Formula1, Formula2);
 			}
 			return new ConditionalFormat(this, condition);
 		}
 
 		public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(SearchStringTypes textop, string text)
 		{
-			var _textOperator = this._rng.FormatConditions.Add(ConditionalFormatType.TextOperator.Convert(), textop.Convert(), text);
+			var _textOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.TextOperator), EnumConvertor.Convert(textop), text);
 			return new ConditionalFormat(this, _textOperator);
 		}
 
 		public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(TalmeVio.Model.ConditionalFormat.TimePeriods dateop)
 		{
-			var _timeperiodOperator = this._rng.FormatConditions.Add(ConditionalFormatType.DateOperator.Convert(), dateop.Convert());
+			var _timeperiodOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.DateOperator), EnumConvertor.Convert(dateop));
 			return new ConditionalFormat(this, _timeperiodOperator);
 		}
 
@@ -1248,12 +1248,12 @@ namespace TalmeVio.Web.Mvc.Model
 			get
 			{
 				if(_rng.Interior.PatternDefined)
-					return _rng.Interior.Pattern.Convert();
+					return EnumConvertor.Convert(_rng.Interior.Pattern);
 				return Patterns.Automatic;
 			}
 			set
 			{
-				_rng.Interior.Pattern = value.Convert();
+				_rng.Interior.Pattern = EnumConvertor.Convert(value);
 				if(_book.FormattingType == WebBook.FormattingTypes.Html)
 				{
 					SetOverrideFormat(cf => { cf.Pattern = value; });
@@ -1530,12 +1530,12 @@ namespace TalmeVio.Web.Mvc.Model
 			get
 			{
 				if(_rng.HorizontalAlignmentDefined)
-					return _rng.HorizontalAlignment.Convert();
+					return EnumConvertor.Convert(_rng.HorizontalAlignment);
 				return CellFormat.HorizontalAlignments.Automatic;
 			}
 			set
 			{
-				_rng.HorizontalAlignment = value.Convert();
+				_rng.HorizontalAlignment = EnumConvertor.Convert(value);
 				if(_book.FormattingType == WebBook.FormattingTypes.Html)
 				{
 					SetOverrideFormat(cf => { cf.TextAlignment = value; });
@@ -1639,12 +1639,12 @@ namespace TalmeVio.Web.Mvc.Model
 			get
 			{
 				if(_rng.VerticalAlignmentDefined)
-					return _rng.VerticalAlignment.Convert();
+					return EnumConvertor.Convert(_rng.VerticalAlignment);
 				return CellFormat.VerticalAlignments.General;
 			}
 			set
 			{
-				_rng.VerticalAlignment = value.Convert();
+				_rng.VerticalAlignment = EnumConvertor.Convert(value);
 				if(_book.FormattingType == WebBook.FormattingTypes.Html)
 				{
 					SetOverrideFormat(cf => { cf.VerticalAlignment = value; });

@@ -21,6 +21,7 @@ using TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 using SpreadsheetGear;
+using ICharacters = SpreadsheetGear.ICharacters;
 
 namespace TalmeVio.Web.Mvc.Model
 {

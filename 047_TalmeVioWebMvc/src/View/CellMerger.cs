@@ -10,6 +10,7 @@ namespace TalmeVio.Web.Mvc.View
 	using TalmeVio.Collections;
 	using TalmeVio.Core.Interop;
 	using TalmeVio.Extensions;
+	using IWorksheet = SpreadsheetGear.IWorksheet;
 	using TalmeVio.Model;
     using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Web.SpreadsheetFunctions.Server;

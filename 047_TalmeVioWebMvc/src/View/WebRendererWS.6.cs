@@ -11,6 +11,7 @@ using TalmeVio.Data.Proxy;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Diagnostics;
 using TalmeVio.Extensions;
+using IWorksheet = SpreadsheetGear.IWorksheet;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Model.Metadata;

@@ -9,6 +9,7 @@ using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
+using IWorksheet = SpreadsheetGear.IWorksheet;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.View;

@@ -6,6 +6,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Extensions;
+using PageBreak = TalmeVio.Web.Site.WebControls.PageBreak;
 using TalmeVio.Web;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Site;
@@ -86,7 +87,7 @@ namespace SolreNix.WebForm {
 
         private void RenderHtml(string Area, string ImageQuality) {
             try {
-                RenderModes renderMode = RenderModes.DISCOVER;
+                RenderModes renderMode = RenderModes.Standards;
                 string reportId = Request.QueryString["id"];
                 if (String.IsNullOrEmpty(reportId)) {
                     throw new Exception("Book not found.");

@@ -14,6 +14,7 @@ using GemBox.Spreadsheet;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
+using IWorkbookExtension = TalmeVio.Extensions.IWorkbookExtension;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.Freestyle;

@@ -131,6 +131,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         #endregion
 
+        /// <summary>
+        /// Called by a form after InitializeComponent: translates its texts and menus as UpdateForm does.
+        /// </summary>
+        protected void InitForm()
+        {
+            UpdateForm(this);
+        }
+
         #region Static Methods
 
         /// <summary>

@@ -291,7 +291,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             }
             else
             {
-                using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                 {
                     Exists = client.FileExists(Path, Name, Extension);
                 }
@@ -409,7 +409,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                     }
                     else
                     {
-                        using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                        using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                         {
                             newPath = client.RenameDirectory(selectedNode.Path, name);
                         }
@@ -461,7 +461,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 }
                 else
                 {
-                    using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                    using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                     {
                         newPath = client.RenameFile((int)type, selectedNode.Path, name);
                     }
@@ -497,7 +497,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 }
                 else
                 {
-                    using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                    using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                     {
                         client.DeleteDirectory(selectedNode.Path);
                     }
@@ -526,7 +526,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 }
                 else
                 {
-                    using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                    using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                     {
                         client.DeleteFile((int)type, selectedNode.Path);
                     }
@@ -580,7 +580,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             }
             else
             {
-                using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                 {
                     create_path = client.AddSubDirectory(ParentPath, dir);
                 }
@@ -675,7 +675,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                         if (MessageBox.Show(string.Format(TextResources.GetString("MoveReport"), folder.Text, _copiedNode.Text)
                                         , MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
-                            using (RepositoryServerClient client = TalmeVio.WebServiceClient.WebServiceClient.GetRepositoryClient(Website))
+                            using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(Website))
                             {
                                 client.MoveReport(_copiedNode.Path, folder.Path);
                             }

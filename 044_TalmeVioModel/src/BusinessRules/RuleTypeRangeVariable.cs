@@ -7,7 +7,7 @@ namespace TalmeVio.Model.BusinessRules
 	/// <summary>
 	/// Range (not single value) variable for a business rule type
 	/// </summary>
-	public class RuleTypeRangeVariable: TalmeVio.Model.BusinessRules.RangeVariable<TalmeVio.Model.BusinessRules.RuleTypes>, TalmeVio.Model.BusinessRules.IVariableWithValidation<TalmeVio.Model.BusinessRules.RuleTypes>
+	public class RuleTypeRangeVariable: TalmeVio.Model.RangeVariable<TalmeVio.Model.BusinessRules.RuleTypes>, TalmeVio.IVariableWithValidation<TalmeVio.Model.BusinessRules.RuleTypes>
 	{
 		public RuleTypeRangeVariable()
 		{

@@ -1,0 +1,10 @@
+namespace TalmeVio.Collections
+{
+    /// <summary>
+    /// A class that can make a copy of itself.
+    /// </summary>
+    public interface ICopyClass<T>
+    {
+        T GetCopy();
+    }
+}

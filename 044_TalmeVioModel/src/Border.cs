@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Xml.Serialization;
 using TalmeVio;
 using TalmeVio.Data;
-using TalmeVio.Diags;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
 

@@ -6,7 +6,6 @@ using System;
 
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Diags;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Linq;

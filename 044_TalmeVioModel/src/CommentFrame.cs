@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Xml;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Extensions.Logger;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Model

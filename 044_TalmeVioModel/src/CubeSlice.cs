@@ -4,8 +4,6 @@ using System.Linq;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
 using System.CodeDom.Compiler;
-using TalmeVio.XLEntities;
-using TalmeVio.Userise;
 using TalmeVio.Xml;
 using TalmeVioModel.ReportPages;
 using TalmeVio.Data;

@@ -5,7 +5,6 @@ using System.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Resources;
 using TalmeVio.Extensions;
-using TalmeVio.Utilities;
 using System.Linq;
 using TalmeVio.Data.ReportDefinition;
 using System.Drawing.Imaging;
@@ -13,8 +12,6 @@ using TalmeVio.Logging;
 using TalmeVio.Collections;
 using System.ComponentModel;
 using System.Reflection;
-using TalmeVio.Axis;
-using TalmeVio.Charts;
 
 namespace TalmeVio.Model
 {

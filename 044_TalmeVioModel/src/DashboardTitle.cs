@@ -2,14 +2,9 @@ using System;
 using System.Xml;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Network;
 using TalmeVioModel.ReportPages;
 using TalmeVio;
 using TalmeVio.Xml;
-using TalmeVio.CubedCore.XLEntities;
-using TalmeVio.Diags;
-using TalmeVio.Drawing;
-using TalmeVio.Licence;
 
 
 namespace TalmeVio.Model

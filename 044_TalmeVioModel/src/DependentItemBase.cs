@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Calculations.Formulae;
 using TalmeVio.Extensions;
-using TalmeVio.Extensions.Assist;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Model

@@ -14,7 +14,6 @@ using System.Xml;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Core;
 using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Model

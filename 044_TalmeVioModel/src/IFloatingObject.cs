@@ -1,7 +1,6 @@
 using System.Drawing;
 
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Interfaces.Drawing;
 
 namespace TalmeVio.Model
 {

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.Drawing;
 using System.Drawing.Imaging;
-using TalmeVio.Resources.Properties;
-using TalmeVio.Extensions.DataSet;
 using TalmeVio.Extensions;
 
 namespace TalmeVio.Model

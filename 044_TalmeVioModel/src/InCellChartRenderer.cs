@@ -4,11 +4,8 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using TalmeVio.Plugin.Procedures.MicroCharts;
 using TalmeVio.Extensions;
 using System.Runtime.Remoting.Messaging;
-using TalmeVio.Framework.Chart;
-using TalmeVio.Framework;
 
 namespace TalmeVio.Model
 {

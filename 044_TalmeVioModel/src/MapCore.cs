@@ -5,13 +5,9 @@ using System.Xml;
 using System.Drawing;
 using TalmeVio.Model.DataModel;
 using TalmeVio.Data;
-using TalmeVio.Data.Query;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Model;
-using TalmeVio.Utilities;
 using TalmeVio.Extensions;
 using TalmeVio.Resources;
-using TalmeVio.Model.AreaConfig;
 using TalmeVio.Xml.Serialization;
 using Newtonsoft.Json;
 

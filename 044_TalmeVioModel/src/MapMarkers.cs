@@ -7,11 +7,9 @@ using TalmeVio.Xml.Serialization;
 using System.Drawing;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Utilities;
 using System.Xml.Schema;
 using TalmeVio.Resources;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Model;
 
 namespace TalmeVio.Model {
     public partial class Map {

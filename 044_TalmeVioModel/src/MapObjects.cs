@@ -4,13 +4,10 @@ namespace TalmeVio.Model {
     using Newtonsoft.Json;
     using TalmeVio.Xml.Serialization;
     using System.Xml.Schema;
-    using TalmeVio.Utilities;
     using TalmeVio.Resources;
     using System.Diagnostics;
     using Serilog;
-    using TalmeVio.Data.Query;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.Data.Model;
     using TalmeVio.Data.Access;
     using MarkerShapes = TalmeVio.Model.Map.MarkerInfo.MarkerShapes;
 

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using TalmeVio.Xml.Serialization;
 using System.Drawing;
 using TalmeVio.Data;
-using TalmeVio.Utilities;
 using TalmeVio.Resources;
 using TalmeVio.Data.ReportDefinition;
 

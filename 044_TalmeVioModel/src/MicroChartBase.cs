@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using TalmeVio.Data;
-using TalmeVio.Data.AnalysisServices.Translators;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
-using TalmeVio.Model.ComponentControlContainer;
 
 namespace TalmeVio.Model
 {

@@ -9,7 +9,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model.DataModel;
-using TalmeVio.Res;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 

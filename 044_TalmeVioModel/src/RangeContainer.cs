@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Resources;
-using TalmeVio.Utilities;
 
 namespace TalmeVio.Model
 {

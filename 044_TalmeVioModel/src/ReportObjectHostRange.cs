@@ -4,9 +4,7 @@ using System.Xml.Serialization;
 using TalmeVio.Xml.Serialization;
 
 
-using TalmeVio.Model.ReportObjectCollection;
 using TalmeVio.Resources;
-using TalmeVio.Data.Tabular;
 using TalmeVio.Xml;
 
 namespace TalmeVio.Model

@@ -4,7 +4,6 @@ using System.Collections;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Charts;
 
 namespace TalmeVio.Model
 {

@@ -4,9 +4,7 @@ using System.Drawing;
 using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.UI;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Data.Extensions;
 
 namespace TalmeVio.Model
 {

@@ -9,11 +9,9 @@ using System.Xml;
 using TalmeVio.Collections;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.Analysis;
 using TalmeVio.Model.CubeDefinition;
 using TalmeVio.Model.ExternalSource;
 using TalmeVio.Model.FlexReporting;
-using TalmeVio.Model.RelationalClient;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.SqlArea;
 using TalmeVio.Reflection;
@@ -25,11 +23,8 @@ using TalmeVio.Data.OfflineCubeExport;
 using TalmeVio.Data.PivotDefinition;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ThinReportDefinition;
 using TalmeVio.Data.ReportDefinition.Drillthrough;
-using TalmeVio.Data.ConnectionPostprocessing;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Extensions.ExtensionHost;
 
 #pragma warning disable CS0618 // Type or member is obsolete
 #pragma warning disable CS1591 // Leaving undocumented

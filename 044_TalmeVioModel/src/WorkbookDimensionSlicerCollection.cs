@@ -2,8 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Xml;
-using TalmeVio.Business;
-using TalmeVio.Objects;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 

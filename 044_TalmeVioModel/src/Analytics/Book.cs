@@ -6,9 +6,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Xml.Serialization;
 using System.Xml;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Typeface;
-using TalmeVio.Extendability;
-using TalmeVio.Map;
 
 namespace TalmeVio.Model.Analytics
 {

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Xml;
 using System.Xml.Schema;
 using System.Globalization;
-using TalmeVio.Model.PresentationLayer;
 
 namespace TalmeVio.Model.BusinessRules
 {

@@ -5,7 +5,6 @@ using System;
 using System.Drawing;
 using System.Threading;
 using TalmeVio.Collections;
-using TalmeVio.Conversion;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;

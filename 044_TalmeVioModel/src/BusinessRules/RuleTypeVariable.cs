@@ -9,7 +9,7 @@ namespace TalmeVio.Model.BusinessRules
 	/// <summary>
 	/// Single value (not range) variable for a business rule type
 	/// </summary>
-	public class RuleTypeVariable : TalmeVio.Model.BusinessRules.Variable<TalmeVio.Model.BusinessRules.RuleTypes>
+	public class RuleTypeVariable : TalmeVio.Variable<TalmeVio.Model.BusinessRules.RuleTypes>
 	{
 		public RuleTypeVariable()
 		{

@@ -4,8 +4,6 @@ using System.Globalization;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Utilities;
-using TalmeVio.Model.Analysis;
 
 namespace TalmeVio.Model.Charting
 {

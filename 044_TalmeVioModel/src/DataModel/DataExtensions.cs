@@ -1,7 +1,6 @@
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.MultidimensionalMashup;
-using TalmeVio.Data.QueryDefinition;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

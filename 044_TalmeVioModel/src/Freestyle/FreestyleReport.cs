@@ -7,13 +7,9 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomSelectionItem;
-using TalmeVio.OfficeInterface;
-using TalmeVio.OfficeInterop;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 using System.Drawing;
-using static TalmeVio.OfficeInterop.Grid;
-using TalmeVio.Utils.VisualStudio;
 
 namespace TalmeVio.Model.Freestyle
 {

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Text;
 using System.Xml;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Extensions.Xml;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Model.Scheduling

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using TalmeVio.Data;
-using TalmeVio.Data.AnalysisServices.ADOMD.MDX;
-using TalmeVio.Data.MDX.Model;
-using TalmeVio.Data.MDXParser;
 using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Model.SpreadsheetFunctions

@@ -1,6 +1,5 @@
 using TalmeVio.Data;
 using TalmeVio.Data.PivotDefinition;
-using TalmeVio.Data.QueryDefinition;
 using TalmeVio.Data.ReportDefinition;
 using System;
 using System.Collections.Generic;

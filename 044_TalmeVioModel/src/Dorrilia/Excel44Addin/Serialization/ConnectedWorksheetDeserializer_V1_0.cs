@@ -2,9 +2,6 @@ using Newtonsoft.Json;
 using Serilog;
 using System;
 using System.Collections.Generic;
-using TalmeVio.Framework;
-using TalmeVio.Framework.Logging;
-using TalmeVio.Model.Excel.ServerSpecSheets.ConnectedWorksheets.ConnectedWorksheetJson;
 
 namespace TalmeVio.Model.Dorrilia.Excel44Addin.Serialization
 {

@@ -9,7 +9,7 @@ using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Settings;
-using TalmeVioLogger;
+using static TalmeVio.TalmeVioLogger;
 
 namespace TalmeVio.Model
 {

@@ -75,4 +75,25 @@ namespace TalmeVio.Model.Charting
         CircleHatch,
         NoOverride
     }
+
+    /// <summary>	Which data labels of a series are shown.	</summary>
+    public enum LabelDisplaySelectors
+    {
+        All = 0
+    }
+
+    /// <summary>	The shape drawn for a series' bars.	</summary>
+    public enum BackStyle
+    {
+        None = 0,
+        Rectangle,
+        Cylinder
+    }
+
+    /// <summary>	The direction of a chart axis.	</summary>
+    public enum AxisDirection
+    {
+        X = 0,
+        Y
+    }
 }

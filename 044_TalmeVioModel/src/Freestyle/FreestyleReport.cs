@@ -6,7 +6,7 @@ using System.Xml;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.CustomSelectionItem;
+using static TalmeVio.Data.ReportDefinition.CustomSelectionItem;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 using System.Drawing;
@@ -181,7 +181,7 @@ namespace TalmeVio.Model.Freestyle
 
         public List<(string uniqueName, ICellFormat fmt)> OfflineWriteFormats { get; private set; }
 
-        public WritebackRefreshTypes WritebackRefreshType { get; set; }
+        public Grid.WritebackRefreshTypes WritebackRefreshType { get; set; }
 
         public bool WritebackRefreshAfterError { get; set; }
 
@@ -579,7 +579,7 @@ namespace TalmeVio.Model.Freestyle
                             WritebackOptions.ReadXml(reader);
                             break;
                         case writebackRefreshTypeString:
-                            WritebackRefreshType = (WritebackRefreshTypes)reader.ReadElementContentAsInt();
+                            WritebackRefreshType = (Grid.WritebackRefreshTypes)reader.ReadElementContentAsInt();
                             break;
                         case writebackRefreshAfterErrorString:
                             WritebackRefreshAfterError = IsTrue(reader.ReadElementContentAsString());

@@ -1,0 +1,8 @@
+namespace TalmeVio.Model.PowerBI
+{
+    /// <summary>	The mode a Power BI report is shown in.	</summary>
+    public enum ViewModes
+    {
+        View = 0
+    }
+}

@@ -33,11 +33,11 @@ namespace TalmeVio.Model
 
         public string Name { get; set; }
 
-        public Color BorderColor { get; set; }
+        public System.Drawing.Color BorderColor { get; set; }
 
         public int BorderWidth { get; set; }
 
-        public Color BackColor { get; set; }
+        public System.Drawing.Color BackColor { get; set; }
 
         public Range Range { get; set; }
 

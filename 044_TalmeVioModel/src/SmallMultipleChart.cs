@@ -942,7 +942,7 @@ namespace TalmeVio.Model
         /// <summary>
         /// Chart title.  Used in JS (i.e. new small multiples) charts only
         /// </summary>
-        public Title ChartTitle { get; private set; }
+        public Charting.JSCharting.Title ChartTitle { get; private set; }
 
         /// <summary>
         /// Footnotes for the chart.  Used in JS (i.e. new small multiples) charts only

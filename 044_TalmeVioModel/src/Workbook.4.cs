@@ -50,7 +50,7 @@ namespace TalmeVio.Model
 			Connections.AutoUpdateSessionID = true;
 			Databases = new CubeDefinition.DatabaseCollection();
 			PivotDatabases = new TalmeVio.Data.PivotDefinition.DatabaseCollection();
-			OfflineCubes = new CubeCollection();
+			OfflineCubes = new TalmeVio.Data.OfflineCubeExport.CubeCollection();
 
 			SessionCalculations = new SessionCalculationCollectionByConnection();
 
@@ -161,7 +161,7 @@ namespace TalmeVio.Model
 		}		
 		public CubeDefinition.DatabaseCollection Databases { get; private set; }
 		public TalmeVio.Data.PivotDefinition.DatabaseCollection PivotDatabases { get; private set; }
-		public CubeCollection OfflineCubes { get; private set; }
+		public TalmeVio.Data.OfflineCubeExport.CubeCollection OfflineCubes { get; private set; }
 
 		public virtual void RegisterPivotDatabases()
 		{

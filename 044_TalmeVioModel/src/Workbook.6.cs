@@ -709,7 +709,7 @@ namespace TalmeVio.Model
 		/// Lists only the linked reports that have a report attached; links with a null Report are
 		/// skipped.
 		/// </summary>
-		public IEnumerable<Report> ReportObjects
+		public IEnumerable<TalmeVio.Data.ReportDefinition.Report> ReportObjects
 		{
 			get
 			{

@@ -909,7 +909,7 @@ namespace TalmeVio.Model
       this.iworkbook_aftercalculate?.Invoke(this, EventArgs.Empty);
     }
 
-    protected void OnIWorkbookConnectionChanged(IConnection connection)
+    protected void OnIWorkbookConnectionChanged(TalmeVio.Extensions.IConnection connection)
     {
       this.iworkbook_connectionschanged?.Invoke(this, new ConnectionChangedEventArgs(connection));
     }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using Connection = TalmeVio.Data.Connection;
+using Member = TalmeVio.Data.ReportDefinition.Member;
 using Newtonsoft.Json;
 using TalmeVio.Extensions;
 

@@ -5,28 +5,19 @@ using System.Linq;
 using System.Xml.Serialization;
 using TalmeVio.Collections;
 using TalmeVio.Data;
-using TalmeVio.Data.ClientViewpoints;
 using TalmeVio.Data.OfflineCubeExport;
 using TalmeVio.Data.PivotDefinition;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.Drillthrough;
 using TalmeVio.Extensions;
-using TalmeVio.Model.Analysis;
-using TalmeVio.Model.Blending;
 using TalmeVio.Model.BusinessRules;
 using TalmeVio.Model.CubeDefinition;
 using TalmeVio.Model.ExternalSource;
 using TalmeVio.Model.FlexReporting;
-using TalmeVio.Model.Helpers;
-using TalmeVio.Model.Parameters;
-using TalmeVio.Model.ParameterSets;
-using TalmeVio.Model.ParameterSets.XlSpecificImplementation;
-using TalmeVio.Model.PlanXp;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.SqlArea;
 using TalmeVio.Model.Widgets;
-using TalmeVio.Model.XlTab;
 using TalmeVio.Reflection;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
@@ -59,7 +50,7 @@ namespace TalmeVio.Model
 			Connections.AutoUpdateSessionID = true;
 			Databases = new CubeDefinition.DatabaseCollection();
 			PivotDatabases = new TalmeVio.Data.PivotDefinition.DatabaseCollection();
-			OfflineCubes = new CubeCollection();
+			OfflineCubes = new TalmeVio.Data.OfflineCubeExport.CubeCollection();
 
 			SessionCalculations = new SessionCalculationCollectionByConnection();
 
@@ -170,7 +161,7 @@ namespace TalmeVio.Model
 		}		
 		public CubeDefinition.DatabaseCollection Databases { get; private set; }
 		public TalmeVio.Data.PivotDefinition.DatabaseCollection PivotDatabases { get; private set; }
-		public CubeCollection OfflineCubes { get; private set; }
+		public TalmeVio.Data.OfflineCubeExport.CubeCollection OfflineCubes { get; private set; }
 
 		public virtual void RegisterPivotDatabases()
 		{

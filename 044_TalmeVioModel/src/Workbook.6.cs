@@ -4,14 +4,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using TalmeVio.Data;
-using TalmeVio.Export;
 using TalmeVio.Extensions;
 using TalmeVio.Collections;
 using TalmeVio.Resources;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.PowerBI;
-using TalmeVio.Execution;
-using TalmeVio.WebServiceModels;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Model.Freestyle;
@@ -712,7 +709,7 @@ namespace TalmeVio.Model
 		/// Lists only the linked reports that have a report attached; links with a null Report are
 		/// skipped.
 		/// </summary>
-		public IEnumerable<Report> ReportObjects
+		public IEnumerable<TalmeVio.Data.ReportDefinition.Report> ReportObjects
 		{
 			get
 			{

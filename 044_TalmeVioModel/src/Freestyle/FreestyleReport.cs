@@ -6,14 +6,10 @@ using System.Xml;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.CustomSelectionItem;
-using TalmeVio.OfficeInterface;
-using TalmeVio.OfficeInterop;
+using static TalmeVio.Data.ReportDefinition.CustomSelectionItem;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 using System.Drawing;
-using static TalmeVio.OfficeInterop.Grid;
-using TalmeVio.Utils.VisualStudio;
 
 namespace TalmeVio.Model.Freestyle
 {
@@ -185,7 +181,7 @@ namespace TalmeVio.Model.Freestyle
 
         public List<(string uniqueName, ICellFormat fmt)> OfflineWriteFormats { get; private set; }
 
-        public WritebackRefreshTypes WritebackRefreshType { get; set; }
+        public Grid.WritebackRefreshTypes WritebackRefreshType { get; set; }
 
         public bool WritebackRefreshAfterError { get; set; }
 
@@ -583,7 +579,7 @@ namespace TalmeVio.Model.Freestyle
                             WritebackOptions.ReadXml(reader);
                             break;
                         case writebackRefreshTypeString:
-                            WritebackRefreshType = (WritebackRefreshTypes)reader.ReadElementContentAsInt();
+                            WritebackRefreshType = (Grid.WritebackRefreshTypes)reader.ReadElementContentAsInt();
                             break;
                         case writebackRefreshAfterErrorString:
                             WritebackRefreshAfterError = IsTrue(reader.ReadElementContentAsString());

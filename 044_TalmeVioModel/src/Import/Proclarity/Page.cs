@@ -3,12 +3,9 @@ using System.Linq;
 using System.Xml;
 using System.Collections.Generic;
 using TalmeVio.Data;
-using TalmeVio.Data.QueryDatabases;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Schema;
-using TalmeVio.Properties;
-using TalmeVio.Web.Client;
 using Connection = TalmeVio.Data.Connection;
+using Member = TalmeVio.Data.ReportDefinition.Member;
 using Newtonsoft.Json;
 using TalmeVio.Extensions;
 

@@ -1,0 +1,194 @@
+// Stand-in for the Qlik Sense .NET SDK engine API (Qlik.Engine), which no registry serves. The definition and layout
+// structures hold what they are given; IApp, GenericObject and Field are what an engine session hands out, and no
+// Qlik engine can be reached from here, so nothing in this stand-in makes one.
+using System;
+using System.Collections.Generic;
+
+namespace Qlik.Engine
+{
+	public enum OtherMode { OTHER_OFF, OTHER_COUNTED, OTHER_ABS_LIMITED, OTHER_ABS_ACC_TARGET, OTHER_REL_LIMITED, OTHER_REL_ACC_TARGET }
+	public enum OtherSortMode { OTHER_SORT_DEFAULT, OTHER_SORT_DESCENDING, OTHER_SORT_ASCENDING }
+	public enum OtherLimitMode { OTHER_GE_LIMIT, OTHER_LE_LIMIT, OTHER_GT_LIMIT, OTHER_LT_LIMIT }
+	public enum TotalMode { TOTAL_OFF, TOTAL_EXPR }
+	public enum NxHypercubeMode { DATA_MODE_STRAIGHT, DATA_MODE_PIVOT, DATA_MODE_PIVOT_STACK }
+	public enum NxDimCellType
+	{
+		NX_DIM_CELL_VALUE, NX_DIM_CELL_EMPTY, NX_DIM_CELL_NORMAL, NX_DIM_CELL_TOTAL, NX_DIM_CELL_OTHER, NX_DIM_CELL_AGGR,
+		NX_DIM_CELL_PSEUDO, NX_DIM_CELL_ROOT, NX_DIM_CELL_NULL, NX_DIM_CELL_GENERATED
+	}
+
+	public class ValueExpr
+	{
+		public string V { get; set; }
+		public static implicit operator ValueExpr(string value) { return new ValueExpr { V = value }; }
+		public static implicit operator string(ValueExpr value) { return value?.V; }
+	}
+
+	public class NxInfo
+	{
+		public string Id { get; set; }
+		public string Type { get; set; }
+	}
+
+	public class SortCriteria
+	{
+		public int SortByState { get; set; }
+		public int SortByFrequency { get; set; }
+		public int SortByNumeric { get; set; }
+		public int SortByAscii { get; set; }
+		public int SortByLoadOrder { get; set; }
+		public int SortByExpression { get; set; }
+		public ValueExpr Expression { get; set; }
+	}
+
+	public class NxInlineDimensionDef
+	{
+		public string CId { get; set; }
+		public bool AutoSort { get; set; }
+		public IEnumerable<string> FieldDefs { get; set; }
+		public IEnumerable<string> FieldLabels { get; set; }
+		public IEnumerable<SortCriteria> SortCriterias { get; set; }
+	}
+
+	public class HyperCubeMeasureqDef
+	{
+		public string CId { get; set; }
+		public string Def { get; set; }
+		public string Label { get; set; }
+	}
+
+	public class OtherTotalSpecProp
+	{
+		public OtherMode OtherMode { get; set; }
+		public ValueExpr OtherCounted { get; set; }
+		public ValueExpr OtherLimit { get; set; }
+		public OtherLimitMode OtherLimitMode { get; set; }
+		public bool SuppressOther { get; set; }
+		public OtherSortMode OtherSortMode { get; set; }
+		public TotalMode TotalMode { get; set; }
+	}
+
+	public class HyperCubeDimensionDef
+	{
+		public string LibraryId { get; set; }
+		public NxInlineDimensionDef Def { get; set; } = new NxInlineDimensionDef();
+		public bool NullSuppression { get; set; }
+		public OtherTotalSpecProp OtherTotalSpec { get; set; } = new OtherTotalSpecProp();
+		public bool ShowTotal { get; set; }
+		public string TotalLabel { get; set; }
+		public string OtherLabel { get; set; }
+	}
+
+	public class HyperCubeMeasureDef
+	{
+		public string LibraryId { get; set; }
+		public HyperCubeMeasureqDef Def { get; set; }
+		public SortCriteria SortBy { get; set; }
+	}
+
+	public class PositionMark
+	{
+		public string DimName { get; set; }
+		public IEnumerable<int> ElemNo { get; set; }
+		public IEnumerable<string> ElemValues { get; set; }
+	}
+
+	public class ExpansionData
+	{
+		public bool Expanded { get; set; }
+		public PositionMark Pos { get; set; }
+	}
+
+	public class NxPage
+	{
+		public int Left { get; set; }
+		public int Top { get; set; }
+		public int Width { get; set; }
+		public int Height { get; set; }
+	}
+
+	public class HyperCubeDef
+	{
+		public int SortbyYValue { get; set; }
+		public NxHypercubeMode Mode { get; set; }
+		public IEnumerable<HyperCubeDimensionDef> Dimensions { get; set; }
+		public IEnumerable<HyperCubeMeasureDef> Measures { get; set; }
+		public IEnumerable<int> InterColumnSortOrder { get; set; }
+		public int NoOfLeftDims { get; set; }
+		public bool SuppressMissing { get; set; }
+		public bool SuppressZero { get; set; }
+		public bool ShowTotalsAbove { get; set; }
+		public bool IndentMode { get; set; }
+		public int PseudoDimPos { get; set; }
+		public IEnumerable<ExpansionData> ExpansionState { get; set; }
+		public IEnumerable<NxPage> InitialDataFetch { get; set; }
+	}
+
+	public class Size
+	{
+		public int cx { get; set; }
+		public int cy { get; set; }
+	}
+
+	public class HyperCube
+	{
+		public Size Size { get; set; }
+	}
+
+	public class Rect
+	{
+		public int Left { get; set; }
+		public int Top { get; set; }
+		public int Width { get; set; }
+		public int Height { get; set; }
+	}
+
+	public class NxPivotDimensionCell
+	{
+		public string Text { get; set; }
+		public int ElemNo { get; set; }
+		public double Value { get; set; }
+		public bool CanExpand { get; set; }
+		public bool CanCollapse { get; set; }
+		public NxDimCellType Type { get; set; }
+		public IEnumerable<NxPivotDimensionCell> SubNodes { get; set; } = new NxPivotDimensionCell[0];
+	}
+
+	public class NxPivotValuePoint
+	{
+		public string Text { get; set; }
+		public double Num { get; set; }
+	}
+
+	public class NxPivotPage
+	{
+		public IEnumerable<NxPivotDimensionCell> Left { get; set; }
+		public IEnumerable<NxPivotDimensionCell> Top { get; set; }
+		public IEnumerable<IEnumerable<NxPivotValuePoint>> Data { get; set; }
+		public Rect Area { get; set; }
+	}
+
+	public class GenericObjectProperties
+	{
+		public NxInfo Info { get; set; }
+	}
+
+	public class GenericObject : IDisposable
+	{
+		public string Id { get; protected set; }
+		public virtual void Dispose() { }
+	}
+
+	public interface Field : IDisposable
+	{
+		bool LowLevelSelect(IEnumerable<int> values, bool toggleMode, bool softLock = false);
+		bool Clear();
+	}
+
+	public interface IApp : IDisposable
+	{
+		GenericObject CreateGenericSessionObject(GenericObjectProperties properties);
+		bool DestroyGenericSessionObject(string id);
+		Field GetField(string fieldName, string stateName = null);
+	}
+}

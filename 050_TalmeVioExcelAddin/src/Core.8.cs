@@ -9,6 +9,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Forms;

@@ -20,6 +20,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Excel.Publication;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;

@@ -17,6 +17,7 @@ using TalmeVio.Core.Interop;
 using TalmeVio.Core.ServiceModel;
 using TalmeVio.Core.Util;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Logging;
 using TalmeVio.Reflection;
 using TalmeVio.Resources;

@@ -12,6 +12,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Core;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
+using ExcelError = ExcelDna.Integration.ExcelError;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -32,6 +32,7 @@ using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
 using Range = TalmeVio.Model.Range;
 using QueryTable = TalmeVio.Excel.Model.QueryTable;
+using ExcelError = ExcelDna.Integration.ExcelError;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -10,6 +10,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using ExcelError = ExcelDna.Integration.ExcelError;
 
 namespace TalmeVio.Excel.Addin
 {

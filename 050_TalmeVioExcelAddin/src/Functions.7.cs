@@ -6,6 +6,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using ExcelError = ExcelDna.Integration.ExcelError;
 
 namespace TalmeVio.Excel.Addin
 {

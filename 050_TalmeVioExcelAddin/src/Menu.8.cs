@@ -1,6 +1,7 @@
 using ExcelDna.Integration.CustomUI;
 
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Core;
 using TalmeVio.Resources;
 using TalmeVio.Data;

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using TalmeVio.Excel;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 
 namespace TalmeVio.Excel.Model
 {

@@ -12,6 +12,7 @@ using TalmeVio.Excel.Extensions;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using TalmeVio.Excel.Model.Extensions;
 
 // ReSharper disable UseCollectionExpression
 

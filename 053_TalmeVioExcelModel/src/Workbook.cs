@@ -34,6 +34,7 @@ using Shape = TalmeVio.Excel.Model.Shapes.Shape;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Controller;
 using TalmeVio.Utilities;
+using TalmeVio.Excel.Model.Extensions;
 
 namespace TalmeVio.Excel.Model
 {

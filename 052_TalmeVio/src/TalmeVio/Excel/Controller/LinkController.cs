@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.SpreadsheetFunctions.Client;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.SpreadsheetFunctions.Client;
 
 namespace TalmeVio.Excel.Controller

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+using TalmeVio.Excel.Model;
+using TalmeVio.Xml.Serialization;
+
+namespace TalmeVio.Excel.Addin
+{
+    /// <summary>The state Core keeps, set up by its constructor (Core.cs) and read by the menus, the hooks and the functions.</summary>
+    public partial class Core
+    {
+        /// <summary>The one running core; set first thing in the constructor.</summary>
+        public static Core Instance { get; private set; }
+
+        /// <summary>The Excel application the add-in is loaded in.</summary>
+        public Microsoft.Office.Interop.Excel.Application Application { get; private set; }
+
+        public WorkbookSet WorkbookSet { get; private set; }
+
+        public Menu Menus { get; private set; }
+
+        /// <summary>Set by ExcelHooks once Excel's application events are connected.</summary>
+        public bool EventsHooked { get; set; }
+
+        /// <summary>The modal form Core is showing, brought to the front when Excel's window is activated.</summary>
+        public System.Windows.Forms.Form ActiveForm { get; set; }
+
+        /// <summary>Set when a task pane is clicked, so the next selection change is not taken as the user's.</summary>
+        public bool HasTaskPaneBeenClicked { get; set; }
+
+        /// <summary>The local cube files built in this session.</summary>
+        public List<string> BuiltCubeFiles { get; private set; }
+
+        public TalmeVio.Excel.Controller.LinkController LinkController => TalmeVio.Excel.Controller.LinkController.Instance;
+
+        public TalmeVio.Excel.Controller.RowColumnVisibleController RowColumnVisibleController { get; private set; }
+
+        public TalmeVio.Excel.UserInterface.ExcelDashboardHelper ExcelDashboardHelper { get; private set; }
+
+        public ExcelDesignerHelper ExcelDesignerHelper { get; private set; }
+
+        private TalmeVioLogger _logger;
+        private TalmeVio.Excel.Controller.AuthTokenController _authTokenController;
+        /// <summary>The workbooks (by hash code) whose open event has been handled, and those waiting to be activated.</summary>
+        private List<int> _workbooksOpenFired;
+        private List<int> _waitingToActivate;
+
+        /// <summary>Tells the user that a workbook to load could not be opened by Excel (WorkbookSet.HandleInvalidFormatBook).</summary>
+        private void HandleInvalidFormatBook(string path)
+        {
+            _logger?.Warning("The workbook {path} could not be opened", path);
+            TalmeVio.Excel.UserInterface.MessageBox.Show($"The workbook '{path}' could not be opened: its file format is not valid.");
+        }
+
+        /// <summary>Reads an element the serialiser does not know (the model's custom objects) through the active workbook.</summary>
+        private object CreateSerialisableObject(ISerialisableObject sender, XmlReader reader)
+        {
+            return WorkbookSet.GetWorkbook().ReadCustomXml(sender, reader);
+        }
+    }
+}

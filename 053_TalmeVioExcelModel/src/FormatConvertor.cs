@@ -9,14 +9,14 @@ namespace TalmeVio.Excel.Model
 {
     public static class FormatConvertor
     {
-        private static Border GetBorder(Borders oBorders)
+        private static Microsoft.Office.Interop.Excel.Border GetBorder(Microsoft.Office.Interop.Excel.Borders oBorders)
         {
             // Only the top edge is read, so a range whose top edge has no line reports no border
             // even if other edges do.
             return oBorders[XlBordersIndex.xlEdgeTop];
         }
 
-        private static bool HasBorder(Borders oBorders, out BorderStyles borderstyle)
+        private static bool HasBorder(Microsoft.Office.Interop.Excel.Borders oBorders, out BorderStyles borderstyle)
         {
             return HasBorder(GetBorder(oBorders), out borderstyle);
         }
@@ -24,7 +24,7 @@ namespace TalmeVio.Excel.Model
         /// <summary>
         /// Any COM failure while reading the line style yields None and false rather than throwing.
         /// </summary>
-        private static bool HasBorder(Border oBorder, out BorderStyles borderstyle)
+        private static bool HasBorder(Microsoft.Office.Interop.Excel.Border oBorder, out BorderStyles borderstyle)
         {
             try
             {
@@ -82,19 +82,19 @@ namespace TalmeVio.Excel.Model
             return Color.Empty;
         }
 
-        public static BorderStyles ConvertBorderLineStyle(Borders oBorders)
+        public static BorderStyles ConvertBorderLineStyle(Microsoft.Office.Interop.Excel.Borders oBorders)
         {
             HasBorder(oBorders, out var style);
             return style;
         }
 
-        public static BorderStyles ConvertBorderLineStyle(Border oBorder)
+        public static BorderStyles ConvertBorderLineStyle(Microsoft.Office.Interop.Excel.Border oBorder)
         {
             HasBorder(oBorder, out var style);
             return style;
         }
 
-        public static BorderWeights ConvertBorderLineWeight(Borders oBorders)
+        public static BorderWeights ConvertBorderLineWeight(Microsoft.Office.Interop.Excel.Borders oBorders)
         {
             // Weight is only read when a visible line exists, so a range with no border reports
             // Hairline.
@@ -104,7 +104,7 @@ namespace TalmeVio.Excel.Model
             return BorderWeights.Hairline;
         }
 
-        public static BorderWeights ConvertBorderLineWeight(Border oBorder)
+        public static BorderWeights ConvertBorderLineWeight(Microsoft.Office.Interop.Excel.Border oBorder)
         {
             if (HasBorder(oBorder, out var _))
                 return Convert((XlBorderWeight)oBorder.Weight);

@@ -66,7 +66,7 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
                     TaskPaneInfo info = TaskPaneInfo;
                     if (info != null) 
                     {
-                        info.DockPosition = ctp.DockPosition;
+                        info.DockPosition = (DockPositions)ctp.DockPosition;
                     }
                 }
             }
@@ -478,7 +478,7 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
         {
             // Throws if no pane exists yet for this window, because the wrapper lookup can return
             // null.
-            return GetCustomTaskPaneWrapper(activeWindow).CustomTaskPane.DockPosition;
+            return (DockPositions)GetCustomTaskPaneWrapper(activeWindow).CustomTaskPane.DockPosition;
         }
 
 

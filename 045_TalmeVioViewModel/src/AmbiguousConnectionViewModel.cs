@@ -1,13 +1,9 @@
 using System.Data.OleDb;
 using System.Windows;
 
-using TalmeVio.Resources.Lang;
 
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Http.Entities;
-using TalmeVio.Data.Http;
-using TalmeVio.Diagnostics;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Repository;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using TalmeVio.Data;
-using TalmeVio.Metadata;
 using TalmeVio.Model;
 using TalmeVio.Model.BusinessRules;
 using TalmeVio.View;

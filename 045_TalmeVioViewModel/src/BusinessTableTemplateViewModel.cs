@@ -6,9 +6,7 @@ using System.Text;
 
 using TalmeVio.Model;
 using TalmeVio.Model.BusinessRules;
-using TalmeVio.Forms.Model;
 using TalmeVio.Controller;
-using TalmeVio.Error;
 
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
@@ -20,24 +18,13 @@ using System.Xml.Serialization;
 using TalmeVio.Xml.Serialization;
 
 using System.ComponentModel;
-using TalmeVio.Data.Query;
-using TalmeVio.Model.Aggregator;
-using TalmeVio.Util.Expressions;
-using TalmeVio.Extensions.Controller;
 using TalmeVio.ViewModel.ReportDefinition;
-using TalmeVio.ViewModel.Helpers;
 using TalmeVio.Extensions;
-using TalmeVio.Extensions.Model;
 using System.Windows;
 using TalmeVio.Collections;
-using TalmeVio.Model.Interfaces;
-using TalmeVio.Extensions.Data.ReportDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.Forms;
-using TalmeVio.Calc;
 
 using Range = TalmeVio.Data.Query.Range;
-using TalmeVio.ViewModel.Input;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel

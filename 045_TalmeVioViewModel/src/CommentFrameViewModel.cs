@@ -3,7 +3,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 
 using TalmeVio.Controller;
-using TalmeVio.Core.Extensions;
 using TalmeVio.Data;
 using TalmeVio.ViewModel.Forms;
 using System.Windows.Forms;

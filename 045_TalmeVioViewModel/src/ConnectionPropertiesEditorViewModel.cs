@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using TalmeVio.Controller.Core;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Resources;

@@ -4,14 +4,12 @@ using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Data;
 using System.Linq;
-using TalmeVio.Core.Session;
 using TalmeVio.Controller;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Forms = TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Forms;
 using System.Drawing;
-using TalmeVio.Shared.DataProvider;
 using System.IO;
 using TalmeVio.ViewModel.Utility;
 

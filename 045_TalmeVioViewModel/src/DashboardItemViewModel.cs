@@ -11,7 +11,6 @@ using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Collections;
 using TalmeVio.Model.Widgets;
-using TalmeVio.ViewModel.Widgets;
 
 namespace TalmeVio.ViewModel
 {

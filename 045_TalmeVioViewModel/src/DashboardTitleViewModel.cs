@@ -11,7 +11,6 @@ namespace TalmeVio.ViewModel
     using System.Windows.Input;
 
     using TalmeVio.Core;
-    using TalmeVio.Diagnostics;
     using TalmeVio.Extensions;
     using TalmeVio.Model;
     using TalmeVio.ViewModel.BaseClasses;

@@ -9,7 +9,6 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.Controller;
 using TalmeVio.ViewModel.BaseClasses;
 using System.Drawing;
-using TalmeVio.Controller.Extensions;
 
 namespace TalmeVio.ViewModel
 {

@@ -7,18 +7,10 @@ namespace TalmeVio.ViewModel
 
     using Serilog;
 
-    using TalmeVio.Context;
-    using TalmeVio.Context.Actions;
-    using TalmeVio.Context.Actions.DorriliaAPI;
-    using TalmeVio.Context.Actions.Browser;
     using TalmeVio.Controller;
     using TalmeVio.Core;
     using TalmeVio.Data;
-    using TalmeVio.Data.Client;
-    using TalmeVio.DataDefinitions;
-    using TalmeVio.Diagnostics;
     using TalmeVio.Extensions;
-    using TalmeVio.Extensions.System.Windows;
     using TalmeVio.Model;
     using TalmeVio.View;
     using TalmeVio.ViewModel.Forms;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using TalmeVio.Controller.Core;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel

@@ -6,7 +6,6 @@ namespace TalmeVio.ViewModel
     using System.Windows.Input;
 
     using TalmeVio.Data.AnalysisServices;
-    using TalmeVio.Expression;
 
     public class ExecuteScriptResultViewModel : ViewModelBase
     {

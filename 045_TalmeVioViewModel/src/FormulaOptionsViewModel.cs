@@ -1,6 +1,5 @@
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.Utils;
 using TalmeVio.ViewModel.BaseClasses;
 
 namespace TalmeVio.ViewModel

@@ -9,17 +9,14 @@ namespace TalmeVio.ViewModel
     using System.Windows.Input;
     using TalmeVio.Collections;
     using TalmeVio.Controller;
-    using TalmeVio.Core.Forms;
     using TalmeVio.Data;
     using TalmeVio.Model;
     using TalmeVio.Model.Import;
     using TalmeVio.Resources;
-    using TalmeVio.Resources.Forms;
     using TalmeVio.View;
     using TalmeVio.ViewModel.BaseClasses;
     using TalmeVio.ViewModel.ViewModels;
     using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-    using TalmeVio.ViewModel.ViewModels.ReportDefinition.Set;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.Data.ReportDefinition;
     using Range = TalmeVio.Model.Range;

@@ -1,5 +1,3 @@
-using TalmeVio.Data.Report;
-using TalmeVio.Extensions.Linq;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data;
 

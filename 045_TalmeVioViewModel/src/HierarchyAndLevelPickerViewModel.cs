@@ -8,22 +8,9 @@ namespace TalmeVio.ViewModel
     using System.Linq;
     using System.Windows;
 
-    using TalmeVio.Context;
-    using TalmeVio.Context.Actions.Excel;
     using TalmeVio.Core;
     using TalmeVio.Data;
-    using TalmeVio.DataDefinitions;
-    using TalmeVio.Diagnostics;
-    using TalmeVio.Expression;
-    using TalmeVio.Expression.DorriliaAPI;
-    using TalmeVio.Expression.DorriliaAPI.Dialog;
-    using TalmeVio.Expression.DorriliaAPI.Dialog.APIRequest;
-    using TalmeVio.Expression.DorriliaAPI.Helpers;
-    using TalmeVio.Expression.DorriliaAPI.Request;
-    using TalmeVio.Expression.DorriliaAPI.Response;
     using TalmeVio.Extensions;
-    using TalmeVio.RepositoryAccess;
-    using TalmeVio.Scripting;
     using TalmeVio.ViewModel.Forms;
 
     #endregion // Using Directives

@@ -8,7 +8,6 @@ namespace TalmeVio.ViewModel
     using System.Windows.Media;
 
     using TalmeVio.Collections;
-    using TalmeVio.Diagnostics;
     using TalmeVio.Extensions;
 
     /// <summary>

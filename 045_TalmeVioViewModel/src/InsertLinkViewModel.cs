@@ -6,7 +6,6 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using TalmeVio.Model;
-using TalmeVio.Metadata;
 using TalmeVio.Model.SpreadsheetFunctions;
 using TalmeVio.View;
 

@@ -4,13 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using TalmeVio.Model.Messages;
-using StyleModel;
 using TalmeVio.Resources;
-using TalmeVio.Controller.Data;
 using System.Linq.Expressions;
-using TalmeVio.Interfaces;
-using TalmeVio.Model.Interfaces;
 
 namespace TalmeVio.ViewModel
 {

@@ -6,11 +6,8 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
-using TalmeVio.Model.Services;
 using TalmeVio.Resources;
-using TalmeVio.SharePoint;
 using TalmeVio.View.DataView;
-using TalmeVio.ViewModel.Messages;
 
 namespace TalmeVio.ViewModel
 {

@@ -11,7 +11,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ReportDefinition;
-using TalmeVio.Data.Query;
 
 namespace TalmeVio.ViewModel
 {

@@ -4,10 +4,8 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using DocumentModel.Framework;
 using TalmeVio.View;
 using System.Windows;
-using TalmeVio.Data.Query;
 namespace TalmeVio.ViewModel
 {
     public class PictureLinkEditorViewModel : SerialisableObjectViewModelBase

@@ -1,5 +1,4 @@
 using TalmeVio.Data;
-using TalmeVio.Model.BusinessTableTemplate;
 
 namespace TalmeVio.ViewModel
 {

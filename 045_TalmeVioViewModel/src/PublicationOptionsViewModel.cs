@@ -13,7 +13,6 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
-using TalmeVio.Utils;
 using TalmeVio.ViewModel.BaseClasses;
 using TalmeVio.ViewModel.Forms;
 

@@ -7,7 +7,6 @@ using System.IO;
 using TalmeVio.Data;
 using TalmeVio.Resources;
 using TalmeVio.View.DataView;
-using TalmeVio.ViewModel.Conditions;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel

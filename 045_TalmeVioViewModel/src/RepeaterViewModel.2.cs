@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Input;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.Converters;
 using TalmeVio.Resources;
 using TalmeVio.Controller;
 using TalmeVio.View.DataView;

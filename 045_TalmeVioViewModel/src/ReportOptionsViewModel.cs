@@ -12,7 +12,6 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel.BaseClasses;
 using TalmeVio.ViewModel.ReportDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.ViewModel.ViewModels.Variables;
 
 namespace TalmeVio.ViewModel
 {

@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using TalmeVio.Core;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Http;
 using TalmeVio.Data.Relational;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;

@@ -1,7 +1,6 @@
 using System;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
 
 namespace TalmeVio.ViewModel

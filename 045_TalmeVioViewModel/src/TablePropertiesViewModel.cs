@@ -15,7 +15,6 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Tabular;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.Options;
-using TalmeVio.View.Tabular.TableSerialiser;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.TabularDefinition;

@@ -8,19 +8,16 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Input;
 
-using TalmeVioLogger;
 
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices.Settings;
-using TalmeVio.Data.Descriptors.Settings;
 using TalmeVio.Extensions;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.BaseClasses;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Model;
 using TalmeVio.Model.Settings;
-using TalmeVio.Environments.Dorrilia;
 using static TalmeVio.Resources.TextResources;
 
 namespace TalmeVio.ViewModel

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.CellFormat;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;

@@ -2,7 +2,6 @@ using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Controller.Writeback;
 using TalmeVio.Data;
-using TalmeVio.Data.Client;
 using TalmeVio.Data.ReportDefinition.Drillthrough;
 using TalmeVio.Model;
 using TalmeVio.Model.ExternalSource;

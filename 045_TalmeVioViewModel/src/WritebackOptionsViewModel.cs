@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using TalmeVio.Controller.Proxies;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.View;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;

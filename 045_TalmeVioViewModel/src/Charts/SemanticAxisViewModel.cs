@@ -4,9 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel.Charts
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.BaseClasses;
 

@@ -1,4 +1,3 @@
-using TalmeVio.API.Commands;
 using TalmeVio.Model;
 
 namespace TalmeVio.ViewModel.Forms

@@ -1,12 +1,10 @@
 using TalmeVio.ViewModel;
 using TalmeVio.Data;
 using TalmeVio.Data.Alias;
-using TalmeVio.Data.Analytics;
 
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Model;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.AccessObjects;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.Forms

@@ -2,7 +2,6 @@ using System;
 
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.BusinessChart;
 
 namespace TalmeVio.ViewModel.Forms
 {

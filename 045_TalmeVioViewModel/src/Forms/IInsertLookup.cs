@@ -2,15 +2,11 @@ using System.Collections.Generic;
 using System;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.AccessObjects.MDX;
-using TalmeVio.Data.AccessObjects.MDX.Functions.MemberValue;
 using TalmeVio.Data.Alias;
-using TalmeVio.Data.Analytics;
 
 using TalmeVio.Model;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.ViewModel.Forms;
-using PelbeVio.Data;
 
 namespace TalmeVio.ViewModel.Forms
 {

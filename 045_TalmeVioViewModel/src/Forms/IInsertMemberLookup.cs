@@ -1,13 +1,9 @@
 using System.Collections.Generic;
 using TalmeVio.Data;
-using TalmeVio.Data.AccessObjects.MDX;
-using TalmeVio.Data.AccessObjects.MDX.Functions.MemberValue;
 using TalmeVio.Data.Alias;
-using TalmeVio.Data.Analytics;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using PelbeVio.Data;
 
 namespace TalmeVio.ViewModel.Forms
 {

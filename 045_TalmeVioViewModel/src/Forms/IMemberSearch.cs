@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TalmeVio.Data;
-using TalmeVio.Data.AccessObjects.MDX;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 

@@ -2,9 +2,7 @@ using System.Reflection;
 using System;
 
 using TalmeVio.Data;
-using TalmeVio.Data.Analytics;
 using TalmeVio.Data.Relational;
-using TalmeVio.Data.Variables;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.Forms

@@ -1,5 +1,4 @@
 using TalmeVio.Model;
-using TalmeVio.View.DataView.Panes;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.Interfaces

@@ -14,7 +14,6 @@ using TalmeVio.Data.OfflineCubeExport;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Models.Common;
 using TalmeVio.ViewModel.ViewModels;
 
 namespace TalmeVio.ViewModel.LocalCubeExport

@@ -5,17 +5,13 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 
-using TalmeVio.MDX.Language;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Grid;
 using TalmeVio.Resources;
-using TalmeVio.Core.Extensions;
 using TalmeVio.Data.Access;
 using TalmeVio.Collections;
 using Newtonsoft.Json.Linq;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.ViewModel.ErrorValidation;
 using TalmeVio.ViewModel.BaseClasses;
 
 namespace TalmeVio.ViewModel.Options

@@ -7,7 +7,6 @@ using System.Text;
 using TalmeVio;
 using TalmeVio.Data.PivotDefinition;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Macros;
 
 namespace TalmeVio.ViewModel.PivotDefinition
 {

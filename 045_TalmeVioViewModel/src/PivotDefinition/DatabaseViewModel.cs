@@ -11,13 +11,11 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.PivotDefinition;
 using TalmeVio.Data.Relational;
-using TalmeVio.Debug;
 using TalmeVio.Extensions;
 using TalmeVio.Logging;
 using TalmeVio.Model;
 using TalmeVio.Model.DataModel.PivotDefinition;
 using TalmeVio.Resources;
-using TalmeVio.View.Shell;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Xml.Serialization;
 #if maui

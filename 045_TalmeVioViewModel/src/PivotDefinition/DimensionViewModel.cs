@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Collections;
 using TalmeVio.Data.PivotDefinition;
-using TalmeVio.Data.PivotDefinition.Cache;
 #if maui
 using Drag = TalmeVio.ViewModel.PivotDefinition.DragDropParams;
 #else

@@ -1,7 +1,6 @@
 using System;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.PivotDefinition.Cache;
 
 namespace TalmeVio.ViewModel.PivotDefinition
 {

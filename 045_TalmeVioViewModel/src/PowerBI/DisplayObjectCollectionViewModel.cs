@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Input;
 using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Framework;
 using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.ViewModel.Forms;

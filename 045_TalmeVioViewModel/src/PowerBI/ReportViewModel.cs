@@ -1,4 +1,3 @@
-using TalmeVio.Framework;
 using TalmeVio.Model.PowerBI;
 
 namespace TalmeVio.ViewModel.PowerBI

@@ -4,12 +4,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using TalmeVio.Data.DimensionOrder;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.View;
-using TalmeVio.ViewModel.LibraryDefinition;
-using TalmeVio.ViewModel.ReportDefinition.FilterTree;
 
 namespace TalmeVio.ViewModel.ReportDefinition
 {

@@ -8,9 +8,6 @@ using System.Windows.Input;
 using TalmeVio.Controller;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Resources.Messages;
-using TalmeVio.View.ReportDefinition;
-using TalmeVio.View.ReportDefinition.Wizards;
 using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.ViewModel.ReportDefinition

@@ -4,7 +4,6 @@ using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View;
-using TalmeVio.ViewModel.ReportDefinition.Drillthrough;
 using TalmeVio.Data.ReportDefinition.Drillthrough;
 
 namespace TalmeVio.ViewModel.ReportDefinition

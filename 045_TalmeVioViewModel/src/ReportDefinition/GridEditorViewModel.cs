@@ -14,15 +14,11 @@ namespace TalmeVio.ViewModel.ReportDefinition
 	using TalmeVio.Data.ReportDefinition;
 	using System.IO;
 	using TalmeVio.Repository;
-	using TalmeVio.View.GemBox;
 	using System.Windows;
 	using TalmeVio.Data;
 	using System.ComponentModel;
 	using TalmeVio.Model.PublishedFiles;
-	using TalmeVio.ViewModel.View;
-	using TalmeVio.Data.Slicer;
 	using System.Security.Principal;
-	using TalmeVio.ViewModel.Commands;
 	using TalmeVio.Xml.Serialization;
 	using System.Windows.Input;
 	using TalmeVio.Extensions;

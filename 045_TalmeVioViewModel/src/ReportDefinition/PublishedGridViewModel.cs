@@ -2,7 +2,6 @@ namespace TalmeVio.ViewModel.ReportDefinition
 {
 	using TalmeVio.Data;
 	using TalmeVio.Data.ReportDefinition;
-	using TalmeVio.Data.Expressions;
 	using TalmeVio.Model.PublishedFiles;
 	using TalmeVio.Model;
 	public class PublishedGridViewModel : ListItemViewModelBase

@@ -8,7 +8,6 @@ namespace TalmeVio.ViewModel.ReportDefinition
     using System.ComponentModel;
 	using TalmeVio.Data;
 	using TalmeVio.Data.ReportDefinition;
-	using TalmeVio.Data.Expressions;
 	using TalmeVio.View.DataView;
 	using TalmeVio.Model;
 	using TalmeVio.ViewModel.Forms;

@@ -6,8 +6,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.ViewModel.Model;
-using TalmeVio.ViewModel.SchemaDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 
 namespace TalmeVio.ViewModel.ReportDefinition

@@ -1,6 +1,5 @@
 using System;
 using TalmeVio.Data;
-using TalmeVio.Data.Properties;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
 using TalmeVio.View;

@@ -5,7 +5,6 @@ using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Data;
-using TalmeVio.Data.Properties;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;

@@ -18,10 +18,8 @@ using TalmeVio.Extensions;
 using TalmeVio.Identity;
 using TalmeVio.Logging;
 using TalmeVio.Model;
-using TalmeVio.Net;
 using TalmeVio.Resources;
 using TalmeVio.View;
-using TalmeVio.ViewModel.Dashboard;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.Utility

@@ -10,7 +10,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.ViewModels.Connection;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 
 namespace TalmeVio.ViewModel.Utility

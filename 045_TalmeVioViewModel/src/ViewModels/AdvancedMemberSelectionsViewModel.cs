@@ -14,7 +14,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.DataModel;
 using TalmeVio.Resources;
 using TalmeVio.View.DataView;
-using TalmeVio.View.Forms;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections;
 using DatabaseCapabilities = TalmeVio.Model.DatabaseCapabilities;

@@ -1,16 +1,13 @@
 using System.Xml.Linq;
-using TalmeVio.Framework.ViewModelCommands;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View;
-using TalmeVio.View.Annotations;
 using GemBox.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using TalmeVio.Model.Annotations;
 
 namespace TalmeVio.ViewModel.ViewModels
 {

@@ -1,4 +1,3 @@
-using TalmeVio.Model.Borders;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-using TalmeVio.Framework.ViewModelCommands;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;

@@ -1,15 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using TalmeVio.Data.ExcelInteropExtensions;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.ViewModel.JsonParser;
 using TalmeVio.ViewModel.ViewModels;
-using TalmeVio.ViewModel.ViewModels.Views;
 using TalmeVio.View.DataView;
-using TalmeVio.ViewModel.Services;
 using TalmeVio.Core;
-using TalmeVio.ViewModel.DataBrowser;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
 

@@ -1,7 +1,6 @@
 using TalmeVio.Resources;
 using System;
 using System.Windows.Input;
-using TalmeVio.Framework.ViewModelCommands;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.ViewModels

@@ -1,6 +1,4 @@
-using TalmeVio.Framework.ViewModelCommands;
 using TalmeVio.Model;
-using TalmeVio.Model.Norm;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
 using TalmeVio.View;

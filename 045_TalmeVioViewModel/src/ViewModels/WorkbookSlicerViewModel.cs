@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using TalmeVio.Model;
 using TalmeVio.View;
-using TalmeVio.ViewModel.ViewModels.Dimension;
-using TalmeVio.ViewModel.ViewModels.Selector;
 
 namespace TalmeVio.ViewModel.ViewModels
 {

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.ViewModels.Selector;
 
 namespace TalmeVio.ViewModel.ViewModels
 {

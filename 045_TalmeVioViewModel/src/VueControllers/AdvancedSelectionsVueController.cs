@@ -10,8 +10,6 @@ using TalmeVio.Controller;
 using TalmeVio.ViewModel.VueControllers.SetFunctions;
 using Newtonsoft.Json;
 using TalmeVio.Core;
-using TalmeVio.Core.Extensions;
-using TalmeVio.Data.Client;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

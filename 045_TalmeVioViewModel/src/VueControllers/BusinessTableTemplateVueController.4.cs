@@ -1,5 +1,4 @@
 using TalmeVio.Core;
-using TalmeVio.Data.Client;
 using TalmeVio.Model;
 using TalmeVio.Repository;
 

@@ -5,28 +5,12 @@ using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.OleDB;
-using TalmeVio.DataModel;
-using TalmeVio.DataModel.Interface;
-using TalmeVio.DTO;
 using TalmeVio.Extensions;
-using TalmeVio.LogicalModel;
 using TalmeVio.Model;
 using TalmeVio.Model.BusinessRules;
-using TalmeVio.Model.BusinessRules.Parts;
-using TalmeVio.Model.Dimensions;
-using TalmeVio.Model.Interface;
-using TalmeVio.ModelData;
-using TalmeVio.ModelData.Interface;
-using TalmeVio.ModelData.Interface.Query;
-using TalmeVio.Repository.Entities;
 using TalmeVio.Security;
 using TalmeVio.View;
-using TalmeVio.ViewModel.AdHocModel;
-using TalmeVio.ViewModel.Dialogs;
-using TalmeVio.ViewModel.ModelData.Query;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.Xam;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -3,22 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Policy;
 using TalmeVio.Core;
-using TalmeVio.Core.Settings;
 using TalmeVio.Data;
-using TalmeVio.Data.Analytics;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.View;
-using TalmeVio.ViewModel.VueControllers.Content.TagItems;
-using TalmeVio.ViewModel.VueControllers.Security.UserGroups;
-using TalmeVio.ViewModel.VueControllers.Security.Users;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.ViewModel.ViewModels.Security;
-using TalmeVio.ViewModel.ViewModels.Utils;
-using TalmeVio.VueBridge;
-using TalmeVio.VueBridge.Job;
-using TalmeVio.VueBridge.Plugins.Clipboard;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -3,11 +3,8 @@ using TalmeVio.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalmeVio.Extensions.NewtonSoft;
 using TalmeVio.Logging;
-using TalmeVio.Model.BusinessTableTemplate;
 using TalmeVio.Repository;
-using TalmeVio.ViewModel.VueControllers.BusinessRules;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

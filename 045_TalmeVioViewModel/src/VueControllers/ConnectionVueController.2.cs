@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading.Tasks;
 using TalmeVio.Data;
 using TalmeVio.Logging;
-using TalmeVio.Repository.ViewModel;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -8,7 +8,6 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
-using TalmeVio.Core.RepoServices;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Extensions;

@@ -9,16 +9,11 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using TalmeVio.Controller;
-using TalmeVio.Controller.StatusBar;
 using TalmeVio.Core;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Client;
-using TalmeVio.Data.DemoData;
-using TalmeVio.Data.Http;
 using TalmeVio.Data.Sql;
-using TalmeVio.DataModel;
 using TalmeVio.View.DataView;
 using TalmeVio.Extensions;
 using TalmeVio.Identity;
@@ -26,7 +21,6 @@ using TalmeVio.Model;
 using static TalmeVio.Model.DatabaseCapabilities;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
-using TalmeVio.View.View.MessageBoxes;
 using TalmeVio.ViewModel.Interfaces;
 
 namespace TalmeVio.ViewModel.VueControllers

@@ -5,17 +5,13 @@ using System.Linq;
 using System.Windows;
 using System.Threading.Tasks;
 using TalmeVio.Core;
-using TalmeVio.Core.Extensions;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Models;
 using TalmeVio.ViewModel.Connections;
-using TalmeVio.Data.ReportDefinition.Expressions.Functions;
 using TalmeVio.ViewModel.Interfaces;
 using Newtonsoft.Json;
-using TalmeVio.Data.UI;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

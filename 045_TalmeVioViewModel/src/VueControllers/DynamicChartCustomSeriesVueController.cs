@@ -1,20 +1,7 @@
 using System;
 
-using TalmeVio.Model.Borders;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Global;
-using TalmeVio.Model.Interfaces;
 using TalmeVio.ViewModel.Charts;
-using TalmeVio.ViewModel.Common;
-using TalmeVio.ViewModel.Level;
-using TalmeVio.ViewModel.MemberSelector;
-using TalmeVio.ViewModel.Net.Member;
-using TalmeVio.ViewModel.Ribbon;
-using TalmeVio.ViewModel.Ribbon.Buttons;
-using TalmeVio.ViewModel.Tabs;
-using TalmeVio.Model.Member;
-using TalmeVio.Core.Interfaces;
-using TalmeVio.Model.Interfaces.Hierarchies;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -1,25 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Core;
-using TalmeVio.Core.Extensions;
-using TalmeVio.Core.Settings;
-using TalmeVio.Core.Workspaces;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Cells;
 using TalmeVio.Extensions;
-using TalmeVio.Grids;
 using TalmeVio.Model;
-using TalmeVio.Model.Grid;
-using TalmeVio.Model.Visual;
-using TalmeVio.Model.Visual.DataSources;
-using TalmeVio.Repository.Package.Models;
 using TalmeVio.Resources;
-using TalmeVio.Utilities;
-using TalmeVio.ViewModel.HelperSub;
-using TalmeVio.ViewModel.Layout;
-using TalmeVio.ViewModel.Models;
-using TalmeVio.ViewModel.Numerics;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -3,11 +3,9 @@ using Serilog;
 using System;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Extensions;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Resource;
 using TalmeVio.View;
 using TalmeVio.Xml.Serialization;
 

@@ -3,18 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TalmeVio.Core.Code;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Extensions.Code;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.View.Tabular;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.ViewModel.ViewModels.Windows;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.Xml.Serialization;
 

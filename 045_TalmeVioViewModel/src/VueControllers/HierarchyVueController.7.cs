@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using TalmeVio.Controller;
-using TalmeVio.Data.Report;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using System.Linq;

@@ -3,23 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using TalmeVio.Communications.Serialisation;
 using TalmeVio.Controller;
-using TalmeVio.Converters.VueJs;
 using TalmeVio.Core;
-using TalmeVio.Core.CxmlObjects;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Tabular;
 using TalmeVio.Model;
-using TalmeVio.Model.CxmlObjects;
-using TalmeVio.UI.Common.AdvancedSelections;
-using TalmeVio.UI.Common.ViewModel.Common;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.ViewModel.ViewModels.Tabular;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

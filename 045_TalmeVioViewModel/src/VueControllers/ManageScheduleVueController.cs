@@ -7,7 +7,6 @@ using System.Text;
 using TalmeVio.Model;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Resources;
-using TalmeVio.Utils;
 using TalmeVio.ViewModel.Interfaces;
 
 namespace TalmeVio.ViewModel.VueControllers

@@ -11,7 +11,6 @@ using TalmeVio.View.Reports;
 using TalmeVio.Controller;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.ReportDefinition;
-using TalmeVio.ViewModel.ReportDefinition.Attributes;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;

@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using TalmeVio.Repository;
 using System.Globalization;
-using TalmeVio.ViewModel.ViewModel;
-using TalmeVio.Repository.Interfaces;
 using Newtonsoft.Json;
 using System;
 

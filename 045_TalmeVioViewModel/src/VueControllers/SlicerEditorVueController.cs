@@ -1,10 +1,7 @@
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.Properties;
 using Number = TalmeVio.Model.Number;
-using TalmeVio.Core.Client;
-using TalmeVio.Model.DimensionSlicer;
 using TalmeVio.Extensions;
 
 namespace TalmeVio.ViewModel.VueControllers
@@ -19,7 +16,6 @@ namespace TalmeVio.ViewModel.VueControllers
     using Autofac;
     using TalmeVio.View;
     using TalmeVio.Controller;
-    using TalmeVio.ViewModel.Editors;
     using TalmeVio.ViewModel.Interfaces;
     using TalmeVio.ViewModel.ReportDefinition;
     using TalmeVio.ViewModel.ViewModels.ReportDefinition;

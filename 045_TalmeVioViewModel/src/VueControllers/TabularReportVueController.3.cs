@@ -5,14 +5,9 @@ using Autofac;
 using Autofac.Features.Indexed;
 using Newtonsoft.Json;
 using Serilog;
-using TalmeVio.Core.Rendering.GemBox;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
-using TalmeVio.Model.Tabular;
-using TalmeVio.Platform;
-using TalmeVio.Platform.Texts;
 using TalmeVio.Repository;
-using TalmeVio.Repository.Tabular;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Tabular;
 

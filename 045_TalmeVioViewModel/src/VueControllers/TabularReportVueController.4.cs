@@ -7,15 +7,9 @@ using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.View;
-using TalmeVio.Text;
 using TalmeVio.ViewModel.Tabular;
 using Enum = TalmeVio.View.Enum;
-using TalmeVio.Data.ValueCalculators;
 using System.ComponentModel;
-using TalmeVio.View.Collections;
-using TalmeVio.Editor;
-using TalmeVio.View.Reporting;
-using TalmeVio.ViewModel.Reporting;
 using TalmeVio.Core;
 
 namespace TalmeVio.ViewModel.VueControllers

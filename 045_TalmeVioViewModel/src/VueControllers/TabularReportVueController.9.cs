@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using TalmeVio.Controller;
 using TalmeVio.Core;
 using TalmeVio.Data;
-using TalmeVio.Extensions.Utility;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Tabular;
 using TalmeVio.Data.TabularDefinition;

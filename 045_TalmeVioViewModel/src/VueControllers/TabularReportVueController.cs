@@ -6,11 +6,9 @@ using System.Windows;
 using TalmeVio.Core;
 using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Extensions.Console;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.View.Tabular;
-using TalmeVio.View.Tabular.Cube;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.Tabular;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.Analysis;
 
 namespace TalmeVio.ViewModel.Forms.Analyse
 {

@@ -1,6 +1,5 @@
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.Analysis;
 using TalmeVio.View.Statistics.Analysis;
 
 namespace TalmeVio.ViewModel.Forms.Analyse

@@ -13,7 +13,6 @@ using TalmeVio.Model;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
 using TalmeVio.View.DataView;
-using TalmeVio.View.DataView.QlikView;
 
 namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
 {

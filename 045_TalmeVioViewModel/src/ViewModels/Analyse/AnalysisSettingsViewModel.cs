@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Data;
-using TalmeVio.Model.Analysis;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Repository;
 using TalmeVio.View;
-using TalmeVio.View.Olap.Action;
 using TalmeVio.View.Statistics.Analysis;
-using TalmeVio.ViewModel.Document;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.ViewModels.Analyse

@@ -2,11 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data;
-using TalmeVio.Data.Access.Olap;
 using TalmeVio.View;
-using TalmeVio.View.Analysis;
-using TalmeVio.View.Framework;
-using TalmeVio.View.Reporting.Table;
 using TalmeVio.View.Statistics.Analysis;
 using TalmeVio.ViewModel.Forms;
 

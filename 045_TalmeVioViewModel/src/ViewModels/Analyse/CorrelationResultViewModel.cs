@@ -1,9 +1,5 @@
 using TalmeVio.Data;
-using TalmeVio.Data.Access.Olap;
 using TalmeVio.View;
-using TalmeVio.View.Analysis;
-using TalmeVio.View.Framework;
-using TalmeVio.View.Reporting.Table;
 using TalmeVio.View.Statistics.Analysis;
 using TalmeVio.ViewModel.Forms;
 

@@ -1,15 +1,11 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using TalmeVio.Data;
-using TalmeVio.Model.Analysis;
 using TalmeVio.View.Statistics.Analysis;
 using TalmeVio.Model;
 using System.Windows.Input;
-using TalmeVio.View.Statistics.PropertyMapping;
 using TalmeVio.Repository;
-using TalmeVio.Model.SaveBuilders;
 using Newtonsoft.Json;
-using TalmeVio.Repository.FileFormat;
 
 namespace TalmeVio.ViewModel.ViewModels.Analyse
 {

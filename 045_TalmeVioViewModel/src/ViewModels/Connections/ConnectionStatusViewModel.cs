@@ -1,5 +1,4 @@
 using Serilog;
-using TalmeVio.Applications;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.ViewModel.Forms;

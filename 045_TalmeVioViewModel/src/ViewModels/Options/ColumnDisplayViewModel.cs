@@ -1,5 +1,4 @@
 using System;
-using TalmeVio.ViewModel.Dragging;
 
 namespace TalmeVio.ViewModel.ViewModels.Options
 {

@@ -14,9 +14,7 @@ using TalmeVio.View.DataView;
 using TalmeVio.ViewModel.Forms;
 using Microsoft.Win32;
 using System.Windows;
-using TalmeVio.View.Events;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.EventHandlers;
 
 namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 {

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Autofac;
-using TalmeVio.API;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Platform.UserInterface.Wpf;
 using TalmeVio.Resources;
-using TalmeVio.View.Grid;
 
 namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 {

@@ -8,15 +8,11 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Markup;
-using TalmeVio.API;
-using TalmeVio.API.Operation;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Platform.UserInterface.Wpf;
 using TalmeVio.Resources;
 using TalmeVio.View.DimensionSlice;
-using TalmeVio.View.Grid.MemberProperties;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.ViewModels.ReportDefinition

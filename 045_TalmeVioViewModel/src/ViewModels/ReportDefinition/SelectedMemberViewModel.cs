@@ -9,7 +9,6 @@ using System.Windows.Input;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Data;
-using TalmeVio.Data.Forms;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
 using TalmeVio.Data.TabularDefinition;

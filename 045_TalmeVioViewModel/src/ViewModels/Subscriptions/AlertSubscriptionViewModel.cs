@@ -6,7 +6,6 @@ using System.Windows.Input;
 using TalmeVio.Model;
 using TalmeVio.Model.Subscriptions;
 using TalmeVio.View;
-using TalmeVio.View.Forms;
 using TalmeVio.ViewModel.BaseClasses;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;

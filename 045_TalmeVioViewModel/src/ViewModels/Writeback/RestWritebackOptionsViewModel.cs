@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using TalmeVio.Controller.Writeback;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.ViewModel.ViewModels.DataSource;
 
 namespace TalmeVio.ViewModel.ViewModels.Writeback
 {

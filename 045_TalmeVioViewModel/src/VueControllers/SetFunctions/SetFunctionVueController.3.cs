@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.ViewModel.Controls;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 

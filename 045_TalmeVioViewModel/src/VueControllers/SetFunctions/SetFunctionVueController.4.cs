@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.ViewModel.VueContext;
 
 namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {

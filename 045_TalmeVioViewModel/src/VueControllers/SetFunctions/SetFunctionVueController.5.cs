@@ -1,15 +1,10 @@
 using System.Collections.Generic;
 using Autofac;
 using TalmeVio.Core;
-using TalmeVio.Core.Visitors;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Types;
 using TalmeVio.Model;
-using TalmeVio.Model.VueModels;
-using TalmeVio.Model.ReportDefinition;
 using Newtonsoft.Json;
-using TalmeVio.Model.SetFunctions;
 
 namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {

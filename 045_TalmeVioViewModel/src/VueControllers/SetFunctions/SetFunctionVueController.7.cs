@@ -3,26 +3,11 @@ using System.Collections.Generic;
 using System.Windows.Controls;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Model.Commands;
-using TalmeVio.Data.ReportDefinition.DataProviderCache;
-using TalmeVio.ViewModel.Commands;
 using TalmeVio.ViewModel.Utility;
-using TalmeVio.ViewModel.Enums;
-using TalmeVio.Data.Mdx;
-using TalmeVio.Resources.Providers;
-using TalmeVio.ViewModel.VueController;
 using TalmeVio.Model;
-using TalmeVio.Data.ReportDefinition.DebugInfo;
 using TalmeVio.Repository;
-using TalmeVio.Core.Diagnostics;
-using TalmeVio.Repository.Connection;
-using TalmeVio.Core.Utility;
 using static TalmeVio.Data.ReportDefinition.AutoHSuppression;
-using TalmeVio.Model.Commands.Reports;
-using TalmeVio.ViewModel.VueControllers.Hierarchies.Common;
 using static TalmeVio.Data.Mdx.TalmeVioMdxExceptions;
-using TalmeVio.ViewModel.VueControllers.Hierarchies;
-using TalmeVio.ViewModel.VueControllers.ReportGrid;
 
 namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {

@@ -12,6 +12,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using Point = System.Windows.Point;
+using Color = System.Drawing.Color;
 
 namespace TalmeVio.ViewModel
 {

@@ -2,6 +2,7 @@ using System.Windows.Input;
 
 using TalmeVio.Data;
 using TalmeVio.Extensions;
+using IConnection = TalmeVio.Data.IConnection;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Repository;

@@ -10,6 +10,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Collections;
+using IList = System.Collections.IList;
 using TalmeVio.Model.Widgets;
 
 namespace TalmeVio.ViewModel

@@ -2,6 +2,7 @@ using System;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel
 {

@@ -12,6 +12,7 @@ using TalmeVio.Xml.Serialization;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using IList = System.Collections.IList;
 
 namespace TalmeVio.ViewModel
 {

@@ -9,7 +9,7 @@ public interface IDynamicChartTaskPane : ISmallMultipleTaskPaneCommon
 	/// <summary>
 	/// Raised with the chart design element that was selected.
 	/// </summary>
-	event EventHandler<TalmeVio.ViewModel.EventArgs<ChartDesignElements>> DesignElementSelectionChanged;
+	event EventHandler<TalmeVio.EventArgs<ChartDesignElements>> DesignElementSelectionChanged;
 	void SetChartDesignElement(ChartDesignElements designElement);
 	void UpdateChartLayout();
 }

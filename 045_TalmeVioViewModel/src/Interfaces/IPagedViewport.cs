@@ -16,8 +16,8 @@ namespace TalmeVio.ViewModel.Interfaces
         /// <summary>
         /// Double-click and click events carry the cell, and clicks also carry its rectangle.
         /// </summary>
-        event EventHandler<TalmeVio.ViewModel.EventArgs<Range>> CellDoubleClick;
-        event EventHandler<TalmeVio.ViewModel.EventArgs<Tuple<Range, Rectangle>>> CellClick;
+        event EventHandler<TalmeVio.EventArgs<Range>> CellDoubleClick;
+        event EventHandler<TalmeVio.EventArgs<Tuple<Range, Rectangle>>> CellClick;
 
         event EventHandler AfterRefreshView;
 

@@ -9,8 +9,8 @@ namespace TalmeVio.ViewModel.Interfaces
 		/// <summary>
 		/// Selected and changed events carry the chart object as the event data.
 		/// </summary>
-		event EventHandler<TalmeVio.ViewModel.EventArgs<object>> ChartObjectSelected;
-		event EventHandler<TalmeVio.ViewModel.EventArgs<object>> ChartObjectChanged;
+		event EventHandler<TalmeVio.EventArgs<object>> ChartObjectSelected;
+		event EventHandler<TalmeVio.EventArgs<object>> ChartObjectChanged;
 		/// <summary>
 		/// Ask the host to show or clear the task pane.
 		/// </summary>

@@ -13,8 +13,8 @@ namespace TalmeVio.ViewModel.Interfaces
 		/// </summary>
 		void RefreshView(bool blnUpdateSplitLocation = false);
 
-        event EventHandler<TalmeVio.ViewModel.EventArgs<Range>> CellDoubleClick;
-        event EventHandler<TalmeVio.ViewModel.EventArgs<Tuple<Range, Rectangle>>> CellClick;
+        event EventHandler<TalmeVio.EventArgs<Range>> CellDoubleClick;
+        event EventHandler<TalmeVio.EventArgs<Tuple<Range, Rectangle>>> CellClick;
 
 		event EventHandler AfterRefreshView;
 

@@ -12,6 +12,6 @@ namespace TalmeVio.ViewModel.Interfaces
 		bool InteractionControlsVisible { get; set; }
 		Bitmap GetBitmap();
 
-		event System.EventHandler<TalmeVio.ViewModel.EventArgs<SizeF>> SetShapeSize;
+		event System.EventHandler<TalmeVio.EventArgs<SizeF>> SetShapeSize;
 	}
 }

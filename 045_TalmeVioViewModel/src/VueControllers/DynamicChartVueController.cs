@@ -13,6 +13,7 @@ using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using Newtonsoft.Json;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Model;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -10,8 +10,8 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Collections;
+using IList = System.Collections.IList;
 using TalmeVio.Model.Widgets;
-using TalmeVio.ViewModel.Widgets;
 
 namespace TalmeVio.ViewModel
 {

@@ -1,8 +1,8 @@
 using System;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel
 {

@@ -4,21 +4,16 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Xml;
-using TalmeVio.View.Models.ReportDefinition;
 using TalmeVio.View.Charting;
-using TalmeVio.Model.Borders;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.ExcelMaps;
-using TalmeVio.Model.SmallMultipleChart;
-using TalmeVio.Model.Trendline;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel.Charts;
-using TalmeVio.ViewModel.Models.ReportDefinition;
 using TalmeVio.ViewModel.ReportDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using Newtonsoft.Json;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Model;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

@@ -38,6 +38,7 @@ using TalmeVio.Identity;
 using TalmeVio.Identity.Dorrilia;
 using TalmeVio.Model;
 using TalmeVio.Reflection;
+using Assembly = System.Reflection.Assembly;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
 using TalmeVio.SpreadsheetFunctions.Queries;

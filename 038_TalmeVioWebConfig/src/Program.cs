@@ -7,6 +7,7 @@ using TalmeVio.Repository.Admin;
 using TalmeVio.Web.Config.Forms;
 using System.Reflection;
 using TalmeVio.Reflection;
+using Assembly = System.Reflection.Assembly;
 
 using TalmeVio.Features;
 using TalmeVio.Identity;

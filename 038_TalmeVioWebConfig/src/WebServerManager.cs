@@ -104,7 +104,7 @@ namespace TalmeVio.Web.Config
 
 		#region Web Server Settings
 
-		internal void SetSetting(Site site, Microsoft.Web.Administration.Application app, string setting, string attribute, string strVal)
+		internal void SetSetting(Microsoft.Web.Administration.Site site, Microsoft.Web.Administration.Application app, string setting, string attribute, string strVal)
 		{
 			// Writes go to the host-level configuration with a location path of site name plus
 			// application path, e.g. "Default Web Site/app", so they apply only to that
@@ -117,12 +117,12 @@ namespace TalmeVio.Web.Config
 		/// <summary>
 		/// The value is written as "True" or "False", which GetSettingAsBool parses back.
 		/// </summary>
-		internal void SetSetting(Site site, Microsoft.Web.Administration.Application app,string setting, string attribute, bool blnVal)
+		internal void SetSetting(Microsoft.Web.Administration.Site site, Microsoft.Web.Administration.Application app,string setting, string attribute, bool blnVal)
 		{
 			SetSetting(site, app, setting, attribute, blnVal.ToString());
 		}
 
-		internal string GetSetting(Site site, Microsoft.Web.Administration.Application app, string setting, string attribute)
+		internal string GetSetting(Microsoft.Web.Administration.Site site, Microsoft.Web.Administration.Application app, string setting, string attribute)
 		{
 			// Reads use the application's merged web configuration, so they can return values
 			// inherited from higher levels and not only the ones SetSetting wrote.
@@ -131,7 +131,7 @@ namespace TalmeVio.Web.Config
 			return section.GetAttributeValue(attribute).ToString();
 		}
 
-		internal bool GetSettingAsBool(Site site, Microsoft.Web.Administration.Application app, string setting, string attribute)
+		internal bool GetSettingAsBool(Microsoft.Web.Administration.Site site, Microsoft.Web.Administration.Application app, string setting, string attribute)
 		{
 			string strVal = GetSetting(site, app, setting, attribute);
 			bool blnVal = false;
@@ -281,7 +281,7 @@ namespace TalmeVio.Web.Config
 
 		internal void SetAuthentication(string website, string directory, WebAuthType authType, bool blnSecure, string strUserID, string strPassword, bool updateForms)
 		{
-			Site site = _server.Sites[website];
+			Microsoft.Web.Administration.Site site = _server.Sites[website];
 			Microsoft.Web.Administration.Application app = site.Applications[directory];
 			Microsoft.Web.Administration.VirtualDirectory virtualDirectory 
                 = app.VirtualDirectories.FirstOrDefault();
@@ -426,7 +426,7 @@ namespace TalmeVio.Web.Config
 
 		internal void GetAuthentication(string website, string directory, bool checkForms)
 		{
-			Site site = _server.Sites[website];
+			Microsoft.Web.Administration.Site site = _server.Sites[website];
 			Microsoft.Web.Administration.Application app = site.Applications[directory];
 			Microsoft.Web.Administration.VirtualDirectory virtualDirectory 
                 = app.VirtualDirectories.FirstOrDefault();

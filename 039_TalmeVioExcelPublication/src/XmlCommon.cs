@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Xml.Serialization;
 using System.Xml;

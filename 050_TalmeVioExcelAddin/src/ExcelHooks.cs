@@ -20,6 +20,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Logging;
 using TalmeVio.Reflection;
+using Assembly = System.Reflection.Assembly;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Excel.Addin.Advanced.TaskPanes;

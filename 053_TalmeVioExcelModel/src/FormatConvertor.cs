@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using Microsoft.Office.Interop.Excel;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Model.CellFormat;
 
 namespace TalmeVio.Excel.Model

@@ -5,7 +5,7 @@ using SpreadsheetGear;
 using GemBox.Spreadsheet;
 
 using GbBorderPositions = TalmeVio.Model.Borders.BorderPositions;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Model.CellFormat;
 using TalmeVio.Model.ConditionalFormat;
 using TalmeVio.Model;

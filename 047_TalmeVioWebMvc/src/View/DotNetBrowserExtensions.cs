@@ -19,7 +19,7 @@ namespace TalmeVio.Web.Mvc.View
 		/// <param name="browser">The browser containing the chart.</param>
 		/// <param name="factor">The size factor by which to increase the dimensions of the image.</param>
 		/// <returns>The image.</returns>
-		internal static Image GetImage(Browser browser, int factor)
+		internal static Image GetImage(this DotNetBrowser.Browser browser, int factor)
 		{
 			// The JS side returns either a data URI string or the literal "async", meaning the
 			// image is not ready yet and must be fetched from a second function.
@@ -65,7 +65,7 @@ namespace TalmeVio.Web.Mvc.View
 		/// <param name="customChromiumDirectory">The path of the folder to look for Chromium in. See <see cref="BrowserPreferences.GetChromiumDir"/> and <see cref="BrowserPreferences.SetChromiumDir"/>.</param>
 		/// <param name="crashDumpDirectory">The directory to write crash logs to.</param>
 		/// <returns>The new engine.</returns>
-		internal static Browser CreateBrowserEngine(string settingsRootPath, string customChromiumDirectory, string crashDumpDirectory = null)
+		internal static DotNetBrowser.Browser CreateBrowserEngine(string settingsRootPath, string customChromiumDirectory, string crashDumpDirectory = null)
 		{
 			try
 			{
@@ -79,7 +79,7 @@ namespace TalmeVio.Web.Mvc.View
 			}
 		}
 
-		private static Browser CreateBrowserEngine(string settingsRootPath, string crashDumpDirectory, string customChromiumDirectory, bool allowCustomChromiumDirectory)
+		private static DotNetBrowser.Browser CreateBrowserEngine(string settingsRootPath, string crashDumpDirectory, string customChromiumDirectory, bool allowCustomChromiumDirectory)
 		{
 			// Clears leftover storage folders derived from the root, deleting only those that
 			// resolve inside the root; a failed delete makes the condition false for that

@@ -136,9 +136,9 @@ namespace TalmeVio.Data.Qlik.QlikReportDefinition
 					OtherTotalSpec = new OtherTotalSpecProp
 					{
 						SuppressOther = true,
-						TotalMode = TotalMode.TotalOff,
-						OtherMode = OtherMode.OtherCounted,
-						OtherSortMode = ranking.IsTop.Value ? OtherSortMode.OtherSortDescending : OtherSortMode.OtherSortAscending,
+						TotalMode = TotalMode.TOTAL_OFF,
+						OtherMode = OtherMode.OTHER_COUNTED,
+						OtherSortMode = ranking.IsTop.Value ? OtherSortMode.OTHER_SORT_DESCENDING : OtherSortMode.OTHER_SORT_ASCENDING,
 						OtherCounted = QlikConvertor.VariableToValueExpr(ranking.Count)
 					}
 				};
@@ -154,8 +154,8 @@ namespace TalmeVio.Data.Qlik.QlikReportDefinition
 					OtherTotalSpec = new OtherTotalSpecProp
 					{
 						SuppressOther = true,
-						TotalMode = TotalMode.TotalOff,
-						OtherMode = OtherMode.OtherAbsLimited,
+						TotalMode = TotalMode.TOTAL_OFF,
+						OtherMode = OtherMode.OTHER_ABS_LIMITED,
 						OtherLimitMode = QlikConvertor.Convert(filter.FilterOperation),
 						OtherLimit = QlikConvertor.VariableToValueExpr(filter.Value)
 					}

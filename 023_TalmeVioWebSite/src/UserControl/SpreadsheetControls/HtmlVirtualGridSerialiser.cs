@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Web.UI;
 using SpreadsheetGear;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.SpreadsheetFunctions;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Site.UserControl.DashboardControls;
 

@@ -7,24 +7,13 @@ using System.Windows.Forms;
 using TalmeVio.Controller;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Controls.Dialogs;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.Excel.UserInterface.Controls.Wpf;
-using TalmeVio.Forms;
-using TalmeVio.Licensing;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.HostedControls.Charting;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Resources;
 using wpfcontrols = TalmeVio.Excel.UserInterface.Controls.Wpf;
 using TalmeVio.Excel.Publication;
-using TalmeVio.Excel.UserInterface.Forms.Model;
-using TalmeVio.Excel.UserInterface.Forms.Model.Wpf;
-using TalmeVio.Excel.Publication.Dashboard;
-using TalmeVio.Excel.Model.Dashboard;
-using TalmeVio.Excel.Model.MenuItems;
-using TalmeVio.Licensing.Excel;
 
 namespace TalmeVio.Excel.UserInterface
 {

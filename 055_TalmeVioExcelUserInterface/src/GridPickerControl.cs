@@ -7,7 +7,6 @@ namespace TalmeVio.Excel.UserInterface
 	using TalmeVio.Excel.Model;
 	using TalmeVio.Excel.UserInterface.Controls;
 	using TalmeVio.Model;
-	using TalmeVio.Resources.Languages;
 
 	public class GridPickerControl : UserControl
 	{

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using TalmeVio.Model.CellFormat;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

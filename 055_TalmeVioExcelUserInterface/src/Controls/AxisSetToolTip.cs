@@ -2,7 +2,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.ComponentModel;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Info;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -9,18 +9,14 @@ using Microsoft.Office.Interop.Excel;
 using Vbl = Microsoft.Vbe.Interop.Forms;
 using VBIDE = Microsoft.Vbe.Interop;
 using TalmeVio.Controller;
-using TalmeVio.Core.Models;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Repository.TalmeVioRepository.Publication;
 using TalmeVio.View;
 using Point = System.Drawing.Point;
 using Axes = TalmeVio.Data.ReportDefinition.Axes;
-using TalmeVio.Controller.MemberProperties;
-using TalmeVio.Model.GridPublicationParameters;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Excel.Model;
 

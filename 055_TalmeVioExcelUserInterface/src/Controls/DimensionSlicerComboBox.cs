@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Repository.Shared;
 using View = TalmeVio.View;
 using Resources = TalmeVio.Resources;
 

@@ -10,7 +10,6 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Repository.Shared;
 using TalmeVio.Resources;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;

@@ -8,8 +8,6 @@ namespace TalmeVio.Excel.UserInterface.Controls
     using System.Windows.Forms;
 
     using TalmeVio.Collections;
-    using TalmeVio.Data.Metadata;
-    using TalmeVio.Data.Pivot;
     using TalmeVio.Excel.Model;
     using TalmeVio.Excel.UserInterface.Controls.Excel;
     using TalmeVio.Excel.UserInterface.Forms;

@@ -1,5 +1,3 @@
-using TalmeVio.Excel.UserInterface.Utils;
-using TalmeVio.Excel.Model.UserInterface;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Excel.UserInterface.Controls

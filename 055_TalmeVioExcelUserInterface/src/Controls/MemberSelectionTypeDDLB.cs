@@ -6,20 +6,16 @@ using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Properties;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Excel.UserInterface.Properties;
-using TalmeVio.Excel.UserInterface.Utils;
-using TalmeVio.Excel.Model.UserInterface;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View.Tabular;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.Excel.UserInterface.LaunchPad;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Controls.MemberSelections;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Excel.UserInterface.Properties;
 using TalmeVio.Data;

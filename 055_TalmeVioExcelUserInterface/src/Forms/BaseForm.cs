@@ -10,7 +10,6 @@ using System.Linq;
 using System.Data.OleDb;
 using TalmeVio.Excel.Model.Settings;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.ApplicationProperties;
 
 using TalmeVio.Excel.UserInterface.Controls;
 

@@ -6,7 +6,6 @@ namespace TalmeVio.Excel.UserInterface.Forms
     using TalmeVio.Excel.Model;
     using TalmeVio.Excel.UserInterface.Controls;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.ViewModel.ReportDefinition.AxisViewModel;
     using TalmeVio.Xml.Serialization;
     using System.Collections.Generic;
     using System.Linq;

@@ -9,7 +9,6 @@ using TalmeVio.Data;
 using TalmeVio.WebServiceClient;
 using TalmeVio.WebServiceClient.Repository;
 using TalmeVio.Controller;
-using TalmeVio.Excel.UserInterface.Forms.CubeComments;
 using System;
 using ActiveDatabaseSoftware.ActiveQueryBuilder;
 

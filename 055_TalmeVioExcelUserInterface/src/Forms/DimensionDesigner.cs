@@ -3,13 +3,8 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using TalmeVio.Data;
-using TalmeVio.Data.Xmla;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Excel.Helpers;
-using TalmeVio.Excel.UserInterface.Interfaces;
 using TalmeVio.Excel.Model;
-using TalmeVio.Forms;
-using TalmeVio.Core.Ui;
 using TalmeVio.Excel.UserInterface.Controls;
 
 namespace TalmeVio.Excel.UserInterface.Forms

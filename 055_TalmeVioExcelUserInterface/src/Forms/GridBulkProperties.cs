@@ -1,4 +1,3 @@
-using TalmeVio.Actions;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.Excel.Utility;
 using TalmeVio.Model;
 using ParameterList = System.Collections.Generic.IList<string>;
 using ParameterListList = System.Collections.Generic.IList<System.Collections.Generic.IList<string>>;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.MDX.Syntax;
 using TalmeVio.Model;
 
 namespace TalmeVio.Excel.UserInterface.Forms

@@ -11,18 +11,13 @@ using ExcelDna.Integration;
 using ExcelCube = TalmeVio.Excel.Cube;
 
 using TalmeVio.Controller;
-using TalmeVio.Controller.Optionalfeature;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.Excel.WebServiceClient;
 using TalmeVio.Model;
-using TalmeVio.Model.Helper;
 using TalmeVio.Repository;
-using TalmeVio.WebServiceModel;
-using TalmeVio.WebServiceModel.Request;
 
 public partial class InCellChartDesigner : BaseForm
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using ValueTupleReportDefinition = TalmeVio.Data.ReportDefinition;
-using TalmeVio.Controller.Events;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Controller;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Extensions;
 using TalmeVio.Model;

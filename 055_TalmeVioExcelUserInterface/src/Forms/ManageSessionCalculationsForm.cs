@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-using TalmeVio.Excel.UserInterface.Controls.SessionCalculations;
 using TalmeVio.Excel.UserInterface.Controls.Tabular;
 using TalmeVio.Excel.UserInterface.Properties;
 using TalmeVio.Excel.UserInterface.SessionCalculations;

@@ -10,17 +10,13 @@ using System.Xml.Schema;
 using System.Drawing;
 
 using TalmeVio.Model;
-using TalmeVio.Model.Charts;
 using TalmeVio.View;
 using TalmeVio.Model.CubeDefinition;
 using TalmeVio.Controller;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Repository;
 using TalmeVio.Excel.Publication;
-using TalmeVio.Model.Style;
 using TalmeVio.Xml;
-using TalmeVio.Xml.Subscription.Delivery;
-using TalmeVio.Excel.Publication.Styling;
 using TalmeVio.WebServiceClient;
 
 namespace TalmeVio.Excel.UserInterface.Forms

@@ -11,7 +11,6 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.ImageLists;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Resources;
-using TalmeVio.Data.ConnectionParameters;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

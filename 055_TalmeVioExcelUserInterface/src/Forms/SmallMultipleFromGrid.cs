@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
-using TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
 
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Form.ShowIcon' is unsupported on: 'ios', 'maccatalyst', 'tvos'

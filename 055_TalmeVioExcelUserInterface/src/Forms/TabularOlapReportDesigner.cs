@@ -11,7 +11,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
-using TalmeVio.Excel.UserInterface.Controls.MDDataGrid;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using TalmeVio.Core.Utilities;
 using TalmeVio.Data;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;

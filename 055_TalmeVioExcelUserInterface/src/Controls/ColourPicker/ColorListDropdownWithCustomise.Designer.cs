@@ -5,7 +5,6 @@ using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using System.ComponentModel;
 using System.Drawing;
-using TalmeVio.Excel.MainForm;
 
 namespace TalmeVio.Excel.UserInterface.Controls.ColourPicker
 {

@@ -5,7 +5,6 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using System.Drawing;
-using TalmeVio.Excel.MainForm;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Wpf.HostedControls;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using TalmeVio.Model.Map;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Maps

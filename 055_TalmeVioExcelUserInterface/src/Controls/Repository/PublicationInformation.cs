@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using TalmeVio.Controller;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.Repository;
 using TalmeVio.Excel.Model;
 using TalmeVio.Extensions;
 using TalmeVio.Model.PublishedFiles;

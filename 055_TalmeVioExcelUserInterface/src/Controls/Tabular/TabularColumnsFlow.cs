@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Data;
-using TalmeVio.Data.Properties;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.View;

@@ -13,7 +13,6 @@ using TalmeVio.WebServiceClient;
 using System.Drawing;
 using TalmeVio.Resources;
 using TalmeVio.Model;
-using TalmeVio.UserInterface;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

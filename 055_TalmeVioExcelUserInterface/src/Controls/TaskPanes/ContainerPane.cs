@@ -6,7 +6,6 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 	using System.Runtime.InteropServices;
 	using System.Windows.Forms;
 
-	using TalmeVio.Data.Web.Client;
 	using TalmeVio.Excel.Model.Settings;
 	using TalmeVio.Extensions;
 	using TalmeVio.ViewModel;

@@ -3,10 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using ExcelDna.Integration.CustomUI;
 using TalmeVio.Extensions;
-using TalmeVio.Repository.Interfaces;
 using TalmeVio.Resources;
-using TalmeVio.Service;
-using TalmeVio.Service.Extensions;
 using System.ComponentModel;
 using System.Windows.Forms;
 

@@ -8,7 +8,6 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 	using System.Drawing;
 	using System.Linq;
 	using System.Runtime.InteropServices;
-	using View.SmallMultipleCharts;
 	using ViewModel.Forms;
 	using TalmeVio.Data.ReportDefinition;
 	using TalmeVio.Excel.Model;

@@ -9,7 +9,6 @@ using TalmeVio.View;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Readers;
 using TalmeVio.Resources;
-using TalmeVio.Diagnostics;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data;
 using TalmeVio.Extensions;

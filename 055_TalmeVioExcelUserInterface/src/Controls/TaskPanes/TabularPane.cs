@@ -3,11 +3,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Forms.Tabular;
 using TalmeVio.Excel.UserInterface.Interop;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Controller;
-using TalmeVio.Model.Extensions;
 using TalmeVio.Model;
 
 namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes

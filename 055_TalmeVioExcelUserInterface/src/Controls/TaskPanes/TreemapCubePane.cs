@@ -5,17 +5,11 @@ using System.Windows.Forms;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.Treemaps;
 using TalmeVio.Excel.UserInterface.Properties;
-using TalmeVio.Excel.UserInterface.Utilities;
-using TalmeVio.Interface;
 using TalmeVio.Controller;
-using TalmeVio.Excel.UserInterface.Dialogs;
 using System.Runtime.InteropServices;
 using TalmeVio.Excel.Controller;
-using TalmeVio.Interface.Logging;
 using TalmeVio.Excel.UserInterface.Interop;
-using TalmeVio.SpreadsheetFunctions.MdxDataFunctions.Member;
 
 namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 {

@@ -4,9 +4,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
 using TalmeVio.Excel.UserInterface.Interop;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.WPFBase.Base;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.TaskPanes.Windows.WPF;
 
 namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using TalmeVio.Model.CubeComments;
-using TalmeVio.Excel.UserInterface.Forms.CubeComments;
 using TalmeVio.View;
 using TalmeVio.Resources;
 using TalmeVio.Model;

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 
 using TalmeVio.Collections;
 using TalmeVio.Data.ReportDefinition;

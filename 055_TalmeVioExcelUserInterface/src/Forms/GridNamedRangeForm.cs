@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;

@@ -3,6 +3,7 @@ namespace TalmeVio.Excel.UserInterface.Forms;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 
 using Autofac;
 

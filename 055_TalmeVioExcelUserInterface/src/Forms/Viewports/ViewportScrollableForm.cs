@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Shapes;
 using TalmeVio.Model;

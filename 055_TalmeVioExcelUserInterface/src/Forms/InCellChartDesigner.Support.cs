@@ -1,11 +1,11 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.MDX.Syntax;
 using TalmeVio.Model;
 
 namespace TalmeVio.Excel.UserInterface.Forms

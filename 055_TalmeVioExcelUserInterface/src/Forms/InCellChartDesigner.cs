@@ -3,6 +3,7 @@ namespace TalmeVio.Excel.UserInterface.Forms;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 
 using Autofac;
 
@@ -11,18 +12,13 @@ using ExcelDna.Integration;
 using ExcelCube = TalmeVio.Excel.Cube;
 
 using TalmeVio.Controller;
-using TalmeVio.Controller.Optionalfeature;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
-using TalmeVio.Excel.WebServiceClient;
 using TalmeVio.Model;
-using TalmeVio.Model.Helper;
 using TalmeVio.Repository;
-using TalmeVio.WebServiceModel;
-using TalmeVio.WebServiceModel.Request;
 
 public partial class InCellChartDesigner : BaseForm
 {

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Web;
 using TalmeVioAutoScaleSeries = TalmeVio.Model.Charting.IAutoScaleSeries;
 using TalmeVio.Model;
-using TalmeVio.Model.BusinessChart;
+using static TalmeVio.Model.BusinessChart;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.UserFormatting;
 
 namespace TalmeVio.View
 {

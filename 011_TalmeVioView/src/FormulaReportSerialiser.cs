@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 
-using TalmeVio.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Model;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Mdx;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Knockdown;
 using TalmeVio.Controller;
 using TalmeVio.View.Grids;
 using System.Linq;

@@ -7,14 +7,10 @@ using System.Text.RegularExpressions;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Launch;
 using TalmeVio.Data.Mdx;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.Enums;
 using TalmeVio.View;
-using TalmeVio.View.Adapters;
-using TalmeVio.Windows.Commands.Layout;
 using static TalmeVio.Model.Grid;
 
 namespace TalmeVio.View

@@ -12,10 +12,7 @@ using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.Controller;
 using TalmeVio.Extensions;
-using OlapExtensions = TalmeVio.Data.OlapExtensions;
-using TalmeVio.Data.Connect;
 using System.Diagnostics.CodeAnalysis;
-using TalmeVio.Model.Serialising;
 
 namespace TalmeVio.View
 {
@@ -107,19 +104,19 @@ namespace TalmeVio.View
 			}
 		}
 
-		private void FormatRange(Point pt, CellFormat CellFmt, TalmeVio.Model.Range ConditionalFormatRange, CubeComments.CubeComment comment)
+		private void FormatRange(Point pt, CellFormat CellFmt, TalmeVio.Model.Range ConditionalFormatRange, TalmeVio.Model.CubeComments.CubeComment comment)
 		{
 			FormatRange(pt, CellFmt, ConditionalFormatRange);
 			ApplyGridComment(sheet.Cells[pt], comment);
 		}
 
-		private void FormatRange(Rectangle oRect, CellFormat CellFmt, TalmeVio.Model.Range ConditionalFormatRange, CubeComments.CubeComment comment)
+		private void FormatRange(Rectangle oRect, CellFormat CellFmt, TalmeVio.Model.Range ConditionalFormatRange, TalmeVio.Model.CubeComments.CubeComment comment)
 		{
 			FormatRange(oRect, CellFmt, ConditionalFormatRange);
 			ApplyGridComment(sheet.Cells[oRect.Top, oRect.Left], comment);
 		}
 
-		private void ApplyGridComment(TalmeVio.Model.Range range, CubeComments.CubeComment comment)
+		private void ApplyGridComment(TalmeVio.Model.Range range, TalmeVio.Model.CubeComments.CubeComment comment)
 		{
 			if (comment is { })
 			{

@@ -4,14 +4,10 @@ using System.Drawing;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
-using TalmeVio.Controller.Grid;
-using TalmeVio.Controller.Spinner;
-using TalmeVio.Controller.Theme;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Resources.Properties;
 using TalmeVio.View.Grids.ExternalMemberResolution;
 using TalmeVio.Xml.Serialization;
 

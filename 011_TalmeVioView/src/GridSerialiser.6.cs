@@ -3,21 +3,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
-using TalmeVio.Data.ClientServices;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Logging;
 using TalmeVio.Model;
 using TalmeVio.View.Grids;
 using Axes = TalmeVio.Data.ReportDefinition.Axes;
 using TalmeVio.Extensions;
-using TalmeVio.ReportDefinition.OlapStructures;
 using System.Globalization;
-using TalmeVio.Extensions.OlapStructures;
-using TalmeVio.Data.ReportDefinition.ChatGPT;
-using TalmeVio.Data.ReportDefinition.ChatGPT.TypeGenerator.Core;
 using TalmeVio.Resources;
 using static TalmeVio.View.SerialiserBase;
-using TalmeVio.Model.Events;
 
 namespace TalmeVio.View
 {

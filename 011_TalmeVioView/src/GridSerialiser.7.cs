@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 
-using static TalmeVio.Data.Support.StringExtensionMethods;
 using TalmeVio.Collections;
 using TalmeVio.Extensions;
 using TalmeVio.Data;

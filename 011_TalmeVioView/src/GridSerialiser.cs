@@ -15,7 +15,6 @@ using TalmeVio.Logging;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View.Grids;
-using TalmeVio.View.PivotGrid;
 using TalmeVio.View.Reports;
 
 namespace TalmeVio.View

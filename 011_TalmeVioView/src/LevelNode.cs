@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Data.ViewModel;
 
 namespace TalmeVio.View
 {

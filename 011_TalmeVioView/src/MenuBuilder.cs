@@ -8,7 +8,7 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.FlexReporting;
 using TalmeVio.Model.Menus;
-using TalmeVio.Model.Workbook;
+using static TalmeVio.Model.Workbook;
 using TalmeVio.Resources;
 
 namespace TalmeVio.View

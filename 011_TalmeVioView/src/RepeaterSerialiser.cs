@@ -9,8 +9,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Logging;
 using TalmeVio.Model;
-using TalmeVio.Model.Grids;
-using TalmeVio.Utility;
 using TalmeVio.View.DataView;
 using TalmeVio.View.Tabular;
 using TalmeVio.View.Reports;

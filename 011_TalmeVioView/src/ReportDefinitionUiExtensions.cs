@@ -7,13 +7,10 @@ using TalmeVio.Model;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Library;
 using System.Linq;
 using System.Text;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Data.Readers;
-using TalmeVio.Presentation;
-using TalmeVio.Data.ReportDefinition.Impl;
 using TalmeVio.Resources;
 
 namespace TalmeVio.View

@@ -1,6 +1,5 @@
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Library;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 

@@ -7,8 +7,6 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Request;
-using TalmeVio.Drawing;
 using TalmeVio.Model;
 using TalmeVio.Extensions;
 using System.Runtime.CompilerServices;

@@ -5,7 +5,7 @@ using System.Text;
 using System.Web.UI;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.BusinessChart;
+using static TalmeVio.Model.BusinessChart;
 using TalmeVio.Model.Charting;
 using TalmeVio.Model.Charting.JSCharting;
 

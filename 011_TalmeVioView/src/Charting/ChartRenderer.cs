@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using TalmeVio.Model;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 
 namespace TalmeVio.View.Charting
 {

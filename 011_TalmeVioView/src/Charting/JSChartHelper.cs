@@ -2,9 +2,8 @@ using System;
 using System.IO;
 using System.Text;
 using System.Web.UI;
-using TalmeVio.Controller.Helper;
 using TalmeVio.Model.Charting.JSCharting;
-using TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.View.Charting
 {

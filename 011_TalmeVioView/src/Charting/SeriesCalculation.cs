@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.View.Statistics.Analysis;
 
 namespace TalmeVio.View.Charting

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Newtonsoft.Json;
 using TalmeVio.Data;
-using TalmeVio.Extensions.LINQ;
 using TalmeVio.Model;
 using TalmeVio.Model.BusinessRules;
 using TalmeVio.Model.Charting;

@@ -3,6 +3,7 @@ using System.Data.Odbc;
 using System.Data.OleDb;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
+using IConnection = TalmeVio.Data.IConnection;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 

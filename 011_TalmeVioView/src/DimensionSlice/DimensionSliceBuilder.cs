@@ -9,6 +9,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
+using Parameter = TalmeVio.Data.Relational.Parameter;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View.Reports;

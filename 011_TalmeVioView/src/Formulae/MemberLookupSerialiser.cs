@@ -6,11 +6,10 @@ using TalmeVio.Data;
 using TalmeVio.Data.Readers;
 using DE = TalmeVio.Data.DataEngine;
 using SC = TalmeVio.Data.ReportDefinition.SelectionItem;
-using TalmeVio.DataSet;
 using TalmeVio.Model;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Model.Workbook.ArgumentSnifferInfo;
+using static TalmeVio.Model.Workbook.ArgumentSnifferInfo;
 
 namespace TalmeVio.View.Formulae
 {

@@ -8,16 +8,14 @@ using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.DataClient;
-using TalmeVio.Data.ExcelFormat;
 using TalmeVio.Data.Formatting;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.View.Grids.ExternalMemberResolution;
-using TalmeVio.View.Grids.ExternalMemberResolution.ClientCalculatedMemberResolution;
 using TalmeVio.Extensions;
-using TalmeVio.Data.ReportDefinition.MicroCharts;
+using Member = TalmeVio.Data.Formatting.Member;
+using Dimension = TalmeVio.Data.ReportDefinition.Dimension;
 
 namespace TalmeVio.View.Grids
 {

@@ -12,7 +12,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Logging;
 using Range = TalmeVio.Model.Range;
 using static TalmeVio.Data.ReportDefinition.CustomSelectionItem;
-using TalmeVio.Logging.Collections;
 
 namespace TalmeVio.View.MultisheetTemplate
 {

@@ -10,7 +10,6 @@ using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using TalmeVio.View.Charting;
 using TalmeVio.View.Charting.Json;
-using TalmeVio.View.Report;
 using Chart = TalmeVio.View.Charting.Json.Chart;
 using Series = TalmeVio.View.Charting.Json.Series;
 
@@ -32,7 +31,7 @@ namespace TalmeVio.View.SmallMultipleCharts
         /// Only the first business chart part is used; every series lookup and chart type test
         /// assumes at least one part exists.
         /// </summary>
-        BusinessChartPart Part { get { return Chart.BusinessChart.Parts[0]; } }
+        TalmeVio.Model.BusinessChartPart Part { get { return Chart.BusinessChart.Parts[0]; } }
 
         internal SmallMultipleBusinessChartJsonRenderer(DataEngine de, Workbook book, TalmeVio.Model.SmallMultipleChart chart)
             : base(de, book, chart)

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Controller;

@@ -9,7 +9,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
-using TalmeVio.Resources.Localization;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -5,17 +5,14 @@ using System.Runtime.CompilerServices;
 using System.Linq;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Text;
-using TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.SmallMultipleChart;
+using Axis = TalmeVio.Data.ReportDefinition.Axis;
 using System.Drawing;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Cube;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Extensions;
 using TalmeVio.View.Statistics;
-using TalmeVio.View.Filters;
-using TalmeVio.Model.Utility;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

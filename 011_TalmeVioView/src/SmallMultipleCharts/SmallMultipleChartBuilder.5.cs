@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using TalmeVio.Business.Charting;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
@@ -12,10 +11,9 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Reports.Resources;
 using TalmeVio.View.Charting;
-using TalmeVio.View.Resources;
 using static TalmeVio.Model.SmallMultipleChart;
+using Axis = TalmeVio.Model.Charting.Axis;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

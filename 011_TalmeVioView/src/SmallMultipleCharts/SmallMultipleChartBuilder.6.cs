@@ -3,19 +3,14 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using TalmeVio.Collections;
-using TalmeVio.Controller.CodeExpression;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.ApplicationData;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Common;
-using TalmeVio.Model.Grid;
-using TalmeVio.Model.ReportObjects;
+using static TalmeVio.Model.Grid;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
-using TalmeVio.Shared;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

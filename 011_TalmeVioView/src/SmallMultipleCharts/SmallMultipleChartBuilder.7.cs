@@ -4,23 +4,18 @@ using System.Collections.Generic;
 using System.Linq;
 
 using TalmeVio.Extensions;
-using TalmeVio.UILib;
 using TalmeVio.Collections;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Converters;
-using TalmeVio.Model.SmallMultipleChart;
-using TalmeVio.Model.SmallMultipleChart.Map;
+using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Client;
 using TalmeVio.Core;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using System.Drawing;
 using System.Web;
-using TalmeVio.Model.DataVisualisation;
-using static TalmeVio.MathNet.ExtensionLinq;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -6,15 +6,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
-using TalmeVio.Constants;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.SmallMultipleCharts;
 using TalmeVio.Resources;
-using TalmeVio.Targets;
 
 namespace TalmeVio.View.SmallMultipleCharts {
 	/// <summary>

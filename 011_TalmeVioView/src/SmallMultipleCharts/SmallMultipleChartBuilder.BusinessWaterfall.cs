@@ -7,7 +7,6 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.View.Forms;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

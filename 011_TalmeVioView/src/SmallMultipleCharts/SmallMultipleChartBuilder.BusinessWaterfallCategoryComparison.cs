@@ -9,7 +9,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.View.Forms;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.View.SmallMultipleCharts

@@ -9,7 +9,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.View.Forms;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using TalmeVio.Data;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Borders;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Data.Client;
 using TalmeVio.Extensions;
 using TalmeVio.Model;

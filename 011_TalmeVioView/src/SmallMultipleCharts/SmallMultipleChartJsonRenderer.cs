@@ -18,7 +18,6 @@ using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
 using TalmeVio.View.Charting;
 using TalmeVio.View.Charting.Json;
-using Json = TalmeVio.View.Charting.Json;
 using Border = TalmeVio.View.Charting.Json.Format.Border;
 using Member = TalmeVio.View.Charting.Json.Member;
 using MemberAxis = TalmeVio.View.Charting.Json.MemberAxis;
@@ -26,6 +25,7 @@ using SeriesChartType = TalmeVio.Model.Charting.SeriesChartType;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {
+	using Json = TalmeVio.View.Charting.Json;
 	public class SmallMultipleChartJsonRenderer : JsonChartRenderer
 	{
 		public SmallMultipleChart Chart { get; private set; }

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Data;
 using TalmeVio.Data.Alias;
-using TalmeVio.Data.Exceptions;
 using TalmeVio.Model;
-using TalmeVio.Model.Splashtop;
 
 namespace TalmeVio.View.TM1
 {

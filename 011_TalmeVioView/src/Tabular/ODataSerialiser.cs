@@ -2,7 +2,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Relational;
 using TalmeVio.Model;
-using TalmeVio.Model.HTML;
 
 namespace TalmeVio.View.Tabular
 {

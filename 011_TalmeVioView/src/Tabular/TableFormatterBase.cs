@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using TalmeVio.Core;
 using TalmeVio.Data.Access;
-using static TalmeVio.Model.ConditionalFormattingSetting;
 
 namespace TalmeVio.View.Tabular
 {

@@ -5,7 +5,7 @@ using System.Globalization;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Model;
-using TalmeVio.Model.Table;
+using static TalmeVio.Model.Table;
 
 namespace TalmeVio.View.Tabular
 {

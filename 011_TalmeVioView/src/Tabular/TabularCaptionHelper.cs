@@ -10,7 +10,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Data.AnalysisServices;
 
-using TalmeVio.View.Dialogs.Filters;
 using TalmeVio.Model;
 using TalmeVio.Extensions;
 

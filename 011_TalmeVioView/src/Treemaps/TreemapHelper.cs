@@ -4,7 +4,6 @@ using System.Linq;
 using TalmeVio.Model;
 using TalmeVio.Data.Access;
 using System.Globalization;
-using TalmeVio.WindowsDataUI;
 using TalmeVio.Extensions;
 using System.Drawing;
 using System.Drawing.Imaging;

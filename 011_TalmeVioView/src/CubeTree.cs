@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Resources;
+using TabularDefinition = TalmeVio.Data.TabularDefinition;
 
 namespace TalmeVio.View {
 	public class NamedSetFolderNode : FolderNode<NamedSetMetadata> {

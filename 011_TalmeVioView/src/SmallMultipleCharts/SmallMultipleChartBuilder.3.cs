@@ -9,6 +9,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
+using ReportDefinition = TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

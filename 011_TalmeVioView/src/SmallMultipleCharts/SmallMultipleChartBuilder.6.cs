@@ -11,6 +11,7 @@ using TalmeVio.Model.Charting;
 using static TalmeVio.Model.Grid;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
+using ReportDefinition = TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -214,7 +214,7 @@ namespace TalmeVio.ViewModel
       get
       {
         var vp = Viewport;
-        return (vp != null) && vp.Type == Viewport.Types.WithScrollbars;
+        return (vp != null) && vp.Type == Viewport.Types.Scrollable;
       }
     }
     public bool CanScrollVertical
@@ -222,7 +222,7 @@ namespace TalmeVio.ViewModel
       get
       {
         var vp = Viewport;
-        return (vp != null) && vp.Type == Viewport.Types.WithScrollbars;
+        return (vp != null) && vp.Type == Viewport.Types.Scrollable;
       }
     }
     public Stretch ImageStretching
@@ -230,13 +230,13 @@ namespace TalmeVio.ViewModel
       get
       {
         // Scrolling panels show the picture at its own size, so cells keep their natural scale.
-        if (Viewport?.Type == Viewport.Types.WithScrollbars)
+        if (Viewport?.Type == Viewport.Types.Scrollable)
         {
           //However it can't be 'None', because of the issues with doing that to handle overflow
           //If there is overflow then we will have made a 2-area split and end up only taking the minimum required as an image.
           return Stretch.None;
         }
-        if (Viewport?.Type == Viewport.Types.MaintainAspectRatio)
+        if (Viewport?.Type == Viewport.Types.AspectLocked)
         {
           return Stretch.Uniform;
         }

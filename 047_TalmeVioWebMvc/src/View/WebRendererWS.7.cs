@@ -383,7 +383,7 @@ public partial class WebRendererWS : IRendererWS
 				{
 					continue;
 				}
-				if (allViewport.Type == TalmeVio.Model.Viewport.Types.floating)
+				if (allViewport.Type == TalmeVio.Model.Viewport.Types.Floating)
 				{
 					WebSheet webSheet2 = Book.WebSheets[allViewport.FloatingObjectSheetName];
 					if (getSheetObjects(webSheet2).Contains(obj) || getRequirements(webSheet2).Contains(obj.Guid))

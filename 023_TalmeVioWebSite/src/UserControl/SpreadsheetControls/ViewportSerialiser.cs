@@ -132,7 +132,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				var sheet = ViewportTargetSheet;
 				if (_floatingObject != null)
 					chartList = new[] { _floatingObject };
-				else if (_shapeObject.Type == Model.Shapes.Types.GroupedShape)
+				else if (_shapeObject.Type == Model.Shapes.Types.Group)
 				{
 					var list = new List<WebModel.IFloatingWebObject>();
 					foreach (var item in ((Model.Shapes.GroupedShape)_shapeObject).GroupedItems)

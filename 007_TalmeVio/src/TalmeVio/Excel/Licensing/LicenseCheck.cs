@@ -833,7 +833,7 @@ namespace TalmeVio.Excel.Licensing
             return returnData;
         }
 
-        public bool CanConnect(object connectionType, Data.ResolverTypes resolverType = Data.ResolverTypes.Relational, Data.AuthenticationTypes authType = Data.AuthenticationTypes.None)
+        public bool CanConnect(object connectionType, Data.ResolverTypes resolverType = Data.ResolverTypes.None, Data.AuthenticationTypes authType = Data.AuthenticationTypes.UsernamePassword)
         {
             // Viewer, TM1Vis and Dorrilia Closed licences each allow exactly one connection type
             // and return before the auth and type checks. The ImsResolver check applies only to

@@ -35,6 +35,14 @@ namespace TalmeVio.Model
             Viewport.Type = Viewport.Types.Scrollable;
         }
 		#endregion
+
+        /// <summary>
+        /// Makes the viewport this trigger holds; subclasses return their device's viewport.
+        /// </summary>
+        protected virtual Viewport NewViewport()
+        {
+            return new Viewport();
+        }
 		#region Serialise / Deserialise
 		public override void WriteXml(XmlWriter writer)
         {

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace TalmeVio.Model.Shapes
+{
+    /// <summary>
+    /// The charts embedded on one sheet.
+    /// </summary>
+    public interface IChartObjectCollection : IEnumerable<IChartObject>
+    {
+    }
+}

@@ -668,7 +668,7 @@ namespace TalmeVio.Excel.Model {
 
         public override void InsertCells(Int32 row1Offset, Int32 column1Offset, Int32 row2Offset, Int32 column2Offset, InsertShiftDirection direction, InsertedValueHandling valueHandling) {
             using(ExcelSafeLocale.BeginSafeLocale()) {
-                XlDirection toDirection = (direction == InsertShiftDirection.DataRight) ? XlDirection.xlDown : XlDirection.xlToRight;
+                XlDirection toDirection = (direction == InsertShiftDirection.Right) ? XlDirection.xlDown : XlDirection.xlToRight;
 
                 dynamic Result = ((Range)Cells[row1Offset, column1Offset, row2Offset, column2Offset]).ExcelRange.Insert(toDirection);
                 // Insert can return null. Formats are only cleared when it reported success and
@@ -681,7 +681,7 @@ namespace TalmeVio.Excel.Model {
 
         public override void DeleteCells(Int32 row1Offset, Int32 column1Offset, Int32 row2Offset, Int32 column2Offset, DeleteShiftDirection direction) {
             using(ExcelSafeLocale.BeginSafeLocale()) {
-                XlDirection toDirection = (direction == DeleteShiftDirection.DataLeft) ? XlDirection.xlUp : XlDirection.xlToLeft;
+                XlDirection toDirection = (direction == DeleteShiftDirection.Up) ? XlDirection.xlUp : XlDirection.xlToLeft;
 
                 ((Range)Cells[row1Offset, column1Offset, row2Offset, column2Offset]).ExcelRange.Delete(toDirection);
             }

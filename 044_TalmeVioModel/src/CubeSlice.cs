@@ -5,7 +5,6 @@ using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
 using System.CodeDom.Compiler;
 using TalmeVio.Xml;
-using TalmeVioModel.ReportPages;
 using TalmeVio.Data;
 
 

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using TalmeVio.Extensions;
 using TalmeVio.Xml.Serialization;
-using TalmeVioModel.ReportPages;
 using TalmeVio;
 using TalmeVio.Xml;
 

@@ -3284,6 +3284,13 @@ namespace TalmeVio.Model
             }
         }
 
+        /// <summary>
+        /// A grid is sourced from its query, never from a sheet range.
+        /// </summary>
+        Range IDataSourcedObject.DataRange { get => null; set { if (value != null) throw new ArgumentException("A grid has no data range"); } }
+        bool IDataSourcedObject.DataRangeHasHeaders { get => false; set { } }
+        bool IDataSourcedObject.DataRangeReadHiddenCells { get => false; set { } }
+
         public ITableQuery Query
         {
             get

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Extensions;
+using TalmeVio.Extensions;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;

@@ -15,8 +15,8 @@ namespace TalmeVio.Model
         /// <param name="resolverType">defines the flavour of the conn type (powerpivot/jet/etc)</param>
         /// <param name="authType">defines the authentication type (integrated/non-integrated)</param>
         /// <returns>true if the license allows you to use this</returns>
-        bool CanConnect(object connectionType, ResolverTypes resolverType = ResolverTypes.Unknown,
-            AuthenticationTypes authType = AuthenticationTypes.NonIntegrated);
+        bool CanConnect(object connectionType, ResolverTypes resolverType = ResolverTypes.None,
+            AuthenticationTypes authType = AuthenticationTypes.UsernamePassword);
 
         /// <summary>
         /// True if the product is a runtime only

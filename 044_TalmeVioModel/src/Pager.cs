@@ -22,7 +22,7 @@ namespace TalmeVio.Model
 		{
 			Guid = System.Guid.NewGuid();
 			IgnorePagerOnRenderType = PagerRenderTypes.None;
-			ReportAxis = ReportDefinition.Axes.COLUMNS;
+			ReportAxis = Data.ReportDefinition.Axes.Columns;
 			Layout = Directions.Horizontal;
 			TextboxVisible = true;
 			PrintObject = true;
@@ -59,7 +59,7 @@ namespace TalmeVio.Model
 		public System.Drawing.Rectangle AssociatedRectangle { get; set; }
 
 		public Guid ReportGuid { get; set; }
-		public ReportDefinition.Axes ReportAxis { get; set; }
+		public Data.ReportDefinition.Axes ReportAxis { get; set; }
 
 		public bool Enabled { get; set; }
 
@@ -304,7 +304,7 @@ namespace TalmeVio.Model
 						ReportGuid = new System.Guid(reader.ReadElementContentAsString());
 						continue;
 					case "reportaxis":
-						ReportAxis = (ReportDefinition.Axes)reader.ReadElementContentAsInt();
+						ReportAxis = (Data.ReportDefinition.Axes)reader.ReadElementContentAsInt();
 						continue;
 
 					case "totalsizecell":
@@ -358,16 +358,16 @@ namespace TalmeVio.Model
         /// A Table pages only columns, and a Grid or Repeater pages both axes. Anything else,
         /// including null, gets an empty array.
         /// </summary>
-        public static ReportDefinition.Axes[] GetApplicableAxes(IGuidObject? obj)
+        public static Data.ReportDefinition.Axes[] GetApplicableAxes(IGuidObject? obj)
 		{
 			if (obj is Table)
-				return new ReportDefinition.Axes[] { ReportDefinition.Axes.COLUMNS };
+				return new Data.ReportDefinition.Axes[] { Data.ReportDefinition.Axes.Columns };
 			if (obj is Grid)
-				return new ReportDefinition.Axes[] { ReportDefinition.Axes.ROWS, ReportDefinition.Axes.COLUMNS };
+				return new Data.ReportDefinition.Axes[] { Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns };
 			if (obj is Repeater)
-				return new ReportDefinition.Axes[] { ReportDefinition.Axes.ROWS, ReportDefinition.Axes.COLUMNS };
+				return new Data.ReportDefinition.Axes[] { Data.ReportDefinition.Axes.Rows, Data.ReportDefinition.Axes.Columns };
 
-			return new ReportDefinition.Axes[] { };
+			return new Data.ReportDefinition.Axes[] { };
 		}
 
 		#endregion

@@ -42,15 +42,15 @@ namespace TalmeVio.Model
 				ColumnAbsolute = true;
 		}
 
-		[SerialisationHelper("worksheet", "Name of sheet", typeof(string))]
+		[SerialisationHelper("worksheet", "Name of sheet", dataType: typeof(string))]
 		public virtual Worksheet Worksheet { get; private set; }
 
-		[SerialisationHelper("useRangeAbs", "True if range address is absolute", typeof(bool))]
-		[SerialisationHelper("address", "Range address", typeof(string))]
-		[SerialisationHelper("range", "Named range name", typeof(string))]
+		[SerialisationHelper("useRangeAbs", "True if range address is absolute", dataType: typeof(bool))]
+		[SerialisationHelper("address", "Range address", dataType: typeof(string))]
+		[SerialisationHelper("range", "Named range name", dataType: typeof(string))]
 		public abstract string Name { get; }
 
-		[SerialisationHelper("rangenamescope", "Scope of named range (0=workbook, 1=worksheet)", typeof(int))]
+		[SerialisationHelper("rangenamescope", "Scope of named range (0=workbook, 1=worksheet)", dataType: typeof(int))]
 		public abstract Name.Scopes NameScope { get; }
 
 		public virtual bool UseCustomMerging => false;

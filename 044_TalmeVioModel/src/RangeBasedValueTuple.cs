@@ -13,7 +13,7 @@ namespace TalmeVio.Model
 		private bool _isNewValueFrozen;
 		private object _frozenNewValue;
 
-        public RangeBasedValueTuple(Range valuerange, string[] tuple, string allocationMethod, string weightExpression, ReportDefinition.Axes[] axes = null, string cellAddress = null, string formula = null, string numberFormat = null)
+        public RangeBasedValueTuple(Range valuerange, string[] tuple, string allocationMethod, string weightExpression, Data.ReportDefinition.Axes[] axes = null, string cellAddress = null, string formula = null, string numberFormat = null)
             : base(null, null, tuple, allocationMethod, weightExpression, axes, cellAddress, formula, numberFormat)
         {
             Range = valuerange;

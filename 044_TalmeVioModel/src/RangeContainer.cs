@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Resources;
+using Spreadsheet = TalmeVio.Model;
 
 namespace TalmeVio.Model
 {

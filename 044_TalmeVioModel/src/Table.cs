@@ -10,6 +10,7 @@ using TalmeVio.Data;
 using System.Linq;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.Access;
+using Parameter = TalmeVio.Data.Relational.Parameter;
 using System.Globalization;
 using System.Xml.Serialization;
 using TalmeVio.Data.TabularDefinition;
@@ -1718,6 +1719,26 @@ namespace TalmeVio.Model
             }
         }
 
+        /// <summary>
+        /// The unique names of the real members (not totals or calculations) of one dimension on the
+        /// column or row axis; other axes and missing dimensions give none.
+        /// </summary>
+        public IEnumerable<string> GetMembers(Axes axis, int Dimension)
+        {
+            if (axis != Axes.Columns && axis != Axes.Rows)
+                yield break;
+
+            var dims = MembersOnAxis(axis);
+            if (dims == null || Dimension < 0 || Dimension >= dims.Count)
+                yield break;
+
+            foreach (MemberInfo r in dims[Dimension])
+            {
+                if (r.MemberType == MemberInfo.MemberTypes.Member)
+                    yield return r.UniqueName;
+            }
+        }
+
         public IEnumerable<ILinkedReport> ChildLinkedReports
         {
             get
@@ -1827,6 +1848,13 @@ namespace TalmeVio.Model
                 throw new ArgumentException("Invalid DataSourceType:" + value.ToString());
             }
         }
+
+        /// <summary>
+        /// A table is sourced from its query, never from a sheet range.
+        /// </summary>
+        Range IDataSourcedObject.DataRange { get => null; set { if (value != null) throw new ArgumentException("A table has no data range"); } }
+        bool IDataSourcedObject.DataRangeHasHeaders { get => false; set { } }
+        bool IDataSourcedObject.DataRangeReadHiddenCells { get => false; set { } }
         #endregion
 
         #region Data Entry
@@ -1836,7 +1864,7 @@ namespace TalmeVio.Model
         /// </summary>
         public static Parameter CreateParameter(string name, IVariable templateVariable, Parameter.MultiValueTypes multiValue)
         {
-            bool isMultiValue = multiValue != Parameter.MultiValueTypes.NotMultiValue;
+            bool isMultiValue = multiValue != Parameter.MultiValueTypes.None;
 
             // Check if it is a StringVariable
             if (templateVariable as StringVariable != null)

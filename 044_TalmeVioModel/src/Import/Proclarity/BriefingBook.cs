@@ -59,5 +59,13 @@ namespace TalmeVio.Model.Import.Proclarity
                 reader.Read();
             }
         }
+
+        /// <summary>
+        /// ProClarity documents are only imported; they are never written back.
+        /// </summary>
+        public override void WriteXml(XmlWriter writer)
+        {
+            throw new NotSupportedException();
+        }
     }
 }

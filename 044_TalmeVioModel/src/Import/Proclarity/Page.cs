@@ -1254,5 +1254,13 @@ namespace TalmeVio.Model.Import.Proclarity
 		}
 
 		#endregion
+
+		/// <summary>
+		/// ProClarity documents are only imported; they are never written back.
+		/// </summary>
+		public override void WriteXml(XmlWriter writer)
+		{
+			throw new NotSupportedException();
+		}
 	}
 }

@@ -123,5 +123,13 @@ namespace TalmeVio.Model.Import.Proclarity
     }
 
     #endregion Public Methods
+
+    /// <summary>
+    /// ProClarity documents are only imported; they are never written back.
+    /// </summary>
+    public override void WriteXml(XmlWriter writer)
+    {
+      throw new NotSupportedException();
+    }
   }
 }

@@ -10,7 +10,6 @@ using TalmeVio.Data;
 using System.Linq;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.Access;
-using Parameter = TalmeVio.Data.Relational.Parameter;
 using System.Globalization;
 using System.Xml.Serialization;
 using TalmeVio.Data.TabularDefinition;
@@ -1862,16 +1861,16 @@ namespace TalmeVio.Model
         /// The template variable is renamed in place, and for range variables it may be wrapped so
         /// its single or multiple selection matches multiValue. Unknown variable types give null.
         /// </summary>
-        public static Parameter CreateParameter(string name, IVariable templateVariable, Parameter.MultiValueTypes multiValue)
+        public static Data.Relational.Parameter CreateParameter(string name, IVariable templateVariable, Data.Relational.Parameter.MultiValueTypes multiValue)
         {
-            bool isMultiValue = multiValue != Parameter.MultiValueTypes.None;
+            bool isMultiValue = multiValue != Data.Relational.Parameter.MultiValueTypes.None;
 
             // Check if it is a StringVariable
             if (templateVariable as StringVariable != null)
             {
                 StringVariable param = templateVariable as StringVariable;
                 param.Name = name;
-                return new Parameter(param) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(param) { MultiValue = multiValue };
             }
 
             // Check if it is a StringRangeVariable
@@ -1880,7 +1879,7 @@ namespace TalmeVio.Model
                 StringRangeVariable param = templateVariable as StringRangeVariable;
                 IVariable variable = isMultiValue ? (IVariable)RangeVariable.CreateMultiSelectVariable<string>(param) : param;
                 variable.Name = name;
-                return new Parameter(variable) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(variable) { MultiValue = multiValue };
             }
 
             // Check if it is a StringRangeVariableArray
@@ -1889,7 +1888,7 @@ namespace TalmeVio.Model
                 StringRangeVariableArray param = templateVariable as StringRangeVariableArray;
                 IVariable variable = isMultiValue ? param : (IVariable)RangeVariable.CreateSingleSelectVariable<string>(param);
                 variable.Name = name;
-                return new Parameter(variable) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(variable) { MultiValue = multiValue };
             }
 
             // Check if it is a DimensionSlicerVariable
@@ -1901,7 +1900,7 @@ namespace TalmeVio.Model
                 if (dsv != null)
                 {
                     dsv.Name = name;
-                    return new Parameter(dsv) { MultiValue = multiValue };
+                    return new Data.Relational.Parameter(dsv) { MultiValue = multiValue };
                 }
             }
 

@@ -1718,6 +1718,26 @@ namespace TalmeVio.Model
             }
         }
 
+        /// <summary>
+        /// The unique names of the real members (not totals or calculations) of one dimension on the
+        /// column or row axis; other axes and missing dimensions give none.
+        /// </summary>
+        public IEnumerable<string> GetMembers(Axes axis, int Dimension)
+        {
+            if (axis != Axes.Columns && axis != Axes.Rows)
+                yield break;
+
+            var dims = MembersOnAxis(axis);
+            if (dims == null || Dimension < 0 || Dimension >= dims.Count)
+                yield break;
+
+            foreach (MemberInfo r in dims[Dimension])
+            {
+                if (r.MemberType == MemberInfo.MemberTypes.Member)
+                    yield return r.UniqueName;
+            }
+        }
+
         public IEnumerable<ILinkedReport> ChildLinkedReports
         {
             get
@@ -1827,6 +1847,13 @@ namespace TalmeVio.Model
                 throw new ArgumentException("Invalid DataSourceType:" + value.ToString());
             }
         }
+
+        /// <summary>
+        /// A table is sourced from its query, never from a sheet range.
+        /// </summary>
+        Range IDataSourcedObject.DataRange { get => null; set { if (value != null) throw new ArgumentException("A table has no data range"); } }
+        bool IDataSourcedObject.DataRangeHasHeaders { get => false; set { } }
+        bool IDataSourcedObject.DataRangeReadHiddenCells { get => false; set { } }
         #endregion
 
         #region Data Entry
@@ -1834,16 +1861,16 @@ namespace TalmeVio.Model
         /// The template variable is renamed in place, and for range variables it may be wrapped so
         /// its single or multiple selection matches multiValue. Unknown variable types give null.
         /// </summary>
-        public static Parameter CreateParameter(string name, IVariable templateVariable, Parameter.MultiValueTypes multiValue)
+        public static Data.Relational.Parameter CreateParameter(string name, IVariable templateVariable, Data.Relational.Parameter.MultiValueTypes multiValue)
         {
-            bool isMultiValue = multiValue != Parameter.MultiValueTypes.NotMultiValue;
+            bool isMultiValue = multiValue != Data.Relational.Parameter.MultiValueTypes.None;
 
             // Check if it is a StringVariable
             if (templateVariable as StringVariable != null)
             {
                 StringVariable param = templateVariable as StringVariable;
                 param.Name = name;
-                return new Parameter(param) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(param) { MultiValue = multiValue };
             }
 
             // Check if it is a StringRangeVariable
@@ -1852,7 +1879,7 @@ namespace TalmeVio.Model
                 StringRangeVariable param = templateVariable as StringRangeVariable;
                 IVariable variable = isMultiValue ? (IVariable)RangeVariable.CreateMultiSelectVariable<string>(param) : param;
                 variable.Name = name;
-                return new Parameter(variable) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(variable) { MultiValue = multiValue };
             }
 
             // Check if it is a StringRangeVariableArray
@@ -1861,7 +1888,7 @@ namespace TalmeVio.Model
                 StringRangeVariableArray param = templateVariable as StringRangeVariableArray;
                 IVariable variable = isMultiValue ? param : (IVariable)RangeVariable.CreateSingleSelectVariable<string>(param);
                 variable.Name = name;
-                return new Parameter(variable) { MultiValue = multiValue };
+                return new Data.Relational.Parameter(variable) { MultiValue = multiValue };
             }
 
             // Check if it is a DimensionSlicerVariable
@@ -1873,7 +1900,7 @@ namespace TalmeVio.Model
                 if (dsv != null)
                 {
                     dsv.Name = name;
-                    return new Parameter(dsv) { MultiValue = multiValue };
+                    return new Data.Relational.Parameter(dsv) { MultiValue = multiValue };
                 }
             }
 

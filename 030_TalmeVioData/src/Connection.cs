@@ -363,16 +363,16 @@ namespace TalmeVio.Data
                         this.Id = reader.ReadElementContentAsInt();
                         break;
                     case "writebacktype":
-                        this.WritebackType = Enum.ParseEnum<ConnectionWritebackType>(reader.ReadElementContentAsString());
+                        this.WritebackType = TalmeVio.Enum.ParseEnum<ConnectionWritebackType>(reader.ReadElementContentAsString());
                         break;
                     case "writebacksettingtype":
-                        this.WritebackSettingType = Enum.ParseEnum<ConnectionWritebackSettingType>(reader.ReadElementContentAsString());
+                        this.WritebackSettingType = TalmeVio.Enum.ParseEnum<ConnectionWritebackSettingType>(reader.ReadElementContentAsString());
                         break;
                     case "writebacksetting":
                         writebackSetting = reader.ReadElementContentAsString();
                         break;
                     case "type":
-                        this.Type = Enum.ParseEnum<ConnectionType>(reader.ReadElementContentAsString());
+                        this.Type = TalmeVio.Enum.ParseEnum<ConnectionType>(reader.ReadElementContentAsString());
                         break;
                     case "name":
                         this.Name = reader.ReadElementContentAsString();

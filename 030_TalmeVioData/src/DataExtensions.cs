@@ -56,7 +56,7 @@ namespace TalmeVio.Data
         {
             get
             {
-                return Enum.GetValues(typeof(ConnectionType)).Cast<ConnectionType>().Where(IsAnalysisServices);
+                return System.Enum.GetValues(typeof(ConnectionType)).Cast<ConnectionType>().Where(IsAnalysisServices);
             }
         }
 

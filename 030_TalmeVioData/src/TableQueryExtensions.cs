@@ -37,7 +37,7 @@ namespace TalmeVio.Data
     /// names not listed here go through the generic unknown-element reader, which gives null if the
     /// result is not an ITableQuery.
     /// </summary>
-    public static ITableQuery ReadTableQuery(XmlReader reader)
+    public static ITableQuery ReadTableQuery(this XmlReader reader)
     {
       ITableQuery query = null;
 

@@ -126,7 +126,7 @@ namespace TalmeVio.Collections
         /// Compares as sets: order is ignored and duplicates collapse, so [1,1,2] and [1,2,2] count
         /// as the same.
         /// </summary>
-        public static bool ContainsSameItems<T>(IList<T>? l1, IList<T>? l2)
+        public static bool ContainsSameItems<T>(this IList<T>? l1, IList<T>? l2)
         {
             if (l1 == null && l2 == null)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.Access
 {

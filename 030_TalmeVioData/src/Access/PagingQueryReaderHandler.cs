@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.ReportDefinition;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.Access
 {

@@ -443,7 +443,7 @@ namespace TalmeVio.Data.Access
             DBTYPEENUM dt;
             // Enum.TryParse also accepts numeric text, so "3" parses as DBTYPE_I4 and gives
             // Numeric.
-            if (Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt)) 
+            if (System.Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt)) 
             {
                 // A parsed DBTYPE that is none of the three categories falls through to the name
                 // switch below rather than returning Other straight away.
@@ -522,7 +522,7 @@ namespace TalmeVio.Data.Access
         public static Boolean IsNumeric(string Datatype)
         {
             DBTYPEENUM dt;
-            if (Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
+            if (System.Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
                 return IsNumeric(dt);
             return false;
         }
@@ -553,7 +553,7 @@ namespace TalmeVio.Data.Access
         public static Boolean IsDateTime(string Datatype)
         {           
             DBTYPEENUM dt;
-            if (Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
+            if (System.Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
                 return IsDateTime(dt);
             return false;
         }
@@ -575,7 +575,7 @@ namespace TalmeVio.Data.Access
         public static Boolean IsBoolean(string Datatype)
         {
             DBTYPEENUM dt;
-            if (Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
+            if (System.Enum.TryParse<DBTYPEENUM>(Datatype, true, out dt))
                 return IsBoolean(dt);
             return false;
         }

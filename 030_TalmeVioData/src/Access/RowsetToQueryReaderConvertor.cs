@@ -1005,12 +1005,12 @@ namespace TalmeVio.Data.Access
 					bool? bv = GetValueStruct<bool>(this._cellValues[0]);
 					// True becomes 1.0, false becomes 0.0, and null stays null.
 					double? b = (bv != null) ? bv.Value ? 1.0 : 0.0 : (double?)null;
-					_handler.OnCell(_lastCellIdx, b);
+					_handler.OnCell(_lastCellIdx, b, null, null);
 					break;
 				case DataTypes.DateTime:
 					DateTime? dtv = GetValueStruct<DateTime>(this._cellValues[0]);
 					double? dt = (dtv != null) ? ((DateTime)dtv).ToOADate() : (double?)null;
-					_handler.OnCell(_lastCellIdx, dt);
+					_handler.OnCell(_lastCellIdx, dt, null, null);
 					break;
 				case DataTypes.Numeric:
 					double? num;
@@ -1023,7 +1023,7 @@ namespace TalmeVio.Data.Access
 						var vals = GetValueStruct<double>(this._cellValues);
 						num = RowsetToQueryReaderConvertor.AggregateDoubles(vals, this._lastCellAgg);
 					}
-					_handler.OnCell(_lastCellIdx, num);
+					_handler.OnCell(_lastCellIdx, num, null, null);
 					break;
 				case DataTypes.Other:
 					string str = GetValueClass<string>(this._cellValues[0]);

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.Relational
 {
@@ -583,9 +584,9 @@ namespace TalmeVio.Data.Relational
             switch (comparisonClause.Operator)
             {
                 case ComparisonOperators.None: return false;
-                case ComparisonOperators.And: case ComparisonOperators.NotAnd:
+                case ComparisonOperators.Between: case ComparisonOperators.NotBetween:
                         // Between takes both Value and Value2, and both ends are included.
-                        string neg = comparisonClause.Operator == ComparisonOperators.And ? " BETWEEN " : " NOT BETWEEN ";
+                        string neg = comparisonClause.Operator == ComparisonOperators.Between ? " BETWEEN " : " NOT BETWEEN ";
                         sb.Append(sep + field_e + neg + EscapeValue(comparisonClause.Value) + " AND " + EscapeValue(comparisonClause.Value2));
                         return true;
                 default:
@@ -695,7 +696,7 @@ namespace TalmeVio.Data.Relational
                 case AggregateTypes.Min: func = "Min"; break;
                 case AggregateTypes.Max: func = "Max"; break;
                 case AggregateTypes.Count: func = "Count"; break;
-                case AggregateTypes.CountNoDistinct: func = "Count"; break;
+                case AggregateTypes.CountNonNull: func = "Count"; break;
                 case AggregateTypes.CountDistinct: func = "Count"; distinct = "Distinct "; break;
 
                 case AggregateTypes.None:

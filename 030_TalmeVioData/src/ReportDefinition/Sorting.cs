@@ -114,10 +114,10 @@ namespace TalmeVio.Data.ReportDefinition
                     case "dir":
                         // Accepts direction as an attribute as well as the variable element that
                         // WriteXml writes.
-                        this.Direction = new SortingDirectionVariable(Enum.ParseEnum<SortingDirection>(reader.Value));
+                        this.Direction = new SortingDirectionVariable(TalmeVio.Enum.ParseEnum<SortingDirection>(reader.Value));
                         break;
                     case "type":
-                        this.Type = Enum.ParseEnum<SortingType>(reader.Value);
+                        this.Type = TalmeVio.Enum.ParseEnum<SortingType>(reader.Value);
                         break;
                 }
 

@@ -9,12 +9,12 @@ namespace TalmeVio.Data.ReportDefinition
   /// </summary>
   public static class XmlVbConversion
   {
-    public static string ToXml(bool b)
+    public static string ToXml(this bool b)
     {
       return (b ? "1" : "0");
     }
 
-    public static string ToXml(System.Enum e)
+    public static string ToXml(this System.Enum e)
     {
       // Enums are written as their integer value, for example a value of 2 becomes "2".
       return (ToXml(Convert.ToInt32(e)));
@@ -30,7 +30,7 @@ namespace TalmeVio.Data.ReportDefinition
       return(XmlConvert.ToString(d));
     }
 
-    public static bool BoolFromXml(string s)
+    public static bool BoolFromXml(this string s)
     {
       // Only "1" counts as true, so "true" or "True" read as false.
       return (s == "1");

@@ -6,6 +6,7 @@ using TalmeVio.Xml.Serialization;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 using TalmeVio.Data.ReportDefinition;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.TabularDefinition
 {

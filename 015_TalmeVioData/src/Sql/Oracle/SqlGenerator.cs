@@ -1,6 +1,5 @@
 using System.Globalization;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Sql;
 
 namespace TalmeVio.Data.Sql.Oracle
 {

@@ -521,7 +521,7 @@ namespace TalmeVio.Xml.Serialization
         /// <param name="val">The string version of the object</param>
         /// <param name="type">The coded object type.</param>
         /// <returns></returns>
-        public static object GetObject(string val, string type)
+        public static object GetObject(this string val, string type)
         {
             switch (type)
             {

@@ -304,6 +304,11 @@ namespace TalmeVio.Data
         /// </summary>
         [Description("Cookies Authentication")]
         Cookies,
+        /// <summary>
+        /// Signin with the Windows account running the process (integrated security)
+        /// </summary>
+        [Description("Windows Authentication")]
+        Windows,
     }
 
     /// <summary>
@@ -590,6 +595,9 @@ namespace TalmeVio.Data
         //30
         [Description("Databricks")]
         Databricks,
+        //31
+        [Description("TalmeVio Linked Table")]
+        TalmeVioLinkedTable,
     }
 
     /// <summary>

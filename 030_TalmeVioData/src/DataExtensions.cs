@@ -407,7 +407,7 @@ namespace TalmeVio.Data
         /// Drops each password or pwd pair with its separators and leaves a ";" in its place, so
         /// "a=1;pwd=x;b=2" becomes "a=1;b=2".
         /// </summary>
-        public static string SanitiseConnectionString(string connStr)
+        public static string SanitiseConnectionString(this string connStr)
         {
             return Regex.Replace(connStr, "(^|;)(password|pwd)=.*?($|;)", ";", RegexOptions.IgnoreCase);
         }

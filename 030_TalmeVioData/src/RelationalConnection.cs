@@ -445,11 +445,11 @@ namespace TalmeVio.Data
 			{
 				Properties.Add(kv.Key, kv.Value);
 			}
-			Properties.SuppressedKeys.Clear();
-			if (oNewConn.Properties.SuppressedKeys.Count > 0)
+			Properties.NonPersistedKeys.Clear();
+			if (oNewConn.Properties.NonPersistedKeys.Count > 0)
 			{
-				foreach (var suppression in oNewConn.Properties.SuppressedKeys)
-					Properties.SuppressedKeys.Add(suppression);
+				foreach (var suppression in oNewConn.Properties.NonPersistedKeys)
+					Properties.NonPersistedKeys.Add(suppression);
 			}
 
 			Context.Clear();

@@ -11,6 +11,13 @@ namespace TalmeVio.Data.Client.ConnectionResolvers
         bool Resolve(Connection Conn);
 
         bool Resolve(RelationalConnection Conn);
+
+        /// <summary>
+        /// Forgets what was resolved for the connection, so the next use resolves it afresh.
+        /// </summary>
+        void Reset(Connection Conn);
+
+        void Reset(RelationalConnection Conn);
     }
 
     /// <summary>
@@ -23,6 +30,11 @@ namespace TalmeVio.Data.Client.ConnectionResolvers
         public bool Resolve(Connection Conn) => throw Unavailable();
 
         public bool Resolve(RelationalConnection Conn) => throw Unavailable();
+
+        // Nothing is ever resolved, so there is nothing to forget.
+        public void Reset(Connection Conn) { }
+
+        public void Reset(RelationalConnection Conn) { }
 
         private Exception Unavailable() => new NotSupportedException($"Connections resolved by {ServiceName} cannot be resolved: that service is not available.");
     }

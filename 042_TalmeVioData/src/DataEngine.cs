@@ -29,6 +29,7 @@ using TalmeVio.Identity;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
 using CalculatedMember = TalmeVio.Data.ReportDefinition.CalculatedMember;
+using Metadata = TalmeVio.Data.MetadataColumns.Metadata;
 
 namespace TalmeVio.Data
 {
@@ -92,7 +93,7 @@ namespace TalmeVio.Data
             registrar.Register(RelationalConnectionType.TalmeVioLinkedTable, _ => CreateExternalITableQueryAccessor(), null);
             // The joined-query accessor gets this engine so it can run its sub-queries back
             // through the same routing, licensing and caches.
-            registrar.Register(RelationalConnectionType.MultidimensionalJoinedQuery, _ => new JoinedQueryAccessor(CurrentCulture, this), null);
+            registrar.Register(RelationalConnectionType.JoinedTable, _ => new JoinedQueryAccessor(CurrentCulture, this), null);
         }
 
         /// <summary>
@@ -315,7 +316,7 @@ namespace TalmeVio.Data
                 return GetAccessor(conn.Type).GetUserAuthenticationConfig(conn);
             }
             // Relational connections report that no user authentication is required.
-            return new UserAuthenticationConfiguration(false);
+            return new UserAuthenticationConfiguration(false, null);
         }
 
         void ITableQueryHandlers.GetCommandText(object sender, EventArgsWithReturnValue<object, string> e)
@@ -811,7 +812,7 @@ namespace TalmeVio.Data
             // clear.
             if (!_userCache.IsServerOK(Conn, out var ex))
             {
-                throw new ConnectionException(@"The connection to the server is unavailable.", ex, ConnectionException.Reasons.ServerUnavailable);
+                throw new ConnectionException(@"The connection to the server is unavailable.", ex, ConnectionException.Reasons.Disabled);
             }
         }
 
@@ -936,9 +937,9 @@ namespace TalmeVio.Data
             if (Conn.Type == ConnectionType.AnalysisServicesCom)
             {
                 var serverType = GetServerType(Conn);
-                if (serverType == AnalysisServices.ServerTypes.SQLMDXSERVICES)
+                if (serverType == AnalysisServices.ServerTypes.SapHana)
                 {
-                    return GetAccessor(ConnectionType.SQLMDXSERVICES);
+                    return GetAccessor(ConnectionType.SapHana);
                 }
             }
             return GetAccessor(Conn);
@@ -1737,7 +1738,7 @@ namespace TalmeVio.Data
         {
             // A null options value becomes default options, so accessors never receive null.
             options = options ?? new WritebackOptions();
-            return GetAccessor(Conn).ExecuteWriteback(Conn, Instructions, options);
+            return GetAccessor(Conn).ExecuteWriteback(Conn, Instructions.Select(i => new ValueTuple(null, i.value, i.tuple, null, null)), options);
         }
 
         /// <summary>
@@ -1748,7 +1749,7 @@ namespace TalmeVio.Data
         public IAsyncResult ExecuteWritebackAsync(Connection Conn, IEnumerable<(string[] tuple, object value)> Instructions, WritebackOptions options = null)
         {
             options = options ?? new WritebackOptions();
-            return GetAccessor(Conn).ExecuteWritebackAsync(Conn, Instructions, options);
+            return GetAccessor(Conn).ExecuteWritebackAsync(Conn, Instructions.Select(i => new ValueTuple(null, i.value, i.tuple, null, null)), options);
         }
 
         /// <summary>
@@ -2742,7 +2743,7 @@ namespace TalmeVio.Data
             // The reader collects the single value. The result is whatever it holds after the
             // call, and null if nothing was read.
             var rdr = new Readers.ValueReader();
-            GetAccessor(Conn).ExecuteValueReader(Conn, Tuple, rdr);
+            GetAccessor(Conn).ExecuteValueReader(Conn, new ValueTuple(null, null, Tuple.Dimensionality, null, null), rdr);
             return rdr.Value;
         }
 
@@ -2951,7 +2952,7 @@ namespace TalmeVio.Data
             {
                 return (AnalysisServices.ServerTypes)i;
             }
-            return AnalysisServices.ServerTypes.UNKNOWN;
+            return AnalysisServices.ServerTypes.Generic;
         }
 
         /// <summary>
@@ -3029,7 +3030,7 @@ namespace TalmeVio.Data
                         var rawConnectionType = reader.GetAttribute(@"connectiontype");
                         // A missing or empty connectiontype becomes UNKNOWN rather than failing,
                         // so older XML without the attribute still loads.
-                        var connectionType = string.IsNullOrEmpty(rawConnectionType) ? ConnectionType.UNKNOWN : TalmeVio.Enum.ParseEnum<ConnectionType>(rawConnectionType);
+                        var connectionType = string.IsNullOrEmpty(rawConnectionType) ? ConnectionType.AnalysisServices : TalmeVio.Enum.ParseEnum<ConnectionType>(rawConnectionType);
 
                         var collection = new SessionCalculationCollection(connectionId, connectionType);
                         // ReadXml is expected to consume the whole element, because the loop does
@@ -3136,7 +3137,7 @@ namespace TalmeVio.Data
                         UnregisterCalcSet(connection, set, true);
 
                         break;
-                    case SessionCalculationType.Measure:
+                    case SessionCalculationType.DaxMeasure:
 
                         var measure = (SessionDaxMeasure)script;
                         UnregisterCalcDaxMeasure(connection, measure, true);
@@ -3395,7 +3396,7 @@ namespace TalmeVio.Data
                             RegisterCalcScript(connection, calcScript);
                             break;
 
-                        case SessionCalculationType.Measure:
+                        case SessionCalculationType.DaxMeasure:
                             var calcMeasure = (SessionDaxMeasure)script;
                             RegisterCalcDaxMeasure(connection, calcMeasure);
                             break;
@@ -4199,7 +4200,7 @@ namespace TalmeVio.Data
             }
             else if (Query is JoinedQuery)
             {
-                return GetAccessor(RelationalConnectionType.MultidimensionalJoinedQuery);
+                return GetAccessor(RelationalConnectionType.JoinedTable);
             }
             else if (Query is RowsetQuery)
             {
@@ -4405,7 +4406,7 @@ namespace TalmeVio.Data
             // lookups.
             if (result == null)
             {
-                throw new MetadataException("Invalid View " + name);
+                throw new Access.MetadataException("Invalid View " + name);
             }
 
             return result;

@@ -86,18 +86,14 @@ namespace TalmeVio.Data.Sql
                 {
                     switch (Conn.Type)
                     {
-                        case RelationalConnectionType.SQLServer_OLEDB:
-                        case RelationalConnectionType.SQLServer_ODBC:
-                        case RelationalConnectionType.Oracle_OLEDB:
+                        case RelationalConnectionType.SQLServer:
+                        case RelationalConnectionType.Oracle:
                         case RelationalConnectionType.MySQL:
-                        case RelationalConnectionType.Teradata_OLEDB:
-                        case RelationalConnectionType.PostgreSQL_ODBC:
-                        case RelationalConnectionType.Postgres_OLEDB:
-                        case RelationalConnectionType.Hive_ODBC:
-                        case RelationalConnectionType.HiveServer2_ODBC:
-                        case RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC:
-                        case RelationalConnectionType.Vertica_OLEDB:
-                        case RelationalConnectionType.Ingres_OLEDB:
+                        case RelationalConnectionType.Teradata:
+                        case RelationalConnectionType.PostgreSQL:
+                        case RelationalConnectionType.HDInsight:
+                        case RelationalConnectionType.Vertica:
+                        case RelationalConnectionType.Ingres:
                         case RelationalConnectionType.SapHana:
                             return true;
                         default:
@@ -108,14 +104,12 @@ namespace TalmeVio.Data.Sql
                 {
                     switch (Conn.Type)
                     {
-                        case RelationalConnectionType.SQLServer_OLEDB:
-                        case RelationalConnectionType.SQLServer_ODBC:
+                        case RelationalConnectionType.SQLServer:
                         case RelationalConnectionType.MySQL:
-                        case RelationalConnectionType.Oracle_OLEDB:
-                        case RelationalConnectionType.Teradata_OLEDB:
-                        case RelationalConnectionType.PostgreSQL_ODBC:
-                        case RelationalConnectionType.Postgres_OLEDB:
-                        case RelationalConnectionType.Vertica_OLEDB:
+                        case RelationalConnectionType.Oracle:
+                        case RelationalConnectionType.Teradata:
+                        case RelationalConnectionType.PostgreSQL:
+                        case RelationalConnectionType.Vertica:
                             return true;
                         default:
                             return false;
@@ -125,8 +119,7 @@ namespace TalmeVio.Data.Sql
                     return true;
                 case "TABLE_PARAMETERS":
                 {
-                    if (Conn.Type == RelationalConnectionType.SQLServer_OLEDB
-                        || Conn.Type == RelationalConnectionType.SQLServer_ODBC)
+                    if (Conn.Type == RelationalConnectionType.SQLServer)
                         return true;
                     break;
                 }
@@ -244,7 +237,7 @@ namespace TalmeVio.Data.Sql
 
         protected bool TryGetProperty(RelationalConnection Conn, string prop, out bool value)
         {
-            bool retVal = TryGetProperty(Conn, prop, out var strValue);
+            bool retVal = TryGetProperty(Conn, prop, out string strValue);
             // Only "true" (any case) or "1" count as true; the return value still reports whether
             // the property existed at all.
             value = retVal && (string.Equals(strValue, "true", StringComparison.OrdinalIgnoreCase)
@@ -256,7 +249,7 @@ namespace TalmeVio.Data.Sql
         {
             // The non-short-circuit & makes int.TryParse always assign value; when the property is
             // missing it parses null and value ends up as zero.
-            return TryGetProperty(Conn, prop, out var strValue)
+            return TryGetProperty(Conn, prop, out string strValue)
                    & int.TryParse(strValue, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
 
@@ -280,15 +273,15 @@ namespace TalmeVio.Data.Sql
                     OdbcConnStrBld.Driver = "{Microsoft Access Driver (*.mdb, *.accdb)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
-                case RelationalConnectionType.Excel_ODBC:
+                case RelationalConnectionType.Excel:
                     OdbcConnStrBld.Driver = "{Microsoft Excel Driver (*.xls, *.xlsx, *.xlsm, *.xlsb)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
-                case RelationalConnectionType.Access_Text_ODBC:
+                case RelationalConnectionType.Access:
                     OdbcConnStrBld.Driver = "{Microsoft Access Text Driver (*.txt, *.csv)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
-                case RelationalConnectionType.Hive_ODBC:
+                case RelationalConnectionType.HDInsight:
                     OdbcConnStrBld.Driver = "Microsoft Hive ODBC Driver";
                     OdbcConnStrBld["Host"] = Conn.Server;
                     OdbcConnStrBld["Port"] = "443";
@@ -303,12 +296,12 @@ namespace TalmeVio.Data.Sql
                     OdbcConnStrBld["ServerNode"] = Conn.Server;
                     OdbcConnStrBld["DatabaseName"] = Conn.Database;
                     break;
-                case RelationalConnectionType.PostgreSQL_ODBC:
+                case RelationalConnectionType.PostgreSQL:
                     OdbcConnStrBld.Driver = "PostgreSQL Unicode";
                     OdbcConnStrBld["Server"] = Conn.Server;
                     OdbcConnStrBld["Database"] = Conn.Database.IsNullOrEmpty() ? "postgres" : Conn.Database;
                     break;
-                case RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC:
+                case RelationalConnectionType.HDInsight:
                     OdbcConnStrBld.Driver = "{Cloudera ODBC Driver for Apache Hive}";
                     OdbcConnStrBld["Host"] = Conn.Server;
                     // A missing or non-integer XL3SQLPort falls back to 11111.
@@ -332,7 +325,7 @@ namespace TalmeVio.Data.Sql
                         OdbcConnStrBld["AuthMech"] = 1;
                     }
                     break;
-                case RelationalConnectionType.Snowflake_ODBC:
+                case RelationalConnectionType.Snowflake:
                     OdbcConnStrBld.Driver = "{SnowflakeDSIIDriver}";
                     OdbcConnStrBld["Server"] = Conn.Server;
                     OdbcConnStrBld["Database"] = Conn.Database.IsNullOrEmpty() ? "SNOWFLAKE" : Conn.Database;
@@ -359,23 +352,22 @@ namespace TalmeVio.Data.Sql
             var comStrBld = new OleDbConnectionStringBuilder();
             switch (Conn.Type)
             {
-                case RelationalConnectionType.SQLServer_OLEDB:
-                case RelationalConnectionType.SQLServer_ODBC:
+                case RelationalConnectionType.SQLServer:
                     comStrBld.Provider = "SQLOLEDB";
                     break;
-                case RelationalConnectionType.SQLServer7x_OLEDB:
+                case RelationalConnectionType.SQLServer:
                     comStrBld.Provider = "SQLOLEDB";
                     comStrBld["Persist Security Info"] = "True";
                     break;
 
-                case RelationalConnectionType.Oracle_OLEDB:
+                case RelationalConnectionType.Oracle:
                     comStrBld.Provider = "OraOLEDB.Oracle";
                     break;
 
-                case RelationalConnectionType.Teradata_OLEDB:
+                case RelationalConnectionType.Teradata:
                     comStrBld.Provider = "TDOLEDB";
                     break;
-                case RelationalConnectionType.PostgreSQL_ODBC:
+                case RelationalConnectionType.PostgreSQL:
                     comStrBld.Provider = "PGNP";
                     break;
                 case RelationalConnectionType.OleDB:
@@ -389,10 +381,10 @@ namespace TalmeVio.Data.Sql
                             AddCredentials(Conn, comStrBld);
                     }
                     return comStrBld;
-                case RelationalConnectionType.Vertica_OLEDB:
+                case RelationalConnectionType.Vertica:
                     comStrBld.Provider = "VerticaOLEDB";
                     break;
-                case RelationalConnectionType.Ingres_OLEDB:
+                case RelationalConnectionType.Ingres:
                     comStrBld.Provider = "Ingres";
                     break;
             }
@@ -404,7 +396,7 @@ namespace TalmeVio.Data.Sql
                 if (withCredentials)
                     AddCredentials(Conn, comStrBld);
             }
-            else if (Conn.Type == RelationalConnectionType.Oracle_OLEDB)
+            else if (Conn.Type == RelationalConnectionType.Oracle)
                 comStrBld["OSAuthent"] = "1"; // integrated authentication
             else
                 comStrBld["Trusted_Connection"] = "Yes";
@@ -420,19 +412,19 @@ namespace TalmeVio.Data.Sql
         {
             switch (Conn.Type)
             {
-                case RelationalConnectionType.Oracle_OLEDB:
-                case RelationalConnectionType.Teradata_OLEDB:
+                case RelationalConnectionType.Oracle:
+                case RelationalConnectionType.Teradata:
                     builder["User Id"] = Conn.PromptedUserID;
                     builder["Password"] = Conn.PromptedPassword;
-                    if (Conn.Type == RelationalConnectionType.Teradata_OLEDB)
+                    if (Conn.Type == RelationalConnectionType.Teradata)
                         builder["Persist Security Info"] = "True"; // always store password after connect
                     break;
                 case RelationalConnectionType.MySQL:
-                case RelationalConnectionType.Vertica_OLEDB:
+                case RelationalConnectionType.Vertica:
                     builder["User"] = Conn.PromptedUserID;
                     builder["Password"] = Conn.PromptedPassword;
                     break;
-                case RelationalConnectionType.SQLServer7x_OLEDB:
+                case RelationalConnectionType.SQLServer:
                     builder["User ID"] = Conn.PromptedUserID;
                     builder["Pwd"] = Conn.PromptedPassword;
                     break;
@@ -440,16 +432,16 @@ namespace TalmeVio.Data.Sql
                 // still matched by its own case; every other type uses UID and Pwd.
                 default:
                     builder["UID"] = Conn.PromptedUserID +
-                                     (Conn.Type == RelationalConnectionType.SQLServer7x_OLEDB
+                                     (Conn.Type == RelationalConnectionType.SQLServer
                                         ? "@" + builder["Data source"]
                                         : "");
                     builder["Pwd"] = Conn.PromptedPassword;
                     break;
-                case RelationalConnectionType.Snowflake_ODBC:
+                case RelationalConnectionType.Snowflake:
                     builder["UID"] = Conn.PromptedUserID;
                     // ADFS sign-in for Snowflake uses the browser authenticator, and no password
                     // is sent.
-                    if (Conn.AuthenticationType == AuthenticationTypes.Adfs)
+                    if (Conn.AuthenticationType == AuthenticationTypes.Saml)
                     {
                         builder["authenticator"] = "externalbrowser";
                     }
@@ -821,7 +813,7 @@ namespace TalmeVio.Data.Sql
                     {
                         if (!seenParameters.Contains(p.Name))
                         {
-                            if (p.MultiValue == Parameter.MultiValueTypes.Multi
+                            if (p.MultiValue == Parameter.MultiValueTypes.InClause
                                 && p.Value is Array arrayValue && arrayValue.Length > 0)
                             {
 
@@ -910,7 +902,7 @@ namespace TalmeVio.Data.Sql
                     {
                         switch (param.MultiValue)
                         {
-                            case Parameter.MultiValueTypes.Multi:
+                            case Parameter.MultiValueTypes.InClause:
                                 // An empty Multi array is not expanded in the text above, so the
                                 // name stays once in the SQL and receives a single null value.
                                 if (valueArray.Length == 0)
@@ -1146,37 +1138,35 @@ namespace TalmeVio.Data.Sql
             SqlGenerator retVal;
             switch (Conn.Type)
             {
-                case RelationalConnectionType.Oracle_OLEDB:
+                case RelationalConnectionType.Oracle:
                     retVal = new Oracle.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Hive_ODBC:
-                case RelationalConnectionType.HiveServer2_ODBC:
+                case RelationalConnectionType.HDInsight:
                     retVal = new Hadoop.Hive.SqlGenerator(_currentCulture);
                     break;
                 case RelationalConnectionType.MySQL:
                     retVal = new MySql.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Teradata_OLEDB:
+                case RelationalConnectionType.Teradata:
                     retVal = new Teradata.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Vertica_OLEDB:
+                case RelationalConnectionType.Vertica:
                     retVal = new Vertica.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Ingres_OLEDB:
+                case RelationalConnectionType.Ingres:
                     retVal = new Ingres.SqlGenerator(_currentCulture);
                     break;
                 case RelationalConnectionType.SapHana:
                     retVal = new SapHana.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Spark_ODBC:
-                case RelationalConnectionType.Databricks_ODBC:
+                case RelationalConnectionType.SparkSql:
+                case RelationalConnectionType.Databricks:
                     retVal = new Spark.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.Snowflake_ODBC:
+                case RelationalConnectionType.Snowflake:
                     retVal = new Snowflake.SqlGenerator(_currentCulture);
                     break;
-                case RelationalConnectionType.PostgreSQL_ODBC:
-                case RelationalConnectionType.Postgres_OLEDB:
+                case RelationalConnectionType.PostgreSQL:
                     retVal = new PostgreSQL.SqlGenerator(_currentCulture);
                     break;
                 default:
@@ -1377,10 +1367,10 @@ namespace TalmeVio.Data.Sql
                     switch (conn.Type)
                     {
                         case RelationalConnectionType.MySQL:
-                        case RelationalConnectionType.Snowflake_ODBC:
+                        case RelationalConnectionType.Snowflake:
                             // Snowflake returns the database name in the second column of "show
                             // databases", and MySQL returns it in the first.
-                            int ordinal = conn.Type == RelationalConnectionType.Snowflake_ODBC ? 1 : 0;
+                            int ordinal = conn.Type == RelationalConnectionType.Snowflake ? 1 : 0;
                             using (var com = connection.CreateCommand())
                             {
                                 com.CommandText = "show databases;";

@@ -11,6 +11,10 @@ namespace TalmeVio.Data.Access
 		/// <summary>
 		/// Flags enum: add causes as distinct powers of two so they combine bitwise.
 		/// </summary>
-		CubeDoesNotExistOrNotProcessed = 1
+		CubeDoesNotExistOrNotProcessed = 1,
+		/// <summary>
+		/// The connection to the server was lost or never made.
+		/// </summary>
+		NotConnected = 2
 	}
 }

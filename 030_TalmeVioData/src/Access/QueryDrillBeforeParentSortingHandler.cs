@@ -102,7 +102,7 @@ namespace TalmeVio.Data.Access
 			if ((!ShowDrillIndicator && !IndentDrilledMembers && !MemberPropDrillIndicator) || _memberDrillDepth.Count == 0)
 				return;
 
-			Member formatter = new Member();
+			Formatting.Member formatter = new Formatting.Member();
 			for (int tupleIdx = 0; tupleIdx < axTuples.Count; tupleIdx++)
 			{
 				var t = axTuples[tupleIdx];

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using TalmeVio.Data.Relational;
+using TalmeVio.Data.PivotTable.Comparers;
 
 namespace TalmeVio.Data.PivotDefinition
 {

@@ -200,7 +200,7 @@ namespace TalmeVio.Data.PivotDefinition
                         // A measure whose field is absent from the schema is skipped here, since
                         // the first loop has already put it in missingFields; only Double counts
                         // as numeric.
-                        if (rc != null && rc.DataType != DataType.Double) mistypedFields.Add(m.Field);
+                        if (rc != null && rc.DataType != DataTypes.Numeric) mistypedFields.Add(m.Field);
                         break;
 
                     default:

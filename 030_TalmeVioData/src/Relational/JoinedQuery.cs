@@ -255,7 +255,7 @@ namespace TalmeVio.Data.Relational
 				public JoinClauseCollection() : base("joinclauses")
 				{
 					JoinType = JoinTypes.Inner;
-					CaseSensitivity = CaseSensitivities.Unspecified;
+					CaseSensitivity = CaseSensitivities.Database;
 				}
 
 				public JoinTypes JoinType { get; set; }

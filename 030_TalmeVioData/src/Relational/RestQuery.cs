@@ -512,7 +512,7 @@ namespace TalmeVio.Data.Relational
 			//Cheat and fudge a relational connection
 			//Problem: All our connection handling is based on Relational connections
 			//Solution: ROS is fairly closed so it's safe (ish) to fake it up this way
-			RelationalConnection = new RelationalConnection(RelationalConnectionType.Rest);
+			RelationalConnection = new RelationalConnection { Type = RelationalConnectionType.Rest };
 
 			// All three configurations always exist. ReadXml fills whichever one appears, and
 			// changing ResponseType never meets a null configuration.

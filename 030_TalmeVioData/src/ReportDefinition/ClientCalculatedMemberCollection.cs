@@ -48,7 +48,7 @@ namespace TalmeVio.Data.ReportDefinition
 		#region Implement IOlapObjectC
 
 		public ILinkedCalculation this[string UniqueName]
-			=> this.Get(UniqueName);
+			=> OlapObjectCollectionMethods.Get(this, UniqueName);
 
 		#endregion Implement IOlapObjectC
 

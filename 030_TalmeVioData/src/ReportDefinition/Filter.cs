@@ -144,7 +144,7 @@ namespace TalmeVio.Data.ReportDefinition
 					// Older files stored these as plain element content rather than as serialised
 					// variables; the default branch handles the newer form.
 					case "Operation": // Backward compatibility
-						FilterOperation = new ComparisonOperatorVariable((ReportDefinition.ComparisonOperators)reader.ReadElementContentAsInt());
+						FilterOperation = new ComparisonOperatorVariable((ComparisonOperators)reader.ReadElementContentAsInt());
 						break;
 					case "Value":    // Backward compatibility
 						Value = new DoubleVariable(reader.ReadElementContentAsDouble());
@@ -272,7 +272,7 @@ namespace TalmeVio.Data.ReportDefinition
 					switch (SearchType.Value)
 					{
 						case SearchStringTypes.Exact:
-						case SearchStringTypes.Custom:
+						case SearchStringTypes.RegularExpression:
 							texts = new string[] { null };
 							break;
 						case SearchStringTypes.StartsWith:

@@ -6,7 +6,7 @@ namespace TalmeVio.Data.ReportDefinition
     /// A calculation computed on the client and placed in the grid next to the members it is linked (pinned) to:
     /// a client calculated member or a Pareto member. LinkedMembers and LinkedDimensions match by index.
     /// </summary>
-    public interface ILinkedCalculation : IOlapObject
+    public interface ILinkedCalculation : ILinkedMember
     {
         List<string> LinkedMembers { get; }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Data.ReportDefinition
 {

@@ -441,7 +441,7 @@ namespace TalmeVio.Data.ReportDefinition
                     // Older form of the where clause style: a boolean that maps to WithMembers or
                     // SimpleListOfTuples.
                     case "withmembersinwhere":
-                        WhereClauseStyle = IsTrue(reader.ReadElementContentAsString()) ? WhereClauseStyles.WithMembers : WhereClauseStyles.SimpleListOfTuples;
+                        WhereClauseStyle = IsTrue(reader.ReadElementContentAsString()) ? WhereClauseStyles.WithMembers : WhereClauseStyles.Sets;
                         break;
 
                     case "whereclauseuseexisting":

@@ -37,7 +37,6 @@ namespace TalmeVio.Data.ReportDefinition
 				case DrillModes.Into:
 					return drillable.DrillAndReplaceMembers.MemberSelections.Any();
 
-				case DrillModes.None:
 				default:
 					throw new NotImplementedException($"'{drillMode}' is not a recognised {nameof(drillMode)}.");
 			}
@@ -57,7 +56,6 @@ namespace TalmeVio.Data.ReportDefinition
 				case DrillModes.Into:
 					return drillable.DrillAndReplaceMembers.MemberSelections.Any(x => x.Item.UniqueName == uniqueName);
 
-				case DrillModes.None:
 				default:
 					throw new NotImplementedException($"'{drillMode}' is not a recognised {nameof(drillMode)}.");
 			}

@@ -8,7 +8,7 @@ namespace TalmeVio.Data.ReportDefinition
   /// List that keeps each item's Parent equal to the collection while the item is in it, and clears
   /// it when the item is removed.
   /// </summary>
-  public abstract class ReportObjectCollection<T> : SerialisableObjectCollection<T>, IReportObjectCollection<T>
+  public abstract class ReportObjectCollection<T> : SerialisableObjectCollection<T>, IReportObject, IReportObjectCollection<T>
     where T : IReportObject, new()
   {
     public ReportObjectCollection(string XmlNodeName)

@@ -262,7 +262,7 @@ namespace TalmeVio.Data.ReportDefinition
                         {
                             // Only bar parts carry value and aggregate dimension selections; other
                             // part types are passed over.
-                            if (memberPart.Type == MicroChart.MicroChartType.Bar)
+                            if (memberPart.Type == CustomMembers.DynamicallyTypedMember.Types.Aggregate)
                             {
                                 if (memberPart.Aggregate.ValueDimensionSelection != null)
                                     yield return memberPart.Aggregate.ValueDimensionSelection;

@@ -21,7 +21,7 @@ namespace TalmeVio.Data.TabularDefinition
 		{
 			// Both constructors set the same default, so a filter read from XML without a
 			// searchtype attribute keeps SearchComplete.
-			SearchType = SearchStringTypes.SearchComplete;
+			SearchType = SearchStringTypes.Exact;
 		}
 
 		/// <summary>
@@ -30,7 +30,7 @@ namespace TalmeVio.Data.TabularDefinition
 		/// <param name="values"></param>
 		public StringArrayFilterItem(IVariable<string[]> values) : base(@"stringarrayfilteritem", values) 
 		{
-			SearchType = SearchStringTypes.SearchComplete;
+			SearchType = SearchStringTypes.Exact;
 		}
 
 		/// <summary>

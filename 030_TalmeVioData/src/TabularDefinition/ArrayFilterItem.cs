@@ -41,7 +41,7 @@ namespace TalmeVio.Data.TabularDefinition
 			// The element name is fixed at construction, so WriteXml and ReadXml always use the
 			// same tag and a reader only accepts the subclass that wrote it.
 			_elementName = elementName;
-			Operator = ComparisonOperators.Equal;
+			Operator = ComparisonOperators.EqualTo;
 			// Defaults are equality with OR, so a new filter matches a row whose column equals any
 			// one of the candidate values.
 			Combinator = LogicalTypes.Or;
@@ -54,7 +54,7 @@ namespace TalmeVio.Data.TabularDefinition
 		{
 			_elementName = elementName;
 			Values = values;
-			Operator = ComparisonOperators.Equal;
+			Operator = ComparisonOperators.EqualTo;
 			Combinator = LogicalTypes.Or;
 		}
 

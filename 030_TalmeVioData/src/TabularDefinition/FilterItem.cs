@@ -351,13 +351,13 @@ namespace TalmeVio.Data.TabularDefinition
             : base(elementName)
         {
             // Equals is the default, so a missing op attribute reads back as Equals.
-            Operator = ComparisonOperators.Equals;
+            Operator = ComparisonOperators.EqualTo;
         }
 
         public ComparisonFilterItem(string elementName, IVariable<T> value)
             : base(elementName, value)
         {
-            Operator = ComparisonOperators.Equals;
+            Operator = ComparisonOperators.EqualTo;
         }
 
 

@@ -56,6 +56,8 @@ namespace TalmeVio.Collections
 
         public List<T> FindAll(Predicate<T> match) => _items.FindAll(match);
 
+        public T FindLast(Predicate<T> match) => _items.FindLast(match);
+
         public int FindIndex(Predicate<T> match) => _items.FindIndex(match);
 
         public bool Exists(Predicate<T> match) => _items.Exists(match);

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace TalmeVio.Data.Mdx
+{
+    /// <summary>
+    /// Reads and writes the MDX text forms the engine passes around: "colon" members and sets (an MDX
+    /// expression given where a member or set unique name is expected, written like the DAX colon forms as
+    /// prefix + caption + ":=" + expression), WITH expressions kept from the data source, and bracketed
+    /// unique names.
+    /// </summary>
+    public static class MdxParser
+    {
+        private const string MdxColonMemberPrefix = "MDX:";
+        private const string MdxColonSetPrefix = "MDXSET:";
+        private const string WithColonPrefix = "WITH:";
+        private const string CaptionSeparator = ":=";
+
+        public static string CreateMdxColonMember(string mdx) => MdxColonMemberPrefix + mdx;
+
+        public static string CreateMdxColonMember(string mdx, string caption) => MdxColonMemberPrefix + caption + CaptionSeparator + mdx;
+
+        public static bool IsMdxColonMember(string member, out string mdx, out string caption) => IsColonStatement(member, MdxColonMemberPrefix, out mdx, out caption);
+
+        public static string CreateMdxColonSet(string mdx) => MdxColonSetPrefix + mdx;
+
+        public static string CreateMdxColonSet(string mdx, string caption) => MdxColonSetPrefix + caption + CaptionSeparator + mdx;
+
+        public static bool IsMdxColonSet(string member, out string mdx, out string caption) => IsColonStatement(member, MdxColonSetPrefix, out mdx, out caption);
+
+        public static string CreateWithColonExpression(string expression) => WithColonPrefix + expression;
+
+        public static bool IsWithColonExpression(string text, out string expression) => IsColonStatement(text, WithColonPrefix, out expression, out _);
+
+        /// <summary>
+        /// The prefix match ignores case; without ":=" the whole text after the prefix is the expression and
+        /// the caption is null.
+        /// </summary>
+        private static bool IsColonStatement(string text, string prefix, out string expression, out string caption)
+        {
+            expression = caption = null;
+            if (text == null || text.Length <= prefix.Length || !text.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                return false;
+            var rest = text.Substring(prefix.Length);
+            int index = rest.IndexOf(CaptionSeparator, StringComparison.Ordinal);
+            if (index == -1)
+            {
+                expression = rest;
+                return true;
+            }
+            caption = rest.Substring(0, index);
+            expression = rest.Substring(index + CaptionSeparator.Length);
+            return true;
+        }
+
+        /// <summary>
+        /// Splits a unique name such as [Date].[Year].&amp;[2020] into its bracketed parts ("[Date]", "[Year]",
+        /// "&amp;[2020]"); with unescapeParts the brackets and the key marker go and "]]" becomes "]". Gives
+        /// false when the name is not a dotted list of bracketed parts.
+        /// </summary>
+        public static bool TryParseUniqueNameParts(string uniqueName, out string[] parts, bool unescapeParts = false)
+        {
+            parts = null;
+            if (string.IsNullOrEmpty(uniqueName))
+                return false;
+            var list = new List<string>();
+            int i = 0;
+            while (i < uniqueName.Length)
+            {
+                int start = i;
+                if (uniqueName[i] == '&')
+                    i++;
+                if (i >= uniqueName.Length || uniqueName[i] != '[')
+                    return false;
+                var name = new StringBuilder();
+                i++;
+                while (true)
+                {
+                    if (i >= uniqueName.Length)
+                        return false;
+                    if (uniqueName[i] == ']')
+                    {
+                        if (i + 1 < uniqueName.Length && uniqueName[i + 1] == ']')
+                        {
+                            name.Append(']');
+                            i += 2;
+                            continue;
+                        }
+                        i++;
+                        break;
+                    }
+                    name.Append(uniqueName[i++]);
+                }
+                list.Add(unescapeParts ? name.ToString() : uniqueName.Substring(start, i - start));
+                if (i < uniqueName.Length)
+                {
+                    if (uniqueName[i] != '.' || i + 1 == uniqueName.Length)
+                        return false;
+                    i++;
+                }
+            }
+            parts = list.ToArray();
+            return true;
+        }
+    }
+}

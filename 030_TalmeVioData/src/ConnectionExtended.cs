@@ -262,6 +262,8 @@ namespace TalmeVio.Data
         EssbaseCloud,
         Databricks,
         BigQuery,
+        ClientPackage,
+        TableauHyper,
     }
 
     /// <summary>
@@ -598,6 +600,12 @@ namespace TalmeVio.Data
         //31
         [Description("TalmeVio Linked Table")]
         TalmeVioLinkedTable,
+        //32
+        [Description("SQL Server 7.x (OLE DB)")]
+        SQLServer7x_OLEDB,
+        //33
+        [Description("Hive Server 2 Enterprise Edition (ODBC)")]
+        HiveServer2EnterpriseEdition_ODBC,
     }
 
     /// <summary>

@@ -92,6 +92,7 @@ namespace TalmeVio.Data.Sql
                         case RelationalConnectionType.Teradata:
                         case RelationalConnectionType.PostgreSQL:
                         case RelationalConnectionType.HDInsight:
+                        case RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC:
                         case RelationalConnectionType.Vertica:
                         case RelationalConnectionType.Ingres:
                         case RelationalConnectionType.SapHana:
@@ -277,7 +278,7 @@ namespace TalmeVio.Data.Sql
                     OdbcConnStrBld.Driver = "{Microsoft Excel Driver (*.xls, *.xlsx, *.xlsm, *.xlsb)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
-                case RelationalConnectionType.Access:
+                case RelationalConnectionType.Csv:
                     OdbcConnStrBld.Driver = "{Microsoft Access Text Driver (*.txt, *.csv)}";
                     OdbcConnStrBld["Dbq"] = Conn.Server;
                     break;
@@ -301,7 +302,7 @@ namespace TalmeVio.Data.Sql
                     OdbcConnStrBld["Server"] = Conn.Server;
                     OdbcConnStrBld["Database"] = Conn.Database.IsNullOrEmpty() ? "postgres" : Conn.Database;
                     break;
-                case RelationalConnectionType.HDInsight:
+                case RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC:
                     OdbcConnStrBld.Driver = "{Cloudera ODBC Driver for Apache Hive}";
                     OdbcConnStrBld["Host"] = Conn.Server;
                     // A missing or non-integer XL3SQLPort falls back to 11111.
@@ -355,7 +356,7 @@ namespace TalmeVio.Data.Sql
                 case RelationalConnectionType.SQLServer:
                     comStrBld.Provider = "SQLOLEDB";
                     break;
-                case RelationalConnectionType.SQLServer:
+                case RelationalConnectionType.SQLServer7x_OLEDB:
                     comStrBld.Provider = "SQLOLEDB";
                     comStrBld["Persist Security Info"] = "True";
                     break;
@@ -424,7 +425,7 @@ namespace TalmeVio.Data.Sql
                     builder["User"] = Conn.PromptedUserID;
                     builder["Password"] = Conn.PromptedPassword;
                     break;
-                case RelationalConnectionType.SQLServer:
+                case RelationalConnectionType.SQLServer7x_OLEDB:
                     builder["User ID"] = Conn.PromptedUserID;
                     builder["Pwd"] = Conn.PromptedPassword;
                     break;
@@ -432,7 +433,7 @@ namespace TalmeVio.Data.Sql
                 // still matched by its own case; every other type uses UID and Pwd.
                 default:
                     builder["UID"] = Conn.PromptedUserID +
-                                     (Conn.Type == RelationalConnectionType.SQLServer
+                                     (Conn.Type == RelationalConnectionType.SQLServer7x_OLEDB
                                         ? "@" + builder["Data source"]
                                         : "");
                     builder["Pwd"] = Conn.PromptedPassword;
@@ -1102,7 +1103,7 @@ namespace TalmeVio.Data.Sql
             {
                 // Query modifiers have their SQL generated using the dialect of the root query's
                 // connection.
-                return GetSqlGenerator(Query).GenerateSql(Query);
+                return GetSqlGenerator(Query).GenerateSql(Query, null);
             }
 
             throw new NotImplementedException();

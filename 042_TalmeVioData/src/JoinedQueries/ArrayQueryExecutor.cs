@@ -63,7 +63,7 @@ namespace TalmeVio.Data.JoinedQueries
                             var toColIdx = toColumns[0];
 
                             // both are string type columns
-                            if (joinedColumns[fromColIdx].DataType == MemberValueTypes.String && rowset.Columns[toColIdx].DataType == MemberValueTypes.String)
+                            if (joinedColumns[fromColIdx].DataType == DataTypes.String && rowset.Columns[toColIdx].DataType == DataTypes.String)
                             {
                                 var cmp = stringComparer;
 
@@ -152,8 +152,8 @@ namespace TalmeVio.Data.JoinedQueries
                     {
                         // Duplicate field names get a new ordinal-based name, so every joined
                         // column name stays unique.
-                        var fieldname = col.FieldName.GetNextUniqueOrdinal(
-                            predicate: fn => !joinedColumns.Any(c => c.FieldName == fn));
+                        var fieldname = col.FieldName.GetNextUniqueOrdinal(null,
+                            fn => !joinedColumns.Any(c => c.FieldName == fn));
                         var Ordinal = joinedColumns.Count;
                         var column = new JoinedQueryRowsetColumn(joinedQuery.Guid,
                                     col, Ordinal,

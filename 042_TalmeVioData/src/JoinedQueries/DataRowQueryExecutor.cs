@@ -47,7 +47,7 @@ namespace TalmeVio.Data.JoinedQueries
                             // When both key columns are of unknown type, keys are read with "as
                             // string", so a non-string cell becomes a null key. Enumerable.Join
                             // and GroupJoin never match null keys.
-                            if (columns[fromColIdx].DataType == DataTypes.Unknown && rowset.Columns[toColIdx].DataType == DataTypes.Unknown)
+                            if (columns[fromColIdx].DataType == DataTypes.String && rowset.Columns[toColIdx].DataType == DataTypes.String)
                             {
                                 var stringComparer = comparer;
                                 fromEnum = GetJoinFunc<string>(q.Join.JoinType).Invoke(fromEnum, rowset.Data, row => GetString(row, fromColIdx), row => GetString(row, toColIdx), stringComparer, joinInfo);
@@ -81,7 +81,7 @@ namespace TalmeVio.Data.JoinedQueries
                             }
                             // With no key columns, every join type except cross join gives no rows
                             // at all, not a cross product.
-                            var getJoinFunc = (columnFrom.Length == 0 && q.Join.JoinType != JoinTypes.CrossJoin) ? GetNoJoinFunc<JoinFields>() : GetJoinFunc<JoinFields>(q.Join.JoinType);
+                            var getJoinFunc = (columnFrom.Length == 0 && q.Join.JoinType != JoinTypes.Cross) ? GetNoJoinFunc<JoinFields>() : GetJoinFunc<JoinFields>(q.Join.JoinType);
                             fromEnum = getJoinFunc(fromEnum, rowset.Data,
                                                     row => CreateJoinField(row, columnFrom),
                                                     row => CreateJoinField(row, columnTo),
@@ -131,15 +131,15 @@ namespace TalmeVio.Data.JoinedQueries
         {
             switch (joinType)
             {
-                case JoinTypes.InnerJoin:
+                case JoinTypes.Inner:
                     return InnerJoin;
-                case JoinTypes.LeftOuterJoin:
+                case JoinTypes.LeftOuter:
                     return LeftOuterJoin;
-                case JoinTypes.RightOuterJoin:
+                case JoinTypes.RightOuter:
                     return RightOuterJoin;
-                case JoinTypes.FullOuterJoin:
+                case JoinTypes.FullOuter:
                     return FullOuterJoin;
-                case JoinTypes.CrossJoin:
+                case JoinTypes.Cross:
                     return CrossJoin;
                 // Any join type not listed here fails as soon as it is reached, before any rows
                 // are read.

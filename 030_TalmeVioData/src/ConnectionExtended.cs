@@ -262,6 +262,8 @@ namespace TalmeVio.Data
         EssbaseCloud,
         Databricks,
         BigQuery,
+        ClientPackage,
+        TableauHyper,
     }
 
     /// <summary>
@@ -304,6 +306,11 @@ namespace TalmeVio.Data
         /// </summary>
         [Description("Cookies Authentication")]
         Cookies,
+        /// <summary>
+        /// Signin with the Windows account running the process (integrated security)
+        /// </summary>
+        [Description("Windows Authentication")]
+        Windows,
     }
 
     /// <summary>
@@ -590,6 +597,15 @@ namespace TalmeVio.Data
         //30
         [Description("Databricks")]
         Databricks,
+        //31
+        [Description("TalmeVio Linked Table")]
+        TalmeVioLinkedTable,
+        //32
+        [Description("SQL Server 7.x (OLE DB)")]
+        SQLServer7x_OLEDB,
+        //33
+        [Description("Hive Server 2 Enterprise Edition (ODBC)")]
+        HiveServer2EnterpriseEdition_ODBC,
     }
 
     /// <summary>

@@ -409,7 +409,7 @@ namespace TalmeVio.Web.Mvc.View
 				}
 				else if (conn is RelationalConnection c3)
 				{
-					c3.Properties.SuppressedKeys.Add("XL3_SIGNINTYPE");
+					c3.Properties.NonPersistedKeys.Add("XL3_SIGNINTYPE");
 				}
 
 				return false;

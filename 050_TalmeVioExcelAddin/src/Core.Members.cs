@@ -41,8 +41,7 @@ namespace TalmeVio.Excel.Addin
 
         private TalmeVioLogger _logger;
         private TalmeVio.Excel.Controller.AuthTokenController _authTokenController;
-        /// <summary>The workbooks (by hash code) whose open event has been handled, and those waiting to be activated.</summary>
-        private List<int> _workbooksOpenFired;
+        /// <summary>The workbooks (by hash code) waiting to be activated.</summary>
         private List<int> _waitingToActivate;
 
         /// <summary>Tells the user that a workbook to load could not be opened by Excel (WorkbookSet.HandleInvalidFormatBook).</summary>

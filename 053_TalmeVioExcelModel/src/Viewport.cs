@@ -134,6 +134,27 @@ namespace TalmeVio.Excel.Model
         }
 
 		/// <summary>
+		/// Adds the ranges a chart's SERIES formulae refer to (name, categories, values, bubble
+		/// sizes). Literal text, arrays and numbers are skipped.
+		/// </summary>
+		private static void AddRanges(Worksheet ws, IChart chart, SpreadsheetCommon spreadsheetCommon, List<Range> res)
+		{
+			foreach (var series in chart.SeriesCollection)
+			{
+				var args = spreadsheetCommon.ParseFormulaArguments(series.Formula, "SERIES");
+				if (args == null)
+					continue;
+				foreach (var arg in args.Take(5).Select(a => a.Trim()))
+				{
+					if (arg.Length == 0 || arg[0] == '"' || arg[0] == '{' || double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+						continue;
+					if (ws.EvaluateRange(arg) is Range rng)
+						res.Add(rng);
+				}
+			}
+		}
+
+		/// <summary>
 		/// Takes the sheet name from the live shape when there is one. Other floating types are
 		/// found by matching a GUID in the ID against the objects on each sheet. The stored name is
 		/// the fallback.

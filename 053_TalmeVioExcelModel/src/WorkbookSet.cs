@@ -1381,6 +1381,12 @@ namespace TalmeVio.Excel.Model
             SecurityCheckFailed,
             DatabaseStatusCheckFailed,
             ConnectionCredentialsNotEntered,
+            Blacklisted,
+            ProtectedAuthenticated,
+            DisableBookAfterConnectionCancel,
+            RunQueries,
+            PreLogon,
+            NoUpdate,
         }
 
         public enum ValidateConnectionsResult
@@ -1449,6 +1455,9 @@ namespace TalmeVio.Excel.Model
                 case OpenOptions.SecurityCheckFailed:
                 case OpenOptions.DatabaseStatusCheckFailed:
                 case OpenOptions.ConnectionCredentialsNotEntered:
+                case OpenOptions.Blacklisted:
+                case OpenOptions.ProtectedAuthenticated:
+                case OpenOptions.DisableBookAfterConnectionCancel:
                     return true;
             }
             return false;

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using TalmeVio.Excel;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Extensions;
+using Application = Microsoft.Office.Interop.Excel.Application;
 
 namespace TalmeVio.Excel.Model
 {

@@ -1,9 +1,10 @@
 using System;
 using System.Runtime.InteropServices;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TalmeVio.Excel.Model.Extensions
 {
+    using Excel = Microsoft.Office.Interop.Excel;
+
     /// <summary>
     /// Helpers on the Excel objects: screen updating that tolerates a busy Excel, clearing a grouped sheet
     /// selection, and the workbook blacklist kept by WorkbookSet.

@@ -1,13 +1,12 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using RadioButton = System.Windows.Forms.RadioButton;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Controls.Viewports;
 using TalmeVio.Excel.Model.Shapes;
 using TalmeVio.Model;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Excel.UserInterface.Controls;
-using TalmeVio.Model.CellFormat;
 using Viewport = TalmeVio.Model.Viewport;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;

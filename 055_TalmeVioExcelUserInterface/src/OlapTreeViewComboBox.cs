@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Forms;
 using TalmeVio.Data;
@@ -33,7 +34,7 @@ namespace TalmeVio.Excel.UserInterface
 		}
 		protected OlapTreeView TreeView
 		{
-			get { return this.ContainedControl as OlapTreeView; }
+			get { return this.ContainedControl as OlapTreeView ?? this.ContainedControl?.Controls.OfType<OlapTreeView>().FirstOrDefault(); }
 		}
 
 		#region Autocomplete

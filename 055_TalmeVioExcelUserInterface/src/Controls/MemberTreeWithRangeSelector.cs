@@ -352,7 +352,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             this.components = new System.ComponentModel.Container();
             System.Windows.Forms.Label _excelRangeLabel = new System.Windows.Forms.Label();
             this._splitContainer = new System.Windows.Forms.SplitContainer();
-            this._membersTree = new TalmeVio.Excel.UserInterface.Controls.HierarchyTreeView();
+            this._membersTree = new TalmeVio.Excel.UserInterface.HierarchyTreeView();
             this.panelSlicer = new System.Windows.Forms.Panel();
             this.lblSlicer = new System.Windows.Forms.Label();
             this.btnDimSlicerPick = new System.Windows.Forms.Button();

@@ -7,6 +7,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls;
+using TalmeVio.Excel.UserInterface.Controls.MemberSelections;
 using TalmeVio.View;
 
 namespace TalmeVio.Excel.UserInterface.Forms

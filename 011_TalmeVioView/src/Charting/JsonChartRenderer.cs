@@ -198,7 +198,6 @@ namespace TalmeVio.View.Charting
                 case "markerStyles":
                 case "markerColors":
                 case "markerBorderColors":
-                case "markerBorderWidths":
                 case "markerSizes":
                     return true;
                 default:
@@ -226,8 +225,6 @@ namespace TalmeVio.View.Charting
                 ser.markerColors = s.Points.Select(p => ToHtml(p.MarkerColor)).ToArray();
             if (s.Points.Any(p => p.MarkerBorderColor != s.MarkerBorderColor) && ChartJsSupportsPropPerPoint(t, "markerBorderColors"))
                 ser.markerBorderColors = s.Points.Select(p => ToHtml(p.MarkerBorderColor)).ToArray();
-            if (s.Points.Any(p => p.MarkerBorderWidth != s.MarkerBorderWidth) && ChartJsSupportsPropPerPoint(t, "markerBorderWidths"))
-                ser.markerBorderWidths = s.Points.Select(p => p.MarkerBorderWidth).ToArray();
             if (s.Points.Any(p => p.MarkerSize != s.MarkerSize) && ChartJsSupportsPropPerPoint(t, "markerSizes"))
                 ser.markerSizes = s.Points.Select(p => p.MarkerSize).ToArray();
         }

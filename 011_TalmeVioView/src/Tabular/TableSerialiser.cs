@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
+using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 
 namespace TalmeVio.View.Tabular
@@ -161,7 +162,7 @@ namespace TalmeVio.View.Tabular
             }
 
             pagingHandler = null;
-            if (pager != null && pager.PageSize.HasValue)
+            if (pager != null)
             {
                 pagingHandler = new PagingReaderHandler(ret) { Paging = pager };
                 ret = pagingHandler;

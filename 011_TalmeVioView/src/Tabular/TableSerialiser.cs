@@ -49,7 +49,19 @@ namespace TalmeVio.View.Tabular
         public Table Table => _tbl;
         public DataEngine DataEngine => _de;
 
-        public bool WriteHeaders { get; set; }
+        /// <summary>Whether the header row is written; passed on to the display helper when it exists.</summary>
+        public bool WriteHeaders
+        {
+            get => _writeHeaders;
+            set
+            {
+                _writeHeaders = value;
+                if (_displayHelper != null)
+                    _displayHelper.WriteHeaders = value;
+            }
+        }
+        private bool _writeHeaders;
+
         public int? MaxRow { get; set; }
         public int MaxTextLength { get; set; }
         public bool LocalizeFormulae { get; set; }

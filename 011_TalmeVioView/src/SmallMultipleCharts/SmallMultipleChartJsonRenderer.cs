@@ -21,6 +21,7 @@ using TalmeVio.View.Charting.Json;
 using Border = TalmeVio.View.Charting.Json.Format.Border;
 using Member = TalmeVio.View.Charting.Json.Member;
 using MemberAxis = TalmeVio.View.Charting.Json.MemberAxis;
+using Axis = TalmeVio.Model.Charting.Axis;
 using SeriesChartType = TalmeVio.Model.Charting.SeriesChartType;
 
 namespace TalmeVio.View.SmallMultipleCharts

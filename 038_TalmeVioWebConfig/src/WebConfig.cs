@@ -24,7 +24,7 @@ namespace TalmeVio.Web.Config
     /// Administrator form for one IIS site and virtual directory. Every read and write goes through
     /// _webserver, using the names currently selected in ddlbWebsite and ddlbDirectory.
     /// </summary>
-    public class WebConfig : Forms.BaseForm
+    public class WebConfig : BaseForm
     {
         private WebServerManager _webserver;
         private Color _repositoryColor;

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using TalmeVio.Repository.Admin;
+using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Web.Config.Forms.SQLAdmin;
 
 namespace TalmeVio.Web.Config.Forms

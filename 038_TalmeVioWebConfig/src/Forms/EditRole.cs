@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Windows.Forms;
 
 using TalmeVio.Repository.Admin;
+using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Web.Config.Forms.SQLAdmin;
 
 namespace TalmeVio.Web.Config.Forms

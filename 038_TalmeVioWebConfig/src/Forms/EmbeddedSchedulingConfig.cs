@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using TalmeVio.Web.Auth;
+using TalmeVio.Excel.UserInterface.Forms;
 
 namespace TalmeVio.Web.Config.Forms
 {

@@ -15,6 +15,7 @@ using TalmeVio.Data;
 using TalmeVio.Repository;
 using TalmeVio.Repository.Admin;
 using TalmeVio.Resources;
+using TalmeVio.Excel.UserInterface.Forms;
 
 using Action = System.Action;
 

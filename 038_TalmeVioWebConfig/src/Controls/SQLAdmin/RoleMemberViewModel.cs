@@ -2,7 +2,6 @@ using System;
 using System.DirectoryServices;
 using System.Security.Principal;
 using System.Windows;
-using WpfHelpers;
 using TalmeVio.ViewModel;
 
 namespace TalmeVio.Web.Config.Controls.SQLAdmin

@@ -8,7 +8,7 @@ namespace TalmeVio.Web.Config.Forms.SQLAdmin
   using System.Linq;
   using System.Windows.Forms;
   using TalmeVio.Repository.Admin;
-  using TalmeVio.Data.Admin;
+  using TalmeVio.Excel.UserInterface.Forms;
 
   /// <summary>
   /// Form for controlling where folders are

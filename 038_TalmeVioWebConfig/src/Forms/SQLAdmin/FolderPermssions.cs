@@ -6,6 +6,7 @@ using System.Windows.Forms;
 
 using TalmeVio.Repository.Admin;
 using TalmeVio.Resources;
+using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Web.Config.Controls.SQLAdmin;
 
 namespace TalmeVio.Web.Config.Forms.SQLAdmin

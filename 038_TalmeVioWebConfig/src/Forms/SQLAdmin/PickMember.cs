@@ -7,6 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 
 using TalmeVio.Repository.Admin;
+using TalmeVio.Excel.UserInterface.Forms;
 
 namespace TalmeVio.Web.Config.Forms.SQLAdmin
 {

@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Windows.Forms;
 using TalmeVio.Repository.Admin;
-using TalmeVio.Repository.Initialization;
+using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Web.Config.Forms.SQLAdmin

@@ -13,8 +13,8 @@ namespace TalmeVio.Web.Installer.Utility
     {
         protected override string GetChromiumPath()
         {
-            string exeDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            return Path.GetFullPath(Path.Combine(exeDir, @"..\bin", "Chromium"));
+            string exeDir = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, @"..\bin", "Chromium"));
         }
     }
 }

@@ -4,7 +4,7 @@ using TalmeVio.Model.DataModel;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections;
-using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

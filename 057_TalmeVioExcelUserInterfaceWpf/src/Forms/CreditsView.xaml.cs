@@ -1,7 +1,7 @@
 using System.Windows;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

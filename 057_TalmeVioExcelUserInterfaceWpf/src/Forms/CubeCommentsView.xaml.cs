@@ -13,7 +13,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

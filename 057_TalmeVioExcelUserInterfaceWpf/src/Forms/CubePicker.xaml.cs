@@ -7,7 +7,7 @@ using TalmeVio.Data;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Connections;
 using TalmeVio.ViewModel.Forms;
-using static TalmeVio.Excel.UserInterface.Wpf.Forms.WindowBase;
+using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

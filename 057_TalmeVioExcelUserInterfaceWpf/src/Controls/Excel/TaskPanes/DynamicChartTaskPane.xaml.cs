@@ -23,6 +23,7 @@ using System.Windows.Input;
 using TalmeVio.Excel.View.Thunks;
 using TalmeVio.Resources;
 using TalmeVio.Resources.Interfaces;
+using Hyperlink = System.Windows.Documents.Hyperlink;
 
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
@@ -395,7 +396,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
         /// The old blocks are cleared first, so null leaves an empty box. An empty string gets a
         /// fresh empty document, and any other text is parsed as UTF-8 RTF.
         /// </summary>
-        private static void UpdateRichText(RichTextBox rtb, string txt)
+        private static void UpdateRichText(System.Windows.Controls.RichTextBox rtb, string txt)
         {
             rtb.Document.Blocks.Clear();
             if (txt != null)

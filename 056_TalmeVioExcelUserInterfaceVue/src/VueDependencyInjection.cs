@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using TalmeVio.ViewModel.DependencyInjection;
+using static TalmeVio.ViewModel.DependencyInjection;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 
 using Autofac;
@@ -21,18 +21,19 @@ namespace TalmeVio.Excel.UserInterface.Vue
         public static void Inject()
         {
             // Only types defined in this assembly are scanned, so forms and user controls from
-            // other assemblies are not registered here.
+            // other assemblies are not registered here. The assembly also holds the WinForms and WPF screens: only this
+            // namespace's are registered here.
             Assembly thisAssembly = Assembly.GetExecutingAssembly();
             DIAutofac.ContainerBuilder containerBuilder = new DIAutofac.ContainerBuilder();
 
             // Register a Class with all it's interfaces
             // Register all Forms 
             containerBuilder.RegisterAssemblyTypes(thisAssembly)
-                .Where(t => t.IsAssignableTo<TalmeVio.ViewModel.Forms.IForm>())
+                .Where(t => t.Namespace != null && t.Namespace.StartsWith(typeof(VueDependencyInjection).Namespace, StringComparison.Ordinal) && t.IsAssignableTo<TalmeVio.ViewModel.Forms.IForm>())
                 .AsImplementedInterfaces();
             containerBuilder.RegisterAssemblyTypes(thisAssembly)
                  // Register all UserControls
-                .Where(t => t.IsAssignableTo<TalmeVio.ViewModel.Interfaces.IUserControl>())
+                .Where(t => t.Namespace != null && t.Namespace.StartsWith(typeof(VueDependencyInjection).Namespace, StringComparison.Ordinal) && t.IsAssignableTo<TalmeVio.ViewModel.Interfaces.IUserControl>())
                 .AsImplementedInterfaces();
             // The builder is passed on from here, so all registrations must be added before this
             // call.

@@ -12,17 +12,20 @@ namespace TalmeVio.Excel.UserInterface.Wpf
     public static class DependencyInjection
     {
         /// <summary>
-        /// Registers every IForm and IUserControl type under the interfaces it implements. The white-label type and the
+        /// Registers every WPF IForm and IUserControl type (this namespace: the library also holds the WinForms and Vue
+        /// screens, which their own injections register) under the interfaces it implements. The white-label type and the
         /// new-UI setting are those the add-in starts with.
         /// </summary>
         public static void Inject(string whiteLabelType, bool useNewUI)
         {
             var thisAssembly = Assembly.GetExecutingAssembly();
             var builder = new ContainerBuilder();
-            builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<TalmeVio.ViewModel.Forms.IForm>()).AsImplementedInterfaces();
-            builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<TalmeVio.ViewModel.Interfaces.IUserControl>()).AsImplementedInterfaces();
+            builder.RegisterAssemblyTypes(thisAssembly).Where(t => IsWpf(t) && t.IsAssignableTo<TalmeVio.ViewModel.Forms.IForm>()).AsImplementedInterfaces();
+            builder.RegisterAssemblyTypes(thisAssembly).Where(t => IsWpf(t) && t.IsAssignableTo<TalmeVio.ViewModel.Interfaces.IUserControl>()).AsImplementedInterfaces();
             ServiceProvider.RegisterTypes(builder);
         }
+
+        private static bool IsWpf(Type t) => t.Namespace != null && t.Namespace.StartsWith(typeof(DependencyInjection).Namespace, StringComparison.Ordinal);
 
         /// <summary>Raised when a WPF form needs the host's UI; the handler sets the args' ReturnValue.</summary>
         public static event EventHandler<UiHookEventArgs> UiHookEvent;

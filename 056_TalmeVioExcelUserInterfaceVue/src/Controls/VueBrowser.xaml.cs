@@ -20,7 +20,6 @@ using TalmeVio.ViewModel.Common;
 using TalmeVio.ViewModel.ConnectionsBrowser;
 using TalmeVio.ViewModel.Forms;
 using Newtonsoft.Json;
-using TalmeVio.Excel.UserInterface.Vue.Helpers;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.LDAX.Wizard;

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using TalmeVio.Excel.UserInterface.Vue.Helpers;
 using TalmeVio.Excel.UserInterface.Wpf.Controls;
 using TalmeVio.Excel.UserInterface.Wpf.Forms;
 using TalmeVio.Excel.UserInterface.Wpf.WpfTransitionalBridge;

@@ -6,7 +6,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
     using TalmeVio.Excel.UserInterface.Vue.Controls;
     using TalmeVio.Excel.UserInterface.Vue.VueControllers;
     using TalmeVio.Excel.UserInterface.Wpf;
-    using TalmeVio.Excel.UserInterface.Wpf.Ribbon.Forms;
     using TalmeVio.Controller;
     using TalmeVio.Model;
     using TalmeVio.ViewModel;

@@ -7,7 +7,6 @@ using ScintillaNET;
 using TalmeVio.Controller;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Wpf.Dialogs;
 using TalmeVio.Repository;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;

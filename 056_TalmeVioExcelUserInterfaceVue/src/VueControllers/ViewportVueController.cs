@@ -5,7 +5,6 @@ using System.Text;
 using Newtonsoft.Json;
 using TalmeVio.Excel.Model.Customers;
 using TalmeVio.Excel.Model.Shapes;
-using TalmeVio.Excel.UserInterface.Wpf.Dialogs.Object;
 using TalmeVio.Model;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Resources;

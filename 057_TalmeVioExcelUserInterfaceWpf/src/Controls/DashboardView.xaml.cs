@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using TalmeVio.Collections;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Wpf.Controllers;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using TalmeVio.Excel.UserInterface.Wpf.Convertors;
-using TalmeVio.Excel.UserInterface.Wpf.Helper;
 using TalmeVio.ViewModel;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls

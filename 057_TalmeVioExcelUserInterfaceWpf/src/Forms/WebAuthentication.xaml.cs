@@ -28,7 +28,6 @@ using System.Windows.Threading;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Dorrilia;
-using TalmeVio.Excel.UserInterface.Wpf.Utilities;
 using TalmeVio.Excel.UserInterface.Wpf.Utility;
 using TalmeVio.Identity;
 using TalmeVio.Model;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using Newtonsoft.Json;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;
-using TalmeVio.Excel.UserInterface.Wpf.Forms.Viewports;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Export;

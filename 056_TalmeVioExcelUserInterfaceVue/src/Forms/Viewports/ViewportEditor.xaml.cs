@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;
-using TalmeVio.Excel.UserInterface.Wpf.Forms.Viewports;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;

@@ -11,7 +11,6 @@ using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using System.Drawing;
 using TalmeVio.Model;
 using TalmeVio.Model.External;
-using TalmeVio.UserInterface;
 using TalmeVio.Excel.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel;

@@ -25,7 +25,6 @@ using TalmeVio.ViewModel.Forms;
 using System.Windows.Resources;
 using TalmeVio.Model.External;
 using Excel2 = Microsoft.Office.Interop.Excel;
-using TalmeVio.UserInterface;
 using Microsoft.Win32;
 using System.Web;
 using TalmeVio.Data.Client;

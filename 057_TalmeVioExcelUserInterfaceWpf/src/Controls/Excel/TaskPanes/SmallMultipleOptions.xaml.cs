@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.Core.Security;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Excel.UserInterface.Wpf.Dialogs;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.ReportDefinition;

@@ -20,7 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Extensions
 
         public override object ProvideValue(System.IServiceProvider serviceProvider)
         {
-            return Enum.GetValues(_enumType).Cast<object>()
+            return System.Enum.GetValues(_enumType).Cast<object>()
                 .Select(value => new EnumerationMember { Value = value, Description = GetDescription(value) })
                 .ToArray();
         }

@@ -26,7 +26,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.SpreadsheetFunctions.Client;
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.ViewModel.DependencyInjection;
+using static TalmeVio.ViewModel.DependencyInjection;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using Workbook = TalmeVio.Excel.Model.Workbook;

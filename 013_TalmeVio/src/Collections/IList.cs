@@ -206,7 +206,7 @@ namespace TalmeVio.Collections
         /// Returns the existing index if present, otherwise appends and returns the new index;
         /// duplicates are never added.
         /// </summary>
-        public static int AddOrFind<T>(List<T> list, T? obj)
+        public static int AddOrFind<T>(this List<T> list, T? obj)
         {
             int index = list.IndexOf(obj!);
             if (index == -1)
@@ -254,7 +254,7 @@ namespace TalmeVio.Collections
         /// Moves obj to the front, removing every earlier copy, then trims from the end to
         /// capacity, so the oldest entries drop first.
         /// </summary>
-        public static void AddFirstInLastOutUniquely<T>(IList<T> list, T obj, int? capacity = null)
+        public static void AddFirstInLastOutUniquely<T>(this IList<T> list, T obj, int? capacity = null)
         {
             while (list.Remove(obj)) ;
             list.Insert(0, obj);

@@ -37,7 +37,7 @@ namespace TalmeVio.Data.MultidimensionalQuery {
         /// Returns the corresponding list of integers that 
         /// identify the ordinals of an iterative tuple
         /// </summary>
-        public static IEnumerable<int[]> IterateCells(IEnumerable<int>[] axisIndexes) {
+        public static IEnumerable<int[]> IterateCells(this IEnumerable<int>[] axisIndexes) {
             // With no axes there are no cells, so nothing is yielded rather than one empty tuple.
             if (axisIndexes.Length == 0) {
                 return Enumerable.Empty<int[]>();
@@ -71,17 +71,17 @@ namespace TalmeVio.Data.MultidimensionalQuery {
             }
         }
 
-        internal static List<T> AsList<T>(IEnumerable<T> objects) {
+        internal static List<T> AsList<T>(this IEnumerable<T> objects) {
             // Returns the same instance when it is already a List, so changes through the result
             // can affect the caller's collection.
             return objects as List<T> ?? objects.ToList();
         }
 
-        internal static IList<T> AsIList<T>(IEnumerable<T> objects) {
+        internal static IList<T> AsIList<T>(this IEnumerable<T> objects) {
             return objects as IList<T> ?? objects.ToList();
         }
 
-        internal static IReadOnlyList<T> AsIReadOnlyList<T>(IEnumerable<T> objects) {
+        internal static IReadOnlyList<T> AsIReadOnlyList<T>(this IEnumerable<T> objects) {
             return objects as IReadOnlyList<T> ?? AsList(objects).AsReadOnly();
         }
 
@@ -121,7 +121,7 @@ namespace TalmeVio.Data.MultidimensionalQuery {
         /// i.e. a division of any number by zero gives an error, whereas
         /// a division by an empty cell gives an empty result.
         /// </summary>
-        internal static double? Divide(double? d1, double? d2) {
+        internal static double? Divide(this double? d1, double? d2) {
             if (d1 == null || d2 == null) {
                 return null;
             }

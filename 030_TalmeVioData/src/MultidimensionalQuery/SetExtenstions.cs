@@ -10,7 +10,7 @@ namespace TalmeVio.Data.MultidimensionalQuery
         /// Yields every combination of keys, one per axis, in axis order; yields nothing when there
         /// are no axes, or when any axis is empty. Example: axes {a,b} and {x} give [a,x], [b,x].
         /// </summary>
-        public static IEnumerable<T[]> Crossjoin<T>(IReadOnlyList<IEnumerable<T>> axisKeys, bool reuseOutputArray = false)
+        public static IEnumerable<T[]> Crossjoin<T>(this IReadOnlyList<IEnumerable<T>> axisKeys, bool reuseOutputArray = false)
         {
             if (axisKeys.Count == 0)
             {

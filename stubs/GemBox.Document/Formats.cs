@@ -194,6 +194,7 @@ namespace GemBox.Document
 				var ps = sec.PageSetup; PdfSharp.Drawing.XGraphics g = null; double y = 0;
 				foreach (var l in Lines(d).Where(x => x.s == sec).DefaultIfEmpty((s: sec, text: "", f: d.DefaultCharacterFormat)))
 				{
+					SystemFontResolver.Ensure();
 					var font = new PdfSharp.Drawing.XFont(l.f.FontName ?? "Arial", l.f.Size, (l.f.Bold ? PdfSharp.Drawing.XFontStyleEx.Bold : 0) | (l.f.Italic ? PdfSharp.Drawing.XFontStyleEx.Italic : 0));
 					double h = l.f.Size * 1.2;
 					if (g == null || y + h > ps.PageHeight - ps.PageMargins.Bottom)

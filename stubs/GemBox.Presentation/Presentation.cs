@@ -1,6 +1,6 @@
 // Stand-in for GemBox.Presentation (namespace GemBox.Presentation): documents, slides, shapes, text.
-// The model holds what the product sets; charts and pictures keep their values without rendering. Reading and
-// writing pptx/PDF (PptxFile.cs) is not written yet: it is to hand on to the Open XML SDK and PDFsharp.
+// The model holds what the product sets; charts keep their values without rendering. Reading and writing pptx/PDF is
+// in PptxFile.cs (Open XML SDK and PDFsharp).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -57,6 +57,7 @@ namespace GemBox.Spreadsheet
 		public static void Write(ExcelFile file, Stream stream)
 		{
 			var doc = new PdfDocument();
+			SystemFontResolver.Ensure();
 			var font = new XFont("Arial", 9);
 			foreach (var ws in file.Worksheets)
 			{

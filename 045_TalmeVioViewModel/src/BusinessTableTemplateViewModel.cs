@@ -24,7 +24,6 @@ using System.Windows;
 using TalmeVio.Collections;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 
-using Range = TalmeVio.Data.Query.Range;
 using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel

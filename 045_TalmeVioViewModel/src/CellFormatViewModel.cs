@@ -225,7 +225,7 @@ namespace TalmeVio.ViewModel
                 // Both NoBorder and Default count as no border, so a format that never set a style
                 // reads as unbordered.
                 return AllBorder.Style != Borders.BorderStyles.None &&
-                    AllBorder.Style != Borders.BorderStyles.Default;
+                    AllBorder.Style != Borders.BorderStyles.Unset;
             }
             set
             {
@@ -233,7 +233,7 @@ namespace TalmeVio.ViewModel
                 {
                     // Turning borders on always gives thin lines; any previous style is lost.
                     // Turning off writes NoBorder, not Default.
-                    var style = value ? Borders.BorderStyles.ThinLine : Borders.BorderStyles.None;
+                    var style = value ? Borders.BorderStyles.Solid : Borders.BorderStyles.None;
                     SetAllBorders(b => b.Style = style);
                     OnPropertyChanged("HasBorder");
                 }
@@ -316,8 +316,8 @@ namespace TalmeVio.ViewModel
             /// </summary>
             public bool IsMiddleLeft
             {
-                get { return GetAligned(CellFormat.HorizontalAlignments.Left, CellFormat.VerticalAlignments.Middle); }
-                set { SetAligned(CellFormat.HorizontalAlignments.Left, CellFormat.VerticalAlignments.Middle); }
+                get { return GetAligned(CellFormat.HorizontalAlignments.Left, CellFormat.VerticalAlignments.Center); }
+                set { SetAligned(CellFormat.HorizontalAlignments.Left, CellFormat.VerticalAlignments.Center); }
             }
 
             /// <summary>
@@ -325,8 +325,8 @@ namespace TalmeVio.ViewModel
             /// </summary>
             public bool IsMiddleCenter
             {
-                get { return GetAligned(CellFormat.HorizontalAlignments.Center, CellFormat.VerticalAlignments.Middle); }
-                set { SetAligned(CellFormat.HorizontalAlignments.Center, CellFormat.VerticalAlignments.Middle); }
+                get { return GetAligned(CellFormat.HorizontalAlignments.Center, CellFormat.VerticalAlignments.Center); }
+                set { SetAligned(CellFormat.HorizontalAlignments.Center, CellFormat.VerticalAlignments.Center); }
             }
 
             /// <summary>
@@ -334,8 +334,8 @@ namespace TalmeVio.ViewModel
             /// </summary>
             public bool IsMiddleRight
             {
-                get { return GetAligned(CellFormat.HorizontalAlignments.Right, CellFormat.VerticalAlignments.Middle); }
-                set { SetAligned(CellFormat.HorizontalAlignments.Right, CellFormat.VerticalAlignments.Middle); }
+                get { return GetAligned(CellFormat.HorizontalAlignments.Right, CellFormat.VerticalAlignments.Center); }
+                set { SetAligned(CellFormat.HorizontalAlignments.Right, CellFormat.VerticalAlignments.Center); }
             }
 
             /// <summary>

@@ -53,7 +53,7 @@ namespace TalmeVio.ViewModel
 
             SwitchModeRecent = new RelayCommand(_ =>
             {
-                SortBy = ColourInterfaceSortBy.RecentUse;
+                SortBy = ColourInterfaceSortBy.Recent;
             });
 
             ClearColour = new RelayCommand(_ =>
@@ -180,7 +180,7 @@ namespace TalmeVio.ViewModel
         /// <summary>
         /// Get whether the selected sort by is "recently used"
         /// </summary>
-        public bool IsSortByRecent { get { return SortBy == ColourInterfaceSortBy.RecentUse; } }
+        public bool IsSortByRecent { get { return SortBy == ColourInterfaceSortBy.Recent; } }
 
         public ReadOnlyCollection<Color> AvailableColours
         {
@@ -204,7 +204,7 @@ namespace TalmeVio.ViewModel
                             .ToList();
                         break;
 
-                    case ColourInterfaceSortBy.RecentUse:
+                    case ColourInterfaceSortBy.Recent:
                         // Returns the settings list itself; the read-only wrapper is a view, so
                         // later changes to recent colours show through it.
                         colours = Settings.RecentColours;
@@ -256,7 +256,7 @@ namespace TalmeVio.ViewModel
                 Settings.RecentColours.AddFirstInLastOutUniquely(SelectedColour.Value, Settings.MaxRecentColours);
                 // Only the recent view depends on this list, so other sort orders are not
                 // refreshed.
-                if (SortBy == ColourInterfaceSortBy.RecentUse)
+                if (SortBy == ColourInterfaceSortBy.Recent)
                     OnPropertyChanged("AvailableColours");
             }
         }

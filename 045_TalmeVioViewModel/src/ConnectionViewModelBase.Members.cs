@@ -28,6 +28,8 @@ namespace TalmeVio.ViewModel
 
         protected internal virtual AuthenticationTypes? GetAuthenticationType() => GetConnection()?.AuthenticationType;
 
+        protected internal virtual void SetAuthenticationType(AuthenticationTypes value) { }
+
         protected internal virtual string GetServer() => GetConnection()?.Server;
 
         protected internal virtual void SetServer(string value) { }

@@ -258,16 +258,16 @@ namespace TalmeVio.ViewModel
             }
         }
 
-        public bool ShowContainer => Type == ExternalSource.ExternalSourceTypes.BigQuery;
+        public bool ShowContainer => Type == ExternalSource.ExternalSourceTypes.AzureBlob;
 
-        public bool ShowConnectionString => Type == ExternalSource.ExternalSourceTypes.BigQuery;
+        public bool ShowConnectionString => Type == ExternalSource.ExternalSourceTypes.AzureBlob;
 
         /// <summary>
         /// True for sources that will have worksheets/tables to select from - not supported for CSV
         /// </summary>
         public bool CanPickSheet => Type != ExternalSource.ExternalSourceTypes.CSV;
 
-        public bool CanPickPath => Type == ExternalSource.ExternalSourceTypes.BigQuery;
+        public bool CanPickPath => Type == ExternalSource.ExternalSourceTypes.AzureBlob;
 
         /// <summary>
         /// Match the selected sheets/tables with the checkboxes as they are clicked
@@ -285,7 +285,7 @@ namespace TalmeVio.ViewModel
             // is saved first and written back afterwards.
             string currentPath = Path;
             PathOptions.Clear();
-            if (Type == ExternalSource.ExternalSourceTypes.BigQuery)
+            if (Type == ExternalSource.ExternalSourceTypes.AzureBlob)
             {
                 // Only BigQuery fetches path options. Every other type ends with an empty list.
                 this.PathOptions.AddRange(ExternalSourceController.GetPathOptions(ConnectionString, Container).ToList());

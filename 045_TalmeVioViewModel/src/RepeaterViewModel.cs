@@ -10,6 +10,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
+using IConnection = TalmeVio.Data.IConnection;
 using TalmeVio.Model;
 using TalmeVio.Model.SpreadsheetFunctions;
 using TalmeVio.Repository;

@@ -1185,3 +1185,48 @@ namespace TalmeVio.ViewModel
         }
     }
 }
+
+namespace TalmeVio.ViewModel
+{
+    /// <summary>
+    /// One server of the repository's recent-server list: its address and whether it is a
+    /// SharePoint site.
+    /// </summary>
+    public class RepositoryServerViewModel : ViewModelBase
+    {
+        private string _serverAddress;
+        private bool _isSharepoint;
+
+        public RepositoryServerViewModel(ApplicationContext ctx) : base(ctx)
+        {
+        }
+
+        public string ServerAddress
+        {
+            get => _serverAddress;
+            set
+            {
+                if (_serverAddress != value)
+                {
+                    _serverAddress = value;
+                    OnPropertyChanged(nameof(ServerAddress));
+                }
+            }
+        }
+
+        public bool IsSharepoint
+        {
+            get => _isSharepoint;
+            set
+            {
+                if (_isSharepoint != value)
+                {
+                    _isSharepoint = value;
+                    OnPropertyChanged(nameof(IsSharepoint));
+                }
+            }
+        }
+
+        public override string ToString() => ServerAddress;
+    }
+}

@@ -83,7 +83,7 @@ namespace TalmeVio.ViewModel
     }
 
     private void PopulateInOuts<T>(IList<WidgetParameterViewModel> vms, Dictionary<string, T> ranges,
-      IEnumerable<Extensions.WidgetParameter> parameters, Func<T, Range> getRange)
+      IEnumerable<TalmeVio.Extensions.WidgetParameter> parameters, Func<T, Range> getRange)
     {
       vms.Clear();
 

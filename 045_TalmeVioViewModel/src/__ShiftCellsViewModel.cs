@@ -4,7 +4,7 @@ using TalmeVio.Model;
 namespace TalmeVio.ViewModel
 {
 	// This class creates the shift cells view model.
-	// It just contains the ShiftCells.Down, ShiftCells.Right and ShiftCells.None options.
+	// It just contains the ShiftCells.Down, ShiftCells.Right and ShiftCells.NoShift options.
 	public class __ShiftCellsViewModel
 	{
 		/// <summary>
@@ -17,7 +17,7 @@ namespace TalmeVio.ViewModel
 			{
 				new ShiftCellsItemViewModel( Model.ShiftCells.Down, EnumViewModelHelper.GetLocalCaption( Model.ShiftCells.Down ) ),
 				new ShiftCellsItemViewModel( Model.ShiftCells.Right, EnumViewModelHelper.GetLocalCaption( Model.ShiftCells.Right ) ),
-				new ShiftCellsItemViewModel( Model.ShiftCells.None, EnumViewModelHelper.GetLocalCaption( Model.ShiftCells.None ) )
+				new ShiftCellsItemViewModel( Model.ShiftCells.NoShift, EnumViewModelHelper.GetLocalCaption( Model.ShiftCells.NoShift ) )
 			};
 
 			return shiftCellsItems;

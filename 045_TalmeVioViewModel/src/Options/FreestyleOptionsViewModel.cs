@@ -195,7 +195,7 @@ namespace TalmeVio.ViewModel.Options
 
         #region Options
 
-        public ReportDefinition.CustomSelectionItem.MemberModes MemberMode
+        public CustomSelectionItem.MemberModes MemberMode
         {
             get { return this.Report.MemberMode; }
             set
@@ -215,7 +215,7 @@ namespace TalmeVio.ViewModel.Options
 
         public bool CanWarnOnInvalidMembers
         {
-            get { return (MemberMode == ReportDefinition.CustomSelectionItem.MemberModes.Explicit); }
+            get { return (MemberMode == CustomSelectionItem.MemberModes.Explicit); }
         }
 
         public bool WarnOnInvalidMembers
@@ -699,7 +699,7 @@ namespace TalmeVio.ViewModel.Options
 
         public bool CanUseHierarchyMemberPropertierToRender
         {
-            get { return this.MemberMode == ReportDefinition.CustomSelectionItem.MemberModes.Explicit; }
+            get { return this.MemberMode == CustomSelectionItem.MemberModes.Explicit; }
         }
 
         public bool RenderMemberPropertiesAsCaptions

@@ -1222,4 +1222,179 @@ namespace TalmeVio.ViewModel.ViewModels
 
         #endregion
     }
+
+    /// <summary>
+    /// The member selections of one hierarchy, kept in step with the model's selection list: each
+    /// selection is shown by a <see cref="SelectedMemberViewModel"/> that uses this list's display
+    /// options. Until a model list is set, the selections go to a list of their own.
+    /// </summary>
+    public class SelectedMembersViewModel : ViewModelBase
+    {
+        private Connection _connection;
+        private string _hierarchy;
+        private MemberSelectionCollection _memberSelections;
+        private SyncedObservableCollection<MemberSelection, SelectedMemberViewModel> _selections;
+
+        public SelectedMembersViewModel()
+        {
+            Refresh();
+        }
+
+        public Connection Connection
+        {
+            get => _connection;
+            set
+            {
+                if (_connection != value)
+                {
+                    _connection = value;
+                    OnPropertyChanged(nameof(Connection));
+                }
+            }
+        }
+
+        /// <summary>The unique name of the hierarchy the selections belong to.</summary>
+        public string Hierarchy
+        {
+            get => _hierarchy;
+            set
+            {
+                if (_hierarchy != value)
+                {
+                    _hierarchy = value;
+                    OnPropertyChanged(nameof(Hierarchy));
+                }
+            }
+        }
+
+        public bool AllowMemberDropdown { get; set; }
+
+        public bool AllowMicrochartSelection { get; set; }
+
+        public bool ShowMeasureNumberFormatting { get; set; }
+
+        public bool AllowKpiCharts { get; set; }
+
+        /// <summary>Only one member may be selected: an added one replaces the selection.</summary>
+        public bool SingleMembersOnly { get; set; }
+
+        /// <summary>Only members may be added: levels, KPIs and other nodes are left out.</summary>
+        public bool MemberSelectionsOnly { get; set; }
+
+        /// <summary>
+        /// The model's selection list that this one edits; setting it rebuilds the view models.
+        /// </summary>
+        public MemberSelectionCollection MemberSelections
+        {
+            get => _memberSelections;
+            set
+            {
+                if (_memberSelections != value)
+                {
+                    _memberSelections = value;
+                    Refresh();
+                }
+            }
+        }
+
+        public SyncedObservableCollection<MemberSelection, SelectedMemberViewModel> Selections
+        {
+            get => _selections;
+            private set
+            {
+                _selections = value;
+                OnPropertyChanged(nameof(Selections));
+            }
+        }
+
+        /// <summary>
+        /// Builds the view models again from the model's list, so that changes made to the model
+        /// elsewhere are shown.
+        /// </summary>
+        public void Refresh()
+        {
+            if (_memberSelections == null)
+                _memberSelections = new MemberSelectionCollection("selections");
+            Selections = new SyncedObservableCollection<MemberSelection, SelectedMemberViewModel>(_memberSelections,
+                CreateViewModel, vm => vm.SelectedItem?.Selection, InitViewModel);
+            foreach (var vm in Selections)
+                vm.ParentCollection = Selections;
+        }
+
+        private SelectedMemberViewModel CreateViewModel(MemberSelection selection)
+        {
+            var vm = new SelectedMemberViewModel();
+            vm.SetContext(Connection, Hierarchy, selection, AllowMicrochartSelection, ShowMeasureNumberFormatting, AllowKpiCharts, AllowMemberDropdown);
+            vm.ParentCollection = _selections;
+            return vm;
+        }
+
+        private void InitViewModel(SelectedMemberViewModel vm)
+        {
+            vm.ParentCollection = Selections;
+        }
+
+        public void Clear()
+        {
+            Selections.Clear();
+        }
+
+        public void AddSelection(MemberSelection selection)
+        {
+            if (selection == null)
+                return;
+            if (SingleMembersOnly)
+                Clear();
+            Selections.Add(selection);
+        }
+
+        public void AddSelections(IEnumerable<MemberSelection> selections)
+        {
+            foreach (var selection in selections.ToList())
+                AddSelection(selection);
+        }
+
+        /// <summary>
+        /// Adds the members with these unique names.
+        /// </summary>
+        public void AddMembers(IEnumerable<string> uniqueNames)
+        {
+            if (uniqueNames == null)
+                return;
+            foreach (var uniqueName in uniqueNames)
+                AddSelection(new MemberSelection(DataEngine.InitMember(Connection, uniqueName), MemberSelectionType.Member, 0));
+        }
+
+        public void AddNode(IOlapNode node) => AddNodes(new[] { node });
+
+        /// <summary>
+        /// Adds a selection for each tree node: a member, a level (all its members), a measure or a
+        /// KPI. Other nodes, such as folders, are skipped.
+        /// </summary>
+        public void AddNodes(IEnumerable<IOlapNode> nodes)
+        {
+            foreach (var node in nodes.Where(n => n != null))
+            {
+                MemberSelection selection = null;
+                switch (node.Type)
+                {
+                    case OlapObjectType.Member:
+                        selection = new MemberSelection(DataEngine.InitMember(Connection, node.UniqueName), MemberSelectionType.Member, 0);
+                        break;
+                    case OlapObjectType.Measure:
+                        if (DataEngine.InitMeasureOrKpi(Connection, node.UniqueName) is SelectionItem measure)
+                            selection = new MemberSelection(measure, MemberSelectionType.Member, 0);
+                        break;
+                    case OlapObjectType.Level when !MemberSelectionsOnly:
+                        selection = new MemberSelection(DataEngine.InitLevel(Connection, node.UniqueName));
+                        break;
+                    case OlapObjectType.Kpi when !MemberSelectionsOnly:
+                        selection = new MemberSelection(DataEngine.InitKpi(Connection, node.UniqueName));
+                        break;
+                }
+
+                AddSelection(selection);
+            }
+        }
+    }
 }

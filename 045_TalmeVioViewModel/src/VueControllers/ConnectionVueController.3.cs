@@ -11,6 +11,7 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Extensions;
+using IConnection = TalmeVio.Data.IConnection;
 using TalmeVio.View.DataView;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.BaseClasses;

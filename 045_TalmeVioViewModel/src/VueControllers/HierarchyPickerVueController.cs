@@ -104,3 +104,63 @@ namespace TalmeVio.ViewModel.VueControllers
         }
     }
 }
+
+namespace TalmeVio.ViewModel
+{
+    /// <summary>
+    /// The measure groups of a cube, optionally headed by an "All" node, from which one is picked to
+    /// narrow a hierarchy tree. An empty selection or the "All" node means every measure group.
+    /// </summary>
+    public class MeasureGroupPickerViewModel : ViewModelBase
+    {
+        private MeasureGroupTree _tree;
+        private string _selectedValue;
+
+        public MeasureGroupPickerViewModel()
+        {
+        }
+
+        public MeasureGroupPickerViewModel(ApplicationContext ctx) : base(ctx)
+        {
+        }
+
+        public System.Collections.ObjectModel.ObservableCollection<OlapNodeViewModel> Items { get; } = new System.Collections.ObjectModel.ObservableCollection<OlapNodeViewModel>();
+
+        /// <summary>
+        /// Raised when the selection changes, with the measure groups to show (null for all).
+        /// </summary>
+        public event System.EventHandler<EventArgs<string[]>> SelectedValueChanged;
+
+        public void SetContext(Connection conn, bool showAll)
+        {
+            if (_tree == null)
+                _tree = new MeasureGroupTree(Settings.LanguageID);
+            _tree.SetOlapContext(DataEngine, conn, showAll);
+            _tree.UpdateTreeView();
+            Items.Clear();
+            Items.AddRange(_tree.Nodes.Select(node => new OlapNodeViewModel(Context, node)));
+        }
+
+        /// <summary>
+        /// The name of the picked measure group; null or empty when none is picked.
+        /// </summary>
+        public string SelectedValue
+        {
+            get { return _selectedValue; }
+            set
+            {
+                if (_selectedValue != value)
+                {
+                    _selectedValue = value;
+                    OnPropertyChanged(nameof(SelectedValue));
+                    SelectedValueChanged?.Invoke(this, new EventArgs<string[]>(SelectedValues));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The measure groups to show: null when every group is to be shown.
+        /// </summary>
+        public string[] SelectedValues => string.IsNullOrEmpty(_selectedValue) ? null : new[] { _selectedValue };
+    }
+}

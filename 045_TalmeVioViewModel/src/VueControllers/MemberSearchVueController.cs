@@ -45,7 +45,7 @@ namespace TalmeVio.ViewModel.VueControllers
         /// Must run before any handler: GetSelectionDisplayCaptions reads _connection and
         /// GetSearchParams reads _standardProps.
         /// </summary>
-        public void SetContext(Connection connection, Dimension hierarchy, MemberSearchViewModel.SearchStringTypes defaultType, List<string> searchBelow = null, DimensionSlicer slicer = null)
+        public void SetContext(Connection connection, Dimension hierarchy, SearchStringTypes defaultType, List<string> searchBelow = null, DimensionSlicer slicer = null)
         {
             _connection = connection;
             ViewModel.SetContext(connection, hierarchy, searchBelow, slicer);
@@ -111,7 +111,7 @@ namespace TalmeVio.ViewModel.VueControllers
             ViewModel.SearchCriteria.SearchText = (string)args.searchText;
             // Type and case sensitivity arrive as enum names in text and are parsed back before
             // being matched against the option lists.
-            ViewModel.SearchCriteria.SelectedSearchType = EnumViewModelHelper.SetSelectedItem(ViewModel.SearchCriteria.SearchTypes, Enum.ParseEnum<MemberSearchViewModel.SearchStringTypes>((string)args.type));
+            ViewModel.SearchCriteria.SelectedSearchType = EnumViewModelHelper.SetSelectedItem(ViewModel.SearchCriteria.SearchTypes, Enum.ParseEnum<SearchStringTypes>((string)args.type));
             ViewModel.SearchCriteria.LimitByLevel = (bool)args.limitByLevel;
             ViewModel.SearchCriteria.LevelPicker.SelectLevel((string)args.level);
             // The property is rebuilt from the posted name and caption rather than looked up in

@@ -1,7 +1,6 @@
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using Number = TalmeVio.Model.Number;
 using TalmeVio.Extensions;
 
 namespace TalmeVio.ViewModel.VueControllers
@@ -11,7 +10,7 @@ namespace TalmeVio.ViewModel.VueControllers
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Enum = TalmeVio.Model.Enum;
+    using Enum = TalmeVio.Enum;
 
     using Autofac;
     using TalmeVio.View;

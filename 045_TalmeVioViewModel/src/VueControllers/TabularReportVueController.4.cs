@@ -8,7 +8,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.View;
 using TalmeVio.ViewModel.Tabular;
-using Enum = TalmeVio.View.Enum;
+using Enum = TalmeVio.Enum;
 using System.ComponentModel;
 using TalmeVio.Core;
 

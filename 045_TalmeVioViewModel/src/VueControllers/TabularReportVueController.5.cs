@@ -7,8 +7,6 @@ namespace TalmeVio.ViewModel.VueControllers
   using TalmeVio.Extensions;
   using TalmeVio.Model;
   using TalmeVio.ViewModel.Tabular;
-  using MDSets = TalmeVio.Data.MDSets;
-  using WebQueryNameValueCollection = TalmeVio.Core.Data.WebQueryNameValueCollection;
 
   public partial class TabularReportVueController : VueController
   {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TalmeVio.Data;
+using TalmeVio.Model.Analysis;
 using TalmeVio.Model;
 
 namespace TalmeVio.ViewModel.Forms.Analyse

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Data;
+using TalmeVio.Model.Analysis;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Repository;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using TalmeVio.Data;
+using TalmeVio.Model.Analysis;
 using TalmeVio.View.Statistics.Analysis;
 using TalmeVio.Model;
 using System.Windows.Input;

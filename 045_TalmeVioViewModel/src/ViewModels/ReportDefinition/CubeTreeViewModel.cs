@@ -21,8 +21,8 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         public void SetOlapContext(Data.Connection connection, bool hierShowNamedSets = true)
         {
             TreeBuilder.Options.MaxChildNodes = Settings.MaxLevelMembers;
-            TreeBuilder.Options.MeasureSortOrder = Settings.SortMeasuresAlphabetically ? SortOrder.Alphabetical : SortOrder.Natural;
-            TreeBuilder.Options.SortOrder = Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.Natural;
+            TreeBuilder.Options.MeasureSortOrder = Settings.SortMeasuresAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
+            TreeBuilder.Options.SortOrder = Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             TreeBuilder.Options.MeasuresShowAggregateColumns = Settings.MeasuresShowAggregateColumns;
             TreeBuilder.Options.DimensionDisplayStyle = Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.Tree : DimensionDisplayStyle.List;
             TreeBuilder.Options.HierarchiesShowNamedSets = hierShowNamedSets;

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Input;
 using TalmeVio.Controller;
+using Action = System.Action;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;

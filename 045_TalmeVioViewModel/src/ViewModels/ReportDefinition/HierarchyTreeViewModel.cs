@@ -32,8 +32,8 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             // the next time a context is set.
             TreeBuilder.Options.MaxChildNodes = Settings.MaxLevelMembers;
             TreeBuilder.Options.ShowMeasureGroups = Settings.ShowMeasureGroups;
-            TreeBuilder.Options.MeasureSortOrder = Settings.SortMeasuresAlphabetically ? SortOrder.Alphabeticaly : SortOrder.AsStored;
-            TreeBuilder.Options.SortOrder = Settings.SortDimensionsAlphabetically ? SortOrder.Alphabeticaly : SortOrder.AsStored;
+            TreeBuilder.Options.MeasureSortOrder = Settings.SortMeasuresAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
+            TreeBuilder.Options.SortOrder = Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             TreeBuilder.Options.HierarchiesShowNamedSets = Settings.ShowNamedSetsInHierarchyEditor;
             // Levels and members are mutually exclusive at load time: exactly one of the two
             // follows the setting.

@@ -91,9 +91,9 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             tree.Options.MaxChildNodes = Context.Settings.MaxLevelMembers;
             tree.Options.ShowMeasureGroups = Context.Settings.ShowMeasureGroups;
             tree.Options.MeasureSortOrder = Context.Settings.SortMeasuresAlphabetically
-                ? SortOrder.Alphabetical : SortOrder.AsReceieved;
+                ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             tree.Options.SortOrder = Context.Settings.SortDimensionsAlphabetically
-                ? SortOrder.Alphabetical : SortOrder.AsReceieved;
+                ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             tree.Options.MeasuresShowAggregateColumns = Context.Settings.MeasuresShowAggregateColumns;
             tree.Options.HierarchiesShowLevels = true;
             tree.Options.HierarchiesShowMembers = false;

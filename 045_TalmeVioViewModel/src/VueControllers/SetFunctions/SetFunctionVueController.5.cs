@@ -27,7 +27,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
             if (def.valueComparisonType == 1)
             {
                 // Only the type changes here, so Value keeps the 0 from the reset.
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
             }
             else if (def.valueComparisonType == -1)
             {
@@ -37,7 +37,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
             }
             else if (def.valueComparisonType == 4)
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.Text;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseText;
                 filter.Texts = GetRangeVariableFromJson<IVariable<string[]>>(def.texts);
                 filter.SearchType = GetRangeVariableFromJson<IVariable<SearchStringTypes>>(def.searchType);
                 filter.CaseSensitivity = GetRangeVariableFromJson<IVariable<CaseSensitivities>>(def.caseSensitivity);

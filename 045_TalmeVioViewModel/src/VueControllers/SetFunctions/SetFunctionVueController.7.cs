@@ -6,8 +6,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel.Utility;
 using TalmeVio.Model;
 using TalmeVio.Repository;
-using static TalmeVio.Data.ReportDefinition.AutoHSuppression;
-using static TalmeVio.Data.Mdx.TalmeVioMdxExceptions;
 
 namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 {

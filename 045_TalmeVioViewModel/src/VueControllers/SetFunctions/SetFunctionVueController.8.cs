@@ -18,7 +18,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
             subset.Count = GetRangeVariableFromJson<IVariable<int>>(def.count);
             // Start is read from the definition only when taking from the end; any other TakeFrom
             // value forces a start of zero and ignores def.start.
-            subset.Start = subset.TakeFrom != Subset.TakeFromPlaces.End ? new IntVariable(0) : GetRangeVariableFromJson<IVariable<int>>(def.start);
+            subset.Start = subset.TakeFrom != Subset.TakeFromPlaces.Tail ? new IntVariable(0) : GetRangeVariableFromJson<IVariable<int>>(def.start);
         }
 
         private void SetNonEmpty(SetSliceFunction nonEmpty, Dictionary<string, string> query, dynamic def)

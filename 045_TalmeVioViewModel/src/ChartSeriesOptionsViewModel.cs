@@ -896,4 +896,122 @@ namespace TalmeVio.ViewModel
             }
         }
     }
+
+    /// <summary>
+    /// Edits a chart area: its back colours and fill, and the range whose cells colour the grid
+    /// behind it. Changes reach the template on AcceptEdit.
+    /// </summary>
+    public class ChartAreaOptionsViewModel : ObjectPropertiesBaseViewModel
+    {
+        private readonly ChartAreaTemplate _area;
+
+        public ChartAreaOptionsViewModel(ApplicationContext ctx, ChartAreaTemplate area)
+            : base(ctx, area)
+        {
+            _area = area;
+            BackColorGrid = new RangeViewModel(ctx, area.BackColorGridRange, false);
+        }
+
+        public RangeViewModel BackColorGrid { get; private set; }
+
+        public Color BackColor
+        {
+            get { return this.GetValue<Color>("BackColor"); }
+            set { SetValue(value, "BackColor"); }
+        }
+
+        public Color BackSecondaryColor
+        {
+            get { return this.GetValue<Color>("BackSecondaryColor"); }
+            set { SetValue(value, "BackSecondaryColor"); }
+        }
+
+        public GradientStyle BackGradientStyle
+        {
+            get { return this.GetValue<GradientStyle>("BackGradientStyle"); }
+            set { SetValue(value, "BackGradientStyle"); }
+        }
+
+        public ChartHatchStyle BackHatchStyle
+        {
+            get { return this.GetValue<ChartHatchStyle>("BackHatchStyle"); }
+            set { SetValue(value, "BackHatchStyle"); }
+        }
+
+        public override void AcceptEdit()
+        {
+            base.AcceptEdit();
+            // An unticked range is stored as null rather than keeping a stale address.
+            _area.BackColorGridRange = BackColorGrid.UseRange ? BackColorGrid.Range : null;
+        }
+    }
+
+    /// <summary>
+    /// Edits the labels of a chart axis: layout, staggering and an optional number format that
+    /// overrides the data's own.
+    /// </summary>
+    public class ChartLabelOptionsViewModel : ObjectPropertiesBaseViewModel
+    {
+        private bool _formatOverride;
+
+        public ChartLabelOptionsViewModel(ApplicationContext ctx, LabelTemplate label)
+            : base(ctx, label)
+        {
+            _formatOverride = !string.IsNullOrEmpty(label.FormatString);
+        }
+
+        public bool AutoLayout
+        {
+            get { return this.GetValue<bool>("AutoLayout"); }
+            set { SetValue(value, "AutoLayout"); }
+        }
+
+        public bool TruncatedLabels
+        {
+            get { return this.GetValue<bool>("TruncatedLabels"); }
+            set { SetValue(value, "TruncatedLabels"); }
+        }
+
+        public bool IsStaggered
+        {
+            get { return this.GetValue<bool>("IsStaggered"); }
+            set { SetValue(value, "IsStaggered"); }
+        }
+
+        public bool IsEndLabelVisible
+        {
+            get { return this.GetValue<bool>("IsEndLabelVisible"); }
+            set { SetValue(value, "IsEndLabelVisible"); }
+        }
+
+        public bool NextToAxis
+        {
+            get { return this.GetValue<bool>("NextToAxis"); }
+            set { SetValue(value, "NextToAxis"); }
+        }
+
+        /// <summary>
+        /// Whether the labels use FormatString; turning it off clears the format.
+        /// </summary>
+        public bool FormatOverride
+        {
+            get { return _formatOverride; }
+            set
+            {
+                if (_formatOverride != value)
+                {
+                    _formatOverride = value;
+                    if (!value)
+                        FormatString = null;
+                    OnPropertyChanged("FormatOverride");
+                }
+            }
+        }
+
+        public string FormatString
+        {
+            get { return this.GetValue<string>("FormatString"); }
+            set { SetValue(value, "FormatString"); }
+        }
+    }
 }

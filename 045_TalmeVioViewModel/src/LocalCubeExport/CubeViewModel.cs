@@ -627,4 +627,28 @@ namespace TalmeVio.ViewModel.LocalCubeExport
         private bool _buildingFile;
         private TreeCheckboxManager tree = new TreeCheckboxManager();
     }
+
+    /// <summary>
+    /// Reads the check state of a checkbox tree: children that have not been loaded yet follow
+    /// their parent.
+    /// </summary>
+    public class TreeCheckboxManager
+    {
+        /// <summary>
+        /// True when the node is checked and so is every loaded node below it.
+        /// </summary>
+        public bool IsCheckedAndAllChildrenChecked(ListItemViewModelBase node)
+        {
+            return node.IsChecked && AllChildrenChecked(node);
+        }
+
+        /// <summary>
+        /// True when every loaded node below this one is checked.
+        /// </summary>
+        public bool AllChildrenChecked(ListItemViewModelBase node)
+        {
+            var parent = node as ListItemWithChildrenViewModelBase;
+            return parent == null || !parent.ChildrenLoaded || parent.Children.All(IsCheckedAndAllChildrenChecked);
+        }
+    }
 }

@@ -163,4 +163,175 @@ namespace TalmeVio.ViewModel
         /// </summary>
         public string[] SelectedValues => string.IsNullOrEmpty(_selectedValue) ? null : new[] { _selectedValue };
     }
+
+    /// <summary>
+    /// Picks one hierarchy of a cube, from a tree of its dimensions and hierarchies that can be
+    /// narrowed to some hierarchies, cleared of excluded ones and filtered by measure group; or,
+    /// with UseRange, takes the hierarchy's name from a worksheet range.
+    /// </summary>
+    public class HierarchyPickerViewModel : RangeViewModel
+    {
+        private Connection _conn;
+        private CubeTree _tree;
+        private string[] _includedHierarchies;
+        private string _selectedHierarchy;
+        private string _selectedValue;
+
+        public HierarchyPickerViewModel(ApplicationContext ctx) : this(ctx, null, null, new string[0], null)
+        {
+        }
+
+        public HierarchyPickerViewModel(ApplicationContext ctx, Connection conn, string[] includedHierarchies, string[] excludedHierarchies, string[] visibleMeasureGroups) : base(ctx, true)
+        {
+            IsStringVariable = true;
+            _tree = new CubeTree(Settings.LanguageID, includedHierarchies, excludedHierarchies);
+            // Only dimensions and hierarchies are picked, so members are not shown below them.
+            _tree.Options.HierarchiesShowMembers = false;
+            _tree.Options.LevelsShowMembers = false;
+            ExcludedHierarchies.CollectionChanged += ExcludedHierarchies_CollectionChanged;
+            MeasureGroupFilter = new MeasureGroupPickerViewModel(ctx);
+            MeasureGroupFilter.SelectedValueChanged += (s, e) =>
+            {
+                _tree.SetVisibleMeasureGroups(e.Data);
+                UpdateItems();
+            };
+            SetContext(conn, includedHierarchies, excludedHierarchies, visibleMeasureGroups);
+        }
+
+        /// <summary>
+        /// Raised when another hierarchy is picked.
+        /// </summary>
+        public event System.EventHandler SelectedHierarchyChanged;
+
+        public OlapNodeOptions Options => _tree.Options;
+
+        public System.Collections.ObjectModel.ObservableCollection<OlapNodeViewModel> Items { get; } = new System.Collections.ObjectModel.ObservableCollection<OlapNodeViewModel>();
+
+        /// <summary>
+        /// Hierarchies left out of the tree; changes to the list rebuild the tree.
+        /// </summary>
+        public System.Collections.ObjectModel.ObservableCollection<string> ExcludedHierarchies { get; } = new System.Collections.ObjectModel.ObservableCollection<string>();
+
+        public MeasureGroupPickerViewModel MeasureGroupFilter { get; }
+
+        public Connection Connection => _conn;
+
+        public void SetContext(Connection conn, string[] includedHierarchies, string[] excludedHierarchies)
+        {
+            SetContext(conn, includedHierarchies, excludedHierarchies, null);
+        }
+
+        /// <summary>
+        /// Shows the hierarchies of another cube; null included hierarchies means all of them.
+        /// </summary>
+        public void SetContext(Connection conn, string[] includedHierarchies, string[] excludedHierarchies, string[] visibleMeasureGroups)
+        {
+            _conn = conn;
+            _includedHierarchies = includedHierarchies;
+            _tree.SetIncludedHierarchies(includedHierarchies);
+            ExcludedHierarchies.CollectionChanged -= ExcludedHierarchies_CollectionChanged;
+            ExcludedHierarchies.Clear();
+            foreach (var hierarchy in excludedHierarchies ?? new string[0])
+                ExcludedHierarchies.Add(hierarchy);
+            ExcludedHierarchies.CollectionChanged += ExcludedHierarchies_CollectionChanged;
+            _tree.SetExcludedHierarchies(excludedHierarchies);
+            _tree.SetVisibleMeasureGroups(visibleMeasureGroups);
+            _tree.SetOlapContext(DataEngine, conn);
+            if (conn != null)
+                MeasureGroupFilter.SetContext(conn, true);
+            UpdateItems();
+            UpdateSelectedValue();
+        }
+
+        private void ExcludedHierarchies_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            _tree.SetExcludedHierarchies(ExcludedHierarchies.ToArray());
+            UpdateItems();
+        }
+
+        private void UpdateItems()
+        {
+            _tree.UpdateTreeView();
+            Items.Clear();
+            Items.AddRange(_tree.Nodes.Select(node => new OlapNodeViewModel(Context, node)));
+        }
+
+        /// <summary>
+        /// The unique name of the picked hierarchy. A dimension's unique name is turned into its
+        /// default hierarchy, or into its first hierarchy that is not excluded.
+        /// </summary>
+        public string SelectedHierarchy
+        {
+            get => _selectedHierarchy;
+            set
+            {
+                if (_conn != null && !string.IsNullOrEmpty(value) && IsDimension(value))
+                    value = GetDefaultHierarchy(value);
+                if (_selectedHierarchy != value)
+                {
+                    _selectedHierarchy = value;
+                    UpdateSelectedValue();
+                    OnPropertyChanged(nameof(SelectedHierarchy));
+                    SelectedHierarchyChanged?.Invoke(this, System.EventArgs.Empty);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The caption of the picked hierarchy.
+        /// </summary>
+        public string SelectedValue
+        {
+            get => _selectedValue;
+            private set
+            {
+                if (_selectedValue != value)
+                {
+                    _selectedValue = value;
+                    OnPropertyChanged(nameof(SelectedValue));
+                }
+            }
+        }
+
+        private void UpdateSelectedValue()
+        {
+            if (_conn == null || string.IsNullOrEmpty(_selectedHierarchy))
+            {
+                SelectedValue = _selectedHierarchy;
+                return;
+            }
+
+            try
+            {
+                SelectedValue = DataEngine.GetHierProp(_conn, _selectedHierarchy, "HIERARCHY_CAPTION");
+            }
+            catch (TalmeVio.Data.Access.MetadataException)
+            {
+                SelectedValue = _selectedHierarchy;
+            }
+        }
+
+        private bool IsDimension(string uniqueName)
+        {
+            var hierarchies = DataEngine.GetHierarchies(_conn);
+            return !hierarchies.Any(h => h["HIERARCHY_UNIQUE_NAME"] == uniqueName)
+                && hierarchies.Any(h => h["DIMENSION_UNIQUE_NAME"] == uniqueName);
+        }
+
+        private string GetDefaultHierarchy(string dimensionUniqueName)
+        {
+            string hierarchy = DataEngine.GetDimProp(_conn, dimensionUniqueName, "XL3_DEFAULT_HIERARCHY");
+            if (!string.IsNullOrEmpty(hierarchy) && IsAllowed(hierarchy))
+                return hierarchy;
+            return DataEngine.GetHierarchies(_conn)
+                .Where(h => h["DIMENSION_UNIQUE_NAME"] == dimensionUniqueName)
+                .Select(h => h["HIERARCHY_UNIQUE_NAME"])
+                .FirstOrDefault(IsAllowed);
+        }
+
+        private bool IsAllowed(string hierarchy)
+        {
+            return !ExcludedHierarchies.Contains(hierarchy) && (_includedHierarchies == null || _includedHierarchies.Contains(hierarchy));
+        }
+    }
 }

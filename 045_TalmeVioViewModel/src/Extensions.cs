@@ -34,5 +34,30 @@ namespace TalmeVio.ViewModel
         ++insertAt;
       }
     }
+
+    /// <summary>
+    /// Index of the first item that matches, or -1, as List.FindIndex.
+    /// </summary>
+    public static int FindIndex<T>(this IList<T> coll, System.Predicate<T> match) {
+      for (int i = 0; i < coll.Count; i++)
+        if (match(coll[i]))
+          return i;
+      return -1;
+    }
+
+    /// <summary>
+    /// The first item, depth first, that matches, looking below each item through getChildren; null
+    /// when none does.
+    /// </summary>
+    public static T FindRecursive<T>(this IEnumerable<T> items, System.Func<T, bool> match, System.Func<T, IEnumerable<T>> getChildren) where T : class {
+      foreach (T item in items) {
+        if (match(item))
+          return item;
+        T found = getChildren(item)?.FindRecursive(match, getChildren);
+        if (found != null)
+          return found;
+      }
+      return null;
+    }
   }
 }

@@ -19,6 +19,13 @@ namespace TalmeVio.ViewModel
     }
 
     /// <summary>
+    /// Raises the change of the property that the expression reads, e.g. () => Caption.
+    /// </summary>
+    internal void OnPropertyChanged<T>(System.Linq.Expressions.Expression<System.Func<T>> property) {
+      this.OnPropertyChanged(((System.Linq.Expressions.MemberExpression) property.Body).Member.Name);
+    }
+
+    /// <summary>
     /// Returns true only when the value differed and the event was raised.
     /// </summary>
     internal bool CompareAndUpdate<T>(ref T backingField, T value, [CallerMemberName] string property = "") {

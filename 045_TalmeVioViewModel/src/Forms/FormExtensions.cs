@@ -255,7 +255,7 @@ namespace TalmeVio.ViewModel.Forms
         /// Shows an exception message box derived from an <see cref="IForm"/>.
         /// </summary>
         /// <param name="ex">Exception to show.</param>
-        public static bool? MessageBox(Exception ex, string messageOverride = null)
+        public static bool? MessageBox(this Exception ex, string messageOverride = null)
         {
             // The exception is logged even when message boxes are disabled.
             ServiceProvider.Current.GetInstance<ITalmeVioLogger>().Error(ex, "FormExtensions showing Exception with message {message}", messageOverride);

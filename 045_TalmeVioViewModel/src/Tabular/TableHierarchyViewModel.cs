@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.View;
 using TalmeVio.Data.TabularDefinition;
+using TalmeVio.Data.MultidimensionalQuery;
 
 namespace TalmeVio.ViewModel.Tabular
 {

@@ -38,7 +38,7 @@ namespace TalmeVio.ViewModel.ViewModels
                     break;
                 default:
                     Value = value;
-                    Picker = new RangeViewModel(ctx, new StringVariable(value));
+                    Picker = new RangeViewModel(ctx, new StringVariable(value), true);
                     // Only string-type parameters can be file pickers. Bool and number parameters
                     // are never files.
                     IsFile = parameter.TryGetValue("SCRIPTPARAM_TYPE", out var type) && type == "SCRIPTPARAMTYPE_FILE";

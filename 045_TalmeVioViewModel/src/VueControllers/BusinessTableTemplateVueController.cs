@@ -318,7 +318,7 @@ namespace TalmeVio.ViewModel.VueControllers
             object rule = null;
             if (col.SelectedRuleType is ListItemViewModel<Model.Range> rt)
             {
-                rule = GetRangeVariableJson(new RangeViewModel(dhl, rt.Value));
+                rule = GetRangeVariableJson(new RangeViewModel(dhl, rt.Value, true));
             }
             else if (col.SelectedRuleType is ListItemViewModel<Model.BusinessRules.RuleTypes?> ru)
             {

@@ -36,7 +36,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
             string displayProp = query.ContainsKey("displayProperty") ? query["displayProperty"] : null;
 
-            var key = Tuple.Create(connId, hierarchyName);
+            var key = System.Tuple.Create(connId, hierarchyName);
             HierarchyViewModel hierVM;
             // Falls back to the controller's current hierarchy when no view model is cached for
             // this connection and hierarchy name.

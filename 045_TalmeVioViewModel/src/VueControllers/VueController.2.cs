@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // The starting value 0 only seeds the view model. CheckTypedAddress applies
                     // the typed address, and GetVariable then returns whatever the view model
                     // resolved from it.
-                    IntRangeViewModel atvm = new IntRangeViewModel(data, new IntVariable(0));
+                    IntRangeViewModel atvm = new IntRangeViewModel(dhl, new IntVariable(0), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)atvm.GetVariable();
                 }
@@ -35,7 +35,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 if (HasProperty(rangevariable.range, "address"))
                 {
-                    DoubleRangeViewModel atvm = new DoubleRangeViewModel(data, new DoubleVariable(0));
+                    DoubleRangeViewModel atvm = new DoubleRangeViewModel(dhl, new DoubleVariable(0), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)atvm.GetVariable();
                 }
@@ -48,7 +48,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 if (HasProperty(rangevariable.range, "address"))
                 {
-                    BoolRangeViewModel atvm = new BoolRangeViewModel(data, new BoolVariable(false));
+                    BoolRangeViewModel atvm = new BoolRangeViewModel(dhl, new BoolVariable(false), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)atvm.GetVariable();
                 }
@@ -61,7 +61,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 if (HasProperty(rangevariable.range, "address"))
                 {
-                    StringRangeViewModel atvm = new StringRangeViewModel(data, new StringVariable());
+                    StringRangeViewModel atvm = new StringRangeViewModel(dhl, new StringVariable(), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)atvm.GetVariable();
                 }
@@ -78,7 +78,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // The text list is read through a single-string range view model. The result
                     // is then widened to an array variable, so a linked cell range becomes a
                     // range-backed list.
-                    StringRangeViewModel atvm = new StringRangeViewModel(data, new StringArrayVariable());
+                    StringRangeViewModel atvm = new StringRangeViewModel(dhl, new StringArrayVariable(), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address); IVariable<string> singel_file_var = atvm.GetVariable();
                     // If the address resolved to a linked range, the whole range is wrapped so
                     // each cell becomes a list entry. Otherwise the single resolved string becomes
@@ -102,7 +102,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // Sort direction and the other enum settings have no typed range view model.
                     // The plain RangeViewModel only validates the address, and the range-backed
                     // variable is built from its Range.
-                    RangeViewModel atvm = new RangeViewModel(data, new SortingDirectionVariable(SortingDirection.Ascending));
+                    RangeViewModel atvm = new RangeViewModel(dhl, new SortingDirectionVariable(SortingDirection.Ascending), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)new SortingDirectionRangeVariable(atvm.Range);
                 }
@@ -117,7 +117,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 if (HasProperty(rangevariable.range, "address"))
                 {
-                    RangeViewModel atvm = new RangeViewModel(data, new ComparisonOperatorVariable(ComparisonOperators.Contains));
+                    RangeViewModel atvm = new RangeViewModel(dhl, new ComparisonOperatorVariable(ComparisonOperators.EqualTo), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)new ComparisonOperatorRangeVariable(atvm.Range);
                 }
@@ -130,7 +130,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 if (HasProperty(rangevariable.range, "address"))
                 {
-                    RangeViewModel atvm = new RangeViewModel(data, new SearchStringTypeVariable(SearchStringTypes.Full));
+                    RangeViewModel atvm = new RangeViewModel(dhl, new SearchStringTypeVariable(SearchStringTypes.Exact), true);
                     atvm.CheckTypedAddress((string)rangevariable.range.address);
                     return (T)(object)new SearchStringTypeRangeVariable(atvm.Range);
                 }

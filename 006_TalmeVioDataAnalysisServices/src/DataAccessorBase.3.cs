@@ -1,5 +1,4 @@
 using Serilog;
-using TalmeVio.Data.Reporting;
 using TalmeVio.Data.Access;
 using TalmeVio.Logging;
 using TalmeVio.Data.ReportDefinition;

@@ -6,15 +6,12 @@ using System.Linq;
 using TalmeVio.Data.AnalysisServices.Mdx;
 using System.ComponentModel;
 using System.Data.OleDb;
-using TalmeVio.Data.ComplexTypes;
-using TalmeVio.ChangeTracking;
 using System.Text; 
 using TalmeVio.Data.ReportDefinition;
 using System.Reflection;
 using System.Xml.Serialization;
 using TalmeVio.Data;
 using System.Security.Principal;
-using TalmeVio.Data.Security;
 using TalmeVio.Resources;
 using TalmeVio.Logging;
 

@@ -11,10 +11,7 @@ using TalmeVio.Data.Cache;
 using TalmeVio.Data.Readers;
 using TalmeVio.Collections;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.XL3Exception;
-using TalmeVio.MacroSecurity;
 using TalmeVio.Logging;
-using TalmeVio.Encryption;
 
 namespace TalmeVio.Data.AnalysisServices
 {

@@ -7,7 +7,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Alias;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Query;
 using TalmeVio.Data.Cache;
 using TalmeVio.Resources;
 using TalmeVio;

@@ -13,7 +13,6 @@ using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Serilog;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.AnalysisServices.Csdl;
 using TalmeVio.Data.AnalysisServices.Mdx;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.ReportDefinition;

@@ -8,12 +8,10 @@ using System.Linq;
 
 using Serilog;
 
-using TalmeVio.Cest;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.Sql;
 using TalmeVio.Data.Sql.Hadoop.Hive;
-using TalmeVio.Diagnostics;
 
 namespace TalmeVio.Data.AnalysisServices.LocalCubes
 {

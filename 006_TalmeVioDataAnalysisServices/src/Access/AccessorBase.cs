@@ -49,7 +49,7 @@ namespace TalmeVio.Data.Access
 		/// <summary>Name of a <see cref="ConnectionType"/> that replaces the type of every connection, or null.</summary>
 		public static string ConnectionOverrideType { get; set; }
 
-		public IConnectionAliasCollection Aliases => _aliases;
+		public virtual IConnectionAliasCollection Aliases => _aliases;
 
 		public Action<ReportDefinition.Dimension> OnInvalidDimension { get; set; }
 		public Action<ReportDefinition.Member> OnInvalidMember { get; set; }

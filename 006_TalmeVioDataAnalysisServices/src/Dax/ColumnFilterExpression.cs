@@ -40,6 +40,44 @@ namespace TalmeVio.Data.AnalysisServices.Dax
             WriteExpression(sbDax, out dummy);
         }
 
+        /// <summary>
+        /// Writes the test the filter kind calls for: AND/OR items combine their children on the
+        /// same column, array items a list of matches, single items one comparison.
+        /// </summary>
+        protected override void WriteExpression(StringBuilder sbDax, out bool wroteAny)
+        {
+            string colExpr = Column?.Dax;
+            wroteAny = true;
+            switch (Filter)
+            {
+                case CombinationFilterItem cf:
+                    BooleanLogicalExpression logical = cf is AndFilterItem ? new BooleanAndExpression(m_Query) : (BooleanLogicalExpression)new BooleanOrExpression(m_Query);
+                    foreach (IFilterItem item in cf.Items)
+                        logical.Expressions.Add(new ColumnFilterExpression(m_Query) { Column = Column, Filter = item });
+                    logical.WriteDax(sbDax, out wroteAny);
+                    break;
+                case StringArrayFilterItem f: AddMatches(sbDax, colExpr, f, out wroteAny); break;
+                case IntArrayFilterItem f: AddMatches<int>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case DoubleArrayFilterItem f: AddMatches<double>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case DateTimeArrayFilterItem f: AddMatches<DateTime>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case BoolArrayFilterItem f: AddMatches<bool>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case IntNullArrayFilterItem f: AddMatches<int?>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case DoubleNullArrayFilterItem f: AddMatches<double?>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case DateTimeNullArrayFilterItem f: AddMatches<DateTime?>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case BoolNullArrayFilterItem f: AddMatches<bool?>(sbDax, colExpr, f, AddMatch, DataAccessorBase.ToDaxString, out wroteAny); break;
+                case StringFilterItem f: AddMatch(sbDax, colExpr, f.Value?.Value, f.Operator, f.SearchType); break;
+                case IntFilterItem f: AddMatch(sbDax, colExpr, f.Value.Value, f.Operator); break;
+                case DoubleFilterItem f: AddMatch(sbDax, colExpr, f.Value.Value, f.Operator); break;
+                case DateTimeFilterItem f: AddMatch(sbDax, colExpr, f.Value.Value, f.Operator); break;
+                case BoolFilterItem f: AddMatch(sbDax, colExpr, f.Value.Value, f.Operator); break;
+                case IntNullFilterItem f: AddMatch(sbDax, colExpr, f.Value?.Value, f.Operator); break;
+                case DoubleNullFilterItem f: AddMatch(sbDax, colExpr, f.Value?.Value, f.Operator); break;
+                case DateTimeNullFilterItem f: AddMatch(sbDax, colExpr, f.Value?.Value, f.Operator); break;
+                case BoolNullFilterItem f: AddMatch(sbDax, colExpr, f.Value?.Value, f.Operator); break;
+                default: throw new NotImplementedException("Invalid filter item type.");
+            }
+        }
+
         private void AddMatch(StringBuilder sbDax, string colExpr, string match, ComparisonOperators op, SearchStringTypes st)
         {
             string ifType;

@@ -7,7 +7,6 @@ using static TalmeVio.Data.Properties;
 using TalmeVio.Data;
 using Serilog;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Extensions.Logging;
 
 namespace TalmeVio.Data.AnalysisServices.Dax
 {

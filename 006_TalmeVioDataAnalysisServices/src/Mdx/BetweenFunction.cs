@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text;
 
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Olap.SapBW.HierarchyName;
 
 namespace TalmeVio.Data.AnalysisServices.Mdx
 {

@@ -4,7 +4,6 @@ using System.Text;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Olap;
 
 namespace TalmeVio.Data.AnalysisServices.Mdx
 {

@@ -1418,7 +1418,7 @@ public interface IDataAccessor : IRawDataAccessor
     /// cellMembers gives the axes and members that identify the cell, and cellOrdinal gives its
     /// position.
     /// </summary>
-    List<object> GetPicklistValues(Connection conn, string serverResourceID, int cellOrdinal, (Axes[], string[], string[]) cellMembers);
+    List<object> GetPicklistValues(Connection conn, string serverResourceID, int cellOrdinal, (Axes[] Axes, string[] MemberExpressions, string[] HierarchyExpressions) cellMembers);
 
     string GetMemberFromAlias(Connection conn, string hier, string un);
 

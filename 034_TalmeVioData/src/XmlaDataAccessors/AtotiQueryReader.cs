@@ -2,6 +2,7 @@ using TalmeVio.Collections;
 using System.Collections.Generic;
 using TalmeVio.Data.AnalysisServices;
 using System.Data;
+using PropertyCollection = TalmeVio.Data.Access.PropertyCollection;
 using Newtonsoft.Json;
 using System.Xml;
 using System.Net.Http;

@@ -21,6 +21,9 @@ using System.Text;
 
 namespace TalmeVio.Data.XmlaDataAccessors
 {
+    // The class, not the namespace TalmeVio.Data.CubeBuilder (005) that this namespace sees first.
+    using CubeBuilder = TalmeVio.Data.AnalysisServices.CubeBuilder;
+
     public class CubeBuilderDataAccessor : AdomdDataAccessor, ICubeBuilderDataAccessor, IDataAccessor, IRawDataAccessor
     {
         protected CubeBuilder _builder;
@@ -155,7 +158,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             return _verStr;
         }
 
-        protected override DataAccessorBase.LessSpecificConnection GetLessSpecificConnection(Connection conn, bool clearDatabase, bool clearCube, bool newSession)
+        protected internal override DataAccessorBase.LessSpecificConnection GetLessSpecificConnection(Connection conn, bool clearDatabase, bool clearCube, bool newSession)
         {
             // The newSession value is never passed through, since this accessor turns off
             // connection sessions.

@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Text;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
+using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.Xmla;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Resources;

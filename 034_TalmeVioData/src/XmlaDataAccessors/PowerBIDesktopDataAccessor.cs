@@ -14,7 +14,6 @@ using Microsoft.AnalysisServices.AdomdClient;
 
 using Serilog;
 
-using TalmeVio.Caching;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
@@ -346,7 +345,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 
 
 #region Less Specific Connection
-		protected override DataAccessorBase.LessSpecificConnection GetLessSpecificConnection(Connection conn, bool clearDatabase, bool clearCube, bool newSession)
+		protected internal override DataAccessorBase.LessSpecificConnection GetLessSpecificConnection(Connection conn, bool clearDatabase, bool clearCube, bool newSession)
 		{
 			return new PowerBILessSpecificConnection(this, conn, clearDatabase, clearCube, newSession);
 		}

@@ -49,7 +49,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
         protected override object CreateConnectionObject(Connection Conn, SessionHandling sessionHandling)
         {
             var xmlaConn = _factory.CreateConnection(GetAdomdConnectionString(Conn));
-            if (sessionHandling == SessionHandling.ReconnectSession && m_Sessions.TryGetValue(GetConnectionSessionKey(Conn), out var sess))
+            if (SupportsConnectionSessions && sessionHandling == SessionHandling.ReconnectSession && m_Sessions.TryGetValue(GetConnectionSessionKey(Conn), out var sess))
             {
                 xmlaConn.SessionID = sess.AdomdSessionID;
             }
@@ -66,6 +66,12 @@ namespace TalmeVio.Data.XmlaDataAccessors
         {
             xmlaConn.Open();
         }
+
+        /// <summary>Whether a server session is reconnected to when a connection is made again.</summary>
+        protected virtual bool SupportsConnectionSessions => true;
+
+        /// <summary>Whether writeback statements run inside BEGIN/COMMIT TRANSACTION.</summary>
+        protected virtual bool SupportsTransactions => true;
 
         /// <summary>Whether the client's activity id is sent with each request.</summary>
         protected virtual bool SendActivityId(Connection conn)
@@ -360,8 +366,17 @@ namespace TalmeVio.Data.XmlaDataAccessors
 
         public override void ExecuteWriteback(Connection Conn, IEnumerable<CustomInstruction> Instructions)
         {
-            foreach (var instruction in Instructions)
-                ExecuteNonQuery(Conn, GetCommandText(Conn, instruction));
+            ExecuteWritebackStatements(Conn, Instructions.Select(instruction => GetCommandText(Conn, instruction)).ToList());
+        }
+
+        private void ExecuteWritebackStatements(Connection Conn, IEnumerable<string> statements)
+        {
+            if (SupportsTransactions)
+                ExecuteNonQuery(Conn, "BEGIN TRANSACTION");
+            foreach (var mdx in statements)
+                ExecuteNonQuery(Conn, mdx);
+            if (SupportsTransactions)
+                ExecuteNonQuery(Conn, "COMMIT TRANSACTION");
         }
 
         protected override void DoExecuteWritebackAsync(object args)
@@ -372,8 +387,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             {
                 using (WindowsImpersonationScope.Impersonate(ar.User))
                 {
-                    foreach (var mdx in ar.Mdx)
-                        ExecuteNonQuery(ar.Connection, mdx);
+                    ExecuteWritebackStatements(ar.Connection, ar.Mdx);
                 }
                 ar.SetAsCompleted(null, false);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using PropertyCollection = TalmeVio.Data.Access.PropertyCollection;
 using System.Globalization;
 using System.Linq;
 using System.Xml;

@@ -12,17 +12,11 @@ using Microsoft.AnalysisServices.AdomdClient;
 using Newtonsoft.Json;
 using Serilog;
 using TalmeVio.Core;
-using TalmeVio.Core.Extension;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Access.Providers;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.AzureCommon;
 using TalmeVio.Data.AnalysisServices.Xmla;
-using TalmeVio.Diagnostics;
 using TalmeVio.Resources;
-using TalmeVio.Sql;
-using TalmeVio.Sql.Serialization;
-using TalmeVio.StringUtils;
 
 namespace TalmeVio.Data.XmlaDataAccessors.PowerBI
 {

@@ -130,7 +130,7 @@ namespace TalmeVio.Excel.Extensions
         /// <summary>
         /// Every workbook extension is initialised with each new book, in load order.
         /// </summary>
-        public void NewWorkbook(Excel.IWorkbook book)
+        public void NewWorkbook(IWorkbook book)
         {
             foreach (var extension in _workbookExtensions)
             {

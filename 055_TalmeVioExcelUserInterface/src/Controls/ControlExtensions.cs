@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using TalmeVio.Model;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -10,11 +10,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
     /// Lists the named ranges linked to one report table and describes each by its range type,
     /// adding the column caption for per-column types.
     /// </summary>
-    public class LinkedNamedRangeEditorTable : LinkedNamedRangeEditor<Table.NamedRangeTypes>
+    public class LinkedNamedRangeEditorTable : LinkedNamedRangeEditor<TalmeVio.Model.Table.NamedRangeTypes>
     {
-        private Table _tbl;
+        private TalmeVio.Model.Table _tbl;
 
-        public void Init(WorkbookSet wbs, Workbook wb, Table tbl)
+        public void Init(WorkbookSet wbs, Workbook wb, TalmeVio.Model.Table tbl)
         {
             // Assigned before the base Init so the table is already set for anything that runs
             // during it.
@@ -31,37 +31,37 @@ namespace TalmeVio.Excel.UserInterface.Controls
         /// Column variants append " - " and a caption. Any range type without a case here throws
         /// NotImplementedException, so a new type needs a case.
         /// </summary>
-        private string GenerateDescription(LinkedNamedRange<Table.NamedRangeTypes> nr,
-            DataEngine de, Table tbl)
+        private string GenerateDescription(LinkedNamedRange<TalmeVio.Model.Table.NamedRangeTypes> nr,
+            DataEngine de, TalmeVio.Model.Table tbl)
         {
             string description;
             switch (nr.Type)
             {
-                case Table.NamedRangeTypes.Headers_and_Data:
+                case TalmeVio.Model.Table.NamedRangeTypes.Headers_and_Data:
                     description = TextResources.GetString("rdHeadersAndData");
                     break;
-                case Table.NamedRangeTypes.Headers:
+                case TalmeVio.Model.Table.NamedRangeTypes.Headers:
                     description = TextResources.GetString("rdHeaders");
                     break;
-                case Table.NamedRangeTypes.Data:
+                case TalmeVio.Model.Table.NamedRangeTypes.Data:
                     description = TextResources.GetString("rdData");
                     break;
-                case Table.NamedRangeTypes.Last_CellData:
+                case TalmeVio.Model.Table.NamedRangeTypes.Last_CellData:
                     description = TextResources.GetString("rdLastDataCell");
                     break;
-                case Table.NamedRangeTypes.HeaderAndData_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.HeaderAndData_For_A_Column:
                     description = TextResources.GetString("rdHeadersAndData") + " - "
                                                                               + GetColumnCaption(tbl,
                                                                                   TryGetVariableValue<string>(
                                                                                       nr.Options["column"]));
                     break;
-                case Table.NamedRangeTypes.Headers_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.Headers_For_A_Column:
                     description = TextResources.GetString("rdHeaders") + " - "
                                                                        + GetColumnCaption(tbl,
                                                                            TryGetVariableValue<string>(
                                                                                nr.Options["column"]));
                     break;
-                case Table.NamedRangeTypes.Data_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.Data_For_A_Column:
                     description = TextResources.GetString("rdData") + " - "
                                                                     + GetColumnCaption(tbl,
                                                                         TryGetVariableValue<string>(
@@ -79,7 +79,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         /// calculation's Title. Otherwise the id itself is returned. A null id fails TryParse and
         /// comes back as null, which the concatenation treats as empty.
         /// </summary>
-        private string GetColumnCaption(Table tbl, string columnId)
+        private string GetColumnCaption(TalmeVio.Model.Table tbl, string columnId)
         {
             if (System.Guid.TryParse(columnId, out System.Guid id))
             {
@@ -92,7 +92,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             return columnId;
         }
 
-        protected override bool EditNamedRange(LinkedNamedRange<Table.NamedRangeTypes> nr)
+        protected override bool EditNamedRange(LinkedNamedRange<TalmeVio.Model.Table.NamedRangeTypes> nr)
         {
             // Returns true only when the dialog closes with OK. The form is disposed either way.
             using (TableNamedRangeForm f = new TableNamedRangeForm(_wbs, _tbl, nr))

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-using TalmeVio.Excel.UserInterface.Controls.TaskPanes.SmallMultipleTablePane;
+using static TalmeVio.Excel.UserInterface.Controls.TaskPanes.SmallMultipleTablePane;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -6,16 +6,16 @@ namespace TalmeVio.Excel.UserInterface.Controls
     /// <summary>
     /// A combobox the enumerates the tables in a workbook.
     /// </summary>
-    public class TableComboBox : WorkbookObjectComboBox<Table>
+    public class TableComboBox : WorkbookObjectComboBox<TalmeVio.Model.Table>
     {
-        protected override IEnumerable<Table> GetWorksheetObjects(TalmeVio.Excel.Model.Worksheet sheet)
+        protected override IEnumerable<TalmeVio.Model.Table> GetWorksheetObjects(TalmeVio.Excel.Model.Worksheet sheet)
         {
             // Each sheet must be a TalmeVio.Model.Worksheet; only then does this cast give a sheet
             // with Tables.
             return (sheet as Worksheet).Tables;
         }
 
-        public Table SelectedTable
+        public TalmeVio.Model.Table SelectedTable
         {
             get { return base.SelectedObject; }
             set { base.SelectedObject = value; }

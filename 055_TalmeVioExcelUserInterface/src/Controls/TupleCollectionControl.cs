@@ -5,6 +5,7 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Data.ReportDefinition;
+using Tuple = TalmeVio.Data.ReportDefinition.Tuple;
 using TalmeVio.Excel.Model;
 
 namespace TalmeVio.Excel.UserInterface.Controls

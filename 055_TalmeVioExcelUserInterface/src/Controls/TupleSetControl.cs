@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using TalmeVio.Data.ReportDefinition;
+using Tuple = TalmeVio.Data.ReportDefinition.Tuple;
 using TalmeVio.Excel.Model;
 
 namespace TalmeVio.Excel.UserInterface.Controls

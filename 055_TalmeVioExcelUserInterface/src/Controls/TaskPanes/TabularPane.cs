@@ -24,7 +24,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
         private Workbook _workbook;
 
         // The table that is being shared for Custom Selection
-        private Table _tbl;
+        private TalmeVio.Model.Table _tbl;
 
         // The report being edited with the control
         private TabularReport _report;
@@ -73,7 +73,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
         /// <param name="workbookSet">Must not be null</param>
         /// <param name="workbook">Must not be null</param>
         /// <param name="tbl">Must not be null</param>
-        public void SetContext(WorkbookSet workbookSet, Workbook workbook, Table tbl)
+        public void SetContext(WorkbookSet workbookSet, Workbook workbook, TalmeVio.Model.Table tbl)
         { 
             // Either null clears the pane instead of throwing.
             if (workbookSet == null || tbl == null)

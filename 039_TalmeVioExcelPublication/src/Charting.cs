@@ -6,6 +6,7 @@ namespace TalmeVio.Excel.Publication
 	using TalmeVio.Excel.Model;
 	using Microsoft.Office.Core;
 	using Microsoft.Office.Interop.Excel;
+	using Border = Microsoft.Office.Interop.Excel.Border;
 
 	public partial class Charting
 	{

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using TalmeVio.Excel.Model.Styling;
 using TalmeVio.Model;
 
 namespace TalmeVio.Excel.Publication

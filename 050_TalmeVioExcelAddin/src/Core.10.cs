@@ -12,6 +12,7 @@ using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeDefinition;
 using TalmeVio.View;
+using Table = TalmeVio.Model.Table;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 
 namespace TalmeVio.Excel.Addin

@@ -10,20 +10,14 @@ namespace TalmeVio.Excel.Addin
 	using System.Runtime.CompilerServices;
 	using System.Xml.Serialization;
 	using Controller;
-	using Data.Engine;
 	using ExcelDna.Integration;
 	using Excel;
 	using Excel.Model;
-	using Extensions.Windows.Forms.Runtime;
 	using Model;
-	using Model.Charting.Layout;
-	using Controller.Interfaces;
 	using SpreadsheetFunctions;
 	using UserInterface;
-	using UserInterface.Controls.Dialogs;
 	using UserInterface.Controls.TaskPanes;
 	using UserInterface.Controls.Excel;
-	using UserInterface.Resources;
 	using UserInterface.Serialisers;
 	using UserInterface.Wpf.Controls.Excel;
 	using ViewModel;
@@ -32,6 +26,9 @@ namespace TalmeVio.Excel.Addin
     using Microsoft.Office.Interop.Excel;
     using Model.Shapes;
     using TalmeVio.Excel.Controller;
+    using Rectangle = System.Drawing.Rectangle;
+    using Workbook = TalmeVio.Excel.Model.Workbook;
+    using Worksheet = TalmeVio.Excel.Model.Worksheet;
 
 
     /// <summary>

@@ -17,8 +17,6 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.CubeComments;
-using TalmeVio.Excel.UserInterface.Forms.Treemaps;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Excel.Version14;
 using TalmeVio.Features;

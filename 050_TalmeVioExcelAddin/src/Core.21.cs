@@ -16,9 +16,6 @@ using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.CellExplorerForm;
-using TalmeVio.Excel.UserInterface.Forms.IncellCharts;
-using TalmeVio.Excel.UserInterface.Forms.InsertFormula;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Extensions;
@@ -30,14 +27,10 @@ using TalmeVio.View;
 using TalmeVio.ViewModel;
 using TalmeVio.WebServiceClient;
 using Microsoft.Office.Interop.Excel;
-using TalmeVio.ViewModel.Serialisation;
 using GemBox.Presentation;
 using Excel = Microsoft.Office.Interop.Excel;
 using WebForms = System.Windows.Forms;
 using System.Drawing;
-using TalmeVio.Excel.Addin.Outlook;
-using TalmeVio.Excel.Addin.TaskPane;
-using TalmeVio.Excel.Addin.WinForm;
 using Google.Apis.Util;
 
 namespace TalmeVio.Excel.Addin

@@ -12,7 +12,6 @@ using TalmeVio;
 using TalmeVio.Resources;
 using TalmeVio.Collections;
 using TalmeVio.Data;
-using TalmeVio.Data.DirectQuery;
 using TalmeVio.Security;
 using TalmeVio.Xml.Serialization;
 

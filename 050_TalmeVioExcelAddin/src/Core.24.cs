@@ -12,8 +12,6 @@ namespace TalmeVio.Excel.Addin
 	using TalmeVio.Excel.UserInterface.Controls.Excel;
 	using TalmeVio.Excel.UserInterface.Forms;
 	using TalmeVio.Excel.UserInterface.Forms.FlexReporting;
-	using TalmeVio.Excel.UserInterface.Forms.Scheduling;
-	using TalmeVio.Excel.UserInterface.Forms.WorkbookExplorer;
 	using TalmeVio.Model;
 	using TalmeVio.Model.FlexReporting;
 	using TalmeVio.Model.Freestyle;

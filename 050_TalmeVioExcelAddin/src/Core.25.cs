@@ -8,7 +8,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.MultidimensionalMashup;
-using TalmeVio.Data.ReportDefinition.Variables;
 using TalmeVio.Model;
 using TalmeVio.Controller;
 using TalmeVio.Excel.UserInterface.Forms;

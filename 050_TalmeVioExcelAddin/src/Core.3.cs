@@ -10,7 +10,6 @@ using System.Windows.Forms;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.Base;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Wpf.Extensions;
@@ -19,7 +18,6 @@ using TalmeVio.View;
 using TalmeVio.Resources;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Excel.Controller.Freestyle;
 using TalmeVio.Excel.UserInterface.Controls.TaskPanes;
 using TalmeVio.Controller;
 using TalmeVio.Data;
@@ -43,21 +41,12 @@ using Range = TalmeVio.Model.Range;
 using Grid = TalmeVio.Model.Grid;
 using FormulaController = TalmeVio.Excel.Controller.FormulaController;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
-using TalmeVio.Data.TabularModel.Metadata;
-using TalmeVio.Reports;
 using TalmeVio.Features;
-using TalmeVio.Rest.Legacy.MessagingHub;
 using System.Data.SqlClient;
-using TalmeVio.Controller.Linq;
-using TalmeVio.MessageBus.Impl.PubSub;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.Excel.Addin.Controllers;
-using TalmeVio.Excel.UserInterface.Forms.IncellCharts;
-using TalmeVio.Excel.UserInterface.Forms.Tabular;
 using TalmeVio.SpreadsheetFunctions.Client;
-using TalmeVio.Excel.Model.Analysis;
-using TalmeVio.Excel.Controller.Analysis;
 using TalmeVio.Excel.Extensions;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -27,11 +27,8 @@ using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.WebService;
-using TalmeVio.Excel.Model.Hooks;
 using TalmeVio.Excel.Publication.Advanced;
 using System.Drawing;
-using TalmeVio.Excel.UserInterface.UDFDialogs;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.Addin.Advanced;
@@ -39,20 +36,14 @@ using TalmeVio.Excel.Addin.Advanced.TaskPanes;
 
 using Range = TalmeVio.Excel.Model.Range;
 using System.IO.Compression;
-using TalmeVio.Excel.Addin.Hooks.UDF.Advanced;
 using TalmeVio.Excel.UserInterface.Controls.TaskPanes;
-using TalmeVio.Extensions.Collections.Generic;
 using System.Net.Http;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Microsoft.Web.WebView2.Core;
 using TalmeVio.Excel.UserInterface.Wpf;
-using TalmeVio.Excel.UserInterface.Wpf.TaskPanes;
-using TalmeVio.Excel.UserInterface.Wpf.Controls.TaskPanes;
-using TalmeVio.Excel.UserInterface.TaskPanes;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Vue.Controls.Excel.TaskPanes;
-using TalmeVio.Excel.Addin.Environment;
-using TalmeVio.Model.Sharing;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -14,7 +14,6 @@ using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Model;
 using TalmeVio.View;
-using TalmeVio.Data.Forms;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View.Formulae;
 using TalmeVio.Resources;

@@ -8,7 +8,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Publication.Advanced;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Excel.UserInterface.Forms.PivotTables;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;

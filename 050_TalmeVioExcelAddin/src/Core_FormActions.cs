@@ -7,26 +7,20 @@ namespace TalmeVio.Excel.Addin
 
 	using TalmeVio.Collections;
 	using TalmeVio.Controller;
-	using TalmeVio.Controller.Forms;
-	using TalmeVio.Core.Threading;
 	using TalmeVio.Data;
-	using TalmeVio.Data.AttributeHierarchies;
-	using TalmeVio.Data.DescriptionHierarchies;
 	using TalmeVio.Data.ReportDefinition;
 	using TalmeVio.Excel.Controller;
 	using TalmeVio.Excel.Model;
-	using TalmeVio.Excel.Model.Events;
 	using TalmeVio.Excel.Publication;
 	using TalmeVio.Excel.UserInterface;
 	using TalmeVio.Excel.UserInterface.Controls;
 	using TalmeVio.Excel.UserInterface.Controls.Excel;
 	using TalmeVio.Excel.UserInterface.Forms;
-	using TalmeVio.Lang;
 	using TalmeVio.Model;
 	using TalmeVio.Resources;
 	using TalmeVio.ViewModel;
 	using TalmeVio.ViewModel.Forms;
-	using TalmeVio.ViewModel.Forms.Publications;
+	using Viewport = TalmeVio.Model.Viewport;
 
 	using Range = TalmeVio.Excel.Model.Range;
 	using Worksheet = TalmeVio.Excel.Model.Worksheet;

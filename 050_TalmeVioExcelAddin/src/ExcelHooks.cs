@@ -14,8 +14,6 @@ using System.Text;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Core.Interop;
-using TalmeVio.Core.ServiceModel;
-using TalmeVio.Core.Util;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Extensions;
 using TalmeVio.Logging;

@@ -5,23 +5,15 @@ using System.Runtime.InteropServices;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Controller;
-using TalmeVio.Controller.ProcessLog;
-using TalmeVio.Core.Logging;
 using TalmeVio.Excel.Addin;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
-using TalmeVio.ExtensionMethods;
 using TalmeVio.Resources;
 using TalmeVio.SpreadsheetFunctions.Client;
-using TalmeVio.Utils;
 using TalmeVio.View;
-using TalmeVio.Controller.Data;
-using TalmeVio.Core.Base;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Data.Client;
 using TalmeVio.Data.Common;
-using TalmeVio.Model.Description;
-using TalmeVio.Utils.ImportList;
 using System.Xml.Serialization;
 
 namespace TalmeVio.Excel.Addin

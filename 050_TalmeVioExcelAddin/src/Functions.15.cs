@@ -1,11 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using ExcelDna.Integration;
-using TalmeVio.Excel.Core;
-using TalmeVio.Excel.Core.Data;
-using TalmeVio.ExcelUtil;
-using TalmeVio.Extensions.Utilities.Progress;
-using TalmeVio.Model.Definition.Core;
 using TalmeVio.SpreadsheetFunctions;
 
 namespace TalmeVio.Excel.Addin

@@ -1,16 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
-using TalmeVio.Excel.Connection;
-using TalmeVio.Excel.Controller.Interface;
-using TalmeVio.Excel.Context;
-using TalmeVio.Excel.Extensions.V2;
-using TalmeVio.Excel.FormulaLogging;
-using TalmeVio.Excel.Function;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using TalmeVio.Controller;
-using TalmeVio.Excel.ExcelMax;
-using TalmeVio.Excel.ExcelMax.View;
 
 namespace TalmeVio.Excel.Addin
 {

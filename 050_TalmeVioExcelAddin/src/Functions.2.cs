@@ -9,7 +9,6 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.UserInterface.Core;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using ExcelError = ExcelDna.Integration.ExcelError;

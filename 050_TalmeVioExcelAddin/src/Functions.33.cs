@@ -18,15 +18,10 @@ using TalmeVio.Excel.Extensions;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.Scripting;
-using TalmeVio.Model.GoogleSheets;
 using TalmeVio.Resources;
 using TalmeVio.Excel.Controller;
 using TalmeVio.View;
-using TalmeVio.Model.HelperObjects;
-using TalmeVio.Excel.Model.DynamicArrays;
 using TalmeVio.Model.SqlArea;
-using TalmeVio.Controller.CheckForWorkbookUpdates;
 
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;

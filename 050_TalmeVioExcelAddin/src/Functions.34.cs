@@ -6,20 +6,16 @@ namespace TalmeVio.Excel.Addin
     using ExcelDna.Integration;
     using Excel = Microsoft.Office.Interop.Excel;
     using TalmeVio.Controller;
-    using TalmeVio.Core.Progress;
     using TalmeVio.Data.Access;
     using TalmeVio.Excel.Controller;
     using TalmeVio.Excel.Licensing;
     using TalmeVio.Excel.Model;
     using TalmeVio.Excel.UserInterface;
-    using TalmeVio.Excel.UserInterface.Controls.DorriliaXLMenu;
     using TalmeVio.Extensions;
     using TalmeVio.Model;
-    using TalmeVio.Model.Core;
     using TalmeVio.Model.SpreadsheetFunctions;
     using TalmeVio.Resources;
     using TalmeVio.SpreadsheetFunctions.Client;
-    using TalmeVio.Utilities.Threads;
 
     /// <summary>
     /// Function library provided to the Excel engine

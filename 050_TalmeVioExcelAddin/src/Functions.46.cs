@@ -11,7 +11,7 @@ using TalmeVio.Controller;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
-using TalmeVio.Model.BusinessChart;
+using static TalmeVio.Model.BusinessChart;
 using TalmeVio.View.Charting;
 
 using Workbook = TalmeVio.Excel.Model.Workbook;

@@ -19,6 +19,14 @@ namespace TalmeVio.Excel.Addin
 {
 	public partial class Menu : IDisposable
 	{
+		/// <summary>Lets go of the command-bar items, popups and right-click entries this menu holds.</summary>
+		public void Dispose()
+		{
+			m_oAllMenuItems?.Clear();
+			m_oPopupMenuItems?.Clear();
+			m_oRightClickGridItems?.Clear();
+		}
+
 		public string GetFavouritesRibbonXML()
 		{
 			XNamespace ns = GetCustomUiNamespace();

@@ -6,20 +6,15 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
-using TalmeVio.Model.Commands;
 using TalmeVio.Extensions;
 using TalmeVio.Resources;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Controller;
 using TalmeVio.View;
-using TalmeVio.View.Chart;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.Extensions;
-using TalmeVio.Model.Filters;
 using TalmeVio.Model.Menus;
-using TalmeVio.Utilities;
 using TalmeVio.Data.Sql;
-using TalmeVio.Excel.Data;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -10,7 +10,6 @@ using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface;
-using TalmeVio.Excel.UserInterface.Dialogs;
 using TalmeVio.Extensions;
 using TalmeVio.Features;
 using TalmeVio.Model;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Office = Microsoft.Office.Core;
-using TalmeVio.Extensions.Controllers;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Controller;
 using System.Reflection;
@@ -27,6 +26,7 @@ using Range = TalmeVio.Excel.Model.Range;
 using TalmeVio.Extensions.UI;
 using extns = TalmeVio.Excel.Extensions;
 using System.Reflection.Emit;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Path = System.IO.Path;
 
 namespace TalmeVio.Excel.Addin

@@ -6,23 +6,18 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using Microsoft.Office.Core;
 using TalmeVio.Controller;
-using TalmeVio.Controller.Library;
 using TalmeVio.Core;
 using TalmeVio.Data;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.Model;
-using TalmeVio.Excel.Model.Language;
 using TalmeVio.Excel.Publication;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.SmallMultipleBusinessRule;
-using TalmeVio.Model.Utilities.Proofing;
 using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.View.DataView;
-using TalmeVio.View.Proofing;
 using TalmeVio.ViewModel;
 
 namespace TalmeVio.Excel.Addin

@@ -3,7 +3,7 @@ using System.Drawing;
 using Microsoft.Office.Interop.Excel;
 using TalmeVio.Model;
 using static TalmeVio.Model.Borders;
-using TalmeVio.Model.CellFormat;
+using static TalmeVio.Model.CellFormat;
 
 namespace TalmeVio.Excel.Model
 {

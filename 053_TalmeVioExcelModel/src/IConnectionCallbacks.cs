@@ -1,9 +1,6 @@
 using Microsoft.Office.Interop.Excel;
-using TalmeVio.Data.Core;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.CredentialManagement;
-using TalmeVio.Model.Registry;
 
 namespace TalmeVio.Excel.Model
 {

@@ -3,7 +3,7 @@ using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Model.Map;
+using static TalmeVio.Model.Map;
 
 namespace TalmeVio.Excel.Model
 {

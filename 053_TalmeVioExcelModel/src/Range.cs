@@ -399,6 +399,72 @@ namespace TalmeVio.Excel.Model {
             }
         }
 
+        /// <summary>
+        /// HasFormula is true only when every cell holds a formula; a mix of cells gives no bool.
+        /// </summary>
+        public override bool HasFormulaInEveryCell {
+            get {
+                using (ExcelSafeLocale.BeginSafeLocale()) {
+                    return ExcelRange.HasFormula is bool rangeHasFormula && rangeHasFormula;
+                }
+            }
+        }
+
+        public override TalmeVio.Model.HyperlinkCollection Hyperlinks {
+            get { return new ExcelHyperlinkCollection(this); }
+        }
+
+        /// <summary>
+        /// The hyperlinks in an Excel range, read live; the model counts from zero, Excel's collection from one.
+        /// </summary>
+        private class ExcelHyperlinkCollection : TalmeVio.Model.HyperlinkCollection {
+            private readonly Range _range;
+
+            internal ExcelHyperlinkCollection(Range range) {
+                _range = range;
+            }
+
+            private dynamic Links {
+                get { return _range.ExcelRange.Hyperlinks; }
+            }
+
+            public override int Count {
+                get { return (int)Links.Count; }
+            }
+
+            public override TalmeVio.Model.Hyperlink this[int index] {
+                get { return new ExcelHyperlink(Links[index + 1]); }
+            }
+
+            public override TalmeVio.Model.Hyperlink Add(TalmeVio.Model.Range anchor, string address, string subaddress, string screenTip, string textToDisplay) {
+                dynamic sheetLinks = _range.ExcelRange.Worksheet.Hyperlinks;
+                return new ExcelHyperlink(sheetLinks.Add(((Range)anchor).ExcelRange, address, subaddress, screenTip, textToDisplay));
+            }
+
+            public override void Delete() {
+                Links.Delete();
+            }
+        }
+
+        /// <summary>One Excel hyperlink.</summary>
+        private class ExcelHyperlink : TalmeVio.Model.Hyperlink {
+            private readonly dynamic _link;
+
+            internal ExcelHyperlink(object link) {
+                _link = link;
+            }
+
+            public override string Address { get { return (string)_link.Address; } set { _link.Address = value; } }
+            public override string EmailSubject { get { return (string)_link.EmailSubject; } set { _link.EmailSubject = value; } }
+            public override string ScreenTip { get { return (string)_link.ScreenTip; } set { _link.ScreenTip = value; } }
+            public override string SubAddress { get { return (string)_link.SubAddress; } set { _link.SubAddress = value; } }
+            public override string TextToDisplay { get { return (string)_link.TextToDisplay; } set { _link.TextToDisplay = value; } }
+
+            public override void Delete() {
+                _link.Delete();
+            }
+        }
+
         public override string Formula {
             get {
                 using (ExcelSafeLocale.BeginSafeLocale()) {

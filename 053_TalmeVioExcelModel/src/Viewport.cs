@@ -79,13 +79,13 @@ namespace TalmeVio.Excel.Model
         /// For chart or group shapes, gathers the source ranges of the charts they contain and
         /// unions them per sheet. This never returns null. A missing shape gives an empty list.
         /// </summary>
-        public override List<Range> GetDrivingRanges()
+        public override List<TalmeVio.Model.Range> GetDrivingRanges()
         {
 			if (Type == Types.Shape)
 			{
 				if (FloatingObjectType == FloatingObjectTypes.SpreadsheetChart || FloatingObjectType == FloatingObjectTypes.ShapeGroup)
 				{
-					List<Range> res = new List<Range>();
+					List<TalmeVio.Model.Range> res = new List<TalmeVio.Model.Range>();
 
 					if (Shape != null)
 					{
@@ -118,7 +118,7 @@ namespace TalmeVio.Excel.Model
 					}
 
 					// The union can return null, so an empty list is used in its place.
-					return Range.UnionAllBySheet(res) ?? new List<Range>();
+					return Range.UnionAllBySheet(res) ?? new List<TalmeVio.Model.Range>();
 				}
 			}
 
@@ -137,7 +137,7 @@ namespace TalmeVio.Excel.Model
 		/// Adds the ranges a chart's SERIES formulae refer to (name, categories, values, bubble
 		/// sizes). Literal text, arrays and numbers are skipped.
 		/// </summary>
-		private static void AddRanges(Worksheet ws, IChart chart, SpreadsheetCommon spreadsheetCommon, List<Range> res)
+		private static void AddRanges(Worksheet ws, IChart chart, SpreadsheetCommon spreadsheetCommon, List<TalmeVio.Model.Range> res)
 		{
 			foreach (var series in chart.SeriesCollection)
 			{

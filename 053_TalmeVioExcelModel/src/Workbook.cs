@@ -12,14 +12,12 @@ using Microsoft.Office.Interop.Excel;
 using Microsoft.Win32;
 using TalmeVio.Data;
 using TalmeVio.Excel.Model.Shapes;
-using TalmeVio.Excel.Model.WebModel;
 using TalmeVio.Model;
-using TalmeVio.Model.CellFormatOptions;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.CubeDefinition;
 using TalmeVio.Model.DataModel;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Map;
+using static TalmeVio.Model.Map;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Model.SpreadsheetFunctions;
 using TalmeVio.Xml.Serialization;
@@ -33,7 +31,6 @@ using ModelWorksheet = TalmeVio.Model.Worksheet;
 using Shape = TalmeVio.Excel.Model.Shapes.Shape;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Controller;
-using TalmeVio.Utilities;
 using TalmeVio.Excel.Model.Extensions;
 
 namespace TalmeVio.Excel.Model
@@ -3289,6 +3286,17 @@ namespace TalmeVio.Excel.Model
             XlFileFormat xlFormat = (format == TalmeVio.Model.ExcelFileFormats.Xlsx ? XlFileFormat.xlOpenXMLWorkbook : XlFileFormat.xlWorkbookNormal);
 
             ExcelWorkbook.SaveAs(path, xlFormat, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+        }
+
+        public override void SaveAs(string path)
+        {
+            // A missing file format keeps the workbook's own.
+            ExcelWorkbook.SaveAs(path, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+        }
+
+        protected override TalmeVio.Model.DetachedRange GetDetachedRange(Func<TalmeVio.Model.Range> attach)
+        {
+            return new TalmeVio.Model.DetachedRange(attach);
         }
 
         public override void Close()

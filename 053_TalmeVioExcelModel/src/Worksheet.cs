@@ -12,12 +12,10 @@ using Microsoft.Office.Core;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Collections;
-using TalmeVio.Model.QueryModel;
 
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.Shapes;
 using System.IO;
-using TalmeVio.DataCore.Cache;
 using TalmeVio.SpreadsheetFunctions;
 
 namespace TalmeVio.Excel.Model {
@@ -684,6 +682,12 @@ namespace TalmeVio.Excel.Model {
                 XlDirection toDirection = (direction == DeleteShiftDirection.Up) ? XlDirection.xlUp : XlDirection.xlToLeft;
 
                 ((Range)Cells[row1Offset, column1Offset, row2Offset, column2Offset]).ExcelRange.Delete(toDirection);
+            }
+        }
+
+        public override void CopyCells(Int32 row1OffsetFrom, Int32 column1OffsetFrom, Int32 row2OffsetFrom, Int32 column2OffsetFrom, Int32 row1OffsetTo, Int32 column1OffsetTo, Int32 row2OffsetTo, Int32 column2OffsetTo) {
+            using(ExcelSafeLocale.BeginSafeLocale()) {
+                ((Range)Cells[row1OffsetFrom, column1OffsetFrom, row2OffsetFrom, column2OffsetFrom]).ExcelRange.Copy(((Range)Cells[row1OffsetTo, column1OffsetTo, row2OffsetTo, column2OffsetTo]).ExcelRange);
             }
         }
 

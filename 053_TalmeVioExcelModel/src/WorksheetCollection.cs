@@ -25,12 +25,12 @@ namespace TalmeVio.Excel.Model
             this.Workbook = oWB;
         }
 
-        protected override Model.Worksheet CreateOrWrapWorksheet(string Name)
+        protected internal override Model.Worksheet CreateOrWrapWorksheet(string Name)
         {
             return this.CreateOrWrapWorksheet(Name, Type.Missing);
         }
 
-        protected override Model.Worksheet CreateOrWrapWorksheet(int index, string Name)
+        protected internal override Model.Worksheet CreateOrWrapWorksheet(int index, string Name)
         {
             object Before;
             // An index at or past the end has no sheet to insert before, so the new sheet goes

@@ -29,11 +29,17 @@ public static class DependencyInjection
         var builder = new ContainerBuilder();
         // AsImplementedInterfaces exposes each type under all the interfaces it implements, so one
         // class may answer more than one interface request.
-        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IForm>()).AsImplementedInterfaces();
-        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IUserControl>()).AsImplementedInterfaces();
-        builder.RegisterAssemblyTypes(thisAssembly).Where(t => t.IsAssignableTo<IHostedControl>()).AsImplementedInterfaces();
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => IsWinFormsType(t) && t.IsAssignableTo<IForm>()).AsImplementedInterfaces();
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => IsWinFormsType(t) && t.IsAssignableTo<IUserControl>()).AsImplementedInterfaces();
+        builder.RegisterAssemblyTypes(thisAssembly).Where(t => IsWinFormsType(t) && t.IsAssignableTo<IHostedControl>()).AsImplementedInterfaces();
         // Any further registrations and the building of the container are left to ServiceProvider;
         // the builder is only filled here.
         ServiceProvider.RegisterTypes(builder);
     }
+
+    // The assembly holds the WPF (.Wpf) and WebView2 (.Vue) screens too, which register themselves.
+    private static bool IsWinFormsType(System.Type t) =>
+        t.Namespace != null && (t.Namespace + ".").StartsWith("TalmeVio.Excel.UserInterface.")
+        && !(t.Namespace + ".").StartsWith("TalmeVio.Excel.UserInterface.Wpf.")
+        && !(t.Namespace + ".").StartsWith("TalmeVio.Excel.UserInterface.Vue.");
 }

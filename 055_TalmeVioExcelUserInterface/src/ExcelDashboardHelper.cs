@@ -14,6 +14,8 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Resources;
 using wpfcontrols = TalmeVio.Excel.UserInterface.Controls.Wpf;
 using TalmeVio.Excel.Publication;
+using Image = System.Drawing.Image;
+using LinkController = TalmeVio.Excel.Controller.LinkController;
 
 namespace TalmeVio.Excel.UserInterface
 {

@@ -9,6 +9,7 @@ using TalmeVio.Data;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Utility;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 using Workbook = TalmeVio.Excel.Model.Workbook;
 

@@ -7,6 +7,8 @@ namespace TalmeVio.Excel.UserInterface
 	using TalmeVio.Excel.Model;
 	using TalmeVio.Excel.UserInterface.Controls;
 	using TalmeVio.Model;
+	using Workbook = TalmeVio.Excel.Model.Workbook;
+	using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 	public class GridPickerControl : UserControl
 	{

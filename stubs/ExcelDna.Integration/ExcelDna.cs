@@ -37,6 +37,7 @@ namespace ExcelDna.Integration
         public ExcelCommandAttribute() { }
         public ExcelCommandAttribute(string description) { Description = description; }
         public string Name, Description, MenuName, MenuText, ShortCut;
+        public bool IsExceptionSafe;
     }
 
     /// <summary>The value Excel passes for an empty cell.</summary>

@@ -317,9 +317,11 @@ namespace Microsoft.Office.Interop.Excel
     {
         public dynamic Address { get; set; }
         public dynamic Delete(params object[] args) => null;
+        public dynamic EmailSubject { get; set; }
         public dynamic ScreenTip { get; set; }
         public dynamic Shape { get; set; }
         public dynamic SubAddress { get; set; }
+        public dynamic TextToDisplay { get; set; }
     }
 
     public partial class Hyperlinks

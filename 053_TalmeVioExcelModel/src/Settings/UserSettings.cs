@@ -366,6 +366,16 @@ namespace TalmeVio.Excel.Model.Settings
         /// </summary>
         public DorriliaSettings DorriliaSettings { get; set; }
 
+        /// <summary>
+        /// Lordanor specific configuration
+        /// </summary>
+        public LordanorSettings LordanorSettings { get; set; }
+
+        /// <summary>
+        /// Freeform Refresh after Memberpicker dialog option
+        /// </summary>
+        public bool FreeformRefreshAfterMemberPicker { get; set; }
+
 		public BritevioSettings BritevioSettings { get; set; }
 		/// <summary>
 		/// Common SAP Hana Protocol
@@ -728,6 +738,7 @@ namespace TalmeVio.Excel.Model.Settings
 			EssbaseSettings = new EssbaseSettings();
 			TM1Settings = new TM1Settings();
             DorriliaSettings = new DorriliaSettings();
+            LordanorSettings = new LordanorSettings();
 			BritevioSettings = new BritevioSettings();
             WebAuthTokens = new WebAuthenticationCache();
 

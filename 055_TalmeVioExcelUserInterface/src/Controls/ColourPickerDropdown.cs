@@ -12,6 +12,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
     using TalmeVio.Model;
     using TalmeVio.Resources;
     using TalmeVio.View;
+    using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     /// <summary>
     /// Class to display a colour in the user interface

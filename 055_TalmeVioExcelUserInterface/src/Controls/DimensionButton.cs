@@ -36,9 +36,9 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		#region Private members
 
 		private TalmeVio.Data.ReportDefinition.Axis _axis = null;
-		private Excel.Model.Range _cell;
-		private Excel.Model.WorkbookSet m_oWorkbookSet;
-		private Excel.Model.Workbook m_oWorkbook;
+		private TalmeVio.Excel.Model.Range _cell;
+		private TalmeVio.Excel.Model.WorkbookSet m_oWorkbookSet;
+		private TalmeVio.Excel.Model.Workbook m_oWorkbook;
 		private GridController m_oGridController;
 
 		#endregion
@@ -214,7 +214,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		/// <summary>
 		/// Does not move the label; call SizeLabelToCell afterwards.
 		/// </summary>
-		public void SetCell(Excel.Model.Range cell)
+		public void SetCell(TalmeVio.Excel.Model.Range cell)
 		{
 			_cell = cell;
 		}
@@ -858,7 +858,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             }
         }
 
-        private Excel.Model.Range GetCellUnderMouse(float x, float y)
+        private TalmeVio.Excel.Model.Range GetCellUnderMouse(float x, float y)
 		{
 			try
 			{
@@ -891,7 +891,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				}
 
 				// If neither row nor column are defined then ignore - outside those regions, we should not complain but not permit a swap.
-				if ((downRow > -1) && (rightColumn > -1)) return (Excel.Model.Range)_cell.Worksheet.Cells[downRow, rightColumn]; // Note that this could return a dimension *or* a total/summary.
+				if ((downRow > -1) && (rightColumn > -1)) return (TalmeVio.Excel.Model.Range)_cell.Worksheet.Cells[downRow, rightColumn]; // Note that this could return a dimension *or* a total/summary.
 				
 			}
 			catch
@@ -901,13 +901,13 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			return null;
 		}
 
-		private DimensionButton GetButtonUnderMouse(Excel.Model.Range rangeUnderMouse)
+		private DimensionButton GetButtonUnderMouse(TalmeVio.Excel.Model.Range rangeUnderMouse)
 		{
 			try
 			{
 				if (rangeUnderMouse == null) return null;
 
-				Dictionary<string,Excel.Model.IDimensionButton> oButtons;
+				Dictionary<string,TalmeVio.Excel.Model.IDimensionButton> oButtons;
 				if (_cell.Worksheet.DimensionLabels.TryGetValue(this.Grid, out oButtons))
 				{
 					foreach (DimensionButton button in oButtons.Values)

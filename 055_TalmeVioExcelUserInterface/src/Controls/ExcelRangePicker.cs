@@ -112,11 +112,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
         /// <summary>
         /// Gets the selected range in terms of the Excel range object.
         /// </summary>
-        public Excel.Model.Range ExcelSelectionRange
+        public TalmeVio.Excel.Model.Range ExcelSelectionRange
         {
             get
             {
-                return Excel.Model.Range.Convert(SelectionRange);
+                return TalmeVio.Excel.Model.Range.Convert(SelectionRange);
             }
         }
 
@@ -279,7 +279,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
                 // When the typed text names a named range, the name is shown and the named range
                 // is stored instead of oRange.
-                if(TryGetNamedRange(strAddressAsEntered, (Excel.Model.Worksheet)oRange.Worksheet, out nr))
+                if(TryGetNamedRange(strAddressAsEntered, (TalmeVio.Excel.Model.Worksheet)oRange.Worksheet, out nr))
                 {
                     strAddressAsEntered = nr.Name;
                     rng = nr;
@@ -368,7 +368,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // called.
             Form oParentForm = GetParentForm();
 
-            Excel.Model.Range oRange = ExcelUserInterfaces.ShowRangePickerPromptWhileHidingForms(oParentForm, WorkbookSet,
+            TalmeVio.Excel.Model.Range oRange = ExcelUserInterfaces.ShowRangePickerPromptWhileHidingForms(oParentForm, WorkbookSet,
                 txtAddress.Text, DialogTitle, DialogPrompt,
                 SingleCellSelection, true,
                 _permanentlyVisibleForms, AutoPickAllData);
@@ -462,7 +462,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 TalmeVio.Model.NamedRange nr;
 
-                if (TryGetNamedRange(strText, (Excel.Model.Worksheet)rng.Worksheet, out nr))
+                if (TryGetNamedRange(strText, (TalmeVio.Excel.Model.Worksheet)rng.Worksheet, out nr))
                 {
                     rng = nr;
                 }

@@ -16,6 +16,8 @@ namespace TalmeVio.Excel.UserInterface.Controls
     using TalmeVio.Resources;
     using TalmeVio.View;
     using TalmeVio.ViewModel;
+    using Workbook = TalmeVio.Excel.Model.Workbook;
+    using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     using static TalmeVio.Model.Grid;
 

@@ -7,6 +7,7 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

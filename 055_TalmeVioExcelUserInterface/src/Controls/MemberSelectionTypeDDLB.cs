@@ -16,6 +16,8 @@ using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View.Tabular;
 using TalmeVio.ViewModel.Forms;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -18,6 +18,8 @@ using TalmeVio.Resources;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.View.DataView;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -9,6 +9,7 @@ using XL = Microsoft.Office.Interop.Excel;
 using TalmeVio.Resources;
 using TalmeVio.Data;
 using TalmeVio.Excel.UserInterface.Controls.SetFunctions;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

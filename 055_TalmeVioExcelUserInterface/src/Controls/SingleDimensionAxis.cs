@@ -15,6 +15,7 @@ using TalmeVio.Extensions;
 using TalmeVio.Resources;
 using System.Reflection;
 using System.Collections;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

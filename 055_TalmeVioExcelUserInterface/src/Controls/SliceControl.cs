@@ -101,7 +101,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			}
 		}
 
-		/// <summary>Initialise the control, providing the <see cref="Excel.Model.WorkbookSet"/> and <see cref="Data.Connection"/> being used.</summary>
+		/// <summary>Initialise the control, providing the <see cref="TalmeVio.Excel.Model.WorkbookSet"/> and <see cref="Data.Connection"/> being used.</summary>
 		internal void InitSlice(TalmeVio.Excel.Model.WorkbookSet oWorkbookSet, TalmeVio.Data.Connection connection)
 		{
 			// SetupSlice and the Slice setter resolve names through this workbook set and

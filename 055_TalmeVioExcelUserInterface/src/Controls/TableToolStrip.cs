@@ -5,6 +5,7 @@ using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Resources;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

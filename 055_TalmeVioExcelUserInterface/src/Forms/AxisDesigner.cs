@@ -9,6 +9,8 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Xml.Serialization;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

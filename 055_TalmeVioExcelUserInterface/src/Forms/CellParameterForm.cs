@@ -6,6 +6,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Resources;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

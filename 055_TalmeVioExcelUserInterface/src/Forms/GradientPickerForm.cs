@@ -8,6 +8,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using ColorSystem = TalmeVio.Model.ColorSystem;
 using TalmeVio.View;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 using Orientation = TalmeVio.Model.ColorGradient.GradientOrientation;
 using CenterPoint = TalmeVio.Model.ColorGradient.CenterPoint;

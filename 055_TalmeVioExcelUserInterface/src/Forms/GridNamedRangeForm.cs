@@ -14,6 +14,7 @@ using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

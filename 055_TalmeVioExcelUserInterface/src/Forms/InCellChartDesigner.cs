@@ -19,6 +19,7 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Model;
 using TalmeVio.Repository;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 public partial class InCellChartDesigner : BaseForm
 {

@@ -12,6 +12,7 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.View.Formulae;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
 

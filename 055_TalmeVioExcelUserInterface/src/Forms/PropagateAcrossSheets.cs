@@ -6,6 +6,8 @@ using TalmeVio.Data.Readers;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

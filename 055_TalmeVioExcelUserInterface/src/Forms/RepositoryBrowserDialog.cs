@@ -12,6 +12,7 @@ using System.ServiceModel;
 using TalmeVio.Controller;
 using TalmeVio.Excel.Licensing;
 using TalmeVio.Excel.UserInterface.Properties;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Form.ShowIcon' is unsupported on: 'ios', 'maccatalyst', 'tvos'
 

@@ -6,6 +6,7 @@ using System.Linq;
 
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

@@ -8,6 +8,7 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.Excel.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

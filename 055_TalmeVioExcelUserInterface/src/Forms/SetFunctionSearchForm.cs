@@ -8,6 +8,7 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

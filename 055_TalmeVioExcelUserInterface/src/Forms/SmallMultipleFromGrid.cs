@@ -4,6 +4,8 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Form.ShowIcon' is unsupported on: 'ios', 'maccatalyst', 'tvos'
 

@@ -8,6 +8,8 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Controller;
 using TalmeVio.Data;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

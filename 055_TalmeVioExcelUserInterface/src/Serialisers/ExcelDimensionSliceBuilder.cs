@@ -4,6 +4,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.View.DimensionSlice;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 
 namespace TalmeVio.Excel.UserInterface.Serialisers

@@ -12,6 +12,7 @@ using TalmeVio.Resources;
 using TalmeVio.View;
 using System.ComponentModel;
 using TalmeVio.Controller;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.SessionCalculations;
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Windows.Forms;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

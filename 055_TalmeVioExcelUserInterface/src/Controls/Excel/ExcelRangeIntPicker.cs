@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

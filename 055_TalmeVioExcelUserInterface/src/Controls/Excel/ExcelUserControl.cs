@@ -5,6 +5,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Interop;
 using TalmeVio.Model;
 using Microsoft.CSharp.RuntimeBinder;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

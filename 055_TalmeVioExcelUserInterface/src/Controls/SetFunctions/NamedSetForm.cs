@@ -9,6 +9,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 {

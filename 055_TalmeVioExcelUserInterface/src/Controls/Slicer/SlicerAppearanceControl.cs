@@ -2,6 +2,7 @@ using TalmeVio.Model;
 using System.Windows.Forms;
 using TalmeVio.Extensions;
 using TalmeVio.Excel.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Slicer
 {

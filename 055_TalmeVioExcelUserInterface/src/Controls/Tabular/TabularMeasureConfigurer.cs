@@ -5,6 +5,7 @@ using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

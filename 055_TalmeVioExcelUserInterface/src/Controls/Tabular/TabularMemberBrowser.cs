@@ -8,6 +8,7 @@ using TalmeVio.Data;
 using TalmeVio.Excel.Model;
 using TalmeVio.View.Tabular;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

@@ -10,6 +10,7 @@ using TalmeVio.View;
 using TalmeVio.View.DataView;
 using TalmeVio.View.Tabular;
 using TalmeVio.View.TabularObjectTree;
+using MemberNode = TalmeVio.View.TabularObjectTree.MemberNode;
 using ControlEventArgs = TalmeVio.View.Tabular.ControlEventArgs;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular

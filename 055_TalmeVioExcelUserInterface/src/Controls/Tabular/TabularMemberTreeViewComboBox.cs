@@ -7,6 +7,8 @@ using TalmeVio.Model;
 using TalmeVio.View.Tabular;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Model;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

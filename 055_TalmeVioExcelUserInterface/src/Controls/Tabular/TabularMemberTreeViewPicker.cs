@@ -10,6 +10,8 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Properties;
 using TalmeVio.View.Tabular;
 using TalmeVio.Model;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

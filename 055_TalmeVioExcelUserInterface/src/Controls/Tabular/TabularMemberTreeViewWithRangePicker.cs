@@ -7,6 +7,9 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.View.Tabular;
+using Range = TalmeVio.Excel.Model.Range;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using ControlEventArgs = TalmeVio.View.Tabular.ControlEventArgs;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular

@@ -13,6 +13,7 @@ using TalmeVio.WebServiceClient;
 using System.Drawing;
 using TalmeVio.Resources;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

@@ -7,6 +7,8 @@ using TalmeVio.Excel.UserInterface.Interop;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Controller;
 using TalmeVio.Model;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 {

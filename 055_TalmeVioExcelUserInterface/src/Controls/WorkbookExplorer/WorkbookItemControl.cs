@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using TalmeVio.Excel.Model;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
+using Workbook = TalmeVio.Excel.Model.Workbook;
 
 namespace TalmeVio.Excel.UserInterface.Controls.WorkbookExplorer
 {

@@ -7,6 +7,7 @@ using TalmeVio.Excel.Model.Shapes;
 using TalmeVio.Model;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Excel.UserInterface.Controls;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Viewport = TalmeVio.Model.Viewport;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data;
-using TalmeVio.Exceptions;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Resources;

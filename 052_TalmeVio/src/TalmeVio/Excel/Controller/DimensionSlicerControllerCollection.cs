@@ -4,6 +4,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using OExcel = Microsoft.Office.Interop.Excel;
 
 namespace TalmeVio.Excel.Controller

@@ -1,10 +1,9 @@
 using TalmeVio.Controller;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Settings;
-using TalmeVio.Excel.Wrapper;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.Exceptions;
+using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.Controller
 {

@@ -11,7 +11,7 @@ using TalmeVio.Model.Freestyle;
 using TalmeVio.Controller;
 using TalmeVio.Controller.Writeback;
 using System.Globalization;
-using TalmeVio.Excel.Loader;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
 
 namespace TalmeVio.Excel.Controller
 {

@@ -16,9 +16,9 @@ using TalmeVio.Resources;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using Range = TalmeVio.Excel.Model.Range;
-using TalmeVio.Model.Data;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Controller
 {

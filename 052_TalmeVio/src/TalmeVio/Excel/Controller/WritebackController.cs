@@ -1,4 +1,3 @@
-using Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

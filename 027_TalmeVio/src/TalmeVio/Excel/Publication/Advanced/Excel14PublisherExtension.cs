@@ -4,6 +4,7 @@ using System.Xml;
 
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 // ReSharper disable CheckNamespace
 namespace TalmeVio.Excel.Publication.Advanced

@@ -7,10 +7,13 @@ using TalmeVio.Excel.UserInterface.Wpf.Convertors;
 using System.Globalization;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Grid;
+using static TalmeVio.Model.Grid;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel;
+using PagedViewport = TalmeVio.Model.PagedViewport;
+using Viewport = TalmeVio.Model.Viewport;
+using ViewportWithTrigger = TalmeVio.Model.ViewportWithTrigger;
 
 namespace TalmeVio.Excel.UserInterface.Wpf
 {

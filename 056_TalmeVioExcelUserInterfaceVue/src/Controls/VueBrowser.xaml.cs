@@ -9,20 +9,13 @@ using TalmeVio.Excel.UserInterface.Wpf.Controls;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Wpf.Convertors;
 using TalmeVio.Model;
-using TalmeVio.ServiceLocator;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.VueControllers;
-using TalmeVio.ViewModel.Controls;
 using System.Runtime.InteropServices;
-using TalmeVio.ViewModel.LDAX;
-using TalmeVio.ViewModel.LDAX.Objects;
-using TalmeVio.ViewModel.Common;
-using TalmeVio.ViewModel.ConnectionsBrowser;
 using TalmeVio.ViewModel.Forms;
 using Newtonsoft.Json;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.LDAX.Wizard;
 
 
 namespace TalmeVio.Excel.UserInterface.Vue.Controls
@@ -282,5 +275,10 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
         {
             return true;
         }
+
+        // The browser is hosted inside forms and task panes; it stands for no floating object on a sheet.
+        public override IFloatingObject FloatingObject => null;
+
+        public override Guid Guid => Guid.Empty;
     }
 }

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.Excel.UserInterface.Wpf;
 using TalmeVio.Excel.UserInterface.Vue.Controls;
-using TalmeVio.ServiceLocator;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.ReportDefinition;
 using Newtonsoft.Json;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.Excel.UserInterface.Wpf.Controls;
 using TalmeVio.Excel.UserInterface.Wpf.Forms;
-using TalmeVio.Excel.UserInterface.Wpf.WpfTransitionalBridge;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel;

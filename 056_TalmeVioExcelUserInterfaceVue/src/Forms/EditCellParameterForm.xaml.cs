@@ -8,6 +8,7 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.VueControllers;
+using HierarchyVueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.HierarchyVueController;
 
 namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {

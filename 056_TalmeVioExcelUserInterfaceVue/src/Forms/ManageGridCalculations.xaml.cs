@@ -12,7 +12,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 	using TalmeVio.Excel.Model;
 	using TalmeVio.Excel.UserInterface.Wpf;
 	using TalmeVio.Resources;
-	using TalmeVio.View.Forms;
 	using TalmeVio.ViewModel.Interfaces;
 	using TalmeVio.ViewModel.ViewModels;
 	using ApplicationContext = TalmeVio.ViewModel.ApplicationContext;

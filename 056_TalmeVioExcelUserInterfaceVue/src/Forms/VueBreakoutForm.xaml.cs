@@ -1,5 +1,4 @@
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Excel.Old.UserLayer.Implementation.Forms;
 using TalmeVio.Excel.UserInterface.Vue.Controls;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;
@@ -11,7 +10,6 @@ using TalmeVio.ViewModel.VueControllers;
 namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {
 	using TalmeVio.Data;
-	using TalmeVio.ViewModel.ViewModels.Data;
 	using TalmeVio.Model;
 	using TalmeVio.ViewModel.ViewModels;
 

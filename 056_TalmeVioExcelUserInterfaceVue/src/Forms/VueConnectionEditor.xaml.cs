@@ -1,7 +1,5 @@
 using System.Windows;
-using TalmeVio.Controller.Forms;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Excel.Old.UserLayer.Implementation.Forms;
 using TalmeVio.Excel.UserInterface.Vue.Controls;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;

@@ -2,9 +2,7 @@ using TalmeVio.Excel.UserInterface.Vue;
 using TalmeVio.Excel.UserInterface.Vue.Controls;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;
-using TalmeVio.Repository.Models;
 using TalmeVio.Resources;
-using TalmeVio.View.DisplayAdorners;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
@@ -13,7 +11,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {
 	using System.Threading.Tasks;
 	using System.Windows;
-	using TalmeVio.Controller.Forms;
 	using TalmeVio.SpreadsheetFunctions;
 	using TalmeVio.SpreadsheetFunctions.Client;
 

@@ -2,7 +2,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {
     using System;
     using TalmeVio.Excel.Model;
-    using TalmeVio.Excel.UserInterface.CtpMisc;
     using TalmeVio.Excel.UserInterface.Vue.Controls;
     using TalmeVio.Excel.UserInterface.Vue.VueControllers;
     using TalmeVio.Excel.UserInterface.Wpf;
@@ -11,6 +10,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.ViewModel.ReportDefinition;
+    using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
     /// <summary>
     /// Interaction logic for VueSlicerEditor.xaml

@@ -1,6 +1,5 @@
 namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {
-	using TalmeVio.Excel.Old.UserLayer.Implementation.Forms;
 	using TalmeVio.Excel.UserInterface.Vue.Controls;
 	using TalmeVio.Excel.UserInterface.Wpf;
 	using TalmeVio.Model;
@@ -8,7 +7,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 	using TalmeVio.ViewModel;
 	using TalmeVio.ViewModel.Forms;
 	using TalmeVio.ViewModel.Interfaces;
-	using TalmeVio.ViewModel.Tables;
 
 	/// <summary>
 	/// Interaction logic for VueBusinessTableTemplateEditor.xaml

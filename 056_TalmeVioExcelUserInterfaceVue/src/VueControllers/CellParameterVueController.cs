@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Data;
-using TalmeVio.Excel.Interop;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.ViewModels.Options;
 using TalmeVio.ViewModel.VueControllers;
-using TalmeVio.ViewModel.VueControllers.Grid;
 using TalmeVio.ViewModel.VueControllers.SetFunctions;
 using static TalmeVio.ViewModel.VueControllers.VueController;
 

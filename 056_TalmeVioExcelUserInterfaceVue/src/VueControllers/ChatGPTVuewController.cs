@@ -15,13 +15,7 @@ using TalmeVio.ViewModel.VueControllers;
 using EModelWorkbook = TalmeVio.Model.Workbook;
 using EModelWrk = TalmeVio.Excel.Model.Worksheet;
 using EModelRange = TalmeVio.Model.Range;
-using App = TalmeVio.ViewModel.Application;
-using TalmeVio.ViewModel.Dialogs;
-using TalmeVio.ViewModel.Definition;
-using TalmeVio.ViewModel.Excel;
 using TalmeVio;
-using TalmeVio.ViewModel.Utils;
-using TalmeVio.ViewModel.Arrays;
 using TalmeVio.Excel.UserInterface;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers

@@ -9,7 +9,6 @@ using System.Windows;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Access.QueryBuilders;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Model.Settings;
 using TalmeVio.Excel.UserInterface.Wpf;

@@ -15,6 +15,7 @@ using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.ViewModel.Forms;
+using ApplicationContext = TalmeVio.ViewModel.ApplicationContext;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
     public partial class DynamicChartVueController : TalmeVio.ViewModel.VueControllers.DynamicChartVueController { 

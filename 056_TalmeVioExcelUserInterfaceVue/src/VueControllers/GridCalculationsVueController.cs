@@ -11,7 +11,6 @@ using TalmeVio.Excel.Model;
 using TalmeVio.ViewModel.ViewModels.Calculations;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using TalmeVio.Excel.UserInterface.Views;
 using TalmeVio.ViewModel.Interfaces;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers

@@ -8,24 +8,19 @@ using Newtonsoft.Json;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Interfaces;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.Utils;
 using TalmeVio.View;
 using TalmeVio.ViewModel;
-using TalmeVio.ViewModel.Controllers;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Modals;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.WebServiceClient;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Xml.Xsl;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
@@ -349,7 +344,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             });
             return JsonConvert.SerializeObject("ok");
         }
-        protected override bool UseAdvancedSearch(Dictionary<string, string> query, out string result)
+        protected override string UseAdvancedSearch(Dictionary<string, string> query)
         {
             Connection conn = Hierarchy.Connection;
             string uniqueName = Hierarchy.Hierarchy.UniqueName;
@@ -362,11 +357,10 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // count strictly above the setting switches over.
             if (int_cardinality > limit)
             {
-                result = ShowAdvancedSearch(query);
-                return true;
+                return ShowAdvancedSearch(query);
             }
 
-            return base.UseAdvancedSearch(query, out result);
+            return base.UseAdvancedSearch(query);
 
         }
 

@@ -1,17 +1,9 @@
 using TalmeVio.Data;
-using TalmeVio.Configuration;
 using TalmeVio.ViewModel;
-using TalmeVio.Excel.UserInterface.Wpf.View;
 using TalmeVio.ViewModel.ViewModels;
 using Autofac;
-using TalmeVio.Excel.Application;
-using TalmeVio.Excel.Application.Properties;
-using TalmeVio.Modelling;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.ViewModels.Excel;
 using TalmeVio.ViewModel.ViewModels.Options;
-using TalmeVio.Controller.Properties;
-using TalmeVio.Core.Properties;
 using TalmeVio.ViewModel.VueControllers;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers

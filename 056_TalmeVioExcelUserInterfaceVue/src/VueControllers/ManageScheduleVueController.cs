@@ -37,7 +37,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 				// Changing the address reloads the distribution lists from that server, so the
 				// address must be set before SetSelectedSchedule, which attaches these lists to
 				// the schedule.
-				SetupDistributionsLists();
+				SetupDistributionLists();
 			}
 		}
 
@@ -45,16 +45,36 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 		{
 			Schedule = _ctx.Repository.GetSchedule(ServerAddress, id);
 			// The schedule's lists are resolved against the lists loaded for the current server.
-			Schedule.SetupLists(_lists);
+			Schedule.SetupLists(DistributionLists);
 			return JsonConvert.SerializeObject("ok");
 		}
 
-		protected override void SetupDistributionsLists()
+		protected override DistributionListCollection GetDistributionListsCollection()
 		{
 			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
 			{
-				_lists = new DistributionListCollection();
-				_lists.Xml = client.GetDistributionLists();
+				var lists = new DistributionListCollection();
+				lists.Xml = client.GetDistributionLists();
+				return lists;
+			}
+		}
+
+		/// <summary>
+		/// Asks the server for the report's options: the server loads the report to answer.
+		/// </summary>
+		protected override bool GetReportOptions(string reportPath, out PublicationOptions publicationOptions, out bool allowPowerpoint,
+			out bool allowPowerpointMultiSheet, out List<string> parameters, out List<string> sheetNames, out List<string> userFields)
+		{
+			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
+			{
+				publicationOptions = new PublicationOptions();
+				publicationOptions.Xml = client.GetPublicationOptions(reportPath);
+				allowPowerpoint = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.AllowRenderPowerpoint), false);
+				allowPowerpointMultiSheet = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.AllowRenderPowerpointMultiSheet), false);
+				parameters = client.GetParameterNames(reportPath);
+				sheetNames = client.GetReportSheetNames(reportPath);
+				userFields = client.GetRepositoryUserFields();
+				return true;
 			}
 		}
 

@@ -12,16 +12,15 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
-using TalmeVio.Exceptions;
 using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Forms.ConnectionDialog;
 using TalmeVio.ViewModel.Tabular;
 using TalmeVio.ViewModel.ViewModels.Calculations;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.ViewModel.VueControllers;
+using ApplicationContext = TalmeVio.ViewModel.ApplicationContext;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers;
 

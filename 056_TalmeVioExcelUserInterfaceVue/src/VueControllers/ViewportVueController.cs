@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using TalmeVio.Excel.Model.Customers;
 using TalmeVio.Excel.Model.Shapes;
 using TalmeVio.Model;
 using TalmeVio.Model.Shapes;

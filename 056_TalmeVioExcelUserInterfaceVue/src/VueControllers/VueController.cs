@@ -8,6 +8,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {

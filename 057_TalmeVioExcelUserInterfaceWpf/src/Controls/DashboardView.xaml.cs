@@ -26,6 +26,8 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Pen = System.Windows.Media.Pen;
 using Point = System.Windows.Point;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using Grid = System.Windows.Controls.Grid;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls
 {

@@ -10,9 +10,10 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ViewModels;
-using TalmeVio.Excel.UserInterface.Wpf.Properties;
 using System.IO;
 using System.ComponentModel;
+using Range = TalmeVio.Model.Range;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

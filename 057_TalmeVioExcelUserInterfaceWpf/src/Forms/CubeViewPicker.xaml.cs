@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using TalmeVio.Controller.ViewModelBase;
 using TalmeVio.Excel.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.AdvancedMemberSelections;

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.ViewModels.FormulaDestinationPicker;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             }
         }
 
-        private void SetMessage(string message, ValidationViewModel.States state = ValidationViewModel.States.OK)
+        private void SetMessage(string message, ValidationViewModel.States state = ValidationViewModel.States.None)
         {
             // Invoke marshals to the UI thread, since SignalR handlers and the continuation after
             // await may run elsewhere.
@@ -75,7 +75,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             {
                 ViewModel.RunningScriptDetail = message;
 
-                if (state == ValidationViewModel.States.OK)
+                if (state == ValidationViewModel.States.None)
                 {
                     ViewModel.ExecutionError.Clear();
                 }
@@ -98,7 +98,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 {
                     var state = msg.Type == ToastType.Error 
                         ? ValidationViewModel.States.Error 
-                        : ValidationViewModel.States.OK;
+                        : ValidationViewModel.States.None;
 
                     SetMessage(msg.Message, state);
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using TalmeVio.Excel.Publication.Advanced;
 using TalmeVio.ViewModel.HostedControls;
-using TalmeVio.ViewModel.Model;
 using TalmeVio.ViewModel.ReportDefinition;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms

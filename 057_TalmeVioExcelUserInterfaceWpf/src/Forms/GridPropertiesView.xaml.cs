@@ -1,6 +1,5 @@
 using System.Windows;
 
-using TalmeVio.ServiceModel;
 using TalmeVio.ViewModel;
 using TalmeVio.Excel.Model;
 using TalmeVio.ViewModel.Forms;

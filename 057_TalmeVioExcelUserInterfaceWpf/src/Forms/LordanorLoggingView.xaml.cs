@@ -2,7 +2,6 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms {
     using System.Drawing;
     using System.Windows;
     using TalmeVio.Excel.Model;
-    using TalmeVio.ServiceModel;
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.ViewModel.ViewModels.Lordanor;

@@ -13,7 +13,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.Lordanor;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.Sql;
-using TalmeVio.Data.Sql.ActiveQueryBuilderEx;
 using TalmeVio.Data.Sql.Lordanor;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;

@@ -2,9 +2,7 @@ using System;
 
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Managers;
 using TalmeVio.Model;
-using TalmeVio.ViewModel.ViewModels.QueryParameters;
 using System.Windows.Controls;
 using GemBox.Document;
 using TalmeVio.Data.Relational;

@@ -17,7 +17,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             WindowBase.InitialiseWindow(this, null);
         }
 
-        public void SetupForm(Model.Table tbl)
+        public void SetupForm(TalmeVio.Model.Table tbl)
         {
             // The table's query must be a QueryStoredInDataSource. Any other type makes the cast
             // throw.

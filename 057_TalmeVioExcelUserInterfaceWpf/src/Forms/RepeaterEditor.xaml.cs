@@ -6,7 +6,6 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.Managers;
 using TalmeVio.Model;
 
 #if EXCELCUBED

@@ -8,10 +8,6 @@ using System.Windows.Markup;
 using Microsoft.Office.Interop.Excel;
 using TalmeVio.Controller;
 using TalmeVio.Model;
-using TalmeVio.Model.Model.Calculations;
-using TalmeVio.Model.Model.DrillPlan;
-using TalmeVio.Model.Model.Options;
-using TalmeVio.Model.Model.TreeViewItems;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Publication;
@@ -22,7 +18,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Excel.Controller;
-using TalmeVio.ViewModel.IO;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

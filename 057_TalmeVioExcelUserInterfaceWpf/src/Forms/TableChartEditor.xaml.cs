@@ -1,8 +1,6 @@
 using TalmeVio.ViewModel;
-using TalmeVio.ViewModel.Managers;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
-using TalmeVio.ViewModel.ViewModels.TableCharts;
 using System.Windows;
 
 #if EXCELCUBED

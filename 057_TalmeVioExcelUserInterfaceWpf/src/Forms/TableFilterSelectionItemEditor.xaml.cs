@@ -1,5 +1,4 @@
 using TalmeVio.ViewModel;
-using TalmeVio.ViewModel.Managers;
 using TalmeVio.Data.ReportDefinition;
 
 using TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections;

@@ -1,7 +1,6 @@
 using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
-using TalmeVio.Core.Interfaces;
 using TalmeVio.Data;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;

@@ -1,6 +1,5 @@
 using System.Windows;
 
-using TalmeVio.ServiceModel;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Excel.Model;

@@ -6,6 +6,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
+using ViewportWithTrigger = TalmeVio.Model.ViewportWithTrigger;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {
-    using TalmeVio.ServiceModel;
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.ViewModel.WorkbookObjects;

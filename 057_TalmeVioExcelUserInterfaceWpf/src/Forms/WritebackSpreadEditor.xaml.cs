@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
-using TalmeVio.ServiceModel;
 using TalmeVio.ViewModel;
 using TalmeVio.Excel.Model;
 using TalmeVio.ViewModel.Forms;

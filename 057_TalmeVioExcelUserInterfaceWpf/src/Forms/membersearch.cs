@@ -8,7 +8,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ReportDefinition;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
-using universe = TalmeVio.Data.ReportDefinition.Universe;
 using TalmeVio.Excel.UserInterface.Wpf.Convertors;
 using TalmeVio.Model;
 

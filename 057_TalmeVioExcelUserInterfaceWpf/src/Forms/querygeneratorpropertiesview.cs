@@ -22,7 +22,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             WindowBase.InitialiseWindow(this, null);
         }
 
-        public Model.QueryGenerator QueryGenerator
+        public TalmeVio.Model.QueryGenerator QueryGenerator
         {
             // Null while no QueryGenerator has been assigned.
             get { return (this.DataContext as QueryGeneratorViewModel)?.QueryGenerator; }

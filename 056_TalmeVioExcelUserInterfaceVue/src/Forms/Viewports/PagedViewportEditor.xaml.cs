@@ -6,7 +6,6 @@ using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Wpf;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
-using TalmeVio.ViewModel.Export;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.ReportDefinition;
 

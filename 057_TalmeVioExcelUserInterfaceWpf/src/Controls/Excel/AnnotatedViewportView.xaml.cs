@@ -20,7 +20,6 @@ using GemBox.Presentation;
 using System.Windows.Threading;
 using TalmeVio.View;
 using TalmeVio.View.Charting;
-using TalmeVio.Model.Interfaces;
 using TalmeVio.Resources;
 using TalmeVio.Excel.Model;
 using TalmeVio.Controller;
@@ -33,10 +32,11 @@ using TalmeVio.Model;
 using TalmeVio.Data;
 using Rectangle = System.Drawing.Rectangle;
 using Point = System.Windows.Point;
-using TalmeVio.Controller.Excel;
 using System.Windows.Ink;
 using TalmeVio.Excel.Controller;
 using System.Threading.Tasks;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

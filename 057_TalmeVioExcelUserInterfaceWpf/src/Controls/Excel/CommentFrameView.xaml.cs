@@ -10,13 +10,13 @@ using System.Windows.Threading;
 using PowerPoint = Microsoft.Office.Interop.PowerPoint;
 using System.Drawing;
 using TalmeVio.Model;
-using TalmeVio.Model.External;
 using TalmeVio.Excel.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using System.Windows.Media.Animation;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

@@ -16,11 +16,10 @@ using System.Windows;
 using System.Linq;
 using System.Collections;
 using System.Windows.Threading;
-using TalmeVio.Controller.XlsxController;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.Excel.Controller;
 using TalmeVio.View.DimensionSlice;
-using TalmeVio.Core.Extensions;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

@@ -10,18 +10,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Autofac;
-using TalmeVio.Charting;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
-using TalmeVio.Model.Hierarchies;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
 using TalmeVio.Security;
-using TalmeVio.Utility;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
@@ -30,13 +27,13 @@ using TalmeVio.WebServiceClient;
 using TalmeVio.Excel.UserInterface.Wpf.Utility;
 using System.Xml.Linq;
 using TalmeVio.Excel.UserInterface.Wpf;
-using TalmeVio.Excel.UserInterface.Wpf.Controls.Reports;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Charts;
 using static TalmeVio.Model.SmallMultipleChart;
 using static TalmeVio.Excel.Controller.SmallMultipleChartController;
 using System.Text;
-using TalmeVio.Data.Charts;
 using TalmeVio.Model.Settings;
+using Action = System.Action;
+using SmallMultipleChartController = TalmeVio.Controller.SmallMultipleChartController;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

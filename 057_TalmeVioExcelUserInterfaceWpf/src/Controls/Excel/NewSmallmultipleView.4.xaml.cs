@@ -15,24 +15,19 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using TalmeVio.Controller;
-using TalmeVio.Core.Debug;
-using TalmeVio.DataEngine;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.Model;
 using TalmeVio.Excel.Publication;
 using TalmeVio.Excel.Publication.Advanced;
 using TalmeVio.Excel.UserInterface.Wpf.Controls;
-using TalmeVio.Lib.Diagnostics;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.GenericCharts;
 using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.UI;
 using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel

@@ -8,7 +8,6 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.Analysis;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 

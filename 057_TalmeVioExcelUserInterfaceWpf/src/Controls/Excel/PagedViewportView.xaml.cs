@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using TalmeVio.ViewModel;
-using TalmeVio.Excel.Controller.Commands;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Model;
 using TalmeVio.Excel.Model;
@@ -15,6 +14,8 @@ using TalmeVio.Controller;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Resources;
 using System.Drawing;
+using PagedViewport = TalmeVio.Model.PagedViewport;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

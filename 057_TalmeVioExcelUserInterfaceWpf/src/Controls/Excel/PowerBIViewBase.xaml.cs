@@ -7,7 +7,6 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.PowerBI;
 using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
-using TalmeVio.Core.Services;
 using Newtonsoft.Json;
 using TalmeVio.View;
 

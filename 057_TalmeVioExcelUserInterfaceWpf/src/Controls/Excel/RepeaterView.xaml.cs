@@ -11,6 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

@@ -19,6 +19,7 @@ using TalmeVio.View.Treemaps;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

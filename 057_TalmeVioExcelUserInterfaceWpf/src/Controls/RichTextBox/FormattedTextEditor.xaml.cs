@@ -15,8 +15,6 @@ using TalmeVio.Excel.UserInterface.Wpf.Utility;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.View.CubeComments;
 using TalmeVio.ViewModel;
-using TalmeVio.ViewModel.Presentation;
-using TalmeVio.ViewModel.Structures;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.RichTextBox
 {

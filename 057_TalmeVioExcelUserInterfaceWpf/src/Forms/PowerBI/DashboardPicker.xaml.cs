@@ -8,6 +8,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.PowerBI
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms.PowerBI;
     using TalmeVio.ViewModel.PowerBI;
+    using DashboardViewModel = TalmeVio.ViewModel.PowerBI.DashboardViewModel;
 
     /// <summary>
     ///     Dashboard Picker window.

@@ -10,6 +10,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.PowerBI
     using TalmeVio.ViewModel.Forms.PowerBI;
     using TalmeVio.ViewModel.PowerBI;
     using TalmeVio.ViewModel.Tabular;
+    using DashboardViewModel = TalmeVio.ViewModel.PowerBI.DashboardViewModel;
 
     /// <summary>
     ///     Dashboard Tile Picker window.

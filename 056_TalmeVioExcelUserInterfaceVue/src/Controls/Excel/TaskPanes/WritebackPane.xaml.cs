@@ -10,6 +10,7 @@ using TalmeVio.Model.Freestyle;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.VueControllers;
+using WritebackVueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.WritebackVueController;
 
 namespace TalmeVio.Excel.UserInterface.Vue.Controls.Excel.TaskPanes;
 

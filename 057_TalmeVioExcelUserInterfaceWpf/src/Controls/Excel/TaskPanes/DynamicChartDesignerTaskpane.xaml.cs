@@ -16,7 +16,6 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.ReportDefinition;
-using TalmeVio.ViewModel.ReportDefinition.Element;
 using XC = TalmeVio.Excel.Model;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes

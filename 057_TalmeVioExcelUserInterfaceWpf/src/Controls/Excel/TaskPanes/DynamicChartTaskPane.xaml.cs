@@ -16,14 +16,12 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using System.ComponentModel;
 using TalmeVio.Xml.Serialization;
-using TalmeVio.Diagnostics;
 using TalmeVio.Excel.UserInterface.Wpf.Controls;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.RichTextBox;
 using System.Windows.Input;
-using TalmeVio.Excel.View.Thunks;
 using TalmeVio.Resources;
-using TalmeVio.Resources.Interfaces;
 using Hyperlink = System.Windows.Documents.Hyperlink;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes

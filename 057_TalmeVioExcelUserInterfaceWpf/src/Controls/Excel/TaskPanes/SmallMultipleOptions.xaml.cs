@@ -1,12 +1,10 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using TalmeVio.Core.Security;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.ReportDefinition;
-using TalmeVio.Web.Services.TalmeVioService.Messages;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes {
 

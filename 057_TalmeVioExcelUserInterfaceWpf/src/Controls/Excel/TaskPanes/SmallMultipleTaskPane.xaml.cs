@@ -18,6 +18,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.ReportDefinition;
 using TalmeVio.Excel.Controller;
+using SmallMultipleChartController = TalmeVio.Controller.SmallMultipleChartController;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
 {

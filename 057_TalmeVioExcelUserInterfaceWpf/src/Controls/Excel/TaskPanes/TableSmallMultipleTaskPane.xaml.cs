@@ -9,12 +9,13 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.Relational;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
-using TalmeVio.Security.Model;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.ReportDefinition;
+using Workbook = TalmeVio.Model.Workbook;
+using WorkbookSet = TalmeVio.Model.WorkbookSet;
 
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes {

@@ -7,7 +7,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
     /// Wraps a WPF block. Only a Paragraph exposes runs, alignment and margin; any other block type
     /// reads as empty or default and ignores writes.
     /// </summary>
-    public class Block : Model.Document.Block
+    public class Block : TalmeVio.Model.Document.Block
     {
         private System.Windows.Documents.Block _block;
 
@@ -20,7 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
         /// Lazy: each enumeration builds new wrappers. Inlines that are not plain runs, such as
         /// spans or line breaks, are skipped.
         /// </summary>
-        public override IEnumerable<Model.Document.Run> Runs
+        public override IEnumerable<TalmeVio.Model.Document.Run> Runs
         {
             get
             {
@@ -99,7 +99,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
         /// <summary>
         /// Returns null when the block is not a paragraph, so callers must check for it.
         /// </summary>
-        public override Model.Document.Run AddRun()
+        public override TalmeVio.Model.Document.Run AddRun()
         {
             var par = _block as System.Windows.Documents.Paragraph;
             if (par != null)

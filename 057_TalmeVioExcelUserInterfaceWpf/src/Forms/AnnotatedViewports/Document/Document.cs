@@ -6,7 +6,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
     /// Wraps a FlowDocument. Each time Blocks is enumerated it returns new wrappers around the live
     /// block collection.
     /// </summary>
-    public class Document : Model.Document.Document
+    public class Document : TalmeVio.Model.Document.Document
     {
         private System.Windows.Documents.FlowDocument _doc;
 
@@ -16,7 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
         }
 
 
-        public override IEnumerable<Model.Document.Block> Blocks
+        public override IEnumerable<TalmeVio.Model.Document.Block> Blocks
         {
             get
             {
@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
         /// <summary>
         /// New blocks are always paragraphs, so the paragraph-only members of Block work on them.
         /// </summary>
-        public override Model.Document.Block AddBlock()
+        public override TalmeVio.Model.Document.Block AddBlock()
         {
             var par = new System.Windows.Documents.Paragraph();
             _doc.Blocks.Add(par);

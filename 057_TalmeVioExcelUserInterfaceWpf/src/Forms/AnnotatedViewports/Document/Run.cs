@@ -6,7 +6,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
     /// <summary>
     /// Wraps a WPF Run. Every setter writes straight to the underlying run.
     /// </summary>
-    public class Run : Model.Document.Run
+    public class Run : TalmeVio.Model.Document.Run
     {
         private System.Windows.Documents.Run _run;
 

@@ -11,7 +11,7 @@ using TalmeVio.Data.PivotTable.Aggregates;
 using TalmeVio.Data.PivotTable.Comparers;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Properties;
+using Dimension = TalmeVio.Data.PivotDefinition.Dimension;
 using TalmeVio.Resources;
 namespace TalmeVio.Data.PivotTable
 {

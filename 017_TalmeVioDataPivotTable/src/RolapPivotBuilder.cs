@@ -17,6 +17,7 @@ namespace TalmeVio.Data.PivotTable
 
     using Axis = TalmeVio.Data.ReportDefinition.Axis;
     using Measure = TalmeVio.Data.PivotDefinition.Measure;
+    using Dimension = TalmeVio.Data.ReportDefinition.Dimension;
 
     // *************** Relational OLAP ** OLAP **
 

@@ -4,7 +4,6 @@ using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
 using System.Xml;
 using TalmeVio;
-using TalmeVio.Core.IO;
 using System.Globalization;
 
 namespace TalmeVio.Data.PivotTable

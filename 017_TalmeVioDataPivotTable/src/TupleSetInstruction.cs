@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using NReco.PivotData;
-using TalmeVio.Core.ADOHandlers;
-using TalmeVio.Core.Extensions;
-using TalmeVio.Core.ObjectModel.ValueTypes;
-using TalmeVio.Core.Utility;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 

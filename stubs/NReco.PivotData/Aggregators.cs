@@ -26,6 +26,16 @@ namespace NReco.PivotData
 		}
 	}
 
+	/// <summary>Conversions the aggregators of callers use on the values they are pushed.</summary>
+	public static class ConvertHelper
+	{
+		/// <summary>The value as a decimal, or the fallback when it is empty or not a number.</summary>
+		public static decimal ConvertToDecimal(object v, decimal fallback)
+		{
+			return Num.Get(v) ?? fallback;
+		}
+	}
+
 	public abstract class FieldAggregatorFactory : IAggregatorFactory
 	{
 		protected FieldAggregatorFactory(string field) { Field = field; }

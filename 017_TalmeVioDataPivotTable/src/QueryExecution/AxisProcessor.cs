@@ -247,23 +247,23 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 
         Predicate<double?> GetPredicate()
         {
-            switch ((TalmeVio.Data.ReportDefinition.FilterOperation)_filter.FilterOperation)
+            switch (_filter.FilterOperation.Value)
             {
-                case TalmeVio.Data.ReportDefinition.FilterOperation.Equal: // Equal
+                case TalmeVio.ComparisonOperators.EqualTo: // Equal
                     return Eq;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.LessThan: // LessThan
+                case TalmeVio.ComparisonOperators.LessThan: // LessThan
                     return Lt;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.GreaterThan: // GreaterThan
+                case TalmeVio.ComparisonOperators.GreaterThan: // GreaterThan
                     return Gt;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.LessThanorEqualTo: // LessThanorEqualTo
+                case TalmeVio.ComparisonOperators.LessThanOrEqualTo: // LessThanorEqualTo
                     return LtEq;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.GreaterThanorEqualTo:// GreaterThanorEqualTo
+                case TalmeVio.ComparisonOperators.GreaterThanOrEqualTo:// GreaterThanorEqualTo
                     return GtEq;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.NotEqualTo: // NotEqualTo
+                case TalmeVio.ComparisonOperators.NotEqualTo: // NotEqualTo
                     return NEq;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.Between: // Between
+                case TalmeVio.ComparisonOperators.Between: // Between
                     return Bt;
-                case TalmeVio.Data.ReportDefinition.FilterOperation.NotBetween:// NotBetween
+                case TalmeVio.ComparisonOperators.NotBetween:// NotBetween
                     return NBt;
                 // Unknown operations fall back to equality.
                 default:

@@ -51,12 +51,12 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                 case Ranking.RankByTypes.Count:
                     res = res.Take(_ranking.Count.Value);
                     break;
-                case Ranking.RankByTypes.Percentage:
-                case Ranking.RankByTypes.PercentageCumulative:
+                case Ranking.RankByTypes.Percent:
+                case Ranking.RankByTypes.Sum:
                     {
                         // Percentage gives a share of the sum, for example values 50, 30, 20 at 60
                         // percent give 60. Cumulative uses Count itself as the limit.
-                        var total = _ranking.RankBy == Ranking.RankByTypes.Percentage ? res.Sum(v => v.Value) * _ranking.Count.Value / 100.0 : _ranking.Count.Value;
+                        var total = _ranking.RankBy == Ranking.RankByTypes.Percent ? res.Sum(v => v.Value) * _ranking.Count.Value / 100.0 : _ranking.Count.Value;
                         double cumm = 0.0;
 
                         // The item that crosses the limit is still taken, so 50, 30, 20 with a

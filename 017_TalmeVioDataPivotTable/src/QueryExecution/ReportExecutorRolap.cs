@@ -4,8 +4,7 @@ using System.Linq;
 using TalmeVio.Data.PivotTable.DataAccess;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data;
-using TalmeVio.Data.PivotTable.MemberFilters;
-using TalmeVio.Data.Relational.AggregateQuery;
+using static TalmeVio.Data.Relational.AggregateQuery;
 using TalmeVio.Collections;
 
 namespace TalmeVio.Data.PivotTable.QueryExecution

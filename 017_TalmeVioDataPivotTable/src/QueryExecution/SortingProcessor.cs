@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Mdx.Ast.SelectQuery;
 using TalmeVio.Data.PivotTable.Comparers;
 using TalmeVio.Data.PivotTable.DataAccess;
 using TalmeVio.Data.ReportDefinition;

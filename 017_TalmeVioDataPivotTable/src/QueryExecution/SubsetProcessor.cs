@@ -33,10 +33,10 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
         {
             switch (_subset.TakeFrom)
             {
-                case Subset.TakeFromPlaces.Start:
+                case Subset.TakeFromPlaces.Head:
                     return objs.Take(_subset.Count?.Value ?? 1);
 
-                case Subset.TakeFromPlaces.Range:
+                case Subset.TakeFromPlaces.Middle:
                     IEnumerable<T> res = objs.Skip(_subset.Start?.Value ?? 0);
                     if (_subset.Count != null)
                     {
@@ -44,7 +44,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                     }
                     return res;
 
-                case Subset.TakeFromPlaces.End:
+                case Subset.TakeFromPlaces.Tail:
                     // Counts the sequence and then enumerates it again, so the input must be
                     // re-enumerable. When Count is larger than the length, the whole input is
                     // returned.

@@ -7,7 +7,6 @@ using System.Data;
 using TalmeVio.Data.PivotTable.DataAccess;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Pivot.QueryExecution;
 
 namespace TalmeVio.Data.PivotTable.QueryExecution
 {

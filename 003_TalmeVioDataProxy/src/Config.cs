@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Xml;
 
 using TalmeVio.Data.Proxy.Connections;
-using TalmeVio.ServiceProvider;
+using static TalmeVio.ServiceProvider;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio;
@@ -59,7 +59,7 @@ namespace TalmeVio.Data.Proxy
         {
             // Each call resolves a new DataEngine for the given culture and registers the standard
             // providers on it before returning.
-            DataEngine de = ServiceProvider.ServiceProvider.Current.GetInstance<DataEngine>(TypedParameter.Create<CultureInfo>(currentCulture));
+            DataEngine de = ServiceProvider.Current.GetInstance<DataEngine>(TypedParameter.Create<CultureInfo>(currentCulture));
             StandardDataProviders.Register(de);
             return de;
         }
@@ -71,7 +71,7 @@ namespace TalmeVio.Data.Proxy
             // server settings, or be null if the failure came before it was assigned.
             try
             {
-                _logger = ServiceProvider.ServiceProvider.Current.GetInstance<TalmeVioLogger>();
+                _logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
                 Config.Instance = new Config();
                 // Unknown XML elements inside the file are routed to the custom reader while this
                 // scope is open.

@@ -12,7 +12,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Proxy.Connections;
 using TalmeVio.Identity;
-using TalmeVio.ServiceProvider;
 using TalmeVio.Xml.Serialization;
 
 #endregion
@@ -38,7 +37,7 @@ namespace TalmeVio.Data.Proxy
         {
             this._de = Config.Instance.CreateDataEngine(CultureInfo.CurrentCulture);
             this._rawde = this._de;
-            _logger = ServiceProvider.ServiceProvider.Current.GetInstance<TalmeVioLogger>();
+            _logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
         }
 
         public ProxyInformation GetProxyInfo(Connection conn)

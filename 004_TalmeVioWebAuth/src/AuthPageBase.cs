@@ -16,7 +16,7 @@ using System.Web.SessionState;
 using System.Web.UI;
 using TalmeVio;
 using TalmeVio.Data.Client;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Identity;
 using static TalmeVio.Identity.ActiveDirectoryAuthentication;
 using TalmeVio.Identity.Dorrilia;

@@ -5,7 +5,6 @@ using System.Web.SessionState;
 using Newtonsoft.Json;
 using TalmeVio.Logging;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Core.Models.DorriliaProvider;
 
 namespace TalmeVio.Web.Auth
 {

@@ -16,7 +16,6 @@ using TalmeVio.Controller;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
-using TalmeVio.Model.Folders;
 using TalmeVio.Model.PublishedFiles;
 
 namespace TalmeVio.Repository

@@ -612,7 +612,7 @@ namespace TalmeVio.Repository
         public override Dictionary<Guid, ScheduleRunResult> GetScheduleRunResults()
             => _defaultController.GetScheduleRunResults();
 
-        public override RepositoryUser GetScheduleUserDetails(int nUserId)
+        public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
             => _defaultController.GetScheduleUserDetails(nUserId);
 
         public override ScheduleCollection GetSchedules()

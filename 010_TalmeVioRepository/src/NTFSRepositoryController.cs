@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Veracode.Attributes;
 using TalmeVio.Collections;
-using TalmeVio.Collections.KeyedCollection;
 using TalmeVio.Core.Interop;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
@@ -16,7 +15,6 @@ using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.Security;
 using TalmeVio.Model.WorkbookComments;
-using TalmeVio.Resource;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 
@@ -1620,7 +1618,7 @@ namespace TalmeVio.Repository
 			return false;
 		}
 
-		public override RepositoryUser GetScheduleUserDetails(int nUserId)
+		public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
 		{
 			throw new NotImplementedException();
 		}

@@ -11,7 +11,6 @@ using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.Subscriptions;
 using TalmeVio.Model.WorkbookComments;
-using TalmeVio.Repository.Interfaces;
 using System.Net.Mail;
 using System.Security.Principal;
 using TalmeVio.Identity;
@@ -1009,7 +1008,7 @@ namespace TalmeVio.Repository
         /// </summary>
         /// <param name="nUserId">The n user id.</param>
         /// <returns></returns>
-        public abstract RepositoryUser GetScheduleUserDetails(int nUserId);
+        public abstract TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId);
 
         /// <summary>
         /// Expand the users that are members of an ad group

@@ -15,14 +15,10 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using TalmeVio.Controller;
 using TalmeVio.Model;
-using TalmeVio.Model.Connections;
-using TalmeVio.Model.Licensing;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
-using TalmeVio.Model.SqlIntegration;
 using TalmeVio.Resources;
 using VeracodeAttributes;
-using TalmeVio.Model.Connections.Interfaces;
 
 namespace TalmeVio.Repository
 {

@@ -20,8 +20,6 @@ using System.Security.Claims;
 using TalmeVio.Xml.Serialization;
 using System.Net.NetworkInformation;
 using TalmeVio.Model;
-using TalmeVio.Core.Localization;
-using TalmeVio.Repository.Analytics;
 
 namespace TalmeVio.Repository
 {

@@ -5,12 +5,9 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.SqlServer.Management.Common;
 using TalmeVio.Collections;
-using TalmeVio.Model.Analysis;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.Scheduling;
-using TalmeVio.Repository.SQL;
 using TalmeVio.Resources;
-using TalmeVio.Util.Security;
 
 namespace TalmeVio.Repository
 {
@@ -333,7 +330,7 @@ namespace TalmeVio.Repository
             );
         }
 
-        public override RepositoryUser GetScheduleUserDetails(int nUserId)
+        public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
         {
             DataTable results = ExecuteProcedure(_connectionString, "ap_XL3_GetUserDetails", new object[,] { 
                 {"nUserID", nUserId}
@@ -361,7 +358,7 @@ namespace TalmeVio.Repository
                 );
                 foreach (DataRow member in members.Rows)
                 {
-                    RepositoryUser user = GetRepoUser(member);
+                    TalmeVio.Model.Scheduling.RepositoryUser user = GetRepoUser(member);
                     results.Add(user);
                 }
             }
@@ -391,7 +388,7 @@ namespace TalmeVio.Repository
                 if (ps.SubscriptionType != SubscriptionType.NOT_SUBSCRIPTION)
                 {
                     // The loop runs over a copy because users are removed from results inside it.
-                    foreach (RepositoryUser user in results.ToArray())
+                    foreach (TalmeVio.Model.Scheduling.RepositoryUser user in results.ToArray())
                     {
                         if (IsSubscribed(user.MemberID, scheduleGuid, ps.SubscriptionType) == false)
                         {
@@ -424,9 +421,9 @@ namespace TalmeVio.Repository
             return val is DBNull || val == null ? 0 : (int)val;
         }
 
-        private RepositoryUser GetRepoUser(DataRow row)
+        private TalmeVio.Model.Scheduling.RepositoryUser GetRepoUser(DataRow row)
         {
-            RepositoryUser user = new RepositoryUser();
+            TalmeVio.Model.Scheduling.RepositoryUser user = new TalmeVio.Model.Scheduling.RepositoryUser();
             user.MemberType = "U";
             // This is a direct cast with no null check, so nUserID must be present in the row.
             user.MemberID = (int)row["nUserID"];
@@ -441,7 +438,7 @@ namespace TalmeVio.Repository
 
         }
 
-        private void GetRepoUserOtherFields(RepositoryUser user)
+        private void GetRepoUserOtherFields(TalmeVio.Model.Scheduling.RepositoryUser user)
         {
             // The fields are cleared first so the user ends up with exactly the database's current
             // placeholder values.

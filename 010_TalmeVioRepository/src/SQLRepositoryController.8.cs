@@ -15,18 +15,11 @@ using System.Security.Principal;
 using System.Web;
 using System.Xml;
 using Veracode;
-using TalmeVio.Core.Authentication;
-using TalmeVio.Core.Documents;
-using TalmeVio.Core.ModelMap;
-using TalmeVio.Core.OlapWrap;
 using TalmeVio.Model;
-using TalmeVio.Model.Admin;
-using TalmeVio.Model.Alerts;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Settings;
 using TalmeVio.Model.Subscriptions;
-using TalmeVio.Repository.Packaging;
 
 namespace TalmeVio.Repository
 {

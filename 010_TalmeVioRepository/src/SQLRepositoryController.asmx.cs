@@ -16,7 +16,6 @@ using System.Web;
 using System.Xml;
 using System.Xml.Serialization;
 using TalmeVio.Controller;
-using TalmeVio.Filter;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PublishedFiles;
@@ -24,8 +23,6 @@ using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.Subscriptions;
 using TalmeVio.Repository.Properties;
 using TalmeVio.Resources;
-using TalmeVio.Services;
-using TalmeVio.Services.Extensions;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Repository

@@ -652,7 +652,7 @@ namespace TalmeVio.Repository
             return _defaultController.GetScheduleRunResults();
         }
 
-        public override RepositoryUser GetScheduleUserDetails(int nUserId)
+        public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
         {
             return _defaultController.GetScheduleUserDetails(nUserId);
         }

@@ -1471,7 +1471,7 @@ namespace TalmeVio.Web.Repository
             return false;
         }
 
-        public override RepositoryUser GetScheduleUserDetails(int nUserId)
+        public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
         {
             throw new NotImplementedException();
         }

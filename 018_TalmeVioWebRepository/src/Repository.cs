@@ -16,7 +16,7 @@ using TalmeVio.Data;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
-using TalmeVio.Model.Cache;
+using Connection = TalmeVio.Data.Connection;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
@@ -1763,7 +1763,7 @@ namespace TalmeVio.Web.Repository
             return _repositoryController.GetScheduleSubscriptions();
         }
 
-        public RepositoryUser GetScheduleUserDetails(int nUserId)
+        public TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
         {
             return _repositoryController.GetScheduleUserDetails(nUserId);
         }

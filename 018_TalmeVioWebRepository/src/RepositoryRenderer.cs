@@ -8,7 +8,6 @@ namespace TalmeVio.Web.Repository
     using System.Globalization;
     using System.Web;
     using TalmeVio.Core.Interop;
-    using TalmeVio.Localisation;
     using TalmeVio.Model.IO;
     using TalmeVio.Model.PublishedFiles;
     using TalmeVio.Resources;

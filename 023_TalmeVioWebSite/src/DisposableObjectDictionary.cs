@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalmeVio.Web.Mvc.Next.Model;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using System.Web;

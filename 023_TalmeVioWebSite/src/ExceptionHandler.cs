@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Security;
 using System.Web;
 using System.Web.UI;
-using TalmeVio.Core.Data;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
 using TalmeVio.ViewModel;

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 using TalmeVio.Core;
-using TalmeVio.TalmeVioLogger;
+using static TalmeVio.TalmeVioLogger;
 
 namespace TalmeVio.Web.Site
 {

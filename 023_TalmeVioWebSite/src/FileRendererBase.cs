@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Web;
-using TalmeVio.Logic;
 using TalmeVio.Model;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Licensing;

@@ -1,4 +1,3 @@
-using AnalyticsPresentation.Mvc;
 using System;
 using System.Collections.Generic;
 

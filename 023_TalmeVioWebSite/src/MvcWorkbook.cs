@@ -1,5 +1,4 @@
 using System;
-using TalmeVio.Web.Mvc.Next.Model;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using System.Web;

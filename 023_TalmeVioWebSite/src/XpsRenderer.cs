@@ -10,8 +10,6 @@ using SpreadsheetGear;
 using SpreadsheetGear.Drawing.Printing;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
-using TalmeVio.Web.Mvc.Actions;
-using TalmeVio.Web.Mvc.Commands;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalmeVio.Resources;
 using TalmeVio.WebServiceClient.Repository;
-using TalmeVio.WebServiceClient.Repository.Contracts;
 
 namespace TalmeVio.WebServiceClient.Helpers
 {

@@ -2,7 +2,6 @@ namespace TalmeVio.WebServiceClient.PrintRenderer {
     using System;
     
     
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     public interface IPrintRendererServerChannel : TalmeVio.WebServiceClient.PrintRenderer.IPrintRendererServer, System.ServiceModel.IClientChannel {
     }

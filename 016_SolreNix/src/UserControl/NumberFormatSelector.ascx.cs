@@ -1,5 +1,4 @@
 using System;
-using TalmeVio.Controller.Import.NumberFormat;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebControls;
 

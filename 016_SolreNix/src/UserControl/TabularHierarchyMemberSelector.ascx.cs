@@ -3,12 +3,11 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
-using TalmeVio.Controller.Xmla;
 using TalmeVio.Data;
 using TalmeVio.Data.Server;
 using TalmeVio.Extensions;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.StringExtensions;
+using static TalmeVio.StringExtensions;
 using TalmeVio.Web.Auth;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.Data;
@@ -17,9 +16,7 @@ using TalmeVio.View.Tabular;
 using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
 using TalmeVio.Collections;
 using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
-using TalmeVio.Controller.Tabular;
 using TalmeVio.Data.XmlaDataAccessors;
-using TalmeVio.Data.XmlaDataAccessors.Helpers;
 using TalmeVio.Web.Site.WebControls;
 
 namespace SolreNix.UserControl

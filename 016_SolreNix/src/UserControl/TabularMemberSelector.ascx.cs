@@ -1,5 +1,4 @@
 using System;
-using TalmeVio.Controller.Xmla;
 using TalmeVio.Data;
 using TalmeVio.Data.Server;
 using TalmeVio.Data.TabularDefinition;
@@ -10,7 +9,6 @@ using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Web.Site.Data;
 using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
-using TalmeVio.Data.XmlaDataAccessors.Helpers;
 using TalmeVio.View.Tabular;
 
 namespace SolreNix.UserControl

@@ -1,7 +1,7 @@
 using System;
 using TalmeVio.Data;
 using TalmeVio.Web.Site;
-using TalmeVio.StringExtensions;
+using static TalmeVio.StringExtensions;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.WebControls;

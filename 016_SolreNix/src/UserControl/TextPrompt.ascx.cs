@@ -4,7 +4,6 @@ namespace SolreNix.UserControl
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
     using TalmeVio;
-    using TalmeVio.Data.Entity;
     using TalmeVio.Web.Site.WebControls;
 
 

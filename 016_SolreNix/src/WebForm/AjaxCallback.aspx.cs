@@ -33,7 +33,6 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Controller;
 using TalmeVio.Identity;
-using TalmeVio.Cryptography;
 
 namespace SolreNix.WebForm
 {

@@ -8,7 +8,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using SpreadsheetGear;
-using TalmeVio.Controls;
 using TalmeVio.Security.Cryptography;
 using TalmeVio.Web;
 using TalmeVio.Web.Auth;

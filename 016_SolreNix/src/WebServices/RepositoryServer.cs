@@ -11,12 +11,10 @@ using System.ServiceModel.Activation;
 using System.Xml;
 
 using TalmeVio;
-using TalmeVio.Caching;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.CubeDefinition;
-using TalmeVio.Model.Dimensions;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.Subscriptions;

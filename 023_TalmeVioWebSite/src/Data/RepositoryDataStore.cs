@@ -1,11 +1,9 @@
-using AnalyticsPresentation.Mvc;
 using Google.Apis.Json;
 using System;
 using System.Threading.Tasks;
 using TalmeVio.Logging;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Repository;
-using TalmeVio.Web.Controllers;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Repository;
 

@@ -7,7 +7,6 @@ using TalmeVio.Controller.Scheduling;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Repository;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Periscope.Models;
 using TalmeVio.Web.Repository;
 using TalmeVio.Web.Security;
 using System;

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Controllers;
 using Quartz;
 using Quartz.Impl;
-using TalmeVio.Model.Schedule;
 using Quartz.Impl.Matchers;
 
 namespace TalmeVio.Web.Site.Scheduler

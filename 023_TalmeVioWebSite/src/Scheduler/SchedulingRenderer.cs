@@ -8,11 +8,8 @@ using TalmeVio.Model.Scheduling;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Site.WebServices;
-using TalmeVio.Web.Mvc.Etc;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Core.Schedule;
-using TalmeVio.Web.Data;
 using TalmeVio.Web.Site.MvcShim.Controller;
 using System.Security.Principal;
 using System.Globalization;
@@ -27,7 +24,6 @@ using TalmeVio.Extensions;
 using TalmeVio.Web.SpreadsheetFunctions;
 using SpreadsheetGear;
 using System.Drawing;
-using TalmeVio.AbstractExtensionClasses;
 
 namespace TalmeVio.Web.Site.Scheduler
 {

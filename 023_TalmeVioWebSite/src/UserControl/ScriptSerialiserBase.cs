@@ -12,7 +12,6 @@ using TalmeVio.View.DimensionSlice;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
 using TalmeVio.Repository;
 using TalmeVio.Web.Site.Data;
-using TalmeVio.Diagnostics;
 using System;
 using System.Linq;
 using System.Drawing;
@@ -20,7 +19,6 @@ using BoxModelElement = TalmeVio.Model.BoxModelElement;
 using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
-using TalmeVio.Model.DesignConfig;
 using TalmeVio.Web.Site.WebControls;
 
 namespace TalmeVio.Web.Site.UserControl

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using TalmeVio;
 using IO = TalmeVio.Web.Core.IO;
 
-using TalmeVio.BackgroundProcess;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.ViewModel;
@@ -32,7 +31,6 @@ using SessionKeys = TalmeVio.Web.Site.WebControls.Session;
 using Breakout = TalmeVio.Data.ReportDefinition.Breakout;
 using MemberSelection = TalmeVio.Data.ReportDefinition.MemberSelection;
 using SMC = TalmeVio.SmallMultiple.Controller;
-using TalmeVio.Model.PowerBi;
 using TalmeVio.ViewModel.VueControllers;
 
 

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Model;
-using TalmeVio.Model.XL3Report;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;

@@ -10,7 +10,6 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Html;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Repository;
 using TalmeVio.ViewModel.VueControllers;
@@ -21,7 +20,6 @@ using TalmeVio.Identity;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
 using Serilog;
-using TalmeVio.Web.Models;
 using TalmeVio.Data;
 
 namespace TalmeVio.Web.Site.ViewModel {

@@ -11,8 +11,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Resources;
-using TalmeVio.Resources.ModelStrings;
-using TalmeVio.View.Renderers.WS;
 using TalmeVio.Web.Extensions;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;

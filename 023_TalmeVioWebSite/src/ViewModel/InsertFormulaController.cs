@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static TalmeVio.Model.Workbook;
-using TalmeVio.Resources.ModelStrings;
 using TalmeVio.Model;
 using TalmeVio.Controller;
 using TalmeVio.ViewModel.ViewModels.Options;
@@ -12,7 +11,6 @@ using TalmeVio.View.Formulae;
 using TalmeVio.Collections;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel;
-using TalmeVio.Model.ViewResource;
 
 namespace TalmeVio.Web.Site.ViewModel
 {

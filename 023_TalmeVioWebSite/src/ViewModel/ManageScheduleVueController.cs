@@ -8,7 +8,6 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Repository;
 using TalmeVio.Model;
 using System.Net.Mail;
-using TalmeVio.Model.ViewResource;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using TalmeVio.ViewModel;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
-using TalmeVio.ViewModel.ViewModels.Api.Connection;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.Model;
 using TalmeVio.Data;
@@ -13,7 +12,6 @@ using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Site;
 using Newtonsoft.Json;
-using TalmeVio.ViewModel.VueControllers.MemberSelector;
 
 namespace TalmeVio.Web.Site.ViewModel
 {

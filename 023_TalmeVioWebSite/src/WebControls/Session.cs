@@ -28,8 +28,6 @@ using TalmeVio.Model;
 using TalmeVio.Repository;
 
 using CultureInfo = System.Globalization.CultureInfo;
-using TalmeVio.Model.ContextFiles;
-using TalmeVio.Web.Site.Trusted;
 using TalmeVio.Controller;
 
 namespace TalmeVio.Web.Site.WebControls

@@ -14,7 +14,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.PublishedFiles;
-using TalmeVio.Model.XL3Report;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Security;

@@ -22,7 +22,6 @@ using TalmeVio.Model;
 using static TalmeVio.Net;
 using TalmeVio.Resources;
 using TalmeVio.Web.Core.Logging;
-using TalmeVio.Web.Core.Logging.OperationContext;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;

@@ -7,7 +7,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using TalmeVio.Controller;
 using TalmeVio.Core;
-using TalmeVio.Core.Client;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;

@@ -5,8 +5,6 @@ namespace SolreNix.UserControl.Dialogs
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.Functions;
-    using TalmeVio.Globalization;
     using TalmeVio.Model;
     using TalmeVio.View;
     using TalmeVio.Web.Mvc.Model;

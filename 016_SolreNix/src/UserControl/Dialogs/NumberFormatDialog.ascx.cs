@@ -1,6 +1,5 @@
 namespace SolreNix.UserControl.Dialogs
 {
-    using TalmeVio.Functions;
     using TalmeVio.Web.Repository;
     using TalmeVio.Web.Site.WebControls;
 

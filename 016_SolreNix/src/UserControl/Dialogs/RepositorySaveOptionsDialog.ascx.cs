@@ -8,11 +8,9 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio.Web.Core;
     using TalmeVio.Web.Repository;
     using TalmeVio.Web.Site.WebControls;
-    using TalmeVio.Types;
     using TalmeVio.Model;
     using TalmeVio.Model.IO;
     using TalmeVio.Model.PublishedFiles;
-    using TalmeVio.Globalization;
 
     /// <summary>
     /// Repository Save Options dialog.

@@ -4,8 +4,6 @@ namespace SolreNix.UserControl.Dialogs
     using System.Web.UI.HtmlControls;
     using System.Web.UI.WebControls;
     using TalmeVio.Model;
-    using TalmeVio.Model.Excel;
-    using TalmeVio.Site;
     using TalmeVio.Web.Core;
     using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Web.Site.WebControls;

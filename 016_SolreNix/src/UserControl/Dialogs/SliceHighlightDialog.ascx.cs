@@ -7,7 +7,6 @@ namespace SolreNix.UserControl.Dialogs
     using TalmeVio;
     using TalmeVio.Data;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.Globalization;
     using TalmeVio.Model;
     using TalmeVio.Web.Repository;
     using TalmeVio.Web.Site.WebControls;

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using TalmeVio.Repository;
 using TalmeVio.Web.Mvc.View;
-using TalmeVio.Extensions.Serial;
 
 namespace SolreNix.WebForm.Scheduling
 {

@@ -7,7 +7,6 @@ using TalmeVio.Model.Charting;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.SpreadsheetFunctions;
-using TalmeVio.Web.Site.Server;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,8 +1,6 @@
 #region Using Directives
 using System;
 using System.Web.SessionState;
-using TalmeVio.Data.Utility;
-using TalmeVio.Data.Dimensions;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using System.Collections.Generic;

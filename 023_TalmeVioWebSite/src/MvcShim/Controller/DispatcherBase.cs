@@ -4,12 +4,9 @@ using System.Linq;
 using System.Web;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
-using TalmeVio.Data.Nodes;
 using TalmeVio.Data;
-using TalmeVio.Model.MapChart;
 using TalmeVio.Model;
 using TalmeVio.View;
-using TalmeVio.Model.Pivot;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
@@ -17,9 +14,7 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.GridSerialising;
 using TalmeVio.Web.Repository;
 using TalmeVio.Web.Security;
-using TalmeVio.Web.Mvc.View.MapChartSerialising;
 using TalmeVio.Model.Charting;
-using TalmeVio.Web.Mvc.Model.C3Chart;
 
 namespace TalmeVio.Web.Site.MvcShim.Controller
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using TalmeVio.Data;
-using TalmeVio.Data.Olap;
-using TalmeVio.Model.Dimensions;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;

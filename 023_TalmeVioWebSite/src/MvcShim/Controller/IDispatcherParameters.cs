@@ -1,4 +1,3 @@
-using AnalyticsPresentation.Mvc;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.Model;

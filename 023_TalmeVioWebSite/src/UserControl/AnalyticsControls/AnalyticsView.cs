@@ -9,7 +9,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Model.PowerBI;
-using TalmeVio.Online.Site.Core;
 using TalmeVio.View;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;

@@ -2,11 +2,9 @@ using System.Text;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Settings;
 using TalmeVio.Model.Analytics;
 using TalmeVio.View.Reports;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.View.Reports;
 using TalmeVio.Web.Site.WebControls;
 
 namespace TalmeVio.Web.Site.UserControl.AnalyticsControls

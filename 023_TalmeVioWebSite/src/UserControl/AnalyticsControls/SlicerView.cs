@@ -2,7 +2,6 @@ using System.Web;
 using TalmeVio.Collections;
 using TalmeVio.Model.Analytics;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Model.Options;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
 
 namespace TalmeVio.Web.Site.UserControl.AnalyticsControls

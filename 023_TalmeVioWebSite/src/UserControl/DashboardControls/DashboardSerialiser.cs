@@ -12,8 +12,6 @@ using TalmeVio.Model.Freestyle;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Resources;
-using TalmeVio.StructuredViewport;
-using TalmeVio.Web.Mvc.Metadata.ModelEvents;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 // Internal
 using TalmeVio.Core;
 using TalmeVio.Model;
-using TalmeVio.Shared;
 using TalmeVio.Collections;
 using TalmeVio.View;
 using TalmeVio.Web.Core;

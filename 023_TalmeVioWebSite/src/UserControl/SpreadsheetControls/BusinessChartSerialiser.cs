@@ -7,7 +7,6 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.Charts;
-using TalmeVio.Web.SpreadsheetFunctions.Queries;
 using TalmeVio.View;
 using TalmeVio.View.Charting;
 

@@ -10,7 +10,6 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.SpreadsheetFunctions;
-using TalmeVio.Web.SpreadsheetFunctions.Queries;
 using TalmeVio.Model;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls

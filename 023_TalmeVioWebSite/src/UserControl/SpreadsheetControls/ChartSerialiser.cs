@@ -12,7 +12,6 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.Charts;
-using TalmeVio.Web.SpreadsheetFunctions.Queries;
 using TalmeVio.View;
 using WC = TalmeVio.Web.Mvc.Model.WebChart;
 using SG = SpreadsheetGear;

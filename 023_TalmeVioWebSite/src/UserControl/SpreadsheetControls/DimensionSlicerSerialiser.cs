@@ -5,8 +5,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using TalmeVio.Data;
-using TalmeVio.Data.Builders;
-using TalmeVio.Data.Extensions;
 using TalmeVio.View;
 using TalmeVio.View.DimensionSlice;
 using TalmeVio.Web.Core;
@@ -16,7 +14,6 @@ using System.Drawing;
 using TalmeVio.Model;
 using System.Collections.ObjectModel;
 using System.Web;
-using TalmeVio.View.TableStyles;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
 

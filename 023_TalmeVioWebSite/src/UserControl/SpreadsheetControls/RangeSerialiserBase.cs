@@ -6,10 +6,7 @@ using System.Web.UI.HtmlControls;
 using SpreadsheetGear;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Web.Mvc.Helpers;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Mvc;
-using TalmeVio.Web.Mvc.UserControl.SpreadsheetControls;
 using TalmeVio.Web.Site.UserControl.DashboardControls;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls

@@ -12,7 +12,6 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
     using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Web.Mvc.View;
     using TalmeVio.Web.SpreadsheetFunctions;
-    using TalmeVio.Web.Site.CommonDataTypes;
 
     public partial class ScriptSerialiser : ScriptSerialiserBase {
 

@@ -7,11 +7,7 @@ using Serilog;
 using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using TalmeVio.SpreadsheetFunctions;
-using TalmeVio.Web.Core.Licensing;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Model.Enum;
-using TalmeVio.Web.Mvc.Model.Includes;
-using TalmeVio.Web.Mvc.Spreadsheet;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

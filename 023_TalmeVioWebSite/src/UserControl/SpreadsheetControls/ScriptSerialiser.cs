@@ -2,13 +2,9 @@ using System.Collections.Generic;
 
 using TalmeVio.Model;
 using TalmeVio.Data;
-using TalmeVio.Diagnostics;
-using TalmeVio.Core.Trace;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
-using TalmeVio.Web.Site.Controllers;
 using TalmeVio.Web.Mvc;
-using TalmeVio.Web.Mvc.ViewModel;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

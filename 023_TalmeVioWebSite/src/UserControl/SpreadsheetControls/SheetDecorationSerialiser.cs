@@ -7,7 +7,6 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
 	using TalmeVio.Model;
 	using TalmeVio.Web.Mvc.Model;
-	using TalmeVio.Web.Mvc.Model.Includes;
 
 	/// <summary>
 	/// Draws the outline strip for one range as an HTML table: one cell per layout entry and level,

@@ -12,7 +12,6 @@ using TalmeVio.Resources;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
-using TalmeVio.Web.Mvc.Common;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.Model.Analytics;
 

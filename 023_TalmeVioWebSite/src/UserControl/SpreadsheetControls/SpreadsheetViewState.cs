@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using TalmeVio.Model;
 using TalmeVio.Model.SpreadsheetFunctions;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Mvc.Common;
 using TalmeVio.Web.Mvc.Model.Widgets;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls

@@ -13,7 +13,6 @@ using SpreadsheetGear;
 using Model = TalmeVio.Model;
 using WebModel = TalmeVio.Web.Mvc.Model;
 using TalmeVio;
-using TalmeVio.Web.Mvc.Controllers;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -295,7 +295,7 @@ namespace TalmeVio.Web.Auth
 				providerUser.Roles.Add(SQLRepositoryController.GetInt(row["nRoleID"]));
 		}
 
-		private string GetToken(Action onRedirect)
+		private string GetToken(System.Action onRedirect)
 		{
 			if (_samlController == null)
 			{

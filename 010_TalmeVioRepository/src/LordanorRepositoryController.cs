@@ -123,6 +123,14 @@ namespace TalmeVio.Repository
             return val;
         }
 
+        /// <summary>
+        /// The Lordanor repository API offers no comment search.
+        /// </summary>
+        public override CubeCommentCollection SearchCubeComments(string additionalKey, List<Tuple<string, string, string>> searchTerms, DateTime dtCreatedFrom, DateTime dtCreatedTo, DateTime dtUpdatedFrom, DateTime dtUpdatedTo)
+        {
+            throw new NotSupportedException("Cube comment search is not offered by the Lordanor repository.");
+        }
+
         public override void UpdateCubeComment(CubeComment comment)
         {
             _repo.UpdateCubeComment(_commentServer, comment.Xml);

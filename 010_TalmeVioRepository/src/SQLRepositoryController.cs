@@ -686,6 +686,34 @@ namespace TalmeVio.Repository
             return list;
         }
 
+        /// <summary>
+        /// A URL link is stored as the report's own data, as for GetUrlFileAddress.
+        /// </summary>
+        public override string GetUrlReportLink(string FilePath)
+        {
+            return GetUrlFileAddress(FilePath);
+        }
+
+        /// <summary>
+        /// The repository paths of the files directly in the folder that match any of the patterns.
+        /// </summary>
+        public override string[] GetFiles(string Path, string[] SearchPatterns)
+        {
+            return GetRepositoryLayout(SearchPatterns, Path, false).Files.Select(f => f.Path).ToArray();
+        }
+
+        /// <summary>
+        /// Preview items and images are kept in their own tables and removed with their reports,
+        /// so there is nothing left over to clear in SQL.
+        /// </summary>
+        public override void ClearOldPreviewItems(int ageInDays)
+        {
+        }
+
+        public override void DeleteUnusedImages()
+        {
+        }
+
         public override string GetUrlFileAddress(string Path)
         {
             var data = DownloadReport(Path);

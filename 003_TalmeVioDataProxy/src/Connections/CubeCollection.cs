@@ -31,7 +31,7 @@ namespace TalmeVio.Data.Proxy.Connections
 		/// <summary>
 		/// Optional in case the cube lives on a different server
 		/// </summary>
-		public Connection Connection { get; set; }
+		public TalmeVio.Data.Connection Connection { get; set; }
 
 		#endregion
 
@@ -72,7 +72,7 @@ namespace TalmeVio.Data.Proxy.Connections
 						reader.Read();
 						return;
 					case "connection":
-						Connection = new Connection();
+						Connection = new TalmeVio.Data.Connection();
 						Connection.ReadXml(reader);
 						break;
 					default:

@@ -16,7 +16,7 @@ namespace TalmeVio.Data.Proxy.Connections
 
 		public ServerModes ServerMode { get; private set; }
 		public MultidimensionalDatabaseCollection Databases { get; private set; }
-		public Connection ServerConnection { get; private set; }
+		public TalmeVio.Data.Connection ServerConnection { get; private set; }
 
 		#endregion
 
@@ -52,7 +52,7 @@ namespace TalmeVio.Data.Proxy.Connections
 						break;
 					case "server":
 						reader.Read();
-						ServerConnection = new Connection();
+						ServerConnection = new TalmeVio.Data.Connection();
 						ServerConnection.ReadXml(reader);
 						reader.Read();
 						ServerMode = ServerModes.Server;

@@ -33,11 +33,11 @@ namespace SolreNix.API
 {
 	public class BaseController : ApiController
 	{
-		protected TalmeVioLogger Logger { get; private set; }
+		protected TalmeVio.TalmeVioLogger Logger { get; private set; }
 
 		public BaseController()
 		{
-			Logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
+			Logger = ServiceProvider.Current.GetInstance<TalmeVio.TalmeVioLogger>();
 		}
 
 		protected TalmeVio.Logging.IRequestTimer StartRequestTimer([CallerMemberName] string method = "")

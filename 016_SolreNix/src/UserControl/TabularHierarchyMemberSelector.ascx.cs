@@ -13,9 +13,7 @@ using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Model;
 using TalmeVio.View.Tabular;
-using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
 using TalmeVio.Collections;
-using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Web.Site.WebControls;
 

@@ -7,7 +7,6 @@ using TalmeVio.Web.Auth;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Web.Site.Data;
-using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.View.Tabular;
 

@@ -9,11 +9,9 @@ using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.View.Tabular;
-using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Model;
-using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
 
 namespace SolreNix.UserControl
 {

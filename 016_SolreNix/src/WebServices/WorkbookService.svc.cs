@@ -574,7 +574,7 @@ namespace SolreNix.WebServices
 				method = "UpdatePowerBIAuth";
 				args = new object[] { PowerBIController.Resource, AppSettings.PowerBiClientID, AppSettings.PowerBiRedirectUrl, authority, false };
 			}
-			else if (TryGetConnectionRequiresAccessWithInteractiveSignIn(out IConnection signInConnection))
+			else if (TryGetConnectionRequiresAccessWithInteractiveSignIn(out TalmeVio.Data.IConnection signInConnection))
 			{
 				var script = new ConnectionAuthentication(DataEngine).GetAuthenticationScript(signInConnection);
 				method = "DispatchAuthentication";
@@ -633,7 +633,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private bool TryGetConnectionRequiresAccessWithInteractiveSignIn(out IConnection connection)
+		private bool TryGetConnectionRequiresAccessWithInteractiveSignIn(out TalmeVio.Data.IConnection connection)
 		{
 			DataAccessAuthenticationChecker ac = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
 			connection = null;
@@ -749,7 +749,7 @@ namespace SolreNix.WebServices
 				}, null);
 		}
 
-		private string[] UpdateAuthAndRender(string clientStatus, Action updateAuth, Action clearAuth = null)
+		private string[] UpdateAuthAndRender(string clientStatus, System.Action updateAuth, System.Action clearAuth = null)
 		{
 			try
 			{
@@ -1005,7 +1005,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private string[] RenderWithoutCss(ClientStatus cs, Action UpdateAction)
+		private string[] RenderWithoutCss(ClientStatus cs, System.Action UpdateAction)
 		{
 			using (RendererEventHelper.AttachRendererEventHelper(m_Workbook, m_Renderer, this))
 			{

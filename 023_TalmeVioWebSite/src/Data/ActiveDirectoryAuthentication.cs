@@ -30,7 +30,7 @@ namespace TalmeVio.Web.Site.Data
 	/// </summary>
 	public class ActiveDirectoryAuthentication : Identity.ActiveDirectoryAuthentication
 	{
-		private Repository.Repository _repository;
+		private Web.Repository.Repository _repository;
 		private string _tokensType;
 		private byte[] _tokens;
 		private const string AdalTokenCacheFileName = "ActiveDirectoryAuthenticationTokenCache";
@@ -90,12 +90,12 @@ namespace TalmeVio.Web.Site.Data
 			}
 		}
 
-		private Repository.Repository Repository
+		private Web.Repository.Repository Repository
 		{
 			get
 			{
 				if (_repository == null)
-					_repository = new Repository.Repository(Context, false);
+					_repository = new Web.Repository.Repository(Context, false);
 
 				return _repository;
 			}

@@ -15,11 +15,11 @@ namespace TalmeVio.Web.Site.Data
     /// </summary>
     public class RepositoryDataStore : Google.Apis.Util.Store.IDataStore
     {
-        private Repository.Repository _repository;
+        private Web.Repository.Repository _repository;
 
         public RepositoryDataStore()
         {
-            _repository = new Repository.Repository();
+            _repository = new Web.Repository.Repository();
         }
 
         public Task StoreAsync<T>(string key, T value)

@@ -14,7 +14,7 @@ namespace TalmeVio.Web.Site.Scheduler
     {
         internal abstract AlertSubscriptionType AlertSubscriptionType { get; }
 
-        internal abstract Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, Repository.Repository repo);
+        internal abstract Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, Web.Repository.Repository repo);
 
         internal void SendAlertEmail(SubscriptionResult result)
         {
@@ -32,7 +32,7 @@ namespace TalmeVio.Web.Site.Scheduler
             {
                 OnJobStart(context);
 
-                Repository.Repository repo = new Repository.Repository(null, true);
+                Web.Repository.Repository repo = new Web.Repository.Repository(null, true);
 
                 var subs = repo.GetAllSubscriptions();
 

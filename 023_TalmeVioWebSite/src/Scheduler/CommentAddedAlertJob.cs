@@ -10,7 +10,7 @@ namespace TalmeVio.Web.Site.Scheduler
     {
         internal override AlertSubscriptionType AlertSubscriptionType => AlertSubscriptionType.CommentAdded;
 
-        internal override async Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, Repository.Repository repo)
+        internal override async Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, Web.Repository.Repository repo)
         {
             // The job data must hold an int under "AlertData"; a missing key or another type
             // throws, which the base Execute logs and rethrows.

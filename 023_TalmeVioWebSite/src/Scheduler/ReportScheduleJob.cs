@@ -37,7 +37,6 @@ using TalmeVio.Web.Security;
 using TalmeVio.Web.Core;
 using TalmeVio.Resources;
 using Quartz;
-using CalendarVersion = TalmeVio.Core.CalendarVersion;
 using TalmeVio.IO;
 using System.IO.Compression;
 using GemBox.Email;
@@ -853,7 +852,7 @@ namespace TalmeVio.Web.Site.Scheduler
         /// <summary>
         /// The setting names are "Schedule" + type name + "UserID", "Password" and "FinalPassword".
         /// </summary>
-        internal static (string, string) DecodeCredentials(ConnectionType connType)
+        internal static (string, string) DecodeCredentials(TalmeVio.Data.ConnectionType connType)
         {
             string typeName = connType.ToString();
             string username = AppSettings.GetString("Schedule" + typeName + "UserID");

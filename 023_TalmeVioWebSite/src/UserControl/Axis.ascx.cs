@@ -9,7 +9,6 @@ using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Data;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
-using ModelDS = TalmeVio.Data.Datasources;
 
 namespace TalmeVio.Web.Site.UserControl
 {

@@ -9,19 +9,16 @@ using TalmeVio.Collections;
 
 using Connection = TalmeVio.Data.Connection;
 using Controls = TalmeVio.Web.Site.UserControl;
-using CubeManagerUtil = TalmeVio.Repository.CubeManagerUtil;
 using DataEngine = TalmeVio.Data.DataEngine;
 using DataTypeConversion = TalmeVio.Data.DataTypeConversion;
 using DataTypes = TalmeVio.Data.DataTypes;
 using HierarchyColumn = TalmeVio.Data.TabularDefinition.HierarchyColumn;
-using IEnumerableExtensions = TalmeVio.Collections.IEnumerableExtensions;
 using KeyValueTreeNode = TalmeVio.View.KeyValueTreeNode;
 using Column = TalmeVio.Data.Properties.Column;
 using MemberDisplay = TalmeVio.Data.Access.MemberDisplay;
 using MemberDisplayInfo = TalmeVio.Data.Access.MemberDisplayInfo;
 using MemberInfo = TalmeVio.Data.MemberInfo;
 using TabularReport = TalmeVio.Data.TabularDefinition.TabularReport;
-using Table = TalmeVio.Repository.Table;
 using DimensionSliceBuilder = TalmeVio.View.DimensionSlice.DimensionSliceBuilder;
 
 namespace TalmeVio.Web.Site.UserControl

@@ -8,7 +8,6 @@ using System.Web;
 using Newtonsoft.Json;
 
 using TalmeVio;
-using IO = TalmeVio.Web.Core.IO;
 
 using TalmeVio.Controller;
 using TalmeVio.Data;
@@ -24,13 +23,10 @@ using TalmeVio.Extensions;
 
 using Microsoft.Identity.Client;
 
-using SM = TalmeVio.SmallMultiple;
 using MVC = TalmeVio.Web.Mvc;
 using SessionKeys = TalmeVio.Web.Site.WebControls.Session;
 
-using Breakout = TalmeVio.Data.ReportDefinition.Breakout;
 using MemberSelection = TalmeVio.Data.ReportDefinition.MemberSelection;
-using SMC = TalmeVio.SmallMultiple.Controller;
 using TalmeVio.ViewModel.VueControllers;
 
 

@@ -157,7 +157,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 		/// <param name="folders">The folders to search</param>
 		/// <param name="name">The name of the file</param>
 		/// <returns>the publish info</returns>
-		private File FindFile(IEnumerable<Folder> folders, string name)
+		private File FindFile(IEnumerable<Web.Repository.Folder> folders, string name)
 		{
 			foreach (var f in folders)
 			{

@@ -64,7 +64,7 @@ namespace TalmeVio.Web.Site.ViewModel
         protected override string GetFavouriteReports(Dictionary<string, string> query)
         {
             // Open favourite from repository
-            Repository.Repository repo = new Repository.Repository();
+            Web.Repository.Repository repo = new Web.Repository.Repository();
             // The whole published-grid folder tree is built in one call and then converted
             // recursively, so the response size grows with the full repository layout.
             Folder rootFolder = repo.GetPublishedGridsLayout();
@@ -129,7 +129,7 @@ namespace TalmeVio.Web.Site.ViewModel
             // KeyNotFoundException before the repository is touched.
             string path = query["favourite"];
 
-            Repository.Repository repo = new Repository.Repository();
+            Web.Repository.Repository repo = new Web.Repository.Repository();
             PublishedGrid gridFile = new PublishedGrid();
             // The scope wraps only the download so that unknown custom XML elements in the stored
             // grid are read through the detached reader rather than failing the parse.
@@ -236,7 +236,7 @@ namespace TalmeVio.Web.Site.ViewModel
             grid.PublicationInfo.DatePublished = DateTime.Now;
             // With no user data the publisher is stored as an empty string instead of null.
             grid.PublicationInfo.PublishedBy = WebContext.UserData == null ? "" : WebContext.UserData.DisplayName;
-            Repository.Repository repo = new Repository.Repository();
+            Web.Repository.Repository repo = new Web.Repository.Repository();
             byte[] gridData = Encoding.UTF8.GetBytes(grid.Xml);
             repo.AddGrid(path, name, gridData);
 

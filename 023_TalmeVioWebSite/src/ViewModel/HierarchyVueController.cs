@@ -26,4 +26,23 @@ namespace TalmeVio.Web.Site.ViewModel
             _ctx.Settings.ShowNamedSetsInHierarchyEditor = true;
         }
     }
+
+    /// <summary>
+    /// The hierarchy controller of the multi-sheet slicer dialog. It keeps the slicer instances that
+    /// the multi-print controller rebuilds, so member requests act on those and not on stale copies.
+    /// </summary>
+    public class SlicerHierarchyVueController : HierarchyVueController
+    {
+        private TalmeVio.Web.Mvc.Model.DimensionSlicerCollection _slicers;
+
+        public SlicerHierarchyVueController(ApplicationContext ctx, IVueController ctrl, TalmeVio.ViewModel.ViewModels.ReportDefinition.HierarchyViewModel hier, ConnectionVueController connectionCtrl, HierarchyPickerVueController hierPickerCtrl)
+            : base(ctx, ctrl, hier, connectionCtrl, hierPickerCtrl)
+        {
+        }
+
+        public void SetSlicers(TalmeVio.Web.Mvc.Model.DimensionSlicerCollection slicers)
+        {
+            _slicers = slicers;
+        }
+    }
 }

@@ -24,11 +24,11 @@ namespace TalmeVio.Web.Site.ViewModel
             get { return ((VueController)_ctrl).Context; }
         }
 
-        Repository.Repository _repo;
+        Web.Repository.Repository _repo;
         public ManageScheduleVueController(ApplicationContext ctx, IVueController ctrl)
             : base(ctx, ctrl)
         {
-            _repo = new Repository.Repository();
+            _repo = new Web.Repository.Repository();
             // Setup Distribution list from web specific code
             SetupDistributionLists();
             Handlers.Add("/refresheditingschedule", args => RefreshingEditingSchedule());
@@ -65,7 +65,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 .Select(ws => ws.Name)
                 .OrderBy(name => name).ToList();
 
-            Repository.Repository repo = new Repository.Repository();
+            Web.Repository.Repository repo = new Web.Repository.Repository();
             userFields = repo.GetRepositoryUserFields();
 
             return true;

@@ -16,13 +16,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalmeVio.Collections;
 using File = TalmeVio.Web.Repository.File;
-using Path = TalmeVio.Web.Repository.Path;
 
 namespace TalmeVio.Web.Site.ViewModel
 {
     public abstract class RepositoryVueController : TalmeVio.ViewModel.VueControllers.RepositoryVueController
     {
-        private Repository.Repository _rep;
+        private Web.Repository.Repository _rep;
 
         protected abstract bool LoadRecursively { get; }
 
@@ -33,13 +32,13 @@ namespace TalmeVio.Web.Site.ViewModel
             Handlers.Add("/openreport", args => OpenReport(args.parms));
         }
 
-        private Repository.Repository Repository
+        private Web.Repository.Repository Repository
         {
             get
             {
                 if (_rep == null)
                 {
-                    _rep = new Repository.Repository();
+                    _rep = new Web.Repository.Repository();
                 }
                 return _rep;
             }
@@ -68,7 +67,7 @@ namespace TalmeVio.Web.Site.ViewModel
             var serverCRON = SchedulerController.SwitchCronTimezone(parms["cron"], new TimeSpan(0, offsetminutes, 0), DateTimeOffset.Now.Offset);
             newschedule.CRON = serverCRON;
 
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             if (parms.ContainsKey("id"))
             {
                 newschedule.Guid = Guid.Parse(parms["id"]);
@@ -97,14 +96,14 @@ namespace TalmeVio.Web.Site.ViewModel
         }
         protected override async Task<string> DeleteScheduledSendTo(Dictionary<string, string> parms)
         {
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             var ok = rep.DeleteSendToSchedule(Guid.Parse(parms["id"]));
             return "{}";
         }
         protected override async Task<string> GetSendToHistoryDetails(Dictionary<string, string> parms)
         {
             var result = new List<object>();
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             var runid = int.Parse(parms["runid"], CultureInfo.InvariantCulture);
             foreach (DataRow row in rep.GetSendToHistoryDetails(runid).Rows)
             {
@@ -140,7 +139,7 @@ namespace TalmeVio.Web.Site.ViewModel
         protected override async Task<string> GetSendToHistory(Dictionary<string, string> parms)
         {
             var result = new List<object>();
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             var daterange = parms["daterange"];
             var sendtoid = parms["sendtoid"];
             var statusfilter = parms["statusfilter"];
@@ -182,7 +181,7 @@ namespace TalmeVio.Web.Site.ViewModel
             int offsetminutes = (int.Parse(parms["timezone"]) * -1);
 
             var result = new List<object>();
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             foreach (TalmeVio.Model.Scheduling.SendToSchedule schedule in rep.GetSendToSchedules())
             {
                 string name = "";
@@ -216,7 +215,7 @@ namespace TalmeVio.Web.Site.ViewModel
             bool isfolder = (parms["type"] == "folder");
             string path = parms["path"];
             string itemname = path;
-            Repository.Repository rep = new Repository.Repository();
+            Web.Repository.Repository rep = new Web.Repository.Repository();
             if (isfolder)
             {
                 itemname = "Folder: " + parms["name"];
@@ -266,11 +265,11 @@ namespace TalmeVio.Web.Site.ViewModel
                 return null;
             return AppSettings.SendToCaption;
         }
-        internal static object GetFolderJson(Repository.Folder folder)
+        internal static object GetFolderJson(Web.Repository.Folder folder)
         {
             return GetFolderJson(folder, null, GetFolderJson);
         }
-        private dynamic BuildFolderAndFileJson(Repository.Folder folder, Dictionary<string, string> query)
+        private dynamic BuildFolderAndFileJson(Web.Repository.Folder folder, Dictionary<string, string> query)
         {
             bool isSchedules = query.ContainsKey("itemtype") && query["itemtype"] == "schedules";
             var reports = SerializeReportRowsForFolder(folder, isSchedules).ToList();
@@ -278,7 +277,7 @@ namespace TalmeVio.Web.Site.ViewModel
             return GetFolderJson(folder, reports, (sub) => BuildFolderAndFileJson(sub, query));
         }
 
-        internal static dynamic GetFolderJson(Repository.Folder folder, IEnumerable<object> reports, Func<Repository.Folder, object> createSubFolder)
+        internal static dynamic GetFolderJson(Web.Repository.Folder folder, IEnumerable<object> reports, Func<Web.Repository.Folder, object> createSubFolder)
         {
             bool isshared = string.IsNullOrEmpty(folder.Path) || folder.Path.StartsWith("-");
             var candelete = RepositoryController.CanPerformAction(folder.AccessRights, RepositoryController.RepositoryAction.Modify);
@@ -305,7 +304,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 reports = reports
             };
         }
-        private IEnumerable<object> SerializeReportRowsForFolder(Repository.Folder folder, bool isSchedules)
+        private IEnumerable<object> SerializeReportRowsForFolder(Web.Repository.Folder folder, bool isSchedules)
         {
             if (folder.Reports == null)
             {
@@ -326,7 +325,7 @@ namespace TalmeVio.Web.Site.ViewModel
             rep.ApproveItem(parms["path"]);
             return "{}";
         }
-        internal static dynamic GetFileJson(Repository.Repository rep, Repository.File file, char folderAccess)
+        internal static dynamic GetFileJson(Web.Repository.Repository rep, Web.Repository.File file, char folderAccess)
         {
             ParameterCollection parms = rep.GetParameters(file.Path);
 
@@ -355,11 +354,11 @@ namespace TalmeVio.Web.Site.ViewModel
                 webLink = format == FileFormats.Url ? ((Repository.UrlFile)(object)file).Url : null
             };
         }
-        private static bool CanModify(Repository.File file)
+        private static bool CanModify(Web.Repository.File file)
         {
             return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Modify);
         }
-        private bool CanAdminister(Repository.File file)
+        private bool CanAdminister(Web.Repository.File file)
         {
             return RepositoryController.CanPerformAction(file.AccessRights, RepositoryController.RepositoryAction.Administer);
         }
@@ -367,15 +366,15 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             string path = query["path"];
 
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             var folder = await GetFolder(query, rep, path);
             var result = GetFolderJson(folder);
             return JsonConvert.SerializeObject(new { loadRecursively = LoadRecursively, folder = result });
         }
 
-        private async Task<Repository.Folder> GetFolder(Dictionary<string, string> query, Repository.Repository rh, string path)
+        private async Task<Web.Repository.Folder> GetFolder(Dictionary<string, string> query, Web.Repository.Repository rh, string path)
         {
-            Repository.Folder folder;
+            Web.Repository.Folder folder;
             if (query.ContainsKey("itemtype"))
             {
                 switch (query["itemtype"])
@@ -400,7 +399,7 @@ namespace TalmeVio.Web.Site.ViewModel
             return folder;
         }
 
-        protected async Task<Repository.Folder> GetRepositoryFolder(Repository.Repository rh, string path)
+        protected async Task<Web.Repository.Folder> GetRepositoryFolder(Web.Repository.Repository rh, string path)
         {
             var repFormats = new[]
             {
@@ -411,11 +410,11 @@ namespace TalmeVio.Web.Site.ViewModel
             // Need a task here so an async wrapper is awaited residing in an async function
             return await Task.Factory.StartNew(() => rh.GetRepositoryLayout(repFormats, path, LoadRecursively, false));
         }
-        private async Task<Repository.Folder> GetPublishedGridsFolder(Repository.Repository rh, string path = null)
+        private async Task<Web.Repository.Folder> GetPublishedGridsFolder(Web.Repository.Repository rh, string path = null)
         {
             return await Task.Factory.StartNew(() => string.IsNullOrEmpty(path) ? rh.GetPublishedGridsLayout() : rh.GetPublishedGridsLayout(path));
         }
-        private async Task<Repository.Folder> GetSchedulesFolder(Repository.Repository rh, string path)
+        private async Task<Web.Repository.Folder> GetSchedulesFolder(Web.Repository.Repository rh, string path)
         {
             return await Task.Factory.StartNew(() => rh.GetScheduleFolders(path));
         }
@@ -488,7 +487,7 @@ namespace TalmeVio.Web.Site.ViewModel
         private string OpenReport(Dictionary<string, string> query)
         {
             var path = query["path"];
-            var rep = new Repository.Repository();
+            var rep = new Web.Repository.Repository();
             var file = rep.LoadReport(path);
             return JsonConvert.SerializeObject(GetFileJson(rep, file, ' '));
         }

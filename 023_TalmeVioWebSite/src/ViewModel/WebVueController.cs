@@ -240,7 +240,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string GetUserInfo()
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
             RepositoryUserSettings settings = rh.GetUserSettings();
             byte[] image;
             try
@@ -261,7 +261,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string GetHomeInfo(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
             RepositoryUserSettings settings = rh.GetUserSettings();
 
             bool hideRepToolbar = false;
@@ -273,7 +273,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
             if (!string.IsNullOrEmpty(startup))
             {
-                Repository.File repFile = rh.LoadReport(startup);
+                Web.Repository.File repFile = rh.LoadReport(startup);
                 reportFile = GetFileJson(rh, repFile);
             }
 
@@ -301,7 +301,7 @@ namespace TalmeVio.Web.Site.ViewModel
             return JsonConvert.SerializeObject(result);
         }
 
-        private object GetFileJson(Repository.Repository rh, Repository.File repFile)
+        private object GetFileJson(Web.Repository.Repository rh, Web.Repository.File repFile)
         {
             ParameterCollection parameters = rh.GetParameters(repFile.Path);
 
@@ -341,13 +341,13 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string GetReportView(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
             RepositoryUserSettings settings = rh.GetUserSettings();
 
             string path = string.IsNullOrEmpty(query["view"]) ? settings.DefaultView : query["view"];
 
             string msg;
-            List<Repository.File> reports = rh.GetHomeReports(path, out msg);
+            List<Web.Repository.File> reports = rh.GetHomeReports(path, out msg);
 
             List<object> files = new List<object>();
             files.AddRange(reports.Select(report => GetFileJson(rh, report)));
@@ -357,7 +357,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string SetBookmark(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             string path = query["path"];
             bool add = bool.Parse(query["add"]);
@@ -376,12 +376,12 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string GetWebSettings()
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             string coo = Web.Site.WebControls.Page.GetCookie("UICULTURE", Context.Request);
 
-            Repository.Folder schsub = rh.GetAvailableScheduleSubscriptions();
-            Repository.Folder crsch = rh.GetAvailableCanRunSchedules();
+            Web.Repository.Folder schsub = rh.GetAvailableScheduleSubscriptions();
+            Web.Repository.Folder crsch = rh.GetAvailableCanRunSchedules();
             ScheduleCollection subs = rh.GetScheduleSubscriptions();
 
             var wac = ServiceProvider.Current.GetInstance<WebAuthenticationCache>();
@@ -420,14 +420,14 @@ namespace TalmeVio.Web.Site.ViewModel
         string SetWebSettings(string json)
         {
             dynamic incomingObj = JsonConvert.DeserializeObject(json);
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             rh.UpdateAllowTagging((bool)incomingObj.settings.allowtagging);
 
             return JsonConvert.SerializeObject(new { Result = "ok" });
         }
 
-        private object GetSubscriptions(Repository.Repository repo, Repository.Folder folder)
+        private object GetSubscriptions(Web.Repository.Repository repo, Web.Repository.Folder folder)
         {
             var subscribefolders = new List<object>();
             foreach (var subfolder in folder.SubFolders)
@@ -453,7 +453,7 @@ namespace TalmeVio.Web.Site.ViewModel
             Guid guid = new Guid(query["guid"]);
             bool subscribe = bool.Parse(query["subscribe"]);
 
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
             if (subscribe)
                 rh.AddScheduleSubscription(guid);
             else
@@ -464,7 +464,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         string GetAvailableCanRunSchedules()
         {
-            var rh = new Repository.Repository();
+            var rh = new Web.Repository.Repository();
             return JsonConvert.SerializeObject(rh.GetAvailableCanRunSchedules());
         }
 
@@ -505,7 +505,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
             CubeCommentMemberCollection tuple;
             char result;
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
             using (RendererEventHelper.AttachRendererEventHelper(team, null, Context))
             {
                 var gguid = new Guid(guid);
@@ -645,7 +645,7 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             int commentId = int.Parse(query["id"]);
 
-            Repository.Repository rh = new Repository.Repository(_ctrl.GetWorkbook(query));
+            Web.Repository.Repository rh = new Web.Repository.Repository(_ctrl.GetWorkbook(query));
             rh.DeleteCubeComment(commentId);
 
             return JsonConvert.SerializeObject(new { Result = "ok" });
@@ -656,7 +656,7 @@ namespace TalmeVio.Web.Site.ViewModel
             int commentId = int.Parse(query["commentId"]);
             int attachmentId = int.Parse(query["attachmentId"]);
 
-            Repository.Repository rh = new Repository.Repository(_ctrl.GetWorkbook(query));
+            Web.Repository.Repository rh = new Web.Repository.Repository(_ctrl.GetWorkbook(query));
             var cubecomment = rh.GetCubeComment(commentId);
             var attachmentObj = cubecomment.Attachments.Where(a => a.AttachmentID == attachmentId).First();
 
@@ -686,7 +686,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string AdminRoleDelete(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -698,7 +698,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string AdminRolePermissions(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -716,7 +716,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string AdminRootFolders(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -734,7 +734,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string AdminPermissionsSave(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -746,7 +746,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string AdminRoleSave(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -758,7 +758,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string GetAdminRoles(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -774,7 +774,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public async Task<string> GetAdminRoleMembers(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -818,7 +818,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string GetAdminCommentLevels(Dictionary<string, string> query)
         {
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             if (!rh.CanWebAdmin())
                 throw new Exception("No Access");
@@ -886,7 +886,7 @@ namespace TalmeVio.Web.Site.ViewModel
             Guid guid = Guid.Parse(query["guid"]);
             string filename = null;
 
-            Repository.Repository rh = new Repository.Repository();
+            Web.Repository.Repository rh = new Web.Repository.Repository();
 
             ReportSchedule schedule = rh.GetSchedule(guid) as ReportSchedule;
             if (schedule == null) return JsonConvert.SerializeObject("ok");

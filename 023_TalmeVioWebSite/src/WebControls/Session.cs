@@ -11,9 +11,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Reflection;
 
-using PS = TalmeVio.ProfileService;
-using IO = TalmeVio.Web.Core.IO;
-using SM = TalmeVio.SmallMultiple;
 
 using DE = TalmeVio.Data.DataEngine;
 

@@ -17,7 +17,6 @@ using TalmeVio.Model.PublishedFiles;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Security;
-using SM = TalmeVio.SmallMultiple;
 using DE = TalmeVio.Data.DataEngine;
 
 namespace TalmeVio.Web.Site.WebControls {

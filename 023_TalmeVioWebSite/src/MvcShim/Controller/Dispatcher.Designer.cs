@@ -789,7 +789,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         }
         private static void LogFileRender(WebBook book, DateTime dtStartTime, DateTime dtEndTime, string fileType)
         {
-            Repository.Repository rep = new Repository.Repository();
+            Web.Repository.Repository rep = new Web.Repository.Repository();
             rep.OnFileRender(book.FilePath, dtStartTime, dtEndTime, fileType);
         }
 
@@ -879,7 +879,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
+                        new Web.Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
         }
@@ -1082,7 +1082,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         {
             var guid = Guid.NewGuid();
 
-            var repository = new Repository.Repository();
+            var repository = new Web.Repository.Repository();
             string tmpWorkbookPath = null;
             // get a copy of the original book
             var bookxml = new UTF8Encoding().GetBytes(book.Xml);
@@ -1353,7 +1353,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
+                        new Web.Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -1514,7 +1514,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
 
                     if (!String.IsNullOrWhiteSpace(propagateBook.Book.XmlFilePath))
-                        new Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
+                        new Web.Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, propagateBook.Book.XmlFilePath);
                 }
             }
 
@@ -2932,7 +2932,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                                         
                     byte[] css;
                     if (book.SupportFiles == null){
-                        var repository = new Repository.Repository();
+                        var repository = new Web.Repository.Repository();
                         css = System.IO.File.ReadAllBytes(repository.MapPath(repository.TalmeVioDirectory + "/FormatSheet.css"));
                     }else book.SupportFiles.TryGetValue("workbook.css", out css);
 

@@ -13,7 +13,6 @@ using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.Model.Analytics;
 using TalmeVio.Web.Site.Data;
-using DimensionSlicer = TalmeVio.Model.DimensionSlicer;
 using Report = TalmeVio.Data.ReportDefinition.Report;
 using SortingDirection = TalmeVio.SortingDirection;
 

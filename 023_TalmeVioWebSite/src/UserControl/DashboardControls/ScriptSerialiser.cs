@@ -18,7 +18,6 @@ using System.Dynamic;
 using TalmeVio.Web.Extensions;
 
 // Internal aliases
-using WorkingData = TalmeVio.Shared.WorkingData;
 using System.Web;
 
 namespace TalmeVio.Web.Site.UserControl.DashboardControls

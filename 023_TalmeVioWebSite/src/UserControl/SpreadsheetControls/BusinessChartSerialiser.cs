@@ -10,11 +10,8 @@ using TalmeVio.Web.Mvc.View.Charts;
 using TalmeVio.View;
 using TalmeVio.View.Charting;
 
-using BoC = TalmeVio.Model.BusinessChart;
 using SG = SpreadsheetGear;
 using ST = SpreadsheetGear.Charts;
-using WC = TalmeVio.Web.Mvc.Model.WebChart;
-using EXL = TalmeVio.Extensions.Logging;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -13,10 +13,8 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.Charts;
 using TalmeVio.View;
-using WC = TalmeVio.Web.Mvc.Model.WebChart;
 using SG = SpreadsheetGear;
 using ST = SpreadsheetGear.Charts;
-using EXL = TalmeVio.Extensions.Logging;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -52,7 +52,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             HtmlGenericControl divWho = new HtmlGenericControl( "div" );
             divWho.Attributes["class"] = "xl3-comment-who";
-            byte[] userImage = new Repository.Repository().GetUserImage(this.Comment.CreatedByID);
+            byte[] userImage = new Web.Repository.Repository().GetUserImage(this.Comment.CreatedByID);
             if (!HideUserName && userImage != null)
             {
                 var imgAvatar = new HtmlImage();

@@ -5,7 +5,6 @@ using TalmeVio.Model;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Site.WebControls;
-using Browser = TalmeVio.Web.Mvc.Model.Browser;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

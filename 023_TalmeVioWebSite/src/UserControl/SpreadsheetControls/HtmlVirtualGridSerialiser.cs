@@ -11,7 +11,6 @@ using static TalmeVio.Model.Borders;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.SpreadsheetFunctions;
-using Browser = TalmeVio.Web.Mvc.Model.Browser;
 using BordersIndex = SpreadsheetGear.BordersIndex;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls

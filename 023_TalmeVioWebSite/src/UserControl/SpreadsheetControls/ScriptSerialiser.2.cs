@@ -23,7 +23,6 @@ using TalmeVio.Collections;
 using Newtonsoft.Json;
 using TalmeVio.Resources;
 using TalmeVio.Web.Extensions;
-using ControlSize = TalmeVio.Model.ControlSize;
 using TalmeVio.Model.Charting;
 using System.Dynamic;
 

@@ -85,7 +85,7 @@ namespace TalmeVio.Web.Licensing
 					return;
 				}
 				var (binding, endpointat) = GetBindingAndAddress(server);
-				using (WebServiceClient proxy = new WebServiceClient(binding, endpointat))
+				using (WebLicenseService.WebServiceClient proxy = new WebLicenseService.WebServiceClient(binding, endpointat))
 				{
 					// Calls that take longer than 30 seconds to send fail and end up in the catch
 					// block below.

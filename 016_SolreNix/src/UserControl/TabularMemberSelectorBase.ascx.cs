@@ -3,19 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using TalmeVio.Controller;
-using TalmeVio.Controller.Tabular;
 using TalmeVio.Data;
 using TalmeVio.Data.Server;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.View.Tabular;
-using MemberTabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.SelectedMemberCollection>;
 using TalmeVio.Data.XmlaDataAccessors;
-using TalmeVio.Data.XmlaDataAccessors.Helpers;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Model;
-using TabularMemberSelection = TalmeVio.Data.TabularDefinition.ArrayFilterItem<TalmeVio.Data.TabularDefinition.TupleSelectedMemberCollection>;
 
 namespace SolreNix.UserControl
 {

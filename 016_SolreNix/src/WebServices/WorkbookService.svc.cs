@@ -18,8 +18,6 @@ using System.Net;
 using TalmeVio;
 using TalmeVio.Core;
 using TalmeVio.Model;
-using TalmeVio.Model.ModelDataSet;
-using TalmeVio.Model.ApplicationSettingsDataSet;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Controller;
 using TalmeVio.Data;
@@ -33,7 +31,6 @@ using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.ViewModel;
-using TalmeVio.Math;
 using TalmeVio.Web.Repository;
 using TalmeVio.Web.Security;
 using Workbook = TalmeVio.Model.Workbook;
@@ -50,12 +47,9 @@ using TalmeVio.Xml.Serialization;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Identity;
 using TalmeVio.Web.Site.WebControls;
-using TalmeVio.Controller.PowerBI;
-using TalmeVio.Data.ExternalSources;
 using TalmeVio.Extensions;
 using System.Net.Http;
 using TalmeVio.ViewModel.Utility;
-using TalmeVio.Data.Server.Logging;
 using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Model.ExternalSource;
 using TalmeVio.Web.Licensing;
@@ -580,7 +574,7 @@ namespace SolreNix.WebServices
 				method = "UpdatePowerBIAuth";
 				args = new object[] { PowerBIController.Resource, AppSettings.PowerBiClientID, AppSettings.PowerBiRedirectUrl, authority, false };
 			}
-			else if (TryGetConnectionRequiresAccessWithInteractiveSignIn(out IConnection signInConnection))
+			else if (TryGetConnectionRequiresAccessWithInteractiveSignIn(out TalmeVio.Data.IConnection signInConnection))
 			{
 				var script = new ConnectionAuthentication(DataEngine).GetAuthenticationScript(signInConnection);
 				method = "DispatchAuthentication";
@@ -639,7 +633,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private bool TryGetConnectionRequiresAccessWithInteractiveSignIn(out IConnection connection)
+		private bool TryGetConnectionRequiresAccessWithInteractiveSignIn(out TalmeVio.Data.IConnection connection)
 		{
 			DataAccessAuthenticationChecker ac = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
 			connection = null;
@@ -755,7 +749,7 @@ namespace SolreNix.WebServices
 				}, null);
 		}
 
-		private string[] UpdateAuthAndRender(string clientStatus, Action updateAuth, Action clearAuth = null)
+		private string[] UpdateAuthAndRender(string clientStatus, System.Action updateAuth, System.Action clearAuth = null)
 		{
 			try
 			{
@@ -1011,7 +1005,7 @@ namespace SolreNix.WebServices
 			}
 		}
 
-		private string[] RenderWithoutCss(ClientStatus cs, Action UpdateAction)
+		private string[] RenderWithoutCss(ClientStatus cs, System.Action UpdateAction)
 		{
 			using (RendererEventHelper.AttachRendererEventHelper(m_Workbook, m_Renderer, this))
 			{

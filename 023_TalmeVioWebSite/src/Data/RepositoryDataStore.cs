@@ -1,11 +1,9 @@
-using AnalyticsPresentation.Mvc;
 using Google.Apis.Json;
 using System;
 using System.Threading.Tasks;
 using TalmeVio.Logging;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Repository;
-using TalmeVio.Web.Controllers;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Repository;
 
@@ -17,11 +15,11 @@ namespace TalmeVio.Web.Site.Data
     /// </summary>
     public class RepositoryDataStore : Google.Apis.Util.Store.IDataStore
     {
-        private Repository.Repository _repository;
+        private Web.Repository.Repository _repository;
 
         public RepositoryDataStore()
         {
-            _repository = new Repository.Repository();
+            _repository = new Web.Repository.Repository();
         }
 
         public Task StoreAsync<T>(string key, T value)

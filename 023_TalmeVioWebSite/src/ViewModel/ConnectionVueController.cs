@@ -10,7 +10,6 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Html;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Repository;
 using TalmeVio.ViewModel.VueControllers;
@@ -21,7 +20,6 @@ using TalmeVio.Identity;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
 using Serilog;
-using TalmeVio.Web.Models;
 using TalmeVio.Data;
 
 namespace TalmeVio.Web.Site.ViewModel {
@@ -159,7 +157,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 		/// <param name="folders">The folders to search</param>
 		/// <param name="name">The name of the file</param>
 		/// <returns>the publish info</returns>
-		private File FindFile(IEnumerable<Folder> folders, string name)
+		private File FindFile(IEnumerable<Web.Repository.Folder> folders, string name)
 		{
 			foreach (var f in folders)
 			{

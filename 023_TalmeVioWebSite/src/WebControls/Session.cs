@@ -11,9 +11,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using System.Reflection;
 
-using PS = TalmeVio.ProfileService;
-using IO = TalmeVio.Web.Core.IO;
-using SM = TalmeVio.SmallMultiple;
 
 using DE = TalmeVio.Data.DataEngine;
 
@@ -28,8 +25,6 @@ using TalmeVio.Model;
 using TalmeVio.Repository;
 
 using CultureInfo = System.Globalization.CultureInfo;
-using TalmeVio.Model.ContextFiles;
-using TalmeVio.Web.Site.Trusted;
 using TalmeVio.Controller;
 
 namespace TalmeVio.Web.Site.WebControls

@@ -9,13 +9,10 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
-using TalmeVio.Model.ExtensionMethods;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.Model.Analytics;
 using TalmeVio.Web.Site.Data;
-using TalmeVio.Web.Site.Resources;
-using DimensionSlicer = TalmeVio.Model.DimensionSlicer;
 using Report = TalmeVio.Data.ReportDefinition.Report;
 using SortingDirection = TalmeVio.SortingDirection;
 

@@ -7,15 +7,11 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Mvc.View.Charts;
-using TalmeVio.Web.SpreadsheetFunctions.Queries;
 using TalmeVio.View;
 using TalmeVio.View.Charting;
 
-using BoC = TalmeVio.Model.BusinessChart;
 using SG = SpreadsheetGear;
 using ST = SpreadsheetGear.Charts;
-using WC = TalmeVio.Web.Mvc.Model.WebChart;
-using EXL = TalmeVio.Extensions.Logging;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

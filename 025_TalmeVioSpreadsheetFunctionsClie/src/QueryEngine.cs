@@ -16,7 +16,6 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
     using Newtonsoft.Json;
 
-    using TalmeVio.Client;
     using TalmeVio.Collections;
     using TalmeVio.Controller;
     using TalmeVio.Data;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Shared;
 using TalmeVio.SpreadsheetFunctions.Queries;
 
 namespace TalmeVio.SpreadsheetFunctions

@@ -8,8 +8,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.Types;
-using TalmeVio.UIDataObjects;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.SpreadsheetFunctions

@@ -4,9 +4,7 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Shared;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Caching;
 using TalmeVio.Data.Sql;
 
 namespace TalmeVio.SpreadsheetFunctions

@@ -8,13 +8,9 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
-using TalmeVio.Application;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Access.ADOMD;
 using TalmeVio.Data.Client;
-using TalmeVio.Data.Properties;
-using TalmeVio.Library.Enum;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.SpreadsheetFunctions.Queries;
@@ -761,7 +757,7 @@ namespace TalmeVio.SpreadsheetFunctions
             // across calls.
             var dims = DataEngine.GetDimensions(conn)
                     .Where(d => d["DIMENSION_TYPE"].ToLower() 
-                                == Dimension.Types.GetType(role).ToString())
+                                == TalmeVio.Data.Properties.Dimension.Types.GetType(role).ToString())
                     .OrderBy(d => d["DIMENSION_UNIQUE_NAME"])
                     .Select(d => d["DEFAULT_HIERARCHY"])
                     .ToList();

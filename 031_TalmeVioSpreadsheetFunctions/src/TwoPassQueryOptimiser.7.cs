@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Properties;
 using TalmeVio.Model;
-using TalmeVio.Utils;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Xml.Serialization;
@@ -156,14 +154,14 @@ namespace TalmeVio.SpreadsheetFunctions
                     // The lookup is done by exact name first. A MetadataException means the name
                     // did not resolve that way.
                     Clmn = GetColumnFromName(connection, Columns[i]);
-                    ClmnDataTypes[i] = Column.GetDataType(Clmn);
+                    ClmnDataTypes[i] = TalmeVio.Data.Properties.Column.GetDataType(Clmn);
                 }
                 catch (MetadataException)
                 {
                     // if there was any matching by caption, we need to search the table names too, to see if the user
                     // has made an error in the table name.
                     if (DataEngine.TryGetOnlyColumnCalled(connection, Columns[i], out AClmn))
-                        ClmnDataTypes[i] = Column.GetDataType(AClmn);
+                        ClmnDataTypes[i] = TalmeVio.Data.Properties.Column.GetDataType(AClmn);
                     else
                         ClmnDataTypes[i] = (DataTypes)Enum.GetValues(typeof(DataTypes)).Length;
                 }

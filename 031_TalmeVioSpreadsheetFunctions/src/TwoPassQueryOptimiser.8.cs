@@ -2,10 +2,6 @@ using System.Xml.Serialization;
 
 using TalmeVio.Collections;
 using TalmeVio.Data;
-using TalmeVio.Data.Client.Extensions;
-using TalmeVio.Data.Query;
-using TalmeVio.Model.Functions;
-using TalmeVio.SpreadsheetFunctions.Connections;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;

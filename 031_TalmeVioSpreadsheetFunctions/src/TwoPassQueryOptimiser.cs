@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using TalmeVio.Xml.Serialization;using TalmeVio.Utilities;
+using TalmeVio.Xml.Serialization;
 using System.Xml;
 using System.Xml.Serialization;
 using TalmeVio.Model;

@@ -6,8 +6,6 @@ using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Readers;
 using TalmeVio.Model;
-using TalmeVio.Model.Functions;
-using TalmeVio.Model.Functions.Queries;
 using TalmeVio.SpreadsheetFunctions.AnalysisServices;
 namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
 {
@@ -353,7 +351,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
             string mdx = "AddCalculatedMembers({Descendants(" + member + "," + descLevel + ",SELF)} )";
             return MdxColon(ConnectionID, mdx);
         }
-        public override string GetMemberSet(int ConnectionID, string hierarchy, ReportDefinition.MemberSelectionCollection selections)
+        public override string GetMemberSet(int ConnectionID, string hierarchy, TalmeVio.Data.ReportDefinition.MemberSelectionCollection selections)
         {
             string mdx = DataEngine.GenerateMemberSetString(Workbook.Connections[ConnectionID], hierarchy, selections);
             return MdxColon(ConnectionID, mdx);

@@ -21,6 +21,9 @@ namespace TalmeVio.Web.SpreadsheetFunctions.ExcelFunctions
         internal CubeKpiMember(FunctionRuntime FuncRuntime, bool prefixName) : base(FuncRuntime, (prefixName ? "_xlfn." : "") + funcName, Volatility.NonVolatile, ValueType.Text)
         {
         }
+
+        // No KPI member query exists, so the cell shows #N/A as the base class's failed checks do.
+        protected override void EvaluateImpl(IArguments arguments, IValue result) => result.Error = ValueError.NA;
     }
 
     internal class CubeMember : ExcelCubeFunctionBase

@@ -1,9 +1,7 @@
 using System;
-using TalmeVio.Loggregation;
 using TalmeVio.SpreadsheetFunctions;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using static TalmeVio.SpreadsheetFunctions.TalmeVioFunctions.FunctionsMetadataExtensions;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TM1
 {

@@ -9,7 +9,6 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TM1
     using TalmeVio.Controller;
     using SpreadsheetGear;
 
-    using Queries = global::TalmeVio.SpreadsheetFunctions.TM1.Queries;
 
     /// <summary>
     /// Abstract base class the dbrXXX functions.

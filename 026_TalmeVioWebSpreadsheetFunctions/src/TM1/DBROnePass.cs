@@ -1,6 +1,5 @@
 using TalmeVio.Data;
 using TalmeVio.SpreadsheetFunctions;
-using TalmeVio.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TM1

@@ -9,7 +9,6 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TM1
     using TalmeVio.Data;
     using TalmeVio.Controller;
 
-    using Queries = global::TalmeVio.SpreadsheetFunctions.TM1.Queries;
 
     internal class SUBSIZ : XL3FunctionBase
     {

@@ -6,7 +6,7 @@ using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {
-  internal class NotImplementedFunction : TalmeVio.SpreadsheetFunctions.Function
+  internal class NotImplementedFunction : Function
   {
     public NotImplementedFunction (string name) : base(name, Volatility.NotVolatile, ValueType.Text)
     {

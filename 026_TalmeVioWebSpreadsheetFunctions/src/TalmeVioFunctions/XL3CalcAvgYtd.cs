@@ -2,7 +2,6 @@ using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.SpreadsheetFunctions.AnalysisServices;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries;
-using TalmeVio.Controller.XL3Controller;
 using TalmeVio.Data.Access;
 
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions

@@ -11,11 +11,9 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Exception = System.Exception;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
 	using TalmeVio.Web.Repository;
 
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Spreadsheet function that returns the text of the cube comment for the filter tuple starting

@@ -12,11 +12,9 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Exception = System.Exception;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
 	using TalmeVio.Web.Repository;
 
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 /// <summary>
 /// Spreadsheet function that looks up the cube comment for a filter tuple and, on a second pass,

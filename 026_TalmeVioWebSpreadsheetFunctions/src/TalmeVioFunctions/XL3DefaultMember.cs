@@ -6,9 +6,7 @@ using Data;
 using SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
-using TupleSetQueries;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Returns the default member of a hierarchy, optionally scoped by a parent hierarchy given in

@@ -11,12 +11,10 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
 	using Model.CubeComments;
 
-	using Version = SpreadsheetFunctions.Version;
 	using Repository;
 
 	/// <summary>

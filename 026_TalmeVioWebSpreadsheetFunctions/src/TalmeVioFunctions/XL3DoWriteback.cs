@@ -3,11 +3,9 @@ using System.Linq;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
-using TalmeVio.SpreadsheetFunctions.Interfaces;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries;
 using TalmeVio.Model;
 using TalmeVio.Data;
-using TalmeVio.Controller.Exceptions;
 
 //This class will write out values;
 //

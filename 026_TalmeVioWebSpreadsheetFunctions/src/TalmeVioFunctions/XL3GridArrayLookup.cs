@@ -7,9 +7,7 @@ using TalmeVio.Data.Access;
 using SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
-using TupleSetQueries;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using Version = SpreadsheetFunctions.Version;
 
 
 /// <summary>

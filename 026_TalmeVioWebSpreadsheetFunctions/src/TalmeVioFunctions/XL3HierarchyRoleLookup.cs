@@ -8,9 +8,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Returns, as an array, the hierarchies tied to the role named in argument 1 on the given

@@ -1,14 +1,11 @@
 namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 {
 using System;
-using Utilities;
 using Collections;
 using SpreadsheetFunctions;
 using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
-using TupleSetQueries;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Returns the member matching the lookup text in argument 1, filtered by the tuple starting at

@@ -5,14 +5,10 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Collections;
 	using Data;
 	using Exception = System.Exception;
-	using Html;
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
-	using Utilities;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// When argument 0 is true, refreshes the connections whose ids come from argument 1 onward.

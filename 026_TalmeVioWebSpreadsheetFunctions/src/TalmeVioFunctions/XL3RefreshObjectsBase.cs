@@ -7,10 +7,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
-	using Utilities;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Base class for functions that refresh sheet objects by type. Subclasses define the argument

@@ -8,10 +8,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
-	using TupleSetQueries;
-	using Utilities;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// Refresh variant that takes the sheet name from argument 1, with the per-type refresh flags

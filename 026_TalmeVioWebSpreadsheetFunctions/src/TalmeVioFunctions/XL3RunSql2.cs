@@ -5,14 +5,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Controller;
 	using Data;
 	using gs = SpreadsheetGear;
-	using Html;
 	using Model;
 	using SpreadsheetFunctions;
 	using SpreadsheetGear;
 	using SpreadsheetGear.CustomFunctions;
 	using TalmeVio.Data.Access;
 	using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-	using Version = SpreadsheetFunctions.Version;
 
 	/// <summary>
 	/// When argument 0 is true, runs the SQL in argument 3 on the connection in argument 1 after

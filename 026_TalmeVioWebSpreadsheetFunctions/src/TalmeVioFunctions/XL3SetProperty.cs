@@ -6,13 +6,11 @@ using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Loggregation;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using TalmeVio.Controller.EventArgsTypes;
 
 #endregion
 

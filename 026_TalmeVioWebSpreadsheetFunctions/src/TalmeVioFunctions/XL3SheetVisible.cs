@@ -4,7 +4,6 @@ using System;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Loggregation;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;

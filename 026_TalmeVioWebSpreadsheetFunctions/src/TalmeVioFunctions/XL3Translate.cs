@@ -2,10 +2,8 @@
 
 using System;
 using TalmeVio.Controller;
-using TalmeVio.Controller.EventArgsTypes;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Loggregation;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;

@@ -2,16 +2,13 @@
 
 using System;
 using TalmeVio.Controller;
-using TalmeVio.Controller.EventArgsTypes;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Loggregation;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
-using static TalmeVio.SpreadsheetFunctions.TalmeVioFunctions.FunctionsMetadataExtensions;
 
 #endregion
 

@@ -87,6 +87,19 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 			return false;
 		}
 
+		public override bool QueryGuaranteesSameMemberInHierarchy(int HierarchyIndex)
+		{
+			return false;
+		}
+
+		/// <summary>
+		/// Requests may name different hierarchies, so this is the longest tuple.
+		/// </summary>
+		public override int TupleSize
+		{
+			get { return m_Tuples.Count == 0 ? 0 : m_Tuples.Max(t => t.Length); }
+		}
+
 		protected override bool IsEqual(int idx, string s1, string s2)
 		{
 			// Every member counts as equal, so tuples are never told apart by member.

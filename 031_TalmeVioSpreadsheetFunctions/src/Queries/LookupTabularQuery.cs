@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Lib.Converter;
 
 namespace TalmeVio.SpreadsheetFunctions.Queries
 {

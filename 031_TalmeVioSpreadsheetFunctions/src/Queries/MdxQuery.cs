@@ -1,5 +1,4 @@
 using System;
-using TalmeVio.SpreadsheetFunctions.Lib;
 
 namespace TalmeVio.SpreadsheetFunctions.Queries
 {

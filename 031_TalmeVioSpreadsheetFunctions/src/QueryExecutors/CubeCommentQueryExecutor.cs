@@ -8,7 +8,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.SpreadsheetFunctions.Queries;
 
-using Arguments = TalmeVio.Model.Functions.Arguments;
 
 namespace TalmeVio.SpreadsheetFunctions.QueryExecutors
 {

@@ -10,7 +10,6 @@ using TalmeVio.Model;
 using TalmeVio.Xml.Serialization;
 
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.Data.Client.Extensions;
 
 namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
 {

@@ -5,7 +5,6 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.QueryExecutors;
-using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio

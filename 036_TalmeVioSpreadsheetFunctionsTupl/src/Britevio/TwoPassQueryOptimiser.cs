@@ -6,7 +6,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.CalculationEngine;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio

@@ -9,7 +9,6 @@ using TalmeVio.SpreadsheetFunctions.QueryExecutors;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable.QueryExecutors;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Dorrilia.QueryExecutors;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Lordanor.QueryExecutors;
-using TalmeVio.Interfaces.SpreadsheetFunctions;
 using TalmeVio.Model.CubeComments;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Dorrilia

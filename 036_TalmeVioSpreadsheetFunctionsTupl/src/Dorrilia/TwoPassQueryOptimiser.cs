@@ -6,8 +6,6 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common;
-using TalmeVio.ObjectModel;
-using TalmeVio.Model.XL;
 using TalmeVio;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Dorrilia

@@ -5,7 +5,6 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.CalculationEngine;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Lordanor.QueryExecutors;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable.QueryExecutors;

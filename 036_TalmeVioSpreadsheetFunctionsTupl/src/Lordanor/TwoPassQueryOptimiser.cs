@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TalmeVio.Base.Globalization;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Model.CalculationEngine;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common;
 
 

@@ -7,7 +7,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.Queries;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable
 {

@@ -10,7 +10,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
   /// Adds no behaviour of its own; it only binds the shared comment executor to this namespace's
   /// query type.
   /// </summary>
-  internal class CubeCommentQueryExecutor : QueryExecutors.CubeCommentQueryExecutor {
+  internal class CubeCommentQueryExecutor : TalmeVio.SpreadsheetFunctions.QueryExecutors.CubeCommentQueryExecutor {
     #region Constructor
 
     internal CubeCommentQueryExecutor(CubeCommentQuery ccq) : base(ccq) {

@@ -60,7 +60,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <summary>
     /// This method is not implemented for DataSeriesQuery because an Execute plan is not generated.
     /// </summary>
-    internal override Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures) {
+    internal override Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) {
       throw new NotImplementedException();
     }
 
@@ -68,7 +68,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// Columns come from the subclass set expression; rows hold one tuple per cell. Fully common
     /// hierarchies go to the where clause.
     /// </summary>
-    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures) {
+    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) {
       CalculateTupleCount();
 
       bool[] CommonMembers = IdentifyCommonMembers();

@@ -40,12 +40,12 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <summary>
     /// Builds the MDX string of a query.
     /// </summary>
-    internal abstract MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures);
+    internal abstract MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
 
     /// <summary>
     /// Builds the MDXReport object of a query
     /// </summary>
-    internal abstract Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures);
+    internal abstract Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
 
     #endregion
 
@@ -183,7 +183,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <param name="conn">The connection</param>
     /// <param name="WithMembersByHier">Pre-defined WITH clauses to the query</param>
     /// <param name="CalcMeasures">List of 'CalcMeasures' (aka Formulas and Combos)</param>
-    public void ExecuteReader(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures, IHierarchyNameFixer hierNameFixer) {
+    public void ExecuteReader(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures, IHierarchyNameFixer hierNameFixer) {
       m_hierNameFixer = hierNameFixer;
 
       Report MDXObject = null;

@@ -26,7 +26,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
 
     #endregion
 
-    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures) {
+    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) {
       CalculateTupleCount();
 
       bool[] CommonMembers = IdentifyCommonMembers();

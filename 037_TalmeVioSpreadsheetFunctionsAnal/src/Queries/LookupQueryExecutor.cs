@@ -52,11 +52,11 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
 
     #region Execution methods
 
-    internal override Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures) {
+    internal override Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) {
       throw new NotImplementedException();
     }
 
-    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, CalcMemberFunctionBase> CalcMeasures) {
+    internal override MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) {
       CalculateTupleCount();
 
       bool[] CommonMembers = IdentifyCommonMembers();

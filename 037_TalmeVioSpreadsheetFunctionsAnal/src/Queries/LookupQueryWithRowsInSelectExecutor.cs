@@ -47,13 +47,13 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
       sb.AppendLine(", {" + RowsHierMem + "} on 1");
     }
 
-    protected override IEnumerable<(string dim, string member)> GetWhereClauseMembers(bool[] CommonMembers) {
+    protected override IEnumerable<(string Hierarchy, string Tuple)> GetWhereClauseMembers(bool[] CommonMembers) {
       var CommonMembs = base.GetWhereClauseMembers(CommonMembers);
       // filter out common member if it's in the rows position
       if (LookupQueryWithRowsInSelect.RowsHierarchyIndex != -1) {
         string rowsHier = TwoPassQuery.Hierarchies[LookupQueryWithRowsInSelect.RowsHierarchyIndex];
         // A hierarchy placed on axis 1 must not also appear in the where clause.
-        CommonMembs = CommonMembs.Where(pair => pair.dim != rowsHier);
+        CommonMembs = CommonMembs.Where(pair => pair.Hierarchy != rowsHier);
       }
       return CommonMembs;
     }

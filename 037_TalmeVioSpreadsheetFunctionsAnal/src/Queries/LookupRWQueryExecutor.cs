@@ -9,7 +9,6 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
     using TalmeVio.Data.Access;
     using TalmeVio.Data.AnalysisServices;
     using TalmeVio.Data.Cache;
-    using TalmeVio.Data.Properties;
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Model;
     using TalmeVio.SpreadsheetFunctions.Queries;

@@ -8,7 +8,6 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.QueryGenerators;
 
-using TalmeVio.SpreadsheetFunctions.AnalysisServices.QueryGenerators;
 
 namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 {

@@ -54,7 +54,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
             return TwoPassQuery.IdentifyCommonMembers(StartIndex, TupleCount);
         }
 
-        protected List<CalcMemberFunctions.CalcMemberFunctionBase> GetCalcMeasuresRequired(DataEngine de, Connection conn, bool[] CommonMems, IDictionary<string, CalcMemberFunctions.CalcMemberFunctionBase> CalcMeasures)
+        protected List<CalcMemberFunctions.CalcMemberFunctionBase> GetCalcMeasuresRequired(DataEngine de, Connection conn, bool[] CommonMems, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures)
         {
             // Null, not an empty list, means no calculated measures are needed.
             if (CalcMeasures == null || CalcMeasures.Count == 0)

@@ -11,7 +11,6 @@ using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.QueryGenerators;
 
 using TalmeVio.SpreadsheetFunctions.AnalysisServices.CalcMemberFunctions;
-using TalmeVio.SpreadsheetFunctions.AnalysisServices.QueryGenerators;
 
 namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 {

@@ -5,13 +5,11 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TalmeVio.Collections;
-using TalmeVio.Core.Lib;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Model.CalculationEngine;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors;
 

@@ -2,9 +2,7 @@ using System;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.CubeRef;
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.Utilities;
 using System.Xml;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors

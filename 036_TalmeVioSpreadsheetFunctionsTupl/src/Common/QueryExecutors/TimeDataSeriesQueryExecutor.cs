@@ -3,7 +3,6 @@ using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.CubeRef;
 using TalmeVio.SpreadsheetFunctions.Queries;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors

@@ -1,8 +1,5 @@
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Model.CubeRef;
-using TalmeVio.Utilities;
-using TalmeVio.ObjectModel;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TalmeVio.Data;
-using TalmeVio.Model.CalculationEngine;
 using TalmeVio.SpreadsheetFunctions.Queries;
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors;
 

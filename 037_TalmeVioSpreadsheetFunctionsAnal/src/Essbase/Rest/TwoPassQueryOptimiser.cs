@@ -4,6 +4,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Essbase.Rest {
 
   using Model;
   using Data;
+  using Queries = TalmeVio.SpreadsheetFunctions.Queries;
 
   /// <summary>
   /// A query optimiser that supports all AS specific data lookup functions.

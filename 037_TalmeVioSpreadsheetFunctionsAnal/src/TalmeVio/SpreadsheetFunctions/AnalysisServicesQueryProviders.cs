@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using TalmeVio.Data;
-using TalmeVio.Functions.Queries;
 using TalmeVio.Model;
-using TalmeVio.Model.Functions.Queries;
 using TalmeVio.SpreadsheetFunctions.AnalysisServices;
-using TalmeVio.SpreadsheetFunctions.QueryBuilders;
 using TalmeVio.SpreadsheetFunctions.QueryExecutors;
 
 namespace TalmeVio.SpreadsheetFunctions

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.SpreadsheetFunctions.Queries;
-using TalmeVio.SpreadsheetFunctions.QueryExecutors.TupleSets;
 using TalmeVio.SpreadsheetFunctions.Common.QueryExecutors;
 
 namespace TalmeVio.SpreadsheetFunctions.Lordanor.QueryExecutors

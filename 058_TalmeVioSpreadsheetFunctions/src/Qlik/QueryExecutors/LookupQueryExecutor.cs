@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using TalmeVio.Data;
-using TalmeVio.Data.Tabular;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.SpreadsheetFunctions.Queries;

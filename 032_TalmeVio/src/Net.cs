@@ -482,6 +482,20 @@ public static class Net
     }
 
     /// <summary>
+    /// Gets <paramref name="url"/> with the <paramref name="client"/>, ensures the response is successful (throws otherwise)
+    /// and returns its content as a string.
+    /// </summary>
+    public static async Task<string> GetStringAsync(this IHttpClient client, string url)
+    {
+        using (var request = new HttpRequestMessage(HttpMethod.Get, url))
+        using (var response = await client.SendAsync(request).ConfigureAwait(false))
+        {
+            response.EnsureSuccessStatusCode();
+            return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
     /// Sends the request using the <paramref name="client"/>, ensures the response is successful (throws otherwise),
     /// and attempts to deserialize the returned content into an instance of <typeparamref name="T"/>
     /// </summary>

@@ -8,6 +8,10 @@ namespace TalmeVio.Model
         /// </summary>
         MoveAndSize = 1,
         Move = 2,
-        FreeFloating = 3
+        FreeFloating = 3,
+        /// <summary>
+        /// Shown outside the sheet (for example as a menu), not as an Excel shape.
+        /// </summary>
+        NotPlacedInExcel = 4
     }
 }

@@ -27,15 +27,15 @@ namespace TalmeVio.Model {
         /// Runs the matching action for every control in turn; a control of an unhandled type
         /// throws NotImplementedException and stops the loop partway through.
         /// </summary>
-        public static void ForEachControl(IEnumerable<IGuidObject> controls,
+        public static void ForEachControl(this IEnumerable<IGuidObject> controls,
             Action<Grid> onGrid,
             Action<Table> onTable,
             Action<DimensionSlicer> onDimensionSlicer,
             Action<SmallMultipleChart> onSmallMultipleChart,
             Action<Treemap> onTreemap,
-            Action<Viewport> onViewport,
-            Action<PagedViewport> onPagedViewport,
-            Action<Map> onMap,
+            Action<Viewport> onViewport = null,
+            Action<PagedViewport> onPagedViewport = null,
+            Action<Map> onMap = null,
             Action<Pager> onPager = null,
             Action<DimensionSlicerList> onDimensionSlicerList = null,
             Action<QueryGenerator> onQueryGenerator = null,
@@ -56,15 +56,15 @@ namespace TalmeVio.Model {
         /// Lazily yields one result per control, in input order; nothing runs until the sequence is
         /// enumerated, and enumerating twice calls the handlers twice.
         /// </summary>
-        public static IEnumerable<T> ForEachControl<T>(IEnumerable<IGuidObject> controls,
+        public static IEnumerable<T> ForEachControl<T>(this IEnumerable<IGuidObject> controls,
             Func<Grid, T> onGrid,
             Func<Table, T> onTable,
             Func<DimensionSlicer, T> onDimensionSlicer,
             Func<SmallMultipleChart, T> onSmallMultipleChart,
             Func<Treemap, T> onTreemap,
-            Func<Viewport, T> onViewport,
-            Func<PagedViewport, T> onPagedViewport,
-            Func<Map, T> onMap,
+            Func<Viewport, T> onViewport = null,
+            Func<PagedViewport, T> onPagedViewport = null,
+            Func<Map, T> onMap = null,
             Func<Pager, T> onPager = null,
             Func<DimensionSlicerList, T> onDimensionSlicerList = null,
             Func<QueryGenerator, T> onQueryGenerator = null,
@@ -83,15 +83,15 @@ namespace TalmeVio.Model {
             }
         }
 
-        public static void ForControl(IGuidObject ctrl,
+        public static void ForControl(this IGuidObject ctrl,
             Action<Grid> onGrid,
             Action<Table> onTable,
             Action<DimensionSlicer> onDimensionSlicer,
             Action<SmallMultipleChart> onSmallMultipleChart,
             Action<Treemap> onTreemap,
-            Action<Viewport> onViewport,
-            Action<PagedViewport> onPagedViewport,
-            Action<Map> onMap,
+            Action<Viewport> onViewport = null,
+            Action<PagedViewport> onPagedViewport = null,
+            Action<Map> onMap = null,
             Action<Pager> onPager = null,
             Action<DimensionSlicerList> onDimensionSlicerList = null,
             Action<QueryGenerator> onQueryGenerator = null,
@@ -114,15 +114,15 @@ namespace TalmeVio.Model {
         /// Returns the result of the callback for the control's type, or default(T) when that
         /// callback is null; a null control throws ArgumentNullException.
         /// </summary>
-        public static T ForControl<T>(IGuidObject ctrl,
+        public static T ForControl<T>(this IGuidObject ctrl,
             Func<Grid, T> onGrid,
             Func<Table, T> onTable,
             Func<DimensionSlicer, T> onDimensionSlicer,
             Func<SmallMultipleChart, T> onSmallMultipleChart,
             Func<Treemap, T> onTreemap,
-            Func<Viewport, T> onViewport,
-            Func<PagedViewport, T> onPagedViewport,
-            Func<Map, T> onMap,
+            Func<Viewport, T> onViewport = null,
+            Func<PagedViewport, T> onPagedViewport = null,
+            Func<Map, T> onMap = null,
             Func<Pager, T> onPager = null,
             Func<DimensionSlicerList, T> onDimensionSlicerList = null,
             Func<QueryGenerator, T> onQueryGenerator = null,

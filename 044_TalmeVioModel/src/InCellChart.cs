@@ -181,7 +181,7 @@ namespace TalmeVio.Model
             reader.Read();
             break;
           case "parameters":
-            this.Parameters.ReadXml<string>(reader, "parameters", "parameter");
+            this.Parameters.ReadXml(reader, "parameters", "parameter");
             break;
           default:
             reader.Skip();

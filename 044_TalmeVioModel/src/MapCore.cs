@@ -21,6 +21,8 @@ namespace TalmeVio.Model {
     /// </remarks>
 
     public partial class Map : SerialisableObject, IRangeDrivenObject, IGuidObject, IFloatingObject, IDataSourcedObject {
+        private static readonly System.Globalization.CultureInfo InvariantCulture = System.Globalization.CultureInfo.InvariantCulture;
+
         /// <summary>
         /// Set once the map size has been converted to points, either by SetDpi or from a saved
         /// mapsizeinpts. This stops a second conversion.

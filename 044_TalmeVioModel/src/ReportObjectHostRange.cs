@@ -13,7 +13,7 @@ namespace TalmeVio.Model
   /// LinkType is stored in XML as its integer value, so reordering these members changes the
   /// meaning of saved files.
   /// </summary>
-  public enum ReportObjectLinkItemType { MeasureLink, HierarchyLink, ColumnLink }
+  public enum ReportObjectLinkItemType { MeasureLink, HierarchyLink, ColumnLink, MemberResults, MemberSelections, CustomMemberSelection, Master, Value, MapObjectValue }
 
   /// <summary>
   /// Base for the links between report objects; subclasses identify the linked item either by

@@ -3407,6 +3407,20 @@ namespace TalmeVio.Model
         }
 
         /// <summary>
+        /// A Y series with Z values (size and colour).
+        /// </summary>
+        public interface IYZSmallMultipleSeries : IYSmallMultipleSeries, IZSmallMultipleSeries
+        {
+        }
+
+        /// <summary>
+        /// An XY series with Z values (bubble charts).
+        /// </summary>
+        public interface IXYZSmallMultipleSeries : IXYSmallMultipleSeries, IZSmallMultipleSeries
+        {
+        }
+
+        /// <summary>
         /// a data storage interface used for animation purposes
         /// </summary>
         public interface IAnimatedSeries

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
+using static TalmeVio.Xml.Serialization.SerialisableObject;
 
 namespace TalmeVio.Model
 {

@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Globalization;
 using TalmeVio.Data;
 using TalmeVio.Extensions;
+using TalmeVio.Model.Analysis;
 using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Model.Charting

@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using Newtonsoft.Json;
 using TalmeVio.Environments;
-using TalmeVio.XL2;
 
 namespace TalmeVio.Identity.Dorrilia
 {

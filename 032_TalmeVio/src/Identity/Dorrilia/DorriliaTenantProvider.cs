@@ -6,7 +6,6 @@ using System.Text;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using TalmeVio.Environments;
-using TalmeVio.XL2;
 
 namespace TalmeVio.Identity.Dorrilia
 {

@@ -82,7 +82,7 @@ namespace TalmeVio.Model.Charting.JSCharting
 					case "backcolour": Backcolour = Color.FromArgb(reader.ReadElementContentAsInt()); break;
 					// The enum is matched by name, ignoring case, so renaming a member breaks
 					// saved files but renumbering one does not.
-					case "verticalalignment": VerticalAlignment = (CellFormat.VerticalAlignments)Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true); break;
+					case "verticalalignment": VerticalAlignment = (CellFormat.VerticalAlignments)System.Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true); break;
 					case "autosizetext": AutoSizeText = IsTrue(reader.ReadElementContentAsString()); break;
 					case "orientation": Orientation = reader.ReadElementContentAsInt(); break;
 					default:

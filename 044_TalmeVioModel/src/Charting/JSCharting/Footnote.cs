@@ -5,6 +5,7 @@ using TalmeVio.Xml.Serialization;
 using TalmeVio.Xml;
 using System.Drawing;
 using System.Globalization;
+using static TalmeVio.Xml.Serialization.SerialisableObject;
 
 namespace TalmeVio.Model.Charting.JSCharting
 {
@@ -103,7 +104,7 @@ namespace TalmeVio.Model.Charting.JSCharting
 					case "richtext": RichText = reader.ReadElementContentAsString(); break;
 					case "html": Html = reader.ReadElementContentAsString(); break;
 					case "backcolour": Backcolour = Color.FromArgb(reader.ReadElementContentAsInt()); break;
-					case "verticalalignment": VerticalAlignment = (CellFormat.VerticalAlignments)Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true); break;
+					case "verticalalignment": VerticalAlignment = (CellFormat.VerticalAlignments)System.Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true); break;
 					case "autosizetext": AutoSizeText = IsTrue(reader.ReadElementContentAsString()); break;
 					case "orientation": Orientation = reader.ReadElementContentAsInt(); break;
 					case "x": X = reader.ReadElementContentAsInt(); break;

@@ -1,4 +1,5 @@
 namespace TalmeVio.Data.ProxyClient.DataProxy {
+    using ProxyInformation = TalmeVio.Data.Proxy.ProxyInformation;
     using System;
 
 //------------------------------------------------------------------------------

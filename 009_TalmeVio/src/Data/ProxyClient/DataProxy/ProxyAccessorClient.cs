@@ -1,6 +1,7 @@
 #pragma warning disable 1591
 
 namespace TalmeVio.Data.ProxyClient.DataProxy {
+    using ProxyInformation = TalmeVio.Data.Proxy.ProxyInformation;
     
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]

@@ -1,4 +1,5 @@
 namespace TalmeVio.Data.ProxyClient.RelationalDataProxy {
+    using ProxyInformation = TalmeVio.Data.Proxy.ProxyInformation;
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
     [System.ServiceModel.ServiceContractAttribute(Namespace="http://talmevio.com", ConfigurationName="RelationalDataProxy.IRelationalProxyAccessor")]
     public interface IRelationalProxyAccessor {

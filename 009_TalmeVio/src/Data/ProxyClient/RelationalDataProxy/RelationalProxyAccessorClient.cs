@@ -1,4 +1,5 @@
 namespace TalmeVio.Data.ProxyClient.RelationalDataProxy {
+    using ProxyInformation = TalmeVio.Data.Proxy.ProxyInformation;
       [System.Diagnostics.DebuggerStepThroughAttribute()]
         [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
         public class RelationalProxyAccessorClient : System.ServiceModel.ClientBase<IRelationalProxyAccessor>, IRelationalProxyAccessor {

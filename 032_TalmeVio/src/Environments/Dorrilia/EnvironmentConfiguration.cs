@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TalmeVio.Environments.Dorrilia
+{
+	/// <summary>
+	/// A Dorrilia environment: where its platform and authentication services are reached.
+	/// The service cannot be had here, so the one known environment, "Default", points at
+	/// this machine.
+	/// </summary>
+	public class EnvironmentConfiguration : TalmeVio.Environments.EnvironmentConfiguration
+	{
+		private static readonly List<EnvironmentConfiguration> _environments = new List<EnvironmentConfiguration>
+		{
+			new EnvironmentConfiguration { Name = "Default", Caption = "Default", BaseUrl = "http://127.0.0.1", AuthApiBaseUrl = "http://127.0.0.1", IsProduction = true }
+		};
+
+		public string BaseUrl { get; set; }
+
+		public string AuthApiBaseUrl { get; set; }
+
+		public bool IsProduction { get; set; }
+
+		public static IEnumerable<EnvironmentConfiguration> GetEnvironments()
+		{
+			return _environments;
+		}
+
+		/// <summary>
+		/// The environment with the given name; the default one when the name is unknown.
+		/// </summary>
+		public static EnvironmentConfiguration GetEnvironment(string name)
+		{
+			return _environments.FirstOrDefault(e => e.Name == name) ?? _environments[0];
+		}
+	}
+}

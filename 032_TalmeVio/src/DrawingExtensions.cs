@@ -362,7 +362,7 @@ namespace TalmeVio
             return colors.FirstOrDefault(c => c.A > 0);
         }
 
-        public static String ToHtml(Color c)
+        public static String ToHtml(this Color c)
         {
             // Partial alpha emits CSS rgba with alpha to two decimals; e.g. A=128 gives 0.50.
             if (c.A == 255)

@@ -107,7 +107,7 @@ namespace TalmeVio.Model
 						break;
 					case "verticalalignment":
 						// Parsing ignores case; an unknown name throws instead of using a default.
-						VerticalAlignment = (CellFormat.VerticalAlignments)Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true);
+						VerticalAlignment = (CellFormat.VerticalAlignments)System.Enum.Parse(typeof(CellFormat.VerticalAlignments), reader.ReadElementContentAsString(), true);
 						break;
 					case "autosizetext":
 						AutoSizeText = SerialisableObject.IsTrue(reader.ReadElementContentAsString());

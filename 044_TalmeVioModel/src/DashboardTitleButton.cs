@@ -119,11 +119,11 @@ namespace TalmeVio.Model
                     case "action":
                         // Enum.Parse throws on a name the enum does not have, so an unknown action
                         // stops the whole load.
-                        Action = (DashboardTitleButtonAction)Enum.Parse(typeof(DashboardTitleButtonAction), reader.ReadElementContentAsString());
+                        Action = (DashboardTitleButtonAction)System.Enum.Parse(typeof(DashboardTitleButtonAction), reader.ReadElementContentAsString());
                         break;
 
                     case "dashaction":
-                        DashboardAction = (DashboardTitleButtonDashboardAction)Enum.Parse(typeof(DashboardTitleButtonDashboardAction), reader.ReadElementContentAsString());
+                        DashboardAction = (DashboardTitleButtonDashboardAction)System.Enum.Parse(typeof(DashboardTitleButtonDashboardAction), reader.ReadElementContentAsString());
                         break;
 
                     case "keepratio":

@@ -15,6 +15,10 @@ namespace TalmeVio.Model
         /// <summary>	The table query.	</summary>
         TableQuery,
         PivotViewSource,
-        Tabular
+        Tabular,
+        /// <summary>	A report of a TM1 server.	</summary>
+        Tm1Report,
+        /// <summary>	A Cognos report.	</summary>
+        CognosReport
     }
 }

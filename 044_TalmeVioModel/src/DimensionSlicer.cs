@@ -609,7 +609,7 @@ namespace TalmeVio.Model
                     switch (DataSourceType)
                     {
                         case DataSourceTypes.Cube:
-                            drivingRanges = ((IRangeDrivenReport)Report).GetDrivingRanges(false);
+                            drivingRanges = Report.GetDrivingRanges(false);
                             break;
 
                         case DataSourceTypes.Range:
@@ -636,7 +636,7 @@ namespace TalmeVio.Model
                 switch (DataSourceType)
                 {
                     case DataSourceTypes.Cube:
-                        drivingRanges = ((IRangeDrivenReport)Report).GetDrivingRanges(false);
+                        drivingRanges = Report.GetDrivingRanges(false);
                         break;
 
                     case DataSourceTypes.Range:

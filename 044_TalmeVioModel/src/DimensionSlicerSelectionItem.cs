@@ -48,7 +48,7 @@ namespace TalmeVio.Model
         {
             var sl = Slicer;
             if (sl != null)
-                return sl.GetMembers(Axes.Rows).ToList();
+                return sl.GetMembers(Axes.Rows, 0).ToList();
             // With no slicer, an empty list is returned instead of null.
             return new List<string>();
         }

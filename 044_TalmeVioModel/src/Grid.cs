@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Xml;
 
 using TalmeVio.Collections;
+using TalmeVio.Xml.Serialization;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;

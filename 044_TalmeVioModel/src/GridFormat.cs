@@ -38,7 +38,9 @@ namespace TalmeVio.Model
         /// <summary> Band  and marker are to bands and markers are filled according to percentage between 0% and 100%.	</summary>
         Fill = 0,
         /// <summary> One of the three fixed bands and markers style is used according to percentage.	</summary>
-        FitToBands
+        FitToBands,
+        /// <summary> Bands drawn within the values' own range, which they do not widen.	</summary>
+        Inline
     }
     /// <summary>	Values that represent in cell bar label types.	</summary>
     public enum InCellBarLabelType

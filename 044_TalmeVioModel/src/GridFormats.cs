@@ -11,7 +11,7 @@ namespace TalmeVio.Model
 {
 	public class GridFormats
 	{
-		private static GridFormatType[] GridFormatTypeValues = (GridFormatType[])Enum.GetValues(typeof(GridFormatType));
+		private static GridFormatType[] GridFormatTypeValues = (GridFormatType[])System.Enum.GetValues(typeof(GridFormatType));
 
 		public const string ClientCalculationHierarchyNamePlaceholder = "TalmeVioCalculation";
 
@@ -1002,7 +1002,7 @@ namespace TalmeVio.Model
 		{
 			return
 				GridSliceHighlights
-				.Where( slice => checkHighlight(slice) && slice.DimensionList.Equals( hierarchies, CompareStrings ) && slice.MemberList.Equals( members, CompareStrings ) )
+				.Where( slice => checkHighlight(slice) && slice.DimensionList.SequenceEqual( hierarchies, CompareStrings ) && slice.MemberList.SequenceEqual( members, CompareStrings ) )
 				.FirstOrDefault();
 		}
 
@@ -1069,7 +1069,7 @@ namespace TalmeVio.Model
 				{
 					member_captions = members.Select(m => de.GetMemberOrColonCalculationCaption(conn, m)).ToList();
 				}
-				catch (MetadataException)
+				catch (TalmeVio.Data.Access.MetadataException)
 				{
 					// One of the captions couldn't be retreived for some reason (i.e. The hierarchy is in a different dimension)
 					return null;

@@ -906,7 +906,7 @@ namespace TalmeVio.Model
 					AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, InCellChartHelper.CompareInsertType.BackgroundTriangle), sb, ref nCharPos);
                     oResult.AddFormat(nCharPos, 1, backColor);
 					//add triangle with offset autocorrected by the character below;
-					AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareTriangle ? InCellChartHelper.CompareInsertType.ValueUp : InCellChartHelper.CompareInsertType.ValueDown), sb, ref nCharPos);
+					AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareTriangle ? InCellChartHelper.CompareInsertType.SolidTriangle : InCellChartHelper.CompareInsertType.HollowTriangle), sb, ref nCharPos);
                     oResult.AddFormat(nCharPos, 1, Colour);
 					nLastPos = nUnitPos;
 					break;
@@ -929,7 +929,7 @@ namespace TalmeVio.Model
 						nLastPos = nLastPos + 23;
 					}
 					//add the compare bar;
-					AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos + offsetFactor, oPart == BoxPlotPart.CompareDiffDown ? InCellChartHelper.CompareInsertType.DiffDown : InCellChartHelper.CompareInsertType.DiffUp), sb, ref nCharPos);
+					AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos + offsetFactor, oPart == BoxPlotPart.CompareDiffDown ? InCellChartHelper.CompareInsertType.BarDown : InCellChartHelper.CompareInsertType.BarUp), sb, ref nCharPos);
 					oResult.AddFormat(nCharPos, 1, Colour);
 					break;
 			}
@@ -1242,7 +1242,7 @@ namespace TalmeVio.Model
 							oResult.AddFormat(nCharPos, 1, PreColour);
 							nLastPos = nLastPos + 23;
 						}
-						AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareDiffDown ? InCellChartHelper.CompareInsertType.DiffDown : InCellChartHelper.CompareInsertType.DiffUp), sb, ref nCharPos);
+						AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareDiffDown ? InCellChartHelper.CompareInsertType.BarDown : InCellChartHelper.CompareInsertType.BarUp), sb, ref nCharPos);
 						
 						
 						if (nLastPos >= InCellChartHelper.MaxBarValue - 1)
@@ -1265,7 +1265,7 @@ namespace TalmeVio.Model
 						AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, InCellChartHelper.CompareInsertType.BackgroundTriangle), sb, ref nCharPos);
 						oResult.AddFormat(nCharPos, 1, backColor);
 						//add triangle with offset autocorrected by the character below;
-						AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareTriangle? InCellChartHelper.CompareInsertType.ValueUp : InCellChartHelper.CompareInsertType.ValueDown), sb, ref nCharPos);
+						AddChar(InCellChartHelper.GetCompareInsertUnicodeValue(nUnitPos, oPart == BoxPlotPart.CompareTriangle? InCellChartHelper.CompareInsertType.SolidTriangle : InCellChartHelper.CompareInsertType.HollowTriangle), sb, ref nCharPos);
 						nLastPos = nUnitPos; 
 						break;
 

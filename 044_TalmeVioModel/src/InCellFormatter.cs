@@ -67,7 +67,7 @@ namespace TalmeVio.Model
             return format;
         }
 
-        internal InCellFormatter AddFormat(int from, int length, int colour, string dataLabelFontName, float dataLabelFontSize, bool bold)
+        internal InCellFormatter AddFormat(int from, int length, int colour, string dataLabelFontName, float dataLabelFontSize = -1, bool bold = false)
         {
             // Clearing _lastValue means a run with explicit font settings is never extended by a
             // later AddFormat of the same colour.

@@ -58,7 +58,7 @@ namespace TalmeVio.Model
 						break;
 
 					case "type":
-						Type = (TLinkType)Enum.Parse(typeof(TLinkType), reader.Value);
+						Type = (TLinkType)System.Enum.Parse(typeof(TLinkType), reader.Value);
 						break;
 				}
 			}

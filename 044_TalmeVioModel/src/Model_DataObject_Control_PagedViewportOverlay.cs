@@ -85,9 +85,9 @@ namespace TalmeVio.Model {
                     case "viewportguid": ViewportGuid = Guid.Parse(reader.ReadElementContentAsString()); continue;
                     // Enum names must match exactly as written by ToString; an unknown name throws
                     // ArgumentException.
-                    case "action": Action = (PagedViewportOverlayAction)Enum.Parse(typeof(PagedViewportOverlayAction), reader.ReadElementContentAsString()); continue;
-                    case "halign": HAlignment = (PagedViewportOverlayHorizontalAlignment)Enum.Parse(typeof(PagedViewportOverlayHorizontalAlignment), reader.ReadElementContentAsString()); continue;
-                    case "valign": VAlignment = (PagedViewportOverlayVerticalAlignment)Enum.Parse(typeof(PagedViewportOverlayVerticalAlignment), reader.ReadElementContentAsString()); continue;
+                    case "action": Action = (PagedViewportOverlayAction)System.Enum.Parse(typeof(PagedViewportOverlayAction), reader.ReadElementContentAsString()); continue;
+                    case "halign": HAlignment = (PagedViewportOverlayHorizontalAlignment)System.Enum.Parse(typeof(PagedViewportOverlayHorizontalAlignment), reader.ReadElementContentAsString()); continue;
+                    case "valign": VAlignment = (PagedViewportOverlayVerticalAlignment)System.Enum.Parse(typeof(PagedViewportOverlayVerticalAlignment), reader.ReadElementContentAsString()); continue;
                     case "keepratio": KeepRatio = IsTrue(reader.ReadElementContentAsString()); continue;
                     case "isimage": IsImage = IsTrue(reader.ReadElementContentAsString()); continue;
                     case "isimagerange": IsImageRange = IsTrue(reader.ReadElementContentAsString()); continue;

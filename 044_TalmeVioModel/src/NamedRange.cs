@@ -56,7 +56,7 @@ namespace TalmeVio.Model
             {
                 // Global names are looked up in the workbook's name table; any other scope is
                 // looked up in the context sheet's names.
-                if (this.NameScope == TalmeVio.Model.Name.Scopes.Global)
+                if (this.NameScope == TalmeVio.Model.Name.Scopes.Workbook)
                     _range = _wsContext.Workbook.Names[this.Name].RefersToRange;
                 else
                     _range = _wsContext.Names[this.Name].RefersToRange;

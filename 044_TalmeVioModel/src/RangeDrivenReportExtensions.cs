@@ -391,7 +391,7 @@ namespace TalmeVio.Model
         /// <param name="report"></param>
         /// <param name="oSourceSheet"></param>
         /// <param name="oDestSheet"></param>
-        public static void UpdateDrivingRanges(this Report report, Worksheet oSourceSheet, Worksheet oDestSheet, bool IncludeUnused)
+        public static void UpdateDrivingRanges(this Report report, Worksheet oSourceSheet, Worksheet oDestSheet, bool IncludeUnused = false)
         {
             // References on oSourceSheet are retargeted to oDestSheet, for example after a sheet
             // is copied.
@@ -407,7 +407,7 @@ namespace TalmeVio.Model
         /// <param name="rangeToCheck"></param>
         /// <param name="report"></param>
         /// <param name="shiftTo"></param>
-        public static void UpdateDrivingRanges(this Report report, Range rangeToCheck, Range shiftTo, bool IncludeUnused)
+        public static void UpdateDrivingRanges(this Report report, Range rangeToCheck, Range shiftTo, bool IncludeUnused = false)
         {
             // References that match rangeToCheck are moved to shiftTo.
             var rangeUpdater = new RangeShiftUpdater(rangeToCheck, shiftTo);
@@ -422,7 +422,7 @@ namespace TalmeVio.Model
         /// Only tests ranges on the sheet given
         /// </summary>
         /// <param name="report"></param>
-        public static void UpdateDrivingRanges(this Report report, string sheetName, Size distance, bool IncludeUnused)
+        public static void UpdateDrivingRanges(this Report report, string sheetName, Size distance, bool IncludeUnused = false)
         {
             var rangeUpdater = new RangeOffsetUpdater(sheetName, distance);
             RangeObjectUpdateIterator iter = new RangeObjectUpdateIterator(report, rangeUpdater);

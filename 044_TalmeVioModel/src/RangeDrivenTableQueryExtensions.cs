@@ -38,7 +38,7 @@ namespace TalmeVio.Model
 		/// <summary>
 		/// Update any Range objects that reference the oSourceSheet worksheet to use the oDestSheet.
 		/// </summary>
-		public static void UpdateDrivingRanges(Data.ITableQuery query, Worksheet oSourceSheet, Worksheet oDestSheet)
+		public static void UpdateDrivingRanges(this Data.ITableQuery query, Worksheet oSourceSheet, Worksheet oDestSheet)
 		{
 			// Report checks come first in each overload so the generic updater path never sees a
 			// Report.
@@ -55,7 +55,7 @@ namespace TalmeVio.Model
 			}
 		}
 
-		public static void UpdateDrivingRanges(Data.ITableQuery query, Range rangeToCheck, Range shiftTo)
+		public static void UpdateDrivingRanges(this Data.ITableQuery query, Range rangeToCheck, Range shiftTo)
 		{
 			if (query is Data.ReportDefinition.Report rep)
 			{
@@ -70,7 +70,7 @@ namespace TalmeVio.Model
 			}
 		}
 
-		public static void UpdateDrivingRanges(Data.ITableQuery query, string sheetName, System.Drawing.Size distance)
+		public static void UpdateDrivingRanges(this Data.ITableQuery query, string sheetName, System.Drawing.Size distance)
 		{
 			if (query is Data.ReportDefinition.Report rep)
 			{

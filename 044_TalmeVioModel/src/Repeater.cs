@@ -717,7 +717,7 @@ namespace TalmeVio.Model
                     case "fmtcndref":
                         if (headerRange != null && cfranges != null)
                         {
-                            conditionalFormats.Add(Tuple.Create<Range, List<List<Range>>>(headerRange, cfranges));
+                            conditionalFormats.Add(System.Tuple.Create<Range, List<List<Range>>>(headerRange, cfranges));
                             headerRange = null;
                             cfranges = null;
                         }

@@ -126,7 +126,7 @@ namespace TalmeVio.Model
 
             Permissions = new PermissionCollection<SmallMultiplePermissions>();
 
-            ChartTitle = new Title();
+            ChartTitle = new Charting.JSCharting.Title();
 
             Footnotes = new FootnoteCollection();
 
@@ -1878,7 +1878,7 @@ namespace TalmeVio.Model
                     case "charttitle":
                         // A fresh Title is created before reading so values from an earlier load
                         // do not carry over.
-                        ChartTitle = new Title();
+                        ChartTitle = new Charting.JSCharting.Title();
                         ChartTitle.ReadXml(reader);
                         break;
 
@@ -4082,7 +4082,7 @@ namespace TalmeVio.Model
             /// <summary>
             /// Readable shorthand - always null if empty or whitespace
             /// </summary>
-            public bool IsEmpty { get { return Axis == AxisType.Series && (SeriesTemplate == null || SeriesTemplate.IsEmpty) && Format == null; } }
+            public bool IsEmpty { get { return Type == Types.Series && (SeriesTemplate == null || SeriesTemplate.IsEmpty) && Format == null; } }
 
             /// <summary>
             /// Gets the tuple that defines the series

@@ -503,7 +503,7 @@ namespace TalmeVio.Model
             Transpose = false;
             ShiftRows = ShiftCells.NoShift;
             ShiftColumns = ShiftCells.NoShift;
-            InsertedValueHandling = InsertedValueHandling.NewFormula;
+            InsertedValueHandling = InsertedValueHandling.Automatic;
             MergeCells = false;
             UseApostropheInFrontOfStrings = true;
             SerialisationReferenceStyle = ReferenceStyles.A1;
@@ -567,7 +567,7 @@ namespace TalmeVio.Model
                     // other value throws, including a bad value read from XML.
                     switch (value)
                     {
-                        case DimensionSlicer.TreeTableLayouts.SingleColumn:
+                        case DimensionSlicer.TreeTableLayouts.DepthColumn:
                         case DimensionSlicer.TreeTableLayouts.ParentColumn:
                             _layout = value;
                             break;
@@ -593,7 +593,7 @@ namespace TalmeVio.Model
                     switch (Layout)
                     {
                         // The key column is also the tree structure in the case of a single column layout
-                        case DimensionSlicer.TreeTableLayouts.SingleColumn:
+                        case DimensionSlicer.TreeTableLayouts.DepthColumn:
                             {
                                 return HasKeyColumn ? 0 : -1;
                             }
@@ -615,7 +615,7 @@ namespace TalmeVio.Model
                 get
                 {
                     // The depth column only exists for the single column layout
-                    return Layout == DimensionSlicer.TreeTableLayouts.SingleColumn ? KeyColumnIndex + 1 : -1;
+                    return Layout == DimensionSlicer.TreeTableLayouts.DepthColumn ? KeyColumnIndex + 1 : -1;
                 }
             }
 
@@ -637,7 +637,7 @@ namespace TalmeVio.Model
                 {
                     // The drilled column follows the depth or parent column; for a parent layout
                     // that gives 0 key, 1 parent, 2 drilled.
-                    return HasDrilledColumn ? (Layout == DimensionSlicer.TreeTableLayouts.SingleColumn ? DepthColumnIndex : ParentColumnIndex) + 1 : -1;
+                    return HasDrilledColumn ? (Layout == DimensionSlicer.TreeTableLayouts.DepthColumn ? DepthColumnIndex : ParentColumnIndex) + 1 : -1;
                 }
             }
 

@@ -70,6 +70,12 @@ namespace TalmeVio.Model
         /// </summary>
         public Range Range { get; set; }
 
+        /// <summary>
+        /// The address of Range when the range could not be made while loading; the workbook makes
+        /// it once all sheets are loaded.
+        /// </summary>
+        public string RangeAddress { get; set; }
+
         public Color BackColor { get; set; }
         public Color BorderColor { get; set; }
         public int BorderWidth { get; set; }
@@ -179,7 +185,7 @@ namespace TalmeVio.Model
                 {
                     case "guid": Guid = new Guid(reader.Value); break;
                     case "name": Name = reader.Value; break;
-                    case "type": Type = (Types)Enum.Parse(typeof(Types), reader.Value); break;
+                    case "type": Type = (Types)System.Enum.Parse(typeof(Types), reader.Value); break;
                     case "bordercolor": BorderColor = ColorTranslator.FromHtml(reader.Value); break;
                     case "borderwidth": BorderWidth = int.Parse(reader.Value, CultureInfo.InvariantCulture); break;
                     case "backcolor": BackColor = ColorTranslator.FromHtml(reader.Value); break;

@@ -456,7 +456,7 @@ namespace TalmeVio.Model
 
             string measuresDimUN = de.GetCubeProp(conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
             Dimension currentMeasures = GetAndClearDimension(dims, measuresDimUN);
-            Member measure = de.InitMember(conn, Measure);
+            TalmeVio.Data.ReportDefinition.Member measure = de.InitMember(conn, Measure);
             currentMeasures.MemberSelections.Add(new MemberSelection(measure, MemberSelectionType.Inclusion));
         }
 

@@ -19,6 +19,7 @@ using TalmeVio.Model.Scheduling;
 using TalmeVio.Model.SqlArea;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Reflection;
+using TalmeVio.Model.Analysis;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
 
@@ -263,7 +264,7 @@ namespace TalmeVio.Model
 			// Business rules are updated and skipped together with the formats.
 			if (!InUpdateFormatsSuspension || !updatedFormatsDuringSuspension)
 			{
-				using (_logger.DebugTimer())
+				using (_logger.DebugTimer("Updating grid formats"))
 				{
 					GridFormats.UpdateFormats(GetFormatSheet());
 					if (InUpdateFormatsSuspension)

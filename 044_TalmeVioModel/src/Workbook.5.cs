@@ -82,7 +82,7 @@ namespace TalmeVio.Model
                             // SQL query links apply unconditionally. Report links must match the
                             // query's compatible hierarchy, and any other link types are added
                             // after them.
-                            links = ReportLinks.OfType<SqlQueryLink>().Where(link => link.SourceID == report.Guid)
+                            links = ReportLinks.OfType<SqlQueryLink>().Where(link => link.SourceID == report.Guid).Cast<ReportObjectLink>()
                                     .Union(ReportLinks.OfType<ReportLink>().Where(link => link.SourceID == report.Guid && link.DimensionLinks.Exists(gdl => gdl.LinkType == ReportObjectLinkItemType.CustomMemberSelection && gdl.UniqueName == query.CompatibleHierarchy)))
                                     .Union(ReportLinks.Where(link => !(link is SqlQueryLink) && !(link is ReportLink) && link.SourceID == report.Guid));
                         }

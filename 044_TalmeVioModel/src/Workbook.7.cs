@@ -409,7 +409,7 @@ namespace TalmeVio.Model
             break;
 
           case "schedulingimagerange":
-            this.SchedulingImageRange = this.ReadRangeElementWithName(reader, "schedulingimagerange", (reader2) => this.ReadUnknownElement(reader2));
+            this.SchedulingImageRange = ReadRangeElementWithName(reader, "schedulingimagerange", (reader2) => this.ReadUnknownElement(reader2));
             break;
 
           case "schedulingrenderranges":
@@ -725,7 +725,7 @@ namespace TalmeVio.Model
 
       if (this.SchedulingImageRange != null)
       {
-        this.WriteRangeElementWithName(writer, this.SchedulingImageRange, "schedulingimagerange");
+        WriteRangeElementWithName(writer, this.SchedulingImageRange, "schedulingimagerange");
       }
 
       this.SchedulingRenderRanges.WriteXml(writer);
@@ -764,7 +764,7 @@ namespace TalmeVio.Model
       ConnectionAlias aliases = null;
       foreach (var connection in this.Connections)
       {
-        if (this.DataEngine.Aliases.TryGetAliases(connection, ref aliases) && aliases.HasAliases())
+        if (this.DataEngine.Aliases.TryGetAliases(connection, out aliases) && aliases.HasAliases())
         {
           writer.WriteStartElement("cubealias");
           writer.WriteAttributeString("connid", connection.Id.ToString(CultureInfo.InvariantCulture));

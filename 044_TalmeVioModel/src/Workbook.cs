@@ -219,7 +219,7 @@ namespace TalmeVio.Model
             if (DetachedUnknownElementReader.TryReadCustomXml(sender, reader, out ret))
                 return ret;
 
-            if (DataEngine.TryReadCustomXml(sender, reader , ref ret))
+            if (DataEngine.TryReadCustomXml(sender, reader , out ret))
                 return ret;
 
             string name = reader.Name;
@@ -988,6 +988,30 @@ namespace TalmeVio.Model
             if (V5Book)
 	        V5ConvertBook();
         }
+        /// <summary>
+        /// What an attribute of a version 5 book's dimension was used for.
+        /// </summary>
+        public enum AttributionType
+        {
+            Parents,
+            Ordering
+        }
+
+        /// <summary>
+        /// The attribute uses of a version 5 book, by dimension; the "advid" fix-ups read it when
+        /// they run.
+        /// </summary>
+        protected Dictionary<string, AttributionType> V5BookAttributions { get; } = new Dictionary<string, AttributionType>();
+
+        /// <summary>
+        /// Version 5 "driven from range" groupings have no counterpart in this model: the dimension
+        /// is left as read, and the loss is logged.
+        /// </summary>
+        protected virtual void ConvertV5DrivenFromRange(TalmeVio.Data.ReportDefinition.Dimension dim, string type)
+        {
+            _logger.Warning("Version 5 driven-from-range grouping {type} of {dimension} is not converted", type, dim.UniqueName);
+        }
+
         /// <summary>
         /// Setting the list to null after running means each fix-up runs once; a second call does
         /// nothing until new fix-ups are added.

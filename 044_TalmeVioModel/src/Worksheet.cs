@@ -1155,7 +1155,7 @@ namespace TalmeVio.Model
                 bt = bt.ToLower();
                 if (bt.StartsWith("band"))
                 {
-                    bandingType = bt == "bandfill" ? InCellBandType.Fill : InCellBandType.Stripe;
+                    bandingType = bt == "bandfill" ? InCellBandType.Fill : InCellBandType.FitToBands;
                     if (MicroChartBase.TryGetQualititiveRanges(this, parameters, 22, new double[] { 0 }, out double[] tempBandingValues))
                     {
                         // A single boundary value is not enough to form bands, so banding values

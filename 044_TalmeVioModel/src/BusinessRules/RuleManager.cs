@@ -344,7 +344,7 @@ namespace TalmeVio.Model.BusinessRules
 		/// </summary>
 		private static RuleTypes? GetRuleType(string s)
 		{
-			if (Enum.TryParse(s, true, out RuleTypes rt))
+			if (System.Enum.TryParse(s, true, out RuleTypes rt))
 			{
 				return rt;
 			}
@@ -737,7 +737,7 @@ namespace TalmeVio.Model.BusinessRules
 											// A plain member name is resolved to its unique name.
 											// Wildcards, or a member-property rule, become a
 											// search instead.
-											if (!checkMemberProperties && ssvt == SearchStringTypes.NoWildcards)
+											if (!checkMemberProperties && ssvt == SearchStringTypes.Exact)
 											{
 #pragma warning disable CS0618 // Type or member is obsolete
 												string memName = de.FixMemberName(conn, value, hierUn);

@@ -46,6 +46,17 @@ namespace TalmeVio.Model.Charting
         /// </summary>
         public double[] ClusterValues { get; set; }
 
+        /// <summary>
+        /// The series' appearance as it was when the series stored its defaults; a point differing
+        /// from it has been given its own appearance.
+        /// </summary>
+        protected DataPointDefaults _defaults;
+
+        public void StoreDefaults(DataPointDefaults defaults)
+        {
+            _defaults = defaults;
+        }
+
         public abstract bool Equals(DataPoint o);
     }
 }

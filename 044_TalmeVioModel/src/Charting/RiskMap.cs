@@ -76,7 +76,7 @@ namespace TalmeVio.Model.Charting
                 {
                     // The counts come out in reverse column order. For example, counts {1,2,0,3}
                     // become {3,0,2,1}.
-                    ChartValues[idx] = boundries[idx].Reverse().ToArray();
+                    ChartValues[idx] = System.Linq.Enumerable.Reverse(boundries[idx]).ToArray();
                 }
                 else
                 {

@@ -31,6 +31,8 @@ namespace TalmeVio.Model.Charting
         RangeColumn = 24,
         ErrorBar = 27,
         BoxPlot = 28,
-        Funnel = 33
+        Funnel = 33,
+        /// <summary>An XY scatter joined by lines, as Excel draws it; the charting controls have no such type.</summary>
+        ScatterLine = 100
     }
 }

@@ -13,7 +13,7 @@ using System.Drawing;
 
 namespace TalmeVio.Model.Freestyle
 {
-    public class FreestyleReport : SerialisableObject, IRangeDrivenObject, IGuidObject, ITableQuery, IWritebackableObject
+    public class FreestyleReport : SerialisableObject, IRangeDrivenObject, IGuidObject, ITableQuery, IWritebackableObject, IEmbeddedObject
     {
         public const string MemberTextProperty = "XL3_Freestyle_MemberText";
         private Connection _connection;
@@ -796,7 +796,7 @@ namespace TalmeVio.Model.Freestyle
 
         public ShiftCells ShiftRows => ShiftCells.NoShift;
 
-        public InsertedValueHandling InsertedValueHandling => InsertedValueHandling.Default;
+        public InsertedValueHandling InsertedValueHandling => InsertedValueHandling.Automatic;
 
         public bool AutoFitColumns => false;
 

@@ -8,7 +8,7 @@ using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Model
 {
-	using Data.PivotDefinition;
+	using Database = Data.PivotDefinition.Database;
 
 	/// <summary>
 	/// Represents a complete TalmeVio workbook. A <see cref="Workbook"/> may be serialised to XML.

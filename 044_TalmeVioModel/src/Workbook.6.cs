@@ -727,7 +727,7 @@ namespace TalmeVio.Model
 			{
 				// A pivot database is listed only when its source is a cube or a table query.
 				// Workbook slicers also allow pivot view sources.
-				foreach (PivotDefinition.Database db in PivotDatabases)
+				foreach (Data.PivotDefinition.Database db in PivotDatabases)
 				{
 					var dbLink = new DataModel.PivotDefinition.DatabaseLinkedReport(db);
 					switch (dbLink.DataSourceType)
@@ -793,7 +793,7 @@ namespace TalmeVio.Model
 		{
 			get
 			{
-				foreach (PivotDefinition.Database db in PivotDatabases)
+				foreach (Data.PivotDefinition.Database db in PivotDatabases)
 				{
 					if (db.DataSource is ITableQuery)
 						yield return (ITableQuery)db.DataSource;
@@ -851,7 +851,7 @@ namespace TalmeVio.Model
 		{
 			UpdateConnectionSessionIDs();
 
-			foreach ( PivotDefinition.Database db in PivotDatabases )
+			foreach ( Data.PivotDefinition.Database db in PivotDatabases )
 			{
 				var tq = db.DataSource as ITableQuery;
 				if (tq != null)

@@ -79,6 +79,11 @@ namespace TalmeVio.Model.Charting
 
         public abstract Axis AxisY2 { get; }
 
+        /// <summary>
+        /// Background colours of the area's grid cells, by row and column; null for none.
+        /// </summary>
+        public Color[,] BackColorGrid { get; set; }
+
         public Axis GetAxis(AxisName name)
         {
             switch (name)

@@ -1,4 +1,5 @@
 using TalmeVio.Data;
+using static TalmeVio.Model.BusinessTableTemplate;
 
 namespace TalmeVio.ViewModel
 {

@@ -18,7 +18,7 @@ namespace TalmeVio.ViewModel
 			SeriesChartType seriestype,
 			MarkerStyle markerStyle = MarkerStyle.None,
 			MarkerStyleEx markerStyleEx = MarkerStyleEx.None,
-			CustomChartTypes customChartType = CustomChartTypes.Standard,
+			CustomChartTypes customChartType = CustomChartTypes.None,
 			string imageName = null, int valueCount = 1,
 			JavascriptChartOptions.MapPlotTypes mapType = JavascriptChartOptions.MapPlotTypes.None,
 			BusinessChart.ChartDefs busTypeDef = BusinessChart.ChartDefs.None) :

@@ -11,6 +11,7 @@ using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
+using static TalmeVio.Model.CellFormat;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 

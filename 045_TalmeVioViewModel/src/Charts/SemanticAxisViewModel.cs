@@ -5,6 +5,8 @@ using System.Linq;
 using System.Windows.Input;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
+using static TalmeVio.Model.Borders;
+using static TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.ViewModel.Charts
 {
@@ -468,7 +470,7 @@ namespace TalmeVio.ViewModel.Charts
 				{
 					if (value != IsThinLine)
 					{
-						SetLineType(BorderWeights.Thin, BorderStyles.Continuous);
+						SetLineType(BorderWeights.Thin, BorderStyles.Solid);
 					}
 				}
 			}
@@ -480,7 +482,7 @@ namespace TalmeVio.ViewModel.Charts
 				{
 					if (value != IsThickLine)
 					{
-						SetLineType(BorderWeights.Thick, BorderStyles.Continuous);
+						SetLineType(BorderWeights.Thick, BorderStyles.Solid);
 					}
 				}
 			}
@@ -506,7 +508,7 @@ namespace TalmeVio.ViewModel.Charts
 
 					// Any right-border style other than None or Invisible counts as a separator.
 					var style = CustomisedTuple.Format.Borders[BorderPositions.Right].Style;
-					if (style == BorderStyles.None || style == BorderStyles.Invisible)
+					if (style == BorderStyles.None || style == BorderStyles.Unset)
 						return false;
 
 					// We could check other parameters like weight and color - but for now this is fine
@@ -522,7 +524,7 @@ namespace TalmeVio.ViewModel.Charts
 								CustomisedTuple.Format = new CellFormat();
 
 							var border = CustomisedTuple.Format.Borders[BorderPositions.Right];
-							border.Style = BorderStyles.Dash;
+							border.Style = BorderStyles.Dashed;
 							border.Weight = BorderWeights.Thin;
 							// The separator uses the section's current axis colour; it is not
 							// updated by later AxisColor changes.

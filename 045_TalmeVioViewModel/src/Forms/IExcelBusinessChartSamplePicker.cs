@@ -17,7 +17,7 @@ namespace TalmeVio.ViewModel.Forms
 		/// </summary>
 		object[,] SampleData { get; }
 
-		ChartDefs ChartDef { get; }
+		BusinessChart.ChartDefs ChartDef { get; }
 
 		SeriesChartType SeriesChartType { get; }
 	}

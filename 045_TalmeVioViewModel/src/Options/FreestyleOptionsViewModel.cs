@@ -23,7 +23,7 @@ namespace TalmeVio.ViewModel.Options
     public class FreestyleOptionsViewModel : ObjectPropertiesBaseViewModel
     {
 
-        public List<ListItemViewModel<WritebackRefreshTypes>> _writebackRefreshTypes = null;
+        public List<ListItemViewModel<Model.Grid.WritebackRefreshTypes>> _writebackRefreshTypes = null;
         private List<ListItemViewModel<GridPropertiesViewModel.WritebackRefreshMode>> _writebackRefreshModes = null;
 
         public override string HelpUrl { get { return "https://help.example/insert-a-freeform-report-3f8215a6-0bc7-40e6-85cb-2f6247d69c3b"; } }
@@ -464,23 +464,23 @@ namespace TalmeVio.ViewModel.Options
         /// <summary>
         /// Get/Set the WritebackRefreshType.
         /// </summary>
-        public WritebackRefreshTypes WritebackRefreshType
+        public Model.Grid.WritebackRefreshTypes WritebackRefreshType
         {
-            get { return this.GetValue<WritebackRefreshTypes>(); }
+            get { return this.GetValue<Model.Grid.WritebackRefreshTypes>(); }
             set { this.SetValue(value); }
         }
 
         /// <summary>
         /// Return a List of WritebackRefreshTypes that can be chosen
         /// </summary>
-        public List<ListItemViewModel<WritebackRefreshTypes>> WritebackRefreshTypes
+        public List<ListItemViewModel<Model.Grid.WritebackRefreshTypes>> WritebackRefreshTypes
         {
             get
             {
                 if (this._writebackRefreshTypes == null)
                 {
                     this._writebackRefreshTypes = (new[] { Model.Grid.WritebackRefreshTypes.Refresh, Model.Grid.WritebackRefreshTypes.Nothing })
-                                .Select(x => new ListItemViewModel<WritebackRefreshTypes>(this.Context, this.GetString($"Grid.WritebackRefreshTypes_{x}"), x))
+                                .Select(x => new ListItemViewModel<Model.Grid.WritebackRefreshTypes>(this.Context, this.GetString($"Grid.WritebackRefreshTypes_{x}"), x))
                                 .ToList();
                 }
                 return this._writebackRefreshTypes;

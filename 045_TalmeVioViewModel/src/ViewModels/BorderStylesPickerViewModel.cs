@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using static TalmeVio.Model.Borders;
 
 namespace TalmeVio.ViewModel.ViewModels
 {
@@ -15,9 +16,9 @@ namespace TalmeVio.ViewModel.ViewModels
         {
             Styles = new List<BorderStyleViewModel>()
             {
-                new BorderStyleViewModel(Context, BorderStyles.LineSolid),
-                new BorderStyleViewModel(Context, BorderStyles.LineDotted),
-                new BorderStyleViewModel(Context, BorderStyles.LineDashed)
+                new BorderStyleViewModel(Context, BorderStyles.Solid),
+                new BorderStyleViewModel(Context, BorderStyles.Dotted),
+                new BorderStyleViewModel(Context, BorderStyles.Dashed)
             };
         }
 

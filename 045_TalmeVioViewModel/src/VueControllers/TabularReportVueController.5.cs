@@ -29,7 +29,7 @@ namespace TalmeVio.ViewModel.VueControllers
         index = -1;
       }
 
-      Editor.MoveColumn( column, Enum.ParseEnum<TabularDefinition.ColumnPositions>( query[ "position" ] ), index );
+      Editor.MoveColumn( column, Enum.ParseEnum<Data.TabularDefinition.ColumnPositions>( query[ "position" ] ), index );
       OnTableChanged();
       // Returns the whole updated definition so the designer can redraw the layout.
       return GetTabularDefinition();

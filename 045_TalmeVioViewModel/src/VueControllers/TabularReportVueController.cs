@@ -26,7 +26,7 @@ namespace TalmeVio.ViewModel.VueControllers
         public TabularReportEditorViewModel Editor { get; set; }
         public event EventHandler TableChanged;
 
-        public TabularDefinition.Column Column { get; set; }
+        public Data.TabularDefinition.Column Column { get; set; }
         public bool IsTaskpane { get; set; }
 
         private void CreateHandlers()
@@ -269,7 +269,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 throw new Exception("Column not found");
             }
         }
-        private object GetSelectedMemberJson(Dictionary<string, string> query, TabularDefinition.Column column, IFilterItem item)
+        private object GetSelectedMemberJson(Dictionary<string, string> query, Data.TabularDefinition.Column column, IFilterItem item)
         {
             var caption = TabularCaptionHelper.GetFilterItemCaption(dhl.DataEngine, Editor.Connection, _ctrl.GetWorkbook(query).CurrentCulture, column, item, true);
 

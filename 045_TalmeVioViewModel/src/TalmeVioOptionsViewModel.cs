@@ -19,6 +19,8 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.Model;
 using TalmeVio.Model.Settings;
 using static TalmeVio.Resources.TextResources;
+using static TalmeVio.TalmeVioLogger;
+using TalmeVio.Environments;
 
 namespace TalmeVio.ViewModel
 {

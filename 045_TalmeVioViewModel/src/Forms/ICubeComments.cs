@@ -13,4 +13,11 @@ namespace TalmeVio.ViewModel.Forms
 
 		bool CommentsChanged { get; }
 	}
+
+	/// <summary>
+	/// The web-view (Vue) form of the cube comments dialog.
+	/// </summary>
+	public interface IVueCubeComments : ICubeComments, IVueForm
+	{
+	}
 }

@@ -11,4 +11,11 @@ namespace TalmeVio.ViewModel.Forms
 		DimensionSlicer Slicer { get; set; }
 		void NewSlicer(Connection conn, bool allowDashboardDefaults = true);
 	}
+
+	/// <summary>
+	/// The web-view (Vue) form of the slicer editor.
+	/// </summary>
+	public interface IVueDimensionSlicerEditor : IDimensionSlicerEditor, IVueForm
+	{
+	}
 }

@@ -9,4 +9,11 @@ namespace TalmeVio.ViewModel.Forms
 	{
 		Grid Grid { get; set; }
 	}
+
+	/// <summary>
+	/// The web-view (Vue) form of the grid editor.
+	/// </summary>
+	public interface IVueGridEditor : IGridEditor, IVueForm
+	{
+	}
 }

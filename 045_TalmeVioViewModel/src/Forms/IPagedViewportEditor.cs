@@ -11,4 +11,11 @@ namespace TalmeVio.ViewModel.Forms
         PagedViewportViewModel PagedViewportViewModel { get; set; }
         void Init();
     }
+
+    /// <summary>
+    /// The web-view (Vue) form of the paged viewport editor.
+    /// </summary>
+    public interface IVuePagedViewportEditor : IPagedViewportEditor, IVueForm
+    {
+    }
 }

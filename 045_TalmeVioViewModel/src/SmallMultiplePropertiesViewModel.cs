@@ -2328,4 +2328,312 @@ namespace TalmeVio.ViewModel
             }
         }
     }
+
+    /// <summary>
+    /// The overlays (labels and lines) drawn over a small multiple chart: the list to pick from, the
+    /// picked one, and commands that add and delete them. Edits go straight to the chart's overlays.
+    /// </summary>
+    public class OverlayCollectionViewModel : ViewModelBase
+    {
+        private readonly SmallMultipleChart _chart;
+        private OverlayViewModel _selectedOverlay;
+
+        public OverlayCollectionViewModel(ApplicationContext ctx, SmallMultipleChart chart) : base(ctx)
+        {
+            _chart = chart;
+            AddLabel = new RelayCommand(_ => Add(new SmallMultipleChart.Label { Name = GetNewName("Label") }));
+            AddLine = new RelayCommand(_ => Add(new SmallMultipleChart.Line { Name = GetNewName("Line") }));
+            DeleteSelectedOverlay = new RelayCommand(_ => DeleteSelected(), _ => SelectedOverlay != null);
+            GetAllOverlays();
+        }
+
+        /// <summary>
+        /// Raised when a property of any overlay changes.
+        /// </summary>
+        public event System.ComponentModel.PropertyChangedEventHandler OverlayPropertyChanged;
+
+        public ObservableCollection<OverlayViewModel> AllOverlays { get; } = new ObservableCollection<OverlayViewModel>();
+
+        public IEnumerable<OverlayViewModel> Labels => AllOverlays.Where(o => o.Overlay is SmallMultipleChart.Label);
+
+        public IEnumerable<OverlayViewModel> Lines => AllOverlays.Where(o => o.Overlay is SmallMultipleChart.Line);
+
+        public bool HasLabels => Labels.Any();
+
+        public bool HasLines => Lines.Any();
+
+        public OverlayViewModel SelectedOverlay
+        {
+            get => _selectedOverlay;
+            set
+            {
+                if (_selectedOverlay != value)
+                {
+                    _selectedOverlay = value;
+                    OnPropertyChanged(nameof(SelectedOverlay));
+                    OnPropertyChanged(nameof(HasSelectedOverlay));
+                }
+            }
+        }
+
+        public bool HasSelectedOverlay => SelectedOverlay != null;
+
+        public ICommand AddLabel { get; }
+
+        public ICommand AddLine { get; }
+
+        public ICommand DeleteSelectedOverlay { get; }
+
+        /// <summary>
+        /// Builds the list again from the chart's overlays; the selection is kept when its overlay
+        /// is still there.
+        /// </summary>
+        public void GetAllOverlays()
+        {
+            var selected = SelectedOverlay?.Overlay;
+            foreach (var o in AllOverlays)
+                o.PropertyChanged -= Overlay_PropertyChanged;
+            AllOverlays.Clear();
+            foreach (var overlay in _chart.Overlays)
+            {
+                var vm = new OverlayViewModel(Context, overlay);
+                vm.PropertyChanged += Overlay_PropertyChanged;
+                AllOverlays.Add(vm);
+            }
+            SelectedOverlay = AllOverlays.FirstOrDefault(o => o.Overlay == selected);
+            OnPropertyChanged(nameof(AllOverlays));
+            OnPropertyChanged(nameof(Labels));
+            OnPropertyChanged(nameof(Lines));
+            OnPropertyChanged(nameof(HasLabels));
+            OnPropertyChanged(nameof(HasLines));
+        }
+
+        private void Overlay_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            OverlayPropertyChanged?.Invoke(sender, e);
+        }
+
+        private string GetNewName(string kind)
+        {
+            int n = 1;
+            while (_chart.Overlays.Any(o => o.Name == kind + " " + n))
+                n++;
+            return kind + " " + n;
+        }
+
+        private void Add(SmallMultipleChart.Overlay overlay)
+        {
+            _chart.Overlays.Add(overlay);
+            GetAllOverlays();
+            SelectedOverlay = AllOverlays.FirstOrDefault(o => o.Overlay == overlay);
+        }
+
+        private void DeleteSelected()
+        {
+            if (SelectedOverlay == null)
+                return;
+            _chart.Overlays.Remove(SelectedOverlay.Overlay);
+            SelectedOverlay = null;
+            GetAllOverlays();
+        }
+    }
+
+    /// <summary>
+    /// One overlay of a small multiple chart: a label at one position or a line between two, with
+    /// its text, text format and alignment, and the line's colour, width and style.
+    /// </summary>
+    public class OverlayViewModel : ViewModelBase
+    {
+        private readonly SmallMultipleChart.Label _label;
+        private readonly SmallMultipleChart.Line _line;
+
+        public OverlayViewModel(ApplicationContext ctx, SmallMultipleChart.Overlay overlay) : base(ctx)
+        {
+            Overlay = overlay;
+            _label = overlay as SmallMultipleChart.Label;
+            _line = overlay as SmallMultipleChart.Line;
+
+            Text = new StringRangeViewModel(ctx, (IVariable)_label?.Text ?? _line?.Text, true, SetText);
+            Text.PropertyChanged += (s, e) => OnPropertyChanged(nameof(Text));
+
+            var positions = _label != null ? new[] { _label.Position }
+                : _line != null ? new[] { _line.Start, _line.End }
+                : new SmallMultipleChart.Overlay.OverlayPosition[0];
+            Positions = positions.Select(p => new OverlayPositionViewModel(ctx, p)).ToList();
+            foreach (var p in Positions)
+                p.PropertyChanged += (s, e) => OnPropertyChanged(nameof(Positions));
+
+            var format = _label?.Format ?? _line?.TextFormat ?? new CellFormat();
+            TextFormat = new CellFormatViewModel(ctx, format);
+            TextFormat.PropertyChanged += (s, e) => OnPropertyChanged(nameof(TextFormat));
+            // The model keeps one text format, which both ends of a line share.
+            StartAlignment = new OverlayAlignmentViewModel(ctx, format);
+            EndAlignment = new OverlayAlignmentViewModel(ctx, format);
+            StartAlignment.PropertyChanged += (s, e) => OnPropertyChanged(nameof(StartAlignment));
+            EndAlignment.PropertyChanged += (s, e) => OnPropertyChanged(nameof(EndAlignment));
+        }
+
+        public SmallMultipleChart.Overlay Overlay { get; }
+
+        public string Name
+        {
+            get => Overlay.Name;
+            set
+            {
+                if (Overlay.Name != value)
+                {
+                    Overlay.Name = value;
+                    OnPropertyChanged(nameof(Name));
+                }
+            }
+        }
+
+        public StringRangeViewModel Text { get; }
+
+        private void SetText(IVariable value)
+        {
+            var text = value as IVariable<string>;
+            if (_label != null)
+                _label.Text = text;
+            else if (_line != null)
+                _line.Text = text;
+        }
+
+        /// <summary>
+        /// The label's position, or the start and end of the line.
+        /// </summary>
+        public List<OverlayPositionViewModel> Positions { get; }
+
+        public CellFormatViewModel TextFormat { get; }
+
+        public OverlayAlignmentViewModel StartAlignment { get; }
+
+        public OverlayAlignmentViewModel EndAlignment { get; }
+
+        /// <summary>Only a line has a second end that its text can be aligned to.</summary>
+        public bool HasEndAlignment => _line != null;
+
+        /// <summary>Whether a line's text is attached to its start point; always so for a label.</summary>
+        public bool IsAlignedToStart
+        {
+            get => _line?.TextAttachedToStartPoint ?? true;
+            set
+            {
+                if (_line != null && _line.TextAttachedToStartPoint != value)
+                {
+                    _line.TextAttachedToStartPoint = value;
+                    OnPropertyChanged(nameof(IsAlignedToStart));
+                }
+            }
+        }
+
+        public Color LineColor
+        {
+            get => _line?.LineColor ?? Color.Empty;
+            set
+            {
+                if (_line != null && _line.LineColor != value)
+                {
+                    _line.LineColor = value;
+                    OnPropertyChanged(nameof(LineColor));
+                }
+            }
+        }
+
+        public int LineWidth
+        {
+            get => _line?.LineWidth ?? 0;
+            set
+            {
+                if (_line != null && _line.LineWidth != value)
+                {
+                    _line.LineWidth = value;
+                    OnPropertyChanged(nameof(LineWidth));
+                }
+            }
+        }
+
+        public Borders.BorderStyles LineStyle
+        {
+            get => _line?.LineStyle ?? Borders.BorderStyles.None;
+            set
+            {
+                if (_line != null && _line.LineStyle != value)
+                {
+                    _line.LineStyle = value;
+                    OnPropertyChanged(nameof(LineStyle));
+                }
+            }
+        }
+
+        public bool UseFilterTuple
+        {
+            get => Overlay.UseFilterTuple;
+            set
+            {
+                if (Overlay.UseFilterTuple != value)
+                {
+                    Overlay.UseFilterTuple = value;
+                    OnPropertyChanged(nameof(UseFilterTuple));
+                }
+            }
+        }
+
+        public bool UseChartAreaTuple
+        {
+            get => Overlay.UseChartAreaTuple;
+            set
+            {
+                if (Overlay.UseChartAreaTuple != value)
+                {
+                    Overlay.UseChartAreaTuple = value;
+                    OnPropertyChanged(nameof(UseChartAreaTuple));
+                }
+            }
+        }
+
+        public List<string> FilterTuple => Overlay.FilterTuple;
+
+        public List<string> ChartAreaTuple => Overlay.ChartAreaTuple;
+    }
+
+    /// <summary>
+    /// One position of an overlay: a category and a value, each typed or taken from a range.
+    /// </summary>
+    public class OverlayPositionViewModel : ViewModelBase
+    {
+        public OverlayPositionViewModel(ApplicationContext ctx, SmallMultipleChart.Overlay.OverlayPosition position) : base(ctx)
+        {
+            Position = position;
+            CategoryValue = new DoubleRangeViewModel(ctx, position.Category, true, v => position.Category = v as IVariable<double>);
+            ValueValue = new DoubleRangeViewModel(ctx, position.Value, true, v => position.Value = v as IVariable<double>);
+            CategoryValue.PropertyChanged += (s, e) => OnPropertyChanged(nameof(CategoryValue));
+            ValueValue.PropertyChanged += (s, e) => OnPropertyChanged(nameof(ValueValue));
+        }
+
+        public SmallMultipleChart.Overlay.OverlayPosition Position { get; }
+
+        public DoubleRangeViewModel CategoryValue { get; }
+
+        public DoubleRangeViewModel ValueValue { get; }
+    }
+
+    /// <summary>
+    /// The alignment of an overlay's text, held in its cell format; OnAlignmentChanged tells the
+    /// listeners once Format has been changed.
+    /// </summary>
+    public class OverlayAlignmentViewModel : ViewModelBase
+    {
+        public OverlayAlignmentViewModel(ApplicationContext ctx, CellFormat format) : base(ctx)
+        {
+            Format = format;
+        }
+
+        public CellFormat Format { get; }
+
+        public void OnAlignmentChanged()
+        {
+            OnPropertyChanged(nameof(Format));
+        }
+    }
 }

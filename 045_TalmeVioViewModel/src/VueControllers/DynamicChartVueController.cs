@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Model;
 using static TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.Borders;
 
 namespace TalmeVio.ViewModel.VueControllers
 {

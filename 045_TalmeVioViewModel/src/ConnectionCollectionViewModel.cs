@@ -975,7 +975,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
         }
 
         // Aliases are rebuilt last, after the calculations, and without validating objects.
-        DataEngine.RebuildAliases(Alias.RebuildOptions.DontValidateObjects);
+        DataEngine.RebuildAliases(Data.Alias.RebuildOptions.DontValidateObjects);
     }
 
     /// <summary>

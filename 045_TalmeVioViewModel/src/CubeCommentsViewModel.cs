@@ -1,5 +1,5 @@
 using System;
-
+using DiffMatchPatch;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Data;

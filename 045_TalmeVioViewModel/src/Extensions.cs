@@ -44,20 +44,5 @@ namespace TalmeVio.ViewModel
           return i;
       return -1;
     }
-
-    /// <summary>
-    /// The first item, depth first, that matches, looking below each item through getChildren; null
-    /// when none does.
-    /// </summary>
-    public static T FindRecursive<T>(this IEnumerable<T> items, System.Func<T, bool> match, System.Func<T, IEnumerable<T>> getChildren) where T : class {
-      foreach (T item in items) {
-        if (match(item))
-          return item;
-        T found = getChildren(item)?.FindRecursive(match, getChildren);
-        if (found != null)
-          return found;
-      }
-      return null;
-    }
   }
 }

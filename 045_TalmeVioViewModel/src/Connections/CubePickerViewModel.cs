@@ -315,4 +315,22 @@ namespace TalmeVio.ViewModel.Connections
         public string Name { get; set; }
         public bool LinkToView { get; set; }
     }
+
+    /// <summary>
+    /// An equality comparer made from a function. Every item hashes alike, so that the function
+    /// alone decides which items are equal.
+    /// </summary>
+    public class EqualityComparerFromFunc<T> : System.Collections.Generic.IEqualityComparer<T>
+    {
+        private readonly System.Func<T, T, bool> _equals;
+
+        public EqualityComparerFromFunc(System.Func<T, T, bool> equals)
+        {
+            _equals = equals;
+        }
+
+        public bool Equals(T x, T y) => _equals(x, y);
+
+        public int GetHashCode(T obj) => 0;
+    }
 }

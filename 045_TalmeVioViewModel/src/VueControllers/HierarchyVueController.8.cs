@@ -48,7 +48,7 @@ namespace TalmeVio.ViewModel.VueControllers
             if (type == OlapObjectType.Hierarchy || type == OlapObjectType.Dimension)
             {
                 IEnumerable<MemberSelection> list = await GetFolderSelection(workbook, hierVM, param);
-                members.AddRange(list.Select(m => CreateJsonNode(LiveDisplayLogic.DataEngine, null, m, null, displayProp)));
+                members.AddRange(list.Select(m => CreateJsonNode(dhl.DataEngine, null, m, null, displayProp)));
             }
 
             string s = JsonConvert.SerializeObject(members);
@@ -127,7 +127,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 // When the tree's level display differs from the current setting, the OLAP context
                 // is set again so the nodes are rebuilt for that setting.
-                if (tree.HierarchiesShowLevels != LiveDisplayLogic.Settings.ShowLevelsInMemberTree)
+                if (tree.HierarchiesShowLevels != dhl.Settings.ShowLevelsInMemberTree)
                 {
                     tree.SetOlapContext(hierNames.Connection, ((OlapObject)hierNames.Hierarchy).UniqueName, null, wb, true);
                 }
@@ -161,7 +161,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // from an earlier call.
                     node.IsSelected = IsNodeSelected(node, query);
 
-                    members.Add(CreateJsonNode(LiveDisplayLogic.DataEngine, hierNames.Connection, node, null, displayProp));
+                    members.Add(CreateJsonNode(dhl.DataEngine, hierNames.Connection, node, null, displayProp));
                 }
             }
 

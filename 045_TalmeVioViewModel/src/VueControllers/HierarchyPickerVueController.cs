@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.VueControllers
         private ApplicationContext _ctx;
         private Connection _conn;
 
-        public HierarchyPickerVueController(ApplicationContext ctx, IVueController ctrl, Connection conn) : base(ctx, ctrl)
+        public HierarchyPickerVueController(ApplicationContext ctx, IVueController ctrl, Connection conn = null) : base(ctx, ctrl)
         {
             _ctx = ctx;
             _conn = conn;
@@ -101,6 +101,37 @@ namespace TalmeVio.ViewModel.VueControllers
             }
 
             return groupList;
+        }
+    }
+
+    /// <summary>
+    /// Serves the breakout dialog: its view model, and the hierarchy picker that lists the
+    /// hierarchies to break out, which follows the connection given.
+    /// </summary>
+    public class BreakoutVueController : VueController
+    {
+        private readonly HierarchyPickerVueController _hierPickerCtrl;
+
+        public BreakoutVueController(ApplicationContext ctx, IVueController ctrl, HierarchyPickerVueController hierPickerCtrl) : base(ctx, ctrl)
+        {
+            _hierPickerCtrl = hierPickerCtrl;
+            Controllers.Add(_hierPickerCtrl);
+        }
+
+        public BreakoutVueController(ApplicationContext ctx, IVueController ctrl, ViewModels.BreakoutViewModel viewModel, Connection conn)
+            : this(ctx, ctrl, new HierarchyPickerVueController(ctx, ctrl, conn))
+        {
+            ViewModel = viewModel;
+        }
+
+        public ViewModels.BreakoutViewModel ViewModel { get; set; }
+
+        /// <summary>
+        /// Later requests of the hierarchy picker use this connection.
+        /// </summary>
+        public void SetConnection(Connection conn)
+        {
+            _hierPickerCtrl.SetConnection(conn);
         }
     }
 }

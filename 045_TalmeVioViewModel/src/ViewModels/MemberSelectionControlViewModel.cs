@@ -1325,6 +1325,10 @@ namespace TalmeVio.ViewModel.ViewModels
         {
             var vm = new SelectedMemberViewModel();
             vm.SetContext(Connection, Hierarchy, selection, AllowMicrochartSelection, ShowMeasureNumberFormatting, AllowKpiCharts, AllowMemberDropdown);
+            // Without a connection or hierarchy SetContext clears the view model; it still holds
+            // the selection, so the model's list is written back unchanged.
+            if (vm.SelectedItem == null)
+                vm.SelectedItem = new MemberSelectionViewModel { Selection = selection };
             vm.ParentCollection = _selections;
             return vm;
         }

@@ -5,6 +5,8 @@ using System.Xml;
 using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
 
+using ComparisonOperators = TalmeVio.ComparisonOperators;
+
 namespace TalmeVio.Data.TabularDefinition
 {
     /// <summary>

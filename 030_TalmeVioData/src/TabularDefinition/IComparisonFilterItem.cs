@@ -1,6 +1,8 @@
 using System.Xml.Serialization;
 using TalmeVio.Xml.Serialization;
 
+using ComparisonOperators = TalmeVio.ComparisonOperators;
+
 namespace TalmeVio.Data.TabularDefinition
 {
   /// <summary>

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Linq;
 using Tuple = System.Tuple;
 using TalmeVio.Data;

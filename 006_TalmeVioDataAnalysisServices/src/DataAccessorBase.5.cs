@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;

@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using System.Linq;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Globalization;
 using System.Collections;
 using System.Collections.Generic;

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Globalization;
 using System.IO;
 using System.Linq;

@@ -15,6 +15,7 @@ using ReportDef = TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
 using TalmeVio.Logging;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Data.OleDb;
 using static TalmeVio.Data.Connection;
 using static TalmeVio.StringExtensions;

@@ -101,33 +101,33 @@ namespace TalmeVio.Data.AnalysisServices.Dax
 			_alloc = GetAllocator();
 			// Original compatibility asks the server which keywords it supports. Any other level
 			// is compared against the version where the keyword first appeared.
-			this.SupportsIn = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.Original ? _de.GetKeywordSupported(_rep.Connection, "IN") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.SS2016;
-			this.SupportsVar = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.Original ? _de.GetKeywordSupported(_rep.Connection, "VAR") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.SS2014_SP;
-			this.SupportsTreatAs = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.Original ? _de.GetFunctionSupported(_rep.Connection, "TREATAS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.SS2016;
+			this.SupportsIn = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.AutoDetect ? _de.GetKeywordSupported(_rep.Connection, "IN") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.GTE2016;
+			this.SupportsVar = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.AutoDetect ? _de.GetKeywordSupported(_rep.Connection, "VAR") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.LTE2014;
+			this.SupportsTreatAs = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.AutoDetect ? _de.GetFunctionSupported(_rep.Connection, "TREATAS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.GTE2016;
 
 			this.SyntaxProvider = SyntaxProviders.SyntaxProviderFactory.Create(_rep.Connection);
 		}
 
 		ColumnAllocator GetAllocator()
 		{
-			bool SupportsEvalSummarizeColumns = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.Original ? _de.GetFunctionSupported(_rep.Connection, "SUMMARIZECOLUMNS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.SS2014_SP;
-			bool SupportsEvalSelectColumns = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.Original ? _de.GetFunctionSupported(_rep.Connection, "SELECTCOLUMNS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.SS2014_SP;
+			bool SupportsEvalSummarizeColumns = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.AutoDetect ? _de.GetFunctionSupported(_rep.Connection, "SUMMARIZECOLUMNS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.LTE2014;
+			bool SupportsEvalSelectColumns = _rep.DaxCompatibility == TabularReport.DaxCompatibilities.AutoDetect ? _de.GetFunctionSupported(_rep.Connection, "SELECTCOLUMNS") : _rep.DaxCompatibility >= TabularReport.DaxCompatibilities.LTE2014;
 
 			switch (_rep.SelectType)
 			{
-				case TabularReport.SelectTypes.SingleTable:
+				case TabularReport.SelectTypes.Summarize:
 					return new SummarizeByTable(this);
-				case TabularReport.SelectTypes.MultipleTables:
+				case TabularReport.SelectTypes.Crossjoin:
 					// SUMMARIZECOLUMNS is used across the model when the server supports it.
 					// Otherwise the per-table summarize is used.
 					return SupportsEvalSummarizeColumns ? (ColumnAllocator)new SummarizeAcrossModel(this) : new SummarizeAcrossTables(this);
-				case TabularReport.SelectTypes.RelatedTables:
+				case TabularReport.SelectTypes.NoAggregation:
 					if (_rep.SelectColumns.OfType<MemberColumn>().Any())
 					{
 						return SupportsEvalSelectColumns ? (ColumnAllocator)new RelateAcrossTablesWithSelect(this) : new RelateAcrossTables(this);
 					}
 					// Related tables with no member columns fall back to single-table summarizing.
-					goto case TabularReport.SelectTypes.SingleTable;
+					goto case TabularReport.SelectTypes.Summarize;
 				default:
 					throw new NotImplementedException();
 			}
@@ -766,7 +766,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
 							}
 						}
 						break;
-					case MemberSortOrders.ByAttribute:
+					case MemberSortOrders.Selected:
 						if (column.Function is TableFilter tableFilter && tableFilter.Filter is OrFilterItem oFilterItem && this.ColumnFunctionRequiresWriting(column.Function, false))
 						{
 							StringBuilder sbIf = new StringBuilder();
@@ -1177,6 +1177,40 @@ namespace TalmeVio.Data.AnalysisServices.Dax
 		/// </summary>
 		/// <param name="lvl">The level to consider.</param>
 		/// <returns>True if it requires writing else false.</returns>
+		/// <summary>
+		/// Calls the action for the value type of each value of the filter items: the value of a
+		/// single item, every value of an array item.
+		/// </summary>
+		internal void IterateFilterItems(IEnumerable<IFilterItem> items, Action<string> onString, Action<int> onInt, Action<double> onDouble, Action<bool> onBool, Action<DateTime> onDateTime,
+			Action<int?> onIntNull, Action<double?> onDoubleNull, Action<bool?> onBoolNull, Action<DateTime?> onDateTimeNull)
+		{
+			foreach (var item in items)
+			{
+				switch (item)
+				{
+					case FilterItem<string> f: onString(f.Value?.Value); break;
+					case FilterItem<int> f: onInt(f.Value.Value); break;
+					case FilterItem<double> f: onDouble(f.Value.Value); break;
+					case FilterItem<bool> f: onBool(f.Value.Value); break;
+					case FilterItem<DateTime> f: onDateTime(f.Value.Value); break;
+					case FilterItem<int?> f: onIntNull(f.Value?.Value); break;
+					case FilterItem<double?> f: onDoubleNull(f.Value?.Value); break;
+					case FilterItem<bool?> f: onBoolNull(f.Value?.Value); break;
+					case FilterItem<DateTime?> f: onDateTimeNull(f.Value?.Value); break;
+					case ArrayFilterItem<string> f: foreach (var v in f.GetFilters()) onString(v); break;
+					case ArrayFilterItem<int> f: foreach (var v in f.GetFilters()) onInt(v); break;
+					case ArrayFilterItem<double> f: foreach (var v in f.GetFilters()) onDouble(v); break;
+					case ArrayFilterItem<bool> f: foreach (var v in f.GetFilters()) onBool(v); break;
+					case ArrayFilterItem<DateTime> f: foreach (var v in f.GetFilters()) onDateTime(v); break;
+					case ArrayFilterItem<int?> f: foreach (var v in f.GetFilters()) onIntNull(v); break;
+					case ArrayFilterItem<double?> f: foreach (var v in f.GetFilters()) onDoubleNull(v); break;
+					case ArrayFilterItem<bool?> f: foreach (var v in f.GetFilters()) onBoolNull(v); break;
+					case ArrayFilterItem<DateTime?> f: foreach (var v in f.GetFilters()) onDateTimeNull(v); break;
+					case CombinationFilterItem c: IterateFilterItems(c.Items, onString, onInt, onDouble, onBool, onDateTime, onIntNull, onDoubleNull, onBoolNull, onDateTimeNull); break;
+				}
+			}
+		}
+
 		internal static bool DrillRequiresWriting(HierarchyColumn.HierarchyLevel lvl)
 		{
 			return lvl.DrilledMembers.Count > 0;

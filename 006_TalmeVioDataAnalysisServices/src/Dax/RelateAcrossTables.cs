@@ -77,7 +77,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
             }
 
             // First add all columns from the measure table
-            queryColumns.AddRange(_qry.DataEngine.GetTableColumns(_qry.Connection, _mainTable, true, TableColumnTypes.Member)
+            queryColumns.AddRange(_qry.DataEngine.GetTableColumns(_qry.Connection, _mainTable, true, TableColumnTypes.Standard)
                 .OrderBy(c => Int32.Parse(c["XL3_COLUMN_INDEX"]))
                 .Select (c =>
                 {

@@ -141,7 +141,7 @@ internal class TreatAs : TableExpression
             var str = filter as IStringFilterItem;
             if (str != null)
             {
-                if (str.SearchType == SearchStringTypes.StartsWith || (str.SearchType == SearchStringTypes.Normal && str.Operator == ComparisonOperators.EqualTo))
+                if (str.SearchType == SearchStringTypes.StartsWith || (str.SearchType == SearchStringTypes.Unknown && str.Operator == ComparisonOperators.EqualTo))
                 {
                     return true;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -676,7 +677,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 if (query.AllowPaging && axis.Paging.Enabled)
                 {
                     var PageFunc = new SubsetFunction(query);
-                    PageFunc.TakeFrom = Subset.TakeFromPlaces.MemberSet;
+                    PageFunc.TakeFrom = Subset.TakeFromPlaces.Head;
                     PageFunc.Start = axis.Paging.Position;
                     PageFunc.Count = axis.Paging.PageSize.Value;
                     RankFirstBlank.InnerSet = PageFunc;

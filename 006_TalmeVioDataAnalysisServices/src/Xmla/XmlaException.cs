@@ -13,6 +13,12 @@ namespace TalmeVio.Data.AnalysisServices.Xmla
 			: base(innerException.Message, innerException)
 		{
 		}
+
+		/// <summary>The same XMLA fault around another cause (e.g. the server's own exception).</summary>
+		public virtual XmlaException CloneWithNewInnerException(Exception innerException)
+		{
+			return new XmlaException(innerException);
+		}
 	}
 
 	/// <summary>
@@ -27,6 +33,11 @@ namespace TalmeVio.Data.AnalysisServices.Xmla
 		}
 
 		public int ErrorCode { get; }
+
+		public override XmlaException CloneWithNewInnerException(Exception innerException)
+		{
+			return new XmlaErrorResponseException(innerException, ErrorCode);
+		}
 	}
 
 	/// <summary>

@@ -5,8 +5,6 @@ using System.Xml;
 using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
 
-using ComparisonOperators = TalmeVio.ComparisonOperators;
-
 namespace TalmeVio.Data.TabularDefinition
 {
 	/// <summary>
@@ -28,7 +26,7 @@ namespace TalmeVio.Data.TabularDefinition
 		/// <summary>
 		/// Adjustment of "Comparison Operation" between the Column and Values
 		/// </summary>
-		public ComparisonOperators Operator { get; set; }
+		public TalmeVio.ComparisonOperators Operator { get; set; }
 
 		/// <summary>
 		/// Adjustment of "Logical Relation"s between the members of the Column and Values
@@ -43,7 +41,7 @@ namespace TalmeVio.Data.TabularDefinition
 			// The element name is fixed at construction, so WriteXml and ReadXml always use the
 			// same tag and a reader only accepts the subclass that wrote it.
 			_elementName = elementName;
-			Operator = ComparisonOperators.EqualTo;
+			Operator = TalmeVio.ComparisonOperators.EqualTo;
 			// Defaults are equality with OR, so a new filter matches a row whose column equals any
 			// one of the candidate values.
 			Combinator = LogicalTypes.Or;
@@ -56,7 +54,7 @@ namespace TalmeVio.Data.TabularDefinition
 		{
 			_elementName = elementName;
 			Values = values;
-			Operator = ComparisonOperators.EqualTo;
+			Operator = TalmeVio.ComparisonOperators.EqualTo;
 			Combinator = LogicalTypes.Or;
 		}
 
@@ -184,7 +182,7 @@ namespace TalmeVio.Data.TabularDefinition
 					ColumnName = reader.Value;
 					break;
 				case "op":
-					Operator = (ComparisonOperators)Convert.ToInt32(reader.Value);
+					Operator = (TalmeVio.ComparisonOperators)Convert.ToInt32(reader.Value);
 					break;
 				case "comb":
 					Combinator = (LogicalTypes)Convert.ToInt32(reader.Value);

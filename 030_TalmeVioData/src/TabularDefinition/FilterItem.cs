@@ -5,8 +5,6 @@ using System.Xml;
 using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
 
-using ComparisonOperators = TalmeVio.ComparisonOperators;
-
 namespace TalmeVio.Data.TabularDefinition
 {
     /// <summary>
@@ -347,19 +345,19 @@ namespace TalmeVio.Data.TabularDefinition
     /// <typeparam name="T"></typeparam>
     public abstract class ComparisonFilterItem<T> : FilterItem<T>, IComparisonFilterItem
     {
-        public ComparisonOperators Operator { get; set; }
+        public TalmeVio.ComparisonOperators Operator { get; set; }
 
         public ComparisonFilterItem(string elementName)
             : base(elementName)
         {
             // Equals is the default, so a missing op attribute reads back as Equals.
-            Operator = ComparisonOperators.EqualTo;
+            Operator = TalmeVio.ComparisonOperators.EqualTo;
         }
 
         public ComparisonFilterItem(string elementName, IVariable<T> value)
             : base(elementName, value)
         {
-            Operator = ComparisonOperators.EqualTo;
+            Operator = TalmeVio.ComparisonOperators.EqualTo;
         }
 
 
@@ -380,7 +378,7 @@ namespace TalmeVio.Data.TabularDefinition
                 case "op":
                     // The operator is stored by number, so reordering the enum would change saved
                     // filters. Values that are not numbers throw.
-                    Operator = (ComparisonOperators)Convert.ToInt32(reader.Value);
+                    Operator = (TalmeVio.ComparisonOperators)Convert.ToInt32(reader.Value);
                     break;
                 default:
                     base.ReadAttribute(reader);

@@ -1,8 +1,6 @@
 using System.Xml.Serialization;
 using TalmeVio.Xml.Serialization;
 
-using ComparisonOperators = TalmeVio.ComparisonOperators;
-
 namespace TalmeVio.Data.TabularDefinition
 {
   /// <summary>
@@ -19,6 +17,6 @@ namespace TalmeVio.Data.TabularDefinition
     /// <summary>
     /// Operator applies to the item's value. EqualTo is the default when the field is unset.
     /// </summary>
-    ComparisonOperators Operator { get; set; }
+    TalmeVio.ComparisonOperators Operator { get; set; }
   }
 }

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using TalmeVio.Data.AnalysisServices;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Globalization;
 using System.Text;
 using xAct = TalmeVio.Data.AnalysisServices.Xmla;

@@ -645,7 +645,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			// Start and count are narrowed to int; values above int.MaxValue overflow.
 			dimension.SetFunctions.Add(new Subset
 			{
-				TakeFrom = Subset.TakeFromPlaces.Bottom,
+				TakeFrom = Subset.TakeFromPlaces.Head,
 				Start = new TalmeVio.IntVariable((int)start),
 				Count = new TalmeVio.IntVariable((int)count)
 			});

@@ -572,7 +572,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Jedox
                 rowsdim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.IncludeChildren, 0));
 
                 // Narrowing casts: start or count above int.MaxValue wrap around.
-                rowsdim.SetFunctions.Add(new Subset() { TakeFrom = Subset.TakeFromPlaces.Columns, Start = new IntVariable((int)start), Count = new IntVariable((int)count) });
+                rowsdim.SetFunctions.Add(new Subset() { TakeFrom = Subset.TakeFromPlaces.Head, Start = new IntVariable((int)start), Count = new IntVariable((int)count) });
 
                 Dimension nmsrD = rep.Axes[Axes.Rows].Dimensions.First();
                 nmsrD.Move(Axes.Pages);

@@ -124,7 +124,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Mondrian
 					ax.MemberSets.Add(ms);
 					// Taking only the first member keeps the probe cheap; the hierarchy list comes
 					// from the axis, not from the member count.
-					ax.SetFunctions.Add(new Subset { TakeFrom = Subset.TakeFromPlaces.First, Start = new IntVariable(0) , Count = new IntVariable(1) });
+					ax.SetFunctions.Add(new Subset { TakeFrom = Subset.TakeFromPlaces.Head, Start = new IntVariable(0) , Count = new IntVariable(1) });
 
 					Axis slicer = report.Axes[Axes.Filters];
 					// An empty slicer set keeps the report's default slicer out of the probe

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Data.OleDb;
 using System.Globalization;
 using System.Linq;

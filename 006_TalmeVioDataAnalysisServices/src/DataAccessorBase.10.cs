@@ -148,7 +148,7 @@ namespace TalmeVio.Data.AnalysisServices
                 if (Restrictions != null)
                     for (int i = 0; i < Restrictions.Length; i++)
                         if (Restrictions[i] != null) 
-                            res.Restrictions.Add(Tuple.Create(info.Columns[i],Restrictions[i]));
+                            res.Restrictions.Add(System.Tuple.Create(info.Columns[i],Restrictions[i]));
 
                 return res;
             }

@@ -1338,7 +1338,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			WriteWhereClause(sbMdx);
 
 			// Cell Properties
-			State.Writing.Axis = Axes.CellProperties;
+			State.Writing.Axis = Axes.Unknown;
 			WriteCellProperties(sbMdx);
 
 			// Variables
@@ -1458,18 +1458,12 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return "Rows";
 				case Axes.Pages:
 					return "Pages";
-				case Axes.CellProperties:
-					break;
-				case Axes.QueryAxisCount:
-					break;
 				case Axes.Sections:
 					return "Sections";
 				case Axes.Chapters:
 					return "Chapters";
 				case Axes.Axis5:
 					return GetMdxAxisNumber(axes).ToString();
-				case Axes.QueryPlusSlicerAxes:
-					break;
 				default:
 					break;
 			}
@@ -1489,18 +1483,12 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return 1;
 				case Axes.Pages:
 					return 2;
-				case Axes.CellProperties:
-					break;
-				case Axes.QueryAxisCount:
-					break;
 				case Axes.Sections:
 					return 3;
 				case Axes.Chapters:
 					return 4;
 				case Axes.Axis5:
 					return 5;
-				case Axes.QueryPlusSlicerAxes:
-					break;
 				default:
 					break;
 			}

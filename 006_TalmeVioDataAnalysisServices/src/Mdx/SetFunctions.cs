@@ -25,6 +25,28 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 	}
 
 	/// <summary>
+	/// A tuple of members (or, with "*" as separator, a crossjoin of sets) in brackets.
+	/// </summary>
+	internal class Tuple : MdxSet
+	{
+		internal Tuple(Query query)
+			: base(query)
+		{
+			Members = new List<string>();
+			SetSeperator = ",";
+		}
+
+		internal List<string> Members { get; private set; }
+
+		internal string SetSeperator { get; set; }
+
+		protected override void WriteSet(StringBuilder sbMdx)
+		{
+			sbMdx.Append("(" + string.Join(SetSeperator, Members) + ")");
+		}
+	}
+
+	/// <summary>
 	/// VisualTotals ( set ): totals of the members shown rather than of the whole hierarchy.
 	/// </summary>
 	internal class VisualTotalsFunction : MdxSetFunction

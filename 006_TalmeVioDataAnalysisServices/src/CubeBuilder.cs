@@ -416,7 +416,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 			if (Settings.CheckTextDriverIsRegistered)
 			{
-				if (requestedTextDriver == TextDrivers.Automatic)
+				if (requestedTextDriver == TextDrivers.MicrosoftAceOledb12)
 				{
 					if (OleDbEnumerator.GetRootEnumerator().Cast<IDataRecord>().Any(x => x.GetValue(0) as string == "Microsoft.ACE.OLEDB.12.0") == false)
 					{
@@ -447,7 +447,7 @@ namespace TalmeVio.Data.AnalysisServices
 			else
 			{
 				// If the requested driver cannot be found, Devart is used instead.
-				usableTextDriver = TextDrivers.Devart;
+				usableTextDriver = TextDrivers.TalmeVioCsvClient;
 				_logger.Warning("Can not user text driver {requestedTextDriver}, switching to {usableTextDriver} instead.", requestedTextDriver, usableTextDriver);
 			}
 
@@ -832,7 +832,7 @@ namespace TalmeVio.Data.AnalysisServices
 				_headerWriter = new StreamWriter(SchemaPath, false, Encoding.Unicode);
 				// Only the Devart driver reads .NET format patterns; the other drivers get the
 				// ACE/Jet pattern, where "nn" means minutes.
-				var dateTimeFormat = _textDriver == TextDrivers.Devart ? _dateTimeFormat : _jetDateTimeFormat;
+				var dateTimeFormat = _textDriver == TextDrivers.TalmeVioCsvClient ? _dateTimeFormat : _jetDateTimeFormat;
 
 				// The section name must be the data file name, because the text driver matches
 				// schema.ini sections to files by name.
@@ -1237,7 +1237,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				switch (_textDriver)
 				{
-					case TextDrivers.Devart:
+					case TextDrivers.TalmeVioCsvClient:
 						connStr = "Data Source=" + FilePath +
 							";Schema Path=" + schemaPath + ";";
 						// Look in InstalledDrivers key

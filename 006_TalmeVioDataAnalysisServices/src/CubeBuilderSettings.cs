@@ -23,7 +23,7 @@ namespace TalmeVio.Data.AnalysisServices
         /// <summary>
         /// Which text driver to use to read text files
         /// </summary>
-        public TextDrivers TextDriver { get; set; } = TextDrivers.Default;
+        public TextDrivers TextDriver { get; set; } = TextDrivers.MicrosoftAceOledb12;
         /// <summary>
         /// Whether to check the text driver specified is registered
         /// </summary>

@@ -484,7 +484,7 @@ namespace TalmeVio.Data.AnalysisServices
             foreach (Dictionary<string, string> hierRowSet in Hiers)
             {
                 var newD = new Dimension();
-                newD.UniqueName = hierRowSet[HierarchyRs.HierarchyUniqueName];
+                newD.UniqueName = hierRowSet[Properties.Hierarchy.UniqueName];
                 SetDimensionProps(Conn, newD, hierRowSet, serverType);
                 axis.Dimensions.Add(newD);
             }
@@ -511,7 +511,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             // The trailing number is passed through to the rowset reader unchanged; each schema
             // here uses its own value.
-            return GetOlapRowset(Conn, Schemas.Sets, SetsRs.SetName, 3);
+            return GetOlapRowset(Conn, Schemas.Sets, Properties.Set.Name, 3);
         }
 
         /// <inheritdoc />
@@ -563,22 +563,22 @@ namespace TalmeVio.Data.AnalysisServices
             try
             {
                 // The name is first tried as a unique name.
-                return GetHierProp(conn, hierNameOrCaption, HierarchyRs.HierarchyUniqueName);
+                return GetHierProp(conn, hierNameOrCaption, Properties.Hierarchy.UniqueName);
             }
             catch (MetadataException)
             {
                 // unique name approach error-ed, fallback to look up the hierarchy by Caption (the only other info we have at this point)
-                Dictionary<string, string> hierResult = GetHierarchies(conn).FirstOrDefault(h => string.Equals(h[HierarchyRs.HierarchyCaption], hierNameOrCaption, StringComparison.CurrentCultureIgnoreCase));
+                Dictionary<string, string> hierResult = GetHierarchies(conn).FirstOrDefault(h => string.Equals(h[Properties.Hierarchy.Caption], hierNameOrCaption, StringComparison.CurrentCultureIgnoreCase));
                 // If no caption matches either, the input is returned unchanged, so callers always
                 // get a string back.
-                return hierResult == null ? hierNameOrCaption : hierResult[HierarchyRs.HierarchyUniqueName];
+                return hierResult == null ? hierNameOrCaption : hierResult[Properties.Hierarchy.UniqueName];
             }
         }
 
         /// <inheritdoc />
         public List<Dictionary<string, string>> GetDimensions(Connection Conn)
         {
-            return GetOlapRowset(Conn, Schemas.Dimensions, DimensionsRs.DimensionUniqueName, 4);
+            return GetOlapRowset(Conn, Schemas.Dimensions, Properties.Dimension.UniqueName, 4);
         }
 
         /// <inheritdoc />
@@ -602,9 +602,9 @@ namespace TalmeVio.Data.AnalysisServices
             var allDims = GetDimensions(Conn);
             // An inner join: dimension links with no matching dimension row are dropped. Filtering
             // happens after the join.
-            return GetMeasureGroupDimensions(Conn).Join(allDims, measToDim => measToDim[MeasureGroupDimensionsRs.DimensionUniqueName], dim => dim[DimensionsRs.DimensionUniqueName],
+            return GetMeasureGroupDimensions(Conn).Join(allDims, measToDim => measToDim[Properties.MeasureGroupDimension.DimensionUniqueName], dim => dim[Properties.Dimension.UniqueName],
                     (measToDim, dim) => new { measToDim, dim })
-                .Where(a => a.measToDim[MeasureGroupDimensionsRs.MeasureGroupName] == MeasureGroup)
+                .Where(a => a.measToDim[Properties.MeasureGroupDimension.MeasureGroupName] == MeasureGroup)
                 .Select(a => a.dim).ToList();
         }
 
@@ -617,9 +617,9 @@ namespace TalmeVio.Data.AnalysisServices
         public List<Dictionary<string, string>> GetMeasureGroups(Connection Conn, string Dimension)
         {
             var allMGs = GetMeasureGroups(Conn);
-            return GetMeasureGroupDimensions(Conn).Join(allMGs, measToDim => measToDim[MeasureGroupDimensionsRs.MeasureGroupName], measGrp => measGrp[MeasureGroupsRs.MeasureGroupName],
+            return GetMeasureGroupDimensions(Conn).Join(allMGs, measToDim => measToDim[Properties.MeasureGroupDimension.MeasureGroupName], measGrp => measGrp[Properties.MeasureGroup.Name],
                     (measToDim, measGrp) => new { measToDim, measGrp })
-                .Where(a => a.measToDim[MeasureGroupDimensionsRs.DimensionUniqueName] == Dimension)
+                .Where(a => a.measToDim[Properties.MeasureGroupDimension.DimensionUniqueName] == Dimension)
                 .Select(a => a.measGrp).ToList();
         }
 
@@ -631,7 +631,7 @@ namespace TalmeVio.Data.AnalysisServices
         /// <returns></returns>
         public List<Dictionary<string, string>> GetMeasureGroupMeasures(Connection Conn, string MeasureGroup)
         {
-            return GetMeasures(Conn).Where(meas => meas[MeasuresRs.MeasureGroupName] == MeasureGroup).ToList();
+            return GetMeasures(Conn).Where(meas => meas[Properties.Measure.MeasureGroup] == MeasureGroup).ToList();
         }
 
         /// <summary>
@@ -643,7 +643,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             // Hierarchies that ShowHierarchy rejects are removed, so every caller that uses this,
             // including report building, never sees them.
-            return GetOlapRowset(Conn, Schemas.Hierarchies, HierarchyRs.HierarchyUniqueName, 5).Where(h => ShowHierarchy(Conn, h)).ToList();
+            return GetOlapRowset(Conn, Schemas.Hierarchies, Properties.Hierarchy.UniqueName, 5).Where(h => ShowHierarchy(Conn, h)).ToList();
         }
 
         /// <summary>
@@ -653,7 +653,7 @@ namespace TalmeVio.Data.AnalysisServices
         /// <returns></returns>
         public List<Dictionary<string, string>> GetMeasureGroups(Connection Conn)
         {
-            return GetOlapRowset(Conn, Schemas.MeasureGroups, MeasureGroupsRs.MeasureGroupName, 3);
+            return GetOlapRowset(Conn, Schemas.MeasureGroups, Properties.MeasureGroup.Name, 3);
         }
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace TalmeVio.Data.AnalysisServices
         protected internal bool GetFunctionSupported(Connection Conn, string function)
         {
             // Function names are compared ignoring case.
-            return GetFunctions(Conn).Any(f => string.Equals(f[FunctionsRs.FunctionName],
+            return GetFunctions(Conn).Any(f => string.Equals(f[Properties.Function.Name],
                 function, StringComparison.OrdinalIgnoreCase));
         }
         internal List<Dictionary<string, string>> GetFunctions(Connection Conn)
@@ -727,7 +727,7 @@ namespace TalmeVio.Data.AnalysisServices
                 // Append new hiers to the report
                 foreach (var hierRowSet in Hiers)
                 {
-                    if (!done.Contains(hierRowSet[HierarchyRs.HierarchyUniqueName]))
+                    if (!done.Contains(hierRowSet[Properties.Hierarchy.UniqueName]))
                     {
                         var newD = new Dimension();
                         SetDimensionProps(Rep.Connection, newD, hierRowSet, serverType);
@@ -803,7 +803,7 @@ namespace TalmeVio.Data.AnalysisServices
             if (_UserCache.GetEntireRowsetCached(conn, type, policy, out _))
                 return null;
             // ToDictionary throws if two hierarchies share a unique name under this comparer.
-            return Hiers.ToDictionary(h => h[HierarchyRs.HierarchyUniqueName], StringComparer);
+            return Hiers.ToDictionary(h => h[Properties.Hierarchy.UniqueName], StringComparer);
         }
 
     }

@@ -694,7 +694,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             var key = MemberFromCaptionOrKey_CacheKey(Hierarchy, CaptionOrKey);
             return TryCacheOlapRow(Conn, Schemas.MembersByCaptionOrKey, key, MemberFromCaptionOrKey_CachePolicy, new Dictionary<string, string>() {
-                { SchemaProps.MemberUniqueName, un }
+                { Properties.Member.UniqueName, un }
             });
         }
 

@@ -161,12 +161,12 @@ namespace TalmeVio.Data.XmlaDataAccessors
 			else if (restrictions.Length > 5)
 			{
 				var levelProps = GetLevelProps(conn, ((string)restrictions[5]));
-				levelNumber = (int.Parse(levelProps[LevelProps.LEVEL_NUMBER.ToString()]));
+				levelNumber = (int.Parse(levelProps[Properties.Level.Number.ToString()]));
 				if (levelNumber == 0)
 				{
 					newRestrictions = new object[restrictions.Length];
 					Array.Copy(restrictions, newRestrictions, restrictions.Length);
-					newRestrictions[4] = levelProps[HierarchyProps.HIERARCHY_UNIQUE_NAME.ToString()]; //Hierarchy unique name
+					newRestrictions[4] = levelProps[Properties.Hierarchy.UniqueName.ToString()]; //Hierarchy unique name
 					newRestrictions[5] = null; //Level unique name
 					return true;
 				}
@@ -187,11 +187,11 @@ namespace TalmeVio.Data.XmlaDataAccessors
 				int lnum = (int)restrictions[6];
 
 				var lewl = GetHierLevels(conn, hier)
-						.Where(l => int.Parse(l[LevelProps.LEVEL_NUMBER.ToString()]) == lnum)
+						.Where(l => int.Parse(l[Properties.Level.Number.ToString()]) == lnum)
 						.FirstOrDefault();
 
 				if (lewl != null)
-					return lewl[LevelProps.LEVEL_UNIQUE_NAME.ToString()];
+					return lewl[Properties.Level.UniqueName.ToString()];
 				else
 					return null;
 			}
@@ -237,15 +237,15 @@ namespace TalmeVio.Data.XmlaDataAccessors
 				// pass through unchanged.
 				var hier = Hierarchies
 						.FirstOrDefault(h =>
-							(h[HierarchyProps.HIERARCHY_NAME.ToString()] == un)
-							|| (h[HierarchyProps.HIERARCHY_UNIQUE_NAME.ToString()] == "[" + un + "]")
-							|| (h[HierarchyProps.HIERARCHY_CAPTION.ToString()] == un)
+							(h[Properties.Hierarchy.Name.ToString()] == un)
+							|| (h[Properties.Hierarchy.UniqueName.ToString()] == "[" + un + "]")
+							|| (h[Properties.Hierarchy.Caption.ToString()] == un)
 							)
 						;
 
 				if (hier != null)
 				{
-					un = hier[HierarchyProps.HIERARCHY_UNIQUE_NAME.ToString()];
+					un = hier[Properties.Hierarchy.UniqueName.ToString()];
 				}
 
 				base.OnAxesInfo(axis, un, props);

@@ -669,6 +669,26 @@ namespace TalmeVio.Data.AnalysisServices
 			throw new MetadataException(String.Format(Resources.TextResources.GetString("exObjectNotFound"), UniqueName));
 		}
 
+		/// <summary>
+		/// The object's row from the user's cache, or else from the server (then cached); false
+		/// when the server has no such object.
+		/// </summary>
+		protected bool TryGetOlapRow(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition, out Dictionary<string, string> row)
+		{
+			return TryGetOlapRow(Conn, Schema, UniqueName, UniqueNameRestrictionPosition, true, out row);
+		}
+
+		protected bool TryGetOlapRow(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition, bool fixMetadata, out Dictionary<string, string> row)
+		{
+			if (TryGetCachedRow(Conn, Schema, UniqueName, out row))
+				return true;
+			row = RetrieveOlapRow(Conn, Schema, UniqueName, UniqueNameRestrictionPosition, fixMetadata);
+			if (row == null)
+				return false;
+			TryCacheOlapRow(Conn, Schema, UniqueName, GetCachePolicy(Conn, Schema), row);
+			return true;
+		}
+
 		protected Dictionary<string, string> GetOlapProps(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition)
 		{
 			Dictionary<string, string> row;

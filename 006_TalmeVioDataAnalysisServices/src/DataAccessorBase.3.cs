@@ -317,7 +317,7 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					// A stored measure group that is no longer listed on the connection is
 					// cleared.
-					if (!GetMeasureGroups(conn).Exists(mg => mg[AmoStrings.MEASUREGROUP_NAME] == ex.MeasureGroup))
+					if (!GetMeasureGroups(conn).Exists(mg => mg[Properties.MeasureGroup.Name] == ex.MeasureGroup))
 					{
 						ex.MeasureGroup = null;
 					}
@@ -429,7 +429,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 		public Level InitLevel(Connection Conn, string hierarchyUniqueName, int levelNumber)
 		{
-			var name = GetLevelProp(Conn, hierarchyUniqueName, levelNumber, AmoStrings.LEVEL_UNIQUE_NAME);
+			var name = GetLevelProp(Conn, hierarchyUniqueName, levelNumber, Properties.Level.UniqueName);
 			return InitLevel(Conn, name);
 		}
 
@@ -460,8 +460,8 @@ namespace TalmeVio.Data.AnalysisServices
 			KpiParts usedKpiPart = KpiParts.Value;
 			foreach (var kpi in kpis)
 			{
-				var kpiName = kpi[AmoStrings.KPI_NAME];
-				var kpiCaption = kpi[AmoStrings.KPI_CAPTION];
+				var kpiName = kpi[Properties.Kpi.Name];
+				var kpiCaption = kpi[Properties.Kpi.Caption];
 				// Parts are tried in the order Value, Goal, Status, Trend. The first KPI and part
 				// whose fixed name matches wins, and both loops stop.
 				foreach (KpiParts kpiPart in new[] { KpiParts.Value, KpiParts.Goal, KpiParts.Status, KpiParts.Trend })
@@ -494,12 +494,12 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			var measures = GetMeasures(Conn);
 			// Measures are checked before KPIs, so a name that is both resolves as a measure.
-			if (measures.FirstOrDefault(m => m[AmoStrings.MEASURE_UNIQUE_NAME] == UniqueName) != null)
+			if (measures.FirstOrDefault(m => m[Properties.Measure.UniqueName] == UniqueName) != null)
 			{
 				return InitMember(Conn, UniqueName);
 			}
 			var kpis = GetKpis(Conn);
-			if (kpis.FirstOrDefault(k => k[AmoStrings.KPI_NAME] == UniqueName) != null)
+			if (kpis.FirstOrDefault(k => k[Properties.Kpi.Name] == UniqueName) != null)
 			{
 				return InitKpi(Conn, UniqueName);
 			}
@@ -525,7 +525,7 @@ namespace TalmeVio.Data.AnalysisServices
 							Rep.MeasuresDimensionUniqueName = GetHierProp(
 								Rep.Connection,
 								Rep.MeasuresHierarchyUniqueName,
-								AmoStrings.DIMENSION_UNIQUE_NAME);
+								Properties.Dimension.UniqueName);
 						}
 						catch (MetadataException)
 						{
@@ -533,11 +533,11 @@ namespace TalmeVio.Data.AnalysisServices
 							var missMeasure = GetMeasures(Rep.Connection).FirstOrDefault();
 							if (missMeasure != null)
 							{
-								Rep.MeasuresHierarchyUniqueName = missMeasure[AmoStrings.HIERARCHY_UNIQUE_NAME];
+								Rep.MeasuresHierarchyUniqueName = missMeasure[Properties.Hierarchy.UniqueName];
 								Rep.MeasuresDimensionUniqueName = GetHierProp(
 									Rep.Connection,
 									Rep.MeasuresHierarchyUniqueName,
-									AmoStrings.DIMENSION_UNIQUE_NAME);
+									Properties.Dimension.UniqueName);
 							}
 						}
 
@@ -631,7 +631,7 @@ namespace TalmeVio.Data.AnalysisServices
 				if (dm.Level < 0)
 				{
 					dm.Level = Convert.ToInt32(
-						GetMemberProp(Conn, dm.UniqueName, AmoStrings.LEVEL_NUMBER));
+						GetMemberProp(Conn, dm.UniqueName, Properties.Level.Number));
 				}
 			}
 		}
@@ -660,14 +660,14 @@ namespace TalmeVio.Data.AnalysisServices
 								{
 									// First throws when there is no match. The catch below turns
 									// that into removal of the property.
-									midProps.First(p => p[AmoStrings.PROPERTY_NAME] == prop.Name);
+									midProps.First(p => p[Properties.MemberProperty.Name] == prop.Name);
 								}
 								else
 								{
-									var lvl = GetLevelProp(Conn, prop.LevelUniqueName, AmoStrings.LEVEL_UNIQUE_NAME);
+									var lvl = GetLevelProp(Conn, prop.LevelUniqueName, Properties.Level.UniqueName);
 									midProps.First(p =>
-																p[AmoStrings.LEVEL_UNIQUE_NAME] == lvl &&
-																p[AmoStrings.PROPERTY_NAME] == prop.Name);
+																p[Properties.Level.UniqueName] == lvl &&
+																p[Properties.MemberProperty.Name] == prop.Name);
 								}
 							}
 						}

@@ -15,6 +15,7 @@ using ReportDef = TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
 using TalmeVio.Logging;
 using System.Data;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 using System.Data.OleDb;
 using static TalmeVio.Data.Connection;
 using static TalmeVio.StringExtensions;
@@ -666,6 +667,26 @@ namespace TalmeVio.Data.AnalysisServices
 		protected static void ThrowObjectNotFoundException(string UniqueName)
 		{
 			throw new MetadataException(String.Format(Resources.TextResources.GetString("exObjectNotFound"), UniqueName));
+		}
+
+		/// <summary>
+		/// The object's row from the user's cache, or else from the server (then cached); false
+		/// when the server has no such object.
+		/// </summary>
+		protected bool TryGetOlapRow(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition, out Dictionary<string, string> row)
+		{
+			return TryGetOlapRow(Conn, Schema, UniqueName, UniqueNameRestrictionPosition, true, out row);
+		}
+
+		protected bool TryGetOlapRow(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition, bool fixMetadata, out Dictionary<string, string> row)
+		{
+			if (TryGetCachedRow(Conn, Schema, UniqueName, out row))
+				return true;
+			row = RetrieveOlapRow(Conn, Schema, UniqueName, UniqueNameRestrictionPosition, fixMetadata);
+			if (row == null)
+				return false;
+			TryCacheOlapRow(Conn, Schema, UniqueName, GetCachePolicy(Conn, Schema), row);
+			return true;
 		}
 
 		protected Dictionary<string, string> GetOlapProps(Connection Conn, Guid Schema, string UniqueName, int UniqueNameRestrictionPosition)

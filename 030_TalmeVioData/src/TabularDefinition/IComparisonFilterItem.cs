@@ -17,6 +17,6 @@ namespace TalmeVio.Data.TabularDefinition
     /// <summary>
     /// Operator applies to the item's value. EqualTo is the default when the field is unset.
     /// </summary>
-    ComparisonOperators Operator { get; set; }
+    TalmeVio.ComparisonOperators Operator { get; set; }
   }
 }

@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.Publication
 		private string _xlsFilePath;
 		private string _xmlFilePath;
 		private string _cssFilePath;
-		private List<Model.Styling.Pattern> _patterns;
+		private List<Pattern> _patterns;
 		private List<Image> _images;
 		private IEnumerable<TalmeVio.Model.PublishedFiles.PublishedPowerPivotConnection> _powerPivotConnections;
 		private string _ExcelFileBackup;
@@ -50,7 +50,7 @@ namespace TalmeVio.Excel.Publication
 			set { _cssFilePath = value; }
 		}
 
-		public List<Model.Styling.Pattern> Patterns
+		public List<Pattern> Patterns
 		{
 			get { return _patterns; }
 			internal set { _patterns = value; }

@@ -262,7 +262,7 @@ namespace TalmeVio.Excel.Addin
         /// <summary>
         /// Add a new Pager and control to the specified Excel cell
         /// </summary>
-        IWpfPager AddPagerControl(Workbook oWB, Worksheet oSheet, Model.Pager pager, RectangleF oPos)
+        IWpfPager AddPagerControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.Pager pager, RectangleF oPos)
         {
             // No position given: the pager is placed at the active cell with a default size of 190
             // by 20.
@@ -273,7 +273,7 @@ namespace TalmeVio.Excel.Addin
                 oPos = new RectangleF(oCell.Position, pageSize);
             }
 
-            return AddWpfSheetControl<Model.Pager, IWpfPager>(oWB, oSheet, pager, oPos, f =>
+            return AddWpfSheetControl<TalmeVio.Model.Pager, IWpfPager>(oWB, oSheet, pager, oPos, f =>
             {
                 f.SetObjects(pager);
                 // Changing the page on the pager asks for a refresh of all reports that need it,
@@ -287,12 +287,12 @@ namespace TalmeVio.Excel.Addin
             RefreshRequiredReports();
         }
 
-        IWpfPager AddPagerControl(Workbook oWB, Worksheet oSheet, Model.Pager pager)
+        IWpfPager AddPagerControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.Pager pager)
         {
             return AddPagerControl(oWB, oSheet, pager, RectangleF.Empty);
         }
 
-        private void SetupPagerControl(Workbook oWB, Worksheet oSheet, Model.Pager pager, IExcelPager pageCtrl)
+        private void SetupPagerControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.Pager pager, IExcelPager pageCtrl)
         {
             pageCtrl.SetObjects(WorkbookSet, oWB, (TalmeVio.Model.Worksheet)oSheet, pager);
         }
@@ -626,14 +626,14 @@ namespace TalmeVio.Excel.Addin
         /// <param name="oSheet"></param>
         /// <param name="rep"></param>
         /// <returns></returns>
-        IPowerBIReport AddPowerBIReportControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Report rep)
+        IPowerBIReport AddPowerBIReportControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Report rep)
         {
             return AddPowerBIReportControl(oWB, oSheet, rep, RectangleF.Empty);
         }
 
-        IPowerBIReport AddPowerBIReportControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Report rep, RectangleF oPos)
+        IPowerBIReport AddPowerBIReportControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Report rep, RectangleF oPos)
         {
-            return AddPowerBIDisplayObjectControl<Model.PowerBI.Report, IPowerBIReport, ExcelPowerBIReport>(oWB, oSheet, rep, oPos);
+            return AddPowerBIDisplayObjectControl<TalmeVio.Model.PowerBI.Report, IPowerBIReport, ExcelPowerBIReport>(oWB, oSheet, rep, oPos);
         }
 
         /// <summary>
@@ -643,14 +643,14 @@ namespace TalmeVio.Excel.Addin
         /// <param name="oSheet"></param>
         /// <param name="tile"></param>
         /// <returns></returns>
-        IPowerBITile AddPowerBITileControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Tile tile)
+        IPowerBITile AddPowerBITileControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Tile tile)
         {
             return AddPowerBITileControl(oWB, oSheet, tile, RectangleF.Empty);
         }
 
-        IPowerBITile AddPowerBITileControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Tile tile, RectangleF oPos)
+        IPowerBITile AddPowerBITileControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Tile tile, RectangleF oPos)
         {
-            return AddPowerBIDisplayObjectControl<Model.PowerBI.Tile, IPowerBITile, ExcelPowerBITile>(oWB, oSheet, tile, oPos);
+            return AddPowerBIDisplayObjectControl<TalmeVio.Model.PowerBI.Tile, IPowerBITile, ExcelPowerBITile>(oWB, oSheet, tile, oPos);
         }
 
         /// <summary>
@@ -660,14 +660,14 @@ namespace TalmeVio.Excel.Addin
         /// <param name="oSheet"></param>
         /// <param name="dashboard"></param>
         /// <returns></returns>
-        IPowerBIDashboard AddPowerBIDashboardControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Dashboard dashboard)
+        IPowerBIDashboard AddPowerBIDashboardControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Dashboard dashboard)
         {
             return AddPowerBIDashboardControl(oWB, oSheet, dashboard, RectangleF.Empty);
         }
 
-        IPowerBIDashboard AddPowerBIDashboardControl(Workbook oWB, Worksheet oSheet, Model.PowerBI.Dashboard dashboard, RectangleF oPos)
+        IPowerBIDashboard AddPowerBIDashboardControl(Workbook oWB, Worksheet oSheet, TalmeVio.Model.PowerBI.Dashboard dashboard, RectangleF oPos)
         {
-            return AddPowerBIDisplayObjectControl<Model.PowerBI.Dashboard, IPowerBIDashboard, ExcelPowerBIDashboard>(oWB, oSheet, dashboard, oPos);
+            return AddPowerBIDisplayObjectControl<TalmeVio.Model.PowerBI.Dashboard, IPowerBIDashboard, ExcelPowerBIDashboard>(oWB, oSheet, dashboard, oPos);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 
 namespace TalmeVio.Excel.Addin
 {
-  public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnectionCallbacks
+  public partial class Core : IDisposable, TalmeVio.Excel.Model.IClearDataEngineCacheProvider, TalmeVio.Excel.Model.IConnectionCallbacks
   {
     private void OnRepeaterCopy(object sender, EventArgs<Guid> e)
     {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Diagnostics;
 
-using Extensions;
 using Google.Apis.Auth.OAuth2;
 
 using TalmeVio.Collections;

@@ -15,7 +15,6 @@ using TalmeVio.ViewModel.Forms;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Range = TalmeVio.Excel.Model.Range;
 using Ranking = TalmeVio.Data.ReportDefinition.Ranking;
-using RankingForm = TalmeVio.Excel.UserInterface.Forms.PivotTables.Ranking;
 using VueWebForms = TalmeVio.ViewModel.Forms.FormExtensions;
 
 

@@ -23,7 +23,7 @@ using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.Excel.Addin.Advanced.TaskPanes;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
-using Net = TalmeVio.Security.Net;
+using Net = TalmeVio.Net;
 using Path = System.IO.Path;
 
 

@@ -21,9 +21,7 @@ using TalmeVio.ViewModel.Interfaces;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Formulae;
 using TalmeVio.Excel.Extensions;
-using TalmeVio.Data.Query;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -31,11 +31,9 @@ using TalmeVio.SpreadsheetFunctions.Client;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.WebServiceClient;
-using Err = TalmeVio.Excel.Addin.Advanced.ExcelErrors;
 using DrawingColor = System.Drawing.Color;
 using DrawingPoint = System.Drawing.Point;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
-using ModelObject = TalmeVio.Excel.Model.ModelObject;
 using Window = System.Windows.Window;
 
 namespace TalmeVio.Excel.Addin

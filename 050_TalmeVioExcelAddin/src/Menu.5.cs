@@ -19,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Colours = TalmeVio.Resources.Colours;
 using MenuItem = TalmeVio.Extensions.UI.MenuItem;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Range = TalmeVio.Excel.Model.Range;

@@ -79,6 +79,14 @@ namespace TalmeVio.Excel.Model
 
             public String Type { get; set; }
             public String Name { get; set; }
+
+            /// <summary>
+            /// The shim only carries the type and name of an info window that the add-in does not draw,
+            /// so there is no slicer to point it at.
+            /// </summary>
+            public void SetSlicer(TalmeVio.Data.DataEngine de, TalmeVio.Data.Connection conn, string UniqueName)
+            {
+            }
         }
     }
 }

@@ -71,6 +71,14 @@ namespace TalmeVio.Excel.Model
             }
 
             public String Type { get; set; }
+
+            /// <summary>
+            /// The shim only carries the type of a marker creator that the add-in does not run, so there
+            /// is no fetch command to update.
+            /// </summary>
+            public void UpdateFetchCommand(TalmeVio.Data.DataEngine de, TalmeVio.Data.ReportDefinition.Report rep, string LevelUniqueName)
+            {
+            }
         }
     }
 }

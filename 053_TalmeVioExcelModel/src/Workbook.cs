@@ -32,6 +32,7 @@ using Shape = TalmeVio.Excel.Model.Shapes.Shape;
 using TalmeVio.Excel.Extensions;
 using TalmeVio.Controller;
 using TalmeVio.Excel.Model.Extensions;
+using FormulaCell = TalmeVio.SpreadsheetFunctions.FormulaCell;
 
 namespace TalmeVio.Excel.Model
 {

@@ -517,6 +517,12 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Refresh(params object[] args) => null;
     }
 
+    public partial class Point
+    {
+        public dynamic DataLabel { get; set; }
+        public dynamic HasDataLabel { get; set; }
+    }
+
     public partial class Points
     {
         public dynamic Count { get; set; }

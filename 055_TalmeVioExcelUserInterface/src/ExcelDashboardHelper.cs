@@ -12,7 +12,6 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Resources;
-using wpfcontrols = TalmeVio.Excel.UserInterface.Controls.Wpf;
 using TalmeVio.Excel.Publication;
 using Image = System.Drawing.Image;
 using LinkController = TalmeVio.Excel.Controller.LinkController;

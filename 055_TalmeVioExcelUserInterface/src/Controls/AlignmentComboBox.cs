@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
+using static TalmeVio.Model.CellFormat;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

@@ -151,7 +151,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
         /// <summary>
         /// Report updated by the treeview - update the report, and refresh the treeview
         /// </summary>
-        private void axisTreeView_MoveHierarchiesRequired(object sender, MoveObjectsEventArgs e)
+        private void axisTreeView_MoveHierarchiesRequired(object sender, TalmeVio.ViewModel.ReportDefinition.AxisViewModel.MoveObjectsEventArgs e)
         {
             // Nothing to move: return before any axis is refreshed.
             if (e.HierarchyUniqueNames.Count == 0)

@@ -115,7 +115,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		{
 			ok = new System.Windows.Forms.Button();
 			cancel = new System.Windows.Forms.Button();
-			propsGrid = new TalmeVio.Excel.UserInterface.Forms.BufferedDataGridView();
+			propsGrid = new TalmeVio.Excel.UserInterface.BufferedDataGridView();
 			PropName = new DataGridViewTextBoxColumn();
 			PropValue = new DataGridViewTextBoxColumn();
 			((ISupportInitialize)(propsGrid)).BeginInit();

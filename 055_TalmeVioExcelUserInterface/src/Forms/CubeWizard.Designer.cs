@@ -63,7 +63,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			this.label1 = new System.Windows.Forms.Label();
 			this.dataRange = new TalmeVio.Excel.UserInterface.Controls.ExcelRangePicker();
 			this.chkHasHeaders = new System.Windows.Forms.CheckBox();
-			this.dgvFields = new TalmeVio.Excel.UserInterface.Forms.BufferedDataGridView();
+			this.dgvFields = new TalmeVio.Excel.UserInterface.BufferedDataGridView();
 			this.wizCalculations = new TalmeVio.Excel.UserInterface.Wizard.WizardPage();
 			this.groupBox4 = new System.Windows.Forms.GroupBox();
 			this.label7 = new System.Windows.Forms.Label();

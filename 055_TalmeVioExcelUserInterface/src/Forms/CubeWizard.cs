@@ -58,7 +58,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		private System.Windows.Forms.GroupBox groupBox1;
 		private TalmeVio.Excel.UserInterface.Controls.ExcelRangePicker dataRange;
 		private System.Windows.Forms.CheckBox chkHasHeaders;
-		private TalmeVio.Excel.UserInterface.Forms.BufferedDataGridView dgvFields;
+		private TalmeVio.Excel.UserInterface.BufferedDataGridView dgvFields;
 		private TalmeVio.Excel.UserInterface.Wizard.WizardPage wizDimensions;
 		private System.Windows.Forms.GroupBox groupBox2;
 		private System.Windows.Forms.SplitContainer splitContainer1;

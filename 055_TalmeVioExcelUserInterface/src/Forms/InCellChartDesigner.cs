@@ -9,7 +9,6 @@ using Autofac;
 
 using ExcelDna.Integration;
 
-using ExcelCube = TalmeVio.Excel.Cube;
 
 using TalmeVio.Controller;
 using TalmeVio.Excel.Controller;

@@ -28,7 +28,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             System.Windows.Forms.Label gridLabel;
             System.Windows.Forms.DataGridViewCellStyle _deleteButtonCellStyle = new System.Windows.Forms.DataGridViewCellStyle();
             this._gridsCombo = new System.Windows.Forms.ComboBox();
-            this._writesDataGridView = new TalmeVio.Excel.UserInterface.Forms.BufferedDataGridView();
+            this._writesDataGridView = new TalmeVio.Excel.UserInterface.BufferedDataGridView();
             this._numberColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this._cellColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this._membersColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();

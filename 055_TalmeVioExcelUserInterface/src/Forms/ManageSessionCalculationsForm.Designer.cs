@@ -51,7 +51,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             this._connectionsLabel = new System.Windows.Forms.Label();
             this._leftRightSplit = new System.Windows.Forms.SplitContainer();
             this._topBottomSplit = new System.Windows.Forms.SplitContainer();
-            this._calculationsGrid = new TalmeVio.Excel.UserInterface.Forms.BufferedDataGridView();
+            this._calculationsGrid = new TalmeVio.Excel.UserInterface.BufferedDataGridView();
             this._numberColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this._iconColumn = new System.Windows.Forms.DataGridViewImageColumn();
             this._nameColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();

@@ -4,7 +4,7 @@ using TalmeVio.Data;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.View.Tabular;
-using Range = TalmeVio.Excel.Model.Range;
+using Range = TalmeVio.Model.Range;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;

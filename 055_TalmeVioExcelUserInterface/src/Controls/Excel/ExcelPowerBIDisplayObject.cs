@@ -76,7 +76,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 
         public new Model.Worksheet Sheet { get; private set; }
 
-        public Model.PowerBI.DisplayObject DisplayObject { get; set; }
+        public TalmeVio.Model.PowerBI.DisplayObject DisplayObject { get; set; }
 
 		protected override Model.IFloatingObject FloatingObject
 		{
@@ -100,7 +100,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         {
             this.Book = workbook as Model.Workbook;
             this.Sheet = worksheet as Model.Worksheet;
-            this.DisplayObject = dispObj as Model.PowerBI.DisplayObject;
+            this.DisplayObject = dispObj as TalmeVio.Model.PowerBI.DisplayObject;
 
             // The model's position and size are overwritten with the control's current bounds
             // before loading.
@@ -245,7 +245,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         /// </summary>
         public void ApplyFilters()
         {
-            var builder = new View.PowerBIBuilder((Model.PowerBI.DisplayObject)this.FloatingObject);
+            var builder = new View.PowerBIBuilder((TalmeVio.Model.PowerBI.DisplayObject)this.FloatingObject);
 
             var filters = builder.GetFilters();
 

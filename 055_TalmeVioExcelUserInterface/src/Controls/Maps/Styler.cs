@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using TalmeVio.Resources;
+using static TalmeVio.Model.Map;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Maps
 {

@@ -32,7 +32,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		{
 			this.components = new System.ComponentModel.Container();
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MemberSelectionTypeDDLB));
-			this.toolSelectionTypes = new TalmeVio.Excel.UserInterface.Controls.BaseToolStrip();
+			this.toolSelectionTypes = new TalmeVio.Excel.UserInterface.BaseToolStrip();
 			this.butBaseMenu = new System.Windows.Forms.ToolStripDropDownButton();
 			this.butDropdown = new System.Windows.Forms.Button();
 			this.butBrowse = new System.Windows.Forms.Button();

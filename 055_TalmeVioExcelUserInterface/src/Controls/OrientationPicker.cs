@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(OrientationPicker));
             this._dropdownButton = new System.Windows.Forms.Button();
-            this._toolstrip = new TalmeVio.Excel.UserInterface.Controls.BaseToolStrip();
+            this._toolstrip = new TalmeVio.Excel.UserInterface.BaseToolStrip();
             this._mainDropdown = new System.Windows.Forms.ToolStripDropDownButton();
             this._toolstrip.SuspendLayout();
             this.SuspendLayout();

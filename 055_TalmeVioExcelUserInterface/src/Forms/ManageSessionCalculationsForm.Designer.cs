@@ -37,7 +37,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             this._newMemberButton = new System.Windows.Forms.ToolStripButton();
             this._newSetButton = new System.Windows.Forms.ToolStripButton();
             this._newScriptButton = new System.Windows.Forms.ToolStripButton();
-            this._toolbar = new TalmeVio.Excel.UserInterface.Controls.BaseToolStrip();
+            this._toolbar = new TalmeVio.Excel.UserInterface.BaseToolStrip();
             this._newMemberWizardButton = new System.Windows.Forms.ToolStripButton();
             this._newDaxMeasureButton = new System.Windows.Forms.ToolStripButton();
             this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
@@ -56,7 +56,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             this._iconColumn = new System.Windows.Forms.DataGridViewImageColumn();
             this._nameColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.picMemberSearch = new System.Windows.Forms.PictureBox();
-            this._membersTreeView = new TalmeVio.Excel.UserInterface.Controls.CubeTreeView();
+            this._membersTreeView = new TalmeVio.Excel.UserInterface.CubeTreeView();
             this._tabularMetadataTree = new TalmeVio.Excel.UserInterface.Controls.Tabular.TabularMetadataTree();
             this._sessionMemberControl = new TalmeVio.Excel.UserInterface.SessionCalculations.EditSessionMemberControl();
             this._sessionScriptControl = new TalmeVio.Excel.UserInterface.SessionCalculations.EditSessionScriptControl();
@@ -595,8 +595,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
         private System.Windows.Forms.ToolStripButton _moveDownButton;
         private System.Windows.Forms.ToolStripButton _deleteButton;
         private System.Windows.Forms.ToolStripButton _deleteAllButton;
-        private Controls.CubeTreeView _membersTreeView;
-        private Controls.BaseToolStrip _toolbar;
+        private TalmeVio.Excel.UserInterface.CubeTreeView _membersTreeView;
+        private TalmeVio.Excel.UserInterface.BaseToolStrip _toolbar;
         private Controls.Tabular.TabularMetadataTree _tabularMetadataTree;
         private System.Windows.Forms.ToolStripButton _newDaxMeasureButton;
         private TalmeVio.Excel.UserInterface.Controls.SessionCalculations.EditSessionDaxMeasureControl _sessionDaxMeasureControl;

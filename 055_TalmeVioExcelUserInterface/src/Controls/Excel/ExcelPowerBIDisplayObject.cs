@@ -78,7 +78,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 
         public TalmeVio.Model.PowerBI.DisplayObject DisplayObject { get; set; }
 
-		protected override Model.IFloatingObject FloatingObject
+		protected override TalmeVio.Model.IFloatingObject FloatingObject
 		{
 			get { return this.DisplayObject; }
 		}

@@ -1370,7 +1370,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			this.btnNonEmptyCategories = new System.Windows.Forms.ToolStripButton();
 			this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
 			this.btnProperties = new System.Windows.Forms.ToolStripButton();
-			this._hierarchiesTreeView = new Controls.CubeTreeView();
+			this._hierarchiesTreeView = new TalmeVio.Excel.UserInterface.CubeTreeView();
 			this._HeadersDimensions = new Controls.DimensionControlFlowContainer();
 			this._SectionsDimensions = new Controls.DimensionControlFlowContainer();
 			this._PagesDimensions = new Controls.DimensionControlFlowContainer();

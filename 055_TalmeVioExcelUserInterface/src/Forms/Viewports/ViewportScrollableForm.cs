@@ -25,7 +25,7 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
     Viewport _vp;
     Button ok;
     Button cancel;
-    PlacementPicker placementPicker1;
+    Controls.Excel.PlacementPicker placementPicker1;
     ExcelRangePicker rngSource;
     Label label3;
     ExcelRangePicker rngDest;

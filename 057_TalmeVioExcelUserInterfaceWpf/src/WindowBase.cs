@@ -19,7 +19,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
         /// <summary>
         /// Prepares a window built by InitializeComponent; a null view model is bound later through InitialiseViewModel.
         /// </summary>
-        public static void InitialiseWindow(Window window, ViewModelBase viewModel = null)
+        public static void InitialiseWindow(this Window window, ViewModelBase viewModel = null)
         {
             SetIcon(window, false);
             window.SourceInitialized += (s, e) => RestoreLayout(window);
@@ -32,7 +32,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
         /// Makes the view model the window's DataContext; the view model's CloseView closes the window, setting the
         /// dialog result when the window was shown modally.
         /// </summary>
-        public static void InitialiseViewModel(Window window, ViewModelBase viewModel)
+        public static void InitialiseViewModel(this Window window, ViewModelBase viewModel)
         {
             if (viewModel != null)
             {
@@ -60,7 +60,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
         /// The windows are owned by Excel: they show no icon of their own and, unless <paramref name="showInTaskbar"/>,
         /// no task bar button.
         /// </summary>
-        public static void SetIcon(Window window, bool showInTaskbar)
+        public static void SetIcon(this Window window, bool showInTaskbar)
         {
             window.Icon = null;
             window.ShowInTaskbar = showInTaskbar;

@@ -237,7 +237,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
                     foreach (var output in def.outputs) {
                         if (CheckRange(output.range, out RangeViewModel range) && output.value != null) {
                             IVariable<string> value = GetRangeVariableFromJson<IVariable<string>>(output.value);
-                            overlay.Outputs.Add(new Model.OutputParameter(range.Range, value));
+                            overlay.Outputs.Add(new TalmeVio.Model.OutputParameter(range.Range, value));
                         }
                     }
 
@@ -469,7 +469,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
         private string AddViewport() {
             var viewport = ViewModel.PagedViewport.PagedViewport.Viewports.NewViewport();
             // Viewports added here are always of the linked type, so overlays can target them.
-            viewport.Type = Model.Viewport.Types.Linked;
+            viewport.Type = TalmeVio.Model.Viewport.Types.Linked;
             ViewModel.SelectedViewPort = ViewModel.ViewPorts.Add(viewport);
             // Passes null event arguments; subscribers must not dereference them.
             UpdateRequested?.Invoke(this, null);

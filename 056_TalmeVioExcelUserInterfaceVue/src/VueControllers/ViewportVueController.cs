@@ -60,8 +60,8 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 floatingObject = new { sheetName = v.Viewport.FloatingObjectSheetName, objectId = v.Viewport.FloatingObjectID, type = v.Viewport.FloatingObjectType },
                 name = v.Viewport.Name,
                 placement = v.Viewport.Placement,
-                fill = v.Viewport.Type == TalmeVio.Model.Viewport.Types.ScaleToFit || v.Viewport.Type == TalmeVio.Model.Viewport.Types.LockAspectRatio,
-                locked = v.Viewport.Type == TalmeVio.Model.Viewport.Types.LockAspectRatio,
+                fill = v.Viewport.Type == TalmeVio.Model.Viewport.Types.Stretched || v.Viewport.Type == TalmeVio.Model.Viewport.Types.AspectLocked,
+                locked = v.Viewport.Type == TalmeVio.Model.Viewport.Types.AspectLocked,
                 printObject = v.Viewport.PrintObject,
                 borderColor = System.Drawing.ColorTranslator.ToHtml(v.Viewport.BorderColor),
                 borderWidth = v.Viewport.BorderWidth,
@@ -210,16 +210,16 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 {
                     if ((bool)obj.lockAspectRatio)
                     {
-                        viewport.Type = TalmeVio.Model.Viewport.Types.LockAspectRatio;
+                        viewport.Type = TalmeVio.Model.Viewport.Types.AspectLocked;
                     }
                     else
                     {
-                        viewport.Type = TalmeVio.Model.Viewport.Types.ScaleToFit;
+                        viewport.Type = TalmeVio.Model.Viewport.Types.Stretched;
                     }
                 }
                 else
                 {
-                    viewport.Type = TalmeVio.Model.Viewport.Types.Actual;
+                    viewport.Type = TalmeVio.Model.Viewport.Types.Range;
                 }
             }
             else

@@ -257,6 +257,20 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
         {
         }
 
+        // The dashboard fills its sheet: it is not moved, sized or deleted as a shape.
+        public void OnMove(PointF pos)
+        {
+        }
+
+        public bool IsMoveSizeEnabled { get; set; }
+
+        public bool IsEmbeddedInSheet { get; set; }
+
+        public bool Delete()
+        {
+            return false;
+        }
+
 
         #region IDashboardSheet Members
 

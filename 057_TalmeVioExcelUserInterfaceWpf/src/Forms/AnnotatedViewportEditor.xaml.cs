@@ -14,7 +14,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             InitializeComponent();
             _ctx = ctx;
 
-            InitialiseWindow();
+            WindowBase.InitialiseWindow(this);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 // Every assignment builds a fresh view model around the given viewport and
                 // replaces the DataContext; edits held by the previous view model are not carried
                 // over.
-                InitialiseViewModel(new AnnotatedViewportEditorViewModel(_ctx, value));
+                WindowBase.InitialiseViewModel(this, new AnnotatedViewportEditorViewModel(_ctx, value));
             }
         }
     }

@@ -36,12 +36,14 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             get { return ViewModel.SelectedConnection; }
         }
+
+        public CubePickerViewResult SelectedView => ViewModel.SelectedView;
         
         /// <summary>
         /// This overload supplies both the connection list and the current connection. The async
         /// overload below is given only the current connection.
         /// </summary>
-        public void SetOlapContext(IEnumerable<Connection> conns, Connection conn)
+        public void SetOlapContext(IEnumerable<Connection> conns, Connection conn, bool canPickViews)
         {
             ViewModel.SetOlapContext(conns, conn);
         }
@@ -50,7 +52,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         /// async void means the caller cannot await this, so SelectedConnection may be read before
         /// loading finishes. Any exception it throws is raised on the dispatcher.
         /// </summary>
-        public async void SetOlapContext(Connection conn)
+        public async void SetOlapContext(Connection conn, bool canPickViews)
         {
             await ViewModel.SetOlapContext(conn);
         }

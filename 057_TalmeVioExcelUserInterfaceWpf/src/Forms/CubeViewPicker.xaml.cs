@@ -21,7 +21,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             _wbs = wbs;
             InitializeComponent();
             // The cube view list gets its connection later, through SetOlapContext.
-            InitialiseWindow(new CubeViewCollectionViewModel(_ctx));
+            WindowBase.InitialiseWindow(this, new CubeViewCollectionViewModel(_ctx));
         }
 
         public string SelectedView
@@ -38,6 +38,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             }
         }
         
+        public bool LinkToView
+        {
+            get { return ViewModel.LinkToView; }
+            set { ViewModel.LinkToView = value; }
+        }
+
         /// <summary>
         /// Access the view model that we are using for testing purposes.
         /// </summary>

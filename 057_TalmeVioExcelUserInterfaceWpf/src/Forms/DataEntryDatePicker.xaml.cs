@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             InitializeComponent();
             _ctx = ctx;
-            InitialiseWindow();
+            WindowBase.InitialiseWindow(this);
         }
 
         public DataEntryDatePickerViewModel ViewModel

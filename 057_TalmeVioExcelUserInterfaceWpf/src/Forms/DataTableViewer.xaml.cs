@@ -22,7 +22,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             _ctx = ctx;
             InitializeComponent();
-            InitialiseWindow();
+            WindowBase.InitialiseWindow(this);
         }
 
         private DataTableViewerViewModel ViewModel

@@ -18,7 +18,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             _context = context;
             InitializeComponent();
-            InitialiseWindow();
+            WindowBase.InitialiseWindow(this);
         }
 
         public ResultColumn SelectedColumn

@@ -22,7 +22,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             _context = context;
             InitializeComponent();
 
-            InitialiseWindow();
+            WindowBase.InitialiseWindow(this);
         }
 
         private DrillthroughDefinitionViewModel ViewModel => this.DataContext as DrillthroughDefinitionViewModel;

@@ -22,7 +22,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         /// The view model is created here rather than in the constructor because it needs the
         /// chart. The ViewModel property returns null until this has run.
         /// </summary>
-        public void SetContext(Model.SmallMultipleChart chart)
+        public void SetContext(TalmeVio.Model.SmallMultipleChart chart)
         {
             WindowBase.InitialiseViewModel(this, new SmallMultiplePropertiesViewModel(_ctx, chart));
         }

@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public InsertLookupView(ApplicationContext ctx)
         {
             InitializeComponent();
-            InitialiseWindow(new InsertLookupViewModel(ctx)); 
+            WindowBase.InitialiseWindow(this, new InsertLookupViewModel(ctx)); 
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             InitializeComponent();
             // The view model is created at construction, so Server and Tenant can be read without
             // any further setup.
-            InitialiseWindow(new LordanorTenantPickerViewModel(ctx));
+            WindowBase.InitialiseWindow(this, new LordanorTenantPickerViewModel(ctx));
         }
 
         /// <summary>

@@ -55,6 +55,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             set { this.repoView.ItemTypes = value; }
         }
 
+        public void SetConfig(RepositoryViewModel.Configuration config)
+        {
+            this.ViewModel.SetConfig(config);
+        }
+
         public bool FoldersOnly
         {
             get

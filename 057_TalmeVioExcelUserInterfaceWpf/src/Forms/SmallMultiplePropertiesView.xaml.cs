@@ -23,7 +23,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
         }
 
-        public void SetContext(Model.SmallMultipleChart chart)
+        public void SetContext(TalmeVio.Model.SmallMultipleChart chart)
         {
             WindowBase.InitialiseViewModel(this, new SmallMultiplePropertiesViewModel(_ctx, chart));
             

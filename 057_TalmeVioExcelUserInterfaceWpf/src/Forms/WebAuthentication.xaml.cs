@@ -66,6 +66,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public string AccessToken { get; private set; }
         public Exception Exception { get; private set; }
 
+        /// <summary>
+        /// True when the form closed itself (it sets DialogResult first); false when the user closed it.
+        /// </summary>
+        public bool AutoClosed { get; private set; }
+
         private ApplicationContext _ctx;
         private DispatcherTimer _dispatcherTimer;
         private TalmeVioLogger _logger;
@@ -75,6 +80,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public WebAuthentication(ApplicationContext ctx)
         {
             InitializeComponent();
+            Closing += (s, e) => AutoClosed = DialogResult.HasValue;
             WindowBase.InitialiseWindow(this);
             _ctx = ctx;
             _logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();

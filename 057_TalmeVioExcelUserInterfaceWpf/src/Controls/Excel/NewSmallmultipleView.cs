@@ -19,7 +19,19 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
     /// </summary>
     public partial class NewSmallmultipleView : WebViewControl, INewSmallMultipleChart
     {
+        /// <summary>
+        /// The panels, titles and legend as the page drew them, for exporting the chart.
+        /// </summary>
+        public async System.Threading.Tasks.Task<TalmeVio.View.Charting.Json.RenderedObjects.SmallMultipleChart> GetRenderedObjects()
+        {
+            string json = await ExecuteJavaScript("getRenderedObjectsJson()");
+            return string.IsNullOrEmpty(json) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<TalmeVio.View.Charting.Json.RenderedObjects.SmallMultipleChart>(json);
+        }
 
+        public async System.Threading.Tasks.Task ClearHighlights()
+        {
+            await ExecuteJavaScript("clearHighlights()");
+        }
 
         private partial class ChartContextMenuHandler : IWebViewContextMenuHandler
         {

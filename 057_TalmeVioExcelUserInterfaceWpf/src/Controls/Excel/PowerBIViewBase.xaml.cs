@@ -147,27 +147,27 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
         #region IDataContainer
 
-        public event EventHandler<EventArgsWithReturnValue<Model.Range>> GetTopLeftCell;
+        public event EventHandler<EventArgsWithReturnValue<TalmeVio.Model.Range>> GetTopLeftCell;
         /// <summary>
         /// The handler fills in args.Value; with no subscriber, or if none sets it, the result is
         /// null.
         /// </summary>
-        Model.Range OnGetTopLeftCell()
+        TalmeVio.Model.Range OnGetTopLeftCell()
         {
             var ev = GetTopLeftCell;
             if (ev != null)
             {
-                var args = new EventArgsWithReturnValue<Model.Range>();
+                var args = new EventArgsWithReturnValue<TalmeVio.Model.Range>();
                 ev(this, args);
                 return args.Value;
             }
             return null;
         }
 
-        public Model.Range TopLeftCell => OnGetTopLeftCell();
+        public TalmeVio.Model.Range TopLeftCell => OnGetTopLeftCell();
 
         public event EventHandler<LinkActivateRequiredEventArgs> LinkActivateRequired;
-        void OnLinkActivateRequired(Model.Range rng)
+        void OnLinkActivateRequired(TalmeVio.Model.Range rng)
         {
             LinkActivateRequired?.Invoke(this, new LinkActivateRequiredEventArgs(rng, default(int?)));
         }

@@ -71,5 +71,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes {
         public void Dispose() { }
 
         public void Refresh(Workbook book) { }
+
+        // The pane holds formatting controls only, no data containers.
+        public T FindChildControl<T>(Predicate<T> match) where T : IDataContainer => default;
     }
 }

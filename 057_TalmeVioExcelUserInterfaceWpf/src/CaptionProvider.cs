@@ -14,6 +14,9 @@ using TalmeVio.ViewModel;
 using PagedViewport = TalmeVio.Model.PagedViewport;
 using Viewport = TalmeVio.Model.Viewport;
 using ViewportWithTrigger = TalmeVio.Model.ViewportWithTrigger;
+using Map = TalmeVio.Model.Map;
+using Dashboard = TalmeVio.Model.PowerBI.Dashboard;
+using Report = TalmeVio.Model.PowerBI.Report;
 
 namespace TalmeVio.Excel.UserInterface.Wpf
 {

@@ -9,6 +9,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.VueControllers;
 using HierarchyVueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.HierarchyVueController;
+using VueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.VueController;
 
 namespace TalmeVio.Excel.UserInterface.Vue.Forms
 {

@@ -12,6 +12,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 	using TalmeVio.Data;
 	using TalmeVio.Model;
 	using TalmeVio.ViewModel.ViewModels;
+	using VueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.VueController;
 
 	/// <summary>
 	/// Interaction logic for VueBreakoutForm.xaml

@@ -16,6 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 	using System.Threading.Tasks;
 	using TalmeVio.Data;
 	using TalmeVio.Data.Access;
+	using ConnectionVueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.ConnectionVueController;
 
 	/// <summary>
 	/// Interaction logic for VueConnectionEditor.xaml

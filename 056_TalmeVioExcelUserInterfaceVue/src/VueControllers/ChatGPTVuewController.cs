@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         async Task<string> HandleGetChatResult(VueHandlerParameters args)
         {
-            EModelWrk worksheet = (EModelWrk) _ctx.Workbook.ActiveWorksheet;
+            EModelWrk worksheet = (EModelWrk) dhl.Workbook.ActiveWorksheet;
             // Raised before any await, so the view can take focus back while the request is still
             // running.
             OnFixFocusRequested();

@@ -18,11 +18,13 @@ using TalmeVio.Resources;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.VueControllers;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
 	public partial class ConnectionVueController : ViewModel.VueControllers.ConnectionVueController
     {
+		private WorkbookSet _wbs;
         private TalmeVioOptionsViewModel _options;
 
         public ConnectionVueController(ApplicationContext ctx) : this(ctx, new ConnectionCollectionViewModel(ctx))
@@ -50,7 +52,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // The workbook set is needed to find Dorrilia connections in open workbooks as well as
             // in this list.
             _wbs = ServiceProvider.Current.GetInstance<WorkbookSet>();
-            _options = new TalmeVioOptionsViewModel(_ctx, _ctx.Settings);
+            _options = new TalmeVioOptionsViewModel(dhl, dhl.Settings);
 
             ReportPublisherViewModel publisherModel = new ReportPublisherViewModel(ctx);
             // Limits the publisher's repository to user servers.
@@ -92,7 +94,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         public event EventHandler<ConnectionCollectionViewModel> OK;
         public event EventHandler Cancel;
 
-        private UserSettings Settings => (UserSettings)_ctx.Settings;
+        private UserSettings Settings => (UserSettings)dhl.Settings;
 
         private string onOK(Dictionary<string, string> query)
         {
@@ -126,7 +128,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             if (connVm.Connection != null && connVm.SaveToRecentConnections)
             {
-                _ctx.Settings.AddRecentConnection(connVm.Connection);
+                dhl.Settings.AddRecentConnection(connVm.Connection);
             }
 
             return JsonConvert.SerializeObject("ok");
@@ -136,13 +138,13 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         {
             if (conn.Connection != null && conn.SaveToRecentConnections)
             {
-                _ctx.Settings.AddRecentConnection(conn.Connection);
+                dhl.Settings.AddRecentConnection(conn.Connection);
             }
         }
 
         protected override void AddRecentServer(object type, string serveraddress)
         {
-            _ctx.Settings.AddRecentServer(type, ResolverTypes.None, serveraddress);
+            dhl.Settings.AddRecentServer(type, ResolverTypes.None, serveraddress);
         }
 
         protected override string DeleteRecentConnections(Dictionary<string, string> query, string json)
@@ -332,7 +334,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 // connection's user name whatever CopyFrom does with it.
                 conn1.Username = ConnectionViewModel.Connection.Username;
 
-                connVm = new ConnectionViewModel(_ctx, conn1);
+                connVm = new ConnectionViewModel(dhl, conn1);
                 await SetDatabaseAndCube(connVm, conn);
             }
 

@@ -11,6 +11,7 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.Data.PivotDefinition;
+using Member = TalmeVio.Data.PivotDefinition.Member;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
@@ -52,7 +53,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             // Assigning through the property also passes the connection to both hierarchy
             // controllers. With no Dorrilia connection in the workbook it assigns null.
-            Connection = _ctx.Workbook.Connections.FirstOrDefault(c => c.Type == TalmeVio.Data.ConnectionType.Dorrilia);
+            Connection = dhl.Workbook.Connections.FirstOrDefault(c => c.Type == TalmeVio.Data.ConnectionType.Dorrilia);
 
             Handlers.Add("/setconnection", (args) => SetConnection(args.parms));
             Handlers.Add("/sethierarchy", (args) => SetHierarchy(args.parms));
@@ -87,7 +88,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 // int.Parse throws on a non-numeric id. An unknown id falls through to the
                 // exception below.
                 var id = int.Parse(query["connId"]);
-                var conn = _ctx.Workbook.Connections.FirstOrDefault(c => c.Id == id);
+                var conn = dhl.Workbook.Connections.FirstOrDefault(c => c.Id == id);
                 if (conn != null)
                 {
                     Connection = conn;
@@ -105,12 +106,12 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 var uid = query["hierarchy"];
                 var hier = new HierarchyViewModel();
                 hier.Connection = _conn;
-                hier.Hierarchy = _ctx.DataEngine.InitDimension(_conn, uid);
+                hier.Hierarchy = dhl.DataEngine.InitDimension(_conn, uid);
                 Hierarchy = hier;
 
                 // The level list is cached for later calls to GetCreateMemberParameters and holds
                 // until the hierarchy is set again.
-                _levels = _ctx.DataEngine.GetHierLevelsOrdered(_conn, Hierarchy.Hierarchy.UniqueName);
+                _levels = dhl.DataEngine.GetHierLevelsOrdered(_conn, Hierarchy.Hierarchy.UniqueName);
 
                 // Returns the second-to-last entry of the ordered levels; fewer than two levels
                 // throws an index error.
@@ -130,14 +131,14 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         {
             var memberU = query["parent"];
 
-            var level = int.Parse(_ctx.DataEngine.GetMemberProp(_conn, memberU, "LEVEL_NUMBER")) + 1;
+            var level = int.Parse(dhl.DataEngine.GetMemberProp(_conn, memberU, "LEVEL_NUMBER")) + 1;
             // The new member sits one level below its parent, so _levels must already hold the
             // chosen hierarchy's levels. Calling this before /sethierarchy fails, and a parent on
             // the deepest level indexes past the end. Example: a parent with LEVEL_NUMBER 2 yields
             // level index 3.
             var levelU = _levels[level]["LEVEL_UNIQUE_NAME"];
 
-            var centralParams = _ctx.DataEngine.GetCreateMemberParameters(_conn, levelU);
+            var centralParams = dhl.DataEngine.GetCreateMemberParameters(_conn, levelU);
             // Attributes that reference another connection carry that connection's info as nested
             // JSON; otherwise the field is null.
             var attrs = centralParams.Attributes.Select(a => new
@@ -167,7 +168,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         private string CreateMember(Dictionary<string, string> query, string json)
         {
-            var wb = _ctx.Workbook;
+            var wb = dhl.Workbook;
 
             var parent = query["parent"];
 
@@ -195,7 +196,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             // The member goes under the parent named in the query on the current connection; no
             // hierarchy is passed here.
-            _ctx.DataEngine.CreateMember(_conn, member, parent, null);
+            dhl.DataEngine.CreateMember(_conn, member, parent, null);
 
             return JsonConvert.SerializeObject(String.Format("Created member '{0}'", newCaption));
         }

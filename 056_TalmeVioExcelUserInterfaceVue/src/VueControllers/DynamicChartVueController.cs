@@ -96,7 +96,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
         }
 
         private string ShowData() {
-            DataTableBuilder builder = new DataTableBuilder(_ctx.DataEngine, Editor.Chart);
+            DataTableBuilder builder = new DataTableBuilder(dhl.DataEngine, Editor.Chart);
             string title = builder.GetTitle();
             string fmt = builder.GetNumberFormatString();
             // Title and number format are read before the table is built, and all three go to the

@@ -261,7 +261,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             {
                 if (IsLordanor)
                 {
-                    signalR = new LordanorSignalR(_ctx.DataEngine, Connection);
+                    signalR = new LordanorSignalR(dhl.DataEngine, Connection);
                     // Each server message goes to the page and also clears the view model's
                     // Running flag, whichever batch the message belongs to.
                     signalR.Message += (s, e) =>

@@ -84,9 +84,9 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             else if (el is FormulaDrilldownResult.GridDashboardElement grid)
             {
                 string cubeDesc = ObjectDescriptionHelper.GetCubeDescription(grid.Report.Connection);
-                string dimDesc = grid.Report.Axes[Axes.Filters].Dimensions.Where(d => d.DimensionType == DimensionTypes.Standard).Select(d => d.GetMemberString(_ctx.DataEngine, grid.Report.Connection)).Join(",");
+                string dimDesc = grid.Report.Axes[Axes.Filters].Dimensions.Where(d => d.DimensionType == DimensionTypes.Standard).Select(d => d.GetMemberString(dhl.DataEngine, grid.Report.Connection)).Join(",");
                 ele.type = "grid";
-                ele.cells = TalmeVio.View.Vue.VueReportGrid.GetGridCellLayout(_ctx.DataEngine, grid.Report, grid.QueryReader);
+                ele.cells = TalmeVio.View.Vue.VueReportGrid.GetGridCellLayout(dhl.DataEngine, grid.Report, grid.QueryReader);
                 // Text reads "members: cube", or just the cube description when no normal slicer
                 // dimension yields a member string.
                 ele.text = string.IsNullOrEmpty(dimDesc) ? cubeDesc : dimDesc + ": " + cubeDesc;
@@ -124,7 +124,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             var selections = selectedGrid.Report.Axes[Axes.Filters].Dimensions.SelectMany(d => d.MemberSelections).Select(ms => ms.Item.UniqueName);
             var allDimNames = columnTuple.Concat(rowTuple).Concat(selections).ToArray();
 
-            FormulaDrilldownResult fd = _ctx.DataEngine.GetFormulaDrilldown(selectedGrid.Report.Connection, allDimNames);
+            FormulaDrilldownResult fd = dhl.DataEngine.GetFormulaDrilldown(selectedGrid.Report.Connection, allDimNames);
             // The new result becomes the top of the stack, so the next getformuladrilldown call
             // shows it.
             AddFormulaDrilldown(fd);

@@ -52,12 +52,12 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 		/// </summary>
 		private void CreateControllers(Connection conn)
 		{
-			_connCtrl = new ConnectionVueController(_ctx);
+			_connCtrl = new ConnectionVueController(dhl);
 			Controllers.Add(_connCtrl);
 
-			Controllers.Add(new HierarchyPickerVueController(_ctx, _ctrl, conn));
+			Controllers.Add(new HierarchyPickerVueController(dhl, _ctrl, conn));
 			
-			Controllers.Add(new HierarchyVueController(_ctx, null, _connCtrl));
+			Controllers.Add(new HierarchyVueController(dhl, null, _connCtrl));
 		}
 
 		private void CreateHandlers()

@@ -25,7 +25,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             Handlers.Add("/closeform", (args) => CloseForm(args.parms));
         }
 
-        public DataEngine DataEngine { get { return _ctx.DataEngine; } }
+        public DataEngine DataEngine { get { return dhl.DataEngine; } }
 
         string CloseForm(Dictionary<string, string> query)
         {

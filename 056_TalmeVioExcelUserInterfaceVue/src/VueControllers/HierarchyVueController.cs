@@ -21,11 +21,13 @@ using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.WebServiceClient;
 using TalmeVio.Xml.Serialization;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
     public class HierarchyVueController : TalmeVio.ViewModel.VueControllers.HierarchyVueController
     {
+        private WorkbookSet _wbs;
         public HierarchyVueController(TalmeVio.ViewModel.ApplicationContext ctx,
             HierarchyViewModel hier, ConnectionVueController connectionCtrl)
             : base(ctx, new VueController(ctx), hier, connectionCtrl)
@@ -62,7 +64,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         public DataEngine DataEngine
         {
-            get { return _ctx.DataEngine; }
+            get { return dhl.DataEngine; }
         }
         private string DownloadMemberSelections(Dictionary<string, string> query, string json)
         {
@@ -348,8 +350,8 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         {
             Connection conn = Hierarchy.Connection;
             string uniqueName = Hierarchy.Hierarchy.UniqueName;
-            string cardinality = _ctx.DataEngine.GetHierProp(conn, uniqueName, "HIERARCHY_CARDINALITY");
-            var limit = _ctx.Settings.LimitForQuickSearch;
+            string cardinality = dhl.DataEngine.GetHierProp(conn, uniqueName, "HIERARCHY_CARDINALITY");
+            var limit = dhl.Settings.LimitForQuickSearch;
             int int_cardinality;
             int.TryParse(cardinality, out int_cardinality);
             // A cardinality that is missing or not an integer parses to 0, so such hierarchies

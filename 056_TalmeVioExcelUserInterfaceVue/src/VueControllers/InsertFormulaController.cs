@@ -20,15 +20,15 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 		public InsertFormulaController(ApplicationContext ctx, InsertFormulaViewModel vm, ConnectionCollection connections)
 			: base(ctx, new VueController(ctx), vm)
 		{
-			ConnectionCollectionViewModel cvm = new ConnectionCollectionViewModel(_ctx);
+			ConnectionCollectionViewModel cvm = new ConnectionCollectionViewModel(dhl);
 			// Only the analytical connections passed in are listed; the relational collection is
 			// empty.
 			cvm.SetConnections(connections, new RelationalConnectionCollection());
 						
-			VueControllers.ConnectionVueController connection = new VueControllers.ConnectionVueController(_ctx, cvm);			
+			VueControllers.ConnectionVueController connection = new VueControllers.ConnectionVueController(dhl, cvm);			
 			// The hierarchy browser is tied to the connection controller so it can follow the
 			// connection picked in the dialog.
-			VueControllers.HierarchyVueController hierarchy = new VueControllers.HierarchyVueController(_ctx, null, connection);
+			VueControllers.HierarchyVueController hierarchy = new VueControllers.HierarchyVueController(dhl, null, connection);
 
 			// Starts the browser on the connection already held by the view model, before the
 			// controllers are registered.

@@ -36,7 +36,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
     {
       // The ExecuteScript option is offered only when at least one workbook connection supports
       // script execution.
-      if (_ctx.Workbook.Connections.Any(c => TalmeVio.Model.DatabaseCapabilities.Enabled(_ctx.DataEngine, c, TalmeVio.Model.DatabaseCapabilities.Capabilities.ExecutableScripts)))
+      if (dhl.Workbook.Connections.Any(c => TalmeVio.Model.DatabaseCapabilities.Enabled(dhl.DataEngine, c, TalmeVio.Model.DatabaseCapabilities.Capabilities.ExecutableScripts)))
       {
         ViewModel.LinkTypes.Add(
           new EnumViewModelHelper.EnumDropDownItemViewModel<TalmeVio.Model.SpreadsheetFunctions.LinkType>(
@@ -152,7 +152,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             parameters.Add(new KeyValuePair<string, object>(SpreadsheetCommon.EscapeString("XL3Connection"), f.SelectedConnection.Id));
             parameters.Add(new KeyValuePair<string, object>(SpreadsheetCommon.EscapeString("XL3ScriptName"), SpreadsheetCommon.EscapeString(f.SelectedScriptName)));
 
-            foreach (var pair in _ctx.DataEngine.GetExecutableScriptParameters(f.SelectedConnection, f.SelectedScriptName))
+            foreach (var pair in dhl.DataEngine.GetExecutableScriptParameters(f.SelectedConnection, f.SelectedScriptName))
             {
               parameters.Add(new KeyValuePair<string, object>(SpreadsheetCommon.EscapeString(pair["SCRIPTPARAM_NAME"]), SpreadsheetCommon.EscapeString(pair["SCRIPTPARAM_VALUE"])));
             }

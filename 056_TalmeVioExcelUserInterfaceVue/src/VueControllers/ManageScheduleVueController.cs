@@ -43,7 +43,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
 		public override string SetSelectedSchedule(string id)
 		{
-			Schedule = _ctx.Repository.GetSchedule(ServerAddress, id);
+			Schedule = dhl.Repository.GetSchedule(ServerAddress, id);
 			// The schedule's lists are resolved against the lists loaded for the current server.
 			Schedule.SetupLists(DistributionLists);
 			return JsonConvert.SerializeObject("ok");

@@ -34,7 +34,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			_book = book;
 			// A fresh report is built from the connection so that moving or filtering the
 			// dimension here leaves the caller's report untouched.
-			_report = _ctx.DataEngine.BuildReport(rep.Connection, true);
+			_report = dhl.DataEngine.BuildReport(rep.Connection, true);
 
 			// We need to get a clone for this hierarchy dimension
 			_dim = _report.FindDimension(defaultDim.UniqueName);
@@ -107,7 +107,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
 			//Read the members
 			MemberReader mReader = new MemberReader();
-			_ctx.DataEngine.ExecuteQueryReader(_report, mReader);
+			dhl.DataEngine.ExecuteQueryReader(_report, mReader);
 			MemberList.Clear();
 			// Only the first row-axis dimension's members are used; if no row axis is returned,
 			// the list stays empty.

@@ -90,7 +90,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			PublisherViewModel.Repository.ServerAddress = query["server"];
 			// The tenant flag is read only for this repository service, so other repositories do
 			// not need the limittenants key.
-			if (_ctx.Repository is Excel.UserInterface.Controls.Webservices.LordanorRepositoryService)
+			if (dhl.Repository is Excel.UserInterface.Controls.Webservices.LordanorRepositoryService)
 				PublisherViewModel.Repository.LimitTenants = bool.Parse(query["limittenants"]);
 
 			// Clearing the connection state and root folder makes DoConnect log in again to the

@@ -112,12 +112,12 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       
       // For this service the tenant limit is always lifted and any SharePoint flag from the page
       // is ignored.
-      if (_ctx.Repository is TalmeVio.Excel.UserInterface.Controls.Webservices.LordanorRepositoryService)
+      if (dhl.Repository is TalmeVio.Excel.UserInterface.Controls.Webservices.LordanorRepositoryService)
         Repository.LimitTenants = false;
       else
       {
         if (query.ContainsKey("issharepoint"))
-          Repository.IsSharepoint = _ctx.Settings.ShowSharepointOption && bool.Parse(query["issharepoint"]);
+          Repository.IsSharepoint = dhl.Settings.ShowSharepointOption && bool.Parse(query["issharepoint"]);
       }
 
       // An existing connection is dropped and its tree cleared first, so a reconnect to another
@@ -139,13 +139,13 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       string currentServer = "";
       List<string> recentServers = new List<string>();
 
-      bool isFlu = _ctx.Repository is TalmeVio.Excel.UserInterface.Controls.Webservices.LordanorRepositoryService;
-      bool showSharePoint = _ctx.Settings.ShowSharepointOption;
+      bool isFlu = dhl.Repository is TalmeVio.Excel.UserInterface.Controls.Webservices.LordanorRepositoryService;
+      bool showSharePoint = dhl.Settings.ShowSharepointOption;
 
       RepositoryFolderItemViewModel selectFolder = null;
       // The workbook's published path picks the node to preselect; its parent folder is found by
       // searching for the folder whose children contain it.
-      var selectnode = Repository.RootFolder?.Find(f => f.Path == _ctx.Workbook.PublishedPath);
+      var selectnode = Repository.RootFolder?.Find(f => f.Path == dhl.Workbook.PublishedPath);
       if (selectnode != null)
       {
         Repository.SelectedItem = selectnode;
@@ -304,13 +304,13 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       // view model that is not attached to the tree.
       if (folder == null)
       {
-        RepositoryFolder folderContents = await _ctx.Repository.GetFolderContentsAsync(Repository.ItemTypes,
+        RepositoryFolder folderContents = await dhl.Repository.GetFolderContentsAsync(Repository.ItemTypes,
           Repository.ServerAddress,
           Repository.IsSharepoint,
           query["path"],
           Repository.FoldersOnly
           );
-        folder = new RepositoryFolderItemViewModel(_ctx, Repository.ServerAddress, Repository.IsSharepoint, Repository.ItemTypes, folderContents, Repository.FoldersOnly);
+        folder = new RepositoryFolderItemViewModel(dhl, Repository.ServerAddress, Repository.IsSharepoint, Repository.ItemTypes, folderContents, Repository.FoldersOnly);
       }
 
       if (folder != null)
@@ -377,7 +377,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       // latestversion selects the newest revision; otherwise the latest approved revision is
       // shown.
       version = latestversion ? item.MaxRevision : item.LatestRevision;
-      return WebServiceClient.ClientFactory.CombinePath(_ctx.Repository.ResolveTalmeVioServer(Repository.ServerAddress, path), "WebForm/ShowReport.aspx");
+      return WebServiceClient.ClientFactory.CombinePath(dhl.Repository.ResolveTalmeVioServer(Repository.ServerAddress, path), "WebForm/ShowReport.aspx");
     }
     protected override async Task<string> RepositorySearch(Dictionary<string, string> query)
     {

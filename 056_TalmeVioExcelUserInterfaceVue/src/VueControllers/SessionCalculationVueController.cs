@@ -21,6 +21,9 @@ using TalmeVio.ViewModel.ViewModels.Calculations;
 using TalmeVio.ViewModel.ViewModels.ReportDefinition;
 using TalmeVio.ViewModel.VueControllers;
 using ApplicationContext = TalmeVio.ViewModel.ApplicationContext;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers;
 
@@ -134,7 +137,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     _selectedConnection = ViewModel.Connections[i];
     _hierPickerCtrl.SetConnection(_selectedConnection);
     _cubeTree.SetOlapContext(_selectedConnection, true);
-    _queryTypes = _ctx.DataEngine.GetUsableQueryTypes(_selectedConnection);
+    _queryTypes = dhl.DataEngine.GetUsableQueryTypes(_selectedConnection);
     // The tabular picker only gets the connection when the provider supports tabular queries, and
     // it keeps its previous connection otherwise.
     if (_queryTypes.HasFlag(QueryTypes.Tabular))
@@ -164,7 +167,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   private string SetSelectedHierarchy(Dictionary<string, string> query)
   {
     var hier = new HierarchyViewModel { Connection = _selectedConnection};
-    hier.Hierarchy = _ctx.DataEngine.InitDimension(_selectedConnection, query["hierarchy"]);
+    hier.Hierarchy = dhl.DataEngine.InitDimension(_selectedConnection, query["hierarchy"]);
     _hierCtrl.SetHierarchy(hier);
     return JsonConvert.SerializeObject("ok");
   }
@@ -269,7 +272,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
 
   private dynamic GetSessionSet(SessionSetViewModel calc)
   {
-    bool displayFolderSupport = _ctx.DataEngine.GetProviderSupportsProp(calc.Connection, "DISPLAY_FOLDER_SUPPORT");
+    bool displayFolderSupport = dhl.DataEngine.GetProviderSupportsProp(calc.Connection, "DISPLAY_FOLDER_SUPPORT");
     return new
     {
       caption = calc.SessionSet.Caption,
@@ -298,7 +301,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     // Each table row must contain the XL3_TABLE_NAME and XL3_TABLE_CAPTION keys, or the lookup
     // throws when serialized.
-    List<Dictionary<string, string>> list = _ctx.DataEngine.GetTables(calc.Connection, false);
+    List<Dictionary<string, string>> list = dhl.DataEngine.GetTables(calc.Connection, false);
     return new
     {
       caption = calc.DaxMeasure.Caption,
@@ -433,7 +436,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
       {
         foreach (OlapNodeViewModel child in children)
         {
-          nodes.Add(HierarchyVueController.CreateJsonNode(_ctx.DataEngine, _selectedConnection, child, null));
+          nodes.Add(HierarchyVueController.CreateJsonNode(dhl.DataEngine, _selectedConnection, child, null));
         }
       }
     }
@@ -471,7 +474,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (DatabaseCapabilities.Enabled(_ctx.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
       {
         return false;
       }
@@ -489,7 +492,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     get
     {
       if (_selectedConnection == null ||
-        DatabaseCapabilities.Enabled(_ctx.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL) ||
+        DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL) ||
         !_hierCtrl.SesionCalcsSupportSets(_selectedConnection))
       {
         return false;
@@ -503,7 +506,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (_selectedConnection == null || !_ctx.DataEngine.GetProviderSupportsProp(_selectedConnection, "CUSTOM_CALCULATION_SUPPORT"))
+      if (_selectedConnection == null || !dhl.DataEngine.GetProviderSupportsProp(_selectedConnection, "CUSTOM_CALCULATION_SUPPORT"))
       {
         return false;
       }
@@ -519,7 +522,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (_selectedConnection == null || DatabaseCapabilities.Enabled(_ctx.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (_selectedConnection == null || DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
       {
         return false;
       }
@@ -533,7 +536,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     }
   }
 
-  public bool SettingsEnabled => DatabaseCapabilities.Enabled(_ctx.DataEngine, _selectedConnection, (
+  public bool SettingsEnabled => DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, (
     DatabaseCapabilities.Capabilities.AllowEditSQL |
     DatabaseCapabilities.Capabilities.AllowEditFrom |
     DatabaseCapabilities.Capabilities.AllowEditMDX));
@@ -617,7 +620,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     var workbookSet = ServiceProvider.Current.GetInstance<WorkbookSet>();
 
     // The form is created inside using, so it is disposed whether or not a member is added.
-    using (MeasuresCalcForm f = new MeasuresCalcForm(_ctx.DataEngine.GetCubeProp(connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"), connection, workbookSet))
+    using (MeasuresCalcForm f = new MeasuresCalcForm(dhl.DataEngine.GetCubeProp(connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"), connection, workbookSet))
     {
       string hierarchy = null;
       string calc = null;
@@ -668,7 +671,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     // then treated as the hierarchy unique name.
     try
     {
-      parent = _ctx.DataEngine.GetMemberProp(ViewModel.Connections[i], input, "HIERARCHY_UNIQUE_NAME");
+      parent = dhl.DataEngine.GetMemberProp(ViewModel.Connections[i], input, "HIERARCHY_UNIQUE_NAME");
     }
     catch
     {
@@ -676,7 +679,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     }
     // dim is built from the hierarchy found above, which sets the search scope for the member
     // dialog.
-    var dim = _ctx.DataEngine.InitDimension(ViewModel.Connections[i], parent);
+    var dim = dhl.DataEngine.InitDimension(ViewModel.Connections[i], parent);
     List<string> selections = null;
     string mdx = "";
     // ShowDialog is compared with "is true", so a cancelled or null result leaves mdx empty. The
@@ -734,7 +737,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     // still gets its turn.
     try
     {
-      caption = _ctx.DataEngine.GetMemberProp(conn, match.Value, "MEMBER_CAPTION");
+      caption = dhl.DataEngine.GetMemberProp(conn, match.Value, "MEMBER_CAPTION");
     }
     catch (MetadataException e)
     {
@@ -743,7 +746,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
 
     try
     {
-      caption = _ctx.DataEngine.GetLevelProp(conn, match.Value, "LEVEL_CAPTION");
+      caption = dhl.DataEngine.GetLevelProp(conn, match.Value, "LEVEL_CAPTION");
     }
     catch (MetadataException e)
     {

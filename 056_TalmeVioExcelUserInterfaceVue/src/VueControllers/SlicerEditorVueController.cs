@@ -49,7 +49,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
 
       // The hierarchy key must be present in the query; a missing key throws KeyNotFoundException
       // before any dialog is shown.
-      var dimension = _ctx.DataEngine.InitDimension(_editor.Report.Connection, (string)query["hierarchy"]);
+      var dimension = dhl.DataEngine.InitDimension(_editor.Report.Connection, (string)query["hierarchy"]);
       List<MemberSelection> selections = GetMemberSelectionsFromJson(workbook, _editor.Report.Connection, _editor.Report.Report, data, dimension);
       // Selections are added to the dimension before the dialog, so they are appended even when
       // the user cancels.

@@ -9,6 +9,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
     internal partial class TableCalculationVueController : TalmeVio.ViewModel.VueControllers.VueController
     {
+        private WorkbookSet _wbs;
         public TableCalculationVueController(ApplicationContext ctx, TableCalculationViewModel vm, WorkbookSet wbs) : base(ctx, new VueController(ctx))
         {
             ViewModel = vm;

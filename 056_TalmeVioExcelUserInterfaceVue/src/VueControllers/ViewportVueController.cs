@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             ViewModel = vm;
             if (range != null)
             {
-                InsertAtRangeViewModel = new RangeViewModel(_ctx, range, true, null);
+                InsertAtRangeViewModel = new RangeViewModel(dhl, range, true, null);
             }
 
             Handlers.Add("/getviewportdef", args => GetViewportDef());
@@ -51,7 +51,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         /// </summary>
         public object GetViewportJson(ViewportViewModel v)
         {
-            var variable = new RangeViewModel(_ctx, v.Viewport.Range, false, null);
+            var variable = new RangeViewModel(dhl, v.Viewport.Range, false, null);
 
             return new
             {
@@ -86,7 +86,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // match, the last one visited wins.
             string caption = "";
 
-            foreach(Excel.Model.Worksheet worksheet in _ctx.Workbook.Worksheets.UserWorksheets) 
+            foreach(Excel.Model.Worksheet worksheet in dhl.Workbook.Worksheets.UserWorksheets) 
             {
                 var worksheetChildItems = new List<object>();
 
@@ -122,7 +122,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 var smallMultiples = new List<object>();
                 foreach (var smallMultiple in worksheet.SmallMultipleCharts)
                 {
-                    string captionSmallMultiple = smallMultiple.GetCaption(_ctx.Workbook as Excel.Model.Workbook);
+                    string captionSmallMultiple = smallMultiple.GetCaption(dhl.Workbook as Excel.Model.Workbook);
                     // Small multiples and treemaps are identified by their Guid string, unlike
                     // shapes, which use their name.
                     smallMultiples.Add(new { value = smallMultiple.Guid.ToString(), display = captionSmallMultiple, enabled = true, sheetName = worksheet.Name, type = FloatingObjectTypes.SmallMultipleChart });
@@ -146,7 +146,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 var treeMaps = new List<object>();
                 foreach (var treemap in worksheet.Treemaps)
                 {
-                    string captionTreemap = treemap.GetCaption(_ctx.Workbook as Excel.Model.Workbook);
+                    string captionTreemap = treemap.GetCaption(dhl.Workbook as Excel.Model.Workbook);
                     treeMaps.Add(new { value = treemap.Guid.ToString(), display = captionTreemap, enabled = true, sheetName = worksheet.Name, type = FloatingObjectTypes.Treemap });
 
                     if (ViewModel.Viewport.FloatingObjectID == treemap.Guid.ToString())
@@ -177,7 +177,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         /// </summary>
         private bool CanUseInViewport(Excel.Model.Shapes.Shape shp)
         {
-            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || dravoDor.IsCMoreChart(_ctx.Workbook as Excel.Model.Workbook, shp);
+            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || dravoDor.IsCMoreChart(dhl.Workbook as Excel.Model.Workbook, shp);
         }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             viewport.PrintObject = (bool)obj.printObject;
             // Runs after the range and floating-object fields are assigned, so it sees the values
             // just saved.
-            viewport.AttachSpreadsheetObjects(_ctx.Workbook);
+            viewport.AttachSpreadsheetObjects(dhl.Workbook);
 
             // The insert position is applied only when the panel sends one and it passes
             // CheckRange.

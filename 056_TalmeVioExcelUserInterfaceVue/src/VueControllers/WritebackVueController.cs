@@ -14,11 +14,17 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
     using Workbook = Model.Workbook;
     using ValueTuple = TalmeVio.Data.ValueTuple;
+    using Range = TalmeVio.Model.Range;
 
     public class WritebackVueController : TalmeVio.ViewModel.VueControllers.WritebackVueController
     {
         // Excel-specific workbook operations
         public WritebackVueController(ApplicationContext ctx) : base(ctx, new VueController(ctx)) { }
+
+        /// <summary>
+        /// The Excel workbook set the writes go to; the pane sets it before asking for the writes.
+        /// </summary>
+        public TalmeVio.Excel.Model.WorkbookSet WorkbookSet { get; set; }
 
         protected override void UpdateValue(TalmeVio.Model.Worksheet sheet, ValueTuple tuple, object newValue)
         {
@@ -37,7 +43,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             var book = _ctrl.GetWorkbook(query);
 
             // Range based write-backs
-            RefreshRangeBasedWritebacks(_ctx.DataEngine, book);
+            RefreshRangeBasedWritebacks(dhl.DataEngine, book);
         }
 
         /// <summary>
@@ -94,7 +100,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // A count match is taken to mean every write is being removed, so all markers of this
             // type for the object go in one call.
             if (indices.Length == writes.Count)
-                ((Workbook)_ctx.Workbook).ClearXL3SpyFormula(type, rep);
+                ((Workbook)dhl.Workbook).ClearXL3SpyFormula(type, rep);
             else
             {
                 for (var i = 0; i < indices.Length; i++)
@@ -103,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                     if (writes[indices[i]] is RangeBasedValueTuple rbvt)
                     {
                         var hRange = rbvt.Range;
-                        ((Workbook)_ctx.Workbook).ClearXL3SpyFormula(type, rep, hRange);
+                        ((Workbook)dhl.Workbook).ClearXL3SpyFormula(type, rep, hRange);
                     }
                 }
             }

@@ -17,6 +17,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 
 using Point = System.Windows.Point;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls
@@ -26,6 +27,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
     /// </summary>
     public partial class DashboardItemView : UserControl, IDisposable
     {
+        private WorkbookSet _wbs;
         #region Fields (3) 
 
         ApplicationContext _ctx;

@@ -14,6 +14,7 @@ using System.IO;
 using System.ComponentModel;
 using Range = TalmeVio.Model.Range;
 using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using Worksheet = TalmeVio.Model.Worksheet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

@@ -16,7 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             _ctx = ctx;
             InitializeComponent();
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
 
         public BusinessTableTemplatePickerViewModel ViewModel => DataContext as BusinessTableTemplatePickerViewModel;
@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public void SetContext()
         {
             var vm = new BusinessTableTemplatePickerViewModel(_ctx);
-            InitialiseViewModel(this, vm);
+            this.InitialiseViewModel(vm);
         }
 
         /// <summary>

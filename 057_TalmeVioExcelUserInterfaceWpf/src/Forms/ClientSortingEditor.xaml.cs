@@ -16,7 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public ClientSortingEditor()
         {
             InitializeComponent();
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         /// </summary>
         public void SetContext(ApplicationContext ctx, IClientSorting sort, Report report)
         {
-            InitialiseViewModel(this, new ClientSortingEditorViewModel(ctx, sort, report));
+            this.InitialiseViewModel(new ClientSortingEditorViewModel(ctx, sort, report));
         }
 
         /// <summary>

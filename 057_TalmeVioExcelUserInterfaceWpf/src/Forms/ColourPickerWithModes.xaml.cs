@@ -13,7 +13,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public ColourPickerWithModes(ApplicationContext ctx)
         {
             InitializeComponent();
-            InitialiseWindow(this, new ColourPickerFormViewModel(ctx));
+            this.InitialiseWindow(new ColourPickerFormViewModel(ctx));
         }
 
         /// <summary>

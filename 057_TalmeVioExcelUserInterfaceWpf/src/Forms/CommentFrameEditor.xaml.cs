@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 		{
       InitializeComponent();
       _ctx = ctx;
-      InitialiseWindow(this);
+      this.InitialiseWindow();
 		}
 
     public CommentFrameEditorViewModel ViewModel => DataContext as CommentFrameEditorViewModel;
@@ -29,7 +29,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
       get { return ViewModel.CommentFrame; }
       set
       {
-        InitialiseViewModel(this, new CommentFrameEditorViewModel(_ctx, value));
+        this.InitialiseViewModel(new CommentFrameEditorViewModel(_ctx, value));
       }
     }
   }

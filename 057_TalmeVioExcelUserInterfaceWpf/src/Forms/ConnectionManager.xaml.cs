@@ -14,6 +14,8 @@ using Worksheet = TalmeVio.Excel.Model.Worksheet;
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {
     using System.Threading.Tasks;
+    using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+    using Workbook = TalmeVio.Excel.Model.Workbook;
 
     /// <summary>
     ///     Serialisable object form for managing connections

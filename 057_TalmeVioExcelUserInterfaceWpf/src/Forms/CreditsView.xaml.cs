@@ -13,7 +13,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 		public CreditsView()
 		{
 			InitializeComponent();
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
         /// <summary>
         /// Until SetContext runs, the window has no view model and ViewModel returns null.

@@ -15,7 +15,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             InitializeComponent();
             _ctx = ctx;
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public CubeCommentViewModel CubeCommentViewModel
         {
             get { return DataContext as CubeCommentViewModel; }
-            set { InitialiseViewModel(this, value); }
+            set { this.InitialiseViewModel(value); }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             InitializeComponent();
             _ctx = ctx;
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
 
         public CubeCommentHistoryViewModel ViewModel
@@ -31,7 +31,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         public int CommentID
         {
             get { return ViewModel.CommentID; }
-            set { InitialiseViewModel(this, new CubeCommentHistoryViewModel(_ctx, value)); }
+            set { this.InitialiseViewModel(new CubeCommentHistoryViewModel(_ctx, value)); }
         }
     }
 }

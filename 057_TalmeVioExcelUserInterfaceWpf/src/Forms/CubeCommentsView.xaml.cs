@@ -29,7 +29,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             // while the window initialises still loads the tags.
             this.DataContextChanged += CubeCommentsView_DataContextChanged;
             InitializeComponent();
-            InitialiseWindow(this);
+            this.InitialiseWindow();
         }
 
         /// <summary>
@@ -59,13 +59,13 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         /// </summary>
         public void SetContext(Connection conn, CubeCommentMemberCollection commentMembers, bool canAddComments, bool showDescendants)
         {
-            InitialiseViewModel(this, new CubeCommentsViewModel(_ctx, conn, commentMembers, canAddComments, showDescendants));
+            this.InitialiseViewModel(new CubeCommentsViewModel(_ctx, conn, commentMembers, canAddComments, showDescendants));
             ViewModel.RefreshComments();
         }
 
         public void SetContext(Connection conn, TalmeVio.ViewModel.CubeCommentViewModel cubeComment)
         {
-            InitialiseViewModel(this, new CubeCommentsViewModel(_ctx, conn, cubeComment, false));
+            this.InitialiseViewModel(new CubeCommentsViewModel(_ctx, conn, cubeComment, false));
         }
 
         /// <summary>

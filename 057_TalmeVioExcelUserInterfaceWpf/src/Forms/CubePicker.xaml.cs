@@ -23,7 +23,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             InitializeComponent();
             // The view model is created along with the window, so the SetOlapContext overloads can
             // be called straight after construction.
-            InitialiseWindow(this, new CubePickerViewModel(_ctx));
+            this.InitialiseWindow(new CubePickerViewModel(_ctx));
         }
 
         private CubePickerViewModel ViewModel

@@ -13,6 +13,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
     /// </summary>
     public partial class CubeViewPicker : ICubeViewPicker
     {
+        private WorkbookSet _wbs;
         ApplicationContext _ctx;
 
         public CubeViewPicker(ApplicationContext ctx, WorkbookSet wbs)

@@ -10,6 +10,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms {
     /// Interaction logic for LordanorLoggingView.xaml
     /// </summary>
     public partial class LordanorLoggingView : Window, ILordanorLogging {
+        private WorkbookSet _wbs;
         private ApplicationContext _ctx;
 
         /// <summary>

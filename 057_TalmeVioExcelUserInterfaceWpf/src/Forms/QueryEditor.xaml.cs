@@ -18,6 +18,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
+using DataAccessor = TalmeVio.Data.Sql.DataAccessor;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

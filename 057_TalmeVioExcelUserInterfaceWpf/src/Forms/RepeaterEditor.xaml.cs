@@ -19,6 +19,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 	/// </summary>
 	public partial class RepeaterEditor : System.Windows.Window, IRepeaterEditor
 	{
+		private WorkbookSet _wbs;
 		private ApplicationContext _ctx;
 
 		public RepeaterEditor (ApplicationContext ctx, TalmeVio.Excel.Model.WorkbookSet wbs, TalmeVio.Excel.Model.Workbook wb)

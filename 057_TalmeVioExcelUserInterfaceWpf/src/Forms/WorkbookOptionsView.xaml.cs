@@ -18,6 +18,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
     /// </summary>
     public partial class WorkbookOptionsView : Window, IWorkbookOptions
     {
+        private WorkbookSet _wbs;
         private ApplicationContext _ctx;
         
         public WorkbookOptionsView(ApplicationContext ctx, WorkbookSet wbs)

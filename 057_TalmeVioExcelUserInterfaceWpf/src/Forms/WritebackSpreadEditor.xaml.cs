@@ -13,6 +13,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
     /// </summary>
     public partial class WritebackSpreadEditor : Window, IWritebackSpreadEditor
     {
+        private WorkbookSet _wbs;
         private ApplicationContext _ctx;
 
         /// <summary>

@@ -13,6 +13,7 @@ using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using ApplicationContext = TalmeVio.ViewModel.ApplicationContext;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Worksheet = TalmeVio.Model.Worksheet;
+using VueController = TalmeVio.Excel.UserInterface.Vue.VueControllers.VueController;
 
 namespace TalmeVio.Excel.UserInterface.Vue.Controls.Excel
 {

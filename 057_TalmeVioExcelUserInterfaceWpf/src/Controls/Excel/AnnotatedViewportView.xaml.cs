@@ -37,6 +37,7 @@ using TalmeVio.Excel.Controller;
 using System.Threading.Tasks;
 using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using Worksheet = TalmeVio.Model.Worksheet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

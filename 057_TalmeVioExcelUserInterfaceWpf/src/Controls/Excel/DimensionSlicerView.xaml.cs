@@ -20,6 +20,9 @@ using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.Excel.Controller;
 using TalmeVio.View.DimensionSlice;
 using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using DimensionSlicerController = TalmeVio.Excel.Controller.DimensionSlicerController;
+using Border = System.Windows.Controls.Border;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

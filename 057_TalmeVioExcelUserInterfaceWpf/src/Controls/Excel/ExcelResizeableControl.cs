@@ -12,6 +12,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {
     public abstract partial class ExcelResizeableControl : UserControl, IDataContainer, IFloatingUserControl
     {
+        protected TalmeVio.Excel.Model.WorkbookSet _wbs;
         protected TalmeVioLogger _logger = null;
 
         #region polymorphic abstract functions

@@ -8,8 +8,10 @@ using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
+using TalmeVio.Model.Analysis;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
+using Action = System.Action;
 
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel

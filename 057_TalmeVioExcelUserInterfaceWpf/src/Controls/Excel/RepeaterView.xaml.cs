@@ -20,6 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
     /// </summary>
     public partial class RepeaterView : UserControl, IRepeater
     {
+        private WorkbookSet _wbs;
         private ViewModel.ApplicationContext _ctx;
         public RepeaterView()
         {

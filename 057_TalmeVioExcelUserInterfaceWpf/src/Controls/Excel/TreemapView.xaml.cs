@@ -20,6 +20,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using Border = System.Windows.Controls.Border;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

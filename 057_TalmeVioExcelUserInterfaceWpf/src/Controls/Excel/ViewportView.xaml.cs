@@ -19,6 +19,8 @@ using TalmeVio.ViewModel.Interfaces;
 using Cursors = System.Windows.Input.Cursors;
 using Point = System.Drawing.Point;
 using Rectangle = System.Drawing.Rectangle;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using Grid = System.Windows.Controls.Grid;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using TalmeVio.Data;
+using TalmeVio.Model.Analysis;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.ViewModels.Analyse;
 using TalmeVio.View.Statistics.Analysis;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using TalmeVio.Data;
+using TalmeVio.Model.Analysis;
 using TalmeVio.View.Statistics.Analysis;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms.Analyse;

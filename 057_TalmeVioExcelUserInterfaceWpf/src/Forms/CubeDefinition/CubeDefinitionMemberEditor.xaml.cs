@@ -2,6 +2,7 @@ using TalmeVio.ViewModel.Forms;
 using System.Windows;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.CubeDefintion;
+using MemberViewModel = TalmeVio.ViewModel.CubeDefintion.MemberViewModel;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms.CubeDefinition
 {
@@ -10,6 +11,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.CubeDefinition
     /// </summary>
     public partial class CubeDefinitionMemberEditor : Window, ICubeDefinitionMemberEditor
     {
+        private WorkbookSet _wbs;
         ApplicationContext _ctx;
         public CubeDefinitionMemberEditor(ApplicationContext ctx, Excel.Model.WorkbookSet wbs)
         {

@@ -12,6 +12,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf
         /// nested handlers on the same workbook neither unprotect twice nor re-protect early.
         /// </summary>
         private bool _madeUnprotected;
+        /// <summary>
+        /// The workbooks some handler currently holds unprotected, shared by all handlers.
+        /// </summary>
+        private static List<Workbook> _inProtection;
+        private Workbook _workbook;
+        private List<Worksheet> _protectedSheets;
         public bool WasProtected
         {
             get

@@ -27,7 +27,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// Searches ancestors only, not the item itself; returns null when the root is reached
 		/// without a match.
 		/// </summary>
-		public static T FindParent<T>(DependencyObject item) where T : DependencyObject
+		public static T FindParent<T>(this DependencyObject item) where T : DependencyObject
 		{
 			//Check if this is the end of the tree
 			DependencyObject parentObject = VisualTreeHelper.GetParent(item);
@@ -47,7 +47,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// <summary>
 		/// Ancestors of type T that fail the predicate are skipped and the search continues upward.
 		/// </summary>
-		public static T FindParent<T>(DependencyObject item, Predicate<T> predicate) where T : DependencyObject
+		public static T FindParent<T>(this DependencyObject item, Predicate<T> predicate) where T : DependencyObject
 		{
 			//Check if this is the end of the tree
 			DependencyObject parentObject = VisualTreeHelper.GetParent(item);
@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// <summary>
 		/// Find visual child of template types
 		/// </summary>
-		public static IEnumerable<object> FindChildren(DependencyObject parent, Type type)
+		public static IEnumerable<object> FindChildren(this DependencyObject parent, Type type)
 		{
 			// Depth-first, parent before its descendants; a null parent yields nothing.
 			if (parent != null)
@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// <summary>
 		/// Finds the first child of the given type
 		/// </summary>
-		public static T FindChild<T>(DependencyObject parent) where T : DependencyObject
+		public static T FindChild<T>(this DependencyObject parent) where T : DependencyObject
 		{
 			// Every non-null child passes, so the first T found depth-first is returned.
 			return FindChild<T>(parent, (T obj) => obj != null);
@@ -118,7 +118,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// <summary>
 		/// Return the first child matching
 		/// </summary>
-		public static T FindChild<T>(DependencyObject parent, string childName) where T : DependencyObject
+		public static T FindChild<T>(this DependencyObject parent, string childName) where T : DependencyObject
 		{
 			// An empty or null name returns null without searching.
 			if (childName.IsNullOrEmpty())
@@ -142,7 +142,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 		/// <summary>
 		/// Find first child of type and matching the given predicate
 		/// </summary>
-		public static T FindChild<T>(DependencyObject parent, Predicate<T> predicate) where T : DependencyObject
+		public static T FindChild<T>(this DependencyObject parent, Predicate<T> predicate) where T : DependencyObject
 		{
 			if (parent == null)
 			{
@@ -183,13 +183,23 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 			return foundChild;
 		}
 
-		public static double PointsToDUI(double pts)
+		public static double PointsToDUI(this double pts)
 		{
 			// One point is 1/72 inch and one unit 1/96 inch, so 12 pt gives 16 units.
 			return pts / 0.75;
 		}
 
-		public static double DUIToPoints(double dui)
+		public static double PointsToDUI(this float pts)
+		{
+			return PointsToDUI((double)pts);
+		}
+
+		public static double PointsToDUI(this int pts)
+		{
+			return PointsToDUI((double)pts);
+		}
+
+		public static double DUIToPoints(this double dui)
 		{
 			return dui * 0.75;
 		}

@@ -49,6 +49,11 @@ public partial class VueTableEditorWebView : System.Windows.Controls.UserControl
 
     public bool IsTaskpane { get; set; } = false;
 
+    /// <summary>
+    /// The Excel workbook set the edited table belongs to; set by the designer or task pane before SetUp.
+    /// </summary>
+    public TalmeVio.Excel.Model.WorkbookSet WorkbookSet { get; set; }
+
     #endregion
 
     #region Public Members

@@ -10,13 +10,14 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.ViewModel.ReportDefinition;
-    using WorkbookSet = TalmeVio.Model.WorkbookSet;
+    using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     /// <summary>
     /// Interaction logic for VueSlicerEditor.xaml
     /// </summary>
     public partial class VueSlicerEditor : VueWindow, IVueDimensionSlicerEditor
     {
+        private WorkbookSet _wbs;
         private readonly ApplicationContext _ctx;
 
         /// <summary>

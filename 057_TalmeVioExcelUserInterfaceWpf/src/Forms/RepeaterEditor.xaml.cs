@@ -19,7 +19,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 	/// </summary>
 	public partial class RepeaterEditor : System.Windows.Window, IRepeaterEditor
 	{
-		private WorkbookSet _wbs;
+		private TalmeVio.Excel.Model.WorkbookSet _wbs;
+		private TalmeVio.Excel.Model.Workbook _wb;
 		private ApplicationContext _ctx;
 
 		public RepeaterEditor (ApplicationContext ctx, TalmeVio.Excel.Model.WorkbookSet wbs, TalmeVio.Excel.Model.Workbook wb)

@@ -254,7 +254,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
                 if (e.ResizeForNewSlicerType)
                 {
-                    if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.HorizontalButtons ||
+                    if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Buttons ||
                         Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.VerticalButtons)
                     {
                         // Buttons must be bigger than 50 points else the buttons fail to show
@@ -401,7 +401,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             {
                 // Only horizontal button slicers get the button adorner; workbook slicers also get
                 // the whole-slicer adorner.
-                if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.HorizontalButtons)
+                if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Buttons)
                 {
                     ToggleButtonSizer();
                 }

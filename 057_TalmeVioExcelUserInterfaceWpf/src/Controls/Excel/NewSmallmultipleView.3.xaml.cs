@@ -781,7 +781,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             if (Chart.Chart.IsBar)
             {
                 fmt.TextAlignment = value < 0 ? CellFormat.HorizontalAlignments.Left : CellFormat.HorizontalAlignments.Right;
-                fmt.VerticalAlignment = CellFormat.VerticalAlignments.Centre;
+                fmt.VerticalAlignment = CellFormat.VerticalAlignments.Center;
             }
             else
             {

@@ -17,6 +17,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
     /// </summary>
     public partial class PagerViewNew : ExcelResizeableControl, IWpfPager
     { 
+        private WorkbookSet _workbookset;
         ApplicationContext _ctx = null;
 
         TalmeVio.Model.Workbook _workbook = null;

@@ -140,7 +140,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.Dashboard
 
             // Vertical alignment
             _btnAlignBottom.IsChecked = DashboardLabelViewModel.VerticalAlignment == TalmeVio.Model.CellFormat.VerticalAlignments.Bottom;
-            _btnAlignMiddle.IsChecked = DashboardLabelViewModel.VerticalAlignment == TalmeVio.Model.CellFormat.VerticalAlignments.Centre;
+            _btnAlignMiddle.IsChecked = DashboardLabelViewModel.VerticalAlignment == TalmeVio.Model.CellFormat.VerticalAlignments.Center;
             _btnAlignTop.IsChecked = DashboardLabelViewModel.VerticalAlignment == TalmeVio.Model.CellFormat.VerticalAlignments.Top;
         }
 
@@ -278,7 +278,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.Dashboard
 
         private void _btnAlignMiddle_Click(object sender, RoutedEventArgs e)
         {
-            DashboardLabelViewModel.VerticalAlignment = TalmeVio.Model.CellFormat.VerticalAlignments.Centre;
+            DashboardLabelViewModel.VerticalAlignment = TalmeVio.Model.CellFormat.VerticalAlignments.Center;
             UpdateVisualState();
         }
 

@@ -217,6 +217,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
         /// </summary>
         public event EventHandler<PropertyChangedEventArgs> RedrawRequested;
 
+        void OnRedrawRequested(PropertyChangedEventArgs e)
+        {
+            RedrawRequested?.Invoke(this, e);
+        }
+
         /// <summary>
         /// Populates the axis sent into the method with all the hierarchies on the axis in the small multiple and report model
         /// </summary>
@@ -461,7 +466,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             // Edits are made on a fresh copy of the controller's chart, so nothing changes in the
             // workbook until OnUpdateRequested pushes it back.
             _chartCopy = new XC.SmallMultipleChart();
-            CopyChart(controller, _controller.Chart, _chartCopy);
+            SmallMultipleTaskPane.CopyChart(controller, _controller.Chart, _chartCopy);
 
             var editor = new SmallMultipleEditorViewModel(ServiceProvider.Current.GetInstance<ApplicationContext>(), _chartCopy);
             this.ViewModel.SmallMultipleEditorViewModel = editor;

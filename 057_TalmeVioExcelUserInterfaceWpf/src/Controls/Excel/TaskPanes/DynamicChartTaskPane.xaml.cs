@@ -31,6 +31,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
     /// </summary>
     public partial class DynamicChartTaskPane : UserControl, IDynamicChartTaskPane
     {
+        private TalmeVio.Excel.Model.WorkbookSet _workbookSet;
         #region Events
 
         public event System.EventHandler UpdateRequested;

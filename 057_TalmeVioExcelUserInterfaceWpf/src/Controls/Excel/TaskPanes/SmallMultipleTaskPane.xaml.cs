@@ -113,6 +113,19 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
 
         public event EventHandler<System.ComponentModel.PropertyChangedEventArgs> RedrawRequested;
 
+        void OnRedrawRequested(System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            RedrawRequested?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Makes the edited copy a full copy of the controller's chart, through the chart's XML.
+        /// </summary>
+        internal static void CopyChart(SmallMultipleChartController controller, TalmeVio.Model.SmallMultipleChart source, TalmeVio.Model.SmallMultipleChart copy)
+        {
+            copy.Xml = source.Xml;
+        }
+
         void ViewModel_RedrawSmallMultiple(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             OnRedrawRequested(e);

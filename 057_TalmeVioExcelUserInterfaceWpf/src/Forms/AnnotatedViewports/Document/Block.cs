@@ -51,7 +51,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
                             return HorizontalAlignmentEnum.Left;
 
                         case System.Windows.TextAlignment.Justify:
-                            return HorizontalAlignmentEnum.Justified;
+                            return HorizontalAlignmentEnum.Justify;
 
                         case System.Windows.TextAlignment.Right:
                             return HorizontalAlignmentEnum.Right;
@@ -72,7 +72,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.AnnotatedViewports.Document
                         }
                         break;
 
-                    case HorizontalAlignmentEnum.Justified:
+                    case HorizontalAlignmentEnum.Justify:
                         if (par != null)
                         {
                             par.TextAlignment = System.Windows.TextAlignment.Justify;

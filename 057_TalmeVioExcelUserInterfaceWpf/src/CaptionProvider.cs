@@ -126,7 +126,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 			// Column ids that are Guids refer to client calculations; any other id is shown as is.
 			if(Guid.TryParse(columnId, out guid))
 			{
-				ClientCalculation cc = tbl.ClientCalculations[guid];
+				TalmeVio.Model.Table.ClientCalculation cc = tbl.ClientCalculations[guid];
 				if (cc != null!)
 				{
 					return cc.Title;

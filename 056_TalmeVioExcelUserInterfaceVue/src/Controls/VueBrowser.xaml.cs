@@ -80,7 +80,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
             if (Interface!=null)
             {
                 Browser.CoreWebView2.AddHostObjectToScript("excelinterface", Interface);
-                using (_logger.WriteThreadInfo())
+                using (_logger.WriteThreadInfo("ExecuteScriptAsync"))
                 {
                     await Browser.ExecuteScriptAsync("window.onInitialised()");
 
@@ -108,7 +108,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
 
             Interface.UpdateBusyImage += Interface_UpdateBusyImage;
 
-            using (_logger.WriteThreadInfo())
+            using (_logger.WriteThreadInfo(nameof(InitializeAsync)))
             {
                 await InitializeAsync();
             }
@@ -158,7 +158,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
         {
             _logger.Verbose("Running {caller} for {class}", _logger.CallerName(), nameof(VueBrowser));
 
-            using (_logger.WriteThreadInfo())
+            using (_logger.WriteThreadInfo(nameof(CreateBrowser)))
             {
                 await CreateBrowser();
             }

@@ -55,7 +55,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
 
             if(ok == true)
             {
-                return Newtonsoft.Json.JsonConvert.SerializeObject(new { Range = range.GetAddressForFormula(true), Sheet = range.Worksheet.Name });
+                return Newtonsoft.Json.JsonConvert.SerializeObject(new { Range = range.GetAddressForFormula(true, true, false), Sheet = range.Worksheet.Name });
             }
             else
             {

@@ -8,7 +8,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 
 using Workbook = TalmeVio.Excel.Model.Workbook;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {

@@ -14,6 +14,7 @@ using TalmeVio.Model.CubeComments;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using static TalmeVio.Excel.UserInterface.Wpf.WindowBase;
+using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

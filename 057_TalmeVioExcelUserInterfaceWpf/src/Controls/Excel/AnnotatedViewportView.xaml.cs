@@ -36,7 +36,7 @@ using System.Windows.Ink;
 using TalmeVio.Excel.Controller;
 using System.Threading.Tasks;
 using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Worksheet = TalmeVio.Model.Worksheet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel

@@ -19,7 +19,7 @@ using System.Windows.Threading;
 using TalmeVio.ViewModel.ViewModels;
 using TalmeVio.Excel.Controller;
 using TalmeVio.View.DimensionSlice;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using DimensionSlicerController = TalmeVio.Excel.Controller.DimensionSlicerController;
 using Border = System.Windows.Controls.Border;
 using Action = System.Action;

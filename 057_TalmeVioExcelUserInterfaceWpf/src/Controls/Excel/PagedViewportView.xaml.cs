@@ -15,7 +15,7 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Resources;
 using System.Drawing;
 using PagedViewport = TalmeVio.Model.PagedViewport;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {

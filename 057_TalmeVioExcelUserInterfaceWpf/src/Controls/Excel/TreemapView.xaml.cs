@@ -19,7 +19,7 @@ using TalmeVio.View.Treemaps;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Border = System.Windows.Controls.Border;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel

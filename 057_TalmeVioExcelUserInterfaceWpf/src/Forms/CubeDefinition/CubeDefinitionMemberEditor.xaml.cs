@@ -11,7 +11,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.CubeDefinition
     /// </summary>
     public partial class CubeDefinitionMemberEditor : Window, ICubeDefinitionMemberEditor
     {
-        private WorkbookSet _wbs;
+        private TalmeVio.Excel.Model.WorkbookSet _wbs;
         ApplicationContext _ctx;
         public CubeDefinitionMemberEditor(ApplicationContext ctx, Excel.Model.WorkbookSet wbs)
         {

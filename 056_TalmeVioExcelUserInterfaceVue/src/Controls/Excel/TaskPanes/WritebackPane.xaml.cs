@@ -73,7 +73,7 @@ public partial class WritebackPane : TaskPaneControl, IWritebackPane
     {
         // Writes are reloaded before the page is told to update, so the page reads the current
         // list.
-        _ctrl.GetWrites();
+        _ctrl.GetWrites(null);
         UpdateTaskpane();
     }
 
@@ -88,7 +88,7 @@ public partial class WritebackPane : TaskPaneControl, IWritebackPane
     {
         // The workbook set must be assigned before GetWrites, which reads it.
         _ctrl.WorkbookSet = (TalmeVio.Excel.Model.WorkbookSet)wbs;
-        _ctrl.GetWrites();
+        _ctrl.GetWrites(null);
         // Browser setup runs through the dispatcher on the UI thread that owns the web view.
         await Dispatcher.InvokeAsync(async () => { await _vuebrowser.Setup(_ctrl); });
     }

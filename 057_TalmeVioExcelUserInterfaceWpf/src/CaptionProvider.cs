@@ -89,19 +89,19 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 
 			switch(nr.Type)
 			{
-			case TalmeVio.Model.Table.NamedRangeTypes.All:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableHeaderAndData:
 				caption = TextResources.GetString("rdHeadersAndData");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.Headers:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableHeader:
 				caption = TextResources.GetString("rdHeaders");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.Data:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableData:
 				caption = TextResources.GetString("rdData");
 				break;
 			case TalmeVio.Model.Table.NamedRangeTypes.LastDataCell:
 				caption = TextResources.GetString("rdLastDataCell");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.ColumnAll:
+			case TalmeVio.Model.Table.NamedRangeTypes.ColumnHeaderAndData:
 				caption = TextResources.GetString("rdHeadersAndData") + " - " +
 					GetColumnCaption(tbl, TryGetVariableValue((IVariable<string>)nr.Options["column"]));
 				break;

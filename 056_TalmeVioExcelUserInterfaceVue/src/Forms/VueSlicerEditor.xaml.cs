@@ -115,7 +115,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
             if (result == true)
             {
                 // Hide to stop flicker
-                using ExcelHideUpdate upd = new (this._wbs!.Application!, SuspendItems.ScreenUpdates);
+                using ExcelHideUpdate upd = new (this._wbs!.Application!, SuspendItems.ScreenUpdating);
 
                 // Set up the refresh formula
                 this._ctx.Workbook!.SetRefreshFormula(

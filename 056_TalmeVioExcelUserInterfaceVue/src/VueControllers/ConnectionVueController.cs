@@ -189,16 +189,16 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             string type = query["type"];
 
-            if (Enum.TryParse(type, out ConnectionType callingAppType))
+            if (System.Enum.TryParse(type, out ConnectionType callingAppType))
             {
                 ConnectionEditor.Connection.ConnectionType = callingAppType;
             }
-            else if (Enum.TryParse(type, out RelationalConnectionType relationalConnectionType))
+            else if (System.Enum.TryParse(type, out RelationalConnectionType relationalConnectionType))
             {
                 ConnectionEditor.Connection.ConnectionType = relationalConnectionType;
             }
 
-            if (Enum.TryParse(query["resolvertype"], out ResolverTypes resolver))
+            if (System.Enum.TryParse(query["resolvertype"], out ResolverTypes resolver))
             {
                 ConnectionEditor.Connection.ResolverType = resolver;
             }

@@ -14,6 +14,9 @@ using TalmeVio.ViewModel;
 using PagedViewport = TalmeVio.Model.PagedViewport;
 using Viewport = TalmeVio.Model.Viewport;
 using ViewportWithTrigger = TalmeVio.Model.ViewportWithTrigger;
+using Map = TalmeVio.Model.Map;
+using Dashboard = TalmeVio.Model.PowerBI.Dashboard;
+using Report = TalmeVio.Model.PowerBI.Report;
 
 namespace TalmeVio.Excel.UserInterface.Wpf
 {
@@ -86,19 +89,19 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 
 			switch(nr.Type)
 			{
-			case TalmeVio.Model.Table.NamedRangeTypes.All:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableHeaderAndData:
 				caption = TextResources.GetString("rdHeadersAndData");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.Headers:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableHeader:
 				caption = TextResources.GetString("rdHeaders");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.Data:
+			case TalmeVio.Model.Table.NamedRangeTypes.TableData:
 				caption = TextResources.GetString("rdData");
 				break;
 			case TalmeVio.Model.Table.NamedRangeTypes.LastDataCell:
 				caption = TextResources.GetString("rdLastDataCell");
 				break;
-			case TalmeVio.Model.Table.NamedRangeTypes.ColumnAll:
+			case TalmeVio.Model.Table.NamedRangeTypes.ColumnHeaderAndData:
 				caption = TextResources.GetString("rdHeadersAndData") + " - " +
 					GetColumnCaption(tbl, TryGetVariableValue((IVariable<string>)nr.Options["column"]));
 				break;
@@ -123,7 +126,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 			// Column ids that are Guids refer to client calculations; any other id is shown as is.
 			if(Guid.TryParse(columnId, out guid))
 			{
-				ClientCalculation cc = tbl.ClientCalculations[guid];
+				TalmeVio.Model.Table.ClientCalculation cc = tbl.ClientCalculations[guid];
 				if (cc != null!)
 				{
 					return cc.Title;

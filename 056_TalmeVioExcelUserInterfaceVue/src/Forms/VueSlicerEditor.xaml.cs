@@ -10,13 +10,14 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
     using TalmeVio.ViewModel;
     using TalmeVio.ViewModel.Forms;
     using TalmeVio.ViewModel.ReportDefinition;
-    using WorkbookSet = TalmeVio.Model.WorkbookSet;
+    using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     /// <summary>
     /// Interaction logic for VueSlicerEditor.xaml
     /// </summary>
     public partial class VueSlicerEditor : VueWindow, IVueDimensionSlicerEditor
     {
+        private WorkbookSet _wbs;
         private readonly ApplicationContext _ctx;
 
         /// <summary>
@@ -114,7 +115,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
             if (result == true)
             {
                 // Hide to stop flicker
-                using ExcelHideUpdate upd = new (this._wbs!.Application!, SuspendItems.ScreenUpdates);
+                using ExcelHideUpdate upd = new (this._wbs!.Application!, SuspendItems.ScreenUpdating);
 
                 // Set up the refresh formula
                 this._ctx.Workbook!.SetRefreshFormula(

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {
@@ -20,6 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
     /// </summary>
     public partial class RepeaterView : UserControl, IRepeater
     {
+        private WorkbookSet _wbs;
         private ViewModel.ApplicationContext _ctx;
         public RepeaterView()
         {

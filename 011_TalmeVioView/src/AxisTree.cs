@@ -47,7 +47,7 @@ namespace TalmeVio.View
             {
                 // Only the unused axis highlights default selections, since it shows the whole
                 // cube rather than the selections already placed.
-                if (Axis.ID == ReportDefinition.Axes.Unused)
+                if (Axis.ID == Axes.Unused)
                     Options.HighlightDefaultSelections = true;
                 else
                     Options.HighlightDefaultSelections = false;
@@ -84,7 +84,7 @@ namespace TalmeVio.View
 
             // The unused axis shows the full cube tree, built the same way as CubeTree but with no
             // include or exclude lists.
-            if (Axis.ID == ReportDefinition.Axes.Unused)
+            if (Axis.ID == Axes.Unused)
                 Nodes.AddRange(GetNodesForUnusedAxis());
             else
                 Nodes.AddRange(GetNodesForNormalAxis());

@@ -149,7 +149,7 @@ namespace TalmeVio.View
                 case CellFormat.VerticalAlignments.Top:
                     writecss("vertical-align", "top");
                     break;
-                case CellFormat.VerticalAlignments.Middle:
+                case CellFormat.VerticalAlignments.Center:
                     writecss("vertical-align", "middle");
                     break;
                 case CellFormat.VerticalAlignments.Bottom:
@@ -212,7 +212,7 @@ namespace TalmeVio.View
 
             // Missing writes no width or style, so the edge keeps whatever style it inherits; None
             // actively switches the border off.
-            if (borderToWrite.Style != Borders.BorderStyles.Missing)
+            if (borderToWrite.Style != Borders.BorderStyles.Unset)
             {
                 if (borderToWrite.Style == Borders.BorderStyles.None)
                 {

@@ -73,7 +73,7 @@ namespace TalmeVio.View
 					// empty SegmentColors list throws here.
 					return gradient.SegmentColors[gradient.SegmentColors.Count - 1];
 
-				case ColorGradient.GradientTypes.Gradient:
+				case ColorGradient.GradientTypes.Smooth:
 				default:
 					// Reshapes the 0..1 fraction before blending so the colour change can be
 					// bunched towards one end.
@@ -124,19 +124,19 @@ namespace TalmeVio.View
 		{
 			switch (gradient.Center)
 			{
-				case ColorGradient.CenterPoint.BowTopCenter:
+				case ColorGradient.CenterPoint.Low:
 					distance = Math.Sqrt(1 - Math.Pow(1 - distance, 2));
 					break;
 
-				case ColorGradient.CenterPoint.BowTopBelow:
+				case ColorGradient.CenterPoint.High:
 					distance = -(Math.Sqrt(1 - Math.Pow(distance, 2)) - 1);
 					break;
 
-				case ColorGradient.CenterPoint.StretchBottom:
+				case ColorGradient.CenterPoint.MidLow:
 					distance = distance + Math.Sin(distance * Math.PI) * 0.25;
 					break;
 
-				case ColorGradient.CenterPoint.StretchTop:
+				case ColorGradient.CenterPoint.MidHigh:
 					distance = distance - Math.Sin(distance * Math.PI) * 0.25;
 					break;
 
@@ -153,7 +153,7 @@ namespace TalmeVio.View
 
 			switch (gradient.GradientType)
 			{
-				case ColorGradient.GradientTypes.Gradient:
+				case ColorGradient.GradientTypes.Smooth:
 				case ColorGradient.GradientTypes.Segmented:
 					double min = 0; //Always 0 - 1.0
 					double max = 1.0;

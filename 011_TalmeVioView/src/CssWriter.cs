@@ -127,7 +127,7 @@ namespace TalmeVio.View
                 case VerticalAlignments.Top:
                     writecss("vertical-align", "top");
                     break;
-                case VerticalAlignments.Middle:
+                case VerticalAlignments.Center:
                     writecss("vertical-align", "middle");
                     break;
                 case VerticalAlignments.Bottom:
@@ -182,7 +182,7 @@ namespace TalmeVio.View
                 writecss("border" + edge + "color", ColorTranslator.ToHtml(border.Color));
 
             // Automatic writes no style or width, so only the colour, if any, is emitted.
-            if (border.Style != BorderStyles.Automatic)
+            if (border.Style != BorderStyles.Unset)
             {
                 if (border.Style == BorderStyles.None)
                     writecss("border" + edge + "style", "none");
@@ -214,13 +214,13 @@ namespace TalmeVio.View
         {
             switch (style)
             {
-                case BorderStyles.Thin:
+                case BorderStyles.Solid:
                     return "solid";
-                case BorderStyles.HairLine:
+                case BorderStyles.Dotted:
                     return "dotted";
                 case BorderStyles.Dashed:
                     return "dashed";
-                case BorderStyles.Medium:
+                case BorderStyles.Double:
                     return "double";
             }
 

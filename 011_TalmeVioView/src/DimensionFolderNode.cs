@@ -93,7 +93,7 @@ namespace TalmeVio.View
 			var hasMeasureDisplayFolder = false;
 			// Only the first leaf is checked, so the measures node is pulled to the front only
 			// when it already sorts first among the leaves.
-			if (firstLeafNode != null && firstLeafNode.UniqueName == dataEngine.GetCubeProp(connection, CubeProps.XL3_MEASURES_HIERARCHY_UNIQUE_NAME))
+			if (firstLeafNode != null && firstLeafNode.UniqueName == dataEngine.GetCubeProp(connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"))
 			{
 				//Add the measures node first
 				ret.Add(DimensionNode.GetNodeForDimension(dataEngine, connection, firstLeafNode, GetChildrenMetadata(displayFoldersByDimension, firstLeafNode), options, includedHierarchies, excludedHierarchies));

@@ -276,7 +276,7 @@ namespace TalmeVio.View
             // lists given to other dimensions.
             switch (dataEngine.GetDimType(connection, dimensionMetadata.UniqueName))
             {
-                case DimensionTypes.Measures:
+                case TalmeVio.Data.ReportDefinition.DimensionTypes.Measures:
                     return new MeasuresDimensionNode(dataEngine, connection, dimensionMetadata, options);
                 default:
                     return new DimensionNode(dataEngine, connection, dimensionMetadata, childrenMetadata, includedHierarchies, excludedHierarchies, options);

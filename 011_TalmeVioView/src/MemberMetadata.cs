@@ -93,7 +93,7 @@ namespace TalmeVio.View
 
 			// Only the presence of the child-count flag is kept, as 1 or 0, not a real
 			// cardinality.
-			_childCount = Access.MemberDisplay.IsFlagSet(info.DisplayInfo, MemberDisplayInfo.MDDISPINFO_CHILD_COUNT) ? 1 : 0;
+			_childCount = MemberDisplay.IsFlagSet(info.DisplayInfo, MemberDisplayInfo.HasChildren) ? 1 : 0;
 
 			string s;
 			int val;

@@ -110,10 +110,10 @@ namespace TalmeVio.View
                     // this set unclosed before the next set starts.
                     switch (set.CombinationMode)
                     {
-                        case SetFunctionCombinationModes.Tuple:
+                        case SetFunctionCombinationModes.Exclude:
                             sSel += ") - ";
                             break;
-                        case SetFunctionCombinationModes.CrossJoinStripFromFirst:
+                        case SetFunctionCombinationModes.Intersection:
                             sSel += ") & ";
                             break;
                         case SetFunctionCombinationModes.Union:

@@ -30,7 +30,7 @@ namespace TalmeVio.View
 		{
 			// The measures check is done once for the whole list: every name is treated as a
 			// measure, or none is.
-			bool isMeasure = _hierarchyUniqueName == DataEngine.GetCubeProp(Connection, CubeProps.XL3_MEASURES_HIERARCHY_UNIQUE_NAME);
+			bool isMeasure = _hierarchyUniqueName == DataEngine.GetCubeProp(Connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
 			Nodes.AddRange(_memberUniqueNames.Select(m => GetNodeForMemberUniqueName(m, isMeasure)).ToArray());
 		}
 

@@ -1619,7 +1619,7 @@ namespace TalmeVio.Controller
 			// Path drilling needs the report option, a compact axis and a following attribute, and
 			// never applies to the All member.
 			return Report.UseDrillableAttributePaths && ShouldUseDrillableAttributePath(axis) && IsAttributeDrillableInPath(hierarchy) &&
-				int.Parse(DataEngine.GetMemberProp(Report.Connection, uniqueName, "MEMBER_TYPE"), CultureInfo.InvariantCulture) != (int)NetOlapInterop.MemberTypeEnum.MDMEMBER_TYPE_ALL;
+				int.Parse(DataEngine.GetMemberProp(Report.Connection, uniqueName, "MEMBER_TYPE"), CultureInfo.InvariantCulture) != (int)TalmeVio.View.MemberType.MDMEMBER_TYPE_ALL;
 		}
 
 		bool ShouldUseDrillableAttributePath(Axes axis)

@@ -167,7 +167,7 @@ namespace TalmeVio.Controller
 
                 // Selects all members at the lowest level that has the property, so writes target
                 // that level rather than an aggregate.
-                var memSel = new MemberSelection(dim2, MemberSelectionType.LevelAll, lvl);
+                var memSel = new MemberSelection(dim2, MemberSelectionType.Level, lvl);
 
                 // get this member's hierarchy
                 var dim2Hier = _dataEngine.GetMemberProp(conn, dim2.UniqueName, "HIERARCHY_UNIQUE_NAME");
@@ -191,7 +191,7 @@ namespace TalmeVio.Controller
 
                 var lvl = GetLowestLevelForMashupConnection(conn, d.DefaultMember, ourKey);
 
-                var memSel = new MemberSelection(new DefaultMember(), MemberSelectionType.LevelAll, lvl);
+                var memSel = new MemberSelection(new DefaultMember(), MemberSelectionType.Level, lvl);
                 d.MemberSelections.Add(memSel);
                 d.Move(Axes.Columns);
             }

@@ -166,7 +166,7 @@ namespace TalmeVio.View.Charting
           if (double.IsNaN(val))
           {
             // NaN blanks are skipped unless blanks are drawn as zeros.
-            if (displayBlanks != DisplayBlanksType.AsZeros)
+            if (displayBlanks != DisplayBlanksType.Zero)
               continue;
             else
               val = 0;

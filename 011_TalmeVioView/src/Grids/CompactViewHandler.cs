@@ -687,14 +687,14 @@ namespace TalmeVio.View.Grids
                         }
 
                         // Set "showing children" flag if we are drilled
-                        if (!DisplayInfo.IsFlagSet(MemberDisplayInfo.SHOW_MEMBER_CHILDREN))
+                        if (!MemberDisplay.IsFlagSet(DisplayInfo, MemberDisplayInfo.IsDrilled))
                         {
                             if (_compactview.IsDrilled(Axis, UniqueName))
                             {
                                 // The drilled flag comes from the first pass. Child rows may be
                                 // skipped, so the member is marked as showing children for the
                                 // renderer.
-                                DisplayInfo |= MemberDisplayInfo.SHOW_MEMBER_CHILDREN;
+                                DisplayInfo |= MemberDisplayInfo.IsDrilled;
                             }
                         }
                         _outputInfos[Axis]._rowTuple[DimensionIndex] = new MemberInfo(Axis, DimensionIndex, UniqueName, Caption, LevelName, LevelNumber, DisplayInfo, Properties);

@@ -19,7 +19,7 @@ namespace TalmeVio.View.Statistics
 		public Clustering()
 		{
 			this.Clusters = 4;
-			NormalizationMode = NormalizationModes.Scale;
+			NormalizationMode = NormalizationModes.Gaussian;
 			DistanceMode = DistanceModes.Pythagorean;
 			Iterations = 1;
 			_random = new Random(0);
@@ -125,7 +125,7 @@ namespace TalmeVio.View.Statistics
 		private double[][] Normalize(double[][] rawData)
 		{
 			// Scale selects the mean-based path; every other mode selects min-max.
-			if (NormalizationMode != NormalizationModes.Scale)
+			if (NormalizationMode != NormalizationModes.Gaussian)
 			{
 				return NormalizeLinear(rawData);
 			}

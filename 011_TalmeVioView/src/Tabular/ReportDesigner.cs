@@ -50,7 +50,7 @@ namespace TalmeVio.View.Tabular
                     // A table column that the report already holds in a defined area is added
                     // again as an aggregation rather than as a second plain copy of the same
                     // column.
-                    if (tCol != null && tpos != null && tpos.Item1 != ColumnPositions.Undefined) 
+                    if (tCol != null && tpos != null && tpos.Item1 != ColumnPositions.Unused) 
                     {
                         // measures go in as a default aggregation type
                         TabularAggregateTypes agg = TalmeVio.Data.Properties.Column.GetDataType(_de.GetTableColumn(_rep.Connection, tc.TableName, tc.ColumnName)) == DataTypes.String ? TabularAggregateTypes.CountA : TabularAggregateTypes.Sum;

@@ -52,15 +52,15 @@ namespace TalmeVio.View.Tabular
                             // another type throws while the sort is being enumerated.
                             switch (column.DataType)
                             {
-                                case Data.DataTypes.Numeric:
+                                case TalmeVio.Data.DataTypes.Numeric:
                                     // The sort is deferred LINQ and only runs when the paging base
                                     // class enumerates the result.
                                     sortRows = rowset.Data.OrderBy(row => (double?)row[idx], ExcelComparer.NumericAscendingComparer);
                                     break;
-                                case Data.DataTypes.DateTime:
+                                case TalmeVio.Data.DataTypes.DateTime:
                                     sortRows = rowset.Data.OrderBy(row => (DateTime?)row[idx], ExcelComparer.DateTimeAscendingComparer);
                                     break;
-                                case Data.DataTypes.Boolean:
+                                case TalmeVio.Data.DataTypes.Boolean:
                                     sortRows = rowset.Data.OrderBy(row => (bool?)row[idx], ExcelComparer.BoolAscendingComparer);
                                     break;
                                 default:
@@ -73,13 +73,13 @@ namespace TalmeVio.View.Tabular
                         {
                             switch (column.DataType)
                             {
-                                case Data.DataTypes.Numeric:
+                                case TalmeVio.Data.DataTypes.Numeric:
                                     sortRows = rowset.Data.OrderByDescending(row => (double?)row[idx], ExcelComparer.NumericDescendingComparer);
                                     break;
-                                case Data.DataTypes.DateTime:
+                                case TalmeVio.Data.DataTypes.DateTime:
                                     sortRows = rowset.Data.OrderByDescending(row => (DateTime?)row[idx], ExcelComparer.DateTimeDescendingComparer);
                                     break;
-                                case Data.DataTypes.Boolean:
+                                case TalmeVio.Data.DataTypes.Boolean:
                                     sortRows = rowset.Data.OrderByDescending(row => (bool?)row[idx], ExcelComparer.BoolDescendingComparer);
                                     break;
                                 default:
@@ -96,13 +96,13 @@ namespace TalmeVio.View.Tabular
                         {
                             switch (column.DataType)
                             {
-                                case Data.DataTypes.Numeric:
+                                case TalmeVio.Data.DataTypes.Numeric:
                                     sortRows = sortRows.ThenBy(row => (double?)row[idx], ExcelComparer.NumericAscendingComparer);
                                     break;
-                                case Data.DataTypes.DateTime:
+                                case TalmeVio.Data.DataTypes.DateTime:
                                     sortRows = sortRows.ThenBy(row => (DateTime?)row[idx], ExcelComparer.DateTimeAscendingComparer);
                                     break;
-                                case Data.DataTypes.Boolean:
+                                case TalmeVio.Data.DataTypes.Boolean:
                                     sortRows = sortRows.ThenBy(row => (bool?)row[idx], ExcelComparer.BoolAscendingComparer);
                                     break;
                                 default:
@@ -115,13 +115,13 @@ namespace TalmeVio.View.Tabular
                         {
                             switch (column.DataType)
                             {
-                                case Data.DataTypes.Numeric:
+                                case TalmeVio.Data.DataTypes.Numeric:
                                     sortRows = sortRows.ThenByDescending(row => (double?)row[idx], ExcelComparer.NumericDescendingComparer);
                                     break;
-                                case Data.DataTypes.DateTime:
+                                case TalmeVio.Data.DataTypes.DateTime:
                                     sortRows = sortRows.ThenByDescending(row => (DateTime?)row[idx], ExcelComparer.DateTimeDescendingComparer);
                                     break;
-                                case Data.DataTypes.Boolean:
+                                case TalmeVio.Data.DataTypes.Boolean:
                                     sortRows = sortRows.ThenByDescending(row => (bool?)row[idx], ExcelComparer.BoolDescendingComparer);
                                     break;
                                 default:

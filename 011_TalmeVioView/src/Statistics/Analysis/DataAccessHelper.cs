@@ -86,7 +86,7 @@ namespace TalmeVio.View.Statistics.Analysis
                 {
                     builder.AddMember(0, 0, data.RowMembers[row]);
 
-                    builder.AddCell(curRow, data.Values[row][measIndex]);
+                    builder.AddCell(curRow, data.Values[row][measIndex], null);
 
                     curRow += 1;
                 }
@@ -121,7 +121,7 @@ namespace TalmeVio.View.Statistics.Analysis
 
                     foreach (int measIdx in measureIndexes)
                     {
-                        builder.AddCell(curRow, data.Values[row][measIdx]);
+                        builder.AddCell(curRow, data.Values[row][measIdx], null);
                         // Counts cells, not rows, so ordinals follow the row-major order: row r,
                         // measure m gives r*measures+m.
                         curRow += 1;

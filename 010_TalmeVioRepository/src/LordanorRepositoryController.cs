@@ -123,6 +123,14 @@ namespace TalmeVio.Repository
             return val;
         }
 
+        /// <summary>
+        /// The Lordanor repository API offers no comment search.
+        /// </summary>
+        public override CubeCommentCollection SearchCubeComments(string additionalKey, List<Tuple<string, string, string>> searchTerms, DateTime dtCreatedFrom, DateTime dtCreatedTo, DateTime dtUpdatedFrom, DateTime dtUpdatedTo)
+        {
+            throw new NotSupportedException("Cube comment search is not offered by the Lordanor repository.");
+        }
+
         public override void UpdateCubeComment(CubeComment comment)
         {
             _repo.UpdateCubeComment(_commentServer, comment.Xml);
@@ -612,7 +620,7 @@ namespace TalmeVio.Repository
         public override Dictionary<Guid, ScheduleRunResult> GetScheduleRunResults()
             => _defaultController.GetScheduleRunResults();
 
-        public override RepositoryUser GetScheduleUserDetails(int nUserId)
+        public override TalmeVio.Model.Scheduling.RepositoryUser GetScheduleUserDetails(int nUserId)
             => _defaultController.GetScheduleUserDetails(nUserId);
 
         public override ScheduleCollection GetSchedules()

@@ -18,49 +18,34 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using Microsoft.Identity.Client;
 using Newtonsoft.Json;
-using TalmeVio.Cache;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Controller.Scheduling;
 using TalmeVio.Data;
-using TalmeVio.Data.Configuration;
-using TalmeVio.Data.LogicalModel.Archive;
-using TalmeVio.Demo.Server;
 using TalmeVio.Extensions;
 using TalmeVio.Identity;
 using TalmeVio.Model;
-using TalmeVio.Model.Extensions;
 using TalmeVio.Model.Scheduling;
 using TalmeVio.Security.Cryptography;
-using TalmeVio.Service.DataService;
-using TalmeVio.TaskThreading;
-using TalmeVio.Web.Data;
 using TalmeVio.Web.Extensions;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Repository;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.WebControls;
-using TalmeVio.Web.Site.Excel;
-using TalmeVio.Model.Extensions;
 using TalmeVio.Web.Security;
 using TalmeVio.Web.Core;
 using TalmeVio.Resources;
 using Quartz;
-using CalendarVersion = TalmeVio.Core.CalendarVersion;
 using TalmeVio.IO;
 using System.IO.Compression;
-using TalmeVio.RepositoryStorage.Cloud;
-using TalmeVio.Storage;
 using GemBox.Email;
 using GemBox.Email.Security;
 using GemBox.Email.Smtp;
 using GemBox.Document;
-using TalmeVio.Security.AzureKeyVault;
 using SpreadsheetGear;
 using System.Text.RegularExpressions;
 using TalmeVio;
-using TalmeVio.Web.Site.Excel.Extensions;
 using Task = System.Threading.Tasks.Task;
 using MailAddress = System.Net.Mail.MailAddress;
 using MailMessage = GemBox.Email.MailMessage;
@@ -867,7 +852,7 @@ namespace TalmeVio.Web.Site.Scheduler
         /// <summary>
         /// The setting names are "Schedule" + type name + "UserID", "Password" and "FinalPassword".
         /// </summary>
-        internal static (string, string) DecodeCredentials(ConnectionType connType)
+        internal static (string, string) DecodeCredentials(TalmeVio.Data.ConnectionType connType)
         {
             string typeName = connType.ToString();
             string username = AppSettings.GetString("Schedule" + typeName + "UserID");

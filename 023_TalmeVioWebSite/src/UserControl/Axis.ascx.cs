@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using TalmeVio.Data.Datasources;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Reporting;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Data;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
-using ModelDS = TalmeVio.Data.Datasources;
 
 namespace TalmeVio.Web.Site.UserControl
 {

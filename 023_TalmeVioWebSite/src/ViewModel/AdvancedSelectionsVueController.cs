@@ -8,9 +8,7 @@ using System.Web;
 using Newtonsoft.Json;
 
 using TalmeVio;
-using IO = TalmeVio.Web.Core.IO;
 
-using TalmeVio.BackgroundProcess;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.ViewModel;
@@ -25,14 +23,10 @@ using TalmeVio.Extensions;
 
 using Microsoft.Identity.Client;
 
-using SM = TalmeVio.SmallMultiple;
 using MVC = TalmeVio.Web.Mvc;
 using SessionKeys = TalmeVio.Web.Site.WebControls.Session;
 
-using Breakout = TalmeVio.Data.ReportDefinition.Breakout;
 using MemberSelection = TalmeVio.Data.ReportDefinition.MemberSelection;
-using SMC = TalmeVio.SmallMultiple.Controller;
-using TalmeVio.Model.PowerBi;
 using TalmeVio.ViewModel.VueControllers;
 
 

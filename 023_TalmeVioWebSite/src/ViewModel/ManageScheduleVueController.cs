@@ -8,7 +8,6 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Repository;
 using TalmeVio.Model;
 using System.Net.Mail;
-using TalmeVio.Model.ViewResource;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
 using TalmeVio.ViewModel;
@@ -25,11 +24,11 @@ namespace TalmeVio.Web.Site.ViewModel
             get { return ((VueController)_ctrl).Context; }
         }
 
-        Repository.Repository _repo;
+        Web.Repository.Repository _repo;
         public ManageScheduleVueController(ApplicationContext ctx, IVueController ctrl)
             : base(ctx, ctrl)
         {
-            _repo = new Repository.Repository();
+            _repo = new Web.Repository.Repository();
             // Setup Distribution list from web specific code
             SetupDistributionLists();
             Handlers.Add("/refresheditingschedule", args => RefreshingEditingSchedule());
@@ -66,7 +65,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 .Select(ws => ws.Name)
                 .OrderBy(name => name).ToList();
 
-            Repository.Repository repo = new Repository.Repository();
+            Web.Repository.Repository repo = new Web.Repository.Repository();
             userFields = repo.GetRepositoryUserFields();
 
             return true;

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 // Internal
 using TalmeVio.Core;
 using TalmeVio.Model;
-using TalmeVio.Shared;
 using TalmeVio.Collections;
 using TalmeVio.View;
 using TalmeVio.Web.Core;
@@ -19,7 +18,6 @@ using System.Dynamic;
 using TalmeVio.Web.Extensions;
 
 // Internal aliases
-using WorkingData = TalmeVio.Shared.WorkingData;
 using System.Web;
 
 namespace TalmeVio.Web.Site.UserControl.DashboardControls

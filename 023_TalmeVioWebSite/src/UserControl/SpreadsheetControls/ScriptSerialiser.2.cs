@@ -9,14 +9,9 @@ using System.Runtime;
 
 using TalmeVio;
 using TalmeVio.Controller;
-using TalmeVio.Data.Connection;
-using TalmeVio.Fluent;
+using static TalmeVio.Data.Connection;
 using TalmeVio.Model;
-using TalmeVio.Model.EventState;
 using TalmeVio.Model.PowerBI;
-using TalmeVio.Model.Selection;
-using TalmeVio.Model.Virtualisation;
-using TalmeVio.Model.UserPreferences;
 using TalmeVio.View;
 using TalmeVio.ViewModel;
 using TalmeVio.Web.Auth;
@@ -28,8 +23,6 @@ using TalmeVio.Collections;
 using Newtonsoft.Json;
 using TalmeVio.Resources;
 using TalmeVio.Web.Extensions;
-using TalmeVio.Diagnostic;
-using ControlSize = TalmeVio.Model.ControlSize;
 using TalmeVio.Model.Charting;
 using System.Dynamic;
 

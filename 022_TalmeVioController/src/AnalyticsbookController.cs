@@ -5,7 +5,6 @@ using System.Data;
 using System.IO;
 using System.Xml;
 using GemBox.Spreadsheet;
-using TalmeVio.Resources.Serialization;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Collections;

@@ -10,7 +10,6 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Readers;
 using TalmeVio.Model.BusinessRules;
-using TalmeVio.Data.Properties;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Controller

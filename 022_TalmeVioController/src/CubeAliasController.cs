@@ -7,11 +7,9 @@ namespace TalmeVio.Controller
     using TalmeVio.Data;
     using TalmeVio.Data.Access;
     using TalmeVio.Data.Alias;
-    using TalmeVio.Data.Cube;
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Model;
     using TalmeVio.Model.Freestyle;
-    using TalmeVio.Model.SheetProtection;
     using TalmeVio.Resources;
 
     public class CubeAliasController

@@ -13,7 +13,6 @@ using System.Security.Authentication;
 using System.Threading.Tasks;
 using TalmeVio.Core;
 using TalmeVio.Extensions;
-using TalmeVio.Http;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.Model.ExternalSource;

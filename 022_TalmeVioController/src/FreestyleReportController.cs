@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Resources;
 using CustomSelectionItem = TalmeVio.Data.ReportDefinition.CustomSelectionItem;
+using ValueTuple = TalmeVio.Data.ValueTuple;
 
 namespace TalmeVio.Controller
 {

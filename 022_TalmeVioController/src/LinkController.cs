@@ -3,9 +3,7 @@ using System.Linq;
 using TalmeVio.Model;
 using TalmeVio.Model.SpreadsheetFunctions;
 using TalmeVio.Core;
-using TalmeVio.Model.Controls;
 using TalmeVio.Resources;
-using TalmeVio.Data.Metadata;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 

@@ -21,7 +21,7 @@ namespace TalmeVio.Controller
         DataEngine _de;
         Workbook _book;
 
-        public const NullProcessing DefaultMeasureNullProcessing = NullProcessing.None;
+        public const NullProcessing DefaultMeasureNullProcessing = NullProcessing.Preserve;
 
         public PivotDataController(DataEngine de, Workbook book)
         {

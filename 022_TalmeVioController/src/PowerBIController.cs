@@ -4,6 +4,7 @@ using System.Linq;
 using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.PowerBI.Json;
+using Filter = TalmeVio.Model.PowerBI.Json.Filter;
 
 namespace TalmeVio.Controller
 {

@@ -3,14 +3,10 @@ using TalmeVio.Data;
 using TalmeVio.Resources;
 using TalmeVio.Extensions;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.LocalLevelDefinition;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Layout;
 using TalmeVio.Model.SpreadsheetFunctions;
-using TalmeVio.Data.Util;
-using TalmeVio.Data.MemberInfo;
+using static TalmeVio.Data.MemberInfo;
 using TalmeVio.Model;
-using TalmeVio.Data.Misc;
 
 namespace TalmeVio.Controller
 {

@@ -4,14 +4,10 @@ using TalmeVio.Data;
 using TalmeVio.Resources;
 using TalmeVio.Extensions;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.LocalLevelDefinition;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportDefinition.Layout;
 using TalmeVio.Model.SpreadsheetFunctions;
-using TalmeVio.Data.Util;
-using TalmeVio.Data.MemberInfo;
+using static TalmeVio.Data.MemberInfo;
 using TalmeVio.Model;
-using TalmeVio.Data.Misc;
 
 namespace TalmeVio.Controller
 {
@@ -252,6 +248,13 @@ namespace TalmeVio.Controller
                 : base(de, book, rep)
             {
                 _repeater = repeater;
+            }
+
+            // A repeater keeps no retrieved members, so no dimension's members are found.
+            protected override bool FindRetrievedMembers(Dimension dim, out List<MemberInfo> members)
+            {
+                members = null;
+                return false;
             }
         }
     }

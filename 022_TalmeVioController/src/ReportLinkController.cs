@@ -6,7 +6,6 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
-using Structure = TalmeVio.Data.Structure;
 
 namespace TalmeVio.Controller
 {

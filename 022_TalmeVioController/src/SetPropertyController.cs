@@ -6,12 +6,13 @@ using System.Globalization;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.MemberInfo;
+using static TalmeVio.Data.MemberInfo;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Model.SpreadsheetCharts;
 using Axis = TalmeVio.Data.ReportDefinition.Axis;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.Controller {
     public partial class SetPropertyController {

@@ -14,11 +14,10 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
-using TalmeVio.Model.BusinessChart;
+using static TalmeVio.Model.BusinessChart;
 using TalmeVio.Model.BusinessRules;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Extensions;
-using TalmeVio.Model.SmallMultipleChart;
+using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Controller
@@ -1646,7 +1645,7 @@ namespace TalmeVio.Controller
             Chart.Template.ChartArea.AxisY.SeriesTemplate.LabelVisible = vis;
         }
 
-        public void SetChartType(SmallMultipleChart.CustomChartTypes custType, SeriesChartType type, MarkerStyle markerStyle, MarkerStyleEx markerStyleEx, AxisType axisType, JavascriptChartOptions.MapPlotTypes mapType = JavascriptChartOptions.MapPlotTypes.City, BusinessChart.ChartDefs busType = BusinessChart.ChartDefs.Column)
+        public void SetChartType(SmallMultipleChart.CustomChartTypes custType, SeriesChartType type, MarkerStyle markerStyle, MarkerStyleEx markerStyleEx, AxisType axisType, JavascriptChartOptions.MapPlotTypes mapType = JavascriptChartOptions.MapPlotTypes.None, BusinessChart.ChartDefs busType = BusinessChart.ChartDefs.Values)
         {
             var action = CreateAction("Change Chart Type");
             this.SetChartType(custType, type, markerStyle, markerStyleEx, axisType, mapType, busType, action);

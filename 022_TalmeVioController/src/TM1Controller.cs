@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using TalmeVio.Data;
-using TalmeVio.Data.Properties.TM1;
 using TalmeVio.Model;
 using TalmeVio.Collections;
 using TalmeVio.Resources;

@@ -38,6 +38,13 @@ namespace TalmeVio.Controller
 
         #endregion
 
+        // A treemap keeps no retrieved members, so no dimension's members are found.
+        protected override bool FindRetrievedMembers(Dimension dim, out List<MemberInfo> members)
+        {
+            members = null;
+            return false;
+        }
+
         #region Treemap setup
 
         /// <summary>

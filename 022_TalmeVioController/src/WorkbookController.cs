@@ -8,15 +8,13 @@ using TalmeVio.Model;
 using TalmeVio.Resources.Strings;
 using TalmeVio.Data;
 using TalmeVio.Data.Relational;
-using TalmeVio.Model.Exceptions;
 using TalmeVio.Data.Access;
 using TalmeVio.Identity;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Controller.Writeback;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Filter;
-using TalmeVio.Model.Options;
 using TalmeVio.Data.ReportDefinition;
+using IConnection = TalmeVio.Data.IConnection;
 
 namespace TalmeVio.Controller
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using TalmeVio.Data;
 using TalmeVio.Model;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.Controller
 {
@@ -128,13 +129,13 @@ namespace TalmeVio.Controller
 
     public struct GridMemberCell
     {
-        private readonly ReportDefinition.Axes m_Axis;
+        private readonly TalmeVio.Data.ReportDefinition.Axes m_Axis;
         private readonly int m_Dimension;
         private readonly int m_Member;
         private readonly string m_UniqueName;
         private readonly MemberInfo.MemberTypes m_MemberType;
 
-        public ReportDefinition.Axes Axis
+        public TalmeVio.Data.ReportDefinition.Axes Axis
         {
             get { return m_Axis; }
         }
@@ -159,7 +160,7 @@ namespace TalmeVio.Controller
             get { return m_MemberType; }
         }
 
-        public GridMemberCell(ReportDefinition.Axes Axis, int Dimension, int Member, string UniqueName, MemberInfo.MemberTypes MemberType)
+        public GridMemberCell(TalmeVio.Data.ReportDefinition.Axes Axis, int Dimension, int Member, string UniqueName, MemberInfo.MemberTypes MemberType)
         {
             m_Axis = Axis;
             m_Dimension = Dimension;

@@ -112,15 +112,15 @@ namespace TalmeVio.View.Charting
         }
 
         /// <summary>The footnote label for a zero-based index: 1, a, A, i or I style.</summary>
-        internal static string GetLabel(int index, TalmeVio.Model.Charting.JSCharting.Footnote.LabelStyles style)
+        internal static string GetLabel(int index, TalmeVio.Model.Charting.JSCharting.FootnoteCollection.LabelStyles style)
         {
             int n = index + 1;
             switch (style)
             {
-                case TalmeVio.Model.Charting.JSCharting.Footnote.LabelStyles.Letter: return ToLetters(n);
-                case TalmeVio.Model.Charting.JSCharting.Footnote.LabelStyles.LetterLowerCase: return ToLetters(n).ToLowerInvariant();
-                case TalmeVio.Model.Charting.JSCharting.Footnote.LabelStyles.Roman: return ToRoman(n);
-                case TalmeVio.Model.Charting.JSCharting.Footnote.LabelStyles.RomanLowerCase: return ToRoman(n).ToLowerInvariant();
+                case TalmeVio.Model.Charting.JSCharting.FootnoteCollection.LabelStyles.Letter: return ToLetters(n);
+                case TalmeVio.Model.Charting.JSCharting.FootnoteCollection.LabelStyles.LetterLowerCase: return ToLetters(n).ToLowerInvariant();
+                case TalmeVio.Model.Charting.JSCharting.FootnoteCollection.LabelStyles.Roman: return ToRoman(n);
+                case TalmeVio.Model.Charting.JSCharting.FootnoteCollection.LabelStyles.RomanLowerCase: return ToRoman(n).ToLowerInvariant();
                 default: return n.ToString(CultureInfo.InvariantCulture);
             }
         }

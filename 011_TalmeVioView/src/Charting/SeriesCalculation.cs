@@ -6,6 +6,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.View.Statistics.Analysis;
+using Axis = TalmeVio.Model.Charting.Axis;
 
 namespace TalmeVio.View.Charting
 {

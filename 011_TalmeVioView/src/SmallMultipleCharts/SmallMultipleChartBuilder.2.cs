@@ -9,6 +9,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Controller;
 using TalmeVio.Data.Relational;
 using System.Drawing;
+using Axis = TalmeVio.Model.Charting.Axis;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using TalmeVio.Data.Container;
 using TalmeVio.Model;
-using TalmeVio.Model.ActiveDirectory;
 using TalmeVio.Model.Scheduling;
 using System;
 using TalmeVio.Controller;
@@ -14,7 +12,6 @@ using System.Net.Mail;
 using System.ComponentModel;
 using TalmeVio.Collections;
 using TalmeVio.Resources;
-using TalmeVio.Resources.IO;
 
 namespace TalmeVio.Controller.Scheduling
 {

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Data;
-using TalmeVio.Composition;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Model;

@@ -10,21 +10,16 @@ using System.IO.Compression;
 using System.Text;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Extensions.CollectionExtensions;
 using TalmeVio.Model;
-using TalmeVio.Storage;
 using TalmeVio.Web;
 using System.Net.Security;
-using static TalmeVio.Data.Http.ServerInfoBuilder;
-using TalmeVio.Errors;
 using System.Text.Json;
 using TalmeVio.Features;
 using System.Text.Json.Serialization;
-using TalmeVio.APIEngine;
 using TalmeVio.Security;
 using TalmeVio.Extensions;
-using TalmeVio.Services;
 using TalmeVio.Identity;
+using JsonIgnoreAttribute = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
 namespace TalmeVio.Controller.Writeback
 {

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Windows.Forms;
 
-using TalmeVio.Composition;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Model;

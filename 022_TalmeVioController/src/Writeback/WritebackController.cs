@@ -7,6 +7,7 @@ using TalmeVio.Data.Readers;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.Controller.Writeback
 {

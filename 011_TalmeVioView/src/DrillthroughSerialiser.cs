@@ -115,7 +115,7 @@ namespace TalmeVio.View
 				memberType = 0;
 			}
 
-			var canDrillThroughOnCalculatedMeasures = (_de.GetUsableQueryTypes(grid.Report.Connection) & UsableQueryTypesEnum.UQT_GENERALSQL) == UsableQueryTypesEnum.UQT_GENERALSQL;
+			var canDrillThroughOnCalculatedMeasures = (_de.GetUsableQueryTypes(grid.Report.Connection) & QueryTypes.Sql) == QueryTypes.Sql;
 			return memberType != (int)MemberType.MDMEMBER_TYPE_FORMULA || canDrillThroughOnCalculatedMeasures;
 		}
 

@@ -471,9 +471,9 @@ namespace TalmeVio.View.SmallMultipleCharts
 			{
 				MoveReportAxis(SmallMultipleChart.CategoryAxis, Axes.Columns);
 				MoveReportAxis(SmallMultipleChart.SeriesAxis, Axes.Rows);
-				MoveReportAxis(SmallMultipleChart.ChartAreaColumnAxis, Axes.Page1);
-				MoveReportAxis(SmallMultipleChart.ChartAreaRowAxis, Axes.Page4);
-				MoveReportAxis(SmallMultipleChart.AnimationAxis, Axes.Page6);
+				MoveReportAxis(SmallMultipleChart.ChartAreaColumnAxis, Axes.Pages);
+				MoveReportAxis(SmallMultipleChart.ChartAreaRowAxis, Axes.Sections);
+				MoveReportAxis(SmallMultipleChart.AnimationAxis, Axes.Chapters);
 			}
 
 			internal virtual void RestoreReport(DataEngine de, Dictionary<Axes, IEnumerable<Dimension>> originalSetup)
@@ -485,7 +485,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 					// Each original axis is emptied to Page2 and then refilled with its saved
 					// dimensions in their saved order.
 					while (newAxis.Count > 0)
-						((Dimension)newAxis[0]).Move(Axes.Page2);
+						((Dimension)newAxis[0]).Move(Axes.Unused);
 					foreach (var dim in kvp.Value)
 						dim.Move(kvp.Key);
 				}
@@ -526,7 +526,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				if (!SmallMultipleChart.AxisDefined(smallmultaxis))
 				{
 					while (reportaxis.Dimensions.Count > 0)
-						reportaxis.Dimensions[0].Move(Axes.Page2);
+						reportaxis.Dimensions[0].Move(Axes.Unused);
 					return null;
 				}
 

@@ -70,7 +70,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 if (LogicalAxisFromAxis(Axis) == (int)TalmeVio.Data.ReportDefinition.Axes.Chapters)
                 {
-                    return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.PageRows);
+                    return GetPagingFromAxis(TalmeVio.Data.ReportDefinition.Axes.Columns);
                 }
                 else
                 {

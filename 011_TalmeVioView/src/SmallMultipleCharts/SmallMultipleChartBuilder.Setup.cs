@@ -126,7 +126,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 					// A measure is read from the selection only when the measures dimension is on
 					// no physical axis and has at least one selection. Otherwise the hierarchy's
 					// DEFAULT_MEMBER is used.
-					if (measDimension.Dimensions.Axis.ID == PhysicalAxes.None && measDimension.MemberSelections.Count > 0)
+					if (measDimension.Dimensions.Axis.ID == Axes.Filters && measDimension.MemberSelections.Count > 0)
 					{
 						var mem = measDimension.MemberSelections[0];
 						if (mem.Item is Member)

@@ -14,12 +14,12 @@ namespace SolreNix.WebServices
         /// Returns place name sets for the given company and culture.
         /// </summary>
         [OperationContract]
-        PlaceNameSetFolder GetPlaceNameSets(string CompanyName, string CultureName);
+        TalmeVio.Web.Mvc.Model.Extensions.PlaceNameSetFolder GetPlaceNameSets(string CompanyName, string CultureName);
 
         [OperationContract]
-        List<MarkerCreatorType> GetMarkerExtensions();
+        List<TalmeVio.Web.Mvc.Model.Extensions.MarkerCreatorType> GetMarkerExtensions();
 
         [OperationContract]
-        List<InfoWindowType> GetInfoWindowExtensions();
+        List<TalmeVio.Web.Mvc.Model.Extensions.InfoWindowType> GetInfoWindowExtensions();
     }
 }

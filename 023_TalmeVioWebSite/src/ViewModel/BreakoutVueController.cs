@@ -31,7 +31,7 @@ namespace TalmeVio.Web.Site.ViewModel
             if (book != null)
             {
                 string mode = query["mode"];
-                Data.Connection connection = null;
+                TalmeVio.Data.Connection connection = null;
                 TalmeVio.Model.BreakoutDefinition breakoutDefinition = new TalmeVio.Model.BreakoutDefinition();
                 string hierarchyToOpenBreakoutOn = null;
 

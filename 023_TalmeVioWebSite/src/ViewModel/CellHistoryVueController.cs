@@ -28,7 +28,7 @@ namespace TalmeVio.Web.Site.ViewModel
             Workbook book = _ctrl.GetWorkbook(query);
             var mvcBook = (_ctrl as VueController).GetMvcbook(query);
             
-            Data.Connection connection;
+            TalmeVio.Data.Connection connection;
             string[] elements;
             string type;
 

@@ -161,7 +161,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string CheckGridControl(Dictionary<string, string> query)
         {
-            _gridCtrl = new GridEditorVueController(_ctx, Context, CreateGridViewModel(query), _connCtrl, new Controller.HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl), _ctrl, false, OpenWorkbooks);
+            _gridCtrl = new GridEditorVueController(_ctx, Context, CreateGridViewModel(query), _connCtrl, new HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl), _ctrl, false, OpenWorkbooks);
 
             AddControllers();
 
@@ -173,7 +173,7 @@ namespace TalmeVio.Web.Site.ViewModel
         async Task<string> DownloadMemberSelections(Dictionary<string, string> query, string json)
         {
             Workbook book = _ctrl.GetWorkbook(query);
-            Data.Connection conn = _gridCtrl.GridEditor.Connection.Connection as Data.Connection;
+            TalmeVio.Data.Connection conn = _gridCtrl.GridEditor.Connection.Connection as TalmeVio.Data.Connection;
 
             if (conn != null)
             {
@@ -210,7 +210,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string CheckChartControl(Dictionary<string, string> query)
         {
-            var slicers = new Controller.HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
+            var slicers = new HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
             SmallMultipleChart chart = null;
             Guid guid = new Guid(query["guid"]);
             Workbook book = _ctrl.GetWorkbook(query);
@@ -233,9 +233,9 @@ namespace TalmeVio.Web.Site.ViewModel
         }
         #endregion
 
-        public async Task<Data.Connection> GetConnection(Dictionary<string, string> query, string json)
+        public async Task<TalmeVio.Data.Connection> GetConnection(Dictionary<string, string> query, string json)
         {
-            return (await _connCtrl.GetConnection(query, json, true)).Connection as Data.Connection;
+            return (await _connCtrl.GetConnection(query, json, true)).Connection as TalmeVio.Data.Connection;
         }
 
         string GetUserInfo()
@@ -510,7 +510,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 var gguid = new Guid(guid);
                 tuple = team.Controller.GetCommentTuple(type, new System.Drawing.Point(int.Parse(x), int.Parse(y)), gguid);
-                Data.Connection conn = ((TalmeVio.Model.Workbook)book).FindGrid(gguid).Report.Connection as Data.Connection;
+                TalmeVio.Data.Connection conn = ((TalmeVio.Model.Workbook)book).FindGrid(gguid).Report.Connection as TalmeVio.Data.Connection;
                 if (DatabaseCapabilities.Enabled(_ctx.DataEngine, conn, TalmeVio.Model.DatabaseCapabilities.Capabilities.ResolveCaptionsFromPublicDimensionMember))
                 {
                     result = 'Z';

@@ -109,7 +109,7 @@ namespace TalmeVio.Web.Site.ViewModel
         /// Empty on purpose here: edits are only queued as offline writes and the cell is not
         /// updated.
         /// </summary>
-        protected override void UpdateValue(Worksheet sheet, Data.ValueTuple tuple, object newValue)
+        protected override void UpdateValue(Worksheet sheet, TalmeVio.Data.ValueTuple tuple, object newValue)
         {
         }
     }

@@ -87,12 +87,12 @@ namespace TalmeVio.Web.Site.WebControls
             session[WebAuthTokens] = new WebAuthenticationCache();
         }
 
-        public static IEnumerable<Extensions.ISessionExtension> GetExtensions(this HttpSessionState session)
+        public static IEnumerable<Web.Extensions.ISessionExtension> GetExtensions(this HttpSessionState session)
         {
             // Returns an empty sequence rather than null when no extensions were stored, so
             // callers can always enumerate the result.
-            var extensions = session[SessionExtensions] as List<Extensions.ISessionExtension>;
-            return extensions ?? Enumerable.Empty<Extensions.ISessionExtension>();
+            var extensions = session[SessionExtensions] as List<Web.Extensions.ISessionExtension>;
+            return extensions ?? Enumerable.Empty<Web.Extensions.ISessionExtension>();
         }
 
         /// <summary>

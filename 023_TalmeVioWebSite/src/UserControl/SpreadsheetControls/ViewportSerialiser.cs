@@ -7,7 +7,7 @@ using System.Web;
 using System.Web.Configuration;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using Path = TalmeVio.Path;
+using Path = TalmeVio.Web.Path;
 using Color = System.Drawing.Color;
 using SpreadsheetGear;
 using Model = TalmeVio.Model;

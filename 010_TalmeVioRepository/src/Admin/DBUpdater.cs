@@ -131,7 +131,7 @@ namespace TalmeVio.Repository.Admin
 
         protected override void CreateOrAlterViews(XL3TextObject view)
         {
-            View viewObj;
+            Microsoft.SqlServer.Management.Smo.View viewObj;
             if (_dtb.Views.Contains(view.Name, view.Schema))
             {
                 viewObj = _dtb.Views[view.Name, view.Schema];
@@ -141,7 +141,7 @@ namespace TalmeVio.Repository.Admin
             }
             else
             {
-                viewObj = new View(_dtb, view.Name, view.Schema);
+                viewObj = new Microsoft.SqlServer.Management.Smo.View(_dtb, view.Name, view.Schema);
                 _dtb.Views.Add(viewObj);
                 CheckObjectText(viewObj, view);
                 viewObj.Create();
@@ -282,7 +282,7 @@ namespace TalmeVio.Repository.Admin
             }
             // Also rebuild if none of the defined columns is on the live index. Column order and
             // sort direction are not compared.
-            if (!index.Columns.Exists(ic => ((ParameterCollectionBase)i.IndexedColumns).Contains(ic.Name))) recreate = true;
+            if (!index.Columns.Exists(ic => i.IndexedColumns.Contains(ic.Name))) recreate = true;
             if (recreate)
             {
                 // Only an index that exists on the server is dropped. A fresh one built in

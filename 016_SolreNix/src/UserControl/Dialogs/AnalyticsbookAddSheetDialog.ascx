@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="AnalyticsbookAddSheetDialog.cs" Inherits="SolreNix.UserControl.Dialogs.AnalyticsbookAddSheetDialog" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="AxisMemberDialog.cs" Inherits="SolreNix.UserControl.Dialogs.AxisMemberDialog" %>

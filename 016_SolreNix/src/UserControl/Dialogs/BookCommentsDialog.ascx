@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="BookCommentsDialog.cs" Inherits="SolreNix.UserControl.Dialogs.BookCommentsDialog" %>

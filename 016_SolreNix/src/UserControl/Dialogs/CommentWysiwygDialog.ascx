@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="CommentWysiwygDialog.ascx.cs" Inherits="SolreNix.UserControl.Dialogs.CommentWysiwygDialog" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="DrillthroughOptionsDialog.ascx.cs" Inherits="SolreNix.UserControl.Dialogs.DrillthroughOptionsDialog" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="SchedulePickerDialog.ascx.cs" Inherits="SolreNix.UserControl.Dialogs.SchedulePickerDialog" %>

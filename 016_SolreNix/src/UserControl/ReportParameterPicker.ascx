@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="ReportParameterPicker.ascx.cs" Inherits="SolreNix.UserControl.ReportParameterPicker" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="SchedulePicker.ascx.cs" Inherits="SolreNix.UserControl.SchedulePicker" %>

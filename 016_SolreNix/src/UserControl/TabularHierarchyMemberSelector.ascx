@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="TabularHierarchyMemberSelector.ascx.cs" Inherits="SolreNix.UserControl.TabularHierarchyMemberSelector" %>

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" AutoEventWireup="true" CodeBehind="TabularMemberSelectorBase.ascx.cs" Inherits="SolreNix.UserControl.TabularMemberSelectorBase" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Databar.aspx.cs" Inherits="SolreNix.WebForm.Databar" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="MicrochartRenderer.aspx.cs" Inherits="SolreNix.WebForm.MicrochartRenderer" %>

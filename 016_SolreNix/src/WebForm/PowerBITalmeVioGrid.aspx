@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="PowerBITalmeVioGrid.aspx.cs" Inherits="SolreNix.WebForm.PowerBITalmeVioGrid" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="ReactResponse.aspx.cs" Inherits="SolreNix.WebForm.ReactResponse" %>

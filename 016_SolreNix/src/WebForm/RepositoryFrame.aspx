@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="RepositoryFrame.aspx.cs" Inherits="SolreNix.WebForm.RepositoryFrame" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="DispatchConfiguration.aspx.cs" Inherits="SolreNix.WebForm.Scheduling.DistributionListConfiguration" %>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="WorkbookMobileDispatcher.aspx.cs" Inherits="SolreNix.WebForm.WorkbookMobileDispatcher" %>

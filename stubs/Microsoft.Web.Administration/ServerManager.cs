@@ -40,6 +40,12 @@ namespace Microsoft.Web.Administration
 			if (!_sections.TryGetValue(sectionPath, out var s)) _sections[sectionPath] = s = new ConfigurationSection();
 			return s;
 		}
+
+		// A location path ("Site/app") keeps its own copy of the section, as a <location> element does.
+		public ConfigurationSection GetSection(string sectionPath, string locationPath)
+		{
+			return GetSection(string.IsNullOrEmpty(locationPath) ? sectionPath : locationPath + "|" + sectionPath);
+		}
 	}
 
 	public class VirtualDirectory

@@ -38,14 +38,14 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     #region Methods
 
     /// <summary>
-    /// Builds the MDX string of a query.
+    /// Builds the MDX string of a query. Only called when GenerateReportObject is false.
     /// </summary>
-    internal abstract MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
+    internal virtual MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) => throw new NotSupportedException();
 
     /// <summary>
-    /// Builds the MDXReport object of a query
+    /// Builds the MDXReport object of a query. Only called when GenerateReportObject is true.
     /// </summary>
-    internal abstract Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
+    internal virtual Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) => throw new NotSupportedException();
 
     #endregion
 

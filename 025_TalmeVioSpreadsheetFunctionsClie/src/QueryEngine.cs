@@ -32,7 +32,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
     #region QueryEngine
 
-    public class QueryEngine : SerialisableObject, IQueryClient, IQueryEngineRegistrar
+    public class QueryEngine : SerialisableObject, IQueryClient, TalmeVio.SpreadsheetFunctions.IQueryEngineRegistrar
     {
         #region internal class TaskAndResults
 
@@ -715,7 +715,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddLookup(caller, ConnectionID, Hierarchies, Members);
                 Value = null;
                 Text = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
             return optimiser.TryGetValue(caller, ConnectionID, Hierarchies, Members, out Value, out Text);
         }
@@ -792,7 +792,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddKpiLookup(caller, ConnectionID, KpiName, KpiPart, Hierarchies, Members);
                 Value = null;
                 Text = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
             return optimiser.TryGetKpiValue(caller, ConnectionID, KpiName, KpiPart, Hierarchies, Members, out Value, out Text);
         }
@@ -811,7 +811,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddLookup(caller, FunctionName, ConnectionName, Members);
                 Value = null;
                 Text = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
             return optimiser.TryGetValue(caller, FunctionName, ConnectionName, Members, out Value, out Text);
         }
@@ -830,7 +830,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddLookupRW(caller, ConnectionID, Hierarchies, Members);
                 Value = null;
                 Text = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
             return optimiser.TryGetValue(caller, ConnectionID, Hierarchies, Members, out Value, out Text);
         }
@@ -862,9 +862,9 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddMdxDataSeries(caller, ConnectionID, setmember, Measure, Hierarchies, Members);
                 Values = null;
                 Error = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
-            return optimiser.TryGetMdxDataSeries(caller, ConnectionID, setmember, Measure, Hierarchies, Members, out Values, out Error) ? LookupReturnTypes.Available : LookupReturnTypes.Error;
+            return optimiser.TryGetMdxDataSeries(caller, ConnectionID, setmember, Measure, Hierarchies, Members, out Values, out Error) ? LookupReturnTypes.Number : LookupReturnTypes.Error;
         }
 
         public LookupReturnTypes TimeDataSeries(FormulaCell caller, int ConnectionID, string Hierarchy, string StartMember, int Count, string Measure, string[] Hierarchies, string[] Members, out double?[] Values, out string Error)
@@ -875,9 +875,9 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddTimeDataSeries(caller, ConnectionID, Hierarchy, StartMember, Count, Measure, Hierarchies, Members);
                 Values = null;
                 Error = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
-            return optimiser.TryGetTimeDataSeries(caller, ConnectionID, Hierarchy, StartMember, Count, Measure, Hierarchies, Members, out Values, out Error) ? LookupReturnTypes.Available : LookupReturnTypes.Error;
+            return optimiser.TryGetTimeDataSeries(caller, ConnectionID, Hierarchy, StartMember, Count, Measure, Hierarchies, Members, out Values, out Error) ? LookupReturnTypes.Number : LookupReturnTypes.Error;
         }
 
         public bool GetMdxMemberLookup(
@@ -1852,14 +1852,14 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                     // cell in only one of the two dictionaries.
                     if (numericResults.TryGetValue(cellRef, out var dv))
                         payload = new LookupResultPayload(
-                            LookupReturnTypes.Available, dv, null);
+                            LookupReturnTypes.Number, dv, null);
                     else if (textResults.TryGetValue(cellRef, out var tv))
                         payload = new LookupResultPayload(
                             LookupReturnTypes.Text, null, tv);
                     // No result for this cellRef: report it as available with no value.
                     else
                         payload = new LookupResultPayload(
-                            LookupReturnTypes.Available, null, null);
+                            LookupReturnTypes.Number, null, null);
                 }
 
                 source.TrySetResult(payload);
@@ -2190,7 +2190,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 optimiser.AddTabularLookup(caller, ConnectionID, Measure, Columns, Values);
                 Value = null;
                 Text = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
             return optimiser.TryGetValue(caller, ConnectionID, Measure, Columns, Values, out Value, out Text);
         }
@@ -2325,7 +2325,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             {
                 optimiser.AddCubeCommentLookup(caller, isLastComment, ConnectionID, Hierarchies, Members);
                 Comment = null;
-                return LookupReturnTypes.Unknown;
+                return LookupReturnTypes.Working;
             }
 
             return optimiser.TryGetCubeComment(caller, ConnectionID, Hierarchies, Members, out Comment);

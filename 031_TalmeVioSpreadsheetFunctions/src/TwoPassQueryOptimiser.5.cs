@@ -165,7 +165,7 @@ namespace TalmeVio.SpreadsheetFunctions
 
 		public bool TryGetWithMember(Connection conn, string Member, out string[] Members)
 		{
-			if (TryGetWithMember(conn, Member, out var wm))
+			if (TryGetWithMember(conn, Member, out WithMember wm))
 			{
 				Members = wm.MemberUniqueNames.ToArray();
 				return true;

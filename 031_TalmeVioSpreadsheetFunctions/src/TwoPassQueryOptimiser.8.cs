@@ -34,7 +34,16 @@ namespace TalmeVio.SpreadsheetFunctions
             FirstDescendantAtDistance,
             LastDescendantAtDistance,
             DefaultMember,
-            Item
+            Item,
+            // Steps the providers' navigators (036, 037) handle; GetMemberNavigateType parses none of them.
+            ChildShift, ClosingMember, ClosingPeriod, FirstChildShift, FirstSiblingShift, HierarchyCurrentMember,
+            LagParentMember, LagPeriod, LagShift, LastChildShift, LastSiblingShift, LeadLevelMember, LeadParentMember,
+            LeadPeriod, LeadShift, LeftShift, LevelEndMember, LevelMemberByOffset, LevelMemberToEndByOffset,
+            LevelRootMember, MemberFirstLeaf, MemberFromEnd, MemberFromStart, MemberFromStartAllowNegative,
+            MemberLastLeaf, MemberNthChild, MemberNthLeaf, MemberNthNestedChild, MemberSiblingNext,
+            MemberSiblingPrevious, MemberSkipSiblings, NLeftShift, NLevelLeftShift, NLevelRightShift, NRightShift,
+            NextSiblingMember, OpeningPeriod, ParallelPeriod, PreviousSiblingMember, RightShift, Shift, ShiftDown,
+            ShiftUp, SiblingShift, TupleShift
         }
     }
 }

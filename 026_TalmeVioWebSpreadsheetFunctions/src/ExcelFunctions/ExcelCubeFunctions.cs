@@ -263,7 +263,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.ExcelFunctions
                     // instead of a value.
                     SetResultToWorking(result);
                 }
-                else if (type == TalmeVio.SpreadsheetFunctions.LookupReturnTypes.Double)
+                else if (type == TalmeVio.SpreadsheetFunctions.LookupReturnTypes.Number)
                 {
                     // A numeric lookup that returns no value yields an empty-text result rather
                     // than zero.

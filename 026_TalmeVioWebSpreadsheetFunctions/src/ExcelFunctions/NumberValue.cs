@@ -37,7 +37,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.ExcelFunctions
 				case (SpreadsheetGear.CustomFunctions.ValueType.Text):
 					text = Function.GetStringValue(arguments[0]);
 					double number;
-					NumberFormatInfo numberFormat;
+					System.Globalization.NumberFormatInfo numberFormat;
 					if (arguments.Count == 1)
 					{
 						numberFormat = _funcRuntime.Workbook.CurrentCulture.NumberFormat;
@@ -60,7 +60,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.ExcelFunctions
 						}
 						// The culture's format is cloned so that setting separators never changes
 						// the workbook culture shared by other calculations.
-						numberFormat = (NumberFormatInfo)_funcRuntime.Workbook.CurrentCulture.NumberFormat.Clone();
+						numberFormat = (System.Globalization.NumberFormatInfo)_funcRuntime.Workbook.CurrentCulture.NumberFormat.Clone();
 						// Percent and currency separators are set too, so text parsed under those
 						// styles follows the same rule.
 						numberFormat.NumberDecimalSeparator = numberFormat.PercentDecimalSeparator = numberFormat.CurrencyDecimalSeparator = decimal_separator;

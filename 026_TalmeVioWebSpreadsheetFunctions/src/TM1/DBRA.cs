@@ -1,5 +1,6 @@
 using System;
 using TalmeVio.SpreadsheetFunctions;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 

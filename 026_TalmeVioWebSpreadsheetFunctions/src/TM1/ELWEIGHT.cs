@@ -2,6 +2,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TM1
 {
     using System;
 
+    using SpreadsheetGear;
     using SpreadsheetGear.CustomFunctions;
     using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
     using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;

@@ -1,3 +1,4 @@
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.SpreadsheetFunctions.AnalysisServices;

@@ -7,6 +7,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Data;
 	using Model.CubeComments;
 	using SpreadsheetFunctions;
+	using TalmeVio.SpreadsheetFunctions;
 	using TalmeVio.Data.Access;
 	using Exception = System.Exception;
 	using SpreadsheetGear;
@@ -49,7 +50,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 
 			this.FireEvent(arguments, connid);
 		}
-		catch (MetadataException)
+		catch (TalmeVio.Data.Access.MetadataException)
 		{
 			result.Text = TalmeVioErrors.NoMetadata;
 		}

@@ -8,6 +8,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Data;
 	using Model.CubeComments;
 	using SpreadsheetFunctions;
+	using TalmeVio.SpreadsheetFunctions;
 	using TalmeVio.Data.Access;
 	using Exception = System.Exception;
 	using SpreadsheetGear;
@@ -71,7 +72,7 @@ internal class XL3CubeFormattedComment : XL3FunctionBase
 
 			this.FireEvent(arguments, connid);
 		}
-		catch (MetadataException)
+		catch (TalmeVio.Data.Access.MetadataException)
 		{
 			result.Text = TalmeVioErrors.NoMetadata;
 		}

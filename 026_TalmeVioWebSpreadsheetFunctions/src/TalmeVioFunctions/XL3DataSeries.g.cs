@@ -50,12 +50,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 
                 switch (Queries.TimeDataSeries(GetCaller(arguments), ConnectionID, PIdentifier, ParentMemberIdentifier, LevelNum, HierarchyIdentifier, filterTuple, filterValues, out Out, out err))
                 {
-                    case TalmeVio.SpreadsheetFunctions.LookupReturnTypes.Memory:
+                    case TalmeVio.SpreadsheetFunctions.LookupReturnTypes.Working:
                     {
                         SetResultArrayToWorking(result, arguments);
                         break;
                     }
-                    case TalmeVio.SpreadsheetFunctions.LookupReturnTypes.ResultOk:
+                    case TalmeVio.SpreadsheetFunctions.LookupReturnTypes.Number:
                     {
                         if (Out == null)
                         {

@@ -113,7 +113,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 
 				result.Logical = true;
 			}
-			catch (MetadataException)
+			catch (TalmeVio.Data.Access.MetadataException)
 			{
 				result.Text = TalmeVioErrors.NoMetadata;
 			}

@@ -183,7 +183,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 
         protected void SetResult(IArguments arguments, IValue result, LookupReturnTypes ret, double? val, string strVal)
         {
-            if (LookupReturnTypes.ResultOk == ret)
+            if (LookupReturnTypes.Number == ret)
             {
                 if (val.HasValue)
                 {
@@ -254,7 +254,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
         /// The name passed in already carries the prefix, so each derived function is registered
         /// under the prefix plus its own name.
         /// </summary>
-        internal XL3FunctionBase(FunctionRuntime FuncRuntime, string name, Volatility volatility, SpreadsheetGear.CustomFunctions.ValueType returnType) : base(FuncRuntime, name, volatility, returnType) { }
+        internal XL3FunctionBase(FunctionRuntime FuncRuntime, string name, Volatility volatility, SpreadsheetGear.CustomFunctions.ValueType returnType = SpreadsheetGear.CustomFunctions.ValueType.Variant) : base(FuncRuntime, name, volatility, returnType) { }
         #endregion
     }
 }

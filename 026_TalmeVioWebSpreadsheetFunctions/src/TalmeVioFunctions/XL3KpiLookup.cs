@@ -47,7 +47,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                 {
                     // None means the result is not ready yet, so the cell shows a working marker
                     // instead of a value.
-                    case LookupReturnTypes.None:
+                    case LookupReturnTypes.Working:
                         SetResultToWorking (result);
                         break;
 

@@ -1,4 +1,5 @@
 using TalmeVio.SpreadsheetFunctions.TupleSetQueries;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Web.Core;

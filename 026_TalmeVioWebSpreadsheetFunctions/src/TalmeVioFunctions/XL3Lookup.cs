@@ -34,7 +34,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                 switch (lookupResult)
                 {
                     // None means the value is still being fetched, so a working marker is shown.
-                    case LookupReturnTypes.None:
+                    case LookupReturnTypes.Working:
                         SetResultToWorking (result);
                         break;
 

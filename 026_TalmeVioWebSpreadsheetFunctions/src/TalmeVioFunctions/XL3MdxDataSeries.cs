@@ -46,11 +46,11 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                 switch (Queries.MdxDataSeries (GetCaller (arguments), ConnectionID, MdxName, AxisType, hiers, mems, out double?[] val, out string strVal))
                 {
                     // None means still loading; the whole array area shows the working marker.
-                    case LookupReturnTypes.None:
+                    case LookupReturnTypes.Working:
                         SetResultArrayToWorking (result, arguments);
                         break;
 
-                    case LookupReturnTypes.Success:
+                    case LookupReturnTypes.Number:
                         // A successful query with no data is recorded as a null result and shown
                         // as null cells.
                         if (val == null)

@@ -1,4 +1,5 @@
 using System;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;

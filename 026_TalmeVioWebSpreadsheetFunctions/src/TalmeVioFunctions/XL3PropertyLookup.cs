@@ -68,7 +68,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
             }
         }
         internal XL3PropertyLookup(FunctionRuntime FuncRuntime, string Prefix)
-            : base(FuncRuntime, Prefix + "XL3PropertyLookup", Volatility.Volatile, ValueType.Unknown)
+            : base(FuncRuntime, Prefix + "XL3PropertyLookup", Volatility.Volatile, ValueType.Variant)
         {
         }
     }

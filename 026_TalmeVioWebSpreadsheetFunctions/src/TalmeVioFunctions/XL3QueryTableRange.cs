@@ -1,4 +1,5 @@
 using System;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
@@ -41,7 +42,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
         }
 
         internal XL3QueryTableGetConnectionString(FunctionRuntime FuncRuntime, string Prefix)
-            : base(FuncRuntime, Prefix + "XL3QueryTableGetConnectionString", Volatility.Volatile, ValueType.Unknown)
+            : base(FuncRuntime, Prefix + "XL3QueryTableGetConnectionString", Volatility.Volatile, ValueType.Variant)
         {
         }
     }
@@ -80,7 +81,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
         }
 
         internal XL3QueryTableSetConnectionString(FunctionRuntime FuncRuntime, string Prefix)
-            : base(FuncRuntime, Prefix + "XL3QueryTableSetConnectionString", Volatility.Volatile, ValueType.Unknown)
+            : base(FuncRuntime, Prefix + "XL3QueryTableSetConnectionString", Volatility.Volatile, ValueType.Variant)
         {
         }
     }
@@ -128,7 +129,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
         }
 
         internal XL3QueryTableSetParam(FunctionRuntime FuncRuntime, string Prefix)
-            : base(FuncRuntime, Prefix + "XL3QueryTableSetParam", Volatility.Volatile, ValueType.Unknown)
+            : base(FuncRuntime, Prefix + "XL3QueryTableSetParam", Volatility.Volatile, ValueType.Variant)
         {
         }
     }

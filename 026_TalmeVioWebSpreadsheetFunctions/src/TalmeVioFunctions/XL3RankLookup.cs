@@ -1,4 +1,5 @@
 using System;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;
@@ -48,13 +49,13 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                     propertyName, propertyValue, unrankedTitle, selectDims, filterValues, out rankedValue, out unrankedValue);
                 switch (rankResult)
                 {
-                    case RankingReturnTypes.Success:
+                    case RankingReturnTypes.MemberFound:
                         result.Text = rankedValue;
                         break;
-                    case RankingReturnTypes.OutsideRange:
+                    case RankingReturnTypes.NotEnoughMembers:
                         result.Text = "";
                         break;
-                    case RankingReturnTypes.Unranked:
+                    case RankingReturnTypes.Error:
                     default:
                         result.Text = unrankedValue;
                         break;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 using TalmeVio.Controller;

@@ -9,6 +9,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 

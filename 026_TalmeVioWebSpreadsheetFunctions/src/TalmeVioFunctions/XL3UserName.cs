@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.Security;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 

@@ -7,6 +7,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
@@ -82,7 +83,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                     GetCaller(arguments), index, order, occurrences, ties, ascDesc, valueSource, valueSrcSource, filter, caption,
                     out resultTo, out str))
                 {
-                    case RankingReturnTypes.Normal:
+                    case RankingReturnTypes.MemberFound:
                         // A normal result without a value is recorded by cell position before the
                         // cell is set to null.
                         if (resultTo == null)
@@ -97,7 +98,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                         }
                         break;
                     // No series gives an empty text, not an error.
-                    case RankingReturnTypes.NoSeries:
+                    case RankingReturnTypes.NotEnoughMembers:
                         result.Text = "";
                         break;
                     default:

@@ -284,7 +284,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors
          }
 
          // Thrown when none of the three lookups finds the name.
-         throw new MetadataException($"Could not find measure {colName}");
+         throw new TalmeVio.Data.Access.MetadataException($"Could not find measure {colName}");
       }
    }
 }

@@ -104,7 +104,7 @@ namespace TalmeVio.SpreadsheetFunctions
 								UniqueName = cmun5.ResolveWithMemberUniqueName(DataEngine, conn);
 							}
 							// Check if it is a "Dimension Alias"
-							else if (!DataEngine.TryGetUniqueNameFromAlias(conn, HierUP, Member, ref UniqueName))
+							else if (!DataEngine.TryGetUniqueNameFromAlias(conn, HierUP, Member, out UniqueName))
 							{
 								// Standard
 								string MemberFix = RemoveGridPrefix(Member);

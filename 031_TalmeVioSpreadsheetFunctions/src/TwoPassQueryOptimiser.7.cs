@@ -163,7 +163,7 @@ namespace TalmeVio.SpreadsheetFunctions
                     if (DataEngine.TryGetOnlyColumnCalled(connection, Columns[i], out AClmn))
                         ClmnDataTypes[i] = TalmeVio.Data.Properties.Column.GetDataType(AClmn);
                     else
-                        ClmnDataTypes[i] = (DataTypes)Enum.GetValues(typeof(DataTypes)).Length;
+                        ClmnDataTypes[i] = (DataTypes)System.Enum.GetValues(typeof(DataTypes)).Length;
                 }
             }
 

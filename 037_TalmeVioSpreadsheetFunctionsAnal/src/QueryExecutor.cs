@@ -187,7 +187,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
         {
             // The tabular reader takes no workbook, and no dynamic members or name fixer are
             // passed to its reads.
-            var r = new LookupTabularQueryExecutor(query);
+            var r = new Queries.LookupTabularQueryExecutor(query);
 
             r.MaxTupleCount = Settings.TwoPassQueryMaxTupleCount;
 

@@ -316,14 +316,14 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
             try
             {
                 DataEngine.ExecuteQueryReader(conn, inst, m);
-                var sl = (m.AxisMembers.Count == 0) ? null : m.AxisMembers[ReportDefinition.Axes.Row];
+                var sl = (m.AxisMembers.Count == 0) ? null : m.AxisMembers[TalmeVio.Data.ReportDefinition.Axes.Row];
                 // An empty result in any form gives default rather than an exception.
                 if (sl == null || sl.Count == 0 || sl[0].Count == 0) return default(MemberInfo);
                 return sl[0][0];
             }
             catch (DataException)
             {
-                return null;
+                return default(MemberInfo);
             }
         }
         private string GetDimProps(Connection conn, string hierarchy)

@@ -38,7 +38,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 			LookupReturnTypes found = Queries.CubeCommentLookup(GetCaller(arguments), false, connid, colTuples, rowTuples, out CubeComment comment);
 			// Null means the lookup has not finished yet, so the cell shows a working state
 			// instead of an empty comment.
-			if (found == LookupReturnTypes.Null)
+			if (found == LookupReturnTypes.Working)
 			{
 				SetResultToWorking(result);
 			}

@@ -46,7 +46,7 @@ internal class XL3CubeFormattedComment : XL3FunctionBase
 			// and no comment action is queued.
 			LookupReturnTypes found = Queries.CubeCommentLookup(GetCaller(arguments), false, connid, colTuples, rowTuples, out CubeComment comment);
 			
-			if (found == LookupReturnTypes.Null)
+			if (found == LookupReturnTypes.Working)
 			{
 				SetResultToWorking(result);
 			}

@@ -79,7 +79,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                     return providerUser;
             }
 
-            IIdentity i = Identity.GetCurrentIdentity();
+            IIdentity i = TalmeVio.Web.Security.Identity.GetCurrentIdentity();
             if (i is { IsAuthenticated: true, Name: { } name } && !string.IsNullOrEmpty(name))
                 return name;
 

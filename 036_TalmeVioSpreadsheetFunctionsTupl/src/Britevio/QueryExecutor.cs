@@ -128,7 +128,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio
 
         public void Execute(Connection conn, LookupTabularQuery query, Dictionary<string, double?> numericResults, Dictionary<string, string> textResults)
         {
-            var qe = new LookupTabularQueryExecutor(query);
+            var qe = new QueryExecutors.LookupTabularQueryExecutor(query);
             // Large tuple lists are run in pages of TwoPassQueryMaxTupleCount. For example, 2500
             // tuples with a page of 1000 run at StartIndex 0, 1000 and 2000. The limit and the
             // step must stay equal, or tuples are skipped or repeated.

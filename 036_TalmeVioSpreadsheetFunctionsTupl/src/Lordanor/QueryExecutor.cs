@@ -45,7 +45,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Lordanor
       {
          try
          {
-            var executor = new LookupQueryExecutor(query)
+            var executor = new QueryExecutors.LookupQueryExecutor(query)
             {
                NumericResults = numericResults, // numericResults (Optional) - out
                TextResults = textResults // textResults (Optional) - out
@@ -135,7 +135,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Lordanor
       {
          try
          {
-            var executor = new MdxDataSeriesQueryExecutor(query)
+            var executor = new QueryExecutors.MdxDataSeriesQueryExecutor(query)
             {
                Results = seriesResults
             };

@@ -92,7 +92,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <param name="de">Data engine instance.</param>
     /// <param name="conn">The connection to search against</param>
     /// <param name="WithMembersByHier">Dictionary containing the WITH clauses that need to be defined</param>
-    protected string GetWithMembersMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, List<CalcMemberFunctionBase> CalcsRequired) {
+    protected string GetWithMembersMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, List<CalcMemberFunctionBase> CalcsRequired = null) {
       StringBuilder sb = new StringBuilder();
       if (WithMembersByHier != null && WithMembersByHier.Count > 0) {
         foreach (KeyValuePair<string, List<WithMember>> kvp in WithMembersByHier) {

@@ -72,7 +72,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                 if (!CommonMembers[i])
                     NonCommonCount++;
             }
-            List<CalcMemberFunctionBase> CalcMeasuresRequired = GetCalcMeasuresRequired(de, conn, CommonMembers, CalcMeasures);
+            var CalcMeasuresRequired = GetCalcMeasuresRequired(de, conn, CommonMembers, CalcMeasures);
             string withMem = GetWithMembersMdx(de, conn, WithMembersByHier, CalcMeasuresRequired);
             string SelectMdx;
             if (LookupRWQueryByDimension.Hierarchies.Length == 0)

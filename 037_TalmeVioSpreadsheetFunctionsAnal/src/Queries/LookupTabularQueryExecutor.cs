@@ -289,7 +289,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                 }
                 catch (MetadataException)
                 {
-                    if (!dataEngine.TryGetOnlyColumnCalled(conn, LookupTabularQuery.ColumnNames[i], ref tableColumnProp))
+                    if (!dataEngine.TryGetOnlyColumnCalled(conn, LookupTabularQuery.ColumnNames[i], out tableColumnProp))
                     {
                         throw;
                     }

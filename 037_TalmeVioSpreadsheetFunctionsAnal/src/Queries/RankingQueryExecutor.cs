@@ -59,7 +59,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                     {
                         UniqueName = calc.ResolveWithMemberUniqueName(_de, _conn),
                         Caption = calc.MemberCaption,
-                        Mdx = calc.ResolveWithMemberMdx(_de, _conn)
+                        Mdx = ((CalcMemberFunctions.CalcMemberFunctionBase)calc).ResolveWithMemberMdx(_de, _conn)
                     };
 
                     return new MemberSelection(member);

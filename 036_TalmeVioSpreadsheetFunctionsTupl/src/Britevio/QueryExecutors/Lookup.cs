@@ -214,7 +214,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors
             // The pattern stops at the first closing parenthesis, so nested calls inside the
             // arguments are cut short.
             var matches = System.Text.RegularExpressions.Regex.Matches(expr, func + @"\([^\)]*\)", RegexOptions.IgnoreCase);
-            col.AddRange(
+            col.UnionWith(
                matches
                   .Cast<Match>()
                   .Select(match => match.Value.Trim())
@@ -245,7 +245,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors
       {
          if (TwoPassQueryOptimiser.TryGetCalulatedColumnFromName(de, conn, colName, out var colMeta))
          {
-            return new CalculatedMember(colMeta["XL3_COLUMN_SUMMARY"], colMeta["XL3_COLUMN_CAPTION"]);
+            return new TalmeVio.Data.TabularDefinition.CalculatedMember(colMeta["XL3_COLUMN_SUMMARY"], colMeta["XL3_COLUMN_CAPTION"]);
          }
 
          return base.CreateMemberColumn(de, conn, colName);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using SpreadsheetGear;
 using Color = System.Drawing.Color;
@@ -6,6 +7,15 @@ namespace TalmeVio.Web.SpreadsheetFunctions
 {
     public static class SpreadsheetGearExtensions
     {
+        /// <summary>
+        /// The cells of a range's values, row by row.
+        /// </summary>
+        public static IEnumerable<T> Flatten<T>(this T[,] values)
+        {
+            foreach (T value in values)
+                yield return value;
+        }
+
         public static Color ToNetColor(this SpreadsheetGear.Color colour)
         {
             // All four channels are copied, so alpha survives the conversion in both directions.

@@ -7,6 +7,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 	using Data;
 	using Model.CubeComments;
 	using SpreadsheetFunctions;
+	using TalmeVio.SpreadsheetFunctions;
 	using TalmeVio.Data.Access;
 	using Exception = System.Exception;
 	using SpreadsheetGear;
@@ -37,7 +38,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 			LookupReturnTypes found = Queries.CubeCommentLookup(GetCaller(arguments), false, connid, colTuples, rowTuples, out CubeComment comment);
 			// Null means the lookup has not finished yet, so the cell shows a working state
 			// instead of an empty comment.
-			if (found == LookupReturnTypes.Null)
+			if (found == LookupReturnTypes.Working)
 			{
 				SetResultToWorking(result);
 			}
@@ -49,7 +50,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 
 			this.FireEvent(arguments, connid);
 		}
-		catch (MetadataException)
+		catch (TalmeVio.Data.Access.MetadataException)
 		{
 			result.Text = TalmeVioErrors.NoMetadata;
 		}

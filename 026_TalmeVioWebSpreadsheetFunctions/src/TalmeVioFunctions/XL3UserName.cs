@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.Web.Security;
 using TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions;
+using SpreadsheetGear;
 using SpreadsheetGear.CustomFunctions;
 using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 
@@ -78,7 +79,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                     return providerUser;
             }
 
-            IIdentity i = Identity.GetCurrentIdentity();
+            IIdentity i = TalmeVio.Web.Security.Identity.GetCurrentIdentity();
             if (i is { IsAuthenticated: true, Name: { } name } && !string.IsNullOrEmpty(name))
                 return name;
 

@@ -38,14 +38,14 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     #region Methods
 
     /// <summary>
-    /// Builds the MDX string of a query.
+    /// Builds the MDX string of a query. Only called when GenerateReportObject is false.
     /// </summary>
-    internal abstract MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
+    internal virtual MdxSelectInstruction BuildMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) => throw new NotSupportedException();
 
     /// <summary>
-    /// Builds the MDXReport object of a query
+    /// Builds the MDXReport object of a query. Only called when GenerateReportObject is true.
     /// </summary>
-    internal abstract Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures);
+    internal virtual Report BuildReport(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, IDictionary<string, SpreadsheetFunctions.CalcMemberFunctionBase> CalcMeasures) => throw new NotSupportedException();
 
     #endregion
 
@@ -92,7 +92,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <param name="de">Data engine instance.</param>
     /// <param name="conn">The connection to search against</param>
     /// <param name="WithMembersByHier">Dictionary containing the WITH clauses that need to be defined</param>
-    protected string GetWithMembersMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, List<CalcMemberFunctionBase> CalcsRequired) {
+    protected string GetWithMembersMdx(DataEngine de, Connection conn, IDictionary<string, List<WithMember>> WithMembersByHier, List<CalcMemberFunctionBase> CalcsRequired = null) {
       StringBuilder sb = new StringBuilder();
       if (WithMembersByHier != null && WithMembersByHier.Count > 0) {
         foreach (KeyValuePair<string, List<WithMember>> kvp in WithMembersByHier) {

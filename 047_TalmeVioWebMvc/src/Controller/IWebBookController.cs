@@ -9,17 +9,21 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.ExternalSource;
-using TalmeVio.Model.Parameters;
-using TalmeVio.Model.TM1.TI;
+using static TalmeVio.Model.TM1.TI;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Model.Charts;
-using TalmeVio.Web.Mvc.Model.Parameters;
 using TalmeVio.Web.Mvc.Model.PowerBI;
 using static TalmeVio.Model.Map;
 using static TalmeVio.Web.Mvc.Model.WebChart;
 using ReportDefinition = TalmeVio.Data.ReportDefinition;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Grid = TalmeVio.Model.Grid;
+using Range = TalmeVio.Model.Range;
+using Map = TalmeVio.Model.Map;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
+using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
+using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -14,6 +14,7 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Repository;
 using StringExtensions = TalmeVio.StringExtensions;
+using Report = TalmeVio.Data.ReportDefinition.Report;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -17,7 +17,6 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Controller;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Extensions;
-using TalmeVio.Model.ExtensionMethods;
 
 namespace TalmeVio.Web.Mvc.Controller
 {  

@@ -8,11 +8,9 @@ using System.Web.SessionState;
 using System.Xml;
 using SpreadsheetGear;
 using TalmeVio.Controller;
-using TalmeVio.Controller.Http;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Http;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.DataModel;
@@ -36,7 +34,7 @@ namespace TalmeVio.Web.Mvc.Controller
             Model.Range linkedFrom = Book.Worksheets[SheetName].Cells[Row, Column];
             Model.Range linkTo = null;
 
-            Controller.Action a = CreateAction("Link to " + rng.Text);
+            TalmeVio.Controller.Action a = CreateAction("Link to " + rng.Text);
                
             if (Model.CellGrid.TryGetValue(Book.Worksheets[SheetName].CellGrid, Row, Column, out WebCellInfo wci) && (wci.CellContentType & WebCellInfo.CellContentTypes.XL3Link) == WebCellInfo.CellContentTypes.XL3Link)  
             {
@@ -297,14 +295,14 @@ namespace TalmeVio.Web.Mvc.Controller
 
         public void SheetActivate(string SheetName)
         {
-            Controller.Action a = CreateAction("Change to '"+ SheetName + "'");
+            TalmeVio.Controller.Action a = CreateAction("Change to '"+ SheetName + "'");
 
             ActivateSheet(SheetName, a);
 
             ExecuteAndAddAction(a);
         }
 
-        private void ActivateSheet(string SheetName, Controller.Action action)
+        private void ActivateSheet(string SheetName, TalmeVio.Controller.Action action)
         {
             string NewSheet = SheetName;
             string OldSheet = Book.ActiveWorksheet.Name;
@@ -328,7 +326,7 @@ namespace TalmeVio.Web.Mvc.Controller
         {
             string ActiveSheetName = Book.ActiveWorksheet.Name;
             
-            Controller.Action a = CreateAction("Add sheet '" + SheetName + "'");
+            TalmeVio.Controller.Action a = CreateAction("Add sheet '" + SheetName + "'");
 
             AddSheet(SheetName, a);
             // Activation is queued after the add, so on redo the named sheet already exists when
@@ -338,7 +336,7 @@ namespace TalmeVio.Web.Mvc.Controller
             ExecuteAndAddAction(a);
         }
 
-        private void AddSheet(string SheetName, Controller.Action action)
+        private void AddSheet(string SheetName, TalmeVio.Controller.Action action)
         {
             Command c = new Command(delegate () { AddSheetExec(SheetName); }, delegate () { DeleteSheetExec(SheetName); });
 
@@ -349,7 +347,7 @@ namespace TalmeVio.Web.Mvc.Controller
         {
             string ActiveSheetName = Book.ActiveWorksheet.Name;
 
-            Controller.Action a = CreateAction("Insert sheet '" + SheetName + "'");
+            TalmeVio.Controller.Action a = CreateAction("Insert sheet '" + SheetName + "'");
 
             InsertSheet(SheetName, Index, a);
             ActivateSheet(ActivateNewSheet ? SheetName : ActiveSheetName, a);
@@ -357,7 +355,7 @@ namespace TalmeVio.Web.Mvc.Controller
             ExecuteAndAddAction(a);
         }
 
-        private void InsertSheet(string SheetName, int Index, Controller.Action action)
+        private void InsertSheet(string SheetName, int Index, TalmeVio.Controller.Action action)
         {
             Command c = new Command(delegate () { InsertSheetExec(SheetName, Index); }, delegate () { DeleteSheetExec(SheetName); });
 
@@ -366,12 +364,12 @@ namespace TalmeVio.Web.Mvc.Controller
 
         public void SheetDelete(string SheetName)
         {
-            Controller.Action a = CreateAction("Delete sheet '" + SheetName + "'");
+            TalmeVio.Controller.Action a = CreateAction("Delete sheet '" + SheetName + "'");
             DeleteSheet(SheetName, a);
             ExecuteAndAddAction(a);
         }
 
-        private void DeleteSheet(string SheetName, Controller.Action action)
+        private void DeleteSheet(string SheetName, TalmeVio.Controller.Action action)
         {
             Command c = new Command(delegate () { DeleteSheetExec(SheetName); }, delegate () { return; });
 
@@ -486,12 +484,12 @@ namespace TalmeVio.Web.Mvc.Controller
         public void GridMoveDimensions(Grid grd, Axes AxisTo, string[] Dimensions)
         {
             string ActionCaption = "Move Dimsensions";
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             GridMoveDimensions(grd, AxisTo, Dimensions,a);
             ExecuteAndAddAction(a);
         }
 
-        private void GridMoveDimensions(Grid grd, Axes AxisTo, string[] Dimensions, Controller.Action action)
+        private void GridMoveDimensions(Grid grd, Axes AxisTo, string[] Dimensions, TalmeVio.Controller.Action action)
         {
             Axis ax = grd.Report.Axes[AxisTo];
             // The axis's current dimension order is copied now, before the move runs. Undo replays
@@ -543,12 +541,12 @@ namespace TalmeVio.Web.Mvc.Controller
             }
 
             string ActionCaption = "Move " + grd.Report.Axes[AxisFrom].Dimensions[FromIndex].Caption;
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             GridMoveDimension(grd, AxisFrom, AxisTo, FromIndex, ToIndex, a);
             ExecuteAndAddAction(a);
         }
 
-        private void GridMoveDimension(Grid grd, Axes AxisFrom, Axes AxisTo, int FromIndex, int ToIndex, Controller.Action action)
+        private void GridMoveDimension(Grid grd, Axes AxisFrom, Axes AxisTo, int FromIndex, int ToIndex, TalmeVio.Controller.Action action)
         {
 
 
@@ -586,12 +584,12 @@ namespace TalmeVio.Web.Mvc.Controller
             }
 
             string ActionCaption = "Move " + grd.Report.Axes[AxisFrom].Dimensions[FromIndex].Caption;
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             SwapDimension(grd, AxisFrom, AxisTo, FromIndex, ToIndex, a);
             ExecuteAndAddAction(a);
         }
 
-        private void SwapDimension(Grid grd, Axes AxisFrom, Axes AxisTo, int FromIndex, int ToIndex, Controller.Action action)
+        private void SwapDimension(Grid grd, Axes AxisFrom, Axes AxisTo, int FromIndex, int ToIndex, TalmeVio.Controller.Action action)
         {
             // Undo calls the same swap with from and to exchanged, so it swaps the same two
             // positions back.
@@ -628,13 +626,13 @@ namespace TalmeVio.Web.Mvc.Controller
                 ActionCaption += drilledMembers.Count.ToString() + " members";
             }
 
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             DrillMembers(grd, dim, drilledMembers, a);
             ExecuteAndAddAction(a);
             
         }
 
-        private void DrillMembers(Grid grd, Dimension dim, DrilledMemberCollection drilledMembers, Controller.Action action)
+        private void DrillMembers(Grid grd, Dimension dim, DrilledMemberCollection drilledMembers, TalmeVio.Controller.Action action)
         {
             Command c = new Command(delegate() { DrillMembersExec(grd, dim, drilledMembers); }, delegate() { DrillMembersExec(grd, dim, drilledMembers); });
 
@@ -664,7 +662,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 actionCaption += (cells.Count.ToString() + " members");
             }
 
-            Controller.Action action = CreateAction(actionCaption);
+            TalmeVio.Controller.Action action = CreateAction(actionCaption);
             DrillMembers(grd, cells, action);
             ExecuteAndAddAction(action);
 
@@ -681,7 +679,7 @@ namespace TalmeVio.Web.Mvc.Controller
             }
         }
 
-        private void DrillMembers(Grid grd, List<GridMemberCell> cells, Controller.Action action) 
+        private void DrillMembers(Grid grd, List<GridMemberCell> cells, TalmeVio.Controller.Action action) 
         {
             Command c = new Command(delegate() { DrillMembersExec(grd, cells); }, delegate() { DrillMembersExec(grd, cells); });
 
@@ -699,12 +697,12 @@ namespace TalmeVio.Web.Mvc.Controller
         public void GridExcludeMembers(Grid grd, TalmeVio.Model.Range rng)
         {
             string ActionCaption = "Exclude " + rng.GetAddress(false, false);
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             ExcludeMembers(grd, rng, a);
             ExecuteAndAddAction(a);
         }
 
-        private void ExcludeMembers(Grid grd, TalmeVio.Model.Range rng, Controller.Action action)
+        private void ExcludeMembers(Grid grd, TalmeVio.Model.Range rng, TalmeVio.Controller.Action action)
         {
             // The exclusion count is captured when the command is built, before ExcludeMembersExec
             // runs. Undo trims the excluded tuples back to this count. If the report held 2
@@ -735,12 +733,12 @@ namespace TalmeVio.Web.Mvc.Controller
         public void GridDrillAcross(Grid grd, string hier, string level, string[] members)
         {
             string ActionCaption = "Drill Across";
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             GridDrillAcrossExec(grd, hier, level, members, a);
             ExecuteAndAddAction(a);
         }
 
-        private void GridDrillAcrossExec(Grid grd, string hier, string level, string[] members, Controller.Action action)
+        private void GridDrillAcrossExec(Grid grd, string hier, string level, string[] members, TalmeVio.Controller.Action action)
         {
             // Save session
             string gridXml = grd.Xml;
@@ -775,12 +773,12 @@ namespace TalmeVio.Web.Mvc.Controller
         public void GridSelectMembers(Grid grd, Dimension NewDimensionSelection)
         {
             string ActionCaption = "Select Members of " + NewDimensionSelection.Caption;
-            Controller.Action a = CreateAction(ActionCaption);
+            TalmeVio.Controller.Action a = CreateAction(ActionCaption);
             SelectMembers(grd, NewDimensionSelection, a);
             ExecuteAndAddAction(a);
         }
 
-        private void SelectMembers(Grid grd, Dimension NewDimensionSelection, Controller.Action action)
+        private void SelectMembers(Grid grd, Dimension NewDimensionSelection, TalmeVio.Controller.Action action)
         {
             // Store off drilled member list
             Dimension OldDimension = grd.Report.FindDimension(NewDimensionSelection.UniqueName);

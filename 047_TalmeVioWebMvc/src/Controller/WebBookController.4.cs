@@ -10,9 +10,7 @@ using System.Xml.Linq;
 using System.Web;
 using TalmeVio.Controller;
 using TalmeVio.Data;
-using TalmeVio.Data.Cube;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.TalmeVioCM;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Resources;
@@ -25,9 +23,9 @@ using TalmeVio.Web.SpreadsheetFunctions;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
-using TalmeVio.Web.Mvc.View.VisualisationTypes;
 using TalmeVio.Web.Mvc.View.GridSerialising;
 using Action = TalmeVio.Controller.Action;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -12,6 +12,8 @@ using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using Action = TalmeVio.Controller.Action;
 using TalmeVio.Data.ReportDefinition;
+using Map = TalmeVio.Model.Map;
+using ValueTuple = TalmeVio.Data.ValueTuple;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

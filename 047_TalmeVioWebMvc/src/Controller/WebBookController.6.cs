@@ -18,7 +18,6 @@ using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Data;
-using TalmeVio.Data.Tuple;
 using TalmeVio.Controller;
 using TalmeVio.Extensions;
 using IName = SpreadsheetGear.IName;
@@ -30,6 +29,7 @@ using TalmeVio.Web.Core;
 
 using Action = TalmeVio.Controller.Action;
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

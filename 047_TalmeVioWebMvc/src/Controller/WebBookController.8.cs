@@ -7,7 +7,7 @@ using SpreadsheetGear;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.BusinessChart;
+using static TalmeVio.Model.BusinessChart;
 using TalmeVio.Model.Charting;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PowerBI;
@@ -21,6 +21,7 @@ using Filter = TalmeVio.Model.PowerBI.Json.Filter;
 using Pager = TalmeVio.Model.Pager;
 using Range = TalmeVio.Model.Range;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -18,6 +18,7 @@ using TalmeVio.Web.SpreadsheetFunctions;
 using Action = TalmeVio.Controller.Action;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
+using Range = TalmeVio.Model.Range;
 
 /// <summary>
 /// Controller for a web-based workbook

@@ -8,7 +8,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
-using TalmeVio.Model.Helpers;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Model.SpreadsheetFunctions;
@@ -18,6 +17,7 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.SpreadsheetFunctions;
 using TalmeVio.Xml.Serialization;
 using Action = TalmeVio.Controller.Action;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -2,7 +2,7 @@ using System;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Model;
 
 namespace TalmeVio.Web.Mvc.Controller

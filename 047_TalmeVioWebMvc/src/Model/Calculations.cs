@@ -1,4 +1,3 @@
-using TalmeVio.Model.CalculatedMember;
 
 namespace TalmeVio.Web.Mvc.Model
 {

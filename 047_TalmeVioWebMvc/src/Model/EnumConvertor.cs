@@ -6,11 +6,9 @@ using GemBox.Spreadsheet;
 
 using GbBorderPositions = TalmeVio.Model.Borders.BorderPositions;
 using static TalmeVio.Model.Borders;
-using TalmeVio.Model.CellFormat;
-using TalmeVio.Model.ConditionalFormat;
+using static TalmeVio.Model.CellFormat;
+using static TalmeVio.Model.ConditionalFormat;
 using TalmeVio.Model;
-using TalmeVio.Model.SheetElements;
-using TalmeVio.Model.Charts;
 
 namespace TalmeVio.Web.Mvc.Model
 {

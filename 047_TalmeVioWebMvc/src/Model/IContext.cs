@@ -7,8 +7,6 @@ using System.Web;
 using System.Web.SessionState;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Model.Parameters;
-using TalmeVio.Model.ReportStorage;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Web.Security;
 

@@ -12,7 +12,8 @@ using SpreadsheetGear.Data;
 using TalmeVio.Model;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Model.DataSource;
+using PasteType = SpreadsheetGear.PasteType;
+using PasteOperation = SpreadsheetGear.PasteOperation;
 
 namespace TalmeVio.Web.Mvc.Model
 {

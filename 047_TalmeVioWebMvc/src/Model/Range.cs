@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using TalmeVio.Data.Analysis;
 using TalmeVio.Excel;
 using TalmeVio.Model;
 using TalmeVio.Web.Globalization;

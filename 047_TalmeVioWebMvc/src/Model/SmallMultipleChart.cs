@@ -6,7 +6,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Mvc.Model.Charting;
-using TalmeVio.Model.Exceptions;
 using AnimatedSeries = TalmeVio.Model.SmallMultipleChart.IAnimatedSeries;
 
 namespace TalmeVio.Web.Mvc.Model

@@ -12,6 +12,7 @@ using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Resources;
+using SeriesChartType = System.Web.UI.DataVisualization.Charting.SeriesChartType;
 
 namespace TalmeVio.Web.Mvc.Model
 {

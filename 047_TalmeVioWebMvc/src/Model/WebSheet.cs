@@ -10,9 +10,6 @@ using TalmeVio.Model;
 using TalmeVio.Model.CubeComments;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Shapes;
-using TalmeVio.Objects;
-using TalmeVio.Provider;
-using TalmeVio.ServerShared;
 using TalmeVio.Web.Mvc.Model.Charting.Sparklines;
 using TalmeVio.Web.Mvc.Model.Shapes;
 using TalmeVio.Web.Mvc.Model.Widgets;
@@ -22,6 +19,8 @@ using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 using SpreadsheetGear;
 using ICharacters = SpreadsheetGear.ICharacters;
+using PasteType = SpreadsheetGear.PasteType;
+using PasteOperation = SpreadsheetGear.PasteOperation;
 
 namespace TalmeVio.Web.Mvc.Model
 {

@@ -2,7 +2,6 @@ using System;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Data.TabularDefinition.DAX.ClassGenerator;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.View;

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Core;
-using TalmeVio.Core.Extensions;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -13,7 +12,6 @@ namespace TalmeVio.Web.Mvc.View
 	using IWorksheet = SpreadsheetGear.IWorksheet;
 	using TalmeVio.Model;
     using TalmeVio.Web.Mvc.Model;
-    using TalmeVio.Web.SpreadsheetFunctions.Server;
     using TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions;
     using System;
     using System.Collections.Generic;

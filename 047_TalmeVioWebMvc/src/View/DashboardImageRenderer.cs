@@ -16,6 +16,8 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.Xml.Serialization;
 using SpreadsheetGear.Shapes;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Treemap = TalmeVio.Model.Treemap;
 
 //VEACODE ANNOTATION for email attachment
 //This method is used to render dashboard and return as an image.

@@ -7,10 +7,11 @@ using TalmeVio.Data;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.Model.ExternalSource;
-using TalmeVio.Model.Parameters;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using static TalmeVio.Web.Mvc.Model.WebRepeater;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
+using Grid = TalmeVio.Model.Grid;
 
 namespace TalmeVio.Web.Mvc.View
 {

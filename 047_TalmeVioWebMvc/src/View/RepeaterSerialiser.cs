@@ -6,6 +6,8 @@ using TalmeVio.Model;
 using TalmeVio.Model.Shapes;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
+using Range = TalmeVio.Model.Range;
+using ConditionalFormat = TalmeVio.Model.ConditionalFormat;
 
 namespace TalmeVio.Web.Mvc.View
 {

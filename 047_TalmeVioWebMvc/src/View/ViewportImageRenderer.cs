@@ -5,17 +5,13 @@ using System.Drawing.Imaging;
 using TalmeVio.Model;
 using SpreadsheetGear;
 using SpreadsheetGear.Shapes;
-using TalmeVio.Drawing;
 using TalmeVio.Web.Mvc.View.ExcelCompatibility;
 using TalmeVio.Web.Mvc.View.SmallMultipleCharts;
-using TalmeVio.XL.Visual.View;
 using TalmeVio.View.Treemaps;
-using TalmeVio.Web.Mvc.View.Treemaps;
 using System;
 using TalmeVio.Data.Access;
 using TalmeVio.Data;
 using System.Linq;
-using TalmeVio.Model.PivotLayout;
 
 namespace TalmeVio.Web.Mvc.View
 {

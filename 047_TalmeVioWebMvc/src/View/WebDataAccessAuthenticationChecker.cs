@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using Newtonsoft.Json;
-using TalmeVio.ActiveDirectoryBroker;
 using TalmeVio.Data;
 using TalmeVio.Identity;
 using TalmeVio.ViewModel.Utility;

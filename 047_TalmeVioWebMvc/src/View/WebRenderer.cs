@@ -18,7 +18,6 @@ using TalmeVio.Model.Widgets;
 using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.View.Charting;
-using TalmeVio.View.DimensionSlicers;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.View.Treemaps;
 using TalmeVio.Web.Mvc.Model;
@@ -35,6 +34,7 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using Image = SpreadsheetGear.Drawing.Image;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.View;
 

@@ -10,7 +10,6 @@ using TalmeVio.Web.Mvc.View.GridSerialising;
 using TalmeVio.Web.Mvc.Model.Analytics;
 using TalmeVio.ViewModel;
 using SpreadsheetGear;
-using TalmeVio.Web.Mvc.Model.CubePlugins;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Freestyle;

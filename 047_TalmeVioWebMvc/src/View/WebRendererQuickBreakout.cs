@@ -10,8 +10,6 @@ using TalmeVio.Extensions;
 using TalmeVio.Repository;
 
 using TalmeVio.View.SmallMultipleCharts;
-using TalmeVio.Web.Core.Enum;
-using TalmeVio.Web.Core.Util;
 
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.PowerBI;

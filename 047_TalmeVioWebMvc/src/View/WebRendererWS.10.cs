@@ -11,32 +11,22 @@ using System.Security.Authentication;
 using TalmeVio;
 using TalmeVio.Collections;
 using TalmeVio.Controller;
-using TalmeVio.Controller.Commands;
 using TalmeVio.Data;
-using TalmeVio.Data.Query;
-using TalmeVio.ExcelHelpers;
-using TalmeVio.ExcelLicensing;
 using TalmeVio.Extensions;
 using TalmeVio.Identity;
-using TalmeVio.Licensing.BundleProvider;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Model.ExternalSource;
-using TalmeVio.RedisHelper;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
-using TalmeVio.Serializer;
 using TalmeVio.Web.Extensions;
 using TalmeVio.Web.Licensing;
-using TalmeVio.Web.Mvc.Color;
-using TalmeVio.Web.Mvc.Controllers;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Model.ChartTools;
 using TalmeVio.Web.Mvc.View.Widgets;
 using TalmeVio.Web.Repository;
-using TalmeVio.Web.SpreadsheetFunctions.Calls;
 
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Action = System.Action;
 
 namespace TalmeVio.Web.Mvc.View
 {

@@ -11,18 +11,12 @@ using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Identity;
 using TalmeVio.Model;
-using TalmeVio.Model.Collections;
-using TalmeVio.Model.XmlContent;
 using TalmeVio.Resources;
 using TalmeVio.Web.Auth;
 using TalmeVio.Web.Core;
-using TalmeVio.Web.Core.Utility;
 using TalmeVio.Web.Extensions;
-using TalmeVio.Web.Http;
-using TalmeVio.Web.Logging;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.ViewContent;
 using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 

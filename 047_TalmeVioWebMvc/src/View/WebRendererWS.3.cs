@@ -14,6 +14,7 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.SmallMultipleCharts;
 using TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.View
 {

@@ -17,7 +17,6 @@ using TalmeVio.Data;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
-using TalmeVio.Web.Mvc.View.Map;
 using TalmeVio.Web.Mvc.View.Repeaters;
 using TalmeVio.View;
 

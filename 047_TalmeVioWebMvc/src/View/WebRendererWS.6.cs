@@ -5,22 +5,16 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Linq;
-using TalmeVio.QueryTrees;
-using TalmeVio.Data.Model;
 using TalmeVio.Data.Proxy;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Diagnostics;
 using TalmeVio.Extensions;
 using IWorksheet = SpreadsheetGear.IWorksheet;
 using TalmeVio.Model;
 using TalmeVio.Model.Freestyle;
-using TalmeVio.Model.Metadata;
-using TalmeVio.Model.SideLayout;
 using TalmeVio.View;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Util;
-using TalmeVio.Web.Mvc.ViewModel;
+using Pager = TalmeVio.Model.Pager;
 
 namespace TalmeVio.Web.Mvc.View
 {

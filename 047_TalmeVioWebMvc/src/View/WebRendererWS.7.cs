@@ -15,6 +15,7 @@ using TalmeVio.Model.Freestyle;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.Tabular;
+using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
 
 namespace TalmeVio.Web.Mvc.View;
 

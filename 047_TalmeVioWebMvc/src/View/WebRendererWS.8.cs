@@ -14,6 +14,11 @@ using TalmeVio.Model.Widgets;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.XL3.XL3Request;
+using BusinessChart = TalmeVio.Web.Mvc.Model.BusinessChart;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
+using Pager = TalmeVio.Model.Pager;
+using Report = TalmeVio.Data.ReportDefinition.Report;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Mvc.View
 {

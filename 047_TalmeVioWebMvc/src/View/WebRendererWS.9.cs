@@ -21,6 +21,11 @@ using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Xml.Serialization;
+using Action = System.Action;
+using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
+using Pager = TalmeVio.Model.Pager;
+using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Mvc.View {
     /// <summary>

@@ -13,6 +13,7 @@ using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Extensions;
 using TalmeVio.Controller;
 using System.Xml;
+using Action = System.Action;
 
 namespace TalmeVio.Web.Mvc.View
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MS=System.Web.UI.DataVisualization.Charting;
+using MSC=System.Web.UI.DataVisualization.Charting;
 
 namespace TalmeVio.Web.Mvc.Model.Charting
 {
@@ -9,14 +9,14 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	/// </summary>
 	public class SeriesCollection : TalmeVio.Model.Charting.SeriesCollection
 	{
-		internal readonly MS.SeriesCollection _series;
+		internal readonly MSC.SeriesCollection _series;
 		/// <summary>
 		/// Maps each underlying series to its wrapper; entries are added on add, insert or first
 		/// lookup and dropped on remove and clear.
 		/// </summary>
-		readonly Dictionary<MS.Series, TalmeVio.Model.Charting.Series> _customObjects;
+		readonly Dictionary<MSC.Series, TalmeVio.Model.Charting.Series> _customObjects;
 
-		internal SeriesCollection(MS.SeriesCollection series)
+		internal SeriesCollection(MSC.SeriesCollection series)
 		{
 			_series = series;
 			_customObjects = new Dictionary<System.Web.UI.DataVisualization.Charting.Series, TalmeVio.Model.Charting.Series>();
@@ -25,7 +25,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		public override TalmeVio.Model.Charting.Series Add(string Name)
 		{
 			var newSeries = new Series(_series.Add(Name));
-			MS.Series series = newSeries._series;
+			MSC.Series series = newSeries._series;
 			// Dictionary.Add throws on a duplicate key, so adding a series that is already mapped
 			// fails here.
 			_customObjects.Add(series, newSeries);
@@ -34,10 +34,10 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 
 		public override TalmeVio.Model.Charting.Series Insert(int index, string Name)
 		{
-			MS.Series series = Series.NewSeries(Name);
+			MSC.Series series = Series.NewSeries(Name);
 			_series.Insert(index, series);
 			var newSeries = new Series(series);
-			MS.Series newS = newSeries._series;
+			MSC.Series newS = newSeries._series;
 			_customObjects.Add(newS, newSeries);
 			return newSeries;
 		}
@@ -45,7 +45,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		public override void Add(TalmeVio.Model.Charting.Series series)
 		{
 			// Only wrappers of this class can be added; any other subtype fails the cast.
-			MS.Series thisSeries = ((Series)series)._series;
+			MSC.Series thisSeries = ((Series)series)._series;
 			// The map is updated before the underlying add, so if the underlying add throws, the
 			// map keeps an entry for a series that is not in the collection.
 			_customObjects.Add(thisSeries, series);
@@ -54,14 +54,14 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 
 		public override void Insert(int index, TalmeVio.Model.Charting.Series series)
 		{
-			MS.Series thisSeries = ((Series)series)._series;
+			MSC.Series thisSeries = ((Series)series)._series;
 			_customObjects.Add(thisSeries, series);
 			_series.Insert(index, thisSeries);
 		}
 
 		public override bool Remove(TalmeVio.Model.Charting.Series series)
 		{
-			MS.Series thisSeries = ((Series)series)._series;
+			MSC.Series thisSeries = ((Series)series)._series;
 			_customObjects.Remove(thisSeries);
 			return _series.Remove(thisSeries);
 		}
@@ -83,7 +83,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		{
 			get
 			{
-				MS.Series thisSeries = _series[index];
+				MSC.Series thisSeries = _series[index];
 				TalmeVio.Model.Charting.Series series;
 				// Series created outside this wrapper get a wrapper on first access, which is then
 				// cached so later lookups return that same object.
@@ -100,7 +100,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		{
 			get
 			{
-				MS.Series thisSeries = _series[Name];
+				MSC.Series thisSeries = _series[Name];
 				TalmeVio.Model.Charting.Series series;
 				if(!_customObjects.TryGetValue(thisSeries, out series))
 				{

@@ -1,4 +1,4 @@
-using MS=System.Web.UI.DataVisualization.Charting;
+using MSC=System.Web.UI.DataVisualization.Charting;
 
 namespace TalmeVio.Web.Mvc.Model.Charting
 {
@@ -8,9 +8,9 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	/// </summary>
 	public class TickMark : TalmeVio.Model.Charting.TickMark
 	{
-		internal readonly MS.TickMark _tickmark;
+		internal readonly MSC.TickMark _tickmark;
 
-		internal TickMark(MS.TickMark tickmark)
+		internal TickMark(MSC.TickMark tickmark)
 		{
 			_tickmark = tickmark;
 		}

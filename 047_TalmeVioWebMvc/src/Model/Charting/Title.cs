@@ -1,5 +1,5 @@
 using System.Drawing;
-using MS=System.Web.UI.DataVisualization.Charting;
+using MSC=System.Web.UI.DataVisualization.Charting;
 
 namespace TalmeVio.Web.Mvc.Model.Charting
 {
@@ -8,9 +8,9 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	/// </summary>
 	public class Title : TalmeVio.Model.Charting.Title
 	{
-		internal readonly MS.Title _title;
+		internal readonly MSC.Title _title;
 
-		internal Title(MS.Title title)
+		internal Title(MSC.Title title)
 		{
 			_title = title;
 		}

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MS=System.Web.UI.DataVisualization.Charting;
+using MSC=System.Web.UI.DataVisualization.Charting;
 
 namespace TalmeVio.Web.Mvc.Model.Charting
 {
@@ -9,10 +9,10 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	/// </summary>
 	public class TitleCollection : TalmeVio.Model.Charting.TitleCollection
 	{
-		internal readonly MS.TitleCollection _titles;
-		readonly Dictionary<MS.Title, TalmeVio.Model.Charting.Title> _customObjects;
+		internal readonly MSC.TitleCollection _titles;
+		readonly Dictionary<MSC.Title, TalmeVio.Model.Charting.Title> _customObjects;
 
-		internal TitleCollection(MS.TitleCollection titles)
+		internal TitleCollection(MSC.TitleCollection titles)
 		{
 			_titles = titles;
 			_customObjects = new Dictionary<System.Web.UI.DataVisualization.Charting.Title, TalmeVio.Model.Charting.Title>();
@@ -42,7 +42,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		{
 			get 
 			{
-				MS.Title title = _titles[index];
+				MSC.Title title = _titles[index];
 				TalmeVio.Model.Charting.Title t;
 				// Titles without a cached wrapper get one created and stored, so later lookups
 				// return that same wrapper.
@@ -59,7 +59,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		{
 			get 
 			{
-				MS.Title title = _titles[name];
+				MSC.Title title = _titles[name];
 				TalmeVio.Model.Charting.Title t;
 				if (!_customObjects.TryGetValue(title, out t))
 				{

@@ -1,5 +1,4 @@
 using TalmeVio.Model;
-using TalmeVio.Web.Mvc.Model.Parameters;
 
 namespace TalmeVio.Web.Mvc.Model.Reporting
 {

@@ -3,7 +3,6 @@ using System.Web.SessionState;
 using TalmeVio.Data;
 using TalmeVio.Collections;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Web.Mvc.Model.UI;
 using TalmeVio.Web.Extensions;
 
 namespace TalmeVio.Web.Mvc.Model.Reporting

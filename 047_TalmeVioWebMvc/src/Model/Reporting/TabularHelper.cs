@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Data;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
 using TalmeVio.View.DataView;

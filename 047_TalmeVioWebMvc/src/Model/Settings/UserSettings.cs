@@ -1,13 +1,11 @@
 using TalmeVio.Model;
 using System.Collections.Generic;
 using TalmeVio.Web.Auth;
-using TalmeVio.Data.Security;
 using System.Drawing;
-using TalmeVio.Engine;
 using TalmeVio.Identity;
 using TalmeVio.Model.Settings;
 using TalmeVio.Data.AnalysisServices.Settings;
-using TalmeVio.TalmeVioLogger;
+using static TalmeVio.TalmeVioLogger;
 
 namespace TalmeVio.Web.Mvc.Model.Settings
 {

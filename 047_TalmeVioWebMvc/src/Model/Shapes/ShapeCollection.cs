@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using SpreadsheetGear.Shapes;
 using TalmeVio.Model.Shapes;
+using IShape = TalmeVio.Model.Shapes.IShape;
 
 namespace TalmeVio.Web.Mvc.Model.Shapes
 {

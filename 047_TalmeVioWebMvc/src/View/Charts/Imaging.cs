@@ -8,7 +8,6 @@ using TalmeVio.Web.Mvc.Model;
 using static TalmeVio.Web.Mvc.Model.WebChart;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.Web.Core.Helpers;
 using System.Drawing;
 using TalmeVio.View;
 

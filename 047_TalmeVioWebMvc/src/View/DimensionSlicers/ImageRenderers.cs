@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using TalmeVio.Data;
 using TalmeVio.Model;
-using TalmeVio.StrongProperties;
 using TalmeVio.Web.Mvc.Model;
 
 namespace TalmeVio.Web.Mvc.View.DimensionSlicers

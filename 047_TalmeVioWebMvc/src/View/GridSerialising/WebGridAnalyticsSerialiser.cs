@@ -8,9 +8,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising
     using TalmeVio.Data;
     using TalmeVio.Model;
     using TalmeVio.Resources;
-    using TalmeVio.Web.Core.Model;
     using TalmeVio.Web.Mvc.Model;
-    using TalmeVio.Web.Mvc.Model.GridAnalytics;
     using TalmeVio.Web.Mvc.View.GridSerialising;
 
     /// <summary>

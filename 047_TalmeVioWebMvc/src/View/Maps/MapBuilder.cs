@@ -8,8 +8,8 @@ namespace TalmeVio.Web.Mvc.View.Maps
 
     using TalmeVio.Data;
     using TalmeVio.Model;
-    using TalmeVio.Model.Map;
-    using TalmeVio.Web.Mvc.Model.Map;
+    using static TalmeVio.Model.Map;
+    using static TalmeVio.Web.Mvc.Model.Map;
 
     public class MapBuilder
     {

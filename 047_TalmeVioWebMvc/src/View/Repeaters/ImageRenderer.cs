@@ -6,7 +6,6 @@ namespace TalmeVio.Web.Mvc.View.Repeaters
     using TalmeVio.Model;
     using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Web.Mvc.View.Charts;
-    using TalmeVio.Web.Mvc.View.Grids;
 
     using SSGDrawing = SpreadsheetGear.Drawing;
 

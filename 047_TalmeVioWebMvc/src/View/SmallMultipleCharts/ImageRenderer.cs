@@ -14,7 +14,6 @@ using TalmeVio.View;
 using TalmeVio.View.Charting;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Core;
-using TalmeVio.Model.Attributes;
 using TalmeVio.Web.Mvc.Model;
 
 

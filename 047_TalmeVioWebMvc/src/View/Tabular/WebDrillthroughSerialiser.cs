@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using TalmeVio.Collections;
 using TalmeVio.Model;
-using TalmeVio.Serializer;
 using TalmeVio.View;
 using TalmeVio.View.Tabular;
 

@@ -2,10 +2,7 @@ using System;
 using TalmeVio.Collections;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
-using TalmeVio.Serializer;
 using TalmeVio.View.Tabular;
-using TalmeVio.ViewModel.ViewModelSerializer;
-using TalmeVio.Web.Mvc.Model.ModelSerializer;
 using TalmeVio.Web.Mvc.View.Widgets;
 
 namespace TalmeVio.Web.Mvc.View.Tabular

@@ -3,9 +3,7 @@ using System.Dynamic;
 using TalmeVio.Collections;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.Serializer;
 using TalmeVio.View.Tabular;
-using TalmeVio.ViewModel.ViewModelSerializer;
 using TalmeVio.Web.Mvc.View.Widgets;
 
 namespace TalmeVio.Web.Mvc.View.Tabular

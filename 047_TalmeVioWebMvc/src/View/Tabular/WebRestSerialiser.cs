@@ -6,9 +6,7 @@ using TalmeVio.Controller;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
 using TalmeVio.Resources;
-using TalmeVio.Serializer;
 using TalmeVio.View.Tabular;
-using TalmeVio.ViewModel.ViewModelSerializer;
 using TalmeVio.Web.Mvc.View.Widgets;
 
 namespace TalmeVio.Web.Mvc.View.Tabular

@@ -10,6 +10,7 @@ using TalmeVio.View.Tabular;
 using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using SpreadsheetGear;
+using Action = System.Action;
 
 namespace TalmeVio.Web.Mvc.View.Tabular 
 {

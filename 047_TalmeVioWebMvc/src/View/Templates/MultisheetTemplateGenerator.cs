@@ -3,7 +3,6 @@ using TalmeVio.Collections;
 using TalmeVio.Model.Charting;
 using TalmeVio.Web.Extensions;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.Web.Mvc.Model.ChartTools;
 
 namespace TalmeVio.Web.Mvc.View.Templates
 {

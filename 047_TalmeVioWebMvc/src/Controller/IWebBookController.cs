@@ -23,7 +23,7 @@ using Map = TalmeVio.Model.Map;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
-using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
+using ParameterCollection = TalmeVio.Model.ParameterCollection;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -28,5 +28,21 @@ namespace TalmeVio.Web.Mvc.Controller
             : base(book, displayObject)
         {
         }
+
+        /// <summary>
+        /// The web has no sign-in dialog: the token is acquired silently for the signed-in user,
+        /// and null is returned when that fails.
+        /// </summary>
+        protected override string GetAccessToken()
+        {
+            try
+            {
+                return ServiceProvider.Current.GetInstance<TalmeVio.Identity.ActiveDirectoryAuthentication>().GetAccessTokenSilent(Resource, Scopes);
+            }
+            catch
+            {
+                return null;
+            }
+        }
     }
 }

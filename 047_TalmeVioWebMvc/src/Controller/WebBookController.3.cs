@@ -22,6 +22,8 @@ using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Web.Mvc.Controller
 {
+	using Model = TalmeVio.Model;
+
 	public partial class WebBookController : UndoableController, IWebBookController
 	{
         #region Actions

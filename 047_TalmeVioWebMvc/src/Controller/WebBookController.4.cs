@@ -25,7 +25,7 @@ using TalmeVio.Xml.Serialization;
 using System.Xml.Serialization;
 using TalmeVio.Web.Mvc.View.GridSerialising;
 using Action = TalmeVio.Controller.Action;
-using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -22,6 +22,7 @@ using Pager = TalmeVio.Model.Pager;
 using Range = TalmeVio.Model.Range;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
+using ReportDefinition = TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -4,6 +4,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using static TalmeVio.Data.Properties;
 using TalmeVio.Model;
+using Connection = TalmeVio.Data.Connection;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

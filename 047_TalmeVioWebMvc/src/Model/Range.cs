@@ -1678,13 +1678,13 @@ namespace TalmeVio.Web.Mvc.Model
 		#endregion
 
 		#region FindAll
-		public override IEnumerable<TalmeVio.Model.Range> FindAll(string what, TalmeVio.Model.Range after = null, TalmeVio.Model.FindLookIn lookIn = TalmeVio.Model.FindLookIn.Value, TalmeVio.Model.LookAt lookAt = TalmeVio.Model.LookAt.Part, TalmeVio.Model.SearchOrder searchOrder = TalmeVio.Model.SearchOrder.ByRow, TalmeVio.Model.SearchDirection searchDirection = TalmeVio.Model.SearchDirection.Forward, bool matchCase = false)
+		public override IEnumerable<TalmeVio.Model.Range> FindAll(string what, TalmeVio.Model.Range after = null, TalmeVio.Model.FindLookIn lookIn = TalmeVio.Model.FindLookIn.Values, TalmeVio.Model.LookAt lookAt = TalmeVio.Model.LookAt.Part, TalmeVio.Model.SearchOrder searchOrder = TalmeVio.Model.SearchOrder.ByRows, TalmeVio.Model.SearchDirection searchDirection = TalmeVio.Model.SearchDirection.Next, bool matchCase = false)
 		{
             TalmeVio.Model.FindLookIn locIn = lookIn;
             SpreadsheetGear.FindLookIn ssgLookIn = locIn switch
             {
-                TalmeVio.Model.FindLookIn.Formula => SpreadsheetGear.FindLookIn.Formulas,
-                TalmeVio.Model.FindLookIn.Value => SpreadsheetGear.FindLookIn.Values,
+                TalmeVio.Model.FindLookIn.Formulas => SpreadsheetGear.FindLookIn.Formulas,
+                TalmeVio.Model.FindLookIn.Values => SpreadsheetGear.FindLookIn.Values,
                 _ => throw new ArgumentException("Invalid FindLookIn."),
             };
 
@@ -1699,16 +1699,16 @@ namespace TalmeVio.Web.Mvc.Model
             TalmeVio.Model.SearchOrder srhOrdr = searchOrder;
             SpreadsheetGear.SearchOrder ssgSearchOrder = srhOrdr switch
             {
-                TalmeVio.Model.SearchOrder.ByColumn => SpreadsheetGear.SearchOrder.ByColumns,
-                TalmeVio.Model.SearchOrder.ByRow => SpreadsheetGear.SearchOrder.ByRows,
+                TalmeVio.Model.SearchOrder.ByColumns => SpreadsheetGear.SearchOrder.ByColumns,
+                TalmeVio.Model.SearchOrder.ByRows => SpreadsheetGear.SearchOrder.ByRows,
                 _ => throw new ArgumentException("Invalid SearchOrder."),
             };
 
             TalmeVio.Model.SearchDirection srchdircn = searchDirection;
             SpreadsheetGear.SearchDirection ssgSearchDirection = srchdircn switch
             {
-                TalmeVio.Model.SearchDirection.Backward => SpreadsheetGear.SearchDirection.Previous, // Excel backwards is previous
-                TalmeVio.Model.SearchDirection.Forward => SpreadsheetGear.SearchDirection.Next,
+                TalmeVio.Model.SearchDirection.Previous => SpreadsheetGear.SearchDirection.Previous, // Excel backwards is previous
+                TalmeVio.Model.SearchDirection.Next => SpreadsheetGear.SearchDirection.Next,
                 _ => throw new ArgumentException("Invalid SearchDirection."),
             };
 

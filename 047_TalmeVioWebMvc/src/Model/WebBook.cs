@@ -821,6 +821,25 @@ namespace TalmeVio.Web.Mvc.Model
             argSnifferInfo = new WebArgumentSnifferInfo(this);
         }
 
+        public override IEnumerable<T> GetOleObjects<T>()
+        {
+            return WebSheets.Cast<WebSheet>().SelectMany(sheet => sheet.GetOleObjects<T>());
+        }
+
+        public override T GetOleObject<T>(Predicate<T> predicate)
+        {
+            return GetOleObjects<T>().FirstOrDefault(o => predicate(o));
+        }
+
+        /// <summary>
+        /// Floating objects are drawn by the web renderers, not through the workbook, so no object
+        /// type can be imaged here.
+        /// </summary>
+        public override Image GetImage(FloatingObjectTypes floatingObjectType, string floatingObjectSheetName, string floatingObjectID, SizeF sizeF)
+        {
+            throw new NotSupportedException();
+        }
+
         private class WebArgumentSnifferInfo : ArgumentSnifferInfo
         {
             internal WebArgumentSnifferInfo(Workbook book)

@@ -915,4 +915,21 @@ namespace TalmeVio.Web.Mvc.Model
             public int ChartIndex { get; set; }
         }
     }
+
+    /// <summary>
+    /// The charts of a web sheet, saved as one "charts" element.
+    /// </summary>
+    public class WebChartCollection : SerialisableObjectCollection<WebChart>
+    {
+        public WebChartCollection(System.Globalization.CultureInfo culture)
+            : base("charts")
+        {
+            Culture = culture;
+        }
+
+        /// <summary>
+        /// Culture of the workbook the charts belong to.
+        /// </summary>
+        public System.Globalization.CultureInfo Culture { get; }
+    }
 }

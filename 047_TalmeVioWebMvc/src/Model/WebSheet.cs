@@ -122,6 +122,20 @@ namespace TalmeVio.Web.Mvc.Model
         }
 
         /// <summary>
+        /// The exported controls and other floating objects of type T; a web sheet has no OLE
+        /// objects of its own.
+        /// </summary>
+        public override IEnumerable<T> GetOleObjects<T>()
+        {
+            return FloatingWebObjects.OfType<T>();
+        }
+
+        public override T GetOleObject<T>(Predicate<T> predicate)
+        {
+            return GetOleObjects<T>().FirstOrDefault(o => predicate(o));
+        }
+
+        /// <summary>
         /// Yields every floating control in a fixed order: charts, combo boxes, buttons, check
         /// boxes, radio buttons, text boxes, images, then any other FloatingObjects that implement
         /// IFloatingWebObject. The space-insertion code moves them all through this one list.
@@ -1655,6 +1669,20 @@ namespace TalmeVio.Web.Mvc.Model
         {
             Workbook.FuncRuntime.AddHeatMapChart(Worksheet, Arguments, label);
         }
+        public override void AddSparkCandle(IList<string> parameters, SparkCandleArguments Arguments, long Length, int Colour1, int Colour2, int Colour3, double? min, double? max)
+        {
+            Workbook.FuncRuntime.AddSparkCandle(Worksheet, Arguments, Length, Colour1, Colour2, Colour3, min, max);
+        }
+
+        public override void AddMicroWaterfallChart(IList<string> parameters, MicroWaterfallArguments Arguments, int length, int ColourPos, int ColourNeg, int ColourPosTotal, int ColourNegTotal, int DataLabelAlign, int ColourDataLabel, string FormatString, string FontName, float FontSize, double min, double max, int inlineAxisType)
+        {
+            Workbook.FuncRuntime.AddMicroWaterfallChart(Worksheet, Arguments, length, ColourPos, ColourNeg, ColourPosTotal, ColourNegTotal, DataLabelAlign, ColourDataLabel, FormatString, FontName, FontSize, min, max, inlineAxisType);
+        }
+
+        public override void AddCompareChart(IList<string> parameters, MicroCompareChartArguments Arguments, int ColourVal1, int ColourVal2, int ColourNegVal1, int ColourNegVal2, float Width, double min, double max)
+        {
+            Workbook.FuncRuntime.AddCompareChart(Worksheet, Arguments, ColourVal1, ColourVal2, ColourNegVal1, ColourNegVal2, Width, min, max);
+        }
         #endregion Microcharts
 
         public override bool IsProtected
@@ -2511,5 +2539,228 @@ namespace TalmeVio.Web.Mvc.Model
             }
         }
         #endregion
+    }
+
+    /// <summary>
+    /// Picture on a web sheet. The picture itself is a file named by FileName (or an internet
+    /// address); this object holds its placement, crop, rotation and hyperlink.
+    /// </summary>
+    public class WebImage : SerialisableObject, IFloatingWebObject, IFloatingObject, IShape
+    {
+        public WebImage()
+        {
+            PrintObject = true;
+        }
+
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Name the picture had in the published workbook.
+        /// </summary>
+        public string OriginalName { get; set; }
+
+        public string AlternativeText { get; set; }
+
+        /// <summary>
+        /// File name of the picture in the book's files, or an absolute http(s) address.
+        /// </summary>
+        public string FileName { get; set; }
+
+        /// <summary>
+        /// Whether the picture is shown at its own size rather than the placed size.
+        /// </summary>
+        public bool AutoSize { get; set; }
+
+        /// <summary>
+        /// Set when a calculation gave the picture a new FileName that has not been loaded yet.
+        /// Not saved.
+        /// </summary>
+        public bool IsUpdatedDynamicPicture { get; set; }
+
+        /// <summary>
+        /// Hyperlink address of the picture; empty when it has none.
+        /// </summary>
+        public string LinkAddress { get; set; }
+
+        /// <summary>
+        /// Cell reference the hyperlink goes to within the workbook.
+        /// </summary>
+        public string LinkRange { get; set; }
+
+        /// <summary>
+        /// Clockwise rotation in degrees.
+        /// </summary>
+        public float Rotation { get; set; }
+
+        /// <summary>
+        /// Crops in points from each edge of the picture.
+        /// </summary>
+        public float CropTop { get; set; }
+        public float CropBottom { get; set; }
+        public float CropLeft { get; set; }
+        public float CropRight { get; set; }
+
+        #region IFloatingObject Members
+
+        public float Left { get; set; }
+
+        public float Top { get; set; }
+
+        public float Width { get; set; }
+
+        public float Height { get; set; }
+
+        public FloatingObjectPlacement Placement { get; set; }
+
+        public bool PrintObject { get; set; }
+
+        public Rectangle AssociatedRectangle { get; set; }
+
+        public bool Hidden { get; set; }
+
+        public string AssociatedShapeName { get; set; }
+
+        public int ZIndex { get; set; }
+
+        public RectangleF BoundingRectangle { get; set; }
+
+        #endregion
+
+        #region IShape Members
+
+        /// <summary>
+        /// Visible is the inverse of Hidden, and both share one stored value.
+        /// </summary>
+        public bool Visible
+        {
+            get { return !Hidden; }
+            set { Hidden = !value; }
+        }
+
+        public TalmeVio.Model.Shapes.Types Type
+        {
+            get { return TalmeVio.Model.Shapes.Types.Image; }
+        }
+
+        /// <summary>
+        /// Cell based positions are not supported on a web image and throw when used.
+        /// </summary>
+        public TalmeVio.Model.Range TopLeftCell
+        {
+            get { throw new NotSupportedException(); }
+        }
+
+        public TalmeVio.Model.Range BottomRightCell
+        {
+            get { throw new NotSupportedException(); }
+        }
+
+        public TalmeVio.Model.Range AssociatedRange
+        {
+            get { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
+        /// Deleting is not supported and always throws.
+        /// </summary>
+        public void Delete()
+        {
+            throw new NotSupportedException();
+        }
+
+        #endregion
+
+        public override void WriteXml(XmlWriter writer)
+        {
+            writer.WriteStartElement("image");
+            writer.WriteAttributeString("name", Name);
+            writer.WriteAttributeString("originalname", OriginalName);
+            writer.WriteAttributeString("alttext", AlternativeText);
+            writer.WriteAttributeString("filename", FileName);
+            writer.WriteAttributeString("autosize", BoolToString(AutoSize));
+            writer.WriteAttributeString("linkaddress", LinkAddress);
+            writer.WriteAttributeString("linkrange", LinkRange);
+            writer.WriteAttributeString("rotation", Rotation.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("croptop", CropTop.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("cropbottom", CropBottom.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("cropleft", CropLeft.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("cropright", CropRight.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("left", Left.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("top", Top.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("width", Width.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("height", Height.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("zindex", ZIndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("placement", System.Convert.ToInt32(Placement).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("print", BoolToString(PrintObject));
+            writer.WriteAttributeString("hidden", BoolToString(Hidden));
+            writer.WriteAttributeString("shapename", AssociatedShapeName);
+            this.WriteAssociatedRectangle(writer);
+            writer.WriteEndElement();
+        }
+
+        public override void ReadXml(XmlReader reader)
+        {
+            if (reader.LocalName != "image")
+            {
+                throw new Exception("Unexpected Node");
+            }
+
+            bool empty = reader.IsEmptyElement;
+            while (reader.MoveToNextAttribute())
+            {
+                switch (reader.Name)
+                {
+                    case "name": Name = reader.Value; break;
+                    case "originalname": OriginalName = reader.Value; break;
+                    case "alttext": AlternativeText = reader.Value; break;
+                    case "filename": FileName = reader.Value; break;
+                    case "autosize": AutoSize = IsTrue(reader.Value); break;
+                    case "linkaddress": LinkAddress = reader.Value; break;
+                    case "linkrange": LinkRange = reader.Value; break;
+                    case "rotation": Rotation = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "croptop": CropTop = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "cropbottom": CropBottom = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "cropleft": CropLeft = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "cropright": CropRight = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "left": Left = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "top": Top = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "width": Width = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "height": Height = System.Convert.ToSingle(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "zindex": ZIndex = System.Convert.ToInt32(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "placement": Placement = (FloatingObjectPlacement)System.Convert.ToInt32(reader.Value, System.Globalization.CultureInfo.InvariantCulture); break;
+                    case "print": PrintObject = IsTrue(reader.Value); break;
+                    case "hidden": Hidden = IsTrue(reader.Value); break;
+                    case "shapename": AssociatedShapeName = reader.Value; break;
+                }
+            }
+
+            reader.Read();
+            if (empty)
+            {
+                return;
+            }
+
+            // Child elements other than the associated range are stepped over.
+            while (reader.LocalName != "image")
+            {
+                if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "associatedrange")
+                {
+                    this.ReadAssociatedRectangle(reader);
+                }
+                else
+                {
+                    reader.Skip();
+                }
+            }
+            reader.Read();
+        }
+    }
+
+    public class WebImageCollection : SerialisableObjectCollection<WebImage>
+    {
+        public WebImageCollection()
+            : base("images")
+        {
+        }
     }
 }

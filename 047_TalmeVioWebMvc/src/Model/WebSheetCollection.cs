@@ -26,7 +26,7 @@ namespace TalmeVio.Web.Mvc.Model
 		/// With no workbook loaded this still returns a WebSheet, but its Worksheet is null;
 		/// callers must allow for that.
 		/// </summary>
-		protected override Worksheet CreateOrWrapWorksheet(string Name)
+		protected internal override Worksheet CreateOrWrapWorksheet(string Name)
 		{
 			IWorksheet wbSheet = null;
 			if (_book.Workbook != null)
@@ -49,7 +49,7 @@ namespace TalmeVio.Web.Mvc.Model
 		/// placed before the sheet currently at index, so index must be within the workbook's sheet
 		/// range.
 		/// </summary>
-		protected override TalmeVio.Model.Worksheet CreateOrWrapWorksheet(int index, string Name)
+		protected internal override TalmeVio.Model.Worksheet CreateOrWrapWorksheet(int index, string Name)
 		{
 			IWorksheet wbSheet = _book.Workbook.Worksheets[Name];
 			if (wbSheet == null)

@@ -18,7 +18,7 @@ namespace TalmeVio.Web.Mvc.View
 		/// </summary>
 		/// <param name="de">The data engine.</param>
 		/// <param name="cache">The cache.</param>
-		public WebDataAccessAuthenticationChecker(DataEngine de, Model.WebAuthenticationCache cache)
+		public WebDataAccessAuthenticationChecker(DataEngine de, TalmeVio.Model.WebAuthenticationCache cache)
 			: base(de, cache)
 		{
 		}

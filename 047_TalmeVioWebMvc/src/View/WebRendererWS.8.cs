@@ -13,7 +13,6 @@ using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.Model;
-using TalmeVio.XL3.XL3Request;
 using BusinessChart = TalmeVio.Web.Mvc.Model.BusinessChart;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using Pager = TalmeVio.Model.Pager;

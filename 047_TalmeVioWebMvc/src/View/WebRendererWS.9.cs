@@ -26,6 +26,7 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using Pager = TalmeVio.Model.Pager;
 using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using ReportDefinition = TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Web.Mvc.View {
     /// <summary>

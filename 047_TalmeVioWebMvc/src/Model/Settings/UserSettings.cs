@@ -75,7 +75,7 @@ namespace TalmeVio.Web.Mvc.Model.Settings
         public bool SapHanaCloseConnectionPools { get; set; }
         public TalmeVio.Data.ConnectionProtocols SapHanaProtocol { get; set; }
         public bool ShowDimensionsInFolders { get; set; }
-        public DimensionSlicer SlicerDefaults { get; set; }
+        public TalmeVio.Model.DimensionSlicer SlicerDefaults { get; set; }
         public bool CubePickerShowInWorkbookOnly { get; set; }
         public bool SortDimensionsAlphabetically { get; set; }
         public bool SortMeasuresAlphabetically { get; set; }
@@ -139,5 +139,27 @@ namespace TalmeVio.Web.Mvc.Model.Settings
         /// </summary>
         public int? DefaultConnectionTimeout { get; set; }
         public bool FreeformRefreshAfterMemberPicker { get; set; }
+        public string AnnotationTemplatePath { get; set; }
+        public int MaxWritebackCellCount { get; set; } = 10000;
+        public List<Color> RecentColours { get; } = new List<Color>();
+        public TalmeVio.Model.Freestyle.FreestyleReport DefaultFreestyleReport { get; } = new TalmeVio.Model.Freestyle.FreestyleReport();
+        /// <summary>
+        /// User names are kept in the registry by the desktop settings; the web has none.
+        /// </summary>
+        public ISettingsUserNameAccessor UserNames => null;
+
+        /// <summary>
+        /// Recent connections, servers and favourites are not kept here: the lists are always
+        /// empty, adding does nothing and nothing is a favourite.
+        /// </summary>
+        public IList<string> GetRecentServers(object type, TalmeVio.Data.ResolverTypes resolverType) => new List<string>();
+        public void AddRecentConnection(object connection) { }
+        public TalmeVio.Data.ConnectionCollection GetRecentConnections() => new TalmeVio.Data.ConnectionCollection();
+        public TalmeVio.Data.RelationalConnectionCollection GetRecentRelationalConnections() => new TalmeVio.Data.RelationalConnectionCollection();
+        public bool FavouriteExists(TalmeVio.Model.PublishedFiles.PublishedGrid pubGrid) => false;
+        public bool FavouriteExists(TalmeVio.Model.PublishedFiles.PublishedTable pubTable) => false;
+        public void DeleteFavourite(TalmeVio.Data.ITableQuery Qry, string Name) { }
+        public void AddFavourite(TalmeVio.Model.PublishedFiles.PublishedGrid pubGrid) { }
+        public void AddFavourite(TalmeVio.Model.PublishedFiles.PublishedTable pubTable) { }
     }
 }

@@ -154,6 +154,19 @@ namespace TalmeVio.Web.Mvc.Model
             /// </summary>
             XL3MemberNavigate = 0x800,
 
+            // Kinds of formula and editable content the HTML serialiser writes attributes for.
+            GridFormula = 0x1000,
+            TableFormula = 0x2000,
+            ExtendedFormula = 0x4000,
+            ExtendedEditable = 0x8000,
+            RenderedFormatting = 0x10000,
+            SheetHeaderFormula = 0x20000,
+            EditableTable = 0x40000,
+            ScriptFormula = 0x80000,
+            CalcEngineFormula = 0x100000,
+            ShellFormula = 0x200000,
+            Writeback = 0x400000,
+
             /// <summary>
             /// Content from any value.
             /// </summary>

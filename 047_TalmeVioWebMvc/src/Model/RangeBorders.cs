@@ -185,7 +185,7 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 // In Override mode the change goes to the range's override format and the
                 // SpreadsheetGear border is left as is.
-                if (_book.FormattingType == Controller.FormattingType.Override)
+                if (_book.FormattingType == WebBook.FormattingTypes.Html)
                 {
                     // Only _borderpos is set in the override format; the alternate inside border
                     // is not applied on this path.
@@ -215,7 +215,7 @@ namespace TalmeVio.Web.Mvc.Model
             set
             {
                 // The same Override rule as for Color.
-                if (_book.FormattingType == Controller.FormattingType.Override)
+                if (_book.FormattingType == WebBook.FormattingTypes.Html)
                 {
                     _rng.SetOverrideFormat((TalmeVio.Model.CellFormat cf) => cf.Borders[_borderpos].Style = value);
                 }
@@ -244,7 +244,7 @@ namespace TalmeVio.Web.Mvc.Model
             set
             {
                 // The same Override rule as for Color and Style.
-                if (_book.FormattingType == Controller.FormattingType.Override)
+                if (_book.FormattingType == WebBook.FormattingTypes.Html)
                 {
                     _rng.SetOverrideFormat((TalmeVio.Model.CellFormat cf) => cf.Borders[_borderpos].Weight = value);
                 }

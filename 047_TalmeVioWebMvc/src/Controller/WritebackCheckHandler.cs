@@ -2,8 +2,9 @@ using System;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Properties;
+using static TalmeVio.Data.Properties;
 using TalmeVio.Model;
+using Connection = TalmeVio.Data.Connection;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -12,6 +12,7 @@ using TalmeVio.Xml.Serialization;
 using TalmeVio.Extensions;
 using TalmeVio.Model.Shapes;
 using TalmeVio.Resources;
+using SeriesChartType = System.Web.UI.DataVisualization.Charting.SeriesChartType;
 
 namespace TalmeVio.Web.Mvc.Model
 {
@@ -913,5 +914,22 @@ namespace TalmeVio.Web.Mvc.Model
             /// </summary>
             public int ChartIndex { get; set; }
         }
+    }
+
+    /// <summary>
+    /// The charts of a web sheet, saved as one "charts" element.
+    /// </summary>
+    public class WebChartCollection : SerialisableObjectCollection<WebChart>
+    {
+        public WebChartCollection(System.Globalization.CultureInfo culture)
+            : base("charts")
+        {
+            Culture = culture;
+        }
+
+        /// <summary>
+        /// Culture of the workbook the charts belong to.
+        /// </summary>
+        public System.Globalization.CultureInfo Culture { get; }
     }
 }

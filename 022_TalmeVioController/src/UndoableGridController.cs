@@ -132,6 +132,13 @@ namespace TalmeVio.Controller
             return true;
         }
 
+        private void AddGridChangeExec(string xml)
+        {
+            _grid.Xml = xml;
+            _currentXml = xml;
+            AfterLoadXml();
+        }
+
         #endregion
     }
 }

@@ -272,6 +272,28 @@ namespace TalmeVio.Controller
             action.Commands.Add(cmdConsolidate);
         }
 
+        /// <summary>
+        /// Puts back the dimensions (or the whole report) stored by GetDimensionsSetup before a change.
+        /// </summary>
+        private void RestoreMembersExec(Dictionary<string, string> DimOriginalXml)
+        {
+            foreach (var kv in DimOriginalXml)
+            {
+                if (kv.Key == ReportXmlKey)
+                {
+                    Report.Xml = kv.Value;
+                    Book.UpdateConnection(Report);
+                    continue;
+                }
+                Dimension dim = Report.FindDimension(kv.Key);
+                if (dim != null)
+                {
+                    dim.Xml = kv.Value;
+                    Book.ApplySelectionLinks(LinkedReport, dim.UniqueName);
+                }
+            }
+        }
+
         private void SelectMembersExec(Dimension NewDimension, bool ClearDrivenRange)
         {
             ReportController.SelectMembersImpl(Report, NewDimension);

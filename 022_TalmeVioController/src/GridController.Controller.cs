@@ -85,20 +85,67 @@ namespace TalmeVio.Controller
 		}
 
 		/// <summary>
-		/// Copies the settings (appearance, permissions, writeback options) of one grid onto another. The target keeps its
-		/// own report, identity, place and title.
+		/// Copies the display and behaviour settings of one grid onto another (as the grid defaults are applied);
+		/// the target keeps its own report, identity, place, title and data.
 		/// </summary>
 		public static void CopySettings(Grid source, Grid target)
 		{
-			var report = target.Report;
-			var guid = target.Guid;
-			var title = target.Title;
-			var location = target.Location;
-			target.Xml = source.Xml;
-			target.Report = report;
-			target.Guid = guid;
-			target.Title = title;
-			target.Location = location;
+			target.WarnBeforeOverwrite = source.WarnBeforeOverwrite;
+			target.ApplyRestrictionsInExcel = source.ApplyRestrictionsInExcel;
+			target.ApplyCubeFormatting = source.ApplyCubeFormatting;
+			target.ExpandSetsOnHeaders = source.ExpandSetsOnHeaders;
+			target.HideDimensionLabelIndicators = source.HideDimensionLabelIndicators;
+			target.RefreshOnLoad = source.RefreshOnLoad;
+			target.RefreshOnDrivingCellChange = source.RefreshOnDrivingCellChange;
+			target.RefreshOnReportLinkChange = source.RefreshOnReportLinkChange;
+			target.WarnOnDrivingCellOutOfSync = source.WarnOnDrivingCellOutOfSync;
+			target.DisplayCellErrorDescription = source.DisplayCellErrorDescription;
+			target.FormatNoBorders = source.FormatNoBorders;
+			target.AddExcelTable = source.AddExcelTable;
+			target.WritebackRefreshAfterError = source.WritebackRefreshAfterError;
+			target.ShowChildrenComments = source.ShowChildrenComments;
+			target.ShowComments = source.ShowComments;
+			target.ShowCommentsAsText = source.ShowCommentsAsText;
+			target.AllowComments = source.AllowComments;
+			target.AllowPivotTableActions = source.AllowPivotTableActions;
+			target.MaintainFreezePanes = source.MaintainFreezePanes;
+			target.AutomergeOverflowingText = source.AutomergeOverflowingText;
+			target.HideDimensionLabels = source.HideDimensionLabels;
+			target.HideColumnMembers = source.HideColumnMembers;
+			target.HideColumnLabels = source.HideColumnLabels;
+			target.HideRowMembers = source.HideRowMembers;
+			target.HideRowLabels = source.HideRowLabels;
+			target.FiltersHidden = source.FiltersHidden;
+			target.FilterColumns = source.FilterColumns;
+			target.FixFilterRows = source.FixFilterRows;
+			target.FixFilterRowsCount = source.FixFilterRowsCount;
+			target.FilterLabelAndMemberInSameCell = source.FilterLabelAndMemberInSameCell;
+			target.GapBetweenFiltersAndData = source.GapBetweenFiltersAndData;
+			target.AllowNoFiltersCell = source.AllowNoFiltersCell;
+			target.MemberPropertyInSeperateCell = source.MemberPropertyInSeperateCell;
+			target.MemberPropertyDisplayStyle = source.MemberPropertyDisplayStyle;
+			target.MemberPropertyGroupByName = source.MemberPropertyGroupByName;
+			target.MemberPropertyTyped = source.MemberPropertyTyped;
+			target.MemberPropertyRemoveEmptyValues = source.MemberPropertyRemoveEmptyValues;
+			target.UseCustomEmptyCell = source.UseCustomEmptyCell;
+			target.FillFormulaeNextToGrid = source.FillFormulaeNextToGrid;
+			target.IndentDrilledMembers = source.IndentDrilledMembers;
+			target.IndentUsingCellIndent = source.IndentUsingCellIndent;
+			target.IndentSpaces = source.IndentSpaces;
+			target.IndentReversed = source.IndentReversed;
+			target.ShowDrillIndicator = source.ShowDrillIndicator;
+			target.LeaveUserFormatting = source.LeaveUserFormatting;
+			target.LeaveUserFormulae = source.LeaveUserFormulae;
+			target.UseFormatSheetRowHeights = source.UseFormatSheetRowHeights;
+			target.AutoFitColumns = source.AutoFitColumns;
+			target.AutoFitRows = source.AutoFitRows;
+			target.UseTitle = source.UseTitle;
+			target.TitlePosition = source.TitlePosition;
+			target.WritebackRefreshType = source.WritebackRefreshType;
+			target.BooleanRenderType = source.BooleanRenderType;
+			target.MergeRowCells = source.MergeRowCells;
+			target.MergeColumnCells = source.MergeColumnCells;
+			target.MergeClientSubtotals = source.MergeClientSubtotals;
 		}
 
 		public static void UpdateNewDuplicatedGrid(Workbook book, Grid grd) => UpdateNewDuplicatedGrid(book, grd, false);
@@ -251,7 +298,7 @@ namespace TalmeVio.Controller
 
 		protected void OnMemberSelectionChanged(Dimension dim)
 		{
-			MemberSelectionChanged?.Invoke(this, new GridDimensionEventArgs(Grid, dim));
+			MemberSelectionChanged?.Invoke(this, new GridDimensionEventArgs(Grid.Location?.Worksheet, Grid, dim));
 		}
 
 		#endregion
@@ -292,16 +339,9 @@ namespace TalmeVio.Controller
 
 		public void SetupDefaultDrillableAttributePaths() => CreateReportController().SetupDefaultDrillableAttributePaths();
 
-		/// <summary>Turns drilling along attribute paths on (setting up the default paths when there are none) or off.</summary>
-		public void ConfigureForDrillableAttributePaths(bool useDrillableAttributes)
+		public void ConfigureForDrillableAttributePaths(bool useDrillableAttributes = true)
 		{
-			if (!useDrillableAttributes)
-			{
-				Report.DrillableAttributePaths.Clear();
-				return;
-			}
-			if (Report.DrillableAttributePaths.Count == 0 && CanSetupDefaultDrillableAttributePaths())
-				SetupDefaultDrillableAttributePaths();
+			Report.UseDrillableAttributePaths = useDrillableAttributes;
 		}
 
 		/// <summary>Gives every dimension of the report its default selection.</summary>
@@ -321,9 +361,9 @@ namespace TalmeVio.Controller
 		/// Builds the report from the hierarchies and member lists of a lookup formula: each hierarchy goes to the
 		/// filters axis holding its members.
 		/// </summary>
-		public void SetupReportFromLookupFormula(IList<string> hierarchies, IList<IEnumerable<string>> memberLists)
+		public void SetupReportFromLookupFormula(string[] hierarchies, IEnumerable<string>[] memberLists)
 		{
-			for (int i = 0; i < hierarchies.Count; i++)
+			for (int i = 0; i < hierarchies.Length; i++)
 			{
 				var dim = Report.FindDimension(hierarchies[i]);
 				if (dim == null)
@@ -597,6 +637,19 @@ namespace TalmeVio.Controller
 			filter = ReportController.SetupDefaults(new Filter());
 			filter.FilterOperation = new ComparisonOperatorVariable(op);
 			filter.Value = new DoubleVariable(value);
+			foreach (Dimension d in slice.ToList())
+				filter.LeftDimensions.Add(d);
+			target.SetFunctions.Add(filter);
+			return true;
+		}
+
+		/// <summary>Applies a filter set up by the user (in a dialog), sliced by the tuple at the given position.</summary>
+		public bool ApplyGridFilter(int member, bool column, Filter filter)
+		{
+			var slice = SliceFor(member, column, out Dimension target);
+			if (target == null)
+				return false;
+			filter.LeftDimensions.Clear();
 			foreach (Dimension d in slice.ToList())
 				filter.LeftDimensions.Add(d);
 			target.SetFunctions.Add(filter);

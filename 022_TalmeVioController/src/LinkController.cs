@@ -13,8 +13,11 @@ namespace TalmeVio.Controller
     {
         public enum CallingContext
         {
-            None = 0,
+            Undefined = 0,
             Repeater = 1,
+            Excel = 2,
+            Default = 3,
+            RightClickMenu = 4,
         }
 
         protected TalmeVioLogger _logger;

@@ -1171,6 +1171,153 @@ namespace TalmeVio.Controller
 				return search;
 			}
 
+			#region Client set functions
+
+			// Client set functions work on the sets the report's own axes return (ranking, filtering and sorting what
+			// the grid shows) rather than narrowing the cube through a sub-cube.
+
+			public Ranking AddClientRanking(IEnumerable<SelectionItem> sliceItems, IVariable<bool> isTop, IVariable<int> count)
+			{
+				Ranking rank = new() { IsTop = isTop, Count = count };
+				foreach (SelectionItem item in sliceItems)
+				{
+					rank.Slice.Add(CreateSliceDimension(Report.MeasuresHierarchyUniqueName, item));
+				}
+				Report.Axes[Axes.Rows].SetFunctions.Add(rank);
+				return rank;
+			}
+
+			public Ranking AddClientRanking(IEnumerable<Tuple<string, string>> slice, IVariable<bool> isTop, IVariable<int> count, Ranking.RankByTypes rankBy)
+			{
+				Ranking rank = new() { IsTop = isTop, Count = count, RankBy = rankBy };
+				AddSlice(rank.Slice, slice);
+				Report.Axes[Axes.Rows].SetFunctions.Add(rank);
+				return rank;
+			}
+
+			public Ranking AddClientRankingForMember(string memberUniqueName, IEnumerable<Tuple<string, string>> slice, IVariable<bool> isTop, IVariable<int> count,
+				Ranking.RankByTypes rankBy)
+			{
+				Dimension dim = FindDimensionForMember(memberUniqueName);
+				if (dim is null)
+				{
+					return null;
+				}
+				Ranking rank = new() { IsTop = isTop, Count = count, RankBy = rankBy };
+				AddSlice(rank.Slice, slice);
+				dim.SetFunctions.Add(rank);
+				return rank;
+			}
+
+			public Filter AddClientFilter(IEnumerable<Tuple<string, string>> slice, IVariable<ComparisonOperators> filtop, IVariable<double> value, IVariable<double> value2)
+			{
+				Filter filter = new() { FilterOperation = filtop, Value = value, Value2 = value2 };
+				AddSlice(filter.LeftDimensions, slice);
+				Report.Axes[Axes.Rows].SetFunctions.Add(filter);
+				return filter;
+			}
+
+			public Filter AddClientFilterForMember(string memberUniqueName, IEnumerable<Tuple<string, string>> slice, IVariable<ComparisonOperators> filtop,
+				IVariable<double> value, IVariable<double> value2)
+			{
+				Dimension dim = FindDimensionForMember(memberUniqueName);
+				if (dim is null)
+				{
+					return null;
+				}
+				Filter filter = new() { FilterOperation = filtop, Value = value, Value2 = value2 };
+				AddSlice(filter.LeftDimensions, slice);
+				dim.SetFunctions.Add(filter);
+				return filter;
+			}
+
+			/// <summary>Sorts the rows by the values of the given column tuple.</summary>
+			public Sorting AddSorting(IEnumerable<Tuple<string, string>> slice, SortingDirection dir)
+			{
+				var setFunctions = Report.Axes[Axes.Rows].SetFunctions;
+				setFunctions.RemoveAll(f => f is Sorting);
+				Sorting sort = new() { Type = SortingType.Value, Direction = new SortingDirectionVariable(dir) };
+				AddSlice(sort.Slice, slice);
+				setFunctions.Add(sort);
+				return sort;
+			}
+
+			/// <summary>Sorts the members of the member's hierarchy by caption.</summary>
+			public Sorting AddLevelSortingForMember(string memberUniqueName, SortingDirection dir)
+			{
+				return AddLevelSorting(memberUniqueName, new Sorting { Type = SortingType.Caption, Direction = new SortingDirectionVariable(dir), PreserveHierarchy = true });
+			}
+
+			/// <summary>Sorts the members of the member's hierarchy by the values of the given column tuple.</summary>
+			public Sorting AddLevelSortingForMember(string memberUniqueName, IEnumerable<Tuple<string, string>> slice, SortingDirection dir)
+			{
+				Sorting sort = new() { Type = SortingType.Value, Direction = new SortingDirectionVariable(dir), PreserveHierarchy = true };
+				AddSlice(sort.Slice, slice);
+				return AddLevelSorting(memberUniqueName, sort);
+			}
+
+			public void RemoveLevelSortingForMember(string memberUniqueName)
+			{
+				FindDimensionForMember(memberUniqueName)?.SetFunctions.RemoveAll(f => f is Sorting);
+			}
+
+			public void RemoveAllSorting()
+			{
+				RemoveSortings(_ => true);
+			}
+
+			/// <summary>Removes the sortings by value (those with a slice), keeping sorts by caption or key.</summary>
+			public void RemoveAllValueSorting()
+			{
+				RemoveSortings(s => s.Type == SortingType.Value || s.Slice.Count > 0);
+			}
+
+			private void RemoveSortings(Predicate<Sorting> predicate)
+			{
+				foreach (Axis axis in Report.Axes)
+				{
+					axis.SetFunctions.RemoveAll(f => f is Sorting s && predicate(s));
+					foreach (Dimension dim in axis.Dimensions)
+					{
+						dim.SetFunctions.RemoveAll(f => f is Sorting s && predicate(s));
+					}
+				}
+			}
+
+			private Sorting AddLevelSorting(string memberUniqueName, Sorting sort)
+			{
+				Dimension dim = FindDimensionForMember(memberUniqueName);
+				if (dim is null)
+				{
+					return null;
+				}
+				dim.SetFunctions.RemoveAll(f => f is Sorting);
+				dim.SetFunctions.Add(sort);
+				return sort;
+			}
+
+			private Dimension FindDimensionForMember(string memberUniqueName)
+			{
+				return Report.FindDimension(DataEngine.GetMemberProp(Report.Connection, memberUniqueName, "HIERARCHY_UNIQUE_NAME"));
+			}
+
+			private void AddSlice(DimensionCollection target, IEnumerable<Tuple<string, string>> slice)
+			{
+				foreach (var (hierarchy, member) in slice.Select(t => (t.Item1, t.Item2)))
+				{
+					target.Add(CreateSliceDimension(hierarchy, DataEngine.InitMember(Report.Connection, member)));
+				}
+			}
+
+			private Dimension CreateSliceDimension(string hierarchyUniqueName, SelectionItem item)
+			{
+				Dimension dim = DataEngine.InitDimension(Report.Connection, hierarchyUniqueName);
+				dim.MemberSelections.Add(new MemberSelection { Item = item, SelectionType = MemberSelectionType.Member });
+				return dim;
+			}
+
+			#endregion
+
 			public bool HasSubCubeForHierarchy(string hierarchyUniqueName)
 			{
 				SubCube sc = Report.SubCube;

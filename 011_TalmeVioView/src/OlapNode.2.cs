@@ -28,6 +28,17 @@ namespace TalmeVio.View
         /// Lets tabular aggregate measures share the OLAP type system.
         /// </summary>
         TabularAggregateMeasure,
+        // Used by the view-models, web pages and task panes; no earlier member stands for these.
+        Axis,
+        ReportAxis,
+        Tuple,
+        SlicerRef,
+        CalculatedMeasure,
+        LocalCalculatedMeasureGroup,
+        Measures,
+        MeasuresHierarchy,
+        MEASURES_HIERARCHY_LEVEL,
+        NamedSetFolder,
     }
 
     public enum SortOrder

@@ -50,5 +50,16 @@ namespace TalmeVio.View
         ColumnAggregate,
         Asterisk,
         MemberProperty,
+        // Used by the view-models, web pages and task panes; no earlier member stands for these.
+        Unknown,
+        DimensionOpen,
+        Dimension_Hierarchy,
+        Hierarchy_Level,
+        Levels,
+        ParameterDimensionMeasure,
+        TabularDAXMeasure,
+        TabularDisplayFolder,
+        TabularHierarchy,
+        TabularMetadata,
     }
 }

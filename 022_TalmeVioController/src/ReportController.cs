@@ -568,7 +568,7 @@ namespace TalmeVio.Controller
 
 			DataEngine de = ServiceProvider.Current.GetInstance<DataEngine>();
 
-			report.WhereClauseStyle = WhereClauseStyles.CrossjoinStyle;
+			report.WhereClauseStyle = WhereClauseStyles.Sets;
 			report.WhereClauseUseExisting = false;
 			report.Axes[Axes.Columns].NonEmpty = true;
 			report.Axes[Axes.Rows].NonEmpty = true;

@@ -105,7 +105,7 @@ namespace TalmeVio.Controller
                 {
                     foreach ( ReportDimensionLink dimLink in rl.DimensionLinks )
                     {
-                        if ( dimLink.LinkType == ReportObjectLinkItemType.MemberSelection )
+                        if ( dimLink.LinkType == ReportObjectLinkItemType.MemberSelections )
                         {
                             if ( !SourceGuidsToAdd.TryGetValue( dimLink.UniqueName, out var dimGuids ) || !dimGuids.Contains( rl.SourceID ) )
                             {
@@ -266,7 +266,7 @@ namespace TalmeVio.Controller
                         // The sourceGuidFoundInSlicer check is per link, so a link whose source
                         // still drives any filter on this column is kept, while a source that
                         // drives nothing is queued once for each matching column link.
-                        if ( col.LinkType == ReportObjectLinkItemType.MemberSelection && col.IsMatch( column ) && !sourceGuidFoundInSlicer )
+                        if ( col.LinkType == ReportObjectLinkItemType.MemberSelections && col.IsMatch( column ) && !sourceGuidFoundInSlicer )
                         {
                             SourceGuidsToRemove.Add( tl.SourceID );
                         }

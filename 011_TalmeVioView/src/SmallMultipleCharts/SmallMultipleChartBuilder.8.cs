@@ -82,8 +82,8 @@ namespace TalmeVio.View.SmallMultipleCharts {
 					return;
 
 				switch (tl.Type) {
-					case Trendline.TrendlineTypes.ExponentialConstant:
-					case Trendline.TrendlineTypes.ExponentialNatural:
+					case Trendline.TrendlineTypes.Exponential:
+					case Trendline.TrendlineTypes.Power:
 						if (coefficients.Length is > 1)
 							coefficients[1] = Math.Exp(coefficients[1]);
 						break;

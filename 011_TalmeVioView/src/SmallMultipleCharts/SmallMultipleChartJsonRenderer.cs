@@ -677,9 +677,9 @@ namespace TalmeVio.View.SmallMultipleCharts
 				showZoomReset = Chart.JsOptions.ShowZoomReset,
 				permissions = new Json.Permissions
 				{
-					menus = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.CanAccessMenus, true),
-					dimNavigation = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.CanNavigateDimensions, true),
-					design = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.CanDesignReports, true),
+					menus = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.Menus, true),
+					dimNavigation = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.DimNavigation, true),
+					design = Chart.Permissions.IsPermissionAllowed(Model.SmallMultiplePermissions.Design, true),
 					axes = (new int[0]).ToArray(),
 				}
 			};

@@ -221,38 +221,24 @@ namespace TalmeVio.Controller
 
 		public void MoveDimension(Axes axisFrom, Axes axisTo, int indexFrom, int indexTo)
 		{
-			var dims = Report.Axes[axisFrom].Dimensions;
-			var dim = dims[indexFrom];
-			dims.Remove(dim);
+			var dim = Report.Axes[axisFrom].Dimensions[indexFrom];
 			var target = Report.Axes[axisTo].Dimensions;
-			target.Insert(Math.Min(indexTo, target.Count), dim);
+			// The dimension is inserted before the one now at the target index; past the end it goes last.
+			Dimension before = indexTo < target.Count ? target[indexTo] : null;
+			if (before != dim)
+				dim.Move(axisTo, before);
 		}
 
-		/// <summary>Moves the named dimensions to the given axis, in the given order.</summary>
+		/// <summary>Moves the named dimensions to the end of the given axis, in the given order.</summary>
 		public void MoveDimensions(Axes axisTo, string[] dimensions)
 		{
-			var target = Report.Axes[axisTo].Dimensions;
-			int i = 0;
 			foreach (string un in dimensions)
-			{
-				var dim = Report.FindDimension(un);
-				if (dim == null)
-					continue;
-				dim.Dimensions.Remove(dim);
-				target.Insert(Math.Min(i++, target.Count), dim);
-			}
+				Report.FindDimension(un)?.Move(axisTo);
 		}
 
 		public void SwapDimension(Axes axisFrom, Axes axisTo, int indexFrom, int indexTo)
 		{
-			var from = Report.Axes[axisFrom].Dimensions;
-			var to = Report.Axes[axisTo].Dimensions;
-			var a = from[indexFrom];
-			var b = to[indexTo];
-			from.Remove(a);
-			to.Remove(b);
-			from.Insert(Math.Min(indexFrom, from.Count), b);
-			to.Insert(Math.Min(indexTo, to.Count), a);
+			Report.Axes[axisFrom].Dimensions[indexFrom].Swap(Report.Axes[axisTo].Dimensions[indexTo]);
 		}
 
 		public void HideDimesion(Dimension dim, bool hide)
@@ -369,7 +355,7 @@ namespace TalmeVio.Controller
 				if (dim == null)
 					continue;
 				if (dim.Dimensions.Axis.ID != Axes.Filters)
-					MoveDimension(dim.Dimensions.Axis.ID, Axes.Filters, dim.Dimensions.IndexOf(dim), Report.Axes[Axes.Filters].Dimensions.Count);
+					dim.Move(Axes.Filters);
 				SelectMembers(dim, memberLists[i], MemberSelectionType.IncludeMember);
 			}
 		}
@@ -533,14 +519,14 @@ namespace TalmeVio.Controller
 				if (dim == null || dim.UniqueName == dimensionUniqueName)
 					continue;
 				if (dim.Dimensions.Axis.ID != Axes.Filters)
-					MoveDimension(dim.Dimensions.Axis.ID, Axes.Filters, dim.Dimensions.IndexOf(dim), Report.Axes[Axes.Filters].Dimensions.Count);
+					dim.Move(Axes.Filters);
 				SelectMembers(dim, new[] { breakoutMembers[i] }, MemberSelectionType.IncludeMember);
 			}
 			var bdim = Report.FindDimension(dimensionUniqueName);
 			if (bdim == null)
 				return;
 			if (bdim.Dimensions.Axis.ID != Axes.Rows)
-				MoveDimension(bdim.Dimensions.Axis.ID, Axes.Rows, bdim.Dimensions.IndexOf(bdim), 0);
+				bdim.Move(Axes.Rows, Report.Axes[Axes.Rows].Dimensions.FirstOrDefault());
 			bdim.Clear();
 			foreach (MemberSelection ms in members)
 				bdim.MemberSelections.Add(ms);
@@ -567,7 +553,7 @@ namespace TalmeVio.Controller
 			var dims = Report.Axes[axis].Dimensions;
 			for (int i = 0; i < dims.Count; i++)
 			{
-				var d = new Dimension { UniqueName = dims[i].UniqueName };
+				var d = DataEngine.InitDimension(Report.Connection, dims[i].UniqueName);
 				d.MemberSelections.Add(new MemberSelection(DataEngine.InitMember(Report.Connection, onAxis[i][member].UniqueName), MemberSelectionType.IncludeMember, 0));
 				slice.Add(d);
 			}

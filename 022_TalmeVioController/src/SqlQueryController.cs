@@ -4,11 +4,110 @@ using TalmeVio.Data;
 using TalmeVio.Data.Relational;
 using TalmeVio.Model;
 using TalmeVio.Resources;
+using ActiveQueryBuilder.Core;
+using TalmeVio.Data.Sql.Ansi;
+using TalmeVio.Data.Sql.Exasol;
+using TalmeVio.Data.Sql.Google.BigQuery;
+using TalmeVio.Data.Sql.Lordanor;
+using TalmeVio.Data.Sql.SapHana;
+using TalmeVio.Data.Sql.Spark;
+using TalmeVio.Data.Sql.SqlServer;
 
 namespace TalmeVio.Controller
 {
-    public static class SqlQueryController
+    public class SqlQueryController
     {
+        private readonly ITalmeVioLogger _logger;
+        private readonly IUserSettings _settings;
+
+        /// <summary>
+        /// Builds the query builder's providers (metadata, metadata tree, SQL syntax) for a relational connection type.
+        /// </summary>
+        public SqlQueryController(ITalmeVioLogger logger, IUserSettings settings)
+        {
+            _logger = logger;
+            _settings = settings;
+        }
+
+        /// <summary>
+        /// The provider that reads tables and columns for the query builder; the caller sets its connection.
+        /// </summary>
+        public BaseMetadataProvider GetMetadataProvider(DataEngine de, RelationalConnectionType type)
+        {
+            switch (type)
+            {
+                case RelationalConnectionType.LordanorRelational:
+                    return new LordanorMetadataProvider();
+                case RelationalConnectionType.Exasol:
+                    return new ExasolMetadataProvider();
+                case RelationalConnectionType.SapHana:
+                    return new SapHanaMetadataProvider();
+                case RelationalConnectionType.AzureSynapseAnalytics:
+                    return new AzureSynapseMetadataProvider();
+                case RelationalConnectionType.SQLServer:
+                case RelationalConnectionType.Azure:
+                case RelationalConnectionType.SQLServer7x_OLEDB:
+                    return new MSSQLMetadataProvider();
+                case RelationalConnectionType.PostgreSQL:
+                    return new PostgreSQLMetadataProvider();
+                default:
+                    return RelationalConnection.IsConnectionOleDB(type) ? new OLEDBMetadataProvider() : (BaseMetadataProvider)new ODBCMetadataProvider();
+            }
+        }
+
+        /// <summary>
+        /// The provider that fills the query builder's metadata tree itself, for the types whose own tree shape the
+        /// generic provider does not give; null for the others. The settings choose loading the whole tree at once
+        /// or database by database.
+        /// </summary>
+        public MetadataStructureProvider GetMetadataStructureProvider(RelationalConnectionType type)
+        {
+            bool bulk = _settings != null && _settings.BulkLoadRelationalMetadataTree;
+            switch (type)
+            {
+                case RelationalConnectionType.SparkSql:
+                case RelationalConnectionType.Databricks:
+                    return new SparkMetadataStructureProvider(bulk ? new BulkMetadataFetcher(_logger) : (ISparkMetadataFetcher)new GranularMetadataFetcher(_logger));
+                case RelationalConnectionType.Snowflake:
+                case RelationalConnectionType.AmazonRedshift:
+                case RelationalConnectionType.GoogleBigQuery:
+                    return new AnsiMetadataStructureProvider(bulk ? new AnsiBulkMetadataFetcher(_logger) : (IAnsiMetadataFetcher)new AnsiGranularMetadataFetcher(_logger));
+                case RelationalConnectionType.SapHana:
+                    return new SapHanaMetadataStructureProvider();
+                default:
+                    return null;
+            }
+        }
+
+        /// <summary>The SQL dialect the query builder parses and writes for the connection type.</summary>
+        public BaseSyntaxProvider GetSyntaxProvider(RelationalConnectionType type)
+        {
+            switch (type)
+            {
+                case RelationalConnectionType.SQLServer:
+                case RelationalConnectionType.Azure:
+                case RelationalConnectionType.SQLServer7x_OLEDB:
+                case RelationalConnectionType.AzureSynapseAnalytics:
+                    return new MSSQLSyntaxProvider();
+                case RelationalConnectionType.Access:
+                    return new MSAccessSyntaxProvider();
+                case RelationalConnectionType.Oracle:
+                    return new OracleSyntaxProvider();
+                case RelationalConnectionType.MySQL:
+                    return new MySQLSyntaxProvider();
+                case RelationalConnectionType.PostgreSQL:
+                case RelationalConnectionType.AmazonRedshift:
+                    return new PostgreSQLSyntaxProvider();
+                case RelationalConnectionType.LordanorRelational:
+                    return new LordanorSyntaxProvider();
+                case RelationalConnectionType.Exasol:
+                    return new ExasolSyntaxProvider();
+                case RelationalConnectionType.GoogleBigQuery:
+                    return new BigQuerySyntaxProvider();
+                default:
+                    return new UniversalSyntaxProvider();
+            }
+        }
 
         /// <summary>
         /// The ID is looked up among relational connections first, then among ordinary connections.

@@ -72,7 +72,7 @@ namespace TalmeVio.Controller
 			}
 		}
 
-		public void InitDefaults(Grid defaults, string title, bool setupReportObject)
+		public void InitDefaults(Grid defaults = null, string title = null, bool setupReportObject = true)
 		{
 			InitGridAndReportDefaults(Book, Grid, defaults, title, setupReportObject);
 		}

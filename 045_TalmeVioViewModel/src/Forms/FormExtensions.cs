@@ -98,7 +98,7 @@ namespace TalmeVio.ViewModel.Forms
         /// <param name="owner"></param>
         /// <param name="getcancel"></param>
         /// <returns></returns>
-        public static bool? ShowDialog<T1, T2>(bool useT2, Action<T1> configure = null, Action<T1> getresult = null, IntPtr? owner = null, Action<T1> getcancel = null)
+        public static bool? ShowDialog<T1, T2>(this bool useT2, Action<T1> configure = null, Action<T1> getresult = null, IntPtr? owner = null, Action<T1> getcancel = null)
             where T1 : IForm
             where T2 : T1
         {
@@ -125,6 +125,14 @@ namespace TalmeVio.ViewModel.Forms
             try { return ShowDialogCore(frm, configure, getresult, owner, getcancel); }
             finally { (frm as IFormCleanup)?.CleanUpForm(); }
         }
+
+        /// <summary>
+        /// Shows a dialog from the DI container on behalf of the caller (a view-model or control);
+        /// the caller only makes the call read as this.ShowDialog.
+        /// </summary>
+        public static bool? ShowDialog<T>(this object caller, Action<T> configure, Action<T> getresult = null, IntPtr? owner = null, Action<T> getcancel = null)
+            where T : IForm
+            => ShowDialog<T>(configure, getresult, owner, getcancel);
 
         /// <summary>
         /// The main method.

@@ -1,0 +1,9 @@
+namespace TalmeVio.ViewModel.Forms
+{
+	/// <summary>
+	/// Form that inserts a business rule.
+	/// </summary>
+	public interface IBusinessRuleInserter : IForm
+	{
+	}
+}

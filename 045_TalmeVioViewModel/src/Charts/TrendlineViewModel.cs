@@ -28,16 +28,16 @@ namespace TalmeVio.ViewModel.Charts
                 SeriesList.Add(new KeyValuePair<string, string>(item.Key, item.Value));
             }
 
-            // Linear and Polynomial both map to TrendlineTypes.linear, so the stored Type alone
+            // Linear and Polynomial both map to TrendlineTypes.Linear, so the stored Type alone
             // cannot tell them apart; EquationOrder decides which one is shown.
             Types = new List<KeyValuePair<string, Trendline.TrendlineTypes>>()
             { 
-                new KeyValuePair<string,Trendline.TrendlineTypes>("Linear", Trendline.TrendlineTypes.linear),
-                new KeyValuePair<string,Trendline.TrendlineTypes>("Polynomial", Trendline.TrendlineTypes.linear),
-                new KeyValuePair<string,Trendline.TrendlineTypes>("Exponential", Trendline.TrendlineTypes.exponential),
-                new KeyValuePair<string,Trendline.TrendlineTypes>("Logarithmic", Trendline.TrendlineTypes.logarithmic),
-                new KeyValuePair<string,Trendline.TrendlineTypes>("Power", Trendline.TrendlineTypes.power),
-                new KeyValuePair<string,Trendline.TrendlineTypes>("MovingAverage", Trendline.TrendlineTypes.moving_average),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("Linear", Trendline.TrendlineTypes.Linear),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("Polynomial", Trendline.TrendlineTypes.Linear),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("Exponential", Trendline.TrendlineTypes.Exponential),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("Logarithmic", Trendline.TrendlineTypes.Logarithmic),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("Power", Trendline.TrendlineTypes.Power),
+                new KeyValuePair<string,Trendline.TrendlineTypes>("MovingAverage", Trendline.TrendlineTypes.MovingAverage),
             };
         }
 
@@ -131,7 +131,7 @@ namespace TalmeVio.ViewModel.Charts
 
         public bool IsLinear
         {
-            get { return (Type == Trendline.TrendlineTypes.linear && EquationOrder == 1); }
+            get { return (Type == Trendline.TrendlineTypes.Linear && EquationOrder == 1); }
             set
             {
                 if (IsLinear != value)
@@ -139,7 +139,7 @@ namespace TalmeVio.ViewModel.Charts
                     // The order is set first; with Type already linear, IsLinear then becomes true
                     // even though the Type setter raises nothing.
                     this.EquationOrder = 1;
-                    Type = Trendline.TrendlineTypes.linear;
+                    Type = Trendline.TrendlineTypes.Linear;
                 }
             }
         }
@@ -148,7 +148,7 @@ namespace TalmeVio.ViewModel.Charts
         {
             // Polynomial is stored as a linear type with an order other than 1, for example linear
             // with order 3.
-            get { return (Type == Trendline.TrendlineTypes.linear && EquationOrder != 1); }
+            get { return (Type == Trendline.TrendlineTypes.Linear && EquationOrder != 1); }
             set
             {
                 if (IsPolynomial != value)
@@ -158,32 +158,32 @@ namespace TalmeVio.ViewModel.Charts
                     if (this.EquationOrder == 1)
                         this.EquationOrder = 2;
 
-                    Type = Trendline.TrendlineTypes.linear;
+                    Type = Trendline.TrendlineTypes.Linear;
                 }
             }
         }
 
         public bool IsExponential
         {
-            get { return Type == Trendline.TrendlineTypes.exponential; }
-            set { if (IsExponential != value) Type = Trendline.TrendlineTypes.exponential; }
+            get { return Type == Trendline.TrendlineTypes.Exponential; }
+            set { if (IsExponential != value) Type = Trendline.TrendlineTypes.Exponential; }
         }
 
         public bool IsLogarithmic
         {
-            get { return Type == Trendline.TrendlineTypes.logarithmic; }
-            set { if (IsLogarithmic != value) Type = Trendline.TrendlineTypes.logarithmic; }
+            get { return Type == Trendline.TrendlineTypes.Logarithmic; }
+            set { if (IsLogarithmic != value) Type = Trendline.TrendlineTypes.Logarithmic; }
         }
 
         public bool IsPower
         {
-            get { return Type == Trendline.TrendlineTypes.power; }
-            set { if (IsPower != value) Type = Trendline.TrendlineTypes.power; }
+            get { return Type == Trendline.TrendlineTypes.Power; }
+            set { if (IsPower != value) Type = Trendline.TrendlineTypes.Power; }
         }
 
         public bool IsMovingAverage
         {
-            get { return Type == Trendline.TrendlineTypes.moving_average; }
+            get { return Type == Trendline.TrendlineTypes.MovingAverage; }
             set
             {
                 if (IsMovingAverage != value)
@@ -193,7 +193,7 @@ namespace TalmeVio.ViewModel.Charts
                     if (this.EquationOrder == 1)
                         this.EquationOrder = 2;
 
-                    Type = Trendline.TrendlineTypes.moving_average;
+                    Type = Trendline.TrendlineTypes.MovingAverage;
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace TalmeVio.ViewModel.Forms
 	/// </summary>
 	public interface ICubePicker : TalmeVio.ViewModel.Forms.IForm
 	{
-		void SetOlapContext(IEnumerable<TalmeVio.Data.Connection> conns, TalmeVio.Data.Connection conn, bool canPickViews);
+		void SetOlapContext(IEnumerable<TalmeVio.Data.Connection> conns, TalmeVio.Data.Connection conn, bool canPickViews = false);
 		void SetOlapContext(TalmeVio.Data.Connection conn, bool canPickViews);
 
 		TalmeVio.Data.Connection SelectedConnection { get; }

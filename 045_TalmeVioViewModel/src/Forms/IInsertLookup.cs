@@ -15,12 +15,12 @@ namespace TalmeVio.ViewModel.Forms
 	/// </summary>
 	public interface IInsertLookup : TalmeVio.ViewModel.Forms.IForm
 	{
-		void Init(ConnectionCollection connections, Range destinationAddress, int connectionId, bool writeable, Dictionary<IVariable<string>, IVariable<string>> slice);
+		void Init(ConnectionCollection connections, Range destinationAddress, int connectionId, bool writeable, Dictionary<string, IVariable<string>> slice);
 
 		/// <summary>
 		/// Results read after closing: the slice, the destination, writeability and connection id.
 		/// </summary>
-		CubeSlice Slice { get; }
+		Dictionary<string, IVariable<string>> Slice { get; }
 
 		Range DestinationAddress { get; set; }
 

@@ -11,10 +11,9 @@ namespace TalmeVio.ViewModel.Interfaces
     {
         void SetContext(WorkbookSet wbs);
         /// <summary>
-        /// The active cell decides what the pane shows; fullRefresh asks for a complete rebuild
-        /// rather than a partial one.
+        /// The active cell decides what the pane shows.
         /// </summary>
-        void Refresh(Workbook book, Range activeCell, bool fullRefresh);
+        void Refresh(Workbook book, Range activeCell);
         event EventHandler<EventArgs> RefreshGrid;
         /// <summary>
         /// Carries the freestyle report whose data needs to be reloaded.

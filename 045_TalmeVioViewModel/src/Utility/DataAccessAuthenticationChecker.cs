@@ -1187,12 +1187,12 @@ namespace TalmeVio.ViewModel.Utility
         }
 
         /// <summary>
-        /// Returns "entra" only for EntraId and "oauth" for every other identity provider.
+        /// Returns "entra" only for AzureAD and "oauth" for every other identity provider.
         /// </summary>
         public string GetLordanorAuthType(IConnection conn)
         {
             IUserSettings settings = ServiceProvider.Current.GetInstance<IUserSettings>();
-            if (settings.LordanorSettings.IdP != IdentityProviders.EntraId)
+            if (settings.LordanorSettings.IdP != IdentityProviders.AzureAD)
             {
                 return "oauth";
             }

@@ -192,8 +192,8 @@ namespace TalmeVio.ViewModel.VueControllers
 
             // Both series pickers are detached from their dimension before being rebuilt, so stale
             // selections from the previous report layout are not carried over.
-            Editor.FirstSeriesMemberSelection.SetDimension(null, null);
-            Editor.SecondSeriesMemberSelection.SetDimension(null, null);
+            Editor.FirstSeriesMemberSelection.SetDimension((string)null, null);
+            Editor.SecondSeriesMemberSelection.SetDimension((string)null, null);
             Editor.SetupSeriesSelectionControls();
 
             if (Editor.IsPeriodLevel)

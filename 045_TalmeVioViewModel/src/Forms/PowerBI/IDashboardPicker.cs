@@ -10,7 +10,7 @@ public interface IDashboardPicker : IForm
 	/// </summary>
 	string AccessToken { get; set; }
 
-	DashboardViewModel SelectedDashboard { get; set; }
+	TalmeVio.ViewModel.PowerBI.DashboardViewModel SelectedDashboard { get; set; }
 
 	void SetDashboard(Dashboard dashboard);
 }

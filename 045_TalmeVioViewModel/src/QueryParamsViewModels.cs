@@ -7,6 +7,8 @@ using TalmeVio.Data;
 using TalmeVio.Data.Relational;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
+using Parameter = TalmeVio.Data.Relational.Parameter;
+using ParameterCollection = TalmeVio.Data.Relational.ParameterCollection;
 
 namespace TalmeVio.ViewModel
 {

@@ -48,7 +48,7 @@ namespace TalmeVio.ViewModel
 
 			FormulaOptions = new FormulaOptionsViewModel(ctx, workbook.FormulaOptions);
 			PublicationOptions = new PublicationOptionsViewModel(ctx, workbook.PublicationOptions);
-			WritebackOptions = new WritebackOptionsViewModel(ctx, workbook.WritebackOptions, null);
+			WritebackOptions = new WritebackOptionsViewModel(ctx, workbook.WritebackOptions, null, false);
 			DataEntryOptions = new DataEntryOptionsViewModel(ctx, workbook.DataEntryOptions);
 
 			// Each language row is bound to a publish detail, and the collection tracks the

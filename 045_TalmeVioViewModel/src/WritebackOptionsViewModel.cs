@@ -10,6 +10,7 @@ using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.ViewModel;
 using static TalmeVio.Model.DatabaseCapabilities;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.ViewModel
 {

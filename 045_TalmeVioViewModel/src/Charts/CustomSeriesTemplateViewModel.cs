@@ -9,6 +9,7 @@ using System.Text;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using TalmeVio.Model;
+using static TalmeVio.Model.Borders;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.BaseClasses;
 

@@ -44,6 +44,8 @@ namespace TalmeVio.ViewModel
         public static ObservableCollection<string> RecentSearches { get; } = new ObservableCollection<string>();
 
         private CancellationTokenSource _search;
+        private List<string> _pendingPicks;
+        private bool _isDirty;
         private bool _isWorkbookSlicer, _isSliderPlaying, _inSetup, _showSearchResults, _updateRange, _hasActivateRange, _isSelectionLevelSet, _restrictLevel, _titleOverride;
         private DateTime _date1, _date2;
         private KeyValueViewModel<string, string> _selectedSelectionLevel;
@@ -147,16 +149,19 @@ namespace TalmeVio.ViewModel
         }
 
         /// <summary>
-        /// Copies the picked items into the slicer's selection.
+        /// Takes the picked items as the slicer's new selection. Where changes are not applied at
+        /// once, the picks wait (IsDirty) until OnSelectedItemsChanged applies them.
         /// </summary>
         public void AcceptPicks()
         {
             if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.DateRange)
-                Slicer.SetMembersSelected(new[] { Date1.ToOADate().ToString(), Date2.ToOADate().ToString() });
+                _pendingPicks = new List<string> { Date1.ToOADate().ToString(), Date2.ToOADate().ToString() };
             else
-                Slicer.SetMembersSelected(Items.Where(i => i.IsSelected).Select(i => i.Name).ToList());
+                _pendingPicks = Items.Where(i => i.IsSelected).Select(i => i.Name).ToList();
             if (AutoApplySelectionChanges)
                 OnSelectedItemsChanged();
+            else
+                IsDirty = true;
         }
 
         public void ClearPicks()
@@ -167,7 +172,27 @@ namespace TalmeVio.ViewModel
 
         protected virtual bool AutoApplySelectionChanges => true;
 
-        private void OnSelectedItemsChanged() => SelectedItemsChanged?.Invoke(this, EventArgs.Empty);
+        /// <summary>
+        /// True while picks are waiting to be applied.
+        /// </summary>
+        public bool IsDirty
+        {
+            get { return _isDirty; }
+            private set { if (_isDirty != value) { _isDirty = value; OnPropertyChanged(); } }
+        }
+
+        /// <summary>
+        /// Applies any waiting picks to the slicer and tells listeners its selection changed.
+        /// </summary>
+        public void OnSelectedItemsChanged()
+        {
+            if (_pendingPicks != null) {
+                Slicer.SetMembersSelected(_pendingPicks);
+                _pendingPicks = null;
+            }
+            IsDirty = false;
+            SelectedItemsChanged?.Invoke(this, EventArgs.Empty);
+        }
 
         internal void OnTimeSliderChanged() => TimeSliderChanged?.Invoke(this, EventArgs.Empty);
 
@@ -230,6 +255,11 @@ namespace TalmeVio.ViewModel
         public ObservableCollection<ListItemViewModelBase> Items { get; private set; }
 
         public bool InSetup => _inSetup;
+
+        /// <summary>
+        /// The title shown on the slicer.
+        /// </summary>
+        public string Title => Caption;
 
         public bool IsWorkbookSlicer
         {

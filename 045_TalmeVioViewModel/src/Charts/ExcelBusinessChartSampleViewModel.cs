@@ -4,6 +4,7 @@ using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.ViewModel.Charts
 {

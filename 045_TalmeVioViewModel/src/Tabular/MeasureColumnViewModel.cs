@@ -35,9 +35,9 @@ namespace TalmeVio.ViewModel.Tabular
       get
       {
         if (MeasureColumn is ColumnAggregation)
-          return OlapObjectImageType.TabularAggregate;
+          return OlapObjectImageType.ColumnAggregate;
         else
-          return OlapObjectImageType.TabularMeasure;
+          return OlapObjectImageType.Measure;
           
       }
     }

@@ -33,7 +33,7 @@ namespace TalmeVio.ViewModel.Tabular
     public override OlapObjectImageType ImageType
     {
       // Always shows the measure image, even where the base would choose the aggregate image.
-      get => OlapObjectImageType.TabularMeasure;
+      get => OlapObjectImageType.Measure;
     }
   }
 }

@@ -258,7 +258,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 Name = picker.HierarchyPicker.SelectedHierarchy,
                 Caption = picker.HierarchyPicker.SelectedValue,
                 Type = TalmeVio.View.OlapObjectType.Hierarchy,
-                Img = TalmeVio.View.OlapObjectImageType.Hierarchy_Regular
+                Img = TalmeVio.View.OlapObjectImageType.HierarchyUser
             };
             var vlevels = picker.Levels?.Select(lvl => new
             {

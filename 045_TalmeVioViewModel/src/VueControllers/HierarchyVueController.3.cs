@@ -48,7 +48,7 @@ namespace TalmeVio.ViewModel.VueControllers
                             new TalmeVio.Data.ReportDefinition.NamedSet(uniqueName),
                             seltype, offset);
                         break;
-                    case OlapObjectType.DimensionSlicer:
+                    case OlapObjectType.Slicer:
                         // A missing isActiveCell flag counts as false, so the item is handled as a
                         // dimension slicer.
                         var activecell = item.isActiveCell != null && (bool)item.isActiveCell;

@@ -199,7 +199,7 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             else if (item is NamedSet)
             {
-                type = OlapObjectType.Set;
+                type = OlapObjectType.NamedSet;
                 name = ((NamedSet)item).UniqueName;
             }
             else if (item is Level)

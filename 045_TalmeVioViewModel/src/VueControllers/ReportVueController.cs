@@ -146,7 +146,7 @@ namespace TalmeVio.ViewModel.VueControllers
 						axisobj.caption = ms.Item.Caption;
 						axisobj.uniqueName = ms.Item.UniqueName;
 						axisobj.type = OlapObjectType.TupleArray;
-						axisobj.imageType = OlapObjectImageType.Set;
+						axisobj.imageType = OlapObjectImageType.NamedSet;
 						
 						axisobj.setType = ms.Item.GetType().Name; //E.g. NamedSet, TupleArrayStatic, TupleArrayDynamic etc.
 					
@@ -237,7 +237,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				{
 					try
 					{
-						hiers.Add(new { uniqueName = d, caption = DataEngine.GetHierProp(conn, d, "HIERARCHY_CAPTION"), type = OlapObjectType.Hierarchy.ToString(), imageType = OlapObjectImageType.Hierarchy.ToString() });
+						hiers.Add(new { uniqueName = d, caption = DataEngine.GetHierProp(conn, d, "HIERARCHY_CAPTION"), type = OlapObjectType.Hierarchy.ToString(), imageType = OlapObjectImageType.HierarchyUser.ToString() });
 					}
 					catch (Exception exn)
 					{
@@ -292,7 +292,7 @@ namespace TalmeVio.ViewModel.VueControllers
 								// Only the position whose hierarchy is the measures hierarchy gets
 								// the measure type and icon. IndexOf gives -1 when measures are
 								// absent, so no position matches.
-								var tupleType = dimIdx - dimLb == measDimIdx ? OlapObjectType.Measure : OlapObjectType.DimensionMember;
+								var tupleType = dimIdx - dimLb == measDimIdx ? OlapObjectType.Measure : OlapObjectType.Member;
 								var tupleIcon = dimIdx - dimLb == measDimIdx ? OlapObjectImageType.Measure : OlapObjectImageType.Member;
 								
 								yield return new { uniqueName = memUnam, caption = memCap, type = tupleType, imageType = tupleIcon };

@@ -160,7 +160,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                         levels.AddRange(hierLevs);
                         break;
 
-                    case OlapObjectType.HierarchyFolder:
+                    case OlapObjectType.DisplayFolder:
                         HashSet<string> hierSet;
                         // A folder without a name takes its hierarchies from already loaded
                         // children; if none are loaded it yields no levels.

@@ -230,7 +230,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                 UniqueName = mem.Value,
                 Label = mem.Value,
                 Type = OlapObjectType.Member,
-                Image = OlapObjectImageType.MeasuresRegular.ToString(),
+                Image = OlapObjectImageType.Measure.ToString(),
                 Selectable = true,
                 Draggable = true,
                 UseQuotes = mem.Key

@@ -501,7 +501,7 @@ namespace TalmeVio.Excel.Addin
                 // This returns null if the task pane was never created, and the next lines do not
                 // check for it.
                 var containerPane = GetTaskPaneIfCreated();
-                var designElement = TalmeVio.Model.Charting.ChartDesignElement.GetElementFromString(selectedNewSMC.SelectedDesignElement);
+                var designElement = (TalmeVio.Model.Charting.ChartDesignElements)System.Enum.Parse(typeof(TalmeVio.Model.Charting.ChartDesignElements), selectedNewSMC.SelectedDesignElement, true);
                 containerPane.DynamicChartPane.SetChartDesignElement(designElement);
             }
         }

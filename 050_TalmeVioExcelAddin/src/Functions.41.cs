@@ -297,7 +297,7 @@
           // if this formula specified bands then pick up parameters values that apply to the bands
           object[,] bandData1 = oBandData as object[,];
           Double?[][] bandvalues = null;
-          InCellBandType bandType = InCellBandType.Undefined;
+          InCellBandType bandType = InCellBandType.None;
           int[] bandCols = null;
           double[][] percentiles = null;
           // The LowerBounds argument does double duty. A text value beginning with "band" (any
@@ -316,11 +316,11 @@
             // back to a band line.
             if (bandType2.ToLower() == "bandfill")
             {
-              bandType = InCellBandType.BandFill;
+              bandType = InCellBandType.Fill;
             }
             else
             {
-              bandType = InCellBandType.BandLine;
+              bandType = InCellBandType.FitToBands;
             }
 
             // retrieve colors and percentiles
@@ -500,7 +500,7 @@
           InCellFormatterCollection oRes = InCellChartRenderer.GenerateLine(
           values[0], -1, -1, -1, -1, (InCellLineType)linetype, scalefactor, -1,
           -1, -1, -1, -1, InCellNormalBandType.Deactivated, InCellNormalBandType.Deactivated, null, null, -1, -1, InCellRefLineType.Deactivated, null,
-          omin, omax, -1, (InCellMissingValueType)missingvaluehandling, -1, InCellBandType.Undefined, null, null, null);
+          omin, omax, -1, (InCellMissingValueType)missingvaluehandling, -1, InCellBandType.None, null, null, null);
 
           // apply the font the rendered text needs
           if (oRes.FontName != null)

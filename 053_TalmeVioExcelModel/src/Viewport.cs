@@ -53,7 +53,7 @@ namespace TalmeVio.Excel.Model
         {
             base.AttachSpreadsheetObjects(book);
             
-            if (Type == Types.Shape)
+            if (Type == Types.FloatingObject)
             {
                 if (!FloatingObjectID.IsNullOrEmpty())
                 {
@@ -81,7 +81,7 @@ namespace TalmeVio.Excel.Model
         /// </summary>
         public override List<TalmeVio.Model.Range> GetDrivingRanges()
         {
-			if (Type == Types.Shape)
+			if (Type == Types.FloatingObject)
 			{
 				if (FloatingObjectType == FloatingObjectTypes.SpreadsheetChart || FloatingObjectType == FloatingObjectTypes.ShapeGroup)
 				{
@@ -163,7 +163,7 @@ namespace TalmeVio.Excel.Model
 		{
 			get
 			{
-				if (Type == Types.Shape)
+				if (Type == Types.FloatingObject)
 				{
 					switch (FloatingObjectType)
 					{
@@ -201,7 +201,7 @@ namespace TalmeVio.Excel.Model
 		{
 			get
 			{
-				if (Type == Types.Shape)
+				if (Type == Types.FloatingObject)
 				{
 					switch (FloatingObjectType)
 					{

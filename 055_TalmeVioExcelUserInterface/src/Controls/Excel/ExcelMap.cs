@@ -57,20 +57,20 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             Browser.ObjectForScripting = this;
 
             // ExcelUserControl.WorkbookSet will be null for a dummy control generated just to get the default size in Excel.
-            if (this.ExcelUserControl.WorkbookSet is null)
+            if (ExcelUserControl.WorkbookSet is null)
                 return;
             
             // Creating the control fails outright when the licence does not allow maps.
-            if (!this.ExcelUserControl.WorkbookSet.LicenseCheck.CanMap)
+            if (!ExcelUserControl.WorkbookSet.LicenseCheck.CanMap)
             {
                 throw new System.Exception("Maps not enabled.");
             }
             
             // haskey only tells the page whether an API key exists, as 0 or 1. The key itself is
             // passed through SetApiKey once the document has loaded.
-            string url = "https://mapping.example/WebForm/ExcelMap.aspx?type=" + this.ExcelUserControl.WorkbookSet.LicenseCheck.MapType +
-                "&mapregion=" + this.ExcelUserControl.WorkbookSet.UserSettings.MapRegion +
-                "&haskey=" + (string.IsNullOrEmpty(this.ExcelUserControl.WorkbookSet.LicenseCheck.MapAPIKey) ? "0" : "1");
+            string url = "https://mapping.example/WebForm/ExcelMap.aspx?type=" + ExcelUserControl.WorkbookSet.LicenseCheck.MapType +
+                "&mapregion=" + ExcelUserControl.WorkbookSet.UserSettings.MapRegion +
+                "&haskey=" + (string.IsNullOrEmpty(ExcelUserControl.WorkbookSet.LicenseCheck.MapAPIKey) ? "0" : "1");
 
             // Navigation is asynchronous. Setup of the page happens in Browser_DocumentCompleted.
             Browser.Navigate(url);
@@ -268,7 +268,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
                             if (!CanUpdateExcel)
                                 return;
 
-                            using (var excelChangeManager = new ExcelHideUpdate(this.ExcelUserControl.WorkbookSet.Application))
+                            using (var excelChangeManager = new ExcelHideUpdate(ExcelUserControl.WorkbookSet.Application))
                             {
                                 var layer = Map.ActiveOverlay;
                                 if (layer.MapNameOutputCell != null)
@@ -307,7 +307,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             // JSON array of LatLng.
             if (Map.LatLongOutputRange?.IsValid == true)
             {
-                using (var excelChangeManager = new ExcelHideUpdate(this.ExcelUserControl.WorkbookSet.Application))
+                using (var excelChangeManager = new ExcelHideUpdate(ExcelUserControl.WorkbookSet.Application))
                 {
                     var ctrl = new TalmeVio.Controller.MapController(Map);
                     var latlngs = JsonConvert.DeserializeObject<TalmeVio.Model.Map.LatLng[]>(LatLngsJson);
@@ -354,7 +354,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
                 if (!CanUpdateExcel)
                     return;
 
-                using (var excelChangeManager = new ExcelHideUpdate(this.ExcelUserControl.WorkbookSet.Application))
+                using (var excelChangeManager = new ExcelHideUpdate(ExcelUserControl.WorkbookSet.Application))
                 {
                     if (layer.MapNameOutputCell != null)
                     {

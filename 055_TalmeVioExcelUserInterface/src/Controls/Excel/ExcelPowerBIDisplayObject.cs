@@ -54,7 +54,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             // FiltersChanged and nothing else.
             this.Browser.ObjectForScripting = new ScriptRelay(this);
 
-            if (this.ExcelUserControl.WorkbookSet == null)
+            if (ExcelUserControl.WorkbookSet == null)
             {
                 return;
             }

@@ -10,6 +10,20 @@ namespace TalmeVio.Excel.UserInterface.Controls
     public static class ControlExtensions
     {
         
+        /// <summary>Sets the font only when it differs, so an unchanged font causes no relayout.</summary>
+        public static void CheckAndSetFont(this Control ctrl, Font font)
+        {
+            if (!Equals(ctrl.Font, font))
+                ctrl.Font = font;
+        }
+
+        /// <summary>Sets the cell format's font only when the control's font does not match it.</summary>
+        public static void CheckAndSetFont(this Control ctrl, CellFormat format)
+        {
+            if (!format.MatchesFont(ctrl.Font))
+                ctrl.Font = format.GetValidFont();
+        }
+
         /// <summary>
         /// Uses outer Width and Height and integer halves. For a 301-wide parent and a 100-wide
         /// control, left = 150 - 50 = 100. Does nothing when there is no parent.

@@ -27,6 +27,12 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         event EventHandler MapCopy;
     }
 
+    [ComVisible(true), Guid("3E1C5A2B-7D4F-4B8E-9C61-0A2F5D7E8B93"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
+    public interface IExcelPagerEvents
+    {
+        event EventHandler Deleted;
+    }
+
     [ComVisible(true), Guid("2279870D-D4B9-44AF-B6C0-930421AD18E5"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IExcelPager : IExcelResizeableControl
     {

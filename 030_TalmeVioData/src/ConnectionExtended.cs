@@ -264,6 +264,7 @@ namespace TalmeVio.Data
         BigQuery,
         ClientPackage,
         TableauHyper,
+        Sybase,
     }
 
     /// <summary>
@@ -487,6 +488,8 @@ namespace TalmeVio.Data
         Worksheet,
         RelationalByTableColumns,
         Rest,
+        CloudHyperion,
+        OracleHyperionPoV,
     }
 
     /// <summary>

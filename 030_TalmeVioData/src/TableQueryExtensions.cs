@@ -13,7 +13,7 @@ namespace TalmeVio.Data
     /// Reports are written through their own overload with a false flag; every other query must
     /// implement IXmlSerializable, or the cast throws.
     /// </summary>
-    public static void WriteTableQuery(XmlWriter writer, ITableQuery query)
+    public static void WriteTableQuery(this XmlWriter writer, ITableQuery query)
     {
       writer.WriteStartElement("tablequery");
 
@@ -95,6 +95,12 @@ namespace TalmeVio.Data
       reader.Read(); // Move Forward, this ensures the next node is a working node
 
       return query;
+    }
+
+    /// <summary>The element names written here.</summary>
+    public enum XmlElements
+    {
+      tablequery
     }
   }
 }

@@ -344,7 +344,7 @@ namespace TalmeVio.Model
             if (smc?.Report != null && smc.SelectedMembers.ContainsKey(strHierarchy))
             {
                 return smc.SelectedMembers[strHierarchy]
-                    .Where(m => m.MemberType == MemberInfo.MemberTypes.Member)
+                    .Where(m => m.MemberType == Data.MemberInfo.MemberTypes.Member)
                     .Select(m => m.UniqueName).Distinct().ToList();
             }
             var slicer = driver as DimensionSlicer;
@@ -454,7 +454,7 @@ namespace TalmeVio.Model
             if (driver is SmallMultipleChart smc && smc.Report != null)
             {
                 return HasHierarchy(strHierarchy, driver, Data.ReportDefinition.Axes.Filters, Data.ReportDefinition.Axes.Rows,
-                    Data.ReportDefinition.Axes.Pattern, Data.ReportDefinition.Axes.Pages, Data.ReportDefinition.Axes.Chapters);
+                    Data.ReportDefinition.Axes.Columns, Data.ReportDefinition.Axes.Pages, Data.ReportDefinition.Axes.Chapters);
             }
             else if (driver is DimensionSlicer ds && ds.Report != null)
             {

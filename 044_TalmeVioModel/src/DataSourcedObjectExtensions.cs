@@ -56,7 +56,7 @@ namespace TalmeVio.Model
                 return false;
 
             var query = obj.Query as ITableQuery;
-            return query?.RelationalConnection?.Type == RelationalConnectionType.BaseTable;
+            return query?.RelationalConnection?.Type == RelationalConnectionType.TalmeVioLinkedTable;
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace TalmeVio.Model
 			// capabilities.
 			switch (type)
 			{
-				case ConnectionType.ProxyServer:
+				case ConnectionType.TalmeVio:
 					type = GetProxyUnderlyingConnectionType(de, conn);
 					break;
 				case ConnectionType.TalmeVioDataProxy:
@@ -106,7 +106,7 @@ namespace TalmeVio.Model
 				case Capabilities.SubCubes:
 					return type != ConnectionType.TalmeVioOlap
 				           && type != ConnectionType.AdomdNet      // not implemented
-				           && type != ConnectionType.ACGOlapWeb         // not implemented
+				           && type != ConnectionType.TalmeVioOlapOverHttp         // not implemented
 				           && type != ConnectionType.Mondrian;      // not implemented
 
 				case Capabilities.SetFunctionsOnDimension:
@@ -114,7 +114,7 @@ namespace TalmeVio.Model
 					// whatever the connection type.
 					if (dbd != null)
 					{
-						return dbd.StorageMode == StorageModes.MDX;
+						return dbd.StorageMode == StorageModes.Molap;
 					}
 					return type != ConnectionType.Essbase;       // all others support
                 case Capabilities.SetFunctionsOnAxis:
@@ -131,7 +131,7 @@ namespace TalmeVio.Model
 					return type != ConnectionType.Essbase
 					       && type != ConnectionType.TalmeVioDataProxy
 					       && !type.IsEssbase()
-					       && type != ConnectionType.LordanorACx
+					       && type != ConnectionType.LordanorTag
 					       && type != ConnectionType.Essbase
 					       && type != ConnectionType.Jedox
 					       && type != ConnectionType.AnalysisServices
@@ -160,7 +160,7 @@ namespace TalmeVio.Model
 
 				case Capabilities.MdxTables:
 					// Qlik does not implement, so disable
-					if (type.IsQlik() || type == ConnectionType.ACGOlapWeb
+					if (type.IsQlik() || type == ConnectionType.TalmeVioOlapOverHttp
 					    || type == ConnectionType.TalmeVioOlap || type == ConnectionType.AdomdNet)
 					{
 						return false;
@@ -184,7 +184,7 @@ namespace TalmeVio.Model
 				case Capabilities.FormulaCalculations:
 					return type == ConnectionType.TalmeVioDataProxy;
 				case Capabilities.AggregateTableColumns:
-					return type != ConnectionType.R3;           // SAP v2 does not allow it
+					return type != ConnectionType.SapBW;           // SAP v2 does not allow it
 				case Capabilities.WithMembersSessionCalculations:
                     // both table queries & mdx queries
                     if (type.IsQlik()) return true;
@@ -192,7 +192,7 @@ namespace TalmeVio.Model
 					switch (type)
 					{
 						case ConnectionType.Essbase:
-						case ConnectionType.LordanorACx:
+						case ConnectionType.LordanorTag:
 
 							return de.GetProviderSupportsProp(conn, "WITH_MEMBERS_SUPPORT");
 
@@ -241,7 +241,7 @@ namespace TalmeVio.Model
 					return type == ConnectionType.Essbase
 						   || type == ConnectionType.Mondrian;
 				case Capabilities.TabularTranslations:
-					return type.IsAnalysisServices() && de.GetUsableQueryTypes(conn).HasFlag(QueryTypes.Table);
+					return type.IsAnalysisServices() && de.GetUsableQueryTypes(conn).HasFlag(QueryTypes.Dax);
 				case Capabilities.WritebackText:
 					return type == ConnectionType.Essbase
 						   || conn.WritebackType == ConnectionWritebackType.CloudHyperion
@@ -267,13 +267,13 @@ namespace TalmeVio.Model
 				case Capabilities.Spreading:
 					if (type == ConnectionType.Essbase)
 						return true;
-					else if (type == ConnectionType.MultidimensionalMashup)
+					else if (type == ConnectionType.Mashup)
 						return MashupHasAnyEnabled(de, conn, capability);
 					return false;
                 case Capabilities.DataComments:
                     return false;   // Reserved for future expansion
 				case Capabilities.CopyData:
-					return type == ConnectionType.MultidimensionalMashup
+					return type == ConnectionType.Mashup
 						   && Enabled(de, conn, Capabilities.Spreading);
 
 				case Capabilities.CatalogDisplayFolders:
@@ -283,7 +283,7 @@ namespace TalmeVio.Model
 					{
 						return false;
 					}
-					else if (type == ConnectionType.ACGOlapWeb)
+					else if (type == ConnectionType.TalmeVioOlapOverHttp)
 					{
 						return true;
 					}
@@ -291,7 +291,7 @@ namespace TalmeVio.Model
 					{
 						// Subtotals are produced with MDX only when the connection cannot run
 						// table queries.
-						return (de.GetUsableQueryTypes(conn) & QueryTypes.Table) != QueryTypes.Table;
+						return (de.GetUsableQueryTypes(conn) & QueryTypes.Dax) != QueryTypes.Dax;
 					}
 				case Capabilities.SmallMultipleChartBump:
 					return type != ConnectionType.Jedox;

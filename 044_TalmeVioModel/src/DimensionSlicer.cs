@@ -404,7 +404,7 @@ namespace TalmeVio.Model
             RangeDistinctValues = false;
             Visible = true;
             ManualSubmit = false;
-            SourceKeyType = DataTypes.None;
+            SourceKeyType = DataTypes.Other;
             ApplyInitialSelection = InitialSelectionMode.Startup;
             Enabled = true;
             ShowEnabledButton = false;

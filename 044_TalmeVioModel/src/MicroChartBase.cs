@@ -20,7 +20,7 @@ namespace TalmeVio.Model
 		/// </summary>
 		public static MicroChartMemberWithLink CreateMicrochartMemberWithLink(DataEngine oDataEngine, Data.Connection oConn, string strDimensionUniqueName, string strCaption, string strValueMDX, MicroChartTypes ChartType, string[] strChartParameters)
 		{
-			MicroChartMemberWithLink oMicroChartLink = new MicroChartMemberWithLink() { LinkedDimensions = { strDimensionUniqueName }, LinkedMemberType = LinkedMemberType.SlicerMembers};
+			MicroChartMemberWithLink oMicroChartLink = new MicroChartMemberWithLink() { LinkedDimensions = { strDimensionUniqueName }, LinkedMemberType = LinkedMemberType.Member};
 
 			oMicroChartLink.Caption = strCaption;
 			oMicroChartLink.UniqueName = strDimensionUniqueName + ".[" + strCaption + "]";
@@ -43,7 +43,7 @@ namespace TalmeVio.Model
 		/// </summary>
 		public static MicroChartMemberWithLink CreateMicrochartMemberWithLink(DataEngine oDataEngine, Data.Connection oConn, string strLinkDimensionUniqueName, string strCaption, string strSetDimension, string strSetMDX, string strValueMDX, MicroChartTypes ChartType, string[] strChartParameters)
 		{
-			MicroChartMemberWithLink oMicroChartLink = new MicroChartMemberWithLink() { LinkedDimensions = { strLinkDimensionUniqueName }, LinkedMemberType = LinkedMemberType.SlicerMembers };
+			MicroChartMemberWithLink oMicroChartLink = new MicroChartMemberWithLink() { LinkedDimensions = { strLinkDimensionUniqueName }, LinkedMemberType = LinkedMemberType.Member };
 
 			oMicroChartLink.Caption = strCaption;
 			oMicroChartLink.UniqueName = strLinkDimensionUniqueName + ".[" + strCaption + "]";
@@ -52,7 +52,7 @@ namespace TalmeVio.Model
 
 			// OverrideAll makes strSetMDX replace the dimension's whole selection, so the
 			// aggregate runs over exactly that set.
-			oSetDimension.MdxOverrideMethod = MdxOverrideMethods.OverrideAll;
+			oSetDimension.MdxOverrideMethod = MdxOverrideMethods.WholeDimension;
 			oSetDimension.MdxOverride = strSetMDX;
 
 			MicroChartMemberPart oMicroChartPart = new MicroChartMemberPart();

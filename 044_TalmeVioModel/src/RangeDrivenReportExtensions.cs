@@ -187,7 +187,7 @@ namespace TalmeVio.Model
             var iter = new RangeObjectIterator(report);
             // Cells, charts and infobox objects are all searched; IncludeUnused decides whether
             // objects not currently in use are walked too.
-            iter.FindObjects(ReportObjectIterator.ObjectTypes.Cells | ReportObjectIterator.ObjectTypes.Charts | ReportObjectIterator.ObjectTypes.Infobox, IncludeUnused);
+            iter.FindObjects(ReportObjectIterator.ObjectTypes.All, IncludeUnused);
 
             return iter.Ranges;
         }
@@ -200,7 +200,7 @@ namespace TalmeVio.Model
         public static List<Range> GetDrivingRanges(this Report report, params Axes[] axes)
         {
             var iter = new RangeObjectIterator(report);
-            iter.FindObjects(ReportObjectIterator.ObjectTypes.Cells | ReportObjectIterator.ObjectTypes.Charts | ReportObjectIterator.ObjectTypes.Infobox, axes);
+            iter.FindObjects(ReportObjectIterator.ObjectTypes.All, axes);
 
             return iter.Ranges;
         }
@@ -435,7 +435,7 @@ namespace TalmeVio.Model
             // Excluded tuples must be visited explicitly because FindObjects does not reach them
             // through the overrides of this iterator.
             iter.FindExcludedTuples();
-            iter.FindObjects(ReportObjectIterator.ObjectTypes.Cells | ReportObjectIterator.ObjectTypes.Charts | ReportObjectIterator.ObjectTypes.Infobox, IncludeUnused);
+            iter.FindObjects(ReportObjectIterator.ObjectTypes.All, IncludeUnused);
         }
 
         /// <summary>
@@ -535,7 +535,7 @@ namespace TalmeVio.Model
             // Only custom range selections on dimensions are checked; members in other driving
             // cells are not validated.
             var iter = new InvalidRangeMemberIterator(report, dataEngine);
-            iter.FindObjects(ReportObjectIterator.ObjectTypes.Cells | ReportObjectIterator.ObjectTypes.Charts | ReportObjectIterator.ObjectTypes.Infobox, IncludeUnused);
+            iter.FindObjects(ReportObjectIterator.ObjectTypes.All, IncludeUnused);
 
             return iter.InvalidRangeMembers;
         }

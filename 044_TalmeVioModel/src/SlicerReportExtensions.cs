@@ -65,7 +65,7 @@ namespace TalmeVio.Model
 		{
 			// The iteration visits dimensions and dimension slicers. IncludeUnused decides whether
 			// unused report items are also visited.
-			new SlicerObjectUpdateIterator(report, oSourceSlicer, oDestSlicer).FindObjects(ObjectTypes.Dimension | ObjectTypes.DimensionSlicer, IncludeUnused);
+			new SlicerObjectUpdateIterator(report, oSourceSlicer, oDestSlicer).FindObjects(ObjectTypes.Dimension | ObjectTypes.Variables, IncludeUnused);
 		}
 	}
 }

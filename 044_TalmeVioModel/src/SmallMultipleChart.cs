@@ -75,7 +75,7 @@ namespace TalmeVio.Model
             SeriesAxis = new Axis(TalmeVio.Data.ReportDefinition.Axes.Columns, "seriesaxis");
             ChartAreaColumnAxis = new Axis(TalmeVio.Data.ReportDefinition.Axes.Pages, "chartareacolumnaxis");
             ChartAreaRowAxis = new Axis(TalmeVio.Data.ReportDefinition.Axes.Chapters, "chartarearowaxis");
-            AnimationAxis = new Axis(TalmeVio.Data.ReportDefinition.Axes.Animation, "animationaxis");
+            AnimationAxis = new Axis(TalmeVio.Data.ReportDefinition.Axes.Sections, "animationaxis");
 
             ChartPanelPadding = new Padding(22, 22, 22, 22);
 
@@ -1078,7 +1078,7 @@ namespace TalmeVio.Model
             // other member types such as totals are filtered out.
             foreach (var member in RetrievedMembers[axisOffset][Dimension])
             {
-                if (member.MemberType == MemberInfo.MemberTypes.MEMBER)
+                if (member.MemberType == MemberInfo.MemberTypes.Member)
                 {
                     yield return member.UniqueName;
                 }

@@ -1157,7 +1157,7 @@ namespace TalmeVio.Model
             {
 
             }
-            public SpacerRowsetColumn(int index, string field) : base(index, field, null, DataTypes.Spacer, 0)
+            public SpacerRowsetColumn(int index, string field) : base(index, field, null, DataTypes.Other, 0)
             {
             }
 
@@ -1171,7 +1171,7 @@ namespace TalmeVio.Model
         {
             public RowsetColumn BasedOn { get; private set; }
 
-            public InCellChartRowsetColumn(int index, string field, string caption, RowsetColumn basedOn) : base(index, field, caption, DataTypes.ChartDataType, 0)
+            public InCellChartRowsetColumn(int index, string field, string caption, RowsetColumn basedOn) : base(index, field, caption, DataTypes.Other, 0)
             {
                 BasedOn = basedOn;
             }

@@ -130,7 +130,7 @@ namespace TalmeVio.Model
             reader.Read();
 
             // And is the default when no RankMode element comes before the filters and rankings.
-            SetFunctionCombinationModes m = SetFunctionCombinationModes.And;
+            SetFunctionCombinationModes m = SetFunctionCombinationModes.Intersection;
 
             while (true)
             {
@@ -148,16 +148,16 @@ namespace TalmeVio.Model
                         switch (reader.ReadElementContentAsInt())
                         {
                             case 1: //     MODE_RANKONLY = 1
-                                m = SetFunctionCombinationModes.And;
+                                m = SetFunctionCombinationModes.Intersection;
                                 break;
                             case 0: //     MODE_FILTERONLY = 0
-                                m = SetFunctionCombinationModes.And;
+                                m = SetFunctionCombinationModes.Intersection;
                                 break;
                             case 3: //     MODE_FILTERRANK = 3
                                 m = SetFunctionCombinationModes.Pipe;
                                 break;
                             case 2: //     MODE_FILTERORRANK = 2
-                                m = SetFunctionCombinationModes.Or;
+                                m = SetFunctionCombinationModes.Union;
                                 break;
                             case 4: //     MODE_RANKORFILTER = 4
                                 m = SetFunctionCombinationModes.Pipe;
@@ -321,8 +321,8 @@ namespace TalmeVio.Model
                             // True keeps zeros and nulls in the comparison. False selects the type
                             // that includes missing, null and numeric values.
                             filter.ValueComparisonType = NullValue
-                                ? Filter.ValueComparisonTypes.WithCellZerosAndNulls
-                                : Filter.ValueComparisonTypes.IncludeMissingNullAndNumericValues;
+                                ? Filter.ValueComparisonTypes.UseValueAndNull
+                                : Filter.ValueComparisonTypes.UseValueOrNull;
                             break;
                         }
 
@@ -443,7 +443,7 @@ namespace TalmeVio.Model
             string measuresDimUN = de.GetCubeProp(conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
             Dimension currentMeasures = GetAndClearDimension(dims, measuresDimUN);
 
-            currentMeasures.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Inclusion));
+            currentMeasures.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Include));
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace TalmeVio.Model
             string measuresDimUN = de.GetCubeProp(conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
             Dimension currentMeasures = GetAndClearDimension(dims, measuresDimUN);
             TalmeVio.Data.ReportDefinition.Member measure = de.InitMember(conn, Measure);
-            currentMeasures.MemberSelections.Add(new MemberSelection(measure, MemberSelectionType.Inclusion));
+            currentMeasures.MemberSelections.Add(new MemberSelection(measure, MemberSelectionType.Include));
         }
 
         /// <summary>
@@ -757,13 +757,13 @@ namespace TalmeVio.Model
 
         private void CheckConnection(Connection conn)
         {
-            if (conn.Type == ConnectionType.Msxmla)
+            if (conn.Type == ConnectionType.AnalysisServices)
             {
                 // A server that starts with a drive letter such as C:\ or a UNC prefix such as
                 // \\server is a local or file path, so the connection type becomes Olap.
                 if (System.Text.RegularExpressions.Regex.IsMatch(conn.Server.Value, @"^[a-zA-Z]:\\") || System.Text.RegularExpressions.Regex.IsMatch(conn.Server.Value, @"^\\\\[a-zA-Z]"))
                 {
-                    conn.Type = ConnectionType.Olap;
+                    conn.Type = ConnectionType.AnalysisServicesLocalCube;
                 }
             }
         }
@@ -777,7 +777,7 @@ namespace TalmeVio.Model
                 // into TotalsOnly. An empty override is left as it is.
                 if (measureDimension.MdxOverrideMethod != MdxOverrideMethods.None && !string.IsNullOrEmpty(measureDimension.MdxOverride))
                 {
-                    measureDimension.MdxOverrideMethod = MdxOverrideMethods.TotalsOnly;
+                    measureDimension.MdxOverrideMethod = MdxOverrideMethods.WholeDimension;
                 }
             }
         }

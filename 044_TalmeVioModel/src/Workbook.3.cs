@@ -889,9 +889,9 @@ namespace TalmeVio.Model
                 case 0://member
                     return MemberSelectionType.Member;
                 case 1://FILTER VALUE
-                    return MemberSelectionType.FilterValue;
+                    return MemberSelectionType.AsFilter;
                 case 2://GROUPING
-                    return MemberSelectionType.MeasureGroup;
+                    return MemberSelectionType.Aggregate;
                 case 3: //DYNAMIC AXIS
                     return MemberSelectionType.DynamicHeader;
                 case 4: //TITLE

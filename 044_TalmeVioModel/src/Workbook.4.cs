@@ -117,7 +117,7 @@ namespace TalmeVio.Model
 
 			TM1 = new TM1Workbook(this);
 
-			DefaultDrillthroughType = DrillThroughTypes.At;
+			DefaultDrillthroughType = DrillThroughTypes.Standard;
 		}
 
 		public static void SetDefaultPublicationPermissions(PermissionCollection<BookPermissions> permissions)

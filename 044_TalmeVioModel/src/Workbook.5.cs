@@ -320,7 +320,7 @@ namespace TalmeVio.Model
             {
                 // Only normal selections of actual members are compared. Other selection types are
                 // ignored, so a destination holding only those looks empty.
-                if (selection.SelectionType == MemberSelectionType.Normal && selection.Item is Member)
+                if (selection.SelectionType == MemberSelectionType.Member && selection.Item is Member)
                 {
                     retVal.Add(selection.Item.UniqueName);
                 }

@@ -46,6 +46,12 @@ namespace TalmeVio.Data.ReportDefinition
         LeadMember,
         LagMember,
         AsFilter,
-        CustomNoDefault
+        CustomNoDefault,
+        DynamicHeader,
+        MemberWithFixedRowHeader,
+        MemberWithFixedRowHeaderUnit,
+        CustomChart,
+        Text,
+        PlaceholderMember
     }
 }

@@ -252,5 +252,16 @@ namespace TalmeVio.Data.ReportDefinition
 				}
 			}
 		}
+
+		/// <summary>
+		/// Selects the item itself (a member, a list of members, a set...) with no offset.
+		/// </summary>
+		public MemberSelection(SelectionItem oItem) : this(oItem, MemberSelectionType.Member, 0)
+		{
+		}
+
+		public MemberSelection(SelectionItem oItem, MemberSelectionType oType) : this(oItem, oType, 0)
+		{
+		}
 	}
 }

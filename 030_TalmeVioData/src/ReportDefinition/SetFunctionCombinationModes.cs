@@ -16,5 +16,6 @@ namespace TalmeVio.Data.ReportDefinition
         // If the user is using an additional distinct on
         //  calculated columns ( Member/Set )
         //   "COUNT(DISTINCT [Channel].[Channel].&[Auction])"
+        Pipe = 5,  // Filter then rank: each set function works on the result of the one before.
     }
 }

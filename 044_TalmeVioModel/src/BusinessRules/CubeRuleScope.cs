@@ -156,7 +156,7 @@ namespace TalmeVio.Model.BusinessRules
       ((OlapObject)calc).Caption = name;
 
       // Filter mode keeps only the queried members for which the calculation is at least 0.
-      rep.CustomSelectionItemMemberMode = CustomSelectionItem.MemberModes.Filter;
+      rep.CustomSelectionItemMemberMode = CustomSelectionItem.MemberModes.Validate;
 
       Dimension hierDim = rep.FindDimension(Hierarchy);
       hierDim.Move(Axes.Columns);

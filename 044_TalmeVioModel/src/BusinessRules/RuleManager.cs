@@ -197,7 +197,7 @@ namespace TalmeVio.Model.BusinessRules
 				{
 					// Only regular members are passed on, so calculated and other member types are
 					// not checked against the rule scope.
-					IEnumerable<string> names = hier.Where(m => m.MemberType == MemberInfo.MemberTypes.Regular).Select(m => m.UniqueName);
+					IEnumerable<string> names = hier.Where(m => m.MemberType == MemberInfo.MemberTypes.Member).Select(m => m.UniqueName);
 
 					ru.Scope.CheckMembers(de, conn, names);
 				}

@@ -23,8 +23,8 @@ namespace TalmeVio.Model.DataModel
 
     public AxisValueFilter()
     {
-      Axis = Data.ReportDefinition.Axes.E2;
-      TupleAxis = Data.ReportDefinition.Axes.E1;
+      Axis = Data.ReportDefinition.Axes.Rows;
+      TupleAxis = Data.ReportDefinition.Axes.Columns;
       
       Tuple = new Data.ReportDefinition.Tuple();
 

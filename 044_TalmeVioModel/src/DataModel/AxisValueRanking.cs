@@ -23,14 +23,14 @@ namespace TalmeVio.Model.DataModel
 
     public AxisValueRanking()
     {
-      Axis = Data.ReportDefinition.Axes.E2;
-      TupleAxis = Data.ReportDefinition.Axes.E1;
+      Axis = Data.ReportDefinition.Axes.Rows;
+      TupleAxis = Data.ReportDefinition.Axes.Columns;
 
       Tuple = new Data.ReportDefinition.Tuple();
 
       IsTop = new BoolVariable(true);
       Count = new IntVariable(10);
-      RankBy = Ranking.RankByTypes.Row;
+      RankBy = Ranking.RankByTypes.Count;
     }
 
     public override void WriteXml(XmlWriter writer)

@@ -22,7 +22,7 @@ namespace TalmeVio.Model.DataModel
 
     public ChildrenUnderParentValueFilter()
     {
-      TupleAxis = Data.ReportDefinition.Axes.E1;
+      TupleAxis = Data.ReportDefinition.Axes.Columns;
       Tuple = new Data.ReportDefinition.Tuple();
 
       Operator = new ComparisonOperatorVariable(ComparisonOperators.GreaterThan);

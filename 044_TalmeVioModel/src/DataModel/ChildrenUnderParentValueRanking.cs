@@ -28,7 +28,7 @@ namespace TalmeVio.Model.DataModel
             this.Tuple = new MDX.Tuple();
             this.IsTop = new BoolVariable(true);
             this.Count = new IntVariable(10);
-            this.RankBy = MDX.Ranking.RankByTypes.Desc;
+            this.RankBy = MDX.Ranking.RankByTypes.Count;
         }
 
         public override void WriteXml(System.Xml.XmlWriter writer)

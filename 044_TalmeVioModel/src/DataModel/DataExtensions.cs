@@ -22,7 +22,7 @@ namespace TalmeVio.Model.DataModel
         public static IEnumerable<Connection> GetUnderlyingConnections(this Connection conn)
         {
             // If the connection is query, there are child connections to underlying data connections in use.
-            if (conn.Type == ConnectionType.MultidimensionalMashupQuery)
+            if (conn.Type == ConnectionType.Mashup)
             {
                 // A mashup query gives the connections of its sources, and any other connection
                 // gives just itself.

@@ -69,7 +69,7 @@ namespace TalmeVio.Model.Freestyle
         {
             Guid = Guid.NewGuid();
 
-            ConvertToNullOperator = new ComparisonOperatorVariable(ComparisonOperators.Any);
+            ConvertToNullOperator = new ComparisonOperatorVariable(ComparisonOperators.None);
             ConvertToNullValue = new DoubleVariable(0);
 
             WritebackOptions = new WritebackOptions();
@@ -96,7 +96,7 @@ namespace TalmeVio.Model.Freestyle
             }
         }
 
-        public BlankHandling BlankHandling { get; set; } = BlankHandling.NoProperties;
+        public BlankHandling BlankHandling { get; set; } = BlankHandling.DefaultMember;
 
         public bool WarnOnInvalidMembers { get; set; } = true;
 

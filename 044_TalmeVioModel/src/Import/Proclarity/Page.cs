@@ -770,7 +770,7 @@ namespace TalmeVio.Model.Import.Proclarity
 				}
 				else if (strFilterType.EndsWith("Sum"))
 				{
-					rank.RankBy = Ranking.RankByTypes.Value;
+					rank.RankBy = Ranking.RankByTypes.Sum;
 				}
 				else
 				{
@@ -801,7 +801,7 @@ namespace TalmeVio.Model.Import.Proclarity
 						newFilter.CombinationMode = SetFunctionCombinationModes.Intersection;
 
 						newFilter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
-						newFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
+						newFilter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
 
                         // The measures hierarchy name comes from the cube, so this needs a live
                         // connection. That is why filters are built in fixups.

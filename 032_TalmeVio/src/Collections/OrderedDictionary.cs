@@ -8,7 +8,7 @@ namespace TalmeVio.Collections
     /// A dictionary that keeps its entries in insertion order: enumeration, Keys and Values follow that order,
     /// and entries can be read, replaced and inserted by position.
     /// </summary>
-    public class OrderedDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
+    public class OrderedDictionary<TKey, TValue> : IDictionary<TKey, TValue>, System.Collections.Generic.IReadOnlyDictionary<TKey, TValue>
     {
         private readonly Dictionary<TKey, TValue> _dict;
         private readonly List<TKey> _keys = new List<TKey>();
@@ -49,9 +49,9 @@ namespace TalmeVio.Collections
 
         public ICollection<TValue> Values => _keys.Select(k => _dict[k]).ToList();
 
-        IEnumerable<TKey> IReadOnlyDictionary<TKey, TValue>.Keys => Keys;
+        IEnumerable<TKey> System.Collections.Generic.IReadOnlyDictionary<TKey, TValue>.Keys => Keys;
 
-        IEnumerable<TValue> IReadOnlyDictionary<TKey, TValue>.Values => Values;
+        IEnumerable<TValue> System.Collections.Generic.IReadOnlyDictionary<TKey, TValue>.Values => Values;
 
         public void Add(TKey key, TValue value)
         {

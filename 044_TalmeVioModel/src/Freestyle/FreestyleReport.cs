@@ -196,7 +196,7 @@ namespace TalmeVio.Model.Freestyle
 
         public bool IndependentCalcsHasBeenTurnedOn { get; set; }
 
-        public IReadOnlyDictionary<string, string> MemberPropertiesToRenderAsCaptions
+        public System.Collections.Generic.IReadOnlyDictionary<string, string> MemberPropertiesToRenderAsCaptions
         {
             get
             {

@@ -780,8 +780,9 @@ namespace TalmeVio.Model
 			}
 			AddFixup(()=>
 			{ 
-				dim.DefaultSortDirection = dir;
-				dim.PreserveHierarchy = presHier;
+				var sorting = GetDimensionSorting(dim, true);
+				sorting.Direction = new SortingDirectionVariable(dir);
+				sorting.PreserveHierarchy = presHier;
 			});
 		        V5Book = true;
 		        break;
@@ -796,13 +797,13 @@ namespace TalmeVio.Model
 			switch (ival)
 			{
 				case 1:
-					type = TalmeVio.Data.ReportDefinition.SortingType.Duplicates;
+					type = TalmeVio.Data.ReportDefinition.SortingType.MemberKey;
 					break;
 				case 2:
-					type = TalmeVio.Data.ReportDefinition.SortingType.Formatted;
+					type = TalmeVio.Data.ReportDefinition.SortingType.Caption;
 					break;
 				case 3:
-					type = TalmeVio.Data.ReportDefinition.SortingType.AlphabeticZA;
+					type = TalmeVio.Data.ReportDefinition.SortingType.Reverse;
 					break;
 				default:
 					type = TalmeVio.Data.ReportDefinition.SortingType.None;
@@ -859,7 +860,7 @@ namespace TalmeVio.Model
 			{
 			// The sort dimension is matched by path suffix, and only its sorting type is copied
 			// across.
-			TalmeVio.Data.ReportDefinition.Dimension mysrtdim = dimsort.FirstOrDefault(x => dim.Path.EndsWith(x.Path));
+			TalmeVio.Data.ReportDefinition.Dimension mysrtdim = dimsort.FirstOrDefault(x => dim.UniqueName.EndsWith(x.UniqueName));
 			if (mysrtdim != null)
 			{
 			 var sorting = GetDimensionSorting(dim, true);

@@ -37,6 +37,8 @@ namespace TalmeVio.Data.AnalysisServices.Settings
 		{
 			if (reader.LocalName != "dorriliaSettings") { throw new Exception("Unexpected Node"); }
 
+			AvailableModelStatuses.Clear();
+
 			if (reader.IsEmptyElement) { reader.Read(); return; }
 
 			reader.Read();

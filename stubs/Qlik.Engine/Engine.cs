@@ -30,14 +30,17 @@ namespace Qlik.Engine
 		public string Type { get; set; }
 	}
 
+	/// <summary>A sort key's direction; 0 leaves the key unused.</summary>
+	public enum SortDirection { Descending = -1, Ascending = 1 }
+
 	public class SortCriteria
 	{
 		public int SortByState { get; set; }
 		public int SortByFrequency { get; set; }
-		public int SortByNumeric { get; set; }
-		public int SortByAscii { get; set; }
+		public SortDirection SortByNumeric { get; set; }
+		public SortDirection SortByAscii { get; set; }
 		public int SortByLoadOrder { get; set; }
-		public int SortByExpression { get; set; }
+		public SortDirection SortByExpression { get; set; }
 		public ValueExpr Expression { get; set; }
 	}
 

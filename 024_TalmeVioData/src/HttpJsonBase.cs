@@ -33,7 +33,7 @@ namespace TalmeVio.Data
     public class HttpRequestTimeoutMonitor : IDisposable
     {
         protected readonly ITalmeVioLogger _logger;
-        private readonly Timer _timeoutTimer;
+        private readonly System.Threading.Timer _timeoutTimer;
         private readonly CancellationTokenSource _cancellationTokenSource;
 
         private bool _disposed = false;
@@ -45,7 +45,7 @@ namespace TalmeVio.Data
         public HttpRequestTimeoutMonitor(ITalmeVioLogger logger, TimeSpan timeout, TimeSpan repeat, CancellationTokenSource cancellationTokenSource) {
             _logger = logger;
             _cancellationTokenSource = cancellationTokenSource ?? throw new ArgumentNullException(nameof(cancellationTokenSource));
-            _timeoutTimer = new Timer(OnTimeout, null, timeout, repeat);
+            _timeoutTimer = new System.Threading.Timer(OnTimeout, null, timeout, repeat);
 
             _logger.Verbose($"HttpRequestTimeoutMonitor.Timer created");
         }

@@ -1,7 +1,6 @@
 using TalmeVio.Data.Access;
 using System.Web;
 using Newtonsoft.Json;
-using TalmeVio.Data.Http;
 using TalmeVio.Resources;
 using TalmeVio.Collections;
 

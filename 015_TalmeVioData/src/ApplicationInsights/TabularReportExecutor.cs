@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using TalmeVio;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.CubeReport;
 using System.Text;
 using System.Globalization;
 using TalmeVio.Data.TabularDefinition;

@@ -17,14 +17,11 @@ using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Alias;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.BackEnd;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Controls;
 using TalmeVio.Data.Mdx;
 using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.ReportEnums;
 using TalmeVio.Data.Sql;
 using TalmeVio.Data.Sql.PostgreSQL;
 using TalmeVio.Data.TabularDefinition;
@@ -795,7 +792,7 @@ namespace TalmeVio.Data.Britevio
 			}
 		}
 
-		public override List<(string Hierarchy, List<string> Members)> GetFilterHierarchiesAndMembers(Report Rep)
+		public override List<(string hierarchy, List<string> members)> GetFilterHierarchiesAndMembers(Report Rep)
 		{
 			var results = new List<(string, List<string>)>();
 			var mqg = new MultidimensionalQueryGenerator(this, _logger);
@@ -1962,7 +1959,7 @@ namespace TalmeVio.Data.Britevio
 			}
 		}
 
-		protected override (string TableName, string ColumnName) SplitTableAndColumnName(Connection Conn, string TableAndColumnName)
+		protected override (string tableId, string columnId) SplitTableAndColumnName(Connection Conn, string TableAndColumnName)
 		{
 			// The split is at the last dot, because the table part can itself contain dots. For
 			// example, "Sales.Orders.Amount" splits into "Sales.Orders" and "Amount".

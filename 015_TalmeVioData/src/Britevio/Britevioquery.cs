@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using Newtonsoft.Json;
 using TalmeVio.Data.Access;
-using static TalmeVio.Data.ReportDefinition;
+using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Data.Britevio
 {

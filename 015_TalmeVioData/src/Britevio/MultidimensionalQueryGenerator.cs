@@ -13,7 +13,6 @@ using TalmeVio.Data.Mdx;
 using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
-using TalmeVio.Extensions.Core;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Data.Britevio
@@ -592,7 +591,7 @@ namespace TalmeVio.Data.Britevio
     }
 
 
-    Filter GetFilter(CalculatedMember calc)
+    Filter GetFilter(ReportDefinition.CalculatedMember calc)
     {
       switch (calc)
       {

@@ -8,7 +8,7 @@ namespace TalmeVio.Data.Britevio
     /// <summary>
     /// Converts a report layout into a tuple query; only two axes and no drill-down are supported.
     /// </summary>
-    class ReportToTupleQueryConvertor : ReportToTupleQueryConvertor<HierarchyMember, string>
+    class ReportToTupleQueryConvertor : MultidimensionalQuery.ReportToTupleQueryConvertor<HierarchyMember, string>
     {
 
         /// <summary>

@@ -5,11 +5,9 @@ using System.Linq;
 using System.Text;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Britevio.Metadata;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
-using TalmeVio.Http;
 
 namespace TalmeVio.Data.Britevio
 {
@@ -370,7 +368,7 @@ namespace TalmeVio.Data.Britevio
 			return (hierName, level);
 		}
 
-		private Measure CreateMeasure( MeasureColumn col )
+		private Measure CreateMeasure( TabularDefinition.MeasureColumn col )
 		{
 			if ( col is TabularDefinition.Measure measure )
 			{
@@ -530,7 +528,7 @@ namespace TalmeVio.Data.Britevio
 		private IEnumerable<(IFilterItem item, IEnumerable<object> values)> GetFilterValues( IFilterItem item )
 			=> Common.TabularQueryBuilder.GetFilterValues( item );
 
-		private IEnumerable<Filter> GetFilter( MeasureColumn column )
+		private IEnumerable<Filter> GetFilter( TabularDefinition.MeasureColumn column )
 		{
 			if ( column.Function is TableFilter filterCol )
 			{
@@ -552,7 +550,7 @@ namespace TalmeVio.Data.Britevio
 			}
 		}
 
-		private IEnumerable<AggregateFilter> GetAggregateFilter( MeasureColumn column )
+		private IEnumerable<AggregateFilter> GetAggregateFilter( TabularDefinition.MeasureColumn column )
 		{
 			if ( column.Function is TableFilter filterCol )
 			{

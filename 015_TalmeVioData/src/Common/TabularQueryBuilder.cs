@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalmeVio.Data.Providers.ProviderOptions;
 using TalmeVio.Data.TabularDefinition;
 
 namespace TalmeVio.Data.Common

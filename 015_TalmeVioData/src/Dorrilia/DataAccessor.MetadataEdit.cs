@@ -16,11 +16,7 @@ using Serilog.Context;
 using Simple.OData.Client;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.PivotDefinition;
-using TalmeVio.Data.Results;
-using TalmeVio.DiscoWS;
-using TalmeVio.Entities;
 using TalmeVio.Extensions;
-using TalmeVio.Products;
 using CreateMemberAttribute = TalmeVio.Data.PivotDefinition.CreateMemberAttribute;
 
 namespace TalmeVio.Data.Dorrilia

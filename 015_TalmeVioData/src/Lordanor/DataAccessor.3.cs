@@ -10,7 +10,7 @@ using LumenWorks.Framework.IO.Csv;
 
 using Newtonsoft.Json;
 using Serilog;
-using Properties = TalmeVio.Data.Lordanor.Properties;
+using Properties = TalmeVio.Data.Properties;
 
 namespace TalmeVio.Data.Lordanor
 {

@@ -8,7 +8,6 @@ using System.Net.Http;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 using static TalmeVio.StringExtensions;
-using static TalmeVio.Collections.CollectionExtensions;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Collections;

@@ -20,7 +20,6 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 
 // Explicit using to allow us to fully qualify the MemberInfo with int key
-using MemberInfo = TalmeVio.Data.AnalysisServices.MemberInfo<int>;
 
 
 namespace TalmeVio.Data.Lordanor
@@ -34,7 +33,6 @@ using Data.ReportDefinition;
 
 using Identity;
 
-using ReportToTupleQuery = Qlik.ReportToTupleQueryConvertor;
 
 	public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccessor, IMdqDataAccessor<MemberInfo, int>
 	{

@@ -1,5 +1,3 @@
-using AnalysisServices;
-using ETLModel;
 using Serilog;
 using System;
 using System.Linq;
@@ -10,19 +8,13 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.AnalysisServices.Connections;
-using TalmeVio.Data.AnalysisServices.Constants;
-using TalmeVio.Data.AnalysisServices.Model;
 using TalmeVio.Data.AnalysisServices.Settings;
-using TalmeVio.Data.AnalysisServices.Utils;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.Sql;
 using TalmeVio.Data.Sql.SqlServer;
 using TalmeVio.Data.Relational;
 using TalmeVio.Identity;
-using TalmeVio.Collections.Generic;
 using TalmeVio.Extensions;
-using TalmeVio.Resources.Relational;
 using HttpMethod = System.Net.Http.HttpMethod;
 
 
@@ -93,7 +85,7 @@ namespace TalmeVio.Data.Lordanor
             get { yield return AllMemberKey; }
         }
 
-        private SqlGenerator GetSqlGenerator()
+        private Relational.SqlGenerator GetSqlGenerator()
         {
             // The generator is requested for an ODBC connection, independent of the HTTP
             // connection this accessor reports.

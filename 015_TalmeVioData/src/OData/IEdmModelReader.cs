@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.Relational;
-using TalmeVio.Http;
 using TalmeVio.Resources;
 
 namespace TalmeVio.Data.OData

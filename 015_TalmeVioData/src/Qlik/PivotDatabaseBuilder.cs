@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using TalmeVio.Data.PivotDefinition;
-using TalmeVio.Helpers;
 
 namespace TalmeVio.Data.Qlik
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using TalmeVio.IVariableExtensions;
+using static TalmeVio.IVariableExtensions;
 using System.Globalization;
 using TalmeVio.Data.Access;
 

@@ -252,7 +252,7 @@ namespace TalmeVio.Data.Salesforce
             _infos.Clear();
         }
 
-        public void RebuildQuery(TalmeVio.Data.Relational.ITableQuery Query)
+        public void RebuildQuery(ITableQuery Query)
         {
         }
 

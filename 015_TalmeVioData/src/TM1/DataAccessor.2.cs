@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using TalmeVio.Collections;
-using TalmeVio.Core.Permissions;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Alias;
 using TalmeVio.Data.AnalysisServices;
@@ -12,7 +11,6 @@ using TalmeVio.Data.Cache;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Sql;
 using TalmeVio.Resources;
-using TalmeVio.Utilities;
 
 namespace TalmeVio.Data.TM1
 {

@@ -21,9 +21,7 @@ namespace TalmeVio.Data.TM1
 
 	using TalmeVio.Data;
 	using TalmeVio.Data.AnalysisServices;
-	using TalmeVio.Data.Http;
 	using TalmeVio.Data.Access;
-	using TalmeVio.Data.ConnectionControls;
 	using TalmeVio.Data.ReportDefinition;
 	using TalmeVio.Resources;
 

@@ -343,7 +343,7 @@ namespace TalmeVio.Data.TM1
 		public override List<object> GetPicklistValues(Connection conn,
 			string serverResourceID,
 			int cellOrdinal,
-			(Axes[] cellTupleAxes, string[] cellCoords, string[] sliceCoords) cellMembers)
+			(Axes[] Axes, string[] MemberExpressions, string[] HierarchyExpressions) cellMembers)
 		{
 			string Endpoint = new CellsetCellReference(serverResourceID, cellOrdinal).GetReferencePath();
 

@@ -1,7 +1,6 @@
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Database;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.Sql;
 using System;

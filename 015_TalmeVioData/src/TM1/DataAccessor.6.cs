@@ -5,8 +5,6 @@ using System.Globalization;
 using Newtonsoft.Json;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Filters;
-using TalmeVio.Data.QueryBuilder;
 using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Data.TM1

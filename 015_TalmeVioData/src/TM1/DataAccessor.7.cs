@@ -10,7 +10,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 
 using TalmeVio;
-using TalmeVio.Characters;
 using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
@@ -20,9 +19,7 @@ using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Formatting;
 using TalmeVio.Data.Sql;
 using TalmeVio.Json;
-using TalmeVio.Pui;
 using TalmeVio.Resources;
-using TalmeVio.Validation;
 
 namespace TalmeVio.Data.TM1
 {
@@ -366,7 +363,7 @@ namespace TalmeVio.Data.TM1
                 }
             }
 
-            private string GetCaption(int axisID, int dim, TupleMember mem, PropertyCollection props)
+            private string GetCaption(int axisID, int dim, TupleMember mem, Access.PropertyCollection props)
             {
                 // Caption priority: the base caption, then an alias attribute named for this
                 // hierarchy if its value is non-null, then schema member aliases, which get the
@@ -411,7 +408,7 @@ namespace TalmeVio.Data.TM1
                 return _props.Hierarchies[ax][dim].PropertyOutputUniqueNames;
             }
 
-            protected PropertyCollection GetMemberProperties(int ax, int dim, TupleMember mem)
+            protected Access.PropertyCollection GetMemberProperties(int ax, int dim, TupleMember mem)
             {
                 if (!HasProps(ax, dim))
                 {
@@ -436,7 +433,7 @@ namespace TalmeVio.Data.TM1
                 return null;
             }
 
-            private PropertyCollection CreateMemberProperties(int ax, int dim, TupleMember mem)
+            private Access.PropertyCollection CreateMemberProperties(int ax, int dim, TupleMember mem)
             {
                 // propInfo and propOutputNames are assumed to be the same length; each output name
                 // is the one at the matching index.
@@ -496,7 +493,7 @@ namespace TalmeVio.Data.TM1
             }
 
 
-            private PropertyCollection CreateMemberProperties(string hierarchy, TupleMember mem)
+            private Access.PropertyCollection CreateMemberProperties(string hierarchy, TupleMember mem)
             {
                 // No attributes gives null rather than an empty collection, so ReadAxis hands no
                 // properties to the alias resolver.

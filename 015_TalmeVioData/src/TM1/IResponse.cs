@@ -1,4 +1,3 @@
-using TalmeVio.Http;
 
 namespace TalmeVio.Data.TM1
 {

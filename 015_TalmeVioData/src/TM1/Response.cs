@@ -10,9 +10,9 @@ namespace TalmeVio.Data.TM1
     /// </summary>
     public class ReportCreatingQueryReaderHandler : TalmeVio.Data.Access.QueryReaderHandler
     {
-        private TalmeVio.Data.Access.DataAccessor _de;
+        private TalmeVio.Data.AnalysisServices.DataAccessorBase _de;
         private TalmeVio.Data.ReportDefinition.Report _rep;
-        public ReportCreatingQueryReaderHandler(TalmeVio.Data.Access.DataAccessor de, TalmeVio.Data.ReportDefinition.Report rep)
+        public ReportCreatingQueryReaderHandler(TalmeVio.Data.AnalysisServices.DataAccessorBase de, TalmeVio.Data.ReportDefinition.Report rep)
             : base()
         {
             _de = de;

@@ -3,7 +3,6 @@ using System.Globalization;
 
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.DataAccessors;
 using TalmeVio.Data.MultidimensionalQuery;
 
 namespace TalmeVio.Data.Dorrilia

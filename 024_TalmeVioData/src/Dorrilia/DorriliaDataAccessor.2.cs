@@ -23,7 +23,6 @@ using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.Settings;
 using TalmeVio.Data.Dorrilia.Refresh;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.KPIs.Definition;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Environments.Dorrilia;
 using TalmeVio.Features;

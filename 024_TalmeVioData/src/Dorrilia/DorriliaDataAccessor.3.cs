@@ -11,27 +11,13 @@ using CsvHelper;
 using TalmeVio;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Dorrilia;
-using TalmeVio.Data.Dorrilia.Metadata;
-using TalmeVio.Data.Dorrilia.Query;
 using TalmeVio.Data.Dorrilia.Refresh;
 using TalmeVio.Data.Access;
 using TalmeVio.Data;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Database;
-using TalmeVio.Data.Exceptions;
 using TalmeVio.Data.Formatting;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Extensibility;
-using TalmeVio.Logs;
-using TalmeVio.Messages;
-using TalmeVio.DatabaseDrillthrough;
 using TalmeVio.Resources;
-using TalmeVio.Data.Dorrilia.Internals;
-using TalmeVio.Data.Access.RequestHelpers;
-using TalmeVio.Data.Dorrilia.QueryParsing;
-using TalmeVio.Data.Dorrilia.Listeners;
-using TalmeVio.Data.Access.Exceptions;
-using TalmeVio.Data.Dorrilia.Refresh.Responses;
 
 namespace TalmeVio.Data.Dorrilia
 {

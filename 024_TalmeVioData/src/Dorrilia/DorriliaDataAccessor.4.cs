@@ -15,10 +15,8 @@ using System.Collections.Concurrent;
 using System.Net;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.DataItem;
 using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Model;
 using TalmeVio.Logging;
 using TalmeVio.Data.Dorrilia.GraphQL;
 
@@ -560,7 +558,7 @@ namespace TalmeVio.Data.Dorrilia
             return response;
         }
 
-        protected override void SetDimensionProps(Connection conn, Dimension dim, Dictionary<string, string> row, ServerTypes ServerType)
+        protected override void SetDimensionProps(Connection conn, ReportDefinition.Dimension dim, Dictionary<string, string> row, ServerTypes ServerType)
         {
             base.SetDimensionProps(conn, dim, row, ServerType);
 

@@ -11,11 +11,9 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using TalmeVio.Data.Access;
-using TalmeVio.Data.Dorrilia.Model;
-using TalmeVio.Data.Dorrilia.Query;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.ReportDefinition;
-using Connection = TalmeVio.Data.Access.Connection;
+using Connection = TalmeVio.Data.Connection;
 
 namespace TalmeVio.Data.Dorrilia
 {
@@ -488,14 +486,14 @@ namespace TalmeVio.Data.Dorrilia
         }
         // Used by "Set Data" to zero out cells previously returned from a query
         // We want to enumerate the filters so we can target zeroing out data just for the selection
-        public override List<(string HierUniqueName, List<string> MemberUniqueNames)> GetFilterHierarchiesAndMembers(Report Rep)
+        public override List<(string hierarchy, List<string> members)> GetFilterHierarchiesAndMembers(Report Rep)
         {
             var convertor = new ReportToTupleQueryConvertor(this, Rep);
             try
             {
                 _queryStateManager.CurrentQuery = convertor;
                 var query = convertor.Convert(new[] { Axes.Rows });
-                var ret = new List<(string HierUniqueName, List<string> MemberUniqueNames)>();
+                var ret = new List<(string hierarchy, List<string> members)>();
                 // The rows axis is converted and its dimensions serve as filters; an indexer
                 // lookup by key throws if a selected key is not in the hierarchy.
                 for (int i = 0; i < query.Axes[Axes.Rows].Dimensions.Count; ++i)

@@ -8,15 +8,12 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
-using TalmeVio.Authentication;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Dorrilia.Refresh;
-using TalmeVio.Data.Dorrilia.Responses;
 using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Http;
 using TalmeVio.Logging;
 
 namespace TalmeVio.Data.Dorrilia
@@ -655,11 +652,11 @@ namespace TalmeVio.Data.Dorrilia
         }
 
 
-        public override List<object> GetPicklistValues(Connection conn, string serverResourceID, int cellOrdinal, (Axes[] axes, string[] dims, string[] mems) cellMembers)
+        public override List<object> GetPicklistValues(Connection conn, string serverResourceID, int cellOrdinal, (Axes[] Axes, string[] MemberExpressions, string[] HierarchyExpressions) cellMembers)
         {
             var measHierUnName = GetCubeProp(conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
 
-            var measIndex = Array.IndexOf(cellMembers.dims, measHierUnName);
+            var measIndex = Array.IndexOf(cellMembers.MemberExpressions, measHierUnName);
             // A cell that has no measure dimension cannot have a picklist, so null is returned.
             if (measIndex == -1)
             {
@@ -667,7 +664,7 @@ namespace TalmeVio.Data.Dorrilia
             }
             else
             {
-                var memberName = cellMembers.mems[measIndex];
+                var memberName = cellMembers.HierarchyExpressions[measIndex];
                 var mems = GetPicklistMembersForMeasure(conn, memberName);
                 if (mems == null)
                 {

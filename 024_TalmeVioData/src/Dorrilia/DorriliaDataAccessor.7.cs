@@ -15,16 +15,12 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using TalmeVio.Compression;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.Http;
 using TalmeVio.Data.PivotDefinition;
 
 using TalmeVio.Data.Dorrilia.GraphQL;
-using TalmeVio.Data.Dorrilia.GraphQL.Responses;
-using TalmeVio.Data.Dorrilia.GraphQL.Queries;
 using TalmeVio.Data.Dorrilia.Refresh;
 using TalmeVio.Features;
 using TalmeVio.Identity.Dorrilia;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using Member = TalmeVio.Data.Access.Member;
 
 // ReSharper disable AssignNullToNotNullAttribute
 

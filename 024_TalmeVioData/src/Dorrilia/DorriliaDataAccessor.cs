@@ -14,22 +14,9 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.AnalysisServices.OLAP;
-using TalmeVio.Data.AnalysisServices.OLAP.SSAS;
-using TalmeVio.Data.AnalysisServices.Schema;
 using TalmeVio.Data.AnalysisServices.Settings;
-using TalmeVio.Data.Dorrilia.Model;
-using TalmeVio.Data.Dorrilia.PageableResponse;
 using TalmeVio.Data.Dorrilia.Refresh;
-using TalmeVio.Data.Dorrilia.TimeRange;
-using TalmeVio.Data.Dorrilia.VersionControlledDimension;
-using TalmeVio.Data.Dorrilia.XL3Values;
-using TalmeVio.Data.GraphQL.Query;
-using TalmeVio.Data.Http;
-using TalmeVio.Data.Internal;
-using TalmeVio.Data.Properties;
 using TalmeVio.Features;
-using TalmeVio.Properties;
 using TalmeVio.Security;
 
 namespace TalmeVio.Data.Dorrilia

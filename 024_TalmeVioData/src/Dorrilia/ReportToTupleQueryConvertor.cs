@@ -10,7 +10,7 @@ namespace TalmeVio.Data.Dorrilia
     /// Converts a report layout into a tuple query against the accessor, keying members by string;
     /// the capability flags below limit what layouts it accepts.
     /// </summary>
-    internal class ReportToTupleQueryConvertor : ReportToTupleQueryConvertor<Member, string>
+    internal class ReportToTupleQueryConvertor : MultidimensionalQuery.ReportToTupleQueryConvertor<Member, string>
     {
         public ReportToTupleQueryConvertor(DorriliaDataAccessor accessor, Report rep) : base(accessor, rep)
         {

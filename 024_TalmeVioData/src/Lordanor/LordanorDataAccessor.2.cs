@@ -21,11 +21,9 @@ namespace TalmeVio.Data.Lordanor
     using TalmeVio.Data.Access;
     using TalmeVio.Data.Dorrilia;
     using TalmeVio.Data.AnalysisServices;
-    using TalmeVio.Data.External;
     using TalmeVio.Data.Mdx;
     using TalmeVio.Data.Relational;
     using TalmeVio.Identity;
-    using TalmeVio.Logic;
     using TalmeVio.Resources;
     /// <summary>
     /// The Accessor for connecting to Lordanor systems.

@@ -12,10 +12,8 @@ namespace TalmeVio.Data.Lordanor
     using TalmeVio.Data.MultidimensionalQuery;
     using TalmeVio.Data.AnalysisServices;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.Json.Data.Access;
     using TalmeVio.Logging;
     using TalmeVio.Resources;
-    using TalmeVio.Data.Http.Metadata;
 
     public partial class LordanorDataAccessor : HttpJsonDataAccessorBase, TalmeVio.Data.AnalysisServices.IMdqDataAccessor<MemberInfo, int>, TalmeVio.Data.Access.IRelationalAccessor
     {

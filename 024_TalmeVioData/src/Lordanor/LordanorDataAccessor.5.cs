@@ -10,13 +10,10 @@ using System.Security.Cryptography;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.AnalysisServices.Excel.Ondemand;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.Exceptions;
 using TalmeVio.Data.Lordanor.Queries;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Logging;
-using TalmeVio.Properties.Lordanor;
 using static System.FormattableString;
 
 namespace TalmeVio.Data.Lordanor
@@ -340,7 +337,7 @@ namespace TalmeVio.Data.Lordanor
             return dictionaryResult;
         }
 
-        public override List<(string name, List<string> members)> GetFilterHierarchiesAndMembers(Report Rep)
+        public override List<(string hierarchy, List<string> members)> GetFilterHierarchiesAndMembers(Report Rep)
         {
             // A non-empty list already on the report is reused, so the filter members are worked
             // out once per report.

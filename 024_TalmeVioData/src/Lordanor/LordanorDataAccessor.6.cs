@@ -11,26 +11,20 @@ namespace TalmeVio.Data.Lordanor
     using System.Text;
     using System.Xml;
     using System.Xml.Serialization;
-    using TalmeVio.Caching;
     using TalmeVio.Collections;
     using TalmeVio.Data.Access;
     using TalmeVio.Data.AnalysisServices;
-    using TalmeVio.Data.Diagnostics;
     using TalmeVio.Data.Lordanor.Queries;
     using TalmeVio.Data.Relational;
     using TalmeVio.Data.ReportDefinition;
-    using TalmeVio.Entities;
     using TalmeVio.Logging;
-    using TalmeVio.ResourceProvider;
-    using TalmeVio.Utility;
-    using ExceptionExtensions = TalmeVio.Utility.ExceptionExtensions;
     using XmlAttribute = System.Xml.Serialization.XmlAttributeAttribute;
 
     public partial class LordanorDataAccessor : HttpJsonDataAccessorBase
     {
         public override string ExecuteWriteback(
             Connection Conn,
-            IEnumerable<(string[] Tuple, string AllocationMethod, object NewValue)> Instructions,
+            IEnumerable<TalmeVio.Data.ValueTuple> Instructions,
             WritebackOptions options
         )
         {
@@ -47,7 +41,7 @@ namespace TalmeVio.Data.Lordanor
             // time-based. In every other case names stays null and tuples are keyed by integer
             // member keys alone.
             bool hasTimeBasedDims = writebackByName && dimTimeBasedDict.Values.Any(b => b);
-            foreach ((string[] Tuple, string AllocationMethod, object NewValue) inst in Instructions)
+            foreach (TalmeVio.Data.ValueTuple inst in Instructions)
             {
                 Dictionary<string, string> measureMeta = null;
                 var capMembers = new List<string>(inst.Tuple.Length);

@@ -10,9 +10,7 @@ using Serilog;
 
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.DataCaching;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Text;
 
 namespace TalmeVio.Data.Lordanor
 {

@@ -235,7 +235,7 @@ namespace TalmeVio.Data.Lordanor
 			return null;
 		}
 
-		protected override void SetDimensionProps(Connection conn, Dimension dim, Dictionary<string, string> row, ServerTypes ServerType)
+		protected override void SetDimensionProps(Connection conn, ReportDefinition.Dimension dim, Dictionary<string, string> row, ServerTypes ServerType)
 		{
 			base.SetDimensionProps(conn, dim, row, ServerType);
 			dim.ProviderId = GetHierarchyProviderId(conn, dim.UniqueName);

@@ -12,12 +12,9 @@ using GraphQL;
 using GraphQL.Client.Http;
 using GraphQL.Client.Serializer.Newtonsoft;
 using TalmeVio.Core;
-using TalmeVio.Core.Primitives;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.MultidimensionalQuery;
-using TalmeVio.Data.RelationalQuery;
-using TalmeVio.ExpressionEngine;
 using TalmeVio.Resources;
 
 

@@ -11,20 +11,14 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.Dorrilia;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.Settings;
-using TalmeVio.Data.AnalysisServices.QueryBuilderOdbc;
 using TalmeVio.Data.Cache;
-using TalmeVio.Data.DatabaseQueries;
 using TalmeVio.Data.Sql.SqlServer;
-using TalmeVio.Data.Csv;
 using TalmeVio.Data.Relational;
-using TalmeVio.Data.Ssl.AnalysisServices;
 using TalmeVio.Identity;
 using TalmeVio.Logging;
 using Serilog;
 using ActiveQueryBuilder.Core;
-using TalmeVio.Data.Http.Lordanor;
 using Newtonsoft.Json;
-using TalmeVio.Data.Access.GraphQL;
 
 namespace TalmeVio.Data.Lordanor
 {

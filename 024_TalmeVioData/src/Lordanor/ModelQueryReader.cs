@@ -7,11 +7,9 @@ using Newtonsoft.Json;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Alias;
-using TalmeVio.Data.Lordanor.Model;
 using TalmeVio.Data.Lordanor.Queries;
 using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Log;
 using static TalmeVio.Data.ReportDefinition.Axis;
 using Filter = TalmeVio.Data.ReportDefinition.Filter;
 

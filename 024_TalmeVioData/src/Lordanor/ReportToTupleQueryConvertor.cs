@@ -10,10 +10,9 @@ using System.Data;
 using Newtonsoft.Json;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.MultidimensionalQuery;
-using TalmeVio.Core.System;
 
 namespace TalmeVio.Data.Lordanor {
-  class ReportToTupleQueryConvertor : ReportToTupleQueryConvertor<MemberInfo, int> {
+  class ReportToTupleQueryConvertor : TalmeVio.Data.MultidimensionalQuery.ReportToTupleQueryConvertor<MemberInfo, int> {
     
     private int _calcMemKey;
     private readonly HashSet<string> _timeBasedHiers;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Globalization;
 using Newtonsoft.Json;
 
-using TalmeVio.Data.Http;
 using TalmeVio.Data.Access;
 using System.Collections;
 using TalmeVio.Collections;

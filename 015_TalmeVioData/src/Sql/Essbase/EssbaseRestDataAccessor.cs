@@ -17,7 +17,6 @@ using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.Mdx;
 using TalmeVio.Data.ReportDefinition;
-using TalmeVio.Data.Rest;
 using TalmeVio.Extensions;
 using Formatting = Newtonsoft.Json.Formatting;
 using Serilog;

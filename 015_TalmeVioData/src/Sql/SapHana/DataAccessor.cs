@@ -18,7 +18,7 @@ namespace TalmeVio.Data.Sql.SapHana
     /// HANA's MDX command sequence, and SqlQuery or QueryModifier work is handed to the relational
     /// accessor.
     /// </summary>
-    public class DataAccessor : DataAccessorBase
+    public partial class DataAccessor : DataAccessorBase
     {
         private RelationalDataAccessor _relationalAccessor;
         private SqlGenerator _sqlgen;

@@ -7,8 +7,6 @@ using System.Linq;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.Mdx;
-using TalmeVio.Log;
-using TalmeVio.Net.OData.Data;
 
 namespace TalmeVio.Data.Lordanor.TagAccessor
 {

@@ -1,6 +1,5 @@
 using System.Data.OleDb;
 using ActiveQueryBuilder.Core;
-using TalmeVio.Data.Sql.ActiveQueryBuilderEx;
 using static ActiveQueryBuilder.Core.SQL2003SyntaxProvider;
 
 

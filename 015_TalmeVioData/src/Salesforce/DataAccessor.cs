@@ -84,7 +84,7 @@ namespace TalmeVio.Data.Salesforce
             var uri = new Uri(url);
             Net.SanitizeUri(uri);
 
-            using (var response = _httpClient.PostAsync(uri, content).Result)
+            using (var response = _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, uri) { Content = content }).Result)
             {
                 responseText = response.Content.ReadAsStringAsync().Result;
             }

@@ -8,6 +8,9 @@ namespace TalmeVio.Data.Lordanor.Queries
     public enum DrillTypes
     {
         After,
-        Before
+        Before,
+        None,
+        Under,
+        Over
     }
 }

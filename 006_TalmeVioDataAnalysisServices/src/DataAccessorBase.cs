@@ -140,28 +140,28 @@ namespace TalmeVio.Data.AnalysisServices
             // The array is indexed by the ServerTypes value cast to int, so its length must exceed
             // the largest such value. Server types with no entry stay null, and
             // ProviderSupportsRowsetProperty would throw for them.
-            ProviderSupport = new ProviderSupport[28];
-            ProviderSupport[(int)ServerTypes.AnalysisServices2000] = new AS2000ProviderSupport();
-            ProviderSupport[(int)ServerTypes.AnalysisServices2005] = new AS2005ProviderSupport();
-            ProviderSupport[(int)ServerTypes.Sql2008] = new AS2008ProviderSupport();
+            ProviderSupport = new ProviderSupport[System.Enum.GetNames(typeof(ServerTypes)).Length];
+            ProviderSupport[(int)ServerTypes.AS2000] = new AS2000ProviderSupport();
+            ProviderSupport[(int)ServerTypes.AS2005] = new AS2005ProviderSupport();
+            ProviderSupport[(int)ServerTypes.AS2008] = new AS2008ProviderSupport();
             ProviderSupport[(int)ServerTypes.IcCube] = new IcCubeProviderSupport();
-            ProviderSupport[(int)ServerTypes.Other] = new GenericProviderSupport();
+            ProviderSupport[(int)ServerTypes.Generic] = new GenericProviderSupport();
             ProviderSupport[(int)ServerTypes.SapHana] = new SapHanaProviderSupport();
-            ProviderSupport[(int)ServerTypes.PowerOLAP] = new PowerOlapProviderSupport();
+            ProviderSupport[(int)ServerTypes.PowerOlap] = new PowerOlapProviderSupport();
             ProviderSupport[(int)ServerTypes.Olation] = new OlationProviderSupport();
             ProviderSupport[(int)ServerTypes.PivotTable] = new PivotTableProviderSupport();
             ProviderSupport[(int)ServerTypes.QlikSense] = new QlikSenseProviderSupport();
-            ProviderSupport[(int)ServerTypes.AdaptivArtiQProvider] = new AdaptivArtiQProviderSupport();
+            ProviderSupport[(int)ServerTypes.AdaptivArtiQ] = new AdaptivArtiQProviderSupport();
             ProviderSupport[(int)ServerTypes.Jedox] = new JedoxProviderSupport();
             ProviderSupport[(int)ServerTypes.ApplicationInsights] = new ApplicationInsightsSupport();
             ProviderSupport[(int)ServerTypes.Essbase] = new EssbaseProviderSupport();
-            ProviderSupport[(int)ServerTypes.SapBw] = new SapBWProviderSupport();
+            ProviderSupport[(int)ServerTypes.SapBW] = new SapBWProviderSupport();
             ProviderSupport[(int)ServerTypes.Mondrian] = new MondrianProviderSupport();
             ProviderSupport[(int)ServerTypes.GoogleAnalytics] = new GoogleAnalyticsProviderSupport();
             ProviderSupport[(int)ServerTypes.AS2008WithParameters] = new AS2008WithParametersProviderSupport();
             ProviderSupport[(int)ServerTypes.TM1] = new TM1ProviderSupport();
             ProviderSupport[(int)ServerTypes.Ixnelia] = new IxneliaProviderSupport();
-            ProviderSupport[(int)ServerTypes.Atscale] = new AtScaleProviderSupport();
+            ProviderSupport[(int)ServerTypes.AtScale] = new AtScaleProviderSupport();
             ProviderSupport[(int)ServerTypes.Lordanor] = new LordanorProviderSupport();
             ProviderSupport[(int)ServerTypes.Dorrilia] = new DorriliaProviderSupport();
             ProviderSupport[(int)ServerTypes.Britevio] = new BritevioProviderSupport();
@@ -521,14 +521,14 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 // These server types are set to raise an error on unknown members rather than
                 // ignore them quietly.
-                case ServerTypes.AnalysisServices2005:
-                case ServerTypes.Sql2008:
+                case ServerTypes.AS2005:
+                case ServerTypes.AS2008:
                     Conn.Properties["MDX Missing Member Mode"] = "Error";
                     break;
                 case ServerTypes.IcCube:
-                case ServerTypes.Other:
+                case ServerTypes.Generic:
                 case ServerTypes.SapHana:
-                case ServerTypes.PowerOLAP:
+                case ServerTypes.PowerOlap:
                 case ServerTypes.Olation:
                 case ServerTypes.Ixnelia:
                 case ServerTypes.Atoti:

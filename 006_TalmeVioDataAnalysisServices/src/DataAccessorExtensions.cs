@@ -374,10 +374,11 @@ namespace TalmeVio.Data.AnalysisServices
 
         public static bool IsAnalysisServicesServer(this ServerTypes type)
         {
-            return (type == ServerTypes.MSSQLAnalysisServices ||
-                    type == ServerTypes.MSSQLAnalysisServicesOlap ||
-                    type == ServerTypes.Unknown ||
-                    type == ServerTypes.MSSQLAnalysisServicesTabular);
+            return (type == ServerTypes.AS2000 ||
+                    type == ServerTypes.AS2005 ||
+                    type == ServerTypes.AS2008 ||
+                    type == ServerTypes.AS2008WithParameters ||
+                    type == ServerTypes.Unknown);
         }
 
         /// <summary>

@@ -144,5 +144,10 @@ namespace TalmeVio.Data.AnalysisServices
         /// Essbase via the Oracle Analytics Cloud REST API provider
         /// </summary>
         EssbaseRest,
+
+        /// <summary>
+        /// Not known (no connection type or version that names a server)
+        /// </summary>
+        Unknown,
     }
 }

@@ -128,7 +128,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
         private string GetColumnClause(MeasureColumn measCol) {
             // OLAP servers take the measure's unique name. Others take the measure group name and
             // the SQL column name, both bracketed.
-            if (_query.ServerType == ServerTypes.Olap) {
+            if (_query.ServerType == ServerTypes.AS2008) {
                 return measCol.UniqueName;
             } else {
 

@@ -17,7 +17,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
 		protected override void WriteSet(StringBuilder sbMdx)
 		{
 			// An Undefined server type writes the inner set with no Exists wrapper.
-			if (m_Query.ServerType != ServerTypes.Undefined) {
+			if (m_Query.ServerType != ServerTypes.Unknown) {
 
 				sbMdx.Append("Exists( ");
 				InnerSet.WriteMdx(sbMdx);

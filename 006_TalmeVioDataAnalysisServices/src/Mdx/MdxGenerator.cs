@@ -458,7 +458,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // SSAS always gets one UPDATE CUBE statement per write, even when batching is asked
             // for. Other servers put all writes into one statement with the assignments separated
             // by commas.
-            if (!options.UseBatches || de.GetServerType(Conn) == ServerTypes.SSAS)
+            if (!options.UseBatches || de.GetServerType(Conn) == ServerTypes.AS2008)
             {
                 foreach (var write in Writes)
                 {
@@ -719,7 +719,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
 
             //This is a limitation set in the Aps models
-            if (query.ServerType == ServerTypes.SSAS && axis.Dimensions.Count != 1)
+            if (query.ServerType == ServerTypes.AS2008 && axis.Dimensions.Count != 1)
             {
                 return null;
             }

@@ -761,7 +761,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             // The dimension-specific resolution applies only on MSAS while an axis is being
             // written. Every other case uses CurrentMember.
-            if (m_Query.ServerType == ServerTypes.MSAS && Axis.QueryAxes.Contains(m_Query.State.Writing.Axis))
+            if (m_Query.ServerType == ServerTypes.AS2008 && Axis.QueryAxes.Contains(m_Query.State.Writing.Axis))
             {
                 Dimension originalDimension = m_Query.Report.FindDimension(dim.UniqueName);
                 // A different instance from the report's own dimension indicates a modified copy.

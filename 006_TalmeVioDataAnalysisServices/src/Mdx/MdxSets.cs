@@ -394,7 +394,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
     {
       // For MSOLAP the inner set is written bare with no NonEmpty wrapper, and any NonEmpty slice
       // is not written. On every other server, "NonEmpty( set[, slice] )" is written.
-      if (m_Query.ServerType != ServerTypes.MSOLAP)
+      if (m_Query.ServerType != ServerTypes.AS2008)
       {
         sbMdx.Append("NonEmpty( ");
 
@@ -532,7 +532,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           break;
 
         case SortingType.Reverse:
-          if (m_Query.ServerType != ServerTypes.MSOLAP)
+          if (m_Query.ServerType != ServerTypes.AS2008)
           {
             // Reversal opens Generate here. The matching end clause names the set and indexes it
             // backwards. MSOLAP writes nothing for reversal at either end.
@@ -576,7 +576,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // For caption sorts, MSOLAP and other servers both use Member_Caption. For key sorts,
             // MSOLAP uses Properties("Key") and other servers use Member_Key.
             propertyToSort =
-              m_Query.ServerType == ServerTypes.MSOLAP ? "Properties(\"Key\")" : "Member_Key";
+              m_Query.ServerType == ServerTypes.AS2008 ? "Properties(\"Key\")" : "Member_Key";
           }
           
 
@@ -691,7 +691,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           break;
 
         case SortingType.Reverse:
-          if (m_Query.ServerType != ServerTypes.MSOLAP)
+          if (m_Query.ServerType != ServerTypes.AS2008)
           {
             // Take the Last N members from an ordered set, and select each member again so the result is not hierarchical (no parent members).
             // We've already written out an Order function to get the first part.

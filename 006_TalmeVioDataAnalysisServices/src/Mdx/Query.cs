@@ -544,7 +544,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 				isMdxExpr = true;
 
-				if (ServerType == ServerTypes.ActivePivot)
+				if (ServerType == ServerTypes.Atoti)
 				{
 					// this matches ATQ-173 where this function can be called within a property. but this isn't valid within property context
 					string errorHanding = Report.WarnOnInvalidMembers ? "Error" : "Ignore"; // edge case: doesn't match up with member function error handling which can also be "Null"
@@ -560,7 +560,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				}
 			}
 
-			if (memMode == CustomSelectionItem.MemberModes.DisplayingKey && ServerType == ServerTypes.ActivePivot)
+			if (memMode == CustomSelectionItem.MemberModes.DisplayingKey && ServerType == ServerTypes.Atoti)
 			{
 				isMdxExpr = true;
 
@@ -1525,7 +1525,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 		private List<string> GetMdxCellProperties(StringCollection cellProperties)
 		{
-			if (ServerType == ServerTypes.SqlServerAnalysisServices)
+			if (ServerType == ServerTypes.AS2008)
 			{
 				// list of properties that are not real properties and are handled by TalmeVio on SSAS
 
@@ -1627,7 +1627,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				case ServerTypes.Essbase:
 				case ServerTypes.EssbaseRest:
 					return propName;
-				case ServerTypes.SqlServerAnalysisServices:
+				case ServerTypes.AS2008:
 					// On SSAS, "Caption" is mapped to MEMBER_CAPTION. Essbase takes the bare
 					// property name without Properties().
 					if (propName == "Caption")
@@ -1642,7 +1642,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			// On SSAS, MEMBER_CAPTION is always requested whenever other dimension properties are
 			// requested.
-			if (ServerType == ServerTypes.SqlServerAnalysisServices && writtenProps.Count > 0 && !writtenProps.Contains("MEMBER_CAPTION"))
+			if (ServerType == ServerTypes.AS2008 && writtenProps.Count > 0 && !writtenProps.Contains("MEMBER_CAPTION"))
 			{
 				yield return "MEMBER_CAPTION";
 			}

@@ -358,8 +358,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             switch (this.m_Query.ServerType)
             {
-                case ServerTypes.MicrosoftSql2022Ssas:
-                case ServerTypes.MicrosoftSql2025Ssas:
+                case ServerTypes.AS2008:
                     // These server types test the level through the LEVEL_UNIQUE_NAME property
                     // string instead of the IS operator.
                     return hierarchy.UniqueName + ".CurrentMember.Properties(\"LEVEL_UNIQUE_NAME\") = \"" + levelUN + "\"";
@@ -414,9 +413,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 switch (this.m_Query.ServerType)
                 {
-                    case ServerTypes.GenericODBCProvider:
-                    case ServerTypes.MSDASQL:
-                    case ServerTypes.MicrosoftCubeGenerator:
+                    case ServerTypes.Generic:
                         return "Lower";
                     default:
                         return "LCase";
@@ -446,8 +443,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             switch (this.m_Query.ServerType)
             {
-                case ServerTypes.MicrosoftCubeGenerator:
-                case ServerTypes.GenericODBCProvider:
+                case ServerTypes.Generic:
                     // For these server types, captions are searched through MEMBER_NAME instead.
                     if (property == "MEMBER_CAPTION")
                     {

@@ -423,8 +423,8 @@ namespace TalmeVio.Data.AnalysisServices
 						ok = false;
 					}
 				}
-				else if (requestedTextDriver == TextDrivers.JetOdbc || requestedTextDriver == TextDrivers.JetUnicodeOdbc ||
-						   requestedTextDriver == TextDrivers.AceOdbc || requestedTextDriver == TextDrivers.AceUnicodeOdbc)
+				else if (requestedTextDriver == TextDrivers.MicrosoftAccessTextDriverAscii || requestedTextDriver == TextDrivers.MicrosoftTextDriverAscii ||
+						   requestedTextDriver == TextDrivers.MicrosoftAccessTextDriver || requestedTextDriver == TextDrivers.MicrosoftTextDriver)
 				{
 					string[] odbcDrivers = GetOdbcDriverNames();
 					_logger.Verbose("GetOdbcDriverNames returned {drivers}", odbcDrivers);
@@ -696,7 +696,7 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					// Without data, measures are typed as float and all other columns as text; the
 					// file gets headers only.
-					var type = (measures.Any(measure => measure.Field == columnName) ? DataTypes.Numeric : DataTypes.Unknown);
+					var type = (measures.Any(measure => measure.Field == columnName) ? DataTypes.Numeric : DataTypes.Other);
 					writer.OnHeader(new RowsetColumn(i, columnName, columnName, type, 0));
 					++i;
 				}
@@ -876,7 +876,7 @@ namespace TalmeVio.Data.AnalysisServices
 										   select level))
 					{
 						var textField = $"XL3_ColumnCalculation_{_calcIndex}";
-						var textColumn = new RowsetColumnCalculation(Schema.Count, textField, textField, DataTypes.Unknown);
+						var textColumn = new RowsetColumnCalculation(Schema.Count, textField, textField, DataTypes.Other);
 						_headerWriter.WriteLine("Col" + (textColumn.Index + 1) + "=\"" + EscapeFieldName(textColumn) + "\" " + GetDataType(textColumn.DataType));
 						Schema.Add(textColumn);
 						calcs.Add(textColumn);
@@ -896,7 +896,7 @@ namespace TalmeVio.Data.AnalysisServices
 									   select level))
 				{
 					var textField = $"XL3_ColumnCalculation_{_calcIndex}";
-					var textColumn = new RowsetColumnCalculation(Schema.Count, textField, textField, DataTypes.Unknown);
+					var textColumn = new RowsetColumnCalculation(Schema.Count, textField, textField, DataTypes.Other);
 					_headerWriter.WriteLine("Col" + (textColumn.Index + 1) + "=\"" + EscapeFieldName(textColumn) + "\" " + GetDataType(textColumn.DataType));
 					Schema.Add(textColumn);
 					calcs.Add(textColumn);
@@ -942,7 +942,7 @@ namespace TalmeVio.Data.AnalysisServices
 						return "Double";
 					case DataTypes.DateTime:
 						return "DateTime";
-					case DataTypes.Unknown:
+					case DataTypes.Other:
 					default:
 						return "Text";
 				}
@@ -1243,13 +1243,13 @@ namespace TalmeVio.Data.AnalysisServices
 						// Look in InstalledDrivers key
 						manProvType = "TalmeVio.Data.CsvClient";
 						break;
-					case TextDrivers.JetOdbc:
-					case TextDrivers.AceOdbc:
+					case TextDrivers.MicrosoftAccessTextDriverAscii:
+					case TextDrivers.MicrosoftAccessTextDriver:
 						connStr = "Driver=Microsoft Access Text Driver (*.txt, *.csv);Dbq=" +
 							System.IO.Path.GetDirectoryName(FilePath) +
 							// There is no binding to work out the character set 
 							";CharacterSet=" + _encoding.CodePage.ToString() + ";";
-						if (_textDriver == TextDrivers.AceOdbc)
+						if (_textDriver == TextDrivers.MicrosoftAccessTextDriver)
 						{
 							// Doesn't seem to name the ODBCException class the same as most drivers
 							connStr = "Provider=MSDASQL;" + connStr;
@@ -1259,13 +1259,13 @@ namespace TalmeVio.Data.AnalysisServices
 							manProvType = "System.Data.Odbc";
 						}
 						break;
-					case TextDrivers.AceUnicodeOdbc:
-					case TextDrivers.JetUnicodeOdbc:
+					case TextDrivers.MicrosoftTextDriver:
+					case TextDrivers.MicrosoftTextDriverAscii:
 						connStr = "Driver={Microsoft Text Driver (*.txt; *.csv)};Dbq=" +
 							System.IO.Path.GetDirectoryName(FilePath) +
 							// There is no binding to work out the character set 
 							";CharacterSet=" + _encoding.CodePage.ToString() + ";";
-						if (_textDriver == TextDrivers.AceUnicodeOdbc)
+						if (_textDriver == TextDrivers.MicrosoftTextDriver)
 						{
 							// Doesn't seem to name the ODBCException class the same as most drivers
 							connStr = "Provider=MSDASQL;" + connStr;
@@ -1663,7 +1663,7 @@ namespace TalmeVio.Data.AnalysisServices
 								case DataTypes.DateTime:
 									colChild.SetAttribute("type", "xs:dateTime");
 									break;
-								case DataTypes.Unknown:
+								case DataTypes.Other:
 									var childSimpleType = AddChildWithNamespace(doc, colChild, "xs", "simpleType", "http://www.w3.org/2001/XMLSchema");
 									var childRestriction = AddChildWithNamespace(doc, childSimpleType, "xs", "restriction", "http://www.w3.org/2001/XMLSchema");
 									childRestriction.SetAttribute("base", "xs:string");
@@ -1793,7 +1793,7 @@ namespace TalmeVio.Data.AnalysisServices
 						// it to zero to avoid errors due to the table storage mode join for measure groups
 						if (meas.Aggregate == AggregateTypes.CountDistinct && np == NullProcessing.Automatic)
 						{
-							np = NullProcessing.Zero;
+							np = NullProcessing.ZeroOrBlank;
 						}
 						AddChild(doc, sourceChild, "NullProcessing", np.ToString());
 					}
@@ -2223,7 +2223,7 @@ namespace TalmeVio.Data.AnalysisServices
 				if (nameField != null)
 				{
 					// this has to be a real string of course
-					AddColumn(attrChild, "NameColumn", nameField, DataTypes.Unknown);
+					AddColumn(attrChild, "NameColumn", nameField, DataTypes.Other);
 
 					// As we currently have no member properties, we should order by the key
 					// fields in case they are not alphabetical (e.g. WeekAbs) - both these options are the same
@@ -2252,21 +2252,21 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					switch (level.Calculation)
 					{
-						case CalculationTypes.Date:
-						case CalculationTypes.DateTime:
+						case CalculationTypes.DateNumber:
+						case CalculationTypes.DateName:
 							return "Date";
-						case CalculationTypes.DayNo:
-						case CalculationTypes.WeekDay:
+						case CalculationTypes.DayNumber:
+						case CalculationTypes.WeekdayName:
 							return "Days";
-						case CalculationTypes.MonthNo:
-						case CalculationTypes.Month:
-						case CalculationTypes.MonthContinuous:
-						case CalculationTypes.YearMonth:
+						case CalculationTypes.MonthNumber:
+						case CalculationTypes.MonthName:
+						case CalculationTypes.MonthAndYearNumber:
+						case CalculationTypes.MonthAndYearName:
 							return "Months";
-						case CalculationTypes.Quarter:
-						case CalculationTypes.QuarterContinuous:
-						case CalculationTypes.QuarterCal:
-						case CalculationTypes.QuarterCalContinuous:
+						case CalculationTypes.QuarterNumber:
+						case CalculationTypes.QuarterAndYearNumber:
+						case CalculationTypes.QuarterName:
+						case CalculationTypes.QuarterAndYearName:
 							return "Quarters";
 						case CalculationTypes.Year:
 							return "Years";
@@ -2381,7 +2381,7 @@ namespace TalmeVio.Data.AnalysisServices
 						return;
 					// String sizes are never below 255; a missing column gives 0, which rises to
 					// 255.
-					case DataTypes.Unknown:
+					case DataTypes.Other:
 						dataType = "WChar";
 						int? columnSize = (from c in columns where c.FieldName == fieldName select c).FirstOrDefault()?.Size;
 						dataSize = columnSize.GetValueOrDefault();

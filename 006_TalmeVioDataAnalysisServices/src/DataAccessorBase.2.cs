@@ -396,8 +396,6 @@ namespace TalmeVio.Data.AnalysisServices
                         return false;
                     }
                     return (type.IsAnalysisServices()
-                    || type == ConnectionType.BpcAdoXmlaUnsecure
-                    || type == ConnectionType.DatabricksXmla
                     || type.IsTalmeVioMultidimensional());
                 case "DAX_VAR":
                     return ((type.IsAnalysisServices()) && (GetServerMode(Conn) == ServerMode.Tabular) && (DaxSupportsVar(Conn)));

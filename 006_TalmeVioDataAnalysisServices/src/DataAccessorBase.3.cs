@@ -160,7 +160,7 @@ namespace TalmeVio.Data.AnalysisServices
 			Dictionary<string, string> hierProps;
 			// Unlike RebuildDimensions, this throws when no OnInvalidDimension handler is
 			// attached, because there is no collection to remove the dimension from.
-			if (!TryGetOlapRow(conn, Schemas.Hierarchies, dim.UniqueName, (int) Hier.HIERARCHY_UNIQUE_NAME, out hierProps))
+			if (!TryGetOlapRow(conn, Schemas.Hierarchies, dim.UniqueName, 5, out hierProps))
 			{
 				LogMissingObject(dim.UniqueName, "Hierarchy");
 
@@ -210,7 +210,7 @@ namespace TalmeVio.Data.AnalysisServices
 				var dim = dimensions[i];
 
 				Dictionary<string, string> hierProps;
-				if (!TryGetOlapRow(conn, Schemas.Hierarchies, dim.UniqueName, (int) Hier.HIERARCHY_UNIQUE_NAME, out hierProps))
+				if (!TryGetOlapRow(conn, Schemas.Hierarchies, dim.UniqueName, 5, out hierProps))
 				{
 					LogMissingObject(dim.UniqueName, "Hierarchy");
 
@@ -372,7 +372,7 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			// A replacement is looked up only when a provider id is stored and the old name no
 			// longer resolves. Otherwise null means "keep the name".
-			if (!providerId.IsNullOrEmpty() && !TryGetOlapRow(conn, Schemas.Hierarchies, uniqueName, (int) Hier.HIERARCHY_UNIQUE_NAME, out _))
+			if (!providerId.IsNullOrEmpty() && !TryGetOlapRow(conn, Schemas.Hierarchies, uniqueName, 5, out _))
 			{
 				return GetUpdatedHierarchy(conn, providerId);
 			}

@@ -930,7 +930,7 @@ namespace TalmeVio.Data.AnalysisServices
             // is chosen, and the provider supports the property. In every other case null means no
             // extra command properties.
             if (!rep.WarnOnInvalidMembers 
-                && rep.CustomSelectionItemMemberMode != CustomSelectionItem.MemberModes.Default 
+                && rep.CustomSelectionItemMemberMode != CustomSelectionItem.MemberModes.Validate 
                 && GetProviderSupportsProp(rep.Connection, "MDX_MISSING_MEMBER_MODE"))
             {
                 return new MdxCommandPropertyCollection() { new MdxCommandProperty("MDXMissingMemberMode", "Ignore") };

@@ -453,13 +453,13 @@ namespace TalmeVio.Data.AnalysisServices
                 // looks the member up and checks its hierarchy.
                 switch (mode)
                 {
-                    case CustomSelectionItem.MemberModes.Member:
+                    case CustomSelectionItem.MemberModes.UniqueName:
                         return cap;
 
-                    case CustomSelectionItem.MemberModes.MemberName:
+                    case CustomSelectionItem.MemberModes.Caption:
                         return FixMemberName(cap, dim);
 
-                    case CustomSelectionItem.MemberModes.MemberUniqueKey:
+                    case CustomSelectionItem.MemberModes.Key:
                         return FixMemberNameAsKeyInternal(cap, dim);
                 }
 

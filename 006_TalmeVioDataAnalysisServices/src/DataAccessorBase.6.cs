@@ -601,28 +601,25 @@ namespace TalmeVio.Data.AnalysisServices
 			switch (type)
 			{
 			case ConnectionType.PowerPivot:
-			case ConnectionType.PowerBIAdomd:
-			case ConnectionType.LocalDataRetrieverModel:
-			case ConnectionType.LocalDataRetrieverRawData:
-			case ConnectionType.LocalDataRetriever2BIMData:
-			case ConnectionType.LocalDataRetriever2BIMMetadata:
-			case ConnectionType.MicrosoftAS2BIM:
-			case ConnectionType.MicrosoftAS2BIMData:
-				return QueryTypes.All;
-			case ConnectionType.PowerBIAsApi:
-				return QueryTypes.DaxOnly;
+			case ConnectionType.PowerPivotNative:
+			case ConnectionType.PowerBiDesktop:
+			case ConnectionType.PowerBiCloudXmla:
+			case ConnectionType.AnalysisServicesTabularVertipaq:
+				return QueryTypes.Mdx | QueryTypes.Dax;
+			case ConnectionType.PowerBiCloud:
+				return QueryTypes.Dax;
 			case ConnectionType.AnalysisServices:
 			case ConnectionType.AnalysisServicesCom:
 			case ConnectionType.Excel:
 				break;
 			default:
-				return QueryTypes.MdxOnly;
+				return QueryTypes.Mdx;
 			}
 			// Servers older than SQL Server 2012 are always treated as MDX only, before any mode
 			// is read.
 			if (GetServerVersion(Conn) < SqlServer2012)
 			{
-				return QueryTypes.MdxOnly;
+				return QueryTypes.Mdx;
 			}
 			// The value 2 is compared against the integer cast of ServerMode that GetDatabaseProp
 			// returns for this property. Any other mode gives MDX only.
@@ -632,25 +629,25 @@ namespace TalmeVio.Data.AnalysisServices
 				switch ((ServerTabularMode)Convert.ToInt32(GetDatabaseProp(Conn, "CALROTIA_TABULAR_MODE")))
 				{
 				case ServerTabularMode.InMemory:
-					return QueryTypes.All;
+					return QueryTypes.Mdx | QueryTypes.Dax;
 				case ServerTabularMode.InMemoryWithDirectQuery:
 					// In the two mixed modes, the DirectQueryMode connection property can override
 					// the result. Without that property, in-memory-first allows both languages and
 					// direct-query-first allows only DAX.
-					return GetConnectionDirectQueryTypes(Conn, QueryTypes.All);
+					return GetConnectionDirectQueryTypes(Conn, QueryTypes.Mdx | QueryTypes.Dax);
 				case ServerTabularMode.DirectQueryWithInMemory:
-					return GetConnectionDirectQueryTypes(Conn, QueryTypes.DaxOnly);
+					return GetConnectionDirectQueryTypes(Conn, QueryTypes.Dax);
 				case ServerTabularMode.DirectQuery:
 					// Pure DirectQuery accepts MDX only from SQL Server 2016 onward; older servers
 					// get DAX only.
 					if (DirectQuerySupportsMdx(Conn))
 					{
-						return QueryTypes.All;
+						return QueryTypes.Mdx | QueryTypes.Dax;
 					}
-					return QueryTypes.DaxOnly;
+					return QueryTypes.Dax;
 				}
 			}
-			return QueryTypes.MdxOnly;
+			return QueryTypes.Mdx;
 		}
 
 		private bool DirectQuerySupportsMdx(Connection Conn)
@@ -671,11 +668,11 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (string.Equals(value, "InMemory", StringComparison.InvariantCultureIgnoreCase))
 				{
-					return QueryTypes.All;
+					return QueryTypes.Mdx | QueryTypes.Dax;
 				}
 				if (string.Equals(value, "DirectQuery", StringComparison.InvariantCultureIgnoreCase))
 				{
-					return QueryTypes.DaxOnly;
+					return QueryTypes.Dax;
 				}
 			}
 			return defaultValue;
@@ -684,7 +681,7 @@ namespace TalmeVio.Data.AnalysisServices
 		/// <summary>Determines if a connection type can be tabular.  Although a definite answer requires checking the database, this is a useful shortcut.</summary>
 		protected bool CouldBeTabular(ConnectionType type)
 		{
-			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesCom)
+			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBiDesktop && type != ConnectionType.PowerBiCloud && type != ConnectionType.AnalysisServicesCom)
 			{
 				return false;
 			}

@@ -463,7 +463,7 @@ namespace TalmeVio.Data.AnalysisServices
                 // then stored under this custom key.
                 return GetCustomProp(Conn, Schemas.Cubes, Conn.Cube.Value, 2, Prop, Props =>
                 {
-                    if (GetUsableQueryTypes(Conn).HasFlag(QueryTypes.DmvSupport))
+                    if (GetUsableQueryTypes(Conn).HasFlag(QueryTypes.Dax))
                     {
                         var hier = GetCubeMeasureHier(Conn);
                         if (hier == null)

@@ -640,7 +640,7 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			// All three conditions must hold: the connection property is set, it reads as true,
 			// and the connection supports MDX-to-DAX queries.
-			return Conn.Properties.TryGetValue("XL3_USE_TABULAR_TRANSLATION_AS_CAPTION", out var TabularTranslation) && SchemaStringToBool(TabularTranslation) && GetUsableQueryTypes(Conn).HasFlag(QueryTypes.MdxToDax);
+			return Conn.Properties.TryGetValue("XL3_USE_TABULAR_TRANSLATION_AS_CAPTION", out var TabularTranslation) && SchemaStringToBool(TabularTranslation) && GetUsableQueryTypes(Conn).HasFlag(QueryTypes.Dax);
 		}
 
 		protected virtual QueryReaderHandler CreateQueryReaderHandler(Connection Conn, QueryReaderHandler Handler)

@@ -56,6 +56,11 @@ namespace TalmeVio.Data.AnalysisServices
 
         private bool disposed;
 
+        // Index of the unique-name restriction in the MDSCHEMA_DIMENSIONS/HIERARCHIES/LEVELS rowsets.
+        protected const int RESTRICTION_POSITION_FOR_DIMENSIONS = 4;
+        protected const int RESTRICTION_POSITION_FOR_HIERARCHIES = 5;
+        protected const int RESTRICTION_POSITION_FOR_LEVELS = 6;
+
         private static System.Version SqlServer2012 = new System.Version(11, 0);
         private static System.Version SqlServer2012SP1 = new System.Version(11, 0, 3000, 0);
         private static System.Version SqlServer2014 = new System.Version(12, 0, 0, 0);
@@ -620,10 +625,10 @@ namespace TalmeVio.Data.AnalysisServices
 
             switch (Conn.Type)
             {
-                case ConnectionType.PowerPivotInMemory:
+                case ConnectionType.AnalysisServicesTabularVertipaq:
                     TryAddPropToConnectionString(Conn, sb, "DirectQueryMode", "InMemory");
                     break;
-                case ConnectionType.PowerPivotDirectQuery:
+                case ConnectionType.AnalysisServicesTabularDirectQuery:
                     TryAddPropToConnectionString(Conn, sb, "DirectQueryMode", "DirectQuery");
                     break;
             }

@@ -317,7 +317,7 @@ namespace TalmeVio.Data.AnalysisServices
             return list;
         }
 
-        public static bool RestrictionIsType<T>(object[] Restrictions, int index)
+        public static bool RestrictionIsType<T>(this object[] Restrictions, int index)
         {
             if (index < Restrictions.Length)
             {

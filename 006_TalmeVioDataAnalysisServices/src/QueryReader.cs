@@ -1267,7 +1267,7 @@ namespace TalmeVio.Data.AnalysisServices
                                 {
                                     caption = _schemaLevelAlias.Resolve(un, caption, lvlname, props);
                                 }
-                                infos.Add(new MemberInfo(un, caption, lvlnumber, lvlname, dispinfo, props));
+                                infos.Add(new MemberInfo(un, caption, lvlnumber, lvlname, dispinfo, props, MemberInfo.MemberTypes.Member));
                             }
                             _reader._xmlreader.Read();
                             break;

@@ -65,26 +65,26 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
             // it is compared with the value of the right-hand tuple.
             if (Filter.RightDimensions.Count == 0) {
                 switch (Filter.ValueComparisonType) {
-                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.WithValue:
+                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.UseValue:
                     default:
                         AddFilterCondition(sbMdx, VariableToString(Filter.Value), VariableToString(Filter.Value2));
                         break;
-                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.WithNullValue:
+                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.UseNull:
                         // "Null" here is the marker that AddFilterCondition turns into an IsEmpty
                         // test.
                         AddFilterCondition(sbMdx, "Null", VariableToString(null));
                         break;
-                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.WithValueOrNull:
+                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.UseValueAndNull:
                         AddFilterCondition(sbMdx, VariableToString(Filter.Value), VariableToString(Filter.Value2));
                         sbMdx.Append(" And ");
                         AddFilterCondition(sbMdx, "Null", VariableToString(null));
                         break;
-                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.WithValueOrNoValue:
+                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.UseValueOrNull:
                         AddFilterCondition(sbMdx, VariableToString(Filter.Value), VariableToString(Filter.Value2));
                         sbMdx.Append(" Or ");
                         AddFilterCondition(sbMdx, "Null", VariableToString(null));
                         break;
-                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.WithTextValue:
+                    case TalmeVio.Data.ReportDefinition.Filter.ValueComparisonTypes.UseText:
                         AddTextFilterCondition(sbMdx);
                         break;
                 }

@@ -125,7 +125,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     e,
                     mem = e.Current
                 })
-                .Where(a => a.mem.MemberType == MemberInfo.MemberTypes.Regular)
+                .Where(a => a.mem.MemberType == MemberInfo.MemberTypes.Member)
                 .Select(a => a.mem.UniqueName)
                 .ToList();
 
@@ -1671,15 +1671,15 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             filter.Value = new DoubleVariable(0);
             if (ranking.ExcludeNulls && ranking.ExcludeZeroes)
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeZerosOrNull;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValueAndNull;
             }
             else if (ranking.ExcludeNulls)
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeNull;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseNull;
             }
             else
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeZeros;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
             }
 
             // If ranking includes slicing, then it should not double filter
@@ -2156,7 +2156,6 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             switch (Conn.Type)
             {
                 case ConnectionType.SapBW:
-                case ConnectionType.SAP_BW_Offline:
                     props = "SAP VARIABLES";
                     break;
                 case ConnectionType.Essbase:
@@ -2361,7 +2360,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // PTD Each
             if (hasLevelYears && hasLevelQuarters && hasLevelMonths)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PeriodToDate, AggPTDMDX));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PeriodsToDate, AggPTDMDX));
             }
 
             // Without a time hierarchy, the moving window is built with Lag. For a count of 3 this
@@ -2371,36 +2370,36 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 : "{__XL3DATE__.CurrentMember.Lag(__XL3COUNT__ - 1):__XL3DATE__.CurrentMember}";
 
             // Moving Average
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.MovingAverage, "Avg(" + lastPeriodsParam + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RollingAverage, "Avg(" + lastPeriodsParam + ", __XL3MEASURE__)"));
 
             // Moving Total
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.MovingTotal, "__XL3AGG__(" + lastPeriodsParam + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RollingTotal, "__XL3AGG__(" + lastPeriodsParam + ", __XL3MEASURE__)"));
 
             // Total to Date
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.TotalToDate, "__XL3AGG__({NULL:__XL3DATE__.CurrentMember}, __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotal, "__XL3AGG__({NULL:__XL3DATE__.CurrentMember}, __XL3MEASURE__)"));
 
             // Running Total
             if (inContextOfReport)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotal, "RUNNINGTOTAL(__XL3DATE__,__XL3MEASURE__)", isReportCalc: true));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotalInReport, "RUNNINGTOTAL(__XL3DATE__,__XL3MEASURE__)", isReportCalc: true));
             }
 
             // Opening
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.Opening, "(__XL3MEASURE__, OpeningPeriod(__XL3LEVEL__))"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningValue, "(__XL3MEASURE__, OpeningPeriod(__XL3LEVEL__))"));
 
             // Opening Non Empty
             if (usingGenerate)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningNonEmpty, "(__XL3MEASURE__, Head( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningValueNonEmpty, "(__XL3MEASURE__, Head( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
             }
 
             // Closing
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.Closing, "(__XL3MEASURE__, ClosingPeriod (__XL3LEVEL__))"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingValue, "(__XL3MEASURE__, ClosingPeriod (__XL3LEVEL__))"));
 
             // Closing Non Empty
             if (usingGenerate)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingNonEmpty, "(__XL3MEASURE__, Tail( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingValueNonEmpty, "(__XL3MEASURE__, Tail( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
             }
 
             var PrevMemberMDX = "__XL3DATE__.CurrentMember.PrevMember";
@@ -2409,41 +2408,41 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             var ParaMDX = "(__XL3MEASURE__, " + ParallelPeriodsMDX + ")";
 
             // Prior Period
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriod, PrevMDX));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriod, PrevMDX));
 
             // Prior Period Indicator
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriodIndicator, "(__XL3MEASURE__) - " + PrevMDX));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriodDelta, "(__XL3MEASURE__) - " + PrevMDX));
 
             // Prior Period Indicator Percent
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriodIndicatorPercent, "IIf( " + PrevMDX + " = 0, NULL, ((__XL3MEASURE__) - " + PrevMDX + ") / " + PrevMDX + " )", "0.00%"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriodDeltaPct, "IIf( " + PrevMDX + " = 0, NULL, ((__XL3MEASURE__) - " + PrevMDX + ") / " + PrevMDX + " )", "0.00%"));
 
             // Parallel Period Last Year
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYear, ParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYear, ParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Period Last Year Indicator
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYearIndicator, "(__XL3MEASURE__) - " + ParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearDelta, "(__XL3MEASURE__) - " + ParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Period Last Year Indicator Percent
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYearIndicatorPercent, "IIf( " + ParaMDX + " = 0, NULL, ((__XL3MEASURE__) - " + ParaMDX + ") / " + ParaMDX + " )", "0.00%", levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearDeltaPct, "IIf( " + ParaMDX + " = 0, NULL, ((__XL3MEASURE__) - " + ParaMDX + ") / " + ParaMDX + " )", "0.00%", levelType: LevelTypes.IsYears));
 
             var PTDParaMDX = "__XL3AGG__(PeriodsToDate(__XL3LEVEL__, " + ParallelPeriodsMDX + "), __XL3MEASURE__)";
 
             // Parallel Year To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodYearToDate, PTDParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearToDate, PTDParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Quarter To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodQuarterToDate, PTDParaMDX, levelType: LevelTypes.IsQuarters));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousQuarterToDate, PTDParaMDX, levelType: LevelTypes.IsQuarters));
 
             // Parallel Month To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMonthToDate, PTDParaMDX, levelType: LevelTypes.IsMonths));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousMonthToDate, PTDParaMDX, levelType: LevelTypes.IsMonths));
 
             var ParaPastMDX = "LastPeriods(__XL3COUNT__, " + ParallelPeriodsMDX + ")";
 
             // Moving Average
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMovingAverage, "Avg(" + ParaPastMDX + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearRollingAverage, "Avg(" + ParaPastMDX + ", __XL3MEASURE__)"));
 
             // Moving Total
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMovingTotal, "__XL3AGG__(" + ParaPastMDX + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearRollingTotal, "__XL3AGG__(" + ParaPastMDX + ", __XL3MEASURE__)"));
 
             return lst;
         }

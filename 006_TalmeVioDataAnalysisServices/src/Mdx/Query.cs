@@ -314,7 +314,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 		public static string GetCubeName(Connection conn)
 		{
-			if (conn.Type == ConnectionType.DataProxy)
+			if (conn.Type == ConnectionType.TalmeVioDataProxy)
 			{
 				// Data Proxy will know to handle this
 				// Uses the catalog defined in the data proxy connection resource
@@ -537,7 +537,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			isMdxExpr = false;
 
-			if (SupportsMemberUniqueNameByCaptionReturnsSet && memMode == CustomSelectionItem.MemberModes.DisplayingCaption)
+			if (SupportsMemberUniqueNameByCaptionReturnsSet && memMode == CustomSelectionItem.MemberModes.Caption)
 			{
 				// AtoTi returns a set when calling member uniquename by caption.
 				// See reqBug# 23020
@@ -560,7 +560,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				}
 			}
 
-			if (memMode == CustomSelectionItem.MemberModes.DisplayingKey && ServerType == ServerTypes.Atoti)
+			if (memMode == CustomSelectionItem.MemberModes.Key && ServerType == ServerTypes.Atoti)
 			{
 				isMdxExpr = true;
 
@@ -1429,12 +1429,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				// All others use the axis number.
 				switch (this.m_Report.Connection.Type)
 				{
-					case ConnectionType.GhostLake:
-					case ConnectionType.SqlServerAnalysisServicesHttpMsm:
-					case ConnectionType.SqlServerAnalysisServicesXmlAMsm:
-					case ConnectionType.SqlServerAnalysisServicesXmlAEnterprise:
-					case ConnectionType.SqlServerAnalysisServicesXmlA:
-					case ConnectionType.SqlServerAnalysisServicesOffline:
+					case ConnectionType.AnalysisServices:
+					case ConnectionType.AnalysisServicesCom:
+					case ConnectionType.AnalysisServicesAzure:
+					case ConnectionType.AnalysisServicesLocalCube:
 						{
 							return GetMdxAxisName(axes);
 						}

@@ -111,7 +111,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             string[][] memberAliasResolved = null;
             // Batch lookup only in Default mode, with known hierarchies and provider support;
             // otherwise every entry resolves one by one.
-            if (validationMode == CustomSelectionItem.MemberModes.Default
+            if (validationMode == CustomSelectionItem.MemberModes.Validate
                 && dimensionality != null
                 && m_Query.DataEngine.GetConnectionSupportsProp(m_Query.Report.Connection, "MEM_FROM_ALIAS"))
             {
@@ -159,7 +159,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     if (isblank)
                     {
                         // Blank -> error
-                        if (tupleArray.BlankHandling == CustomSelectionItem.BlankHandling.MakeInvalid)
+                        if (tupleArray.BlankHandling == CustomSelectionItem.BlankHandling.Error)
                         {
                             var cstr = string.Join(", ", Enumerable.Range(startHierarchyIndex, endHierarchyIndex - startHierarchyIndex + 1).Select(h => getStr(tup, h) ?? "<blank>"));
                             throw new ArgumentException(
@@ -172,7 +172,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         
                         // Blank -> aggregate
                         if (hierarchyIndex < endHierarchyIndex
-                            && tupleArray.BlankHandling == CustomSelectionItem.BlankHandling.AggregateUp)
+                            && tupleArray.BlankHandling == CustomSelectionItem.BlankHandling.CopyPrevious)
                         {
                             var repeatMember = lastUniqueName[hierarchyIndex - startHierarchyIndex];
                             if (!repeatMember.IsNullOrEmpty())

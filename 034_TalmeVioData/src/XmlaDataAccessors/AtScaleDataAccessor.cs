@@ -34,7 +34,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
         /// </summary>
         public override Data.Access.QueryTypes GetUsableQueryTypes(Connection Conn)
         {
-            return Data.Access.QueryTypes.SqlOnly | Data.Access.QueryTypes.CustomInstruction;
+            return Data.Access.QueryTypes.Sql;
         }
 
         private bool UseRelationalAccessorForQuery(ITableQuery Query)

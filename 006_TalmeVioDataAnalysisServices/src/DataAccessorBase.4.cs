@@ -685,7 +685,7 @@ namespace TalmeVio.Data.AnalysisServices
              // override handles it.
              if (TryGetExceptionErrorCode(conn, ex, out var errorCode) &&
                  errorCode == CubeDoesNotExistOrNotProcessed &&
-                 cause == ExceptionCauses.CannotOpenCube)
+                 cause == ExceptionCauses.CubeDoesNotExistOrNotProcessed)
                  return true;
             return false;
         }

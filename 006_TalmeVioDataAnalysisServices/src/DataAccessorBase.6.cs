@@ -1,4 +1,5 @@
 using System;
+using Tuple = System.Tuple;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -736,7 +737,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (GetServerVersion(Conn) < SqlServer2012)
 				{
-					return ServerMode.Default;
+					return ServerMode.Multidimensional;
 				}
 				List<Dictionary<string, string>> list;
 				using (LockConnections())
@@ -748,21 +749,21 @@ namespace TalmeVio.Data.AnalysisServices
 				// instead of an error.
 				if (list == null || list.Count == 0 || !list[0].ContainsKey("METADATA"))
 				{
-					return ServerMode.Default;
+					return ServerMode.Multidimensional;
 				}
 				// An unrecognised ServerMode setting also gives Default.
 				string text = DataAccessorBase.ReadSetting(list[0]["METADATA"], "ddl300:ServerMode");
 				if (text == "SharePoint")
 				{
-					return ServerMode.SharePointList;
+					return ServerMode.SharePoint;
 				}
 				if (text == "Tabular")
 				{
 					return ServerMode.Tabular;
 				}
-				return ServerMode.Default;
+				return ServerMode.Multidimensional;
 			}
-			return ServerMode.Default;
+			return ServerMode.Multidimensional;
 		}
 
 		protected virtual List<Dictionary<string, string>> RetrieveServerModeRowset(Connection Conn)
@@ -816,7 +817,7 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			// The mode is read on a best-effort basis. If reading it fails, the connection is left
 			// exactly as it is.
-			ServerMode mode = ServerMode.Default;
+			ServerMode mode = ServerMode.Multidimensional;
 			bool modeKnown;
 			try
 			{
@@ -827,7 +828,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				modeKnown = false;
 			}
-			if (modeKnown && mode == ServerMode.SharePointList)
+			if (modeKnown && mode == ServerMode.SharePoint)
 			{
 				List<Dictionary<string, string>> catalogs = GetCatalogs(Conn, null);
 				// The database is replaced only when the server lists exactly one catalog and its

@@ -27,7 +27,7 @@ namespace TalmeVio.Data.AnalysisServices
 
         public List<Dictionary<String, String>> GetTableColumns(Connection Conn, String TableName, bool includeHidden = false)
         {
-            return GetTableColumns(Conn, TableName, includeHidden, TableColumnTypes.Column);
+            return GetTableColumns(Conn, TableName, includeHidden, TableColumnTypes.Standard);
         }
 
         public List<Dictionary<String, String>> GetTableMeasures(Connection Conn, String TableName, bool includeHidden = false)
@@ -97,7 +97,7 @@ namespace TalmeVio.Data.AnalysisServices
             // "DateTime". All column kinds and hidden columns are included, so only the name and
             // type decide.
             return GetTableColumns(conn, table["XL3_TABLE_NAME"], true,
-                    TableColumnTypes.Column | TableColumnTypes.Kpi | TableColumnTypes.Measure | TableColumnTypes.Metric)
+                    TableColumnTypes.Standard | TableColumnTypes.Kpi | TableColumnTypes.Measure | TableColumnTypes.Metric)
                     .Where(c => c["XL3_COLUMN_NAME"] == table["XL3_KEY_COLUMN"] && c["XL3_COLUMN_DATATYPE"] == @"DateTime")
                     .FirstOrDefault();
         }
@@ -215,7 +215,7 @@ namespace TalmeVio.Data.AnalysisServices
             queryName = null;
             caption = null;
             isHidden = false;
-            type = TableColumnTypes.Column;
+            type = TableColumnTypes.Standard;
             formatString = null;
             orderBy = null;
             summary = null;
@@ -233,7 +233,7 @@ namespace TalmeVio.Data.AnalysisServices
                         // bi:Property and bi:Measure share one block, and the element name alone
                         // decides the starting type. Later steps may still turn a measure into a
                         // KPI or a column into the excluded row-number type.
-                        type = annotationNode.Name == @"bi:Measure" ? TableColumnTypes.Measure : TableColumnTypes.Column;
+                        type = annotationNode.Name == @"bi:Measure" ? TableColumnTypes.Measure : TableColumnTypes.Standard;
 
                         if (annotationNode.Attributes[@"ReferenceName"] != null)
                         {
@@ -314,7 +314,7 @@ namespace TalmeVio.Data.AnalysisServices
                             }
                         }
 
-                        if (type == TableColumnTypes.Column)
+                        if (type == TableColumnTypes.Standard)
                         {
                             //if row-number, hide it
                             if (annotationNode.Attributes[@"Contents"] != null && annotationNode.Attributes[@"Contents"].Value == @"RowNumber" && annotationNode.Attributes[@"Stability"] != null && annotationNode.Attributes[@"Stability"].Value == @"RowNumber")
@@ -322,7 +322,7 @@ namespace TalmeVio.Data.AnalysisServices
                                 // Marks a row-number column with every flag outside Any, so a
                                 // filter that asks for Any or any mix of column, measure, KPI or
                                 // metric never picks it up.
-                                type = ~TableColumnTypes.Any;
+                                type = ~TableColumnTypes.All;
                             }
                         }
                         else if (type == TableColumnTypes.Measure)

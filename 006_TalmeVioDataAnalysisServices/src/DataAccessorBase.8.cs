@@ -427,7 +427,7 @@ namespace TalmeVio.Data.AnalysisServices
     public Dictionary<string, int> GetColumnMemberCounts(Connection Conn, string Table)
     {
       var tblInfo = GetTable(Conn, Table);
-      var columns = GetTableColumns(Conn, Table, false, TableColumnTypes.Column);
+      var columns = GetTableColumns(Conn, Table, false, TableColumnTypes.Standard);
       StringBuilder dax = new StringBuilder("evaluate(summarize(" + tblInfo["XL3_TABLE_QUERY_NAME"]);
       foreach (var c in columns)
       {

@@ -2,6 +2,7 @@
 #pragma warning disable CA1310
 #pragma warning disable CA2100
 using System;
+using Tuple = System.Tuple;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
@@ -225,13 +226,13 @@ namespace TalmeVio.Data.AnalysisServices
 			Column Result;
 			switch ((TableColumnTypes)Int32.Parse(col["CALROTIA_COLUMN_USAGE"]))
 			{
-				case TableColumnTypes.Attribute:
+				case TableColumnTypes.Standard:
 					Result = new TableColumn(col["CALROTIA_TABLE_NAME"], col["CALROTIA_COLUMN_NAME"]);
 					break;
 				case TableColumnTypes.Measure:
 					Result = new Measure(col["CALROTIA_TABLE_NAME"], col["CALROTIA_COLUMN_NAME"]);
 					break;
-				case TableColumnTypes.KPI:
+				case TableColumnTypes.Kpi:
 					Result = new KpiPart(col["CALROTIA_TABLE_NAME"], col["CALROTIA_COLUMN_NAME"]);
 					break;
 				default:

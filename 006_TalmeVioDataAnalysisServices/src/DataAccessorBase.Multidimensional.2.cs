@@ -247,7 +247,7 @@ namespace TalmeVio.Data.AnalysisServices
                         item["LEVEL_UNIQUE_NAME"] = mi.LevelName;
                         // Every member from this path is reported as regular, whatever its actual
                         // type.
-                        item["MEMBER_TYPE"] = ((int)MemberTypes.Regular).ToString();
+                        item["MEMBER_TYPE"] = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString();
                         if (mi.Props.IsNotNullOrEmpty())
                         {
                             foreach (var kp in mi.Props)
@@ -513,7 +513,7 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 return GetCustomProp(Conn, Schemas.Cubes, Conn.Cube.Value, 2, Prop, Props =>
                 {
-                    return BoolToSchemaString(GetServerMode(Conn) == ServerMode.SSASMultiUsers);
+                    return BoolToSchemaString(GetServerMode(Conn) == ServerMode.Multidimensional);
                 });
             }
 

@@ -277,7 +277,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             int Type = System.Convert.ToInt32(GetMemberProp(Conn, UniqueName, "MEMBER_TYPE"));
             // A missing MEMBER_TYPE converts to 0 through Convert.ToInt32(null).
-            return (Type != (int)MemberTypes.Calculated && !SchemaStringToBool(GetMemberProp(Conn, UniqueName, "XL3_HAS_CHILDREN")));
+            return (Type != (int)TalmeVio.View.MemberType.MDMEMBER_TYPE_FORMULA && !SchemaStringToBool(GetMemberProp(Conn, UniqueName, "XL3_HAS_CHILDREN")));
         }
 
         // Gets the custom member properties - the member properties that are standard are not included.

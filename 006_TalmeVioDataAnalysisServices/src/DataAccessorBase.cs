@@ -61,6 +61,13 @@ namespace TalmeVio.Data.AnalysisServices
         protected const int RESTRICTION_POSITION_FOR_HIERARCHIES = 5;
         protected const int RESTRICTION_POSITION_FOR_LEVELS = 6;
 
+        /// <summary>The report's dimension type for a rowset DIMENSION_TYPE (MD_DIMTYPE: 1 time, 2 measure, any other standard).</summary>
+        protected static DimensionTypes DimensionTypeFromProvider(string dimensionType)
+        {
+            int.TryParse(dimensionType, NumberStyles.Integer, CultureInfo.InvariantCulture, out int type);
+            return type == 1 ? DimensionTypes.Date : type == 2 ? DimensionTypes.Measures : DimensionTypes.Standard;
+        }
+
         private static System.Version SqlServer2012 = new System.Version(11, 0);
         private static System.Version SqlServer2012SP1 = new System.Version(11, 0, 3000, 0);
         private static System.Version SqlServer2014 = new System.Version(12, 0, 0, 0);
@@ -845,7 +852,7 @@ namespace TalmeVio.Data.AnalysisServices
                     case SessionCalculationType.DaxMeasure:
                         RegisterCalcDaxMeasure(sessionConnection, (TalmeVio.Data.TabularDefinition.SessionDaxMeasure)mo);
                         break;
-                    case SessionCalculationType.MdxScript:
+                    case SessionCalculationType.Script:
                         RegisterCalcScript(sessionConnection, (SessionScript)mo);
                         break;
                     default:

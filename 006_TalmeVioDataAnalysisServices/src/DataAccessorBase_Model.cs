@@ -427,7 +427,7 @@ namespace TalmeVio.Data.AnalysisServices
                     columnInfo.TryGetValue(encColName, out var displayFolder);
 
                     // KPI?
-                    if (usage == TableColumnTypes.KpiMeasure)
+                    if (usage == TableColumnTypes.Kpi)
                     {
                         var nsm = CreateCsdlNamespaceManager(columnNode.OwnerDocument);
 
@@ -443,10 +443,10 @@ namespace TalmeVio.Data.AnalysisServices
                         dic["XL3_TABLEKPI_ORIGMEASCOLUMNNAME"] = encColName;
                         dic["XL3_TABLEKPI_STATUSIMG"] = statusImg;
                         dic["XL3_TABLEKPI_PART"] = ((int)ReportDefinition.KpiParts.Value).ToString();
-                        dic["XL3_TABLEKPI_TABLEANDCOLUMN_QUERY_NAME"] = GetColumnQueryName(tablename, encColName, TableColumnTypes.KpiMeasure);
+                        dic["XL3_TABLEKPI_TABLEANDCOLUMN_QUERY_NAME"] = GetColumnQueryName(tablename, encColName, TableColumnTypes.Kpi);
                         // The part number is appended to the table and column name so that the
                         // value, goal, status and trend rows each get a distinct cache key.
-                        dic["XL3_TABLEKPI_TABLECOLUMNANDPART"] = GetColumnQueryName(tablename, encColName, TableColumnTypes.KpiMeasure) + ((int) ReportDefinition.KpiParts.Value).ToString();
+                        dic["XL3_TABLEKPI_TABLECOLUMNANDPART"] = GetColumnQueryName(tablename, encColName, TableColumnTypes.Kpi) + ((int) ReportDefinition.KpiParts.Value).ToString();
                         dic["XL3_TABLEKPI_SUMMARY"] = summary;
                         dic["XL3_TABLEKPI_LONGDESC"] = longDesc;
                         dic["XL3_TABLEKPI_DISPLAYFOLDER"] = displayFolder;
@@ -487,8 +487,8 @@ namespace TalmeVio.Data.AnalysisServices
                                 dic["XL3_TABLEKPI_ORIGMEASCOLUMNNAME"] = encColName;
                                 dic["XL3_TABLEKPI_STATUSIMG"] = statusImg;
                                 dic["XL3_TABLEKPI_PART"] = ((int) partType).ToString();
-                                dic["XL3_TABLEKPI_TABLEANDCOLUMN_QUERY_NAME"] = GetColumnQueryName(tablename, compEncColName, TableColumnTypes.KpiMeasure);
-                                dic["XL3_TABLEKPI_TABLECOLUMNANDPART"] = GetColumnQueryName(tablename, compEncColName, TableColumnTypes.KpiMeasure) + ((int)partType).ToString();
+                                dic["XL3_TABLEKPI_TABLEANDCOLUMN_QUERY_NAME"] = GetColumnQueryName(tablename, compEncColName, TableColumnTypes.Kpi);
+                                dic["XL3_TABLEKPI_TABLECOLUMNANDPART"] = GetColumnQueryName(tablename, compEncColName, TableColumnTypes.Kpi) + ((int)partType).ToString();
 
                                 kpiparts.Add(dic);
                             }

@@ -35,13 +35,13 @@ namespace TalmeVio.Data.AnalysisServices
 		/// </summary>
 		public static bool UseGenerateForCrossJoins(Axis axis)
 		{
-			// Modes other than CrossJoin and Union fall through to the set-function check, like
-			// CrossJoin.
+			// Modes other than LinkedThroughAxis and Standalone fall through to the set-function check, like
+			// LinkedThroughAxis.
 			switch (axis.SetCombinationMode)
 			{
-				case AxisSetCombinationModes.CrossJoin:
+				case AxisSetCombinationModes.LinkedThroughAxis:
 					break;
-				case AxisSetCombinationModes.Union:
+				case AxisSetCombinationModes.Standalone:
 					return false;
 			}
 			foreach (var dim in axis.Dimensions)

@@ -309,7 +309,7 @@ namespace TalmeVio.Data.AnalysisServices
                 }
 
                 string table = tblSourceCol["XL3_TABLE_NAME"];
-                var cols = _de.GetTableColumns(_conn, table, true, TabularDefinition.TableColumnTypes.DataColumn);
+                var cols = _de.GetTableColumns(_conn, table, true, TabularDefinition.TableColumnTypes.Standard);
 
                 Dictionary<string, string> tblKeyCol = null;
 

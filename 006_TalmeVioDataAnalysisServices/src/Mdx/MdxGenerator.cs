@@ -1493,7 +1493,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 RankFunction func;
                 switch (rank.QueryStyle)
                 {
-                    case QueryStyles.MDX:
+                    case QueryStyles.TalmeVio:
                         func = new RankFunction(query);
                         func.Ranking = rank;
                         // When nulls or zeros are excluded, the ranking works on a filtered input.
@@ -1534,7 +1534,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 FilterFunction func;
                 var filt = (Filter)setFunction;
-                if (filt.QueryStyle == QueryStyles.MDX)
+                if (filt.QueryStyle == QueryStyles.TalmeVio)
                 {
                     func = new FilterFunction(query);
                 }
@@ -1712,10 +1712,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             switch (Mode)
             {
-                case SetFunctionCombinationModes.Add:
-                case SetFunctionCombinationModes.AddDistinct:
-                    // All is only set for AddDistinct, and Add leaves it false.
-                    return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.AddDistinct) };
+                case SetFunctionCombinationModes.Union:
+                case SetFunctionCombinationModes.UnionAll:
+                    // All is only set for UnionAll, and Union leaves it false.
+                    return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.UnionAll) };
                 case SetFunctionCombinationModes.Intersection:
                     return new IntersectSetsFunction(query);
                 case SetFunctionCombinationModes.Exclude:
@@ -1810,7 +1810,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 agg.InnerSet = ne;
 
                 var membername = query.DataEngine.FixMemberName(query.GetWithMemberCaption(), dimToSubtotal.UniqueName);
-                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, otherProps: otherProps);
+                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, true, otherProps);
 
                 aggmdx = "IIF(" + membername + " = 0, NULL, " + membername + ")";
             }
@@ -1821,7 +1821,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
             // The outer member is always registered, either wrapping the helper member or holding
             // the aggregate directly.
-            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, otherProps: otherProps);
+            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, true, otherProps);
             return dimToSubtotalMSN;
         }
 
@@ -2177,11 +2177,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         var name = v.Name;
                         var include = v.Include.Value;
                         var comp = v.Comparison.Value;
-                        if (comp == ComparisonOperators.PeriodRange || comp == ComparisonOperators.NotPeriodRange)
+                        if (comp == ComparisonOperators.Between || comp == ComparisonOperators.NotBetween)
                         {
-                            if (comp == ComparisonOperators.NotPeriodRange)
+                            if (comp == ComparisonOperators.NotBetween)
                             {
-                                // NotPeriodRange is written as the opposite INCLUDING/EXCLUDING
+                                // NotBetween is written as the opposite INCLUDING/EXCLUDING
                                 // over the same range.
                                 include = !include;
                             }

@@ -864,7 +864,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			WithObjectAdded(WithObjectTypes.Set, m_WithSets.Count - 1);
 		}
 
-		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible)
+		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible = true)
 		{
 			RegisterWithMember(Dimension, Name, Definition, Visible, null);
 		}

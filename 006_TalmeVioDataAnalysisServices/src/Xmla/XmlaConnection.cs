@@ -969,7 +969,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                     ["CHILDREN_CARDINALITY"] = (mem.HasChildren?1:0).ToString(CultureInfo.InvariantCulture),
                     ["LEVEL_NUMBER"] = mem.LevelNumber.ToString(CultureInfo.InvariantCulture),
                     ["LEVEL_UNIQUE_NAME"] = mem.LevelName,
-                    ["MEMBER_TYPE"] = ((int)MemberTypes.Regular).ToString(CultureInfo.InvariantCulture)
+                    ["MEMBER_TYPE"] = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString(CultureInfo.InvariantCulture)
                 });
             }
             return new List<Dictionary<string, string>>();

@@ -6,6 +6,7 @@ namespace TalmeVio.Data.Access
     public enum ServerStates
     {
         Available,
-        Unavailable
+        Unavailable,
+        Unknown
     }
 }

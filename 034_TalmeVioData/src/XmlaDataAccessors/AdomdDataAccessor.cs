@@ -210,7 +210,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
         {
             try
             {
-                if (GetServerModeIfKnown(conn) == ServerMode.tabular)
+                if (GetServerModeIfKnown(conn) == ServerMode.Tabular)
                 {
                     return TryGetErrorCodeForTabularSsas(ex, out errorCode);
                 }

@@ -105,7 +105,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Azure
             {
                 // The original exception is always rethrown. This step only saves the tenant so a
                 // later attempt can use it.
-                if (ex is XmlaConnectionException || ex is ConnectionException)
+                if (ex is XmlaException || ex is ConnectionException)
                 {
                     if (!conn.Properties.ContainsKey("XL3_TENANT"))
                     {

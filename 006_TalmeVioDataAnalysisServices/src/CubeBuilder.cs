@@ -478,7 +478,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				// The handler must run the query and drive this writer through headers and data
 				// before it returns, since Schema is read straight afterwards.
-				OnExecuteQueryReaderRequired(this, new EventArgs<Tuple<object, RowsetReaderHandler>>(Tuple.Create(info.Database.PreparedDataSource, writer as RowsetReaderHandler)));
+				OnExecuteQueryReaderRequired(this, new EventArgs<Tuple<object, RowsetReaderHandler>>(Tuple.Create((object)info.Database.PreparedDataSource, writer as RowsetReaderHandler)));
 				columns = writer.Schema;
 				schemaPath = writer.SchemaPath;
 				calculatedColumns = writer.CalculatedColumns;
@@ -589,7 +589,6 @@ namespace TalmeVio.Data.AnalysisServices
 				case RelationalConnectionType.SQLServer:
 				case RelationalConnectionType.Oracle:
 				case RelationalConnectionType.ODBC:
-				case RelationalConnectionType.OLEDBSnowflake:
 					return true;
 				default:
 					return false;
@@ -1058,7 +1057,7 @@ namespace TalmeVio.Data.AnalysisServices
 					}
 					else
 					{
-						text = _extractHelper.GetCalculationPart(calc.Type, Value, ref sort);
+						text = _extractHelper.GetCalculationPart(calc.Type, Value, out sort);
 					}
 
 					++Column;

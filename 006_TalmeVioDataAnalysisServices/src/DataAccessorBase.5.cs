@@ -237,7 +237,7 @@ namespace TalmeVio.Data.AnalysisServices
         {            
             switch (Report.LayoutType)
             {
-                case Report.LayoutTypes.Tabular:
+                case Report.LayoutTypes.MultiDimensional:
                     var convertor = new QueryToRowsetReaderConvertor(CurrentCulture, Handler, this, Report.Connection, null)
                     {
                         ConvertRowMemberPropertiesToColumns = Report.LayoutOptions.ConvertRowMemberPropertiesToColumns,
@@ -279,7 +279,7 @@ namespace TalmeVio.Data.AnalysisServices
                     }
 
                     break;
-                case Report.LayoutTypes.Rowset:
+                case Report.LayoutTypes.Relational:
                     string Mdx;
 
                     using (var mdxGen = CreateMdxGenerator())

@@ -18,10 +18,9 @@ namespace TalmeVio.Data.AnalysisServices
     public abstract partial class DataAccessorBase : AccessorBase, IDataAccessor
     {
         /// <summary>
-        /// Entries resolved from a caption or key are kept at high priority for a duration of 300
-        /// in the cache's unit.
+        /// Entries resolved from a caption or key are kept until changed (set in the static constructor).
         /// </summary>
-        private static PolicyItem MemberFromCaptionOrKey_CachePolicy = new() { duration = 300, priority = enCachePriority.High };
+        private static PolicyItem MemberFromCaptionOrKey_CachePolicy;
 
 
 
@@ -145,7 +144,7 @@ namespace TalmeVio.Data.AnalysisServices
         protected virtual List<Dictionary<string, string>> GetMemberChildrenImpl(Connection Conn, string UniqueName, long start, long count, string[] props)
         {
             var hierUn = GetMemberProp(Conn, UniqueName, "HIERARCHY_UNIQUE_NAME");
-            var selection = new MemberSelection(InitMember(Conn, UniqueName), MemberSelectionType.ChildrenOfExcluding);
+            var selection = new MemberSelection(InitMember(Conn, UniqueName), MemberSelectionType.Children, 0);
             return GetMembersImpl(Conn, hierUn, selection, start, count, props);
         }
 
@@ -248,7 +247,7 @@ namespace TalmeVio.Data.AnalysisServices
                         // Every member from this path is reported as regular, whatever its actual
                         // type.
                         item["MEMBER_TYPE"] = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString();
-                        if (mi.Props.IsNotNullOrEmpty())
+                        if (mi.Props != null && mi.Props.Count > 0)
                         {
                             foreach (var kp in mi.Props)
                             {

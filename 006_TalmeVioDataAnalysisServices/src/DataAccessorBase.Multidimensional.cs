@@ -12,6 +12,7 @@ using TalmeVio.Data.Cache;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Extensions;
 using ReportDef = TalmeVio.Data.ReportDefinition;
+using Member = TalmeVio.Data.ReportDefinition.Member;
 using TalmeVio.Data.ReportDefinition.CustomMembers;
 using TalmeVio.Logging;
 using System.Data;

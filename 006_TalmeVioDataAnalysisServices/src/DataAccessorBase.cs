@@ -613,7 +613,7 @@ namespace TalmeVio.Data.AnalysisServices
             string datasource = Conn.Server.Value;
             // For token authentication, the token travels as an authToken query parameter on the
             // data source rather than as a separate property.
-            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.Token)
+            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.Pat)
                 datasource += "?authToken=" + Conn.Properties["XL3_AUTHTOKEN"];
 
             TryAddPropToConnectionString(Conn, sb, "Data Source", datasource);

@@ -51,6 +51,18 @@ namespace TalmeVio.Data.AnalysisServices
         public string With { get; set; }
     }
 
+    /// <summary>A drillthrough whose RETURN clause is written from a resultset definition.</summary>
+    [Serializable]
+    public class MdxDrillthroughReturnClauseInstruction : MdxInstructionBase
+    {
+        public MdxDrillthroughReturnClauseInstruction(TalmeVio.Data.ReportDefinition.Drillthrough.ResultsetDefinition definition)
+        {
+            Definition = definition;
+        }
+
+        public TalmeVio.Data.ReportDefinition.Drillthrough.ResultsetDefinition Definition { get; }
+    }
+
     /// <summary>A named script or process on the server, run with the given variables.</summary>
     [Serializable]
     public class ExecutableScriptInstruction : CustomInstruction

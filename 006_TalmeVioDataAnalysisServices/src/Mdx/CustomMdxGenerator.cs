@@ -653,18 +653,18 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			switch (rank.RankWithin)
 			{
-				case RankCalculatedMember.RankWithinTypes.BreakDimensionsEntireAxis:
+				case RankCalculatedMember.RankWithinTypes.Axis:
 				{
 					AxisFunction ax = new AxisFunction(q, rank.AxisToRank);
 					return ax.Mdx;
 				}
-				case RankCalculatedMember.RankWithinTypes.BreakDimensionsLayer:
-				case RankCalculatedMember.RankWithinTypes.BreakDimensionsSet:
+				case RankCalculatedMember.RankWithinTypes.Level:
+				case RankCalculatedMember.RankWithinTypes.Siblings:
 				{
 					// Layer ranks among all members of each current member's level, while Set
 					// ranks only among its siblings. Each set is crossed with "*" to match the
 					// member tuple.
-					string bracket = rank.RankWithin == RankCalculatedMember.RankWithinTypes.BreakDimensionsLayer ? "Level.Members" : "Siblings";
+					string bracket = rank.RankWithin == RankCalculatedMember.RankWithinTypes.Level ? "Level.Members" : "Siblings";
 					StringBuilder sets = new StringBuilder("(");
 					string separator = "";
 					foreach (Dimension item in q.Report.Axes[rank.AxisToRank].Dimensions)
@@ -863,7 +863,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					}
 					else
 					{
-						member = new MemberSelection(DataAccessor.InitMember(Connection, All), MemberSelectionType.Member);
+						member = new MemberSelection(DataAccessor.InitMember(Connection, All), MemberSelectionType.Member, 0);
 					}
 
 					if (member != null)

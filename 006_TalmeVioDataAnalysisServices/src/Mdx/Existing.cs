@@ -7,7 +7,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
 		internal static bool UseInWithClauseAggregates(Query query)
 		{
 			// Applies only when the report asks for Existing and the server is Analysis Services.
-			return query.Report.WhereClauseUseExisting && query.ServerType.IsAnalysisServices();
+			return query.Report.WhereClauseUseExisting && query.ServerType.IsAnalysisServicesServer();
 		}
 
 

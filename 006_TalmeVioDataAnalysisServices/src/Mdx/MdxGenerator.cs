@@ -1063,14 +1063,14 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
 
             // Custom MDX Function or Member
-            if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxFunction)
+            if (dim.MdxOverrideMethod == MdxOverrideMethods.WholeDimension)
             {
                 funcsafter.InnerSet = new StringFunction(query)
                 {
                     SetDefinition = dim.MdxOverride
                 };
             }
-            else if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxMember)
+            else if (dim.MdxOverrideMethod == MdxOverrideMethods.SingleMember)
             {
                 var memberName = query.DataEngine.FixMemberName(query.GetWithMemberCaption(), dim.UniqueName);
                 query.RegisterWithMember(dim.UniqueName, memberName, dim.MdxOverride);
@@ -1087,7 +1087,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 MdxSet H;
 
-                if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxSet)  // Custom MDX Set
+                if (dim.MdxOverrideMethod == MdxOverrideMethods.InnerSet)  // Custom MDX Set
                 {
                     H = new StringFunction(query) { SetDefinition = dim.MdxOverride };
                 }
@@ -1696,7 +1696,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 }
 
                 filter_dim.MemberSelections.Clear();
-                filter_dim.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Selections, 0));
+                filter_dim.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Member, 0));
             }
 
             var filterFunc = new FilterFunction(query);
@@ -1755,7 +1755,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         throw new Exception("You must select individual members on filters.");
                     }
 
-                    if (item.SelectionType != MemberSelectionType.Selections)
+                    if (item.SelectionType != MemberSelectionType.Member)
                     {
                         throw new Exception("You must select individual members on filters.");
                     }

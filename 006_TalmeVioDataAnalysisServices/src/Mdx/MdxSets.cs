@@ -303,7 +303,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
           // No dimension -> no selection
           sbMdx.Append("{ }");          
         }
-        else if (!string.IsNullOrEmpty(Dimension.MdxOverride) && (Dimension.MdxOverrideMethod != MdxOverrideMethods.Default))
+        else if (!string.IsNullOrEmpty(Dimension.MdxOverride) && (Dimension.MdxOverrideMethod != MdxOverrideMethods.None))
         {
           sbMdx.Append(Dimension.MdxOverride);
         }

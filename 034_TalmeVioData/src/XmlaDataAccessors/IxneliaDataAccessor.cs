@@ -54,7 +54,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             }
 
             // after sign-in, the token is stored in XL3_SECURITYTOKEN as a JSON string 
-            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.OpenIdConnect)
+            if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 if (!Conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out string securityTokenJson))
                 {
@@ -108,7 +108,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 
         protected override bool TryGetExceptionErrorCodeImpl(Connection conn, Exception ex, out int errorCode)
         {
-            if (conn.AuthenticationType == AuthenticationTypes.OpenIdConnect 
+            if (conn.AuthenticationType == AuthenticationTypes.OAuth 
                 && conn.Properties.ContainsKey("XL3_SECURITYTOKEN") 
                 && IsUnauthorizedException(ex))
             {

@@ -662,7 +662,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			{
 				Dimension measuresDimension = rep.MeasuresDimension;
 				measuresDimension.Move(Axes.Columns);
-				measuresDimension.MdxOverrideMethod = MdxOverrideMethods.Full;
+				measuresDimension.MdxOverrideMethod = MdxOverrideMethods.WholeDimension;
 				measuresDimension.MdxOverride = "{ }";
 			}
 			MemberInfoReader memberInfoReader = new MemberInfoReader();

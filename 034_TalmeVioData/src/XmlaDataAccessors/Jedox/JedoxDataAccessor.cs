@@ -569,7 +569,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Jedox
 
                 Dimension rowsdim = rep.FindDimension(hier);
                 rowsdim.Move(Axes.Columns);
-                rowsdim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.IncludeChildren, 0));
+                rowsdim.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.SelfAndChildren, 0));
 
                 // Narrowing casts: start or count above int.MaxValue wrap around.
                 rowsdim.SetFunctions.Add(new Subset() { TakeFrom = Subset.TakeFromPlaces.Head, Start = new IntVariable((int)start), Count = new IntVariable((int)count) });

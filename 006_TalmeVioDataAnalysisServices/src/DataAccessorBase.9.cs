@@ -283,7 +283,7 @@ namespace TalmeVio.Data.AnalysisServices
 				HQC.Caption = Props["CALROTIA_TABLEHIER_CAPTION"];
 				HQC.DisplayFolder = Props["CALROTIA_TABLEHIER_DISPLAYFOLDER"];
 				// A hierarchy spans several columns, so it has no single data type of its own.
-				HQC.DataType = DataTypes.Unknown;
+				HQC.DataType = DataTypes.Other;
 				HQC.Index = int.Parse(Props["CALROTIA_TABLEHIER_INDEX"]);
 
 				foreach (var ld in HQC.DrillLevels)

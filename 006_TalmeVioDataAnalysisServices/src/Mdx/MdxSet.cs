@@ -105,7 +105,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 string lun = l["LEVEL_UNIQUE_NAME"];
 
-                if (m_Query.DataEngine.GetMemberPropertiesByLevel(m_Query.Report.Connection, lun).Any(lp => lp["PROPERTY_NAME"] == property))
+                if (m_Query.DataEngine.GetMemberPropertiesByLevel(m_Query.Report.Connection, lun, false, false).Any(lp => lp["PROPERTY_NAME"] == property))
                 {
                     lst.Add(lun);
                 }

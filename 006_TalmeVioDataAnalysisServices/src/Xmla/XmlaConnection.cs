@@ -842,7 +842,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                             var resp = _httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeoutTokenSource.Token).Result;
                             return resp;
                         } catch(Exception ex) when(cancellingTokenSource.IsCancellationRequested) {
-                            throw new QueryCancelledException("Query cancelled by the user.", innerException: ex);
+                            throw new QueryCancelledException("Query cancelled by the user.", ex);
                         } catch(Exception ex) when(commandTimeoutTokenSource.IsCancellationRequested) {
                             throw new TimeoutException($"Request to {req.RequestUri} timed out after {commandTimeout} seconds.", ex);
                         } catch(Exception ex) {

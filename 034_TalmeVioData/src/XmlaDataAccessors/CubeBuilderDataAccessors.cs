@@ -469,7 +469,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
         {
             // The hashes are combined with seed 17 and factor 31 in the order the variables are
             // listed, so the same values in a different order give a different key.
-            return GetVariableHashCodes(conn).GetHashCode(17, 31);
+            return HashCodeExtensions.GetHashCode(GetVariableHashCodes(conn), 17, 31);
         }
         private IEnumerable<int> GetVariableHashCodes(Connection conn)
         {
@@ -494,7 +494,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             // Otherwise, does it have any sort of hash code
             if (val is Array arr)
             {
-                return arr.GetHashCode(17, 31);
+                return HashCodeExtensions.GetHashCode(arr, 17, 31);
             }
             else
             {

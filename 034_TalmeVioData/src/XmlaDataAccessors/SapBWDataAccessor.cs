@@ -94,7 +94,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 			foreach (var pn in propNames)
 			{
 				searchParam.Property = pn;
-				var members = this.SearchMembers(Conn, Hierarchy, searchParam);
+				var members = this.SearchMembers(Conn, Hierarchy, searchParam, null);
 
 				if (members.Count == 1)
 				{

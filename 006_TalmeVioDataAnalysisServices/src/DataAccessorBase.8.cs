@@ -305,11 +305,11 @@ namespace TalmeVio.Data.AnalysisServices
     {
       HashSet<string> tables = new HashSet<string>();
       tables.Add(Table);
-      if (direction.HasFlag(Relationship.RelationshipCardinality.Foreign))
+      if (direction.HasFlag(Relationship.RelationshipCardinality.ManyToOne))
       {
         AddForeignTables(relations, tables, Table);
       }
-      if (direction.HasFlag(Relationship.RelationshipCardinality.Primary))
+      if (direction.HasFlag(Relationship.RelationshipCardinality.OneToMany))
       {
         // The loop runs over a snapshot because AddPrimaryTables adds to the set, and changing a
         // HashSet while enumerating it throws. The primary expansion starts from the input table
@@ -588,7 +588,7 @@ namespace TalmeVio.Data.AnalysisServices
       if (Count > 0)
       {
         string orderByColName = GetTableColumnProp(Conn, TableName, ColumnName, "XL3_ORDER_BY_COLUMN");
-        Column orderByCol;
+        TabularDefinition.Column orderByCol;
         if (string.IsNullOrEmpty(orderByColName))
         {
           orderByCol = column;

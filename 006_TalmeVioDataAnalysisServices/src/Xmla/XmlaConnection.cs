@@ -598,7 +598,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
             var req = new HttpRequestMessage(method, DataSourceUrl);
             if(_authenticationType == AuthenticationTypes.Basic) {
                 if(UserID == null || Password == null) {
-                    throw new ConnectionException($"No username/password specified.", ConnectionException.Reasons.MissingCredentials);
+                    throw new ConnectionException($"No username/password specified.", ConnectionException.Reasons.RequiresLogon);
                 }
                 var authHeader = UserID + ":" + Password;
                 req.Headers.Authorization = new AuthenticationHeaderValue(

@@ -115,7 +115,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 // A missing token fails fast as a security failure, before any request is sent.
                 if (!Conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var token))
                 {
-                    throw new ConnectionException("No access token found", ConnectionException.Reasons.ConnectSecurity);
+                    throw new ConnectionException("No access token found", ConnectionException.Reasons.RequiresLogon);
                 }
                 string accessToken;
                 // The stored token may be a JSON token object or a raw access-token string. If it

@@ -60,7 +60,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 {
                     // OpenID Connect with a password cannot connect before sign-in has stored a
                     // token.
-                    throw new ConnectionException("No access token found", ConnectionException.Reasons.InvalidAccount);
+                    throw new ConnectionException("No access token found", ConnectionException.Reasons.RequiresLogon);
                 }
 
                 var tokenInfo = JsonConvert.DeserializeObject<Identity.OAuthTokenInfo>(securityTokenJson);

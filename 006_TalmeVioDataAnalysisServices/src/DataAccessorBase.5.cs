@@ -237,7 +237,7 @@ namespace TalmeVio.Data.AnalysisServices
         {            
             switch (Report.LayoutType)
             {
-                case Report.LayoutTypes.Tabular:
+                case Report.LayoutTypes.MultiDimensional:
                     var convertor = new QueryToRowsetReaderConvertor(CurrentCulture, Handler, this, Report.Connection, null)
                     {
                         ConvertRowMemberPropertiesToColumns = Report.LayoutOptions.ConvertRowMemberPropertiesToColumns,
@@ -279,7 +279,7 @@ namespace TalmeVio.Data.AnalysisServices
                     }
 
                     break;
-                case Report.LayoutTypes.Rowset:
+                case Report.LayoutTypes.Relational:
                     string Mdx;
 
                     using (var mdxGen = CreateMdxGenerator())
@@ -453,13 +453,13 @@ namespace TalmeVio.Data.AnalysisServices
                 // looks the member up and checks its hierarchy.
                 switch (mode)
                 {
-                    case CustomSelectionItem.MemberModes.Member:
+                    case CustomSelectionItem.MemberModes.UniqueName:
                         return cap;
 
-                    case CustomSelectionItem.MemberModes.MemberName:
+                    case CustomSelectionItem.MemberModes.Caption:
                         return FixMemberName(cap, dim);
 
-                    case CustomSelectionItem.MemberModes.MemberUniqueKey:
+                    case CustomSelectionItem.MemberModes.Key:
                         return FixMemberNameAsKeyInternal(cap, dim);
                 }
 

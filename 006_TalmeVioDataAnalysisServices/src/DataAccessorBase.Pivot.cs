@@ -277,7 +277,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             int Type = System.Convert.ToInt32(GetMemberProp(Conn, UniqueName, "MEMBER_TYPE"));
             // A missing MEMBER_TYPE converts to 0 through Convert.ToInt32(null).
-            return (Type != (int)MemberTypes.Calculated && !SchemaStringToBool(GetMemberProp(Conn, UniqueName, "XL3_HAS_CHILDREN")));
+            return (Type != (int)TalmeVio.View.MemberType.MDMEMBER_TYPE_FORMULA && !SchemaStringToBool(GetMemberProp(Conn, UniqueName, "XL3_HAS_CHILDREN")));
         }
 
         // Gets the custom member properties - the member properties that are standard are not included.
@@ -685,20 +685,6 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 switch (GetServerType(conn))
                 {
-                    case ServerTypes.SQLServerOlapDataMining:
-                    case ServerTypes.TABULAR:
-                    case ServerTypes.SQLServerOlapServer:
-                    case ServerTypes.SQLServer6:
-                    case ServerTypes.TABULARAZURE:
-                        return "[" + mempropname + "]";
-
-                    case ServerTypes.Infogrid:
-                        return mempropname;
-
-                    case ServerTypes.SQLServer7:
-                    case ServerTypes.SQLServer2000:
-                    case ServerTypes.SQLServer2005:
-                    case ServerTypes.SQLServer2012:
                     default:
                         // StartsWith is culture-sensitive and throws ArgumentNullException if
                         // dimension is null while level is set.
@@ -719,10 +705,7 @@ namespace TalmeVio.Data.AnalysisServices
 
             // For a level-scoped property, Infogrid prefixes the dimension and every other server
             // type prefixes the level. For example, level "[D].[L]" and "P" give "[D].[L].[P]".
-            if (GetServerType(conn) == ServerTypes.Infogrid)
-                return dimension + ".[" + mempropname + "]";
-            else
-                return level + ".[" + mempropname + "]";
+            return level + ".[" + mempropname + "]";
         }
         #endregion
     }

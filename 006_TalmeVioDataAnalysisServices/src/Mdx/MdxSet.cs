@@ -105,7 +105,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 string lun = l["LEVEL_UNIQUE_NAME"];
 
-                if (m_Query.DataEngine.GetMemberPropertiesByLevel(m_Query.Report.Connection, lun).Any(lp => lp["PROPERTY_NAME"] == property))
+                if (m_Query.DataEngine.GetMemberPropertiesByLevel(m_Query.Report.Connection, lun, false, false).Any(lp => lp["PROPERTY_NAME"] == property))
                 {
                     lst.Add(lun);
                 }
@@ -761,7 +761,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             // The dimension-specific resolution applies only on MSAS while an axis is being
             // written. Every other case uses CurrentMember.
-            if (m_Query.ServerType == ServerTypes.MSAS && Axis.QueryAxes.Contains(m_Query.State.Writing.Axis))
+            if (m_Query.ServerType == ServerTypes.AS2008 && Axis.QueryAxes.Contains(m_Query.State.Writing.Axis))
             {
                 Dimension originalDimension = m_Query.Report.FindDimension(dim.UniqueName);
                 // A different instance from the report's own dimension indicates a modified copy.

@@ -314,7 +314,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 		public static string GetCubeName(Connection conn)
 		{
-			if (conn.Type == ConnectionType.DataProxy)
+			if (conn.Type == ConnectionType.TalmeVioDataProxy)
 			{
 				// Data Proxy will know to handle this
 				// Uses the catalog defined in the data proxy connection resource
@@ -537,14 +537,14 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			isMdxExpr = false;
 
-			if (SupportsMemberUniqueNameByCaptionReturnsSet && memMode == CustomSelectionItem.MemberModes.DisplayingCaption)
+			if (SupportsMemberUniqueNameByCaptionReturnsSet && memMode == CustomSelectionItem.MemberModes.Caption)
 			{
 				// AtoTi returns a set when calling member uniquename by caption.
 				// See reqBug# 23020
 
 				isMdxExpr = true;
 
-				if (ServerType == ServerTypes.ActivePivot)
+				if (ServerType == ServerTypes.Atoti)
 				{
 					// this matches ATQ-173 where this function can be called within a property. but this isn't valid within property context
 					string errorHanding = Report.WarnOnInvalidMembers ? "Error" : "Ignore"; // edge case: doesn't match up with member function error handling which can also be "Null"
@@ -560,7 +560,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				}
 			}
 
-			if (memMode == CustomSelectionItem.MemberModes.DisplayingKey && ServerType == ServerTypes.ActivePivot)
+			if (memMode == CustomSelectionItem.MemberModes.Key && ServerType == ServerTypes.Atoti)
 			{
 				isMdxExpr = true;
 
@@ -864,7 +864,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			WithObjectAdded(WithObjectTypes.Set, m_WithSets.Count - 1);
 		}
 
-		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible)
+		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible = true)
 		{
 			RegisterWithMember(Dimension, Name, Definition, Visible, null);
 		}
@@ -1429,12 +1429,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				// All others use the axis number.
 				switch (this.m_Report.Connection.Type)
 				{
-					case ConnectionType.GhostLake:
-					case ConnectionType.SqlServerAnalysisServicesHttpMsm:
-					case ConnectionType.SqlServerAnalysisServicesXmlAMsm:
-					case ConnectionType.SqlServerAnalysisServicesXmlAEnterprise:
-					case ConnectionType.SqlServerAnalysisServicesXmlA:
-					case ConnectionType.SqlServerAnalysisServicesOffline:
+					case ConnectionType.AnalysisServices:
+					case ConnectionType.AnalysisServicesCom:
+					case ConnectionType.AnalysisServicesAzure:
+					case ConnectionType.AnalysisServicesLocalCube:
 						{
 							return GetMdxAxisName(axes);
 						}
@@ -1525,7 +1523,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
 		private List<string> GetMdxCellProperties(StringCollection cellProperties)
 		{
-			if (ServerType == ServerTypes.SqlServerAnalysisServices)
+			if (ServerType == ServerTypes.AS2008)
 			{
 				// list of properties that are not real properties and are handled by TalmeVio on SSAS
 
@@ -1627,7 +1625,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				case ServerTypes.Essbase:
 				case ServerTypes.EssbaseRest:
 					return propName;
-				case ServerTypes.SqlServerAnalysisServices:
+				case ServerTypes.AS2008:
 					// On SSAS, "Caption" is mapped to MEMBER_CAPTION. Essbase takes the bare
 					// property name without Properties().
 					if (propName == "Caption")
@@ -1642,7 +1640,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 		{
 			// On SSAS, MEMBER_CAPTION is always requested whenever other dimension properties are
 			// requested.
-			if (ServerType == ServerTypes.SqlServerAnalysisServices && writtenProps.Count > 0 && !writtenProps.Contains("MEMBER_CAPTION"))
+			if (ServerType == ServerTypes.AS2008 && writtenProps.Count > 0 && !writtenProps.Contains("MEMBER_CAPTION"))
 			{
 				yield return "MEMBER_CAPTION";
 			}

@@ -598,7 +598,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
             var req = new HttpRequestMessage(method, DataSourceUrl);
             if(_authenticationType == AuthenticationTypes.Basic) {
                 if(UserID == null || Password == null) {
-                    throw new ConnectionException($"No username/password specified.", ConnectionException.Reasons.MissingCredentials);
+                    throw new ConnectionException($"No username/password specified.", ConnectionException.Reasons.RequiresLogon);
                 }
                 var authHeader = UserID + ":" + Password;
                 req.Headers.Authorization = new AuthenticationHeaderValue(
@@ -842,7 +842,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                             var resp = _httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, timeoutTokenSource.Token).Result;
                             return resp;
                         } catch(Exception ex) when(cancellingTokenSource.IsCancellationRequested) {
-                            throw new QueryCancelledException("Query cancelled by the user.", innerException: ex);
+                            throw new QueryCancelledException("Query cancelled by the user.", ex);
                         } catch(Exception ex) when(commandTimeoutTokenSource.IsCancellationRequested) {
                             throw new TimeoutException($"Request to {req.RequestUri} timed out after {commandTimeout} seconds.", ex);
                         } catch(Exception ex) {
@@ -969,7 +969,7 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                     ["CHILDREN_CARDINALITY"] = (mem.HasChildren?1:0).ToString(CultureInfo.InvariantCulture),
                     ["LEVEL_NUMBER"] = mem.LevelNumber.ToString(CultureInfo.InvariantCulture),
                     ["LEVEL_UNIQUE_NAME"] = mem.LevelName,
-                    ["MEMBER_TYPE"] = ((int)MemberTypes.Regular).ToString(CultureInfo.InvariantCulture)
+                    ["MEMBER_TYPE"] = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString(CultureInfo.InvariantCulture)
                 });
             }
             return new List<Dictionary<string, string>>();

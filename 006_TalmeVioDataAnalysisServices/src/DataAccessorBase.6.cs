@@ -1,4 +1,5 @@
 using System;
+using Tuple = System.Tuple;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -276,7 +277,7 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			// Only the count matters here. The mapping is offered when the hierarchy has at least
 			// one member property, with average and slicer-only filtering both turned off.
-			return GetMemberPropertiesByHierarchy(Conn, Hierarchy, withAvg: false, OnlySlicerProps: false).Count > 0;
+			return GetMemberPropertiesByHierarchy(Conn, Hierarchy, false, false).Count > 0;
 		}
 
 		/// <summary>Gets a map of property values to unique names for a given provider/server.</summary>
@@ -297,7 +298,7 @@ namespace TalmeVio.Data.AnalysisServices
 			// reports that it supports them. Otherwise the report is left unchanged.
 			if (GetProviderSupportsProp(rep.Connection, "WITH_MEMBERS_SUPPORT"))
 			{
-				Dimension measuresDimension = rep.MeasuresDimension;
+				ReportDefinition.Dimension measuresDimension = rep.MeasuresDimension;
 				ServerCalculatedMember serverCalculatedMember = new ServerCalculatedMember();
 				serverCalculatedMember.Caption = "XL3NullMeasure";
 				serverCalculatedMember.UniqueName = FixMemberName("XL3NullMeasure", measuresDimension.UniqueName);
@@ -601,28 +602,25 @@ namespace TalmeVio.Data.AnalysisServices
 			switch (type)
 			{
 			case ConnectionType.PowerPivot:
-			case ConnectionType.PowerBIAdomd:
-			case ConnectionType.LocalDataRetrieverModel:
-			case ConnectionType.LocalDataRetrieverRawData:
-			case ConnectionType.LocalDataRetriever2BIMData:
-			case ConnectionType.LocalDataRetriever2BIMMetadata:
-			case ConnectionType.MicrosoftAS2BIM:
-			case ConnectionType.MicrosoftAS2BIMData:
-				return QueryTypes.All;
-			case ConnectionType.PowerBIAsApi:
-				return QueryTypes.DaxOnly;
+			case ConnectionType.PowerPivotNative:
+			case ConnectionType.PowerBiDesktop:
+			case ConnectionType.PowerBiCloudXmla:
+			case ConnectionType.AnalysisServicesTabularVertipaq:
+				return QueryTypes.Mdx | QueryTypes.Dax;
+			case ConnectionType.PowerBiCloud:
+				return QueryTypes.Dax;
 			case ConnectionType.AnalysisServices:
 			case ConnectionType.AnalysisServicesCom:
 			case ConnectionType.Excel:
 				break;
 			default:
-				return QueryTypes.MdxOnly;
+				return QueryTypes.Mdx;
 			}
 			// Servers older than SQL Server 2012 are always treated as MDX only, before any mode
 			// is read.
 			if (GetServerVersion(Conn) < SqlServer2012)
 			{
-				return QueryTypes.MdxOnly;
+				return QueryTypes.Mdx;
 			}
 			// The value 2 is compared against the integer cast of ServerMode that GetDatabaseProp
 			// returns for this property. Any other mode gives MDX only.
@@ -632,25 +630,25 @@ namespace TalmeVio.Data.AnalysisServices
 				switch ((ServerTabularMode)Convert.ToInt32(GetDatabaseProp(Conn, "CALROTIA_TABULAR_MODE")))
 				{
 				case ServerTabularMode.InMemory:
-					return QueryTypes.All;
+					return QueryTypes.Mdx | QueryTypes.Dax;
 				case ServerTabularMode.InMemoryWithDirectQuery:
 					// In the two mixed modes, the DirectQueryMode connection property can override
 					// the result. Without that property, in-memory-first allows both languages and
 					// direct-query-first allows only DAX.
-					return GetConnectionDirectQueryTypes(Conn, QueryTypes.All);
+					return GetConnectionDirectQueryTypes(Conn, QueryTypes.Mdx | QueryTypes.Dax);
 				case ServerTabularMode.DirectQueryWithInMemory:
-					return GetConnectionDirectQueryTypes(Conn, QueryTypes.DaxOnly);
+					return GetConnectionDirectQueryTypes(Conn, QueryTypes.Dax);
 				case ServerTabularMode.DirectQuery:
 					// Pure DirectQuery accepts MDX only from SQL Server 2016 onward; older servers
 					// get DAX only.
 					if (DirectQuerySupportsMdx(Conn))
 					{
-						return QueryTypes.All;
+						return QueryTypes.Mdx | QueryTypes.Dax;
 					}
-					return QueryTypes.DaxOnly;
+					return QueryTypes.Dax;
 				}
 			}
-			return QueryTypes.MdxOnly;
+			return QueryTypes.Mdx;
 		}
 
 		private bool DirectQuerySupportsMdx(Connection Conn)
@@ -671,11 +669,11 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (string.Equals(value, "InMemory", StringComparison.InvariantCultureIgnoreCase))
 				{
-					return QueryTypes.All;
+					return QueryTypes.Mdx | QueryTypes.Dax;
 				}
 				if (string.Equals(value, "DirectQuery", StringComparison.InvariantCultureIgnoreCase))
 				{
-					return QueryTypes.DaxOnly;
+					return QueryTypes.Dax;
 				}
 			}
 			return defaultValue;
@@ -684,7 +682,7 @@ namespace TalmeVio.Data.AnalysisServices
 		/// <summary>Determines if a connection type can be tabular.  Although a definite answer requires checking the database, this is a useful shortcut.</summary>
 		protected bool CouldBeTabular(ConnectionType type)
 		{
-			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBIAdomd && type != ConnectionType.PowerBIAsApi && type != ConnectionType.AnalysisServicesCom)
+			if (type != ConnectionType.AnalysisServices && type != ConnectionType.Excel && type != ConnectionType.PowerPivot && type != ConnectionType.PowerBiDesktop && type != ConnectionType.PowerBiCloud && type != ConnectionType.AnalysisServicesCom)
 			{
 				return false;
 			}
@@ -739,33 +737,33 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (GetServerVersion(Conn) < SqlServer2012)
 				{
-					return ServerMode.Default;
+					return ServerMode.Multidimensional;
 				}
 				List<Dictionary<string, string>> list;
 				using (LockConnections())
 				{
-					using LessSpecificConnection lessSpecificConnection = GetLessSpecificConnection(Conn, readOnly: true, openConnection: true, useLongTimeoutInsteadOfCache: true);
+					using LessSpecificConnection lessSpecificConnection = GetLessSpecificConnection(Conn, true, true, true);
 					list = RetrieveServerModeRowset(lessSpecificConnection.Connection);
 				}
 				// A missing or empty rowset, or one without METADATA, gives the Default mode
 				// instead of an error.
 				if (list == null || list.Count == 0 || !list[0].ContainsKey("METADATA"))
 				{
-					return ServerMode.Default;
+					return ServerMode.Multidimensional;
 				}
 				// An unrecognised ServerMode setting also gives Default.
 				string text = DataAccessorBase.ReadSetting(list[0]["METADATA"], "ddl300:ServerMode");
 				if (text == "SharePoint")
 				{
-					return ServerMode.SharePointList;
+					return ServerMode.SharePoint;
 				}
 				if (text == "Tabular")
 				{
 					return ServerMode.Tabular;
 				}
-				return ServerMode.Default;
+				return ServerMode.Multidimensional;
 			}
-			return ServerMode.Default;
+			return ServerMode.Multidimensional;
 		}
 
 		protected virtual List<Dictionary<string, string>> RetrieveServerModeRowset(Connection Conn)
@@ -819,7 +817,7 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			// The mode is read on a best-effort basis. If reading it fails, the connection is left
 			// exactly as it is.
-			ServerMode mode = ServerMode.Default;
+			ServerMode mode = ServerMode.Multidimensional;
 			bool modeKnown;
 			try
 			{
@@ -830,7 +828,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				modeKnown = false;
 			}
-			if (modeKnown && mode == ServerMode.SharePointList)
+			if (modeKnown && mode == ServerMode.SharePoint)
 			{
 				List<Dictionary<string, string>> catalogs = GetCatalogs(Conn, null);
 				// The database is replaced only when the server lists exactly one catalog and its

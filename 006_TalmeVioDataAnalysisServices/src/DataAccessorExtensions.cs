@@ -317,7 +317,7 @@ namespace TalmeVio.Data.AnalysisServices
             return list;
         }
 
-        public static bool RestrictionIsType<T>(object[] Restrictions, int index)
+        public static bool RestrictionIsType<T>(this object[] Restrictions, int index)
         {
             if (index < Restrictions.Length)
             {
@@ -374,10 +374,11 @@ namespace TalmeVio.Data.AnalysisServices
 
         public static bool IsAnalysisServicesServer(this ServerTypes type)
         {
-            return (type == ServerTypes.MSSQLAnalysisServices ||
-                    type == ServerTypes.MSSQLAnalysisServicesOlap ||
-                    type == ServerTypes.Unknown ||
-                    type == ServerTypes.MSSQLAnalysisServicesTabular);
+            return (type == ServerTypes.AS2000 ||
+                    type == ServerTypes.AS2005 ||
+                    type == ServerTypes.AS2008 ||
+                    type == ServerTypes.AS2008WithParameters ||
+                    type == ServerTypes.Unknown);
         }
 
         /// <summary>

@@ -125,7 +125,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     e,
                     mem = e.Current
                 })
-                .Where(a => a.mem.MemberType == MemberInfo.MemberTypes.Regular)
+                .Where(a => a.mem.MemberType == MemberInfo.MemberTypes.Member)
                 .Select(a => a.mem.UniqueName)
                 .ToList();
 
@@ -458,7 +458,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // SSAS always gets one UPDATE CUBE statement per write, even when batching is asked
             // for. Other servers put all writes into one statement with the assignments separated
             // by commas.
-            if (!options.UseBatches || de.GetServerType(Conn) == ServerTypes.SSAS)
+            if (!options.UseBatches || de.GetServerType(Conn) == ServerTypes.AS2008)
             {
                 foreach (var write in Writes)
                 {
@@ -719,7 +719,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
 
             //This is a limitation set in the Aps models
-            if (query.ServerType == ServerTypes.SSAS && axis.Dimensions.Count != 1)
+            if (query.ServerType == ServerTypes.AS2008 && axis.Dimensions.Count != 1)
             {
                 return null;
             }
@@ -1063,14 +1063,14 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             }
 
             // Custom MDX Function or Member
-            if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxFunction)
+            if (dim.MdxOverrideMethod == MdxOverrideMethods.WholeDimension)
             {
                 funcsafter.InnerSet = new StringFunction(query)
                 {
                     SetDefinition = dim.MdxOverride
                 };
             }
-            else if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxMember)
+            else if (dim.MdxOverrideMethod == MdxOverrideMethods.SingleMember)
             {
                 var memberName = query.DataEngine.FixMemberName(query.GetWithMemberCaption(), dim.UniqueName);
                 query.RegisterWithMember(dim.UniqueName, memberName, dim.MdxOverride);
@@ -1087,7 +1087,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 MdxSet H;
 
-                if (dim.MdxOverrideMethod == MdxOverrideMethods.MdxSet)  // Custom MDX Set
+                if (dim.MdxOverrideMethod == MdxOverrideMethods.InnerSet)  // Custom MDX Set
                 {
                     H = new StringFunction(query) { SetDefinition = dim.MdxOverride };
                 }
@@ -1493,7 +1493,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 RankFunction func;
                 switch (rank.QueryStyle)
                 {
-                    case QueryStyles.MDX:
+                    case QueryStyles.TalmeVio:
                         func = new RankFunction(query);
                         func.Ranking = rank;
                         // When nulls or zeros are excluded, the ranking works on a filtered input.
@@ -1534,7 +1534,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             {
                 FilterFunction func;
                 var filt = (Filter)setFunction;
-                if (filt.QueryStyle == QueryStyles.MDX)
+                if (filt.QueryStyle == QueryStyles.TalmeVio)
                 {
                     func = new FilterFunction(query);
                 }
@@ -1671,15 +1671,15 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             filter.Value = new DoubleVariable(0);
             if (ranking.ExcludeNulls && ranking.ExcludeZeroes)
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeZerosOrNull;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValueAndNull;
             }
             else if (ranking.ExcludeNulls)
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeNull;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseNull;
             }
             else
             {
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.ExcludeZeros;
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
             }
 
             // If ranking includes slicing, then it should not double filter
@@ -1696,7 +1696,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 }
 
                 filter_dim.MemberSelections.Clear();
-                filter_dim.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Selections, 0));
+                filter_dim.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Member, 0));
             }
 
             var filterFunc = new FilterFunction(query);
@@ -1712,10 +1712,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             switch (Mode)
             {
-                case SetFunctionCombinationModes.Add:
-                case SetFunctionCombinationModes.AddDistinct:
-                    // All is only set for AddDistinct, and Add leaves it false.
-                    return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.AddDistinct) };
+                case SetFunctionCombinationModes.Union:
+                case SetFunctionCombinationModes.UnionAll:
+                    // All is only set for UnionAll, and Union leaves it false.
+                    return new UnionSetsFunction(query) { All = (Mode == SetFunctionCombinationModes.UnionAll) };
                 case SetFunctionCombinationModes.Intersection:
                     return new IntersectSetsFunction(query);
                 case SetFunctionCombinationModes.Exclude:
@@ -1755,7 +1755,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         throw new Exception("You must select individual members on filters.");
                     }
 
-                    if (item.SelectionType != MemberSelectionType.Selections)
+                    if (item.SelectionType != MemberSelectionType.Member)
                     {
                         throw new Exception("You must select individual members on filters.");
                     }
@@ -1810,7 +1810,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 agg.InnerSet = ne;
 
                 var membername = query.DataEngine.FixMemberName(query.GetWithMemberCaption(), dimToSubtotal.UniqueName);
-                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, otherProps: otherProps);
+                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, true, otherProps);
 
                 aggmdx = "IIF(" + membername + " = 0, NULL, " + membername + ")";
             }
@@ -1821,7 +1821,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
             // The outer member is always registered, either wrapping the helper member or holding
             // the aggregate directly.
-            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, otherProps: otherProps);
+            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, true, otherProps);
             return dimToSubtotalMSN;
         }
 
@@ -2156,7 +2156,6 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             switch (Conn.Type)
             {
                 case ConnectionType.SapBW:
-                case ConnectionType.SAP_BW_Offline:
                     props = "SAP VARIABLES";
                     break;
                 case ConnectionType.Essbase:
@@ -2178,11 +2177,11 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         var name = v.Name;
                         var include = v.Include.Value;
                         var comp = v.Comparison.Value;
-                        if (comp == ComparisonOperators.PeriodRange || comp == ComparisonOperators.NotPeriodRange)
+                        if (comp == ComparisonOperators.Between || comp == ComparisonOperators.NotBetween)
                         {
-                            if (comp == ComparisonOperators.NotPeriodRange)
+                            if (comp == ComparisonOperators.NotBetween)
                             {
-                                // NotPeriodRange is written as the opposite INCLUDING/EXCLUDING
+                                // NotBetween is written as the opposite INCLUDING/EXCLUDING
                                 // over the same range.
                                 include = !include;
                             }
@@ -2361,7 +2360,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // PTD Each
             if (hasLevelYears && hasLevelQuarters && hasLevelMonths)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PeriodToDate, AggPTDMDX));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PeriodsToDate, AggPTDMDX));
             }
 
             // Without a time hierarchy, the moving window is built with Lag. For a count of 3 this
@@ -2371,36 +2370,36 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 : "{__XL3DATE__.CurrentMember.Lag(__XL3COUNT__ - 1):__XL3DATE__.CurrentMember}";
 
             // Moving Average
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.MovingAverage, "Avg(" + lastPeriodsParam + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RollingAverage, "Avg(" + lastPeriodsParam + ", __XL3MEASURE__)"));
 
             // Moving Total
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.MovingTotal, "__XL3AGG__(" + lastPeriodsParam + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RollingTotal, "__XL3AGG__(" + lastPeriodsParam + ", __XL3MEASURE__)"));
 
             // Total to Date
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.TotalToDate, "__XL3AGG__({NULL:__XL3DATE__.CurrentMember}, __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotal, "__XL3AGG__({NULL:__XL3DATE__.CurrentMember}, __XL3MEASURE__)"));
 
             // Running Total
             if (inContextOfReport)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotal, "RUNNINGTOTAL(__XL3DATE__,__XL3MEASURE__)", isReportCalc: true));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.RunningTotalInReport, "RUNNINGTOTAL(__XL3DATE__,__XL3MEASURE__)", isReportCalc: true));
             }
 
             // Opening
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.Opening, "(__XL3MEASURE__, OpeningPeriod(__XL3LEVEL__))"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningValue, "(__XL3MEASURE__, OpeningPeriod(__XL3LEVEL__))"));
 
             // Opening Non Empty
             if (usingGenerate)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningNonEmpty, "(__XL3MEASURE__, Head( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.OpeningValueNonEmpty, "(__XL3MEASURE__, Head( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
             }
 
             // Closing
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.Closing, "(__XL3MEASURE__, ClosingPeriod (__XL3LEVEL__))"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingValue, "(__XL3MEASURE__, ClosingPeriod (__XL3LEVEL__))"));
 
             // Closing Non Empty
             if (usingGenerate)
             {
-                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingNonEmpty, "(__XL3MEASURE__, Tail( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
+                lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ClosingValueNonEmpty, "(__XL3MEASURE__, Tail( NonEmpty( Descendants( __XL3DATE__.CurrentMember, __XL3LEVEL__), __XL3MEASURE__), 1).Item(0))"));
             }
 
             var PrevMemberMDX = "__XL3DATE__.CurrentMember.PrevMember";
@@ -2409,41 +2408,41 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             var ParaMDX = "(__XL3MEASURE__, " + ParallelPeriodsMDX + ")";
 
             // Prior Period
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriod, PrevMDX));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriod, PrevMDX));
 
             // Prior Period Indicator
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriodIndicator, "(__XL3MEASURE__) - " + PrevMDX));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriodDelta, "(__XL3MEASURE__) - " + PrevMDX));
 
             // Prior Period Indicator Percent
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PriorPeriodIndicatorPercent, "IIf( " + PrevMDX + " = 0, NULL, ((__XL3MEASURE__) - " + PrevMDX + ") / " + PrevMDX + " )", "0.00%"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousPeriodDeltaPct, "IIf( " + PrevMDX + " = 0, NULL, ((__XL3MEASURE__) - " + PrevMDX + ") / " + PrevMDX + " )", "0.00%"));
 
             // Parallel Period Last Year
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYear, ParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYear, ParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Period Last Year Indicator
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYearIndicator, "(__XL3MEASURE__) - " + ParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearDelta, "(__XL3MEASURE__) - " + ParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Period Last Year Indicator Percent
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodLastYearIndicatorPercent, "IIf( " + ParaMDX + " = 0, NULL, ((__XL3MEASURE__) - " + ParaMDX + ") / " + ParaMDX + " )", "0.00%", levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearDeltaPct, "IIf( " + ParaMDX + " = 0, NULL, ((__XL3MEASURE__) - " + ParaMDX + ") / " + ParaMDX + " )", "0.00%", levelType: LevelTypes.IsYears));
 
             var PTDParaMDX = "__XL3AGG__(PeriodsToDate(__XL3LEVEL__, " + ParallelPeriodsMDX + "), __XL3MEASURE__)";
 
             // Parallel Year To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodYearToDate, PTDParaMDX, levelType: LevelTypes.IsYears));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearToDate, PTDParaMDX, levelType: LevelTypes.IsYears));
 
             // Parallel Quarter To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodQuarterToDate, PTDParaMDX, levelType: LevelTypes.IsQuarters));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousQuarterToDate, PTDParaMDX, levelType: LevelTypes.IsQuarters));
 
             // Parallel Month To Date Each
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMonthToDate, PTDParaMDX, levelType: LevelTypes.IsMonths));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousMonthToDate, PTDParaMDX, levelType: LevelTypes.IsMonths));
 
             var ParaPastMDX = "LastPeriods(__XL3COUNT__, " + ParallelPeriodsMDX + ")";
 
             // Moving Average
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMovingAverage, "Avg(" + ParaPastMDX + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearRollingAverage, "Avg(" + ParaPastMDX + ", __XL3MEASURE__)"));
 
             // Moving Total
-            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.ParallelPeriodMovingTotal, "__XL3AGG__(" + ParaPastMDX + ", __XL3MEASURE__)"));
+            lst.Add(CreateMdxCalculationTemplates(MdxCalculationTemplate.Types.PreviousYearRollingTotal, "__XL3AGG__(" + ParaPastMDX + ", __XL3MEASURE__)"));
 
             return lst;
         }

@@ -84,7 +84,7 @@ namespace TalmeVio.Data.Salesforce
             var uri = new Uri(url);
             Net.SanitizeUri(uri);
 
-            using (var response = _httpClient.PostAsync(uri, content).Result)
+            using (var response = _httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, uri) { Content = content }).Result)
             {
                 responseText = response.Content.ReadAsStringAsync().Result;
             }
@@ -252,7 +252,7 @@ namespace TalmeVio.Data.Salesforce
             _infos.Clear();
         }
 
-        public void RebuildQuery(TalmeVio.Data.Relational.ITableQuery Query)
+        public void RebuildQuery(ITableQuery Query)
         {
         }
 

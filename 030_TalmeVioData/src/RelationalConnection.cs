@@ -74,6 +74,11 @@ namespace TalmeVio.Data
 
 		public bool UseCustomConnectionString { get; set; }
 
+		/// <summary>
+		/// Set for SQL Server connections that old (pre-V9) books flagged as Dorrilia connections.
+		/// </summary>
+		public bool IsDorriliaConnection { get; set; }
+
 		public ResolverTypes ResolverType { get; set; }
 
 		public int? CommandTimeout { get; set; }

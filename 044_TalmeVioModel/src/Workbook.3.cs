@@ -634,15 +634,15 @@ namespace TalmeVio.Model
                         // The selection is looked up only when the fixup runs, after
                         // ReadMembersXml has added it to the dimension. Looking it up while
                         // reading would find nothing.
-                        var m = parentdim.CombinedMemberSelections.Find(selection => !selection.IsLevel && selection.UniqueName == un);
+                        var m = parentdim.CombinedMemberSelections.Find(selection => !(selection.Item is Level) && selection.Item?.UniqueName == un);
                         if (m == null)
                             return;
                         // Members-of-level selections that carry a membermarker keep their format
                         // on the dimension's level selection, not on the member. Two entries are
                         // added there, one without the format and one with it.
-                        if (m.MemberSelectionType == MemberSelectionType.Level && !string.IsNullOrEmpty(descAt))
+                        if (m.SelectionType == MemberSelectionType.Level && !string.IsNullOrEmpty(descAt))
                         {
-                            var parentMember = parentdim.CombinedMemberSelections.Find(selection => selection.IsLevel);
+                            var parentMember = parentdim.CombinedMemberSelections.Find(selection => selection.Item is Level);
                             if (parentMember != null)
                             {
                                 parentMember.InheritedFormats.Add(new MemberSelection(m)
@@ -735,7 +735,7 @@ namespace TalmeVio.Model
                                             // Find a matching selection
                                             MemberSelection existingSel = parentdim.CombinedMemberSelections
 #pragma warning disable CA1310 // Specify StringComparison for correctness
-                                                .FirstOrDefault(m => m.UniqueName == un || m.UniqueName == descAt.Replace("TalmeVioCalcMember", ""));
+                                                .FirstOrDefault(m => m.Item?.UniqueName == un || m.Item?.UniqueName == descAt.Replace("TalmeVioCalcMember", ""));
 #pragma warning restore CA1310 // Specify StringComparison for correctness
 
                                             if (existingSel == null) { return; }
@@ -760,7 +760,8 @@ namespace TalmeVio.Model
                                 {
                                     //we need to know the descendant's dimension
                                     string dim = custommdx.Parts.First().Aggregate.Measures.First();
-                                    var d = DataEngine.GetDimension(parentdim.Session.CurrentConnection, dim);
+                                    var d = DataEngine.GetDimensions(parentdim.Closest<Report>().Connection)
+                                        .FirstOrDefault(h => dim.StartsWith(h["DIMENSION_UNIQUE_NAME"] + ".", StringComparison.OrdinalIgnoreCase));
                                     if (d != null)
                                     {
                                         custommdx.Dimension = d["DIMENSION_UNIQUE_NAME"].ToString();
@@ -971,27 +972,27 @@ namespace TalmeVio.Model
                     continue;
                 }
 
-                // Both flags are cleared first so that a connection whose string lacks the key
-                // ends up false, not with a value carried from before.
-                connection.IsADIntegrated = false;
+                // The flags move out of the connection string. Each key is removed only when its
+                // value converts to true; a key holding false stays in the string. An AD-integrated
+                // connection signs in through the Azure endpoint.
                 connection.IsDorriliaConnection = false;
-
-                // The flags move out of the connection string and into properties. Each key is
-                // removed only when its value converts to true; a key holding false stays in the
-                // string, while the property stays reset to false.
-                if (connection.ConnectionString.TryGetValue("IsADIntegrated", out var propertyValue)
+                var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connection.ConnectionString?.Value };
+                if (builder.TryGetValue("IsADIntegrated", out var propertyValue)
                     && Convert.ToBoolean(propertyValue))
                 {
-                    connection.IsADIntegrated = true;
-                    connection.ConnectionString.Remove("IsADIntegrated");
+                    connection.AuthenticationType = AuthenticationTypes.AzureEndpoint;
+                    builder.Remove("IsADIntegrated");
                 }
 
-                if (connection.ConnectionString.TryGetValue("IsDorriliaConnection", out propertyValue)
+                if (builder.TryGetValue("IsDorriliaConnection", out propertyValue)
                     && Convert.ToBoolean(propertyValue))
                 {
                     connection.IsDorriliaConnection = true;
-                    connection.ConnectionString.Remove("IsDorriliaConnection");
+                    builder.Remove("IsDorriliaConnection");
                 }
+
+                if (builder.ConnectionString != (connection.ConnectionString?.Value ?? ""))
+                    connection.ConnectionString = new StringVariable(builder.ConnectionString);
             }
         }
 

@@ -138,6 +138,26 @@ namespace TalmeVio.Data.ReportDefinition
         public MemberPropertyCollection MemberProperties { get; private set; }
 
         /// <summary>
+        /// The selections of every member set, in set order (old-format readers look members up here).
+        /// </summary>
+        public List<MemberSelection> CombinedMemberSelections => MemberSets.SelectMany(set => set.MemberSelections).ToList();
+
+        /// <summary>
+        /// Attribute named by an old (V5) book's parents attribution for this dimension.
+        /// </summary>
+        public string ParentsAttr { get; set; }
+
+        /// <summary>
+        /// Attribute named by an old (V5) book's ordering attribution for this dimension.
+        /// </summary>
+        public string OrderingAttr { get; set; }
+
+        /// <summary>
+        /// Measures an old (V5) book's sort measure is looked up in, by position or path.
+        /// </summary>
+        public List<Element> ReportMeasures { get; } = new List<Element>();
+
+        /// <summary>
         /// Indicates if dimension selections should be fed into Filters
         /// </summary>
         public bool FeedInToFilters { get; set; }

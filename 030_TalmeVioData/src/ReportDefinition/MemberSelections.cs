@@ -152,6 +152,24 @@ namespace TalmeVio.Data.ReportDefinition
 			this.Offset = new IntVariable(0);
 		}
 
+		/// <summary>
+		/// A copy of the source selection (see CopyFrom).
+		/// </summary>
+		public MemberSelection(MemberSelection source) : this()
+		{
+			CopyFrom(source);
+		}
+
+		/// <summary>
+		/// Formats read from old books for members below this selection; each entry names the
+		/// properties level (PropertiesAt) and the format (CustomFormat).
+		/// </summary>
+		public System.Collections.Generic.List<MemberSelection> InheritedFormats { get; } = new System.Collections.Generic.List<MemberSelection>();
+
+		public string PropertiesAt { get; set; }
+
+		public string CustomFormat { get; set; }
+
 		public void CopyFrom(MemberSelection source)
 		{
 			// Offsets are copied as plain integer variables, so a source bound to any other kind

@@ -26,6 +26,11 @@ namespace TalmeVio.Data.ReportDefinition
 
 		public List<IVariable> ParameterVariables { get; private set; }
 
+		/// <summary>
+		/// Unique name of the dimension the chart's measures come from.
+		/// </summary>
+		public string Dimension { get; set; }
+
 		public override void WriteXml(XmlWriter writer)
 		{
 			writer.WriteStartElement("microchartmember");

@@ -35,6 +35,11 @@ namespace TalmeVio.Data.ReportDefinition
             set;
         }
 
+        /// <summary>
+        /// The measure an old (V5) book sorted by.
+        /// </summary>
+        public Element Measure { get; set; }
+
         public SortingType Type
         {
             get;

@@ -17,6 +17,11 @@ namespace TalmeVio.Data.ReportDefinition.CustomMembers
 
         public List<string> Tuple { get; private set; }
 
+        /// <summary>
+        /// Measures named in ValueExpression (filled by old-format readers).
+        /// </summary>
+        public List<string> Measures { get; set; } = new List<string>();
+
         public override void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("customaggregate");

@@ -977,21 +977,22 @@ namespace TalmeVio.Model
                 // connection signs in through the Azure endpoint.
                 connection.IsDorriliaConnection = false;
                 var builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connection.ConnectionString?.Value };
+                bool removed = false;
                 if (builder.TryGetValue("IsADIntegrated", out var propertyValue)
                     && Convert.ToBoolean(propertyValue))
                 {
                     connection.AuthenticationType = AuthenticationTypes.AzureEndpoint;
-                    builder.Remove("IsADIntegrated");
+                    removed = builder.Remove("IsADIntegrated");
                 }
 
                 if (builder.TryGetValue("IsDorriliaConnection", out propertyValue)
                     && Convert.ToBoolean(propertyValue))
                 {
                     connection.IsDorriliaConnection = true;
-                    builder.Remove("IsDorriliaConnection");
+                    removed |= builder.Remove("IsDorriliaConnection");
                 }
 
-                if (builder.ConnectionString != (connection.ConnectionString?.Value ?? ""))
+                if (removed)
                     connection.ConnectionString = new StringVariable(builder.ConnectionString);
             }
         }

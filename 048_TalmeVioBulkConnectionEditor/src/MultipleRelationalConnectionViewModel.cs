@@ -109,7 +109,7 @@ namespace TalmeVio.BulkConnectionEditor
 		{
 			// An empty group shows Integrated and the setter still writes, since the null check
 			// lets the change through.
-			get => ExampleConnection?.AuthenticationType ?? AuthenticationTypes.Integrated;
+			get => ExampleConnection?.AuthenticationType ?? AuthenticationTypes.Windows;
 			set
 			{
 				if ((ExampleConnection == null) || ((ExampleConnection?.AuthenticationType) != value))

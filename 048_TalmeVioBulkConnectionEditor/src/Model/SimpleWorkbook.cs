@@ -114,7 +114,7 @@ namespace TalmeVio.BulkConnectionEditor.Model
         public override void WriteXml(XmlWriter writer)
         {
             using (var sReader = new StringReader(_originalXml))
-            using (var reader = XmlReader.Create(sReader, Xml.Serialization.SerialisableObject.GetDefaultReadSettings()))
+            using (var reader = XmlReader.Create(sReader, TalmeVio.Xml.Serialization.SerialisableObject.GetDefaultReadSettings()))
             {
                 var hasRead = reader.Read();
                 while (hasRead)
@@ -322,7 +322,7 @@ namespace TalmeVio.BulkConnectionEditor.Model
         }
 
         /// <summary>
-        /// Only Xlsm keeps the xlsx options; every other format is saved with the xls options.
+        /// Only Xlsx keeps the xlsx options; every other format is saved with the xls options.
         /// </summary>
         public override void SaveAs(string path, ExcelFileFormats format)
         {
@@ -330,7 +330,7 @@ namespace TalmeVio.BulkConnectionEditor.Model
 
             switch (format)
             {
-                case ExcelFileFormats.Xlsm:
+                case ExcelFileFormats.Xlsx:
                     break;
                 default:
                     options = GemBox.Spreadsheet.SaveOptions.XlsDefault;
@@ -341,7 +341,7 @@ namespace TalmeVio.BulkConnectionEditor.Model
 
         public override void SaveAs(string path)
         {
-            SaveAs(path, ExcelFileFormats.Xlsm);
+            SaveAs(path, ExcelFileFormats.Xlsx);
         }
 
         public override void SetRefreshFormula(string type, IRangeDrivenObject obj)
@@ -350,13 +350,13 @@ namespace TalmeVio.BulkConnectionEditor.Model
         }
 
         /// <summary>
-        /// Returns true only for Xlsm and Xls; any other format throws instead of returning false.
+        /// Returns true only for Xlsx and Xls; any other format throws instead of returning false.
         /// </summary>
         public override bool SupportsExcelFileFormat(ExcelFileFormats format)
         {
             switch (format)
             {
-                case ExcelFileFormats.Xlsm:
+                case ExcelFileFormats.Xlsx:
                 case ExcelFileFormats.Xls:
                     return true;
                 default:

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using TalmeVio.Model;
+using static TalmeVio.Excel.Publication.Styling;
 
 namespace TalmeVio.Excel.Publication
 {

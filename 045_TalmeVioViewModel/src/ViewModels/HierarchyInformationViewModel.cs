@@ -70,32 +70,4 @@ namespace TalmeVio.ViewModel.ViewModels
         [LocalisedDescription("hierInfo_Description_Description")]
         public string Description { get; }
     }
-
-    /// <summary>
-    /// A property's display name given as a resource key, looked up in the text resources each time
-    /// the name is read.
-    /// </summary>
-    [System.AttributeUsage(System.AttributeTargets.Property)]
-    public class LocalisedDisplayNameAttribute : System.ComponentModel.DisplayNameAttribute
-    {
-        public LocalisedDisplayNameAttribute(string resourceKey) : base(resourceKey)
-        {
-        }
-
-        public override string DisplayName => TextResources.GetString(DisplayNameValue);
-    }
-
-    /// <summary>
-    /// A property's description given as a resource key, looked up in the text resources each time
-    /// the description is read.
-    /// </summary>
-    [System.AttributeUsage(System.AttributeTargets.Property)]
-    public class LocalisedDescriptionAttribute : System.ComponentModel.DescriptionAttribute
-    {
-        public LocalisedDescriptionAttribute(string resourceKey) : base(resourceKey)
-        {
-        }
-
-        public override string Description => TextResources.GetString(DescriptionValue);
-    }
 }

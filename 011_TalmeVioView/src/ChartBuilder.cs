@@ -954,7 +954,7 @@ namespace TalmeVio.View
 
         private static double RoundBinSize(double d)
         {
-            return MathExtensions.RoundToSignificantDigits(d, 2);
+            return SmallMultipleCharts.MathExtensions.RoundToSignificantDigits(d, 2);
         }
 
         private static double RoundBinLimit(double d)

@@ -135,7 +135,7 @@ namespace TalmeVio.View
         public virtual void Serialise()
         {
             QueryReaderHandler handler = new GridMemberHandler(m_oDataEngine, m_oBook, m_oSheet, m_oGrid);
-            if (m_oGrid.Report.DrillMode == DrillModes.AsymmetricMode)
+            if (m_oGrid.Report.DrillMode == DrillModes.Asymmetric)
                 handler = AsymmetricDrillQueryReaderHandler.CreateAndInit(m_oDataEngine.GetAccessor(m_oGrid.Report.Connection), m_oGrid.Report, handler);
 
             m_oDataEngine.ExecuteQueryReader(m_oGrid.Report, handler);
@@ -434,7 +434,7 @@ namespace TalmeVio.View
                 {
                     if (blockStart != -1)
                     {
-                        yield return Tuple.Create(blockStart, idx - 1);
+                        yield return System.Tuple.Create(blockStart, idx - 1);
                     }
                     blockStart = -1;
                 }
@@ -529,7 +529,7 @@ namespace TalmeVio.View
 
             blnBlankMe = false;
 
-            if (oMem.MemberType == MemberInfo.MemberTypes.Normal)
+            if (oMem.MemberType == MemberInfo.MemberTypes.Member)
             {
                 oDim = m_oGrid.Report.FindDimension(dimUN);
                 if (oDim.Dimensions.Axis.ID == Axes.Columns || oDim.Dimensions.Axis.ID == Axes.Rows)

@@ -457,7 +457,7 @@ namespace TalmeVio.View
 						// fixed rows and Hide overflow, the remaining filters are dropped instead.
 						if (j == MaxVis)
 						{
-							if (grid.FixFilterRows && grid.FilterOverflowBehaviour == Grid.OverflowBehaviour.Hide)
+							if (grid.FixFilterRows && grid.FilterOverflowBehaviour == Grid.OverflowBehaviour.Hidden)
 							{
 								break;
 							}

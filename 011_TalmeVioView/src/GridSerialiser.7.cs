@@ -151,7 +151,7 @@ namespace TalmeVio.View
                             List<Tuple<string, List<string>>> argMemberLists = new List<Tuple<string, List<string>>>();
                             foreach (var arg in n.Options)
                             {
-                                var argDimPair = Tuple.Create(arg.Name, new List<string>());
+                                var argDimPair = System.Tuple.Create(arg.Name, new List<string>());
                                 if (arg is IVariable<string[]> _args)
                                     argDimPair.Item2.AddRange(_args.Value);
                                 else

@@ -104,7 +104,7 @@ namespace TalmeVio.View
 				IsMarkerLayer = true;
 				layer = _map.Markers;
 				ColPlaceNames = 0;
-				if (layer.LocationDataFormat == Map.LocationDataFormats.PointLatLon)
+				if (layer.LocationDataFormat == Map.LocationDataFormats.LatLng)
 				{
 					//one col of map names, a caption, then 2 columns of lat then lon
 					ColCaption = 1;

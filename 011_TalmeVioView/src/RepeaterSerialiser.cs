@@ -1116,12 +1116,12 @@ namespace TalmeVio.View
 		private static Tuple<int, object[], TalmeVio.Model.Range> CreateTupleWithRange(Worksheet sheet, int i, object[] objs, Rectangle rect)
 		{
 			TalmeVio.Model.Range area = sheet.Cells[rect];
-			return Tuple.Create(i, objs, area);
+			return System.Tuple.Create(i, objs, area);
 		}
 
 		private static Tuple<int, object[], Rectangle> CreateTupleWithRectangle(Worksheet sheet, int i, object[] objs, Rectangle rect)
 		{
-			return Tuple.Create(i, objs, rect);
+			return System.Tuple.Create(i, objs, rect);
 		}
 
 		/// <summary>
@@ -1306,7 +1306,7 @@ namespace TalmeVio.View
 				// read in the range's own enumeration order.
 				foreach (TalmeVio.Model.Range cell in dsRange)
 				{
-					yield return Tuple.Create(colIdx++, cell);
+					yield return System.Tuple.Create(colIdx++, cell);
 
 					if (++cellIdx == ds.ResultSize.Width)
 						break;

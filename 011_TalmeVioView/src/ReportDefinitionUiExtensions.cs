@@ -330,7 +330,7 @@ namespace TalmeVio.View
                 Report rep = dim.Closest<Report>();
                 return GetDefaultMemberCaption(dim, de, conn, rep?.DefaultMemberType?.Value, displayProp);
             }
-            else if (sel.Item is Member mem && displayProp != null)
+            else if (sel.Item is TalmeVio.Data.ReportDefinition.Member mem && displayProp != null)
             {
                 caption = GetMemberCaption(de, conn, mem.UniqueName, displayProp);
             }
@@ -508,7 +508,7 @@ namespace TalmeVio.View
                     return (true, retMemCap);
                 }
             }
-            catch (MetadataException)
+            catch (TalmeVio.Data.Access.MetadataException)
             {
                 // Ignore, as we're only trying to do this as a nice-to-have
             }

@@ -408,7 +408,7 @@ namespace TalmeVio.View
                     // Get the name object at the right scope.
                     // We can always access a workbook object from a sheet-level object,
                     // but not vice-versa.
-                    var names = lnr.Scope == Name.Scopes.WorkbookLevel ? sheet.Workbook.Names : sheet.Names;
+                    var names = lnr.Scope == Name.Scopes.Workbook ? sheet.Workbook.Names : sheet.Names;
 
                     var range = getRange(lnr);
 

@@ -57,7 +57,7 @@ namespace TalmeVio.View
             {
                 case TreeTableLayouts.DepthColumn:
                     return BuildTreeFromDepthColumn(data);
-                case TreeTableLayouts.ParentKeyColumn:
+                case TreeTableLayouts.ParentColumn:
                     return BuildTreeFromParentColumn(data);
                 default:
                     throw new NotImplementedException();

@@ -8,7 +8,7 @@ namespace TalmeVio.ViewModel
         private string _trueString;
         private string _falseString;
 
-        public BoolRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect,
+        public BoolRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
                                     Action<IVariable> valueChanged = null, bool autoPickAllData = false,
                                     string trueString = null, string falseString = null) :
             base(ctx, value, isSingleSelect, valueChanged, autoPickAllData)

@@ -15,7 +15,7 @@ namespace TalmeVio.ViewModel
 
         public BusinessTableTemplatePickerViewModel(ApplicationContext ctx) : base(ctx)
         {
-            Templates = Enum.GetValues(typeof(PredefinedTypes)).Cast<PredefinedTypes>()
+            Templates = System.Enum.GetValues(typeof(PredefinedTypes)).Cast<PredefinedTypes>()
                 .Where(t => t != PredefinedTypes.None)
                 .Select(t => new PredfinedTemplate(ctx, t, GetString($"BusinessTableTemplateTypes_{t}")))
                 .ToList();

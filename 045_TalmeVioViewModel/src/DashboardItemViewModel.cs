@@ -109,7 +109,7 @@ namespace TalmeVio.ViewModel
 			}
 			else if (item.ContainedObject is TalmeVio.Model.PowerBI.Dashboard)
 			{
-				Item = new DashboardViewModel(ctx, item.ContainedObject as TalmeVio.Model.PowerBI.Dashboard);
+				Item = new PowerBI.DashboardViewModel(ctx, item.ContainedObject as TalmeVio.Model.PowerBI.Dashboard);
 			}
 			else if (item.ContainedObject is TalmeVio.Model.PowerBI.Tile)
 			{
@@ -399,7 +399,7 @@ namespace TalmeVio.ViewModel
 
 		public IEnumerable<Positions> LabelPositions
 		{
-			get { return Enum.GetValues(typeof(Positions)).Cast<Positions>(); }
+			get { return System.Enum.GetValues(typeof(Positions)).Cast<Positions>(); }
 		}
 
 		public Color BorderColour

@@ -365,7 +365,7 @@ namespace TalmeVio.ViewModel
         {
             // VerticalAlignments.None is shown as top-aligned, so exactly one of the three radio
             // buttons is always checked.
-            get => VerticalAlignment == CellFormat.VerticalAlignments.Top || VerticalAlignment == CellFormat.VerticalAlignments.None;
+            get => VerticalAlignment == CellFormat.VerticalAlignments.Top || VerticalAlignment == CellFormat.VerticalAlignments.Automatic;
             set
             {
                 if (value != IsTopAligned)
@@ -386,12 +386,12 @@ namespace TalmeVio.ViewModel
         /// </summary>
         public bool IsMiddleAligned
         {
-            get => VerticalAlignment == CellFormat.VerticalAlignments.Centre;
+            get => VerticalAlignment == CellFormat.VerticalAlignments.Center;
             set
             {
                 if (value != IsMiddleAligned)
                 {
-                    VerticalAlignment = CellFormat.VerticalAlignments.Centre;
+                    VerticalAlignment = CellFormat.VerticalAlignments.Center;
                     OnPropertyChanged(nameof(IsMiddleAligned));
                     OnPropertyChanged(nameof(IsTopAligned));
                     OnPropertyChanged(nameof(IsBottomAligned));

@@ -370,7 +370,7 @@ namespace TalmeVio.ViewModel
 				return;
 
 			// See if Category changed...
-			if (e.PropertyName == nameof(DashboardItemViewModel.SelectedCategories) || e.PropertyName == nameof(DashboardItemViewModel.ItemContainedObject))
+			if (e.PropertyName == nameof(DashboardItemViewModel.SelectedCategories) || e.PropertyName == "ItemContainedObject")
 			{
 				if (sender is DashboardItemViewModel item)
 				{
@@ -502,7 +502,7 @@ namespace TalmeVio.ViewModel
 
 		public IEnumerable<DashboardUnits> UnitOfMeasures
 		{
-			get { return Enum.GetValues(typeof(DashboardUnits)).Cast<DashboardUnits>(); }
+			get { return System.Enum.GetValues(typeof(DashboardUnits)).Cast<DashboardUnits>(); }
 		}
 
 		DashboardUnits _unitOfMeasure;

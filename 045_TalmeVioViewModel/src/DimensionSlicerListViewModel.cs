@@ -173,7 +173,7 @@ namespace TalmeVio.ViewModel
             {
                 // Returns None while the list is vertical, so only the axis in use carries a
                 // value.
-                return IsHorizontal ? SlicerList.HorizontalAlignment : CellFormat.HorizontalAlignments.None;
+                return IsHorizontal ? SlicerList.HorizontalAlignment : CellFormat.HorizontalAlignments.Automatic;
             }
             set
             {
@@ -194,7 +194,7 @@ namespace TalmeVio.ViewModel
             get
             {
                 // Returns None while the list is horizontal.
-                return IsHorizontal ? CellFormat.VerticalAlignments.None : SlicerList.VerticalAlignment;
+                return IsHorizontal ? CellFormat.VerticalAlignments.Automatic : SlicerList.VerticalAlignment;
             }
             set
             {

@@ -6,7 +6,7 @@ namespace TalmeVio.ViewModel
 {
     public class DoubleRangeViewModel : RangeViewModel
     {
-        public DoubleRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect,
+        public DoubleRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
                                     Action<IVariable> valueChanged = null, bool autoPickAllData = false) :
             base(ctx, value, isSingleSelect, valueChanged, autoPickAllData)
         {

@@ -290,7 +290,7 @@ namespace TalmeVio.ViewModel
         {
             foreach (var folder in manager.GetFolders())
             {
-                var folderItem = new ListItemWithChildrenViewModelBase(Context, folder.Key, type: "folder");
+                var folderItem = new ListItemWithChildrenViewModelBase(Context, folder.Key, image: "folder");
                 itemsByFolder.Add(folderItem);
 
                 // Recursion builds one tree node per subfolder; folders are added before the leaf

@@ -112,7 +112,7 @@ namespace TalmeVio.ViewModel
             DeleteNamedRange = new RelayCommand(r => OnDeleteNamedRange(r as ListItemViewModelBase));
             AddNamedRange = new RelayCommand(a => OnAddNamedRange());
 
-            var gps = Enum.GetValues(typeof(GridPermissions));
+            var gps = System.Enum.GetValues(typeof(GridPermissions));
             GridPermissions = new ObservableCollectionEx<GridPermissionViewModel>();
 
             // A permission is only listed if it has a display text. GetString returns the key

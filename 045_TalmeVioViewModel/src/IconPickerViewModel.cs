@@ -44,7 +44,7 @@ namespace TalmeVio.ViewModel
             // restored by position because the old instances are no longer in the list.
             if(e.PropertyName == nameof(Colour))
             {
-                var index = Icons.IndexOf(this.SelectedImage);
+                var index = Icons.IndexOf(this.SelectedImage as DrawingImage);
 
                 GetIcons();
 

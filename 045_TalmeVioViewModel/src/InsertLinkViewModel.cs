@@ -351,13 +351,13 @@ namespace TalmeVio.ViewModel
 
             if ( LinkTargetRange.Range != null )
             {
-                linkTarget = GetXL3AddressFormula( LinkTargetRange.Range.GetAddressForFormula( dollarCol: true, dollarRow: true, sheetName: true, refStyle: ReferenceStyles.A1 ) );
+                linkTarget = GetXL3AddressFormula( LinkTargetRange.Range.GetAddressForFormula( blnColumnAbsolute: true, blnRowAbsolute: true, blnIncludeSheetName: true, refStyle: ReferenceStyles.A1 ) );
             }
 
             String friendlyName = LinkFriendlyNameRange.Value;
             if (LinkFriendlyNameRange.UseRange)
             {
-                friendlyName = LinkFriendlyNameRange.Range.GetAddressForFormula(dollarCol: true, dollarRow: true, sheetName: true, refStyle: ReferenceStyles.A1);
+                friendlyName = LinkFriendlyNameRange.Range.GetAddressForFormula(blnColumnAbsolute: true, blnRowAbsolute: true, blnIncludeSheetName: true, refStyle: ReferenceStyles.A1);
             }
 
             var args = new List<String>

@@ -128,7 +128,7 @@ namespace TalmeVio.ViewModel
 				{
 					// With no connection the member is built from the node's own caption and
 					// unique name and marked valid without asking the server.
-					_memberSelection.Item = new Member() { Caption = mem.NodeBuilder.Caption, UniqueName = mem.NodeBuilder.UniqueName, IsValid = true };
+					_memberSelection.Item = new TalmeVio.Data.ReportDefinition.Member() { Caption = mem.NodeBuilder.Caption, UniqueName = mem.NodeBuilder.UniqueName, IsValid = true };
 				}
 				else
 				{

@@ -97,15 +97,15 @@ namespace TalmeVio.ViewModel
 
             RefreshFrequencyUnits = new Dictionary<DateTimeIntervalType, string>()
             {
-                { DateTimeIntervalType.Minute, TextResources.GetString("Minutes")},
-                { DateTimeIntervalType.Second, TextResources.GetString("Seconds")}
+                { DateTimeIntervalType.Minutes, TextResources.GetString("Minutes")},
+                { DateTimeIntervalType.Seconds, TextResources.GetString("Seconds")}
             };
 
             // An unset unit falls back to minutes, matching what AutoRefresh picks when switched
             // on.
-            if (RefreshFrequencyUnit == DateTimeIntervalType.Unknown)
+            if (RefreshFrequencyUnit == DateTimeIntervalType.NotSet)
             {
-                RefreshFrequencyUnit = DateTimeIntervalType.Minute;
+                RefreshFrequencyUnit = DateTimeIntervalType.Minutes;
             }
 
             UseMultiSheetToSlicer = _options.UseMultiSheetSlicerToSheet;
@@ -383,7 +383,7 @@ namespace TalmeVio.ViewModel
             {
                 if (value != AutoRefresh)
                 {
-                    RefreshFrequencyUnit = DateTimeIntervalType.Minute;
+                    RefreshFrequencyUnit = DateTimeIntervalType.Minutes;
                     AutoRefreshFrequency = !value ? -1 : 5;
                 }
             }

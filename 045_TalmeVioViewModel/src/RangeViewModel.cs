@@ -135,7 +135,7 @@ namespace TalmeVio.ViewModel
         /// null. The SetRange and typed setters here therefore raise no change reports and clear no
         /// literals.
         /// </summary>
-        public RangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect,
+        public RangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
                               Action<IVariable> valueChanged = null, bool autoPickAllData = false) : base(ctx)
         {
             if (value is RangeVariable)
@@ -186,7 +186,7 @@ namespace TalmeVio.ViewModel
         /// _rangeChanged is assigned after SetRange, so the initial range is not reported back to
         /// the caller.
         /// </summary>
-        public RangeViewModel(ApplicationContext ctx, Range range, bool isSingleSelect, Action<TalmeVio.Model.Range> rangeChanged = null) : base(ctx)
+        public RangeViewModel(ApplicationContext ctx, Range range, bool isSingleSelect = false, Action<TalmeVio.Model.Range> rangeChanged = null) : base(ctx)
         {
             SetRange(range);
             this._rangeChanged = rangeChanged;

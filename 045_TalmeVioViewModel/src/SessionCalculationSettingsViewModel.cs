@@ -39,7 +39,7 @@ namespace TalmeVio.ViewModel
 
             // Languages used to match translated dimension and level names. The settings language
             // comes first, then every resource language, each listed once.
-            _langs = new[] { Settings.LanguageID }.Concat(Enum.GetValues(typeof(YasRes.TextResourcesLanguage)).Cast<YasRes.TextResourcesLanguage>().Cast<int>()).Distinct().ToArray();
+            _langs = new[] { Settings.LanguageID }.Concat(System.Enum.GetValues(typeof(YasRes.TextResourcesLanguage)).Cast<YasRes.TextResourcesLanguage>().Cast<int>()).Distinct().ToArray();
 
             AutoDetect = new RelayCommand(_ => AutoDetectSettings());
 

@@ -179,7 +179,7 @@ namespace TalmeVio.ViewModel
             // Only permissions that have a localised caption are listed. GetString returns the key
             // itself when no resource exists, so a permission with no caption is skipped, and
             // AcceptEdit leaves its stored value unchanged.
-            var smallMultiplePermissions = Enum.GetValues(typeof(SmallMultiplePermissions));
+            var smallMultiplePermissions = System.Enum.GetValues(typeof(SmallMultiplePermissions));
             SmallMultiplePermissions = new ObservableCollectionEx<SmcPermissionViewModel>();
             foreach (SmallMultiplePermissions k in smallMultiplePermissions)
             {

@@ -5,7 +5,7 @@ namespace TalmeVio.ViewModel
 {
     public class StringRangeViewModel : RangeViewModel
     {
-        public StringRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect,
+        public StringRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
                                     Action<IVariable> valueChanged = null, bool autoPickAllData = false) :
             base(ctx, value, isSingleSelect, valueChanged, autoPickAllData)
         {

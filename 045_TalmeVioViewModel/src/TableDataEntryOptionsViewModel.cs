@@ -40,7 +40,7 @@ namespace TalmeVio.ViewModel
             CalculatedColumns = new List<string>();
 
             EditSlicer = new RelayCommand(_ => OnEditSlicer());
-            ResetSlicer = new RelayCommand(_ => OnResetSlicer(), predicate: _ => ColumnOptions.Slicer != null);
+            ResetSlicer = new RelayCommand(_ => OnResetSlicer(), canExecute: _ => ColumnOptions.Slicer != null);
 
             _query = query;
         }

@@ -82,7 +82,7 @@ namespace TalmeVio.ViewModel
 		{
 			_ctx.Settings.ClearWindowPositions();
 
-			this.MessageBox(this.GetString("winPositionsCleared"));
+			FormExtensions.MessageBox(this.GetString("winPositionsCleared"));
 		}
 
 		/// <summary>
@@ -329,7 +329,7 @@ namespace TalmeVio.ViewModel
 				LoggingLevel != _ctx.Settings.LoggingLevel ||
 				WebView2LoggingEnabled != _ctx.Settings.WebView2LoggingEnabled)
 			{
-				this.MessageBox(this.GetString("AppOptionsRestartRequired"));
+				FormExtensions.MessageBox(this.GetString("AppOptionsRestartRequired"));
 			}
 
 			// Loop over a copy, because entries are removed from WebServerHistory inside the loop.

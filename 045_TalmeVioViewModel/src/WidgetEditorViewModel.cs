@@ -50,7 +50,7 @@ namespace TalmeVio.ViewModel
       string guid = "";
       // guid stays empty unless the dialog returns true, so new Guid(guid) is only reached with
       // the selected item's path.
-      if (FormExtensions.ShowDialog<IRepositoryBrowser>(f => f.ItemTypes = RepositoryItemTypes.Widgets, f => guid = f.SelectedItem.Path) == true)
+      if (FormExtensions.ShowDialog<IRepositoryBrowser>(f => f.ItemTypes = RepositoryItemTypes.Widget, f => guid = f.SelectedItem.Path) == true)
       {
         Workbook.CommentsWebServer = _ctx.Settings.WebServerAddress;
         // Blocks on the async call with .Result until the widget arrives.

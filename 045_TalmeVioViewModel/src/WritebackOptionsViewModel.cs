@@ -163,10 +163,10 @@ namespace TalmeVio.ViewModel
         }
         public bool IsLowestLevel
         {
-            get { return AtLevel == WritebackAtLevel.LowestLevel; }
+            get { return AtLevel == WritebackAtLevel.LowestOnly; }
             // Assigning false when already LowestLevel does nothing; any change selects
             // LowestLevel.
-            set { if (IsLowestLevel != value) AtLevel = WritebackAtLevel.LowestLevel; }
+            set { if (IsLowestLevel != value) AtLevel = WritebackAtLevel.LowestOnly; }
         }
 
         /// <summary>

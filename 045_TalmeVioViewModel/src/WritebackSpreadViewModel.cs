@@ -25,7 +25,7 @@ namespace TalmeVio.ViewModel
             Connection = conn;
             Slice = slice?.ToList() ?? new List<string>();
             HasCellsetContext = hasCellsetContext;
-            Methods = Enum.GetValues(typeof(SpreadingMethods)).Cast<SpreadingMethods>().ToList();
+            Methods = System.Enum.GetValues(typeof(SpreadingMethods)).Cast<SpreadingMethods>().ToList();
         }
 
         public Connection Connection { get; private set; }

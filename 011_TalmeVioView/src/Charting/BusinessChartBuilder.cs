@@ -554,7 +554,7 @@ namespace TalmeVio.View.Charting
                     var valueRules = svrRules.Where(rule => rule.Action is IValueRuleAction)
                         .Select(vr => new { vr, calc = _book.BusinessRuleManager.CreateCalculator(_smc.Report.Connection, (IValueRuleAction)vr.Action, _part, _series) })
                         .Where(a => a.calc != null)
-                        .Select(a => Tuple.Create(a.vr, a.calc)).ToList();
+                        .Select(a => System.Tuple.Create(a.vr, a.calc)).ToList();
 
                     if (valueRules.Count > 0)
                     {
@@ -1168,7 +1168,7 @@ namespace TalmeVio.View.Charting
                         // A point is marked as a forecast value only when it is at or after the
                         // first forecast member and the actuals series (key 1) has no value there.
                         // Points before that index stay Normal even when their actuals are null.
-                        var type = (i >= _firstForecastMember && actualsColumn.YValues[i] == null) ? BusinessChart.PointTypes.ForecastValue : BusinessChart.PointTypes.Normal;
+                        var type = (i >= _firstForecastMember && actualsColumn.YValues[i] == null) ? BusinessChart.PointTypes.Forecast : BusinessChart.PointTypes.None;
                         _pointTypes.Add(type);
                     }
                 }
@@ -1208,7 +1208,7 @@ namespace TalmeVio.View.Charting
                     // subtotal. Any other value, including null, is Normal.
                     if (String.Equals(s, "=", StringComparison.Ordinal) || String.Equals(s, "X", StringComparison.OrdinalIgnoreCase) || String.Equals(s, "T", StringComparison.OrdinalIgnoreCase)) return BusinessChart.PointTypes.Total;
                     if (String.Equals(s, "S", StringComparison.OrdinalIgnoreCase)) return BusinessChart.PointTypes.Total | BusinessChart.PointTypes.Subtotal;
-                    return BusinessChart.PointTypes.Normal;
+                    return BusinessChart.PointTypes.None;
                 }
                 //Check whether custom business rules and properties are set that affect the waterfall points 
                 //(Negate, Total, SubTotal, Autototalafter)
@@ -1288,7 +1288,7 @@ namespace TalmeVio.View.Charting
 
                 private void UpdateWaterfallSeries(ref string[] xs, ref double?[] ys)
                 {
-                    while (_pointTypes.Count < ys.Length) _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    while (_pointTypes.Count < ys.Length) _pointTypes.Add(BusinessChart.PointTypes.None);
 
                     var newXs = new List<string>(xs);
                     var newYs = new List<double?>(ys);
@@ -1478,7 +1478,7 @@ namespace TalmeVio.View.Charting
 
                 protected override BusinessChart.PointTypes GetPointType(string s)
                 {
-                    return s == "F" || s == "f" ? BusinessChart.PointTypes.Forecast : BusinessChart.PointTypes.Normal;
+                    return s == "F" || s == "f" ? BusinessChart.PointTypes.Forecast : BusinessChart.PointTypes.None;
                 }
             }
 
@@ -1535,13 +1535,13 @@ namespace TalmeVio.View.Charting
                     {
                         // A user called forecast month has been declared
                         if (_pointTypes.Count < _firstForecastMember)
-                            return BusinessChart.PointTypes.Normal;
+                            return BusinessChart.PointTypes.None;
                         return BusinessChart.PointTypes.Forecast;
                     }
 
                     // Without a configured forecast index, a point whose actuals are null or zero
                     // is a forecast point.
-                    var pType = IsEmpty(actual) ? BusinessChart.PointTypes.Forecast : BusinessChart.PointTypes.Normal;
+                    var pType = IsEmpty(actual) ? BusinessChart.PointTypes.Forecast : BusinessChart.PointTypes.None;
 
                     // Issue with complex forecasting: If actuals are empty then the forecast will also be empty as the execution copes with the
                     // issue of the user defining both parameters - the Actuals and Forecast - and therefore the forecast is invalid.  If this is the case and
@@ -1550,7 +1550,7 @@ namespace TalmeVio.View.Charting
                     // set the point to normal instead.  If there has already been a forecast then we need to accept it as normal only but give it as forecast (dashed) so
                     // that there are no gaps in the graph
 
-                    if (pType == BusinessChart.PointTypes.Forecast && !_hasForecast && IsEmpty(forecast)) pType = BusinessChart.PointTypes.Normal;
+                    if (pType == BusinessChart.PointTypes.Forecast && !_hasForecast && IsEmpty(forecast)) pType = BusinessChart.PointTypes.None;
 
                     _hasForecast |= pType == BusinessChart.PointTypes.Forecast;
                     return pType;
@@ -1588,12 +1588,12 @@ namespace TalmeVio.View.Charting
 
                 public override void AddPoint(object[] row)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 public override void AddPoint(Dictionary<int, IYSmallMultipleSeries> originalSeries)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 public override void AfterSeries(Dictionary<int, IYSmallMultipleSeries> originalSeries, ref string[] xs, ref double?[] ys, ref double?[][] tts)
@@ -1758,12 +1758,12 @@ namespace TalmeVio.View.Charting
 
                 public override void AddPoint(object[] row)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 public override void AddPoint(Dictionary<int, IYSmallMultipleSeries> originalSeries)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 string[] GetCategories(out Tuple<int, Dictionary<string, int>>[] totalSplitPositions)
@@ -1799,7 +1799,7 @@ namespace TalmeVio.View.Charting
                             posCats[cat] = ci;
                         }
 
-                        totalSplitPositions0.Add(Tuple.Create(i, posCats));
+                        totalSplitPositions0.Add(System.Tuple.Create(i, posCats));
 
                         // Now we want to merge the categories - we can just use the old categories if this is a super-set of what we have so far
                         var seenCatsAfter = new HashSet<string>(preCats);
@@ -1960,12 +1960,12 @@ namespace TalmeVio.View.Charting
 
                 public override void AddPoint(object[] row)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 public override void AddPoint(Dictionary<int, IYSmallMultipleSeries> originalSeries)
                 {
-                    _pointTypes.Add(BusinessChart.PointTypes.Normal);
+                    _pointTypes.Add(BusinessChart.PointTypes.None);
                 }
 
                 public override void AfterSeries(Dictionary<int, IYSmallMultipleSeries> originalSeries, ref string[] xs, ref double?[] ys, ref double?[][] tts)

@@ -126,7 +126,7 @@ namespace TalmeVio.View.Charting
             return new TalmeVio.View.Charting.Json.Chart
             {
                 guid = part.Guid,
-                customType = (int)CustomChartTypes.BusChart,
+                customType = (int)CustomChartTypes.Business,
                 businessChartType = (int)part.ChartType,
                 chartAreas = GetChartAreas(part),
                 appearance = GetAppearance(part),

@@ -113,7 +113,7 @@ namespace TalmeVio.View.Charting
         {
             SeriesCalculationFrames axisNumbers;
 
-            if (axis.Type == AxisName.SecondaryX || axis.Type == AxisName.PrimaryX)
+            if (axis.Type == AxisName.X2 || axis.Type == AxisName.X)
             {
                 axisNumbers = _xValues;
             }

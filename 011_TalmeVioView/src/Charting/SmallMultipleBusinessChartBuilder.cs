@@ -312,7 +312,7 @@ namespace TalmeVio.View.Charting
             if (dataSrc is SmallMultipleChart smallMultipleChart)
             {
                 SmallMultipleChartBuilder SMCBuilder = new SmallMultipleChartBuilder(Workbook, smallMultipleChart);
-                string msrUname = SMCBuilder.GetMeasure(DataEngine, AxisName.Y1);
+                string msrUname = SMCBuilder.GetMeasure(DataEngine, AxisName.Y);
                 if (msrUname != null)
                 {
                     try

@@ -305,7 +305,7 @@ namespace TalmeVio.View.DataView {
 			// ascending.
 			SortMembersByValue(tuplesToRank, (ITupleLookupClientSet)thisRank, thisRank.IsTop.Value ? SortingDirection.Descending : SortingDirection.Ascending);
 			int count = thisRank.Count.Value;
-			if (thisRank.RankBy == Ranking.RankByTypes.Members) {
+			if (thisRank.RankBy == Ranking.RankByTypes.Count) {
 				// A negative count keeps nothing.
 				if (count < 0)
 					count = 0;
@@ -325,7 +325,7 @@ namespace TalmeVio.View.DataView {
 						total += val;
 					}
 					double? threshold;
-					if (thisRank.RankBy == Ranking.RankByTypes.Percentage) {
+					if (thisRank.RankBy == Ranking.RankByTypes.Percent) {
 						if (count < 0)
 							count = 0;
 						// Percentage ranking keeps items until the running total reaches count
@@ -372,6 +372,16 @@ namespace TalmeVio.View.DataView {
 			}
 		}
 	
+		/// <summary>
+		/// The cell as a number; empty, text and date cells give null.
+		/// </summary>
+		double? GetCellDoubleValue(int column, int row) {
+			object value = GetCellValue(column, row);
+			if (value == null || value is string || value is DBNull || value is DateTime)
+				return null;
+			return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+		}
+
 		object GetCellValue(int column, int row) {
 			return ((Object[])_cellValues)[GetCellOrdinalFromTotalSizes(_totalSizes, column, row)];
 		}

@@ -34,7 +34,7 @@ namespace TalmeVio.View.DimensionSlice
 
             public override void OnAxes(int Axis, int DimensionIndex, string UniqueName, string Caption, string LevelName, int LevelNumber, MemberDisplayInfo DisplayInfo, PropertyCollection Properties)
             {
-                Members.Add(Tuple.Create(UniqueName, LevelNumber));
+                Members.Add(System.Tuple.Create(UniqueName, LevelNumber));
             }
         }
 
@@ -317,7 +317,7 @@ namespace TalmeVio.View.DimensionSlice
 						if (m_Members.Count > 0) { uns.Add(m_Members[m_Members.Count - 1].UniqueName); uniqueNameListsExclusiveDescendants = true; }
 					}
                     break;
-                case DimensionSlicer.InitialSelectionType.DimensionDefaultMember:
+                case DimensionSlicer.InitialSelectionType.DefaultMember:
 					// For cubes, the default member of the row hierarchy is used. Other date
 					// slicers default to today, stored as an invariant OA date string.
 					if (m_oSlicer.DataSourceType == DataSourceTypes.Cube)
@@ -710,7 +710,7 @@ namespace TalmeVio.View.DimensionSlice
             }
             if (p.LoadOnDemand)
             {
-                m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.LoadedOnDemand;
+                m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.LoadOnDemand;
                 m_oSlicer.RunQueryForChildren = true;
             }
             RebuildTableQueryMembers(sqlQuery);
@@ -780,7 +780,7 @@ namespace TalmeVio.View.DimensionSlice
             UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree ||
                             m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable ||
                             m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.UITable) &&
-                           m_oSlicer.TreeTableLayout != DimensionSlicer.TreeTableLayouts.LoadedOnDemand;
+                           m_oSlicer.TreeTableLayout != DimensionSlicer.TreeTableLayouts.LoadOnDemand;
             if (UseTreeNodes)
             {
                 if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn ||
@@ -833,7 +833,7 @@ namespace TalmeVio.View.DimensionSlice
                     string strKey = DimensionSlicerVariable.ToString(keyDataType, key);
 
                     m_Members.Add(new MemberInfo(strKey, cap, -1,
-                        m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.LoadedOnDemand ? MemberDisplayInfo.Parent : MemberDisplayInfo.None, null));
+                        m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.LoadOnDemand ? MemberDisplayInfo.Parent : MemberDisplayInfo.None, null));
                 }
             }
 

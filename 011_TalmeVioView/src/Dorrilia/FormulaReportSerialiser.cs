@@ -55,7 +55,7 @@ namespace TalmeVio.View.Dorrilia
                 // lookup reaches the fallback.
                 return m_oDataEngine.GetMemberProp(Connection, un, "MEMBER_KEY");
             }
-            catch (MetadataException)
+            catch (TalmeVio.Data.Access.MetadataException)
             {
                 // MEMBER_KEY not available, defer to base definition.
             }

@@ -823,7 +823,7 @@ namespace TalmeVio.View.Grids
                 bool hasFoundPropertyValue = false;
                 if (dim != null)
                 {
-                    foreach (MemberProperty prop in dim.MemberProperties)
+                    foreach (TalmeVio.Data.ReportDefinition.MemberProperty prop in dim.MemberProperties)
                     {
                         if (prop.Name == name)
                         {
@@ -1296,7 +1296,7 @@ namespace TalmeVio.View.Grids
 		{
 			// Clearing is skipped when both rows and columns shift, since that shifting has
 			// already moved the old data.
-			if (m_Grid.ShiftRows != TalmeVio.Model.ShiftCells.None && m_Grid.ShiftColumns != TalmeVio.Model.ShiftCells.None)
+			if (m_Grid.ShiftRows != TalmeVio.Model.ShiftCells.NoShift && m_Grid.ShiftColumns != TalmeVio.Model.ShiftCells.NoShift)
 				return;
 
 			if (m_ColumnMemberCount == 0 || (m_RowMemberCount == 0 && !m_Grid.NoRowDimensions))

@@ -77,7 +77,7 @@ namespace TalmeVio.View.Qlik
 
 		private bool IsSingleMember(MemberSelection sel)
 		{
-			if (sel.Item is Member && sel.SelectionType == MemberSelectionType.Member)
+			if (sel.Item is TalmeVio.Data.ReportDefinition.Member && sel.SelectionType == MemberSelectionType.Member)
 			{
 				return true;
 			}

@@ -163,7 +163,7 @@ namespace TalmeVio.View.Reports
 				dimension.MemberSets.RemoveAt(dimension.MemberSets.Count - 1);
 			}
 			dimension.MemberSelections.Clear();
-			Member member = de.InitMember(report.Connection, UniqueName);
+			TalmeVio.Data.ReportDefinition.Member member = de.InitMember(report.Connection, UniqueName);
 			// After hidden levels are skipped, the target level is no longer a direct child, so a
 			// level-based selection is used instead of CHILDREN.
 			MemberSelection selection = (skippedHiddenLevels ? new MemberSelection(member, MemberSelectionType.LEVEL_OR_BELOW, childLevel) : new MemberSelection(member, MemberSelectionType.Children, 0));

@@ -97,7 +97,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             // information, so other data sources keep the base categories unchanged.
             if (categories != null && Chart.DataSourceType == DataSourceTypes.Cube)
             {
-                if (Part.ChartType == BusinessChartPart.ChartTypes.WaterfallVariance)
+                if (Part.ChartType == TalmeVio.Model.BusinessChartPart.ChartTypes.WaterfallVariance)
                 {
                     UpdateCategoriesForWaterfallVariance(categories);
                 }

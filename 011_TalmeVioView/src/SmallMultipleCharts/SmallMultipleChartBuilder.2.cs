@@ -446,7 +446,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
         private void SetAxisLabels()
         {
-            if (this.SmallMultipleChart.CustomChartType == CustomChartTypes.BumpChart)
+            if (this.SmallMultipleChart.CustomChartType == CustomChartTypes.Bump)
             {
                 this.SetBumpAxisLabels();
             }

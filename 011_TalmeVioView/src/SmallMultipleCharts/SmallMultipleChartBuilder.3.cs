@@ -346,7 +346,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 ReportDefinition.Dimension hierarchy = GetFirstHierarchy(oHighlight.DimensionList);
                 // With a report definition, only highlights whose first hierarchy sits on the
                 // columns axis apply.
-                return hierarchy != null && hierarchy.Dimensions.Axis.ID == ReportDefinition.Axes.COLUMNS;
+                return hierarchy != null && hierarchy.Dimensions.Axis.ID == ReportDefinition.Axes.Columns;
             }
 
             // Without a report definition the first dimension entry must literally be "Column",

@@ -234,8 +234,8 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 			// Blanks and errors are turned into values with NoGap so that line and area series
 			// bind without breaks.
-			var myMins = ChartBuilder.TransformNullsAndErrors(mins, DisplayBlanksType.NoGap);
-			var myMaxs = maxs == null ? null : ChartBuilder.TransformNullsAndErrors(maxs, DisplayBlanksType.NoGap);
+			var myMins = ChartBuilder.TransformNullsAndErrors(mins, DisplayBlanksType.Interpolate);
+			var myMaxs = maxs == null ? null : ChartBuilder.TransformNullsAndErrors(maxs, DisplayBlanksType.Interpolate);
 
 			string[] categories = new string[mins.Length];
 			for (int index = 0; index < categories.Length; index++)

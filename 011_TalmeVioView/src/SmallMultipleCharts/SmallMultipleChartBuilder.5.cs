@@ -273,7 +273,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             }
             public override void OnAxesInfo(int Axis, string UniqueName, List<string> Properties)
             {
-                _axesInfos.Add(Tuple.Create<int, String, List<string>>(Axis, UniqueName, Properties));
+                _axesInfos.Add(System.Tuple.Create<int, String, List<string>>(Axis, UniqueName, Properties));
                 _animationAxis = Axis;
             }
             public override void OnAfterAxesInfo()
@@ -669,7 +669,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 // DisplayAsInvisible keeps the nullable values as they are, so no bindable copy is
                 // made.
-                if (_chart.BlankValueHandling == DisplayBlanksType.DisplayAsInvisible)
+                if (_chart.BlankValueHandling == DisplayBlanksType.Break)
                     return;
 
                 // Transform the blanks and errors of every frame according to the blank value handling

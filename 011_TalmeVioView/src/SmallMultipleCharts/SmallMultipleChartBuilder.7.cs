@@ -937,7 +937,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         xValues = yArr;
                     }
 
-                    trendlines[kv.Key] = Tuple.Create(yValues, xValues);
+                    trendlines[kv.Key] = System.Tuple.Create(yValues, xValues);
                 }
                 return trendlines;
             }

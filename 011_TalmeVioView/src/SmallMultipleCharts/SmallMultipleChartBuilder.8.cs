@@ -62,13 +62,13 @@ namespace TalmeVio.View.SmallMultipleCharts {
 					list.Add(s);
 					// Updated only for series that were added, so skipped series never affect the
 					// axis choice.
-					ytype = ytype && (s.YAxisType == AxisType.Right);
+					ytype = ytype && (s.YAxisType == AxisType.Secondary);
 				}
 
 				trendline.FoundSeries = (serNames.Count > 0);
 				// With no series found the axis falls back to Left, even though ytype starts as
 				// true.
-				trendline.FoundYAxisType = trendline.FoundSeries && ytype ? AxisType.Right : AxisType.Left;
+				trendline.FoundYAxisType = trendline.FoundSeries && ytype ? AxisType.Secondary : AxisType.Primary;
 
 				return serNames;
 			}
@@ -355,7 +355,7 @@ namespace TalmeVio.View.SmallMultipleCharts {
 						return NumberFormatConvertor.ConvertOlapFormatStringToDotNet(_de.GetMeasureProp(_smc.Report.Connection, member, "DEFAULT_FORMAT_STRING"), _de.CurrentCulture);
 					}
 				}
-				catch (MetadataException) {
+				catch (TalmeVio.Data.Access.MetadataException) {
 					// measure may no longer be available
 				}
 			}

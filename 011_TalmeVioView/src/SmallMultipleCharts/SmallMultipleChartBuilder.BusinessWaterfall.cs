@@ -150,7 +150,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         _addedProperties.Add(mp);
                     }
                 }
-                catch (MetadataException)
+                catch (TalmeVio.Data.Access.MetadataException)
                 {
                     // Not on current axis, ignore.
                 }

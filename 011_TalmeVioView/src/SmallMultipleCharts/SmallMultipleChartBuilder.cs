@@ -348,7 +348,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
             // Blank values are treated specially only when the chart is not set to show them as
             // zero.
-            if (SmallMultipleChart.BlankValueHandling != DisplayBlanksType.AsZero)
+            if (SmallMultipleChart.BlankValueHandling != DisplayBlanksType.Zero)
             {
                 foreach (TalmeVio.Model.Charting.IAutoScaleSeries s in Chart.Series.OfType<TalmeVio.Model.Charting.IAutoScaleSeries>())
                 {

@@ -427,7 +427,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.IbcsBusinessRule)
 			{
 				var cht = Chart.BusinessChart.Parts[0].ChartType;
-				if(!(cht == BusinessChartPart.ChartTypes.Columns || cht == BusinessChartPart.ChartTypes.Bar || cht == BusinessChartPart.ChartTypes.Lines || cht == BusinessChartPart.ChartTypes.Area || cht == BusinessChartPart.ChartTypes.Scatter))
+				if(!(cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Columns || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Bar || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Lines || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Area || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Scatter))
 					return;
 
 				var ser = Chart.RetrievedMembers[1].FirstOrDefault();
@@ -874,7 +874,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			else
 			{
 				// the axes have been cleared
-				var ymem = GetDefaultMeasure(builder, Model.Charting.AxisName.Y1);
+				var ymem = GetDefaultMeasure(builder, Model.Charting.AxisName.Y);
 				members.yMember = CreateMember(ymem, builder);
 			}
 
@@ -1960,7 +1960,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 			o.AxisInfos.Add(new()
 			{
-				Type = TalmeVio.Model.Charting.AxisName.Y1,
+				Type = TalmeVio.Model.Charting.AxisName.Y,
 				Horizontal = (bool)yAxis.isHorizontal,
 				Minimum = (double)yAxis.min,
 				Maximum = (double)yAxis.max,

@@ -47,7 +47,7 @@ namespace TalmeVio.View.Tabular
             {
                 Dimension topDim = Report.Axes[Axes.Rows].Dimensions[0];
                 topDim.Subtotal.AggregateFunction = AggregateTypes.Sum;
-                topDim.Subtotal.CalculationLocation = Subtotal.CalculationLocations.ServerSide;
+                topDim.Subtotal.CalculationLocation = Subtotal.CalculationLocations.Cube;
                 topDim.Subtotal.InsertBefore = true;
             }
         }

@@ -1027,7 +1027,7 @@ namespace TalmeVio.View.Treemaps
 
                 switch (_tree.ParentPlottingMode)
                 {
-                    case Treemap.ParentPlottingModes.LowestLevelOnly:
+                    case Treemap.ParentPlottingModes.LowestOnly:
                         {
                             var lowestvalues = new List<TreemapValue>();
                             // Collects only values at exactly the deepest level. Leaves on shorter
@@ -1794,7 +1794,7 @@ namespace TalmeVio.View.Treemaps
                 case Treemap.ValueResolutionModes.Split:
                     resolver = new SplitValueResolver();
                     break;
-                case Treemap.ValueResolutionModes.OrderedSplit:
+                case Treemap.ValueResolutionModes.SplitOrdered:
                     resolver = new SplitOrderedValueResolver();
                     break;
                 case Treemap.ValueResolutionModes.Squarify:
@@ -1840,7 +1840,7 @@ namespace TalmeVio.View.Treemaps
 
                 switch (Treemap.Layout)
                 {
-                    case Treemap.ReportLayoutTypes.RowPage:
+                    case Treemap.ReportLayoutTypes.RowAndPage:
                         handler = new RowPageQueryReader(de, Treemap);
                         break;
                     case Treemap.ReportLayoutTypes.RowAndDescendants:

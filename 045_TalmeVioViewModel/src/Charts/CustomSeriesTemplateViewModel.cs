@@ -456,7 +456,7 @@ namespace TalmeVio.ViewModel.Charts
                 if (value != ChartTypeExOverride)
                 {
                     // Switching the override on starts at Normal, and null means no override.
-                    Template.ChartTypeEx = value ? TalmeVio.Model.Charting.SeriesChartTypeEx.Normal : (SeriesChartTypeEx?)null;
+                    Template.ChartTypeEx = value ? TalmeVio.Model.Charting.SeriesChartTypeEx.Standard : (SeriesChartTypeEx?)null;
                     OnPropertyChanged("ChartTypeExOverride");
                     OnPropertyChanged("ChartTypeEx");
                 }
@@ -843,7 +843,7 @@ namespace TalmeVio.ViewModel.Charts
                     // same choice.
                     string lhspos = (value) ? "VarianceBarNextToVarianceValue" : "RectangleCenterIfSpace";
                     string rhspos = (value) ? "VarianceBarNextToVarianceVariance" : "VarianceBarVarianceOutside";
-                    var lhs = Part.Series.FirstOrDefault(s => s.ChartTypeEx == SeriesChartTypeEx.Normal);
+                    var lhs = Part.Series.FirstOrDefault(s => s.ChartTypeEx == SeriesChartTypeEx.Standard);
                     var rhs = Part.Series.FirstOrDefault(s => s.ChartTypeEx == SeriesChartTypeEx.VarianceBar);
                     // The positions are written only when both a Normal and a VarianceBar series
                     // exist. The change is still raised either way, so the bound control re-reads

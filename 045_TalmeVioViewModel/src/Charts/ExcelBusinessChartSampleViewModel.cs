@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.Charts
 
         public ExcelBusinessChartSampleViewModel()
         {
-            ChartDefs = Enum.GetValues(typeof(BusinessChart.ChartDefs)).Cast<BusinessChart.ChartDefs>()
+            ChartDefs = System.Enum.GetValues(typeof(BusinessChart.ChartDefs)).Cast<BusinessChart.ChartDefs>()
                 .Where(d => d != BusinessChart.ChartDefs.None && d != BusinessChart.ChartDefs.Custom)
                 .ToList();
         }

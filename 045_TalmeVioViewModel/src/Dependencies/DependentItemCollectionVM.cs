@@ -113,7 +113,7 @@ namespace TalmeVio.ViewModel.Dependencies
 					case DependentItem.ItemTypes.Grid:
 						obj = Workbook.FindGrid(new Guid(Item.ID));
 						break;
-					case DependentItem.ItemTypes.Slicer:
+					case DependentItem.ItemTypes.DimensionSlicer:
 						obj = Workbook.FindDimensionSlicer(new Guid(Item.ID));
 						break;
 					case DependentItem.ItemTypes.Table:
@@ -122,7 +122,7 @@ namespace TalmeVio.ViewModel.Dependencies
 					case DependentItem.ItemTypes.QueryGenerator:
 						obj = Workbook.FindQueryGenerator(new Guid(Item.ID));
 						break;
-					case DependentItem.ItemTypes.FreeStyleReport:
+					case DependentItem.ItemTypes.FreestyleReport:
 						obj = Workbook.FindFreestyleReport(new Guid(Item.ID));
 						break;
 					default:

@@ -45,7 +45,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
             if (prompt is bool bprompt)
                 DoPrompt = bprompt;
             // But if set to prompt and they don't confirm, bail out
-            if (DoPrompt && !(this.MessageBox(this.GetString("DeleteLevel")) == true))
+            if (DoPrompt && !(Forms.FormExtensions.MessageBox(this.GetString("DeleteLevel")) == true))
             {
                 // Only an explicit true from the message box goes ahead; cancel or null keeps the
                 // level.

@@ -191,7 +191,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
             if (prompt is bool bprompt)
                 DoPrompt = bprompt;
             // But if set to prompt and they don't confirm, bail out
-            if (DoPrompt && !(this.MessageBox(this.GetString("DeleteMeasure")) == true))
+            if (DoPrompt && !(Forms.FormExtensions.MessageBox(this.GetString("DeleteMeasure")) == true))
             {
                 // Only an explicit true from the message box deletes the measure.
                 return;

@@ -36,8 +36,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// </summary>
         public string CustomRollupField
         {
-            get => GetValue<string>(() => CustomRollupField);
-            set => SetValue(value, () => CustomRollupField);
+            get => GetValue<string>();
+            set => SetValue(value);
         }
 
 
@@ -46,8 +46,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// </summary>
         public string DescriptionField
         {
-            get => GetValue<string>(() => DescriptionField);
-            set => SetValue(value, () => DescriptionField);
+            get => GetValue<string>();
+            set => SetValue(value);
         }
 
 
@@ -56,8 +56,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// </summary>
         public string KeyField
         {
-            get => GetValue<string>(() => KeyField);
-            set => SetValue(value, () => KeyField);
+            get => GetValue<string>();
+            set => SetValue(value);
         }
 
 
@@ -66,8 +66,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// </summary>
         public string ParentKeyField
         {
-            get => GetValue<string>(() => ParentKeyField);
-            set => SetValue(value, () => ParentKeyField);
+            get => GetValue<string>();
+            set => SetValue(value);
         }
 
 
@@ -127,8 +127,8 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// </summary>
         public string UnaryOperatorField
         {
-            get => GetValue<string>(() => UnaryOperatorField);
-            set => SetValue(value, () => UnaryOperatorField);
+            get => GetValue<string>();
+            set => SetValue(value);
         }
 
         /// <summary>

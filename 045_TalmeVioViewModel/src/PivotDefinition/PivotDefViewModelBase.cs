@@ -22,7 +22,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
         }
 
-        public PivotDefViewModelBase(ApplicationContext ctx) : base(ctx)
+        public PivotDefViewModelBase(ApplicationContext ctx) : base(ctx, null)
         {
             // The command parameter is cast with as. A parameter of any other type reaches the
             // handlers as null.

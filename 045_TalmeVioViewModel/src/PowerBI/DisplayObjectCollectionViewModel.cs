@@ -291,6 +291,21 @@ namespace TalmeVio.ViewModel.PowerBI
             }
         }
 
+        /// <summary>
+        /// Starts the edit of a newly picked report, dashboard or tile from its own filters and
+        /// outputs; AcceptEdit writes the edited lists back to it.
+        /// </summary>
+        protected void SetDisplayObject(DisplayObject obj)
+        {
+            DummyFilters.Clear();
+            DummyOutputs.Clear();
+            if (obj != null)
+            {
+                DummyFilters.AddRange(obj.Filters);
+                DummyOutputs.AddRange(obj.Outputs);
+            }
+        }
+
         public override void AcceptEdit()
         {
             // With no selected object, the edited lists are discarded.

@@ -250,7 +250,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 				// the user confirms. Declining leaves the existing favourite as it is.
 				if (Settings.FavouriteExists(pubGrid))
 				{
-					if (this.MessageBox(this.GetString("publishGridOverwrite"), this.GetString("TalmeVio"), false, MessageBoxImage.None) != true)
+					if (FormExtensions.MessageBox(this.GetString("publishGridOverwrite"), this.GetString("TalmeVio"), false, MessageBoxImage.None) != true)
 					{
 						return;
 					}
@@ -346,7 +346,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			// the save.
 			if (GridHasSlicerSelections(this.Grid))
 			{
-				if(this.MessageBox(this.GetString("publishGridHasSlicerSelections"), null, false, MessageBoxImage.Asterisk) != true)
+				if(FormExtensions.MessageBox(this.GetString("publishGridHasSlicerSelections"), null, false, MessageBoxImage.Asterisk) != true)
 				{
 					return;
 				}

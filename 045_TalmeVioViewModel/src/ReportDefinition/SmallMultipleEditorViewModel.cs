@@ -71,13 +71,13 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         private ObservableCollection<SmallMultipleChartTypeViewModel> CreateChartTypes()
         {
-            var standard = Group("Standard", Enum.GetValues(typeof(SeriesChartType)).Cast<SeriesChartType>()
+            var standard = Group("Standard", System.Enum.GetValues(typeof(SeriesChartType)).Cast<SeriesChartType>()
                 .Select(t => new SmallMultipleChartTypeViewModel(_ctx, t.ToString(), t, valueCount: t == SeriesChartType.Bubble ? 3 : t == SeriesChartType.Point ? 2 : 1)));
             var custom = Group("Custom", new[] { CustomChartTypes.Bump, CustomChartTypes.Marimekko }
                 .Select(t => new SmallMultipleChartTypeViewModel(_ctx, t.ToString(), SeriesChartType.Column, customChartType: t)));
-            var business = Group("Business", Enum.GetValues(typeof(BusinessChart.ChartDefs)).Cast<BusinessChart.ChartDefs>().Where(d => d != BusinessChart.ChartDefs.None)
+            var business = Group("Business", System.Enum.GetValues(typeof(BusinessChart.ChartDefs)).Cast<BusinessChart.ChartDefs>().Where(d => d != BusinessChart.ChartDefs.None)
                 .Select(d => new SmallMultipleChartTypeViewModel(_ctx, d.ToString(), SeriesChartType.Column, customChartType: CustomChartTypes.Business, busTypeDef: d)));
-            var map = Group("Map", Enum.GetValues(typeof(JavascriptChartOptions.MapPlotTypes)).Cast<JavascriptChartOptions.MapPlotTypes>().Where(m => m != JavascriptChartOptions.MapPlotTypes.None)
+            var map = Group("Map", System.Enum.GetValues(typeof(JavascriptChartOptions.MapPlotTypes)).Cast<JavascriptChartOptions.MapPlotTypes>().Where(m => m != JavascriptChartOptions.MapPlotTypes.None)
                 .Select(m => new SmallMultipleChartTypeViewModel(_ctx, m.ToString(), SeriesChartType.Point, customChartType: CustomChartTypes.Map, valueCount: m == JavascriptChartOptions.MapPlotTypes.PointSize ? 3 : 2, mapType: m)));
             return new ObservableCollection<SmallMultipleChartTypeViewModel> { standard, custom, business, map };
         }

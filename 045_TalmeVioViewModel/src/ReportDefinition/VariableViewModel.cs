@@ -156,7 +156,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
         /// Any non-zero selection type, including a date range, is slicer-based.
         /// </summary>
         public bool IsFreeText => _valueSelectionType == 0;
-        public bool IsList => _valueSelectionType == ValueSelectionTypes.List;
+        public bool IsList => _valueSelectionType == ValueSelectionTypes.ListItem;
         public bool IsDateRange => _valueSelectionType == ValueSelectionTypes.Range;
         public bool IsHierarchy => _valueSelectionType == ValueSelectionTypes.Hierarchy;
         public ObservableCollection<ListItemViewModelBase> ValueList { get; private set; }
@@ -438,7 +438,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 // This slicer type determines whether we are using a cube - bad naming convention
                 switch (_valueSelectionType)
                 {
-                    case ValueSelectionTypes.List:
+                    case ValueSelectionTypes.ListItem:
                         ds.SlicerType = DimensionSlicer.DimensionSlicerType.ValueParameterList;
                         break;
                     case ValueSelectionTypes.Hierarchy:

@@ -144,7 +144,7 @@ namespace TalmeVio.ViewModel.ViewModels
 
             using (var mem = new MemoryStream())
             {
-                ImageSaveOptions options = SaveOptions.Image;
+                ImageSaveOptions options = GemBox.Presentation.SaveOptions.Image;
                 options.Format = ImageSaveFormat.Png;
                 // Height is fixed at 325 and width follows the slide aspect ratio, so a 16:9 slide
                 // gives about 578 by 325.

@@ -873,7 +873,7 @@ namespace TalmeVio.ViewModel.ViewModels
                     }
                     else
                     {
-                        TextResources.GetString("noSearchResults").MessageBox();
+                        FormExtensions.MessageBox(TextResources.GetString("noSearchResults"));
                         _allowFindNext = false;
                         _allowFindPrevious = false;
                     }

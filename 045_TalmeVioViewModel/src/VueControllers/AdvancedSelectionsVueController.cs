@@ -196,7 +196,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 case "GroupFilter": 
 			    case "GroupCustom": 
 				    SubsetGrouping grouping = new SubsetGrouping();
-                    grouping.Type = fn == "GroupRank" ? SubsetGrouping.SubsetGroupingTypes.Rank
+                    grouping.Type = fn == "GroupRank" ? SubsetGrouping.SubsetGroupingTypes.Ranking
                                   : fn == "GroupFilter" ? SubsetGrouping.SubsetGroupingTypes.Filter
                                   : SubsetGrouping.SubsetGroupingTypes.Custom;
                     // Nulls are excluded from the ranking for every grouping type, not only Rank.

@@ -17,7 +17,7 @@ namespace TalmeVio.ViewModel.VueControllers
         {
             // The non-short-circuit & always evaluates both sides, so the relational flag is read
             // even when parsing fails, and ct is then the enum's default.
-            return Enum.TryParse((string)def.type.type, out ct) & !(bool)def.type.relational;
+            return System.Enum.TryParse((string)def.type.type, out ct) & !(bool)def.type.relational;
         }
 
         public async Task<ConnectionViewModel> GetConnection(Dictionary<string, string> query, string json, bool authorise = true)

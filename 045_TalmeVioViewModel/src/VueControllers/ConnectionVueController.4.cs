@@ -149,11 +149,11 @@ namespace TalmeVio.ViewModel.VueControllers
             var vm = new ConnectionViewModel(dataEngineContext, null);
             // Names are matched against ConnectionType first, so a name present in both enums
             // resolves as a dimensional type.
-            if (Enum.TryParse<ConnectionType>(t, out var ct))
+            if (System.Enum.TryParse<ConnectionType>(t, out var ct))
             {
                 vm.SetConnectionType(ct);
             }
-            else if (Enum.TryParse<RelationalConnectionType>(t, out var rct))
+            else if (System.Enum.TryParse<RelationalConnectionType>(t, out var rct))
             {
                 vm.SetConnectionType(rct);
             }

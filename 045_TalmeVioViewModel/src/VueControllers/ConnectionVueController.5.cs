@@ -102,7 +102,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			ResolverTypes resolverTypes;
 			// An unknown or missing resolver type name leaves ResolverType at its default instead
 			// of failing.
-			bool flag5 = Enum.TryParse<ResolverTypes>((string)d.resolverType.type, out resolverTypes);
+			bool flag5 = System.Enum.TryParse<ResolverTypes>((string)d.resolverType.type, out resolverTypes);
 			if (flag5)
 			{
 				viewModel.ResolverType = resolverTypes;
@@ -145,7 +145,7 @@ namespace TalmeVio.ViewModel.VueControllers
 					// current dispatcher, and any credentials in the JSON are ignored.
 					viewModel.RequiresLogon = new bool?(true);
 					DataAccessAuthenticationChecker access = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
-					await Dispatcher.CurrentDispatcher.InvokeAsync(new Action(() => access.EnsureAuthenticated(viewModel)));
+					await Dispatcher.CurrentDispatcher.InvokeAsync(new System.Action(() => access.EnsureAuthenticated(viewModel)));
 				}
 				else
 				{

@@ -137,7 +137,7 @@ namespace TalmeVio.ViewModel.VueControllers
         {
             // Cache entries are keyed on connection id plus hierarchy unique name, so the same
             // hierarchy on two connections gets two entries.
-            Tuple<int, string> tup = Tuple.Create(conn.Id, un);
+            System.Tuple<int, string> tup = System.Tuple.Create(conn.Id, un);
             if (!_hierarchies.ContainsKey(tup))
             {
                 // A view model is built only for a concrete Connection. Otherwise vm stays null
@@ -167,7 +167,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // conversion throws.
             int connId = connInfo.connId;
 
-            Tuple<int, string> connHierTup = Tuple.Create(connId, hierarchy);
+            System.Tuple<int, string> connHierTup = System.Tuple.Create(connId, hierarchy);
             if (!_hierarchies.ContainsKey(connHierTup))
             {
                 ConnectionViewModel connVM = (await _connections.GetConnection(query, connJson, false));

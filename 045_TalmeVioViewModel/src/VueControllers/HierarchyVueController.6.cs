@@ -66,7 +66,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
                             // The lookup resolves a pasted caption or key, such as "Member One",
                             // to a unique name within the hierarchy in query["hierarchy"].
-                            if(DataEngine.TryInitMember(connection, memberuName, out Member member))
+                            if(DataEngine.TryInitMember(connection, memberuName, out TalmeVio.Data.ReportDefinition.Member member))
                             {
                                 MemberSelection memberSel = new MemberSelection(member);
                                 memberSelections.Add(memberSel);

@@ -151,7 +151,7 @@ namespace TalmeVio.ViewModel.VueControllers
         protected virtual bool TrySetHierarchy(Dictionary<string, string> query)
 		{
 			var hierarchyUN = query["hierarchy"];
-			Tuple<int, string> tuple = Tuple.Create(int.Parse(query["connId"]), hierarchyUN);
+			System.Tuple<int, string> tuple = System.Tuple.Create(int.Parse(query["connId"]), hierarchyUN);
 			if (_hierarchies.ContainsKey(tuple))
 			{
 				Hierarchy = _hierarchies[tuple];

@@ -203,7 +203,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 			{
 				// Consecutive normal members form one run; any other member type ends it, so
 				// nested totals are excluded from the aggregate.
-				if (dimMembersAxis[pos].MemberType == MemberInfo.MemberTypes.Normal)
+				if (dimMembersAxis[pos].MemberType == MemberInfo.MemberTypes.Member)
 				{
 					if (firstPos == -1)
 						firstPos = pos;

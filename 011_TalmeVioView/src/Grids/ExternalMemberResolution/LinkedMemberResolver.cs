@@ -112,7 +112,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                         break;
                     }
 
-                case LinkedMemberType.Fixed:
+                case LinkedMemberType.FixedPosition:
                     // Out-of-range fixed positions are ignored and nothing is inserted. An
                     // insert-after at the last index gives Count and becomes an append.
                     if (LinkedMember.LinkedPosition > -1 && LinkedMember.LinkedPosition < m_infos[0].Count)
@@ -252,7 +252,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
         {
             // Fixed and Start members with an explicit axis skip the dimension lookup. Otherwise
             // the axis is taken from the linked dimensions.
-            if (LinkedMember.LinkedMemberType == LinkedMemberType.Fixed
+            if (LinkedMember.LinkedMemberType == LinkedMemberType.FixedPosition
                 || LinkedMember.LinkedMemberType == LinkedMemberType.Start)
             {
                 if (LinkedMember.LinkedAxis != Axes.Unused)
@@ -346,7 +346,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                 case LinkedMemberType.Start:
                     Insert = FindEndPositionInsertion(grd, RemovalToFind);
                     break;
-                case LinkedMemberType.Fixed:
+                case LinkedMemberType.FixedPosition:
                     Insert = FindFixedPositionInsertion(grd, RemovalToFind);
                     break;
                 default: throw new ArgumentException();

@@ -112,6 +112,19 @@ namespace TalmeVio.ViewModel.ViewModels.Analyse
             SelectDimensions(un => dims.Contains(un));
         }
 
+        /// <summary>
+        /// Takes the checked levels into the settings and keeps the settings in the workbook, which
+        /// saves them with it.
+        /// </summary>
+        private void DoSaveSettings(object o)
+        {
+            AcceptChanges();
+            if (!Workbook.AnalysisSettingsCollection.Contains(_settings))
+            {
+                Workbook.AnalysisSettingsCollection.Add(_settings);
+            }
+        }
+
         private void DoSelectAllDimensions(object o)
         {
             SelectDimensions(_ => true);

@@ -123,7 +123,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 					// informs.
 					return true;
 
-				case DataEngine.CalculationRunResult.Failed:
+				case DataEngine.CalculationRunResult.Failure:
 				default:
 					SelectFailedCalculation(failedConnection, failedScript);
 					System.Windows.Forms.MessageBox.Show(
@@ -287,7 +287,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 				out var failedConnection, out var failedScript, out errorMessage);
 
 			// RequiresRestart counts as a successful restore; only Failed is reported.
-			return resultCode != DataEngine.CalculationRunResult.Failed;
+			return resultCode != DataEngine.CalculationRunResult.Failure;
 		}
 
 		private SessionCalculationCollection GetCollection(int connId)

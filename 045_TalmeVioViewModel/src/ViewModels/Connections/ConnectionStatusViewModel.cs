@@ -40,7 +40,7 @@ namespace TalmeVio.ViewModel.ViewModels.Connections
                     f => f.Initialise(_conn),
                     f => result = f.Result
                 );
-                if (result != WaitOrDisablePromptViewModel.WaitOrDisableResult.ContinueToWait)
+                if (result != WaitOrDisablePromptViewModel.WaitOrDisableResult.WaitForModels)
                 {
                     Logger.Information("User doesn't want to wait");
                     // Any .DisableAndWaitForModels behaviour belongs in the Excel layer Ribbon_RefreshDatabaseStatus

@@ -66,7 +66,7 @@ namespace TalmeVio.ViewModel.ViewModels.LinkedGrids
                 gridToShow.HideRowLabels = true;
 
                 // Ensure any data grids below this one to move as well
-                Grid.ShiftColumns = ShiftCells.ShiftDown;
+                Grid.ShiftColumns = ShiftCells.Down;
             }
             else
             {

@@ -15,6 +15,7 @@ namespace TalmeVio.ViewModel.ViewModels.Options
         LastSibling,
         FirstChild,
         LastChild,
-        Children
+        Children,
+        Level
     }
 }

@@ -263,7 +263,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         {
             // Custom, All and the two data-filter types are left out by default. All is added back
             // only for custom and MDX or level items.
-            return new List<MemberSelectionType>(Enum.GetValues(typeof(MemberSelectionType)).Cast<MemberSelectionType>().Where(IsDefaultAllowedSelectionType));
+            return new List<MemberSelectionType>(System.Enum.GetValues(typeof(MemberSelectionType)).Cast<MemberSelectionType>().Where(IsDefaultAllowedSelectionType));
         }
 
         private bool IsDefaultAllowedSelectionType(MemberSelectionType type)

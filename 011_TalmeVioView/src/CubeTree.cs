@@ -360,14 +360,14 @@ namespace TalmeVio.View {
 				from a in
 					DataEngineExtensions.GetMeasuresMetadata(DataEngine, Connection).Cast<IDisplayFolderedMetadata>().Concat(
 					DataEngineExtensions.GetNamedSetsMetadata(DataEngine, Connection).Concat<IDisplayFolderedMetadata>(
-					DataEngineExtensions.GetDimensionsMetadata(DataEngine, Connection).Concat<IDisplayFolderedMetadata>(
+					DataEngineExtensions.GetDimensionsMetadata(DataEngine, Connection, null, null).Concat<IDisplayFolderedMetadata>(
 					DataEngineExtensions.GetHierarchiesMetadata(DataEngine, Connection)))).Distinct(comparer)
 				orderby a.DisplayFolder
 				select a;
 
 			var manager = new DisplayFolderManager<IDisplayFolderedMetadata>('\\', ';');
 			manager.AddRange(ordered);
-			Nodes.AddRange(from pair in manager.GetFolders() select new FolderNode(DataEngine, Connection, parentNode: null, parentFolderPath: null, pair.Key, pair.Value, Options));
+			Nodes.AddRange(from pair in manager.GetFolders() select new FolderNode(DataEngine, Connection, parent: null, parentFolderPath: null, pair.Key, pair.Value, Options));
 		}
 
 		private class DisplayFolderComparer : IEqualityComparer<IDisplayFolderedMetadata> {

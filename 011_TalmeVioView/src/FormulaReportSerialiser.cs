@@ -300,7 +300,7 @@ namespace TalmeVio.View
                     {
                         // A property name that cannot be parsed gets no label, but its row is
                         // still reserved.
-                        if (MdxParser.TryParseUniqueNameParts(prop, ref uniqueNameParts, true))
+                        if (MdxParser.TryParseUniqueNameParts(prop, out uniqueNameParts, true))
                         {
                             string strProperty = uniqueNameParts.Last();
 

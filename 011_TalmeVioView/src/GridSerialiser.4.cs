@@ -767,9 +767,9 @@ namespace TalmeVio.View
 
 			Rectangle topleft = default;
 
-			grid.GetGridAreas(ref bottomLeft_Members, ref bottomRight_Props, ref bottomRight_Members, ref topLeft_Members,
-							ref columnProperties, ref topRight_Props, ref topRight_Members, ref columnNames,
-							ref rowProperties, ref rowNames, ref topleft);
+			grid.GetGridAreas(out bottomLeft_Members, out bottomRight_Props, out bottomRight_Members, out topLeft_Members,
+							out columnProperties, out topRight_Props, out topRight_Members, out columnNames,
+							out rowProperties, out rowNames, out topleft);
 
 			// -- Column Members --
 			if (grid.MergeColumnCells && grid.ColumnDimensionCount > 1 && !grid.HideColumnMembers)

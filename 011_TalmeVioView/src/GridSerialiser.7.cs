@@ -25,7 +25,7 @@ namespace TalmeVio.View
             {
                 List<Rectangle> ColumnAreas = null, ColumnMembersMerged = null, ColumnAreasAligned = null, ColumnMembersAligned = null, RowAreas = null, RowMembersMerged = null, RowAreasAligned = null, DataAligned = null, DataAreas = null, DataAreasAligned = null;
                 Rectangle Unmerged = Rectangle.Empty;
-                grid.GetGridAreas(ref ColumnAreas, ref ColumnMembersMerged, ref ColumnAreasAligned, ref ColumnMembersAligned, ref RowAreas, ref RowMembersMerged, ref RowAreasAligned, ref DataAligned, ref DataAreas, ref DataAreasAligned, ref Unmerged);
+                grid.GetGridAreas(out ColumnAreas, out ColumnMembersMerged, out ColumnAreasAligned, out ColumnMembersAligned, out RowAreas, out RowMembersMerged, out RowAreasAligned, out DataAligned, out DataAreas, out DataAreasAligned, out Unmerged);
                 // Find and create named ranges for data areas
                 var dataRange = sheet.Cells[Unmerged];
                 // The final false argument is passed to CreateOrUpdateNamedRange unchanged for the
@@ -61,7 +61,7 @@ namespace TalmeVio.View
 
                         List<Rectangle> ColumnAreas = null, ColumnMembersMerged = null, ColumnAreasAligned = null, ColumnMembersAligned = null, RowAreas = null, RowMembersMerged = null, RowAreasAligned = null, RowMembersAligned = null, DataAreas = null, DataAreasAligned = null;
                         Rectangle Unmerged = Rectangle.Empty;
-                        grid.GetGridAreas(ref ColumnAreas, ref ColumnMembersMerged, ref ColumnAreasAligned, ref ColumnMembersAligned, ref RowAreas, ref RowMembersMerged, ref RowAreasAligned, ref RowMembersAligned, ref DataAreas, ref DataAreasAligned, ref Unmerged);
+                        grid.GetGridAreas(out ColumnAreas, out ColumnMembersMerged, out ColumnAreasAligned, out ColumnMembersAligned, out RowAreas, out RowMembersMerged, out RowAreasAligned, out RowMembersAligned, out DataAreas, out DataAreasAligned, out Unmerged);
                         // If an axis has no aligned members, its origin falls back to the data
                         // origin, so the unmerged range begins at the row members' X and the
                         // column members' Y.
@@ -102,7 +102,7 @@ namespace TalmeVio.View
                     {
                         List<Rectangle> ColumnAreas = null, ColumnMembersMerged = null, ColumnAreasAligned = null, ColumnMembersAligned = null, RowAreas = null, RowMembersMerged = null, RowAreasAligned = null, RowMembersAligned = null, DataAreas = null, DataAreasAligned = null;
                         Rectangle Unmerged = Rectangle.Empty;
-                        grid.GetGridAreas(ref ColumnAreas, ref ColumnMembersMerged, ref ColumnAreasAligned, ref ColumnMembersAligned, ref RowAreas, ref RowMembersMerged, ref RowAreasAligned, ref RowMembersAligned, ref DataAreas, ref DataAreasAligned, ref Unmerged);
+                        grid.GetGridAreas(out ColumnAreas, out ColumnMembersMerged, out ColumnAreasAligned, out ColumnMembersAligned, out RowAreas, out RowMembersMerged, out RowAreasAligned, out RowMembersAligned, out DataAreas, out DataAreasAligned, out Unmerged);
 
                         // An axis option of 1 selects the column members; any other value selects
                         // the row members.
@@ -128,7 +128,7 @@ namespace TalmeVio.View
                     {
                         List<Rectangle> ColMerge = null, ColMembers = null, ColAreas = null, ColAlign = null, RowAreas = null, RowMergePoints = null, RowAreasAligned = null, RowMembers = null, DataAreas = null, DataAreasAligned = null;
                         Rectangle Unmerged = Rectangle.Empty;
-                        grid.GetGridAreas(ref ColMerge, ref ColMembers, ref ColAreas, ref ColAlign, ref RowAreas, ref RowMergePoints, ref RowAreasAligned, ref RowMembers, ref DataAreas, ref DataAreasAligned, ref Unmerged);
+                        grid.GetGridAreas(out ColMerge, out ColMembers, out ColAreas, out ColAlign, out RowAreas, out RowMergePoints, out RowAreasAligned, out RowMembers, out DataAreas, out DataAreasAligned, out Unmerged);
 
                         // CRMembers adds both member headers and data cells; CMembers only the
                         // member headers; RMembers only the data cells, since these flags map to

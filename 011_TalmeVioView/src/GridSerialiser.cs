@@ -382,8 +382,8 @@ namespace TalmeVio.View
 			List<Rectangle> KeyCells = null, MemberCells = null, ColumnHeaders = null, ColumnMembers = null, ColumnLabels = null, ColumnPropMembers = null,
 							RowHeaders = null, RowMembers = null, RowLabels = null, RowPropMembers = null;
 			Rectangle Data = default;
-			grid.GetGridAreas(ref KeyCells, ref MemberCells, ref ColumnHeaders, ref ColumnMembers, ref ColumnLabels, ref ColumnPropMembers,
-							  ref RowHeaders, ref RowMembers, ref RowLabels, ref RowPropMembers, ref Data);
+			grid.GetGridAreas(out KeyCells, out MemberCells, out ColumnHeaders, out ColumnMembers, out ColumnLabels, out ColumnPropMembers,
+							  out RowHeaders, out RowMembers, out RowLabels, out RowPropMembers, out Data);
 
 			// DataAndNamesOnly refreshes skip all workbook formatting but still get the axis
 			// indicators and the warning below.
@@ -407,11 +407,11 @@ namespace TalmeVio.View
 
 				if (formatInfo?.MemberPropertyTypes?.Count > 0)
 				{
-					foreach ((ReportDefinition.Axes axis, Point point, DataTypes dataType) in formatInfo.MemberPropertyTypes)
+					foreach ((TalmeVio.Data.ReportDefinition.Axes axis, Point point, DataTypes dataType) in formatInfo.MemberPropertyTypes)
 					{
 						if (dataType == DataTypes.DateTime)
 						{
-							var rect = axis == ReportDefinition.Axes.Columns ? new Rectangle(point, new Size(Data.Width, 1)) : new Rectangle(point, new Size(1, Data.Height));
+							var rect = axis == TalmeVio.Data.ReportDefinition.Axes.Columns ? new Rectangle(point, new Size(Data.Width, 1)) : new Rectangle(point, new Size(1, Data.Height));
 							sheet.Cells[rect].NumberFormat = book.CurrentCulture.DateTimeFormat.ShortDatePattern;
 						}
 					}
@@ -457,11 +457,11 @@ namespace TalmeVio.View
 				{
 					if (!grid.HideColumnMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.WriteableColumnMember));
+						FormatMembersByMemberInfo(TalmeVio.Data.ReportDefinition.Axes.Columns, book.GridFormats.GetCellFormat(GridFormatType.WriteableColumnMember));
 					}
 					if (!grid.HideRowMembers)
 					{
-						FormatMembersByMemberInfo(ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.WriteableRowMember));
+						FormatMembersByMemberInfo(TalmeVio.Data.ReportDefinition.Axes.Rows, book.GridFormats.GetCellFormat(GridFormatType.WriteableRowMember));
 					}
 				}
 
@@ -486,7 +486,7 @@ namespace TalmeVio.View
 				// the compact grid section, must be the first highlight applied (so that anything else takes priority)
 				if (grid.Layout == MultidimensionalLayouts.Compact)
 				{
-					var compactGridSectionHighlight = GetCompactGridSectionHighlight(ReportDefinition.Axes.Rows);
+					var compactGridSectionHighlight = GetCompactGridSectionHighlight(TalmeVio.Data.ReportDefinition.Axes.Rows);
 					if (compactGridSectionHighlight != null)
 					{
 						sliceHighlighting = sliceHighlighting.ConcatOne(compactGridSectionHighlight);
@@ -603,8 +603,8 @@ namespace TalmeVio.View
 
 			if (!grid.HideDimensionLabelIndicators)
 			{
-				AddAxisOperationIndicator(ReportDefinition.Axes.Columns, ColumnMembers);
-				AddAxisOperationIndicator(ReportDefinition.Axes.Rows, RowMembers);
+				AddAxisOperationIndicator(TalmeVio.Data.ReportDefinition.Axes.Columns, ColumnMembers);
+				AddAxisOperationIndicator(TalmeVio.Data.ReportDefinition.Axes.Rows, RowMembers);
 			}
 
 			#endregion  Show highlighting on axes

@@ -277,7 +277,7 @@ namespace TalmeVio.View
                     {
                         capItem = cap ?? un;
                     }
-                    else if(de.IsMdxColonSet(conn, member, ref un, ref cap))
+                    else if(de.IsMdxColonSet(conn, member, out un, out cap))
                     {
                         capItem = cap ?? un;
                     }

@@ -443,7 +443,7 @@ namespace TalmeVio.View
                if (name == null)
                {
                     nameFormula = GetNameFormula(rng, ReferenceStyles.A1);
-                    name = names.Add(n, nameFormula);
+                    name = names.Add(n, nameFormula, ReferenceStyles.A1);
                }
                else
                {

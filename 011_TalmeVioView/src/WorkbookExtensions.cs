@@ -19,7 +19,7 @@ namespace TalmeVio.View
 
             if (!string.IsNullOrEmpty(oGrid.Title) && !GridSerialiser.TitleHasPlaceholders(oGrid))
             {
-                title = oGrid.Title.GetNextUniqueOrdinal(predicate: s => workbook.FindGrid(g => g.Title == s) == null);
+                title = oGrid.Title.GetNextUniqueOrdinal(null, s => workbook.FindGrid(g => g.Title == s) == null);
             }
 
             return title;

@@ -184,7 +184,7 @@ namespace TalmeVio.View.Charting
             var values = yser?.YValues;
             if (values == null)
                 return null;
-            return blanks == DisplayBlanksType.Zero ? values.Select(v => v ?? 0).ToArray() : values.ToArray();
+            return blanks == DisplayBlanksType.Zero ? values.Select(v => (double?)(v ?? 0)).ToArray() : values.ToArray();
         }
 
         /// <summary>True when the chart script honours an array of the property per point for this chart type.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
@@ -53,29 +54,54 @@ namespace TalmeVio.View.DataView
 			return new RowsetCacheReplayer((RowsetReaderHandler)null, reader.Rowset).ToDataReader();
 		}
 
-		private void ReadAll(RowsetReaderHandler handler)
+		/// <summary>
+		/// The range's columns: names from the header row (or "Column1"...), types from the values.
+		/// Null until InitialiseColumns or ReadAll; entries replaced before ReadAll are sent as they are.
+		/// </summary>
+		public List<RowsetColumn> Columns { get; private set; }
+
+		public void InitialiseColumns()
+		{
+			Columns = GetColumns(GetRangeData());
+		}
+
+		private object[,] GetRangeData()
 		{
 			object[,] data = _range == null ? null : GetData(_range);
 			if (data == null && _range != null && _range.RowCount == 1 && _range.ColumnCount == 1)
 				data = new object[,] { { _range.Value } };
-			int rows = data?.GetLength(0) ?? 0, cols = data?.GetLength(1) ?? 0;
-			int first = _hasHeaders ? 1 : 0;
+			return data;
+		}
 
-			var types = new DataTypes[cols];
+		private List<RowsetColumn> GetColumns(object[,] data)
+		{
+			int rows = data?.GetLength(0) ?? 0, cols = data?.GetLength(1) ?? 0;
+			var columns = new List<RowsetColumn>();
 			for (int c = 0; c < cols; c++)
-				types[c] = GetColumnType(data, c, first);
+			{
+				string name = _hasHeaders && rows > 0 ? Convert.ToString(data[0, c], _currentCulture) : null;
+				if (string.IsNullOrEmpty(name))
+					name = "Column" + (c + 1);
+				columns.Add(new RowsetColumn(c, name, name, GetColumnType(data, c, _hasHeaders ? 1 : 0)));
+			}
+			return columns;
+		}
+
+		private void ReadAll(RowsetReaderHandler handler)
+		{
+			object[,] data = GetRangeData();
+			int rows = data?.GetLength(0) ?? 0;
+			int first = _hasHeaders ? 1 : 0;
+			if (Columns == null)
+				Columns = GetColumns(data);
+			int cols = Columns.Count;
 
 			handler.OnBegin();
 			if (handler.ReadHeaders || handler.ReadData)
 			{
 				handler.OnBeforeHeaders();
-				for (int c = 0; c < cols; c++)
-				{
-					string name = _hasHeaders && rows > 0 ? Convert.ToString(data[0, c], _currentCulture) : null;
-					if (string.IsNullOrEmpty(name))
-						name = "Column" + (c + 1);
-					handler.OnHeader(new RowsetColumn(c, name, name, types[c]));
-				}
+				foreach (var column in Columns)
+					handler.OnHeader(column);
 				handler.OnAfterHeaders();
 			}
 			if (handler.ReadData)
@@ -87,7 +113,7 @@ namespace TalmeVio.View.DataView
 					if (!_readHiddenCells && _range[r, 0].EntireRow.Hidden)
 						continue;
 					for (int c = 0; c < cols; c++)
-						SendValue(handler, c, outRow, types[c], data[r, c]);
+						SendValue(handler, c, outRow, Columns[c].DataType, data[r, c]);
 					outRow++;
 				}
 				handler.OnAfterData();

@@ -125,7 +125,7 @@ namespace TalmeVio.View.Formulae
 
                         // XL3Member takes each member as a separate argument and is capped at 28
                         // members; any beyond that are silently dropped from the formula.
-                        memberList = string.Join(", ", members.Select(m => m.MakeStringForFormulaFromQuotedString()).Take(28));
+                        memberList = string.Join(", ", members.Select(m => SpreadsheetCommon.MakeStringForFormulaFromQuotedString(m)).Take(28));
                         additionalArgumentsList = null;
                     }
                     break;
@@ -137,7 +137,7 @@ namespace TalmeVio.View.Formulae
                         // The lookup and flex functions take all members as one quoted
                         // comma-separated string, so there is no 28 member cap here.
                         memberList = MakeCommaSeparatedMemberList(members);
-                        memberList = memberList.MakeStringForFormulaFromQuotedString();
+                        memberList = SpreadsheetCommon.MakeStringForFormulaFromQuotedString(memberList);
 
                         additionalArgumentsList = MakeAdditionalArgumentsList(additionalArguments);
                     }
@@ -148,7 +148,7 @@ namespace TalmeVio.View.Formulae
                         functionName = "XL3FlexMember";
  
                         memberList = MakeCommaSeparatedMemberList(members);
-                        memberList = memberList.MakeStringForFormulaFromQuotedString();
+                        memberList = SpreadsheetCommon.MakeStringForFormulaFromQuotedString(memberList);
 
                         additionalArgumentsList = MakeAdditionalArgumentsList(additionalArguments);
                     }
@@ -340,7 +340,7 @@ namespace TalmeVio.View.Formulae
             }
             
             if (quoteString)
-                memberText = memberText.MakeStringForFormula();
+                memberText = SpreadsheetCommon.MakeStringForFormula(memberText);
             return memberText;
 
         }

@@ -201,7 +201,7 @@ namespace TalmeVio.View.Grids
                 Point oColEndPosition = Point.Empty;
                 Point oRowEndPosition = Point.Empty;
 
-                m_Grid.GetFillFormulaeOrigins(ref oColEndPosition, ref oRowEndPosition);
+                m_Grid.GetFillFormulaeOrigins(out oColEndPosition, out oRowEndPosition);
 
                 // Count formula columns
                 m_FormulaeNextToColumns = 0;
@@ -709,7 +709,7 @@ namespace TalmeVio.View.Grids
             Point oColEndPosition = Point.Empty;
             Point oRowEndPosition = Point.Empty;
 
-            m_Grid.GetFillFormulaeOrigins(ref oColEndPosition, ref oRowEndPosition);
+            m_Grid.GetFillFormulaeOrigins(out oColEndPosition, out oRowEndPosition);
 
             // Expecting the *same* number of grid formulae as data rows, but with possible inserts and removals
             if (m_FormulaeNextToColumns > 0 && m_Grid.VisibleHeight > 1)

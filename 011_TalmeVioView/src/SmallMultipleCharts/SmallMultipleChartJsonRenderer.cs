@@ -1150,7 +1150,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			var guid = Guid.Empty;
 			// The trendline guid is decoded from the series name. The indexer on Trendlines then
 			// resolves it to the trendline's caption.
-			SmallMultipleChart.ParseTrendlineName(s.Name, ref rowIdx, ref colIdx, ref guid);
+			SmallMultipleChart.ParseTrendlineName(s.Name, out rowIdx, out colIdx, out guid);
 			var tl = Chart.Trendlines[guid];
 
 			var ser = new Json.Series

@@ -421,7 +421,7 @@ namespace TalmeVio.View.Tabular
 
 		public override void OnBeforeData()
 		{
-			_memberToWriteByTuple = _tbl.CompactLayoutInfo[ReportDefinition.Axes.Rows].MemberToWriteByTuple;
+			_memberToWriteByTuple = _tbl.CompactLayoutInfo[TalmeVio.Data.ReportDefinition.Axes.Rows].MemberToWriteByTuple;
 			base.OnBeforeData();
 		}
 

@@ -219,6 +219,33 @@ namespace TalmeVio.View.Tabular
 			return DataTypeConversion.ToString(culture, dt, null);
 		}
 
+		/// <summary>
+		/// The bare caption of a filter item: the listed values of an array item, the value of a
+		/// single item, or the captions of an And/Or item's items joined with "and"/"or".
+		/// </summary>
+		private static string GetItemCaption(DataEngine de, Connection conn, CultureInfo culture, Column col, IFilterItem item, bool showObjectDescription)
+		{
+			switch (item)
+			{
+				case StringArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case IntArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case DoubleArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case DateTimeArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case BoolArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case IntNullArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case DoubleNullArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case DateTimeNullArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case BoolNullArrayFilterItem a: return GetArrayCaption(a, showObjectDescription, culture);
+				case CombinationFilterItem c:
+					return string.Join(c is AndFilterItem ? " and " : " or ",
+						c.Items.Select(i => GetFilterItemCaption(de, conn, culture, col, i, showObjectDescription)));
+				case IFilterValueItem v:
+					return GetCaption(culture, v.ValueBoxed);
+				default:
+					return null;
+			}
+		}
+
 		private static string GetArrayCaption<T>(ArrayFilterItem<T> item, bool showObjectDescription,
 		  CultureInfo culture)
 		{

@@ -125,7 +125,7 @@ namespace TalmeVio.View.Treemaps
             {
                 if (Axis == (int)TalmeVioAxes.Columns)
                 {
-                    NumericColumns.Add(new RowsetColumn(NumericColumns.Count, UniqueName, Caption, DataTypes.Value, 0));
+                    NumericColumns.Add(new RowsetColumn(NumericColumns.Count, UniqueName, Caption, DataTypes.Numeric, 0));
                 }
             }
 
@@ -1922,7 +1922,7 @@ namespace TalmeVio.View.Treemaps
                 for (int i = gdr.Columns.Count - 2; i < gdr.Columns.Count; i++)
                 {
                     var col = gdr.Columns[i];
-                    gdr.Columns[i] = new RowsetColumn(col.Index, col.FieldName, col.Caption, DataTypes.Value, 0);
+                    gdr.Columns[i] = new RowsetColumn(col.Index, col.FieldName, col.Caption, DataTypes.Numeric, 0);
                 }
                 gdr.ReadAll();
 

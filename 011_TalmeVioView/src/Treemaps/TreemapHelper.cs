@@ -91,7 +91,7 @@ namespace TalmeVio.View.Treemaps
             _currentCulture = currentCulture;
             // Cube format strings are used only for AS sources with UseCubeFormats set; every
             // other case formats as TM1.
-            var resoverType = _tree.DataSourceType == DataSourceTypes.Cube && _tree.UseCubeFormats ? DataSourceTypes.Cube : DataSourceTypes.TM1;
+            var resoverType = _tree.DataSourceType == DataSourceTypes.Cube && _tree.UseCubeFormats ? DataSourceTypes.Cube : DataSourceTypes.Tm1Report;
             _resolver = new TextResolver(_currentCulture, resoverType);
             _selectedValues = _tree.SelectedMembers?.Values.ToArray();
         }
@@ -244,7 +244,7 @@ namespace TalmeVio.View.Treemaps
             // The render format is cloned so the larger title font does not change the shared
             // format. Titles are 4pt larger when only parents are labelled, 2pt larger otherwise.
             CellFormat fmt = _tree.RenderFormat.Clone();
-            fmt.FontSize = fmt.FontSize + ((_tree.ParentPlottingMode == Treemap.ParentPlottingModes.ParentOnly) ? 4 : 2);
+            fmt.FontSize = fmt.FontSize + ((_tree.ParentPlottingMode == Treemap.ParentPlottingModes.InnerTitle) ? 4 : 2);
             return fmt;
         }
 

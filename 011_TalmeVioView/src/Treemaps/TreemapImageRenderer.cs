@@ -73,12 +73,12 @@ namespace TalmeVio.View.Treemaps
 
             // For TM1 and relational sources, drawing also stops at PlotMaxLevels, e.g. with
             // PlotMaxLevels 2 depth 1 is treated as lowest.
-            if (!isLowest && (Treemap.DataSourceType == DataSourceTypes.TM1 || Treemap.DataSourceType == DataSourceTypes.TableQuery))
+            if (!isLowest && (Treemap.DataSourceType == DataSourceTypes.Tm1Report || Treemap.DataSourceType == DataSourceTypes.TableQuery))
             {
                 isLowest = depth >= Treemap.PlotMaxLevels - 1;
             }
 
-            bool drawValue = isLowest || Treemap.ParentPlottingMode == Treemap.ParentPlottingModes.ChildrenOnly;
+            bool drawValue = isLowest || Treemap.ParentPlottingMode == Treemap.ParentPlottingModes.LowestOnly;
 
             foreach (var v in values)
             {
@@ -101,7 +101,7 @@ namespace TalmeVio.View.Treemaps
 
                 // In ParentOnly mode the parent caption is drawn after its children so it sits on
                 // top. A white outline keeps the text readable over any colour.
-                if (!drawValue && Treemap.ParentPlottingMode == Treemap.ParentPlottingModes.ParentOnly)
+                if (!drawValue && Treemap.ParentPlottingMode == Treemap.ParentPlottingModes.InnerTitle)
                 {
                     using (Pen p = new Pen(Color.White, 3) { LineJoin = LineJoin.Round })
                     {

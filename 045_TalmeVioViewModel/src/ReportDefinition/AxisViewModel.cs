@@ -101,8 +101,8 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
             // Build the tree View object
             TreeBuilder = new AxisTree(Context.Settings.LanguageID);
-			TreeBuilder.Options.SortOrder = Context.Settings.SortDimensionsAlphabetically ? SortOrder.AlphabeticalName : SortOrder.ModelOrder;
-			TreeBuilder.Options.DimensionDisplayStyle = Context.Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.Standard : DimensionDisplayStyle.LeftToRight;
+			TreeBuilder.Options.SortOrder = Context.Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
+			TreeBuilder.Options.DimensionDisplayStyle = Context.Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.FolderDimensionHierarchy : DimensionDisplayStyle.DimensionFolderHierarchy;
 			TreeBuilder.Options.MaxChildNodes = Context.Settings.MaxLevelMembers;
 			TreeBuilder.Options.MeasuresShowAggregateColumns = Context.Settings.MeasuresShowAggregateColumns;
             TreeBuilder.Options.ShowNamedSetsInUnusedAxis = showNamedSets;

@@ -57,8 +57,8 @@ namespace TalmeVio.ViewModel.ReportDefinition
             this.AllowDrop = true;
 
             this.TreeBuilder = new AxisTree(this.Context.Settings.LanguageID);
-            this.TreeBuilder.Options.SortOrder = Context.Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.MDX;
-            this.TreeBuilder.Options.DimensionDisplayStyle = Context.Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.FoldersAndDimensions : DimensionDisplayStyle.DimensionFolders;
+            this.TreeBuilder.Options.SortOrder = Context.Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
+            this.TreeBuilder.Options.DimensionDisplayStyle = Context.Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.FolderDimensionHierarchy : DimensionDisplayStyle.DimensionFolderHierarchy;
             this.TreeBuilder.Options.MaxChildNodes = Context.Settings.MaxLevelMembers;
             this.TreeBuilder.Options.MeasuresShowAggregateColumns = Context.Settings.MeasuresShowAggregateColumns;
             this.TreeBuilder.Options.ShowNamedSetsInUnusedAxis = showNamedSets;

@@ -255,7 +255,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 					axis = r.WhichAxis(d.UniqueName);
 					Report.SelectedHierarchy = hVM;
 				}
-				else if (dim != null && r.TryFindSet(dim, ref setAxis, ref d))
+				else if (dim != null && r.TryFindSet(dim, out setAxis, out d))
 				{
 					axis = setAxis.ID;
 					Report.SelectedHierarchy = null;

@@ -205,7 +205,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // connection and the dimension's unique name, so both must be set by then.
                     if( grouping.Type == SubsetGrouping.SubsetGroupingTypes.Custom && grouping.CustomSelections == null )
                     {
-                        grouping.CustomSelections = ctx.DataEngine.InitDimension(
+                        grouping.CustomSelections = Context.DataEngine.InitDimension(
 					        this.AdvancedSelections.Report.Connection,
 					        this.AdvancedSelections.Dimension.UniqueName
 				        );
@@ -234,7 +234,7 @@ namespace TalmeVio.ViewModel.VueControllers
             if( setFunction != null )
             {
                 var spVm = new SetFunctionViewModel(
-                    ctx,
+                    Context,
                     setFunction,
                     this._destCollection,
                     AdvancedSelections.Report,
@@ -478,7 +478,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 MemberSet memberSet = new MemberSet();
                 memberSet.MemberSelections.AddRange( results );
 
-                MemberSetViewModel membSetVm = new MemberSetViewModel( ctx, memberSet, AdvancedSelections.Items, AdvancedSelections.Report, AdvancedSelections.Dimension, AdvancedSelections.ReportContext );
+                MemberSetViewModel membSetVm = new MemberSetViewModel( Context, memberSet, AdvancedSelections.Items, AdvancedSelections.Report, AdvancedSelections.Dimension, AdvancedSelections.ReportContext );
                 // A bit hacky, adds the members selection to a blank member set if that's the only thing in the adv sel list
                 if( AdvancedSelections.Items.Count == 1 && !AdvancedSelections.Items.First().HasChildren && AdvancedSelections.Items.First().MemberSet.MemberSelections.Count == 0 )
                 {

@@ -24,7 +24,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             TreeBuilder.Options.MeasureSortOrder = Settings.SortMeasuresAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             TreeBuilder.Options.SortOrder = Settings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
             TreeBuilder.Options.MeasuresShowAggregateColumns = Settings.MeasuresShowAggregateColumns;
-            TreeBuilder.Options.DimensionDisplayStyle = Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.Tree : DimensionDisplayStyle.List;
+            TreeBuilder.Options.DimensionDisplayStyle = Settings.ShowDimensionsInFolders ? DimensionDisplayStyle.FolderDimensionHierarchy : DimensionDisplayStyle.DimensionFolderHierarchy;
             TreeBuilder.Options.HierarchiesShowNamedSets = hierShowNamedSets;
 
             // The options must be pushed before the context is set and the tree rebuilt, so the

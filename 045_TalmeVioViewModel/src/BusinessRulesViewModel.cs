@@ -40,7 +40,7 @@ namespace TalmeVio.ViewModel
 
         public void MemberPicked(IOlapNode node)
         {
-            MemberSelector.SelectedMembers.AddNodes(node);
+            MemberSelector.SelectedMembers.AddNodes(new[] { node });
         }
 
 		public ICommand Insert { get; private set; }

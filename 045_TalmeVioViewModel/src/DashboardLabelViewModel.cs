@@ -213,7 +213,7 @@ namespace TalmeVio.ViewModel
             {
                 // The placeholders are resolved with the workbook's current culture, and only then
                 // are the non-ASCII characters escaped, so resolved cell values get escaped too.
-                return GetRtfUnicodeEscapedString(new TextResolver(_ctx.Workbook.CurrentCulture).ResolveExcelPlaceholders(_ctx.Workbook, RichText, "RTF"));
+                return GetRtfUnicodeEscapedString(new TextResolver(_ctx.Workbook.CurrentCulture, DataSourceTypes.Range).ResolveExcelPlaceholders(_ctx.Workbook, RichText, "RTF"));
             }
 
             // The setter is empty so two-way bindings can write back without error; the value is

@@ -302,7 +302,7 @@ namespace TalmeVio.ViewModel.CubeDefintion
             switch (InsertPosition)
             {
                 case InsertPositions.Under:
-                    DataEngine.CreateMember(_conn, newMember, InsertRelativeTo);
+                    DataEngine.CreateMember(_conn, newMember, InsertRelativeTo, (string)null);
                     break;
                 case InsertPositions.Before:
                 case InsertPositions.After:

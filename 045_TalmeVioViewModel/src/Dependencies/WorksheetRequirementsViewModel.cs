@@ -104,7 +104,7 @@ namespace TalmeVio.ViewModel.Dependencies
 
         private string GetCaption(Model.IEmbeddedObject obj)
         {
-            var captionProvider = TalmeVio.ViewModel.ServiceProvider.Current.GetInstance<ICaptionProvider>();
+            var captionProvider = TalmeVio.ServiceProvider.Current.GetInstance<ICaptionProvider>();
 
             return captionProvider.GetCaption(obj);
         }

@@ -166,7 +166,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
             ValueField = DropField(o as FieldViewModel, ValueField);
 
-            FixupXYZHierarchy();
+            SetupXYZSelections();
 
             OnEndChangingProperties();
         }

@@ -420,8 +420,8 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		private static DimensionButton _draggedButton = null;
 
 		// Non-static fields
-		private TalmeVio.Controller.DragDropHelper _dragDropHelper;
-		private TalmeVio.Controller.DragDropHelper _invalidLabelHelper;
+		private TalmeVio.Excel.UserInterface.DragDropHelper _dragDropHelper;
+		private TalmeVio.Excel.UserInterface.DragDropHelper _invalidLabelHelper;
 
 		#endregion
 		

@@ -10,7 +10,6 @@ using ColorSystem = TalmeVio.Model.ColorSystem;
 using TalmeVio.View;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
-using Orientation = TalmeVio.Model.ColorGradient.GradientOrientation;
 using CenterPoint = TalmeVio.Model.ColorGradient.CenterPoint;
 
 namespace TalmeVio.Excel.UserInterface.Forms

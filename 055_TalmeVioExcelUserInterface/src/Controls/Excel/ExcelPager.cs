@@ -21,7 +21,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
     [ComDefaultInterface(typeof(IExcelPager))]
     [ComSourceInterfaces(typeof(IExcelPagerEvents))]
     [ExcelResizeableControl(DefaultSize = "100, 40")]
-    public class ExcelPager : ExcelResizeableControl, IExcelPager
+    public class ExcelPager : ExcelResizeableControl, IExcelPager, TalmeVio.ViewModel.Interfaces.IFloatingUserControl
     {
         private TalmeVio.Excel.Model.WorkbookSet _workbookset;
         private TalmeVio.Excel.Model.Workbook _workbook;

@@ -100,7 +100,19 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             if (Shape != null)
             {
                 Size = new Size((int)Math.Round((float)Shape.Width / XUnitScaling), (int)Math.Round((float)Shape.Height / YUnitScaling));
+                OnMove(new PointF((float)Shape.Left, (float)Shape.Top));
+                OnResize(new SizeF((float)Shape.Width, (float)Shape.Height));
             }
+        }
+
+        /// <summary>Called with the shape's new size in points after it has been sized on the sheet.</summary>
+        protected virtual void OnResize(SizeF newSize)
+        {
+        }
+
+        /// <summary>Called with the shape's new top-left in points after it has been moved on the sheet.</summary>
+        protected virtual void OnMove(PointF newPoint)
+        {
         }
 
         /// <summary>The "width, height" in points of the type's ExcelResizeableControlAttribute; 200 x 100 without one.</summary>

@@ -28,7 +28,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			var dict = dataEngine.GetTableHierarchy(connection, TableName, HierarchyName);
 			// The returned dictionary must hold all three keys used here, or the indexer throws
 			// and the item is never built.
-			Initialise(dict["XL3_TABLEHIER_TABLEANDHIERNAME"], dict["XL3_TABLEHIER_CAPTION"], OlapObjectImageType.TabularDimension);
+			Initialise(dict["XL3_TABLEHIER_TABLEANDHIERNAME"], dict["XL3_TABLEHIER_CAPTION"], OlapObjectImageType.TabularHierarchy);
 			DisplayFolder = dict["XL3_TABLEHIER_DISPLAYFOLDER"];
 		}
 

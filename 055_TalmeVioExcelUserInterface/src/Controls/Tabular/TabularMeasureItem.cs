@@ -20,7 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			// Must precede the lookup, since TableName and ColumnName are read through Measure.
 			Measure = measure;
 			var dict = dataEngine.GetTableColumn(connection, TableName, ColumnName);
-			Initialise(dict["XL3_TABLE_AND_COLUMN_QUERY_NAME"], dict["XL3_COLUMN_CAPTION"], OlapObjectImageType.TabularColumn);
+			Initialise(dict["XL3_TABLE_AND_COLUMN_QUERY_NAME"], dict["XL3_COLUMN_CAPTION"], OlapObjectImageType.Column);
 			// The column summary from the model becomes the hover text.
 			this.ToolTip = dict["XL3_COLUMN_SUMMARY"];
 			// Missing keys in the returned dictionary throw here rather than yielding an empty

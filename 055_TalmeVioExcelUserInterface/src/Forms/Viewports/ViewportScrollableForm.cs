@@ -13,6 +13,7 @@ using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using Range = TalmeVio.Model.Range;
 using Shape = TalmeVio.Excel.Model.Shapes.Shape;
+using TalmeVio.Excel.UserInterface.Controls.Viewports;
 
 namespace TalmeVio.Excel.UserInterface.Forms.Viewports
 {

@@ -168,7 +168,7 @@ namespace TalmeVio.Excel.UserInterface
 			{
 				return ddlbMemberTree.UniqueName;
 			}
-			private set
+			internal set
 			{
 				ddlbMemberTree.UniqueName = value;
 			}

@@ -106,7 +106,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		public TalmeVio.Excel.Model.Worksheet RelativeSheet
 		{
             get;
-			private set;
+			internal set;
 		}
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Model.Workbook;

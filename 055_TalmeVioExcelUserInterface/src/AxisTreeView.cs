@@ -15,6 +15,7 @@ using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.ViewModel.HostedControls;
 using TalmeVio.ViewModel.ReportDefinition;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface
 {

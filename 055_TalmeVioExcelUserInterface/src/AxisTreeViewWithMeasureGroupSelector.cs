@@ -13,6 +13,7 @@ using TalmeVio.Model;
 using TalmeVio.View;
 using TalmeVio.ViewModel.HostedControls;
 using TalmeVio.ViewModel.ReportDefinition;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface
 {

@@ -16,6 +16,7 @@ using TalmeVio.Collections;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
 using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Excel.UserInterface
 {

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Model.Workbook;
+using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.UserInterface
 {

@@ -51,7 +51,7 @@ namespace TalmeVio.Excel.UserInterface
                 if (_imageList == null)
                 {
                     _imageList = new ImageList { ImageSize = new Size(16, 16) };
-                    foreach (OlapObjectImageType type in Enum.GetValues(typeof(OlapObjectImageType)))
+                    foreach (OlapObjectImageType type in System.Enum.GetValues(typeof(OlapObjectImageType)))
                         _imageList.Images.Add(GetImageKeyForImageType(type), new Bitmap(16, 16));
                 }
                 return _imageList;

@@ -13,6 +13,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
     using TalmeVio.Resources;
     using TalmeVio.View;
     using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+    using Workbook = TalmeVio.Excel.Model.Workbook;
 
     /// <summary>
     /// Class to display a colour in the user interface

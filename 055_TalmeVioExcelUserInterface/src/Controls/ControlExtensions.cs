@@ -9,6 +9,26 @@ namespace TalmeVio.Excel.UserInterface.Controls
     //deliberately in TalmeVio.Excel.UserInterface.Controls and not TalmeVio.Excel.UserInterface.Extensions (or similar) to avoid unwanted changes to other exposed projects
     public static class ControlExtensions
     {
+        /// <summary>Removes and disposes every control of the collection.</summary>
+        public static void ClearAndDispose(this Control.ControlCollection controls)
+        {
+            ClearAndDisposeExcept(controls, null);
+        }
+
+        /// <summary>Removes and disposes every control of the collection but the one kept, which stays in it.</summary>
+        public static void ClearAndDisposeExcept(this Control.ControlCollection controls, Control keep)
+        {
+            for (int i = controls.Count - 1; i >= 0; i--)
+            {
+                Control c = controls[i];
+                if (c != keep)
+                {
+                    controls.RemoveAt(i);
+                    c.Dispose();
+                }
+            }
+        }
+
         
         /// <summary>Sets the font only when it differs, so an unchanged font causes no relayout.</summary>
         public static void CheckAndSetFont(this Control ctrl, Font font)

@@ -89,6 +89,17 @@ namespace TalmeVio.Excel.UserInterface.Controls
             Hierarchies = hierarchies;
         }
 
+        /// <summary>Removes every hierarchy and forgets the context.</summary>
+        public void Clear()
+        {
+            WorkbookSet = null;
+            Workbook = null;
+            Connection = null;
+            Report = null;
+            Context = null;
+            Hierarchies = null;
+        }
+
         private DimensionControlFlowItem CreateItem(Dimension dimension)
         {
             var item = new DimensionControlFlowItem(dimension, ShowMemberCaptions);

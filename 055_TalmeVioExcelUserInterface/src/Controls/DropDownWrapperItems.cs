@@ -40,7 +40,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		/// T must be an enum type, or Enum.GetValues throws. Items follow the order GetValues
 		/// returns.
 		/// </summary>
-		public static DropDownWrapperItem<T>[] CreateEnumItems<T>() => CreateEnumItems<T>(Enum.GetValues(typeof(T)).Cast<T>());
+		public static DropDownWrapperItem<T>[] CreateEnumItems<T>() => CreateEnumItems<T>(System.Enum.GetValues(typeof(T)).Cast<T>());
 		public static DropDownWrapperItem<T>[] CreateEnumItems<T>(params T[] values) {
 			return CreateEnumItems<T>((IEnumerable<T>)values);
 		}
@@ -49,7 +49,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		}
 		/// <summary>Set a DropDownWrapperItem selected given its generic value</summary>
 		/// <returns>true if value found</returns>
-		public static bool SetSelectedItem<T>(ComboBox cbo, T value) {
+		public static bool SetSelectedItem<T>(this ComboBox cbo, T value) {
 			// A null value never matches, so the selection is left unchanged and false is
 			// returned.
 			if (value != null) {
@@ -65,7 +65,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			return false;
 		}
 		/// <summary>Get the value, given the selected DropDownWrapperItem</summary>
-		public static T GetSelectedValue<T>(ComboBox cbo) {
+		public static T GetSelectedValue<T>(this ComboBox cbo) {
 			// With nothing selected, default(T) is returned. For a value type this looks the same
 			// as an item whose value is the default.
 			if (cbo.SelectedItem == null)

@@ -40,7 +40,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		{
 			_memberSelection = memberSelection;
 			var kpi = (Kpi)memberSelection.Item;
-			var parts = Enum.GetValues(typeof(KpiParts)).Cast<KpiParts>()
+			var parts = System.Enum.GetValues(typeof(KpiParts)).Cast<KpiParts>()
 				.Where(p => allowKpiCharts || p == KpiParts.Value || p == KpiParts.Goal || p == kpi.Part);
 			_settingUp = true;
 			try

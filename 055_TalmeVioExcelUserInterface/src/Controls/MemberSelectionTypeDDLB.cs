@@ -70,7 +70,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		{
 			InitializeComponent();
 
-			ValidSelectionTypes = Enum.GetValues(typeof(MemberSelectionType)).Cast<MemberSelectionType>().Where(IsDefaultAllowedSelectionType).ToList();
+			ValidSelectionTypes = System.Enum.GetValues(typeof(MemberSelectionType)).Cast<MemberSelectionType>().Where(IsDefaultAllowedSelectionType).ToList();
 
 			//Hi Dpi support for UI Elements
 			if (WorkbookSet.VeryHighDpi)

@@ -62,7 +62,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
             // One row per enum value, in enum order. Cell 0 holds the value itself and cell 1 its
             // current level.
-            foreach (T oPerm in Enum.GetValues(typeof(T)))
+            foreach (T oPerm in System.Enum.GetValues(typeof(T)))
             {
                 grdOptions.Rows.Add(oPerm, oPermissions.IsAllowed[oPerm]);
             }
@@ -96,7 +96,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 List<PermissionChoice> aoChoices = new List<PermissionChoice>();
 
-                foreach (var oVal in Enum.GetValues(oType))
+                foreach (var oVal in System.Enum.GetValues(oType))
                 {
                     // The resource key is the enum type name followed by the value name, e.g.
                     // "PermissionAllowed" + "Disallowed" gives "PermissionAllowedDisallowed".

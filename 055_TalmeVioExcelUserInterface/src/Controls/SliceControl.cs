@@ -12,6 +12,8 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Properties;
 using TalmeVio.Model;
 using TalmeVio.View;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Controls
 {

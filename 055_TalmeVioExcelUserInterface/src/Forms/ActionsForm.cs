@@ -17,6 +17,7 @@ using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Controller;
 using TalmeVio.Excel.UserInterface.Controls;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

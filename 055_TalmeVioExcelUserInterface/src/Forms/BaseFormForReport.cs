@@ -290,6 +290,18 @@ namespace TalmeVio.Excel.UserInterface.Forms
         #region Form events...
 
 
+        /// <summary>Puts the report back as it was when it was handed to the form.</summary>
+        private void CancelChanges()
+        {
+            if (Report != null && m_strSaveReportXml != null)
+            {
+                using (new UnknownElementReader(Workbook.ReadCustomXml))
+                {
+                    Report.Xml = m_strSaveReportXml;
+                }
+            }
+        }
+
         private void butCancel_Click(object sender, EventArgs e)
         {
             CancelChanges();

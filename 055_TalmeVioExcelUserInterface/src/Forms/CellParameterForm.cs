@@ -7,6 +7,7 @@ using TalmeVio.Model;
 using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Resources;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

@@ -11,6 +11,8 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Utility;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
+using Workbook = TalmeVio.Excel.Model.Workbook;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

@@ -659,14 +659,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				DataGridViewCell c = dgvFields.Rows[row].Cells[col];
 				if (c.Value == null)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("blank field name");
+					MessageBox.Show("blank field name");
 					return false;
 				}
 				string name = c.Value.ToString();
 				// Names are compared exactly, so "Sales" and "sales" count as different fields.
 				if (Table.Fields.Any(f => f.Name == name))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("duplicate field name");
+					MessageBox.Show("duplicate field name");
 					return false;
 				}
 				Field fld = new Field();
@@ -780,7 +780,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		// DIMENSIONS - FIELDS
 		private void btnClearDimensions_Click(object sender, EventArgs e)
 		{
-			if (TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("ClearDimensions"), MessageBoxButtons.OKCancel,
+			if (MessageBox.Show(TextResources.GetString("ClearDimensions"), MessageBoxButtons.OKCancel,
 				  MessageBoxIcon.Question) == DialogResult.OK)
 			{
 				treeDimensions.Nodes.Clear();
@@ -1182,7 +1182,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			if (missing.Count > 0)
 			{
-				TalmeVio.UserInterface.Forms.MessageBox.Show("Missing fields:\n\n" + string.Join("\n", missing));
+				MessageBox.Show("Missing fields:\n\n" + string.Join("\n", missing));
 				return false;
 			}
 			foreach (DimensionNode dimNode in treeDimensions.Nodes)
@@ -1202,7 +1202,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				}
 				if (!anyChecked)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("No date parts selected:\n\n" + dimNode.Text);
+					MessageBox.Show("No date parts selected:\n\n" + dimNode.Text);
 					return false;
 				}
 			}
@@ -1399,7 +1399,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		}
 		private void btnClearMeasures_Click(object sender, EventArgs e)
 		{
-			if (TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("ClearMeasures"), MessageBoxButtons.OKCancel,
+			if (MessageBox.Show(TextResources.GetString("ClearMeasures"), MessageBoxButtons.OKCancel,
 				 MessageBoxIcon.Question) == DialogResult.OK)
 			{
 				DataTable dt = (DataTable)dgvMeasures.DataSource;
@@ -1453,7 +1453,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			DataTable dt = (DataTable)dgvMeasures.DataSource;
 			if (dt.Rows.Count == 0)
 			{
-				TalmeVio.UserInterface.Forms.MessageBox.Show("nomeasures");
+				MessageBox.Show("nomeasures");
 				return false;
 			}
 			var captions = new HashSet<string>();
@@ -1464,7 +1464,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				// see if the field is used in a time level
 				if (FieldsUsedAsLevels.Contains(field))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("levelusedasmeasure" + field);
+					MessageBox.Show("levelusedasmeasure" + field);
 					return false;
 				}
 				else
@@ -1472,7 +1472,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					// does the field exist as a field
 					if (Table.Fields[field] == null)
 					{
-						TalmeVio.UserInterface.Forms.MessageBox.Show("measurefieldmissing" + field);
+						MessageBox.Show("measurefieldmissing" + field);
 						return false;
 					}
 				}
@@ -1481,7 +1481,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				var caption = (row["caption"] == null || row["caption"] == DBNull.Value) ? null : (string)row["caption"];
 				if (captions.Contains(caption))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("cubebuildDuplicateMeasureCaption"));
+					MessageBox.Show(TextResources.GetString("cubebuildDuplicateMeasureCaption"));
 					return false;
 				}
 				captions.Add(caption);
@@ -1889,7 +1889,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			{
 				if (row["caption"] == null)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("invalid caption");
+					MessageBox.Show("invalid caption");
 					return false;
 				}
 				// Square brackets are removed from captions: "Sales [EUR]" becomes "Sales EUR".
@@ -1918,7 +1918,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				CalculatedMeasure c = (CalculatedMeasure)row["calculation"];
 				if (string.IsNullOrEmpty(c.Caption))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("invalid caption");
+					MessageBox.Show("invalid caption");
 					return false;
 				}
 				Calculations.Add(c);

@@ -15,6 +15,7 @@ using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

@@ -15,6 +15,7 @@ using TalmeVio.View.Formulae;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

@@ -7,6 +7,7 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {

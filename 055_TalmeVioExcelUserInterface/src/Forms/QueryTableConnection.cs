@@ -36,7 +36,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			// Falls back to the first enum value when the last used type is not in the list.
 			int selectedIndex = 0;
-			foreach (RelationalConnectionType type in Enum.GetValues(typeof(RelationalConnectionType)))
+			foreach (RelationalConnectionType type in System.Enum.GetValues(typeof(RelationalConnectionType)))
 			{
 				var item = DropDownWrapperItemHelper.Create(type, TextResources.GetString("queryTableConn" + type));
 				ddlbType.Items.Add(item);

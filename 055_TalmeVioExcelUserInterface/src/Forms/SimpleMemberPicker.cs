@@ -115,6 +115,18 @@ namespace TalmeVio.Excel.UserInterface.Forms
         }
 
         #region Button Clicks
+        /// <summary>Puts the hierarchy's selections back as they were when the picker opened.</summary>
+        private void CancelChanges()
+        {
+            if (_hierarchy != null && _savedHierarchyXml != null)
+            {
+                using (new TalmeVio.Xml.Serialization.UnknownElementReader(_workbook.ReadCustomXml))
+                {
+                    _hierarchy.Xml = _savedHierarchyXml;
+                }
+            }
+        }
+
         private void _cancelButton_Click(object sender, EventArgs e)
         {
             CancelChanges();

@@ -270,6 +270,18 @@ namespace TalmeVio.Excel.UserInterface.Forms
             DialogResult = DialogResult.OK;
         }
 
+        /// <summary>Puts the table back as it was when the designer opened.</summary>
+        private void CancelChanges()
+        {
+            if (Table != null && _savedXml != null)
+            {
+                using (new UnknownElementReader(_workbook.ReadCustomXml))
+                {
+                    Table.Xml = _savedXml;
+                }
+            }
+        }
+
         private void _cancelButton_Click(object sender, EventArgs e)
         {
             CancelChanges();

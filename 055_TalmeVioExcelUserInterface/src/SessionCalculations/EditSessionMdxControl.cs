@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Resources;
 using TalmeVio.Data.Access;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Excel.UserInterface.SessionCalculations
 {

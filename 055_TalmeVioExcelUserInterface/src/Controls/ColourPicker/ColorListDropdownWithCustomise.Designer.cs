@@ -5,6 +5,7 @@ using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using System.ComponentModel;
 using System.Drawing;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Controls.ColourPicker
 {

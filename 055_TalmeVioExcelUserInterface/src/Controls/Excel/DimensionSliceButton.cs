@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using TalmeVio.Model;
 using TalmeVio.View;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

@@ -13,6 +13,7 @@ using Newtonsoft.Json;
 
 using Resources = TalmeVio.Excel.UserInterface.Properties.Resources;
 using TextResources = TalmeVio.Resources.TextResources;
+using Filter = TalmeVio.Model.PowerBI.Json.Filter;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

@@ -12,6 +12,7 @@ using TextResources = TalmeVio.Resources.TextResources;
 using System.Drawing.Design;
 using System.Security.Policy;
 using System.Collections.Generic;
+using Filter = TalmeVio.Model.PowerBI.Json.Filter;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Excel
 {

@@ -27,9 +27,9 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
         private Button butOK;
         private ListBox listNamedSets;
         private ExcelRangeStringPicker customMdxSet;
-        private RadioButton rdNamedSet;
-        private RadioButton rdCustomMdx;
-        private RadioButton rdBetween;
+        private System.Windows.Forms.RadioButton rdNamedSet;
+        private System.Windows.Forms.RadioButton rdCustomMdx;
+        private System.Windows.Forms.RadioButton rdBetween;
         private MemberDDLBWithRangePicker betweenFrom;
         private MemberDDLBWithRangePicker betweenTo;
         private Label label1;

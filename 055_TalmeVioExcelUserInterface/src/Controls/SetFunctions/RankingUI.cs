@@ -174,7 +174,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 			sliceSlice.Slice = dimensions;
 
             ddlbType.Items.Clear();
-            foreach (Ranking.RankByTypes type in Enum.GetValues(typeof(Ranking.RankByTypes)))
+            foreach (Ranking.RankByTypes type in System.Enum.GetValues(typeof(Ranking.RankByTypes)))
             {
                 ddlbType.Items.Add(DropDownWrapperItemHelper.Create(type));
                 if (type == oRanking.RankBy)

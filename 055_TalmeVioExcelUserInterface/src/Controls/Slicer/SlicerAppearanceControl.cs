@@ -3,6 +3,8 @@ using System.Windows.Forms;
 using TalmeVio.Extensions;
 using TalmeVio.Excel.Model;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Slicer
 {

@@ -6,6 +6,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Excel.UserInterface.Forms;
 using TalmeVio.Model;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

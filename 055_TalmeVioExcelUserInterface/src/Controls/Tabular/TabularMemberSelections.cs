@@ -10,6 +10,7 @@ using TalmeVio.View.Tabular;
 using Column = TalmeVio.Data.TabularDefinition.Column;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

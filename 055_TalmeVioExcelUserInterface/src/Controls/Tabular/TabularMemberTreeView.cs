@@ -12,6 +12,7 @@ using TalmeVio.View.Tabular;
 using TalmeVio.View.TabularObjectTree;
 using MemberNode = TalmeVio.View.TabularObjectTree.MemberNode;
 using ControlEventArgs = TalmeVio.View.Tabular.ControlEventArgs;
+using LevelNode = TalmeVio.View.TabularObjectTree.LevelNode;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

@@ -12,6 +12,7 @@ using TalmeVio.View.Tabular;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {

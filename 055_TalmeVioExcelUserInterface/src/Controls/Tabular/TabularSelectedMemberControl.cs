@@ -71,7 +71,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 
 			// Leaves about one average character of slack when trimming. For example, a 281 px
 			// strip and an 8 px 'M' trim the caption to 273 px.
-			butBaseMenu.Text = Excel.UserInterface.ControlExtensions.TrimWithEllipsis(caption, _captionDropDown, _captionDropDown.Width - (int)MSize.Width);
+			butBaseMenu.Text = ControlExtensions.TrimWithEllipsis(caption, _captionDropDown, _captionDropDown.Width - (int)MSize.Width);
 		}
 
 		/// <summary>Gets the size of ther letter 'M' in the caption font and gives us an approximation of an average character size</summary>
@@ -239,6 +239,18 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 
 			// With no options the dropdown arrow button would open an empty menu, so it is hidden.
 			_butDropdown.Visible = butBaseMenu.DropDownItems.Count > 0;
+		}
+
+		/// <summary>Ticks the menu item of the current operator, and unticks the other items of its kind.</summary>
+		private void SetupMenu(object op)
+		{
+			foreach (var item in butBaseMenu.DropDownItems.OfType<ToolStripMenuItem>())
+			{
+				if (item.Tag != null && item.Tag.GetType() == op.GetType())
+				{
+					item.Checked = item.Tag.Equals(op);
+				}
+			}
 		}
 
 		/// <summary>Handles the items click index changed event.</summary>

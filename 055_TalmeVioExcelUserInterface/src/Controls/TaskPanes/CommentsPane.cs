@@ -47,7 +47,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 
 			cboView.Items.Clear();
 
-			foreach (object enm in Enum.GetValues(typeof(WorkbookComments.CommentViewType)))
+			foreach (object enm in System.Enum.GetValues(typeof(WorkbookComments.CommentViewType)))
 			{
 				var item = DropDownWrapperItemHelper.Create((WorkbookComments.CommentViewType)enm, TextResources.GetString("CommentView" + enm.ToString()));
 				cboView.Items.Add(item);

@@ -1358,9 +1358,9 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			this.chkWrapAreas = new System.Windows.Forms.CheckBox();
 			this._xyzHierarchyPanel = new Controls.RoundedPanel(this.components);
 			this.xyzHierarchy = new SingleHierarchyAxisLabel();
-			this.xAxisMember = new Controls.MemberDDLBWithRangePicker();
-			this.yAxisMember = new Controls.MemberDDLBWithRangePicker();
-			this.zAxisMember = new Controls.MemberDDLBWithRangePicker();
+			this.xAxisMember = new MemberDDLBWithRangePicker();
+			this.yAxisMember = new MemberDDLBWithRangePicker();
+			this.zAxisMember = new MemberDDLBWithRangePicker();
 			this._applyButton = new System.Windows.Forms.Button();
 			this.chkAutoApply = new System.Windows.Forms.CheckBox();
 			this.toolStrip1 = new System.Windows.Forms.ToolStrip();

@@ -21,6 +21,7 @@ using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 using Axis = TalmeVio.Model.SmallMultipleChart.Axis;
+using BusinessChart = TalmeVio.Excel.Model.BusinessChart;
 
 namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 {

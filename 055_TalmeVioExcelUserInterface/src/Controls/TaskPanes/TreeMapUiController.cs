@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		private readonly AxisTreeView _axisFilters;
 		private readonly SingleDimensionAxis _axisValues, _axisRows, _axisPages;
 		private readonly LevelTreeViewComboBox _cboDescendantsLevel;
-		private readonly RadioButton _rdRowsOnly, _rdRowsAndDescendants, _rdRowsAndPages;
+		private readonly System.Windows.Forms.RadioButton _rdRowsOnly, _rdRowsAndDescendants, _rdRowsAndPages;
 		private readonly MemberDDLBWithRangePicker _memSize, _memColor;
 		private readonly Button _btnMoreNumbers;
 		private readonly TextBox _txtMoreNumbers;
@@ -41,7 +41,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		public TreeMapUiController(WorkbookSet workbookSet, Workbook workbook,
 			AxisTreeViewWithMeasureGroupSelector axisUnused, AxisTreeView axisFilters,
 			SingleDimensionAxis axisValues, SingleDimensionAxis axisRows, SingleDimensionAxis axisPages,
-			LevelTreeViewComboBox cboDescendantsLevel, RadioButton rdRowsOnly, RadioButton rdRowsAndDescendants, RadioButton rdRowsAndPages,
+			LevelTreeViewComboBox cboDescendantsLevel, System.Windows.Forms.RadioButton rdRowsOnly, System.Windows.Forms.RadioButton rdRowsAndDescendants, System.Windows.Forms.RadioButton rdRowsAndPages,
 			MemberDDLBWithRangePicker memSize, MemberDDLBWithRangePicker memColor,
 			Button btnMoreNumbers, TextBox txtMoreNumbers, MemberSelectionControl memberSelection)
 		{

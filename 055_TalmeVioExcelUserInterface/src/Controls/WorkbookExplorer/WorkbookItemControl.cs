@@ -6,6 +6,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Extensions;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using Padding = System.Windows.Forms.Padding;
 
 namespace TalmeVio.Excel.UserInterface.Controls.WorkbookExplorer
 {

@@ -14,6 +14,7 @@ using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using Range = TalmeVio.Model.Range;
 using Shape = TalmeVio.Excel.Model.Shapes.Shape;
 using TalmeVio.Excel.UserInterface.Controls.Viewports;
+using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.UserInterface.Forms.Viewports
 {

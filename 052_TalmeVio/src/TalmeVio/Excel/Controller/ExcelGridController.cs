@@ -20,6 +20,7 @@ using Range = TalmeVio.Model.Range;
 using ValueTuple = TalmeVio.Data.ValueTuple;
 using Workbook = TalmeVio.Model.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Excel.Controller
 {

@@ -12,6 +12,7 @@ using TalmeVio.Controller;
 using TalmeVio.Controller.Writeback;
 using System.Globalization;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using WritebackOptions = TalmeVio.Model.WritebackOptions;
 
 namespace TalmeVio.Excel.Controller
 {

@@ -7,6 +7,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Interfaces;
 using Action = TalmeVio.Controller.Action;
+using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.Controller
 {

@@ -19,6 +19,7 @@ using TalmeVio.ViewModel;
 
 using ICTPFactory = Microsoft.Office.Core.ICTPFactory;
 using Window = Microsoft.Office.Interop.Excel.Window;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
 {   

@@ -13,6 +13,7 @@ using TalmeVio.View;
 using TalmeVio.Xml.Serialization;
 using SelectionItem = TalmeVio.Data.ReportDefinition.SelectionItem;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Excel.UserInterface
 {

@@ -31,10 +31,10 @@ namespace TalmeVio.Excel.UserInterface.Controls
         /// </summary>
         private void InitializeComponent()
         {
-            this.grdLevels = new TalmeVio.Excel.UserInterface.Controls.ConnectionAwareDataGridView();
-            this.colDimension = new TalmeVio.Excel.UserInterface.Controls.DataGridViewHierarchyColumn();
-            this.colLevel = new TalmeVio.Excel.UserInterface.Controls.DataGridViewLevelColumn();
-            this.colDelete = new TalmeVio.Excel.UserInterface.Controls.DataGridViewImageButtonColumn();
+            this.grdLevels = new TalmeVio.Excel.UserInterface.ConnectionAwareDataGridView();
+            this.colDimension = new TalmeVio.Excel.UserInterface.DataGridViewHierarchyColumn();
+            this.colLevel = new TalmeVio.Excel.UserInterface.DataGridViewLevelColumn();
+            this.colDelete = new TalmeVio.Excel.UserInterface.DataGridViewImageButtonColumn();
             ((System.ComponentModel.ISupportInitialize)(this.grdLevels)).BeginInit();
             this.SuspendLayout();
             // 

@@ -37,7 +37,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             this.splitContainer1 = new System.Windows.Forms.SplitContainer();
             this.dgvTuples = new TalmeVio.Excel.UserInterface.BufferedDataGridView();
             this.dgvcolTupleDescription = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this.dgvcolTupleDeleteButton = new TalmeVio.Excel.UserInterface.Controls.DataGridViewImageButtonColumn();
+            this.dgvcolTupleDeleteButton = new TalmeVio.Excel.UserInterface.DataGridViewImageButtonColumn();
             this.sliceItem = new TalmeVio.Excel.UserInterface.Controls.SliceControl();
             this.toolMainStrip.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();

@@ -131,7 +131,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// Set the default version
 			this.cboServerVersion.SelectedIndex = 0;
 
-			this.ConnectionType = ConnectionType.XMLA;
+			this.ConnectionType = TalmeVio.Data.ConnectionType.AnalysisServices;
 			// DefaultServerVersion must equal one of the three items added above, because the
 			// setter selects by exact version.
 			this.ServerVersion = DefaultServerVersion;
@@ -515,7 +515,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			treeDimensions.SetCheckBox(lvls, false);
 
 			dimNode.DimType = dim.DimensionType;
-			if (dim.DimensionType == Dimension.DimensionTypes.Date)
+			if (dim.DimensionType == Dimension.DimensionTypes.Time)
 			{
 				// First throws when no level has a CaptionField, so a date hierarchy must keep at
 				// least one.
@@ -577,7 +577,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			if(field.DataType == Field.DataTypes.Date || field.DataType == Field.DataTypes.YearMonth)
 			{
-				dimNode.DimType = Dimension.DimensionTypes.Date;
+				dimNode.DimType = Dimension.DimensionTypes.Time;
 				lvls.Tag = field.Name;
 
 				LevelNode yearN, quarterN, monthN, dayN;
@@ -814,7 +814,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			{
 				foreach (TreeNode dimNode in treeDimensions.Nodes)
 				{
-					if (((DimensionNode)dimNode).DimType == Dimension.DimensionTypes.Date)
+					if (((DimensionNode)dimNode).DimType == Dimension.DimensionTypes.Time)
 					{
 						yield return (string)GetLevelsNode((DimensionNode)dimNode).Tag;
 					}
@@ -848,7 +848,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			else if (selected is LevelNode)
 			{
-				if (GetParentDimension(selected).DimType == Dimension.DimensionTypes.Date)
+				if (GetParentDimension(selected).DimType == Dimension.DimensionTypes.Time)
 				{
 					canRename = canDelete = false;
 				}
@@ -1034,7 +1034,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			// date dimensions have fixed levels
 			DimensionNode targetDim = GetParentDimension(levelsTarget ?? propertiesTarget);
-			if (targetDim.DimType == Dimension.DimensionTypes.Date)
+			if (targetDim.DimType == Dimension.DimensionTypes.Time)
 			{
 				return;
 			}
@@ -1129,14 +1129,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			TreeNode node = e.Item as TreeNode;
 			if (node is LevelNode)
 			{
-				if (GetParentDimension(node).DimType != Dimension.DimensionTypes.Date)
+				if (GetParentDimension(node).DimType != Dimension.DimensionTypes.Time)
 				{
 					treeDimensions.DoDragDrop(e.Item, DragDropEffects.All);
 				}
 			}
 			else if (node is DimensionNode)
 			{
-				if (((DimensionNode)node).DimType != Dimension.DimensionTypes.Date)
+				if (((DimensionNode)node).DimType != Dimension.DimensionTypes.Time)
 				{
 					treeDimensions.DoDragDrop(e.Item, DragDropEffects.All);
 				}
@@ -1187,7 +1187,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			foreach (DimensionNode dimNode in treeDimensions.Nodes)
 			{
-				if (dimNode.DimType != Dimension.DimensionTypes.Date)
+				if (dimNode.DimType != Dimension.DimensionTypes.Time)
 				{
 					continue;
 				}
@@ -1209,7 +1209,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			return true;
 		}
 
-		private ConnectionType ConnectionType { get; set; }
+		private TalmeVio.Data.ConnectionType ConnectionType { get; set; }
 		private Version ServerVersion
 		{
 			get { return new Version(8, 0); }
@@ -1626,7 +1626,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			foreach (var d in Dimensions)
 			{
 				// Only date dimensions are passed to the template dialog.
-				if (d.DimensionType == Dimension.DimensionTypes.Date)
+				if (d.DimensionType == Dimension.DimensionTypes.Time)
 				{
 					var hDim = new TalmeVio.Data.ReportDefinition.Dimension();
 					hDim.Caption = d.Caption;
@@ -1822,9 +1822,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				lvl.Type = Level.LevelTypes.All;
 				hier.Levels.Add(lvl);
 
-				if (dimNode.DimType == Dimension.DimensionTypes.Date)
+				if (dimNode.DimType == Dimension.DimensionTypes.Time)
 				{
-					dim.DimensionType = Dimension.DimensionTypes.Date;
+					dim.DimensionType = Dimension.DimensionTypes.Time;
 					string captionField = (string)lvls.Tag;
 					foreach (LevelNode lvlNode in lvls.Nodes)
 					{
@@ -1855,7 +1855,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					{
 						lvl = new Level();
 						lvl.Caption = lvlNode.Text;
-						lvl.Type = Level.LevelTypes.Regular;
+						lvl.Type = Level.LevelTypes.None;
 						// A regular level's caption and CaptionField are both the node text, which
 						// is the field name.
 						lvl.CaptionField = lvlNode.Text;

@@ -123,6 +123,18 @@ namespace TalmeVio.Excel.UserInterface.Forms
             set { oDimUI.ShowMeasureNumberFormatting = value; }
         }
 		
+		/// <summary>Puts the dimension back as it was at the last snapshot (opening or Apply).</summary>
+		private void CancelChanges()
+		{
+			if (m_oDim != null && m_strSaveDimXML != null)
+			{
+				using (new TalmeVio.Xml.Serialization.UnknownElementReader(m_oWorkbook.ReadCustomXml))
+				{
+					m_oDim.Xml = m_strSaveDimXML;
+				}
+			}
+		}
+
 		private void buCancel_Click(object sender, EventArgs e)
 		{
 			CancelChanges();

@@ -34,7 +34,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             this._membersColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this._initialValueColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this._newValueColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this._deleteButtonColumn = new TalmeVio.Excel.UserInterface.Forms.DataGridViewImageButtonColumn();
+            this._deleteButtonColumn = new TalmeVio.Excel.UserInterface.DataGridViewImageButtonColumn();
             this._detailsButton = new System.Windows.Forms.Button();
             this._submitButton = new System.Windows.Forms.Button();
             this._deleteAllButton = new System.Windows.Forms.Button();

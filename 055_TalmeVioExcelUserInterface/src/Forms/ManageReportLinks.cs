@@ -57,6 +57,15 @@ namespace TalmeVio.Excel.UserInterface.Forms
       _reportLinkGrid.SetContext(_workbookSet, _workbook, e.NewItem);
     }
 
+    /// <summary>Puts the workbook's report links back as they were when the form opened.</summary>
+    private void CancelChanges()
+    {
+      if (_workbook != null && _reportLinksXmlBackup != null)
+      {
+        _workbook.ReportLinks.Xml = _reportLinksXmlBackup;
+      }
+    }
+
     private void _cancelButton_Click(object sender, EventArgs e)
     {
       // Restore the links before setting DialogResult, since that closes a modal dialog.

@@ -429,7 +429,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
         {
             this.toolStrip1 = new System.Windows.Forms.ToolStrip();
             this.cleartoolStripButton = new System.Windows.Forms.ToolStripButton();
-            this.searchtoolStripTextBox = new TalmeVio.Excel.UserInterface.Controls.Tabular.ToolStripTextBoxWithReturnHandling();
+            this.searchtoolStripTextBox = new TalmeVio.Excel.UserInterface.Controls.ToolStripTextBoxWithReturnHandling();
             this.toolStripButton1 = new System.Windows.Forms.ToolStripButton();
             this.levelButton = new System.Windows.Forms.ToolStripButton();
             this.splitContainer1 = new System.Windows.Forms.SplitContainer();

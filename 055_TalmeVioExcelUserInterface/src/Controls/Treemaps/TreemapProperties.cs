@@ -97,8 +97,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treemaps
             cboResolverType.SelectedIndex = 0;
             cboParentPlotType.SelectedIndex = 0;
 
-            SetSelectedItem(cboResolverType, _tree.ValueResolutionMode);
-            SetSelectedItem(cboParentPlotType, _tree.ParentPlottingMode);
+            DropDownWrapperItemHelper.SetSelectedItem(cboResolverType, _tree.ValueResolutionMode);
+            DropDownWrapperItemHelper.SetSelectedItem(cboParentPlotType, _tree.ParentPlottingMode);
 
             chkDispBackForward.Checked = _tree.DisplayBackForwardControls;
             chkShowClearSelection.Checked = _tree.ShowClearSelection;

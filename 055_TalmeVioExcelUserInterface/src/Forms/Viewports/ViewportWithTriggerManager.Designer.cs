@@ -31,12 +31,12 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
             System.Windows.Forms.DataGridViewCellStyle dataGridViewCellStyle1 = new System.Windows.Forms.DataGridViewCellStyle();
             this.ok = new System.Windows.Forms.Button();
             this.cancel = new System.Windows.Forms.Button();
-            this._valueUpdatesGrid = new TalmeVio.Excel.UserInterface.Forms.Viewports.ExcelAwareDataGridView();
+            this._valueUpdatesGrid = new TalmeVio.Excel.UserInterface.ExcelAwareDataGridView();
             this.guidColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            this._triggerColumn = new TalmeVio.Excel.UserInterface.Forms.Viewports.DataGridViewExcelRangePickerColumn();
-            this._viewportColumn = new TalmeVio.Excel.UserInterface.Forms.Viewports.DataGridViewExcelRangePickerColumn();
-            this._titleColumn = new TalmeVio.Excel.UserInterface.Forms.Viewports.DataGridViewExcelRangePickerColumn();
-            this._deleteButtonColumn = new TalmeVio.Excel.UserInterface.Forms.Viewports.DataGridViewImageButtonColumn();
+            this._triggerColumn = new TalmeVio.Excel.UserInterface.DataGridViewExcelRangePickerColumn();
+            this._viewportColumn = new TalmeVio.Excel.UserInterface.DataGridViewExcelRangePickerColumn();
+            this._titleColumn = new TalmeVio.Excel.UserInterface.DataGridViewExcelRangePickerColumn();
+            this._deleteButtonColumn = new TalmeVio.Excel.UserInterface.DataGridViewImageButtonColumn();
             this.rngValidate = new TalmeVio.Excel.UserInterface.Controls.ExcelRangePicker();
             ((System.ComponentModel.ISupportInitialize)(this._valueUpdatesGrid)).BeginInit();
             this.SuspendLayout();

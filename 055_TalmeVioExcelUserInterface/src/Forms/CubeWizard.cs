@@ -131,7 +131,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// Set the default version
 			this.cboServerVersion.SelectedIndex = 0;
 
-			this.ConnectionType = ConnectionType.XMLA;
+			this.ConnectionType = TalmeVio.Data.ConnectionType.AnalysisServices;
 			// DefaultServerVersion must equal one of the three items added above, because the
 			// setter selects by exact version.
 			this.ServerVersion = DefaultServerVersion;
@@ -515,7 +515,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			treeDimensions.SetCheckBox(lvls, false);
 
 			dimNode.DimType = dim.DimensionType;
-			if (dim.DimensionType == Dimension.DimensionTypes.Date)
+			if (dim.DimensionType == Dimension.DimensionTypes.Time)
 			{
 				// First throws when no level has a CaptionField, so a date hierarchy must keep at
 				// least one.
@@ -577,7 +577,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			if(field.DataType == Field.DataTypes.Date || field.DataType == Field.DataTypes.YearMonth)
 			{
-				dimNode.DimType = Dimension.DimensionTypes.Date;
+				dimNode.DimType = Dimension.DimensionTypes.Time;
 				lvls.Tag = field.Name;
 
 				LevelNode yearN, quarterN, monthN, dayN;
@@ -659,14 +659,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				DataGridViewCell c = dgvFields.Rows[row].Cells[col];
 				if (c.Value == null)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("blank field name");
+					MessageBox.Show("blank field name");
 					return false;
 				}
 				string name = c.Value.ToString();
 				// Names are compared exactly, so "Sales" and "sales" count as different fields.
 				if (Table.Fields.Any(f => f.Name == name))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("duplicate field name");
+					MessageBox.Show("duplicate field name");
 					return false;
 				}
 				Field fld = new Field();
@@ -780,7 +780,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		// DIMENSIONS - FIELDS
 		private void btnClearDimensions_Click(object sender, EventArgs e)
 		{
-			if (TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("ClearDimensions"), MessageBoxButtons.OKCancel,
+			if (MessageBox.Show(TextResources.GetString("ClearDimensions"), MessageBoxButtons.OKCancel,
 				  MessageBoxIcon.Question) == DialogResult.OK)
 			{
 				treeDimensions.Nodes.Clear();
@@ -814,7 +814,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			{
 				foreach (TreeNode dimNode in treeDimensions.Nodes)
 				{
-					if (((DimensionNode)dimNode).DimType == Dimension.DimensionTypes.Date)
+					if (((DimensionNode)dimNode).DimType == Dimension.DimensionTypes.Time)
 					{
 						yield return (string)GetLevelsNode((DimensionNode)dimNode).Tag;
 					}
@@ -848,7 +848,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			else if (selected is LevelNode)
 			{
-				if (GetParentDimension(selected).DimType == Dimension.DimensionTypes.Date)
+				if (GetParentDimension(selected).DimType == Dimension.DimensionTypes.Time)
 				{
 					canRename = canDelete = false;
 				}
@@ -1034,7 +1034,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			// date dimensions have fixed levels
 			DimensionNode targetDim = GetParentDimension(levelsTarget ?? propertiesTarget);
-			if (targetDim.DimType == Dimension.DimensionTypes.Date)
+			if (targetDim.DimType == Dimension.DimensionTypes.Time)
 			{
 				return;
 			}
@@ -1129,14 +1129,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			TreeNode node = e.Item as TreeNode;
 			if (node is LevelNode)
 			{
-				if (GetParentDimension(node).DimType != Dimension.DimensionTypes.Date)
+				if (GetParentDimension(node).DimType != Dimension.DimensionTypes.Time)
 				{
 					treeDimensions.DoDragDrop(e.Item, DragDropEffects.All);
 				}
 			}
 			else if (node is DimensionNode)
 			{
-				if (((DimensionNode)node).DimType != Dimension.DimensionTypes.Date)
+				if (((DimensionNode)node).DimType != Dimension.DimensionTypes.Time)
 				{
 					treeDimensions.DoDragDrop(e.Item, DragDropEffects.All);
 				}
@@ -1182,12 +1182,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			if (missing.Count > 0)
 			{
-				TalmeVio.UserInterface.Forms.MessageBox.Show("Missing fields:\n\n" + string.Join("\n", missing));
+				MessageBox.Show("Missing fields:\n\n" + string.Join("\n", missing));
 				return false;
 			}
 			foreach (DimensionNode dimNode in treeDimensions.Nodes)
 			{
-				if (dimNode.DimType != Dimension.DimensionTypes.Date)
+				if (dimNode.DimType != Dimension.DimensionTypes.Time)
 				{
 					continue;
 				}
@@ -1202,14 +1202,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				}
 				if (!anyChecked)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("No date parts selected:\n\n" + dimNode.Text);
+					MessageBox.Show("No date parts selected:\n\n" + dimNode.Text);
 					return false;
 				}
 			}
 			return true;
 		}
 
-		private ConnectionType ConnectionType { get; set; }
+		private TalmeVio.Data.ConnectionType ConnectionType { get; set; }
 		private Version ServerVersion
 		{
 			get { return new Version(8, 0); }
@@ -1399,7 +1399,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		}
 		private void btnClearMeasures_Click(object sender, EventArgs e)
 		{
-			if (TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("ClearMeasures"), MessageBoxButtons.OKCancel,
+			if (MessageBox.Show(TextResources.GetString("ClearMeasures"), MessageBoxButtons.OKCancel,
 				 MessageBoxIcon.Question) == DialogResult.OK)
 			{
 				DataTable dt = (DataTable)dgvMeasures.DataSource;
@@ -1453,7 +1453,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			DataTable dt = (DataTable)dgvMeasures.DataSource;
 			if (dt.Rows.Count == 0)
 			{
-				TalmeVio.UserInterface.Forms.MessageBox.Show("nomeasures");
+				MessageBox.Show("nomeasures");
 				return false;
 			}
 			var captions = new HashSet<string>();
@@ -1464,7 +1464,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				// see if the field is used in a time level
 				if (FieldsUsedAsLevels.Contains(field))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("levelusedasmeasure" + field);
+					MessageBox.Show("levelusedasmeasure" + field);
 					return false;
 				}
 				else
@@ -1472,7 +1472,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					// does the field exist as a field
 					if (Table.Fields[field] == null)
 					{
-						TalmeVio.UserInterface.Forms.MessageBox.Show("measurefieldmissing" + field);
+						MessageBox.Show("measurefieldmissing" + field);
 						return false;
 					}
 				}
@@ -1481,7 +1481,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				var caption = (row["caption"] == null || row["caption"] == DBNull.Value) ? null : (string)row["caption"];
 				if (captions.Contains(caption))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show(TextResources.GetString("cubebuildDuplicateMeasureCaption"));
+					MessageBox.Show(TextResources.GetString("cubebuildDuplicateMeasureCaption"));
 					return false;
 				}
 				captions.Add(caption);
@@ -1626,7 +1626,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			foreach (var d in Dimensions)
 			{
 				// Only date dimensions are passed to the template dialog.
-				if (d.DimensionType == Dimension.DimensionTypes.Date)
+				if (d.DimensionType == Dimension.DimensionTypes.Time)
 				{
 					var hDim = new TalmeVio.Data.ReportDefinition.Dimension();
 					hDim.Caption = d.Caption;
@@ -1822,9 +1822,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				lvl.Type = Level.LevelTypes.All;
 				hier.Levels.Add(lvl);
 
-				if (dimNode.DimType == Dimension.DimensionTypes.Date)
+				if (dimNode.DimType == Dimension.DimensionTypes.Time)
 				{
-					dim.DimensionType = Dimension.DimensionTypes.Date;
+					dim.DimensionType = Dimension.DimensionTypes.Time;
 					string captionField = (string)lvls.Tag;
 					foreach (LevelNode lvlNode in lvls.Nodes)
 					{
@@ -1855,7 +1855,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					{
 						lvl = new Level();
 						lvl.Caption = lvlNode.Text;
-						lvl.Type = Level.LevelTypes.Regular;
+						lvl.Type = Level.LevelTypes.None;
 						// A regular level's caption and CaptionField are both the node text, which
 						// is the field name.
 						lvl.CaptionField = lvlNode.Text;
@@ -1889,7 +1889,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			{
 				if (row["caption"] == null)
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("invalid caption");
+					MessageBox.Show("invalid caption");
 					return false;
 				}
 				// Square brackets are removed from captions: "Sales [EUR]" becomes "Sales EUR".
@@ -1918,7 +1918,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				CalculatedMeasure c = (CalculatedMeasure)row["calculation"];
 				if (string.IsNullOrEmpty(c.Caption))
 				{
-					TalmeVio.UserInterface.Forms.MessageBox.Show("invalid caption");
+					MessageBox.Show("invalid caption");
 					return false;
 				}
 				Calculations.Add(c);

@@ -7,6 +7,7 @@ using TalmeVio.Excel.UserInterface.Controls;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using AnchorStyles = System.Windows.Forms.AnchorStyles;
 
 namespace TalmeVio.Excel.UserInterface.Forms
 {
@@ -54,6 +55,15 @@ namespace TalmeVio.Excel.UserInterface.Forms
     {
       // Rebind the grid to each newly selected linked report.
       _reportLinkGrid.SetContext(_workbookSet, _workbook, e.NewItem);
+    }
+
+    /// <summary>Puts the workbook's report links back as they were when the form opened.</summary>
+    private void CancelChanges()
+    {
+      if (_workbook != null && _reportLinksXmlBackup != null)
+      {
+        _workbook.ReportLinks.Xml = _reportLinksXmlBackup;
+      }
     }
 
     private void _cancelButton_Click(object sender, EventArgs e)

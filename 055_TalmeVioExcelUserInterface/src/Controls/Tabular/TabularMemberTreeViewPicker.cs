@@ -12,6 +12,7 @@ using TalmeVio.View.Tabular;
 using TalmeVio.Model;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 {
@@ -428,7 +429,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
         {
             this.toolStrip1 = new System.Windows.Forms.ToolStrip();
             this.cleartoolStripButton = new System.Windows.Forms.ToolStripButton();
-            this.searchtoolStripTextBox = new TalmeVio.Excel.UserInterface.Controls.Tabular.ToolStripTextBoxWithReturnHandling();
+            this.searchtoolStripTextBox = new TalmeVio.Excel.UserInterface.Controls.ToolStripTextBoxWithReturnHandling();
             this.toolStripButton1 = new System.Windows.Forms.ToolStripButton();
             this.levelButton = new System.Windows.Forms.ToolStripButton();
             this.splitContainer1 = new System.Windows.Forms.SplitContainer();

@@ -28,10 +28,10 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 
 			switch (nr.Type)
 			{
-				case NamedRangeTypes.MembersAndData:
+				case NamedRangeTypes.MembersDataAndLabels:
 					caption = TextResources.GetString("rdMembersDataAndLabels");
 					break;
-				case NamedRangeTypes.Members:
+				case NamedRangeTypes.MembersAndData:
 					caption = TextResources.GetString("rdMembersAndData");
 					break;
 				case NamedRangeTypes.Data:
@@ -40,14 +40,14 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 				case NamedRangeTypes.LastDataCell:
 					caption = TextResources.GetString("rdLastDataCell");
 					break;
-				case NamedRangeTypes.AxisMembersAndData:
+				case NamedRangeTypes.AxisMembers:
 				{
 					// An invalid range variable yields default 0, which is cast to Axes.
 					Axes axis = (Axes)TryGetVariableValue((IVariable<int>)nr.Options["axis"]);
 					caption = TextResources.GetString("Members") + " - " + TextResources.GetString(axis == Axes.Columns ? "repColumns" : "repRows");
 				}
 				break;
-				case NamedRangeTypes.HierarchyMembersAndData:
+				case NamedRangeTypes.HierarchyMembers:
 				{
 					string hierUniqueName = TryGetVariableValue((IVariable<string>)nr.Options["hierarchy"]);
 					// On failure the caption falls back to the hierarchy's unique name after
@@ -66,13 +66,13 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 					caption = TextResources.GetString("Members") + " - " + hierCaption;
 				}
 				break;
-				case NamedRangeTypes.SliceMembersAndData:
+				case NamedRangeTypes.TupleMembersAndData:
 					caption = TextResources.GetString("Slice") + " - " + TextResources.GetString("rdTupleMembersAndData");
 					break;
-				case NamedRangeTypes.SliceMembers:
+				case NamedRangeTypes.TupleMembers:
 					caption = TextResources.GetString("Slice") + " - " + TextResources.GetString("rdTupleMembers");
 					break;
-				case NamedRangeTypes.SliceData:
+				case NamedRangeTypes.TupleData:
 					caption = TextResources.GetString("Slice") + " - " + TextResources.GetString("rdTupleData");
 					break;
 				// Any new range type must be added here or callers get NotImplementedException.
@@ -195,7 +195,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 			}
 			else if (item is ILinkedReport linkedReport)
 			{
-				return linkedReport.GetCaption();
+				return linkedReport.GetCaption(ServiceProvider.Current.GetInstance<Excel.Model.Workbook>());
 			}
 			else if (item is FreestyleReport freeRep)
 			{
@@ -305,7 +305,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 				}
 
 				// Falls back to the raw id when the object is not found or the type has no lookup.
-				return floater?.GetCaption() ?? viewport.FloatingObjectID;
+				return floater?.GetCaption(ServiceProvider.Current.GetInstance<Excel.Model.Workbook>()) ?? viewport.FloatingObjectID;
 			}
 			else if (viewport.Range != null! && viewport.Range.IsValid)
 			{

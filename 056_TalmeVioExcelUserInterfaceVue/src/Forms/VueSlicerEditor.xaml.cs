@@ -119,7 +119,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
 
                 // Set up the refresh formula
                 this._ctx.Workbook!.SetRefreshFormula(
-                    ExcelTag.DimensionSlicer,
+                    "dimensionslicer",
                     this.Slicer!);
             }
 

@@ -13,7 +13,7 @@ using static TalmeVio.ViewModel.VueControllers.VueController;
 
 namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 {
-  public class CellParameterVueController : VueController
+  public class CellParameterVueController : TalmeVio.ViewModel.VueControllers.VueController
   {
     private SetFunctionVueController _setFunctionCtrl;
     public InsertFormulaViewModel ViewModel;
@@ -47,11 +47,11 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       // The picker starts with no connection; the Connection assignment below supplies the first
       // workbook connection, or null when the workbook has none.
       _hierPicker = new HierarchyPickerVueController(ctx, _ctrl, (Connection)null);
-      Controllers.AddRange(new VueController[] {
+      Controllers.AddRange(new TalmeVio.ViewModel.VueControllers.VueController[] {
         _connCtrl, _hierPicker
       });
       // This must run after the picker is created, because the Connection setter calls into it.
-      Connection = _ctx.Workbook.Connections.FirstOrDefault();
+      Connection = dhl.Workbook.Connections.FirstOrDefault();
       cellParameterVModel = cellParameterViewModel;
 
       Handlers.Add("/setconnection", args => SetConnection(args.parms));
@@ -60,12 +60,12 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       Handlers.Add("/updateparameter", UpdateParameter);
       Handlers.Add("/deleteparameters", DeleteParameters);
       Handlers.Add("/clearvalues", args => ClearValues());
-      _wbCtrl = new WorkbookController(_ctx.Workbook);
+      _wbCtrl = new WorkbookController(dhl.Workbook);
     }
 
     private string GetCellParameters()
     {
-      Workbook workbook = _ctx.Workbook;
+      Workbook workbook = dhl.Workbook;
       var pList = new List<object>();
       foreach (var p in workbook.Parameters)
       {
@@ -125,7 +125,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         // int.Parse throws on a non-numeric id; that error and a missing key or unknown id all end
         // the request with an exception.
         int connId = int.Parse(query["connId"]);
-        Connection value = _ctx.Workbook.Connections.FirstOrDefault(c => c.Id == connId);
+        Connection value = dhl.Workbook.Connections.FirstOrDefault(c => c.Id == connId);
         if (value != null)
         {
           Connection = value;
@@ -165,7 +165,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
     private string ClearValues()
     {
       // This clears values on every workbook parameter, not only cell parameters.
-      foreach (var parameter in _ctx.Workbook.Parameters)
+      foreach (var parameter in dhl.Workbook.Parameters)
       {
         parameter.Value = null;
       }

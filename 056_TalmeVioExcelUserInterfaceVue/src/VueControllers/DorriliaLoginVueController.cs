@@ -16,7 +16,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
     /// <summary>
     /// A Vue controller used for logging into the application.
     /// </summary>
-    public class DorriliaLoginVueController : VueController
+    public class DorriliaLoginVueController : TalmeVio.ViewModel.VueControllers.VueController
     {
         ConnectionVueController _connCtrl;                  //!< the reference to the connection controller for this dialog
         UserAuthenticationConfiguration _config;
@@ -40,10 +40,10 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             var connections = new ConnectionCollection();
             if (_conn != null)
                 connections.Add(_conn);
-            var connCol = new ConnectionCollectionViewModel(_ctx);
+            var connCol = new ConnectionCollectionViewModel(dhl);
             connCol.SetConnections(connections, new RelationalConnectionCollection());
 
-            _connCtrl = new ConnectionVueController(_ctx, connCol);
+            _connCtrl = new ConnectionVueController(dhl, connCol);
             Controllers.Add(_connCtrl);
 
             // Add a handler for returning the user name, to initialise the form
@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // only the connection. A null connection throws here.
             _conn.Properties["ANA_EMAIL"] = Email;
 
-            _config = _ctx.DataEngine.GetUserAuthenticationConfig(_conn);
+            _config = dhl.DataEngine.GetUserAuthenticationConfig(_conn);
 
             return JsonConvert.SerializeObject(_config);
         }
@@ -143,7 +143,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 // replacing any SSO settings left from an earlier attempt.
                 _conn.RequiresPassword = new BoolVariable(true);
                 _conn.AuthenticationType = AuthenticationTypes.Native;
-                _ctx.DataEngine.TestConnectivity(_conn);
+                dhl.DataEngine.TestConnectivity(_conn);
                 // The connectivity test is expected to leave the security token in the connection
                 // properties; if the key is absent, the lookup throws and is reported as a login
                 // error.
@@ -211,7 +211,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                     // The token is set before the connectivity test so that the test runs with it;
                     // a failed test is caught below, and the user name is not saved and the event
                     // is not raised.
-                    _ctx.DataEngine.TestConnectivity(_conn);
+                    dhl.DataEngine.TestConnectivity(_conn);
                     Token = token;
                     _connCtrl.SetSavedUserName(_conn, Email);
                     InvokeLogInRequested();

@@ -306,7 +306,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             }
             else
             {
-                Forms.FormatMemberForm.ShowFormatForm(Hierarchy.Hierarchy.UniqueName, sel.UniqueName, _wbs, false, true);
+                FormatMemberForm.ShowFormatForm(Hierarchy.Hierarchy.UniqueName, sel.UniqueName, _wbs, false, true);
             }
             return JsonConvert.SerializeObject("ok");
         }

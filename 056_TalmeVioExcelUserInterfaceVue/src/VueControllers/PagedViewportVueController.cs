@@ -22,7 +22,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
     /// Routes editor requests by path to handlers; every synchronous handler returns a JSON string,
     /// and "/getimagedata" alone is asynchronous because it awaits an image download.
     /// </summary>
-    public class PagedViewportVueController : VueController {
+    public class PagedViewportVueController : TalmeVio.ViewModel.VueControllers.VueController {
 
         public PagedViewportVueController(ApplicationContext ctx, PagedViewportEditorViewModel vm) : base(ctx, new VueController(ctx)) {
             ViewModel = vm;
@@ -218,7 +218,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
                     // An unknown action name makes the parse fail before any of the later fields
                     // are applied, leaving the overlay partly updated.
                     overlay.Action = Enum.ParseEnum<PagedViewportOverlayAction>((string)def.action);
-                    if (overlay.Action == PagedViewportOverlayAction.LinkedViewport) {
+                    if (overlay.Action == PagedViewportOverlayAction.LinkToViewport) {
                         if (!string.IsNullOrEmpty((string)def.linkedViewport)) {
                             // If no viewport has a matching GUID, LinkedViewport is set to null;
                             // an empty GUID leaves the current link alone.

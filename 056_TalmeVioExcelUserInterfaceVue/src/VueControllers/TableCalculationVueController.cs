@@ -10,6 +10,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
     internal partial class TableCalculationVueController : TalmeVio.ViewModel.VueControllers.VueController
     {
         private WorkbookSet _wbs;
+        public TableCalculationViewModel ViewModel { get; private set; }
         public TableCalculationVueController(ApplicationContext ctx, TableCalculationViewModel vm, WorkbookSet wbs) : base(ctx, new VueController(ctx))
         {
             ViewModel = vm;

@@ -65,7 +65,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
         {
             // SelectionText follows Value only through this callback, so a direct set of
             // SelectionText is overwritten by the next Value change.
-            SelectionText = WorkbookObjects.GetCaption(Value);
+            SelectionText = ServiceProvider.Current.GetInstance<View.ICaptionProvider>().GetCaption(Value);
             CheckItems(ItemsSource);
         }
 

@@ -34,6 +34,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
         public ManageSchedulesViewModel ViewModel { get; private set; }
 
+        public WorkbookSet WorkbookSet { get; private set; }
+
         // https://docs.microsoft.com/en-us/dotnet/framework/wpf/controls/how-to-select-a-treeviewitem-by-using-the-mouse-or-keyboard
         // Check if the item clicked is contained by a TreeViewItem
         // So I can propagate the selection to the model.

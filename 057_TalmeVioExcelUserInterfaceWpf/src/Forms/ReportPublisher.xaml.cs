@@ -291,7 +291,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                         }
                     };
 
-                    using (var publishResults = CreatePublishResults(wbs, wb, ReportName, Description, UpdateFormatSheet, calcMode, gen, SelectionType.None, null))
+                    using (var publishResults = CreatePublishResults(wbs, wb, ReportName, Description, UpdateFormatSheet, calcMode, gen, SelectionType.Workbook, null))
                     {
                         if (publishResults == null)
                         {

@@ -138,7 +138,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                 // Guid.Empty is returned while no floating object is attached, so a copy made then
                 // carries that empty id.
                 if(FloatingObject != null)
-                    return FloatingObject.Guid;
+                    return ((IGuidObject)FloatingObject).Guid;
                 else
                     return Guid.Empty;
             }

@@ -10,6 +10,8 @@ namespace System.Runtime.CompilerServices
 	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.GenericParameter, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableAttribute : Attribute
     {
+		public readonly byte[] NullableFlags;
+
 		/// <summary>
 		/// One flag covers the whole type when every part has the same nullability.
 		/// </summary>
@@ -33,6 +35,8 @@ namespace System.Runtime.CompilerServices
 	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Interface | AttributeTargets.Delegate, AllowMultiple = false, Inherited = false)]
     internal sealed partial class NullableContextAttribute : Attribute
     {
+		public readonly byte Flag;
+
 		/// <summary>
 		/// Sets the default for members that carry no NullableAttribute of their own.
 		/// </summary>

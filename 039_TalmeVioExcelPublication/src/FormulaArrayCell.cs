@@ -58,9 +58,9 @@ namespace TalmeVio.Excel.Publication
             {
                 OriginalMerge = "";
             }
-            else if ((bool)RuntimeHelpers.GetObjectValue(Cell.MergeCells))
+            else if ((bool)System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Cell.MergeCells))
             {
-                OriginalMerge = Cell.MergeArea.get_Address(RuntimeHelpers.GetObjectValue(Missing.Value), RuntimeHelpers.GetObjectValue(Missing.Value), XlReferenceStyle.xlA1, RuntimeHelpers.GetObjectValue(Missing.Value), RuntimeHelpers.GetObjectValue(Missing.Value));
+                OriginalMerge = Cell.MergeArea.get_Address(System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Missing.Value), System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Missing.Value), XlReferenceStyle.xlA1, System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Missing.Value), System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Missing.Value));
             }
             else
             {
@@ -79,7 +79,7 @@ namespace TalmeVio.Excel.Publication
                 Cell.MergeCells = false;
             }
 
-            Cell.FormulaArray = RuntimeHelpers.GetObjectValue(Cell.Formula);
+            Cell.FormulaArray = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Cell.Formula);
         }
 
         /// <summary>
@@ -88,7 +88,7 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         public void SetToNormal()
         {
-            Cell.Formula = RuntimeHelpers.GetObjectValue(Cell.FormulaArray);
+            Cell.Formula = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(Cell.FormulaArray);
             if (HasOriginalMerge)
             {
                 Cell.Worksheet.Range[OriginalMerge].Merge();

@@ -14,6 +14,17 @@ internal static class Logging
         m_blnLogging = settings.LogPublishing;
     }
 
+    /// <summary>
+    /// Writes a publishing step to the log when publish logging is on in the user's settings.
+    /// </summary>
+    public static void Log(string message)
+    {
+        if (m_blnLogging)
+        {
+            _logger.Information(message);
+        }
+    }
+
     public static bool GetLoggingEnabled()
     {
         bool GetLoggingEnabledRet = default;

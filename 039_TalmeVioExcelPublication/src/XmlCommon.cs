@@ -110,7 +110,7 @@ public sealed partial class XmlCommon {
 			// Conversion.Str always uses a period as the decimal separator and puts a leading
 			// space before non-negative numbers. Trim removes that space, so 1.5 gives "1.5" in
 			// any culture.
-			s = Strings.Trim(Conversion.Str(RuntimeHelpers.GetObjectValue(v)));
+			s = Strings.Trim(Conversion.Str(System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(v)));
 		} catch (Exception ex){
 			ProjectData.SetProjectError(ex);
 			// When conversion fails, for example on a non-numeric value, "0" is returned instead
@@ -325,12 +325,12 @@ public sealed partial class XmlCommon {
 		if (i==(int)Excel.Constants.xlAutomatic) s=BorderStyles.Solid;
 		if (i==(int)Excel.XlLineStyle.xlLineStyleNone) s=BorderStyles.None;
 		if (i==(int)Excel.XlLineStyle.xlContinuous) s=BorderStyles.Solid;
-		if (i==(int)Excel.XlLineStyle.xlDot) s=BorderStyles.Dot;
-		if (i==(int)Excel.XlLineStyle.xlDash) s=BorderStyles.Dash;
-		if (i==(int)Excel.XlLineStyle.xlDashDot) s=BorderStyles.Dash;
-		if (i==(int)Excel.XlLineStyle.xlDashDotDot) s=BorderStyles.Dot;
+		if (i==(int)Excel.XlLineStyle.xlDot) s=BorderStyles.Dotted;
+		if (i==(int)Excel.XlLineStyle.xlDash) s=BorderStyles.Dashed;
+		if (i==(int)Excel.XlLineStyle.xlDashDot) s=BorderStyles.Dashed;
+		if (i==(int)Excel.XlLineStyle.xlDashDotDot) s=BorderStyles.Dotted;
 		if (i==(int)Excel.XlLineStyle.xlDouble) s=BorderStyles.Solid;
-		if (i==(int)Excel.XlLineStyle.xlSlantDashDot) s=BorderStyles.Dash;
+		if (i==(int)Excel.XlLineStyle.xlSlantDashDot) s=BorderStyles.Dashed;
 		return s;
 	}
 	//Converts between Excel widths and TalmeVio widths
@@ -497,6 +497,36 @@ public sealed partial class XmlCommon {
 			t=ws.Range[ws.Cells[rect.Y+1,rect.X+1],ws.Cells[rect.Y+rect.Height,rect.X+rect.Width]];
 		}
 		return t;
+	}
+	public static void SetAttribute(XmlElement el,string name,string value){
+		el.SetAttribute(name,value);
+	}
+	//Excel colours are OLE (BGR) values; the published XML holds them as #RRGGBB
+	public static string toRGB(long color){
+		Color c=ColorTranslator.FromOle((int)OleColorToLong(color));
+		return "#"+c.R.ToString("X2")+c.G.ToString("X2")+c.B.ToString("X2");
+	}
+	//Font convertor
+	public static void addFont(Excel.Font fnt, CellFormat format){
+		format.FontFamily=Conversions.ToString(fnt.Name);
+		format.FontSize=Conversions.ToInteger(fnt.Size);
+		format.Bold=Conversions.ToBoolean(fnt.Bold) ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
+		format.Italic=Conversions.ToBoolean(fnt.Italic) ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
+		format.Underline=Conversions.ToInteger(fnt.Underline)!=(int)Excel.XlUnderlineStyle.xlUnderlineStyleNone ? CellFormat.DoFormatting.On : CellFormat.DoFormatting.Off;
+		format.ForeColorOle=Conversions.ToInteger(fnt.Color);
+	}
+	//Alignment convertor
+	public static void addAlignment(dynamic tf, CellFormat format){
+		switch((Excel.XlHAlign)Conversions.ToInteger(tf.HorizontalAlignment)){
+			case Excel.XlHAlign.xlHAlignLeft: format.TextAlignment=CellFormat.HorizontalAlignments.Left; break;
+			case Excel.XlHAlign.xlHAlignRight: format.TextAlignment=CellFormat.HorizontalAlignments.Right; break;
+			case Excel.XlHAlign.xlHAlignCenter: format.TextAlignment=CellFormat.HorizontalAlignments.Center; break;
+		}
+		switch((Excel.XlVAlign)Conversions.ToInteger(tf.VerticalAlignment)){
+			case Excel.XlVAlign.xlVAlignTop: format.VerticalAlignment=CellFormat.VerticalAlignments.Top; break;
+			case Excel.XlVAlign.xlVAlignBottom: format.VerticalAlignment=CellFormat.VerticalAlignments.Bottom; break;
+			case Excel.XlVAlign.xlVAlignCenter: format.VerticalAlignment=CellFormat.VerticalAlignments.Center; break;
+		}
 	}
 	public static long OleColorToLong(long color){
 		long t;

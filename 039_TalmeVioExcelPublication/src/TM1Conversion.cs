@@ -42,6 +42,11 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private class ImageConvertor : AxHost
         {
+            // No ActiveX control is ever created: the class id only satisfies AxHost's constructor.
+            public ImageConvertor() : base(Guid.Empty.ToString())
+            {
+            }
+
             /// <summary>
             /// Turns a COM IPicture into PNG bytes. It throws if the object is not a picture, so
             /// the caller wraps it in its own try block.

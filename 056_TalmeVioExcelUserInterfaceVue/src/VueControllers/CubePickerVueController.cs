@@ -12,6 +12,6 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         /// Passes fresh VueController and ConnectionVueController instances built from the same
         /// context.
         /// </summary>
-        public CubePickerVueController(ApplicationContext ctx, TalmeVio.ViewModel.Connections.CubePickerViewModel viewModel) : base(ctx, viewModel, new VueController(ctx), new ConnectionVueController(ctx)) { }
+        public CubePickerVueController(ApplicationContext ctx, TalmeVio.ViewModel.Connections.CubePickerViewModel viewModel) : base(ctx, viewModel, new VueController(ctx), new ConnectionVueController(ctx), false) { }
     }
 }

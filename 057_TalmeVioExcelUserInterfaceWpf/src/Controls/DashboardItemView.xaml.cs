@@ -370,7 +370,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
 
                 switch (btnVm.Action)
                 {
-                    case DashboardTitleButtonAction.HyperLink:
+                    case DashboardTitleButtonAction.LinkTo:
                         {
                             // A null or invalid link does nothing.
                             if (btnVm.Button.LinkToRange?.IsValid ?? false)

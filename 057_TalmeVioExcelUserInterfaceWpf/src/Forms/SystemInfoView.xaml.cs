@@ -20,7 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
 		public void SetContext (TalmeVio.Model.WorkbookSet wbs, bool LicenseValid, bool LicenseEval, System.Collections.Generic.Dictionary<string, string> licenseDetails, System.Collections.Generic.List<System.Tuple<string, string>> excelDetails)
 		{
-			this.DataContext = new SystemInfoViewModel (wbs, LicenseValid, LicenseEval, licenseDetails, excelDetails);
+			this.DataContext = new ViewModel.SystemInfoViewModel (wbs, LicenseValid, LicenseEval, licenseDetails, excelDetails);
 		}
 
 		public ViewModel.SystemInfoViewModel ViewModel => DataContext as ViewModel.SystemInfoViewModel;

@@ -19,7 +19,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         /// Only this constructor registers the view with DashboardItemView.
         /// </summary>
         public WidgetContainerView()
-            : this(TalmeVio.ViewModel.ServiceProvider.Current.GetInstance<ApplicationContext>())
+            : this(ServiceProvider.Current.GetInstance<ApplicationContext>())
         {
             DashboardItemView.OnNewDashboardControl(this);
         }

@@ -315,7 +315,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 // only pass through the message if it is for this particular batch
                 if (_viewmodel.ExecuteResult is CalcScriptResult calcResult && IsRelevantMessage(calcResult))
                 {
-                    InvokeSetMessage(new { progress = msg.Type == ToastType.Complete ? new { statusMessage = msg.Message } : null, alertMessage = msg.Message });
+                    InvokeSetMessage(new { progress = msg.Type == ToastType.Success ? new { statusMessage = msg.Message } : null, alertMessage = msg.Message });
                 }
 
                 // Messages without an operation id can only be matched by their text, so any

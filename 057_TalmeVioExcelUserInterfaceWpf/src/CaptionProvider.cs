@@ -320,9 +320,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 
         public string GetCaption(object vm)
         {
-            if(vm is ConnectionTypeViewModel)
+            if(vm is ConnectionTypeViewModel connType)
             {
-                return new ConnectionType().Convert(vm, typeof(string), null, ServiceProvider.Current.GetInstance<CultureInfo>()) as string;
+                // The connection kind's name is its resource key; a kind without a text shows its name.
+                string name = connType.Type?.ToString();
+                string text = TextResources.GetString(name);
+                return string.IsNullOrEmpty(text) ? name : text;
             }
             else if(vm is ListItemViewModelBase listItem)
             {

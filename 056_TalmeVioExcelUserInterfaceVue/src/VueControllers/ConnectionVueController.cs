@@ -177,7 +177,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             foreach (var conn in ConnectionEditor.FilteredRecentConnections.OrderByDescending(c => c.LastConnected))
             {
-                arr.Add(GetConnectionInfoJson(conn.Connection));
+                arr.Add(GetConnectionInfoJson(conn.Connection, null));
             }
 
             return JsonConvert.SerializeObject(arr);
@@ -221,7 +221,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             // grouped by ParentConnectionID and ordered by ConnectionID within each group.
             foreach (var conn in ConnectionCollection.Connections.OrderBy(c => c.ConnectionID).OrderBy(c => c.ParentConnectionID))
             {
-                arr.Add(GetConnectionInfoJson(conn.Connection));
+                arr.Add(GetConnectionInfoJson(conn.Connection, null));
             }
 
             return JsonConvert.SerializeObject(arr);
@@ -580,7 +580,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 ConnectionViewModelBase conn = ConnectionCollection.Connections.First(c => c.ConnectionID == short.Parse(query["connId"]));
                 FormExtensions.ShowDialog<IConnectionPropertyEditor>(f => f.Init(conn.Connection, conn.Properties));
 
-                var connDef = GetConnectionInfoJson(conn.Connection);
+                var connDef = GetConnectionInfoJson(conn.Connection, null);
 
                 return JsonConvert.SerializeObject(connDef);
             }

@@ -52,7 +52,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
             List<System.Drawing.Color> colors = new List<System.Drawing.Color>(obj.Colors);
             // A null dialog result counts as cancel. On OK the reply is the colours as "R,G,B"
             // strings, for example red becomes "255,0,0"; otherwise it is "ok".
-            if (FormExtensions.ShowDialog<IColourListEditor>(f => { f.SetContext(colors); }, f => { colors = f.Colours; }) ?? false) {
+            if (FormExtensions.ShowDialog<IColourListEditor>(f => { f.SetContext(colors, null); }, f => { colors = f.Colours; }) ?? false) {
                 return JsonConvert.SerializeObject(colors.Select(c => $"{c.R},{c.G},{c.B}"));
             } else   {
                 return JsonConvert.SerializeObject("ok");
@@ -111,7 +111,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
         }
 
         private string ApplyToAll() {
-            foreach (var oo in _ctrl.GetWorkbook().GetOleObjects<TalmeVio.ViewModel.Interfaces.ISmallMultipleChart>()) {
+            foreach (var oo in _ctrl.GetWorkbook(null).GetOleObjects<TalmeVio.ViewModel.Interfaces.ISmallMultipleChart>()) {
                 // Nulls and the edited chart itself are skipped, so settings are never copied onto
                 // their own source.
                 if (oo != null && Editor.Chart != oo.Chart) {
@@ -124,6 +124,35 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
             return JsonConvert.SerializeObject("ok");
         }
         
+        /// <summary>
+        /// Makes this chart's settings the user's defaults for new charts (a cube chart with a fresh report, as the
+        /// chart properties form stores them).
+        /// </summary>
+        private string SaveAsDefault() {
+            if (_wbs is TalmeVio.Excel.Model.WorkbookSet wbs) {
+                var chart = new TalmeVio.Excel.Model.SmallMultipleChart();
+                chart.DataSourceType = DataSourceTypes.Cube;
+                chart.Report = new TalmeVio.Data.ReportDefinition.Report();
+                SmallMultipleChartController.CopySettings(Editor.Chart, chart);
+                wbs.UserSettings.SmallMultipleChartDefaults = chart;
+            }
+            return JsonConvert.SerializeObject("ok");
+        }
+
+        /// <summary>
+        /// Copies the settings of a chart saved with SaveSettings onto this one; cancelling the dialog changes nothing.
+        /// </summary>
+        private string LoadSettings() {
+            OpenFileDialog openFileDlg = new OpenFileDialog();
+            openFileDlg.Filter = TalmeVio.Resources.TextResources.GetString("fileDialogXmlFiles") + "|*.xml|" + TalmeVio.Resources.TextResources.GetString("fileDialogAllFiles") + "|*.*";
+            if (openFileDlg.ShowDialog() == DialogResult.OK) {
+                var chart = new TalmeVio.Excel.Model.SmallMultipleChart();
+                TalmeVio.Xml.Serialization.SerialisableObject.LoadXml(chart, openFileDlg.FileName);
+                SmallMultipleChartController.CopySettings(chart, Editor.Chart);
+            }
+            return JsonConvert.SerializeObject("ok");
+        }
+
         private string SaveSettings() {
             SaveFileDialog saveFileDlg = new SaveFileDialog(); 
             

@@ -105,7 +105,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 				attachedToCalcs = calc.AttachedToCalcs.Select(c => new { uniqueName = c.UniqueName, caption = c.Caption, isCalculation = true }),
 				attachedToDimensions = calc.AttachedToDimensions.Select(dim => new { hierarchy = new { uniqueName = dim.UniqueName, caption = dim.Caption } }),
 				titleOnOuterDimension = calc.Calculation.TitleOnOuterDimension,
-				connection = _connCtrl!.GetConnectionInfoJson(calc.Grid.Report.Connection),
+				connection = _connCtrl!.GetConnectionInfoJson(calc.Grid.Report.Connection, null),
 			};
 		}
 

@@ -85,7 +85,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			return JsonConvert.SerializeObject(
 				new
 				{
-					connectionInfo = _connCtrl.GetConnectionInfoJson(_report.Connection),
+					connectionInfo = _connCtrl.GetConnectionInfoJson(_report.Connection, null),
 					hierarchy = _hierCtrl.GetHierarchyJson(_dim, _book, _report.Connection),
 					asValues = AsValues,
 					keepGridsActive = KeepGridsActive,
@@ -99,7 +99,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			dynamic def = JsonConvert.DeserializeObject(json);
 			// The hierarchy selection is applied before the dimension is moved, so the member
 			// query uses the chosen filter.
-			_hierCtrl.SetHierarchyFromJson(_report, _book, _report.Connection, def.hierarchy, _dim);
+			_hierCtrl.SetHierarchyFromJson(_book, _report.Connection, _report, def.hierarchy, _dim);
 			// The dimension is placed on rows so that the query below returns its members on the
 			// row axis.
 			_dim.Move(Axes.Rows);

@@ -171,7 +171,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         recentServers,
         connected = Repository.IsConnected,
         rootFolder = GetRepositoryStateSelectedItem(selectnode),
-        selectFolder = selectFolder != null ? GetFolderJson(selectFolder) : null,
+        selectFolder = selectFolder != null ? GetFolderJson(selectFolder, null) : null,
         isLordanor = isFlu,
         info = GetRepositoryStateInfo(""),
         showSharePoint,

@@ -99,12 +99,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 					}
                     
 
-                    dim.MemberSelections.Add(new MemberSelection(hierSel, MemberSelectionType.Members, 0));
+                    dim.MemberSelections.Add(new MemberSelection(hierSel, MemberSelectionType.Member, 0));
                 }
 
                 // The context is set only after all selections are added, so the view starts from
                 // the full selection.
-                ViewModel.SetContext(slicer.Report.Connection, dim);
+                ViewModel.SetContext(slicer.Report.Connection, dim, null);
 
                 if (slicer.ShouldRunQueryForChildren)
                 {

@@ -18,7 +18,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Excel.Controller;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {

@@ -111,7 +111,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                 var newReportcontroller = new ReportLinkController(_ctx.Workbook);
                 newReportcontroller.DeleteLinkedReport(slicer);
 
-                var controller = new DimensionSlicerController(_ctx.DataEngine, _ctx.Workbook);
+                var controller = new DimensionSlicerController(_ctx.DataEngine, (TalmeVio.Excel.Model.Workbook)_ctx.Workbook);
                 controller.DeleteSlicer(slicer);
 
                 foreach (TalmeVio.Model.Worksheet ws in _ctx.Workbook.Worksheets)
@@ -621,7 +621,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                             if (Slicer.DataSourceType == DataSourceTypes.Cube)
                             {
                                 // check for caption:mem uname
-                                if(_ctx.DataEngine.IsMdxColonMemberOrSet(Slicer.Report.Connection, oMembers[nPos], ref dimName, ref caption, ref isSet))
+                                if(_ctx.DataEngine.IsMdxColonMemberOrSet(Slicer.Report.Connection, oMembers[nPos], out dimName, out caption, out isSet))
                                 {
                                     sText = caption;
                                 }

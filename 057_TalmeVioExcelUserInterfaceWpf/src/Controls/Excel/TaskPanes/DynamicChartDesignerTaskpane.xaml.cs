@@ -557,7 +557,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             if (list != null && list.Count == 1)
             {
                 ViewModel.SmallMultipleEditorViewModel.Report.ReportUpdated();
-                ViewModel.SmallMultipleEditorViewModel.DimensionSelected(null);
+                ViewModel.SmallMultipleEditorViewModel.DimensionSelected((string)null);
                 ViewModel.SmallMultipleEditorViewModel.UpdateSelectedHierarchies();
             }
         }

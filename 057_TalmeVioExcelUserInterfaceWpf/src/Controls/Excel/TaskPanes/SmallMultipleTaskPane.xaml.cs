@@ -101,7 +101,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                 f.DataTable = dt;
             };
 
-            formInit.ShowDialog();
+            FormExtensions.ShowDialog(formInit);
         }
 
         public event EventHandler UpdateRequested;
@@ -478,7 +478,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             {
                 ViewModel.SmallMultipleEditorViewModel.Report.ReportUpdated();
 
-                ViewModel.SmallMultipleEditorViewModel.DimensionSelected(null);
+                ViewModel.SmallMultipleEditorViewModel.DimensionSelected((string)null);
                 ViewModel.SmallMultipleEditorViewModel.UpdateSelectedHierarchies();
             }
         }

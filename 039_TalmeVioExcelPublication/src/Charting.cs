@@ -426,7 +426,7 @@ namespace TalmeVio.Excel.Publication
 				var ws_talmevio = (TalmeVio.Model.Worksheet) null;
 				var grid = (TalmeVio.Model.Grid) null;
 				var gridChart = (TalmeVio.Model.GridChart) null;
-				foundGridChart = ((TalmeVio.Model.Workbook) this._xl3wb).TryFindGridChart(chartName, ref ws_talmevio, ref grid, ref gridChart);
+				foundGridChart = ((TalmeVio.Model.Workbook) this._xl3wb).TryFindGridChart(chartName, out ws_talmevio, out grid, out gridChart);
 			}
 			return foundGridChart;
 		}

@@ -98,7 +98,7 @@ namespace TalmeVio.Excel.Publication
             for (j = 1; j <= icnt; ++j)
             {
                 wsh = (Microsoft.Office.Interop.Excel.Worksheet)OriginalWorkbook.Worksheets[j];
-                Dictionary<string, Name> dictWorksheetNames = new Dictionary<string, Name>();
+                Dictionary<string, Microsoft.Office.Interop.Excel.Name> dictWorksheetNames = new Dictionary<string, Microsoft.Office.Interop.Excel.Name>();
                 _dictWorksheetNamedRanges[wsh.Name] = dictWorksheetNames;
                 cnt = wsh.Names.Count;
                 for (i = 1; i <= cnt; ++i)
@@ -599,16 +599,16 @@ namespace TalmeVio.Excel.Publication
 
                 if (dictSheetToGridIDs.TryGetValue(sheet.Name, out gridIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(gridIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(gridIDs);
                 }
                 if (dictSheetToTableIDs.TryGetValue(sheet.Name, out tableIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(tableIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(tableIDs);
                 }
                 List<Guid> queryGeneratorIDs;
                 if (dictQueryGenRequirements.TryGetValue(sheet.Name, out queryGeneratorIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(queryGeneratorIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(queryGeneratorIDs);
                 }
             }
         }
@@ -2076,7 +2076,7 @@ namespace TalmeVio.Excel.Publication
                 // Therefore we store information about cells which require some special functionality so the 
                 // model can return more appropriate information when required
 
-                if (cell.HasFormula && TalmeVioWorkbook.ArgumentSniffer.EvaluateXL3SetPropertyArguments(cell, ref propObjType, ref propObjID, ref propProperty))
+                if (cell.HasFormula && TalmeVioWorkbook.ArgumentSniffer.EvaluateXL3SetPropertyArguments(cell, out propObjType, out propObjID, out propProperty))
                 {
                     // Lower-cased so that object type matching does not depend on how the formula
                     // was typed.

@@ -153,7 +153,7 @@ namespace TalmeVio.Excel.Publication
             TalmeVio.Model.Worksheet ws = null;
             Grid grd = null;
             TalmeVio.Model.GridChart grdchart = null;
-            _Wb.TryFindGridChart(chartName, ref ws, ref grd, ref grdchart);
+            _Wb.TryFindGridChart(chartName, out ws, out grd, out grdchart);
             return grd;
         }
         public Table FindTableChart(string chartName)
@@ -161,7 +161,7 @@ namespace TalmeVio.Excel.Publication
             TalmeVio.Model.Worksheet ws = null;
             Table grd = null;
             TalmeVio.Model.TableChart grdchart = null;
-            _Wb.TryFindTableChart(chartName, ref ws, ref grd, ref grdchart);
+            _Wb.TryFindTableChart(chartName, out ws, out grd, out grdchart);
             return grd;
         }
         /// <summary>

@@ -1123,7 +1123,7 @@ namespace TalmeVio.Excel.Publication
 					{
 						((dynamic)s.Parent).Activate();
 						s.Select(Missing.Value);
-						if (Strings.Compare(Information.TypeName(App.Selection), "Picture", false) == 0)
+						if (Strings.Compare(Information.TypeName(App.Selection), "Picture", CompareMethod.Binary) == 0)
 						{
 							Formula = Convert.ToString(((dynamic)App.Selection).Formula);
 							bWorked = true;
@@ -1541,8 +1541,8 @@ namespace TalmeVio.Excel.Publication
 
 		private bool AdjustShapeWidthAndHeight(Microsoft.Office.Interop.Excel.Shape s)
 		{
-			if (Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Line).Name, false) == 0
-				|| Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Rectangle).Name, false) == 0)
+			if (Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Line).Name, CompareMethod.Binary) == 0
+				|| Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Rectangle).Name, CompareMethod.Binary) == 0)
 			{
 				return true;
 			}

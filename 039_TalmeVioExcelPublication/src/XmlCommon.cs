@@ -528,6 +528,28 @@ public sealed partial class XmlCommon {
 			case Excel.XlVAlign.xlVAlignCenter: format.VerticalAlignment=CellFormat.VerticalAlignments.Center; break;
 		}
 	}
+	//The sheet part of an address such as 'My Sheet'!$A$1 or [Book.xlsx]Sheet1!A1; an address without a sheet gives ""
+	public static string SheetNameFromAddress(string address){
+		int bang=address.LastIndexOf('!');
+		if (bang<0) return "";
+		string sheet=address.Substring(0,bang).Trim('\'');
+		int book=sheet.LastIndexOf(']');
+		return (book<0 ? sheet : sheet.Substring(book+1)).Replace("''","'");
+	}
+	//Whether a sheet is part of what is published: every sheet of a whole book, the chosen sheet, the sheet of the chosen
+	//range (a range without a sheet is taken on every sheet), and always the sheets that viewports show
+	public static bool PublishSheet(Excel.Worksheet ws,SelectionType selectionType,string selectionDetail,List<string> sheetsForViewports){
+		if (sheetsForViewports!=null && sheetsForViewports.Contains(ws.Name)) return true;
+		switch(selectionType){
+			case SelectionType.Worksheet:
+				return ws.Name==selectionDetail;
+			case SelectionType.Range:
+				string sheet=SheetNameFromAddress(selectionDetail);
+				return sheet.Length==0 || ws.Name==sheet;
+			default:
+				return true;
+		}
+	}
 	public static long OleColorToLong(long color){
 		long t;
 		// If the high bit is set, the value names a system colour and the low byte is the index

@@ -566,6 +566,53 @@ namespace TalmeVio.Excel.Publication
             }
         }
 
+        /// <summary>
+        /// As AddGridRanges does for grids: each object of one kind on every sheet becomes an item whose driving cells
+        /// are its sources and whose output range is its target, and each cell it writes elsewhere (found by the
+        /// requirements check) becomes a DependentCell fed by that range.
+        /// </summary>
+        private void AddObjectRanges<T>(List<Microsoft.Office.Interop.Excel.Range> colRanges, Dictionary<Guid, Dictionary<string, Microsoft.Office.Interop.Excel.Range>> usedByRanges,
+            Func<TalmeVio.Model.Worksheet, IEnumerable<T>> getObjects, Func<string, DependentEmbeddedObject> createItem,
+            Func<Microsoft.Office.Interop.Excel.Worksheet, T, bool, Microsoft.Office.Interop.Excel.Range> getRanges) where T : IRangeDrivenObject
+        {
+            foreach (var ws in TalmeVioWorkbook.Worksheets)
+            {
+                Microsoft.Office.Interop.Excel.Worksheet origWs = (Microsoft.Office.Interop.Excel.Worksheet)OriginalWorkbook.Sheets[ws.Name];
+
+                foreach (T obj in getObjects(ws))
+                {
+                    DependentEmbeddedObject depItem = createItem(ws.Name);
+                    depItem.Guid = obj.Guid.ToString();
+                    SortableObjects.Add(depItem);
+
+                    foreach (RangeType rng in obj.GetDrivingRanges())
+                    {
+                        TalmeVio.Excel.Model.Range outRng = TalmeVio.Excel.Model.Range.Convert(rng);
+                        colRanges.Add(outRng.ExcelRange);
+                        depItem.Sources.Add(outRng.ExcelRange);
+                    }
+
+                    Microsoft.Office.Interop.Excel.Range target = getRanges(origWs, obj, true);
+                    if (target == null)
+                        continue;
+                    colRanges.Add(target);
+                    depItem.Targets.Add(target);
+
+                    if (usedByRanges != null && usedByRanges.TryGetValue(obj.Guid, out Dictionary<string, Microsoft.Office.Interop.Excel.Range> outputs))
+                    {
+                        foreach (var tgR in outputs.Values)
+                        {
+                            DependentCell depCell = new DependentCell();
+                            depCell.Address = tgR.Worksheet.Name + "!" + tgR.get_Address(Missing.Value, Missing.Value, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Missing.Value, Missing.Value);
+                            depCell.Sources.Add(target);
+                            depCell.Targets.Add(tgR);
+                            SortableObjects.Add(depCell);
+                        }
+                    }
+                }
+            }
+        }
+
         private void AddTableRanges(List<Microsoft.Office.Interop.Excel.Range> colRanges)
         {
             AddObjectRanges(colRanges, _dictTableToUsedByRange, ws => ws.Tables, s => new DependentTable(s), XmlCommon.GetTableRanges);

@@ -335,7 +335,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         public void UpdateChart()
         {
             TalmeVio.Excel.Model.WorkbookSet wbs = ServiceProvider.Current.GetInstance<TalmeVio.Excel.Model.WorkbookSet>();
-            Controller = new SmallMultipleChartController(wbs, ViewModel.Workbook, Chart);
+            Controller = new SmallMultipleChartController(wbs.DataEngine, ViewModel.Workbook, Chart);
             Formats.Controller = Controller;
             // The refresh formula is rewritten each time the controller is rebuilt, keeping the
             // workbook in step with the current chart.
@@ -786,7 +786,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             else
             {
                 fmt.VerticalAlignment = value < 0 ? CellFormat.VerticalAlignments.Bottom : CellFormat.VerticalAlignments.Top;
-                fmt.TextAlignment = CellFormat.HorizontalAlignments.Centre;
+                fmt.TextAlignment = CellFormat.HorizontalAlignments.Center;
             }
         }
         private void SeriesAddTrendlineMenuItem_Click(object sender, RoutedEventArgs e)

@@ -279,13 +279,13 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
 			public bool CanUndo()
 			{
-				Controller?.GetCanDos(ref canUndo, ref canRedo);
+				Controller?.GetCanDos(out canUndo, out canRedo);
 				return canUndo;
 			}
 
 			public bool CanRedo()
 			{
-				Controller?.GetCanDos(ref canUndo, ref canRedo);
+				Controller?.GetCanDos(out canUndo, out canRedo);
 				return canRedo;
 			}
 
@@ -381,7 +381,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
 					var canUndo = false;
 					var canRedo = false;
-					Controller?.GetCanDos(ref canUndo, ref canRedo);
+					Controller?.GetCanDos(out canUndo, out canRedo);
 
 					SmallMultipleChartJsonRenderer renderer = SmallMultipleChartJsonRenderer.Create(_ctx.DataEngine, _ctx.Workbook, smc);
 					renderer.CanUndo = canUndo;
@@ -504,7 +504,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 			{
 				// Any failure is rethrown with the chart caption as the message, with the original
 				// as the inner exception. An empty caption is used when there is none.
-				throw new Exception(Chart.GetCaption() ?? "", err);
+				throw new Exception(Chart.GetCaption((TalmeVio.Excel.Model.Workbook)Book) ?? "", err);
 			}
 			finally
 			{

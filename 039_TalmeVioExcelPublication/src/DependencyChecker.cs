@@ -98,7 +98,7 @@ namespace TalmeVio.Excel.Publication
             for (j = 1; j <= icnt; ++j)
             {
                 wsh = (Microsoft.Office.Interop.Excel.Worksheet)OriginalWorkbook.Worksheets[j];
-                Dictionary<string, Name> dictWorksheetNames = new Dictionary<string, Name>();
+                Dictionary<string, Microsoft.Office.Interop.Excel.Name> dictWorksheetNames = new Dictionary<string, Microsoft.Office.Interop.Excel.Name>();
                 _dictWorksheetNamedRanges[wsh.Name] = dictWorksheetNames;
                 cnt = wsh.Names.Count;
                 for (i = 1; i <= cnt; ++i)
@@ -566,6 +566,53 @@ namespace TalmeVio.Excel.Publication
             }
         }
 
+        /// <summary>
+        /// As AddGridRanges does for grids: each object of one kind on every sheet becomes an item whose driving cells
+        /// are its sources and whose output range is its target, and each cell it writes elsewhere (found by the
+        /// requirements check) becomes a DependentCell fed by that range.
+        /// </summary>
+        private void AddObjectRanges<T>(List<Microsoft.Office.Interop.Excel.Range> colRanges, Dictionary<Guid, Dictionary<string, Microsoft.Office.Interop.Excel.Range>> usedByRanges,
+            Func<TalmeVio.Model.Worksheet, IEnumerable<T>> getObjects, Func<string, DependentEmbeddedObject> createItem,
+            Func<Microsoft.Office.Interop.Excel.Worksheet, T, bool, Microsoft.Office.Interop.Excel.Range> getRanges) where T : IRangeDrivenObject
+        {
+            foreach (var ws in TalmeVioWorkbook.Worksheets)
+            {
+                Microsoft.Office.Interop.Excel.Worksheet origWs = (Microsoft.Office.Interop.Excel.Worksheet)OriginalWorkbook.Sheets[ws.Name];
+
+                foreach (T obj in getObjects(ws))
+                {
+                    DependentEmbeddedObject depItem = createItem(ws.Name);
+                    depItem.Guid = obj.Guid.ToString();
+                    SortableObjects.Add(depItem);
+
+                    foreach (RangeType rng in obj.GetDrivingRanges())
+                    {
+                        TalmeVio.Excel.Model.Range outRng = TalmeVio.Excel.Model.Range.Convert(rng);
+                        colRanges.Add(outRng.ExcelRange);
+                        depItem.Sources.Add(outRng.ExcelRange);
+                    }
+
+                    Microsoft.Office.Interop.Excel.Range target = getRanges(origWs, obj, true);
+                    if (target == null)
+                        continue;
+                    colRanges.Add(target);
+                    depItem.Targets.Add(target);
+
+                    if (usedByRanges != null && usedByRanges.TryGetValue(obj.Guid, out Dictionary<string, Microsoft.Office.Interop.Excel.Range> outputs))
+                    {
+                        foreach (var tgR in outputs.Values)
+                        {
+                            DependentCell depCell = new DependentCell();
+                            depCell.Address = tgR.Worksheet.Name + "!" + tgR.get_Address(Missing.Value, Missing.Value, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Missing.Value, Missing.Value);
+                            depCell.Sources.Add(target);
+                            depCell.Targets.Add(tgR);
+                            SortableObjects.Add(depCell);
+                        }
+                    }
+                }
+            }
+        }
+
         private void AddTableRanges(List<Microsoft.Office.Interop.Excel.Range> colRanges)
         {
             AddObjectRanges(colRanges, _dictTableToUsedByRange, ws => ws.Tables, s => new DependentTable(s), XmlCommon.GetTableRanges);
@@ -599,16 +646,16 @@ namespace TalmeVio.Excel.Publication
 
                 if (dictSheetToGridIDs.TryGetValue(sheet.Name, out gridIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(gridIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(gridIDs);
                 }
                 if (dictSheetToTableIDs.TryGetValue(sheet.Name, out tableIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(tableIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(tableIDs);
                 }
                 List<Guid> queryGeneratorIDs;
                 if (dictQueryGenRequirements.TryGetValue(sheet.Name, out queryGeneratorIDs))
                 {
-                    sheet.RequiredObjects.Objects.AddRange(queryGeneratorIDs);
+                    sheet.RequiredObjects.Objects.UnionWith(queryGeneratorIDs);
                 }
             }
         }
@@ -2076,7 +2123,7 @@ namespace TalmeVio.Excel.Publication
                 // Therefore we store information about cells which require some special functionality so the 
                 // model can return more appropriate information when required
 
-                if (cell.HasFormula && TalmeVioWorkbook.ArgumentSniffer.EvaluateXL3SetPropertyArguments(cell, ref propObjType, ref propObjID, ref propProperty))
+                if (cell.HasFormula && TalmeVioWorkbook.ArgumentSniffer.EvaluateXL3SetPropertyArguments(cell, out propObjType, out propObjID, out propProperty))
                 {
                     // Lower-cased so that object type matching does not depend on how the formula
                     // was typed.

@@ -18,7 +18,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Excel.Controller;
-using WorkbookSet = TalmeVio.Model.WorkbookSet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 {
@@ -291,7 +291,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                         }
                     };
 
-                    using (var publishResults = CreatePublishResults(wbs, wb, ReportName, Description, UpdateFormatSheet, calcMode, gen, SelectionType.None, null))
+                    using (var publishResults = CreatePublishResults(wbs, wb, ReportName, Description, UpdateFormatSheet, calcMode, gen, SelectionType.Workbook, null))
                     {
                         if (publishResults == null)
                         {

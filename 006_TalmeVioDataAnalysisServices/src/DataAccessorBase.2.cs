@@ -404,7 +404,7 @@ namespace TalmeVio.Data.AnalysisServices
                         // Analysis Services in tabular mode.
                         return !((type.IsAnalysisServices()) && (GetServerMode(Conn) == ServerMode.Tabular));
                 case "WRITEBACK_BATCH_COMMENT":
-                    return (Conn.WritebackType == ConnectionWritebackType.CustomBulk);
+                    return (Conn.WritebackType == ConnectionWritebackType.Relational);
             }
             // Any unrecognised property is reported as unsupported.
             return (false);
@@ -666,7 +666,7 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 // Hierarchies that are new on the server go on the Dimensions axis, not on the
                 // visible axes.
-                var axis = Rep.Axes[Axes.Dimensions];
+                var axis = Rep.Axes[Axes.Unused];
                 // Append new hiers to the report
                 foreach (var hierRowSet in Hiers)
                 {
@@ -721,7 +721,7 @@ namespace TalmeVio.Data.AnalysisServices
             RebuildVariables(allVars, Rep.Connection.Variables);
         }
 
-        private void RebuildVariables(List<Dictionary<string, string>> variables, VariableCollection setVars)
+        private void RebuildVariables(List<Dictionary<string, string>> variables, ReportDefinition.VariableCollection setVars)
         {
             //Iterate backwards so that removing them does not break the loop
             for (int i = setVars.Count - 1; i >= 0; i--)

@@ -626,7 +626,7 @@ namespace TalmeVio.Data.AnalysisServices
         protected void LogIdentity(string message)
         {
             // The check avoids fetching the current Windows identity when verbose logging is off.
-            if (_logger.IsEnabled(TalmeVioLogger.LogEventLevel.Verbose))
+            if (_logger.IsEnabled(Serilog.Events.LogEventLevel.Verbose))
             {
                 _logger.Verbose("Identity for {message} is {WindowsIdentityName}", message, TalmeVio.Data.WindowsImpersonationScope.GetCurrentIdentity()?.Name);
             }

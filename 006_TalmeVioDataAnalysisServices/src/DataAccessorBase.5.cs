@@ -188,7 +188,7 @@ namespace TalmeVio.Data.AnalysisServices
                         // query is kept.
                         if (EmptyMembersCollection[i] && GetHierarchyInfo(filtDims[i].UniqueName, out var defaultMember))
                         {
-                            Rep.FilterHierarchiesAndMembers[i] = (Rep.FilterHierarchiesAndMembers[i].hierarchy, new List<string> { defaultMember });
+                            Rep.FilterHierarchiesAndMembers[i] = (Rep.FilterHierarchiesAndMembers[i].unique_name, new List<string> { defaultMember });
                         }
                     }
                     

@@ -164,7 +164,7 @@ namespace TalmeVio.Data.AnalysisServices
             dim.MemberSelections.Add(selection);
             dim.SetFunctions.Add(new Subset()
             {
-                TakeFrom = Subset.TakeFromPlaces.Members,
+                TakeFrom = Subset.TakeFromPlaces.Middle,
                 Start = new IntVariable((int)start),
                 Count = new IntVariable((int)count)
             });

@@ -262,7 +262,7 @@ namespace TalmeVio.Data.AnalysisServices
 				// saved choice is kept.
 				if (dim.AggregateFunction == AggregateTypes.None)
 				{
-					dim.AggregateFunction = AggregateTypes.List;
+					dim.AggregateFunction = AggregateTypes.Default;
 				}
 			}
 		}

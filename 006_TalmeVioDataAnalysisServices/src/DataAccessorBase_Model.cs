@@ -31,7 +31,7 @@ namespace TalmeVio.Data.AnalysisServices
         {
             
             // in any of these cases we can't use it, so don't even try
-            if (!newServerSession || (GetUsableQueryTypes(Conn) & Connection.QueryTypes.QueryDax) == 0) return;
+            if (!newServerSession || (GetUsableQueryTypes(Conn) & QueryTypes.Dax) == 0) return;
 
             // run the startup MDX if one exists
             var startupMdx = GetStartupMdx(Conn);

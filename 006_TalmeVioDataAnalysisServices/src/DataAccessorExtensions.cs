@@ -75,7 +75,7 @@ namespace TalmeVio.Data.AnalysisServices
             var caseSens = WildcardHelper.GetCaseSensitivity(parameters.CaseSensitivity);
             var comp = WildcardHelper.GetPredicate(parameters.SearchType);
 
-            var members = accessor.RetrieveOlapRowset(Conn, Schemas.Members, restrictions);
+            IEnumerable<Dictionary<string, string>> members = accessor.RetrieveOlapRowset(Conn, Schemas.Members, restrictions);
 
             // Members without the searched property are dropped, not treated as a non-match error.
             // The filter is deferred and runs only at ToList.

@@ -503,7 +503,7 @@ namespace TalmeVio.Data.AnalysisServices
             return new TabularReport
             {
                 Connection = _conn,
-                SelectType = TabularReport.SelectTypes.FormatValues,
+                SelectType = TabularReport.SelectTypes.Summarize,
                 SummarizeColumnsUseTableFilters = true,
                 SummarizeColumnsUseTreatAs = true,
                 UseVariables = true,
@@ -514,7 +514,7 @@ namespace TalmeVio.Data.AnalysisServices
         private TabularReport CreateSingleTableQuery()
         {
             var query = CreateStandardTableQuery();
-            query.DaxOptimisationType = TabularReport.DaxOptimisationTypes.SingleTable;
+            query.DaxOptimisationType = TabularReport.DaxOptimisationTypes.CalculateAndSummarizeSingleTable;
 
             return query;
         }

@@ -15,6 +15,7 @@ namespace TalmeVio
         Max,
         Average,
         Current,
-        Last
+        Last,
+        DistinctCountExcludingNAAndZero
     }
 }

@@ -93,7 +93,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 RegisteredMember part;
                 switch (tempPart.Type)
                 {
-                    case DynamicallyTypedMember.Types.Aggregated:
+                    case DynamicallyTypedMember.Types.Aggregate:
                         part = RegisterCustomMdx(q, dim, tempPart.Aggregate, useCStr);
                         break;
                     case DynamicallyTypedMember.Types.Expression:
@@ -696,7 +696,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				if (dim.MemberSets.Count() > 2)
 				{
 					// Ok we have more that 2
-					if (dim.MemberSets.Any(set => set.CombinationMode != SetFunctionCombinationModes.CreateAdditionalSet))
+					if (dim.MemberSets.Any(set => set.CombinationMode != SetFunctionCombinationModes.Union))
 					{
 						reduce = false;
 					}

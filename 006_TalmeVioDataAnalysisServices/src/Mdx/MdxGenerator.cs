@@ -1177,7 +1177,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 var d = dimensions[cdim];
                 // Only aggregates computed in the hidden location are added here, as calculated
                 // members unioned before or after the set.
-                if (d.Subtotal.AggregateFunction != AggregateTypes.None && d.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Hidden)
+                if (d.Subtotal.AggregateFunction != AggregateTypes.None && d.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Cube)
                 {
                     var subtotalMember = GetSubtotalWithMember(query, axis.ID, d, dim);
 

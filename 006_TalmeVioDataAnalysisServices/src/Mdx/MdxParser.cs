@@ -103,5 +103,50 @@ namespace TalmeVio.Data.Mdx
             parts = list.ToArray();
             return true;
         }
+
+        /// <summary>
+        /// As above; isKey tells whether the last part is a key (&amp;[...]).
+        /// </summary>
+        public static bool TryParseUniqueNameParts(string uniqueName, out string[] parts, bool unescapeParts, out bool isKey)
+        {
+            isKey = false;
+            if (!TryParseUniqueNameParts(uniqueName, out parts, false))
+                return false;
+            isKey = parts[parts.Length - 1].StartsWith("&", StringComparison.Ordinal);
+            return !unescapeParts || TryParseUniqueNameParts(uniqueName, out parts, true);
+        }
+
+        /// <summary>
+        /// Splits a list of unique names at the separator, except inside brackets, e.g.
+        /// "[Date].[Year],[Product]" gives "[Date].[Year]" and "[Product]". Empty items are dropped.
+        /// </summary>
+        public static string[] ParseUniqueNames(string text, char separator)
+        {
+            var names = new List<string>();
+            if (string.IsNullOrEmpty(text))
+                return names.ToArray();
+            bool inBrackets = false;
+            int start = 0;
+            for (int i = 0; i <= text.Length; i++)
+            {
+                if (i < text.Length && text[i] == '[' && !inBrackets)
+                    inBrackets = true;
+                else if (i < text.Length && text[i] == ']' && inBrackets)
+                {
+                    if (i + 1 < text.Length && text[i + 1] == ']')
+                        i++;
+                    else
+                        inBrackets = false;
+                }
+                else if (i == text.Length || (text[i] == separator && !inBrackets))
+                {
+                    var name = text.Substring(start, i - start).Trim();
+                    if (name.Length > 0)
+                        names.Add(name);
+                    start = i + 1;
+                }
+            }
+            return names.ToArray();
+        }
     }
 }

@@ -19,6 +19,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices.Xmla.Soap;
 using TalmeVio.Data.Readers;
+using TalmeVio.Data.XmlaDataAccessors;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Xml.Soap;

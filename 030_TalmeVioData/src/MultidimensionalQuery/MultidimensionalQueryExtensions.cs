@@ -81,13 +81,29 @@ namespace TalmeVio.Data.MultidimensionalQuery {
             return objects as IList<T> ?? objects.ToList();
         }
 
+        internal static int IndexOf<T>(this IReadOnlyList<T> list, T item) {
+            for (int i = 0; i < list.Count; i++)
+                if (EqualityComparer<T>.Default.Equals(list[i], item))
+                    return i;
+            return -1;
+        }
+
+        /// <summary>
+        /// Orders by the key with the comparer; Descending reverses it, None keeps the order given.
+        /// </summary>
+        internal static IEnumerable<T> Order<T, TValue>(this IEnumerable<T> items, Func<T, TValue> getValue, IComparer<TValue> comparer, SortingDirection dir) {
+            if (dir == SortingDirection.Descending)
+                return items.OrderByDescending(getValue, comparer);
+            return dir == SortingDirection.Ascending ? items.OrderBy(getValue, comparer) : items;
+        }
+
         internal static IReadOnlyList<T> AsIReadOnlyList<T>(this IEnumerable<T> objects) {
             return objects as IReadOnlyList<T> ?? AsList(objects).AsReadOnly();
         }
 
         #region arithmetic functions
 
-        internal static double? Add(double? d1, double? d2) {
+        internal static double? Add(this double? d1, double? d2) {
             if (d1 == null && d2 == null) {
                 return null;
             }

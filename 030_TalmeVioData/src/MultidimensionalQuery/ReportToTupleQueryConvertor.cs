@@ -12,10 +12,13 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Logging;
 using TalmeVio.Xml.Serialization;
+using CalculatedMember = TalmeVio.Data.ReportDefinition.CalculatedMember;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
+using TalmeVio.Data.Mdx;
 
 namespace TalmeVio.Data.MultidimensionalQuery
 {
-    public abstract class ReportToTupleQueryConvertor<TMember, TKey> : IReportToTupleQueryConvertor<TMember, TKey>
+    public abstract class ReportToTupleQueryConvertor<TMember, TKey> : IReportToTupleQueryConvertor
         where TMember : IMember<TKey>
         where TKey : IEquatable<TKey>
     {

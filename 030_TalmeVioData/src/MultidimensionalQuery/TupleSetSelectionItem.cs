@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Xml;
 using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Data.MultidimensionalQuery
@@ -22,5 +23,22 @@ namespace TalmeVio.Data.MultidimensionalQuery
         /// </summary>
         public HashSet<TKey[]> TupleKeys { get; set; }
         public HashSet<TKey>[] DrilledKeys { get; set; }
+
+        /// <summary>
+        /// The keys belong to one query run; only the dimensionality is written.
+        /// </summary>
+        public override void WriteXml(XmlWriter writer)
+        {
+            writer.WriteStartElement("tupleset");
+            writer.WriteAttributeString("dimensionality", string.Join("|", Dimensionality ?? new string[0]));
+            writer.WriteEndElement();
+        }
+
+        public override void ReadXml(XmlReader reader)
+        {
+            string dims = reader.GetAttribute("dimensionality");
+            Dimensionality = string.IsNullOrEmpty(dims) ? new string[0] : dims.Split('|');
+            reader.Skip();
+        }
     }
 }

@@ -8,5 +8,6 @@ namespace TalmeVio.Data.ReportDefinition
     //if this is changed the editor plugin code that uses this enum collection must be reviewed
     System,
     Custom,
+    Unknown,
   }
 }

@@ -52,6 +52,9 @@ namespace TalmeVio.Data.ReportDefinition
         MemberWithFixedRowHeaderUnit,
         CustomChart,
         Text,
-        PlaceholderMember
+        PlaceholderMember,
+        UDA,
+        Bookmark,
+        Drilldown
     }
 }

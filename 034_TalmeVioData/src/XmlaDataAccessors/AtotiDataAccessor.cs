@@ -347,7 +347,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                 var selectionItem = new Data.ReportDefinition.MdxStringSelectionItem(PropCaption.IsNullOrEmpty() ?
                     $@"MemberFromProperty({Hierarchy}, {QuoteMdxString(propValue)})" :
                     $@"MemberFromProperty({Hierarchy}, {QuoteMdxString(PropCaption)}, {QuoteMdxString(propValue)})");
-                dim.MemberSelections.Add(new Data.ReportDefinition.MemberSelection(selectionItem, Data.ReportDefinition.MemberSelectionType.Value, 0));
+                dim.MemberSelections.Add(new Data.ReportDefinition.MemberSelection(selectionItem, Data.ReportDefinition.MemberSelectionType.Member, 0));
             }
 
             foreach (var prop in GetMemberPropertiesByHierarchy(Conn, Hierarchy, false, false))

@@ -528,7 +528,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 	                // Every SQL parameter is reported as mandatory. MULTILINE is true for any
 	                // multi-value setting other than NotAllowed.
 	                sqlRow["MANDATORY"] = AccessorBase.BoolToSchemaString(true);
-	                sqlRow["MULTILINE"] = AccessorBase.BoolToSchemaString(param.MultiValue != MultiValueSetting.NotAllowed);
+	                sqlRow["MULTILINE"] = AccessorBase.BoolToSchemaString(param.MultiValue != Parameter.MultiValueTypes.None);
 	                sqlRow["HIERARCHY_UNIQUE_NAME"] = null;
 	                sqlRow["DATA_TYPE"] = "0";
 	                sqlRow["VALUE_SELCTIONTYPE"] = ((int)param.ValueSelectionType).ToString(CultureInfo.InvariantCulture);

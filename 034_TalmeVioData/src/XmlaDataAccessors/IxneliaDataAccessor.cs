@@ -168,7 +168,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
                     if (tok.RefreshToken != null)
                     {
                         var auth = ServiceProvider.Current.GetInstance<Identity.ActiveDirectoryAuthentication>();
-                        var request = Identity.AuthenticationRequest.FromOAuthConfig(GetOAuthConfig(Conn), Identity.ActiveDirectoryAuthentication.EndpointTypes.Authorization);
+                        var request = Identity.AuthenticationRequest.FromOAuthConfig(GetOAuthConfig(Conn), Identity.ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                         try
                         {
                             var newTok = auth.RefreshOAuthToken(request, tok.RefreshToken);
@@ -383,7 +383,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             // measure members, which include session measures.
             if (Schema == Schemas.Members && this.AreRestrictionsForMeasuresLevel(Conn, Restrictions))
             {
-                return CreateMeasureMembers(Conn);
+                return this.CreateMeasureMembers(Conn);
             }
             return null;
         }

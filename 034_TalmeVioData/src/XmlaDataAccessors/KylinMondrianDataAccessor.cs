@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using TalmeVio.Collections;
 using TalmeVio.Data.Access;
+using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.AnalysisServices.Xmla;
 using TalmeVio.Data.ReportDefinition;
 

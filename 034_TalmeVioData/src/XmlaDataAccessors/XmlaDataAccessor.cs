@@ -20,6 +20,9 @@ namespace TalmeVio.Data.XmlaDataAccessors
     public abstract class XmlaDataAccessor : DataAccessorBase
     {
         protected readonly IXmlaProviderFactory _factory;
+
+        /// <summary>Feature flags read by accessors (resolved when first read).</summary>
+        protected TalmeVio.Features.ILaunchDarklyFeatureService _features => ServiceProvider.Current.GetInstance<TalmeVio.Features.ILaunchDarklyFeatureService>();
         private readonly Dictionary<string, IXmlaConnection> _connections = new Dictionary<string, IXmlaConnection>();
 
         protected XmlaDataAccessor(System.Globalization.CultureInfo currentCulture, IXmlaProviderFactory factory) : base(currentCulture)

@@ -4,6 +4,7 @@ using TalmeVio.Data.Access;
 using System.Linq;
 using System.Globalization;
 using TalmeVio.Data.ReportDefinition;
+using TalmeVio.Data.Mdx;
 
 namespace TalmeVio.Data.MultidimensionalQuery.CalculationReaders
 {

@@ -114,7 +114,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationReaders
 			// Axes are crossjoined in reverse so the last-listed axis varies slowest, matching the
 			// coordinates from GetCoordinatesFromTotalSizes; tempTuples restores the original
 			// order.
-			IEnumerable<TMember[]>[] reverseAxesTuples = axesTuples.Reverse().ToArray();
+			IEnumerable<TMember[]>[] reverseAxesTuples = Enumerable.Reverse(axesTuples).ToArray();
 			TMember[][] tempTuples = new TMember[axesTuples.Length][];
 
 			int cellPos = 0;

@@ -87,7 +87,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 			};
 
 			// The -1 and null carry no cell ordinal or formatting for a computed cell.
-			return new CellInfo(-1, nval, null);
+			return new CellInfo(-1, nval, null, null);
 		}
 	}
 }

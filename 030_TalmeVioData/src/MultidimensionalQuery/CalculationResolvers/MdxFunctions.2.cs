@@ -247,13 +247,13 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		#endregion
 	}
 
-	class MdxFunctionUtilities
+	static class MdxFunctionUtilities
 	{
 		/// <summary>
 		/// Formats IFormattable values with the invariant culture, so 1.5 always gives "1.5", never
 		/// "1,5". Null input gives null.
 		/// </summary>
-		internal static string ToInvariantString(object value)
+		internal static string ToInvariantString(this object value)
 			=> value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value?.ToString();
 	}
 }

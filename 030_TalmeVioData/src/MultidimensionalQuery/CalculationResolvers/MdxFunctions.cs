@@ -1120,7 +1120,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 			var (hier, mem) = GetMemberInfo(member);
 			int levelNo = mem.LevelNumber + dist;
 
-			if (descFlag == DescendantsFlags.None)
+			if (descFlag == DescendantsFlags.MISSING)
 				descFlag = DescendantsFlags.SELF;
 			return DescendantsImpl(hier, mem, levelNo, descFlag);
 		}
@@ -1138,14 +1138,14 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 			if (lvl == null)
 			{
 				levelNo = mem.LevelNumber;
-				if (descFlag == DescendantsFlags.None)
+				if (descFlag == DescendantsFlags.MISSING)
 					descFlag = DescendantsFlags.SELF_BEFORE_AFTER;
 			}
 			else
 			{
 				string lvlUniqName = _resolver.GetLevelFromUserUniqueName(lvl, true);
 				levelNo = int.Parse(Accessor.GetLevelProp(Connection, lvlUniqName, "LEVEL_NUMBER"), CultureInfo.InvariantCulture);
-				if (descFlag == DescendantsFlags.None)
+				if (descFlag == DescendantsFlags.MISSING)
 					descFlag = DescendantsFlags.SELF;
 			}
 
@@ -2509,7 +2509,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		{
 			if (HasException)
 				return default;
-			if (constrainedFlag != StrToFlags.None)
+			if (constrainedFlag != StrToFlags.CONSTRAINED)
 			{
 				SetException(new ArgumentException("ConstrainedFlag must be CONSTRAINED."));
 				return null;
@@ -2527,7 +2527,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		{
 			if (HasException)
 				return default;
-			if (constrainedFlag != StrToFlags.None)
+			if (constrainedFlag != StrToFlags.CONSTRAINED)
 			{
 				SetException(new ArgumentException("ConstrainedFlag must be CONSTRAINED."));
 				return null;
@@ -2609,7 +2609,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		internal static MdxMemberBase<TMember, TKey> NaM => NotAMember<TMember, TKey>.Instance;
 		internal static bool IsNaM(MdxMemberBase<TMember, TKey> member)
 		{
-			return member == NaM;
+			return ReferenceEquals(member, NaM);
 		}
 		internal static bool IsNaM(IMdxValueExpression value)
 		{
@@ -2619,7 +2619,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		internal static MdxTuple<TMember, TKey> NaT => NotATuple<TMember, TKey>.Instance;
 		internal static bool IsNaT(MdxTuple<TMember, TKey> tuple)
 		{
-			return tuple == NaT;
+			return ReferenceEquals(tuple, NaT);
 		}
 		internal static bool IsNaT(IMdxValueExpression value)
 		{

@@ -343,7 +343,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             if (filterTuples)
             {
                 // Create a modifiable list, including members (clone)
-                _axisTuples = _axisTuplesForQuery.Select( tup => ArrayExtensions.Clone( tup ) ).ToList();
+                _axisTuples = _axisTuplesForQuery.Select( tup => (TMember[]) tup.Clone() ).ToList();
                 _axisMembersByHierarchy = _axisMembersByHierarchyForQuery.Select( pair => (pair.Dimension, new HashSet<TMember>( pair.Members, pair.Members.Comparer )) ).ToArray();
             }
             else
@@ -896,9 +896,9 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             else
             {
                 var SimpleDimensions = SetExtenstions.Generate(
-                    DimensionConvertors.Take( lastSimpleDim ).Select( dim => new Func<TMember[], IEnumerable<TMember>>( outer => dim.GetMembers( outer ) ) ).ToArray(), canReturnEmpty: true);
+                    DimensionConvertors.Take( lastSimpleDim ).Select( dim => new Func<TMember[], IEnumerable<TMember>>( outer => dim.GetMembers( outer ) ) ).ToArray());
 
-                return SetExtenstions.Crossjoin( new[] { SimpleDimensions, tuples }, canReturnEmpty: true ).Select( combination =>
+                return SetExtenstions.Crossjoin( new[] { SimpleDimensions, tuples } ).Select( combination =>
                 {
                     var a = combination[0];
                     var b = combination[1];
@@ -947,7 +947,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             // This crossjoins every position of every member. For example, a member listed at
             // positions 2 and 5 in a two-dimension tuple whose other member is at position 0
             // yields (0,2) and (0,5). The tuple therefore appears twice in the sorted output.
-            return SetExtenstions.Crossjoin( tuple.Select( ( tup, dimIdx ) => dimLookups[ dimIdx ].TryGetValue( tup.Member, out var grp ) ? grp.Select( pair => pair.Item2 ) : new int[] { -1 } ).ToArray(), canReturnEmpty: false ).
+            return SetExtenstions.Crossjoin( tuple.Select( ( tup, dimIdx ) => dimLookups[ dimIdx ].TryGetValue( tup.Member, out var grp ) ? grp.Select( pair => pair.Item2 ) : new int[] { -1 } ).ToArray() ).
                 Select( idxs => (tuple, idxs) );
         }
 

@@ -32,7 +32,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             return _convertor.GetAggregates(Dimension, slice, outer);
         }
 
-        protected override IEnumerable<(TMember item, double? val)> GetItemNumbers(IEnumerable<TMember> members, DimensionCollection slice, TMember[] outer)
+        protected override IEnumerable<(TMember member, double? number)> GetItemNumbers(IEnumerable<TMember> members, DimensionCollection slice, TMember[] outer)
         {
             var aggregates = GetItemValueLookup(slice, outer);
             return members.Select(mem =>
@@ -46,7 +46,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             });
         }
 
-        protected override IEnumerable<(TMember item, string text)> GetItemTexts(IEnumerable<TMember> members, DimensionCollection slice, TMember[] outer)
+        protected override IEnumerable<(TMember member, string text)> GetItemTexts(IEnumerable<TMember> members, DimensionCollection slice, TMember[] outer)
         {
             var aggregates = GetItemValueLookup(slice, outer);
             return members.Select(mem =>

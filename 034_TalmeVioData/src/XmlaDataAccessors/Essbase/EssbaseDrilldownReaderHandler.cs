@@ -65,7 +65,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
             // Matching is exact and case-sensitive on the unique name as the provider sent it; the
             // flag is OR-ed in, so any display bits already set are kept.
             if (_drills.Contains(UniqueName))
-                DisplayInfo |= MemberDisplayInfo.ExpandChildren;
+                DisplayInfo |= MemberDisplayInfo.IsDrilled;
             _handler.OnAxes(Axis, DimensionIndex, UniqueName, Caption, LevelName, LevelNumber, DisplayInfo, Properties);
         }
 

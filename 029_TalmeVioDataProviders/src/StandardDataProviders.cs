@@ -5,7 +5,6 @@ namespace TalmeVio.Data.Providers
 
   using TalmeVio.Data.Access;
   using TalmeVio.Data.AnalysisServices;
-  using TalmeVio.Data.AnalysisServices.LocalCubes;
   using TalmeVio.Data.AnalysisServices.Settings;
   using TalmeVio.Data.Google.Analytics;
   using TalmeVio.Data.Britevio;
@@ -129,10 +128,9 @@ namespace TalmeVio.Data.Providers
       r.Register(new[] { ConnectionType.AnalysisServices, ConnectionType.AnalysisServicesTabularVertipaq, ConnectionType.AnalysisServicesTabularDirectQuery, ConnectionType.AnalysisServicesSharepoint, ConnectionType.GenericXmla },
         ctx => new XmlaDataAccessors.AnalysisServicesDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServices)));
       r.Register(ConnectionType.AnalysisServicesAzure, ctx => new XmlaDataAccessors.Azure.AzureDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesAzure)));
-      r.Register(ConnectionType.AnalysisServicesLocalCube, ctx => new LocalCubeFileDataAccessor(ctx.Culture));
-      r.Register(ConnectionType.AnalysisServicesCom, ctx => new AnalysisServices.LocalCubes.AdomdDataAccessor(ctx.Culture));
-      r.Register(new[] { ConnectionType.GenericCom, ConnectionType.GenericOdbo }, ctx => new AnalysisServices.LocalCubes.OdboDataAccessor(ctx.Culture));
-      r.Register(ConnectionType.Olation, ctx => new OlationDataAccessor(ctx.Culture));
+      // The COM/ODBO accessors of 033 (local cube files, AnalysisServicesCom, GenericCom/GenericOdbo, Olation and the
+      // ODBO routes of Power BI, SAP HANA, SAP BW, Ixnelia and AtScale) run on Windows COM and 002's native ODBO
+      // engine, which are not in this build: they are not registered.
       r.Register(ConnectionType.AnalysisServicesPivotDefinition, ctx => new XmlaDataAccessors.CubeBuilderDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinition)));
       r.Register(ConnectionType.AnalysisServicesPivotDefinitionWithParameters, ctx => new XmlaDataAccessors.CubeBuilderWithParametersDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinitionWithParameters)));
       r.Register(ConnectionType.PivotTable, ctx => new PivotTable.DataAccessor(ctx.Culture));
@@ -142,27 +140,17 @@ namespace TalmeVio.Data.Providers
       r.Register(ConnectionType.PowerBiDesktop, ctx => new XmlaDataAccessors.PowerBIDesktopDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiDesktop)));
       r.Register(ConnectionType.PowerBiCloudXmla, ctx => new XmlaDataAccessors.PowerBI.PowerBIXmlaDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiCloudXmla)));
       r.Register(ConnectionType.PowerBiReportServer, ctx => new XmlaDataAccessors.PowerBI.PowerBIReportServerDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiReportServer)));
-      if (protocols.PowerBiCloud == ConnectionProtocols.Odbo)
-        r.Register(ConnectionType.PowerBiCloud, ctx => new AnalysisServices.LocalCubes.PowerBIDataAccessor(ctx.Culture));
-      else
+      if (protocols.PowerBiCloud != ConnectionProtocols.Odbo)
         r.Register(ConnectionType.PowerBiCloud, ctx => new XmlaDataAccessors.PowerBI.PowerBIDatasetDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerBiCloud)));
 
       // Servers reached over either ODBO or XMLA (or ADO.NET), as the protocol settings say.
-      if (protocols.SapHana == ConnectionProtocols.Odbo)
-        r.Register(ConnectionType.SapHana, ctx => new AnalysisServices.LocalCubes.SapHanaDataAccessor(ctx.Culture));
-      else
+      if (protocols.SapHana != ConnectionProtocols.Odbo)
         r.Register(ConnectionType.SapHana, ctx => new Sql.SapHana.DataAccessor(ctx.Culture, protocols.SapHana));
-      if (protocols.SapBW == ConnectionProtocols.Odbo)
-        r.Register(ConnectionType.SapBW, ctx => new AnalysisServices.LocalCubes.SapBWDataAccessor(ctx.Culture));
-      else
+      if (protocols.SapBW != ConnectionProtocols.Odbo)
         r.Register(ConnectionType.SapBW, ctx => new XmlaDataAccessors.SapBWDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.SapBW)));
-      if (protocols.Ixnelia == ConnectionProtocols.Odbo)
-        r.Register(ConnectionType.Ixnelia, ctx => new AnalysisServices.LocalCubes.IxneliaDataAccessor(ctx.Culture));
-      else
+      if (protocols.Ixnelia != ConnectionProtocols.Odbo)
         r.Register(ConnectionType.Ixnelia, ctx => new XmlaDataAccessors.IxneliaDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Ixnelia)));
-      if (protocols.AtScale == ConnectionProtocols.Odbo)
-        r.Register(ConnectionType.AtScale, ctx => new AnalysisServices.LocalCubes.AtScaleDataAccessor(ctx.Culture));
-      else
+      if (protocols.AtScale != ConnectionProtocols.Odbo)
         r.Register(ConnectionType.AtScale, ctx => new XmlaDataAccessors.AtScaleDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AtScale)));
 
       r.Register(ConnectionType.AdaptivArtiQ, ctx => new XmlaDataAccessors.AdaptivArtiQDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AdaptivArtiQ)));

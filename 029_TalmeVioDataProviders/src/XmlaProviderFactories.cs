@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Threading;
 using TalmeVio;
 using TalmeVio.Data.AnalysisServices.AdomdClient.AdomdXmla;
-using TalmeVio.Data.AnalysisServices.LocalCubes;
 using TalmeVio.Data.AnalysisServices.Xmla;
 
 namespace TalmeVio.Data.Providers
@@ -61,15 +60,10 @@ namespace TalmeVio.Data.Providers
 
 			switch (connType)
 			{
-				case ConnectionType.PowerPivotLocal:
+				case ConnectionType.PowerPivot:
 					return XmlaFactoryTypes.AdomdExcel;
 
-				case ConnectionType.ActiveReportsXmlaBaked:
-				case ConnectionType.ActiveReportsSSAS:
-				case ConnectionType.ActiveReportsSSASModel:
-					return XmlaFactoryTypes.Adomd10;
-
-				case ConnectionType.TalmeVioHttp:
+				case ConnectionType.TalmeVioOlapOverHttp:
 					return XmlaFactoryTypes.TalmeVio;
 
 				// Any connection type not listed falls back to the NuGet ADOMD client.

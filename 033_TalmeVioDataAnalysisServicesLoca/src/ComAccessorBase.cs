@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using TalmeVio.Data.Access;
@@ -233,6 +235,62 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 
 			errorCode = 0;
 			return false;
+		}
+
+		/// <summary>
+		/// COM providers open their connections through their own provider objects
+		/// (CreateConnectionForPool and the provider accessor), never through this.
+		/// </summary>
+		protected override object CreateConnectionObject(Connection Conn, SessionHandling sessionHandling)
+		{
+			throw new NotSupportedException("COM providers open their own connections.");
+		}
+
+		/// <summary>COM providers give cellsets, not XMLA text.</summary>
+		public override Stream ExecuteQueryReader(Connection Conn, string Mdx)
+		{
+			throw new NotSupportedException("COM providers do not return XMLA.");
+		}
+
+		/// <summary>COM providers give rowsets, not XMLA text.</summary>
+		public override Stream ExecuteQueryRowsetReader(Connection Conn, string Mdx)
+		{
+			throw new NotSupportedException("COM providers do not return XMLA.");
+		}
+
+		/// <summary>
+		/// The rowset of the query is read into a table, whose reader the action gets.
+		/// </summary>
+		protected override void ExecuteDataReader(Connection Conn, string Mdx, Action<IDataReader> action)
+		{
+			var table = new RowsetDataTableReaderHandler();
+			table.OnBegin();
+			ExecuteQueryRowsetReader(Conn, Mdx, table);
+			table.OnEnd();
+			using (var reader = table.Table.CreateDataReader())
+				action(reader);
+		}
+
+		/// <summary>
+		/// Runs the writeback statements one by one on a pool thread under the caller's identity;
+		/// the outcome goes to the result.
+		/// </summary>
+		protected override void DoExecuteWritebackAsync(object args)
+		{
+			var ar = (AsyncMdxResult)args;
+			try
+			{
+				using (WindowsImpersonationScope.Impersonate(ar.User))
+				{
+					foreach (var mdx in ar.Mdx)
+						ExecuteNonQuery(ar.Connection, mdx);
+				}
+				ar.SetAsCompleted(null, false);
+			}
+			catch (Exception ex)
+			{
+				ar.SetAsCompleted(ex, false);
+			}
 		}
 	}
 }

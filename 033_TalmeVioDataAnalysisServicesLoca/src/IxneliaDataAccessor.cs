@@ -13,7 +13,6 @@ using System.Text;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
-using TalmeVio.Data.AnalysisServices.LocalCubes.Reader;
 using TalmeVio.Data.Readers;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Identity;

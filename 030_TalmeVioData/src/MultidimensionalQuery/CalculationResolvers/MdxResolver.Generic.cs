@@ -17,8 +17,9 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 		where TMember : IMember<TKey>
 		where TKey : IEquatable<TKey>
 	{
-		// A chain of [bracketed] or &[key] parts joined by dots, e.g. [Date].[Year].&[2020].
-		static readonly Regex MemberChain = new Regex(@"&?\[(?:[^\]]|\]\])*\](?:\.&?\[(?:[^\]]|\]\])*\])+(?!\s*\.\s*(?:CurrentMember|DefaultMember|Members|AllMembers|Levels|Level)\b)", RegexOptions.IgnoreCase);
+		// A whole chain of [bracketed] or &[key] parts joined by dots, e.g. [Date].[Year].&[2020],
+		// not followed by a hierarchy or level function.
+		static readonly Regex MemberChain = new Regex(@"(?<![.\]]\s*)&?\[(?:[^\]]|\]\])*\](?:\s*\.\s*&?\[(?:[^\]]|\]\])*\])+(?!\s*\.\s*(?:&?\[|(?:CurrentMember|DefaultMember|Members|AllMembers|Levels)\b))", RegexOptions.IgnoreCase);
 
 		readonly string[] _filterDimensionality;
 		readonly string[][] _dimensionality;

@@ -58,7 +58,7 @@ namespace TalmeVio.Data.Proxy
         {
             // Each call resolves a new DataEngine for the given culture and registers the standard
             // providers on it before returning.
-            DataEngine de = ServiceProvider.Current.GetInstance<DataEngine>(TypedParameter.Create<CultureInfo>(currentCulture));
+            DataEngine de = ServiceProvider.Current.GetInstance<DataEngine>(ServiceProvider.TypedParameter.Create<CultureInfo>(currentCulture));
             StandardDataProviders.Register(de);
             return de;
         }

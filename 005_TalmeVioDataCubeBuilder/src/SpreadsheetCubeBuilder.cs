@@ -105,12 +105,12 @@ namespace TalmeVio.Data.CubeBuilder
                 }
 
                 // Now create a connection
-				var conn = new Connection(ConnectionType.Ole, clonedDb.Cube.Connection.Server.Value, clonedDb.Cube.Connection.Database.Value, clonedDb.Cube.Connection.Cube.Value);
+				var conn = new Connection(ConnectionType.AnalysisServicesLocalCube, clonedDb.Cube.Connection.Server.Value, clonedDb.Cube.Connection.Database.Value, clonedDb.Cube.Connection.Cube.Value);
 				// These two properties let UpdateExistingConnections find other connections to the
 				// same database by its GUID.
 				conn.Properties["XL3_SERVER_CAPTION"] = table.TableRange.GetAddress(true, true, true);
 				conn.Properties["XL3_DB_GUID"] = clonedDb.Cube.Guid.ToString();
-				conn.WritebackType = ConnectionWritebackType.Table;
+				conn.WritebackType = ConnectionWritebackType.Worksheet;
 
                 return conn;
             }
@@ -146,7 +146,7 @@ namespace TalmeVio.Data.CubeBuilder
                 }
 
                 // Create a connection to this file, using the file as the server
-                var conn = new Connection(ConnectionType.Ole, db.Cube.Connection.Server.Value, null, null);
+                var conn = new Connection(ConnectionType.AnalysisServicesLocalCube, db.Cube.Connection.Server.Value, null, null);
 
                 // Execute the create command
                 // Note: can't bind server and database in the connection without having
@@ -1021,7 +1021,7 @@ namespace TalmeVio.Data.CubeBuilder
 
                 var src = from.Worksheet.Cells[fromTopRow, col, fromBottomRow, col];
                 var dest = sheet.Cells[destTopRow, toFieldIndex, destTopRow + fromRowCount - 1, toFieldIndex];
-                src.Copy(dest, PasteType.Values, PasteOperation.None);
+                src.Copy(dest, PasteType.Values, PasteOperation.None, false, false);
             }
 
             foreach (var dateLevel in dateLevels)
@@ -1037,11 +1037,11 @@ namespace TalmeVio.Data.CubeBuilder
 
                 var src2 = from.Worksheet.Cells[fromTopRow, col2, fromBottomRow, col2];
                 var dest2 = sheet.Cells[destTopRow, toKeyFieldIndex, destTopRow + fromRowCount - 1, toKeyFieldIndex];
-                src2.Copy(dest2, PasteType.Values, PasteOperation.None);
+                src2.Copy(dest2, PasteType.Values, PasteOperation.None, false, false);
 
                 var src1 = from.Worksheet.Cells[fromTopRow, col1, fromBottomRow, col1];
                 var dest1 = sheet.Cells[destTopRow, toValueFieldIndex, destTopRow + fromRowCount - 1, toValueFieldIndex];
-                src1.Copy(dest1, PasteType.Values, PasteOperation.None);
+                src1.Copy(dest1, PasteType.Values, PasteOperation.None, false, false);
             }
 
             foreach (var meas in cube.Measures)
@@ -1053,7 +1053,7 @@ namespace TalmeVio.Data.CubeBuilder
 
                 var src = from.Worksheet.Cells[fromTopRow, col, fromBottomRow, col];
                 var dest = sheet.Cells[destTopRow, toFieldIndex, destTopRow + fromRowCount - 1, toFieldIndex];
-                src.Copy(dest, PasteType.Values, PasteOperation.None);
+                src.Copy(dest, PasteType.Values, PasteOperation.None, false, false);
             }
 
             // And fix up the dummy column

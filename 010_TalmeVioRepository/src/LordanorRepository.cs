@@ -72,7 +72,7 @@ namespace TalmeVio.Repository
       {
         remaining = null;
       }
-      var ext = "." + FileFormat.GetFileExtension(FileFormats.Marksheet);
+      var ext = "." + FileFormat.GetFileExtension(FileFormats.LordanorWorkbookZip);
       if (remaining?.EndsWith(ext, StringComparison.InvariantCultureIgnoreCase) == true)
       {
         remaining = remaining.Substring(0, remaining.Length - ext.Length);
@@ -685,6 +685,21 @@ namespace TalmeVio.Repository
     {
       var tenant = GetTenantFromCommentServer(strServer);
       using (var request = CreateRequest("/XL3Comments/CubeCommentByKey", tenant, new { key = commentKeys, merge = mergeComments, exactmatch = exactMatch }))
+      {
+        request.Method = HttpMethod.Post;
+        dynamic r = this.SendAndReturnFromJson<dynamic>(request, cancellationToken);
+        return ParseCubeCommentUsers(strServer, ((string)r).ToString());
+      }
+    }
+
+    /// <summary>
+    /// The comments on the cells of a grid: its members (CubeCommentMemberCollection XML) under the connection key,
+    /// with the comments below them when includeDescs is set.
+    /// </summary>
+    public string GetCubeComments(string strServer, string connectionKey, string gridMembersXml, bool includeDescs, bool mergeComments, CancellationToken cancellationToken = default)
+    {
+      var tenant = GetTenantFromCommentServer(strServer);
+      using (var request = CreateRequest("/XL3Comments/CubeComments", tenant, new { key = connectionKey, members = gridMembersXml, includeDescs, merge = mergeComments }))
       {
         request.Method = HttpMethod.Post;
         dynamic r = this.SendAndReturnFromJson<dynamic>(request, cancellationToken);

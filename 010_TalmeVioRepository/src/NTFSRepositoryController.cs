@@ -32,6 +32,12 @@ namespace TalmeVio.Repository
 		/// <summary>
 		/// The repository folder e.g. http://server/_talmeviorepository
 		/// </summary>
+		/// <summary>Folder separator of mapped (file-system) paths; a backslash on Windows.</summary>
+		internal static readonly string NTFSPath = Path.DirectorySeparatorChar.ToString();
+
+		/// <summary>Folder separator of repository (site) paths.</summary>
+		internal const string HTTPPath = "/";
+
 		internal string RepositoryFolder;
 
 		/// <summary>
@@ -1534,12 +1540,12 @@ namespace TalmeVio.Repository
 
 		public override bool AddImmediateRunEmail(MailAddress emailAddress, SmtpServer smtpServer, string subject, string bodyText)
 		{
-			return AddScheduleObject(GetImmediateRuns(), new EmailImmediateRunItem(emailAddress.Address, smtpServer, subject, bodyText), ImmediateRunFilePath);
+			return AddScheduleObject<ImmediateRunCollection, ImmediateRunItem>(GetImmediateRuns(), new EmailImmediateRunItem(emailAddress.Address, smtpServer, subject, bodyText), ImmediateRunFilePath);
 		}
 
 		public override bool AddImmediateRunSchedule(string schedulePattern)
 		{
-			return AddScheduleObject(GetImmediateRuns(), new ScheduleImmediateRunItem(schedulePattern), ImmediateRunFilePath);
+			return AddScheduleObject<ImmediateRunCollection, ImmediateRunItem>(GetImmediateRuns(), new ScheduleImmediateRunItem(schedulePattern), ImmediateRunFilePath);
 		}
 
 		protected string DistributionListsFilePath

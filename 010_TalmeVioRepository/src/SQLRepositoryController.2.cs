@@ -470,7 +470,7 @@ namespace TalmeVio.Repository
             var root = new RepositoryFolder();
 
             // -5 is the fixed folder id used for published grid layouts.
-            PopulateFolder(root, -5, true, FileFormats.RGL);
+            PopulateFolder(root, -5, true, FileFormats.Grid);
 
             return root;
         }
@@ -485,7 +485,7 @@ namespace TalmeVio.Repository
             var root = new RepositoryFolder();
             int p = GetFolderID(path);
 
-            PopulateFolder(root, p, true, FileFormats.RGL);
+            PopulateFolder(root, p, true, FileFormats.Grid);
 
             return root;
         }
@@ -523,7 +523,7 @@ namespace TalmeVio.Repository
             root.AccessRight = GetFolderAccessRight(folderId); // These are folders
 
             // Add Schedules
-            Schedules sch = GetSchedules(folderId, false);
+            ScheduleCollection sch = GetSchedules(folderId, false);
             foreach (Schedule s in sch)
             {
                 RepositoryFile fi = new RepositoryFile();
@@ -620,7 +620,7 @@ namespace TalmeVio.Repository
                 folderId = -4;
             }
 
-            PopulateFolder(root, folderId, true, FileFormats.JSON);
+            PopulateFolder(root, folderId, true, FileFormats.Workbook);
 
             return root;
         }

@@ -221,7 +221,7 @@ namespace TalmeVio.Repository
                 new object[,] {
                         { "nWhoAmI", _userIdentity.UserID },
                         { "nFolderID", folderID },
-                        { "permissions", this.CreateParameterTable(updatedPermissions) }
+                        { "permissions", CreateParameterTable(updatedPermissions) }
                     });
             
             // Runs after the permission update so the folder structure is rebuilt from the new

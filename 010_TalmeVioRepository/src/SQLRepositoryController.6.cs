@@ -391,12 +391,12 @@ namespace TalmeVio.Repository
         {
             // The collection is reloaded from the file on each call, so the new item is appended
             // to what is currently stored.
-            return AddScheduleObject(GetImmediateRuns(), new EmailImmediateRunItem(emailAddress.Address, smtpServer, subject, bodyText), ImmediateRunFilePath);
+            return AddScheduleObject<ImmediateRunCollection, ImmediateRunItem>(GetImmediateRuns(), new EmailImmediateRunItem(emailAddress.Address, smtpServer, subject, bodyText), ImmediateRunFilePath);
         }
 
         public override bool AddImmediateRunSchedule(string schedulePattern)
         {
-            return AddScheduleObject(GetImmediateRuns(), new ScheduleImmediateRunItem(schedulePattern), ImmediateRunFilePath);
+            return AddScheduleObject<ImmediateRunCollection, ImmediateRunItem>(GetImmediateRuns(), new ScheduleImmediateRunItem(schedulePattern), ImmediateRunFilePath);
         }
 
         private T GetScheduleObjectCollection<T,t>(string path) where T: SerialisableAbstractObjectCollection<t>, new() where t: ISerialisableObject
@@ -643,7 +643,7 @@ namespace TalmeVio.Repository
 
                 int nUserID = -1;
 
-                if (schedule.SubscriptionType != SubscriptionType.None)
+                if (schedule.SubscriptionType != SubscriptionType.NoSubscription)
                 {
                     var table = this.ExecuteProcedure(_connectionString, "ap_Xl3_ValidateUserSID", new object[,] { { "@sid", sid }, { "fromservice", "Y" } });
 

@@ -385,7 +385,7 @@ namespace TalmeVio.Repository
                 ReportSchedule ps = (ReportSchedule)this.GetSchedule(scheduleGuid);
                 // For a subscription schedule, users not subscribed for that subscription type are
                 // dropped from the expanded list. Ordinary schedules keep every member.
-                if (ps.SubscriptionType != SubscriptionType.NOT_SUBSCRIPTION)
+                if (ps.SubscriptionType != SubscriptionType.NoSubscription)
                 {
                     // The loop runs over a copy because users are removed from results inside it.
                     foreach (TalmeVio.Model.Scheduling.RepositoryUser user in results.ToArray())

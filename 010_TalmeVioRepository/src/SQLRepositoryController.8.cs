@@ -582,11 +582,11 @@ namespace TalmeVio.Repository
 				AlertSubscription sub = PopulateAlertSubscription(subData.Rows[0]);
 				result.ChannelName = sub.Name;
 
-				if (sub.AlertType == AlertType.Rss)
+				if (sub.AlertType == AlertType.RssFeed)
 				{
 					switch (sub.SubscriptionType)
 					{
-						case AlertSubscriptionType.Comment:
+						case AlertSubscriptionType.Comments:
 							PrepareCommentSubscriptions(result, sub);
 							break;
 						case AlertSubscriptionType.Repository:
@@ -642,7 +642,7 @@ namespace TalmeVio.Repository
 			foreach (AlertSubscription sub in subs)
 			{
 				if (sub.SubscriptionType == AlertSubscriptionType.Repository 
-						&& sub.AlertType == AlertType.Model
+						&& sub.AlertType == AlertType.Email
 						&& sub.IsEnabled)
 				{
 					// The last processed ID is exclusive, so the range starts one past it. For
@@ -692,8 +692,8 @@ namespace TalmeVio.Repository
 			foreach (DataRow row in subData.Rows)
 			{
 				AlertSubscription sub = PopulateAlertSubscription(row);
-				if (sub.SubscriptionType == AlertSubscriptionType.Comment
-					&& sub.AlertType == AlertType.Model
+				if (sub.SubscriptionType == AlertSubscriptionType.Comments
+					&& sub.AlertType == AlertType.Email
 					&& sub.IsEnabled)
 				{
 					PrepareCommentSubscriptions(result, sub, lastMaxCommentID + 1, curMaxCommentID);
@@ -769,16 +769,16 @@ namespace TalmeVio.Repository
 			string locale = GetUserLocale(sub.UserId);
 			string useremail = GetUserEmail(sub.UserId);
 			// Model alerts are formatted as sub-results. RSS alerts are not.
-			bool inSubResult = sub.AlertType == AlertType.Model;
+			bool inSubResult = sub.AlertType == AlertType.Email;
 			// now go through results
 			foreach (DataRow row in repData.Rows)
 			{
 				string action = GetString(row["cAction"]);
 				// Only I, U and D actions are considered, each gated by its own flag. Any other
 				// action code is dropped.
-				if ((action == "I" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.IncludeCreate))
-					|| (action == "U" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.IncludeUpdate))
-					|| (action == "D" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.IncludeDelete)))
+				if ((action == "I" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.Published))
+					|| (action == "U" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.Updated))
+					|| (action == "D" && sub.RepositoryActions.HasFlag(AlertRepositoryActionTypes.Deleted)))
 				{
 					SubscriptionResult sr = new SubscriptionResult();
 					sr.Description = FormatAlertResult(sub.ContentTemplate, locale, null, row, inSubResult);

@@ -56,7 +56,7 @@ namespace TalmeVio.Repository
             // Builds a SQL LIKE pattern. Workbook subscriptions match any slice ("%%"), others
             // match the escaped slice key anywhere. With workbook key "K" and slice key "S" the
             // pattern is "K%S%".
-            string regContent = "%" + (sub.CommentType == AlertCommentSubscriptionType.Workbook ? "" : CubeCommentController.EscapeForLike(CubeCommentController.GetCommentKey(sub.CommentSlice))) + "%";
+            string regContent = "%" + (sub.CommentType == AlertCommentSubscriptionType.AllComments ? "" : CubeCommentController.EscapeForLike(CubeCommentController.GetCommentKey(sub.CommentSlice))) + "%";
             if (!string.IsNullOrEmpty(sub.CommentWorkbookKey))
             {
                 // Prefixing the workbook key anchors the match to comments whose key starts with
@@ -66,7 +66,7 @@ namespace TalmeVio.Repository
             string locale = GetUserLocale(sub.UserId);
             string email = GetUserEmail(sub.UserId);
             bool forEmail = sub.AlertType == AlertType.Email;
-            var allMatchingComments = GetCubeComments(new List<string> { regContent }, minCommentID: minCommentID, maxCommentID: maxCommentID);
+            var allMatchingComments = GetCubeComments(new List<string> { regContent }, false, false, minCommentID, maxCommentID);
 
             // Results are added newest first.
             foreach (var c in allMatchingComments.OrderByDescending(com => com.Created))
@@ -105,25 +105,25 @@ namespace TalmeVio.Repository
         private string FormatAlertResult(string template, string locale, CubeComment c = null, DataRow repoResult = null, bool forEmail = false)
         {
             var result = template ?? "";
-            foreach (AlertCommentPlaceholders target in Enum.GetValues(typeof(AlertCommentPlaceholders)))
+            foreach (AlertCommentPlaceholders target in System.Enum.GetValues(typeof(AlertCommentPlaceholders)))
             {
                 string replacement = "";
                 switch (target)
                 {
                     case AlertCommentPlaceholders.CommentText:
-                    case AlertCommentPlaceholders.FileName:
+                    case AlertCommentPlaceholders.ReportPath:
                         replacement = c?.Text ?? GetRepoPath(repoResult);
                         break;
-                    case AlertCommentPlaceholders.Author:
-                    case AlertCommentPlaceholders.FileAuthor:
+                    case AlertCommentPlaceholders.CreatedBy:
+                    case AlertCommentPlaceholders.PublishedBy:
                         replacement = c?.CreatedBy ?? GetString(repoResult["Who"]);
                         break;
                     case AlertCommentPlaceholders.DateCreated:
-                    case AlertCommentPlaceholders.FileDate:
+                    case AlertCommentPlaceholders.DatePublished:
                         replacement = (c?.Created.ToString() ?? GetDateValue(repoResult["When"]).ToString());
                         break;
-                    case AlertCommentPlaceholders.FullMessage:
-                    case AlertCommentPlaceholders.FileVersionAction:
+                    case AlertCommentPlaceholders.FormattedComment:
+                    case AlertCommentPlaceholders.ChangeDescription:
                         if (c == null)
                         {
                             replacement = GetRepoFullText(repoResult, locale);
@@ -135,8 +135,8 @@ namespace TalmeVio.Repository
                             replacement = (forEmail ? c.MHtml : c.Html);
                         }
                         break;
-                    case AlertCommentPlaceholders.Subject:
-                    case AlertCommentPlaceholders.Object:
+                    case AlertCommentPlaceholders.ShortText:
+                    case AlertCommentPlaceholders.ReportName:
                         if (c != null)
                         {
                             if (c.Text != null)

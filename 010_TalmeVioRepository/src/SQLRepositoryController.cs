@@ -145,7 +145,7 @@ namespace TalmeVio.Repository
             }
 
             // When neither branch applies, an empty SID table is sent to the plain role procedure.
-            var roles = ExecuteProcedure(FunctionName, new object[,] { { "groups", this.CreateParameterTable(RoleSids) } });
+            var roles = ExecuteProcedure(FunctionName, new object[,] { { "groups", CreateParameterTable(RoleSids) } });
             // Roles are always replaced, not merged, so a stale role list from an earlier call
             // does not survive.
             identity.Roles = new List<int>();
@@ -193,7 +193,7 @@ namespace TalmeVio.Repository
 
                 // The check is strictly greater-than. With a limit of 10, exactly 10 rows in
                 // xl3users is still accepted, and the 11th is refused.
-                noOfUsers = (int)RunSql(_connectionString, "select count(*) from xl3users").Rows[0][0];
+                noOfUsers = (int)RunSql(_connectionString, "select count(*) from xl3users", new object[0, 0]).Rows[0][0];
                 if (noOfUsers > namedUserLimit)
                 {
                     throw new Exception("You have " + noOfUsers.ToString() + " users and are licensed for " + namedUserLimit.ToString());
@@ -259,7 +259,7 @@ namespace TalmeVio.Repository
         {
             // The whole table is loaded just to count its rows. The constructor gets the same
             // count with select count(*).
-            var a = RunSql(_connectionString, "select * from xl3users");
+            var a = RunSql(_connectionString, "select * from xl3users", new object[0, 0]);
 
             return a.Rows.Count;
         }
@@ -473,7 +473,7 @@ namespace TalmeVio.Repository
                         filetypes.Add(FileFormats.Workbook);
                         break;
                     case "*.xl3ab":
-                        filetypes.Add(FileFormats.Formatting);
+                        filetypes.Add(FileFormats.Analyticsbook);
                         break;
                     case "*.url":
                         filetypes.Add(FileFormats.Url);
@@ -623,7 +623,7 @@ namespace TalmeVio.Repository
         public override void ApproveItem(string path)
         {
             var result = ParseReportID(path);
-            this.ExecuteProcedure(_connectionString, "ap_XL3_ApproveReport", new object[,] { { "nWhoAmI", _userIdentity.UserID }, { "nReportID", result["nReportID"] }, { "nRoles", this.CreateParameterTable(_userIdentity.Roles) } });
+            this.ExecuteProcedure(_connectionString, "ap_XL3_ApproveReport", new object[,] { { "nWhoAmI", _userIdentity.UserID }, { "nReportID", result["nReportID"] }, { "nRoles", CreateParameterTable(_userIdentity.Roles) } });
         }
 
         private RepositoryFile CreateRepoFile(DataRow row, FileFormats fileType)
@@ -808,7 +808,7 @@ namespace TalmeVio.Repository
             catch { }
 
             // A null CSS is sent as an empty array, not as a database null.
-            var dt = this.ExecuteProcedure(_connectionString, "ap_XL3_AddReport", new object[,] { { "nWhoAmI", _userIdentity.UserID }, { "nFolderID", folderID }, { "cName", ReportName }, { "cIsXLSX", IsXlsx ? "Y" : "N" }, { "excel", excel }, { "xml", xml }, { "css", ((css == null) ? new byte[0] : css) }, { "cDesc", desc }, { "nRoles", this.CreateParameterTable(_userIdentity.Roles) } });
+            var dt = this.ExecuteProcedure(_connectionString, "ap_XL3_AddReport", new object[,] { { "nWhoAmI", _userIdentity.UserID }, { "nFolderID", folderID }, { "cName", ReportName }, { "cIsXLSX", IsXlsx ? "Y" : "N" }, { "excel", excel }, { "xml", xml }, { "css", ((css == null) ? new byte[0] : css) }, { "cDesc", desc }, { "nRoles", CreateParameterTable(_userIdentity.Roles) } });
             if (dt.Rows.Count > 0)
             {
                 uniqueID = dt.Rows[0]["uniqueID"].ToString();

@@ -23,9 +23,9 @@ namespace TalmeVio.Repository.Admin
 
 		public SQLRepositoryImporter(string server, string database, bool roleBased)
 		{
-			var identity = new RepositoryIdentity(WindowsIdentity.GetCurrent());
+			var identity = new RepositoryIdentity(WindowsIdentity.GetCurrent(), null);
 			_connString = SQLAdminController.GetConnectionString(server, database, false);
-			_sqlController = new SQLRepositoryController(_connString, identity, true, false, false, roleBased ? SQLRepositoryController.SqlMode.RoleBased : SQLRepositoryController.SqlMode.Standard, false);
+			_sqlController = new SQLRepositoryController(_connString, identity, true, false, false, roleBased ? SQLRepositoryController.SqlMode.RoleBased : SQLRepositoryController.SqlMode.Standard, false, 0, null);
 		}
 
 		/// <summary>
@@ -35,7 +35,7 @@ namespace TalmeVio.Repository.Admin
 		/// </summary>
 		public void ImportFolder(string path)
 		{
-			var ntfs = new NTFSRepositoryController(path, "Repository", new RepositoryIdentity(WindowsIdentity.GetCurrent()), null, false, null);
+			var ntfs = new NTFSRepositoryController(path, "Repository", new RepositoryIdentity(WindowsIdentity.GetCurrent(), null), null, false, null);
 			var initialfolder = path;
 
 			// The root's own rights, inherited entries included, go onto the database root "-1";
@@ -84,7 +84,7 @@ namespace TalmeVio.Repository.Admin
 							// Personal folders are written as the matched account, always in
 							// standard mode whatever roleBased was given, and go under the "-8"
 							// parent.
-							_sqlController = new SQLRepositoryController(_connString, sqlid, true, false, false, SQLRepositoryController.SqlMode.Standard, false);
+							_sqlController = new SQLRepositoryController(_connString, sqlid, true, false, false, SQLRepositoryController.SqlMode.Standard, false, 0, null);
 							foreach (var subfolders in ufolder.SubFolders)
 								LoadFolder(subfolders, "-8", path);
 							//Add any files into the users folder

@@ -114,7 +114,7 @@ namespace TalmeVio.Data.Britevio
         {
             if (Axis == 0)
             {
-                _colTuple[DimensionIndex] = new MemberInfo(UniqueName, Caption, LevelNumber, LevelName, DisplayInfo, Properties);
+                _colTuple[DimensionIndex] = new MemberInfo(UniqueName, Caption, LevelNumber, LevelName, DisplayInfo, Properties, MemberInfo.MemberTypes.Member);
                 var memberIndex = _memberIndexes[DimensionIndex];
                 if (!memberIndex.ContainsKey(UniqueName))
                 {

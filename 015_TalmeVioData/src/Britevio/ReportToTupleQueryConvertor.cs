@@ -103,7 +103,7 @@ namespace TalmeVio.Data.Britevio
             }
         }
 
-        protected override HierarchyMember CreateCalculatedMember(string caption, HierarchyMember parent)
+        protected internal override HierarchyMember CreateCalculatedMember(string caption, HierarchyMember parent)
         {
             // A fresh GUID serves as both unique name and name, so calculated members never
             // collide with server members or each other.
@@ -136,7 +136,7 @@ namespace TalmeVio.Data.Britevio
             return null;
         }
 
-        protected override string GetKeyFromUniqueName(string hierUn, string un)
+        protected internal override string GetKeyFromUniqueName(string hierUn, string un)
         {
             return BritevioDataAccessor.GetKeyFromUniqueName(Connection, un);
         }
@@ -144,25 +144,25 @@ namespace TalmeVio.Data.Britevio
         /// <summary>
         /// The member unique name is returned as the key unchanged and the lookup never fails.
         /// </summary>
-        protected override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out string key)
+        protected internal override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out string key)
         {
             // This assumes that in Britevio, the unique name and the key are the same
             key = memUn;
             return true;
         }
 
-        protected override string GetUniqueNameFromMember(string hierarchy, HierarchyMember member)
+        protected internal override string GetUniqueNameFromMember(string hierarchy, HierarchyMember member)
         {
             return BritevioDataAccessor.GetMemberUniqueName(hierarchy, member);
         }
 
-        protected override bool IsServerNamedSet(string hierarchy, string caption, out string setName)
+        protected internal override bool IsServerNamedSet(string hierarchy, string caption, out string setName)
         {
             setName = null;
             return false;
         }
 
-        protected override IEnumerable<TalmeVio.Data.ReportDefinition.MemberSelection> GetMemberSelections(TalmeVio.Data.ReportDefinition.NamedSet set)
+        protected internal override IEnumerable<TalmeVio.Data.ReportDefinition.MemberSelection> GetMemberSelections(TalmeVio.Data.ReportDefinition.NamedSet set)
         {
             throw new NotImplementedException();
         }
@@ -182,7 +182,7 @@ namespace TalmeVio.Data.Britevio
             return BritevioDataAccessor.GetHierarchyMembers(Connection, hierarchy, true);
         }
 
-        protected override IComparer<HierarchyMember> GetNaturalOrderComparer(string hierarchy)
+        protected internal override IComparer<HierarchyMember> GetNaturalOrderComparer(string hierarchy)
         {
             IComparer<HierarchyMember> comp = GetMemberNaturalOrderComparer(hierarchy);
             TalmeVio.Data.ReportDefinition.Dimension dim;

@@ -133,7 +133,7 @@ namespace TalmeVio.Data.OData
                 case EdmPrimitiveTypeKind.DateTime:
                     return DataTypes.DateTime;
                 default:
-                    return DataTypes.Unknown;
+                    return DataTypes.Other;
             }
         }
     }

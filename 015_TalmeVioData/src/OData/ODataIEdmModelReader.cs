@@ -130,7 +130,7 @@ namespace TalmeVio.Data.OData
                 case EdmPrimitiveTypeKind.Date:
                     return DataTypes.DateTime;
                 default:
-                    return DataTypes.Unknown;
+                    return DataTypes.Other;
             }
         }
     }

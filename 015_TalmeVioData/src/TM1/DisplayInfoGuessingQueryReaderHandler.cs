@@ -125,7 +125,7 @@ namespace TalmeVio.Data.TM1
                 }
             }
             // save away the current member for output when we encounter a new axis, or a new element on the same axis
-            _members[DimensionIndex] = new MemberInfo(UniqueName, Caption, LevelNumber, LevelName, DisplayInfo, Properties);
+            _members[DimensionIndex] = new MemberInfo(UniqueName, Caption, LevelNumber, LevelName, DisplayInfo, Properties, MemberInfo.MemberTypes.Member);
 
         }
 

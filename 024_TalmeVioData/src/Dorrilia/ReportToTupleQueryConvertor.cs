@@ -23,13 +23,13 @@ namespace TalmeVio.Data.Dorrilia
         /// </summary>
         private DorriliaDataAccessor DorriliaDataAccessor => (DorriliaDataAccessor) this.Accessor;
 
-        protected override string GetKeyFromUniqueName(string hierUn, string un)
+        protected internal override string GetKeyFromUniqueName(string hierUn, string un)
         {
             // The hierarchy name is ignored; the key comes from the member unique name alone.
             return DorriliaDataAccessor.GetKeyFromUniqueName(un);
         }
 
-        protected override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out string key)
+        protected internal override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out string key)
         {
             // The last part of the split unique name is taken as the key whatever isKey says, so
             // this never fails; an empty parts array throws instead.
@@ -37,7 +37,7 @@ namespace TalmeVio.Data.Dorrilia
             return true;
         }
 
-        protected override string GetUniqueNameFromMember(string hierarchy, Member member)
+        protected internal override string GetUniqueNameFromMember(string hierarchy, Member member)
         {
             return DorriliaDataAccessor.GetMemberUniqueName(hierarchy, member);
         }
@@ -73,13 +73,13 @@ namespace TalmeVio.Data.Dorrilia
         /// <summary>
         /// No server-side named sets exist here, so every caption is treated as an ordinary member.
         /// </summary>
-        protected override bool IsServerNamedSet(string hierarchy, string caption, out string setName)
+        protected internal override bool IsServerNamedSet(string hierarchy, string caption, out string setName)
         {
             setName = null;
             return false;
         }
 
-        protected override System.Collections.Generic.IEnumerable<MemberSelection> GetMemberSelections(NamedSet set)
+        protected internal override System.Collections.Generic.IEnumerable<MemberSelection> GetMemberSelections(NamedSet set)
         {
             // Unreachable while IsServerNamedSet always returns false.
             throw new NotSupportedException();
@@ -89,7 +89,7 @@ namespace TalmeVio.Data.Dorrilia
         /// Calculated members get a fresh GUID id so they cannot collide with server ids; depth is
         /// one below the parent, or 1 at top level.
         /// </summary>
-        protected override Member CreateCalculatedMember(string caption, Member parent)
+        protected internal override Member CreateCalculatedMember(string caption, Member parent)
         {
             return new Member
             {

@@ -347,15 +347,15 @@ namespace TalmeVio.Data.Lordanor
 
         #region Private
 
-        private QueryGenerator CreateQueryGenerator(Report rep)
+        private Queries.QueryGenerator CreateQueryGenerator(Report rep)
         {
-            return new QueryGenerator(this, rep, false);
+            return new Queries.QueryGenerator(this, rep, false);
         }
 
-        private QueryGenerator CreateQueryGenerator(Connection conn)
+        private Queries.QueryGenerator CreateQueryGenerator(Connection conn)
         {
             var editingContextOverlaysOnly = false;
-            return new QueryGenerator(this, conn, editingContextOverlaysOnly);
+            return new Queries.QueryGenerator(this, conn, editingContextOverlaysOnly);
         }
 
         private DimensionQueryReader CreateDimensionQueryReader(Connection conn, string hierarchy, JsonTextReader jtr)

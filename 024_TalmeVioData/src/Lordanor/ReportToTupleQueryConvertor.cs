@@ -49,7 +49,11 @@ namespace TalmeVio.Data.Lordanor {
       return key;
     }
 
-    protected override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out int key) {
+    protected internal override int GetKeyFromUniqueName(string hierUn, string un) {
+      return GetCurrentKey(hierUn, LordanorDataAccessor.GetKeyFromUniqueName(Connection, un));
+    }
+
+    protected internal override bool TryGetKeyFromString(string hierUn, string memUn, string[] unParts, bool isKey, out int key) {
       // For key-style names the last part is tried as an invariant integer first; otherwise the
       // key is resolved from the unique name, and any failure there yields false with key 0.
       if (isKey && int.TryParse(unParts[unParts.Length - 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out key)) return true;
@@ -63,7 +67,7 @@ namespace TalmeVio.Data.Lordanor {
       }
     }
 
-    protected override string GetUniqueNameFromMember(string hierarchy, MemberInfo member) {
+    protected internal override string GetUniqueNameFromMember(string hierarchy, MemberInfo member) {
       return LordanorDataAccessor.GetMemberUniqueName(Report.Connection, hierarchy, member);
     }
     protected override HierarchyMembers<MemberInfo, int> RetrieveHierarchyMembers(string hierarchy) {
@@ -119,7 +123,7 @@ namespace TalmeVio.Data.Lordanor {
       return per;
     }
 
-    protected override bool IsServerNamedSet(string hierarchy, string caption, out string setName) {
+    protected internal override bool IsServerNamedSet(string hierarchy, string caption, out string setName) {
       // Tag captions are treated as server sets without looking up the named set list.
       if (LordanorDataAccessor.IsCaptionTag(caption)) {
         setName = Accessor.FixAttributeName(caption, hierarchy);
@@ -138,7 +142,7 @@ namespace TalmeVio.Data.Lordanor {
       return false;
     }
 
-    protected override IEnumerable<MemberSelection> GetMemberSelections(NamedSet set) {
+    protected internal override IEnumerable<MemberSelection> GetMemberSelections(NamedSet set) {
       if (MDXParser.TryParseUniqueNameParts(set.UniqueName, out var parts, true)) {
         // A three-part name whose last part is a tag selects the members with that tag in the
         // hierarchy formed by the first two parts.
@@ -175,7 +179,7 @@ namespace TalmeVio.Data.Lordanor {
       }
     }
 
-    protected override MemberInfo CreateCalculatedMember(string caption, MemberInfo parent) {
+    protected internal override MemberInfo CreateCalculatedMember(string caption, MemberInfo parent) {
       // Keys increase per convertor instance, so each calculated member gets a distinct key.
       var key = _calcMemKey++;
       var member = new MemberInfo {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using ActiveQueryBuilder.Core;
+using TalmeVio.Data.Sql.ActiveQueryBuilderEx;
 using static ActiveQueryBuilder.Core.SQL2003SyntaxProvider;
 
 namespace TalmeVio.Data.Sql.Exasol

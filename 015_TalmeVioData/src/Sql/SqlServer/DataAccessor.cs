@@ -34,7 +34,7 @@ namespace TalmeVio.Data.Sql.SqlServer
                 // access token set in CreateConnection.
                 builder.IntegratedSecurity = false;
 
-                if(Conn.AuthenticationType == AuthenticationTypes.Login)
+                if(Conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
                 {
                     builder.UserID = Conn.PromptedUserID;
                     builder.Password = Conn.PromptedPassword;

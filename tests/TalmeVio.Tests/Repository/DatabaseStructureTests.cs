@@ -1,0 +1,18 @@
+using System.Linq;
+using TalmeVio.Repository.Admin.DB;
+using Xunit;
+
+namespace TalmeVio.Tests.Repository {
+  public class DatabaseStructureTests {
+    [Fact]
+    public void TheRepositorySchemaResourceReadsIntoTheDatabaseModelWithItsSystemRow() {
+      var db = new XL3Database("Repo");
+      db.Xml = XL3Database.DatabaseXML;
+
+      Assert.Equal(new[] { "XL3System", "XL3AccessRights", "X3_CubeComments", "XL3Users" }, db.Tables.Select(t => t.Name));
+      var system = db.Tables.First(t => t.Name == "XL3System");
+      Assert.Equal("-1", system.Data.Rows[0]["nScheduleUserID"]);
+      Assert.True(db.Tables.First(t => t.Name == "X3_CubeComments").Columns.First().Identity);
+    }
+  }
+}

@@ -696,7 +696,7 @@ namespace TalmeVio.Excel.Model
 
         public override TalmeVio.Model.CellFormat.HorizontalAlignments TextAlignment { 
             get {
-                return HorizontalAlignments.None;
+                return CellFormat.HorizontalAlignments.Automatic;
             }
             set { }
         }
@@ -712,7 +712,7 @@ namespace TalmeVio.Excel.Model
         }
 
         public override TalmeVio.Model.CellFormat.VerticalAlignments VerticalAlignment {
-            get { return CellFormat.VerticalAlignments.None; }
+            get { return CellFormat.VerticalAlignments.Automatic; }
             set { }
         }
 

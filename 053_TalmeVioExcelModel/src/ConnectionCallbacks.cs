@@ -10,7 +10,7 @@ namespace TalmeVio.Excel.Model
     /// </summary>
     public class ConnectionCallbacks
     {
-        public delegate bool DisableBookAfterConnectionCancelFunction(Microsoft.Office.Interop.Excel.Workbook book);
+        public delegate bool DisableBookAfterConnectionCancelFunction(TalmeVio.Excel.Model.Workbook book);
         public delegate bool UpdateConnectionFunction(Workbook book, Data.Connection conn, bool checkDbStatus = false);
         public delegate bool UpdateSQLConnectionFunction(Workbook book, Data.RelationalConnection conn, bool checkDbStatus = false);
         public delegate WorkbookSet.ValidateConnectionsResult ValidateConnectionsFunction(Workbook book, bool allowUserEditInvalidConnections, bool validateRelationalConnections);

@@ -133,7 +133,7 @@ namespace TalmeVio.Excel.Model
                 OriginalSelection = ((_Application)shape.Application).Selection
             };
 
-            Worksheet parentSheet = shape.Parent as Worksheet;
+            Microsoft.Office.Interop.Excel.Worksheet parentSheet = shape.Parent as Microsoft.Office.Interop.Excel.Worksheet;
             if (parentSheet == null)
             {// try the parent of the shape parent - this will work for Grouped shapes
                 // A grouped shape's parent is the group collection, so the sheet is two levels
@@ -181,7 +181,7 @@ namespace TalmeVio.Excel.Model
         {
             public dynamic OriginalActiveSheet { get; set; }
             public dynamic OriginalSelection { get; set; }
-            public Worksheet NewActiveSheet { get; set; }
+            public Microsoft.Office.Interop.Excel.Worksheet NewActiveSheet { get; set; }
             public XlSheetVisibility? ActiveSheetVisibility { get; set; }
 
             public void Dispose()

@@ -122,18 +122,18 @@ namespace TalmeVio.Excel.Model
                 case XlLineStyle.xlLineStyleNone:
                     return BorderStyles.None;
                 case XlLineStyle.xlContinuous:
-                    return BorderStyles.Thin;
+                    return BorderStyles.Solid;
                 // Dash and slant-dash-dot both become Medium; Medium converts back to plain dash.
                 case XlLineStyle.xlDash:
                 case XlLineStyle.xlSlantDashDot:
-                    return BorderStyles.Medium;
+                    return BorderStyles.Dashed;
                 case XlLineStyle.xlDouble:
                     return BorderStyles.Double;
                 // All dotted styles become Thick; Thick converts back to xlDot.
                 case XlLineStyle.xlDot:
                 case XlLineStyle.xlDashDot:
                 case XlLineStyle.xlDashDotDot:
-                    return BorderStyles.Thick;
+                    return BorderStyles.Dotted;
                 default:
                     return BorderStyles.None;
             }
@@ -152,16 +152,16 @@ namespace TalmeVio.Excel.Model
                     // Only single underline counts as ON; double and accounting underline styles
                     // fall to MIXED, and "none" also lands in MIXED rather than OFF.
                     case (int)XlUnderlineStyle.xlUnderlineStyleSingle:
-                        return DoFormatting.ON;
+                        return DoFormatting.On;
                     default:
-                        return DoFormatting.MIXED;
+                        return DoFormatting.Automatic;
                 }
             }
             else if (oProperty is bool b)
             {
-                return b ? DoFormatting.ON : DoFormatting.OFF;
+                return b ? DoFormatting.On : DoFormatting.Off;
             }
-            return DoFormatting.MIXED;
+            return DoFormatting.Automatic;
         }
         #endregion
 
@@ -175,13 +175,13 @@ namespace TalmeVio.Excel.Model
             {
                 case BorderStyles.None:
                     return XlLineStyle.xlLineStyleNone;
-                case BorderStyles.Thin:
+                case BorderStyles.Solid:
                     return XlLineStyle.xlContinuous;
-                case BorderStyles.Medium:
+                case BorderStyles.Dashed:
                     return XlLineStyle.xlDash;
                 case BorderStyles.Double:
                     return XlLineStyle.xlDouble;
-                case BorderStyles.Thick:
+                case BorderStyles.Dotted:
                     return XlLineStyle.xlDot;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(val));
@@ -233,7 +233,7 @@ namespace TalmeVio.Excel.Model
                 case XlHAlign.xlHAlignCenter:
                 case XlHAlign.xlHAlignFill:
                 case XlHAlign.xlHAlignCenterAcrossSelection:
-                    return HorizontalAlignments.Centre;
+                    return HorizontalAlignments.Center;
                 case XlHAlign.xlHAlignRight:
                     return HorizontalAlignments.Right;
                 case XlHAlign.xlHAlignLeft:
@@ -241,7 +241,7 @@ namespace TalmeVio.Excel.Model
                 default:
                     // General and any unlisted alignment map to Both, which converts back to
                     // General.
-                    return HorizontalAlignments.Both;
+                    return HorizontalAlignments.Automatic;
             }
         }
 
@@ -253,9 +253,9 @@ namespace TalmeVio.Excel.Model
                     return XlHAlign.xlHAlignLeft;
                 case HorizontalAlignments.Right:
                     return XlHAlign.xlHAlignRight;
-                case HorizontalAlignments.Centre:
+                case HorizontalAlignments.Center:
                     return XlHAlign.xlHAlignCenter;
-                case HorizontalAlignments.Both:
+                case HorizontalAlignments.Automatic:
                     return XlHAlign.xlHAlignGeneral;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(val));
@@ -271,7 +271,7 @@ namespace TalmeVio.Excel.Model
                 case XlVAlign.xlVAlignCenter:
                 case XlVAlign.xlVAlignJustify:
                 case XlVAlign.xlVAlignDistributed:
-                    return VerticalAlignments.Centre;
+                    return VerticalAlignments.Center;
                 default:
                     // Bottom and any unlisted value land here.
                     return VerticalAlignments.Bottom;
@@ -284,11 +284,11 @@ namespace TalmeVio.Excel.Model
             {
                 case VerticalAlignments.Bottom:
                 // Both has no vertical Excel equivalent and is written as bottom.
-                case VerticalAlignments.Both:
+                case VerticalAlignments.Automatic:
                     return XlVAlign.xlVAlignBottom;
                 case VerticalAlignments.Top:
                     return XlVAlign.xlVAlignTop;
-                case VerticalAlignments.Centre:
+                case VerticalAlignments.Center:
                     return XlVAlign.xlVAlignCenter;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(val));
@@ -367,8 +367,8 @@ namespace TalmeVio.Excel.Model
         /// Direct cast: relies on Patterns sharing XlPattern's numeric values; no range check is
         /// made.
         /// </summary>
-        public static Patterns Convert(XlPattern val) => (Patterns)val;
+        public static Patterns Convert(this XlPattern val) => (Patterns)val;
 
-        public static XlPattern Convert(Patterns val) => (XlPattern)val;
+        public static XlPattern Convert(this Patterns val) => (XlPattern)val;
     }
 }

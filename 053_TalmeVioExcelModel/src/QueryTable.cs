@@ -8,6 +8,14 @@ namespace TalmeVio.Excel.Model
     {
         private readonly Microsoft.Office.Interop.Excel.QueryTable _excelQueryTable;
 
+        /// <summary>Wraps an Excel query table and relays its refresh events.</summary>
+        internal QueryTable(Microsoft.Office.Interop.Excel.QueryTable excelQueryTable)
+        {
+            _excelQueryTable = excelQueryTable;
+            _excelQueryTable.BeforeRefresh += _excelQueryTable_BeforeRefresh;
+            _excelQueryTable.AfterRefresh += _excelQueryTable_AfterRefresh;
+        }
+
         /// <summary>
         /// When backgroundQuery is true Excel may run the query asynchronously, so the result range
         /// and AfterRefresh reflect completion only once the event fires, not when this call

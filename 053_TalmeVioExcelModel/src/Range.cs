@@ -650,7 +650,7 @@ namespace TalmeVio.Excel.Model {
                     // that code and the COM HRESULT form.
                     return ConvertErrorNumber(System.Convert.ToInt32(Value));
                 }
-                return CellErrorType.Unknown;
+                return CellErrorType.None;
             }
         }
 
@@ -683,7 +683,7 @@ namespace TalmeVio.Excel.Model {
                 case unchecked((int)0x800A07FA):
                     return CellErrorType.Value;
                 default:
-                    return CellErrorType.Unknown;
+                    return CellErrorType.None;
             }
         }
 
@@ -1017,7 +1017,6 @@ namespace TalmeVio.Excel.Model {
 
             switch (copyFromCfmt.Type) {
                 case TalmeVio.Model.ConditionalFormatType.CellValue:
-                case TalmeVio.Model.ConditionalFormatType.TextString:
                 case TalmeVio.Model.ConditionalFormatType.BlanksCondition:
                 case TalmeVio.Model.ConditionalFormatType.NoBlanksCondition:
                 case TalmeVio.Model.ConditionalFormatType.ErrorsCondition:
@@ -1042,7 +1041,7 @@ namespace TalmeVio.Excel.Model {
                 case TalmeVio.Model.ConditionalFormatType.UniqueValues:
                     formatCondition = ExcelRange.FormatConditions.AddUniqueValues();
                     break;
-                case TalmeVio.Model.ConditionalFormatType.SearchString:
+                case TalmeVio.Model.ConditionalFormatType.TextString:
                     cfmt = (ConditionalFormat)AddConditionalFormat(copyFromCfmt.TextOperator, copyFromCfmt.Text);
                     break;
                 case TalmeVio.Model.ConditionalFormatType.TimePeriod:
@@ -1070,7 +1069,7 @@ namespace TalmeVio.Excel.Model {
 
         public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(SearchStringTypes textop, string text) {
             using (ExcelSafeLocale.BeginSafeLocale()) {
-                var cfsType = ConditionalFormat.ConvertEnum(TalmeVio.Model.ConditionalFormatType.SearchString);
+                var cfsType = ConditionalFormat.ConvertEnum(TalmeVio.Model.ConditionalFormatType.TextString);
                 var excelTextoperator = ConditionalFormat.ConvertEnum(textop);
 
                 // The text and operator go in the fifth and sixth positional arguments; earlier
@@ -1161,8 +1160,8 @@ namespace TalmeVio.Excel.Model {
         private CellFormat.DoFormatting GetDoFormatting(object property) {
             var formatting = FormatConvertor.ConvertFontFormatting(property);
             // When overriding is switched off, a Hide result is reported as ReturnToExcel instead.
-            if (Worksheet.Workbook.AllowFormatToOverride == false && formatting == CellFormat.DoFormatting.Hide) {
-                formatting = CellFormat.DoFormatting.ReturnToExcel;
+            if (Worksheet.Workbook.AllowFormatToOverride == false && formatting == CellFormat.DoFormatting.Off) {
+                formatting = CellFormat.DoFormatting.Automatic;
             }
             return formatting;
         }
@@ -1177,9 +1176,9 @@ namespace TalmeVio.Excel.Model {
             // same rule holds for the other flag setters below.
             set {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
-                    if (value == CellFormat.DoFormatting.AcceptXLC) {
+                    if (value == CellFormat.DoFormatting.On) {
                         ExcelRange.Font.Bold = true;
-                    } else if (value == CellFormat.DoFormatting.Hide) {
+                    } else if (value == CellFormat.DoFormatting.Off) {
                         ExcelRange.Font.Bold = false;
                     }
                 }
@@ -1335,9 +1334,9 @@ namespace TalmeVio.Excel.Model {
             set {
                 try {
                     using (ExcelSafeLocale.BeginSafeLocale()) {
-                        if (value == CellFormat.DoFormatting.AcceptXLC) {
+                        if (value == CellFormat.DoFormatting.On) {
                             ExcelRange.Locked = true;
-                        } else if (value == CellFormat.DoFormatting.Hide) {
+                        } else if (value == CellFormat.DoFormatting.Off) {
                             ExcelRange.Locked = false;
                         }
                     }
@@ -1354,9 +1353,9 @@ namespace TalmeVio.Excel.Model {
             }
             set {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
-                    if (value == CellFormat.DoFormatting.AcceptXLC) {
+                    if (value == CellFormat.DoFormatting.On) {
                         ExcelRange.Font.Italic = true;
-                    } else if (value == CellFormat.DoFormatting.Hide) {
+                    } else if (value == CellFormat.DoFormatting.Off) {
                         ExcelRange.Font.Italic = false;
                     }
                 }
@@ -1389,9 +1388,9 @@ namespace TalmeVio.Excel.Model {
             }
             set {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
-                    if (value == CellFormat.DoFormatting.AcceptXLC) {
+                    if (value == CellFormat.DoFormatting.On) {
                         ExcelRange.Font.Strikethrough = true;
-                    } else if (value == CellFormat.DoFormatting.Hide) {
+                    } else if (value == CellFormat.DoFormatting.Off) {
                         ExcelRange.Font.Strikethrough = false;
                     }
                 }
@@ -1403,17 +1402,17 @@ namespace TalmeVio.Excel.Model {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
                     var underline = FormatConvertor.ConvertFontFormatting(ExcelRange.Font.Underline);
                     // With overriding on, anything but an explicit underline is reported as Hide.
-                    if (this.Worksheet.Workbook.AllowFormatToOverride.GetValueOrDefault() && underline != CellFormat.DoFormatting.AcceptXLC) {
-                        underline = CellFormat.DoFormatting.Hide;
+                    if (this.Worksheet.Workbook.AllowFormatToOverride.GetValueOrDefault() && underline != CellFormat.DoFormatting.On) {
+                        underline = CellFormat.DoFormatting.Off;
                     }
                     return underline;
                 }
             }
             set {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
-                    if (value == CellFormat.DoFormatting.AcceptXLC) {
+                    if (value == CellFormat.DoFormatting.On) {
                         ExcelRange.Font.Underline = true;
-                    } else if (value == CellFormat.DoFormatting.Hide) {
+                    } else if (value == CellFormat.DoFormatting.Off) {
                         ExcelRange.Font.Underline = false;
                     }
                 }
@@ -1440,9 +1439,9 @@ namespace TalmeVio.Excel.Model {
             set {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
                     foreach (var innerRange in GetRangesForRangeAcrossMerge()) {
-                        if (value == CellFormat.DoFormatting.AcceptXLC) {
+                        if (value == CellFormat.DoFormatting.On) {
                             innerRange.WrapText = true;
-                        } else if (value == CellFormat.DoFormatting.Hide) {
+                        } else if (value == CellFormat.DoFormatting.Off) {
                             innerRange.WrapText = false;
                         }
                     }
@@ -1628,10 +1627,10 @@ namespace TalmeVio.Excel.Model {
             }
             XlLookAt eLookAt;
             switch (lookAt) {
-                case LookAt.Contains:
+                case LookAt.Part:
                     eLookAt = XlLookAt.xlPart;
                     break;
-                case LookAt.Matches:
+                case LookAt.Whole:
                     eLookAt = XlLookAt.xlWhole;
                     break;
                 default:
@@ -1639,10 +1638,10 @@ namespace TalmeVio.Excel.Model {
             }
             XlSearchOrder eSearchOrder;
             switch (searchOrder) {
-                case SearchOrder.Rows:
+                case SearchOrder.ByRows:
                     eSearchOrder = XlSearchOrder.xlByRows;
                     break;
-                case SearchOrder.Columns:
+                case SearchOrder.ByColumns:
                     eSearchOrder = XlSearchOrder.xlByColumns;
                     break;
                 default:

@@ -68,7 +68,7 @@ namespace TalmeVio.Excel.Model
         /// Data series placed by row, page and section of the small-multiple grid. Its SeriesType
         /// decides whether it counts toward auto-scaling.
         /// </summary>
-        public class YSmallMultipleSeries : TalmeVio.Excel.Model.Charting.Series, SmallMultipleChart.IYSmallMultipleSeries
+        public class YSmallMultipleSeries : TalmeVio.Excel.Model.Charting.Series, SmallMultipleChart.IYSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
             public YSmallMultipleSeries(string name, int seriesRow, int chartAreaPage, int chartAreaSection)
                 : base(TalmeVio.Excel.Model.Charting.Series.NewSeries(name))
@@ -76,7 +76,7 @@ namespace TalmeVio.Excel.Model
                 SeriesRow = seriesRow;
                 ChartAreaPage = chartAreaPage;
                 ChartAreaSection = chartAreaSection;
-                YValueType = ChartValueType.Data;
+                YValueType = ChartValueType.Double;
                 TypeEx = SeriesChartTypeEx.AutoDetect;
             }
 
@@ -131,7 +131,7 @@ namespace TalmeVio.Excel.Model
         /// Adds Z values with a fixed range. min and max are stored as given and never checked
         /// against each other or against zValues.
         /// </summary>
-        public class YZSmallMultipleSeries : YSmallMultipleSeries, SmallMultipleChart.IYZSmallMultipleSeries
+        public class YZSmallMultipleSeries : YSmallMultipleSeries, SmallMultipleChart.IYZSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
             public YZSmallMultipleSeries(string name, int seriesRow, int chartAreaPage, int chartAreaSection, double?[] zValues, double min, double max)
                 : base(name, seriesRow, chartAreaPage, chartAreaSection)
@@ -160,12 +160,12 @@ namespace TalmeVio.Excel.Model
         /// <summary>
         /// X values make each point's X explicit, so HasUniqueXValues reports true.
         /// </summary>
-        public class XYSmallMultipleSeries : YSmallMultipleSeries, SmallMultipleChart.IXYSmallMultipleSeries
+        public class XYSmallMultipleSeries : YSmallMultipleSeries, SmallMultipleChart.IXYSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
             public XYSmallMultipleSeries(string name, int seriesRow, int chartAreaPage, int chartAreaSection, double?[] xValues)
                 : base(name, seriesRow, chartAreaPage, chartAreaSection)
             {
-                XValueType = ChartValueType.Data;
+                XValueType = ChartValueType.Double;
                 XValues = xValues;
             }
 
@@ -184,7 +184,7 @@ namespace TalmeVio.Excel.Model
         /// Carries both X and Z values. The Z members repeat those of YZSmallMultipleSeries because
         /// this type derives from the XY series.
         /// </summary>
-        public class XYZSmallMultipleSeries : XYSmallMultipleSeries, SmallMultipleChart.IXYZSmallMultipleSeries
+        public class XYZSmallMultipleSeries : XYSmallMultipleSeries, SmallMultipleChart.IXYZSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
 
             public XYZSmallMultipleSeries(string name, int seriesRow, int chartAreaPage, int chartAreaSection, double?[] xValues, double?[] zValues, double min, double max)
@@ -213,7 +213,7 @@ namespace TalmeVio.Excel.Model
         /// Base for reference lines such as trendlines and comparisons. They belong to no data row,
         /// are always left out of auto-scaling, and have no tooltips.
         /// </summary>
-        public abstract class YRefLineBaseSmallMultipleSeries : TalmeVio.Excel.Model.Charting.Series, SmallMultipleChart.IYSmallMultipleSeries
+        public abstract class YRefLineBaseSmallMultipleSeries : TalmeVio.Excel.Model.Charting.Series, SmallMultipleChart.IYSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
             public YRefLineBaseSmallMultipleSeries(string name, int chartAreaPage, int chartAreaSection)
                 : base(TalmeVio.Excel.Model.Charting.Series.NewSeries(name))
@@ -222,7 +222,7 @@ namespace TalmeVio.Excel.Model
                 SeriesRow = -1;
                 ChartAreaPage = chartAreaPage;
                 ChartAreaSection = chartAreaSection;
-                YValueType = ChartValueType.Data;
+                YValueType = ChartValueType.Double;
             }
 
             // IYSeries
@@ -289,12 +289,12 @@ namespace TalmeVio.Excel.Model
         /// Trendline with explicit X values. It inherits the fixed Trendline type and the exclusion
         /// from auto-scaling.
         /// </summary>
-        public class XYTrendlineSmallMultipleSeries : YTrendlineSmallMultipleSeries, SmallMultipleChart.IXYSmallMultipleSeries
+        public class XYTrendlineSmallMultipleSeries : YTrendlineSmallMultipleSeries, SmallMultipleChart.IXYSmallMultipleSeries, SmallMultipleChart.IAnimatedSeries
         {
             public XYTrendlineSmallMultipleSeries(string name, int chartAreaPage, int chartAreaSection)
                 : base(name, chartAreaPage, chartAreaSection)
             {
-                XValueType = ChartValueType.Data;
+                XValueType = ChartValueType.Double;
             }
 
             // IXYSmallMultipleSeries

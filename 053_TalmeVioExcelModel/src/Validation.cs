@@ -28,7 +28,7 @@ namespace TalmeVio.Excel.Model
 					case Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertWarning:
 						return AlertStyles.Warning;
 					case Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertInformation:
-						return AlertStyles.Info;
+						return AlertStyles.Information;
 					default:
 						throw new ArgumentOutOfRangeException();
 				}
@@ -131,7 +131,7 @@ namespace TalmeVio.Excel.Model
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlBetween:
 						return Operators.Between;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlGreaterEqual:
-						return Operators.GreaterOrEqual;
+						return Operators.GreaterEqual;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlGreater:
 						return Operators.Greater;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlNotEqual:
@@ -139,7 +139,7 @@ namespace TalmeVio.Excel.Model
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlNotBetween:
 						return Operators.NotBetween;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlLessEqual:
-						return Operators.LessOrEqual;
+						return Operators.LessEqual;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlLess:
 						return Operators.Less;
 					case Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlEqual:
@@ -183,21 +183,21 @@ namespace TalmeVio.Excel.Model
 				switch (_validation.Type)
 				{
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateCustom:
-						return Types.AllowCustom;
+						return Types.Custom;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateDate:
-						return Types.AllowDate;
+						return Types.Date;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateDecimal:
-						return Types.AllowDecimal;
+						return Types.Decimal;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateInputOnly:
-						return Types.AllowInputOnly;
+						return Types.InputOnly;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateList:
-						return Types.AllowList;
+						return Types.List;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateTextLength:
-						return Types.AllowTextLength;
+						return Types.TextLength;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateTime:
-						return Types.AllowTime;
+						return Types.Time;
 					case Microsoft.Office.Interop.Excel.XlDVType.xlValidateWholeNumber:
-						return Types.AllowWholeNumber;
+						return Types.WholeNumber;
 					default:
 						throw new ArgumentOutOfRangeException();
 				}
@@ -258,21 +258,21 @@ namespace TalmeVio.Excel.Model
 		{
 			switch (type)
 			{
-				case Types.AllowCustom:
+				case Types.Custom:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateCustom;
-				case Types.AllowDate:
+				case Types.Date:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateDate;
-				case Types.AllowDecimal:
+				case Types.Decimal:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateDecimal;
-				case Types.AllowInputOnly:
+				case Types.InputOnly:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateInputOnly;
-				case Types.AllowList:
+				case Types.List:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateList;
-				case Types.AllowTextLength:
+				case Types.TextLength:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateTextLength;
-				case Types.AllowTime:
+				case Types.Time:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateTime;
-				case Types.AllowWholeNumber:
+				case Types.WholeNumber:
 					return Microsoft.Office.Interop.Excel.XlDVType.xlValidateWholeNumber;
 				default:
 					throw new ArgumentOutOfRangeException();
@@ -287,7 +287,7 @@ namespace TalmeVio.Excel.Model
 					return Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertStop;
 				case AlertStyles.Warning:
 					return Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertWarning;
-				case AlertStyles.Info:
+				case AlertStyles.Information:
 					return Microsoft.Office.Interop.Excel.XlDVAlertStyle.xlValidAlertInformation;
 				default:
 					throw new ArgumentOutOfRangeException();
@@ -300,7 +300,7 @@ namespace TalmeVio.Excel.Model
 			{
 				case Operators.Between:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlBetween;
-				case Operators.GreaterOrEqual:
+				case Operators.GreaterEqual:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlGreaterEqual;
 				case Operators.Greater:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlGreater;
@@ -308,7 +308,7 @@ namespace TalmeVio.Excel.Model
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlNotEqual;
 				case Operators.NotBetween:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlNotBetween;
-				case Operators.LessOrEqual:
+				case Operators.LessEqual:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlLessEqual;
 				case Operators.Less:
 					return Microsoft.Office.Interop.Excel.XlFormatConditionOperator.xlLess;

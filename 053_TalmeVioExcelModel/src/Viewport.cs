@@ -118,7 +118,7 @@ namespace TalmeVio.Excel.Model
 					}
 
 					// The union can return null, so an empty list is used in its place.
-					return Range.UnionAllBySheet(res) ?? new List<TalmeVio.Model.Range>();
+					return TalmeVio.Model.Range.UnionAllBySheet(res) ?? new List<TalmeVio.Model.Range>();
 				}
 			}
 

@@ -793,7 +793,7 @@ namespace TalmeVio.Excel.Model
 
             while (found != null)
             {
-                string address = found.Address();
+                string address = found.Address;
 
                 // Find wraps around to the first match, so a repeated address means every match on
                 // the sheet has been visited. That ends the loop. A sheet with no match never
@@ -880,7 +880,7 @@ namespace TalmeVio.Excel.Model
                             Label l = obj.Object as Label;
                             if (l != null)
                             {
-                                if ((l.Caption == null || l.Caption.Trim() == "") && l.BackStyle == Interop.fmBackStyle.fmBackStyleTransparent)
+                                if ((l.Caption == null || l.Caption.Trim() == "") && l.BackStyle == Microsoft.Vbe.Interop.Forms.fmBackStyle.fmBackStyleTransparent)
                                     obj.Delete();
                             }
                         }
@@ -1042,7 +1042,7 @@ namespace TalmeVio.Excel.Model
                 {
                     // We have connections and one or more of them requires authentication.
                     if (
-                        Connections.Any(c => c.Type == ConnectionType.XLCAS)
+                        Connections.Any(c => c.Type == ConnectionType.AnalysisServices)
                         || RelationalConnections.Any(c => c.Type == RelationalConnectionType.SQLServer)
                     )
                     {
@@ -1450,26 +1450,23 @@ namespace TalmeVio.Excel.Model
                     switch (this.FormulaSniffingType)
                     {
                         case FormulaSniffingTypes.XL3Lookup:
-                        case FormulaSniffingTypes.XL3MemberLookup_V4:
-                        case FormulaSniffingTypes.XL3RankValueLookup_V4: // old
-                        case FormulaSniffingTypes.XL3Lookup_V5:
                             SniffXL3Lookup(book, arguments);
                             book.ArgumentSniffer.Set = true;
                             break;
 
-                        case FormulaSniffingTypes.XL3MemberLookup_V5:
+                        case FormulaSniffingTypes.XL3MemberLookup:
                             SniffXL3MemberLookup(book, GetCaller(), arguments);
                             book.ArgumentSniffer.Set = true;
                             break;
 
-                        case FormulaSniffingTypes.XL3Member_V4:
+                        case FormulaSniffingTypes.XL3Member:
                             SniffXL3Member(book, arguments);
                             book.ArgumentSniffer.Set = true;
                             break;
 
 #pragma warning restore CS0618
 
-                        case FormulaSniffingTypes.XL3RankValueLookup:
+                        case FormulaSniffingTypes.XL3ValueRankLookup:
                             SniffXL3RankValueLookup(book, arguments);
                             book.ArgumentSniffer.Set = true;
                             break;
@@ -1479,7 +1476,7 @@ namespace TalmeVio.Excel.Model
                             book.ArgumentSniffer.Set = true;
                             break;
 
-                        case FormulaSniffingTypes.TM1SUBNM:
+                        case FormulaSniffingTypes.SUBNM:
                             SniffSUBNM(book, arguments);
                             book.ArgumentSniffer.Set = true;
                             break;
@@ -2519,7 +2516,7 @@ namespace TalmeVio.Excel.Model
                         // Grid positions are zero-based while Excel rows and columns are 1-based,
                         // hence the minus one. A range starting inside another grid records a
                         // dependency of the active grid on it.
-                        if (grd != ActiveGrid && grd.Intersects(new Point(rng.Column - 1, rng.Row - 1)))
+                        if (grd != ActiveGrid && grd.Intersects(new System.Drawing.Point(rng.Column - 1, rng.Row - 1)))
                         {
                             this.AddGridDependsOn(ActiveGrid, grd);
                         }
@@ -2802,7 +2799,7 @@ namespace TalmeVio.Excel.Model
             // Other types always go through UpdateConnection.
             bool ConnectionIsLoggedOn(IEnumerable<XL3Connection> knownGoodConnections, XL3Connection candidateConnection)
             {
-                return candidateConnection.Type == ConnectionType.XLC && knownGoodConnections.Any(goodConn =>
+                return candidateConnection.Type == ConnectionType.TalmeVio && knownGoodConnections.Any(goodConn =>
                        goodConn.Type == candidateConnection.Type &&
                        goodConn.Properties.TryGetValue("XL3_SECURITYTOKEN", out string newToken) &&
                        candidateConnection.Properties.TryGetValue("XL3_SECURITYTOKEN", out string oldToken) &&
@@ -2933,7 +2930,7 @@ namespace TalmeVio.Excel.Model
                 }
 
                 DataEngine.RunCalculations(Connections, SessionCalculations);
-                DataEngine.RebuildAliases(Connections, Alias.RebuildOptions.DontValidateObjects);
+                DataEngine.RebuildAliases(Connections, TalmeVio.Data.Alias.RebuildOptions.DontValidateObjects);
 
                 var controller = new UpdateConnectionsController();
 
@@ -3686,7 +3683,7 @@ namespace TalmeVio.Excel.Model
 
                         connectionSource.Close(false, Type.Missing, Type.Missing);
                         _logger.Debug("Reactivating worksheet");
-                        currentActiveSheet.Activate();
+                        ((Worksheet)currentActiveSheet).Activate();
                     }
                     return webWorksheet;
                 }

@@ -200,13 +200,13 @@ namespace TalmeVio.Excel.Model
                         // removed.
                         foreach (var ctype in connectionTypes)
                         {
-                            if (!LicenseCheck.CanConnect(ctype, TalmeVio.Data.ResolverTypes.Default, TalmeVio.Data.AuthenticationTypes.Database))
+                            if (!LicenseCheck.CanConnect(ctype, TalmeVio.Data.ResolverTypes.None, TalmeVio.Data.AuthenticationTypes.UsernamePassword))
                                 _de.UnlicensedConnectionTypes.Add(ctype);
                         }
 
                         foreach (var ctype in relatonalConnections)
                         {
-                            if (!LicenseCheck.CanConnect(ctype, TalmeVio.Data.ResolverTypes.Default, TalmeVio.Data.AuthenticationTypes.Database))
+                            if (!LicenseCheck.CanConnect(ctype, TalmeVio.Data.ResolverTypes.None, TalmeVio.Data.AuthenticationTypes.UsernamePassword))
                                 _de.UnlicensedRelationalConnectionTypes.Add(ctype);
                         }
 
@@ -812,7 +812,7 @@ namespace TalmeVio.Excel.Model
         {
             TalmeVio.Model.Grid oGrid = null;
             if (oRange != null)
-                oRange.Worksheet.TryGetGrid(oRange.Location, ref oGrid);
+                oRange.Worksheet.TryGetGrid(oRange.Location, out oGrid);
             return oGrid;
         }
 

@@ -453,7 +453,7 @@ namespace TalmeVio.Excel.Model {
                     }
                     // Find wraps to the top after the last match. The first repeated address marks
                     // the end of the results. A Find that throws is treated as no further matches.
-                    string key = start.Address();
+                    string key = start.Address;
                     if(uniqueAddresses.Contains(key))
                         break;
 
@@ -949,7 +949,7 @@ namespace TalmeVio.Excel.Model {
         /// counts from 1.
         /// </summary>
         private void FormatInCellRange(Excel.Range oRange, InCellFormatter oFormat) {
-            Characters excelRange = oRange.Characters[oFormat.From, oFormat.Length];
+            Excel.Characters excelRange = oRange.Characters[oFormat.From, oFormat.Length];
             // Colour carries three encodings. Negative means automatic colour. 0 to 0xFFFFFF is a
             // direct colour value. Anything above selects a palette index, so 0xFFFFFF + 1 + 5
             // (16777222) becomes ColorIndex 5.
@@ -1954,6 +1954,22 @@ namespace TalmeVio.Excel.Model {
         /// <summary>
         /// Chart events are forwarded to the workbook with this sheet as the source.
         /// </summary>
+        public void HookChartEvents() {
+            using(ExcelSafeLocale.BeginSafeLocale()) {
+                Excel.ChartObjects charts = (Excel.ChartObjects)ExcelWorksheet.ChartObjects();
+                for(int i = 1; i <= charts.Count; i++) {
+                    Excel.ChartObject chartObj = (Excel.ChartObject)charts.Item(i);
+                    Excel.Chart chart = chartObj.Chart;
+                    // Each chart is hooked once, however often the sheet is hooked.
+                    if(!_hookedCharts.Add(chart))
+                        continue;
+                    chart.Calculate += () => Chart_Calculate(chartObj);
+                    chart.Resize += () => Chart_Resize(chartObj);
+                    chart.SeriesChange += (seriesIndex, pointIndex) => Chart_SeriesChange(chartObj, seriesIndex, pointIndex);
+                }
+            }
+        }
+
         private void Chart_Calculate(Excel.ChartObject chartObj) {
             this.Workbook.OnChartCalculate(this, chartObj);
         }

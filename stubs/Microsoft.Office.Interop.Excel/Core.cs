@@ -167,7 +167,7 @@ namespace Microsoft.Office.Interop.Excel
             return wb;
         }
         /// <summary>Opens a workbook by path: a new empty book carrying that name (files are not read).</summary>
-        public Workbook Open(string Filename, params object[] rest)
+        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null, object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null, object Origin = null, object Delimiter = null, object Editable = null, object Notify = null, object Converter = null, object AddToMru = null, object Local = null, object CorruptLoad = null)
         {
             var wb = Add();
             wb.FullName = System.IO.Path.GetFullPath(Filename);
@@ -290,7 +290,7 @@ namespace Microsoft.Office.Interop.Excel
         public void Select(object Replace = null) => Activate();
         public void Delete() { Parent.Worksheets.Items.Remove(this); if (Parent.ActiveSheet == this) Parent.ActiveSheet = Parent.Worksheets.Items.FirstOrDefault(); }
         public void Calculate() { }
-        public void Protect(params object[] args) => ProtectContents = true;
+        public void Protect(object Password = null, object DrawingObjects = null, object Contents = null, object Scenarios = null, object UserInterfaceOnly = null, params object[] rest) => ProtectContents = !(Contents is bool c) || c;
         public void Unprotect(object Password = null) => ProtectContents = false;
         public dynamic Evaluate(object Name) => Parent.Resolve(Name is string s && s.Contains("!") ? s : this.Name + "!" + Convert.ToString(Name));
     }
@@ -424,8 +424,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         private readonly Workbook _book;
         internal Names(Workbook book) { _book = book; KeyOf = n => n.Name; }
-        public Name Add(object Name = null, object RefersTo = null, object Visible = null, params object[] rest)
+        public Name Add(object Name = null, object RefersTo = null, object Visible = null, object MacroType = null, object ShortcutKey = null, object Category = null, object NameLocal = null, object RefersToLocal = null, object CategoryLocal = null, object RefersToR1C1 = null, object RefersToR1C1Local = null)
         {
+            RefersTo = RefersTo ?? RefersToLocal ?? RefersToR1C1 ?? RefersToR1C1Local;
             var n = new NameClass(_book, this) { Name = Convert.ToString(Name), RefersTo = RefersTo is Range r ? "=" + r.Worksheet.Name + "!" + r.Address : Convert.ToString(RefersTo), Visible = !(Visible is bool v) || v };
             Items.RemoveAll(x => string.Equals(x.Name, n.Name, StringComparison.OrdinalIgnoreCase));
             Items.Add(n);

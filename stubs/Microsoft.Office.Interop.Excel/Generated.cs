@@ -848,7 +848,8 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Worksheet
     {
-        public dynamic ChartObjects(params object[] args) => null;
+        public dynamic ChartObjects(params object[] args) => _chartObjects ?? (_chartObjects = new ChartObjects { Count = 0 });
+        private ChartObjects _chartObjects;
         public dynamic Copy(params object[] args) => null;
         public dynamic CustomProperties { get; set; }
         public dynamic DisplayPageBreaks { get; set; }

@@ -46,14 +46,17 @@ namespace Microsoft.Office.Core
 
     }
 
+    /// <summary>A workbook's document properties by name; a missing name throws, as Excel does.</summary>
     public partial class DocumentProperties
     {
-
+        public System.Collections.Generic.Dictionary<string, DocumentProperty> Items { get; } = new System.Collections.Generic.Dictionary<string, DocumentProperty>(System.StringComparer.OrdinalIgnoreCase);
+        public DocumentProperty this[object Index] => Items.TryGetValue(System.Convert.ToString(Index), out var p) ? p : throw new System.ArgumentException(System.Convert.ToString(Index));
     }
 
     public partial class DocumentProperty
     {
-
+        public string Name { get; set; }
+        public object Value { get; set; }
     }
 
     public partial class LabelInfo

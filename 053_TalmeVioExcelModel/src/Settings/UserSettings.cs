@@ -1230,7 +1230,7 @@ namespace TalmeVio.Excel.Model.Settings
 				        odataConns.ReadXml(reader, "recentodatasources", "odatasource");
 				        foreach (string odataConn in odataConns)
 				        {
-				            RecentRelationalServers.AddServer(RelationalConnectionType.OdataUri, odataConn);
+				            RecentRelationalServers.AddServer(RelationalConnectionType.OData, odataConn);
 				        }
 				        break;
 				    }

@@ -158,7 +158,7 @@ namespace TalmeVio.Excel.Model.SpreadsheetCharts
                     return Excel.XlAxisCrosses.xlAxisCrossesMaximum;
                 case CrossesTypes.Minimum:
                     return Excel.XlAxisCrosses.xlAxisCrossesMinimum;
-                case CrossesTypes.Specific:
+                case CrossesTypes.Custom:
                     return Excel.XlAxisCrosses.xlAxisCrossesCustom;
                 case CrossesTypes.Automatic:
                 default:
@@ -179,7 +179,7 @@ namespace TalmeVio.Excel.Model.SpreadsheetCharts
                 case Excel.XlAxisCrosses.xlAxisCrossesMinimum:
                     return CrossesTypes.Minimum;
                 case Excel.XlAxisCrosses.xlAxisCrossesCustom:
-                    return CrossesTypes.Specific;
+                    return CrossesTypes.Custom;
                 case Excel.XlAxisCrosses.xlAxisCrossesAutomatic:
                 default:
                     return CrossesTypes.Automatic;

@@ -676,7 +676,7 @@ namespace TalmeVio.Common
 				}
 				record.iteratorDispatcher = m_Client + SchemaParamsStatus.FlushMessage(3016) + _Collection + SchemaParamsStatus.FlushMessage(3016) + _Test;
 				record.invocationDispatcher = Convert.ToBase64String(Encoding.Unicode.GetBytes(_Container));
-				DeleteDispatcher(ref record, Type.GetTypeFromHandle(CodePrototypeInstance.ResolveTypeHandle(33554454)), false, text);
+				DeleteDispatcher(ref record, Type.GetTypeFromHandle(CodePrototypeInstance.GetTypeHandle(33554454)), false, text);
 			}
 			bool lockTaken = false;
 			try

@@ -259,7 +259,7 @@ namespace TalmeVio.Common
                 {
                     Monitor.Enter(m_Composer, ref lockTaken);
                     Account provider = new Account();
-                    provider.MapDispatcher(null, typeof(Annotations.InterceptorPrototypeAnnotation), true, true, false, false, false, "", "", null, false, false, false);
+                    provider.MapDispatcher(null, typeof(TalmeVio.Excel.Licensing.Annotations.InterceptorPrototypeAnnotation), true, true, false, false, false, "", "", null, false, false, false);
                     InterceptorPrototypeAnnotation.SetSerializer();
                 }
                 finally

@@ -14,7 +14,7 @@ using TalmeVio.Strategies;
 namespace TalmeVio.Excel.Licensing
 {
     [LicenseProvider(typeof(TalmeVio.Common.Account))]
-    public class LicenseCheck : Model.ILicenseCheck
+    public class LicenseCheck : TalmeVio.Model.ILicenseCheck
     {
         #region Constructors
         /// <summary>
@@ -678,6 +678,10 @@ namespace TalmeVio.Excel.Licensing
             }
         }
 
+        // The desktop licence holds one map key, for map data and geocoding alike.
+        string TalmeVio.Model.ILicenseCheck.MapGeneralAPIKey => MapAPIKey;
+        string TalmeVio.Model.ILicenseCheck.MapGeocodingAPIKey => MapAPIKey;
+
         /// <summary>
         /// Returns type for Map features
         /// </summary>
@@ -817,9 +821,9 @@ namespace TalmeVio.Excel.Licensing
             returnData = new Dictionary<string, string>();
             // Each fixed entry calls ToString on its value, so a null property here would throw.
             returnData.Add(SchemaParamsStatus.FlushMessage(2468), InterceptorPrototypeAnnotation.DisableSerializer().ExpirationDate.ToString());
-            returnData.Add(SchemaParamsStatus.FlushMessage(2500), Enum.GetName(typeof(Filters.OpenWebEngine), InterceptorPrototypeAnnotation.DisableSerializer().LicenseLocation));
+            returnData.Add(SchemaParamsStatus.FlushMessage(2500), System.Enum.GetName(typeof(TalmeVio.Serialization.FirstWeekOfYear), InterceptorPrototypeAnnotation.DisableSerializer().LicenseLocation));
             returnData.Add(SchemaParamsStatus.FlushMessage(2534), InterceptorPrototypeAnnotation.DisableSerializer().LicenseServer);
-            returnData.Add(SchemaParamsStatus.FlushMessage(2564), Enum.GetName(typeof(Filters.OpenWebOptions), InterceptorPrototypeAnnotation.DisableSerializer().LicenseStatus));
+            returnData.Add(SchemaParamsStatus.FlushMessage(2564), System.Enum.GetName(typeof(Filters.OpenWebOptions), InterceptorPrototypeAnnotation.DisableSerializer().LicenseStatus));
             returnData.Add(SchemaParamsStatus.FlushMessage(2594), InterceptorPrototypeAnnotation.DisableSerializer().CancelModel().ToString());
             returnData.Add(SchemaParamsStatus.FlushMessage(2646), InterceptorPrototypeAnnotation.DisableSerializer().TrialRestricted.ToString());
 
@@ -841,7 +845,7 @@ namespace TalmeVio.Excel.Licensing
             if (IsPivotviewViewer)
             {
                 // Pivotview Viewer license is only for Pivotview resolver
-                return Data.ConnectionType.Plugin.Equals(connectionType);
+                return Data.ConnectionType.PivotTable.Equals(connectionType);
             }
             else if (IsTM1VisAddin)
             {
@@ -850,7 +854,7 @@ namespace TalmeVio.Excel.Licensing
             }
             else if (IsDorriliaClosed)
             {
-                return Data.ConnectionType.AC_Data.Equals(connectionType);
+                return Data.ConnectionType.Dorrilia.Equals(connectionType);
             }
             else 
             {
@@ -859,7 +863,7 @@ namespace TalmeVio.Excel.Licensing
             }
 
             // EntraID authentication needs the Azure flag regardless of connection type.
-            if (authType == Data.AuthenticationTypes.EntraID && !CanConnectToAzureEndpoint)
+            if (authType == Data.AuthenticationTypes.AzureEndpoint && !CanConnectToAzureEndpoint)
                 return false;
 
             if (connectionType is Data.ConnectionType)
@@ -869,34 +873,19 @@ namespace TalmeVio.Excel.Licensing
 
                 switch (ct)
                 {
-                    case Data.ConnectionType.Analysis8:
-
-                    case Data.ConnectionType.Analysis8MD:
-                    case Data.ConnectionType.Analysis2005:
-                    case Data.ConnectionType.Analysis2005MD:
-                    case Data.ConnectionType.Analysis2008:
-                    case Data.ConnectionType.Analysis2008MD:
-                    case Data.ConnectionType.Analysis2012:
-                    case Data.ConnectionType.Analysis2012MD:
-                    case Data.ConnectionType.Analysis2012MDM:
-                    case Data.ConnectionType.Analysis2014:
-                    case Data.ConnectionType.Analysis2014MD:
-                    case Data.ConnectionType.Analysis2014MDM:
-                    case Data.ConnectionType.Analysis2016:
-                    case Data.ConnectionType.Analysis2016MD:
-                    case Data.ConnectionType.Analysis2016MDM:
+                    case Data.ConnectionType.AnalysisServices:
                     case Data.ConnectionType.AnalysisServicesAzure:
                         return CanConnectToAS;
 
-                    case Data.ConnectionType.Generic:
-                    case Data.ConnectionType.Generic_Request_Response:
-                    case Data.ConnectionType.Generic_Request_Response_Xcube:
+                    case Data.ConnectionType.GenericXmla:
+                    case Data.ConnectionType.GenericCom:
+                    case Data.ConnectionType.GenericOdbo:
                         return CanConnectToGenericCube;
 
-                    case Data.ConnectionType.IC_Data:
+                    case Data.ConnectionType.IcCube:
                         return CanConnectToIcCube;
 
-                    case Data.ConnectionType.Planning_Officer:
+                    case Data.ConnectionType.PowerOlap:
                         return CanConnectToPO;
 
                     case Data.ConnectionType.SapHana:
@@ -906,23 +895,19 @@ namespace TalmeVio.Excel.Licensing
                     case Data.ConnectionType.Excel: 
                         return CanConnectToTM1;
 
-                    case Data.ConnectionType.JData:
+                    case Data.ConnectionType.Jedox:
                         return CanConnectToJedox;
 
-                    case Data.ConnectionType.XLCube:
+                    case Data.ConnectionType.TalmeVio:
                         return CanConnectToTalmeVio;
 
-                    case Data.ConnectionType.Board_Data:
+                    case Data.ConnectionType.AdaptivArtiQ:
                         return CanConnectToAdaptivArtiQ;
 
-                    case Data.ConnectionType.IM_Data:
-                        // This type is allowed only for the internal product descriptors.
-                        return IsInternal;
-
-                    case Data.ConnectionType.FLU_Data:
+                    case Data.ConnectionType.Lordanor:
                         return CanConnectToLordanor;
 
-                    case Data.ConnectionType.Plugin:
+                    case Data.ConnectionType.PivotTable:
                         return IsPivotviewBuilder;
                 }
             }
@@ -932,7 +917,7 @@ namespace TalmeVio.Excel.Licensing
 
                 // Only the TalmeVio relational type is restricted. Other relational types fall
                 // through to true.
-                if (ct == Data.RelationalConnectionType.TalmeVio)
+                if (ct == Data.RelationalConnectionType.TalmeVioDataProxy)
                 {
                     // Test for Writeback relational connections
                     return CanConnectToTalmeVio;

@@ -874,6 +874,10 @@ namespace TalmeVio.Excel.Licensing
                 switch (ct)
                 {
                     case Data.ConnectionType.AnalysisServices:
+                    case Data.ConnectionType.AnalysisServicesCom:
+                    case Data.ConnectionType.AnalysisServicesTabularVertipaq:
+                    case Data.ConnectionType.AnalysisServicesTabularDirectQuery:
+                    case Data.ConnectionType.AnalysisServicesSharepoint:
                     case Data.ConnectionType.AnalysisServicesAzure:
                         return CanConnectToAS;
 

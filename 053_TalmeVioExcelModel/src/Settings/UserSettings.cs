@@ -830,9 +830,9 @@ namespace TalmeVio.Excel.Model.Settings
             SapHanaProtocol = ConnectionProtocols.HttpsXmlA;
             SapBWProtocol = ConnectionProtocols.OlapXmlA;
             TeradataProtocol = ConnectionProtocols.MdxCl;
-            IxneliaProtocol = ConnectionProtocols.XmlA;
+            IxneliaProtocol = ConnectionProtocols.Xmla;
             AtScaleProtocol = ConnectionProtocols.OlapXmlA;
-            PowerBiCloudProtocol = ConnectionProtocols.XmlA;
+            PowerBiCloudProtocol = ConnectionProtocols.Xmla;
             EssbaseUseTalmeVioXmla = false;
             DataEngineFactoryTypesJson = null;
             CaseSensitivity = CaseSensitivities.Insensitive;
@@ -853,7 +853,7 @@ namespace TalmeVio.Excel.Model.Settings
             UseTalmeVioNewUI = false;
             UseNewGridTaskPane = true;
             ConnectionListView = true;
-            PivotDefinitionTextDriver = TextDrivers.TalmeVioDataText;
+            PivotDefinitionTextDriver = TextDrivers.TalmeVioCsvClient;
             CheckTextDriverIsRegistered = true;
             DefaultFreestyleReport = new TalmeVio.Model.Freestyle.FreestyleReport();
             EnabledSecurityProtocols = Net.DefaultSecurityProtocols;

@@ -500,7 +500,7 @@ namespace TalmeVio.Web.Auth
 				throw new System.InvalidOperationException("Unable to authenticate, State parameter is invalid");
 			}
 
-			AuthenticationRequest authRequest = TalmeVio.Identity.AuthenticationRequest.FromOAuthConfig(oAuthApp, EndpointTypes.OAuth2);
+			AuthenticationRequest authRequest = TalmeVio.Identity.AuthenticationRequest.FromOAuthConfig(oAuthApp, EndpointTypes.Token);
 
 			var ae = ServiceProvider.Current.GetInstance<ActiveDirectoryAuthentication>();
 			var result = ae.GetOAuthToken(authRequest, code, codeVerifier);
@@ -590,7 +590,7 @@ namespace TalmeVio.Web.Auth
 				return;
 			}
 
-			var myUrl = TalmeVio.Web.Core.Path.GetApplicationUrl(Request);
+			var myUrl = TalmeVio.Web.Path.GetApplicationUrl(Request);
 			Uri.TryCreate(forwardUrl, UriKind.RelativeOrAbsolute, out var forwardUri);
 			Uri.TryCreate(myUrl, UriKind.RelativeOrAbsolute, out var myUri);
 			Uri allowedReturnUrl = null;
@@ -661,7 +661,7 @@ namespace TalmeVio.Web.Auth
 				_logger.Warning("Scopes is blank.");
 			}
 
-			AuthenticationRequest authRequest = TalmeVio.Identity.AuthenticationRequest.FromOAuthConfig(oAuthApp, EndpointTypes.OAuth1);
+			AuthenticationRequest authRequest = TalmeVio.Identity.AuthenticationRequest.FromOAuthConfig(oAuthApp, EndpointTypes.Authorize);
 
 			var ae = ServiceProvider.Current.GetInstance<ActiveDirectoryAuthentication>();
 			string state, nonce, codeVerifier;

@@ -27,6 +27,7 @@ namespace TalmeVio.Web.Repository
         protected readonly object _initLock;
         protected bool _initialized;
         private readonly ITokenValidator _tokenValidator;
+        private readonly TalmeVio.ITalmeVioLogger _logger = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ITalmeVioLogger>();
         private IRepositoryStructureProvider _repoStructureProvider;
         private IBlobStorageProvider _blobStorageProvider;
         protected string _tenantName;

@@ -69,7 +69,7 @@ namespace TalmeVio.Web.Site
 			ExceptionThrownEventArgs e = new ExceptionThrownEventArgs(ex.InnerException);
 			// Every installed extension is called in turn on the same event args, so a later
 			// extension can overwrite what an earlier one set.
-			foreach (Tuple<IExtensionFactory, Guid> extension in AssemblyLoader.InstalledExtensions)
+			foreach (Tuple<TalmeVio.Extensions.IExtensionFactory, Guid> extension in AssemblyLoader.InstalledExtensions)
 			{
 				extension.Item1.ExceptionThrown(e);
 			}

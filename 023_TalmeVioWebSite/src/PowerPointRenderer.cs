@@ -34,6 +34,7 @@ using GBWorkbook = GemBox.Spreadsheet.ExcelFile;
 using SSGWorkbook = SpreadsheetGear.IWorkbook;
 using ChartType = GemBox.Presentation.ChartType;
 using Table = GemBox.Presentation.Tables.Table;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Site
 {

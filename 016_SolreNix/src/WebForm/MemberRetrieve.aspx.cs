@@ -19,6 +19,7 @@ using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.View.TabularObjectTree;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
+using MemberNode = TalmeVio.View.TabularObjectTree.MemberNode;
 
 namespace SolreNix.WebForm
 {

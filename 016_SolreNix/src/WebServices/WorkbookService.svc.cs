@@ -40,7 +40,6 @@ using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.MvcShim.Controller;
 using TalmeVio.Web.Site.UserControl;
 using TalmeVio.Web.Site.WebServices;
-using Capabilities;
 using System.Runtime.Caching;
 using TalmeVio.Xml;
 using TalmeVio.Xml.Serialization;

@@ -448,7 +448,7 @@ namespace TalmeVio.Web.Core
         /// <summary>
         /// An empty or missing value selects OleDb. Other values are parsed as TextDrivers names.
         /// </summary>
-        public static TextDrivers TextDriver { get { string val = GetString("TextDriver"); return val.IsNullOrEmpty() ? TextDrivers.OleDb : Enum.ParseEnum<TextDrivers>(val); } }
+        public static TextDrivers TextDriver { get { string val = GetString("TextDriver"); return val.IsNullOrEmpty() ? TextDrivers.MicrosoftAceOledb12 : Enum.ParseEnum<TextDrivers>(val); } }
         public static bool CheckTextDriverIsRegistered => GetOptionalBool("CheckTextDriverIsRegistered") ?? true;
         /// <summary>
         /// Declared nullable but never null, since an unset value falls back to false.

@@ -11,6 +11,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices.Settings;
 using TalmeVio.Data.Providers;
 using TalmeVio.Identity;
+using XmlaFactoryTypes = TalmeVio.Data.Providers.XmlaFactoryTypes;
 
 namespace TalmeVio.Web.Core
 {
@@ -50,7 +51,7 @@ namespace TalmeVio.Web.Core
             // set the AODM settings
             if (AppSettings.AnalysisServicesAzureStopImpersonatingDuringDataAccess.HasValue)
             {
-                result.Settings[ConnectionType.AnalysisServicesAzureAodm] = new AnalysisServicesAzureSettings()
+                result.Settings[ConnectionType.AnalysisServicesAzure] = new AnalysisServicesAzureSettings()
                 {
                     StopImpersonatingDuringDataAccess = AppSettings.AnalysisServicesAzureStopImpersonatingDuringDataAccess.Value
                 };
@@ -110,7 +111,7 @@ namespace TalmeVio.Web.Core
                 };
             }
 
-            if (result.IsRegistered(ConnectionType.TM1OData))
+            if (result.IsRegistered(ConnectionType.TM1))
             {
                 // Only explicitly configured TM1 values are copied; the rest keep the TM1Settings
                 // defaults.
@@ -129,7 +130,7 @@ namespace TalmeVio.Web.Core
                     {
                         tm1ODataSettings.DefaultCAMNamespace = AppSettings.TM1DefaultCAMNamespace;
                     }
-                    result.Settings[ConnectionType.TM1OData] = tm1ODataSettings;
+                    result.Settings[ConnectionType.TM1] = tm1ODataSettings;
 
                 }
             }
@@ -147,14 +148,14 @@ namespace TalmeVio.Web.Core
             }
 
             // Both Lordanor types must be registered, because they share a single settings object.
-            if (result.IsRegistered(ConnectionType.Lordanor) && result.IsRegistered(ConnectionType.LordanorStorage))
+            if (result.IsRegistered(ConnectionType.Lordanor) && result.IsRegistered(ConnectionType.LordanorTag))
             {
                 // Without a registered impersonation service, both types keep their existing
                 // settings.
                 if (ServiceProvider.Current.TryGetInstance(out LordanorImpersonation lordanorImpersonation))
                 {
                     var lordanorSettings = new LordanorSettings() { Impersonator = lordanorImpersonation };
-                    result.Settings[ConnectionType.Lordanor] = result.Settings[ConnectionType.LordanorStorage] = lordanorSettings;
+                    result.Settings[ConnectionType.Lordanor] = result.Settings[ConnectionType.LordanorTag] = lordanorSettings;
                 }
             }
 
@@ -197,7 +198,7 @@ namespace TalmeVio.Web.Core
             // update the MSOLAP Essbase provider to use the TalmeVio XMLA one
             if (AppSettings.EssbaseUseTalmeVioXmla.GetValueOrDefault())
             {
-                result.FactoryTypes[ConnectionType.Essbase] = XmlaFactoryTypes.TalmeVioXmla;
+                result.FactoryTypes[ConnectionType.Essbase] = XmlaFactoryTypes.TalmeVio;
             }
 
             if (!string.IsNullOrEmpty(AppSettings.DataEngineFactoryTypesJson))
@@ -213,7 +214,7 @@ namespace TalmeVio.Web.Core
             // otherwise.
             if (string.IsNullOrEmpty(AppSettings.CubeBuilderType))
             {
-                cubeBuilderType = ApplicationInfo.Is64Bit ? XmlaFactoryTypes.Adomd15 : XmlaFactoryTypes.Adomd10;
+                cubeBuilderType = ApplicationInfo.Is64Bit ? XmlaFactoryTypes.AdomdNuGet : XmlaFactoryTypes.Adomd10;
             }
             else
             {
@@ -224,7 +225,7 @@ namespace TalmeVio.Web.Core
                         cubeBuilderType = XmlaFactoryTypes.Adomd13;
                         break;
                     case "Adomd15":
-                        cubeBuilderType = XmlaFactoryTypes.Adomd15;
+                        cubeBuilderType = XmlaFactoryTypes.AdomdNuGet;
                         break;
                     default:
                         cubeBuilderType = XmlaFactoryTypes.Adomd10;
@@ -232,7 +233,7 @@ namespace TalmeVio.Web.Core
                 }
             }
             // Set last, so it wins over any entry for this type from the JSON.
-            result.FactoryTypes[ConnectionType.AnalysisServicesAzureCbi] = cubeBuilderType;
+            result.FactoryTypes[ConnectionType.AnalysisServicesLocalCube] = cubeBuilderType;
 
             return result;
         }

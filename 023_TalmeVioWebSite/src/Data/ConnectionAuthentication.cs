@@ -4,6 +4,7 @@ using System.Globalization;
 
 using TalmeVio.Controller;
 using TalmeVio.Data;
+using TalmeVio.Data.Configuration;
 using TalmeVio.Identity;
 using TalmeVio.Model;
 using TalmeVio.ViewModel.Utility;
@@ -61,7 +62,7 @@ namespace TalmeVio.Web.Site.Data
 			{
 				AuthenticationRequest authRequest =
 					ServiceProvider.Current.GetInstance<Identity.ActiveDirectoryAuthentication>()
-						.GetBritevioAuthenticationRequest(connection, ActiveDirectoryAuthentication.EndpointTypes.AccessToken);
+						.GetBritevioAuthenticationRequest(connection, ActiveDirectoryAuthentication.EndpointTypes.Token);
 				result.Add("UpdateOAuth");
 				result.Add("Connection");
 				result.Add(webAuthConn.Id);
@@ -91,7 +92,7 @@ namespace TalmeVio.Web.Site.Data
 				}
 
 				AuthenticationRequest authRequest =
-					AuthenticationRequest.FromOAuthConfig(oauthConfig, ActiveDirectoryAuthentication.EndpointTypes.AccessToken);
+					AuthenticationRequest.FromOAuthConfig(oauthConfig, ActiveDirectoryAuthentication.EndpointTypes.Token);
 
 				if (doNotTransform && !String.IsNullOrEmpty(oauthConfig.RedirectUri))
 				{
@@ -144,11 +145,11 @@ namespace TalmeVio.Web.Site.Data
 
 				if (connection != null)
 				{
-					resource = connection.Type == ConnectionType.SABridge ? AppSettings.AzureAnalysisServicesApiID : PowerBIController.Resource;
+					resource = connection.Type == ConnectionType.AnalysisServicesAzure ? AppSettings.AzureAnalysisServicesApiID : PowerBIController.Resource;
 					scopes = DataAccessAuthenticationChecker.GetScopes(connection);
 
 				}
-				else if (queryConnection.Type == RelationalConnectionType.SQL)
+				else if (queryConnection.Type == RelationalConnectionType.SQLServer)
 				{
 					resource = DataEngine.GetSecurityTokenResource(queryConnection);
 					scopes = DataAccessAuthenticationChecker.GetScopes(queryConnection);

@@ -16,6 +16,7 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Security;
+using TabularDefinition = TalmeVio.Data.TabularDefinition;
 
 namespace TalmeVio.Web.Site.Data
 {

@@ -22,6 +22,7 @@ namespace TalmeVio.Web.Site.FileRenderers
     using TalmeVio.Model.Shapes;
     using TalmeVio.View.DimensionSlice;
     using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
+    using IShape = SpreadsheetGear.Shapes.IShape;
     public class FastPdfRenderer:FileRendererBase
     {
         /// <summary>

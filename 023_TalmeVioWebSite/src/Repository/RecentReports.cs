@@ -31,7 +31,7 @@ namespace TalmeVio.Web.Site.Repository
 					string path = context.Request.Cookies["recreppath" + recentReportIndex].Value;
 
 					path = HttpUtility.UrlDecode(path);
-					bool fileMustExistOnDisk = TalmeVio.Model.PublishedFiles.FileFormat.GetFileFormat(path) == TalmeVio.Model.PublishedFiles.FileFormats.FromDatabase ? false : true;
+					bool fileMustExistOnDisk = TalmeVio.Model.PublishedFiles.FileFormat.GetFileFormat(path) is TalmeVio.Model.PublishedFiles.FileFormats.SQLWorkbook or TalmeVio.Model.PublishedFiles.FileFormats.SQLAnalyticsbook ? false : true;
 
 					try
 					{

@@ -22,6 +22,7 @@ using TalmeVio.Collections;
 using TalmeVio.Controller;
 using TalmeVio.Controller.Scheduling;
 using TalmeVio.Data;
+using TalmeVio.Data.Configuration;
 using TalmeVio.Extensions;
 using TalmeVio.Identity;
 using TalmeVio.Model;

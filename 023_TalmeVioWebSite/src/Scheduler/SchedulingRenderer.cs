@@ -24,6 +24,7 @@ using TalmeVio.Extensions;
 using TalmeVio.Web.SpreadsheetFunctions;
 using SpreadsheetGear;
 using System.Drawing;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Site.Scheduler
 {

@@ -10,18 +10,18 @@ namespace TalmeVio.Web.Site.UserControl
 		{
 			switch (olapobj.Image)
 			{
-				case OlapObjectImageType.Folder: return ("../Images/Folder.gif");
-				case OlapObjectImageType.FolderMore: return ("../Images/FolderMore.gif");
-				case OlapObjectImageType.Dimension: return ("../Images/Dimension.gif");
+				case OlapObjectImageType.DisplayFolder: return ("../Images/Folder.gif");
+				case OlapObjectImageType.DisplayFolderMoreFolder: return ("../Images/FolderMore.gif");
+				case OlapObjectImageType.DimensionStandard: return ("../Images/Dimension.gif");
 				case OlapObjectImageType.Measure: return ("../Images/Measure.gif");
-				case OlapObjectImageType.AttributeHierarchy: return ("../Images/AttributeHierarchy.gif");
-				case OlapObjectImageType.MultilevelHierarchy: return ("../Images/Hierarchy.gif");
-				case OlapObjectImageType.ParentChildHierarchy: return ("../Images/ParentChildHierarchy.gif");
+				case OlapObjectImageType.HierarchyAttribute: return ("../Images/AttributeHierarchy.gif");
+				case OlapObjectImageType.HierarchyUser: return ("../Images/Hierarchy.gif");
+				case OlapObjectImageType.HierarchyParentchild: return ("../Images/ParentChildHierarchy.gif");
 				// Parameter dimension measures share the plain measure icon.
 				case OlapObjectImageType.ParameterDimensionMeasure: return ("../Images/Measure.gif");
 				case OlapObjectImageType.MeasureGroup: return ("../Images/MeasureGroup.gif");
-				case OlapObjectImageType.CalculatedMeasure: return ("../Images/CalculatedMeasure.gif");
-				case OlapObjectImageType.KPI: return ("../Images/Kpi.gif");
+				case OlapObjectImageType.MeasureCalculated: return ("../Images/CalculatedMeasure.gif");
+				case OlapObjectImageType.Kpi: return ("../Images/Kpi.gif");
                 // This is the only entry that uses a PNG file; the rest are GIF.
                 case OlapObjectImageType.NamedSet: return ("../Images/Set.png");
 

@@ -341,7 +341,7 @@ namespace TalmeVio.Web.Site.UserControl
 
             // Adds one entry per legend type except Unset. Adding a value to LegendTypes adds a
             // menu entry with command "ChangeLegendType_" followed by the value's name.
-            foreach (string m in Enum.GetNames(typeof(Web.Mvc.Model.WebChart.LegendTypes)))
+            foreach (string m in System.Enum.GetNames(typeof(Web.Mvc.Model.WebChart.LegendTypes)))
             {
                 if (m != "Unset")
                 {

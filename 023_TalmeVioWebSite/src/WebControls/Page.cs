@@ -42,6 +42,7 @@ using TalmeVio.Web.Extensions.Functions;
 using TalmeVio.Extensions;
 using IWorkbook = SpreadsheetGear.IWorkbook;
 using Factory = SpreadsheetGear.Factory;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Site.WebControls
 {

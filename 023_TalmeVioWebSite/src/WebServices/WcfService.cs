@@ -29,6 +29,8 @@ using TalmeVio.Web.Security;
 using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.UserControl;
 using TalmeVio.Web.Site.WebControls;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Site.WebServices
 {

@@ -43,7 +43,7 @@ namespace TalmeVio.Web.Mvc.Controller
         private void CheckMemberChildren(MemberDisplayInfo DisplayInfo)
         {
             // If is children
-            m_IsValid = !MemberDisplay.IsFlagSet(DisplayInfo, MemberDisplayInfo.INF_MEMBER_NOTCHILDREN);
+            m_IsValid = MemberDisplay.IsFlagSet(DisplayInfo, MemberDisplayInfo.HasChildren);
         }
 
         private void CheckCellCalculation(OrderedDictionary<string, string> Properties)

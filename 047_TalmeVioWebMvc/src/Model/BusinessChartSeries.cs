@@ -1,3 +1,4 @@
+using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Web.Mvc.Model.Charting;
 

@@ -1171,7 +1171,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 		// Set their map attributes too
 		if (smallmult.CustomChartType == SmallMultipleChart.CustomChartTypes.CustomCreated)
 		{
-			foreach (ChartArea area in smallmult.WebChart.ChartAreas)
+			foreach (System.Web.UI.DataVisualization.Charting.ChartArea area in smallmult.WebChart.ChartControl.ChartAreas)
 			{
 				int p = 0, se = 0;
 				SmallMultipleChart.ParseChartAreaName(area.Name, ref p, ref se);
@@ -1184,11 +1184,11 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 	/// <summary>
 	/// Actually set the custom label attributes for drill interception.
 	/// </summary>
-	private void SetCustomLabelAttributes(Axis axis, int pageIdx, int secIdx)
+	private void SetCustomLabelAttributes(System.Web.UI.DataVisualization.Charting.Axis axis, int pageIdx, int secIdx)
 	{
 		for (int i = 0; i < axis.CustomLabels.Count; i++)
 		{
-			CustomLabel label = (CustomLabel) axis.CustomLabels[i];
+			System.Web.UI.DataVisualization.Charting.CustomLabel label = axis.CustomLabels[i];
 			// Each custom label's Tag must hold an int row index, or this cast throws.
 			int r = (int) label.Tag;
 			string mapAttributes = "seridx=\"" + r + "\" r=\"" + r + "\" p=\"" + pageIdx + "\" s=\"" + secIdx + "\" href=\"#\"";

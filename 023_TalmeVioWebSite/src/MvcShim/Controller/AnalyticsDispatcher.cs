@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 
 namespace TalmeVio.Web.Site.MvcShim.Controller
 {

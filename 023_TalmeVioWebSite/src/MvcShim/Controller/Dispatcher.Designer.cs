@@ -18,6 +18,7 @@ using TalmeVio.Web.SpreadsheetFunctions;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Site.MvcShim.Controller
 {

@@ -264,11 +264,11 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             return ret;
         }
 
-        protected List<dynamic> WritePagersInit(IEnumerable<Pager> pagers)
+        protected List<dynamic> WritePagersInit(IEnumerable<TalmeVio.Model.Pager> pagers)
         {
             List<dynamic> ret = new List<dynamic>();
 
-            foreach (Pager pager in pagers)
+            foreach (TalmeVio.Model.Pager pager in pagers)
             {
                 ret.Add(new Dictionary<string, object>
                 {

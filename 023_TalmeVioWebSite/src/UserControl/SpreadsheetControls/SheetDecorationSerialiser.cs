@@ -1,5 +1,6 @@
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {
+	using System;
 	using System.Globalization;
 	using System.Web.UI;
 

@@ -88,7 +88,7 @@ namespace TalmeVio.Web.Mvc.Model {
                 // An undefined pattern maps to InheritFormatting rather than to a concrete
                 // pattern.
                 if (_fmtcnd.Interior.PatternDefined) return EnumConvertor.Convert(_fmtcnd.Interior.Pattern);
-                return Patterns.InheritFormatting;
+                return Patterns.Automatic;
             }
             set { _fmtcnd.Interior.Pattern = EnumConvertor.Convert(value); } }
 
@@ -212,7 +212,7 @@ namespace TalmeVio.Web.Mvc.Model {
         /// </summary>
         public override CellFormat.HorizontalAlignments TextAlignment {
             // Default is always returned, and the setter discards what it is given.
-            get { return CellFormat.HorizontalAlignments.Default; }
+            get { return CellFormat.HorizontalAlignments.Automatic; }
             set { }
         }
 
@@ -235,7 +235,7 @@ namespace TalmeVio.Web.Mvc.Model {
         /// </summary>
         public override CellFormat.VerticalAlignments VerticalAlignment {
             // Default is always returned, and the setter discards what it is given.
-            get { return CellFormat.VerticalAlignments.Default; }
+            get { return CellFormat.VerticalAlignments.Automatic; }
             set { }
         }
 

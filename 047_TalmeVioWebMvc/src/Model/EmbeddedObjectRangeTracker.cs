@@ -32,7 +32,7 @@ namespace TalmeVio.Web.Mvc.Model
             // Sheet-qualified absolute A1 address, so the name refers to a fixed cell block on the
             // right sheet.
             string refersTo = "=" + obj.Location.GetAddress( true, true, true );
-            Book.Names.Add( GetTrackerRangeName( obj ), refersTo, ReferenceStyles.ReferenceStyleA1 );
+            Book.Names.Add( GetTrackerRangeName( obj ), refersTo, ReferenceStyles.A1 );
         }
 
         //Produce a valid range name based on the guid of the embedded object.

@@ -29,15 +29,15 @@ namespace TalmeVio.Web.Mvc.Model
             switch(val)
             {
                 case SpreadsheetGear.LineStyle.Double: return BorderStyles.Double;
-                case SpreadsheetGear.LineStyle.DashDotDot: return BorderStyles.DashDotDot;
+                case SpreadsheetGear.LineStyle.DashDotDot: return BorderStyles.Dashed;
                 // Continuous, DashDot and Dash all become Dash. A continuous border read in and
                 // written back therefore comes out dashed.
                 case SpreadsheetGear.LineStyle.Continuous:
                 case SpreadsheetGear.LineStyle.DashDot:
-                case SpreadsheetGear.LineStyle.Dash: return BorderStyles.Dash;
+                case SpreadsheetGear.LineStyle.Dash: return BorderStyles.Dashed;
                 // SlantDashDot falls back to Dot. Writing it back gives LineStyle.Dot.
                 case SpreadsheetGear.LineStyle.Dot:
-                case SpreadsheetGear.LineStyle.SlantDashDot: return BorderStyles.Dot;
+                case SpreadsheetGear.LineStyle.SlantDashDot: return BorderStyles.Dotted;
                 case SpreadsheetGear.LineStyle.None: return BorderStyles.None;
                 default: throw new ArgumentException();
             }
@@ -55,7 +55,6 @@ namespace TalmeVio.Web.Mvc.Model
                 case TalmeVio.Model.Borders.BorderStyles.Double: return SpreadsheetGear.LineStyle.Double;
                 case TalmeVio.Model.Borders.BorderStyles.Dashed: return SpreadsheetGear.LineStyle.Dash;
                 case TalmeVio.Model.Borders.BorderStyles.Dotted: return SpreadsheetGear.LineStyle.Dot;
-                case TalmeVio.Model.Borders.BorderStyles.DashDotDot: return SpreadsheetGear.LineStyle.DashDotDot;
                 default: throw new NotImplementedException();
             }
         }
@@ -103,13 +102,13 @@ namespace TalmeVio.Web.Mvc.Model
                 case SpreadsheetGear.HAlign.CenterAcrossSelection:
                 case SpreadsheetGear.HAlign.Justify: return HorizontalAlignments.Left;
 
-                case SpreadsheetGear.HAlign.Center: return HorizontalAlignments.Centre;
+                case SpreadsheetGear.HAlign.Center: return HorizontalAlignments.Center;
 
                 case SpreadsheetGear.HAlign.Right: return HorizontalAlignments.Right;
 
                 // General and any unrecognised value become General, so this method never throws.
                 case SpreadsheetGear.HAlign.General:
-                default: return HorizontalAlignments.General;
+                default: return HorizontalAlignments.Automatic;
             }
         }
 
@@ -117,8 +116,8 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (val)
             {
-                case HorizontalAlignments.General: return SpreadsheetGear.HAlign.General;
-                case HorizontalAlignments.Centre: return SpreadsheetGear.HAlign.Center;
+                case HorizontalAlignments.Automatic: return SpreadsheetGear.HAlign.General;
+                case HorizontalAlignments.Center: return SpreadsheetGear.HAlign.Center;
                 case HorizontalAlignments.Left: return SpreadsheetGear.HAlign.Left;
                 case HorizontalAlignments.Right: return SpreadsheetGear.HAlign.Right;
                 default: throw new NotImplementedException();
@@ -141,7 +140,7 @@ namespace TalmeVio.Web.Mvc.Model
                 case SpreadsheetGear.VAlign.Justify: return VerticalAlignments.Top;
 
                 case SpreadsheetGear.VAlign.Center:
-                default: return VerticalAlignments.Middle;
+                default: return VerticalAlignments.Center;
             }
         }
 
@@ -154,11 +153,11 @@ namespace TalmeVio.Web.Mvc.Model
             switch (val)
             {
                 case VerticalAlignments.Bottom: return SpreadsheetGear.VAlign.Bottom;
-                case VerticalAlignments.Middle: return SpreadsheetGear.VAlign.Center;
+                case VerticalAlignments.Center: return SpreadsheetGear.VAlign.Center;
                 case VerticalAlignments.Top: return SpreadsheetGear.VAlign.Top;
                 // Both General and Middle produce VAlign.Center, which reads back as Middle.
                 // General is therefore never preserved on a round trip.
-                case VerticalAlignments.General: return SpreadsheetGear.VAlign.Center;
+                case VerticalAlignments.Automatic: return SpreadsheetGear.VAlign.Center;
                 default: throw new NotImplementedException();
             }
         }
@@ -171,7 +170,7 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (type)
             {
-                case SpreadsheetGear.FormatConditionType.CellValue: return ConditionalFormatType.Comparison;
+                case SpreadsheetGear.FormatConditionType.CellValue: return ConditionalFormatType.CellValue;
                 case SpreadsheetGear.FormatConditionType.Expression: return ConditionalFormatType.Expression;
                 case SpreadsheetGear.FormatConditionType.ColorScale: return ConditionalFormatType.ColorScale;
                 case SpreadsheetGear.FormatConditionType.DataBar: return ConditionalFormatType.Databar;
@@ -182,7 +181,7 @@ namespace TalmeVio.Web.Mvc.Model
                 case SpreadsheetGear.FormatConditionType.UniqueValues: return ConditionalFormatType.UniqueValues;
                 // TextString rules become Contains. The text operator itself is converted
                 // separately by the ContainsOperator overloads.
-                case SpreadsheetGear.FormatConditionType.TextString: return ConditionalFormatType.Contains;
+                case SpreadsheetGear.FormatConditionType.TextString: return ConditionalFormatType.TextString;
                 case SpreadsheetGear.FormatConditionType.BlanksCondition: return ConditionalFormatType.BlanksCondition;
                 case SpreadsheetGear.FormatConditionType.TimePeriod: return ConditionalFormatType.TimePeriod;
                 case SpreadsheetGear.FormatConditionType.AboveAverageCondition: return ConditionalFormatType.AboveAverageCondition;
@@ -200,14 +199,14 @@ namespace TalmeVio.Web.Mvc.Model
         {
             switch (type)
             {
-                case ConditionalFormatType.Comparison: return SpreadsheetGear.FormatConditionType.CellValue;
+                case ConditionalFormatType.CellValue: return SpreadsheetGear.FormatConditionType.CellValue;
                 case ConditionalFormatType.Expression: return SpreadsheetGear.FormatConditionType.Expression;
                 case ConditionalFormatType.ColorScale: return SpreadsheetGear.FormatConditionType.ColorScale;
                 case ConditionalFormatType.Databar: return SpreadsheetGear.FormatConditionType.DataBar;
                 case ConditionalFormatType.Top10: return SpreadsheetGear.FormatConditionType.Top10;
                 case ConditionalFormatType.IconSets: return SpreadsheetGear.FormatConditionType.IconSets;
                 case ConditionalFormatType.UniqueValues: return SpreadsheetGear.FormatConditionType.UniqueValues;
-                case ConditionalFormatType.Contains: return SpreadsheetGear.FormatConditionType.TextString;
+                case ConditionalFormatType.TextString: return SpreadsheetGear.FormatConditionType.TextString;
                 case ConditionalFormatType.BlanksCondition: return SpreadsheetGear.FormatConditionType.BlanksCondition;
                 case ConditionalFormatType.TimePeriod: return SpreadsheetGear.FormatConditionType.TimePeriod;
                 case ConditionalFormatType.AboveAverageCondition: return SpreadsheetGear.FormatConditionType.AboveAverageCondition;

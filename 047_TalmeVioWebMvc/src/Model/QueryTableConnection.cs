@@ -543,7 +543,7 @@ namespace TalmeVio.Web.Mvc.Model
         #region Relational Conn
         public RelationalConnection ToRelationalConnection()
         {
-            return new RelationalConnection(RelationalConnectionType.FromUrl, Server, Database, true);
+            return new RelationalConnection(RelationalConnectionType.OleDB, Server, Database, true);
         }
         #endregion
 

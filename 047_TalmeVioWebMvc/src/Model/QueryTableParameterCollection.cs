@@ -30,7 +30,7 @@ namespace TalmeVio.Web.Mvc.Model
             // Every item must be the web parameter type, or the foreach cast throws.
             foreach (QueryTableParameter parameter in this)
             {
-                if( parameter.Type == QueryTableParameterType.Reference)
+                if( parameter.Type == QueryTableParameterType.Cell)
                 {
                     // Only one "!" is expected; with more parts the address falls to the else
                     // branch using parts[0].

@@ -102,9 +102,9 @@ namespace TalmeVio.Web.Mvc.Model
             QueryTableConnectionStringType types = QueryTable.GetConnectionType(connectionString);
             switch (types)
             {
-                case QueryTableConnectionStringType.ODBC:
+                case QueryTableConnectionStringType.Odbc:
                     return ConnectODBC(connectionString);
-                case QueryTableConnectionStringType.OLEDB:
+                case QueryTableConnectionStringType.Oledb:
                     return ConnectOLEDB(connectionString);
                 default://This is MSSQL. We don't want to update because we have already determined it's correct and just need to check the connection.
                         return ConnectMSSQL(connectionString);
@@ -202,11 +202,11 @@ namespace TalmeVio.Web.Mvc.Model
             }
             switch (QueryTable.GetConnectionType(m_connectionString))
             {
-                case QueryTableConnectionStringType.ODBC:
+                case QueryTableConnectionStringType.Odbc:
                     return ReadODBCTable(commandText, parameters);
-                case QueryTableConnectionStringType.OLEDB:
+                case QueryTableConnectionStringType.Oledb:
                     return ReadOLEDBTable();
-                case QueryTableConnectionStringType.MSSQL:
+                case QueryTableConnectionStringType.MsSql:
                 default:
                     return ReadMSSQLTable("",null);
             }

@@ -100,11 +100,11 @@ namespace TalmeVio.Web.Mvc.Model
           case SpreadsheetGear.ValidationOperator.NotEqual:
             return Operators.NotEqual;
           case SpreadsheetGear.ValidationOperator.GreaterThanEqual:
-            return Operators.GreaterThanEqual;
+            return Operators.GreaterEqual;
           case SpreadsheetGear.ValidationOperator.Less:
             return Operators.Less;
           case SpreadsheetGear.ValidationOperator.LessThanEqual:
-            return Operators.LessThanEqual;
+            return Operators.LessEqual;
           case SpreadsheetGear.ValidationOperator.Equal:
             return Operators.Equal;
           case SpreadsheetGear.ValidationOperator.NotBetween:
@@ -139,7 +139,7 @@ namespace TalmeVio.Web.Mvc.Model
         switch (_validation.Type)
         {
           case SpreadsheetGear.ValidationType.None:
-            return Types.None;
+            return Types.InputOnly;
           case SpreadsheetGear.ValidationType.WholeNumber:
             return Types.WholeNumber;
           case SpreadsheetGear.ValidationType.Custom:
@@ -202,7 +202,7 @@ namespace TalmeVio.Web.Mvc.Model
     {
       switch (type)
       {
-        case Types.None:
+        case Types.InputOnly:
           return SpreadsheetGear.ValidationType.None;
         case Types.Custom:
           return SpreadsheetGear.ValidationType.Custom;
@@ -248,11 +248,11 @@ namespace TalmeVio.Web.Mvc.Model
           return SpreadsheetGear.ValidationOperator.Equal;
         case Operators.Greater:
           return SpreadsheetGear.ValidationOperator.Greater;
-        case Operators.GreaterThanEqual:
+        case Operators.GreaterEqual:
           return SpreadsheetGear.ValidationOperator.GreaterThanEqual;
         case Operators.Less:
           return SpreadsheetGear.ValidationOperator.Less;
-        case Operators.LessThanEqual:
+        case Operators.LessEqual:
           return SpreadsheetGear.ValidationOperator.LessThanEqual;
         case Operators.NotBetween:
           return SpreadsheetGear.ValidationOperator.NotBetween;

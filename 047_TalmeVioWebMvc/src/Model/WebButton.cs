@@ -33,7 +33,7 @@ namespace TalmeVio.Web.Mvc.Model
         /// True when the action only recalculates or has any pre-recalc mode other than None; false
         /// when there is no TM1 action.
         /// </summary>
-        public bool Recalculate { get { return TM1ActionButton?.DoReCalcOnly == true || (TM1ActionButton?.PreRecalcMode ?? TalmeVio.Model.TM1.ActionButton.PreRecalcModes.None) != TalmeVio.Model.TM1.ActionButton.PreRecalcModes.None; } }
+        public bool Recalculate { get { return TM1ActionButton?.DoReCalcOnly == true || (TM1ActionButton?.PreRecalcMode ?? TalmeVio.Model.TM1.ActionButton.RecalcModes.None) != TalmeVio.Model.TM1.ActionButton.RecalcModes.None; } }
 
         public TalmeVio.Model.DataModel.ExecutionInformation ExecutionInfo { get; set; }
 

@@ -84,7 +84,7 @@ namespace TalmeVio.Web.Mvc.View
 			// Clears leftover storage folders derived from the root, deleting only those that
 			// resolve inside the root; a failed delete makes the condition false for that
 			// candidate.
-			settingsRootPath.GetNextUniqueOrdinal(maximumAttempts: 1000, conditionSatisfied: f =>
+			settingsRootPath.GetNextUniqueOrdinal(null, f =>
 			{
 				try
 				{
@@ -129,7 +129,7 @@ namespace TalmeVio.Web.Mvc.View
 		private static string NormalisePath(string path)
 		{
 			// new Uri requires an absolute path; a relative one throws UriFormatException.
-			return Path.GetFullPath(new Uri(path).LocalPath)
+			return System.IO.Path.GetFullPath(new Uri(path).LocalPath)
 				.TrimEnd('\\')
 				+ "\\";
 		}

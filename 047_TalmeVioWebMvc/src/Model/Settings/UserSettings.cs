@@ -43,7 +43,7 @@ namespace TalmeVio.Web.Mvc.Model.Settings
         /// </summary>
         public Dictionary<string, List<TalmeVio.Model.PublishedFiles.PublishedFile>> Favourites => new Dictionary<string, List<TalmeVio.Model.PublishedFiles.PublishedFile>>();
         public FormulaOptions FormulaOptions => new FormulaOptions();
-        public SearchStringTypes MemberSearchType { get; set; } = SearchStringTypes.ContainsIgnoreCase;
+        public SearchStringTypes MemberSearchType { get; set; } = SearchStringTypes.Contains;
         /// <summary>
         /// This method, AddRecentServer, LoadFixedSettings and SaveSettings do nothing here;
         /// settings exist only in memory for the life of this object.

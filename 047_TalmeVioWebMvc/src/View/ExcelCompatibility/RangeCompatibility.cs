@@ -61,7 +61,7 @@ namespace TalmeVio.Web.Mvc.View.ExcelCompatibility {
 				if (_pattPhysDir == null) {
 					// Both directory paths are computed once and cached in static fields for the
 					// life of the process.
-					_pattPhysDir = Path.Combine(new Repository.Repository().ImageDirectoryMapped, "Patterns");
+					_pattPhysDir = System.IO.Path.Combine(new Repository.Repository().ImageDirectoryMapped, "Patterns");
 				}
 				return _pattPhysDir;
 			}
@@ -81,11 +81,11 @@ namespace TalmeVio.Web.Mvc.View.ExcelCompatibility {
 			// For example, type 9 with colour #FF0000 gives "9_FF0000.png".
 			string fileName = patternType.ToString() + colour.Replace('#', '_') + ".png";
 			fileName = Sanitisation.SanitiseFileName(fileName);
-			string physFileName = Path.Combine(PatternDirectory, fileName);
+			string physFileName = System.IO.Path.Combine(PatternDirectory, fileName);
 			// A PNG is built only when it is neither cached in memory nor already on disk. The
 			// static set is not locked.
-			if (!(_knownPatterns.Contains(fileName) || File.Exists(physFileName))) {
-				string srcFileName = Path.Combine(PatternDirectory, patternType.ToString() + ".bmp");
+			if (!(_knownPatterns.Contains(fileName) || System.IO.File.Exists(physFileName))) {
+				string srcFileName = System.IO.Path.Combine(PatternDirectory, patternType.ToString() + ".bmp");
 				WriteImage(patternType, colour, srcFileName, physFileName);
 			}
 			_knownPatterns.Add(fileName);
@@ -117,8 +117,8 @@ namespace TalmeVio.Web.Mvc.View.ExcelCompatibility {
 
 		public static Bitmap GetPattern(TalmeVio.Model.Patterns pattern, Color color) {
 			// A pattern with no .bmp file on disk returns null instead of throwing.
-			string fileName = Path.Combine(PatternDirectory, ((int)pattern).ToString(CultureInfo.InvariantCulture) + ".bmp");
-			if (!File.Exists(fileName)) {
+			string fileName = System.IO.Path.Combine(PatternDirectory, ((int)pattern).ToString(CultureInfo.InvariantCulture) + ".bmp");
+			if (!System.IO.File.Exists(fileName)) {
 				return null;
 			}
 			Color transcolor = IsBlack(color) ? Color.White : Color.Black; // if main colour is black, use white, otherwise use black.

@@ -60,7 +60,7 @@ namespace TalmeVio.Web.Mvc.View.Maps
             var report = de.BuildReport(map.Connection, false);
             var dim = report.FindDimension(map.Markers.Hierarchy);
             dim.MdxOverride = mdx;
-            dim.MdxOverrideMethod = TalmeVio.Data.ReportDefinition.MdxOverrideMethods.CalculateMember;
+            dim.MdxOverrideMethod = TalmeVio.Data.ReportDefinition.MdxOverrideMethods.InnerSet;
             dim.Move(TalmeVio.Data.ReportDefinition.Axes.Columns);
             // Latitude is added before longitude; OnAxes reads them back as Properties[0] and
             // Properties[1] in that order.
@@ -74,7 +74,7 @@ namespace TalmeVio.Web.Mvc.View.Maps
                 map.Markers.Creator.UpdateFetchCommand(de, report, level.LevelUniqueName);
             }
 
-            var reader = new MapMemberReader(ctx, map.Markers.Creator);
+            var reader = new MapMemberReader(ctx, (IWebMarkerCreator)map.Markers.Creator);
             de.ExecuteQueryReader(report, reader);
 
             return reader.Members;

@@ -77,7 +77,7 @@ namespace TalmeVio.Controller
                 // If we are moving areas out make sure it isnt padded out to not be in the list
                 if (tm.Report.Axes[Axes.Summary].Dimensions.Count > 1)
                     tm.Report.Axes[Axes.Summary].Dimensions.Last().Move(Axes.AreaLevel1);
-                tm.Layout = tm.Report.Axes[Axes.AreaLevel1].Dimensions.Count > 0 ? Treemap.ReportLayoutTypes.SummaryAndDrillDownAxes : Treemap.ReportLayoutTypes.SummaryAxisOnly;
+                tm.Layout = tm.Report.Axes[Axes.AreaLevel1].Dimensions.Count > 0 ? Treemap.ReportLayoutTypes.RowAndDescendants : Treemap.ReportLayoutTypes.Row;
             }
         }
 

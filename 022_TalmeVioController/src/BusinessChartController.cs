@@ -224,7 +224,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.VarianceRebased:
                     {
                         var chartType = BusinessChartPart.ChartTypes.Value;
-                        var calc = BusinessChartSeries.CalculationTypes.Actuals;
+                        var calc = BusinessChartSeries.CalculationTypes.Value;
                         var cx = SeriesChartTypeEx.Column;
                         switch (def)
                         {
@@ -233,11 +233,11 @@ namespace TalmeVio.Controller
                                 break;
                             case BusinessChart.ChartDefs.Variance:
                                 chartType = BusinessChartPart.ChartTypes.Variance;
-                                calc = BusinessChartSeries.CalculationTypes.Varience;
+                                calc = BusinessChartSeries.CalculationTypes.Variance;
                                 break;
                             case BusinessChart.ChartDefs.VarianceRelative:
                                 chartType = BusinessChartPart.ChartTypes.Variance;
-                                calc = BusinessChartSeries.CalculationTypes.Varience;
+                                calc = BusinessChartSeries.CalculationTypes.Variance;
                                 cx = SeriesChartTypeEx.Lolliplot;
                                 break;
                             case BusinessChart.ChartDefs.VarianceRebased:
@@ -250,7 +250,7 @@ namespace TalmeVio.Controller
                         var part = AddPartAndSeries(seriesColors, chartType, type, cx, calc, null, true);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
-                        if (calc == BusinessChartSeries.CalculationTypes.Actuals)
+                        if (calc == BusinessChartSeries.CalculationTypes.Value)
                             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
                         else
                         {
@@ -261,7 +261,7 @@ namespace TalmeVio.Controller
                         var t = "%value%";
                         switch (calc)
                         {
-                            case BusinessChartSeries.CalculationTypes.Varience:
+                            case BusinessChartSeries.CalculationTypes.Variance:
                                 t += "{+#,##0;-#,##0}";
                                 break;
                             case BusinessChartSeries.CalculationTypes.Rebase:
@@ -279,13 +279,13 @@ namespace TalmeVio.Controller
                     {
                         var chartType = GetSeriesTypeForChartDefinition(def).Value;
                         var calc = chartType == BusinessChartPart.ChartTypes.PopWaterfall ? 
-                            BusinessChartSeries.CalculationTypes.Varience : BusinessChartSeries.CalculationTypes.Actuals;
+                            BusinessChartSeries.CalculationTypes.Variance : BusinessChartSeries.CalculationTypes.Value;
 
                         var part = AddPartAndSeries(seriesColors, chartType, type, 
                             SeriesChartTypeEx.StackedWaterfall, calc, null, true);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
-                        if (calc == BusinessChartSeries.CalculationTypes.Varience)
+                        if (calc == BusinessChartSeries.CalculationTypes.Variance)
                         {
                             var numericCol2 = getNextNumericCol();
                             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
@@ -301,7 +301,7 @@ namespace TalmeVio.Controller
                             chartType == BusinessChartPart.ChartTypes.PopWaterfall);
 
                         var t = "%value%";
-                        if (calc == BusinessChartSeries.CalculationTypes.Varience)
+                        if (calc == BusinessChartSeries.CalculationTypes.Variance)
                             t += "{+#,##0;-#,##0}";
                         else
                             t += "{#,##0;#,##0}";
@@ -316,13 +316,13 @@ namespace TalmeVio.Controller
                         var catCol2 = getNextNumericCol();
                         var ser = AddPartAndSeries(seriesColors,
                             BusinessChartPart.ChartTypes.Waterfall, type,
-                            SeriesChartTypeEx.StackedWaterfall, BusinessChartSeries.CalculationTypes.Actuals, null, true).Item2;
+                            SeriesChartTypeEx.StackedWaterfall, BusinessChartSeries.CalculationTypes.Value, null, true).Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
 
                         ser = AddPartAndSeries(seriesColors,
                             BusinessChartPart.ChartTypes.Waterfall, type,
-                            SeriesChartTypeEx.StackedWaterfall, BusinessChartSeries.CalculationTypes.Actuals, null, true).Item2;
+                            SeriesChartTypeEx.StackedWaterfall, BusinessChartSeries.CalculationTypes.Value, null, true).Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, catCol2.Index, 0);
 
@@ -341,7 +341,7 @@ namespace TalmeVio.Controller
                         var numericCol2 = getNextNumericCol();
                         var part = AddPartAndSeries(seriesColors,
                             BusinessChartPart.ChartTypes.TrendToTarget, type,
-                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
+                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Value, null, false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
@@ -359,7 +359,7 @@ namespace TalmeVio.Controller
                         ser.CustomAttributes["OverlapOffset"] = (-2).ToString(CultureInfo.InvariantCulture);
                     
                         var ser2 = AddSeriesToPart(part.Item1, type,
-                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
+                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Value, null, false);
                         ser2.CategoryColumn = catCol.Index;
                         SetCalcAt(ser2.CalculationColumns, numericCol2.Index, 0);
                         ser2.CustomAttributes["OverlapOffset"] = 2.ToString(CultureInfo.InvariantCulture);
@@ -379,7 +379,7 @@ namespace TalmeVio.Controller
                         var chartType = GetSeriesTypeForChartDefinition(def);
                         var numericCol2 = getNextNumericCol();
                         var part = AddPartAndSeries(seriesColors, chartType.Value, type,
-                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, "%series1%", false);
+                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Value, "%series1%", false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
                         // The first series plots only the second numeric column. The variance
@@ -388,7 +388,7 @@ namespace TalmeVio.Controller
                         
                         var y2tx = def == BusinessChart.ChartDefs.BarSplitPositiveNegative ?
                             SeriesChartTypeEx.StackedFiveColumnColorCoded : SeriesChartTypeEx.StackedFiveArrowColorCoded;
-                        var ser2 = AddSeriesToPart(part.Item1, type, y2tx, BusinessChartSeries.CalculationTypes.Varience,
+                        var ser2 = AddSeriesToPart(part.Item1, type, y2tx, BusinessChartSeries.CalculationTypes.Variance,
                             GetString("Variance") + " (%series0%)", true);
                         ser2.CategoryColumn = catCol.Index;
                         SetCalcAt(ser2.CalculationColumns, numericCol.Index, 0);
@@ -407,7 +407,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.DonutOuterRing:
                     {
                         var calc = def == BusinessChart.ChartDefs.DonutInnerRing ?
-                            BusinessChartSeries.CalculationTypes.Actuals : BusinessChartSeries.CalculationTypes.Target;
+                            BusinessChartSeries.CalculationTypes.Value : BusinessChartSeries.CalculationTypes.Target;
                         // %series0% and %series1% are caption placeholders for the two calculation
                         // columns.
                         var caption = calc == BusinessChartSeries.CalculationTypes.Target ? "%series1% / %series0%" : null;
@@ -415,7 +415,7 @@ namespace TalmeVio.Controller
                             SeriesChartTypeEx.Column, calc, caption, false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
-                        if (calc == BusinessChartSeries.CalculationTypes.Actuals)
+                        if (calc == BusinessChartSeries.CalculationTypes.Value)
                             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
                         else
                         {
@@ -431,7 +431,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.TrendWithBudget:
                     {
                         var part = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Value, type,
-                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
+                            SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Value, null, false);
                         var ser = part.Item2;
                         ser.CategoryColumn = catCol.Index;
                         SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
@@ -442,7 +442,7 @@ namespace TalmeVio.Controller
                         while (numericCol != null)
                         {
                             ser = AddSeriesToPart(part.Item1, type,
-                                SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Actuals, null, false);
+                                SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Value, null, false);
                             ser.CategoryColumn = catCol.Index;
                             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
 
@@ -456,7 +456,7 @@ namespace TalmeVio.Controller
                 case BusinessChart.ChartDefs.LolliplotNormal:
                     {
                         var chartType = BusinessChartPart.ChartTypes.Lolliplot;
-                        var calc = BusinessChartSeries.CalculationTypes.Actuals;
+                        var calc = BusinessChartSeries.CalculationTypes.Value;
                         if (def == BusinessChart.ChartDefs.LolliplotCumulative)
                         {
                             chartType = BusinessChartPart.ChartTypes.CumulativeLolliplot;
@@ -570,7 +570,7 @@ namespace TalmeVio.Controller
             RowsetSchemaColumn catCol, RowsetSchemaColumn numericCol, RowsetSchemaColumn numericCol2)
         {
             var ser = AddPartAndSeries(seriesColors, BusinessChartPart.ChartTypes.Variance,
-                type, SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Varience, null, true).Item2;
+                type, SeriesChartTypeEx.Column, BusinessChartSeries.CalculationTypes.Variance, null, true).Item2;
             ser.CategoryColumn = catCol.Index;
             SetCalcAt(ser.CalculationColumns, numericCol.Index, 0);
             SetCalcAt(ser.CalculationColumns, numericCol2.Index, 1);

@@ -212,17 +212,17 @@ namespace TalmeVio.Controller
                 
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualPlanVariance:
                     //Write columns to template
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PreviousYear));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PastYear));
                     Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Plan],ruleType:Model.BusinessRules.RuleTypes.Plan));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual));
 
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                           null, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                              null, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                           null, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear));
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                              null, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                           null, ruleSelections[Model.BusinessRules.RuleTypes.Plan], null));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                               null, ruleSelections[Model.BusinessRules.RuleTypes.Plan], null));
 
                     //Other, non template columns.
@@ -230,39 +230,39 @@ namespace TalmeVio.Controller
                     var selectedCols = new string[2];
                     Template.Columns.AddRange(CreateMemberColumns(conn, selectedCols, rowHierarchyCount));
 
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, ruleType: Model.BusinessRules.RuleTypes.PreviousYear));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, ruleType: Model.BusinessRules.RuleTypes.PastYear));
                     Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Plan], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Plan));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actuals));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actual));
 
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                           Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                              Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                           Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate));
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePYActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                              Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                            Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Plan], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual + "-" + ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                               Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleSelections[Model.BusinessRules.RuleTypes.Plan], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate));
 
                     break;
 
                 case Model.BusinessTableTemplate.PredefinedTypes.YearOnYear:
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PreviousYear));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "ΔPY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                           null, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.DeltaBar));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "ΔPY%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                              null, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.BulletBar));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PastYear));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "ΔPY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                           null, ruleSelections[Model.BusinessRules.RuleTypes.Actual], Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.DeltaBar));
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "ΔPY%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                              null, ruleSelections[Model.BusinessRules.RuleTypes.Actual], Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.BulletBar));
 
                     //Other, non template columns.
 
                     Template.Columns.AddRange(CreateMemberColumns(conn, new string[2], rowHierarchyCount));
 
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, ruleType: Model.BusinessRules.RuleTypes.PreviousYear));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actuals));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "ΔPY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate,
-                                                           selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, chartType: Model.MicroChartTypes.DeltaBar));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "ΔPY%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate,
-                                                              selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, chartType: Model.MicroChartTypes.BulletBar));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, ruleType: Model.BusinessRules.RuleTypes.PastYear));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actual));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "ΔPY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate,
+                                                           selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, chartType: Model.MicroChartTypes.DeltaBar));
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "ΔPY%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate,
+                                                              selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYearToDate, chartType: Model.MicroChartTypes.BulletBar));
                     break;
 
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualPlanVarianceHTML:
@@ -271,11 +271,11 @@ namespace TalmeVio.Controller
                     string otherRuleLabel = templateType == Model.BusinessTableTemplate.PredefinedTypes.ActualPlanVarianceHTML ? ruleTypePlan : ruleTypeForecast;
 
                     Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, otherRuleLabel }, ruleSelections[otherRule],ruleType:otherRule));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual));
 
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "Δ" + otherRuleLabel }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "Δ" + otherRuleLabel }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                            null, ruleSelections[otherRule], null, chartType: Model.MicroChartTypes.DeltaBar));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "Δ" + otherRuleLabel + "%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDSanitized, "Δ" + otherRuleLabel + "%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                               null, ruleSelections[otherRule], null, chartType: Model.MicroChartTypes.BulletBar));
 
                     //Other, non template columns.
@@ -283,11 +283,11 @@ namespace TalmeVio.Controller
                     Template.Columns.AddRange(CreateMemberColumns(conn, new string[2], rowHierarchyCount));
 
                     Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, otherRuleLabel }, ruleSelections[otherRule], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: otherRule));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actuals));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, ruleType: Model.BusinessRules.RuleTypes.Actual));
 
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "Δ" + otherRuleLabel }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "Δ" + otherRuleLabel }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                            calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, selection2: ruleSelections[otherRule], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, chartType: Model.MicroChartTypes.DeltaBar));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "Δ" + otherRuleLabel + "%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { timeDimensionLabelYtCurrentDDYTD, "Δ" + otherRuleLabel + "%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                               calcType1: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, selection2: ruleSelections[otherRule], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.YearToDate, chartType: Model.MicroChartTypes.BulletBar));
                     break;
 
@@ -297,14 +297,14 @@ namespace TalmeVio.Controller
                     // periodCount 4 gives 3 members, paired as Plan/Actual, Plan/Actual, then
                     // Plan/Forecast. A periodCount of zero or less gives no time columns.
                     var pastTimeCount = Math.Max(periodCount - 1, 0);
-                    var pastTime = GetPreviousMembers(conn, yearDim, ruleSelections[Model.BusinessRules.RuleTypes.PreviousYear].Item, pastTimeCount).ToArray();
+                    var pastTime = GetPreviousMembers(conn, yearDim, ruleSelections[Model.BusinessRules.RuleTypes.PastYear].Item, pastTimeCount).ToArray();
 
                     for (int i = 0; i < pastTime.Length; i++)
                     {
                         var c1 = CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelPreviousColumn, ruleTypePlan }, ruleSelections[Model.BusinessRules.RuleTypes.Plan], ruleType: Model.BusinessRules.RuleTypes.Plan);
                         // Only the final past period uses the forecast selection.
                         var c2 = i != pastTime.Length - 1
-                                    ? CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelPreviousColumn, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals)
+                                    ? CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelPreviousColumn, ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual)
                                     : CreateValueColumn(conn, scenarioDim, new string[] { timeDimensionLabelPreviousColumn, ruleTypeForecast }, ruleSelections[Model.BusinessRules.RuleTypes.Forecast], ruleType: Model.BusinessRules.RuleTypes.Forecast);
 
                         // Each pair is pinned to its own time member through the outer tuple, so
@@ -319,12 +319,12 @@ namespace TalmeVio.Controller
                 
                 case Model.BusinessTableTemplate.PredefinedTypes.LightheadedPYvAC:
                     Template.Columns.AddRange(CreateMemberColumns(conn, new string[1], rowHierarchyCount));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PreviousYear));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { "AC-PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                           calcType1: null, selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.DeltaBarHorizontal));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { "(AC-PY)%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
-                                                              calcType1: null, selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actuals],
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { "PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, ruleType: Model.BusinessRules.RuleTypes.PastYear));
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { "AC" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { "AC-PY" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                           calcType1: null, selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.DeltaBarHorizontal));
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { "(AC-PY)%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual],
+                                                              calcType1: null, selection2: ruleSelections[Model.BusinessRules.RuleTypes.Actual],
                                                               calcType2: Data.ReportDefinition.MdxCalculationTemplate.Types.PreviousYear, chartType: Model.MicroChartTypes.BulletBar));
                     break;
 
@@ -334,15 +334,15 @@ namespace TalmeVio.Controller
                     string monthRule = templateType == Model.BusinessTableTemplate.PredefinedTypes.LightheadedPlvAC ? ruleTypePlan : ruleTypeForecast;
                     Template.Columns.AddRange(CreateMemberColumns(conn, new string[1], rowHierarchyCount));
                     Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { monthRule }, ruleSelections[monthRuleTyle], ruleType: monthRuleTyle));
-                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], ruleType: Model.BusinessRules.RuleTypes.Actuals));
-                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { ruleTypeActual + "-" + monthRule }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType1: null,
+                    Template.Columns.Add(CreateValueColumn(conn, scenarioDim, new string[] { ruleTypeActual }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], ruleType: Model.BusinessRules.RuleTypes.Actual));
+                    Template.Columns.Add(CreateDeltaColumn(conn, scenarioDim, new string[] { ruleTypeActual + "-" + monthRule }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType1: null,
                                                            selection2: ruleSelections[monthRuleTyle], calcType2: null, chartType: Model.MicroChartTypes.DeltaBarHorizontal));
-                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { "(" + ruleTypeActual + "-" + monthRule + ")%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actuals], calcType1: null,
+                    Template.Columns.Add(CreateDeltaPctColumn(conn, scenarioDim, new string[] { "(" + ruleTypeActual + "-" + monthRule + ")%" }, ruleSelections[Model.BusinessRules.RuleTypes.Actual], calcType1: null,
                                                               selection2: ruleSelections[monthRuleTyle], calcType2: null, chartType: Model.MicroChartTypes.BulletBar));
                     break;
 
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualsTrendWithPeriod:
-                    var period = GetMember(conn, monthDim, ruleSelections[Model.BusinessRules.RuleTypes.CurrentMonth].Item);
+                    var period = GetMember(conn, monthDim, ruleSelections[Model.BusinessRules.RuleTypes.FutureMonth].Item);
 
                     // LEVEL_NUMBER is zero-based, and the navigation calls below take a level one
                     // higher, hence the +1.
@@ -352,7 +352,7 @@ namespace TalmeVio.Controller
                     var firsMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "FirstDescendantAtLevel", levelForTimePeriod);
                     var lastMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "LastDescendantAtLevel", levelForTimePeriod);
                     var betweenMonths = GetBetweenMembers(conn, monthDim, firsMonth.UniqueName, lastMonth.UniqueName);
-                    var rle = Model.BusinessRules.RuleTypes.Actuals;
+                    var rle = Model.BusinessRules.RuleTypes.Actual;
                     // Months before the current period show actuals. At the current period a
                     // member column is inserted and the remaining months switch to forecast. If
                     // the period is not in the range, every month stays actual and no member
@@ -485,7 +485,7 @@ namespace TalmeVio.Controller
         {
             var conn = rep.Connection;
 
-            var currentMonthRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.CurrentMonth, Model.BusinessRules.RuleTypes.PreviousYear);
+            var currentMonthRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.FutureMonth, Model.BusinessRules.RuleTypes.PastYear);
             if (currentMonthRule != null)
             {
                 //Find Member, and construct dimension
@@ -498,7 +498,7 @@ namespace TalmeVio.Controller
 
                 //See if the time year is on a different hierarchy
                 Data.ReportDefinition.Dimension timeMonthDim = timeYearDim;
-                var monthRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.PreviousYear);
+                var monthRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.PastYear);
                 if (monthRule != null)
                 {
                     if (monthRule.Scope is Model.BusinessRules.ICubeRuleScope monthRuleScope &&
@@ -534,7 +534,7 @@ namespace TalmeVio.Controller
         {
             var conn = rep.Connection;
 
-            var previousYearRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.PreviousYear, Model.BusinessRules.RuleTypes.CurrentMonth);
+            var previousYearRule = GetRuleForType(conn, Model.BusinessRules.RuleTypes.PastYear, Model.BusinessRules.RuleTypes.FutureMonth);
             if (previousYearRule != null)
             {
                 var mem = previousYearRule.Scope.GetMemberList(_de, conn).First();
@@ -699,22 +699,22 @@ namespace TalmeVio.Controller
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualPlanVariance:
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualPlanVarianceHTML:
                 case Model.BusinessTableTemplate.PredefinedTypes.LightheadedPlvAC:
-                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actuals };
+                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actual };
                     break;
                 case Model.BusinessTableTemplate.PredefinedTypes.YearOnYear:
                 case Model.BusinessTableTemplate.PredefinedTypes.LightheadedPYvAC:
-                    findTypes = new[] { Model.BusinessRules.RuleTypes.Actuals };
+                    findTypes = new[] { Model.BusinessRules.RuleTypes.Actual };
                     break;
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualPlanForecastOverTime:
-                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actuals, Model.BusinessRules.RuleTypes.Forecast };
+                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actual, Model.BusinessRules.RuleTypes.Forecast };
                     break;
                 case Model.BusinessTableTemplate.PredefinedTypes.ActualsTrendWithPeriod:
-                    findTypes = new[] { Model.BusinessRules.RuleTypes.Actuals, Model.BusinessRules.RuleTypes.Forecast };
+                    findTypes = new[] { Model.BusinessRules.RuleTypes.Actual, Model.BusinessRules.RuleTypes.Forecast };
                     break;
 
                 default:
                     findTypesAreAnded = false;
-                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actuals, Model.BusinessRules.RuleTypes.Forecast };
+                    findTypes = new[] { Model.BusinessRules.RuleTypes.Plan, Model.BusinessRules.RuleTypes.Actual, Model.BusinessRules.RuleTypes.Forecast };
                     break;
             }
 
@@ -877,10 +877,10 @@ namespace TalmeVio.Controller
             {
                 // alternating shades
                 var bgdataCell = GetDefaultCellFormat();
-                SetBorders(bgdataCell, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Vertical);
+                SetBorders(bgdataCell, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right);
 
                 var fgdataCell = GetDefaultCellFormat();
-                SetBorders(fgdataCell, System.Drawing.Color.Silver, Model.Borders.BorderWeights.Hairline, Model.Borders.BorderPositions.Vertical);
+                SetBorders(fgdataCell, System.Drawing.Color.Silver, Model.Borders.BorderWeights.Hairline, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right);
 
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string> { dataName }, bgdataCell, fgdataCell);
             }
@@ -918,7 +918,7 @@ namespace TalmeVio.Controller
             {
                 var format = GetDefaultCellFormat();
                 format.BackColor = System.Drawing.Color.Silver;
-                SetBorders(format, System.Drawing.Color.Silver, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Vertical, Model.Borders.BorderPositions.Bottom);
+                SetBorders(format, System.Drawing.Color.Silver, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right, Model.Borders.BorderPositions.Bottom);
 
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { indicatorPYName }, null, format);
             }
@@ -926,7 +926,7 @@ namespace TalmeVio.Controller
             if (_wb.GridFormats.GetSliceHighlight(null, measureDimensionName, indicatorPLName) == null)
             {
                 var format = GetDefaultCellFormat();
-                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Vertical, Model.Borders.BorderPositions.Bottom);
+                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right, Model.Borders.BorderPositions.Bottom);
 
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { indicatorPLName }, null, format);
             }
@@ -935,7 +935,7 @@ namespace TalmeVio.Controller
             {
                 var format = GetDefaultCellFormat();
                 format.BackColor = System.Drawing.Color.Black;
-                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Vertical, Model.Borders.BorderPositions.Bottom);
+                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right, Model.Borders.BorderPositions.Bottom);
 
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { indicatorACName }, null, format);
             }
@@ -970,7 +970,7 @@ namespace TalmeVio.Controller
                 format.VerticalAlignment = Model.CellFormat.VerticalAlignments.Center;
                 format.Bold = Model.CellFormat.DoFormatting.On;
 
-                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Bottom, Model.Borders.BorderPositions.Vertical);
+                SetBorders(format, System.Drawing.Color.Black, Model.Borders.BorderWeights.Thin, Model.Borders.BorderPositions.Bottom, Model.Borders.BorderPositions.Left, Model.Borders.BorderPositions.Right);
                 _wb.GridFormats.AddSliceHighlight(null, slice, new List<string>() { rowTotalName }, null, format);
             }
 

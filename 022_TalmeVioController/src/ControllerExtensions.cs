@@ -148,7 +148,7 @@ namespace TalmeVio.Controller
 			if (grid.MemberPropertyInSeperateCell)
 				return false;
 
-			if (grid.MemberPropertyDisplayStyle != Grid.MemberPropertyDisplayStyles.InCell)
+			if (grid.MemberPropertyDisplayStyle != Grid.MemberPropertyDisplayStyles.Property)
 				return false;
 
 			return grid.MemberPropertyGroupByName;

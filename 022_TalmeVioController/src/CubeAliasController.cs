@@ -221,7 +221,7 @@ namespace TalmeVio.Controller
                 // Properties are merged into the member caption rather than drawn in their own
                 // cell.
                 grid.MemberPropertyInSeperateCell = false;
-                grid.MemberPropertyDisplayStyle = Grid.MemberPropertyDisplayStyles.MergeWithCaption;
+                grid.MemberPropertyDisplayStyle = Grid.MemberPropertyDisplayStyles.Property;
 
                 foreach(var ax in axes)
                 {
@@ -255,7 +255,7 @@ namespace TalmeVio.Controller
             else
             {
                 grid.MemberPropertyInSeperateCell = false;
-                grid.MemberPropertyDisplayStyle = Model.Grid.MemberPropertyDisplayStyles.Separate;
+                grid.MemberPropertyDisplayStyle = Model.Grid.MemberPropertyDisplayStyles.Member;
             }
         }
 

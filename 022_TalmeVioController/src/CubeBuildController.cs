@@ -30,7 +30,7 @@ namespace TalmeVio.Controller
             if (tbl.HasHeaders)
             {
                 // Empty header cells are skipped so they never count as field names.
-                currentFields = (from cell in tbl.HeaderRange where cell.ValueType != CellValueTypes.Unknown select(cell.Value.ToString()));
+                currentFields = (from cell in tbl.HeaderRange where cell.ValueType != CellValueTypes.Empty select(cell.Value.ToString()));
             } 
             else
             {
@@ -61,7 +61,7 @@ namespace TalmeVio.Controller
                 var reqColList = new List<int>();
                 foreach (var cell in tbl.HeaderRange)
                 {
-                    if (cell.ValueType != CellValueTypes.Unknown && requiredFields.Contains(cell.Value.ToString()))
+                    if (cell.ValueType != CellValueTypes.Empty && requiredFields.Contains(cell.Value.ToString()))
                         reqColList.Add(cell.Column);
                 }
                 reqCols = reqColList;

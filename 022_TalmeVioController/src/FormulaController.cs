@@ -105,11 +105,11 @@ namespace TalmeVio.Controller
         /// <returns>formula to insert in cell</returns>
         public string XL3MemberFormula(Workbook.ArgumentSnifferInfo.FormulaSniffingTypes formulaType, int ConnectionId, string Hierarchy, IEnumerable<string> Members, int? Format, int? Aggregation, string FlexPath, int? FlexSetLevel)
         {
-            if (formulaType == FormulaSniffingTypes.XL3MEMBERLOOKUPMULTI || formulaType == FormulaSniffingTypes.XL3MEMBERMULTI)
+            if (formulaType == FormulaSniffingTypes.XL3MemberLookupMulti || formulaType == FormulaSniffingTypes.XL3MemberMulti)
                 return XL3Member(ConnectionId, Hierarchy, Members);
-            else if (formulaType == FormulaSniffingTypes.XL3MEMBERLOOKUP)
+            else if (formulaType == FormulaSniffingTypes.XL3MemberLookup)
                 return XL3MemberLookup(ConnectionId, Hierarchy, Members, Format, Aggregation);
-            else if (formulaType == FormulaSniffingTypes.XL3FLEXMEMBER)
+            else if (formulaType == FormulaSniffingTypes.XL3FlexMember)
                 return XL3FlexMember(ConnectionId, Hierarchy, Members, FlexPath, FlexSetLevel);
             else
                 throw new ArgumentException("formulaType");
@@ -326,7 +326,7 @@ namespace TalmeVio.Controller
             if (!IsMemberLookupCell(nextCell))
                 return DrillType.Down;
 
-            if (formulaType == FormulaSniffingTypes.XL3FLEXMEMBER)
+            if (formulaType == FormulaSniffingTypes.XL3FlexMember)
             {
                 int? targetFlexLevel = GetFlexPathLevel(nextCell);
                 if (!sourceFlexLevel.HasValue)
@@ -405,7 +405,7 @@ namespace TalmeVio.Controller
             // targets.
             cell.Worksheet.Workbook.FlexPaths.RemoveInvalidPaths();
 
-            if (formulaType == FormulaSniffingTypes.XL3FLEXMEMBER)
+            if (formulaType == FormulaSniffingTypes.XL3FlexMember)
             {
                 //Find child members of the selected member in the flexpath
                 childMembers = FlexDrillFormulaMember(cell, flexPath, flexLevel, conn, hierarchy, memberArgs, skipToLevelNumber, skipToLevel, out autoDrill);
@@ -447,7 +447,7 @@ namespace TalmeVio.Controller
 
             // Flex members go on even with no children, because an empty result can still mean a
             // collapse of an expanded block.
-            if (childMembers.Count == 0 && formulaType != FormulaSniffingTypes.XL3FLEXMEMBER)
+            if (childMembers.Count == 0 && formulaType != FormulaSniffingTypes.XL3FlexMember)
                 //if we have no children, then we can't drill
                 return false;
             Directions? drillDir = GetDrillDirection(cell);
@@ -509,7 +509,7 @@ namespace TalmeVio.Controller
                         // Lookups in the new rows or columns were copied from the drilled row or
                         // column. They must be repointed to each new member cell, or rewritten
                         // when the hierarchy changed.
-                        if (formulaType == FormulaSniffingTypes.XL3FLEXMEMBER)
+                        if (formulaType == FormulaSniffingTypes.XL3FlexMember)
                         {
                             PostDrillFlexMemberFixup(cell, hierarchy, sourceHierarchy, drillDir, row1Offset, column1Offset, row2Offset, column2Offset, newMems);
 
@@ -830,7 +830,7 @@ namespace TalmeVio.Controller
                 Book.ArgumentSniffer.EvaluateXL3MemberFormula(memberToRemove, out formulaType, out connectionId, out memberLocalHierarchy, out memberArgs, out format, out aggregate, out flexPath, out flexLevel);
                 // The run ends at the first cell with another connection, a multi-member formula
                 // or, outside flex, another hierarchy. Other formulas' results are never removed.
-                if (connectionId != conn.Id || (result.FormulaType != FormulaSniffingTypes.XL3FLEXMEMBER && memberLocalHierarchy != hierarchy) || (memberArgs == null || memberArgs.Length != 1))
+                if (connectionId != conn.Id || (result.FormulaType != FormulaSniffingTypes.XL3FlexMember && memberLocalHierarchy != hierarchy) || (memberArgs == null || memberArgs.Length != 1))
                     break;
 
                 int level = -1;
@@ -847,10 +847,10 @@ namespace TalmeVio.Controller
                 }
 
                 // 0 is the root, can't go more abstract
-                if (result.FormulaType != FormulaSniffingTypes.XL3FLEXMEMBER && level <= maxLevel)
+                if (result.FormulaType != FormulaSniffingTypes.XL3FlexMember && level <= maxLevel)
                     break;
 
-                if (result.FormulaType == FormulaSniffingTypes.XL3FLEXMEMBER)
+                if (result.FormulaType == FormulaSniffingTypes.XL3FlexMember)
                 {
                     // For flex, an unlevelled cell or one shallower than the child level is not
                     // part of this expansion.
@@ -1599,8 +1599,8 @@ namespace TalmeVio.Controller
             IEnumerable<string> memberArgs;
             switch (formulaType)
             {
-                case FormulaSniffingTypes.XL3MEMBERLOOKUP:
-                case FormulaSniffingTypes.XL3FLEXMEMBER:
+                case FormulaSniffingTypes.XL3MemberLookup:
+                case FormulaSniffingTypes.XL3FlexMember:
                     string memList = parsedArguments[2];
                     // Example: the raw argument "A","B" splits into "A and B", and the opening
                     // quote added to the second gives "B"; quotes are trimmed later. An unquoted
@@ -1613,7 +1613,7 @@ namespace TalmeVio.Controller
                     // rest go back to the caller.
                     remainingArguments = parsedArguments.Skip(3).ToList();
                     break;
-                case FormulaSniffingTypes.XL3MEMBERLOOKUPMULTI:
+                case FormulaSniffingTypes.XL3MemberLookupMulti:
                     memberArgs = parsedArguments.Skip(2);
                     remainingArguments = null;
                     break;
@@ -1770,8 +1770,8 @@ namespace TalmeVio.Controller
         {
             // The reference is matched between separators or before ')', so it is found as a whole
             // argument and not as part of a longer address.
-            IEnumerable<Range> found1 = editedCell.Worksheet.UsedRange.FindAll(Seperator + editedCell.GetAddress(true, true) + Seperator, editedCell, FindLookIn.Formulas, LookAt.Any, SearchOrder.ByRows);
-            IEnumerable<Range> found2 = editedCell.Worksheet.UsedRange.FindAll(Seperator + editedCell.GetAddress(true, true) + ")", editedCell, FindLookIn.Formulas, LookAt.Any, SearchOrder.ByRows);
+            IEnumerable<Range> found1 = editedCell.Worksheet.UsedRange.FindAll(Seperator + editedCell.GetAddress(true, true) + Seperator, editedCell, FindLookIn.Formulas, LookAt.Part, SearchOrder.ByRows);
+            IEnumerable<Range> found2 = editedCell.Worksheet.UsedRange.FindAll(Seperator + editedCell.GetAddress(true, true) + ")", editedCell, FindLookIn.Formulas, LookAt.Part, SearchOrder.ByRows);
             List<Range> flexMembers = new List<Range>();
             // Need to significantly loosen the parameters of the find dialog to get this to work 
             foreach (Range cell in found1.Union(found2))
@@ -1817,7 +1817,7 @@ namespace TalmeVio.Controller
                             int childLevel = flexLevel2 ?? 0;
 
                             // Parent flexmembers always have a lower level than child flexmembers
-                            if (formulaType2 == FormulaSniffingTypes.XL3FLEXMEMBER && childLevel > ownLevel)
+                            if (formulaType2 == FormulaSniffingTypes.XL3FlexMember && childLevel > ownLevel)
                             {
                                 List<string> ancestors = new List<string>();
                                 // Ancestors are collected nearest first and inserted at the front,

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Globalization;
 using TalmeVio.Model;
+using InCellChartFormulaArgumentMapper = TalmeVio.Model.InCellChartFormulaArgumentMapper;
 
 namespace TalmeVio.Controller
 {

@@ -1731,7 +1731,7 @@ namespace TalmeVio.Controller {
             //Make sure it is different
             if (oldChartType != newChartType || oldMarkerStyle != markerStyle || oldMarkerSubStyle != markerSubstyle) {
                 SmallMultipleChartController smcc = new SmallMultipleChartController(this.DataEngine, this.Book, smc);
-                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.None, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Normal, BusinessChart.ChartDefs.Default);
+                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.None, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Normal, BusinessChart.ChartDefs.None);
                 return true;
             }
 

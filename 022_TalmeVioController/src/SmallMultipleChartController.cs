@@ -190,7 +190,7 @@ namespace TalmeVio.Controller
             };
 
             this.Chart.Template.Legend.Enabled = false;
-            this.Chart.Template.Legend.Position = TalmeVio.Model.Positions.East;
+            this.Chart.Template.Legend.Position = TalmeVio.Model.Positions.Right;
             this.Chart.Template.Legend.Width = 100;
             this.Chart.Template.Legend.Height = 50;
             this.Chart.Template.Legend.Format = new CellFormat
@@ -662,7 +662,7 @@ namespace TalmeVio.Controller
 
             var xySeries = series.Series;
             HighlightDataItem(xySeries, level);
-            bool specialPointColours = this.Chart.HasZColors || this.Chart.BlankValueHandling == DisplayBlanksType.AsZero;
+            bool specialPointColours = this.Chart.HasZColors || this.Chart.BlankValueHandling == DisplayBlanksType.Zero;
             foreach(DataPoint point in xySeries.Points)
             {
                 // usually a value of zero can break the view as a null due to the missing z val
@@ -1576,22 +1576,22 @@ namespace TalmeVio.Controller
             switch(LegendType)
             {
                 case "Left":
-                    toset = Positions.West;
+                    toset = Positions.Left;
                     setEnabled = true;
                     break;
 
                 case "Right":
-                    toset = Positions.East;
+                    toset = Positions.Right;
                     setEnabled = true;
                     break;
 
                 case "Top":
-                    toset = Positions.North;
+                    toset = Positions.Top;
                     setEnabled = true;
                     break;
 
                 case "Bottom":
-                    toset = Positions.South;
+                    toset = Positions.Bottom;
                     setEnabled = true;
                     break;
 
@@ -1690,7 +1690,7 @@ namespace TalmeVio.Controller
                             {
                                 isReversed = true;
                                 xAxis = AxisType.Secondary;
-                                blanks = DisplayBlanksType.AsZero;
+                                blanks = DisplayBlanksType.Zero;
                             }
                             nonMarkerColor = Color.Black;
                             markerStyle = MarkerStyle.None;
@@ -1746,7 +1746,7 @@ namespace TalmeVio.Controller
             AxisType originalxAxis = this.Chart.Template.ChartArea.AxisX.Enabled ? AxisType.Primary : AxisType.Secondary;
             JavascriptChartOptions.MapPlotTypes originalMapType = this.Chart.JsOptions.MapType;
             // Undo always restores the business type to Column rather than the type in use before.
-            BusinessChart.ChartDefs originalbusType = BusinessChart.ChartDefs.Column;
+            BusinessChart.ChartDefs originalbusType = BusinessChart.ChartDefs.Values;
             var originalBlanks = Chart.BlankValueHandling;
 
             Command cmd = new Command

@@ -116,7 +116,7 @@ namespace TalmeVio.Controller
 			CellFormat.Apply(newRow.Worksheet.Workbook.GridFormats.GetCellFormat(GridFormatType.TableDataEntryStyleEmptyRow), newRow);
 
 			// add the pending change too
-			var pending = new TableDataEntryPendingChange() { ChangeType = PendingChangeType.AddRow, Row = Table.SpreadsheetDataCount - 1 };			
+			var pending = new TableDataEntryPendingChange() { ChangeType = PendingChangeType.Insert, Row = Table.SpreadsheetDataCount - 1 };			
 			Table.DataEntryOptions.PendingChanges.Add(pending);
 			
 			// after adding all the cells we don't know which bit of the row they have clicked so return the first cell.
@@ -139,7 +139,7 @@ namespace TalmeVio.Controller
 			if (deleterow >= Table.DataEntryOptions.RetrievedKeys.Count)
 			{
 				// its an inserted row in pending changes
-				var pending = Table.DataEntryOptions.PendingChanges.FirstOrDefault(c => c.ChangeType == PendingChangeType.AddRow && c.Row == deleterow);
+				var pending = Table.DataEntryOptions.PendingChanges.FirstOrDefault(c => c.ChangeType == PendingChangeType.Insert && c.Row == deleterow);
 				pending.InsertDeleted = true;
 			}
 			else
@@ -148,10 +148,10 @@ namespace TalmeVio.Controller
 				var keys = Table.DataEntryOptions.GetRetrievedKeys(deleterow);
 				// A row already marked for delete is not queued twice, so repeated deletes of the
 				// same row produce one delete instruction.
-				bool foundRow = Table.DataEntryOptions.PendingChanges.Any(c => c.KeysMatch(keys) && c.ChangeType == PendingChangeType.DeleteRow);
+				bool foundRow = Table.DataEntryOptions.PendingChanges.Any(c => c.KeysMatch(keys) && c.ChangeType == PendingChangeType.Delete);
 				if (foundRow == false)
 				{
-					var pending = new TableDataEntryPendingChange() { ChangeType = PendingChangeType.DeleteRow, Row = deleterow };
+					var pending = new TableDataEntryPendingChange() { ChangeType = PendingChangeType.Delete, Row = deleterow };
 					pending.KeyValues.AddRange(keys);
 					Table.DataEntryOptions.PendingChanges.Add(pending);
 				}
@@ -251,7 +251,7 @@ namespace TalmeVio.Controller
 					pendingChange.KeyValues.AddRange(keys);
 					Table.DataEntryOptions.PendingChanges.Add(pendingChange);
 
-					pendingChange.ChangeType = PendingChangeType.UpdateRow;
+					pendingChange.ChangeType = PendingChangeType.Update;
 					pendingChange.Row = row;
 				}
 
@@ -262,7 +262,7 @@ namespace TalmeVio.Controller
 			else
 			{
 				// this is a non-retrieved row, so must be recorded against an insert
-				var pendingChange = Table.DataEntryOptions.PendingChanges.FirstOrDefault(c => c.ChangeType == PendingChangeType.AddRow && c.Row == row);
+				var pendingChange = Table.DataEntryOptions.PendingChanges.FirstOrDefault(c => c.ChangeType == PendingChangeType.Insert && c.Row == row);
 
 				// This assumes an AddRow change exists for this row index, as created by
 				// HandleAddRow; otherwise pendingChange is null.
@@ -280,7 +280,7 @@ namespace TalmeVio.Controller
 			bool isValidated = true;
 			if (Table.DataEntryOptions.IsRowValidated)
 			{
-				foreach (var changes in Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType != PendingChangeType.DeleteRow && !c.InsertDeleted))
+				foreach (var changes in Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType != PendingChangeType.Delete && !c.InsertDeleted))
 				{
 					var rowRange = Sheet.Cells[Table.DataArea.Y + changes.Row, Table.DataArea.Left, Table.DataArea.Y + changes.Row, Table.DataArea.Right - 1];
 
@@ -405,11 +405,11 @@ namespace TalmeVio.Controller
 		/// </summary>
 		private void UpdateCalculatedColumns()
 		{
-			if (Table.DataEntryOptions.ColumnSettings.Any(col => col.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculated))
+			if (Table.DataEntryOptions.ColumnSettings.Any(col => col.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculation))
 			{
-				foreach (var changes in Table.DataEntryOptions.PendingChanges.Where(c => !c.InsertDeleted && c.ChangeType != PendingChangeType.DeleteRow))
+				foreach (var changes in Table.DataEntryOptions.PendingChanges.Where(c => !c.InsertDeleted && c.ChangeType != PendingChangeType.Delete))
 				{
-					foreach (TableDataEntryColumnOptions calcCols in Table.DataEntryOptions.ColumnSettings.Where(col => col.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculated))
+					foreach (TableDataEntryColumnOptions calcCols in Table.DataEntryOptions.ColumnSettings.Where(col => col.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculation))
 					{
 						// find the client calculation that matches the calculation column
 						var calc = Table.ClientCalculations.FirstOrDefault(ca => ca.Title.ToLower() == calcCols.CalculationColumn.ToLower());
@@ -466,7 +466,7 @@ namespace TalmeVio.Controller
 			}
 
 			// now get all the changes, grouped by updated columns.
-			var changedUpdates = Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == PendingChangeType.UpdateRow).Select(c => c.GetChangedColumnKey()).Distinct();
+			var changedUpdates = Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == PendingChangeType.Update).Select(c => c.GetChangedColumnKey()).Distinct();
 			
 			List<TableDataEntryUpdateInstruction> allUpdates = new List<TableDataEntryUpdateInstruction>();
 			List<TableDataEntryDeleteInstruction> allDeletes = new List<TableDataEntryDeleteInstruction>();
@@ -477,7 +477,7 @@ namespace TalmeVio.Controller
 			foreach (var updatedColGroup in changedUpdates)
 			{
 				// get all the pending updates that match the columns.
-				var updates = Table.DataEntryOptions.PendingChanges.Where(c => c.GetChangedColumnKey() == updatedColGroup && c.ChangeType == TableDataEntryPendingChange.PendingChangeType.UpdateRow);
+				var updates = Table.DataEntryOptions.PendingChanges.Where(c => c.GetChangedColumnKey() == updatedColGroup && c.ChangeType == TableDataEntryPendingChange.PendingChangeType.Update);
 
 				// define lists for this update type.
 				bool first = true;
@@ -530,7 +530,7 @@ namespace TalmeVio.Controller
 			}
 
 			// process any deletes.
-			foreach (var delete in Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == TableDataEntryPendingChange.PendingChangeType.DeleteRow))
+			foreach (var delete in Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == TableDataEntryPendingChange.PendingChangeType.Delete))
 			{
 				var deleteInstruction = new TableDataEntryDeleteInstruction();
 				deleteInstruction.KeyValues = delete.KeyValues.ToList();
@@ -538,7 +538,7 @@ namespace TalmeVio.Controller
 			}
 
 			// now process any inserts
-			var insertPending = Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == TableDataEntryPendingChange.PendingChangeType.AddRow && !c.InsertDeleted);
+			var insertPending = Table.DataEntryOptions.PendingChanges.Where(c => c.ChangeType == TableDataEntryPendingChange.PendingChangeType.Insert && !c.InsertDeleted);
 			var insertGroups = insertPending.Select(c => c.GetChangedColumnKey()).Distinct();
 			foreach (var insertGroup in insertGroups)
 			{
@@ -596,7 +596,7 @@ namespace TalmeVio.Controller
 			var currColumnDefn = Table.DataEntryOptions.ColumnSettings.FirstOrDefault(cols => cols.Name.ToLower() == col.FieldName.ToLower());
 			if (currColumnDefn != null)
 			{
-				if (currColumnDefn.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Picklist)
+				if (currColumnDefn.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.List)
 				{
 					string dataValidationString = "";
 					object listValues = currColumnDefn.ListItems;

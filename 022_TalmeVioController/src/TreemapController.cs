@@ -176,15 +176,15 @@ namespace TalmeVio.Controller
         {
             switch (Treemap.Layout)
             {
-                case Model.Treemap.ReportLayoutTypes.DescendantInRows:
+                case Model.Treemap.ReportLayoutTypes.Row:
                     DrillAreaRow(uniquenames);
                     break;
 
-                case Model.Treemap.ReportLayoutTypes.DescendantInRowsAndPages:
+                case Model.Treemap.ReportLayoutTypes.RowAndDescendants:
                     DrillAreaRowAndDescendants(uniquenames);
                     break;
 
-                case Model.Treemap.ReportLayoutTypes.ParentInPagesMemberInRows:
+                case Model.Treemap.ReportLayoutTypes.RowAndPage:
                     DrillAreaRowAndPage(parents, uniquenames);
                     break;
 
@@ -246,7 +246,7 @@ namespace TalmeVio.Controller
 
                 // If there is no level below the target, the layout falls back to rows only, since
                 // there is nothing left to show in pages.
-                Model.Treemap.ReportLayoutTypes type = (UniqueName == null) ? Model.Treemap.ReportLayoutTypes.DescendantInRows : Model.Treemap.ReportLayoutTypes.DescendantInRowsAndPages;
+                Model.Treemap.ReportLayoutTypes type = (UniqueName == null) ? Model.Treemap.ReportLayoutTypes.Row : Model.Treemap.ReportLayoutTypes.RowAndDescendants;
 
                 // The layout change and the drill are grouped so that a single undo reverses both.
                 BeginCompositeAction("Drilling into");

@@ -151,12 +151,12 @@ namespace TalmeVio.Controller
                 if (grid.Report.Connection.Type == ConnectionType.SessionCalcsLordanorCRMeasuresOnly)
                 {
                     // For LordanorCR connections, default to GridBool
-                    booleanRenderType = Grid.BooleanRenderTypes.GridBool;
+                    booleanRenderType = Grid.BooleanRenderTypes.Boolean;
                 }
                 else
                 {
                     // For all other connections, use the default rendering
-                    booleanRenderType = Grid.BooleanRenderTypes.Default;
+                    booleanRenderType = Grid.BooleanRenderTypes.Int;
                 }
 
                 grid.BooleanRenderType = booleanRenderType;

@@ -226,7 +226,7 @@ namespace TalmeVio.Controller
                 _book.FormulaOptions.EnabledWriteback = true;
                 _book.WritebackOptions.AllowWriteback = true;
                 _book.WritebackOptions.SpreadMethod = "TM1_CUBE_SPREAD";
-                _book.WritebackOptions.AtLevel = WritebackAtLevel.LeafLevel;
+                _book.WritebackOptions.AtLevel = WritebackAtLevel.LowestOnly;
             }
             else if (conn.Type == ConnectionType.Rest)
             {
@@ -235,7 +235,7 @@ namespace TalmeVio.Controller
                 _book.FormulaOptions.EnabledWriteback = true;
                 _book.WritebackOptions.AllowWriteback = true;
                 _book.WritebackOptions.SpreadMethod = "TM1_CUBE_SPREAD";
-                _book.WritebackOptions.AtLevel = WritebackAtLevel.LeafLevel;
+                _book.WritebackOptions.AtLevel = WritebackAtLevel.LowestOnly;
             }
             else if (conn.Type.IsAnalysisServices())
             {

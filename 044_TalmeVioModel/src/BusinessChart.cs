@@ -35,6 +35,22 @@ namespace TalmeVio.Model
             WaterfallPeriodComparison,
             WaterfallCategoryComparison,
             WaterfallVariance,
+            Trend,
+            TrendWithBudget,
+            VarianceRelative,
+            VarianceRebased,
+            TrendToTarget,
+            BarSplitPositiveNegative,
+            ArrowSplitPositiveNegative,
+            DonutInnerRing,
+            DonutOuterRing,
+            LolliplotNormal,
+            LolliplotCumulative,
+            CriticalPath,
+            CompareDates,
+            PopWaterfall,
+            PeriodOnPeriodPerformance,
+            PeriodOnPeriodPerformance2
         }
 
         /// <summary>

@@ -109,7 +109,22 @@ namespace TalmeVio.Model
             /// <summary>
             /// Variance chart type inside a waterfall chart: Actual Cost, Budget Cost, Variance format
             /// </summary>
-            WaterfallVariance
+            WaterfallVariance,
+            Rebase,
+            TrendToTarget,
+            SplitByPositiveNegative,
+            SplitByPositiveNegativeArrow,
+            ScalableDonut,
+            Lolliplot,
+            CumulativeLolliplot,
+            CriticalPath,
+            CompareDates,
+            PopWaterfall,
+            BridgeChart,
+            Bullet,
+            ClusteredBar,
+            ClusteredColumn,
+            Squeeze
         }
 
         /// <summary>

@@ -421,7 +421,9 @@ namespace TalmeVio.Model
             /// <summary>
             /// Returns a cumulated value for each column: current + previous
             /// </summary>
-            Cumulative
+            Cumulative,
+            Rebase,
+            Target
         }
 
         /// <summary>

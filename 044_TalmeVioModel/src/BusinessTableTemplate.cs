@@ -29,6 +29,15 @@ namespace TalmeVio.Model
       Ibcs4PL,
       Ibcs2FC,
       Ibcs4FC,
+      ActualPlanVariance,
+      YearOnYear,
+      ActualPlanVarianceHTML,
+      ActualForecastVarianceHTML,
+      ActualPlanForecastOverTime,
+      LightheadedPYvAC,
+      LightheadedPlvAC,
+      LightheadedForecastvAC,
+      ActualsTrendWithPeriod
     }
     public PredefinedTypes OriginalTemplate { get; set; }
     public string TimeYearHierarchy { get; set; }

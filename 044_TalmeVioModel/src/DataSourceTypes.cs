@@ -19,6 +19,7 @@ namespace TalmeVio.Model
         /// <summary>	A report of a TM1 server.	</summary>
         Tm1Report,
         /// <summary>	A Cognos report.	</summary>
-        CognosReport
+        CognosReport,
+        DataSource
     }
 }

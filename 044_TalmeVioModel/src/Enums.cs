@@ -132,7 +132,8 @@ namespace TalmeVio.Model
         /// <summary>
         /// Cell contains text
         /// </summary>
-        Text = 4
+        Text = 4,
+        Member
     };
 
 

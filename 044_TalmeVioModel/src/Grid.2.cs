@@ -145,6 +145,9 @@ namespace TalmeVio.Model
         /// <summary> Colours the back cells red formatting for a failed validation</summary>
         DataEntryFailedValidation,
         /// <summary> The first column formatting (Data cells) </summary>
-        FirstColumnData
+        FirstColumnData,
+        TableDataEntryStyleChanged,
+        TableDataEntryStyleDeletedRow,
+        TableDataEntryStyleEmptyRow
     }
 }

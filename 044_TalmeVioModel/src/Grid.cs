@@ -3368,6 +3368,8 @@ namespace TalmeVio.Model
             Nothing = 0,
             ShowUpdates = 1,
             Refresh = 2,
+            Cube,
+            Connection
         }
 
         /// <summary>

@@ -143,6 +143,7 @@ namespace TalmeVio.Model
     public enum WritebackAtLevel
     {
         Any = 0,
-        LowestOnly
+        LowestOnly,
+        Rule
     }
 }

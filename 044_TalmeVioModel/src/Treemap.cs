@@ -602,7 +602,8 @@ namespace TalmeVio.Model
             Squarify = 0,
             Stripe = 1,
             Split = 2,
-            SplitOrdered = 3
+            SplitOrdered = 3,
+            FinestLevel
         }
     }
 }

@@ -1021,6 +1021,14 @@ namespace TalmeVio.Model
                 SUBNM,
                 DBR,
                 DBRW,
+                XL3MemberLookupMulti,
+                XL3MemberMulti,
+                XL3FlexMembers,
+                XL3ListLookup,
+                XL3AttributeExpression,
+                TalmeVioSetNamedSets,
+                OutputWritebackDotJson,
+                WritebackDotJson
 
             }
 

@@ -412,7 +412,7 @@ namespace TalmeVio.Controller.Import
 			private void SetupGridAppearance(DorriliaConnectionData_V1_0 apData)
 			{
 				grid.LeaveUserFormulae = dorriliaSettings.PreserveExcelFormulas;
-				grid.BooleanRenderType = Grid.BooleanRenderTypes.TrueFalse;
+				grid.BooleanRenderType = Grid.BooleanRenderTypes.Text;
 
 				if (grid.Report.Axes[Axes.Filters].Dimensions.Count == 0)
 					grid.FiltersHidden = true;
@@ -589,12 +589,12 @@ namespace TalmeVio.Controller.Import
 				if (!apData.IsWritable)
 					return;
 
-				this.grid.WritebackRefreshType = Grid.WritebackRefreshTypes.AfterEachUpdate;
+				this.grid.WritebackRefreshType = Grid.WritebackRefreshTypes.Refresh;
 
 				WritebackOptions wbo = this.grid.WritebackOptions;
 				wbo.AllowWriteback = true;
-				wbo.AtLevel = WritebackAtLevel.Leaf;
-				wbo.EntryMode = WritebackEntryMode.Simple;
+				wbo.AtLevel = WritebackAtLevel.LowestOnly;
+				wbo.EntryMode = WritebackEntryMode.OnGrid;
 				wbo.HighlightMembers = false;
 				wbo.HighlightData = false;
 				wbo.UpdateExistingWrites = true;

@@ -82,7 +82,7 @@ namespace TalmeVio.Controller.Writeback
         private static void RecordSubmit(WritebackEventArgs e, bool committed)
         {
             // For the async overload, success means the call was started, not that it finished.
-            if (!committed || e.Target == null || e.Options?.EntryMode != WritebackEntryMode.NormalStatic)
+            if (!committed || e.Target == null || e.Options?.EntryMode != WritebackEntryMode.OnGrid)
             {
                 return;
             }

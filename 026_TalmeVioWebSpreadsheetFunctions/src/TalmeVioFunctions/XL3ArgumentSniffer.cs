@@ -34,39 +34,39 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 				// record no arguments but are still marked as Set.
 				switch(FuncRuntime.Workbook.ArgumentSniffer.FormulaSniffingType)
 				{
-				case FormulaSniffingTypes.XL3LOOKUP:
-				case FormulaSniffingTypes.XL3FLEXMEMBERS:
-				case FormulaSniffingTypes.XL3LISTLOOKUP:
-				case FormulaSniffingTypes.XL3ATTRIBUTEEXPRESSION:
+				case FormulaSniffingTypes.XL3Lookup:
+				case FormulaSniffingTypes.XL3FlexMembers:
+				case FormulaSniffingTypes.XL3ListLookup:
+				case FormulaSniffingTypes.XL3AttributeExpression:
 					// These four function kinds share the connection-plus-filter-tuple layout.
 					SniffXL3Lookup(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3VALUERANKMEMBERS:
+				case FormulaSniffingTypes.XL3ValueRankLookup:
 					SniffXL3ValueRankLookup(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3MEMBERLOOKUP:
+				case FormulaSniffingTypes.XL3MemberLookup:
 					SniffXL3MemberLookup(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3MEMBER:
+				case FormulaSniffingTypes.XL3Member:
 					SniffXL3Member(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3MEMBERALIAS:
+				case FormulaSniffingTypes.XL3MemberAlias:
 					SniffXL3MemberAlias(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3FLEXMEMBER:
+				case FormulaSniffingTypes.XL3FlexMember:
 					SniffXL3FlexMember(arguments, result);
 					break;
-				case FormulaSniffingTypes.XL3PROPERTYLOOKUP:
+				case FormulaSniffingTypes.XL3PropertyLookup:
 					SniffXL3PropertyLookup(arguments, result);
 					break;
-                case FormulaSniffingTypes.XL3MEMBERNAVIGATE:
+                case FormulaSniffingTypes.XL3MemberNavigate:
                     SniffXL3MemberNavigate(arguments, result);
                     break;
-				case FormulaSniffingTypes.TALMEVIO_SET_NAMED_SETS:
+				case FormulaSniffingTypes.TalmeVioSetNamedSets:
 					SniffSUBNM(arguments, result);
 					break;
-				case FormulaSniffingTypes.OUTPUTWRITEBACKDOTJSON:
-				case FormulaSniffingTypes.WRITEBACKDOTJSON:
+				case FormulaSniffingTypes.OutputWritebackDotJson:
+				case FormulaSniffingTypes.WritebackDotJson:
 					SniffDBRW(arguments, result);
 					break;
 				}

@@ -33,6 +33,7 @@ namespace TalmeVio.Model.Charting
         BoxPlot = 28,
         Funnel = 33,
         /// <summary>An XY scatter joined by lines, as Excel draws it; the charting controls have no such type.</summary>
-        ScatterLine = 100
+        ScatterLine = 100,
+        Map
     }
 }

@@ -183,7 +183,7 @@ namespace TalmeVio.Controller
             {
                 // Index -1 marks a category column that the fixed array does not have. This sets
                 // ser.CategoryColumn to -1 in every chart definition.
-                catCol = new RowsetSchemaColumn(-1, null, null, DataTypes.Variant);
+                catCol = new RowsetSchemaColumn(-1, null, null, DataTypes.Other);
                 numericCol = new RowsetSchemaColumn(0, null, null, DataTypes.Numeric);
                 var currentNumericCol = numericCol;
                 // For a fixed array there are only the numeric columns 0 and 1. The first call
@@ -203,7 +203,7 @@ namespace TalmeVio.Controller
                 numericCol = schema.FirstOrDefault(c => c.DataType == DataTypes.Numeric);
                 // The category column is the last Variant column before the first Double column.
                 // If the query has no Double column, numericCol is null and this line throws.
-                catCol = schema.LastOrDefault(c => (c.DataType == DataTypes.Variant) && c.Index < numericCol.Index);
+                catCol = schema.LastOrDefault(c => (c.DataType == DataTypes.Other) && c.Index < numericCol.Index);
                 var currentNumericCol = numericCol;
                 // When no further Double column exists, this returns null, and every call after
                 // that also returns null. Callers that take .Index on the result then throw.

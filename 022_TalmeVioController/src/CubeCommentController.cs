@@ -241,7 +241,7 @@ namespace TalmeVio.Controller
             {
                 // HourLimit is negated, so this gives a cutoff in the past. A limit of 24 keeps
                 // only comments created within the last day.
-                DateTime date = DateTime.Now.AddHours((double)commentFrame.HourLimit*-1);
+                DateTime date = DateTime.Now.AddHours(commentFrame.HourLimit.Value*-1);
                 result = result.Where(com => com.Created > date);
             }
 
@@ -452,7 +452,7 @@ namespace TalmeVio.Controller
                         // A null placeholder keeps each list the same length as the axis
                         // hierarchies. dimOrder indexes by position, and GetCommentKey skips null
                         // members.
-                        colMems.Add(Tuple.Create((string)null, (string)null));
+                        colMems.Add(System.Tuple.Create((string)null, (string)null));
                     }
                 }
                 allColMems.Add(colMems);
@@ -466,7 +466,7 @@ namespace TalmeVio.Controller
                 {
                     if (!CheckAndAddMember(grid, memlist[i], rowMems, includeChildren, defaultMems))
                     {
-                        rowMems.Add(Tuple.Create((string)null, (string)null));
+                        rowMems.Add(System.Tuple.Create((string)null, (string)null));
                     }
                 }
                 allRowMems.Add(rowMems);
@@ -900,9 +900,9 @@ namespace TalmeVio.Controller
                         var r = e as Run;
                         finalText = ProcessRun(formats, finalText, p, r);
                     }
-                    if (e is Hyperlink)
+                    if (e is GemBox.Document.Hyperlink)
                     {
-                        var hl = e as Hyperlink;
+                        var hl = e as GemBox.Document.Hyperlink;
                         foreach (var r in hl.DisplayInlines.OfType<Run>())
                         {
                             finalText = ProcessRun(formats, finalText, p, r);

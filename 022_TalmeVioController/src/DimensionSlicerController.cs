@@ -257,7 +257,7 @@ namespace TalmeVio.Controller
 			Worksheet w = _workbook.GetSheetForSlicer(oSlicer);
 			// A sheet-scoped name cannot be looked up without its sheet, so this throws; a
 			// workbook-scoped name is looked up even when no sheet is found.
-			if (w == null && oSlicer.ExcelName.Scope == Name.Scopes.Sheet)
+			if (w == null && oSlicer.ExcelName.Scope == Name.Scopes.Worksheet)
 				throw new InvalidOperationException("Can't find sheet for slicer name " + oSlicer.ExcelName.Name);
 			return (oSlicer.ExcelName.Scope == Name.Scopes.Workbook
 						? _workbook.Names
@@ -337,7 +337,7 @@ namespace TalmeVio.Controller
 		private void OutputMembersToHiddenSheet(DimensionSlicer oSlicer, Range outputRange, IList<object> members)
 		{
 			var valuesArray = members as object[] ?? members.ToArray();
-			var members2d = new[] { valuesArray }.To2D(false);
+			var members2d = TalmeVio.Collections.IList.To2D(new[] { valuesArray }, false);
 			var sheet = _workbook.CreateSlicerOutputSheet();
 			var nameRow = sheet.Cells[SlicerGuidRow, outputRange.Column];
 			// The whole column is cleared before writing, so members left over from a longer

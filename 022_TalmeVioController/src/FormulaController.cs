@@ -75,7 +75,7 @@ namespace TalmeVio.Controller
 
         public TM1FormulaController TM1 { get; protected set; }
 
-        List<Action> m_FormulaBlocksForNullOrZeroRemoval;
+        List<System.Action> m_FormulaBlocksForNullOrZeroRemoval;
         private string _drillingSheetName;
         private ConcurrentBag<Point> _nullLookupRanges;
 
@@ -232,7 +232,7 @@ namespace TalmeVio.Controller
         {
             // The _xll. prefix is removed so that prefixed formulas can also be drilled.
             string formula = cell.Formula.Replace("_xll.", "");
-            if (Book.Permissions.IsAllowed[BookPermissions.Formulae] != PermissionAllowed.Unset && !string.IsNullOrEmpty(formula))
+            if (Book.Permissions.IsAllowed[BookPermissions.DrillMemberFormulae] != PermissionAllowed.Unset && !string.IsNullOrEmpty(formula))
                 if ((formula.StartsWith("=xl3member", StringComparison.InvariantCultureIgnoreCase))
                     || (formula.StartsWith("=xl3flexmember", StringComparison.InvariantCultureIgnoreCase)))
                     return GetDrillDirection(cell).HasValue;
@@ -1086,7 +1086,7 @@ namespace TalmeVio.Controller
                     _nullLookupRanges = new ConcurrentBag<Point>();
                 }
 
-                m_FormulaBlocksForNullOrZeroRemoval = new List<Action>();
+                m_FormulaBlocksForNullOrZeroRemoval = new List<System.Action>();
             }
 
             // The closure captures the block bounds and result, so the same result can be trimmed
@@ -2011,7 +2011,7 @@ namespace TalmeVio.Controller
 
                     DimensionSlicer slicer = CreateDimensionSlicer();
                     slicer.Report = rep;
-                    slicer.SlicerType = DimensionSlicer.DimensionSlicerType.MultiSelect;
+                    slicer.SlicerType = DimensionSlicer.DimensionSlicerType.Listbox;
                     // A single-selection slicer in multi-select style, without a title.
                     slicer.MultiSelect = false;
                     slicer.ShowTitle = false;

@@ -1375,13 +1375,13 @@ namespace TalmeVio.Controller
 									&& mem.TryGetValue(propName, out var alias) && alias != null)
 									AddIfNew(capsThisIteration, alias, un);
 								break;
-							case CustomSelectionItem.MemberModes.Names:
+							case CustomSelectionItem.MemberModes.Caption:
 								AddIfNew(capsThisIteration, mem["MEMBER_CAPTION"], un);
 								break;
-							case CustomSelectionItem.MemberModes.Keys:
+							case CustomSelectionItem.MemberModes.Key:
 								AddIfNew(capsThisIteration, mem["MEMBER_KEY"], un);
 								break;
-							case CustomSelectionItem.MemberModes.UniqueNames:
+							case CustomSelectionItem.MemberModes.UniqueName:
 								AddIfNew(capsThisIteration, mem["MEMBER_UNIQUE_NAME"], un);
 								break;
 							}
@@ -1893,12 +1893,12 @@ namespace TalmeVio.Controller
 		{
 			switch (freeRep.MemberMode)
 			{
-			case CustomSelectionItem.MemberModes.UniqueNames:
+			case CustomSelectionItem.MemberModes.UniqueName:
 				return memberMeta["MEMBER_UNIQUE_NAME"];
-			case CustomSelectionItem.MemberModes.Keys:
+			case CustomSelectionItem.MemberModes.Key:
 				return memberMeta["MEMBER_KEY"];
 			case CustomSelectionItem.MemberModes.Default:
-			case CustomSelectionItem.MemberModes.Names:
+			case CustomSelectionItem.MemberModes.Caption:
 			default:
 				return memberMeta["MEMBER_CAPTION"];
 			}
@@ -1908,14 +1908,14 @@ namespace TalmeVio.Controller
 		{
 			switch (freeRep.MemberMode)
 			{
-			case CustomSelectionItem.MemberModes.UniqueNames:
+			case CustomSelectionItem.MemberModes.UniqueName:
 				return memberMeta.UniqueName;
-			case CustomSelectionItem.MemberModes.Keys:
+			case CustomSelectionItem.MemberModes.Key:
 				if (memberMeta.Props?.TryGetValue("MEMBER_KEY", out var keyVal) == true)
 					return keyVal;
 				return memberMeta.Caption;
 			case CustomSelectionItem.MemberModes.Default:
-			case CustomSelectionItem.MemberModes.Names:
+			case CustomSelectionItem.MemberModes.Caption:
 			default:
 				return memberMeta.Caption;
 			}
@@ -2039,13 +2039,13 @@ namespace TalmeVio.Controller
 				switch (freeRep.MemberMode)
 				{
 				case CustomSelectionItem.MemberModes.Default:
-				case CustomSelectionItem.MemberModes.Names:
+				case CustomSelectionItem.MemberModes.Caption:
 					memRowCap = mem.Caption;
 					break;
-				case CustomSelectionItem.MemberModes.UniqueNames:
+				case CustomSelectionItem.MemberModes.UniqueName:
 					memRowCap = mem.UniqueName;
 					break;
-				case CustomSelectionItem.MemberModes.Keys:
+				case CustomSelectionItem.MemberModes.Key:
 					mem.Props?.TryGetValue(keyProp, out memRowCap);
 					break;
 				default:

@@ -356,7 +356,7 @@ namespace TalmeVio.Controller
 					continue;
 				if (dim.Dimensions.Axis.ID != Axes.Filters)
 					dim.Move(Axes.Filters);
-				SelectMembers(dim, memberLists[i], MemberSelectionType.IncludeMember);
+				SelectMembers(dim, memberLists[i], MemberSelectionType.Include);
 			}
 		}
 
@@ -366,7 +366,7 @@ namespace TalmeVio.Controller
 			var onAxis = Grid.MembersOnAxis(axis);
 			var names = onAxis.Select(list => list[pos].UniqueName).ToArray();
 			for (int i = 0; i < names.Length; i++)
-				SelectMembers(Report.Axes[axis].Dimensions[i], new[] { names[i] }, MemberSelectionType.IncludeMember);
+				SelectMembers(Report.Axes[axis].Dimensions[i], new[] { names[i] }, MemberSelectionType.Include);
 			return names;
 		}
 
@@ -404,7 +404,7 @@ namespace TalmeVio.Controller
 			{
 				var dim = Report.FindDimension(hierarchies[i]);
 				if (dim != null)
-					SelectMembers(dim, new[] { members[i] }, MemberSelectionType.IncludeMember);
+					SelectMembers(dim, new[] { members[i] }, MemberSelectionType.Include);
 			}
 		}
 
@@ -520,7 +520,7 @@ namespace TalmeVio.Controller
 					continue;
 				if (dim.Dimensions.Axis.ID != Axes.Filters)
 					dim.Move(Axes.Filters);
-				SelectMembers(dim, new[] { breakoutMembers[i] }, MemberSelectionType.IncludeMember);
+				SelectMembers(dim, new[] { breakoutMembers[i] }, MemberSelectionType.Include);
 			}
 			var bdim = Report.FindDimension(dimensionUniqueName);
 			if (bdim == null)
@@ -554,7 +554,7 @@ namespace TalmeVio.Controller
 			for (int i = 0; i < dims.Count; i++)
 			{
 				var d = DataEngine.InitDimension(Report.Connection, dims[i].UniqueName);
-				d.MemberSelections.Add(new MemberSelection(DataEngine.InitMember(Report.Connection, onAxis[i][member].UniqueName), MemberSelectionType.IncludeMember, 0));
+				d.MemberSelections.Add(new MemberSelection(DataEngine.InitMember(Report.Connection, onAxis[i][member].UniqueName), MemberSelectionType.Include, 0));
 				slice.Add(d);
 			}
 			var other = Report.Axes[column ? Axes.Rows : Axes.Columns].Dimensions;

@@ -167,7 +167,7 @@ namespace TalmeVio.Controller
             // =XL3Link(,<true>,<code>,"Toggle",<false>), where the values appear as
             // MakeStringForFormula renders them.
             var functionPrefix = "=XL3Link(,";
-            var paramTypePart = "," + ((int)LinkType.Clicked_Toggle).ToString() + ",\"Toggle\"," + newValueString;
+            var paramTypePart = "," + ((int)LinkType.ToggleBoolean).ToString() + ",\"Toggle\"," + newValueString;
             var formulaString = functionPrefix + oldValueString + paramTypePart + ")";
             return formulaString;
         }

@@ -80,7 +80,7 @@ namespace TalmeVio.Controller
                     // out value colouring unless its text names a KnownColor, such as "Red".
                     default:
                         categoryTypeColour = false;
-                        if (!Enum.TryParse<KnownColor>(cell.Value.ToString(), true, out var kc))
+                        if (!System.Enum.TryParse<KnownColor>(cell.Value.ToString(), true, out var kc))
                             valueTypeColour = false; ;
                         break;
                 }
@@ -90,11 +90,11 @@ namespace TalmeVio.Controller
             // all-empty columns. Value needs every text sample to name a color and no sample to be
             // numeric. Anything else falls back to Gradient.
             if (categoryTypeColour)
-                Map.Markers.ColorType = Map.ColorTypes.Category;
+                Map.Markers.ColorType = Map.ColorTypes.Categorise;
             else if (valueTypeColour)
                 Map.Markers.ColorType = Map.ColorTypes.Value;
             else
-                Map.Markers.ColorType = Map.ColorTypes.Gradient;
+                Map.Markers.ColorType = Map.ColorTypes.Value;
         }
 
 

@@ -5,6 +5,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.PowerBI.Json;
 using Filter = TalmeVio.Model.PowerBI.Json.Filter;
+using Output = TalmeVio.Model.PowerBI.Output;
 
 namespace TalmeVio.Controller
 {

@@ -62,7 +62,7 @@ namespace TalmeVio.Controller
 
         public static void SetupDefaultAppearance(Repeater rep)
         {
-            rep.Layout = Repeater.Layouts.Down;
+            rep.Layout = Repeater.Layouts.Vertical;
             rep.MaxRepeatCount = 20;
             rep.DisplayBackForwardControls = false;
             rep.PrintObject = true;
@@ -201,7 +201,7 @@ namespace TalmeVio.Controller
             // preferably this would be the actual cell that was clicked, but we don't
             // know that information here
             // so we simply pass a dummy one in instead
-            GridMemberCell member = new GridMemberCell(Axes.Pivot, dimIndex, -1, un, MemberTypes.Regular);
+            GridMemberCell member = new GridMemberCell(Axes.Pivot, dimIndex, -1, un, MemberTypes.Member);
             return new List<GridMemberCell>() { member };
         }
 

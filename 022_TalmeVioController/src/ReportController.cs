@@ -166,7 +166,7 @@ namespace TalmeVio.Controller
 				case DrillModes.Replace:
 					changedDimensions = DrillAndReplaceMembers(cells);
 					break;
-				case DrillModes.ExpandAsymmetric:
+				case DrillModes.Asymmetric:
 					changedDimensions = DrillAndExpandMembersAsymmetric(cells, outerMembers);
 					break;
 				case DrillModes.Into:
@@ -192,7 +192,7 @@ namespace TalmeVio.Controller
 			List<Dimension> changedDimensions = new ();
 			foreach (GridMemberCell cell in cells)
 			{
-				if (cell.MemberType == MemberInfo.MemberTypes.Regular)
+				if (cell.MemberType == MemberInfo.MemberTypes.Member)
 				{
 					DrilledMember drMem = new DrilledMember(Convert
 						.ToInt32(DataEngine.GetMemberProp(Report.Connection, cell.UniqueName, "LEVEL_NUMBER")),
@@ -230,7 +230,7 @@ namespace TalmeVio.Controller
 				// DrillMembers overload passes null, which fails here if the report is in
 				// ExpandAsymmetric mode.
 				string[] outerMem = outerMembers[i];
-				if (cell.MemberType == MemberInfo.MemberTypes.Regular)
+				if (cell.MemberType == MemberInfo.MemberTypes.Member)
 				{
 					DrilledMemberAsymmetric drMem = new DrilledMemberAsymmetric(Convert
 						.ToInt32(DataEngine.GetMemberProp(Report.Connection, cell.UniqueName, "LEVEL_NUMBER")),
@@ -269,7 +269,7 @@ namespace TalmeVio.Controller
 			Dictionary<string, HashSet<string>> drilledmems = new ();
 			foreach (GridMemberCell cell in cells)
 			{
-				if (cell.MemberType == MemberInfo.MemberTypes.Regular && Report.Axes[cell.Axis].UsingDimensionSelections)
+				if (cell.MemberType == MemberInfo.MemberTypes.Member && Report.Axes[cell.Axis].UsingDimensionSelections)
 				{
 					Dimension drillDim = Report.Axes[cell.Axis].Dimensions[cell.Dimension];
 
@@ -321,7 +321,7 @@ namespace TalmeVio.Controller
 
 			foreach (GridMemberCell cell in cells)
 			{
-				if (cell.MemberType == MemberInfo.MemberTypes.Regular)
+				if (cell.MemberType == MemberInfo.MemberTypes.Member)
 				{
 					Dimension dim = Report.Axes[cell.Axis].Dimensions[cell.Dimension];
 					// Drills are cleared only the first time a dimension is met in this call, so

@@ -71,7 +71,7 @@ namespace TalmeVio.Controller
             Dictionary<string, HashSet<Guid>> SourceGuidsToAdd = new Dictionary<string, HashSet<Guid>>();
             Dictionary<string, HashSet<Guid>> SourceGuidsToRemove = new Dictionary<string, HashSet<Guid>>();
             CustomLinkReportObjectIterator obI = new CustomLinkReportObjectIterator( rep );
-            obI.FindObjects();
+            obI.FindObjects(ReportObjectIterator.ObjectTypes.Dimension);
             foreach ( Dimension dim in obI.Dimensions )
             {
                 foreach ( MemberSet ms in dim.MemberSets )

@@ -223,7 +223,7 @@ namespace TalmeVio.Controller
         }
 
         public void SubmitChanges(Worksheet postUpdateSheet, string strPostUpdateSQL, string postParametersAddress,
-            object[,] parameters, Action calculateAction)
+            object[,] parameters, System.Action calculateAction)
         {
             using (var sqlconn = new OleDbConnection(_area.ConnectionString))
             using (var sqladapt = new OleDbDataAdapter())

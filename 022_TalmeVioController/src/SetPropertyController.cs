@@ -958,7 +958,7 @@ namespace TalmeVio.Controller {
             }
             if (change) {
                 // A soft refresh is used for every change to a small-multiple chart.
-                Book.RefreshSmallMultipleChart(smallmult, SmallMultipleChart.RefreshMode.Soft);
+                Book.RefreshSmallMultipleChart(smallmult, SmallMultipleChart.RefreshMode.Redraw);
             }
             return new SetPropertyResult("SmallMultiple OK", resetArgIndex);
         }
@@ -1731,7 +1731,7 @@ namespace TalmeVio.Controller {
             //Make sure it is different
             if (oldChartType != newChartType || oldMarkerStyle != markerStyle || oldMarkerSubStyle != markerSubstyle) {
                 SmallMultipleChartController smcc = new SmallMultipleChartController(this.DataEngine, this.Book, smc);
-                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.None, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Normal, BusinessChart.ChartDefs.None);
+                smcc.SetChartType(SmallMultipleChart.CustomChartTypes.None, newChartType, markerStyle, markerSubstyle, axis, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.None, BusinessChart.ChartDefs.None);
                 return true;
             }
 

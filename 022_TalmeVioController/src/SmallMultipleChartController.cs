@@ -228,8 +228,8 @@ namespace TalmeVio.Controller
 
             this.Chart.HasZValues = false;
             this.Chart.ZValueMinMaxPerChart = false;
-            this.Chart.ValueColorGradient.Center = ColorGradient.CenterPoint.MidPoint;
-            this.Chart.ValueColorGradient.ColorSystem = ColorSystem.RBG;
+            this.Chart.ValueColorGradient.Center = ColorGradient.CenterPoint.Middle;
+            this.Chart.ValueColorGradient.ColorSystem = ColorSystem.RGB;
             this.Chart.ValueColorGradient.StartColor = Color.FromArgb(255, 0, 0);
             this.Chart.ValueColorGradient.EndColor = Color.FromArgb(0, 255, 0);
 

@@ -722,7 +722,7 @@ namespace TalmeVio.Controller
             var axis = dim.Dimensions.Axis.ID;
             // Indexes outside the retrieved members are skipped rather than failing.
             var members = indexes.Where(idx => idx > -1 && idx < retrievedMems.Count)
-              .Select(idx => new GridMemberCell(axis, dimIdx, idx, retrievedMems[idx].UniqueName, MemberInfo.MemberTypes.Regular))
+              .Select(idx => new GridMemberCell(axis, dimIdx, idx, retrievedMems[idx].UniqueName, MemberInfo.MemberTypes.Member))
               .ToList();
 
             List<string[]> outerMembers = null;

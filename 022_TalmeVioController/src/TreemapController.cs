@@ -321,7 +321,7 @@ namespace TalmeVio.Controller
             Dimension dim = Treemap.Report.FindDimension(hierarhyUN);
             // Row index -1 marks a cell not tied to a grid position; the member type is left
             // Unknown. This throws if the member's hierarchy is not in the report.
-            return new GridMemberCell(dim.Dimensions.Axis.ID, dim.Dimensions.IndexOf(dim), -1, un, MemberInfo.MemberTypes.Unknown);
+            return new GridMemberCell(dim.Dimensions.Axis.ID, dim.Dimensions.IndexOf(dim), -1, un, MemberInfo.MemberTypes.Member);
         }
 
         /// <summary>
@@ -362,6 +362,17 @@ namespace TalmeVio.Controller
                 () => UpdateTreemapExec(newXml, preserveSize),
                 () => UpdateTreemapExec(originalXml, preserveSize));
             action.Commands.Add(cmd);
+        }
+
+        private void UpdateTreemapExec(string xml, bool preserveSize)
+        {
+            float width = Treemap.Width, height = Treemap.Height;
+            Treemap.Xml = xml;
+            if (preserveSize)
+            {
+                Treemap.Width = width;
+                Treemap.Height = height;
+            }
         }
 
         /// <summary>

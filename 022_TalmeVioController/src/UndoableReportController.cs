@@ -187,7 +187,7 @@ namespace TalmeVio.Controller
                 }
 
                 Member KeepMem = DataEngine.InitMember(Report.Connection, cell.UniqueName);
-                MemberSelectionType SelectionType = MemberSelectionType.IncludeMember;
+                MemberSelectionType SelectionType = MemberSelectionType.Include;
                 
                 // Selections are added in cell order, all with the same value 0 as their last
                 // argument.

@@ -56,7 +56,7 @@ namespace TalmeVio.Controller
         /// The fixer runs only when the book was saved by a version strictly below the required
         /// one. Books saved at or above that version are left unchanged.
         /// </summary>
-        private void CheckFeature(Action featureFixer, Version requiredVersion)
+        private void CheckFeature(System.Action featureFixer, Version requiredVersion)
         {
             _logger.Debug("CheckFeature {feature}, requires version {currentVersion}", featureFixer.Method.Name, requiredVersion);
             if (_book.VersionSavedBy < requiredVersion)

@@ -28,7 +28,7 @@ namespace TalmeVio.Controller
         public Tuple<string, object>[] GetParameters(Worksheet sheet)
         {
             var result = new List<Tuple<string, object>>();
-            if (_book.Permissions.IsPermissionAllowed(BookPermissions.CommentParams, true))
+            if (_book.Permissions.IsPermissionAllowed(BookPermissions.Comments, true))
             {
                 if (sheet?.CommentParameters != null) //Prevents crash in Jarvis Mode, where active worksheet is null
                 {

@@ -265,7 +265,7 @@ namespace TalmeVio.Controller
             }
             else if (conn.Type == ConnectionType.RestV4)
             {
-                conn.WritebackType = ConnectionWritebackType.usingRestApi;
+                conn.WritebackType = ConnectionWritebackType.Rest;
                 // RestV4 connections write back through the REST API without sending the original
                 // cell value.
                 conn.WritebackSetting = Newtonsoft.Json.JsonConvert.SerializeObject(new RestWritebackSettings { RequiresOriginalValue = false });

@@ -435,7 +435,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             // The permission is read once, when the runtime is built. Changing it later does not
             // switch DBR between the one-pass and two-pass forms. DBRW is always registered as
             // two-pass.
-            if (Workbook.Permissions.IsPermissionAllowed(TalmeVio.Model.BookPermissions.EnableDbrFunction, true))
+            if (Workbook.Permissions.IsPermissionAllowed(TalmeVio.Model.BookPermissions.TM1DBRSinglePass, true))
             {
                 AddFunctions((f, p) => new DBROnePass(f, p, "DBR"));
             }
@@ -1229,7 +1229,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                     try
                     {
                         outputCell = args.DoWritebackSheet.Cells[args.DoWritebackPoint];
-                        var wbctrl = new WritebackController(DataEngine, Workbook, conn.Key);
+                        var wbctrl = new TalmeVio.Controller.Writeback.WritebackController(DataEngine, Workbook, conn.Key);
                         wbctrl.WritebackCells(conn.Value);
                     }
                     catch (Exception ex)
@@ -2046,7 +2046,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                 {
                     return true;
                 }
-                if (ExcelConstants.TryParse((string)val, Workbook.CurrentCulture, ref r) && r)
+                if (TalmeVio.Web.ExcelConstants.TryParse((string)val, Workbook.CurrentCulture, out r) && r)
                 {
                     return true;
                 }
@@ -2828,7 +2828,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
         /// <param name="percentiles">An array of percentiles for PercentileBand (values must be between 0-100)</param>
         public void AddSparkLine(IWorksheet Worksheet, MicroLineArguments arguments, int ColourLine, int ColourPoint, int ColourPeriod, int PeriodLength, int LineType, int ScaleFactor, int ColourOpen, int ColourClose, int ColourLow, int ColourHigh, int ColourNmlBand, bool UseStdDevForLower, double[][] lowerBounds, bool UseStdDevForUpper, double[][] upperBounds, double StdDevFactor, int ColourRefValue, bool useAverageForReference, double[][] RefVals, bool UseMin, double MinVal, bool UseMax, double MaxVal, int missingValueHandling, int ColourArea, MicroChartsFunctionSource source, int ColourNegPoint, InCellBandType bandingType, double?[][] bandingValues, int[] bandingColours, double[][] percentiles)
         {
-            m_CMicroLine.Renderer.AddSparkLine(Worksheet, arguments, ColourLine, ColourPoint, ColourPeriod, PeriodLength, (InCellLineType)LineType, ScaleFactor, ColourOpen, ColourClose, ColourLow, ColourHigh, ColourNmlBand, UseStdDevForLower, lowerBounds, UseStdDevForUpper, upperBounds, StdDevFactor, ColourRefValue, useAverageForReference ? InCellRefLineType.OneAVG : InCellRefLineType.TwoValues, RefVals, UseMin, MinVal, UseMax, MaxVal, (InCellMissingValueType)missingValueHandling, ColourArea, source, ColourNegPoint, bandingType, bandingValues, bandingColours, percentiles);
+            m_CMicroLine.Renderer.AddSparkLine(Worksheet, arguments, ColourLine, ColourPoint, ColourPeriod, PeriodLength, (InCellLineType)LineType, ScaleFactor, ColourOpen, ColourClose, ColourLow, ColourHigh, ColourNmlBand, UseStdDevForLower, lowerBounds, UseStdDevForUpper, upperBounds, StdDevFactor, ColourRefValue, useAverageForReference ? InCellRefLineType.Average : InCellRefLineType.Values, RefVals, UseMin, MinVal, UseMax, MaxVal, (InCellMissingValueType)missingValueHandling, ColourArea, source, ColourNegPoint, bandingType, bandingValues, bandingColours, percentiles);
         }
 
         /// <summary>

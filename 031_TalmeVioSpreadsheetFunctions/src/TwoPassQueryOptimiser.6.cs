@@ -849,7 +849,7 @@ namespace TalmeVio.SpreadsheetFunctions
                                 return false;
                             }
                         }
-                    case DataTypes.Object:
+                    case DataTypes.Other:
                         // not supported
                         break;
                 }

@@ -198,5 +198,13 @@ namespace TalmeVio
             foreach (TKey key in dict.Where(kv => predicate(kv.Value)).Select(kv => kv.Key).ToList())
                 dict.Remove(key);
         }
+
+        /// <summary>
+        /// A sequence holding just this item.
+        /// </summary>
+        public static IEnumerable<T> FromSingleItem<T>(this T item)
+        {
+            yield return item;
+        }
     }
 }

@@ -71,6 +71,9 @@ namespace TalmeVio.Model
             Revenue = 16,
             Expense = 32,
             ValueFromOtherSeries = 64,
+            Axis,
+            Outlier,
+            SignificantlyHigh
         }
 
         public BusinessChart()

@@ -34,6 +34,7 @@ namespace TalmeVio.Model
             Smooth = 0,
             Segmented,
             Banded,
+            BelowMinimum
         }
 
         public enum CenterPoint

@@ -197,7 +197,8 @@ namespace TalmeVio.Model
             FirstSelection,
             LastSelection,
             DefaultMember,
-            Range
+            Range,
+            AllMembers
         }
         public InitialSelectionType InitialSelection { get; set; }
 
@@ -207,7 +208,8 @@ namespace TalmeVio.Model
         {
             Startup,
             SelectionInvalid,
-            MembersChanged
+            MembersChanged,
+            OnPageSelection
         }
         public InitialSelectionMode ApplyInitialSelection { get; set; }
 

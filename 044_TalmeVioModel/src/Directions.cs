@@ -7,6 +7,7 @@ namespace TalmeVio.Model
         /// Horizontal is the first member, so it is the default value.
         /// </summary>
         Horizontal,
-        Vertical
+        Vertical,
+        Unordered
     }
 }

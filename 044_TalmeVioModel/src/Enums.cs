@@ -102,6 +102,7 @@ namespace TalmeVio.Model
         NewFreezePanes = 34,
         [Display(Order = 35)]
         UseVirtualGridRenderer = 35,
+        AllowAdHoc
     }
 
     /// <summary>
@@ -186,6 +187,7 @@ namespace TalmeVio.Model
         /// Sizing by Area
         /// </summary>
         Area,
+        DataMinMax
     }
 
     public enum ColorTypes

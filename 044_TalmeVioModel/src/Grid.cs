@@ -3355,6 +3355,10 @@ namespace TalmeVio.Model
             TupleData = 6,
             MembersAndData = 7,
             LastDataCell = 8,
+            Member,
+            MultiDimMember,
+            MultiDimProperty,
+            MultiDimHierarchy
         }
 
         public enum TitlePositions

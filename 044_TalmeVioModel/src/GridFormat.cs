@@ -40,7 +40,8 @@ namespace TalmeVio.Model
         /// <summary> One of the three fixed bands and markers style is used according to percentage.	</summary>
         FitToBands,
         /// <summary> Bands drawn within the values' own range, which they do not widen.	</summary>
-        Inline
+        Inline,
+        QuarterShading
     }
     /// <summary>	Values that represent in cell bar label types.	</summary>
     public enum InCellBarLabelType

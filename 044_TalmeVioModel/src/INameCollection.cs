@@ -12,7 +12,7 @@ namespace TalmeVio.Model
 		/// <summary>
 		/// Formula is read according to RefStyle, either A1 or R1C1.
 		/// </summary>
-		IName Add(string Name, string Formula, ReferenceStyles RefStyle);
+		IName Add(string Name, string Formula, ReferenceStyles RefStyle = ReferenceStyles.A1);
 		int Count { get; }
 		IName this[Int32 Index] { get; }
 		IName this[string Name] { get; }

@@ -2012,6 +2012,10 @@ namespace TalmeVio.Model
 			CompareBar,
 			CompareBarWithMarkers,
 			CompareOffset,
+			IGNORE,
+			INCLUDE,
+			RESET_MIN,
+			RESET_MAX
 		}
 
 		enum DataDriection

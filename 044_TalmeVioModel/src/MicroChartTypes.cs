@@ -37,6 +37,16 @@ namespace TalmeVio.Model
         SparkBoxPlot,
         SparkWinLose,
         SparkWaterfall,
-        SparkLolliPlot
+        SparkLolliPlot,
+        Axis,
+        DiamondClusteredBar,
+        DiamondStackedBar,
+        FillQuartile,
+        Histogram,
+        Panel,
+        StackedBar,
+        StackedWaterfall,
+        Traffic,
+        Waterfall
     }
 }

@@ -1022,7 +1022,7 @@ namespace TalmeVio.Model
 
 		public abstract void Sort(Directions direction, bool caseSensitive, params RangeSortKey[] keys);
 
-		public abstract IEnumerable<Range> FindAll(string what, Range after, FindLookIn lookIn, LookAt lookAt, SearchOrder searchOrder, SearchDirection searchDirection, bool matchCase);
+		public abstract IEnumerable<Range> FindAll(string what, Range after, FindLookIn lookIn, LookAt lookAt, SearchOrder searchOrder, SearchDirection searchDirection = SearchDirection.Next, bool matchCase = false);
 
 		public abstract IComment Comment { get; }
 

@@ -2138,7 +2138,8 @@ namespace TalmeVio.Model
                 None,
                 Polygon,
                 PointSize,
-                PointColor
+                PointColor,
+                City
             }
 
             public MapPlotTypes MapType { get; set; }
@@ -3469,7 +3470,9 @@ namespace TalmeVio.Model
             Bump,
             Marimekko,
             Map,
-            Business
+            Business,
+            FastChartType,
+            SankeyType
         }
 
         /// <summary>
@@ -4066,7 +4069,8 @@ namespace TalmeVio.Model
             public enum ApplyToTypes
             {
                 Self,
-                SelfAndAfter
+                SelfAndAfter,
+                All
             }
 
             /// <summary>

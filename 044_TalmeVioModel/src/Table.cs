@@ -545,7 +545,8 @@ namespace TalmeVio.Model
                 None,
                 Expand,
                 Collapse,
-                FromQuery
+                FromQuery,
+                Clear
             }
 
             public bool AllowDrilling { get; set; }

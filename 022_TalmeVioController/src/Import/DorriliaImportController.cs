@@ -334,7 +334,7 @@ namespace TalmeVio.Controller.Import
 					slicer.DataSourceType = DataSourceTypes.Cube;
 					slicer.Report = pageRep;
 					slicer.SetMembersSelected(memberID(d, page.SelectedMemberId));
-					slicer.SlicerType = DimensionSlicer.DimensionSlicerType.MultipleSelectListBox;
+					slicer.SlicerType = DimensionSlicer.DimensionSlicerType.Listbox;
 					slicer.HeightWhenVertical = slicer.Height = 50;
 					slicer.WidthWhenHorizontal = slicer.Width = 200;
 					slicer.ShowTitle = true;

@@ -125,14 +125,14 @@ namespace TalmeVio.Controller.Writeback
 
                   // Walks from the member up through its ancestors, filling one column per level
                   // and stopping before an All level, whose level number is 0.
-                  int minLevel = hier.Levels[0].Type == Level.LevelTypes.All ? 1 : 0;
+                  int minLevel = hier.Levels[0].Type == TalmeVio.Model.CubeDefinition.Level.LevelTypes.All ? 1 : 0;
                   int lvlNum = Convert.ToInt32(memberProps["LEVEL_NUMBER"]);
                   string memberKey = memberProps["MEMBER_KEY"];
                   while (lvlNum >= minLevel)
                   {
                     int keyColumn = _cubeBuilder.GetWritebackWorksheetColumn(_fieldColumns, hier, lvlNum);
                     row[keyColumn] = memberKey;
-                    int captionColumn = _cubeBuilder.GetWritebackWorksheetColumn(_fieldColumns, hier, lvlNum, true);
+                    int captionColumn = _cubeBuilder.GetWritebackWorksheetColumn(_fieldColumns, hier, lvlNum, out _);
                     // The leading apostrophe keeps the spreadsheet from reinterpreting captions
                     // such as numbers or dates.
                     row[captionColumn] = "'" + memberCap;
@@ -149,7 +149,7 @@ namespace TalmeVio.Controller.Writeback
                   Hierarchy hier = _db.Cube.Dimensions.SelectMany(d => d.Hierarchies, (d, h) => new { d, h }).Where(pair => pair.h.Caption == hierarchyCap).Select(pair => pair.h).FirstOrDefault();
                   if (hier == null)
                     throw new Exception("Could not find hierarchy " + hierarchyUniqueName);
-                  int minLevel = hier.Levels[0].Type == Level.LevelTypes.All ? 1 : 0;
+                  int minLevel = hier.Levels[0].Type == TalmeVio.Model.CubeDefinition.Level.LevelTypes.All ? 1 : 0;
                   int lvlNum = Convert.ToInt32(memberProps["LEVEL_NUMBER"]);
                   while (lvlNum >= minLevel)
                   {

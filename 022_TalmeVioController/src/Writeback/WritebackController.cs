@@ -27,7 +27,7 @@ namespace TalmeVio.Controller.Writeback
             _de = de;
             switch(conn.WritebackType)
             {
-                case ConnectionWritebackType.NativeToCube:
+                case ConnectionWritebackType.AnalysisServices:
                     // Native cube connections of the Lordanor type use their own handler; all other
                     // native connections go through the Analysis Services handler.
                     if (conn.Type.IsLordanor())
@@ -35,10 +35,10 @@ namespace TalmeVio.Controller.Writeback
                     else
                         _handler = new AnalysisServicesWritebackHandler(de, book);
                     break;
-                case ConnectionWritebackType.SQLDatabase:
+                case ConnectionWritebackType.Relational:
                     _handler = new RelationalWritebackHandler(de, book);
                     break;
-                case ConnectionWritebackType.Spreadsheet:
+                case ConnectionWritebackType.Worksheet:
                     _handler = new WorksheetWritebackHandler(de, book, conn, null);
                     break;
                 case ConnectionWritebackType.Rest:

@@ -136,7 +136,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
           strBandType = strBandType.ToLower();
           if (strBandType.StartsWith("band"))
           {
-            Qr_Type = strBandType == "bandfill" ? TalmeVio.Model.InCellBandType.BandFill : TalmeVio.Model.InCellBandType.QuarterShading;
+            Qr_Type = strBandType == "bandfill" ? TalmeVio.Model.InCellBandType.Fill : TalmeVio.Model.InCellBandType.QuarterShading;
 
             Qr_Vals = GetNullableValuesInArrays(arguments, 25, compatMode, true);
             // A single-cell value is treated as no band values.

@@ -686,7 +686,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
         {
             AddInCellMicrochart(new IncellMicrochart(Sheet.Cells[Row, Column], new RenderInfo(
                 (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) => InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateBarBitmap(
-                    new double?[] { value }, ConvertFontSize(MicroChartTypes.Bar, cellInfo.FontSize), false, 12, new int[] { cellInfo.FontColor }, InCellBarLabelType.Never, -1, "", "", 0, false, null, max, ExcelColours, cellInfo.BackgroundColor, FuncRuntime.Workbook.CurrentCulture, 0, null, fmtsOnly, out formats, InCellInLineAxisType.PointAligned), cellInfo.TextOrientation),
+                    new double?[] { value }, ConvertFontSize(MicroChartTypes.Bar, cellInfo.FontSize), false, 12, new int[] { cellInfo.FontColor }, InCellBarLabelType.None, -1, "", "", 0, false, null, max, ExcelColours, cellInfo.BackgroundColor, FuncRuntime.Workbook.CurrentCulture, 0, null, fmtsOnly, out formats, InCellInLineAxisType.PointAligned), cellInfo.TextOrientation),
                 new MicroChartsFunctionInfo(MicroChartsFunctionType.Bar, 0, (float)value, 0))));
             return "ᝬ";
         }

@@ -204,7 +204,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
             }
         }
 
-        protected void SetResultArray<T>(IValue result, IArguments arguments, T[] values, Directions direction)
+        protected void SetResultArray<T>(IValue result, IArguments arguments, T[] values, Directions direction = Directions.Vertical)
         {
             FuncRuntime.SetResultArray<T>(result, arguments, values, direction);
         }

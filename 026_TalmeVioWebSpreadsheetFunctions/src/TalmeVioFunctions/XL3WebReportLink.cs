@@ -170,7 +170,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                 Link link = FuncRuntime.RegisterWebReportLink(arguments.CurrentFormula, formatted, LinkType.WebReportLink,
                     parameters, arguments.CurrentWorksheet.Name, arguments.CurrentColumn, arguments.CurrentRow, logoff);
                 // Logoff links open in a new window; the others use the New target.
-                link.Target = logoff ? Link.Targets.NewWindow : Link.Targets.New;
+                link.Target = logoff ? Link.Targets.Blank : Link.Targets.Blank;
                 if (RaiseEvents)
                 {
                     FuncRuntime.SignalFunctionCalled(this, arguments);
@@ -193,7 +193,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
             string worksheet, int column, int row, bool openInNewWindow)
         {
             var link = FuncRuntime.RegisterWebReportLink(formula, LinkTo, LinkType, null, worksheet, column, row, openInNewWindow);
-            link.Target = openInNewWindow ? Model.SpreadsheetFunctions.Link.Targets.NewWindow : Model.SpreadsheetFunctions.Link.Targets.New;
+            link.Target = openInNewWindow ? Model.SpreadsheetFunctions.Link.Targets.Blank : Model.SpreadsheetFunctions.Link.Targets.Blank;
 
             if (RaiseEvents)
             {

@@ -20,6 +20,8 @@ namespace TalmeVio.Collections
             _dict = new Dictionary<TKey, TValue>(comparer);
         }
 
+        public IEqualityComparer<TKey> Comparer => _dict.Comparer;
+
         public int Count => _keys.Count;
 
         public bool IsReadOnly => false;

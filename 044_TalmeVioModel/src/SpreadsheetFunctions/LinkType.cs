@@ -44,7 +44,24 @@ namespace TalmeVio.Model.SpreadsheetFunctions
 		/// <summary>
 		/// Toggle boolean of link
 		/// </summary>
-		ToggleBoolean = 9
+		ToggleBoolean = 9,
+		WriteCommentField,
+		WriteMemberField,
+		SaveToExcel,
+		SubReport,
+		WritePropertyField,
+		RefreshModel,
+		RefreshSession,
+		AddCommentRow,
+		HyperLink_1,
+		HyperLink_3,
+		HyperLink_4,
+		HyperLink_5,
+		HyperLink_6,
+		HyperLink_7,
+		HyperLink_8,
+		HyperLink_9,
+		HyperLink_DownloadUrl
 
 	}
 }

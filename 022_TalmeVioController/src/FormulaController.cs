@@ -14,6 +14,7 @@ using TalmeVio.Model.FlexReporting;
 using TalmeVio.Collections;
 using TalmeVio.Extensions;
 using TalmeVio.Resources;
+using Member = TalmeVio.Data.ReportDefinition.Member;
 
 namespace TalmeVio.Controller
 {
@@ -1118,7 +1119,7 @@ namespace TalmeVio.Controller
             if (m_FormulaBlocksForNullOrZeroRemoval == null)
                 return;
 
-            foreach (Action remover in m_FormulaBlocksForNullOrZeroRemoval)
+            foreach (System.Action remover in m_FormulaBlocksForNullOrZeroRemoval)
                 remover();
 
             // The queue and the null tracking are cleared after one pass, so each block is

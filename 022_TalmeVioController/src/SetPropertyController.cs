@@ -480,7 +480,7 @@ namespace TalmeVio.Controller {
                                     } else if (isMax) {
                                         axis.Crosses = TalmeVio.Model.SpreadsheetCharts.Axis.CrossesTypes.Maximum;
                                     } else {
-                                        axis.Crosses = TalmeVio.Model.SpreadsheetCharts.Axis.CrossesTypes.CrossesAt;
+                                        axis.Crosses = TalmeVio.Model.SpreadsheetCharts.Axis.CrossesTypes.Custom;
                                         axis.CrossesAt = dVal;
                                     }
                                     break;

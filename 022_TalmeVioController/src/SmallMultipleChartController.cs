@@ -36,7 +36,7 @@ namespace TalmeVio.Controller
         {
             get
             {
-                return this.Chart.IsXYChart || this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar();
+                return this.Chart.IsXYChart || TalmeVio.Model.Charting.Chart.IsSeriesBar(this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type);
             }
         }
 
@@ -1378,6 +1378,11 @@ namespace TalmeVio.Controller
         }
 
         #region RetMemberPos
+        private const int RetMemCategoriesIdx = SmallMultipleChart.RetrievedMembersList.Categories;
+        private const int RetMemSeriesIdx = SmallMultipleChart.RetrievedMembersList.Series;
+        private const int RetMemColumnsIdx = SmallMultipleChart.RetrievedMembersList.Columns;
+        private const int RetMemRowsIdx = SmallMultipleChart.RetrievedMembersList.Rows;
+        private const int RetMemAnimationIdx = SmallMultipleChart.RetrievedMembersList.Animation;
         /// <summary>
         /// Chart's retrieved members lists are a different order to Report axes and dims
         /// so can find member positions with either.
@@ -2973,7 +2978,7 @@ namespace TalmeVio.Controller
                 }
                 if(config.TryGetValueAs("CatAxisReverseIfBar", out b))
                 {
-                    if(template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                    if(TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                     {
                         template.ChartArea.AxisX.IsReversed = b;
                     }
@@ -2984,7 +2989,7 @@ namespace TalmeVio.Controller
                 {
                     if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
                     {
-                        if (template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                        if (TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                         {
                             template.ChartArea.AxisX.IsReversed = b;
                         }
@@ -2992,7 +2997,7 @@ namespace TalmeVio.Controller
                 }
                 if (config.TryGetValueAs("CatAxisReverseIfColumn", out b))
                 {
-                    if (!template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                    if (!TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                     {
                         template.ChartArea.AxisX.IsReversed = b;
                     }

@@ -157,7 +157,7 @@ namespace TalmeVio.Controller
         public static Dictionary<string, string>[] GetDBRWDimensions(DataEngine de, Connection connection)
         {            
             return de.GetDimensions(connection)
-                .Where(d => !TalmeVio.Data.Properties.Dimension.IsSandbox(d))
+                .Where(d => !TalmeVio.Data.Properties.TM1.Dimension.IsSandbox(d))
                 .OrderBy(d=>int.Parse(d["DIMENSION_ORDINAL"], CultureInfo.InvariantCulture)).ToArray();
         }
 

@@ -160,7 +160,7 @@ namespace TalmeVio.Controller
             get { return m_MemberType; }
         }
 
-        public GridMemberCell(TalmeVio.Data.ReportDefinition.Axes Axis, int Dimension, int Member, string UniqueName, MemberInfo.MemberTypes MemberType)
+        public GridMemberCell(TalmeVio.Data.ReportDefinition.Axes Axis, int Dimension, int Member, string UniqueName, MemberInfo.MemberTypes MemberType = MemberInfo.MemberTypes.Member)
         {
             m_Axis = Axis;
             m_Dimension = Dimension;

@@ -995,9 +995,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
             if (g != null && g.HasBeenExecuted)
             {
-                g.GetMemberInfo(pt, out var meminfo);
-
-                if (meminfo != null)
+                if (g.GetMemberInfo(pt, out var meminfo))
                 {
                     return meminfo.UniqueName;
                 }
@@ -2199,7 +2197,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
         #region FlexReporting
         public string RegisterFlexReportPath(Point callerlocation,string worksheetname, string name, string strTarget)
         {
-            lock (this.Workbook.FlexPaths.SyncRoot)
+            lock (((System.Collections.ICollection)this.Workbook.FlexPaths).SyncRoot)
             {
                 var sheet = this.Workbook.Worksheets[worksheetname];
 
@@ -2244,7 +2242,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
         public string RegisterFlexReportSet(Point callerLocation, string worksheetname, string path, string name, string source, bool autoexpand)
         {
-            lock (this.Workbook.FlexPaths.SyncRoot)
+            lock (((System.Collections.ICollection)this.Workbook.FlexPaths).SyncRoot)
             {
                 var sheet = this.Workbook.Worksheets[worksheetname];
 

@@ -303,7 +303,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             // the selection is the nth member of the dimension (could resolve a sub-set as member function > 1 member at a time)
             dimensionRoleEntry.SetFunctions.Add(new Subset()
             {
-                TakeFrom = Subset.TakeFromPlaces.TakeFromStart,
+                TakeFrom = Subset.TakeFromPlaces.Head,
                 Start = new IntVariable(idx - 1),
                 Count = new IntVariable(1)
             });
@@ -545,7 +545,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 {
                     string memUn = DataEngine.FixMemberName(conn, memName, info.hierarchyUniqueName);
                     Member m = DataEngine.InitMember(conn, memUn);
-                    memberSelections.Add(new MemberSelection(m, MemberSelectionType.Select));
+                    memberSelections.Add(new MemberSelection(m, MemberSelectionType.Member));
                 }
             }
             else if (!subset.IsNullOrEmpty())
@@ -556,11 +556,11 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                 var set = DataEngine.GetNamedSets(conn, info.hierarchyUniqueName).FirstOrDefault(s => s["TM1_SET_NAME"] == info.subset);
                 NamedSet namedSet = new NamedSet();
                 ((OlapObject)namedSet).UniqueName = set["SET_NAME"];
-                memberSelections.Add(new MemberSelection(namedSet, MemberSelectionType.Select));
+                memberSelections.Add(new MemberSelection(namedSet, MemberSelectionType.Member));
             }
             else
             {
-                memberSelections.Add(new MemberSelection(new HierarchyMembers(), MemberSelectionType.Select));
+                memberSelections.Add(new MemberSelection(new HierarchyMembers(), MemberSelectionType.Member));
             }
             return GetSetInfo(conn, info.hierarchyUniqueName, memberSelections);
         }

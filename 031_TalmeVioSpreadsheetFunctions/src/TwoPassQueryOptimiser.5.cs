@@ -136,7 +136,7 @@ namespace TalmeVio.SpreadsheetFunctions
 
 			try
 			{
-				if (!Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(range, ref functionType, ref connectionId, ref cubeFunctionText, ref resultMemberUniqueNames, ref startArrayIndex, ref arrayCount))
+				if (!Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(range, out functionType, out connectionId, out cubeFunctionText, out resultMemberUniqueNames, out startArrayIndex, out arrayCount))
 				{
 					member = null;
 					return false;

@@ -164,7 +164,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 case ServerTypes.LocalCubeWithAnonymousRoaming:
 
                 case ServerTypes.XlcMultidimensional:
-                case ServerTypes.ESSBase:
+                case ServerTypes.Essbase:
 
                 case ServerTypes.FinancialObjectsFromExcel:
                 case ServerTypes.TM1:

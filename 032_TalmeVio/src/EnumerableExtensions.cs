@@ -200,6 +200,14 @@ namespace TalmeVio
         }
 
         /// <summary>
+        /// True when every one of the items is in the sequence.
+        /// </summary>
+        public static bool ContainsAll<T>(this IEnumerable<T> source, IEnumerable<T> items)
+        {
+            return items.All(source.Contains);
+        }
+
+        /// <summary>
         /// A sequence holding just this item.
         /// </summary>
         public static IEnumerable<T> FromSingleItem<T>(this T item)

@@ -528,6 +528,33 @@ public class ObjectVariableArray2D : VariableArray2D<object>
     }
 }
 
+/// <summary>
+/// Any value, written as its invariant-culture text; it is read back as that text.
+/// </summary>
+public class ObjectVariable : Variable<object>
+{
+    public ObjectVariable() : base()
+    {
+    }
+
+    public ObjectVariable(object value)
+        : base(value)
+    {
+    }
+
+    protected override string TypeString { get { return "Object"; } }
+
+    protected override void ReadValue(System.Xml.XmlReader reader)
+    {
+        Value = reader.ReadElementContentAsString();
+    }
+
+    protected override void WriteValue(System.Xml.XmlWriter writer)
+    {
+        writer.WriteElementString("value", Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture));
+    }
+}
+
 public class ComparisonOperatorVariable : Variable<ComparisonOperators>
 {
     public ComparisonOperatorVariable() : base()

@@ -311,12 +311,12 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
             var dimPropString = GetDimProps(conn, hierarchy);      
             // Puts the set on axis 0 with an empty axis 1, and reads the result back as the Row
             // axis.
-            var inst = new TalmeVio.Data.AnalysisServices.MdxSelectInstruction("Select { " + st + " } " + dimPropString + " On 0 , { } on 1 from [" + conn.Cube.Value + "]");
+            var inst = new TalmeVio.Data.AnalysisServices.MdxSelectInstruction("Select { " + st + " } " + dimPropString + " On 0 , { } on 1 from [" + conn.Cube.Value + "]", null);
             var m = new MemberInfoReader();
             try
             {
                 DataEngine.ExecuteQueryReader(conn, inst, m);
-                var sl = (m.AxisMembers.Count == 0) ? null : m.AxisMembers[TalmeVio.Data.ReportDefinition.Axes.Row];
+                var sl = (m.AxisMembers.Count == 0) ? null : m.AxisMembers[TalmeVio.Data.ReportDefinition.Axes.Rows];
                 // An empty result in any form gives default rather than an exception.
                 if (sl == null || sl.Count == 0 || sl[0].Count == 0) return default(MemberInfo);
                 return sl[0][0];
@@ -332,7 +332,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices
             hierarchies.Add(hierarchy);
             // The " Dimension Properties " prefix is added only when alias properties exist.
             // Otherwise the empty string is returned and the clause is left out.
-            var dimPropString = DataEngine.GenerateMemberPropertiesForAliases(conn, hierarchies);
+            var dimPropString = DataEngine.GenerateMemberPropertiesForAliases(conn, hierarchies, null);
             if(!string.IsNullOrEmpty(dimPropString))
             {
                 dimPropString = " Dimension Properties " + dimPropString;

@@ -97,6 +97,12 @@ namespace TalmeVio.Model
         public float Width { get; set; }
 
         public float Height { get; set; }
+
+        /// <summary>The height to use while the slicer is laid out vertically.</summary>
+        public float HeightWhenVertical { get; set; }
+
+        /// <summary>The width to use while the slicer is laid out horizontally.</summary>
+        public float WidthWhenHorizontal { get; set; }
         // End IFloatingObject
 
         public bool ShowTitle { get; set; }

@@ -326,7 +326,7 @@ namespace TalmeVio.Controller.Import
 						return null;
 					}
 						
-					d.SetFunctions.Add(new Sorting() { Type = SetFunctionType.Sorting, Direction = new SortingDirectionVariable(SortingDirection.Ascending) });
+					d.SetFunctions.Add(new Sorting() { Type = SortingType.Caption, Direction = new SortingDirectionVariable(SortingDirection.Ascending) });
 					var dims = new WorkbookDimensionSlicer { AvailableOnAllSheets = false };
 					dims.AvailableSheets.Add(sheet.Name);
 					var slicer = dims.NewSlicer();
@@ -591,7 +591,7 @@ namespace TalmeVio.Controller.Import
 
 				this.grid.WritebackRefreshType = Grid.WritebackRefreshTypes.Refresh;
 
-				WritebackOptions wbo = this.grid.WritebackOptions;
+				TalmeVio.Model.WritebackOptions wbo = this.grid.WritebackOptions;
 				wbo.AllowWriteback = true;
 				wbo.AtLevel = WritebackAtLevel.LowestOnly;
 				wbo.EntryMode = WritebackEntryMode.OnGrid;

@@ -232,7 +232,7 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 							// The level number does not depend on the member, so every pass of
 							// this loop returns the same value.
 							int idx = Convert.ToInt32(de.GetLevelProp(conn, levelname, "LEVEL_NUMBER"));
-							MemberSelection ms = new MemberSelection(m, MemberSelectionType.MemberExpandLevelBeneath, idx);
+							MemberSelection ms = new MemberSelection(m, MemberSelectionType.DescendantsAt, idx);
 							Selections.Add(ms);
 						}
 						return;

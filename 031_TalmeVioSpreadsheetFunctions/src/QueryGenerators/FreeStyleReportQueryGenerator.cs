@@ -11,14 +11,17 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
     protected DataEngine _de;
 
     protected Connection _conn;
+
+    protected IHierarchyNameFixer _hierNameFixer;
     private List<LookupQueryByDimension> queries = new List<LookupQueryByDimension>();
 
     // CSON: FieldCanBeMadeReadOnly
 
-    public FreeStyleReportQueryGenerator(Connection conn, DataEngine de)
+    public FreeStyleReportQueryGenerator(Connection conn, DataEngine de, IHierarchyNameFixer hierNameFixer)
     {
       _de = de;
       _conn = conn;
+      _hierNameFixer = hierNameFixer;
     }
 
     public List<LookupQueryByDimension> AddLookup(string[] hiers, string[] members, string cellRef)
@@ -28,7 +31,7 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
       var mq = queries.FirstOrDefault(q2 => q2.Match(_conn, hiers, members, null));
       if (mq == null)
       {
-        mq = new LookupQueryByDimension(_conn, hiers, _de);
+        mq = new LookupQueryByDimension(_conn, hiers, _de, _hierNameFixer);
         queries.Add(mq);
       }
 

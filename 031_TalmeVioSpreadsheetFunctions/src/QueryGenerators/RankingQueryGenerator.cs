@@ -80,7 +80,7 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
             rankFunction.IsTop = new BoolVariable((_query.RankingType & 1) == 0);
             rankFunction.Count = new IntVariable(_query.RankCount);
             rankFunction.Slice.Add(rankingMeasureDim);
-            rankFunction.CombinationMode = SetFunctionCombinationModes.AND;
+            rankFunction.CombinationMode = SetFunctionCombinationModes.Intersection;
 
 
             // Bit 1 (value 2) and bit 2 (value 4) wrap the ranking in a filter against zero. For
@@ -90,7 +90,7 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
                 Filter filter = new Filter();
                 filter.LeftDimensions.Add(rankingMeasureDim);
                 filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.GreaterThan);
-                filter.CombinationMode = SetFunctionCombinationModes.AND;
+                filter.CombinationMode = SetFunctionCombinationModes.Intersection;
 
                 filter.Value = new DoubleVariable(0);
 
@@ -117,7 +117,7 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
 
             //Add SetFunction to dimension
 
-            var dim = (DatabaseCapabilities.Enabled(_de, _conn, DatabaseCapabilities.Capabilities.Filter)) ? rankingDim.SetFunctions : rankingDim.Dimensions.Axis.SetFunctions;
+            var dim = (DatabaseCapabilities.Enabled(_de, _conn, DatabaseCapabilities.Capabilities.SetFunctionsOnDimension)) ? rankingDim.SetFunctions : rankingDim.Dimensions.Axis.SetFunctions;
             dim.Add(rankingOrfilterFunc);
 
             //Add Dimensions

@@ -239,7 +239,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                 }
             }
             // Check which dimensions do not have members explicitly defined in the axes
-            foreach (Dimension dim in rep.Axes[Axes.PivotAxis].Dimensions)
+            foreach (Dimension dim in rep.Axes[Axes.Filters].Dimensions)
             {
                 // A dimension not named in the formula is sliced by its default member, so that
                 // member has to be writable too.

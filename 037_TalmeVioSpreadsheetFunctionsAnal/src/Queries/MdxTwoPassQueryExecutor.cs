@@ -156,7 +156,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
         {
             // Mondrian gets its slicer members grouped by dimension; other servers get a flat
             // tuple.
-            if (de.GetServerType(conn) == ServerTypes.MondrianXmla)
+            if (de.GetServerType(conn) == ServerTypes.Mondrian)
                 WriteWhereTupleGroupedByDimension(de, conn, CommonMembers, MdxWriter);
             else
                 WriteWhereTuple(CommonMembers, MdxWriter);

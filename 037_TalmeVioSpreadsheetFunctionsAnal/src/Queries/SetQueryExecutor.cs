@@ -48,12 +48,12 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
             // are empty.
             while(cols.Count > 0)
             {
-                cols[0].Move(Axes.AxisNone);
+                cols[0].Move(Axes.Unused);
             }
 
             Dimension dimSetSource = GetDimensionForSet(de, report, SetQuery.SetExpression, SetQuery.SortOrder);
             dimSetSource.Move(Axes.Columns);
-            dimSetSource.MdxOverrideMethod = MdxOverrideMethods.REPLACE;
+            dimSetSource.MdxOverrideMethod = MdxOverrideMethods.WholeDimension;
             // The set expression replaces the dimension's own MDX, so the dimension only supplies
             // the position and sort.
             dimSetSource.MdxOverride = SetQuery.SetExpression;
@@ -69,7 +69,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 1:
                     sort = new Sorting();
-                    sort.Type = SortingType.MeasureAsc;
+                    sort.Type = SortingType.Value;
                     sort.Slice.Add(CreateSlice(de, conn, SetQuery.SortBy));
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
@@ -78,7 +78,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 2:
                     sort = new Sorting();
-                    sort.Type = SortingType.MeasureAsc;
+                    sort.Type = SortingType.Value;
                     sort.Slice.Add(CreateSlice(de, conn, SetQuery.SortBy));
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
@@ -159,7 +159,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                             string SetHeadMdx = "Head(" + SetExpression + ", 1)";
                             HeadReaderHandler reader = new HeadReaderHandler();
                             string mdx = "select " + SetHeadMdx + " on 0 from [" + conn.Cube.Value + "]";
-                            de.ExecuteQueryReader(conn, new TalmeVio.Data.AnalysisServices.MdxSelectInstruction(mdx), reader);
+                            de.ExecuteQueryReader(conn, new TalmeVio.Data.AnalysisServices.MdxSelectInstruction(mdx, null), reader);
 
                             HierarchyUniqueName = de.GetMemberProp(rep.Connection, reader.RetrievedUniqueName, "HIERARCHY_UNIQUE_NAME");
                             SetHierarchies.Add(SetExpression, HierarchyUniqueName);
@@ -172,7 +172,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
             // Other orders use the first dimension left on the none axis, which is the first one
             // moved off rows above.
-            return rep.Axes[Axes.AxisNone].Dimensions[0];
+            return rep.Axes[Axes.Unused].Dimensions[0];
         }
 
         class HeadReaderHandler : QueryReaderHandler

@@ -34,6 +34,7 @@ namespace TalmeVio.Xml.Serialization
             { "DateTime?[]", () => new DateTimeNullArrayVariable() },
             { "String[,]", () => new StringVariableArray2D() },
             { "Object[,]", () => new ObjectVariableArray2D() },
+            { "Object", () => new ObjectVariable() },
             { "ComparisonOperator", () => new ComparisonOperatorVariable() },
             { "CaseSensitivities", () => new CaseSensitivityVariable() },
             { "SearchStringType", () => new SearchStringTypeVariable() },

@@ -139,7 +139,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			{
 				// The row tuples are compared member by member, so two distinct arrays with the
 				// same contents produce equal keys.
-				return colIdx == other.colIdx && rowTuple.Equals<string>(other.rowTuple);
+				return colIdx == other.colIdx && TalmeVio.Collections.IList.Equals<string>(rowTuple, other.rowTuple);
 			}
 
 			/// <summary><see cref="System.Object.GetHashCode"/></summary>
@@ -148,7 +148,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 				// The hash is computed once and cached. This holds only while colIdx and rowTuple
 				// are left unchanged after construction.
 				if (!_hash.HasValue)
-					_hash = rowTuple.Cast<object>().ConcatOne<object>(colIdx).GetHashCode(17, 31);
+					_hash = HashCodeExtensions.GetHashCode(rowTuple.Cast<object>().ConcatOne<object>(colIdx), 17, 31);
 
 				return _hash.Value;
 			}

@@ -28,7 +28,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			var startMemberName = dataEngine.FixMemberName(rep.Connection, TimeQuery.StartMember, TimeQuery.TimeHierarchy);
 			var member = dataEngine.InitMember(rep.Connection, startMemberName);
 
-			var memberSelectionType = (TimeQuery.Count < 0) ? MemberSelectionType.SelectPrevious : MemberSelectionType.SelectFollowing;
+			var memberSelectionType = (TimeQuery.Count < 0) ? MemberSelectionType.PrevX : MemberSelectionType.NextX;
 			// The start member is counted in the run, so the selection reaches |Count| - 1 further
 			// members. For example, Count = -3 selects the start plus the two previous members.
 			var memSel = new MemberSelection(member, memberSelectionType, Math.Abs(TimeQuery.Count) - 1);

@@ -23,7 +23,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Dorrilia.QueryExecutors
         protected override void CheckReport(Report rep)
 		{
             var measuresDimension = rep.MeasuresDimension;
-            if (measuresDimension.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Overall)
+            if (measuresDimension.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Filters)
             {
                 measuresDimension.MemberSelections.Add(
                     new MemberSelection(new DefaultMember(), MemberSelectionType.None, 0));

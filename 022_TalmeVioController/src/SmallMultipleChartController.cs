@@ -36,7 +36,7 @@ namespace TalmeVio.Controller
         {
             get
             {
-                return this.Chart.IsXYChart || this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar();
+                return this.Chart.IsXYChart || TalmeVio.Model.Charting.Chart.IsSeriesBar(this.Chart.Template.ChartArea.AxisY.SeriesTemplate.Type);
             }
         }
 
@@ -190,7 +190,7 @@ namespace TalmeVio.Controller
             };
 
             this.Chart.Template.Legend.Enabled = false;
-            this.Chart.Template.Legend.Position = TalmeVio.Model.Positions.East;
+            this.Chart.Template.Legend.Position = TalmeVio.Model.Positions.Right;
             this.Chart.Template.Legend.Width = 100;
             this.Chart.Template.Legend.Height = 50;
             this.Chart.Template.Legend.Format = new CellFormat
@@ -228,8 +228,8 @@ namespace TalmeVio.Controller
 
             this.Chart.HasZValues = false;
             this.Chart.ZValueMinMaxPerChart = false;
-            this.Chart.ValueColorGradient.Center = ColorGradient.CenterPoint.MidPoint;
-            this.Chart.ValueColorGradient.ColorSystem = ColorSystem.RBG;
+            this.Chart.ValueColorGradient.Center = ColorGradient.CenterPoint.Middle;
+            this.Chart.ValueColorGradient.ColorSystem = ColorSystem.RGB;
             this.Chart.ValueColorGradient.StartColor = Color.FromArgb(255, 0, 0);
             this.Chart.ValueColorGradient.EndColor = Color.FromArgb(0, 255, 0);
 
@@ -662,7 +662,7 @@ namespace TalmeVio.Controller
 
             var xySeries = series.Series;
             HighlightDataItem(xySeries, level);
-            bool specialPointColours = this.Chart.HasZColors || this.Chart.BlankValueHandling == DisplayBlanksType.AsZero;
+            bool specialPointColours = this.Chart.HasZColors || this.Chart.BlankValueHandling == DisplayBlanksType.Zero;
             foreach(DataPoint point in xySeries.Points)
             {
                 // usually a value of zero can break the view as a null due to the missing z val
@@ -1378,6 +1378,11 @@ namespace TalmeVio.Controller
         }
 
         #region RetMemberPos
+        private const int RetMemCategoriesIdx = SmallMultipleChart.RetrievedMembersList.Categories;
+        private const int RetMemSeriesIdx = SmallMultipleChart.RetrievedMembersList.Series;
+        private const int RetMemColumnsIdx = SmallMultipleChart.RetrievedMembersList.Columns;
+        private const int RetMemRowsIdx = SmallMultipleChart.RetrievedMembersList.Rows;
+        private const int RetMemAnimationIdx = SmallMultipleChart.RetrievedMembersList.Animation;
         /// <summary>
         /// Chart's retrieved members lists are a different order to Report axes and dims
         /// so can find member positions with either.
@@ -1576,22 +1581,22 @@ namespace TalmeVio.Controller
             switch(LegendType)
             {
                 case "Left":
-                    toset = Positions.West;
+                    toset = Positions.Left;
                     setEnabled = true;
                     break;
 
                 case "Right":
-                    toset = Positions.East;
+                    toset = Positions.Right;
                     setEnabled = true;
                     break;
 
                 case "Top":
-                    toset = Positions.North;
+                    toset = Positions.Top;
                     setEnabled = true;
                     break;
 
                 case "Bottom":
-                    toset = Positions.South;
+                    toset = Positions.Bottom;
                     setEnabled = true;
                     break;
 
@@ -1690,7 +1695,7 @@ namespace TalmeVio.Controller
                             {
                                 isReversed = true;
                                 xAxis = AxisType.Secondary;
-                                blanks = DisplayBlanksType.AsZero;
+                                blanks = DisplayBlanksType.Zero;
                             }
                             nonMarkerColor = Color.Black;
                             markerStyle = MarkerStyle.None;
@@ -1746,7 +1751,7 @@ namespace TalmeVio.Controller
             AxisType originalxAxis = this.Chart.Template.ChartArea.AxisX.Enabled ? AxisType.Primary : AxisType.Secondary;
             JavascriptChartOptions.MapPlotTypes originalMapType = this.Chart.JsOptions.MapType;
             // Undo always restores the business type to Column rather than the type in use before.
-            BusinessChart.ChartDefs originalbusType = BusinessChart.ChartDefs.Column;
+            BusinessChart.ChartDefs originalbusType = BusinessChart.ChartDefs.Values;
             var originalBlanks = Chart.BlankValueHandling;
 
             Command cmd = new Command
@@ -2973,7 +2978,7 @@ namespace TalmeVio.Controller
                 }
                 if(config.TryGetValueAs("CatAxisReverseIfBar", out b))
                 {
-                    if(template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                    if(TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                     {
                         template.ChartArea.AxisX.IsReversed = b;
                     }
@@ -2984,7 +2989,7 @@ namespace TalmeVio.Controller
                 {
                     if(Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Business)
                     {
-                        if (template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                        if (TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                         {
                             template.ChartArea.AxisX.IsReversed = b;
                         }
@@ -2992,7 +2997,7 @@ namespace TalmeVio.Controller
                 }
                 if (config.TryGetValueAs("CatAxisReverseIfColumn", out b))
                 {
-                    if (!template.ChartArea.AxisY.SeriesTemplate.Type.IsSeriesBar())
+                    if (!TalmeVio.Model.Charting.Chart.IsSeriesBar(template.ChartArea.AxisY.SeriesTemplate.Type))
                     {
                         template.ChartArea.AxisX.IsReversed = b;
                     }

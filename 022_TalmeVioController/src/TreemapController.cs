@@ -176,15 +176,15 @@ namespace TalmeVio.Controller
         {
             switch (Treemap.Layout)
             {
-                case Model.Treemap.ReportLayoutTypes.DescendantInRows:
+                case Model.Treemap.ReportLayoutTypes.Row:
                     DrillAreaRow(uniquenames);
                     break;
 
-                case Model.Treemap.ReportLayoutTypes.DescendantInRowsAndPages:
+                case Model.Treemap.ReportLayoutTypes.RowAndDescendants:
                     DrillAreaRowAndDescendants(uniquenames);
                     break;
 
-                case Model.Treemap.ReportLayoutTypes.ParentInPagesMemberInRows:
+                case Model.Treemap.ReportLayoutTypes.RowAndPage:
                     DrillAreaRowAndPage(parents, uniquenames);
                     break;
 
@@ -246,7 +246,7 @@ namespace TalmeVio.Controller
 
                 // If there is no level below the target, the layout falls back to rows only, since
                 // there is nothing left to show in pages.
-                Model.Treemap.ReportLayoutTypes type = (UniqueName == null) ? Model.Treemap.ReportLayoutTypes.DescendantInRows : Model.Treemap.ReportLayoutTypes.DescendantInRowsAndPages;
+                Model.Treemap.ReportLayoutTypes type = (UniqueName == null) ? Model.Treemap.ReportLayoutTypes.Row : Model.Treemap.ReportLayoutTypes.RowAndDescendants;
 
                 // The layout change and the drill are grouped so that a single undo reverses both.
                 BeginCompositeAction("Drilling into");
@@ -321,7 +321,7 @@ namespace TalmeVio.Controller
             Dimension dim = Treemap.Report.FindDimension(hierarhyUN);
             // Row index -1 marks a cell not tied to a grid position; the member type is left
             // Unknown. This throws if the member's hierarchy is not in the report.
-            return new GridMemberCell(dim.Dimensions.Axis.ID, dim.Dimensions.IndexOf(dim), -1, un, MemberInfo.MemberTypes.Unknown);
+            return new GridMemberCell(dim.Dimensions.Axis.ID, dim.Dimensions.IndexOf(dim), -1, un, MemberInfo.MemberTypes.Member);
         }
 
         /// <summary>
@@ -362,6 +362,17 @@ namespace TalmeVio.Controller
                 () => UpdateTreemapExec(newXml, preserveSize),
                 () => UpdateTreemapExec(originalXml, preserveSize));
             action.Commands.Add(cmd);
+        }
+
+        private void UpdateTreemapExec(string xml, bool preserveSize)
+        {
+            float width = Treemap.Width, height = Treemap.Height;
+            Treemap.Xml = xml;
+            if (preserveSize)
+            {
+                Treemap.Width = width;
+                Treemap.Height = height;
+            }
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace TalmeVio.Controller
         /// The fixer runs only when the book was saved by a version strictly below the required
         /// one. Books saved at or above that version are left unchanged.
         /// </summary>
-        private void CheckFeature(Action featureFixer, Version requiredVersion)
+        private void CheckFeature(System.Action featureFixer, Version requiredVersion)
         {
             _logger.Debug("CheckFeature {feature}, requires version {currentVersion}", featureFixer.Method.Name, requiredVersion);
             if (_book.VersionSavedBy < requiredVersion)
@@ -151,12 +151,12 @@ namespace TalmeVio.Controller
                 if (grid.Report.Connection.Type == ConnectionType.SessionCalcsLordanorCRMeasuresOnly)
                 {
                     // For LordanorCR connections, default to GridBool
-                    booleanRenderType = Grid.BooleanRenderTypes.GridBool;
+                    booleanRenderType = Grid.BooleanRenderTypes.Boolean;
                 }
                 else
                 {
                     // For all other connections, use the default rendering
-                    booleanRenderType = Grid.BooleanRenderTypes.Default;
+                    booleanRenderType = Grid.BooleanRenderTypes.Int;
                 }
 
                 grid.BooleanRenderType = booleanRenderType;

@@ -226,7 +226,7 @@ namespace TalmeVio.Controller
                 _book.FormulaOptions.EnabledWriteback = true;
                 _book.WritebackOptions.AllowWriteback = true;
                 _book.WritebackOptions.SpreadMethod = "TM1_CUBE_SPREAD";
-                _book.WritebackOptions.AtLevel = WritebackAtLevel.LeafLevel;
+                _book.WritebackOptions.AtLevel = WritebackAtLevel.LowestOnly;
             }
             else if (conn.Type == ConnectionType.Rest)
             {
@@ -235,7 +235,7 @@ namespace TalmeVio.Controller
                 _book.FormulaOptions.EnabledWriteback = true;
                 _book.WritebackOptions.AllowWriteback = true;
                 _book.WritebackOptions.SpreadMethod = "TM1_CUBE_SPREAD";
-                _book.WritebackOptions.AtLevel = WritebackAtLevel.LeafLevel;
+                _book.WritebackOptions.AtLevel = WritebackAtLevel.LowestOnly;
             }
             else if (conn.Type.IsAnalysisServices())
             {
@@ -265,7 +265,7 @@ namespace TalmeVio.Controller
             }
             else if (conn.Type == ConnectionType.RestV4)
             {
-                conn.WritebackType = ConnectionWritebackType.usingRestApi;
+                conn.WritebackType = ConnectionWritebackType.Rest;
                 // RestV4 connections write back through the REST API without sending the original
                 // cell value.
                 conn.WritebackSetting = Newtonsoft.Json.JsonConvert.SerializeObject(new RestWritebackSettings { RequiresOriginalValue = false });

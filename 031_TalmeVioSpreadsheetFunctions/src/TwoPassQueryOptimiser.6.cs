@@ -164,7 +164,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 case ServerTypes.LocalCubeWithAnonymousRoaming:
 
                 case ServerTypes.XlcMultidimensional:
-                case ServerTypes.ESSBase:
+                case ServerTypes.Essbase:
 
                 case ServerTypes.FinancialObjectsFromExcel:
                 case ServerTypes.TM1:
@@ -849,7 +849,7 @@ namespace TalmeVio.SpreadsheetFunctions
                                 return false;
                             }
                         }
-                    case DataTypes.Object:
+                    case DataTypes.Other:
                         // not supported
                         break;
                 }

@@ -198,5 +198,21 @@ namespace TalmeVio
             foreach (TKey key in dict.Where(kv => predicate(kv.Value)).Select(kv => kv.Key).ToList())
                 dict.Remove(key);
         }
+
+        /// <summary>
+        /// True when every one of the items is in the sequence.
+        /// </summary>
+        public static bool ContainsAll<T>(this IEnumerable<T> source, IEnumerable<T> items)
+        {
+            return items.All(source.Contains);
+        }
+
+        /// <summary>
+        /// A sequence holding just this item.
+        /// </summary>
+        public static IEnumerable<T> FromSingleItem<T>(this T item)
+        {
+            yield return item;
+        }
     }
 }

@@ -35,6 +35,22 @@ namespace TalmeVio.Model
             WaterfallPeriodComparison,
             WaterfallCategoryComparison,
             WaterfallVariance,
+            Trend,
+            TrendWithBudget,
+            VarianceRelative,
+            VarianceRebased,
+            TrendToTarget,
+            BarSplitPositiveNegative,
+            ArrowSplitPositiveNegative,
+            DonutInnerRing,
+            DonutOuterRing,
+            LolliplotNormal,
+            LolliplotCumulative,
+            CriticalPath,
+            CompareDates,
+            PopWaterfall,
+            PeriodOnPeriodPerformance,
+            PeriodOnPeriodPerformance2
         }
 
         /// <summary>
@@ -55,6 +71,9 @@ namespace TalmeVio.Model
             Revenue = 16,
             Expense = 32,
             ValueFromOtherSeries = 64,
+            Axis,
+            Outlier,
+            SignificantlyHigh
         }
 
         public BusinessChart()

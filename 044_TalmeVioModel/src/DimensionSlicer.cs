@@ -97,6 +97,12 @@ namespace TalmeVio.Model
         public float Width { get; set; }
 
         public float Height { get; set; }
+
+        /// <summary>The height to use while the slicer is laid out vertically.</summary>
+        public float HeightWhenVertical { get; set; }
+
+        /// <summary>The width to use while the slicer is laid out horizontally.</summary>
+        public float WidthWhenHorizontal { get; set; }
         // End IFloatingObject
 
         public bool ShowTitle { get; set; }
@@ -197,7 +203,8 @@ namespace TalmeVio.Model
             FirstSelection,
             LastSelection,
             DefaultMember,
-            Range
+            Range,
+            AllMembers
         }
         public InitialSelectionType InitialSelection { get; set; }
 
@@ -207,7 +214,8 @@ namespace TalmeVio.Model
         {
             Startup,
             SelectionInvalid,
-            MembersChanged
+            MembersChanged,
+            OnPageSelection
         }
         public InitialSelectionMode ApplyInitialSelection { get; set; }
 

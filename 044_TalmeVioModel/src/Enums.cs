@@ -102,6 +102,7 @@ namespace TalmeVio.Model
         NewFreezePanes = 34,
         [Display(Order = 35)]
         UseVirtualGridRenderer = 35,
+        AllowAdHoc
     }
 
     /// <summary>
@@ -132,7 +133,8 @@ namespace TalmeVio.Model
         /// <summary>
         /// Cell contains text
         /// </summary>
-        Text = 4
+        Text = 4,
+        Member
     };
 
 
@@ -185,6 +187,7 @@ namespace TalmeVio.Model
         /// Sizing by Area
         /// </summary>
         Area,
+        DataMinMax
     }
 
     public enum ColorTypes

@@ -3355,6 +3355,10 @@ namespace TalmeVio.Model
             TupleData = 6,
             MembersAndData = 7,
             LastDataCell = 8,
+            Member,
+            MultiDimMember,
+            MultiDimProperty,
+            MultiDimHierarchy
         }
 
         public enum TitlePositions
@@ -3368,6 +3372,8 @@ namespace TalmeVio.Model
             Nothing = 0,
             ShowUpdates = 1,
             Refresh = 2,
+            Cube,
+            Connection
         }
 
         /// <summary>

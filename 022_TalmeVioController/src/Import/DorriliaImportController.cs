@@ -326,7 +326,7 @@ namespace TalmeVio.Controller.Import
 						return null;
 					}
 						
-					d.SetFunctions.Add(new Sorting() { Type = SetFunctionType.Sorting, Direction = new SortingDirectionVariable(SortingDirection.Ascending) });
+					d.SetFunctions.Add(new Sorting() { Type = SortingType.Caption, Direction = new SortingDirectionVariable(SortingDirection.Ascending) });
 					var dims = new WorkbookDimensionSlicer { AvailableOnAllSheets = false };
 					dims.AvailableSheets.Add(sheet.Name);
 					var slicer = dims.NewSlicer();
@@ -334,7 +334,7 @@ namespace TalmeVio.Controller.Import
 					slicer.DataSourceType = DataSourceTypes.Cube;
 					slicer.Report = pageRep;
 					slicer.SetMembersSelected(memberID(d, page.SelectedMemberId));
-					slicer.SlicerType = DimensionSlicer.DimensionSlicerType.MultipleSelectListBox;
+					slicer.SlicerType = DimensionSlicer.DimensionSlicerType.Listbox;
 					slicer.HeightWhenVertical = slicer.Height = 50;
 					slicer.WidthWhenHorizontal = slicer.Width = 200;
 					slicer.ShowTitle = true;
@@ -412,7 +412,7 @@ namespace TalmeVio.Controller.Import
 			private void SetupGridAppearance(DorriliaConnectionData_V1_0 apData)
 			{
 				grid.LeaveUserFormulae = dorriliaSettings.PreserveExcelFormulas;
-				grid.BooleanRenderType = Grid.BooleanRenderTypes.TrueFalse;
+				grid.BooleanRenderType = Grid.BooleanRenderTypes.Text;
 
 				if (grid.Report.Axes[Axes.Filters].Dimensions.Count == 0)
 					grid.FiltersHidden = true;
@@ -589,12 +589,12 @@ namespace TalmeVio.Controller.Import
 				if (!apData.IsWritable)
 					return;
 
-				this.grid.WritebackRefreshType = Grid.WritebackRefreshTypes.AfterEachUpdate;
+				this.grid.WritebackRefreshType = Grid.WritebackRefreshTypes.Refresh;
 
-				WritebackOptions wbo = this.grid.WritebackOptions;
+				TalmeVio.Model.WritebackOptions wbo = this.grid.WritebackOptions;
 				wbo.AllowWriteback = true;
-				wbo.AtLevel = WritebackAtLevel.Leaf;
-				wbo.EntryMode = WritebackEntryMode.Simple;
+				wbo.AtLevel = WritebackAtLevel.LowestOnly;
+				wbo.EntryMode = WritebackEntryMode.OnGrid;
 				wbo.HighlightMembers = false;
 				wbo.HighlightData = false;
 				wbo.UpdateExistingWrites = true;

@@ -83,6 +83,29 @@ namespace TalmeVio.Excel.Publication
 			}
 		}
 
+		//the border's line style and weight attributes
+		private void addBorderAttributes(Border border, XmlElement parentElement)
+		{
+			addBorderAttributeLineStyle(border, parentElement);
+			addBorderAttributeWeight(border, parentElement);
+		}
+
+		//whether any series of the chart, or any of its points, shows a data label
+		private bool hasDataLabel(Chart chart)
+		{
+			foreach (Series s in (System.Collections.IEnumerable) ((_Chart) chart).SeriesCollection(System.Type.Missing))
+			{
+				if (s.HasDataLabels)
+					return true;
+				foreach (Point p in (System.Collections.IEnumerable) s.Points(System.Reflection.Missing.Value))
+				{
+					if (p.HasDataLabel)
+						return true;
+				}
+			}
+			return false;
+		}
+
 		private void addBorderAttributeWeight(Border border, XmlElement parentElement)
 		{
 			var weight = border.Weight;
@@ -575,6 +598,44 @@ namespace TalmeVio.Excel.Publication
 				}
 			}
 			return XmlCommon.LongToString(columns);
+		}
+
+		//the bin settings of a histogram or Pareto chart, read late-bound from its chart group (Excel's bin types:
+		//0 automatic, 1 by category, 2 manual, 3 by bin width, 4 by bin count), and its category axis number format
+		private TalmeVio.Model.Charting.HistogramSettings GetHistogramSettings(Shape s)
+		{
+			dynamic chart = s.Chart;
+			dynamic group = chart.ChartGroups(1);
+			var settings = new TalmeVio.Model.Charting.HistogramSettings();
+			settings.IsPareto = (int)chart.ChartType == xl_ChartType_Pareto;
+			switch ((int)group.BinsType)
+			{
+				case 1:
+					settings.BinsType = TalmeVio.Model.Charting.HistogramSettings.BinsTypes.Category;
+					break;
+				case 2:
+				case 3:
+					settings.BinsType = TalmeVio.Model.Charting.HistogramSettings.BinsTypes.Manual;
+					settings.BinWidthValue = (double)group.BinWidthValue;
+					break;
+				case 4:
+					settings.BinsType = TalmeVio.Model.Charting.HistogramSettings.BinsTypes.Number;
+					settings.BinsCountValue = (int)group.BinsCountValue;
+					break;
+				default:
+					settings.BinsType = TalmeVio.Model.Charting.HistogramSettings.BinsTypes.Automatic;
+					break;
+			}
+			settings.BinsOverflowEnabled = (bool)group.BinsOverflowEnabled;
+			if (settings.BinsOverflowEnabled)
+				settings.BinsOverflowValue = (double)group.BinsOverflowValue;
+			settings.BinsUnderflowEnabled = (bool)group.BinsUnderflowEnabled;
+			if (settings.BinsUnderflowEnabled)
+				settings.BinsUnderflowValue = (double)group.BinsUnderflowValue;
+			dynamic tickLabels = chart.Axes(XlAxisType.xlCategory, XlAxisGroup.xlPrimary).TickLabels;
+			settings.XAxisNumberFormat = (string)tickLabels.NumberFormat;
+			settings.XAxisNumberFormatLinked = (bool)tickLabels.NumberFormatLinked;
+			return settings;
 		}
 
 		private Tuple<Dictionary<Int32, TalmeVio.Model.Charting.HistogramSettings>, Dictionary<Int32, XmlElement>> RemoveCustomChartTypes(XmlDocument doc, Microsoft.Office.Interop.Excel.Worksheet ws)

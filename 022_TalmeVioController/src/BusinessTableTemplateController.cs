@@ -386,7 +386,7 @@ namespace TalmeVio.Controller
             var col = new Model.BusinessTableTemplateColumn
             {
                 Name = new StringVariable(memberName),
-                Type = Model.BusinessTableTemplateColumn.Types.Member,
+                Type = Model.BusinessTableTemplateColumn.Types.RowMember,
                 RowMemberIndex = rowHierarchyIndex
             };
 
@@ -576,12 +576,12 @@ namespace TalmeVio.Controller
 
             if (type == "year")
             {
-                levelTypeFilter = Level.Types.IsYears;
+                levelTypeFilter = TalmeVio.Data.Properties.Level.Types.IsYears;
                 getTemplateHier = t => t.TimeYearHierarchy;
             }
             else
             {
-                levelTypeFilter = Level.Types.IsMonths;
+                levelTypeFilter = TalmeVio.Data.Properties.Level.Types.IsMonths;
                 getTemplateHier = t => t.TimeMonthHierarchy;
             }
 
@@ -830,10 +830,10 @@ namespace TalmeVio.Controller
             // Takes the first Years level in hierarchy order. If there is none, it takes the first
             // level that is not All. It returns null when the hierarchy has only an All level or
             // no levels.
-            var lvl = levels.FirstOrDefault(l => Level.Types.IsYears(int.Parse(l["LEVEL_TYPE"], CultureInfo.InvariantCulture)));
+            var lvl = levels.FirstOrDefault(l => TalmeVio.Data.Properties.Level.Types.IsYears(int.Parse(l["LEVEL_TYPE"], CultureInfo.InvariantCulture)));
             if (lvl == null)
             {
-                lvl = levels.FirstOrDefault(l => int.Parse(l["LEVEL_TYPE"], CultureInfo.InvariantCulture) != (int)Level.Types.All);
+                lvl = levels.FirstOrDefault(l => int.Parse(l["LEVEL_TYPE"], CultureInfo.InvariantCulture) != (int)TalmeVio.Data.Properties.Level.Types.All);
             }
 
             if (lvl != null)

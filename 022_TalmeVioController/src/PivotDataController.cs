@@ -100,7 +100,7 @@ namespace TalmeVio.Controller
                 {
                     Caption = TextResources.GetString("aggDefaultRowCount"),
                     Field = null,
-                    Aggregate = AggregateTypes.RowCount,
+                    Aggregate = AggregateTypes.Count,
                     DisplayFolder = TextResources.GetString("AggregateTypes.Count"),
                     NullProcessing = NullProcessing.None, // RowCount should never have NullProcessing - otherwise nulls aren't counted
                 });

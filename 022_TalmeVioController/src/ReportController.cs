@@ -60,7 +60,7 @@ namespace TalmeVio.Controller
 					{
 						//workaround for selectionitems on the measures dimension that aren't picked up with DataEngine.InitMember(), which uses the AMO API, but can be serialised to and from
 						SelectionItem tmpsel;
-						using (new TalmeVio.Xml.Serialization.UnknownElementReader(IUnknownElementReader.AccessUnknownElementReader))
+						using (new TalmeVio.Xml.Serialization.UnknownElementReader(TalmeVio.Xml.Serialization.DefaultUnknownElementReader.ReadCustomXml))
 						{
 							if (SelectionItem.TryReadSelectionItem(ms.Item, ms.Item.Xml, out tmpsel))
 							{
@@ -835,7 +835,7 @@ namespace TalmeVio.Controller
 
 		public static Search SetupDefaults(Search setfunc)
 		{
-			setfunc.SearchStringType = SearchStringTypes.IsLike;
+			setfunc.SearchStringType = SearchStringTypes.Contains;
 			return setfunc;
 		}
 

@@ -1885,6 +1885,16 @@ namespace TalmeVio.Controller
             ExecuteAndAddAction(action);
         }
 
+        /// <summary>
+        /// Loads the chart from its XML; the connection, which the XML only names, is set back too.
+        /// </summary>
+        private void UpdateChartExec(string xml, Connection conn)
+        {
+            Chart.Xml = xml;
+            if (conn != null && Chart.Report != null)
+                Chart.Report.Connection = conn;
+        }
+
         private void UpdateChart(SmallMultipleChart chartCopy, Action action)
         {
             string newXml = chartCopy.Xml;
@@ -3236,6 +3246,11 @@ namespace TalmeVio.Controller
             {
                 Chart.CustomisedTuples.Remove(tuple);
             }
+        }
+
+        private void RestoreCustomisedTuples(string xml)
+        {
+            Chart.CustomisedTuples.Xml = xml;
         }
 
         private static void SetTupleFormatForIbcsType(CustomisedTuple currentFormat, string type)

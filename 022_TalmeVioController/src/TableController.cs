@@ -9,6 +9,7 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Model;
 using Axes = TalmeVio.Data.ReportDefinition.Axes;
+using MeasureColumn = TalmeVio.Data.TabularDefinition.MeasureColumn;
 
 namespace TalmeVio.Controller
 {
@@ -252,18 +253,18 @@ namespace TalmeVio.Controller
                     if (Table.SpreadsheetColumns[i] is RowsetPivotedColumn)
                         break; // break now to exclude columns on the pivoted columns axis
                     if (TableColumnIsFilter(i, out object f))
-                        filters.Add(Tuple.Create(f, GetValue(ws, da.Location, rowIndex, i, Table.SpreadsheetColumns[i].DataType)));
+                        filters.Add(System.Tuple.Create(f, GetValue(ws, da.Location, rowIndex, i, Table.SpreadsheetColumns[i].DataType)));
                 }
 
                 if (TablePivotColumnIsFilter(out object f2))
-                    filters.Add(Tuple.Create<object, object>(f2, pivotedColumn.PivotedValue));
+                    filters.Add(System.Tuple.Create<object, object>(f2, pivotedColumn.PivotedValue));
             }
             else
             {
                 for (int i = 0; i < Table.SpreadsheetColumns.Count; i++)
                 {
                     if (TableColumnIsFilter(i, out object f))
-                        filters.Add(Tuple.Create(f, GetValue(ws, da.Location, rowIndex, i, Table.SpreadsheetColumns[i].DataType)));
+                        filters.Add(System.Tuple.Create(f, GetValue(ws, da.Location, rowIndex, i, Table.SpreadsheetColumns[i].DataType)));
                 }
             }
 

@@ -559,7 +559,7 @@ namespace TalmeVio.Model
 		public Range LastCell => RowCount == 1 && ColumnCount == 1 ? this : this[RowCount - 1, ColumnCount - 1];
 
 		public abstract void ClearComments();
-		public abstract void Copy(Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose);
+		public abstract void Copy(Range destination, PasteType pasteType = PasteType.All, PasteOperation pasteOperation = PasteOperation.None, bool skipBlanks = false, bool transpose = false);
 		public abstract void Clear();
 		public abstract void ClearFormats();
 		public abstract void ClearContents();

@@ -4060,7 +4060,11 @@ namespace TalmeVio.Model
                 /// </summary>
                 DataPointForSeriesType,
                 Area,
-                AreaForSeriesType
+                AreaForSeriesType,
+                IbcsType,
+                ChartAreaIbcsType,
+                ChartAreaLightnessAdjustment,
+                CategoryIsTotal
             }
 
             /// <summary>

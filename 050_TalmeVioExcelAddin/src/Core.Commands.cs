@@ -1,0 +1,198 @@
+using System.Linq;
+using System.Windows.Forms;
+using TalmeVio.Controller;
+using TalmeVio.Excel.Model;
+using TalmeVio.Model;
+using TalmeVio.Resources;
+using TalmeVio.View;
+using ExcelModel = TalmeVio.Excel.Model;
+using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using Workbook = TalmeVio.Excel.Model.Workbook;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
+
+namespace TalmeVio.Excel.Addin
+{
+	/// <summary>
+	/// The grid, table and query generator commands of the ribbon and cell menus (Menu.5.cs) that act on the object
+	/// under the active cell.
+	/// </summary>
+	public partial class Core
+	{
+		internal void UndoGrid()
+		{
+			UndoOrRedoGrid(true);
+		}
+
+		internal void RedoGrid()
+		{
+			UndoOrRedoGrid(false);
+		}
+
+		/// <summary>Steps the active grid's undo stack (the one the ribbon's can-undo state reads) and redraws the grid.</summary>
+		private void UndoOrRedoGrid(bool undo)
+		{
+			var wb = WorkbookSet.GetWorkbook();
+			Grid grid = WorkbookSet.GetGrid(WorkbookSet.ActiveCell);
+			if (grid == null)
+				return;
+
+			UndoableController ctrl = UndoableGridControllerCollection.Instance[WorkbookSet.DataEngine, wb, grid];
+			if (undo)
+				ctrl.Undo();
+			else
+				ctrl.Redo();
+
+			wb.RefreshGrid(grid);
+			RefreshRequiredReports(wb);
+			Menus.UpdateRibbon(true);
+		}
+
+		/// <summary>Deletes the grid under the active cell (clear) or leaves its cells as plain values.</summary>
+		internal void DeleteGrid(bool clear)
+		{
+			var wb = WorkbookSet.GetWorkbook();
+			Grid grid = WorkbookSet.GetGrid(WorkbookSet.ActiveCell);
+			if (grid == null)
+				return;
+
+			if (DeleteGrid(clear, grid, (Worksheet)wb.GetSheetForGrid(grid), wb) == true)
+				Menus.UpdateRibbon(true);
+		}
+
+		/// <summary>
+		/// Asks first; on Yes, clears the grid's cells when clear is set, takes the grid off its sheet and drops its
+		/// refresh formula. Returns false when the user says no.
+		/// </summary>
+		internal bool? DeleteGrid(bool clear, Grid grid, Worksheet sheet, Workbook wb)
+		{
+			if (MessageBox.Show(TextResources.GetString(clear ? "deleteGridCheck" : "convertGridToValuesCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				return false;
+
+			RemoveGrid(clear, grid, sheet, wb);
+			return true;
+		}
+
+		private void RemoveGrid(bool clear, Grid grid, Worksheet sheet, Workbook wb)
+		{
+			using (new ExcelHideUpdate(Application))
+			using (ExcelSafeLocale.BeginSafeLocale())
+			{
+				if (clear)
+					GetGridSerialiser(WorkbookSet.DataEngine, wb, sheet, grid, Grid.RefreshMode.ReplaceAll).ClearGrid();
+
+				sheet.Grids.Remove(grid);
+				wb.ClearRefreshFormula("grid", grid);
+			}
+		}
+
+		/// <summary>Leaves every grid of the workbook as plain values, after one question.</summary>
+		internal void ConvertAllGridsToValues()
+		{
+			if (MessageBox.Show(TextResources.GetString("convertGridToValuesCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				return;
+
+			var wb = WorkbookSet.GetWorkbook();
+			foreach (Worksheet sheet in wb.Worksheets)
+			{
+				foreach (Grid grid in sheet.Grids.ToList())
+					RemoveGrid(false, grid, sheet, wb);
+			}
+			Menus.UpdateRibbon(true);
+		}
+
+		/// <summary>Copies the active grid to the same cell of every other worksheet of the workbook.</summary>
+		internal void PropagateGrid()
+		{
+			Grid grid = GetActiveGrid(WorkbookSet.ActiveCell);
+			if (grid == null)
+				return;
+
+			var wb = WorkbookSet.GetWorkbook();
+			var source = WorkbookSet.ActiveSheet;
+			using (ExcelBookReportsSerialiser.BeginRefreshOverride(true))
+			{
+				foreach (Worksheet sheet in wb.Worksheets)
+				{
+					if (sheet == source)
+						continue;
+					CopyGrid(grid, (ExcelModel.Range)sheet.Cells[grid.Position.Y, grid.Position.X], false);
+				}
+			}
+			RefreshRequiredReports(wb);
+		}
+
+		/// <summary>Refreshes the table under the active cell, fetching again past the cache.</summary>
+		internal void TableRefreshWithOverride()
+		{
+			using (ExcelBookReportsSerialiser.BeginRefreshOverride(true))
+			{
+				RefreshSelectedTable();
+			}
+		}
+
+		internal void RefreshSelectedTable()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			RefreshTable(cell.Worksheet, tbl);
+			RefreshRequiredReports();
+		}
+
+		/// <summary>Marks the table for the next refresh of required reports.</summary>
+		private void RefreshTable(TalmeVio.Model.Worksheet sheet, Table tbl)
+		{
+			sheet.Workbook.RefreshTable(tbl);
+		}
+
+		private void RefreshTable(TalmeVio.Model.Workbook wb, Table tbl)
+		{
+			wb.RefreshTable(tbl);
+		}
+
+		/// <summary>Refreshes the given query generator, or the one under the active cell when null.</summary>
+		internal void RefreshQueryGenerator(QueryGenerator gen)
+		{
+			gen = gen ?? ActiveQueryGenerator();
+			if (gen != null)
+				RefreshQueryGenerator(WorkbookSet.GetWorkbook(), gen);
+		}
+
+		private void RefreshQueryGenerator(Workbook wb, QueryGenerator gen)
+		{
+			wb.RefreshQueryGenerator(gen);
+			RefreshRequiredReports(wb);
+		}
+
+		/// <summary>Deletes the given query generator (or the one under the active cell) and clears its cells, after asking.</summary>
+		internal void QueryGeneratorDelete(QueryGenerator gen)
+		{
+			gen = gen ?? ActiveQueryGenerator();
+			if (gen == null)
+				return;
+
+			if (MessageBox.Show(TextResources.GetString("deleteQueryGeneratorCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				return;
+
+			var wb = WorkbookSet.GetWorkbook();
+			var sheet = WorkbookSet.ActiveSheet;
+			using (new ExcelHideUpdate(Application))
+			using (ExcelSafeLocale.BeginSafeLocale())
+			{
+				QueryGeneratorSerialiser.Clear(gen, sheet);
+				sheet.QueryGenerators.Remove(gen);
+				wb.ClearRefreshFormula("querygenerator", gen);
+			}
+			Menus.UpdateRibbon(true);
+		}
+
+		private QueryGenerator ActiveQueryGenerator()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetQueryGenerator(cell.Location, out QueryGenerator gen))
+				return null;
+			return gen;
+		}
+	}
+}

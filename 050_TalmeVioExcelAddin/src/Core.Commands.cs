@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Controller;
@@ -5,6 +6,7 @@ using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View;
+using TalmeVio.ViewModel.Forms;
 using ExcelModel = TalmeVio.Excel.Model;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = TalmeVio.Excel.Model.Workbook;
@@ -140,8 +142,28 @@ namespace TalmeVio.Excel.Addin
 			RefreshRequiredReports();
 		}
 
+		/// <summary>Refreshes the table at the named range of the active sheet (the XL3RefreshTable command), as RefreshGrid(string) does for grids.</summary>
+		internal void RefreshTable(string table)
+		{
+			try
+			{
+				if (WorkbookSet.ActiveSheet == null) return;
+
+				var rng = (ExcelModel.Range)WorkbookSet.ActiveSheet.EvaluateRange(table);
+				if (rng != null && rng.Worksheet.TryGetTable(rng.Location, out Table tbl))
+				{
+					RefreshTable(rng.Worksheet, tbl);
+					RefreshRequiredReports();
+				}
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(ex);
+			}
+		}
+
 		/// <summary>Marks the table for the next refresh of required reports.</summary>
-		private void RefreshTable(TalmeVio.Model.Worksheet sheet, Table tbl)
+		internal void RefreshTable(TalmeVio.Model.Worksheet sheet, Table tbl)
 		{
 			sheet.Workbook.RefreshTable(tbl);
 		}
@@ -185,6 +207,74 @@ namespace TalmeVio.Excel.Addin
 				wb.ClearRefreshFormula("querygenerator", gen);
 			}
 			Menus.UpdateRibbon(true);
+		}
+
+		/// <summary>Opens the grid editor on the grid under the active cell and redraws it when the editor is confirmed.</summary>
+		internal void EditGrid()
+		{
+			Grid grid = GetActiveGrid(WorkbookSet.ActiveCell);
+			if (grid != null && FormExtensions.ShowDialog<IGridEditor, IVueGridEditor>(UseVueUI, f => f.Grid = grid).GetValueOrDefault())
+				RefreshEditedGrid(grid);
+		}
+
+		/// <summary>Opens the grid properties on the grid under the active cell and redraws it when they are confirmed.</summary>
+		internal void GridProperties()
+		{
+			Grid grid = GetActiveGrid(WorkbookSet.ActiveCell);
+			if (grid != null && FormExtensions.ShowDialog<IGridProperties>(f => f.SetContext(grid, new string[,] { })).GetValueOrDefault())
+				RefreshEditedGrid(grid);
+		}
+
+		private void RefreshEditedGrid(Grid grid)
+		{
+			var wb = WorkbookSet.GetWorkbook();
+			wb.RefreshGrid(grid);
+			RefreshRequiredReports(wb);
+			Menus.UpdateRibbon(true);
+		}
+
+		/// <summary>Opens the table designer on the table under the active cell and redraws it when the designer is confirmed.</summary>
+		internal void TableEdit()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			if (FormExtensions.ShowDialog<ITabularReportDesigner, IVueTabularReportDesigner>(UseVueUI, f => f.SetContext(WorkbookSet, tbl, tbl.Report?.Connection)).GetValueOrDefault())
+			{
+				RefreshTable(cell.Worksheet, tbl);
+				RefreshRequiredReports();
+				Menus.UpdateRibbon(true);
+			}
+		}
+
+		/// <summary>Opens the table properties on the table under the active cell and redraws it when they are confirmed.</summary>
+		internal void TableProperties()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			if (FormExtensions.ShowDialog<ITableProperties>(f => f.SetContext(tbl)).GetValueOrDefault())
+			{
+				RefreshTable(cell.Worksheet, tbl);
+				RefreshRequiredReports();
+			}
+		}
+
+		/// <summary>Opens the properties of the given query generator (or the one under the active cell) and refreshes it when they are confirmed.</summary>
+		internal void EditQueryGeneratorProperties(QueryGenerator gen)
+		{
+			gen = gen ?? ActiveQueryGenerator();
+			if (gen != null && FormExtensions.ShowDialog<IQueryGeneratorPropertiesEditor>(f => f.QueryGenerator = gen).GetValueOrDefault())
+				RefreshQueryGenerator(WorkbookSet.GetWorkbook(), gen);
+		}
+
+		/// <summary>Inserts a lookup formula at the active cell; the lookup dialog starts from the cell's grid or the first connection.</summary>
+		internal void ShowInsertLookup()
+		{
+			if ((TalmeVio.Model.Range)WorkbookSet.ActiveCell != null && CheckHasConnection(false) != null)
+				InsertOrEditLookup();
 		}
 
 		private QueryGenerator ActiveQueryGenerator()

@@ -248,6 +248,66 @@ namespace TalmeVio.Excel.Addin
 			}
 		}
 
+		/// <summary>Edits the parameters of the query behind the table under the active cell and refreshes the table when confirmed.</summary>
+		internal void TableEditParameters()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl) || tbl.Query == null)
+				return;
+
+			if (FormExtensions.ShowDialog<IQueryParameterEditor>(f => f.Query = tbl.Query).GetValueOrDefault())
+				RefreshSelectedTable();
+		}
+
+		/// <summary>Pivots the table on the header column under the active cell, or undoes the pivot when it is on.</summary>
+		internal void TableTogglePivot()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			var col = tbl.GetColumn(cell.Location);
+			new TableController(WorkbookSet.DataEngine, tbl).Pivot(!tbl.PivotInfo.Enabled, col.Index, col.FieldName);
+			RefreshSelectedTable();
+		}
+
+		/// <summary>Adds a calculated column beside the table column under the active cell, once the calculation editor is confirmed.</summary>
+		internal void TableAddColumn()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			var calc = new Table.ClientCalculation { LinkedColumn = tbl.GetColumn(cell.Location).FieldName };
+			if (FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
+			{
+				tbl.ClientCalculations.Add(calc);
+				RefreshSelectedTable();
+			}
+		}
+
+		/// <summary>Edits the calculated column under the active cell.</summary>
+		internal void TableEditColumn()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl) || !tbl.TryGetCalculation(cell.Location, out Table.ClientCalculation calc))
+				return;
+
+			if (FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
+				RefreshSelectedTable();
+		}
+
+		/// <summary>Removes the calculated column under the active cell.</summary>
+		internal void TableRemoveColumn()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl) || !tbl.TryGetCalculation(cell.Location, out Table.ClientCalculation calc))
+				return;
+
+			tbl.ClientCalculations.Remove(calc);
+			RefreshSelectedTable();
+		}
+
 		/// <summary>Opens the table properties on the table under the active cell and redraws it when they are confirmed.</summary>
 		internal void TableProperties()
 		{

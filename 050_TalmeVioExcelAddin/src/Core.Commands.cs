@@ -322,6 +322,24 @@ namespace TalmeVio.Excel.Addin
 			}
 		}
 
+		/// <summary>Edits the query of the given query generator (or the one under the active cell) and refreshes it when confirmed.</summary>
+		internal void EditQueryGenerator(QueryGenerator gen)
+		{
+			gen = gen ?? ActiveQueryGenerator();
+			if (gen == null)
+				return;
+
+			if (FormExtensions.ShowDialog<IQueryEditor>(f =>
+			{
+				f.Connection = gen.Report?.Connection;
+				f.TableGuid = gen.Guid;
+				f.Query = gen.Query;
+			}, f => gen.Query = f.Query).GetValueOrDefault())
+			{
+				RefreshQueryGenerator(WorkbookSet.GetWorkbook(), gen);
+			}
+		}
+
 		/// <summary>Opens the properties of the given query generator (or the one under the active cell) and refreshes it when they are confirmed.</summary>
 		internal void EditQueryGeneratorProperties(QueryGenerator gen)
 		{

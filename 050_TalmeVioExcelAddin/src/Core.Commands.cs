@@ -248,6 +248,29 @@ namespace TalmeVio.Excel.Addin
 			}
 		}
 
+		/// <summary>Copies the table under the active cell to a cell the user picks, as CopyGrid does for grids.</summary>
+		internal void CopyTable()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null || !cell.Worksheet.TryGetTable(cell.Location, out Table tbl))
+				return;
+
+			using (ExcelSafeLocale.BeginSafeLocale())
+			{
+				var dest = TalmeVio.Excel.UserInterface.ExcelUserInterfaces.ShowRangePickerPrompt(WorkbookSet, null, null, TextResources.GetString("gridPickCopyDest"), true, true);
+				if (!CheckGridInsertLocation(dest))
+					return;
+
+				var copy = tbl.Clone(WorkbookSet.DataEngine, dest.Worksheet.Workbook);
+				copy.Guid = Guid.NewGuid();
+				copy.Location = dest;
+				dest.Worksheet.Tables.Add(copy);
+				RefreshTable(dest.Worksheet, copy);
+				RefreshRequiredReports();
+				dest.Worksheet.Activate();
+			}
+		}
+
 		/// <summary>Edits the parameters of the query behind the table under the active cell and refreshes the table when confirmed.</summary>
 		internal void TableEditParameters()
 		{

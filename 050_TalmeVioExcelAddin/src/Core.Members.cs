@@ -39,6 +39,31 @@ namespace TalmeVio.Excel.Addin
 
         public ExcelDesignerHelper ExcelDesignerHelper { get; private set; }
 
+        /// <summary>The object the task panes show; SetSelectedTaskPaneObject keeps one of them set.</summary>
+        private TalmeVio.ViewModel.Interfaces.ISmallMultipleChart _selectedSmallMultipleChart;
+        private TalmeVio.ViewModel.Interfaces.ITreemap _selectedTreemap;
+        private TalmeVio.Model.Grid _slicerPaneGrid;
+        private TalmeVio.Model.Table _tablePaneTable;
+        private TalmeVio.Excel.Model.Worksheet _tablePaneSheet;
+        private bool _RefreshRequestedFromFormattingPanel;
+
+        /// <summary>The refreshes queued by the XL3Refresh commands, run by the timers' Tick once Excel is idle.</summary>
+        private System.Windows.Forms.Timer _gridTimer, _tableTimer, _pivotViewTimer, _freestyleTimer;
+        private bool _gridTimerSet, _tableTimerSet, _pivotViewTimerSet, _freestyleTimerSet;
+        private TalmeVio.Model.Grid _refreshGrid;
+        private TalmeVio.Model.Table _refreshTable;
+        private TalmeVio.Model.Freestyle.FreestyleReport _refreshFreestyle;
+        private TalmeVio.Model.Worksheet _refreshGridSheet, _refreshTableSheet, _refreshFreestyleSheet;
+        private TalmeVio.Data.Connection _refreshPivotViewConnection;
+        private Workbook _refreshPivotViewWorkbook;
+
+        /// <summary>The sheets to auto-fit once a workbook has finished opening (null when no open is in progress).</summary>
+        private HashSet<(TalmeVio.Model.Worksheet, bool, int)> _autoFitsDuringOpen;
+        private bool _skipValidateConnectionsMessage;
+        private TalmeVio.Excel.Controller.SensitivityLabelController _sensitivity;
+        /// <summary>The Office message chart add-in, reached late-bound.</summary>
+        private object _messageAddin;
+
         private TalmeVioLogger _logger;
         private TalmeVio.Excel.Controller.AuthTokenController _authTokenController;
         /// <summary>The workbooks (by hash code) waiting to be activated.</summary>

@@ -197,15 +197,7 @@ namespace TalmeVio.Excel.Addin
 			if (MessageBox.Show(TextResources.GetString("deleteQueryGeneratorCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				return;
 
-			var wb = WorkbookSet.GetWorkbook();
-			var sheet = WorkbookSet.ActiveSheet;
-			using (new ExcelHideUpdate(Application))
-			using (ExcelSafeLocale.BeginSafeLocale())
-			{
-				QueryGeneratorSerialiser.Clear(gen, sheet);
-				sheet.QueryGenerators.Remove(gen);
-				wb.ClearRefreshFormula("querygenerator", gen);
-			}
+			DeleteQueryGenerator(WorkbookSet.GetWorkbook(), gen);
 			Menus.UpdateRibbon(true);
 		}
 
@@ -376,6 +368,24 @@ namespace TalmeVio.Excel.Addin
 		{
 			if ((TalmeVio.Model.Range)WorkbookSet.ActiveCell != null && CheckHasConnection(false) != null)
 				InsertOrEditLookup();
+		}
+
+		/// <summary>Clears the query generator's cells, takes it off the sheet that holds it and drops its refresh formula (no question asked).</summary>
+		private void DeleteQueryGenerator(Workbook wb, QueryGenerator gen)
+		{
+			using (new ExcelHideUpdate(Application))
+			using (ExcelSafeLocale.BeginSafeLocale())
+			{
+				foreach (TalmeVio.Model.Worksheet sheet in wb.Worksheets)
+				{
+					if (!sheet.QueryGenerators.Contains(gen))
+						continue;
+					QueryGeneratorSerialiser.Clear(gen, sheet);
+					sheet.QueryGenerators.Remove(gen);
+					wb.ClearRefreshFormula("querygenerator", gen);
+					break;
+				}
+			}
 		}
 
 		private QueryGenerator ActiveQueryGenerator()

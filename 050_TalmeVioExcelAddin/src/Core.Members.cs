@@ -64,6 +64,14 @@ namespace TalmeVio.Excel.Addin
         /// <summary>The Office message chart add-in, reached late-bound.</summary>
         private object _messageAddin;
 
+        /// <summary>SheetCalculate's nesting: past MaxSheetCalculateDepth nested recalculations every call returns until the outermost ends.</summary>
+        private int SheetCalculateDepth;
+        private bool UnwindSheetCalculateStack;
+        private const int MaxSheetCalculateDepth = 10;
+
+        /// <summary>The query tables already given an AfterRefresh handler.</summary>
+        private readonly HashSet<TalmeVio.Excel.Model.QueryTable> HookedUpQueryTables = new HashSet<TalmeVio.Excel.Model.QueryTable>();
+
         private TalmeVioLogger _logger;
         private TalmeVio.Excel.Controller.AuthTokenController _authTokenController;
         /// <summary>The workbooks (by hash code) waiting to be activated.</summary>

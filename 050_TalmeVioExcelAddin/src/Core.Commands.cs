@@ -49,6 +49,25 @@ namespace TalmeVio.Excel.Addin
 			Menus.UpdateRibbon(true);
 		}
 
+		/// <summary>
+		/// Queues the grid for the next refresh of required reports: only its numbers when updateNumbersOnly, else in full.
+		/// The dimension names the axis whose label asked for the refresh; the queued refresh redraws every axis.
+		/// </summary>
+		private void RefreshGrid(TalmeVio.Model.Worksheet sheet, Grid grid, TalmeVio.Data.ReportDefinition.Dimension dimension = null, bool updateNumbersOnly = false)
+		{
+			var wb = sheet.Workbook;
+			wb.RefreshGrid(grid);
+			wb.GridRefreshModes[grid] = updateNumbersOnly ? Grid.RefreshMode.UpdateNumbers : Grid.RefreshMode.ReplaceAll;
+		}
+
+		/// <summary>As RefreshGrid, but the queued refresh keeps the grid's pager selections when it redraws in full.</summary>
+		private void RefreshGridMaintainingPagers(TalmeVio.Model.Worksheet sheet, Grid grid, bool updateNumbersOnly)
+		{
+			RefreshGrid(sheet, grid, null, updateNumbersOnly);
+			if (!updateNumbersOnly)
+				sheet.Workbook.GridRefreshModes[grid] = Grid.RefreshMode.MaintainPagers;
+		}
+
 		/// <summary>Deletes the grid under the active cell (clear) or leaves its cells as plain values.</summary>
 		internal void DeleteGrid(bool clear)
 		{

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Controller;
@@ -405,6 +407,42 @@ namespace TalmeVio.Excel.Addin
 					break;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Reads the connection and the hierarchy/member pairs of the XL3Lookup (or XL3LookupRW, XL3LookupLegacy) formula in the
+		/// cell. Quoted arguments become text, cell references become range variables that follow the cell. False when the
+		/// formula is no lookup or its connection is not in the workbook.
+		/// </summary>
+		private bool GetFormulaSlice(TalmeVio.Model.Range cell, string formula, out TalmeVio.Data.Connection connection, out Dictionary<IVariable<string>, IVariable<string>> slice, out bool isWriteable)
+		{
+			connection = null;
+			slice = null;
+			isWriteable = formula != null && formula.IndexOf("XL3LookupRW", StringComparison.OrdinalIgnoreCase) >= 0;
+
+			var book = cell.Worksheet.Workbook;
+			if (string.IsNullOrEmpty(formula) || !book.ArgumentSniffer.EvaluateXL3LookupOrRWArguments(cell, out int connectionId, out string[] hierarchies, out string[] members))
+				return false;
+
+			connection = book.Connections[connectionId];
+			if (connection == null)
+				return false;
+
+			string function = isWriteable ? "XL3LookupRW" : formula.IndexOf("XL3LookupLegacy", StringComparison.OrdinalIgnoreCase) >= 0 ? "XL3LookupLegacy" : "XL3Lookup";
+			string[] args = new SpreadsheetCommon(CultureInfo.CurrentCulture).ParseFormulaArguments(formula, function);
+
+			slice = new Dictionary<IVariable<string>, IVariable<string>>();
+			for (int i = 0; i < hierarchies.Length && 2 + 2 * i < args.Length; i++)
+			{
+				slice.Add(FormulaSerialiser.GetFormulaStringVariable(cell.Worksheet, args[1 + 2 * i], hierarchies[i]),
+				          FormulaSerialiser.GetFormulaStringVariable(cell.Worksheet, args[2 + 2 * i], members[i]));
+			}
+			return true;
+		}
+
+		private bool GetFormulaSlice(TalmeVio.Model.Range cell, string formula, out TalmeVio.Data.Connection connection, out Dictionary<IVariable<string>, IVariable<string>> slice)
+		{
+			return GetFormulaSlice(cell, formula, out connection, out slice, out _);
 		}
 
 		private QueryGenerator ActiveQueryGenerator()

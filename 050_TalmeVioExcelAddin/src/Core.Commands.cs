@@ -445,6 +445,19 @@ namespace TalmeVio.Excel.Addin
 			return GetFormulaSlice(cell, formula, out connection, out slice, out _);
 		}
 
+		/// <summary>For a workbook opened with the run-queries option: once its definitions are read, every grid and table is refreshed.</summary>
+		private void Workbook_AfterReadXml(Workbook book)
+		{
+			foreach (TalmeVio.Model.Worksheet sheet in book.Worksheets)
+			{
+				foreach (Grid grid in sheet.Grids)
+					book.RefreshGrid(grid);
+				foreach (Table tbl in sheet.Tables)
+					book.RefreshTable(tbl);
+			}
+			RefreshRequiredReports(book);
+		}
+
 		private QueryGenerator ActiveQueryGenerator()
 		{
 			var cell = WorkbookSet.ActiveCell;

@@ -167,7 +167,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				// hierarchy list. For example, a name on two levels is added once.
 				var levelSpecificProperties = hierarchyProperties.GroupBy(p => p["PROPERTY_NAME"]).Where(grp => grp.Count() > 1).Select(grp => grp.First());
 
-				hierarchyPropertiesForAllLevels = hierarchyPropertiesForAllLevels.Concat(levelSpecificProperties);
+				hierarchyPropertiesForAllLevels = hierarchyPropertiesForAllLevels.Concat(levelSpecificProperties).ToList();
 				ddlbProperty.Items.AddRange(GetPropertyNames(hierarchyPropertiesForAllLevels));
 			}
 			// The previous selection is kept only while it still fits the rebuilt list. Otherwise

@@ -24,5 +24,22 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
             return param;
         }
+
+        /// <summary>
+        /// The parameter written for a disabled option (no colour, no reference line): -1, which
+        /// IsDisabledOrEmptyParameter reads back as disabled.
+        /// </summary>
+        private string GetDisabledParameter()
+        {
+            return FormatForFormula(-1);
+        }
+
+        /// <summary>
+        /// A number as it is written in the formula, independent of the user's culture.
+        /// </summary>
+        private string FormatForFormula(int value)
+        {
+            return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }

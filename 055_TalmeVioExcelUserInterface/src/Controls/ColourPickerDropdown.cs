@@ -344,7 +344,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 }
             }
 
-            if (_sortBy == ColourInterfaceSortBy.Bright)
+            if (_sortBy == ColourInterfaceSortBy.Brightness)
             {
                 this.SortBrightness(colours);
             }
@@ -459,7 +459,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
         private void tsNone_Click(object sender, EventArgs e)
         {
-            this._sortBy = ColourInterfaceSortBy.Default;
+            this._sortBy = ColourInterfaceSortBy.None;
             this.UpdateSortBy();
         }
 
@@ -471,7 +471,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
         private void tsBright_Click(object sender, EventArgs e)
         {
-            this._sortBy = ColourInterfaceSortBy.Bright;
+            this._sortBy = ColourInterfaceSortBy.Brightness;
             this.UpdateSortBy();
         }
 
@@ -485,9 +485,9 @@ namespace TalmeVio.Excel.UserInterface.Controls
         {
             // Exactly one sort button ends up checked. CheckOnClick on tsNone and tsRGB would
             // otherwise let a second click uncheck the active one.
-            this.tsBright.Checked = _sortBy == ColourInterfaceSortBy.Bright;
+            this.tsBright.Checked = _sortBy == ColourInterfaceSortBy.Brightness;
             this.tsRGB.Checked = _sortBy == ColourInterfaceSortBy.RGB;
-            this.tsNone.Checked = _sortBy == ColourInterfaceSortBy.Default;
+            this.tsNone.Checked = _sortBy == ColourInterfaceSortBy.None;
             this.tsRecent.Checked = _sortBy == ColourInterfaceSortBy.Recent;
             this.UpdateColours();
             // The choice is stored after the rebuild, so the next Init restores the same view.

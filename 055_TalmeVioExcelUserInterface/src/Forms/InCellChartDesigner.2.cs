@@ -41,10 +41,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // A missing or unknown line type falls to the default branch and shows a plain line.
             switch ((InCellLineType)GetIntParameter(7, 1))  // 1 is the default, ie straight line
             {
-                case InCellLineType.Points:
+                case InCellLineType.Dots:
                     _lineChart_TypePoint.Checked = true;
                     break;
-                case InCellLineType.LineAndPoints:
+                case InCellLineType.DotsAndLines:
                     _lineChart_TypeLinePoint.Checked = true;
                     break;
                 default:
@@ -311,10 +311,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
             {
                 switch ((InCellBarLabelType)labelType)
                 {
-                    case InCellBarLabelType.Disabled:
+                    case InCellBarLabelType.None:
                         _barChart_UseValueLabels.Checked = false;
                         break;
-                    case InCellBarLabelType.LabelBefore:
+                    case InCellBarLabelType.Right:
                         _barChart_LabelBefore.Checked = true;
                         _barChart_UseValueLabels.Checked = true;
                         break;
@@ -448,22 +448,22 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // disabled.
             switch ((InCellAxisLabelStyle)GetIntParameter(tickPositionParameterNumber, 0))
             {
-                case InCellAxisLabelStyle.TickmarksBelow:
+                case InCellAxisLabelStyle.Bottom:
                     customiseAxisCheckBox.Checked = true;
                     tickmarksBelowRadio.Checked = true;
                     showLabelsCheckBox.Checked = false;
                     break;
-                case InCellAxisLabelStyle.TickmarksAbove:
+                case InCellAxisLabelStyle.Top:
                     customiseAxisCheckBox.Checked = true;
                     tickmarksAboveRadio.Checked = true;
                     showLabelsCheckBox.Checked = false;
                     break;
-                case InCellAxisLabelStyle.TickmarksBelowShowLabels:
+                case InCellAxisLabelStyle.BottomWithLabels:
                     customiseAxisCheckBox.Checked = true;
                     tickmarksBelowRadio.Checked = true;
                     showLabelsCheckBox.Checked = true;
                     break;
-                case InCellAxisLabelStyle.TickmarksAboveShowLabels:
+                case InCellAxisLabelStyle.TopWithLabels:
                     customiseAxisCheckBox.Checked = true;
                     tickmarksAboveRadio.Checked = true;
                     showLabelsCheckBox.Checked = true;

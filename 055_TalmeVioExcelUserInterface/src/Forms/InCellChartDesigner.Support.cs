@@ -386,7 +386,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // to showing missing values as zero unless 1 is one of the named cases.
             switch ((InCellMissingValueType)GetIntParameter(13, 1))
             {
-                case InCellMissingValueType.Hidden:
+                case InCellMissingValueType.Hide:
                     _horizonChart_MissingValuesHidden.Checked = true;
                     break;
 

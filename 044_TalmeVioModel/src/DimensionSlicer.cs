@@ -388,7 +388,10 @@ namespace TalmeVio.Model
             MemberSelector,
             Slider,
             TreeviewListbox,
-            DateRange
+            DateRange,
+            VerticalButtons,
+            Scalar,
+            Simple
         }
 
         public LinkedNamedRange<NamedRangeType> ExcelName { get; set; }

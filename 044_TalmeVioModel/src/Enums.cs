@@ -12,7 +12,8 @@ namespace TalmeVio.Model
         None,
         RGB,
         Brightness,
-        Recent
+        Recent,
+        ValueAscending
     }
 
     /// <summary>
@@ -102,7 +103,13 @@ namespace TalmeVio.Model
         NewFreezePanes = 34,
         [Display(Order = 35)]
         UseVirtualGridRenderer = 35,
-        AllowAdHoc
+        AllowAdHoc,
+        OverrideTotalForPageEdgeOnly = 37,
+        AllowSelectDimensionFromPageSlicer = 38,
+        AllowResizeDimensionSlicer = 39,
+        AllowSelectDimensionFromDimensionSlicer = 40,
+        AutomaticCharts = 41,
+        AddNewParameter = 42
     }
 
     /// <summary>

@@ -16,6 +16,8 @@ namespace TalmeVio.Model
         Map,
         Timechart,
         ShapeGroup,
-        BusinessChart
+        BusinessChart,
+        WorksheetBackgroundImage,
+        ChartsheetObject
     }
 }

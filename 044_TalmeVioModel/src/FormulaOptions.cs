@@ -27,6 +27,7 @@ namespace TalmeVio.Model
 		public bool ParseTM1DBRWUsingCubewiseRules { get; set; }
 
 		public bool WhereClauseUseExisting { get; set; }
+		public bool UseXL3LookupLegacyByDefault { get; set; }
 
 		public override void WriteXml(System.Xml.XmlWriter writer)
 		{

@@ -3358,7 +3358,8 @@ namespace TalmeVio.Model
             Member,
             MultiDimMember,
             MultiDimProperty,
-            MultiDimHierarchy
+            MultiDimHierarchy,
+            Tuple
         }
 
         public enum TitlePositions

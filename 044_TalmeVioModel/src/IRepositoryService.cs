@@ -92,5 +92,10 @@ namespace TalmeVio.Model
         Task<DistributionListCollection> GetDistributionListsAsync(string website, Guid scheduleGuid);
         Task<IEnumerable<string>> GetRepositoryUserFieldsAsync(string website);
         Task ApproveItemAsync(string website, string path);
+        ReportSchedule GetSchedule(string serverAddress, string path);
+        RepositoryServerClient GetRepositoryClient(string url);
+        void PublishFile(string server, string destName, string destPath, byte[] zipfile);
+        string ResolveTalmeVioServer(string server, string path);
+        string GetAuthPackage(string serverAddress, string authid);
     }
 }

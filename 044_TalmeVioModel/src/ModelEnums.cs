@@ -13,7 +13,9 @@ namespace TalmeVio.Model
         Messages,
         Powerpoint,
         Document,
-        Folders
+        Folders,
+        TableQueries,
+        UserServer
     }
 
     /// <summary>	The kind of query behind a query table.	</summary>
@@ -107,7 +109,8 @@ namespace TalmeVio.Model
     {
         None = 0,
         LinkToViewport,
-        LinkToUrl
+        LinkToUrl,
+        UpdateRange
     }
 
     /// <summary>	How blank values are drawn in a chart.	</summary>

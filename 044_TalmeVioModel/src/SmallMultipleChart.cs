@@ -3472,7 +3472,9 @@ namespace TalmeVio.Model
             Map,
             Business,
             FastChartType,
-            SankeyType
+            SankeyType,
+            Combination,
+            WaterfallBar
         }
 
         /// <summary>
@@ -4064,7 +4066,9 @@ namespace TalmeVio.Model
                 IbcsType,
                 ChartAreaIbcsType,
                 ChartAreaLightnessAdjustment,
-                CategoryIsTotal
+                CategoryIsTotal,
+                ChartArea,
+                Categories
             }
 
             /// <summary>

@@ -587,7 +587,8 @@ namespace TalmeVio.Model
         {
             OuterTitle = 0,
             InnerTitle = 1,
-            LowestOnly = 2
+            LowestOnly = 2,
+            OverPlot = 3
         }
 
         public enum ReportLayoutTypes

@@ -28,6 +28,8 @@ namespace TalmeVio.Model
         Hortonworks,
         Gui,
         Databricks,
-        DatabricksToken
+        DatabricksToken,
+        Sso,
+        FormsTalmeVio
     }
 }

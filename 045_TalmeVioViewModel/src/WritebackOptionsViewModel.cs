@@ -33,7 +33,7 @@ namespace TalmeVio.ViewModel
 			AllocationMethods.Add("USE_WEIGHTED_INCREMENT",     Resources.TextResources.GetString("spreadWeightedIncrement"));
 
 			// If a specific connection is passed, only use that connection, otherwise we we want all available connections
-			var connectionsToProbe = (conn == null) ? Workbook.Connections : new[] { conn };
+			IEnumerable<Connection> connectionsToProbe = (conn == null) ? Workbook.Connections : new[] { conn };
 
 			// Allocation choices are offered if any probed connection supports back-office
 			// writeback.

@@ -56,8 +56,8 @@ namespace TalmeVio.ViewModel.Tabular
             {
                 switch (position)
                 {
-                    case ColumnPositions.Columns: return SelectColumns;
-                    case ColumnPositions.Slicers: return WhereColumns;
+                    case ColumnPositions.Select: return SelectColumns;
+                    case ColumnPositions.Where: return WhereColumns;
                     case ColumnPositions.Unused: return UnusedColumns;
                     // Any other position value is not mapped and throws.
                     default: throw new NotImplementedException();

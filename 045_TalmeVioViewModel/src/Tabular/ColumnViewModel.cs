@@ -34,7 +34,7 @@ namespace TalmeVio.ViewModel.Tabular
             get
             {
                 if (Column is TableColumn tc)
-                    return tc.DataType.GetColumnIcon();
+                    return UIInterfaceHelper.GetColumnIcon(tc.DataType);
 
                 return OlapObjectImageType.Unknown;
             }

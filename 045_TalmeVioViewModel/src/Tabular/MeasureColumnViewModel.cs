@@ -202,7 +202,7 @@ namespace TalmeVio.ViewModel.Tabular
       if (MeasureColumn is ColumnAggregation || MeasureColumn is CalculatedMeasure)
         dataType = DataTypes.Numeric;
       else
-        dataType = DataEngine.GetTableColumn(_connection, MeasureColumn.TableName, MeasureColumn.ColumnName).GetDataType();
+        dataType = TalmeVio.Data.Properties.Column.GetDataType(DataEngine.GetTableColumn(_connection, MeasureColumn.TableName, MeasureColumn.ColumnName));
 
       switch (dataType)
       {

@@ -50,7 +50,7 @@ namespace TalmeVio.ViewModel.Tabular
 				return DataTypes.String;
 			}
 
-			return DataEngine.GetTableColumnProp(Connection, col.TableName, col.ColumnName, "XL3_COLUMN_DATATYPE").GetDataType();
+			return TalmeVio.Data.Properties.Column.GetDataType(DataEngine.GetTableColumnProp(Connection, col.TableName, col.ColumnName, "XL3_COLUMN_DATATYPE"));
 		}
 
 		public override void CancelEdit()
@@ -65,9 +65,9 @@ namespace TalmeVio.ViewModel.Tabular
 
 		public ColumnSetsViewModel ColumnSets { get; set; }
 
-		public IEnumerable<ColumnViewModel> SelectColumns => ColumnSets[ColumnPositions.SelectColumns];
+		public IEnumerable<ColumnViewModel> SelectColumns => ColumnSets[ColumnPositions.Select];
 
-		public IEnumerable<ColumnViewModel> WhereColumns => ColumnSets[ColumnPositions.WhereColumns];
+		public IEnumerable<ColumnViewModel> WhereColumns => ColumnSets[ColumnPositions.Where];
 
 		public bool CanAggregate => Model.DatabaseCapabilities.Enabled(DataEngine, Connection, Model.DatabaseCapabilities.Capabilities.ColumnAggregation);
 

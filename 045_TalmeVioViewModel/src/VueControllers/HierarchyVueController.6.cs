@@ -252,7 +252,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 List<OlapNodeViewModel> orderedAncestors = FindMemberAncestorNodes(uniqueName, dhl.Settings.ShowLevelsInMemberTree);
                 // path holds the Guids of the nodes reached, from the root downwards. nodes is
                 // built from the last one.
-                jsonMemberNodes = new { nodes = CreateJsonNode(dhl.DataEngine, Hierarchy.Connection, orderedAncestors.Last()), path = orderedAncestors.Select(node => node.Guid.ToString()) };
+                jsonMemberNodes = new { nodes = CreateJsonNode(dhl.DataEngine, Hierarchy.Connection, orderedAncestors.Last(), null), path = orderedAncestors.Select(node => node.Guid.ToString()) };
             }
 
             return JsonConvert.SerializeObject(jsonMemberNodes);
@@ -268,7 +268,7 @@ namespace TalmeVio.ViewModel.VueControllers
         protected virtual string GetNamedRanges()
         {
             List<string> ipmNames = new List<string>();
-            Workbook wb = _ctrl.GetWorkbook();
+            Workbook wb = _ctrl.GetWorkbook(null);
             if (wb != null)
             {
                 // Only visible names with a valid range are listed. Names without '!' come first,

@@ -145,7 +145,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 	                SearchCriteria.SearchText,
                     SearchCriteria.SelectedSearchType.Value,
                     SearchCriteria.SelectedCaseSensitivity.Value,
-                    levelUniqueName: SearchCriteria.LimitByLevel ? SearchCriteria.LevelPicker.SelectedLevel?.UniqueName : null);
+                    level: SearchCriteria.LimitByLevel ? SearchCriteria.LevelPicker.SelectedLevel?.UniqueName : null);
 
                 if (_searchBelow != null)
                 {

@@ -128,7 +128,7 @@ namespace TalmeVio.View
             // Without physically stored named sets, only sets whose dimensionality has more than
             // one entry are listed.
             var sets = MetadataSorting.GetSortedNamedSets(dataEngine, connection, options.SortOrder)
-                .Where(set => DatabaseCapabilities.Enabled(dataEngine, connection, DatabaseCapabilities.Capabilities.PhysicalStoredNamedSets)
+                .Where(set => DatabaseCapabilities.Enabled(dataEngine, connection, DatabaseCapabilities.Capabilities.ShowSingleHierarchyNamedSetsInTree)
                               || dataEngine.GetSetDimensionality(connection, set.UniqueName).Length > 1)
                 .Where(set => String.IsNullOrEmpty(options.Filter) || set.Caption.Contains(options.Filter, StringComparison.CurrentCultureIgnoreCase))
                 .ToList();

@@ -161,7 +161,7 @@ namespace TalmeVio.View
             List<HierarchyMetadata> visibleAttributes = new List<HierarchyMetadata>();
             List<HierarchyMetadata> attributesNode = new List<HierarchyMetadata>();
 
-            bool archAttrDisabled = DatabaseCapabilities.Disabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.ArchitecturalAttributeHierarchies);
+            bool archAttrDisabled = DatabaseCapabilities.Disabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.AttributeHierarchiesInMoreFolder);
 
             // Seperate out attribute hierarchies from leaf nodes
             // If Architectural Attribute Hierarchies are disabled then treat ALL hierarchies as Attribute Hierarchies

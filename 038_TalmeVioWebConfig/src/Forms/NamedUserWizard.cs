@@ -227,8 +227,8 @@ namespace TalmeVio.Web.Config.Forms
 
         private void LoadUsageDashboard()
             {
-            RepositoryIdentity identity = new RepositoryIdentity(System.Security.Principal.WindowsIdentity.GetCurrent());
-            SQLRepositoryController rc = new SQLRepositoryController(LocalDBController.GetLocalDBConnectionstring(_dbSuffix), identity);
+            RepositoryIdentity identity = new RepositoryIdentity(System.Security.Principal.WindowsIdentity.GetCurrent(), null);
+            SQLRepositoryController rc = new SQLRepositoryController(LocalDBController.GetLocalDBConnectionstring(_dbSuffix), identity, true, false, false, SQLRepositoryController.SqlMode.Standard, false, 0, null);
             string repositoryMessage = string.Empty;
             using (FileStream fs = new FileStream("usagereport.xl3rz", FileMode.Open))
                 {
@@ -236,7 +236,7 @@ namespace TalmeVio.Web.Config.Forms
                 {
                     var remappedFolderName = new KeyValuePair<string, Dictionary<string, byte[]>>(kvp.Key.Replace(@"Admin/", txtUsageDashboard.Text + "/"), kvp.Value);
                 
-                rc.ImportReport(remappedFolderName, ref repositoryMessage);
+                rc.ImportReport(remappedFolderName, out repositoryMessage);
                     
                 }
                 }

@@ -29,7 +29,7 @@ namespace TalmeVio.Data
         {
             get
             {
-                return true;
+                return Environment.OSVersion.Platform == PlatformID.Win32NT;
             }
         }
 

@@ -280,7 +280,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 			var ar = (AsyncMdxResult)args;
 			try
 			{
-				using (WindowsImpersonationScope.Impersonate(ar.User))
+				using (ar.User == null ? null : WindowsImpersonationScope.Impersonate(ar.User))
 				{
 					foreach (var mdx in ar.Mdx)
 						ExecuteNonQuery(ar.Connection, mdx);

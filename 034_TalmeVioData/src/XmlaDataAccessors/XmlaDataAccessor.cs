@@ -388,7 +388,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
             var ar = (AsyncMdxResult)args;
             try
             {
-                using (WindowsImpersonationScope.Impersonate(ar.User))
+                using (ar.User == null ? null : WindowsImpersonationScope.Impersonate(ar.User))
                 {
                     ExecuteWritebackStatements(ar.Connection, ar.Mdx);
                 }

@@ -459,6 +459,18 @@ namespace TalmeVio.Data
         Odbo,
         AdoNet,
         Xmla,    
+        /// <summary>
+        /// Teradata through its JDBC driver rather than the .NET provider.
+        /// </summary>
+        Jdbc,
+        /// <summary>
+        /// SAP HANA through its data API (the plain relational accessor) rather than ADO.NET.
+        /// </summary>
+        HANA_DataAPI,
+        /// <summary>
+        /// Teradata's MDX command-line route; not JDBC, so the .NET provider serves it.
+        /// </summary>
+        MdxCl,
     }
 
     /// <summary>
@@ -609,6 +621,9 @@ namespace TalmeVio.Data
         //33
         [Description("Hive Server 2 Enterprise Edition (ODBC)")]
         HiveServer2EnterpriseEdition_ODBC,
+        //34 No type chosen yet (e.g. the add-in's last relational server type before any is used).
+        [Description("None")]
+        None,
     }
 
     /// <summary>

@@ -800,6 +800,46 @@ namespace TalmeVio.Data
         public HashSet<RelationalConnectionType> UnlicensedRelationalConnectionTypes { get; private set; } = new HashSet<RelationalConnectionType>();
 
         /// <summary>
+        /// Sets the folder the product's binaries and their native helpers are loaded from. Call it
+        /// before an engine is created: accessors read it when they load those components.
+        /// </summary>
+        public static void SetBinDirectory(string binDirectory)
+        {
+            AnalysisServices.Settings.AnalysisServicesAzureSettings.BinDirectory = binDirectory;
+        }
+
+        /// <summary>
+        /// The protocol chosen for each server that can be reached by more than one. Hosts pass it to the
+        /// provider registration (DataProviderOptions.Protocols), which picks the accessors from it.
+        /// </summary>
+        public ConnectionProtocolSettings Protocols { get; } = new ConnectionProtocolSettings();
+
+        public ConnectionProtocols SapHanaProtocol { get => Protocols.SapHana; set => Protocols.SapHana = value; }
+        public ConnectionProtocols SapBWProtocol { get => Protocols.SapBW; set => Protocols.SapBW = value; }
+        public ConnectionProtocols TeradataProtocol { get => Protocols.Teradata; set => Protocols.Teradata = value; }
+        public ConnectionProtocols IxneliaProtocol { get => Protocols.Ixnelia; set => Protocols.Ixnelia = value; }
+        public ConnectionProtocols AtScaleProtocol { get => Protocols.AtScale; set => Protocols.AtScale = value; }
+        public ConnectionProtocols PowerBiCloudProtocol { get => Protocols.PowerBiCloud; set => Protocols.PowerBiCloud = value; }
+
+        /// <summary>
+        /// Overrides of the XMLA provider factory used for a connection type; types not listed keep
+        /// their default factory. Read when the providers are registered.
+        /// </summary>
+        public Dictionary<ConnectionType, XmlaFactoryTypes> FactoryTypes { get; } = new Dictionary<ConnectionType, XmlaFactoryTypes>();
+
+        /// <summary>
+        /// Merges <paramref name="factoryTypes"/> into <see cref="FactoryTypes"/>: a listed type takes the
+        /// supplied factory, the others keep theirs.
+        /// </summary>
+        public void UpdateFactoryTypes(IDictionary<ConnectionType, XmlaFactoryTypes> factoryTypes)
+        {
+            foreach (var kvp in factoryTypes)
+            {
+                FactoryTypes[kvp.Key] = kvp.Value;
+            }
+        }
+
+        /// <summary>
         /// Only accessors that have been created are listed, so bulk operations never force
         /// creation of an unused accessor.
         /// </summary>

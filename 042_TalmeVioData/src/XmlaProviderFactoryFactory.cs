@@ -16,6 +16,7 @@ namespace TalmeVio.Data
         AdomdPowerBI,
         AdomdExcel,
         TalmeVio,
+        Adomd15,
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ namespace TalmeVio.Data
     /// <summary>
     /// Provides the data engine for the equivalent <see cref="TalmeVio.WorkbookData.Workbook"/> instance.
     /// </summary>
-    public class DataEngine : IDisposable, IDataAccessorProvider, IDataAccessorContext, IDataAccessorRegistrar, ITableQueryHandlers, IRawDataEngine
+    public partial class DataEngine : IDisposable, IDataAccessorProvider, IDataAccessorContext, IDataAccessorRegistrar, ITableQueryHandlers, IRawDataEngine
     {
         /// <summary>
         /// This constructor sets only the logger. Settings, caches, aliases, accessors and

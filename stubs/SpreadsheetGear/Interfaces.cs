@@ -60,6 +60,7 @@ namespace SpreadsheetGear
 
     public interface IIconSet
     {
+        int Count { get; }
         IconSet ID { get; }
     }
 
@@ -472,8 +473,8 @@ namespace SpreadsheetGear
     public interface IColorScaleCriterion
     {
         IFormatColor FormatColor { get; }
-        ConditionValueTypes Type { get; }
-        object Value { get; }
+        ConditionValueTypes Type { get; set; }
+        object Value { get; set; }
     }
 
     public interface IDatabar
@@ -522,8 +523,8 @@ namespace SpreadsheetGear
     public interface IIconCriterion
     {
         Icon Icon { get; set; }
-        FormatConditionOperator Operator { get; }
-        ConditionValueTypes Type { get; }
-        object Value { get; }
+        FormatConditionOperator Operator { get; set; }
+        ConditionValueTypes Type { get; set; }
+        object Value { get; set; }
     }
 }

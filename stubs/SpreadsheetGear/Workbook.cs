@@ -114,7 +114,12 @@ namespace SpreadsheetGear
         public IIconSets IconSets => this;
         IIconSet IIconSets.this[IconSet iconSet] => new IconSetInfo { ID = iconSet };
 
-        private class IconSetInfo : IIconSet { public IconSet ID { get; set; } }
+        private class IconSetInfo : IIconSet
+        {
+            public IconSet ID { get; set; }
+            // The icon count is the number the set is named after (ThreeArrows has 3); a custom set keeps none of its own here.
+            public int Count => ID == IconSet.FiveArrows ? 5 : ID == IconSet.FourArrows ? 4 : ID == IconSet.ThreeArrows ? 3 : 0;
+        }
 
         public void SaveAs(string fileName, FileFormat format)
         {

@@ -853,7 +853,7 @@ namespace TalmeVio.Web.Repository
 
         public String AddPowerPivotConnection(String Folder, String ReportName, byte[] xml)
         {
-            return AddFile(Folder, ReportName, xml, FileFormats.PowerPivot2010);
+            return AddFile(Folder, ReportName, xml, FileFormats.PowerPivotConnection);
         }
         
         public String AddGrid(String Folder, String ReportName, byte[] xml)
@@ -899,7 +899,7 @@ namespace TalmeVio.Web.Repository
             var utf8Encoding = new UTF8Encoding();
             // The text is encoded as UTF-8 without a byte order mark before it is stored.
             var byteXml = utf8Encoding.GetBytes(text);
-            return AddFile(Folder, ReportName, byteXml, FileFormats.All);
+            return AddFile(Folder, ReportName, byteXml, FileFormats.None);
         }
 
         public String AddFile(String Folder, String ReportName, byte[] xml, FileFormats fileFormat)

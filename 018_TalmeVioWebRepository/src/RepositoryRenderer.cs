@@ -268,7 +268,7 @@ namespace TalmeVio.Web.Repository
                     break;
 
                 case FileFormats.Analyticsbook:
-                case FileFormats.AnalyticsShortcut:
+                case FileFormats.AnalyticsbookZip:
                     src = _fileAnalyticsSvg;
                     break;
 

@@ -31,7 +31,7 @@ namespace TalmeVio.Web.Site.Data
 
             var serialized = NewtonsoftJsonSerializer.Instance.Serialize(value);
 
-            _repository.AddFile(_repository.UserReportsFolderPath, GetFileName(key, typeof(T)), serialized, FileFormats.ALL);
+            _repository.AddFile(_repository.UserReportsFolderPath, GetFileName(key, typeof(T)), serialized, FileFormats.None);
 
             // Work is synchronous; a completed task only satisfies the async interface.
             return Task.Delay(0);
@@ -44,7 +44,7 @@ namespace TalmeVio.Web.Site.Data
                 throw new ArgumentException("Key MUST have a value");
             }
 
-            _repository.DeleteFile(_repository.UserReportsFolderPath, GetFileName(key, typeof(T)), FileFormats.ALL);
+            _repository.DeleteFile(_repository.UserReportsFolderPath, GetFileName(key, typeof(T)), FileFormats.None);
 
             return Task.Delay(0);
         }
@@ -61,11 +61,11 @@ namespace TalmeVio.Web.Site.Data
 
             // A missing file yields default(T) rather than an error; read or parse failures come
             // back as a faulted task.
-            if (_repository.FileExists(_repository.UserReportsFolderPath, filename, FileFormats.ALL))
+            if (_repository.FileExists(_repository.UserReportsFolderPath, filename, FileFormats.None))
             {
                 try
                 {
-                    var fileText = _repository.OpenFileText(_repository.UserReportsFolderPath, filename, FileFormats.ALL);
+                    var fileText = _repository.OpenFileText(_repository.UserReportsFolderPath, filename, FileFormats.None);
                     tcs.SetResult(NewtonsoftJsonSerializer.Instance.Deserialize<T>(fileText));
                 }
                 catch (Exception ex)

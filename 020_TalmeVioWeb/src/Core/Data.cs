@@ -11,7 +11,6 @@ using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices.Settings;
 using TalmeVio.Data.Providers;
 using TalmeVio.Identity;
-using XmlaFactoryTypes = TalmeVio.Data.Providers.XmlaFactoryTypes;
 
 namespace TalmeVio.Web.Core
 {

@@ -389,7 +389,7 @@ namespace TalmeVio.Excel.Addin
                 // older or newer, falls through to the 2013 type.
                 WorkbookSet.UserSettings.PowerPivotConnectionType = WorkbookSet.ExcelVersion == 14.0 ? TalmeVio.Data.ConnectionType.PowerPivotExcel2010 : TalmeVio.Data.ConnectionType.PowerPivotExcel2013;
 
-                ServiceProvider.RegisterSingleton(Fonts.FixedWidthFont, "FixedWidthFont");
+                ServiceProvider.RegisterSingleton(TalmeVio.Excel.UserInterface.Controls.Fonts.FixedWidthFont, "FixedWidthFont");
 
                 ServiceProvider.RegisterSingleton(new SystemSettings(WorkbookSet.DpiX, WorkbookSet.DpiY));
 

@@ -110,7 +110,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Parent { get; set; }
         public dynamic PlotBy { get; set; }
         public dynamic PlotVisibleOnly { get; set; }
-        public dynamic SeriesCollection(params object[] args) => null;
+        public dynamic SeriesCollection(params object[] args) => args.Length == 0 || args[0] == null || args[0] is System.Reflection.Missing ? _series : _series.Item(args[0]);
+        private readonly SeriesCollection _series = new SeriesCollection();
     }
 
     public partial class ChartObject
@@ -158,7 +159,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class ColorStops
     {
-        public dynamic Count { get; set; }
     }
 
     public partial class Comment
@@ -650,9 +650,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class SeriesCollection
     {
-        public dynamic Count { get; set; }
-        public dynamic Item(params object[] Index) => null;
-        public dynamic NewSeries(params object[] args) => null;
+        public dynamic NewSeries(params object[] args) { var s = new Series(); Items.Add(s); return s; }
     }
 
     public partial class Shape

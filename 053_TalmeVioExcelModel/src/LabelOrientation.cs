@@ -1,0 +1,12 @@
+namespace TalmeVio.Excel.Model
+{
+    /// <summary>
+    /// The rotations of a dashboard label, in degrees as its Orientation holds them.
+    /// </summary>
+    public static class LabelOrientation
+    {
+        public const int Horizontal = 0;
+        public const int Upwards = -90;
+        public const int Downwards = 90;
+    }
+}

@@ -13,6 +13,7 @@ using ExcelModel = TalmeVio.Excel.Model;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -180,7 +180,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Connections
     {
-
     }
 
     public enum Constants
@@ -824,12 +823,13 @@ namespace Microsoft.Office.Interop.Excel
     {
         public dynamic Author { get; set; }
         public dynamic Colors { get; set; }
-        public dynamic Connections { get; set; }
+        public Connections Connections { get; } = new Connections();
         public dynamic CustomDocumentProperties { get; set; }
         public dynamic FileFormat { get; set; }
         public dynamic HasVBProject { get; set; }
         public dynamic Permission { get; set; }
-        public dynamic PivotCaches(params object[] args) => null;
+        public PivotCaches PivotCaches() => _pivotCaches;
+        private readonly PivotCaches _pivotCaches = new PivotCaches();
         public dynamic Theme { get; set; }
         public dynamic get_Colors(params object[] args) => null;
     }
@@ -852,7 +852,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic CustomProperties { get; set; }
         public dynamic DisplayPageBreaks { get; set; }
         public dynamic Hyperlinks { get; set; }
-        public dynamic ListObjects { get; set; }
+        public ListObjects ListObjects { get; } = new ListObjects();
         public dynamic Move(params object[] args) => null;
         public dynamic OLEObjects(params object[] args) => null;
         public dynamic PageSetup { get; set; }

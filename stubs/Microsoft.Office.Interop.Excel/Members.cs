@@ -69,3 +69,70 @@ namespace Microsoft.Office.Interop.Excel
         public XlCalculationState CalculationState => XlCalculationState.xlDone;
     }
 }
+
+namespace Microsoft.Office.Interop.Excel
+{
+    /// <summary>The connections of a workbook, 1-based.</summary>
+    public partial class Connections : IEnumerable
+    {
+        public List<WorkbookConnection> Items { get; } = new List<WorkbookConnection>();
+        public int Count => Items.Count;
+        public WorkbookConnection Item(object Index) => Items[Convert.ToInt32(Index) - 1];
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public partial class WorkbookConnection
+    {
+        public OLEDBConnection OLEDBConnection { get; set; }
+    }
+
+    public partial class OLEDBConnection
+    {
+        public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdDefault;
+        public dynamic Connection { get; set; } = "";
+        public dynamic CommandText { get; set; } = "";
+    }
+
+    /// <summary>The pivot caches of a workbook, 1-based.</summary>
+    public class PivotCaches : IEnumerable
+    {
+        public List<PivotCache> Items { get; } = new List<PivotCache>();
+        public int Count => Items.Count;
+        public PivotCache Item(object Index) => Items[Convert.ToInt32(Index) - 1];
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+    }
+
+    public partial class PivotCache
+    {
+        public bool OLAP { get; set; }
+        public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdDefault;
+        public dynamic Connection { get; set; } = "";
+        public dynamic CommandText { get; set; } = "";
+    }
+
+    /// <summary>A table's range is its address on the sheet; resizing moves it to the new range.</summary>
+    public partial class ListObject
+    {
+        public Range Range { get; internal set; }
+        public XlListObjectSourceType SourceType { get; internal set; }
+        public QueryTable QueryTable { get; internal set; }
+        public void Resize(Range Range) => this.Range = Range;
+    }
+
+    /// <summary>The tables of a sheet, 1-based; AddEx makes one over a range.</summary>
+    public class ListObjects : IEnumerable
+    {
+        public List<ListObject> Items { get; } = new List<ListObject>();
+        public int Count => Items.Count;
+        public ListObject this[object Index] => Items[Convert.ToInt32(Index) - 1];
+        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+
+        public ListObject AddEx(XlListObjectSourceType SourceType = XlListObjectSourceType.xlSrcRange, object Source = null, object LinkSource = null,
+            XlYesNoGuess XlListObjectHasHeaders = XlYesNoGuess.xlGuess, object Destination = null, object TableStyleName = null)
+        {
+            var table = new ListObject { SourceType = SourceType, Range = Source as Range, Name = "Table" + (Items.Count + 1) };
+            Items.Add(table);
+            return table;
+        }
+    }
+}

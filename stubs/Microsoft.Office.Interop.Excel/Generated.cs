@@ -110,7 +110,8 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Parent { get; set; }
         public dynamic PlotBy { get; set; }
         public dynamic PlotVisibleOnly { get; set; }
-        public dynamic SeriesCollection(params object[] args) => null;
+        public dynamic SeriesCollection(params object[] args) => args.Length == 0 || args[0] == null || args[0] is System.Reflection.Missing ? _series : _series.Item(args[0]);
+        private readonly SeriesCollection _series = new SeriesCollection();
     }
 
     public partial class ChartObject
@@ -158,7 +159,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class ColorStops
     {
-        public dynamic Count { get; set; }
     }
 
     public partial class Comment
@@ -180,7 +180,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Connections
     {
-
     }
 
     public enum Constants
@@ -650,9 +649,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class SeriesCollection
     {
-        public dynamic Count { get; set; }
-        public dynamic Item(params object[] Index) => null;
-        public dynamic NewSeries(params object[] args) => null;
+        public dynamic NewSeries(params object[] args) { var s = new Series(); Items.Add(s); return s; }
     }
 
     public partial class Shape
@@ -826,12 +823,13 @@ namespace Microsoft.Office.Interop.Excel
     {
         public dynamic Author { get; set; }
         public dynamic Colors { get; set; }
-        public dynamic Connections { get; set; }
+        public Connections Connections { get; } = new Connections();
         public dynamic CustomDocumentProperties { get; set; }
         public dynamic FileFormat { get; set; }
         public dynamic HasVBProject { get; set; }
         public dynamic Permission { get; set; }
-        public dynamic PivotCaches(params object[] args) => null;
+        public PivotCaches PivotCaches() => _pivotCaches;
+        private readonly PivotCaches _pivotCaches = new PivotCaches();
         public dynamic Theme { get; set; }
         public dynamic get_Colors(params object[] args) => null;
     }
@@ -854,7 +852,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic CustomProperties { get; set; }
         public dynamic DisplayPageBreaks { get; set; }
         public dynamic Hyperlinks { get; set; }
-        public dynamic ListObjects { get; set; }
+        public ListObjects ListObjects { get; } = new ListObjects();
         public dynamic Move(params object[] args) => null;
         public dynamic OLEObjects(params object[] args) => null;
         public dynamic PageSetup { get; set; }

@@ -147,11 +147,11 @@ namespace TalmeVio.Excel.Addin
 		{
 			// Axis X is checked against the row-layout permission and Y against the column-layout
 			// permission. Any other axis is always designable.
-			if (a == Axes.X)
+			if (a == Axes.Rows)
 			{
 				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutRows);
 			}
-			if (a == Axes.Y)
+			if (a == Axes.Columns)
 			{
 				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutColumns);
 			}

@@ -160,7 +160,7 @@ namespace TalmeVio.Excel.Model
                         }
                         // Defined cubes and text files share one settings instance, so changing
                         // one changes the other.
-                        _de.Settings[TalmeVio.Data.ConnectionType.DefinedCube] = _de.Settings[TalmeVio.Data.ConnectionType.TextFile] = cubeBuilderSettings;
+                        _de.Settings[TalmeVio.Data.ConnectionType.AnalysisServicesPivotDefinition] = _de.Settings[TalmeVio.Data.ConnectionType.AnalysisServicesPivotDefinitionWithParameters] = cubeBuilderSettings;
                         _de.Settings[TalmeVio.Data.ConnectionType.Essbase] = UserSettings.EssbaseSettings;
                         _de.Settings[TalmeVio.Data.ConnectionType.SapHana] =
                             new TalmeVio.Data.AnalysisServices.Settings.SapHanaSettings
@@ -184,7 +184,7 @@ namespace TalmeVio.Excel.Model
                         // This factory choice is applied before the JSON overrides, so a JSON
                         // entry for Essbase takes precedence over it.
                         if (UserSettings.EssbaseUseTalmeVioXmla)
-                            _de.FactoryTypes[TalmeVio.Data.ConnectionType.Essbase] = TalmeVio.Data.XmlaFactoryTypes.TalmeVioFlat;
+                            _de.FactoryTypes[TalmeVio.Data.ConnectionType.Essbase] = TalmeVio.Data.XmlaFactoryTypes.TalmeVio;
 
                         if (!UserSettings.DataEngineFactoryTypesJson.IsNullOrEmpty())
                         {

@@ -827,11 +827,11 @@ namespace TalmeVio.Excel.Model.Settings
             SapHanaCloseConnectionPools = false;
             RegisterTM1Functions = false;
 			ConvertTM1Workbooks = false;
-            SapHanaProtocol = ConnectionProtocols.HttpsXmlA;
-            SapBWProtocol = ConnectionProtocols.OlapXmlA;
+            SapHanaProtocol = ConnectionProtocols.Xmla;
+            SapBWProtocol = ConnectionProtocols.Xmla;
             TeradataProtocol = ConnectionProtocols.MdxCl;
             IxneliaProtocol = ConnectionProtocols.Xmla;
-            AtScaleProtocol = ConnectionProtocols.OlapXmlA;
+            AtScaleProtocol = ConnectionProtocols.Xmla;
             PowerBiCloudProtocol = ConnectionProtocols.Xmla;
             EssbaseUseTalmeVioXmla = false;
             DataEngineFactoryTypesJson = null;
@@ -1013,9 +1013,8 @@ namespace TalmeVio.Excel.Model.Settings
 		/// <param name="oNewConn">The new conn.</param>
 	    public void AddRecentRelationalConnection(RelationalConnection oNewConn)
 	    {
-			if (oNewConn.Type == RelationalConnectionType.TalmeVioDataProvider ||
-		        oNewConn.Type == RelationalConnectionType.TalmeVioDataProviderSingleQuery ||
-		        oNewConn.Type == RelationalConnectionType.TalmeVioInternal)
+			if (oNewConn.Type == RelationalConnectionType.JoinedTable ||
+		        oNewConn.Type == RelationalConnectionType.TalmeVioLinkedTable)
 				return; // Don't save relational connections used by TalmeVio internally.
 
 		    foreach (RelationalConnection Con in RecentRelationalConnections)

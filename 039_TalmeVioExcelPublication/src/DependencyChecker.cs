@@ -696,7 +696,7 @@ namespace TalmeVio.Excel.Publication
 
             // The initial range is read only when the selection is overridden and the range is
             // valid.
-            if (dimslicer.InitialSelection == DimensionSlicer.InitialSelectionType.Override && dimslicer.InitialRange != null && dimslicer.InitialRange.IsValid)
+            if (dimslicer.InitialSelection == DimensionSlicer.InitialSelectionType.Range && dimslicer.InitialRange != null && dimslicer.InitialRange.IsValid)
             {
                 TalmeVio.Excel.Model.Range outRng = TalmeVio.Excel.Model.Range.Convert(dimslicer.InitialRange);
                 Logging.Log("AddInitRange for DimensionSlicer " + dimslicer.Guid.ToString() + " : " + outRng.GetAddress(true, true, true));

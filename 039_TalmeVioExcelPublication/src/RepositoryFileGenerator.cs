@@ -1280,7 +1280,7 @@ namespace TalmeVio.Excel.Publication
 						// Every viewport child must carry a parseable guid and a numeric type, or
 						// this throws.
 						Guid guid = new Guid(viewport.GetAttribute("guid"));
-						if (int.Parse(viewport.GetAttribute("type")) == (int)TalmeVio.Model.Viewport.ViewportExcelType.Camera)
+						if (int.Parse(viewport.GetAttribute("type")) == (int)TalmeVio.Model.Viewport.Types.Camera)
 						{
 							if (mainsheet.Viewports[guid] == null)
 							{
@@ -1317,7 +1317,7 @@ namespace TalmeVio.Excel.Publication
 
 			// Only when embedded images are Allowed is no bitmap captured. In that case the image
 			// record carries just the shape name.
-			if (Wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.EmbeddedImages] == TalmeVio.Model.PermissionAllowed.Allowed)
+			if (Wb.Permissions.IsAllowed[TalmeVio.Model.BookPermissions.UseEmbeddedImages] == TalmeVio.Model.PermissionAllowed.Allowed)
 			{
 				PublishEmbeddedImage(ws, s, images);
 			}

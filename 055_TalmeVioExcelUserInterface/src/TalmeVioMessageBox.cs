@@ -123,16 +123,16 @@ public class TalmeVioMessageBox : BaseForm
 		switch (icon)
 		{
 			case MessageBoxIcon.Hand:
-				newImage = Resources.status_error.ToBitmap();
+				newImage = Properties.Resources.status_error.ToBitmap();
 				break;
 			case MessageBoxIcon.Asterisk:
-				newImage = Resources.status_information.ToBitmap();
+				newImage = Properties.Resources.status_information.ToBitmap();
 				break;
 			case MessageBoxIcon.Question:
-				newImage = Resources.status_unknown.ToBitmap();
+				newImage = Properties.Resources.status_unknown.ToBitmap();
 				break;
 			case MessageBoxIcon.Exclamation:
-				newImage = Resources.status_warning.ToBitmap();
+				newImage = Properties.Resources.status_warning.ToBitmap();
 				break;
 			case MessageBoxIcon.None:
 				break;

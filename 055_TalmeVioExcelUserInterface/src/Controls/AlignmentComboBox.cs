@@ -55,9 +55,9 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // The Auto button spans the full 90 px grid width on a fourth row at y = 90.
             _autoButton.Size = new Size(3 * 30, 30);
             _autoButton.Location = new Point(0, 3 * 30);
-            _autoButton.Text = Resources.TextResources.GetString($"{nameof(HorizontalAlignments)}_{HorizontalAlignments.Auto}");
+            _autoButton.Text = Resources.TextResources.GetString($"{nameof(HorizontalAlignments)}_{HorizontalAlignments.Automatic}");
             _autoButton.Click += AlignmentButton_Click;
-            _autoButton.Tag = Tuple.Create(HorizontalAlignments.Auto, VerticalAlignments.Auto);
+            _autoButton.Tag = Tuple.Create(HorizontalAlignments.Automatic, VerticalAlignments.Automatic);
             buttons.Add(_autoButton);
 
             Panel panel = new Panel();
@@ -76,14 +76,14 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     horiz = HorizontalAlignments.Left;
                     break;
                 case 1:
-                    horiz = HorizontalAlignments.Centered;
+                    horiz = HorizontalAlignments.Center;
                     break;
                 case 2:
                     horiz = HorizontalAlignments.Right;
                     break;
                 // Only reached for indexes outside 0–2. The grid loops never pass such values.
                 default:
-                    horiz = HorizontalAlignments.Auto;
+                    horiz = HorizontalAlignments.Automatic;
                     break;
             }
 
@@ -93,13 +93,13 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     vert = VerticalAlignments.Top;
                     break;
                 case 1:
-                    vert = VerticalAlignments.Centered;
+                    vert = VerticalAlignments.Center;
                     break;
                 case 2:
                     vert = VerticalAlignments.Bottom;
                     break;
                 default:
-                    vert = VerticalAlignments.Auto;
+                    vert = VerticalAlignments.Automatic;
                     break;
             }
         }
@@ -152,7 +152,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 case HorizontalAlignments.Left:
                     h = 0;
                     break;
-                case HorizontalAlignments.Centered:
+                case HorizontalAlignments.Center:
                     h = 1;
                     break;
                 case HorizontalAlignments.Right:
@@ -165,7 +165,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 case VerticalAlignments.Top:
                     v = 0;
                     break;
-                case VerticalAlignments.Centered:
+                case VerticalAlignments.Center:
                     v = 1;
                     break;
                 case VerticalAlignments.Bottom:
@@ -187,7 +187,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
             // Resource keys take the form "<EnumName>_<value>". A single caption is shown when
             // both values are Auto, otherwise "horizontal - vertical".
-            if (this.HorizontalAlignment == HorizontalAlignments.Auto  && this.VerticalAlignment == VerticalAlignments.Auto)
+            if (this.HorizontalAlignment == HorizontalAlignments.Automatic  && this.VerticalAlignment == VerticalAlignments.Automatic)
             {
                 this.Text = Resources.TextResources.GetString($"{nameof(HorizontalAlignments)}_{HorizontalAlignment}");
             }

@@ -39,31 +39,31 @@ namespace TalmeVio.Excel.UserInterface.Controls
             string description;
             switch (nr.Type)
             {
-                case TalmeVio.Model.Table.NamedRangeTypes.Headers_and_Data:
+                case TalmeVio.Model.Table.NamedRangeTypes.TableHeaderAndData:
                     description = TextResources.GetString("rdHeadersAndData");
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.Headers:
+                case TalmeVio.Model.Table.NamedRangeTypes.TableHeader:
                     description = TextResources.GetString("rdHeaders");
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.Data:
+                case TalmeVio.Model.Table.NamedRangeTypes.TableData:
                     description = TextResources.GetString("rdData");
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.Last_CellData:
+                case TalmeVio.Model.Table.NamedRangeTypes.LastDataCell:
                     description = TextResources.GetString("rdLastDataCell");
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.HeaderAndData_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.ColumnHeaderAndData:
                     description = TextResources.GetString("rdHeadersAndData") + " - "
                                                                               + GetColumnCaption(tbl,
                                                                                   TryGetVariableValue<string>(
                                                                                       nr.Options["column"]));
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.Headers_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.ColumnHeader:
                     description = TextResources.GetString("rdHeaders") + " - "
                                                                        + GetColumnCaption(tbl,
                                                                            TryGetVariableValue<string>(
                                                                                nr.Options["column"]));
                     break;
-                case TalmeVio.Model.Table.NamedRangeTypes.Data_For_A_Column:
+                case TalmeVio.Model.Table.NamedRangeTypes.ColumnData:
                     description = TextResources.GetString("rdData") + " - "
                                                                     + GetColumnCaption(tbl,
                                                                         TryGetVariableValue<string>(

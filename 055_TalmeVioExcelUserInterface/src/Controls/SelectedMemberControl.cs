@@ -74,7 +74,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// drag buttons.
 			if (WorkbookSet.VeryHighDpi)
 			{
-				butDelete.Image = Resources.delete_24;
+				butDelete.Image = Properties.Resources.delete_24;
 				button2.Image = Resources.reorder_24;
 			}
 		}
@@ -227,7 +227,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// 
 			butDelete.BackColor = SystemColors.ButtonFace;
 			butDelete.Dock = DockStyle.Right;
-			butDelete.Image = Resources.delete2;
+			butDelete.Image = Properties.Resources.delete2;
 			butDelete.Location = new Point(244, 0);
 			butDelete.Name = "butDelete";
 			butDelete.Size = new Size(20, 23);

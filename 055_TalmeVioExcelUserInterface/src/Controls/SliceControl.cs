@@ -43,7 +43,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				// so the 21 pixel designer width becomes 36 (21 × 1.75 = 36.75, truncated by the
 				// cast).
 				DeleteButtonColumn.Width = (int)(DeleteButtonColumn.Width * 1.75);
-				DeleteButtonColumn.Image = Resources.delete_24;
+				DeleteButtonColumn.Image = Properties.Resources.delete_24;
 			}
 		}
 

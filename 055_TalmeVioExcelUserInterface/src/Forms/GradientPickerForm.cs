@@ -85,10 +85,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					case CenterPoint.High:
 						rdHigh.Checked=true;
 						break;
-					case CenterPoint.MiddleLow:
+					case CenterPoint.MidLow:
 						rdMidLow.Checked=true;
 						break;
-					case CenterPoint.MiddleHigh:
+					case CenterPoint.MidHigh:
 						rdMidHigh.Checked=true;
 						break;
 				}
@@ -102,10 +102,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 				switch (_gradient.GradientType)
 				{
-					case ColorGradient.GradientTypes.Segment:
+					case ColorGradient.GradientTypes.Segmented:
 						rdSegments.Checked=true;
 						break;
-					case ColorGradient.GradientTypes.Band:
+					case ColorGradient.GradientTypes.Banded:
 						rdBands.Checked=true;
 						break;
 					default:
@@ -151,13 +151,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// For consistancy, store these settings
 			if (rdSegments.Checked)
 			{
-				grad.GradientType = ColorGradient.GradientTypes.Segment;
+				grad.GradientType = ColorGradient.GradientTypes.Segmented;
 				if (segmentColors.SelectedColors!=null)
 					grad.SegmentColors.AddRange(segmentColors.SelectedColors);
 			}
 			else if (rdBands.Checked)
 			{
-				grad.GradientType=ColorGradient.GradientTypes.Band;
+				grad.GradientType=ColorGradient.GradientTypes.Banded;
 				colourBandPicker1.Update(grad);
 			}
 			else
@@ -177,11 +177,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			if (rdLow.Checked)
 				return CenterPoint.Low;
 			else if (rdMidLow.Checked)
-				return CenterPoint.MiddleLow;
+				return CenterPoint.MidLow;
 			else if (rdMiddle.Checked)
 				return CenterPoint.Middle;
 			else if (rdMidHigh.Checked)
-				return CenterPoint.MiddleHigh;
+				return CenterPoint.MidHigh;
 			else if (rdHigh.Checked)
 				return CenterPoint.High;
 			else return CenterPoint.Middle;

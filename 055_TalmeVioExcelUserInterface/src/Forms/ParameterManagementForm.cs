@@ -287,7 +287,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
       deleteCellStyle.Padding = new System.Windows.Forms.Padding(1, 1, 2, 2);
       this.dgvcolDelete.DefaultCellStyle = deleteCellStyle;
       this.dgvcolDelete.HeaderText = "";
-      this.dgvcolDelete.Image = Resources.delete2;
+      this.dgvcolDelete.Image = Properties.Resources.delete2;
       this.dgvcolDelete.MinimumWidth = 21;
       this.dgvcolDelete.Name = "dgvcolDelete";
       this.dgvcolDelete.Width = 21;

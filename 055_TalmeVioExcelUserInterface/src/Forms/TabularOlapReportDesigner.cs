@@ -57,7 +57,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             InitializeComponent();
 
             cboDisplayMode.Items.Add(DropDownWrapperItemHelper.Create(TableOlap.DisplayModes.Compact, TextResources.GetString("Compact")));
-            cboDisplayMode.Items.Add(DropDownWrapperItemHelper.Create(TableOlap.DisplayModes.Subtotal, TextResources.GetString("chkSubtotalMode")));
+            cboDisplayMode.Items.Add(DropDownWrapperItemHelper.Create(TableOlap.DisplayModes.MembersInOneColumnWithSubtotalsAbove, TextResources.GetString("chkSubtotalMode")));
             cboDisplayMode.Items.Add(DropDownWrapperItemHelper.Create(TableOlap.DisplayModes.Unconverted, TextResources.GetString("Unconverted")));
             
             UpdateForm(this);

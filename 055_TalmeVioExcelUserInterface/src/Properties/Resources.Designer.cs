@@ -2223,6 +2223,16 @@ namespace TalmeVio.Excel.UserInterface.Properties {
         /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
+        internal static System.Drawing.Bitmap placeholderpicture {
+            get {
+                object obj = ResourceManager.GetObject("placeholderpicture", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized resource of type System.Drawing.Bitmap.
+        /// </summary>
         internal static System.Drawing.Bitmap PowerOlap {
             get {
                 object obj = ResourceManager.GetObject("PowerOlap", resourceCulture);

@@ -44,7 +44,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
             // Publishing a template offers table queries and workbook templates; otherwise no item
             // types are offered.
             ReportPublisher.ViewModel.Repository.ItemTypes = publishTemplate
-                ? TalmeVio.Model.RepositoryItemTypes.TableQueries | TalmeVio.Model.RepositoryItemTypes.WorkbookTemplates
+                ? TalmeVio.Model.RepositoryItemTypes.TableQueries | TalmeVio.Model.RepositoryItemTypes.Template
                 : TalmeVio.Model.RepositoryItemTypes.None;
         }
     }

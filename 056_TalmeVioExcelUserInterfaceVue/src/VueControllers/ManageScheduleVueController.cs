@@ -69,8 +69,8 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 			{
 				publicationOptions = new PublicationOptions();
 				publicationOptions.Xml = client.GetPublicationOptions(reportPath);
-				allowPowerpoint = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.AllowRenderPowerpoint), false);
-				allowPowerpointMultiSheet = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.AllowRenderPowerpointMultiSheet), false);
+				allowPowerpoint = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.SaveToPowerPoint), false);
+				allowPowerpointMultiSheet = client.IsAllowedOnWorkbook(reportPath, nameof(BookPermissions.SaveToPowerPointMultisheet), false);
 				parameters = client.GetParameterNames(reportPath);
 				sheetNames = client.GetReportSheetNames(reportPath);
 				userFields = client.GetRepositoryUserFields();

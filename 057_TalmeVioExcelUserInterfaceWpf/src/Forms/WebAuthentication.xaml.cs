@@ -858,7 +858,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             else
             {
                 ActiveDirectoryAuthentication adb = ActiveDirectoryBroker;
-                AuthenticationRequest req = adb.GetBritevioAuthenticationRequest(Connection, ActiveDirectoryAuthentication.EndpointTypes.Interactive);
+                AuthenticationRequest req = adb.GetBritevioAuthenticationRequest(Connection, ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                 source = adb.GetOAuthAuthorizeUrl(req, "token", ForcePrompt, out AuthState, out Nonce);
             }
 
@@ -868,7 +868,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         private void GetOAuthResponse()
         {
             IOAuthConfiguration oAuthConfig = ServiceProvider.Current.GetInstance<DataEngine>().GetOAuthConfig(Connection);
-            AuthenticationRequest req = AuthenticationRequest.FromOAuthConfig(oAuthConfig, ActiveDirectoryAuthentication.EndpointTypes.Interactive);
+            AuthenticationRequest req = AuthenticationRequest.FromOAuthConfig(oAuthConfig, ActiveDirectoryAuthentication.EndpointTypes.Authorize);
             if (UseDefaultRedirect)
             {
                 req.RedirectUri = ActiveDirectoryBroker.OAuthDefaultRedirectUri;
@@ -936,7 +936,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             switch (AuthType)
             {
                 case WebAuthenticationTypes.Britevio:
-                    req = ActiveDirectoryBroker.GetBritevioAuthenticationRequest(Connection, ActiveDirectoryAuthentication.EndpointTypes.Exchange);
+                    req = ActiveDirectoryBroker.GetBritevioAuthenticationRequest(Connection, ActiveDirectoryAuthentication.EndpointTypes.Token);
                     tokenReturned = "access_token";
                     break;
                 case WebAuthenticationTypes.PowerBI:
@@ -948,7 +948,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 case WebAuthenticationTypes.OAuth:
                 case WebAuthenticationTypes.Dorrilia:
                     IOAuthConfiguration oAuthConfig = ServiceProvider.Current.GetInstance<DataEngine>().GetOAuthConfig(Connection);
-                    req = AuthenticationRequest.FromOAuthConfig(oAuthConfig, ActiveDirectoryAuthentication.EndpointTypes.Exchange);
+                    req = AuthenticationRequest.FromOAuthConfig(oAuthConfig, ActiveDirectoryAuthentication.EndpointTypes.Token);
 
                     if (UseDefaultRedirect)
                     {

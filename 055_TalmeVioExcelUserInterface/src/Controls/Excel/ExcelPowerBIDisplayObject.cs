@@ -66,7 +66,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         /// </summary>
         private void SetToggleMoveSizeMenuItemImage()
         {
-            this.moveSizeToolStripMenuItem.Image = this.MoveAndSizeEnabled ? Resources.MenuItemTick : null;
+            this.moveSizeToolStripMenuItem.Image = this.MoveAndSizeEnabled ? Properties.Resources.MenuItemTick : null;
         }
 
         #endregion Constructor

@@ -41,9 +41,9 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 
 				// Indices come from the order of the Adds. Inserting or removing an image shifts
 				// every later index that GetImageIndex returns.
-				_smallImages.Images.Add(Resources.Database);
+				_smallImages.Images.Add(Properties.Resources.Database);
 				_smallImages.Images.Add(Resources.Cube);
-				_smallImages.Images.Add(Resources.Database_Invalid);
+				_smallImages.Images.Add(Properties.Resources.Database_Invalid);
 				_smallImages.Images.Add(Resources.Cube_Invalid);
 
 				_smallImages.Images.Add(Resources.PowerOlap);

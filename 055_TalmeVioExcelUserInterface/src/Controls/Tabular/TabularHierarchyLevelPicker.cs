@@ -97,8 +97,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 
             if (_hier != null)
             {
-                tabularSortAscendingButton.Image = (_hier.SortOrder == MemberSortOrders.Ascending ? Resources.MenuItemTick : null);
-                tabularSortDescendingButton.Image = (_hier.SortOrder == MemberSortOrders.Descending ? Resources.MenuItemTick : null);
+                tabularSortAscendingButton.Image = (_hier.SortOrder == MemberSortOrders.Ascending ? Properties.Resources.MenuItemTick : null);
+                tabularSortDescendingButton.Image = (_hier.SortOrder == MemberSortOrders.Descending ? Properties.Resources.MenuItemTick : null);
             }
         }
 

@@ -537,7 +537,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                         OnLinkActivateRequired(Slicer.ActivateRangeOnSelection);
                     }
 
-                    if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.TimeSlider && ViewModel.IsSliderPlaying)
+                    if (Slicer.SlicerType == DimensionSlicer.DimensionSlicerType.Slider && ViewModel.IsSliderPlaying)
                     {
                         IncrementSlider();
                     }

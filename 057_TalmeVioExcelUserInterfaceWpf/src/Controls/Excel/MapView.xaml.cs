@@ -262,7 +262,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
             // The query string tells the page the map type and region, and only whether an API key
             // exists ("1") or not ("0"), never the key itself.
-            string mapUrl = $"https://www.mapping.example/WebForm/ExcelMap.aspx?type={_ctx.LicenseCheck.MapType}&mapregion={_ctx.Settings.MapRegion}&haskey={(String.IsNullOrEmpty(_ctx.LicenseCheck.MapAPIKey) ? "0" : "1")}";
+            string mapUrl = $"https://www.mapping.example/WebForm/ExcelMap.aspx?type={_ctx.LicenseCheck.MapType}&mapregion={_ctx.Settings.MapRegion}&haskey={(String.IsNullOrEmpty(_ctx.LicenseCheck.MapGeneralAPIKey) ? "0" : "1")}";
 
             Navigate(mapUrl);
 
@@ -883,7 +883,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             }
             catch
             {
-                return new Tuple<Map.LatLng, int, Map.MapTypes>(new Map.LatLng(), 0, Map.MapTypes.Road);
+                return new Tuple<Map.LatLng, int, Map.MapTypes>(new Map.LatLng(), 0, Map.MapTypes.Roadmap);
             }
         }
 
@@ -891,7 +891,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         {
             // The view state is only copied back into the model when the map is set to reopen at
             // its last state. The bitmap below is refreshed either way.
-            if (this.Map?.StartupViewType == Map.StartupViewTypes.SaveLastState)
+            if (this.Map?.StartupViewType == Map.StartupViewTypes.Save)
             {
                 //Get Map info and update.
                 var mapinfo = await GetCurrentMapState();

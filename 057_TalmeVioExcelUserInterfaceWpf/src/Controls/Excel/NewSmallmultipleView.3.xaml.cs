@@ -548,7 +548,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             var tup = Chart.CustomisedTuples.FindByIndex(coords, true, type);
             CustomSeriesTemplate template = null;
             // Sheet is the fallback when clear is true and no dialog sets ApplyTo.
-            CustomisedTuple.ApplyToTypes applyTo = CustomisedTuple.ApplyToTypes.Sheet; //just in case clear = false and no data is assigned.
+            CustomisedTuple.ApplyToTypes applyTo = CustomisedTuple.ApplyToTypes.All; //just in case clear = false and no data is assigned.
             // With clear set, the editor is skipped and a null template is passed to the
             // controller.
             if (clear || this.ShowDialog<ISeriesEditor>(f => { f.CustomisedTupleType = type; f.InitForm(_wbs, _ctx.Workbook, Chart, tup); }, 
@@ -563,12 +563,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         {
             // Coordinates are ordered point then series, the reverse of the parameter order.
             int[] coords = new[] { pointIdx, seriesIdx};
-            var tup = Chart.CustomisedTuples.FindByIndex(coords, true, CustomisedTuple.Types.DataPoints);
+            var tup = Chart.CustomisedTuples.FindByIndex(coords, true, CustomisedTuple.Types.DataPoint);
             CustomSeriesTemplate template = null;
-            CustomisedTuple.ApplyToTypes applyTo = CustomisedTuple.ApplyToTypes.Sheet; //just in case clear = false and no data is assigned.
+            CustomisedTuple.ApplyToTypes applyTo = CustomisedTuple.ApplyToTypes.All; //just in case clear = false and no data is assigned.
             if (this.ShowDialog<ISeriesEditor>(f =>
             {
-                f.CustomisedTupleType = CustomisedTuple.Types.DataPoints; 
+                f.CustomisedTupleType = CustomisedTuple.Types.DataPoint; 
                 f.InitForm(_wbs, _ctx.Workbook, Chart, tup);
             },
                 f => { template = f.SeriesTemplate; applyTo = f.ApplyTo;}) == true) {

@@ -75,7 +75,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			if (WorkbookSet.VeryHighDpi)
 			{
 				butDelete.Image = Properties.Resources.delete_24;
-				button2.Image = Resources.reorder_24;
+				button2.Image = Properties.Resources.reorder_24;
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// 
 			button2.BackColor = SystemColors.ButtonFace;
 			button2.Dock = DockStyle.Right;
-			button2.Image = Resources.drag;
+			button2.Image = Properties.Resources.drag;
 			button2.Location = new Point(264, 0);
 			button2.Name = "button2";
 			button2.Size = new Size(21, 23);

@@ -42,25 +42,25 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 				// Indices come from the order of the Adds. Inserting or removing an image shifts
 				// every later index that GetImageIndex returns.
 				_smallImages.Images.Add(Properties.Resources.Database);
-				_smallImages.Images.Add(Resources.Cube);
+				_smallImages.Images.Add(Properties.Resources.Cube);
 				_smallImages.Images.Add(Properties.Resources.Database_Invalid);
-				_smallImages.Images.Add(Resources.Cube_Invalid);
+				_smallImages.Images.Add(Properties.Resources.Cube_Invalid);
 
-				_smallImages.Images.Add(Resources.PowerOlap);
-				_smallImages.Images.Add(Resources.PowerOlap_File);
+				_smallImages.Images.Add(Properties.Resources.PowerOlap);
+				_smallImages.Images.Add(Properties.Resources.PowerOlap_File);
 
-				_smallImages.Images.Add(Resources.AnalysisServices);
-				_smallImages.Images.Add(Resources.AnalysisServices_File);
+				_smallImages.Images.Add(Properties.Resources.AnalysisServices);
+				_smallImages.Images.Add(Properties.Resources.AnalysisServices_File);
 
-				_smallImages.Images.Add(Resources.RepositoryConnection);
+				_smallImages.Images.Add(Properties.Resources.RepositoryConnection);
 
-				_smallImages.Images.Add(Resources.icCube);
-				_smallImages.Images.Add(Resources.SapHana);
-                _smallImages.Images.Add(Resources.PowerPivot);
+				_smallImages.Images.Add(Properties.Resources.icCube);
+				_smallImages.Images.Add(Properties.Resources.SapHana);
+                _smallImages.Images.Add(Properties.Resources.PowerPivot);
 
 				// Web repository connection
-				_smallImages.Images.Add(Resources.TalmeVioIcon);
-                _smallImages.Images.Add(Resources.Olation);
+				_smallImages.Images.Add(Properties.Resources.TalmeVioIcon);
+                _smallImages.Images.Add(Properties.Resources.Olation);
             }
             return _smallImages;
 		}

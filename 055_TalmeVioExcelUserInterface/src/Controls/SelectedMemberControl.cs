@@ -74,8 +74,8 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// drag buttons.
 			if (WorkbookSet.VeryHighDpi)
 			{
-				butDelete.Image = Resources.delete_24;
-				button2.Image = Resources.reorder_24;
+				butDelete.Image = Properties.Resources.delete_24;
+				button2.Image = Properties.Resources.reorder_24;
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// 
 			button2.BackColor = SystemColors.ButtonFace;
 			button2.Dock = DockStyle.Right;
-			button2.Image = Resources.drag;
+			button2.Image = Properties.Resources.drag;
 			button2.Location = new Point(264, 0);
 			button2.Name = "button2";
 			button2.Size = new Size(21, 23);
@@ -227,7 +227,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			// 
 			butDelete.BackColor = SystemColors.ButtonFace;
 			butDelete.Dock = DockStyle.Right;
-			butDelete.Image = Resources.delete2;
+			butDelete.Image = Properties.Resources.delete2;
 			butDelete.Location = new Point(244, 0);
 			butDelete.Name = "butDelete";
 			butDelete.Size = new Size(20, 23);

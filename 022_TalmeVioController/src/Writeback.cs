@@ -114,7 +114,7 @@ namespace TalmeVio.Controller
         /// </summary>
         protected double? GetInitialValue(Connection conn, TalmeVio.Data.ValueTuple Write)
         {
-            var init = _de.ExecuteValueReader(conn, Write);
+            var init = _de.ExecuteValueReader(conn, new TalmeVio.Data.ReportDefinition.Tuple { Dimensionality = Write.Tuple });
             if (init is double)
                 return (double)init;
             return null;

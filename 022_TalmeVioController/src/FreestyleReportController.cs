@@ -2433,6 +2433,35 @@ namespace TalmeVio.Controller
 		}
 
 		/// <summary>
+		/// Puts the sheet and the report back to the given state (undo or redo of a freestyle change).
+		/// The header members hold values and formulae together, so they are written as they are.
+		/// </summary>
+		void AddReportChangeExec(FreestyleState fromState, FreestyleState toState)
+		{
+			bool ignore = IgnoreChanges;
+			IgnoreChanges = true;
+			try
+			{
+				freeRep.Xml = toState.Xml;
+				if (toState.Headers != null && freeRep.HeaderHierarchies != null && freeRep.HeaderMembers != null)
+				{
+					freeRep.HeaderHierarchies.Value = toState.Headers.Hierarchies;
+					freeRep.HeaderMembers.Value = toState.Headers.Members;
+				}
+				freeRep.ColumnHierarchies.Value = toState.Columns.Hierarchies;
+				ApplyAxisMembers(freeRep.ColumnMembers, toState.Columns);
+				freeRep.RowHierarchies.Value = toState.Rows.Hierarchies;
+				ApplyAxisMembers(freeRep.RowMembers, toState.Rows);
+				UpdateDataArea();
+			}
+			finally
+			{
+				IgnoreChanges = ignore;
+			}
+			OnAfterReportAction(toState);
+		}
+
+		/// <summary>
 		/// Values are written first. Formulas are then set alone when there were no values, or laid
 		/// over the values when there were both.
 		/// </summary>

@@ -1057,7 +1057,7 @@ namespace TalmeVio.Controller
             Command cmd = new Command(
                 delegate()
                 {
-                    ctrl.SetChartType(custType, sertype, markerStyle, markerStyleEx);
+                    ctrl.SetChartType(custType, sertype, markerStyle, markerStyleEx, TalmeVio.Model.Charting.AxisType.Primary);
 
                     if (chart.IsXYChart)
                     {

@@ -2768,7 +2768,7 @@ namespace TalmeVio.Controller
 
             // The name gets the next ordinal that no overlay already uses; defName stays null for
             // overlays that are neither Label nor Line.
-            overlay.Name = defName.GetNextUniqueOrdinal(predicate: s => Chart.Overlays[s] == null);
+            overlay.Name = defName.GetNextUniqueOrdinal(null, s => Chart.Overlays[s] == null);
         }
         #endregion Annotations
 
@@ -3766,6 +3766,14 @@ namespace TalmeVio.Controller
         public List<List<String>> GetFilterMembers()
         {
             return GetFilterMembers(dimsAndFilts => dimsAndFilts.Select(x => x.Item2)).ToList();
+        }
+
+        /// <summary>
+        /// Passes the Filter/Slicer hierarchies of the chart's report, each with its selected member unique names, to the given selector.
+        /// </summary>
+        private T GetFilterMembers<T>(Func<List<(string hierarchy, List<string> members)>, T> select)
+        {
+            return select(DataEngine.GetFilterHierarchiesAndMembers(Chart.Report, false));
         }
 
         #region Drillable attribute hierarchies

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Xml;
 using TalmeVio.Xml.Serialization;
 
@@ -9,6 +11,11 @@ namespace TalmeVio.Model
     public class ViewportCollection : SerialisableAbstractObjectCollection<Viewport>
     {
         public ViewportCollection() : base("viewports") { }
+
+        /// <summary>
+        /// Returns the first viewport with the given Guid, or null when none matches.
+        /// </summary>
+        public Viewport this[Guid guid] => this.FirstOrDefault(vp => vp.Guid == guid);
 
         protected override Viewport New(XmlReader reader)
         {

@@ -236,7 +236,7 @@ namespace TalmeVio.Controller.Writeback
       double? initialValue = GetInitialValue(conn, tuple);
       // An empty cell is treated as 0.
       if (!initialValue.HasValue) initialValue = 0;
-      var newValues = new ValueTuple(initialValue, initialValue, tuple.Tuple, "NO_ALLOCATION");
+      var newValues = new ValueTuple(initialValue, initialValue, tuple.Tuple, "NO_ALLOCATION", null);
       _de.ExecuteWriteback(conn, new List<ValueTuple>() { newValues }, null);
 		}
 

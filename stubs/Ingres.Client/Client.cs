@@ -17,6 +17,11 @@ namespace Ingres.Client
 	{
 		public IngresConnectionStringBuilder() { }
 		public IngresConnectionStringBuilder(string connectionString) { ConnectionString = connectionString; }
+		public string Server { get { return Get("Server"); } set { this["Server"] = value; } }
+		public string Database { get { return Get("Database"); } set { this["Database"] = value; } }
+		public string UserID { get { return Get("User ID"); } set { this["User ID"] = value; } }
+		public string Password { get { return Get("Password"); } set { this["Password"] = value; } }
+		string Get(string key) { return TryGetValue(key, out var v) ? (string)v : ""; }
 	}
 
 	public class IngresConnection : DbConnection
@@ -94,6 +99,7 @@ namespace Ingres.Client
 		public override void Cancel() { }
 		public override int ExecuteNonQuery() { throw NotConnected(); }
 		public override object ExecuteScalar() { throw NotConnected(); }
+		public new IngresDataReader ExecuteReader() { throw NotConnected(); }
 		public override void Prepare() { }
 		protected override DbParameter CreateDbParameter() { return new IngresParameter(); }
 		protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) { throw NotConnected(); }

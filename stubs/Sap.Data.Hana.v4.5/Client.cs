@@ -17,6 +17,11 @@ namespace Sap.Data.Hana
 	{
 		public HanaConnectionStringBuilder() { }
 		public HanaConnectionStringBuilder(string connectionString) { ConnectionString = connectionString; }
+		public string Server { get { return Get("Server"); } set { this["Server"] = value; } }
+		public string Database { get { return Get("Database"); } set { this["Database"] = value; } }
+		public string UserName { get { return Get("UserName"); } set { this["UserName"] = value; } }
+		public string Password { get { return Get("Password"); } set { this["Password"] = value; } }
+		string Get(string key) { return TryGetValue(key, out var v) ? (string)v : ""; }
 	}
 
 	public class HanaConnection : DbConnection
@@ -32,7 +37,8 @@ namespace Sap.Data.Hana
 		public override void Close() { }
 		public override void Open() { throw new HanaException("The SAP HANA client library is not installed; cannot connect to " + DataSource + "."); }
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) { throw new HanaException("Not connected."); }
-		protected override DbCommand CreateDbCommand() { return new HanaCommand(null, this); }
+		protected override DbCommand CreateDbCommand() { return CreateCommand(); }
+		public new HanaCommand CreateCommand() { return new HanaCommand(null, this); }
 		public static void ClearAllPools() { }
 	}
 

@@ -15,6 +15,8 @@ using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Resources;
 using TalmeVio.Xml.Serialization;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.PivotTable
 {

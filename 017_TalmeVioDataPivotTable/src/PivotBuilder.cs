@@ -13,6 +13,7 @@ using TalmeVio.Data.Relational;
 using TalmeVio.Data.ReportDefinition;
 using Dimension = TalmeVio.Data.PivotDefinition.Dimension;
 using TalmeVio.Resources;
+using Tuple = System.Tuple;
 namespace TalmeVio.Data.PivotTable
 {
     /// <summary>

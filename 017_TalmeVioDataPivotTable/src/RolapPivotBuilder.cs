@@ -18,6 +18,7 @@ namespace TalmeVio.Data.PivotTable
     using Axis = TalmeVio.Data.ReportDefinition.Axis;
     using Measure = TalmeVio.Data.PivotDefinition.Measure;
     using Dimension = TalmeVio.Data.ReportDefinition.Dimension;
+    using Tuple = System.Tuple;
 
     // *************** Relational OLAP ** OLAP **
 

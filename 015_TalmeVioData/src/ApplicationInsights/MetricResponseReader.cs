@@ -66,7 +66,7 @@ namespace TalmeVio.Data.ApplicationInsights
           joinCols = cols;
         }
         else
-          queryWithJoin.Join.JoinType = JoinTypes.Full;
+          queryWithJoin.Join.JoinType = JoinTypes.FullOuter;
         
         int calcFieldIdx = 0;
         foreach (var col in cols)

@@ -26,6 +26,7 @@ using TalmeVio.Data.Sql;
 using TalmeVio.Data.Sql.PostgreSQL;
 using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Extensions;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Data.Britevio
 {

@@ -126,7 +126,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 					{
 						var and = new CombinationClause
 						{
-							CombinationMode = _currentMemSet?.CombinationMode ?? SetFunctionCombinationModes.And
+							CombinationMode = _currentMemSet?.CombinationMode ?? SetFunctionCombinationModes.Intersection
 						};
 						and.Clauses.Add(lc);
 						and.Clauses.Add(wc);

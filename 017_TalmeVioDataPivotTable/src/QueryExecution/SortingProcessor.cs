@@ -6,6 +6,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.PivotTable.Comparers;
 using TalmeVio.Data.PivotTable.DataAccess;
+using TalmeVio.Data.MultidimensionalQuery;
 using TalmeVio.Data.ReportDefinition;
 using NReco.PivotData;
 
@@ -43,7 +44,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
         /// </summary>
         protected override IEnumerable<T> ProcessValues<T>(CellValue<T, double?>[] values)
         {
-            return values.Order(v => v.Value, this._sort.Direction.Value).Select(v => v.Key);
+            return values.AddOrderBy(v => v.Value, this._sort.Direction.Value).Select(v => v.Key);
         }
 
         protected override IEnumerable<object> ProcessMembers(IEnumerable<object> members)

@@ -112,7 +112,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                             d = dr;
                     }
                 }
-                handler.OnCell(ci, d);
+                handler.OnCell(ci, d, null, null);
             }
             handler.OnAfterCells();
 

@@ -14,6 +14,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.ReportDefinition;
 using Connection = TalmeVio.Data.Connection;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Data.Dorrilia
 {

@@ -25,6 +25,7 @@ namespace TalmeVio.Data.Lordanor
     using TalmeVio.Data.Relational;
     using TalmeVio.Identity;
     using TalmeVio.Resources;
+    using MetadataException = TalmeVio.Data.Access.MetadataException;
     /// <summary>
     /// The Accessor for connecting to Lordanor systems.
     /// </summary>

@@ -14,6 +14,7 @@ namespace TalmeVio.Data.Lordanor
     using TalmeVio.Data.ReportDefinition;
     using TalmeVio.Logging;
     using TalmeVio.Resources;
+    using MetadataException = TalmeVio.Data.Access.MetadataException;
 
     public partial class LordanorDataAccessor : HttpJsonDataAccessorBase, TalmeVio.Data.AnalysisServices.IMdqDataAccessor<MemberInfo, int>, TalmeVio.Data.Access.IRelationalAccessor
     {

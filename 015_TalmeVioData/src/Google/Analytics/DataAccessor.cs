@@ -16,6 +16,7 @@ using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.TabularDefinition;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Data.Google.Analytics
 {

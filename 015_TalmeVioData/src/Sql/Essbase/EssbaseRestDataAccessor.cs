@@ -21,6 +21,7 @@ using TalmeVio.Extensions;
 using Formatting = Newtonsoft.Json.Formatting;
 using Serilog;
 using TalmeVio.Data.Readers;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Data.Sql.Essbase
 {

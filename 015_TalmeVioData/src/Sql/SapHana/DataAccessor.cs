@@ -10,6 +10,7 @@ using TalmeVio.Data.AnalysisServices.Settings;
 using TalmeVio.Data.Cache;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Xml.Serialization;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Data.Sql.SapHana
 {

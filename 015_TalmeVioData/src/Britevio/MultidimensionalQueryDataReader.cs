@@ -923,7 +923,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
             {
                 // No selections on the axis, so use all available hierarchies.  But we need to detect
                 // the ones that have parent_unique_name in the users list
-                var axisDims = QueryGenerator.GetAxisSetsDimensionality(_accessor, _rep.Connection, ax);
+                var axisDims = AnalysisServices.QueryGenerator.GetAxisSetsDimensionality(_accessor, _rep.Connection, ax);
 
                 bool hasParentUn = ax.MemberProperties.Any(mp => mp.Name == "PARENT_UNIQUE_NAME");
 

@@ -828,7 +828,7 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
 
         var req = new HttpRequestMessage { RequestUri = uri };
 
-        var accept = config.accept ?? MediaTypeNames.Application.Json;
+        var accept = config.accept ?? "application/json";
         req.Headers.Add("Accept", accept);
         req.Headers.Add("Accept-Encoding", "gzip, deflate");
         req.Headers.Add("Language", CurrentCulture.Name);

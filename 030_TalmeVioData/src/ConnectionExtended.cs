@@ -265,6 +265,13 @@ namespace TalmeVio.Data
         ClientPackage,
         TableauHyper,
         Sybase,
+        Olap4j,
+        RW,
+        Standard,
+        UsbSws,
+        Rest,
+        RestV4,
+        AdomdDataModel,
     }
 
     /// <summary>

@@ -24,7 +24,11 @@ namespace TalmeVio.Data
             ClientSubtotal,     // Result of subtotal function executed on the client
             MicroChartMember,     // Drill enbled, has MicroChart query handler
             CubeSubtotal,       // Result of subtotal function executed on the cube, i.e. VISTOTALS
-            WithMember          // Legacy, CUBED-3473. Gets reconstructed into a ClientCalculation
+            WithMember,          // Legacy, CUBED-3473. Gets reconstructed into a ClientCalculation
+            Null,
+            SensitiveCalculatedMember,
+            ClientCalculatedMember,
+            InCellChart
         }
 
         private readonly string m_UniqueName;

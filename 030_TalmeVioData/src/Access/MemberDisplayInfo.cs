@@ -13,5 +13,6 @@ namespace TalmeVio.Data.Access
         IsDrilled = 0x2,
         ParentSameAsPrev = 0x4,
         IsWriteable = 0x8,
+        MDX = 0x10,
     }
 }

@@ -19,7 +19,8 @@ namespace TalmeVio.Data.Access
         /// </summary>
         Multidimensional = 1,
         Relational = 2 | 4,
-        Any = 1 | 2 | 4
+        Any = 1 | 2 | 4,
+        Collection = 0b1000
 
     }
 }

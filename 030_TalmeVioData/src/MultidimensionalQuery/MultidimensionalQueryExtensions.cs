@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace TalmeVio.Data.MultidimensionalQuery {
     public static class MultidimensionalQueryExtensions {
-        public static void CalculateHierarchizeOrder<TKey>(IEnumerable<IMember<TKey>> members)
+        public static void CalculateHierarchizeOrder<TKey>(this IEnumerable<IMember<TKey>> members)
             where TKey:IEquatable<TKey>
         {
             var orderNo = 0;

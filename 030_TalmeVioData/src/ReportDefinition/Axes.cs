@@ -14,6 +14,13 @@ namespace TalmeVio.Data.ReportDefinition
         Sections = 6,
         Chapters = 7,
         Axis5 = 8,
-        Unknown = -1
+        Unknown = -1,
+        Relational = 9,
+        X = 10,
+        Y = 11,
+        Z = 12,
+        Header = 13,
+        Pivot = 14,
+        Animation = 15
     }
 }

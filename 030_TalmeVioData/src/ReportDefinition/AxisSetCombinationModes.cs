@@ -7,5 +7,6 @@ namespace TalmeVio.Data.ReportDefinition
     {
         LinkedThroughAxis,
         Standalone,
+        Cross,
     }
 }

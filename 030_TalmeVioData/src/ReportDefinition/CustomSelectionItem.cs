@@ -12,7 +12,9 @@ namespace TalmeVio.Data.ReportDefinition
 			Validate,
 			UniqueName,
 			Caption,
-			Key
+			Key,
+			Default,
+			ForwardFunction
 		}
 
 		/// <summary>
@@ -34,7 +36,12 @@ namespace TalmeVio.Data.ReportDefinition
 			/// <summary>
 			/// Add an error for this cell.
 			/// </summary>
-			Error
+			Error,
+
+			/// <summary>
+			/// Keep the blank: the member before it spans the blank cells.
+			/// </summary>
+			Preserve
 		}
 
 		public string CaptionOverride { get; set; }

@@ -8,6 +8,7 @@ namespace TalmeVio.Data.ReportDefinition
         Expand,
         Replace,
         Asymmetric,
-        Into
+        Into,
+        DownReturnParentMembers
     }
 }

@@ -10,5 +10,6 @@ namespace TalmeVio.Data.ReportDefinition
         /// </summary>
         None,
         ByName,
+        AncestorAttributes,
     }
 }

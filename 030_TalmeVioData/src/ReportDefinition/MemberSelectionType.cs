@@ -55,6 +55,8 @@ namespace TalmeVio.Data.ReportDefinition
         PlaceholderMember,
         UDA,
         Bookmark,
-        Drilldown
+        Drilldown,
+        DrillUpMember,
+        LevelWithOffset
     }
 }

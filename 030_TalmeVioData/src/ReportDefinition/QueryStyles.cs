@@ -6,6 +6,7 @@ namespace TalmeVio.Data.ReportDefinition
     public enum QueryStyles
     {
         TalmeVio,
-        PivotTable
+        PivotTable,
+        Filter
     }
 }

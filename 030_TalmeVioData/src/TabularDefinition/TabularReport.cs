@@ -17,6 +17,7 @@ namespace TalmeVio.Data.TabularDefinition
             Crossjoin = 0,
             Summarize = 1,
             NoAggregation = 2,
+            Distinct = 3,
         }
 
         public enum DaxOptimisationTypes

@@ -272,6 +272,8 @@ namespace TalmeVio.Data
         Rest,
         RestV4,
         AdomdDataModel,
+        SessionCalcsLordanorCRMeasuresOnly,
+        RelationalInMemory,
     }
 
     /// <summary>
@@ -631,6 +633,11 @@ namespace TalmeVio.Data
         //34 No type chosen yet (e.g. the add-in's last relational server type before any is used).
         [Description("None")]
         None,
+        SharePoint,
+        HTTP,
+        Dynamics365,
+        Clipboard,
+        AnalysisServices,
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ namespace TalmeVio.Data.PivotDefinition
         Error=1,
         Preserve=0,
         UnknownMember=2,
-        ZeroOrBlank=3
+        ZeroOrBlank=3,
+        None=5
     }
 }

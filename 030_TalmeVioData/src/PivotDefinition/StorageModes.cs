@@ -7,5 +7,7 @@ namespace TalmeVio.Data.PivotDefinition
     {
         Molap,
         Rolap,
+        InMemory,
+        OnDisk,
     }
 }

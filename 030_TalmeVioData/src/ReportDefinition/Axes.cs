@@ -21,6 +21,13 @@ namespace TalmeVio.Data.ReportDefinition
         Z = 12,
         Header = 13,
         Pivot = 14,
-        Animation = 15
+        Animation = 15,
+        Values = 16,
+        RowLevel = 17,
+        ColumnLevel = 18,
+        Visual = 19,
+        Summary = 20,
+        RowLabel = 21,
+        AreaLevel1 = 22
     }
 }

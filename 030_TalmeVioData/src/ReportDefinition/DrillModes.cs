@@ -9,6 +9,7 @@ namespace TalmeVio.Data.ReportDefinition
         Replace,
         Asymmetric,
         Into,
-        DownReturnParentMembers
+        DownReturnParentMembers,
+        NoDrill
     }
 }

@@ -7,6 +7,9 @@ namespace TalmeVio.Data.ReportDefinition
     {
         Member, // linked to a specific member
         EndPosition, // linked to first or last position on an axis
-        FixedPosition // linked to a specific position on an axis
+        FixedPosition, // linked to a specific position on an axis
+        OnlyLinkedMembers,
+        OnlyCalculation,
+        LinkedMembersAndCalc
     }
 }

@@ -18,7 +18,9 @@ namespace TalmeVio.Data.ReportDefinition
             Dimension = 1,
             SetFunction = 2,
             Variables = 4,
-            All = Dimension | SetFunction | Variables
+            All = Dimension | SetFunction | Variables,
+            SelectionItem = 8,
+            CustomSelection = 16
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ namespace TalmeVio.Data.ReportDefinition
         Value,
         Hierarchize,
         Reverse,
-        Property
+        Property,
+        RetainHierarchiesWithSlice
     }
 }

@@ -14,6 +14,20 @@ namespace TalmeVio.Data.ReportDefinition
         Sections = 6,
         Chapters = 7,
         Axis5 = 8,
-        Unknown = -1
+        Unknown = -1,
+        Relational = 9,
+        X = 10,
+        Y = 11,
+        Z = 12,
+        Header = 13,
+        Pivot = 14,
+        Animation = 15,
+        Values = 16,
+        RowLevel = 17,
+        ColumnLevel = 18,
+        Visual = 19,
+        Summary = 20,
+        RowLabel = 21,
+        AreaLevel1 = 22
     }
 }

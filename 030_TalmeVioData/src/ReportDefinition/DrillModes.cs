@@ -8,6 +8,8 @@ namespace TalmeVio.Data.ReportDefinition
         Expand,
         Replace,
         Asymmetric,
-        Into
+        Into,
+        DownReturnParentMembers,
+        NoDrill
     }
 }

@@ -103,7 +103,7 @@ namespace TalmeVio.Controller
             if (query.Connection?.Type == ConnectionType.AdomdDataModel)
                 query.PushDownOperations = new PushDownOperations
                 {
-                    RequestedTypes = PushDownOperations.Types.OrderBy | PushDownOperations.Types.TopN,
+                    RequestedTypes = PushDownOperations.Types.Sorting | PushDownOperations.Types.Paging,
                 };
         }
 
@@ -133,7 +133,7 @@ namespace TalmeVio.Controller
 
         public IEnumerable<TabularReport> TabularReports => this.Queries.OfType<TabularReport>();
 
-        public IEnumerable<Report> MultiDimensionalReports => this.Queries.OfType<Report>().Where(r => r.LayoutType == Report.LayoutTypes.MultidimensionalReport);
+        public IEnumerable<Report> MultiDimensionalReports => this.Queries.OfType<Report>().Where(r => r.LayoutType == Report.LayoutTypes.MultiDimensional);
 
         public static void CopySettings(Model.Table Src, Report repSrc, ITableQuery qrySrc, Model.Table Dest, Report repDest, ITableQuery qryDest)
         {

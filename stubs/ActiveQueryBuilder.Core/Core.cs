@@ -197,6 +197,7 @@ namespace ActiveQueryBuilder.Core
 	{
 		public virtual bool IsSupportLimitCount() { return false; }
 		public virtual bool IsSupportLimitOffset() { return false; }
+		public bool DetectServerVersion { get; set; }
 	}
 
 	public class SQL2003SyntaxProvider : BaseSyntaxProvider { }

@@ -63,5 +63,12 @@ namespace ActiveQueryBuilder.View.WPF.ExpressionEditor
 			int index = GetCharacterIndexFromPoint(new Point(point.X, point.Y), true);
 			return index < 0 ? Text.Length : index;
 		}
+
+		/// <summary>The query builder whose SQL the editor shows (kept for the caller; the text box colours nothing).</summary>
+		public QueryBuilder QueryProvider { get; set; }
+
+		public int TextLength => Text.Length;
+
+		public void ReplaceSelection(string text) { SelectedText = text; }
 	}
 }

@@ -190,7 +190,7 @@ namespace TalmeVio.Controller.Writeback
                             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(s)));
                             break;
 
-                        case AuthenticationTypes.OAuthToken:
+                        case AuthenticationTypes.OAuth:
 
                             // Get the OAuth token from the connection properties
                             string token;

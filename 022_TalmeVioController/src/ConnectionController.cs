@@ -7,7 +7,7 @@ namespace TalmeVio.Controller
     /// <summary>
     /// Settings shared by the SQL repository's connections.
     /// </summary>
-    public static class ConnectionController
+    public class ConnectionController
     {
         /// <summary>
         /// When set, repository connections sign in with the Azure managed identity instead of the

@@ -149,5 +149,13 @@ namespace TalmeVio.Data.AnalysisServices
         /// Not known (no connection type or version that names a server)
         /// </summary>
         Unknown,
+
+        ExcelCalcEngineWithAnonymousRoaming,
+
+        LocalCubeWithAnonymousRoaming,
+
+        XlcMultidimensional,
+
+        FinancialObjectsFromExcel,
     }
 }

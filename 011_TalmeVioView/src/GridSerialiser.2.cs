@@ -737,7 +737,7 @@ namespace TalmeVio.View
         private void FindLeafIndexes(List<MemberInfoList> infos, out List<int> indexes)
         {
             // An index is a leaf only if no member at that position carries the NotLeaf flag.
-            FindIndexesWhereAll(infos, out indexes, (mi) => { return (mi.DisplayInfo & MemberDisplayInfo.NotLeaf) == 0; });
+            FindIndexesWhereAll(infos, out indexes, (mi) => { return (mi.DisplayInfo & MemberDisplayInfo.HasChildren) == 0; });
         }
     }
 }

@@ -522,7 +522,7 @@ namespace TalmeVio.Data.PivotTable
                 {
                     // A null member matches rows whose column IS NULL. It still counts toward
                     // clauseContainsAllValues.
-                    mainClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.IsNull));
+                    mainClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.EqualTo));
                 }
                 else if (value is string && SqlGenerator.TryParseExpressionResult((string)value, meta.Calculation, this._accessor.CurrentCulture, out adjusted))
                 {
@@ -597,7 +597,7 @@ namespace TalmeVio.Data.PivotTable
             {
                 switch (mem.SelectionType)
                 {
-                    case MemberSelectionType.FilterChildren:
+                    case MemberSelectionType.Descendants:
                         // For FilterChildren on a level, only level 0 counts as All. Returning
                         // true for any other member marks a real filter, which is the opposite
                         // sense of the cases below.
@@ -608,9 +608,9 @@ namespace TalmeVio.Data.PivotTable
                         }
 
                         break;
-                    case MemberSelectionType.FilterMember:
+                    case MemberSelectionType.Aggregate:
                     case MemberSelectionType.Member:
-                    case MemberSelectionType.Self:
+                    case MemberSelectionType.Ascendants:
                     case MemberSelectionType.SelfAndChildren:
                         // These selection types count as "all" only when they resolve to the All
                         // member itself.

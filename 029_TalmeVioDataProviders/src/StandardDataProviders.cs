@@ -106,9 +106,9 @@ namespace TalmeVio.Data.Providers
     {
       // Each lambda captures the same xmla instance, so every accessor created later uses the
       // factory overrides taken from the options at registration time.
-      r.Register(ConnectionType.PersparDataMashup, ctx => new XmlaDataAccessors.Azure.AzureDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PersparDataMashup)));
+      r.Register(ConnectionType.Mashup, ctx => new XmlaDataAccessors.Azure.AzureDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Mashup)));
       r.Register(ConnectionType.Jedox, ctx => new JedoxDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Jedox)));
-      r.Register(ConnectionType.MondrianDataMashup, ctx => new MondrianDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.MondrianDataMashup)));
+      r.Register(ConnectionType.Mondrian, ctx => new MondrianDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.Mondrian)));
 
       r.Register(ConnectionType.Essbase, ctx => CreateEssbaseAccessor(ctx, xmla));
       // The trailing Essbase argument is passed alongside EssbaseRest, linking the REST accessor
@@ -167,7 +167,7 @@ namespace TalmeVio.Data.Providers
     /// <param name="r">The registrar.</param>
     private static void RegisterTableAccessors(IDataAccessorRegistrar r, ConnectionProtocolSettings protocols)
     {
-      var drivers = new List<RelationalConnectionType> { RelationalConnectionType.OleDB, RelationalConnectionType.ODBC, RelationalConnectionType.Oracle, RelationalConnectionType.SQLServer, RelationalConnectionType.SqlServerCompact, RelationalConnectionType.SqlServerFile, RelationalConnectionType.Volt, RelationalConnectionType.AxerosExpanse, RelationalConnectionType.Azure };
+      var drivers = new List<RelationalConnectionType> { RelationalConnectionType.OleDB, RelationalConnectionType.ODBC, RelationalConnectionType.Oracle, RelationalConnectionType.SQLServer, RelationalConnectionType.SQLServer7x_OLEDB, RelationalConnectionType.MySQL, RelationalConnectionType.Access, RelationalConnectionType.Excel, RelationalConnectionType.Csv, RelationalConnectionType.HDInsight, RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC, RelationalConnectionType.Azure };
 
       // Teradata is handled by exactly one accessor: the generic SQL accessor unless the protocol
       // is JDBC, in which case the dedicated Teradata accessor further down is used.
@@ -183,13 +183,13 @@ namespace TalmeVio.Data.Providers
 
       // SqlServer also appears in the generic driver list above, so it is registered twice; which
       // registration applies depends on how the registrar treats repeated types.
-      r.Register(new[] { RelationalConnectionType.SQLServer, RelationalConnectionType.SqlServerNativeClient, RelationalConnectionType.SqlServerMdx }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.SQLServer, RelationalConnectionType.Azure, RelationalConnectionType.AzureSynapseAnalytics }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.OData, ctx => new OData.DataAccessor());
       // Snowflake (Rest.DataAccessor) is not registered: no part holds that accessor.
       r.Register(new[] { RelationalConnectionType.PostgreSQL, RelationalConnectionType.AmazonRedshift }, ctx => new Sql.PostgreSQL.DataAccessor(ctx.Culture));
 
       // SAP HANA over ODBC goes to the generic SQL accessor rather than a dedicated one.
-      r.Register(RelationalConnectionType.SapHanaOdbc, ctx => new Sql.DataAccessor(ctx.Culture));
+      r.Register(RelationalConnectionType.SapHana, ctx => new Sql.DataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Ingres, ctx => new Sql.Ingres.DataAccessor(ctx.Culture));
       // Vertica (Sql.Vertica.DataAccessor) is not registered: no part holds that accessor.
 
@@ -209,7 +209,7 @@ namespace TalmeVio.Data.Providers
     private static void RegisterUnlicensedTableAccessors(IDataAccessorRegistrar r)
     {
       // BigQuery (Google.BigQuery.DataAccessor) is not registered: no part holds that accessor.
-      r.Register(new[] { RelationalConnectionType.SparkSql, RelationalConnectionType.Azure }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
+      r.Register(new[] { RelationalConnectionType.SparkSql, RelationalConnectionType.Databricks }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Exasol, ctx => new Sql.Exasol.DataAccessor(ctx.Culture));
     }
 

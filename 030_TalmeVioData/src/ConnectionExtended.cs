@@ -321,6 +321,8 @@ namespace TalmeVio.Data
         /// </summary>
         [Description("Windows Authentication")]
         Windows,
+        [Description("Anonymous")]
+        Anonymous,
     }
 
     /// <summary>
@@ -638,6 +640,7 @@ namespace TalmeVio.Data
         Dynamics365,
         Clipboard,
         AnalysisServices,
+        Variable,
     }
 
     /// <summary>

@@ -157,10 +157,10 @@ namespace TalmeVio.SpreadsheetFunctions
         {
             switch (DataEngine.GetServerType(conn))
             {
-                case ServerTypes.ExcelCalcEngine:
+                case ServerTypes.PivotTable:
                 case ServerTypes.ExcelCalcEngineWithAnonymousRoaming:
 
-                case ServerTypes.LocalCube:
+                case ServerTypes.PowerOlap:
                 case ServerTypes.LocalCubeWithAnonymousRoaming:
 
                 case ServerTypes.XlcMultidimensional:

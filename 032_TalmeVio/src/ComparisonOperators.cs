@@ -13,6 +13,8 @@ namespace TalmeVio
         LessThan,
         LessThanOrEqualTo,
         Between,
-        NotBetween
+        NotBetween,
+        BetweenExclusive,
+        IsBlank
     }
 }

@@ -52,7 +52,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
             if (Conn.RequiresPassword.Value && Conn.AuthenticationType == AuthenticationTypes.AzureEndpoint)
             {
                 if (!Conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var securityToken))
-                    throw new ConnectionException("No access token found", ConnectionException.Reasons.LogonFailed);
+                    throw new ConnectionException("No access token found", ConnectionException.Reasons.RequiresLogon);
                 OAuthTokenInfo oauthInfo = JsonConvert.DeserializeObject<OAuthTokenInfo>(securityToken);
                 server = $"{server}?OAuth={oauthInfo.IdToken}&appType={GetOAuthAppType(Conn)}";
             }

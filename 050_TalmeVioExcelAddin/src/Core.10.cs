@@ -411,7 +411,7 @@ namespace TalmeVio.Excel.Addin
             {
                 oMainLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColGroup1 : GridFormatType.RowGroup1;
 
-                if (MemberDisplay.IsFlagSet(mem.DisplayInfo, MemberDisplayInfo.ShowParentDimension))
+                if (MemberDisplay.IsFlagSet(mem.DisplayInfo, MemberDisplayInfo.HasChildren))
                 {
                     oSubLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColGroupSubtotal1 : GridFormatType.RowGroupSubtotal1;
                 }

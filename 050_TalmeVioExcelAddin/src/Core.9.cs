@@ -84,7 +84,7 @@ namespace TalmeVio.Excel.Addin
                             // propagate to the caller and abort the whole validation.
                             throw;
                         }
-                        catch (ConnectionException ex) when (ex.Reason == ConnectionException.Reasons.LicensingUsageLimitExceeded)
+                        catch (ConnectionException ex) when (ex.Reason == ConnectionException.Reasons.NotLicensed)
                         {
                             // Hitting the licence usage limit stops validation at once. The
                             // connections collected so far are not offered to the user.
@@ -126,7 +126,7 @@ namespace TalmeVio.Excel.Addin
                             // rather than marking the connection invalid.
                             throw;
                         }
-                        catch (ConnectionException ex) when (ex.Reason == ConnectionException.Reasons.LicensingUsageLimitExceeded)
+                        catch (ConnectionException ex) when (ex.Reason == ConnectionException.Reasons.NotLicensed)
                         {
                             TalmeVio.Excel.UserInterface.MessageBox.Show(TextResources.GetString("workbookHasDisabledConnections"));
                             return WorkbookSet.ValidateConnectionsResult.ErrorDuringUpdate;

@@ -441,7 +441,7 @@ namespace TalmeVio.Excel.Addin
             string lup = WorkbookSet.DataEngine.GetMemberProp(grid.Report.Connection, mi.UniqueName, "LEVEL_UNIQUE_NAME");
 
             var filter = new Filter();
-            filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Like);
+            filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 
             using (var form = new ValueFilter(WorkbookSet, grid, lup, filter))
             {
@@ -472,7 +472,7 @@ namespace TalmeVio.Excel.Addin
             var measureMI = grid.MembersOnColumns.Select(hier => Tuple.Create(hier.UniqueName, hier[pt.X - origin.X].UniqueName));
 
             var filter = new Filter();
-            filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.Like);
+            filter.FilterOperation = new ComparisonOperatorVariable(ComparisonOperators.EqualTo);
 
             using (var form = new ValueFilter(WorkbookSet, grid, null, filter))
             {

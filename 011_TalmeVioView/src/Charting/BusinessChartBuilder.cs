@@ -707,7 +707,7 @@ namespace TalmeVio.View.Charting
                         }
                         // Each tooltip member carries its measure's format string, or null when
                         // lookup fails.
-                        return new MemberInfo(null, x, -1, MemberDisplayInfo.Caption, new TalmeVio.Data.Access.PropertyCollection { { "DEFAULT_FORMAT_STRING", fmt } });
+                        return new MemberInfo(null, x, -1, MemberDisplayInfo.None, new TalmeVio.Data.Access.PropertyCollection { { "DEFAULT_FORMAT_STRING", fmt } });
                     });
                     return mems.ToArray();
                 }
@@ -1744,8 +1744,8 @@ namespace TalmeVio.View.Charting
                     // Two tooltip members in the order Current, Previous, matching the order of
                     // the tooltip values built in AfterSeries.
                     return new[]{
-                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.Caption, null),
-                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.Caption, null) };
+                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.None, null),
+                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.None, null) };
                 }
             }
 
@@ -1943,8 +1943,8 @@ namespace TalmeVio.View.Charting
                 public override MemberInfo[] GetTooltipMembers(MemberInfo[] tooltipMembers)
                 {
                     return new[]{
-                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.Caption, null),
-                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.Caption, null) };
+                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.None, null),
+                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.None, null) };
                 }
             }
 

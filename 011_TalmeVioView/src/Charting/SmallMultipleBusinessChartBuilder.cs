@@ -477,7 +477,7 @@ namespace TalmeVio.View.Charting
                     // member, so the lists stay parallel.
                     for (int i = 0; i < categoryMemList.Count; ++i)
                     {
-                        MemberInfo mem = new MemberInfo(null, member.Caption, -1, MemberDisplayInfo.Both, null, member.Type);
+                        MemberInfo mem = new MemberInfo(null, member.Caption, -1, MemberDisplayInfo.None, null, member.Type);
                         if (member.IsInsert)
                         {
                             // The insert position assumes that the earlier inserts have already

@@ -833,7 +833,7 @@ namespace TalmeVio.View.DimensionSlice
                     string strKey = DimensionSlicerVariable.ToString(keyDataType, key);
 
                     m_Members.Add(new MemberInfo(strKey, cap, -1,
-                        m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.LoadOnDemand ? MemberDisplayInfo.Parent : MemberDisplayInfo.None, null));
+                        m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.LoadOnDemand ? MemberDisplayInfo.HasChildren : MemberDisplayInfo.None, null));
                 }
             }
 
@@ -1232,7 +1232,7 @@ namespace TalmeVio.View.DimensionSlice
                 if (m_oSlicer.SelectionLevel == LeavesLevelName)
                 {
                     // only allow leaves (members with no children)
-                    if (mem.DisplayInfo.HasFlag(MemberDisplayInfo.Parent))
+                    if (mem.DisplayInfo.HasFlag(MemberDisplayInfo.HasChildren))
                     {
                         mem.Props[MemberDisabled] = SerialisableObject.BoolToString(true);
                     }
@@ -1566,7 +1566,7 @@ namespace TalmeVio.View.DimensionSlice
                 // Whether children are possible is decided from the first child's Parent flag
                 // only.
                 couldHaveChildren = mems.Count > 0 &&
-                    MemberDisplay.IsFlagSet(mems[0].DisplayInfo, MemberDisplayInfo.Parent);
+                    MemberDisplay.IsFlagSet(mems[0].DisplayInfo, MemberDisplayInfo.HasChildren);
 
                 return mems;
             }

@@ -1117,7 +1117,7 @@ namespace TalmeVio.View.Grids
                     var dispInfo = member.DisplayInfo;
                     if (isAxisUsingPaths && dimIsAttrDrillableInPath[dim])
                     {
-                        dispInfo |= MemberDisplayInfo.Drillable;
+                        dispInfo |= MemberDisplayInfo.HasChildren;
                         // In DrillBoth mode a member is also marked drilled when the next
                         // dimension is drilled asymmetrically under this tuple path.
                         if (drillableElements[dim].IsDrilled(m_Grid.Report.DrillMode, member.UniqueName) ||

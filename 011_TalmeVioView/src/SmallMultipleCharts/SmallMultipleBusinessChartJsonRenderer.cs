@@ -274,7 +274,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                 if (srs != null)
                 {
-                    MemberInfo mItem = new MemberInfo(srs.RelatedMeasure, srs.RelatedMeasure, -1, MemberDisplayInfo.Cell, null);
+                    MemberInfo mItem = new MemberInfo(srs.RelatedMeasure, srs.RelatedMeasure, -1, MemberDisplayInfo.None, null);
                     MemberWithFormat calc2 = base.CreateMember(mItem, builder);
                     calc.format = calc2.format;
                 }

@@ -157,7 +157,7 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (Conn.AuthenticationType)
 			{
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.OAuth:
 					return GetRootUrl(Conn);
 				default:
 					return GetTenantUrl(Conn);
@@ -172,8 +172,8 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (conn.AuthenticationType)
 			{
-				case AuthenticationTypes.Token:
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.Pat:
+				case AuthenticationTypes.OAuth:
 					return 2;
 				default:
 					return 1;
@@ -188,8 +188,8 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (conn.AuthenticationType)
 			{
-				case AuthenticationTypes.Token:
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.Pat:
+				case AuthenticationTypes.OAuth:
 					return false;
 				default:
 					return true;
@@ -388,13 +388,13 @@ namespace TalmeVio.Data.Britevio
 							}
 						}
 						break;
-					case AuthenticationTypes.Token:
+					case AuthenticationTypes.Pat:
 						// Token authentication sends the connection's password field as the bearer
 						// token.
 						var token = conn.Password;
 						request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 						break;
-					case AuthenticationTypes.OpenIdConnect:
+					case AuthenticationTypes.OAuth:
 						// OpenID Connect needs a token already stored under XL3_SECURITYTOKEN.
 						// Without one the request fails here instead of being sent.
 						if (!conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out string oidcToken))
@@ -458,7 +458,7 @@ namespace TalmeVio.Data.Britevio
 				{
 					if (conn.UserID.IsNullOrEmpty() || conn.Password.IsNullOrEmpty())
 					{
-						throw new ConnectionException("No name/password found", ConnectionException.Reasons.InvalidCredentials);
+						throw new ConnectionException("No name/password found", ConnectionException.Reasons.RequiresLogon);
 					}
 					var data = new Dictionary<string, string>
 					{
@@ -489,10 +489,10 @@ namespace TalmeVio.Data.Britevio
 				}
 
 				// anything else requires the user to log-in to obtain a session
-				throw new ConnectionException("No session found", ConnectionException.Reasons.ExpiredCredentials);
+				throw new ConnectionException("No session found", ConnectionException.Reasons.RequiresLogon);
 			}
 
-			throw new ConnectionException("Connection not authenticated", ConnectionException.Reasons.BothSessionAndCredentials);
+			throw new ConnectionException("Connection not authenticated", ConnectionException.Reasons.RequiresLogon);
 		}
 
 		/// <summary>
@@ -522,7 +522,7 @@ namespace TalmeVio.Data.Britevio
 
 			// isLoggedIn is addressed under the tenant only for OpenID Connect, although that type
 			// never reaches this point because RequiresAccessToken returns false for it.
-			var tenantInUrl = conn.AuthenticationType == AuthenticationTypes.OpenIdConnect;
+			var tenantInUrl = conn.AuthenticationType == AuthenticationTypes.OAuth;
 
 			var cfg = new RequestConfiguration
 			{ 
@@ -565,7 +565,7 @@ namespace TalmeVio.Data.Britevio
 			// expired, which the retry logic then acts on.
 			if (req.RequestUri.AbsolutePath?.EndsWith("/error.html", StringComparison.OrdinalIgnoreCase) ?? false)
 			{
-				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
+				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.RequiresLogon : ConnectionException.Reasons.RequiresLogon;
 
 				throw new ConnectionException($"Unexpected response from {req.RequestUri}.", reason);
 			}
@@ -630,7 +630,7 @@ namespace TalmeVio.Data.Britevio
 					return true;
 				}
 
-				if (conn.AuthenticationType == AuthenticationTypes.Token)
+				if (conn.AuthenticationType == AuthenticationTypes.Pat)
 				{
 					return false;
 				}
@@ -645,7 +645,7 @@ namespace TalmeVio.Data.Britevio
 		/// </summary>
 		protected override bool TryGetExceptionErrorCodeImpl(Connection conn, Exception ex, out int errorCode)
 		{
-			if (ex.FindException<ConnectionException>(cex => cex.Reason == ConnectionException.Reasons.InvalidCredentials || cex.Reason == ConnectionException.Reasons.ExpiredCredentials) != null)
+			if (ex.FindException<ConnectionException>(cex => cex.Reason == ConnectionException.Reasons.RequiresLogon || cex.Reason == ConnectionException.Reasons.RequiresLogon) != null)
 			{
 				errorCode = ConnectionErrorCode;
 				return true;

@@ -152,7 +152,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
                             }
 
                             _handler.OnAxes(0, 0, un, caption, defaultLevelUniqueName, 0,
-                                MemberDisplayInfo.NoExpandCollapseAvailable, props);
+                                MemberDisplayInfo.None, props);
                         }
                     }
                 }
@@ -190,7 +190,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
                                 }
 
                                 _handler.OnAxes(0, rowIdx, un, caption, defaultLevelUniqueName, 0,
-                                    MemberDisplayInfo.NoExpandCollapseAvailable, props);
+                                    MemberDisplayInfo.None, props);
                             }
                         }
                     }
@@ -708,7 +708,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
                     if (members[idx] != null)
                     {
-                        return (null, null, -1, MemberDisplayInfo.NoExpandCollapseAvailable);
+                        return (null, null, -1, MemberDisplayInfo.None);
                     }
                 }
 
@@ -733,7 +733,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
         if (objValues.Length == 0)
         {
-            return (null, null, -1, MemberDisplayInfo.NoExpandCollapseAvailable);
+            return (null, null, -1, MemberDisplayInfo.None);
         }
 
         (var un, var cap, var levelUn, var lvl, var key) =
@@ -748,7 +748,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
             if (!info.hierMems.memberLookupByKey.ContainsKey(un))
             {
-                return (null, null, -1, MemberDisplayInfo.NoExpandCollapseAvailable);
+                return (null, null, -1, MemberDisplayInfo.None);
             }
         }
 
@@ -770,7 +770,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
         if (objValues.Length == 0)
         {
-            return (null, null, -1, MemberDisplayInfo.NoExpandCollapseAvailable);
+            return (null, null, -1, MemberDisplayInfo.None);
         }
 
         string endOfRowIndicator = BritevioDataAccessor.GetEndOfRowIndicator(info.dimension.IsUser);
@@ -792,12 +792,12 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
         // Only members with children can expand; the expanded flag is added only when the report
         // lists the member as drilled.
-        var mdi = (member.children?.Count ?? 0) > 0 ? MemberDisplayInfo.ExpandCollapseAvailable : MemberDisplayInfo.NoExpandCollapseAvailable;
+        var mdi = (member.children?.Count ?? 0) > 0 ? MemberDisplayInfo.HasChildren : MemberDisplayInfo.None;
 
-        if (mdi.HasFlag(MemberDisplayInfo.ExpandCollapseAvailable))
+        if (mdi.HasFlag(MemberDisplayInfo.HasChildren))
         {
             if (info.drilledMembers.Contains(un))
-                mdi |= MemberDisplayInfo.ExpandCollapseFlag;
+                mdi |= MemberDisplayInfo.IsDrilled;
         }
 
         return mdi;
@@ -812,7 +812,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
             // A replaced null on an attribute hierarchy is treated as that dimension's total
             // member.
             return (BritevioDataAccessor.GetTotalMemberUniqueName(dimUn), "Subtotal", 0,
-                MemberDisplayInfo.NoExpandCollapseAvailable);
+                MemberDisplayInfo.None);
         }
         else
         {
@@ -823,7 +823,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
             string uniqueName = BritevioDataAccessor.GetMemberUniqueName(dimUn, un);
             string caption = _accessor.GetMemberCaptionPart(info.dataTypes[0], val);
             int parentChildLevelNum = 0;
-            MemberDisplayInfo memberDisplayInfo = MemberDisplayInfo.NoExpandCollapseAvailable;
+            MemberDisplayInfo memberDisplayInfo = MemberDisplayInfo.None;
 
             return (uniqueName, caption, parentChildLevelNum, memberDisplayInfo);
         }

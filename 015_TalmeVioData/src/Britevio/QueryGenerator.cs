@@ -99,7 +99,6 @@ namespace TalmeVio.Data.Britevio
                 default:
                     break;
                 case ComparisonOperators.EqualTo:
-                case ComparisonOperators.Select:
                     return "=";
                 case ComparisonOperators.LessThan:
                     return "<";
@@ -172,9 +171,9 @@ namespace TalmeVio.Data.Britevio
             }
             else if (filter.value.op == "IN_LIST" && filter.value.values.Length == 1)
             {
-                filter.value.op = GetFilterOp(ComparisonOperators.Select);
+                filter.value.op = GetFilterOp(ComparisonOperators.EqualTo);
             }
-            if (filter.value.op == GetFilterOp(ComparisonOperators.Select) && filter.value.values.Length == 1
+            if (filter.value.op == GetFilterOp(ComparisonOperators.EqualTo) && filter.value.values.Length == 1
                 && filter.value.values[0] == null)
             {
                 filter.value.op = "IS_NULL";

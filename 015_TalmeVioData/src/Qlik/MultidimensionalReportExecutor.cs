@@ -1051,7 +1051,7 @@ namespace TalmeVio.Data.Qlik
             // A collapsible member is reported as expanded; expand is only reported when collapse
             // is not possible.
             if (mem.CanCollapse)
-                info |= MemberDisplayInfo.IsDrilled | MemberDisplayInfo.CanCollapse;
+                info |= MemberDisplayInfo.IsDrilled | MemberDisplayInfo.HasChildren;
             else if (mem.CanExpand)
                 info |= MemberDisplayInfo.HasChildren;
             return info;

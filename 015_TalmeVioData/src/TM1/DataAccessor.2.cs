@@ -350,7 +350,7 @@ namespace TalmeVio.Data.TM1
             // carrier for the set expression.
             var selDim = report.Axes[Axes.Filters].Dimensions[0];
             selDim.Move(Axes.Rows);
-            var memSel = new MemberSelection(new MdxStringSelectionItem() { MdxVariable = new StringVariable(sessSet.Expression) }, MemberSelectionType.Where, 0);
+            var memSel = new MemberSelection(new MdxStringSelectionItem() { MdxVariable = new StringVariable(sessSet.Expression) }, MemberSelectionType.Member, 0);
             selDim.MemberSelections.Add(memSel);
 
             // Taking one member keeps the query small, since only the axis shape is needed, not

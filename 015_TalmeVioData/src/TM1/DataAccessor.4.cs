@@ -83,7 +83,7 @@ namespace TalmeVio.Data.TM1
 			}
 
 			var ce = ex.FindException<ConnectionException>(cex =>
-				cex.Reason == ConnectionException.Reasons.AuthenticationFailed);
+				cex.Reason == ConnectionException.Reasons.RequiresLogon);
 
 			if (ce != null)
 			{
@@ -658,29 +658,29 @@ namespace TalmeVio.Data.TM1
 					return "S";
 				case SpreadInstruction.SpreadingMethods.Repeat:   // Repeat value
 					return "R";
-				case SpreadInstruction.SpreadingMethods.PercentageSpread:
+				case SpreadInstruction.SpreadingMethods.PercentChange:
 					return "P%";
-				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
+				case SpreadInstruction.SpreadingMethods.StraightLine:
 					return "SL";
 				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
 					return "GR";
 				case SpreadInstruction.SpreadingMethods.Clear:
 					return "C";
-				case SpreadInstruction.SpreadingMethods.ReferenceProportionalSpread:
+				case SpreadInstruction.SpreadingMethods.RelativeProportionalSpread:
 					return "RP";
-				case SpreadInstruction.SpreadingMethods.ReferencePercentageSpread:
+				case SpreadInstruction.SpreadingMethods.RelativePercentAdjustment:
 					return "R%";
-				case SpreadInstruction.SpreadingMethods.LastReferenceSpread:
+				case SpreadInstruction.SpreadingMethods.RepeatLeaves:
 					return "LR";
-				case SpreadInstruction.SpreadingMethods.LeastReferenceSpread:
+				case SpreadInstruction.SpreadingMethods.EqualSpreadLeaves:
 					return "LS";
-				case SpreadInstruction.SpreadingMethods.Holdup:
+				case SpreadInstruction.SpreadingMethods.LeafHold:
 					return "H";
-				case SpreadInstruction.SpreadingMethods.ReverseHoldup:
+				case SpreadInstruction.SpreadingMethods.ReleaseLeafHold:
 					return "RH";
-				case SpreadInstruction.SpreadingMethods.HoldupClear:
+				case SpreadInstruction.SpreadingMethods.ConsolidationHold:
 					return "HC";
-				case SpreadInstruction.SpreadingMethods.RoundClear:
+				case SpreadInstruction.SpreadingMethods.ReleaseConsolidationHold:
 					return "RC";
 				default:
 					throw new NotImplementedException();
@@ -699,19 +699,19 @@ namespace TalmeVio.Data.TM1
 				case SpreadInstruction.SpreadingMethods.ProportionalSpread:    // Normal spread
 				case SpreadInstruction.SpreadingMethods.EqualSpread:
 				case SpreadInstruction.SpreadingMethods.Repeat:   // Repeat value
-				case SpreadInstruction.SpreadingMethods.PercentageSpread:
-				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
+				case SpreadInstruction.SpreadingMethods.PercentChange:
+				case SpreadInstruction.SpreadingMethods.StraightLine:
 				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
-				case SpreadInstruction.SpreadingMethods.ReferenceProportionalSpread:
-				case SpreadInstruction.SpreadingMethods.ReferencePercentageSpread:
-				case SpreadInstruction.SpreadingMethods.LastReferenceSpread:
-				case SpreadInstruction.SpreadingMethods.LeastReferenceSpread:
+				case SpreadInstruction.SpreadingMethods.RelativeProportionalSpread:
+				case SpreadInstruction.SpreadingMethods.RelativePercentAdjustment:
+				case SpreadInstruction.SpreadingMethods.RepeatLeaves:
+				case SpreadInstruction.SpreadingMethods.EqualSpreadLeaves:
 					return true;
 				case SpreadInstruction.SpreadingMethods.Clear:
-				case SpreadInstruction.SpreadingMethods.Holdup:
-				case SpreadInstruction.SpreadingMethods.ReverseHoldup:
-				case SpreadInstruction.SpreadingMethods.HoldupClear:
-				case SpreadInstruction.SpreadingMethods.RoundClear:
+				case SpreadInstruction.SpreadingMethods.LeafHold:
+				case SpreadInstruction.SpreadingMethods.ReleaseLeafHold:
+				case SpreadInstruction.SpreadingMethods.ConsolidationHold:
+				case SpreadInstruction.SpreadingMethods.ReleaseConsolidationHold:
 				default:
 					return false;
 			}
@@ -727,10 +727,10 @@ namespace TalmeVio.Data.TM1
 			switch (method)
 			{
 				case SpreadInstruction.SpreadingMethods.Clear:
-				case SpreadInstruction.SpreadingMethods.Holdup:
-				case SpreadInstruction.SpreadingMethods.ReverseHoldup:
-				case SpreadInstruction.SpreadingMethods.HoldupClear:
-				case SpreadInstruction.SpreadingMethods.RoundClear:
+				case SpreadInstruction.SpreadingMethods.LeafHold:
+				case SpreadInstruction.SpreadingMethods.ReleaseLeafHold:
+				case SpreadInstruction.SpreadingMethods.ConsolidationHold:
+				case SpreadInstruction.SpreadingMethods.ReleaseConsolidationHold:
 					return false;
 				default:
 					return true;
@@ -746,7 +746,7 @@ namespace TalmeVio.Data.TM1
 		{
 			switch (method)
 			{
-				case SpreadInstruction.SpreadingMethods.SmallestLeafSpread:
+				case SpreadInstruction.SpreadingMethods.StraightLine:
 				case SpreadInstruction.SpreadingMethods.GrowthPercentage:
 					return true;
 				default:
@@ -763,8 +763,8 @@ namespace TalmeVio.Data.TM1
 		{
 			switch (method)
 			{
-				case SpreadInstruction.SpreadingMethods.ReferenceProportionalSpread:
-				case SpreadInstruction.SpreadingMethods.ReferencePercentageSpread:
+				case SpreadInstruction.SpreadingMethods.RelativeProportionalSpread:
+				case SpreadInstruction.SpreadingMethods.RelativePercentAdjustment:
 					return true;
 				default:
 					return false;
@@ -778,16 +778,16 @@ namespace TalmeVio.Data.TM1
 		private static string GetSpreadingDirectionPrefix(SpreadInstruction.SpreadingDirections direction)
 		{
 			string ret = "";
-			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.adaBottomUp))
+			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.Up))
 				ret += "|";
 
-			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.adaTopDown))
+			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.Down))
 				ret += "^";
 
-			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.adaLeftToRight))
+			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.Left))
 				ret += "<";
 
-			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.adaRightToLeft))
+			if (direction.HasFlag(SpreadInstruction.SpreadingDirections.Right))
 				ret += ">";
 
 			return ret;

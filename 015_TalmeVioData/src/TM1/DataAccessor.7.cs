@@ -332,7 +332,7 @@ namespace TalmeVio.Data.TM1
                         if (GetChildCardinality(member) > 0)
                         {
                             //TM1 UI will only drill consolidated elements
-                            displayInfo |= MemberDisplayInfo.Drillable;
+                            displayInfo |= MemberDisplayInfo.HasChildren;
                         }
 
                         if (axisID == -1)

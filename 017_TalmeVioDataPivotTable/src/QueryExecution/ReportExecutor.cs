@@ -530,7 +530,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 								break;
 							}
 
-						case MemberSelectionType.AllTreeBelow:
+						case MemberSelectionType.Descendants:
 							{
 								bool isAll;
 								if (mem.Item is Level)
@@ -553,10 +553,10 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 								break;
 							}
 
-						case MemberSelectionType.First:
-						case MemberSelectionType.LeftCousin:
-						case MemberSelectionType.LeftCousinSibling:
-						case MemberSelectionType.LeftSibling:
+						case MemberSelectionType.Children:
+						case MemberSelectionType.LowestDescendants:
+						case MemberSelectionType.DescendantsAt:
+						case MemberSelectionType.LowestDescendantsAt:
 							if (_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.AddRange(_accessor.GetDimensionKeys(_report.Connection, m.UniqueName));
@@ -569,15 +569,15 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 							}
 							break;
 
-						case MemberSelectionType.Last:
+						case MemberSelectionType.LastSibling:
 							if (_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.Add(_accessor.GetDimensionKeys(_report.Connection, m.UniqueName).Last());
 							}
 							break;
 
-						case MemberSelectionType.ExpandAll:
-						case MemberSelectionType.ExpandNone:
+						case MemberSelectionType.Parent:
+						case MemberSelectionType.Ancestors:
 							if (!_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.Add(Key.Empty);
@@ -595,7 +595,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 							}
 							break;
 
-						case MemberSelectionType.IsRoot:
+						case MemberSelectionType.FirstVisibleAncestorLevel:
 							if (_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.Add(Key.Empty);
@@ -606,7 +606,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 							}
 							break;
 
-						case MemberSelectionType.IsLeaf:
+						case MemberSelectionType.LowestDescendantAncestorAtDistance:
 							if (_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.Add(Key.Empty);
@@ -621,8 +621,8 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 							members.Add(Key.Empty);
 							break;
 
-						case MemberSelectionType.LagPlusReference:
-						case MemberSelectionType.LeadPlusReference:
+						case MemberSelectionType.PrevX:
+						case MemberSelectionType.NextX:
 							if (_accessor.IsUniqueNameOrCaptionAllMember(m, min))
 							{
 								members.Add(Key.Empty);
@@ -642,7 +642,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 									if (location != -1)
 									{
 										int start, end;
-										if (mem.SelectionType == MemberSelectionType.LeadPlusReference)
+										if (mem.SelectionType == MemberSelectionType.NextX)
 										{
 											start = location;
 											end = Math.Min(location + mem.Offset.Value + 1, keys.Length);

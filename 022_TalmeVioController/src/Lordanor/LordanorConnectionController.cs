@@ -49,7 +49,7 @@ namespace TalmeVio.Controller.Lordanor
 
             // Tag connections are turned into Lordanor connections here. The Lordanor branch below
             // then sees a tenant that is already equal and leaves it.
-            if (conn.Type == ConnectionType.Lordanor_Tag)
+            if (conn.Type == ConnectionType.LordanorTag)
                 RemapLordanorTagConnection(newTenant, conn);
 
             if (conn.Type == ConnectionType.Lordanor &&
@@ -96,7 +96,7 @@ namespace TalmeVio.Controller.Lordanor
             {
                 LordanorTagIterator iter = new LordanorTagIterator(_de, rep, fakeConn);
 
-                iter.FindObjects(ReportObjectIterator.ObjectTypes.MemberSelection | ReportObjectIterator.ObjectTypes.Dimension, true);
+                iter.FindObjects(ReportObjectIterator.ObjectTypes.SelectionItem | ReportObjectIterator.ObjectTypes.Dimension, true);
             }
         }
 

@@ -68,7 +68,7 @@ namespace TalmeVio.Web.Site.UserControl
                     {
                         // Set members never get the expandable placeholder, even when their
                         // display info flags children.
-                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.MEMBINFO_CHILDREN) && !isMdxSet)
+                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.HasChildren) && !isMdxSet)
                         {
                             memberNode.Attributes["class"] = "hasChildren";
                             memberNode.InnerHtml += "<ul><li>Loading...</li></ul>";

@@ -301,7 +301,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 		protected override async Task Connect(ConnectionViewModel vm, Dictionary<string, string> query)
 		{
 			var conn = vm.Connection as TalmeVio.Data.Connection;
-			if (conn != null && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.Token)
+			if (conn != null && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.Pat)
 			{
 				string token;
 				if (TryGetAuthToken(conn, out token))

@@ -657,13 +657,13 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
             // flow after this exception.
             if (conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
-                throw new ConnectionException("No token for connection", ConnectionException.Reasons.OAuthRequired);
+                throw new ConnectionException("No token for connection", ConnectionException.Reasons.RequiresWebAuth);
             }
-            else if (conn.AuthenticationType == AuthenticationTypes.Normal)
+            else if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
             {
                 if (!conn.RequiresPassword.Value || conn.UserID.IsNullOrEmpty() || conn.Password.IsNullOrEmpty())
                 {
-                    throw new ConnectionException("Username/password not set", ConnectionException.Reasons.UserDetailsMissing);
+                    throw new ConnectionException("Username/password not set", ConnectionException.Reasons.RequiresLogon);
                 }
 
                 var cfg = MakeConfig(conn, HttpMethod.Post, monitor: false);
@@ -941,7 +941,7 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
         {
             tokenInfo = GetOAuthToken(conn, path);
         }
-        else if (conn.AuthenticationType == AuthenticationTypes.Normal)
+        else if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
         {
             tokenInfo = GetNamePasswordToken(conn, path);
         }

@@ -134,7 +134,7 @@ namespace TalmeVio.Data.Dorrilia
                             // failed read.
                             if (queryType == "mutation")
                             {
-                                throw new WritebackException(response, WritebackException.Reasons.NoValidData, failure: queryStatResp);
+                                throw new WritebackException(response, WritebackException.Reasons.CanRetry, failure: queryStatResp);
                             }
                             else
                             {
@@ -471,7 +471,7 @@ namespace TalmeVio.Data.Dorrilia
                 // lineItemId and not as a dimension.
                 var measIndex = dims.FindIndex(wd => wd.dimensionName == measHierName);
                 if (measIndex == -1)
-                    throw new WritebackException("No Line Item specified", WritebackException.Reasons.NoValidData, Instructions);
+                    throw new WritebackException("No Line Item specified", WritebackException.Reasons.CanRetry, Instructions);
 
                 var measWD = dims[measIndex];
                 dims.RemoveAt(measIndex);
@@ -493,7 +493,7 @@ namespace TalmeVio.Data.Dorrilia
                 // order matches Instructions because both come from the same sequence.
                 var instrs = Instructions.ToArray();
                 throw new WritebackException(response.failures.Select(fail => "Failed to write " + instrs[fail.requestIndex].NewValue + ", " + fail.failureMessageDetails + " (" + fail.failureType + ")").Join("\n"), 
-                    WritebackException.Reasons.NoValidData ,Instructions);
+                    WritebackException.Reasons.CanRetry ,Instructions);
             }
             return "";
         }

@@ -418,7 +418,7 @@ namespace TalmeVio.Data.Lordanor
 				string levelUN = levels[member.LevelNumber];
 
 				var properties = _accessor.CreateMember(levelUN, hierarchy, dimension, member, useDimKeys);
-				var displayInfo = member.IsLeaf ? MemberDisplayInfo.None : MemberDisplayInfo.DisplayOnLeft;
+				var displayInfo = member.IsLeaf ? MemberDisplayInfo.None : MemberDisplayInfo.HasChildren;
 
 				handler.OnAxes(0, 0, properties["MEMBER_UNIQUE_NAME"], properties["MEMBER_CAPTION"], levelUN, member.LevelNumber, displayInfo, null);
 				if (member.children != null)

@@ -24,13 +24,13 @@ namespace TalmeVio.Data.Lordanor
         {
             // A level selection is supported only with no selection type or with members only.
             // Every other expansion of a level is rejected.
-            if (selection.Item is Level && (selection.SelectionType != MemberSelectionType.None && selection.SelectionType != MemberSelectionType.MembersOnly))
+            if (selection.Item is Level && (selection.SelectionType != MemberSelectionType.None && selection.SelectionType != MemberSelectionType.Member))
             {
                 return false;
             }
 
             // Lowest-level-only selections are never supported, whatever the item is.
-            if (selection.SelectionType == MemberSelectionType.LowestLevelOnly)
+            if (selection.SelectionType == MemberSelectionType.LowestDescendants)
             {
                 return false;
             }
@@ -359,7 +359,7 @@ namespace TalmeVio.Data.Lordanor
                                           && d.MemberSets[0].SetFunctions.Count == 0
                                           && d.MemberSets[0].MemberSelections.All(ms =>
                                               (SupportedByLordanorApi(ms))
-                                              && ms.SelectionType != MemberSelectionType.LowestLevelOnly)))
+                                              && ms.SelectionType != MemberSelectionType.LowestDescendants)))
                 {
                     try
                     {

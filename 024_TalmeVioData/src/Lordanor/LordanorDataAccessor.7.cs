@@ -802,16 +802,16 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "descendants":
-                    retVal.Add(MemberSelectionType.ChildAndDescendants);
+                    retVal.Add(MemberSelectionType.Descendants);
                     break;
 
                 case "selfanddescendants":
                     retVal.Add(MemberSelectionType.Member);
-                    retVal.Add(MemberSelectionType.ChildAndDescendants);
+                    retVal.Add(MemberSelectionType.Descendants);
                     break;
 
                 case "leafdescendants":
-                    retVal.Add(MemberSelectionType.LeafLevelChildAndDescendants);
+                    retVal.Add(MemberSelectionType.LowestDescendants);
                     break;
 
                 case "parent":
@@ -819,12 +819,12 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "ancestors":
-                    retVal.Add(MemberSelectionType.ParentAndDescendants);
+                    retVal.Add(MemberSelectionType.Ancestors);
                     break;
 
                 case "selfandancestors":
                     retVal.Add(MemberSelectionType.Member);
-                    retVal.Add(MemberSelectionType.ParentAndDescendants);
+                    retVal.Add(MemberSelectionType.Ancestors);
                     break;
 
                 case "siblings":
@@ -832,7 +832,7 @@ namespace TalmeVio.Data.Lordanor
                     break;
 
                 case "samelevel":
-                    retVal.Add(MemberSelectionType.SameParentLevel);
+                    retVal.Add(MemberSelectionType.SameLevel);
                     break;
 
                 case "firstchild":

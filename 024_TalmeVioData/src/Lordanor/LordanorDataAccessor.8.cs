@@ -302,7 +302,7 @@ namespace TalmeVio.Data.Lordanor
 		{
 			// Only user selections of a single member, or custom selections not built from
 			// selections, count as explicit.
-			if (memsel.SelectionType != MemberSelectionType.UserSelection) return false;
+			if (memsel.SelectionType != MemberSelectionType.Member) return false;
 			if (memsel.Item is Member) return true;
 			if (memsel.Item is CustomSelectionItem cstmSel) return !cstmSel.UseSelections;
 			return false;

@@ -84,7 +84,9 @@ namespace TalmeVio.Data.Access
 			/// <summary>Not licensed to connect - need to logon and activate our license</summary>
 			NotLicensed,
 			/// <summary>Server is not available</summary>
-			Disabled
+			Disabled,
+			Excel,
+			NotFoundForUserAccount
 		}
 
 		/// <summary></summary>
@@ -232,7 +234,10 @@ namespace TalmeVio.Data.Access
 			/// <summary>Unknown</summary>
 			Unknown,
 			/// <summary>Error that can be analysed to fix the issue, and retry</summary>
-			CanRetry
+			CanRetry,
+			SavedOffline,
+			VersionChanged,
+			WritebackNotAllowed
 		}
 
 		/// <summary></summary>

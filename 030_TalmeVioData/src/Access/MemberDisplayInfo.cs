@@ -14,5 +14,10 @@ namespace TalmeVio.Data.Access
         ParentSameAsPrev = 0x4,
         IsWriteable = 0x8,
         MDX = 0x10,
+        IsLeaf = 0x20,
+        Attribute = 0x40,
+        NotDeletable = 0x80,
+        SameEntityDifferentProperties = 0x100,
+        Relevant = 0x200,
     }
 }

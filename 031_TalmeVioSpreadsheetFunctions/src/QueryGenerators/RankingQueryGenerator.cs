@@ -96,15 +96,15 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
 
                 if ((_query.RankingType & 2) == 2 && (_query.RankingType & 4) == 4)
                 {
-                    filter.ValueComparisonType = Filter.ValueComparisonTypes.And;
+                    filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValueAndNull;
                 }
                 else if((_query.RankingType & 2) == 2)
                 {
-                    filter.ValueComparisonType = Filter.ValueComparisonTypes.Abs;
+                    filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValueOrNull;
                 }
                 else
                 {
-                    filter.ValueComparisonType = Filter.ValueComparisonTypes.Normal;
+                    filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
                 }
 
                 filter.SetFunctions.Add(rankFunction);
@@ -250,7 +250,7 @@ namespace TalmeVio.SpreadsheetFunctions.QueryGenerators
             {
                 // Use the MDX override.
                 dim.MdxOverride = _query.SelectionMdxOverride;
-                dim.MdxOverrideMethod = MdxOverrideMethods.Delete;
+                dim.MdxOverrideMethod = MdxOverrideMethods.WholeDimension;
                 return;
             }
             else if (!string.IsNullOrEmpty(_query.SelectionXmlOverride))

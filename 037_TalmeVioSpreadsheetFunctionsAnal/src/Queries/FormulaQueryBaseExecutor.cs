@@ -82,7 +82,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
     /// <returns>The name of the cube</returns>
     protected string GetCubeName(Connection conn) {
       // Data proxy connections take a fixed placeholder instead of the real cube name.
-      return conn.Type == ConnectionType.XLCDataProxy ? "__xl3_dataproxy_cubename__" : conn.Cube.Value;
+      return conn.Type == ConnectionType.TalmeVioDataProxy ? "__xl3_dataproxy_cubename__" : conn.Cube.Value;
     }
 
     /// <summary>

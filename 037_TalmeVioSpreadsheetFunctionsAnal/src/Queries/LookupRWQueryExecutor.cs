@@ -139,9 +139,9 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
                 ServerTypes ServerType = de.GetServerType(conn);
                 // These server types take one unqualified property list for the whole axis. The
                 // default branch instead qualifies the properties per non-common hierarchy.
-                if (ServerType == ServerTypes.Essbase || ServerType == ServerTypes.SsasTabular)
+                if (ServerType == ServerTypes.Essbase || ServerType == ServerTypes.AS2008)
                     sb.Append(" Dimension Properties [LEVEL_NUMBER], [MEMBER_TYPE]");
-                else if (ServerType == ServerTypes.Hyperion)
+                else if (ServerType == ServerTypes.EssbaseRest)
                     sb.Append(" Dimension Properties LEVEL_NUMBER, MEMBER_TYPE"); // In case this property isn't provided by default we supply it here
                 else
                 {

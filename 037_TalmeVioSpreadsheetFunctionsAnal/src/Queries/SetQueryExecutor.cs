@@ -87,7 +87,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 3:
                     sort = new Sorting();
-                    sort.Type = SortingType.Unique;
+                    sort.Type = SortingType.MemberKey;
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
                     SetQuery.ReverseOrder = false;
@@ -95,7 +95,7 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
 
                 case 4:
                     sort = new Sorting();
-                    sort.Type = SortingType.Unique;
+                    sort.Type = SortingType.MemberKey;
                     sort.Direction = new SortingDirectionVariable(SortingDirection.None);
                     sort.PreserveHierarchy = false;
                     SetQuery.ReverseOrder = true;

@@ -61,7 +61,7 @@ namespace TalmeVio.ViewModel.Tabular
           if (FilterItem1.Operator == ComparisonOperators.GreaterThanOrEqualTo)
             return ComparisonOperators.Between;
           else
-            return ComparisonOperators.BetweenEqual;
+            return ComparisonOperators.BetweenExclusive;
         }
         else if (Filter != null)
           return ConvertToDoubleFilterItem(Filter).Operator;
@@ -145,7 +145,7 @@ namespace TalmeVio.ViewModel.Tabular
           MeasureColumn.Function = null;
           break;
         case ComparisonOperators.Between:
-        case ComparisonOperators.BetweenEqual:
+        case ComparisonOperators.BetweenExclusive:
           CombinationFilterItem cif;
           if (op == ComparisonOperators.Between)
             cif = new AndFilterItem();

@@ -88,7 +88,7 @@ namespace TalmeVio.ViewModel.Utility
                 return false;
             }
 
-            if (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.QlikSingleSignOn)
+            if (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 return true;
             }
@@ -578,7 +578,7 @@ namespace TalmeVio.ViewModel.Utility
                             // reset below.
                             if (userSettings.DorriliaSettings.UseUniversalLogin)
                             {
-                                conn.AuthenticationType = AuthenticationTypes.QlikSingleSignOn;
+                                conn.AuthenticationType = AuthenticationTypes.OAuth;
                                 showWebAuthentication = true;
                             }
                             else
@@ -659,7 +659,7 @@ namespace TalmeVio.ViewModel.Utility
 
                         if (success == true && type == WebAuthenticationTypes.Dorrilia)
                         {
-                            _cache.DorriliaAuthenticationType = AuthenticationTypes.QlikSingleSignOn;
+                            _cache.DorriliaAuthenticationType = AuthenticationTypes.OAuth;
                             _cache.DorriliaUserName = null;
                             _cache.DorriliaPassword = null;
                         }
@@ -937,7 +937,7 @@ namespace TalmeVio.ViewModel.Utility
         /// </summary>
         private bool TryOauth(IConnection conn)
         {
-            return (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.QlikSingleSignOn) || TryOauthIfOtherAuthTypesFail(conn);
+            return (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.OAuth) || TryOauthIfOtherAuthTypesFail(conn);
         }
 
         private bool TryOauthIfOtherAuthTypesFail(IConnection conn)
@@ -1180,7 +1180,7 @@ namespace TalmeVio.ViewModel.Utility
                     null,
                     null)
             {
-                AuthenticationType = AuthenticationTypes.QlikSingleSignOn,
+                AuthenticationType = AuthenticationTypes.OAuth,
                 RequiresPassword = new BoolVariable(false),
             };
             return GetLordanorAuthType(conn);

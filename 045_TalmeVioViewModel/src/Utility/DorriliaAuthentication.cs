@@ -27,7 +27,7 @@ namespace TalmeVio.ViewModel.Utility
 				throw new ArgumentException("url");
 
 			var authChecker = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
-			Connection conn = new Connection(ConnectionType.Dorrilia, url, null, null){AuthenticationType = AuthenticationTypes.DorriliaOidc, RequiresPassword = new BoolVariable(false)};
+			Connection conn = new Connection(ConnectionType.Dorrilia, url, null, null){AuthenticationType = AuthenticationTypes.OAuth, RequiresPassword = new BoolVariable(false)};
 			authChecker.TryAccessWithSilentSignIn(conn);
 
 			// Silent sign-in leaves the token in the connection properties; if it is absent the

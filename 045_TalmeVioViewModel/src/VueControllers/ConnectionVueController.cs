@@ -280,7 +280,7 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             if (ct.HasPasswordAuthenticationType)
             {
-                ret.Add(AuthenticationTypes.Logon);
+                ret.Add(AuthenticationTypes.UsernamePassword);
             }
             // Azure is offered only when a license check object exists and it allows a
             // Native-resolver Azure connection for this type. With no license check the option is

@@ -799,7 +799,7 @@ namespace TalmeVio.ViewModel.VueControllers
 							count += writesToCommit.Count;
 						}
 					}
-					catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.RecordChanged && ex.Writes != null)
+					catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.CanRetry && ex.Writes != null)
 					{
 						Context.Logger.Error(ex, "WritebackException during writeback");
 						error += grid.Caption + ": " + ex.Message + "\n\n";
@@ -844,7 +844,7 @@ namespace TalmeVio.ViewModel.VueControllers
 						ctrl.ApplyWritebackResults(kvp.Value);
 						count += kvp.Value.Values.Count;
 					}
-				} catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.RecordChanged && ex.Writes != null)
+				} catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.CanRetry && ex.Writes != null)
 				{
 					Context.Logger.Error(ex, "WritebackException during writeback");
 					// Here allowsAsync marks that an error happened, so a report refreshes after a

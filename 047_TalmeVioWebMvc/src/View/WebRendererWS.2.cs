@@ -61,7 +61,7 @@ namespace TalmeVio.Web.Mvc.View
 			// Integrated authentication needs only a non-empty password. Every other type needs a
 			// user ID, and a non-null password is enough, so an empty password still counts as set
 			// up.
-			if (conn.AuthenticationType == AuthenticationTypes.IntegratedAuthentication)
+			if (conn.AuthenticationType == AuthenticationTypes.Windows)
 				return !conn.Password.IsNullOrEmpty();
 			return !string.IsNullOrEmpty(conn.UserID) && conn.Password != null;
 		}
@@ -463,7 +463,7 @@ namespace TalmeVio.Web.Mvc.View
 					// The OIDC ticket is reused only for token connections that do not yet have a
 					// security token, and only when the connection's OAuth client id equals the
 					// web app's client id.
-					if (conn.AuthenticationType == AuthenticationTypes.Token
+					if (conn.AuthenticationType == AuthenticationTypes.Pat
 						&& !conn.Properties.ContainsKey("XL3_SECURITYTOKEN")
 						&& AppSettings.AuthSsoType == "OIDC")
 					{
@@ -517,7 +517,7 @@ namespace TalmeVio.Web.Mvc.View
 
 						if (!ticket.IsNullOrEmpty())
 						{
-							conn.AuthenticationType = AuthenticationTypes.Token;
+							conn.AuthenticationType = AuthenticationTypes.Pat;
 							if (conn.Type.IsLordanor())
 								// use the Auth Controller from the Web Auth namespace
 								ticket = new Web.Auth.LordanorAuthenticationController(new HttpSessionStateWrapper(Context.Session)).GetLordanorTokenFromDorriliaToken();
@@ -538,7 +538,7 @@ namespace TalmeVio.Web.Mvc.View
 							var token = JsonConvert.DeserializeObject<OAuthTokenInfo>(idpUserSSM.Ticket);
 							if (token.AccessToken.IsNullOrEmpty() == false)
 							{
-								conn.AuthenticationType = AuthenticationTypes.Token;
+								conn.AuthenticationType = AuthenticationTypes.Pat;
 								conn.Properties["XL3_SECURITYTOKEN"] = token.AccessToken;
 								conn.Properties.NonPersistedKeys.Add("XL3_SECURITYTOKEN");
 
@@ -691,7 +691,7 @@ namespace TalmeVio.Web.Mvc.View
 
 							talmeVioConn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.OAuth.CodeVerifier, out var codeVerifier);
 							var dorriliaTokenInfo = ad.GetOAuthToken(authenticationRequest, authCode, codeVerifier);
-							cache.DorriliaAuthenticationType = AuthenticationTypes.Token;
+							cache.DorriliaAuthenticationType = AuthenticationTypes.Pat;
 							var jsonToken = JsonConvert.SerializeObject(dorriliaTokenInfo);
 							// The full Dorrilia token response is also cached under the fixed
 							// "OAuthTokenInfo" key for this scope.

@@ -616,7 +616,7 @@ namespace TalmeVio.Web.Mvc.View
 					{
 						// A ticket replaces the password only for web repository connections that
 						// authenticate by calling a URL with a ticket.
-						if (!string.IsNullOrEmpty(effectiveUser.Ticket) && conn.AuthenticationType == AuthenticationTypes.CallingURLWithTicket)
+						if (!string.IsNullOrEmpty(effectiveUser.Ticket) && conn.AuthenticationType == AuthenticationTypes.TalmeVioBroker)
 						{
 							conn.Password = effectiveUser.Ticket;
 							conn.RequiresPassword = new BoolVariable(false);

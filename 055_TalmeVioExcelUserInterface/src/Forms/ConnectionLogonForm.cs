@@ -279,7 +279,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
     /// </summary>
     public static bool DoConnectionLogon(WorkbookSet wbs, Connection oConn)
     {
-      if (oConn.RequiresPassword.Value && oConn.AuthenticationType == AuthenticationTypes.WebApp)
+      if (oConn.RequiresPassword.Value && oConn.AuthenticationType == AuthenticationTypes.OAuth)
       {
         // Marks the auth token key as non-persisted before any token is set below.
         oConn.Properties.NonPersistedKeys.Add("XL3_AUTHTOKEN");
@@ -352,7 +352,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
       if (!(oConn.RequiresLogon &&
         (oConn.AuthenticationType != AuthenticationTypes.UsernamePassword || oConn.Password == null) &&
         (oConn.AuthenticationType != AuthenticationTypes.Pat || oConn.Password == null) &&
-        (oConn.AuthenticationType != AuthenticationTypes.WebApp || !oConn.Properties.ContainsKey("XL3_AUTHTOKEN")) &&
+        (oConn.AuthenticationType != AuthenticationTypes.OAuth || !oConn.Properties.ContainsKey("XL3_AUTHTOKEN")) &&
         (oConn.AuthenticationType != AuthenticationTypes.Windows || !oConn.Properties.ContainsKey("XL3_SECURITYTOKEN")) &&
         !(oConn.AuthenticationType == AuthenticationTypes.AzureEndpoint && oConn.Properties.ContainsKey("XL3_SECURITYTOKEN"))))
       {
@@ -418,7 +418,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
             }
 
-          case AuthenticationTypes.WebApp:
+          case AuthenticationTypes.OAuth:
             {
               // Web auth codes are cached per password key for the session.
               if (wbs.UserSettings.SessionAuthCodes.TryGetValue(UserPassword.GetPasswordKey(oConn), out string authCode))
@@ -434,7 +434,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
               
             }
-          case AuthenticationTypes.Browser:
+          case AuthenticationTypes.Saml:
             {
               // Use IdP initiated SSO
               string endpoint = "https://sso.example/trust/saml2/http-post/sso/000000";
@@ -455,7 +455,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               return oConn.Password.IsNotNullOrEmpty();
             }
           
-          case AuthenticationTypes.Interactive: // SQF-298
+          case AuthenticationTypes.TalmeVioBroker: // SQF-298
             {
               // Same pattern as Browser: credentials are cleared first, and the returned auth
               // package is carried in Password.

@@ -34,7 +34,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
         /// <summary>
         /// The SSO flag alone chooses between the SSO and regular sign-in types.
         /// </summary>
-        public AuthenticationTypes AuthenticationType => UseSSO ? AuthenticationTypes.Dorrilia_SSO : AuthenticationTypes.Dorrilia_Regular;
+        public AuthenticationTypes AuthenticationType => UseSSO ? AuthenticationTypes.OAuth : AuthenticationTypes.UsernamePassword;
         public SsoEndpoint SsoEndpoint => ctrl.SsoEndpoint;
         public string Token => ctrl.Token;
 

@@ -142,7 +142,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 // Password login always sets native authentication with a required password,
                 // replacing any SSO settings left from an earlier attempt.
                 _conn.RequiresPassword = new BoolVariable(true);
-                _conn.AuthenticationType = AuthenticationTypes.Native;
+                _conn.AuthenticationType = AuthenticationTypes.UsernamePassword;
                 dhl.DataEngine.TestConnectivity(_conn);
                 // The connectivity test is expected to leave the security token in the connection
                 // properties; if the key is absent, the lookup throws and is reported as a login
@@ -175,7 +175,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             try
             {
-                _conn.AuthenticationType = AuthenticationTypes.Save;
+                _conn.AuthenticationType = AuthenticationTypes.OAuth;
                 bool? ok = null;
                 string token = null;
                 Exception authex = null;
@@ -203,7 +203,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 if (ok == true && token != null)
                 {
                     _conn.RequiresPassword = new BoolVariable(true);
-                    _conn.AuthenticationType = AuthenticationTypes.Save;
+                    _conn.AuthenticationType = AuthenticationTypes.OAuth;
                     _conn.Properties["XL3_SECURITYTOKEN"] = token;
                     // The token is marked non-persisted so that it is kept for this session but
                     // left out when the connection properties are saved.

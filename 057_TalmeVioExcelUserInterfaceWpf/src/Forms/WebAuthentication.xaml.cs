@@ -137,7 +137,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         private bool BritevioUseBrowserCookies =>
             Connection is TalmeVio.Data.Connection conn
             && conn.Type == ConnectionType.DataSource_Britevio
-            && conn.AuthenticationType == TalmeVio.Data.AuthenticationTypes.Britevio;
+            && conn.AuthenticationType == TalmeVio.Data.AuthenticationTypes.Cookies;
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {

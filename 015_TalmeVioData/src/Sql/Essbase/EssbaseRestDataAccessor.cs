@@ -738,7 +738,7 @@ namespace TalmeVio.Data.Sql.Essbase
 
             if (config.auth)
             {
-                if (conn.AuthenticationType == AuthenticationTypes.Native)
+                if (conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
                 {
                     // The user and password are encoded with ASCII, so any character outside ASCII
                     // turns into '?' before the Base64 step.

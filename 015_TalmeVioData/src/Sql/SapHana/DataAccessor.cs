@@ -231,7 +231,7 @@ namespace TalmeVio.Data.Sql.SapHana
         private static List<Access.VariableValue> CreateSingleVariableValue(bool isParameter, string def)
         {
             var list = new List<VariableValue>();
-            var op = isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+            var op = isParameter ? ComparisonOperators.None : ComparisonOperators.EqualTo;
             list.Add(new VariableValue(def, null, op));
             return list;
         }
@@ -255,7 +255,7 @@ namespace TalmeVio.Data.Sql.SapHana
             // value. A plain variable may return an empty list.
             if (isParameter && values.Count == 0)
             {
-                values.Add(new VariableValue(null, null, ComparisonOperators.OO_ALL));
+                values.Add(new VariableValue(null, null, ComparisonOperators.None));
             }
             return values;
         }
@@ -279,30 +279,30 @@ namespace TalmeVio.Data.Sql.SapHana
             switch (op)
             {
                 case "GE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThanOrEqualTo;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.GreaterThanOrEqualTo;
                 case "GT":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThan;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.GreaterThan;
                 case "LE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThanOrEqualTo;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.LessThanOrEqualTo;
                 case "LT":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThan;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.LessThan;
                 case "BT":
                     if (sign == "E")
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotBetween;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.NotBetween;
                     }
                     else
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.Between;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.Between;
                     }
                 default:
                     if (sign == "E")
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotEqualTo;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.NotEqualTo;
                     }
                     else
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.EqualTo;
                     }
             }
         }
@@ -738,7 +738,7 @@ namespace TalmeVio.Data.Sql.SapHana
                 meta["SAPHANA_VARTYPE"] = meta["PLACEHOLDER_NAME"].IsNullOrEmpty() ? "VARIABLE" : "PARAMETER";
                 meta["SAPHANA_PLACEHOLDER"] = meta["PLACEHOLDER_NAME"];
 
-                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.None : ComparisonOperators.EqualTo;
                 meta["DEFAULT_OPERATOR"] = ((int)defop).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }

@@ -87,7 +87,7 @@ namespace TalmeVio.Data.Sql.Spark
                 return;
             }
 
-            if (Conn.AuthenticationType == AuthenticationTypes.Jwt)
+            if (Conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 builder["AuthMech"] = 11;      // 11 for Jwt
                 builder["Auth_Flow"] = 2;     // 2 for Token Passthrough

@@ -75,7 +75,7 @@ namespace TalmeVio.Data.Sql.SqlServer
 
             var connection = new System.Data.SqlClient.SqlConnection(connectionString);
 
-            if (conn.AuthenticationType == AuthenticationTypes.Jwt && conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var securityToken))
+            if (conn.AuthenticationType == AuthenticationTypes.OAuth && conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out var securityToken))
             {
                 connection.AccessToken = securityToken;
             }

@@ -1066,8 +1066,8 @@ namespace TalmeVio.Data.Lordanor.Queries
                     el.FromLevel = sel.Offset.Value + 1;
                     el.ToLevel = sel.Offset2.Value + 1;
                     break;
-                case MemberSelectionType.SelfAndNext:
-                case MemberSelectionType.SelfAndPrevious:
+                case MemberSelectionType.NextX:
+                case MemberSelectionType.PrevX:
                     // For SelfAndNext and SelfAndPrevious, Offset is a member count, not a level.
                     el.Count = sel.Offset.Value;
                     break;
@@ -1176,11 +1176,11 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.SelfAndChildren:
                 { return RelationshipTypes.Children; }
 
-                case MemberSelectionType.DescendantsOnKeepHierarchy:
+                case MemberSelectionType.Descendants:
                 case MemberSelectionType.Level:
                     { return RelationshipTypes.Descendants; }
 
-                case MemberSelectionType.LeafLevelDescendantsOnKeepHierarchy:
+                case MemberSelectionType.LowestDescendants:
                 { return RelationshipTypes.LeafDescendants; }
 
                 case MemberSelectionType.FirstChild:
@@ -1189,7 +1189,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.LastChild:
                 { return RelationshipTypes.LastChild; }
 
-                case MemberSelectionType.SelfAndSiblings:
+                case MemberSelectionType.SameLevel:
                 { return RelationshipTypes.SameLevel; }
 
                 case MemberSelectionType.Siblings:
@@ -1198,7 +1198,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.Parent:
                 { return RelationshipTypes.Parent; }
 
-                case MemberSelectionType.SelfAndAncestors:
+                case MemberSelectionType.Ancestors:
                 { return RelationshipTypes.Ancestors; }
 
                 case MemberSelectionType.FirstSibling:
@@ -1207,10 +1207,10 @@ namespace TalmeVio.Data.Lordanor.Queries
                 case MemberSelectionType.LastSibling:
                 { return RelationshipTypes.LastSibling; }
 
-                case MemberSelectionType.SelfAndPrevious:
+                case MemberSelectionType.PrevX:
                 { return RelationshipTypes.SelfAndPrevious; }
 
-                case MemberSelectionType.SelfAndNext:
+                case MemberSelectionType.NextX:
                 { return RelationshipTypes.SelfAndNext; }
 
                 // A range maps to descendants, and its levels are set in ConfigureElement.

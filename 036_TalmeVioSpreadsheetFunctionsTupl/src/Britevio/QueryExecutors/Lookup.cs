@@ -127,7 +127,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Britevio.QueryExecutors
             {
                UniqueName = uniqueName,
                Caption = v.Item1,
-               QueryType = QueryTypes.DaxColon,
+               QueryType = QueryTypes.Dax,
                Mdx = v.Item2
             };
          }

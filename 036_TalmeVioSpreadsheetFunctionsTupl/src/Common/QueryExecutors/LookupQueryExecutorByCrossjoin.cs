@@ -446,7 +446,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
                         {
                             scm = new ServerCalculatedMember()
                             {
-                                QueryType = wMem.IsDax ? QueryTypes.DMV : QueryTypes.XMLA,
+                                QueryType = wMem.IsDax ? QueryTypes.Dax : QueryTypes.Mdx,
                                 UniqueName = wMem.UniqueName,
                                 Caption = wMem.Caption,
                                 Mdx = wMem.Mdx

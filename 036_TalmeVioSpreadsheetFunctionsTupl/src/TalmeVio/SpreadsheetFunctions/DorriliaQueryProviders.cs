@@ -30,7 +30,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 // The optimiser instance is shared by the executor, so lookups batched by the
                 // optimiser are the ones the executor later runs.
                 var optimiser = new TupleSetQueries.Lordanor.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.XLCLordanorWebDataSource, ConnectionType.XLCLordanorConnection };
+                var connections = new[] { ConnectionType.Lordanor, ConnectionType.LordanorTag };
                 // Web data sources and direct connections of this type share one optimiser and one
                 // executor.
                 registrar.RegisterOptimiser(optimiser, "lordanorqueryopt", connections);
@@ -40,7 +40,7 @@ namespace TalmeVio.SpreadsheetFunctions
             // Dorrilia
             {
                 var optimiser = new TupleSetQueries.Dorrilia.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.XLCDorriliaConnection };
+                var connections = new[] { ConnectionType.Dorrilia };
                 registrar.RegisterOptimiser(optimiser, "dorriliaqueryopt", connections);
                 registrar.RegisterExecutor(new TupleSetQueries.Dorrilia.QueryExecutor(workbook, dataEngine, optimiser), connections);
             }

@@ -33,7 +33,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 // The same optimiser is passed to the executor, which takes it as its hierarchy
                 // name fixer for ranking queries.
                 var optimiser = new TupleSetQueries.PivotTable.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.OLEDB };
+                var connections = new[] { ConnectionType.PivotTable };
                 registrar.RegisterOptimiser(optimiser, "ptqueryopt", connections);
                 registrar.RegisterExecutor(new TupleSetQueries.PivotTable.QueryExecutor(workbook, dataEngine, optimiser), connections);
             }
@@ -43,7 +43,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 // Unlike the PivotTable executor, the Qlik and Britevio executors are built without
                 // the optimiser.
                 var optimiser = new TupleSetQueries.Qlik.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.XLCQlikWebDataSource, ConnectionType.XLCQlikConnection };
+                var connections = new[] { ConnectionType.QlikSense, ConnectionType.QlikSensePersonal };
                 registrar.RegisterOptimiser(optimiser, "qlikqueryopt", connections);
                 registrar.RegisterExecutor(new TupleSetQueries.Qlik.QueryExecutor(workbook, dataEngine), connections);
             }
@@ -51,7 +51,7 @@ namespace TalmeVio.SpreadsheetFunctions
             // Britevio
             {
                 var optimiser = new TupleSetQueries.Britevio.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.XLCBritevioConnection };
+                var connections = new[] { ConnectionType.Britevio };
                 registrar.RegisterOptimiser(optimiser, "britevioqueryopt", connections);
                 registrar.RegisterExecutor(new TupleSetQueries.Britevio.QueryExecutor(workbook, dataEngine), connections);
             }

@@ -180,7 +180,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 							}
 							else
 							{
-								comparisonOperatorsComboBox1.SelectedOperator = ComparisonOperators.BetweenInclusive;
+								comparisonOperatorsComboBox1.SelectedOperator = ComparisonOperators.Between;
 							}
 							excelRangeDoublePicker1.Value = item1.Value;
 							excelRangeDoublePicker2.Value = item2.Value;
@@ -226,7 +226,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 					_mc.Function = null;
 					break;
 				case ComparisonOperators.BetweenExclusive:
-				case ComparisonOperators.BetweenInclusive:
+				case ComparisonOperators.Between:
 					{
 						// A between is stored as an AND of two comparisons. For example, inclusive
 						// with 10 and 20 gives >= 10 AND <= 20; exclusive gives > 10 AND < 20.
@@ -290,7 +290,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 					excelRangeDoublePicker2.Enabled = false;
 					break;
 				case ComparisonOperators.BetweenExclusive:
-				case ComparisonOperators.BetweenInclusive:
+				case ComparisonOperators.Between:
 					excelRangeDoublePicker1.Enabled = true;
 					excelRangeDoublePicker2.Enabled = true;
 					break;

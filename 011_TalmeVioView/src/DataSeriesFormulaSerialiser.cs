@@ -133,8 +133,8 @@ namespace TalmeVio.View
 					sbFormula.Append("\"");
 					break;
 
-				case MemberSelectionType.Offset:
-				case MemberSelectionType.Current:
+				case MemberSelectionType.LagMember:
+				case MemberSelectionType.LeadMember:
 					sbFormula.Append(",");
 					// Offset must have a value for the Offset and Current types, or .Value throws.
 					sbFormula.Append(_memberSet.Offset.Value);

@@ -69,7 +69,7 @@ namespace TalmeVio.View
                         // we call FormatSlicePositions once for each cell that the calculation title spans, and we can just pass in the parameters it would use to format them itself
                         foreach (var hierUnique in grid.Report.LinkedMembers.Where(i => IsCalcMemberInGrid(i, this.grid)).Select(i => ((OlapObject)i).UniqueName))
                         {
-                            Axes titleAxis = Axes.All;
+                            Axes titleAxis = Axes.Unknown;
                             int firstDimensionPos = -1;
 
                             List<int> colptr, rowptr;
@@ -444,7 +444,7 @@ namespace TalmeVio.View
                     return true;
                 }
             }
-            axis = Axes.All;
+            axis = Axes.Unknown;
             return false;
         }
 
@@ -577,7 +577,7 @@ namespace TalmeVio.View
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, Axes axis, int dimIndex)
             => GetMemberFindPredicates(oHighlight, null, null, axis, dimIndex);
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, string[] sliceHierarchyUniqueNames, string[] memPropInfo)
-            => GetMemberFindPredicates(oHighlight, sliceHierarchyUniqueNames, memPropInfo, Axes.All, -1);
+            => GetMemberFindPredicates(oHighlight, sliceHierarchyUniqueNames, memPropInfo, Axes.Unknown, -1);
 
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, 
             string[] sliceHierarchyUniqueNames, string[] memPropInfo, Axes axis, int dimIndex)
@@ -610,11 +610,11 @@ namespace TalmeVio.View
                 {
                     // Only real dimension members count as leaves or non-leaves. Calculated and
                     // other member types are excluded.
-                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Dimension) && !info.HasChildren);
+                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Member) && !info.HasChildren);
                 }
                 else if (bNotLeaf)
                 {
-                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Dimension) && info.HasChildren);
+                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Member) && info.HasChildren);
                 }
                 else if (sliceHierarchyUniqueNames != null && bSubtotal)
                 {
@@ -633,7 +633,7 @@ namespace TalmeVio.View
                     {
                         microMembers = ctrl.FindMicroChartMembers(sliceHierarchyUniqueNames[j], textComparer);
                     }
-                    else if (axis != Axes.All)
+                    else if (axis != Axes.Unknown)
                     {
                         microMembers = ctrl.FindMicroChartMembers(axis, textComparer);
                     }

@@ -495,7 +495,7 @@ namespace TalmeVio.View
             if (overallBlnFilterWriteable)
             {
                 //Check Measures Writeback eligibility
-                rdm = grid.Report.Axes[Axes.Measures].Dimensions;
+                rdm = grid.Report.Axes[Axes.Values].Dimensions;
                 foreach (var dimInfo in rdm)
                 {
                     if (CheckHierarchyForWrites(dimInfo))

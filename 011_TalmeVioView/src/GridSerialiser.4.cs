@@ -817,7 +817,7 @@ namespace TalmeVio.View
 			MemberInfo info = dim_row[MergeFrom];
 			// Calculated members are compared by their related unique name, so a calculation can
 			// merge with the real member it belongs to.
-			string PrevMember = info.MemberType == MemberInfo.MemberTypes.Calculation ? GetCalcRelatedUniqueName(info, dim_row.UniqueName, out PrevLinkedType, out PrevCalcIsMeasure) : info.UniqueName;
+			string PrevMember = info.MemberType == MemberInfo.MemberTypes.ClientCalculation ? GetCalcRelatedUniqueName(info, dim_row.UniqueName, out PrevLinkedType, out PrevCalcIsMeasure) : info.UniqueName;
 
 			int MergeStartIndex = 0;
 			int MergeCount = 1;
@@ -829,11 +829,11 @@ namespace TalmeVio.View
 				MemberInfo currentMemberInfo = dim_row[MergeFrom + i];
 				string CurrentMember = null;
 
-				if (currentMemberInfo.MemberType == MemberInfo.MemberTypes.Calculation)
+				if (currentMemberInfo.MemberType == MemberInfo.MemberTypes.ClientCalculation)
 				{
 					CurrentMember = this.MergeCalculation(axis, properties, DimIndex, dim_row, currentMemberInfo, p, MergeOffset, MergeFrom, i);
 				}
-				else if ((currentMemberInfo.MemberType == MemberInfo.MemberTypes.Subtotal) && grid.MergeClientSubtotals)
+				else if ((currentMemberInfo.MemberType == MemberInfo.MemberTypes.ClientSubtotal) && grid.MergeClientSubtotals)
 				{
 					CurrentMember = this.MergeSubtotal(axis, properties, DimIndex, dim_row, currentMemberInfo, p, MergeOffset, MergeFrom, i);
 				}

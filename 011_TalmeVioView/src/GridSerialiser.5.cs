@@ -37,7 +37,7 @@ namespace TalmeVio.View
 
                 switch (lt)
                 {
-                    case LinkedMemberType.Subtotal:
+                    case LinkedMemberType.Member:
                         {
                             // A subtotal inserted before its member searches forward, otherwise
                             // backward, starting next to the current position and stopping at
@@ -57,8 +57,8 @@ namespace TalmeVio.View
                             }
                             break;
                         }
-                    case LinkedMemberType.MicroChart:
-                    case LinkedMemberType.HeatMap:
+                    case LinkedMemberType.EndPosition:
+                    case LinkedMemberType.FixedPosition:
                         break;
                     default:
                         throw new NotImplementedException();
@@ -91,7 +91,7 @@ namespace TalmeVio.View
 
                 switch (linkType)
                 {
-                    case LinkedMemberType.Subtotal:
+                    case LinkedMemberType.Member:
                         // see if this calculated member links on this dimension
                         var idx = cur.LinkedDimensions.FindIndex(h => { return h == hierUn; });
                         // A subtotal that does not link on this hierarchy yields null rather than
@@ -103,8 +103,8 @@ namespace TalmeVio.View
                         root = cur.LinkedMembers[idx];
                         cur = grid.Report.ClientCalculatedMembers[root];
                         break;
-                    case LinkedMemberType.MicroChart:
-                    case LinkedMemberType.HeatMap:
+                    case LinkedMemberType.EndPosition:
+                    case LinkedMemberType.FixedPosition:
                         // these don't need replacement or extra rows in the report
                         // we've already filtered on them so know the content should be the same
                         // just show the aggregation row
@@ -540,11 +540,11 @@ namespace TalmeVio.View
                 // members rather than plain members.
                 if (axis == Axes.Columns && onCols)
                 {
-                    UpdateMemberTypes(grid.MembersOnColumns, DimIndex, cols, MemberInfo.MemberTypes.Virtual);
+                    UpdateMemberTypes(grid.MembersOnColumns, DimIndex, cols, MemberInfo.MemberTypes.ClientCalculatedMember);
                 }
                 else if(axis == Axes.Rows && onRows)
                 {
-                    UpdateMemberTypes(grid.MembersOnRows, DimIndex, rows, MemberInfo.MemberTypes.Virtual);
+                    UpdateMemberTypes(grid.MembersOnRows, DimIndex, rows, MemberInfo.MemberTypes.ClientCalculatedMember);
                 }
 
                 GetVisualGridValues(chartmember,DimIndex, onCols, onRows, cols, rows, out TitleCells, out Cells);

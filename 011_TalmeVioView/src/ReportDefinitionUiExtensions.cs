@@ -213,7 +213,7 @@ namespace TalmeVio.View
                 // empty member list still reports no selections.
                 anySelections = members.Count() > 0;
 
-                if (sel.SelectionType == MemberSelectionType.DimensionPart)
+                if (sel.SelectionType == MemberSelectionType.Aggregate)
                 {
                     string cap = (sel.Item as OlapObject).Caption;
                     if (!String.IsNullOrEmpty(cap))
@@ -443,7 +443,7 @@ namespace TalmeVio.View
                     return "Ancestors of " + Caption;
                 case MemberSelectionType.Ascendants:
                     return "Ascendants of " + Caption;
-                case MemberSelectionType.DimensionPart:
+                case MemberSelectionType.Aggregate:
                     return "Aggregate of " + Caption;
                 default:
                     // An unknown selection type throws rather than showing an unlabelled caption.

@@ -69,7 +69,7 @@ namespace TalmeVio.View
         public static bool CanUseCubePicker(Connection conn)
         {
             // these are the 2 OLAP connection types
-            return conn.Type == ConnectionType.Olap11 || conn.Type == ConnectionType.Olap12;
+            return conn.Type == ConnectionType.AnalysisServices || conn.Type == ConnectionType.AnalysisServicesTabularVertipaq;
         }
     }
 }

@@ -718,7 +718,7 @@ namespace TalmeVio.Data.PivotTable
 
 			switch (layout)
 			{
-				case Report.LayoutTypes.Grid:
+				case Report.LayoutTypes.MultiDimensional:
 					base.ExecuteQueryReader(Report, Handler);
 					break;
 

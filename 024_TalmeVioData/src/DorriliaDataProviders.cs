@@ -23,20 +23,20 @@ namespace TalmeVio.Data
             // context, so the model data source must be resolvable whenever either of them is
             // created.
             registrar.Register(
-                ConnectionType.LordanorODataDataSource,
+                ConnectionType.Lordanor,
                 ctx => new LordanorDataAccessor(
                     ctx.Culture,
-                    ctx.GetAccessor(ConnectionType.DorriliaModelDataSource)));
+                    ctx.GetAccessor(ConnectionType.Dorrilia)));
 
             registrar.Register(
-                ConnectionType.LordanorTagDataSource,
+                ConnectionType.LordanorTag,
                 ctx => new TagDataAccessor(
                     ctx.Culture,
-                    ctx.GetAccessor(ConnectionType.DorriliaModelDataSource)));
+                    ctx.GetAccessor(ConnectionType.Dorrilia)));
 
             // The model accessor is created with no token customiser, token source or model.
             registrar.Register(
-                ConnectionType.DorriliaModelDataSource,
+                ConnectionType.Dorrilia,
                 ctx => new TalmeVio.Data.Dorrilia.DorriliaDataAccessor(
                     ctx.Culture,
                     ctx.Logger,
@@ -46,7 +46,7 @@ namespace TalmeVio.Data
                     model: null));
 
             // Relational requests for the model data source are served by the OData connector.
-            registrar.RegisterRelationalAlias(RelationalConnectionType.DorriliaModelDataSource, ConnectionType.LordanorODataDataSource);
+            registrar.RegisterRelationalAlias(RelationalConnectionType.LordanorRelational, ConnectionType.Lordanor);
         }
     }
 }

@@ -11,6 +11,19 @@ namespace TalmeVio.Data
 		None = 0,
 		Ims = 1,
 		TalmeVioDemo = 2,
-		Fenroro = 3
+		Fenroro = 3,
+		Dorrilia = 4,
+		DorriliaWorkspace = 5,
+		Engine = 6,
+		InMemoryStorage = 7,
+		OpenSharpTM1 = 8,
+		OraclePBCS = 9,
+		Private = 10,
+		Public = 11,
+		Repository = 12,
+		Sai360 = 13,
+		SeeTalmeVioFile = 14,
+		TalmeVioSDK = 15,
+		Transport = 16,
 	}
 }

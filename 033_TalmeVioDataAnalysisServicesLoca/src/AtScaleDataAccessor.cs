@@ -128,7 +128,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 		{
 			// Only OLAP streaming and DMV are offered, even though SQL queries received through
 			// other paths are still routed to ODBC.
-			return QueryTypes.OlapStreaming | QueryTypes.Dmv;
+			return QueryTypes.Mdx | QueryTypes.Multidimensional;
 		}
 
 		/// <summary>

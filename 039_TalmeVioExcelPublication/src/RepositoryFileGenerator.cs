@@ -1914,7 +1914,7 @@ namespace TalmeVio.Excel.Publication
 
 		private bool ConnectionIsPowerPivot(TalmeVio.Data.Connection connection)
 		{
-			return connection.Type == TalmeVio.Data.ConnectionType.PowerPivot || connection.Type == TalmeVio.Data.ConnectionType.PowerPivotServer;
+			return connection.Type == TalmeVio.Data.ConnectionType.PowerPivot || connection.Type == TalmeVio.Data.ConnectionType.AnalysisServicesSharepoint;
 		}
 
 		/// <summary>

@@ -33,8 +33,8 @@ namespace TalmeVio.ViewModel
         {
             // Derived from SetCombinationMode; unchecking always falls back to Normal, even if
             // another mode was set.
-            get { return SetCombinationMode == AxisSetCombinationModes.FeedHierarchyResults; }
-            set { SetCombinationMode = value ? AxisSetCombinationModes.FeedHierarchyResults : AxisSetCombinationModes.Normal; }
+            get { return SetCombinationMode == AxisSetCombinationModes.Cross; }
+            set { SetCombinationMode = value ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Standalone; }
         }
 
 

@@ -346,11 +346,11 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
         }
         else if (WhiteLabelController.IsLordanorBackend(_ctx.LicenseCheck.WhiteLabelType))
         {
-            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, ConnectionType.HTTP, 0);
+            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, RelationalConnectionType.HTTP, 0);
         }
         else if (WhiteLabelController.IsDorrilia(_ctx.LicenseCheck.WhiteLabelType))
         {
-            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, ConnectionType.DorriliaBridge, 0);
+            newConnection.SelectedConnectionType = new ConnectionTypeViewModel(_ctx, ConnectionType.Dorrilia, 0);
         }
         else if (_ctx.LicenseCheck.IsEvaulation)
         {
@@ -396,7 +396,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
         CheckConnectionProperties(newConnection);
 
         // special case to add a separate connection for Lordanor v2
-        if (ConnectionType.HTTP.Equals(newConnection.ConnectionType))
+        if (RelationalConnectionType.HTTP.Equals(newConnection.ConnectionType))
         {
             // The related connection is of type Azure, not HTTP, so adding it through
             // AddConnection does not start another related-connection prompt.

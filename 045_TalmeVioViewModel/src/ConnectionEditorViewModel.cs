@@ -131,7 +131,7 @@ namespace TalmeVio.ViewModel
                 {
                     // A published recent connection is rebuilt from its stored web server,
                     // SharePoint flag ("1" means true) and path properties before validation.
-                    if (ConnectionType.Published.Equals(Connection.UiConnectionType))
+                    if (ConnectionType.Repository.Equals(Connection.UiConnectionType))
                     {
                         Connection.SetPublishedConnection(new RepositoryConnectionItemViewModel(Context, Connection.Properties["XL3_WEB_CONNECTION_SERVER"], Connection.Properties["XL3_WEB_CONNECTION_SHAREPOINT"] == "1", new RepositoryFile()
                         {

@@ -122,8 +122,8 @@ namespace TalmeVio.ViewModel
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
                         case RelationalConnectionType.SparkSql:
                             return true;
-                        case RelationalConnectionType.OracleOci:
-                        case RelationalConnectionType.SybaseAnywhere:
+                        case RelationalConnectionType.Oracle:
+                        case RelationalConnectionType.Sybase:
                         case RelationalConnectionType.SapHana:
                             return ConnectionTypeExists;
                     }
@@ -181,7 +181,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsIxnelia
         {
-            get { return ConnectionType.QueryEngine.Equals(Type); }
+            get { return ConnectionType.Ixnelia.Equals(Type); }
         }
 
 
@@ -202,7 +202,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsEssbase
         {
-            get { return ConnectionType.EssbaseHyperion.Equals(Type) || ConnectionType.Essbase.Equals(Type); }
+            get { return ConnectionType.EssbaseRest.Equals(Type) || ConnectionType.Essbase.Equals(Type); }
         }
 
 
@@ -321,7 +321,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool IsGoogleService
         {
-            get { return ConnectionType.GoogleService.Equals(Type) || RelationalConnectionType.GoogleService.Equals(Type); }
+            get { return ConnectionType.GoogleAnalytics.Equals(Type) || RelationalConnectionType.GoogleBigQuery.Equals(Type); }
         }
 
 
@@ -403,8 +403,8 @@ namespace TalmeVio.ViewModel
                 // caught by HasFilename. A null Type throws here.
                 switch ((RelationalConnectionType)Type)
                 {
-                    case RelationalConnectionType.OtherOdbc:
-                    case RelationalConnectionType.OtherOleDb:
+                    case RelationalConnectionType.ODBC:
+                    case RelationalConnectionType.OleDB:
                     case RelationalConnectionType.OracleEssbase:
                     case RelationalConnectionType.JoinedTable:
                     case RelationalConnectionType.SapHana:
@@ -446,7 +446,7 @@ namespace TalmeVio.ViewModel
                 if (IsMSAccess
                     || IsMSExcel
                     || IsCsv
-                    || ConnectionType.MicrosoftSQLAzure.Equals(Type)
+                    || ConnectionType.AnalysisServicesAzure.Equals(Type)
                     || ConnectionType.PowerBiCloud.Equals(Type)
                     || IsOdcFile
                     )
@@ -486,9 +486,9 @@ namespace TalmeVio.ViewModel
                     || IsGoogleService
                     || RelationalConnectionType.OracleEssbase.Equals(Type)
                     || ConnectionType.TalmeVioDemoExcel2013.Equals(Type)
-                    || ConnectionType.ExcelModel.Equals(Type)
+                    || ConnectionType.PowerPivot.Equals(Type)
                     || ConnectionType.Lordanor.Equals(Type)
-                    || ConnectionType.LordanorXact.Equals(Type)
+                    || ConnectionType.LordanorTag.Equals(Type)
                     )
                     return false;
 
@@ -576,7 +576,7 @@ namespace TalmeVio.ViewModel
                     return true;
                 }
 
-                if( ConnectionType.QueryEngine.Equals( Type ))
+                if( ConnectionType.Ixnelia.Equals( Type ))
                 {
                     return true;
                 }
@@ -702,7 +702,7 @@ namespace TalmeVio.ViewModel
         //......................................................
         public bool ShowLogOut
         {
-            get { return ConnectionType.Lordanor.Equals(Type) || ConnectionType.LordanorXact.Equals(Type); }
+            get { return ConnectionType.Lordanor.Equals(Type) || ConnectionType.LordanorTag.Equals(Type); }
         }
 
 
@@ -710,7 +710,7 @@ namespace TalmeVio.ViewModel
         {
             // Tokens are cleared only for the two Lordanor types that show the log-out button. For
             // every other type this task completes without doing anything.
-            if( ConnectionType.Lordanor.Equals(Type) || ConnectionType.LordanorXact.Equals(Type) )
+            if( ConnectionType.Lordanor.Equals(Type) || ConnectionType.LordanorTag.Equals(Type) )
                 await ServiceProvider.Current.GetInstance<ActiveDirectoryAuthentication>().ClearLordanorTokens();
         }
 
@@ -733,9 +733,9 @@ namespace TalmeVio.ViewModel
                     switch (relationalType)
                     {
                         case RelationalConnectionType.SQLite:
-                        case RelationalConnectionType.OtherOdbc:
-                        case RelationalConnectionType.OtherOleDb:
-                        case RelationalConnectionType.Json:
+                        case RelationalConnectionType.ODBC:
+                        case RelationalConnectionType.OleDB:
+                        case RelationalConnectionType.Rest:
                         case RelationalConnectionType.OracleEssbase:
                         case RelationalConnectionType.JoinedTable:
                         case RelationalConnectionType.SapHana:
@@ -794,10 +794,10 @@ namespace TalmeVio.ViewModel
         {
             get 
             { 
-                if( RelationalConnectionType.OtherOdbc.Equals( Type ))
+                if( RelationalConnectionType.ODBC.Equals( Type ))
                     return true;
 
-                if( RelationalConnectionType.OtherOleDb.Equals( Type ))
+                if( RelationalConnectionType.OleDB.Equals( Type ))
                     return true;
 
                 return false;
@@ -933,7 +933,7 @@ namespace TalmeVio.ViewModel
             switch (type)
             {
                 case ConnectionType.Lordanor:
-                case ConnectionType.LordanorXact:
+                case ConnectionType.LordanorTag:
                     return "XML";
                 case ConnectionType.Dorrilia:
                 case ConnectionType.Britevio:

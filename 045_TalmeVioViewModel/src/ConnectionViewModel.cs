@@ -51,7 +51,7 @@ namespace TalmeVio.ViewModel
 			{
 				if (_ctx.LicenseCheck != null && _ctx.LicenseCheck.IsTM1VisAddin)
 				{
-					_mdConn.ConnectionType = TalmeVio.Data.ConnectionType.TM1Vis;
+					_mdConn.ConnectionType = TalmeVio.Data.ConnectionType.TM1;
 				}
 
 				SetConnectionType(_mdConn.GetConnectionType());

@@ -1411,7 +1411,7 @@ namespace TalmeVio.ViewModel
                         RelationalConnectionType.Teradata,
                         TalmeVio.Data.ConnectionType.Mondrian,
                         RelationalConnectionType.Db2,
-                        RelationalConnectionType.SapHanaSql,
+                        RelationalConnectionType.SapHana,
                         TalmeVio.Data.ConnectionType.Databricks,
                         TalmeVio.Data.ConnectionType.AtScale,
                         TalmeVio.Data.ConnectionType.Dremio,
@@ -1419,7 +1419,7 @@ namespace TalmeVio.ViewModel
                         RelationalConnectionType.ODBC,
                         RelationalConnectionType.Excel,
                         RelationalConnectionType.Csv,
-                        TalmeVio.Data.ConnectionType.AnalysisServicesAdomd,
+                        TalmeVio.Data.ConnectionType.AdomdNet,
                         TalmeVio.Data.ConnectionType.Repository,
                         RelationalConnectionType.AmazonRedshift,
                         RelationalConnectionType.Sybase,
@@ -1427,14 +1427,14 @@ namespace TalmeVio.ViewModel
                         TalmeVio.Data.ConnectionType.IcCube,
                         TalmeVio.Data.ConnectionType.TM1,
                         RelationalConnectionType.GoogleBigQuery,
-                        RelationalConnectionType.DatabricksSql,
+                        RelationalConnectionType.Databricks,
                         RelationalConnectionType.AzureSynapseAnalytics,
                         RelationalConnectionType.Fabric,
                         TalmeVio.Data.ConnectionType.Jedox,
                         TalmeVio.Data.ConnectionType.Jedox,
-                        TalmeVio.Data.ConnectionType.Xmla,
-                        RelationalConnectionType.Web,
-                        RelationalConnectionType.Text,
+                        TalmeVio.Data.ConnectionType.GenericXmla,
+                        RelationalConnectionType.HTTP,
+                        RelationalConnectionType.Csv,
                         TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
                         TalmeVio.Data.ConnectionType.AnalysisServicesLocalCube,
                         TalmeVio.Data.ConnectionType.AnalysisServicesTabularVertipaq,
@@ -1575,7 +1575,7 @@ namespace TalmeVio.ViewModel
                 // case.
                 if (connection.Type == TalmeVio.Data.ConnectionType.AnalysisServices && connection.ResolverType == ResolverTypes.None && connection.RequiresPassword.Value && !connection.Server.Value.StartsWith("http://", StringComparison.InvariantCultureIgnoreCase) && !connection.Server.Value.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => TalmeVio.Data.ConnectionType.AnalysisServicesAdomd.Equals(c.Type));
+                    SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => TalmeVio.Data.ConnectionType.AdomdNet.Equals(c.Type));
                     return;
                 }
                 if (connection.Type == TalmeVio.Data.ConnectionType.TM1)

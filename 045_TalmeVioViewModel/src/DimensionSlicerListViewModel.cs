@@ -342,7 +342,7 @@ namespace TalmeVio.ViewModel
                 {
                     f.PickConnection = true;
                     f.SetConnections(Workbook.Connections, Workbook.RelationalConnections);
-                    f.QueryType = QueryTypes.Dimension;
+                    f.QueryType = QueryTypes.Multidimensional;
                 }, f =>
                 {
                     conn = f.SelectedMultiDimensionalConnection;

@@ -261,7 +261,7 @@ namespace TalmeVio.ViewModel
             HiddenMenus.ForEach(m => m.IsSelected = true);
         }
 
-        public bool IsDorrilia => Grid?.Report?.Connection?.Type == ConnectionType.DorriliaConnector;
+        public bool IsDorrilia => Grid?.Report?.Connection?.Type == ConnectionType.Dorrilia;
 
         public ConnectionViewModelBase GridConnection
         {

@@ -230,7 +230,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                if ((RelationalConnectionType) ConnectionType == RelationalConnectionType.JdbcBigQuery)
+                if ((RelationalConnectionType) ConnectionType == RelationalConnectionType.GoogleBigQuery)
                 {
                     return "GBQ_PROJECT_ID";
                 }
@@ -243,7 +243,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                if ((RelationalConnectionType) ConnectionType == RelationalConnectionType.JdbcBigQuery)
+                if ((RelationalConnectionType) ConnectionType == RelationalConnectionType.GoogleBigQuery)
                 {
                     return "CATALOG_NAME";
                 }

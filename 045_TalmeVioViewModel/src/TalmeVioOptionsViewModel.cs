@@ -226,7 +226,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.Essbase) || _ctx.LicenseCheck.CanConnect(ConnectionType.RelationalGeneric);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.Essbase) || _ctx.LicenseCheck.CanConnect(ConnectionType.RelationalMashup);
 			}
 		}
 
@@ -250,7 +250,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(TalmeVio.Data.ConnectionType.TurboIntegrator);
+				return _ctx.LicenseCheck.CanConnect(TalmeVio.Data.ConnectionType.TM1);
 			}
 		}
 
@@ -282,7 +282,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.DorriliaData);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.Dorrilia);
 			}
 		}
 

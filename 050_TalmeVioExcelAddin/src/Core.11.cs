@@ -220,7 +220,7 @@ namespace TalmeVio.Excel.Addin
             }
 
             // check that the current connection has the correct capabilities.
-            TalmeVio.Data.Connection connection = CheckHasConnection(true, TalmeVio.Data.Access.QueryTypes.Select, TalmeVio.Model.DatabaseCapabilities.Capabilities.Ranking);
+            TalmeVio.Data.Connection connection = CheckHasConnection(true, TalmeVio.Data.Access.QueryTypes.Multidimensional, TalmeVio.Model.DatabaseCapabilities.Capabilities.Ranking);
 
             if (connection == null)
             {

@@ -294,7 +294,7 @@ namespace TalmeVio.Excel.Addin
                     // in the same workbook.
                     pm.UniqueName = Guid.NewGuid().ToString();
                     pm.LinkedDimensions.Add(measures.UniqueName);
-                    pm.LinkedMemberType = LinkedMemberType.EndOfParentDimension;
+                    pm.LinkedMemberType = LinkedMemberType.EndPosition;
                     pm.Caption = "% of total";
                     if (trackActiveCell)
                     {
@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         var barMember = new ClientCalculatedMember();
                         barMember.LinkedDimensions.Add(measures.UniqueName);
-                        barMember.LinkedMemberType = LinkedMemberType.EndOfParentDimension;
+                        barMember.LinkedMemberType = LinkedMemberType.EndPosition;
                         barMember.Caption = "Bar %";
                         // The bar is drawn from the percentage column to its left; the ";;;"
                         // number format hides the cell's text so only the bar shows.
@@ -505,12 +505,12 @@ namespace TalmeVio.Excel.Addin
                     return true;
                 case 1:
                     MemberSelectionType type = oDim.MemberSelections[0].SelectionType;
-                    return type == MemberSelectionType.MemberExpression ||
+                    return type == MemberSelectionType.Text ||
                         type == MemberSelectionType.None ||
-                        type == MemberSelectionType.Currentmember ||
-                        type == MemberSelectionType.AsciiExpression ||
+                        type == MemberSelectionType.Member ||
+                        type == MemberSelectionType.Text ||
                         type == MemberSelectionType.Parent ||
-                        type == MemberSelectionType.Lag;
+                        type == MemberSelectionType.LagMember;
                 default:
                     return false;
             }

@@ -219,7 +219,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // Any member type other than Normal counts as a non-member, whether or not it is a
                 // KPI.
-                if (mi.MemberType != MemberInfo.MemberTypes.Normal)
+                if (mi.MemberType != MemberInfo.MemberTypes.Member)
                 {
                     return true;
                 }
@@ -280,7 +280,7 @@ namespace TalmeVio.Excel.Addin
                         return ret;
                     }
                 }
-                else if (axis == Data.ReportDefinition.Axes.Corner)
+                else if (axis == Data.ReportDefinition.Axes.Header)
                 {
                     foreach (Point columnMemberCell in grd.FindMemberCells(Data.ReportDefinition.Axes.Columns,
                         (mi) => mi.IsMicroChartMember))

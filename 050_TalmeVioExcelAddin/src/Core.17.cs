@@ -195,7 +195,7 @@ namespace TalmeVio.Excel.Addin
 
     internal void InsertSmallMultiplesForCube(Action<Excel.Model.SmallMultipleChart>? configureSetup = null, Action<Excel.Model.SmallMultipleChart>? configureAppearance = null)
     {
-      var cnnct = CheckHasConnection(true, QueryTypes.Table, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
+      var cnnct = CheckHasConnection(true, QueryTypes.Relational, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
       if (WorkbookSet.ActiveCell == null)
       {
         return;

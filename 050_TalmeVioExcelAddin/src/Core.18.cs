@@ -142,7 +142,7 @@ namespace TalmeVio.Excel.Addin
                 // empty and puts measures on rows.
                 while (tree.Report.Axes[Axes.Columns].Dimensions.Count > 0)
                 {
-                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Details);
+                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Rows);
                 }
                 tree.Report.MeasuresDimension.Move(Axes.Rows);
 

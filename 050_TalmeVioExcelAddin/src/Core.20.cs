@@ -668,7 +668,7 @@ namespace TalmeVio.Excel.Addin
 					AddDimensionSlicerControl(sheet.Workbook, rng.Worksheet, slicer);
 
 					// Add the slicer selection item into the grid report
-					var memberSelection = new MemberSelection(new TalmeVio.Model.DimensionSlicerSelectionItem(wb, slicer), MemberSelectionType.Inclusive);
+					var memberSelection = new MemberSelection(new TalmeVio.Model.DimensionSlicerSelectionItem(wb, slicer), MemberSelectionType.Include);
 					// Added inclusively, so the grid shows only what the slicer selects.
 					dim.MemberSelections.Add(memberSelection);
 
@@ -787,14 +787,14 @@ namespace TalmeVio.Excel.Addin
 			if (GetDimensionMember(rng, out TalmeVio.Model.Grid grd, out Dimension dim, out TalmeVio.Data.MemberInfo member))
 			{
 				bool formatChanged = false;
-				if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Calculated)
+				if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.ClientCalculation)
 				{
 					// Calculated members have their format stored under the fixed
 					// "TalmeVioCalculation" key with the caption. Regular members and measures use
 					// the dimension and unique name. Other member types open no form.
 					formatChanged = FormatMemberForm.ShowFormatForm("TalmeVioCalculation", member.Caption, WorkbookSet, false, true);
 				}
-				else if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Regular || member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Measure)
+				else if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Member || member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Member)
 				{
 					formatChanged = FormatMemberForm.ShowFormatForm(dim.UniqueName, member.UniqueName, WorkbookSet, false, true);
 				}

@@ -147,7 +147,7 @@ namespace TalmeVio.Excel.Addin
 			TalmeVio.Model.DimensionSlicer.SetDefaults(slicer, WorkbookSet.UserSettings.SlicerDefaults);
 
 			// if we're inserting a slicer for a relational connection in the hierarchy view, don't prompt to create a table query - just add it.
-			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.RelationalHierarchyQueryDSN)
+			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.ODBC)
 			{
 				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Connection;
 				slicer.OutputRange = WorkbookSet.ActiveCell;
@@ -157,7 +157,7 @@ namespace TalmeVio.Excel.Addin
 				TalmeVio.Data.ITableQuery tableQuery = TalmeVio.Excel.UserInterface.Forms.TableQueryTypePicker.NewQuery(
 					WorkbookSet,
 					workbook, conn, 
-					Data.Access.QueryTypes.SimpleTable, 
+					Data.Access.QueryTypes.Relational, 
 					null, 
 					slicer.Guid, 
 					acceptable);

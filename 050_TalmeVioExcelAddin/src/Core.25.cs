@@ -186,7 +186,7 @@ namespace TalmeVio.Excel.Addin
                 return;
              
             IConnection dbConnection = null;
-            if (FormExtensions.ShowDialog<IConnectionEditor>(frm => frm.NewConnection(QueryTypes.MultidimensionalSets), frm => { dbConnection = frm.GetConnection(); }) != true || dbConnection == null)
+            if (FormExtensions.ShowDialog<IConnectionEditor>(frm => frm.NewConnection(QueryTypes.Multidimensional), frm => { dbConnection = frm.GetConnection(); }) != true || dbConnection == null)
                 return;
             var newConnection = new Connection();
             newConnection.CopyFrom((Connection)dbConnection);
@@ -396,7 +396,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         // If no connection is given, the user picks one; cancelling aborts the
                         // insert.
-                        if (!TryGetConnection(out IConnection dummycon, QueryTypes.MultidimensionalSets))
+                        if (!TryGetConnection(out IConnection dummycon, QueryTypes.Multidimensional))
                             return;
                         conn = (Connection)dummycon;
                     }

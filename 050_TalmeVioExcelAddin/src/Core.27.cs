@@ -104,7 +104,7 @@ namespace TalmeVio.Excel.Addin
 					}
 					// Only regular members are returned. Cells outside a grid and other member
 					// types are skipped.
-					if (!GetGridMember(rngCell, out Grid grid, out Axes ax, out int mem, out MemberInfo member, out int dim) || member.MemberType != MemberInfo.MemberTypes.Regular)
+					if (!GetGridMember(rngCell, out Grid grid, out Axes ax, out int mem, out MemberInfo member, out int dim) || member.MemberType != MemberInfo.MemberTypes.Member)
 					{
 						continue;
 					}

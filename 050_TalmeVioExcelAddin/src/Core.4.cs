@@ -450,7 +450,7 @@ namespace TalmeVio.Excel.Addin
 
 						var firstCell = (Microsoft.Office.Interop.Excel.Range)Target[1, 1];
 
-						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.Calculated))
+						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 						{
 							// Typing over a client calculated member's header renames it: the
 							// formula text if present, otherwise the value.
@@ -484,9 +484,9 @@ namespace TalmeVio.Excel.Addin
 						{
 							// An edit inside a calculated member's data area redefines that
 							// member's formula, with precedents mapped to members.
-							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated))
+							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 							{
-								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated);
+								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation);
 								var realCalc = oGrid.Report.ClientCalculatedMembers[oDim.UniqueName] as ClientCalculatedMember;
 
 								if (realCalc != null)

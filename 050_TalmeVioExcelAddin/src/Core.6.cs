@@ -327,7 +327,7 @@ namespace TalmeVio.Excel.Addin
                     if (blnCanModify && oGrid.GetMemberInfo(Range.GetLocation(Target), out var memberInfo))
                     {
                         bool blnToggleDrill = false;
-                        if (memberInfo.MemberType == Data.MemberInfo.MemberTypes.Calculation)
+                        if (memberInfo.MemberType == Data.MemberInfo.MemberTypes.ClientCalculation)
                         {
                             blnToggleDrill = true;
                             if (axis == Data.ReportDefinition.Axes.Columns || axis == Data.ReportDefinition.Axes.Rows)
@@ -372,7 +372,7 @@ namespace TalmeVio.Excel.Addin
                                             {
                                                 // The first tuple under the calculation becomes the
                                                 // drill target instead of the calculation itself.
-                                                if (mil[columnOffset + i].MemberType == Data.MemberInfo.MemberTypes.Tuple)
+                                                if (mil[columnOffset + i].MemberType == Data.MemberInfo.MemberTypes.Member)
                                                 {
                                                     //Found first tuple in the calc-mem's arm, calculate dimIndex based on this
                                                     memberIndex = columnOffset + i;
@@ -610,7 +610,7 @@ namespace TalmeVio.Excel.Addin
 			// Pivot is the only query type that triggers a conversion. A chosen multidimensional
 			// connection that cannot serve pivot queries, or any chosen relational connection, is
 			// turned into a new pivot database, and only its connection is returned.
-			if (type == Data.Access.QueryTypes.Pivot && ((conn != null && !(WorkbookSet.DataEngine.GetUsableQueryTypes(conn) & type).HasFlag(type)) || relconn != null))
+			if (type == Data.Access.QueryTypes.Multidimensional && ((conn != null && !(WorkbookSet.DataEngine.GetUsableQueryTypes(conn) & type).HasFlag(type)) || relconn != null))
 			{
 				// User requires a pivot call, but the connection chosen does not provide that QUERY, so go ahead and 
 				// create a pivot query from this data source and return that as a connection.

@@ -344,7 +344,7 @@ namespace TalmeVio.Excel.Addin
 
         public Connection CheckHasConnection(bool NeedSpecificConnection)
         {
-            return CheckHasConnection(NeedSpecificConnection, QueryTypes.database);
+            return CheckHasConnection(NeedSpecificConnection, QueryTypes.Any);
         }
 
         public Connection CheckHasConnection(bool NeedSpecificConnection, QueryTypes type)

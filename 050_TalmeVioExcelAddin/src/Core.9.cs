@@ -177,7 +177,7 @@ namespace TalmeVio.Excel.Addin
                     FormExtensions.ShowDialog<IConnectionManager, IVueConnectionManager>(UseVueUI, (IConnectionManager f) =>
                     {
                         f.PickConnection = false;
-                        f.QueryType = QueryTypes.MetaData;
+                        f.QueryType = QueryTypes.Multidimensional;
                         f.SetConnections(workbook.Connections, workbook.RelationalConnections);
                         f.UpdateConnectionsOnExit = false;
                     });
@@ -833,7 +833,7 @@ namespace TalmeVio.Excel.Addin
                             bool isPresent;
                             // In ExplodeLevels mode every selected cell is kept. In other modes
                             // only the first cell for each unique member name is drilled.
-                            if (grid.Report.DrillMode == Data.ReportDefinition.DrillModes.ExplodeLevels)
+                            if (grid.Report.DrillMode == Data.ReportDefinition.DrillModes.Expand)
                             {
                                 isPresent = true;
                             }

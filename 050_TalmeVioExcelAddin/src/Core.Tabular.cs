@@ -545,7 +545,7 @@ namespace TalmeVio.Excel.Addin
                 }
                 else
                 {
-                    conn = this.ShowManageConnections(true, queryType ?? QueryTypes.Standard, capability);
+                    conn = this.ShowManageConnections(true, queryType ?? QueryTypes.Relational, capability);
                 }
             }
 
@@ -661,7 +661,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // An IBCS report needs a connection with both the IBCS query type and the IBCS
                 // capability. Without one, nothing is inserted.
-                var conn = CheckHasConnection(true, QueryTypes.IBCS, DatabaseCapabilities.Capabilities.IBCS);
+                var conn = CheckHasConnection(true, QueryTypes.Any, DatabaseCapabilities.Capabilities.IBCS);
                 if (conn == null)
                 {
                     return null;
@@ -717,7 +717,7 @@ namespace TalmeVio.Excel.Addin
 
         internal void InsertTableSlicer()
         {
-            if (!TryGetConnection(out var conn, QueryTypes.Tabular))
+            if (!TryGetConnection(out var conn, QueryTypes.Relational))
             {
                 return;
             }

@@ -272,7 +272,7 @@ namespace TalmeVio.Excel.Addin
 					SetDashboardAutoAssignCategories(Pressed);
                     return;
                 case "grdmnustandarddrill":
-                    SetGridDrillMode(DrillModes.STANDARD);
+                    SetGridDrillMode(DrillModes.Expand);
                     return;
                 case "grdmnuasymetricdrill":
                     SetGridDrillMode(DrillModes.Asymmetric);
@@ -333,7 +333,7 @@ namespace TalmeVio.Excel.Addin
             switch (strID.ToLower())
             {
                 case "tblmnustandarddrill":
-                    SetTableDrillMode(DrillModes.STANDARD);
+                    SetTableDrillMode(DrillModes.Expand);
                     return;
 
                 case "tblmnuasymetricdrill":
@@ -515,7 +515,7 @@ namespace TalmeVio.Excel.Addin
             switch (parm)
             {
                 case "D_S":
-                    return grid.Report.DrillMode == DrillModes.STANDARD;
+                    return grid.Report.DrillMode == DrillModes.Expand;
                 case "D_A":
                     // Asymmetric drill maps to two buttons, with attribute paths (D_AA) or without
                     // (D_A), so exactly one of them shows pressed.
@@ -584,7 +584,7 @@ namespace TalmeVio.Excel.Addin
             switch (parm)
             {
                 case "D_S":
-                    return tbl.Report.DrillMode == DrillModes.STANDARD;
+                    return tbl.Report.DrillMode == DrillModes.Expand;
                 case "D_A":
                     if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return !tbl.Report.UseDrillableAttributePaths;

@@ -387,7 +387,7 @@ namespace TalmeVio.Excel.Addin
 
                 // Only exactly 14.0 maps to the 2010 PowerPivot connection. Every other version,
                 // older or newer, falls through to the 2013 type.
-                WorkbookSet.UserSettings.PowerPivotConnectionType = WorkbookSet.ExcelVersion == 14.0 ? TalmeVio.Data.ConnectionType.PowerPivotExcel2010 : TalmeVio.Data.ConnectionType.PowerPivotExcel2013;
+                WorkbookSet.UserSettings.PowerPivotConnectionType = WorkbookSet.ExcelVersion == 14.0 ? TalmeVio.Data.ConnectionType.PowerPivot : TalmeVio.Data.ConnectionType.PowerPivotNative;
 
                 ServiceProvider.RegisterSingleton(TalmeVio.Excel.UserInterface.Controls.Fonts.FixedWidthFont, "FixedWidthFont");
 

@@ -420,7 +420,7 @@ namespace TalmeVio.Excel.Addin
             // A connection check and the format sheet are set up before the editor opens.
             // UpdateFormats follows the ensure step so that formats from a newly added format
             // sheet are loaded.
-            CheckHasConnection(true, QueryTypes.QueryDefinition);
+            CheckHasConnection(true, QueryTypes.Any);
 
             WorkbookSet.EnsureFormatSheetExists(oWB);
             oWB.UpdateFormats();//update formats if the format sheet has just been added

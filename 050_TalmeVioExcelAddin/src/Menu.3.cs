@@ -613,12 +613,12 @@ namespace TalmeVio.Excel.Addin
             // their defaults.
             if (grid != null && grid.HasBeenExecuted)
             {
-                MemberInfo.MemberTypes gridCellMemberType = MemberInfo.MemberTypes.Unknown;
+                MemberInfo.MemberTypes gridCellMemberType = MemberInfo.MemberTypes.Null;
                 // If locating the cell in the grid fails, the cell is treated as an unknown type
                 // and the section is left as it was.
                 try
                 {
-                    gridCellMemberType = this.m_oCore == null ? MemberInfo.MemberTypes.Unknown : this.m_oCore.GetGridCellLocation(targetRange, out infoToReturn.Section, out infoToReturn.SubSection);
+                    gridCellMemberType = this.m_oCore == null ? MemberInfo.MemberTypes.Null : this.m_oCore.GetGridCellLocation(targetRange, out infoToReturn.Section, out infoToReturn.SubSection);
                 }
                 catch
                 {

@@ -311,7 +311,7 @@ namespace TalmeVio.Excel.Addin
                     // Tools
                     case "mnumanageconnections":
                     case "mnugrpconnections":
-                        m_oCore.ShowManageMDConnections(false, QueryTypes.All);
+                        m_oCore.ShowManageMDConnections(false, QueryTypes.Any);
                         break;
 
                     case "mnusaptest":

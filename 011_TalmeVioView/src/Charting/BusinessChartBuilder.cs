@@ -1375,7 +1375,7 @@ namespace TalmeVio.View.Charting
                                 newYs.Insert(i + 1, GetTotalAtIndex(newYs, i));
                                 _pointTypes.Insert(i + 1, BusinessChart.PointTypes.Total);
 
-                                OnMemberInserted(i + 1, totalCaption, MemberInfo.MemberTypes.Total);
+                                OnMemberInserted(i + 1, totalCaption, MemberInfo.MemberTypes.ClientSubtotal);
                                 i++;
                             }
                             idx++;
@@ -1394,7 +1394,7 @@ namespace TalmeVio.View.Charting
                         newYs.Add(newTotal);
                         _pointTypes.Add(BusinessChart.PointTypes.Total);
 
-                        OnMemberAdded(caption, MemberInfo.MemberTypes.Total);
+                        OnMemberAdded(caption, MemberInfo.MemberTypes.ClientSubtotal);
                     }
 
                     // The delta bar carries Total, Subtotal and Delta. Subtotal keeps it out of
@@ -1414,7 +1414,7 @@ namespace TalmeVio.View.Charting
                         newYs.Add(Delta(transLast, transFirst));
                         _pointTypes.Add(BusinessChart.PointTypes.Total | BusinessChart.PointTypes.Subtotal | BusinessChart.PointTypes.Delta);
 
-                        OnMemberAdded(caption, MemberInfo.MemberTypes.Total);
+                        OnMemberAdded(caption, MemberInfo.MemberTypes.ClientSubtotal);
                     }
 
                     xs = newXs.ToArray();

@@ -1414,7 +1414,7 @@ namespace TalmeVio.View.DimensionSlice
 
         private bool IsSetAggregateSelection(MemberSelection selection)
         {
-            if (selection.SelectionType != MemberSelectionType.ExplicitSet)
+            if (selection.SelectionType != MemberSelectionType.Include)
                 return false;
 
             return selection.Item is NamedSet;

@@ -197,7 +197,7 @@ namespace TalmeVio.View.Formulae
 
             // Quick route out if we have one or more ranges and don't want to insert text
             //
-            if (insertAsText == false && members.All(ms => ms.Item is RangeSelectionItem && ms.SelectionType == MemberSelectionType.INCLUDE))
+            if (insertAsText == false && members.All(ms => ms.Item is RangeSelectionItem && ms.SelectionType == MemberSelectionType.Include))
             {
                 resolvedMembers = members.Select(ms => (ms.Item as RangeSelectionItem).Range.AddressForFormula);
                 return true;

@@ -365,7 +365,7 @@ namespace TalmeVio.View.Grids
 						{
 							// Keeps the unique name, but sets the caption to "Subtotal", the level
 							// to -1, drops the properties and sets the type to Total.
-							mems[i] = new Data.MemberInfo(mi.UniqueName, "Subtotal", -1, MemberDisplayInfo.None, null, Data.MemberInfo.MemberTypes.Total);
+							mems[i] = new Data.MemberInfo(mi.UniqueName, "Subtotal", -1, MemberDisplayInfo.None, null, Data.MemberInfo.MemberTypes.ClientSubtotal);
 						}
 					}
 				}
@@ -423,7 +423,7 @@ namespace TalmeVio.View.Grids
 					}
 				}
 
-				SetMemberTypes(i, dim.UniqueName, members, Data.MemberInfo.MemberTypes.Calculated);
+				SetMemberTypes(i, dim.UniqueName, members, Data.MemberInfo.MemberTypes.ClientCalculation);
 			}
 		}
 

@@ -1121,7 +1121,7 @@ namespace TalmeVio.View.Grids
                         // In DrillBoth mode a member is also marked drilled when the next
                         // dimension is drilled asymmetrically under this tuple path.
                         if (drillableElements[dim].IsDrilled(m_Grid.Report.DrillMode, member.UniqueName) ||
-                            (m_Grid.Report.DrillMode == DrillModes.DrillBoth &&
+                            (m_Grid.Report.DrillMode == DrillModes.Expand &&
                              dim < drillableElements.Length - 1 &&
                              drillableElements[dim + 1].IsDrilledAsymetrically(fullMdx)))
                         {

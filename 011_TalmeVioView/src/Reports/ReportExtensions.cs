@@ -166,7 +166,7 @@ namespace TalmeVio.View.Reports
 			TalmeVio.Data.ReportDefinition.Member member = de.InitMember(report.Connection, UniqueName);
 			// After hidden levels are skipped, the target level is no longer a direct child, so a
 			// level-based selection is used instead of CHILDREN.
-			MemberSelection selection = (skippedHiddenLevels ? new MemberSelection(member, MemberSelectionType.LEVEL_OR_BELOW, childLevel) : new MemberSelection(member, MemberSelectionType.Children, 0));
+			MemberSelection selection = (skippedHiddenLevels ? new MemberSelection(member, MemberSelectionType.DescendantsToLevel, childLevel) : new MemberSelection(member, MemberSelectionType.Children, 0));
 			dimension.MemberSelections.Add(selection);
 			MemberInfoReader memberInfoReader = new MemberInfoReader();
 			if (mustCreateProps)
@@ -364,12 +364,12 @@ namespace TalmeVio.View.Reports
 				// type vetoes it.
 				switch (sort.Type)
 				{
-					case SortingType.Ascending:
-					case SortingType.Descending:
-					case SortingType.HierarchicalAscending:
-					case SortingType.HierarchicalDescending:
-					case SortingType.CaptionAscending:
-					case SortingType.CaptionDescending:
+					case SortingType.None:
+					case SortingType.Reverse:
+					case SortingType.Hierarchize:
+					case SortingType.MemberKey:
+					case SortingType.Caption:
+					case SortingType.Property:
 						return;
 				}
 				AllowNullMeasure = false;

@@ -54,7 +54,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 {
                     Caption = "xl3_Rank",
                     UniqueName = de.FixMemberName(SmallMultipleChart.Report.Connection, "xl3_Rank", xyzDimension.UniqueName),
-                    AxisToRank = Axes.Measures,
+                    AxisToRank = Axes.Values,
                     RankBy = new Tuple(),
                     RemoveNulls = true
                 };

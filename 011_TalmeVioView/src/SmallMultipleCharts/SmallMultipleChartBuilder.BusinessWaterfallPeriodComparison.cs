@@ -80,7 +80,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                             // Each copy becomes a parallel-period selection for the prior period
                             // of its source.
-                            addedMemberSelection.SelectionType = MemberSelectionType.ParallelPeriod;
+                            addedMemberSelection.SelectionType = MemberSelectionType.LagMember;
                             addedMemberSelection.Offset = new IntVariable(periodLevelNumber);
 
                             memSelCol.Add(addedMemberSelection);
@@ -92,7 +92,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         // that prior and current periods are ordered side by side.
                         Sorting ascFunction = new Sorting()
                         {
-                            Type = SortingType.ParallelPeriodAsc
+                            Type = SortingType.Value
                         };
 
                         // Added prior axis sorting alongside.

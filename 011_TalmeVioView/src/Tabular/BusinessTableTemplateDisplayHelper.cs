@@ -274,7 +274,7 @@ namespace TalmeVio.View.Tabular
 			if (!_tbl.AllowDrilling || (!_tbl.ShowDrillIndicator && !_tbl.IndentDrilledMembers))
 				return;
 
-			var fmtInfo = SerialiserBase.CalculateAxisFormattingInfo(_de, _tbl.Report.Connection, _tbl.Report.Axes[global::TalmeVio.Data.ReportDefinition.Axes.Rows], TalmeVio.Data.ReportDefinition.DrillModes.None);
+			var fmtInfo = SerialiserBase.CalculateAxisFormattingInfo(_de, _tbl.Report.Connection, _tbl.Report.Axes[global::TalmeVio.Data.ReportDefinition.Axes.Rows], TalmeVio.Data.ReportDefinition.DrillModes.NoDrill);
 
 			var helper = new TalmeVio.Data.Formatting.Member();
 

@@ -116,7 +116,7 @@ namespace TalmeVio.Data.Britevio
 
 		public override QueryTypes GetUsableQueryTypes(Connection Conn)
 		{
-			return QueryTypes.TabularSql | QueryTypes.TabularDax | QueryTypes.Multidimensional;
+			return QueryTypes.Sql | QueryTypes.Dax | QueryTypes.Multidimensional;
 		}
 
 		private string GetRootUrl(Connection Conn)
@@ -2073,7 +2073,7 @@ namespace TalmeVio.Data.Britevio
 		private int GetMaxLevel(Connection conn, Dictionary<string, string> props)
 		{
 			var report = new TabularReport { Connection = conn };
-			report.SelectColumns.Add(new TableColumn(props["INC_TABLENAME"], LevelColumnName) { SortOrder = MemberSortOrders.NAME_ASC });
+			report.SelectColumns.Add(new TableColumn(props["INC_TABLENAME"], LevelColumnName) { SortOrder = MemberSortOrders.Ascending });
 			var rdr = new RowsetReader();
 
 			ExecuteQueryReader(report, rdr);
@@ -3381,7 +3381,7 @@ namespace TalmeVio.Data.Britevio
 				var report = new TabularReport
 				{
 					Connection = cloneConn,
-					SelectType = TabularReport.SelectTypes.Rows
+					SelectType = TabularReport.SelectTypes.NoAggregation
 				};
 				var whereColSchema = new TableColumn("TalmeVioMetadata.Hierarchies", "Schema")
 				{
@@ -3682,7 +3682,7 @@ namespace TalmeVio.Data.Britevio
 			}
 
 			// The tenant is read from XL3_TENANT, and indexing throws if it is not set.
-			var cfg = new RelationalConnection(RelationalConnectionType.BritevioDataAccessor, host, conn.Properties["XL3_TENANT"], conn.RequiresPassword.Value)
+			var cfg = new RelationalConnection(RelationalConnectionType.SQLServer, host, conn.Properties["XL3_TENANT"], conn.RequiresPassword.Value)
 			{
 				PromptedUserID = conn.UserID,
 				PromptedPassword = conn.Password

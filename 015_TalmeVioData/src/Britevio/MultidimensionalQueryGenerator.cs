@@ -142,7 +142,7 @@ namespace TalmeVio.Data.Britevio
         Dimension measDim = report.MeasuresDimension;
         switch ( measDim.Dimensions.Axis.ID )
         {
-          case Axes.Headers:
+          case Axes.Filters:
             pivot = false;
             break;
           case Axes.Columns:
@@ -995,7 +995,7 @@ namespace TalmeVio.Data.Britevio
 
       // A dimension on the headers axis is a slicer, so the selected paths are filtered exactly,
       // without the threshold or the merging used for query axes.
-      if (dim.Dimensions.Axis.ID == Axes.Headers)
+      if (dim.Dimensions.Axis.ID == Axes.Filters)
       {
         if (FilterLevelUsingIn(minDep, maxDep))
         {

@@ -48,7 +48,7 @@ namespace TalmeVio.Data.Britevio
 
 			// Only a flat table sends measure filters as plain row filters; any other select type
 			// turns them into aggregate filters applied after grouping.
-			bool showDetails = report.SelectType == TabularReport.SelectTypes.FlatTable;
+			bool showDetails = report.SelectType == TabularReport.SelectTypes.NoAggregation;
 
 			query.showDetails = showDetails;
 
@@ -266,7 +266,7 @@ namespace TalmeVio.Data.Britevio
 					label = dict[ "XL3_COLUMN_CAPTION" ],
 				};
 
-				if ( col.SortOrder == MemberSortOrders.ByKey )
+				if ( col.SortOrder == MemberSortOrders.Selected )
 				{
 					var filter = GetFilter( col );
 

@@ -321,7 +321,7 @@ namespace TalmeVio.Data.OData
 
         private Connection GetConnectionForCache(RelationalConnection Conn)
         {
-            return new Connection(ConnectionType.ODATA, Conn.Server, Conn.Database, null);
+            return new Connection(ConnectionType.OData, Conn.Server, Conn.Database, null);
         }
 
         private List<Dictionary<string, string>> RetrieveTables(RelationalConnection Conn)
@@ -469,7 +469,7 @@ namespace TalmeVio.Data.OData
         public QueryTypes GetUsableQueryTypes(RelationalConnection conn)
         {
             // Only the plain query type is offered for this source.
-            return QueryTypes.Query;
+            return QueryTypes.Relational;
         }
 
         public void CloseConnections()

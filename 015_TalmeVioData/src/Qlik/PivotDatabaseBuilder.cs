@@ -24,7 +24,7 @@ namespace TalmeVio.Data.Qlik
             var db = new Database
             {
                 Type = ConnectionType.QlikSense,
-                StorageMode = StorageModes.Query,
+                StorageMode = StorageModes.Rolap,
                 Name = "Qlik Database",
                 DataSource = new TalmeVio.Data.TabularDefinition.TabularReport() 
                 { 

@@ -572,7 +572,7 @@ namespace TalmeVio.Data.Salesforce
 
         public QueryTypes GetUsableQueryTypes(RelationalConnection conn)
         {
-            return QueryTypes.Collections;
+            return QueryTypes.Collection;
         }
 
         public string GetConnectionString(RelationalConnection conn, bool withCredentials)

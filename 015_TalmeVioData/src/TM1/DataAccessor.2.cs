@@ -355,7 +355,7 @@ namespace TalmeVio.Data.TM1
 
             // Taking one member keeps the query small, since only the axis shape is needed, not
             // the members.
-            selDim.SetFunctions.Add(new TalmeVio.Data.ReportDefinition.Subset() { TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Start, Count = new IntVariable(1) });
+            selDim.SetFunctions.Add(new TalmeVio.Data.ReportDefinition.Subset() { TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Head, Count = new IntVariable(1) });
 
             report.Axes[Axes.Columns].MdxOverride = new StringVariable("{ }");
 

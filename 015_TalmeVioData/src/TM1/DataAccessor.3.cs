@@ -127,11 +127,11 @@ using LumenWorks.Framework.IO.Csv;
 				TalmeVio.Data.ReportDefinition.Subset sub = new TalmeVio.Data.ReportDefinition.Subset();
 				if (start == null)
 				{
-					sub.TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Start;
+					sub.TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Head;
 				}
 				else
 				{
-					sub.TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Custom;
+					sub.TakeFrom = TalmeVio.Data.ReportDefinition.Subset.TakeFromPlaces.Middle;
 					// start and count are narrowed to int. Values above int.MaxValue wrap
 					// silently.
 					sub.Start = new IntVariable((int)((long)start));

@@ -48,7 +48,7 @@ namespace SolreNix.UserControl
 				this.offset.Value = this.MemberSelection.Offset.Value.ToString();
 				// Only RangesAtLevel uses the offset as a level number, so only then is the level
 				// caption looked up for display.
-				if (this.MemberSelection.SelectionType == MemberSelectionType.RangesAtLevel)
+				if (this.MemberSelection.SelectionType == MemberSelectionType.Range)
 				{
 					this.caption.Value = this.DataEngine.GetLevelProp(this.Connection, this.Hierarchy, this.MemberSelection.Offset.Value, "LEVEL_CAPTION");
 				}

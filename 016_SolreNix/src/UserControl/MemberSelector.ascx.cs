@@ -302,12 +302,12 @@ namespace SolreNix.UserControl
 		{
 			lvlcap = lvlcap2 = null;
 
-			if (sel.SelectionType == MemberSelectionType.RangesAtLevel ||
-				  sel.SelectionType == MemberSelectionType.MembersAtLevelRangeExpanded)
+			if (sel.SelectionType == MemberSelectionType.Range ||
+				  sel.SelectionType == MemberSelectionType.RangeBetweenLevels)
 			{
 				lvlcap = this.DataEngine.GetLevelProp(this.Connection, dim.UniqueName, sel.Offset.Value, "LEVEL_CAPTION");
 
-				if (sel.SelectionType == MemberSelectionType.MembersAtLevelRangeExpanded)
+				if (sel.SelectionType == MemberSelectionType.RangeBetweenLevels)
 				{
 					// MembersAtLevelRangeExpanded requires Offset2 to be set; it is the second
 					// level of the range.

@@ -34,7 +34,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
         {
             get
             {
-                return this._sort.Type == SortingType.ValueOrder;
+                return this._sort.Type == SortingType.Value;
             }
         }
 

@@ -505,7 +505,7 @@ namespace TalmeVio.Web.Site.UserControl
                 { "design", smc.Permissions.IsPermissionAllowed(SmallMultiplePermissions.Design) }
             };
             var axes = new List<object>();
-            foreach (Axes ax in new Axes[] { Axes.Columns, Axes.Rows, Axes.Chapters, Axes.Free })
+            foreach (Axes ax in new Axes[] { Axes.Columns, Axes.Rows, Axes.Chapters, Axes.Unused })
             {
                 bool hasselection = false;
                 bool candrill = false;

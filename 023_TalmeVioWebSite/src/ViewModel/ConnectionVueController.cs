@@ -60,8 +60,8 @@ namespace TalmeVio.Web.Site.ViewModel {
 			var types = new List<dynamic>();
 			var ctvm = new TalmeVio.ViewModel.ConnectionViewModelBase(_ctx);
 
-			types.Add(GetConnectionTypeJson(new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ResolverTypes.Private), false));
-			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.ADONet, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ConnectionType.ODBC, TalmeVio.Data.ConnectionType.SharePoint, TalmeVio.Data.ConnectionType.DrillThroughProxy, TalmeVio.Data.ConnectionType.OLAP, TalmeVio.Data.ConnectionType.PowerBiCloud }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
+			types.Add(GetConnectionTypeJson(new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, TalmeVio.Data.RelationalConnectionType.Csv, TalmeVio.Data.ResolverTypes.Private), false));
+			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.AdomdNet, TalmeVio.Data.RelationalConnectionType.Csv, TalmeVio.Data.RelationalConnectionType.ODBC, TalmeVio.Data.RelationalConnectionType.SharePoint, TalmeVio.Data.ConnectionType.TalmeVioDataProxy, TalmeVio.Data.ConnectionType.GenericXmla, TalmeVio.Data.ConnectionType.PowerBiCloud }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
 				types.Add(GetConnectionTypeJson(vm, false));
 
 			return JsonConvert.SerializeObject(types);

@@ -71,7 +71,7 @@ namespace TalmeVio.Data.Lordanor
 
         public override QueryTypes GetUsableQueryTypes(Connection Conn)
         {
-            return QueryTypes.SqlQuery | QueryTypes.MdxQuery;
+            return QueryTypes.Sql | QueryTypes.Mdx;
         }
 
         protected override RequestConfiguration CheckConfig(RequestConfiguration config)

@@ -346,7 +346,7 @@ namespace TalmeVio.Data.Lordanor
                 return Rep.FilterHierarchiesAndMembers;
             }
 
-            var instructions = Rep.Axes[Axes.AxisZ].Dimensions.ToArray();
+            var instructions = Rep.Axes[Axes.Filters].Dimensions.ToArray();
 
             // A custom default member type always goes to the base implementation.
             if (!HasCustomDefaultMemberType(Rep.DefaultMemberType?.Value))

@@ -320,7 +320,7 @@ namespace TalmeVio.Data.Lordanor
         public override void ExecuteDrillthroughReader(Report Report, int? MaxRows, RowsetReaderHandler Handler)
         {
             // Drillback reports are handed off whole and skip the tabular rearrangement below.
-            if (Report.Drillthrough.DrillThroughType == ReportDefinition.Drillthrough.DrillThroughTypes.Drillback)
+            if (Report.Drillthrough.DrillThroughType == ReportDefinition.Drillthrough.DrillThroughTypes.LordanorDrillback)
             {
                 this.ExecuteDrillback(Report, Handler);
                 return;
@@ -386,7 +386,7 @@ namespace TalmeVio.Data.Lordanor
                   .Move(Axes.Rows);
 
             Report.IncludeSessionCalculations = false;
-            Report.LayoutType = Report.LayoutTypes.Tabular;
+            Report.LayoutType = Report.LayoutTypes.Relational;
             Report.Axes[Axes.Columns].NonEmpty = true;
             Report.LayoutOptions.ConvertRowMemberPropertiesToColumns = false;
             Report.LayoutOptions.RowMemberConvertors = Report.Axes[Axes.Columns].Dimensions.Select(dim =>

@@ -10,6 +10,7 @@ namespace TalmeVio.Data.ReportDefinition
         FixedPosition, // linked to a specific position on an axis
         OnlyLinkedMembers,
         OnlyCalculation,
-        LinkedMembersAndCalc
+        LinkedMembersAndCalc,
+        None
     }
 }

@@ -57,6 +57,10 @@ namespace TalmeVio.Data.ReportDefinition
         Bookmark,
         Drilldown,
         DrillUpMember,
-        LevelWithOffset
+        LevelWithOffset,
+        Exclude,
+        Custom,
+        Pop_Up,
+        WhereTotalOlapValueIs
     }
 }

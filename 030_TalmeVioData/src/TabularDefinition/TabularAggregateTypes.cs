@@ -11,6 +11,7 @@ namespace TalmeVio.Data.TabularDefinition
     Maximum,
     Minimum,
     CountA,
-    DistinctCount
+    DistinctCount,
+    None
   }
 }

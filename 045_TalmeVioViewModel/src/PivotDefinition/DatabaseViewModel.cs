@@ -360,7 +360,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
                 switch (Database.Type)
                 {
-                    case ConnectionType.Native:
+                    case ConnectionType.PivotTable:
                         return Database.StorageMode == StorageModes.Molap
                             ? TypeAndStorageModes.PivotTableMolap
                             : TypeAndStorageModes.PivotTableRolap;
@@ -383,12 +383,12 @@ namespace TalmeVio.ViewModel.PivotDefinition
                         switch (value.Value)
                         {
                             case TypeAndStorageModes.PivotTableMolap:
-                                Database.Type = ConnectionType.Native;
+                                Database.Type = ConnectionType.PivotTable;
                                 Database.StorageMode = StorageModes.Molap;
 
                                 break;
                             case TypeAndStorageModes.PivotTableRolap:
-                                Database.Type = ConnectionType.Native;
+                                Database.Type = ConnectionType.PivotTable;
                                 Database.StorageMode = StorageModes.Rolap;
 
                                 break;

@@ -64,14 +64,14 @@ namespace TalmeVio.ViewModel.ReportDefinition
         {
             // Feeding is on only when the Columns axis uses CartesianProduct. The Rows mode is
             // written on every set but never read here.
-            get => Report.Axes[Axes.Columns].SetCombinationMode == AxisSetCombinationModes.CartesianProduct;
+            get => Report.Axes[Axes.Columns].SetCombinationMode == AxisSetCombinationModes.LinkedThroughAxis;
             set
             {
                 // Compares against the getter, so the setter does nothing and raises no
                 // notification when the Columns mode already matches.
                 if (FeedResults != value)
                 {
-                    AxisSetCombinationModes a = value ? AxisSetCombinationModes.CartesianProduct : AxisSetCombinationModes.CrossJoin;
+                    AxisSetCombinationModes a = value ? AxisSetCombinationModes.LinkedThroughAxis : AxisSetCombinationModes.Standalone;
                     // Both axes always get the same mode. Setting only one would let the Rows axis
                     // combine differently from what FeedResults reports.
                     Report.Axes[Axes.Columns].SetCombinationMode = Report.Axes[Axes.Rows].SetCombinationMode = a;
@@ -544,7 +544,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             // The Vue picker is used for Vue connections unless Shift is the only modifier key
             // held. Shift forces the generic picker.
             var toReturn = FormExtensions.ShowDialog<ICubeViewPicker, IVueCubeViewPicker>(
-                Report.Connection.Type == ConnectionType.Vue && System.Windows.Forms.Control.ModifierKeys != System.Windows.Forms.Keys.Shift,
+                Report.Connection.Type == ConnectionType.Dorrilia && System.Windows.Forms.Control.ModifierKeys != System.Windows.Forms.Keys.Shift,
                 f => f.SetOlapContext(Report.Connection),
                 f =>
                 {

@@ -1080,7 +1080,7 @@ namespace TalmeVio.ViewModel.Utility
             {
                 switch (connection2.Type)
                 {
-                    case RelationalConnectionType.Custom:
+                    case RelationalConnectionType.OleDB:
                     case RelationalConnectionType.DatabricksCloud:
                         break;
                     case RelationalConnectionType.Databricks:
@@ -1095,8 +1095,8 @@ namespace TalmeVio.ViewModel.Utility
                         resource = null;
                         return true;
                     case RelationalConnectionType.Snowflake:
-                    case RelationalConnectionType.Dorrilia:
-                    case RelationalConnectionType.AmazonEMR:
+                    case RelationalConnectionType.LordanorRelational:
+                    case RelationalConnectionType.HDInsight:
                         type = WebAuthenticationTypes.DatabricksToken;
                         endpoint = null;
                         resource = null;
@@ -1120,7 +1120,7 @@ namespace TalmeVio.ViewModel.Utility
                     resource = _de.GetSecurityTokenResource(conn);
                     return true;
                 case ConnectionType.PowerBiCloud:
-                case ConnectionType.PowerBIPremium:
+                case ConnectionType.PowerBiCloudXmla:
                     type = WebAuthenticationTypes.AzureActiveDirectory;
                     endpoint = null;
                     resource = _de.GetSecurityTokenResource(conn);

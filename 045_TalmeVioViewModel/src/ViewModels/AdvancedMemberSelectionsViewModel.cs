@@ -96,7 +96,7 @@ namespace TalmeVio.ViewModel.ViewModels
       /// </summary>
       public bool IsQlik => Report?.Connection.Type.IsQlik() == true;
 
-      public bool IsBritevio => Report?.Connection?.Type == ConnectionType.TalmeVioBritevio;
+      public bool IsBritevio => Report?.Connection?.Type == ConnectionType.Britevio;
 
       public bool UseBritevioUI => IsBritevio && Dimension?.IsAttribute == true;
 

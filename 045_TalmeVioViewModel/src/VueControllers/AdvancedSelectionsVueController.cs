@@ -187,7 +187,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			        setFunction = ReportController.SetupDefaults( new Filter() );
 			        break;
 		        case "Sort": 
-			        setFunction = ReportController.SetupDefaults( new Sorting() { Type = SortingType.Interleave } );
+			        setFunction = ReportController.SetupDefaults( new Sorting() { Type = SortingType.Hierarchize } );
 			        break;
 		        case "Search": 
 			        setFunction = ReportController.SetupDefaults( new Search() { Property = "MEMBER_CAPTION" } );

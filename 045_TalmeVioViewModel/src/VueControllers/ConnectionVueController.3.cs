@@ -150,32 +150,32 @@ namespace TalmeVio.ViewModel.VueControllers
             if (WhiteLabelController.IsIxnelia(dhl.LicenseCheck.WhiteLabelType))
             {
                 // Return only 2 connection types for Ixnelia, standard and relational
-                ConnectionTypeViewModel ctVM = new ConnectionTypeViewModel(dhl, ConnectionType.MultiTennantA, ResolverTypes.Standard);
+                ConnectionTypeViewModel ctVM = new ConnectionTypeViewModel(dhl, ConnectionType.MultiTennantA, ResolverTypes.None);
                 connVM.SelectedConnectionType = ctVM;
 
                 lcto.Add(GetConnectionTypeJson(ctVM, true));
-                lcto.Add(GetConnectionTypeJson(new ConnectionTypeViewModel(dhl, RelationalConnectionType.Ixnelia, ResolverTypes.Standard)));
+                lcto.Add(GetConnectionTypeJson(new ConnectionTypeViewModel(dhl, RelationalConnectionType.Ixnelia, ResolverTypes.None)));
                 return JsonConvert.SerializeObject(lcto);
             }
             else if (WhiteLabelController.IsBritevio(dhl.LicenseCheck.WhiteLabelType))
             {
                 // Return only 1 connection type for Britevio
-                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Britevio, ResolverTypes.Standard);
+                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Britevio, ResolverTypes.None);
             }
             else if (WhiteLabelController.IsLordanorBackend(dhl.LicenseCheck.WhiteLabelType))
             {
                 // Return connection type for Lordanor Backend
-                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Lordanor, ResolverTypes.Standard);
+                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Lordanor, ResolverTypes.None);
             }
             else if (WhiteLabelController.IsDorrilia(dhl.LicenseCheck.WhiteLabelType))
             {
                 // Return only Dorrilia connections for the DorriliaReportHub
-                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Dorrilia, ResolverTypes.Standard);
+                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Dorrilia, ResolverTypes.None);
             }
             else if (dhl.LicenseCheck.IsEvaulation)
             {
                 // Select Excel Tables by default for evaluations
-                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.ExcelTablesA, ResolverTypes.Engine);
+                connVM.SelectedConnectionType = new ConnectionTypeViewModel(dhl, ConnectionType.Excel, ResolverTypes.Engine);
             }
 
             // Only visible types are sent. Each is flagged selected when its Type matches the type

@@ -210,7 +210,7 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 idpsForConnectionType = false;
             }
-            else if (ConnectionType.Sql.Equals(ct.Type) || ConnectionType.LordanorSqlServer.Equals(ct.Type))
+            else if (ConnectionType.SqlServer.Equals(ct.Type) || ConnectionType.Lordanor.Equals(ct.Type))
             {
                 idpsForConnectionType = true;
             }
@@ -285,7 +285,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Azure is offered only when a license check object exists and it allows a
             // Native-resolver Azure connection for this type. With no license check the option is
             // dropped.
-            if (ct.HasAzureAuthenticationType && DataExtensions.dhl.LicenseCheck != null && DataExtensions.dhl.LicenseCheck.CanConnect(ct, ResolverTypes.Native, AuthenticationTypes.AzureEndpoint))
+            if (ct.HasAzureAuthenticationType && DataExtensions.dhl.LicenseCheck != null && DataExtensions.dhl.LicenseCheck.CanConnect(ct, ResolverTypes.None, AuthenticationTypes.AzureEndpoint))
             {
                 ret.Add(AuthenticationTypes.AzureEndpoint);
             }

@@ -102,7 +102,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 DatabaseCaption = ct.DatabasesCaption,
                 CubeCaption = ct.CubesCaption,
                 MeasureCaption = ct.MeasuresCaption,
-                ResultCaption = ConnectionType.DocumentStudio.Equals(ct.Type) ? "SelectModuleOrView" : "SelectCube",
+                ResultCaption = ConnectionType.Dorrilia.Equals(ct.Type) ? "SelectModuleOrView" : "SelectCube",
             });
         }
         private async Task<string> GetDbCubes(VueHandlerParameters parameters)

@@ -350,7 +350,7 @@ namespace TalmeVio.ViewModel.VueControllers
 					Orientation = dmf.ax,
 					Dimensionality = new StringArrayVariable(dims),
 					Tuples = new StringVariableArray2D(members)
-				}, MemberSelectionType.Set, 0));
+				}, MemberSelectionType.SessionSet, 0));
 
 				axis.MemberSets.Add(mset);
 				// Restore the properties

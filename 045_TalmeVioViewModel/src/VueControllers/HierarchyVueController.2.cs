@@ -25,13 +25,13 @@ namespace TalmeVio.ViewModel.VueControllers
 
             // Only the first ReverseHierarchy sorting is taken into account. It wraps the other
             // set functions, so the dimension's functions are nested inside it.
-            Sorting existingReversedHierarchy = h.SetFunctions.OfType<Sorting>().FirstOrDefault(s => s.Type == TalmeVio.Data.ReportDefinition.SortingType.ReverseHierarchy);
+            Sorting existingReversedHierarchy = h.SetFunctions.OfType<Sorting>().FirstOrDefault(s => s.Type == TalmeVio.Data.ReportDefinition.SortingType.Reverse);
 
             if((bool)dim.hierarchize)
             {
                 if(existingReversedHierarchy == null)
                 {
-                    var newSorting = new TalmeVio.Data.ReportDefinition.Sorting() { Type = TalmeVio.Data.ReportDefinition.SortingType.ReverseHierarchy };
+                    var newSorting = new TalmeVio.Data.ReportDefinition.Sorting() { Type = TalmeVio.Data.ReportDefinition.SortingType.Reverse };
                     // The existing set functions move inside the new sorting, keeping their order,
                     // so that the sorting becomes the only top-level function.
                     newSorting.SetFunctions.AddRange(h.SetFunctions);

@@ -216,7 +216,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				DIMTYPE = d.DimensionType,
 				selections = selections,
 				isReversed = d.DrillHierarchyReversed,
-				isTopBottom = d.SetFunctions.OfType<Sorting>().Any(s => s.Type == SortingType.TopBottom),
+				isTopBottom = d.SetFunctions.OfType<Sorting>().Any(s => s.Type == SortingType.Value),
 				isHidden = !d.Visible,
 				aggFunc = d.AggregateFunction,
 				drilled = d.DrilledMembers.Union(d.DrilledMembersAsym).Select(m => new { un = m.UniqueName, lvl = m.Level }),
@@ -270,7 +270,7 @@ namespace TalmeVio.ViewModel.VueControllers
 							// In asymmetric recursive mode every asymmetric drill entry for this
 							// member is removed directly; the level looked up above is not used on
 							// this path.
-							if (report.DrillMode == DrillModes.AsymmetricRecursive)
+							if (report.DrillMode == DrillModes.Asymmetric)
 							{
 								dimension.DrilledMembersAsym.RemoveAll(mem => mem.UniqueName == un);
 							}

@@ -106,7 +106,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
 				// A fixed list always uses Linear with offset 0 and ignores the sent type and
 				// offsets.
-				r = new MemberSelection(selectionItem, MemberSelectionType.Linear, 0);
+				r = new MemberSelection(selectionItem, MemberSelectionType.Range, 0);
 			}
 			else
 			{

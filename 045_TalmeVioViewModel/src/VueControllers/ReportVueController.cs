@@ -342,7 +342,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
 				// A missing or false feedresults means Nest. Both row and column axes always share
 				// the same mode.
-				AxisSetCombinationModes combinationMode = repstuff.repdef.feedresults != null && (bool)repstuff.repdef.feedresults ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Nest;
+				AxisSetCombinationModes combinationMode = repstuff.repdef.feedresults != null && (bool)repstuff.repdef.feedresults ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Standalone;
 				report.Axes[Axes.Columns].SetCombinationMode = report.Axes[Axes.Rows].SetCombinationMode = combinationMode;
 
 				foreach (dynamic axis in repstuff.repdef.axes)

@@ -408,7 +408,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				TalmeVio.Data.ReportDefinition.Report rep = ctrl.GetReport();
 				if ( rep != null && rep.TryFindDimension(_de.GetMemberProp( rep.Connection, member, "HIERARCHY_UNIQUE_NAME"), out var d ) )
 				{
-					GridMemberCell memCell = new GridMemberCell(d.Dimensions.Axis.ID, d.Dimensions.IndexOf(d), -1, member, MemberInfo.MemberTypes.MemberOrMeasure);
+					GridMemberCell memCell = new GridMemberCell(d.Dimensions.Axis.ID, d.Dimensions.IndexOf(d), -1, member, MemberInfo.MemberTypes.Member);
 					List<GridMemberCell> cells = new List<GridMemberCell> { memCell };
 					Drill(drillup, ctrl, rep, cells, a);
 				}
@@ -426,7 +426,7 @@ namespace TalmeVio.Web.Mvc.Controller
 					// Undo for drill-within-data restores the saved member selections. For any
 					// other drill mode, undo runs the same drill again instead, so it acts as a
 					// toggle that reverses itself.
-					if ( rep.DrillMode == DrillModes.DrillWithinData )
+					if ( rep.DrillMode == DrillModes.Into )
 						SetDimensionMemberSelections( ctrl, rep, oldSelections ) ;
 					else
 						DrillExec( drillup, ctrl, rep, cells ) ;
@@ -442,7 +442,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			IEnumerable<Dimension> changedHiers ;
 			// Drill up is honoured only in DrillWithinData mode. In every other mode a drill-up
 			// request falls through to an ordinary DrillMembers call.
-			if ( drillup && rep.DrillMode == DrillModes.DrillWithinData )
+			if ( drillup && rep.DrillMode == DrillModes.Into )
 				changedHiers = _rc.DrillMembersUp( cells ) ;
 			else
 				changedHiers = _rc.DrillMembers( cells ) ;
@@ -529,7 +529,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			bool foundDrillTo = TryFindHierarchy( dapHiers, drillToHierarchy, out foundAxis, out hierIndex ) ;
 			if ( curmemberagain == null )
 			{
-				if ( !foundDrillTo || foundAxis == Axes.Measures )
+				if ( !foundDrillTo || foundAxis == Axes.Values )
 				{
 					// if we're simply 'rolling up' a filter with a single selection that is not visible, then drill into that
 					//  Measures are a special case because if they get drilled into, that implies that we want them on rows, however when there are multiple filter selections
@@ -547,7 +547,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			}
 
 			MemberSelectionCollection selections = new MemberSelectionCollection( "" );
-			selections.AddRange( curmemberagain.Select( m => new MemberSelection( _de.InitMember( conn, m ), MemberSelectionType.ToLevel, drillToLevel ) ) ) ;
+			selections.AddRange( curmemberagain.Select( m => new MemberSelection( _de.InitMember( conn, m ), MemberSelectionType.DescendantsToLevel, drillToLevel ) ) ) ;
 			HierarchyInfo newDrillToHier = new HierarchyInfo( drillToHierarchy, false, selections );
 
 			if ( foundDrillTo )
@@ -565,7 +565,7 @@ namespace TalmeVio.Web.Mvc.Controller
 						HierarchyInfo measInfo = new HierarchyInfo( _de.GetCubeProp( conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME" ), false );
 						dapHiers[ foundAxis ].Add( measInfo );
 					}
-					else if ( foundAxis2 == Axes.Measures || foundAxis2 == Axes.Filters )
+					else if ( foundAxis2 == Axes.Values || foundAxis2 == Axes.Filters )
 					{
 						HierarchyInfo swapInfo = dapHiers[ foundAxis2 ][ hierIndex2 ];
 						dapHiers[ foundAxis2 ].RemoveAt(hierIndex2);
@@ -804,7 +804,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
 			foreach ( Axes ax in axes )
 			{
-				if ( ax == Axes.Measures )
+				if ( ax == Axes.Values )
 					continue ;
 
 				// SetupAxes is setup to treat not found by clearing out the hierarchies on the applicable axis
@@ -824,7 +824,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				if ( !TalmeVio.Collections.IList.Equals((axinstance.Dimensions.Count == 0) ? null : axinstance.Dimensions.Select(h => h.UniqueName).ToArray(), axDims))
 				{
 					while (axinstance.Dimensions.Count > 0)
-						axinstance.Dimensions[ 0 ].Move( Axes.Measures ) ;
+						axinstance.Dimensions[ 0 ].Move( Axes.Values ) ;
 					if ( axDims != null )
 						foreach ( string newh in axDims )
 							rep.FindDimension( newh ).Move( ax ) ;
@@ -848,7 +848,7 @@ namespace TalmeVio.Web.Mvc.Controller
 						// The Measures axis is not rearranged by SetupAxes, so its hierarchies are
 						// looked up by name. Every other axis is indexed by position and assumes
 						// SetupAxes has already aligned it.
-						Dimension dimension = ax == Axes.Measures ? rep.FindDimension(r.UniqueName) : axinstance.Dimensions[i];
+						Dimension dimension = ax == Axes.Values ? rep.FindDimension(r.UniqueName) : axinstance.Dimensions[i];
 
 						if ( ax == Axes.Filters )
 						{

@@ -367,7 +367,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         dim.MemberSelections.Clear();
                         // The dimension's member selection becomes the expression held in its
                         // parameter cell, replacing any earlier selection.
-                        dim.MemberSelections.Add(new MemberSelection(new RangeSelectionItem(endrng), MemberSelectionType.Expression));
+                        dim.MemberSelections.Add(new MemberSelection(new RangeSelectionItem(endrng), MemberSelectionType.Text));
                         endrng = endrng.Offset(1);
                     }
                 }

@@ -464,7 +464,7 @@ namespace TalmeVio.Web.Mvc.Controller
             // before it replaces the dimension's selection.
             string name = this.DataEngine.FixMemberName(g.Report.Connection, gp.Value, gp.Hierarchy);
             var dim = g.Report.FindDimension(gp.Hierarchy);
-            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Replace);
+            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Member);
         }
         private void ApplyCellParameter(Model.CellParameter cp)
         { 

@@ -376,7 +376,7 @@ namespace TalmeVio.Web.Mvc.Controller
         public void ToggleGrouping(ReportDefinition.Axes axis, int index)
         {
             // Columns are described by their letter, and rows by their 1-based number.
-            Action action = CreateAction("Toggle grouping " + (axis == ReportDefinition.Axes.Column ? TalmeVio.SpreadsheetCommon.ColumnLetter(index) : (index + 1).ToString()));
+            Action action = CreateAction("Toggle grouping " + (axis == ReportDefinition.Axes.Columns ? TalmeVio.SpreadsheetCommon.ColumnLetter(index) : (index + 1).ToString()));
             ToggleGrouping(axis, index, action);
             ExecuteAndAddAction(action);
         }
@@ -399,7 +399,7 @@ namespace TalmeVio.Web.Mvc.Controller
         private void ToggleGroupingExec(ReportDefinition.Axes axis, int index)
         {
             WebSheet ws = Book.ActiveWebSheet;
-            if (axis == ReportDefinition.Axes.Column) 
+            if (axis == ReportDefinition.Axes.Columns) 
             {
                 ws.ToggleColumnGroupingVisibility(index);
             }
@@ -436,8 +436,8 @@ namespace TalmeVio.Web.Mvc.Controller
             // Outline.ShowLevels takes the row levels first and the column levels second, and 0
             // leaves that axis unchanged. A column-axis request therefore goes into the first
             // argument. Level is zero-based, so level 0 shows outline level 1.
-            int rowLevel = axis == ReportDefinition.Axes.Column ? level + 1 : 0;
-            int colLevel = axis == ReportDefinition.Axes.Column ? 0 : level + 1;
+            int rowLevel = axis == ReportDefinition.Axes.Columns ? level + 1 : 0;
+            int colLevel = axis == ReportDefinition.Axes.Columns ? 0 : level + 1;
 
             Book.ActiveWebSheet.Worksheet.Outline.ShowLevels(colLevel, rowLevel);
         }

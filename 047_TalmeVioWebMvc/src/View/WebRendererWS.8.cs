@@ -39,7 +39,7 @@ namespace TalmeVio.Web.Mvc.View
 			Axes[] axes;
 			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
-				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
+				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections, Axes.Chapters };
 				inputType = this.HasInputs(smallmult.Report, "smallmultiple", smallmult.Title, axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
@@ -118,7 +118,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections };
 				return this.HasInputs(tree.Report, "treemap", tree.Caption, axes);
 			}
 			else if (tree.DataSourceType == DataSourceTypes.TableQuery)
@@ -721,7 +721,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections, Axes.Chapters };
 				this.GatherInputs(smallmult, item, inputType, () => this.Book.SmallMultipleChartChanged(smallmult), axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
@@ -783,7 +783,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections };
 				DependentItem item = null;
 				this.GatherInputs(tree, item, inputType, () => this.Book.TreemapChanged(tree), axes);
 			}

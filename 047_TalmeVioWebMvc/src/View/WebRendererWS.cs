@@ -612,7 +612,7 @@ namespace TalmeVio.Web.Mvc.View
 			{
 				foreach (var conn in conns)
 				{
-					if (conn.Type == ConnectionType.WebRepository)
+					if (conn.Type == ConnectionType.Repository)
 					{
 						// A ticket replaces the password only for web repository connections that
 						// authenticate by calling a URL with a ticket.
@@ -677,8 +677,8 @@ namespace TalmeVio.Web.Mvc.View
 				// these connections get a user name written and require no password
 				switch (conn.Type)
 				{
-					case ConnectionType.RDBRelationship:
-					case ConnectionType.Olap:
+					case ConnectionType.GenericCom:
+					case ConnectionType.GenericOdbo:
 					case TalmeVio.Data.ConnectionType.AnalysisServicesCom:
 					case TalmeVio.Data.ConnectionType.AnalysisServices:
 					case ConnectionType.AnalysisServicesAzure:

@@ -89,7 +89,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			{
 				case MemberSelectionType.Custom:
 				case MemberSelectionType.CustomNoDefault:
-				case MemberSelectionType.MicroChart:
+				case MemberSelectionType.CustomChart:
 				case MemberSelectionType.Pop_Up:
 					return false;
 			}

@@ -57,7 +57,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 // The button checks itself on click, so Checked already holds the new state when
                 // this runs.
-                var mode = butToggleSetFunctionLink.Checked ? AxisSetCombinationModes.Combined : AxisSetCombinationModes.Uncombined;
+                var mode = butToggleSetFunctionLink.Checked ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Standalone;
                 Report.Axes.ForEach(ax => ax.SetCombinationMode = mode);
             }
         }
@@ -183,7 +183,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     // The combine toggle reflects only the rows axis, while a click writes the
                     // mode to every axis; axes set to different modes elsewhere show the rows
                     // state here.
-                    butToggleSetFunctionLink.Checked = Report.Axes[Axes.Rows].SetCombinationMode == AxisSetCombinationModes.Combined;
+                    butToggleSetFunctionLink.Checked = Report.Axes[Axes.Rows].SetCombinationMode == AxisSetCombinationModes.Cross;
                     UpdateFavorites();
                     UpdateConnections();
                 }

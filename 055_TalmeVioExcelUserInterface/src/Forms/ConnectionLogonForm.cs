@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
     {
       // For legacy Greenplum with Windows auth and prompting, a blank prompted user ID is
       // prefilled from saved user names. An empty saved name leaves it blank.
-      if ((oConn.Type == RelationalConnectionType.OLEDB_LEGACY_GREENPLUM) && oConn.PromptCredentials && oConn.AuthenticationType == AuthenticationTypes.Windows && oConn.PromptedUserID.IsNullOrEmpty())
+      if ((oConn.Type == RelationalConnectionType.PivotalHD) && oConn.PromptCredentials && oConn.AuthenticationType == AuthenticationTypes.Windows && oConn.PromptedUserID.IsNullOrEmpty())
       {
         string savedName = wbs.UserSettings.UserNames[oConn];
         if (!savedName.IsNullOrEmpty())

@@ -418,7 +418,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_grid.Report.ConvertToNullOperator = new ComparisonOperatorVariable(ReplaceZeroWithNull ? ComparisonOperators.EqualTo : ComparisonOperators.None);
 
 			// Unchecked always means Concatenate on both axes, not the previous mode.
-			var scm = SetFunctionLink ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Concatenate;
+			var scm = SetFunctionLink ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Standalone;
 			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].SetCombinationMode =
 						_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].SetCombinationMode = scm;
 

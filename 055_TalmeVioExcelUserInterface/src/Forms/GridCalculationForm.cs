@@ -137,10 +137,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 case LinkedMemberType.Member:
                     this.radioInsertMember.Checked = true;
                     break;
-                case LinkedMemberType.AtEnd:
+                case LinkedMemberType.EndPosition:
                     this.radioInsertAtEnd.Checked = true;
                     break;
-                case LinkedMemberType.Position:
+                case LinkedMemberType.FixedPosition:
                     this.radioInsertAt.Checked = true;
                     break;
             }
@@ -230,7 +230,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                         }
 
                         break;
-                    case Data.MemberInfo.MemberTypes.Calculation:
+                    case Data.MemberInfo.MemberTypes.ClientCalculation:
                         var calc = oGrid.Report.ClientCalculatedMembers[attach.UniqueName];
                         this.listAttached.Items.Add(calc, this.m_oCalc.LinkedMembers.Contains(attach.UniqueName));
                         break;
@@ -333,11 +333,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             if (this.radioInsertAtEnd.Checked)
             {
-                this.m_oCalc.LinkedMemberType = LinkedMemberType.AtEnd;
+                this.m_oCalc.LinkedMemberType = LinkedMemberType.EndPosition;
             }
             else if (this.radioInsertAt.Checked)
             {
-                this.m_oCalc.LinkedMemberType = LinkedMemberType.Position;
+                this.m_oCalc.LinkedMemberType = LinkedMemberType.FixedPosition;
 
                 int intIndex = (int)this.numInsertAt.Value;
 

@@ -221,7 +221,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				_levelCombo.UniqueName = _workbookSet.DataEngine.GetHierLevels(_connection, _hierarchyCombo.UniqueName).OrderBy(lvl => Convert.ToInt32(lvl["LEVEL_NUMBER"])).Last()["LEVEL_UNIQUE_NAME"];
 				// The selection-type list is reset for each hierarchy, starting at the Levels type
 				// with 0.
-				ddlbSelType.InitMemberSelectionDDLB(new MemberSelection(new CurrentMember(), MemberSelectionType.Levels, 0), _workbookSet, _workbook, _connection, false, false, _hierarchyCombo.UniqueName);
+				ddlbSelType.InitMemberSelectionDDLB(new MemberSelection(new CurrentMember(), MemberSelectionType.Level, 0), _workbookSet, _workbook, _connection, false, false, _hierarchyCombo.UniqueName);
 			}
 		}
 

@@ -375,7 +375,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     {
                         _newSetButton.Enabled = _newScriptButton.Enabled = false;
                     }
-                    bool isSql = conn.Type == ConnectionType.SQLServerAnalysis;
+                    bool isSql = conn.Type == Data.ConnectionType.SqlServer;
                     _newDaxMeasureButton.Image = GetDaxCalcImage(conn);
                     _newDaxMeasureButton.Text = _newDaxMeasureButton.ToolTipText = TextResources.GetString(isSql ? "sessCalcNewSqlMeasure" : "sessCalcNewDaxMeasure");
                     // The wizard follows the member button before the script check below, which
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static Bitmap GetDaxCalcImage(TalmeVio.Data.Connection conn)
         {
-            return conn?.Type == ConnectionType.SQLServerAnalysis ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
+            return conn?.Type == Data.ConnectionType.SqlServer ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
         }
 
         private static Image GetImageForCalculation(TalmeVio.Data.Connection conn, SessionCalculationType calculationType)

@@ -106,7 +106,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// is filled.
 			return (ddlbType.SelectedItem != null)
 				? DropDownWrapperItemHelper.GetSelectedValue<RelationalConnectionType>(ddlbType)
-				: RelationalConnectionType.MSSQL2000;
+				: RelationalConnectionType.SQLServer7x_OLEDB;
 		}
 
 		#region Public interface
@@ -131,8 +131,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				RelationalConnectionType type = GetConnType();
 				switch (type)
 				{
-					case RelationalConnectionType.Custom:
-					case RelationalConnectionType.ODBCCustom:
+					case RelationalConnectionType.OleDB:
+					case RelationalConnectionType.ODBC:
 						// With a range, the returned variable is bound to the range rather than to
 						// its current text. Without one, the typed text is captured as a fixed
 						// string.
@@ -150,7 +150,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		private string GetODBCConnectionString()
 		{
 			RelationalConnectionType type = GetConnType();
-			if(type == RelationalConnectionType.ODBCCustom)
+			if(type == RelationalConnectionType.ODBC)
 			{
 				return rngCustom.IsRange ? rngCustom.Range.Text : rngCustom.Text;
 			}
@@ -191,7 +191,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 
 			// Special cases - get connection strings stored in workbook
-			if (type == RelationalConnectionType.Custom)
+			if (type == RelationalConnectionType.OleDB)
 			{
 				return rngCustom.IsRange ? rngCustom.Range.Text : rngCustom.Text;
 			}
@@ -200,11 +200,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
 					cb.Provider = "SQLOLEDB";
 					break;
 
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer:
 					cb.Provider = "SQLNCLI10";
 					break;
 
@@ -268,13 +268,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
 					ddlbAuthType.Items.AddRange(new object[] { "Windows Authentication", "SQL Server Authentication" });
 					ddlbAuthType.SelectedIndex = 0;
 					ddlbAuthType.Visible = true;
 					break;
 
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer:
 					ddlbAuthType.Visible = false;
 					break;
 
@@ -304,8 +304,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					panMySQL.Visible = true;
 					break;
 
-				case RelationalConnectionType.Custom:
-				case RelationalConnectionType.ODBCCustom:
+				case RelationalConnectionType.OleDB:
+				case RelationalConnectionType.ODBC:
 					ddlbAuthType.Visible = false;
 
 					pnlCustom.Visible = true;
@@ -417,8 +417,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// Rebuild our syntax object for the soon to be joined database
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
+				case RelationalConnectionType.SQLServer:
 					return new MSSQLSyntaxProvider();
 				case RelationalConnectionType.Access:
 					return new MSAccessSyntaxProvider();
@@ -429,7 +429,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					return new MySQLSyntaxProvider();
 
 				case RelationalConnectionType.PostgreSQL:
-				case RelationalConnectionType.ODBCPostgreSQL:
+				case RelationalConnectionType.AmazonRedshift:
 					return new PostgreSQLSyntaxProvider();
 
 				default:

@@ -601,7 +601,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             switch (_connection.Type)
             {
-                case RelationalConnectionType.AQTDatabase:
+                case RelationalConnectionType.AmazonRedshift:
                 case RelationalConnectionType.PostgreSQL:
                     metadataProvider = new PostgreSQLMetadataProvider();
                     newConnection = connection;

@@ -82,7 +82,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             report.Axes[Axes.Rows].NonEmpty = true;
 
-            var colAxis = report.Axes[Axes.Other].Dimensions;
+            var colAxis = report.Axes[Axes.Relational].Dimensions;
 
             // Hierarchies leave the Other axis sorted by dimension caption, then hierarchy
             // caption. The available list is later built from the None axis.
@@ -129,14 +129,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 // The measures hierarchy is found by a cube property and forced onto the measure
                 // axis on every repopulate, whichever list it was dropped into.
                 var measuresHier = Table.Report.FindDimension(_workbookSet.DataEngine.GetCubeProp(_connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME"));
-                measuresHier.Move(Axes.Measure);
+                measuresHier.Move(Axes.Values);
                 _measuresControl.InitDimension(_workbookSet, _workbook, _connection, measuresHier, Table.Report, Table, false, true, true);
 
                 // Each list gets a ToList copy of its axis, so later moves do not change the list
                 // it was given.
                 _unusedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Unused].Dimensions.ToList());
                 _selectedHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Rows].Dimensions.ToList());
-                _whereHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Other].Dimensions.ToList());
+                _whereHierarchies.SetContext(_workbookSet, _workbook, _connection, Table.Report, Table, Table.Report.Axes[Axes.Relational].Dimensions.ToList());
 
             }
             finally
@@ -161,7 +161,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 }
                 else if (PopulateControl == _whereHierarchies)
                 {
-                    axis = Axes.Other;
+                    axis = Axes.Relational;
                 }
                 // The hierarchies are copied to an array before moving, because each Move changes
                 // the axis collections that the lists are built from.

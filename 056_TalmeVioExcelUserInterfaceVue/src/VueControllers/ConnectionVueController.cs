@@ -301,7 +301,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             // defType keeps its default unless the relational check above ran and succeeded, so a
             // data mashup is only recognised while a connection is already open.
-            if (defType == RelationalConnectionType.DataMashup)
+            if (defType == RelationalConnectionType.JoinedTable)
             {
                 ConnectionViewModelBase dmConn = GetDataMashup(conn);
                 // The mashup is added without awaiting and is not stored in recent connections,

@@ -172,7 +172,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 				// non-measure types, so switching a calculation to Measure drops its dimension
 				// links; entries with an empty hierarchy name are skipped.
 				calc.Calculation.LinkedDimensions.Clear();
-				if (calc.Calculation.LinkedMemberType != LinkedMemberType.Measure)
+				if (calc.Calculation.LinkedMemberType != LinkedMemberType.Member)
 				{
 					foreach (var attachedToDimension in data.linkedDimensions)
 					{

@@ -159,7 +159,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                                 isIncluded = false,
                                 isCalculatedMeasure = false
                             },
-                            selectionType = MemberSelectionType.Selection,
+                            selectionType = MemberSelectionType.Member,
                             offset = new
                             {
                                 value = 0

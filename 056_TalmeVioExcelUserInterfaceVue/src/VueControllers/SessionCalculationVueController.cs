@@ -140,7 +140,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     _queryTypes = dhl.DataEngine.GetUsableQueryTypes(_selectedConnection);
     // The tabular picker only gets the connection when the provider supports tabular queries, and
     // it keeps its previous connection otherwise.
-    if (_queryTypes.HasFlag(QueryTypes.Tabular))
+    if (_queryTypes.HasFlag(QueryTypes.Dax))
     {
       _tabularObjectPicker.Connection = _selectedConnection;
     }
@@ -532,7 +532,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
         return true;
       }
 
-      return _queryTypes.HasFlag(QueryTypes.Tabular);
+      return _queryTypes.HasFlag(QueryTypes.Dax);
     }
   }
 
@@ -541,7 +541,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     DatabaseCapabilities.Capabilities.AllowEditFrom |
     DatabaseCapabilities.Capabilities.AllowEditMDX));
 
-  public bool IsSql => _selectedConnection != null && _selectedConnection.Type == ConnectionType.SQL;
+  public bool IsSql => _selectedConnection != null && _selectedConnection.Type == ConnectionType.SqlServer;
 
   private string AddNewCalc(Dictionary<string, string> query)
   {

@@ -182,7 +182,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 }
                 else if (Query.Connection != null)
                 {
-                    if (Query.Connection.Type == ConnectionType.SQLServer
+                    if (Query.Connection.Type == ConnectionType.SqlServer
                         || Query.Connection.Type == ConnectionType.Lordanor)
                         Query.RelationalConnection = null;
                 }
@@ -250,9 +250,9 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             switch (conn.Type)
             {
                 case RelationalConnectionType.Excel:
-                case RelationalConnectionType.Text:
+                case RelationalConnectionType.Csv:
                 case RelationalConnectionType.ODBC:
-                case RelationalConnectionType.WebService:
+                case RelationalConnectionType.Rest:
                     return false;
 
                 default:
@@ -267,7 +267,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
             switch (conn.Type)
             {
-                case ConnectionType.SQLServer:
+                case ConnectionType.SqlServer:
                 case ConnectionType.AnalysisServices:
                 case ConnectionType.Mondrian:
                 case ConnectionType.Essbase:

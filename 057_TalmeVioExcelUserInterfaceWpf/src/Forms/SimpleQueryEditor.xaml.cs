@@ -49,7 +49,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             // window without a DataContext.
             switch (query.RelationalConnection.Type)
             {
-                case RelationalConnectionType.GCP:
+                case RelationalConnectionType.GoogleBigQuery:
                    XceedSyntaxHighlighter.BigQuery(sql);
                     var vm = new BigQueryViewModel(_ctx);
                     // The query is assigned before InitialiseWindow, so the window binds to a view

@@ -136,7 +136,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
         private bool BritevioUseBrowserCookies =>
             Connection is TalmeVio.Data.Connection conn
-            && conn.Type == ConnectionType.DataSource_Britevio
+            && conn.Type == ConnectionType.Britevio
             && conn.AuthenticationType == TalmeVio.Data.AuthenticationTypes.Cookies;
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -210,7 +210,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                     GetBritevioResponse();
                     break;
                 case WebAuthenticationTypes.Qlik:
-                    GetQlikAuthorizationCode(DataAccessAuthenticationChecker.GetScopes(ConnectionType.DataSource_QlikSense));
+                    GetQlikAuthorizationCode(DataAccessAuthenticationChecker.GetScopes(ConnectionType.QlikSense));
                     break;
                 case WebAuthenticationTypes.Dorrilia:
                     if (_ctx.Settings.DorriliaSettings.UseUniversalLogin)

@@ -257,7 +257,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 		/// The lang ID.
 		/// </param>
 		private ClientCalculatedMemberResolver(ClientCalculatedMember calc, List<ClientCalculatedMemberFormulaPart> ParsedFormula, int langID)
-			: base(MemberInfo.MemberTypes.Measure, calc, langID)
+			: base(MemberInfo.MemberTypes.ClientCalculation, calc, langID)
 		{
 			this.m_FormulaParts = ParsedFormula;
 		}

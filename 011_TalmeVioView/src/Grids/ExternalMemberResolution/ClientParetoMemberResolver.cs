@@ -24,7 +24,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 		/// The lang ID.
 		/// </param>
 		public ClientParetoMemberResolver(ClientParetoMember calc, int langID)
-			: base(MemberInfo.MemberTypes.Measure, calc, langID)
+			: base(MemberInfo.MemberTypes.ClientCalculation, calc, langID)
 		{
 		}
 

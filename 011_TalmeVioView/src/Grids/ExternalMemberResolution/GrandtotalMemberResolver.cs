@@ -98,8 +98,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 		#region Create MemberInfos suitable for adding to the grid/database
 		private void CreateMemberInfos(Subtotal subtotal, AggregateTypes aggType, out MemberInfo newItemWithTitle, out MemberInfo newItem)
 		{
-			newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", GetFunctionDescription(aggType), -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.GrandTotal);
-			newItem = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", "", -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.GrandTotal);
+			newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", GetFunctionDescription(aggType), -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.ClientSubtotal);
+			newItem = new MemberInfo(subtotal.Dimension.UniqueName + ":GrandTotal", "", -1, MemberDisplayInfo.None, null, MemberInfo.MemberTypes.ClientSubtotal);
 		}
 		#endregion
 		#region Private Classes

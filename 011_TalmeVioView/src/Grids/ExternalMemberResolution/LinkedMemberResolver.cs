@@ -40,7 +40,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
             m_Insertions = new List<ExternalMemberInsertion>();
             switch (LinkedMember.LinkedMemberType)
             {
-                case LinkedMemberType.LinkedPosition:
+                case LinkedMemberType.Member:
                     MemberInfoList infos = m_infos[0];
                     for (int i = 0; i < infos.Count; i++)
                     {
@@ -102,7 +102,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                     }
                     break;
 
-                case LinkedMemberType.Start:
+                case LinkedMemberType.EndPosition:
                     {
                         // A Start member is pinned to the last current position and appended after
                         // it. With 5 positions it is pinned to 4 and inserted at 5.
@@ -253,7 +253,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
             // Fixed and Start members with an explicit axis skip the dimension lookup. Otherwise
             // the axis is taken from the linked dimensions.
             if (LinkedMember.LinkedMemberType == LinkedMemberType.FixedPosition
-                || LinkedMember.LinkedMemberType == LinkedMemberType.Start)
+                || LinkedMember.LinkedMemberType == LinkedMemberType.EndPosition)
             {
                 if (LinkedMember.LinkedAxis != Axes.Unused)
                 {
@@ -340,10 +340,10 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
             ExternalMemberInsertion Insert;
             switch (LinkedMember.LinkedMemberType)
             {
-                case LinkedMemberType.LinkedPosition:
+                case LinkedMemberType.Member:
                     Insert = FindMemberInsertion(grd, RemovalToFind);
                     break;
-                case LinkedMemberType.Start:
+                case LinkedMemberType.EndPosition:
                     Insert = FindEndPositionInsertion(grd, RemovalToFind);
                     break;
                 case LinkedMemberType.FixedPosition:

@@ -12,7 +12,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
     public class MicroChartMemberWithLinkResolver : LinkedMemberResolver
     {
         public MicroChartMemberWithLinkResolver(MicroChartMemberWithLink microchartmem, int langID)
-            : base(MemberInfo.MemberTypes.MicroChart, microchartmem, langID) { }
+            : base(MemberInfo.MemberTypes.MicroChartMemberWithLink, microchartmem, langID) { }
 
         public override bool InsertionsHaveFormulae
         {

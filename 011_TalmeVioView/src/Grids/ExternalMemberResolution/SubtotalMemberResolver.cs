@@ -89,7 +89,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                 MemberInfo info = SubtotalMemberInfos[cell];
                 // Measures and repeats of the previous member extend the current run; size counts
                 // the cells that the subtotal covers.
-                if (info.MemberType == MemberInfo.MemberTypes.Measure || IsMemberSameAsLast(lastFieldUn, info, cell))
+                if (info.MemberType == MemberInfo.MemberTypes.ClientSubtotal || IsMemberSameAsLast(lastFieldUn, info, cell))
                 {
                     // ignore internal totals
                     size++;
@@ -157,8 +157,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
         /// </summary>
         protected virtual bool IsMemberSameAsLast(string LastUn, MemberInfo info, int cell)
         {
-            return (info.MemberType != MemberInfo.MemberTypes.TextString) ||
-                (info.UniqueName == LastUn && info.MemberType == MemberInfo.MemberTypes.TextString);
+            return (info.MemberType != MemberInfo.MemberTypes.Null) ||
+                (info.UniqueName == LastUn && info.MemberType == MemberInfo.MemberTypes.Null);
         }
 
         private const string suffix = ":SubTotal";
@@ -168,8 +168,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
         protected void CreateMemberInfos(Subtotal subtotal, string Caption, AggregateTypes aggType, out MemberInfo newItemWithTitle,
             out MemberInfo newItem)
         {
-            newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + SubtotalMemberResolver.suffix, Caption + " " + GetFunctionDescription(aggType), level, (MemberDisplayInfo)SubtotalMemberResolver.dispInfo, null, MemberInfo.MemberTypes.Measure);
-            newItem = new MemberInfo(subtotal.Dimension.UniqueName + SubtotalMemberResolver.suffix, "", level, (MemberDisplayInfo)SubtotalMemberResolver.dispInfo, null, MemberInfo.MemberTypes.Measure);
+            newItemWithTitle = new MemberInfo(subtotal.Dimension.UniqueName + SubtotalMemberResolver.suffix, Caption + " " + GetFunctionDescription(aggType), level, (MemberDisplayInfo)SubtotalMemberResolver.dispInfo, null, MemberInfo.MemberTypes.ClientSubtotal);
+            newItem = new MemberInfo(subtotal.Dimension.UniqueName + SubtotalMemberResolver.suffix, "", level, (MemberDisplayInfo)SubtotalMemberResolver.dispInfo, null, MemberInfo.MemberTypes.ClientSubtotal);
         }
 
         /// <summary>

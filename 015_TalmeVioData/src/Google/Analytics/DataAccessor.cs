@@ -63,7 +63,7 @@ namespace TalmeVio.Data.Google.Analytics
 
     public override QueryTypes GetUsableQueryTypes(Connection Conn)
     {
-      return QueryTypes.QTQuery;
+      return QueryTypes.Multidimensional;
     }
 
     private string GetGoogleReportType(Connection conn)
@@ -292,7 +292,7 @@ namespace TalmeVio.Data.Google.Analytics
         string table = column.Attributes["group"];
         string caption = column.Attributes["uiName"];
         // Anything not typed "METRIC" is treated as a dimension.
-        TableColumnTypes type = column.Attributes["type"] == "METRIC" ? TableColumnTypes.Measure : TableColumnTypes.Dimension;
+        TableColumnTypes type = column.Attributes["type"] == "METRIC" ? TableColumnTypes.Measure : TableColumnTypes.Standard;
         bool isHidden = DataAccessor.IsHidden(column);
         int idx;
         // First column of a group gets index 0; later ones continue from the last index recorded
@@ -509,7 +509,7 @@ namespace TalmeVio.Data.Google.Analytics
     private Dictionary<string, string> CreateSegmentsColumn()
     {
       string name = DataAccessor.SegmentsColumnName;
-      TableColumnTypes type = TableColumnTypes.Dimension;
+      TableColumnTypes type = TableColumnTypes.Standard;
       string str = "Segments";
       Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
       metadataDictionary["XL3_COLUMN_NAME"] = DataAccessor.SegmentsColumnName;
@@ -537,7 +537,7 @@ namespace TalmeVio.Data.Google.Analytics
     private Dictionary<string, string> CreateDateRangeColumn(string table, int idx)
     {
       string name = DataAccessor.DateRangeColumnName;
-      TableColumnTypes type = TableColumnTypes.Dimension;
+      TableColumnTypes type = TableColumnTypes.Standard;
       Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
       metadataDictionary["XL3_COLUMN_NAME"] = DataAccessor.DateRangeColumnName;
       metadataDictionary["XL3_COLUMN_CAPTION"] = "Date Range";

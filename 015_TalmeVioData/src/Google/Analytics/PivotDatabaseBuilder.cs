@@ -23,7 +23,7 @@ namespace TalmeVio.Data.Google.Analytics
         {
             var db = new Database
             {
-                Type = ConnectionType.GenericODataStore,
+                Type = ConnectionType.GoogleAnalytics,
                 StorageMode = StorageModes.Rolap,
                 Name = "Google Analytics"
             };

@@ -202,7 +202,7 @@ namespace TalmeVio.Data.Sql.Essbase
             // one column axis.
             while (rowAxis.Dimensions.Count > 0)
             {
-                rowAxis.Dimensions[0].Move(Axes.HiddenSets);
+                rowAxis.Dimensions[0].Move(Axes.Unused);
             }
 
             var dim = rep.FindDimension(lvlMeta["HIERARCHY_UNIQUE_NAME"]);
@@ -216,7 +216,7 @@ namespace TalmeVio.Data.Sql.Essbase
             {
                 dim.SetFunctions.Add(new Data.ReportDefinition.Subset
                 {
-                    TakeFrom = Data.ReportDefinition.Subset.TakeFromPlaces.Start,
+                    TakeFrom = Data.ReportDefinition.Subset.TakeFromPlaces.Middle,
                     Start = new IntVariable((int)start),
                     Count = new IntVariable((int)count)
                 });

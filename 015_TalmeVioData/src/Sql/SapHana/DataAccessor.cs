@@ -130,7 +130,7 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private Connection GetMultiDimensionalConnection(RelationalConnection conn)
         {
-            return new Connection(ConnectionType.AnalysisServices2005, conn.Server, conn.Database);
+            return new Connection(ConnectionType.SapHana, conn.Server, conn.Database);
         }
 
         public override RowsetSchema GetColumns(ITableQuery Query)
@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Sql.SapHana
                 where axis.UsingDimensionSelections
                 from dim in axis.Dimensions
                 from prop in dim.MemberProperties
-                where prop.MemberPropertyType == MemberPropertyTypes.Property && (
+                where prop.MemberPropertyType == MemberPropertyTypes.Custom && (
                     prop.Name == "MEMBER_UNIQUE_NAME" ||
                     prop.Name == "MEMBER_CAPTION" ||
                     prop.Name == "LEVEL_UNIQUE_NAME" ||

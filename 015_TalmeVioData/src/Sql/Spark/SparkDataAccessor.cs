@@ -19,7 +19,7 @@ namespace TalmeVio.Data.Sql.Spark
 
             // SparkODBC uses the Microsoft driver name; every other type uses the braced Simba
             // driver name.
-            builder.Driver = Conn.Type == RelationalConnectionType.SparkODBC ? "Microsoft Spark ODBC Driver" : "{Simba Spark ODBC Driver}";
+            builder.Driver = Conn.Type == RelationalConnectionType.SparkSql ? "Microsoft Spark ODBC Driver" : "{Simba Spark ODBC Driver}";
 
             // Extract the host, port and path from the server uri
             Uri serverUri;

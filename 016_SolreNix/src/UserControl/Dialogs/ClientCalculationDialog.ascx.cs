@@ -50,7 +50,7 @@ namespace SolreNix.UserControl.Dialogs
 						MemberInfo mem = axisSets[setPos][Position];
 						// Only standard members are offered as attachments; other member types at
 						// that slot are skipped.
-						if (mem.MemberType == MemberInfo.MemberTypes.Standard) {
+						if (mem.MemberType == MemberInfo.MemberTypes.Member) {
 							attachMembers.Add(mem.UniqueName);
 						}
 					}

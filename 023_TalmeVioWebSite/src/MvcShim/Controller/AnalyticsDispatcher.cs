@@ -290,7 +290,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			{
 				dictionary.Add(keyValuePair.Key, keyValuePair.Value);
 			}
-			Axes[] array = new Axes[] { Axes.Filters, Axes.Columns, Axes.Rows, Axes.Pages, Axes.Sections, Axes.TransientSlicer };
+			Axes[] array = new Axes[] { Axes.Filters, Axes.Columns, Axes.Rows, Axes.Pages, Axes.Sections, Axes.User };
 			Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>> dictionary2 = new Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>>();
 			foreach (Axes axes in array)
 			{
@@ -354,7 +354,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 				{
 					throw new ArgumentException();
 				}
-				if (memberInfo.MemberType == MemberInfo.MemberTypes.Normal)
+				if (memberInfo.MemberType == MemberInfo.MemberTypes.Member)
 				{
 					list.Add(memberInfo.UniqueName);
 				}
@@ -386,7 +386,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 				throw new ArgumentException();
 			}
 			// Clicking a cell whose member is not Normal does nothing. The request still succeeds.
-			if (memberInfo.MemberType == MemberInfo.MemberTypes.Normal)
+			if (memberInfo.MemberType == MemberInfo.MemberTypes.Member)
 			{
 				param.Analyticsbook.Controller.Drill(memberInfo.UniqueName, drillup);
 			}

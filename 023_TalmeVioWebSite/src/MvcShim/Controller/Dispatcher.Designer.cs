@@ -1762,7 +1762,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             var grd = param.Controller.Book.GetGrid(id);
 
             bool expandLowestOnly;
-            if (grd.Report.DrillMode == DrillModes.Drill)
+            if (grd.Report.DrillMode == DrillModes.Expand)
                 expandLowestOnly = false;
             else
                 expandLowestOnly = true;
@@ -3072,12 +3072,12 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     int dimensionIndex = dimension;
                     var member = td.GetMember(axis, ref dimensionIndex, memberIndex);
                     hierarchies.Add(reportAxis.Dimensions[dimensionIndex].UniqueName);
-                    if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Calculated)
+                    if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.ClientCalculation)
                         members.Add(member.UniqueName);
                     else
                         members.Add(member.Caption);
 
-                    if (member.MemberType != TalmeVio.Data.MemberInfo.MemberTypes.Regular) break;
+                    if (member.MemberType != TalmeVio.Data.MemberInfo.MemberTypes.Member) break;
                 }
             }
 

@@ -196,9 +196,9 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
 				Tuple.Create(Axes.Pages, false),
 				Tuple.Create(Axes.Rows, false),
 				Tuple.Create(Axes.Columns, false),
-				Tuple.Create(Axes.Select, false),
+				Tuple.Create(Axes.User, false),
 				Tuple.Create(Axes.Filters, false),
-				Tuple.Create(Axes.Ztop, false),
+				Tuple.Create(Axes.Z, false),
 			};
 
 			// Member selections on the Rows axis are written only in Select and Hierarchies pane

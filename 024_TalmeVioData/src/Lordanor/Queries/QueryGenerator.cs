@@ -471,8 +471,8 @@ namespace TalmeVio.Data.Lordanor.Queries
             // hierarchy.
             switch (mode)
             {
-                case SetFunctionCombinationModes.IntersectModel:
-                case SetFunctionCombinationModes.XHierarchyUnion:
+                case SetFunctionCombinationModes.Union:
+                case SetFunctionCombinationModes.UnionAll:
                     return new Union();
                 case SetFunctionCombinationModes.Intersection:
                     return new Intersect();
@@ -745,7 +745,7 @@ namespace TalmeVio.Data.Lordanor.Queries
                         // which is the member from the previous tuple, when SubstituteRollupMember
                         // is set. The last hierarchy is never substituted. On the first tuple
                         // there is no previous element, so the "*" placeholder stays.
-                        if (blank && s < secondaryUpper && ta.BlankHandling == TalmeVio.Data.ReportDefinition.CustomSelectionItem.BlankHandling.SubstituteRollupMember)
+                        if (blank && s < secondaryUpper && ta.BlankHandling == TalmeVio.Data.ReportDefinition.CustomSelectionItem.BlankHandling.DefaultMember)
                         {
                             var sourceElement = GetSourceElement(setIdx);
                             if (sourceElement != null)
@@ -940,7 +940,7 @@ namespace TalmeVio.Data.Lordanor.Queries
             // dropped by the caller.
             switch (_rep.CustomSelectionItemMemberMode)
             {
-                case CustomSelectionItem.MemberModes.Name:
+                case CustomSelectionItem.MemberModes.Validate:
                     if (hiermems.TryGetValue(item, out var mi))
                     {
                         un = _accessor.FixMemberName(mi.Name, hierarchy);

@@ -142,7 +142,7 @@ namespace TalmeVio.ViewModel.ViewModels.Options
                     var r = FormulaDestination.Range.Worksheet.EvaluateRange(mem);
                     if (r != null)
                     {
-                        Hierarchy.MemberSelections.Add(new MemberSelection(new RangeSelectionItem(r), MemberSelectionType.Add, 0));
+                        Hierarchy.MemberSelections.Add(new MemberSelection(new RangeSelectionItem(r), MemberSelectionType.Include, 0));
                     }
                     else
                     {
@@ -151,7 +151,7 @@ namespace TalmeVio.ViewModel.ViewModels.Options
                         Member m;
                         if (mem != null && _ctx.DataEngine.TryInitMember(Connection, mem, out m))
                         {
-                            Hierarchy.MemberSelections.Add(new MemberSelection(m, MemberSelectionType.Add, 0));
+                            Hierarchy.MemberSelections.Add(new MemberSelection(m, MemberSelectionType.Include, 0));
                         }
                     }
                     mem = formulaParser.ParseFormulaArgument(formula, formulaName, i++);

@@ -272,7 +272,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             {
                 case MemberSelectionType.Custom: 
                 case MemberSelectionType.All: 
-                case MemberSelectionType.WhereHasDataFor: 
+                case MemberSelectionType.AsFilter: 
                 case MemberSelectionType.WhereTotalOlapValueIs:
                     return false;
             }
@@ -405,7 +405,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 }
             }
 
-            if (type == MemberSelectionType.BottomXBy || type == MemberSelectionType.TopXBy)
+            if (type == MemberSelectionType.NBottom || type == MemberSelectionType.NTop)
             {
                 mask = string.Format(TextResources.GetString("nMembersFormat"), mask);
             }
@@ -548,7 +548,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                             items.Add(newItem);
                         }
                     }
-                    else if (type == MemberSelectionType.BottomXBy || type == MemberSelectionType.TopXBy || type == MemberSelectionType.PercentThroughLevel)
+                    else if (type == MemberSelectionType.NBottom || type == MemberSelectionType.NTop || type == MemberSelectionType.PercentThroughLevel)
                     {
                         int[] presets;
                         bool isInCell;
@@ -594,7 +594,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                         // Short type lists (under five) are shown in full. Longer lists keep only
                         // these common types at the top level and move the rest under "More:".
-                        if (selectionTypes.Count < 5 || type == MemberSelectionType.All || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
+                        if (selectionTypes.Count < 5 || type == MemberSelectionType.All || type == MemberSelectionType.Member || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
                         {
                             items.Add(newItem);
                         }

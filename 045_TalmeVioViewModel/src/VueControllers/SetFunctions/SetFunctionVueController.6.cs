@@ -21,7 +21,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 			sort.Type = Enum.ParseEnum<SortingType>( ( string )def.sortType );
 			switch (sort.Type)
 			{
-				case SortingType.Dimension:
+				case SortingType.Value:
 					SetSlice( sort.Slice, query, def.measure, def.slice );
 					break;
 				case SortingType.Property:

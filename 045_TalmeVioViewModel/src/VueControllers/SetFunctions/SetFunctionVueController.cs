@@ -173,7 +173,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                 // Create a default measure hierarchy:
                 string measuresHierarchyId = dhl.DataEngine.GetCubeProp(Connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
                 measHierarchy = dhl.DataEngine.InitDimension(Connection, measuresHierarchyId);
-                measHierarchy.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Union, 0));
+                measHierarchy.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Include, 0));
             }
 
             MeasureHierarchy = measHierarchy;

@@ -81,9 +81,9 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 			// value, and only unlisted types reach default.
 			switch (Conn.Type)
 			{
-				case ConnectionType.Database:
-				case ConnectionType.Pas:
-                case ConnectionType.PostgreSQL:
+				case ConnectionType.AnalysisServices:
+				case ConnectionType.AnalysisServicesTabularVertipaq:
+                case ConnectionType.AnalysisServicesTabularDirectQuery:
 					return 6;
 
 				case ConnectionType.PowerOlap:
@@ -93,8 +93,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 					return 9;
 
                 case ConnectionType.GenericXmla:
-				case ConnectionType.Adomd:
-				case ConnectionType.XMLADataset:
+				case ConnectionType.AdomdNet:
+				case ConnectionType.PowerBiCloudXmla:
 				    return 6;
 
 				default:
@@ -106,13 +106,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 					return 10;
 
 				case ConnectionType.PowerPivot:
-				case ConnectionType.ImportOnly:
+				case ConnectionType.PowerPivotNative:
 					return 11;
 
-				case ConnectionType.ManualSql:
+				case ConnectionType.RelationalMashup:
 					return 12;
 
-				case ConnectionType.Json:
+				case ConnectionType.Olation:
 					return 13;
 			}
 		}

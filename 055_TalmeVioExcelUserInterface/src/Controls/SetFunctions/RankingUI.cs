@@ -121,7 +121,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 					if (dimensions.Exists(rankdim => rankdim.UniqueName == oDim.UniqueName) == false)
 					{
 						Data.ReportDefinition.Dimension oNewDim = m_oWorkbookSet.DataEngine.InitDimension(m_oConnection, oDim.UniqueName);
-						oNewDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Native, 0));
+						oNewDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Member, 0));
 						dimensions.Add(oNewDim);
 					}
 				}
@@ -242,7 +242,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             if (rdoCurrentMeasure.Checked)
             {
                 // All measures - know this is the first item so no need to allow assigning new dims
-                measuresDim.MemberSelections.Add(new MemberSelection(new Data.ReportDefinition.CurrentMember(), MemberSelectionType.Native, 0));
+                measuresDim.MemberSelections.Add(new MemberSelection(new Data.ReportDefinition.CurrentMember(), MemberSelectionType.Member, 0));
                 m_oRanking.Slice.Add(measuresDim);
             }
             else if (rdoThisMeasure.Checked)

@@ -195,7 +195,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 					_hierarchiesTreeView.SetOlapContext(_controller.DataEngine, _chartCopy.Report.Connection, _workbookset.UserSettings);
 
 					chkUseZValue.Checked = _chartCopy.HasZValues;
-					xyzHierarchy.SetContext(this._workbookset.DataEngine, this._chartCopy.Report.Axes[Axes.MEASURES], TextResources.GetString("smXYZHierarchy"));
+					xyzHierarchy.SetContext(this._workbookset.DataEngine, this._chartCopy.Report.Axes[Axes.X], TextResources.GetString("smXYZHierarchy"));
 					SetupXYZMemberPickers();
 					EnableZSelector();
 					smallMultipleChartTypePicker1.Connection = _chartCopy.Report.Connection;
@@ -225,7 +225,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		/// </summary>
 		private void SetupInitialDimPositions(SmallMultipleChart _chartCopy)
 		{
-			SetupInitialAxisPositions(_chartCopy, Axes.MEASURES);
+			SetupInitialAxisPositions(_chartCopy, Axes.X);
 			SetupInitialAxisPositions(_chartCopy, Axes.Y);
 			SetupInitialAxisPositions(_chartCopy, Axes.Z);
 			SetupInitialAxisPositions(_chartCopy, Axes.Filters);
@@ -237,7 +237,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			if (!String.IsNullOrEmpty(_chartCopy.XYZHierarchy))
 			{
 				var dim = _chartCopy.Report.FindDimension(_chartCopy.XYZHierarchy);
-				dim.Move(Axes.MEASURES);
+				dim.Move(Axes.X);
 				XYZHierarchyChanged();
 			}
 
@@ -421,14 +421,14 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		private void InitHeaderDimCombos(SmallMultipleChart chart)
 		{
 			List<Dimension> headerHierarchies = new List<Dimension>();
-			headerHierarchies.AddRange(chart.Report.Axes[Axes.OLAP_HEADERS].Dimensions);
+			headerHierarchies.AddRange(chart.Report.Axes[Axes.Header].Dimensions);
 			_HeadersDimensions.SetContext(this._workbookset, this._workbook, chart.Report.Connection, chart.Report, chart, headerHierarchies);
 		}
 
 		private void SetupHeaderDimCombos(SmallMultipleChart chart)
 		{
 			List<Dimension> headerHierarchies = new List<Dimension>();
-			headerHierarchies.AddRange(chart.Report.Axes[Axes.OLAP_HEADERS].Dimensions);
+			headerHierarchies.AddRange(chart.Report.Axes[Axes.Header].Dimensions);
 			_HeadersDimensions.Hierarchies = headerHierarchies;
 		}
 
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			// keep the loop from draining.
 			while (rrows.Dimensions.Count > 0)
 			{
-				rrows.Dimensions[0].Move(Axes.OLAP_HEADERS);
+				rrows.Dimensions[0].Move(Axes.Header);
 			}
 
 			if (smallmultaxis.Hierarchies == null)
@@ -708,7 +708,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			if (containerBeingChanged != xyzHierarchy && dims.Any(d => d.UniqueName == _chartCopy.XYZHierarchy))
 			{
 				// remove it from the measures
-				var measures = _chartCopy.Report.Axes[Axes.MEASURES];
+				var measures = _chartCopy.Report.Axes[Axes.X];
 				while (measures.Dimensions.Count > 0)
 				{
 					measures.Dimensions[0].Move(Axes.Rows);
@@ -875,7 +875,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 								// MEASURES for category, Y for series, Z for chart-area columns,
 								// FILTER for chart-area rows.
 								if (CheckForDimension(_chartCopy.CategoryAxis, e.NewHierarchy.UniqueName))
-									foundhier = Axes.MEASURES;
+									foundhier = Axes.X;
 								else if (CheckForDimension(_chartCopy.SeriesAxis, e.NewHierarchy.UniqueName))
 									foundhier = Axes.Y;
 								else if (CheckForDimension(_chartCopy.ChartAreaColumnAxis, e.NewHierarchy.UniqueName))
@@ -922,11 +922,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 						{
 							// The incoming hierarchy came from the value slot, so the outgoing one
 							// becomes the value hierarchy.
-							case Axes.MEASURES:
+							case Axes.X:
 								_chartCopy.XYZHierarchy = e.OldHierarchy.UniqueName;
 								XYZHierarchyChanged();
 								break;
-							case Axes.OLAP_HEADERS:
+							case Axes.Header:
 								SetupHeaderDimCombos(_chartCopy);
 								break;
 							case Axes.Columns:
@@ -934,7 +934,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 								// axis now holds the outgoing one.
 								switch (foundhier.Value)
 								{
-									case Axes.MEASURES: MoveDimension(_chartCopy, _chartCopy.CategoryAxis, _ColumnsDimensions, e.OldHierarchy.UniqueName); break;
+									case Axes.X: MoveDimension(_chartCopy, _chartCopy.CategoryAxis, _ColumnsDimensions, e.OldHierarchy.UniqueName); break;
 									case Axes.Y: MoveDimension(_chartCopy, _chartCopy.SeriesAxis, _RowsDimensions, e.OldHierarchy.UniqueName); break;
 									case Axes.Z: MoveDimension(_chartCopy, _chartCopy.ChartAreaColumnAxis, _PagesDimensions, e.OldHierarchy.UniqueName); break;
 									case Axes.Filters: MoveDimension(_chartCopy, _chartCopy.ChartAreaRowAxis, _SectionsDimensions, e.OldHierarchy.UniqueName); break;
@@ -980,7 +980,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			moveTo = Axes.Columns;
 			if (sender == _HeadersDimensions)
 			{
-				moveTo = Axes.OLAP_HEADERS;
+				moveTo = Axes.Header;
 				ax = null;
 			}
 			else if (sender == _ColumnsDimensions)

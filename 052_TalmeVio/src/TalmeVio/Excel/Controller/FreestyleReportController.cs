@@ -228,7 +228,7 @@ namespace TalmeVio.Excel.Controller
 					{
 						// Only normal members are rewritten; other member types keep their cell
 						// text.
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Column members run across, so member i is i columns to the right of
 							// the area's top-left cell.
@@ -258,7 +258,7 @@ namespace TalmeVio.Excel.Controller
 					// Go through each column grid area (column of row members) removing member properties
 					for (int i = 0; i < dimMems.Count; i++)
 					{
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Row members run down, so member i is i rows below the area's
 							// top-left cell.

@@ -212,7 +212,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
             SetupSMCAxis(_chartCopy.CategoryAxis, _chartCopy.Report);
             SetupSMCAxis(_chartCopy.AnimationAxis, _chartCopy.Report);
 
-            var xyz = _chartCopy.Report.Axes[Axes.XYZ].Dimensions.FirstOrDefault();
+            var xyz = _chartCopy.Report.Axes[Axes.X].Dimensions.FirstOrDefault();
             if (xyz != null)
             {
                 _chartCopy.XYZHierarchy = xyz.UniqueName;

@@ -399,7 +399,7 @@ namespace TalmeVio.View
                     rep = _de.BuildReport(Connection, true);
                     rep.CustomSelectionItemMemberMode = _freestyleRep.MemberMode;
                     // Outside Auto member mode, invalid-member warnings are always on.
-                    rep.WarnOnInvalidMembers = rep.CustomSelectionItemMemberMode == CustomSelectionItem.MemberModes.Auto ? _freestyleRep.WarnOnInvalidMembers : true;
+                    rep.WarnOnInvalidMembers = rep.CustomSelectionItemMemberMode == CustomSelectionItem.MemberModes.Default ? _freestyleRep.WarnOnInvalidMembers : true;
                     rep.ConvertToNullOperator = new ComparisonOperatorVariable(_freestyleRep.ConvertToNullOperator.Value);
                     rep.ConvertToNullValue = new DoubleVariable(_freestyleRep.ConvertToNullValue.Value);
 
@@ -692,7 +692,7 @@ namespace TalmeVio.View
                 var hierInfo = hierInfos[dimIdx];
 
                 var isText = _freestyleRep.MemberPropertiesToRenderAsCaptions.TryGetValue(dimMems.UniqueName, out var propName);
-                if (isText && _freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Auto)
+                if (isText && _freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Default)
                 {
                     isText = CanUpdateMemberText(propName);
                     if (!isText)
@@ -865,7 +865,7 @@ namespace TalmeVio.View
                 if (Controller.GetMemberInfo(rng, ref axis, ref index, ref hierUn, ref memUn) &&
                     _freestyleRep.MemberPropertiesToRenderAsCaptions.TryGetValue(hierUn, out var propName))
                 {
-                    if (_freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Auto && !CanUpdateMemberText(propName)) { continue; }
+                    if (_freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Default && !CanUpdateMemberText(propName)) { continue; }
                     try
                     {
                         var val = _de.GetMemberProp(Connection, memUn, propName);
@@ -2107,7 +2107,7 @@ namespace TalmeVio.View
 
                         // A blank member is still checked unless blanks are allowed. In
                         // WhenSelected mode, only the first tuple is checked.
-                        if (!string.IsNullOrEmpty(tempMem) || _freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.Blank && (_freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.WhenSelected || memIdx <= tempTupleFrom))
+                        if (!string.IsNullOrEmpty(tempMem) || _freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.Preserve && (_freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.WhenSelected || memIdx <= tempTupleFrom))
                         {
                             try
                             {

@@ -284,7 +284,7 @@ namespace TalmeVio.View
           /// </summary>
           internal static bool ClearFormatsForShifting(Worksheet sheet, IEmbeddedObject obj, ShiftCellsResult shifting)
           {
-               if (shifting.Inserted && obj.InsertedValueHandling == InsertedValueHandling.InheritedFormats)
+               if (shifting.Inserted && obj.InsertedValueHandling == InsertedValueHandling.FormatFromPrevious)
                {
                     foreach (Rectangle member in obj.Areas)
                     {

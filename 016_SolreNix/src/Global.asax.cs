@@ -711,7 +711,7 @@ namespace SolreNix
             {
                 var exception = new LoggedException(new Exception("Formula Exception for query: " + e.Query, e.Exception))
                 {
-                    Severity = LoggedException.ExceptionSeverity.Error
+                    Severity = LoggedException.ExceptionSeverity.Critical
                 };
                 exception.LogException();
                 ServiceProvider.Current.GetInstance<ITalmeVioLogger>().Error(exception, "LogFormulaException");
@@ -855,7 +855,7 @@ namespace SolreNix
 
             var exception = new LoggedException(lastError)
             {
-                Severity = LoggedException.ExceptionSeverity.Error
+                Severity = LoggedException.ExceptionSeverity.Critical
             };
             exception.LogException();
             Server.ClearError();

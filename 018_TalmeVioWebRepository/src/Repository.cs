@@ -198,7 +198,7 @@ namespace TalmeVio.Web.Repository
                                                                     AppSettings.UseAppPoolUserForSQlRepository,
                                                                     RepositoryRootMapped,
                                                                     AppSettings.UsePathsForSQLRepository,
-                                                                    AppSettings.UseRoleBasedSql ? SQLRepositoryController.SqlMode.RoleBased : SQLRepositoryController.SqlMode.PermissionsBased, 
+                                                                    AppSettings.UseRoleBasedSql ? SQLRepositoryController.SqlMode.RoleBased : SQLRepositoryController.SqlMode.Standard, 
                                                                     AppSettings.IsNamedUser,
                                                                     AppSettings.MaxUserCount,
                                                                     identityProviderUser);

@@ -8,7 +8,9 @@ namespace TalmeVio.Web
 		public enum RenderModes
 		{
 			Standards,
-			Quirks
+			Quirks,
+			NoToolbar,
+			PrintableNoCanvas
 		}
 
 		#region Utility Functions

@@ -533,6 +533,7 @@ namespace TalmeVio.Data
         Rest,
         CloudHyperion,
         OracleHyperionPoV,
+        PASS,
     }
 
     /// <summary>
@@ -543,6 +544,8 @@ namespace TalmeVio.Data
     {
         ConnectionString,
         ConnectionId,
+        ServerDatabase,
+        None,
     }
 
     /// <summary>

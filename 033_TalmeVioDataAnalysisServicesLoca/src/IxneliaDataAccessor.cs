@@ -154,7 +154,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
                     {
                         var ad = ServiceProvider.Current.GetInstance<ActiveDirectoryAuthentication>();
 
-                        var req = AuthenticationRequest.FromOAuthConfig(this.GetOAuthConfig(Conn), ActiveDirectoryAuthentication.EndpointTypes.Native);
+                        var req = AuthenticationRequest.FromOAuthConfig(this.GetOAuthConfig(Conn), ActiveDirectoryAuthentication.EndpointTypes.Token);
                         try
                         {
                             var info = ad.RefreshOAuthToken(req, oauthInfo.RefreshToken);
@@ -413,7 +413,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
                 Report rep = BuildReport(Conn);
                 // The fallback query puts the caption on rows and an empty set on columns, so only
                 // the row axis members are read.
-                rep.CustomSelectionItemMemberMode = CustomSelectionItem.MemberModes.All;
+                rep.CustomSelectionItemMemberMode = CustomSelectionItem.MemberModes.Default;
 
                 Dimension dim = rep.FindDimension(Hierarchy);
                 var sel = new MemberSelection(new ListSelectionItem { Items = { CaptionOrKey } });

@@ -89,7 +89,6 @@ namespace TalmeVio.ViewModel
                         case ConnectionType.AtScale:
                         case ConnectionType.TalmeVioDataProxy:
                         case ConnectionType.Jedox:
-                        case ConnectionType.Palo:
                         case ConnectionType.Lordanor:
                             return _ctx.LicenseCheck.CanConnect(Type, ResolverTypes.None);
                         case ConnectionType.IMS2005:

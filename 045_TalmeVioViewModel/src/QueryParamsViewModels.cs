@@ -193,7 +193,7 @@ namespace TalmeVio.ViewModel
             }
         }
 
-        public bool UsesRelatedParameter { get { return ValueSelectionType == Parameter.ValueSelectionTypes.Related; } }
+        public bool UsesRelatedParameter { get { return ValueSelectionType == Parameter.ValueSelectionTypes.Hierarchy; } }
 
         public bool IsMultiValue => MultiValue != Parameter.MultiValueTypes.None;
 
@@ -304,7 +304,7 @@ namespace TalmeVio.ViewModel
         public override string Caption { get => !string.IsNullOrEmpty(Parameter?.Caption) ? Parameter?.Caption : Parameter?.Name; set { if (Caption != value) { Parameter.Caption = value; OnPropertyChanged(nameof(Caption)); } } }
         public string DependsOnVariable { get => Parameter.DependsOnVariable; set { if (DependsOnVariable != value) { Parameter.DependsOnVariable = value; OnPropertyChanged(nameof(DependsOnVariable)); } } }
         public string RelatedVariable { get { return Parameter.RelatedVariable; } set { if (RelatedVariable != value) { Parameter.RelatedVariable = value; OnPropertyChanged(nameof(RelatedVariable)); } } }
-        public bool HasValueQuery { get { return ValueSelectionType != Parameter.ValueSelectionTypes.Fixed; } }
+        public bool HasValueQuery { get { return ValueSelectionType != Parameter.ValueSelectionTypes.FreeText; } }
         public bool IsHierarchy { get { return ValueSelectionType == Parameter.ValueSelectionTypes.Hierarchy; } }
 
         public bool IsSlicerDropdownOpen

@@ -531,7 +531,7 @@ namespace TalmeVio.ViewModel
                     // Clearing the by-name option maps to SingleValue, so any other merging mode
                     // is replaced once this is toggled. MemberMergingMode raises its own change
                     // notification first.
-                    MemberMergingMode = value ? MemberMergingModes.ByName : MemberMergingModes.SingleValue;
+                    MemberMergingMode = value ? MemberMergingModes.ByName : MemberMergingModes.None;
                     OnPropertyChanged("MergeMembersByName");
                 }
             }

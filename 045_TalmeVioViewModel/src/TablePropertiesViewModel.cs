@@ -157,7 +157,7 @@ namespace TalmeVio.ViewModel
 
                 // This is a subset of the DAX select types: only Basic and Summarize are offered
                 // for Britevio connections.
-                BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Basic ||
+                BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Crossjoin ||
                                                               item.Value == TabularReport.SelectTypes.Summarize).ToList();
 
                 DaxSelectedType = DaxTypeItems.SetSelectedItem(firstReport.SelectType);

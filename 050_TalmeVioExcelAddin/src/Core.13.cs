@@ -115,13 +115,13 @@ namespace TalmeVio.Excel.Addin
                 if (dimension != null)
                 {
 
-                    if (dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.Always)
+                    if (dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.DimensionAndPrecedents)
                     {
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.VisibleMembersChange;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Dimension;
                     }
                     else
                     {
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Always;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.DimensionAndPrecedents;
                     }
 
                     // force refresh since model has not otherwise changed
@@ -159,7 +159,7 @@ namespace TalmeVio.Excel.Addin
                     if (dimension.Subtotal.AggregateFunction != aggType)
                     {
                         dimension.Subtotal.AggregateFunction = aggType;
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.VisibleMembersChange;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Dimension;
 
                         book.RefreshGrid(grd);
                         RefreshRequiredReports(book);

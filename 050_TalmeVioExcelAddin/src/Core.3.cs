@@ -333,7 +333,7 @@ namespace TalmeVio.Excel.Addin
             bool blnEditTable = false;
             Column editcol = null;
             TalmeVio.Data.ReportDefinition.Dimension editdim = null;
-            ColumnPositions pos = ColumnPositions.None;
+            ColumnPositions pos = ColumnPositions.Unused;
             RowsetColumn oColumn = null;
 
             if (oTbl.WhereArea.Contains(targetCell.Location))
@@ -423,7 +423,7 @@ namespace TalmeVio.Excel.Addin
             else if (editdim != null)
             {
 
-                if (oTbl.Report.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Detail)
+                if (oTbl.Report.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Relational)
                 {
                     DimensionDesigner frmNew = new DimensionDesigner();
                     try
@@ -498,7 +498,7 @@ namespace TalmeVio.Excel.Addin
             else if (query is TalmeVio.Data.ReportDefinition.Report)
             {
                 TalmeVio.Data.ReportDefinition.Report oDetailReport = (TalmeVio.Data.ReportDefinition.Report)query;
-                if (oDetailReport.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Detail)
+                if (oDetailReport.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Relational)
                 {
                     if (inData)
                     {

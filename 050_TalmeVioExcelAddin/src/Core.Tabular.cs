@@ -670,7 +670,7 @@ namespace TalmeVio.Excel.Addin
                 var dataEngine = WorkbookSet.DataEngine;
                 var report = dataEngine.BuildReport(conn, true);
                 ReportController.InitReportDefaults(report);
-                report.LayoutType = Report.LayoutTypes.Horizontal;
+                report.LayoutType = Report.LayoutTypes.Relational;
 
                 var template = new BusinessTableTemplate();
                 var tbl = new Table

@@ -704,7 +704,7 @@ namespace TalmeVio.View.DimensionSlice
             m_oSlicer.MultiSelect = p.MultiValue != 0;
 
             m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.ParentChildList;
-            if (p.ValueSelectionType == Parameter.ValueSelectionTypes.Range)
+            if (p.ValueSelectionType == Parameter.ValueSelectionTypes.DateRange)
             {
                 m_oSlicer.SlicerType = DimensionSlicer.DimensionSlicerType.DateRange;
             }
@@ -1085,7 +1085,7 @@ namespace TalmeVio.View.DimensionSlice
             var mps = m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].MemberProperties;
             if (m_oDataEngine.GetProviderSupportsProp(m_oSlicer.Report.Connection, DimProps.MemberType))
             {
-                if (!mps.Any(mp => mp.MemberPropertyType == MemberPropertyTypes.Standard && mp.Name == DimProps.MemberType))
+                if (!mps.Any(mp => mp.MemberPropertyType == MemberPropertyTypes.System && mp.Name == DimProps.MemberType))
                 {
                     mps.Add(new MemberProperty(null, DimProps.MemberType));
                 }
@@ -1123,7 +1123,7 @@ namespace TalmeVio.View.DimensionSlice
             MemberProperty tempParentProp = null;
             if (m_oSlicer.HierarchizeMembers)
             {
-                if (!mps.Any(mp => mp.MemberPropertyType == MemberPropertyTypes.Standard && mp.Name == "PARENT_UNIQUE_NAME"))
+                if (!mps.Any(mp => mp.MemberPropertyType == MemberPropertyTypes.System && mp.Name == "PARENT_UNIQUE_NAME"))
                 {
                     tempParentProp = new MemberProperty(null, DimProps.ParentUniqueName);
                     mps.Add(tempParentProp);

@@ -128,7 +128,7 @@ namespace TalmeVio.View.MultisheetTemplate
         /// <summary>
         /// Default select member mode. Optional.
         /// </summary>
-        protected internal const MemberModes InputVariables_MemberMode_Default = MemberModes.MostPopulated;
+        protected internal const MemberModes InputVariables_MemberMode_Default = MemberModes.Default;
         /// <summary>
         /// Select mode. Optional.
         /// </summary>

@@ -546,11 +546,11 @@ namespace TalmeVio.View.Tabular
 
             // Pivot display or tabular layout writes rows directly. Hierarchical layout wraps the
             // rows with metadata for tree output, and any other layout is rejected.
-            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.PivotTable || Report.LayoutType == Report.LayoutTypes.Tabular)
+            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.PivotTable || Report.LayoutType == Report.LayoutTypes.Relational)
             {
                 serialiserHandler = rowsetHandler;
             }
-            else if(Report.LayoutType == Report.LayoutTypes.Hierarchical)
+            else if(Report.LayoutType == Report.LayoutTypes.MultiDimensional)
             {
                 var orgTreeHandler = new OlapTableSerialiserHandler(_tbl, rowsetHandler);
                 orgTreeHandler.MeasuresMetadata                = _de.GetMeasures(this.Report.Connection);

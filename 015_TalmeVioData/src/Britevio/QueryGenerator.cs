@@ -122,7 +122,6 @@ namespace TalmeVio.Data.Britevio
                 default:
                     break;
                 case SearchStringTypes.Exact:
-                case SearchStringTypes.MatchBest:
                     return "=";
                 case SearchStringTypes.StartsWith:
                     return "STARTS_WITH";
@@ -215,7 +214,7 @@ namespace TalmeVio.Data.Britevio
 
         protected string EscapeTypedValue(string val, DataTypes dt, string incDt)
         {
-            if (dt == DataTypes.Unknown)
+            if (dt == DataTypes.Other)
             {
                 return _sqlGen.EscapeValue(val);
             }

@@ -1102,7 +1102,7 @@ namespace SolreNix.WebForm
 
             if (!OpenWorkbooks.TryGetValue(tabid, out webBook))
             {
-                throw (new LoggedException(new Exception(WcfWorkbookService.GetExpiryMessage(null))) { Severity = LoggedException.ExceptionSeverity.Soft });
+                throw (new LoggedException(new Exception(WcfWorkbookService.GetExpiryMessage(null))) { Severity = LoggedException.ExceptionSeverity.Warning });
             }
 
             return webBook;

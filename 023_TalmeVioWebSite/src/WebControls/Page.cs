@@ -193,7 +193,7 @@ namespace TalmeVio.Web.Site.WebControls
                     if (le == null)
                     {
                         le = new LoggedException(exp);
-                        le.Severity = LoggedException.ExceptionSeverity.Error;
+                        le.Severity = LoggedException.ExceptionSeverity.Critical;
                     }
                     WriteProcessException(context, le);
                 }

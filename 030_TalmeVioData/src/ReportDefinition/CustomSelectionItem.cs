@@ -41,7 +41,9 @@ namespace TalmeVio.Data.ReportDefinition
 			/// <summary>
 			/// Keep the blank: the member before it spans the blank cells.
 			/// </summary>
-			Preserve
+			Preserve,
+			Exclude,
+			WhenSelected
 		}
 
 		public string CaptionOverride { get; set; }

@@ -15,7 +15,8 @@ namespace TalmeVio.Data.ReportDefinition
         {
             Ranking,
             Filter,
-            Custom
+            Custom,
+            Total
         }
 
         /// <summary>

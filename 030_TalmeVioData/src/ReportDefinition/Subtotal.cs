@@ -21,6 +21,8 @@ namespace TalmeVio.Data.ReportDefinition
         {
             Client,
             Cube,
+            Left,
+            Right,
         }
 
         public Subtotal()

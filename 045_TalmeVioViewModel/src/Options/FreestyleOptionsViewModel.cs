@@ -215,7 +215,7 @@ namespace TalmeVio.ViewModel.Options
 
         public bool CanWarnOnInvalidMembers
         {
-            get { return (MemberMode == CustomSelectionItem.MemberModes.Explicit); }
+            get { return (MemberMode == CustomSelectionItem.MemberModes.UniqueName); }
         }
 
         public bool WarnOnInvalidMembers
@@ -699,7 +699,7 @@ namespace TalmeVio.ViewModel.Options
 
         public bool CanUseHierarchyMemberPropertierToRender
         {
-            get { return this.MemberMode == CustomSelectionItem.MemberModes.Explicit; }
+            get { return this.MemberMode == CustomSelectionItem.MemberModes.UniqueName; }
         }
 
         public bool RenderMemberPropertiesAsCaptions

@@ -77,7 +77,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
             this.ColumnParts = new List<MemberColumn.ColumnParts>(new[] 
             {
-                MemberColumn.ColumnParts.Label,
+                MemberColumn.ColumnParts.Name,
                 MemberColumn.ColumnParts.Name,
                 MemberColumn.ColumnParts.Key,
             });

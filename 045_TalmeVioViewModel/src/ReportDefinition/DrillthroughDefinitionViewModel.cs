@@ -204,7 +204,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             private string GetTitleSuffix(MemberColumn col)
             {
                 // The key index is shown only for property parts with a real index; -1 means none.
-                if (col.Part == MemberColumn.ColumnParts.Property && col.KeyIndex > -1)
+                if (col.Part == MemberColumn.ColumnParts.Key && col.KeyIndex > -1)
                     return " (" + col.Part + " " + col.KeyIndex + ")";
                 return " (" + col.Part + ")";
             }

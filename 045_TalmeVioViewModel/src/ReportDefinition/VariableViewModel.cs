@@ -157,7 +157,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
         /// </summary>
         public bool IsFreeText => _valueSelectionType == 0;
         public bool IsList => _valueSelectionType == ValueSelectionTypes.ListItem;
-        public bool IsDateRange => _valueSelectionType == ValueSelectionTypes.Range;
+        public bool IsDateRange => _valueSelectionType == ValueSelectionTypes.DateRange;
         public bool IsHierarchy => _valueSelectionType == ValueSelectionTypes.Hierarchy;
         public ObservableCollection<ListItemViewModelBase> ValueList { get; private set; }
 

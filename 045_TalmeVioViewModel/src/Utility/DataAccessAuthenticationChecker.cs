@@ -405,7 +405,7 @@ namespace TalmeVio.ViewModel.Utility
             if (TryGetRefreshToken(conn, out string refreshToken) &&
                 TryGetWebAuthenticationSettings(conn, out WebAuthenticationTypes type, out string endpoint, out string resource, out string[] scopes, out string header))
             {
-                var request = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(conn), ActiveDirectoryAuthentication.EndpointTypes.OAuth);
+                var request = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(conn), ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                 OAuthTokenInfo oAuthToken = ActiveDirectoryBroker.RefreshOAuthToken(request, refreshToken);
                 string tokenStr = JsonConvert.SerializeObject(oAuthToken);
                 SetupConnection(conn, tokenStr);
@@ -826,7 +826,7 @@ namespace TalmeVio.ViewModel.Utility
                                     if (oAuthInfo.RefreshToken != null)
                                     {
                                         _logger.Information("RefreshToken is present, trying to refresh silently.");
-                                        var authRequest = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(c), ActiveDirectoryAuthentication.EndpointTypes.OAuth);
+                                        var authRequest = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(c), ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                                         OAuthTokenInfo refreshedTokens = ActiveDirectoryBroker.RefreshOAuthToken(authRequest, oAuthInfo.RefreshToken);
                                         token = c.Properties["XL3_SECURITYTOKEN"] = JsonConvert.SerializeObject(refreshedTokens);
                                         c.Properties.NonPersistedKeys.Add("XL3_SECURITYTOKEN");

@@ -318,7 +318,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                     // Messages are shown as Info when the change was allowed and as Critical when
                     // it was rejected.
-                    LoggedException.ExceptionSeverity exceptionSeverity = updateAllowed ? LoggedException.ExceptionSeverity.Info : LoggedException.ExceptionSeverity.Critical;
+                    LoggedException.ExceptionSeverity exceptionSeverity = updateAllowed ? LoggedException.ExceptionSeverity.Information : LoggedException.ExceptionSeverity.Critical;
                     foreach (string message in slicerRestrictionFailureMessages)
                     {
                         OnMessage(exceptionSeverity,message);

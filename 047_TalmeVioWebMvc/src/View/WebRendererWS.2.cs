@@ -363,13 +363,13 @@ namespace TalmeVio.Web.Mvc.View
 				// existed; otherwise it is the expected "not signed in yet" case and is logged at
 				// debug level.
 				if (!conn.RequiresLogon || accessChecker.HasTokenForConnection(conn))
-					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Error }.LogException();
+					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Critical }.LogException();
 				else
-					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Debug }.LogException();
+					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Information }.LogException();
 
 				// Fall back to the interactive sign-in type to account
 				// for errors due to mismatching service and DAC versions.
-				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Default;
+				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Standard;
 				string signInTypeAsString;
 				// A missing or non-numeric XL3_SIGNINTYPE is treated as Default and changed to
 				// Interactive below. A stored Default also becomes Interactive. Any other parsed
@@ -380,10 +380,10 @@ namespace TalmeVio.Web.Mvc.View
 					signInType = (TalmeVio.Data.Properties.Connection.SignInTypes)signInTypeAsInt;
 					switch (signInType)
 					{
-						case TalmeVio.Data.Properties.Connection.SignInTypes.Default:
-							signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Interactive;
+						case TalmeVio.Data.Properties.Connection.SignInTypes.Standard:
+							signInType = TalmeVio.Data.Properties.Connection.SignInTypes.ForcePrompt;
 							break;
-						case TalmeVio.Data.Properties.Connection.SignInTypes.Interactive:
+						case TalmeVio.Data.Properties.Connection.SignInTypes.ForcePrompt:
 						default:
 							throw;
 					}
@@ -633,7 +633,7 @@ namespace TalmeVio.Web.Mvc.View
 						else if (talmeVioConn.Type == ConnectionType.Britevio)
 						{
 #pragma warning disable S1066 // Collapsible "if" statements should be merged
-							var britevioAuthenticationRequest = ad.GetBritevioAuthenticationRequest(talmeVioConn, ActiveDirectory.EndpointTypes.V2Token);
+							var britevioAuthenticationRequest = ad.GetBritevioAuthenticationRequest(talmeVioConn, ActiveDirectory.EndpointTypes.Token);
 #pragma warning restore S1066 // Collapsible "if" statements should be merged
 							var tokenInfo = ad.GetOAuthToken(britevioAuthenticationRequest, authCode);
 							token = tokenInfo.AccessToken;
@@ -652,7 +652,7 @@ namespace TalmeVio.Web.Mvc.View
 
 #pragma warning disable S1067
 							var authenticationRequest =
-								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.V2Token);
+								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.Token);
 
 							// The server-configured redirect URI and client secret are used only
 							// when the configuration came from server settings; otherwise the
@@ -686,7 +686,7 @@ namespace TalmeVio.Web.Mvc.View
 							// we clicked on a sign in button in an dorrilia connection error.
 							serverOAuthConfig = TalmeVio.ServiceProvider.Current.GetInstance<IOAuthConfiguration>("Dorrilia");
 							var authenticationRequest =
-								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.V2Token);
+								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.Token);
 							authenticationRequest.ClientSecret = AppSettings.DorriliaClientSecret;
 
 							talmeVioConn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.OAuth.CodeVerifier, out var codeVerifier);

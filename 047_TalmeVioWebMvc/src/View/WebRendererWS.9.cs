@@ -111,7 +111,7 @@ namespace TalmeVio.Web.Mvc.View {
                 // Variables are excluded from the object walk; the iterator still visits variables
                 // reached through axes, filters, sortings and the other report parts.
                 new GatherReportInputsIterator(Book, obj, rep, OnUpdate)
-                    .FindObjects(ReportObjectIterator.ObjectTypes.All & ~ReportObjectIterator.ObjectTypes.Variable, axes);
+                    .FindObjects(ReportObjectIterator.ObjectTypes.All & ~ReportObjectIterator.ObjectTypes.Variables, axes);
             }
         }
 
@@ -120,7 +120,7 @@ namespace TalmeVio.Web.Mvc.View {
             //Gather DrivenRange inputs - everything that is associated with something driving the item's range goes here
             if (inputTypes.HasFlag(ReportInputTypes.DrivenRange)) {
                 new GatherReportInputsIterator(Book, obj, rep, OnUpdate)
-                .FindObjects(ReportObjectIterator.ObjectTypes.All & ~ReportObjectIterator.ObjectTypes.Variable, objects);
+                .FindObjects(ReportObjectIterator.ObjectTypes.All & ~ReportObjectIterator.ObjectTypes.Variables, objects);
             }
         }
         //Necessary for Azure relational connections defined in the report, but could be generalised to all Iterators

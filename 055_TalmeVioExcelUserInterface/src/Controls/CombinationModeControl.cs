@@ -66,13 +66,13 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // Any other mode leaves the current image unchanged.
             switch (oMode)
             {
-                case SetFunctionCombinationModes.And:
+                case SetFunctionCombinationModes.Intersection:
                     butMode.Image = imgModes.Images[0];
                     break;
-                case SetFunctionCombinationModes.Or:
+                case SetFunctionCombinationModes.Union:
                     butMode.Image = imgModes.Images[2];
                     break;
-                case SetFunctionCombinationModes.Not:
+                case SetFunctionCombinationModes.Exclude:
                     butMode.Image = imgModes.Images[1];
                     break;
             }
@@ -102,17 +102,17 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
         private void mnuAnd_Click(object sender, EventArgs e)
         {
-            SetMode(SetFunctionCombinationModes.And);
+            SetMode(SetFunctionCombinationModes.Intersection);
         }
 
         private void mnuOr_Click(object sender, EventArgs e)
         {
-            SetMode(SetFunctionCombinationModes.Or);
+            SetMode(SetFunctionCombinationModes.Union);
         }
 
         private void mnuNot_Click(object sender, EventArgs e)
         {
-            SetMode(SetFunctionCombinationModes.Not);
+            SetMode(SetFunctionCombinationModes.Exclude);
         }
 
         #endregion // Events

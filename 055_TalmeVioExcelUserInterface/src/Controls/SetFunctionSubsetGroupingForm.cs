@@ -84,7 +84,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             cboAggregateType.Items.AddRange(new object[] 
             { 
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(null, ""),
-                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Aggregate, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Aggregate")),
+                DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Default, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Default")),
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Sum, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Sum")), 
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Average, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Average")), 
                 DropDownWrapperItemHelper.Create<AggregateTypes?>(AggregateTypes.Count, TalmeVio.Resources.TextResources.GetString("AggregateTypes.Count")), 
@@ -125,13 +125,13 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // default, the ranking tab. OK maps the selected tab back to a type.
             switch (_subsetGrouping.Type)
             {
-                case SubsetGrouping.SubsetGroupingTypes.SubsetByRanking:
+                case SubsetGrouping.SubsetGroupingTypes.Ranking:
                     InitRankingControls();
                     break;
-                case SubsetGrouping.SubsetGroupingTypes.SubsetByFilter:
+                case SubsetGrouping.SubsetGroupingTypes.Filter:
                     InitFilterControls();
                     break;
-                case SubsetGrouping.SubsetGroupingTypes.SubsetByCustomMembers:
+                case SubsetGrouping.SubsetGroupingTypes.Custom:
                     InitCustomControls();
                     break;
             }
@@ -201,18 +201,18 @@ namespace TalmeVio.Excel.UserInterface.Controls
             // not accepted.
             if (tabControl1.SelectedTab == tabRanking)
             {
-                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.SubsetByRanking;
+                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.Ranking;
                 rankingUI1.AcceptChanges();
             }
             else if (tabControl1.SelectedTab == tabFilter)
             {
-                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.SubsetByFilter;
+                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.Filter;
                 // The filter editor reports a value it cannot accept through the out flag.
                 filterUI1.AcceptChanges(out showErrorMessage);
             }
             else if (tabControl1.SelectedTab == tabCustom)
             {
-                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.SubsetByCustomMembers;
+                _subsetGrouping.Type = SubsetGrouping.SubsetGroupingTypes.Custom;
             }
 
             // Get the Always Shows setting

@@ -98,11 +98,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 List<Parameter.MultiValueTypes> types = new List<Parameter.MultiValueTypes>();
                 types.Add(Parameter.MultiValueTypes.None);
-                types.Add(Parameter.MultiValueTypes.IterateOver);
+                types.Add(Parameter.MultiValueTypes.Table);
 
                 if (WorkbookSet.DataEngine.GetProviderSupportsProp(conn, "TABLE_PARAMETERS"))
                 {
-                    types.Add(Parameter.MultiValueTypes.MultiValueParameter);
+                    types.Add(Parameter.MultiValueTypes.InClause);
                 }
 
                 _isMultiValueColumn.DataSource = types.Select(s => s.ToString()).ToArray();

@@ -361,7 +361,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
       else
       {
         // Hyperlink connections that still need a logon are never prompted and report failure.
-        if ((oConn is Connection databaseConnection) && (databaseConnection.Type == ConnectionType.Hyperlink))
+        if ((oConn is Connection databaseConnection) && (databaseConnection.Type == Data.ConnectionType.Hyperlink))
         {
           return false;
         }

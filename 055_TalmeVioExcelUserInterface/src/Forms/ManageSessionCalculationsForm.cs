@@ -891,10 +891,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // ErrorRestorePrevious.
             switch (result)
             {
-                case TalmeVio.Data.DataEngine.CalculationRunResult.AllRanSuccessfully:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.Success:
                     return true;
 
-                case TalmeVio.Data.DataEngine.CalculationRunResult.ScriptFoundRestartRequired:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.SuccessButScriptFound:
                     // A script result counts as success; the dialog closes after the notice, and
                     // any server text is appended to it.
                     var msgScriptRestart = TextResources.GetString("sessCalcScriptFoundRestartRequired");
@@ -906,7 +906,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                     return true;
 
-                case TalmeVio.Data.DataEngine.CalculationRunResult.ErrorRestorePrevious:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.Failure:
                     //do nothing here, fall through to the error reversion functionality below
                     break;
             }
@@ -1074,7 +1074,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             TalmeVio.Data.ReportDefinition.ISessionCalculation errorScript;
 
             // Only ErrorRestorePrevious counts as failure; a script-restart result is accepted.
-            return _workbookSet.DataEngine.RunCalculations(_workbook.Connections, _oldAllScripts, out errorCon, out errorScript, out errorMessage) != TalmeVio.Data.DataEngine.CalculationRunResult.ErrorRestorePrevious;
+            return _workbookSet.DataEngine.RunCalculations(_workbook.Connections, _oldAllScripts, out errorCon, out errorScript, out errorMessage) != TalmeVio.Data.DataEngine.CalculationRunResult.Failure;
         }
 
         private TalmeVio.Data.DataEngine.CalculationRunResult RunCurrentCalculations(out TalmeVio.Data.Connection failedConnection, out TalmeVio.Data.ReportDefinition.ISessionCalculation failedScript, out string errorMessage)

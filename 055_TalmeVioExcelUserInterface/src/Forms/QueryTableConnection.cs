@@ -157,7 +157,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			OdbcConnectionStringBuilder cb = new OdbcConnectionStringBuilder();
 
-			if(type == RelationalConnectionType.ODBCMySQL5)
+			if(type == RelationalConnectionType.MySQL)
 			{
 				cb.Driver = "{MySQL ODBC 5.1 Driver}";
 				cb["Server"] = this.txtServer.Text;
@@ -297,7 +297,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					ddlbAuthType.Visible = true;
 					break;
 				
-				case RelationalConnectionType.ODBCMySQL5:
+				case RelationalConnectionType.MySQL:
 					ddlbAuthType.Items.AddRange(new object[] { "No authentication", "Requires Authentication"});
 					ddlbAuthType.SelectedIndex = 0;
 					ddlbAuthType.Visible = true;
@@ -425,7 +425,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				case RelationalConnectionType.Oracle:
 					return new OracleSyntaxProvider();
 
-				case RelationalConnectionType.ODBCMySQL5:
+				case RelationalConnectionType.MySQL:
 					return new MySQLSyntaxProvider();
 
 				case RelationalConnectionType.PostgreSQL:

@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_table.LeaveUserFormatting = !ApplyFormatting;
 			// Unchecked always writes FormatFromParent. Any other handling value the table had is
 			// replaced.
-			_table.InsertedValueHandling = FillFormatting ? Collections.InsertedValueHandling.FormatFromPrevious : Collections.InsertedValueHandling.FormatFromParent;
+			_table.InsertedValueHandling = FillFormatting ? Collections.InsertedValueHandling.FormatFromPrevious : Collections.InsertedValueHandling.DefaultFormat;
 			_table.MergeCells = MergeRepeatingRows;
 			_table.Transpose = Transpose;
 		}

@@ -92,7 +92,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 				{
 					// The running total sums from the line start up to the pinned cell in this
 					// insertion's line, e.g. =Sum(A1:A4) at the fourth cell.
-					case ClientParetoMember.ParetoParts.RunningTotal:
+					case ClientParetoMember.ParetoParts.CumulativeSum:
 						newFormula = "=Sum(" + this.GetCellReference(r) + ":" +
 						                     GetCellReference(Axis, ins.InsertPosition, ins.PinnedToPosition) + ")";
 
@@ -104,7 +104,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 
 						break;
 					// Running total divided by the line total, giving a cumulative share.
-					case ClientParetoMember.ParetoParts.Both:
+					case ClientParetoMember.ParetoParts.CumulativePercentage:
 						newFormula = "=Sum(" + this.GetCellReference(r) + ":" +
 						             GetCellReference(Axis, ins.InsertPosition, ins.PinnedToPosition) + ")/" +
 						             "Sum(" + this.GetCellReference(r) + ":" + this.GetCellReference(pos2) + ")";

@@ -160,7 +160,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                 // GRAND TOTALS
                 // One Dimension only
                 if (lastDim.Subtotal.AggregateFunction != AggregateTypes.None
-                    && lastDim.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Database)
+                    && lastDim.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Cube)
                 {
                     GrandtotalMemberResolver grandtotal = new GrandtotalMemberResolver(lastDim.Subtotal, langID);
                     grandtotal.ExternalMemberInserted += new EventHandler<ExternalMemberResolver.ExternalMemberInsertedEventArgs>(resolver_LinkedMemberInserted);
@@ -177,7 +177,7 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
                     {
                         // FieldResponse compares only this dimension's member; any other trigger
                         // also takes a change in an outer dimension as a group break.
-                        var resolver = dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.FieldResponse ? new SubtotalMemberResolver(dimension.Subtotal, langID)
+                        var resolver = dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.DimensionAndPrecedents ? new SubtotalMemberResolver(dimension.Subtotal, langID)
                             : new SubtotalMemberResolverWithPrecedents(dimension.Subtotal, langID);
 
                         resolver.ExternalMemberInserted += new EventHandler<ExternalMemberResolver.ExternalMemberInsertedEventArgs>(resolver_LinkedMemberInserted);

@@ -83,7 +83,7 @@ namespace SolreNix.UserControl.Dialogs {
 					// The lookup failure is rethrown with a localized message and marked visible,
 					// so the user sees why no actions were listed.
 					throw new LoggedException(
-						new Exception(GetString("ActionsError"), exc)) { Severity = LoggedException.ExceptionSeverity.Visible };
+						new Exception(GetString("ActionsError"), exc)) { Severity = LoggedException.ExceptionSeverity.Warning };
 				}
 
 				// A null result means the cell type or action type matched no case; it is shown

@@ -215,7 +215,7 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
             var mvcGrid = grid;
             var viewport = new ViewportSerialiser(MvcBook.Book.WebBook, 100, m_ssvState, WebRendererWS.DefaultCssCellPadding)
             {
-                RenderMode = TalmeVio.Web.Browser.RenderModes.Standard,
+                RenderMode = TalmeVio.Web.Browser.RenderModes.Standards,
                 WriteInteractiveElements=false,
                 AllowHtmlColon = true
             };

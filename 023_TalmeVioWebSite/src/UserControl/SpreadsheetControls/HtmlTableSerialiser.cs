@@ -65,7 +65,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			}
 			// CSS-only mode adds a 1px trailing column matching the extra gridline cell each row
 			// ends with.
-			if (RenderMode == Browser.RenderModes.CSS_Only)
+			if (RenderMode == Browser.RenderModes.Standards)
 				writer.Write("<col style=\"width:1px\" />");
 		}
 
@@ -85,7 +85,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
 		protected override void RenderRowEndElement(SpreadsheetGear.IRange lastCell, HtmlTextWriter writer)
 		{
-			if (base.RenderMode == Browser.RenderModes.CSS_Only)
+			if (base.RenderMode == Browser.RenderModes.Standards)
 			{
 				string LastCellColorStyle = null;
 				System.Drawing.Color LastCellBorderColor = System.Drawing.Color.Empty;

@@ -57,7 +57,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 		{
 			switch (calc.Type)
 			{
-				case SessionCalculationType.Hierarchy:
+				case SessionCalculationType.Set:
 					return new SessionSetViewModel(conn, calc as SessionSet);
 				case SessionCalculationType.Script:
 					return new SessionScriptViewModel(conn, calc as SessionScript);
@@ -110,7 +110,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 				case DataEngine.CalculationRunResult.Success:
 					return true;
 
-				case DataEngine.CalculationRunResult.RequiresRestart:
+				case DataEngine.CalculationRunResult.SuccessButScriptFound:
 					var requiresRestartMessage = TextResources.GetString("sessCalcScriptFoundRestartRequired");
 					if (!string.IsNullOrEmpty(errorMessage))
 						requiresRestartMessage += Environment.NewLine + Environment.NewLine + errorMessage;
@@ -213,7 +213,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 					}
 					break;
 
-				case SessionCalculationType.Hierarchy:
+				case SessionCalculationType.Set:
 					var set1 = (SessionSet)calc1;
 					var set2 = (SessionSet)calc2;
 					if (set1.Caption == set2.Caption)
@@ -377,7 +377,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 					case SessionCalculationType.Member:
 						caption = ((SessionMember)calculation).Caption;
 						break;
-					case SessionCalculationType.Hierarchy:
+					case SessionCalculationType.Set:
 						caption = ((SessionSet)calculation).Caption;
 						break;
 					case SessionCalculationType.DaxMeasure:

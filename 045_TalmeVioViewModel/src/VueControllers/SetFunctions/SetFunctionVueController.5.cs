@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
             filter.FilterOperation = GetRangeVariableFromJson<IVariable<ComparisonOperators>>(def.operation);
 
             //reset filter right side first
-            filter.ValueComparisonType = Filter.ValueComparisonTypes.GreaterThan;
+            filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
             filter.Value = new DoubleVariable(0);
             filter.RightDimensions.Clear();
 

@@ -120,7 +120,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             }
             else if (oFilter.RightDimensions.Count > 0)
                 ddlbRHS.SelectedIndex = 3;
-            else if (oFilter.ValueComparisonType == Filter.ValueComparisonTypes.Null)
+            else if (oFilter.ValueComparisonType == Filter.ValueComparisonTypes.UseNull)
                 ddlbRHS.SelectedIndex = 4;
             else
                 ddlbRHS.SelectedIndex = 0;
@@ -304,7 +304,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 
             // Reset the comparison type and value first so nothing stale from the loaded filter
             // survives. Index 0 sets the value again and index 4 sets the type back to Null.
-            m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
+            m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
 
             m_oFilter.Value = new DoubleVariable(0);
 
@@ -355,7 +355,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 
             if (ddlbRHS.SelectedIndex == 4)
             {
-                m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.Null;
+                m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.UseNull;
             }
 
             cancelled = false;

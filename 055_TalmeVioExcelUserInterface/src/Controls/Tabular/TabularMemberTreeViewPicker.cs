@@ -299,7 +299,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
         /// <param name="e">Ignored.</param>
         private void selectionOrderToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            CheckAndUpdateSort(MemberSortOrders.SelectionOrder);
+            CheckAndUpdateSort(MemberSortOrders.Selected);
             UpdateMenus();
         }
 

@@ -270,7 +270,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                 var firstXSet = xyz.MemberSets.Count > 1 ? xyz.MemberSets[1] : null;
                 // The combination mode is read from the first set before the rebuild so it can be
                 // restored on index 0 afterwards. With no sets it falls back to Concat.
-                var combinationMode = xyz.MemberSets.FirstOrDefault()?.CombinationMode ?? SetFunctionCombinationModes.Concat;
+                var combinationMode = xyz.MemberSets.FirstOrDefault()?.CombinationMode ?? SetFunctionCombinationModes.UnionAll;
 
                 // A chart that needs fewer than three XYZ values but still has Z values gets two
                 // selections, Y then Z, so the Z selection takes the place X would otherwise hold.

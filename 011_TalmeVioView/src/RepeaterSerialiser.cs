@@ -1082,7 +1082,7 @@ namespace TalmeVio.View
 			{
 				if (Axis == 0)
 				{
-					Rowset.Columns.Add(new RowsetColumn(Rowset.Columns.Count, UniqueName, UniqueName, DataTypes.Object, 0));
+					Rowset.Columns.Add(new RowsetColumn(Rowset.Columns.Count, UniqueName, UniqueName, DataTypes.Other, 0));
 				}
 			}
 

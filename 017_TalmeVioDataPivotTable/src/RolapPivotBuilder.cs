@@ -464,9 +464,9 @@ namespace TalmeVio.Data.PivotTable
             switch (meta.Calculation)
             {
                 case CalculationTypes.Year:
-                case CalculationTypes.Quarter:
-                case CalculationTypes.Month:
-                case CalculationTypes.Day:
+                case CalculationTypes.QuarterAndYearName:
+                case CalculationTypes.MonthAndYearName:
+                case CalculationTypes.DateName:
                     extraRestrictions = this.GetWhereDateCriteria(meta, members, out allMembers);
                     break;
             }
@@ -497,15 +497,15 @@ namespace TalmeVio.Data.PivotTable
                     selector = d => d.AddYears(1);
                     break;
 
-                case CalculationTypes.Quarter:
+                case CalculationTypes.QuarterAndYearName:
                     selector = d => d.AddMonths(3);
                     break;
 
-                case CalculationTypes.Month:
+                case CalculationTypes.MonthAndYearName:
                     selector = d => d.AddMonths(1);
                     break;
 
-                case CalculationTypes.Day:
+                case CalculationTypes.DateName:
                     selector = d => d.AddDays(1);
                     break;
                 default:

@@ -584,7 +584,7 @@ namespace TalmeVio.ViewModel
                     tr.MaxRows = HasMaxRows ? MaxRows : 0;
                     // Turning pushdown on always requests exactly Names and IsEmpty. Turning it
                     // off stores 0.
-                    tr.PushDownOperations.RequestedTypes = PushdownDbOps ? PushDownOperations.Types.Names | PushDownOperations.Types.IsEmpty : 0;
+                    tr.PushDownOperations.RequestedTypes = PushdownDbOps ? PushDownOperations.Types.Sorting | PushDownOperations.Types.Paging : 0;
                 }
             }
         }

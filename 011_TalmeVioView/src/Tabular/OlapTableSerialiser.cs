@@ -404,7 +404,7 @@ namespace TalmeVio.View.Tabular
 
             // If we have a prior period calculation and two time hierarchies, assume that we are extracting 
             //  prior month, but alwyas set the time properties to be for the current month
-            if(calc.Type == MdxCalculationTemplate.Types.PriorMonth && _tbl.BusinessTableTemplate.TimeMonthHierarchy != _tbl.BusinessTableTemplate.TimeYearHierarchy)
+            if(calc.Type == MdxCalculationTemplate.Types.PreviousPeriod && _tbl.BusinessTableTemplate.TimeMonthHierarchy != _tbl.BusinessTableTemplate.TimeYearHierarchy)
             {
                 // The month value is taken from the year hierarchy's slice member and the year
                 // value from the month hierarchy's, so they feed the two time-context steps below
@@ -415,7 +415,7 @@ namespace TalmeVio.View.Tabular
                 string sliceEx = GetSliceExpression(sliceMems);
                 sliceEx = RegisterValueExpression(rep, hier, sliceEx);
 
-                var monthCalc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.ChangeTimeContextMtdLevelParent);
+                var monthCalc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.MonthToDate);
                 MdxCalculationTemplateArguments monthCalcArgs = new MdxCalculationTemplateArguments() {
                     ValueExpression = sliceEx,
                     TimeHierarchy = _tbl.BusinessTableTemplate.TimeYearHierarchy,
@@ -430,7 +430,7 @@ namespace TalmeVio.View.Tabular
                 // calculation.
                 calcResolve = RegisterValueExpression(rep, hier, calcResolve);
 
-                calc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.ChangeTimeContextFull);
+                calc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.PeriodsToDate);
                 calcTempArgs.ValueExpression = calcResolve;
                 calcTempArgs.TimeHierarchy = _tbl.BusinessTableTemplate.TimeMonthHierarchy;
                 calcTempArgs.TimeLevel = _tbl.BusinessTableTemplate.TimeMonthHierarchyYearLevel;
@@ -438,7 +438,7 @@ namespace TalmeVio.View.Tabular
             }
             else
             {
-                if(calc.Type == MdxCalculationTemplate.Types.ChangeTimeContextFull)
+                if(calc.Type == MdxCalculationTemplate.Types.PeriodsToDate)
                 {
                     calcTempArgs.TimeHierarchy = _tbl.BusinessTableTemplate.TimeMonthHierarchy;
                     calcTempArgs.TimeLevel     = _tbl.BusinessTableTemplate.TimeMonthHierarchyYearLevel;

@@ -987,7 +987,7 @@ namespace TalmeVio.Data.Britevio
 			if (query is TabularReport && query.PushDownOperations != null)
 			{
 				// we only support fully pushed down partitioned requests for tsql and remote queries
-				return query.PushDownOperations.RequestedTypes & (PushDownOperations.Types.SummarisePartitioned | PushDownOperations.Types.ResolveUnpartitioned);
+				return query.PushDownOperations.RequestedTypes & (PushDownOperations.Types.Sorting | PushDownOperations.Types.Paging);
 			}
 
 			return base.GetQuerySupportsPushdownOperations(query);
@@ -1071,7 +1071,7 @@ namespace TalmeVio.Data.Britevio
 		{
 			if (query.PushDownOperations != null)
 			{
-				if (query.PushDownOperations.Paging != null && query.PushDownOperations.AppliedTypes.HasFlag(PushDownOperations.Types.ResolveUnpartitioned))
+				if (query.PushDownOperations.Paging != null && query.PushDownOperations.AppliedTypes.HasFlag(PushDownOperations.Types.Paging))
 				{
 					query.PushDownOperations.Paging.TotalSize = new IntVariable(data.totalRows);
 				}

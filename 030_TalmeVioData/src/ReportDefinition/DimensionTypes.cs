@@ -8,6 +8,8 @@ namespace TalmeVio.Data.ReportDefinition
     {
         Standard = 3,
         Measures = 2,
-        Date = 1
+        Date = 1,
+        Chart = 4,
+        Attribute = 5
     }
 }

@@ -31,7 +31,7 @@ namespace TalmeVio.View
                     for (int Idx = 0; Idx < MaxRowDepth; Idx++) RowsToChart.Add(Idx);
                     break;
 
-                case GridChartAreaTypes.Slice:
+                case GridChartAreaTypes.Level:
                     //Get the dimension/levels to slice
                     IEnumerable<string> dimensions = wgc.Dimensions.Select(dim => dim.UniqueName);
                     IEnumerable<int> levels = wgc.Dimensions.Select(dim => dim.Level);
@@ -51,7 +51,7 @@ namespace TalmeVio.View
                     RowsToChart = grd.GetHighestLevel(Axes.Rows);
                     break;
 
-                case GridChartAreaTypes.ListOfMembers:
+                case GridChartAreaTypes.Members:
                     GetMembersToChart(de, grd, wgc, MaxColDepth, MaxRowDepth, out RowsToChart, out ColsToChart);
                     break;
 

@@ -502,7 +502,7 @@ namespace TalmeVio.View
                                 memPropInfo[i] = enteredName;
                             }
                         }
-                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.MemberPropertiesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
+                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
                         {
                             // we have an MDX-style property, e.g. [Cat].[Product].[Category].[Property First Char]
                             try
@@ -688,7 +688,7 @@ namespace TalmeVio.View
         private void FormatWriteableCells()
         {
             OnFormatRangeBegin();
-            CellFormat oFmt = book.GridFormats.GetCellFormat(GridFormatType.Writeback);
+            CellFormat oFmt = book.GridFormats.GetCellFormat(GridFormatType.WriteableData);
 
             if (oFmt != null)
             {
@@ -714,7 +714,7 @@ namespace TalmeVio.View
                             // set. When writeback is at leaf level, m_WritebackCellTypeOnData must
                             // also be set.
                             if (this.sheet.CellGrid.TryGetValue(p, out ci) && (ci.Flags & CellFlags.REPORTCELL_WRITABLE) == CellFlags.REPORTCELL_WRITABLE)
-                                if (grid.WritebackOptions.AtLevel != WritebackAtLevel.Leaf || m_WritebackCellTypeOnData)
+                                if (grid.WritebackOptions.AtLevel != WritebackAtLevel.LowestOnly || m_WritebackCellTypeOnData)
                                 writableCells.Add(p);
                         }
 

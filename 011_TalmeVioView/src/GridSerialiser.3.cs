@@ -510,7 +510,7 @@ namespace TalmeVio.View
             // also need every filter and measure to be writable.
             if (overallBlnFilterWriteable && grid.WritebackOptions.AllowWriteback)
             {
-                if (grid.WritebackOptions.AtLevel == WritebackAtLevel.NormalFormat)
+                if (grid.WritebackOptions.AtLevel == WritebackAtLevel.Any)
                     m_WritebackCellTypeOnData = true;
 
                 if (grid.WritebackOptions.HighlightData)
@@ -554,7 +554,7 @@ namespace TalmeVio.View
             AddCellProperty("VALUE");
 
             // Add format info - only if not overridden
-            if (ApplyGridFormat && book.GridFormats.GetCellFormat(GridFormatType.Cell).NumberFormat == null)
+            if (ApplyGridFormat && book.GridFormats.GetCellFormat(GridFormatType.Data).NumberFormat == null)
                 AddCellProperty("FORMAT_STRING");
 
             if (ApplyGridFormat && grid.ApplyCubeFormatting)
@@ -907,11 +907,11 @@ namespace TalmeVio.View
 
                 switch (grid.TitlePosition)
                 {
-                    case Grid.TitlePositions.BelowFilters:
+                    case Grid.TitlePositions.AboveData:
                         x = grid.Position.X;
                         y = grid.Position.Y;
                         break;
-                    case Grid.TitlePositions.AboveData:
+                    case Grid.TitlePositions.AboveFilters:
                         var pntDataOrigin = grid.GetReferenceOrigin();
                         x = pntDataOrigin.X;
                         // The title goes above the data origin by the gap between filters and

@@ -319,17 +319,17 @@ namespace TalmeVio.View
 
 			if (m_ApplyGridFormat)
 			{
-				GridFormatType fmttype = GridFormatType.Labels;
+				GridFormatType fmttype = GridFormatType.DimensionLabel;
 
 				// Top areas will always be either a column member or a grid title
 				// Either way we make it look like a column member cell
 				if (oAxis == Axes.Columns)
 				{
-					fmttype = GridFormatType.LabelColumn;
+					fmttype = GridFormatType.ColumnDimensionLabel;
 				}
 				else if (oAxis == Axes.Rows)
 				{
-					fmttype = GridFormatType.LabelRow;
+					fmttype = GridFormatType.RowDimensionLabel;
 				}
 
 				// A null dim marks a heading-only label such as "[Columns]", which is given the
@@ -377,7 +377,7 @@ namespace TalmeVio.View
 						cell = sheet.Cells[yOffset, xOffset];
 						cell.Formula = @"'" + grid.Report.Axes[Axes.Filters].GetMemberString(dataEngine, grid.Report.Connection, grid.ExpandSetsOnHeaders, null);
 
-						CellFormat.Apply(book.GridFormats.GetCellFormat(GridFormatType.NamedSetValue), cell);
+						CellFormat.Apply(book.GridFormats.GetCellFormat(GridFormatType.FilterMember), cell);
 					}
 				}
 			}
@@ -418,7 +418,7 @@ namespace TalmeVio.View
 
 						List<GridFormatType> fmts = new List<GridFormatType>
 						{
-							GridFormatType.NamedSetValue
+							GridFormatType.FilterMember
 						};
 						// The leading apostrophe keeps the member text from being read as a
 						// formula or number.
@@ -430,7 +430,7 @@ namespace TalmeVio.View
 							// filters, including hidden ones, not by the visible count j.
 							if (FilterWritable != null && FilterWritable[i])
 							{
-								fmts.Add(GridFormatType.WritebackTestValue);
+								fmts.Add(GridFormatType.WriteableFilterMember);
 							}
 						}
 

@@ -418,7 +418,7 @@ namespace TalmeVio.View
             switch (chartmember.ChartType)
             {
                 // Unknown chart types fall back to line charts.
-                case MicroChartTypes.MicroChart:
+                case MicroChartTypes.None:
                 default:
                     AddMicroLines(Cells, chartmember);
                     break;

@@ -217,7 +217,7 @@ namespace TalmeVio.View
 				return;
 			}
 
-			if (RefreshMode == Grid.RefreshMode.DataOnly)
+			if (RefreshMode == Grid.RefreshMode.UpdateNumbers)
 			{
 				if (ApplyGridFormat)
 				{
@@ -295,7 +295,7 @@ namespace TalmeVio.View
 
 				switch (RefreshMode)
 				{
-					case Grid.RefreshMode.Structure:
+					case Grid.RefreshMode.ReplaceAll:
 						#region Build the grid layout.
 
 						// was is a full-refresh?
@@ -310,7 +310,7 @@ namespace TalmeVio.View
 
 						#endregion Build the grid layout.
 
-					case Grid.RefreshMode.DataAndNamesOnly:
+					case Grid.RefreshMode.DrawDimensionLabels:
 						// same as Both above but we don't filters, highlight axes or title
 						SetCheckboxToggleLinks();
 						break;
@@ -387,7 +387,7 @@ namespace TalmeVio.View
 
 			// DataAndNamesOnly refreshes skip all workbook formatting but still get the axis
 			// indicators and the warning below.
-			if (m_ApplyGridFormat && RefreshMode != Grid.RefreshMode.DataAndNamesOnly)
+			if (m_ApplyGridFormat && RefreshMode != Grid.RefreshMode.DrawDimensionLabels)
 			{
 				// The data number format is reapplied only when ClearFormatsForShifting reports
 				// that it cleared formats for the shifted cells.
@@ -505,7 +505,7 @@ namespace TalmeVio.View
 
 				if (grid.ActiveCellTracking && grid.ActiveCellApplyFormat)
 				{
-					CellFormat activeMemberFormat = book.GridFormats.GetCellFormat(GridFormatType.ActiveMember);
+					CellFormat activeMemberFormat = book.GridFormats.GetCellFormat(GridFormatType.ActiveCell);
 					if (activeMemberFormat != null && grid.ActiveMembers.Count > 0)
 					{
 						HandleActiveCellTracking(dataEngine, grid, book);
@@ -526,7 +526,7 @@ namespace TalmeVio.View
 				// looked up.
 				if (rMeasures == null)
 				{
-					rMeasures = book.GridFormats.GetCellFormatRange(GridFormatType.DataMeasures);
+					rMeasures = book.GridFormats.GetCellFormatRange(GridFormatType.Data);
 				}
 
 				if (book.GridFormats.IsV9Formatting) {
@@ -535,8 +535,8 @@ namespace TalmeVio.View
 				else {
 					FormatRange(Data, rMeasures);
 
-					if (book.GridFormats.GetCellFormatRange(GridFormatType.DataMeasuresAlt) != null) {
-						FormatRangeAlternate(Data, GridFormatType.DataMeasuresAlt);
+					if (book.GridFormats.GetCellFormatRange(GridFormatType.DataAlternate) != null) {
+						FormatRangeAlternate(Data, GridFormatType.DataAlternate);
 					}
 
 					// firstly do the conditional formating tweaks on top of the range formatting, by applying it from the left, row and column headers.
@@ -662,26 +662,26 @@ namespace TalmeVio.View
 			if (!grid.HideColumnMembers) {
 				foreach (var rect in ColumnMembers.Union(ColumnPropMembers)) {
 					if (rect.Width > 0 && rect.Height > 0) {
-						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top, 1, rect.Height), GridFormatType.TopLeftMember);
+						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top, 1, rect.Height), GridFormatType.FirstColumnMember);
 						// With a width of 1, the left and right pieces are the same column, so the
 						// right format lands last on that cell.
 						if (rect.Width > 1) {
-							FormatRangeAndConditionalFormats(new Rectangle(rect.Left + 1, rect.Top, rect.Width - 2, rect.Height), GridFormatType.TopMiddleMember);
+							FormatRangeAndConditionalFormats(new Rectangle(rect.Left + 1, rect.Top, rect.Width - 2, rect.Height), GridFormatType.MiddleColumnMember);
 						}
-						FormatRangeAndConditionalFormats(new Rectangle(rect.Right - 1, rect.Top, 1, rect.Height), GridFormatType.TopRightMember);
+						FormatRangeAndConditionalFormats(new Rectangle(rect.Right - 1, rect.Top, 1, rect.Height), GridFormatType.LastColumnMember);
 					}
 				}
 			}
 			if (!grid.HideRowMembers) {
 				foreach (var rect in RowMembers.Union(RowPropMembers)) {
 					if (rect.Width > 0 && rect.Height > 0) {
-						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top, rect.Width, 1), GridFormatType.LeftTopMember);
+						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top, rect.Width, 1), GridFormatType.FirstRowMember);
 						// With a height of 1, the top and bottom pieces are the same row, so the
 						// bottom format lands last.
 						if (rect.Height > 1) {
-							FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top + 1, rect.Width, rect.Height - 2), GridFormatType.LeftMiddleMember);
+							FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Top + 1, rect.Width, rect.Height - 2), GridFormatType.MiddleRowMember);
 						}
-						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Bottom - 1, rect.Width, 1), GridFormatType.LeftBottomMember);
+						FormatRangeAndConditionalFormats(new Rectangle(rect.Left, rect.Bottom - 1, rect.Width, 1), GridFormatType.LastRowMember);
 
 						// and alternate if exist
 						if (book.GridFormats.GetCellFormatRange(GridFormatType.RowMemberAlternate) != null) {
@@ -853,8 +853,8 @@ namespace TalmeVio.View
 			}
 			// The row indexes are 1-based and comma-joined, so tuple positions 0 and 3 give "1,4".
 			string rowIndexesString = rowIndexes.Select(i => (i + 1).ToString(CultureInfo.InvariantCulture)).Join(",");
-			var bold = book.GridFormats.GetCellFormat(GridFormatType.CompactSectionHeaderBold);
-			var nonBold = book.GridFormats.GetCellFormat(GridFormatType.CompactSectionHeader);
+			var bold = book.GridFormats.GetCellFormat(GridFormatType.CompactLayoutSectionFirstRowMember);
+			var nonBold = book.GridFormats.GetCellFormat(GridFormatType.CompactLayoutSectionFirstRowData);
 			var cellformat = new GridSliceHighlight(null, new List<string>() { RowIndexHighlight }, new List<string>() { rowIndexesString }, bold, nonBold);
 			return cellformat;
 		}

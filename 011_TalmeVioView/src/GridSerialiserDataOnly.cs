@@ -7,7 +7,7 @@ namespace TalmeVio.View
     public abstract class GridSerialiserDataOnly : GridSerialiser
     {
         public GridSerialiserDataOnly(DataEngine de, Workbook book, Worksheet sheet, Grid grd)
-            : base(de, book, sheet, grd, Grid.RefreshMode.Full)
+            : base(de, book, sheet, grd, Grid.RefreshMode.ReplaceAll)
         {
         }
 

@@ -187,7 +187,7 @@ namespace TalmeVio.View
             switch (InCellChart.ChartType)
             {
                 case MicroChartTypes.Bullet: BuildBulletGraph(); break;
-                case MicroChartTypes.Line: case MicroChartTypes.Points: case MicroChartTypes.Spread: BuildSparkLines(); break;
+                case MicroChartTypes.Line: case MicroChartTypes.SparkLine: case MicroChartTypes.BandLine: BuildSparkLines(); break;
                 case MicroChartTypes.Bar: BuildSparkBars(); break;
                 case MicroChartTypes.Columns: BuildSparkColumns(); break;
                 case MicroChartTypes.Icon: BuildSparkIcon(); break;

@@ -208,7 +208,7 @@ namespace TalmeVio.View
                 }
 
                 //Format the title to fill
-                CellFormat.Apply(gridFormat.GetCellFormat(GridFormatType.Fill), usedRange);
+                CellFormat.Apply(gridFormat.GetCellFormat(GridFormatType.GridTitle), usedRange);
             }
 
             if (_includeHeadings)
@@ -219,7 +219,7 @@ namespace TalmeVio.View
                 }
 
                 //Format the headings to cell
-                CellFormat.Apply(gridFormat.GetCellFormat(GridFormatType.Cell), usedRange);
+                CellFormat.Apply(gridFormat.GetCellFormat(GridFormatType.Data), usedRange);
             }
 
             if (!WriteBody(ref currentCell, out var bodyRange))

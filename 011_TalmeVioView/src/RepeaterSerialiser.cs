@@ -593,7 +593,7 @@ namespace TalmeVio.View
 				new ServiceProvider.TypedParameter(typeof(Workbook), Workbook),
 				new ServiceProvider.TypedParameter(typeof(Worksheet), cell.Worksheet),
 				new ServiceProvider.TypedParameter(typeof(Grid), grid),
-				new ServiceProvider.TypedParameter(typeof(Grid.RefreshMode), Grid.RefreshMode.Normal)
+				new ServiceProvider.TypedParameter(typeof(Grid.RefreshMode), Grid.RefreshMode.ReplaceAll)
 			});
 			// The serialiser stops at the end of this block, so the output cannot run into the
 			// next block's rows.
@@ -933,7 +933,7 @@ namespace TalmeVio.View
 			Rowset rs;
 			switch (ds.DataSourceType)
 			{
-				case DataSourceTypes.ColumnMembers:
+				case DataSourceTypes.Children:
 					// when outputting just the column member sets, only read axes 1 -> we don't want any values (since we wouldn't know what cell to apply it to)
 					ColumnMemberRowsetReader cmReader = new ColumnMemberRowsetReader();
 

@@ -331,7 +331,8 @@ namespace TalmeVio.SpreadsheetFunctions
     {
         MemberFound = 0,
         NotEnoughMembers = 1,
-        Error = 2
+        Error = 2,
+        String
     }
 
     /// <summary>

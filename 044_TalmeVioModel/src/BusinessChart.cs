@@ -50,7 +50,10 @@ namespace TalmeVio.Model
             CompareDates,
             PopWaterfall,
             PeriodOnPeriodPerformance,
-            PeriodOnPeriodPerformance2
+            PeriodOnPeriodPerformance2,
+            W_Sideways,
+            Custom,
+            ClusteredColumns
         }
 
         /// <summary>

@@ -69,7 +69,20 @@ namespace TalmeVio.Model
 			TalmeVioMdxCalculations,
 			AddNonEmptyToAxisSetFunctions,
 			CellHistory,
-			FormulaDrilldown
+			FormulaDrilldown,
+			SupportsHoldCellDisplay,
+			ResolveCaptionsFromPublicDimensionMember,
+			Switch_Cube,
+			DateSuppression,
+			Operations,
+			ChartShowSummary,
+			IBCS,
+			SUPPORT_NOBREAK_EXPRESSION,
+			TalmeVioMultiDimensionalQueryDesign,
+			TalmeVioTabularData,
+			TalmeVioTabularQueryDesign,
+			QlikStandardEngine,
+			ReferencingHierarchyRestriction
         }
 		
 		/// <summary>

@@ -109,7 +109,12 @@ namespace TalmeVio.Model
         AllowResizeDimensionSlicer = 39,
         AllowSelectDimensionFromDimensionSlicer = 40,
         AutomaticCharts = 41,
-        AddNewParameter = 42
+        AddNewParameter = 42,
+        SaveHtmlOnWeb,
+        CanFreehand,
+        SQLResultAreaCanHandleUpdates,
+        Worksheets,
+        NestedFunctions
     }
 
     /// <summary>

@@ -18,6 +18,9 @@ namespace TalmeVio.Model
         ShapeGroup,
         BusinessChart,
         WorksheetBackgroundImage,
-        ChartsheetObject
+        ChartsheetObject,
+        Region,
+        Image,
+        PivotTable
     }
 }

@@ -148,6 +148,7 @@ namespace TalmeVio.Model
         FirstColumnData,
         TableDataEntryStyleChanged,
         TableDataEntryStyleDeletedRow,
-        TableDataEntryStyleEmptyRow
+        TableDataEntryStyleEmptyRow,
+        None
     }
 }

@@ -3315,7 +3315,11 @@ namespace TalmeVio.Model
             UpdateNumbers,
             DrawDimensionLabels,
             FormatRanges,
-            MaintainPagers
+            MaintainPagers,
+            DrilledCell,
+            None,
+            Export,
+            Template
         }
 
         public class FormatInformation

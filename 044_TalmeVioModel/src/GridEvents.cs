@@ -24,6 +24,16 @@ namespace TalmeVio.Model
         /// <summary> Double clicking on a pivot or member cell to drill into the next level (column) or next row number </summary>
         ColumnNavigation,
         /// <summary> Double clicking on a pivot or member cell to drill into the next level (row) or next column number </summary>
-        RowNavigation
+        RowNavigation,
+        CanEditGridForm,
+        CanEditGridHeader,
+        CanEditGridFunctions,
+        CanEditGridRows,
+        CanEditGridRowFunctions,
+        UserVariables,
+        PivotTable,
+        ManageTable,
+        Deployed,
+        Summaries
     }
 }

@@ -47,6 +47,9 @@ namespace TalmeVio.Model
         StackedBar,
         StackedWaterfall,
         Traffic,
-        Waterfall
+        Waterfall,
+        Stacked100,
+        Donut,
+        Values
     }
 }

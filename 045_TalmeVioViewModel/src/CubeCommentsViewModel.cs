@@ -122,7 +122,7 @@ namespace TalmeVio.ViewModel
 			{
 				// Perm is computed only when a repository exists; otherwise CanAddComments stays
 				// false.
-				var Perm = DatabaseCapabilities.Enabled(DataEngine, _conn, DatabaseCapabilities.Capabilities.ParentCommentPermission)
+				var Perm = DatabaseCapabilities.Enabled(DataEngine, _conn, DatabaseCapabilities.Capabilities.DataComments)
 					? 'Z'
 					: _ctx.Repository.GetCubeCommentPermissionAsync(CubeCommentController.GetCommentWebServer(this.Workbook)).Result.FirstOrDefault();
 

@@ -89,12 +89,12 @@ namespace TalmeVio.ViewModel
 
         public bool IsDatePicker
         {
-            get => ColumnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.DorriliaDateTime;
+            get => ColumnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Date;
         }
 
         public bool IsSlicer
         {
-            get => ColumnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.DimensionSlicer;
+            get => ColumnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer;
         }
 
         public ICommand Clicked { get; set; }

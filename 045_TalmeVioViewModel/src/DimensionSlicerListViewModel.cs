@@ -371,7 +371,7 @@ namespace TalmeVio.ViewModel
                 {
                     DataSourceType = DataSourceTypes.TableQuery,
                     Query = query,
-                    SlicerType = DimensionSlicer.DimensionSlicerType.MultipleItem
+                    SlicerType = DimensionSlicer.DimensionSlicerType.Listbox
                 };
                 new DimensionSlicerController(DataEngine, Workbook).SetupDefaultAppearance(slicer);
 

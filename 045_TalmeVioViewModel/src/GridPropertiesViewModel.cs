@@ -359,7 +359,7 @@ namespace TalmeVio.ViewModel
         public ICommand LoadDefaults { get; private set; }
         public ICommand ApplyAllGrids { get; private set; }
 
-        public bool CanSetQueryText => DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.Olap);
+        public bool CanSetQueryText => DatabaseCapabilities.Enabled(DataEngine, Grid.Report.Connection, DatabaseCapabilities.Capabilities.TextQueries);
 
         public string QueryLanguage => ConnectionTypeViewModel.GetQueryLanguage(Grid);
 
@@ -684,7 +684,7 @@ namespace TalmeVio.ViewModel
             // beside the axes.
             if (!controller.UseDorriliaExcel44Appearance)
             {
-                Grid.TitlePosition = UseTitle && FiltersHidden ? Grid.TitlePositions.Top : Grid.TitlePositions.BesideAxes;
+                Grid.TitlePosition = UseTitle && FiltersHidden ? Grid.TitlePositions.AboveFilters : Grid.TitlePositions.AboveData;
             }
 
             if (HasEdited("Layout"))
@@ -781,8 +781,8 @@ namespace TalmeVio.ViewModel
                     _writebackRefreshModes = new List<ListItemViewModel<WritebackRefreshMode>>
                     {
                         new ListItemViewModel<WritebackRefreshMode>(_ctx, TextResources.GetString("Grid.WritebackRefreshTypes_Nothing"), new WritebackRefreshMode(Grid.WritebackRefreshTypes.Nothing, false)),
-                        new ListItemViewModel<WritebackRefreshMode>(_ctx, TextResources.GetString("Grid.WritebackRefreshTypes_Refresh"), new WritebackRefreshMode(Grid.WritebackRefreshTypes.RefreshAffectedHierarchy, false)),
-                        new ListItemViewModel<WritebackRefreshMode>(_ctx, TextResources.GetString("Grid.WritebackRefreshTypes_ShowUpdates"), new WritebackRefreshMode(Grid.WritebackRefreshTypes.RefreshCancelled, false)),
+                        new ListItemViewModel<WritebackRefreshMode>(_ctx, TextResources.GetString("Grid.WritebackRefreshTypes_Refresh"), new WritebackRefreshMode(Grid.WritebackRefreshTypes.Refresh, false)),
+                        new ListItemViewModel<WritebackRefreshMode>(_ctx, TextResources.GetString("Grid.WritebackRefreshTypes_ShowUpdates"), new WritebackRefreshMode(Grid.WritebackRefreshTypes.ShowUpdates, false)),
                     };
 
                     if (WritebackOptions.IsOffline)

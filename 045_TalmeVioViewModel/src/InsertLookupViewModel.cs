@@ -82,7 +82,7 @@ namespace TalmeVio.ViewModel
                     return false;
 
                 return DatabaseCapabilities.Enabled(Context.DataEngine, LookupConnection?.Connection as Connection,
-                                                    DatabaseCapabilities.Capabilities.WriteBackSpecificIntersection);
+                                                    DatabaseCapabilities.Capabilities.Writeback);
             }
         }
 

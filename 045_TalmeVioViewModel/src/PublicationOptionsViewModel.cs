@@ -86,7 +86,7 @@ namespace TalmeVio.ViewModel
 
             PickPowerpointTemplate = new RelayCommand(_ => OnPickPowerpointTemplate());
 
-            PowerPointMultiSheet = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] == PermissionAllowed.Allowed;
+            PowerPointMultiSheet = Workbook.Permissions.IsAllowed[BookPermissions.SaveToPowerPointMultisheet] == PermissionAllowed.Allowed;
 
             MoveSlicerUp = new RelayCommand(s => ChangeOrder((DimensionSlicerViewModel)s, true));
             MoveSlicerDown = new RelayCommand(s => ChangeOrder((DimensionSlicerViewModel)s, false));
@@ -209,7 +209,7 @@ namespace TalmeVio.ViewModel
                 slide.AcceptEdit();
             }
 
-            Workbook.Permissions.IsAllowed[BookPermissions.PowerPointMultiSheetingAllowed] = PowerPointMultiSheet ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
+            Workbook.Permissions.IsAllowed[BookPermissions.SaveToPowerPointMultisheet] = PowerPointMultiSheet ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
 
             _options.UseMultiSheetSlicerToSheet = UseMultiSheetToSlicer;
             // The map is cleared and rebuilt only from checked, non-label cells. Mappings for

@@ -266,7 +266,7 @@ namespace TalmeVio.ViewModel
             set { SetValue(value, "CustomSelectionItemMemberMode"); }
         }
 
-        public bool VisualTotalsEnabled => DatabaseCapabilities.Enabled(DataEngine, _report.Connection, DatabaseCapabilities.Capabilities.DaxMemberProperties);
+        public bool VisualTotalsEnabled => DatabaseCapabilities.Enabled(DataEngine, _report.Connection, DatabaseCapabilities.Capabilities.VisualTotals);
 
         public bool VisualTotals
         {

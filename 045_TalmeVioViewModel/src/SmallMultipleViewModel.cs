@@ -52,7 +52,7 @@ namespace TalmeVio.ViewModel
         {
             var used = SmallMultipleChart.UseNewSmallMultiples;
             bool useOld = 0 != (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift);
-            bool isNewChart = SmallMultipleChart.DataSourceType == DataSourceTypes.AnalysisServicesChart || SmallMultipleChart.DataSourceType == DataSourceTypes.TalmeVioChart;
+            bool isNewChart = SmallMultipleChart.DataSourceType == DataSourceTypes.Cube || SmallMultipleChart.DataSourceType == DataSourceTypes.Tabular;
 
             if ((useOld || isNewChart ? FormExtensions.ShowDialog<ISmallMultipleProperties>(p => p.SetContext(SmallMultipleChart)) : FormExtensions.ShowDialog<IDynamicChartProperties>(p => p.SetContext(SmallMultipleChart))).GetValueOrDefault())
             {
@@ -395,7 +395,7 @@ namespace TalmeVio.ViewModel
         {
             subTotalTypeApplies = null;
             subtotalAction = null;
-            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Native)
+            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
             {
                 var catMems = SmallMultipleChart.RetrievedMembers[0].FirstOrDefault();
                 if (catMems != null)
@@ -412,7 +412,7 @@ namespace TalmeVio.ViewModel
 
         #endregion
 
-        public bool ShowDesignMenu => !HideDesignItems && _ctx.Settings.UseNewGridTaskPane && SmallMultipleChart.DataSourceType == DataSourceTypes.Native;
+        public bool ShowDesignMenu => !HideDesignItems && _ctx.Settings.UseNewGridTaskPane && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube;
     }
 
 }

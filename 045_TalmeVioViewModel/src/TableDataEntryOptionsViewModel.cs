@@ -176,7 +176,7 @@ namespace TalmeVio.ViewModel
 
         public bool UseCalculation => RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculation;
 
-        public bool IsListItems => RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.ListItems;
+        public bool IsListItems => RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.List;
 
         public bool IsSlicer => RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer;
 

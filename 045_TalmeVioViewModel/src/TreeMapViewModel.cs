@@ -133,7 +133,7 @@ namespace TalmeVio.ViewModel
             if (item != null)
             {
                 TreemapValue tv = item.TreeMapValue;
-                if (Treemap.DataSourceType == DataSourceTypes.XL3)
+                if (Treemap.DataSourceType == DataSourceTypes.Range)
                 {
                     var parent = tv.Parent != null ? tv.Parent.UniqueNames : Enumerable.Empty<string>();
                     Controller.DrillArea(parent, tv.UniqueNames);
@@ -202,7 +202,7 @@ namespace TalmeVio.ViewModel
         /// A non-XL3 drill can be redrawn from the cached columns and rectangles only when the
         /// cache exists (cols not null).
         /// </summary>
-        private bool IsDrilledFromQuery => Treemap.DataSourceType != DataSourceTypes.XL3 && Treemap.DrillPath.Count > 0 && cols != null;
+        private bool IsDrilledFromQuery => Treemap.DataSourceType != DataSourceTypes.Range && Treemap.DrillPath.Count > 0 && cols != null;
 
         /// <summary>
         /// Re-lays out the cached rectangles without querying the data again. Does nothing before
@@ -249,7 +249,7 @@ namespace TalmeVio.ViewModel
                         {
                             // For sources other than XL3 and Query, the depth limit also counts as
                             // lowest. This test ignores topPlottingLevel.
-                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.XL3 && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels - 1));
+                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.Range && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels - 1));
                             // Parent rectangles are shown only when ParentPlottingModes.AllPlotted
                             // is set.
                             if (isLowest || Treemap.ParentPlottingMode == TalmeVio.Model.Treemap.ParentPlottingModes.AllPlotted)

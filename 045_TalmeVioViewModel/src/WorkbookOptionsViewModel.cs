@@ -68,7 +68,7 @@ namespace TalmeVio.ViewModel
             // name resource exists, because the lookup returns the key itself when the resource is
             // missing. Permissions that are not listed keep their stored value on accept, since
             // AcceptEdit writes back only the listed ones.
-            foreach (BookPermissions p in Enum.GetOrderedValues(typeof(BookPermissions)).Cast<BookPermissions>().Where(p=>p!=BookPermissions.SaveAs)) // remove SaveAs
+            foreach (BookPermissions p in Enum.GetOrderedValues(typeof(BookPermissions)).Cast<BookPermissions>().Where(p=>p!=BookPermissions.SaveToRepository)) // remove SaveAs
             {
                 string key = "BookPermissions" + p.ToString();
                 string description = TextResources.GetString(key);
@@ -108,7 +108,7 @@ namespace TalmeVio.ViewModel
 
             // PowerPoint download is kept as a separate flag. AcceptEdit writes it after the
             // permission loop, so it wins over any listed entry for the same permission.
-            PowerPointDownloadEnabled = Workbook.Permissions.IsAllowed[BookPermissions.PowerPointDownload] == PermissionAllowed.Allowed;
+            PowerPointDownloadEnabled = Workbook.Permissions.IsAllowed[BookPermissions.SaveToPowerPoint] == PermissionAllowed.Allowed;
 
             WorkbookSlicerOptions = new WorkbookSlicersOptionsViewModel(ctx, workbook.DimensionSlicers);
 
@@ -473,10 +473,10 @@ namespace TalmeVio.ViewModel
 		{
             // The warning appears only when Edit moves from anything other than Yes to Yes.
             // Keeping it or turning it off shows nothing.
-            var editSave = PublicationPermissions.FirstOrDefault(p => p.BookPermission == BookPermissions.Edit);
+            var editSave = PublicationPermissions.FirstOrDefault(p => p.BookPermission == BookPermissions.UseVirtualGridRenderer);
             if (editSave != null)
             {
-                var before = _wb.Permissions.IsAllowed[BookPermissions.Edit];
+                var before = _wb.Permissions.IsAllowed[BookPermissions.UseVirtualGridRenderer];
                 var after = editSave.Permission;
                 if (before != PermissionAllowed.Allowed && after == PermissionAllowed.Allowed)
                 {
@@ -515,7 +515,7 @@ namespace TalmeVio.ViewModel
             {
                 _wb.Permissions.IsAllowed[pvm.BookPermission] = pvm.Permission;
             }
-            _wb.Permissions.IsAllowed[BookPermissions.PowerPointDownload] = PowerPointDownloadEnabled ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
+            _wb.Permissions.IsAllowed[BookPermissions.SaveToPowerPoint] = PowerPointDownloadEnabled ? PermissionAllowed.Allowed : PermissionAllowed.Denied;
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace TalmeVio.ViewModel
 
 			// Allocation choices are offered if any probed connection supports back-office
 			// writeback.
-			CanUseAllocationMethods = connectionsToProbe.Any(c => DatabaseCapabilities.Enabled(DataEngine, c, Capabilities.BackOfficeWriteback));
+			CanUseAllocationMethods = connectionsToProbe.Any(c => DatabaseCapabilities.Enabled(DataEngine, c, Capabilities.WritebackAllocationMethod));
 
 			// Loop through each connection, building up the complete set of available writeback allocation methods
 			foreach (var connection in connectionsToProbe)

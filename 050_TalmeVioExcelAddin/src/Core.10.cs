@@ -57,10 +57,10 @@ namespace TalmeVio.Excel.Addin
                     switch (axesDimMembers.Key.Item1)
                     {
                         case ReportDefinition.Axes.Columns:
-                            if (!grid.Permissions.IsPermissionAllowed(GridPermissions.InsertColumns)) return;
+                            if (!grid.Permissions.IsPermissionAllowed(GridPermissions.ColumnMembers)) return;
                             break;
                         case ReportDefinition.Axes.Rows:
-                            if (!grid.Permissions.IsPermissionAllowed(GridPermissions.InsertRows)) return;
+                            if (!grid.Permissions.IsPermissionAllowed(GridPermissions.RowMembers)) return;
                             break;
                     }
                 }
@@ -398,8 +398,8 @@ namespace TalmeVio.Excel.Addin
 
         internal MemberInfo.MemberTypes GetGridCellLocation(Excel.Model.Range oTarget, out GridFormatType oMainLocation, out GridFormatType oSubLocation)
         {
-            oMainLocation = GridFormatType.Default;
-            oSubLocation = GridFormatType.Default;
+            oMainLocation = GridFormatType.Data;
+            oSubLocation = GridFormatType.Data;
 
             Grid grid;
             ReportDefinition.Axes axes;
@@ -409,11 +409,11 @@ namespace TalmeVio.Excel.Addin
             // mem.MemberType is still read on return.
             if (GetGridMember(oTarget, out grid, out axes, out axesIndex, out mem))
             {
-                oMainLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColGroup1 : GridFormatType.RowGroup1;
+                oMainLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColumnMember : GridFormatType.RowMember;
 
                 if (MemberDisplay.IsFlagSet(mem.DisplayInfo, MemberDisplayInfo.ShowParentDimension))
                 {
-                    oSubLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColGroupSubtotal1 : GridFormatType.RowGroupSubtotal1;
+                    oSubLocation = axes == ReportDefinition.Axes.Columns ? GridFormatType.ColumnDimensionLabel : GridFormatType.RowDimensionLabel;
                 }
             }
 
@@ -429,13 +429,13 @@ namespace TalmeVio.Excel.Addin
                 grid.GetMemberPosition(pt, out axesCheck, out axesIndex, out offset);
                 if (axesCheck == ReportDefinition.Axes.Slicer)
                 {
-                    oMainLocation = GridFormatType.Slicer1;
-                    oSubLocation = GridFormatType.SlicerBorder1;
+                    oMainLocation = GridFormatType.SlicerTitle;
+                    oSubLocation = GridFormatType.SlicerItem;
                 }
                 else if (grid.GetAxisLabel(pt) != ReportDefinition.Axes.None)
                 {
-                    oMainLocation = GridFormatType.AxisLabels;
-                    oSubLocation = GridFormatType.AxisLabels;
+                    oMainLocation = GridFormatType.DimensionLabel;
+                    oSubLocation = GridFormatType.DimensionLabel;
                 }
             }
 

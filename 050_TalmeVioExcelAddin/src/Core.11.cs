@@ -79,7 +79,7 @@ namespace TalmeVio.Excel.Addin
             // colModifier shifts the column after the walk. Filters pass 1, so with an origin at
             // column 2 the first filter reference is taken from column 3, next to the filter
             // origin.
-            string formulaRef = WorkbookSet.ActiveSheet.Cells[rowNum, colNum + colModifier].GetAddressForFormula(rowAbsolute, colAbsolute, false, TalmeVio.Model.ReferenceStyles.xlA1);
+            string formulaRef = WorkbookSet.ActiveSheet.Cells[rowNum, colNum + colModifier].GetAddressForFormula(rowAbsolute, colAbsolute, false, TalmeVio.Model.ReferenceStyles.A1);
 
             // Entries are keyed by the dimension unique name, so a later call for the same
             // dimension goes to the same key in the slice.
@@ -220,7 +220,7 @@ namespace TalmeVio.Excel.Addin
             }
 
             // check that the current connection has the correct capabilities.
-            TalmeVio.Data.Connection connection = CheckHasConnection(true, TalmeVio.Data.Access.QueryTypes.Select, TalmeVio.Model.DatabaseCapabilities.Capabilities.Ranking);
+            TalmeVio.Data.Connection connection = CheckHasConnection(true, TalmeVio.Data.Access.QueryTypes.Select, TalmeVio.Model.DatabaseCapabilities.Capabilities.RankingOnDimensionOrAxis);
 
             if (connection == null)
             {

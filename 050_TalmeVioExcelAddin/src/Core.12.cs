@@ -229,12 +229,12 @@ namespace TalmeVio.Excel.Addin
                 measures.Move(Axes.Columns);
 
                 // Ranking is now handled at the dimension member level via the SetFunctions collection
-                SetFunctionCollection setFunctions = DatabaseCapabilities.Enabled(WorkbookSet.DataEngine, oNewGrid.Report.Connection, DatabaseCapabilities.Capabilities.DimensionFunctionSetSupport) ?
+                SetFunctionCollection setFunctions = DatabaseCapabilities.Enabled(WorkbookSet.DataEngine, oNewGrid.Report.Connection, DatabaseCapabilities.Capabilities.SetFunctionsOnDimension) ?
                      oBreakoutDim.SetFunctions : oBreakoutDim.Dimensions.Axis.SetFunctions;
 
                 // Without server-side ranking support, the ranking runs on the client using the
                 // first measure selection, or the default member when none exist.
-                if (DatabaseCapabilities.Disabled(WorkbookSet.DataEngine, oGrid.Report.Connection, DatabaseCapabilities.Capabilities.ClientRanking))
+                if (DatabaseCapabilities.Disabled(WorkbookSet.DataEngine, oGrid.Report.Connection, DatabaseCapabilities.Capabilities.RankingOnDimensionOrAxis))
                 {
                     List<SelectionItem> sliceItems = new List<SelectionItem>();
                     SelectionItem strMeasure = null;
@@ -354,7 +354,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     oNewGrid.Title = $"Breakout of {oBreakoutCell.GetAddress(true, true)}";
                 }
-                oNewGrid.TitlePosition = Grid.TitlePositions.Left;
+                oNewGrid.TitlePosition = Grid.TitlePositions.AboveData;
                 oNewGrid.UseTitle = true;
                 oNewGrid.FiltersHidden = true;
                 oNewGrid.HideDimensionLabels = true;
@@ -582,7 +582,7 @@ namespace TalmeVio.Excel.Addin
                     // The report is rebuilt before serialising so the labels come from current
                     // metadata.
                     WorkbookSet.DataEngine.RebuildReport(g.Report);
-                    ExcelBookReportsSerialiser.SerialiseGrid(WorkbookSet.DataEngine, g, WorkbookSet, ws.Workbook, ws, Grid.RefreshMode.IncludeLabels, LinkController, false);
+                    ExcelBookReportsSerialiser.SerialiseGrid(WorkbookSet.DataEngine, g, WorkbookSet, ws.Workbook, ws, Grid.RefreshMode.DrawDimensionLabels, LinkController, false);
                 }
             }
         }

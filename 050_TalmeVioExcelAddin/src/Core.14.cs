@@ -209,7 +209,7 @@ namespace TalmeVio.Excel.Addin
       {
         // Screen updates, events, calculation and cursor changes are held back only while the
         // before-save handlers run; the braces end that scope before the workbook XML is updated.
-        using var _ = new ExcelHideUpdate(Application, SuspendItems.ScreenUpdating | SuspendItems.Events | SuspendItems.Calculation | SuspendItems.Cursor);
+        using var _ = new ExcelHideUpdate(Application, SuspendItems.ScreenUpdating | SuspendItems.Events | SuspendItems.Calculation | SuspendItems.Interactive);
         ExcelUserControl.FireBeforeSave(Application, oWB);
       }
 
@@ -465,8 +465,8 @@ namespace TalmeVio.Excel.Addin
         FloatingObjectTypes viewportType = vp.FloatingObjectType;
         switch (viewportType)
         {
-          case FloatingObjectTypes.AnnotatedViewport:
-          case FloatingObjectTypes.ScrollableViewport:
+          case FloatingObjectTypes.Viewport:
+          case FloatingObjectTypes.PagedViewport:
             var uiVP = oBook.GetOleObject<TalmeVio.ViewModel.Interfaces.IViewport>(x => x.Guid == vp.Guid);
 
             if (uiVP != null)
@@ -487,8 +487,8 @@ namespace TalmeVio.Excel.Addin
         FloatingObjectTypes viewportType = pvp.ActiveViewport.FloatingObjectType;
         switch (viewportType)
         {
-          case FloatingObjectTypes.AnnotatedViewport:
-          case FloatingObjectTypes.ScrollableViewport:
+          case FloatingObjectTypes.Viewport:
+          case FloatingObjectTypes.PagedViewport:
             var uiVP = oBook.GetOleObject<TalmeVio.ViewModel.Interfaces.IPagedViewport>(x => x.Guid == pvp.Guid);
 
             if (uiVP != null)

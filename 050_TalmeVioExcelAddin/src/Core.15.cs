@@ -118,7 +118,7 @@ namespace TalmeVio.Excel.Addin
             Axes oAx;
             // Same axis lookup as GetGridAxisFromCell, kept inline here because the cell and grid
             // are needed again afterwards.
-            if (gFH == GridFormatType.Label)
+            if (gFH == GridFormatType.DimensionLabel)
             {
                 oAx = oGrid.GetAxisLabel(p);
             }
@@ -155,12 +155,12 @@ namespace TalmeVio.Excel.Addin
 
         internal void EditAxisSetFunctions()
         {
-            EditAxis(AxisDesigner.OpeningTab.SetFunction);
+            EditAxis(AxisDesigner.OpeningTab.SetFunctions);
         }
 
         internal void EditAxisExcludedMembers()
         {
-            EditAxis(AxisDesigner.OpeningTab.ExcludedMembers);
+            EditAxis(AxisDesigner.OpeningTab.ExcludedTuples);
         }
 
         internal void EditAxis(AxisDesigner.OpeningTab tab)
@@ -210,7 +210,7 @@ namespace TalmeVio.Excel.Addin
             Point p = oCell.Location;
 
             Axes oAx;
-            if (gFH == GridFormatType.Label)
+            if (gFH == GridFormatType.DimensionLabel)
             {
                 oAx = oGrid.GetAxisLabel(p);
             }

@@ -282,8 +282,8 @@ namespace TalmeVio.Excel.Addin
     {
       switch (def)
       {
-        case TalmeVio.Model.BusinessChart.ChartDefs.Vertical_WaterfallChart:
-        case TalmeVio.Model.BusinessChart.ChartDefs.Horizontal_WaterfallChart:
+        case TalmeVio.Model.BusinessChart.ChartDefs.Waterfall:
+        case TalmeVio.Model.BusinessChart.ChartDefs.WaterfallCategoryComparison:
           type = TalmeVio.Model.Charting.SeriesChartType.RangeColumn;
           break;
       }

@@ -171,7 +171,7 @@ namespace TalmeVio.Excel.Addin
                         ready = true;
                     }
                 }
-                else if (tree.DataSourceType == DataSourceTypes.Manual)
+                else if (tree.DataSourceType == DataSourceTypes.Range)
                 {
                     ready = true;
                 }
@@ -243,7 +243,7 @@ namespace TalmeVio.Excel.Addin
             TALMEVIO.Workbook wb = WorkbookSet.GetWorkbook();
 
             SeriesChartType serType = SeriesChartType.Bar;
-            ChartDefs chartDef = ChartDefs.Columns;
+            ChartDefs chartDef = ChartDefs.Values;
 
             // Each menu option selects a chart definition and series type; an unmatched option
             // keeps Columns with Bar. The stacked options share the ClusteredColumns definition
@@ -255,23 +255,23 @@ namespace TalmeVio.Excel.Addin
 
             if (option == "mnuinsertbusinesschartcomparevalues")
             {
-                chartDef = ChartDefs.Bar;
+                chartDef = ChartDefs.ValuesCompare;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithvarianceoffset")
             {
-                chartDef = ChartDefs.PercentageVariation;
+                chartDef = ChartDefs.ValuesWithVarianceOffsetBar;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithforecast")
             {
-                chartDef = ChartDefs.ValueWithForecast;
+                chartDef = ChartDefs.ValuesWithForecast;
                 serType = SeriesChartType.Column;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithforecasttwocolumns")
             {
-                chartDef = ChartDefs.ValueWithForecast_SplitCol;
+                chartDef = ChartDefs.ValuesWithForecastTwoColumns;
                 serType = SeriesChartType.Column;
             }
 

@@ -421,7 +421,7 @@ namespace TalmeVio.Excel.Addin
 
         public void ToggleChatGPTTaskPane()
         {
-            GetTaskPane().CurrentPane = ContainerPane.TaskPaneTypes.VueChatGPT;
+            GetTaskPane().CurrentPane = ContainerPane.TaskPaneTypes.ChatGPTPane;
             ToggleTaskPane();
         }
 
@@ -677,7 +677,7 @@ namespace TalmeVio.Excel.Addin
             var grd = (e as WritebackRefreshGridArgs).Grid;
             // The grid is refreshed on its own worksheet. The flag is true only when the grid's
             // writeback refresh type is RefreshOnExpandRight.
-            RefreshGrid(grd.Location.Worksheet, grd, grd.WritebackRefreshType == Grid.WritebackRefreshTypes.RefreshOnExpandRight);
+            RefreshGrid(grd.Location.Worksheet, grd, grd.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
         }
 
         void Control_RefreshFreestyle(object sender, EventArgs<FreestyleReport> e)

@@ -359,7 +359,7 @@ namespace TalmeVio.Excel.Addin
                     if (dialogResult == DialogResult.OK)
                     {
                         // Screen updating is suspended only while the refresh formula is written.
-                        using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.Screen))
+                        using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.ScreenUpdating))
                         {
                             ((TalmeVio.Model.Workbook)workbook).SetRefreshFormula("dimensionslicer", slicerToEdit);
                         }

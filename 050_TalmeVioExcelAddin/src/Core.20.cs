@@ -125,7 +125,7 @@ namespace TalmeVio.Excel.Addin
 				// what ends up held.
 				if (_slicerPaneGrid is not null)
 				{
-					paneControl.CurrentPane = ContainerPane.TaskPaneTypes.GridPane;
+					paneControl.CurrentPane = ContainerPane.TaskPaneTypes.Grid;
 					paneControl.GridPane.SetContext(_slicerPaneGrid);
 					paneControl.GridPane.UpdateRequested += GridPaneControl_UpdateRequested;
 				}
@@ -177,7 +177,7 @@ namespace TalmeVio.Excel.Addin
 					// or the classic tabular pane.
 					if (_tablePaneTable.Query is TalmeVio.Data.TabularDefinition.TabularReport)
 					{
-						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.TableTemplatePane;
+						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.TableTemplate;
 
 						if (UseVueUI)
 						{
@@ -193,7 +193,7 @@ namespace TalmeVio.Excel.Addin
 					}
 					else if (_tablePaneTable.HasBusinessTableTemplate)
 					{
-						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.BusinessTableTemplatePane;
+						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.TableTemplate;
 						paneControl.TableTemplatePane.SetContext(_tablePaneTable);
 						paneControl.TableTemplatePane.UpdateRequested += TablePaneControl_UpdateRequested;
 						return;
@@ -202,7 +202,7 @@ namespace TalmeVio.Excel.Addin
 					{
 						// A table with neither a tabular report nor a business template gets a
 						// message pane and no update subscription.
-						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.MessagePane;
+						paneControl.CurrentPane = ContainerPane.TaskPaneTypes.Message;
 						paneControl.MessagePane.Message = TextResources.GetString("noSuchTaskPane");
 					}
 				}
@@ -253,7 +253,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				if (UseDynamicChartTaskPane)
 				{
-					pane = ContainerPane.TaskPaneTypes.DynamicChartPane;
+					pane = ContainerPane.TaskPaneTypes.DynamicChart;
 					taskPane = paneControl.DynamicChartPane;
 				}
 				else
@@ -264,7 +264,7 @@ namespace TalmeVio.Excel.Addin
 			}
 			else
 			{
-				pane = ContainerPane.TaskPaneTypes.SmallMultipleTable;
+				pane = ContainerPane.TaskPaneTypes.SmallMultipleTableChart;
 				taskPane = paneControl.SmallMultipleTablePane;
 			}
 
@@ -467,7 +467,7 @@ namespace TalmeVio.Excel.Addin
 				SetSelectedTaskPaneObject(treemap);
 				if (_selectedTreemap is not null) //in case it has been deleted after the selection
 				{
-					paneControl.CurrentPane = ContainerPane.TaskPaneTypes.TreemapCubePane;
+					paneControl.CurrentPane = ContainerPane.TaskPaneTypes.TreemapCube;
 					paneControl.TreemapCubePane.SetContext(WorkbookSet, WorkbookSet.GetWorkbook(), _selectedTreemap.Controller, forceUpdate);
 					paneControl.TreemapCubePane.UpdateRequested += UpdateTreemapCubePane_UpdateRequested;
 				}
@@ -650,7 +650,7 @@ namespace TalmeVio.Excel.Addin
 
 
 					// Create our custom slicer
-					var slicer = new TalmeVio.Model.DimensionSlicer(slicerReport, TalmeVio.Model.DimensionSlicer.DimensionSlicerType.CheckboxRelationalTable);
+					var slicer = new TalmeVio.Model.DimensionSlicer(slicerReport, TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Listbox);
 
 					//Deselect all members on the slicer - from within an unknown elements handling context so that any relevant dependencies are resolved properly
 					using (var reader = new Xml.Serialization.UnknownElementReader(wb.ReadCustomXml))

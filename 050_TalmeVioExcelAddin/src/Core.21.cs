@@ -454,7 +454,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     // XOR with EventHandling suspends everything except event handling, which
                     // stays on for sheet protection to work.
-                    using (new ExcelHideUpdate(this.Application, SuspendItems.All ^ SuspendItems.EventHandling))  // Note: Need EventHandling to make Protect work.
+                    using (new ExcelHideUpdate(this.Application, SuspendItems.All ^ SuspendItems.Events))  // Note: Need EventHandling to make Protect work.
                     {
                         // The queue is cleared and the undo flag reset in finally, so a failed
                         // chart does not leave charts queued or the flag stuck on.
@@ -505,7 +505,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // Everything except event handling is suspended, as in
                 // RefreshRequiredInCellCharts.
-                using (new ExcelHideUpdate(this.Application, SuspendItems.All ^ SuspendItems.EventHandling))  // Note: Need EventHandling to make Protect work.
+                using (new ExcelHideUpdate(this.Application, SuspendItems.All ^ SuspendItems.Events))  // Note: Need EventHandling to make Protect work.
                 {
                     try
                     {
@@ -818,7 +818,7 @@ namespace TalmeVio.Excel.Addin
             // Only the current selection is recalculated. Screen updating is suspended meanwhile.
             using (TalmeVio.Excel.Model.ExcelSafeLocale.BeginSafeLocale())
             {
-                using (new ExcelHideUpdate(this.Application, SuspendItems.Screen))
+                using (new ExcelHideUpdate(this.Application, SuspendItems.ScreenUpdating))
                 {
                     var rng = WorkbookSet.Application.Selection as Excel::Range;
 
@@ -849,7 +849,7 @@ namespace TalmeVio.Excel.Addin
         {
             using (TalmeVio.Excel.Model.ExcelSafeLocale.BeginSafeLocale())
             {
-                using (new ExcelHideUpdate(this.Application, SuspendItems.Calculating | SuspendItems.Screen))
+                using (new ExcelHideUpdate(this.Application, SuspendItems.Calculation | SuspendItems.ScreenUpdating))
                 {
                     // With a single open workbook and an Excel version above 12, a full rebuild
                     // shortcut is sent. Otherwise each user worksheet is recalculated by hand.

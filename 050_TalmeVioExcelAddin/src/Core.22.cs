@@ -149,7 +149,7 @@ namespace TalmeVio.Excel.Addin
 			// if we're inserting a slicer for a relational connection in the hierarchy view, don't prompt to create a table query - just add it.
 			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.RelationalHierarchyQueryDSN)
 			{
-				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Connection;
+				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Cube;
 				slicer.OutputRange = WorkbookSet.ActiveCell;
 			}
 			else

@@ -374,14 +374,14 @@ namespace TalmeVio.Excel.Addin
 				{
 					switch (shp.Type)
 					{
-						case Types.MsoAutoShape:
-						case Types.MsoGroup:
-						case Types.MsoPicture:
-						case Types.MsoSmartArt:
-						case Types.MsoGraphic:
+						case Types.AutoShape:
+						case Types.Group:
+						case Types.Picture:
+						case Types.SmartArt:
+						case Types.Graphic:
 							CopyShape(destsheet, shp);
 							break;
-						case Types.MsoChart:
+						case Types.Chart:
 							CopyChart(srcsheet, destsheet, shp);
 							break;
 					}

@@ -593,14 +593,14 @@ namespace TalmeVio.Excel.Addin
 					}
 
 					// Add a slicer;
-					var newSlicer = new DimensionSlicer(report, DimensionSlicer.DimensionSlicerType.HierarchyMemberChildren);
+					var newSlicer = new DimensionSlicer(report, DimensionSlicer.DimensionSlicerType.ComboTree);
 					slicers.Add(newSlicer);
 
 					newSlicer.RunQueryForChildren = true;
 					newSlicer.OutputRange = r;
-					newSlicer.OutputType = MemberSelectedOutputTypes.SelectedMembers;
-					newSlicer.InitialSelection = DimensionSlicer.InitialSelectionType.OriginalSelection;
-					newSlicer.ApplyInitialSelection = DimensionSlicer.InitialSelectionMode.OnlyOnInitialization;
+					newSlicer.OutputType = MemberSelectedOutputTypes.UniqueName;
+					newSlicer.InitialSelection = DimensionSlicer.InitialSelectionType.CurrentSelection;
+					newSlicer.ApplyInitialSelection = DimensionSlicer.InitialSelectionMode.Startup;
 
 					// The format ";;;" hides the cell's value, so only the slicer control is
 					// visible over it.

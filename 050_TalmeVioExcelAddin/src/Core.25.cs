@@ -442,10 +442,10 @@ namespace TalmeVio.Excel.Addin
                     {
                         switch ((OutstandingWritebackActionType) dlg.ShowDialog())
                         {
-                            case OutstandingWritebackActionType.Commit:
+                            case OutstandingWritebackActionType.SubmitAndContinue:
                                 fc.CommitWriteback();
                                 break;
-                            case OutstandingWritebackActionType.Delete:
+                            case OutstandingWritebackActionType.IgnoreAndContinue:
                                 fc.DeleteWrites(freeRep.OfflineWrites);
                                 break;
                             case OutstandingWritebackActionType.Cancel:

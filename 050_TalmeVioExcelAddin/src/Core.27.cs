@@ -149,11 +149,11 @@ namespace TalmeVio.Excel.Addin
 			// permission. Any other axis is always designable.
 			if (a == Axes.Rows)
 			{
-				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutRows);
+				return g.Permissions.IsPermissionAllowed(GridPermissions.RowMembers);
 			}
 			if (a == Axes.Columns)
 			{
-				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutColumns);
+				return g.Permissions.IsPermissionAllowed(GridPermissions.ColumnMembers);
 			}
 			return true;
 		}

@@ -515,7 +515,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     var dims = oDetailReport.Axes[Axes.Columns].Dimensions;
                     // This cast assumes every non-detail Report table is a TableOlap.
-                    if (((TableOlap)tbl).DisplayMode == TableOlap.DisplayModes.PivotOnMeasures)
+                    if (((TableOlap)tbl).DisplayMode == TableOlap.DisplayModes.MembersInOneColumnWithSubtotalsAbove)
                     {
                         // In PivotOnMeasures mode, column 0 maps to the first column-axis
                         // dimension, or null if there is none. Every later column maps to the

@@ -524,7 +524,7 @@ namespace TalmeVio.Excel.Addin
 											// re-queried only when its refresh type is
 											// AfterChangingGrid. Otherwise the refresh keeps the
 											// cached data.
-											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.AfterChangingGrid;
+											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh;
 										}
 
 										RefreshWritebackTaskpane();
@@ -685,11 +685,11 @@ namespace TalmeVio.Excel.Addin
 										FreestyleReportController freestyleReportController = new FreestyleReportController(WorkbookSet.DataEngine, WorkbookSet.GetWorkbook(Target), oFreestyleReport);
 										freestyleReportController.Writeback(oXLTarget);
 
-										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.WritebackTaskpane)
+										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.OffGrid)
 										{
 											RefreshWritebackTaskpane();
 										}
-										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.RefreshAggregate)
+										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.Cube)
 										{
 											FreestyleRefresh(oFreestyleReport);
 										}

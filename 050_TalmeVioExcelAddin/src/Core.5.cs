@@ -56,7 +56,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             try
             {
                 //We do this after the re-calc as just re-calcing causes some range issues if the settings are not to allow logos to overlap
-                using (var hideUpdate = new ExcelHideUpdate(this.Application, SuspendItems.ExcelScreenUpdating))
+                using (var hideUpdate = new ExcelHideUpdate(this.Application, SuspendItems.ScreenUpdating))
                 {
                     using (ExcelSafeLocale.BeginSafeLocale())
                     {
@@ -196,9 +196,9 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                     // Only Edit and EditFromPicklistAndOverride columns get the control. Other
                     // restriction types and null options hide it.
                     if ((columnOptions != null &&
-                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Edit) ||
+                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.None) ||
                         (columnOptions != null &&
-                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.EditFromPicklistAndOverride))
+                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.List))
                     {
                         //Create the dropdown if it doesnt exist
                         if (contained == null)
@@ -220,7 +220,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                         // Edit columns get a narrow 11-point button inside the right edge of the
                         // cell. For a cell at Left 100 and Width 60, the button's Left is 100 + 60
                         // - 11 - 1 = 148, with a 2-point inset top and bottom.
-                        if (columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Edit)
+                        if (columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.None)
                         {
                             contained.Shape.Top = cell.Top + 2f;
                             contained.Shape.Width = 11;
@@ -353,7 +353,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                     // grid refresh shows server values again. Total grids refresh their totals
                     // too.
                     grid.WrittenCells.Clear();
-                    this.RefreshGrid(worksheet, grid, grid.WritebackRefreshType == Grid.WritebackRefreshTypes.Total);
+                    this.RefreshGrid(worksheet, grid, grid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
                     refreshReports = true;
                 }
             }
@@ -417,7 +417,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             // Only write-back grids in Save entry mode are committed here. Other grids are
             // skipped.
-            foreach (TalmeVio.Model.Grid grid in worksheet.Grids.Where(g => g.WritebackOptions.AllowWriteback && g.WritebackOptions.EntryMode == WritebackEntryMode.Save))
+            foreach (TalmeVio.Model.Grid grid in worksheet.Grids.Where(g => g.WritebackOptions.AllowWriteback && g.WritebackOptions.EntryMode == WritebackEntryMode.Offline))
             {
                 GridController gridController = new ExcelGridController(WorkbookSet.DataEngine, workbook, grid);
 
@@ -425,7 +425,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                 {
                     // Grids with NoRefresh keep their current view after a commit. The others are
                     // queued and refreshed after the after-save hook and recalculation.
-                    if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.NoRefresh)
+                    if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing)
                     {
                         //Total Grids need to refresh their calcs because the calc has actually changed
                         gridsToRefresh.Add(grid);
@@ -468,7 +468,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             foreach (var refreshGrid in gridsToRefresh)
             {
-                this.RefreshGrid(refreshGrid.Location.Worksheet, refreshGrid, refreshGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Total);
+                this.RefreshGrid(refreshGrid.Location.Worksheet, refreshGrid, refreshGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
             }
         }
         
@@ -499,9 +499,9 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             isVisible = _selectedSmallMultipleChart != null &&
                         _selectedSmallMultipleChart.IsNewSmallMultipleChart &&
-                        (currentPane.CurrentPane == ContainerPane.TaskPaneTypes.NewSmallMultipleChart ||
-                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.ConfigureKeysValues ||
-                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.KeyBehaviour);
+                        (currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleChart ||
+                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleTableChart ||
+                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleFormatting);
         }
 
         if (!isVisible)

@@ -136,11 +136,11 @@ namespace TalmeVio.Excel.Addin
         {
             switch (ax)
             {
-                case Data.ReportDefinition.Axes.Pages: return GridPermissions.OlapChangePageFields;
-                case Data.ReportDefinition.Axes.Columns: return GridPermissions.OlapChangeColumnMembers;
-                case Data.ReportDefinition.Axes.Rows: return GridPermissions.OlapChangeRowMembers;
+                case Data.ReportDefinition.Axes.Pages: return GridPermissions.SlicerMembers;
+                case Data.ReportDefinition.Axes.Columns: return GridPermissions.ColumnMembers;
+                case Data.ReportDefinition.Axes.Rows: return GridPermissions.RowMembers;
                 // Any axis other than columns or rows is treated like the page axis.
-                default: return GridPermissions.OlapChangePageFields;
+                default: return GridPermissions.SlicerMembers;
             }
         }
 		/// <summary>
@@ -201,13 +201,13 @@ namespace TalmeVio.Excel.Addin
                         case Data.ReportDefinition.Axes.Pages:
                             // When restrictions are not applied in Excel, every axis edit is
                             // allowed regardless of the permissions.
-                            blnCanOpenDef = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangePageFields);
+                            blnCanOpenDef = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.SlicerMembers);
                             break;
                         case Data.ReportDefinition.Axes.Columns:
-                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeColumns);
+                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.ColumnMembers);
                             break;
                         case Data.ReportDefinition.Axes.Rows:
-                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeRows);
+                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.RowMembers);
                             break;
                         default:
                             Data.ReportDefinition.Axes labelAxis = oGrid.GetAxisLabel(gridLocation);

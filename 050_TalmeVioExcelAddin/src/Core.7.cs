@@ -149,7 +149,7 @@ namespace TalmeVio.Excel.Addin
                 if (hier != null)
                 {
                     var serialiser = new MemberLookupSerialiser(WorkbookSet.DataEngine, conn);
-                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.MemberLookup);
+                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
 
                     using (new ExcelHideUpdate(this.WorkbookSet.Application))
                     {

@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                     // This returns on the first rewritten connection without checking the rest.
                     // The caller is expected to act on ConnectionsUpdated, so the remaining
                     // connections are not validated in this pass.
-                    return WorkbookSet.ValidateConnectionsResult.ConnectionsUpdated;
+                    return WorkbookSet.ValidateConnectionsResult.UpdatedByUser;
                 }
 
                 // NOTE: This is not a pivot type connection
@@ -89,7 +89,7 @@ namespace TalmeVio.Excel.Addin
                             // Hitting the licence usage limit stops validation at once. The
                             // connections collected so far are not offered to the user.
                             TalmeVio.Excel.UserInterface.MessageBox.Show(TextResources.GetString("workbookHasDisabledConnections"));
-                            return WorkbookSet.ValidateConnectionsResult.ErrorDuringUpdate;
+                            return WorkbookSet.ValidateConnectionsResult.Fail;
                         }
                         catch
                         {
@@ -129,7 +129,7 @@ namespace TalmeVio.Excel.Addin
                         catch (ConnectionException ex) when (ex.Reason == ConnectionException.Reasons.LicensingUsageLimitExceeded)
                         {
                             TalmeVio.Excel.UserInterface.MessageBox.Show(TextResources.GetString("workbookHasDisabledConnections"));
-                            return WorkbookSet.ValidateConnectionsResult.ErrorDuringUpdate;
+                            return WorkbookSet.ValidateConnectionsResult.Fail;
                         }
                         catch
                         {
@@ -145,13 +145,13 @@ namespace TalmeVio.Excel.Addin
             // work out if we have any invalid connnections and allow the user to make them unavailable
 
             if (invalidConnections.Count + invalidRelationalConnections.Count == 0)
-                return WorkbookSet.ValidateConnectionsResult.ProceedWithConnectionChecks;
+                return WorkbookSet.ValidateConnectionsResult.OK;
 
             // Once set, this flag suppresses the prompt for every later failed validation, so the
             // user is asked at most once.
             if (_skipValidateConnectionsMessage)
             {
-                return WorkbookSet.ValidateConnectionsResult.ErrorDuringUpdate;
+                return WorkbookSet.ValidateConnectionsResult.Fail;
             }
 
             // Try to supress the errors the best we can
@@ -182,14 +182,14 @@ namespace TalmeVio.Excel.Addin
                         f.UpdateConnectionsOnExit = false;
                     });
 
-                    return WorkbookSet.ValidateConnectionsResult.ConnectionsUpdated;
+                    return WorkbookSet.ValidateConnectionsResult.UpdatedByUser;
                 }
             }
 
             // Reached when the user declines, or when editing is not allowed. Either way the
             // warning is suppressed from now on.
             _skipValidateConnectionsMessage = true;
-            return WorkbookSet.ValidateConnectionsResult.ErrorDuringUpdate;
+            return WorkbookSet.ValidateConnectionsResult.Fail;
         }
         #endregion
         #region Disable Book
@@ -391,10 +391,10 @@ namespace TalmeVio.Excel.Addin
                             case TalmeVio.Excel.UserInterface.Forms.OutstandingWritebackActionType.Cancel:
                             default:
                                 return true;
-                            case TalmeVio.Excel.UserInterface.Forms.OutstandingWritebackActionType.Submit:
+                            case TalmeVio.Excel.UserInterface.Forms.OutstandingWritebackActionType.SubmitAndContinue:
                                 SubmitAllWritesForWorkbook(book);
                                 break;
-                            case TalmeVio.Excel.UserInterface.Forms.OutstandingWritebackActionType.IgnoreWrites:
+                            case TalmeVio.Excel.UserInterface.Forms.OutstandingWritebackActionType.IgnoreAndContinue:
                                 // do nothing - just close
                                 break;
                         }
@@ -808,10 +808,10 @@ namespace TalmeVio.Excel.Addin
                             switch (dimension.Item1)
                             {
                                 // For column axis (vertical) -> SpreadsheetDrillColumn has to be allowed
-                                case Axes.Columns when !grid.Permissions.IsPermissionAllowed(GridPermissions.SpreadsheetDrillColumns):
+                                case Axes.Columns when !grid.Permissions.IsPermissionAllowed(GridPermissions.ColumnNavigation):
                                     continue;
                                 // For row axis (horizontal) -> SpreadsheetDrillRow has to be allowed
-                                case Axes.Rows when !grid.Permissions.IsPermissionAllowed(GridPermissions.SpreadsheetDrillRows):
+                                case Axes.Rows when !grid.Permissions.IsPermissionAllowed(GridPermissions.RowNavigation):
                                     continue;
                             }
                         }

@@ -117,7 +117,7 @@ namespace TalmeVio.Excel.Addin
             TalmeVio.Model.Range searchStart;
             // If no empty cell is found near the active cell, the breakout form starts its search
             // from the active cell itself.
-            if (!TryFindNextEmptyCell(source, Directions.None, out searchStart))
+            if (!TryFindNextEmptyCell(source, Directions.Unordered, out searchStart))
             {
                 searchStart = source;
             }
@@ -414,7 +414,7 @@ namespace TalmeVio.Excel.Addin
 
             CheckConnectionIsInWorkbook(workbook, report, report.Connection);
 
-            var dimensionSlicerType = DimensionSlicerType.List;
+            var dimensionSlicerType = DimensionSlicerType.Listbox;
             MemberColumn newMemberColumn;
             if (memCol is LevelColumn)
             {

@@ -529,7 +529,7 @@ namespace TalmeVio.Excel.Addin
                 case "NE_R":
                     return grid.Report.Axes[Axes.Rows].NonEmpty;
                 case "COMPACT":
-                    return grid.Layout == MultidimensionalLayouts.COMPACTA;
+                    return grid.Layout == MultidimensionalLayouts.Compact;
             }
             return false;
         }

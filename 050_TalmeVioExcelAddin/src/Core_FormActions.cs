@@ -398,7 +398,7 @@ namespace TalmeVio.Excel.Addin
 			var samlResponse = "";
 			Action<IWebAuthentication> action = f =>
 			{
-				f.AuthType = TalmeVio.Model.WebAuthenticationTypes.SamlWithForm;
+				f.AuthType = TalmeVio.Model.WebAuthenticationTypes.FormsSaml2;
 				f.TalmeVioServer = "http://localhost/solrenix";
 			};
 

@@ -532,7 +532,7 @@ namespace TalmeVio.Excel.Addin
                 // The cube overload is picked only for the Connection type when the connection is
                 // a TalmeVio.Data.Connection. Everything else goes through the IConnection
                 // overload.
-                if (dataSourceType == DataSourceTypes.Connection && connection is TalmeVio.Data.Connection cubeConnection)
+                if (dataSourceType == DataSourceTypes.Cube && connection is TalmeVio.Data.Connection cubeConnection)
                 {
                     slicer = CreateDimensionSlicer(cubeConnection);
                 }

@@ -28,9 +28,9 @@ namespace TalmeVio.Excel.Addin
         {
             switch (lookupReturnType)
             {
-                case LookupReturnTypes.Waiting:
+                case LookupReturnTypes.Working:
                     return WorkingValue;
-                case LookupReturnTypes.Value:
+                case LookupReturnTypes.Number:
                     // The output array has the same length and order as values, so an empty input
                     // gives an empty array.
                     var result = new object[values.Length];

@@ -96,7 +96,7 @@ namespace TalmeVio.Excel.Addin
                     bool isLeaf;
                     bool outsideConstraint;
 
-                    if ( book.WritebackOptions.AtLevel == WritebackAtLevel.leavesOnly )
+                    if ( book.WritebackOptions.AtLevel == WritebackAtLevel.LowestOnly )
                     {
                         // In leaves-only mode the TryGetIsLeaf query is skipped and every writable
                         // cell counts as leaf data, so all of them get highlighted.

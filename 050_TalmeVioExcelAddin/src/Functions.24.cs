@@ -40,9 +40,9 @@ namespace TalmeVio.Excel.Addin
                 // The caller is passed so the engine can tie the result to this cell.
                 switch (workbook.QueryEngine.GetRankMember(GetCaller(bookId, sheetName, reference), connection1.Id, intParameter1, intParameter2, intParameter3, stringParameter1, stringParameter2, stringParameter3, tuple1, tuple2, out member, out error))
                 {
-                    case SpreadsheetFunctions.RankingReturnTypes.Member:
+                    case SpreadsheetFunctions.RankingReturnTypes.MemberFound:
                         return member;
-                    case SpreadsheetFunctions.RankingReturnTypes.Empty:
+                    case SpreadsheetFunctions.RankingReturnTypes.NotEnoughMembers:
                         return string.Empty;
                     case SpreadsheetFunctions.RankingReturnTypes.Error:
                         return error;

@@ -53,7 +53,7 @@ namespace TalmeVio.Excel.Addin
                     pos, tob, max, measure2, rh2, rm2, dimArr, memArr, out double? dValue, out string sValue))
                 {
                     // Return error or result based on type
-                    case RankingReturnTypes.Double:
+                    case RankingReturnTypes.MemberFound:
                         if (dValue is null)
                         {
                             // A null numeric rank result is mapped by the workbook's null-return
@@ -63,7 +63,7 @@ namespace TalmeVio.Excel.Addin
 
                         return dValue.Value;
 
-                    case RankingReturnTypes.Empty:
+                    case RankingReturnTypes.NotEnoughMembers:
                         // Empty ranks return an empty string, unlike XL3ActiveCellValue which
                         // returns ExcelEmpty for no value.
                         return string.Empty;

@@ -698,7 +698,7 @@ namespace TalmeVio.Excel.Addin
 
                     // If the lookup type is performed in another thread, then we want to leave
                     // it blank until the next recalc
-                    if (LookupReturnTypes.Pending == rval)
+                    if (LookupReturnTypes.Working == rval)
                     {
                         // Nothing is queued while the lookup is Pending. The insertion is queued
                         // only on a later recalculation that sees the finished result.

@@ -286,11 +286,11 @@ public static partial class Functions
     {
         switch(qt.QueryType)
         {
-            case TalmeVio.Model.QueryTableQueryType.ODBC:
+            case TalmeVio.Model.QueryTableQueryType.XODBCQuery:
                 if (!connectionString.StartsWith("ODBC;", StringComparison.InvariantCultureIgnoreCase))
                     return "ODBC;" + connectionString;
                 break;
-            case TalmeVio.Model.QueryTableQueryType.OLEDB:
+            case TalmeVio.Model.QueryTableQueryType.XOLEDBQuery:
                 if (!connectionString.StartsWith("OLEDB;", StringComparison.InvariantCultureIgnoreCase))
                     return "OLEDB;" + connectionString;
                 break;
@@ -389,7 +389,7 @@ public static partial class Functions
                 {
                     // Only input parameters can be set; changing any other type returns "#args!"
                     // and leaves the value unchanged.
-                    if (param.Type == TalmeVio.Model.QueryTableParameterType.Input)
+                    if (param.Type == TalmeVio.Model.QueryTableParameterType.Prompt)
                     {
                         param.Value = value;
                         res = TryRefreshQueryTable(qt, out msg);

@@ -113,7 +113,7 @@ namespace TalmeVio.Excel.Addin
                 // Begin processing the request
                 var refreshMode = SQLAreaController.CheckAreaNeedsRunning(area, blnForceRequery, parms);
 
-                if (refreshMode != SqlAreaRefreshType.Nothing)
+                if (refreshMode != SqlAreaRefreshType.None)
                 {
                     // Work is queued only on the query engine's first pass, so later recalculation
                     // passes in the same cycle add nothing.

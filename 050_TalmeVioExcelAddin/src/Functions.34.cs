@@ -130,7 +130,7 @@ namespace TalmeVio.Excel.Addin
 
                 // The default is SingleClick, used when Link Type is omitted, not an integer, 1,
                 // or any number outside 2 to 9. Bad input therefore never raises an error here.
-                LinkType linkTypeEnum = LinkType.SingleClick;
+                LinkType linkTypeEnum = LinkType.HyperLink_1;
                 int? typeInt = (int?)GetOptionalIntParameter(linkType);
                 if (typeInt.HasValue)
                 {
@@ -143,28 +143,28 @@ namespace TalmeVio.Excel.Addin
                             linkTypeEnum = LinkType.DoubleClick;
                             break;
                         case 3:
-                            linkTypeEnum = LinkType.DoubleClickSubmit;
+                            linkTypeEnum = LinkType.HyperLink_3;
                             break;
                         case 4:
-                            linkTypeEnum = LinkType.NormalLinkOpenedExternally;
+                            linkTypeEnum = LinkType.HyperLink_4;
                             break;
                         case 5:
-                            linkTypeEnum = LinkType.NormalClickAnimatedLinkOpenedExternally;
+                            linkTypeEnum = LinkType.HyperLink_5;
                             break;
                         case 6:
-                            linkTypeEnum = LinkType.DoubleClickAnimatedLinkOpenedExternally;
+                            linkTypeEnum = LinkType.HyperLink_6;
                             break;
                         case 7:
-                            linkTypeEnum = LinkType.OpenExternally;
+                            linkTypeEnum = LinkType.HyperLink_7;
                             break;
                         case 8:
-                            linkTypeEnum = LinkType.UrlEncodedLink;
+                            linkTypeEnum = LinkType.HyperLink_8;
                             break;
                         case 9:
-                            linkTypeEnum = LinkType.UrlEncodedLinkOpenedExternally;
+                            linkTypeEnum = LinkType.HyperLink_9;
                             break;
                         default:
-                            linkTypeEnum = LinkType.SingleClick;
+                            linkTypeEnum = LinkType.HyperLink_1;
                             break;
                     }
                 }

@@ -159,7 +159,7 @@ namespace TalmeVio.Excel.Addin
                                 if (grid != null && grid.DrivingCellOutOfSync && grid.WarnOnDrivingCellOutOfSync)
                                 {
                                     new ExcelGridSerialiser(WorkbookSet.DataEngine, WorkbookSet, workbook, grid.Location.Worksheet,
-                                                                              grid, Grid.RefreshMode.SaveData,
+                                                                              grid, Grid.RefreshMode.UpdateNumbers,
                                                                               Core.LinkController).AddDrivingCellOutOfSyncWarning();
                                 }
                                 break;

@@ -300,19 +300,19 @@ namespace TalmeVio.Excel.Addin
 					ExcelInterop.XlAxisGroup axisgrp;
 					switch (e.AxisName)
 					{
-						case AxisName.Primary:
+						case AxisName.X:
 							axistype = ExcelInterop.XlAxisType.xlCategory;
 							axisgrp = ExcelInterop.XlAxisGroup.xlPrimary;
 							break;
-						case AxisName.Secondary:
+						case AxisName.Y:
 							axistype = ExcelInterop.XlAxisType.xlValue;
 							axisgrp = ExcelInterop.XlAxisGroup.xlPrimary;
 							break;
-						case AxisName.Primary2:
+						case AxisName.X2:
 							axistype = ExcelInterop.XlAxisType.xlCategory;
 							axisgrp = ExcelInterop.XlAxisGroup.xlSecondary;
 							break;
-						case AxisName.Secondary2:
+						case AxisName.Y2:
 							axistype = ExcelInterop.XlAxisType.xlValue;
 							axisgrp = ExcelInterop.XlAxisGroup.xlSecondary;
 							break;

@@ -631,53 +631,53 @@ namespace TalmeVio.Excel.Addin
 				// type with no case here adds nothing, but the flag below is still set.
 				switch (book.ArgumentSniffer.FormulaSniffingType)
 				{
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.Lookup:
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.Axis:
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.GetRPTOpt:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3Lookup:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3LookupLegacy:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3LookupRW:
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.DBRW:
 						book.ArgumentSniffer.SniffXL3Lookup(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.FlexMembers:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3FlexMember:
 						// These member-style handlers also get the calling cell, built from the
 						// full book name, the sheet and the caller reference. The other handlers
 						// get only the book and the argument list.
 						book.ArgumentSniffer.SniffXL3FlexMemberLookup(book, GetCaller(fullBookName, sheetname, caller), list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.Member:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup:
 						book.ArgumentSniffer.SniffXL3MemberLookup(book, GetCaller(fullBookName, sheetname, caller), list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.Cellset:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3Member:
 						book.ArgumentSniffer.SniffXL3Member(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.MemberAlias:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberAlias:
 						book.ArgumentSniffer.SniffXL3MemberAlias(book, GetCaller(fullBookName, sheetname, caller), list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.RankValue:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3ValueRankLookup:
 						book.ArgumentSniffer.SniffXL3RankValueLookup(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.SetProperty:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3SetProperty:
 						book.ArgumentSniffer.SniffXL3SetProperty(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.NavigateMember:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberNavigate:
 						book.ArgumentSniffer.SniffXL3MemberNavigate(book, GetCaller(fullBookName, sheetname, caller), list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.PropertyLookup:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3PropertyLookup:
 						book.ArgumentSniffer.SniffXL3PropertyLookup(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.Link:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3Link:
 						book.ArgumentSniffer.SniffXL3Link(book, list);
 						break;
 
-					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.RPTVIEW:
+					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.TM1RPTVIEW:
 						book.ArgumentSniffer.SniffTM1RPTVIEW(book, list);
 						break;
 

@@ -318,7 +318,7 @@ namespace TalmeVio.Excel.Addin
                    imax,
 
 
-                   InCellRefLineType.Unset, null, 1);
+                   InCellRefLineType.None, null, 1);
 
                 // The font is copied out before queuing. The renderer's value only displays
                 // correctly in that font, so the cell font must be set when the queue runs.

@@ -444,7 +444,7 @@ namespace TalmeVio.Excel.Addin {
                 // The bar is rendered as text in the calling cell itself. Only the font change is
                 // queued.
                 var icf = InCellChartRenderer.GenerateBar(values[0], false, 12, new[] { 0 },
-                    InCellBarLabelType.NoLabel, -1, null, null, -1, false, 0, max, book.CurrentCulture);
+                    InCellBarLabelType.None, -1, null, null, -1, false, 0, max, book.CurrentCulture);
                 var fontName = icf.FontName;
                 // The last argument is false here, while the chart functions pass true. This keeps
                 // the font entry separate from a chart entry for the same cell.

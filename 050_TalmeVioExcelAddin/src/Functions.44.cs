@@ -198,16 +198,16 @@ public static partial class Functions
 		switch (chartType)
 		{
 			case 0:
-				incellChartType = InCellChartRenderer.CompareChartType.BarPop;
+				incellChartType = InCellChartRenderer.CompareChartType.CompareArrow;
 				break;
 			case 1:
-				incellChartType = InCellChartRenderer.CompareChartType.BarBar;
+				incellChartType = InCellChartRenderer.CompareChartType.CompareHollowArrow;
 				break;
 			case 2:
-				incellChartType = InCellChartRenderer.CompareChartType.PopPop;
+				incellChartType = InCellChartRenderer.CompareChartType.CompareBar;
 				break;
 			case 3:
-				incellChartType = InCellChartRenderer.CompareChartType.Bar;
+				incellChartType = InCellChartRenderer.CompareChartType.CompareBarWithMarkers;
 				break;
 			default:
 				return "#Err!";

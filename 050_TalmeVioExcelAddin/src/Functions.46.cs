@@ -222,7 +222,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // When no category types are given, every point gets the default type. The types
                 // array then matches the value count.
-                categorytype = Enumerable.Repeat(BusinessChartHelper.GetPointType(PointTypes.Default), originalValues.Length).ToArray();
+                categorytype = Enumerable.Repeat(BusinessChartHelper.GetPointType(PointTypes.None), originalValues.Length).ToArray();
             }
 
             var type = BusinessChartHelper.GetWaterfallValuesAndTypes(originalValues, categorytype, expenseSign, revenueSign);
@@ -1009,7 +1009,7 @@ namespace TalmeVio.Excel.Addin
             using (ServiceProvider.Current.GetInstance<TalmeVioLogger>().DebugTimer("EndCalculationPassInternal"))
             using (ExcelSafeLocale.BeginSafeLocale())
             // Suppress alerts only - Don't include screenupdating as this breaks live updates
-            using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.Alerts))
+            using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.Interactive))
             {
                 // This mode is captured before any change so the finally block can put it back.
                 // The forced automatic mode for the second pass therefore lasts only for this
@@ -1168,7 +1168,7 @@ namespace TalmeVio.Excel.Addin
                 if (!workbook.InCellChartFormulae.InsertionsExecuting && workbook.InCellChartFormulae.PendingInsertions.Count > 0)
                 {
                     // Hide updating and events before doing something - Don't include alerts as this breaks live updates
-                    using(new ExcelHideUpdate(app, SuspendItems.Events | SuspendItems.ScreenUpdating | SuspendItems.StatusBar))
+                    using(new ExcelHideUpdate(app, SuspendItems.Events | SuspendItems.ScreenUpdating | SuspendItems.ScreenUpdating))
                     using(Core.Instance == null ? null : CameraObjectManager.SuspendCameraObjects(Core.WorkbookSet))
                     try
                     {

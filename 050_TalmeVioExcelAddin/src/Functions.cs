@@ -888,7 +888,7 @@ namespace TalmeVio.Excel.Addin
                     returnValue = WorkingValue;
                     break;
 
-                case LookupReturnTypes.Value:
+                case LookupReturnTypes.Number:
                     // A null value is registered with the formula controller, when there is one,
                     // and the workbook's null return value is shown instead.
                     if (value != null)
@@ -901,8 +901,7 @@ namespace TalmeVio.Excel.Addin
                     }
                     break;
 
-                case LookupReturnTypes.Caption:
-                case LookupReturnTypes.UniqueName:
+                case LookupReturnTypes.Text:
                     returnValue = text;
                     break;
 

@@ -484,9 +484,9 @@ namespace TalmeVio.Excel.Addin
 
 			public int MemberIndex = -1;
 
-			public GridFormatType Section = GridFormatType.UNKNOWN;
+			public GridFormatType Section = GridFormatType.None;
 
-			public GridFormatType SubSection = GridFormatType.UNKNOWN;
+			public GridFormatType SubSection = GridFormatType.None;
 
 			public Axes Axis = Axes.Filters;
 

@@ -107,7 +107,7 @@ namespace TalmeVio.Excel.Addin
                     case "gridmnugroupSubtotals":
                     case "gridmnugroupApplyFilter":
                     case "gridmnuApplyClear":
-                        menuItemInfo.Visible = menuItemInfo.Visible && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.CUBE_QUERIES);
+                        menuItemInfo.Visible = menuItemInfo.Visible && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.MdxTables);
                         break;
 
                     case "gridmnuSortAscNoBrk":
@@ -127,7 +127,7 @@ namespace TalmeVio.Excel.Addin
                         // connections only when the grid allows them. This uses a
                         // non-short-circuit &, so the capability check runs even when Visible is
                         // already false.
-                        menuItemInfo.Visible = menuItemInfo.Visible & (!DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.CUBE_QUERIES) || menuCreationInfo.Grid?.AllowPivotTableActions == true);
+                        menuItemInfo.Visible = menuItemInfo.Visible & (!DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.MdxTables) || menuCreationInfo.Grid?.AllowPivotTableActions == true);
                         break;
 
                     case "gridmnuConvertFormulaDBRW":
@@ -197,7 +197,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         var isTM1 = false;
                         var conn = menuCreationInfo.Connection;
-                        if (conn != null && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.SUPPORT_TM1_CELLSET_SPREAD))
+                        if (conn != null && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.Spreading))
                             isTM1 = true;
 
                         menuItemInfo.Visible &= isTM1;
@@ -480,7 +480,7 @@ namespace TalmeVio.Excel.Addin
                 case "gridmnuApplySubSectionFormat":
                     // The sub-section item is hidden for grid labels and for cells with no
                     // sub-section.
-                    menuItemInfo.Visible = menuCreationInfo.SubSection != GridFormatType.GridLabel && menuCreationInfo.SubSection != GridFormatType.None;
+                    menuItemInfo.Visible = menuCreationInfo.SubSection != GridFormatType.DimensionLabel && menuCreationInfo.SubSection != GridFormatType.None;
                     menuItemInfo.Caption = TalmeVio.Resources.TextResources.GetString("mnuFormat" + menuCreationInfo.SubSection.ToString());
                     menuItemInfo.Parameter = menuCreationInfo.SubSection.ToString();
                     break;
@@ -625,7 +625,7 @@ namespace TalmeVio.Excel.Addin
                 }
                 infoToReturn.IsClientCalculation = gridCellMemberType == MemberInfo.MemberTypes.ClientCalculation;
 
-                if (infoToReturn.Section == GridFormatType.GridLabel)
+                if (infoToReturn.Section == GridFormatType.DimensionLabel)
                 {
                     infoToReturn.IsDimLabel = true;
                     infoToReturn.Axis = grid.GetAxisLabel(oPoint);

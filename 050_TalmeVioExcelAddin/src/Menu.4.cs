@@ -228,7 +228,7 @@ namespace TalmeVio.Excel.Addin
             };
 
             // Workaround :( mdx output doesn't support rl attribute syntax, so dont show the option for non asymetric
-            if (DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, oGrid.Report.Connection, Capabilities.NWAttribute) || oGrid.Report.UseDrillableAttributePaths)
+            if (DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, oGrid.Report.Connection, Capabilities.DrillAttributePaths) || oGrid.Report.UseDrillableAttributePaths)
                 notRelationalMenuItemIfGrid.Remove("grdmnuAsymetricDrill");
 
             // Custom MDX and relational-layout exclusions are checked first. Because of that, even
@@ -236,7 +236,7 @@ namespace TalmeVio.Excel.Addin
             if (oGrid.HasCustomMdx && customMdxNotAllowedMenus.Contains(strMenuItem))
                 return false;
 
-            bool isRelational = oGrid.Layout == MultidimensionalLayouts.Relational;
+            bool isRelational = oGrid.Layout == MultidimensionalLayouts.List;
             if (isRelational && notRelationalMenuItemIfGrid.Contains(strMenuItem))
                 return false;
 

@@ -595,7 +595,7 @@ namespace TalmeVio.Excel.Addin
 
                     // Treemaps
                     case "mnuinserttgktreemap":
-                        m_oCore.InsertTreemap(false, DataSourceTypes.TGK);
+                        m_oCore.InsertTreemap(false, DataSourceTypes.Range);
                         refreshFavourites = true; //in case user inserts favourite as datasource
                         break;
 
@@ -946,15 +946,15 @@ namespace TalmeVio.Excel.Addin
                     // CHARTING
                     //
                     case "gridmnuchartlowestmembers":
-                        m_oCore.GridChart(GridChartAreaTypes.LowestMembers);
+                        m_oCore.GridChart(GridChartAreaTypes.Lowest);
                         break;
 
                     case "gridmnucharthighestmembers":
-                        m_oCore.GridChart(GridChartAreaTypes.HighestMembers);
+                        m_oCore.GridChart(GridChartAreaTypes.Highest);
                         break;
 
                     case "gridmnuchartallmembers":
-                        m_oCore.GridChart(GridChartAreaTypes.AllMembers);
+                        m_oCore.GridChart(GridChartAreaTypes.All);
                         break;
 
                     case "gridmnuchartlevel":
@@ -1677,7 +1677,7 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell2":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.AreaLine);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Area);
                         break;
 
                     case "mnuinsertincell3":
@@ -1685,7 +1685,7 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell4":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Stacked);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.StackedBar);
                         break;
 
                     case "mnuinsertincell5":
@@ -1705,7 +1705,7 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell9":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Tiny);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.SparkLine);
                         break;
 
                     case "mnuinsertincell10":
@@ -1713,15 +1713,15 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell15":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.TwoColumns);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Compare);
                         break;
 
                     case "mnuinsertincell11":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.DotMarker);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.Dot);
                         break;
 
                     case "mnuinsertincell12":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.BarMarker);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.BulletBar);
                         break;
 
                     case "mnuinsertincell13":
@@ -1729,7 +1729,7 @@ namespace TalmeVio.Excel.Addin
                         break;
 
                     case "mnuinsertincell14":
-                        m_oCore.ShowInsertIncellChart(MicroChartTypes.DifferenceColumn);
+                        m_oCore.ShowInsertIncellChart(MicroChartTypes.DeltaBar);
                         break;
 
                     case "mnubuildcube":

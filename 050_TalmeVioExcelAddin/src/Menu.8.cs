@@ -375,7 +375,7 @@ namespace TalmeVio.Excel.Addin
                 m_oCore.GetGridCellLocation(oTarget, out var eGridType, out var eGridFormatType);
                 switch (eGridType)
                 {
-                    case GridFormatType.PivotView:
+                    case GridFormatType.Data:
                         {
                             Point ptCellPos = oTarget.Location;
                             Point ptDataOrigin = grid.GetDataOrigin();

@@ -551,7 +551,7 @@ namespace TalmeVio.Excel.Addin
         /// </summary>
         private SortOrder GetDimensionSortOrder()
         {
-            return m_oWorkbookSet.UserSettings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.None;
+            return m_oWorkbookSet.UserSettings.SortDimensionsAlphabetically ? SortOrder.Alphabetical : SortOrder.CubeDefined;
         }
 
         #region Dynamic Menu callbacks
@@ -644,7 +644,7 @@ namespace TalmeVio.Excel.Addin
             MenuBuilder menuBuilder = new MenuBuilder(m_oWorkbookSet.DataEngine, TextResources.LangID);
             // Levels are always requested with SortOrder.None, whatever the user's alphabetical
             // preference is.
-            MenuItem mnuLazyItems = menuBuilder.GetLazyDrillAcrossMenu_Levels(mcContext.Grid.Report.Connection, hierUniqueName, SortOrder.None);
+            MenuItem mnuLazyItems = menuBuilder.GetLazyDrillAcrossMenu_Levels(mcContext.Grid.Report.Connection, hierUniqueName, SortOrder.CubeDefined);
             return GetDynamicCellMenu(mnuLazyItems, null, "griddrillacross_level");
         }
 

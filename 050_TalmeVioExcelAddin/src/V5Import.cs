@@ -210,7 +210,7 @@ namespace TalmeVio.Excel.Addin
                     //Replace the "Unknown" cells created during the first load
                     workbookSet.ClearBookIsUnknownCells(converted_book.Name);
                     TalmeVio.Excel.Model.Workbook new_book = (TalmeVio.Excel.Model.Workbook)workbookSet.GetWorkbook(converted_book);
-                    new_book.Permissions.IsAllowed[BookPermissions.SaveFromExcel] = PermissionAllowed.Allowed; 
+                    new_book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = PermissionAllowed.Allowed; 
 
                     // A failure creating the format sheet is ignored, and the conversion goes on
                     // without it.

@@ -45,7 +45,7 @@ namespace TalmeVio.Excel.Addin
                 m_images = new List<Image>();
 
                 using (ExcelSafeLocale.BeginSafeLocale())
-                using (new ExcelHideUpdate(m_wbs.Application, SuspendItems.UpdateRemoteQuiet | SuspendItems.EventsSuspended | SuspendItems.NeedRefreshSuspended))
+                using (new ExcelHideUpdate(m_wbs.Application, SuspendItems.ScreenUpdating | SuspendItems.Events | SuspendItems.Calculation))
                 {
                     // Don't need to use WorkbookSet.Open as we don't need to modify it
                     var xlb = m_wbs.Application.Open(m_wbs.GetFormatFileName(), true);

@@ -53,8 +53,8 @@ namespace TalmeVio.Excel.UserInterface
                 TreeBuilder.Options.MaxChildNodes = _settings.MaxLevelMembers;
 
                 TreeBuilder.Options.ShowMeasureGroups = _settings.ShowMeasureGroups;
-                TreeBuilder.Options.MeasureSortOrder = _settings.SortMeasuresAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.Physical;
-                TreeBuilder.Options.SortOrder = _settings.SortDimensionsAlphabetically ? TalmeVio.View.SortOrder.Alphabetical :  TalmeVio.View.SortOrder.Physical;
+                TreeBuilder.Options.MeasureSortOrder = _settings.SortMeasuresAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.CubeDefined;
+                TreeBuilder.Options.SortOrder = _settings.SortDimensionsAlphabetically ? TalmeVio.View.SortOrder.Alphabetical :  TalmeVio.View.SortOrder.CubeDefined;
                 TreeBuilder.Options.MeasuresShowAggregateColumns = _settings.MeasuresShowAggregateColumns;
 
                 OnOptionsUpdated(TreeBuilder.Options);

@@ -68,8 +68,8 @@ namespace TalmeVio.Excel.UserInterface
         {
             options.MaxChildNodes = settings.MaxLevelMembers;
             options.ShowMeasureGroups = settings.ShowMeasureGroups;
-            options.MeasureSortOrder = settings.SortMeasuresAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.Physical;
-            options.SortOrder = settings.SortDimensionsAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.Physical;
+            options.MeasureSortOrder = settings.SortMeasuresAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.CubeDefined;
+            options.SortOrder = settings.SortDimensionsAlphabetically ? TalmeVio.View.SortOrder.Alphabetical : TalmeVio.View.SortOrder.CubeDefined;
             options.MeasuresShowAggregateColumns = settings.MeasuresShowAggregateColumns;
         }
 

@@ -132,7 +132,7 @@ namespace TalmeVio.View.DimensionSlice
             List<Extensions.IMember> curMems = null;
             // The available members are captured before the data source rebuild replaces
             // m_Members, so they can be compared afterwards.
-            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.WhenSelectionMatchesAvailable)
+            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.MembersChanged)
             {
                 var curMemsEnum = ((Extensions.ISlicer)m_oSlicer).AvailableMembers;
                 if (curMemsEnum != null)
@@ -179,13 +179,13 @@ namespace TalmeVio.View.DimensionSlice
             // set captured before the rebuild, compared by unique name in both directions. It is
             // also reapplied when no earlier set was known. A plain reorder does not count as a
             // change.
-            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.WhenSelectionMatchesAvailable)
+            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.MembersChanged)
                 curUseInitialSelection = curMems == null || m_Members.Exists(
                     a => !curMems.Exists(b => a.UniqueName == b.UniqueName))
                     || curMems.Exists(a => !m_Members.Exists(b => a.UniqueName == b.UniqueName));
 
-            if ((m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.Always && SetInitialSelection)
-				|| (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.WhenSelectionMatchesAvailable && curUseInitialSelection))
+            if ((m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.Startup && SetInitialSelection)
+				|| (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.MembersChanged && curUseInitialSelection))
 			{
                 SetInitialMembersSelected(out SelectionChanged);
                 // This is set so the validation block below is skipped once the initial selection
@@ -211,9 +211,9 @@ namespace TalmeVio.View.DimensionSlice
                         has_changed = CheckDateMembers;
                         break;
                     case DimensionSlicer.DimensionSlicerType.DropDownTree:
-                    case DimensionSlicer.DimensionSlicerType.LevelList:
-                    case DimensionSlicer.DimensionSlicerType.TreeTable:
-                    case DimensionSlicer.DimensionSlicerType.UITable:
+                    case DimensionSlicer.DimensionSlicerType.Listbox:
+                    case DimensionSlicer.DimensionSlicerType.TreeviewListbox:
+                    case DimensionSlicer.DimensionSlicerType.ComboTree:
                         // Only cube tree slicers are checked here, through a server query. Tree
                         // slicers over other sources keep their selection unchecked.
                         if (m_oSlicer.DataSourceType == DataSourceTypes.Cube)
@@ -235,7 +235,7 @@ namespace TalmeVio.View.DimensionSlice
                     {
                         if (SelectionChanged || m_oSlicer.MustHaveSelection)
                         {
-                            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.WhenNoSelection)
+                            if (m_oSlicer.ApplyInitialSelection == DimensionSlicer.InitialSelectionMode.SelectionInvalid)
                             {
                                 SetInitialMembersSelected(out SelectionChanged);
                                 SelectionChanged = true;
@@ -275,7 +275,7 @@ namespace TalmeVio.View.DimensionSlice
             bool uniqueNameListsExclusiveDescendants = false;
             switch (m_oSlicer.InitialSelection)
 			{
-                case DimensionSlicer.InitialSelectionType.FirstMemberInList:
+                case DimensionSlicer.InitialSelectionType.FirstSelection:
 					if (UseTreeNodes)
 					{
 						if (m_TreeNodes.Count > 0) { uns.Add(m_TreeNodes[0].Value == null ? null : m_TreeNodes[0].Value.ToString()); uniqueNameListsExclusiveDescendants = true; }
@@ -294,7 +294,7 @@ namespace TalmeVio.View.DimensionSlice
 						}
 					}
                     break;
-                case DimensionSlicer.InitialSelectionType.SecondMemberInList:
+                case DimensionSlicer.InitialSelectionType.LastSelection:
                     // Date slicers read their second member here, because the first two members
                     // act as the min and max bounds used by GetDateSlicerMinMax.
                     if (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.Date)
@@ -329,7 +329,7 @@ namespace TalmeVio.View.DimensionSlice
                         uniqueNameListsExclusiveDescendants = true;
                     }
                     break;
-                case DimensionSlicer.InitialSelectionType.List:
+                case DimensionSlicer.InitialSelectionType.Range:
                     if (m_oSlicer.InitialRange != null)
                     {
                         foreach (Model.Range item in m_oSlicer.InitialRange)
@@ -778,8 +778,8 @@ namespace TalmeVio.View.DimensionSlice
             // Load-on-demand trees are kept flat, and their members are marked as parents so they
             // can be expanded.
             UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree ||
-                            m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable ||
-                            m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.UITable) &&
+                            m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeviewListbox ||
+                            m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.ComboTree) &&
                            m_oSlicer.TreeTableLayout != DimensionSlicer.TreeTableLayouts.LoadOnDemand;
             if (UseTreeNodes)
             {
@@ -846,7 +846,7 @@ namespace TalmeVio.View.DimensionSlice
         private void RebuildRangeMembers()
         {
             bool gotKeyType = false;
-            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeTable);
+            UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeviewListbox);
             if (UseTreeNodes)
             {
                 if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn ||

@@ -1476,7 +1476,7 @@ namespace TalmeVio.View.Grids
             // written or non-writeable format only when their displayed value changes.
             if (m_Grid.WrittenCells.Contains(p))
             {
-                CellFormat oHighlight = m_Book.GridFormats.GetCellFormat(GridFormatType.Updated);
+                CellFormat oHighlight = m_Book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
                 if (oHighlight != null)
                     CellFormat.Apply(oHighlight, oCell);
             }
@@ -1502,9 +1502,9 @@ namespace TalmeVio.View.Grids
 		{
             if (!oCell.IsWriteable)
             {
-                return GridFormatType.NonWriteable;
+                return GridFormatType.Data;
             }
-			return m_Grid.WrittenCells.Contains(p) ? GridFormatType.Updated : (GridFormatType?)GridFormatType.ApplicationWritten;
+			return m_Grid.WrittenCells.Contains(p) ? GridFormatType.UpdatedSelf : (GridFormatType?)GridFormatType.UpdatedOther;
 		}
 
         protected virtual void UpdateLastReadData(Point p, object oVal)

@@ -240,7 +240,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 return numberFormats;
             }
 
-            string baseFormat = Workbook.GridFormats.GetCellFormatRange(GridFormatType.ValueCellStyle).NumberFormat;
+            string baseFormat = Workbook.GridFormats.GetCellFormatRange(GridFormatType.Data).NumberFormat;
             for (int i = 0; i < numberFormats.Length; i++)
             {
                 numberFormats[i] = baseFormat;

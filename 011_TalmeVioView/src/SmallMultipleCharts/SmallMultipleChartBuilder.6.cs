@@ -144,7 +144,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 PositionMapping = positionMapping;
                 _chartBuilder = chartBuilder;
 
-                if (chart.DataSourceType == DataSourceTypes.Standard)
+                if (chart.DataSourceType == DataSourceTypes.Cube)
                 {
                     // Hierarchy metadata is loaded only for Standard sources, and
                     // GetSliceHighlights reads it only in that case.
@@ -515,7 +515,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 //Get the dimensions of the series and the dimensions of the tuple in a sorted order.
                 List<string> seriesDims;
                 List<string> rowDims;
-                if (SmallMultipleChart.DataSourceType == DataSourceTypes.Standard)
+                if (SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
                 {
                     seriesDims = GetSortedDims(1);
                     rowDims = GetSortedDims(3);
@@ -533,7 +533,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 foreach (CustomisedTuple ct in SmallMultipleChart.CustomisedTuples.Where(ct => ct.Type == CustomisedTuple.Types.Tuple))
                 {
                     List<string> tupleDims;
-                    if (SmallMultipleChart.DataSourceType == DataSourceTypes.Standard)
+                    if (SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
                     {
                         tupleDims = ct.Tuple.Dimensionality.OrderBy(dim => dim).ToList();
                     }
@@ -603,7 +603,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 string[] hierUns = seriesMembers.Select(h => h.UniqueName).ToArray();
                 // Captions are only looked up for Standard sources. First throws if a hierarchy
                 // name is missing from the metadata.
-                string[] hierCaps = SmallMultipleChart.DataSourceType == DataSourceTypes.Standard ? hierUns.Select(h => HierMetadata.First(m => m["HIERARCHY_UNIQUE_NAME"] == h)["HIERARCHY_CAPTION"]).ToArray() : null;
+                string[] hierCaps = SmallMultipleChart.DataSourceType == DataSourceTypes.Cube ? hierUns.Select(h => HierMetadata.First(m => m["HIERARCHY_UNIQUE_NAME"] == h)["HIERARCHY_CAPTION"]).ToArray() : null;
 
                 for (int x = 0; x < seriesMembers[0].Count; x++)
                 {

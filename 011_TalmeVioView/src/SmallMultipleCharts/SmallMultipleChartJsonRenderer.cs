@@ -866,7 +866,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				// Rank Charts, always make a zMember - default to Sales
 				if(members.zMember == null && Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 				{
-					var def = GetDefaultMeasure(builder, Model.Charting.AxisName.XYZ1);
+					var def = GetDefaultMeasure(builder, Model.Charting.AxisName.X);
 					members.yMember.cap = TextResources.GetString("Rank");
 					members.zMember = CreateMember(def, builder);
 				}

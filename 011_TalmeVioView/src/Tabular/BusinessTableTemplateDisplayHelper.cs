@@ -385,7 +385,7 @@ namespace TalmeVio.View.Tabular
 
 		private bool ColumnRequiresUpdatesForBusinessRules(BusinessTableTemplateColumn col)
 		{
-			return (col.ChartType == MicroChartTypes.Tornado);
+			return (col.ChartType == MicroChartTypes.DeltaBarHorizontal);
 		}
 
 		private bool ColumnRequiresUpdatesForBusinessRules(RowsetColumn col)

@@ -546,7 +546,7 @@ namespace TalmeVio.View.Tabular
 
             // Pivot display or tabular layout writes rows directly. Hierarchical layout wraps the
             // rows with metadata for tree output, and any other layout is rejected.
-            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.PivotTable || Report.LayoutType == Report.LayoutTypes.Tabular)
+            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.Compact || Report.LayoutType == Report.LayoutTypes.Tabular)
             {
                 serialiserHandler = rowsetHandler;
             }

@@ -275,7 +275,7 @@ namespace TalmeVio.View.Tabular
 					// In the abbreviated layout only the first row member produces a column, and
 					// later ones are skipped. The compact handler then redirects their data into
 					// that column.
-					if(_tbl.Layout == MultidimensionalLayouts.TabularAbbreviatedHierarchies && templateColumn.Type == BusinessTableTemplateColumn.Types.RowMember)
+					if(_tbl.Layout == MultidimensionalLayouts.Tabular && templateColumn.Type == BusinessTableTemplateColumn.Types.RowMember)
 					{
 						//Multiple row axis so just need to use one field in compact
 						if (outputAddedValueColumn)

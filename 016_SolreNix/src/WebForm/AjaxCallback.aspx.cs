@@ -621,7 +621,7 @@ namespace SolreNix.WebForm
             var originalRange = GetEditedRange(out tabID, out s);
 
             bool isValid = true;
-            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.WorkbookValidation] == PermissionAllowed.Allowed;
+            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.UseExcelValidation] == PermissionAllowed.Allowed;
 
             var protoRange = UtilityBook.Worksheets[0].Cells[0, 0];
             protoRange.NumberFormat = originalRange.NumberFormat;

@@ -841,7 +841,7 @@ namespace SolreNix.WebForm
 
                                     var dataEntryOptions = table.DataEntryOptions.ColumnSettings.FirstOrDefault(cs => cs.Name == column.FieldName);
 
-                                    if ( dataEntryOptions == null || dataEntryOptions.RestrictionType != TableDataEntryColumnOptions.TableDataEntryRestrictionType.CellSlicer)
+                                    if ( dataEntryOptions == null || dataEntryOptions.RestrictionType != TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                                     {
                                         throw new Exception("Could not find slicer column");
                                     }
@@ -1112,7 +1112,7 @@ namespace SolreNix.WebForm
         {
             if (grd.MembersOnColumns == null || book.GridRequiresRendering(grd))
             {
-                TalmeVio.View.GridSerialiser serialiser = new TalmeVio.Web.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.SaveActions);
+                TalmeVio.View.GridSerialiser serialiser = new TalmeVio.Web.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.UpdateNumbers);
                 serialiser.RebuildGrid();
             }
         }

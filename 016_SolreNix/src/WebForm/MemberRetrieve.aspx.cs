@@ -529,7 +529,7 @@ namespace SolreNix.WebForm
 
 		private void WriteSlicerChildren(WebBook book, DimensionSlicer dimslicer, string uniqueName, int from)
 		{
-			if (dimslicer.DataSourceType == DataSourceTypes.Cube || dimslicer.DataSourceType == DataSourceTypes.X3D)
+			if (dimslicer.DataSourceType == DataSourceTypes.Cube || dimslicer.DataSourceType == DataSourceTypes.PivotViewSource)
 				this.WriteSlicerChildren_Cube(book, dimslicer, uniqueName, from);
 			else if (dimslicer.DataSourceType == DataSourceTypes.TableQuery)
 				this.WriteSlicerChildren_TableQuery(book, dimslicer, uniqueName, from);

@@ -1597,7 +1597,7 @@ namespace SolreNix.WebServices
 			WebSheet wwwsRenderSheet = (WebSheet)m_Renderer.Book.GetFormatSheet();
 			//update number format to what was passed.
 			if (!string.IsNullOrEmpty(NumberFormat))
-				m_Renderer.Book.GridFormats.GetCellFormatRange(GridFormatType.Default).NumberFormat = NumberFormat;
+				m_Renderer.Book.GridFormats.GetCellFormatRange(GridFormatType.Data).NumberFormat = NumberFormat;
 
 			//Copy all of the formats across from that book to this one
 			// Just need to copy for cells defined in sheet, so don't need to copy for entire sheet columns/rows

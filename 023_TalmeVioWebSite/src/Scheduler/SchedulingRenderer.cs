@@ -284,7 +284,7 @@ namespace TalmeVio.Web.Site.Scheduler
                 if (ws != null)
                 {
                     m_Renderer.Book.ActiveWorksheet = ws;
-                    m_Renderer.Book.Permissions.IsAllowed[BookPermissions.PT_ACTIVE_WORKSHEET] = PermissionAllowed.Allowed;
+                    m_Renderer.Book.Permissions.IsAllowed[BookPermissions.PrintActiveSheetOnly] = PermissionAllowed.Allowed;
                 }
             }
             r.File = m_Renderer.ConditionallyGetExcelXls(renderType, null,

@@ -56,7 +56,7 @@ namespace TalmeVio.Web.Site.UserControl
             connProps.DrillthroughEnabled = IsDrillthroughEnabled(nconn);
 
             connProps.CanWritebackText = DBC.Enabled(DataEngine, nconn,DBC.Capabilities.Writeback);
-            connProps.CanViewCellHistory = DBC.Enabled(DataEngine, nconn, DBC.Capabilities.SignOffsAndCellNotes);
+            connProps.CanViewCellHistory = DBC.Enabled(DataEngine, nconn, DBC.Capabilities.CellHistory);
 
             (object, string, string) placeholders = AddPlaceHolders(grid);
             gridobj.Placeholders = placeholders.Item1;
@@ -311,14 +311,14 @@ namespace TalmeVio.Web.Site.UserControl
         {
             string connstr;
             string hier;
-            if (slicer.DataSourceType == DataSourceTypes.InMemory)
+            if (slicer.DataSourceType == DataSourceTypes.Cube)
             {
                 connstr = slicer.Report.Connection.Serialise('|');
                 // In-memory slicers read the first column dimension, so the report must have at
                 // least one dimension on the column axis.
                 hier = slicer.Report.Axes[Axes.Columns].Dimensions[0].UniqueName;
             }
-            else if (slicer.DataSourceType == DataSourceTypes.TopValues)
+            else if (slicer.DataSourceType == DataSourceTypes.PivotViewSource)
             {
                 connstr = slicer.Report.Connection.Serialise('|');
                 hier = slicer.PivotDBField;
@@ -513,7 +513,7 @@ namespace TalmeVio.Web.Site.UserControl
 
                 // Only in-memory data sources report any axis capability. Every other source gets
                 // false for all three flags on every axis.
-                if (smc.DataSourceType == DataSourceTypes.InMemory)
+                if (smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     SmallMultiplePermissions dimperm;
                     switch (ax)

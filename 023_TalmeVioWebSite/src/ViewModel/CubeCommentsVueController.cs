@@ -151,7 +151,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 // With standard cell comment permissions the database is taken to decide, so the
                 // local level is set to 'Z', above every check here.
                 if (DatabaseCapabilities.Enabled(_ctx.DataEngine, conn,
-                    DatabaseCapabilities.Capabilities.CellCommentsStandardPermissions))
+                    DatabaseCapabilities.Capabilities.DataComments))
                 {
                     c = 'Z';
                 }

@@ -253,7 +253,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 MemberLookupSerialiser serialiser = new MemberLookupSerialiser(_ctx.DataEngine, ViewModel.Connection);
                 formulae = serialiser.GenerateMemberFormulae(MemberLookup.Hierarchy.UniqueName, MemberLookup.Hierarchy.MemberSelections,
-                    MemberLookup.InsertAsText, MemberLookup.InsertSingleCell, ArgumentSnifferInfo.FormulaSniffingTypes.Member);
+                    MemberLookup.InsertAsText, MemberLookup.InsertSingleCell, ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
                 insertHorizontal = MemberLookup.InsertRight;
             }
             else if (Lookup != null)

@@ -55,8 +55,8 @@ namespace TalmeVio.Web.Site.ViewModel
             renderer.LoadReport(reportPath, Context, false);
 
             publicationOptions = renderer.Book.PublicationOptions;
-            allowPowerpoint = renderer.Book.Permissions.IsPermissionAllowed(BookPermissions.AllowRenderPowerpoint, false);
-            allowPowerpointMultiSheet = renderer.Book.Permissions.IsPermissionAllowed(BookPermissions.AllowRenderPowerpointMultiSheet, false);
+            allowPowerpoint = renderer.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPoint, false);
+            allowPowerpointMultiSheet = renderer.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPointMultisheet, false);
 
             parameters = renderer.Book.Parameters.Select(p => p.Name).ToList();
             // Only visible, allowable sheets are offered, sorted by name.

@@ -12,6 +12,10 @@ namespace TalmeVio.Model.Shapes
         Picture = 13,
         Textbox = 17,
         Image = 100,
-        UserControl
+        UserControl,
+        AutoShape = 1,
+        SmartArt = 24,
+        Graphic = 28,
+        Button = 8
     }
 }

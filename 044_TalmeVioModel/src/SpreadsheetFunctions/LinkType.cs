@@ -61,7 +61,16 @@ namespace TalmeVio.Model.SpreadsheetFunctions
 		HyperLink_7,
 		HyperLink_8,
 		HyperLink_9,
-		HyperLink_DownloadUrl
+		HyperLink_DownloadUrl,
+		InvalidAddress,
+		SaveAndRestore,
+		AddWebDisplayEditValue,
+		RepeaterLink,
+		PropertyLinks,
+		SlicerOption,
+		Parameter,
+		NotApplicable,
+		noLink = 0
 
 	}
 }

@@ -35,7 +35,7 @@ namespace TalmeVio.ViewModel.Charts
                 this.PickTotalMember = new RelayCommand(OnPickTotalMember);
                 this.TotalRange = new RangeViewModel(Context, Part.CategoryTotalMember, true, CategoryTotalRangeChanged, false);
 
-                if (_smc.DataSourceType == DataSourceTypes.Default)
+                if (_smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     var conn = _smc.Report.Connection;
 
@@ -131,7 +131,7 @@ namespace TalmeVio.ViewModel.Charts
             {
                 // A member caption is only looked up for the default data source. Any other source
                 // returns null.
-                if (_smc.DataSourceType != DataSourceTypes.Default)
+                if (_smc.DataSourceType != DataSourceTypes.Cube)
                     return null;
 
                 var conn = _smc.Report.Connection;

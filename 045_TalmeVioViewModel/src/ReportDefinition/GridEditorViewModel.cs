@@ -169,7 +169,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			get {
 				// Without restrictions design is always allowed. With restrictions it needs both
 				// the permission and the edit-grid menu item not being hidden.
-				return !Grid.ApplyRestrictionsInExcel || (Grid.Permissions.IsPermissionAllowed(GridPermissions.CanEditGridDesign) && !Grid.HideMenuItems.Contains("gridmnuEditGrid"));
+				return !Grid.ApplyRestrictionsInExcel || (Grid.Permissions.IsPermissionAllowed(GridPermissions.Menus) && !Grid.HideMenuItems.Contains("gridmnuEditGrid"));
 			}
 		}
 
@@ -422,13 +422,13 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			switch (axis)
 			{
 				case Axes.Columns:
-					editPerm = GridPermissions.CanEditColumnSelections;
+					editPerm = GridPermissions.ColumnMembers;
 					break;
 				case Axes.Rows:
-					editPerm = GridPermissions.CanEditRowSelections;
+					editPerm = GridPermissions.RowMembers;
 					break;
 				default:
-					editPerm = GridPermissions.CanEditFilterSelections;
+					editPerm = GridPermissions.SlicerMembers;
 					break;
 			}
 

@@ -311,7 +311,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
                 // Only workbook slicers built for relational parameters, and bound to this
                 // variable's name, are offered.
-                foreach (DimensionSlicer slicer in Workbook.AllDimensionSlicers.Where(_ => _.DataSourceType == DataSourceTypes.RelationalParameter && _.PivotDBField == Variable.Name))
+                foreach (DimensionSlicer slicer in Workbook.AllDimensionSlicers.Where(_ => _.DataSourceType == DataSourceTypes.DataSource && _.PivotDBField == Variable.Name))
                 {
                     var dsvm = new DimensionSlicerViewModel(_ctx, slicer);
                     Slicers.Add(dsvm);
@@ -426,7 +426,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 var ds = new DimensionSlicer();
                 ds.Report = new Report() { Connection = Connection };
                 ds.PivotDBField = Variable.Name;
-                ds.DataSourceType = DataSourceTypes.RelationalParameter;
+                ds.DataSourceType = DataSourceTypes.DataSource;
                 ds.TreeCheckboxesRelated = false;
                 // The slicer allows multiple picks exactly when the parameter is multiline.
                 ds.MultiSelect = Multiline;
@@ -439,10 +439,10 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 switch (_valueSelectionType)
                 {
                     case ValueSelectionTypes.ListItem:
-                        ds.SlicerType = DimensionSlicer.DimensionSlicerType.ValueParameterList;
+                        ds.SlicerType = DimensionSlicer.DimensionSlicerType.Scalar;
                         break;
                     case ValueSelectionTypes.Hierarchy:
-                        ds.SlicerType = DimensionSlicer.DimensionSlicerType.HierarchyParameter;
+                        ds.SlicerType = DimensionSlicer.DimensionSlicerType.MemberSelector;
                         break;
                 }
 

@@ -69,7 +69,7 @@ namespace TalmeVio.ViewModel.Tabular
 
 		public IEnumerable<ColumnViewModel> WhereColumns => ColumnSets[ColumnPositions.Where];
 
-		public bool CanAggregate => Model.DatabaseCapabilities.Enabled(DataEngine, Connection, Model.DatabaseCapabilities.Capabilities.ColumnAggregation);
+		public bool CanAggregate => Model.DatabaseCapabilities.Enabled(DataEngine, Connection, Model.DatabaseCapabilities.Capabilities.AggregateTableColumns);
 
 		private void UpdateColumns()
 		{

@@ -1106,7 +1106,7 @@ namespace TalmeVio.ViewModel.Utility
 
             if (!(conn is Connection connection && connection.Type.CanHaveInteractiveSignIn()))
             {
-                type = WebAuthenticationTypes.Basic;
+                type = WebAuthenticationTypes.None;
                 endpoint = null;
                 resource = null;
                 return false;

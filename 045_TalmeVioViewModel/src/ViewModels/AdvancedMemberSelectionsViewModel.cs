@@ -751,27 +751,27 @@ namespace TalmeVio.ViewModel.ViewModels
       {
          // The command parameter is the target collection. A parameter that is not a collection
          // becomes null, and NewItemAdded then picks the deepest chain.
-         Rank = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Ranking()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
-         Filter = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Filter()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
-         Search = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Search()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.LimitedSet));
-         Sort = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Sorting()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
+         Rank = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Ranking()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
+         Filter = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Filter()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
+         Search = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Search()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SearchOnDimension));
+         Sort = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Sorting()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
 
-         GroupRank = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Ranking }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.Subset));
-         GroupFilter = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Filter }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.Subset));
-         GroupCustom = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Custom }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.Subset));
+         GroupRank = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Ranking }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SubsetGrouping));
+         GroupFilter = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Filter }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SubsetGrouping));
+         GroupCustom = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new SubsetGrouping { Type = SubsetGrouping.SubsetGroupingTypes.Custom }), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SubsetGrouping));
 
-         Subset = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Subset()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
-         NonEmpty = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new NonEmpty()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
+         Subset = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Subset()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
+         NonEmpty = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new NonEmpty()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
          // Needs both the full-set capability and provider support for EXISTS.
-         Exists = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Exists()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet) && HasProviderSupport("EXISTS"));
-         Distinct = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Distinct()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
+         Exists = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Exists()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis) && HasProviderSupport("EXISTS"));
+         Distinct = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new Distinct()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
          // New has no can-execute check, because OnNew handles a null dimension and a null report.
          New = new RelayCommand(_ => OnNew());
          MemberSet = new RelayCommand(_ => OnNewMemberSet(), _ => HasDimension);
          NamedSet = new RelayCommand(_ => OnNewNamedSet(), _ => HasDimension);
          TableFilterSelectionItem = new RelayCommand(_ => OnNewTableFilterSelectionItem(), _ => HasDimension);
          DefaultMember = new RelayCommand(_ => OnNewDefaultMember(), _ => HasDimension);
-         AggregateMember = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new AggregateSetMember()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.FullSet));
+         AggregateMember = new RelayCommand(p => { OnAddNewItem(ReportController.SetupDefaults(new AggregateSetMember()), p as SyncedObservableCollection<SetFunction, SetFunctionViewModel>); }, _ => HasDimension && IsCapabilityEnabled(DatabaseCapabilities.Capabilities.SetFunctionsOnAxis));
          AllMember = new RelayCommand(_ => OnNewAllMember(), _ => HasDimension);
          Skip = new RelayCommand(_ => OnSkip(), _ => HasDimension);
          Import = new RelayCommand(_ => OnImport(), _ => HasDimension);

@@ -399,7 +399,7 @@ namespace TalmeVio.ViewModel.ViewModels
         /// </summary>
         public bool CanCreateSessionCalcs
         {
-            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.CAN_WRITE_DYNAMIC_SET); }
+            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.MultidimensionalNamedSets); }
         }
 
         /// <summary>
@@ -407,7 +407,7 @@ namespace TalmeVio.ViewModel.ViewModels
         /// </summary>
         public bool CanCreateWithCalcs
         {
-            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.CAN_USE_WITH_CALCS); }
+            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.WithMembersSessionCalculations); }
         }
 
         /// <summary>
@@ -415,7 +415,7 @@ namespace TalmeVio.ViewModel.ViewModels
         /// </summary>
         public bool CanCreateMembers
         {
-            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.CAN_ALLOCATE); }
+            get { return DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.WritebackAllocationMethod); }
         }
 
         #endregion

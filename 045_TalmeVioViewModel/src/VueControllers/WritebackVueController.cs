@@ -378,7 +378,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				.Select(g => g.First())
 				.ToDictionary(mem => mem.UniqueName, mem => mem) ?? new Dictionary<string, MemberInfo>();
 
-			if (DatabaseCapabilities.Enabled(Context.DataEngine, args.Connection, DatabaseCapabilities.Capabilities.WritebackOriginalValues))
+			if (DatabaseCapabilities.Enabled(Context.DataEngine, args.Connection, DatabaseCapabilities.Capabilities.WritebackSyncValuesBeforeSubmit))
 			{
 				try
 				{
@@ -712,7 +712,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			if (address != null && !grid.LeaveUserFormatting && grid.WritebackOptions.HighlightData)
 			{
 				var ws = grid.Location.Worksheet;
-				var dbFormat = ws.Workbook.GridFormats.GetCellFormat(GridFormatType.CellBody);
+				var dbFormat = ws.Workbook.GridFormats.GetCellFormat(GridFormatType.Data);
 				var range = ws.EvaluateRange(address);
 				if (range != null)
 				{
@@ -817,7 +817,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				// unless WritebackRefreshAfterError is set.
 				if (allowed && (string.IsNullOrEmpty(error) || grid.WritebackRefreshAfterError))
 				{
-					if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.None && !gridsToRefresh.Contains(grid))
+					if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing && !gridsToRefresh.Contains(grid))
 					{
 						gridsToRefresh.Add(grid);
 					}
@@ -862,7 +862,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				{
 					if (!allowsAsync || fs.WritebackRefreshAfterError)
 					{
-						if (fs.WritebackRefreshType != Grid.WritebackRefreshTypes.None && !fsToRefresh.Contains(fs))
+						if (fs.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing && !fsToRefresh.Contains(fs))
 						{
 							fsToRefresh.Add(fs);
 						}

@@ -162,7 +162,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			chart.HideUnusedPanels = true;
 			chart.WrapChartAreas = true;
 			if (isScatter)
-				chartController.SetChartType(0, TalmeVio.Model.Charting.SeriesChartType.Point, TalmeVio.Model.Charting.MarkerStyle.Circle, TalmeVio.Model.Charting.MarkerStyleEx.Auto, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Shapes, BusinessChart.ChartDefs.Line);
+				chartController.SetChartType(0, TalmeVio.Model.Charting.SeriesChartType.Point, TalmeVio.Model.Charting.MarkerStyle.Circle, TalmeVio.Model.Charting.MarkerStyleEx.Auto, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Shapes, BusinessChart.ChartDefs.None);
 
 			SetupDefaultLayout(isScatter ? 2 : 0, connection);
 
@@ -660,7 +660,7 @@ namespace TalmeVio.Web.Mvc.Controller
 							Width = 150,
 							Height = 37,
 							MustHaveSelection = true,
-							DataSourceType = DataSourceTypes.Connection,
+							DataSourceType = DataSourceTypes.Cube,
 							Report = _de.BuildReport( conn, false )
 						};
 						newHier = newSlicer.Report.FindDimension( filterHier.UniqueName ) ;

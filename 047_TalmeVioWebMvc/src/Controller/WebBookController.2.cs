@@ -306,7 +306,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                     // Columns restricted to the selected slicer member update the slicer from the
                     // cell text and are always allowed.
-                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.SelectedSlicerMember)
+                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                     {
                         dc.HandleSlicerUpdate(modelRng, modelRng.Text);
                         updateAllowed = true;

@@ -673,9 +673,9 @@ namespace TalmeVio.Web.Mvc.Controller
         private bool IsCellDrillable(Grid grd, GridMemberCell cell) {
             switch (cell.Axis) {
                 case Axes.Columns:
-                    return grd.Permissions.IsPermissionAllowed(GridPermissions.ColumnDrilling);
+                    return grd.Permissions.IsPermissionAllowed(GridPermissions.ColumnNavigation);
                 case Axes.Rows:
-                    return grd.Permissions.IsPermissionAllowed(GridPermissions.RowDrilling);
+                    return grd.Permissions.IsPermissionAllowed(GridPermissions.RowNavigation);
                 default:
                     return false;
             }

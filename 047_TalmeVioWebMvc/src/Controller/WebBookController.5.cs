@@ -258,7 +258,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         // In sandbox entry mode with data entry enabled, values are held on the
                         // grid rather than written. WriteBackOfflineChanges sends them later.
                         if (Book.DataEntryOptions.EnableDataEntry &&
-                            grd.WritebackOptions.EntryMode == WritebackEntryMode.Sandbox)
+                            grd.WritebackOptions.EntryMode == WritebackEntryMode.Offline)
                         {
                             grd.OfflineWrites.Add(singleValue);
                         }

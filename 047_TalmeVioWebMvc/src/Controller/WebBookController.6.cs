@@ -790,7 +790,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			// V9 formatting spreads the format over date, measures and normal members, parents and
 			// data. Otherwise only the Data format is set.
 			foreach (GridFormatType gridFormatType in Book.GridFormats.IsV9Formatting ?
-				new GridFormatType[] { GridFormatType.DateParentMember, GridFormatType.DateMember, GridFormatType.DateData, GridFormatType.MeasuresParentMember, GridFormatType.MeasuresMember, GridFormatType.MeasuresData, GridFormatType.NormalParentMember, GridFormatType.NormalMember, GridFormatType.NormalData } :
+				new GridFormatType[] { GridFormatType.ColumnMember, GridFormatType.RowMember, GridFormatType.FilterMember, GridFormatType.Data, GridFormatType.DataAlternate } :
 				new GridFormatType[] { GridFormatType.Data })
 			{
 				CellFormat.Apply(cellFormat, Book.GridFormats.GetCellFormatRange(gridFormatType));

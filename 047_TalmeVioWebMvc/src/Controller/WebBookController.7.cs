@@ -375,7 +375,7 @@ namespace TalmeVio.Web.Mvc.Controller
             const string actionName = "Add Grid Chart";
 
             Action a = CreateAction(actionName);
-            AddGridChartOfType(grd, a, GridChartAreaTypes.LowestLevelOfRows);
+            AddGridChartOfType(grd, a, GridChartAreaTypes.Lowest);
             ExecuteAndAddAction(a);
         }
 
@@ -384,7 +384,7 @@ namespace TalmeVio.Web.Mvc.Controller
             const string actionName = "Add Grid Chart";
 
             Action a = CreateAction(actionName);
-            AddGridChartOfType(grd, a, GridChartAreaTypes.HighestLevelOfRows);
+            AddGridChartOfType(grd, a, GridChartAreaTypes.Highest);
             ExecuteAndAddAction(a);
         }
 
@@ -472,7 +472,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 d.Level = kvpair.Value;
                 gridChart.Dimensions.Add(d);
             }
-            gridChart.ChartAreaType = GridChartAreaTypes.MemberDrilldownList;
+            gridChart.ChartAreaType = GridChartAreaTypes.Members;
         }
 
         /// <summary>

@@ -201,7 +201,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void DimensionSlicerSelectedMembersChanged(DimensionSlicer slicer, Action<System.Action> updateSpreadsheet)
         {
-            if (slicer.DataSourceType == DataSourceTypes.TM1)
+            if (slicer.DataSourceType == DataSourceTypes.Tm1Report)
             {
                 Book.ApplyResultLinks(slicer);
             }
@@ -748,7 +748,7 @@ namespace TalmeVio.Web.Mvc.Controller
         public void SmallMultipleSetChartType(SmallMultipleChart chart, SeriesChartType sct, MarkerStyle ms, MarkerStyleEx msx, SmallMultipleChart.CustomChartTypes cct)
         {
             OnBeforeSmallMultipleChartChanged(chart);
-            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Scatter, ChartDefs.Candlestick);
+            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Scatter, ChartDefs.None);
             OnAfterSmallMultipleChartChanged(chart);
         }
     }

@@ -899,7 +899,7 @@ public partial class WebBookController : UndoableController, IWebBookController
 
         // OLD_REPORT treemaps, and treemaps with an empty drill path, use the stored rectangles as
         // they are.
-        if ((tm.DataSourceType != DataSourceTypes.OLD_REPORT) && (tm.DrillPath.Count > 0))
+        if ((tm.DataSourceType != DataSourceTypes.Range) && (tm.DrillPath.Count > 0))
         {
             // Drill through to show this treemap's drilled values
             var treeBuilder = new TreemapBuilder(wb, tm);
@@ -964,7 +964,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         }
 
         System.Action drill = null;
-        if (tm.DataSourceType == DataSourceTypes.OLD_REPORT)
+        if (tm.DataSourceType == DataSourceTypes.Range)
         {
             // OLD_REPORT treemaps drill by unique names. A top-level value has no parent and
             // passes an empty parent list.

@@ -307,10 +307,10 @@ namespace TalmeVio.Web.Mvc.Controller
                 // falls to the default, the primary value axis.
                 switch (e.OriginalArgs.AxisName)
                 {
-                    case AxisName.XAxis: type = SpreadsheetGear.Charts.AxisType.Category; group = SpreadsheetGear.Charts.AxisGroup.Primary; break;
+                    case AxisName.X: type = SpreadsheetGear.Charts.AxisType.Category; group = SpreadsheetGear.Charts.AxisGroup.Primary; break;
                     default: type = SpreadsheetGear.Charts.AxisType.Value; group = SpreadsheetGear.Charts.AxisGroup.Primary; break;
-                    case AxisName.YAxis2: type = SpreadsheetGear.Charts.AxisType.Category; group = SpreadsheetGear.Charts.AxisGroup.Secondary; break;
-                    case AxisName.YAxis3: type = SpreadsheetGear.Charts.AxisType.Value; group = SpreadsheetGear.Charts.AxisGroup.Secondary; break;
+                    case AxisName.X2: type = SpreadsheetGear.Charts.AxisType.Category; group = SpreadsheetGear.Charts.AxisGroup.Secondary; break;
+                    case AxisName.Y2: type = SpreadsheetGear.Charts.AxisType.Value; group = SpreadsheetGear.Charts.AxisGroup.Secondary; break;
                 }
 
                 // The wrapped axis is handed back through the event args so the caller can read or

@@ -21,7 +21,7 @@ namespace TalmeVio.Web.Mvc.Model
     public class QueryTable : TalmeVio.Model.QueryTable
     {
         private string m_connection = null;
-        private TalmeVio.Model.QueryTableQueryType _queryType = QueryTableQueryType.DatabaseQuery;
+        private TalmeVio.Model.QueryTableQueryType _queryType = QueryTableQueryType.XODBCQuery;
         private int _destinationColumn = 0;
         private int _destinationRow = 0;
         private int _resultRangeColumn = 0;

@@ -232,7 +232,7 @@ namespace TalmeVio.Web.Mvc.View
             // Disposing the context restores the caller's identity.
             using (WindowsIdentity.Impersonate(IntPtr.Zero))
             {
-                var tr = new TextResolver(book.CurrentCulture, DataSourceTypes.ExcelPBCS);
+                var tr = new TextResolver(book.CurrentCulture, DataSourceTypes.TableQuery);
 
                 // RTF escaping is applied after the placeholders are resolved, so any non-ASCII
                 // characters from resolved values are escaped as well.

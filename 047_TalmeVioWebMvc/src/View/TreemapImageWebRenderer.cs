@@ -35,7 +35,7 @@ namespace TalmeVio.Web.Mvc.View
 			}
 
 			//Need to calculate the size again if the path was drilled and the file saved in hub.
-			if (recalcSize || (tm.DataSourceType != DataSourceTypes.None && tm.DrillPath.Count > 0))
+			if (recalcSize || (tm.DataSourceType != DataSourceTypes.Range && tm.DrillPath.Count > 0))
 			{
 				TMB.CalculateLayoutForDrilledPath(lst, rectangles, book.WindowInfo.PointToPixelRatio);
 				rectangles = TMB.Rectangles;

@@ -196,7 +196,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 		{
 			// On the first render only, a driven-range initial selection with a formula is
 			// calculated first, so RebuildMembers reads a current value.
-			if (firstTime && slicer.InitialSelection == DimensionSlicer.InitialSelectionType.DrivenRange && slicer.InitialRange != null && slicer.InitialRange.HasFormula)
+			if (firstTime && slicer.InitialSelection == DimensionSlicer.InitialSelectionType.Range && slicer.InitialRange != null && slicer.InitialRange.HasFormula)
 			{
 				CalculateIfRequired(item, ReportInputTypes.DrivenRange);
 			}

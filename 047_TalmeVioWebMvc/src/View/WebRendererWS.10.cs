@@ -236,7 +236,7 @@ namespace TalmeVio.Web.Mvc.View
                     }
 
                     // Measure column field names are inputs only for table and OData sources.
-                    if ((_smallmult.DataSourceType == DataSourceTypes.TableQuery) || (_smallmult.DataSourceType == DataSourceTypes.OData))
+                    if ((_smallmult.DataSourceType == DataSourceTypes.TableQuery) || (_smallmult.DataSourceType == DataSourceTypes.Tabular))
                     {
                         foreach (var msc in _smallmult.MeasureColumns)
                         {

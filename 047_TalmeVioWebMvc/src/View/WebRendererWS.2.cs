@@ -589,7 +589,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				// TM1 caches the token by host only and with no scope, so one code serves every
 				// TM1 server on that host for the session.
-				cache[WebAuthenticationTypes.OpenIdConnect, tm1ServerAddress, null] = authCode;
+				cache[WebAuthenticationTypes.OAuth, tm1ServerAddress, null] = authCode;
 				dataEngine.RetryAllConnections();
 				return;
 			}

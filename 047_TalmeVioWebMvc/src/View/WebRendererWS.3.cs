@@ -68,7 +68,7 @@ namespace TalmeVio.Web.Mvc.View
 					// without an error.
 					PreparedWorkbook = CreateBookWithSheets(sheetNames);
 				}
-				else if (Book.Permissions.IsAllowed[BookPermissions.UseActiveSheetOnly] == PermissionAllowed.Allowed)
+				else if (Book.Permissions.IsAllowed[BookPermissions.SaveToExcelActiveSheetOnly] == PermissionAllowed.Allowed)
 				{
 					PreparedWorkbook = CreateBookWithActiveSheetOnly();
 				}

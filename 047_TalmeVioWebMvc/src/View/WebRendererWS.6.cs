@@ -146,7 +146,7 @@ namespace TalmeVio.Web.Mvc.View
                                                             // A grid with no explicit refresh mode recorded for
                                                             // this request defaults to a data-only refresh.
                                                             if (Book.GridRefreshModes.TryGetValue(grid, out var gridRefreshMode) == false)
-                                                                gridRefreshMode = Grid.RefreshMode.DataOnly;
+                                                                gridRefreshMode = Grid.RefreshMode.UpdateNumbers;
 
                                                             var refreshTwice = false;
                                                             // Advanced mode runs as a data-only refresh done
@@ -154,10 +154,10 @@ namespace TalmeVio.Web.Mvc.View
                                                             // callback, clears and re-serialises the grid so
                                                             // that pager positions restored after the first pass
                                                             // take effect.
-                                                            if (gridRefreshMode == Grid.RefreshMode.Advanced)
+                                                            if (gridRefreshMode == Grid.RefreshMode.MaintainPagers)
                                                             {
                                                                 refreshTwice = true;
-                                                                gridRefreshMode = Grid.RefreshMode.DataOnly;
+                                                                gridRefreshMode = Grid.RefreshMode.UpdateNumbers;
                                                             }
 
                                                             var serialiser = CreateGridSerialiser(sheetContainingGrid, grid, gridRefreshMode);
@@ -678,7 +678,7 @@ namespace TalmeVio.Web.Mvc.View
                 {
                     var grid = (Grid)readyToRender;
                     var sheet = (WebSheet)Book.GetSheetForGrid(grid);
-                    var serialiser = CreateGridSerialiser(sheet, grid, Grid.RefreshMode.DataOnly);
+                    var serialiser = CreateGridSerialiser(sheet, grid, Grid.RefreshMode.UpdateNumbers);
 
                     serialiser.SetupNamedRanges();
                     nrDirty = true;
@@ -756,7 +756,7 @@ namespace TalmeVio.Web.Mvc.View
             {
                 foreach (var settings in tbl.DataEntryOptions.ColumnSettings)
                 {
-                    if (settings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.CheckAgainstSlicer)
+                    if (settings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                     {
                         // Slicers that check data entry must be refreshed after the table renders.
                         // The passed null DependentItem and the discarded change flag mean this

@@ -690,7 +690,7 @@ namespace TalmeVio.Web.Mvc.View {
                 _onUpdate = onUpdate;
                 // The refresh option permission is read once when the comparer is built, so a
                 // change to it only applies to comparers created afterwards.
-                _checkRefreshSetting = book.Permissions.IsPermissionAllowed(BookPermissions.RefreshOption, false);
+                _checkRefreshSetting = book.Permissions.IsPermissionAllowed(BookPermissions.UseRefreshOnDrivingCellChangeOnWeb, false);
             }
 
             internal void CheckForChange(IEnumerable<IVariable> vars) {

@@ -178,7 +178,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			// Print flags are copied from the model images to the SpreadsheetGear shapes only when
 			// the print object permission is allowed. Images with no matching shape are skipped.
-			if (Book.Permissions.IsPermissionAllowed(BookPermissions.UsePrintObject) == false)
+			if (Book.Permissions.IsPermissionAllowed(BookPermissions.UsePrintObjectSettings) == false)
 			{
 				return;
 			}

@@ -741,11 +741,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			switch (ax)
 			{
 				case TalmeVio.Data.ReportDefinition.Axes.Pages:
-					dim = GridPermissions.Columns; break;
+					dim = GridPermissions.ColumnMembers; break;
 				case TalmeVio.Data.ReportDefinition.Axes.Rows:
-					dim = GridPermissions.Rows; break;
+					dim = GridPermissions.RowMembers; break;
 				default:
-					dim = GridPermissions.Edit; break;
+					dim = GridPermissions.ColumnMembers; break;
 			}
 			return dim;
 		}

@@ -401,7 +401,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 DataSourceType = DataSourceTypes.TableQuery,
                 Query = query,
-                SlicerType = DimensionSlicer.DimensionSlicerType.Single,
+                SlicerType = DimensionSlicer.DimensionSlicerType.DropDownList,
                 Name = name,
                 Left = (float)(double)excelRange.Left,
                 Top = (float)(double)excelRange.Top,

@@ -350,7 +350,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				GetLevels(oItem);
 
 			var blnAttributesAvailable = DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, m_oConnection,
-				DatabaseCapabilities.Capabilities.SupportsAttributes);
+				DatabaseCapabilities.Capabilities.MemberProperties);
 			var currentSelectionName = toolSelectionTypes.PrepareCaptionForDisplay(m_oEditMemSel.Item.GetCaption(m_oWorkbook));
 			var borderName = toolSelectionTypes.PrepareCaptionForDisplay(oItem.GetCaption(m_oWorkbook));
 			// The width of one digit is the unit for sizing the range picker.
@@ -634,7 +634,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 						var button = this.butBaseMenu.DropDownItems.Add(TextResources.GetString("memSelTypeCalculation"));
 						button.ToolTipText = button.Text;
 						button.Enabled = DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, m_oConnection,
-									DatabaseCapabilities.Capabilities.SupportsCalculations);
+									DatabaseCapabilities.Capabilities.SessionCalculations);
 						button.Click += oCalcItem_Click;
 					}
 				}

@@ -428,7 +428,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
               else
               {
-                FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.WebForms; f.Endpoint = oConn.Server; }, f => { wbs.UserSettings.SessionAuthCodes[UserPassword.GetPasswordKey(oConn)] = f.AuthCode; oConn.Properties["XL3_AUTHTOKEN"] = f.AuthCode; });
+                FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.Gui; f.Endpoint = oConn.Server; }, f => { wbs.UserSettings.SessionAuthCodes[UserPassword.GetPasswordKey(oConn)] = f.AuthCode; oConn.Properties["XL3_AUTHTOKEN"] = f.AuthCode; });
                 // Success is judged by whether the token property is now present.
                 return oConn.Properties.ContainsKey("XL3_AUTHTOKEN");
               }
@@ -445,7 +445,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               oConn.Username = "";
               oConn.Password = "";
 
-              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.Saml2; f.Endpoint = endpoint; }, f => samlResponse = f.SamlResponse).GetValueOrDefault())
+              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.FormsSaml2; f.Endpoint = endpoint; }, f => samlResponse = f.SamlResponse).GetValueOrDefault())
               {
                 oConn.Username = "";
                 // The SAML response is carried in Password, with an empty user name.
@@ -464,7 +464,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               oConn.Username = "";
               oConn.Password = "";
 
-              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.StartMinimised = true; f.AuthType = WebAuthenticationTypes.TalmeVioOrange; f.TalmeVioServer = wbs.UserSettings.WebServerAddress; }, f => samlResponse = f.AuthPackage).GetValueOrDefault())
+              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.StartMinimised = true; f.AuthType = WebAuthenticationTypes.FormsTalmeVio; f.TalmeVioServer = wbs.UserSettings.WebServerAddress; }, f => samlResponse = f.AuthPackage).GetValueOrDefault())
               {
                 oConn.Username = "";
                 oConn.Password = samlResponse;

@@ -991,7 +991,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 {
                     case MicroChartTypes.Line:
                     case MicroChartTypes.Area:
-                    case MicroChartTypes.Inline_Spark:
+                    case MicroChartTypes.SparkLine:
                         GetParametersForLineOrAreaChart(paramList);
                         break;
                     case MicroChartTypes.Columns:

@@ -193,9 +193,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
             {
                 // These three kinds share one layout and read their parameters at the same
                 // positions.
-                case MicroChartTypes.Benchmark:
-                case MicroChartTypes.Point:
-                case MicroChartTypes.Star:
+                case MicroChartTypes.Line:
+                case MicroChartTypes.Area:
+                case MicroChartTypes.SparkLine:
                     InitForLineOrAreaChart();
                     break;
 

@@ -31,7 +31,7 @@ public partial class InCellChartDesigner : BaseForm
     /// Chart type the dialog starts with when nothing else selects one. Stacked bar is the default,
     /// so the bar tabs apply until the type is changed.
     /// </summary>
-    private MicroChartTypes _chartType = MicroChartTypes.MicroBarStacked;
+    private MicroChartTypes _chartType = MicroChartTypes.StackedBar;
     /// <summary>
     /// Lookup from a colour to its Excel palette index. It is paired with ExcelIndexToColor, and
     /// the two should be filled together so that a colour and its index map back to each other.

@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                 // For a managed offline submit, go and fetch the orginal values again using the latest data. This makes sure the user
                 // has the latest available before he/she makes any decisions
-                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, selectedGrid.Report.Connection, DatabaseCapabilities.Capabilities.ManagedWriteback))
+                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, selectedGrid.Report.Connection, DatabaseCapabilities.Capabilities.Writeback))
                 {
                     // If the refresh fails, the list is still built from the original values
                     // already held.
@@ -327,12 +327,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     {
                         // WritebackRefreshTypes.All maps to a full refresh. Any other value except
                         // None refreshes data only.
-                        if (selectedGrid.WritebackRefreshType != Grid.WritebackRefreshTypes.None)
+                        if (selectedGrid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing)
                         {
                             // Send a refresh event
                             ExcelGridSerialiser gridSerialiser = new ExcelGridSerialiser(_workbookSet.DataEngine, _workbookSet,
                                 (TalmeVio.Excel.Model.Workbook)selectedGrid.Location.Worksheet.Workbook, (TalmeVio.Excel.Model.Worksheet)selectedGrid.Location.Worksheet, selectedGrid,
-                                selectedGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.All ? Grid.RefreshMode.All : Grid.RefreshMode.DataOnly, _linkController);
+                                selectedGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Connection ? Grid.RefreshMode.ReplaceAll : Grid.RefreshMode.UpdateNumbers, _linkController);
                             gridSerialiser.Serialise();
                         }
                         PopulateControls();

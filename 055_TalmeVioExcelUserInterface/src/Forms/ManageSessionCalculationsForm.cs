@@ -50,9 +50,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static readonly TalmeVio.Model.DatabaseCapabilities.Capabilities[] PossibleCalcCapabilities = new[]
                                 {
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.CustomCalcSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalData,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.SessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalQueryDesign,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularData,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularQueryDesign,
@@ -389,7 +389,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 }
 
                 //settings button is always enabled for XL3 calc settings with XL3 connections
-                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioCalcSettings))
+                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations))
                 {
                     _settingsButton.Enabled = true;
                     // Settings are created and autodetected the first time a settings-capable

@@ -185,7 +185,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             switch ( qt.QueryType)
             {
-                case QueryTableQueryType.xlOLEDBQuery:
+                case QueryTableQueryType.XOLEDBQuery:
                     queryBuilder.MetadataProvider = new OLEDBMetadataProvider();
 
                     // Excel stores query table connections with an "OLEDB;" prefix that
@@ -197,7 +197,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     queryBuilder.MetadataProvider.Connection = new OleDbConnection(strConnection);
                     break;
 
-                case QueryTableQueryType.xlODBCQuery:
+                case QueryTableQueryType.XODBCQuery:
                     queryBuilder.MetadataProvider = new ODBCMetadataProvider();
 
                     // The same applies to "ODBC;", whose length is 5.

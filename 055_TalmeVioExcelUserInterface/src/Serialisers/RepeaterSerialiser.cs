@@ -130,7 +130,7 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
             // This is done all with hidden limited to just shapes as dynamic picture serialised
             if (((TalmeVio.Excel.Model.Workbook)Workbook).DynamicPictureUpdates.Count > 0)
             {
-                using (new ExcelHideUpdate(_wbs.Application, SuspendItems.DisplayStatusBar))
+                using (new ExcelHideUpdate(_wbs.Application, SuspendItems.ScreenUpdating))
                 {
                     var wbUpdater = new PictureController(_wbs, (TalmeVio.Excel.Model.Workbook)Workbook);
                     wbUpdater.RefreshDynamicPictures(_wbs.UserSettings.UseProxyDefaultCredentials);

@@ -167,7 +167,7 @@ public class EditSessionMemberControl : EditSessionMdxControl
         // only when the server supports measure-level settings.
         if (SessionMember != null
             && SessionMember.HierarchyUniqueName == GetMeasuresHierarchyUniqueName()
-            && DatabaseCapabilities.Enabled(_dataEngine, _connection, DatabaseCapabilities.Capabilities.MeasureLevel))
+            && DatabaseCapabilities.Enabled(_dataEngine, _connection, DatabaseCapabilities.Capabilities.WithMemberMeasureGroupAndDisplayFolder))
         {
             _measureGroupComboBox.SetOlapContext(_dataEngine, _connection, false, _workbookSet.UserSettings);
             _displayFolderComboBox.SetOlapContext(_dataEngine, _connection);

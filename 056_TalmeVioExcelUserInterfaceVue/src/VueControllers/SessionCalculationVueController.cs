@@ -474,7 +474,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries))
       {
         return false;
       }
@@ -492,7 +492,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     get
     {
       if (_selectedConnection == null ||
-        DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL) ||
+        DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries) ||
         !_hierCtrl.SesionCalcsSupportSets(_selectedConnection))
       {
         return false;
@@ -522,7 +522,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (_selectedConnection == null || DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (_selectedConnection == null || DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries))
       {
         return false;
       }
@@ -537,9 +537,9 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   }
 
   public bool SettingsEnabled => DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, (
-    DatabaseCapabilities.Capabilities.AllowEditSQL |
-    DatabaseCapabilities.Capabilities.AllowEditFrom |
-    DatabaseCapabilities.Capabilities.AllowEditMDX));
+    DatabaseCapabilities.Capabilities.TextQueries |
+    DatabaseCapabilities.Capabilities.FormulaCalculations |
+    DatabaseCapabilities.Capabilities.WithMembersSessionCalculations));
 
   public bool IsSql => _selectedConnection != null && _selectedConnection.Type == ConnectionType.SQL;
 

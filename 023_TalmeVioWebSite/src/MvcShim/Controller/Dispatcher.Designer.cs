@@ -798,7 +798,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         {
             DateTime dtStartTime = DateTime.Now;
 
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.PrintAllowed, true) == false) throw new Exception("Printing is not allowed.");
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.Print, true) == false) throw new Exception("Printing is not allowed.");
             UpdateChartPositions(param);
 
             var printArea = param.PrintArea;
@@ -1216,7 +1216,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             {
                 List<string> sheetsToRender = null;
                 oldSheet = param.Controller.Book.ActiveWorksheet;
-                oldPermission = param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode];
+                oldPermission = param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel];
                 if (param.X > -1 && param.Y > -1)
                 {
                     Model.SpreadsheetFunctions.Link link;
@@ -1225,13 +1225,13 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 }
                 
                 //for fixed it is a lot easier to hack the permissions on the book
-                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode] = PermissionAllowed.SaveToExcelFixed;
+                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = PermissionAllowed.SaveToExcelFixed;
 
                 RenderExcelXml(param, sheetsToRender);
             }
             finally
             {
-                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode] = oldPermission;
+                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = oldPermission;
                 param.Controller.Book.ActiveWorksheet = oldSheet;
             }
         }
@@ -1239,7 +1239,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static void RenderExcelXml(IDispatcherParameters param, IEnumerable<string> sheetsToRender = null)
         {
             DateTime dtStartTime = DateTime.Now;
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelAllowed, true) == false)
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcel, true) == false)
                 throw new Exception("Save to Excel is not allowed.");
 
             RangeRenderType rangeType = RangeRenderType.ExcelLive;
@@ -1252,7 +1252,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 case "FORMULAANDGRID":
                 case "GRIDONLY":
                     {
-                        if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelLiveAllowed, true))
+                        if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelLive, true))
                         {
                             rangeType = RangeRenderType.ExcelLive;
                         }
@@ -1442,7 +1442,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static void RenderPowerPoint(IDispatcherParameters param)
         {
             DateTime dtStartTime = DateTime.Now;
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPointAllowed, false) == false) throw new Exception("Save to PowerPoint is not allowed.");
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPoint, false) == false) throw new Exception("Save to PowerPoint is not allowed.");
             var ctx = System.Web.HttpContext.Current; // I am trying to remove Propagate code 'references' to a web request, but pdf rendering is more awkward as it is both server side and blasted into an iframe
 
             EventHandler<EventArgsWithReturnValue<System.Web.HttpContext>> ctxRequired = (s, e) =>
@@ -2107,7 +2107,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             if (grid.ActiveCellApplyFormat)
             {
-                param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.FormatOnly;
+                param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.FormatRanges;
             }
         }
 
@@ -3453,7 +3453,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 foreach (var gridwrite in gridwrites)
                 {
                     var grid = gridwrite.Item1;
-                    if (grid.WritebackOptions.EntryMode == WritebackEntryMode.DataEntry)
+                    if (grid.WritebackOptions.EntryMode == WritebackEntryMode.OffGrid)
                     {
                         var sheet = grid.Location.Worksheet;
                         var origin = grid.GetDataOrigin();
@@ -3512,12 +3512,12 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 IEnumerable<Grid> writtenGrids = grids.Distinct();
                 if (param.Controller.Book.DataEntryOptions.EnableDataEntry)
                 {
-                    writtenGrids = writtenGrids.Where(g => g.WritebackOptions.EntryMode == WritebackEntryMode.Immediate);
+                    writtenGrids = writtenGrids.Where(g => g.WritebackOptions.EntryMode == WritebackEntryMode.OnGrid);
                 }
                 WritebackCreated = writtenGrids.Any();
                 foreach (var grid in writtenGrids)
                 {
-                    param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.DataOnly;
+                    param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.UpdateNumbers;
                 }
             }
         }

@@ -188,7 +188,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     m_OriginalMemsOnRows = m_grid.MembersOnRows;
 
                     WebSheet ws = (WebSheet)param.Controller.Book.GetSheetForGrid(grd);
-                    WebGridSerialiser serialiser = new WebGridSerialiser(param.DataEngine, param.Controller.Book, ws, m_grid, Grid.RefreshMode.fullRefresh);
+                    WebGridSerialiser serialiser = new WebGridSerialiser(param.DataEngine, param.Controller.Book, ws, m_grid, Grid.RefreshMode.ReplaceAll);
                     serialiser.RebuildGrid();
                 }
                 else

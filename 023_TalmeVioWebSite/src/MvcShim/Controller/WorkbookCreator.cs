@@ -85,10 +85,10 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             SmallMultipleChartController controller = new SmallMultipleChartController(de, book, smc);
             // Chart type and default selections must be set before appearance, which takes its
             // palette from the same theme.
-            controller.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.UnitChart, SeriesChartType.Column, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Density, TalmeVio.Model.BusinessChart.ChartDefs.Theme1);
+            controller.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.UnitChart, SeriesChartType.Column, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Density, TalmeVio.Model.BusinessChart.ChartDefs.W_Sideways);
             controller.SetBusinessChartDefaultSelections();
 
-            Color[] colPal = ChartBuilder.GetColorPalette(TalmeVio.Model.BusinessChart.ChartDefs.Theme1);
+            Color[] colPal = ChartBuilder.GetColorPalette(TalmeVio.Model.BusinessChart.ChartDefs.W_Sideways);
             controller.SetupDefaultAppearance(colPal, Color.Gray, Color.Black);
 
 
@@ -115,7 +115,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             // A full refresh runs last, once the chart is placed and configured, so that data is
             // loaded for the final layout.
-            book.RefreshSmallMultipleChart(smc, TalmeVio.Model.SmallMultipleChart.RefreshMode.fullRefresh);
+            book.RefreshSmallMultipleChart(smc, TalmeVio.Model.SmallMultipleChart.RefreshMode.Redraw);
 
             return book;
         }

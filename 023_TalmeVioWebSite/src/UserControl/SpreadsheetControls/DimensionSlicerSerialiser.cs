@@ -119,14 +119,14 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				switch (m_Slicer.SlicerType)
 				{
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboBox:
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboEx:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownList:
 						Control = CreateComboPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownTree:
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.TreeEx:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboTree:
 						Control = CreateTreePicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.MemberButton:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Buttons:
 						Control = CreateMemberButtonPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Listbox:

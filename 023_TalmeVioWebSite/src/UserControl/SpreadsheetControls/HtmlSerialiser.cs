@@ -53,7 +53,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
         private HashSet<SpreadsheetGear.IRange> m_WrittenMergeCellRoots = new HashSet<SpreadsheetGear.IRange>();
         private bool m_TableCellWidthIncludesPadding;
 
-        protected static Model.SpreadsheetFunctions.Link HyperlinkLinkInfo = new Model.SpreadsheetFunctions.Link(null, true, Model.SpreadsheetFunctions.LinkType.FileSystem, new string[0], new object[0]);
+        protected static Model.SpreadsheetFunctions.Link HyperlinkLinkInfo = new Model.SpreadsheetFunctions.Link(null, true, Model.SpreadsheetFunctions.LinkType.Hyperlink, new string[0], new object[0]);
 
         private static string[] validationCssProps = new string[] { "color", "background-color", "font-family", "font-size", "font-style", "font-weight" };
 
@@ -285,7 +285,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 this.m_AllowHtmlColon = this.AllowHtmlColon || AppSettings.AllowHtmlColon;
 
                 // Blank cells get a non-breaking space only when the book has no security.
-                this.m_WriteNbspInBlankCells = this.Book.Permissions.IsPermissionAllowed(BookPermissions.NoSecurity, false);
+                this.m_WriteNbspInBlankCells = this.Book.Permissions.IsPermissionAllowed(BookPermissions.WriteNbspInBlankCells, false);
                 this.m_WriteCustomStylesToCssClasses = AppSettings.WriteCustomStylesToCssClasses;
                 this.m_InlineMicrocharts = AppSettings.InlineMicrocharts;
 
@@ -613,7 +613,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                                 }
                                 else if (area.Grid.WritebackOptions.AllowWriteback && CellHasContent(CellInfo.InfoFlags.EditData))
                                 {
-                                    if (area.Grid.WritebackOptions.AtLevel == WritebackAtLevel.Level)
+                                    if (area.Grid.WritebackOptions.AtLevel == WritebackAtLevel.Rule)
                                     {
                                         customAttrs["UL"] = "1";
                                     }
@@ -627,7 +627,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                                 // unless the grid keeps the user's own formatting.
                                 if (this.Book.DataEntryOptions.EnableDataEntry && !area.Grid.LeaveUserFormatting && area.Grid.WrittenCells.Contains(this.p))
                                 {
-                                    Model.CellFormat.Apply(this.Book.GridFormats.GetCellFormatRange(GridFormatType.DataEntry), info.OverrideFormat);
+                                    Model.CellFormat.Apply(this.Book.GridFormats.GetCellFormatRange(GridFormatType.UpdatedSelf), info.OverrideFormat);
                                 }
                             }
                             else if (PointInTable)
@@ -847,7 +847,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                             bool hasCellStyle = HasCellInfo && !string.IsNullOrEmpty(info.Style);
                             // With this permission, file-system links render as "#" anchors and
                             // the real target goes in the WRL attribute.
-                            if (link.LinkType == Model.SpreadsheetFunctions.LinkType.FileSystem && Book.Permissions.IsPermissionAllowed(BookPermissions.SaveHtmlOnWeb, false))
+                            if (link.LinkType == Model.SpreadsheetFunctions.LinkType.Hyperlink && Book.Permissions.IsPermissionAllowed(BookPermissions.SaveHtmlOnWeb, false))
                             {
                                 CellText = GenerateAnchor("#", GetAnchorText(CellText), cellToWrite, hasCellStyle, link.Target, link.TargetFrame);
                                 CellTextIsHtml = true;
@@ -929,7 +929,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         customAttrs["UL"] = "1";
                     }
                     //don't heirarchy editable cells if unprotected
-                    else if (Book.Permissions.IsPermissionAllowed(BookPermissions.EditCellsHierarchies, false) || CellHasContent(WebCellInfo.CellContentTypes.ExtendedEditable, allowableTypes))
+                    else if (Book.Permissions.IsPermissionAllowed(BookPermissions.EditMemberFormulae, false) || CellHasContent(WebCellInfo.CellContentTypes.ExtendedEditable, allowableTypes))
                     {
                         customStyles["cursor"] = "pointer";
                     }
@@ -938,7 +938,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 {
                     foundFormulaType = true;
                     AddFormulaCell(ref WriteCellCoOrdinates);
-                    if (this.CellHasContent(WebCellInfo.CellContentTypes.EditableTable, allowableTypes) && (this.Book.Permissions.IsPermissionAllowed(BookPermissions.EditTablesGrids, false) || !cellToWrite.Locked))
+                    if (this.CellHasContent(WebCellInfo.CellContentTypes.EditableTable, allowableTypes) && (this.Book.Permissions.IsPermissionAllowed(BookPermissions.EditLockedXL3LookupRW, false) || !cellToWrite.Locked))
                     {
                         customStyles["cursor"] = "pointer";
                         customAttrs["UL"] = "1";
@@ -952,7 +952,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 else if (CellHasContent(WebCellInfo.CellContentTypes.SheetHeaderFormula, allowableTypes))
                 {
                     foundFormulaType = true;
-                    if (Book.Permissions.IsPermissionAllowed(BookPermissions.EditTablesGrids, false) || !cellToWrite.Locked)
+                    if (Book.Permissions.IsPermissionAllowed(BookPermissions.EditLockedXL3LookupRW, false) || !cellToWrite.Locked)
                     {
                         customStyles["cursor"] = "pointer";
                         customAttrs["UL"] = "1";
@@ -1861,7 +1861,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 if (columnSettings != null)
                 {
                     if (columnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer ||
-                        columnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calendar)
+                        columnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Date)
                     {
                         customStyles["position"] = "relative";
                         string img = columnSettings.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer ? "ellipsisbutton" : "calendarbutton";

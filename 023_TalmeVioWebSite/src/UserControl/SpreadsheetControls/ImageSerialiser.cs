@@ -54,7 +54,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             string imageUrl = "";
             // With ReadContent allowed, the picture is inlined as a data URI. Otherwise it is
             // fetched by file name through GetImageUrl.
-            if (Book.Permissions.IsAllowed[BookPermissions.ReadContent]  == PermissionAllowed.Allowed)
+            if (Book.Permissions.IsAllowed[BookPermissions.UseEmbeddedImages]  == PermissionAllowed.Allowed)
             {
               imageUrl = GetEmbeddedImage(img);
             }

@@ -158,7 +158,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             // The property is set to null explicitly when the user lacks the permission, so it is
             // always present in the payload.
-            if (((Workbook)Book).Permissions.IsPermissionAllowed(BookPermissions.EditReportOptions, false))
+            if (((Workbook)Book).Permissions.IsPermissionAllowed(BookPermissions.SaveParameters, false))
             {
                 props.ReportPathWithParameters = Book.GetReportUrlPathWithParameters();
             }

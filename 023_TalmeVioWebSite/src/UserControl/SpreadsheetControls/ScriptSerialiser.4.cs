@@ -40,14 +40,14 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
         /// </summary>
         private dynamic WriteBookPermissions()
         {
-            if (this.Book.Permissions.IsAllowed[BookPermissions.SaveOutput] != PermissionAllowed.Allowed)
+            if (this.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] != PermissionAllowed.Allowed)
             {
-                this.Book.Permissions.IsAllowed[BookPermissions.SaveOutput] = PermissionAllowed.Denied;
+                this.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = PermissionAllowed.Denied;
             }
 
             if (AppSettings.Lordanor.IsLordanorHosted)
             {
-                this.Book.Permissions.IsAllowed[BookPermissions.SaveWorkbook] = PermissionAllowed.Denied;
+                this.Book.Permissions.IsAllowed[BookPermissions.SaveToRepository] = PermissionAllowed.Denied;
             }
 
             // The multisheet print and save-to-Excel entries are not book permissions. They are

@@ -87,7 +87,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             List<MinMax> minmaxs = m_Treemap.MinMaxs;
 
             //if the treemap is drilled then replot it
-            if (m_Treemap.DataSourceType != DataSourceTypes.None && m_Treemap.DrillPath.Count > 0)
+            if (m_Treemap.DataSourceType != DataSourceTypes.Range && m_Treemap.DrillPath.Count > 0)
             {
                 // A drilled treemap with a data source is laid out again for the drilled path, and
                 // that new layout and its colour ranges replace the stored ones.

@@ -81,7 +81,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 							case Model.FloatingObjectTypes.SpreadsheetChart:
 								_floatingObject = book.FindWebChart(m_Viewport.FloatingObjectSheetName, m_Viewport.FloatingObjectID, out _objectSheet);
 								break;
-							case Model.FloatingObjectTypes.Shape:
+							case Model.FloatingObjectTypes.ShapeGroup:
 								_shapeObject = book.FindGroupedShape(m_Viewport.FloatingObjectSheetName, m_Viewport.FloatingObjectID, out _objectSheet);
 								break;
 							case Model.FloatingObjectTypes.SmallMultipleChart:
@@ -414,7 +414,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
 				// Left is never null here, because it is always created when hasColFreeze is true.
 				// Linking the two ranges lets the frozen and main panes refer to each other.
-				if (hasColFreeze && Book.Permissions.IsAllowed[Model.BookPermissions.AllowFreezePane] == Model.PermissionAllowed.Editable && main.GetSerialiserType() != "virtual") //no frozen pane editing for polymorphic dims
+				if (hasColFreeze && Book.Permissions.IsAllowed[Model.BookPermissions.NewFreezePanes] == Model.PermissionAllowed.Editable && main.GetSerialiserType() != "virtual") //no frozen pane editing for polymorphic dims
 				{
 					main.RangeForFrozenPane = left.Range;
 					left.RangeForFrozenPane = main.Range;

@@ -140,7 +140,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations {
     public bool CanDefineMeasureGroup {
       get {
         return this.IsMeasureHierarchy
-            && DatabaseCapabilities.Enabled(this.DataEngine, this.Connection, DatabaseCapabilities.Capabilities.DefineMeasureGroup);
+            && DatabaseCapabilities.Enabled(this.DataEngine, this.Connection, DatabaseCapabilities.Capabilities.WithMemberMeasureGroupAndDisplayFolder);
       }
     }
 

@@ -253,8 +253,8 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         }
 
         public bool CanShowAdvancedTab
-            => DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.FilterFunctions)
-               || DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.FilterChildrenFormula);
+            => DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.SetFunctionsOnDimension)
+               || DatabaseCapabilities.Enabled(DataEngine, Connection, DatabaseCapabilities.Capabilities.FormulaCalculations);
 
         public bool ToolbarShowsSearchOnly
         {

@@ -606,7 +606,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                     // AllMembers stays enabled whatever the capabilities. Every other type also
                     // needs the MemberOperations capability, and &= keeps any earlier disablement.
-                    newItem.IsEnabled &= type == MemberSelectionType.All || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberOperations);
+                    newItem.IsEnabled &= type == MemberSelectionType.All || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberSelectionTypes);
                 }
             }
 
@@ -631,7 +631,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 {
                     var mcCalculationItem = new MemberSelectionItem(Context, TextResources.GetString("memSelTypeCalculation"))
                     {
-                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.NamedCalculation),
+                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.CreateMembers),
                         Click = OnCalculationItemClicked,
                     };
 
@@ -956,7 +956,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             switch (kpiPart)
             {
                 case KpiParts.Value:
-                    SetupMicroChartMemberDefaults(MicroChartTypes.KpiBar);
+                    SetupMicroChartMemberDefaults(MicroChartTypes.KpiBullet);
                     // The value expression is what marks this chart as a KPI chart. IsKpi,
                     // TryGetKpiPart and SetupKpi all parse it back by its prefix.
                     _kpiChart.Parts["value"].Expression.ValueExpression = $"KPIVALUE(\"{_kpiItem.UniqueName}\")";

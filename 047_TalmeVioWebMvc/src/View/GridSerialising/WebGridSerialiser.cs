@@ -146,7 +146,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
         protected override GridSerialisationHandler CreateSerialisationHandler() {
             // Passing true for the last argument means only numbers are updated, which happens
             // only in DataOnly refresh mode.
-            var handler = new Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, this.RefreshMode == Grid.RefreshMode.DataOnly);
+            var handler = new Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, this.RefreshMode == Grid.RefreshMode.UpdateNumbers);
             handler.BeforeSerialise += OnBeforeSerialisation;
             return handler;
         }
@@ -154,7 +154,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
         private void OnBeforeSerialisation(object sender, System.ComponentModel.CancelEventArgs e) {
             // The grid is cleared just before writing, and only on a full refresh; other modes
             // keep the existing cell contents.
-            if (this.RefreshMode == Grid.RefreshMode.Full) {
+            if (this.RefreshMode == Grid.RefreshMode.ReplaceAll) {
                 this.ClearGrid(false);
             }
         }

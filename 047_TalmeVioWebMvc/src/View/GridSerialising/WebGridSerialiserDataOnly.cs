@@ -49,7 +49,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
         protected override GridSerialisationHandler CreateSerialisationHandler() {
             // Reuses the web handler, so cell writing is the same as in a full refresh. No
             // BeforeSerialise handler is attached, so the grid is not cleared first.
-            return new WebGridSerialiser.Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, RefreshMode == Grid.RefreshMode.DataOnly);
+            return new WebGridSerialiser.Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, RefreshMode == Grid.RefreshMode.UpdateNumbers);
         }
 
         protected override void AddAxisOperationIndicator(System.Drawing.Point point, string desc) {

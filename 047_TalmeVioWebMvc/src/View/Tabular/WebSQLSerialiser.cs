@@ -223,7 +223,7 @@ namespace TalmeVio.Web.Mvc.View.Tabular
 				var colOptions = _tbl.DataEntryOptions.ColumnSettings.FirstOrDefault(cs => cs.Name == column.FieldName);
 				// Only columns set to WritebackRestriction get a pick list; columns without
 				// settings are left unrestricted.
-				if (colOptions != null && colOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.WritebackRestriction)
+				if (colOptions != null && colOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Calculation)
 				{
 					// The pick list covers the full height of the data area in that single column.
 					var range = _sheet.Cells[tblRange.Top, tblRange.Left + i, tblRange.Bottom, tblRange.Left + i];

@@ -645,7 +645,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             // style and attributes.
             switch (Map.DataSourceType)
             {
-                case TalmeVio.Model.DataSourceTypes.Manual:
+                case TalmeVio.Model.DataSourceTypes.Cube:
                     Browser.Document.InvokeScript("UpdateMapDefinition", new object[] { Map.Xml });
                     break;
                 case TalmeVio.Model.DataSourceTypes.Range:

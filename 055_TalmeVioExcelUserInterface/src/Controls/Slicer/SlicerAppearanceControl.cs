@@ -125,18 +125,18 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             bool membersIndentable = false;
             switch (slicerType)
             {
-                case DimensionSlicer.DimensionSlicerType.List:
-                case DimensionSlicer.DimensionSlicerType.ListMultiple:
+                case DimensionSlicer.DimensionSlicerType.Listbox:
+                case DimensionSlicer.DimensionSlicerType.MemberSelector:
                     hasHierarchies = true;
                     break;
                 case DimensionSlicer.DimensionSlicerType.DropDownTree:
-                case DimensionSlicer.DimensionSlicerType.TreeMultiple:
-                case DimensionSlicer.DimensionSlicerType.TreeCheckBoxes:
-                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || slicerType == DimensionSlicer.DimensionSlicerType.TreeMultiple;
+                case DimensionSlicer.DimensionSlicerType.TreeviewListbox:
+                case DimensionSlicer.DimensionSlicerType.ComboTree:
+                    hasMembers = membersIndentable = slicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || slicerType == DimensionSlicer.DimensionSlicerType.TreeviewListbox;
                     break;
                 // On a type change, a Menu forces the title on and takes the slicer out of the
                 // sheet.
-                case DimensionSlicer.DimensionSlicerType.Menu:
+                case DimensionSlicer.DimensionSlicerType.DropDownList:
                     if (initialiseSettingsForType)
                     {
                         chkShowTitle.Checked = true;
@@ -185,7 +185,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Slicer
             {
                 // True exactly for List, ListMultiple and Range, the same types that enable the
                 // indent checkbox.
-                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.List && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.ListMultiple) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.DateRange)
+                if(!(_slicer.SlicerType != DimensionSlicer.DimensionSlicerType.Listbox && _slicer.SlicerType != DimensionSlicer.DimensionSlicerType.MemberSelector) || _slicer.SlicerType == DimensionSlicer.DimensionSlicerType.DateRange)
                 {
                     _slicer.IndentMembers = chkIndentMembers.Checked;
                 }

@@ -512,7 +512,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
             switch (Map.DataSourceType)
             {
-                case DataSourceTypes.PlaceSet:
+                case DataSourceTypes.Cube:
                     ExecuteJavaScript("UpdateMapDefinition(" + (Map.Xml).EscapeString() + ")");
                     break;
 

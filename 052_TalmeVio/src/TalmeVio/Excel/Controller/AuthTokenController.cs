@@ -54,7 +54,7 @@ namespace TalmeVio.Excel.Controller
         {
             try
             {
-                if (_workbookSet.UserSettings.WebAuthTokens.TryGetValue(TalmeVio.Model.WebAuthenticationTypes.Azure, null, null, out string securityToken))
+                if (_workbookSet.UserSettings.WebAuthTokens.TryGetValue(TalmeVio.Model.WebAuthenticationTypes.AzureOAuth, null, null, out string securityToken))
                 {
                     Data.Connection connection = _workbookSet.SelectMany(book => book.Connections)?.FirstOrDefault(c => c.Type == Data.ConnectionType.Britevio);
                     if (connection != null)
@@ -68,7 +68,7 @@ namespace TalmeVio.Excel.Controller
                         string newToken = _workbookSet.DataEngine.RefreshToken(refreshedConnection);
                         if (newToken != null)
                         {
-                            _workbookSet.UserSettings.WebAuthTokens[TalmeVio.Model.WebAuthenticationTypes.Azure, null, null] = newToken;
+                            _workbookSet.UserSettings.WebAuthTokens[TalmeVio.Model.WebAuthenticationTypes.AzureOAuth, null, null] = newToken;
                         }
                     }
                 }

@@ -284,7 +284,7 @@ namespace TalmeVio.Excel.Controller
                 {
                     var valueTuples = updateCells.Select(w => w.vt).ToList();
 
-                    if (Grid.WritebackOptions.EntryMode == WritebackEntryMode.Online)
+                    if (Grid.WritebackOptions.EntryMode == WritebackEntryMode.OnGrid)
                     {
                         Grid.WrittenCells.AddRange(updateCells.Select(w => w.cell.Location));
                         CommitWrites(valueTuples, wbController);
@@ -297,7 +297,7 @@ namespace TalmeVio.Excel.Controller
                     {
                         if (!Grid.LeaveUserFormatting)
                         {
-                            var format = Book.GridFormats.GetCellFormat(GridFormatType.Offline);
+                            var format = Book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
                             if (format != null)
                             {
                                 var unionCell = Range.UnionAll(updateCells.Select(w => w.cell));

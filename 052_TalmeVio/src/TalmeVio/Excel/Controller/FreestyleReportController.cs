@@ -437,7 +437,7 @@ namespace TalmeVio.Excel.Controller
 				List<Data.ValueTuple> valueTuplesToWrite = new List<Data.ValueTuple>();
 				List<TalmeVio.Model.Range> targetRanges = new List<TalmeVio.Model.Range>();
 				WritebackController wbc = new WritebackController(dataEngine, book, conn);
-				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.WriteBackChangedValue);
+				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
 				string[] dimensionUniqueNames = null;
 				bool writesOutsideDataArea = false;
 				foreach (TalmeVio.Model.Range cell in targetRange)
@@ -578,7 +578,7 @@ namespace TalmeVio.Excel.Controller
 				if (valueTuplesToWrite.Count > 0)
 				{
 					// If it's not offline mode, write it to the database immediately.
-					if (wbo.EntryMode == WritebackEntryMode.Immediate)
+					if (wbo.EntryMode == WritebackEntryMode.OnGrid)
 					{
 						wbc.WritebackCells(new WritebackEventArgs(conn, wbo, valueTuplesToWrite));
 					} // else it's offline mode

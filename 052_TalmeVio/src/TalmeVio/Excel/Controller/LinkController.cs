@@ -62,7 +62,7 @@ namespace TalmeVio.Excel.Controller
             { LinkType.Parameter,       1 },
             { LinkType.PropertyLinks,   1 },
             { LinkType.NotApplicable,   1 },
-            { LinkType.DrillThrough,    1 },
+            { LinkType.DrillDown,    1 },
             { LinkType.DrillUp,         1 },
             { LinkType.ExecuteScript,       1 },
             { LinkType.Hyperlink,       1 },
@@ -169,7 +169,7 @@ namespace TalmeVio.Excel.Controller
                 return;
             // Screen updating stays off for the whole batch and comes back when the using block is
             // disposed.
-            using (var x = new ExcelHideUpdate(_workbookSet.Application, SuspendItems.ScreenUpdate))
+            using (var x = new ExcelHideUpdate(_workbookSet.Application, SuspendItems.ScreenUpdating))
             {
                 foreach (var hyperlink in _changedHyperlinks)
                 {
@@ -376,7 +376,7 @@ namespace TalmeVio.Excel.Controller
 
             // Property links are never executed here; drill through only from the right click menu.
             if ((linkToExecute.LinkType == LinkType.PropertyLinks) ||
-                   (linkToExecute.LinkType == LinkType.DrillThrough && context != CallingContext.RightClickMenu)
+                   (linkToExecute.LinkType == LinkType.DrillDown && context != CallingContext.RightClickMenu)
                 )
                 return false;
 

@@ -35,7 +35,7 @@ namespace TalmeVio.Excel.Controller
 			string text = null;
 			bool? result = FormExtensions.ShowDialog<IWebAuthentication>(delegate(IWebAuthentication f)
 			{
-				f.AuthType = WebAuthenticationTypes.AzureAD;
+				f.AuthType = WebAuthenticationTypes.AzureActiveDirectory;
 			}, delegate(IWebAuthentication f)
 			{
 				text = f.AccessToken;

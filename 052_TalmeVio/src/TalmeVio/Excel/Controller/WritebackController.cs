@@ -35,8 +35,8 @@ namespace TalmeVio.Excel.Controller
         {
 
             ApplyFormatToSheetCells(worksheet.WritebackHighlightDataRange, GridFormatType.WriteableData);
-            ApplyFormatToSheetCells(worksheet.WritebackHighlightMemberRange, GridFormatType.WritebackMember);
-            ApplyFormatToSheetCells(worksheet.WritebackUnhighlightRange, GridFormatType.NoWriteback);
+            ApplyFormatToSheetCells(worksheet.WritebackHighlightMemberRange, GridFormatType.WriteableRowMember);
+            ApplyFormatToSheetCells(worksheet.WritebackUnhighlightRange, GridFormatType.Data);
 
             worksheet.ClearWritebackHighlightCells();
         }
@@ -65,7 +65,7 @@ namespace TalmeVio.Excel.Controller
             try
             {
 
-                using (new ExcelHideUpdate(app, SuspendItems.Scrolling))
+                using (new ExcelHideUpdate(app, SuspendItems.ScreenUpdating))
                 using (ExcelSafeLocale.BeginSafeLocale())
                 using (new ExcelPreserveSelection(app))
                 {
@@ -153,7 +153,7 @@ namespace TalmeVio.Excel.Controller
                     errors.ToString().MessageBox();
                 }
 
-                using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.Overflow))
+                using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.ScreenUpdating))
                 using (ExcelSafeLocale.BeginSafeLocale())
                 {
                     // Undo restores the formulas that the typing overwrote; each cell's restored
@@ -176,7 +176,7 @@ namespace TalmeVio.Excel.Controller
                         // for removal from the writeable range.
                         if (!formula.Contains(WRITEBACK_FORMULA_NAME, OrdinalIgnoreCase))
                         {
-                            using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.Scrolling))
+                            using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.ScreenUpdating))
                             {
 
                                 c.Cell.Formula = c.OldFormula;
@@ -283,7 +283,7 @@ namespace TalmeVio.Excel.Controller
                         _rewritingCellFormulae = true;
                         object causesWriteball = null;
 
-                        using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.Scrolling))
+                        using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.ScreenUpdating))
                         {
                             // Set chamge formula write writeback attempt from cell
                             c.Cell.Formula = newFormula;
@@ -372,7 +372,7 @@ namespace TalmeVio.Excel.Controller
                                 // into the trigger cell and the remaining writebacks are not sent;
                                 // the finally block still clears the queue.
                                 book.WritebackExceptions.Add(Tuple.Create(args, ex, DateTime.Now));
-                                using (new ExcelHideUpdate(book.ExcelWorkbook.Application, SuspendItems.Scrolling))
+                                using (new ExcelHideUpdate(book.ExcelWorkbook.Application, SuspendItems.ScreenUpdating))
                                 {
                                     errorCell.Value = ex.Message;
 
@@ -399,7 +399,7 @@ namespace TalmeVio.Excel.Controller
 
                 try
                 {
-                    using (new ExcelHideUpdate(book.ExcelWorkbook.Application, SuspendItems.Scrolling))
+                    using (new ExcelHideUpdate(book.ExcelWorkbook.Application, SuspendItems.ScreenUpdating))
                     {
                         // Errors while resetting the trigger cells are ignored on purpose.
                         foreach (var rng in errorRng)

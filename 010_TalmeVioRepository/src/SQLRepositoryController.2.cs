@@ -440,7 +440,7 @@ namespace TalmeVio.Repository
                 return false;
             }
 
-            AddFile(folderId.ToString(), reportName, file, FileFormats.HTM);
+            AddFile(folderId.ToString(), reportName, file, FileFormats.Url);
 
             return true;
         }
@@ -705,7 +705,7 @@ namespace TalmeVio.Repository
             byte[] xml = new UTF8Encoding().GetBytes(repoURL.Url);
 
             // For legacy clients need legacy calls
-            return AddFile(Folder, repoURL.Name, xml, FileFormats.HTM); // Type = URLFILE
+            return AddFile(Folder, repoURL.Name, xml, FileFormats.Url); // Type = URLFILE
         }
 
         /// <summary>

@@ -967,7 +967,7 @@ namespace TalmeVio.View
             // Non-range variables are accepted. A range variable is accepted only when its cell
             // holds a plain value.
             var r = v as DoubleRangeVariable;
-            return r == null || r.Range.ValueType == CellValueTypes.Value;
+            return r == null || r.Range.ValueType == CellValueTypes.Number;
         }
 
         internal static void SetupMinMax(ChartTemplate template, IEnumerable<ChartArea> chartAreas)

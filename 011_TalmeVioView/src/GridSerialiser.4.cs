@@ -651,7 +651,7 @@ namespace TalmeVio.View
 					// depending on style we order this slightly differently
 					switch (grid.MemberPropertyDisplayStyle)
 					{
-						case Grid.MemberPropertyDisplayStyles.dimBeforeMP:
+						case Grid.MemberPropertyDisplayStyles.Member_Property:
 						{
 							// label
 							CheckAndDrawDimensionLabel(cell, "'" + strLabel);
@@ -666,7 +666,7 @@ namespace TalmeVio.View
 							break;
 						}
 
-						case Grid.MemberPropertyDisplayStyles.mpBeforeDim:
+						case Grid.MemberPropertyDisplayStyles.Property_Member:
 						{
 							// properties
 							foreach (string name in names)
@@ -682,7 +682,7 @@ namespace TalmeVio.View
 							break;
 						}
 
-						case Grid.MemberPropertyDisplayStyles.mpNoDim:
+						case Grid.MemberPropertyDisplayStyles.Property:
 						{
 							// properties
 							foreach (string name in names)
@@ -695,7 +695,7 @@ namespace TalmeVio.View
 						}
 
 
-						case Grid.MemberPropertyDisplayStyles.dimNoMp:
+						case Grid.MemberPropertyDisplayStyles.Member:
 						{
 							// label
 							CheckAndDrawDimensionLabel(cell, "'" + strLabel);

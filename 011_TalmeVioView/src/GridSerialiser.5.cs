@@ -195,7 +195,7 @@ namespace TalmeVio.View
 
         private void SetCheckboxToggleLinks()
         {
-            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.Checkbox || grid.FormatInfo == null)
+            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.IntWithCheckboxFormat || grid.FormatInfo == null)
                 return;
 
             Rectangle dataArea = grid.GetDataArea();

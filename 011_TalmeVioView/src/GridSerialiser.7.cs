@@ -38,7 +38,7 @@ namespace TalmeVio.View
         {
             switch (n.Type)
             {
-                case Grid.NamedRangeTypes.FilterArea:
+                case Grid.NamedRangeTypes.HierarchyMembers:
                     {
                         Point originPoint = grid.GetReferenceOrigin();
                         Point bottomRight = grid.GetBottomRightPosition();
@@ -50,7 +50,7 @@ namespace TalmeVio.View
                         return sheet.Cells[filterRange];
                     }
 
-                case Grid.NamedRangeTypes.Unmerged:
+                case Grid.NamedRangeTypes.MembersDataAndLabels:
                     {
                         // Returns null only when cellset, columns and rows are all empty; any one
                         // non-empty part still yields a range.
@@ -76,7 +76,7 @@ namespace TalmeVio.View
                         return sheet.Cells[unmergedRange];
                     }
 
-                case Grid.NamedRangeTypes.RawData:
+                case Grid.NamedRangeTypes.Data:
                     {
                         if (grid.EmptyCellset)
                         {
@@ -87,7 +87,7 @@ namespace TalmeVio.View
                         return sheet.Cells[dataArea];
                     }
 
-                case Grid.NamedRangeTypes.UnmergedBR:
+                case Grid.NamedRangeTypes.LastDataCell:
                     {
                         if (grid.EmptyCellset)
                         {
@@ -110,7 +110,7 @@ namespace TalmeVio.View
                         return sheet.Cells[axisMembers];
                     }
 
-                case Grid.NamedRangeTypes.GridSliceHighlight:
+                case Grid.NamedRangeTypes.MembersAndData:
                     var memberName = ((IVariable<string>)n.Options["hierarchy"]).Value;
                     var row = grid.GetDimensionMemberArea(memberName);
 
@@ -122,9 +122,9 @@ namespace TalmeVio.View
                     }
                     return null;
 
-                case Grid.NamedRangeTypes.CRMembers:
-                case Grid.NamedRangeTypes.CMembers:
-                case Grid.NamedRangeTypes.RMembers:
+                case Grid.NamedRangeTypes.TupleMembersAndData:
+                case Grid.NamedRangeTypes.TupleMembers:
+                case Grid.NamedRangeTypes.TupleData:
                     {
                         List<Rectangle> ColMerge = null, ColMembers = null, ColAreas = null, ColAlign = null, RowAreas = null, RowMergePoints = null, RowAreasAligned = null, RowMembers = null, DataAreas = null, DataAreasAligned = null;
                         Rectangle Unmerged = Rectangle.Empty;
@@ -133,8 +133,8 @@ namespace TalmeVio.View
                         // CRMembers adds both member headers and data cells; CMembers only the
                         // member headers; RMembers only the data cells, since these flags map to
                         // AddRanges' addRangeForMembers and addRangeForData.
-                        bool hasColMem = n.Type == Grid.NamedRangeTypes.CRMembers || n.Type == Grid.NamedRangeTypes.CMembers;
-                        bool hasRowMem = n.Type == Grid.NamedRangeTypes.CRMembers || n.Type == Grid.NamedRangeTypes.RMembers;
+                        bool hasColMem = n.Type == Grid.NamedRangeTypes.TupleMembersAndData || n.Type == Grid.NamedRangeTypes.TupleMembers;
+                        bool hasRowMem = n.Type == Grid.NamedRangeTypes.TupleMembersAndData || n.Type == Grid.NamedRangeTypes.TupleData;
                         List<Range> ranges = new List<Range>();
                         // A single option named "TalmeVioCalculation" selects slices by calculation
                         // name instead of by member tuples.

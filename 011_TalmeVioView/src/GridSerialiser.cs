@@ -291,7 +291,7 @@ namespace TalmeVio.View
 
 				// FormatInfo is kept only when active cell formatting, cube formatting or
 				// tick-and-cross booleans need it later. Otherwise it is cleared to null.
-				grid.FormatInfo = (grid.ActiveCellTracking && grid.ActiveCellApplyFormat || grid.ApplyCubeFormatting || grid.BooleanRenderType == Grid.BooleanRenderTypes.TickAndCross) ? formatInfo : null;
+				grid.FormatInfo = (grid.ActiveCellTracking && grid.ActiveCellApplyFormat || grid.ApplyCubeFormatting || grid.BooleanRenderType == Grid.BooleanRenderTypes.Text) ? formatInfo : null;
 
 				switch (RefreshMode)
 				{

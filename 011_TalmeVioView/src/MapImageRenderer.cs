@@ -156,7 +156,7 @@ namespace TalmeVio.View
                 int? useZoom = _map.Zoom;
                 // With auto view or zoom-to-fit, center and zoom are left out so the service
                 // frames the drawn paths itself.
-                if (_map.StartupViewType == Model.Map.StartupViewTypes.Auto || _map.ZoomToFitRange != null)
+                if (_map.StartupViewType == Model.Map.StartupViewTypes.ZoomToFit || _map.ZoomToFitRange != null)
                 {
                     useLat = null;
                     useLong = null;

@@ -114,7 +114,7 @@ namespace TalmeVio.View
 					ColSize = 5;
 					EachRecordIsPoint = true;
 				}
-				else if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography_WKT)
+				else if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography)
 				{
 					//one col of map names, a caption, then 1 column of geography data
 					ColCaption = 1;
@@ -135,7 +135,7 @@ namespace TalmeVio.View
 			else if (_map.Polygons.Enabled)
 			{
 				layer = _map.Polygons;
-				if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography_WKT)
+				if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography)
 				{
 					//1 col of map names, a caption, 1 col of geography data, then a colour.
 					ColPlaceNames = 0;
@@ -158,7 +158,7 @@ namespace TalmeVio.View
 			{
 				IsLineLayer = true;
 				layer = _map.Lines;
-				if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography_WKT)
+				if (layer.LocationDataFormat == Map.LocationDataFormats.SqlGeography)
 				{
 					//1 col of map names, a caption, 1 col of geography data, then a colour and a size.
 					ColPlaceNames = 0;
@@ -250,8 +250,8 @@ namespace TalmeVio.View
 				&& (ColColour <= OffsetEndDataCol); //must not be in the region on the columns that we have progressively shaved off
 			// Only gradients need a numeric min/max. Category and RGB colours map each value
 			// directly.
-			bool HasGlobalMinMaxColourCol = HasColour && (layer.ColorType == Map.ColorTypes.Gradient);
-			Dictionary<string, Color> colours = (layer.ColorType == Map.ColorTypes.Category) ? new Dictionary<string, Color>() : null;
+			bool HasGlobalMinMaxColourCol = HasColour && (layer.ColorType == Map.ColorTypes.Value);
+			Dictionary<string, Color> colours = (layer.ColorType == Map.ColorTypes.Categorise) ? new Dictionary<string, Color>() : null;
 
 			bool HasSize = ColSize > -1       //column x or set to -1 if not enabled or not on
 				&& !(StartCol + ColSize > EndCol);
@@ -447,7 +447,7 @@ namespace TalmeVio.View
 								{
 									MinMax CurrMinMax = (layer.MinMaxPerMap) ? (minmss[mapName]) : (minms);
 									if ((layer as Map.LineInfo) != null)
-										currSize = SizeGenerator.Interpolate(CircleSizingModes.Proportional, false, CurrMinMax, dblSize, _map.Lines.SizeGradient);
+										currSize = SizeGenerator.Interpolate(CircleSizingModes.Area, false, CurrMinMax, dblSize, _map.Lines.SizeGradient);
 									else
 										currSize = SizeGenerator.Interpolate(_map.Markers.SizingMode, _map.Markers.MinAtZero, CurrMinMax, dblSize, _map.Markers.SizeGradient);
 								}
@@ -615,7 +615,7 @@ namespace TalmeVio.View
 			txt = txt.Replace("%placename%", caption);
 			txt = _resolver.ReplacePlaceholder(txt, "%size%", size, sizefmt);
 
-			if (layer.ColorType == Map.ColorTypes.Gradient)
+			if (layer.ColorType == Map.ColorTypes.Value)
 			{
 				txt = _resolver.ReplacePlaceholder(txt, "%color%", color, colorfmt);
 			}
@@ -703,7 +703,7 @@ namespace TalmeVio.View
 
 		private void AppendCategoriesJson(StringBuilder sb, Map.IMapOverlay layer, bool hasColour, Dictionary<string, Color> categoryColours, ref string legendSep)
 		{
-			if (!hasColour || categoryColours == null || layer.ColorType != Map.ColorTypes.Category)
+			if (!hasColour || categoryColours == null || layer.ColorType != Map.ColorTypes.Categorise)
 				return;
 
 			string sep = null;
@@ -722,7 +722,7 @@ namespace TalmeVio.View
 
 		private void AppendColoursJson(StringBuilder sb, Map.IMapOverlay layer, bool hasColour, double minColour, double maxColour, string fmt, ref string legendSep)
 		{
-			if (!hasColour || layer.ColorType != Map.ColorTypes.Gradient)
+			if (!hasColour || layer.ColorType != Map.ColorTypes.Value)
 				return;
 
 			if (minColour == double.MaxValue && maxColour == double.MinValue)
@@ -823,8 +823,8 @@ namespace TalmeVio.View
 			{
 				switch (layer.ColorType)
 				{
-					case Map.ColorTypes.Gradient: return ColorGenerator.InterpolateColor(minColour, maxColour, colourValue, layer.ColorGradient);
-					case Map.ColorTypes.RGB:
+					case Map.ColorTypes.Value: return ColorGenerator.InterpolateColor(minColour, maxColour, colourValue, layer.ColorGradient);
+					case Map.ColorTypes.Text:
 						try
 						{
 							string s = oColour.ToString();
@@ -836,7 +836,7 @@ namespace TalmeVio.View
 						{
 							return layer.DefaultColor;
 						}
-					case Map.ColorTypes.Category:
+					case Map.ColorTypes.Categorise:
 						{
 							Color c;
 							string str = oColour.ToString();

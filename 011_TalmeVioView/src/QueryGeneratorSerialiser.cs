@@ -20,13 +20,13 @@ namespace TalmeVio.View {
 		public void Serialise() {
 			String test;
 			switch (_gen.QueryPart) {
-			case Model.QueryGenerator.QueryParts.QueryDefinition:
+			case Model.QueryGenerator.QueryParts.Query:
 				test = _de.GetCommandText(_gen.Query);
 				break;
-			case Model.QueryGenerator.QueryParts.AxisSelection:
+			case Model.QueryGenerator.QueryParts.Axis:
 				test = _de.GetCommandText(_gen.Report.Connection, _gen.Report.Axes[_gen.QueryAxis]);
 				break;
-			case Model.QueryGenerator.QueryParts.TupleSet:
+			case Model.QueryGenerator.QueryParts.Hierarchy:
 				test = _de.GetCommandText(_gen.Report.Connection, _gen.Report.FindDimension(_gen.QueryHierarchy));
 				break;
 			default:

@@ -763,9 +763,9 @@ namespace TalmeVio.View
 						// So for nested renders data must be expanded
 						if (Repeater.GetParentRepeater() != null && Repeater.ResultRowsLayout == Repeater.ResultLayouts.One_Table)
 						{
-							if (Repeater.RenderLayout == Repeater.Layouts.Down) grd.Report.Option_ExpandRowMemberSet = Options.ExpandSet.Full;
-							if (Repeater.RenderLayout == Repeater.Layouts.Across) grd.Report.Option_ExpandColumnMemberSet = Options.ExpandSet.Full;
-							if (Repeater.RenderLayout == Repeater.Layouts.Down_Across)
+							if (Repeater.RenderLayout == Repeater.Layouts.Vertical) grd.Report.Option_ExpandRowMemberSet = Options.ExpandSet.Full;
+							if (Repeater.RenderLayout == Repeater.Layouts.Horizontal) grd.Report.Option_ExpandColumnMemberSet = Options.ExpandSet.Full;
+							if (Repeater.RenderLayout == Repeater.Layouts.Grid)
 							{
 								grd.Report.Option_ExpandColumnMemberSet = Options.ExpandSet.Full;
 								grd.Report.Option_ExpandRowMemberSet = Options.ExpandSet.Full;
@@ -846,7 +846,7 @@ namespace TalmeVio.View
 		/// <returns>Data table of the repeater's values</returns>
 		private Rowset GetInputValues()
 		{
-			if (Repeater.RenderLayout == Repeater.Layouts.Down_Across)
+			if (Repeater.RenderLayout == Repeater.Layouts.Grid)
 			{
 				// In Down_Across layout, the first data source drives rows and the second drives
 				// columns. Both must exist, or indexing throws.
@@ -1082,7 +1082,7 @@ namespace TalmeVio.View
 			{
 				if (Axis == 0)
 				{
-					Rowset.Columns.Add(new RowsetColumn(Rowset.Columns.Count, UniqueName, UniqueName, DataTypes.Object, 0));
+					Rowset.Columns.Add(new RowsetColumn(Rowset.Columns.Count, UniqueName, UniqueName, DataTypes.Other, 0));
 				}
 			}
 
@@ -1154,7 +1154,7 @@ namespace TalmeVio.View
 			// Get visibility for each grid if this is a matrix and we have an 'is visible' address
 			bool[] gridColVisible;
 			bool[] gridRowVisible;
-			if (isVisoffset != null && Repeater.RenderLayout == Repeater.Layouts.Down_Across)
+			if (isVisoffset != null && Repeater.RenderLayout == Repeater.Layouts.Grid)
 			{
 				CheckGridVisible(sheet, repeatHeight, isVisoffset.Value, out gridColVisible, out gridRowVisible);
 			}
@@ -1172,7 +1172,7 @@ namespace TalmeVio.View
 				// if this repeated section is marked visible
 				if (isVisoffset != null)
 				{
-					if (Repeater.RenderLayout == Repeater.Layouts.Down_Across)
+					if (Repeater.RenderLayout == Repeater.Layouts.Grid)
 					{
 						Point loc = Repeater.GetItemGridLocation(i);
 						// In matrix layout, an item is shown only when both its grid column and

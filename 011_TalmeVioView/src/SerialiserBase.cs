@@ -192,7 +192,7 @@ namespace TalmeVio.View
                          UnmergeArea(sheet, prevOutsideArea, sheet.Workbook.MustUnmergePartialMergesCellByCell);
                     }
                }
-               else if (obj.ShiftColumns == TalmeVio.Model.ShiftCells.Insert)
+               else if (obj.ShiftColumns == TalmeVio.Model.ShiftCells.Right)
                {
                     if (deltaX > 0)
                     {
@@ -241,7 +241,7 @@ namespace TalmeVio.View
                          UnmergeArea(sheet, prevOutsideArea, sheet.Workbook.MustUnmergePartialMergesCellByCell);
                     }
                }
-               else if (obj.ShiftRows == TalmeVio.Model.ShiftCells.Insert)
+               else if (obj.ShiftRows == TalmeVio.Model.ShiftCells.Down)
                {
                     if (deltaY > 0)
                     {

@@ -50,8 +50,8 @@ namespace TalmeVio.Data.PivotTable
         /// </summary>
         static bool HasSortField(CalculationTypes calcType)
         {
-            return calcType == CalculationTypes.WeekDay || calcType == CalculationTypes.Quarter ||
-                calcType == CalculationTypes.Month || calcType == CalculationTypes.Week || calcType == CalculationTypes.PeriodFinish;
+            return calcType == CalculationTypes.WeekdayName || calcType == CalculationTypes.QuarterName ||
+                calcType == CalculationTypes.MonthName || calcType == CalculationTypes.QuarterAndYearName || calcType == CalculationTypes.MonthAndYearName;
         }
 
         /// <summary>
@@ -63,21 +63,21 @@ namespace TalmeVio.Data.PivotTable
         {
             switch (calcType)
             {
-                case CalculationTypes.FullYear:
-                case CalculationTypes.FullYearNumber:
-                case CalculationTypes.FullMonthNumber:
+                case CalculationTypes.DateNumber:
+                case CalculationTypes.QuarterAndYearNumber:
+                case CalculationTypes.MonthAndYearNumber:
                 case CalculationTypes.QuarterNumber:
                 case CalculationTypes.MonthNumber:
-                case CalculationTypes.PeriodNumber:
-                case CalculationTypes.MonthDay:
+                case CalculationTypes.WeekdayNumber:
+                case CalculationTypes.DayNumber:
                 case CalculationTypes.Year:
                         return typeof(Int32);
-                case CalculationTypes.DateOnly:
-                case CalculationTypes.Quarter:
-                case CalculationTypes.Month:
-                case CalculationTypes.PeriodFinish:
-                case CalculationTypes.Week:
-                case CalculationTypes.WeekDay:
+                case CalculationTypes.DateName:
+                case CalculationTypes.QuarterName:
+                case CalculationTypes.MonthName:
+                case CalculationTypes.MonthAndYearName:
+                case CalculationTypes.QuarterAndYearName:
+                case CalculationTypes.WeekdayName:
                         return typeof(string);
                 default:
                     throw new NotImplementedException();
@@ -174,7 +174,7 @@ namespace TalmeVio.Data.PivotTable
                 // row.
                 _buildInfo._fieldMapper.Add(h.UniqueName, h.GetField());
 
-                if (h.GetCalculation() != CalculationTypes.Raw)
+                if (h.GetCalculation() != CalculationTypes.None)
                 {
                     // Only calculated hierarchies go in here; a null _hierMapper tells MapValue
                     // there is nothing to calculate.
@@ -327,7 +327,7 @@ namespace TalmeVio.Data.PivotTable
             }
 
             Hierarchy h;
-            if (ApplyCalculations && _buildInfo._hierMapper != null && _buildInfo._hierMapper.TryGetValue(field, out h) && h.GetCalculation() != CalculationTypes.Raw)
+            if (ApplyCalculations && _buildInfo._hierMapper != null && _buildInfo._hierMapper.TryGetValue(field, out h) && h.GetCalculation() != CalculationTypes.None)
             {
                 object sortField;
                 val = _extractHelper.GetCalculationPart(h.GetCalculation(), val, out sortField);
@@ -404,7 +404,7 @@ namespace TalmeVio.Data.PivotTable
                 var df = md.FieldMetadata[h.GetField()];
 
                 var type = df.DataType;
-                if (h.GetCalculation() != CalculationTypes.Raw)
+                if (h.GetCalculation() != CalculationTypes.None)
                 {
                     type = GetCalcDataType(h.GetCalculation());
                 }

@@ -464,9 +464,9 @@ namespace TalmeVio.Data.PivotTable
             switch (meta.Calculation)
             {
                 case CalculationTypes.Year:
-                case CalculationTypes.Quarter:
-                case CalculationTypes.Month:
-                case CalculationTypes.Day:
+                case CalculationTypes.QuarterName:
+                case CalculationTypes.MonthName:
+                case CalculationTypes.DayNumber:
                     extraRestrictions = this.GetWhereDateCriteria(meta, members, out allMembers);
                     break;
             }
@@ -497,15 +497,15 @@ namespace TalmeVio.Data.PivotTable
                     selector = d => d.AddYears(1);
                     break;
 
-                case CalculationTypes.Quarter:
+                case CalculationTypes.QuarterName:
                     selector = d => d.AddMonths(3);
                     break;
 
-                case CalculationTypes.Month:
+                case CalculationTypes.MonthName:
                     selector = d => d.AddMonths(1);
                     break;
 
-                case CalculationTypes.Day:
+                case CalculationTypes.DayNumber:
                     selector = d => d.AddDays(1);
                     break;
                 default:

@@ -236,6 +236,9 @@ namespace TalmeVio.Controller
                 CellFixedInsideCopyArea = 1,
                 SheetInReferenceInsideCopyArea = 2,
                 SheetNotInReferenceOutsideCopyArea = 4,
+                Failure = 8,
+                KnownError = 16,
+                Warning = 32
             }
 
         }

@@ -40,7 +40,7 @@ namespace TalmeVio.Web.Site
 				// Whole-book preparation is used when forced or for area "book" with the Normal
 				// render type; otherwise only the named sheets or the sheet holding the range are
 				// prepared.
-				var prepare = forcePrepareReport || (area == "book" && book.Book.RenderAreaType == WebBook.RenderAreaTypes.Normal);
+				var prepare = forcePrepareReport || (area == "book" && book.Book.RenderAreaType == WebBook.RenderAreaTypes.Book);
 				var renderer = new WebRenderer(context);
 				renderer.Book = book.Book;
 				renderer.RenderType = RangeRenderType.Area;

@@ -33,6 +33,7 @@ namespace TalmeVio.Web.Site
             WkHtmlToPdf,
             SpreadsheetGear,
             FastPdf,
+            PdfDocumentServices
         }
 
         /// <summary>
@@ -65,17 +66,17 @@ namespace TalmeVio.Web.Site
             var forcePrepareReport = false;
 
             //If this is the entire workbook and scheduling for specific worksheet, switch to active worksheet rendering
-            if ((webBook.RenderAreaType == WebBook.RenderAreaTypes.Workbook) && (areaToRenderType == RenderAreaType.ActiveWorksheet) &&
+            if ((webBook.RenderAreaType == WebBook.RenderAreaTypes.Book) && (areaToRenderType == RenderAreaType.ActiveSheet) &&
                 (webBook.Worksheets[areaToRender] is var sheet and not null))
             {
                 webBook.ActiveWorksheet = sheet;
-                webBook.RenderAreaType = WebBook.RenderAreaTypes.ActiveSheet;
+                webBook.RenderAreaType = WebBook.RenderAreaTypes.Sheet;
                 webBook.RenderArea = areaToRender;
                 forcePrepareReport = true;
             }
 
             // Convert area of workbook or area of worksheet to be used by rendering
-            var area = (webBook.RenderAreaType == WebBook.RenderAreaTypes.Workbook) ? "book" : "activesheet";
+            var area = (webBook.RenderAreaType == WebBook.RenderAreaTypes.Book) ? "book" : "activesheet";
             return ConditionallyRenderPdf(context, applicationUrl, openWorkbooks, printDateTime, scheduledReportDetails, area, "print", forcePrepareReport, reportId, pdfRenderer, mustBeTrueParamName, emailAddressesParamName, out emailAddresses, out name);
         }
 
@@ -550,7 +551,7 @@ namespace TalmeVio.Web.Site
             // Get the range of sheet to print, must only print the area that was being rendered before.
             IRange UseRange;
             bool UnrestrictedPrintArea;
-            if (webBook.RenderAreaType == WebBook.RenderAreaTypes.Report)
+            if (webBook.RenderAreaType == WebBook.RenderAreaTypes.Range)
             {
                 UseRange = webBook.Workbook.ActiveWorksheet.EvaluateRange(webBook.RenderArea);
                 UnrestrictedPrintArea = true;
@@ -877,7 +878,7 @@ namespace TalmeVio.Web.Site
             var Size = WebViewport.CalcDivSize(webBook, printArea, false);
             var ObjectsRightEdge = Size.Right;
             var ObjectsBottomEdge = Size.Bottom;
-            var finder = new FloatingObjectFinder(webBook, printArea, FloatingObjectFinder.ObjectsToFind.All)
+            var finder = new FloatingObjectFinder(webBook, printArea, FloatingObjectFinder.ObjectsToFind.AllOnSheet)
             {
                 GetAll = true
             };

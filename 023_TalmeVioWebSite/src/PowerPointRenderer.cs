@@ -902,7 +902,7 @@ namespace TalmeVio.Web.Site
                 targetCell.Format.Fill.SetSolid(GetColor(fmt.BackColor));
             }
 
-            if (fmt.TextAlignment == TalmeVio.Model.CellFormat.HorizontalAlignments.Centered)
+            if (fmt.TextAlignment == TalmeVio.Model.CellFormat.HorizontalAlignments.Center)
             {
                 targetCell.Text.Format.Centered = true;
             }
@@ -1029,7 +1029,7 @@ namespace TalmeVio.Web.Site
                 // The dash type is set before the weight. None and ghost borders return early with
                 // no line.
                 case TalmeVio.Model.Borders.BorderStyles.None:
-                case TalmeVio.Model.Borders.BorderStyles.Ghost:
+                case TalmeVio.Model.Borders.BorderStyles.Unset:
                     dest.Fill.SetNone();
                     return;
                 case TalmeVio.Model.Borders.BorderStyles.Dashed:

@@ -254,9 +254,9 @@ namespace TalmeVio.Web.Site
                             {
                                 RectangleF rect;
 
-                                if (item.Position == HeaderOrFooter.Positions.FooterCentre ||
-                                    item.Position == HeaderOrFooter.Positions.FooterLeft ||
-                                    item.Position == HeaderOrFooter.Positions.FooterRight)
+                                if (item.Position == HeaderOrFooter.Positions.CenterFooter ||
+                                    item.Position == HeaderOrFooter.Positions.LeftFooter ||
+                                    item.Position == HeaderOrFooter.Positions.RightFooter)
                                 {
                                     rect = regionFooter;
                                 }
@@ -273,18 +273,18 @@ namespace TalmeVio.Web.Site
 
                                 switch (item.Position)
                                 {
-                                    case HeaderOrFooter.Positions.HeaderCentre:
-                                    case HeaderOrFooter.Positions.FooterCentre:
+                                    case HeaderOrFooter.Positions.CenterHeader:
+                                    case HeaderOrFooter.Positions.CenterFooter:
                                         topLeft = new PointF(rect.Width / 2f - desiredSize.Width / 2f, topVerticalCommon);
                                         break;
-                                    case HeaderOrFooter.Positions.HeaderLeft:
-                                    case HeaderOrFooter.Positions.FooterLeft:
+                                    case HeaderOrFooter.Positions.LeftHeader:
+                                    case HeaderOrFooter.Positions.LeftFooter:
                                         // Left images are inset by their own width from the band
                                         // edge, so a 30 wide image starts at x = 30.
                                         topLeft = new PointF(rect.X + desiredSize.Width, topVerticalCommon);
                                         break;
-                                    case HeaderOrFooter.Positions.HeaderRight:
-                                    case HeaderOrFooter.Positions.FooterRight:
+                                    case HeaderOrFooter.Positions.RightHeader:
+                                    case HeaderOrFooter.Positions.RightFooter:
                                         // Right images end flush with the page width; the center
                                         // case places the image in the middle of the band width.
                                         topLeft = new PointF(rect.Width - desiredSize.Width, topVerticalCommon);

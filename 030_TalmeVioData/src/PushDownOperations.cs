@@ -20,7 +20,11 @@ namespace TalmeVio.Data
 			Sorting = 1 << 0,
 			Paging = 1 << 1,
 
-			All = Sorting | Paging
+			All = Sorting | Paging,
+			Names = 4,
+			IsEmpty = 8,
+			SummarisePartitioned = 16,
+			ResolveUnpartitioned = 32
 		}
 
 		public Types RequestedTypes { get; set; }

@@ -78,7 +78,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 			// Only the caption is searched. The loop lets more columns be tried in order.
 			string[] idColumns = { "MEMBER_CAPTION" };
 
-			var parameters = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.FullText, CaseSensitivities.Insensitive);
+			var parameters = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.Contains, CaseSensitivities.Insensitive);
 			foreach (string idColumn in idColumns)
 			{
 				parameters.Property = idColumn;

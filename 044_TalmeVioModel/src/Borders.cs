@@ -12,7 +12,8 @@ namespace TalmeVio.Model
   {
     public enum BorderPositions
     {
-      Top, Right, Bottom, Left
+      Top, Right, Bottom, Left,
+      All
     }
 
     public enum BorderStyles

@@ -362,7 +362,8 @@ namespace TalmeVio.Model
     public enum Types
     {
       RowMember,
-      MdxExpression
+      MdxExpression,
+      ColumnValue
     }
 
     public Guid Guid { get; set; }

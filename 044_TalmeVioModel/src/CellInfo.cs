@@ -16,7 +16,9 @@ namespace TalmeVio.Model
             IsWriteable = 1,
             IsHold = 2,
             HasPicklist = 4,
-            All = IsWriteable | IsHold | HasPicklist 
+            All = IsWriteable | IsHold | HasPicklist, 
+            Highlight = 8,
+            LevelResolutions = 16
         }
 
 

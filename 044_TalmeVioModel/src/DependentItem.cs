@@ -447,7 +447,12 @@ namespace TalmeVio.Model
             /// <summary>
             /// Represent FreestyleReport type component
             /// </summary>
-            FreestyleReport
+            FreestyleReport,
+            Error,
+            NamedRange,
+            ExtensionFormula,
+            PagerControl,
+            Repeater
         }
 
          #endregion

@@ -22,6 +22,7 @@ namespace TalmeVio.Model {
             public enum MarkerShapes {
                 Circle,
                 Ring,
+                Rectangle
             }
             #region Constructors
             public MarkerInfo() {

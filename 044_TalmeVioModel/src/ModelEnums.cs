@@ -85,7 +85,8 @@ namespace TalmeVio.Model
     public enum PictureLinkType
     {
         Navigate = 0,
-        Submit
+        Submit,
+        ExecuteMacro
     }
 
     /// <summary>	Vertical alignment of a paged viewport overlay.	</summary>
@@ -131,7 +132,8 @@ namespace TalmeVio.Model
         Reference,
         Name,
         Number,
-        NA
+        NA,
+        GettingData
     }
 
     /// <summary>	How writeback values are entered.	</summary>

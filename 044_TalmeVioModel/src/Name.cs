@@ -39,7 +39,8 @@ namespace TalmeVio.Model {
 
         public enum Scopes {
             Workbook,
-            Worksheet
+            Worksheet,
+            Grid
         }
 
         /// <summary>

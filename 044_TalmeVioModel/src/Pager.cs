@@ -75,7 +75,10 @@ namespace TalmeVio.Model
 			None = 0,
 			ExcelFixed = 1,
 			ExcelLive = 2,
-			Print = 4
+			Print = 4,
+			HTML5 = 8,
+			Local = 16,
+			Preview = 32
 		}
 
 		/// <summary>

@@ -7,6 +7,7 @@ namespace TalmeVio.Model
     {
         Unset,
         Allowed,
-        Denied
+        Denied,
+        SaveToExcelFixed
     }
 }

@@ -6,6 +6,7 @@ namespace TalmeVio.Model
         Top = 0,
         Bottom,
         Left,
-        Right
+        Right,
+        Middle
     }
 }

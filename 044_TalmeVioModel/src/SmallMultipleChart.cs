@@ -3474,7 +3474,10 @@ namespace TalmeVio.Model
             FastChartType,
             SankeyType,
             Combination,
-            WaterfallBar
+            WaterfallBar,
+            Bubble,
+            TreeMapChart,
+            UnitChart
         }
 
         /// <summary>

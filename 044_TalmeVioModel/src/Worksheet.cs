@@ -2395,7 +2395,8 @@ namespace TalmeVio.Model
         {
             Visible,
             Hidden,
-            VeryHidden
+            VeryHidden,
+            VisibleNonPrint
         }
 
         public abstract bool IsProtected { get; set; }

@@ -173,20 +173,20 @@ namespace TalmeVio.ViewModel
             bool scenarioPlan = true;
             switch (type)
             {
-                case BusinessTableTemplate.PredefinedTypes.ForecastVersusDateCompare:
-                case BusinessTableTemplate.PredefinedTypes.ForecastVersusScenarioCompare:
+                case BusinessTableTemplate.PredefinedTypes.Ibcs2PL:
+                case BusinessTableTemplate.PredefinedTypes.Ibcs2FC:
                     dateTemplate = false;
                     // The plan/forecast flag is set from whether the template is the DateCompare
                     // variant, not whether it is the plan one. SetupSelectedTemplate reads the
                     // same flag back, so the two mappings stay in step.
-                    scenarioPlan = (type == BusinessTableTemplate.PredefinedTypes.ForecastVersusDateCompare);
-                    userType = BusinessTableTemplate.PredefinedTypes.PlanVersusDateCompare;
+                    scenarioPlan = (type == BusinessTableTemplate.PredefinedTypes.Ibcs2PL);
+                    userType = BusinessTableTemplate.PredefinedTypes.Ibcs2;
                     break;
-                case BusinessTableTemplate.PredefinedTypes.ActualVersusForecastVersusDateCompare:
-                case BusinessTableTemplate.PredefinedTypes.ActualVersusForecastVersusScenarioCompare:
+                case BusinessTableTemplate.PredefinedTypes.Ibcs4PL:
+                case BusinessTableTemplate.PredefinedTypes.Ibcs4FC:
                     dateTemplate = false;
-                    scenarioPlan = (type == BusinessTableTemplate.PredefinedTypes.ActualVersusForecastVersusDateCompare);
-                    userType = BusinessTableTemplate.PredefinedTypes.ActualVersusPlanVersusDateCompare;
+                    scenarioPlan = (type == BusinessTableTemplate.PredefinedTypes.Ibcs4PL);
+                    userType = BusinessTableTemplate.PredefinedTypes.Ibcs4;
                     break;
             }
             // Setting SelectedUserTemplate, UserTemplateIsDate and UserTemplateIsScenarioPlan each
@@ -210,15 +210,15 @@ namespace TalmeVio.ViewModel
 
             switch (type)
             {
-                case BusinessTableTemplate.PredefinedTypes.PlanVersusDateCompare:
-                    type = UserTemplateIsDate ? BusinessTableTemplate.PredefinedTypes.PlanVersusDateCompare :
-                        UserTemplateIsScenarioPlan ? BusinessTableTemplate.PredefinedTypes.ForecastVersusDateCompare : 
-                        BusinessTableTemplate.PredefinedTypes.ForecastVersusScenarioCompare;
+                case BusinessTableTemplate.PredefinedTypes.Ibcs2:
+                    type = UserTemplateIsDate ? BusinessTableTemplate.PredefinedTypes.Ibcs2 :
+                        UserTemplateIsScenarioPlan ? BusinessTableTemplate.PredefinedTypes.Ibcs2PL : 
+                        BusinessTableTemplate.PredefinedTypes.Ibcs2FC;
                     break;
-                case BusinessTableTemplate.PredefinedTypes.ActualVersusPlanVersusDateCompare:
-                    type = UserTemplateIsDate ? BusinessTableTemplate.PredefinedTypes.ActualVersusPlanVersusDateCompare :
-                        UserTemplateIsScenarioPlan ? BusinessTableTemplate.PredefinedTypes.ActualVersusForecastVersusDateCompare :
-                        BusinessTableTemplate.PredefinedTypes.ActualVersusForecastVersusScenarioCompare;
+                case BusinessTableTemplate.PredefinedTypes.Ibcs4:
+                    type = UserTemplateIsDate ? BusinessTableTemplate.PredefinedTypes.Ibcs4 :
+                        UserTemplateIsScenarioPlan ? BusinessTableTemplate.PredefinedTypes.Ibcs4PL :
+                        BusinessTableTemplate.PredefinedTypes.Ibcs4FC;
                     break;
             }
 
@@ -807,8 +807,8 @@ namespace TalmeVio.ViewModel
             string existingCurrentYearRuleHierUN = CurrentYearRule?.SelectedPickerMember?.HierarchyUniqueName;
             if (yearHier.UniqueName != existingCurrentYearRuleHierUN)
             {
-                CurrentYearRule = new RuleSelection(Context, conn, RuleTypes.CurrentYear, yearHier.UniqueName, Template.RuleSelections);
-                CurrentMonthRule = new RuleSelection(Context, conn, RuleTypes.CurrentMonth, yearHier.UniqueName, Template.RuleSelections);
+                CurrentYearRule = new RuleSelection(Context, conn, RuleTypes.Current, yearHier.UniqueName, Template.RuleSelections);
+                CurrentMonthRule = new RuleSelection(Context, conn, RuleTypes.FutureMonth, yearHier.UniqueName, Template.RuleSelections);
             }
         }
         
@@ -1207,7 +1207,7 @@ namespace TalmeVio.ViewModel
             if (!ValidateRowHierarchies())
                 return;
 
-            if (Columns.Where(col => col.Template.Type == BusinessTableTemplateColumn.Types.Expression).
+            if (Columns.Where(col => col.Template.Type == BusinessTableTemplateColumn.Types.MdxExpression).
                 SelectMany<BusinessTableTemplateColumnViewModel, BusinessTableTemplateColumnExpressionPartViewModel, BusinessTableTemplateColumnExpressionPartViewModel>
                     (col => col.ExpressionParts, (col, expr) => expr)
                 .Any(part => part.SelectedCalculationType.Value.HasValue))

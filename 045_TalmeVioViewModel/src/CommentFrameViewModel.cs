@@ -328,7 +328,7 @@ namespace TalmeVio.ViewModel
         }
 
         public Color? TitleBackColour => SlicerFormat?.TitleFormat.BackColor;
-        public Color? TitleBorderColour => SlicerFormat?.TitleFormat.Borders[Borders.BorderPositions.Up].Color;
+        public Color? TitleBorderColour => SlicerFormat?.TitleFormat.Borders[Borders.BorderPositions.Top].Color;
 
         public CellFormat? TitleStyle => SlicerFormat?.TitleFormat;
 

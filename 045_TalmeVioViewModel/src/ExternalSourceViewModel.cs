@@ -265,7 +265,7 @@ namespace TalmeVio.ViewModel
         /// <summary>
         /// True for sources that will have worksheets/tables to select from - not supported for CSV
         /// </summary>
-        public bool CanPickSheet => Type != ExternalSource.ExternalSourceTypes.CSV;
+        public bool CanPickSheet => Type != ExternalSource.ExternalSourceTypes.FileSystem;
 
         public bool CanPickPath => Type == ExternalSource.ExternalSourceTypes.AzureBlob;
 

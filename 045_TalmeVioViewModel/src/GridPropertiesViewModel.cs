@@ -1087,7 +1087,7 @@ namespace TalmeVio.ViewModel
                     // Make sure 'Combine property values' not checked
                     if (MemberPropertyInSeperateCell)
                     {
-                        MemberPropertyDisplayStyle = Grid.MemberPropertyDisplayStyles.Seperate;
+                        MemberPropertyDisplayStyle = Grid.MemberPropertyDisplayStyles.Member;
                     }
                 }
             }

@@ -27,7 +27,7 @@ namespace TalmeVio.ViewModel
             this.Repository.CanUseSharepoint = false;
             // Only folders and schedules are listed, so any other selection is neither a folder
             // nor a schedule item.
-            this.Repository.ItemTypes = TalmeVio.Model.RepositoryItemTypes.Folders | TalmeVio.Model.RepositoryItemTypes.Schedules;
+            this.Repository.ItemTypes = TalmeVio.Model.RepositoryItemTypes.Folders | TalmeVio.Model.RepositoryItemTypes.Schedule;
             this.Repository.PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(Repository_PropertyChanged);
 
             NewSchedule = new RelayCommand(new System.Action<object>((object _) => {

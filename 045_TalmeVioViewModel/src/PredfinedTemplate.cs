@@ -22,41 +22,41 @@ namespace TalmeVio.ViewModel
             // hierarchy.
             switch (type)
             {
-                case PredefinedTypes.BudgetAnalysisByPeriod:
+                case PredefinedTypes.ActualPlanVariance:
                     HasActual = HasPlan = true;
                     break;
-                case PredefinedTypes.ActualsAnalysisByPeriod:
+                case PredefinedTypes.ActualsTrendWithPeriod:
                     HasActual = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.ForecastAnalysisByPeriod:
+                case PredefinedTypes.ActualPlanForecastOverTime:
                     HasActual = HasPlan = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.BudgetForecastAnalysisByPeriod:
+                case PredefinedTypes.ActualForecastVarianceHTML:
                     HasActual = HasForecast = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.ActualsAgainstBudgetByMonthToDate:
+                case PredefinedTypes.ActualPlanVarianceHTML:
                     HasCurrentYear = HasCurrentYearCount = HasForecast = HasActual = HasPlan = true;
                     ShowAccountIndicator = true;
                     break;
-                case PredefinedTypes.ActualOnly:
+                case PredefinedTypes.LightheadedPYvAC:
                     HasActual = true;
                     ShowAccountIndicator = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.PlanOnly:
+                case PredefinedTypes.LightheadedPlvAC:
                     HasActual = HasPlan = true;
                     ShowAccountIndicator = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.ForecastOnly:
+                case PredefinedTypes.LightheadedForecastvAC:
                     HasActual = HasForecast = true;
                     ShowAccountIndicator = true;
                     HasDateScenarioToggle = true;
                     break;
-                case PredefinedTypes.ActualsAgainstBudgetByWeekToDate:
+                case PredefinedTypes.YearOnYear:
                     HasCurrentMonth = HasActual = HasForecast = true;
                     break;
             }

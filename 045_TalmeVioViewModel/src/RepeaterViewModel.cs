@@ -750,7 +750,7 @@ namespace TalmeVio.ViewModel
             }
         }
 
-        public bool CanScrollHorizontal => this.Layout != Repeater.Layouts.FlatVertical;
+        public bool CanScrollHorizontal => this.Layout != Repeater.Layouts.Vertical;
 
         public bool CanScrollVertical => true;
 

@@ -164,7 +164,7 @@ namespace TalmeVio.ViewModel
                     switch (types)
                     {
                         case RepositoryItemTypes.Report:
-                        case RepositoryItemTypes.Schedules:
+                        case RepositoryItemTypes.Template:
                             dest.Add(new RepositoryReportItemViewModel(ctx, file));
                             break;
                         case RepositoryItemTypes.Grid:

@@ -1484,7 +1484,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                return Chart.JsOptions.CategoryValueZoomMode == SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Zoom;
+                return Chart.JsOptions.CategoryValueZoomMode == SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.User;
             }
 
             set
@@ -1492,8 +1492,8 @@ namespace TalmeVio.ViewModel
                 if (value != ZoomValueForCategories)
                 {
                     Chart.JsOptions.CategoryValueZoomMode = value
-                        ? SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Zoom
-                        : SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.VScroll;
+                        ? SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.User
+                        : SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Auto;
                     OnPropertyChanged("ZoomValueForCategories");
                 }
             }
@@ -1606,11 +1606,11 @@ namespace TalmeVio.ViewModel
         /// throws if there are none.
         /// </summary>
         public bool IsBusinessWaterfall =>
-            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall
+            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar
             && Chart.BusinessChart.Parts[0].ChartType == TalmeVio.Model.BusinessChartPart.ChartTypes.Waterfall;
 
         public bool IsBusinessWaterfallCategoryComparison =>
-            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall
+            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar
             && Chart.BusinessChart.Parts[0].ChartType == TalmeVio.Model.BusinessChartPart.ChartTypes.WaterfallCategoryComparison;
 
         public ChartDesignElements DesignElement
@@ -2087,7 +2087,7 @@ namespace TalmeVio.ViewModel
                     YAxis.Series.Type == SeriesChartType.StackedArea ||
                     YAxis.Series.Type == SeriesChartType.StackedArea100;
 
-        public bool IsBubbleOptionsVisible => YAxis.Series.Type == SeriesChartType.Point && Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Sphere;
+        public bool IsBubbleOptionsVisible => YAxis.Series.Type == SeriesChartType.Point && Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Bubble;
 
         public bool IsMarkerSizeOptionsVisible => YAxis.Series.Type == SeriesChartType.Point || IsLineOptionsVisible || YAxis.Series.Type == SeriesChartType.Line;
 

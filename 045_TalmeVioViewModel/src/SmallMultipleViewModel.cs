@@ -320,7 +320,7 @@ namespace TalmeVio.ViewModel
         public void SetSelectedPoint(int catIdx, BusinessChartPart.PointInfo busPtInfo)
         {
             SmallMultipleChartController ctrlr = new SmallMultipleChartController(DataEngine, Workbook, SmallMultipleChart);
-            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, allowCatAsSeries: true, SmallMultipleChart.CustomisedTuple.Types.Total);
+            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, allowCatAsSeries: true, SmallMultipleChart.CustomisedTuple.Types.CategoryIsTotal);
             CategoryIsTotal = ctIfCat != null;
             var gap = catIdx == -1 ? null : ctrlr.GetCategoryGapCalculation(catIdx);
             CategoryHasGapAfter = gap != null;
@@ -395,7 +395,7 @@ namespace TalmeVio.ViewModel
         {
             subTotalTypeApplies = null;
             subtotalAction = null;
-            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
+            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
             {
                 var catMems = SmallMultipleChart.RetrievedMembers[0].FirstOrDefault();
                 if (catMems != null)

@@ -714,10 +714,10 @@ namespace TalmeVio.ViewModel
         /// </summary>
         public bool SectionsInOneCell
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.OneCell; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Concat; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.OneCell;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Concat;
                 OnPropertyChanged(nameof(SectionsInSeperateCells));
                 OnPropertyChanged(nameof(SectionsInSeparateRows));
             }
@@ -725,10 +725,10 @@ namespace TalmeVio.ViewModel
 
         public bool SectionsInSeperateCells
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.SeparateCells; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Columns; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.SeparateCells;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Columns;
                 OnPropertyChanged(nameof(SectionsInOneCell));
                 OnPropertyChanged(nameof(SectionsInSeparateRows));
             }
@@ -736,10 +736,10 @@ namespace TalmeVio.ViewModel
 
         public bool SectionsInSeparateRows
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.SeparateRows; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Rows; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.SeparateRows;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Rows;
                 OnPropertyChanged(nameof(SectionsInOneCell));
                 OnPropertyChanged(nameof(SectionsInSeperateCells));
             }
@@ -1104,7 +1104,7 @@ namespace TalmeVio.ViewModel
         /// access.
         /// </summary>
         public List<ListItemViewModel<DimensionSlicer.TreeTableLayouts>> RelationalDrillingLayouts =>
-            _relationalDrillingLayouts ?? (_relationalDrillingLayouts = new[] { DimensionSlicer.TreeTableLayouts.VerticalTable, DimensionSlicer.TreeTableLayouts.CrossCheckTable }.Select(x => ListItemViewModel.Create(Context, x, this.GetString($"DimensionSlicer.TreeTableLayouts.{x}"))).ToList());
+            _relationalDrillingLayouts ?? (_relationalDrillingLayouts = new[] { DimensionSlicer.TreeTableLayouts.DepthColumn, DimensionSlicer.TreeTableLayouts.ParentColumn }.Select(x => ListItemViewModel.Create(Context, x, this.GetString($"DimensionSlicer.TreeTableLayouts.{x}"))).ToList());
 
         public ListItemViewModel<DimensionSlicer.TreeTableLayouts> RelationalDrillingLayout
         {
@@ -1164,7 +1164,7 @@ namespace TalmeVio.ViewModel
         private void ExpandByDefaultExec()
         {
             // Expanding keeps existing drills and only changes the refresh behaviour.
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.PartialExpansion;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.Expand;
         }
 
         public ICommand CollapseByDefault { get; private set; }
@@ -1174,7 +1174,7 @@ namespace TalmeVio.ViewModel
 
             // Collapsing clears the stored drills and then reapplies any expansions on refresh.
             Table.RelationalDrillInfo.Drills.Clear();
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.ReapplyAnyExpansions;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.FromQuery;
         }
 
 
@@ -1184,7 +1184,7 @@ namespace TalmeVio.ViewModel
         {
             // Clearing drills empties them and sets a partial collapse on the next refresh.
             Table.RelationalDrillInfo.Drills.Clear();
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.PartialCollapse;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.Collapse;
         }
 
         public string QueryLanguage => ConnectionTypeViewModel.GetQueryLanguage(Table);

@@ -252,7 +252,7 @@ namespace TalmeVio.ViewModel
                             bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.Range && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels - 1));
                             // Parent rectangles are shown only when ParentPlottingModes.AllPlotted
                             // is set.
-                            if (isLowest || Treemap.ParentPlottingMode == TalmeVio.Model.Treemap.ParentPlottingModes.AllPlotted)
+                            if (isLowest || Treemap.ParentPlottingMode == TalmeVio.Model.Treemap.ParentPlottingModes.OverPlot)
                             {
                                 TreemapValueViewModel vm = new TreemapValueViewModel(_ctx, tm);
                                 vm.Colour = GetColour(tm.Color, builder.MinMaxs[tm.Depth - topPlottingLevel]);

@@ -486,7 +486,7 @@ namespace TalmeVio.Excel.Addin
                     cf.Items.Add(new BoolNullArrayFilterItem(bools));
                     break;
 
-                case DataTypes.Unassigned:
+                case DataTypes.Other:
                 default:
                     var strings = new DimensionSlicerStringArrayVariable(workbook, st);
                     cf.Items.Add(new StringArrayFilterItem(strings));

@@ -357,7 +357,7 @@ namespace TalmeVio.Excel.UserInterface
                         case OlapObjectType.Hierarchy:
                             hierarchies.Add(node.UniqueName);
                             break;
-                        case OlapObjectType.MemberPropertySelection:
+                        case OlapObjectType.MemberProperty:
                             selections.Add(node);
                             break;
                     }
@@ -378,7 +378,7 @@ namespace TalmeVio.Excel.UserInterface
                         switch (nodeAt.Type)
                         {
                             case OlapObjectType.Hierarchy:
-                            case OlapObjectType.MemberPropertySelection:
+                            case OlapObjectType.MemberProperty:
                                 insertHere = nodeAt.UniqueName;
                                 break;
                             case OlapObjectType.Dimension:

@@ -127,7 +127,7 @@ namespace TalmeVio.Excel.UserInterface
             var nr = new TalmeVio.Model.LinkedNamedRange<TalmeVio.Model.Grid.NamedRangeTypes>()
             {
                 Scope = TalmeVio.Model.Name.Scopes.Grid,
-                Type = TalmeVio.Model.Grid.NamedRangeTypes.DestinationArea,
+                Type = TalmeVio.Model.Grid.NamedRangeTypes.MembersDataAndLabels,
                 Name = xSheet.Name + "Area"
             };
 

@@ -83,7 +83,7 @@ namespace TalmeVio.View.Charting
             if (AxesToCalculate[AxisName.X])
             {
                 AutoScaleAxis(chartArea.AxisX, chartAreas);
-                if (HasSeriesType(SeriesChartType.Bar) || HasSeriesType(SeriesChartType.Column) || HasSeriesType(SeriesChartType.Spectogram))
+                if (HasSeriesType(SeriesChartType.Bar) || HasSeriesType(SeriesChartType.Column) || HasSeriesType(SeriesChartType.RangeBar))
                 {
                     // Only sets a crossing when none was given and the range spans zero, so bars
                     // and columns grow from zero. For example, -5..20 gives a crossing at 0.
@@ -507,7 +507,7 @@ namespace TalmeVio.View.Charting
                 {
                     // For these chart types the value labels run horizontally, so Y labels are
                     // checked against the plot width instead of its height.
-                    if (HasSeriesType(SeriesChartType.Spectogram) || HasSeriesType(SeriesChartType.StackedBar) || HasSeriesType(SeriesChartType.BarBullet))
+                    if (HasSeriesType(SeriesChartType.RangeBar) || HasSeriesType(SeriesChartType.StackedBar) || HasSeriesType(SeriesChartType.Bar))
                     {
                         double width = CalculateMaxLabelWidth(axis, minmax, unit);
                         // A single label wider than half the plot cannot be helped by a wider

@@ -193,8 +193,8 @@ namespace TalmeVio.View.Charting
                     {
                         case BusinessChartSeries.CalculationTypes.Value: _valCalc = new ValueCalculator(this); break;
                         case BusinessChartSeries.CalculationTypes.Variance: _valCalc = new VarianceCalculator(this); break;
-                        case BusinessChartSeries.CalculationTypes.PercentageVariance: _valCalc = new VariancePercentCalculator(this); break;
-                        case BusinessChartSeries.CalculationTypes.Forecasts: _valCalc = new ForecastCalculator(this); break;
+                        case BusinessChartSeries.CalculationTypes.VariancePercent: _valCalc = new VariancePercentCalculator(this); break;
+                        case BusinessChartSeries.CalculationTypes.ValueOrForecast: _valCalc = new ForecastCalculator(this); break;
                         case BusinessChartSeries.CalculationTypes.Cumulative: _valCalc = new CumulativeCalculator(this); break;
                         default: throw new NotImplementedException();
                     }
@@ -213,15 +213,15 @@ namespace TalmeVio.View.Charting
                     case BusinessChartPart.ChartTypes.WaterfallCategoryComparison:
                         infoCalcs.Add(new ValueAndVarianceInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.Forecasts:
+                    case BusinessChartPart.ChartTypes.ValueAndForecast:
                         if (_series.Calculation == BusinessChartSeries.CalculationTypes.Value)
                             infoCalcs.Add(new ForecastInfo(this, pointTypes));
-                        else if (_series.Calculation == BusinessChartSeries.CalculationTypes.Forecasts)
+                        else if (_series.Calculation == BusinessChartSeries.CalculationTypes.ValueOrForecast)
                             infoCalcs.Add(new ForecastTwoColumnsInfo(this, pointTypes));
                         formatters.Add(new ForecastSeriesFormatter(this, _chartBuilder));
                         break;
-                    case BusinessChartPart.ChartTypes.Cumulative:
-                    case BusinessChartPart.ChartTypes.YearToDate:
+                    case BusinessChartPart.ChartTypes.ValueComparisonLinesCumulative:
+                    case BusinessChartPart.ChartTypes.CumulativeLolliplot:
                         if (_series.Calculation == BusinessChartSeries.CalculationTypes.Cumulative)
                             infoCalcs.Add(new CumulativeInfo(this, pointTypes));
                         formatters.Add(new LinesCompareSeriesFormatter(this, _chartBuilder));
@@ -229,10 +229,10 @@ namespace TalmeVio.View.Charting
                     case BusinessChartPart.ChartTypes.WaterfallPeriodComparison:
                         infoCalcs.Add(new PeriodComparisonInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.TupleComparison:
+                    case BusinessChartPart.ChartTypes.CompareDates:
                         infoCalcs.Add(new CategoryComparisonInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.KpiTrend:
+                    case BusinessChartPart.ChartTypes.TrendToTarget:
                         formatters.Add(new TooltipFormatFromSeriesFormatter(this, _chartBuilder));
                         break;
                 }
@@ -350,7 +350,7 @@ namespace TalmeVio.View.Charting
                 foreach (var infoCalc in _infoCalcs) infoCalc.AfterSeries(null, ref calcCats, ref calcVals, ref calcTTVals);
 
                 // The rowset path always ignores blanks, unlike the small-multiple path.
-                var ysarr = ChartBuilder.TransformNullsAndErrors(calcVals, DisplayBlanksType.Ignore);
+                var ysarr = ChartBuilder.TransformNullsAndErrors(calcVals, DisplayBlanksType.Break);
                 seriesToPopulate.Points.DataBindXY(calcCats, ysarr);
                 busser.YValues = calcVals;
 
@@ -418,7 +418,7 @@ namespace TalmeVio.View.Charting
             internal int HierachyIndexForRules(int axis)
             {
                 // Tuple comparisons keep the rule members in the second hierarchy of the category axis
-                if (axis == 0 && _part.ChartType == BusinessChartPart.ChartTypes.TupleComparison) return 1;
+                if (axis == 0 && _part.ChartType == BusinessChartPart.ChartTypes.CompareDates) return 1;
                 return 0;
             }
 

@@ -135,9 +135,9 @@ namespace TalmeVio.View.Charting
             {
                 case RuleTypes.Forecast:
                     return new CustomSeriesTemplate { LightnessAdjustment = ChartBuilder.LightnessAdjustmentLight };
-                case RuleTypes.OtherData:
-                case RuleTypes.PreviousMonth:
-                case RuleTypes.ActualVarianceFutureMonth:
+                case RuleTypes.Current:
+                case RuleTypes.PastYear:
+                case RuleTypes.FutureMonth:
                     string ruleName = RuleManager.GetRuleTypeName(ruleType);
                     // A workbook slice highlight matching the chart title and rule name takes
                     // precedence over the built-in style for the rule type.
@@ -161,11 +161,11 @@ namespace TalmeVio.View.Charting
         {
             switch (ruleType)
             {
-                case RuleTypes.OtherData:
+                case RuleTypes.Current:
                     return "Solid";
-                case RuleTypes.ActualVarianceFutureMonth:
+                case RuleTypes.FutureMonth:
                     return "Outlined";
-                case RuleTypes.PreviousMonth:
+                case RuleTypes.PastYear:
                     return "Hatched";
             }
             // Rule types without a style mapping fall through to "None".
@@ -174,16 +174,16 @@ namespace TalmeVio.View.Charting
 
         private RuleTypes GetFutureMonthIbcsType(int axis)
         {
-            RuleTypes type = RuleTypes.PreviousMonth;
+            RuleTypes type = RuleTypes.PastYear;
             if (IsBusinessChart)
             {
                 BusinessChartPart part = Part;
                 // Outlined future months apply only to points on axis 0 of bar or waterfall parts,
                 // and only when axis 1 has retrieved members to test.
-                if (axis == 0 && _smc.RetrievedMembers[1].Count > 0 && (part.ChartType == BusinessChartPart.ChartTypes.BarChart || part.ChartType == BusinessChartPart.ChartTypes.Waterfall))
+                if (axis == 0 && _smc.RetrievedMembers[1].Count > 0 && (part.ChartType == BusinessChartPart.ChartTypes.ClusteredBar || part.ChartType == BusinessChartPart.ChartTypes.Waterfall))
                 {
                     MemberInfoList members = _smc.RetrievedMembers[1][0];                    
-                    var rule = _workbook.BusinessRuleManager.FindRule(_de, _smc.Report.Connection, RuleTypes.ActualVarianceFutureMonth, members.UniqueName);
+                    var rule = _workbook.BusinessRuleManager.FindRule(_de, _smc.Report.Connection, RuleTypes.FutureMonth, members.UniqueName);
                     if (rule != null && members.Count > 0)
                     {
                         string mem = members[0].UniqueName;
@@ -191,7 +191,7 @@ namespace TalmeVio.View.Charting
                         // asked about it.
                         rule.Scope.CheckMember(_de, _smc.Report.Connection, mem);
                         if (rule.Scope.Applies(mem))
-                            type = RuleTypes.ActualVarianceFutureMonth;
+                            type = RuleTypes.FutureMonth;
                     }
                 }
             }

@@ -295,8 +295,8 @@ namespace TalmeVio.View.Charting
             // per-point colours are kept for lines there.
             bool LineColorIsComparisonFill()
             {
-                return part.ChartType == BusinessChartPart.ChartTypes.Comparison ||
-                                part.ChartType == BusinessChartPart.ChartTypes.Comparison50;
+                return part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars ||
+                                part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonLines;
             }
 
             if (chartType == SeriesChartType.Line &&

@@ -61,7 +61,7 @@ namespace TalmeVio.View.Charting
             // such series are left unchanged.
             if (source < _part.Series.Count)
             {
-                if (_part.Series[source].Calculation == BusinessChartSeries.CalculationTypes.Waterfall)
+                if (_part.Series[source].Calculation == BusinessChartSeries.CalculationTypes.Variance)
                 {
                     //For waterfall series under the Stacked variance chart we need to invert the sign of each value 
                     //in order for the graph to display correctly. 
@@ -105,8 +105,8 @@ namespace TalmeVio.View.Charting
             {
                 // A plain StackedBar counts as stacked variance too, so it also gets the sign flip
                 // and per-point extremes.
-                if (_part.ChartType == BusinessChartPart.ChartTypes.StackedBarVariance ||
-                  _part.ChartType == BusinessChartPart.ChartTypes.StackedBar)
+                if (_part.ChartType == BusinessChartPart.ChartTypes.ValueAndVarianceBar ||
+                  _part.ChartType == BusinessChartPart.ChartTypes.ValueComparisonOverlappingBars)
                 {
                     return true;
                 }        
@@ -119,10 +119,10 @@ namespace TalmeVio.View.Charting
         {
             get 
             {
-                if (_part.ChartType == BusinessChartPart.ChartTypes.ClusteredWaterfall ||
-                  _part.ChartType == BusinessChartPart.ChartTypes.StatisticalAbsoluteVariance ||
-                  _part.ChartType == BusinessChartPart.ChartTypes.StatisticalPercentageVariance ||
-                  _part.ChartType == BusinessChartPart.ChartTypes.StackedWaterfall)
+                if (_part.ChartType == BusinessChartPart.ChartTypes.WaterfallCategoryComparison ||
+                  _part.ChartType == BusinessChartPart.ChartTypes.Variance ||
+                  _part.ChartType == BusinessChartPart.ChartTypes.VariancePercent ||
+                  _part.ChartType == BusinessChartPart.ChartTypes.WaterfallPeriodComparison)
                 {
                     return true;
                 }

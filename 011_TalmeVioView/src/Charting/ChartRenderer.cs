@@ -13,7 +13,7 @@ namespace TalmeVio.View.Charting
         /// </summary>
         internal static int BorderWeightToInt(BorderStyles style, BorderWeights weight)
         {
-            if (style == BorderStyles.None || style == BorderStyles.Default)
+            if (style == BorderStyles.None || style == BorderStyles.Unset)
             {
                 return 0;
             }
@@ -22,7 +22,7 @@ namespace TalmeVio.View.Charting
             {
                 case BorderWeights.Thick:
                     return 2;
-                case BorderWeights.Thick1_5:
+                case BorderWeights.Medium:
                     return 3;
                 default:
                     return 1;
@@ -72,7 +72,7 @@ namespace TalmeVio.View.Charting
             // Only the All-positions border is read. A Default style clears all three border
             // settings, so none of them overrides the series.
             var border = from.Borders[BorderPositions.All];
-            if (border.Style == BorderStyles.Default)
+            if (border.Style == BorderStyles.Unset)
             {
                 to.BorderStyle = null;
                 to.BorderWidth = null;

@@ -514,7 +514,7 @@ namespace TalmeVio.View.Charting
         /// </summary>
         bool ScaleUpDown()
         {
-            if (Type == SeriesChartType.Area && TypeEx == SeriesChartTypeEx.Default
+            if (Type == SeriesChartType.Area && TypeEx == SeriesChartTypeEx.Standard
                 || Type == SeriesChartType.Point
                 || Type == SeriesChartType.Line
                 || Type == SeriesChartType.FastLine

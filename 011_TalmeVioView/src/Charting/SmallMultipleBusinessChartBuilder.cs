@@ -37,7 +37,7 @@ namespace TalmeVio.View.Charting
         public override void PopulateChart()
         {
             // We need to check that the SmallMultiples chart contains at least one series, meaning that it has been populated with data from the server.
-            var firstSeries = _smc.Chart.Series.FirstOrDefault(s => s is SmallMultipleChart.IYSmallMultipleSeries iSeries && iSeries.SeriesType == TalmeVio.Model.Charting.SeriesTypes.SmallMultiples);
+            var firstSeries = _smc.Chart.Series.FirstOrDefault(s => s is SmallMultipleChart.IYSmallMultipleSeries iSeries && iSeries.SeriesType == TalmeVio.Model.Charting.SeriesTypes.XYValues);
             // No small multiple series means no server data yet, so nothing is rebuilt and the
             // part styles are left untouched.
             if (firstSeries == null) { return; }
@@ -223,7 +223,7 @@ namespace TalmeVio.View.Charting
         private Color? GetNullableColor(BusinessChartSeries ser, CustomSeriesTemplate style)
         {
             // line chart uses the marker borders for itself.
-            if (ser.ChartTypeEx == SeriesChartTypeEx.Line)
+            if (ser.ChartTypeEx == SeriesChartTypeEx.Standard)
             {
                 // On line charts the marker colour comes first, ahead of the fill and border
                 // colours.
@@ -390,7 +390,7 @@ namespace TalmeVio.View.Charting
                 if (seriesPage == page && seriesSection == section)
                 {
                     var ySeries = (SmallMultipleChart.IYSmallMultipleSeries)series;
-                    if (ySeries.SeriesType == TalmeVio.Model.Charting.SeriesTypes.SmallMultiples)
+                    if (ySeries.SeriesType == TalmeVio.Model.Charting.SeriesTypes.XYValues)
                         YIndexToSeriesMap.Add(seriesIndex, ySeries);
                     _smc.Chart.Series.RemoveAt(i);
                 }

@@ -703,7 +703,7 @@ namespace TalmeVio.View.DimensionSlice
 
             m_oSlicer.MultiSelect = p.MultiValue != 0;
 
-            m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.ParentChildList;
+            m_oSlicer.TreeTableLayout = DimensionSlicer.TreeTableLayouts.ParentColumn;
             if (p.ValueSelectionType == Parameter.ValueSelectionTypes.Range)
             {
                 m_oSlicer.SlicerType = DimensionSlicer.DimensionSlicerType.DateRange;
@@ -783,15 +783,15 @@ namespace TalmeVio.View.DimensionSlice
                            m_oSlicer.TreeTableLayout != DimensionSlicer.TreeTableLayouts.LoadOnDemand;
             if (UseTreeNodes)
             {
-                if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn ||
-                    m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaParentChild)
+                if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ColumnPerLevelWithKeys ||
+                    m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ColumnPerLevelNoKeys)
                 {
                     RebuildTreeFromStarSchema(srcquery);
                     return;
                 }
             }
 
-            if (UseTreeNodes && m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ParentChildList)
+            if (UseTreeNodes && m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ParentColumn)
             {
                 RebuildTreeFromParentColumn(srcquery);
                 return;
@@ -849,15 +849,15 @@ namespace TalmeVio.View.DimensionSlice
             UseTreeNodes = (m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.DropDownTree || m_oSlicer.SlicerType == DimensionSlicer.DimensionSlicerType.TreeviewListbox);
             if (UseTreeNodes)
             {
-                if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn ||
-                    m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaParentChild)
+                if (m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ColumnPerLevelWithKeys ||
+                    m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ColumnPerLevelNoKeys)
                 {
                     RebuildTreeFromStarSchema();
                     return;
                 }
             }
 
-            if (UseTreeNodes && m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ParentChildList)
+            if (UseTreeNodes && m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ParentColumn)
             {
                 RebuildTreeFromParentColumn();
                 return;
@@ -1019,7 +1019,7 @@ namespace TalmeVio.View.DimensionSlice
 			// In the two-column layout, columns come in pairs, key then caption, one pair per
 			// level. Otherwise each column is both key and caption. Rows must be sorted so that
 			// equal keys are adjacent, because only the last child is reused.
-			bool inclParKey = m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.StarSchemaTwoColumn;
+			bool inclParKey = m_oSlicer.TreeTableLayout == DimensionSlicer.TreeTableLayouts.ColumnPerLevelWithKeys;
 			var root = new KeyValueTreeNode();
 
 			int step = inclParKey ? 2 : 1;

@@ -1002,7 +1002,7 @@ namespace TalmeVio.View.Grids
 
                 // Inline properties replace the caption in the same cell, so no blank line is
                 // added between dimensions.
-                int blankLine = (propSpace > 0 && m_Grid.MemberPropertyDisplayStyle == Grid.MemberPropertyDisplayStyles.Inline) ? 0 : 1;
+                int blankLine = (propSpace > 0 && m_Grid.MemberPropertyDisplayStyle == Grid.MemberPropertyDisplayStyles.Property) ? 0 : 1;
                 if (axis == Axes.Columns)
                     targetCell.Offset(0, blankLine + propSpace);
                 else
@@ -1195,7 +1195,7 @@ namespace TalmeVio.View.Grids
             int MoveDown = isColumns ? 1 : 0;
             switch (m_Grid.MemberPropertyDisplayStyle)
             {
-                case Grid.MemberPropertyDisplayStyles.PropertyOnLeft:
+                case Grid.MemberPropertyDisplayStyles.Property_Member:
                      {
                          // Properties on the left fill the first PropCount cells, and the caption
                          // follows them.
@@ -1209,7 +1209,7 @@ namespace TalmeVio.View.Grids
                         SetMemberText(axis, cell1, MemCaption);
                     }
                     break;
-                case Grid.MemberPropertyDisplayStyles.PropertyOnRight:
+                case Grid.MemberPropertyDisplayStyles.Member_Property:
                     {
                         SetMemberText(axis, currentMemberCell, MemCaption);
 
@@ -1221,7 +1221,7 @@ namespace TalmeVio.View.Grids
                         }
                     }
                     break;
-                case Grid.MemberPropertyDisplayStyles.Inline:
+                case Grid.MemberPropertyDisplayStyles.Property:
                     {
 					    if ((propValues != null || propTexts != null))
                         {
@@ -1234,7 +1234,7 @@ namespace TalmeVio.View.Grids
                         }
                     }
                     break;
-                case Grid.MemberPropertyDisplayStyles.SeperateCells:
+                case Grid.MemberPropertyDisplayStyles.Member:
                     {
 					    SetMemberText(axis, currentMemberCell, MemCaption);
                     }
@@ -1361,9 +1361,9 @@ namespace TalmeVio.View.Grids
 			        }
                 }
             }
-			SetCellFlag(m_DataCell, CellInfo.InfoFlags.Writeable, isWritable1);
+			SetCellFlag(m_DataCell, CellInfo.InfoFlags.IsWriteable, isWritable1);
 			SetCellFlag(m_DataCell, CellInfo.InfoFlags.Highlight, isHighlight);
-			SetCellFlag(m_DataCell, CellInfo.InfoFlags.PickList, isPickList);
+			SetCellFlag(m_DataCell, CellInfo.InfoFlags.HasPicklist, isPickList);
 	    }
 
         private void CheckForWriteableCellExec()
@@ -1373,7 +1373,7 @@ namespace TalmeVio.View.Grids
 
             bool isWritable1 = m_WriteableCols.Contains(nCol) && m_WriteableRows.Contains(nRow);
 
-            this.SetCellFlag(m_DataCell, CellInfo.InfoFlags.Writeable, isWritable1);
+            this.SetCellFlag(m_DataCell, CellInfo.InfoFlags.IsWriteable, isWritable1);
             this.SetCellFlag(m_DataCell, CellInfo.InfoFlags.Highlight, false);
         }
 
@@ -1618,13 +1618,13 @@ namespace TalmeVio.View.Grids
             // Unknown render types write nothing and do not advance the cell cursor.
             default:
                 return;
-            case Grid.BooleanRenderTypes.TickBox:
-            case Grid.BooleanRenderTypes.Number:
+            case Grid.BooleanRenderTypes.IntWithCheckboxFormat:
+            case Grid.BooleanRenderTypes.Int:
                 // TickBox passes no format string; Number passes the tick/box format. Either way,
                 // true is sent as 1 and false as 0.
                 OnCell(CellIndex,
                             Bool.HasValue ? (Bool.Value ? 1 : 0) : (double?)null,
-                            m_Grid.BooleanRenderType == Grid.BooleanRenderTypes.TickBox ? null : TickCrossNumberFormat,
+                            m_Grid.BooleanRenderType == Grid.BooleanRenderTypes.IntWithCheckboxFormat ? null : TickCrossNumberFormat,
                             Properties);
                 break;
             case Grid.BooleanRenderTypes.Text:
@@ -2054,16 +2054,16 @@ namespace TalmeVio.View.Grids
             }
             switch (m_Grid.MemberPropertyDisplayStyle)
             {
-                case Grid.MemberPropertyDisplayStyles.PropertyOnRight:
+                case Grid.MemberPropertyDisplayStyles.Member_Property:
                     DisplayCap += " - " + props;
                     break;
-                case Grid.MemberPropertyDisplayStyles.PropertyOnLeft:
+                case Grid.MemberPropertyDisplayStyles.Property_Member:
                     DisplayCap = props + " - " + DisplayCap;
                     break;
-                case Grid.MemberPropertyDisplayStyles.Inline:
+                case Grid.MemberPropertyDisplayStyles.Property:
                     DisplayCap = props;
                     break;
-                case Grid.MemberPropertyDisplayStyles.SeperateCells:
+                case Grid.MemberPropertyDisplayStyles.Member:
                     break;
 				default:
 					{

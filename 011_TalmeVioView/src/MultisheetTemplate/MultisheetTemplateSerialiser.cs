@@ -537,7 +537,7 @@ namespace TalmeVio.View.MultisheetTemplate
             SerialiseData(cfg, inputDataRect, targetSheet, outputColMemRect, outputRowMemRect, outputDataRect);
 
             // Copy only those formulae that didn't get overridden by the serialise.
-            CopyToTargetSheet(inputDataRect, outputDataRect, PasteType.FormulasAndNumberFormatting, skipBlanks: true);
+            CopyToTargetSheet(inputDataRect, outputDataRect, PasteType.FormulasAndNumberFormats, skipBlanks: true);
 
             // plug in footer
             outputTopLeft.Offset(0, sheetAreaRect.Height);

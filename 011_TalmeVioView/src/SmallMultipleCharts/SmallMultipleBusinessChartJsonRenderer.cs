@@ -121,7 +121,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             if (mems != null)
             {
                 IRule rule = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, 
-                                                               RuleTypes.WaterfallVariance,
+                                                               RuleTypes.Total,
                                                                mems.UniqueName);
                 if (rule != null)
                 {

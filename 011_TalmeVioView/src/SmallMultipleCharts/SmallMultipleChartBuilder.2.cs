@@ -25,7 +25,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 templates = new CustomSeriesTemplate[SmallMultipleChart.RetrievedMembers[0][0].Count];
                 for (int i = 0; i < templates.Length; i++)
                 {
-                    CustomisedTuple ct = SmallMultipleChart.CustomisedTuples.FindByTuple(0, i, CustomisedTuple.Types.Category);
+                    CustomisedTuple ct = SmallMultipleChart.CustomisedTuples.FindByTuple(0, i, CustomisedTuple.Types.Categories);
                     templates[i] = (null == ct) ? null : ct.SeriesTemplate;
                 }
             }

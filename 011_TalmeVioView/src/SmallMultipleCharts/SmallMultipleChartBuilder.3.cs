@@ -557,7 +557,7 @@ namespace TalmeVio.View.SmallMultipleCharts
         void AddComparisonSeries()
         {
             // use the first (non-comparison) series in chart to retrieve the chart areas we need to display comparison lines on
-            IYSmallMultipleSeries firstSeries = Chart.Series.OfType<IYSmallMultipleSeries>().FirstOrDefault(x => x.SeriesType == SeriesTypes.Y);
+            IYSmallMultipleSeries firstSeries = Chart.Series.OfType<IYSmallMultipleSeries>().FirstOrDefault(x => x.SeriesType == SeriesTypes.Data);
             // No Y series means no chart areas to compare against.
             if (firstSeries == null) { return; }
             SeriesChartType chartType = firstSeries.Series.ChartType;
@@ -586,7 +586,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 Series series = Chart.Series[chartSeriesIdx];
 
                 // only generate comparison lines using data points from the first series of any type at a time
-                if (!(series is IAutoScaleSeries thisSeries && thisSeries.SeriesType == SeriesTypes.Y)) { continue; }
+                if (!(series is IAutoScaleSeries thisSeries && thisSeries.SeriesType == SeriesTypes.Data)) { continue; }
 
                 // determine the page and section index for the series we are using
                 Model.SmallMultipleChart.ParseSeriesName(series.Name, out int page, out int section, out int seriesIndex);

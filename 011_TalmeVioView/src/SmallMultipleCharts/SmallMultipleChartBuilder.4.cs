@@ -221,7 +221,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		/// </summary>
 		void AddReferences()
 		{
-			if (Chart.IsBar || Chart.IsPie || SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallChart)
+			if (Chart.IsBar || Chart.IsPie || SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar)
 				return;
 			if (SmallMultipleChart.ReferenceInfo.FixedValues == null &&
 				(SmallMultipleChart.ReferenceInfo.Values == null || !SmallMultipleChart.ReferenceInfo.Values.IsValid))
@@ -245,7 +245,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			// Without maximums the reference is a line; with both bounds it is an area between the
 			// two rows, and the step style is kept when the template asks for it.
 			SeriesChartType serTyp = maxs == null ? (SmallMultipleChart.ReferenceInfo.Template.Type == SeriesChartType.StepLine ? SeriesChartType.StepLine : SeriesChartType.Line) :
-				(SmallMultipleChart.ReferenceInfo.Template.Type == SeriesChartType.StepLine ? SeriesChartType.StepArea : SeriesChartType.Area);
+				(SmallMultipleChart.ReferenceInfo.Template.Type == SeriesChartType.StepLine ? SeriesChartType.Area : SeriesChartType.Area);
 			foreach (ChartArea ca in Chart.ChartAreas)
 			{
 				int page, section;

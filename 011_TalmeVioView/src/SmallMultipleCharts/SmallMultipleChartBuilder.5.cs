@@ -663,7 +663,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             private static bool IsSeriesAnimatable<T>(T ser)
             {
                 ITypedSeries ots = ser as ITypedSeries;
-                return ots != null && ots.SeriesType != TalmeVio.Model.Charting.SeriesTypes.LineMarker;
+                return ots != null && ots.SeriesType != TalmeVio.Model.Charting.SeriesTypes.Reference;
             }
             private void UpdateBindableData()
             {

@@ -34,7 +34,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                  * Having this really visible on the chart makes it much clearer and also
                  * provides better contrast. */
                 int partIndex = ChartSeriesIndexToPartSeriesIndex(idx);
-                if (Part.Series[partIndex].Calculation == BusinessChartSeries.CalculationTypes.ChangeFromValue &&
+                if (Part.Series[partIndex].Calculation == BusinessChartSeries.CalculationTypes.Rebase &&
                     !StringExtensions.IsNullOrEmpty(formatString) &&
                     !formatString.Contains(";", StringComparison.Ordinal))
                 {
@@ -530,7 +530,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     }
                 }
 
-                foreach (CustomisedTuple ct in SmallMultipleChart.CustomisedTuples.Where(ct => ct.Type == CustomisedTuple.Types.Tuple))
+                foreach (CustomisedTuple ct in SmallMultipleChart.CustomisedTuples.Where(ct => ct.Type == CustomisedTuple.Types.Series))
                 {
                     List<string> tupleDims;
                     if (SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)

@@ -93,13 +93,13 @@ namespace TalmeVio.View.SmallMultipleCharts
 							// mapping from the previous iteration carries over.
 							foreach (var meas in measures)
 							{
-								var ct = SmallMultipleChart.CustomisedTuples.FirstOrDefault(tup => tup.Type == CustomisedTuple.Types.Standard && tup.Tuple.Selections.Any(mem => mem.UniqueName == meas.UniqueName));
+								var ct = SmallMultipleChart.CustomisedTuples.FirstOrDefault(tup => tup.Type == CustomisedTuple.Types.Series && tup.Tuple.Selections.Any(mem => mem.UniqueName == meas.UniqueName));
 								if (ct != null)
 								{
 									// A measure whose custom tuple sits on the column axis maps to
 									// 3, and every other tuple maps to 1. Both values are compared
 									// against the enum value of axisName.
-									axis = ct.Axis == AxisType.Column ? 3 : 1;
+									axis = ct.Axis == AxisType.Primary ? 3 : 1;
 								}
 
 								if (axis == (int)axisName)
@@ -386,8 +386,8 @@ namespace TalmeVio.View.SmallMultipleCharts
 				{
 					SmallMultipleChart.ParseSeriesName(ysSer.Series.Name, out var colIdx, out var rowIdx, out var catIdx);
 
-					var colTuple = SmallMultipleChart.CustomisedTuples.FindByTuple((int)AxisType.Column, catIdx, CustomisedTuple.Types.Standard);
-					var rowTuple = SmallMultipleChart.CustomisedTuples.FindByTuple((int)AxisType.Row, rowIdx, CustomisedTuple.Types.Standard);
+					var colTuple = SmallMultipleChart.CustomisedTuples.FindByTuple((int)AxisType.Primary, catIdx, CustomisedTuple.Types.Series);
+					var rowTuple = SmallMultipleChart.CustomisedTuples.FindByTuple((int)AxisType.Secondary, rowIdx, CustomisedTuple.Types.Series);
 
 					var template = _customiser.GetTemplate(ser, ysSer);
 					var tt = ysSer.Series.YAxisType == AxisType.RowPrimary ? ttYAxis1 : ttYAxis2;

@@ -314,7 +314,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                 switch (SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx)
                 {
-                    case MarkerStyleEx.All:
+                    case MarkerStyleEx.Flag:
                         ExplodePoints();
                         break;
                 }
@@ -323,7 +323,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 switch (SmallMultipleChart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx)
                 {
-                    case MarkerStyleEx.Dense:
+                    case MarkerStyleEx.Ring:
                         FormatDotPoints(Marksize, 1, AutoAdjustSize);
                         break;
 
@@ -389,7 +389,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             var orderedTuples =
 
                 SmallMultipleChart.CustomisedTuples
-                    .Where(ct => (ct.Type == SmallMultipleChart.CustomisedTuple.Types.Points || ct.Type == SmallMultipleChart.CustomisedTuple.Types.LinesToPoints)
+                    .Where(ct => (ct.Type == SmallMultipleChart.CustomisedTuple.Types.DataPoint || ct.Type == SmallMultipleChart.CustomisedTuple.Types.DataPointForSeriesType)
                         && ct.TupleCoordinates != null && ct.SeriesTemplate != null)
                     .Select(ct => new { ct, row = GetCoordOrDefault(ct.TupleCoordinates, 3, -1) })
                     .Select(a => new { a.ct, a.row, col = GetCoordOrDefault(a.ct.TupleCoordinates, 2, -1) })
@@ -425,7 +425,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     // do the actual formatting based on the template in the custom tuple
                     Action<CustomSeriesTemplate, IDataPointCustomProperties> ApplyFormat;
 
-                    if (c.ct.Type == SmallMultipleChart.CustomisedTuple.Types.LinesToPoints)
+                    if (c.ct.Type == SmallMultipleChart.CustomisedTuple.Types.DataPointForSeriesType)
                     {
                         ApplyFormat = (t, idp) => CopySettingsForSeriesType(SmallMultipleChart.Template, t, yseries, idp);
                     }
@@ -473,7 +473,7 @@ namespace TalmeVio.View.SmallMultipleCharts
         {
             var orderedTuples =
                 SmallMultipleChart.CustomisedTuples
-                    .Where(ct => (ct.Type == SmallMultipleChart.CustomisedTuple.Types.Areas || ct.Type == SmallMultipleChart.CustomisedTuple.Types.LinesToAreas)
+                    .Where(ct => (ct.Type == SmallMultipleChart.CustomisedTuple.Types.Area || ct.Type == SmallMultipleChart.CustomisedTuple.Types.AreaForSeriesType)
                         && ct.TupleCoordinates != null && ct.SeriesTemplate != null)
                     .Select(ct => new { ct, row = GetCoordOrDefault(ct.TupleCoordinates, 3, -1) })
                     .Select(a => new { a.ct, a.row, col = GetCoordOrDefault(a.ct.TupleCoordinates, 2, -1) })
@@ -497,7 +497,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     // do the actual formatting based on the template in the custom tuple
                     Action<CustomSeriesTemplate, IDataPointCustomProperties> ApplyFormat;
 
-                    if (c.ct.Type == SmallMultipleChart.CustomisedTuple.Types.LinesToAreas)
+                    if (c.ct.Type == SmallMultipleChart.CustomisedTuple.Types.AreaForSeriesType)
                     {
                         ApplyFormat = (t, idp) => CopySettingsForSeriesType(SmallMultipleChart.Template, t, yseries, idp);
                     }

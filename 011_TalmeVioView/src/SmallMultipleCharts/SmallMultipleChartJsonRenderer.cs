@@ -37,7 +37,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 		public static SmallMultipleChartJsonRenderer Create(DataEngine de, Workbook book, SmallMultipleChart chart)
 		{
-			if(chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.IbcsBusinessRule)
+			if(chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Business)
 				return new SmallMultipleBusinessChartJsonRenderer(de, book, chart);
 
 			return new SmallMultipleChartJsonRenderer(de, book, chart);
@@ -122,7 +122,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			json.map = GetMap();
 			json.series = GetSeries();
 			json.customType = (int)Chart.CustomChartType;
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.IbcsBusinessRule)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Business)
 			{
 				json.businessChartType = (int)Chart.BusinessChart.Parts[0].ChartType;
 			}
@@ -232,10 +232,10 @@ namespace TalmeVio.View.SmallMultipleCharts
 			var cat = Chart.RetrievedMembers[0][0];
 
 			// Highlight all selected members.
-			UpdateCategoriesFromBusinessRules(cats, cat, RuleTypes.IbcsSelected);
+			UpdateCategoriesFromBusinessRules(cats, cat, RuleTypes.Current);
 
 			// Highlight all bookmark members.
-			UpdateCategoriesFromBusinessRules(cats, cat, RuleTypes.IbcsBookmark);
+			UpdateCategoriesFromBusinessRules(cats, cat, RuleTypes.Subtotal);
 
 		}
 
@@ -246,7 +246,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			if(ruleAll?.Action is IIbcsFormattingRuleAction)
 			{
 				var highlightAll = new CellFormat();
-				highlightAll = new() { Bold = TalmeVio.Model.CellFormat.DoFormatting.OnForAll };
+				highlightAll = new() { Bold = TalmeVio.Model.CellFormat.DoFormatting.On };
 				var border = highlightAll.Borders[TalmeVio.Model.Borders.BorderPositions.Bottom];
 				border.Color = ChartBuilder.AxisLineColor;
 				border.Style = TalmeVio.Model.Borders.BorderStyles.Solid;
@@ -273,7 +273,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			foreach(var ct in Chart.CustomisedTuples)
 			{
-				if(ct.Type == SmallMultipleChart.CustomisedTuple.Types.AxisBackgroundFormat && ct.TupleCoordinates?.Count == 1 && ct.TupleCoordinates.TryGetValue(0, out var tupleOffset) && ct.Format != null)
+				if(ct.Type == SmallMultipleChart.CustomisedTuple.Types.ChartArea && ct.TupleCoordinates?.Count == 1 && ct.TupleCoordinates.TryGetValue(0, out var tupleOffset) && ct.Format != null)
 				{
 					// Tuple coordinates are one-based, so an offset of 1 formats cats[0].
 					// Out-of-range offsets are ignored.
@@ -415,7 +415,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			var cat = Chart.RetrievedMembers[0].FirstOrDefault();
 			if(cat != null)
 			{
-				var future = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.IbcsAxis, cat.UniqueName);
+				var future = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.FutureMonth, cat.UniqueName);
 				if(future?.Action is IIbcsFormattingRuleAction)
 				{
 					if(ApplyFutureRule(lineFmts, crossingPositions, cat, future))
@@ -424,25 +424,25 @@ namespace TalmeVio.View.SmallMultipleCharts
 			}
 
 			// plan variance
-			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.IbcsBusinessRule)
+			if(Chart.CustomChartType == TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Business)
 			{
 				var cht = Chart.BusinessChart.Parts[0].ChartType;
-				if(!(cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Columns || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Bar || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Lines || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Area || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Scatter))
+				if(!(cht == TalmeVio.Model.BusinessChartPart.ChartTypes.ClusteredColumn || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.ClusteredBar || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.ValueComparisonLines || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Value || cht == TalmeVio.Model.BusinessChartPart.ChartTypes.Bullet))
 					return;
 
 				var ser = Chart.RetrievedMembers[1].FirstOrDefault();
 				if(ser != null)
 				{
-					var prevYear = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.IbcsYearVariance, ser.UniqueName);
+					var prevYear = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.PastYear, ser.UniqueName);
 					if(prevYear?.Action is IIbcsFormattingRuleAction)
 					{
 						if(ApplyYearVarianceRule(lineFmts, crossingPositions, ser, prevYear))
 							return;
 					}
 
-					var actual = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.IbcsActual, ser.UniqueName);
-					var plan = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.IbcsPlan, ser.UniqueName);
-					var forecast = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.IbcsForecast, ser.UniqueName);
+					var actual = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.Actual, ser.UniqueName);
+					var plan = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.Plan, ser.UniqueName);
+					var forecast = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, RuleTypes.Forecast, ser.UniqueName);
 
 					if(actual?.Action is IIbcsFormattingRuleAction || plan?.Action is IIbcsFormattingRuleAction || forecast?.Action is IIbcsFormattingRuleAction)
 					{
@@ -624,7 +624,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		{
 			foreach(var tuple in Chart.CustomisedTuples)
 			{
-				if(tuple.Type == SmallMultipleChart.CustomisedTuple.Types.BorderFormat && tuple.TupleCoordinates?.Count == 1 && tuple.TupleCoordinates.TryGetValue(0, out var tupleOffset) && tuple.Format != null)
+				if(tuple.Type == SmallMultipleChart.CustomisedTuple.Types.ChartArea && tuple.TupleCoordinates?.Count == 1 && tuple.TupleCoordinates.TryGetValue(0, out var tupleOffset) && tuple.Format != null)
 				{
 					// The offset is one-based; an offset of 0 yields -1 and is passed on
 					// unchecked. The left border draws a line at the category. The bottom border,
@@ -1241,7 +1241,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			var xser = s as SmallMultipleChart.IXYSmallMultipleSeries;
 			var zser = s as SmallMultipleChart.IZSmallMultipleSeries;
 
-			var template = s.YAxisType == TalmeVio.Model.Charting.AxisType.Y1 ?
+			var template = s.YAxisType == TalmeVio.Model.Charting.AxisType.Primary ?
 				Chart.Template.ChartArea.AxisY.SeriesTemplate :
 				Chart.Template.ChartArea.AxisY2.SeriesTemplate;
 
@@ -1383,7 +1383,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				{
 					GetMinMax(yser, true, out minz, out maxz);
 
-					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.CategoryComparison && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
+					if(Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Combination && Chart.CustomChartType != TalmeVio.Model.SmallMultipleChart.CustomChartTypes.Bump)
 					{
 						if(Chart.HasZValues && Chart.HasZColors && template.MarkerStyleEx != MarkerStyleEx.Flag)
 						{

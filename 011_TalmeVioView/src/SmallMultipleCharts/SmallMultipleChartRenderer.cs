@@ -460,9 +460,9 @@ namespace TalmeVio.View.SmallMultipleCharts
         {
             var ret = "";
             var sep = "";
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManyAxisItems, ref ret, ref sep);
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManyChartAreas, ref ret, ref sep);
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManySeries, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.NoCategoryHierarchy, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.NoXYZHierarchy, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.InvalidXYZMembers, ref ret, ref sep);
             return ret;
         }
         private static void GetValidationFlagMessage(SmallMultipleChart.ValidationResults res, SmallMultipleChart.ValidationResults flag, ref string ret, ref string sep)

@@ -158,14 +158,14 @@ namespace TalmeVio.View.Tabular
 
 				var col = Template.Columns[i];
 
-				if (col.Type != BusinessTableTemplateColumn.Types.Category)
+				if (col.Type != BusinessTableTemplateColumn.Types.RowMember)
 					continue;
 
 				var members = _tbl.MembersOnRows[col.RowMemberIndex];
 
 				var signageRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.Signage, members.UniqueName);
-				var increaseInFavourRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.IncreaseInFavorability, members.UniqueName);
-				var increaseAgainstRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.IncreaseAgainstFavorability, members.UniqueName);
+				var increaseInFavourRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.Revenue, members.UniqueName);
+				var increaseAgainstRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.Expense, members.UniqueName);
 				var sentimentRule = _sheet.Workbook.BusinessRuleManager.FindRule(_de, conn, RuleTypes.Sentiment, members.UniqueName);
 
 				// A category column with no applicable rule is left undecorated so the drill pass
@@ -285,7 +285,7 @@ namespace TalmeVio.View.Tabular
 
 				var col = Template.Columns[i];
 
-				if (col.Type != BusinessTableTemplateColumn.Types.Category)
+				if (col.Type != BusinessTableTemplateColumn.Types.RowMember)
 					continue;
 
 				var members = _tbl.MembersOnRows[col.RowMemberIndex];
@@ -348,7 +348,7 @@ namespace TalmeVio.View.Tabular
 			{
 				if (rule.Action is IValueRuleAction ruleAction)
 				{
-					var valueConvertor = Workbook.BusinessRuleManager.CreateConvertor(conn, ruleAction, BusinessChartPart.ChartTypes.TornadoChart, BusinessChartSeries.CalculationTypes.Value);
+					var valueConvertor = Workbook.BusinessRuleManager.CreateConvertor(conn, ruleAction, BusinessChartPart.ChartTypes.SplitByPositiveNegative, BusinessChartSeries.CalculationTypes.Value);
 					if (valueConvertor != null)
 					{
 						rule.Scope.CheckMembers(_de, conn, catHier.Select(m => m.UniqueName));
@@ -501,7 +501,7 @@ namespace TalmeVio.View.Tabular
 					// cell empty.
 					cells[row, col] = (captionResult == null) ? null : ("'" + captionResult);
 
-					if (templateCol.Type == BusinessTableTemplateColumn.Types.Member)
+					if (templateCol.Type == BusinessTableTemplateColumn.Types.RowMember)
 					{
 						// Member columns use a single column in the Dataset for each member
 						colMemberIdx++;
@@ -524,7 +524,7 @@ namespace TalmeVio.View.Tabular
 					captionTemplate = captionTemplate.Replace(name, caption);
 				}
 
-				if (column.Type == BusinessTableTemplateColumn.Types.Member)
+				if (column.Type == BusinessTableTemplateColumn.Types.RowMember)
 				{
 					// This is a column where one column represents the current member on each member hierarchy.
 

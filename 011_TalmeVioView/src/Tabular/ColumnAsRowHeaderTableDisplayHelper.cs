@@ -128,7 +128,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
 
                         switch (_tbl.ColumnDisplayInfo.DisplayStyle)
                         {
-                            case Table.ColumnDisplayInformation.DisplayStyles.SingleHeader:
+                            case Table.ColumnDisplayInformation.DisplayStyles.Concat:
                                 // Concatenating with a null string yields the other operand, so
                                 // the first tuple gets no leading separator.
                                 sectionHeader += sectionHeaderSep + tuple;
@@ -139,7 +139,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                                 sectioHeaderValues.Add(new(columns[j], val));
                                 break;
 
-                            case Table.ColumnDisplayInformation.DisplayStyles.MultipleHeaders:
+                            case Table.ColumnDisplayInformation.DisplayStyles.Columns:
                                 //we need to create the line and add the header
                                 List<Table.ColumnDisplayInformation.ColumnDisplayValue> _values = new();
                                 _values.Add(new(columns[j], val));
@@ -150,7 +150,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                                 rowAdd++;
                                 break;
 
-                            case Table.ColumnDisplayInformation.DisplayStyles.ExpansionColumn:
+                            case Table.ColumnDisplayInformation.DisplayStyles.Rows:
                                 if (sectioHeaderValues == null)
                                 {
                                     sectioHeaderValues = new();
@@ -172,13 +172,13 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                 // These two styles produce a single header row per section, so the mapping is
                 // registered once after the loop. MultipleHeaders has already registered one entry
                 // per level.
-                if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.SingleHeader)
+                if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Concat)
                 {
                     _rows.Add(new object[] { "'" + sectionHeader });
                     _tbl.ColumnDisplayInfo.ColumnDisplayValues.Add(rowAdd, sectioHeaderValues);
                     rowAdd++;
                 }
-                else if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.ExpansionColumn)
+                else if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Rows)
                 {
                     _tbl.ColumnDisplayInfo.ColumnDisplayValues.Add(rowAdd, sectioHeaderValues);
                     rowAdd++;
@@ -265,7 +265,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                     int index = column.Value.FindIndex(headInfo => headInfo.Column.FieldName == fieldname);
                     if (index > -1)
                     {
-                        if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.ExpansionColumn)
+                        if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Rows)
                             everything.Add(new Rectangle(rectData.X + index, rectData.Y + column.Key, 1, 1));
                         else
                             everything.Add(new Rectangle(rectData.X, rectData.Y + column.Key, rectData.Width, 1));
@@ -319,7 +319,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                                                                        && WildcardHelper.IsMatch(headInfo.Value.ToString(), valueName, true));
                         if (index > -1)
                         {
-                            if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.ExpansionColumn)
+                            if (_tbl.ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Rows)
                                 everything.Add(new Rectangle(rectData.X + index, rectData.Y + column.Key, 1, 1));
                             else
                                 everything.Add(new Rectangle(rectData.X, rectData.Y + column.Key, rectData.Width, 1));

@@ -434,13 +434,13 @@ namespace TalmeVio.View.Tabular
 
 					// Precedence: ExpandAll, then CollapseAll, then remembered drill keys, then
 					// the row's own drilled flag.
-					if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.ExpandAll)
+					if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.Expand)
 					{
 						drills.Add(n.KeyAsString);
 						n.IsExpanded = true;
 					}
 
-					else if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.CollapseAll)
+					else if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.Collapse)
 					{
 						n.IsExpanded = false;
 					}
@@ -454,7 +454,7 @@ namespace TalmeVio.View.Tabular
 					{
 						// was expanded, but not in drill keys
 
-						if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.ExpandNew)
+						if (_tbl.RelationalDrillInfo.RefreshDrillType == Model.Table.RelationalDrillInformation.RefreshDrillTypes.FromQuery)
 						{
 							// Then we need to remember it
 							drills.Add(n.KeyAsString);

@@ -167,7 +167,7 @@ namespace TalmeVio.View.Tabular
         {
             // Non-expression columns return null, so the list of entries stays aligned with the
             // template column indexes.
-            if(column.Type != BusinessTableTemplateColumn.Types.Expression)
+            if(column.Type != BusinessTableTemplateColumn.Types.MdxExpression)
                 return null;
 
             Report rep = _tbl.Report;
@@ -308,7 +308,7 @@ namespace TalmeVio.View.Tabular
             for(int i = 0; i < _tbl.BusinessTableTemplate.Columns.Count; i++)
             {
                 var column = _tbl.BusinessTableTemplate.Columns[i];
-                if(column.Type != BusinessTableTemplateColumn.Types.Expression)
+                if(column.Type != BusinessTableTemplateColumn.Types.MdxExpression)
                     continue;
 
                 TupleSet tupleSet = new TupleSet();
@@ -404,7 +404,7 @@ namespace TalmeVio.View.Tabular
 
             // If we have a prior period calculation and two time hierarchies, assume that we are extracting 
             //  prior month, but alwyas set the time properties to be for the current month
-            if(calc.Type == MdxCalculationTemplate.Types.PriorMonth && _tbl.BusinessTableTemplate.TimeMonthHierarchy != _tbl.BusinessTableTemplate.TimeYearHierarchy)
+            if(calc.Type == MdxCalculationTemplate.Types.PreviousPeriod && _tbl.BusinessTableTemplate.TimeMonthHierarchy != _tbl.BusinessTableTemplate.TimeYearHierarchy)
             {
                 // The month value is taken from the year hierarchy's slice member and the year
                 // value from the month hierarchy's, so they feed the two time-context steps below
@@ -415,7 +415,7 @@ namespace TalmeVio.View.Tabular
                 string sliceEx = GetSliceExpression(sliceMems);
                 sliceEx = RegisterValueExpression(rep, hier, sliceEx);
 
-                var monthCalc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.ChangeTimeContextMtdLevelParent);
+                var monthCalc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.MonthToDate);
                 MdxCalculationTemplateArguments monthCalcArgs = new MdxCalculationTemplateArguments() {
                     ValueExpression = sliceEx,
                     TimeHierarchy = _tbl.BusinessTableTemplate.TimeYearHierarchy,

@@ -253,7 +253,7 @@ namespace TalmeVio.Data.ApplicationInsights
       {
         if (value.SegmentName != null)
         {
-          var newCol = new SegmentRowsetColumn(colIdx++, GetColumnFieldName(value.SegmentName, resultIndx), GetColumnCaption(value.SegmentName, resultIndx), DataTypes.System, value.SegmentName);
+          var newCol = new SegmentRowsetColumn(colIdx++, GetColumnFieldName(value.SegmentName, resultIndx), GetColumnCaption(value.SegmentName, resultIndx), DataTypes.String, value.SegmentName);
           columns.Add(newCol);
         }
         else

@@ -67,7 +67,7 @@ namespace TalmeVio.Data.ApplicationInsights
             // Values in columns of any other data type are skipped without a call to OnData.
             switch (cols[i].DataType)
             {
-            case DataTypes.System:
+            case DataTypes.String:
               _handler.OnData(i, curRow, ReaderHelper.GetString(row[i])); break;
             case DataTypes.Numeric:
               _handler.OnData(i, curRow, ReaderHelper.GetNumber(row[i])); break;
@@ -95,7 +95,7 @@ namespace TalmeVio.Data.ApplicationInsights
       switch (col.DataType)
       {
       case "string":
-        return DataTypes.System;
+        return DataTypes.String;
       case "int":
       case "real":
         return DataTypes.Numeric;

@@ -123,7 +123,7 @@ namespace TalmeVio.Data.Britevio
                 default:
                     break;
                 case SearchStringTypes.Exact:
-                case SearchStringTypes.MatchBest:
+                case SearchStringTypes.Unknown:
                     return "=";
                 case SearchStringTypes.StartsWith:
                     return "STARTS_WITH";
@@ -216,7 +216,7 @@ namespace TalmeVio.Data.Britevio
 
         protected string EscapeTypedValue(string val, DataTypes dt, string incDt)
         {
-            if (dt == DataTypes.Unknown)
+            if (dt == DataTypes.Other)
             {
                 return _sqlGen.EscapeValue(val);
             }

@@ -1078,7 +1078,7 @@ namespace TalmeVio.Data.Salesforce
             // the operator themselves. Any pair not listed throws.
             switch (p.SearchStringType.Value)
             {
-                case SearchStringTypes.SingleValue:
+                case SearchStringTypes.Exact:
                     switch(p.Operator.Value)
                     {
                         case ComparisonOperators.EqualTo: return "equals";

@@ -594,7 +594,7 @@ namespace TalmeVio.Data.TM1
                 var attr = new AttributeDefinition()
                 {
                     Name = mp.Name,
-                    Type = mp.Type == Data.PivotDefinition.MemberProperty.Types.String ? AttributeDefinition.AttributeTypes.String :
+                    Type = mp.Type == Data.PivotDefinition.MemberProperty.Types.Text ? AttributeDefinition.AttributeTypes.String :
                             mp.Type == Data.PivotDefinition.MemberProperty.Types.Numeric ? AttributeDefinition.AttributeTypes.Numeric : AttributeDefinition.AttributeTypes.Alias
                 };
 

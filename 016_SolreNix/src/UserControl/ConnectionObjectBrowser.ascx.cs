@@ -49,7 +49,7 @@ namespace SolreNix.UserControl
 
             // Hierarchies, and dimensions drawn with a hierarchy image, are leaves marked "H".
             // Their children are never loaded.
-            if (olapobj.Type == OlapObjectType.Hierarchy || (olapobj.Type == OlapObjectType.Dimension && olapobj.Image == OlapObjectImageType.Hierarchy))
+            if (olapobj.Type == OlapObjectType.Hierarchy || (olapobj.Type == OlapObjectType.Dimension && olapobj.Image == OlapObjectImageType.HierarchyUser))
                 node.Attributes["objtype"] = "H";
             else
             {

@@ -778,7 +778,7 @@ namespace SolreNix.WebForm
                 return;
             }
 
-            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Adhoc), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
+            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
             var repository = new Repository();
             var layout = repository.GetRepositoryLayout(filter, true, false);
             RepositoryUserSettings settings = repository.GetUserSettings();

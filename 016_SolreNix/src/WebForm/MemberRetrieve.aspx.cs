@@ -502,7 +502,7 @@ namespace SolreNix.WebForm
 				this.Response.Write(msep + "{\"text\":" + "Named sets".EscapeString(true) + ", \"img\":\"Folder.gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSetFolder.GetObjTypeString() + "\"}, \"children\":[");
 				foreach (var set in sets)
 				{
-					this.Response.Write(ssep + "{\"text\":" + set["SET_CAPTION"].EscapeString(true) + ", \"id\":" + set["SET_NAME"].EscapeString(true) + ", \"img\":\"Set.png\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSetMember.GetObjTypeString() + "\"}}");
+					this.Response.Write(ssep + "{\"text\":" + set["SET_CAPTION"].EscapeString(true) + ", \"id\":" + set["SET_NAME"].EscapeString(true) + ", \"img\":\"Set.png\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSet.GetObjTypeString() + "\"}}");
 					ssep = ",";
 				}
 				this.Response.Write("]}");

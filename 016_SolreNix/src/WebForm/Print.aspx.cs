@@ -108,7 +108,7 @@ namespace SolreNix.WebForm {
                 book.WindowInfo.MicrochartRenderDpi = ImageQualityToDpi(ImageQuality);
 
                 bool AllSheets = false;
-                if ((Area == "book") && (book.RenderAreaType == WebBook.RenderAreaTypes.RenderAll)) {
+                if ((Area == "book") && (book.RenderAreaType == WebBook.RenderAreaTypes.Book)) {
                     AllSheets = true;
                     if (!forPdf) {
                         PrepareReport(mvcBook);

@@ -25,7 +25,7 @@ namespace SolreNix.WebForm {
             // do HTML
             RepositoryRenderer bar = new RepositoryRenderer(rep, this.ApplicationUrl, this.LangID, CurrentCulture);
             // Only published reports (both formats) and Excel files appear in the tree.
-            string[] exts = new string[] { "*." + FileFormat.GetFileExtension(FileFormats.PublishedReport), "*." + FileFormat.GetFileExtension(FileFormats.PublishedReportXlsx), "*." + FileFormat.GetFileExtension(FileFormats.Excel) };
+            string[] exts = new string[] { "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.WorkbookZip), "*." + FileFormat.GetFileExtension(FileFormats.Workbook) };
             Folder root = rep.GetRepositoryLayout(exts);
 
             // A user's own startup report takes priority over the site-wide one.

@@ -154,7 +154,7 @@ namespace SolreNix.WebForm
 							string sheetName;
 							if (Request.QueryString["XL3ActiveWorksheetName"] != null)
 							{
-								raType = TalmeVio.Model.Scheduling.RenderAreaType.Worksheet;
+								raType = TalmeVio.Model.Scheduling.RenderAreaType.Sheet;
 								sheetName = Request.QueryString["XL3ActiveWorksheetName"];
 							}
 							else
@@ -178,7 +178,7 @@ namespace SolreNix.WebForm
 							}
 							else if (opsys == "offlinepdf")
 							{
-								data = renderer.RenderReportAsMultisheetFile(strFileName, (int)raType, sheetName, CurrentCulture.Name, null, paramNames, paramValues, null, null, null, true, out fileNameWithoutExtension, out errors, TalmeVio.Model.Scheduling.ReportRenderType.XlsxPdf, false);
+								data = renderer.RenderReportAsMultisheetFile(strFileName, (int)raType, sheetName, CurrentCulture.Name, null, paramNames, paramValues, null, null, null, true, out fileNameWithoutExtension, out errors, TalmeVio.Model.Scheduling.ReportRenderType.Pdf, false);
 								extension = "zip";
 								contentType = "application/zip";
 							}
@@ -364,9 +364,9 @@ namespace SolreNix.WebForm
 
 			switch (f)
 			{
-				case TalmeVio.Model.PublishedFiles.FileFormats.Polymer:
-				case TalmeVio.Model.PublishedFiles.FileFormats.Atom:
-				case TalmeVio.Model.PublishedFiles.FileFormats.Isotope:
+				case TalmeVio.Model.PublishedFiles.FileFormats.Analyticsbook:
+				case TalmeVio.Model.PublishedFiles.FileFormats.AnalyticsbookZip:
+				case TalmeVio.Model.PublishedFiles.FileFormats.SQLAnalyticsbook:
 					return "AnalyticsbookMain.aspx";
 				default:
 					if (Request.QueryString["iApp"] == "true")

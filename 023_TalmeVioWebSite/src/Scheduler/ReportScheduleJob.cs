@@ -438,7 +438,7 @@ namespace TalmeVio.Web.Site.Scheduler
 
                 ProcessReportInfos(tempContent, scheduleGranularity, reportInfos, out int deliveredEmails, out int savesToReportLibrary);
                 _logger.Information("In {caller} schedule {schedule} complete", _logger.CallerName(), ReportSchedule?.Name);
-                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Info, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
+                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Information, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
             }
             catch (Exception exc)
             {
@@ -628,7 +628,7 @@ namespace TalmeVio.Web.Site.Scheduler
             List<AttachmentData> result = new List<AttachmentData>();
             switch (config.Report.RenderType)
             {
-                case ReportRenderType.StaticExcel:
+                case ReportRenderType.Excel:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsStaticExcelForScheduler(
                             renderParameters, areaParameters, config.Report.ConvertFormulasToValues),
@@ -661,7 +661,7 @@ namespace TalmeVio.Web.Site.Scheduler
                     break;
 
                 // Unknown render types fall through to PDF.
-                case ReportRenderType.PortableDocumentFormat:
+                case ReportRenderType.Pdf:
                 default:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsPdfForScheduler(

@@ -278,7 +278,7 @@ namespace TalmeVio.Web.Site.Scheduler
             // A report designed to render its active sheet is switched to the requested sheet, and
             // that sheet is permitted as active, so the Excel output shows it. A sheet name that
             // is not found leaves the report's own active sheet unchanged.
-            if (m_Renderer.Book.RenderAreaType == WebBook.RenderAreaTypes.ActiveSheet && areaToRenderType == RenderAreaType.Sheet && !areaToRender.IsNullOrEmpty())
+            if (m_Renderer.Book.RenderAreaType == WebBook.RenderAreaTypes.Sheet && areaToRenderType == RenderAreaType.Sheet && !areaToRender.IsNullOrEmpty())
             {
                 Worksheet ws = m_Renderer.Book.Worksheets[areaToRender];
                 if (ws != null)

@@ -476,7 +476,7 @@ namespace TalmeVio.Web.Site.Scheduler
                 // is run.
                 if (string.IsNullOrEmpty(extension))
                 {
-                    var folder = repository.GetRepositoryLayout(new string[] { "*." + TalmeVio.Model.PublishedFiles.FileFormat.GetFileExtension(FileFormats.Excel) }, report, true, false);
+                    var folder = repository.GetRepositoryLayout(new string[] { "*." + TalmeVio.Model.PublishedFiles.FileFormat.GetFileExtension(FileFormats.Workbook) }, report, true, false);
                     RunFolder(id,rend,folder);
                 }
                 else

@@ -27,7 +27,7 @@ namespace TalmeVio.Web.Site.UserControl
     {
         public static void AddMemberNodes(DataEngine de, HtmlGenericControl parent, string imageTagTemplate, TalmeVio.Web.Mvc.Model.DimensionSlicer slicer, int? start = null, int? count = null)
         {
-            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.TreeGridRow);
+            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.LoadOnDemand);
         }
 
         /// <summary>

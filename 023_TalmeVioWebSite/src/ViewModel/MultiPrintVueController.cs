@@ -186,7 +186,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 conId = s.Report?.Connection.Id,
                 title = s.Name,
                 caption = title,
-                dimension = s.Report == null ? null : new { id = s.SlicerDimension.UniqueName, caption = s.SlicerDimension.Caption, olapType = OlapObjectType.Hierarchy, imageType = OlapObjectImageType.Hierarchy },
+                dimension = s.Report == null ? null : new { id = s.SlicerDimension.UniqueName, caption = s.SlicerDimension.Caption, olapType = OlapObjectType.Hierarchy, imageType = OlapObjectImageType.HierarchyUser },
                 slicerType = s.SlicerType.ToString(),
                 retrievedMembers = s.RetrievedMembers.Select(m => new { id = m.UniqueName, caption = m.Caption, olapType = OlapObjectType.Member, imageType = OlapObjectImageType.Member }),
                 selectedMembers = overrideSelection != null ? new[] { overrideSelection } : ((TalmeVio.Extensions.ISlicer)s).SelectedMembers.Select(m => new { id = m.UniqueName, caption = m.Caption, olapType = OlapObjectType.Member, imageType = OlapObjectImageType.Member }).ToArray(),

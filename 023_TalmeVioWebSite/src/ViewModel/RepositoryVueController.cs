@@ -405,7 +405,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
                 "*." + FileFormat.GetFileExtension(FileFormats.Url),
-                "*." + FileFormat.GetFileExtension(FileFormats.Excel),
+                "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
             };
             // Need a task here so an async wrapper is awaited residing in an async function
             return await Task.Factory.StartNew(() => rh.GetRepositoryLayout(repFormats, path, LoadRecursively, false));

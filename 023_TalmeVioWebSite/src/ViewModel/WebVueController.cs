@@ -922,10 +922,10 @@ namespace TalmeVio.Web.Site.ViewModel
 
                     switch (reportDetails.RenderType)
                     {
-                        case ReportRenderType.ExcelWithRefresh:
+                        case ReportRenderType.Excel:
                             renderResult = reportRenderer.RenderReportAsStaticExcelForScheduler(renderParameters, areaParameters, reportDetails.ConvertFormulasToValues);
                             break;
-                        case ReportRenderType.Powerpoint:
+                        case ReportRenderType.PowerPoint:
                             renderResult = reportRenderer.RenderReportAsPowerPoint(renderParameters, areaParameters);
                             break;
                         case ReportRenderType.Pdf:

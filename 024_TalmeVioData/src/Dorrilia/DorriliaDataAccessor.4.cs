@@ -468,7 +468,7 @@ namespace TalmeVio.Data.Dorrilia
                                 // back to the raw string.
                                 bool setString = true;
                                 if (memPropTypes.TryGetValue(prop.memberPropertyId, out var type) &&
-                                    type != DataTypes.Unknown)
+                                    type != DataTypes.Other)
                                 {
                                     switch (type)
                                     {
@@ -545,7 +545,7 @@ namespace TalmeVio.Data.Dorrilia
                 case "BOOLEAN":
                     return DataTypes.Boolean;
                 default:
-                    return DataTypes.Unknown;
+                    return DataTypes.Other;
             }
         }
 

@@ -434,7 +434,7 @@ namespace TalmeVio.Data.Dorrilia
 							case "TEXT":
 								return new CreateMemberAttribute(code, name, true, DataTypes.String, null, null, null);
 							case "NUMBER":
-								return new CreateMemberAttribute(code, name, true, DataTypes.mdqInt, null, null, null);
+								return new CreateMemberAttribute(code, name, true, DataTypes.Numeric, null, null, null);
 						}
 
 						// Unreachable for the types let through by the filter above, which only

@@ -184,7 +184,7 @@ namespace TalmeVio.Data.Lordanor
                 }
             }
 
-            return DataTypes.Unknown;
+            return DataTypes.Other;
         }
 
         /// <summary>

@@ -580,8 +580,8 @@ namespace TalmeVio.Data.Lordanor
             // out-of-range value -1 cast to the enum.
             return filterRelationship.ToLowerInvariant() switch
             {
-                "like" => SearchStringTypes.Wildcards,
-                "not like" => SearchStringTypes.NotWildcards,
+                "like" => SearchStringTypes.Contains,
+                "not like" => SearchStringTypes.NotContains,
                 _ => (SearchStringTypes)(-1),
             };
         }

@@ -25,6 +25,8 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
 		Lolliplot,
 		Heatmap,
 		CompareChart,
-		Waterfall
+		Waterfall,
+		BarCode128,
+		ShellMicroChart
 	}
 }

@@ -20,5 +20,12 @@ namespace TalmeVio.Data.Relational
         DateNumber = 00012,
         DateName = 00013,
         DayNumber = 00014,
+        CurrentMonthMonthQuarterYear,
+        CurrentQuarterAddMonthsAndDays,
+        CurrentQuarterQuarterYear,
+        CurrentYearAddYears,
+        CurrentYearAdjustAddQuarters,
+        CurrentYearAdjustQuarterYear,
+        CurrentYearTotalYears
     }
 }

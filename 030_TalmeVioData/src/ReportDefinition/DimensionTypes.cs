@@ -8,6 +8,7 @@ namespace TalmeVio.Data.ReportDefinition
     {
         Standard = 3,
         Measures = 2,
-        Date = 1
+        Date = 1,
+        Chart = 4
     }
 }

@@ -31,7 +31,8 @@ namespace TalmeVio.Data.ReportDefinition
 			PreviousQuarterToDate,
 			PreviousMonthToDate,
 			PreviousYearRollingAverage,
-			PreviousYearRollingTotal
+			PreviousYearRollingTotal,
+			ChangeTimeContextFull
 		};
 
 		/// <summary>

@@ -14,6 +14,12 @@ namespace TalmeVio.Model.BusinessRules
         Revenue,
         Expense,
         Total,
-        Subtotal
+        Subtotal,
+        Create,
+        Delete,
+        Upsert,
+        Reset,
+        Signage,
+        Sentiment
     }
 }

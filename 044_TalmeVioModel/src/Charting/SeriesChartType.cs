@@ -34,6 +34,7 @@ namespace TalmeVio.Model.Charting
         Funnel = 33,
         /// <summary>An XY scatter joined by lines, as Excel draws it; the charting controls have no such type.</summary>
         ScatterLine = 100,
-        Map
+        Map,
+        Auto
     }
 }

@@ -85,7 +85,10 @@ namespace TalmeVio.Model.PublishedFiles
 		/// <summary>
 		/// Unknown
 		/// </summary>
-		Unknown
+		Unknown,
+		JsonV7Template,
+		JFF,
+		Dorrilia
 	}
 
 	/// <summary>

@@ -30,6 +30,8 @@ namespace TalmeVio.Model.Shapes
         xlLine = 4,
         xlPie = 5,
         xlColumnClustered = 51,
-        xlBarClustered = 57
+        xlBarClustered = 57,
+        xlWaterfall = 119,
+        xlFunnel = 123
     }
 }

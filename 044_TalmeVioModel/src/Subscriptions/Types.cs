@@ -33,7 +33,8 @@ namespace TalmeVio.Model.Subscriptions
 		/// <summary>
 		/// Email
 		/// </summary>
-		Email
+		Email,
+		Threshold
 	}
 
 	/// <summary>

@@ -19,6 +19,7 @@ namespace TalmeVio.Model.WorkbookComments
 		/// Only comments on the current slice.
 		/// </summary>
 		CurrentSlice,
+		MyComments
 	} 
 
 }

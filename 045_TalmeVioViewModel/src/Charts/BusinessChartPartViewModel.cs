@@ -329,7 +329,7 @@ namespace TalmeVio.ViewModel.Charts
             list.Add(this.Series.ChartTypeEx);
             if (Series.ChartTypeEx == Charting.SeriesChartTypeEx.Standard)
             {
-                if (part.Part.ChartType == BusinessChartPart.ChartTypes.Bar)
+                if (part.Part.ChartType == BusinessChartPart.ChartTypes.ClusteredBar)
                     list.Add(Charting.SeriesChartTypeEx.Waterfall);
             }
             else if (Series.ChartTypeEx == Charting.SeriesChartTypeEx.Waterfall)

@@ -128,7 +128,7 @@ namespace TalmeVio.ViewModel.Charts
 
         public bool IsVarianceBarChart
         {
-            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.VarianceBarChart; }
+            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.ValueAndVarianceBar; }
         }
 
         public bool HasCustomSeriesProperties
@@ -177,7 +177,7 @@ namespace TalmeVio.ViewModel.Charts
 
         public bool IsWaterfallSeries
         {
-            get { return Series != null && Series.ChartTypeEx == SeriesChartTypeEx.WaterfallBar; }
+            get { return Series != null && Series.ChartTypeEx == SeriesChartTypeEx.Waterfall; }
         }
 
         public bool IsStandardWaterfall
@@ -199,7 +199,7 @@ namespace TalmeVio.ViewModel.Charts
 
         public bool IsForecast
         {
-            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.Forecast; }
+            get { return Part != null && Part.ChartType == BusinessChartPart.ChartTypes.ValueAndForecast; }
         }
 
         public double BarWidth
@@ -985,7 +985,7 @@ namespace TalmeVio.ViewModel.Charts
             {  
                 // Label options are hidden for data-point tuples and for any style other than
                 // "series". An unset style counts as "series".
-                return Type != SmallMultipleChart.CustomisedTuple.Types.ElementsWithChartType && (Style == null || Style == "series"); 
+                return Type != SmallMultipleChart.CustomisedTuple.Types.IbcsType && (Style == null || Style == "series"); 
             }
         }
 
@@ -1068,7 +1068,7 @@ namespace TalmeVio.ViewModel.Charts
 
         private bool IsDot
         {
-            get { return Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Dot; }
+            get { return Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Circle; }
         }
 
         private bool IsScatter
@@ -1152,21 +1152,21 @@ namespace TalmeVio.ViewModel.Charts
 
         public bool IsDataPoint
         {
-            get { return Type == SmallMultipleChart.CustomisedTuple.Types.ElementsWithChartType; }
+            get { return Type == SmallMultipleChart.CustomisedTuple.Types.IbcsType; }
         }
 
         public bool ApplyToSelf
         {
             get {
                 // With no tuple this reads as false. The setter needs a tuple.
-                return Tuple?.ApplyTo == SmallMultipleChart.CustomisedTuple.ApplyToTypes.Selected; 
+                return Tuple?.ApplyTo == SmallMultipleChart.CustomisedTuple.ApplyToTypes.Self; 
             }
             set 
             { 
                 if (ApplyToSelf != value)
                 {
                     // Only two states are written, Selected or NotSelected.
-                    Tuple.ApplyTo = (value) ? SmallMultipleChart.CustomisedTuple.ApplyToTypes.Selected : SmallMultipleChart.CustomisedTuple.ApplyToTypes.NotSelected;
+                    Tuple.ApplyTo = (value) ? SmallMultipleChart.CustomisedTuple.ApplyToTypes.Self : SmallMultipleChart.CustomisedTuple.ApplyToTypes.All;
                     OnPropertyChanged("ApplyToSelf");
                 }
             }

@@ -78,7 +78,7 @@ namespace TalmeVio.ViewModel.Charts
 			// Only axis tuples with a single coordinate keyed 0 count as sections; the result is
 			// sorted by index so DistributeSections can take the next section's start as this
 			// one's end.
-			var sections = CustomTuples.Where(ct => ct.Type == CustomisedTuple.Types.Axes && ct.TupleCoordinates?.Count == 1 && ct.TupleCoordinates.ContainsKey(0))
+			var sections = CustomTuples.Where(ct => ct.Type == CustomisedTuple.Types.AxisLine && ct.TupleCoordinates?.Count == 1 && ct.TupleCoordinates.ContainsKey(0))
 									   .Select(ct => CreateSection(ct))
 									   .OrderBy(s => s.Index)
 									   .ToList();
@@ -208,7 +208,7 @@ namespace TalmeVio.ViewModel.Charts
 		{
 			CustomisedTuple ct = new CustomisedTuple
 			{
-				Type = CustomisedTuple.Types.Axes,
+				Type = CustomisedTuple.Types.AxisLine,
 				TupleCoordinates = new Dictionary<int, IVariable<int>>() { { 0, new IntVariable(idx) } }
 			};
 			var section = CreateSection(ct);

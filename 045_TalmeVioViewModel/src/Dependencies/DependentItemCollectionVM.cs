@@ -152,7 +152,7 @@ namespace TalmeVio.ViewModel.Dependencies
 					case TalmeVio.Model.DependentItem.ItemTypes.Error:
 					case TalmeVio.Model.DependentItem.ItemTypes.NamedRange:
 						return false;
-					case TalmeVio.Model.DependentItem.ItemTypes.None:
+					case TalmeVio.Model.DependentItem.ItemTypes.Cell:
 					case TalmeVio.Model.DependentItem.ItemTypes.ExtensionFormula:
 						// Entries on a format sheet are hidden for these types.
 						return !Workbook.IsFormatSheet(Item.SheetName);

@@ -285,7 +285,7 @@ namespace TalmeVio.ViewModel.Planning
 								   };
 				// Each level carries the join property so joint cubes can link members by unique
 				// name.
-				newLevel.MemberProperties.Add(new MemberProperty(unPropName, MemberProperty.Types.DirectMemberProperty));
+				newLevel.MemberProperties.Add(new MemberProperty(unPropName, MemberProperty.Types.Text));
 
 				currentHier.Levels.Add(newLevel);
 			}
@@ -320,7 +320,7 @@ namespace TalmeVio.ViewModel.Planning
 					Caption = DataEngine.GetLevelProp(_conn, measLevel0UN, "LEVEL_CAPTION")
 				};
 
-				newLevel.MemberProperties.Add(new MemberProperty(unPropName, MemberProperty.Types.DirectMemberProperty));
+				newLevel.MemberProperties.Add(new MemberProperty(unPropName, MemberProperty.Types.Text));
 
 				newHier.Levels.Add(newLevel);
 			}

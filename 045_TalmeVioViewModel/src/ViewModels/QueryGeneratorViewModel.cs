@@ -100,7 +100,7 @@ namespace TalmeVio.ViewModel.ViewModels
         }
 
         public bool IsQueryPartAxis => QueryPart == TalmeVio.Model.QueryGenerator.QueryParts.Axis;
-        public bool IsQueryPartHierarchy => QueryPart == TalmeVio.Model.QueryGenerator.QueryParts.ValidValues;
+        public bool IsQueryPartHierarchy => QueryPart == TalmeVio.Model.QueryGenerator.QueryParts.Hierarchy;
 
         public TalmeVio.Data.ReportDefinition.Axes QueryAxis
         {
@@ -195,9 +195,9 @@ namespace TalmeVio.ViewModel.ViewModels
 
             // A valid values query needs a hierarchy; without one the part falls back to the
             // default.
-            if (QueryPart == TalmeVio.Model.QueryGenerator.QueryParts.ValidValues && QueryHierarchy.IsNullOrEmpty())
+            if (QueryPart == TalmeVio.Model.QueryGenerator.QueryParts.Hierarchy && QueryHierarchy.IsNullOrEmpty())
             {
-                QueryPart = TalmeVio.Model.QueryGenerator.QueryParts.Default;
+                QueryPart = TalmeVio.Model.QueryGenerator.QueryParts.Query;
             }
         }
 

@@ -185,7 +185,7 @@ namespace TalmeVio.ViewModel.VueControllers
             Editor.Report.ReportUpdated();
             var newhasrows = Report.Report.Axes[Axes.Rows].Dimensions.Count > 0;
             // Slope charts keep their own legend setting even when rows are added or removed.
-            if (hasrows != newhasrows && Editor.Chart.CustomChartType != CustomChartTypes.Slope)
+            if (hasrows != newhasrows && Editor.Chart.CustomChartType != CustomChartTypes.Bump)
             {
                 Editor.Chart.Template.Legend.Enabled = newhasrows;
             }

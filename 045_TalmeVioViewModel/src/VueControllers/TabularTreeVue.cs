@@ -275,7 +275,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Hierarchies do not have a specific datatype. It may be meaningless because different levels of the
             // hierarchy can have different types of columns. Therefore return a valid but unused value.
             if (col is HierarchyColumn)
-                return Data.DataTypes.TEXT_UNLIMITED2;
+                return Data.DataTypes.String;
 
             string typeString = de.GetTableColumnProp(conn, col.TableName, col.ColumnName, "XL3_COLUMN_DATATYPE");
             return Data.Properties.Column.GetDataType(typeString);

@@ -162,7 +162,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			chart.HideUnusedPanels = true;
 			chart.WrapChartAreas = true;
 			if (isScatter)
-				chartController.SetChartType(0, TalmeVio.Model.Charting.SeriesChartType.Point, TalmeVio.Model.Charting.MarkerStyle.Circle, TalmeVio.Model.Charting.MarkerStyleEx.Auto, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Shapes, BusinessChart.ChartDefs.None);
+				chartController.SetChartType(0, TalmeVio.Model.Charting.SeriesChartType.Point, TalmeVio.Model.Charting.MarkerStyle.Circle, TalmeVio.Model.Charting.MarkerStyleEx.None, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Polygon, BusinessChart.ChartDefs.None);
 
 			SetupDefaultLayout(isScatter ? 2 : 0, connection);
 
@@ -668,7 +668,7 @@ namespace TalmeVio.Web.Mvc.Controller
 						newSlicer.ShowTitle = true ;
 						newSlicer.Name = newHier.Caption ;
 
-						DependentItem depItem = new DependentItem { ID = newSlicer.Guid.ToString(), ItemType = DependentItem.ItemTypes.Slicer, SheetName = "@@TALMEVIOSLICERS@@" } ;
+						DependentItem depItem = new DependentItem { ID = newSlicer.Guid.ToString(), ItemType = DependentItem.ItemTypes.DimensionSlicer, SheetName = "@@TALMEVIOSLICERS@@" } ;
 						wks.DimensionSlicers.Add( newSlicer ) ;
 						// The slicer is inserted ahead of the first dependency-tree entry
 						// belonging to a sheet control, so it is evaluated before the controls

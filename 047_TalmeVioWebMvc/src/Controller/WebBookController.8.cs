@@ -748,7 +748,7 @@ namespace TalmeVio.Web.Mvc.Controller
         public void SmallMultipleSetChartType(SmallMultipleChart chart, SeriesChartType sct, MarkerStyle ms, MarkerStyleEx msx, SmallMultipleChart.CustomChartTypes cct)
         {
             OnBeforeSmallMultipleChartChanged(chart);
-            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Scatter, ChartDefs.None);
+            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.None, ChartDefs.None);
             OnAfterSmallMultipleChartChanged(chart);
         }
     }

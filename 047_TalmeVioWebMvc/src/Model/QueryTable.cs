@@ -260,7 +260,7 @@ namespace TalmeVio.Web.Mvc.Model
                 {
                     DeleteCells(name, range.RowCount - rows, extraColumns, TalmeVio.Collections.DeleteShiftDirection.Up, sheet);
                 }
-                else if (RefreshStyle == QueryTableCellInsertionMode.InsertEntireRows || RefreshStyle == QueryTableCellInsertionMode.None)
+                else if (RefreshStyle == QueryTableCellInsertionMode.InsertEntireRows || RefreshStyle == QueryTableCellInsertionMode.OverwriteCells)
                 {
                     ClearRangeUp(name, range.RowCount - rows, extraColumns, sheet);
                 }
@@ -269,7 +269,7 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 // When the range is too short, None overwrites the cells below by filling down.
                 // The other two styles push existing content down.
-                if (RefreshStyle == QueryTableCellInsertionMode.None)
+                if (RefreshStyle == QueryTableCellInsertionMode.OverwriteCells)
                 {
                     FillFormatsAndContentsDown(name, rows, columns, extraColumns, sheet);
                 }
@@ -285,7 +285,7 @@ namespace TalmeVio.Web.Mvc.Model
 
             // Under None the width of the name is never changed, so extra data columns are written
             // past the name without the name growing to cover them.
-            if (RefreshStyle != QueryTableCellInsertionMode.None)
+            if (RefreshStyle != QueryTableCellInsertionMode.OverwriteCells)
             {
                 if (range.ColumnCount > columns)
                 {

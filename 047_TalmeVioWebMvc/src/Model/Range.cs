@@ -507,13 +507,13 @@ namespace TalmeVio.Web.Mvc.Model
 				// leaves it as is.
 				_rng.VerticalAlignment = src._rng.VerticalAlignment;
 
-			if(src.WrapText != CellFormat.DoFormatting.None)
+			if(src.WrapText != CellFormat.DoFormatting.Automatic)
 				WrapText = src.WrapText;
 
-			if(src.Bold != CellFormat.DoFormatting.None) // true or false
+			if(src.Bold != CellFormat.DoFormatting.Automatic) // true or false
 				_rng.Font.Bold = src.Bold == CellFormat.DoFormatting.On;
 
-			if(src.Italic != CellFormat.DoFormatting.None) // true or false
+			if(src.Italic != CellFormat.DoFormatting.Automatic) // true or false
 				_rng.Font.Italic = src.Italic == CellFormat.DoFormatting.On;
 
 			if(src._rng.OrientationDefined)
@@ -580,11 +580,11 @@ namespace TalmeVio.Web.Mvc.Model
 			{
 				TextAlignment = format.TextAlignment;
 			}
-			if(format.VerticalAlignment != CellFormat.VerticalAlignments.General)
+			if(format.VerticalAlignment != CellFormat.VerticalAlignments.Automatic)
 			{
 				VerticalAlignment = format.VerticalAlignment;
 			}
-			if(format.WrapText != CellFormat.DoFormatting.None)
+			if(format.WrapText != CellFormat.DoFormatting.Automatic)
 			{
 				WrapText = format.WrapText;
 			}
@@ -612,11 +612,11 @@ namespace TalmeVio.Web.Mvc.Model
 				_rng.IndentLevel = format.IndentLevel;
 				_rng.HorizontalAlignment = excelAlignment;
 			}
-			if(format.Bold != CellFormat.DoFormatting.None)
+			if(format.Bold != CellFormat.DoFormatting.Automatic)
 			{
 				_rng.Font.Bold = format.Bold == CellFormat.DoFormatting.On;
 			}
-			if(format.Italic != CellFormat.DoFormatting.None)
+			if(format.Italic != CellFormat.DoFormatting.Automatic)
 			{
 				_rng.Font.Italic = format.Italic == CellFormat.DoFormatting.On;
 			}
@@ -624,7 +624,7 @@ namespace TalmeVio.Web.Mvc.Model
 			{
 				_rng.Orientation = format.Orientation;
 			}
-			if(format.Protected != CellFormat.DoFormatting.None)
+			if(format.Protected != CellFormat.DoFormatting.Automatic)
 			{
 				_rng.Locked = format.Protected == CellFormat.DoFormatting.On;
 			}
@@ -650,13 +650,13 @@ namespace TalmeVio.Web.Mvc.Model
 			//We do this afterwards in case an override earlier caused border's on a particular cell to be overwritten in a bad way
 			IBorders refBorders = cellfmt.Borders;
 			IBorder topBorder      = refBorders[BorderPositions.Top];
-			bool hasTopBorder      = topBorder.Style    != TalmeVio.Model.Borders.BorderStyles.Yes;
+			bool hasTopBorder      = topBorder.Style    != TalmeVio.Model.Borders.BorderStyles.Solid;
 			IBorder leftBorder     = refBorders[BorderPositions.Left];
-			bool hasLeftBorder     = leftBorder.Style   != TalmeVio.Model.Borders.BorderStyles.Yes;
+			bool hasLeftBorder     = leftBorder.Style   != TalmeVio.Model.Borders.BorderStyles.Solid;
 			IBorder bottomBorder   = refBorders[BorderPositions.Bottom];
-			bool hasBottomBorder   = bottomBorder.Style != TalmeVio.Model.Borders.BorderStyles.Yes;
+			bool hasBottomBorder   = bottomBorder.Style != TalmeVio.Model.Borders.BorderStyles.Solid;
 			IBorder rightBorder    = refBorders[BorderPositions.Right];
-			bool hasRightBorder    = rightBorder.Style  != TalmeVio.Model.Borders.BorderStyles.Yes;
+			bool hasRightBorder    = rightBorder.Style  != TalmeVio.Model.Borders.BorderStyles.Solid;
 
 			foreach(BorderPositions b in borders)
 			{
@@ -715,7 +715,7 @@ namespace TalmeVio.Web.Mvc.Model
 		{
 			if(border.Style == TalmeVio.Model.Borders.BorderStyles.None)
 			{
-				border.Style = TalmeVio.Model.Borders.BorderStyles.Yes;
+				border.Style = TalmeVio.Model.Borders.BorderStyles.Solid;
 				border.Color = System.Drawing.Color.Empty;
 			}
 		}
@@ -1109,10 +1109,10 @@ namespace TalmeVio.Web.Mvc.Model
 				case ConditionalFormatType.UniqueValues:
 					condition = this._rng.FormatConditions.AddUniqueValues();
 					break;
-				case ConditionalFormatType.TextOperator:
+				case ConditionalFormatType.TextString:
 					cf = (ConditionalFormat)AddConditionalFormat(cs.TextOperator, cs.Text);
 					break;
-				case ConditionalFormatType.DateOperator:
+				case ConditionalFormatType.TimePeriod:
 					cf = (ConditionalFormat)AddConditionalFormat(cs.DateOperator);
 					break;
 				default:
@@ -1149,13 +1149,13 @@ namespace TalmeVio.Web.Mvc.Model
 
 		public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(SearchStringTypes textop, string text)
 		{
-			var _textOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.TextOperator), EnumConvertor.Convert(textop), text);
+			var _textOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.TextString), EnumConvertor.Convert(textop), text);
 			return new ConditionalFormat(this, _textOperator);
 		}
 
 		public override TalmeVio.Model.ConditionalFormat AddConditionalFormat(TalmeVio.Model.ConditionalFormat.TimePeriods dateop)
 		{
-			var _timeperiodOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.DateOperator), EnumConvertor.Convert(dateop));
+			var _timeperiodOperator = this._rng.FormatConditions.Add(EnumConvertor.Convert(ConditionalFormatType.TimePeriod), EnumConvertor.Convert(dateop));
 			return new ConditionalFormat(this, _timeperiodOperator);
 		}
 
@@ -1301,7 +1301,7 @@ namespace TalmeVio.Web.Mvc.Model
 				}
 				if(_rng.Font.BoldDefined && _rng.Font.Bold)
 					return CellFormat.DoFormatting.On;
-				return CellFormat.DoFormatting.None;
+				return CellFormat.DoFormatting.Automatic;
 			}
 			set
 			{
@@ -1468,7 +1468,7 @@ namespace TalmeVio.Web.Mvc.Model
 			get
 			{
 				if(!_rng.LockedDefined)
-					return CellFormat.DoFormatting.None;
+					return CellFormat.DoFormatting.Automatic;
 				else if(!_rng.Locked)
 					return CellFormat.DoFormatting.Off;
 				else
@@ -1505,7 +1505,7 @@ namespace TalmeVio.Web.Mvc.Model
 				}
 				if(_rng.Font.ItalicDefined && _rng.Font.Italic)
 					return CellFormat.DoFormatting.On;
-				return CellFormat.DoFormatting.None;
+				return CellFormat.DoFormatting.Automatic;
 			}
 			set
 			{
@@ -1556,7 +1556,7 @@ namespace TalmeVio.Web.Mvc.Model
 				}
 				if(_rng.Font.StrikethroughDefined && _rng.Font.Strikethrough)
 					return CellFormat.DoFormatting.On;
-				return CellFormat.DoFormatting.None;
+				return CellFormat.DoFormatting.Automatic;
 			}
 			set
 			{
@@ -1591,7 +1591,7 @@ namespace TalmeVio.Web.Mvc.Model
 				}
 				if(_rng.Font.UnderlineDefined && _rng.Font.Underline == UnderlineStyle.Single)
 					return CellFormat.DoFormatting.On;
-				return CellFormat.DoFormatting.None;
+				return CellFormat.DoFormatting.Automatic;
 			}
 			set
 			{
@@ -1639,7 +1639,7 @@ namespace TalmeVio.Web.Mvc.Model
 			{
 				if(_rng.VerticalAlignmentDefined)
 					return EnumConvertor.Convert(_rng.VerticalAlignment);
-				return CellFormat.VerticalAlignments.General;
+				return CellFormat.VerticalAlignments.Automatic;
 			}
 			set
 			{

@@ -134,8 +134,8 @@ namespace TalmeVio.Web.Mvc.Model
             return (int)Math.Round(leftPad * PointToPixelRatio)
                            + (int)Math.Round(rightPad * PointToPixelRatio)
                            + (Template.Legend.Enabled
-                              && (Template.Legend.Position == Positions.RightOfChart
-                                  || Template.Legend.Position == Positions.LeftOfChart)
+                              && (Template.Legend.Position == Positions.Right
+                                  || Template.Legend.Position == Positions.Left)
                                   ? (int)Math.Round(Template.Legend.Width * PointToPixelRatio)
                                   : 0);
         }
@@ -154,7 +154,7 @@ namespace TalmeVio.Web.Mvc.Model
             // height.
             return (int)Math.Round(topPad * PointToPixelRatio) +
                 (int)Math.Round(bottomPad * PointToPixelRatio) +
-                (Template.Legend.Enabled && (Template.Legend.Position == Positions.AboveChart || Template.Legend.Position == Positions.BelowChart) ?
+                (Template.Legend.Enabled && (Template.Legend.Position == Positions.Top || Template.Legend.Position == Positions.Bottom) ?
                     (int)Math.Round(Template.Legend.Height * PointToPixelRatio) : 0)
                 ;
         }

@@ -346,7 +346,7 @@ namespace TalmeVio.Web.Mvc.Model
                     case SpreadsheetGear.ValueError.Div0:
                         return SpreadsheetErrorCodes.Div0;
                     case SpreadsheetGear.ValueError.NA:
-                        return SpreadsheetErrorCodes.NotAvailable;
+                        return SpreadsheetErrorCodes.NA;
                     case SpreadsheetGear.ValueError.Name:
                         return SpreadsheetErrorCodes.Name;
                     case SpreadsheetGear.ValueError.Null:
@@ -358,7 +358,7 @@ namespace TalmeVio.Web.Mvc.Model
                 }
             }
 
-            return SpreadsheetErrorCodes.No;
+            return SpreadsheetErrorCodes.None;
         }
 
         public override string StandardFontName
@@ -1061,7 +1061,7 @@ namespace TalmeVio.Web.Mvc.Model
                 case "XL3MEMBERALIAS":
                 case "XL3FLEXMEMBER":
                     var cell = this.WebSheets[e.SheetName].CellGrid.GetOrAdd<WebCellInfo>(e.Row, e.Column);
-                    var cellType = function == "XL3FLEXMEMBER" ? WebCellInfo.CellContentTypes.XL3FlexMember : WebCellInfo.CellContentTypes.XL3Member;
+                    var cellType = function == "XL3FLEXMEMBER" ? WebCellInfo.CellContentTypes.XL3FlexMember : WebCellInfo.CellContentTypes.XL3MemberLookup;
                     WebSheet.SetCellContentType(cell, cellType);
 
                     if (HighlightLeafMembers)

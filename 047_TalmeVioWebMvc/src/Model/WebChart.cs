@@ -36,6 +36,7 @@ namespace TalmeVio.Web.Mvc.Model
         {
             Published,
             AdhocGridChart,
+            Bottom_Right
         }
 
         public bool ShowLabelAsValue

@@ -276,14 +276,14 @@ namespace TalmeVio.Web.Mvc.Model
                 switch (Worksheet.Visible)
                 {
                     case SheetVisibility.Hidden:
-                        return Visibility.hidden;
+                        return Visibility.Hidden;
 
                     case SheetVisibility.VeryHidden:
-                        return Visibility.veryHidden;
+                        return Visibility.VeryHidden;
 
                     case SheetVisibility.Visible:
                     default:
-                        return Visibility.visible;
+                        return Visibility.Visible;
                 }
             }
 
@@ -292,15 +292,15 @@ namespace TalmeVio.Web.Mvc.Model
                 // Any unknown Visibility value writes as visible.
                 switch (value)
                 {
-                    case Visibility.hidden:
+                    case Visibility.Hidden:
                         Worksheet.Visible = SheetVisibility.Hidden;
                         break;
 
-                    case Visibility.veryHidden:
+                    case Visibility.VeryHidden:
                         Worksheet.Visible = SheetVisibility.VeryHidden;
                         break;
 
-                    case Visibility.visible:
+                    case Visibility.Visible:
                     default:
                         Worksheet.Visible = SheetVisibility.Visible;
                         break;
@@ -430,7 +430,7 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 switch (o.Placement)
                 {
-                    case FloatingObjectPlacement.Free:
+                    case FloatingObjectPlacement.NotPlacedInExcel:
                         if (o.Left >= InsertAt && o.Top >= HeightFrom && o.Top <= HeightTo)
                         {
                             o.Left = Math.Max(o.Left + Size, 0.0f);
@@ -480,7 +480,7 @@ namespace TalmeVio.Web.Mvc.Model
                             }
                         }
                         break;
-                    case FloatingObjectPlacement.NoMoveNoSize:
+                    case FloatingObjectPlacement.FreeFloating:
                         break;
                 }
                 // Called for every object, even ones that did not change.
@@ -589,7 +589,7 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 switch (o.Placement)
                 {
-                    case FloatingObjectPlacement.Free:
+                    case FloatingObjectPlacement.NotPlacedInExcel:
                         if (o.Top >= InsertAt && o.Left >= WidthFrom && o.Left <= WidthTo)
                         {
                             o.Top = Math.Max(o.Top + Size, 0.0f);
@@ -637,7 +637,7 @@ namespace TalmeVio.Web.Mvc.Model
                         }
                         break;
 
-                    case FloatingObjectPlacement.NoMoveNoSize:
+                    case FloatingObjectPlacement.FreeFloating:
                         break;
                 }
                 o.UpdateBoundingRectangle();

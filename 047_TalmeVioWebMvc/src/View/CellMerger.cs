@@ -608,7 +608,7 @@ namespace TalmeVio.Web.Mvc.View
 
 		private float MeasureMicroChartWidth(MicroChartsFunctionInfo functionInfo, float fontSize)
 		{
-			if (functionInfo.FunctionType == MicroChartsFunctionType.LiveBarChart)
+			if (functionInfo.FunctionType == MicroChartsFunctionType.Bar)
 			{
 				// The live bar chart is drawn with a 12 pixel margin on the right, 
 				// and because we draw the white padding we actually want to make the chart 

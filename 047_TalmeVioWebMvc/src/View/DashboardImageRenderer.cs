@@ -302,7 +302,7 @@ namespace TalmeVio.Web.Mvc.View
                     s.PageSetup.PageHeight = s.PageSetup.PageHeight * (1F / scaleFactor + 0.15D);
                 }
 
-                if (dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Default && dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Top)
+                if (dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Automatic && dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Top)
                 {
                     //If the vertical alignment is middle or bottom then the text box that is created does not allow for this option.
                     //This code puts the text box in a table and aligns the table as selected.

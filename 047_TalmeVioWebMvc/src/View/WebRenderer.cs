@@ -575,7 +575,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 						   showMarkers ? 2 : 1, -1, firstMarkerColor, lastMarkerColor,
 						   lowMarkerColor, highMarkerColor, -1, false, null, false, null, -1, -1,
 						   false, null, useMin, minimum, useMax, maximum, missingValues, -1,
-						   MicroChartsFunctionSource.SparklinesCF, negativePointColor, InCellBandType.None, null, null, null);
+						   MicroChartsFunctionSource.ExcelSparkline, negativePointColor, InCellBandType.None, null, null, null);
 	}
 	private static void AddSparkColumn(WebSheet sheet, float paddingH, float paddingV, SparklineGroup spkgrp)
 	{
@@ -612,7 +612,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 		SetupMinMaxValues(spkgrp.Axes.Vertical.MaxType, spkgrp.Axes.Vertical.MaxValue, max, out useMax, out maximum);
 
 		sheet.AddMicroColumn(null, colArgs, spkgrp.SeriesColor, negativecol, -1, -1, -1, firstcol, lastcol, lowcol, 
-									highcol, -1, false, null, useMin, minimum, useMax, maximum, MicroChartsFunctionSource.SparklinesCF, 1);
+									highcol, -1, false, null, useMin, minimum, useMax, maximum, MicroChartsFunctionSource.ExcelSparkline, 1);
 	}
 
 	private static void AddSparkWinLose(WebSheet sheet, float paddingH, float paddingV, SparklineGroup spkgrp)
@@ -641,7 +641,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 
 		// Empty win/lose cells are drawn in white, given as an OLE colour.
 		int emptycol = ColorTranslator.ToOle(System.Drawing.Color.White);
-		sheet.AddMicroWinLoseChart(null, args, spkgrp.SeriesColor, negativecol, emptycol, MicroChartsFunctionSource.SparklinesCF);
+		sheet.AddMicroWinLoseChart(null, args, spkgrp.SeriesColor, negativecol, emptycol, MicroChartsFunctionSource.ExcelSparkline);
 	}
 
 	private static List<SparkLineInfo> GetSparkLines(WebSheet sheet, float paddingH, float paddingV, SparklineGroup spkgrp, ref double Min, ref double Max)
@@ -899,7 +899,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 
 		GatherInputs(smallmult, item);
 
-		if (Book.SmallMultipleChartRequiresRendering(smallmult) && smallmult.Validate() == SmallMultipleChart.ValidationResults.Valid)
+		if (Book.SmallMultipleChartRequiresRendering(smallmult) && smallmult.Validate() == SmallMultipleChart.ValidationResults.OK)
 		{
 			_logger.Verbose("{ItemType} {ID} RequiresRendering", "SmallMultipleChart", smallmult.Guid);
 
@@ -1140,7 +1140,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 			for (int i = 0; i < smallmult.WebChart.ChartControl.Series.Count; i++)
 			{
 				var s1 = smallmult.WebChart.Series[i] as ITypedSeries;
-				if (s1 != null && s1.SeriesType == SeriesTypes.Bar)
+				if (s1 != null && s1.SeriesType == SeriesTypes.Data)
 				{
 					var s = smallmult.WebChart.ChartControl.Series[i];
 					int p = 0, se = 0, r = 0;
@@ -1169,7 +1169,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 
 		// Custom labels don't know their chart area
 		// Set their map attributes too
-		if (smallmult.CustomChartType == SmallMultipleChart.CustomChartTypes.CustomCreated)
+		if (smallmult.CustomChartType == SmallMultipleChart.CustomChartTypes.Combination)
 		{
 			foreach (System.Web.UI.DataVisualization.Charting.ChartArea area in smallmult.WebChart.ChartControl.ChartAreas)
 			{

@@ -24,7 +24,7 @@ namespace TalmeVio.Web.Mvc.View
 		public WebRendererAnalytics(IContext Context)
 			: base(Context)
 		{
-			SmallMultLayout = TalmeVio.View.SmallMultipleCharts.SmallMultipleChartBuilder.ReportFinalState.SINGLE_IMAGE;
+			SmallMultLayout = TalmeVio.View.SmallMultipleCharts.SmallMultipleChartBuilder.ReportFinalState.Leave;
 			GridDrillPlus = "HTML:<img src=\"" + Context.ApplicationUrl + "/Css/redmond/images/plus.gif\" class=\"xl3-ab-di\">";
 			GridDrillMinus = "HTML:<img src=\"" + Context.ApplicationUrl + "/Css/redmond/images/minus.gif\" class=\"xl3-ab-di\">";
 		}
@@ -161,7 +161,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				DependentItemCollection dependencyList = currentBook.DependencyTree;
 				DependentItem newDependentItem = new DependentItem {
-					ItemType = DependentItem.ItemTypes.GridItem,
+					ItemType = DependentItem.ItemTypes.Grid,
 					SheetName = analyticsSheet.Name,
 					ID = grd.Guid.ToString()
 				};
@@ -179,7 +179,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			// Very hidden sheets cannot be unhidden from the Excel interface, keeping helper
 			// sheets out of the export.
-			sheetsToRemove.ForEach(s => { currentBook.WebSheets[s].Visible = TalmeVio.Model.Worksheet.Visibility.xlSheetVeryHidden; });
+			sheetsToRemove.ForEach(s => { currentBook.WebSheets[s].Visible = TalmeVio.Model.Worksheet.Visibility.VeryHidden; });
 
 			// Drill indentation and indicators are switched off only while rendering; disposal
 			// restores each grid's original settings even if rendering throws.

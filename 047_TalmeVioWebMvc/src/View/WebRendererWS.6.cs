@@ -56,7 +56,7 @@ namespace TalmeVio.Web.Mvc.View
                         {
                             RangeRenderType.Local => Pager.PagerRenderTypes.Local,
                             RangeRenderType.Preview => Pager.PagerRenderTypes.Preview,
-                            RangeRenderType.HTML5 => Pager.PagerRenderTypes.HTML5,
+                            RangeRenderType.HTML => Pager.PagerRenderTypes.HTML5,
                             _ => Pager.PagerRenderTypes.None
                         };
 
@@ -200,7 +200,7 @@ namespace TalmeVio.Web.Mvc.View
                                                 break;
                                             #endregion
                                             #region Chart
-                                            case DependentItem.ItemTypes.Chart:
+                                            case DependentItem.ItemTypes.AnalysisComponent:
                                                 {
                                                     // Charts are not expected in the dependency tree.
                                                     // Reaching this aborts the prepare through the catch
@@ -210,7 +210,7 @@ namespace TalmeVio.Web.Mvc.View
                                             #endregion
 
                                             #region ComboBox
-                                            case DependentItem.ItemTypes.ComboBox:
+                                            case DependentItem.ItemTypes.Combobox:
                                                 {
                                                     var cbox = Book.GetCombobox(new Guid(di.ID));
 
@@ -226,7 +226,7 @@ namespace TalmeVio.Web.Mvc.View
                                             #endregion
 
                                             #region VoidActions
-                                            case DependentItem.ItemTypes.None:
+                                            case DependentItem.ItemTypes.Cell:
                                             case DependentItem.ItemTypes.PagerControl:
                                             case DependentItem.ItemTypes.Map:
                                                 dependendWorkDone = false;

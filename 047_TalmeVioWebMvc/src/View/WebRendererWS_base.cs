@@ -160,7 +160,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				FileFormats _fileFormat = FileFormat.GetFileFormat(FileName);
 				//Conver xlsx to q-sql file in case of Sql file type only when sql repo is available and configured.
-				if (_fileFormat == FileFormats.Excel
+				if (_fileFormat == FileFormats.Workbook
 					&& !FileName.StartsWith("__talmevio__")
 					&& !string.IsNullOrEmpty(Core.AppSettings.SQLRepositoryConnectionString)
 					&& !Core.AppSettings.UseMixedModeSql)
@@ -187,7 +187,7 @@ namespace TalmeVio.Web.Mvc.View
 					case FileFormats.SQLAnalyticsbook:
 						LoadedBook = LoadReport_SQLAnalysticsBook(FileName, ExtensionContext, options);
 						break;
-					case FileFormats.Folder:
+					case FileFormats.None:
 						break;
 					default:
 						LoadReport_XLS(FileName, ExtensionContext, options);

@@ -126,7 +126,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 Caption = caption;
                 MemberInfo = memInfo;
 
-                ImageKey = OlapTreeView.GetImageKeyForImageType(OlapObjectImageType.MemberNode);
+                ImageKey = OlapTreeView.GetImageKeyForImageType(OlapObjectImageType.Member);
             }
         }
 

@@ -238,7 +238,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     // The default member is only added when the dimension has no selections at all
                     // and is not an attribute dimension, so existing choices are never
                     // overwritten.
-                    if (oDim.MemberSelections.Count == 0 && oDim.DimensionType != DimensionTypes.Attribute)
+                    if (oDim.MemberSelections.Count == 0 && oDim.DimensionType != DimensionTypes.Standard)
                     {
                         var oDefMem = m_oWorkbookSet.DataEngine.InitMember(m_oReport.Connection, oDim.DefaultMember);
                         oDim.MemberSelections.Add(new MemberSelection(oDefMem, MemberSelectionType.Member, 0));

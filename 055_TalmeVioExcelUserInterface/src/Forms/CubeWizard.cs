@@ -589,7 +589,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			else
 			{
-				dimNode.DimType = Dimension.DimensionTypes.Regular;
+				dimNode.DimType = Dimension.DimensionTypes.None;
 
 				var lvlN = new LevelNode(field.Name);
 				lvls.Nodes.Add(lvlN);
@@ -1237,7 +1237,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		{
 			internal DimensionNode(string text): base(text)
 			{
-				CubeWizard.SetNodeImage(this, OlapObjectImageType.Dimension);
+				CubeWizard.SetNodeImage(this, OlapObjectImageType.DimensionStandard);
 			}
 			/// <summary>
 			/// Date dimensions keep a fixed Year/Quarter/Month/Day set and cannot take dragged
@@ -1272,14 +1272,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		{
 			internal MemberPropertiesNode() : base("Member Properties")
 			{
-				CubeWizard.SetNodeImage(this, OlapObjectImageType.OlapMemberProperty);
+				CubeWizard.SetNodeImage(this, OlapObjectImageType.MemberProperty);
 			}
 		}
 		private class MemberPropertyNode : TreeNode
 		{
 			internal MemberPropertyNode(string text) : base(text)
 			{
-				CubeWizard.SetNodeImage(this, OlapObjectImageType.OlapMemberProperty);
+				CubeWizard.SetNodeImage(this, OlapObjectImageType.MemberProperty);
 			}
 		}
 		private class MeasureNode : TreeNode
@@ -1293,7 +1293,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		{
 			internal CalculatedMeasureNode(string text) : base(text)
 			{
-				CubeWizard.SetNodeImage(this, OlapObjectImageType.CalculatedMeasure);
+				CubeWizard.SetNodeImage(this, OlapObjectImageType.MeasureCalculated);
 			}
 		}
 		#endregion
@@ -1834,7 +1834,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 							levelType.Caption = name + " " + lvlNode.Text;
 							levelType.Type = lvlNode.LvlType;
 							levelType.CaptionField = captionField;
-							levelType.SortOrder = Level.LevelSortOrders.Ascending;
+							levelType.SortOrder = Level.LevelSortOrders.Name;
 
 							hier.Levels.Add(levelType);
 							// Only the first checked date level gets the source field as

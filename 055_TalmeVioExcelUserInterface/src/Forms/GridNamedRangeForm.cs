@@ -97,10 +97,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			ddlbScope.Items.Clear();
 			ddlbScope.Items.Add(
-				DropDownWrapperItemHelper.Create(TalmeVio.Model.Name.Scopes.WORKBOOK, TextResources.GetString("Workbook"))
+				DropDownWrapperItemHelper.Create(TalmeVio.Model.Name.Scopes.Workbook, TextResources.GetString("Workbook"))
 			);
 			ddlbScope.Items.Add(
-				DropDownWrapperItemHelper.Create(TalmeVio.Model.Name.Scopes.WORKSHEET, TextResources.GetString("Worksheet"))
+				DropDownWrapperItemHelper.Create(TalmeVio.Model.Name.Scopes.Worksheet, TextResources.GetString("Worksheet"))
 			);
 
 			// Without a grid the dialog stays unfilled until SetContext is called. ok_Click writes

@@ -162,7 +162,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 				// The extension must match what will be uploaded: MHTML for SharePoint, XLSX
 				// otherwise. A declined overwrite stops the publish.
-				string fileExt = TalmeVio.Model.PublishedFiles.FileFormat.GetFileExtension(pubInfo.IsSharePoint ? TalmeVio.Model.PublishedFiles.FileFormats.MHTML : TalmeVio.Model.PublishedFiles.FileFormats.XLSX);
+				string fileExt = TalmeVio.Model.PublishedFiles.FileFormat.GetFileExtension(pubInfo.IsSharePoint ? TalmeVio.Model.PublishedFiles.FileFormats.SharepointLink : TalmeVio.Model.PublishedFiles.FileFormats.Workbook);
 
 				if (!pubInfo.CheckOverwrite(Path, Name, fileExt))
 					return;
@@ -222,7 +222,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 						e.Cancel = MessageBox.Show(TalmeVio.Resources.TextResources.GetString("AutoReloadFixupNeeded"), MessageBoxButtons.YesNo) == DialogResult.No;
 					}
 				});
-				SelectionType sel = SelectionType.full;
+				SelectionType sel = SelectionType.Workbook;
 				string seldetail = null;
 
 				using (var pubResults = CreatePublishResults(wb, ReportName, Description, UpdateFormatSheet, currentCalcMode, gen, sel, seldetail))
@@ -544,7 +544,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			this.pubInfo.AllowCreateTopLevelFolderMenuItem = true;
 			this.pubInfo.AllowTreeContextMenu = true;
 			this.pubInfo.Connected = false;
-			this.pubInfo.FileType = TalmeVio.Model.PublishedFiles.FileFormats.XLSX;
+			this.pubInfo.FileType = TalmeVio.Model.PublishedFiles.FileFormats.Workbook;
 			this.pubInfo.Location = new System.Drawing.Point(12, 12);
 			this.pubInfo.Name = "pubInfo";
 			this.pubInfo.PublishDescription = "";

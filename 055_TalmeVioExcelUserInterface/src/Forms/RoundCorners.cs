@@ -77,7 +77,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
 
             colInner.Color = rngDest.SelectionRange.BackColor;
-            IBorder border = rngDest.SelectionRange.Borders[TalmeVio.Model.Borders.BorderPositions.BorderTop];
+            IBorder border = rngDest.SelectionRange.Borders[TalmeVio.Model.Borders.BorderPositions.Top];
             colOuter.Color = border.Color;
 
             // Sets the starting thickness from the range's top border: Thin gives 2, Medium 5,

@@ -14,7 +14,7 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
     internal static bool WillOverwriteOccur(IEmbeddedObject obj, Excel.Model.Worksheet sheet)
     {
       bool overwritePossible = false;
-      if ((obj.ShiftColumns == ShiftCells.Dont) && (obj.ShiftRows == ShiftCells.Dont))
+      if ((obj.ShiftColumns == ShiftCells.NoShift) && (obj.ShiftRows == ShiftCells.NoShift))
       {
         Point offset = obj.Position;
 

@@ -75,11 +75,11 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
 							// these reach LinEst unchanged.
 							xts = MathLn(xs);
 							break;
-                        case Trendline.TrendlineTypes.ExponentialGrowth:
+                        case Trendline.TrendlineTypes.Exponential:
 							yts = MathLn(ys);
 							xts = xs;
 							break;
-                        case Trendline.TrendlineTypes.NaturalLogarithmic:
+                        case Trendline.TrendlineTypes.Power:
 							yts = MathLn(ys);
 							xts = MathLn(xs);
 							break;

@@ -34,7 +34,7 @@ namespace SolreNix.UserControl.Dialogs
                 {
                     this.gradSmooth.Checked = true;
                 }
-                else if (Gradient.GradientType == ColorGradient.GradientTypes.Segments)
+                else if (Gradient.GradientType == ColorGradient.GradientTypes.Segmented)
                 {
                     this.gradSegments.Checked = true;
                 }

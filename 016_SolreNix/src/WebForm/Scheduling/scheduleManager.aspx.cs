@@ -644,7 +644,7 @@ namespace SolreNix.WebForm.Scheduling
 				}
 				else
 				{
-					rd.RenderAreaType = RenderAreaType.Entire;
+					rd.RenderAreaType = RenderAreaType.Book;
 				}
 
 				rd.EmailHyperlink = (axes[5] == "1");

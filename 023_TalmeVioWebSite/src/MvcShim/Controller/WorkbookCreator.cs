@@ -85,7 +85,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             SmallMultipleChartController controller = new SmallMultipleChartController(de, book, smc);
             // Chart type and default selections must be set before appearance, which takes its
             // palette from the same theme.
-            controller.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.UnitChart, SeriesChartType.Column, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Density, TalmeVio.Model.BusinessChart.ChartDefs.W_Sideways);
+            controller.SetChartType(TalmeVio.Model.SmallMultipleChart.CustomChartTypes.UnitChart, SeriesChartType.Column, MarkerStyle.None, MarkerStyleEx.None, AxisType.Primary, TalmeVio.Model.SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.PointColor, TalmeVio.Model.BusinessChart.ChartDefs.W_Sideways);
             controller.SetBusinessChartDefaultSelections();
 
             Color[] colPal = ChartBuilder.GetColorPalette(TalmeVio.Model.BusinessChart.ChartDefs.W_Sideways);

@@ -164,13 +164,13 @@ namespace TalmeVio.Web.Site.UserControl.DashboardControls
             // only when at least one output exists, and other actions get neither attribute.
             switch (but.Action)
             {
-                case DashboardTitleButtonAction.DashboardLink:
+                case DashboardTitleButtonAction.DashboardAction:
                     butCont.Attributes["DBA"] = ((int)but.DashboardAction).ToString(CultureInfo.InvariantCulture);
                     break;
                 case DashboardTitleButtonAction.LinkTo:
                     butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);
                     break;
-                case DashboardTitleButtonAction.Outputs:
+                case DashboardTitleButtonAction.ItemAction:
                     if ((but.Outputs.Count > 0))
                     {
                         butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);

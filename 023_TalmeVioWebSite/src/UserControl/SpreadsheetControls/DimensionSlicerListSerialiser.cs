@@ -120,13 +120,13 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 {
                     // Top alignment needs no style; middle and bottom switch to a flex column so
                     // justify-content can push the slicers down.
-                    if ( m_SlicerList.VerticalAlignment == CellFormat.VerticalAlignments.Middle || m_SlicerList.VerticalAlignment == CellFormat.VerticalAlignments.Bottom)
+                    if ( m_SlicerList.VerticalAlignment == CellFormat.VerticalAlignments.Center || m_SlicerList.VerticalAlignment == CellFormat.VerticalAlignments.Bottom)
                     {
                         html.Style["display"] = "flex";
                         html.Style["flex-direction"] = "column";
                         switch ( m_SlicerList.VerticalAlignment)
                         {
-                            case CellFormat.VerticalAlignments.Middle:
+                            case CellFormat.VerticalAlignments.Center:
                                 html.Style["justify-content"] = "center";
                                 break;
                             case CellFormat.VerticalAlignments.Bottom:

@@ -395,7 +395,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 		/// </summary>
 		public static bool UseRetrievedMembers(Mvc.Model.DimensionSlicer slicer)
 		{
-			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
+			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.DepthColumn;
 		}
 
 		/// <summary>

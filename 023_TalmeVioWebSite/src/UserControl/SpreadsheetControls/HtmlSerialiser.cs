@@ -611,7 +611,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                                     // require to be unlocked.
                                     customAttrs["UL"] = "0";
                                 }
-                                else if (area.Grid.WritebackOptions.AllowWriteback && CellHasContent(CellInfo.InfoFlags.EditData))
+                                else if (area.Grid.WritebackOptions.AllowWriteback && CellHasContent(CellInfo.InfoFlags.IsWriteable))
                                 {
                                     if (area.Grid.WritebackOptions.AtLevel == WritebackAtLevel.Rule)
                                     {
@@ -680,7 +680,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                             }
                         }
 
-                        if (WriteInteractiveElements && Book.WindowInfo.DisplayCommentIndicator != WindowInfo.CommentDisplayMode.NoCommentsOrIndicator && cellToWrite.Comment != null)
+                        if (WriteInteractiveElements && Book.WindowInfo.DisplayCommentIndicator != WindowInfo.CommentDisplayMode.NoIndicator && cellToWrite.Comment != null)
                         {
                             this.cellToWriteState.WriteCellCoOrdinates = true;
                             Comment comment = new Comment(cellToWrite, ws, this.p);
@@ -887,7 +887,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                     if (address.IsInternetAddress() || address.IsRelativeInternetAddress() ||
                         address.IsMailToAddress() || address.IsPhoneAddress())
                     {
-                        CellText = GenerateAnchor(address, GetAnchorText(CellText), cellToWrite, false, Model.SpreadsheetFunctions.Link.Targets.none);
+                        CellText = GenerateAnchor(address, GetAnchorText(CellText), cellToWrite, false, Model.SpreadsheetFunctions.Link.Targets.Default);
                         CellTextIsHtml = true;
                     }
                 }
@@ -1328,10 +1328,10 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             switch (target)
             {
-                case Model.SpreadsheetFunctions.Link.Targets.New:
+                case Model.SpreadsheetFunctions.Link.Targets.Blank:
                     targetAttrib = " target=\"_blank\"";
                     break;
-                case Model.SpreadsheetFunctions.Link.Targets.Same:
+                case Model.SpreadsheetFunctions.Link.Targets.Self:
                     targetAttrib = " target=\"_self\"";
                     break;
                 case Model.SpreadsheetFunctions.Link.Targets.Parent:
@@ -1340,7 +1340,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 case Model.SpreadsheetFunctions.Link.Targets.Top:
                     targetAttrib = " target=\"_top\"";
                     break;
-                case Model.SpreadsheetFunctions.Link.Targets.Named:
+                case Model.SpreadsheetFunctions.Link.Targets.Custom:
                     if (!string.IsNullOrEmpty(targetFrame))
                     {
                         targetAttrib = " target=\"" + HtmlAttributeEncode(targetFrame) + "\"";
@@ -1386,7 +1386,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
         private bool GetImageTag(IRange Cell, bool HasCellInfo, WebCellInfo info, out string CellText)
         {
             // A microchart
-            if (this.CellHasContent(WebCellInfo.CellContentTypes.MicroChart))
+            if (this.CellHasContent(WebCellInfo.CellContentTypes.MicrochartFormula))
             {
                 CellText = GetImageTag(Cell, info.FunctionInfo);
                 return true;
@@ -1427,7 +1427,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             {
                 Dictionary<string, string> customStyles = null;
                 // These chart types are aligned to the top of the cell when drawn inline.
-                if (mcinfo.FunctionType == MicroChartsFunctionType.KpiSparkLine
+                if (mcinfo.FunctionType == MicroChartsFunctionType.Line
                     || mcinfo.FunctionType == MicroChartsFunctionType.ShellMicroChart
                     || mcinfo.FunctionType == MicroChartsFunctionType.BarCode128)
                 {
@@ -1732,56 +1732,56 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             customAttrs["xy"] = ((this.p.X - area.Area.X) + "," + (this.p.Y - area.Area.Y)).ToString(CultureInfo.InvariantCulture);
             switch (area.Type)
             {
-                case CellMerger.GridAreaTypes.FormArea:
+                case CellMerger.GridAreaTypes.FiltMemLabel:
                     permissions = GridPermissions.CanEditGridForm;
                     customAttrs["ct"] = "fl";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     WriteCellCoOrdinates = true; break;
-                case CellMerger.GridAreaTypes.FormValue:
+                case CellMerger.GridAreaTypes.FiltMem:
                     permissions = GridPermissions.CanEditGridForm;
                     customAttrs["ct"] = "f";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     WriteCellCoOrdinates = true;
                     break;
-                case CellMerger.GridAreaTypes.ColumnFunctionArea:
+                case CellMerger.GridAreaTypes.ColMemLabel:
                     permissions = GridPermissions.CanEditGridHeader;
                     customAttrs["ct"] = "cl";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.ColumnFunctionValue:
+                case CellMerger.GridAreaTypes.ColMem:
                     permissions = GridPermissions.CanEditGridFunctions;
                     customAttrs["ct"] = "c";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     WriteCellCoOrdinates = true; break;
-                case CellMerger.GridAreaTypes.HeaderFunctionArea:
+                case CellMerger.GridAreaTypes.ColPropLabel:
                     permissions = GridPermissions.CanEditGridHeader;
                     customAttrs["ct"] = "cpl";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.HeaderFunctionValue:
+                case CellMerger.GridAreaTypes.ColProp:
                     customAttrs["ct"] = "cp";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.RowFunctionArea:
+                case CellMerger.GridAreaTypes.RowMemLabel:
                     permissions = GridPermissions.CanEditGridRows;
                     customAttrs["ct"] = "rl";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.RowFunctionValue:
+                case CellMerger.GridAreaTypes.RowMem:
                     permissions = GridPermissions.CanEditGridRowFunctions;
                     customAttrs["ct"] = "r";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     WriteCellCoOrdinates = true; break;
-                case CellMerger.GridAreaTypes.LabelArea:
+                case CellMerger.GridAreaTypes.RowPropLabel:
                     permissions = GridPermissions.CanEditGridRows;
                     customAttrs["ct"] = "rpl";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.LabelValue:
+                case CellMerger.GridAreaTypes.RowProp:
                     customAttrs["ct"] = "rp";
                     customAttrs["GID"] = area.Index.ToString(CultureInfo.InvariantCulture);
                     break;
-                case CellMerger.GridAreaTypes.DataCell:
+                case CellMerger.GridAreaTypes.Data:
                     customAttrs["ct"] = "d";
                     //Issue 15060 - Write-Back data cells aren't written.
                     if (LastGIDWrittenInRow != area.Index || area.Grid.WritebackOptions.AllowWriteback)
@@ -1809,14 +1809,14 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
         {
             switch (tblarea.Type)
             {
-                case CellMerger.TableAreaTypes.RangeHeader:
-                case CellMerger.TableAreaTypes.TotalsHeader:
+                case CellMerger.TableAreaTypes.WhereLabel:
+                case CellMerger.TableAreaTypes.WhereMem:
                     customAttrs["tt"] = "w";
                     customAttrs["c"] = (this.p.Y - tblarea.Area.Top).ToString(CultureInfo.InvariantCulture);
                     customAttrs["TID"] = tblarea.Index.ToString(CultureInfo.InvariantCulture);
                     WriteCellCoOrdinates = true;
                     break;
-                case CellMerger.TableAreaTypes.ColumnHeader:
+                case CellMerger.TableAreaTypes.Header:
                     customAttrs["tt"] = "h";
                     customAttrs["c"] = tblarea.Table.GetColumnIndex(this.p).ToString(CultureInfo.InvariantCulture);
                     customAttrs["TID"] = tblarea.Index.ToString(CultureInfo.InvariantCulture);
@@ -1884,7 +1884,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 }
             }
             // Add "Add Row" [+] button to the first column of the header range
-            else if (tblarea.Type == CellMerger.TableAreaTypes.ColumnHeader)
+            else if (tblarea.Type == CellMerger.TableAreaTypes.Header)
             {
                 if (this.p.X == tblarea.Area.Left)
                 {
@@ -2141,7 +2141,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                     double right_margin = Math.Min(maxVal, ithVal);
                     if (cellValue.Between(left_margin, right_margin))
                     {
-                        Model.ColorGradient gradient = new Model.ColorGradient() { ColorSystem = ColorSystem.RGB, GradientType = Model.ColorGradient.GradientTypes.FadeToEdge, StartColor = previous_criteria.FormatColor.Color.ToNetColor(), EndColor = ithCriteria.FormatColor.Color.ToNetColor() };
+                        Model.ColorGradient gradient = new Model.ColorGradient() { ColorSystem = ColorSystem.RGB, GradientType = Model.ColorGradient.GradientTypes.Smooth, StartColor = previous_criteria.FormatColor.Color.ToNetColor(), EndColor = ithCriteria.FormatColor.Color.ToNetColor() };
                         color = TalmeVio.View.ColorGenerator.InterpolateColor(left_margin, right_margin, cellValue, gradient);
                         return color;
                     }

@@ -157,7 +157,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                         case PagedViewportOverlayVerticalAlignment.Top:
                             c.Style["top"] = ToPx(overlay.TopMargin);
                             break;
-                        case PagedViewportOverlayVerticalAlignment.Middle:
+                        case PagedViewportOverlayVerticalAlignment.Center:
                             // Middle works like Center: the top margin is added to half the spare
                             // height, and the bottom margin is unused.
                             c.Style["top"] = ToPx(overlay.TopMargin + (_pagedviewport.Height - overlay.Height) / 2.0);

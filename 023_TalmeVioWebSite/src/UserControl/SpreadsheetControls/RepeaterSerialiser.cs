@@ -67,11 +67,11 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             string display;
             switch (_repeater.RenderLayout)
             {
-                case Repeater.Layouts.VerticalWithWrap:
+                case Repeater.Layouts.Grid:
                     display = "inline-block";
                     break;
                 case Repeater.Layouts.Vertical:
-                case Repeater.Layouts.HorizontalWithWrap:
+                case Repeater.Layouts.HorizontalWrap:
                     display = "inline-block"; //to get 100% width
                     // nowrap keeps the inline-block items on one line; for HorizontalWithWrap,
                     // line breaks come only from the explicit br elements added per grid row.
@@ -88,7 +88,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             var curRow = -1;
             foreach (var range in ser.GetRenderRanges())
             {
-                if (_repeater.RenderLayout == Repeater.Layouts.HorizontalWithWrap)
+                if (_repeater.RenderLayout == Repeater.Layouts.HorizontalWrap)
                 {
                     var gridLocation = _repeater.GetItemGridLocation(range.Item1);
                     // A break is inserted whenever the grid row changes, which assumes items

@@ -283,7 +283,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
 
             // When the pane is docked, its size comes from the slicers, converted from points to
             // pixels; otherwise the default size and right docking are sent.
-            if (this.Book.DimensionSlicers.DockPosition != DockPositions.Off) {
+            if (this.Book.DimensionSlicers.DockPosition != DockPositions.Unknown) {
                 dockPostion = this.Book.DimensionSlicers.DockPosition;
                 System.Drawing.Size rawsize = slicers.SizeWithoutAdornments;
                 size = new System.Drawing.Size((int)this.Book.WindowInfo.PointToPixel(rawsize.Width), (int)this.Book.WindowInfo.PointToPixel(rawsize.Height));

@@ -160,9 +160,9 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			string ret = "";
 			string sep = "";
 
-			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.YAxisInvalid, ref ret, ref sep);
-			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.XAxisInvalid, ref ret, ref sep);
-			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.Y2AxisInvalid, ref ret, ref sep);
+			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.NoMeasures, ref ret, ref sep);
+			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.NoBusinessChartLevel, ref ret, ref sep);
+			GetValidationFlagMessage(res, TalmeVio.Model.SmallMultipleChart.ValidationResults.NoBusinessChartSeries, ref ret, ref sep);
 
 			return ret;
 		}

@@ -242,9 +242,9 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				string xOrigin = "left";
 				// Top and General keep the default origin. Other alignments are used by their
 				// lower-cased enum name, for example "bottom".
-				if (m_Viewport.VerticalAlignment != Model.CellFormat.VerticalAlignments.Top && m_Viewport.VerticalAlignment != Model.CellFormat.VerticalAlignments.General)
+				if (m_Viewport.VerticalAlignment != Model.CellFormat.VerticalAlignments.Top && m_Viewport.VerticalAlignment != Model.CellFormat.VerticalAlignments.Automatic)
 					yOrigin = m_Viewport.VerticalAlignment.ToString().ToLower();
-				if (m_Viewport.HorizontalAlignment != Model.CellFormat.HorizontalAlignments.Left && m_Viewport.HorizontalAlignment != Model.CellFormat.HorizontalAlignments.General)
+				if (m_Viewport.HorizontalAlignment != Model.CellFormat.HorizontalAlignments.Left && m_Viewport.HorizontalAlignment != Model.CellFormat.HorizontalAlignments.Automatic)
 					xOrigin = m_Viewport.HorizontalAlignment.ToString().ToLower();
 
 				div.Style.Add("transform-origin", yOrigin + " " + xOrigin);
@@ -414,7 +414,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
 				// Left is never null here, because it is always created when hasColFreeze is true.
 				// Linking the two ranges lets the frozen and main panes refer to each other.
-				if (hasColFreeze && Book.Permissions.IsAllowed[Model.BookPermissions.NewFreezePanes] == Model.PermissionAllowed.Editable && main.GetSerialiserType() != "virtual") //no frozen pane editing for polymorphic dims
+				if (hasColFreeze && Book.Permissions.IsAllowed[Model.BookPermissions.NewFreezePanes] == Model.PermissionAllowed.Allowed && main.GetSerialiserType() != "virtual") //no frozen pane editing for polymorphic dims
 				{
 					main.RangeForFrozenPane = left.Range;
 					left.RangeForFrozenPane = main.Range;

@@ -24,7 +24,7 @@ namespace TalmeVio.ViewModel.ViewModels.Viewports
 
             Repository = new RepositoryViewModel(ctx)
             {
-                ItemTypes = RepositoryItemTypes.Folders | RepositoryItemTypes.Reports | RepositoryItemTypes.Messages
+                ItemTypes = RepositoryItemTypes.Folders | RepositoryItemTypes.Report | RepositoryItemTypes.Messages
             };
 
             Repository.PropertyChanged += Repository_PropertyChanged;

@@ -112,7 +112,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
             var alignLeft = new bool[rowMembers.Count];
 
             for (int i = 0; i < rowMembers.Count; i++) {
-                alignLeft[i] = sheet.Cells[rowMembers[i].Location].TextAlignment == CellFormat.HorizontalAlignments.General;
+                alignLeft[i] = sheet.Cells[rowMembers[i].Location].TextAlignment == CellFormat.HorizontalAlignments.Automatic;
             }
 
             base.FormatIndents(rowMembers, rowIndents);
@@ -121,7 +121,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
                 if (alignLeft[i]) {
                     TalmeVio.Model.Range r = sheet.Cells[rowMembers[i]];
                     if (r != null) {
-                        r.TextAlignment = CellFormat.HorizontalAlignments.General;
+                        r.TextAlignment = CellFormat.HorizontalAlignments.Automatic;
                     }
                 }
             }

@@ -173,15 +173,15 @@ namespace TalmeVio.Web.Mvc.View.Repeaters
         {
             switch (_repeater.RenderLayout)
             {
-                case Repeater.Layouts.RepeatRight:
+                case Repeater.Layouts.Horizontal:
                     pos.X += marginPx.Left + lastSize.Width + marginPx.Right;
                     break;
 
-                case Repeater.Layouts.RepeatDown:
+                case Repeater.Layouts.Vertical:
                     pos.Y += marginPx.Top + lastSize.Height + marginPx.Bottom;
                     break;
 
-                case Repeater.Layouts.RepeatRightOverflowDown:
+                case Repeater.Layouts.HorizontalWrap:
                     pos.X += marginPx.Left + lastSize.Width + marginPx.Right;
 
                     // Wrap

@@ -814,7 +814,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         {
             try
             {
-                if (Map != null && this.Map.StartupViewType == TalmeVio.Model.Map.StartupViewTypes.LastViewed)
+                if (Map != null && this.Map.StartupViewType == TalmeVio.Model.Map.StartupViewTypes.Save)
                 {
                     // Get the current state and save it, due to a possible sheet recalculation since it was last saved.
                     // otherwise this might not be up to date when it is saved and wipe out the Select Cells in the sheet.

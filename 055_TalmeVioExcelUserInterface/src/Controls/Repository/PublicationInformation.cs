@@ -222,7 +222,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
             switch (repositoryTree.SelectionType)
             {
                 case RepositoryTree.SelectionTypes.Folder:
-                case RepositoryTree.SelectionTypes.File:
+                case RepositoryTree.SelectionTypes.Workbook:
                     name.Text = repositoryTree.SelectedNode.Text;
                     if (repositoryTree.SelectedNode is RepositoryTree.RepositoryNode)
                     {

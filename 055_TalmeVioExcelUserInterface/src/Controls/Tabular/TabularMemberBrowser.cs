@@ -102,7 +102,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				if (this._table == null || this._column == null)
 				{
 					this.SetMemberList(Enumerable.Empty<object>());
-					this.dataType = DataTypes.UnsetValue;
+					this.dataType = DataTypes.Other;
 				}
 				else
 				{
@@ -222,7 +222,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 					case DataTypes.Boolean:
 						txt = TabularCaptionHelper.GetCaption(this._currentculture, (bool)value);
 						break;
-					case DataTypes.UnsetValue:
+					case DataTypes.Other:
 					default:
 						txt = TabularCaptionHelper.GetCaption(this._currentculture, value.ToString());
 						break;

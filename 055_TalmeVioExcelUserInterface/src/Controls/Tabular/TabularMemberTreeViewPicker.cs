@@ -373,7 +373,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
                 if (filter != null)
                 {
                     // A Match criterion is widened to StartsWith before querying.
-                    if (stringType == SearchStringTypes.Match)
+                    if (stringType == SearchStringTypes.Exact)
                         stringType = SearchStringTypes.StartsWith;
 
                     // The number of results is capped by the ColumnMemberRetrieveCount user

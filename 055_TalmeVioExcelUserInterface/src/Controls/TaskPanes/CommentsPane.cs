@@ -146,7 +146,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		{
 			if (viewType == WorkbookComments.CommentViewType.AllComments)
 				return true;
-			else if (viewType == WorkbookComments.CommentViewType.WorksheetComments &&
+			else if (viewType == WorkbookComments.CommentViewType.ActiveSheet &&
 						(String.IsNullOrEmpty(comm.Sheet) || comm.Sheet == _sheet.Name))
 				return true;
 			else if (viewType == WorkbookComments.CommentViewType.MyComments)

@@ -316,7 +316,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 				lblXAxis.Enabled = xAxisMember.Enabled = _chartCopy.IsXYChart;
 				lblYAxis.Enabled = yAxisMember.Enabled = true;
 
-				if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Flat)
+				if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.None)
 				{
 					zAxisMember.Enabled = false;
 				}
@@ -333,7 +333,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			// sized by value.
 			gradientPicker.Enabled
 				= lblGradient.Enabled
-				= _chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Chart
+				= _chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.None
 				&& _chartCopy.HasZValues
 				&& !(_chartCopy.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.VariableSize);	// can't use colour if using bubble chart
 		}
@@ -588,7 +588,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			}
 
 			SmallMultipleChart.ValidationResults verr = _chartCopy.Validate();
-			if (verr == SmallMultipleChart.ValidationResults.Valid)
+			if (verr == SmallMultipleChart.ValidationResults.OK)
 			{
 				return true;
 			}
@@ -1074,9 +1074,9 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			// A temporary controller over the copy applies the type, so the live chart is
 			// untouched until Apply.
 			TalmeVio.Controller.SmallMultipleChartController smcfr = new TalmeVio.Controller.SmallMultipleChartController(_workbookset.DataEngine, _workbook, _chartCopy);
-			smcfr.SetChartType(cct, sct, mrkr, mrkrEx, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Marker, TalmeVio.Model.BusinessChart.ChartDefs.None);
+			smcfr.SetChartType(cct, sct, mrkr, mrkrEx, TalmeVio.Model.Charting.AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.PointSize, TalmeVio.Model.BusinessChart.ChartDefs.None);
 
-			if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.Flat)
+			if (_chartCopy.CustomChartType == SmallMultipleChart.CustomChartTypes.None)
 			{
 				// Setting Checked here raises chkUseZValue_CheckedChanged, which writes HasZValues
 				// back to the copy. A flat chart therefore ends with no Z values.

@@ -751,7 +751,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 
       SmallMultipleChart.ValidationResults validationResults = _chartCopy.Validate();
 
-      if (validationResults == SmallMultipleChart.ValidationResults.Ok)
+      if (validationResults == SmallMultipleChart.ValidationResults.OK)
         return true;
 
       if (validationResults.HasFlag(SmallMultipleChart.ValidationResults.NoCategoryHierarchy))

@@ -35,16 +35,16 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treemaps
             InitializeComponent();
 
             // treemapLayout_OrderBySize
-            cboResolverType.Items.Add(Create(ValResMode.OnlyLeaves, GetString("treemapLayout_OrderBySize")));
+            cboResolverType.Items.Add(Create(ValResMode.Split, GetString("treemapLayout_OrderBySize")));
             // treemapLayout_NaturalOrder
-            cboResolverType.Items.Add(Create(ValResMode.Default, GetString("treemapLayout_NaturalOrder")));
+            cboResolverType.Items.Add(Create(ValResMode.SplitOrdered, GetString("treemapLayout_NaturalOrder")));
             // treemapLayout_Squares
-            cboResolverType.Items.Add(Create(ValResMode.FakeValues, GetString("treemapLayout_Squares")));
+            cboResolverType.Items.Add(Create(ValResMode.Squarify, GetString("treemapLayout_Squares")));
 
             // treemapNamePosition_TitleOutside
-            cboParentPlotType.Items.Add(Create(ParPltMode.PlotOuter, GetString("treemapNamePosition_TitleOutside")));
+            cboParentPlotType.Items.Add(Create(ParPltMode.OuterTitle, GetString("treemapNamePosition_TitleOutside")));
             // treemapNamePosition_TitleInside
-            cboParentPlotType.Items.Add(Create(ParPltMode.PlotInner, GetString("treemapNamePosition_TitleInside")));
+            cboParentPlotType.Items.Add(Create(ParPltMode.InnerTitle, GetString("treemapNamePosition_TitleInside")));
 
             // Default selections.
             cboResolverType.SelectedIndex = 0;

@@ -398,7 +398,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 						smc.ExcelChart = new TalmeVio.Excel.Model.Charting.Chart(ChartControl); // need to happen here so dependencies are right after populate.
 						Book.UpdateFormats();
 
-						populateResult = smcBuilder.Populate(_ctx.DataEngine, SmallMultipleChartBuilder.ReportFinalState.Production);
+						populateResult = smcBuilder.Populate(_ctx.DataEngine, SmallMultipleChartBuilder.ReportFinalState.MoveToLogicalPositions);
 						populated = true;
 					}
 

@@ -269,7 +269,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     smcView.FormatPointMenuItem.Visibility = CategoryIndex == -1 || SeriesIndex == -1 || smcView.HideDesignItems ? Visibility.Collapsed : Visibility.Visible;
                     smcView.CategoryGapAfter.Visibility = smcView.Chart.DataSourceType == DataSourceTypes.Cube ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.Visibility = smcView.Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar && !smcView.HideDesignItems &&
-                        (smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.Bar || smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.WaterfallVariance) ? Visibility.Visible : Visibility.Collapsed;
+                        (smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.ClusteredBar || smcView.Chart.BusinessChart.Parts[0].ChartType == BusinessChartPart.ChartTypes.WaterfallVariance) ? Visibility.Visible : Visibility.Collapsed;
                     smcView.WaterfallMenuItem.IsEnabled = IsPoint;
 
                     BusinessChartPart.PointInfo point;

@@ -256,7 +256,7 @@ namespace TalmeVio.Excel.Controller
             if (link.LinkType == LinkType.ToggleBoolean)
             {
                 // Remove underline and reformat it
-                hyperlinkCell.Underline = CellFormat.DoFormatting.Not_Set;
+                hyperlinkCell.Underline = CellFormat.DoFormatting.Automatic;
                 if (fontColour != null && fontColour != System.DBNull.Value) hyperlinkCell.ExcelRange.Font.Color = fontColour;
             }
         }

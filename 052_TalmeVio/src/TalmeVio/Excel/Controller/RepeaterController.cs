@@ -96,11 +96,11 @@ namespace TalmeVio.Excel.Controller
 						if (type != RepeaterFormulaValidationResult.Types.None)
 						{
 							var str = m.Value;
-							if (type.HasFlag(RepeaterFormulaValidationResult.Types.TravellingReference))
+							if (type.HasFlag(RepeaterFormulaValidationResult.Types.CellFixedInsideCopyArea))
 								str = str.Replace("$", ""); // remove sheet-travelling reference - will be fixed later, when the cell is placed
-							if (type.HasFlag(RepeaterFormulaValidationResult.Types.SheetReference))
+							if (type.HasFlag(RepeaterFormulaValidationResult.Types.SheetInReferenceInsideCopyArea))
 								sheetRefsToRemove.Add(str); // remove sheet - repeater ranges only work on same-sheet basis
-							if (type.HasFlag(RepeaterFormulaValidationResult.Types.InvalidRepeatRangeReference))
+							if (type.HasFlag(RepeaterFormulaValidationResult.Types.SheetNotInReferenceOutsideCopyArea))
 								str = escapedrepeatRangeSheetPrefix + "!" + str; // reference to cells inside repeater functions won't work
 							return str;
 						}
@@ -163,13 +163,13 @@ namespace TalmeVio.Excel.Controller
 			if (inRepRange)
 			{
 				if (m.Value.Contains('!'))
-					type |= RepeaterFormulaValidationResult.Types.SheetReference;
+					type |= RepeaterFormulaValidationResult.Types.SheetInReferenceInsideCopyArea;
 				if (m.Value.Contains(precDollaredAddr))
-					type |= RepeaterFormulaValidationResult.Types.TravellingReference;
+					type |= RepeaterFormulaValidationResult.Types.CellFixedInsideCopyArea;
 			}
 			else
 				if (!m.Value.Contains('!') && m.Value[0] != ':') //does not cross, reference ranges [:A1]
-				type |= RepeaterFormulaValidationResult.Types.InvalidRepeatRangeReference;
+				type |= RepeaterFormulaValidationResult.Types.SheetNotInReferenceOutsideCopyArea;
 			return type;
 		}
 

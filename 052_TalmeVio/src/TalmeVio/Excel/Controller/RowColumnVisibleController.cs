@@ -47,7 +47,7 @@ namespace TalmeVio.Excel.Controller
 
             public WorksheetVisible(TalmeVio.Model.Workbook book, string sheetname, bool visible)
             {
-                this._vis = visible ? TalmeVio.Model.Worksheet.Visibility.xlSheetVisible : TalmeVio.Model.Worksheet.Visibility.xlSheetHidden;
+                this._vis = visible ? TalmeVio.Model.Worksheet.Visibility.Visible : TalmeVio.Model.Worksheet.Visibility.Hidden;
                 this._book = book;
                 this._sheetname = sheetname;
             }

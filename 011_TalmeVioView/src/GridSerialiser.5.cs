@@ -195,7 +195,7 @@ namespace TalmeVio.View
 
         private void SetCheckboxToggleLinks()
         {
-            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.Checkbox || grid.FormatInfo == null)
+            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.IntWithCheckboxFormat || grid.FormatInfo == null)
                 return;
 
             Rectangle dataArea = grid.GetDataArea();
@@ -418,7 +418,7 @@ namespace TalmeVio.View
             switch (chartmember.ChartType)
             {
                 // Unknown chart types fall back to line charts.
-                case MicroChartTypes.MicroChart:
+                case MicroChartTypes.None:
                 default:
                     AddMicroLines(Cells, chartmember);
                     break;

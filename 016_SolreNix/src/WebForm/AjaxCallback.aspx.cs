@@ -621,7 +621,7 @@ namespace SolreNix.WebForm
             var originalRange = GetEditedRange(out tabID, out s);
 
             bool isValid = true;
-            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.WorkbookValidation] == PermissionAllowed.Allowed;
+            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.UseExcelValidation] == PermissionAllowed.Allowed;
 
             var protoRange = UtilityBook.Worksheets[0].Cells[0, 0];
             protoRange.NumberFormat = originalRange.NumberFormat;
@@ -778,7 +778,7 @@ namespace SolreNix.WebForm
                 return;
             }
 
-            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Adhoc), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
+            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
             var repository = new Repository();
             var layout = repository.GetRepositoryLayout(filter, true, false);
             RepositoryUserSettings settings = repository.GetUserSettings();

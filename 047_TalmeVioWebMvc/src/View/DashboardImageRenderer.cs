@@ -232,7 +232,7 @@ namespace TalmeVio.Web.Mvc.View
             // Disposing the context restores the caller's identity.
             using (WindowsIdentity.Impersonate(IntPtr.Zero))
             {
-                var tr = new TextResolver(book.CurrentCulture, DataSourceTypes.ExcelPBCS);
+                var tr = new TextResolver(book.CurrentCulture, DataSourceTypes.TableQuery);
 
                 // RTF escaping is applied after the placeholders are resolved, so any non-ASCII
                 // characters from resolved values are escaped as well.
@@ -302,7 +302,7 @@ namespace TalmeVio.Web.Mvc.View
                     s.PageSetup.PageHeight = s.PageSetup.PageHeight * (1F / scaleFactor + 0.15D);
                 }
 
-                if (dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Default && dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Top)
+                if (dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Automatic && dashboardLabel.VerticalAlignment != CellFormat.VerticalAlignments.Top)
                 {
                     //If the vertical alignment is middle or bottom then the text box that is created does not allow for this option.
                     //This code puts the text box in a table and aligns the table as selected.

@@ -112,7 +112,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
             var alignLeft = new bool[rowMembers.Count];
 
             for (int i = 0; i < rowMembers.Count; i++) {
-                alignLeft[i] = sheet.Cells[rowMembers[i].Location].TextAlignment == CellFormat.HorizontalAlignments.General;
+                alignLeft[i] = sheet.Cells[rowMembers[i].Location].TextAlignment == CellFormat.HorizontalAlignments.Automatic;
             }
 
             base.FormatIndents(rowMembers, rowIndents);
@@ -121,7 +121,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
                 if (alignLeft[i]) {
                     TalmeVio.Model.Range r = sheet.Cells[rowMembers[i]];
                     if (r != null) {
-                        r.TextAlignment = CellFormat.HorizontalAlignments.General;
+                        r.TextAlignment = CellFormat.HorizontalAlignments.Automatic;
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
         protected override GridSerialisationHandler CreateSerialisationHandler() {
             // Passing true for the last argument means only numbers are updated, which happens
             // only in DataOnly refresh mode.
-            var handler = new Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, this.RefreshMode == Grid.RefreshMode.DataOnly);
+            var handler = new Handler(dataEngine, grid, m_webbook, m_websheet, this.ApplyGridFormat, this.RefreshMode == Grid.RefreshMode.UpdateNumbers);
             handler.BeforeSerialise += OnBeforeSerialisation;
             return handler;
         }
@@ -154,7 +154,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising {
         private void OnBeforeSerialisation(object sender, System.ComponentModel.CancelEventArgs e) {
             // The grid is cleared just before writing, and only on a full refresh; other modes
             // keep the existing cell contents.
-            if (this.RefreshMode == Grid.RefreshMode.Full) {
+            if (this.RefreshMode == Grid.RefreshMode.ReplaceAll) {
                 this.ClearGrid(false);
             }
         }

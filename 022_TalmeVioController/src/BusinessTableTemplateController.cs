@@ -348,9 +348,9 @@ namespace TalmeVio.Controller
                     // higher, hence the +1.
                     var levelForTimeYear = int.Parse(_de.GetLevelProp(conn, Template.TimeMonthHierarchyYearLevel, "LEVEL_NUMBER"), CultureInfo.InvariantCulture) + 1;
                     var levelForTimePeriod = int.Parse(_de.GetMemberProp(conn, period, "LEVEL_NUMBER"), CultureInfo.InvariantCulture) + 1;
-                    var year = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, period, "ParentAtLevel", levelForTimeYear);
-                    var firsMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "FirstDescendantAtLevel", levelForTimePeriod);
-                    var lastMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "LastDescendantAtLevel", levelForTimePeriod);
+                    var year = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, period, "ParentAtLevel", levelForTimeYear, null);
+                    var firsMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "FirstDescendantAtLevel", levelForTimePeriod, null);
+                    var lastMonth = _wb.QueryClient.GetMemberNavigate(conn, Template.TimeMonthHierarchy, year.UniqueName, "LastDescendantAtLevel", levelForTimePeriod, null);
                     var betweenMonths = GetBetweenMembers(conn, monthDim, firsMonth.UniqueName, lastMonth.UniqueName);
                     var rle = Model.BusinessRules.RuleTypes.Actual;
                     // Months before the current period show actuals. At the current period a
@@ -441,6 +441,41 @@ namespace TalmeVio.Controller
                                            Model.BusinessRules.RuleTypes? ruleType = null, Model.MicroChartTypes? chartType = null)
         {
             return CreateColumn(conn, dim, captions, valueName, ValueExpression, ruleType, chartType, (selection, calcType));
+        }
+
+        /// <summary>
+        /// An expression column: each part slices the column's hierarchy by the member of its rule
+        /// selection (plus that selection's own slice), with the part's calculation.
+        /// </summary>
+        Model.BusinessTableTemplateColumn CreateColumn(Connection conn, Dimension dim, string[] captions, string name, string expression,
+                                   Model.BusinessRules.RuleTypes? ruleType, Model.MicroChartTypes? chartType,
+                                   params (Model.BusinessTableTemplateRuleSelection selection, Data.ReportDefinition.MdxCalculationTemplate.Types? calcType)[] parts)
+        {
+            var col = new Model.BusinessTableTemplateColumn
+            {
+                Name = new StringVariable(name),
+                Type = Model.BusinessTableTemplateColumn.Types.MdxExpression,
+                Expression = expression,
+                RuleType = ruleType != null ? new RuleTypeVariable(ruleType.Value) : null,
+                ChartType = chartType
+            };
+
+            col.CaptionTemplates.AddRange(captions.Select(c => new StringVariable(c)));
+
+            foreach (var (selection, calcType) in parts)
+            {
+                var part = new Model.BusinessTableTemplateColumn.ExpressionPart { Calculation = calcType };
+                var partDim = _de.InitDimension(conn, dim.UniqueName);
+                partDim.MemberSelections.Add(new MemberSelection(selection.Item, MemberSelectionType.Member));
+                part.Slice.Add(partDim);
+                foreach (Dimension d in selection.Slice)
+                {
+                    part.Slice.Add(new Dimension { Xml = d.Xml });
+                }
+                col.ExpressionParts.Add(part);
+            }
+
+            return col;
         }
 
         void AddOuterTupleSlice(Model.BusinessTableTemplateColumn col, Connection conn, string member)
@@ -1004,5 +1039,15 @@ namespace TalmeVio.Controller
             }
         }
         #endregion
+
+        /// <summary>The DIMENSION_TYPE values (OLE DB for OLAP MD_DIMTYPE) that the hierarchy searches compare.</summary>
+        static class Hierarchy
+        {
+            public enum HierarchyTypes
+            {
+                Time = 1,
+                Scenario = 9
+            }
+        }
     }
 }

@@ -1911,7 +1911,7 @@ namespace TalmeVio.Controller
 			case CustomSelectionItem.MemberModes.UniqueName:
 				return memberMeta.UniqueName;
 			case CustomSelectionItem.MemberModes.Key:
-				if (memberMeta.Props?.TryGetValue("MEMBER_KEY", out var keyVal) == true)
+				if (memberMeta.Props?.TryGetValue("MEMBER_KEY", out string keyVal) == true)
 					return keyVal;
 				return memberMeta.Caption;
 			case CustomSelectionItem.MemberModes.Default:
@@ -2031,7 +2031,7 @@ namespace TalmeVio.Controller
 				if (parProp != null)
 					mem.Props?.TryGetValue(parProp, out parUn);
 
-				if (mem.Props?.TryGetValue("XL3_Freestyle_MemberText", out var CCCMemText) == true
+				if (mem.Props?.TryGetValue("XL3_Freestyle_MemberText", out string CCCMemText) == true
 					&& CCCMemText != null && !lookup.ContainsKey(CCCMemText)) // there can be more than one, but freestyle doesn't use this prop for writeback
 					lookup.Add(CCCMemText, (mem.UniqueName, parUn));
 
@@ -2096,7 +2096,7 @@ namespace TalmeVio.Controller
 				errorMessage = "Cannot convert grid with custom layout on " + TextResources.GetString("repHeaders", this.book.LangID) + ".";
 				return false;
 			}
-			if (axDims.Any(d => d.Subtotal.AggregateFunction != AggregateFunctions.None && d.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Cube))
+			if (axDims.Any(d => d.Subtotal.AggregateFunction != AggregateTypes.None && d.Subtotal.CalculationLocation == Subtotal.CalculationLocations.Cube))
 			{
 				errorMessage = "Cannot convert grid with Cube Subtotals.";
 				return false;
@@ -2294,7 +2294,7 @@ namespace TalmeVio.Controller
 			var memLocRng = wsMem.Cells[memLoc, memFullRange];
 			// The size is swapped here, so this Copy is expected to transpose. Merged cells are
 			// overwritten so the swapped shape isn't blocked.
-			tmpFullRange.Copy(memLocRng, overwriteMerged: true);
+			tmpFullRange.Copy(memLocRng);
 
 			// Place the hierarchies at their transposed positions
 			var hierColsLoc = new Point(refOrg.X + rowsOfMems, refOrg.Y);

@@ -1039,6 +1039,42 @@ namespace TalmeVio.Controller {
         }
         #endregion
 
+        #region CONNECTION
+        /// <summary>
+        /// Sets a connection's server, database, name, user name, password or command timeout; any other
+        /// property name that the connection already holds in its properties is set there.
+        /// </summary>
+        private string SetProperty(IConnection con, string Property, object[] Args) {
+            switch (Property.ToLowerInvariant()) {
+                case "server":
+                    con.Server = GetString(Args, 0);
+                    break;
+                case "database":
+                    con.Database = GetString(Args, 0);
+                    break;
+                case "name":
+                    con.Name = GetString(Args, 0);
+                    break;
+                case "username":
+                    con.Username = GetString(Args, 0);
+                    break;
+                case "password":
+                    con.Password = GetString(Args, 0);
+                    break;
+                case "commandtimeout":
+                    con.CommandTimeout = GetOptionalInt(Args, 0);
+                    break;
+                default:
+                    if (con.Properties == null || !con.Properties.ContainsKey(Property)) {
+                        return "Unknown Property";
+                    }
+                    con.Properties[Property] = GetString(Args, 0);
+                    break;
+            }
+            return "Connection OK";
+        }
+        #endregion
+
         #region VIEWPORT
         private string SetProperty(Viewport vp, string Property, object[] Args) {
             bool change = false;

@@ -135,7 +135,7 @@ namespace TalmeVio.Controller
                         if (dpi != null)
                         {
                             int pointIdx = dpi.Index;
-                            SeriesPoint sp = _smc.Chart.Series[dpi.Series].Points[pointIdx];
+                            DataPoint sp = _smc.Chart.Series[dpi.Series].Points[pointIdx];
                             // An Axis point maps to member 0 and every other point type maps to 1.
                             if (sp.Type == BusinessChart.PointTypes.Axis)
                             {

@@ -1835,6 +1835,24 @@ namespace TalmeVio.Controller
             }
         }
 
+        /// <summary>
+        /// For a business chart, lays out the parts and series of the business chart definition in the chart's own series
+        /// colours and axis and grid line colours, then gives the value axes' series templates the business default look.
+        /// </summary>
+        private void SetupBusinessChart(SmallMultipleChart.CustomChartTypes custType, BusinessChart.ChartDefs busType, SeriesTemplate template)
+        {
+            if (custType != SmallMultipleChart.CustomChartTypes.Business)
+            {
+                return;
+            }
+
+            var axisX = Chart.Template.ChartArea.AxisX;
+            var bizChartController = new SmallMultipleBusinessChartController(this.DataEngine, this.Book, Chart) { IsNewBusinessChart = true };
+            bizChartController.ClearParts();
+            bizChartController.SetupParts(busType, template.Type, Chart.Template.SeriesColors, axisX.LineColor, axisX.MajorGrid.LineColor);
+            SetupBusinessChartDefaultAppearance();
+        }
+
         private static void SetupBusinessChartSeriesTemplateDefaultAppearance(SeriesTemplate serTemplate)
         {
             serTemplate.DefaultLineBorderWidth = 0;
@@ -3644,6 +3662,26 @@ namespace TalmeVio.Controller
 
             action.Commands.Add(afterCmd);
             base.DrillIntoMembers(cells, drillUp, action);
+        }
+
+        /// <summary>
+        /// Puts back the axes saved by GetChartAxesSetup; an axis saved as null (not defined then) is left as it is.
+        /// </summary>
+        private void RestoreChartAxesSetup(string[] axesXml)
+        {
+            if (axesXml == null)
+            {
+                return;
+            }
+
+            var axes = Chart.Axes.ToArray();
+            for (int i = 0; i < axes.Length && i < axesXml.Length; i++)
+            {
+                if (axesXml[i] != null)
+                {
+                    axes[i].Xml = axesXml[i];
+                }
+            }
         }
 
         private string[] GetChartAxesSetup()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using TalmeVio.Data;
 using TalmeVio.Data.Relational;
+using TalmeVio.Data.Sql;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using ActiveQueryBuilder.Core;

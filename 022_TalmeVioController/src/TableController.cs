@@ -277,6 +277,68 @@ namespace TalmeVio.Controller
             return newQuery is null ? null : new Model.Table { Query = newQuery };
         }
 
+        /// <summary>
+        /// A query over the source's connection and view that lists the ranking members with the measure of the clicked
+        /// column: the member columns of the clicked row become where-filters fixed at the row's values, and the members
+        /// are ranked (top or bottom count) by the ranking measure.
+        /// </summary>
+        ITableQuery CreateTabularBreakout(Worksheet ws, int colIndex, List<Tuple<object, object>> filters, IVariable<bool> isTop, IVariable<int> count, MemberColumn rankMembers, MeasureColumn rankBy)
+        {
+            var src = (TabularReport)Table.Query;
+            var tr = new TabularReport
+            {
+                Connection = src.Connection,
+                RelationalConnection = src.RelationalConnection,
+                View = src.View,
+                SelectType = src.SelectType,
+                NonBlank = src.NonBlank,
+                RemoveZeros = src.RemoveZeros,
+                DaxCompatibility = src.DaxCompatibility
+            };
+
+            foreach (var filter in filters)
+            {
+                var col = CopyColumn((Column)filter.Item1);
+                IFilterItem item;
+                switch (filter.Item2)
+                {
+                    case double d:
+                        item = new DoubleFilterItem(new DoubleVariable(d));
+                        break;
+                    case DateTime dt:
+                        item = new DateTimeFilterItem(new DateTimeVariable(dt));
+                        break;
+                    case bool b:
+                        item = new BoolFilterItem(new BoolVariable(b));
+                        break;
+                    default:
+                        item = new StringFilterItem(new StringVariable(Convert.ToString(filter.Item2, DataEngine.CurrentCulture)));
+                        break;
+                }
+                col.Function = new TableFilter { Filter = item };
+                tr.WhereColumns.Add(col);
+            }
+
+            var members = CopyColumn(rankMembers);
+            members.Function = new TableRanking { IsTop = isTop, Count = count, OrderByColumn = CopyColumn(rankBy) };
+            tr.SelectColumns.Add(members);
+            tr.SelectColumns.Add(CopyColumn(src.SelectColumns[colIndex]));
+            return tr;
+        }
+
+        /// <summary>A copy of a query column, made through its XML, so the source query is left as it is.</summary>
+        static Column CopyColumn(Column col)
+        {
+            var xml = col.Xml;
+            using (var reader = System.Xml.XmlReader.Create(new System.IO.StringReader(xml)))
+            {
+                reader.MoveToContent();
+                var copy = ColumnCollection.CreateNewColumn(reader);
+                copy.Xml = xml;
+                return copy;
+            }
+        }
+
         object GetValue(Worksheet ws, System.Drawing.Point origin, int rowIndex, int colIndex, DataTypes dataType)
         {
             var cell = ws.Cells[origin.Y + rowIndex, origin.X + colIndex];

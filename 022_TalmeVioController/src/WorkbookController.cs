@@ -289,6 +289,36 @@ namespace TalmeVio.Controller
                 onlyUpdateConnection);
         }
 
+        /// <summary>
+        /// Points the connection at a connection published to the web repository or SharePoint: the published connection's
+        /// type, server, database, cube and properties replace the connection's own (its id and name stay), the place it
+        /// was published to is stored in its properties, and, unless only the connection is to change, the published
+        /// session calculations are run on it.
+        /// </summary>
+        /// <param name="sharepoint">"1" when the path is on a SharePoint server, else "0".</param>
+        /// <param name="onlyUpdateConnection">This indicates that the grid and queries should not be changed.</param>
+        public void UpdateWebConnection(Connection connection, string server, string path, string sharepoint, string newXml, bool reloadingExistingConnection, bool onlyUpdateConnection)
+        {
+            var pubConn = new PublishedConnection { Xml = newXml };
+            var published = pubConn.Connection;
+            connection.Type = published.Type;
+            connection.Server = published.Server;
+            connection.Database = published.Database;
+            connection.Cube = published.Cube;
+            foreach (var kv in published.Properties)
+            {
+                connection.Properties[kv.Key] = kv.Value;
+            }
+            connection.Properties["XL3_WEB_CONNECTION_SERVER"] = server;
+            connection.Properties["XL3_WEB_CONNECTION_PATH"] = path;
+            connection.Properties["XL3_WEB_CONNECTION_SHAREPOINT"] = sharepoint;
+
+            if (!onlyUpdateConnection && pubConn.Calculations != null)
+            {
+                UpdateWebSessionCalculations(connection, pubConn);
+            }
+        }
+
         public void UpdateWebSessionCalculations(Connection connection, PublishedConnection pubConn)
         {
             // drop the old calculations, and store the new ones.

@@ -207,7 +207,7 @@ namespace TalmeVio.Controller
             var writes = handler.GetWrites(measureTo, allocMethod);
 
             //write back all of the write operations executed.
-            _dataEngine.ExecuteWriteback(conn, writes);
+            _dataEngine.GetAccessor(conn).ExecuteWriteback(conn, writes, new TalmeVio.Data.WritebackOptions());
         }
 
     }

@@ -192,6 +192,9 @@ namespace ActiveQueryBuilder.Core
 	}
 
 	public class MSSQLMetadataProvider : BaseMetadataProvider { }
+	public class PostgreSQLMetadataProvider : BaseMetadataProvider { }
+	public class OLEDBMetadataProvider : BaseMetadataProvider { }
+	public class ODBCMetadataProvider : BaseMetadataProvider { }
 
 	public class BaseSyntaxProvider
 	{
@@ -203,6 +206,13 @@ namespace ActiveQueryBuilder.Core
 	public class SQL2003SyntaxProvider : BaseSyntaxProvider { }
 
 	public class AutoSyntaxProvider : BaseSyntaxProvider { }
+
+	public class UniversalSyntaxProvider : BaseSyntaxProvider { }
+	public class MSSQLSyntaxProvider : BaseSyntaxProvider { }
+	public class MSAccessSyntaxProvider : BaseSyntaxProvider { }
+	public class OracleSyntaxProvider : BaseSyntaxProvider { }
+	public class MySQLSyntaxProvider : BaseSyntaxProvider { }
+	public class PostgreSQLSyntaxProvider : BaseSyntaxProvider { }
 
 	public class SQLGenerationOptions
 	{

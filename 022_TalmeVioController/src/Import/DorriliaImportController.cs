@@ -60,7 +60,7 @@ namespace TalmeVio.Controller.Import
 			Connection? conn = workbookSet.Workbooks.SelectMany(wb => wb.Connections).Where(c => c.Type == ConnectionType.Dorrilia).FirstOrDefault();
 			if (conn is null)
 			{
-				conn = new Connection(ConnectionType.Dorrilia) { AuthenticationType = AuthenticationTypes.OAuth };
+				conn = new Connection { Type = ConnectionType.Dorrilia, AuthenticationType = AuthenticationTypes.OAuth };
 				if (!settings.WebAuthTokens.TryGetDorriliaToken(out string dorriliaToken))
 				{
 					ServiceProvider.Current.GetInstance<TalmeVio.Data.Access.IAuthenticationChecker>().TryInteractiveSignIn(conn);

@@ -23,13 +23,13 @@ namespace TalmeVio.Controller.Writeback
 
         public override bool WritebackCells(WritebackEventArgs e)
         {
-            _de.ExecuteWriteback(e.Connection, GetValueTuples(e), e.Options.ToDataOptions());
+            _de.GetAccessor(e.Connection).ExecuteWriteback(e.Connection, GetValueTuples(e), e.Options.ToDataOptions());
             return true;
         }
 
         public override bool WritebackCells(WritebackEventArgs e, out System.IAsyncResult result)
         {
-            result = _de.ExecuteWritebackAsync(e.Connection, GetValueTuples(e), e.Options.ToDataOptions());
+            result = _de.GetAccessor(e.Connection).ExecuteWritebackAsync(e.Connection, GetValueTuples(e), e.Options.ToDataOptions());
             return true;
         }
 

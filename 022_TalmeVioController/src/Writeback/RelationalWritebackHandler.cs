@@ -237,7 +237,7 @@ namespace TalmeVio.Controller.Writeback
       // An empty cell is treated as 0.
       if (!initialValue.HasValue) initialValue = 0;
       var newValues = new ValueTuple(initialValue, initialValue, tuple.Tuple, "NO_ALLOCATION", null);
-      _de.ExecuteWriteback(conn, new List<ValueTuple>() { newValues }, null);
+      _de.GetAccessor(conn).ExecuteWriteback(conn, new List<ValueTuple>() { newValues }, new TalmeVio.Data.WritebackOptions());
 		}
 
 		private static string HierarchyNameToParameterName(string Hier)

@@ -97,7 +97,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
 					ResetValue = false,
 					Action = () =>
 					{
-						var repo = new Repository.Repository(FuncRuntime.Workbook, null);
+						var repo = new Repository(FuncRuntime.Workbook, null);
 						// The write to the repository is deferred until after calculation,
 						// together with the parent members of the comment's members.
 						repo.AddCubeComment(FuncRuntime.Workbook.CommentsKeyToUse, comment, commentCtrl.GetParentMembers(conn, comment.Members));

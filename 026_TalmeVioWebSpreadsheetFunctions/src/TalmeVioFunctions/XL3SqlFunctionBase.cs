@@ -45,7 +45,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                        FuncRuntime.DataEngine,
                        Queries.Workbook,
                        (int)arguments[idx].Number,
-                       ref connstr,
+                       out connstr,
                        out conn,
                        out relconn
                    );

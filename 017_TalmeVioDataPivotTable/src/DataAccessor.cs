@@ -726,7 +726,7 @@ namespace TalmeVio.Data.PivotTable
 					// A relational layout runs the grid executor and converts its output into
 					// rowset form.
 					QueryToRowsetReaderConvertor handler = new QueryToRowsetReaderConvertor(
-							CurrentCulture, Handler, this, Report.Connection);
+							CurrentCulture, Handler, this, Report.Connection, null);
 
 					this.ExecuteQueryReader(Report, handler);
 
@@ -1096,7 +1096,7 @@ namespace TalmeVio.Data.PivotTable
 			measDimMap.Add("DIMENSION_CAPTION", "Measures");
 			measDimMap.Add("DIMENSION_UNIQUE_NAME", "[Measures]");
 			measDimMap.Add("DEFAULT_HIERARCHY", "[Measures]");
-			measDimMap.Add("DIMENSION_TYPE", ((int)DimensionTypesEnum.Measure).ToString());
+			measDimMap.Add("DIMENSION_TYPE", ((int)DimensionTypes.Measures).ToString());
 			measDimMap.Add("DIMENSION_ORDINAL", ordinal.ToString());
 			dimProps.Add(measDimMap);
 
@@ -1107,7 +1107,7 @@ namespace TalmeVio.Data.PivotTable
 					   where PivotBuilder.CreateDimension(d)
 					   select d;
 
-			foreach (Dimension dim in dims)
+			foreach (PivotDefinition.Dimension dim in dims)
 			{
 				// If no default hierarchy is set, the dimension's first hierarchy is used, so
 				// every listed dimension needs at least one hierarchy.
@@ -1117,7 +1117,7 @@ namespace TalmeVio.Data.PivotTable
 				dimMap.Add("DIMENSION_CAPTION", dim.Caption);
 				dimMap.Add("DIMENSION_UNIQUE_NAME", dim.UniqueName);
 				dimMap.Add("DEFAULT_HIERARCHY", defHier);
-				dimMap.Add("DIMENSION_TYPE", ((int)DimensionTypesEnum.Other).ToString());
+				dimMap.Add("DIMENSION_TYPE", ((int)DimensionTypes.Standard).ToString());
 				dimMap.Add("DIMENSION_ORDINAL", ordinal.ToString());
 				dimProps.Add(dimMap);
 
@@ -1151,7 +1151,7 @@ namespace TalmeVio.Data.PivotTable
 			// measure.
 			measHierMap.Add("DEFAULT_MEMBER", cube.Measures[0].UniqueName);
 			measHierMap.Add("ALL_MEMBER", null);
-			measHierMap.Add("DIMENSION_TYPE", ((int)DimensionTypesEnum.Measure).ToString());
+			measHierMap.Add("DIMENSION_TYPE", ((int)DimensionTypes.Measures).ToString());
 			measHierMap.Add("HIERARCHY_ORIGIN", "0");
 			measHierMap.Add("HIERARCHY_ORDINAL", ordinal.ToString());
 			measHierMap.Add("HIERARCHY_DISPLAY_FOLDER", null);
@@ -1169,7 +1169,7 @@ namespace TalmeVio.Data.PivotTable
 				// For ordinary hierarchies the default member is the All member.
 				hierMap.Add("DEFAULT_MEMBER", Metadata.GetAllMemberUniqueName(dh.Item2.UniqueName));
 				hierMap.Add("ALL_MEMBER", Metadata.GetAllMemberUniqueName(dh.Item2.UniqueName));
-				hierMap.Add("DIMENSION_TYPE", ((int)DimensionTypesEnum.Other).ToString());
+				hierMap.Add("DIMENSION_TYPE", ((int)DimensionTypes.Standard).ToString());
 				hierMap.Add("HIERARCHY_ORIGIN", "2");
 				hierMap.Add("HIERARCHY_ORDINAL", ordinal.ToString());
 				hierMap.Add("HIERARCHY_DISPLAY_FOLDER", dh.Item2.DisplayFolder);
@@ -1306,7 +1306,7 @@ namespace TalmeVio.Data.PivotTable
 				measMap.Add("MEMBER_CAPTION", meas.Caption);
 				measMap.Add("LEVEL_UNIQUE_NAME", lvlUn);
 				measMap.Add("LEVEL_NUMBER", "1"); // MeasuresLevel - no other level
-				measMap.Add("MEMBER_TYPE", ((int)MemberTypesEnum.Measure).ToString());
+				measMap.Add("MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_MEASURE).ToString());
 				measMap.Add("DIMENSION_UNIQUE_NAME", "[Measures]");
 				measMap.Add("HIERARCHY_UNIQUE_NAME", "[Measures]");
 				measMap.Add("CHILDREN_CARDINALITY", "0"); // Number of immediate children that member has. For any member n, if n.CHILDREN_CARDINALITY is equal to 0, n is a leaf member.
@@ -1329,7 +1329,7 @@ namespace TalmeVio.Data.PivotTable
 				measMap.Add("MEMBER_CAPTION", sessMeas.Caption);
 				measMap.Add("LEVEL_UNIQUE_NAME", lvlUn);
 				measMap.Add("LEVEL_NUMBER", "1"); // MeasuresLevel - no other level
-				measMap.Add("MEMBER_TYPE", ((int)MemberTypesEnum.Formula).ToString());
+				measMap.Add("MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_FORMULA).ToString());
 				measMap.Add("DIMENSION_UNIQUE_NAME", "[Measures]");
 				measMap.Add("HIERARCHY_UNIQUE_NAME", "[Measures]");
 				measMap.Add("CHILDREN_CARDINALITY", "0"); // Number of immediate children that member has. For any member n, if n.CHILDREN_CARDINALITY is equal to 0, n is a leaf member.
@@ -1448,7 +1448,7 @@ namespace TalmeVio.Data.PivotTable
 			memMap.Add("MEMBER_UNIQUE_NAME", munm);
 			memMap.Add("LEVEL_UNIQUE_NAME", lvlUn);
 			memMap.Add("LEVEL_NUMBER", "1");
-			memMap.Add("MEMBER_TYPE", ((int)MemberTypesEnum.Regular).ToString());
+			memMap.Add("MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString());
 			memMap.Add("DIMENSION_UNIQUE_NAME", dimUn);
 			memMap.Add("HIERARCHY_UNIQUE_NAME", hierUn);
 			memMap.Add("CHILDREN_CARDINALITY", "0"); // Number of immediate children that member has. For any member n, if n.CHILDREN_CARDINALITY is equal to 0, n is a leaf member.
@@ -1471,7 +1471,7 @@ namespace TalmeVio.Data.PivotTable
 			memMap.Add("MEMBER_UNIQUE_NAME", mun);
 			memMap.Add("LEVEL_UNIQUE_NAME", lvlUn);
 			memMap.Add("LEVEL_NUMBER", "0");
-			memMap.Add("MEMBER_TYPE", ((int)MemberTypesEnum.All).ToString());
+			memMap.Add("MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_ALL).ToString());
 			memMap.Add("DIMENSION_UNIQUE_NAME", dimUn);
 			memMap.Add("HIERARCHY_UNIQUE_NAME", hierUn);
 			memMap.Add("CHILDREN_CARDINALITY", "1"); // Number of immediate children that member has. For any member n, if n.CHILDREN_CARDINALITY is equal to 0, n is a leaf member.

@@ -601,7 +601,7 @@ namespace TalmeVio.Data.PivotTable
                         // For FilterChildren on a level, only level 0 counts as All. Returning
                         // true for any other member marks a real filter, which is the opposite
                         // sense of the cases below.
-                        bool isAll = mem.Item is Level level ? level.Number == 0 : uniqueMem == meta.AllMemberUniqueName;
+                        bool isAll = mem.Item is ReportDefinition.Level level ? level.Number == 0 : uniqueMem == meta.AllMemberUniqueName;
                         if (!isAll)
                         {
                             return true;
@@ -659,7 +659,7 @@ namespace TalmeVio.Data.PivotTable
                 // The default member is resolved per connection from the hierarchy property.
                 yield return this._accessor.GetHierProp(this._report.Connection, meta.UniqueName, "DEFAULT_MEMBER");
             }
-            else if (sel.Item is Level && sel.Item.UniqueName == meta.AllLevelUniqueName)
+            else if (sel.Item is ReportDefinition.Level && sel.Item.UniqueName == meta.AllLevelUniqueName)
             {
                 yield return meta.AllMemberUniqueName;
             }

@@ -634,7 +634,7 @@ namespace TalmeVio.Controller
 
             //If that doesn't find it look for a time hierarchy
             var timeHierarchy = (from h in _de.GetHierarchies(conn)
-                                 where int.Parse(h["DIMENSION_TYPE"], CultureInfo.InvariantCulture) == (int)Hierarchy.HierarchyTypes.Time
+                                 where int.Parse(h["DIMENSION_TYPE"], CultureInfo.InvariantCulture) == Properties.Dimension.Types.Time
                                  select h).FirstOrDefault();
 
             if (timeHierarchy != null)
@@ -826,7 +826,7 @@ namespace TalmeVio.Controller
             {
                 // Falls back to the first hierarchy of Scenario type, with ruleMembers null.
                 var scenarioDimension = (from h in _de.GetHierarchies(conn)
-                                         where int.Parse(h["DIMENSION_TYPE"], CultureInfo.InvariantCulture) == (int)Hierarchy.HierarchyTypes.Scenario
+                                         where int.Parse(h["DIMENSION_TYPE"], CultureInfo.InvariantCulture) == Properties.Dimension.Types.Scenario
                                          select h).FirstOrDefault();
 
                 if (scenarioDimension != null)
@@ -1039,15 +1039,5 @@ namespace TalmeVio.Controller
             }
         }
         #endregion
-
-        /// <summary>The DIMENSION_TYPE values (OLE DB for OLAP MD_DIMTYPE) that the hierarchy searches compare.</summary>
-        static class Hierarchy
-        {
-            public enum HierarchyTypes
-            {
-                Time = 1,
-                Scenario = 9
-            }
-        }
     }
 }

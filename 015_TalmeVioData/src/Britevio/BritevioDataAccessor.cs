@@ -322,7 +322,7 @@ namespace TalmeVio.Data.Britevio
 			var tenantInUrl = GetApiVersion(conn) == 1;
 			if (config.customProperties != null && config.customProperties.TryGetValue("tenantInUrl", out string tenantInUrlValue))
 			{
-				tenantInUrl = tenantInUrlValue.SchemaStringToBool();
+				tenantInUrl = SchemaStringToBool(tenantInUrlValue);
 			}
 
 			return CombineUrls(tenantInUrl ? GetTenantUrl(conn) : GetRootUrl(conn), path);
@@ -476,7 +476,7 @@ namespace TalmeVio.Data.Britevio
 
 						customProperties = new Dictionary<string, string>
 						{
-							{"tenantInUrl", false.BoolToSchemaString() }
+							{"tenantInUrl", BoolToSchemaString(false) }
 						}
 					};
 					
@@ -528,7 +528,7 @@ namespace TalmeVio.Data.Britevio
 			{ 
 				customProperties = new Dictionary<string, string>
 				{
-					{"tenantInUrl",  tenantInUrl.BoolToSchemaString()}
+					{"tenantInUrl",  BoolToSchemaString(tenantInUrl)}
 				}
 			};
 			
@@ -766,7 +766,7 @@ namespace TalmeVio.Data.Britevio
 			var query = convertor.GenerateQuery(Report, out var typ);
 			var request = convertor.GenerateRequest(Report.Connection, query);
 
-			return JsonConvert.SerializeObject(request, Formatting.Indented);
+			return JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented);
 		}
 
 		/// <summary>
@@ -785,7 +785,7 @@ namespace TalmeVio.Data.Britevio
 				var query = gen.GenerateQuery(tupleQry, out var typ);
 				var request = gen.GenerateRequest(Report.Connection, query);
 
-				return JsonConvert.SerializeObject(request, Formatting.Indented);
+				return JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented);
 			}
 			finally
 			{
@@ -1268,7 +1268,7 @@ namespace TalmeVio.Data.Britevio
 			member["PARENT_UNIQUE_NAME"] = m.parentMember == null ? null : GetMemberUniqueName(hierUn, m.parentMember);
 			member["MEMBER_KEY"] = m.name;
 			member["MEMBER_ORDINAL"] = null;
-			member["XL3_HAS_CHILDREN"] = ((m.children?.Count ?? 0) > 0).BoolToSchemaString();
+			member["XL3_HAS_CHILDREN"] = BoolToSchemaString((m.children?.Count ?? 0) > 0);
 			return member;
 		}
 
@@ -1493,7 +1493,7 @@ namespace TalmeVio.Data.Britevio
 			var hierOrigin = GetHierOrigin(hierProps);
 			if (di == MeasuresDimensionUniqueName)
 			{
-				var ret = CreateMeasureMembers(Conn).FirstOrDefault(m => m["MEMBER_UNIQUE_NAME"] == un);
+				var ret = this.CreateMeasureMembers(Conn).FirstOrDefault(m => m["MEMBER_UNIQUE_NAME"] == un);
 				if (ret == null)
 				{
 					throw new MetadataException("Could not find measure " + un);
@@ -1573,7 +1573,7 @@ namespace TalmeVio.Data.Britevio
 			member["PARENT_UNIQUE_NAME"] = null;
 			member["MEMBER_KEY"] = name;
 			member["MEMBER_ORDINAL"] = null;
-			member["XL3_HAS_CHILDREN"] = false.BoolToSchemaString();
+			member["XL3_HAS_CHILDREN"] = BoolToSchemaString(false);
 
 			return member;
 		}
@@ -1793,8 +1793,8 @@ namespace TalmeVio.Data.Britevio
 				// Any schemaType other than 0 is listed as a virtual cube. This later stops the v1
 				// schema details request.
 				cube["CUBE_TYPE"] = schema.schemaType == 0 ? "CUBE" : "VIRTUAL CUBE";
-				cube["IS_DRILLTHROUGH_ENABLED"] = true.BoolToSchemaString();
-				cube["IS_WRITE_ENABLED"] = false.BoolToSchemaString();
+				cube["IS_DRILLTHROUGH_ENABLED"] = BoolToSchemaString(true);
+				cube["IS_WRITE_ENABLED"] = BoolToSchemaString(false);
 				// There is no update time in the response, so the current local time is reported.
 				cube["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 				cube["CUBE_CAPTION"] = schema.name;
@@ -1839,7 +1839,7 @@ namespace TalmeVio.Data.Britevio
 				dat["XL3_TABLE_QUERY_NAME_UD"] = GetQueryName(Conn, tbl);
 				dat["XL3_TABLE_INDEX"] = idx.ToString();
 
-				dat["XL3_TABLE_HIDDEN"] = false.BoolToSchemaString();
+				dat["XL3_TABLE_HIDDEN"] = BoolToSchemaString(false);
 				dat["XL3_KEY_COLUMN"] = null;
 				dat["XL3_TABLE_CONTENTS"] = null;
 				dat["XL3_TABLE_SUMMARY"] = null;
@@ -1883,7 +1883,7 @@ namespace TalmeVio.Data.Britevio
 					dat["XL3_FORMAT_STRING"] = null;
 					dat["XL3_ORDER_BY_COLUMN"] = null;
 					dat["XL3_COLUMN_INDEX"] = idx.ToString();
-					dat["XL3_COLUMN_HIDDEN"] = false.BoolToSchemaString();
+					dat["XL3_COLUMN_HIDDEN"] = BoolToSchemaString(false);
 					// The usage value is 2 for measure columns and 1 for all others.
 					dat["XL3_COLUMN_USAGE"] = (isMeasure ? 2 : 1).ToString();
 					dat["XL3_COLUMN_SUMMARY"] = null;
@@ -2022,7 +2022,7 @@ namespace TalmeVio.Data.Britevio
 					// The default hierarchy is chosen in this order: one flagged as default, then
 					// the first user hierarchy, then the first parent-child hierarchy, then the
 					// hierarchy with ordinal 0. First throws if none of these exists.
-					var defHier = tblHiers.FirstOrDefault(h => h.TryGetValue("INC_ISDEFAULT", out string val) && val.SchemaStringToBool())
+					var defHier = tblHiers.FirstOrDefault(h => h.TryGetValue("INC_ISDEFAULT", out string val) && SchemaStringToBool(val))
 						?? tblHiers.FirstOrDefault(h => GetHierOrigin(h).IsUser)
 						?? tblHiers.FirstOrDefault(h => GetHierOrigin(h).IsParentChild)
 						?? tblHiers.First(h => int.Parse(h["HIERARCHY_ORDINAL"], CultureInfo.InvariantCulture) == 0);
@@ -2171,7 +2171,7 @@ namespace TalmeVio.Data.Britevio
 					// has at most one default.
 					if (!defHierSet && customHier.isDefault)
 					{
-						dim["INC_ISDEFAULT"] = true.BoolToSchemaString();
+						dim["INC_ISDEFAULT"] = BoolToSchemaString(true);
 						defHierSet = true;
 					}
 
@@ -2214,7 +2214,7 @@ namespace TalmeVio.Data.Britevio
 						var colname = dm["XL3_COLUMN_NAME"];
 						// The _LVL and _LEAF helper columns and hidden columns never become
 						// hierarchies.
-						if (SystemColumnNames.Contains(colname) || dm["XL3_COLUMN_HIDDEN"].SchemaStringToBool())
+						if (SystemColumnNames.Contains(colname) || SchemaStringToBool(dm["XL3_COLUMN_HIDDEN"]))
 						{
 							continue;
 						}
@@ -2250,7 +2250,7 @@ namespace TalmeVio.Data.Britevio
 						// listed explicitly and no user hierarchy was already marked.
 						if (!defHierSet && hasFilteredAttrs)
 						{
-							dim["INC_ISDEFAULT"] = true.BoolToSchemaString();
+							dim["INC_ISDEFAULT"] = BoolToSchemaString(true);
 							defHierSet = true;
 						}
 
@@ -3662,7 +3662,7 @@ namespace TalmeVio.Data.Britevio
 				var config = new RequestConfiguration {
 					accept = "*/*", customProperties = new Dictionary<string, string>
 					{
-						{ "tenantInUrl",  false.BoolToSchemaString()}
+						{ "tenantInUrl",  BoolToSchemaString(false)}
 					}
 				};
 				var path = GetEndpointPath(conn, "sqlConnection");

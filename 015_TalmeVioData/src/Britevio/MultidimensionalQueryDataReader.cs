@@ -556,7 +556,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
             Dimension dim = null;
 
-            var hasDim = _rep.TryFindDimension(hier["HIERARCHY_UNIQUE_NAME"], ref dim);
+            var hasDim = _rep.TryFindDimension(hier["HIERARCHY_UNIQUE_NAME"], out dim);
 
             var ai = new AxisHierInfo
             {

@@ -442,7 +442,7 @@ namespace TalmeVio.Data.Britevio
           }
           else
           {
-            CalculatedMember calcMem;
+            ReportDefinition.CalculatedMember calcMem;
             if( !tupQry.NativeCalculations.TryGetValue( key, out calcMem ) )
             {
               continue;

@@ -34,7 +34,7 @@ namespace TalmeVio.Data.Britevio
 #if !NOEFFECTIVEUSER
 			if (_conn.Properties.TryGetValue("EffectiveUserName", out string username))
 			{
-				bool usernameAlreadyEncoded = _conn.Properties.TryGetValue("INC_USERNAME_ENCODED", out string usernameEncoded) && usernameEncoded.SchemaStringToBool();
+				bool usernameAlreadyEncoded = _conn.Properties.TryGetValue("INC_USERNAME_ENCODED", out string usernameEncoded) && AccessorBase.SchemaStringToBool(usernameEncoded);
 				if (!usernameAlreadyEncoded)
 					username = Convert.ToBase64String(Encoding.UTF8.GetBytes(username));
 				qryReq.username = username;

@@ -53,7 +53,7 @@ namespace TalmeVio.Data.Britevio
 			query.showDetails = showDetails;
 
 			var members = report.SelectColumns.OfType<MemberColumn>();
-			var measures = report.SelectColumns.OfType<MeasureColumn>();
+			var measures = report.SelectColumns.OfType<TabularDefinition.MeasureColumn>();
 
 			query.rows = members.Select( CreateSelectField ).ToArray();
 			query.measures = measures.Select( CreateMeasure ).ToArray();
@@ -84,7 +84,7 @@ namespace TalmeVio.Data.Britevio
 			if ( query.showDetails )
 			{
 				var MeasureFilters =
-					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<MeasureColumn>()
+					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<TabularDefinition.MeasureColumn>()
 					from filt in GetFilter( column )
 					select filt;
 
@@ -96,7 +96,7 @@ namespace TalmeVio.Data.Britevio
 			if ( !showDetails )
 			{
 				var MeasureFilters =
-					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<MeasureColumn>()
+					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<TabularDefinition.MeasureColumn>()
 					from filt in GetAggregateFilter( column )
 					select filt;
 
@@ -280,7 +280,7 @@ namespace TalmeVio.Data.Britevio
 						{
 							var type = Properties.Column.GetDataType( dict );
 
-							SqlGenerator sql = _accessor.RelationalAccessor.GetSqlGenerator( _accessor.GetRelationalConnection( _conn ) );
+							Relational.SqlGenerator sql = _accessor.RelationalAccessor.GetSqlGenerator( _accessor.GetRelationalConnection( _conn ) );
 
 							// Builds case(f = v0, 0, f = v1, 1, ..., -1). Each listed value sorts
 							// by its position in the list, and anything else gets -1 and comes

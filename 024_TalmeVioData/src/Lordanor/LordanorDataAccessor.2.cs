@@ -384,14 +384,14 @@ namespace TalmeVio.Data.Lordanor
         {
             switch (Property)
             {
-                case ConnProps.XL3_LORDANOR_MEMBER_MERGING:
-                case ConnProps.XL3_LORDANOR_WRITEBACK_BY_NAME:
+                case Properties.Lordanor.ConnectionSupport.MemberMerging:
+                case Properties.Lordanor.ConnectionSupport.WritebackByName:
                     // These gates compare against four-part versions. A server reporting
                     // 2400.0.0.0 or later enables member merging and writeback by name.
                     return GetServerVersion(Conn) >= new Version(2400, 0, 0, 0);
-                case ConnProps.XL3_LORDANOR_BASE_KEY:
+                case Properties.Lordanor.ConnectionSupport.BaseKey:
                     return GetServerVersion(Conn) >= new Version(2411, 0, 0, 0);
-                case ConnProps.XL3_LORDANOR_SERVERQUERYMODE:
+                case Properties.Lordanor.ConnectionSupport.ServerQueryMode:
                 case "XL3_LORDANOR_DIMMULTIQRY":
                     return GetServerVersion(Conn) >= new Version(2502, 0, 0, 0);
 
@@ -418,9 +418,9 @@ namespace TalmeVio.Data.Lordanor
             // The check and the store are not atomic. Concurrent callers may both fetch the flag,
             // and the last writer's value is kept.
             if (_featureFlags.TryGetValue(flagKey, out var thisConfig) &&
-                DateTime.Now - thisConfig.lastRetrieved <= flagExpirationInterval)
+                DateTime.Now - thisConfig.lastChecked <= flagExpirationInterval)
             {
-                return thisConfig.result;
+                return thisConfig.supported;
             }
 
             var flagValue = RetrieveFeatureFlag(conn, flagName, defaultValue);
@@ -463,14 +463,14 @@ namespace TalmeVio.Data.Lordanor
                 { "ORDER", 0.ToString(CultureInfo.InvariantCulture) },
                 { "DEFAULT_VALUE", DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture)},
                 { "DEFAULT_DYNAMIC", BoolToSchemaString(true)},
-                { "DEFAULT_OPERATOR", ((int)AttributeOperator.Equal).ToString(CultureInfo.InvariantCulture) },
-                { "DATA_TYPE", ((int)DataTypeEnum.DBDATE).ToString(CultureInfo.InvariantCulture)},
+                { "DEFAULT_OPERATOR", ((int)TabularDefinition.ComparisonOperators.EqualTo).ToString(CultureInfo.InvariantCulture) },
+                { "DATA_TYPE", ((int)DataTypes.DateTime).ToString(CultureInfo.InvariantCulture)},
                 { "DIMENSION_UNIQUE_NAME", null},
                 { "HIERARCHY_UNIQUE_NAME", null},
                 { "LEVEL_UNIQUE_NAME", null},
                 { "TABLE_NAME", null},
                 { "COLUMN_NAME", null},
-                { "VALUE_SELCTIONTYPE", ((int)ValueSelectionType.Dynamic).ToString(CultureInfo.InvariantCulture)},
+                { "VALUE_SELCTIONTYPE", ((int)Relational.Parameter.ValueSelectionTypes.DateRange).ToString(CultureInfo.InvariantCulture)},
                 { "CAPTION", EffectiveDateVariableName},
             };
 
@@ -777,7 +777,7 @@ namespace TalmeVio.Data.Lordanor
                 if (cubeDim != null)
                     dimRow["ROLE"] = cubeDim.role;
                 else
-                    dimRow["ROLE"] = ((int)SetDimensionRoles.None).ToString(CultureInfo.InvariantCulture);
+                    dimRow["ROLE"] = "0";
 
                 result.Add(dimRow);
                 dimensionOrdinal++;

@@ -72,14 +72,14 @@ namespace TalmeVio.Data.Lordanor
                         // HIERARCHY_ORIGIN is 0 for the measures dimension. Otherwise it is 2 when
                         // the hierarchy has fewer than two levels and 3 otherwise, so a flat
                         // hierarchy with maxDepth 1 gets 2 and one with maxDepth 4 gets 3.
-                        int origin = dimType == (int)MeasuresDimensionType.MeasuresDimension ? 0 : hinfo.maxDepth < 2 ? 2 : 3;
+                        int origin = dimType == Properties.Dimension.Types.Measure ? 0 : hinfo.maxDepth < 2 ? 2 : 3;
                         string un = mdProps["HIERARCHY_UNIQUE_NAME"] = di["DIMENSION_UNIQUE_NAME"] + "." + FixUniqueNamePart(name);
                         mdProps["HIERARCHY_CAPTION"] = caption;
                         mdProps["DESCRIPTION"] = null;
                         mdProps["HIERARCHY_NAME"] = name;
 
                         MemberInfo mbrInfo = null;
-                        if (dimType == (int)MeasuresDimensionType.MeasuresDimension)
+                        if (dimType == Properties.Dimension.Types.Measure)
                         {
                             var navigator = GetHierarchyMemberNavigator(conn, un);
                             // For measures, the default member is the first leaf found by the
@@ -126,7 +126,7 @@ namespace TalmeVio.Data.Lordanor
                         // The check compares the raw DIMENSION_TYPE string with the measures type
                         // rendered by the current culture, unlike the invariant parse above. The
                         // measures dimension is never filtered by the model view.
-                        if (hasModelViewInfo && di["DIMENSION_TYPE"] != ((int)MeasuresDimensionType.MeasuresDimension).ToString())
+                        if (hasModelViewInfo && di["DIMENSION_TYPE"] != Properties.Dimension.Types.Measure.ToString())
                         {
                             //only support can filter out a hierarchy removed in the ModelView json file (has been added by user explicitly to the report)
                             if (!MdxParser.TryParseUniqueNameParts(un, out string[] nameParts, true))
@@ -280,7 +280,7 @@ namespace TalmeVio.Data.Lordanor
             };
 
             //add base member properties
-            if (GetConnectionSupportsProp(conn, MdStrings.XL3_LORDANOR_BASE_KEY))
+            if (GetConnectionSupportsProp(conn, Properties.Lordanor.ConnectionSupport.BaseKey))
             {
                 // Base-member properties are listed only when the connection reports support for
                 // the base key.
@@ -351,13 +351,13 @@ namespace TalmeVio.Data.Lordanor
         protected virtual void FixCatalogMetadata(Connection Conn, Dictionary<string, string> Row)
         {
             // fix catalog name to remove r/w info
-            if (Row.TryGetValue(MdStrings.SSAS_CS, out string cs))
+            if (Row.TryGetValue(Properties.Lordanor.Catalog.AnalysisServicesCS, out string cs))
             {
                 if (cs != null && cs.EndsWith(":rw", StringComparison.OrdinalIgnoreCase))
                 {
                     // Only the trailing ":rw" is removed, ignoring case. For example, "Model:RW"
                     // becomes "Model", while ":rw" found elsewhere in the string is left in place.
-                    Row[MdStrings.SSAS_CS] = cs.ReplaceLast(":rw", "", StringComparison.OrdinalIgnoreCase);
+                    Row[Properties.Lordanor.Catalog.AnalysisServicesCS] = cs.ReplaceLast(":rw", "", StringComparison.OrdinalIgnoreCase);
                 }
             }
         }

@@ -500,7 +500,7 @@ namespace TalmeVio.Data.Lordanor
             }
             // The query is built from the converted report when conversion ran, and from the
             // original report otherwise.
-            var model = CreateQueryGenerator(newReport).CreateModelQuery(useSessionCalculations: true);
+            var model = CreateQueryGenerator(newReport).CreateModelQuery();
             string xml = ToXml(model, true);
             return xml;
         }
@@ -514,7 +514,7 @@ namespace TalmeVio.Data.Lordanor
             }
 
             // Any null-conversion operator other than Col needs conversion.
-            if (rep.ConvertToNullOperator.Value != ConvertToNullOperators.Col)
+            if (rep.ConvertToNullOperator.Value != ComparisonOperators.None)
             {
                 return true;
             }

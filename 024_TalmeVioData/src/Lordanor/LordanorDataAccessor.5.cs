@@ -24,7 +24,7 @@ namespace TalmeVio.Data.Lordanor
         {
             // A level selection is supported only with no selection type or with members only.
             // Every other expansion of a level is rejected.
-            if (selection.Item is Level && (selection.SelectionType != MemberSelectionType.None && selection.SelectionType != MemberSelectionType.MembersOnly))
+            if (selection.Item is ReportDefinition.Level && (selection.SelectionType != MemberSelectionType.None && selection.SelectionType != MemberSelectionType.MembersOnly))
             {
                 return false;
             }
@@ -181,7 +181,7 @@ namespace TalmeVio.Data.Lordanor
         {
             // Security, variables and user info get their own fixed cache policy instead of the
             // base policy, so write permissions follow the same rule every time.
-            if (Schema == Catalog.SecuritySchemaGuid || Schema == Schemas.Variables || Schema == Schemas.UserInfo)
+            if (Schema == Properties.Lordanor.Catalog.SecuritySchemaGuid || Schema == Schemas.Variables || Schema == Schemas.UserInfo)
             {
                 return new PolicyItem(-1, PolicyTypes.CellsOnly);
             }
@@ -191,13 +191,13 @@ namespace TalmeVio.Data.Lordanor
 
         private WriteSecurityData GetModelWriteSecurity(Connection connection)
         {
-            var schema = Catalog.SecuritySchemaGuid;
+            var schema = Properties.Lordanor.Catalog.SecuritySchemaGuid;
 
             var policy = GetCachePolicy(connection, schema);
             // Write security is read from the user cache first. Whatever the request yields,
             // including null, is stored at 208, so later reports on the same connection and cube
             // skip the request.
-            if (!_UserCache.TryGetValue(connection, schema, name: "", policy, out WriteSecurityData security))
+            if (!_UserCache.TryGetValue(connection, schema, key: "", policy, out WriteSecurityData security))
             {
                 var config = new RequestConfiguration
                 {

@@ -402,7 +402,7 @@ namespace TalmeVio.Data.Lordanor
                             new QueryToRowsetReaderConvertor.MemberConvertor()
                             {
                                 DataType = DataTypes.DateTime,
-                                TryConvert = mi => TryConvertToDate(mi, propName),
+                                TryConvert = mi => TryGetDateProp(mi, propName),
                             });
                 }
 

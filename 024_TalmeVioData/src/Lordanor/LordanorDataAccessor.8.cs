@@ -69,7 +69,7 @@ namespace TalmeVio.Data.Lordanor
 
 			// Script listings are cached per user and connection under the executable-script
 			// schema, keyed by full path, so a cache hit skips the recursive file-system request.
-			if (!_UserCache.TryGetValues(Conn, Properties.ExecutableScript.SchemaGuid, policy, out var resultList))
+			if (!_UserCache.TryGetValues(Conn, Properties.ExecutableScript.SchemaGuid, policy, out List<Dictionary<string, string>> resultList))
 			{
 				resultList = RetrieveExecutableScripts(Conn);
 				TryCacheOlapRowset(Conn, Properties.ExecutableScript.SchemaGuid, "XL3_UNIQUE_NAME", resultList);
@@ -303,12 +303,12 @@ namespace TalmeVio.Data.Lordanor
 			// Only user selections of a single member, or custom selections not built from
 			// selections, count as explicit.
 			if (memsel.SelectionType != MemberSelectionType.UserSelection) return false;
-			if (memsel.Item is Member) return true;
+			if (memsel.Item is ReportDefinition.Member) return true;
 			if (memsel.Item is CustomSelectionItem cstmSel) return !cstmSel.UseSelections;
 			return false;
 		}
 
-		internal static (bool, object) TryGetDateProp(MemberInfo mi, string propName)
+		internal static (bool, object) TryGetDateProp(Data.MemberInfo mi, string propName)
 		{
 			if (mi.Props?.TryGetValue(propName, out object obj) ?? false)
 				if (obj is DateTime dt)

@@ -141,7 +141,7 @@ namespace TalmeVio.Data.Lordanor
                             if (axis!= Axes.Filters)
                             {
                                 // Instead of using Count() of the cellsetHiers, move the derived array position (as all axis will be included in a query)
-                                int axisPos = axis.GetAxisPosition();
+                                int axisPos = ReportDefinition.Axis.GetAxisPosition(axis);
                                 // Slicers are left out because they have no position in
                                 // _axisSizes. The size of an axis is the member count of its first
                                 // hierarchy; all hierarchies on an axis give one member per
@@ -197,7 +197,7 @@ namespace TalmeVio.Data.Lordanor
                 _handler.OnBeforeAxesInfo();
                 foreach (Axes curAxis in QueryAxes)
                 {
-                    int axIdx = curAxis.GetAxisPosition();
+                    int axIdx = ReportDefinition.Axis.GetAxisPosition(curAxis);
                     bool hasHier = cellsetHiers.TryGetValue(curAxis, out AxisHierarchy[] hiers);
                     if (!hasHier || hiers.Length == 0 || _query.GetQueryAxisSpec(curAxis).XL3AddedDimension)
                     {
@@ -222,7 +222,7 @@ namespace TalmeVio.Data.Lordanor
                 _handler.OnBeforeAxes();
                 foreach (Axes curAxis in QueryAxes)
                 {
-                    int axIdx = curAxis.GetAxisPosition();
+                    int axIdx = ReportDefinition.Axis.GetAxisPosition(curAxis);
                     bool hasHier = cellsetHiers.TryGetValue(curAxis, out AxisHierarchy[] hiers);
                     if (!hasHier || hiers.Length == 0 || _query.GetQueryAxisSpec(curAxis).XL3AddedDimension)
                     {
@@ -483,11 +483,11 @@ namespace TalmeVio.Data.Lordanor
                     case "MEMBER_TYPE":
                         if (hier.uniqueName == _accessor.GetCubeProp(_conn, "CALROTIA_MEASURES_HIERARCHY_UNIQUE_NAME"))
                         {
-                            value = (int)MemberType.Measure;
+                            value = Properties.MemberType.Measure;
                         }
                         else
                         {
-                            value = (int)MemberType.Regular;
+                            value = Properties.MemberType.Regular;
                         }
                         break;
                     case "BaseCaption":
@@ -869,7 +869,7 @@ namespace TalmeVio.Data.Lordanor
                 updateable = GetUpdateable(col, row, axisCoords, cellsetHiers);
             }
 
-            var value = updateable.GetValueOrDefault() ? (int)CellUpdateStatus.Updateable : (int)CellUpdateStatus.NotUpdateable;
+            var value = updateable.GetValueOrDefault() ? Properties.CellProperties.UpdateableValues.UpdateEnabled : Properties.CellProperties.UpdateableValues.UpdateNotEnabledCannotUpdate;
             var props = new OrderedDictionary<string, string>();
             props.Add("UPDATEABLE", value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return props;

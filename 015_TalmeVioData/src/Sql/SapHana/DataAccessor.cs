@@ -130,7 +130,7 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private Connection GetMultiDimensionalConnection(RelationalConnection conn)
         {
-            return new Connection(ConnectionType.AnalysisServices2005, conn.Server, conn.Database);
+            return new Connection(ConnectionType.AnalysisServices2005, conn.Server, conn.Database, null);
         }
 
         public override RowsetSchema GetColumns(ITableQuery Query)
@@ -353,13 +353,13 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private void FixCatalogsMetadata(Connection conn, Dictionary<string, string> Row)
         {
-            AddDefault(Row, "DESCRIPTION");
+            AddDefault(Row, "DESCRIPTION", null);
         }
 
         protected override void FixCubeMetadata(Connection Conn, Dictionary<string, string> Row)
         {
             AddDefault(Row, "CUBE_CAPTION", Row["CUBE_NAME"]);
-            AddDefault(Row, "DESCRIPTION");
+            AddDefault(Row, "DESCRIPTION", null);
 
             AddDefault(Row, "IS_DRILLTHROUGH_ENABLED", AccessorBase.BoolToSchemaString(false));
             AddDefault(Row, "IS_WRITE_ENABLED", AccessorBase.BoolToSchemaString(false));
@@ -397,8 +397,8 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private void FixMeasuresMetadata(Connection conn, Dictionary<string, string> Row)
         {
-            AddDefault(Row, "DEFAULT_FORMAT_STRING");
-            AddDefault(Row, "EXPRESSION");
+            AddDefault(Row, "DEFAULT_FORMAT_STRING", null);
+            AddDefault(Row, "EXPRESSION", null);
         }
 
         /// <summary>
@@ -954,7 +954,7 @@ namespace TalmeVio.Data.Sql.SapHana
                         { "MEMBER_CAPTION", member.Caption },
                         { "LEVEL_UNIQUE_NAME", level["LEVEL_UNIQUE_NAME"] },
                         { "LEVEL_NUMBER", level["LEVEL_NUMBER"] },
-                        { "MEMBER_TYPE", ((int)MemberTypes.Formula).ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                        { "MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_FORMULA).ToString(System.Globalization.CultureInfo.InvariantCulture) },
                         { "DIMENSION_UNIQUE_NAME", hierProps["DIMENSION_UNIQUE_NAME"] },
                         { "HIERARCHY_UNIQUE_NAME", Hierarchy },
                         { "CHILDREN_CARDINALITY", "0" },
@@ -1808,7 +1808,7 @@ namespace TalmeVio.Data.Sql.SapHana
             internal MemberReaderHandler(DataAccessor accessor)
             {
                 _accessor = accessor;
-                _type = ((int)MemberTypes.Regular).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                _type = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 Members = new List<Dictionary<string, string>>();
             }
 

@@ -26,6 +26,8 @@ namespace TalmeVio.Data.Lordanor.Queries
 
 		public int Count => _items.Count;
 
+		public HierarchicalSpecObject this[int index] => _items[index];
+
 		public void Add(HierarchicalSpecObject item) => _items.Add(item);
 
 		public override void WriteXml(XmlWriter writer)

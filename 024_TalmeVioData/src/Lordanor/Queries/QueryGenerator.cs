@@ -403,7 +403,7 @@ namespace TalmeVio.Data.Lordanor.Queries
             hierSpec = GetCombinedSets(repDim.MemberSets, set =>
             {
                 // Individual sets are combined with a Union if there are multiple member selection
-                var hierSet = new Union();
+                HierarchicalSpec hierSet = new Union();
                 SetupQuerySpec(repDim.UniqueName, set, hierSet);
 
                 // Add Searches etc, for individual sets

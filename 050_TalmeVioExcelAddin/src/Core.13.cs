@@ -35,6 +35,7 @@ using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using ValueTuple = TalmeVio.Data.ValueTuple;
 using WritebackController = TalmeVio.Excel.Controller.WritebackController;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {

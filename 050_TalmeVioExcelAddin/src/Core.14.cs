@@ -30,6 +30,12 @@ using TalmeVio.SpreadsheetFunctions;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using BusinessChart = TalmeVio.Excel.Model.BusinessChart;
+using Map = TalmeVio.Excel.Model.Map;
+using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {

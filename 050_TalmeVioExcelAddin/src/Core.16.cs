@@ -29,6 +29,7 @@ namespace TalmeVio.Excel.Addin
     using Rectangle = System.Drawing.Rectangle;
     using Workbook = TalmeVio.Excel.Model.Workbook;
     using Worksheet = TalmeVio.Excel.Model.Worksheet;
+    using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
 
 
     /// <summary>

@@ -15,6 +15,7 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
+using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -33,6 +33,7 @@ using TalmeVio.WebServiceClient;
 using TalmeVio.Xml.Serialization;
 
 using TALMEVIO = TalmeVio.Excel.Model;
+using IConnection = TalmeVio.Data.IConnection;
 
 namespace TalmeVio.Excel.Addin
 {

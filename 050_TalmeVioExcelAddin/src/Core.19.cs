@@ -25,6 +25,7 @@ using TalmeVio.ViewModel.VueControllers;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using DimensionSlicerController = TalmeVio.Controller.DimensionSlicerController;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -32,6 +32,8 @@ using Excel = Microsoft.Office.Interop.Excel;
 using WebForms = System.Windows.Forms;
 using System.Drawing;
 using Google.Apis.Util;
+using FormulaController = TalmeVio.Excel.Controller.FormulaController;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -29,6 +29,7 @@ using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Series = Microsoft.Office.Interop.Excel.Series;
 using SeriesCollection = Microsoft.Office.Interop.Excel.SeriesCollection;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -17,6 +17,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Rectangle = System.Drawing.Rectangle;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Excel.Addin
 {

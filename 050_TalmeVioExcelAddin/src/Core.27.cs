@@ -13,6 +13,8 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
 using Range = TalmeVio.Excel.Model.Range;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using Tuple = System.Tuple;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {

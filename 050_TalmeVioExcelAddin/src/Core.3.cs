@@ -44,6 +44,8 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.SpreadsheetFunctions.Client;
 using TalmeVio.Excel.Extensions;
 using Rectangle = System.Drawing.Rectangle;
+using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportController;
+using MeasureColumn = TalmeVio.Data.TabularDefinition.MeasureColumn;
 
 namespace TalmeVio.Excel.Addin
 {

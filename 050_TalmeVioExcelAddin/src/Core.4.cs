@@ -43,6 +43,11 @@ using TalmeVio.Excel.UserInterface.Wpf;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Vue.Controls.Excel.TaskPanes;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using FormulaController = TalmeVio.Excel.Controller.FormulaController;
+using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportController;
+using PictureLinkController = TalmeVio.Controller.PictureLinkController;
+using Tuple = System.Tuple;
+using WritebackController = TalmeVio.Excel.Controller.WritebackController;
 
 namespace TalmeVio.Excel.Addin
 {

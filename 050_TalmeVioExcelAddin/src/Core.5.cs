@@ -18,6 +18,7 @@ using DoFormatting = TalmeVio.Model.CellFormat.DoFormatting;
 using Grid = TalmeVio.Model.Grid;
 using Range = TalmeVio.Model.Range;
 using Table = TalmeVio.Model.Table;
+using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
 
 namespace TalmeVio.Excel.Addin
 {

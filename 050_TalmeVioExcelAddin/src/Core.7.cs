@@ -23,6 +23,9 @@ using DatabaseCapabilities = TalmeVio.Model.DatabaseCapabilities;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 namespace TalmeVio.Excel.Addin
 {
     public partial class Core

@@ -23,6 +23,8 @@ using TalmeVio.ViewModel.Interfaces;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -19,6 +19,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.Utility;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using ActiveDirectoryAuthentication = TalmeVio.Excel.Controller.ActiveDirectoryAuthentication;
 
 namespace TalmeVio.Excel.Addin
 {

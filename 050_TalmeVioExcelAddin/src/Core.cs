@@ -67,6 +67,9 @@ using Microsoft.Web.WebView2.Core;
 namespace TalmeVio.Excel.Addin
 {
     using Resources = TalmeVio.Excel.Addin.Properties.Resources;
+    using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
+    using ConditionalFormat = TalmeVio.Excel.Model.ConditionalFormat;
+    using SmallMultipleChartController = TalmeVio.Excel.Controller.SmallMultipleChartController;
 
     public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnectionCallbacks
     {

@@ -16,6 +16,7 @@ using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Range = TalmeVio.Excel.Model.Range;
 using Ranking = TalmeVio.Data.ReportDefinition.Ranking;
 using VueWebForms = TalmeVio.ViewModel.Forms.FormExtensions;
+using Tuple = System.Tuple;
 
 
 namespace TalmeVio.Excel.Addin

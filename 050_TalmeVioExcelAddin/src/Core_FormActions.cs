@@ -27,6 +27,7 @@ namespace TalmeVio.Excel.Addin
 	using Workbook = TalmeVio.Excel.Model.Workbook;
 	using Window = Microsoft.Office.Interop.Excel.Window;
 	using Tuple = TalmeVio.Data.ReportDefinition.Tuple;
+	using DimensionSlicerController = TalmeVio.Excel.Controller.DimensionSlicerController;
 
 	// This has all the forms that open from the Excel addin.
 	public partial class Core

@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.View;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using Workbook = TalmeVio.Excel.Model.Workbook;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -16,6 +16,7 @@ namespace TalmeVio.Excel.Addin
     using TalmeVio.Model.SpreadsheetFunctions;
     using TalmeVio.Resources;
     using TalmeVio.SpreadsheetFunctions.Client;
+    using LinkController = TalmeVio.Excel.Controller.LinkController;
 
     /// <summary>
     /// Function library provided to the Excel engine

@@ -35,6 +35,7 @@ using DrawingColor = System.Drawing.Color;
 using DrawingPoint = System.Drawing.Point;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
 using Window = System.Windows.Window;
+using PictureLinkController = TalmeVio.Excel.Controller.PictureLinkController;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -17,6 +17,7 @@ using TalmeVio.View.Charting;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using XlCalculation = Microsoft.Office.Interop.Excel.XlCalculation;
 using XlReferenceStyle = Microsoft.Office.Interop.Excel.XlReferenceStyle;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -11,6 +11,7 @@ using TalmeVio.Data.Access;
 using TalmeVio.Excel.Model;
 using TalmeVio.Model;
 using ExcelError = ExcelDna.Integration.ExcelError;
+using MetadataException = TalmeVio.Data.Access.MetadataException;
 
 namespace TalmeVio.Excel.Addin
 {

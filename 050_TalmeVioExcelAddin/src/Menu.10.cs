@@ -44,7 +44,7 @@ namespace TalmeVio.Excel.Addin
 				XElement xelement2 = new XElement(ns + "menu", new object[]
 				{
 					new XAttribute("id", "fav" + keyValuePair.GetHashCode().ToString()),
-					new XAttribute("label", Menu.PrepareStringForDisplay(text)),
+					new XAttribute("label", PrepareStringForDisplay(text)),
 					new XAttribute("image", "mnuInsertGrid")
 				});
 				XElement xelement3 = xelement2;
@@ -54,7 +54,7 @@ namespace TalmeVio.Excel.Addin
 					select new XElement(ns + "button", new object[]
 					{
 						new XAttribute("id", "fav" + fav.GetHashCode().ToString()),
-						new XAttribute("label", Menu.PrepareStringForDisplay(fav.PublicationInfo.Name)),
+						new XAttribute("label", PrepareStringForDisplay(fav.PublicationInfo.Name)),
 						new XAttribute("onAction", "OnActionCallback")
 					})).ToArray<XElement>();
 				xelement3.Add(array);
@@ -70,7 +70,7 @@ namespace TalmeVio.Excel.Addin
 				XElement xelement4 = new XElement(ns + "dynamicMenu", new object[]
 				{
 					new XAttribute("id", "tm1" + connection.Id.ToString(CultureInfo.InvariantCulture)),
-					new XAttribute("label", Menu.PrepareStringForDisplay(ObjectDescriptionHelper.GetConnectionCaption(connection, true, true))),
+					new XAttribute("label", PrepareStringForDisplay(ObjectDescriptionHelper.GetConnectionCaption(connection, true, true))),
 					new XAttribute("getContent", "GetMenuContent"),
 					new XAttribute("image", "mnuInsertGrid")
 				});
@@ -197,33 +197,33 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoConnectGroup()
 		{
-			XElement xelement = Menu.CreateGroup("ConnectGroup", TextResources.GetString("mnugroupConnectGroup_Norsano"));
+			XElement xelement = CreateGroup("ConnectGroup", TextResources.GetString("mnugroupConnectGroup_Norsano"));
 			List<string> list = new List<string> { "mnuManageConnections", "mnuClearDataEngineCache" };
 			list.AddRange(this.GetExtensionItems("connections"));
 			// Extension items registered under "connections" are appended after the two built-in
 			// entries.
-			xelement.Add(Menu.AddRibbonSplitButton("btngrpConnections", true, "mnugrpConnections", true, true, null, list.ToArray()));
+			xelement.Add(AddRibbonSplitButton("btngrpConnections", true, "mnugrpConnections", true, true, null, list.ToArray()));
 			return xelement;
 		}
 
 		private XElement GetNorsanoInsertGroup()
 		{
-			XElement xelement = Menu.CreateGroup("AddElements", TextResources.GetString("mnugroupInsertGroup_Norsano"));
+			XElement xelement = CreateGroup("AddElements", TextResources.GetString("mnugroupInsertGroup_Norsano"));
 			xelement.Add(new object[]
 			{
-				Menu.AddRibbonButton("mnuInsertGrid", null, null, true, true),
-				Menu.AddRibbonButton("mnuInsertTable", null, null, true, true),
-				Menu.AddRibbonSplitButton("btngroupSlicers", true, "mnugroupSlicers", true, true, null, new string[]
+				AddRibbonButton("mnuInsertGrid", null, null, true, true),
+				AddRibbonButton("mnuInsertTable", null, null, true, true),
+				AddRibbonSplitButton("btngroupSlicers", true, "mnugroupSlicers", true, true, null, new string[]
 				{
 					"mnuInsertComboBox", "mnuInsertSlicerSQL", "mnuInsertSlicerExcel", null, "mnuWorkbookSlicers", "mnuSlicerList", null, "mnuInsertPager"
 				})
 			});
-			XElement xelement2 = Menu.AddRibbonPopupMenu("insertformula", "Formula", false, true, true, true, false, TextResources.GetString("insertformula_Norsano"), true, null, false, null);
+			XElement xelement2 = AddRibbonPopupMenu("insertformula", "Formula", false, true, true, true, false, TextResources.GetString("insertformula_Norsano"), true, null, false, null);
 			xelement2.Add(new object[]
 			{
-				Menu.AddRibbonMenuButton("mnuInsertXL3Link", null, true, true, false, false),
-				Menu.AddRibbonMenuButton("mnuInsertXL3WebReportLink", null, true, true, false, false),
-				Menu.AddRibbonMenuButton("mnuInsertPictureLink", null, true, true, false, false)
+				AddRibbonMenuButton("mnuInsertXL3Link", null, true, true, false, false),
+				AddRibbonMenuButton("mnuInsertXL3WebReportLink", null, true, true, false, false),
+				AddRibbonMenuButton("mnuInsertPictureLink", null, true, true, false, false)
 			});
 			xelement.Add(xelement2);
 			return xelement;
@@ -231,31 +231,31 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoVisualiseGroup()
 		{
-			XElement xelement = Menu.CreateGroup("VisualiseGroup", TextResources.GetString("mnuGroupVisualise_Norsano"));
+			XElement xelement = CreateGroup("VisualiseGroup", TextResources.GetString("mnuGroupVisualise_Norsano"));
 			xelement.Add(new object[]
 			{
-				Menu.AddRibbonSplitButton("btngroupSmallMultiple", true, "mnuInsertSmallMultiple", true, true, null, new string[] { "mnuInsertSmallMultipleSubItem", "mnuInsertSmallMultipleSQL", "mnuInsertSmallMultipleExcel" }),
-				Menu.AddRibbonButton("mnuInsertScollableViewport", null, null, true, true),
-				Menu.AddRibbonButton("mnuInsertRiskMap", null, null, true, true),
-				Menu.AddRibbonSplitButton("btnInsertInCellChart", true, "mnuInsertInCellChart", true, true, null, new string[]
+				AddRibbonSplitButton("btngroupSmallMultiple", true, "mnuInsertSmallMultiple", true, true, null, new string[] { "mnuInsertSmallMultipleSubItem", "mnuInsertSmallMultipleSQL", "mnuInsertSmallMultipleExcel" }),
+				AddRibbonButton("mnuInsertScollableViewport", null, null, true, true),
+				AddRibbonButton("mnuInsertRiskMap", null, null, true, true),
+				AddRibbonSplitButton("btnInsertInCellChart", true, "mnuInsertInCellChart", true, true, null, new string[]
 				{
 					"mnuInsertInCell1", "mnuInsertInCell2", "mnuInsertInCell13", "mnuInsertInCell3", "mnuInsertInCell4", "mnuInsertInCell9", null, "mnuInsertInCell5", "mnuInsertInCell12", "mnuInsertInCell6", "mnuInsertInCell7", "mnuInsertInCell8",
 					"mnuInsertInCell14", null, "mnuInsertInCell10", "mnuInsertInCell11", null, "mnuInsertIncell15"
 				}),
-				Menu.AddRibbonButton("mnuDashboardSheet", "", null, true, true)
+				AddRibbonButton("mnuDashboardSheet", "", null, true, true)
 			});
-			XElement xelement2 = Menu.AddRibbonPopupMenu("mnuOtherVisuals", null, false, true, true, true, false, TextResources.GetString("mnuOtherVisuals"), false, null, false, null);
+			XElement xelement2 = AddRibbonPopupMenu("mnuOtherVisuals", null, false, true, true, true, false, TextResources.GetString("mnuOtherVisuals"), false, null, false, null);
 			xelement2.Add(new object[]
 			{
-				Menu.AddRibbonMenuButton("mnuInsertPagedViewport", "", true, true),
-				Menu.AddRibbonMenuButton("mnuInsertScollableViewportWithTrigger", "", true, true),
-				Menu.AddRibbonMenuButton("mnuInsertMap", "", true, this.m_oWorkbookSet.UserSettings.CanMap),
-				Menu.AddRibbonMenuButton("mnuInsertTreemap", "", true, true),
-				Menu.AddRibbonMenuButton("mnuRepeater", "", true, true),
-				Menu.AddRibbonMenuButton("mnuInsertCommentFrame", "", true, true),
-				Menu.AddRibbonMenuButton("mnuInsertWidget", "", true, true),
-				Menu.AddRibbonMenuButton("mnuPowerBIReport", "", true, true),
-				Menu.AddRibbonMenuSeparator()
+				AddRibbonMenuButton("mnuInsertPagedViewport", "", true, true),
+				AddRibbonMenuButton("mnuInsertScollableViewportWithTrigger", "", true, true),
+				AddRibbonMenuButton("mnuInsertMap", "", true, this.m_oWorkbookSet.UserSettings.CanMap),
+				AddRibbonMenuButton("mnuInsertTreemap", "", true, true),
+				AddRibbonMenuButton("mnuRepeater", "", true, true),
+				AddRibbonMenuButton("mnuInsertCommentFrame", "", true, true),
+				AddRibbonMenuButton("mnuInsertWidget", "", true, true),
+				AddRibbonMenuButton("mnuPowerBIReport", "", true, true),
+				AddRibbonMenuSeparator()
 			});
 			xelement.Add(xelement2);
 			return xelement;
@@ -263,7 +263,7 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoWebGroup()
 		{
-			XElement xelement = Menu.CreateGroup("Web", TextResources.GetString("mnugroupWeb"));
+			XElement xelement = CreateGroup("Web", TextResources.GetString("mnugroupWeb"));
 			List<string> list = new List<string>();
 			// The leading null places a separator before the publish entries.
 			list.Add(null);
@@ -276,26 +276,26 @@ namespace TalmeVio.Excel.Addin
 			list.Add("mnuPublishConnection");
 			xelement.Add(new object[]
 			{
-				Menu.AddRibbonButton("mnuPublish", null, null, true, true, this.m_oWorkbookSet.UserSettings.CanPublish, false),
-				Menu.AddRibbonPopupMenu("mnuManageWeb", TextResources.GetString("mnuManageWeb"), false, true, true, true, false, TextResources.GetString("mnuManageWeb"), true, null, false, new string[]
+				AddRibbonButton("mnuPublish", null, null, true, true, this.m_oWorkbookSet.UserSettings.CanPublish, false),
+				AddRibbonPopupMenu("mnuManageWeb", TextResources.GetString("mnuManageWeb"), false, true, true, true, false, TextResources.GetString("mnuManageWeb"), true, null, false, new string[]
 				{
 					"mnuAddWebParameter", "mnuWebParameters"
 				}),
-				Menu.AddRibbonPopupMenu("mnuPublishItems", null, false, true, false, this.m_oWorkbookSet.UserSettings.CanPublish, false, null, false, null, false, list.ToArray()),
-				Menu.AddRibbonPopupMenu("mnuScheduleItems", null, false, true, false, true, false, null, false, null, false, new string[]
+				AddRibbonPopupMenu("mnuPublishItems", null, false, true, false, this.m_oWorkbookSet.UserSettings.CanPublish, false, null, false, null, false, list.ToArray()),
+				AddRibbonPopupMenu("mnuScheduleItems", null, false, true, false, true, false, null, false, null, false, new string[]
 				{
 					"mnuAlerts", "mnuScheduling"
 				})
 			});
-			XElement xelement2 = new XElement(Menu.GetCustomUiNamespace() + "splitButton",
+			XElement xelement2 = new XElement(GetCustomUiNamespace() + "splitButton",
 				new object[]
 				{
 					new XAttribute("id", "mnuAspects"),
 					new XAttribute("size", "normal"),
-					Menu.AddRibbonButton("mnuManageAspects", null, null, false, true)
+					AddRibbonButton("mnuManageAspects", null, null, false, true)
 				});
-			XElement xelement3 = Menu.AddRibbonPopupMenu("mnuManageAspects_mnu", TextResources.GetString("mnuManageAspects"), false, false, false, true, false, null, false, null, false, null);
-			xelement3.Add(Menu.AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false));
+			XElement xelement3 = AddRibbonPopupMenu("mnuManageAspects_mnu", TextResources.GetString("mnuManageAspects"), false, false, false, true, false, null, false, null, false, null);
+			xelement3.Add(AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false));
 			xelement2.Add(xelement3);
 			xelement.Add(xelement2);
 			return xelement;
@@ -303,9 +303,9 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoManageGroup()
 		{
-			XElement xelement = Menu.CreateGroup("Manage", TextResources.GetString("mnugroupManage"));
-			xelement.Add(Menu.AddRibbonButton("mnuManageCalcs", "", "MA", true, true));
-			XNamespace customUiNamespace = Menu.GetCustomUiNamespace();
+			XElement xelement = CreateGroup("Manage", TextResources.GetString("mnugroupManage"));
+			xelement.Add(AddRibbonButton("mnuManageCalcs", "", "MA", true, true));
+			XNamespace customUiNamespace = GetCustomUiNamespace();
 			xelement.Add(new XElement(customUiNamespace + "gallery",
 				new object[]
 				{
@@ -320,20 +320,20 @@ namespace TalmeVio.Excel.Addin
 					new XAttribute("getItemImage", "OnRibbonBookStyleItemImage"),
 					new XAttribute("getItemLabel", "OnRibbonBookStyleItemLabel")
 				}));
-			XElement xelement2 = Menu.AddRibbonPopupMenu("mnugroupManage", TextResources.GetString("mnugroupManage"), false, true, true, true, false, TextResources.GetString("mnugroupMore"), true, null, false, null);
+			XElement xelement2 = AddRibbonPopupMenu("mnugroupManage", TextResources.GetString("mnugroupManage"), false, true, true, true, false, TextResources.GetString("mnugroupMore"), true, null, false, null);
 			xelement2.Add(new object[]
 			{
-				Menu.AddRibbonMenuButton("mnuManageGridLinks", "", true, true, false, false),
-				Menu.AddRibbonMenuButton("mnuManageWriteback", "", true, this.m_oWorkbookSet.UserSettings.CanUseWriteback, false, false),
-				Menu.AddRibbonMenuButton("mnuManageFavs", "", true, true, false, false),
-				Menu.AddRibbonMenuButton("mnuManageFlexReporting", "", true, true, false, false),
-				Menu.AddRibbonMenuButton("mnuManageCubeAliases", "", false, true, false, false),
-				Menu.AddRibbonMenuButton("mnuAuditWorkbook", "", false, true, false, false),
-				Menu.AddRibbonMenuButton("mnuWebDepends", "", false, true, false, false),
-				Menu.AddRibbonMenuButton("mnuBulkEdit", "", false, true, false, false),
-				Menu.AddRibbonMenuButton("mnuInsertBusinessRuleSheet", "", false, true, false, false),
-				Menu.AddRibbonMenuSeparator(),
-				Menu.AddRibbonMenuButton("mnuEnterDesign", "", false, true, false, false)
+				AddRibbonMenuButton("mnuManageGridLinks", "", true, true, false, false),
+				AddRibbonMenuButton("mnuManageWriteback", "", true, this.m_oWorkbookSet.UserSettings.CanUseWriteback, false, false),
+				AddRibbonMenuButton("mnuManageFavs", "", true, true, false, false),
+				AddRibbonMenuButton("mnuManageFlexReporting", "", true, true, false, false),
+				AddRibbonMenuButton("mnuManageCubeAliases", "", false, true, false, false),
+				AddRibbonMenuButton("mnuAuditWorkbook", "", false, true, false, false),
+				AddRibbonMenuButton("mnuWebDepends", "", false, true, false, false),
+				AddRibbonMenuButton("mnuBulkEdit", "", false, true, false, false),
+				AddRibbonMenuButton("mnuInsertBusinessRuleSheet", "", false, true, false, false),
+				AddRibbonMenuSeparator(),
+				AddRibbonMenuButton("mnuEnterDesign", "", false, true, false, false)
 			});
 			xelement.Add(xelement2);
 			return xelement;
@@ -341,24 +341,24 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoRefreshGroup()
 		{
-			XElement xelement = Menu.CreateGroup("Refresh", TextResources.GetString("mnugroupRefresh"));
+			XElement xelement = CreateGroup("Refresh", TextResources.GetString("mnugroupRefresh"));
 			xelement.Add(new object[]
 			{
-				Menu.AddRibbonDynamicMenu("mnuAllGridsAndTables", TextResources.GetString("mnuAllGridsAndTables_Ribbon"), true),
-				Menu.AddRibbonButton("mnuRefreshFormula", "", "RF", false, true),
-				Menu.AddRibbonButton("mnuRefreshSelection", "", "RS", false, true)
+				AddRibbonDynamicMenu("mnuAllGridsAndTables", TextResources.GetString("mnuAllGridsAndTables_Ribbon"), true),
+				AddRibbonButton("mnuRefreshFormula", "", "RF", false, true),
+				AddRibbonButton("mnuRefreshSelection", "", "RS", false, true)
 			});
 			return xelement;
 		}
 
 		private XElement GetNorsanoToolsGroup()
 		{
-			XElement xelement = Menu.CreateGroup("Tools", TextResources.GetString("mnugroupTools"));
+			XElement xelement = CreateGroup("Tools", TextResources.GetString("mnugroupTools"));
 			xelement.Add(new object[]
 			{
-				Menu.AddRibbonButton("mnuUnblacklistWorkbook", "", "", true, true, true, false, true),
-				Menu.AddRibbonButton("mnuToggleTaskPane", "", "", true, true),
-				Menu.AddRibbonButton("mnuToggleWorkbookSlicers", "", "", true, true),
+				AddRibbonButton("mnuUnblacklistWorkbook", "", "", true, true, true, false, true),
+				AddRibbonButton("mnuToggleTaskPane", "", "", true, true),
+				AddRibbonButton("mnuToggleWorkbookSlicers", "", "", true, true),
 				this.GetRibbonScriptButton(),
 				this.GetRibbonOptionsMenu(),
 				this.GetRibbonUnsortedMenu()

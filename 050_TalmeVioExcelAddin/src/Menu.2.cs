@@ -50,11 +50,11 @@ namespace TalmeVio.Excel.Addin
             return AddMainSubMenu_Xml(key, parentMenuId, out parent, caption);
         }
 
-        private SubMenuInfo AddSubMenu(string key, SubMenuInfo parent, bool beginGroup, string caption = null) {
+        private SubMenuInfo AddSubMenu(string key, SubMenuInfo parent, bool beginGroup = false, string caption = null) {
             return AddSubMenu_Xml(key, parent, beginGroup, caption ?? TextResources.GetString(key), true, null, true);
         }
 
-        private MenuItemInfo AddMenuItem(string key, SubMenuInfo parent, bool beginGroup, string parameter, bool dynamicGetCaption = false) {
+        private MenuItemInfo AddMenuItem(string key, SubMenuInfo parent, bool beginGroup = false, string parameter = null, bool dynamicGetCaption = false) {
             return AddMenuItem_Xml(key, parent, dynamicGetCaption, TextResources.GetString(key), beginGroup, null, parameter);
         }
         #endregion Menu Creation Methods

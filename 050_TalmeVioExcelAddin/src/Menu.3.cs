@@ -576,8 +576,8 @@ namespace TalmeVio.Excel.Addin
 
                 // The sniffer fills these values by reference. Only sQuery and iRowOrCol are read
                 // afterwards.
-                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, ref oArgType, ref nArgPosition, ref sName, ref asNames,
-                            ref iCoordinateCount, ref iCoordinate, ref sQuery, ref iRowOrCol);
+                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, out oArgType, out nArgPosition, out sName, out asNames,
+                            out iCoordinateCount, out iCoordinate, out sQuery, out iRowOrCol);
 
                 if (sQuery == null)
                 {

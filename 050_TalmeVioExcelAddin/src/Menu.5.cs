@@ -24,6 +24,7 @@ using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Range = TalmeVio.Excel.Model.Range;
 using Workbook = TalmeVio.Model.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
+using BusinessChart = TalmeVio.Excel.Model.BusinessChart;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -50,7 +50,7 @@ namespace TalmeVio.Excel.Addin
 			return SeparatorMenuItem;
 		}
 
-		private XElement AddRibbonDynamicMenu(string strID, string label, bool blnLarge)
+		private XElement AddRibbonDynamicMenu(string strID, string label, bool blnLarge = true)
 		{
 			// See if there is a superTip for this specific control.
 			string superTipId = strID + "_SuperTip";
@@ -69,7 +69,7 @@ namespace TalmeVio.Excel.Addin
 			);
 		}
 
-		private XElement AddRibbonMenuButton(string strID, string strTag, bool blnImage)
+		private XElement AddRibbonMenuButton(string strID, string strTag = null, bool blnImage = true)
 		{
 			return AddRibbonMenuButton(strID, strTag, blnImage, true);
 		}
@@ -90,7 +90,7 @@ namespace TalmeVio.Excel.Addin
 			return toggle;
 		}
 
-		private XElement AddRibbonButton(string strID, string strTag, string strKeyTip, bool blnLarge, bool blnImage)
+		private XElement AddRibbonButton(string strID, string strTag, string strKeyTip, bool blnLarge = true, bool blnImage = true)
 		{
 			return AddRibbonButton(strID, strTag, strKeyTip, blnLarge, blnImage, true, false);
 		}
@@ -213,7 +213,7 @@ namespace TalmeVio.Excel.Addin
 			return gallery;
 		}
 
-		private XElement AddRibbonSplitButton(string splitButtonId, bool blnLarge, string buttonPartId, bool buttonPartEnabled, bool menuPartEnabled, string menuPartChildTag, string[] menuChildren)
+		private XElement AddRibbonSplitButton(string splitButtonId, bool blnLarge, string buttonPartId, bool buttonPartEnabled, bool menuPartEnabled, string menuPartChildTag, params string[] menuChildren)
 		{
 			var splitButton = new XElement(GetCustomUiNamespace() + "splitButton",
 				new XAttribute("id", splitButtonId),
@@ -367,12 +367,12 @@ namespace TalmeVio.Excel.Addin
 			return TextResources.GetString(id);
 		}
 
-		private XElement AddRibbonPopupMenu(string strID, bool getEnabled, string strChildTag, bool getChildrenEnabled, string[] strMenuItems)
+		private XElement AddRibbonPopupMenu(string strID, bool getEnabled, string strChildTag, bool getChildrenEnabled, params string[] strMenuItems)
 		{
 			return AddRibbonPopupMenu(strID, null, false, false, false, true, getEnabled, null, true, strChildTag, getChildrenEnabled, strMenuItems);
 		}
 
-		private XElement AddRibbonPopupMenu(string strID, string toolbarCaption, bool addToDynamicDisabledButtons, bool blnImage, bool blnLarge, bool blnEnabled, bool getEnabled, string overrideLabel, bool addChildrenToToolbar, string strChildTag, bool getChildrenEnabled, string[] strMenuItems)
+		private XElement AddRibbonPopupMenu(string strID, string toolbarCaption, bool addToDynamicDisabledButtons, bool blnImage, bool blnLarge, bool blnEnabled, bool getEnabled, string overrideLabel = null, bool addChildrenToToolbar = false, string strChildTag = null, bool getChildrenEnabled = false, params string[] strMenuItems)
 		{
 			// local variables
 			string strCaption = overrideLabel ?? TextResources.GetString(strID); // Maybe an override label

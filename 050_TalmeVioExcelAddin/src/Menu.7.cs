@@ -511,7 +511,7 @@ namespace TalmeVio.Excel.Addin
 
 		// Tab creation
 
-		private XElement CreateTab(string id, string label, string getvis)
+		private XElement CreateTab(string id, string label, string getvis = null)
 		{
 			// When getvis is null the helper is expected to omit the attribute, leaving the tab
 			// always visible.

@@ -19,6 +19,7 @@ using TalmeVio.Resources;
 using TalmeVio.View;
 using TalmeVio.View.DataView;
 using TalmeVio.ViewModel;
+using Worksheet = TalmeVio.Excel.Model.Worksheet;
 
 namespace TalmeVio.Excel.Addin
 {

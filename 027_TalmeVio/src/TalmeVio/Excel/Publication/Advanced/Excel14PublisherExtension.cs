@@ -69,7 +69,7 @@ namespace TalmeVio.Excel.Publication.Advanced
         /// </summary>
         private void AddRangeElement(XmlElement parent, string Name, TalmeVio.Excel.Model.Worksheet sheet, string Address)
         {
-            Range rng = sheet.EvaluateRange(Address);
+            TalmeVio.Model.Range rng = sheet.EvaluateRange(Address);
             AddRangeElement(parent, Name, rng);
         }
 

@@ -14,6 +14,7 @@ using TalmeVio.Model.CubeDefinition;
 using TalmeVio.View;
 using Table = TalmeVio.Model.Table;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using ReportDefinition = TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.Excel.Addin
 {

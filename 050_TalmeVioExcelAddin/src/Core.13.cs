@@ -47,7 +47,7 @@ namespace TalmeVio.Excel.Addin
         {
 
             #region Grid Actions
-            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows) {
+            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows = false) {
                 Range ActiveCell = WorkbookSet.ActiveCell;
                 if (ActiveCell == null)
                 {

@@ -295,7 +295,7 @@ namespace TalmeVio.Excel.Addin
 
 			// The ribbon is updated even when the pane ignored the request or returned early on
 			// IgnoreUpdateRequest.
-			Excel.Addin.Menus.UpdateSmallMultipleRibbon();
+			Menus.UpdateSmallMultipleRibbon();
 		}
 
 		private void UpdateSmallMultipleFormattingPaneIfVisible()

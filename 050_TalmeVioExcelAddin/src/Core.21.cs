@@ -1065,7 +1065,7 @@ namespace TalmeVio.Excel.Addin
                     this.AttachQueryTableEvents(book, wizard.DatabaseResult);
 
                     // The cube builder ribbon is invalidated so that it reflects the new cube.
-                    TalmeVio.Excel.Addin.Menus.InvalidateCubeBuilderRibbon();
+                    Menus.InvalidateCubeBuilderRibbon();
                 }
             }
         }

@@ -14,6 +14,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Security;
 using TalmeVio.Xml.Serialization;
+using Access = TalmeVio.Data.Access;
 
 namespace TalmeVio.Excel.Addin
 {

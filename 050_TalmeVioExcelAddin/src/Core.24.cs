@@ -346,7 +346,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			var cell = WorkbookSet.ActiveCell;
 
-			TryDrillMember(cell, levelUniqueName: levelUniqueName);
+			TryDrillMember(cell, skipToLevel: levelUniqueName);
 		}
 
 		internal void ManageFlexReporting()

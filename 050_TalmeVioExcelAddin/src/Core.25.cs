@@ -326,7 +326,7 @@ namespace TalmeVio.Excel.Addin
             return;
         }
 
-        public void RefreshSelectedFreestyleReport( bool lookAround )
+        public void RefreshSelectedFreestyleReport( bool lookAround = false )
         {
             try
             {

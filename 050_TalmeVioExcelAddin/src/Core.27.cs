@@ -193,7 +193,7 @@ namespace TalmeVio.Excel.Addin
 				frm.Owner = (Control.FromHandle(GetOwner(owner)) as System.Windows.Forms.Form);
 			}
 
-			public IntPtr GetOwner(IntPtr? owner)
+			public IntPtr GetOwner(IntPtr? owner = null)
 			{
 				if (owner.HasValue)
 				{

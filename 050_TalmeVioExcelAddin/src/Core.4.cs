@@ -60,7 +60,7 @@ namespace TalmeVio.Excel.Addin
 		/// Returns true when a drill, a TM1 subset selection or a member lookup is handled. The
 		/// FormulaController attached to the query engine only lives for this call.
 		/// </summary>
-		public bool TryDrillMember(Range cell, int? skipToLevelNumber, string skipToLevel)
+		public bool TryDrillMember(Range cell, int? skipToLevelNumber = null, string skipToLevel = null)
 		{
 			try
 			{

@@ -569,7 +569,7 @@ namespace TalmeVio.Excel.Addin
 		/// Call this to show a connection manager
 		/// If only returns connections that satisfy the requiredCapability in addition to the query type
 		/// </summary>
-		public Data.IConnection ShowManageConnections(bool blnSelectConn, Data.Access.QueryTypes type, TalmeVio.Model.DatabaseCapabilities.Capabilities? requiredCapability)
+		public Data.IConnection ShowManageConnections(bool blnSelectConn, Data.Access.QueryTypes type = Data.Access.QueryTypes.Any, TalmeVio.Model.DatabaseCapabilities.Capabilities? requiredCapability = null)
 		{
 			// Connections are retried before the dialog opens so that it can show their current
 			// state.

@@ -25,6 +25,7 @@ using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
 using Viewport = TalmeVio.Excel.Model.Viewport;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using ExcelProtectionHandler = TalmeVio.Excel.UserInterface.Wpf.ExcelProtectionHandler;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -28,6 +28,9 @@ namespace TalmeVio.Excel.Addin
 	using Window = Microsoft.Office.Interop.Excel.Window;
 	using Tuple = TalmeVio.Data.ReportDefinition.Tuple;
 	using DimensionSlicerController = TalmeVio.Excel.Controller.DimensionSlicerController;
+	using TupleArrayViewModel = TalmeVio.ViewModel.ReportDefinition.TupleArrayViewModel;
+	using CubeCommentMember = TalmeVio.Model.CubeComments.CubeCommentMember;
+	using CubeCommentMemberCollection = TalmeVio.Model.CubeComments.CubeCommentMemberCollection;
 
 	// This has all the forms that open from the Excel addin.
 	public partial class Core

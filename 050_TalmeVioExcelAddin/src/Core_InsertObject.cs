@@ -385,7 +385,7 @@ namespace TalmeVio.Excel.Addin
             }
             else
             {
-                oCmd = Utilities.ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IWidgetContainer>();
+                oCmd = ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IWidgetContainer>();
                 UserInterface.Controls.Excel.IExcelWPFContainer btn = null;
                 // An empty rectangle lets InsertWpf choose the placement. Otherwise the control is
                 // placed at oPos on oSheet.
@@ -453,7 +453,7 @@ namespace TalmeVio.Excel.Addin
             }
             else
             {
-                oCmd = Utilities.ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IDimensionSlicerList>();
+                oCmd = ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IDimensionSlicerList>();
                 UserInterface.Controls.Excel.IExcelWPFContainer btn = null;
                 if (oPos == RectangleF.Empty)
                 {

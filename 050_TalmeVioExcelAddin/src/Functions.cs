@@ -21,6 +21,7 @@ using TalmeVio.ViewModel.Forms;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Thread = System.Threading.Thread;
 using Range = ExcelDna.Integration.ExcelReference;
+using ExcelProtectionHandler = TalmeVio.Excel.UserInterface.Wpf.ExcelProtectionHandler;
 
 namespace TalmeVio.Excel.Addin
 {

@@ -430,7 +430,7 @@ namespace TalmeVio.Excel.Model {
         /// scope stays open between yields and closes only when enumeration finishes or the
         /// enumerator is disposed.
         /// </summary>
-        public IEnumerable<Range> FindAll(object what, XlFindLookIn findIn, XlLookAt lookAt, bool matchCase) {
+        public IEnumerable<Range> FindAll(object what, XlFindLookIn findIn, XlLookAt lookAt, bool matchCase = false) {
             Excel.Range start = null;
             List<string> uniqueAddresses = new List<string>();
             object afterParam;

@@ -243,7 +243,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         using (new UnknownElementReader(oWB.ReadCustomXml))
                         {
-                            SelectionItem.TryReadSelectionItem(measures, measures.MemberSelections[0].Item.Xml, ref strMeasure);
+                            SelectionItem.TryReadSelectionItem(measures, measures.MemberSelections[0].Item.Xml, out strMeasure);
                         }
                     }
                     else

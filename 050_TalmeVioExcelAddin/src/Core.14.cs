@@ -31,7 +31,7 @@ using ExcelInterop = Microsoft.Office.Interop.Excel;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using BusinessChart = TalmeVio.Excel.Model.BusinessChart;
-using Map = TalmeVio.Excel.Model.Map;
+using Map = TalmeVio.Model.Map;
 using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
 using Viewport = TalmeVio.Excel.Model.Viewport;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
@@ -206,7 +206,7 @@ namespace TalmeVio.Excel.Addin
       foreach (Worksheet oSheet in oWB.Worksheets)
       {
         oSheet.RedrawUserControls = true;
-        WorkbookSet.SetUserControlsVisibility(oSheet, false);
+        ExcelUserInterfaces.SetUserControlsVisibility(WorkbookSet, oSheet, false);
       }
       var xScale = WorkbookSet.PointToPixelRatioX;
 
@@ -649,7 +649,7 @@ namespace TalmeVio.Excel.Addin
           MessageBox.Show(SharedResources.UI_ERROR_SOME_CHARTS_FAILED_ARE_YOU_SURE, SharedResources.UI_ERROR_CHART_NOT_CREATED_CORRECTLY, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 
-        chart.DeleteExcelChart(workSheet.ExcelWorksheet, WorkbookSet.IntPtr);
+        chart.DeleteExcelChart(workSheet.ExcelWorksheet, WorkbookSet.Hwnd);
         grid.Charts.Remove(currChartId);
       }
       RefreshGrid(workSheet, grid, false);

@@ -30,6 +30,9 @@ namespace TalmeVio.Excel.Addin
     using Workbook = TalmeVio.Excel.Model.Workbook;
     using Worksheet = TalmeVio.Excel.Model.Worksheet;
     using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
+    using PagedViewport = TalmeVio.Model.PagedViewport;
+    using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
+    using Types = TalmeVio.Model.Shapes.Types;
 
 
     /// <summary>

@@ -83,13 +83,13 @@ namespace TalmeVio.Excel.Addin
                     // On success this fills hierarchyIndex, defaultCaptions and defaultUniqueNames
                     // through the ref arguments; the loop below reads those arrays, so it only
                     // runs when hasResult is set.
-                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                     {
                         hasResult = true;
                     }
                 }
                 else if (formula.Formula.Contains("XL3Lookup", StringComparison.InvariantCultureIgnoreCase)
-                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                 {
                     hasResult = true;
                 }

@@ -356,7 +356,7 @@ namespace TalmeVio.Excel.Addin
 			try
 			{
 				destsheet.Activate();
-				destsheet.Cells[0, 0].ExcelRange.Select();
+				((TalmeVio.Excel.Model.Range)destsheet.Cells[0, 0]).ExcelRange.Select();
 			}
 			catch
 			{

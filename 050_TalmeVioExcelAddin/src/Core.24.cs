@@ -23,7 +23,7 @@ namespace TalmeVio.Excel.Addin
 	using Worksheet = TalmeVio.Excel.Model.Worksheet;
 	using Range = TalmeVio.Excel.Model.Range;
 	using Viewport = TalmeVio.Excel.Model.Viewport;
-	using Map = TalmeVio.Excel.Model.Map;
+	using Map = TalmeVio.Model.Map;
 	using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
 	using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 	using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;

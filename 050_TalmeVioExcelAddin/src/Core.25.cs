@@ -260,7 +260,7 @@ namespace TalmeVio.Excel.Addin
             FreestyleReport freeRep;
             if (cell.Worksheet.TryGetFreestyleReport(cell.Location, out freeRep))
                 return freeRep;
-            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, ref freeRep))
+            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, out freeRep))
                 return freeRep;
             return null;
         }

@@ -291,9 +291,9 @@ namespace TalmeVio.Excel.Addin
                 using (new ExcelHideUpdate(Application))
                 {
                     if (undo)
-                        controller.Undo(ref area);
+                        controller.Undo(out area);
                     else
-                        controller.Redo(ref area);
+                        controller.Redo(out area);
 
                     if (controller.RequiresRecalc(area, out var range))
                         FreestyleRefresh(false, false, freeRep.DataOrigin, range);

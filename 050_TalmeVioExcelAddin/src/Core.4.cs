@@ -180,7 +180,7 @@ namespace TalmeVio.Excel.Addin
 					}
 					else
 					{
-						picLink.LinkTo.Worksheet.Activate();
+						((TalmeVio.Excel.Model.Worksheet)picLink.LinkTo.Worksheet).Activate();
 						picLink.LinkTo.Activate();
 					}
 				}

@@ -18,6 +18,7 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View.Formulae;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
+using TalmeVio.Excel.Model.Extensions;
 using Connection = TalmeVio.Data.Connection;
 using DatabaseCapabilities = TalmeVio.Model.DatabaseCapabilities;
 using Workbook = TalmeVio.Excel.Model.Workbook;
@@ -118,7 +119,7 @@ namespace TalmeVio.Excel.Addin
             // just ignore the exception
             try
             {
-                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, ref Method, ref connID, ref Hier, ref Members, ref Row, ref Col);
+                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, out Method, out connID, out Hier, out Members, out Row, out Col);
             }
             catch
             {

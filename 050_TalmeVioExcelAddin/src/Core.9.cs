@@ -729,7 +729,7 @@ namespace TalmeVio.Excel.Addin
                             oDim = axis.Dimensions[nDimension];
                         }
 
-                        if (oGrid.GetMemberInfo(oTarget.Location, ref oMember))
+                        if (oGrid.GetMemberInfo(oTarget.Location, out oMember))
                         {
                             blnRetVal = true;
                         }

@@ -635,14 +635,14 @@ namespace TalmeVio.Excel.Addin
 					var loc = rng.Location;
 					var grid = rng.Worksheet.Grids.Where(g => g.Intersects(loc)).FirstOrDefault();
 					MemberInfo mi = default(MemberInfo);
-					if (grid != null && grid.GetMemberInfo(loc, ref mi) && mi.MemberType == MemberInfo.MemberTypes.Member)
+					if (grid != null && grid.GetMemberInfo(loc, out mi) && mi.MemberType == MemberInfo.MemberTypes.Member)
 					{
 						mem = mi.UniqueName;
 					}
 					else
 					{
 						var memstmp = "";
-						if (bk.QueryClient.TryGetFormulaMember(rng.Worksheet.Name, loc, rng.Value, ref memstmp))
+						if (bk.QueryClient.TryGetFormulaMember(rng.Worksheet.Name, loc, rng.Value, out memstmp))
 						{
 							mem = memstmp;
 						}

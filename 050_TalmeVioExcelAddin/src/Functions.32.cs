@@ -434,7 +434,7 @@ public static partial class Functions
             return true;
         }
 
-        return TalmeVio.Controller.SqlQueryController.TryGetRelationalCapableConnection(WorkbookSet.DataEngine, book, GetIntParameter(Connection), ref ConnectionString, ref conn, ref relconn);
+        return TalmeVio.Controller.SqlQueryController.TryGetRelationalCapableConnection(WorkbookSet.DataEngine, book, GetIntParameter(Connection), out ConnectionString, out conn, out relconn);
     }
     [ExcelFunction(
         IsMacroType = true,
@@ -643,7 +643,7 @@ public static partial class Functions
                                 // The string is built here, when the action runs, rather than at
                                 // evaluation, so it uses the connection's server, database and
                                 // credentials as they are at that moment.
-                                connectionString = book.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Port, conn.Database, conn.User, conn.Password, conn.UseIntegratedAuth);
+                                connectionString = WorkbookSet.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Port, conn.Database, conn.User, conn.Password, conn.UseIntegratedAuth);
                             }
 
                             var sqlParameters = parameters;
@@ -710,13 +710,13 @@ public static partial class Functions
                                     string strdata = null;
                                     if (conn is not null)
                                     {
-                                        strdata = book.DataEngine.GetSQLQueryDataForCache(conn, connectionString, null, tables, strSql, strDatasource, sqlParameters);
+                                        strdata = WorkbookSet.DataEngine.GetSQLQueryDataForCache(conn, connectionString, null, tables, strSql, strDatasource, sqlParameters);
 
                                         // Only results with no "<SqlError" marker are cached, so a
                                         // failed query is not stored and then served later as
                                         // data.
                                         if (strdata != null && strdata.IndexOf("<SqlError", StringComparison.InvariantCulture) == -1)
-                                            book.DataEngine.SaveSQLQueryDataCache(conn, connectionString, strDatasource, strSql, strdata);
+                                            WorkbookSet.DataEngine.SaveSQLQueryDataCache(conn, connectionString, strDatasource, strSql, strdata);
 
                                     }
                                     else if (relconn is not null)

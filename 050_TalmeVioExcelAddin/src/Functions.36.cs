@@ -22,7 +22,7 @@ using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Excel.Extensions;
-using Map = TalmeVio.Excel.Model.Map;
+using Map = TalmeVio.Model.Map;
 using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.Addin

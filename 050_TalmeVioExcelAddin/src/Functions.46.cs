@@ -356,7 +356,7 @@ namespace TalmeVio.Excel.Addin
             double? units = GetOptionalDoubleParameter(oUnits);
             // GetMicroAxis may widen min and max by ref and picks the font name. When oUnits is
             // omitted, units is passed as 0 and the auto-units flag is true.
-            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, ref fontname, state);
+            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, out fontname, state);
 
             // The font cannot be set while the formula is evaluating, so it is applied in the
             // end-of-pass insertion batch. The key uses false so it never overwrites the chart

@@ -1,8 +1,10 @@
 // Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): window scrolling, sheet sizes, merging, chart points and
-// series, gradient colour stops and the calculation state, kept in memory as the neighbouring stand-in members are.
+// series, gradient colour stops and the calculation state, kept in memory as the neighbouring stand-in members are; the
+// application's path, add-ins and command bars (none), macros run by name (those the host registers) and the selected sheets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -133,6 +135,57 @@ namespace Microsoft.Office.Interop.Excel
             var table = new ListObject { SourceType = SourceType, Range = Source as Range, Name = "Table" + (Items.Count + 1) };
             Items.Add(table);
             return table;
+        }
+    }
+}
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public partial interface _Application
+    {
+        Range ActiveCell { get; }
+    }
+
+    public partial interface Application
+    {
+        string Path { get; }
+        string OperatingSystem { get; }
+        AddIns AddIns { get; }
+        Microsoft.Office.Core.CommandBars CommandBars { get; }
+        dynamic Run(object Macro, params object[] args);
+    }
+
+    /// <summary>The stand-in holds no Excel add-ins, no legacy command bars, and runs only the macros the host registers.</summary>
+    public partial class ApplicationClass
+    {
+        public string Path => AppDomain.CurrentDomain.BaseDirectory;
+        public string OperatingSystem => Environment.OSVersion.ToString();
+        public AddIns AddIns { get; } = new AddIns();
+        public Microsoft.Office.Core.CommandBars CommandBars { get; } = new Microsoft.Office.Core.CommandBars();
+        /// <summary>Macros Run can call, by name (an XLL's commands once its host registers them).</summary>
+        public Dictionary<string, Func<object[], object>> Macros { get; } = new Dictionary<string, Func<object[], object>>(StringComparer.OrdinalIgnoreCase);
+        public dynamic Run(object Macro, params object[] args)
+        {
+            if (!Macros.TryGetValue(Convert.ToString(Macro), out var macro))
+                throw new System.Runtime.InteropServices.COMException("Cannot run the macro '" + Macro + "'.");
+            return macro(args.Where(a => a != Type.Missing).ToArray());
+        }
+    }
+
+    public partial class AddIns : Collection<AddIn> { }
+
+    public partial class Window
+    {
+        /// <summary>Only the active sheet is selected in the stand-in.</summary>
+        public Sheets SelectedSheets
+        {
+            get
+            {
+                var book = (Workbook)Parent;
+                var sheets = new Sheets(book);
+                if (book.ActiveSheet != null) sheets.Items.Add(book.ActiveSheet);
+                return sheets;
+            }
         }
     }
 }

@@ -41,9 +41,11 @@ namespace Microsoft.Office.Core
         public dynamic Visible { get; set; }
     }
 
-    public partial class CommandBars
+    /// <summary>The legacy command bars; the stand-in host has none.</summary>
+    public partial class CommandBars : System.Collections.IEnumerable
     {
-
+        public System.Collections.Generic.List<CommandBar> Items { get; } = new System.Collections.Generic.List<CommandBar>();
+        public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     /// <summary>A workbook's document properties by name; a missing name throws, as Excel does.</summary>

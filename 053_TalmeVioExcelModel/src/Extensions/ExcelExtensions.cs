@@ -47,6 +47,11 @@ namespace TalmeVio.Excel.Model.Extensions
             return WorkbookSet.IsBlacklisted(workbook, workbook?.Application.Workbooks, out type);
         }
 
+        public static bool Unblacklist(this Excel.Workbook workbook)
+        {
+            return WorkbookSet.Unblacklist(workbook);
+        }
+
         public static bool UserCanActivate(this Excel.Workbook workbook)
         {
             return WorkbookSet.UserCanActivate(workbook);

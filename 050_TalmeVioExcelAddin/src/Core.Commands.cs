@@ -466,5 +466,45 @@ namespace TalmeVio.Excel.Addin
 				return null;
 			return gen;
 		}
+
+		/// <summary>Puts a query generator at the active cell once its query is written in the query editor, and runs it.</summary>
+		internal void AddQueryGenerator()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			var conn = cell == null ? null : CheckHasConnection(false);
+			if (conn == null)
+				return;
+
+			var gen = new QueryGenerator { Guid = Guid.NewGuid(), Location = cell };
+			if (FormExtensions.ShowDialog<IQueryEditor>(f =>
+			{
+				f.Connection = conn;
+				f.TableGuid = gen.Guid;
+			}, f => gen.Query = f.Query).GetValueOrDefault() && gen.Query != null)
+			{
+				cell.Worksheet.QueryGenerators.Add(gen);
+				RefreshQueryGenerator(WorkbookSet.GetWorkbook(), gen);
+				Menus.UpdateRibbon(true);
+			}
+		}
+
+		/// <summary>Puts a pager on the active sheet once the pager editor is confirmed (on a dashboard sheet through the dashboard helper).</summary>
+		internal void InsertPager()
+		{
+			var wb = WorkbookSet.GetWorkbook();
+			var sheet = WorkbookSet.GetWorksheet();
+			if (wb == null || sheet == null)
+				return;
+
+			var pager = new Pager { Guid = Guid.NewGuid() };
+			if (!FormExtensions.ShowDialog<IPagerEditor>(f => f.SetContext(WorkbookSet, wb, pager), f => pager = f.Pager ?? pager).GetValueOrDefault())
+				return;
+
+			sheet.Pagers.Add(pager);
+			if (sheet.IsDashboard)
+				ExcelDashboardHelper.Insert(pager, sheet);
+			else
+				AddPagerControl(wb, sheet, pager).RefreshPager();
+		}
 	}
 }

@@ -147,5 +147,59 @@ namespace TalmeVio.Excel.Publication.Advanced
 
             parent.AppendChild(pointEl);
         }
+
+        /// <summary>
+        /// Writes the sheet's sparkline groups (Excel 2010 and later) under its node as &lt;sparklines&gt;, in the form the
+        /// web sheet reads: each group's settings, source data, sparklines, the marker points shown and the axes.
+        /// </summary>
+        private void AddSparklines(XmlDocument doc, Dictionary<string, XmlElement> sheetNodes, Excel.Worksheet sheet, TalmeVio.Excel.Model.Worksheet xlcSheet)
+        {
+            Excel.SparklineGroups groups = sheet.Cells.SparklineGroups;
+            if( xlcSheet == null || groups.Count == 0 || !sheetNodes.TryGetValue(sheet.Name, out XmlElement sheetEl) )
+            {
+                return;
+            }
+
+            XmlElement groupsEl = doc.CreateElement("sparklines");
+            for( int i = 1; i <= groups.Count; i++ )
+            {
+                Excel.SparklineGroup group = groups.Item(i);
+                XmlElement groupEl = doc.CreateElement("sparklinegroup");
+                groupEl.SetAttribute("displayblanksas", ((int)group.DisplayBlanksAs).ToString());
+                groupEl.SetAttribute("displayhidden", group.DisplayHidden ? "1" : "0");
+                groupEl.SetAttribute("lineweight", group.LineWeight.ToString());
+                groupEl.SetAttribute("location", group.Location.get_Address(true, true, Excel.XlReferenceStyle.xlA1));
+                groupEl.SetAttribute("plotby", ((int)group.PlotBy).ToString());
+                groupEl.SetAttribute("type", ((int)group.Type).ToString());
+                groupEl.SetAttribute("seriescolor", ((int)group.SeriesColor.Color).ToString());
+                AddRangeElement(groupEl, "sourcedata", xlcSheet, group.SourceData);
+
+                for( int j = 1; j <= group.Count; j++ )
+                {
+                    Excel.Sparkline sparkline = group.Item(j);
+                    XmlElement sparklineEl = doc.CreateElement("sparkline");
+                    AddRangeElement(sparklineEl, "location", sparkline.Location);
+                    AddRangeElement(sparklineEl, "sourcedata", xlcSheet, sparkline.SourceData);
+                    groupEl.AppendChild(sparklineEl);
+                }
+
+                XmlElement pointsEl = doc.CreateElement("points");
+                AddPoint(group.Points.Firstpoint, "first", doc, pointsEl);
+                AddPoint(group.Points.Lastpoint, "last", doc, pointsEl);
+                AddPoint(group.Points.Lowpoint, "low", doc, pointsEl);
+                AddPoint(group.Points.Highpoint, "high", doc, pointsEl);
+                AddPoint(group.Points.Markers, "marker", doc, pointsEl);
+                AddPoint(group.Points.Negative, "negative", doc, pointsEl);
+                groupEl.AppendChild(pointsEl);
+
+                XmlElement axesEl = doc.CreateElement("axes");
+                AddAxis(group.Axes.Horizontal, doc, axesEl);
+                AddAxis(group.Axes.Vertical, doc, axesEl);
+                groupEl.AppendChild(axesEl);
+
+                groupsEl.AppendChild(groupEl);
+            }
+            sheetEl.AppendChild(groupsEl);
+        }
     }
 }

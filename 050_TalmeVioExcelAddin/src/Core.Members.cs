@@ -19,6 +19,9 @@ namespace TalmeVio.Excel.Addin
 
         public Menu Menus { get; private set; }
 
+        /// <summary>The publisher form while it is open; Core disposes it when the add-in shuts down.</summary>
+        private TalmeVio.Excel.UserInterface.Forms.Publisher m_Publisher;
+
         /// <summary>Set by ExcelHooks once Excel's application events are connected.</summary>
         public bool EventsHooked { get; set; }
 

@@ -32,7 +32,7 @@ namespace TalmeVio.Excel.Addin
             string stringParameter1 = GetStringParameter(measure);
             string stringParameter2 = GetStringParameter(rankHierarchy);
             string stringParameter3 = GetStringParameter(rankMembers);
-            GetSlicerTuple(out var tuple1, out var tuple2, hiermems);
+            GetSlicerTuple(out string[] tuple1, out string[] tuple2, hiermems);
             try
             {
                 string member;

@@ -129,7 +129,7 @@ namespace TalmeVio.Excel.Addin
                                 area.SQL = strSql;
                                 area.UpdateTableSql = strUpdateTableSql;
 
-                                Point arrLoc = GetIncellChartKey(worksheetname, formulaCaller, true);
+                                string arrLoc = GetIncellChartKey(worksheetname, formulaCaller, true);
 
                                 // The refresh runs later as a pending insertion keyed by the
                                 // caller's in-cell chart location, not inside the worksheet

@@ -1140,7 +1140,7 @@ namespace TalmeVio.Excel.Addin
             }
 
             // Clear out the stored handles of the formulae already checked
-            _CalcPassInfos = new Dictionary<IntPtr, SheetInfo>();
+            _CalcPassInfos.Clear();
         }
 
         private static string GetIncellChartKey(string worksheet, ExcelReference caller, bool outputting)

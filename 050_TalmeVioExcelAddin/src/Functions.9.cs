@@ -39,7 +39,7 @@ namespace TalmeVio.Excel.Addin
 
             // Splits the hierarchy filter arguments into parallel lists of dimension names and
             // member names for the lookup.
-            GetSlicerTuple(out var slicerDimNames, out var slicerMemberNames, hiermems);
+            GetSlicerTuple(out string[] slicerDimNames, out string[] slicerMemberNames, hiermems);
 
             try
             {

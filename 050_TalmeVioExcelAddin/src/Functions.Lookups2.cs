@@ -56,7 +56,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			// Splits the interleaved hierarchy/member list into two parallel arrays before the
 			// lookup.
-			GetSlicerTuple(out var hierarchies, out var members, hiermems);
+			GetSlicerTuple(out string[] hierarchies, out string[] members, hiermems);
 			return XL3Lookup_Impl(connection, hierarchies, members);
 		}
 

@@ -41,7 +41,7 @@ namespace TalmeVio.Excel.Addin {
 
             var period = GetStringParameter(periodMember);
 
-            GetSlicerTuple(out var hierarchyList, out var memberList, hiermems);
+            GetSlicerTuple(out string[] hierarchyList, out string[] memberList, hiermems);
 
             try {
                 var retval = workbook.QueryEngine.TimeDataSeries(GetCaller(selectorStuff, sheetName, caller),

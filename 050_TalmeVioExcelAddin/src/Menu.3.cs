@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                 menuItemInfo.Visible = menuCreationInfo.Grid != null && CheckGridMenuItem(menuItemInfo.Tag, menuCreationInfo.Grid);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "writeable" || menuCreationInfo.Grid.WritebackOptions.AllowWriteback);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "member" || menuCreationInfo.Member);
-                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateFunctions.None));
+                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateTypes.None));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "realmember" || (menuCreationInfo.Member && !menuCreationInfo.IsNonMember));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "filtermember" || menuCreationInfo.FilterMember);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "anymember" || (menuCreationInfo.RowMember || menuCreationInfo.ColumnMember || menuCreationInfo.FilterMember));

@@ -146,6 +146,11 @@ namespace Microsoft.Office.Interop.Excel
         Range ActiveCell { get; }
     }
 
+    public partial interface _Worksheet
+    {
+        dynamic Shapes { get; }
+    }
+
     public partial interface Application
     {
         string Path { get; }

@@ -25,6 +25,7 @@ using TalmeVio.ViewModel.VueControllers;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using DimensionSlicerController = TalmeVio.Controller.DimensionSlicerController;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -82,13 +83,13 @@ namespace TalmeVio.Excel.Addin
                     // On success this fills hierarchyIndex, defaultCaptions and defaultUniqueNames
                     // through the ref arguments; the loop below reads those arrays, so it only
                     // runs when hasResult is set.
-                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                     {
                         hasResult = true;
                     }
                 }
                 else if (formula.Formula.Contains("XL3Lookup", StringComparison.InvariantCultureIgnoreCase)
-                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                 {
                     hasResult = true;
                 }

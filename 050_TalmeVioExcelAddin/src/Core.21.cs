@@ -32,6 +32,8 @@ using Excel = Microsoft.Office.Interop.Excel;
 using WebForms = System.Windows.Forms;
 using System.Drawing;
 using Google.Apis.Util;
+using FormulaController = TalmeVio.Excel.Controller.FormulaController;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -1063,7 +1065,7 @@ namespace TalmeVio.Excel.Addin
                     this.AttachQueryTableEvents(book, wizard.DatabaseResult);
 
                     // The cube builder ribbon is invalidated so that it reflects the new cube.
-                    TalmeVio.Excel.Addin.Menus.InvalidateCubeBuilderRibbon();
+                    Menus.InvalidateCubeBuilderRibbon();
                 }
             }
         }

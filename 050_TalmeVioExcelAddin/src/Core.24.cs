@@ -23,6 +23,10 @@ namespace TalmeVio.Excel.Addin
 	using Worksheet = TalmeVio.Excel.Model.Worksheet;
 	using Range = TalmeVio.Excel.Model.Range;
 	using Viewport = TalmeVio.Excel.Model.Viewport;
+	using Map = TalmeVio.Model.Map;
+	using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
+	using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
+	using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnectionCallbacks
     {
@@ -342,7 +346,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			var cell = WorkbookSet.ActiveCell;
 
-			TryDrillMember(cell, levelUniqueName: levelUniqueName);
+			TryDrillMember(cell, skipToLevel: levelUniqueName);
 		}
 
 		internal void ManageFlexReporting()

@@ -29,6 +29,7 @@ using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Series = Microsoft.Office.Interop.Excel.Series;
 using SeriesCollection = Microsoft.Office.Interop.Excel.SeriesCollection;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -259,7 +260,7 @@ namespace TalmeVio.Excel.Addin
             FreestyleReport freeRep;
             if (cell.Worksheet.TryGetFreestyleReport(cell.Location, out freeRep))
                 return freeRep;
-            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, ref freeRep))
+            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, out freeRep))
                 return freeRep;
             return null;
         }
@@ -325,7 +326,7 @@ namespace TalmeVio.Excel.Addin
             return;
         }
 
-        public void RefreshSelectedFreestyleReport( bool lookAround )
+        public void RefreshSelectedFreestyleReport( bool lookAround = false )
         {
             try
             {

@@ -17,6 +17,7 @@ using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Forms;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Rectangle = System.Drawing.Rectangle;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -290,9 +291,9 @@ namespace TalmeVio.Excel.Addin
                 using (new ExcelHideUpdate(Application))
                 {
                     if (undo)
-                        controller.Undo(ref area);
+                        controller.Undo(out area);
                     else
-                        controller.Redo(ref area);
+                        controller.Redo(out area);
 
                     if (controller.RequiresRecalc(area, out var range))
                         FreestyleRefresh(false, false, freeRep.DataOrigin, range);

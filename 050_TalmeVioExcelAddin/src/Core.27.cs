@@ -13,6 +13,8 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
 using Range = TalmeVio.Excel.Model.Range;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using Tuple = System.Tuple;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -191,7 +193,7 @@ namespace TalmeVio.Excel.Addin
 				frm.Owner = (Control.FromHandle(GetOwner(owner)) as System.Windows.Forms.Form);
 			}
 
-			public IntPtr GetOwner(IntPtr? owner)
+			public IntPtr GetOwner(IntPtr? owner = null)
 			{
 				if (owner.HasValue)
 				{

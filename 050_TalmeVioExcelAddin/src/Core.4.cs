@@ -43,6 +43,11 @@ using TalmeVio.Excel.UserInterface.Wpf;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Vue.Controls.Excel.TaskPanes;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using FormulaController = TalmeVio.Excel.Controller.FormulaController;
+using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportController;
+using PictureLinkController = TalmeVio.Controller.PictureLinkController;
+using Tuple = System.Tuple;
+using WritebackController = TalmeVio.Excel.Controller.WritebackController;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -55,7 +60,7 @@ namespace TalmeVio.Excel.Addin
 		/// Returns true when a drill, a TM1 subset selection or a member lookup is handled. The
 		/// FormulaController attached to the query engine only lives for this call.
 		/// </summary>
-		public bool TryDrillMember(Range cell, int? skipToLevelNumber, string skipToLevel)
+		public bool TryDrillMember(Range cell, int? skipToLevelNumber = null, string skipToLevel = null)
 		{
 			try
 			{
@@ -175,7 +180,7 @@ namespace TalmeVio.Excel.Addin
 					}
 					else
 					{
-						picLink.LinkTo.Worksheet.Activate();
+						((TalmeVio.Excel.Model.Worksheet)picLink.LinkTo.Worksheet).Activate();
 						picLink.LinkTo.Activate();
 					}
 				}

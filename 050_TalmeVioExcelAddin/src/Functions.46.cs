@@ -17,6 +17,7 @@ using TalmeVio.View.Charting;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using XlCalculation = Microsoft.Office.Interop.Excel.XlCalculation;
 using XlReferenceStyle = Microsoft.Office.Interop.Excel.XlReferenceStyle;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -355,7 +356,7 @@ namespace TalmeVio.Excel.Addin
             double? units = GetOptionalDoubleParameter(oUnits);
             // GetMicroAxis may widen min and max by ref and picks the font name. When oUnits is
             // omitted, units is passed as 0 and the auto-units flag is true.
-            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, ref fontname, state);
+            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, out fontname, state);
 
             // The font cannot be set while the formula is evaluating, so it is applied in the
             // end-of-pass insertion batch. The key uses false so it never overwrites the chart
@@ -1139,7 +1140,7 @@ namespace TalmeVio.Excel.Addin
             }
 
             // Clear out the stored handles of the formulae already checked
-            _CalcPassInfos = new Dictionary<IntPtr, SheetInfo>();
+            _CalcPassInfos.Clear();
         }
 
         private static string GetIncellChartKey(string worksheet, ExcelReference caller, bool outputting)

@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                 menuItemInfo.Visible = menuCreationInfo.Grid != null && CheckGridMenuItem(menuItemInfo.Tag, menuCreationInfo.Grid);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "writeable" || menuCreationInfo.Grid.WritebackOptions.AllowWriteback);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "member" || menuCreationInfo.Member);
-                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateFunctions.None));
+                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateTypes.None));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "realmember" || (menuCreationInfo.Member && !menuCreationInfo.IsNonMember));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "filtermember" || menuCreationInfo.FilterMember);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "anymember" || (menuCreationInfo.RowMember || menuCreationInfo.ColumnMember || menuCreationInfo.FilterMember));
@@ -576,8 +576,8 @@ namespace TalmeVio.Excel.Addin
 
                 // The sniffer fills these values by reference. Only sQuery and iRowOrCol are read
                 // afterwards.
-                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, ref oArgType, ref nArgPosition, ref sName, ref asNames,
-                            ref iCoordinateCount, ref iCoordinate, ref sQuery, ref iRowOrCol);
+                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, out oArgType, out nArgPosition, out sName, out asNames,
+                            out iCoordinateCount, out iCoordinate, out sQuery, out iRowOrCol);
 
                 if (sQuery == null)
                 {

@@ -41,7 +41,7 @@ namespace TalmeVio.ViewModel
             string catalog;
             // ParseFile returns the connection string and reports through out parameters whether
             // the file describes MDX.
-            var connString = filename.ParseFile(out isMdx, out provider, out catalog);
+            var connString = DataExtensions.ParseFile(filename, out isMdx, out provider, out catalog);
             IConnection conn;
             if (isMdx)
                 conn = TalmeVio.Data.Connection.FromConnectionString(connString, catalog);
@@ -70,7 +70,7 @@ namespace TalmeVio.ViewModel
 
         protected internal override AuthenticationTypes? GetAuthenticationType()
         {
-            return AuthenticationTypes.NotSet;
+            return null;
         }
 
         protected internal override string GetServer()

@@ -83,7 +83,7 @@ namespace TalmeVio.ViewModel
         public void SetCommentFrame(CommentFrame frame)
         {
             EditingObject = CommentFrame = frame;
-            LimitByHoursRange = new DoubleRangeViewModel(_ctx, CommentFrame.HourLimit, allowEmpty: true);
+            LimitByHoursRange = new DoubleRangeViewModel(_ctx, CommentFrame.HourLimit);
 
             Workbook.SetRefreshFormula("commentframe", CommentFrame);
             OnPropertyChanged(null);
@@ -279,9 +279,9 @@ namespace TalmeVio.ViewModel
         public void RefreshComments()
         {
             CubeCommentController cc = new CubeCommentController(_ctx.DataEngine, Workbook);
-            // Passing _conn by ref lets the controller record the connection it used, which the
+            // Passing _conn as out lets the controller record the connection it used, which the
             // detail dialog needs later.
-            CubeComments.UpdateComments(cc.GetCommentFrameComments(CommentFrame!, ref _conn), ShowReplies, AutoExpandReplies);
+            CubeComments.UpdateComments(cc.GetCommentFrameComments(CommentFrame!, out _conn), ShowReplies, AutoExpandReplies);
             OnAfterCommentRefresh();
         }
 

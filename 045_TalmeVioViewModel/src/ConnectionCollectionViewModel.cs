@@ -334,7 +334,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
 
     private async System.Threading.Tasks.Task AddConnection(object parameter)
     {
-        var newConnection = new ConnectionViewModel(_ctx);
+        var newConnection = new ConnectionViewModel(_ctx, null);
         //Setup ixnelia backend connection defaults
         if (WhiteLabelController.IsIxnelia(_ctx.LicenseCheck.WhiteLabelType))
         {
@@ -423,7 +423,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
                 var lordanorManager = new LordanorConnectionController(DataEngine, Workbook);
                 var name = lordanorManager.GetAzureSsasDatabaseName(conn);
 
-                var relatedConn = new Connection(ConnectionType.AnalysisServicesAzure, ssasConnection, name);
+                var relatedConn = new Connection(ConnectionType.AnalysisServicesAzure, ssasConnection, name, string.Empty);
 
                 var relatedConnVm = new ConnectionViewModel(_ctx, relatedConn);
 

@@ -42,7 +42,7 @@ namespace TalmeVio.ViewModel
             // After a new variable is picked, HasTooltip and TooltipValue are raised by hand since
             // both are computed from Button.Tooltip and nothing else notifies them. A variable
             // that is not an IVariable<string> is stored as null.
-            Tooltip = new StringRangeViewModel(_ctx, button.Tooltip, canFreezeRows: true, onVariableSelected: v =>
+            Tooltip = new StringRangeViewModel(_ctx, button.Tooltip, valueChanged: v =>
             {
                 button.Tooltip = v as IVariable<string>;
                 OnPropertyChanged(nameof(HasTooltip));

@@ -144,7 +144,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                string name = _conn.GetConnectionCaption();
+                string name = ObjectDescriptionHelper.GetConnectionCaption(_conn);
                 // Range-based queries show their full address after the caption; a missing or
                 // invalid range shows as #REF! so a broken reference stays visible.
                 if (Query is IRangeContainer rc)

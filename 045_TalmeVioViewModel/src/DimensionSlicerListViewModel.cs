@@ -324,6 +324,31 @@ namespace TalmeVio.ViewModel
             return e.Value;
         }
 
+        /// <summary>
+        /// Moves the picked slicers into this list: a sheet or folder node imports its children,
+        /// and each slicer leaves the worksheet that held it.
+        /// </summary>
+        private void ImportItem(ListItemViewModelBase item)
+        {
+            if (item is ListItemWithChildrenViewModelBase folder)
+            {
+                foreach (var child in folder.Children.ToList())
+                    ImportItem(child);
+            }
+            else if (item is DimensionSlicerViewModel slicerVm)
+            {
+                var slicer = slicerVm.Slicer;
+                foreach (var sheet in Workbook.Worksheets)
+                    sheet.DimensionSlicers.Remove(slicer);
+
+                WorkbookDimensionSlicer wbSlicer = new WorkbookDimensionSlicer(slicer);
+                wbSlicer.WidthWhenHorizontal = 100;
+                wbSlicer.HeightWhenVertical = slicer.ShowTitle ? 30 : 15;
+                wbSlicer.Margin.Right = wbSlicer.Margin.Bottom = 3;
+                Slicers.Add(wbSlicer).IsVisible = true;
+            }
+        }
+
         private void OnAddSlicer()
         {
             // select a connection to query

@@ -122,6 +122,16 @@ namespace TalmeVio.ViewModel
                 AfterEdit?.Invoke(this, new AfterEditEventArgs(false));
         }
 
+        /// <summary>
+        /// Gives a newly made slicer the default appearance, then the user's saved slicer
+        /// defaults.
+        /// </summary>
+        public void SetupDefaultFormats()
+        {
+            new TalmeVio.Controller.DimensionSlicerController(DataEngine, Workbook).SetupDefaultAppearance(Slicer);
+            TalmeVio.Model.DimensionSlicer.SetDefaults(Slicer, _ctx.Settings.SlicerDefaults);
+        }
+
         private ObservableCollection<ListItemViewModelBase> GetChildren(DimensionSlicerItemViewModel parent)
         {
             return new ObservableCollection<ListItemViewModelBase>(parent.ObjectNode.Nodes.Select(n =>

@@ -67,7 +67,7 @@ namespace TalmeVio.ViewModel
         {
             // Builds a separate ExternalSource from the current unaccepted values, so a refresh
             // can use edits that have not been written back to Source yet.
-            ExternalSourceController eSource = new ExternalSourceController(Workbook);
+            ExternalSourceController eSource = new ExternalSourceController(Workbook, ApplicationContext.IsWeb);
             ExternalSource externalSource = new ExternalSource();
             
             externalSource.Type = Type;

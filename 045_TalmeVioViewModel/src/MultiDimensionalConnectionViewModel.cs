@@ -221,7 +221,7 @@ namespace TalmeVio.ViewModel
 
 		protected internal override string GetServerDescription()
 		{
-			return ((Data.Connection)Connection).GetServerDescription();
+			return ObjectDescriptionHelper.GetServerDescription((Data.Connection)Connection);
 		}
 
 		protected internal override object GetConnectionType()
@@ -237,7 +237,7 @@ namespace TalmeVio.ViewModel
 			{
 				if (_connection.Properties["XL3_CONNECTION_TYPE"] == _publishedConnectionKey)
 				{
-					return ConnectionType.WebRepository;
+					return Data.ConnectionType.WebRepository;
 				}
 			}
 
@@ -290,7 +290,7 @@ namespace TalmeVio.ViewModel
 
 			// Dorrilia catalogs carry customer and workspace IDs in their metadata, which are
 			// copied into the connection properties.
-			if (_connection.Type == ConnectionType.Dorrilia && value.Metadata != null)
+			if (_connection.Type == Data.ConnectionType.Dorrilia && value.Metadata != null)
 			{
 				props["ANA_CUSTOMER_ID"] = value.Metadata["ANA_CUSTOMER_ID"];
 				props["ANA_WORKSPACE_ID"] = value.Metadata["ANA_WORKSPACE_ID"];
@@ -302,7 +302,7 @@ namespace TalmeVio.ViewModel
 			string caption = null;
 			if (_connection != null)
 			{
-				caption = _connection.GetDatabaseDescription();
+				caption = ObjectDescriptionHelper.GetDatabaseDescription(_connection);
 			}
 			return new ConnectionDatabaseViewModel(_ctx, _connection?.Database?.Value, caption);
 		}
@@ -321,14 +321,14 @@ namespace TalmeVio.ViewModel
 				{
 					_connection.Server = new StringVariable(value);
 				}
-				if (_connection.Type == ConnectionType.OLEDB_Non_Cube && _connection.ResolverType == ResolverTypes.TalmeVioSDK)
+				if (_connection.Type == Data.ConnectionType.OLEDB_Non_Cube && _connection.ResolverType == ResolverTypes.TalmeVioSDK)
 				{
 					if (_connection.Server?.Value?.StartsWith("asazure://", StringComparison.OrdinalIgnoreCase) ?? false)
 					{
-						SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => ConnectionType.PowerBI.Equals(c.Type));
+						SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => Data.ConnectionType.PowerBI.Equals(c.Type));
 					}
 				}
-				if (_connection.Type == ConnectionType.Lordanor)
+				if (_connection.Type == Data.ConnectionType.Lordanor)
 				{
 					try
 					{
@@ -361,7 +361,7 @@ namespace TalmeVio.ViewModel
 			string caption = null;
 			if (_connection != null)
 			{
-				caption = _connection.GetCubeDescription();
+				caption = ObjectDescriptionHelper.GetCubeDescription(_connection);
 			}
 			return new ConnectionCubeViewModel(_ctx, _connection?.Cube?.Value, caption);
 		}
@@ -371,12 +371,12 @@ namespace TalmeVio.ViewModel
 			if (_connection != null && value != null)
 			{
 				_connection.Cube = new StringVariable(value.Name);
-				if (_connection.Type == ConnectionType.SAP_BW || _connection.Type == ConnectionType.Dorrilia || _connection.Type.IsQlik())
+				if (_connection.Type == Data.ConnectionType.SAP_BW || _connection.Type == Data.ConnectionType.Dorrilia || _connection.Type.IsQlik())
 				{
 					if (!value.Caption.IsNullOrEmpty())
 					{
 						_connection.Properties["XL3_CUBE_CAPTION"] = value.Caption;
-						if (_connection.Type == ConnectionType.Dorrilia)
+						if (_connection.Type == Data.ConnectionType.Dorrilia)
 						{
 							var catprops = DataEngine.GetCatalogProps(_connection);
 							_connection.Properties["XL3_SERVER_CAPTION"] = catprops["XL3_DISPLAY_FOLDER"];
@@ -404,7 +404,7 @@ namespace TalmeVio.ViewModel
 
 			if (LimitTenants)
 			{
-				if (ConnectionType.Britevio.Equals(ConnectionType))
+				if (Data.ConnectionType.Britevio.Equals(ConnectionType))
 				{
 					databases = databases.Where(db => db["WEB_API_URL"].TrimEnd('/').Equals(_connection.Server.FormattedValue.TrimEnd('/')));
 				}
@@ -505,11 +505,11 @@ namespace TalmeVio.ViewModel
 
 		internal override string[] GetFileExtensions()
 		{
-			if (ConnectionType.LocalCube.Equals(ConnectionType))
+			if (Data.ConnectionType.LocalCube.Equals(ConnectionType))
 			{
 				return new string[] { "Local cube (*.cub, *.olp)|*.cub;*.olp", "All Files (*.*)|*.*" };
 			}
-			if (ConnectionType.BIFF12.Equals(ConnectionType))
+			if (Data.ConnectionType.BIFF12.Equals(ConnectionType))
 			{
 				return new string[] { "Excel spreadsheet (*.xlsx)|*.xlsx", "Office connection (*.odc)|*.odc", "All Files (*.*)|*.*" };
 			}
@@ -518,11 +518,11 @@ namespace TalmeVio.ViewModel
 
 		protected internal override void SetFileName(string filename)
 		{
-			if (ConnectionType.BIFF12.Equals(ConnectionType))
+			if (Data.ConnectionType.BIFF12.Equals(ConnectionType))
 			{
 				// An .xlsx/.odc file is read as an OLE DB connection string; known keys map to
 				// fields and all other keys are copied into properties unchanged.
-				var builder = new System.Data.OleDb.OleDbConnectionStringBuilder(filename.ParseFile());
+				var builder = new System.Data.OleDb.OleDbConnectionStringBuilder(DataExtensions.ParseFile(filename));
 				var filebase = System.IO.Path.GetFileNameWithoutExtension(filename);
 				foreach (KeyValuePair<string, object> prop in builder)
 				{
@@ -608,10 +608,10 @@ namespace TalmeVio.ViewModel
 			}
 		}
 
-		public override bool CanAddPivotView => _connection.Type == ConnectionType.AnalysisServices
-												|| _connection.Type == ConnectionType.Britevio
-												|| _connection.Type == ConnectionType.SimbaEngineMS;
+		public override bool CanAddPivotView => _connection.Type == Data.ConnectionType.AnalysisServices
+												|| _connection.Type == Data.ConnectionType.Britevio
+												|| _connection.Type == Data.ConnectionType.SimbaEngineMS;
 
-		private bool OrderCubesByOrdinal => _connection?.Type == ConnectionType.Dorrilia;
+		private bool OrderCubesByOrdinal => _connection?.Type == Data.ConnectionType.Dorrilia;
 	}
 }

@@ -94,7 +94,7 @@ namespace TalmeVio.ViewModel
 
             // Both lists are sorted with the same index array, which relies on them holding the
             // same items in the same order before sorting.
-            this.Sort(VMcomparer);
+            TalmeVio.Collections.IList.Sort(this, VMcomparer);
             _parameters.Sort(comparer);
         }
 

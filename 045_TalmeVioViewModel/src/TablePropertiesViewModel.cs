@@ -160,10 +160,10 @@ namespace TalmeVio.ViewModel
                 BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Basic ||
                                                               item.Value == TabularReport.SelectTypes.Summarize).ToList();
 
-                DaxSelectedType = DaxTypeItems.SetSelectedItem(firstReport.SelectType);
+                DaxSelectedType = EnumViewModelHelper.SetSelectedItem(DaxTypeItems, firstReport.SelectType);
 
                 DaxCompatibilityItems = EnumViewModelHelper.CreateEnumCollection<TabularReport.DaxCompatibilities>();
-                DaxSelectedCompatibility = DaxCompatibilityItems.SetSelectedItem(firstReport.DaxCompatibility);
+                DaxSelectedCompatibility = EnumViewModelHelper.SetSelectedItem(DaxCompatibilityItems, firstReport.DaxCompatibility);
                 // A MaxRows of 0 means no limit is set. For example, a report with 500 shows the
                 // box ticked with 500, and a report with 0 shows it unticked.
                 HasMaxRows = firstReport.MaxRows > 0;
@@ -282,7 +282,7 @@ namespace TalmeVio.ViewModel
                     }
                     // The query is prepared for serialisation only for the duration of
                     // GetCommandText, and the using block disposes that preparation.
-                    using (ServiceProvider.Current.GetInstance<CreateInstance>()(Table.Location.Worksheet, Table).PrepareQueryForSerialisation())
+                    using (ServiceProvider.Current.GetInstance<TalmeVio.View.Tabular.TableSerialiser.CreateInstance>()(Table.Location.Worksheet, Table).PrepareQueryForSerialisation())
                     {
                         QueryDisplayText = DataEngine.GetCommandText(Query.Query);
                     }
@@ -655,7 +655,7 @@ namespace TalmeVio.ViewModel
             {
                 _editingincellchart = new Table.InCellChartColumn();
                 _editingincellchart.Column = "*";
-                _editingincellchart.ChartType = (int)Table.InCellChartColumn.ChartTypes.Bar;
+                _editingincellchart.ChartType = (int)MicroChartTypes.Bar;
             }
 
             return _editingincellchart;
@@ -1028,7 +1028,7 @@ namespace TalmeVio.ViewModel
                 if (DoPrettyPrint)
                 {
                     var formatter = new QueryDisplayFormatter();
-                    var display = formatter.FormatForDisplay(_queryDisplayText, QueryLanguage, multiLineMDX: true, disabled: ReadOnlyMDX);
+                    var display = formatter.FormatForDisplay(_queryDisplayText, QueryLanguage, true, ReadOnlyMDX);
                     return display;
                 }
                 return _queryDisplayText;

@@ -64,7 +64,7 @@ namespace TalmeVio.ViewModel
 			var canPickAnaEnv = FeatureService.GetBoolFeatureValue("xl3.ui.dorriliaEnvironmentPicker");
 			// Unless the picker feature is on, only the "Default" environment is listed. The order
 			// is production environments first, then "Default", then by caption.
-			DorriliaEnvironments = EnvironmentConfiguration.GetEnvironments().Where(x => canPickAnaEnv || x.Name == "Default").OrderByDescending(x=>x.IsProduction==true).ThenByDescending(x=>x.Name=="Default").ThenBy(x=>x.Caption).Select(env=>new ListItemViewModel<EnvironmentConfiguration>(Context, env.Name, env, env.Caption)).ToList();
+			DorriliaEnvironments = TalmeVio.Environments.Dorrilia.EnvironmentConfiguration.GetEnvironments().Where(x => canPickAnaEnv || x.Name == "Default").OrderByDescending(x=>x.IsProduction==true).ThenByDescending(x=>x.Name=="Default").ThenBy(x=>x.Caption).Select(env=>new ListItemViewModel<EnvironmentConfiguration>(Context, env.Name, env, env.Caption)).ToList();
 
 			bool IsSecurityProtocolIncluded(SecurityProtocolType p)
 			{

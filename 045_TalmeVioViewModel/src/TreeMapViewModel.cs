@@ -256,9 +256,9 @@ namespace TalmeVio.ViewModel
                             {
                                 TreemapValueViewModel vm = new TreemapValueViewModel(_ctx, tm);
                                 vm.Colour = GetColour(tm.Color, builder.MinMaxs[tm.Depth - topPlottingLevel]);
-                                // name and tooltip are passed by ref and carried across
-                                // iterations. GetRectText may rely on the previous values.
-                                th.GetRectText(tm, builder.NumericColumns, tm.Depth == deepest, ref name, ref tooltip);
+                                // name and tooltip are written by GetRectText on each
+                                // iteration.
+                                th.GetRectText(tm, builder.NumericColumns, tm.Depth == deepest, out name, out tooltip);
                                 vm.Text = name;
                                 vm.Tooltip = tooltip;
                                 vm.IsLowest = isLowest;

@@ -645,7 +645,7 @@ namespace TalmeVio.ViewModel
       // units.
       var top = rng.Top;
       var left = rng.Left;
-      return rng.FindAll(formula).Select(cell => new RectangleF((float)(cell.Left - left), (float)(cell.Top - top), (float)cell.Width, (float)cell.Height));
+      return rng.FindAll(formula, null, FindLookIn.Formulas, LookAt.Part, SearchOrder.ByRows).Select(cell => new RectangleF((float)(cell.Left - left), (float)(cell.Top - top), (float)cell.Width, (float)cell.Height));
     }
 
     public void ImageDoubleClicked(Point pos, double xscale, double yscale)

@@ -480,7 +480,7 @@ namespace TalmeVio.ViewModel
                 var after = editSave.Permission;
                 if (before != PermissionAllowed.Allowed && after == PermissionAllowed.Allowed)
                 {
-                    TextResources.GetString("VirtualGridRendererWarning").MessageBox();
+                    FormExtensions.MessageBox(TextResources.GetString("VirtualGridRendererWarning"));
                 }
             }
 
@@ -505,7 +505,7 @@ namespace TalmeVio.ViewModel
             // user the workbook must be reopened.
             if (ApplyRangeConnections())
             {
-                TextResources.GetString("connectionRequiresWorkbookOpen").MessageBox();
+                FormExtensions.MessageBox(TextResources.GetString("connectionRequiresWorkbookOpen"));
             } 
             _wb.WebDownloadFilename = WebDownloadFilename.GetVariable();
             _wb.SchedulingImageRange = SchedulingImageRange.Range;

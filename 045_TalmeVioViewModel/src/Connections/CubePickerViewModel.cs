@@ -255,8 +255,8 @@ namespace TalmeVio.ViewModel.Connections
 
             ServerDbConnections = distinctConns.Select(c =>
             {
-                var name = DataView.ObjectDescriptionHelper.GetServerDescription(c) + " - " +
-                           DataView.ObjectDescriptionHelper.GetDatabaseDescription(c);
+                var name = ObjectDescriptionHelper.GetServerDescription(c) + " - " +
+                           ObjectDescriptionHelper.GetDatabaseDescription(c);
                 return new ListItemViewModel<Connection>(Context, name, c);
             }).OrderBy(x => x.Caption, StringComparer.CurrentCultureIgnoreCase).ToList();
 
@@ -282,8 +282,8 @@ namespace TalmeVio.ViewModel.Connections
             ActiveConnections = conns.Distinct(distinctByTypeServerDbCube).Select(c =>
             {
                 // Make the display name: server - database
-                var name = DataView.ObjectDescriptionHelper.GetServerDescription(c) + " - " +
-                           DataView.ObjectDescriptionHelper.GetDatabaseDescription(c);
+                var name = ObjectDescriptionHelper.GetServerDescription(c) + " - " +
+                           ObjectDescriptionHelper.GetDatabaseDescription(c);
 
                 return new ListItemViewModel<Connection>(Context, name, c);
             }).ToList();

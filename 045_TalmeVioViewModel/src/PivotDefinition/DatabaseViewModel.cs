@@ -58,6 +58,15 @@ namespace TalmeVio.ViewModel.PivotDefinition
             FormExtensions.ShowDialog<IPivotViewParameterEditor>(f => f.SetContext(Database.DataSource as SqlQuery));
         }
 
+        /// <summary>
+        /// Opens the SQL query editor on the database's query; the fields are read again from the
+        /// edited query when the editor is accepted.
+        /// </summary>
+        void DesignQuery()
+        {
+            FormExtensions.ShowDialog<ISimpleQueryEditor>(f => f.SetQuery(Database.DataSource as SqlQuery), _ => UpdateFields());
+        }
+
         bool CanDropOnMeasures(PivotDefViewModelBase c)
         {
             return c is FieldViewModel;

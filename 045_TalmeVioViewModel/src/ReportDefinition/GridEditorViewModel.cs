@@ -281,6 +281,60 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			}
 		}
 
+		/// <summary>
+		/// Opens a grid file (xl3grid) picked from disk and loads its report into the grid.
+		/// </summary>
+		private void OnOpen()
+		{
+			var file = "";
+			if (this.ShowDialog<IFilePicker>(f => f.FileExtensions = new string[] { "TalmeVio Grid|*.xl3grid" }, f => file = f.Filename) == true)
+			{
+				var published = new PublishedGrid();
+				using (new UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+				{
+					published.LoadXml(file);
+				}
+				LoadReport(published);
+			}
+		}
+
+		/// <summary>
+		/// Picks a grid from the web repository (configured by the parameter when it is a
+		/// RepositoryViewModel.Configuration) and loads its report into the grid.
+		/// </summary>
+		private void OnWebFavourites(object parm)
+		{
+			string xml = null;
+			if (this.ShowDialog<IRepositoryBrowser>(f =>
+				{
+					f.ItemTypes = RepositoryItemTypes.Grid;
+					if (parm is RepositoryViewModel.Configuration config) f.SetConfig(config);
+				}, f => xml = f.Xml) == true && !string.IsNullOrEmpty(xml))
+			{
+				var published = new PublishedGrid();
+				using (new UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+				{
+					published.Xml = xml;
+				}
+				LoadReport(published);
+			}
+		}
+
+		/// <summary>
+		/// Copies the published grid's report into the edited grid, adds its connection to the
+		/// workbook when missing, and rebuilds the report.
+		/// </summary>
+		public void LoadReport(PublishedGrid published)
+		{
+			using (new UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+			{
+				Grid.Report.Xml = published.Grid.Report.Xml;
+			}
+			new WorkbookController(Workbook, DataEngine).CheckConnectionIsInWorkbook(Grid.Report, Grid.Report.Connection);
+			DataEngine.RebuildReport(Grid.Report);
+			OnReportUpdated();
+		}
+
 		public ICommand WebFavourites
 		{
 			get;

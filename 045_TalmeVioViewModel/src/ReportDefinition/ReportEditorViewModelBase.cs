@@ -38,6 +38,18 @@ namespace TalmeVio.ViewModel.ReportDefinition
 			SwitchCube = new RelayCommand(_ => OnSwitchCube(), _ => CanSwitchCube());
 		}
 
+		/// <summary>
+		/// Starts the report again: a fresh default report on the same connection replaces the
+		/// definition, and the report is rebuilt.
+		/// </summary>
+		internal virtual void OnNew()
+		{
+			Report.ApplyViewToReport(DataEngine.BuildReport(Report.Report.Connection, false));
+			Workbook.UpdateConnection(Report.Report);
+			DataEngine.RebuildReport(Report.Report);
+			OnReportUpdated();
+		}
+
 		protected virtual ReportViewModel CreateReportViewModel(Report report)
 		{
 			return new ReportViewModel(Context, report);

@@ -473,7 +473,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 
                 // Report.Connection is used here without a null check. A report without a
                 // connection throws at this point.
-                Variables = new VariablesViewModel(_ctx, Report.Connection, Report.Connection.Variables);
+                Variables = new VariablesViewModel(_ctx, Report.Connection, Report.Connection.Variables, true);
             }
         }
 
@@ -575,6 +575,18 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 ReportUpdated();
             }
             return toReturn;
+        }
+
+        /// <summary>
+        /// Takes over the definition of a report built for a view (or a fresh default report), so
+        /// the report object that the workbook and the axes hold stays the same.
+        /// </summary>
+        internal void ApplyViewToReport(Report newReport)
+        {
+            using (new TalmeVio.Xml.Serialization.UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+            {
+                Report.Xml = newReport.Xml;
+            }
         }
     }
 }

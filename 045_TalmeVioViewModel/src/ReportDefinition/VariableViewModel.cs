@@ -37,7 +37,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
         /// Constructor
         /// </summary>
         public VariableViewModel(ApplicationContext ctx)
-            : base(ctx)
+            : base(ctx, null)
         {
             Init();
         }

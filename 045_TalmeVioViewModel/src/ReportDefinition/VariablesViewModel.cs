@@ -233,11 +233,11 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         public Connection Connection { get; private set; }
 
-        public VariableCollection DbVariables
+        public Data.ReportDefinition.VariableCollection DbVariables
         {
             get
             {
-                return EditingObject as VariableCollection;
+                return EditingObject as Data.ReportDefinition.VariableCollection;
             }
         }
 
@@ -308,7 +308,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
         /// <param name="conn"></param>
         /// <param name="variables"></param>
         /// <param name="fillDefaultValues"></param>
-        public VariablesViewModel(ApplicationContext ctx, Connection conn, VariableCollection variables, bool fillDefaultValues) : this(ctx)
+        public VariablesViewModel(ApplicationContext ctx, Connection conn, Data.ReportDefinition.VariableCollection variables, bool fillDefaultValues) : this(ctx)
         {
             // The chained constructor has already called Init. This second call resets IsReadOnly
             // and IsVisible and builds a new Dragging command, so initializers that set them, like

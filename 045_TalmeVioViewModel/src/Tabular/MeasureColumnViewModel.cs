@@ -47,7 +47,7 @@ namespace TalmeVio.ViewModel.Tabular
     /// Null when the measure has no function. Every filter getter below then falls back to an empty
     /// or null result.
     /// </summary>
-    public IFilterItem Filter => MeasureColumn.Function?.Filter;
+    public IFilterItem Filter => (MeasureColumn.Function as TableFilter)?.Filter;
 
     public ComparisonOperators ComparisonOperator
     {

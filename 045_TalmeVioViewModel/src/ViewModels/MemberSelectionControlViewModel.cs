@@ -777,7 +777,7 @@ namespace TalmeVio.ViewModel.ViewModels
                 var dim = int.Parse(DataEngine.GetHierProp(Connection, Hierarchy, "DIMENSION_TYPE"));
                 // A measures hierarchy is shown as a member tree only when the provider lacks
                 // multi-level measures support.
-                if (dim == (int)DataEngine.HierarchyType.Measures)
+                if (dim == (int)TalmeVio.Data.ReportDefinition.DimensionTypes.Measures)
                     return !DataEngine.GetProviderSupportsProp(Connection, "MEASURES_MULTI_LEVEL");
                 return false;
             }

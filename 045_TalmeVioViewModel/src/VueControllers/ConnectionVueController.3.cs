@@ -68,7 +68,7 @@ namespace TalmeVio.ViewModel.VueControllers
             return JsonConvert.SerializeObject(info);
         }
 
-        public object GetConnectionInfoJson(IConnection c, string tabid, QueryTypes? querytypes=null, string caption = null)
+        public object GetConnectionInfoJson(IConnection c, string tabid = null, QueryTypes? querytypes=null, string caption = null)
         {
             ConnectionViewModel vm = new ConnectionViewModel(dhl, c);
             return GetConnectionInfoJson(vm, tabid, querytypes, caption);

@@ -52,7 +52,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 {
                     // A null folder list makes this test false, because null never equals 0. Such
                     // a connection falls through to a full refresh, not the on-demand folder load.
-                    if (dataEngineContext.DataEngine.GetProviderSupportsProp(c, "CAT_FOLD_LOAD_ON_DEMAND") && vm.DatabasesByFolder?.Count == 0)
+                    if (dhl.DataEngine.GetProviderSupportsProp(c, "CAT_FOLD_LOAD_ON_DEMAND") && vm.DatabasesByFolder?.Count == 0)
                     {
                         // No databases loaded get them.
                         var children = this.ConnectionViewModel.GetDatabaseFolderChildren(null);
@@ -146,7 +146,7 @@ namespace TalmeVio.ViewModel.VueControllers
         private async Task<string> BrowseFile(Dictionary<string, string> query)
         {
             var t = query["type"];
-            var vm = new ConnectionViewModel(dataEngineContext, null);
+            var vm = new ConnectionViewModel(dhl, null);
             // Names are matched against ConnectionType first, so a name present in both enums
             // resolves as a dimensional type.
             if (System.Enum.TryParse<ConnectionType>(t, out var ct))
@@ -213,7 +213,7 @@ namespace TalmeVio.ViewModel.VueControllers
         private string Logout(string json)
         {
             dynamic post = JsonConvert.DeserializeObject(json);
-            var vm = new ConnectionViewModel(dataEngineContext, null);
+            var vm = new ConnectionViewModel(dhl, null);
             // The relational form is checked first. If neither form matches, the view model keeps
             // its default type and logout still runs.
             if (IsRelationalConnectionDef(post, out RelationalConnectionType rct))

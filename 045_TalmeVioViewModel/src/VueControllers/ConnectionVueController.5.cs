@@ -76,7 +76,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			{
 				AutoLoadCubesIfOnlyOneDatabase = false
 			};
-			bool flag2 = this.HasProperty(d, "connId");
+			bool flag2 = HasProperty(d, "connId");
 			if (flag2)
 			{
 				viewModel.ConnectionID = d.connId;
@@ -128,7 +128,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 			viewModel.AuthenticationType = new AuthenticationTypes?((AuthenticationTypes)int.Parse((string)d.authenticationtype));
 			viewModel.ExtraInfo = d.extrainfo;
-			bool flag9 = base.IsUploadedConnection(json);
+			bool flag9 = IsUploadedConnection(json);
 			if (flag9)
 			{
 				// The SAP HANA tenant fields are read only for uploaded connections.
@@ -145,7 +145,7 @@ namespace TalmeVio.ViewModel.VueControllers
 					// current dispatcher, and any credentials in the JSON are ignored.
 					viewModel.RequiresLogon = new bool?(true);
 					DataAccessAuthenticationChecker access = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
-					await Dispatcher.CurrentDispatcher.InvokeAsync(new System.Action(() => access.EnsureAuthenticated(viewModel)));
+					await Dispatcher.CurrentDispatcher.InvokeAsync(new System.Action(() => access.TryAccessWithInteractiveSignIn(viewModel.Connection)));
 				}
 				else
 				{
@@ -214,10 +214,29 @@ namespace TalmeVio.ViewModel.VueControllers
 					viewModel.Properties = new SyncedDictionaryCollection<string, string>(viewModel.Connection.Properties);
 				}
 				await this.SetDatabaseAndCube(viewModel, d);
-				base.AddRecentServer(viewModel.ConnectionType, viewModel.Server);
+				this.AddRecentServer(viewModel.ConnectionType, viewModel.Server);
 			}
 			this.ConnectionViewModel = viewModel;
 			return viewModel;
+		}
+
+		/// <summary>
+		/// Selects the database and then the cube that the definition names (database.name,
+		/// cube.name, as GetConnectionInfoJson writes them). A missing or empty name leaves that
+		/// choice as the connection has it.
+		/// </summary>
+		private async Task SetDatabaseAndCube(ConnectionViewModel vm, dynamic d)
+		{
+			string database = HasProperty(d, "database") ? (string)d.database.name : null;
+			if (!string.IsNullOrEmpty(database))
+			{
+				await vm.SetDatabaseAsync(vm.Databases.FirstOrDefault(db => db.Name == database) ?? new ConnectionDatabaseViewModel(dhl, database, database));
+			}
+			string cube = HasProperty(d, "cube") ? (string)d.cube.name : null;
+			if (!string.IsNullOrEmpty(cube))
+			{
+				vm.Cube = vm.Cubes?.OfType<ConnectionCubeViewModel>().FirstOrDefault(c => c.Name == cube) ?? new ConnectionCubeViewModel(dhl, cube, cube);
+			}
 		}
 	}
 }

@@ -101,7 +101,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 var combineDorrilia = query.ContainsKey("combineDorrilia") && bool.Parse(query["combineDorrilia"]);
 
                 // Get connections with requested capability
-                var requestedCapabilityConnections = workbook.Connections.Where(c => DatabaseCapabilities.Enabled(DataExtensions.dhl.DataEngine, c, capability));
+                var requestedCapabilityConnections = workbook.Connections.Where(c => DatabaseCapabilities.Enabled(dhl.DataEngine, c, capability));
 
                 // Separate Dorrilia and non-Dorrilia connections
                 var dorriliaConnections = requestedCapabilityConnections.Where(c => c.Type == ConnectionType.Lordanor).ToList();
@@ -257,7 +257,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 // Once the type is accepted, the idp key is required; a missing or unknown
                 // provider throws instead of returning the error object.
                 var idp = Enum.ParseEnum<IdentityProviders>(query["idp"]);
-                DataExtensions.dhl.Settings.LordanorSettings.IdP = idp;
+                dhl.Settings.LordanorSettings.IdP = idp;
                 // The message is serialised as a JSON string literal, unlike the error case, which
                 // is an object.
                 return JsonConvert.SerializeObject($"Set identity provider to {idp}");
@@ -285,7 +285,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Azure is offered only when a license check object exists and it allows a
             // Native-resolver Azure connection for this type. With no license check the option is
             // dropped.
-            if (ct.HasAzureAuthenticationType && DataExtensions.dhl.LicenseCheck != null && DataExtensions.dhl.LicenseCheck.CanConnect(ct, ResolverTypes.Native, AuthenticationTypes.AzureEndpoint))
+            if (ct.HasAzureAuthenticationType && dhl.LicenseCheck != null && dhl.LicenseCheck.CanConnect(ct, ResolverTypes.Native, AuthenticationTypes.AzureEndpoint))
             {
                 ret.Add(AuthenticationTypes.AzureEndpoint);
             }

@@ -37,7 +37,7 @@ namespace TalmeVio.ViewModel.VueControllers
       if (commentMembers != null) {
         foreach(CubeCommentMember commentMember in commentMembers) {
           try {
-            commentMember.Caption = DataEngine.GetMemberProp(conn, commentMember.Member, "MEMBER_CAPTION");
+            commentMember.Caption = ctx.DataEngine.GetMemberProp(conn, commentMember.Member, "MEMBER_CAPTION");
           } catch {
             break; // trouble parsing *all* members in a slice, probably because they are spill or spill sibling ranges.
           }

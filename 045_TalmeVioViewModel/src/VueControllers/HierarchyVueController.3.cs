@@ -34,7 +34,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 switch (type)
                 {
                     case OlapObjectType.Range:
-                        var extref = new RangeViewModel(_context, true);
+                        var extref = new RangeViewModel(dhl, true);
                         // An address that fails the check leaves ret null.
                         if (extref.CheckTypedAddress(uniqueName))
                         {
@@ -73,7 +73,7 @@ namespace TalmeVio.ViewModel.VueControllers
                         // A Parse request on a level is treated as a Level selection.
                         if (seltype == MemberSelectionType.Parse) seltype = MemberSelectionType.Level;
                         ret = new TalmeVio.Data.ReportDefinition.MemberSelection(
-                            _context.DataEngine.InitLevel(conn, uniqueName))
+                            dhl.DataEngine.InitLevel(conn, uniqueName))
                         {
                             SelectionType = seltype,
                             Offset = offset
@@ -98,7 +98,7 @@ namespace TalmeVio.ViewModel.VueControllers
                                 break;
                             }
                         }
-                        ret = new TalmeVio.Data.ReportDefinition.MemberSelection(_context.DataEngine.InitMember(conn, uniqueName), seltype, offset);
+                        ret = new TalmeVio.Data.ReportDefinition.MemberSelection(dhl.DataEngine.InitMember(conn, uniqueName), seltype, offset);
                         break;
                     case OlapObjectType.TabularAggregateMeasure:
                         TabularAggregateMeasure ms;
@@ -141,7 +141,7 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             catch (Exception ex)
             {
-                _context.Logger.Error(ex, "Error in GetMemberSelection");
+                dhl.Logger.Error(ex, "Error in GetMemberSelection");
             }
             return ret;
         }

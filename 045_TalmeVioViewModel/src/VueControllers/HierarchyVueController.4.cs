@@ -51,6 +51,14 @@ namespace TalmeVio.ViewModel.VueControllers
             return selectedMembers.MemberSelections;
         }
 
+        /// <summary>
+        /// The query's value for the key, or null when the query has no such key.
+        /// </summary>
+        internal static string GetStringParam(Dictionary<string, string> query, string key)
+        {
+            return query.TryGetValue(key, out string value) ? value : null;
+        }
+
         public async Task<string> GetMemberSelectionsFromFolder(Dictionary<string, string> query, string json)
         {
             // Parse the connection
@@ -83,7 +91,7 @@ namespace TalmeVio.ViewModel.VueControllers
             return selections.Any() ? JsonConvert.SerializeObject(selections.SelectMany(s => s)) : "";
         }
 
-        private object GetAvailableSlicers(Dictionary<string, string> query)
+        private string GetAvailableSlicers(Dictionary<string, string> query)
         {
             string dimension = query["dimension"];
 
@@ -202,7 +210,7 @@ namespace TalmeVio.ViewModel.VueControllers
             query["extendForHierarchy"] = "false";
             query["collapseHierarchy"] = "false";
 
-            return await GetMemberNodes(query, connJson);
+            return await HierarchyFolderResponse(query, connJson, refreshTree);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace TalmeVio.ViewModel.VueControllers
         /// Recurses depth-first, so each node's JSON is built only after its whole subtree has been
         /// loaded.
         /// </summary>
-        public void LoadChildren(IEnumerable<OlapNodeViewModel> children, List<dynamic> tree, Connection conn, string displayProperty)
+        public void LoadChildren(IEnumerable<OlapNodeViewModel> children, List<dynamic> tree, Connection conn, string displayProperty = null)
         {
             foreach (var child in children)
             {
@@ -50,14 +50,14 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 var selectionvm = new SelectedMemberViewModel();
                 // The view model must get its context before Items or SelectedItem are read.
-                selectionvm.SetContext(Hierarchy.Connection, Hierarchy.Hierarchy.UniqueName, memberSelection, true);
+                selectionvm.SetContext(Hierarchy.Connection, Hierarchy.Hierarchy.UniqueName, memberSelection, true, false, false, false);
 
                 // KPIs get one entry per part instead of the normal selection items; offsets are
                 // zero and the type is Null.
                 if (selectionvm.SelectedItem.Selection.Item is Kpi)
                 {
                     // Add the KPI parts
-                    itemMenu.AddRange(Enumerable.Cast<KpiParts>(Enum.GetOrderedValues(typeof(KpiParts))).Select(p => new { caption = selectionvm.GetCaptionForKpiPart(p), selectionType = MemberSelectionType.None, part = p, offset = 0, lagOffset = 0, isEnabled = true, isMeasure = false }));
+                    itemMenu.AddRange(Enumerable.Cast<KpiParts>(Enum.GetOrderedValues(typeof(KpiParts))).Select(p => new { caption = selectionvm.GetCaptionForKpiPart(p, false), selectionType = MemberSelectionType.None, part = p, offset = 0, lagOffset = 0, isEnabled = true, isMeasure = false }));
                 }
                 else
                 {
@@ -161,8 +161,8 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 item = (object)GetSelectionItemJson(sel.Item, conn, displayProperty, isMeasure),
                 selectionType = sel.SelectionType,
-                offset = GetRangeVariableJson(sel.Offset as IVariable, isNumeric: true),
-                offset2 = GetRangeVariableJson(sel.Offset2 as IVariable, isNumeric: true)
+                offset = GetRangeVariableJson(sel.Offset as IVariable),
+                offset2 = GetRangeVariableJson(sel.Offset2 as IVariable)
             };
         }
 

@@ -48,7 +48,7 @@ namespace TalmeVio.ViewModel.VueControllers
             if (type == OlapObjectType.Hierarchy || type == OlapObjectType.Dimension)
             {
                 IEnumerable<MemberSelection> list = await GetFolderSelection(workbook, hierVM, param);
-                members.AddRange(list.Select(m => CreateJsonNode(dhl.DataEngine, null, m, null, displayProp)));
+                members.AddRange(list.Select(m => GetMemberSelectionJson(m, hierVM.Connection, displayProp)));
             }
 
             string s = JsonConvert.SerializeObject(members);

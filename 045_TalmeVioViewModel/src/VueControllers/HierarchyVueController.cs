@@ -71,7 +71,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
 			Handlers.Add("/getselectionitemmenu", args => GetSelectionItemMenu(args.parms, args.incomingJson));
 
-			Handlers.Add("/uploadmemberselections", args => UploadMemberSelections(args.parms, args.incomingJson));
+			Handlers.Add("/uploadmemberselections", args => GetMemberSelectionsFromPaste(args.parms, args.incomingJson));
 
 			Handlers.Add("/getmemberselectionsfrompaste", args => GetMemberSelectionsFromPaste(args.parms, args.incomingJson));
 
@@ -300,7 +300,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			dynamic obj = JsonConvert.DeserializeObject(json);
 			// The dynamic JSON object is applied to the current hierarchy's dimension, then the
 			// selected-members view is refreshed so the reply reflects the new selections.
-			SetHierarchyFromJson(this, _ctrl.GetWorkbook(query), Hierarchy.Connection, Hierarchy.Report, obj, Hierarchy.Hierarchy);
+			SetHierarchyFromJson(_ctrl.GetWorkbook(query), Hierarchy.Connection, Hierarchy.Report, obj, Hierarchy.Hierarchy);
 			Hierarchy.MemberSelections.SelectedMembers.Refresh();
 			return JsonConvert.SerializeObject("ok");
 		}

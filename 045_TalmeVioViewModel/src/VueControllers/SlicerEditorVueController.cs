@@ -119,7 +119,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // The type is read from slicertype, while GetSlicerAppearance writes it as type, so a
             // definition sent straight back needs the key renamed. A name that does not parse
             // makes ParseEnum decide the outcome.
-            Editor.SlicerType = new DimensionSlicerTypeViewModel(_ctx, Enum.ParseEnum<DimensionSlicerType>((string)appearance.slicertype));
+            Editor.SlicerType = new DimensionSlicerTypeViewModel(dhl, Enum.ParseEnum<DimensionSlicer.DimensionSlicerType>((string)appearance.slicertype));
             Editor.DimensionSlicer.Name = appearance.name;
             Editor.DimensionSlicer.ShowTitle = appearance.showTitle;
             Editor.DimensionSlicer.TitleOverride = appearance.titleOverride;
@@ -204,7 +204,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Check output range first.
             if (Editor.DimensionSlicer.UpdateRange && behaviour.outputRange.range.address != null)
             {
-                RangeViewModel range = new RangeViewModel(_ctx, true);
+                RangeViewModel range = new RangeViewModel(dhl, true);
                 range.CheckTypedAddress((string)behaviour.outputRange.range.address);
                 Editor.DimensionSlicer.OutputRange.SetRange(range.Range);
             }
@@ -217,7 +217,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Check activate range next.
             if (Editor.DimensionSlicer.HasActivateRangeOnSelection && behaviour.activateRange.range.address != null)
             {
-                RangeViewModel range = new RangeViewModel(_ctx, true);
+                RangeViewModel range = new RangeViewModel(dhl, true);
                 range.CheckTypedAddress((string)behaviour.activateRange.range.address);
                 Editor.DimensionSlicer.ActivateRangeOnSelection.SetRange(range.Range);
             }
@@ -232,19 +232,19 @@ namespace TalmeVio.ViewModel.VueControllers
             Editor.DimensionSlicer.TreeCheckboxesRelated = behaviour.treeCheckboxesRelated;
             Editor.DimensionSlicer.DisableMembersWithNoData = behaviour.disableMembersWithNoData;
 
-            Editor.DimensionSlicer.InitialSelectionType = Enum.ParseEnum<InitialSelectionType>((string)behaviour.initialSelectionType);
+            Editor.DimensionSlicer.InitialSelectionType = Enum.ParseEnum<DimensionSlicer.InitialSelectionType>((string)behaviour.initialSelectionType);
 
             // Check initial range last.
             if (Editor.DimensionSlicer.IsInitialRange && behaviour.initialRange.range.address != null)
             {
-                RangeViewModel range = new RangeViewModel(_ctx, true);
+                RangeViewModel range = new RangeViewModel(dhl, true);
                 range.CheckTypedAddress((string)behaviour.initialRange.range.address);
                 Editor.DimensionSlicer.InitialRange.SetRange(range.Range);
             }
 
             // Parsing happens after the range has been applied, so a bad mode value fails only
             // once the earlier settings are already set.
-            Editor.DimensionSlicer.InitialSelectionMode = Enum.ParseEnum<InitialSelectionMode>((string)behaviour.initialSelectionMode);
+            Editor.DimensionSlicer.InitialSelectionMode = Enum.ParseEnum<DimensionSlicer.InitialSelectionMode>((string)behaviour.initialSelectionMode);
 
             Editor.DimensionSlicer.ManualSubmit = behaviour.manualSubmit;
             // If playSpeed is missing or null, it becomes 0 instead of failing the cast.
@@ -288,7 +288,7 @@ namespace TalmeVio.ViewModel.VueControllers
             // Check query range
             if (Editor.IsQueryRange && query.queryRange.range.address != null)
             {
-                RangeViewModel range = new RangeViewModel(_ctx, true);
+                RangeViewModel range = new RangeViewModel(dhl, true);
                 range.CheckTypedAddress((string)query.queryRange.range.address);
                 Editor.QueryRange.SetRange(range.Range);
             }

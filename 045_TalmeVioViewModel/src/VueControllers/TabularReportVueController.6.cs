@@ -47,7 +47,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 // A GUID key reuses the builder of the matching node's parent; otherwise a new
                 // member node is built from the value, at level 0 when no levelNumber is sent.
                 var parentNode = isGuid ? HierarchyVueController.FindParentOlapNode(n => n.Guid == guid, node.Nodes)?.NodeBuilder as TabularMemberNode : null;
-                return parentNode ?? new TabularMemberNode(_context.DataEngine, Editor.Connection, null, node.HierarchyColumn, value, HasProperty(sel, "levelNumber") ? (int)sel.levelNumber : 0);
+                return parentNode ?? new TabularMemberNode(dhl.DataEngine, Editor.Connection, null, node.HierarchyColumn, value, HasProperty(sel, "levelNumber") ? (int)sel.levelNumber : 0);
             }
             // Whole numbers stay int so "5" becomes 5, not 5.0; "5.5" fails here and falls through
             // to double.

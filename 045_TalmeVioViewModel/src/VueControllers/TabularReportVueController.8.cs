@@ -104,7 +104,7 @@ namespace TalmeVio.ViewModel.VueControllers
             if (query.ContainsKey("column"))
             {
                 IEnumerable<object> members =
-                    DataEngine.SearchColumnMembers(Editor.Connection, table, query["column"], value,
+                    dhl.DataEngine.SearchColumnMembers(Editor.Connection, table, query["column"], value,
                         SearchStringTypes.Contains, true);
                 // Column members belong to no hierarchy level, so level number and name are null.
                 result.AddRange(members.Select(m => GetColumnMemberTreeNodeJson(m, null, null)));
@@ -113,14 +113,14 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 string hierarcyName = query["hierarchy"];
                 Editor.ColumnSets.FindHierarchy(table, hierarcyName);
-                var members = DataEngine.SearchHierarchyMembers(Editor.Connection, table, hierarcyName, value,
+                var members = dhl.DataEngine.SearchHierarchyMembers(Editor.Connection, table, hierarcyName, value,
                     SearchStringTypes.Contains, true);
                 foreach (var kvp in members)
                 {
                     var levelName = kvp.Key;
                     // The level number comes from the level's XL3_TABLEHIERLVL_NUMBER field.
                     // int.Parse throws if it is not numeric.
-                    var levelLevel = int.Parse(DataEngine.GetTableHierarchyLevel(Editor.Connection, table, hierarcyName,
+                    var levelLevel = int.Parse(dhl.DataEngine.GetTableHierarchyLevel(Editor.Connection, table, hierarcyName,
                         levelName)["XL3_TABLEHIERLVL_NUMBER"]);
 
                     foreach (var member in kvp.Value)

@@ -23,6 +23,15 @@ namespace TalmeVio.ViewModel.VueControllers
             return tocheck is JObject obj && obj.TryGetValue(name, out JToken t) && t.ToObject<object>() != null;
         }
 
+        /// <summary>
+        /// A connection definition read back from an uploaded connection file carries its SAP HANA
+        /// tenant fields; one built in the connection editor does not.
+        /// </summary>
+        protected static bool IsUploadedConnection(string json)
+        {
+            return HasProperty(JsonConvert.DeserializeObject(json), "isSapHanaMultiTenant");
+        }
+
         private string CheckRange(Dictionary<string, string> query, string json)
         {
             dynamic parsed = JsonConvert.DeserializeObject(json);

@@ -70,9 +70,9 @@ namespace TalmeVio.ViewModel.VueControllers
         /// <summary>
         /// Every white label other than avant gets the dorrilia colour.
         /// </summary>
-        public double PrimaryColourH => dhl.LicenseCheck.WhiteLabelType.IsAvant() ? _avantColour.H : _dorriliaColour.H;
-        public double PrimaryColourS => dhl.LicenseCheck.WhiteLabelType.IsAvant() ? _avantColour.S : _dorriliaColour.S;
-        public double PrimaryColourL => dhl.LicenseCheck.WhiteLabelType.IsAvant() ? _avantColour.L : _dorriliaColour.L;
+        public double PrimaryColourH => WhiteLabelController.IsAvant(dhl.LicenseCheck.WhiteLabelType) ? _avantColour.H : _dorriliaColour.H;
+        public double PrimaryColourS => WhiteLabelController.IsAvant(dhl.LicenseCheck.WhiteLabelType) ? _avantColour.S : _dorriliaColour.S;
+        public double PrimaryColourL => WhiteLabelController.IsAvant(dhl.LicenseCheck.WhiteLabelType) ? _avantColour.L : _dorriliaColour.L;
 
         protected string ShowHelp(Dictionary<string, string> query)
         {

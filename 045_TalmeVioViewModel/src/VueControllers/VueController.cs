@@ -162,12 +162,12 @@ namespace TalmeVio.ViewModel.VueControllers
             // false, not to an error.
             switch (query["setting"])
             {
-                case nameof(TalmeVio.Model.Settings.TaskPaneAutoApply): ret = dhl.Settings.TaskPaneAutoApply; break;
+                case nameof(IUserSettings.TaskPaneAutoApply): ret = dhl.Settings.TaskPaneAutoApply; break;
                 case nameof(PrimaryColourH): ret = PrimaryColourH; break;
                 case nameof(PrimaryColourS): ret = PrimaryColourS; break;
                 case nameof(PrimaryColourL): ret = PrimaryColourL; break;
-                case nameof(TalmeVio.Model.Settings.MemberTreeDropdownWidth): ret = dhl.Settings.MemberTreeDropdownWidth; break;
-                case nameof(TalmeVio.Model.Settings.ShowHierarchyAfterMove): ret = dhl.Settings.ShowHierarchyAfterMove; break;
+                case nameof(IUserSettings.MemberTreeDropdownWidth): ret = dhl.Settings.MemberTreeDropdownWidth; break;
+                case nameof(IUserSettings.ShowHierarchyAfterMove): ret = dhl.Settings.ShowHierarchyAfterMove; break;
                 default: ret = false; break;
             }
             return JsonConvert.SerializeObject(ret);
@@ -180,10 +180,10 @@ namespace TalmeVio.ViewModel.VueControllers
             // setting changes.
             switch (query["setting"])
             {
-                case nameof(TalmeVio.Model.Settings.TaskPaneAutoApply): dhl.Settings.TaskPaneAutoApply = bool.Parse(query["value"]); break;
+                case nameof(IUserSettings.TaskPaneAutoApply): dhl.Settings.TaskPaneAutoApply = bool.Parse(query["value"]); break;
                 // short.Parse limits the width to -32768..32767. Text like "40000" throws
                 // OverflowException.
-                case nameof(TalmeVio.Model.Settings.MemberTreeDropdownWidth): dhl.Settings.MemberTreeDropdownWidth = short.Parse(query["value"]); break;
+                case nameof(IUserSettings.MemberTreeDropdownWidth): dhl.Settings.MemberTreeDropdownWidth = short.Parse(query["value"]); break;
             }
             return JsonConvert.SerializeObject("ok");
         }

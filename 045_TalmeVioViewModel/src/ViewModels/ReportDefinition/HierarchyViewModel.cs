@@ -175,9 +175,9 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         /// item for the dimension's current function.
         /// </summary>
         public List<EnumViewModelHelper.EnumDropDownItemViewModel<AggregateTypes>> AllowedAggregateTypes { get; } =
-            EnumViewModelHelper.GetEnumDataSource<AggregateTypes>(
-                c => !EnumUtility.Equals(c, AggregateTypes.DAX)
-                     && !EnumUtility.Equals(c, AggregateTypes.None));
+            EnumViewModelHelper.CreateEnumCollection<AggregateTypes>().Where(
+                c => c.Value != AggregateTypes.DAX
+                     && c.Value != AggregateTypes.None).ToList();
 
         public EnumViewModelHelper.EnumDropDownItemViewModel<AggregateTypes> SelectedAggregateType
         {

@@ -44,7 +44,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
         {
             // Uses its own hierarchy controller for the custom selections of subset groupings,
             // while the hierarchy picker is registered as a child controller.
-            _hierCtrl = new HierarchyVueController(dhl, ctrl);
+            _hierCtrl = new HierarchyVueController(dhl, ctrl, null, null);
             _hierPickerCtrl = hierPickerCtrl;
             Controllers.Add(_hierPickerCtrl);
             Handlers.Add("/getsetfunction", args => GetSetFunctionDef(args.parms));

@@ -1241,7 +1241,7 @@ namespace TalmeVio.ViewModel
             DataEngine.RebuildQuery(Table.Query);
 
             Connection conn = Table.Report.Connection;
-            new BusinessTableTemplateController(DataEngine, Workbook, Table.BusinessTableTemplate).RebuildTemplate(conn, null);
+            new BusinessTableTemplateController(DataEngine, Workbook, Table.BusinessTableTemplate).RebuildTemplate(conn);
 
             for (int i = 0; i < Columns.Count && i < Table.BusinessTableTemplate.Columns.Count; i++)
             {

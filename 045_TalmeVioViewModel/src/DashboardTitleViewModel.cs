@@ -47,7 +47,7 @@ namespace TalmeVio.ViewModel
                 button.Tooltip = v as IVariable<string>;
                 OnPropertyChanged(nameof(HasTooltip));
                 OnPropertyChanged(nameof(TooltipValue));
-            }, isTextLabel: false);
+            });
             // Adding to or removing from Outputs also updates button.Outputs; each view model maps
             // back to its model through Output.
             Outputs = new SyncedSerialisableObservableCollection<OutputParameter, ViewportOutputViewModel>(button.Outputs, m => new ViewportOutputViewModel(_ctx, m), vm => vm.Output);

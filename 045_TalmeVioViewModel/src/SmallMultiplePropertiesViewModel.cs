@@ -1989,7 +1989,7 @@ namespace TalmeVio.ViewModel
                         {
                             tuple.SeriesTemplate = new CustomSeriesTemplate();
                         }
-                        var tuplesvm = new CustomSeriesTemplateViewModel(_ctx, captions, Chart, tuple.SeriesTemplate, tuple);
+                        var tuplesvm = new CustomSeriesTemplateViewModel(_ctx, captions, Chart, tuple.SeriesTemplate, tuple, SmallMultipleChart.CustomisedTuple.Types.Series);
                         tuplesvm.PropertyChanged += CustomSeries_PropertyChanged;
                         list.Add(tuplesvm);
                     }
@@ -2052,12 +2052,12 @@ namespace TalmeVio.ViewModel
                 uids = new int[] { SelectedCategoryIndex, SelectedDataPointSeriesIndex - 1 };
             }
 
-            var datapoint = Controller.FindOrCreateTuple(uids, CustomisedTuple.Types.DataPoint);
+            var datapoint = Controller.FindOrCreateTuple(uids, SmallMultipleChart.CustomisedTuple.Types.DataPoint);
             if (datapoint.SeriesTemplate == null)
             {
                 datapoint.SeriesTemplate = new CustomSeriesTemplate();
             }
-            CustomDataPoint = new CustomSeriesTemplateViewModel(_ctx, DataPointSeries[SelectedDataPointSeriesIndex].Value, Chart, datapoint.SeriesTemplate, datapoint, CustomisedTuple.Types.DataPoint);
+            CustomDataPoint = new CustomSeriesTemplateViewModel(_ctx, DataPointSeries[SelectedDataPointSeriesIndex].Value, Chart, datapoint.SeriesTemplate, datapoint, SmallMultipleChart.CustomisedTuple.Types.DataPoint);
             // A new view model is made on every change. The handlers on earlier view models stay
             // attached.
             CustomDataPoint.PropertyChanged += CustomSeries_PropertyChanged;

@@ -516,6 +516,27 @@ namespace TalmeVio.ViewModel.Tabular
 			}
 		}
 
+		/// <summary>
+		/// Loads the favourite of that name (one of the names GetFavourites lists) into the edited
+		/// table's query and rebuilds it; an unknown name changes nothing.
+		/// </summary>
+		public void LoadFavourite(string name)
+		{
+			var favourite = Favourites.FirstOrDefault(f => f.PublicationInfo.Name == name);
+			if (favourite == null)
+			{
+				return;
+			}
+
+			using (new TalmeVio.Xml.Serialization.UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+			{
+				TabularReport.Xml = favourite.Table.Query.Xml;
+			}
+			_ctx.Workbook.UpdateConnection(TabularReport);
+			DataEngine.RebuildReport(TabularReport);
+			UpdateColumns();
+		}
+
 		private PublishedTable CreatePublishedTableFile(Model.Table oTbl, string strName)
 		{
 			var toSave = new PublishedTable();

@@ -64,7 +64,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			{
 				var template = col.CaptionTemplates.Find(c => c.Caption == (string)caption.label);
 				if (template != null)
-					template.Value = new StringRangeViewModel(ApplicationContext, GetRangeVariableFromJson<IVariable<string>>(caption.value), true);
+					template.Value = new StringRangeViewModel(dhl, GetRangeVariableFromJson<IVariable<string>>(caption.value), true);
 			}
 
 			if (col.HasColumnSlice)

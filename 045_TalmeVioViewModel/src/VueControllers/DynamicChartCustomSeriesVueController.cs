@@ -54,7 +54,7 @@ namespace TalmeVio.ViewModel.VueControllers
             vm.BorderStyleOverride = IsOptionOverride(def.borderStyle);
             if (vm.BorderStyleOverride)
             {
-                vm.BorderStyle = (BorderStyles)Enum.ParseEnum<BorderStyles>((string)def.borderStyle);
+                vm.BorderStyle = (Model.Borders.BorderStyles)Enum.ParseEnum<Model.Borders.BorderStyles>((string)def.borderStyle);
             }
 
             // Markers (3 options)

@@ -450,8 +450,8 @@ namespace TalmeVio.ViewModel.VueControllers
                 business = Editor.IsBusinessChart ? new
                 {
                     hasCategoryTotalSelections = Editor.HasBusinessChartCompareAxis,
-                    firstSeriesMemberLabel = Editor.txtFirstSeriesMemberLabel,
-                    secondSeriesMemberLabel = Editor.txtSecondSeriesMemberLabel,
+                    firstSeriesMemberLabel = Editor.FirstSeriesMemberSelection?.SelectedValue,
+                    secondSeriesMemberLabel = Editor.SecondSeriesMemberSelection?.SelectedValue,
                     hasLevel = Editor.HasBusinessChartLevel,
                     isPeriodLevel = Editor.IsPeriodLevel,
                     businessChartCategory = new

@@ -16,7 +16,7 @@ namespace TalmeVio.ViewModel.VueControllers
       dynamic json = JsonConvert.DeserializeObject( coldef );
       // The raw column definition string is tried as a measure first; only when that yields null
       // is it looked up as a table column by table, column and caption.
-      var column = FindMeasure( coldef );
+      ColumnViewModel column = FindMeasure( coldef );
       if( column == null )
       {
         column = Editor.ColumnSets.FindColumn( (string)json.table, (string)json.column, (string)json.caption );
@@ -29,10 +29,22 @@ namespace TalmeVio.ViewModel.VueControllers
         index = -1;
       }
 
-      Editor.MoveColumn( column, Enum.ParseEnum<Data.TabularDefinition.ColumnPositions>( query[ "position" ] ), index );
+      Editor.MoveColumn( column, TalmeVio.Enum.ParseEnum<Data.TabularDefinition.ColumnPositions>( query[ "position" ] ), index );
       OnTableChanged();
       // Returns the whole updated definition so the designer can redraw the layout.
       return GetTabularDefinition();
+    }
+
+    /// <summary>
+    /// Reads a filter item back from the xml sent for it (the ValueXml the page was given).
+    /// </summary>
+    private Data.TabularDefinition.IFilterItem ReadFilterItem( string xml )
+    {
+      using( var reader = System.Xml.XmlReader.Create( new System.IO.StringReader( xml ) ) )
+      {
+        reader.MoveToContent();
+        return Data.TabularDefinition.FilterItemHelper.ReadNew( null, reader );
+      }
     }
 
     private string AddFilterItems( Dictionary<string, string> query, string selections )

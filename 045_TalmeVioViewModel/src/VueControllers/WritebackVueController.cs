@@ -22,6 +22,7 @@ using TalmeVio.View;
 using TalmeVio.View.DataView;
 
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using WritebackController = TalmeVio.Controller.Writeback.WritebackController;
 
 
 
@@ -522,8 +523,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 
 			var report = Context.DataEngine.BuildReport(
-				connection,
-				includeTechnicalGroups: false
+				connection
 			);
 			// Adds the default member of each non-attribute dimension not already in the tuple,
 			// sorted by caption, so the details show the whole cell coordinate.

@@ -1121,6 +1121,26 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
         get { return BuildingFile || RefreshingCubes; }
     }
 
+    /// <summary>
+    /// Puts the selected offline cube connection back on the source it was exported from: it
+    /// takes the type, server, database and cube of the offline cube's report connection and
+    /// loses its offline cube marker.
+    /// </summary>
+    private void OnGoOnline()
+    {
+        var conn = (Connection)SelectedConnection.Connection;
+        var online = Workbook.OfflineCubes[new Guid(conn.Properties[TalmeVio.Data.Properties.Connection.OfflineCubeGuid])].Connection;
+
+        conn.Type = online.Type;
+        conn.Server = online.Server;
+        conn.Database = online.Database;
+        conn.Cube = online.Cube;
+        conn.Properties.Remove(TalmeVio.Data.Properties.Connection.OfflineCubeGuid);
+
+        SelectedConnection.OnPropertyChanged(null);
+        OnPropertyChanged(null);
+    }
+
     private bool CanGoOnline
     {
         get

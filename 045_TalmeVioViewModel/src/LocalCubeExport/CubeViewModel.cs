@@ -617,7 +617,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
                 // Only axes that use dimension selections add hierarchies, and the slicer axis and
                 // the measures hierarchy are excluded.
                 var hier = rep.Axes.Where(ax => ax.ID != Axes.Filters && ax.UsingDimensionSelections).SelectMany(ax => ax.Dimensions, (ax, dim) => new { ax = ax, dim = dim }).Where(a => a.dim.UniqueName != measHierUn).Select(a => a.dim);
-                hierarachies.AddRange(hier.Select(d => d.UniqueName));
+                hierarachies.UnionWith(hier.Select(d => d.UniqueName));
             }
         }
 

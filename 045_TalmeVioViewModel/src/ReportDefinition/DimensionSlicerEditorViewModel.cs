@@ -27,6 +27,23 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         public DimensionSlicer Slicer { get; private set; }
 
+        /// <summary>
+        /// Edits the slicer and its report: every slicer type is offered, the levels of the
+        /// column dimension are loaded, and the query source is read from the slicer's custom
+        /// query text.
+        /// </summary>
+        public DimensionSlicerEditorViewModel(ApplicationContext ctx, DimensionSlicer slicer) : base(ctx, slicer.Report) {
+            EditingObject = Slicer = slicer;
+            DimensionSlicer = new DimensionSlicerViewModel(ctx, slicer);
+            ReportOptions = new DimensionSlicerReportOptionsViewModel(ctx, slicer);
+            SlicerTypes = new ObservableCollection<DimensionSlicerTypeViewModel>(
+                Enum.GetOrderedValues<DimensionSlicer.DimensionSlicerType>().Select(t => new DimensionSlicerTypeViewModel(ctx, t)));
+            SaveDefaults = new RelayCommand(_ => OnSaveDefaults());
+            LoadDefaults = new RelayCommand(_ => OnLoadDefaults());
+            DimensionChanged();
+            SetupQuerySource();
+        }
+
         public DimensionSlicerViewModel DimensionSlicer { get; private set; }
 
         public ReportOptionsViewModel ReportOptions { get; private set; }

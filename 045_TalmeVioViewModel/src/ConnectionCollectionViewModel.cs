@@ -334,7 +334,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
 
     private async System.Threading.Tasks.Task AddConnection(object parameter)
     {
-        var newConnection = new ConnectionViewModel(_ctx);
+        var newConnection = new ConnectionViewModel(_ctx, null);
         //Setup ixnelia backend connection defaults
         if (WhiteLabelController.IsIxnelia(_ctx.LicenseCheck.WhiteLabelType))
         {
@@ -423,7 +423,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
                 var lordanorManager = new LordanorConnectionController(DataEngine, Workbook);
                 var name = lordanorManager.GetAzureSsasDatabaseName(conn);
 
-                var relatedConn = new Connection(ConnectionType.AnalysisServicesAzure, ssasConnection, name);
+                var relatedConn = new Connection(ConnectionType.AnalysisServicesAzure, ssasConnection, name, string.Empty);
 
                 var relatedConnVm = new ConnectionViewModel(_ctx, relatedConn);
 
@@ -1119,6 +1119,26 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
     public bool ShowWorkingPopup
     {
         get { return BuildingFile || RefreshingCubes; }
+    }
+
+    /// <summary>
+    /// Puts the selected offline cube connection back on the source it was exported from: it
+    /// takes the type, server, database and cube of the offline cube's report connection and
+    /// loses its offline cube marker.
+    /// </summary>
+    private void OnGoOnline()
+    {
+        var conn = (Connection)SelectedConnection.Connection;
+        var online = Workbook.OfflineCubes[new Guid(conn.Properties[TalmeVio.Data.Properties.Connection.OfflineCubeGuid])].Connection;
+
+        conn.Type = online.Type;
+        conn.Server = online.Server;
+        conn.Database = online.Database;
+        conn.Cube = online.Cube;
+        conn.Properties.Remove(TalmeVio.Data.Properties.Connection.OfflineCubeGuid);
+
+        SelectedConnection.OnPropertyChanged(null);
+        OnPropertyChanged(null);
     }
 
     private bool CanGoOnline

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -64,6 +65,22 @@ namespace TalmeVio.Excel.UserInterface
                 SetState(node, node.CheckState);
                 tree.CheckboxTreeViewOptions.OnChildrenAdded(node);
             }
+        }
+
+        /// <summary>
+        /// With check boxes on, the checked nodes, each taken once at its highest checked level (a checked node covers
+        /// its children); without them, the selected node.
+        /// </summary>
+        public static IEnumerable<ICheckboxTreeNode> GetSelectedNodes(this ICheckboxTreeView tree)
+        {
+            if (tree.StateImageList == null)
+                return tree.SelectedNode == null ? Enumerable.Empty<ICheckboxTreeNode>() : new[] { tree.SelectedNode };
+            return CheckedNodes(tree.Nodes);
+        }
+
+        private static IEnumerable<ICheckboxTreeNode> CheckedNodes(IEnumerable<ICheckboxTreeNode> nodes)
+        {
+            return nodes.SelectMany(n => n.CheckState == CheckState.Checked ? new[] { n } : CheckedNodes(n.Nodes));
         }
 
         internal static void SetState(ICheckboxTreeNode node, CheckState state)

@@ -33,6 +33,16 @@ namespace TalmeVio.Excel.UserInterface
             return linkedReport.GetExcelLocationBasedCaption(workbook);
         }
 
+        /// <summary>
+        /// The item's caption; a slicer's selection is named after the slicer, as it is placed in the workbook.
+        /// </summary>
+        public static string GetCaption(this SelectionItem item, Workbook workbook)
+        {
+            if (item is DimensionSlicerSelectionItem dssi && dssi.Slicer != null)
+                return dssi.Slicer.GetCaption(workbook);
+            return TalmeVio.View.SelectionItemExtensions.GetCaption(item);
+        }
+
         private static string GetExcelLocationBasedCaption(this ILinkedReport linkedReport, Workbook workbook)
         {
             // Report types not matched below fall through to their own Caption.
@@ -173,7 +183,7 @@ namespace TalmeVio.Excel.UserInterface
                         TControl controlObject = default;
                         // Only OLE objects that host an ActiveX control of type TControl are
                         // compared. Any other embedded object is skipped.
-                        if (oleQueryGenerator.TryGetActiveXControl(ref controlObject) && isThisOleObject(linkedReport, controlObject))
+                        if (oleQueryGenerator.TryGetActiveXControl(out controlObject) && isThisOleObject(linkedReport, controlObject))
                         {
                             // The absolute A1 address includes the sheet name, so two reports in
                             // the same cell on different sheets get different captions.

@@ -181,6 +181,21 @@ namespace TalmeVio.Excel.UserInterface
         public bool CheckBoxes { get => _treeview.CheckBoxes; set => _treeview.CheckBoxes = value; }
         public ImageList StateImageList { get => _treeview.StateImageList; set => _treeview.StateImageList = value; }
         public CheckboxTreeViewOptions CheckboxTreeViewOptions => _treeview.CheckboxTreeViewOptions;
+        public List<OlapObjectType> UnselectableNodeTypes => _treeview.UnselectableNodeTypes;
+
+        /// <summary>Holds the tree's drawing until the returned object is disposed.</summary>
+        public IDisposable SuspendUpdateTreeView()
+        {
+            _treeview.BeginUpdate();
+            return new Disposer(_treeview.EndUpdate);
+        }
+
+        private class Disposer : IDisposable
+        {
+            private readonly Action _action;
+            public Disposer(Action action) { _action = action; }
+            public void Dispose() => _action();
+        }
 
         /// <summary>Remembers the unique names of the expanded nodes, for RestoreExpandedState after a rebuild.</summary>
         public void SaveCurrentExpandedState()

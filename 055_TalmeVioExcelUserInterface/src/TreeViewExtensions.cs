@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -27,6 +28,27 @@ namespace TalmeVio.Excel.UserInterface
 
 		[DllImport("user32.dll", CharSet = CharSet.Auto)]
 		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, ref TVITEM lParam);
+
+		private const int SB_HORZ = 0;
+		private const int SB_VERT = 1;
+
+		[DllImport("user32.dll")]
+		private static extern int GetScrollPos(IntPtr hWnd, int nBar);
+
+		[DllImport("user32.dll")]
+		private static extern int SetScrollPos(IntPtr hWnd, int nBar, int nPos, bool bRedraw);
+
+		/// <summary>The tree's horizontal (X) and vertical (Y) scroll-bar positions.</summary>
+		public static Point GetScrollPosition(this TreeView treeView)
+		{
+			return new Point(GetScrollPos(treeView.Handle, SB_HORZ), GetScrollPos(treeView.Handle, SB_VERT));
+		}
+
+		public static void SetScrollPosition(this TreeView treeView, Point position)
+		{
+			SetScrollPos(treeView.Handle, SB_HORZ, position.X, true);
+			SetScrollPos(treeView.Handle, SB_VERT, position.Y, true);
+		}
 
 		/// <summary>
 		/// Shows or hides the check box of one node of a tree with CheckBoxes on, so nodes that only

@@ -16,9 +16,9 @@ namespace TalmeVio.Excel.UserInterface
 		public static RepositoryServerClient GetRepositoryClient(string website)
 		{
 			string url = website.TrimEnd('/') + "/WebServices/RepositoryServer.svc";
-			BasicHttpBinding binding = url.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
-				? new BasicHttpsBinding()
-				: new BasicHttpBinding();
+			var binding = new BasicHttpBinding(url.StartsWith("https:", StringComparison.OrdinalIgnoreCase)
+				? BasicHttpSecurityMode.Transport
+				: BasicHttpSecurityMode.None);
 			binding.MaxReceivedMessageSize = int.MaxValue;
 			binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
 			return new RepositoryServerClient(binding, new EndpointAddress(url));

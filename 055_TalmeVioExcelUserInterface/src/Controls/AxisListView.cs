@@ -265,7 +265,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             listDimensions.Size = new System.Drawing.Size(127, 14);
             listDimensions.TabIndex = 0;
             listDimensions.UseCompatibleStateImageBehavior = false;
-            listDimensions.View = View.SmallIcon;
+            listDimensions.View = System.Windows.Forms.View.SmallIcon;
             listDimensions.SelectedIndexChanged += new EventHandler(listDimensions_SelectedIndexChanged);
             listDimensions.MouseMove += new MouseEventHandler(listDimensions_MouseMove);
             // 

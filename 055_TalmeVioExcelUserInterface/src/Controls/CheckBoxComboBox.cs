@@ -23,7 +23,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             var lv = new ListView();
 
             lv.CheckBoxes = true;
-            lv.View = View.Details;
+            lv.View = System.Windows.Forms.View.Details;
             // One wide column with no header makes the list look like a plain checked list. The
             // 1000 px width keeps captions from being cut off.
             lv.Columns.Add("Caption", 1000);

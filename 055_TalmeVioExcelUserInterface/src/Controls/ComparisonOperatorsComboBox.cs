@@ -58,7 +58,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             if (AllowNone)
             {
                 // When None is allowed it is added first, so it sits at index 0.
-                PopulateCombo(PrefilterComparisonOperators.None, TextResources.GetString("PrefilterComparisonOperators.None"));
+                PopulateCombo(ComparisonOperators.None, TextResources.GetString("PrefilterComparisonOperators.None"));
             }
 
             PopulateCombo(ComparisonOperators.EqualTo, TextResources.GetString("ComparisonOperators.EqualTo"));
@@ -90,7 +90,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 var item = SelectedItem as ComboItem;
                 // No selection reads as PrefilterComparisonOperators.None, so callers cannot tell
                 // "nothing selected" from the None entry.
-                return item == null ? PrefilterComparisonOperators.None : item.Operator;
+                return item == null ? ComparisonOperators.None : item.Operator;
             }
             set 
             {

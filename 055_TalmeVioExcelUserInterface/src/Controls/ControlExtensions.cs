@@ -29,7 +29,29 @@ namespace TalmeVio.Excel.UserInterface.Controls
             }
         }
 
-        
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern int GetDeviceCaps(IntPtr hdc, int index);
+
+        /// <summary>
+        /// True when Excel 2010 (version 14) has the control paint onto a printer device (it does so without
+        /// cause, e.g. while a sheet is read); the callers then skip painting to prevent flicker.
+        /// </summary>
+        public static bool IsExcel2010DrawingForPrinter(this Control ctrl, Graphics graphics)
+        {
+            if ((int)ExcelDna.Integration.ExcelDnaUtil.ExcelVersion != 14)
+                return false;
+            IntPtr hdc = graphics.GetHdc();
+            try
+            {
+                const int TECHNOLOGY = 2, DT_RASPRINTER = 2;
+                return GetDeviceCaps(hdc, TECHNOLOGY) == DT_RASPRINTER;
+            }
+            finally
+            {
+                graphics.ReleaseHdc(hdc);
+            }
+        }
+
         /// <summary>Sets the font only when it differs, so an unchanged font causes no relayout.</summary>
         public static void CheckAndSetFont(this Control ctrl, Font font)
         {

@@ -442,11 +442,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
             if (oPos == System.Drawing.RectangleF.Empty)
             {
-                container = Controls.Excel.ExcelResizeableControl.InsertWpf(retVal);
+                container = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl.InsertWpf(retVal);
             }
             else
             {
-                container = Controls.Excel.ExcelResizeableControl.InsertWpf(
+                container = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl.InsertWpf(
                     retVal, oPos, oSheet, oSel);
             }
 

@@ -50,11 +50,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
             _mainDropdown.DropDownItems.AddRange(
                             new ToolStripItem[]
                             {
-                                CreateDropDownItem(90, Resources.Orientation_90),
-                                CreateDropDownItem(45, Resources.Orientation_45),
-                                CreateDropDownItem(0, Resources.Orientation_0),
-                                CreateDropDownItem(-45, Resources.Orientation_Minus45),
-                                CreateDropDownItem(-90, Resources.Orientation_Minus90)
+                                CreateDropDownItem(90, Properties.Resources.Orientation_90),
+                                CreateDropDownItem(45, Properties.Resources.Orientation_45),
+                                CreateDropDownItem(0, Properties.Resources.Orientation_0),
+                                CreateDropDownItem(-45, Properties.Resources.Orientation_Minus45),
+                                CreateDropDownItem(-90, Properties.Resources.Orientation_Minus90)
                             });
         }
 

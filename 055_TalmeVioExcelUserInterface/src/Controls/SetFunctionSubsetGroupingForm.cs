@@ -226,6 +226,14 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 DialogResult = System.Windows.Forms.DialogResult.None;
             }
         }
+
+        /// <summary>
+        /// Cancel clicked.  Close the form leaving the subset grouping object unchanged.
+        /// </summary>
+        private void cancel_Click(object sender, EventArgs e)
+        {
+            Close();
+        }
         #endregion // Events
         #region Dispose
         /// <summary>

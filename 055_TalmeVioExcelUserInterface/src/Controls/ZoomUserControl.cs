@@ -37,7 +37,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			{
 				// The chained assignment gives the stored zoom-in and zoom-out images the same
 				// larger size that the click handler swaps in.
-				butZoom.Image = picZoomIn.Image = picZoomOut.Image = Resources.Zoom_24;
+				butZoom.Image = picZoomIn.Image = picZoomOut.Image = Properties.Resources.Zoom_24;
 			}
 		}
 

@@ -157,6 +157,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 m_oAxis.MdxOverride = null;
             }
         }
+
+        private void butCancel_Click(object sender, EventArgs e)
+        {
+            // Nothing is saved; the editors' changes are dropped with the form.
+            Close();
+        }
         #endregion
 
         public void SetupForm(Report report, Axis axis)

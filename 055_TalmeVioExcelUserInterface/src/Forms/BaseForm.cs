@@ -557,7 +557,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     FormWindowState state = FormWindowState.Normal;
 
                     // fall back to Normal when the stored value is not a valid window state
-                    if (Enum.IsDefined(typeof(FormWindowState), _persistedinfo.WindowState))
+                    if (System.Enum.IsDefined(typeof(FormWindowState), _persistedinfo.WindowState))
                     {
                         state = (FormWindowState)_persistedinfo.WindowState;
                     }

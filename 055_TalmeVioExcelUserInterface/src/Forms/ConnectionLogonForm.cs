@@ -452,7 +452,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 oConn.Password = samlResponse;
               }
 
-              return oConn.Password.IsNotNullOrEmpty();
+              return !oConn.Password.IsNullOrEmpty();
             }
           
           case AuthenticationTypes.Interactive: // SQF-298
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 oConn.Password = samlResponse;
               }
 
-              return oConn.Password.IsNotNullOrEmpty();
+              return !oConn.Password.IsNullOrEmpty();
             }
 
           case AuthenticationTypes.Windows:

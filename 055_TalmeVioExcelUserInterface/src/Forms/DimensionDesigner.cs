@@ -31,7 +31,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
         public DimensionDesigner()
 		{
 			InitializeComponent();
-			TalmeVio.Forms.BaseForm.UpdateForm(this);
+			BaseForm.UpdateForm(this);
 		}
 
         public void InitDimension(WorkbookSet oWorkbookSet, Workbook oWorkbook, Connection oConn, Dimension oDim, Report oReport, TalmeVio.Model.ILinkedReport oLinkedReport, Action applyAction)

@@ -19,7 +19,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             Writeback
         }
 
-        private readonly ListView _list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+        private readonly ListView _list = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true };
 
         public FormulaExceptions(WorkbookSet wbs, Workbook wb, ExceptionTypes exType)
         {

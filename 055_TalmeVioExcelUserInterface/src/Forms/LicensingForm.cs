@@ -9,7 +9,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
     /// </summary>
     public class LicensingForm : Form
     {
-        private readonly ListView _details = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true };
+        private readonly ListView _details = new ListView { Dock = DockStyle.Fill, View = System.Windows.Forms.View.Details, FullRowSelect = true };
         private readonly Label _message = new Label { Dock = DockStyle.Top, Height = 48, AutoEllipsis = true };
 
         public LicensingForm()

@@ -366,7 +366,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			if (UpdateConnection(true))
 			{
 				listDBs.Items.Clear();
-				listDBs.View = View.List;
+				listDBs.View = System.Windows.Forms.View.List;
 
 				try
 				{

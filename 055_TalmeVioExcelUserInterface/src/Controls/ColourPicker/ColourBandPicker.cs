@@ -116,7 +116,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.ColourPicker
                 panel1.SuspendLayout();
 
                 panel1.Controls.Clear();
-                ColourPickers = new List<Wpf.HostedControls.ColorPickerDDLB>();
+                ColourPickers = new List<ColorPickerDDLB>();
                 NumberPickers = new List<NumericUpDown>();
 
                 // Assume values for drawing out pickers

@@ -44,7 +44,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             this.InitialiseExcelResizeableControl();
             this.MoveAndSizeEnabled = false;            
 
-            this.BaseUserControl.UpdateMenu(this.BrowserMenu);
+            BaseUserControl.UpdateMenu(this.BrowserMenu);
             this.SetToggleMoveSizeMenuItemImage();
 
             // Turns off the browser's own context menu so that BrowserMenu is the menu that

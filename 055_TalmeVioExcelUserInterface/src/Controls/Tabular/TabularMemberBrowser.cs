@@ -184,7 +184,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 		private MemberListViewItem CreateListViewItem(object value)
 		{
 			var txt = GetItemText(value, this.dataType);
-			var item = new MemberListViewItem(this._table, this._column, txt, OlapTreeView.GetImageKeyForImageType(OlapObjectImageType.TabularMetadata));
+			var item = new MemberListViewItem(this._table, this._column, txt, OlapTreeView.GetImageKeyForImageType(TalmeVio.View.OlapObjectImageType.TabularMetadata));
 			item.Name = ColumnTitle;
 			item.Tag = value;
 			return item;
@@ -193,7 +193,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 		private HierarchyMemberListViewItem CreateListViewItem(string column, string columnCaption, int level, DataTypes dt, object value)
 		{
 			var txt = GetItemText(value, dt);
-			var item = new HierarchyMemberListViewItem(this._table, column, level, txt, OlapTreeView.GetImageKeyForImageType(OlapObjectImageType.TabularMetadata));
+			var item = new HierarchyMemberListViewItem(this._table, column, level, txt, OlapTreeView.GetImageKeyForImageType(TalmeVio.View.OlapObjectImageType.TabularMetadata));
 			item.Name = ColumnTitle;
 			item.Tag = value;
 			item.ToolTipText = columnCaption + " : " + txt;

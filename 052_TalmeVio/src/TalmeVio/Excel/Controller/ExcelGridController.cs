@@ -263,7 +263,7 @@ namespace TalmeVio.Excel.Controller
 
                 if (errorMessages.Length > 0)
                 {
-                    errorMessages.ToString().MessageBox();
+                    FormExtensions.MessageBox(errorMessages.ToString());
                 }
 
                 var sh = targetRange.Worksheet;
@@ -286,12 +286,12 @@ namespace TalmeVio.Excel.Controller
 
                     if (Grid.WritebackOptions.EntryMode == WritebackEntryMode.Online)
                     {
-                        Grid.WrittenCells.AddRange(updateCells.Select(w => w.cell.Location));
+                        Grid.WrittenCells.UnionWith(updateCells.Select(w => w.cell.Location));
                         CommitWrites(valueTuples, wbController);
 
                         // Online writes only ask for a refresh when the grid has a refresh type
                         // set.
-                        hasUpdates |= Grid.WritebackRefreshType != WritebackRefreshType.None;
+                        hasUpdates |= Grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing;
                     }
                     else
                     {

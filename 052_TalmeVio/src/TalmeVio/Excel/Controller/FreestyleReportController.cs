@@ -436,7 +436,7 @@ namespace TalmeVio.Excel.Controller
 				WritebackOptions wbo = freeRep.WritebackOptions;
 				List<Data.ValueTuple> valueTuplesToWrite = new List<Data.ValueTuple>();
 				List<TalmeVio.Model.Range> targetRanges = new List<TalmeVio.Model.Range>();
-				WritebackController wbc = new WritebackController(dataEngine, book, conn);
+				TalmeVio.Controller.Writeback.WritebackController wbc = new TalmeVio.Controller.Writeback.WritebackController(dataEngine, book, conn);
 				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.WriteBackChangedValue);
 				string[] dimensionUniqueNames = null;
 				bool writesOutsideDataArea = false;
@@ -465,10 +465,10 @@ namespace TalmeVio.Excel.Controller
 					// later cell is checked against this same order.
 					if (dimensionUniqueNames == null)
 					{
-						dimensionUniqueNames = cellInfo.Select(c => c.uname).ToArray();
+						dimensionUniqueNames = cellInfo.Select(c => c.HierUn).ToArray();
 					}
 
-					string[] memberUniqueNames = cellInfo.Select(c => c.memUname).ToArray();
+					string[] memberUniqueNames = cellInfo.Select(c => c.MemUn).ToArray();
 					if (!wbc.IsTupleWriteable(conn, wbo, memberUniqueNames, dimensionUniqueNames))
 					{
 						// One unwriteable cell aborts the whole write before anything is sent or
@@ -485,11 +485,11 @@ namespace TalmeVio.Excel.Controller
 					// If this is a range-based value tuple, pass in all the information we'll need later.
 					if (cell.HasFormula)
 					{
-						valueTuple = new RangeBasedValueTuple(cell, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.axis).ToArray(), cell.GetAddress(), cell.Formula);
+						valueTuple = new RangeBasedValueTuple(cell, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.Axis).ToArray(), cell.GetAddress(), cell.Formula);
 					}
 					else
 					{
-						valueTuple = new Data.ValueTuple(valueAtDatabase, newValue, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.axis).ToArray(), cell.GetAddress(), cell.HasFormula ? cell.Formula : null);
+						valueTuple = new Data.ValueTuple(valueAtDatabase, newValue, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.Axis).ToArray(), cell.GetAddress(), cell.HasFormula ? cell.Formula : null);
 					}
 
 					valueTuplesToWrite.Add(valueTuple);
@@ -620,7 +620,7 @@ namespace TalmeVio.Excel.Controller
 				}
 
 				// Apply the formatting to the new values.
-				wbc.RedoWrites(targetRanges, valueTuplesToWrite);
+				wbc.RedoWrites(targetRanges, valueTuplesToWrite, false);
 			}
 		}
 

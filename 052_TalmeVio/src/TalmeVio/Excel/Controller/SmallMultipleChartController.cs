@@ -619,7 +619,7 @@ namespace TalmeVio.Excel.Controller
             {
                 categoryPos = p.Index;
 
-                SmallMultipleChart.ParseSeriesName(p.Series, ref chartAreaPos, ref sectionPos, ref seriesPos);
+                SmallMultipleChart.ParseSeriesName(p.Series, out chartAreaPos, out sectionPos, out seriesPos);
 
                 cells.AddRange(GetChartAreaInfo(categoryPos, seriesPos, chartAreaPos, sectionPos));
             }
@@ -643,7 +643,7 @@ namespace TalmeVio.Excel.Controller
                 // is then given only page and section.
                 categoryPos = seriesPos = -1;
 
-                SmallMultipleChart.ParseChartAreaName(p, ref chartAreaPos, ref sectionPos);
+                SmallMultipleChart.ParseChartAreaName(p, out chartAreaPos, out sectionPos);
 
                 cells.AddRange(GetChartAreaInfo(categoryPos, seriesPos, chartAreaPos, sectionPos));
             }
@@ -739,7 +739,7 @@ namespace TalmeVio.Excel.Controller
                             // the outputs already written stand.
                             using (hideUpdate.ResumeScreenUpdating())
                             {
-                                Chart.LinkToCell.Worksheet.Activate();
+                                ((TalmeVio.Excel.Model.Worksheet)Chart.LinkToCell.Worksheet).Activate();
                                 Chart.LinkToCell.Activate();
                             }
                         }

@@ -150,7 +150,7 @@ namespace TalmeVio.Excel.Controller
             {
                 if (errors.Length > 0)
                 {
-                    errors.ToString().MessageBox();
+                    FormExtensions.MessageBox(errors.ToString());
                 }
 
                 using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.Overflow))

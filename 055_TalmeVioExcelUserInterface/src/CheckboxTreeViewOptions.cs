@@ -78,6 +78,21 @@ namespace TalmeVio.Excel.UserInterface
             return CheckedNodes(tree.Nodes);
         }
 
+        /// <summary>
+        /// With check boxes on, the checked nodes that have no children; without them, the selected node.
+        /// </summary>
+        public static IEnumerable<ICheckboxTreeNode> GetSelectedLeafNodes(this ICheckboxTreeView tree)
+        {
+            if (tree.StateImageList == null)
+                return tree.SelectedNode == null ? Enumerable.Empty<ICheckboxTreeNode>() : new[] { tree.SelectedNode };
+            return CheckedLeaves(tree.Nodes);
+        }
+
+        private static IEnumerable<ICheckboxTreeNode> CheckedLeaves(IEnumerable<ICheckboxTreeNode> nodes)
+        {
+            return nodes.SelectMany(n => n.Nodes.Any() ? CheckedLeaves(n.Nodes) : n.CheckState == CheckState.Checked ? new[] { n } : new ICheckboxTreeNode[0]);
+        }
+
         private static IEnumerable<ICheckboxTreeNode> CheckedNodes(IEnumerable<ICheckboxTreeNode> nodes)
         {
             return nodes.SelectMany(n => n.CheckState == CheckState.Checked ? new[] { n } : CheckedNodes(n.Nodes));

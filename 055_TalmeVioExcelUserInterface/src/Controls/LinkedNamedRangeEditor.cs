@@ -118,6 +118,21 @@ namespace TalmeVio.Excel.UserInterface.Controls
         }
 
         /// <summary>
+        /// Fills the grid with one item per linked named range of the collection, each with its description.
+        /// </summary>
+        private void PopulateNamedRanges()
+        {
+            _namedRanges = new BindingList<NamedRangeItem>();
+            foreach (var nr in _names!)
+            {
+                var item = new NamedRangeItem(nr);
+                UpdateItem(item);
+                _namedRanges.Add(item);
+            }
+            dgvNamedRanges.DataSource = _namedRanges;
+        }
+
+        /// <summary>
         /// Handle the edit buttons being clicked
         /// </summary>
         /// <param name="sender">The sender of the event</param>

@@ -55,19 +55,19 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     description = TextResources.GetString("rdHeadersAndData") + " - "
                                                                               + GetColumnCaption(tbl,
                                                                                   TryGetVariableValue<string>(
-                                                                                      nr.Options["column"]));
+                                                                                      (IVariable<string>)nr.Options["column"]));
                     break;
                 case TalmeVio.Model.Table.NamedRangeTypes.ColumnHeader:
                     description = TextResources.GetString("rdHeaders") + " - "
                                                                        + GetColumnCaption(tbl,
                                                                            TryGetVariableValue<string>(
-                                                                               nr.Options["column"]));
+                                                                               (IVariable<string>)nr.Options["column"]));
                     break;
                 case TalmeVio.Model.Table.NamedRangeTypes.ColumnData:
                     description = TextResources.GetString("rdData") + " - "
                                                                     + GetColumnCaption(tbl,
                                                                         TryGetVariableValue<string>(
-                                                                            nr.Options["column"]));
+                                                                            (IVariable<string>)nr.Options["column"]));
                     break;
                 default:
                     throw new System.NotImplementedException();

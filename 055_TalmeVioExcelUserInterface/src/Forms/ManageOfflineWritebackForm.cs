@@ -323,7 +323,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                     // The sheet is refreshed and the list rebuilt only when CommitWrites reports
                     // success.
-                    if (gridController.CommitWrites(null))
+                    if (gridController.CommitWrites())
                     {
                         // WritebackRefreshTypes.All maps to a full refresh. Any other value except
                         // None refreshes data only.

@@ -43,7 +43,7 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
                 // Screen updates stay hidden and queries stay cancellable only while the base
                 // serialiser writes; both are disposed before the report change is recorded.
                 using (new ExcelHideUpdate(ExcelApp))
-                using (new QueryCanceller(_wbs))
+                using (TalmeVio.ViewModel.Forms.FormExtensions.ShowQueryCanceller(_wbs.DataEngine))
                     base.Serialise(cell, selection, conn);
 
                 // Only non-static reports record a report change, and only after writing has

@@ -156,4 +156,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         void SetObjects(object wbs, object wb);
     }
 
+    /// <summary>
+    /// A small multiple chart embedded in a sheet, found by its Guid (ExcelDashboardHelper removes its shape when the
+    /// chart moves onto a dashboard).
+    /// </summary>
+    public interface IExcelSmallMultiple : IExcelResizeableControl
+    {
+    }
 }

@@ -411,7 +411,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
                 // block.
                 if (layer.ActivateRangeOnSelection != null)
                 {
-                    this.OnLinkActivateRequired(this, new TalmeVio.ViewModel.Interfaces.LinkActivateRequiredEventArgs(ActiveRange: layer.ActivateRangeOnSelection));
+                    this.OnLinkActivateRequired(this, new TalmeVio.ViewModel.Interfaces.LinkActivateRequiredEventArgs(range: layer.ActivateRangeOnSelection));
                 }
             }
         }

@@ -443,8 +443,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                 {
                     objArtifact = new TReadOnly();
                 }
-                objArtifact.Text = objFile.Name;
-                objArtifact.Description = objFile.Description;
+                objArtifact.Text = objFile.m_Name;
+                objArtifact.Description = objFile.m_Description;
                 objArtifact.Path = objFile.m_Path;
                 objArtifact.AccessRight = objFile.m_AccessRights;
 

@@ -173,7 +173,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
                 foreach (var lvl in hierLevels)
                 {
                     // A level starts ticked when an existing drill level has the same level name.
-                    bool chk = _hier.DrillLevels.Any(dl => dl.Column.LevelName == lvl["XL3_TABLEHIERLVL_NAME"]);
+                    bool chk = _hier.DrillLevels.Any(dl => (dl.Column as LevelColumn)?.LevelName == lvl["XL3_TABLEHIERLVL_NAME"]);
                     _levels.Add(new LevelItem(lvl["XL3_TABLEHIERLVL_NAME"], lvl["XL3_TABLEHIERLVL_CAPTION"], chk));
                 }
             }

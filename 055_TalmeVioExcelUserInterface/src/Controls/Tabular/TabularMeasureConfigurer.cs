@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 						BoolFilterItem bt = new BoolFilterItem();
 						if (variable is IRangeVariable)
 						{
-							((IFilterItem<bool>)bt).Value = new BoolRangeVariable(((IRangeVariable)variable).Range);
+							bt.Value = new BoolRangeVariable(((IRangeVariable)variable).Range);
 						}
 						return bt;
 					}
@@ -118,7 +118,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 						DateTimeFilterItem dt = new DateTimeFilterItem();
 						if (variable is IRangeVariable)
 						{
-							((IFilterItem<DateTime>)dt).Value = new DateTimeRangeVariable(((IRangeVariable)variable).Range);
+							dt.Value = new DateTimeRangeVariable(((IRangeVariable)variable).Range);
 						}
 						return dt;
 					}
@@ -128,14 +128,14 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
                         st.SearchType = SearchStringTypes.Unknown;
 						if (variable is IRangeVariable)
 						{
-							((IFilterItem<string>)st).Value = new StringRangeVariable(((IRangeVariable)variable).Range);
+							st.Value = new StringRangeVariable(((IRangeVariable)variable).Range);
 						}
 						return st;
 					}
 				default:
 					{
 						DoubleFilterItem dt = new DoubleFilterItem();
-						((IFilterItem<double>)dt).Value = variable;
+						dt.Value = variable;
 						return dt;
 					}
 			}
@@ -432,7 +432,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			this.comparisonOperatorsComboBox1.FormattingEnabled = true;
 			this.comparisonOperatorsComboBox1.Location = new System.Drawing.Point(3, 3);
 			this.comparisonOperatorsComboBox1.Name = "comparisonOperatorsComboBox1";
-			this.comparisonOperatorsComboBox1.SelectedOperator = TalmeVio.Data.ComparisonOperators.None;
+			this.comparisonOperatorsComboBox1.SelectedOperator = TalmeVio.ComparisonOperators.None;
 			this.comparisonOperatorsComboBox1.Size = new System.Drawing.Size(125, 21);
 			this.comparisonOperatorsComboBox1.TabIndex = 0;
 			this.comparisonOperatorsComboBox1.SelectedIndexChanged += new EventHandler(this.comparisonOperatorsComboBox1_SelectedIndexChanged);

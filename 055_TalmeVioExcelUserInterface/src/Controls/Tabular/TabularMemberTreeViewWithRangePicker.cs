@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
         {
             get
             {
-                return excelRangePicker1.SelectionRange;
+                return excelRangePicker1.ExcelSelectionRange;
             }
         }
 

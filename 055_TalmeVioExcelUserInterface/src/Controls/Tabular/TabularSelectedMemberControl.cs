@@ -65,8 +65,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_conn, 
 				_workbook.CurrentCulture, 
 				_col, 
-				FilterItem, 
-				includeOperation: true
+				FilterItem
 			);
 
 			// Leaves about one average character of slack when trimming. For example, a 281 px
@@ -121,7 +120,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_workbook.CurrentCulture,
 				_col, 
 				FilterItem, 
-				includeOperation: true
+				false
 			);
 
 			// fall back to regular caption if no tooltip
@@ -130,8 +129,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_conn, 
 				_workbook.CurrentCulture, 
 				_col, 
-				FilterItem, 
-				includeOperation: true
+				FilterItem
 			);
 
 			// set the tooltip text

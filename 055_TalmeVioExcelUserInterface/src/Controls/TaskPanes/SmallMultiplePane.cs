@@ -1292,7 +1292,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 		{
 			try
 			{
-				DataTableBuilder tableBuilder = new DataTableBuilder(wbs.DataEngine, chart);
+				TalmeVio.View.SmallMultipleCharts.DataTableBuilder tableBuilder = new TalmeVio.View.SmallMultipleCharts.DataTableBuilder(wbs.DataEngine, chart);
 
 				string windowTitle = tableBuilder.GetTitle(null);
 				string numFormat = tableBuilder.GetNumberFormatString();

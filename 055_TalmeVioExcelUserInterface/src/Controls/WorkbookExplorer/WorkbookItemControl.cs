@@ -214,7 +214,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.WorkbookExplorer
             // Slicer captions depend on the workbook. Everything else uses ToString.
             if (_item as DimensionSlicer != null)
             {
-                return _item.As<DimensionSlicer>().GetCaption(book);
+                return ((DimensionSlicer)_item).GetCaption(book);
             }
             else
             {

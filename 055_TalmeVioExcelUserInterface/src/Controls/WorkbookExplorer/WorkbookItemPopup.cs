@@ -56,7 +56,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.WorkbookExplorer
         {
             TalmeVio.Excel.Model.Worksheet ret = null;
 
-            foreach (var ws in book.Worksheets)
+            foreach (TalmeVio.Excel.Model.Worksheet ws in book.Worksheets)
             {
                 if (item.IsGrid && ws.Grids.Contains(item.Grid))
                 {
@@ -77,7 +77,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.WorkbookExplorer
             var ws = GetWorksheet(book, item);
             if(ws != null)
             {
-                return GeneratePreview(ws.Cells[rectangle]);
+                return GeneratePreview(TalmeVio.Excel.Model.Range.Convert(ws.Cells[rectangle]));
             }
             
             return null;

@@ -240,7 +240,7 @@ namespace TalmeVio.Excel.Controller
                             // the data source holds.
                             if (cell.HasFormula && cell.Formula.StartsWith("=XL3Link(")
                                 && Book.ArgumentSniffer.EvaluateXL3LinkArguments(cell, out _, out _, out var mode, out _, out _)
-                                && mode == (int)LinkController.KnownModes.Toggle)
+                                && mode == (int)TalmeVio.Model.SpreadsheetFunctions.LinkType.ToggleBoolean)
                             {
                                 initVal = LinkController.GetBooleanToggleValue(cell.Value);
                             }

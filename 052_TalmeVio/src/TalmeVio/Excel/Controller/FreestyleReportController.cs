@@ -538,7 +538,7 @@ namespace TalmeVio.Excel.Controller
 							// formulas, and only the boolean-toggle query type has its value
 							// converted.
 							if (range.HasFormula && range.Formula.StartsWith("=XL3Link(") &&
-								book.ArgumentSniffer.EvaluateXL3LinkArguments(range, out _, out _, out var queryType, out _, out _) && queryType == (int)LinkControllerQueryTypes.BooleanToggle)
+								book.ArgumentSniffer.EvaluateXL3LinkArguments(range, out _, out _, out var queryType, out _, out _) && queryType == (int)TalmeVio.Model.SpreadsheetFunctions.LinkType.ToggleBoolean)
 							{
 								// Boolean values are represented in Freestyle/Grids as boolean in double quotes, i.e. Case Sensetive,"false" or "TRUE". 
 								// By not removing the quotes we treat them as text strings, since they never change, there is no need to adjust them.
@@ -556,7 +556,7 @@ namespace TalmeVio.Excel.Controller
 				}
 
 				// Remove value tuples that have no change - these might be inherited read/write areas with same values.
-				Worksheet ws = targetRange.Worksheet;
+				Worksheet ws = (Worksheet)targetRange.Worksheet;
 				// Walks backwards so that RemoveAt on the two parallel lists never shifts an index
 				// still to be visited; valueTuplesToWrite, targetRanges and cellFormats must stay
 				// aligned by index.

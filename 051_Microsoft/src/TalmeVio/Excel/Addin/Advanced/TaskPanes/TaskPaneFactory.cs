@@ -42,6 +42,19 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
             public CustomTaskPane CustomTaskPane { get; private set; }
 
             /// <summary>
+            /// Wraps the pane created for the window and follows its dock, visibility and size changes.
+            /// </summary>
+            public CustomTaskPaneWrapper(int windowHandle, CustomTaskPane ctp)
+            {
+                WindowHandle = windowHandle;
+                CustomTaskPane = ctp;
+                ctp.DockPositionStateChange += ctp_DockPositionStateChange;
+                ctp.VisibleStateChange += ctp_VisibleStateChange;
+                if (ctp.ContentControl is Control content)
+                    content.Resize += tp_Resize;
+            }
+
+            /// <summary>
             /// Whether or not the pane is visible.
             /// </summary>
             public bool Visible
@@ -286,7 +299,7 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
             info = TaskPaneFactory.UserSettings.TaskPaneInfos[key];
             if (info != null)
             {
-                customTaskPane.CustomTaskPane.DockPosition = info.DockPosition;
+                customTaskPane.CustomTaskPane.DockPosition = (MsoCTPDockPosition)info.DockPosition;
 
                 // Only the size that the dock position allows to change is restored: height for
                 // top and bottom, width for left and right, both when floating.
@@ -492,7 +505,7 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
         {
             // Throws if no pane exists yet for this window. The change also raises the dock event,
             // which saves the position.
-            GetCustomTaskPaneWrapper(activeWindow).CustomTaskPane.DockPosition = pos;
+            GetCustomTaskPaneWrapper(activeWindow).CustomTaskPane.DockPosition = (MsoCTPDockPosition)pos;
         }
 
         /// <summary>

@@ -647,7 +647,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			if(oItem is TabularAggregateMeasure tabagg && m_oWorkbookSet.DataEngine.GetColumnForTabularAggregateMeasure(m_oConnection, tabagg) is var column && column != null)
 			{
 				this.butBaseMenu.DropDownItems.Add(new ToolStripSeparator());
-				var dataType = column.GetDataType();
+				var dataType = TalmeVio.Data.Properties.Column.GetDataType(column);
 				if(dataType == DataTypes.Numeric)
 				{
 					this.butBaseMenu.DropDownItems.Add(CreateTabularAggregateDDItem(tabagg, TabularAggregateTypes.Sum, "TabularAggregateTypes.Sum"));

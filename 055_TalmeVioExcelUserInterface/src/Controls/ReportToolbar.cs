@@ -412,6 +412,50 @@ namespace TalmeVio.Excel.UserInterface.Controls
         }
         #endregion
 
+        /// <summary>Loads a published grid (a favourite, or one from the web repository) into the current report.</summary>
+        private void LoadReport(PublishedGrid file)
+        {
+            var workbook = WorkbookSet.GetWorkbook();
+            workbook.UpdateConnection(file.Grid.Report);
+            using (new UnknownElementReader(workbook.ReadCustomXml))
+            {
+                Report.Xml = file.Grid.Report.Xml;
+            }
+            WorkbookSet.DataEngine.RebuildReport(Report);
+            OnReportUpdated();
+        }
+
+        /// <summary>Replaces the current report by an empty one on the connection.</summary>
+        private void CreateNewReport(Connection connection)
+        {
+            Report.Xml = WorkbookSet.DataEngine.BuildReport(connection, false).Xml;
+            OnNewReport();
+        }
+
+        private void mnuFavs_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs e)
+        {
+            if (e.ClickedItem.Tag is PublishedGrid favourite)
+            {
+                LoadReport(favourite);
+            }
+            else if ("WEB".Equals(e.ClickedItem.Tag))
+            {
+                using (var dlg = new RepositoryBrowserDialog(FileFormats.Grid))
+                {
+                    dlg.InitDefaults(WorkbookSet);
+                    if (dlg.ShowDialog(FindForm()) == DialogResult.OK)
+                    {
+                        var file = new PublishedGrid();
+                        using (new UnknownElementReader(WorkbookSet.GetWorkbook().ReadCustomXml))
+                        {
+                            file.Xml = dlg.FileXml;
+                        }
+                        LoadReport(file);
+                    }
+                }
+            }
+        }
+
         private void mnuNewReport_Click(object sender, EventArgs e)
         {
             CreateNewReport(Report.Connection);

@@ -557,6 +557,17 @@ namespace TalmeVio.Excel.UserInterface.Forms
             return query;
         }
 
+        /// <summary>Edits the query that orders the pivoted columns, in a second query form.</summary>
+        private void _editOrderingQueryButton_Click(object sender, EventArgs e)
+        {
+            var query = _pivotOrderingQuery ?? _sqlQuery?.PivotColumnOrderQuery ?? new SqlQuery(_connection, string.Empty);
+            using (var form = new QueryTableForm(m_oWorkbookSet, query))
+            {
+                if (form.ShowDialog(this) == DialogResult.OK)
+                    _pivotOrderingQuery = form.GetNewQuery();
+            }
+        }
+
         private void butPublishQuery_Click(object sender, EventArgs e)
         {
             using (var form = new PublishFile(m_oWorkbookSet, CreatePublishedQueryFile()))

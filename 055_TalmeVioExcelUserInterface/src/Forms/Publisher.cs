@@ -173,7 +173,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					wb.CommentsWebServer = pubInfo.Website;
 				}
 
-				using (var excelHandler = new ExcelProtectionHandler(wb))
+				using (var excelHandler = new TalmeVio.Excel.UserInterface.Wpf.ExcelProtectionHandler(wb))
 				{
 					string destPath = Publish(wb, Path, Name, Name, Description, false);
 					if (!string.IsNullOrEmpty(destPath))
@@ -235,7 +235,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 						// the same pattern.
 						List<int> patternTypes = new List<int>();
 						List<String> colours = new List<String>();
-						foreach (Pattern pattern in pubResults.Patterns)
+						foreach (Styling.Pattern pattern in pubResults.Patterns)
 						{
 							patternTypes.Add(pattern.patternID);
 							colours.Add(pattern.colour);

@@ -636,7 +636,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 return numberFormat;
             }
-            return this.GetDefaultNumberFormatFromScale(axisName, chartArea);
+            return GetDefaultNumberFormatFromScale(axisName, chartArea);
         }
 
         internal string GetNumberFormat(DataEngine de, string measure, bool defaultToCubeFormat)

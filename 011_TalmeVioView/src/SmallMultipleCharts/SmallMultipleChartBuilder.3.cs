@@ -10,6 +10,7 @@ using TalmeVio.Model.Charting;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
 using ReportDefinition = TalmeVio.Data.ReportDefinition;
+using Axis = TalmeVio.Model.Charting.Axis;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {

@@ -298,6 +298,77 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                 return prevMember;
             }
+        
+
+            /// <summary>The split hierarchy, put on the category axis after the category hierarchy.</summary>
+            private Dimension _splitDim;
+
+            /// <summary>
+            /// Records the split hierarchy, so that the category axis carries the category members
+            /// and then the split members (read back as hierarchy 1 of the category axis).
+            /// </summary>
+            private void SetupCategorySplit(DataEngine de)
+            {
+                _splitDim = GetCategoryDimension(de);
+            }
+
+            protected override void SetupReportAxis(DataEngine de, Model.SmallMultipleChart.Axis smallmultaxis, int position, ref Axes axis)
+            {
+                Axes reportAxis = axis;
+                base.SetupReportAxis(de, smallmultaxis, position, ref axis);
+                if (position == 0 && _splitDim != null && reportAxis != axis)
+                    _splitDim.Move(reportAxis);
+            }
+
+            /// <summary>
+            /// A hierarchy of the report that the chart does not use, to carry the calculated
+            /// members when the measures are on a row or column axis; null when there is none.
+            /// </summary>
+            private string GetCalculationHierarchy(DataEngine de, Connection conn)
+            {
+                var used = new HashSet<string>(SmallMultipleChart.UsedHierarchies);
+                foreach (Dimension dim in SmallMultipleChart.Report.Axes[Axes.Unused].Dimensions)
+                {
+                    if (!used.Contains(dim.UniqueName) && dim != _splitDim && dim != SmallMultipleChart.Report.MeasuresDimension)
+                        return dim.UniqueName;
+                }
+                return null;
+            }
+
+            private static void GetCalculatedMemberInfo(string hierUniqueName, bool canUseCaption, string name, string caption, out string memberCaption, out string memberName)
+            {
+                memberCaption = caption;
+                // Without WITH MEMBER captions the name is what the user sees, so it is the caption.
+                memberName = hierUniqueName + ".[" + (canUseCaption ? name : caption) + "]";
+            }
+
+            private void GetCurrentMemberInfo(DataEngine de, Connection conn, string hierUniqueName, bool canUseCaption, out string memberCaption, out string memberName) =>
+                GetCalculatedMemberInfo(hierUniqueName, canUseCaption, "TalmeVioWaterfallCurrent", "Current", out memberCaption, out memberName);
+
+            private void GetPreviousMemberInfo(DataEngine de, Connection conn, string hierUniqueName, bool canUseCaption, out string memberCaption, out string memberName) =>
+                GetCalculatedMemberInfo(hierUniqueName, canUseCaption, "TalmeVioWaterfallPrevious", "Previous", out memberCaption, out memberName);
+
+            private void GetVarianceMemberInfo(DataEngine de, Connection conn, string hierUniqueName, bool canUseCaption, out string memberCaption, out string memberName) =>
+                GetCalculatedMemberInfo(hierUniqueName, canUseCaption, "TalmeVioWaterfallVariance", "Variance", out memberCaption, out memberName);
+
+            /// <summary>
+            /// A time category uses its PrevMember (parallel period); any other category maps each
+            /// selected member to the one selected before it.
+            /// </summary>
+            private void GetPreviousMemberCalculationInfo(DataEngine de, Connection conn, Dimension categoryHier, Dimension calcHier, string currMemMdx, bool currIsMeasure,
+                out bool useParallelPeriod, out List<KeyValuePair<string, string>> posToPrevPosMdxPairs)
+            {
+                // MDSCHEMA_HIERARCHIES DIMENSION_TYPE 1 is MD_DIMTYPE_TIME.
+                useParallelPeriod = de.GetHierProp(conn, categoryHier.UniqueName, "DIMENSION_TYPE") == "1";
+                posToPrevPosMdxPairs = null;
+                if (useParallelPeriod)
+                    return;
+
+                var names = categoryHier.MemberSelections.Cast<MemberSelection>().Select(ms => ms.Item?.UniqueName).Where(n => !string.IsNullOrEmpty(n)).ToList();
+                posToPrevPosMdxPairs = new List<KeyValuePair<string, string>>();
+                for (int i = 1; i < names.Count; i++)
+                    posToPrevPosMdxPairs.Add(new KeyValuePair<string, string>(names[i], names[i - 1]));
+            }
         }
     }
 }

@@ -23,5 +23,13 @@ namespace ScintillaNET
 
 		/// <summary>The width, in pixels, the horizontal scroll bar allows for.</summary>
 		public int ScrollWidth { get; set; }
+
+		/// <summary>The language the native module would colour the text as; kept only.</summary>
+		public Lexer Lexer { get; set; }
+
+		readonly string[] _keywords = new string[9];
+
+		/// <summary>Keyword list <paramref name="set"/> (0-8) of the lexer, space separated; kept only.</summary>
+		public void SetKeywords(int set, string keywords) { _keywords[set] = keywords; }
 	}
 }

@@ -1675,7 +1675,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			return ax;
 		}
 
-		public (double? matchScaleTo, double interval) GetMatchAxisInfo(Axis axis, AxisTemplate template)
+		public (double? valuePerPixel, double interval) GetMatchAxisInfo(Axis axis, AxisTemplate template)
 		{
 			var ax = new Json.ChartAxis();
 			MatchAxis(ax, axis, template);

@@ -493,7 +493,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     {
       if (_selectedConnection == null ||
         DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL) ||
-        !_hierCtrl.SesionCalcsSupportSets(_selectedConnection))
+        !_hierCtrl.SessionCalcsSupportSets(_selectedConnection))
       {
         return false;
       }

@@ -287,7 +287,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                         using (upd.ResumeScreenUpdating())
                         {
                             // Declining the prompt (or a null answer) cancels the fix-up.
-                            e.Cancel = !TextResources.GetString("AutoReloadFixupNeeded").MessageBox(null, true).GetValueOrDefault();
+                            e.Cancel = !FormExtensions.MessageBox(TextResources.GetString("AutoReloadFixupNeeded"), null, true).GetValueOrDefault();
                         }
                     };
 

@@ -379,14 +379,14 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 		/// The result is set on e.Value only after both awaits finish. A re-render is then queued
 		/// at idle priority so the image picks up the chart data that has just arrived.
 		/// </summary>
-		private async Task Serialiser_GetDynamicChartOjects(object sender, EventArgsWithReturnValue<Guid, Tuple<System.Drawing.Image, SmallMultipleChart>> e)
+		private async Task Serialiser_GetDynamicChartOjects(object sender, EventArgsWithReturnValue<Guid, Tuple<System.Drawing.Image, TalmeVio.View.Charting.Json.RenderedObjects.SmallMultipleChart>> e)
 		{
 			var workbook = (TalmeVio.Excel.Model.Workbook)_ctx.Workbook;
 			if (workbook.GetOleObject<INewSmallMultipleChart>(c => c.Guid == e.Data) is INewSmallMultipleChart chart)
 			{
 				var data = await chart.GetRenderedObjects();
 				var image = await chart.GetImageAsync(1, true);
-				e.Value = new Tuple<System.Drawing.Image, SmallMultipleChart>(image, data);
+				e.Value = new Tuple<System.Drawing.Image, TalmeVio.View.Charting.Json.RenderedObjects.SmallMultipleChart>(image, data);
 				// Queued rather than called directly, so the refresh does not re-enter the render
 				// that asked for this chart.
 				Dispatcher.InvokeAsync(() => { Refresh(false); }, DispatcherPriority.ApplicationIdle);

@@ -33,7 +33,7 @@ using static TalmeVio.Excel.Controller.SmallMultipleChartController;
 using System.Text;
 using TalmeVio.Model.Settings;
 using Action = System.Action;
-using SmallMultipleChartController = TalmeVio.Controller.SmallMultipleChartController;
+using SmallMultipleChartController = TalmeVio.Excel.Controller.SmallMultipleChartController;
 
 namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 {
@@ -335,7 +335,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         public void UpdateChart()
         {
             TalmeVio.Excel.Model.WorkbookSet wbs = ServiceProvider.Current.GetInstance<TalmeVio.Excel.Model.WorkbookSet>();
-            Controller = new SmallMultipleChartController(wbs.DataEngine, ViewModel.Workbook, Chart);
+            Controller = new SmallMultipleChartController(wbs, ViewModel.Workbook, Chart);
             Formats.Controller = Controller;
             // The refresh formula is rewritten each time the controller is rebuilt, keeping the
             // workbook in step with the current chart.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using TalmeVio.Controller;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
 using TalmeVio.Resources;
@@ -119,6 +120,36 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         private void ResizeChart()
         {
             RefreshChart(true, false, false, true);
+        }
+    
+
+        /// <summary>
+        /// The member cells of what was right-clicked (point, legend entry or small multiple), for drilling or keeping
+        /// members; null when nothing with members was clicked.
+        /// </summary>
+        private List<GridMemberCell> GetSelectedCellsForMemberAction()
+        {
+            if (ContextMenuInfo.CategoryIndex == -1 && ContextMenuInfo.SeriesIndex == -1 && ContextMenuInfo.ColumnIndex == -1 && ContextMenuInfo.RowIndex == -1)
+                return null;
+            var cells = Controller.GetChartAreaInfo(ContextMenuInfo.CategoryIndex, ContextMenuInfo.SeriesIndex, ContextMenuInfo.ColumnIndex, ContextMenuInfo.RowIndex);
+            return cells?.Count > 0 ? cells : null;
+        }
+
+        /// <summary>
+        /// The business chart's customisation of the right-clicked category, keyed by the category's member unique
+        /// name as the business chart builder reads it; with <paramref name="create"/> a missing one is added.
+        /// </summary>
+        internal bool TryGetBusinessChartPartPointInfo(bool create, out BusinessChartPart.PointInfo point)
+        {
+            point = null;
+            var part = Chart.BusinessChart?.Parts.Count > 0 ? Chart.BusinessChart.Parts[0] : null;
+            if (part == null || ContextMenuInfo.CategoryIndex == -1 || Chart.RetrievedMembers[0].Count == 0)
+                return false;
+            var tuple = GetSelectedTuples(0, ContextMenuInfo.CategoryIndex)[0];
+            var key = tuple[tuple.Count - 1];
+            if (!part.CustomisationInfo.Points.TryGetValue(key, out point) && create)
+                part.CustomisationInfo.Points.Add(key, point = new BusinessChartPart.PointInfo());
+            return point != null;
         }
     }
 }

@@ -31,13 +31,53 @@ namespace TalmeVio.Excel.Publication
 		{
 			RestoreProperties();
 		}
+
+		// XlAxisType
+		private const int xlCategory = 1;
+		private const int xlValue = 2;
+
+		private void StoreProperties()
+		{
+			dynamic chart = _shape.Chart;
+			_chartareaFormat = new FormatPreserver();
+			_chartareaFormat.Store(chart.ChartArea.Format);
+			_plotareaFormat = new FormatPreserver();
+			_plotareaFormat.Store(chart.PlotArea.Format);
+			_valAxStyle = new AxisStylePreserver();
+			_valAxStyle.Store(chart, xlValue);
+			_catAxStyle = new AxisStylePreserver();
+			_catAxStyle.Store(chart, xlCategory);
+			_chartTitle = new TitlePreserver();
+			if (chart.HasTitle)
+				_chartTitle.StoreProperties(chart.ChartTitle);
+		}
+
+		private void RestoreProperties()
+		{
+			dynamic chart = _shape.Chart;
+			_chartareaFormat.Restore(chart.ChartArea.Format);
+			_plotareaFormat.Restore(chart.PlotArea.Format);
+			_valAxStyle.Restore(chart, xlValue);
+			_catAxStyle.Restore(chart, xlCategory);
+			_chartTitle.Restore(chart);
+		}
 		class TitlePreserver
 		{
 			public TitlePreserver()
 			{
 			}
+			private string _text;
 			public void StoreProperties(MSExcel.ChartTitle title)
 			{
+				_text = ((dynamic)title).Text;
+			}
+			/// <summary>Puts back the stored title; a chart that had none is left as it is.</summary>
+			public void Restore(dynamic chart)
+			{
+				if (_text == null)
+					return;
+				chart.HasTitle = true;
+				chart.ChartTitle.Text = _text;
 			}
 		}
 		class FormatPreserver
@@ -46,6 +86,18 @@ namespace TalmeVio.Excel.Publication
 			private LinePreserver _line;
 			public FormatPreserver()
 			{
+			}
+			public void Store(dynamic format)
+			{
+				_fill = new FillPreserver();
+				_fill.Store(format.Fill);
+				_line = new LinePreserver();
+				_line.Store(format.Line);
+			}
+			public void Restore(dynamic format)
+			{
+				_fill.Restore(format.Fill);
+				_line.Restore(format.Line);
 			}
 		}
 		class FillPreserver
@@ -58,6 +110,18 @@ namespace TalmeVio.Excel.Publication
 			public FillPreserver()
 			{
 			}
+			public void Store(dynamic fillOrLine)
+			{
+				_foreColorRgb = (int)fillOrLine.ForeColor.RGB;
+				_backColorRgb = (int)fillOrLine.BackColor.RGB;
+			}
+			public void Restore(dynamic fillOrLine)
+			{
+				if (_foreColorRgb.HasValue)
+					fillOrLine.ForeColor.RGB = _foreColorRgb.Value;
+				if (_backColorRgb.HasValue)
+					fillOrLine.BackColor.RGB = _backColorRgb.Value;
+			}
 		}
 		class LinePreserver
 		{
@@ -65,6 +129,18 @@ namespace TalmeVio.Excel.Publication
 			private int? _backColorRgb;
 			public LinePreserver()
 			{
+			}
+			public void Store(dynamic fillOrLine)
+			{
+				_foreColorRgb = (int)fillOrLine.ForeColor.RGB;
+				_backColorRgb = (int)fillOrLine.BackColor.RGB;
+			}
+			public void Restore(dynamic fillOrLine)
+			{
+				if (_foreColorRgb.HasValue)
+					fillOrLine.ForeColor.RGB = _foreColorRgb.Value;
+				if (_backColorRgb.HasValue)
+					fillOrLine.BackColor.RGB = _backColorRgb.Value;
 			}
 		}
 		class AxisStylePreserver
@@ -74,6 +150,37 @@ namespace TalmeVio.Excel.Publication
 			private bool _axisDeleted;
 			public AxisStylePreserver()
 			{
+			}
+			public void Store(dynamic chart, int axisType)
+			{
+				_axisDeleted = !(bool)chart.get_HasAxis(axisType);
+				if (_axisDeleted)
+					return;
+				dynamic axis = chart.Axes(axisType);
+				if (axis.HasMajorGridlines)
+				{
+					_majGrid = new FormatPreserver();
+					_majGrid.Store(axis.MajorGridlines.Format);
+				}
+				if (axis.HasMinorGridlines)
+				{
+					_minGrid = new FormatPreserver();
+					_minGrid.Store(axis.MinorGridlines.Format);
+				}
+			}
+			/// <summary>Deletes or brings back the axis as it was, and puts its gridlines' formats back.</summary>
+			public void Restore(dynamic chart, int axisType)
+			{
+				chart.set_HasAxis(axisType, Type.Missing, !_axisDeleted);
+				if (_axisDeleted)
+					return;
+				dynamic axis = chart.Axes(axisType);
+				axis.HasMajorGridlines = _majGrid != null;
+				if (_majGrid != null)
+					_majGrid.Restore(axis.MajorGridlines.Format);
+				axis.HasMinorGridlines = _minGrid != null;
+				if (_minGrid != null)
+					_minGrid.Restore(axis.MinorGridlines.Format);
 			}
 		}
 	}

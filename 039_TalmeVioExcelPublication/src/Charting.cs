@@ -711,5 +711,89 @@ namespace TalmeVio.Excel.Publication
 			this._xl3wb = xl3wb;
 			this._wb = wb;
 		}
+	
+
+		/// <summary>
+		/// Writes each sheet's charts (the "charts" list of Chart elements): name, placing, plot settings and series,
+		/// with the waterfall and histogram settings of the chart types the web charts draw another way.
+		/// </summary>
+		public void addChartsNode(XmlDocument doc, Dictionary<string, XmlElement> dictSheetNameToElement)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in _wb.Worksheets)
+			{
+				if (!dictSheetNameToElement.TryGetValue(ws.Name, out XmlElement sheetNode))
+					continue;
+				int count = ((ChartObjects)ws.ChartObjects(System.Reflection.Missing.Value)).Count;
+				if (count == 0)
+					continue;
+				var custom = RemoveCustomChartTypes(doc, ws);
+				XmlElement charts = doc.CreateElement("charts");
+				for (int i = 1; i <= count; i++)
+				{
+					var chartObject = (ChartObject)ws.ChartObjects(i);
+					XmlElement el = doc.CreateElement("Chart");
+					el.SetAttribute("name", GetNameFromChartObjectInternal(chartObject));
+					el.SetAttribute("originalname", Convert.ToString(chartObject.Name));
+					el.SetAttribute("Left", XmlCommon.DoubleToString(Convert.ToDouble(chartObject.Left)));
+					el.SetAttribute("Top", XmlCommon.DoubleToString(Convert.ToDouble(chartObject.Top)));
+					el.SetAttribute("Width", XmlCommon.DoubleToString(Convert.ToDouble(chartObject.Width)));
+					el.SetAttribute("Height", XmlCommon.DoubleToString(Convert.ToDouble(chartObject.Height)));
+					el.SetAttribute("visible", XmlCommon.BooleanToString(Convert.ToBoolean(chartObject.Visible)));
+					el.SetAttribute("zindex", Convert.ToString(((dynamic)chartObject).ZOrder));
+					el.SetAttribute("placement", Convert.ToInt32(((dynamic)chartObject).Placement).ToString());
+					el.SetAttribute("print", XmlCommon.BooleanToString(Convert.ToBoolean(((dynamic)chartObject).PrintObject)));
+					el.SetAttribute("iswaterfall", XmlCommon.BooleanToString(custom.Item2.ContainsKey(i)));
+					XmlCommon.AddShapeCommonAttributes(doc, el, chartObject.TopLeftCell, chartObject.BottomRightCell);
+					AddChartCommonElements(doc, (Chart)chartObject.Chart, el);
+					if (custom.Item2.TryGetValue(i, out XmlElement waterfall))
+						el.AppendChild(waterfall);
+					if (custom.Item1.TryGetValue(i, out var histogram))
+					{
+						var histogramXml = new XmlDocument();
+						histogramXml.LoadXml(histogram.Xml);
+						el.AppendChild(doc.ImportNode(histogramXml.DocumentElement, true));
+					}
+					charts.AppendChild(el);
+				}
+				sheetNode.AppendChild(charts);
+			}
+		}
+
+		/// <summary>
+		/// The waterfall settings of an Excel waterfall chart: the fills of its rising, falling and total points and
+		/// which points (from 0) are totals.
+		/// </summary>
+		private XmlElement GetWaterfallNode(XmlDocument doc, dynamic chart)
+		{
+			XmlElement waterfall = doc.CreateElement("waterfall");
+			dynamic series = chart.FullSeriesCollection(1);
+			object values = series.Values;
+			var totals = new List<string>();
+			string posfill = null, negfill = null, totalfill = null;
+			if (values is Array array)
+			{
+				int idx = 0;
+				foreach (object v in array)
+				{
+					dynamic point = series.Points(idx + 1);
+					string fill = System.Drawing.ColorTranslator.ToHtml(TalmeVio.Model.CellFormat.FromOle(Convert.ToInt32(point.Format.Fill.ForeColor.RGB)));
+					if ((bool)point.IsTotal)
+					{
+						totals.Add(idx.ToString(System.Globalization.CultureInfo.InvariantCulture));
+						totalfill = totalfill ?? fill;
+					}
+					else if (Convert.ToDouble(v) < 0)
+						negfill = negfill ?? fill;
+					else
+						posfill = posfill ?? fill;
+					idx++;
+				}
+			}
+			if (posfill != null) waterfall.SetAttribute("posfill", posfill);
+			if (negfill != null) waterfall.SetAttribute("negfill", negfill);
+			if (totalfill != null) waterfall.SetAttribute("totalfill", totalfill);
+			waterfall.SetAttribute("totals", string.Join(";", totals));
+			return waterfall;
+		}
 	}
 }

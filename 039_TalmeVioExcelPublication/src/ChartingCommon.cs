@@ -398,5 +398,80 @@ namespace TalmeVio.Excel.Publication
 			}
 			return IsMicrochartWithOutput;
 		}
+	
+
+		/// <summary>
+		/// A legend key belongs to a series when it is drawn the same way: the same fill colour and marker.
+		/// </summary>
+		public static bool SeriesEqualsLegendKey(MSExcel.Series oSeries, dynamic oLegendKey)
+		{
+			try
+			{
+				dynamic series = oSeries;
+				return (int)series.Format.Fill.ForeColor.RGB == (int)oLegendKey.Format.Fill.ForeColor.RGB
+					&& (int)series.MarkerStyle == (int)oLegendKey.MarkerStyle;
+			}
+			catch
+			{
+				// a series or key without a fill or marker (for example a 3D or surface key) matches nothing
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// A working series is one Excel can read: its formula and values can be read and it has values.
+		/// </summary>
+		public static bool SeriesIsWorking(MSExcel.Series oSeries)
+		{
+			try
+			{
+				string formula = Convert.ToString(oSeries.Formula);
+				object values = oSeries.Values;
+				return !string.IsNullOrEmpty(formula) && values is Array array && array.Length > 0;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// The cell a microchart with output draws into: the range its third argument refers to (the arguments are
+		/// the values, by-row and the output), or null when that argument is no reference.
+		/// </summary>
+		public static MSExcel.Range GetMicrochartOutput(MSExcel.Range Cell)
+		{
+			if (Convert.ToBoolean(Cell.MergeCells == true))
+			{
+				Cell = Cell[1, 1];
+			}
+			string formula = Convert.ToString(Cell.Formula);
+			int open = formula.IndexOf('(');
+			if (open < 0)
+				return null;
+			// top-level arguments: commas inside brackets or quotes do not split
+			var args = new System.Collections.Generic.List<string>();
+			int depth = 0, start = open + 1;
+			bool quoted = false;
+			for (int i = start; i < formula.Length; i++)
+			{
+				char c = formula[i];
+				if (c == '"') quoted = !quoted;
+				else if (quoted) continue;
+				else if (c == '(') depth++;
+				else if (c == ')' && depth-- == 0) { args.Add(formula.Substring(start, i - start)); break; }
+				else if (c == ',' && depth == 0) { args.Add(formula.Substring(start, i - start)); start = i + 1; }
+			}
+			if (args.Count < 3 || args[2].Trim().Length == 0)
+				return null;
+			try
+			{
+				return ((MSExcel.Worksheet)Cell.Worksheet).Evaluate(args[2].Trim()) as MSExcel.Range;
+			}
+			catch
+			{
+				return null;
+			}
+		}
 	}
 }

@@ -660,6 +660,127 @@ namespace TalmeVio.Excel.Publication
             }
         }
 
+        /// <summary>
+        /// Each published drop-down and combo box (keyed as the publisher keyed them) reads its list range and writes
+        /// its linked cell.
+        /// </summary>
+        private void AddComboRanges(Dictionary<string, string> dictComboGuidMapping, List<Microsoft.Office.Interop.Excel.Range> colRanges)
+        {
+            foreach (Microsoft.Office.Interop.Excel.Worksheet ws in OriginalWorkbook.Worksheets)
+            {
+                int index = 0;
+                foreach (Microsoft.Office.Interop.Excel.DropDown dd in (System.Collections.IEnumerable)((dynamic)ws).DropDowns())
+                {
+                    string key = RepositoryFileGenerator.GetDropDownDictionaryKey(dd, index++);
+                    dynamic d = dd;
+                    AddComboItem(ws, key, Convert.ToString(d.ListFillRange), Convert.ToString(d.LinkedCell), dictComboGuidMapping, colRanges);
+                }
+                index = 0;
+                foreach (Microsoft.Office.Interop.Excel.OLEObject ole in (System.Collections.IEnumerable)ws.OLEObjects())
+                {
+                    if (Convert.ToString(ole.progID) != "Forms.ComboBox.1")
+                        continue;
+                    string key = RepositoryFileGenerator.GetComboDictionaryKey(ole, index++);
+                    dynamic o = ole;
+                    AddComboItem(ws, key, Convert.ToString(o.ListFillRange), Convert.ToString(o.LinkedCell), dictComboGuidMapping, colRanges);
+                }
+            }
+        }
+
+        private void AddComboItem(Microsoft.Office.Interop.Excel.Worksheet ws, string key, string listFillRange, string linkedCell, Dictionary<string, string> dictComboGuidMapping, List<Microsoft.Office.Interop.Excel.Range> colRanges)
+        {
+            if (dictComboGuidMapping == null || !dictComboGuidMapping.TryGetValue(key, out string guid))
+                return;
+            var depItem = new DependentCombobox(ws.Name) { Guid = guid };
+            SortableObjects.Add(depItem);
+            AddAddressTo(ws, listFillRange, depItem.Sources, colRanges);
+            AddAddressTo(ws, linkedCell, depItem.Targets, colRanges);
+        }
+
+        /// <summary>Each cell with an in-cell list validation reads the list's range.</summary>
+        private void AddValidationRanges(List<Microsoft.Office.Interop.Excel.Range> colRanges)
+        {
+            foreach (Microsoft.Office.Interop.Excel.Worksheet ws in OriginalWorkbook.Worksheets)
+            {
+                Microsoft.Office.Interop.Excel.Range validated = null;
+                try
+                {
+                    // SpecialCells throws when the sheet has no validated cells
+                    validated = ws.Cells.SpecialCells((XlCellType)(-4174)); // xlCellTypeAllValidation
+                }
+                catch
+                {
+                }
+                if (validated == null)
+                    continue;
+                foreach (Microsoft.Office.Interop.Excel.Range cell in validated)
+                {
+                    dynamic validation = ((dynamic)cell).Validation;
+                    if (Convert.ToInt32(validation.Type) != (int)XlDVType.xlValidateList)
+                        continue;
+                    string list = Convert.ToString(validation.Formula1);
+                    var depItem = new DependentValidationList(ws.Name) { Address = Convert.ToString(((dynamic)cell).Address) };
+                    // a list typed in (a,b,c) reads no cells
+                    if (!AddAddressTo(ws, list, depItem.Sources, colRanges))
+                        continue;
+                    depItem.Targets.Add(cell);
+                    colRanges.Add(cell);
+                    SortableObjects.Add(depItem);
+                }
+            }
+        }
+
+        /// <summary>Each Excel query table reads its range parameters' cells and writes its result range.</summary>
+        private void AddQueryTableRanges(List<Microsoft.Office.Interop.Excel.Range> colRanges)
+        {
+            foreach (Microsoft.Office.Interop.Excel.Worksheet ws in OriginalWorkbook.Worksheets)
+            {
+                foreach (dynamic qt in (System.Collections.IEnumerable)((dynamic)ws).QueryTables)
+                {
+                    var depItem = new DependentQueryTable(ws.Name) { Name = Convert.ToString(qt.Name) };
+                    SortableObjects.Add(depItem);
+                    try
+                    {
+                        foreach (dynamic p in (System.Collections.IEnumerable)qt.Parameters)
+                        {
+                            if (Convert.ToInt32(p.Type) == (int)XlParameterType.xlRange)
+                            {
+                                depItem.Sources.Add((Microsoft.Office.Interop.Excel.Range)p.SourceRange);
+                                colRanges.Add((Microsoft.Office.Interop.Excel.Range)p.SourceRange);
+                            }
+                        }
+                    }
+                    catch
+                    {
+                        // query tables that are not parameter queries have no parameters to read
+                    }
+                    Microsoft.Office.Interop.Excel.Range result = qt.ResultRange;
+                    depItem.Targets.Add(result);
+                    colRanges.Add(result);
+                }
+            }
+        }
+
+        /// <summary>Adds the cells an address or formula (=Sheet1!$A$1:$A$9, a name) refers to; false when it refers to none.</summary>
+        private bool AddAddressTo(Microsoft.Office.Interop.Excel.Worksheet ws, string address, List<Microsoft.Office.Interop.Excel.Range> list, List<Microsoft.Office.Interop.Excel.Range> colRanges)
+        {
+            if (string.IsNullOrEmpty(address))
+                return false;
+            Microsoft.Office.Interop.Excel.Range rng = null;
+            try
+            {
+                rng = ws.Evaluate(address.TrimStart('=')) as Microsoft.Office.Interop.Excel.Range;
+            }
+            catch
+            {
+            }
+            if (rng == null)
+                return false;
+            list.Add(rng);
+            colRanges.Add(rng);
+            return true;
+        }
+
         private void AddDimensionSlicerRanges(List<Microsoft.Office.Interop.Excel.Range> colRanges)
         {
             DependencyChecker.DependentDimensionSlicer depItem;

@@ -613,6 +613,33 @@ namespace TalmeVio.Excel.Publication
             }
         }
 
+        /// <summary>
+        /// Checks each range reference of a chart series formula (=SERIES(name, categories, values, order)) against
+        /// the objects' cells, recording the objects that the chart on <paramref name="wsChart"/> reads.
+        /// </summary>
+        private void AddObjRequirementsFromSeries<T>(Microsoft.Office.Interop.Excel.Worksheet wsChart, string formula, Dictionary<string, List<Guid>> dict, Dictionary<string, Range> ObjectRanges, Dictionary<Guid, Dictionary<string, Range>> dictObjToUsedByRange, Func<TalmeVio.Model.Range, T> findObj) where T : IGuidObject, TalmeVio.Model.IEmbeddedObject
+        {
+            int open = formula.IndexOf('('), close = formula.LastIndexOf(')');
+            if (open < 0 || close <= open)
+                return;
+            foreach (string arg in formula.Substring(open + 1, close - open - 1).Split(','))
+            {
+                Range rng = null;
+                try
+                {
+                    // Names, numbers and arrays of constants are no references and give no range.
+                    rng = wsChart.Evaluate(arg.Trim()) as Range;
+                }
+                catch
+                {
+                }
+                if (rng == null)
+                    continue;
+                ObjectRanges.TryGetValue(rng.Worksheet.Name, out Range objsOnSheet);
+                CheckForObjRange(wsChart, rng, dict, objsOnSheet, dictObjToUsedByRange, findObj);
+            }
+        }
+
         private void AddObjRequirementsFromTalmeVioObjects<T>(Dictionary<string, List<Guid>> dict, Dictionary<Guid, Dictionary<string, Range>> dictObjToUsedByRange, Func<Microsoft.Office.Interop.Excel.Worksheet, TalmeVio.Model.Worksheet, bool, Range> sheetObjRangesGetter, Func<TalmeVio.Model.Range, T> findObj) where T : IGuidObject, TalmeVio.Model.IEmbeddedObject
         {
             // This checks computed object ranges against possible other EBI objects (e.g. e.g. grid that feeds a table, or a dropdown that picks an option from another grid)

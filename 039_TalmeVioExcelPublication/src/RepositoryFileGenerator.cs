@@ -1123,7 +1123,7 @@ namespace TalmeVio.Excel.Publication
 					{
 						((dynamic)s.Parent).Activate();
 						s.Select(Missing.Value);
-						if (Strings.Compare(Information.TypeName(App.Selection), "Picture", CompareMethod.Binary) == 0)
+						if (Strings.StrComp(Information.TypeName(App.Selection), "Picture", CompareMethod.Binary) == 0)
 						{
 							Formula = Convert.ToString(((dynamic)App.Selection).Formula);
 							bWorked = true;
@@ -1541,8 +1541,8 @@ namespace TalmeVio.Excel.Publication
 
 		private bool AdjustShapeWidthAndHeight(Microsoft.Office.Interop.Excel.Shape s)
 		{
-			if (Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Line).Name, CompareMethod.Binary) == 0
-				|| Strings.Compare(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Rectangle).Name, CompareMethod.Binary) == 0)
+			if (Strings.StrComp(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Line).Name, CompareMethod.Binary) == 0
+				|| Strings.StrComp(Information.TypeName(s.DrawingObject), typeof(Microsoft.Office.Interop.Excel.Rectangle).Name, CompareMethod.Binary) == 0)
 			{
 				return true;
 			}
@@ -2061,7 +2061,332 @@ namespace TalmeVio.Excel.Publication
 
 			return found;
 		}
+	
+
+		#region Book parts written from their callers
+
+		/// <summary>Name of the add-in's hidden sheet of refresh definitions, which is not published.</summary>
+		private const string HiddenDefinitionsSheetName = "@@TALMEVIODEFS@@";
+
+		/// <summary>
+		/// Offline cube connections (servers that are local .cub files) are pointed at the cube file's name alone, so
+		/// the published book finds the cube next to it. Given the backup this returned, puts the servers back.
+		/// </summary>
+		private Dictionary<int, string> UpdateOfflineCubeConnections(Dictionary<int, string> backup = null)
+		{
+			var changed = new Dictionary<int, string>();
+			foreach (TalmeVio.Data.Connection conn in Wb.Connections)
+			{
+				string server = conn.Server?.Value;
+				if (backup != null)
+				{
+					if (backup.TryGetValue(conn.Id, out string original))
+						conn.Server = new TalmeVio.StringVariable(original);
+				}
+				else if (server != null && server.EndsWith(".cub", StringComparison.OrdinalIgnoreCase))
+				{
+					changed.Add(conn.Id, server);
+					conn.Server = new TalmeVio.StringVariable(System.IO.Path.GetFileName(server));
+				}
+			}
+			return backup ?? changed;
+		}
+
+		/// <summary>
+		/// Finds the pictures that show a range (viewports), by sheet, and the hidden sheets their ranges are on.
+		/// </summary>
+		private void FindViewports(ref Dictionary<string, List<TalmeVio.Excel.Model.Range>> viewportRanges, ref List<string> sheetsContainingViewports)
+		{
+			viewportRanges = new Dictionary<string, List<TalmeVio.Excel.Model.Range>>();
+			sheetsContainingViewports = new List<string>();
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				foreach (Microsoft.Office.Interop.Excel.Shape s in ws.Shapes)
+				{
+					string formula = null;
+					if (s.Type != Microsoft.Office.Core.MsoShapeType.msoPicture || !IsShapeViewport(s, ref formula))
+						continue;
+					Microsoft.Office.Interop.Excel.Range rng = null;
+					try
+					{
+						rng = ws.Evaluate(formula.TrimStart('=')) as Microsoft.Office.Interop.Excel.Range;
+					}
+					catch
+					{
+					}
+					if (rng == null)
+						continue;
+					Microsoft.Office.Interop.Excel.Worksheet sheet = ws;
+					AddViewportRange(ref rng, ref sheet, ref viewportRanges, ref sheetsContainingViewports);
+				}
+			}
+		}
+
+		/// <summary>Writes the book's Excel data connections (name, description and connection details).</summary>
+		private void AddExcelConnections(System.Xml.XmlDocument doc, System.Xml.XmlElement root)
+		{
+			XmlElement connections = doc.CreateElement("excelconnections");
+			foreach (dynamic conn in (System.Collections.IEnumerable)((dynamic)WorkbookToPublish).Connections)
+			{
+				XmlElement el = doc.CreateElement("excelconnection");
+				el.SetAttribute("name", Convert.ToString(conn.Name));
+				el.SetAttribute("description", Convert.ToString(conn.Description));
+				el.SetAttribute("type", Convert.ToInt32(conn.Type).ToString(CultureInfo.InvariantCulture));
+				try
+				{
+					// OLE DB and ODBC connections carry a connection string and a command; other kinds have neither.
+					dynamic details = Convert.ToInt32(conn.Type) == 2 ? conn.ODBCConnection : conn.OLEDBConnection;
+					el.SetAttribute("connectionstring", Convert.ToString(details.Connection));
+					el.SetAttribute("commandtext", Convert.ToString(details.CommandText));
+				}
+				catch
+				{
+				}
+				connections.AppendChild(el);
+			}
+			root.AppendChild(connections);
+		}
+
+		/// <summary>Deletes the add-in's hidden definitions sheet from the book being published.</summary>
+		private void RemoveHiddenSheet(Microsoft.Office.Interop.Excel.Workbook wb)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in wb.Worksheets)
+			{
+				if (ws.Name != HiddenDefinitionsSheetName)
+					continue;
+				bool alerts = App.DisplayAlerts;
+				App.DisplayAlerts = false;
+				try
+				{
+					// a very hidden sheet can be deleted only once it is visible
+					ws.Visible = XlSheetVisibility.xlSheetVisible;
+					ws.Delete();
+				}
+				finally
+				{
+					App.DisplayAlerts = alerts;
+				}
+				return;
+			}
+		}
+
+		/// <summary>Groups of a single shape (left by auto-grouping and rich-text forcing) are ungrouped.</summary>
+		private void UngroupShapes(System.Xml.XmlDocument doc, System.Xml.XmlElement root)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				var groups = new List<Microsoft.Office.Interop.Excel.Shape>();
+				foreach (Microsoft.Office.Interop.Excel.Shape s in ws.Shapes)
+				{
+					if (s.Type == Microsoft.Office.Core.MsoShapeType.msoGroup && s.GroupItems.Count == 1)
+						groups.Add(s);
+				}
+				foreach (var s in groups)
+					((dynamic)s).Ungroup();
+			}
+		}
+
+		/// <summary>
+		/// Writes each sheet's pictures (viewport pictures as viewports), text boxes, auto shapes and shape groups;
+		/// returns the images published.
+		/// </summary>
+		private List<Image> AddShapes(System.Xml.XmlDocument doc, System.Xml.XmlElement root, SelectionType selectionType, string selectionDetail, List<string> colViewportSheets)
+		{
+			var images = new List<Image>();
+			var imager = new Imaging(Wb);
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				if (!dictSheetNameToElement.TryGetValue(ws.Name, out XmlElement sheetNode))
+					continue;
+				RemoveCameraViewports(doc, ws, sheetNode);
+				foreach (Microsoft.Office.Interop.Excel.Shape s in ws.Shapes)
+				{
+					switch (s.Type)
+					{
+						case Microsoft.Office.Core.MsoShapeType.msoPicture:
+						case Microsoft.Office.Core.MsoShapeType.msoLinkedPicture:
+							AddPicture(s, imager, doc, ws, sheetNode, images);
+							break;
+						case Microsoft.Office.Core.MsoShapeType.msoTextBox:
+							AddTextBox(s, doc, ws, sheetNode);
+							break;
+						case Microsoft.Office.Core.MsoShapeType.msoAutoShape:
+							AddAutoShape(s, doc, ws, sheetNode);
+							break;
+						case Microsoft.Office.Core.MsoShapeType.msoGroup:
+							XmlElement groups = (XmlElement)sheetNode.SelectSingleNode("./groupedshapes");
+							if (groups == null)
+							{
+								groups = doc.CreateElement("groupedshapes");
+								sheetNode.AppendChild(groups);
+							}
+							var groupXml = new System.Xml.XmlDocument();
+							groupXml.LoadXml(AddShapeGroup(s).Xml);
+							groups.AppendChild(doc.ImportNode(groupXml.DocumentElement, true));
+							break;
+					}
+				}
+			}
+			return images;
+		}
+
+		/// <summary>The image record of a published picture: its file, name, placing, crop and rotation.</summary>
+		private XmlElement AddImageNode(Microsoft.Office.Interop.Excel.Shape s, System.Xml.XmlDocument doc, System.Xml.XmlElement sheetNode, Microsoft.Office.Interop.Excel.Worksheet ws, string FileName, Size size)
+		{
+			XmlElement images = (XmlElement)sheetNode.SelectSingleNode("./images");
+			if (images == null)
+			{
+				images = doc.CreateElement("images");
+				sheetNode.AppendChild(images);
+			}
+			SizeF shapeSize = CalculateShapeImageSize(s, size);
+			XmlElement image = doc.CreateElement("image");
+			image.SetAttribute("name", s.Name);
+			image.SetAttribute("originalname", s.Name);
+			image.SetAttribute("alttext", Convert.ToString(s.AlternativeText));
+			image.SetAttribute("filename", FileName);
+			image.SetAttribute("left", XmlCommon.SingleToString(s.Left));
+			image.SetAttribute("top", XmlCommon.SingleToString(s.Top));
+			image.SetAttribute("width", XmlCommon.SingleToString(shapeSize.Width));
+			image.SetAttribute("height", XmlCommon.SingleToString(shapeSize.Height));
+			image.SetAttribute("rotation", XmlCommon.SingleToString(s.Rotation));
+			image.SetAttribute("zindex", XmlCommon.IntegerToString(s.ZOrderPosition));
+			image.SetAttribute("placement", XmlCommon.LongToString((int)s.Placement));
+			image.SetAttribute("hidden", XmlCommon.BooleanToString(s.Visible == Microsoft.Office.Core.MsoTriState.msoFalse));
+			try
+			{
+				dynamic crop = ((dynamic)s).PictureFormat;
+				image.SetAttribute("croptop", XmlCommon.SingleToString((float)crop.CropTop));
+				image.SetAttribute("cropbottom", XmlCommon.SingleToString((float)crop.CropBottom));
+				image.SetAttribute("cropleft", XmlCommon.SingleToString((float)crop.CropLeft));
+				image.SetAttribute("cropright", XmlCommon.SingleToString((float)crop.CropRight));
+			}
+			catch
+			{
+				// shapes without picture formatting are not cropped
+			}
+			XmlCommon.AddShapeCommonAttributes(doc, image, s);
+			images.AppendChild(image);
+			return image;
+		}
+
+		/// <summary>Writes the book's drop-downs and combo boxes; returns each one's key (see GetComboDictionaryKey) with the guid it was published under.</summary>
+		private Dictionary<string, string> AddComboBoxes(System.Xml.XmlDocument doc, System.Xml.XmlElement root, SelectionType selectionType, string selectionDetail, List<string> colViewportSheets)
+		{
+			var names = new Dictionary<string, string>();
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				int index = 0;
+				foreach (Microsoft.Office.Interop.Excel.DropDown dd in (System.Collections.IEnumerable)((dynamic)ws).DropDowns())
+				{
+					string guid = System.Guid.NewGuid().ToString();
+					dynamic d = dd;
+					AddControlNode(doc, ws, "comboboxes", CreateDropDownNode(doc, ws, guid, d.Name, d.Height, d.Width, d.Top, d.Left, (long)d.ZOrder,
+						TopLeftAddress(d), "", Convert.ToString(d.LinkedCell), Convert.ToString(d.ListFillRange), d.Visible, d.Enabled,
+						0L, 0L, "", 0.0, false, false, false, (long)d.ListIndex, "index", (XlPlacement)Convert.ToInt32(d.Placement), d.TopLeftCell, d.BottomRightCell));
+					names.Add(GetDropDownDictionaryKey(dd, index++), guid);
+				}
+				index = 0;
+				foreach (Microsoft.Office.Interop.Excel.OLEObject ole in (System.Collections.IEnumerable)ws.OLEObjects())
+				{
+					if (Convert.ToString(ole.progID) != "Forms.ComboBox.1")
+						continue;
+					string guid = System.Guid.NewGuid().ToString();
+					dynamic o = ole;
+					dynamic combo = o.Object;
+					AddControlNode(doc, ws, "comboboxes", CreateDropDownNode(doc, ws, guid, o.Name, o.Height, o.Width, o.Top, o.Left, (long)o.ZOrder,
+						TopLeftAddress(o), Convert.ToString(o.AltHTML), Convert.ToString(o.LinkedCell), Convert.ToString(o.ListFillRange), o.Visible, o.Enabled,
+						(long)combo.BackColor, (long)combo.ForeColor, Convert.ToString(combo.Font.Name), Convert.ToDouble(combo.Font.Size), (bool)combo.Font.Bold,
+						(bool)combo.Font.Italic, (bool)combo.Font.Underline, (long)combo.ListIndex, "value", (XlPlacement)Convert.ToInt32(o.Placement), o.TopLeftCell, o.BottomRightCell));
+					names.Add(GetComboDictionaryKey(ole, index++), guid);
+				}
+			}
+			return names;
+		}
+
+		/// <summary>Writes the book's form buttons.</summary>
+		private void AddButtons(System.Xml.XmlDocument doc, System.Xml.XmlElement root, SelectionType selectionType, string selectionDetail, List<string> colViewportSheets)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				foreach (dynamic b in (System.Collections.IEnumerable)((dynamic)ws).Buttons())
+				{
+					AddControlNode(doc, ws, "buttons", CreateButtonNode(doc, ws, b.Name, Convert.ToString(b.Caption), b.Height, b.Width, b.Top, b.Left, (long)b.ZOrder,
+						TopLeftAddress(b), "", b.Visible, b.Enabled, 0L, 0L, Convert.ToString(b.Font.Name), Convert.ToDouble(b.Font.Size), (bool)b.Font.Bold,
+						(bool)b.Font.Italic, Convert.ToInt32(b.Font.Underline) != (int)XlUnderlineStyle.xlUnderlineStyleNone, (XlPlacement)Convert.ToInt32(b.Placement), b.TopLeftCell, b.BottomRightCell));
+				}
+			}
+		}
+
+		/// <summary>Writes the book's form check boxes.</summary>
+		private void AddCheckBoxes(System.Xml.XmlDocument doc, System.Xml.XmlElement root, SelectionType selectionType, string selectionDetail, List<string> colViewportSheets)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				foreach (dynamic c in (System.Collections.IEnumerable)((dynamic)ws).CheckBoxes())
+				{
+					AddControlNode(doc, ws, "checkboxes", CreateCheckboxNode(doc, ws, c.Name, Convert.ToString(c.Caption), c.Height, c.Width, c.Top, c.Left, (long)c.ZOrder,
+						TopLeftAddress(c), "", Convert.ToString(c.LinkedCell), Convert.ToInt32(c.Value) == 1 /* xlOn */, c.Visible, c.Enabled,
+						0L, 0L, "", 0.0, false, false, false, (XlPlacement)Convert.ToInt32(c.Placement), c.TopLeftCell, c.BottomRightCell));
+				}
+			}
+		}
+
+		/// <summary>Writes the book's form option buttons; a group box names their group, else the sheet does.</summary>
+		private void AddRadioButtons(System.Xml.XmlDocument doc, System.Xml.XmlElement root, SelectionType selectionType, string selectionDetail, List<string> colViewportSheets)
+		{
+			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in WorkbookToPublish.Worksheets)
+			{
+				foreach (dynamic r in (System.Collections.IEnumerable)((dynamic)ws).OptionButtons())
+				{
+					string group = ws.Name;
+					try
+					{
+						group = Convert.ToString(r.GroupBox.Name);
+					}
+					catch
+					{
+						// not in a group box: all the sheet's loose option buttons form one group
+					}
+					AddControlNode(doc, ws, "radiobuttons", CreateRadioButtonNode(doc, ws, r.Name, group, "index", Convert.ToString(r.Caption), r.Height, r.Width, r.Top, r.Left, (long)r.ZOrder,
+						TopLeftAddress(r), "", Convert.ToString(r.LinkedCell), Convert.ToInt32(r.Value) == 1 /* xlOn */, r.Visible, r.Enabled,
+						0L, 0L, "", 0.0, false, false, false, (XlPlacement)Convert.ToInt32(r.Placement), r.TopLeftCell, r.BottomRightCell));
+				}
+			}
+		}
+
+		private static string TopLeftAddress(dynamic control) =>
+			Convert.ToString(control.TopLeftCell.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing));
+
+		/// <summary>Appends a control's node to the sheet's list of that kind (created with the first one).</summary>
+		private void AddControlNode(System.Xml.XmlDocument doc, Microsoft.Office.Interop.Excel.Worksheet ws, string listName, XmlElement node)
+		{
+			if (!dictSheetNameToElement.TryGetValue(ws.Name, out XmlElement sheetNode))
+				return;
+			XmlNode list = sheetNode.SelectSingleNode("./" + listName);
+			if (list == null)
+			{
+				list = doc.CreateElement(listName);
+				sheetNode.AppendChild(list);
+			}
+			list.AppendChild(node);
+		}
+
+		/// <summary>Names an add-in the book expects and whether it is installed here.</summary>
+		private void AddAddinInfo(System.Xml.XmlDocument doc, System.Xml.XmlElement addins, string name)
+		{
+			bool installed = false;
+			foreach (dynamic addin in (System.Collections.IEnumerable)((dynamic)App).AddIns)
+			{
+				if (string.Equals(Convert.ToString(addin.Name), name, StringComparison.OrdinalIgnoreCase))
+					installed = Convert.ToBoolean(addin.Installed);
+			}
+			XmlElement el = doc.CreateElement("addin");
+			el.SetAttribute("name", name);
+			el.SetAttribute("installed", XmlCommon.BooleanToString(installed));
+			addins.AppendChild(el);
+		}
+
+		#endregion
 	}
-
-
 }

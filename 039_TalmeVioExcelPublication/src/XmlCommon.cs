@@ -262,6 +262,22 @@ public sealed partial class XmlCommon {
 		AddShapeCommonAttributes(doc,el0,s);
 		return el0;
 	}
+	/// <summary>
+	/// Writes a shape's hyperlink on its node: the web address (linkaddress) and the place in the book (linkrange).
+	/// </summary>
+	public static void AddHyperlink(Excel.Shape shp, XmlElement item, XmlDocument doc){
+		dynamic link;
+		try {
+			// Reading Hyperlink throws when the shape has none.
+			link=((dynamic)shp).Hyperlink;
+		} catch {
+			return;
+		}
+		string address=Convert.ToString(link.Address);
+		string subAddress=Convert.ToString(link.SubAddress);
+		if (!string.IsNullOrEmpty(address)) item.SetAttribute("linkaddress",address);
+		if (!string.IsNullOrEmpty(subAddress)) item.SetAttribute("linkrange",subAddress);
+	}
 	public static void AddShapeCommonAttributes(XmlDocument doc, XmlElement shapeEl, Excel.Shape shp){
 		AddShapeCommonAttributes(doc,shapeEl,shp.TopLeftCell,shp.BottomRightCell);
 		bool printEnabled;

@@ -2638,5 +2638,17 @@ namespace TalmeVio.View
                 return (nulls, zeros);
             }
         }
+    
+
+        /// <summary>Walks the cells of a row or column of the report's axis.</summary>
+        private static class AxisCells
+        {
+            /// <summary>The <paramref name="count"/> cells from <paramref name="start"/> on in the direction given.</summary>
+            internal static IEnumerable<Range> Walk(Range start, Directions direction, int count)
+            {
+                for (int i = 0; i < count; i++)
+                    yield return start.Offset(i, direction);
+            }
+        }
     }
 }

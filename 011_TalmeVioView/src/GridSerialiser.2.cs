@@ -713,7 +713,7 @@ namespace TalmeVio.View
                             // A cell is included only if the sheet holds it with the writable flag
                             // set. When writeback is at leaf level, m_WritebackCellTypeOnData must
                             // also be set.
-                            if (this.sheet.CellGrid.TryGetValue(p, out ci) && (ci.Flags & CellFlags.REPORTCELL_WRITABLE) == CellFlags.REPORTCELL_WRITABLE)
+                            if (this.sheet.CellGrid.TryGetValue(p, out ci) && (ci.Flags & TalmeVio.Model.CellInfo.InfoFlags.IsWriteable) == TalmeVio.Model.CellInfo.InfoFlags.IsWriteable)
                                 if (grid.WritebackOptions.AtLevel != WritebackAtLevel.Leaf || m_WritebackCellTypeOnData)
                                 writableCells.Add(p);
                         }

@@ -132,7 +132,7 @@ namespace TalmeVio.View
 				// formatting runs are dropped.
 				if (!grid.ShowCommentsAsText)
 				{
-					foreach (CubeComments.CubeCommentFormat format in comment.Formats)
+					foreach (TalmeVio.Model.CubeComments.CubeCommentFormat format in comment.Formats)
 					{
 						// The comment text starts with a blank first line, so all formatting info lies one character off
 						ICharacters chars = range.Comment.GetCharacters(format.Start + 1, format.Length);

@@ -735,5 +735,32 @@ namespace TalmeVio.View
             sheet.AddSparkHorizon(chartmember.Parameters, args);
         }
 
+    
+
+        /// <summary>True when there is a column format for each member of the column axis, so the formats cover every data column.</summary>
+        private static bool HasSameCount(Dictionary<int, string> columnFormats, MemberInfoList columnMembers) =>
+            columnFormats != null && columnMembers != null && columnFormats.Count == columnMembers.Count;
+
+        /// <summary>The checkbox-formatted cells, joined into one rectangle for each run of adjacent cells down a column.</summary>
+        private static IEnumerable<Rectangle> GetCheckboxRectangles(Dictionary<Point, string> cellFormats)
+        {
+            foreach (var column in cellFormats.Where(f => f.Value == CheckboxNumberFormat).Select(f => f.Key).GroupBy(p => p.X))
+            {
+                Rectangle? run = null;
+                foreach (var p in column.OrderBy(p => p.Y))
+                {
+                    if (run.HasValue && run.Value.Bottom == p.Y)
+                    {
+                        run = new Rectangle(run.Value.X, run.Value.Y, 1, run.Value.Height + 1);
+                        continue;
+                    }
+                    if (run.HasValue)
+                        yield return run.Value;
+                    run = new Rectangle(p.X, p.Y, 1, 1);
+                }
+                if (run.HasValue)
+                    yield return run.Value;
+            }
+        }
     }
 }

@@ -78,7 +78,7 @@ namespace TalmeVio.Excel.Publication
 		/// Writes each sheet's Excel query tables ("Querytables" list of QueryTable elements): connection, command,
 		/// result placing and options, parameters, and the refresh settings from the saved XML spreadsheet.
 		/// </summary>
-		public void addQueryTablesNode(Microsoft.Office.Interop.Excel.Workbook wb, TalmeVio.Excel.Model.Workbook xl3wb, XmlDocument doc, XmlElement root,
+		public void addQueryTablesNode(Microsoft.Office.Interop.Excel.Workbook wb, TalmeVio.Model.Workbook xl3wb, XmlDocument doc, XmlElement root,
 			System.Collections.Generic.Dictionary<string, XmlElement> dictSheetNameToElement, XmlDocument xmlXLSaveDoc, XmlNamespaceManager ns)
 		{
 			foreach (Microsoft.Office.Interop.Excel.Worksheet ws in wb.Worksheets)
@@ -103,7 +103,7 @@ namespace TalmeVio.Excel.Publication
 					el.SetAttribute("name", name);
 					el.SetAttribute("Connection", Convert.ToString(qt.Connection));
 					el.SetAttribute("CommandText", Convert.ToString(qt.CommandText));
-					el.SetAttribute("FieldNames", XmlCommon.BooleanToString(Convert.ToBoolean(qt.FieldNames)));
+					el.SetAttribute("FieldNames", Convert.ToBoolean(qt.FieldNames).ToString());
 					el.SetAttribute("QueryType", Convert.ToInt32(qt.QueryType).ToString());
 					el.SetAttribute("RefreshStyle", Convert.ToInt32(qt.RefreshStyle).ToString());
 					el.SetAttribute("RefreshOnFileOpen", Convert.ToBoolean(qt.RefreshOnFileOpen).ToString());

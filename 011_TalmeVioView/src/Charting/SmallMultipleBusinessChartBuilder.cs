@@ -79,6 +79,27 @@ namespace TalmeVio.View.Charting
         }
 
         /// <summary>
+        /// Gives every part series the styles the legend reads ("series", and "positive" and "negative" for
+        /// variances), an empty template where one is missing; the originals are kept for RestoreStyles.
+        /// </summary>
+        private void PopulateStyles()
+        {
+            _originalTemplates = new List<(int, string, CustomSeriesTemplate)>();
+            for (int i = 0; i < Part.Series.Count; i++)
+            {
+                var ser = Part.Series[i];
+                bool variance = ser.Calculation == BusinessChartSeries.CalculationTypes.Variance || ser.Calculation == BusinessChartSeries.CalculationTypes.VariancePercent;
+                foreach (var key in variance ? new[] { "series", "positive", "negative" } : new[] { "series" })
+                {
+                    if (ser.Styles.TryGetValue(key, out var template) && template != null)
+                        continue;
+                    _originalTemplates.Add((i, key, template));
+                    ser.Styles[key] = new CustomSeriesTemplate();
+                }
+            }
+        }
+
+        /// <summary>
         /// Puts back each saved template by series index and style key; this does nothing when no
         /// templates were saved.
         /// </summary>

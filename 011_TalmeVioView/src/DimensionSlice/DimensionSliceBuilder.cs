@@ -1682,5 +1682,23 @@ namespace TalmeVio.View.DimensionSlice
                 _dim.MemberSelections.Remove(_sel);
             }
         }
+    
+
+        /// <summary>Schema property names of members, levels and tabular columns that the slicer reads.</summary>
+        private static class DimProps
+        {
+            public const string MemberUniqueName = "MEMBER_UNIQUE_NAME";
+            public const string MemberCaption = "MEMBER_CAPTION";
+            public const string MemberType = "MEMBER_TYPE";
+            public const string ParentUniqueName = "PARENT_UNIQUE_NAME";
+            public const string LevelNumber = "LEVEL_NUMBER";
+            public const string LevelUniqueName = "LEVEL_UNIQUE_NAME";
+            public const string CALROTIA_HAS_CHILDREN = "CALROTIA_HAS_CHILDREN";
+            public const string CALROTIA_TABLE_NAME = "CALROTIA_TABLE_NAME";
+            public const string CALROTIA_COLUMN_NAME = "CALROTIA_COLUMN_NAME";
+            public const string CALROTIA_TABLEHIERLVL_TABLENAME = "CALROTIA_TABLEHIERLVL_TABLENAME";
+            public const string CALROTIA_TABLEHIERLVL_COLUMN = "CALROTIA_TABLEHIERLVL_COLUMN";
+            public const string CALROTIA_TABLEHIERLVL_NUMBER = "CALROTIA_TABLEHIERLVL_NUMBER";
+        }
     }
 }

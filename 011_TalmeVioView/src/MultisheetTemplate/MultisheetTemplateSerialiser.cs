@@ -356,7 +356,7 @@ namespace TalmeVio.View.MultisheetTemplate
                 {
                     Logger.Verbose("MultisheetTemplateSerialiser CreateOutputSheet for {templateName} started.", cfg.SheetName);
 
-                    using (Logger.InformationTimer("MultisheetTemplateSerialiser CreateOutputSheet for {templateName}", cfg.SheetName).WithCallerStep())
+                    using (Logger.InformationTimer("MultisheetTemplateSerialiser CreateOutputSheet for {templateName}", cfg.SheetName).WithCallerStep(nameof(CreateOutputSheet)))
                     {
                         CreateOutputSheet(cfg);
                     }

@@ -379,7 +379,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             if (relConn.Type == RelationalConnectionType.LordanorRelational)
             {
                 var conn = (Connection)this.Connection ?? this.Query.Connection;
-                var accessor = (DataAccessor)(_ctx.DataEngine.GetAccessor(conn));
+                var accessor = (TalmeVio.Data.Lordanor.LordanorDataAccessor)(_ctx.DataEngine.GetAccessor(conn));
 
                 QueryEditorViewModel.Datasources = accessor.GetRelationalDatasources(conn)
                                                             .Where(ds => ds["Type"] == "Relational")
@@ -430,7 +430,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             }
             else
             {
-                var ami = metaProv as BaseMetadataProviderEx;
+                var ami = metaProv as TalmeVio.Data.Sql.ActiveQueryBuilderEx.BaseMetadataProviderEx;
                 if (ami != null)
                     ami.InitProvider(_ctx.DataEngine.GetAccessor(relConn), relConn);
             }

@@ -214,7 +214,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         /// The slicer menu context is cleared on close so the next opening cannot show a stale
         /// slicer.
         /// </summary>
-        private void _listMenu_Closed(object sender, RoutedEventArgs e)
+        private void _listMenu_Closed(object sender, EventArgs e)
         {
             _slicerMenu.DataContext = null;
             _slicerMenu.Visibility = Visibility.Collapsed;

@@ -828,7 +828,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     {
                         try
                         {
-                            layer.OutputGoToCell.Worksheet.Activate();
+                            ((TalmeVio.Excel.Model.Worksheet)layer.OutputGoToCell.Worksheet).Activate();
                             layer.OutputGoToCell.Activate();
                         }
                         catch

@@ -24,6 +24,7 @@ using TalmeVio.Controller;
 using TalmeVio.Core.Interop;
 using TalmeVio.Data;
 using TalmeVio.Data.Client;
+using TalmeVio.Data.Access;
 using TalmeVio.Data.CubeBuilder;
 using TalmeVio.Data.Providers;
 using TalmeVio.Data.Relational;
@@ -69,6 +70,8 @@ using TalmeVio.Web.Site.Extensions;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Xml.Serialization;
 using Path = TalmeVio.Web.Path;
+using File = System.IO.File;
+using DorriliaTokenValidator = TalmeVio.Web.Auth.DorriliaTokenValidator;
 
 namespace SolreNix
 {
@@ -395,7 +398,7 @@ namespace SolreNix
                         try
                         {
                             accessToken = adAuth.GetAccessTokenSilent(PowerBIController.Resource, PowerBIController.Scopes);
-                            webAuthenticationCache[WebAuthenticationTypes.ActiveDirectory, resource: PowerBIController.Resource] = accessToken;
+                            webAuthenticationCache[WebAuthenticationTypes.ActiveDirectory, null, PowerBIController.Resource] = accessToken;
                         }
                         catch
                         {
@@ -455,7 +458,7 @@ namespace SolreNix
 
                 //Lordanor V2 specific setup for writing back to lordanor using their user credintials
                 ServiceProvider.RegisterType<TalmeVio.Data.Client.ConnectionResolvers.Sai360Resolver, TalmeVio.Web.Auth.DataAuth.Sai360Resolver>();
-                ServiceProvider.RegisterLambda<Func<ISerialisableObject, System.Xml.XmlReader, object>>(() => Serializer.Deserialize);
+                ServiceProvider.RegisterLambda<Func<ISerialisableObject, System.Xml.XmlReader, object>>(() => DetachedUnknownElementReader.ReadCustomXml);
                 ServiceProvider.RegisterSingleton<string>("confidential", "OAuthApplicationType");
 
                 ServiceProvider.RegisterSingleton<IConnectionStringProvider>(new ConnectionStringProvider());

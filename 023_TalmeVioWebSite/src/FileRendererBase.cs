@@ -187,7 +187,7 @@ namespace TalmeVio.Web.Site
 				cookieData += "; expires = " + DateTime.Now.AddDays(7).ToString("D") + " 00:00:00 GMT";
 			// InternetSetCookie stores the cookie in the WinINet cookie store, where the converter
 			// process can read it; a failure reports the Win32 error code.
-			if (!Core.Interop.DllImports.InternetSetCookie(cookieUrl, null, cookieData))
+			if (!TalmeVio.Core.Interop.DllImports.InternetSetCookie(cookieUrl, null, cookieData))
 			{
 				int error = Marshal.GetLastWin32Error();
 				throw new Exception("Win32 err no:" + error);
@@ -199,7 +199,7 @@ namespace TalmeVio.Web.Site
 			// Cookie needs to be shared with converter process
 			string cookieUrl = request.Url.AbsoluteUri.Substring(0, request.Url.AbsoluteUri.IndexOf(Path.AppDir, StringComparison.InvariantCultureIgnoreCase));  // http://serveraddress
 			string cookieData = "ASP.NET_SessionId = " + request.Cookies["ASP.NET_SessionId"].Value + "; expires = " + DateTime.Now.AddDays(7).ToString("D") + " 00:00:00 GMT";
-			if (!Core.Interop.DllImports.InternetSetCookie(cookieUrl, null, cookieData))
+			if (!TalmeVio.Core.Interop.DllImports.InternetSetCookie(cookieUrl, null, cookieData))
 			{
 				int error = Marshal.GetLastWin32Error();
 				throw new Exception("Win32 err no:" + error);

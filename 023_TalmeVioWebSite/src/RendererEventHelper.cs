@@ -2,6 +2,7 @@ using System;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
+using GC = System.GC;
 
 namespace TalmeVio.Web.Site
 {

@@ -6,6 +6,7 @@ using System.DirectoryServices.ActiveDirectory;
 using System.Net.Sockets;
 using Microsoft.Web.Administration;
 using System.Xml;
+using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Config
 {

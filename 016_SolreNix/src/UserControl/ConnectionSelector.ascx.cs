@@ -18,8 +18,8 @@ namespace SolreNix.UserControl
             SetString(connect, "value");
 
             this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Published Connection"), "XL3PubConn"));
-            this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server"), ((int)TalmeVio.Data.DataAccessorType.ADOMDServer).ToString()));
-            this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server 2000"), ((int)TalmeVio.Data.DataAccessorType.MSOLAP).ToString()));
+            this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server"), ((int)TalmeVio.Data.ConnectionType.AnalysisServices).ToString()));
+            this.conntype.Items.Add(new System.Web.UI.WebControls.ListItem(GetString("Analysis Services Server 2000"), ((int)TalmeVio.Data.ConnectionType.AnalysisServicesCom).ToString()));
 
             TalmeVio.Web.Repository.Repository repo = new TalmeVio.Web.Repository.Repository();
             var pubRep = repo.GetPublishedConnectionsLayout();

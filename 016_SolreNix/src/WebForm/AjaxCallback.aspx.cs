@@ -33,6 +33,12 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Controller;
 using TalmeVio.Identity;
+using Path = System.IO.Path;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using NumberFormatConvertor = TalmeVio.Web.Globalization.NumberFormatConvertor;
+using ValidationType = SpreadsheetGear.ValidationType;
+using ConnectionController = TalmeVio.Web.Mvc.Controller.ConnectionController;
+using CubeCommentAttachment = TalmeVio.Model.CubeComments.CubeCommentAttachment;
 
 namespace SolreNix.WebForm
 {
@@ -228,7 +234,7 @@ namespace SolreNix.WebForm
             string password = null;
             if (conn.RequiresPassword.Value)
             {
-                UserPassword.GetStoredPassword(UserPasswords, conn, ref username, ref password);
+                UserPassword.GetStoredPassword(UserPasswords, conn, out username, out password);
             }
             WriteJson("hasstoredlogin", !username.IsNullOrEmpty() && !password.IsNullOrEmpty());
             Response.Write("}");

@@ -22,6 +22,11 @@ using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Web.Site.WebServices;
 using SolreNix.UserControl.Dialogs;
+using Range = TalmeVio.Model.Range;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
+using Tuple = System.Tuple;
+using TextPrompt = SolreNix.UserControl.TextPrompt;
+using MessageBox = SolreNix.UserControl.MessageBox;
 
 namespace SolreNix.WebForm
 {

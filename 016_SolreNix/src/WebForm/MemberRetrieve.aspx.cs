@@ -20,6 +20,7 @@ using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.View.TabularObjectTree;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using MemberNode = TalmeVio.View.TabularObjectTree.MemberNode;
+using LevelNode = TalmeVio.View.TabularObjectTree.LevelNode;
 
 namespace SolreNix.WebForm
 {

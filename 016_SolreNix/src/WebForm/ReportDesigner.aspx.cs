@@ -13,6 +13,7 @@ using TalmeVio.Web.Site.MvcShim;
 using TalmeVio.Web.Site;
 using System.Text;
 using TalmeVio.Web.Core;
+using LoggedException = TalmeVio.Web.LoggedException;
 
 namespace SolreNix.WebForm {
     public partial class ReportDesigner : TalmeVio.Web.Site.WebControls.Page {

@@ -31,6 +31,7 @@ using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Repository;
 using static TalmeVio.Web.Path;
 using Book = TalmeVio.Web.Mvc.Model.Analytics.Book;
+using AnalyticsbookController = TalmeVio.Web.Mvc.Controller.AnalyticsbookController;
 
 namespace SolreNix.WebServices
 {

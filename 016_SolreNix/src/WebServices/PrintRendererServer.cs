@@ -45,7 +45,7 @@ namespace SolreNix.WebServices
 		/// </summary>
 		public string GetAppDir()
 		{
-			return Web.Path.AppDir;
+			return TalmeVio.Web.Path.AppDir;
 		}
 
 		#region Excel

@@ -36,6 +36,7 @@ using TalmeVio.Web.Security;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebServices;
 using TalmeVio.Xml.Serialization;
+using Enum = System.Enum;
 
 namespace SolreNix.WebServices
 {

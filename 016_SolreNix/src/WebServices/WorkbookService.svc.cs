@@ -55,6 +55,10 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Logging;
 using Serilog.Context;
 using System.Web.Hosting;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Tuple = System.Tuple;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using PowerBIController = TalmeVio.Web.Mvc.Controller.PowerBIController;
 
 namespace SolreNix.WebServices
 {

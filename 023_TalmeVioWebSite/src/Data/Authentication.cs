@@ -63,7 +63,7 @@ namespace TalmeVio.Web.Site.Data
 			return GetCredentials(state) != null;
 		}
 
-		public static IConfigurableHttpClientInitializer GetCredentials(string state)
+		public static IConfigurableHttpClientInitializer GetCredentials(string state = null)
 		{
 			return GetAuthResult(state).Credential;
 		}

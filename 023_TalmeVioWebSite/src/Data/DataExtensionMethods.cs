@@ -17,6 +17,8 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Security;
 using TabularDefinition = TalmeVio.Data.TabularDefinition;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Site.Data
 {

@@ -23,6 +23,7 @@ namespace TalmeVio.Web.Site.FileRenderers
     using TalmeVio.View.DimensionSlice;
     using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
     using IShape = SpreadsheetGear.Shapes.IShape;
+    using UnderlineStyle = GemBox.Spreadsheet.UnderlineStyle;
     public class FastPdfRenderer:FileRendererBase
     {
         /// <summary>

@@ -55,6 +55,10 @@ using EmailAddress = TalmeVio.Model.Scheduling.EmailAddress;
 using Group = Microsoft.Graph.Group;
 using User = Microsoft.Graph.User;
 using LogLevel = TalmeVio.Controller.Scheduling.LogLevel;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using AuthenticationTypes = TalmeVio.Data.AuthenticationTypes;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Enum = System.Enum;
 
 namespace TalmeVio.Web.Site.Scheduler
 {

@@ -5,6 +5,7 @@ using TalmeVio.Web.Mvc.Model.PowerBI;
 using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Site.UserControl.PowerBI;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
+using RepeaterSerialiser = TalmeVio.Web.Site.UserControl.SpreadsheetControls.RepeaterSerialiser;
 
 namespace TalmeVio.Web.Site.UserControl
 {

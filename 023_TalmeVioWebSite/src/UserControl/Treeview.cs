@@ -46,7 +46,7 @@ namespace TalmeVio.Web.Site.UserControl
 
             foreach (var member in members.Segment(start, count))
             {
-                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, ref CompositeTable, ref CompositeColumn);
+                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, out CompositeTable, out CompositeColumn);
 
                 var imageTag = isMdxSet ? setImageTag : DefaultImageTag;
                 string spanClass = "treeitemtext";

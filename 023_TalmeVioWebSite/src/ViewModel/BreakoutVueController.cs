@@ -96,7 +96,7 @@ namespace TalmeVio.Web.Site.ViewModel
                     }
 				}
 				
-                ViewModel = new TalmeVio.ViewModel.ViewModels.BreakoutViewModel(_ctx, connection, null);
+                ViewModel = new TalmeVio.ViewModel.ViewModels.BreakoutViewModel(dhl, connection, null);
                 ViewModel.Hierarchy = hierarchyToOpenBreakoutOn;
                 if (breakoutDefinition!=null)
                     ViewModel.Breakout = breakoutDefinition;

@@ -48,7 +48,7 @@ namespace TalmeVio.Web.Site.ViewModel
                     // panel's comments instead of appending duplicates.
                     vm.CubeComments.Comments.Clear();
                     CubeCommentsVueController.GetComments(
-                        this._ctx,
+                        this.dhl,
                         repository,
                         -1,
                         frame.RetrievedComments,
@@ -73,7 +73,7 @@ namespace TalmeVio.Web.Site.ViewModel
             // and only reloads its comments.
             if (!this.Frames.ContainsKey(frame.Guid))
             {
-                var vm = new TalmeVio.ViewModel.CommentFrameViewModel(this._ctx);
+                var vm = new TalmeVio.ViewModel.CommentFrameViewModel(this.dhl);
                 vm.SetCommentFrame(frame);
                 this.Frames.Add(frame.Guid, vm);
             }
@@ -103,7 +103,7 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             var y = int.Parse(query["y"]);
             var frame = this.GetCommentFrame(query);
-            var retrievedComments = new CubeCommentController(this._ctx.DataEngine, this._ctrl.GetWorkbook(query));
+            var retrievedComments = new CubeCommentController(this.dhl.DataEngine, this._ctrl.GetWorkbook(query));
             List<string> connectionReportsToRetrieve;
             // The row index passed on is relative to the frame's source range, so y is an absolute
             // sheet row; for y = 12 and a source range starting at row 10 the member lookup gets

@@ -21,6 +21,7 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
 using Serilog;
 using TalmeVio.Data;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
 
 namespace TalmeVio.Web.Site.ViewModel {
 	public class ConnectionVueController: TalmeVio.ViewModel.VueControllers.ConnectionVueController, IReportContainer

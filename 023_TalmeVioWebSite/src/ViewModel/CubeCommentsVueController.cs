@@ -17,6 +17,7 @@ using TalmeVio.Web.Mvc.Model.CubeComments;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.VueControllers;
 using TalmeVio.Web.Repository;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Site.ViewModel
 {
@@ -150,7 +151,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 char c;
                 // With standard cell comment permissions the database is taken to decide, so the
                 // local level is set to 'Z', above every check here.
-                if (DatabaseCapabilities.Enabled(_ctx.DataEngine, conn,
+                if (DatabaseCapabilities.Enabled(dhl.DataEngine, conn,
                     DatabaseCapabilities.Capabilities.CellCommentsStandardPermissions))
                 {
                     c = 'Z';
@@ -164,14 +165,14 @@ namespace TalmeVio.Web.Site.ViewModel
                 // The key joins the book's comment key prefix with the tuple key; it depends on
                 // _showDescendants, so that flag must be final before this line.
                 _key = _book.CommentsKeyToUse + CubeCommentController.GetCommentKey(gridmems, _showDescendants);
-                _vm = new CubeCommentsViewModel(_ctx, conn, gridmems, allow, _showDescendants);      
+                _vm = new CubeCommentsViewModel(dhl, conn, gridmems, allow, _showDescendants);      
                 // Adding is allowed only for a permission character ordered after 'B'.
                 _vm.CanAddComments = (c > 'B');
                 _attachments = new Dictionary<string, Attachment>();
                 try
                 {
                     // Any failure loading tags leaves an empty list so setup still completes.
-                    var l = _repo.GetAvailableCommentTags().Select(t => new ListItemViewModelBase(_ctx, t.Key, t.Value))
+                    var l = _repo.GetAvailableCommentTags().Select(t => new ListItemViewModelBase(dhl, t.Key, t.Value))
                         .OrderBy(t => t.Caption, StringComparer.CurrentCultureIgnoreCase).ToList();
                     AvailableTags = l;
                 }
@@ -191,10 +192,10 @@ namespace TalmeVio.Web.Site.ViewModel
             IEnumerable<CubeComment> comments = _repo.GetCubeComments(new List<string>() { _key }, false, true, _showDescendants, _defaultMembers);
             // AppSettings.CommentReverseChronology puts the newest comments first.
             comments = AppSettings.CommentReverseChronology ? comments.OrderByDescending(c => c.Created) : comments.OrderBy(c => c.Created);
-            new CubeCommentController(_ctx.DataEngine, _book).FixupGridComments(conn, comments);
+            new CubeCommentController(dhl.DataEngine, _book).FixupGridComments(conn, comments);
             vm.Comments.Clear();
             // -1 is the parent ID that top-level comments are matched against.
-            GetComments(_ctx, _repo, -1, comments, vm.Comments);
+            GetComments(dhl, _repo, -1, comments, vm.Comments);
         }
 
         private void GetMemberCaptions(CubeCommentMemberCollection mems)
@@ -204,7 +205,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 try
                 {
-                    mem.Caption = _ctx.DataEngine.GetMemberProp(conn, mem.Member, "MEMBER_CAPTION");
+                    mem.Caption = dhl.DataEngine.GetMemberProp(conn, mem.Member, "MEMBER_CAPTION");
                 }
                 catch
                 {

@@ -19,7 +19,7 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             // Task pane changes apply at once, so each edit raises ChartChanged and reaches the
             // workbook.
-            _ctx.Settings.TaskPaneAutoApply = true;
+            dhl.Settings.TaskPaneAutoApply = true;
             _book = book;
             ChartChanged += DynamicChartVueController_ChartChanged;
         }

@@ -160,7 +160,7 @@ namespace TalmeVio.Web.Site.ViewModel
             wbCtrl.CheckConnectionIsInWorkbook(GridEditor.Grid.Report, GridEditor.Grid.Report.Connection);
 
             //Rebuild the query information
-            _ctx.DataEngine.RebuildReport(Report.Report);
+            dhl.DataEngine.RebuildReport(Report.Report);
             Report.ReportUpdated();
         }
 

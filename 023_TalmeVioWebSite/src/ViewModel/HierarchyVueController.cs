@@ -23,7 +23,7 @@ namespace TalmeVio.Web.Site.ViewModel
             Controllers.Add(_advancedSelections);
             _defaultSearchType = AppSettings.SearchDefaultType;
             // Named sets are always shown in the hierarchy editor on this site.
-            _ctx.Settings.ShowNamedSetsInHierarchyEditor = true;
+            dhl.Settings.ShowNamedSetsInHierarchyEditor = true;
         }
     }
 

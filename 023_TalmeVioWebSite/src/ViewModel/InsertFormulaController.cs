@@ -57,10 +57,10 @@ namespace TalmeVio.Web.Site.ViewModel
             switch (type)
             {
                 case "M":
-                    InsertMemberLookupViewModel _memberLookup = new InsertMemberLookupViewModel(_ctx);
+                    InsertMemberLookupViewModel _memberLookup = new InsertMemberLookupViewModel(dhl);
 
-                    if (_book.ArgumentSniffer.EvaluateXL3MemberFormula(sourceCell, ref formulaType,
-                        ref serverMethodId, ref hierarchyName, ref memberUniqueNames, ref row, ref column) == true)
+                    if (_book.ArgumentSniffer.EvaluateXL3MemberFormula(sourceCell, out formulaType,
+                        out serverMethodId, out hierarchyName, out memberUniqueNames, out row, out column) == true)
                     {
                         _memberLookup.Init(_book, _book.Connections, sourceCell, serverMethodId, sourceCell.Formula);
                         ViewModel = _memberLookup;
@@ -80,7 +80,7 @@ namespace TalmeVio.Web.Site.ViewModel
                     break;
 
                 case "L":
-                    InsertLookupViewModel _lookup = new InsertLookupViewModel(_ctx);
+                    InsertLookupViewModel _lookup = new InsertLookupViewModel(dhl);
 
                     if (_book.ArgumentSniffer.EvaluateXL3LookupArguments(sourceCell,
                         out serverMethodId, out hierarchyNames, out columnNames))
@@ -92,10 +92,10 @@ namespace TalmeVio.Web.Site.ViewModel
                     break;
 
                 case "P":
-                    InsertMemberPropertyViewModel _propLookup = new InsertMemberPropertyViewModel(_ctx);
+                    InsertMemberPropertyViewModel _propLookup = new InsertMemberPropertyViewModel(dhl);
 
-                    if (_book.ArgumentSniffer.EvaluateXL3PropertyLookupFormula(sourceCell, ref formulaType,
-                        ref serverMethodId, ref tableName, ref connId, ref dataSourceUniqueName))
+                    if (_book.ArgumentSniffer.EvaluateXL3PropertyLookupFormula(sourceCell, out formulaType,
+                        out serverMethodId, out tableName, out connId, out dataSourceUniqueName))
                     {
                         _propLookup.Init(_book.Connections, sourceCell, serverMethodId, tableName, connId, dataSourceUniqueName);
                         ViewModel = _propLookup;
@@ -103,10 +103,10 @@ namespace TalmeVio.Web.Site.ViewModel
                     break;
 
                 case "MN":
-                    InsertMemberNavigateViewModel _memNavigate = new InsertMemberNavigateViewModel(_ctx);
+                    InsertMemberNavigateViewModel _memNavigate = new InsertMemberNavigateViewModel(dhl);
 
-                    if (_book.ArgumentSniffer.EvaluateXL3MemberNavigateFormula(sourceCell, ref formulaType, ref serverMethodId,
-                            ref tableName, ref memberUniqueNames, ref layout, ref dataSourceUniqueName, ref column) == true)
+                    if (_book.ArgumentSniffer.EvaluateXL3MemberNavigateFormula(sourceCell, out formulaType, out serverMethodId,
+                            out tableName, out memberUniqueNames, out layout, out dataSourceUniqueName, out column) == true)
                     {
                         _memNavigate.Init(_book.Connections, sourceCell, serverMethodId, tableName, layout, dataSourceUniqueName, column);
                         ViewModel = _memNavigate;
@@ -251,7 +251,7 @@ namespace TalmeVio.Web.Site.ViewModel
             // navigate; only member formulae can be written across instead of down.
             if (MemberLookup != null)
             {
-                MemberLookupSerialiser serialiser = new MemberLookupSerialiser(_ctx.DataEngine, ViewModel.Connection);
+                MemberLookupSerialiser serialiser = new MemberLookupSerialiser(dhl.DataEngine, ViewModel.Connection);
                 formulae = serialiser.GenerateMemberFormulae(MemberLookup.Hierarchy.UniqueName, MemberLookup.Hierarchy.MemberSelections,
                     MemberLookup.InsertAsText, MemberLookup.InsertSingleCell, ArgumentSnifferInfo.FormulaSniffingTypes.Member);
                 insertHorizontal = MemberLookup.InsertRight;

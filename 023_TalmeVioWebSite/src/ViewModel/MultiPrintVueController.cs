@@ -119,20 +119,20 @@ namespace TalmeVio.Web.Site.ViewModel
                 switch (newSlicer.DataSourceType)
                 {
                     case DataSourceTypes.Cube:
-                        _ctx.DataEngine.RebuildReport(newSlicer.Report);
+                        dhl.DataEngine.RebuildReport(newSlicer.Report);
                         break;
 
                     case DataSourceTypes.TableQuery:
-                        _ctx.DataEngine.RebuildQuery(newSlicer.Query);
+                        dhl.DataEngine.RebuildQuery(newSlicer.Query);
                         break;
                 }
 
-                DimensionSliceBuilder b = new DimensionSliceBuilder(newSlicer, _ctx.DataEngine, book);
+                DimensionSliceBuilder b = new DimensionSliceBuilder(newSlicer, dhl.DataEngine, book);
 
                 bool hasChangedMembers = false;
                 // Members are rebuilt before the state below is copied from the original, so the
                 // copied values are not overwritten by the rebuild.
-                b.RebuildMembers(ref hasChangedMembers, false);
+                b.RebuildMembers(out hasChangedMembers, false);
                 newSlicer.RetrievedMembersChangedLastRender = s.RetrievedMembersChangedLastRender;
                 newSlicer.RetrievedNodes = s.RetrievedNodes;
                 newSlicer.HierarchyLevelCount = s.HierarchyLevelCount;
@@ -164,7 +164,7 @@ namespace TalmeVio.Web.Site.ViewModel
         /// </summary>
         dynamic GetSlicerJson(DimensionSlicer s, WebBook book, object overrideSelection = null)
         {
-            var bldr = new DimensionSliceBuilder(s, _ctx.DataEngine, book);
+            var bldr = new DimensionSliceBuilder(s, dhl.DataEngine, book);
             var title = bldr.GetTitle();
 
             // Slicers not placed on any worksheet are labelled with the workbook-level caption;
@@ -224,7 +224,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 {
                     foreach (var node in children)
                     {
-                        jsonChildNodes.Add(HierarchyVueController.CreateJsonNode(_ctx.DataEngine, s.Report.Connection, node));
+                        jsonChildNodes.Add(HierarchyVueController.CreateJsonNode(dhl.DataEngine, s.Report.Connection, node));
                     }
                 }
             }
@@ -255,7 +255,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
             foreach (var mem in inUseMembers)
             {
-                var node = new OlapNodeViewModel(_ctx, conn, OlapObjectType.Member, mem);
+                var node = new OlapNodeViewModel(dhl, conn, OlapObjectType.Member, mem);
                 tree.Children.Add(node);
             }
 
@@ -291,7 +291,7 @@ namespace TalmeVio.Web.Site.ViewModel
                         var slicer = _dimensionSlicers.FirstOrDefault(s => s.Guid.Equals(selection.Key)) as DimensionSlicer;
                         if (slicer != null)
                         {
-                            var memberCaption = _ctx.DataEngine.GetMemberProp(slicer.Report.Connection, selection.Value, @"MEMBER_CAPTION");
+                            var memberCaption = dhl.DataEngine.GetMemberProp(slicer.Report.Connection, selection.Value, @"MEMBER_CAPTION");
                             var mem = new { id = selection.Value, caption = memberCaption, olapType = OlapObjectType.Member, imageType = OlapObjectImageType.Member };
                             memberList.Add(GetSlicerJson(slicer, book, mem));
                         }

@@ -86,7 +86,7 @@ namespace TalmeVio.Web.Site.ViewModel
             var info = rep.GetRepositoryItemInformation(path).Tables["Information"];
             version = (latestversion ? (int)info.Rows[0]["nMaxRevision"] : (int)info.Rows[0]["nLatestRevision"]);
 
-            return TalmeVio.Web.Repository.Path.GetApplicationUrl(System.Web.HttpContext.Current.Request) + "/WebForm/ShowReport.aspx";
+            return TalmeVio.Web.Path.GetApplicationUrl(System.Web.HttpContext.Current.Request) + "/WebForm/ShowReport.aspx";
         }
 
         protected override async Task<string> GetSendToList(Dictionary<string, string> parms)
@@ -351,7 +351,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 canMove = canModify,
                 canProperties = canModify,
                 canAdminister = true,
-                webLink = format == FileFormats.Url ? ((Repository.UrlFile)(object)file).Url : null
+                webLink = format == FileFormats.Url ? ((TalmeVio.Web.Repository.UrlFile)(object)file).Url : null
             };
         }
         private static bool CanModify(Web.Repository.File file)

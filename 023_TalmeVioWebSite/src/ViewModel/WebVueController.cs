@@ -36,6 +36,11 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Data;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.Resources;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
+using ParameterCollection = TalmeVio.Model.ParameterCollection;
+using MailAddress = System.Net.Mail.MailAddress;
+using RepositoryUser = TalmeVio.Model.Scheduling.RepositoryUser;
+using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Site.ViewModel
 {
@@ -136,17 +141,17 @@ namespace TalmeVio.Web.Site.ViewModel
 
         void CreateControllers(Dictionary<string, string> query)
         {
-            _repoCtrl = AppSettings.EnableDorriliaEmbedding ? (RepositoryVueController) new DorriliaRepositoryVueController(_ctx) : new SqlRepositoryVueController(_ctx);
-            _connCtrl = new ConnectionVueController(_ctx, _ctrl, Context, Httpcontext, OpenWorkbooks);
-            _hierarchyPickerCtrl = new HierarchyPickerVueController(_ctx, _ctrl);
-            SlicerHierarchyVueController slicers = new SlicerHierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
-            _commentsCtrl = new CubeCommentsVueController(_ctx, (VueController)_ctrl, Context);
-            _breakoutCtrl = new BreakoutVueController(_ctx, _ctrl, _hierarchyPickerCtrl);
-            _multiPrintCtrl = new MultiPrintVueController(_ctx, _ctrl, slicers);
-            _scheduleCtrl = AppSettings.EnableDorriliaEmbedding ? null : new ScheduleVueController(_ctx, _ctrl);
-            _formulaCtrl = new InsertFormulaController(_ctx, _ctrl, _connCtrl, slicers);
-            _writebackCtrl = new WritebackVueController(_ctx, _ctrl);
-            _cellHistoryCtrl = new CellHistoryVueController(_ctx, new CellHistoryViewModel(_ctx), _ctrl, Context);
+            _repoCtrl = AppSettings.EnableDorriliaEmbedding ? (RepositoryVueController) new DorriliaRepositoryVueController(dhl) : new SqlRepositoryVueController(dhl);
+            _connCtrl = new ConnectionVueController(dhl, _ctrl, Context, Httpcontext, OpenWorkbooks);
+            _hierarchyPickerCtrl = new HierarchyPickerVueController(dhl, _ctrl);
+            SlicerHierarchyVueController slicers = new SlicerHierarchyVueController(dhl, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
+            _commentsCtrl = new CubeCommentsVueController(dhl, (VueController)_ctrl, Context);
+            _breakoutCtrl = new BreakoutVueController(dhl, _ctrl, _hierarchyPickerCtrl);
+            _multiPrintCtrl = new MultiPrintVueController(dhl, _ctrl, slicers);
+            _scheduleCtrl = AppSettings.EnableDorriliaEmbedding ? null : new ScheduleVueController(dhl, _ctrl);
+            _formulaCtrl = new InsertFormulaController(dhl, _ctrl, _connCtrl, slicers);
+            _writebackCtrl = new WritebackVueController(dhl, _ctrl);
+            _cellHistoryCtrl = new CellHistoryVueController(dhl, new CellHistoryViewModel(dhl), _ctrl, Context);
 
             AddControllers();
         }
@@ -161,7 +166,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string CheckGridControl(Dictionary<string, string> query)
         {
-            _gridCtrl = new GridEditorVueController(_ctx, Context, CreateGridViewModel(query), _connCtrl, new HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl), _ctrl, false, OpenWorkbooks);
+            _gridCtrl = new GridEditorVueController(dhl, Context, CreateGridViewModel(query), _connCtrl, new HierarchyVueController(dhl, _ctrl, null, _connCtrl, _hierarchyPickerCtrl), _ctrl, false, OpenWorkbooks);
 
             AddControllers();
 
@@ -179,7 +184,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 dynamic obj = JsonConvert.DeserializeObject(json);
 
-                Data.ReportDefinition.Dimension dim = _ctx.DataEngine.InitDimension(conn, query["hierarchy"]);
+                TalmeVio.Data.ReportDefinition.Dimension dim = dhl.DataEngine.InitDimension(conn, query["hierarchy"]);
                 dim.MemberSelections.AddRange(_gridCtrl.GetMemberSelectionsFromJson(book, conn, _gridCtrl.GridEditor.Report.Report, obj, dim));
                 Response.WriteAttachment(HttpContext.Current.Response, "application/octet-stream", "members", "xml", Encoding.UTF8.GetBytes(dim.MemberSelections.Xml));
             }
@@ -199,7 +204,7 @@ namespace TalmeVio.Web.Site.ViewModel
                     grid = book.FindGrid(Guid.Parse(o));
 
                 if (grid != null)
-                    return new GridEditorViewModel(_ctx, grid);
+                    return new GridEditorViewModel(dhl, grid);
             }
 
             return null;
@@ -210,7 +215,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public string CheckChartControl(Dictionary<string, string> query)
         {
-            var slicers = new HierarchyVueController(_ctx, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
+            var slicers = new HierarchyVueController(dhl, _ctrl, null, _connCtrl, _hierarchyPickerCtrl);
             SmallMultipleChart chart = null;
             Guid guid = new Guid(query["guid"]);
             Workbook book = _ctrl.GetWorkbook(query);
@@ -221,8 +226,8 @@ namespace TalmeVio.Web.Site.ViewModel
 
             if (chart != null)
             {
-                TalmeVio.Controller.SmallMultipleChartController ctrl = new TalmeVio.Controller.SmallMultipleChartController(_ctx.DataEngine, ((TalmeVio.Model.Workbook)book), chart);
-                _chartCtrl = new DynamicChartVueController(_ctx, (VueController)_ctrl, _connCtrl, slicers, ctrl, (WebBook)book);
+                TalmeVio.Controller.SmallMultipleChartController ctrl = new TalmeVio.Controller.SmallMultipleChartController(dhl.DataEngine, ((TalmeVio.Model.Workbook)book), chart);
+                _chartCtrl = new DynamicChartVueController(dhl, (VueController)_ctrl, _connCtrl, slicers, ctrl, (WebBook)book);
             }
 
             AddControllers();
@@ -511,7 +516,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 var gguid = new Guid(guid);
                 tuple = team.Controller.GetCommentTuple(type, new System.Drawing.Point(int.Parse(x), int.Parse(y)), gguid);
                 TalmeVio.Data.Connection conn = ((TalmeVio.Model.Workbook)book).FindGrid(gguid).Report.Connection as TalmeVio.Data.Connection;
-                if (DatabaseCapabilities.Enabled(_ctx.DataEngine, conn, TalmeVio.Model.DatabaseCapabilities.Capabilities.ResolveCaptionsFromPublicDimensionMember))
+                if (DatabaseCapabilities.Enabled(dhl.DataEngine, conn, TalmeVio.Model.DatabaseCapabilities.Capabilities.ResolveCaptionsFromPublicDimensionMember))
                 {
                     result = 'Z';
                 }
@@ -913,7 +918,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 foreach (ReportDetails reportDetails in schedule.Reports.Where(r => r.EmailAttachment || r.SaveReportToFile))
                 {
-                    parameterResolver.ResolveParameterValues(schedule.Reports, reportDetails, runTime, toAddress, string.Empty, reportDetails.RoleNames, CultureInfo.CurrentCulture, otherFields, ref parameters, ref paramnames, ref paramvalues, ref paramtypes);
+                    parameterResolver.ResolveParameterValues(schedule.Reports, reportDetails, runTime, toAddress, string.Empty, reportDetails.RoleNames, CultureInfo.CurrentCulture, otherFields, out parameters, out paramnames, out paramvalues, out paramtypes);
 
                     RenderParameters renderParameters = new RenderParameters(reportDetails.Path, CultureInfo.CurrentCulture.Name, reportDetails.RoleNames.ToArray(), paramvalues, paramtypes, parameters, paramnames);
                     AreaParameters areaParameters = new AreaParameters((int)reportDetails.RenderAreaType, reportDetails.RenderAreaDetail);

@@ -69,7 +69,7 @@ namespace TalmeVio.Web.Site.ViewModel
                     {
                         // Text goes through only when the connection supports string writes;
                         // otherwise targetValue stays null.
-                        if (DatabaseCapabilities.Enabled(_ctx.DataEngine, wb.Worksheets[sht].Grids[grid].Report.Connection, DatabaseCapabilities.Capabilities.WritebackText))
+                        if (DatabaseCapabilities.Enabled(dhl.DataEngine, wb.Worksheets[sht].Grids[grid].Report.Connection, DatabaseCapabilities.Capabilities.WritebackText))
                         {
                             targetValue = newValue.ToString();
                         }

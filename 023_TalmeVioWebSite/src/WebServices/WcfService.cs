@@ -31,6 +31,7 @@ using TalmeVio.Web.Site.UserControl;
 using TalmeVio.Web.Site.WebControls;
 using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 using Range = TalmeVio.Model.Range;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Site.WebServices
 {

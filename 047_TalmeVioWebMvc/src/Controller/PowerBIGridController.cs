@@ -15,6 +15,9 @@ using TalmeVio.Web.Mvc.View;
 using TalmeVio.Web.Repository;
 using StringExtensions = TalmeVio.StringExtensions;
 using Report = TalmeVio.Data.ReportDefinition.Report;
+using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
+using File = System.IO.File;
+using CellParameter = TalmeVio.Model.CellParameter;
 
 namespace TalmeVio.Web.Mvc.Controller
 {
@@ -360,7 +363,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 {
                     // A name such as "Sales.Region" is looked up as "[Sales].[Region]". Names that
                     // are not found are skipped and take no cell.
-                    if (rep.TryFindDimension("[" + hier.Replace(".", "].[") + "]", ref dim))
+                    if (rep.TryFindDimension("[" + hier.Replace(".", "].[") + "]", out dim))
                     {
                         dim.Move(destAxis);
                         _book.Parameters.Add(new CellParameter(hier, endrng));

@@ -38,7 +38,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
             TalmeVio.Controller.Action a = CreateAction("Link to " + rng.Text);
                
-            if (Model.CellGrid.TryGetValue(Book.Worksheets[SheetName].CellGrid, Row, Column, out WebCellInfo wci) && (wci.CellContentType & WebCellInfo.CellContentTypes.XL3Link) == WebCellInfo.CellContentTypes.XL3Link)  
+            if (CellGrid.TryGetValue(Book.Worksheets[SheetName].CellGrid, Row, Column, out WebCellInfo wci) && (wci.CellContentType & WebCellInfo.CellContentTypes.XL3Link) == WebCellInfo.CellContentTypes.XL3Link)  
             {
                 Link lnk;
                 
@@ -113,7 +113,7 @@ namespace TalmeVio.Web.Mvc.Controller
                     int XMemberPos = -1;
                     int YMemberPos = -1;
 
-                    linkGrid.GetMemberPositions(linkToPoint, ref XMemberPos, ref YMemberPos);
+                    linkGrid.GetMemberPositions(linkToPoint, out XMemberPos, out YMemberPos);
 
                     if (XMemberPos != -1 || YMemberPos != -1)
                     {
@@ -317,7 +317,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void ActivateSheetExec(string SheetName)
         {
-            Model.WebSheet sh = Book.WebSheets[SheetName];
+            WebSheet sh = Book.WebSheets[SheetName];
             if (sh != null)
             {
                 Book.ActiveWorksheet = sh;
@@ -380,7 +380,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void AddSheetExec(string SheetName)
         {
-            Model.WebSheet NewSheet = new Model.WebSheet(Book);
+            WebSheet NewSheet = new WebSheet(Book);
             // The model sheet list and the SpreadsheetGear worksheets are changed together so
             // their positions stay aligned.
             Book.WebSheets.Add(NewSheet);
@@ -391,7 +391,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void InsertSheetExec(string SheetName, int Index)
         {
-            Model.WebSheet NewSheet = new Model.WebSheet(Book);
+            WebSheet NewSheet = new WebSheet(Book);
             // Index must name an existing worksheet, because the new sheet is placed before
             // Worksheets[Index]. Inserting at index 1 places both new sheets second in their
             // lists.
@@ -430,7 +430,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void SetLinkFollowed(string SheetName, int Column, int Row)
         {
-            Model.WebSheet sh = Book.WebSheets[SheetName];
+            WebSheet sh = Book.WebSheets[SheetName];
             Point p = new Point(Column, Row);
 
             // Each followed cell is stored once, however often the link is clicked.

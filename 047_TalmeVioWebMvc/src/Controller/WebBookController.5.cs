@@ -14,6 +14,7 @@ using Action = TalmeVio.Controller.Action;
 using TalmeVio.Data.ReportDefinition;
 using Map = TalmeVio.Model.Map;
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

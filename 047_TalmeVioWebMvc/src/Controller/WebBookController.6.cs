@@ -113,7 +113,7 @@ namespace TalmeVio.Web.Mvc.Controller
 							}
 							else
 							{
-								Book.ArgumentSniffer.EvaluateXL3LookupRWArguments(WBRange, true, ref ConnIndex, ref SetName, ref CoordStrings);
+								Book.ArgumentSniffer.EvaluateXL3LookupRWArguments(WBRange, true, out ConnIndex, out SetName, out CoordStrings);
 
 								ValueTuple vt = new ValueTuple(OldVal, CellNewValue, CoordStrings, Book.WritebackOptions.SpreadMethod, Book.WritebackOptions.WeightExpression);
 

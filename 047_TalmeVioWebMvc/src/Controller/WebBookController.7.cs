@@ -31,6 +31,7 @@ namespace TalmeVio.Web.Mvc.Controller
     using Color = System.Drawing.Color;
     using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
     using Attachment = TalmeVio.Web.Mvc.Model.CubeComments.Attachment;
+    using CommentFrame = TalmeVio.Model.CommentFrame;
 
     public partial class WebBookController : UndoableController, IWebBookController
     {

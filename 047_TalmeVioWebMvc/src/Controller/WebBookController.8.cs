@@ -23,6 +23,8 @@ using Range = TalmeVio.Model.Range;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
 using ReportDefinition = TalmeVio.Data.ReportDefinition;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
+using CellParameter = TalmeVio.Model.CellParameter;
 
 namespace TalmeVio.Web.Mvc.Controller
 {

@@ -66,7 +66,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         foreach (string area in chart.HighlightedAreas)
         {
             p = s = -1;
-            TalmeVio.Model.SmallMultipleChart.ParseChartAreaName(area, ref pg, ref sn);
+            TalmeVio.Model.SmallMultipleChart.ParseChartAreaName(area, out pg, out sn);
             involvedMemberCells.AddRange(ctrl.GetChartAreaInfo(p, s, pg, sn));
         }
 
@@ -120,7 +120,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         foreach (DataPointInfo dataPointInfo in chart.HighlightedDataPoints)
         {
             column = dataPointInfo.Index;
-            TalmeVio.Model.SmallMultipleChart.ParseSeriesName(dataPointInfo.Series, ref page, ref section, ref row);
+            TalmeVio.Model.SmallMultipleChart.ParseSeriesName(dataPointInfo.Series, out page, out section, out row);
             involvedMemberCells.AddRange(ctrl.GetChartAreaInfo(column, row, page, section));
         }
 

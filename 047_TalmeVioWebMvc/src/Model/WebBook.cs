@@ -2688,7 +2688,7 @@ namespace TalmeVio.Web.Mvc.Model
                 bool sheetabs = false;
                 if (useRangeAbs) // is set to false during name initialisation due to the differences in 5+ address format
                 {
-                    TalmeVio.Model.Range.CheckAbsoluteReferences(address, ref rowabs, ref colabs, ref sheetabs);
+                    TalmeVio.Model.Range.CheckAbsoluteReferences(address, out rowabs, out colabs, out sheetabs);
                 }
 
                 var r = GetDetachedRange(() =>

@@ -802,7 +802,7 @@ namespace TalmeVio.Web.Mvc.Model
             AdditionalPageSetupInfo = new AdditionalPageSetupInfo();
             PowerBIReports = new PowerBI.ReportCollection();
             PowerBIDashboards = new PowerBI.DashboardCollection();
-            PowerBITiles = new PowerBI.TileCollection();
+            PowerBITiles = new TalmeVio.Model.PowerBI.TileCollection();
             Sparklines = new SparklineGroupCollection();
             HeadersAndFooters = new HeadersAndFooterCollection();
             Functions = new FunctionCollection();

@@ -717,7 +717,7 @@ namespace TalmeVio.Web.Mvc.View
 				// grid share an ID across sheets.
 				int GridID = m_Grids.AddOrFind(grd);
 
-				grd.GetGridAreas(ref filtLabRects, ref filtMemRects, ref colLabRects, ref colMemRects, ref colPropLabRects, ref colPropRects, ref rowLabRects, ref rowMemRects, ref rowPropLabRects, ref rowPropRects, ref whole);
+				grd.GetGridAreas(out filtLabRects, out filtMemRects, out colLabRects, out colMemRects, out colPropLabRects, out colPropRects, out rowLabRects, out rowMemRects, out rowPropLabRects, out rowPropRects, out whole);
 				AddGridRects(filtLabRects, GridAreaTypes.FiltMemLabel, grd, GridID, areas);
 				AddGridRects(filtMemRects, GridAreaTypes.FiltMem, grd, GridID, areas);
 				AddGridRects(colLabRects, GridAreaTypes.ColMemLabel, grd, GridID, areas);

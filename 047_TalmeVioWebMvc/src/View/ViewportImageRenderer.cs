@@ -12,6 +12,7 @@ using System;
 using TalmeVio.Data.Access;
 using TalmeVio.Data;
 using System.Linq;
+using Color = System.Drawing.Color;
 
 namespace TalmeVio.Web.Mvc.View
 {

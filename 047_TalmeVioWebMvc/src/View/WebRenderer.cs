@@ -283,7 +283,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 		foreach (var SelectedMember in slicer.MembersSelected)
 		{
 			// Handle <<Set Name>>[ID] syntax that might indicate one of our tuple-sets
-			if (DataEngine.IsMdxColonMemberOrSet(slicer.Report.Connection, SelectedMember, ref LeftBracket, ref Caption, ref Valid))
+			if (DataEngine.IsMdxColonMemberOrSet(slicer.Report.Connection, SelectedMember, out LeftBracket, out Caption, out Valid))
 				result.Add(Caption);
 			else
 			{
@@ -1144,7 +1144,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 				{
 					var s = smallmult.WebChart.ChartControl.Series[i];
 					int p = 0, se = 0, r = 0;
-					SmallMultipleChart.ParseSeriesName(s.Name, ref p, ref se, ref r);
+					SmallMultipleChart.ParseSeriesName(s.Name, out p, out se, out r);
 
 					// Each bar point gets row, page and section indices plus its point index c,
 					// which client drill handling reads from the image map.
@@ -1161,7 +1161,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 			{
 				System.Web.UI.DataVisualization.Charting.Title t = smallmult.WebChart.ChartControl.Titles[i];
 				int idx = 0;
-				SmallMultipleChart.ParseTitleName(t.Name, ref idx);
+				SmallMultipleChart.ParseTitleName(t.Name, out idx);
 				String mapAttributes = string.Format(CultureInfo.InvariantCulture, "idx=\"{0}\" href=\"#\"", idx);
 				t.MapAreaAttributes = mapAttributes;
 			}
@@ -1174,7 +1174,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 			foreach (System.Web.UI.DataVisualization.Charting.ChartArea area in smallmult.WebChart.ChartControl.ChartAreas)
 			{
 				int p = 0, se = 0;
-				SmallMultipleChart.ParseChartAreaName(area.Name, ref p, ref se);
+				SmallMultipleChart.ParseChartAreaName(area.Name, out p, out se);
 				SetCustomLabelAttributes(area.AxisY, p, se);
 				SetCustomLabelAttributes(area.AxisY2, p, se);
 			}

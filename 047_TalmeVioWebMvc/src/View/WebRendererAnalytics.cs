@@ -13,6 +13,7 @@ using SpreadsheetGear;
 using TalmeVio.Model.Widgets;
 using TalmeVio.Model.PowerBI;
 using TalmeVio.Model.Freestyle;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.View
 {

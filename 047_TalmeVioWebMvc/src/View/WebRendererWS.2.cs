@@ -21,6 +21,10 @@ using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 
 using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
+using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
+using Map = TalmeVio.Web.Mvc.Model.Map;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -617,7 +621,7 @@ namespace TalmeVio.Web.Mvc.View
 				var dacCheck = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker>();
 				var accessSettingsFound = dacCheck.TryGetWebAuthenticationSettings(
 					conn,
-					ref authenticationType, ref resource, ref scope, ref additionalScopes, ref redirectUri);
+					out authenticationType, out resource, out scope, out additionalScopes, out redirectUri);
 
 				if (accessSettingsFound)
 				{

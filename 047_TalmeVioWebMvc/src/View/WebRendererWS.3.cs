@@ -15,6 +15,9 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.SmallMultipleCharts;
 using TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions;
 using Range = TalmeVio.Model.Range;
+using CellParameter = TalmeVio.Web.Mvc.Model.CellParameter;
+using PasteOperation = SpreadsheetGear.PasteOperation;
+using PasteType = SpreadsheetGear.PasteType;
 
 namespace TalmeVio.Web.Mvc.View
 {

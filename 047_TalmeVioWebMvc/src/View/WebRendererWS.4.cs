@@ -19,6 +19,7 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.Web.Mvc.View.Repeaters;
 using TalmeVio.View;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.View
 {

@@ -18,6 +18,7 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.GridSerialising;
 using Range = TalmeVio.Model.Range;
 using TalmeVio.SpreadsheetFunctions.Client;
+using Pager = TalmeVio.Web.Mvc.Model.Pager;
 
 namespace TalmeVio.Web.Mvc.View
 {

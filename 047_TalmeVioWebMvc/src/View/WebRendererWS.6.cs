@@ -15,6 +15,7 @@ using TalmeVio.View;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
 using Pager = TalmeVio.Model.Pager;
+using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
 
 namespace TalmeVio.Web.Mvc.View
 {

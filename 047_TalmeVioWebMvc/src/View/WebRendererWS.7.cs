@@ -16,6 +16,8 @@ using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.Tabular;
 using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
+using CellParameter = TalmeVio.Web.Mvc.Model.CellParameter;
+using Subtotal = TalmeVio.Web.Mvc.Model.Subtotal;
 
 namespace TalmeVio.Web.Mvc.View;
 

@@ -18,6 +18,8 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using Pager = TalmeVio.Model.Pager;
 using Report = TalmeVio.Data.ReportDefinition.Report;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Range = TalmeVio.Model.Range;
+using Filter = TalmeVio.Model.PowerBI.Filter;
 
 namespace TalmeVio.Web.Mvc.View
 {

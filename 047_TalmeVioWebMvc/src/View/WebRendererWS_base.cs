@@ -14,6 +14,7 @@ using TalmeVio.Extensions;
 using TalmeVio.Controller;
 using System.Xml;
 using Action = System.Action;
+using CellParameter = TalmeVio.Web.Mvc.Model.CellParameter;
 
 namespace TalmeVio.Web.Mvc.View
 {

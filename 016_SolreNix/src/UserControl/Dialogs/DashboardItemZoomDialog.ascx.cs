@@ -8,6 +8,7 @@ using TalmeVio.Web.Site.UserControl.DashboardControls;
 using TalmeVio.Web.Site.UserControl.SpreadsheetControls;
 using Path = TalmeVio.Web.Path;
 using Newtonsoft.Json;
+using ScriptSerialiser = TalmeVio.Web.Site.UserControl.DashboardControls.ScriptSerialiser;
 
 namespace SolreNix.UserControl.Dialogs
 {

@@ -19,6 +19,9 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
 using Range = TalmeVio.Model.Range;
+using Axis = TalmeVio.Data.ReportDefinition.Axis;
+using Tuple = System.Tuple;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 
 namespace TalmeVio.Web.Site.MvcShim.Controller
 {
@@ -2903,7 +2906,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static object SaveToRepository(IDispatcherParameters param, bool readFile)
         {
             object returnValue;
-            string tempFilePath = param.Context.Server.MapPath(Web.Site.Path.CombinePath("/temp/" + Guid.NewGuid().ToString() + ".xls"));
+            string tempFilePath = param.Context.Server.MapPath(Web.Path.CombinePath("/temp/" + Guid.NewGuid().ToString() + ".xls"));
             try
             {
                 var book = param.Controller.Book;
@@ -2939,7 +2942,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
                     var supportFiles = book.SupportFiles == null ? null : book.SupportFiles.Where(file => file.Key != "workbook.css").Select(file => Tuple.Create(file.Key, file.Value));
                     string extension = book.Workbook.FileFormat.GetFileExtension();
-                    var spClient = new TalmeVio.Controller.SharepointController(System.Web.HttpContext.Current.Server.MapPath(Web.Site.Path.CombinePath("/temp")));
+                    var spClient = new TalmeVio.Controller.SharepointController(System.Web.HttpContext.Current.Server.MapPath(Web.Path.CombinePath("/temp")));
 
                     if (System.Web.VirtualPathUtility.GetExtension(path).ToLower() == ".xl3wbz")
                     {

@@ -21,7 +21,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
     {
         public static WebBook CreateNewBook(this IExtensionContext context, int dpi)
         {
-            Repository repo = new Repository();
+            TalmeVio.Web.Repository.Repository repo = new TalmeVio.Web.Repository.Repository();
             string Rpt = repo.TalmeVioDirectory + "/FormatSheet.xml";
 
             WebRenderer renderer = new WebRenderer(context);

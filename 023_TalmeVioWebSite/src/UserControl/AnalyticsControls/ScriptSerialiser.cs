@@ -15,6 +15,7 @@ using TalmeVio.Web.Mvc.Model.Analytics;
 using TalmeVio.Web.Site.Data;
 using Report = TalmeVio.Data.ReportDefinition.Report;
 using SortingDirection = TalmeVio.SortingDirection;
+using Tuple = System.Tuple;
 
 namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
 {

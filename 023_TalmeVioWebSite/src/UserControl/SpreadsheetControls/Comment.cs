@@ -6,6 +6,7 @@ using System.Xml;
 using System.IO;
 
 using SpreadsheetGear;
+using Color = System.Drawing.Color;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -8,6 +8,7 @@ using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.Model;
 using DimensionSlicer = TalmeVio.Model.DimensionSlicer;
+using Borders = TalmeVio.Model.Borders;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -16,6 +16,7 @@ using System.Collections.ObjectModel;
 using System.Web;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
+using DimensionSliceBuilder = TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

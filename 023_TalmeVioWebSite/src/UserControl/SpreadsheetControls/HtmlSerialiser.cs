@@ -550,18 +550,18 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                     else
                     {
                         #region CellSpanningToBottomRight
-                        this.cellToWriteState.PointInGrid = CellMerger.TryGetArea(GridAreas, this.p, ref this.cellToWriteState.area);
+                        this.cellToWriteState.PointInGrid = CellMerger.TryGetArea(GridAreas, this.p, out this.cellToWriteState.area);
                         // Grid areas take precedence: a point inside a grid is never also treated
                         // as a table point.
-                        this.cellToWriteState.PointInTable = (cellToWriteState.PointInGrid) ? false : CellMerger.TryGetArea(TableAreas, this.p, ref this.cellToWriteState.tblarea);
+                        this.cellToWriteState.PointInTable = (cellToWriteState.PointInGrid) ? false : CellMerger.TryGetArea(TableAreas, this.p, out this.cellToWriteState.tblarea);
                         this.cellToWriteState.embedObj = (IEmbeddedObject)cellToWriteState.area?.EmbeddedObject ?? cellToWriteState.tblarea?.EmbeddedObject;
 
                         if (PointInTable)
                         {
-                            CellMerger.TryGetColumn(TableColumns, this.p, ref this.cellToWriteState.tblcol);
+                            CellMerger.TryGetColumn(TableColumns, this.p, out this.cellToWriteState.tblcol);
                         }
 
-                        if (CellMerger.TryGetArea(TriggerAreas, this.p, ref this.cellToWriteState.trgarea))
+                        if (CellMerger.TryGetArea(TriggerAreas, this.p, out this.cellToWriteState.trgarea))
                         {
                             customAttrs["VPT"] = trgarea.Index.ToString();
                         }

@@ -12,6 +12,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
     using TalmeVio.Web.Mvc.Model;
     using TalmeVio.Web.Mvc.View;
     using TalmeVio.Web.SpreadsheetFunctions;
+    using ConnectionType = TalmeVio.Data.ConnectionType;
 
     public partial class ScriptSerialiser : ScriptSerialiserBase {
 

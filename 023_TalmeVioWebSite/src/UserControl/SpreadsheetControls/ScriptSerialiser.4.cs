@@ -22,6 +22,7 @@ using TalmeVio.Web.Mvc.Model.PowerBI;
 using TalmeVio.Web.Mvc.Model.Widgets;
 using TalmeVio.Web.SpreadsheetFunctions;
 using TalmeVio.Web.Core;
+using IWidget = TalmeVio.Web.Extensions.IWidget;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

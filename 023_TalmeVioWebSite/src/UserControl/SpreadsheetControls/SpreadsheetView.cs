@@ -10,6 +10,8 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
 using TalmeVio.Web.Mvc.Model.Widgets;
 using TalmeVio.Web.Mvc.View;
+using WebSheet = TalmeVio.Web.Mvc.Model.WebSheet;
+using WebViewport = TalmeVio.Web.Mvc.Model.WebViewport;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

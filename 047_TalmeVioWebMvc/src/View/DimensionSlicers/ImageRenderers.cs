@@ -5,6 +5,7 @@ using System.Drawing.Text;
 using TalmeVio.Data;
 using TalmeVio.Model;
 using TalmeVio.Web.Mvc.Model;
+using Borders = TalmeVio.Model.Borders;
 
 namespace TalmeVio.Web.Mvc.View.DimensionSlicers
 {

@@ -15,6 +15,7 @@ using TalmeVio.View.Charting;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
+using Path = System.IO.Path;
 
 
 namespace TalmeVio.Web.Mvc.View.SmallMultipleCharts

@@ -2,10 +2,10 @@ using System;
 using TalmeVio.Web.Mvc.Controller;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
-using GC = System.GC;
 
 namespace TalmeVio.Web.Site
 {
+    using GC = System.GC;
     public class RendererEventHelper : IDisposable
     {
         /// <summary>

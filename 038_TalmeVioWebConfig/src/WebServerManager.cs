@@ -6,10 +6,10 @@ using System.DirectoryServices.ActiveDirectory;
 using System.Net.Sockets;
 using Microsoft.Web.Administration;
 using System.Xml;
-using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Config
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Stored the stuff about the web server
 	/// </summary>

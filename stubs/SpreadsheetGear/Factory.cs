@@ -27,6 +27,11 @@ namespace SpreadsheetGear
 
         public int ToArgb() => _argb;
 
+        public static bool operator ==(Color a, Color b) => a._argb == b._argb;
+        public static bool operator !=(Color a, Color b) => a._argb != b._argb;
+        public override bool Equals(object obj) => obj is Color c && c._argb == _argb;
+        public override int GetHashCode() => _argb;
+
         public byte A => (byte)(_argb >> 24);
         public byte R => (byte)(_argb >> 16);
         public byte G => (byte)(_argb >> 8);

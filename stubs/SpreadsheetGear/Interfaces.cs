@@ -67,6 +67,8 @@ namespace SpreadsheetGear
     public interface IWorkbookWindowInfo
     {
         bool DisplayWorkbookTabs { get; set; }
+        bool DisplayHorizontalScrollBar { get; set; }
+        bool DisplayVerticalScrollBar { get; set; }
     }
 
     public interface IColors
@@ -132,6 +134,41 @@ namespace SpreadsheetGear
         IPageSetup PageSetup { get; }
         IHyperlinks Hyperlinks { get; }
         INames Names { get; }
+        IWorkbookSet WorkbookSet { get; }
+        IHPageBreaks HPageBreaks { get; }
+        IVPageBreaks VPageBreaks { get; }
+        void Protect(string password);
+        void Unprotect(string password);
+        bool ProtectContents { get; }
+        IOutline Outline { get; }
+        ISheet CopyBefore(ISheet sheet);
+    }
+
+    public interface IHPageBreaks
+    {
+        int Count { get; }
+        IHPageBreak this[int index] { get; }
+    }
+
+    public interface IHPageBreak
+    {
+        IRange Location { get; }
+    }
+
+    public interface IVPageBreaks
+    {
+        int Count { get; }
+        IVPageBreak this[int index] { get; }
+    }
+
+    public interface IVPageBreak
+    {
+        IRange Location { get; }
+    }
+
+    public interface IOutline
+    {
+        void ShowLevels(int rowLevels, int columnLevels);
     }
 
     public interface IWorksheetWindowInfo
@@ -144,6 +181,8 @@ namespace SpreadsheetGear
         int SplitRows { get; set; }
         int Zoom { get; set; }
         bool DisplayGridlines { get; set; }
+        double RowToPoints(double row);
+        double ColumnToPoints(double column);
     }
 
     public interface IPanes
@@ -167,6 +206,17 @@ namespace SpreadsheetGear
         PageOrientation Orientation { get; set; }
         PaperSize PaperSize { get; set; }
         string PrintArea { get; set; }
+        string LeftHeader { get; set; }
+        string CenterHeader { get; set; }
+        string RightHeader { get; set; }
+        string LeftFooter { get; set; }
+        string CenterFooter { get; set; }
+        string RightFooter { get; set; }
+        bool FitToPages { get; set; }
+        int FitToPagesWide { get; set; }
+        int FitToPagesTall { get; set; }
+        int Zoom { get; set; }
+        Order Order { get; set; }
     }
 
     public interface INames : IEnumerable
@@ -214,6 +264,7 @@ namespace SpreadsheetGear
         void Copy(IRange destination);
         IRange CurrentArray { get; }
         void Delete(DeleteShiftDirection shiftDirection);
+        void Delete();
         IRange EntireColumn { get; }
         IRange EntireRow { get; }
         void FillDown();
@@ -238,6 +289,7 @@ namespace SpreadsheetGear
         IHyperlinks Hyperlinks { get; }
         int IndentLevel { get; set; }
         void Insert(InsertShiftDirection shiftDirection);
+        void Insert();
         IInterior Interior { get; }
         IRange Intersect(IRange range);
         bool IsEntireColumns { get; }
@@ -341,6 +393,7 @@ namespace SpreadsheetGear
 
     public interface ICharacters
     {
+        int Count { get; }
         IFont Font { get; }
         string Text { get; set; }
     }
@@ -394,6 +447,9 @@ namespace SpreadsheetGear
         int Count { get; }
         IFormatCondition this[int index] { get; }
         IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1, string formula2);
+        IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1);
+        IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator);
+        IFormatCondition Add(FormatConditionType type);
         IFormatCondition AddAboveAverage();
         IFormatCondition AddColorScale(int colorScaleType);
         IFormatCondition AddDatabar();

@@ -124,6 +124,10 @@ namespace SpreadsheetGear
             Set.Changed();
         }
 
+        /// <summary>Inserts with the shift Excel picks for the range's shape: down for a range at least as wide as it is tall.</summary>
+        public void Insert() => Insert(RowCount <= ColumnCount ? InsertShiftDirection.Down : InsertShiftDirection.Right);
+        public void Delete() => Delete(RowCount <= ColumnCount ? DeleteShiftDirection.Up : DeleteShiftDirection.Left);
+
         public void Insert(InsertShiftDirection shiftDirection)
         {
             if (shiftDirection == InsertShiftDirection.Down)

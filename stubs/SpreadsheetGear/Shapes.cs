@@ -9,6 +9,7 @@ namespace SpreadsheetGear.Shapes
         IShape this[int index] { get; }
         IShape this[string name] { get; }
         IShape AddPicture(byte[] picture, double left, double top, double width, double height);
+        IShape AddChart(double left, double top, double width, double height);
     }
 
     public interface IShape
@@ -31,6 +32,7 @@ namespace SpreadsheetGear.Shapes
         bool Visible { get; set; }
         double Width { get; set; }
         ITextFrame TextFrame { get; }
+        bool PrintObject { get; set; }
     }
 
     public interface ITextFrame

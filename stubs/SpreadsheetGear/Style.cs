@@ -90,6 +90,7 @@ namespace SpreadsheetGear
         internal Characters(IFont font, string text) { Font = font; Text = text; }
         public IFont Font { get; }
         public string Text { get; set; }
+        public int Count => Text?.Length ?? 0;
     }
 
     internal class Validation : IValidation
@@ -159,6 +160,9 @@ namespace SpreadsheetGear
         public int Count => 0;
         public IFormatCondition this[int index] => throw new System.ArgumentOutOfRangeException(nameof(index));
         public IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1, string formula2) => Refuse();
+        public IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1) => Refuse();
+        public IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator) => Refuse();
+        public IFormatCondition Add(FormatConditionType type) => Refuse();
         public IFormatCondition AddAboveAverage() => Refuse();
         public IFormatCondition AddColorScale(int colorScaleType) => Refuse();
         public IFormatCondition AddDatabar() => Refuse();

@@ -140,6 +140,8 @@ namespace SpreadsheetGear
         public void SaveToStream(Stream stream, FileFormat format) => FileIO.Write(this, stream, format);
 
         public bool DisplayWorkbookTabs { get; set; } = true;
+        public bool DisplayHorizontalScrollBar { get; set; } = true;
+        public bool DisplayVerticalScrollBar { get; set; } = true;
 
         int IColors.Count => _palette.Length;
         Color IColors.this[int index] { get => _palette[index]; set => _palette[index] = value; }
@@ -214,7 +216,7 @@ namespace SpreadsheetGear
             _book.SheetItems.Items.Count == 0 ? null : Formula.Evaluate(_book.SheetItems.Items[0], RefersTo.TrimStart('='), 0, 0) as IRange;
     }
 
-    internal class Worksheet : IWorksheet, ITab, IWorksheetWindowInfo, IPanes, IPane, IPageSetup, Advanced.Cells.IValues, Shapes.IShapes
+    internal class Worksheet : IWorksheet, ITab, IWorksheetWindowInfo, IPanes, IPane, IPageSetup, Advanced.Cells.IValues, Shapes.IShapes, IHPageBreaks, IVPageBreaks, IOutline
     {
         internal readonly Workbook Book;
         internal readonly Dictionary<long, Cell> Cells_ = new Dictionary<long, Cell>();
@@ -246,10 +248,13 @@ namespace SpreadsheetGear
         public void Select() => Book.Active = this;
         public void Delete() => Book.SheetItems.Items.Remove(this);
 
-        /// <summary>Copies the sheet's cells and settings into a new sheet placed after the given one.</summary>
-        public ISheet CopyAfter(ISheet sheet)
+        public ISheet CopyAfter(ISheet sheet) => CopyTo(sheet.Index + 1);
+        public ISheet CopyBefore(ISheet sheet) => CopyTo(sheet.Index);
+
+        /// <summary>Copies the sheet's cells and settings into a new sheet placed at the given index.</summary>
+        private Worksheet CopyTo(int index)
         {
-            var copy = Book.AddSheet(Name + " (2)", sheet.Index + 1);
+            var copy = Book.AddSheet(Name + " (2)", index);
             foreach (var c in Cells_.Values)
                 copy.Cells_[Key(c.Row, c.Column)] = new Cell { Row = c.Row, Column = c.Column, Value = c.Value, Formula = c.Formula, Style = c.Style?.Clone() };
             foreach (var w in ColumnWidths) copy.ColumnWidths[w.Key] = w.Value;
@@ -266,6 +271,27 @@ namespace SpreadsheetGear
         public IPageSetup PageSetup => this;
         public IHyperlinks Hyperlinks => Cells.Hyperlinks;
         public INames Names => Book.NameItems;
+        public IWorkbookSet WorkbookSet => Book.Set;
+
+        // Protection: the password is kept and must match to unprotect.
+        private string _password;
+        public bool ProtectContents { get; private set; }
+        public void Protect(string password) { ProtectContents = true; _password = password ?? ""; }
+        public void Unprotect(string password)
+        {
+            if (ProtectContents && _password != "" && password != _password) throw new InvalidOperationException("The password is not correct.");
+            ProtectContents = false;
+        }
+
+        // This engine keeps no manual page breaks and no outline groups.
+        public IHPageBreaks HPageBreaks => this;
+        public IVPageBreaks VPageBreaks => this;
+        int IHPageBreaks.Count => 0;
+        int IVPageBreaks.Count => 0;
+        IHPageBreak IHPageBreaks.this[int index] => throw new ArgumentOutOfRangeException(nameof(index));
+        IVPageBreak IVPageBreaks.this[int index] => throw new ArgumentOutOfRangeException(nameof(index));
+        public IOutline Outline => this;
+        void IOutline.ShowLevels(int rowLevels, int columnLevels) { }
 
         public IRange UsedRange
         {
@@ -290,6 +316,22 @@ namespace SpreadsheetGear
         public int Zoom { get; set; } = 100;
         public bool DisplayGridlines { get; set; } = true;
         int IPanes.Count => 1;
+
+        /// <summary>Distance in points from the sheet's top to the given (fractional) row.</summary>
+        public double RowToPoints(double row)
+        {
+            int r = (int)Math.Floor(row);
+            double top = r > 0 ? new Range(this, 0, 0, r - 1, 0).Height : 0;
+            return top + (row - r) * new Range(this, r, 0, r, 0).Height;
+        }
+
+        /// <summary>Distance in points from the sheet's left to the given (fractional) column.</summary>
+        public double ColumnToPoints(double column)
+        {
+            int c = (int)Math.Floor(column);
+            double left = c > 0 ? new Range(this, 0, 0, 0, c - 1).Width : 0;
+            return left + (column - c) * new Range(this, 0, c, 0, c).Width;
+        }
         IPane IPanes.this[int index] => this;
         public int ScrollColumn { get; set; }
         public int ScrollRow { get; set; }
@@ -302,6 +344,17 @@ namespace SpreadsheetGear
         public PageOrientation Orientation { get; set; } = PageOrientation.Portrait;
         public PaperSize PaperSize { get; set; } = PaperSize.A4;
         public string PrintArea { get; set; } = "";
+        public string LeftHeader { get; set; } = "";
+        public string CenterHeader { get; set; } = "";
+        public string RightHeader { get; set; } = "";
+        public string LeftFooter { get; set; } = "";
+        public string CenterFooter { get; set; } = "";
+        public string RightFooter { get; set; } = "";
+        public bool FitToPages { get; set; }
+        public int FitToPagesWide { get; set; } = 1;
+        public int FitToPagesTall { get; set; } = 1;
+        int IPageSetup.Zoom { get; set; } = 100;
+        public Order Order { get; set; } = Order.DownThenOver;
 
         // Direct cell access by zero-based row and column.
         public void Clear(int row, int column) => Cells_.Remove(Key(row, column));
@@ -317,6 +370,8 @@ namespace SpreadsheetGear
         Shapes.IShape Shapes.IShapes.this[string name] => null;
         IEnumerator IEnumerable.GetEnumerator() => Enumerable.Empty<Shapes.IShape>().GetEnumerator();
         Shapes.IShape Shapes.IShapes.AddPicture(byte[] picture, double left, double top, double width, double height) =>
+            throw new NotSupportedException("This stand-in keeps no shapes.");
+        Shapes.IShape Shapes.IShapes.AddChart(double left, double top, double width, double height) =>
             throw new NotSupportedException("This stand-in keeps no shapes.");
     }
 

@@ -409,7 +409,7 @@ namespace SolreNix.WebForm
             var book = this.OpenWorkbooks[tabID];
             var webbook = book.Book;
 
-            TalmeVio.Model.Range activeCell = webbook.Workbook.ActiveWorksheet.Cells[y, x];
+            TalmeVio.Model.Range activeCell = webbook.ActiveWorksheet.Cells[y, x];
             TalmeVio.Controller.FormulaController controller = book.Controller.FormulaController;
             TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes type;
             int index;
@@ -423,7 +423,7 @@ namespace SolreNix.WebForm
             Response.Write("{");
             WriteJson("connection", index);
             Response.Write(",");
-            WriteJson("hierarchy", this.DataEngine.FixHierarchyName(webbook.Workbook.Connections[index], hierName));
+            WriteJson("hierarchy", this.DataEngine.FixHierarchyName(webbook.Connections[index], hierName));
             Response.Write(",");
             WriteJson("drillable", drillable);
             Response.Write("}");

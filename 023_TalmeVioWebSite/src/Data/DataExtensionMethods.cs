@@ -18,10 +18,10 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Security;
 using TabularDefinition = TalmeVio.Data.TabularDefinition;
 using ConnectionType = TalmeVio.Data.ConnectionType;
-using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Site.Data
 {
+    using Path = System.IO.Path;
     /// <summary>
     /// Converts connections and tabular columns to and from separator-delimited strings, and builds
     /// the per-session data engine with its pivot cache folders.
@@ -39,12 +39,12 @@ namespace TalmeVio.Web.Site.Data
         /// Field order is id, type, server, database, cube, password flag, session id, container
         /// guid; it must match Serialise.
         /// </summary>
-        public static Connection Deserialise(string Properties, IReportContainer Context, List<UserPassword> Passwords)
+        public static Connection Deserialise(this string Properties, IReportContainer Context, List<UserPassword> Passwords)
         {
             return Deserialise(Properties, Context, Passwords, Seperator);
         }
 
-        public static Connection Deserialise(string Properties, IReportContainer Context, List<UserPassword> Passwords, char sep)
+        public static Connection Deserialise(this string Properties, IReportContainer Context, List<UserPassword> Passwords, char sep)
         {
             // A leading '#' marks an encrypted payload, but it is only decrypted while the
             // encryption setting is on; with it off the '#' stays in the text and the first field

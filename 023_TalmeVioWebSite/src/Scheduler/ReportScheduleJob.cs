@@ -58,10 +58,10 @@ using LogLevel = TalmeVio.Controller.Scheduling.LogLevel;
 using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
 using AuthenticationTypes = TalmeVio.Data.AuthenticationTypes;
 using ConnectionType = TalmeVio.Data.ConnectionType;
-using Enum = System.Enum;
 
 namespace TalmeVio.Web.Site.Scheduler
 {
+    using Enum = System.Enum;
     /// <summary>
     /// Quartz saves this job's JobDataMap after each run and never runs two instances of the same
     /// job detail at once, so one schedule cannot overlap with itself.

@@ -8,7 +8,6 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.ViewModel;
 using TalmeVio.ViewModel.Interfaces;
 using Newtonsoft.Json;
-using VueController = TalmeVio.ViewModel.VueControllers.VueController;
 
 namespace TalmeVio.Web.Site.ViewModel
 {

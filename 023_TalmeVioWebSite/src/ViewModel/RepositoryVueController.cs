@@ -97,7 +97,7 @@ namespace TalmeVio.Web.Site.ViewModel
         protected override async Task<string> DeleteScheduledSendTo(Dictionary<string, string> parms)
         {
             var rep = new Web.Repository.Repository();
-            var ok = rep.DeleteSendToSchedule(Guid.Parse(parms["id"]));
+            rep.DeleteSendToSchedule(Guid.Parse(parms["id"]));
             return "{}";
         }
         protected override async Task<string> GetSendToHistoryDetails(Dictionary<string, string> parms)

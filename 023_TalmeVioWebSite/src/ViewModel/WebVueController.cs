@@ -40,10 +40,10 @@ using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
 using ParameterCollection = TalmeVio.Model.ParameterCollection;
 using MailAddress = System.Net.Mail.MailAddress;
 using RepositoryUser = TalmeVio.Model.Scheduling.RepositoryUser;
-using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Site.ViewModel
 {
+    using Path = System.IO.Path;
     public class WebVueController : TalmeVio.ViewModel.VueControllers.VueController
     {
         readonly DisposableObjectDictionary<MvcWorkbook> OpenWorkbooks;

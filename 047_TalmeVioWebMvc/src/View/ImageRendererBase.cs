@@ -31,7 +31,7 @@ namespace TalmeVio.Web.Mvc.View
 					IRange cell = sheet.Cells[0, i];
 					float width = ws.ColumnWidth(cell);
 					WidthTotal += width;
-					ObjLeft += cell.Width - width;
+					ObjLeft += (float)(cell.Width - width);
 					i++;
 				}
 
@@ -42,7 +42,7 @@ namespace TalmeVio.Web.Mvc.View
 					IRange cell = sheet.Cells[j, 0];
 					float height = ws.RowHeight(cell);
 					HeightTotal += height;
-					ObjTop += cell.Height - height;
+					ObjTop += (float)(cell.Height - height);
 					j++;
 				}
 

@@ -152,7 +152,7 @@ namespace TalmeVio.Web.Mvc.View
                 // The hash covers the cell values only, seeded with 17 and combined with 31.
                 // Formatting changes do not count as a change, and distinct values that collide on
                 // the hash would not trigger a refresh.
-                var hc = target.Select(c => c.Value).GetHashCode(17, 31);
+                var hc = HashCodeExtensions.GetHashCode(target.Select(c => c.Value), 17, 31);
 
                 // A range seen for the first time counts as changed. Its hash is recorded and a
                 // refresh may fire on the first check.

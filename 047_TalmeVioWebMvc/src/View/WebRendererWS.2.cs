@@ -24,10 +24,10 @@ using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
 using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
 using Map = TalmeVio.Web.Mvc.Model.Map;
 using ConnectionType = TalmeVio.Data.ConnectionType;
-using Path = System.IO.Path;
 
 namespace TalmeVio.Web.Mvc.View
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.

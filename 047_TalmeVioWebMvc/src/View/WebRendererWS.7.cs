@@ -209,7 +209,7 @@ public partial class WebRendererWS : IRendererWS
 		{
 			using (_logger.InformationTimer("RefreshQueryTable {name}", qt.Name).WithCallerName())
 			{
-				qt.SerializeToWorksheet(worksheet, runSql: true, ws);
+				qt.SerializeToWorksheet(worksheet, Requery: true, ws);
 				QueryTableRendered(qt, worksheet);
 				return true;
 			}

@@ -698,6 +698,31 @@ namespace TalmeVio.Web.Mvc.View {
                     CheckForChange(v);
                 }
             }
+
+            /// <summary>
+            /// A range variable's value is compared with the one the book holds for it in the store of its type;
+            /// a new or changed value is stored and, when refresh on driving-cell change is on, the update fires.
+            /// Other variables cannot change between renders and are ignored. T is the value's (element) type.
+            /// </summary>
+            private void CheckForChange<T, TRangeVariable>(IVariable v, System.Collections.IDictionary store) where TRangeVariable : IVariable {
+                if (!(v is TRangeVariable)) {
+                    return;
+                }
+                object value = v.BoxedValue is System.Enum ? Convert.ToInt32(v.BoxedValue) : v.BoxedValue;
+                if (!store.Contains(v) || !SameValue(store[v], value)) {
+                    store[v] = value;
+                    if (RefreshOnDrivingCellChange) {
+                        _onUpdate();
+                    }
+                }
+            }
+
+            private static bool SameValue(object a, object b) {
+                if (a is Array x && b is Array y) {
+                    return x.Rank == y.Rank && x.Length == y.Length && x.Cast<object>().SequenceEqual(y.Cast<object>());
+                }
+                return Equals(a, b);
+            }
         }
         #endregion
         #endregion

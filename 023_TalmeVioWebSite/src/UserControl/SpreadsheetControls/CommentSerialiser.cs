@@ -118,7 +118,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             HtmlGenericControl divText = new HtmlGenericControl( "div" );
             divText.Attributes["class"] = "xl3-comment-commenttext";
-            divText.InnerHtml = Site.UserControl.SpreadsheetControls.Comment.FormatComment(this.Comment, false);
+            divText.InnerHtml = TalmeVio.Web.Site.UserControl.SpreadsheetControls.Comment.FormatComment(this.Comment, false);
             divBody.Controls.Add(divText);
 
             if (!HideCommentSlice && ShowTuple)

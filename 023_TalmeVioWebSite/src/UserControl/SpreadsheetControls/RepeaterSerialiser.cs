@@ -5,6 +5,7 @@ using System.Web.UI.HtmlControls;
 using TalmeVio.Model;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View;
+using CssWriter = TalmeVio.View.CssWriter;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {

@@ -168,7 +168,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 					PointF dummy = new PointF();
 					// Viewports inside the container are included, and their own nested viewports
 					// are added recursively; only the top level honours RenderAllObjects.
-					if (WebViewport.Contains(containerRect, viewport, RenderAllObjects, ref dummy))
+					if (WebViewport.Contains(containerRect, viewport, RenderAllObjects, out dummy))
 					{
 						IRange range = rng.Worksheet.EvaluateRange(viewport.Range.GetAddress(true, true, true));
 						Ranges.Add(range);

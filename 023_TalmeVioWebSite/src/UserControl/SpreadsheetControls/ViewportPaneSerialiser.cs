@@ -368,7 +368,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                             m_Div.Controls.Add(rowDecoration);
                         }
 
-                        viewportDiv = new HtmlGenericControl("div");
+                        viewportDiv = new SuppressibleDiv();
                         viewportDiv.Style["position"] = "absolute";
                         viewportDiv.Style["left"] = GroupingOffset.X.ToString(CultureInfo.InvariantCulture) + "px";
                         viewportDiv.Style["top"] = GroupingOffset.Y.ToString(CultureInfo.InvariantCulture) + "px";

@@ -15,11 +15,11 @@ using TalmeVio.View.Charting;
 using TalmeVio.View.SmallMultipleCharts;
 using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc.Model;
-using Path = System.IO.Path;
 
 
 namespace TalmeVio.Web.Mvc.View.SmallMultipleCharts
 {
+    using Path = System.IO.Path;
     public class ImageRenderer
     {
         private readonly DataEngine DataEngine;

@@ -55,9 +55,13 @@ using EmailAddress = TalmeVio.Model.Scheduling.EmailAddress;
 using Group = Microsoft.Graph.Group;
 using User = Microsoft.Graph.User;
 using LogLevel = TalmeVio.Controller.Scheduling.LogLevel;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using AuthenticationTypes = TalmeVio.Data.AuthenticationTypes;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Site.Scheduler
 {
+    using Enum = System.Enum;
     /// <summary>
     /// Quartz saves this job's JobDataMap after each run and never runs two instances of the same
     /// job detail at once, so one schedule cannot overlap with itself.

@@ -21,9 +21,13 @@ using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 
 using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
+using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
+using Map = TalmeVio.Web.Mvc.Model.Map;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Mvc.View
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.
@@ -617,7 +621,7 @@ namespace TalmeVio.Web.Mvc.View
 				var dacCheck = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker>();
 				var accessSettingsFound = dacCheck.TryGetWebAuthenticationSettings(
 					conn,
-					ref authenticationType, ref resource, ref scope, ref additionalScopes, ref redirectUri);
+					out authenticationType, out resource, out scope, out additionalScopes, out redirectUri);
 
 				if (accessSettingsFound)
 				{

@@ -19,6 +19,7 @@ using TalmeVio.Web.Mvc.Model;
 
 namespace TalmeVio.Web.Mvc.View.SmallMultipleCharts
 {
+    using Path = System.IO.Path;
     public class ImageRenderer
     {
         private readonly DataEngine DataEngine;

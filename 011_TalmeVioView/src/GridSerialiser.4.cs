@@ -132,7 +132,7 @@ namespace TalmeVio.View
 				// formatting runs are dropped.
 				if (!grid.ShowCommentsAsText)
 				{
-					foreach (CubeComments.CubeCommentFormat format in comment.Formats)
+					foreach (TalmeVio.Model.CubeComments.CubeCommentFormat format in comment.Formats)
 					{
 						// The comment text starts with a blank first line, so all formatting info lies one character off
 						ICharacters chars = range.Comment.GetCharacters(format.Start + 1, format.Length);
@@ -319,17 +319,17 @@ namespace TalmeVio.View
 
 			if (m_ApplyGridFormat)
 			{
-				GridFormatType fmttype = GridFormatType.Labels;
+				GridFormatType fmttype = GridFormatType.DimensionLabel;
 
 				// Top areas will always be either a column member or a grid title
 				// Either way we make it look like a column member cell
 				if (oAxis == Axes.Columns)
 				{
-					fmttype = GridFormatType.LabelColumn;
+					fmttype = GridFormatType.ColumnDimensionLabel;
 				}
 				else if (oAxis == Axes.Rows)
 				{
-					fmttype = GridFormatType.LabelRow;
+					fmttype = GridFormatType.RowDimensionLabel;
 				}
 
 				// A null dim marks a heading-only label such as "[Columns]", which is given the
@@ -377,7 +377,7 @@ namespace TalmeVio.View
 						cell = sheet.Cells[yOffset, xOffset];
 						cell.Formula = @"'" + grid.Report.Axes[Axes.Filters].GetMemberString(dataEngine, grid.Report.Connection, grid.ExpandSetsOnHeaders, null);
 
-						CellFormat.Apply(book.GridFormats.GetCellFormat(GridFormatType.NamedSetValue), cell);
+						CellFormat.Apply(book.GridFormats.GetCellFormat(GridFormatType.FilterMember), cell);
 					}
 				}
 			}
@@ -418,7 +418,7 @@ namespace TalmeVio.View
 
 						List<GridFormatType> fmts = new List<GridFormatType>
 						{
-							GridFormatType.NamedSetValue
+							GridFormatType.FilterMember
 						};
 						// The leading apostrophe keeps the member text from being read as a
 						// formula or number.
@@ -430,7 +430,7 @@ namespace TalmeVio.View
 							// filters, including hidden ones, not by the visible count j.
 							if (FilterWritable != null && FilterWritable[i])
 							{
-								fmts.Add(GridFormatType.WritebackTestValue);
+								fmts.Add(GridFormatType.WriteableFilterMember);
 							}
 						}
 
@@ -651,7 +651,7 @@ namespace TalmeVio.View
 					// depending on style we order this slightly differently
 					switch (grid.MemberPropertyDisplayStyle)
 					{
-						case Grid.MemberPropertyDisplayStyles.dimBeforeMP:
+						case Grid.MemberPropertyDisplayStyles.Member_Property:
 						{
 							// label
 							CheckAndDrawDimensionLabel(cell, "'" + strLabel);
@@ -666,7 +666,7 @@ namespace TalmeVio.View
 							break;
 						}
 
-						case Grid.MemberPropertyDisplayStyles.mpBeforeDim:
+						case Grid.MemberPropertyDisplayStyles.Property_Member:
 						{
 							// properties
 							foreach (string name in names)
@@ -682,7 +682,7 @@ namespace TalmeVio.View
 							break;
 						}
 
-						case Grid.MemberPropertyDisplayStyles.mpNoDim:
+						case Grid.MemberPropertyDisplayStyles.Property:
 						{
 							// properties
 							foreach (string name in names)
@@ -695,7 +695,7 @@ namespace TalmeVio.View
 						}
 
 
-						case Grid.MemberPropertyDisplayStyles.dimNoMp:
+						case Grid.MemberPropertyDisplayStyles.Member:
 						{
 							// label
 							CheckAndDrawDimensionLabel(cell, "'" + strLabel);

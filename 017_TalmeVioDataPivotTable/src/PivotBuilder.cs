@@ -50,8 +50,8 @@ namespace TalmeVio.Data.PivotTable
         /// </summary>
         static bool HasSortField(CalculationTypes calcType)
         {
-            return calcType == CalculationTypes.WeekdayName || calcType == CalculationTypes.QuarterAndYearName ||
-                calcType == CalculationTypes.MonthAndYearName || calcType == CalculationTypes.MonthName || calcType == CalculationTypes.QuarterName;
+            return calcType == CalculationTypes.WeekdayName || calcType == CalculationTypes.QuarterName ||
+                calcType == CalculationTypes.MonthName || calcType == CalculationTypes.QuarterAndYearName || calcType == CalculationTypes.MonthAndYearName;
         }
 
         /// <summary>
@@ -63,20 +63,20 @@ namespace TalmeVio.Data.PivotTable
         {
             switch (calcType)
             {
-                case CalculationTypes.FullYear:
-                case CalculationTypes.FullYearNumber:
+                case CalculationTypes.DateNumber:
+                case CalculationTypes.QuarterAndYearNumber:
                 case CalculationTypes.MonthAndYearNumber:
                 case CalculationTypes.QuarterNumber:
                 case CalculationTypes.MonthNumber:
-                case CalculationTypes.QuarterAndYearNumber:
+                case CalculationTypes.WeekdayNumber:
                 case CalculationTypes.DayNumber:
                 case CalculationTypes.Year:
                         return typeof(Int32);
                 case CalculationTypes.DateName:
-                case CalculationTypes.QuarterAndYearName:
-                case CalculationTypes.MonthAndYearName:
                 case CalculationTypes.QuarterName:
                 case CalculationTypes.MonthName:
+                case CalculationTypes.MonthAndYearName:
+                case CalculationTypes.QuarterAndYearName:
                 case CalculationTypes.WeekdayName:
                         return typeof(string);
                 default:

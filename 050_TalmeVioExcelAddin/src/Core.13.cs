@@ -35,6 +35,7 @@ using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using ValueTuple = TalmeVio.Data.ValueTuple;
 using WritebackController = TalmeVio.Excel.Controller.WritebackController;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -46,7 +47,7 @@ namespace TalmeVio.Excel.Addin
         {
 
             #region Grid Actions
-            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows) {
+            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows = false) {
                 Range ActiveCell = WorkbookSet.ActiveCell;
                 if (ActiveCell == null)
                 {
@@ -554,7 +555,7 @@ namespace TalmeVio.Excel.Addin
                 bool refreshNumbersOnly = true;
                 // Only Microsoft connections get the spread dialog and writeback; other connection
                 // types skip straight to the refresh below.
-                if (grid.Report.Connection.Type == ConnectionType.Microsoft)
+                if (grid.Report.Connection.Type == ConnectionType.AnalysisServices)
                 {
                     SpreadInstruction spread = null;
 

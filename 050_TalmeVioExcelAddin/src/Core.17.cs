@@ -15,6 +15,7 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.Xml.Serialization;
 using TalmeVio.Excel.UserInterface.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
+using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -282,8 +283,8 @@ namespace TalmeVio.Excel.Addin
     {
       switch (def)
       {
-        case TalmeVio.Model.BusinessChart.ChartDefs.Vertical_WaterfallChart:
-        case TalmeVio.Model.BusinessChart.ChartDefs.Horizontal_WaterfallChart:
+        case TalmeVio.Model.BusinessChart.ChartDefs.Waterfall:
+        case TalmeVio.Model.BusinessChart.ChartDefs.WaterfallCategoryComparison:
           type = TalmeVio.Model.Charting.SeriesChartType.RangeColumn;
           break;
       }

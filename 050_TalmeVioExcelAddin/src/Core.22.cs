@@ -14,6 +14,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Security;
 using TalmeVio.Xml.Serialization;
+using Access = TalmeVio.Data.Access;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -137,7 +138,7 @@ namespace TalmeVio.Excel.Addin
 			if (conn is Connection con)
 			{
 				var supported = WorkbookSet.DataEngine.GetUsableQueryTypes(con);
-				if (supported.HasFlag(Access.QueryTypes.SimpleTable))
+				if (supported.HasFlag(Access.QueryTypes.Relational))
 				{
 					acceptable = (t) => t == typeof(TalmeVio.Data.TabularDefinition.TabularReport);
 				}
@@ -149,7 +150,7 @@ namespace TalmeVio.Excel.Addin
 			// if we're inserting a slicer for a relational connection in the hierarchy view, don't prompt to create a table query - just add it.
 			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.ODBC)
 			{
-				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Connection;
+				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Cube;
 				slicer.OutputRange = WorkbookSet.ActiveCell;
 			}
 			else
@@ -205,7 +206,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				return;
 			}
-			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.SimpleTable);
+			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.Relational);
 			if (conn == null)
 			{
 				return;

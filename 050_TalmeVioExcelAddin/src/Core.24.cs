@@ -23,6 +23,10 @@ namespace TalmeVio.Excel.Addin
 	using Worksheet = TalmeVio.Excel.Model.Worksheet;
 	using Range = TalmeVio.Excel.Model.Range;
 	using Viewport = TalmeVio.Excel.Model.Viewport;
+	using Map = TalmeVio.Model.Map;
+	using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
+	using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
+	using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
     public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnectionCallbacks
     {
@@ -342,7 +346,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			var cell = WorkbookSet.ActiveCell;
 
-			TryDrillMember(cell, levelUniqueName: levelUniqueName);
+			TryDrillMember(cell, skipToLevel: levelUniqueName);
 		}
 
 		internal void ManageFlexReporting()
@@ -593,14 +597,14 @@ namespace TalmeVio.Excel.Addin
 					}
 
 					// Add a slicer;
-					var newSlicer = new DimensionSlicer(report, DimensionSlicer.DimensionSlicerType.HierarchyMemberChildren);
+					var newSlicer = new DimensionSlicer(report, DimensionSlicer.DimensionSlicerType.ComboTree);
 					slicers.Add(newSlicer);
 
 					newSlicer.RunQueryForChildren = true;
 					newSlicer.OutputRange = r;
-					newSlicer.OutputType = MemberSelectedOutputTypes.SelectedMembers;
-					newSlicer.InitialSelection = DimensionSlicer.InitialSelectionType.OriginalSelection;
-					newSlicer.ApplyInitialSelection = DimensionSlicer.InitialSelectionMode.OnlyOnInitialization;
+					newSlicer.OutputType = MemberSelectedOutputTypes.UniqueName;
+					newSlicer.InitialSelection = DimensionSlicer.InitialSelectionType.CurrentSelection;
+					newSlicer.ApplyInitialSelection = DimensionSlicer.InitialSelectionMode.Startup;
 
 					// The format ";;;" hides the cell's value, so only the slicer control is
 					// visible over it.

@@ -13,6 +13,8 @@ using TalmeVio.Model;
 using TalmeVio.ViewModel.Forms;
 using Range = TalmeVio.Excel.Model.Range;
 using Workbook = TalmeVio.Excel.Model.Workbook;
+using Tuple = System.Tuple;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -149,11 +151,11 @@ namespace TalmeVio.Excel.Addin
 			// permission. Any other axis is always designable.
 			if (a == Axes.Rows)
 			{
-				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutRows);
+				return g.Permissions.IsPermissionAllowed(GridPermissions.RowMembers);
 			}
 			if (a == Axes.Columns)
 			{
-				return g.Permissions.IsPermissionAllowed(GridPermissions.CanLayoutColumns);
+				return g.Permissions.IsPermissionAllowed(GridPermissions.ColumnMembers);
 			}
 			return true;
 		}
@@ -191,7 +193,7 @@ namespace TalmeVio.Excel.Addin
 				frm.Owner = (Control.FromHandle(GetOwner(owner)) as System.Windows.Forms.Form);
 			}
 
-			public IntPtr GetOwner(IntPtr? owner)
+			public IntPtr GetOwner(IntPtr? owner = null)
 			{
 				if (owner.HasValue)
 				{

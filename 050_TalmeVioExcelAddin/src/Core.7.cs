@@ -18,11 +18,15 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View.Formulae;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
+using TalmeVio.Excel.Model.Extensions;
 using Connection = TalmeVio.Data.Connection;
 using DatabaseCapabilities = TalmeVio.Model.DatabaseCapabilities;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 namespace TalmeVio.Excel.Addin
 {
     public partial class Core
@@ -115,7 +119,7 @@ namespace TalmeVio.Excel.Addin
             // just ignore the exception
             try
             {
-                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, ref Method, ref connID, ref Hier, ref Members, ref Row, ref Col);
+                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, out Method, out connID, out Hier, out Members, out Row, out Col);
             }
             catch
             {
@@ -149,7 +153,7 @@ namespace TalmeVio.Excel.Addin
                 if (hier != null)
                 {
                     var serialiser = new MemberLookupSerialiser(WorkbookSet.DataEngine, conn);
-                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.MemberLookup);
+                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
 
                     using (new ExcelHideUpdate(this.WorkbookSet.Application))
                     {
@@ -450,7 +454,7 @@ namespace TalmeVio.Excel.Addin
                 Grid oGrid = new Grid();
 
                 Report oReport;
-                if (buildDefaultView && oConn.Type == ConnectionType.ADOMD && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
+                if (buildDefaultView && oConn.Type == ConnectionType.AdomdNet && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
                 {
                     oReport = WorkbookSet.DataEngine.BuildReport(oConn, oConn.Cube.Value, false);
                 }

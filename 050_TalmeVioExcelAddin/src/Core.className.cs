@@ -19,6 +19,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.Utility;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using ActiveDirectoryAuthentication = TalmeVio.Excel.Controller.ActiveDirectoryAuthentication;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -529,7 +530,7 @@ namespace TalmeVio.Excel.Addin
                 case "NE_R":
                     return grid.Report.Axes[Axes.Rows].NonEmpty;
                 case "COMPACT":
-                    return grid.Layout == MultidimensionalLayouts.COMPACTA;
+                    return grid.Layout == MultidimensionalLayouts.Compact;
             }
             return false;
         }

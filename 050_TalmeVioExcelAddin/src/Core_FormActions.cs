@@ -27,6 +27,10 @@ namespace TalmeVio.Excel.Addin
 	using Workbook = TalmeVio.Excel.Model.Workbook;
 	using Window = Microsoft.Office.Interop.Excel.Window;
 	using Tuple = TalmeVio.Data.ReportDefinition.Tuple;
+	using DimensionSlicerController = TalmeVio.Excel.Controller.DimensionSlicerController;
+	using TupleArrayViewModel = TalmeVio.ViewModel.ReportDefinition.TupleArrayViewModel;
+	using CubeCommentMember = TalmeVio.Model.CubeComments.CubeCommentMember;
+	using CubeCommentMemberCollection = TalmeVio.Model.CubeComments.CubeCommentMemberCollection;
 
 	// This has all the forms that open from the Excel addin.
 	public partial class Core
@@ -398,7 +402,7 @@ namespace TalmeVio.Excel.Addin
 			var samlResponse = "";
 			Action<IWebAuthentication> action = f =>
 			{
-				f.AuthType = TalmeVio.Model.WebAuthenticationTypes.SamlWithForm;
+				f.AuthType = TalmeVio.Model.WebAuthenticationTypes.FormsSaml2;
 				f.TalmeVioServer = "http://localhost/solrenix";
 			};
 
@@ -631,14 +635,14 @@ namespace TalmeVio.Excel.Addin
 					var loc = rng.Location;
 					var grid = rng.Worksheet.Grids.Where(g => g.Intersects(loc)).FirstOrDefault();
 					MemberInfo mi = default(MemberInfo);
-					if (grid != null && grid.GetMemberInfo(loc, ref mi) && mi.MemberType == MemberInfo.MemberTypes.Member)
+					if (grid != null && grid.GetMemberInfo(loc, out mi) && mi.MemberType == MemberInfo.MemberTypes.Member)
 					{
 						mem = mi.UniqueName;
 					}
 					else
 					{
 						var memstmp = "";
-						if (bk.QueryClient.TryGetFormulaMember(rng.Worksheet.Name, loc, rng.Value, ref memstmp))
+						if (bk.QueryClient.TryGetFormulaMember(rng.Worksheet.Name, loc, rng.Value, out memstmp))
 						{
 							mem = memstmp;
 						}

@@ -167,7 +167,7 @@ namespace TalmeVio.View.Tabular
         {
             // Non-expression columns return null, so the list of entries stays aligned with the
             // template column indexes.
-            if(column.Type != BusinessTableTemplateColumn.Types.Expression)
+            if(column.Type != BusinessTableTemplateColumn.Types.MdxExpression)
                 return null;
 
             Report rep = _tbl.Report;
@@ -308,7 +308,7 @@ namespace TalmeVio.View.Tabular
             for(int i = 0; i < _tbl.BusinessTableTemplate.Columns.Count; i++)
             {
                 var column = _tbl.BusinessTableTemplate.Columns[i];
-                if(column.Type != BusinessTableTemplateColumn.Types.Expression)
+                if(column.Type != BusinessTableTemplateColumn.Types.MdxExpression)
                     continue;
 
                 TupleSet tupleSet = new TupleSet();
@@ -430,7 +430,7 @@ namespace TalmeVio.View.Tabular
                 // calculation.
                 calcResolve = RegisterValueExpression(rep, hier, calcResolve);
 
-                calc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.PeriodsToDate);
+                calc = _de.GetMdxCalculationTemplate(con, sessionCalcSettings, MdxCalculationTemplate.Types.ChangeTimeContextFull);
                 calcTempArgs.ValueExpression = calcResolve;
                 calcTempArgs.TimeHierarchy = _tbl.BusinessTableTemplate.TimeMonthHierarchy;
                 calcTempArgs.TimeLevel = _tbl.BusinessTableTemplate.TimeMonthHierarchyYearLevel;
@@ -438,7 +438,7 @@ namespace TalmeVio.View.Tabular
             }
             else
             {
-                if(calc.Type == MdxCalculationTemplate.Types.PeriodsToDate)
+                if(calc.Type == MdxCalculationTemplate.Types.ChangeTimeContextFull)
                 {
                     calcTempArgs.TimeHierarchy = _tbl.BusinessTableTemplate.TimeMonthHierarchy;
                     calcTempArgs.TimeLevel     = _tbl.BusinessTableTemplate.TimeMonthHierarchyYearLevel;
@@ -546,7 +546,7 @@ namespace TalmeVio.View.Tabular
 
             // Pivot display or tabular layout writes rows directly. Hierarchical layout wraps the
             // rows with metadata for tree output, and any other layout is rejected.
-            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.PivotTable || Report.LayoutType == Report.LayoutTypes.Relational)
+            if(_tbl is TableOlap pvt && pvt.DisplayMode == TableOlap.DisplayModes.Compact || Report.LayoutType == Report.LayoutTypes.Relational)
             {
                 serialiserHandler = rowsetHandler;
             }

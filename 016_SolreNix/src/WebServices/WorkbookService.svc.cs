@@ -55,6 +55,10 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Logging;
 using Serilog.Context;
 using System.Web.Hosting;
+using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Tuple = System.Tuple;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using PowerBIController = TalmeVio.Web.Mvc.Controller.PowerBIController;
 
 namespace SolreNix.WebServices
 {
@@ -1597,7 +1601,7 @@ namespace SolreNix.WebServices
 			WebSheet wwwsRenderSheet = (WebSheet)m_Renderer.Book.GetFormatSheet();
 			//update number format to what was passed.
 			if (!string.IsNullOrEmpty(NumberFormat))
-				m_Renderer.Book.GridFormats.GetCellFormatRange(GridFormatType.Default).NumberFormat = NumberFormat;
+				m_Renderer.Book.GridFormats.GetCellFormatRange(GridFormatType.Data).NumberFormat = NumberFormat;
 
 			//Copy all of the formats across from that book to this one
 			// Just need to copy for cells defined in sheet, so don't need to copy for entire sheet columns/rows

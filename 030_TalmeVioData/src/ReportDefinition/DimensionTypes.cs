@@ -9,7 +9,6 @@ namespace TalmeVio.Data.ReportDefinition
         Standard = 3,
         Measures = 2,
         Date = 1,
-        Chart = 4,
-        Attribute = 5
+        Chart = 4
     }
 }

@@ -69,7 +69,7 @@ namespace TalmeVio.ViewModel.Tabular
 
 		public IEnumerable<ColumnViewModel> WhereColumns => ColumnSets[ColumnPositions.Where];
 
-		public bool CanAggregate => Model.DatabaseCapabilities.Enabled(DataEngine, Connection, Model.DatabaseCapabilities.Capabilities.ColumnAggregation);
+		public bool CanAggregate => Model.DatabaseCapabilities.Enabled(DataEngine, Connection, Model.DatabaseCapabilities.Capabilities.AggregateTableColumns);
 
 		private void UpdateColumns()
 		{
@@ -516,6 +516,27 @@ namespace TalmeVio.ViewModel.Tabular
 			}
 		}
 
+		/// <summary>
+		/// Loads the favourite of that name (one of the names GetFavourites lists) into the edited
+		/// table's query and rebuilds it; an unknown name changes nothing.
+		/// </summary>
+		public void LoadFavourite(string name)
+		{
+			var favourite = Favourites.FirstOrDefault(f => f.PublicationInfo.Name == name);
+			if (favourite == null)
+			{
+				return;
+			}
+
+			using (new TalmeVio.Xml.Serialization.UnknownElementReader(DetachedUnknownElementReader.ReadCustomXml))
+			{
+				TabularReport.Xml = favourite.Table.Query.Xml;
+			}
+			_ctx.Workbook.UpdateConnection(TabularReport);
+			DataEngine.RebuildReport(TabularReport);
+			UpdateColumns();
+		}
+
 		private PublishedTable CreatePublishedTableFile(Model.Table oTbl, string strName)
 		{
 			var toSave = new PublishedTable();
@@ -568,7 +589,7 @@ namespace TalmeVio.ViewModel.Tabular
 			{
 				// Any failure to read relationships falls back to offering all tables instead of
 				// stopping the designer.
-				EnabledTables = _ctx.DataEngine.GetRelatedTables(Connection, usedtables.ToArray(), Relationship.RelationshipCardinality.Many);
+				EnabledTables = _ctx.DataEngine.GetRelatedTables(Connection, usedtables.ToArray(), TalmeVio.Data.Properties.Relationship.RelationshipCardinality.Many);
 			}
 			catch
 			{

@@ -23,6 +23,8 @@ using Range = TalmeVio.Model.Range;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using DimensionSlicerList = TalmeVio.Web.Mvc.Model.DimensionSlicerList;
 using ReportDefinition = TalmeVio.Data.ReportDefinition;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
+using CellParameter = TalmeVio.Model.CellParameter;
 
 namespace TalmeVio.Web.Mvc.Controller
 {
@@ -201,7 +203,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void DimensionSlicerSelectedMembersChanged(DimensionSlicer slicer, Action<System.Action> updateSpreadsheet)
         {
-            if (slicer.DataSourceType == DataSourceTypes.TM1)
+            if (slicer.DataSourceType == DataSourceTypes.Tm1Report)
             {
                 Book.ApplyResultLinks(slicer);
             }
@@ -748,7 +750,7 @@ namespace TalmeVio.Web.Mvc.Controller
         public void SmallMultipleSetChartType(SmallMultipleChart chart, SeriesChartType sct, MarkerStyle ms, MarkerStyleEx msx, SmallMultipleChart.CustomChartTypes cct)
         {
             OnBeforeSmallMultipleChartChanged(chart);
-            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.Scatter, ChartDefs.Candlestick);
+            GetController(chart).SetChartType(cct, sct, ms, msx, AxisType.Primary, SmallMultipleChart.JavascriptChartOptions.MapPlotTypes.None, ChartDefs.None);
             OnAfterSmallMultipleChartChanged(chart);
         }
     }

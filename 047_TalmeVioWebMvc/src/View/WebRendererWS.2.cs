@@ -21,9 +21,13 @@ using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 
 using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
+using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
+using Map = TalmeVio.Web.Mvc.Model.Map;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Mvc.View
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.
@@ -499,9 +503,9 @@ namespace TalmeVio.Web.Mvc.View
 					}
 					break;
 
-				case ConnectionType.DorriliaSsm:
+				case ConnectionType.Dorrilia:
 				case ConnectionType.LordanorCloud:
-				case ConnectionType.LordanorOnPrem:
+				case ConnectionType.Lordanor:
 					if (AppSettings.EnableDorriliaEmbedding)
 					{
 						// A session value of any other type makes the cast throw. A missing value
@@ -589,7 +593,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				// TM1 caches the token by host only and with no scope, so one code serves every
 				// TM1 server on that host for the session.
-				cache[WebAuthenticationTypes.OpenIdConnect, tm1ServerAddress, null] = authCode;
+				cache[WebAuthenticationTypes.OAuth, tm1ServerAddress, null] = authCode;
 				dataEngine.RetryAllConnections();
 				return;
 			}
@@ -617,7 +621,7 @@ namespace TalmeVio.Web.Mvc.View
 				var dacCheck = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker>();
 				var accessSettingsFound = dacCheck.TryGetWebAuthenticationSettings(
 					conn,
-					ref authenticationType, ref resource, ref scope, ref additionalScopes, ref redirectUri);
+					out authenticationType, out resource, out scope, out additionalScopes, out redirectUri);
 
 				if (accessSettingsFound)
 				{
@@ -681,7 +685,7 @@ namespace TalmeVio.Web.Mvc.View
 							token = JsonConvert.SerializeObject(ad.GetOAuthToken(authenticationRequest, authCode, codeVerifier));
 #pragma warning restore S1067
 						}
-						else if (talmeVioConn.Type == ConnectionType.DorriliaSsm)
+						else if (talmeVioConn.Type == ConnectionType.Dorrilia)
 						{
 							// we clicked on a sign in button in an dorrilia connection error.
 							serverOAuthConfig = TalmeVio.ServiceProvider.Current.GetInstance<IOAuthConfiguration>("Dorrilia");

@@ -14,6 +14,7 @@ using TalmeVio.Extensions;
 using TalmeVio.Controller;
 using System.Xml;
 using Action = System.Action;
+using CellParameter = TalmeVio.Web.Mvc.Model.CellParameter;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -160,7 +161,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				FileFormats _fileFormat = FileFormat.GetFileFormat(FileName);
 				//Conver xlsx to q-sql file in case of Sql file type only when sql repo is available and configured.
-				if (_fileFormat == FileFormats.Excel
+				if (_fileFormat == FileFormats.Workbook
 					&& !FileName.StartsWith("__talmevio__")
 					&& !string.IsNullOrEmpty(Core.AppSettings.SQLRepositoryConnectionString)
 					&& !Core.AppSettings.UseMixedModeSql)
@@ -187,7 +188,7 @@ namespace TalmeVio.Web.Mvc.View
 					case FileFormats.SQLAnalyticsbook:
 						LoadedBook = LoadReport_SQLAnalysticsBook(FileName, ExtensionContext, options);
 						break;
-					case FileFormats.Folder:
+					case FileFormats.None:
 						break;
 					default:
 						LoadReport_XLS(FileName, ExtensionContext, options);

@@ -16,6 +16,7 @@ using System.Collections.ObjectModel;
 using System.Web;
 using TalmeVio.Resources;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
+using DimensionSliceBuilder = TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder;
 
 namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 {
@@ -119,14 +120,14 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 				switch (m_Slicer.SlicerType)
 				{
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboBox:
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboEx:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownList:
 						Control = CreateComboPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.DropDownTree:
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.TreeEx:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.ComboTree:
 						Control = CreateTreePicker();
 						break;
-					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.MemberButton:
+					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Buttons:
 						Control = CreateMemberButtonPicker();
 						break;
 					case TalmeVio.Model.DimensionSlicer.DimensionSlicerType.Listbox:
@@ -395,7 +396,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 		/// </summary>
 		public static bool UseRetrievedMembers(Mvc.Model.DimensionSlicer slicer)
 		{
-			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.SingleMemberList;
+			return slicer.DataSourceType == DataSourceTypes.Cube || slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.DepthColumn;
 		}
 
 		/// <summary>

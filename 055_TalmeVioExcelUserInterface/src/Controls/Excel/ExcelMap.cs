@@ -411,7 +411,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
                 // block.
                 if (layer.ActivateRangeOnSelection != null)
                 {
-                    this.OnLinkActivateRequired(this, new TalmeVio.ViewModel.Interfaces.LinkActivateRequiredEventArgs(ActiveRange: layer.ActivateRangeOnSelection));
+                    this.OnLinkActivateRequired(this, new TalmeVio.ViewModel.Interfaces.LinkActivateRequiredEventArgs(range: layer.ActivateRangeOnSelection));
                 }
             }
         }
@@ -645,7 +645,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             // style and attributes.
             switch (Map.DataSourceType)
             {
-                case TalmeVio.Model.DataSourceTypes.Manual:
+                case TalmeVio.Model.DataSourceTypes.Cube:
                     Browser.Document.InvokeScript("UpdateMapDefinition", new object[] { Map.Xml });
                     break;
                 case TalmeVio.Model.DataSourceTypes.Range:
@@ -814,7 +814,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
         {
             try
             {
-                if (Map != null && this.Map.StartupViewType == TalmeVio.Model.Map.StartupViewTypes.LastViewed)
+                if (Map != null && this.Map.StartupViewType == TalmeVio.Model.Map.StartupViewTypes.Save)
                 {
                     // Get the current state and save it, due to a possible sheet recalculation since it was last saved.
                     // otherwise this might not be up to date when it is saved and wipe out the Select Cells in the sheet.

@@ -512,7 +512,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
             switch (Map.DataSourceType)
             {
-                case DataSourceTypes.PlaceSet:
+                case DataSourceTypes.Cube:
                     ExecuteJavaScript("UpdateMapDefinition(" + (Map.Xml).EscapeString() + ")");
                     break;
 
@@ -828,7 +828,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     {
                         try
                         {
-                            layer.OutputGoToCell.Worksheet.Activate();
+                            ((TalmeVio.Excel.Model.Worksheet)layer.OutputGoToCell.Worksheet).Activate();
                             layer.OutputGoToCell.Activate();
                         }
                         catch

@@ -16,6 +16,7 @@ namespace TalmeVio
         Average,
         Current,
         Last,
-        DistinctCountExcludingNAAndZero
+        DistinctCountExcludingNAAndZero,
+        DAX
     }
 }

@@ -589,7 +589,7 @@ namespace TalmeVio.ViewModel.Tabular
 			{
 				// Any failure to read relationships falls back to offering all tables instead of
 				// stopping the designer.
-				EnabledTables = _ctx.DataEngine.GetRelatedTables(Connection, usedtables.ToArray(), TalmeVio.Data.Properties.Relationship.RelationshipCardinality.Many);
+				EnabledTables = _ctx.DataEngine.GetRelatedTables(Connection, usedtables.ToArray(), TalmeVio.Data.Properties.Relationship.RelationshipCardinality.OneToMany);
 			}
 			catch
 			{

@@ -83,7 +83,7 @@ namespace TalmeVio.View
                     // Cells missing from the cell grid are skipped, so only cells already written
                     // with the Hold flag get the format.
                     if (sheet.CellGrid.TryGetValue(pt, out cellInfo))
-                        if ((cellInfo.Flags & TalmeVio.Model.CellInfo.CellFlags.Hold) == TalmeVio.Model.CellInfo.CellFlags.Hold)
+                        if ((cellInfo.Flags & TalmeVio.Model.CellInfo.InfoFlags.IsHold) == TalmeVio.Model.CellInfo.InfoFlags.IsHold)
                             points.Add(pt);
                 }
             }

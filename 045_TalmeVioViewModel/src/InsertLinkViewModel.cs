@@ -89,7 +89,7 @@ namespace TalmeVio.ViewModel
             var useableTypes = new List<LinkType> { LinkType.BothSingleAndBatch, LinkType.Interval, LinkType.ListUpdate };
 
 			if ( EnableExecutableScripts )
-                useableTypes.Add( LinkType.RunActionsNow );
+                useableTypes.Add( LinkType.ExecuteScript );
 
             LinkTypes = EnumViewModelHelper.CreateEnumCollectionSubset(useableTypes);
 

@@ -49,7 +49,7 @@ namespace TalmeVio.ViewModel
 			// For example a business stacked bar named "PlanBar" looks up "Plan_Tooltip", while
 			// "Plan" alone would look up "Plan_Tooltip" too.
 			if (customChartType == CustomChartTypes.Business &&
-				seriestype == SeriesChartType.BarStacked &&
+				seriestype == SeriesChartType.StackedBar &&
 				trimmed.EndsWith("Bar"))
 				trimmed = trimmed.Substring(0, trimmed.Length - 3);
 			trimmed += "_Tooltip";

@@ -655,7 +655,7 @@ namespace TalmeVio.ViewModel
             {
                 _editingincellchart = new Table.InCellChartColumn();
                 _editingincellchart.Column = "*";
-                _editingincellchart.ChartType = (int)Table.InCellChartColumn.ChartTypes.Bar;
+                _editingincellchart.ChartType = (int)MicroChartTypes.Bar;
             }
 
             return _editingincellchart;

@@ -25,6 +25,9 @@ namespace TalmeVio.Model.Charting
         /// <summary>	True when any series is drawn as horizontal bars. </summary>
         public bool IsBar => Series.Any(s => IsSeriesBar(s.ChartType));
 
+        /// <summary>	True when any series is drawn as a pie or doughnut. </summary>
+        public bool IsPie => Series.Any(s => IsSeriesPie(s.ChartType));
+
         /// <summary>	True when any series is stacked. </summary>
         public bool IsStacked => Series.Any(s => s.ChartType.ToString().StartsWith("Stacked"));
 

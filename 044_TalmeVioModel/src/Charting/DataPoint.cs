@@ -42,6 +42,11 @@ namespace TalmeVio.Model.Charting
         public double LightnessAdjustment { get; set; }
 
         /// <summary>
+        /// What the point stands for in a business chart (total, forecast, delta...); flags combine.
+        /// </summary>
+        public BusinessChart.PointTypes Type { get; set; }
+
+        /// <summary>
         /// The point's coordinates (x, y and/or z in use) when the chart clusters its points.
         /// </summary>
         public double[] ClusterValues { get; set; }

@@ -23,6 +23,9 @@ namespace TalmeVio.Model.Charting
         bool HasUniqueXValues { get; }
 
         double?[] YValues { get; set; }
+
+        /// <summary>	How the series is drawn beyond its chart type (standard, comparison, waterfall...). </summary>
+        SeriesChartTypeEx TypeEx { get; }
     }
 
     /// <summary>

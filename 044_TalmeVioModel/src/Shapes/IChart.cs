@@ -9,6 +9,7 @@ namespace TalmeVio.Model.Shapes
     {
         IEnumerable<ISeries> SeriesCollection { get; }
         string Name { get; set; }
+        XlChartType ChartType { get; set; }
     }
 
     /// <summary>

@@ -458,8 +458,8 @@ namespace TalmeVio.ViewModel.ViewModels.Subscriptions
         /// </summary>
         public bool IsRssFeed
         {
-            get { return AlertType == AlertType.RSS; }
-            set { if (!IsRssFeed && value) AlertType = AlertType.RSS; }
+            get { return AlertType == AlertType.RssFeed; }
+            set { if (!IsRssFeed && value) AlertType = AlertType.RssFeed; }
         }
         #endregion
 

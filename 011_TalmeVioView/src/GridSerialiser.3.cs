@@ -907,11 +907,11 @@ namespace TalmeVio.View
 
                 switch (grid.TitlePosition)
                 {
-                    case Grid.TitlePositions.AboveData:
+                    case Grid.TitlePositions.AboveFilters:
                         x = grid.Position.X;
                         y = grid.Position.Y;
                         break;
-                    case Grid.TitlePositions.AboveFilters:
+                    case Grid.TitlePositions.AboveData:
                         var pntDataOrigin = grid.GetReferenceOrigin();
                         x = pntDataOrigin.X;
                         // The title goes above the data origin by the gap between filters and

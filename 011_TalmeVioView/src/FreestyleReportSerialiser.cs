@@ -862,7 +862,7 @@ namespace TalmeVio.View
             foreach (var (hier, rng) in headers)
             {
                 if (rng.HasFormula) { continue; }
-                if (Controller.GetMemberInfo(rng, ref axis, ref index, ref hierUn, ref memUn) &&
+                if (Controller.GetMemberInfo(rng, out axis, out index, out hierUn, out memUn) &&
                     _freestyleRep.MemberPropertiesToRenderAsCaptions.TryGetValue(hierUn, out var propName))
                 {
                     if (_freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Auto && !CanUpdateMemberText(propName)) { continue; }
@@ -2218,7 +2218,7 @@ namespace TalmeVio.View
                     var index = default(int);
                     var hierUn = default(string);
                     var memUn = default(string);
-                    var memInfo = ctrl.GetMemberInfo(memCell, ref memAxis, ref index, ref hierUn, ref memUn)
+                    var memInfo = ctrl.GetMemberInfo(memCell, out memAxis, out index, out hierUn, out memUn)
                         ? dimMems.FirstOrDefault(mi => mi.UniqueName == memUn)
                         : default(MemberInfo);
                     if (memInfo.UniqueName == null) { invalidIndexes.Add(memIdx); }

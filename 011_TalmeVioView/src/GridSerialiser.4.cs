@@ -399,7 +399,7 @@ namespace TalmeVio.View
 					Dimension dim = dims[i];
 					if (dim.Visible)
 					{
-						grid.IsUsingPropertyAsCaption(dim.UniqueName, ref propName);
+						grid.IsUsingPropertyAsCaption(dim.UniqueName, out propName);
 
 						Range cell = sheet.Cells[yOffset, xOffset];
 

@@ -415,7 +415,7 @@ namespace TalmeVio.View
 
         private void SetVisualGrid(MicroChartMember chartmember, List<VisualGridCellData> Cells, List<Point> TitleCells)
         {
-            switch (chartmember.ChartType)
+            switch ((MicroChartTypes)chartmember.ChartType)
             {
                 // Unknown chart types fall back to line charts.
                 case MicroChartTypes.MicroChart:

@@ -540,9 +540,9 @@ namespace TalmeVio.View
 					}
 
 					// firstly do the conditional formating tweaks on top of the range formatting, by applying it from the left, row and column headers.
-					FormatRangeConditionalFormat(sheet, ColumnMembers, colFmt);
-					FormatRangeConditionalFormat(sheet, RowMembers, rowFmt);
-					FormatRangeConditionalFormat(sheet, Data, rMeasures);
+					FormatRangeConditionalFormat(sheet, ColumnMembers, colFmt, false);
+					FormatRangeConditionalFormat(sheet, RowMembers, rowFmt, false);
+					FormatRangeConditionalFormat(sheet, Data, rMeasures, false);
 				}
 
 				// If we try to write to a cell, then set up format to highlight

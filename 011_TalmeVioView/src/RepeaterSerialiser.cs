@@ -290,7 +290,7 @@ namespace TalmeVio.View
 				// Only the vertical position changes, because copies are always stacked downward
 				// in a single column of blocks.
 				SizeF shapeOffset = new SizeF(0, (float)totalRenderHeight);
-				PointF shapeBaseLocation = new PointF(firstCell.Left, firstCell.Top);
+				PointF shapeBaseLocation = new PointF((float)firstCell.Left, (float)firstCell.Top);
 				TalmeVio.Model.Range runRenderRange = Repeater.RepeatRange;
 				// Each input is copied twice in separate passes: this pass writes only template
 				// values and layout, and the later pass fills in data. Merging the passes would
@@ -346,7 +346,7 @@ namespace TalmeVio.View
 				destCell = firstCell;
 				totalOffset = GetOffset(firstCell);
 				shapeOffset = new SizeF(0, (float)totalRenderHeight);
-				shapeBaseLocation = new PointF(firstCell.Left, firstCell.Top);
+				shapeBaseLocation = new PointF((float)firstCell.Left, (float)firstCell.Top);
 				for (int serialiseCount = 0; serialiseCount < Repeater.Inputs.Count; serialiseCount++)
 				{
 					object[] row = Repeater.Inputs[serialiseCount];
@@ -544,7 +544,7 @@ namespace TalmeVio.View
 			originalShapes = new List<ShapeInfo>();
 			// Shape offsets are measured from the repeat range origin, but shapes are selected by
 			// whether they meet the render range.
-			PointF baseLocation = new PointF(Repeater.RepeatRange.Left, Repeater.RepeatRange.Top);
+			PointF baseLocation = new PointF((float)Repeater.RepeatRange.Left, (float)Repeater.RepeatRange.Top);
 
 			// find repeated shapes within a rectangle
 			RectangleF renderArea = Repeater.RenderRange.Rectange;

@@ -456,7 +456,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		/// <summary>
 		/// Gets the thin, thick, and double formats based on the axis in the user selected
 		/// </summary>
-		private static void GetSemanticAxisBorderFormats(out Border thinFormat, out Border thickFormat, out Border doubleFormat)
+		private void GetSemanticAxisBorderFormats(out Border thinFormat, out Border thickFormat, out Border doubleFormat)
 		{
 			var normalBorder = new TalmeVio.Model.Border()
 			{

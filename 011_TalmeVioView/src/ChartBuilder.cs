@@ -324,11 +324,11 @@ namespace TalmeVio.View
                 yield return new ColorPalette(TextResources.GetString("colorGradient_Horizon"), HorizonGradientColors);
                 // Reverse copies the array into a new one, so the shared gradient stays in its
                 // original order.
-                yield return new ColorPalette(TextResources.GetString("colorGradient_HorizonReversed"), HorizonGradientColors.Reverse().ToArray());
+                yield return new ColorPalette(TextResources.GetString("colorGradient_HorizonReversed"), Enumerable.Reverse(HorizonGradientColors).ToArray());
                 for (int i = 0; i < AltColorGradients.Length; i++)
                 {
                     yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNFormat"), i + 1), AltColorGradients[i]);
-                    yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNReversedFormat"), i + 1), AltColorGradients[i].Reverse().ToArray());
+                    yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNReversedFormat"), i + 1), Enumerable.Reverse(AltColorGradients[i]).ToArray());
                 }
             }
         }

@@ -81,7 +81,7 @@ namespace TalmeVio.View.Charting
             font.textDecoration = format.Underline == CellFormat.DoFormatting.On ? "underline" : null;
         }
 
-        internal Format.Border GetBorder(Border border)
+        internal Format.Border GetBorder(IBorder border)
         {
             if (border == null || border.Style == Borders.BorderStyles.None)
                 return null;

@@ -299,7 +299,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 // Retrieved legend labels take precedence over the series names. The
                 // null-conditional count ends the loop at once when both are null.
-                var lns = Chart.RetrievedLegendLabels ?? Chart.SeriesNames;
+                var lns = (IList<string>)Chart.RetrievedLegendLabels ?? Chart.SeriesNames;
                 for (int i = 0; i < lns?.Count; i++)
                 {
                     // When no retrieved indexes exist, the position in the list is used as the

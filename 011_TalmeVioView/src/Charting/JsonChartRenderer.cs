@@ -187,6 +187,13 @@ namespace TalmeVio.View.Charting
             return blanks == DisplayBlanksType.Zero ? values.Select(v => (double?)(v ?? 0)).ToArray() : values.ToArray();
         }
 
+        /// <summary>The animated series' y values, frame by frame, with blanks treated as for a single frame.</summary>
+        internal double?[][] GetBindableValues(IAnimatedSeries animser, DisplayBlanksType blanks)
+        {
+            return animser?.YValues?.Select(frame => frame == null ? null
+                : blanks == DisplayBlanksType.Zero ? frame.Select(v => (double?)(v ?? 0)).ToArray() : frame.ToArray()).ToArray();
+        }
+
         /// <summary>True when the chart script honours an array of the property per point for this chart type.</summary>
         protected virtual bool ChartJsSupportsPropPerPoint(SeriesChartType chartType, string propName)
         {

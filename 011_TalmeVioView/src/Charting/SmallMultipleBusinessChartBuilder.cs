@@ -217,7 +217,7 @@ namespace TalmeVio.View.Charting
                     // Add rows for missing Y members (represented by series)
                     for (int i = 0; i < rowForZMembersList.Count; i++)
                     {
-                        rowForZMembersList[i].Add(new MemberInfo(null, dummy));
+                        rowForZMembersList[i].Add(new MemberInfo(null, dummy, 0, MemberDisplayInfo.None, null));
                     }
                 }
             }

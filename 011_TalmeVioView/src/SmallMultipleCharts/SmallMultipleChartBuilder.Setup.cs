@@ -225,7 +225,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 				// If no query column matches, the measure column's field name serves as both the
 				// name and the caption.
 				var qc = SmallMultipleChart.QueryColumns?.FirstOrDefault(col => col.FieldName == c.FieldName.Value);
-				return new MemberInfo(qc?.FieldName ?? c.FieldName.Value, qc?.Caption ?? c.FieldName.Value);
+				return new MemberInfo(qc?.FieldName ?? c.FieldName.Value, qc?.Caption ?? c.FieldName.Value, 0, MemberDisplayInfo.None, null);
 			}).ToList();
 			return true;
 		}

@@ -81,7 +81,7 @@ namespace TalmeVio.View.Charting
             font.textDecoration = format.Underline == CellFormat.DoFormatting.On ? "underline" : null;
         }
 
-        internal Format.Border GetBorder(Border border)
+        internal Format.Border GetBorder(IBorder border)
         {
             if (border == null || border.Style == Borders.BorderStyles.None)
                 return null;
@@ -185,6 +185,13 @@ namespace TalmeVio.View.Charting
             if (values == null)
                 return null;
             return blanks == DisplayBlanksType.Zero ? values.Select(v => (double?)(v ?? 0)).ToArray() : values.ToArray();
+        }
+
+        /// <summary>The animated series' y values, frame by frame, with blanks treated as for a single frame.</summary>
+        internal double?[][] GetBindableValues(IAnimatedSeries animser, DisplayBlanksType blanks)
+        {
+            return animser?.YValues?.Select(frame => frame == null ? null
+                : blanks == DisplayBlanksType.Zero ? frame.Select(v => (double?)(v ?? 0)).ToArray() : frame.ToArray()).ToArray();
         }
 
         /// <summary>True when the chart script honours an array of the property per point for this chart type.</summary>

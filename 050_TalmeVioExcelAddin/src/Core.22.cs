@@ -138,7 +138,7 @@ namespace TalmeVio.Excel.Addin
 			if (conn is Connection con)
 			{
 				var supported = WorkbookSet.DataEngine.GetUsableQueryTypes(con);
-				if (supported.HasFlag(Access.QueryTypes.SimpleTable))
+				if (supported.HasFlag(Access.QueryTypes.Relational))
 				{
 					acceptable = (t) => t == typeof(TalmeVio.Data.TabularDefinition.TabularReport);
 				}
@@ -206,7 +206,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				return;
 			}
-			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.SimpleTable);
+			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.Relational);
 			if (conn == null)
 			{
 				return;

@@ -454,7 +454,7 @@ namespace TalmeVio.Excel.Addin
                 Grid oGrid = new Grid();
 
                 Report oReport;
-                if (buildDefaultView && oConn.Type == ConnectionType.ADOMD && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
+                if (buildDefaultView && oConn.Type == ConnectionType.AdomdNet && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
                 {
                     oReport = WorkbookSet.DataEngine.BuildReport(oConn, oConn.Cube.Value, false);
                 }

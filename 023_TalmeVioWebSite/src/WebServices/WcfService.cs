@@ -312,7 +312,7 @@ namespace TalmeVio.Web.Site.WebServices
         {
             // The settings are null when no Lordanor connection is configured, and then nothing is
             // done.
-            var settings = DataEngine.Settings[ConnectionType.LordanorConnection] as LordanorSettings; // only if Lordanor is getting used
+            var settings = DataEngine.Settings[ConnectionType.Lordanor] as LordanorSettings; // only if Lordanor is getting used
 
             if (settings?.Impersonator is LordanorImpersonation impersonator)
             {

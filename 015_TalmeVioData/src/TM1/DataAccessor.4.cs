@@ -596,7 +596,7 @@ namespace TalmeVio.Data.TM1
 				Dictionary<string, string>? prop = properties.FirstOrDefault(p => p["XL3_UNIQUE_NAME"] == kvp.Key);
 
 				if (prop == null)
-					throw new MetadataException("Could not find the property " + kvp.Key);
+					throw new Access.MetadataException("Could not find the property " + kvp.Key);
 
 				data[prop["PROPERTY_NAME"]] = kvp.Value;
 			}

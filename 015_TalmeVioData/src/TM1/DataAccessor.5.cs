@@ -263,7 +263,7 @@ namespace TalmeVio.Data.TM1
 			// A missing HasDrillthrough value counts as false.
 			if (!cell.HasDrillthrough.GetValueOrDefault())
 			{
-				throw new MetadataException("No drillthrough found for cell");
+				throw new Access.MetadataException("No drillthrough found for cell");
 			}
 
 			// Only the first drillthrough script attached to the cell is run.
@@ -599,7 +599,7 @@ namespace TalmeVio.Data.TM1
 			rep.Axes[Axes.Rows].NonEmpty = vw.SuppressEmptyRows;
 
 			// Don't care about linking to view, only to build the named set
-			Dimension dim = default;
+			ReportDefinition.Dimension dim = default;
 			foreach (var title in vw.Titles)
 			{
 				// Hierarchies that the report does not know about are skipped and not treated as
@@ -627,7 +627,7 @@ namespace TalmeVio.Data.TM1
 		void BuildReportViewAxis(Report rep, ViewAxisSelection[] axisSelections, Axes axis, bool linkedToView)
 		{
 			// Don't care about linking to view, only to build the named set
-			Dimension dim = default;
+			ReportDefinition.Dimension dim = default;
 			foreach (var axisSelection in axisSelections)
 			{
 				if (rep.TryFindDimension(axisSelection.Subset.Hierarchy.UniqueName, out dim))

@@ -439,7 +439,7 @@ namespace TalmeVio.Data.TM1
                 // is the one at the matching index.
                 var propInfo = _props.Hierarchies[ax][dim].MemberProperties;
                 var propOutputNames = _props.Hierarchies[ax][dim].PropertyOutputUniqueNames;
-                var props = new PropertyCollection();
+                var props = new Access.PropertyCollection();
                 for (int i = 0; i < propInfo.Length; ++i)
                 {
                     var propName = propInfo[i].Name;
@@ -501,7 +501,7 @@ namespace TalmeVio.Data.TM1
                 {
                     return null;
                 }
-                var newProps = new PropertyCollection();
+                var newProps = new Access.PropertyCollection();
                 foreach (var attr in mem.Attributes)
                 {
                     var hier = ConvertPropertiesToUniqueNames(_accessor, hierarchy, new string[] { attr.Key }).First();

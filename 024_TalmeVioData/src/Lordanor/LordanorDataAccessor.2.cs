@@ -692,11 +692,11 @@ namespace TalmeVio.Data.Lordanor
                 cube[Columns.CUBE_CAPTION] = model.modelName;
 
                 // Always "false" here, because managedModel is cleared just above.
-                cube[Columns.MANAGED] = BoolToSchemaString(model.managedModel);
+                cube[Properties.Lordanor.Cube.Managed] = BoolToSchemaString(model.managedModel);
 
-                cube[Columns.ISDEFAULTCONSOL] = BoolToSchemaString(model.defaultConsolidationModel);
+                cube[Properties.Lordanor.Cube.DefaultConsolidationModel] = BoolToSchemaString(model.defaultConsolidationModel);
 
-                cube[Columns.JSON] = JsonConvert.SerializeObject(model);
+                cube[Properties.Lordanor.Cube.Json] = JsonConvert.SerializeObject(model);
 
                 result.Add(cube);
 
@@ -714,8 +714,8 @@ namespace TalmeVio.Data.Lordanor
                         virtCube[Columns.LAST_DATA_UPDATE] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         virtCube[Columns.DESCRIPTION] = null;
                         virtCube[Columns.CUBE_CAPTION] = view.viewName;
-                        virtCube[Columns.JSON] = JsonConvert.SerializeObject(view);
-                        virtCube[Columns.MANAGED] = null;
+                        virtCube[Properties.Lordanor.Cube.Json] = JsonConvert.SerializeObject(view);
+                        virtCube[Properties.Lordanor.Cube.Managed] = null;
 
                         result.Add(virtCube);
                     }

@@ -18,12 +18,9 @@ namespace TalmeVio.Data.Lordanor
         public const string DIMENSION_TYPE = "DIMENSION_TYPE";
         public const string DIMENSION_UNIQUE_NAME = "DIMENSION_UNIQUE_NAME";
         public const string HIERARCHY_UNIQUE_NAME = "HIERARCHY_UNIQUE_NAME";
-        public const string ISDEFAULTCONSOL = "ISDEFAULTCONSOL";
         public const string IS_DRILLTHROUGH_ENABLED = "IS_DRILLTHROUGH_ENABLED";
         public const string IS_WRITE_ENABLED = "IS_WRITE_ENABLED";
-        public const string JSON = "JSON";
         public const string LAST_DATA_UPDATE = "LAST_DATA_UPDATE";
-        public const string MANAGED = "MANAGED";
         public const string ROLES = "ROLES";
         public const string XL3_CATALOG_CAPTION = "XL3_CATALOG_CAPTION";
     }

@@ -29,7 +29,7 @@ namespace TalmeVio.Data.TM1
 
         public DataAccessor(CultureInfo currentCulture) : base(currentCulture)
         {
-            _httpClient = new HttpClientWrapper(Net.GetHttpClient(redirect: true, backgroundConnectionManagement: true));
+            _httpClient = new HttpClientWrapper(Net.GetHttpClient(true, true));
         }
 
         protected override IHttpClient HttpClient => _httpClient;

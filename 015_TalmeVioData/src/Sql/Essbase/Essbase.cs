@@ -328,7 +328,7 @@ namespace TalmeVio.Data.Sql.Essbase
 
 					var memberName = range.values[id];
 					var un = _accessor.FixMemberName( memberName, colHierUns[h] );
-					_handler.OnAxes( 0, h, un, memberName );
+					_handler.OnAxes( 0, h, un, memberName, null, 0, default, null );
 				}
 			}
 		}
@@ -352,7 +352,7 @@ namespace TalmeVio.Data.Sql.Essbase
 
 					var memberName = range.values[id];
 					var un = _accessor.FixMemberName( memberName, rowHierUns[h] );
-					_handler.OnAxes( 1, h, un, memberName );
+					_handler.OnAxes( 1, h, un, memberName, null, 0, default, null );
 				}
 			}
 		}
@@ -393,7 +393,7 @@ namespace TalmeVio.Data.Sql.Essbase
 					switch ( type )
 					{
 						case 0: //#MISSING
-							_handler.OnCell( di, textStr );
+							_handler.OnCell( di, textStr, null );
 							break;
 						case 2: //Normal type, assume valid number
 							{
@@ -403,7 +403,7 @@ namespace TalmeVio.Data.Sql.Essbase
 								double val;
 								// A type-2 value that does not parse as a number is dropped.
 								if ( Double.TryParse( textStr, NumberStyles.Float, CultureInfo.InvariantCulture, out val ) )
-									_handler.OnCell( di, val, format );
+									_handler.OnCell( di, val, format, null );
 								break;
 							}
 					}
@@ -415,7 +415,7 @@ namespace TalmeVio.Data.Sql.Essbase
 					{
 						string format;
 						TryGetAtIdxOrDefault( range.dataFormats, i, out format );
-						_handler.OnCell( di, val, format );
+						_handler.OnCell( di, val, format, null );
 					}
 					else
 						_handler.OnCell( di, textStr, null );
@@ -497,7 +497,7 @@ namespace TalmeVio.Data.Sql.Essbase
 						{
 							var memberName = _result.data[h][c];
 							var un = _accessor.FixMemberName( memberName, colHierUns[h] );
-							_handler.OnAxes( 0, h, un, memberName );
+							_handler.OnAxes( 0, h, un, memberName, null, 0, default, null );
 						}
 					}
 
@@ -509,7 +509,7 @@ namespace TalmeVio.Data.Sql.Essbase
 						{
 							var memberName = _result.data[r][h];
 							var un = _accessor.FixMemberName( memberName, rowHierUns[h] );
-							_handler.OnAxes( 1, h, un, memberName );
+							_handler.OnAxes( 1, h, un, memberName, null, 0, default, null );
 						}
 					}
 				}
@@ -536,9 +536,9 @@ namespace TalmeVio.Data.Sql.Essbase
 						{
 							double val;
 							if ( Double.TryParse( strVal, NumberStyles.Float, CultureInfo.InvariantCulture, out val ) )
-								_handler.OnCell( j, val );
+								_handler.OnCell( j, val, null, null );
 							else
-								_handler.OnCell( j, strVal );
+								_handler.OnCell( j, strVal, null );
 						}
 
 						j++;

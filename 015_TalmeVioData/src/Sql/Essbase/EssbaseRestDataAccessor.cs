@@ -37,7 +37,7 @@ namespace TalmeVio.Data.Sql.Essbase
 
         private void CreateHttpClient()
         {
-            _httpClient = new HttpClientWrapper(Net.GetHttpClient(redirect: true, backgroundConnectionManagement: true));
+            _httpClient = new HttpClientWrapper(Net.GetHttpClient(true, true));
         }
 
         private Dictionary<string, string> _cookies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -401,7 +401,7 @@ namespace TalmeVio.Data.Sql.Essbase
                 Dictionary<string, string> returnvar;
                 if (Schema == Schemas.Members)
                 {
-                    var memUniqueName = (string) Restrictions[(int) Members.MEMBER_UNIQUE_NAME];
+                    var memUniqueName = (string) Restrictions[8]; // MEMBER_UNIQUE_NAME
 
                     if (!MdxParser.TryParseUniqueNameParts(memUniqueName, out var parts, true, out _))
                         throw new InvalidOperationException("Invalid unique name " + memUniqueName);
@@ -422,7 +422,7 @@ namespace TalmeVio.Data.Sql.Essbase
                         return CreateMember(lvlMeta, lvlNo, memDetails);
                     }
                     
-                    if (TryCreateSessionMemberMetadata(Conn, memUniqueName, out var memData))
+                    if (this.TryCreateSessionMemberMetadata(Conn, memUniqueName, out var memData))
                     {
                         return memData;
                     }
@@ -435,7 +435,7 @@ namespace TalmeVio.Data.Sql.Essbase
                     throw new NotImplementedException();
                 }
 
-                TryRetrieveOlapRowFromRowset(Conn, Schema, Restrictions, out returnvar);
+                this.TryRetrieveOlapRowFromRowset(Conn, Schema, Restrictions, out returnvar);
                 return returnvar;
             }
             catch (Exception ex)
@@ -557,11 +557,11 @@ namespace TalmeVio.Data.Sql.Essbase
                 }
                 var type = GetDimensionType(dim, outDim);
                 var dimData = CreateMetadataDictionary();
-                dimData["DIMENSION_UNIQUE_NAME"] = dim.name.FixUniqueNamePart();
+                dimData["DIMENSION_UNIQUE_NAME"] = FixUniqueNamePart(dim.name);
                 dimData["DIMENSION_NAME"] = dim.name;
                 dimData["DIMENSION_CAPTION"] = dim.name;
                 dimData["DESCRIPTION"] = null;
-                dimData["DEFAULT_HIERARCHY"] = dim.name.FixUniqueNamePart();
+                dimData["DEFAULT_HIERARCHY"] = FixUniqueNamePart(dim.name);
                 dimData["DIMENSION_TYPE"] = type.ToString(CultureInfo.InvariantCulture);
                 dimData["DIMENSION_ORDINAL"] = idx.ToString(CultureInfo.InvariantCulture);
                 dimData["ESS_CARDINALITY"] = dim.members.ToString(CultureInfo.InvariantCulture);

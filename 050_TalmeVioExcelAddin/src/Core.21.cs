@@ -1125,7 +1125,7 @@ namespace TalmeVio.Excel.Addin
                 }
 
                 // The grid is inserted at the active position whether or not a cube was built.
-                InsertGrid(null);
+                InsertGrid((Connection)null);
                 Menus.UpdateRibbon(false);
             }
         }

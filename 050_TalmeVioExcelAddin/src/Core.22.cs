@@ -48,7 +48,7 @@ namespace TalmeVio.Excel.Addin
 					// case-insensitively with the existing names, because sheet names in Excel
 					// ignore case.
 					var name = StringExtensions.GetNextUniqueOrdinal(worksheet.Name + " Message", null, (s) => !workbook.Worksheets.Any(sh => sh.Name.ToLower() == s.ToLower()));
-					worksheet = workbook.CreateSheet(name);
+					worksheet = (TalmeVio.Excel.Model.Worksheet)workbook.CreateSheet(name);
 					worksheet.Activate();
 
 					WorkbookSet.Application.ActiveWindow.DisplayGridlines = false;
@@ -354,7 +354,7 @@ namespace TalmeVio.Excel.Addin
 						// Each imported grid gets its own new sheet and starts at the first cell
 						// of that sheet.
 						var sheet = workbook.CreateSheet("Imported");
-						AddGrid(gridEditor.Grid, sheet.Cells[0, 0]);
+						AddGrid(gridEditor.Grid, (TalmeVio.Excel.Model.Range)sheet.Cells[0, 0]);
 					}
 				}
 			}

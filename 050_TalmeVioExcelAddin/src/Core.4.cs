@@ -48,6 +48,7 @@ using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportContr
 using PictureLinkController = TalmeVio.Controller.PictureLinkController;
 using Tuple = System.Tuple;
 using WritebackController = TalmeVio.Excel.Controller.WritebackController;
+using DimensionSlice = TalmeVio.View.DimensionSlice;
 
 namespace TalmeVio.Excel.Addin
 {

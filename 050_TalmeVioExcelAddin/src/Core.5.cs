@@ -192,7 +192,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                 // isDropdown false, which hides the control.
                 if (activeTable.DataArea.Contains(cell.Location))
                 {
-                    var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, cell.Worksheet);
+                    var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, cell.Worksheet);
                     TableDataEntryColumnOptions columnOptions = tableController.SetupPicklist(cell);
                     // Only Edit and EditFromPicklistAndOverride columns get the control. Other
                     // restriction types and null options hide it.
@@ -292,7 +292,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
 
         if (activeTable != null)
         {
-            var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, activeCell.Worksheet);
+            var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, activeCell.Worksheet);
 
             //Add new row
             activeCell = (TalmeVio.Excel.Model.Range)tableController.HandleAddRow();
@@ -319,7 +319,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             var activeTable = GetActiveTable(selectedRange);
             if (activeTable != null)
             {
-                var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, selectedRange.Worksheet);
+                var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, selectedRange.Worksheet);
 
                 // Rows are deleted cell by cell, limited to the sheet's used range, so selecting
                 // whole columns does not walk every empty cell.
@@ -443,7 +443,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             {
                 if (table.EnableDataEntry && table.DataEntryOptions.PendingChanges.Any())
                 {
-                    var tableController = new TableDataEntryController(table, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, worksheet);
+                    var tableController = new TableDataEntryController(table, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, worksheet);
                     if (tableController.CommitChanges(errorMessages))
                     {
                         this.RefreshTable(workbook, table);

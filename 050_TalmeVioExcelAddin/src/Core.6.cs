@@ -246,7 +246,7 @@ namespace TalmeVio.Excel.Addin
                                         }
                                     }
                                 }
-                                else if (Controls.DimensionButton.DimensionDesignerAllowed(oGrid, labelAxes.ID))
+                                else if (TalmeVio.Excel.UserInterface.Controls.DimensionButton.DimensionDesignerAllowed(oGrid, labelAxes.ID))
                                 {
                                     // The clicked axis label is redirected to its dimension, so
                                     // that the dimension designer below opens for it.

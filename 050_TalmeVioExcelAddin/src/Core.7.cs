@@ -25,8 +25,9 @@ using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using ConnectionType = TalmeVio.Data.ConnectionType;
-using Viewport = TalmeVio.Excel.Model.Viewport;
+using Viewport = TalmeVio.Model.Viewport;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using IDbConnection = System.Data.IDbConnection;
 namespace TalmeVio.Excel.Addin
 {
     public partial class Core
@@ -140,7 +141,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 conn = f.Connection;
-                destination = f.Destination.Range;
+                destination = (Range)f.Destination.Range;
                 hier = f.Hierarchy;
                 sels = f.MemberSelections;
                 insertAsText = f.InsertAsText;
@@ -164,12 +165,12 @@ namespace TalmeVio.Excel.Addin
                             if (insertRight)
                             {
                                 if (destination.Column == WorkbookSet.GetMaxColumn()) break;
-                                destination = destination.Offset(0, 1);
+                                destination = (Range)destination.Offset(0, 1);
                             }
                             else
                             {
                                 if (destination.Row == WorkbookSet.GetMaxRow()) break;
-                                destination = destination.Offset(1, 0);
+                                destination = (Range)destination.Offset(1, 0);
                             }
                         }
                     }
@@ -209,7 +210,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 formula = f.Formula;
-                destination = f.Destination;
+                destination = (Range)f.Destination;
             }) == true;
 
             if (ok)
@@ -247,7 +248,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 formula = f.GenerateFormula();
-                destination = f.Destination;
+                destination = (Range)f.Destination;
             }) == true;
 
             if (ok)

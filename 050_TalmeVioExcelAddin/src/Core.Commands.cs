@@ -334,6 +334,14 @@ namespace TalmeVio.Excel.Addin
 				RefreshSelectedTable();
 		}
 
+		/// <summary>Edits the table's calculation behind the given calculated column (found by the calculation's Guid).</summary>
+		internal void TableEditColumn(Table tbl, Table.CalculatedRowsetColumn column)
+		{
+			var calc = tbl.ClientCalculations.FirstOrDefault(c => c.Guid == column.CalculationGuid);
+			if (calc != null && FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
+				RefreshSelectedTable();
+		}
+
 		/// <summary>Removes the calculated column under the active cell.</summary>
 		internal void TableRemoveColumn()
 		{

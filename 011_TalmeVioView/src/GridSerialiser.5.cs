@@ -37,7 +37,7 @@ namespace TalmeVio.View
 
                 switch (lt)
                 {
-                    case LinkedMemberType.Subtotal:
+                    case LinkedMemberType.Member:
                         {
                             // A subtotal inserted before its member searches forward, otherwise
                             // backward, starting next to the current position and stopping at
@@ -57,8 +57,8 @@ namespace TalmeVio.View
                             }
                             break;
                         }
-                    case LinkedMemberType.MicroChart:
-                    case LinkedMemberType.HeatMap:
+                    case LinkedMemberType.EndPosition:
+                    case LinkedMemberType.FixedPosition:
                         break;
                     default:
                         throw new NotImplementedException();
@@ -91,7 +91,7 @@ namespace TalmeVio.View
 
                 switch (linkType)
                 {
-                    case LinkedMemberType.Subtotal:
+                    case LinkedMemberType.Member:
                         // see if this calculated member links on this dimension
                         var idx = cur.LinkedDimensions.FindIndex(h => { return h == hierUn; });
                         // A subtotal that does not link on this hierarchy yields null rather than
@@ -103,8 +103,8 @@ namespace TalmeVio.View
                         root = cur.LinkedMembers[idx];
                         cur = grid.Report.ClientCalculatedMembers[root];
                         break;
-                    case LinkedMemberType.MicroChart:
-                    case LinkedMemberType.HeatMap:
+                    case LinkedMemberType.EndPosition:
+                    case LinkedMemberType.FixedPosition:
                         // these don't need replacement or extra rows in the report
                         // we've already filtered on them so know the content should be the same
                         // just show the aggregation row
@@ -195,7 +195,7 @@ namespace TalmeVio.View
 
         private void SetCheckboxToggleLinks()
         {
-            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.Checkbox || grid.FormatInfo == null)
+            if (grid.BooleanRenderType != Grid.BooleanRenderTypes.IntWithCheckboxFormat || grid.FormatInfo == null)
                 return;
 
             Rectangle dataArea = grid.GetDataArea();
@@ -418,7 +418,7 @@ namespace TalmeVio.View
             switch (chartmember.ChartType)
             {
                 // Unknown chart types fall back to line charts.
-                case MicroChartTypes.MicroChart:
+                case MicroChartTypes.None:
                 default:
                     AddMicroLines(Cells, chartmember);
                     break;
@@ -540,11 +540,11 @@ namespace TalmeVio.View
                 // members rather than plain members.
                 if (axis == Axes.Columns && onCols)
                 {
-                    UpdateMemberTypes(grid.MembersOnColumns, DimIndex, cols, MemberInfo.MemberTypes.Virtual);
+                    UpdateMemberTypes(grid.MembersOnColumns, DimIndex, cols, MemberInfo.MemberTypes.ClientCalculatedMember);
                 }
                 else if(axis == Axes.Rows && onRows)
                 {
-                    UpdateMemberTypes(grid.MembersOnRows, DimIndex, rows, MemberInfo.MemberTypes.Virtual);
+                    UpdateMemberTypes(grid.MembersOnRows, DimIndex, rows, MemberInfo.MemberTypes.ClientCalculatedMember);
                 }
 
                 GetVisualGridValues(chartmember,DimIndex, onCols, onRows, cols, rows, out TitleCells, out Cells);
@@ -735,5 +735,32 @@ namespace TalmeVio.View
             sheet.AddSparkHorizon(chartmember.Parameters, args);
         }
 
+    
+
+        /// <summary>True when there is a column format for each member of the column axis, so the formats cover every data column.</summary>
+        private static bool HasSameCount(Dictionary<int, string> columnFormats, MemberInfoList columnMembers) =>
+            columnFormats != null && columnMembers != null && columnFormats.Count == columnMembers.Count;
+
+        /// <summary>The checkbox-formatted cells, joined into one rectangle for each run of adjacent cells down a column.</summary>
+        private static IEnumerable<Rectangle> GetCheckboxRectangles(Dictionary<Point, string> cellFormats)
+        {
+            foreach (var column in cellFormats.Where(f => f.Value == CheckboxNumberFormat).Select(f => f.Key).GroupBy(p => p.X))
+            {
+                Rectangle? run = null;
+                foreach (var p in column.OrderBy(p => p.Y))
+                {
+                    if (run.HasValue && run.Value.Bottom == p.Y)
+                    {
+                        run = new Rectangle(run.Value.X, run.Value.Y, 1, run.Value.Height + 1);
+                        continue;
+                    }
+                    if (run.HasValue)
+                        yield return run.Value;
+                    run = new Rectangle(p.X, p.Y, 1, 1);
+                }
+                if (run.HasValue)
+                    yield return run.Value;
+            }
+        }
     }
 }

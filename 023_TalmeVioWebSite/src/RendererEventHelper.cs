@@ -5,6 +5,7 @@ using TalmeVio.Web.Mvc.View;
 
 namespace TalmeVio.Web.Site
 {
+    using GC = System.GC;
     public class RendererEventHelper : IDisposable
     {
         /// <summary>

@@ -274,6 +274,26 @@ namespace TalmeVio.Data
         AdomdDataModel,
         SessionCalcsLordanorCRMeasuresOnly,
         RelationalInMemory,
+        OData,
+        SqlServer,
+        HTTP,
+        CSS,
+        Hyperlink,
+        File,
+        ListItemWriteback,
+        MultiTennantA,
+        IMS2005,
+        MicrosoftAS2000,
+        MicrosoftAS2005,
+        OracleOlap,
+        AmazonEMR,
+        Hortonworks,
+        CognosAnalyticsDataManager,
+        OneStreamXF,
+        Dremio,
+        MicrosoftFabric,
+        PlanningAnalyticsCloud,
+        LordanorCloud,
     }
 
     /// <summary>
@@ -321,6 +341,8 @@ namespace TalmeVio.Data
         /// </summary>
         [Description("Windows Authentication")]
         Windows,
+        [Description("Anonymous")]
+        Anonymous,
     }
 
     /// <summary>
@@ -638,6 +660,20 @@ namespace TalmeVio.Data
         Dynamics365,
         Clipboard,
         AnalysisServices,
+        Variable,
+        DatabricksCloud,
+        Qlik,
+        Informix,
+        PowerBICloud,
+        Sybase,
+        SQLite,
+        OracleEssbase,
+        Parquet,
+        Db2,
+        Fabric,
+        GSheets,
+        JdbcAthena,
+        Ixnelia,
     }
 
     /// <summary>

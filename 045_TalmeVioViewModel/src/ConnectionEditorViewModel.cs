@@ -131,7 +131,7 @@ namespace TalmeVio.ViewModel
                 {
                     // A published recent connection is rebuilt from its stored web server,
                     // SharePoint flag ("1" means true) and path properties before validation.
-                    if (ConnectionType.Published.Equals(Connection.UiConnectionType))
+                    if (ConnectionType.Repository.Equals(Connection.UiConnectionType))
                     {
                         Connection.SetPublishedConnection(new RepositoryConnectionItemViewModel(Context, Connection.Properties["XL3_WEB_CONNECTION_SERVER"], Connection.Properties["XL3_WEB_CONNECTION_SHAREPOINT"] == "1", new RepositoryFile()
                         {
@@ -226,8 +226,8 @@ namespace TalmeVio.ViewModel
             }
         }
 
-        public bool IsRecentConnection { get { return _isRecentConnection; } set { this.CompareAndUpdate(ref _isRecentConnection, value, () => IsRecentConnection); } }
-        public bool IsNewConnection { get { return _isNewConnection; } set { this.CompareAndUpdate(ref _isNewConnection, value, () => IsNewConnection); } }
+        public bool IsRecentConnection { get { return _isRecentConnection; } set { this.CompareAndUpdate(ref _isRecentConnection, value); } }
+        public bool IsNewConnection { get { return _isNewConnection; } set { this.CompareAndUpdate(ref _isNewConnection, value); } }
 
         public ConnectionViewModelBase RecentConnection
         {

@@ -160,10 +160,10 @@ namespace TalmeVio.ViewModel
                 BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Basic ||
                                                               item.Value == TabularReport.SelectTypes.Summarize).ToList();
 
-                DaxSelectedType = DaxTypeItems.SetSelectedItem(firstReport.SelectType);
+                DaxSelectedType = EnumViewModelHelper.SetSelectedItem(DaxTypeItems, firstReport.SelectType);
 
                 DaxCompatibilityItems = EnumViewModelHelper.CreateEnumCollection<TabularReport.DaxCompatibilities>();
-                DaxSelectedCompatibility = DaxCompatibilityItems.SetSelectedItem(firstReport.DaxCompatibility);
+                DaxSelectedCompatibility = EnumViewModelHelper.SetSelectedItem(DaxCompatibilityItems, firstReport.DaxCompatibility);
                 // A MaxRows of 0 means no limit is set. For example, a report with 500 shows the
                 // box ticked with 500, and a report with 0 shows it unticked.
                 HasMaxRows = firstReport.MaxRows > 0;
@@ -282,7 +282,7 @@ namespace TalmeVio.ViewModel
                     }
                     // The query is prepared for serialisation only for the duration of
                     // GetCommandText, and the using block disposes that preparation.
-                    using (ServiceProvider.Current.GetInstance<CreateInstance>()(Table.Location.Worksheet, Table).PrepareQueryForSerialisation())
+                    using (ServiceProvider.Current.GetInstance<TalmeVio.View.Tabular.TableSerialiser.CreateInstance>()(Table.Location.Worksheet, Table).PrepareQueryForSerialisation())
                     {
                         QueryDisplayText = DataEngine.GetCommandText(Query.Query);
                     }
@@ -655,7 +655,7 @@ namespace TalmeVio.ViewModel
             {
                 _editingincellchart = new Table.InCellChartColumn();
                 _editingincellchart.Column = "*";
-                _editingincellchart.ChartType = (int)Table.InCellChartColumn.ChartTypes.Bar;
+                _editingincellchart.ChartType = (int)MicroChartTypes.Bar;
             }
 
             return _editingincellchart;
@@ -714,10 +714,10 @@ namespace TalmeVio.ViewModel
         /// </summary>
         public bool SectionsInOneCell
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.OneCell; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Concat; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.OneCell;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Concat;
                 OnPropertyChanged(nameof(SectionsInSeperateCells));
                 OnPropertyChanged(nameof(SectionsInSeparateRows));
             }
@@ -725,10 +725,10 @@ namespace TalmeVio.ViewModel
 
         public bool SectionsInSeperateCells
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.SeparateCells; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Columns; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.SeparateCells;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Columns;
                 OnPropertyChanged(nameof(SectionsInOneCell));
                 OnPropertyChanged(nameof(SectionsInSeparateRows));
             }
@@ -736,10 +736,10 @@ namespace TalmeVio.ViewModel
 
         public bool SectionsInSeparateRows
         {
-            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.SeparateRows; }
+            get { return ColumnDisplayInfo.DisplayStyle == Table.ColumnDisplayInformation.DisplayStyles.Rows; }
             set
             {
-                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.SeparateRows;
+                ColumnDisplayInfo.DisplayStyle = Table.ColumnDisplayInformation.DisplayStyles.Rows;
                 OnPropertyChanged(nameof(SectionsInOneCell));
                 OnPropertyChanged(nameof(SectionsInSeperateCells));
             }
@@ -1028,7 +1028,7 @@ namespace TalmeVio.ViewModel
                 if (DoPrettyPrint)
                 {
                     var formatter = new QueryDisplayFormatter();
-                    var display = formatter.FormatForDisplay(_queryDisplayText, QueryLanguage, multiLineMDX: true, disabled: ReadOnlyMDX);
+                    var display = formatter.FormatForDisplay(_queryDisplayText, QueryLanguage, true, ReadOnlyMDX);
                     return display;
                 }
                 return _queryDisplayText;
@@ -1104,7 +1104,7 @@ namespace TalmeVio.ViewModel
         /// access.
         /// </summary>
         public List<ListItemViewModel<DimensionSlicer.TreeTableLayouts>> RelationalDrillingLayouts =>
-            _relationalDrillingLayouts ?? (_relationalDrillingLayouts = new[] { DimensionSlicer.TreeTableLayouts.VerticalTable, DimensionSlicer.TreeTableLayouts.CrossCheckTable }.Select(x => ListItemViewModel.Create(Context, x, this.GetString($"DimensionSlicer.TreeTableLayouts.{x}"))).ToList());
+            _relationalDrillingLayouts ?? (_relationalDrillingLayouts = new[] { DimensionSlicer.TreeTableLayouts.DepthColumn, DimensionSlicer.TreeTableLayouts.ParentColumn }.Select(x => ListItemViewModel.Create(Context, x, this.GetString($"DimensionSlicer.TreeTableLayouts.{x}"))).ToList());
 
         public ListItemViewModel<DimensionSlicer.TreeTableLayouts> RelationalDrillingLayout
         {
@@ -1164,7 +1164,7 @@ namespace TalmeVio.ViewModel
         private void ExpandByDefaultExec()
         {
             // Expanding keeps existing drills and only changes the refresh behaviour.
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.PartialExpansion;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.Expand;
         }
 
         public ICommand CollapseByDefault { get; private set; }
@@ -1174,7 +1174,7 @@ namespace TalmeVio.ViewModel
 
             // Collapsing clears the stored drills and then reapplies any expansions on refresh.
             Table.RelationalDrillInfo.Drills.Clear();
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.ReapplyAnyExpansions;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.FromQuery;
         }
 
 
@@ -1184,7 +1184,7 @@ namespace TalmeVio.ViewModel
         {
             // Clearing drills empties them and sets a partial collapse on the next refresh.
             Table.RelationalDrillInfo.Drills.Clear();
-            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.PartialCollapse;
+            Table.RelationalDrillInfo.RefreshDrillType = Table.RelationalDrillInformation.RefreshDrillTypes.Collapse;
         }
 
         public string QueryLanguage => ConnectionTypeViewModel.GetQueryLanguage(Table);

@@ -196,7 +196,7 @@ namespace TalmeVio.Excel.Addin
 
     internal void InsertSmallMultiplesForCube(Action<Excel.Model.SmallMultipleChart>? configureSetup = null, Action<Excel.Model.SmallMultipleChart>? configureAppearance = null)
     {
-      var cnnct = CheckHasConnection(true, QueryTypes.Table, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
+      var cnnct = CheckHasConnection(true, QueryTypes.Relational, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
       if (WorkbookSet.ActiveCell == null)
       {
         return;
@@ -283,8 +283,8 @@ namespace TalmeVio.Excel.Addin
     {
       switch (def)
       {
-        case TalmeVio.Model.BusinessChart.ChartDefs.Vertical_WaterfallChart:
-        case TalmeVio.Model.BusinessChart.ChartDefs.Horizontal_WaterfallChart:
+        case TalmeVio.Model.BusinessChart.ChartDefs.Waterfall:
+        case TalmeVio.Model.BusinessChart.ChartDefs.WaterfallCategoryComparison:
           type = TalmeVio.Model.Charting.SeriesChartType.RangeColumn;
           break;
       }

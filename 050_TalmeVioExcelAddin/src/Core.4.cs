@@ -456,7 +456,7 @@ namespace TalmeVio.Excel.Addin
 
 						var firstCell = (Microsoft.Office.Interop.Excel.Range)Target[1, 1];
 
-						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.Calculated))
+						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 						{
 							// Typing over a client calculated member's header renames it: the
 							// formula text if present, otherwise the value.
@@ -490,9 +490,9 @@ namespace TalmeVio.Excel.Addin
 						{
 							// An edit inside a calculated member's data area redefines that
 							// member's formula, with precedents mapped to members.
-							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated))
+							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 							{
-								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated);
+								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation);
 								var realCalc = oGrid.Report.ClientCalculatedMembers[oDim.UniqueName] as ClientCalculatedMember;
 
 								if (realCalc != null)
@@ -530,7 +530,7 @@ namespace TalmeVio.Excel.Addin
 											// re-queried only when its refresh type is
 											// AfterChangingGrid. Otherwise the refresh keeps the
 											// cached data.
-											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.AfterChangingGrid;
+											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh;
 										}
 
 										RefreshWritebackTaskpane();
@@ -691,11 +691,11 @@ namespace TalmeVio.Excel.Addin
 										FreestyleReportController freestyleReportController = new FreestyleReportController(WorkbookSet.DataEngine, WorkbookSet.GetWorkbook(Target), oFreestyleReport);
 										freestyleReportController.Writeback(oXLTarget);
 
-										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.WritebackTaskpane)
+										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.OffGrid)
 										{
 											RefreshWritebackTaskpane();
 										}
-										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.RefreshAggregate)
+										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.Cube)
 										{
 											FreestyleRefresh(oFreestyleReport);
 										}

@@ -154,7 +154,7 @@ namespace TalmeVio.Excel.Addin
                 if (hier != null)
                 {
                     var serialiser = new MemberLookupSerialiser(WorkbookSet.DataEngine, conn);
-                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.MemberLookup);
+                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
 
                     using (new ExcelHideUpdate(this.WorkbookSet.Application))
                     {
@@ -349,7 +349,7 @@ namespace TalmeVio.Excel.Addin
 
         public Connection CheckHasConnection(bool NeedSpecificConnection)
         {
-            return CheckHasConnection(NeedSpecificConnection, QueryTypes.database);
+            return CheckHasConnection(NeedSpecificConnection, QueryTypes.Any);
         }
 
         public Connection CheckHasConnection(bool NeedSpecificConnection, QueryTypes type)

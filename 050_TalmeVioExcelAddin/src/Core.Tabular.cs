@@ -117,7 +117,7 @@ namespace TalmeVio.Excel.Addin
             TalmeVio.Model.Range searchStart;
             // If no empty cell is found near the active cell, the breakout form starts its search
             // from the active cell itself.
-            if (!TryFindNextEmptyCell(source, Directions.None, out searchStart))
+            if (!TryFindNextEmptyCell(source, Directions.Unordered, out searchStart))
             {
                 searchStart = source;
             }
@@ -414,7 +414,7 @@ namespace TalmeVio.Excel.Addin
 
             CheckConnectionIsInWorkbook(workbook, report, report.Connection);
 
-            var dimensionSlicerType = DimensionSlicerType.List;
+            var dimensionSlicerType = DimensionSlicerType.Listbox;
             MemberColumn newMemberColumn;
             if (memCol is LevelColumn)
             {
@@ -486,7 +486,7 @@ namespace TalmeVio.Excel.Addin
                     cf.Items.Add(new BoolNullArrayFilterItem(bools));
                     break;
 
-                case DataTypes.Unassigned:
+                case DataTypes.Other:
                 default:
                     var strings = new DimensionSlicerStringArrayVariable(workbook, st);
                     cf.Items.Add(new StringArrayFilterItem(strings));
@@ -545,7 +545,7 @@ namespace TalmeVio.Excel.Addin
                 }
                 else
                 {
-                    conn = this.ShowManageConnections(true, queryType ?? QueryTypes.Standard, capability);
+                    conn = this.ShowManageConnections(true, queryType ?? QueryTypes.Relational, capability);
                 }
             }
 
@@ -661,7 +661,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // An IBCS report needs a connection with both the IBCS query type and the IBCS
                 // capability. Without one, nothing is inserted.
-                var conn = CheckHasConnection(true, QueryTypes.IBCS, DatabaseCapabilities.Capabilities.IBCS);
+                var conn = CheckHasConnection(true, QueryTypes.Any, DatabaseCapabilities.Capabilities.IBCS);
                 if (conn == null)
                 {
                     return null;
@@ -717,7 +717,7 @@ namespace TalmeVio.Excel.Addin
 
         internal void InsertTableSlicer()
         {
-            if (!TryGetConnection(out var conn, QueryTypes.Tabular))
+            if (!TryGetConnection(out var conn, QueryTypes.Relational))
             {
                 return;
             }

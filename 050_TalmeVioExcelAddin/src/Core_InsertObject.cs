@@ -420,7 +420,7 @@ namespace TalmeVio.Excel.Addin
             // A connection check and the format sheet are set up before the editor opens.
             // UpdateFormats follows the ensure step so that formats from a newly added format
             // sheet are loaded.
-            CheckHasConnection(true, QueryTypes.QueryDefinition);
+            CheckHasConnection(true, QueryTypes.Any);
 
             WorkbookSet.EnsureFormatSheetExists(oWB);
             oWB.UpdateFormats();//update formats if the format sheet has just been added
@@ -532,7 +532,7 @@ namespace TalmeVio.Excel.Addin
                 // The cube overload is picked only for the Connection type when the connection is
                 // a TalmeVio.Data.Connection. Everything else goes through the IConnection
                 // overload.
-                if (dataSourceType == DataSourceTypes.Connection && connection is TalmeVio.Data.Connection cubeConnection)
+                if (dataSourceType == DataSourceTypes.Cube && connection is TalmeVio.Data.Connection cubeConnection)
                 {
                     slicer = CreateDimensionSlicer(cubeConnection);
                 }

@@ -193,8 +193,8 @@ namespace TalmeVio.View.Charting
                     {
                         case BusinessChartSeries.CalculationTypes.Value: _valCalc = new ValueCalculator(this); break;
                         case BusinessChartSeries.CalculationTypes.Variance: _valCalc = new VarianceCalculator(this); break;
-                        case BusinessChartSeries.CalculationTypes.PercentageVariance: _valCalc = new VariancePercentCalculator(this); break;
-                        case BusinessChartSeries.CalculationTypes.Forecasts: _valCalc = new ForecastCalculator(this); break;
+                        case BusinessChartSeries.CalculationTypes.VariancePercent: _valCalc = new VariancePercentCalculator(this); break;
+                        case BusinessChartSeries.CalculationTypes.ValueOrForecast: _valCalc = new ForecastCalculator(this); break;
                         case BusinessChartSeries.CalculationTypes.Cumulative: _valCalc = new CumulativeCalculator(this); break;
                         default: throw new NotImplementedException();
                     }
@@ -213,15 +213,15 @@ namespace TalmeVio.View.Charting
                     case BusinessChartPart.ChartTypes.WaterfallCategoryComparison:
                         infoCalcs.Add(new ValueAndVarianceInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.Forecasts:
+                    case BusinessChartPart.ChartTypes.ValueAndForecast:
                         if (_series.Calculation == BusinessChartSeries.CalculationTypes.Value)
                             infoCalcs.Add(new ForecastInfo(this, pointTypes));
-                        else if (_series.Calculation == BusinessChartSeries.CalculationTypes.Forecasts)
+                        else if (_series.Calculation == BusinessChartSeries.CalculationTypes.ValueOrForecast)
                             infoCalcs.Add(new ForecastTwoColumnsInfo(this, pointTypes));
                         formatters.Add(new ForecastSeriesFormatter(this, _chartBuilder));
                         break;
-                    case BusinessChartPart.ChartTypes.Cumulative:
-                    case BusinessChartPart.ChartTypes.YearToDate:
+                    case BusinessChartPart.ChartTypes.ValueComparisonLinesCumulative:
+                    case BusinessChartPart.ChartTypes.CumulativeLolliplot:
                         if (_series.Calculation == BusinessChartSeries.CalculationTypes.Cumulative)
                             infoCalcs.Add(new CumulativeInfo(this, pointTypes));
                         formatters.Add(new LinesCompareSeriesFormatter(this, _chartBuilder));
@@ -229,10 +229,10 @@ namespace TalmeVio.View.Charting
                     case BusinessChartPart.ChartTypes.WaterfallPeriodComparison:
                         infoCalcs.Add(new PeriodComparisonInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.TupleComparison:
+                    case BusinessChartPart.ChartTypes.CompareDates:
                         infoCalcs.Add(new CategoryComparisonInfo(this, pointTypes));
                         break;
-                    case BusinessChartPart.ChartTypes.KpiTrend:
+                    case BusinessChartPart.ChartTypes.TrendToTarget:
                         formatters.Add(new TooltipFormatFromSeriesFormatter(this, _chartBuilder));
                         break;
                 }
@@ -350,7 +350,7 @@ namespace TalmeVio.View.Charting
                 foreach (var infoCalc in _infoCalcs) infoCalc.AfterSeries(null, ref calcCats, ref calcVals, ref calcTTVals);
 
                 // The rowset path always ignores blanks, unlike the small-multiple path.
-                var ysarr = ChartBuilder.TransformNullsAndErrors(calcVals, DisplayBlanksType.Ignore);
+                var ysarr = ChartBuilder.TransformNullsAndErrors(calcVals, DisplayBlanksType.Break);
                 seriesToPopulate.Points.DataBindXY(calcCats, ysarr);
                 busser.YValues = calcVals;
 
@@ -418,7 +418,7 @@ namespace TalmeVio.View.Charting
             internal int HierachyIndexForRules(int axis)
             {
                 // Tuple comparisons keep the rule members in the second hierarchy of the category axis
-                if (axis == 0 && _part.ChartType == BusinessChartPart.ChartTypes.TupleComparison) return 1;
+                if (axis == 0 && _part.ChartType == BusinessChartPart.ChartTypes.CompareDates) return 1;
                 return 0;
             }
 
@@ -707,7 +707,7 @@ namespace TalmeVio.View.Charting
                         }
                         // Each tooltip member carries its measure's format string, or null when
                         // lookup fails.
-                        return new MemberInfo(null, x, -1, MemberDisplayInfo.Caption, new TalmeVio.Data.Access.PropertyCollection { { "DEFAULT_FORMAT_STRING", fmt } });
+                        return new MemberInfo(null, x, -1, MemberDisplayInfo.None, new TalmeVio.Data.Access.PropertyCollection { { "DEFAULT_FORMAT_STRING", fmt } });
                     });
                     return mems.ToArray();
                 }
@@ -1375,7 +1375,7 @@ namespace TalmeVio.View.Charting
                                 newYs.Insert(i + 1, GetTotalAtIndex(newYs, i));
                                 _pointTypes.Insert(i + 1, BusinessChart.PointTypes.Total);
 
-                                OnMemberInserted(i + 1, totalCaption, MemberInfo.MemberTypes.Total);
+                                OnMemberInserted(i + 1, totalCaption, MemberInfo.MemberTypes.ClientSubtotal);
                                 i++;
                             }
                             idx++;
@@ -1394,7 +1394,7 @@ namespace TalmeVio.View.Charting
                         newYs.Add(newTotal);
                         _pointTypes.Add(BusinessChart.PointTypes.Total);
 
-                        OnMemberAdded(caption, MemberInfo.MemberTypes.Total);
+                        OnMemberAdded(caption, MemberInfo.MemberTypes.ClientSubtotal);
                     }
 
                     // The delta bar carries Total, Subtotal and Delta. Subtotal keeps it out of
@@ -1414,7 +1414,7 @@ namespace TalmeVio.View.Charting
                         newYs.Add(Delta(transLast, transFirst));
                         _pointTypes.Add(BusinessChart.PointTypes.Total | BusinessChart.PointTypes.Subtotal | BusinessChart.PointTypes.Delta);
 
-                        OnMemberAdded(caption, MemberInfo.MemberTypes.Total);
+                        OnMemberAdded(caption, MemberInfo.MemberTypes.ClientSubtotal);
                     }
 
                     xs = newXs.ToArray();
@@ -1744,8 +1744,8 @@ namespace TalmeVio.View.Charting
                     // Two tooltip members in the order Current, Previous, matching the order of
                     // the tooltip values built in AfterSeries.
                     return new[]{
-                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.Caption, null),
-                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.Caption, null) };
+                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.None, null),
+                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.None, null) };
                 }
             }
 
@@ -1943,8 +1943,8 @@ namespace TalmeVio.View.Charting
                 public override MemberInfo[] GetTooltipMembers(MemberInfo[] tooltipMembers)
                 {
                     return new[]{
-                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.Caption, null),
-                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.Caption, null) };
+                        new MemberInfo(String.Empty, TextResources.GetString("Current", _book.LangID), -1, MemberDisplayInfo.None, null),
+                        new MemberInfo(String.Empty, TextResources.GetString("Previous", _book.LangID), -1, MemberDisplayInfo.None, null) };
                 }
             }
 

@@ -356,7 +356,7 @@ namespace TalmeVio.View.MultisheetTemplate
                 {
                     Logger.Verbose("MultisheetTemplateSerialiser CreateOutputSheet for {templateName} started.", cfg.SheetName);
 
-                    using (Logger.InformationTimer("MultisheetTemplateSerialiser CreateOutputSheet for {templateName}", cfg.SheetName).WithCallerStep())
+                    using (Logger.InformationTimer("MultisheetTemplateSerialiser CreateOutputSheet for {templateName}", cfg.SheetName).WithCallerStep(nameof(CreateOutputSheet)))
                     {
                         CreateOutputSheet(cfg);
                     }
@@ -537,7 +537,7 @@ namespace TalmeVio.View.MultisheetTemplate
             SerialiseData(cfg, inputDataRect, targetSheet, outputColMemRect, outputRowMemRect, outputDataRect);
 
             // Copy only those formulae that didn't get overridden by the serialise.
-            CopyToTargetSheet(inputDataRect, outputDataRect, PasteType.FormulasAndNumberFormatting, skipBlanks: true);
+            CopyToTargetSheet(inputDataRect, outputDataRect, PasteType.FormulasAndNumberFormats, skipBlanks: true);
 
             // plug in footer
             outputTopLeft.Offset(0, sheetAreaRect.Height);

@@ -121,7 +121,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             if (mems != null)
             {
                 IRule rule = Book.BusinessRuleManager.FindRule(DataEngine, Chart.Report.Connection, 
-                                                               RuleTypes.WaterfallVariance,
+                                                               RuleTypes.Total,
                                                                mems.UniqueName);
                 if (rule != null)
                 {
@@ -274,7 +274,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
                 if (srs != null)
                 {
-                    MemberInfo mItem = new MemberInfo(srs.RelatedMeasure, srs.RelatedMeasure, -1, MemberDisplayInfo.Cell, null);
+                    MemberInfo mItem = new MemberInfo(srs.RelatedMeasure, srs.RelatedMeasure, -1, MemberDisplayInfo.None, null);
                     MemberWithFormat calc2 = base.CreateMember(mItem, builder);
                     calc.format = calc2.format;
                 }

@@ -116,7 +116,7 @@ namespace TalmeVio.Data.Britevio
 
 		public override QueryTypes GetUsableQueryTypes(Connection Conn)
 		{
-			return QueryTypes.TabularSql | QueryTypes.TabularDax | QueryTypes.Multidimensional;
+			return QueryTypes.Sql | QueryTypes.Dax | QueryTypes.Multidimensional;
 		}
 
 		private string GetRootUrl(Connection Conn)
@@ -157,7 +157,7 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (Conn.AuthenticationType)
 			{
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.OAuth:
 					return GetRootUrl(Conn);
 				default:
 					return GetTenantUrl(Conn);
@@ -172,8 +172,8 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (conn.AuthenticationType)
 			{
-				case AuthenticationTypes.Token:
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.Pat:
+				case AuthenticationTypes.OAuth:
 					return 2;
 				default:
 					return 1;
@@ -188,8 +188,8 @@ namespace TalmeVio.Data.Britevio
 		{
 			switch (conn.AuthenticationType)
 			{
-				case AuthenticationTypes.Token:
-				case AuthenticationTypes.OpenIdConnect:
+				case AuthenticationTypes.Pat:
+				case AuthenticationTypes.OAuth:
 					return false;
 				default:
 					return true;
@@ -322,7 +322,7 @@ namespace TalmeVio.Data.Britevio
 			var tenantInUrl = GetApiVersion(conn) == 1;
 			if (config.customProperties != null && config.customProperties.TryGetValue("tenantInUrl", out string tenantInUrlValue))
 			{
-				tenantInUrl = tenantInUrlValue.SchemaStringToBool();
+				tenantInUrl = SchemaStringToBool(tenantInUrlValue);
 			}
 
 			return CombineUrls(tenantInUrl ? GetTenantUrl(conn) : GetRootUrl(conn), path);
@@ -388,13 +388,13 @@ namespace TalmeVio.Data.Britevio
 							}
 						}
 						break;
-					case AuthenticationTypes.Token:
+					case AuthenticationTypes.Pat:
 						// Token authentication sends the connection's password field as the bearer
 						// token.
 						var token = conn.Password;
 						request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 						break;
-					case AuthenticationTypes.OpenIdConnect:
+					case AuthenticationTypes.OAuth:
 						// OpenID Connect needs a token already stored under XL3_SECURITYTOKEN.
 						// Without one the request fails here instead of being sent.
 						if (!conn.Properties.TryGetValue("XL3_SECURITYTOKEN", out string oidcToken))
@@ -458,7 +458,7 @@ namespace TalmeVio.Data.Britevio
 				{
 					if (conn.UserID.IsNullOrEmpty() || conn.Password.IsNullOrEmpty())
 					{
-						throw new ConnectionException("No name/password found", ConnectionException.Reasons.InvalidCredentials);
+						throw new ConnectionException("No name/password found", ConnectionException.Reasons.RequiresLogon);
 					}
 					var data = new Dictionary<string, string>
 					{
@@ -476,7 +476,7 @@ namespace TalmeVio.Data.Britevio
 
 						customProperties = new Dictionary<string, string>
 						{
-							{"tenantInUrl", false.BoolToSchemaString() }
+							{"tenantInUrl", BoolToSchemaString(false) }
 						}
 					};
 					
@@ -489,10 +489,10 @@ namespace TalmeVio.Data.Britevio
 				}
 
 				// anything else requires the user to log-in to obtain a session
-				throw new ConnectionException("No session found", ConnectionException.Reasons.ExpiredCredentials);
+				throw new ConnectionException("No session found", ConnectionException.Reasons.RequiresLogon);
 			}
 
-			throw new ConnectionException("Connection not authenticated", ConnectionException.Reasons.BothSessionAndCredentials);
+			throw new ConnectionException("Connection not authenticated", ConnectionException.Reasons.RequiresLogon);
 		}
 
 		/// <summary>
@@ -522,13 +522,13 @@ namespace TalmeVio.Data.Britevio
 
 			// isLoggedIn is addressed under the tenant only for OpenID Connect, although that type
 			// never reaches this point because RequiresAccessToken returns false for it.
-			var tenantInUrl = conn.AuthenticationType == AuthenticationTypes.OpenIdConnect;
+			var tenantInUrl = conn.AuthenticationType == AuthenticationTypes.OAuth;
 
 			var cfg = new RequestConfiguration
 			{ 
 				customProperties = new Dictionary<string, string>
 				{
-					{"tenantInUrl",  tenantInUrl.BoolToSchemaString()}
+					{"tenantInUrl",  BoolToSchemaString(tenantInUrl)}
 				}
 			};
 			
@@ -565,7 +565,7 @@ namespace TalmeVio.Data.Britevio
 			// expired, which the retry logic then acts on.
 			if (req.RequestUri.AbsolutePath?.EndsWith("/error.html", StringComparison.OrdinalIgnoreCase) ?? false)
 			{
-				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.InvalidCredentials : ConnectionException.Reasons.ExpiredCredentials;
+				var reason = conn.AuthenticationType == AuthenticationTypes.UsernamePassword ? ConnectionException.Reasons.RequiresLogon : ConnectionException.Reasons.RequiresLogon;
 
 				throw new ConnectionException($"Unexpected response from {req.RequestUri}.", reason);
 			}
@@ -630,7 +630,7 @@ namespace TalmeVio.Data.Britevio
 					return true;
 				}
 
-				if (conn.AuthenticationType == AuthenticationTypes.Token)
+				if (conn.AuthenticationType == AuthenticationTypes.Pat)
 				{
 					return false;
 				}
@@ -645,7 +645,7 @@ namespace TalmeVio.Data.Britevio
 		/// </summary>
 		protected override bool TryGetExceptionErrorCodeImpl(Connection conn, Exception ex, out int errorCode)
 		{
-			if (ex.FindException<ConnectionException>(cex => cex.Reason == ConnectionException.Reasons.InvalidCredentials || cex.Reason == ConnectionException.Reasons.ExpiredCredentials) != null)
+			if (ex.FindException<ConnectionException>(cex => cex.Reason == ConnectionException.Reasons.RequiresLogon || cex.Reason == ConnectionException.Reasons.RequiresLogon) != null)
 			{
 				errorCode = ConnectionErrorCode;
 				return true;
@@ -766,7 +766,7 @@ namespace TalmeVio.Data.Britevio
 			var query = convertor.GenerateQuery(Report, out var typ);
 			var request = convertor.GenerateRequest(Report.Connection, query);
 
-			return JsonConvert.SerializeObject(request, Formatting.Indented);
+			return JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented);
 		}
 
 		/// <summary>
@@ -785,7 +785,7 @@ namespace TalmeVio.Data.Britevio
 				var query = gen.GenerateQuery(tupleQry, out var typ);
 				var request = gen.GenerateRequest(Report.Connection, query);
 
-				return JsonConvert.SerializeObject(request, Formatting.Indented);
+				return JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.Indented);
 			}
 			finally
 			{
@@ -1268,7 +1268,7 @@ namespace TalmeVio.Data.Britevio
 			member["PARENT_UNIQUE_NAME"] = m.parentMember == null ? null : GetMemberUniqueName(hierUn, m.parentMember);
 			member["MEMBER_KEY"] = m.name;
 			member["MEMBER_ORDINAL"] = null;
-			member["XL3_HAS_CHILDREN"] = ((m.children?.Count ?? 0) > 0).BoolToSchemaString();
+			member["XL3_HAS_CHILDREN"] = BoolToSchemaString((m.children?.Count ?? 0) > 0);
 			return member;
 		}
 
@@ -1493,7 +1493,7 @@ namespace TalmeVio.Data.Britevio
 			var hierOrigin = GetHierOrigin(hierProps);
 			if (di == MeasuresDimensionUniqueName)
 			{
-				var ret = CreateMeasureMembers(Conn).FirstOrDefault(m => m["MEMBER_UNIQUE_NAME"] == un);
+				var ret = this.CreateMeasureMembers(Conn).FirstOrDefault(m => m["MEMBER_UNIQUE_NAME"] == un);
 				if (ret == null)
 				{
 					throw new MetadataException("Could not find measure " + un);
@@ -1573,7 +1573,7 @@ namespace TalmeVio.Data.Britevio
 			member["PARENT_UNIQUE_NAME"] = null;
 			member["MEMBER_KEY"] = name;
 			member["MEMBER_ORDINAL"] = null;
-			member["XL3_HAS_CHILDREN"] = false.BoolToSchemaString();
+			member["XL3_HAS_CHILDREN"] = BoolToSchemaString(false);
 
 			return member;
 		}
@@ -1793,8 +1793,8 @@ namespace TalmeVio.Data.Britevio
 				// Any schemaType other than 0 is listed as a virtual cube. This later stops the v1
 				// schema details request.
 				cube["CUBE_TYPE"] = schema.schemaType == 0 ? "CUBE" : "VIRTUAL CUBE";
-				cube["IS_DRILLTHROUGH_ENABLED"] = true.BoolToSchemaString();
-				cube["IS_WRITE_ENABLED"] = false.BoolToSchemaString();
+				cube["IS_DRILLTHROUGH_ENABLED"] = BoolToSchemaString(true);
+				cube["IS_WRITE_ENABLED"] = BoolToSchemaString(false);
 				// There is no update time in the response, so the current local time is reported.
 				cube["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 				cube["CUBE_CAPTION"] = schema.name;
@@ -1839,7 +1839,7 @@ namespace TalmeVio.Data.Britevio
 				dat["XL3_TABLE_QUERY_NAME_UD"] = GetQueryName(Conn, tbl);
 				dat["XL3_TABLE_INDEX"] = idx.ToString();
 
-				dat["XL3_TABLE_HIDDEN"] = false.BoolToSchemaString();
+				dat["XL3_TABLE_HIDDEN"] = BoolToSchemaString(false);
 				dat["XL3_KEY_COLUMN"] = null;
 				dat["XL3_TABLE_CONTENTS"] = null;
 				dat["XL3_TABLE_SUMMARY"] = null;
@@ -1883,7 +1883,7 @@ namespace TalmeVio.Data.Britevio
 					dat["XL3_FORMAT_STRING"] = null;
 					dat["XL3_ORDER_BY_COLUMN"] = null;
 					dat["XL3_COLUMN_INDEX"] = idx.ToString();
-					dat["XL3_COLUMN_HIDDEN"] = false.BoolToSchemaString();
+					dat["XL3_COLUMN_HIDDEN"] = BoolToSchemaString(false);
 					// The usage value is 2 for measure columns and 1 for all others.
 					dat["XL3_COLUMN_USAGE"] = (isMeasure ? 2 : 1).ToString();
 					dat["XL3_COLUMN_SUMMARY"] = null;
@@ -2022,7 +2022,7 @@ namespace TalmeVio.Data.Britevio
 					// The default hierarchy is chosen in this order: one flagged as default, then
 					// the first user hierarchy, then the first parent-child hierarchy, then the
 					// hierarchy with ordinal 0. First throws if none of these exists.
-					var defHier = tblHiers.FirstOrDefault(h => h.TryGetValue("INC_ISDEFAULT", out string val) && val.SchemaStringToBool())
+					var defHier = tblHiers.FirstOrDefault(h => h.TryGetValue("INC_ISDEFAULT", out string val) && SchemaStringToBool(val))
 						?? tblHiers.FirstOrDefault(h => GetHierOrigin(h).IsUser)
 						?? tblHiers.FirstOrDefault(h => GetHierOrigin(h).IsParentChild)
 						?? tblHiers.First(h => int.Parse(h["HIERARCHY_ORDINAL"], CultureInfo.InvariantCulture) == 0);
@@ -2073,7 +2073,7 @@ namespace TalmeVio.Data.Britevio
 		private int GetMaxLevel(Connection conn, Dictionary<string, string> props)
 		{
 			var report = new TabularReport { Connection = conn };
-			report.SelectColumns.Add(new TableColumn(props["INC_TABLENAME"], LevelColumnName) { SortOrder = MemberSortOrders.NAME_ASC });
+			report.SelectColumns.Add(new TableColumn(props["INC_TABLENAME"], LevelColumnName) { SortOrder = MemberSortOrders.Ascending });
 			var rdr = new RowsetReader();
 
 			ExecuteQueryReader(report, rdr);
@@ -2171,7 +2171,7 @@ namespace TalmeVio.Data.Britevio
 					// has at most one default.
 					if (!defHierSet && customHier.isDefault)
 					{
-						dim["INC_ISDEFAULT"] = true.BoolToSchemaString();
+						dim["INC_ISDEFAULT"] = BoolToSchemaString(true);
 						defHierSet = true;
 					}
 
@@ -2214,7 +2214,7 @@ namespace TalmeVio.Data.Britevio
 						var colname = dm["XL3_COLUMN_NAME"];
 						// The _LVL and _LEAF helper columns and hidden columns never become
 						// hierarchies.
-						if (SystemColumnNames.Contains(colname) || dm["XL3_COLUMN_HIDDEN"].SchemaStringToBool())
+						if (SystemColumnNames.Contains(colname) || SchemaStringToBool(dm["XL3_COLUMN_HIDDEN"]))
 						{
 							continue;
 						}
@@ -2250,7 +2250,7 @@ namespace TalmeVio.Data.Britevio
 						// listed explicitly and no user hierarchy was already marked.
 						if (!defHierSet && hasFilteredAttrs)
 						{
-							dim["INC_ISDEFAULT"] = true.BoolToSchemaString();
+							dim["INC_ISDEFAULT"] = BoolToSchemaString(true);
 							defHierSet = true;
 						}
 
@@ -3381,7 +3381,7 @@ namespace TalmeVio.Data.Britevio
 				var report = new TabularReport
 				{
 					Connection = cloneConn,
-					SelectType = TabularReport.SelectTypes.Rows
+					SelectType = TabularReport.SelectTypes.NoAggregation
 				};
 				var whereColSchema = new TableColumn("TalmeVioMetadata.Hierarchies", "Schema")
 				{
@@ -3662,7 +3662,7 @@ namespace TalmeVio.Data.Britevio
 				var config = new RequestConfiguration {
 					accept = "*/*", customProperties = new Dictionary<string, string>
 					{
-						{ "tenantInUrl",  false.BoolToSchemaString()}
+						{ "tenantInUrl",  BoolToSchemaString(false)}
 					}
 				};
 				var path = GetEndpointPath(conn, "sqlConnection");
@@ -3682,7 +3682,7 @@ namespace TalmeVio.Data.Britevio
 			}
 
 			// The tenant is read from XL3_TENANT, and indexing throws if it is not set.
-			var cfg = new RelationalConnection(RelationalConnectionType.BritevioDataAccessor, host, conn.Properties["XL3_TENANT"], conn.RequiresPassword.Value)
+			var cfg = new RelationalConnection(RelationalConnectionType.SQLServer, host, conn.Properties["XL3_TENANT"], conn.RequiresPassword.Value)
 			{
 				PromptedUserID = conn.UserID,
 				PromptedPassword = conn.Password

@@ -34,7 +34,7 @@ namespace TalmeVio.Data.Britevio
 #if !NOEFFECTIVEUSER
 			if (_conn.Properties.TryGetValue("EffectiveUserName", out string username))
 			{
-				bool usernameAlreadyEncoded = _conn.Properties.TryGetValue("INC_USERNAME_ENCODED", out string usernameEncoded) && usernameEncoded.SchemaStringToBool();
+				bool usernameAlreadyEncoded = _conn.Properties.TryGetValue("INC_USERNAME_ENCODED", out string usernameEncoded) && AccessorBase.SchemaStringToBool(usernameEncoded);
 				if (!usernameAlreadyEncoded)
 					username = Convert.ToBase64String(Encoding.UTF8.GetBytes(username));
 				qryReq.username = username;
@@ -99,7 +99,6 @@ namespace TalmeVio.Data.Britevio
                 default:
                     break;
                 case ComparisonOperators.EqualTo:
-                case ComparisonOperators.Select:
                     return "=";
                 case ComparisonOperators.LessThan:
                     return "<";
@@ -123,7 +122,7 @@ namespace TalmeVio.Data.Britevio
                 default:
                     break;
                 case SearchStringTypes.Exact:
-                case SearchStringTypes.MatchBest:
+                case SearchStringTypes.Unknown:
                     return "=";
                 case SearchStringTypes.StartsWith:
                     return "STARTS_WITH";
@@ -172,9 +171,9 @@ namespace TalmeVio.Data.Britevio
             }
             else if (filter.value.op == "IN_LIST" && filter.value.values.Length == 1)
             {
-                filter.value.op = GetFilterOp(ComparisonOperators.Select);
+                filter.value.op = GetFilterOp(ComparisonOperators.EqualTo);
             }
-            if (filter.value.op == GetFilterOp(ComparisonOperators.Select) && filter.value.values.Length == 1
+            if (filter.value.op == GetFilterOp(ComparisonOperators.EqualTo) && filter.value.values.Length == 1
                 && filter.value.values[0] == null)
             {
                 filter.value.op = "IS_NULL";
@@ -216,7 +215,7 @@ namespace TalmeVio.Data.Britevio
 
         protected string EscapeTypedValue(string val, DataTypes dt, string incDt)
         {
-            if (dt == DataTypes.Unknown)
+            if (dt == DataTypes.Other)
             {
                 return _sqlGen.EscapeValue(val);
             }

@@ -20,6 +20,7 @@ using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.View.TabularObjectTree;
 using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using MemberNode = TalmeVio.View.TabularObjectTree.MemberNode;
+using LevelNode = TalmeVio.View.TabularObjectTree.LevelNode;
 
 namespace SolreNix.WebForm
 {
@@ -502,7 +503,7 @@ namespace SolreNix.WebForm
 				this.Response.Write(msep + "{\"text\":" + "Named sets".EscapeString(true) + ", \"img\":\"Folder.gif\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSetFolder.GetObjTypeString() + "\"}, \"children\":[");
 				foreach (var set in sets)
 				{
-					this.Response.Write(ssep + "{\"text\":" + set["SET_CAPTION"].EscapeString(true) + ", \"id\":" + set["SET_NAME"].EscapeString(true) + ", \"img\":\"Set.png\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSetMember.GetObjTypeString() + "\"}}");
+					this.Response.Write(ssep + "{\"text\":" + set["SET_CAPTION"].EscapeString(true) + ", \"id\":" + set["SET_NAME"].EscapeString(true) + ", \"img\":\"Set.png\", \"attrs\":{\"objtype\":\"" + OlapObjectType.NamedSet.GetObjTypeString() + "\"}}");
 					ssep = ",";
 				}
 				this.Response.Write("]}");
@@ -529,7 +530,7 @@ namespace SolreNix.WebForm
 
 		private void WriteSlicerChildren(WebBook book, DimensionSlicer dimslicer, string uniqueName, int from)
 		{
-			if (dimslicer.DataSourceType == DataSourceTypes.Cube || dimslicer.DataSourceType == DataSourceTypes.X3D)
+			if (dimslicer.DataSourceType == DataSourceTypes.Cube || dimslicer.DataSourceType == DataSourceTypes.PivotViewSource)
 				this.WriteSlicerChildren_Cube(book, dimslicer, uniqueName, from);
 			else if (dimslicer.DataSourceType == DataSourceTypes.TableQuery)
 				this.WriteSlicerChildren_TableQuery(book, dimslicer, uniqueName, from);

@@ -55,9 +55,13 @@ using EmailAddress = TalmeVio.Model.Scheduling.EmailAddress;
 using Group = Microsoft.Graph.Group;
 using User = Microsoft.Graph.User;
 using LogLevel = TalmeVio.Controller.Scheduling.LogLevel;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using AuthenticationTypes = TalmeVio.Data.AuthenticationTypes;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Site.Scheduler
 {
+    using Enum = System.Enum;
     /// <summary>
     /// Quartz saves this job's JobDataMap after each run and never runs two instances of the same
     /// job detail at once, so one schedule cannot overlap with itself.
@@ -438,7 +442,7 @@ namespace TalmeVio.Web.Site.Scheduler
 
                 ProcessReportInfos(tempContent, scheduleGranularity, reportInfos, out int deliveredEmails, out int savesToReportLibrary);
                 _logger.Information("In {caller} schedule {schedule} complete", _logger.CallerName(), ReportSchedule?.Name);
-                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Info, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
+                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Information, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
             }
             catch (Exception exc)
             {
@@ -628,7 +632,7 @@ namespace TalmeVio.Web.Site.Scheduler
             List<AttachmentData> result = new List<AttachmentData>();
             switch (config.Report.RenderType)
             {
-                case ReportRenderType.StaticExcel:
+                case ReportRenderType.Excel:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsStaticExcelForScheduler(
                             renderParameters, areaParameters, config.Report.ConvertFormulasToValues),
@@ -661,7 +665,7 @@ namespace TalmeVio.Web.Site.Scheduler
                     break;
 
                 // Unknown render types fall through to PDF.
-                case ReportRenderType.PortableDocumentFormat:
+                case ReportRenderType.Pdf:
                 default:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsPdfForScheduler(

@@ -27,7 +27,7 @@ namespace TalmeVio.Web.Site.UserControl
     {
         public static void AddMemberNodes(DataEngine de, HtmlGenericControl parent, string imageTagTemplate, TalmeVio.Web.Mvc.Model.DimensionSlicer slicer, int? start = null, int? count = null)
         {
-            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.TreeGridRow);
+            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.LoadOnDemand);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace TalmeVio.Web.Site.UserControl
 
             foreach (var member in members.Segment(start, count))
             {
-                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, ref CompositeTable, ref CompositeColumn);
+                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, out CompositeTable, out CompositeColumn);
 
                 var imageTag = isMdxSet ? setImageTag : DefaultImageTag;
                 string spanClass = "treeitemtext";
@@ -68,7 +68,7 @@ namespace TalmeVio.Web.Site.UserControl
                     {
                         // Set members never get the expandable placeholder, even when their
                         // display info flags children.
-                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.MEMBINFO_CHILDREN) && !isMdxSet)
+                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.HasChildren) && !isMdxSet)
                         {
                             memberNode.Attributes["class"] = "hasChildren";
                             memberNode.InnerHtml += "<ul><li>Loading...</li></ul>";

@@ -22,6 +22,7 @@ using TalmeVio.View;
 using TalmeVio.View.DataView;
 
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using WritebackController = TalmeVio.Controller.Writeback.WritebackController;
 
 
 
@@ -378,7 +379,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				.Select(g => g.First())
 				.ToDictionary(mem => mem.UniqueName, mem => mem) ?? new Dictionary<string, MemberInfo>();
 
-			if (DatabaseCapabilities.Enabled(Context.DataEngine, args.Connection, DatabaseCapabilities.Capabilities.WritebackOriginalValues))
+			if (DatabaseCapabilities.Enabled(Context.DataEngine, args.Connection, DatabaseCapabilities.Capabilities.WritebackSyncValuesBeforeSubmit))
 			{
 				try
 				{
@@ -522,8 +523,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 
 			var report = Context.DataEngine.BuildReport(
-				connection,
-				includeTechnicalGroups: false
+				connection
 			);
 			// Adds the default member of each non-attribute dimension not already in the tuple,
 			// sorted by caption, so the details show the whole cell coordinate.
@@ -712,7 +712,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			if (address != null && !grid.LeaveUserFormatting && grid.WritebackOptions.HighlightData)
 			{
 				var ws = grid.Location.Worksheet;
-				var dbFormat = ws.Workbook.GridFormats.GetCellFormat(GridFormatType.CellBody);
+				var dbFormat = ws.Workbook.GridFormats.GetCellFormat(GridFormatType.Data);
 				var range = ws.EvaluateRange(address);
 				if (range != null)
 				{
@@ -799,7 +799,7 @@ namespace TalmeVio.ViewModel.VueControllers
 							count += writesToCommit.Count;
 						}
 					}
-					catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.RecordChanged && ex.Writes != null)
+					catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.CanRetry && ex.Writes != null)
 					{
 						Context.Logger.Error(ex, "WritebackException during writeback");
 						error += grid.Caption + ": " + ex.Message + "\n\n";
@@ -817,7 +817,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				// unless WritebackRefreshAfterError is set.
 				if (allowed && (string.IsNullOrEmpty(error) || grid.WritebackRefreshAfterError))
 				{
-					if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.None && !gridsToRefresh.Contains(grid))
+					if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing && !gridsToRefresh.Contains(grid))
 					{
 						gridsToRefresh.Add(grid);
 					}
@@ -844,7 +844,7 @@ namespace TalmeVio.ViewModel.VueControllers
 						ctrl.ApplyWritebackResults(kvp.Value);
 						count += kvp.Value.Values.Count;
 					}
-				} catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.RecordChanged && ex.Writes != null)
+				} catch (WritebackException ex) when (ex.Reason == WritebackException.Reasons.CanRetry && ex.Writes != null)
 				{
 					Context.Logger.Error(ex, "WritebackException during writeback");
 					// Here allowsAsync marks that an error happened, so a report refreshes after a
@@ -862,7 +862,7 @@ namespace TalmeVio.ViewModel.VueControllers
 				{
 					if (!allowsAsync || fs.WritebackRefreshAfterError)
 					{
-						if (fs.WritebackRefreshType != Grid.WritebackRefreshTypes.None && !fsToRefresh.Contains(fs))
+						if (fs.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing && !fsToRefresh.Contains(fs))
 						{
 							fsToRefresh.Add(fs);
 						}

@@ -306,7 +306,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                     // Columns restricted to the selected slicer member update the slicer from the
                     // cell text and are always allowed.
-                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.SelectedSlicerMember)
+                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                     {
                         dc.HandleSlicerUpdate(modelRng, modelRng.Text);
                         updateAllowed = true;
@@ -464,7 +464,7 @@ namespace TalmeVio.Web.Mvc.Controller
             // before it replaces the dimension's selection.
             string name = this.DataEngine.FixMemberName(g.Report.Connection, gp.Value, gp.Hierarchy);
             var dim = g.Report.FindDimension(gp.Hierarchy);
-            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Replace);
+            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Member);
         }
         private void ApplyCellParameter(Model.CellParameter cp)
         { 

@@ -21,9 +21,13 @@ using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 
 using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
+using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
+using Map = TalmeVio.Web.Mvc.Model.Map;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Mvc.View
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.
@@ -61,7 +65,7 @@ namespace TalmeVio.Web.Mvc.View
 			// Integrated authentication needs only a non-empty password. Every other type needs a
 			// user ID, and a non-null password is enough, so an empty password still counts as set
 			// up.
-			if (conn.AuthenticationType == AuthenticationTypes.IntegratedAuthentication)
+			if (conn.AuthenticationType == AuthenticationTypes.Windows)
 				return !conn.Password.IsNullOrEmpty();
 			return !string.IsNullOrEmpty(conn.UserID) && conn.Password != null;
 		}
@@ -463,7 +467,7 @@ namespace TalmeVio.Web.Mvc.View
 					// The OIDC ticket is reused only for token connections that do not yet have a
 					// security token, and only when the connection's OAuth client id equals the
 					// web app's client id.
-					if (conn.AuthenticationType == AuthenticationTypes.Token
+					if (conn.AuthenticationType == AuthenticationTypes.Pat
 						&& !conn.Properties.ContainsKey("XL3_SECURITYTOKEN")
 						&& AppSettings.AuthSsoType == "OIDC")
 					{
@@ -517,7 +521,7 @@ namespace TalmeVio.Web.Mvc.View
 
 						if (!ticket.IsNullOrEmpty())
 						{
-							conn.AuthenticationType = AuthenticationTypes.Token;
+							conn.AuthenticationType = AuthenticationTypes.Pat;
 							if (conn.Type.IsLordanor())
 								// use the Auth Controller from the Web Auth namespace
 								ticket = new Web.Auth.LordanorAuthenticationController(new HttpSessionStateWrapper(Context.Session)).GetLordanorTokenFromDorriliaToken();
@@ -538,7 +542,7 @@ namespace TalmeVio.Web.Mvc.View
 							var token = JsonConvert.DeserializeObject<OAuthTokenInfo>(idpUserSSM.Ticket);
 							if (token.AccessToken.IsNullOrEmpty() == false)
 							{
-								conn.AuthenticationType = AuthenticationTypes.Token;
+								conn.AuthenticationType = AuthenticationTypes.Pat;
 								conn.Properties["XL3_SECURITYTOKEN"] = token.AccessToken;
 								conn.Properties.NonPersistedKeys.Add("XL3_SECURITYTOKEN");
 
@@ -589,7 +593,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				// TM1 caches the token by host only and with no scope, so one code serves every
 				// TM1 server on that host for the session.
-				cache[WebAuthenticationTypes.OpenIdConnect, tm1ServerAddress, null] = authCode;
+				cache[WebAuthenticationTypes.OAuth, tm1ServerAddress, null] = authCode;
 				dataEngine.RetryAllConnections();
 				return;
 			}
@@ -617,7 +621,7 @@ namespace TalmeVio.Web.Mvc.View
 				var dacCheck = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker>();
 				var accessSettingsFound = dacCheck.TryGetWebAuthenticationSettings(
 					conn,
-					ref authenticationType, ref resource, ref scope, ref additionalScopes, ref redirectUri);
+					out authenticationType, out resource, out scope, out additionalScopes, out redirectUri);
 
 				if (accessSettingsFound)
 				{
@@ -691,7 +695,7 @@ namespace TalmeVio.Web.Mvc.View
 
 							talmeVioConn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.OAuth.CodeVerifier, out var codeVerifier);
 							var dorriliaTokenInfo = ad.GetOAuthToken(authenticationRequest, authCode, codeVerifier);
-							cache.DorriliaAuthenticationType = AuthenticationTypes.Token;
+							cache.DorriliaAuthenticationType = AuthenticationTypes.Pat;
 							var jsonToken = JsonConvert.SerializeObject(dorriliaTokenInfo);
 							// The full Dorrilia token response is also cached under the fixed
 							// "OAuthTokenInfo" key for this scope.

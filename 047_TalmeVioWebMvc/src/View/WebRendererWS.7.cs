@@ -16,6 +16,8 @@ using TalmeVio.View;
 using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.Tabular;
 using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
+using CellParameter = TalmeVio.Web.Mvc.Model.CellParameter;
+using Subtotal = TalmeVio.Web.Mvc.Model.Subtotal;
 
 namespace TalmeVio.Web.Mvc.View;
 
@@ -207,7 +209,7 @@ public partial class WebRendererWS : IRendererWS
 		{
 			using (_logger.InformationTimer("RefreshQueryTable {name}", qt.Name).WithCallerName())
 			{
-				qt.SerializeToWorksheet(worksheet, runSql: true, ws);
+				qt.SerializeToWorksheet(worksheet, Requery: true, ws);
 				QueryTableRendered(qt, worksheet);
 				return true;
 			}

@@ -178,7 +178,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			// Print flags are copied from the model images to the SpreadsheetGear shapes only when
 			// the print object permission is allowed. Images with no matching shape are skipped.
-			if (Book.Permissions.IsPermissionAllowed(BookPermissions.UsePrintObject) == false)
+			if (Book.Permissions.IsPermissionAllowed(BookPermissions.UsePrintObjectSettings) == false)
 			{
 				return;
 			}
@@ -612,11 +612,11 @@ namespace TalmeVio.Web.Mvc.View
 			{
 				foreach (var conn in conns)
 				{
-					if (conn.Type == ConnectionType.WebRepository)
+					if (conn.Type == ConnectionType.Repository)
 					{
 						// A ticket replaces the password only for web repository connections that
 						// authenticate by calling a URL with a ticket.
-						if (!string.IsNullOrEmpty(effectiveUser.Ticket) && conn.AuthenticationType == AuthenticationTypes.CallingURLWithTicket)
+						if (!string.IsNullOrEmpty(effectiveUser.Ticket) && conn.AuthenticationType == AuthenticationTypes.TalmeVioBroker)
 						{
 							conn.Password = effectiveUser.Ticket;
 							conn.RequiresPassword = new BoolVariable(false);
@@ -677,8 +677,8 @@ namespace TalmeVio.Web.Mvc.View
 				// these connections get a user name written and require no password
 				switch (conn.Type)
 				{
-					case ConnectionType.RDBRelationship:
-					case ConnectionType.Olap:
+					case ConnectionType.GenericCom:
+					case ConnectionType.GenericOdbo:
 					case TalmeVio.Data.ConnectionType.AnalysisServicesCom:
 					case TalmeVio.Data.ConnectionType.AnalysisServices:
 					case ConnectionType.AnalysisServicesAzure:

@@ -89,7 +89,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			{
 				case MemberSelectionType.Custom:
 				case MemberSelectionType.CustomNoDefault:
-				case MemberSelectionType.MicroChart:
+				case MemberSelectionType.CustomChart:
 				case MemberSelectionType.Pop_Up:
 					return false;
 			}
@@ -350,7 +350,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				GetLevels(oItem);
 
 			var blnAttributesAvailable = DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, m_oConnection,
-				DatabaseCapabilities.Capabilities.SupportsAttributes);
+				DatabaseCapabilities.Capabilities.MemberProperties);
 			var currentSelectionName = toolSelectionTypes.PrepareCaptionForDisplay(m_oEditMemSel.Item.GetCaption(m_oWorkbook));
 			var borderName = toolSelectionTypes.PrepareCaptionForDisplay(oItem.GetCaption(m_oWorkbook));
 			// The width of one digit is the unit for sizing the range picker.
@@ -634,7 +634,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 						var button = this.butBaseMenu.DropDownItems.Add(TextResources.GetString("memSelTypeCalculation"));
 						button.ToolTipText = button.Text;
 						button.Enabled = DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, m_oConnection,
-									DatabaseCapabilities.Capabilities.SupportsCalculations);
+									DatabaseCapabilities.Capabilities.SessionCalculations);
 						button.Click += oCalcItem_Click;
 					}
 				}
@@ -647,7 +647,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			if(oItem is TabularAggregateMeasure tabagg && m_oWorkbookSet.DataEngine.GetColumnForTabularAggregateMeasure(m_oConnection, tabagg) is var column && column != null)
 			{
 				this.butBaseMenu.DropDownItems.Add(new ToolStripSeparator());
-				var dataType = column.GetDataType();
+				var dataType = TalmeVio.Data.Properties.Column.GetDataType(column);
 				if(dataType == DataTypes.Numeric)
 				{
 					this.butBaseMenu.DropDownItems.Add(CreateTabularAggregateDDItem(tabagg, TabularAggregateTypes.Sum, "TabularAggregateTypes.Sum"));

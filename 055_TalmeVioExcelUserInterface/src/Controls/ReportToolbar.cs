@@ -57,7 +57,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 // The button checks itself on click, so Checked already holds the new state when
                 // this runs.
-                var mode = butToggleSetFunctionLink.Checked ? AxisSetCombinationModes.Combined : AxisSetCombinationModes.Uncombined;
+                var mode = butToggleSetFunctionLink.Checked ? AxisSetCombinationModes.Cross : AxisSetCombinationModes.Standalone;
                 Report.Axes.ForEach(ax => ax.SetCombinationMode = mode);
             }
         }
@@ -183,7 +183,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     // The combine toggle reflects only the rows axis, while a click writes the
                     // mode to every axis; axes set to different modes elsewhere show the rows
                     // state here.
-                    butToggleSetFunctionLink.Checked = Report.Axes[Axes.Rows].SetCombinationMode == AxisSetCombinationModes.Combined;
+                    butToggleSetFunctionLink.Checked = Report.Axes[Axes.Rows].SetCombinationMode == AxisSetCombinationModes.Cross;
                     UpdateFavorites();
                     UpdateConnections();
                 }
@@ -411,6 +411,50 @@ namespace TalmeVio.Excel.UserInterface.Controls
             }
         }
         #endregion
+
+        /// <summary>Loads a published grid (a favourite, or one from the web repository) into the current report.</summary>
+        private void LoadReport(PublishedGrid file)
+        {
+            var workbook = WorkbookSet.GetWorkbook();
+            workbook.UpdateConnection(file.Grid.Report);
+            using (new UnknownElementReader(workbook.ReadCustomXml))
+            {
+                Report.Xml = file.Grid.Report.Xml;
+            }
+            WorkbookSet.DataEngine.RebuildReport(Report);
+            OnReportUpdated();
+        }
+
+        /// <summary>Replaces the current report by an empty one on the connection.</summary>
+        private void CreateNewReport(Connection connection)
+        {
+            Report.Xml = WorkbookSet.DataEngine.BuildReport(connection, false).Xml;
+            OnNewReport();
+        }
+
+        private void mnuFavs_DropDownItemClicked(object sender, ToolStripItemClickedEventArgs e)
+        {
+            if (e.ClickedItem.Tag is PublishedGrid favourite)
+            {
+                LoadReport(favourite);
+            }
+            else if ("WEB".Equals(e.ClickedItem.Tag))
+            {
+                using (var dlg = new RepositoryBrowserDialog(FileFormats.Grid))
+                {
+                    dlg.InitDefaults(WorkbookSet);
+                    if (dlg.ShowDialog(FindForm()) == DialogResult.OK)
+                    {
+                        var file = new PublishedGrid();
+                        using (new UnknownElementReader(WorkbookSet.GetWorkbook().ReadCustomXml))
+                        {
+                            file.Xml = dlg.FileXml;
+                        }
+                        LoadReport(file);
+                    }
+                }
+            }
+        }
 
         private void mnuNewReport_Click(object sender, EventArgs e)
         {

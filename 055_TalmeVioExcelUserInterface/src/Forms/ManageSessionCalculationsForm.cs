@@ -50,9 +50,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static readonly TalmeVio.Model.DatabaseCapabilities.Capabilities[] PossibleCalcCapabilities = new[]
                                 {
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.CustomCalcSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalData,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.SessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalQueryDesign,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularData,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularQueryDesign,
@@ -375,7 +375,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     {
                         _newSetButton.Enabled = _newScriptButton.Enabled = false;
                     }
-                    bool isSql = conn.Type == ConnectionType.SQLServerAnalysis;
+                    bool isSql = conn.Type == Data.ConnectionType.SqlServer;
                     _newDaxMeasureButton.Image = GetDaxCalcImage(conn);
                     _newDaxMeasureButton.Text = _newDaxMeasureButton.ToolTipText = TextResources.GetString(isSql ? "sessCalcNewSqlMeasure" : "sessCalcNewDaxMeasure");
                     // The wizard follows the member button before the script check below, which
@@ -389,7 +389,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 }
 
                 //settings button is always enabled for XL3 calc settings with XL3 connections
-                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioCalcSettings))
+                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations))
                 {
                     _settingsButton.Enabled = true;
                     // Settings are created and autodetected the first time a settings-capable
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static Bitmap GetDaxCalcImage(TalmeVio.Data.Connection conn)
         {
-            return conn?.Type == ConnectionType.SQLServerAnalysis ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
+            return conn?.Type == Data.ConnectionType.SqlServer ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
         }
 
         private static Image GetImageForCalculation(TalmeVio.Data.Connection conn, SessionCalculationType calculationType)

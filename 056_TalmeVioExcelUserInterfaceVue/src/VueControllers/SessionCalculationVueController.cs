@@ -140,7 +140,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     _queryTypes = dhl.DataEngine.GetUsableQueryTypes(_selectedConnection);
     // The tabular picker only gets the connection when the provider supports tabular queries, and
     // it keeps its previous connection otherwise.
-    if (_queryTypes.HasFlag(QueryTypes.Tabular))
+    if (_queryTypes.HasFlag(QueryTypes.Dax))
     {
       _tabularObjectPicker.Connection = _selectedConnection;
     }
@@ -474,7 +474,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries))
       {
         return false;
       }
@@ -492,8 +492,8 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
     get
     {
       if (_selectedConnection == null ||
-        DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL) ||
-        !_hierCtrl.SesionCalcsSupportSets(_selectedConnection))
+        DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries) ||
+        !_hierCtrl.SessionCalcsSupportSets(_selectedConnection))
       {
         return false;
       }
@@ -522,7 +522,7 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
   {
     get
     {
-      if (_selectedConnection == null || DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.AllowEditSQL))
+      if (_selectedConnection == null || DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, DatabaseCapabilities.Capabilities.TextQueries))
       {
         return false;
       }
@@ -532,16 +532,16 @@ public class SessionCalculationVueController : TalmeVio.ViewModel.VueControllers
         return true;
       }
 
-      return _queryTypes.HasFlag(QueryTypes.Tabular);
+      return _queryTypes.HasFlag(QueryTypes.Dax);
     }
   }
 
   public bool SettingsEnabled => DatabaseCapabilities.Enabled(dhl.DataEngine, _selectedConnection, (
-    DatabaseCapabilities.Capabilities.AllowEditSQL |
-    DatabaseCapabilities.Capabilities.AllowEditFrom |
-    DatabaseCapabilities.Capabilities.AllowEditMDX));
+    DatabaseCapabilities.Capabilities.TextQueries |
+    DatabaseCapabilities.Capabilities.FormulaCalculations |
+    DatabaseCapabilities.Capabilities.WithMembersSessionCalculations));
 
-  public bool IsSql => _selectedConnection != null && _selectedConnection.Type == ConnectionType.SQL;
+  public bool IsSql => _selectedConnection != null && _selectedConnection.Type == ConnectionType.SqlServer;
 
   private string AddNewCalc(Dictionary<string, string> query)
   {

@@ -130,7 +130,7 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private Connection GetMultiDimensionalConnection(RelationalConnection conn)
         {
-            return new Connection(ConnectionType.AnalysisServices2005, conn.Server, conn.Database);
+            return new Connection(ConnectionType.SapHana, conn.Server, conn.Database, null);
         }
 
         public override RowsetSchema GetColumns(ITableQuery Query)
@@ -231,7 +231,7 @@ namespace TalmeVio.Data.Sql.SapHana
         private static List<Access.VariableValue> CreateSingleVariableValue(bool isParameter, string def)
         {
             var list = new List<VariableValue>();
-            var op = isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+            var op = isParameter ? ComparisonOperators.None : ComparisonOperators.EqualTo;
             list.Add(new VariableValue(def, null, op));
             return list;
         }
@@ -255,7 +255,7 @@ namespace TalmeVio.Data.Sql.SapHana
             // value. A plain variable may return an empty list.
             if (isParameter && values.Count == 0)
             {
-                values.Add(new VariableValue(null, null, ComparisonOperators.OO_ALL));
+                values.Add(new VariableValue(null, null, ComparisonOperators.None));
             }
             return values;
         }
@@ -279,30 +279,30 @@ namespace TalmeVio.Data.Sql.SapHana
             switch (op)
             {
                 case "GE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThanOrEqualTo;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.GreaterThanOrEqualTo;
                 case "GT":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.GreaterThan;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.GreaterThan;
                 case "LE":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThanOrEqualTo;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.LessThanOrEqualTo;
                 case "LT":
-                    return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.LessThan;
+                    return isParameter ? ComparisonOperators.None : ComparisonOperators.LessThan;
                 case "BT":
                     if (sign == "E")
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotBetween;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.NotBetween;
                     }
                     else
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.Between;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.Between;
                     }
                 default:
                     if (sign == "E")
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.NotEqualTo;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.NotEqualTo;
                     }
                     else
                     {
-                        return isParameter ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+                        return isParameter ? ComparisonOperators.None : ComparisonOperators.EqualTo;
                     }
             }
         }
@@ -353,13 +353,13 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private void FixCatalogsMetadata(Connection conn, Dictionary<string, string> Row)
         {
-            AddDefault(Row, "DESCRIPTION");
+            AddDefault(Row, "DESCRIPTION", null);
         }
 
         protected override void FixCubeMetadata(Connection Conn, Dictionary<string, string> Row)
         {
             AddDefault(Row, "CUBE_CAPTION", Row["CUBE_NAME"]);
-            AddDefault(Row, "DESCRIPTION");
+            AddDefault(Row, "DESCRIPTION", null);
 
             AddDefault(Row, "IS_DRILLTHROUGH_ENABLED", AccessorBase.BoolToSchemaString(false));
             AddDefault(Row, "IS_WRITE_ENABLED", AccessorBase.BoolToSchemaString(false));
@@ -397,8 +397,8 @@ namespace TalmeVio.Data.Sql.SapHana
 
         private void FixMeasuresMetadata(Connection conn, Dictionary<string, string> Row)
         {
-            AddDefault(Row, "DEFAULT_FORMAT_STRING");
-            AddDefault(Row, "EXPRESSION");
+            AddDefault(Row, "DEFAULT_FORMAT_STRING", null);
+            AddDefault(Row, "EXPRESSION", null);
         }
 
         /// <summary>
@@ -738,7 +738,7 @@ namespace TalmeVio.Data.Sql.SapHana
                 meta["SAPHANA_VARTYPE"] = meta["PLACEHOLDER_NAME"].IsNullOrEmpty() ? "VARIABLE" : "PARAMETER";
                 meta["SAPHANA_PLACEHOLDER"] = meta["PLACEHOLDER_NAME"];
 
-                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.OO_ALL : ComparisonOperators.EqualTo;
+                var defop = meta["SAPHANA_VARTYPE"] == "PARAMETER" ? ComparisonOperators.None : ComparisonOperators.EqualTo;
                 meta["DEFAULT_OPERATOR"] = ((int)defop).ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
         }
@@ -799,7 +799,7 @@ namespace TalmeVio.Data.Sql.SapHana
                 where axis.UsingDimensionSelections
                 from dim in axis.Dimensions
                 from prop in dim.MemberProperties
-                where prop.MemberPropertyType == MemberPropertyTypes.Property && (
+                where prop.MemberPropertyType == MemberPropertyTypes.Custom && (
                     prop.Name == "MEMBER_UNIQUE_NAME" ||
                     prop.Name == "MEMBER_CAPTION" ||
                     prop.Name == "LEVEL_UNIQUE_NAME" ||
@@ -954,7 +954,7 @@ namespace TalmeVio.Data.Sql.SapHana
                         { "MEMBER_CAPTION", member.Caption },
                         { "LEVEL_UNIQUE_NAME", level["LEVEL_UNIQUE_NAME"] },
                         { "LEVEL_NUMBER", level["LEVEL_NUMBER"] },
-                        { "MEMBER_TYPE", ((int)MemberTypes.Formula).ToString(System.Globalization.CultureInfo.InvariantCulture) },
+                        { "MEMBER_TYPE", ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_FORMULA).ToString(System.Globalization.CultureInfo.InvariantCulture) },
                         { "DIMENSION_UNIQUE_NAME", hierProps["DIMENSION_UNIQUE_NAME"] },
                         { "HIERARCHY_UNIQUE_NAME", Hierarchy },
                         { "CHILDREN_CARDINALITY", "0" },
@@ -1808,7 +1808,7 @@ namespace TalmeVio.Data.Sql.SapHana
             internal MemberReaderHandler(DataAccessor accessor)
             {
                 _accessor = accessor;
-                _type = ((int)MemberTypes.Regular).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                _type = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 Members = new List<Dictionary<string, string>>();
             }
 

@@ -240,7 +240,7 @@ namespace TalmeVio.Excel.Controller
                             // the data source holds.
                             if (cell.HasFormula && cell.Formula.StartsWith("=XL3Link(")
                                 && Book.ArgumentSniffer.EvaluateXL3LinkArguments(cell, out _, out _, out var mode, out _, out _)
-                                && mode == (int)LinkController.KnownModes.Toggle)
+                                && mode == (int)TalmeVio.Model.SpreadsheetFunctions.LinkType.ToggleBoolean)
                             {
                                 initVal = LinkController.GetBooleanToggleValue(cell.Value);
                             }
@@ -263,7 +263,7 @@ namespace TalmeVio.Excel.Controller
 
                 if (errorMessages.Length > 0)
                 {
-                    errorMessages.ToString().MessageBox();
+                    FormExtensions.MessageBox(errorMessages.ToString());
                 }
 
                 var sh = targetRange.Worksheet;
@@ -284,20 +284,20 @@ namespace TalmeVio.Excel.Controller
                 {
                     var valueTuples = updateCells.Select(w => w.vt).ToList();
 
-                    if (Grid.WritebackOptions.EntryMode == WritebackEntryMode.Online)
+                    if (Grid.WritebackOptions.EntryMode == WritebackEntryMode.OnGrid)
                     {
-                        Grid.WrittenCells.AddRange(updateCells.Select(w => w.cell.Location));
+                        Grid.WrittenCells.UnionWith(updateCells.Select(w => w.cell.Location));
                         CommitWrites(valueTuples, wbController);
 
                         // Online writes only ask for a refresh when the grid has a refresh type
                         // set.
-                        hasUpdates |= Grid.WritebackRefreshType != WritebackRefreshType.None;
+                        hasUpdates |= Grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing;
                     }
                     else
                     {
                         if (!Grid.LeaveUserFormatting)
                         {
-                            var format = Book.GridFormats.GetCellFormat(GridFormatType.Offline);
+                            var format = Book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
                             if (format != null)
                             {
                                 var unionCell = Range.UnionAll(updateCells.Select(w => w.cell));

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Controller;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View;
@@ -92,11 +93,11 @@ namespace TalmeVio.Excel.Addin
 			if (MessageBox.Show(TextResources.GetString(clear ? "deleteGridCheck" : "convertGridToValuesCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				return false;
 
-			RemoveGrid(clear, grid, sheet, wb);
+			RemoveGrid(wb, sheet, grid, clear);
 			return true;
 		}
 
-		private void RemoveGrid(bool clear, Grid grid, Worksheet sheet, Workbook wb)
+		private void RemoveGrid(Workbook wb, Worksheet sheet, Grid grid, bool clear)
 		{
 			using (new ExcelHideUpdate(Application))
 			using (ExcelSafeLocale.BeginSafeLocale())
@@ -119,7 +120,7 @@ namespace TalmeVio.Excel.Addin
 			foreach (Worksheet sheet in wb.Worksheets)
 			{
 				foreach (Grid grid in sheet.Grids.ToList())
-					RemoveGrid(false, grid, sheet, wb);
+					RemoveGrid(wb, sheet, grid, false);
 			}
 			Menus.UpdateRibbon(true);
 		}
@@ -340,6 +341,17 @@ namespace TalmeVio.Excel.Addin
 			var calc = tbl.ClientCalculations.FirstOrDefault(c => c.Guid == column.CalculationGuid);
 			if (calc != null && FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
 				RefreshSelectedTable();
+		}
+
+		/// <summary>Edits the XL3QueryTableSetSQL formula in the active cell in the query table form, whose OK writes the formula back.</summary>
+		internal void ShowEditQueryTable()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null)
+				return;
+
+			using (var form = new TalmeVio.Excel.UserInterface.Forms.QueryTableForm(WorkbookSet, cell))
+				form.ShowDialog();
 		}
 
 		/// <summary>Removes the calculated column under the active cell.</summary>

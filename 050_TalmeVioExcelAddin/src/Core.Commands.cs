@@ -232,6 +232,24 @@ namespace TalmeVio.Excel.Addin
 				RefreshEditedGrid(grid);
 		}
 
+		/// <summary>
+		/// Adds a grid linked to the one under the cell: the linked-grid editor copies the grid beside or below it and links
+		/// their members; both grids are then redrawn.
+		/// </summary>
+		internal void AddLinkedGrid(ExcelModel.Range cell)
+		{
+			Grid grid = GetActiveGrid(cell);
+			Grid newGrid = null;
+			if (grid == null || !FormExtensions.ShowDialog<IAddLinkedGrid>(f => f.Grid = grid, f => newGrid = f.NewGrid).GetValueOrDefault() || newGrid == null)
+				return;
+
+			var wb = WorkbookSet.GetWorkbook();
+			wb.RefreshGrid(grid);
+			wb.RefreshGrid(newGrid);
+			RefreshRequiredReports(wb);
+			Menus.UpdateRibbon(true);
+		}
+
 		/// <summary>Opens the grid properties on the grid under the active cell and redraws it when they are confirmed.</summary>
 		internal void GridProperties()
 		{

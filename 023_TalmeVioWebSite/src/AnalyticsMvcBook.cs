@@ -27,7 +27,7 @@ namespace TalmeVio.Web.Site
 
 		public Book Book
 		{
-			get{ return Controller.Book; }
+			get{ return (TalmeVio.Web.Mvc.Model.Analytics.Book)Controller.Book; }
 		}
 
 		/// <summary>

@@ -72,10 +72,10 @@ namespace SpreadsheetGear.Charts
     public interface IPlotArea
     {
         IChartFormat Format { get; }
-        double Left { get; }
+        double Left { get; set; }
         double Top { get; }
-        double Width { get; }
-        double Height { get; }
+        double Width { get; set; }
+        double Height { get; set; }
         double InsideLeft { get; }
         double InsideTop { get; }
         double InsideWidth { get; }

@@ -450,6 +450,8 @@ namespace SpreadsheetGear
         IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1);
         IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator);
         IFormatCondition Add(FormatConditionType type);
+        IFormatCondition Add(FormatConditionType type, ContainsOperator textOperator, string text);
+        IFormatCondition Add(FormatConditionType type, TimePeriods dateOperator);
         IFormatCondition AddAboveAverage();
         IFormatCondition AddColorScale(int colorScaleType);
         IFormatCondition AddDatabar();

@@ -163,6 +163,8 @@ namespace SpreadsheetGear
         public IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator, string formula1) => Refuse();
         public IFormatCondition Add(FormatConditionType type, FormatConditionOperator conditionOperator) => Refuse();
         public IFormatCondition Add(FormatConditionType type) => Refuse();
+        public IFormatCondition Add(FormatConditionType type, ContainsOperator textOperator, string text) => Refuse();
+        public IFormatCondition Add(FormatConditionType type, TimePeriods dateOperator) => Refuse();
         public IFormatCondition AddAboveAverage() => Refuse();
         public IFormatCondition AddColorScale(int colorScaleType) => Refuse();
         public IFormatCondition AddDatabar() => Refuse();

@@ -416,7 +416,7 @@ namespace SolreNix.WebForm
             string strErr;
             string[] hierName;
             int? srtCol, srtRow;
-            webbook.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(activeCell, out type, out index, out strErr, out hierName, out srtCol,
+            webbook.ArgumentSniffer.EvaluateXL3MemberFormula(activeCell, out type, out index, out strErr, out hierName, out srtCol,
                 out srtRow);
             bool drillable = controller.CanDrillFormulaMember(activeCell);
 
@@ -434,7 +434,7 @@ namespace SolreNix.WebForm
             Guid tabID = new Guid(Request.QueryString["tabid"]);
             int x = Convert.ToInt32(Request.QueryString["x"]);
             int y = Convert.ToInt32(Request.QueryString["y"]);
-            TalmeVio.Model.Range activeCell = this.OpenWorkbooks[tabID].Book.Workbook.ActiveWorksheet.Cells[y, x];
+            TalmeVio.Model.Range activeCell = this.OpenWorkbooks[tabID].Book.ActiveWorksheet.Cells[y, x];
             MenuBuilder mb = new MenuBuilder(this.DataEngine, this.LangID);
             MenuItem expandToMenu = mb.GetFlexMemberExpandToMenu(activeCell);
             MenuItem drillToMenu = mb.GetFullFlexMemberDrillToMenu(activeCell);

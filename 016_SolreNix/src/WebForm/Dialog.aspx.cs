@@ -638,7 +638,7 @@ namespace SolreNix.WebForm
                         if (Request.QueryString["dialog"] == "connectionauthentication")
                         {
                             Guid tabID = new Guid(Request.QueryString["tabid"]);
-                            Workbook book = GetMvcWorkbook(tabID).Book;
+                            TalmeVio.Web.Mvc.Model.WebBook book = GetMvcWorkbook(tabID).Book;
                             cad.Book = book;
 
                             string connIds = Request.QueryString["connids"];
@@ -739,7 +739,7 @@ namespace SolreNix.WebForm
                            
                             SmallMultipleViewData greenDialog = (SmallMultipleViewData) dialog;
                             greenDialog.Workbook = book;
-                            greenDialog.Chart = smc;
+                            greenDialog.Chart = (TalmeVio.Web.Mvc.Model.SmallMultipleChart)smc;
                             greenDialog.Point = pagesSection;
                             break;
                         }

@@ -44,7 +44,7 @@ namespace SolreNix.WebForm
 				Response.ContentType = "application/json";
 			
 				string connstr = Request.QueryString["conn"];
-				TalmeVio.Data.Connection conn = connstr.IsNullOrEmpty() ? null : connstr.Deserialise(this, this.UserPasswords);
+				TalmeVio.Data.Connection conn = connstr.IsNullOrEmpty() ? null : TalmeVio.Web.Site.Data.DataExtensionMethods.Deserialise(connstr, this, this.UserPasswords);
 				string hier = Request.QueryString["hier"];
 				string root = Request.QueryString["root"];
 				string start = Request.QueryString["start"];

@@ -302,7 +302,7 @@ namespace SolreNix.WebServices
 							path = path.Substring(0, path.LastIndexOf('/'));
 						}
 
-						byte[] content = m_Analyticsbook.Book.GetXmlBytes();
+						byte[] content = TalmeVio.Xml.Serialization.SerialisableObject.GetXmlBytes(m_Analyticsbook.Book);
 
 						SharepointController spController = new SharepointController(Server.MapPath(CombinePath("/temp")));
 
@@ -449,7 +449,7 @@ namespace SolreNix.WebServices
 				m_Analyticsbook.Book.PublicationInfo.PublishedBy = base.UserData.DisplayName;
 					m_Analyticsbook.Book.PublicationInfo.DatePublished = DateTime.Now;
 
-				byte[] content = m_Analyticsbook.Book.GetXmlBytes();
+				byte[] content = TalmeVio.Xml.Serialization.SerialisableObject.GetXmlBytes(m_Analyticsbook.Book);
 
 				SharepointController spController = new SharepointController(HttpContext.Current.Server.MapPath( CombinePath("/temp") ));
 

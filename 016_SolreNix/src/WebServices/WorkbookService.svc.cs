@@ -465,7 +465,7 @@ namespace SolreNix.WebServices
 																	.FirstOrDefault(a => a.Guid == defaspect);
 					if (aspect != null)
                     {
-						loadedParams = aspect.Parameters;
+						loadedParams = (TalmeVio.Web.Mvc.Model.ParameterCollection)aspect.Parameters;
 						m_Renderer.Book.ActiveAspect = aspect;
                     }
 				}

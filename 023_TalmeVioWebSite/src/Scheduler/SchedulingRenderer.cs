@@ -766,7 +766,7 @@ namespace TalmeVio.Web.Site.Scheduler
             }
         }
 
-        public RenderResult RenderReportAsPdfForScheduler(RenderParameters commonParams, AreaParameters areaParams, string userID, int pdfRenderer)
+        public RenderResult RenderReportAsPdfForScheduler(RenderParameters commonParams, AreaParameters areaParams, string userID, int pdfRenderer = (int)PdfRenderer.PdfRenderers.SpreadsheetGear)
         {
             if ((RenderAreaType)areaParams.AreaToRenderType == RenderAreaType.Multisheet)
             {

@@ -44,7 +44,7 @@ namespace TalmeVio.Web.Site.UserControl
             // carry over to the next.
             string CompositeTable = null, CompositeColumn = null;
 
-            foreach (var member in members.Segment(start, count))
+            foreach (var member in members.Segment(start ?? 0, count ?? members.Count))
             {
                 bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, out CompositeTable, out CompositeColumn);
 
@@ -107,7 +107,7 @@ namespace TalmeVio.Web.Site.UserControl
             // filter always holds just the current value.
             var AndFilter = new Dictionary<string, object>();
 
-            foreach (var member in members.Segment(start, count))
+            foreach (var member in members.Segment(start ?? 0, count ?? members.Count))
             {
                 string ID, nodeVal;
                 bool HasChildren;
@@ -158,7 +158,7 @@ namespace TalmeVio.Web.Site.UserControl
         /// </summary>
         public static void AddTreeNodes(List<KeyValueTreeNode> nodes, HtmlGenericControl parent, string imageTag, int? start = null, int? count = null)
         {
-            foreach (var keyValueTreeNode in nodes.Segment(start, count))
+            foreach (var keyValueTreeNode in nodes.Segment(start ?? 0, count ?? nodes.Count))
             {
                 var nodeElem = new HtmlGenericControl("li")
                 {

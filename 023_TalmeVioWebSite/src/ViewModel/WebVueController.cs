@@ -931,7 +931,7 @@ namespace TalmeVio.Web.Site.ViewModel
                             renderResult = reportRenderer.RenderReportAsStaticExcelForScheduler(renderParameters, areaParameters, reportDetails.ConvertFormulasToValues);
                             break;
                         case ReportRenderType.PowerPoint:
-                            renderResult = reportRenderer.RenderReportAsPowerPoint(renderParameters, areaParameters);
+                            renderResult = reportRenderer.RenderReportAsPowerPoint(renderParameters, areaParameters, null);
                             break;
                         case ReportRenderType.Pdf:
                             renderResult = reportRenderer.RenderReportAsPdfForScheduler(renderParameters, areaParameters, null);

@@ -199,7 +199,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
             wb.ExecutionInfo = new ExecutionInformation(conn.Id);
             // Any recalc mode other than OFF asks for a recalculation once the script completes.
-            if (wb.TM1ActionButton.TiAction.ProcessRecalcMode != RecalcModes.OFF)
+            if (wb.TM1ActionButton.TiAction.ProcessRecalcMode != ActionButton.RecalcModes.None)
             {
                 wb.ExecutionInfo.PostComplete = ExecutionInformation.Actions.Recalculate;
             }

@@ -67,7 +67,7 @@ namespace TalmeVio.Web.Mvc.Model
                 // its tracker name.
                 if (ge != obj)
                 {
-                    Range rng = Book.Names[GetTrackerRangeName( ge )].RefersToRange;
+                    Range rng = (Range)Book.Names[GetTrackerRangeName( ge )].RefersToRange;
 
                     // If the name has been deleted (copying and pasting multiple times into a grid for example), then 
                     // we can't update the location. However, it means that this function will not respond as often

@@ -1584,7 +1584,7 @@ namespace TalmeVio.Web.Mvc.Model
             Map map;
             if (this.ActiveWorksheet != null)
             {
-                map = this.ActiveWorksheet.Maps[guid];
+                map = (Map)this.ActiveWorksheet.Maps[guid];
                 if (map != null)
                 {
                     Sheet = this.ActiveWebSheet;
@@ -1594,7 +1594,7 @@ namespace TalmeVio.Web.Mvc.Model
 
             foreach (WebSheet sheet in this.Worksheets)
             {
-                map = sheet.Maps[guid];
+                map = (Map)sheet.Maps[guid];
                 if (map != null)
                 {
                     Sheet = sheet;

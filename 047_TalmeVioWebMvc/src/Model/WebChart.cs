@@ -932,5 +932,10 @@ namespace TalmeVio.Web.Mvc.Model
         /// Culture of the workbook the charts belong to.
         /// </summary>
         public System.Globalization.CultureInfo Culture { get; }
+
+        /// <summary>
+        /// The chart of that name; null when there is none.
+        /// </summary>
+        public WebChart this[string name] => System.Linq.Enumerable.FirstOrDefault(this, c => c.Name == name);
     }
 }

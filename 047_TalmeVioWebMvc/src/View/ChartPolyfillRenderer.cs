@@ -631,7 +631,7 @@ namespace TalmeVio.Web.Mvc.View
                 _seriesTypes.Add(series.ChartType);
                 // Recording and restoring the explosion stops SpreadsheetGear from wrongly
                 // increasing it for series after the first.
-                var savedExplode = -1d;
+                var savedExplode = -1;
                 if (newType == ChartType.PieExploded)
                 {
                     // Recording and restoring explode stops SpreadsheetGear incorrectly bumping up the explode for series after the first

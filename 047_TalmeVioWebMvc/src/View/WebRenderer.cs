@@ -319,7 +319,7 @@ public class WebRenderer : WebRendererWS, IRenderer, IRendererWS
 	protected override void PrepareCharts(HashSet<string> sheetsToRender)
 	{
 		// Prepare all visible charts on the active sheet
-		foreach (var sheet in Book.WebSheets)
+		foreach (WebSheet sheet in Book.WebSheets)
 			if (sheetsToRender.Contains(sheet.Name))
 				PrepareCharts(sheet);
 

@@ -363,7 +363,7 @@ namespace TalmeVio.Web.Mvc.View
                 _logger.Error(ex, "Error in UpdateDynamicPictures.");
             }
 
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 for (int idx = sheet.Worksheet.Shapes.Count - 1; idx >= 0; idx--)
                 {
@@ -697,7 +697,7 @@ namespace TalmeVio.Web.Mvc.View
         /// </summary>
         private IEnumerable<Action> FixColumnSizesForExcelExport(bool forPrinting)
         {
-            foreach (var ws in Book.WebSheets)
+            foreach (WebSheet ws in Book.WebSheets)
             {
                 if (ws.ColumnInfo != null)
                 {
@@ -718,7 +718,7 @@ namespace TalmeVio.Web.Mvc.View
 
         private void FixTextboxesForExport()
         {
-            foreach (var ws in Book.WebSheets)
+            foreach (WebSheet ws in Book.WebSheets)
             {
                 foreach (var tb in ws.Textboxes.Where(tb => !tb.Name.IsNullOrEmpty() && !tb.Formula.IsNullOrEmpty()))
                 {

@@ -29,7 +29,7 @@ namespace TalmeVio.Web.Mvc.View
         private List<Tuple<IShape, string>> ReplaceChartNames()
         {
             List<Tuple<IShape, string>> replacedCharts = new();
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (IShape shp in sheet.Worksheet.Shapes)
                 {
@@ -174,7 +174,7 @@ namespace TalmeVio.Web.Mvc.View
         //Export the WebGrids
         protected void FixGridsForExcelExport(bool forPrinting, bool GridsActive)
         {
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (Grid grd in sheet.Grids)
                 {
@@ -207,7 +207,7 @@ namespace TalmeVio.Web.Mvc.View
         protected void FixTablesForExcelExport(bool forPrinting, bool TablesActive)
         {
             //Export the Webtables
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (Table tbl in sheet.Tables)
                 {
@@ -521,7 +521,7 @@ namespace TalmeVio.Web.Mvc.View
             if (formulae != null)
             {
                 HashSet<string> FormulaeDone = new HashSet<string>();   //stop duplicates being replaced
-                foreach (ReplacedFormula? f in formulae)
+                foreach (ReplacedFormula f in formulae)
                 {
                     try
                     {

@@ -701,7 +701,7 @@ namespace TalmeVio.Web.Mvc.View
         private bool PrepareRepeaters(HashSet<string> sheets)
         {
             bool hasRunRepeater = false;
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 if (sheets.Contains(sheet.Name))
                     hasRunRepeater |= PrepareRepeaters(sheet);

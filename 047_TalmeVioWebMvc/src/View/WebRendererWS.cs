@@ -60,11 +60,11 @@ namespace TalmeVio.Web.Mvc.View
 
 			controller.UpdateSourceFailed += (_, args) =>
 			{
-				var ex = args.Value.Item2.FindException<AuthenticationException>();
+				var ex = args.Data.Item2.FindException<AuthenticationException>();
 
 				if (ex != null)
 				{
-					authExs.Add(args.Value);
+					authExs.Add(args.Data);
 				}
 			};
 

@@ -264,7 +264,7 @@ namespace TalmeVio.Web.Mvc.View
 		public Model.Analytics.Book CreateBlankAnalyticsbook(IExtensionContext ExtensionContext)
 		{
 			Model.Analytics.Book AnalyticsBook = new Model.Analytics.Book(DataEngine, ExtensionContext.CurrentCulture);
-			Book = AnalyticsBook.Workbook;
+			Book = (WebBook)AnalyticsBook.Workbook;
 
 			var repository = new TalmeVio.Web.Repository.Repository();
 			AnalyticsBook.WebBook.SetupWorkbook(ExtensionContext, repository.MapPath("__talmevio__/AnalyticsFormatSheet.xlsx"));

@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.Model.Analytics;
 using TalmeVio.Web.Site;
 using TalmeVio.Web.Site.WebControls;
+using DrillModes = TalmeVio.Data.ReportDefinition.DrillModes;
 
 namespace SolreNix.UserControl.Dialogs {
 	public partial class AnalyticsSortLayoutDialog : Dialog {

@@ -1400,7 +1400,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             foreach (var s in value.Split(System.Convert.ToChar(1)))
             {
-                var members = s.Split(System.Convert.ToChar(2),StringSplitOptions.RemoveEmptyEntries);
+                var members = s.Split(new[] { System.Convert.ToChar(2) }, StringSplitOptions.RemoveEmptyEntries);
                 if (members.Length >= 2)
                 {
                     Guid id;
@@ -1427,9 +1427,9 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             foreach (var set in sets)
             {
                 var members = new Dictionary<Guid, string>();
-                foreach (var item in set.Split(System.Convert.ToChar(1), StringSplitOptions.RemoveEmptyEntries))
+                foreach (var item in set.Split(new[] { System.Convert.ToChar(1) }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var kv = item.Split(System.Convert.ToChar(2), StringSplitOptions.RemoveEmptyEntries);
+                    var kv = item.Split(new[] { System.Convert.ToChar(2) }, StringSplitOptions.RemoveEmptyEntries);
                     if (kv.Length != 2) return false;
                     var key = kv[0];
                     var value2 = kv[1];
@@ -3888,7 +3888,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 //re-prepare the report
                 using (Renderer.PrepareStaticWorkbook(false, false, false, Param.ConvertFormulasToValues, false, false, true))
                 {
-                    SpreadsheetGear.IWorksheet newSheet = sheet.Worksheet.CopyAfter(_bookForSaveToExcel.Workbook.Worksheets[this._bookForSaveToExcel.Workbook.Worksheets.Count - 1]);
+                    SpreadsheetGear.IWorksheet newSheet = (SpreadsheetGear.IWorksheet)sheet.Worksheet.CopyAfter(_bookForSaveToExcel.Workbook.Worksheets[this._bookForSaveToExcel.Workbook.Worksheets.Count - 1]);
                     // note : WebSheet.get_Workbook isn't set here, so we used the newly created webSheet
                     Web.Mvc.Model.WebSheet sh = new Web.Mvc.Model.WebSheet(_bookForSaveToExcel, newSheet);
                     _bookForSaveToExcel.Worksheets.Add(sh);

@@ -18,6 +18,7 @@ using TalmeVio.Web.Mvc.Model;
 
 namespace TalmeVio.Web.Site.UserControl.DashboardControls
 {
+    using LinkType = TalmeVio.Model.SpreadsheetFunctions.LinkType;
     /// <summary>
     /// Renders a dashboard item's title bar or, when isFooter is set, its footer bar: a label plus
     /// optional action buttons.

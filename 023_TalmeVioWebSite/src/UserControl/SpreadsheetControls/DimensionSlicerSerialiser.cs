@@ -465,7 +465,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			// Fixed button widths are applied only on dashboard sheets. Elsewhere the CSS sizes
 			// the buttons.
 			bool IsDashboard = m_Sheet != null && m_Sheet.IsDashboard;
-			Size ButtonSize = IsDashboard ? GetButtonSize(m_Slicer) : Size.Empty;
+			Size ButtonSize = IsDashboard ? GetButtonSize(m_Slicer) : System.Drawing.Size.Empty;
 			ReadOnlyCollection<string> MembersSelected = m_Slicer.MembersSelected;
 
 			foreach (MemberInfo Member in m_Slicer.RetrievedMembers)

@@ -133,7 +133,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                     // The scan stops at the first sheet that has a grid. A workbook with no sheets
                     // gives false.
                     bool workbookHasGrids = false;
-                    foreach (var eachSheet in Book.WebSheets)
+                    foreach (WebSheet eachSheet in Book.WebSheets)
                     {
                         if (eachSheet.Grids.Count > 0)
                         {

@@ -1589,7 +1589,7 @@ namespace TalmeVio.Web.Repository
         }
 
         public CubeCommentCollection GetCubeComments(List<String> commentKeys, Boolean mergeComments, Boolean exactMatch,
-            Boolean includeDesc, List<String> defaultMembers)
+            Boolean includeDesc = false, List<String> defaultMembers = null)
         {
             // With comments disabled, reads return an empty collection and writes do nothing
             // without error. Single-comment lookups, history, permission and attachment calls are

@@ -79,7 +79,7 @@ namespace TalmeVio.Web.Repository
             {
                 if (subFolder.Name == "My Reports")
                 {
-                    subFolder.Name = GetString(subFolder.Name);
+                    ((Folder)subFolder).Name = GetString(subFolder.Name);
                 }
             }
         }

@@ -554,7 +554,7 @@ namespace TalmeVio.Web.Site
                 dest.TextBoxFormat = cs.TextBoxFormat;
                 var destca = dest as CategoryAxis;
                 var ssgAxis = ssgChart.Axes[SpreadsheetGear.Charts.AxisType.Category];
-                destca.MajorTickMarkType = ssgAxis.MajorTickMark;
+                destca.MajorTickMarkType = (TickMarkType)System.Enum.Parse(typeof(TickMarkType), ssgAxis.MajorTickMark.ToString());
                 // Rotation takes the SpreadsheetGear tick-label orientation with its sign flipped.
                 destca.TextBoxFormat.Rotation = ssgAxis.TickLabels.Orientation * -1;
             }

@@ -726,7 +726,7 @@ namespace SolreNix.WebForm
 				// No col0/val0 pair means the hierarchy root, so the first level's column values
 				// are written, up to RetrieveCount.
 				var lvl = lvls[0];
-				this.WriteTabularColumnMembers(conn, this.DataEngine.GetColumnMembers(conn, table, lvl["XL3_TABLEHIERLVL_COLUMN"], from: 0, limit: RetrieveCount), lvl, (lvls.Count > 1), new Dictionary<string, object>());
+				this.WriteTabularColumnMembers(conn, this.DataEngine.GetColumnMembers(conn, table, lvl["XL3_TABLEHIERLVL_COLUMN"], Start: 0, Count: RetrieveCount), lvl, (lvls.Count > 1), new Dictionary<string, object>());
 			}
 			else
 			{
@@ -797,7 +797,7 @@ namespace SolreNix.WebForm
 					searchType = SearchStringTypes.Contains;
 				string sep = "";
 				this.Response.Write("{\"items\":[");
-				var mems = this.DataEngine.SearchHierarchyMembers(conn, table, hier, searchFor, searchType, caseInsensitive: true, maxResults: RetrieveCount);
+				var mems = this.DataEngine.SearchHierarchyMembers(conn, table, hier, searchFor, searchType, IgnoreCase: true, Count: RetrieveCount);
 				foreach (var lvlgrp in mems)
 				{
 					var lvl = this.DataEngine.GetTableHierarchyLevel(conn, table, hier, lvlgrp.Key);
@@ -870,7 +870,7 @@ namespace SolreNix.WebForm
 			{
 				if (searchType == SearchStringTypes.Unknown)
 					searchType = SearchStringTypes.Contains;
-				this.WriteTabularColumnMembers(this.DataEngine.SearchColumnMembers(conn, table, column, searchFor, searchType, caseInsensitive: true, maxResults: RetrieveCount), dt);
+				this.WriteTabularColumnMembers(this.DataEngine.SearchColumnMembers(conn, table, column, searchFor, searchType, IgnoreCase: true, Count: RetrieveCount), dt);
 			}
 			else
 				this.WriteTabularColumnMembers(Enumerable.Empty<object>(), dt);
@@ -879,7 +879,7 @@ namespace SolreNix.WebForm
 		private void WriteTabularColumnMembers(Connection conn, string table, string column)
 		{
 			var dt = Properties.Column.GetDataType(this.DataEngine.GetTableColumnProp(conn, table, column, "XL3_COLUMN_DATATYPE"));
-			this.WriteTabularColumnMembers(this.DataEngine.GetColumnMembers(conn, table, column, from: 0, limit: RetrieveCount), dt);
+			this.WriteTabularColumnMembers(this.DataEngine.GetColumnMembers(conn, table, column, Start: 0, Count: RetrieveCount), dt);
 		}
 
 		private void WriteTabularColumnMembers(IEnumerable<object> members, DataTypes dt)

@@ -441,7 +441,7 @@ namespace TalmeVio.Web.Site.ViewModel
             }
             foreach (var f in folder.Reports)
             {
-                subscribefolders.Add(RepositoryVueController.GetFileJson(repo, f));
+                subscribefolders.Add(RepositoryVueController.GetFileJson(repo, f, folder.AccessRights[0]));
             }
 
             return new
@@ -972,7 +972,7 @@ namespace TalmeVio.Web.Site.ViewModel
                             foreach (var attachment in fileList)
                             {
                                 string ext = System.IO.Path.GetExtension(attachment.FileName);
-                                string attachname = TalmeVio.StringExtensions.GetNextUniqueOrdinal(System.IO.Path.GetFileNameWithoutExtension(attachment.FileName), predicate: s => !archiveFiles.Contains(s + ext));
+                                string attachname = TalmeVio.StringExtensions.GetNextUniqueOrdinal(System.IO.Path.GetFileNameWithoutExtension(attachment.FileName), null, s => !archiveFiles.Contains(s + ext));
 
                                 var entry = attachmentArchive.CreateEntry(attachname + ext);
 

@@ -371,7 +371,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         // The dimension's member selection becomes the expression held in its
                         // parameter cell, replacing any earlier selection.
                         dim.MemberSelections.Add(new MemberSelection(new RangeSelectionItem(endrng), MemberSelectionType.Text));
-                        endrng = endrng.Offset(1);
+                        endrng = endrng.Offset(1, 0);
                     }
                 }
             }

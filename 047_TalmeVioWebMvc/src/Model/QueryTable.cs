@@ -368,7 +368,7 @@ namespace TalmeVio.Web.Mvc.Model
                         conn = DbConnection.ConnectionString;
                     }
 
-                    DbAdaptor.TableReader tr = new DbAdaptor.TableReader(CommandText, DbConnection, Sql);
+                    TableReader tr = new TableReader(CommandText, DbConnection, Sql);
                     m_dataTable = tr.ReadTable(Parameters);
                 }
                 catch (Exception ex)

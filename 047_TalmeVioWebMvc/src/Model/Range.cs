@@ -408,8 +408,8 @@ namespace TalmeVio.Web.Mvc.Model
 		{
 			// SpreadsheetGear holds the format in the book's current culture. The getter converts
 			// it to en-US, and the setter converts the caller's value into the book culture.
-			get { return NumberFormatConvertor.Convert(_rng.NumberFormat, _book.CurrentCulture, _usCulture); }
-			set { _rng.NumberFormat = NumberFormatConvertor.Convert(value, _book.CurrentCulture); }
+			get { return TalmeVio.Web.Globalization.NumberFormatConvertor.Convert(_rng.NumberFormat, _book.CurrentCulture, _usCulture); }
+			set { _rng.NumberFormat = TalmeVio.Web.Globalization.NumberFormatConvertor.Convert(value, _book.CurrentCulture); }
 		}
 
 		public override string NumberFormatLocal
@@ -643,7 +643,7 @@ namespace TalmeVio.Web.Mvc.Model
 				{
 					var borderSrc = format.Borders[b];
 					var borderDest = cellfmt.Borders[b];
-					Border.CopyFrom(borderSrc, borderDest);
+					TalmeVio.Model.Border.CopyFrom(borderSrc, borderDest);
 				}
 			}
 			
@@ -785,13 +785,13 @@ namespace TalmeVio.Web.Mvc.Model
 		public override void Clear()
 		{
 			_rng.Clear();
-			ApplyToCellGrid((pt, info) => (info as WebCellInfo).Clear(), select: false);
+			ApplyToCellGrid((pt, info) => (info as WebCellInfo).Clear(), createIfMissing: false);
 		}
 
 		public override void ClearFormats()
 		{
 			_rng.ClearFormats();
-			ApplyToCellGrid((_, info) => (info as WebCellInfo).ClearFormats(), select: false);
+			ApplyToCellGrid((_, info) => (info as WebCellInfo).ClearFormats(), createIfMissing: false);
 		}
 
 		public override void ClearContents()

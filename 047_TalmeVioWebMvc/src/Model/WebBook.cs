@@ -3384,7 +3384,7 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 // The bitmap is recoloured to the foreground colour over a transparent background
                 // and embedded as a base64 PNG data URL.
-                using (var newImage = b.RecolourBitmap(foreCol, Color.Transparent))
+                using (var newImage = RangeCompatibility.RecolourBitmap(b, foreCol, Color.Transparent))
                 {
                     using (var ms = new MemoryStream())
                     {

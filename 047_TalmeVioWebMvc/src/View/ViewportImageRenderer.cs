@@ -207,7 +207,7 @@ namespace TalmeVio.Web.Mvc.View
 						return null;
 					// The rendered range is capped at 500 rows and 500 columns starting from its
 					// first cell.
-					Cell refRangeCellEnd = renderViewport.Range.Worksheet.Cells[renderViewport.Range.Row, renderViewport.Range.Column, renderViewport.Range.Row + Math.Min(500, renderViewport.Range.RowCount) - 1, renderViewport.Range.Column + Math.Min(500, renderViewport.Range.ColumnCount) - 1];
+					var refRangeCellEnd = renderViewport.Range.Worksheet.Cells[renderViewport.Range.Row, renderViewport.Range.Column, renderViewport.Range.Row + Math.Min(500, renderViewport.Range.RowCount) - 1, renderViewport.Range.Column + Math.Min(500, renderViewport.Range.ColumnCount) - 1];
 					string emuAddress = refRangeCellEnd.GetAddress(true, true, true);
 					IRange range = Book.Workbook.ActiveSheet.EvaluateRange(emuAddress);
 					// The evaluation is repeated on the web sheet for the same address, and its

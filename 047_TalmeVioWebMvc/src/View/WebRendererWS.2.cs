@@ -28,6 +28,7 @@ using ConnectionType = TalmeVio.Data.ConnectionType;
 namespace TalmeVio.Web.Mvc.View
 {
 	using Path = System.IO.Path;
+	using InteractionTypes = TalmeVio.Data.Configuration.InteractionTypes;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.

@@ -220,7 +220,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 if (m_grid.Layout == MultidimensionalLayouts.Tabular && m_grid.CompactAxes.Contains(Axis))
                     DimensionIndex = m_grid.CompactLayoutInfo[Axis].MemberToWriteByTuple[CellIndex];
 
-                MemberInfoList gridAxis = m_grid.MembersOnAxis(Axis);
+                var gridAxis = m_grid.MembersOnAxis(Axis);
                 MemberInfoList gridDim = gridAxis[DimensionIndex];
                 return gridDim[CellIndex];
             }

@@ -126,10 +126,10 @@ namespace TalmeVio.Web.Site.UserControl.AnalyticsControls
 
         private HtmlGenericControl GetPanel(LayoutPanel pnl)
         {
-            return new HtmlGenericControl("div")
-            {
-                Attributes = {{"class", "xl3-ab-pnl"}, {"panel", pnl.Control.Guid.ToString()}},EnableViewState=false
-            };
+            var div = new HtmlGenericControl("div") { EnableViewState = false };
+            div.Attributes.Add("class", "xl3-ab-pnl");
+            div.Attributes.Add("panel", pnl.Control.Guid.ToString());
+            return div;
         }
         private HtmlGenericControl GetPanel(LayoutPanel pnl, Directions orientation)
         {

@@ -69,7 +69,7 @@ namespace TalmeVio.View
                         // we call FormatSlicePositions once for each cell that the calculation title spans, and we can just pass in the parameters it would use to format them itself
                         foreach (var hierUnique in grid.Report.LinkedMembers.Where(i => IsCalcMemberInGrid(i, this.grid)).Select(i => ((OlapObject)i).UniqueName))
                         {
-                            Axes titleAxis = Axes.All;
+                            Axes titleAxis = Axes.Unknown;
                             int firstDimensionPos = -1;
 
                             List<int> colptr, rowptr;
@@ -444,7 +444,7 @@ namespace TalmeVio.View
                     return true;
                 }
             }
-            axis = Axes.All;
+            axis = Axes.Unknown;
             return false;
         }
 
@@ -502,7 +502,7 @@ namespace TalmeVio.View
                                 memPropInfo[i] = enteredName;
                             }
                         }
-                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.MemberPropertiesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
+                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
                         {
                             // we have an MDX-style property, e.g. [Cat].[Product].[Category].[Property First Char]
                             try
@@ -577,7 +577,7 @@ namespace TalmeVio.View
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, Axes axis, int dimIndex)
             => GetMemberFindPredicates(oHighlight, null, null, axis, dimIndex);
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, string[] sliceHierarchyUniqueNames, string[] memPropInfo)
-            => GetMemberFindPredicates(oHighlight, sliceHierarchyUniqueNames, memPropInfo, Axes.All, -1);
+            => GetMemberFindPredicates(oHighlight, sliceHierarchyUniqueNames, memPropInfo, Axes.Unknown, -1);
 
         private List<Predicate<MemberInfo>> GetMemberFindPredicates(GridSliceHighlight oHighlight, 
             string[] sliceHierarchyUniqueNames, string[] memPropInfo, Axes axis, int dimIndex)
@@ -610,11 +610,11 @@ namespace TalmeVio.View
                 {
                     // Only real dimension members count as leaves or non-leaves. Calculated and
                     // other member types are excluded.
-                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Dimension) && !info.HasChildren);
+                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Member) && !info.HasChildren);
                 }
                 else if (bNotLeaf)
                 {
-                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Dimension) && info.HasChildren);
+                    result.Add(info => (info.MemberType == MemberInfo.MemberTypes.Member) && info.HasChildren);
                 }
                 else if (sliceHierarchyUniqueNames != null && bSubtotal)
                 {
@@ -633,7 +633,7 @@ namespace TalmeVio.View
                     {
                         microMembers = ctrl.FindMicroChartMembers(sliceHierarchyUniqueNames[j], textComparer);
                     }
-                    else if (axis != Axes.All)
+                    else if (axis != Axes.Unknown)
                     {
                         microMembers = ctrl.FindMicroChartMembers(axis, textComparer);
                     }
@@ -688,7 +688,7 @@ namespace TalmeVio.View
         private void FormatWriteableCells()
         {
             OnFormatRangeBegin();
-            CellFormat oFmt = book.GridFormats.GetCellFormat(GridFormatType.Writeback);
+            CellFormat oFmt = book.GridFormats.GetCellFormat(GridFormatType.WriteableData);
 
             if (oFmt != null)
             {
@@ -713,8 +713,8 @@ namespace TalmeVio.View
                             // A cell is included only if the sheet holds it with the writable flag
                             // set. When writeback is at leaf level, m_WritebackCellTypeOnData must
                             // also be set.
-                            if (this.sheet.CellGrid.TryGetValue(p, out ci) && (ci.Flags & CellFlags.REPORTCELL_WRITABLE) == CellFlags.REPORTCELL_WRITABLE)
-                                if (grid.WritebackOptions.AtLevel != WritebackAtLevel.Leaf || m_WritebackCellTypeOnData)
+                            if (this.sheet.CellGrid.TryGetValue(p, out ci) && (ci.Flags & TalmeVio.Model.CellInfo.InfoFlags.IsWriteable) == TalmeVio.Model.CellInfo.InfoFlags.IsWriteable)
+                                if (grid.WritebackOptions.AtLevel != WritebackAtLevel.LowestOnly || m_WritebackCellTypeOnData)
                                 writableCells.Add(p);
                         }
 
@@ -737,7 +737,7 @@ namespace TalmeVio.View
         private void FindLeafIndexes(List<MemberInfoList> infos, out List<int> indexes)
         {
             // An index is a leaf only if no member at that position carries the NotLeaf flag.
-            FindIndexesWhereAll(infos, out indexes, (mi) => { return (mi.DisplayInfo & MemberDisplayInfo.NotLeaf) == 0; });
+            FindIndexesWhereAll(infos, out indexes, (mi) => { return (mi.DisplayInfo & MemberDisplayInfo.HasChildren) == 0; });
         }
     }
 }

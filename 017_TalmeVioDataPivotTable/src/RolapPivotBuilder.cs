@@ -464,9 +464,9 @@ namespace TalmeVio.Data.PivotTable
             switch (meta.Calculation)
             {
                 case CalculationTypes.Year:
-                case CalculationTypes.Quarter:
-                case CalculationTypes.Month:
-                case CalculationTypes.Day:
+                case CalculationTypes.QuarterName:
+                case CalculationTypes.MonthName:
+                case CalculationTypes.DayNumber:
                     extraRestrictions = this.GetWhereDateCriteria(meta, members, out allMembers);
                     break;
             }
@@ -497,15 +497,15 @@ namespace TalmeVio.Data.PivotTable
                     selector = d => d.AddYears(1);
                     break;
 
-                case CalculationTypes.Quarter:
+                case CalculationTypes.QuarterName:
                     selector = d => d.AddMonths(3);
                     break;
 
-                case CalculationTypes.Month:
+                case CalculationTypes.MonthName:
                     selector = d => d.AddMonths(1);
                     break;
 
-                case CalculationTypes.Day:
+                case CalculationTypes.DayNumber:
                     selector = d => d.AddDays(1);
                     break;
                 default:
@@ -522,7 +522,7 @@ namespace TalmeVio.Data.PivotTable
                 {
                     // A null member matches rows whose column IS NULL. It still counts toward
                     // clauseContainsAllValues.
-                    mainClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.IsNull));
+                    mainClause.Clauses.Add(new Relational.AggregateQuery.ComparisonClause(ComparisonOperators.EqualTo));
                 }
                 else if (value is string && SqlGenerator.TryParseExpressionResult((string)value, meta.Calculation, this._accessor.CurrentCulture, out adjusted))
                 {
@@ -597,20 +597,20 @@ namespace TalmeVio.Data.PivotTable
             {
                 switch (mem.SelectionType)
                 {
-                    case MemberSelectionType.FilterChildren:
+                    case MemberSelectionType.Descendants:
                         // For FilterChildren on a level, only level 0 counts as All. Returning
                         // true for any other member marks a real filter, which is the opposite
                         // sense of the cases below.
-                        bool isAll = mem.Item is Level level ? level.Number == 0 : uniqueMem == meta.AllMemberUniqueName;
+                        bool isAll = mem.Item is ReportDefinition.Level level ? level.Number == 0 : uniqueMem == meta.AllMemberUniqueName;
                         if (!isAll)
                         {
                             return true;
                         }
 
                         break;
-                    case MemberSelectionType.FilterMember:
+                    case MemberSelectionType.Aggregate:
                     case MemberSelectionType.Member:
-                    case MemberSelectionType.Self:
+                    case MemberSelectionType.Ascendants:
                     case MemberSelectionType.SelfAndChildren:
                         // These selection types count as "all" only when they resolve to the All
                         // member itself.
@@ -659,7 +659,7 @@ namespace TalmeVio.Data.PivotTable
                 // The default member is resolved per connection from the hierarchy property.
                 yield return this._accessor.GetHierProp(this._report.Connection, meta.UniqueName, "DEFAULT_MEMBER");
             }
-            else if (sel.Item is Level && sel.Item.UniqueName == meta.AllLevelUniqueName)
+            else if (sel.Item is ReportDefinition.Level && sel.Item.UniqueName == meta.AllLevelUniqueName)
             {
                 yield return meta.AllMemberUniqueName;
             }

@@ -9,6 +9,7 @@ using System.Xml;
 
 namespace TalmeVio.Web.Config
 {
+	using Path = System.IO.Path;
 	/// <summary>
 	/// Stored the stuff about the web server
 	/// </summary>

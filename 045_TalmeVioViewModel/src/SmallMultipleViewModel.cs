@@ -52,7 +52,7 @@ namespace TalmeVio.ViewModel
         {
             var used = SmallMultipleChart.UseNewSmallMultiples;
             bool useOld = 0 != (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift);
-            bool isNewChart = SmallMultipleChart.DataSourceType == DataSourceTypes.AnalysisServicesChart || SmallMultipleChart.DataSourceType == DataSourceTypes.TalmeVioChart;
+            bool isNewChart = SmallMultipleChart.DataSourceType == DataSourceTypes.Cube || SmallMultipleChart.DataSourceType == DataSourceTypes.Tabular;
 
             if ((useOld || isNewChart ? FormExtensions.ShowDialog<ISmallMultipleProperties>(p => p.SetContext(SmallMultipleChart)) : FormExtensions.ShowDialog<IDynamicChartProperties>(p => p.SetContext(SmallMultipleChart))).GetValueOrDefault())
             {
@@ -320,7 +320,7 @@ namespace TalmeVio.ViewModel
         public void SetSelectedPoint(int catIdx, BusinessChartPart.PointInfo busPtInfo)
         {
             SmallMultipleChartController ctrlr = new SmallMultipleChartController(DataEngine, Workbook, SmallMultipleChart);
-            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, allowCatAsSeries: true, SmallMultipleChart.CustomisedTuple.Types.Total);
+            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, allowCatAsSeries: true, SmallMultipleChart.CustomisedTuple.Types.CategoryIsTotal);
             CategoryIsTotal = ctIfCat != null;
             var gap = catIdx == -1 ? null : ctrlr.GetCategoryGapCalculation(catIdx);
             CategoryHasGapAfter = gap != null;
@@ -395,7 +395,7 @@ namespace TalmeVio.ViewModel
         {
             subTotalTypeApplies = null;
             subtotalAction = null;
-            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Native)
+            if (catIdx != -1 && SmallMultipleChart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar && SmallMultipleChart.UseBusinessRules && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube)
             {
                 var catMems = SmallMultipleChart.RetrievedMembers[0].FirstOrDefault();
                 if (catMems != null)
@@ -412,7 +412,7 @@ namespace TalmeVio.ViewModel
 
         #endregion
 
-        public bool ShowDesignMenu => !HideDesignItems && _ctx.Settings.UseNewGridTaskPane && SmallMultipleChart.DataSourceType == DataSourceTypes.Native;
+        public bool ShowDesignMenu => !HideDesignItems && _ctx.Settings.UseNewGridTaskPane && SmallMultipleChart.DataSourceType == DataSourceTypes.Cube;
     }
 
 }

@@ -35,6 +35,7 @@ using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using ValueTuple = TalmeVio.Data.ValueTuple;
 using WritebackController = TalmeVio.Excel.Controller.WritebackController;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -46,7 +47,7 @@ namespace TalmeVio.Excel.Addin
         {
 
             #region Grid Actions
-            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows) {
+            internal void ApplyGridClear(Range oTarget, bool ClearColumnsAndRows = false) {
                 Range ActiveCell = WorkbookSet.ActiveCell;
                 if (ActiveCell == null)
                 {
@@ -219,7 +220,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // Any member type other than Normal counts as a non-member, whether or not it is a
                 // KPI.
-                if (mi.MemberType != MemberInfo.MemberTypes.Normal)
+                if (mi.MemberType != MemberInfo.MemberTypes.Member)
                 {
                     return true;
                 }
@@ -280,7 +281,7 @@ namespace TalmeVio.Excel.Addin
                         return ret;
                     }
                 }
-                else if (axis == Data.ReportDefinition.Axes.Corner)
+                else if (axis == Data.ReportDefinition.Axes.Header)
                 {
                     foreach (Point columnMemberCell in grd.FindMemberCells(Data.ReportDefinition.Axes.Columns,
                         (mi) => mi.IsMicroChartMember))

@@ -30,6 +30,12 @@ using TalmeVio.SpreadsheetFunctions;
 using ExcelInterop = Microsoft.Office.Interop.Excel;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using BusinessChart = TalmeVio.Excel.Model.BusinessChart;
+using Map = TalmeVio.Model.Map;
+using PagedViewport = TalmeVio.Excel.Model.PagedViewport;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -200,7 +206,7 @@ namespace TalmeVio.Excel.Addin
       foreach (Worksheet oSheet in oWB.Worksheets)
       {
         oSheet.RedrawUserControls = true;
-        WorkbookSet.SetUserControlsVisibility(oSheet, false);
+        ExcelUserInterfaces.SetUserControlsVisibility(WorkbookSet, oSheet, false);
       }
       var xScale = WorkbookSet.PointToPixelRatioX;
 
@@ -209,7 +215,7 @@ namespace TalmeVio.Excel.Addin
       {
         // Screen updates, events, calculation and cursor changes are held back only while the
         // before-save handlers run; the braces end that scope before the workbook XML is updated.
-        using var _ = new ExcelHideUpdate(Application, SuspendItems.ScreenUpdating | SuspendItems.Events | SuspendItems.Calculation | SuspendItems.Cursor);
+        using var _ = new ExcelHideUpdate(Application, SuspendItems.ScreenUpdating | SuspendItems.Events | SuspendItems.Calculation | SuspendItems.Interactive);
         ExcelUserControl.FireBeforeSave(Application, oWB);
       }
 
@@ -465,8 +471,8 @@ namespace TalmeVio.Excel.Addin
         FloatingObjectTypes viewportType = vp.FloatingObjectType;
         switch (viewportType)
         {
-          case FloatingObjectTypes.AnnotatedViewport:
-          case FloatingObjectTypes.ScrollableViewport:
+          case FloatingObjectTypes.Viewport:
+          case FloatingObjectTypes.PagedViewport:
             var uiVP = oBook.GetOleObject<TalmeVio.ViewModel.Interfaces.IViewport>(x => x.Guid == vp.Guid);
 
             if (uiVP != null)
@@ -487,8 +493,8 @@ namespace TalmeVio.Excel.Addin
         FloatingObjectTypes viewportType = pvp.ActiveViewport.FloatingObjectType;
         switch (viewportType)
         {
-          case FloatingObjectTypes.AnnotatedViewport:
-          case FloatingObjectTypes.ScrollableViewport:
+          case FloatingObjectTypes.Viewport:
+          case FloatingObjectTypes.PagedViewport:
             var uiVP = oBook.GetOleObject<TalmeVio.ViewModel.Interfaces.IPagedViewport>(x => x.Guid == pvp.Guid);
 
             if (uiVP != null)
@@ -643,7 +649,7 @@ namespace TalmeVio.Excel.Addin
           MessageBox.Show(SharedResources.UI_ERROR_SOME_CHARTS_FAILED_ARE_YOU_SURE, SharedResources.UI_ERROR_CHART_NOT_CREATED_CORRECTLY, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 
-        chart.DeleteExcelChart(workSheet.ExcelWorksheet, WorkbookSet.IntPtr);
+        chart.DeleteExcelChart(workSheet.ExcelWorksheet, WorkbookSet.Hwnd);
         grid.Charts.Remove(currChartId);
       }
       RefreshGrid(workSheet, grid, false);

@@ -25,6 +25,7 @@ using TalmeVio.ViewModel.VueControllers;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using DimensionSlicerController = TalmeVio.Controller.DimensionSlicerController;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -82,13 +83,13 @@ namespace TalmeVio.Excel.Addin
                     // On success this fills hierarchyIndex, defaultCaptions and defaultUniqueNames
                     // through the ref arguments; the loop below reads those arrays, so it only
                     // runs when hasResult is set.
-                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    if (wb.ArgumentSniffer.EvaluateXL3LookupRWArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                     {
                         hasResult = true;
                     }
                 }
                 else if (formula.Formula.Contains("XL3Lookup", StringComparison.InvariantCultureIgnoreCase)
-                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, ref hierarchyIndex, ref defaultCaptions, ref defaultUniqueNames))
+                    && wb.ArgumentSniffer.EvaluateXL3LookupArguments(ActiveCell, false, out hierarchyIndex, out defaultCaptions, out defaultUniqueNames))
                 {
                     hasResult = true;
                 }
@@ -421,7 +422,7 @@ namespace TalmeVio.Excel.Addin
 
         public void ToggleChatGPTTaskPane()
         {
-            GetTaskPane().CurrentPane = ContainerPane.TaskPaneTypes.VueChatGPT;
+            GetTaskPane().CurrentPane = ContainerPane.TaskPaneTypes.ChatGPTPane;
             ToggleTaskPane();
         }
 
@@ -677,7 +678,7 @@ namespace TalmeVio.Excel.Addin
             var grd = (e as WritebackRefreshGridArgs).Grid;
             // The grid is refreshed on its own worksheet. The flag is true only when the grid's
             // writeback refresh type is RefreshOnExpandRight.
-            RefreshGrid(grd.Location.Worksheet, grd, grd.WritebackRefreshType == Grid.WritebackRefreshTypes.RefreshOnExpandRight);
+            RefreshGrid(grd.Location.Worksheet, grd, grd.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
         }
 
         void Control_RefreshFreestyle(object sender, EventArgs<FreestyleReport> e)

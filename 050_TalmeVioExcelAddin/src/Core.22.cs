@@ -14,6 +14,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Security;
 using TalmeVio.Xml.Serialization;
+using Access = TalmeVio.Data.Access;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -147,9 +148,9 @@ namespace TalmeVio.Excel.Addin
 			TalmeVio.Model.DimensionSlicer.SetDefaults(slicer, WorkbookSet.UserSettings.SlicerDefaults);
 
 			// if we're inserting a slicer for a relational connection in the hierarchy view, don't prompt to create a table query - just add it.
-			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.RelationalHierarchyQueryDSN)
+			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.ODBC)
 			{
-				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Connection;
+				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Cube;
 				slicer.OutputRange = WorkbookSet.ActiveCell;
 			}
 			else
@@ -157,7 +158,7 @@ namespace TalmeVio.Excel.Addin
 				TalmeVio.Data.ITableQuery tableQuery = TalmeVio.Excel.UserInterface.Forms.TableQueryTypePicker.NewQuery(
 					WorkbookSet,
 					workbook, conn, 
-					Data.Access.QueryTypes.SimpleTable, 
+					Data.Access.QueryTypes.Relational, 
 					null, 
 					slicer.Guid, 
 					acceptable);

@@ -43,6 +43,11 @@ using TalmeVio.Excel.UserInterface.Wpf;
 using TalmeVio.Excel.UserInterface.Vue.VueControllers;
 using TalmeVio.Excel.UserInterface.Vue.Controls.Excel.TaskPanes;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using FormulaController = TalmeVio.Excel.Controller.FormulaController;
+using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportController;
+using PictureLinkController = TalmeVio.Controller.PictureLinkController;
+using Tuple = System.Tuple;
+using WritebackController = TalmeVio.Excel.Controller.WritebackController;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -55,7 +60,7 @@ namespace TalmeVio.Excel.Addin
 		/// Returns true when a drill, a TM1 subset selection or a member lookup is handled. The
 		/// FormulaController attached to the query engine only lives for this call.
 		/// </summary>
-		public bool TryDrillMember(Range cell, int? skipToLevelNumber, string skipToLevel)
+		public bool TryDrillMember(Range cell, int? skipToLevelNumber = null, string skipToLevel = null)
 		{
 			try
 			{
@@ -175,7 +180,7 @@ namespace TalmeVio.Excel.Addin
 					}
 					else
 					{
-						picLink.LinkTo.Worksheet.Activate();
+						((TalmeVio.Excel.Model.Worksheet)picLink.LinkTo.Worksheet).Activate();
 						picLink.LinkTo.Activate();
 					}
 				}
@@ -450,7 +455,7 @@ namespace TalmeVio.Excel.Addin
 
 						var firstCell = (Microsoft.Office.Interop.Excel.Range)Target[1, 1];
 
-						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.Calculated))
+						if (isACalc && (oCalcMem.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 						{
 							// Typing over a client calculated member's header renames it: the
 							// formula text if present, otherwise the value.
@@ -484,9 +489,9 @@ namespace TalmeVio.Excel.Addin
 						{
 							// An edit inside a calculated member's data area redefines that
 							// member's formula, with precedents mapped to members.
-							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated))
+							if (oMemberPath != null && oMemberPath.Exists(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation))
 							{
-								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.Calculated);
+								var oDim = oMemberPath.First(inf => inf.MemberType == MemberInfo.MemberTypes.ClientCalculation);
 								var realCalc = oGrid.Report.ClientCalculatedMembers[oDim.UniqueName] as ClientCalculatedMember;
 
 								if (realCalc != null)
@@ -524,7 +529,7 @@ namespace TalmeVio.Excel.Addin
 											// re-queried only when its refresh type is
 											// AfterChangingGrid. Otherwise the refresh keeps the
 											// cached data.
-											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.AfterChangingGrid;
+											bUpdateIfRequired = oGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh;
 										}
 
 										RefreshWritebackTaskpane();
@@ -685,11 +690,11 @@ namespace TalmeVio.Excel.Addin
 										FreestyleReportController freestyleReportController = new FreestyleReportController(WorkbookSet.DataEngine, WorkbookSet.GetWorkbook(Target), oFreestyleReport);
 										freestyleReportController.Writeback(oXLTarget);
 
-										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.WritebackTaskpane)
+										if (oFreestyleReport.WritebackOptions.EntryMode == WritebackEntryMode.OffGrid)
 										{
 											RefreshWritebackTaskpane();
 										}
-										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.RefreshAggregate)
+										else if (oFreestyleReport.WritebackRefreshType == Grid.WritebackRefreshTypes.Cube)
 										{
 											FreestyleRefresh(oFreestyleReport);
 										}

@@ -11,6 +11,7 @@ using TalmeVio.Model;
 using TalmeVio.SpreadsheetFunctions;
 using TalmeVio.View;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using Workbook = TalmeVio.Excel.Model.Workbook;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -96,7 +97,7 @@ namespace TalmeVio.Excel.Addin
                     bool isLeaf;
                     bool outsideConstraint;
 
-                    if ( book.WritebackOptions.AtLevel == WritebackAtLevel.leavesOnly )
+                    if ( book.WritebackOptions.AtLevel == WritebackAtLevel.LowestOnly )
                     {
                         // In leaves-only mode the TryGetIsLeaf query is skipped and every writable
                         // cell counts as leaf data, so all of them get highlighted.

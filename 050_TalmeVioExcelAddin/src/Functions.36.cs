@@ -22,6 +22,8 @@ using Workbook = TalmeVio.Excel.Model.Workbook;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
 using TalmeVio.Model.Freestyle;
 using TalmeVio.Excel.Extensions;
+using Map = TalmeVio.Model.Map;
+using SmallMultipleChart = TalmeVio.Excel.Model.SmallMultipleChart;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -159,7 +161,7 @@ namespace TalmeVio.Excel.Addin
                                 if (grid != null && grid.DrivingCellOutOfSync && grid.WarnOnDrivingCellOutOfSync)
                                 {
                                     new ExcelGridSerialiser(WorkbookSet.DataEngine, WorkbookSet, workbook, grid.Location.Worksheet,
-                                                                              grid, Grid.RefreshMode.SaveData,
+                                                                              grid, Grid.RefreshMode.UpdateNumbers,
                                                                               Core.LinkController).AddDrivingCellOutOfSyncWarning();
                                 }
                                 break;

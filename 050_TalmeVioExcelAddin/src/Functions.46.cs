@@ -17,6 +17,7 @@ using TalmeVio.View.Charting;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using XlCalculation = Microsoft.Office.Interop.Excel.XlCalculation;
 using XlReferenceStyle = Microsoft.Office.Interop.Excel.XlReferenceStyle;
+using Action = System.Action;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -222,7 +223,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // When no category types are given, every point gets the default type. The types
                 // array then matches the value count.
-                categorytype = Enumerable.Repeat(BusinessChartHelper.GetPointType(PointTypes.Default), originalValues.Length).ToArray();
+                categorytype = Enumerable.Repeat(BusinessChartHelper.GetPointType(PointTypes.None), originalValues.Length).ToArray();
             }
 
             var type = BusinessChartHelper.GetWaterfallValuesAndTypes(originalValues, categorytype, expenseSign, revenueSign);
@@ -355,7 +356,7 @@ namespace TalmeVio.Excel.Addin
             double? units = GetOptionalDoubleParameter(oUnits);
             // GetMicroAxis may widen min and max by ref and picks the font name. When oUnits is
             // omitted, units is passed as 0 and the auto-units flag is true.
-            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, ref fontname, state);
+            string ret = TalmeVio.Excel.Model.Worksheet.GetMicroAxis(book, ref min, ref max, units.GetValueOrDefault(0d), unchecked((long)width), axistype, !units.HasValue, autoRoundMinMax, tickmarks, tickmarklabel, out fontname, state);
 
             // The font cannot be set while the formula is evaluating, so it is applied in the
             // end-of-pass insertion batch. The key uses false so it never overwrites the chart
@@ -1009,7 +1010,7 @@ namespace TalmeVio.Excel.Addin
             using (ServiceProvider.Current.GetInstance<TalmeVioLogger>().DebugTimer("EndCalculationPassInternal"))
             using (ExcelSafeLocale.BeginSafeLocale())
             // Suppress alerts only - Don't include screenupdating as this breaks live updates
-            using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.Alerts))
+            using (new ExcelHideUpdate(WorkbookSet.Application, SuspendItems.Interactive))
             {
                 // This mode is captured before any change so the finally block can put it back.
                 // The forced automatic mode for the second pass therefore lasts only for this
@@ -1139,7 +1140,7 @@ namespace TalmeVio.Excel.Addin
             }
 
             // Clear out the stored handles of the formulae already checked
-            _CalcPassInfos = new Dictionary<IntPtr, SheetInfo>();
+            _CalcPassInfos.Clear();
         }
 
         private static string GetIncellChartKey(string worksheet, ExcelReference caller, bool outputting)
@@ -1168,7 +1169,7 @@ namespace TalmeVio.Excel.Addin
                 if (!workbook.InCellChartFormulae.InsertionsExecuting && workbook.InCellChartFormulae.PendingInsertions.Count > 0)
                 {
                     // Hide updating and events before doing something - Don't include alerts as this breaks live updates
-                    using(new ExcelHideUpdate(app, SuspendItems.Events | SuspendItems.ScreenUpdating | SuspendItems.StatusBar))
+                    using(new ExcelHideUpdate(app, SuspendItems.Events | SuspendItems.ScreenUpdating | SuspendItems.ScreenUpdating))
                     using(Core.Instance == null ? null : CameraObjectManager.SuspendCameraObjects(Core.WorkbookSet))
                     try
                     {

@@ -21,6 +21,7 @@ using TalmeVio.ViewModel.Forms;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Thread = System.Threading.Thread;
 using Range = ExcelDna.Integration.ExcelReference;
+using ExcelProtectionHandler = TalmeVio.Excel.UserInterface.Wpf.ExcelProtectionHandler;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -888,7 +889,7 @@ namespace TalmeVio.Excel.Addin
                     returnValue = WorkingValue;
                     break;
 
-                case LookupReturnTypes.Value:
+                case LookupReturnTypes.Number:
                     // A null value is registered with the formula controller, when there is one,
                     // and the workbook's null return value is shown instead.
                     if (value != null)
@@ -901,8 +902,7 @@ namespace TalmeVio.Excel.Addin
                     }
                     break;
 
-                case LookupReturnTypes.Caption:
-                case LookupReturnTypes.UniqueName:
+                case LookupReturnTypes.Text:
                     returnValue = text;
                     break;
 

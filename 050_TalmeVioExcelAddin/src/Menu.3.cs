@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                 menuItemInfo.Visible = menuCreationInfo.Grid != null && CheckGridMenuItem(menuItemInfo.Tag, menuCreationInfo.Grid);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "writeable" || menuCreationInfo.Grid.WritebackOptions.AllowWriteback);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "member" || menuCreationInfo.Member);
-                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateFunctions.None));
+                menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "subtotal" || (menuCreationInfo.Dimension != null && menuCreationInfo.Dimension.Subtotal.AggregateFunction != AggregateTypes.None));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "realmember" || (menuCreationInfo.Member && !menuCreationInfo.IsNonMember));
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "filtermember" || menuCreationInfo.FilterMember);
                 menuItemInfo.Visible = menuItemInfo.Visible && (menuItemInfo.Parameter != "anymember" || (menuCreationInfo.RowMember || menuCreationInfo.ColumnMember || menuCreationInfo.FilterMember));
@@ -107,7 +107,7 @@ namespace TalmeVio.Excel.Addin
                     case "gridmnugroupSubtotals":
                     case "gridmnugroupApplyFilter":
                     case "gridmnuApplyClear":
-                        menuItemInfo.Visible = menuItemInfo.Visible && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.CUBE_QUERIES);
+                        menuItemInfo.Visible = menuItemInfo.Visible && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.MdxTables);
                         break;
 
                     case "gridmnuSortAscNoBrk":
@@ -127,7 +127,7 @@ namespace TalmeVio.Excel.Addin
                         // connections only when the grid allows them. This uses a
                         // non-short-circuit &, so the capability check runs even when Visible is
                         // already false.
-                        menuItemInfo.Visible = menuItemInfo.Visible & (!DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.CUBE_QUERIES) || menuCreationInfo.Grid?.AllowPivotTableActions == true);
+                        menuItemInfo.Visible = menuItemInfo.Visible & (!DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, connection, DatabaseCapabilities.Capabilities.MdxTables) || menuCreationInfo.Grid?.AllowPivotTableActions == true);
                         break;
 
                     case "gridmnuConvertFormulaDBRW":
@@ -197,7 +197,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         var isTM1 = false;
                         var conn = menuCreationInfo.Connection;
-                        if (conn != null && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.SUPPORT_TM1_CELLSET_SPREAD))
+                        if (conn != null && DatabaseCapabilities.Enabled(m_oWorkbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.Spreading))
                             isTM1 = true;
 
                         menuItemInfo.Visible &= isTM1;
@@ -480,7 +480,7 @@ namespace TalmeVio.Excel.Addin
                 case "gridmnuApplySubSectionFormat":
                     // The sub-section item is hidden for grid labels and for cells with no
                     // sub-section.
-                    menuItemInfo.Visible = menuCreationInfo.SubSection != GridFormatType.GridLabel && menuCreationInfo.SubSection != GridFormatType.None;
+                    menuItemInfo.Visible = menuCreationInfo.SubSection != GridFormatType.DimensionLabel && menuCreationInfo.SubSection != GridFormatType.None;
                     menuItemInfo.Caption = TalmeVio.Resources.TextResources.GetString("mnuFormat" + menuCreationInfo.SubSection.ToString());
                     menuItemInfo.Parameter = menuCreationInfo.SubSection.ToString();
                     break;
@@ -576,8 +576,8 @@ namespace TalmeVio.Excel.Addin
 
                 // The sniffer fills these values by reference. Only sQuery and iRowOrCol are read
                 // afterwards.
-                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, ref oArgType, ref nArgPosition, ref sName, ref asNames,
-                            ref iCoordinateCount, ref iCoordinate, ref sQuery, ref iRowOrCol);
+                targetRange.Worksheet.Workbook.ArgumentSniffer.EvaluateXL3MemberFormula(targetRange, out oArgType, out nArgPosition, out sName, out asNames,
+                            out iCoordinateCount, out iCoordinate, out sQuery, out iRowOrCol);
 
                 if (sQuery == null)
                 {
@@ -613,19 +613,19 @@ namespace TalmeVio.Excel.Addin
             // their defaults.
             if (grid != null && grid.HasBeenExecuted)
             {
-                MemberInfo.MemberTypes gridCellMemberType = MemberInfo.MemberTypes.Unknown;
+                MemberInfo.MemberTypes gridCellMemberType = MemberInfo.MemberTypes.Null;
                 // If locating the cell in the grid fails, the cell is treated as an unknown type
                 // and the section is left as it was.
                 try
                 {
-                    gridCellMemberType = this.m_oCore == null ? MemberInfo.MemberTypes.Unknown : this.m_oCore.GetGridCellLocation(targetRange, out infoToReturn.Section, out infoToReturn.SubSection);
+                    gridCellMemberType = this.m_oCore == null ? MemberInfo.MemberTypes.Null : this.m_oCore.GetGridCellLocation(targetRange, out infoToReturn.Section, out infoToReturn.SubSection);
                 }
                 catch
                 {
                 }
                 infoToReturn.IsClientCalculation = gridCellMemberType == MemberInfo.MemberTypes.ClientCalculation;
 
-                if (infoToReturn.Section == GridFormatType.GridLabel)
+                if (infoToReturn.Section == GridFormatType.DimensionLabel)
                 {
                     infoToReturn.IsDimLabel = true;
                     infoToReturn.Axis = grid.GetAxisLabel(oPoint);

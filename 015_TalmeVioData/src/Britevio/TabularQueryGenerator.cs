@@ -48,12 +48,12 @@ namespace TalmeVio.Data.Britevio
 
 			// Only a flat table sends measure filters as plain row filters; any other select type
 			// turns them into aggregate filters applied after grouping.
-			bool showDetails = report.SelectType == TabularReport.SelectTypes.FlatTable;
+			bool showDetails = report.SelectType == TabularReport.SelectTypes.NoAggregation;
 
 			query.showDetails = showDetails;
 
 			var members = report.SelectColumns.OfType<MemberColumn>();
-			var measures = report.SelectColumns.OfType<MeasureColumn>();
+			var measures = report.SelectColumns.OfType<TabularDefinition.MeasureColumn>();
 
 			query.rows = members.Select( CreateSelectField ).ToArray();
 			query.measures = measures.Select( CreateMeasure ).ToArray();
@@ -84,7 +84,7 @@ namespace TalmeVio.Data.Britevio
 			if ( query.showDetails )
 			{
 				var MeasureFilters =
-					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<MeasureColumn>()
+					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<TabularDefinition.MeasureColumn>()
 					from filt in GetFilter( column )
 					select filt;
 
@@ -96,7 +96,7 @@ namespace TalmeVio.Data.Britevio
 			if ( !showDetails )
 			{
 				var MeasureFilters =
-					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<MeasureColumn>()
+					from column in report.WhereColumns.Concat( report.SelectColumns ).OfType<TabularDefinition.MeasureColumn>()
 					from filt in GetAggregateFilter( column )
 					select filt;
 
@@ -266,7 +266,7 @@ namespace TalmeVio.Data.Britevio
 					label = dict[ "XL3_COLUMN_CAPTION" ],
 				};
 
-				if ( col.SortOrder == MemberSortOrders.ByKey )
+				if ( col.SortOrder == MemberSortOrders.Selected )
 				{
 					var filter = GetFilter( col );
 
@@ -280,7 +280,7 @@ namespace TalmeVio.Data.Britevio
 						{
 							var type = Properties.Column.GetDataType( dict );
 
-							SqlGenerator sql = _accessor.RelationalAccessor.GetSqlGenerator( _accessor.GetRelationalConnection( _conn ) );
+							Relational.SqlGenerator sql = _accessor.RelationalAccessor.GetSqlGenerator( _accessor.GetRelationalConnection( _conn ) );
 
 							// Builds case(f = v0, 0, f = v1, 1, ..., -1). Each listed value sorts
 							// by its position in the list, and anything else gets -1 and comes

@@ -33,6 +33,12 @@ using TalmeVio.Web.Licensing;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Controller;
 using TalmeVio.Identity;
+using Path = System.IO.Path;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using NumberFormatConvertor = TalmeVio.Web.Globalization.NumberFormatConvertor;
+using ValidationType = SpreadsheetGear.ValidationType;
+using ConnectionController = TalmeVio.Web.Mvc.Controller.ConnectionController;
+using CubeCommentAttachment = TalmeVio.Model.CubeComments.CubeCommentAttachment;
 
 namespace SolreNix.WebForm
 {
@@ -228,7 +234,7 @@ namespace SolreNix.WebForm
             string password = null;
             if (conn.RequiresPassword.Value)
             {
-                UserPassword.GetStoredPassword(UserPasswords, conn, ref username, ref password);
+                UserPassword.GetStoredPassword(UserPasswords, conn, out username, out password);
             }
             WriteJson("hasstoredlogin", !username.IsNullOrEmpty() && !password.IsNullOrEmpty());
             Response.Write("}");
@@ -403,7 +409,7 @@ namespace SolreNix.WebForm
             var book = this.OpenWorkbooks[tabID];
             var webbook = book.Book;
 
-            TalmeVio.Model.Range activeCell = webbook.Workbook.ActiveWorksheet.Cells[y, x];
+            TalmeVio.Model.Range activeCell = webbook.ActiveWorksheet.Cells[y, x];
             TalmeVio.Controller.FormulaController controller = book.Controller.FormulaController;
             TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes type;
             int index;
@@ -417,7 +423,7 @@ namespace SolreNix.WebForm
             Response.Write("{");
             WriteJson("connection", index);
             Response.Write(",");
-            WriteJson("hierarchy", this.DataEngine.FixHierarchyName(webbook.Workbook.Connections[index], hierName));
+            WriteJson("hierarchy", this.DataEngine.FixHierarchyName(webbook.Connections[index], hierName));
             Response.Write(",");
             WriteJson("drillable", drillable);
             Response.Write("}");
@@ -621,7 +627,7 @@ namespace SolreNix.WebForm
             var originalRange = GetEditedRange(out tabID, out s);
 
             bool isValid = true;
-            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.WorkbookValidation] == PermissionAllowed.Allowed;
+            var allowWorkbookValidation = this.OpenWorkbooks[tabID].Book.Permissions.IsAllowed[BookPermissions.UseExcelValidation] == PermissionAllowed.Allowed;
 
             var protoRange = UtilityBook.Worksheets[0].Cells[0, 0];
             protoRange.NumberFormat = originalRange.NumberFormat;
@@ -778,7 +784,7 @@ namespace SolreNix.WebForm
                 return;
             }
 
-            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Adhoc), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
+            var filter = new[] { "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook), "*." + FileFormat.GetFileExtension(FileFormats.Workbook), "*." + FileFormat.GetFileExtension(FileFormats.Analyticsbook) };
             var repository = new Repository();
             var layout = repository.GetRepositoryLayout(filter, true, false);
             RepositoryUserSettings settings = repository.GetUserSettings();

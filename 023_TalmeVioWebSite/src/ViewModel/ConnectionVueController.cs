@@ -21,6 +21,7 @@ using TalmeVio.Web.Core;
 using TalmeVio.Web.Mvc;
 using Serilog;
 using TalmeVio.Data;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
 
 namespace TalmeVio.Web.Site.ViewModel {
 	public class ConnectionVueController: TalmeVio.ViewModel.VueControllers.ConnectionVueController, IReportContainer
@@ -60,8 +61,8 @@ namespace TalmeVio.Web.Site.ViewModel {
 			var types = new List<dynamic>();
 			var ctvm = new TalmeVio.ViewModel.ConnectionViewModelBase(_ctx);
 
-			types.Add(GetConnectionTypeJson(new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ResolverTypes.Private), false));
-			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.ADONet, TalmeVio.Data.ConnectionType.DataFile, TalmeVio.Data.ConnectionType.ODBC, TalmeVio.Data.ConnectionType.SharePoint, TalmeVio.Data.ConnectionType.DrillThroughProxy, TalmeVio.Data.ConnectionType.OLAP, TalmeVio.Data.ConnectionType.PowerBiCloud }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
+			types.Add(GetConnectionTypeJson(new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, TalmeVio.Data.RelationalConnectionType.Csv, TalmeVio.Data.ResolverTypes.Private), false));
+			foreach (var vm in new object[] {TalmeVio.Data.ConnectionType.AdomdNet, TalmeVio.Data.RelationalConnectionType.Csv, TalmeVio.Data.RelationalConnectionType.ODBC, TalmeVio.Data.RelationalConnectionType.SharePoint, TalmeVio.Data.ConnectionType.TalmeVioDataProxy, TalmeVio.Data.ConnectionType.GenericXmla, TalmeVio.Data.ConnectionType.PowerBiCloud }.Select(t => new TalmeVio.ViewModel.ConnectionTypeViewModel(_ctx, t, 0)))
 				types.Add(GetConnectionTypeJson(vm, false));
 
 			return JsonConvert.SerializeObject(types);
@@ -301,7 +302,7 @@ namespace TalmeVio.Web.Site.ViewModel {
 		protected override async Task Connect(ConnectionViewModel vm, Dictionary<string, string> query)
 		{
 			var conn = vm.Connection as TalmeVio.Data.Connection;
-			if (conn != null && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.Token)
+			if (conn != null && conn.RequiresPassword.Value && conn.AuthenticationType == AuthenticationTypes.Pat)
 			{
 				string token;
 				if (TryGetAuthToken(conn, out token))

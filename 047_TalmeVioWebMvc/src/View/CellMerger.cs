@@ -608,7 +608,7 @@ namespace TalmeVio.Web.Mvc.View
 
 		private float MeasureMicroChartWidth(MicroChartsFunctionInfo functionInfo, float fontSize)
 		{
-			if (functionInfo.FunctionType == MicroChartsFunctionType.LiveBarChart)
+			if (functionInfo.FunctionType == MicroChartsFunctionType.Bar)
 			{
 				// The live bar chart is drawn with a 12 pixel margin on the right, 
 				// and because we draw the white padding we actually want to make the chart 
@@ -717,7 +717,7 @@ namespace TalmeVio.Web.Mvc.View
 				// grid share an ID across sheets.
 				int GridID = m_Grids.AddOrFind(grd);
 
-				grd.GetGridAreas(ref filtLabRects, ref filtMemRects, ref colLabRects, ref colMemRects, ref colPropLabRects, ref colPropRects, ref rowLabRects, ref rowMemRects, ref rowPropLabRects, ref rowPropRects, ref whole);
+				grd.GetGridAreas(out filtLabRects, out filtMemRects, out colLabRects, out colMemRects, out colPropLabRects, out colPropRects, out rowLabRects, out rowMemRects, out rowPropLabRects, out rowPropRects, out whole);
 				AddGridRects(filtLabRects, GridAreaTypes.FiltMemLabel, grd, GridID, areas);
 				AddGridRects(filtMemRects, GridAreaTypes.FiltMem, grd, GridID, areas);
 				AddGridRects(colLabRects, GridAreaTypes.ColMemLabel, grd, GridID, areas);

@@ -19,6 +19,9 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
 using Treemap = TalmeVio.Web.Mvc.Model.Treemap;
 using Range = TalmeVio.Model.Range;
+using Axis = TalmeVio.Data.ReportDefinition.Axis;
+using Tuple = System.Tuple;
+using ParameterCollection = TalmeVio.Web.Mvc.Model.ParameterCollection;
 
 namespace TalmeVio.Web.Site.MvcShim.Controller
 {
@@ -798,7 +801,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         {
             DateTime dtStartTime = DateTime.Now;
 
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.PrintAllowed, true) == false) throw new Exception("Printing is not allowed.");
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.Print, true) == false) throw new Exception("Printing is not allowed.");
             UpdateChartPositions(param);
 
             var printArea = param.PrintArea;
@@ -1216,7 +1219,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             {
                 List<string> sheetsToRender = null;
                 oldSheet = param.Controller.Book.ActiveWorksheet;
-                oldPermission = param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode];
+                oldPermission = param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel];
                 if (param.X > -1 && param.Y > -1)
                 {
                     Model.SpreadsheetFunctions.Link link;
@@ -1225,13 +1228,13 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 }
                 
                 //for fixed it is a lot easier to hack the permissions on the book
-                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode] = PermissionAllowed.SaveToExcelFixed;
+                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = PermissionAllowed.SaveToExcelFixed;
 
                 RenderExcelXml(param, sheetsToRender);
             }
             finally
             {
-                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcelMode] = oldPermission;
+                param.Controller.Book.Permissions.IsAllowed[BookPermissions.SaveToExcel] = oldPermission;
                 param.Controller.Book.ActiveWorksheet = oldSheet;
             }
         }
@@ -1239,7 +1242,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static void RenderExcelXml(IDispatcherParameters param, IEnumerable<string> sheetsToRender = null)
         {
             DateTime dtStartTime = DateTime.Now;
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelAllowed, true) == false)
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcel, true) == false)
                 throw new Exception("Save to Excel is not allowed.");
 
             RangeRenderType rangeType = RangeRenderType.ExcelLive;
@@ -1252,7 +1255,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 case "FORMULAANDGRID":
                 case "GRIDONLY":
                     {
-                        if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelLiveAllowed, true))
+                        if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToExcelLive, true))
                         {
                             rangeType = RangeRenderType.ExcelLive;
                         }
@@ -1442,7 +1445,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static void RenderPowerPoint(IDispatcherParameters param)
         {
             DateTime dtStartTime = DateTime.Now;
-            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPointAllowed, false) == false) throw new Exception("Save to PowerPoint is not allowed.");
+            if (param.Controller.Book.Permissions.IsPermissionAllowed(BookPermissions.SaveToPowerPoint, false) == false) throw new Exception("Save to PowerPoint is not allowed.");
             var ctx = System.Web.HttpContext.Current; // I am trying to remove Propagate code 'references' to a web request, but pdf rendering is more awkward as it is both server side and blasted into an iframe
 
             EventHandler<EventArgsWithReturnValue<System.Web.HttpContext>> ctxRequired = (s, e) =>
@@ -1762,7 +1765,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             var grd = param.Controller.Book.GetGrid(id);
 
             bool expandLowestOnly;
-            if (grd.Report.DrillMode == DrillModes.Drill)
+            if (grd.Report.DrillMode == DrillModes.Expand)
                 expandLowestOnly = false;
             else
                 expandLowestOnly = true;
@@ -2107,7 +2110,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             if (grid.ActiveCellApplyFormat)
             {
-                param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.FormatOnly;
+                param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.FormatRanges;
             }
         }
 
@@ -2903,7 +2906,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private static object SaveToRepository(IDispatcherParameters param, bool readFile)
         {
             object returnValue;
-            string tempFilePath = param.Context.Server.MapPath(Web.Site.Path.CombinePath("/temp/" + Guid.NewGuid().ToString() + ".xls"));
+            string tempFilePath = param.Context.Server.MapPath(Web.Path.CombinePath("/temp/" + Guid.NewGuid().ToString() + ".xls"));
             try
             {
                 var book = param.Controller.Book;
@@ -2939,7 +2942,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
                     var supportFiles = book.SupportFiles == null ? null : book.SupportFiles.Where(file => file.Key != "workbook.css").Select(file => Tuple.Create(file.Key, file.Value));
                     string extension = book.Workbook.FileFormat.GetFileExtension();
-                    var spClient = new TalmeVio.Controller.SharepointController(System.Web.HttpContext.Current.Server.MapPath(Web.Site.Path.CombinePath("/temp")));
+                    var spClient = new TalmeVio.Controller.SharepointController(System.Web.HttpContext.Current.Server.MapPath(Web.Path.CombinePath("/temp")));
 
                     if (System.Web.VirtualPathUtility.GetExtension(path).ToLower() == ".xl3wbz")
                     {
@@ -3072,12 +3075,12 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     int dimensionIndex = dimension;
                     var member = td.GetMember(axis, ref dimensionIndex, memberIndex);
                     hierarchies.Add(reportAxis.Dimensions[dimensionIndex].UniqueName);
-                    if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.Calculated)
+                    if (member.MemberType == TalmeVio.Data.MemberInfo.MemberTypes.ClientCalculation)
                         members.Add(member.UniqueName);
                     else
                         members.Add(member.Caption);
 
-                    if (member.MemberType != TalmeVio.Data.MemberInfo.MemberTypes.Regular) break;
+                    if (member.MemberType != TalmeVio.Data.MemberInfo.MemberTypes.Member) break;
                 }
             }
 
@@ -3453,7 +3456,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 foreach (var gridwrite in gridwrites)
                 {
                     var grid = gridwrite.Item1;
-                    if (grid.WritebackOptions.EntryMode == WritebackEntryMode.DataEntry)
+                    if (grid.WritebackOptions.EntryMode == WritebackEntryMode.OffGrid)
                     {
                         var sheet = grid.Location.Worksheet;
                         var origin = grid.GetDataOrigin();
@@ -3512,12 +3515,12 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 IEnumerable<Grid> writtenGrids = grids.Distinct();
                 if (param.Controller.Book.DataEntryOptions.EnableDataEntry)
                 {
-                    writtenGrids = writtenGrids.Where(g => g.WritebackOptions.EntryMode == WritebackEntryMode.Immediate);
+                    writtenGrids = writtenGrids.Where(g => g.WritebackOptions.EntryMode == WritebackEntryMode.OnGrid);
                 }
                 WritebackCreated = writtenGrids.Any();
                 foreach (var grid in writtenGrids)
                 {
-                    param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.DataOnly;
+                    param.Controller.Book.GridRefreshModes[grid] = Grid.RefreshMode.UpdateNumbers;
                 }
             }
         }

@@ -228,7 +228,7 @@ namespace TalmeVio.Excel.Controller
 					{
 						// Only normal members are rewritten; other member types keep their cell
 						// text.
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Column members run across, so member i is i columns to the right of
 							// the area's top-left cell.
@@ -258,7 +258,7 @@ namespace TalmeVio.Excel.Controller
 					// Go through each column grid area (column of row members) removing member properties
 					for (int i = 0; i < dimMems.Count; i++)
 					{
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Row members run down, so member i is i rows below the area's
 							// top-left cell.
@@ -437,7 +437,7 @@ namespace TalmeVio.Excel.Controller
 				List<Data.ValueTuple> valueTuplesToWrite = new List<Data.ValueTuple>();
 				List<TalmeVio.Model.Range> targetRanges = new List<TalmeVio.Model.Range>();
 				TalmeVio.Controller.Writeback.WritebackController wbc = new TalmeVio.Controller.Writeback.WritebackController(dataEngine, book, conn);
-				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.WriteBackChangedValue);
+				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
 				string[] dimensionUniqueNames = null;
 				bool writesOutsideDataArea = false;
 				foreach (TalmeVio.Model.Range cell in targetRange)
@@ -578,7 +578,7 @@ namespace TalmeVio.Excel.Controller
 				if (valueTuplesToWrite.Count > 0)
 				{
 					// If it's not offline mode, write it to the database immediately.
-					if (wbo.EntryMode == WritebackEntryMode.Immediate)
+					if (wbo.EntryMode == WritebackEntryMode.OnGrid)
 					{
 						wbc.WritebackCells(new WritebackEventArgs(conn, wbo, valueTuplesToWrite));
 					} // else it's offline mode

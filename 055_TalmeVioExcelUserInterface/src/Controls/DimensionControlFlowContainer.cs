@@ -194,19 +194,63 @@ namespace TalmeVio.Excel.UserInterface.Controls
     {
         private readonly Label _caption = new Label { Dock = DockStyle.Fill, AutoEllipsis = true };
 
-        public DimensionControlFlowItem(Dimension hierarchy, bool showMemberCaptions)
+        public DimensionControlFlowItem()
         {
-            Hierarchy = hierarchy;
             Height = 22;
-            string text = hierarchy.Caption;
-            if (showMemberCaptions && hierarchy.MemberSelections.Count > 0)
-                text += ": " + string.Join(", ", hierarchy.MemberSelections.Select(m => m.ToString()));
-            _caption.Text = text;
             _caption.MouseDown += (s, e) => DoDragDrop(this, DragDropEffects.Move);
             Controls.Add(_caption);
         }
 
+        public DimensionControlFlowItem(Dimension hierarchy, bool showMemberCaptions)
+            : this()
+        {
+            Hierarchy = hierarchy;
+            ShowMemberCaptions = showMemberCaptions;
+            UpdateCaption();
+        }
+
         public Dimension Hierarchy { get; private set; }
+
+        public WorkbookSet WorkbookSet { get; private set; }
+        public Workbook Workbook { get; private set; }
+        public Connection Connection { get; private set; }
+        public Report Report { get; private set; }
+        public object Context { get; private set; }
+
+        public bool AllowKpiCharts { get; set; }
+        public bool AllowMicroCharts { get; set; }
+        public bool AllowMemberSelector { get; set; }
+        public bool GroupPropertiesByName { get; set; }
+        public bool HideSlicerSelection { get; set; }
+        public bool HideTabs { get; set; }
+        public bool ShowAdvancedTab { get; set; }
+        public bool ShowAttributesOnly { get; set; }
+        public bool ShowDisplayTab { get; set; }
+        public bool ShowMemberCaptions { get; set; }
+
+        /// <summary>Shows a hierarchy of the report on its own (e.g. the measures of a table), with the container's options.</summary>
+        public void InitDimension(WorkbookSet workbookSet, Workbook workbook, Connection connection, Dimension hierarchy, Report report, object context,
+            bool showAttributesOnly, bool allowMemberSelector, bool showMemberCaptions)
+        {
+            WorkbookSet = workbookSet;
+            Workbook = workbook;
+            Connection = connection;
+            Hierarchy = hierarchy;
+            Report = report;
+            Context = context;
+            ShowAttributesOnly = showAttributesOnly;
+            AllowMemberSelector = allowMemberSelector;
+            ShowMemberCaptions = showMemberCaptions;
+            UpdateCaption();
+        }
+
+        private void UpdateCaption()
+        {
+            string text = Hierarchy?.Caption;
+            if (ShowMemberCaptions && Hierarchy != null && Hierarchy.MemberSelections.Count > 0)
+                text += ": " + string.Join(", ", Hierarchy.MemberSelections.Select(m => m.ToString()));
+            _caption.Text = text;
+        }
 
         public event EventHandler SelectionsChanged;
 

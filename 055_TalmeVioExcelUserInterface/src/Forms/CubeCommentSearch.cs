@@ -356,7 +356,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     }
                 }
             }
-            var list = new CubeCommentCollection();
+            var list = new TalmeVio.Model.CubeComments.CubeCommentCollection();
             var serverName = CubeCommentController.GetCommentWebServer(_book);
             // When no comment server is set, nothing is searched and the timeline is left as it
             // was.

@@ -249,6 +249,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             rankCustomPanel.Visible = customMeasuresAvailable;
         }
 
+        /// <summary>False hides the left-side measure choice when the caller fixes the measure.</summary>
+        public bool ShowMeasure
+        {
+            get { return ddlbLHSMeasure.Visible; }
+            set { ddlbLHSMeasure.Visible = value; }
+        }
+
         /// <summary>
         /// Rebuilds the filter from the current control state. cancelled is true only when the user
         /// cancels the prompt about a missing right-side measure.

@@ -212,6 +212,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 		    rankCustomPanel.Visible = customMeasuresAvailable;
         }
 
+        /// <summary>False hides the measure choice when the caller fixes the measure.</summary>
+        public bool ShowMeasure
+        {
+            get { return ddlbMeasure.Visible; }
+            set { ddlbMeasure.Visible = value; }
+        }
+
         /// <summary>
         /// Update Ranking formula when OK is pushed
         /// </summary>

@@ -320,7 +320,7 @@ namespace TalmeVio.ViewModel
         public void SetSelectedPoint(int catIdx, BusinessChartPart.PointInfo busPtInfo)
         {
             SmallMultipleChartController ctrlr = new SmallMultipleChartController(DataEngine, Workbook, SmallMultipleChart);
-            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, allowCatAsSeries: true, SmallMultipleChart.CustomisedTuple.Types.CategoryIsTotal);
+            var ctIfCat = SmallMultipleChart.CustomisedTuples.FindByIndex(0, catIdx, true, SmallMultipleChart.CustomisedTuple.Types.CategoryIsTotal);
             CategoryIsTotal = ctIfCat != null;
             var gap = catIdx == -1 ? null : ctrlr.GetCategoryGapCalculation(catIdx);
             CategoryHasGapAfter = gap != null;

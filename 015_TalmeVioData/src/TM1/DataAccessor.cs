@@ -637,7 +637,7 @@ namespace TalmeVio.Data.TM1
                                CubeReference = new CubeReference(Conn.Cube.Value),
                                SliceReference = new ElementReference[] { CreateElementReference(Conn, To) },
                                ReferenceCellReference = new ElementReference[] { CreateElementReference(Conn, From) },
-                               Value = GetWritebackValue(SpreadInstruction.SpreadingMethods.PercentChange, pctChange, 0)
+                               Value = GetWritebackValue(SpreadInstruction.SpreadingMethods.PercentChange, pctChange, 0, false, SpreadInstruction.SpreadingDirections.None)
                            };
 
             RequestConfiguration config = MakeConfig(HttpMethod.Post, data);

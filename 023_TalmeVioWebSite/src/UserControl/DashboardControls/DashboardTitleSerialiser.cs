@@ -169,12 +169,12 @@ namespace TalmeVio.Web.Site.UserControl.DashboardControls
                     butCont.Attributes["DBA"] = ((int)but.DashboardAction).ToString(CultureInfo.InvariantCulture);
                     break;
                 case DashboardTitleButtonAction.LinkTo:
-                    butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);
+                    butCont.Attributes["LT"] = ((int)LinkType.WebReportLink).ToString(CultureInfo.InvariantCulture);
                     break;
                 case DashboardTitleButtonAction.ItemAction:
                     if ((but.Outputs.Count > 0))
                     {
-                        butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);
+                        butCont.Attributes["LT"] = ((int)LinkType.WebReportLink).ToString(CultureInfo.InvariantCulture);
                     }
 
                     break;
@@ -218,7 +218,7 @@ namespace TalmeVio.Web.Site.UserControl.DashboardControls
             // Any LinkTo makes the label a drillthrough target with a pointer cursor.
             if (this.dashboardLabel.LinkTo != null)
             {
-                label.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString();
+                label.Attributes["LT"] = ((int)LinkType.WebReportLink).ToString();
                 label.Style["cursor"] = "pointer";
             }
             label.Attributes["class"] = "xl3-dashlabel borderbox";

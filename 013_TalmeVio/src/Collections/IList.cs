@@ -479,7 +479,7 @@ namespace TalmeVio.Collections
             private IReadOnlyList<T> _list;
         }
 
-        public static IList<T> AsReadWrite<T>(IReadOnlyList<T> values)
+        public static IList<T> AsReadWrite<T>(this IReadOnlyList<T> values)
         {
             //  Wrapper class implements all write methods to throw NotImplementedException
 

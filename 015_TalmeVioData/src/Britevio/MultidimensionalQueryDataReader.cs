@@ -717,7 +717,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
             }
 
             // No point expanding further if we find a xl3_null_cell_value
-            if (members[idx] == (BritevioDataAccessor.NullMemberReplacement))
+            if (members[idx] == (BritevioDataAccessor.NullCell))
             {
                 break;
             }
@@ -765,7 +765,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
         // Fields stop at the first null-member replacement. A shorter run names a higher-level
         // member, and an empty run yields a null name that suppresses the row.
-        var objValues = members.Skip(startIdx).Take(lvlCount).TakeWhile(str => str != (BritevioDataAccessor.NullMemberReplacement))
+        var objValues = members.Skip(startIdx).Take(lvlCount).TakeWhile(str => str != (BritevioDataAccessor.NullCell))
             .Select((str, i) => ConvertObject(info.incDataTypes[i], str)).ToArray();
 
         if (objValues.Length == 0)
@@ -807,7 +807,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
     {
         string dimUn = info.dimension.UniqueName;
 
-        if (str == (BritevioDataAccessor.NullMemberReplacement))
+        if (str == (BritevioDataAccessor.NullCell))
         {
             // A replaced null on an attribute hierarchy is treated as that dimension's total
             // member.

@@ -30,6 +30,11 @@ namespace TalmeVio.Data.Sql
         public bool StopImpersonatingDuringDataAccess { get; set; }
 
         /// <summary>
+        /// A JavaScript time stamp (milliseconds since 1 January 1970 UTC) as a UTC DateTime.
+        /// </summary>
+        public static DateTime JavascriptTimeStampToDateTime(long timeStamp) => DateTimeOffset.FromUnixTimeMilliseconds(timeStamp).UtcDateTime;
+
+        /// <summary>
         /// Registers a command as the current operation for the length of a using block; Dispose
         /// clears it so Cancel does nothing once the command has finished.
         /// </summary>

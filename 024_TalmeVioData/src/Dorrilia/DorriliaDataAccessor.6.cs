@@ -533,7 +533,7 @@ namespace TalmeVio.Data.Dorrilia
                         columnLabelPageRequests = new List<LabelPageRequest> { },
                         rowLabelPageRequests = new List<LabelPageRequest> { },
                         dataPageRequests = new List<DataPageRequest> { },
-                        viewDefinition = new ViewDefinition
+                        viewDefinition = new Refresh.ViewDefinition
                         {
                             type = "MODEL_DEFINITION",
                             columns = $"_SYSTEM_AXIS_IDENTIFIER.EMPTY_0_0",

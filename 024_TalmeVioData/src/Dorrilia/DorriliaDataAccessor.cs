@@ -242,7 +242,7 @@ namespace TalmeVio.Data.Dorrilia
                     columnLabelPageRequests = new List<LabelPageRequest>() { LabelPageRequest.All },
                     rowLabelPageRequests = new List<LabelPageRequest>() { LabelPageRequest.All },
                     dataPageRequests = new List<DataPageRequest>() { DataPageRequest.All },
-                    viewDefinition = new ViewDefinition()
+                    viewDefinition = new Refresh.ViewDefinition()
                     {
                         type = "MODEL_DEFINITION",
                         columns = "_SYSTEM_AXIS_IDENTIFIER.MODULE_PROPERTY_NO_DASHBOARDS",
@@ -349,7 +349,7 @@ namespace TalmeVio.Data.Dorrilia
                     columnLabelPageRequests = new List<LabelPageRequest>() { LabelPageRequest.All },
                     rowLabelPageRequests = new List<LabelPageRequest>() { LabelPageRequest.All },
                     dataPageRequests = new List<DataPageRequest>() { DataPageRequest.All },
-                    viewDefinition = new ViewDefinition()
+                    viewDefinition = new Refresh.ViewDefinition()
                     {
                         type = "MODEL_DEFINITION",
                         columns = "_SYSTEM_AXIS_IDENTIFIER.ACTION_PROPERTY",

@@ -324,11 +324,11 @@ namespace TalmeVio.View
                 yield return new ColorPalette(TextResources.GetString("colorGradient_Horizon"), HorizonGradientColors);
                 // Reverse copies the array into a new one, so the shared gradient stays in its
                 // original order.
-                yield return new ColorPalette(TextResources.GetString("colorGradient_HorizonReversed"), HorizonGradientColors.Reverse().ToArray());
+                yield return new ColorPalette(TextResources.GetString("colorGradient_HorizonReversed"), Enumerable.Reverse(HorizonGradientColors).ToArray());
                 for (int i = 0; i < AltColorGradients.Length; i++)
                 {
                     yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNFormat"), i + 1), AltColorGradients[i]);
-                    yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNReversedFormat"), i + 1), AltColorGradients[i].Reverse().ToArray());
+                    yield return new ColorPalette(string.Format(TextResources.GetString("colorGradientExcelNReversedFormat"), i + 1), Enumerable.Reverse(AltColorGradients[i]).ToArray());
                 }
             }
         }
@@ -967,7 +967,7 @@ namespace TalmeVio.View
             // Non-range variables are accepted. A range variable is accepted only when its cell
             // holds a plain value.
             var r = v as DoubleRangeVariable;
-            return r == null || r.Range.ValueType == CellValueTypes.Value;
+            return r == null || r.Range.ValueType == CellValueTypes.Number;
         }
 
         internal static void SetupMinMax(ChartTemplate template, IEnumerable<ChartArea> chartAreas)

@@ -399,7 +399,7 @@ namespace TalmeVio.View
                     rep = _de.BuildReport(Connection, true);
                     rep.CustomSelectionItemMemberMode = _freestyleRep.MemberMode;
                     // Outside Auto member mode, invalid-member warnings are always on.
-                    rep.WarnOnInvalidMembers = rep.CustomSelectionItemMemberMode == CustomSelectionItem.MemberModes.Auto ? _freestyleRep.WarnOnInvalidMembers : true;
+                    rep.WarnOnInvalidMembers = rep.CustomSelectionItemMemberMode == CustomSelectionItem.MemberModes.Default ? _freestyleRep.WarnOnInvalidMembers : true;
                     rep.ConvertToNullOperator = new ComparisonOperatorVariable(_freestyleRep.ConvertToNullOperator.Value);
                     rep.ConvertToNullValue = new DoubleVariable(_freestyleRep.ConvertToNullValue.Value);
 
@@ -692,7 +692,7 @@ namespace TalmeVio.View
                 var hierInfo = hierInfos[dimIdx];
 
                 var isText = _freestyleRep.MemberPropertiesToRenderAsCaptions.TryGetValue(dimMems.UniqueName, out var propName);
-                if (isText && _freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Auto)
+                if (isText && _freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Default)
                 {
                     isText = CanUpdateMemberText(propName);
                     if (!isText)
@@ -862,10 +862,10 @@ namespace TalmeVio.View
             foreach (var (hier, rng) in headers)
             {
                 if (rng.HasFormula) { continue; }
-                if (Controller.GetMemberInfo(rng, ref axis, ref index, ref hierUn, ref memUn) &&
+                if (Controller.GetMemberInfo(rng, out axis, out index, out hierUn, out memUn) &&
                     _freestyleRep.MemberPropertiesToRenderAsCaptions.TryGetValue(hierUn, out var propName))
                 {
-                    if (_freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Auto && !CanUpdateMemberText(propName)) { continue; }
+                    if (_freestyleRep.MemberMode != CustomSelectionItem.MemberModes.Default && !CanUpdateMemberText(propName)) { continue; }
                     try
                     {
                         var val = _de.GetMemberProp(Connection, memUn, propName);
@@ -2107,7 +2107,7 @@ namespace TalmeVio.View
 
                         // A blank member is still checked unless blanks are allowed. In
                         // WhenSelected mode, only the first tuple is checked.
-                        if (!string.IsNullOrEmpty(tempMem) || _freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.Blank && (_freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.WhenSelected || memIdx <= tempTupleFrom))
+                        if (!string.IsNullOrEmpty(tempMem) || _freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.Preserve && (_freestyleRep.BlankHandling != CustomSelectionItem.BlankHandling.WhenSelected || memIdx <= tempTupleFrom))
                         {
                             try
                             {
@@ -2218,7 +2218,7 @@ namespace TalmeVio.View
                     var index = default(int);
                     var hierUn = default(string);
                     var memUn = default(string);
-                    var memInfo = ctrl.GetMemberInfo(memCell, ref memAxis, ref index, ref hierUn, ref memUn)
+                    var memInfo = ctrl.GetMemberInfo(memCell, out memAxis, out index, out hierUn, out memUn)
                         ? dimMems.FirstOrDefault(mi => mi.UniqueName == memUn)
                         : default(MemberInfo);
                     if (memInfo.UniqueName == null) { invalidIndexes.Add(memIdx); }
@@ -2636,6 +2636,18 @@ namespace TalmeVio.View
                 var nulls = repAx.SuppressNullsOnRefresh;
                 var zeros = repAx.SuppressZerosOnRefresh;
                 return (nulls, zeros);
+            }
+        }
+    
+
+        /// <summary>Walks the cells of a row or column of the report's axis.</summary>
+        private static class AxisCells
+        {
+            /// <summary>The <paramref name="count"/> cells from <paramref name="start"/> on in the direction given.</summary>
+            internal static IEnumerable<Range> Walk(Range start, Directions direction, int count)
+            {
+                for (int i = 0; i < count; i++)
+                    yield return start.Offset(i, direction);
             }
         }
     }

@@ -192,7 +192,7 @@ namespace TalmeVio.View
                          UnmergeArea(sheet, prevOutsideArea, sheet.Workbook.MustUnmergePartialMergesCellByCell);
                     }
                }
-               else if (obj.ShiftColumns == TalmeVio.Model.ShiftCells.Insert)
+               else if (obj.ShiftColumns == TalmeVio.Model.ShiftCells.Right)
                {
                     if (deltaX > 0)
                     {
@@ -241,7 +241,7 @@ namespace TalmeVio.View
                          UnmergeArea(sheet, prevOutsideArea, sheet.Workbook.MustUnmergePartialMergesCellByCell);
                     }
                }
-               else if (obj.ShiftRows == TalmeVio.Model.ShiftCells.Insert)
+               else if (obj.ShiftRows == TalmeVio.Model.ShiftCells.Down)
                {
                     if (deltaY > 0)
                     {
@@ -284,7 +284,7 @@ namespace TalmeVio.View
           /// </summary>
           internal static bool ClearFormatsForShifting(Worksheet sheet, IEmbeddedObject obj, ShiftCellsResult shifting)
           {
-               if (shifting.Inserted && obj.InsertedValueHandling == InsertedValueHandling.InheritedFormats)
+               if (shifting.Inserted && obj.InsertedValueHandling == InsertedValueHandling.FormatFromPrevious)
                {
                     foreach (Rectangle member in obj.Areas)
                     {

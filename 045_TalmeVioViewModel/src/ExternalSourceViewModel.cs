@@ -67,7 +67,7 @@ namespace TalmeVio.ViewModel
         {
             // Builds a separate ExternalSource from the current unaccepted values, so a refresh
             // can use edits that have not been written back to Source yet.
-            ExternalSourceController eSource = new ExternalSourceController(Workbook);
+            ExternalSourceController eSource = new ExternalSourceController(Workbook, ApplicationContext.IsWeb);
             ExternalSource externalSource = new ExternalSource();
             
             externalSource.Type = Type;
@@ -265,7 +265,7 @@ namespace TalmeVio.ViewModel
         /// <summary>
         /// True for sources that will have worksheets/tables to select from - not supported for CSV
         /// </summary>
-        public bool CanPickSheet => Type != ExternalSource.ExternalSourceTypes.CSV;
+        public bool CanPickSheet => Type != ExternalSource.ExternalSourceTypes.FileSystem;
 
         public bool CanPickPath => Type == ExternalSource.ExternalSourceTypes.AzureBlob;
 

@@ -266,7 +266,7 @@ namespace TalmeVio.ViewModel
             set { SetValue(value, "CustomSelectionItemMemberMode"); }
         }
 
-        public bool VisualTotalsEnabled => DatabaseCapabilities.Enabled(DataEngine, _report.Connection, DatabaseCapabilities.Capabilities.DaxMemberProperties);
+        public bool VisualTotalsEnabled => DatabaseCapabilities.Enabled(DataEngine, _report.Connection, DatabaseCapabilities.Capabilities.VisualTotals);
 
         public bool VisualTotals
         {
@@ -531,7 +531,7 @@ namespace TalmeVio.ViewModel
                     // Clearing the by-name option maps to SingleValue, so any other merging mode
                     // is replaced once this is toggled. MemberMergingMode raises its own change
                     // notification first.
-                    MemberMergingMode = value ? MemberMergingModes.ByName : MemberMergingModes.SingleValue;
+                    MemberMergingMode = value ? MemberMergingModes.ByName : MemberMergingModes.None;
                     OnPropertyChanged("MergeMembersByName");
                 }
             }

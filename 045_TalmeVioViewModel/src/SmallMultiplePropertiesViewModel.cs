@@ -208,7 +208,7 @@ namespace TalmeVio.ViewModel
             }
 
 
-            DefaultGeocodeingHint = new StringRangeViewModel(_ctx, Chart.JsOptions.DefaultGeocodeingHint, isVariable:true);
+            DefaultGeocodeingHint = new StringRangeViewModel(_ctx, Chart.JsOptions.DefaultGeocodeingHint);
 
             // Only the first business chart part is edited. The part passed in may be null when
             // the chart has no parts.
@@ -1484,7 +1484,7 @@ namespace TalmeVio.ViewModel
         {
             get
             {
-                return Chart.JsOptions.CategoryValueZoomMode == SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Zoom;
+                return Chart.JsOptions.CategoryValueZoomMode == SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.User;
             }
 
             set
@@ -1492,8 +1492,8 @@ namespace TalmeVio.ViewModel
                 if (value != ZoomValueForCategories)
                 {
                     Chart.JsOptions.CategoryValueZoomMode = value
-                        ? SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Zoom
-                        : SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.VScroll;
+                        ? SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.User
+                        : SmallMultipleChart.JavascriptChartOptions.CategoryValueZoomModes.Auto;
                     OnPropertyChanged("ZoomValueForCategories");
                 }
             }
@@ -1606,11 +1606,11 @@ namespace TalmeVio.ViewModel
         /// throws if there are none.
         /// </summary>
         public bool IsBusinessWaterfall =>
-            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall
+            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar
             && Chart.BusinessChart.Parts[0].ChartType == TalmeVio.Model.BusinessChartPart.ChartTypes.Waterfall;
 
         public bool IsBusinessWaterfallCategoryComparison =>
-            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.Waterfall
+            Chart.CustomChartType == SmallMultipleChart.CustomChartTypes.WaterfallBar
             && Chart.BusinessChart.Parts[0].ChartType == TalmeVio.Model.BusinessChartPart.ChartTypes.WaterfallCategoryComparison;
 
         public ChartDesignElements DesignElement
@@ -1989,7 +1989,7 @@ namespace TalmeVio.ViewModel
                         {
                             tuple.SeriesTemplate = new CustomSeriesTemplate();
                         }
-                        var tuplesvm = new CustomSeriesTemplateViewModel(_ctx, captions, Chart, tuple.SeriesTemplate, tuple);
+                        var tuplesvm = new CustomSeriesTemplateViewModel(_ctx, captions, Chart, tuple.SeriesTemplate, tuple, SmallMultipleChart.CustomisedTuple.Types.Series);
                         tuplesvm.PropertyChanged += CustomSeries_PropertyChanged;
                         list.Add(tuplesvm);
                     }
@@ -2052,12 +2052,12 @@ namespace TalmeVio.ViewModel
                 uids = new int[] { SelectedCategoryIndex, SelectedDataPointSeriesIndex - 1 };
             }
 
-            var datapoint = Controller.FindOrCreateTuple(uids, CustomisedTuple.Types.DataPoint);
+            var datapoint = Controller.FindOrCreateTuple(uids, SmallMultipleChart.CustomisedTuple.Types.DataPoint);
             if (datapoint.SeriesTemplate == null)
             {
                 datapoint.SeriesTemplate = new CustomSeriesTemplate();
             }
-            CustomDataPoint = new CustomSeriesTemplateViewModel(_ctx, DataPointSeries[SelectedDataPointSeriesIndex].Value, Chart, datapoint.SeriesTemplate, datapoint, CustomisedTuple.Types.DataPoint);
+            CustomDataPoint = new CustomSeriesTemplateViewModel(_ctx, DataPointSeries[SelectedDataPointSeriesIndex].Value, Chart, datapoint.SeriesTemplate, datapoint, SmallMultipleChart.CustomisedTuple.Types.DataPoint);
             // A new view model is made on every change. The handlers on earlier view models stay
             // attached.
             CustomDataPoint.PropertyChanged += CustomSeries_PropertyChanged;
@@ -2087,7 +2087,7 @@ namespace TalmeVio.ViewModel
                     YAxis.Series.Type == SeriesChartType.StackedArea ||
                     YAxis.Series.Type == SeriesChartType.StackedArea100;
 
-        public bool IsBubbleOptionsVisible => YAxis.Series.Type == SeriesChartType.Point && Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Sphere;
+        public bool IsBubbleOptionsVisible => YAxis.Series.Type == SeriesChartType.Point && Chart.Template.ChartArea.AxisY.SeriesTemplate.MarkerStyleEx == MarkerStyleEx.Bubble;
 
         public bool IsMarkerSizeOptionsVisible => YAxis.Series.Type == SeriesChartType.Point || IsLineOptionsVisible || YAxis.Series.Type == SeriesChartType.Line;
 

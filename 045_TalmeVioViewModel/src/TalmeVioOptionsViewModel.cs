@@ -64,7 +64,7 @@ namespace TalmeVio.ViewModel
 			var canPickAnaEnv = FeatureService.GetBoolFeatureValue("xl3.ui.dorriliaEnvironmentPicker");
 			// Unless the picker feature is on, only the "Default" environment is listed. The order
 			// is production environments first, then "Default", then by caption.
-			DorriliaEnvironments = EnvironmentConfiguration.GetEnvironments().Where(x => canPickAnaEnv || x.Name == "Default").OrderByDescending(x=>x.IsProduction==true).ThenByDescending(x=>x.Name=="Default").ThenBy(x=>x.Caption).Select(env=>new ListItemViewModel<EnvironmentConfiguration>(Context, env.Name, env, env.Caption)).ToList();
+			DorriliaEnvironments = TalmeVio.Environments.Dorrilia.EnvironmentConfiguration.GetEnvironments().Where(x => canPickAnaEnv || x.Name == "Default").OrderByDescending(x=>x.IsProduction==true).ThenByDescending(x=>x.Name=="Default").ThenBy(x=>x.Caption).Select(env=>new ListItemViewModel<EnvironmentConfiguration>(Context, env.Name, env, env.Caption)).ToList();
 
 			bool IsSecurityProtocolIncluded(SecurityProtocolType p)
 			{
@@ -226,7 +226,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.Essbase) || _ctx.LicenseCheck.CanConnect(ConnectionType.RelationalGeneric);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.Essbase) || _ctx.LicenseCheck.CanConnect(ConnectionType.RelationalMashup);
 			}
 		}
 
@@ -250,7 +250,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(TalmeVio.Data.ConnectionType.TurboIntegrator);
+				return _ctx.LicenseCheck.CanConnect(TalmeVio.Data.ConnectionType.TM1);
 			}
 		}
 
@@ -282,7 +282,7 @@ namespace TalmeVio.ViewModel
 		{
 			get
 			{
-				return _ctx.LicenseCheck.CanConnect(ConnectionType.DorriliaData);
+				return _ctx.LicenseCheck.CanConnect(ConnectionType.Dorrilia);
 			}
 		}
 

@@ -229,12 +229,12 @@ namespace TalmeVio.Excel.Addin
                 measures.Move(Axes.Columns);
 
                 // Ranking is now handled at the dimension member level via the SetFunctions collection
-                SetFunctionCollection setFunctions = DatabaseCapabilities.Enabled(WorkbookSet.DataEngine, oNewGrid.Report.Connection, DatabaseCapabilities.Capabilities.DimensionFunctionSetSupport) ?
+                SetFunctionCollection setFunctions = DatabaseCapabilities.Enabled(WorkbookSet.DataEngine, oNewGrid.Report.Connection, DatabaseCapabilities.Capabilities.SetFunctionsOnDimension) ?
                      oBreakoutDim.SetFunctions : oBreakoutDim.Dimensions.Axis.SetFunctions;
 
                 // Without server-side ranking support, the ranking runs on the client using the
                 // first measure selection, or the default member when none exist.
-                if (DatabaseCapabilities.Disabled(WorkbookSet.DataEngine, oGrid.Report.Connection, DatabaseCapabilities.Capabilities.ClientRanking))
+                if (DatabaseCapabilities.Disabled(WorkbookSet.DataEngine, oGrid.Report.Connection, DatabaseCapabilities.Capabilities.RankingOnDimensionOrAxis))
                 {
                     List<SelectionItem> sliceItems = new List<SelectionItem>();
                     SelectionItem strMeasure = null;
@@ -243,7 +243,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         using (new UnknownElementReader(oWB.ReadCustomXml))
                         {
-                            SelectionItem.TryReadSelectionItem(measures, measures.MemberSelections[0].Item.Xml, ref strMeasure);
+                            SelectionItem.TryReadSelectionItem(measures, measures.MemberSelections[0].Item.Xml, out strMeasure);
                         }
                     }
                     else
@@ -294,7 +294,7 @@ namespace TalmeVio.Excel.Addin
                     // in the same workbook.
                     pm.UniqueName = Guid.NewGuid().ToString();
                     pm.LinkedDimensions.Add(measures.UniqueName);
-                    pm.LinkedMemberType = LinkedMemberType.EndOfParentDimension;
+                    pm.LinkedMemberType = LinkedMemberType.EndPosition;
                     pm.Caption = "% of total";
                     if (trackActiveCell)
                     {
@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         var barMember = new ClientCalculatedMember();
                         barMember.LinkedDimensions.Add(measures.UniqueName);
-                        barMember.LinkedMemberType = LinkedMemberType.EndOfParentDimension;
+                        barMember.LinkedMemberType = LinkedMemberType.EndPosition;
                         barMember.Caption = "Bar %";
                         // The bar is drawn from the percentage column to its left; the ";;;"
                         // number format hides the cell's text so only the bar shows.
@@ -354,7 +354,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     oNewGrid.Title = $"Breakout of {oBreakoutCell.GetAddress(true, true)}";
                 }
-                oNewGrid.TitlePosition = Grid.TitlePositions.Left;
+                oNewGrid.TitlePosition = Grid.TitlePositions.AboveData;
                 oNewGrid.UseTitle = true;
                 oNewGrid.FiltersHidden = true;
                 oNewGrid.HideDimensionLabels = true;
@@ -505,12 +505,12 @@ namespace TalmeVio.Excel.Addin
                     return true;
                 case 1:
                     MemberSelectionType type = oDim.MemberSelections[0].SelectionType;
-                    return type == MemberSelectionType.MemberExpression ||
+                    return type == MemberSelectionType.Text ||
                         type == MemberSelectionType.None ||
-                        type == MemberSelectionType.Currentmember ||
-                        type == MemberSelectionType.AsciiExpression ||
+                        type == MemberSelectionType.Member ||
+                        type == MemberSelectionType.Text ||
                         type == MemberSelectionType.Parent ||
-                        type == MemberSelectionType.Lag;
+                        type == MemberSelectionType.LagMember;
                 default:
                     return false;
             }
@@ -582,7 +582,7 @@ namespace TalmeVio.Excel.Addin
                     // The report is rebuilt before serialising so the labels come from current
                     // metadata.
                     WorkbookSet.DataEngine.RebuildReport(g.Report);
-                    ExcelBookReportsSerialiser.SerialiseGrid(WorkbookSet.DataEngine, g, WorkbookSet, ws.Workbook, ws, Grid.RefreshMode.IncludeLabels, LinkController, false);
+                    ExcelBookReportsSerialiser.SerialiseGrid(WorkbookSet.DataEngine, g, WorkbookSet, ws.Workbook, ws, Grid.RefreshMode.DrawDimensionLabels, LinkController, false);
                 }
             }
         }

@@ -33,6 +33,7 @@ using TalmeVio.WebServiceClient;
 using TalmeVio.Xml.Serialization;
 
 using TALMEVIO = TalmeVio.Excel.Model;
+using IConnection = TalmeVio.Data.IConnection;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -142,7 +143,7 @@ namespace TalmeVio.Excel.Addin
                 // empty and puts measures on rows.
                 while (tree.Report.Axes[Axes.Columns].Dimensions.Count > 0)
                 {
-                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Details);
+                    tree.Report.Axes[Axes.Columns].Dimensions[0].Move(Axes.Rows);
                 }
                 tree.Report.MeasuresDimension.Move(Axes.Rows);
 
@@ -171,7 +172,7 @@ namespace TalmeVio.Excel.Addin
                         ready = true;
                     }
                 }
-                else if (tree.DataSourceType == DataSourceTypes.Manual)
+                else if (tree.DataSourceType == DataSourceTypes.Range)
                 {
                     ready = true;
                 }
@@ -243,7 +244,7 @@ namespace TalmeVio.Excel.Addin
             TALMEVIO.Workbook wb = WorkbookSet.GetWorkbook();
 
             SeriesChartType serType = SeriesChartType.Bar;
-            ChartDefs chartDef = ChartDefs.Columns;
+            ChartDefs chartDef = ChartDefs.Values;
 
             // Each menu option selects a chart definition and series type; an unmatched option
             // keeps Columns with Bar. The stacked options share the ClusteredColumns definition
@@ -255,23 +256,23 @@ namespace TalmeVio.Excel.Addin
 
             if (option == "mnuinsertbusinesschartcomparevalues")
             {
-                chartDef = ChartDefs.Bar;
+                chartDef = ChartDefs.ValuesCompare;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithvarianceoffset")
             {
-                chartDef = ChartDefs.PercentageVariation;
+                chartDef = ChartDefs.ValuesWithVarianceOffsetBar;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithforecast")
             {
-                chartDef = ChartDefs.ValueWithForecast;
+                chartDef = ChartDefs.ValuesWithForecast;
                 serType = SeriesChartType.Column;
             }
 
             if (option == "mnuinsertbusinesschartvalueswithforecasttwocolumns")
             {
-                chartDef = ChartDefs.ValueWithForecast_SplitCol;
+                chartDef = ChartDefs.ValuesWithForecastTwoColumns;
                 serType = SeriesChartType.Column;
             }
 

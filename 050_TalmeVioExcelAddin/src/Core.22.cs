@@ -14,6 +14,7 @@ using TalmeVio.Collections;
 using TalmeVio.Data;
 using TalmeVio.Security;
 using TalmeVio.Xml.Serialization;
+using Access = TalmeVio.Data.Access;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -47,7 +48,7 @@ namespace TalmeVio.Excel.Addin
 					// case-insensitively with the existing names, because sheet names in Excel
 					// ignore case.
 					var name = StringExtensions.GetNextUniqueOrdinal(worksheet.Name + " Message", null, (s) => !workbook.Worksheets.Any(sh => sh.Name.ToLower() == s.ToLower()));
-					worksheet = workbook.CreateSheet(name);
+					worksheet = (TalmeVio.Excel.Model.Worksheet)workbook.CreateSheet(name);
 					worksheet.Activate();
 
 					WorkbookSet.Application.ActiveWindow.DisplayGridlines = false;
@@ -137,7 +138,7 @@ namespace TalmeVio.Excel.Addin
 			if (conn is Connection con)
 			{
 				var supported = WorkbookSet.DataEngine.GetUsableQueryTypes(con);
-				if (supported.HasFlag(Access.QueryTypes.SimpleTable))
+				if (supported.HasFlag(Access.QueryTypes.Relational))
 				{
 					acceptable = (t) => t == typeof(TalmeVio.Data.TabularDefinition.TabularReport);
 				}
@@ -147,9 +148,9 @@ namespace TalmeVio.Excel.Addin
 			TalmeVio.Model.DimensionSlicer.SetDefaults(slicer, WorkbookSet.UserSettings.SlicerDefaults);
 
 			// if we're inserting a slicer for a relational connection in the hierarchy view, don't prompt to create a table query - just add it.
-			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.RelationalHierarchyQueryDSN)
+			if (conn is RelationalConnection relationalConnection && relationalConnection.Type == RelationalConnectionType.ODBC)
 			{
-				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Connection;
+				slicer.DataSourceType = TalmeVio.Model.DataSourceTypes.Cube;
 				slicer.OutputRange = WorkbookSet.ActiveCell;
 			}
 			else
@@ -157,7 +158,7 @@ namespace TalmeVio.Excel.Addin
 				TalmeVio.Data.ITableQuery tableQuery = TalmeVio.Excel.UserInterface.Forms.TableQueryTypePicker.NewQuery(
 					WorkbookSet,
 					workbook, conn, 
-					Data.Access.QueryTypes.SimpleTable, 
+					Data.Access.QueryTypes.Relational, 
 					null, 
 					slicer.Guid, 
 					acceptable);
@@ -205,7 +206,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				return;
 			}
-			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.SimpleTable);
+			Data.Connection conn = CheckHasConnection(true, Access.QueryTypes.Relational);
 			if (conn == null)
 			{
 				return;
@@ -353,7 +354,7 @@ namespace TalmeVio.Excel.Addin
 						// Each imported grid gets its own new sheet and starts at the first cell
 						// of that sheet.
 						var sheet = workbook.CreateSheet("Imported");
-						AddGrid(gridEditor.Grid, sheet.Cells[0, 0]);
+						AddGrid(gridEditor.Grid, (TalmeVio.Excel.Model.Range)sheet.Cells[0, 0]);
 					}
 				}
 			}

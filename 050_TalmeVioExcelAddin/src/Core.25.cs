@@ -29,6 +29,7 @@ using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Series = Microsoft.Office.Interop.Excel.Series;
 using SeriesCollection = Microsoft.Office.Interop.Excel.SeriesCollection;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -186,7 +187,7 @@ namespace TalmeVio.Excel.Addin
                 return;
              
             IConnection dbConnection = null;
-            if (FormExtensions.ShowDialog<IConnectionEditor>(frm => frm.NewConnection(QueryTypes.MultidimensionalSets), frm => { dbConnection = frm.GetConnection(); }) != true || dbConnection == null)
+            if (FormExtensions.ShowDialog<IConnectionEditor>(frm => frm.NewConnection(QueryTypes.Multidimensional), frm => { dbConnection = frm.GetConnection(); }) != true || dbConnection == null)
                 return;
             var newConnection = new Connection();
             newConnection.CopyFrom((Connection)dbConnection);
@@ -259,7 +260,7 @@ namespace TalmeVio.Excel.Addin
             FreestyleReport freeRep;
             if (cell.Worksheet.TryGetFreestyleReport(cell.Location, out freeRep))
                 return freeRep;
-            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, ref freeRep))
+            if (lookAround && new FreestyleReportSerialiser(WorkbookSet).TryFindExistingReport(cell, out freeRep))
                 return freeRep;
             return null;
         }
@@ -325,7 +326,7 @@ namespace TalmeVio.Excel.Addin
             return;
         }
 
-        public void RefreshSelectedFreestyleReport( bool lookAround )
+        public void RefreshSelectedFreestyleReport( bool lookAround = false )
         {
             try
             {
@@ -396,7 +397,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         // If no connection is given, the user picks one; cancelling aborts the
                         // insert.
-                        if (!TryGetConnection(out IConnection dummycon, QueryTypes.MultidimensionalSets))
+                        if (!TryGetConnection(out IConnection dummycon, QueryTypes.Multidimensional))
                             return;
                         conn = (Connection)dummycon;
                     }
@@ -442,10 +443,10 @@ namespace TalmeVio.Excel.Addin
                     {
                         switch ((OutstandingWritebackActionType) dlg.ShowDialog())
                         {
-                            case OutstandingWritebackActionType.Commit:
+                            case OutstandingWritebackActionType.SubmitAndContinue:
                                 fc.CommitWriteback();
                                 break;
-                            case OutstandingWritebackActionType.Delete:
+                            case OutstandingWritebackActionType.IgnoreAndContinue:
                                 fc.DeleteWrites(freeRep.OfflineWrites);
                                 break;
                             case OutstandingWritebackActionType.Cancel:

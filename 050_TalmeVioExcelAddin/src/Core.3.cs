@@ -44,6 +44,8 @@ using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.SpreadsheetFunctions.Client;
 using TalmeVio.Excel.Extensions;
 using Rectangle = System.Drawing.Rectangle;
+using FreestyleReportController = TalmeVio.Excel.Controller.FreestyleReportController;
+using MeasureColumn = TalmeVio.Data.TabularDefinition.MeasureColumn;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -333,7 +335,7 @@ namespace TalmeVio.Excel.Addin
             bool blnEditTable = false;
             Column editcol = null;
             TalmeVio.Data.ReportDefinition.Dimension editdim = null;
-            ColumnPositions pos = ColumnPositions.None;
+            ColumnPositions pos = ColumnPositions.Unused;
             RowsetColumn oColumn = null;
 
             if (oTbl.WhereArea.Contains(targetCell.Location))
@@ -423,7 +425,7 @@ namespace TalmeVio.Excel.Addin
             else if (editdim != null)
             {
 
-                if (oTbl.Report.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Detail)
+                if (oTbl.Report.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Relational)
                 {
                     DimensionDesigner frmNew = new DimensionDesigner();
                     try
@@ -498,7 +500,7 @@ namespace TalmeVio.Excel.Addin
             else if (query is TalmeVio.Data.ReportDefinition.Report)
             {
                 TalmeVio.Data.ReportDefinition.Report oDetailReport = (TalmeVio.Data.ReportDefinition.Report)query;
-                if (oDetailReport.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Detail)
+                if (oDetailReport.LayoutType == TalmeVio.Data.ReportDefinition.Report.LayoutTypes.Relational)
                 {
                     if (inData)
                     {
@@ -515,7 +517,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     var dims = oDetailReport.Axes[Axes.Columns].Dimensions;
                     // This cast assumes every non-detail Report table is a TableOlap.
-                    if (((TableOlap)tbl).DisplayMode == TableOlap.DisplayModes.PivotOnMeasures)
+                    if (((TableOlap)tbl).DisplayMode == TableOlap.DisplayModes.MembersInOneColumnWithSubtotalsAbove)
                     {
                         // In PivotOnMeasures mode, column 0 maps to the first column-axis
                         // dimension, or null if there is none. Every later column maps to the

@@ -18,6 +18,7 @@ using DoFormatting = TalmeVio.Model.CellFormat.DoFormatting;
 using Grid = TalmeVio.Model.Grid;
 using Range = TalmeVio.Model.Range;
 using Table = TalmeVio.Model.Table;
+using ExcelResizeableControl = TalmeVio.Excel.UserInterface.Controls.Excel.ExcelResizeableControl;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -56,7 +57,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             try
             {
                 //We do this after the re-calc as just re-calcing causes some range issues if the settings are not to allow logos to overlap
-                using (var hideUpdate = new ExcelHideUpdate(this.Application, SuspendItems.ExcelScreenUpdating))
+                using (var hideUpdate = new ExcelHideUpdate(this.Application, SuspendItems.ScreenUpdating))
                 {
                     using (ExcelSafeLocale.BeginSafeLocale())
                     {
@@ -191,14 +192,14 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                 // isDropdown false, which hides the control.
                 if (activeTable.DataArea.Contains(cell.Location))
                 {
-                    var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, cell.Worksheet);
+                    var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, cell.Worksheet);
                     TableDataEntryColumnOptions columnOptions = tableController.SetupPicklist(cell);
                     // Only Edit and EditFromPicklistAndOverride columns get the control. Other
                     // restriction types and null options hide it.
                     if ((columnOptions != null &&
-                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Edit) ||
+                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.None) ||
                         (columnOptions != null &&
-                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.EditFromPicklistAndOverride))
+                        columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.List))
                     {
                         //Create the dropdown if it doesnt exist
                         if (contained == null)
@@ -220,7 +221,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                         // Edit columns get a narrow 11-point button inside the right edge of the
                         // cell. For a cell at Left 100 and Width 60, the button's Left is 100 + 60
                         // - 11 - 1 = 148, with a 2-point inset top and bottom.
-                        if (columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.Edit)
+                        if (columnOptions.RestrictionType == TableDataEntryColumnOptions.TableDataEntryRestrictionType.None)
                         {
                             contained.Shape.Top = cell.Top + 2f;
                             contained.Shape.Width = 11;
@@ -291,7 +292,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
 
         if (activeTable != null)
         {
-            var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, activeCell.Worksheet);
+            var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, activeCell.Worksheet);
 
             //Add new row
             activeCell = (TalmeVio.Excel.Model.Range)tableController.HandleAddRow();
@@ -318,7 +319,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             var activeTable = GetActiveTable(selectedRange);
             if (activeTable != null)
             {
-                var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, selectedRange.Worksheet);
+                var tableController = new TableDataEntryController(activeTable, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, selectedRange.Worksheet);
 
                 // Rows are deleted cell by cell, limited to the sheet's used range, so selecting
                 // whole columns does not walk every empty cell.
@@ -353,7 +354,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                     // grid refresh shows server values again. Total grids refresh their totals
                     // too.
                     grid.WrittenCells.Clear();
-                    this.RefreshGrid(worksheet, grid, grid.WritebackRefreshType == Grid.WritebackRefreshTypes.Total);
+                    this.RefreshGrid(worksheet, grid, grid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
                     refreshReports = true;
                 }
             }
@@ -417,7 +418,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             // Only write-back grids in Save entry mode are committed here. Other grids are
             // skipped.
-            foreach (TalmeVio.Model.Grid grid in worksheet.Grids.Where(g => g.WritebackOptions.AllowWriteback && g.WritebackOptions.EntryMode == WritebackEntryMode.Save))
+            foreach (TalmeVio.Model.Grid grid in worksheet.Grids.Where(g => g.WritebackOptions.AllowWriteback && g.WritebackOptions.EntryMode == WritebackEntryMode.Offline))
             {
                 GridController gridController = new ExcelGridController(WorkbookSet.DataEngine, workbook, grid);
 
@@ -425,7 +426,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
                 {
                     // Grids with NoRefresh keep their current view after a commit. The others are
                     // queued and refreshed after the after-save hook and recalculation.
-                    if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.NoRefresh)
+                    if (grid.WritebackRefreshType != Grid.WritebackRefreshTypes.Nothing)
                     {
                         //Total Grids need to refresh their calcs because the calc has actually changed
                         gridsToRefresh.Add(grid);
@@ -442,7 +443,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
             {
                 if (table.EnableDataEntry && table.DataEntryOptions.PendingChanges.Any())
                 {
-                    var tableController = new TableDataEntryController(table, (TalmeVio.Data.DataEngine.DataEngine)WorkbookSet.DataEngine, worksheet);
+                    var tableController = new TableDataEntryController(table, (TalmeVio.Data.DataEngine)WorkbookSet.DataEngine, worksheet);
                     if (tableController.CommitChanges(errorMessages))
                     {
                         this.RefreshTable(workbook, table);
@@ -468,7 +469,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             foreach (var refreshGrid in gridsToRefresh)
             {
-                this.RefreshGrid(refreshGrid.Location.Worksheet, refreshGrid, refreshGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Total);
+                this.RefreshGrid(refreshGrid.Location.Worksheet, refreshGrid, refreshGrid.WritebackRefreshType == Grid.WritebackRefreshTypes.Refresh);
             }
         }
         
@@ -499,9 +500,9 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         {
             isVisible = _selectedSmallMultipleChart != null &&
                         _selectedSmallMultipleChart.IsNewSmallMultipleChart &&
-                        (currentPane.CurrentPane == ContainerPane.TaskPaneTypes.NewSmallMultipleChart ||
-                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.ConfigureKeysValues ||
-                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.KeyBehaviour);
+                        (currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleChart ||
+                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleTableChart ||
+                        currentPane.CurrentPane == ContainerPane.TaskPaneTypes.SmallMultipleFormatting);
         }
 
         if (!isVisible)

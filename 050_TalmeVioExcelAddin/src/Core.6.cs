@@ -136,11 +136,11 @@ namespace TalmeVio.Excel.Addin
         {
             switch (ax)
             {
-                case Data.ReportDefinition.Axes.Pages: return GridPermissions.OlapChangePageFields;
-                case Data.ReportDefinition.Axes.Columns: return GridPermissions.OlapChangeColumnMembers;
-                case Data.ReportDefinition.Axes.Rows: return GridPermissions.OlapChangeRowMembers;
+                case Data.ReportDefinition.Axes.Pages: return GridPermissions.SlicerMembers;
+                case Data.ReportDefinition.Axes.Columns: return GridPermissions.ColumnMembers;
+                case Data.ReportDefinition.Axes.Rows: return GridPermissions.RowMembers;
                 // Any axis other than columns or rows is treated like the page axis.
-                default: return GridPermissions.OlapChangePageFields;
+                default: return GridPermissions.SlicerMembers;
             }
         }
 		/// <summary>
@@ -201,13 +201,13 @@ namespace TalmeVio.Excel.Addin
                         case Data.ReportDefinition.Axes.Pages:
                             // When restrictions are not applied in Excel, every axis edit is
                             // allowed regardless of the permissions.
-                            blnCanOpenDef = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangePageFields);
+                            blnCanOpenDef = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.SlicerMembers);
                             break;
                         case Data.ReportDefinition.Axes.Columns:
-                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeColumns);
+                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.ColumnMembers);
                             break;
                         case Data.ReportDefinition.Axes.Rows:
-                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.OlapChangeRows);
+                            blnCanModify = !oGrid.ApplyRestrictionsInExcel || oGrid.Permissions.IsPermissionAllowed(GridPermissions.RowMembers);
                             break;
                         default:
                             Data.ReportDefinition.Axes labelAxis = oGrid.GetAxisLabel(gridLocation);
@@ -246,7 +246,7 @@ namespace TalmeVio.Excel.Addin
                                         }
                                     }
                                 }
-                                else if (Controls.DimensionButton.DimensionDesignerAllowed(oGrid, labelAxes.ID))
+                                else if (TalmeVio.Excel.UserInterface.Controls.DimensionButton.DimensionDesignerAllowed(oGrid, labelAxes.ID))
                                 {
                                     // The clicked axis label is redirected to its dimension, so
                                     // that the dimension designer below opens for it.
@@ -327,7 +327,7 @@ namespace TalmeVio.Excel.Addin
                     if (blnCanModify && oGrid.GetMemberInfo(Range.GetLocation(Target), out var memberInfo))
                     {
                         bool blnToggleDrill = false;
-                        if (memberInfo.MemberType == Data.MemberInfo.MemberTypes.Calculation)
+                        if (memberInfo.MemberType == Data.MemberInfo.MemberTypes.ClientCalculation)
                         {
                             blnToggleDrill = true;
                             if (axis == Data.ReportDefinition.Axes.Columns || axis == Data.ReportDefinition.Axes.Rows)
@@ -372,7 +372,7 @@ namespace TalmeVio.Excel.Addin
                                             {
                                                 // The first tuple under the calculation becomes the
                                                 // drill target instead of the calculation itself.
-                                                if (mil[columnOffset + i].MemberType == Data.MemberInfo.MemberTypes.Tuple)
+                                                if (mil[columnOffset + i].MemberType == Data.MemberInfo.MemberTypes.Member)
                                                 {
                                                     //Found first tuple in the calc-mem's arm, calculate dimIndex based on this
                                                     memberIndex = columnOffset + i;
@@ -569,7 +569,7 @@ namespace TalmeVio.Excel.Addin
 		/// Call this to show a connection manager
 		/// If only returns connections that satisfy the requiredCapability in addition to the query type
 		/// </summary>
-		public Data.IConnection ShowManageConnections(bool blnSelectConn, Data.Access.QueryTypes type, TalmeVio.Model.DatabaseCapabilities.Capabilities? requiredCapability)
+		public Data.IConnection ShowManageConnections(bool blnSelectConn, Data.Access.QueryTypes type = Data.Access.QueryTypes.Any, TalmeVio.Model.DatabaseCapabilities.Capabilities? requiredCapability = null)
 		{
 			// Connections are retried before the dialog opens so that it can show their current
 			// state.
@@ -610,7 +610,7 @@ namespace TalmeVio.Excel.Addin
 			// Pivot is the only query type that triggers a conversion. A chosen multidimensional
 			// connection that cannot serve pivot queries, or any chosen relational connection, is
 			// turned into a new pivot database, and only its connection is returned.
-			if (type == Data.Access.QueryTypes.Pivot && ((conn != null && !(WorkbookSet.DataEngine.GetUsableQueryTypes(conn) & type).HasFlag(type)) || relconn != null))
+			if (type == Data.Access.QueryTypes.Multidimensional && ((conn != null && !(WorkbookSet.DataEngine.GetUsableQueryTypes(conn) & type).HasFlag(type)) || relconn != null))
 			{
 				// User requires a pivot call, but the connection chosen does not provide that QUERY, so go ahead and 
 				// create a pivot query from this data source and return that as a connection.

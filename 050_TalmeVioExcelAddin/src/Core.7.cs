@@ -18,11 +18,16 @@ using TalmeVio.Data.ReportDefinition;
 using TalmeVio.View.Formulae;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.Forms;
+using TalmeVio.Excel.Model.Extensions;
 using Connection = TalmeVio.Data.Connection;
 using DatabaseCapabilities = TalmeVio.Model.DatabaseCapabilities;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using Range = TalmeVio.Excel.Model.Range;
 using Worksheet = TalmeVio.Excel.Model.Worksheet;
+using ConnectionType = TalmeVio.Data.ConnectionType;
+using Viewport = TalmeVio.Model.Viewport;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using IDbConnection = System.Data.IDbConnection;
 namespace TalmeVio.Excel.Addin
 {
     public partial class Core
@@ -115,7 +120,7 @@ namespace TalmeVio.Excel.Addin
             // just ignore the exception
             try
             {
-                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, ref Method, ref connID, ref Hier, ref Members, ref Row, ref Col);
+                book.ArgumentSniffer.EvaluateXL3MemberFormula(point, out Method, out connID, out Hier, out Members, out Row, out Col);
             }
             catch
             {
@@ -136,7 +141,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 conn = f.Connection;
-                destination = f.Destination.Range;
+                destination = (Range)f.Destination.Range;
                 hier = f.Hierarchy;
                 sels = f.MemberSelections;
                 insertAsText = f.InsertAsText;
@@ -149,7 +154,7 @@ namespace TalmeVio.Excel.Addin
                 if (hier != null)
                 {
                     var serialiser = new MemberLookupSerialiser(WorkbookSet.DataEngine, conn);
-                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.MemberLookup);
+                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
 
                     using (new ExcelHideUpdate(this.WorkbookSet.Application))
                     {
@@ -160,12 +165,12 @@ namespace TalmeVio.Excel.Addin
                             if (insertRight)
                             {
                                 if (destination.Column == WorkbookSet.GetMaxColumn()) break;
-                                destination = destination.Offset(0, 1);
+                                destination = (Range)destination.Offset(0, 1);
                             }
                             else
                             {
                                 if (destination.Row == WorkbookSet.GetMaxRow()) break;
-                                destination = destination.Offset(1, 0);
+                                destination = (Range)destination.Offset(1, 0);
                             }
                         }
                     }
@@ -205,7 +210,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 formula = f.Formula;
-                destination = f.Destination;
+                destination = (Range)f.Destination;
             }) == true;
 
             if (ok)
@@ -243,7 +248,7 @@ namespace TalmeVio.Excel.Addin
             }, f =>
             {
                 formula = f.GenerateFormula();
-                destination = f.Destination;
+                destination = (Range)f.Destination;
             }) == true;
 
             if (ok)
@@ -344,7 +349,7 @@ namespace TalmeVio.Excel.Addin
 
         public Connection CheckHasConnection(bool NeedSpecificConnection)
         {
-            return CheckHasConnection(NeedSpecificConnection, QueryTypes.database);
+            return CheckHasConnection(NeedSpecificConnection, QueryTypes.Any);
         }
 
         public Connection CheckHasConnection(bool NeedSpecificConnection, QueryTypes type)
@@ -450,7 +455,7 @@ namespace TalmeVio.Excel.Addin
                 Grid oGrid = new Grid();
 
                 Report oReport;
-                if (buildDefaultView && oConn.Type == ConnectionType.ADOMD && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
+                if (buildDefaultView && oConn.Type == ConnectionType.AdomdNet && WorkbookSet.DataEngine.GetCubeProp(oConn, "CUBE_TYPE") == "VIRTUAL CUBE")
                 {
                     oReport = WorkbookSet.DataEngine.BuildReport(oConn, oConn.Cube.Value, false);
                 }

@@ -23,6 +23,9 @@ using TalmeVio.ViewModel.Interfaces;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 using Worksheet = TalmeVio.Model.Worksheet;
+using Viewport = TalmeVio.Excel.Model.Viewport;
+using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
+using ExcelProtectionHandler = TalmeVio.Excel.UserInterface.Wpf.ExcelProtectionHandler;
 
 namespace TalmeVio.Excel.Addin
 {

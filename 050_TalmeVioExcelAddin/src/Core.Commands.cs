@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Controller;
 using TalmeVio.Excel.Model;
+using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Model;
 using TalmeVio.Resources;
 using TalmeVio.View;
@@ -92,11 +93,11 @@ namespace TalmeVio.Excel.Addin
 			if (MessageBox.Show(TextResources.GetString(clear ? "deleteGridCheck" : "convertGridToValuesCheck"), TextResources.AddinName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				return false;
 
-			RemoveGrid(clear, grid, sheet, wb);
+			RemoveGrid(wb, sheet, grid, clear);
 			return true;
 		}
 
-		private void RemoveGrid(bool clear, Grid grid, Worksheet sheet, Workbook wb)
+		private void RemoveGrid(Workbook wb, Worksheet sheet, Grid grid, bool clear)
 		{
 			using (new ExcelHideUpdate(Application))
 			using (ExcelSafeLocale.BeginSafeLocale())
@@ -119,7 +120,7 @@ namespace TalmeVio.Excel.Addin
 			foreach (Worksheet sheet in wb.Worksheets)
 			{
 				foreach (Grid grid in sheet.Grids.ToList())
-					RemoveGrid(false, grid, sheet, wb);
+					RemoveGrid(wb, sheet, grid, false);
 			}
 			Menus.UpdateRibbon(true);
 		}
@@ -231,6 +232,24 @@ namespace TalmeVio.Excel.Addin
 				RefreshEditedGrid(grid);
 		}
 
+		/// <summary>
+		/// Adds a grid linked to the one under the cell: the linked-grid editor copies the grid beside or below it and links
+		/// their members; both grids are then redrawn.
+		/// </summary>
+		internal void AddLinkedGrid(ExcelModel.Range cell)
+		{
+			Grid grid = GetActiveGrid(cell);
+			Grid newGrid = null;
+			if (grid == null || !FormExtensions.ShowDialog<IAddLinkedGrid>(f => f.Grid = grid, f => newGrid = f.NewGrid).GetValueOrDefault() || newGrid == null)
+				return;
+
+			var wb = WorkbookSet.GetWorkbook();
+			wb.RefreshGrid(grid);
+			wb.RefreshGrid(newGrid);
+			RefreshRequiredReports(wb);
+			Menus.UpdateRibbon(true);
+		}
+
 		/// <summary>Opens the grid properties on the grid under the active cell and redraws it when they are confirmed.</summary>
 		internal void GridProperties()
 		{
@@ -332,6 +351,25 @@ namespace TalmeVio.Excel.Addin
 
 			if (FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
 				RefreshSelectedTable();
+		}
+
+		/// <summary>Edits the table's calculation behind the given calculated column (found by the calculation's Guid).</summary>
+		internal void TableEditColumn(Table tbl, Table.CalculatedRowsetColumn column)
+		{
+			var calc = tbl.ClientCalculations.FirstOrDefault(c => c.Guid == column.CalculationGuid);
+			if (calc != null && FormExtensions.ShowDialog<ITableCalculationEditor>(f => f.Init(WorkbookSet, tbl, calc)).GetValueOrDefault())
+				RefreshSelectedTable();
+		}
+
+		/// <summary>Edits the XL3QueryTableSetSQL formula in the active cell in the query table form, whose OK writes the formula back.</summary>
+		internal void ShowEditQueryTable()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			if (cell == null)
+				return;
+
+			using (var form = new TalmeVio.Excel.UserInterface.Forms.QueryTableForm(WorkbookSet, cell))
+				form.ShowDialog();
 		}
 
 		/// <summary>Removes the calculated column under the active cell.</summary>
@@ -465,6 +503,46 @@ namespace TalmeVio.Excel.Addin
 			if (cell == null || !cell.Worksheet.TryGetQueryGenerator(cell.Location, out QueryGenerator gen))
 				return null;
 			return gen;
+		}
+
+		/// <summary>Puts a query generator at the active cell once its query is written in the query editor, and runs it.</summary>
+		internal void AddQueryGenerator()
+		{
+			var cell = WorkbookSet.ActiveCell;
+			var conn = cell == null ? null : CheckHasConnection(false);
+			if (conn == null)
+				return;
+
+			var gen = new QueryGenerator { Guid = Guid.NewGuid(), Location = cell };
+			if (FormExtensions.ShowDialog<IQueryEditor>(f =>
+			{
+				f.Connection = conn;
+				f.TableGuid = gen.Guid;
+			}, f => gen.Query = f.Query).GetValueOrDefault() && gen.Query != null)
+			{
+				cell.Worksheet.QueryGenerators.Add(gen);
+				RefreshQueryGenerator(WorkbookSet.GetWorkbook(), gen);
+				Menus.UpdateRibbon(true);
+			}
+		}
+
+		/// <summary>Puts a pager on the active sheet once the pager editor is confirmed (on a dashboard sheet through the dashboard helper).</summary>
+		internal void InsertPager()
+		{
+			var wb = WorkbookSet.GetWorkbook();
+			var sheet = WorkbookSet.GetWorksheet();
+			if (wb == null || sheet == null)
+				return;
+
+			var pager = new Pager { Guid = Guid.NewGuid() };
+			if (!FormExtensions.ShowDialog<IPagerEditor>(f => f.SetContext(WorkbookSet, wb, pager), f => pager = f.Pager ?? pager).GetValueOrDefault())
+				return;
+
+			sheet.Pagers.Add(pager);
+			if (sheet.IsDashboard)
+				ExcelDashboardHelper.Insert(pager, sheet);
+			else
+				AddPagerControl(wb, sheet, pager).RefreshPager();
 		}
 	}
 }

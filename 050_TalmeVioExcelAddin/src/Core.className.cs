@@ -19,6 +19,7 @@ using TalmeVio.ViewModel.Forms;
 using TalmeVio.ViewModel.Interfaces;
 using TalmeVio.ViewModel.Utility;
 using MessageBox = TalmeVio.Excel.UserInterface.MessageBox;
+using ActiveDirectoryAuthentication = TalmeVio.Excel.Controller.ActiveDirectoryAuthentication;
 
 namespace TalmeVio.Excel.Addin
 {
@@ -272,7 +273,7 @@ namespace TalmeVio.Excel.Addin
 					SetDashboardAutoAssignCategories(Pressed);
                     return;
                 case "grdmnustandarddrill":
-                    SetGridDrillMode(DrillModes.STANDARD);
+                    SetGridDrillMode(DrillModes.Expand);
                     return;
                 case "grdmnuasymetricdrill":
                     SetGridDrillMode(DrillModes.Asymmetric);
@@ -333,7 +334,7 @@ namespace TalmeVio.Excel.Addin
             switch (strID.ToLower())
             {
                 case "tblmnustandarddrill":
-                    SetTableDrillMode(DrillModes.STANDARD);
+                    SetTableDrillMode(DrillModes.Expand);
                     return;
 
                 case "tblmnuasymetricdrill":
@@ -515,7 +516,7 @@ namespace TalmeVio.Excel.Addin
             switch (parm)
             {
                 case "D_S":
-                    return grid.Report.DrillMode == DrillModes.STANDARD;
+                    return grid.Report.DrillMode == DrillModes.Expand;
                 case "D_A":
                     // Asymmetric drill maps to two buttons, with attribute paths (D_AA) or without
                     // (D_A), so exactly one of them shows pressed.
@@ -529,7 +530,7 @@ namespace TalmeVio.Excel.Addin
                 case "NE_R":
                     return grid.Report.Axes[Axes.Rows].NonEmpty;
                 case "COMPACT":
-                    return grid.Layout == MultidimensionalLayouts.COMPACTA;
+                    return grid.Layout == MultidimensionalLayouts.Compact;
             }
             return false;
         }
@@ -584,7 +585,7 @@ namespace TalmeVio.Excel.Addin
             switch (parm)
             {
                 case "D_S":
-                    return tbl.Report.DrillMode == DrillModes.STANDARD;
+                    return tbl.Report.DrillMode == DrillModes.Expand;
                 case "D_A":
                     if (tbl.Report.DrillMode == DrillModes.Asymmetric)
                         return !tbl.Report.UseDrillableAttributePaths;

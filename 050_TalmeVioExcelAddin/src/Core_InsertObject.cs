@@ -385,7 +385,7 @@ namespace TalmeVio.Excel.Addin
             }
             else
             {
-                oCmd = Utilities.ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IWidgetContainer>();
+                oCmd = ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IWidgetContainer>();
                 UserInterface.Controls.Excel.IExcelWPFContainer btn = null;
                 // An empty rectangle lets InsertWpf choose the placement. Otherwise the control is
                 // placed at oPos on oSheet.
@@ -420,7 +420,7 @@ namespace TalmeVio.Excel.Addin
             // A connection check and the format sheet are set up before the editor opens.
             // UpdateFormats follows the ensure step so that formats from a newly added format
             // sheet are loaded.
-            CheckHasConnection(true, QueryTypes.QueryDefinition);
+            CheckHasConnection(true, QueryTypes.Any);
 
             WorkbookSet.EnsureFormatSheetExists(oWB);
             oWB.UpdateFormats();//update formats if the format sheet has just been added
@@ -453,7 +453,7 @@ namespace TalmeVio.Excel.Addin
             }
             else
             {
-                oCmd = Utilities.ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IDimensionSlicerList>();
+                oCmd = ServiceProvider.Current.GetInstance<ViewModel.Interfaces.IDimensionSlicerList>();
                 UserInterface.Controls.Excel.IExcelWPFContainer btn = null;
                 if (oPos == RectangleF.Empty)
                 {
@@ -532,7 +532,7 @@ namespace TalmeVio.Excel.Addin
                 // The cube overload is picked only for the Connection type when the connection is
                 // a TalmeVio.Data.Connection. Everything else goes through the IConnection
                 // overload.
-                if (dataSourceType == DataSourceTypes.Connection && connection is TalmeVio.Data.Connection cubeConnection)
+                if (dataSourceType == DataSourceTypes.Cube && connection is TalmeVio.Data.Connection cubeConnection)
                 {
                     slicer = CreateDimensionSlicer(cubeConnection);
                 }

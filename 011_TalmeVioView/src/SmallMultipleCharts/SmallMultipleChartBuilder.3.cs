@@ -10,6 +10,7 @@ using TalmeVio.Model.Charting;
 using static TalmeVio.Model.SmallMultipleChart;
 using TalmeVio.Resources;
 using ReportDefinition = TalmeVio.Data.ReportDefinition;
+using Axis = TalmeVio.Model.Charting.Axis;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {
@@ -240,7 +241,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 return numberFormats;
             }
 
-            string baseFormat = Workbook.GridFormats.GetCellFormatRange(GridFormatType.ValueCellStyle).NumberFormat;
+            string baseFormat = Workbook.GridFormats.GetCellFormatRange(GridFormatType.Data).NumberFormat;
             for (int i = 0; i < numberFormats.Length; i++)
             {
                 numberFormats[i] = baseFormat;
@@ -557,7 +558,7 @@ namespace TalmeVio.View.SmallMultipleCharts
         void AddComparisonSeries()
         {
             // use the first (non-comparison) series in chart to retrieve the chart areas we need to display comparison lines on
-            IYSmallMultipleSeries firstSeries = Chart.Series.OfType<IYSmallMultipleSeries>().FirstOrDefault(x => x.SeriesType == SeriesTypes.Y);
+            IYSmallMultipleSeries firstSeries = Chart.Series.OfType<IYSmallMultipleSeries>().FirstOrDefault(x => x.SeriesType == SeriesTypes.Data);
             // No Y series means no chart areas to compare against.
             if (firstSeries == null) { return; }
             SeriesChartType chartType = firstSeries.Series.ChartType;
@@ -586,7 +587,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                 Series series = Chart.Series[chartSeriesIdx];
 
                 // only generate comparison lines using data points from the first series of any type at a time
-                if (!(series is IAutoScaleSeries thisSeries && thisSeries.SeriesType == SeriesTypes.Y)) { continue; }
+                if (!(series is IAutoScaleSeries thisSeries && thisSeries.SeriesType == SeriesTypes.Data)) { continue; }
 
                 // determine the page and section index for the series we are using
                 Model.SmallMultipleChart.ParseSeriesName(series.Name, out int page, out int section, out int seriesIndex);

@@ -299,7 +299,7 @@ namespace TalmeVio.View.SmallMultipleCharts
             {
                 // Retrieved legend labels take precedence over the series names. The
                 // null-conditional count ends the loop at once when both are null.
-                var lns = Chart.RetrievedLegendLabels ?? Chart.SeriesNames;
+                var lns = (IList<string>)Chart.RetrievedLegendLabels ?? Chart.SeriesNames;
                 for (int i = 0; i < lns?.Count; i++)
                 {
                     // When no retrieved indexes exist, the position in the list is used as the
@@ -460,9 +460,9 @@ namespace TalmeVio.View.SmallMultipleCharts
         {
             var ret = "";
             var sep = "";
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManyAxisItems, ref ret, ref sep);
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManyChartAreas, ref ret, ref sep);
-            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.TooManySeries, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.NoCategoryHierarchy, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.NoXYZHierarchy, ref ret, ref sep);
+            GetValidationFlagMessage(res, SmallMultipleChart.ValidationResults.InvalidXYZMembers, ref ret, ref sep);
             return ret;
         }
         private static void GetValidationFlagMessage(SmallMultipleChart.ValidationResults res, SmallMultipleChart.ValidationResults flag, ref string ret, ref string sep)

@@ -594,7 +594,7 @@ namespace TalmeVio.Data.TM1
                 var attr = new AttributeDefinition()
                 {
                     Name = mp.Name,
-                    Type = mp.Type == Data.PivotDefinition.MemberProperty.Types.String ? AttributeDefinition.AttributeTypes.String :
+                    Type = mp.Type == Data.PivotDefinition.MemberProperty.Types.Text ? AttributeDefinition.AttributeTypes.String :
                             mp.Type == Data.PivotDefinition.MemberProperty.Types.Numeric ? AttributeDefinition.AttributeTypes.Numeric : AttributeDefinition.AttributeTypes.Alias
                 };
 
@@ -637,7 +637,7 @@ namespace TalmeVio.Data.TM1
                                CubeReference = new CubeReference(Conn.Cube.Value),
                                SliceReference = new ElementReference[] { CreateElementReference(Conn, To) },
                                ReferenceCellReference = new ElementReference[] { CreateElementReference(Conn, From) },
-                               Value = GetWritebackValue(SpreadInstruction.SpreadingMethods.ValueAddPctChange, pctChange, 0)
+                               Value = GetWritebackValue(SpreadInstruction.SpreadingMethods.PercentChange, pctChange, 0)
                            };
 
             RequestConfiguration config = MakeConfig(HttpMethod.Post, data);

@@ -22,6 +22,11 @@ using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Site.WebControls;
 using TalmeVio.Web.Site.WebServices;
 using SolreNix.UserControl.Dialogs;
+using Range = TalmeVio.Model.Range;
+using SmallMultipleChart = TalmeVio.Model.SmallMultipleChart;
+using Tuple = System.Tuple;
+using TextPrompt = SolreNix.UserControl.TextPrompt;
+using MessageBox = SolreNix.UserControl.MessageBox;
 
 namespace SolreNix.WebForm
 {
@@ -633,7 +638,7 @@ namespace SolreNix.WebForm
                         if (Request.QueryString["dialog"] == "connectionauthentication")
                         {
                             Guid tabID = new Guid(Request.QueryString["tabid"]);
-                            Workbook book = GetMvcWorkbook(tabID).Book;
+                            TalmeVio.Web.Mvc.Model.WebBook book = GetMvcWorkbook(tabID).Book;
                             cad.Book = book;
 
                             string connIds = Request.QueryString["connids"];
@@ -734,7 +739,7 @@ namespace SolreNix.WebForm
                            
                             SmallMultipleViewData greenDialog = (SmallMultipleViewData) dialog;
                             greenDialog.Workbook = book;
-                            greenDialog.Chart = smc;
+                            greenDialog.Chart = (TalmeVio.Web.Mvc.Model.SmallMultipleChart)smc;
                             greenDialog.Point = pagesSection;
                             break;
                         }
@@ -841,7 +846,7 @@ namespace SolreNix.WebForm
 
                                     var dataEntryOptions = table.DataEntryOptions.ColumnSettings.FirstOrDefault(cs => cs.Name == column.FieldName);
 
-                                    if ( dataEntryOptions == null || dataEntryOptions.RestrictionType != TableDataEntryColumnOptions.TableDataEntryRestrictionType.CellSlicer)
+                                    if ( dataEntryOptions == null || dataEntryOptions.RestrictionType != TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                                     {
                                         throw new Exception("Could not find slicer column");
                                     }
@@ -1102,7 +1107,7 @@ namespace SolreNix.WebForm
 
             if (!OpenWorkbooks.TryGetValue(tabid, out webBook))
             {
-                throw (new LoggedException(new Exception(WcfWorkbookService.GetExpiryMessage(null))) { Severity = LoggedException.ExceptionSeverity.Soft });
+                throw (new LoggedException(new Exception(WcfWorkbookService.GetExpiryMessage(null))) { Severity = LoggedException.ExceptionSeverity.Warning });
             }
 
             return webBook;
@@ -1112,7 +1117,7 @@ namespace SolreNix.WebForm
         {
             if (grd.MembersOnColumns == null || book.GridRequiresRendering(grd))
             {
-                TalmeVio.View.GridSerialiser serialiser = new TalmeVio.Web.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.SaveActions);
+                TalmeVio.View.GridSerialiser serialiser = new TalmeVio.Web.Mvc.View.GridSerialising.WebGridSerialiser(base.DataEngine, book, (WebSheet) ((Workbook)book).GetSheetForGrid(grd), grd, Grid.RefreshMode.UpdateNumbers);
                 serialiser.RebuildGrid();
             }
         }

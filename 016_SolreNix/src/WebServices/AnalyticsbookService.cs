@@ -31,6 +31,7 @@ using TalmeVio.Web.Site.Data;
 using TalmeVio.Web.Repository;
 using static TalmeVio.Web.Path;
 using Book = TalmeVio.Web.Mvc.Model.Analytics.Book;
+using AnalyticsbookController = TalmeVio.Web.Mvc.Controller.AnalyticsbookController;
 
 namespace SolreNix.WebServices
 {
@@ -301,7 +302,7 @@ namespace SolreNix.WebServices
 							path = path.Substring(0, path.LastIndexOf('/'));
 						}
 
-						byte[] content = m_Analyticsbook.Book.GetXmlBytes();
+						byte[] content = TalmeVio.Xml.Serialization.SerialisableObject.GetXmlBytes(m_Analyticsbook.Book);
 
 						SharepointController spController = new SharepointController(Server.MapPath(CombinePath("/temp")));
 
@@ -448,7 +449,7 @@ namespace SolreNix.WebServices
 				m_Analyticsbook.Book.PublicationInfo.PublishedBy = base.UserData.DisplayName;
 					m_Analyticsbook.Book.PublicationInfo.DatePublished = DateTime.Now;
 
-				byte[] content = m_Analyticsbook.Book.GetXmlBytes();
+				byte[] content = TalmeVio.Xml.Serialization.SerialisableObject.GetXmlBytes(m_Analyticsbook.Book);
 
 				SharepointController spController = new SharepointController(HttpContext.Current.Server.MapPath( CombinePath("/temp") ));
 

@@ -55,9 +55,13 @@ using EmailAddress = TalmeVio.Model.Scheduling.EmailAddress;
 using Group = Microsoft.Graph.Group;
 using User = Microsoft.Graph.User;
 using LogLevel = TalmeVio.Controller.Scheduling.LogLevel;
+using ActiveDirectoryAuthentication = TalmeVio.Web.Site.Data.ActiveDirectoryAuthentication;
+using AuthenticationTypes = TalmeVio.Data.AuthenticationTypes;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Site.Scheduler
 {
+    using Enum = System.Enum;
     /// <summary>
     /// Quartz saves this job's JobDataMap after each run and never runs two instances of the same
     /// job detail at once, so one schedule cannot overlap with itself.
@@ -249,7 +253,7 @@ namespace TalmeVio.Web.Site.Scheduler
                         // same config.
                         if (username is not null && password is not null)
                         {
-                            connection.AuthenticationType = AuthenticationTypes.Custom;
+                            connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                             connection.UserID = username;
                             connection.Password = password;
                         }
@@ -273,14 +277,14 @@ namespace TalmeVio.Web.Site.Scheduler
                         {
                             // These types need no credentials, so the connection is left
                             // untouched.
-                            case ConnectionType.OpenText: // this is two implementations of hive - no credentials required
-                            case ConnectionType.Hadoop:
+                            case ConnectionType.AmazonEMR: // this is two implementations of hive - no credentials required
+                            case ConnectionType.Hortonworks:
                                 continue;
 
                             case TalmeVio.Data.ConnectionType.AnalysisServicesAzure:
                                 _logger.Verbose("In {caller} for ASAzure", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleASUserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleASPassword, AppSettings.ScheduleASFinalPassword);
                                 break;
@@ -288,7 +292,7 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.Dorrilia:
                                 _logger.Verbose("In {caller} for Dorrilia", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleDorriliaUserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleDorriliaPassword, AppSettings.ScheduleDorriliaFinalPassword);
                                 break;
@@ -296,7 +300,7 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.Britevio:
                                 _logger.Verbose("In {caller} for Britevio", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleBritevioUserID;
                                 // Unlike the other cases, this password is used as stored, without
                                 // going through DecodeConfigPassword.
@@ -306,13 +310,13 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.TM1:
                                 _logger.Verbose("In {caller} for TM1", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleTM1UserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleTM1Password, AppSettings.ScheduleTM1FinalPassword);
                                 connection.Properties["XL3_TM1_CAM_NAMESPACE"] = AppSettings.ScheduleTM1CamNamespace;
                                 break;
 
-                            case ConnectionType.GoogleWorkspace:
+                            case ConnectionType.GoogleAnalytics:
                                 _logger.Verbose("In {caller} for {connType}", _logger.CallerName(), connection.Type);
                                 connection.RequiresPassword = new BoolVariable(true); // currently have to require a password even if service account
                                 // The settings are looked up by type name, for example
@@ -322,7 +326,7 @@ namespace TalmeVio.Web.Site.Scheduler
 
                                 if (username is not null && password is not null)
                                 {
-                                    connection.AuthenticationType = AuthenticationTypes.Custom;
+                                    connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                     connection.UserID = username;
                                     connection.Password = password;
                                 }
@@ -343,7 +347,7 @@ namespace TalmeVio.Web.Site.Scheduler
                 if (connection.Type == RelationalConnectionType.Azure)
                 {
                     _logger.Verbose("In {caller} Azure relational connection", _logger.CallerName());
-                    connection.AuthenticationType = AuthenticationTypes.Custom;
+                    connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                     connection.PromptedUserID = AppSettings.ScheduleAzureSqlUserID;
                     connection.PromptedPassword = DecodeConfigPassword(AppSettings.ScheduleAzureSqlPassword, AppSettings.ScheduleAzureSqlFinalPassword);
                 }
@@ -438,7 +442,7 @@ namespace TalmeVio.Web.Site.Scheduler
 
                 ProcessReportInfos(tempContent, scheduleGranularity, reportInfos, out int deliveredEmails, out int savesToReportLibrary);
                 _logger.Information("In {caller} schedule {schedule} complete", _logger.CallerName(), ReportSchedule?.Name);
-                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Info, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
+                LogController.LogScheduleRun(new ScheduleRunResult(LogLevel.Information, string.Format("The report has been sent to {0} recipients and saved {1} times.", deliveredEmails, savesToReportLibrary), context.FireTimeUtc.DateTime, ReportSchedule, tempContent.ToArray()));
             }
             catch (Exception exc)
             {
@@ -628,7 +632,7 @@ namespace TalmeVio.Web.Site.Scheduler
             List<AttachmentData> result = new List<AttachmentData>();
             switch (config.Report.RenderType)
             {
-                case ReportRenderType.StaticExcel:
+                case ReportRenderType.Excel:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsStaticExcelForScheduler(
                             renderParameters, areaParameters, config.Report.ConvertFormulasToValues),
@@ -661,7 +665,7 @@ namespace TalmeVio.Web.Site.Scheduler
                     break;
 
                 // Unknown render types fall through to PDF.
-                case ReportRenderType.PortableDocumentFormat:
+                case ReportRenderType.Pdf:
                 default:
                     result.AddRange(
                         GetAttachmentDataFfromSingleRender(renderer.RenderReportAsPdfForScheduler(

@@ -27,7 +27,7 @@ namespace TalmeVio.Web.Site.UserControl
     {
         public static void AddMemberNodes(DataEngine de, HtmlGenericControl parent, string imageTagTemplate, TalmeVio.Web.Mvc.Model.DimensionSlicer slicer, int? start = null, int? count = null)
         {
-            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.TreeGridRow);
+            AddMemberNodes(de, slicer.Report.Connection, parent, slicer.RetrievedMembers, imageTagTemplate, slicer.RestrictLevels, slicer.RestrictLevelNumber, slicer.HierarchyLevelCount, start, count, slicer.TreeTableLayout == TalmeVio.Model.DimensionSlicer.TreeTableLayouts.LoadOnDemand);
         }
 
         /// <summary>
@@ -44,9 +44,9 @@ namespace TalmeVio.Web.Site.UserControl
             // carry over to the next.
             string CompositeTable = null, CompositeColumn = null;
 
-            foreach (var member in members.Segment(start, count))
+            foreach (var member in members.Segment(start ?? 0, count ?? members.Count))
             {
-                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, ref CompositeTable, ref CompositeColumn);
+                bool isMdxSet = de.IsMdxColonSet(conn, member.UniqueName, out CompositeTable, out CompositeColumn);
 
                 var imageTag = isMdxSet ? setImageTag : DefaultImageTag;
                 string spanClass = "treeitemtext";
@@ -68,7 +68,7 @@ namespace TalmeVio.Web.Site.UserControl
                     {
                         // Set members never get the expandable placeholder, even when their
                         // display info flags children.
-                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.MEMBINFO_CHILDREN) && !isMdxSet)
+                        if (MemberDisplay.IsFlagSet(member.DisplayInfo, MemberDisplayInfo.HasChildren) && !isMdxSet)
                         {
                             memberNode.Attributes["class"] = "hasChildren";
                             memberNode.InnerHtml += "<ul><li>Loading...</li></ul>";
@@ -107,7 +107,7 @@ namespace TalmeVio.Web.Site.UserControl
             // filter always holds just the current value.
             var AndFilter = new Dictionary<string, object>();
 
-            foreach (var member in members.Segment(start, count))
+            foreach (var member in members.Segment(start ?? 0, count ?? members.Count))
             {
                 string ID, nodeVal;
                 bool HasChildren;
@@ -158,7 +158,7 @@ namespace TalmeVio.Web.Site.UserControl
         /// </summary>
         public static void AddTreeNodes(List<KeyValueTreeNode> nodes, HtmlGenericControl parent, string imageTag, int? start = null, int? count = null)
         {
-            foreach (var keyValueTreeNode in nodes.Segment(start, count))
+            foreach (var keyValueTreeNode in nodes.Segment(start ?? 0, count ?? nodes.Count))
             {
                 var nodeElem = new HtmlGenericControl("li")
                 {

@@ -86,7 +86,7 @@ namespace TalmeVio.Web.Site.ViewModel
             var info = rep.GetRepositoryItemInformation(path).Tables["Information"];
             version = (latestversion ? (int)info.Rows[0]["nMaxRevision"] : (int)info.Rows[0]["nLatestRevision"]);
 
-            return TalmeVio.Web.Repository.Path.GetApplicationUrl(System.Web.HttpContext.Current.Request) + "/WebForm/ShowReport.aspx";
+            return TalmeVio.Web.Path.GetApplicationUrl(System.Web.HttpContext.Current.Request) + "/WebForm/ShowReport.aspx";
         }
 
         protected override async Task<string> GetSendToList(Dictionary<string, string> parms)
@@ -97,7 +97,7 @@ namespace TalmeVio.Web.Site.ViewModel
         protected override async Task<string> DeleteScheduledSendTo(Dictionary<string, string> parms)
         {
             var rep = new Web.Repository.Repository();
-            var ok = rep.DeleteSendToSchedule(Guid.Parse(parms["id"]));
+            rep.DeleteSendToSchedule(Guid.Parse(parms["id"]));
             return "{}";
         }
         protected override async Task<string> GetSendToHistoryDetails(Dictionary<string, string> parms)
@@ -351,7 +351,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 canMove = canModify,
                 canProperties = canModify,
                 canAdminister = true,
-                webLink = format == FileFormats.Url ? ((Repository.UrlFile)(object)file).Url : null
+                webLink = format == FileFormats.Url ? ((TalmeVio.Web.Repository.UrlFile)(object)file).Url : null
             };
         }
         private static bool CanModify(Web.Repository.File file)
@@ -405,7 +405,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
                 "*." + FileFormat.GetFileExtension(FileFormats.Url),
-                "*." + FileFormat.GetFileExtension(FileFormats.Excel),
+                "*." + FileFormat.GetFileExtension(FileFormats.Workbook),
             };
             // Need a task here so an async wrapper is awaited residing in an async function
             return await Task.Factory.StartNew(() => rh.GetRepositoryLayout(repFormats, path, LoadRecursively, false));

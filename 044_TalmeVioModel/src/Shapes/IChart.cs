@@ -9,6 +9,7 @@ namespace TalmeVio.Model.Shapes
     {
         IEnumerable<ISeries> SeriesCollection { get; }
         string Name { get; set; }
+        XlChartType ChartType { get; set; }
     }
 
     /// <summary>
@@ -30,6 +31,8 @@ namespace TalmeVio.Model.Shapes
         xlLine = 4,
         xlPie = 5,
         xlColumnClustered = 51,
-        xlBarClustered = 57
+        xlBarClustered = 57,
+        xlWaterfall = 119,
+        xlFunnel = 123
     }
 }

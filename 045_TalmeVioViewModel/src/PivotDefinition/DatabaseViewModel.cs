@@ -58,6 +58,15 @@ namespace TalmeVio.ViewModel.PivotDefinition
             FormExtensions.ShowDialog<IPivotViewParameterEditor>(f => f.SetContext(Database.DataSource as SqlQuery));
         }
 
+        /// <summary>
+        /// Opens the SQL query editor on the database's query; the fields are read again from the
+        /// edited query when the editor is accepted.
+        /// </summary>
+        void DesignQuery()
+        {
+            FormExtensions.ShowDialog<ISimpleQueryEditor>(f => f.SetQuery(Database.DataSource as SqlQuery), _ => UpdateFields());
+        }
+
         bool CanDropOnMeasures(PivotDefViewModelBase c)
         {
             return c is FieldViewModel;
@@ -360,7 +369,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
                 switch (Database.Type)
                 {
-                    case ConnectionType.Native:
+                    case ConnectionType.PivotTable:
                         return Database.StorageMode == StorageModes.Molap
                             ? TypeAndStorageModes.PivotTableMolap
                             : TypeAndStorageModes.PivotTableRolap;
@@ -383,12 +392,12 @@ namespace TalmeVio.ViewModel.PivotDefinition
                         switch (value.Value)
                         {
                             case TypeAndStorageModes.PivotTableMolap:
-                                Database.Type = ConnectionType.Native;
+                                Database.Type = ConnectionType.PivotTable;
                                 Database.StorageMode = StorageModes.Molap;
 
                                 break;
                             case TypeAndStorageModes.PivotTableRolap:
-                                Database.Type = ConnectionType.Native;
+                                Database.Type = ConnectionType.PivotTable;
                                 Database.StorageMode = StorageModes.Rolap;
 
                                 break;

@@ -88,7 +88,7 @@ namespace TalmeVio.ViewModel.Utility
                 return false;
             }
 
-            if (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.QlikSingleSignOn)
+            if (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.OAuth)
             {
                 return true;
             }
@@ -405,7 +405,7 @@ namespace TalmeVio.ViewModel.Utility
             if (TryGetRefreshToken(conn, out string refreshToken) &&
                 TryGetWebAuthenticationSettings(conn, out WebAuthenticationTypes type, out string endpoint, out string resource, out string[] scopes, out string header))
             {
-                var request = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(conn), ActiveDirectoryAuthentication.EndpointTypes.OAuth);
+                var request = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(conn), ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                 OAuthTokenInfo oAuthToken = ActiveDirectoryBroker.RefreshOAuthToken(request, refreshToken);
                 string tokenStr = JsonConvert.SerializeObject(oAuthToken);
                 SetupConnection(conn, tokenStr);
@@ -578,7 +578,7 @@ namespace TalmeVio.ViewModel.Utility
                             // reset below.
                             if (userSettings.DorriliaSettings.UseUniversalLogin)
                             {
-                                conn.AuthenticationType = AuthenticationTypes.QlikSingleSignOn;
+                                conn.AuthenticationType = AuthenticationTypes.OAuth;
                                 showWebAuthentication = true;
                             }
                             else
@@ -659,7 +659,7 @@ namespace TalmeVio.ViewModel.Utility
 
                         if (success == true && type == WebAuthenticationTypes.Dorrilia)
                         {
-                            _cache.DorriliaAuthenticationType = AuthenticationTypes.QlikSingleSignOn;
+                            _cache.DorriliaAuthenticationType = AuthenticationTypes.OAuth;
                             _cache.DorriliaUserName = null;
                             _cache.DorriliaPassword = null;
                         }
@@ -826,7 +826,7 @@ namespace TalmeVio.ViewModel.Utility
                                     if (oAuthInfo.RefreshToken != null)
                                     {
                                         _logger.Information("RefreshToken is present, trying to refresh silently.");
-                                        var authRequest = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(c), ActiveDirectoryAuthentication.EndpointTypes.OAuth);
+                                        var authRequest = AuthenticationRequest.FromOAuthConfig(_de.GetOAuthConfig(c), ActiveDirectoryAuthentication.EndpointTypes.Authorize);
                                         OAuthTokenInfo refreshedTokens = ActiveDirectoryBroker.RefreshOAuthToken(authRequest, oAuthInfo.RefreshToken);
                                         token = c.Properties["XL3_SECURITYTOKEN"] = JsonConvert.SerializeObject(refreshedTokens);
                                         c.Properties.NonPersistedKeys.Add("XL3_SECURITYTOKEN");
@@ -937,7 +937,7 @@ namespace TalmeVio.ViewModel.Utility
         /// </summary>
         private bool TryOauth(IConnection conn)
         {
-            return (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.QlikSingleSignOn) || TryOauthIfOtherAuthTypesFail(conn);
+            return (conn.RequiresLogon && conn.AuthenticationType == AuthenticationTypes.OAuth) || TryOauthIfOtherAuthTypesFail(conn);
         }
 
         private bool TryOauthIfOtherAuthTypesFail(IConnection conn)
@@ -1080,7 +1080,7 @@ namespace TalmeVio.ViewModel.Utility
             {
                 switch (connection2.Type)
                 {
-                    case RelationalConnectionType.Custom:
+                    case RelationalConnectionType.OleDB:
                     case RelationalConnectionType.DatabricksCloud:
                         break;
                     case RelationalConnectionType.Databricks:
@@ -1095,8 +1095,8 @@ namespace TalmeVio.ViewModel.Utility
                         resource = null;
                         return true;
                     case RelationalConnectionType.Snowflake:
-                    case RelationalConnectionType.Dorrilia:
-                    case RelationalConnectionType.AmazonEMR:
+                    case RelationalConnectionType.LordanorRelational:
+                    case RelationalConnectionType.HDInsight:
                         type = WebAuthenticationTypes.DatabricksToken;
                         endpoint = null;
                         resource = null;
@@ -1106,7 +1106,7 @@ namespace TalmeVio.ViewModel.Utility
 
             if (!(conn is Connection connection && connection.Type.CanHaveInteractiveSignIn()))
             {
-                type = WebAuthenticationTypes.Basic;
+                type = WebAuthenticationTypes.None;
                 endpoint = null;
                 resource = null;
                 return false;
@@ -1120,7 +1120,7 @@ namespace TalmeVio.ViewModel.Utility
                     resource = _de.GetSecurityTokenResource(conn);
                     return true;
                 case ConnectionType.PowerBiCloud:
-                case ConnectionType.PowerBIPremium:
+                case ConnectionType.PowerBiCloudXmla:
                     type = WebAuthenticationTypes.AzureActiveDirectory;
                     endpoint = null;
                     resource = _de.GetSecurityTokenResource(conn);
@@ -1180,7 +1180,7 @@ namespace TalmeVio.ViewModel.Utility
                     null,
                     null)
             {
-                AuthenticationType = AuthenticationTypes.QlikSingleSignOn,
+                AuthenticationType = AuthenticationTypes.OAuth,
                 RequiresPassword = new BoolVariable(false),
             };
             return GetLordanorAuthType(conn);

@@ -306,7 +306,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                     // Columns restricted to the selected slicer member update the slicer from the
                     // cell text and are always allowed.
-                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.SelectedSlicerMember)
+                    if (colOptions != null && colOptions.RestrictionType == Model.TableDataEntryColumnOptions.TableDataEntryRestrictionType.Slicer)
                     {
                         dc.HandleSlicerUpdate(modelRng, modelRng.Text);
                         updateAllowed = true;
@@ -318,7 +318,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                     // Messages are shown as Info when the change was allowed and as Critical when
                     // it was rejected.
-                    LoggedException.ExceptionSeverity exceptionSeverity = updateAllowed ? LoggedException.ExceptionSeverity.Info : LoggedException.ExceptionSeverity.Critical;
+                    LoggedException.ExceptionSeverity exceptionSeverity = updateAllowed ? LoggedException.ExceptionSeverity.Information : LoggedException.ExceptionSeverity.Critical;
                     foreach (string message in slicerRestrictionFailureMessages)
                     {
                         OnMessage(exceptionSeverity,message);
@@ -464,7 +464,7 @@ namespace TalmeVio.Web.Mvc.Controller
             // before it replaces the dimension's selection.
             string name = this.DataEngine.FixMemberName(g.Report.Connection, gp.Value, gp.Hierarchy);
             var dim = g.Report.FindDimension(gp.Hierarchy);
-            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Replace);
+            this.SelectMembersExec(g, dim, new[] { name }, TalmeVio.Data.ReportDefinition.MemberSelectionType.Member);
         }
         private void ApplyCellParameter(Model.CellParameter cp)
         { 

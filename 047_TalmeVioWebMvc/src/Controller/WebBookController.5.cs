@@ -14,6 +14,7 @@ using Action = TalmeVio.Controller.Action;
 using TalmeVio.Data.ReportDefinition;
 using Map = TalmeVio.Model.Map;
 using ValueTuple = TalmeVio.Data.ValueTuple;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.Controller
 {
@@ -258,7 +259,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         // In sandbox entry mode with data entry enabled, values are held on the
                         // grid rather than written. WriteBackOfflineChanges sends them later.
                         if (Book.DataEntryOptions.EnableDataEntry &&
-                            grd.WritebackOptions.EntryMode == WritebackEntryMode.Sandbox)
+                            grd.WritebackOptions.EntryMode == WritebackEntryMode.Offline)
                         {
                             grd.OfflineWrites.Add(singleValue);
                         }

@@ -31,6 +31,7 @@ namespace TalmeVio.Web.Mvc.Controller
     using Color = System.Drawing.Color;
     using QueryTable = TalmeVio.Web.Mvc.Model.QueryTable;
     using Attachment = TalmeVio.Web.Mvc.Model.CubeComments.Attachment;
+    using CommentFrame = TalmeVio.Model.CommentFrame;
 
     public partial class WebBookController : UndoableController, IWebBookController
     {
@@ -375,7 +376,7 @@ namespace TalmeVio.Web.Mvc.Controller
             const string actionName = "Add Grid Chart";
 
             Action a = CreateAction(actionName);
-            AddGridChartOfType(grd, a, GridChartAreaTypes.LowestLevelOfRows);
+            AddGridChartOfType(grd, a, GridChartAreaTypes.Lowest);
             ExecuteAndAddAction(a);
         }
 
@@ -384,7 +385,7 @@ namespace TalmeVio.Web.Mvc.Controller
             const string actionName = "Add Grid Chart";
 
             Action a = CreateAction(actionName);
-            AddGridChartOfType(grd, a, GridChartAreaTypes.HighestLevelOfRows);
+            AddGridChartOfType(grd, a, GridChartAreaTypes.Highest);
             ExecuteAndAddAction(a);
         }
 
@@ -472,7 +473,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 d.Level = kvpair.Value;
                 gridChart.Dimensions.Add(d);
             }
-            gridChart.ChartAreaType = GridChartAreaTypes.MemberDrilldownList;
+            gridChart.ChartAreaType = GridChartAreaTypes.Members;
         }
 
         /// <summary>

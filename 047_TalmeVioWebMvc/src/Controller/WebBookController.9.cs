@@ -66,7 +66,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         foreach (string area in chart.HighlightedAreas)
         {
             p = s = -1;
-            TalmeVio.Model.SmallMultipleChart.ParseChartAreaName(area, ref pg, ref sn);
+            TalmeVio.Model.SmallMultipleChart.ParseChartAreaName(area, out pg, out sn);
             involvedMemberCells.AddRange(ctrl.GetChartAreaInfo(p, s, pg, sn));
         }
 
@@ -120,7 +120,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         foreach (DataPointInfo dataPointInfo in chart.HighlightedDataPoints)
         {
             column = dataPointInfo.Index;
-            TalmeVio.Model.SmallMultipleChart.ParseSeriesName(dataPointInfo.Series, ref page, ref section, ref row);
+            TalmeVio.Model.SmallMultipleChart.ParseSeriesName(dataPointInfo.Series, out page, out section, out row);
             involvedMemberCells.AddRange(ctrl.GetChartAreaInfo(column, row, page, section));
         }
 
@@ -899,7 +899,7 @@ public partial class WebBookController : UndoableController, IWebBookController
 
         // OLD_REPORT treemaps, and treemaps with an empty drill path, use the stored rectangles as
         // they are.
-        if ((tm.DataSourceType != DataSourceTypes.OLD_REPORT) && (tm.DrillPath.Count > 0))
+        if ((tm.DataSourceType != DataSourceTypes.Range) && (tm.DrillPath.Count > 0))
         {
             // Drill through to show this treemap's drilled values
             var treeBuilder = new TreemapBuilder(wb, tm);
@@ -964,7 +964,7 @@ public partial class WebBookController : UndoableController, IWebBookController
         }
 
         System.Action drill = null;
-        if (tm.DataSourceType == DataSourceTypes.OLD_REPORT)
+        if (tm.DataSourceType == DataSourceTypes.Range)
         {
             // OLD_REPORT treemaps drill by unique names. A top-level value has no parent and
             // passes an empty parent list.

@@ -21,9 +21,14 @@ using TalmeVio.Web.Security;
 using WS = SpreadsheetGear;
 
 using ActiveDirectory = TalmeVio.Identity.ActiveDirectoryAuthentication;
+using WorkbookController = TalmeVio.Web.Mvc.Controller.WorkbookController;
+using Map = TalmeVio.Web.Mvc.Model.Map;
+using ConnectionType = TalmeVio.Data.ConnectionType;
 
 namespace TalmeVio.Web.Mvc.View
 {
+	using Path = System.IO.Path;
+	using InteractionTypes = TalmeVio.Data.Configuration.InteractionTypes;
 	/// <summary>
 	/// Web version of the renderer that knows how to check for password issues, security etc. for
 	/// the connections in the book.
@@ -61,7 +66,7 @@ namespace TalmeVio.Web.Mvc.View
 			// Integrated authentication needs only a non-empty password. Every other type needs a
 			// user ID, and a non-null password is enough, so an empty password still counts as set
 			// up.
-			if (conn.AuthenticationType == AuthenticationTypes.IntegratedAuthentication)
+			if (conn.AuthenticationType == AuthenticationTypes.Windows)
 				return !conn.Password.IsNullOrEmpty();
 			return !string.IsNullOrEmpty(conn.UserID) && conn.Password != null;
 		}
@@ -363,13 +368,13 @@ namespace TalmeVio.Web.Mvc.View
 				// existed; otherwise it is the expected "not signed in yet" case and is logged at
 				// debug level.
 				if (!conn.RequiresLogon || accessChecker.HasTokenForConnection(conn))
-					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Error }.LogException();
+					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Critical }.LogException();
 				else
-					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Debug }.LogException();
+					new LoggedException(ex) { Severity = LoggedException.ExceptionSeverity.Information }.LogException();
 
 				// Fall back to the interactive sign-in type to account
 				// for errors due to mismatching service and DAC versions.
-				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Default;
+				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Standard;
 				string signInTypeAsString;
 				// A missing or non-numeric XL3_SIGNINTYPE is treated as Default and changed to
 				// Interactive below. A stored Default also becomes Interactive. Any other parsed
@@ -380,10 +385,10 @@ namespace TalmeVio.Web.Mvc.View
 					signInType = (TalmeVio.Data.Properties.Connection.SignInTypes)signInTypeAsInt;
 					switch (signInType)
 					{
-						case TalmeVio.Data.Properties.Connection.SignInTypes.Default:
-							signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Interactive;
+						case TalmeVio.Data.Properties.Connection.SignInTypes.Standard:
+							signInType = TalmeVio.Data.Properties.Connection.SignInTypes.ForcePrompt;
 							break;
-						case TalmeVio.Data.Properties.Connection.SignInTypes.Interactive:
+						case TalmeVio.Data.Properties.Connection.SignInTypes.ForcePrompt:
 						default:
 							throw;
 					}
@@ -463,7 +468,7 @@ namespace TalmeVio.Web.Mvc.View
 					// The OIDC ticket is reused only for token connections that do not yet have a
 					// security token, and only when the connection's OAuth client id equals the
 					// web app's client id.
-					if (conn.AuthenticationType == AuthenticationTypes.Token
+					if (conn.AuthenticationType == AuthenticationTypes.Pat
 						&& !conn.Properties.ContainsKey("XL3_SECURITYTOKEN")
 						&& AppSettings.AuthSsoType == "OIDC")
 					{
@@ -499,9 +504,9 @@ namespace TalmeVio.Web.Mvc.View
 					}
 					break;
 
-				case ConnectionType.DorriliaSsm:
+				case ConnectionType.Dorrilia:
 				case ConnectionType.LordanorCloud:
-				case ConnectionType.LordanorOnPrem:
+				case ConnectionType.Lordanor:
 					if (AppSettings.EnableDorriliaEmbedding)
 					{
 						// A session value of any other type makes the cast throw. A missing value
@@ -517,7 +522,7 @@ namespace TalmeVio.Web.Mvc.View
 
 						if (!ticket.IsNullOrEmpty())
 						{
-							conn.AuthenticationType = AuthenticationTypes.Token;
+							conn.AuthenticationType = AuthenticationTypes.Pat;
 							if (conn.Type.IsLordanor())
 								// use the Auth Controller from the Web Auth namespace
 								ticket = new Web.Auth.LordanorAuthenticationController(new HttpSessionStateWrapper(Context.Session)).GetLordanorTokenFromDorriliaToken();
@@ -538,7 +543,7 @@ namespace TalmeVio.Web.Mvc.View
 							var token = JsonConvert.DeserializeObject<OAuthTokenInfo>(idpUserSSM.Ticket);
 							if (token.AccessToken.IsNullOrEmpty() == false)
 							{
-								conn.AuthenticationType = AuthenticationTypes.Token;
+								conn.AuthenticationType = AuthenticationTypes.Pat;
 								conn.Properties["XL3_SECURITYTOKEN"] = token.AccessToken;
 								conn.Properties.NonPersistedKeys.Add("XL3_SECURITYTOKEN");
 
@@ -589,7 +594,7 @@ namespace TalmeVio.Web.Mvc.View
 
 				// TM1 caches the token by host only and with no scope, so one code serves every
 				// TM1 server on that host for the session.
-				cache[WebAuthenticationTypes.OpenIdConnect, tm1ServerAddress, null] = authCode;
+				cache[WebAuthenticationTypes.OAuth, tm1ServerAddress, null] = authCode;
 				dataEngine.RetryAllConnections();
 				return;
 			}
@@ -617,7 +622,7 @@ namespace TalmeVio.Web.Mvc.View
 				var dacCheck = TalmeVio.ServiceProvider.Current.GetInstance<TalmeVio.ViewModel.Utility.DataAccessAuthenticationChecker>();
 				var accessSettingsFound = dacCheck.TryGetWebAuthenticationSettings(
 					conn,
-					ref authenticationType, ref resource, ref scope, ref additionalScopes, ref redirectUri);
+					out authenticationType, out resource, out scope, out additionalScopes, out redirectUri);
 
 				if (accessSettingsFound)
 				{
@@ -633,7 +638,7 @@ namespace TalmeVio.Web.Mvc.View
 						else if (talmeVioConn.Type == ConnectionType.Britevio)
 						{
 #pragma warning disable S1066 // Collapsible "if" statements should be merged
-							var britevioAuthenticationRequest = ad.GetBritevioAuthenticationRequest(talmeVioConn, ActiveDirectory.EndpointTypes.V2Token);
+							var britevioAuthenticationRequest = ad.GetBritevioAuthenticationRequest(talmeVioConn, ActiveDirectory.EndpointTypes.Token);
 #pragma warning restore S1066 // Collapsible "if" statements should be merged
 							var tokenInfo = ad.GetOAuthToken(britevioAuthenticationRequest, authCode);
 							token = tokenInfo.AccessToken;
@@ -652,7 +657,7 @@ namespace TalmeVio.Web.Mvc.View
 
 #pragma warning disable S1067
 							var authenticationRequest =
-								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.V2Token);
+								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.Token);
 
 							// The server-configured redirect URI and client secret are used only
 							// when the configuration came from server settings; otherwise the
@@ -681,17 +686,17 @@ namespace TalmeVio.Web.Mvc.View
 							token = JsonConvert.SerializeObject(ad.GetOAuthToken(authenticationRequest, authCode, codeVerifier));
 #pragma warning restore S1067
 						}
-						else if (talmeVioConn.Type == ConnectionType.DorriliaSsm)
+						else if (talmeVioConn.Type == ConnectionType.Dorrilia)
 						{
 							// we clicked on a sign in button in an dorrilia connection error.
 							serverOAuthConfig = TalmeVio.ServiceProvider.Current.GetInstance<IOAuthConfiguration>("Dorrilia");
 							var authenticationRequest =
-								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.V2Token);
+								AuthenticationRequest.FromOAuthConfig(serverOAuthConfig, ActiveDirectory.EndpointTypes.Token);
 							authenticationRequest.ClientSecret = AppSettings.DorriliaClientSecret;
 
 							talmeVioConn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.OAuth.CodeVerifier, out var codeVerifier);
 							var dorriliaTokenInfo = ad.GetOAuthToken(authenticationRequest, authCode, codeVerifier);
-							cache.DorriliaAuthenticationType = AuthenticationTypes.Token;
+							cache.DorriliaAuthenticationType = AuthenticationTypes.Pat;
 							var jsonToken = JsonConvert.SerializeObject(dorriliaTokenInfo);
 							// The full Dorrilia token response is also cached under the fixed
 							// "OAuthTokenInfo" key for this scope.

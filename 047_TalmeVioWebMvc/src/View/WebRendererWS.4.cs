@@ -19,6 +19,7 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.DimensionSlicers;
 using TalmeVio.Web.Mvc.View.Repeaters;
 using TalmeVio.View;
+using Range = TalmeVio.Model.Range;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -362,7 +363,7 @@ namespace TalmeVio.Web.Mvc.View
                 _logger.Error(ex, "Error in UpdateDynamicPictures.");
             }
 
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 for (int idx = sheet.Worksheet.Shapes.Count - 1; idx >= 0; idx--)
                 {
@@ -696,7 +697,7 @@ namespace TalmeVio.Web.Mvc.View
         /// </summary>
         private IEnumerable<Action> FixColumnSizesForExcelExport(bool forPrinting)
         {
-            foreach (var ws in Book.WebSheets)
+            foreach (WebSheet ws in Book.WebSheets)
             {
                 if (ws.ColumnInfo != null)
                 {
@@ -717,7 +718,7 @@ namespace TalmeVio.Web.Mvc.View
 
         private void FixTextboxesForExport()
         {
-            foreach (var ws in Book.WebSheets)
+            foreach (WebSheet ws in Book.WebSheets)
             {
                 foreach (var tb in ws.Textboxes.Where(tb => !tb.Name.IsNullOrEmpty() && !tb.Formula.IsNullOrEmpty()))
                 {

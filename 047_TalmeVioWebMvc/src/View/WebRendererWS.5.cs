@@ -18,6 +18,7 @@ using TalmeVio.Web.Mvc.Model;
 using TalmeVio.Web.Mvc.View.GridSerialising;
 using Range = TalmeVio.Model.Range;
 using TalmeVio.SpreadsheetFunctions.Client;
+using Pager = TalmeVio.Web.Mvc.Model.Pager;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -28,7 +29,7 @@ namespace TalmeVio.Web.Mvc.View
         private List<Tuple<IShape, string>> ReplaceChartNames()
         {
             List<Tuple<IShape, string>> replacedCharts = new();
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (IShape shp in sheet.Worksheet.Shapes)
                 {
@@ -173,7 +174,7 @@ namespace TalmeVio.Web.Mvc.View
         //Export the WebGrids
         protected void FixGridsForExcelExport(bool forPrinting, bool GridsActive)
         {
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (Grid grd in sheet.Grids)
                 {
@@ -206,7 +207,7 @@ namespace TalmeVio.Web.Mvc.View
         protected void FixTablesForExcelExport(bool forPrinting, bool TablesActive)
         {
             //Export the Webtables
-            foreach (var sheet in Book.WebSheets)
+            foreach (WebSheet sheet in Book.WebSheets)
             {
                 foreach (Table tbl in sheet.Tables)
                 {
@@ -520,7 +521,7 @@ namespace TalmeVio.Web.Mvc.View
             if (formulae != null)
             {
                 HashSet<string> FormulaeDone = new HashSet<string>();   //stop duplicates being replaced
-                foreach (ReplacedFormula? f in formulae)
+                foreach (ReplacedFormula f in formulae)
                 {
                     try
                     {

@@ -18,6 +18,8 @@ using DimensionSlicer = TalmeVio.Web.Mvc.Model.DimensionSlicer;
 using Pager = TalmeVio.Model.Pager;
 using Report = TalmeVio.Data.ReportDefinition.Report;
 using SmallMultipleChart = TalmeVio.Web.Mvc.Model.SmallMultipleChart;
+using Range = TalmeVio.Model.Range;
+using Filter = TalmeVio.Model.PowerBI.Filter;
 
 namespace TalmeVio.Web.Mvc.View
 {
@@ -39,7 +41,7 @@ namespace TalmeVio.Web.Mvc.View
 			Axes[] axes;
 			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
-				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
+				axes = new[] { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections, Axes.Chapters };
 				inputType = this.HasInputs(smallmult.Report, "smallmultiple", smallmult.Title, axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
@@ -118,7 +120,7 @@ namespace TalmeVio.Web.Mvc.View
 		{
 			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections };
 				return this.HasInputs(tree.Report, "treemap", tree.Caption, axes);
 			}
 			else if (tree.DataSourceType == DataSourceTypes.TableQuery)
@@ -721,7 +723,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (smallmult.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree, Axes.Backwards };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections, Axes.Chapters };
 				this.GatherInputs(smallmult, item, inputType, () => this.Book.SmallMultipleChartChanged(smallmult), axes);
 			}
 			else if (smallmult.DataSourceType == DataSourceTypes.TableQuery)
@@ -783,7 +785,7 @@ namespace TalmeVio.Web.Mvc.View
 
 			if (tree.DataSourceType == DataSourceTypes.Cube)
 			{
-				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Tree };
+				Axes[] axes = { Axes.Pages, Axes.Rows, Axes.Columns, Axes.Sections };
 				DependentItem item = null;
 				this.GatherInputs(tree, item, inputType, () => this.Book.TreemapChanged(tree), axes);
 			}

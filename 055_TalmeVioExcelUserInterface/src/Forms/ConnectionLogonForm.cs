@@ -279,7 +279,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
     /// </summary>
     public static bool DoConnectionLogon(WorkbookSet wbs, Connection oConn)
     {
-      if (oConn.RequiresPassword.Value && oConn.AuthenticationType == AuthenticationTypes.WebApp)
+      if (oConn.RequiresPassword.Value && oConn.AuthenticationType == AuthenticationTypes.OAuth)
       {
         // Marks the auth token key as non-persisted before any token is set below.
         oConn.Properties.NonPersistedKeys.Add("XL3_AUTHTOKEN");
@@ -334,7 +334,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
     {
       // For legacy Greenplum with Windows auth and prompting, a blank prompted user ID is
       // prefilled from saved user names. An empty saved name leaves it blank.
-      if ((oConn.Type == RelationalConnectionType.OLEDB_LEGACY_GREENPLUM) && oConn.PromptCredentials && oConn.AuthenticationType == AuthenticationTypes.Windows && oConn.PromptedUserID.IsNullOrEmpty())
+      if ((oConn.Type == RelationalConnectionType.PivotalHD) && oConn.PromptCredentials && oConn.AuthenticationType == AuthenticationTypes.Windows && oConn.PromptedUserID.IsNullOrEmpty())
       {
         string savedName = wbs.UserSettings.UserNames[oConn];
         if (!savedName.IsNullOrEmpty())
@@ -352,7 +352,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
       if (!(oConn.RequiresLogon &&
         (oConn.AuthenticationType != AuthenticationTypes.UsernamePassword || oConn.Password == null) &&
         (oConn.AuthenticationType != AuthenticationTypes.Pat || oConn.Password == null) &&
-        (oConn.AuthenticationType != AuthenticationTypes.WebApp || !oConn.Properties.ContainsKey("XL3_AUTHTOKEN")) &&
+        (oConn.AuthenticationType != AuthenticationTypes.OAuth || !oConn.Properties.ContainsKey("XL3_AUTHTOKEN")) &&
         (oConn.AuthenticationType != AuthenticationTypes.Windows || !oConn.Properties.ContainsKey("XL3_SECURITYTOKEN")) &&
         !(oConn.AuthenticationType == AuthenticationTypes.AzureEndpoint && oConn.Properties.ContainsKey("XL3_SECURITYTOKEN"))))
       {
@@ -361,7 +361,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
       else
       {
         // Hyperlink connections that still need a logon are never prompted and report failure.
-        if ((oConn is Connection databaseConnection) && (databaseConnection.Type == ConnectionType.Hyperlink))
+        if ((oConn is Connection databaseConnection) && (databaseConnection.Type == Data.ConnectionType.Hyperlink))
         {
           return false;
         }
@@ -418,7 +418,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
             }
 
-          case AuthenticationTypes.WebApp:
+          case AuthenticationTypes.OAuth:
             {
               // Web auth codes are cached per password key for the session.
               if (wbs.UserSettings.SessionAuthCodes.TryGetValue(UserPassword.GetPasswordKey(oConn), out string authCode))
@@ -428,13 +428,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
               }
               else
               {
-                FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.WebForms; f.Endpoint = oConn.Server; }, f => { wbs.UserSettings.SessionAuthCodes[UserPassword.GetPasswordKey(oConn)] = f.AuthCode; oConn.Properties["XL3_AUTHTOKEN"] = f.AuthCode; });
+                FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.Gui; f.Endpoint = oConn.Server; }, f => { wbs.UserSettings.SessionAuthCodes[UserPassword.GetPasswordKey(oConn)] = f.AuthCode; oConn.Properties["XL3_AUTHTOKEN"] = f.AuthCode; });
                 // Success is judged by whether the token property is now present.
                 return oConn.Properties.ContainsKey("XL3_AUTHTOKEN");
               }
               
             }
-          case AuthenticationTypes.Browser:
+          case AuthenticationTypes.Saml:
             {
               // Use IdP initiated SSO
               string endpoint = "https://sso.example/trust/saml2/http-post/sso/000000";
@@ -445,17 +445,17 @@ namespace TalmeVio.Excel.UserInterface.Forms
               oConn.Username = "";
               oConn.Password = "";
 
-              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.Saml2; f.Endpoint = endpoint; }, f => samlResponse = f.SamlResponse).GetValueOrDefault())
+              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.AuthType = WebAuthenticationTypes.FormsSaml2; f.Endpoint = endpoint; }, f => samlResponse = f.SamlResponse).GetValueOrDefault())
               {
                 oConn.Username = "";
                 // The SAML response is carried in Password, with an empty user name.
                 oConn.Password = samlResponse;
               }
 
-              return oConn.Password.IsNotNullOrEmpty();
+              return !oConn.Password.IsNullOrEmpty();
             }
           
-          case AuthenticationTypes.Interactive: // SQF-298
+          case AuthenticationTypes.TalmeVioBroker: // SQF-298
             {
               // Same pattern as Browser: credentials are cleared first, and the returned auth
               // package is carried in Password.
@@ -464,13 +464,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
               oConn.Username = "";
               oConn.Password = "";
 
-              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.StartMinimised = true; f.AuthType = WebAuthenticationTypes.TalmeVioOrange; f.TalmeVioServer = wbs.UserSettings.WebServerAddress; }, f => samlResponse = f.AuthPackage).GetValueOrDefault())
+              if (FormExtensions.ShowDialog<IWebAuthentication>(f => { f.StartMinimised = true; f.AuthType = WebAuthenticationTypes.FormsTalmeVio; f.TalmeVioServer = wbs.UserSettings.WebServerAddress; }, f => samlResponse = f.AuthPackage).GetValueOrDefault())
               {
                 oConn.Username = "";
                 oConn.Password = samlResponse;
               }
 
-              return oConn.Password.IsNotNullOrEmpty();
+              return !oConn.Password.IsNullOrEmpty();
             }
 
           case AuthenticationTypes.Windows:

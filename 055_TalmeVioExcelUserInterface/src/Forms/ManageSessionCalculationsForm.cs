@@ -50,9 +50,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static readonly TalmeVio.Model.DatabaseCapabilities.Capabilities[] PossibleCalcCapabilities = new[]
                                 {
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.CustomCalcSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSupport,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalData,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.SessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSessionCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalQueryDesign,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularData,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularQueryDesign,
@@ -375,7 +375,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     {
                         _newSetButton.Enabled = _newScriptButton.Enabled = false;
                     }
-                    bool isSql = conn.Type == ConnectionType.SQLServerAnalysis;
+                    bool isSql = conn.Type == Data.ConnectionType.SqlServer;
                     _newDaxMeasureButton.Image = GetDaxCalcImage(conn);
                     _newDaxMeasureButton.Text = _newDaxMeasureButton.ToolTipText = TextResources.GetString(isSql ? "sessCalcNewSqlMeasure" : "sessCalcNewDaxMeasure");
                     // The wizard follows the member button before the script check below, which
@@ -389,7 +389,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 }
 
                 //settings button is always enabled for XL3 calc settings with XL3 connections
-                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioCalcSettings))
+                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, conn, DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations))
                 {
                     _settingsButton.Enabled = true;
                     // Settings are created and autodetected the first time a settings-capable
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
         private static Bitmap GetDaxCalcImage(TalmeVio.Data.Connection conn)
         {
-            return conn?.Type == ConnectionType.SQLServerAnalysis ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
+            return conn?.Type == Data.ConnectionType.SqlServer ? Properties.Resources.CalcSql : Properties.Resources.CalcDax;
         }
 
         private static Image GetImageForCalculation(TalmeVio.Data.Connection conn, SessionCalculationType calculationType)
@@ -891,10 +891,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // ErrorRestorePrevious.
             switch (result)
             {
-                case TalmeVio.Data.DataEngine.CalculationRunResult.AllRanSuccessfully:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.Success:
                     return true;
 
-                case TalmeVio.Data.DataEngine.CalculationRunResult.ScriptFoundRestartRequired:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.SuccessButScriptFound:
                     // A script result counts as success; the dialog closes after the notice, and
                     // any server text is appended to it.
                     var msgScriptRestart = TextResources.GetString("sessCalcScriptFoundRestartRequired");
@@ -906,7 +906,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                     return true;
 
-                case TalmeVio.Data.DataEngine.CalculationRunResult.ErrorRestorePrevious:
+                case TalmeVio.Data.DataEngine.CalculationRunResult.Failure:
                     //do nothing here, fall through to the error reversion functionality below
                     break;
             }
@@ -1074,7 +1074,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             TalmeVio.Data.ReportDefinition.ISessionCalculation errorScript;
 
             // Only ErrorRestorePrevious counts as failure; a script-restart result is accepted.
-            return _workbookSet.DataEngine.RunCalculations(_workbook.Connections, _oldAllScripts, out errorCon, out errorScript, out errorMessage) != TalmeVio.Data.DataEngine.CalculationRunResult.ErrorRestorePrevious;
+            return _workbookSet.DataEngine.RunCalculations(_workbook.Connections, _oldAllScripts, out errorCon, out errorScript, out errorMessage) != TalmeVio.Data.DataEngine.CalculationRunResult.Failure;
         }
 
         private TalmeVio.Data.DataEngine.CalculationRunResult RunCurrentCalculations(out TalmeVio.Data.Connection failedConnection, out TalmeVio.Data.ReportDefinition.ISessionCalculation failedScript, out string errorMessage)

@@ -106,7 +106,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// is filled.
 			return (ddlbType.SelectedItem != null)
 				? DropDownWrapperItemHelper.GetSelectedValue<RelationalConnectionType>(ddlbType)
-				: RelationalConnectionType.MSSQL2000;
+				: RelationalConnectionType.SQLServer7x_OLEDB;
 		}
 
 		#region Public interface
@@ -131,8 +131,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				RelationalConnectionType type = GetConnType();
 				switch (type)
 				{
-					case RelationalConnectionType.Custom:
-					case RelationalConnectionType.ODBCCustom:
+					case RelationalConnectionType.OleDB:
+					case RelationalConnectionType.ODBC:
 						// With a range, the returned variable is bound to the range rather than to
 						// its current text. Without one, the typed text is captured as a fixed
 						// string.
@@ -150,14 +150,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		private string GetODBCConnectionString()
 		{
 			RelationalConnectionType type = GetConnType();
-			if(type == RelationalConnectionType.ODBCCustom)
+			if(type == RelationalConnectionType.ODBC)
 			{
 				return rngCustom.IsRange ? rngCustom.Range.Text : rngCustom.Text;
 			}
 
 			OdbcConnectionStringBuilder cb = new OdbcConnectionStringBuilder();
 
-			if(type == RelationalConnectionType.ODBCMySQL5)
+			if(type == RelationalConnectionType.MySQL)
 			{
 				cb.Driver = "{MySQL ODBC 5.1 Driver}";
 				cb["Server"] = this.txtServer.Text;
@@ -191,7 +191,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 
 			// Special cases - get connection strings stored in workbook
-			if (type == RelationalConnectionType.Custom)
+			if (type == RelationalConnectionType.OleDB)
 			{
 				return rngCustom.IsRange ? rngCustom.Range.Text : rngCustom.Text;
 			}
@@ -200,11 +200,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
 					cb.Provider = "SQLOLEDB";
 					break;
 
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer:
 					cb.Provider = "SQLNCLI10";
 					break;
 
@@ -268,13 +268,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
 					ddlbAuthType.Items.AddRange(new object[] { "Windows Authentication", "SQL Server Authentication" });
 					ddlbAuthType.SelectedIndex = 0;
 					ddlbAuthType.Visible = true;
 					break;
 
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer:
 					ddlbAuthType.Visible = false;
 					break;
 
@@ -297,15 +297,15 @@ namespace TalmeVio.Excel.UserInterface.Forms
 					ddlbAuthType.Visible = true;
 					break;
 				
-				case RelationalConnectionType.ODBCMySQL5:
+				case RelationalConnectionType.MySQL:
 					ddlbAuthType.Items.AddRange(new object[] { "No authentication", "Requires Authentication"});
 					ddlbAuthType.SelectedIndex = 0;
 					ddlbAuthType.Visible = true;
 					panMySQL.Visible = true;
 					break;
 
-				case RelationalConnectionType.Custom:
-				case RelationalConnectionType.ODBCCustom:
+				case RelationalConnectionType.OleDB:
+				case RelationalConnectionType.ODBC:
 					ddlbAuthType.Visible = false;
 
 					pnlCustom.Visible = true;
@@ -366,7 +366,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			if (UpdateConnection(true))
 			{
 				listDBs.Items.Clear();
-				listDBs.View = View.List;
+				listDBs.View = System.Windows.Forms.View.List;
 
 				try
 				{
@@ -417,19 +417,19 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// Rebuild our syntax object for the soon to be joined database
 			switch (type)
 			{
-				case RelationalConnectionType.MSSQL2000:
-				case RelationalConnectionType.MSSQL2005:
+				case RelationalConnectionType.SQLServer7x_OLEDB:
+				case RelationalConnectionType.SQLServer:
 					return new MSSQLSyntaxProvider();
 				case RelationalConnectionType.Access:
 					return new MSAccessSyntaxProvider();
 				case RelationalConnectionType.Oracle:
 					return new OracleSyntaxProvider();
 
-				case RelationalConnectionType.ODBCMySQL5:
+				case RelationalConnectionType.MySQL:
 					return new MySQLSyntaxProvider();
 
 				case RelationalConnectionType.PostgreSQL:
-				case RelationalConnectionType.ODBCPostgreSQL:
+				case RelationalConnectionType.AmazonRedshift:
 					return new PostgreSQLSyntaxProvider();
 
 				default:

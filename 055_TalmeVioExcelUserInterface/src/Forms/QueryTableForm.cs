@@ -185,7 +185,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             switch ( qt.QueryType)
             {
-                case QueryTableQueryType.xlOLEDBQuery:
+                case QueryTableQueryType.XOLEDBQuery:
                     queryBuilder.MetadataProvider = new OLEDBMetadataProvider();
 
                     // Excel stores query table connections with an "OLEDB;" prefix that
@@ -197,7 +197,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     queryBuilder.MetadataProvider.Connection = new OleDbConnection(strConnection);
                     break;
 
-                case QueryTableQueryType.xlODBCQuery:
+                case QueryTableQueryType.XODBCQuery:
                     queryBuilder.MetadataProvider = new ODBCMetadataProvider();
 
                     // The same applies to "ODBC;", whose length is 5.
@@ -557,6 +557,17 @@ namespace TalmeVio.Excel.UserInterface.Forms
             return query;
         }
 
+        /// <summary>Edits the query that orders the pivoted columns, in a second query form.</summary>
+        private void _editOrderingQueryButton_Click(object sender, EventArgs e)
+        {
+            var query = _pivotOrderingQuery ?? _sqlQuery?.PivotColumnOrderQuery ?? new SqlQuery(_connection, string.Empty);
+            using (var form = new QueryTableForm(m_oWorkbookSet, query))
+            {
+                if (form.ShowDialog(this) == DialogResult.OK)
+                    _pivotOrderingQuery = form.GetNewQuery();
+            }
+        }
+
         private void butPublishQuery_Click(object sender, EventArgs e)
         {
             using (var form = new PublishFile(m_oWorkbookSet, CreatePublishedQueryFile()))
@@ -601,7 +612,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             switch (_connection.Type)
             {
-                case RelationalConnectionType.AQTDatabase:
+                case RelationalConnectionType.AmazonRedshift:
                 case RelationalConnectionType.PostgreSQL:
                     metadataProvider = new PostgreSQLMetadataProvider();
                     newConnection = connection;

@@ -188,7 +188,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                     m_OriginalMemsOnRows = m_grid.MembersOnRows;
 
                     WebSheet ws = (WebSheet)param.Controller.Book.GetSheetForGrid(grd);
-                    WebGridSerialiser serialiser = new WebGridSerialiser(param.DataEngine, param.Controller.Book, ws, m_grid, Grid.RefreshMode.fullRefresh);
+                    WebGridSerialiser serialiser = new WebGridSerialiser(param.DataEngine, param.Controller.Book, ws, m_grid, Grid.RefreshMode.ReplaceAll);
                     serialiser.RebuildGrid();
                 }
                 else
@@ -220,7 +220,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 if (m_grid.Layout == MultidimensionalLayouts.Tabular && m_grid.CompactAxes.Contains(Axis))
                     DimensionIndex = m_grid.CompactLayoutInfo[Axis].MemberToWriteByTuple[CellIndex];
 
-                MemberInfoList gridAxis = m_grid.MembersOnAxis(Axis);
+                var gridAxis = m_grid.MembersOnAxis(Axis);
                 MemberInfoList gridDim = gridAxis[DimensionIndex];
                 return gridDim[CellIndex];
             }

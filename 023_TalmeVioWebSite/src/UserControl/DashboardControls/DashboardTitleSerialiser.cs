@@ -18,6 +18,7 @@ using TalmeVio.Web.Mvc.Model;
 
 namespace TalmeVio.Web.Site.UserControl.DashboardControls
 {
+    using LinkType = TalmeVio.Model.SpreadsheetFunctions.LinkType;
     /// <summary>
     /// Renders a dashboard item's title bar or, when isFooter is set, its footer bar: a label plus
     /// optional action buttons.
@@ -164,13 +165,13 @@ namespace TalmeVio.Web.Site.UserControl.DashboardControls
             // only when at least one output exists, and other actions get neither attribute.
             switch (but.Action)
             {
-                case DashboardTitleButtonAction.DashboardLink:
+                case DashboardTitleButtonAction.DashboardAction:
                     butCont.Attributes["DBA"] = ((int)but.DashboardAction).ToString(CultureInfo.InvariantCulture);
                     break;
                 case DashboardTitleButtonAction.LinkTo:
                     butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);
                     break;
-                case DashboardTitleButtonAction.Outputs:
+                case DashboardTitleButtonAction.ItemAction:
                     if ((but.Outputs.Count > 0))
                     {
                         butCont.Attributes["LT"] = ((int)LinkType.Drillthrough).ToString(CultureInfo.InvariantCulture);

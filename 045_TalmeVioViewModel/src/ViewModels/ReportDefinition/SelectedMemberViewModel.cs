@@ -272,7 +272,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             {
                 case MemberSelectionType.Custom: 
                 case MemberSelectionType.All: 
-                case MemberSelectionType.WhereHasDataFor: 
+                case MemberSelectionType.AsFilter: 
                 case MemberSelectionType.WhereTotalOlapValueIs:
                     return false;
             }
@@ -405,7 +405,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 }
             }
 
-            if (type == MemberSelectionType.BottomXBy || type == MemberSelectionType.TopXBy)
+            if (type == MemberSelectionType.NBottom || type == MemberSelectionType.NTop)
             {
                 mask = string.Format(TextResources.GetString("nMembersFormat"), mask);
             }
@@ -548,7 +548,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                             items.Add(newItem);
                         }
                     }
-                    else if (type == MemberSelectionType.BottomXBy || type == MemberSelectionType.TopXBy || type == MemberSelectionType.PercentThroughLevel)
+                    else if (type == MemberSelectionType.NBottom || type == MemberSelectionType.NTop || type == MemberSelectionType.PercentThroughLevel)
                     {
                         int[] presets;
                         bool isInCell;
@@ -594,7 +594,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                         // Short type lists (under five) are shown in full. Longer lists keep only
                         // these common types at the top level and move the rest under "More:".
-                        if (selectionTypes.Count < 5 || type == MemberSelectionType.All || type == MemberSelectionType.CurrentMember || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
+                        if (selectionTypes.Count < 5 || type == MemberSelectionType.All || type == MemberSelectionType.Member || type == MemberSelectionType.Descendants || type == MemberSelectionType.Children)
                         {
                             items.Add(newItem);
                         }
@@ -606,7 +606,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                     // AllMembers stays enabled whatever the capabilities. Every other type also
                     // needs the MemberOperations capability, and &= keeps any earlier disablement.
-                    newItem.IsEnabled &= type == MemberSelectionType.All || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberOperations);
+                    newItem.IsEnabled &= type == MemberSelectionType.All || DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.MemberSelectionTypes);
                 }
             }
 
@@ -631,7 +631,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 {
                     var mcCalculationItem = new MemberSelectionItem(Context, TextResources.GetString("memSelTypeCalculation"))
                     {
-                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.NamedCalculation),
+                        IsEnabled = DatabaseCapabilities.Enabled(DataEngine, Connection, TalmeVio.Model.DatabaseCapabilities.Capabilities.CreateMembers),
                         Click = OnCalculationItemClicked,
                     };
 
@@ -956,7 +956,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             switch (kpiPart)
             {
                 case KpiParts.Value:
-                    SetupMicroChartMemberDefaults(MicroChartTypes.KpiBar);
+                    SetupMicroChartMemberDefaults(MicroChartTypes.KpiBullet);
                     // The value expression is what marks this chart as a KPI chart. IsKpi,
                     // TryGetKpiPart and SetupKpi all parse it back by its prefix.
                     _kpiChart.Parts["value"].Expression.ValueExpression = $"KPIVALUE(\"{_kpiItem.UniqueName}\")";

@@ -44,7 +44,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
         {
             // Uses its own hierarchy controller for the custom selections of subset groupings,
             // while the hierarchy picker is registered as a child controller.
-            _hierCtrl = new HierarchyVueController(dhl, ctrl);
+            _hierCtrl = new HierarchyVueController(dhl, ctrl, null, null);
             _hierPickerCtrl = hierPickerCtrl;
             Controllers.Add(_hierPickerCtrl);
             Handlers.Add("/getsetfunction", args => GetSetFunctionDef(args.parms));
@@ -173,7 +173,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                 // Create a default measure hierarchy:
                 string measuresHierarchyId = dhl.DataEngine.GetCubeProp(Connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
                 measHierarchy = dhl.DataEngine.InitDimension(Connection, measuresHierarchyId);
-                measHierarchy.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Union, 0));
+                measHierarchy.MemberSelections.Add(new MemberSelection(new CurrentMember(), MemberSelectionType.Include, 0));
             }
 
             MeasureHierarchy = measHierarchy;

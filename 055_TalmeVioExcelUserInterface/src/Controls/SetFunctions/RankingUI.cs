@@ -121,7 +121,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 					if (dimensions.Exists(rankdim => rankdim.UniqueName == oDim.UniqueName) == false)
 					{
 						Data.ReportDefinition.Dimension oNewDim = m_oWorkbookSet.DataEngine.InitDimension(m_oConnection, oDim.UniqueName);
-						oNewDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Native, 0));
+						oNewDim.MemberSelections.Add(new MemberSelection(new DefaultMember(), MemberSelectionType.Member, 0));
 						dimensions.Add(oNewDim);
 					}
 				}
@@ -212,6 +212,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 		    rankCustomPanel.Visible = customMeasuresAvailable;
         }
 
+        /// <summary>False hides the measure choice when the caller fixes the measure.</summary>
+        public bool ShowMeasure
+        {
+            get { return ddlbMeasure.Visible; }
+            set { ddlbMeasure.Visible = value; }
+        }
+
         /// <summary>
         /// Update Ranking formula when OK is pushed
         /// </summary>
@@ -242,7 +249,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             if (rdoCurrentMeasure.Checked)
             {
                 // All measures - know this is the first item so no need to allow assigning new dims
-                measuresDim.MemberSelections.Add(new MemberSelection(new Data.ReportDefinition.CurrentMember(), MemberSelectionType.Native, 0));
+                measuresDim.MemberSelections.Add(new MemberSelection(new Data.ReportDefinition.CurrentMember(), MemberSelectionType.Member, 0));
                 m_oRanking.Slice.Add(measuresDim);
             }
             else if (rdoThisMeasure.Checked)

@@ -228,7 +228,7 @@ namespace TalmeVio.Excel.Controller
 					{
 						// Only normal members are rewritten; other member types keep their cell
 						// text.
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Column members run across, so member i is i columns to the right of
 							// the area's top-left cell.
@@ -258,7 +258,7 @@ namespace TalmeVio.Excel.Controller
 					// Go through each column grid area (column of row members) removing member properties
 					for (int i = 0; i < dimMems.Count; i++)
 					{
-						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Normal)
+						if (dimMems[i].MemberType == MemberInfo.MemberTypes.Member)
 						{
 							// Row members run down, so member i is i rows below the area's
 							// top-left cell.
@@ -436,8 +436,8 @@ namespace TalmeVio.Excel.Controller
 				WritebackOptions wbo = freeRep.WritebackOptions;
 				List<Data.ValueTuple> valueTuplesToWrite = new List<Data.ValueTuple>();
 				List<TalmeVio.Model.Range> targetRanges = new List<TalmeVio.Model.Range>();
-				WritebackController wbc = new WritebackController(dataEngine, book, conn);
-				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.WriteBackChangedValue);
+				TalmeVio.Controller.Writeback.WritebackController wbc = new TalmeVio.Controller.Writeback.WritebackController(dataEngine, book, conn);
+				CellFormat wbChanged = book.GridFormats.GetCellFormat(GridFormatType.UpdatedSelf);
 				string[] dimensionUniqueNames = null;
 				bool writesOutsideDataArea = false;
 				foreach (TalmeVio.Model.Range cell in targetRange)
@@ -465,10 +465,10 @@ namespace TalmeVio.Excel.Controller
 					// later cell is checked against this same order.
 					if (dimensionUniqueNames == null)
 					{
-						dimensionUniqueNames = cellInfo.Select(c => c.uname).ToArray();
+						dimensionUniqueNames = cellInfo.Select(c => c.HierUn).ToArray();
 					}
 
-					string[] memberUniqueNames = cellInfo.Select(c => c.memUname).ToArray();
+					string[] memberUniqueNames = cellInfo.Select(c => c.MemUn).ToArray();
 					if (!wbc.IsTupleWriteable(conn, wbo, memberUniqueNames, dimensionUniqueNames))
 					{
 						// One unwriteable cell aborts the whole write before anything is sent or
@@ -485,11 +485,11 @@ namespace TalmeVio.Excel.Controller
 					// If this is a range-based value tuple, pass in all the information we'll need later.
 					if (cell.HasFormula)
 					{
-						valueTuple = new RangeBasedValueTuple(cell, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.axis).ToArray(), cell.GetAddress(), cell.Formula);
+						valueTuple = new RangeBasedValueTuple(cell, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.Axis).ToArray(), cell.GetAddress(), cell.Formula);
 					}
 					else
 					{
-						valueTuple = new Data.ValueTuple(valueAtDatabase, newValue, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.axis).ToArray(), cell.GetAddress(), cell.HasFormula ? cell.Formula : null);
+						valueTuple = new Data.ValueTuple(valueAtDatabase, newValue, memberUniqueNames, wbo.SpreadMethod, wbo.WeightExpression, cellInfo.Select(c => c.Axis).ToArray(), cell.GetAddress(), cell.HasFormula ? cell.Formula : null);
 					}
 
 					valueTuplesToWrite.Add(valueTuple);
@@ -538,7 +538,7 @@ namespace TalmeVio.Excel.Controller
 							// formulas, and only the boolean-toggle query type has its value
 							// converted.
 							if (range.HasFormula && range.Formula.StartsWith("=XL3Link(") &&
-								book.ArgumentSniffer.EvaluateXL3LinkArguments(range, out _, out _, out var queryType, out _, out _) && queryType == (int)LinkControllerQueryTypes.BooleanToggle)
+								book.ArgumentSniffer.EvaluateXL3LinkArguments(range, out _, out _, out var queryType, out _, out _) && queryType == (int)TalmeVio.Model.SpreadsheetFunctions.LinkType.ToggleBoolean)
 							{
 								// Boolean values are represented in Freestyle/Grids as boolean in double quotes, i.e. Case Sensetive,"false" or "TRUE". 
 								// By not removing the quotes we treat them as text strings, since they never change, there is no need to adjust them.
@@ -556,7 +556,7 @@ namespace TalmeVio.Excel.Controller
 				}
 
 				// Remove value tuples that have no change - these might be inherited read/write areas with same values.
-				Worksheet ws = targetRange.Worksheet;
+				Worksheet ws = (Worksheet)targetRange.Worksheet;
 				// Walks backwards so that RemoveAt on the two parallel lists never shifts an index
 				// still to be visited; valueTuplesToWrite, targetRanges and cellFormats must stay
 				// aligned by index.
@@ -578,7 +578,7 @@ namespace TalmeVio.Excel.Controller
 				if (valueTuplesToWrite.Count > 0)
 				{
 					// If it's not offline mode, write it to the database immediately.
-					if (wbo.EntryMode == WritebackEntryMode.Immediate)
+					if (wbo.EntryMode == WritebackEntryMode.OnGrid)
 					{
 						wbc.WritebackCells(new WritebackEventArgs(conn, wbo, valueTuplesToWrite));
 					} // else it's offline mode
@@ -620,7 +620,7 @@ namespace TalmeVio.Excel.Controller
 				}
 
 				// Apply the formatting to the new values.
-				wbc.RedoWrites(targetRanges, valueTuplesToWrite);
+				wbc.RedoWrites(targetRanges, valueTuplesToWrite, false);
 			}
 		}
 

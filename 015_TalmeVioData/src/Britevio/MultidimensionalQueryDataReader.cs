@@ -892,7 +892,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
     private void InitMemberProps()
     {
-        _memProps = _rep.Axes.QueryAxes.Select(ax => _rep.Axes[ax]).Select(ax =>
+        _memProps = Axis.QueryAxes.Select(ax => _rep.Axes[ax]).Select(ax =>
         {
             // The member properties on the axis are the same for all dimensions in the axis: 
             // This loops around the axis, but is otherwise the same as below

@@ -199,7 +199,7 @@ namespace TalmeVio.Data.Dorrilia
                     var defMeas = measClsHier["DEFAULT_MEMBER"];
                     if (defMeas != null)
                     {
-                        var keyValue = GetMemberProp(conn, defMeas, Properties.Dorrilia.Member.Key);
+                        var keyValue = GetMemberProp(conn, defMeas, Properties.Member.MemberKey);
                         axis.members[measIndex] = new[] { keyValue };
                     }
                 }
@@ -223,7 +223,7 @@ namespace TalmeVio.Data.Dorrilia
                     }
                     else
                     {
-                        var keyValue = GetMemberProp(conn, defFilter, Properties.Dorrilia.Member.Key);
+                        var keyValue = GetMemberProp(conn, defFilter, Properties.Member.MemberKey);
                         query.axesByAxisPosition[0].members[i] = new[] { keyValue };
                     }
                 }
@@ -377,7 +377,7 @@ namespace TalmeVio.Data.Dorrilia
         {
             if (!metadataMemo.HierUniqueNameByMember.TryGetValue(mem, out string hierName))
             {
-                hierName = GetMemberProp(Conn, mem, Properties.MultiDim.Member.HierarchyUniqueName);
+                hierName = GetMemberProp(Conn, mem, Properties.Member.HierarchyUniqueName);
                 metadataMemo.HierUniqueNameByMember[mem] = hierName;
             }
 
@@ -388,7 +388,7 @@ namespace TalmeVio.Data.Dorrilia
         {
             if (!metadataMemo.KeyByMember.TryGetValue(mem, out string key))
             {
-                key = GetMemberProp(Conn, mem, Properties.Dorrilia.Member.Key);
+                key = GetMemberProp(Conn, mem, Properties.Member.MemberKey);
                 metadataMemo.KeyByMember[mem] = key;
             }
 
@@ -446,7 +446,7 @@ namespace TalmeVio.Data.Dorrilia
             }
             else
             {
-                return tuple.Where(mem => GetMemberProp(Conn, mem, Properties.MultiDim.Member.HierarchyUniqueName) != valueHierUn);
+                return tuple.Where(mem => GetMemberProp(Conn, mem, Properties.Member.HierarchyUniqueName) != valueHierUn);
             }
         }
 

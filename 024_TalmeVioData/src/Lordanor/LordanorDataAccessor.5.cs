@@ -364,9 +364,9 @@ namespace TalmeVio.Data.Lordanor
                     try
                     {
                         Rep.FilterHierarchiesAndMembers.AddRange(instructions.Select(d =>
-                                (d.GetDefaultColumnName(),
+                                (d.UniqueName,
                                     d.MemberSets.SelectMany(_ => _.MemberSelections
-                                            .SelectMany(x => x.Item.SimpleFilterUniqueNames()))
+                                            .Select(x => x.Item.UniqueName))
                                         .ToList()))
                         );
 

@@ -197,7 +197,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool ReadOnly { get; set; }
         public bool IsAddin { get; set; }
         public void Activate() => ((ApplicationClass)Application).ActiveWorkbook = this;
-        public void Save() => Saved = true;
+        public void Save() { Saved = true; AfterSave?.Invoke(true); }
         public void SaveAs(object Filename = null, params object[] rest) { FullName = Convert.ToString(Filename); Name = System.IO.Path.GetFileName(FullName); Saved = true; }
         public void SaveCopyAs(object Filename = null) { }
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)

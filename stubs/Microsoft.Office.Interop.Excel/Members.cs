@@ -1,6 +1,7 @@
 // Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): window scrolling, sheet sizes, merging, chart points and
 // series, gradient colour stops and the calculation state, kept in memory as the neighbouring stand-in members are; the
-// application's path, add-ins and command bars (none), macros run by name (those the host registers) and the selected sheets.
+// application's path, add-ins and command bars (none), macros run by name (those the host registers), the selected sheets
+// and the workbook's after-save event.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -178,6 +179,14 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     public partial class AddIns : Collection<AddIn> { }
+
+    public delegate void WorkbookEvents_AfterSaveEventHandler(bool Success);
+
+    public partial class Workbook
+    {
+        /// <summary>Raised by Save once the workbook is saved.</summary>
+        public event WorkbookEvents_AfterSaveEventHandler AfterSave;
+    }
 
     public partial class Window
     {

@@ -14,6 +14,20 @@ namespace TalmeVio.Excel.Version14
         Workbook _workbook;
         Application _app;
 
+        /// <summary>
+        /// Follows the workbook's Power Pivot connections: after the book's definitions are read and after each successful
+        /// save, the add-in's own Power Pivot connections take the book's location. Core keeps no reference; the handlers do.
+        /// </summary>
+        public PowerPivotController(DataEngine de, TalmeVio.Excel.Model.Workbook book, Workbook workbook, Application app)
+        {
+            _de = de;
+            _book = book;
+            _workbook = workbook;
+            _app = app;
+            book.AfterReadXml += AfterReadXml;
+            workbook.AfterSave += AfterSave;
+        }
+
 		private void AfterReadXml(object sender, EventArgs e) {
             // From version 15 on, only this program's own connections get the new location;
             // earlier versions also need a workbook embedded-model connection and then reconnect

@@ -626,7 +626,7 @@ namespace TalmeVio.Excel.Addin
     {
       var workSheet = WorkbookSet.GetWorksheet();
 
-      using var _ = workSheet.ExcelApplication.HideAll();
+      using var _ = new ExcelHideUpdate(WorkbookSet.Application);
 
       var grid = GetActiveGrid(WorkbookSet.ActiveCell);
       if (grid == null)

@@ -428,12 +428,12 @@ namespace TalmeVio.Excel.Addin
                 int offset;
 
                 grid.GetMemberPosition(pt, out axesCheck, out axesIndex, out offset);
-                if (axesCheck == ReportDefinition.Axes.Slicer)
+                if (axesCheck == ReportDefinition.Axes.Filters)
                 {
                     oMainLocation = GridFormatType.SlicerTitle;
                     oSubLocation = GridFormatType.SlicerItem;
                 }
-                else if (grid.GetAxisLabel(pt) != ReportDefinition.Axes.None)
+                else if (grid.GetAxisLabel(pt) != ReportDefinition.Axes.Unknown)
                 {
                     oMainLocation = GridFormatType.DimensionLabel;
                     oSubLocation = GridFormatType.DimensionLabel;

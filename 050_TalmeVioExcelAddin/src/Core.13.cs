@@ -116,13 +116,13 @@ namespace TalmeVio.Excel.Addin
                 if (dimension != null)
                 {
 
-                    if (dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.Always)
+                    if (dimension.Subtotal.ChangeTrigger == Subtotal.ChangeTriggers.DimensionAndPrecedents)
                     {
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.VisibleMembersChange;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Dimension;
                     }
                     else
                     {
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Always;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.DimensionAndPrecedents;
                     }
 
                     // force refresh since model has not otherwise changed
@@ -160,7 +160,7 @@ namespace TalmeVio.Excel.Addin
                     if (dimension.Subtotal.AggregateFunction != aggType)
                     {
                         dimension.Subtotal.AggregateFunction = aggType;
-                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.VisibleMembersChange;
+                        dimension.Subtotal.ChangeTrigger = Subtotal.ChangeTriggers.Dimension;
 
                         book.RefreshGrid(grd);
                         RefreshRequiredReports(book);
@@ -555,7 +555,7 @@ namespace TalmeVio.Excel.Addin
                 bool refreshNumbersOnly = true;
                 // Only Microsoft connections get the spread dialog and writeback; other connection
                 // types skip straight to the refresh below.
-                if (grid.Report.Connection.Type == ConnectionType.Microsoft)
+                if (grid.Report.Connection.Type == ConnectionType.AnalysisServices)
                 {
                     SpreadInstruction spread = null;
 

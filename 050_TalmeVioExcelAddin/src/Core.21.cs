@@ -1219,7 +1219,7 @@ namespace TalmeVio.Excel.Addin
                 // Must clear the DataEngine cache, as we need data from the query tables, and not cache when we refresh the data.
                 this.ClearDataEngineCache(false);
 
-                ExcelCubeBuilder builder = new ExcelCubeBuilder();
+                var builder = new TalmeVio.Data.CubeBuilder.SpreadsheetCubeBuilder();
                 // The built cube's connection is used to update the workbook's existing
                 // connections before dependent data is refreshed.
                 Connection conn = builder.BuildCube(this.WorkbookSet.DataEngine, oWB, database);

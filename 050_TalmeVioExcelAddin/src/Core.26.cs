@@ -24,6 +24,25 @@ namespace TalmeVio.Excel.Addin
     public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnectionCallbacks
     {
         /// <summary>
+        /// One free-form member pick: the report's connection, a scratch report holding the picked dimension, the
+        /// members the pick starts from and the member property the report shows for them.
+        /// </summary>
+        private class GP
+        {
+            public Connection conn;
+            public Report rep;
+            public Dimension dim;
+            public string[] memsSelected;
+            public string displayProperty;
+
+            /// <summary>Sets the dimension designer up as a member picker: no properties or advanced tabs, the tree opened to the first member.</summary>
+            public void ShowMemPickerModelless(IVueDimensionDesigner f)
+            {
+                f.Init(conn, rep, dim, false, false, memsSelected?.FirstOrDefault(), displayProperty);
+            }
+        }
+
+        /// <summary>
         /// Opens the member picker for the active cell of a free-form report and writes the chosen
         /// members back. The starting dimension and members come from the controller's member info,
         /// or, failing that, from a header cell's member formula. A header cell takes the column

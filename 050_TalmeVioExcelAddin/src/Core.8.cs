@@ -614,10 +614,7 @@ namespace TalmeVio.Excel.Addin
 
 		private void AttachChartEvents(Excel.Model.Workbook book, bool hookToWorkbook)
 		{
-			book.Charts.ForEach(c =>
-			{
-				AttachChartEvent(book, c);
-			});
+			book.HookChartEvents();
 		}
 
 		private void AttachQueryTableEvents(Excel.Model.Workbook oBook)

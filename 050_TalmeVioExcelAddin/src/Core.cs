@@ -297,7 +297,7 @@ namespace TalmeVio.Excel.Addin
                     }
 
                     string selectedEnvName = settings.DorriliaSettings.EnvironmentName;
-                    var env = EnvironmentConfiguration.GetEnvironments().FirstOrDefault(e => ((TalmeVio.Environments.EnvironmentConfiguration)e).Name == selectedEnvName);
+                    var env = TalmeVio.Environments.Dorrilia.EnvironmentConfiguration.GetEnvironments().FirstOrDefault(e => ((TalmeVio.Environments.EnvironmentConfiguration)e).Name == selectedEnvName);
                     return env?.LaunchDarklyRelayProxyUrl ?? "";
                 }, "LaunchDarklyRelayProxyUrl");
                 ServiceProvider.RegisterSingleton(WorkbookSet.UserSettings.WebAuthTokens);
@@ -383,6 +383,7 @@ namespace TalmeVio.Excel.Addin
                 ServiceProvider.RegisterSingleton<IWebFormsAuthentication>(new WebFormsAuthenticationSession());
 
                 ServiceProvider.RegisterType<GridSerialiser, ExcelGridSerialiser>();
+                ServiceProvider.RegisterType<TalmeVio.Model.CubeDefinition.ISpreadsheetCubeBuilder, TalmeVio.Data.CubeBuilder.SpreadsheetCubeBuilder>();
                 ServiceProvider.RegisterSingleton<TableSerialiser.CreateInstance>(ExcelTableSerialiserCommon.CreateExcelTableSerialiser);
                 ServiceProvider.RegisterType<TalmeVio.View.RepeaterSerialiser, TalmeVio.Excel.UserInterface.Serialisers.RepeaterSerialiser>();
                 ServiceProvider.RegisterType<TalmeVio.View.FreestyleReportSerialiser, TalmeVio.Excel.UserInterface.Serialisers.FreestyleReportSerialiser>();

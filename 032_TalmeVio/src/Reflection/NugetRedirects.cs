@@ -116,6 +116,20 @@ namespace TalmeVio.Reflection {
     };
 
     /// <summary>
+    /// Simple-name endings of requests the resolve handler must leave unanswered: satellite
+    /// resources and generated serialiser assemblies, whose absence the runtime handles itself.
+    /// </summary>
+    static string[] ignored = { ".resources", ".XmlSerializers" };
+
+    /// <summary>
+    /// True when the requested assembly is one the resolve handler should not try to load.
+    /// </summary>
+    public static bool IgnoreAssemblyResolution(ResolveEventArgs args) {
+      var name = new AssemblyName(args.Name).Name;
+      return ignored.Any(i => name.EndsWith(i, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
     /// Returns true with the name to load when an entry matches and its rebuilt name differs from
     /// the request. Otherwise returns false with a null name. Culture is not part of the match.
     /// </summary>

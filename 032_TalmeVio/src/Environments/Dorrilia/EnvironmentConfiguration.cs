@@ -12,7 +12,7 @@ namespace TalmeVio.Environments.Dorrilia
 	{
 		private static readonly List<EnvironmentConfiguration> _environments = new List<EnvironmentConfiguration>
 		{
-			new EnvironmentConfiguration { Name = "Default", Caption = "Default", BaseUrl = "http://127.0.0.1", AuthApiBaseUrl = "http://127.0.0.1", IsProduction = true }
+			new EnvironmentConfiguration { Name = "Default", Caption = "Default", BaseUrl = "http://127.0.0.1", AuthApiBaseUrl = "http://127.0.0.1", IsProduction = true, LaunchDarklyRelayProxyUrl = "http://127.0.0.1:8030" }
 		};
 
 		public string BaseUrl { get; set; }
@@ -20,6 +20,8 @@ namespace TalmeVio.Environments.Dorrilia
 		public string AuthApiBaseUrl { get; set; }
 
 		public bool IsProduction { get; set; }
+
+		public string LaunchDarklyRelayProxyUrl { get; set; }
 
 		public static IEnumerable<EnvironmentConfiguration> GetEnvironments()
 		{

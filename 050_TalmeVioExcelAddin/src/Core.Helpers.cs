@@ -141,5 +141,15 @@ namespace TalmeVio.Excel.Addin
             book.DimensionSlicers.Size = new System.Drawing.Size((int)(size.Width / xScale), (int)(size.Height / xScale));
             book.DimensionSlicers.DesignOptionsVisible = pane.GetControl(Application.ActiveWindow).DesignOptionsVisible;
         }
+
+        /// <summary>
+        /// The table column under the cell and, when it is a column the table's pivot made from a value, its position
+        /// among the table's columns (-1 otherwise).
+        /// </summary>
+        internal void GetTableLocation(TalmeVio.Model.Range cell, TalmeVio.Model.Table tbl, out TalmeVio.Data.Access.RowsetColumn column, out int pivotColumn)
+        {
+            column = tbl.GetColumn(cell.Location);
+            pivotColumn = column is TalmeVio.Data.Access.RowsetPivotedColumn ? tbl.GetColumnIndex(cell.Location) : -1;
+        }
     }
 }

@@ -52,12 +52,11 @@ namespace TalmeVio.Excel.Addin
 					Axis axis = grid.Report.Axes[tuples.Key];
 					var tupArrAsStr = tuples.Value.Select(tup => tup.Select(mi => mi.UniqueName));
 					var axisTypeStr = TextResources.GetString(tuples.Key == Axes.Columns ? "repColumns" : "repRows");
-					var set = MemberSelectionControl.CreateNamedSet(
-						this.WorkbookSet,
+					var set = TalmeVio.ViewModel.ViewModels.MemberSelectionControlViewModel.CreateNamedSet(
+						this.WorkbookSet.DataEngine,
 						bk,
 						grid.Report.Connection,
 						tupArrAsStr,
-						null,
 						axisTypeStr);
 					// A null result means the user cancelled. The remaining axes of this grid are
 					// skipped, but the grid is still refreshed and later grids are still

@@ -115,7 +115,7 @@ namespace TalmeVio.Excel.Addin
 				table.Report.DrillMode = drillMode;
 
 				var controller = new TableController(WorkbookSet.DataEngine, table);
-				controller.ConfigureForDrillableAttributePaths();
+				controller.ConfigureForDrillableAttributePaths(false);
 
 				wb.RefreshTable(table);
                 this.RefreshRequiredReports(wb);

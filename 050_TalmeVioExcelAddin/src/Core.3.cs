@@ -790,7 +790,7 @@ namespace TalmeVio.Excel.Addin
             // The formula is built in MC form and converted to XL3 form before it is written.
             // TryEditInCellChart converts the other way before parsing, so the two forms must stay
             // symmetric.
-            chart.AxisRange.Formula = InCellChartFormulaeConvertor.ConvertFormulaMCToXL3("=" + formula + "(" + parametersToString + ")");
+            chart.AxisRange.Formula = InCellChartFormulaeConvertor.ConvertFormulaMCToXL3("=" + formula + "(" + parametersToString + ")", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         internal bool TryEditInCellChart(CoreExcel.Range cell)
@@ -810,7 +810,7 @@ namespace TalmeVio.Excel.Addin
                     // The formula is converted from XL3 to MC form before its arguments are
                     // parsed. This matches the form InsertSparkChartFormula builds before
                     // converting.
-                    string[] parameterStrings = cell.Worksheet.Workbook.QueryEngine.SpreadsheetCommon.ParseFormulaArguments(InCellChartFormulaeConvertor.ConvertFormulaXL3ToMC(cell.Formula), spreadsheetFunction);
+                    string[] parameterStrings = cell.Worksheet.Workbook.QueryEngine.SpreadsheetCommon.ParseFormulaArguments(InCellChartFormulaeConvertor.ConvertFormulaXL3ToMC(cell.Formula, System.Globalization.CultureInfo.InvariantCulture), spreadsheetFunction);
 
                     using (InCellChartDesigner frmICC = new InCellChartDesigner(WorkbookSet))
                     {
@@ -821,7 +821,7 @@ namespace TalmeVio.Excel.Addin
                             parameters = parameters.TrimEnd(',');
 
                             string formula = "=" + spreadsheetFunction + "(" + parameters + ")";
-                            cell.Formula = InCellChartFormulaeConvertor.ConvertFormulaMCToXL3(formula);
+                            cell.Formula = InCellChartFormulaeConvertor.ConvertFormulaMCToXL3(formula, System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
 

@@ -71,7 +71,7 @@ namespace TalmeVio.Excel.Addin
 						{
 							if (oGrid.ActiveCellApplyFormat)
 							{
-								cell.Worksheet.Workbook.RefreshGridAndPager(oGrid);
+								cell.Worksheet.Workbook.RefreshGridAndPager(oGrid, true);
 							}
 							cell.Worksheet.Workbook.RefreshDrivenCommentFrame(oGrid);
 						}

@@ -344,7 +344,7 @@ namespace TalmeVio.Excel.Addin
                     ServiceProvider.RegisterType<ConditionalFormat, ConditionalFormat>();
                 }
 
-                ServiceProvider.RegisterSingleton<IQueryRewriter>(new SqlQueryController());
+                ServiceProvider.RegisterSingleton<IQueryRewriter>(new SqlQueryController(_logger, WorkbookSet.UserSettings));
                 ServiceProvider.RegisterSingleton<IMetadataStructureCache>(new MetadataStructureCache());
                 ServiceProvider.RegisterSingleton(new TaskThreadContext());
                 ServiceProvider.RegisterSingleton(licensedCompanyName, "licensedcompany");

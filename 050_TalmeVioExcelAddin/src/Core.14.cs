@@ -192,7 +192,7 @@ namespace TalmeVio.Excel.Addin
       var GridController = GetGridController(grid.Location.Worksheet.Workbook, grid);
       // The grid is redrawn only when the commit reports success, so a failed commit leaves the
       // grid showing its pending writes.
-      if (GridController.CommitWrites(null))
+      if (GridController.CommitWrites())
       {
         RefreshGrid(grid.Location.Worksheet, grid, false);
       }

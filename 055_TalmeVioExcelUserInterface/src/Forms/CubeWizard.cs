@@ -1984,7 +1984,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			// The data source is replaced in both modes, so an edited cube is rebuilt from the
 			// range chosen now.
 			db.DataSource = Table;
-			var bld = new ExcelCubeBuilder();
+			var bld = new SpreadsheetCubeBuilder();
 			TalmeVio.Data.Connection conn;
 			using (new TalmeVio.Excel.Model.ExcelHideUpdate(_wbs.Application, this))
 			{

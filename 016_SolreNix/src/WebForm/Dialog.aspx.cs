@@ -817,7 +817,7 @@ namespace SolreNix.WebForm
                                     Range formulaCell = ws.Cells[Int32.Parse(strPoint[1]), Int32.Parse(strPoint[0])];
                      
                                     slicer = (TalmeVio.Web.Mvc.Model.DimensionSlicer) controller.TM1.GetSUBNMInfo(formulaCell).Slicer;
-                                    new TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder(slicer, base.DataEngine, book).RebuildMembers(out bool _);
+                                    new TalmeVio.Web.Mvc.View.DimensionSlicers.DimensionSliceBuilder(slicer, base.DataEngine, book).RebuildMembers(out bool _, false);
 
                                     break;
 

@@ -237,7 +237,7 @@ namespace TalmeVio.ViewModel
 			{
 				if (_connection.Properties["XL3_CONNECTION_TYPE"] == _publishedConnectionKey)
 				{
-					return Data.ConnectionType.WebRepository;
+					return Data.ConnectionType.Repository;
 				}
 			}
 
@@ -321,11 +321,11 @@ namespace TalmeVio.ViewModel
 				{
 					_connection.Server = new StringVariable(value);
 				}
-				if (_connection.Type == Data.ConnectionType.OLEDB_Non_Cube && _connection.ResolverType == ResolverTypes.TalmeVioSDK)
+				if (_connection.Type == Data.ConnectionType.GenericCom && _connection.ResolverType == ResolverTypes.TalmeVioSDK)
 				{
 					if (_connection.Server?.Value?.StartsWith("asazure://", StringComparison.OrdinalIgnoreCase) ?? false)
 					{
-						SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => Data.ConnectionType.PowerBI.Equals(c.Type));
+						SelectedConnectionType = ConnectionTypes.FirstOrDefault(c => Data.ConnectionType.PowerBiCloud.Equals(c.Type));
 					}
 				}
 				if (_connection.Type == Data.ConnectionType.Lordanor)
@@ -371,7 +371,7 @@ namespace TalmeVio.ViewModel
 			if (_connection != null && value != null)
 			{
 				_connection.Cube = new StringVariable(value.Name);
-				if (_connection.Type == Data.ConnectionType.SAP_BW || _connection.Type == Data.ConnectionType.Dorrilia || _connection.Type.IsQlik())
+				if (_connection.Type == Data.ConnectionType.SapBW || _connection.Type == Data.ConnectionType.Dorrilia || _connection.Type.IsQlik())
 				{
 					if (!value.Caption.IsNullOrEmpty())
 					{
@@ -505,11 +505,11 @@ namespace TalmeVio.ViewModel
 
 		internal override string[] GetFileExtensions()
 		{
-			if (Data.ConnectionType.LocalCube.Equals(ConnectionType))
+			if (Data.ConnectionType.AnalysisServicesLocalCube.Equals(ConnectionType))
 			{
 				return new string[] { "Local cube (*.cub, *.olp)|*.cub;*.olp", "All Files (*.*)|*.*" };
 			}
-			if (Data.ConnectionType.BIFF12.Equals(ConnectionType))
+			if (Data.ConnectionType.Excel.Equals(ConnectionType))
 			{
 				return new string[] { "Excel spreadsheet (*.xlsx)|*.xlsx", "Office connection (*.odc)|*.odc", "All Files (*.*)|*.*" };
 			}
@@ -518,7 +518,7 @@ namespace TalmeVio.ViewModel
 
 		protected internal override void SetFileName(string filename)
 		{
-			if (Data.ConnectionType.BIFF12.Equals(ConnectionType))
+			if (Data.ConnectionType.Excel.Equals(ConnectionType))
 			{
 				// An .xlsx/.odc file is read as an OLE DB connection string; known keys map to
 				// fields and all other keys are copied into properties unchanged.
@@ -610,7 +610,7 @@ namespace TalmeVio.ViewModel
 
 		public override bool CanAddPivotView => _connection.Type == Data.ConnectionType.AnalysisServices
 												|| _connection.Type == Data.ConnectionType.Britevio
-												|| _connection.Type == Data.ConnectionType.SimbaEngineMS;
+												|| _connection.Type == Data.ConnectionType.GenericOdbo;
 
 		private bool OrderCubesByOrdinal => _connection?.Type == Data.ConnectionType.Dorrilia;
 	}

@@ -157,7 +157,7 @@ namespace TalmeVio.ViewModel
 
                 // This is a subset of the DAX select types: only Basic and Summarize are offered
                 // for Britevio connections.
-                BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Basic ||
+                BritevioTypeItems = DaxTypeItems.Where(item => item.Value == TabularReport.SelectTypes.Crossjoin ||
                                                               item.Value == TabularReport.SelectTypes.Summarize).ToList();
 
                 DaxSelectedType = EnumViewModelHelper.SetSelectedItem(DaxTypeItems, firstReport.SelectType);
@@ -584,7 +584,7 @@ namespace TalmeVio.ViewModel
                     tr.MaxRows = HasMaxRows ? MaxRows : 0;
                     // Turning pushdown on always requests exactly Names and IsEmpty. Turning it
                     // off stores 0.
-                    tr.PushDownOperations.RequestedTypes = PushdownDbOps ? PushDownOperations.Types.Names | PushDownOperations.Types.IsEmpty : 0;
+                    tr.PushDownOperations.RequestedTypes = PushdownDbOps ? PushDownOperations.Types.Sorting | PushDownOperations.Types.Paging : 0;
                 }
             }
         }

@@ -253,7 +253,7 @@ namespace TalmeVio.Web.Site.Scheduler
                         // same config.
                         if (username is not null && password is not null)
                         {
-                            connection.AuthenticationType = AuthenticationTypes.Custom;
+                            connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                             connection.UserID = username;
                             connection.Password = password;
                         }
@@ -277,14 +277,14 @@ namespace TalmeVio.Web.Site.Scheduler
                         {
                             // These types need no credentials, so the connection is left
                             // untouched.
-                            case ConnectionType.OpenText: // this is two implementations of hive - no credentials required
-                            case ConnectionType.Hadoop:
+                            case ConnectionType.AmazonEMR: // this is two implementations of hive - no credentials required
+                            case ConnectionType.Hortonworks:
                                 continue;
 
                             case TalmeVio.Data.ConnectionType.AnalysisServicesAzure:
                                 _logger.Verbose("In {caller} for ASAzure", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleASUserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleASPassword, AppSettings.ScheduleASFinalPassword);
                                 break;
@@ -292,7 +292,7 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.Dorrilia:
                                 _logger.Verbose("In {caller} for Dorrilia", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleDorriliaUserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleDorriliaPassword, AppSettings.ScheduleDorriliaFinalPassword);
                                 break;
@@ -300,7 +300,7 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.Britevio:
                                 _logger.Verbose("In {caller} for Britevio", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleBritevioUserID;
                                 // Unlike the other cases, this password is used as stored, without
                                 // going through DecodeConfigPassword.
@@ -310,13 +310,13 @@ namespace TalmeVio.Web.Site.Scheduler
                             case ConnectionType.TM1:
                                 _logger.Verbose("In {caller} for TM1", _logger.CallerName());
                                 connection.RequiresPassword = new BoolVariable(true);
-                                connection.AuthenticationType = AuthenticationTypes.Custom;
+                                connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                 connection.UserID = AppSettings.ScheduleTM1UserID;
                                 connection.Password = DecodeConfigPassword(AppSettings.ScheduleTM1Password, AppSettings.ScheduleTM1FinalPassword);
                                 connection.Properties["XL3_TM1_CAM_NAMESPACE"] = AppSettings.ScheduleTM1CamNamespace;
                                 break;
 
-                            case ConnectionType.GoogleWorkspace:
+                            case ConnectionType.GoogleAnalytics:
                                 _logger.Verbose("In {caller} for {connType}", _logger.CallerName(), connection.Type);
                                 connection.RequiresPassword = new BoolVariable(true); // currently have to require a password even if service account
                                 // The settings are looked up by type name, for example
@@ -326,7 +326,7 @@ namespace TalmeVio.Web.Site.Scheduler
 
                                 if (username is not null && password is not null)
                                 {
-                                    connection.AuthenticationType = AuthenticationTypes.Custom;
+                                    connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                                     connection.UserID = username;
                                     connection.Password = password;
                                 }
@@ -347,7 +347,7 @@ namespace TalmeVio.Web.Site.Scheduler
                 if (connection.Type == RelationalConnectionType.Azure)
                 {
                     _logger.Verbose("In {caller} Azure relational connection", _logger.CallerName());
-                    connection.AuthenticationType = AuthenticationTypes.Custom;
+                    connection.AuthenticationType = AuthenticationTypes.UsernamePassword;
                     connection.PromptedUserID = AppSettings.ScheduleAzureSqlUserID;
                     connection.PromptedPassword = DecodeConfigPassword(AppSettings.ScheduleAzureSqlPassword, AppSettings.ScheduleAzureSqlFinalPassword);
                 }

@@ -120,7 +120,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             }
             else if (oFilter.RightDimensions.Count > 0)
                 ddlbRHS.SelectedIndex = 3;
-            else if (oFilter.ValueComparisonType == Filter.ValueComparisonTypes.Null)
+            else if (oFilter.ValueComparisonType == Filter.ValueComparisonTypes.UseNull)
                 ddlbRHS.SelectedIndex = 4;
             else
                 ddlbRHS.SelectedIndex = 0;
@@ -249,6 +249,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
             rankCustomPanel.Visible = customMeasuresAvailable;
         }
 
+        /// <summary>False hides the left-side measure choice when the caller fixes the measure.</summary>
+        public bool ShowMeasure
+        {
+            get { return ddlbLHSMeasure.Visible; }
+            set { ddlbLHSMeasure.Visible = value; }
+        }
+
         /// <summary>
         /// Rebuilds the filter from the current control state. cancelled is true only when the user
         /// cancels the prompt about a missing right-side measure.
@@ -304,7 +311,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 
             // Reset the comparison type and value first so nothing stale from the loaded filter
             // survives. Index 0 sets the value again and index 4 sets the type back to Null.
-            m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.Value;
+            m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
 
             m_oFilter.Value = new DoubleVariable(0);
 
@@ -355,7 +362,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.SetFunctions
 
             if (ddlbRHS.SelectedIndex == 4)
             {
-                m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.Null;
+                m_oFilter.ValueComparisonType = Filter.ValueComparisonTypes.UseNull;
             }
 
             cancelled = false;

@@ -255,6 +255,14 @@ namespace TalmeVio.Controller
             public string Description { get; set; }
 
             public List<string> Statements { get; private set; }
+
+            /// <summary>The ACTION_TYPE codes the dialogs tell apart (Properties ActionTypes values).</summary>
+            public enum Types
+            {
+                Website = 1,
+                Rowset = 16,
+                Drillthrough = 256
+            }
         }
     }
 }

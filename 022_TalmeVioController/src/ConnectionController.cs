@@ -1,6 +1,8 @@
 using System.Data.Common;
 using Azure.Core;
 using Azure.Identity;
+using TalmeVio.Model;
+using TalmeVio.Xml.Serialization;
 
 namespace TalmeVio.Controller
 {
@@ -25,6 +27,17 @@ namespace TalmeVio.Controller
                 return;
             var context = new TokenRequestContext(new[] { "https://database.windows.net/.default" });
             sql.AccessToken = new DefaultAzureCredential(false).GetToken(context).Token;
+        }
+
+        /// <summary>
+        /// Reads a user's connection map (connectionmapper xml) from the stream; the given mapper's rules apply after the user's own.
+        /// </summary>
+        public ConnectionMapper CreateUserConnectionMap(System.IO.Stream inputStream, ConnectionMapper innerMapper)
+        {
+            var map = new ConnectionMapper(innerMapper);
+            using (var reader = new System.IO.StreamReader(inputStream))
+                SerialisableObject.SetXml(map, reader.ReadToEnd());
+            return map;
         }
     }
 }

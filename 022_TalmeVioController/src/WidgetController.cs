@@ -14,6 +14,11 @@ namespace TalmeVio.Controller
         Workbook _book;
         WidgetContainer _wc;
 
+        /// <summary>For the work that needs the book only (no single widget's container).</summary>
+        public WidgetController(Workbook book) : this(book, null)
+        {
+        }
+
         public WidgetController(Workbook book, WidgetContainer wc)
         {
             _book = book;

@@ -3068,5 +3068,15 @@ namespace TalmeVio.Web.SpreadsheetFunctions
         {
             m_MicroChartRenderer.AddHeatMap(Worksheet, Arguments, label);
         }
+
+        public void AddMicroWaterfallChart(IWorksheet Worksheet, MicroWaterfallArguments Arguments, int length, int ColourPos, int ColourNeg, int ColourPosTotal, int ColourNegTotal, int DataLabelAlign, int ColourDataLabel, string FormatString, string FontName, float FontSize, double min, double max, int inlineAxisType)
+        {
+            m_MicroChartRenderer.AddSparkWaterfall(Worksheet, Arguments, length, ColourPos, ColourNeg, ColourPosTotal, ColourNegTotal, (InCellBarLabelType)DataLabelAlign, ColourDataLabel, FormatString, FontName, FontSize, min, max, (InCellInLineAxisType)inlineAxisType);
+        }
+
+        public void AddCompareChart(IWorksheet Worksheet, MicroCompareChartArguments Arguments, int ColourVal1, int ColourVal2, int ColourNegVal1, int ColourNegVal2, float Width, double min, double max)
+        {
+            m_MicroChartRenderer.AddSparkCompare(Worksheet, Arguments, ColourVal1, ColourVal2, ColourNegVal1, ColourNegVal2, Width, min, max);
+        }
     }
 }

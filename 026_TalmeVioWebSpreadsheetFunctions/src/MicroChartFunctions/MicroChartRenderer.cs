@@ -1944,6 +1944,57 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
             AddFormulaOutput(output);
         }
 
+        internal void AddSparkCompare(IWorksheet Sheet, MicroCompareChartArguments Arguments, int ColourVal1, int ColourVal2, int ColourNegVal1, int ColourNegVal2, float Width, double min, double max)
+        {
+            if (Arguments.Count == 0)
+                return;
+
+            var output = new ExternalMicrochartOutput(Sheet, Arguments.Select(arg => arg.Cell).ToList());
+            foreach (var args in Arguments)
+            {
+                if (!args.Value.HasValue) //No data, so no render info to add
+                    output.Renderers.Add(null);
+                else
+                    output.Renderers.Add(new RenderInfo(
+                        (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) => InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateCompareBitmap(args.Value.Value, ConvertFontSize(MicroChartTypes.Bar, cellInfo.FontSize), ColourVal1, ColourVal2, ColourNegVal1, ColourNegVal2,
+                            (int)Width, min, max, args.RefValue, Arguments.SpliceAtValue, Arguments.SpliceAtLength, Arguments.ChartType, ExcelColours, cellInfo.BackgroundColor, fmtsOnly, out formats), cellInfo.TextOrientation),
+                        MicroChartsFunctionType.CompareChart, 0, Width, 0));
+            }
+
+            this.m_ExternalOutputs.Add(output);
+        }
+
+        internal void AddSparkWaterfall(IWorksheet Sheet, MicroWaterfallArguments Arguments, int length, int ColourPos, int ColourNeg, int ColourPosTotal, int ColourNegTotal, InCellBarLabelType dataLabelAlignment, int datalabelcolor,
+            string formatstring, string oFontName, float fontsize, double min, double max, InCellInLineAxisType inlineaxistype)
+        {
+            if (Arguments.Count == 0)
+                return;
+
+            // Label sizes are shared across every waterfall point, as in the formula form above.
+            InCellChartRenderer.CalculateSharedState(Arguments, dataLabelAlignment, false, formatstring, oFontName, fontsize, new bool[Arguments.Count], FuncRuntime.Workbook.CurrentCulture);
+            var sharedstate = Arguments.SharedState;
+
+            var output = new ExternalMicrochartOutput(Sheet, Arguments.Select(arg => arg.Cell).ToList());
+            for (int index = 0; index < Arguments.Count; ++index)
+            {
+                var args = Arguments[index];
+                int idx = index;
+                if (args.Values == null) //No data, so no render info to add
+                    output.Renderers.Add(null);
+                else
+                    output.Renderers.Add(new RenderInfo(
+                        (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) =>
+                        {
+                            sharedstate.CellFontSize = cellInfo.FontSize;
+                            return InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateWaterfallBitmap(args.Values, args.PointType, ConvertFontSize(MicroChartTypes.Bar, cellInfo.FontSize), length, ColourPos, ColourNeg, ColourPosTotal, ColourNegTotal, dataLabelAlignment, datalabelcolor,
+                                formatstring, oFontName, fontsize, min, max, ExcelColours, cellInfo.BackgroundColor, fmtsOnly, out formats, FuncRuntime.Workbook.CurrentCulture, idx, sharedstate, false, inlineaxistype), cellInfo.TextOrientation);
+                        },
+                        MicroChartsFunctionType.Waterfall, 0, length, 0));
+            }
+
+            this.m_ExternalOutputs.Add(output);
+        }
+
         internal void AddSparkLolliplot(IWorksheet Sheet, MicroLolliplotArguments Arguments, int ColourBar, int ColourPop, int ColourNegBar, int ColourNegPop,
             float Width, double min, double max, int ColourRef, bool blnSquare, InCellBarLabelType dataLabelAlignment, int datalabelcolor,
             string formatstring, string oFontName, float fontsize, InCellInLineAxisType inlineaxistype)

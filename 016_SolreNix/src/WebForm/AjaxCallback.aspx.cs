@@ -413,10 +413,10 @@ namespace SolreNix.WebForm
             TalmeVio.Controller.FormulaController controller = book.Controller.FormulaController;
             TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes type;
             int index;
-            string strErr;
-            string[] hierName;
+            string hierName;
+            string[] members;
             int? srtCol, srtRow;
-            webbook.ArgumentSniffer.EvaluateXL3MemberFormula(activeCell, out type, out index, out strErr, out hierName, out srtCol,
+            webbook.ArgumentSniffer.EvaluateXL3MemberFormula(activeCell, out type, out index, out hierName, out members, out srtCol,
                 out srtRow);
             bool drillable = controller.CanDrillFormulaMember(activeCell);
 

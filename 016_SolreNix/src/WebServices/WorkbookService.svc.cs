@@ -1623,7 +1623,7 @@ namespace SolreNix.WebServices
 					calcs.Add(scalc);
 
 				DataEngine.RunCalculations(m_Renderer.Book.Connections, m_Renderer.Book.SessionCalculations);
-				DataEngine.RebuildAliases(m_Renderer.Book.Connections, Alias.RebuildOptions.DontValidateObjects);
+				DataEngine.RebuildAliases(m_Renderer.Book.Connections, TalmeVio.Data.Alias.RebuildOptions.DontValidateObjects);
 			}
 
 			//From RenderControl

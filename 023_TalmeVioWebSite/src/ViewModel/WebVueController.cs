@@ -540,7 +540,7 @@ namespace TalmeVio.Web.Site.ViewModel
             }
 
             var comm = ((TalmeVio.Model.Workbook)book).CommentsKeyToUse + "^" + string.Join("^", tuple.Where(m => !m.IsDefaultMember).OrderBy(a => a.Hierarchy).Select(a => a.Member));
-            IEnumerable<TalmeVio.Model.CubeComments.CubeComment> comments = rh.GetCubeComments(new List<string> { comm });
+            IEnumerable<TalmeVio.Model.CubeComments.CubeComment> comments = rh.GetCubeComments(new List<string> { comm }, false, true);
 
             comments = TalmeVio.Web.Core.AppSettings.CommentReverseChronology ? comments.OrderByDescending(c => c.Created) : comments.OrderBy(c => c.Created);
 

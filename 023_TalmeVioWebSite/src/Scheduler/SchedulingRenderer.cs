@@ -443,7 +443,7 @@ namespace TalmeVio.Web.Site.Scheduler
             }
             else if (range == "XL3_USED_RANGE")
             {
-                range = ws.UsedRange.GetAddress(true);
+                range = ws.UsedRange.GetAddress(true, true);
             }
             else if (range == "XL3_EMBEDED_IMAGE_RANGE")
             {
@@ -452,11 +452,11 @@ namespace TalmeVio.Web.Site.Scheduler
                     // The image range can sit on another sheet, so the worksheet is switched to
                     // the one that owns it before the address is resolved.
                     ws = m_Renderer.Book.Worksheets[m_Renderer.Book.SchedulingImageRange.Worksheet.Name];
-                    range = m_Renderer.Book.SchedulingImageRange.GetAddress(true);
+                    range = m_Renderer.Book.SchedulingImageRange.GetAddress(true, true);
                 }
                 else
                 {
-                    range = ws.UsedRange.GetAddress(true);
+                    range = ws.UsedRange.GetAddress(true, true);
                 }
             }
 

@@ -224,7 +224,7 @@ namespace TalmeVio.Web.Site.ViewModel
                 {
                     foreach (var node in children)
                     {
-                        jsonChildNodes.Add(HierarchyVueController.CreateJsonNode(dhl.DataEngine, s.Report.Connection, node));
+                        jsonChildNodes.Add(HierarchyVueController.CreateJsonNode(dhl.DataEngine, s.Report.Connection, node, null));
                     }
                 }
             }

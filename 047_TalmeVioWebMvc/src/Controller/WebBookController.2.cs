@@ -180,7 +180,7 @@ namespace TalmeVio.Web.Mvc.Controller
         {
             get
             {
-                return Book.FuncRuntime.Queries.FormulaController;
+                return (FormulaController)Book.FuncRuntime.Queries.FormulaController;
             }
         }
         public DimensionSlicerController SlicerController

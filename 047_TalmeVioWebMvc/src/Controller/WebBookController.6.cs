@@ -50,7 +50,7 @@ namespace TalmeVio.Web.Mvc.Controller
 		{
 			Worksheet book_sheet = Book.Worksheets[sheet.Name];
 
-			List<DimensionSlicer> slicersWithIntersections = new List<DimensionSlicer>();
+			List<TalmeVio.Model.DimensionSlicer> slicersWithIntersections = new List<TalmeVio.Model.DimensionSlicer>();
 
 			List<WritebackEventArgs> WBEvents = new List<WritebackEventArgs>();
 
@@ -235,7 +235,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
 			return false;
 		}
-		private void UpdateSlicersExec(List<DimensionSlicer> slicers)
+		private void UpdateSlicersExec(List<TalmeVio.Model.DimensionSlicer> slicers)
 		{
 			SlicerController.UpdateSlicers(slicers);
 		}

@@ -143,7 +143,7 @@ namespace TalmeVio.Web.Mvc.View
                 {
                     continue;
                 }
-                foreach (Range link in sheet.Cells.FindAll("xl3link"))
+                foreach (Range link in sheet.Cells.FindAll("xl3link", null, TalmeVio.Model.FindLookIn.Formulas, TalmeVio.Model.LookAt.Part, TalmeVio.Model.SearchOrder.ByRows))
                 {
                     if (link.Hyperlinks.Count > 0)
                     {

@@ -214,7 +214,7 @@ namespace TalmeVio.Web.Mvc.View
 					var xlfnSingle = xlfnSingles[0];
 					if (xlfnSingle.Row == -1 && xlfnSingle.Column == -1)
 					{
-						var withXlfnSingle = sheet.Cells.FindAll("_xlfn.SINGLE");
+						var withXlfnSingle = sheet.Cells.FindAll("_xlfn.SINGLE", null, TalmeVio.Model.FindLookIn.Formulas, TalmeVio.Model.LookAt.Part, TalmeVio.Model.SearchOrder.ByRows);
 						foreach (var range in withXlfnSingle)
 						{
 							var newXlfnSingle = new _xlfnSingle()

@@ -336,7 +336,7 @@ namespace TalmeVio.Web.Mvc.View
 				UpdateConnections();
 			}
 			analyticsBook.EnsureSheets();
-			analyticsBook.UpdateConnections(DataEngine, true);
+			analyticsBook.UpdateConnections(DataEngine, true, null, false);
 			SetupConnectionProps();
 
 			return analyticsBook;

@@ -661,7 +661,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
         private static void DimensionSlicerListSlicersVisibleChanged(IDispatcherParameters param)
         {
-            var list = param.Controller.Book.FindDimensionSlicerList(param.Guid);
+            var list = (TalmeVio.Web.Mvc.Model.DimensionSlicerList)param.Controller.Book.FindDimensionSlicerList(param.Guid);
             int[] visibleChildGuids = param.Items.IsNullOrEmpty() ? new int[0] : param.Items.Split(',').Select(s => { return int.Parse(s); }).ToArray();
             param.Controller.DimensionSlicerListSlicersVisibleChanged(list, visibleChildGuids);
         }
@@ -1977,7 +1977,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             bool useApoInFront;
             if (!bool.TryParse(param.TopBottom, out useApoInFront))
                 useApoInFront = false;
-            serialiser.UseApostropheInFrontOfStrings = useApoInFront;
+            serialiser.Table.UseApostropheInFrontOfStrings = useApoInFront;
             ws.Cells[0, 0].Value = "Drillthrough on " + serialiser.Connection.Cube.Value;
 
             serialiser.Serialise();
@@ -3788,7 +3788,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             Web.Mvc.View.MultisheetTemplateSerialiser serialiser = new Web.Mvc.View.MultisheetTemplateSerialiser(param.Controller.Context, param.Controller.Book);
             serialiser.GenerateWorkbook();
-            byte[] excelXls = serialiser.TargetBook.Workbook.SaveToMemory(param.Controller.Book.Workbook.FileFormat);
+            byte[] excelXls = ((TalmeVio.Web.Mvc.Model.WebBook)serialiser.TargetBook).Workbook.SaveToMemory(param.Controller.Book.Workbook.FileFormat);
 
             string fileName;
             if (param.Controller.Book.WebDownloadFilename == null || string.IsNullOrEmpty(param.Controller.Book.WebDownloadFilename.Value))

@@ -58,10 +58,8 @@ namespace TalmeVio.Web.Mvc.View
 		/// </summary>
 		private void ReplaceDrillIndicators(WebSheet webSheet) {
 			foreach (Grid grd in webSheet.Grids) {
-				List<Rectangle> containerItemRows, containerItemColumns, dataRow, dataColumn, headerItemRows, headerItemColumns, notNamesUs, notNames;
-				Rectangle corner;
-				grd.GetGridAreas(out containerItemRows, out containerItemColumns, out dataRow, out dataColumn, out headerItemRows, out headerItemColumns, out notNamesUs, out notNames, out corner);
-				foreach (Rectangle header in dataRow.Concat(headerItemRows)) {
+				grd.GetGridAreas(out _, out _, out _, out _, out _, out _, out List<Rectangle> rowLabels, out List<Rectangle> rowMembers, out _, out _, out Rectangle data);
+				foreach (Rectangle header in rowLabels.Concat(rowMembers)) {
 					ReplaceDrillIndicators(webSheet, header);
 				}
 			}
@@ -206,7 +204,7 @@ namespace TalmeVio.Web.Mvc.View
 			internal ExcelRenderControlPropertyUpdater(IEnumerable<IGuidObject> controls) {
 				_disps = new List<IDisposable>();
 
-				controls.ForEachControl(g => _disps.Add(new GridPropertyUpdater(g)));
+				controls.ForEachControl(g => _disps.Add(new GridPropertyUpdater(g)), null, null, null, null);
 			}
 
 			public void Dispose() {

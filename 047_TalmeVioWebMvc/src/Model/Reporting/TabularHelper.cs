@@ -22,7 +22,7 @@ namespace TalmeVio.Web.Mvc.Model.Reporting
         /// </summary>
         public static List<IFilterItem> GetNewTableColumnSelection(Collections.IReadOnlyDictionary<string, string> Values, DataEngine de, WebBook book, TabularReport rep, string tableName, string columnName)
         {
-            DataTypes dt = de.GetTableColumn(rep.Connection, tableName, columnName).GetDataType();
+            DataTypes dt = TalmeVio.Data.Properties.Column.GetDataType(de.GetTableColumn(rep.Connection, tableName, columnName));
             // The char 1 separator keeps the table and column parts apart, so names that contain
             // ordinary punctuation cannot collide.
             string strName = tableName + char.ConvertFromUtf32(001) + columnName;
@@ -97,7 +97,7 @@ namespace TalmeVio.Web.Mvc.Model.Reporting
                         Dictionary<string, string> lvlInfo = levels.First(l => l["XL3_TABLEHIERLVL_NUMBER"] == level.ToString());
                         string table = lvlInfo["XL3_TABLEHIERLVL_TABLENAME"];
                         string column = lvlInfo["XL3_TABLEHIERLVL_COLUMN"];
-                        DataTypes dt = de.GetTableColumn(rep.Connection, table, column).GetDataType();
+                        DataTypes dt = TalmeVio.Data.Properties.Column.GetDataType(de.GetTableColumn(rep.Connection, table, column));
                         // Each level value becomes a plain value filter typed by that level's own
                         // column, and it is then pinned to that column's table.
                         IFilterItem f = CreateFilter(book, dt, decoder, lvlMems[level], "M");

@@ -81,23 +81,23 @@ namespace TalmeVio.Web.Site.UserControl
         {
             // Grids, tables, query generators and freestyle reports map to null, so no serialiser
             // is made for them and the caller gets null.
-            return obj.ForControl(
-                grid: null,
-                table: null,
-                slicer: CreateSerialiser,
-                smallMultipleChart: CreateSerialiser,
-                treemap: CreateSerialiser,
-                viewport: CreateSerialiser,
-                pagedViewport: CreateSerialiser,
-                map: CreateSerialiser,
-                pager: CreateSerialiser,
-                dimensionSlicerList: CreateSerialiser, 
-                queryGenerator: null, 
-                repeater: CreateSerialiser,
-                widget: CreateSerialiser,
-                powerBiObject: CreateSerialiser,
-                businessChart: CreateSerialiser,
-                freestyleReport: null);
+            return TalmeVio.Model.GuidObjectExtensions.ForControl<FloatingObjectSerialiser>(obj,
+                onGrid: null,
+                onTable: null,
+                onDimensionSlicer: CreateSerialiser,
+                onSmallMultipleChart: CreateSerialiser,
+                onTreemap: CreateSerialiser,
+                onViewport: CreateSerialiser,
+                onPagedViewport: CreateSerialiser,
+                onMap: CreateSerialiser,
+                onPager: CreateSerialiser,
+                onDimensionSlicerList: CreateSerialiser, 
+                onQueryGenerator: null, 
+                onRepeater: CreateSerialiser,
+                onWidgetContainer: CreateSerialiser,
+                onPowerBI: CreateSerialiser,
+                onBusinessChart: CreateSerialiser,
+                onFreestyleReport: null);
         }
 
         private FloatingObjectSerialiser CreateSerialiser(TalmeVio.Model.DimensionSlicer slicer)

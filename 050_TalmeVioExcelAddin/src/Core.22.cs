@@ -158,7 +158,7 @@ namespace TalmeVio.Excel.Addin
 				TalmeVio.Data.ITableQuery tableQuery = TalmeVio.Excel.UserInterface.Forms.TableQueryTypePicker.NewQuery(
 					WorkbookSet,
 					workbook, conn, 
-					Data.Access.QueryTypes.Relational, 
+					(int)Data.Access.QueryTypes.Relational, 
 					null, 
 					slicer.Guid, 
 					acceptable);

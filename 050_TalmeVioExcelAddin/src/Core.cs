@@ -28,6 +28,7 @@ using GemBox.Presentation;
 using GemBox.Spreadsheet;
 using ExcelDna.Integration;
 using System.Windows.Controls;
+using TalmeVio.Excel.UserInterface.Controls.Webservices;
 using System.Windows.Forms;
 using System.Xml;
 using TalmeVio.Core;

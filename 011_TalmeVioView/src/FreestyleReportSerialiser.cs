@@ -720,7 +720,7 @@ namespace TalmeVio.View
                     foreach (var prop in hierInfo.properties)
                     {
                         var propAxisIdx = prop.index;
-                        var memStart_property = isCols ? new Point(axisRng.X, axisRng.Y + propAxisIdx) : new Point(axisRng.X + propAxisIdx, axisRng.Y);
+                        var memStart_property = isCols ? new Point(startPos.X, startPos.Y + propAxisIdx) : new Point(startPos.X + propAxisIdx, startPos.Y);
                         var memEnd_property = isCols ? new Point(memStart_property.X + lastMemOffset, memStart_property.Y) : new Point(memStart_property.X, memStart_property.Y + lastMemOffset);
                         var memRng_property = sheet.Cells[memStart_property, memEnd_property];
                         var memValues_property = memRng_property.ValueArray;

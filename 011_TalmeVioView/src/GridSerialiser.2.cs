@@ -434,6 +434,13 @@ namespace TalmeVio.View
         /// This is true only for a single entry that equals one of the two index names exactly, and
         /// axis then gives the indexed axis. Otherwise axis is All.
         /// </summary>
+        private static bool IsCalcMemberInGrid(ILinkedMember member, Grid grid)
+        {
+            // A client calculation whose unique name is one of the members shown on either axis.
+            return member is ClientCalculatedMember && new[] { grid.MembersOnColumns, grid.MembersOnRows }
+                .Any(axis => axis != null && axis.Any(list => list.Any(m => m.UniqueName == member.UniqueName)));
+        }
+
         private bool IsIndexHighlight(IList<string> enteredHierarchyNames, out Axes axis)
         {
             if (enteredHierarchyNames.Count == 1)
@@ -502,7 +509,7 @@ namespace TalmeVio.View
                                 memPropInfo[i] = enteredName;
                             }
                         }
-                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
+                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, false) && parts.Length == 3)
                         {
                             // we have an MDX-style property, e.g. [Cat].[Product].[Category].[Property First Char]
                             try
@@ -511,7 +518,7 @@ namespace TalmeVio.View
                                 // and the third is the property caption, which is matched ignoring
                                 // case.
                                 var hierarchyUniqueName = parts.Take(2).Join(".");
-                                var propCap = MdxParser.UnescapeNamePart(parts[2]);
+                                var propCap = MdxParser.TryParseUniqueNameParts(parts[2], out var capParts, true) ? capParts[0] : parts[2];
                                 var props = dataEngine.GetMemberPropertiesByHierarchy(grid.Report.Connection, hierarchyUniqueName)
                                     .FirstOrDefault(p => string.Equals(p["PROPERTY_CAPTION"], propCap, StringComparison.CurrentCultureIgnoreCase));
                                 if (props != null)

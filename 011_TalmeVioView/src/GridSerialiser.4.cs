@@ -581,7 +581,7 @@ namespace TalmeVio.View
 				// path only to fill formatInfo.
 				if (formatInfo is not null && foundProp != null && grid.MemberPropertyTyped)
 				{
-					DataTypes proptype = foundProp["DATA_TYPE"].GetDataType();
+					DataTypes proptype = ReaderHelper.GetDataType(foundProp["DATA_TYPE"]);
 
 					// Save off the type for later
 					formatInfo.MemberPropertyTypes.Add((axis, t.Location, proptype));

@@ -494,7 +494,7 @@ namespace TalmeVio.View
 
                 // Cells and the converted value lists are indexed together, so each list is
                 // expected to have one entry per cell, in cell order.
-                args.Add(new MicroLolliplotArgument(Cells[i].Position, valueList[i], reference));
+                args.Add(new MicroLolliplotArgument(Cells[i].Position, valueList[i], reference, false));
             }
 
             sheet.AddLolliPlot(chartmember.Parameters, args, min.Value, max.Value);

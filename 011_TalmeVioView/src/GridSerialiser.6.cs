@@ -674,7 +674,7 @@ namespace TalmeVio.View
 
                 checkCancellation?.Invoke();
 
-                ClearArea(sheet, areasToClearFormatting, grid.LeaveUserFormatting, data: true, cleardata: true, breakMergedAreas: true, updateAction: checkCancellation);
+                ClearArea(sheet, areasToClearFormatting, grid.LeaveUserFormatting, true, true, true, checkCancellation);
             }
         }
         /// <summary>

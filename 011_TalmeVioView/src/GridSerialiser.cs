@@ -499,7 +499,7 @@ namespace TalmeVio.View
 				// Highlights only for this grid
 				foreach (Range oSliceRange in grid.SliceHighlightAreas.Where(rng => rng.IsValid))
 				{
-					IEnumerable<GridSliceHighlight> sliceHighlights = book.GridFormats.ReadGridSliceHighlights(oSliceRange);
+					IEnumerable<GridSliceHighlight> sliceHighlights = book.GridFormats.ReadGridSliceHighlights(oSliceRange, false);
 					sliceHighlighting = sliceHighlighting.Concat(sliceHighlights);
 				}
 

@@ -238,7 +238,7 @@ namespace TalmeVio.View
             {
                 Args.Add(new MicroBulletArgument(
                   currentLocation,
-                   bulletValue
+                   bulletValue, null, null, null, null, null
                    ));
                 // Each successive chart moves one column right when data is in columns, otherwise
                 // one row down.
@@ -336,7 +336,7 @@ namespace TalmeVio.View
             {
                 for (int iCol = ColLow; iCol <= ColHigh; ++iCol)
                 {
-                    Args.Add(new MicroIconArgument(currentLocation, valuearrays[CurrentRow, iCol]));
+                    Args.Add(new MicroIconArgument(currentLocation, valuearrays[CurrentRow, iCol], null, null, null, null, null));
                     currentLocation.Offset(1, 0);
                 }
                 // Returns to the first column of the next row.

@@ -496,7 +496,7 @@ namespace TalmeVio.View.Charting
                         var uniqueName = _smc.RetrievedMembers[axis][0][position].UniqueName;
                         foreach (var rule in matching)
                         {
-                            rule.Scope.CheckMember(_de, _smc.Report.Connection, uniqueName);
+                            rule.Scope.CheckMembers(_de, _smc.Report.Connection, new[] { uniqueName });
                             if (rule.Scope.Applies(uniqueName))
                             {
                                 applicableRule = rule;

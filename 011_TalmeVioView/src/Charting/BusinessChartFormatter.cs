@@ -189,7 +189,7 @@ namespace TalmeVio.View.Charting
                         string mem = members[0].UniqueName;
                         // The scope is refreshed with the first axis-1 member before Applies is
                         // asked about it.
-                        rule.Scope.CheckMember(_de, _smc.Report.Connection, mem);
+                        rule.Scope.CheckMembers(_de, _smc.Report.Connection, new[] { mem });
                         if (rule.Scope.Applies(mem))
                             type = RuleTypes.FutureMonth;
                     }

@@ -29,7 +29,7 @@ namespace TalmeVio.View.Qlik
 		{
 			string alias = null;
 			string strDimName;
-			MemberCaption captionType;
+			string captionType;
 			if (strMembers.Count == 1 && !m_oDataEngine.IsDaxColonMeasure(m_oGrid.Report.Connection, strMembers[0], out strDimName, out captionType) && m_oDataEngine.GetMemberProp(m_oGrid.Report.Connection, strMembers[0], "XL3_QLIK_DIMCELLTYPE") != null)
 			{
 				string memberName = strMembers[0];

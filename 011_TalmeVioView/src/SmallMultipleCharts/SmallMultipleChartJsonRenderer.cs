@@ -566,7 +566,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 			if(actualRule is not null)
 			{
-				actualRule.Scope.CheckMember(DataEngine, Chart.Report.Connection, unamesList);
+				actualRule.Scope.CheckMembers(DataEngine, Chart.Report.Connection, new[] { unamesList });
 				if(actualRule.Scope.Applies(unamesList))
 				{
 					appliesToActual = true;
@@ -574,7 +574,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			}
 			if(planRule is not null)
 			{
-				planRule.Scope.CheckMember(DataEngine, Chart.Report.Connection, unamesList);
+				planRule.Scope.CheckMembers(DataEngine, Chart.Report.Connection, new[] { unamesList });
 				if(planRule.Scope.Applies(unamesList))
 				{
 					appliesToPlan = true;
@@ -582,7 +582,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 			}
 			if(forecastRule is not null)
 			{
-				forecastRule.Scope.CheckMember(DataEngine, Chart.Report.Connection, unamesList);
+				forecastRule.Scope.CheckMembers(DataEngine, Chart.Report.Connection, new[] { unamesList });
 				if(forecastRule.Scope.Applies(unamesList))
 				{
 					appliesToForecast = true;

@@ -103,7 +103,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         }
                         else if (dim.Dimensions.Axis.ID == Data.ReportDefinition.Axes.Unknown)
                         {
-                            yaxis = dim.GetDefaultMemberCaption(de, Chart.Report.Connection, null as DateTime?, null as Data.ReportDefinition.ReportDefinition);
+                            yaxis = ReportDefinitionUiExtensions.GetDefaultMemberCaption(dim, de, Chart.Report.Connection);
                         }
                         else
                         {

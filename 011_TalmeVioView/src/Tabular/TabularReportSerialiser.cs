@@ -211,7 +211,7 @@ namespace TalmeVio.View.Tabular
             // A name starting with '[' together with OLAP support is treated as a measure name.
             // FieldName must be non-empty, because an empty name throws IndexOutOfRangeException
             // here.
-            if (column.FieldName[0] == '[' && (_de.GetUsableQueryTypes(Report.Connection) & Connection.UsableQueryTypes.OLAP) == Connection.UsableQueryTypes.OLAP && _de.GetProviderSupportsProp(Report.Connection, "DEFAULT_FORMAT_STRING"))
+            if (column.FieldName[0] == '[' && (_de.GetUsableQueryTypes(Report.Connection) & QueryTypes.Multidimensional) == QueryTypes.Multidimensional && _de.GetProviderSupportsProp(Report.Connection, "DEFAULT_FORMAT_STRING"))
             {
                 try
                 {
@@ -251,7 +251,7 @@ namespace TalmeVio.View.Tabular
                     // Deliberately ignore any failure throughout this function
 
                     // If column is a measure look up its format
-                    if ((_de.GetUsableQueryTypes(Report.Connection) & Connection.UsableQueryTypes.OLAP) == Connection.UsableQueryTypes.OLAP && _de.GetProviderSupportsProp(Report.Connection, "DEFAULT_FORMAT_STRING"))
+                    if ((_de.GetUsableQueryTypes(Report.Connection) & QueryTypes.Multidimensional) == QueryTypes.Multidimensional && _de.GetProviderSupportsProp(Report.Connection, "DEFAULT_FORMAT_STRING"))
                     {
                         try
                         {

@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 			InitializeComponent();
 
 			// The selected range seeds the source range of the picker.
-			var viewModel = new AnnotationTemplatePickerViewModel(ctx, wbs.SelectedRange);
+			var viewModel = new AnnotationTemplatePickerViewModel(ctx, ((TalmeVio.Excel.Model.WorkbookSet)wbs).SelectedRange);
 
             Closed += AnnotationTemplatePicker_Closed;
 

@@ -210,7 +210,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 
 			// Collects the single linked members of non-insert-before "Maximum" calculations. A
 			// gap is rendered after each category whose unique name is in this set.
-			var maxim = Chart.Report.ClientCalculatedMembers.Where(c => !c.InsertBefore && c.LinkedMemberType == LinkedCalculations.LinkedMemberTypes.Maximum && c.LinkedMembers.Count == 1).Select(c => c.LinkedMembers[0]).ToHashSet();
+			var maxim = Chart.Report.ClientCalculatedMembers.Where(c => !c.InsertBefore && c.LinkedMemberType == LinkedMemberType.Maximum && c.LinkedMembers.Count == 1).Select(c => c.LinkedMembers[0]).ToHashSet();
 			var cats = Chart.RetrievedMembers[0][0];
 			var spacers = new List<int>();
 			for(var i = 0; i < cats.Count; i++)

@@ -752,7 +752,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             if (string.IsNullOrEmpty(package))
             {
                 WindowState = WindowState.Normal;
-                TalmeVio.Controller.ProcessExtensions.TryOpenWebsite(TalmeVioServer.TrimEnd('/') + "/WebForm/Auth.aspx?id=" + _brokerID);
+                TalmeVio.ProcessExtensions.TryOpenWebsite(TalmeVioServer.TrimEnd('/') + "/WebForm/Auth.aspx?id=" + _brokerID);
                 // Polling stops after 2 minutes or when the Cancel button cancels this same
                 // source. At 100 ms per empty poll, that is roughly 1200 requests at most.
                 using (_cancelTalmeVioAuth = new CancellationTokenSource(TimeSpan.FromMinutes(2.0)))

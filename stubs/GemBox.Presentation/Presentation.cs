@@ -95,6 +95,7 @@ namespace GemBox.Presentation
 	{
 		internal Action<FillFormat> Replace;
 		public abstract FillFormatType FillType { get; }
+		internal FillFormat Copy() => (FillFormat)MemberwiseClone();
 		public SolidFillFormat SetSolid(Color color) { var f = new SolidFillFormat { Color = color }; Replace?.Invoke(f); return f; }
 		public void SetNone() => Replace?.Invoke(new NoFillFormat());
 		public PictureFillFormat SetPicture(PictureContentType type, Stream stream)
@@ -233,7 +234,7 @@ namespace GemBox.Presentation
 		internal override Drawing Clone()
 		{
 			var d = (VisualDrawing)base.Clone();
-			d.Layout = new DrawingLayout { Left = Layout.Left, Top = Layout.Top, Width = Layout.Width, Height = Layout.Height, Rotation = Layout.Rotation };
+			d.Layout = new DrawingLayout { Left = Layout.Left, Top = Layout.Top, Width = Layout.Width, Height = Layout.Height, Rotation = Layout.Rotation, FlipHorizontal = Layout.FlipHorizontal, FlipVertical = Layout.FlipVertical };
 			d.AlternativeText = new AlternativeText { Description = AlternativeText.Description, Title = AlternativeText.Title };
 			return d;
 		}
@@ -242,6 +243,17 @@ namespace GemBox.Presentation
 	public abstract class VisualShape : VisualDrawing
 	{
 		public ShapeFormat Format { get; private set; } = new ShapeFormat();
+		/// <summary>A copy gets its own fill and outline.</summary>
+		internal override Drawing Clone()
+		{
+			var s = (VisualShape)base.Clone();
+			s.Format = new ShapeFormat();
+			s.Format.SetFill(Format.Fill.Copy());
+			s.Format.Outline.SetFill(Format.Outline.Fill.Copy());
+			s.Format.Outline.Width = Format.Outline.Width;
+			s.Format.Outline.DashType = Format.Outline.DashType;
+			return s;
+		}
 	}
 
 	public class Placeholder
@@ -314,7 +326,15 @@ namespace GemBox.Presentation
 	public class GroupShape : VisualDrawing
 	{
 		public GroupShape() { Drawings = new DrawingCollection { Owner = this }; }
-		public DrawingCollection Drawings { get; }
+		public DrawingCollection Drawings { get; private set; }
+		/// <summary>A copy holds copies of the group's drawings.</summary>
+		internal override Drawing Clone()
+		{
+			var g = (GroupShape)base.Clone();
+			g.Drawings = new DrawingCollection { Owner = g };
+			foreach (var d in Drawings) g.Drawings.AddClone(d);
+			return g;
+		}
 		public Picture AddPicture(PictureContentType type, Stream stream, double left, double top, double width, double height, LengthUnit unit = LengthUnit.Point)
 		{
 			var ms = new MemoryStream(); stream.CopyTo(ms);

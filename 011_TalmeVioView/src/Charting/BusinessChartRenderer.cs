@@ -320,7 +320,7 @@ namespace TalmeVio.View.Charting
         /// NoGaps by default; subclasses can override this to change how blank values reach the
         /// chart.
         /// </summary>
-        protected virtual DisplayBlanksType BlankValueHandling => TalmeVio.Model.Charting.DisplayBlanksType.NoGaps;
+        protected virtual DisplayBlanksType BlankValueHandling => TalmeVio.Model.DisplayBlanksType.Interpolate;
 
         private double?[] GetBindableValues(IYSmallMultipleSeries yser)
         {
@@ -331,7 +331,7 @@ namespace TalmeVio.View.Charting
         {
             // pointTypes is written only when some point is not Default, which keeps the JSON
             // small for ordinary series.
-            if (s.Points.Any(p => p.Type != PointTypes.Default))
+            if (s.Points.Any(p => p.Type != BusinessChart.PointTypes.None))
             {
                 jsonSer.pointTypes = s.Points.Select(p => (int)p.Type).ToArray();
                 AddCustomPropsForPointTypes(s, jsonSer);

@@ -7,7 +7,7 @@ namespace TalmeVio.Model.BusinessRules {
     /// Sign handling for expense values, driven by the ExpectedExpenseSign parameter; unlike
     /// revenue, this applies whenever the parameter is not "-".
     /// </summary>
-    public class ExpenseRuleAction: RuleActionBase, IValueRuleAction {
+    public class ExpenseRuleAction: RuleActionBase, IValueRuleAction, ISwapPositiveNegativeRuleAction {
         public ExpenseRuleAction() : base("expenseruleaction") {
         }
 

@@ -19,6 +19,22 @@ namespace TalmeVio.Model.BusinessRules
     }
 
     /// <summary>
+    /// An action that gives the selected members' points a type (total, subtotal...) on some chart types.
+    /// </summary>
+    public interface IPointTypeRuleAction : IRuleAction
+    {
+        BusinessChart.PointTypes GetPointType(BusinessChartPart.ChartTypes chartType);
+    }
+
+    /// <summary>
+    /// An action that may swap the positive and negative look of the selected members' values on a chart type.
+    /// </summary>
+    public interface ISwapPositiveNegativeRuleAction : IRuleAction
+    {
+        bool Swap(RuleManager ruleManager, Connection conn, BusinessChartPart.ChartTypes chartType);
+    }
+
+    /// <summary>
     /// A formatting action that applies only when the matched positions satisfy its predicate.
     /// </summary>
     public interface IPredicateFormattingRuleAction : IIbcsFormattingRuleAction

@@ -7,7 +7,7 @@ namespace TalmeVio.Model.BusinessRules {
     /// Sign handling for revenue values; everything is active only when ExpectedRevenueSign is "-",
     /// otherwise the factories return null.
     /// </summary>
-    public class RevenueRuleAction : RuleActionBase, IValueRuleAction {
+    public class RevenueRuleAction : RuleActionBase, IValueRuleAction, ISwapPositiveNegativeRuleAction {
         public RevenueRuleAction() : base("revenueruleaction") {
         }
 

@@ -9,7 +9,7 @@ namespace TalmeVio.Model.BusinessRules
     /// <summary>
     /// Maps all members to a Subtotal except the last 'n'.
     /// </summary>
-    public class SubtotalRuleAction : RuleActionBase, IIbcsFormattingRuleAction
+    public class SubtotalRuleAction : RuleActionBase, IIbcsFormattingRuleAction, IPointTypeRuleAction
     {
         /// <summary>
         /// Starts with no counts, so a new action has an empty map rather than null.

@@ -3,7 +3,7 @@ namespace TalmeVio.Model.BusinessRules
     /// <summary>
     /// Maps all members to a Total
     /// </summary>
-    public class TotalRuleAction : RuleActionBase, IIbcsFormattingRuleAction
+    public class TotalRuleAction : RuleActionBase, IIbcsFormattingRuleAction, IPointTypeRuleAction
     {
         public TotalRuleAction() : base("totalruleaction")
         {

@@ -22,6 +22,14 @@ namespace TalmeVio.Model.Charting
 
         public abstract SizeF Size { get; set; }
 
+        public abstract Color BackColor { get; set; }
+
+        public abstract GradientStyle BackGradientStyle { get; set; }
+
+        public abstract ChartHatchStyle BackHatchStyle { get; set; }
+
+        public abstract Color BackSecondaryColor { get; set; }
+
         /// <summary>	True when any series is drawn as horizontal bars. </summary>
         public bool IsBar => Series.Any(s => IsSeriesBar(s.ChartType));
 
@@ -30,6 +38,50 @@ namespace TalmeVio.Model.Charting
 
         /// <summary>	True when any series is stacked. </summary>
         public bool IsStacked => Series.Any(s => s.ChartType.ToString().StartsWith("Stacked"));
+
+        /// <summary>	True when the chart has series and every one is drawn as columns, lines or areas. </summary>
+        public bool IsColumnLineArea => Series.Count > 0 && Series.All(s => IsSeriesColumnLineArea(s.ChartType));
+
+        /// <summary>	True for the line and area types, which draw nothing for a lone point. </summary>
+        public static bool IsSeriesBlankForOnePoint(SeriesChartType type)
+        {
+            switch (type)
+            {
+                case SeriesChartType.Line:
+                case SeriesChartType.Spline:
+                case SeriesChartType.StepLine:
+                case SeriesChartType.FastLine:
+                case SeriesChartType.ScatterLine:
+                case SeriesChartType.Area:
+                case SeriesChartType.SplineArea:
+                case SeriesChartType.StackedArea:
+                case SeriesChartType.StackedArea100:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        static bool IsSeriesColumnLineArea(SeriesChartType type)
+        {
+            switch (type)
+            {
+                case SeriesChartType.Column:
+                case SeriesChartType.StackedColumn:
+                case SeriesChartType.StackedColumn100:
+                case SeriesChartType.Line:
+                case SeriesChartType.Spline:
+                case SeriesChartType.StepLine:
+                case SeriesChartType.FastLine:
+                case SeriesChartType.Area:
+                case SeriesChartType.SplineArea:
+                case SeriesChartType.StackedArea:
+                case SeriesChartType.StackedArea100:
+                    return true;
+                default:
+                    return false;
+            }
+        }
 
         public static bool IsSeriesBar(SeriesChartType type)
         {
@@ -82,6 +134,20 @@ namespace TalmeVio.Model.Charting
 
         public abstract Axis AxisY2 { get; }
 
+        public abstract Color BackColor { get; set; }
+
+        public abstract GradientStyle BackGradientStyle { get; set; }
+
+        public abstract ChartHatchStyle BackHatchStyle { get; set; }
+
+        public abstract Color BackSecondaryColor { get; set; }
+
+        /// <summary>	The area's place in the chart, in percent of the chart's size. </summary>
+        public abstract RectangleF Position { get; set; }
+
+        /// <summary>	The plot's place in the area, in percent of the area's size. </summary>
+        public abstract RectangleF InnerPlotPosition { get; set; }
+
         /// <summary>
         /// Background colours of the area's grid cells, by row and column; null for none.
         /// </summary>
@@ -97,6 +163,16 @@ namespace TalmeVio.Model.Charting
                 default: return AxisY;
             }
         }
+
+        /// <summary>	The axis of a direction: the primary one, or the secondary one for any other axis type. </summary>
+        public static AxisName GetAxisName(AxisDirection direction, AxisType type)
+        {
+            if (direction == AxisDirection.X)
+                return type == AxisType.Primary ? AxisName.X : AxisName.X2;
+            return type == AxisType.Primary ? AxisName.Y : AxisName.Y2;
+        }
+
+        public Axis GetAxis(AxisDirection direction, AxisType type) => GetAxis(GetAxisName(direction, type));
 
         public abstract bool Equals(ChartArea o);
     }
@@ -135,7 +211,7 @@ namespace TalmeVio.Model.Charting
     {
         public abstract AxisName Type { get; }
 
-        public abstract bool Enabled { get; set; }
+        public abstract AxisEnabled Enabled { get; set; }
 
         public abstract double Minimum { get; set; }
 
@@ -143,14 +219,84 @@ namespace TalmeVio.Model.Charting
 
         public abstract double Interval { get; set; }
 
+        public abstract DateTimeIntervalType IntervalType { get; set; }
+
+        public abstract double IntervalOffset { get; set; }
+
+        public abstract DateTimeIntervalType IntervalOffsetType { get; set; }
+
         public abstract double Crossing { get; set; }
+
+        public abstract bool IsReversed { get; set; }
+
+        public abstract bool IsMarginVisible { get; set; }
+
+        /// <summary>	False draws the tick marks and labels at the plot's edge rather than beside the axis line. </summary>
+        public abstract bool IsMarksNextToAxis { get; set; }
+
+        public abstract Color LineColor { get; set; }
+
+        public abstract Borders.BorderStyles LineStyle { get; set; }
+
+        public abstract int LineWidth { get; set; }
+
+        public abstract LabelAutoFitStyles LabelAutoFitStyle { get; set; }
 
         public abstract LabelStyle LabelStyle { get; }
 
         public abstract GridLine MajorGrid { get; }
 
+        public abstract GridLine MinorGrid { get; }
+
         public abstract TickMark MajorTickMark { get; }
 
+        public abstract TickMark MinorTickMark { get; }
+
+        public abstract CustomLabelCollection CustomLabels { get; }
+
+        /// <summary>	The lowest and highest data values the axis was scaled for; null when its area has no data. </summary>
+        public double? DataMinimum { get; set; }
+
+        public double? DataMaximum { get; set; }
+
         public abstract bool Equals(Axis o);
+    }
+
+    /// <summary>
+    /// The labels an axis shows in place of its automatic ones.
+    /// </summary>
+    public abstract class CustomLabelCollection
+    {
+        /// <summary>	Adds a label spanning fromPosition to toPosition on the axis. </summary>
+        public abstract CustomLabel Add(double fromPosition, double toPosition, string text);
+    }
+
+    /// <summary>
+    /// A label an axis shows in place of its automatic ones.
+    /// </summary>
+    public abstract class CustomLabel
+    {
+        public abstract object Tag { get; set; }
+    }
+
+    /// <summary>
+    /// Chart type tests.
+    /// </summary>
+    public static class Extensions
+    {
+        /// <summary>	True for the XY types, whose X axis holds values rather than categories. </summary>
+        public static bool XAxisIsNumeric(SeriesChartType type)
+        {
+            switch (type)
+            {
+                case SeriesChartType.Point:
+                case SeriesChartType.FastPoint:
+                case SeriesChartType.Bubble:
+                case SeriesChartType.ScatterLine:
+                    return true;
+                default:
+                    return false;
+            }
+        }
     }
 }

@@ -96,4 +96,21 @@ namespace TalmeVio.Model.Charting
         X = 0,
         Y
     }
+
+    /// <summary>	Whether a chart axis is shown; numbered as the charting controls number it.	</summary>
+    public enum AxisEnabled
+    {
+        Auto = 0,
+        True,
+        False
+    }
+
+    /// <summary>	How axis labels may change to fit; flags numbered as the charting controls number them.	</summary>
+    [System.Flags]
+    public enum LabelAutoFitStyles
+    {
+        None = 0,
+        DecreaseFont = 2,
+        LabelsAngleStep90 = 32
+    }
 }

@@ -7,7 +7,7 @@ namespace TalmeVio.Model.Charting
     /// An abstract chart data point. Concrete back-ends hold the values and appearance; the fill,
     /// lightness and cluster values are kept here.
     /// </summary>
-    public abstract class DataPoint : IDataPointCustomProperties, IEquatable<DataPoint>
+    public abstract class DataPoint : IDataPointCustomProperties, IEquatable<DataPoint>, Statistics.IClusterable
     {
         public abstract double XValue { get; set; }
         public abstract double[] YValues { get; set; }
@@ -51,6 +51,13 @@ namespace TalmeVio.Model.Charting
         /// </summary>
         public double[] ClusterValues { get; set; }
 
+        double[] Statistics.IClusterable.Values => ClusterValues;
+
+        /// <summary>
+        /// The cluster the point was put in by clustering its ClusterValues.
+        /// </summary>
+        public int Cluster { get; set; }
+
         /// <summary>
         /// The series' appearance as it was when the series stored its defaults; a point differing
         /// from it has been given its own appearance.
@@ -61,6 +68,11 @@ namespace TalmeVio.Model.Charting
         {
             _defaults = defaults;
         }
+
+        /// <summary>
+        /// Gives the point the series' appearance again (clearAll: every setting, not only the look).
+        /// </summary>
+        public abstract void SetDefaultAppearance(bool clearAll);
 
         public abstract bool Equals(DataPoint o);
     }

@@ -34,5 +34,6 @@ namespace TalmeVio.Model.Charting
         double LightnessAdjustment { get; set; }
         object Tag { get; set; }
         string this[string name] { get; set; }
+        void SetDefaultAppearance(bool clearAll);
     }
 }

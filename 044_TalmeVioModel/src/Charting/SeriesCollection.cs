@@ -57,6 +57,19 @@ namespace TalmeVio.Model.Charting
 
         public abstract bool TryGetSeries(string Name, out Series ser);
 
+        /// <summary>
+        /// The index of the series, or -1 when the collection does not hold it.
+        /// </summary>
+        public int IndexOf(Series series)
+        {
+            for (int i = 0; i < Count; i++)
+            {
+                if (this[i].Equals(series))
+                    return i;
+            }
+            return -1;
+        }
+
         public abstract void Clear();
     }
 }

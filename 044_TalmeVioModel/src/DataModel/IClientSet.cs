@@ -41,7 +41,7 @@ namespace TalmeVio.Model.DataModel
     /// </summary>
     public interface IClientSorting : IClientSet
     {
-        IVariable<SortingDirection> Direction { get; }
+        IVariable<SortingDirection> Direction { get; set; }
     }
 
     /// <summary>

@@ -144,6 +144,10 @@ namespace TalmeVio.Excel.Model.Charting
             get { return _point[name]; }
             set { _point[name] = value; }
         }
+        public override void SetDefaultAppearance(bool clearAll)
+        {
+            _point.SetDefault(clearAll);
+        }
         public override bool Equals(object obj)
         {
             return Equals(obj as DataPoint);

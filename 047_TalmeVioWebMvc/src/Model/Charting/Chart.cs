@@ -79,6 +79,30 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 			}
 		}
 
+		public override Color BackColor
+		{
+			get { return ChartControl.BackColor; }
+			set { ChartControl.BackColor = value; }
+		}
+
+		public override TalmeVio.Model.Charting.GradientStyle BackGradientStyle
+		{
+			get { return Convert(ChartControl.BackGradientStyle); }
+			set { ChartControl.BackGradientStyle = Convert(value); }
+		}
+
+		public override TalmeVio.Model.Charting.ChartHatchStyle BackHatchStyle
+		{
+			get { return Convert(ChartControl.BackHatchStyle); }
+			set { ChartControl.BackHatchStyle = Convert(value); }
+		}
+
+		public override Color BackSecondaryColor
+		{
+			get { return ChartControl.BackSecondaryColor; }
+			set { ChartControl.BackSecondaryColor = value; }
+		}
+
 		public override void Dispose()
 		{
 			ChartControl.Dispose();
@@ -97,6 +121,13 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 
 		internal static TalmeVio.Model.Charting.DateTimeIntervalType Convert(MSC.DateTimeIntervalType v) => Map(v, TalmeVio.Model.Charting.DateTimeIntervalType.Auto);
 		internal static MSC.DateTimeIntervalType Convert(TalmeVio.Model.Charting.DateTimeIntervalType v) => Map(v, MSC.DateTimeIntervalType.Auto);
+
+		internal static TalmeVio.Model.Charting.AxisEnabled Convert(MSC.AxisEnabled v) => Map(v, TalmeVio.Model.Charting.AxisEnabled.Auto);
+		internal static MSC.AxisEnabled Convert(TalmeVio.Model.Charting.AxisEnabled v) => Map(v, MSC.AxisEnabled.Auto);
+
+		/// <summary>The model's flags are numbered as the control's.</summary>
+		internal static TalmeVio.Model.Charting.LabelAutoFitStyles Convert(MSC.LabelAutoFitStyles v) => (TalmeVio.Model.Charting.LabelAutoFitStyles)(int)v;
+		internal static MSC.LabelAutoFitStyles Convert(TalmeVio.Model.Charting.LabelAutoFitStyles v) => (MSC.LabelAutoFitStyles)(int)v;
 
 		internal static TalmeVio.Model.Charting.TickMarkStyle Convert(MSC.TickMarkStyle v) => v == MSC.TickMarkStyle.None ? TalmeVio.Model.Charting.TickMarkStyle.None : TalmeVio.Model.Charting.TickMarkStyle.Outside;
 		internal static MSC.TickMarkStyle Convert(TalmeVio.Model.Charting.TickMarkStyle v) => v == TalmeVio.Model.Charting.TickMarkStyle.None ? MSC.TickMarkStyle.None : MSC.TickMarkStyle.OutsideArea;
@@ -144,15 +175,21 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	}
 
 	/// <summary>
-	/// A chart area of the web chart with its four axes.
+	/// A chart area of the web chart with its four axes; the axis wrappers are kept, so values held
+	/// on them last.
 	/// </summary>
 	public class ChartArea : TalmeVio.Model.Charting.ChartArea
 	{
 		internal readonly MSC.ChartArea _area;
+		readonly Axis _axisX, _axisY, _axisX2, _axisY2;
 
 		internal ChartArea(MSC.ChartArea area)
 		{
 			_area = area;
+			_axisX = new Axis(area.AxisX, TalmeVio.Model.Charting.AxisName.X);
+			_axisY = new Axis(area.AxisY, TalmeVio.Model.Charting.AxisName.Y);
+			_axisX2 = new Axis(area.AxisX2, TalmeVio.Model.Charting.AxisName.X2);
+			_axisY2 = new Axis(area.AxisY2, TalmeVio.Model.Charting.AxisName.Y2);
 		}
 
 		public override string Name
@@ -161,10 +198,46 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 			set { _area.Name = value; }
 		}
 
-		public override TalmeVio.Model.Charting.Axis AxisX => new Axis(_area.AxisX, TalmeVio.Model.Charting.AxisName.X);
-		public override TalmeVio.Model.Charting.Axis AxisY => new Axis(_area.AxisY, TalmeVio.Model.Charting.AxisName.Y);
-		public override TalmeVio.Model.Charting.Axis AxisX2 => new Axis(_area.AxisX2, TalmeVio.Model.Charting.AxisName.X2);
-		public override TalmeVio.Model.Charting.Axis AxisY2 => new Axis(_area.AxisY2, TalmeVio.Model.Charting.AxisName.Y2);
+		public override TalmeVio.Model.Charting.Axis AxisX => _axisX;
+		public override TalmeVio.Model.Charting.Axis AxisY => _axisY;
+		public override TalmeVio.Model.Charting.Axis AxisX2 => _axisX2;
+		public override TalmeVio.Model.Charting.Axis AxisY2 => _axisY2;
+
+		public override Color BackColor
+		{
+			get { return _area.BackColor; }
+			set { _area.BackColor = value; }
+		}
+
+		public override TalmeVio.Model.Charting.GradientStyle BackGradientStyle
+		{
+			get { return Chart.Convert(_area.BackGradientStyle); }
+			set { _area.BackGradientStyle = Chart.Convert(value); }
+		}
+
+		public override TalmeVio.Model.Charting.ChartHatchStyle BackHatchStyle
+		{
+			get { return Chart.Convert(_area.BackHatchStyle); }
+			set { _area.BackHatchStyle = Chart.Convert(value); }
+		}
+
+		public override Color BackSecondaryColor
+		{
+			get { return _area.BackSecondaryColor; }
+			set { _area.BackSecondaryColor = value; }
+		}
+
+		public override RectangleF Position
+		{
+			get { return Chart.Convert(_area.Position); }
+			set { _area.Position = Chart.Convert(value); }
+		}
+
+		public override RectangleF InnerPlotPosition
+		{
+			get { return Chart.Convert(_area.InnerPlotPosition); }
+			set { _area.InnerPlotPosition = Chart.Convert(value); }
+		}
 
 		public override bool Equals(TalmeVio.Model.Charting.ChartArea o) => o is ChartArea a && a._area == _area;
 		public override bool Equals(object obj) => obj is ChartArea a && a._area == _area;
@@ -172,23 +245,36 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 	}
 
 	/// <summary>
-	/// The chart areas of the web chart; each lookup wraps the control's area afresh (wrappers
-	/// compare equal by the area they wrap).
+	/// The chart areas of the web chart; each area's wrapper is made on first access and kept
+	/// (wrappers compare equal by the area they wrap).
 	/// </summary>
 	public class ChartAreaCollection : TalmeVio.Model.Charting.ChartAreaCollection
 	{
 		readonly MSC.ChartAreaCollection _areas;
+		readonly System.Collections.Generic.Dictionary<MSC.ChartArea, ChartArea> _wrappers = new System.Collections.Generic.Dictionary<MSC.ChartArea, ChartArea>();
 
 		internal ChartAreaCollection(MSC.ChartAreaCollection areas)
 		{
 			_areas = areas;
 		}
 
-		public override TalmeVio.Model.Charting.ChartArea Add(string name) => new ChartArea(_areas.Add(name));
+		ChartArea Wrap(MSC.ChartArea area)
+		{
+			if (!_wrappers.TryGetValue(area, out ChartArea a))
+				_wrappers.Add(area, a = new ChartArea(area));
+			return a;
+		}
+
+		public override TalmeVio.Model.Charting.ChartArea Add(string name) => Wrap(_areas.Add(name));
 		public override int Count => _areas.Count;
-		public override TalmeVio.Model.Charting.ChartArea this[int index] => new ChartArea(_areas[index]);
-		public override TalmeVio.Model.Charting.ChartArea this[string name] => new ChartArea(_areas[name]);
-		public override void Clear() => _areas.Clear();
+		public override TalmeVio.Model.Charting.ChartArea this[int index] => Wrap(_areas[index]);
+		public override TalmeVio.Model.Charting.ChartArea this[string name] => Wrap(_areas[name]);
+
+		public override void Clear()
+		{
+			_areas.Clear();
+			_wrappers.Clear();
+		}
 	}
 
 	/// <summary>
@@ -207,10 +293,10 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 
 		public override TalmeVio.Model.Charting.AxisName Type => _type;
 
-		public override bool Enabled
+		public override TalmeVio.Model.Charting.AxisEnabled Enabled
 		{
-			get { return _axis.Enabled != MSC.AxisEnabled.False; }
-			set { _axis.Enabled = value ? MSC.AxisEnabled.True : MSC.AxisEnabled.False; }
+			get { return Chart.Convert(_axis.Enabled); }
+			set { _axis.Enabled = Chart.Convert(value); }
 		}
 
 		public override double Minimum
@@ -231,18 +317,115 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 			set { _axis.Interval = value; }
 		}
 
+		public override TalmeVio.Model.Charting.DateTimeIntervalType IntervalType
+		{
+			get { return Chart.Convert(_axis.IntervalType); }
+			set { _axis.IntervalType = Chart.Convert(value); }
+		}
+
+		public override double IntervalOffset
+		{
+			get { return _axis.IntervalOffset; }
+			set { _axis.IntervalOffset = value; }
+		}
+
+		public override TalmeVio.Model.Charting.DateTimeIntervalType IntervalOffsetType
+		{
+			get { return Chart.Convert(_axis.IntervalOffsetType); }
+			set { _axis.IntervalOffsetType = Chart.Convert(value); }
+		}
+
 		public override double Crossing
 		{
 			get { return _axis.Crossing; }
 			set { _axis.Crossing = value; }
 		}
 
+		public override bool IsReversed
+		{
+			get { return _axis.IsReversed; }
+			set { _axis.IsReversed = value; }
+		}
+
+		public override bool IsMarginVisible
+		{
+			get { return _axis.IsMarginVisible; }
+			set { _axis.IsMarginVisible = value; }
+		}
+
+		public override bool IsMarksNextToAxis
+		{
+			get { return _axis.IsMarksNextToAxis; }
+			set { _axis.IsMarksNextToAxis = value; }
+		}
+
+		public override Color LineColor
+		{
+			get { return _axis.LineColor; }
+			set { _axis.LineColor = value; }
+		}
+
+		public override TalmeVio.Model.Borders.BorderStyles LineStyle
+		{
+			get { return Chart.Convert(_axis.LineDashStyle); }
+			set { _axis.LineDashStyle = Chart.Convert(value); }
+		}
+
+		public override int LineWidth
+		{
+			get { return _axis.LineWidth; }
+			set { _axis.LineWidth = value; }
+		}
+
+		public override TalmeVio.Model.Charting.LabelAutoFitStyles LabelAutoFitStyle
+		{
+			get { return Chart.Convert(_axis.LabelAutoFitStyle); }
+			set { _axis.LabelAutoFitStyle = Chart.Convert(value); }
+		}
+
 		public override TalmeVio.Model.Charting.LabelStyle LabelStyle => new LabelStyle(_axis.LabelStyle);
 		public override TalmeVio.Model.Charting.GridLine MajorGrid => new GridLine(_axis.MajorGrid);
+		public override TalmeVio.Model.Charting.GridLine MinorGrid => new GridLine(_axis.MinorGrid);
 		public override TalmeVio.Model.Charting.TickMark MajorTickMark => new TickMark(_axis.MajorTickMark);
+		public override TalmeVio.Model.Charting.TickMark MinorTickMark => new TickMark(_axis.MinorTickMark);
+		public override TalmeVio.Model.Charting.CustomLabelCollection CustomLabels => new CustomLabelCollection(_axis.CustomLabels);
 
 		public override bool Equals(TalmeVio.Model.Charting.Axis o) => o is Axis a && a._axis == _axis;
 		public override bool Equals(object obj) => obj is Axis a && a._axis == _axis;
 		public override int GetHashCode() => _axis.GetHashCode();
+	}
+
+	/// <summary>
+	/// The custom labels of a web chart axis.
+	/// </summary>
+	public class CustomLabelCollection : TalmeVio.Model.Charting.CustomLabelCollection
+	{
+		readonly MSC.CustomLabelsCollection _labels;
+
+		internal CustomLabelCollection(MSC.CustomLabelsCollection labels)
+		{
+			_labels = labels;
+		}
+
+		public override TalmeVio.Model.Charting.CustomLabel Add(double fromPosition, double toPosition, string text) => new CustomLabel(_labels.Add(fromPosition, toPosition, text));
+	}
+
+	/// <summary>
+	/// A custom label of a web chart axis.
+	/// </summary>
+	public class CustomLabel : TalmeVio.Model.Charting.CustomLabel
+	{
+		readonly MSC.CustomLabel _label;
+
+		internal CustomLabel(MSC.CustomLabel label)
+		{
+			_label = label;
+		}
+
+		public override object Tag
+		{
+			get { return _label.Tag; }
+			set { _label.Tag = value; }
+		}
 	}
 }

@@ -53,6 +53,8 @@ namespace TalmeVio.Web.Mvc.Model.Charting
 		/// </summary>
 		public override string this[string name] { get { return _point[name]; } set { _point[name] = value; } }
 
+		public override void SetDefaultAppearance(bool clearAll) => _point.SetDefault(clearAll);
+
 		public override bool Equals(TalmeVio.Model.Charting.DataPoint o) => o is DataPoint p && p._point == _point;
 		public override bool Equals(object obj) => obj is DataPoint p && p._point == _point;
 		public override int GetHashCode() => _point.GetHashCode();

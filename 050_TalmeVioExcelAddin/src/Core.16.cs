@@ -228,7 +228,7 @@ namespace TalmeVio.Excel.Addin
 	        
 	        // Only picture shapes can carry a picture link; other shapes in the area do nothing
 	        // here.
-	        if (shape != null && shape.Type == Types.PICTURE)
+	        if (shape != null && shape.Type == Types.Picture)
 	        {
 		        var image = ((TalmeVio.Excel.Model.Shapes.Shape)shape).ExcelShape;
 		        // Picture links are looked up by the Excel shape name, so renaming the shape

@@ -161,7 +161,7 @@ namespace TalmeVio.Excel.Addin
                                     // refreshMode was captured when the action was queued; this
                                     // check repeats the outer one and is always true when the
                                     // action runs.
-                                    if (refreshMode != SqlAreaRefreshType.Nothing)
+                                    if (refreshMode != SqlAreaRefreshType.None)
                                     {
                                         // Hide the Excel Application whilst we update the workbook.
                                         using (new ExcelHideUpdate(Core.Application))

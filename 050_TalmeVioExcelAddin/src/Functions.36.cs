@@ -235,7 +235,7 @@ namespace TalmeVio.Excel.Addin
 
                                 // Both keys share one chart lookup. The type text alone picks an
                                 // overlay-only refresh or a value refresh.
-                                SmallMultipleChart.RefreshMode refreshMode = (type == "smallmultiplechartoverlays") ? SmallMultipleChart.RefreshMode.Overlays : SmallMultipleChart.RefreshMode.Values;
+                                SmallMultipleChart.RefreshMode refreshMode = (type == "smallmultiplechartoverlays") ? SmallMultipleChart.RefreshMode.Redraw : SmallMultipleChart.RefreshMode.Refresh;
                                 RefreshChart(workbook, chart, refreshMode);
                                 break;
                             }
@@ -401,7 +401,7 @@ namespace TalmeVio.Excel.Addin
                                     // redrawn.
                                     foreach (var chart in worksheet.SmallMultipleCharts.Where(ch => ch.RefreshOnBusinessRulesDrivingCell == true))
                                     {
-                                        RefreshChart(workbook, chart, SmallMultipleChart.RefreshMode.Values);
+                                        RefreshChart(workbook, chart, SmallMultipleChart.RefreshMode.Refresh);
                                     }
                                     foreach (var chart in worksheet.BusinessCharts)
                                     {

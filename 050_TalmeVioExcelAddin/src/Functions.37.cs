@@ -38,7 +38,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     // A data-only refresh redraws with an "Overlays" change. Any other mode does
                     // the fuller RefreshChart call.
-                    if (mode == SmallMultipleChart.RefreshMode.Refresh)
+                    if (mode == SmallMultipleChart.RefreshMode.Redraw)
                     {
                         chartVM.RedrawChart(new PropertyChangedEventArgs("Overlays"));
                     }

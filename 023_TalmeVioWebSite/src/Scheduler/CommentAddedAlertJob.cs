@@ -8,7 +8,7 @@ namespace TalmeVio.Web.Site.Scheduler
 {
     internal class CommentAddedAlertJob : AlertScheduleJob
     {
-        internal override AlertSubscriptionType AlertSubscriptionType => AlertSubscriptionType.CommentAdded;
+        internal override AlertSubscriptionType AlertSubscriptionType => AlertSubscriptionType.Comments;
 
         internal override async Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, Web.Repository.Repository repo)
         {

@@ -15,7 +15,7 @@ namespace TalmeVio.Web.Site.Scheduler
     /// </summary>
     internal class RepositoryChangeAlertJob: AlertScheduleJob
     {
-        internal override AlertSubscriptionType AlertSubscriptionType => AlertSubscriptionType.RepositoryChange;
+        internal override AlertSubscriptionType AlertSubscriptionType => AlertSubscriptionType.Repository;
 
         internal override async Task HandleAlert(IJobExecutionContext context, IEnumerable<AlertSubscription> subs, TalmeVio.Web.Repository.Repository repo)
         {

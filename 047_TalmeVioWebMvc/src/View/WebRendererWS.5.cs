@@ -343,7 +343,7 @@ namespace TalmeVio.Web.Mvc.View
                 //We have to write the workbook with no Guids set for pagers, otherwise the pagers will get skipped on Excel export
                 var PagerReportGuids = Book.Worksheets
                     .SelectMany(ws => ws.Pagers, (ws, p) => new { ws, p })
-                    .Where(a => a.p.IgnorePagerOnRenderType.HasFlag(Pager.PagerRenderTypes.XLSreport))
+                    .Where(a => a.p.IgnorePagerOnRenderType.HasFlag(Pager.PagerRenderTypes.ExcelFixed))
                     .Select(a => new { Pager = a.p, Guid = a.p.ReportGuid })
                     .ToArray();
 

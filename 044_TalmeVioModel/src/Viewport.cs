@@ -94,6 +94,11 @@ namespace TalmeVio.Model
         /// </summary>
         public bool IsValid => Type == Types.FloatingObject ? !string.IsNullOrEmpty(FloatingObjectID) : Range?.IsValid == true;
 
+        /// <summary>
+        /// True when the viewport shows a range of cells rather than a floating object.
+        /// </summary>
+        public bool IsBasedOnRange => Type != Types.FloatingObject;
+
         public float Left { get; set; }
         public float Top { get; set; }
         public float Width { get; set; }

@@ -34,6 +34,7 @@ namespace Microsoft.Office.Interop.Excel
     public partial interface _Application
     {
         dynamic ActiveSheet { get; }
+        Workbook ActiveWorkbook { get; }
         dynamic Selection { get; }
     }
 

@@ -806,6 +806,9 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Window
     {
         public dynamic DisplayGridlines { get; set; }
+        public dynamic DisplayHeadings { get; set; }
+        public dynamic DisplayWorkbookTabs { get; set; }
+        public dynamic DisplayFormulas { get; set; }
         public dynamic FreezePanes { get; set; }
         public dynamic SplitColumn { get; set; }
         public dynamic SplitRow { get; set; }
@@ -846,6 +849,10 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Worksheet
     {
+        public dynamic ScrollArea { get; set; }
+        public XlEnableSelection EnableSelection { get; set; }
+        public dynamic EnablePivotTable { get; set; }
+        public dynamic EnableAutoFilter { get; set; }
         public dynamic ChartObjects(params object[] args) => _chartObjects ?? (_chartObjects = new ChartObjects { Count = 0 });
         private ChartObjects _chartObjects;
         public dynamic Copy(params object[] args) => null;

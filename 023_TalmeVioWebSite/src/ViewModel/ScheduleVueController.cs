@@ -15,7 +15,6 @@ namespace TalmeVio.Web.Site.ViewModel
         {
             _manager = new ManageScheduleVueController(ctx, ctrl);
             Controllers.Add(_manager);
-            Handlers.Add("/setselectedschedule", args => _manager.SetSelectedSchedule(args.parms["id"]));
         }
     }
 }

@@ -73,7 +73,7 @@ namespace TalmeVio.Excel.UserInterface.Forms.IncellCharts
 			Text = TextResources.GetString("IncellCharts");
 			ClientSize = new Size(440, 200);
 			_type.Items.AddRange(System.Enum.GetValues(typeof(MicroChartTypes)).Cast<object>().Where(t => (MicroChartTypes)t != MicroChartTypes.None).ToArray());
-			_type.SelectedItem = chart.ChartType;
+			_type.SelectedItem = chart.ChartType == MicroChartTypes.None ? MicroChartTypes.Line : chart.ChartType;
 			_dataSource.InitExcelRangePicker(workbookSet, true);
 			_destination.InitExcelRangePicker(workbookSet, true);
 			if (chart.DataSource != null) _dataSource.SetSelection(chart.DataSource);

@@ -1,0 +1,9 @@
+namespace TalmeVio.ViewModel.Forms
+{
+	/// <summary>
+	/// The web-view (Vue) form of the slicer member selector.
+	/// </summary>
+	public interface IVueSlicerMemberSelector : ISlicerMemberSelector, IVueForm
+	{
+	}
+}

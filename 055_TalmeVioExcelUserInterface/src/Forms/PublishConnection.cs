@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Forms;
 using TalmeVio.Data;
 using TalmeVio.Model.PublishedFiles;
-using TalmeVio.WebServiceClient.Repository;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 

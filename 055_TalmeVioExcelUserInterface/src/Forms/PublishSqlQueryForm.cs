@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using TalmeVio.Data;
 using TalmeVio.Data.Relational;
 using TalmeVio.Model.PublishedFiles;
-using TalmeVio.WebServiceClient.Repository;
 using Workbook = TalmeVio.Excel.Model.Workbook;
 using WorkbookSet = TalmeVio.Excel.Model.WorkbookSet;
 

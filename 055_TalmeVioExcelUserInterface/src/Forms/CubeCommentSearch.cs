@@ -262,7 +262,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
         {
             try
             {
-                using (DimensionSlicerMemberSelector mp = new DimensionSlicerMemberSelector(_wbs, _book, _conn, edited.Item.Hierarchy,false))
+                using (SimpleMemberPicker mp = new SimpleMemberPicker(_wbs, _book, _conn, edited.Item.Hierarchy))
                 {
                     if (mp.ShowDialog() == DialogResult.OK)
                     {

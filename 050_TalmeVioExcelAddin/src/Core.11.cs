@@ -143,10 +143,10 @@ namespace TalmeVio.Excel.Addin
             {
                 f.Init(
                     WorkbookSet.GetWorkbook().Connections,
-                    DestinationAddress: destinationAddress,
-                    ConnectionId: connectionId,
-                    InsertingWriteableLookup: isWriteable,
-                    Slice: _Slice
+                    destinationAddress: destinationAddress,
+                    connectionId: connectionId,
+                    writeable: isWriteable,
+                    slice: _Slice
                 );
             },
               r =>
@@ -160,7 +160,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // The generated lookup goes into the destination chosen in the dialog. That is not
                 // always the active cell.
-                destinationAddress.Value = View.Formulae.XL3LookupSerialiser.GenerateLookup(connectionId, _Slice, isWriteable);
+                destinationAddress.Value = View.Formulae.XL3LookupSerialiser.GenerateLookup(connectionId, _Slice.ToDictionary(kv => (IVariable<string>)new StringVariable(kv.Key), kv => kv.Value), isWriteable);
             }
         }
 

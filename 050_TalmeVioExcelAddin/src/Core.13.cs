@@ -527,8 +527,8 @@ namespace TalmeVio.Excel.Addin
                     // nothing is written back.
                     if (spread == null) return;
 
-                    ValueTuple vt = new ValueTuple(xl3cell.Value, spread, mems, "TM1_CUBE_SPREAD");
-                    WorkbookSet.DataEngine.ExecuteWriteback(conn, new[] { vt }, book.WritebackOptions.ToDataOptions());
+                    ValueTuple vt = new ValueTuple(xl3cell.Value, spread, mems, "TM1_CUBE_SPREAD", null);
+                    WorkbookSet.DataEngine.GetAccessor(conn).ExecuteWriteback(conn, new[] { vt }, book.WritebackOptions.ToDataOptions());
                     xl3cell.ExcelRange.Calculate();
                 }
                 finally
@@ -573,7 +573,7 @@ namespace TalmeVio.Excel.Addin
                     // origin, not by its sheet address.
                     var originOffset = new Point(xl3cell.Column - origin.X, xl3cell.Row - origin.Y);
                     var vt = con.CreateValueTuple(null, spread, null, sliceMems, grid.WritebackOptions.SpreadMethod, null, xl3cell, originOffset);
-                    WorkbookSet.DataEngine.ExecuteWriteback(grid.Report.Connection, new[] { vt }, grid.WritebackOptions.ToDataOptions());
+                    WorkbookSet.DataEngine.GetAccessor(grid.Report.Connection).ExecuteWriteback(grid.Report.Connection, new[] { vt }, grid.WritebackOptions.ToDataOptions());
                 }
 
                 RefreshGrid(sheet, grid, refreshNumbersOnly);
@@ -769,7 +769,7 @@ namespace TalmeVio.Excel.Addin
 
                         ExcelDrillthroughSerialiser ts = new ExcelDrillthroughSerialiser(WorkbookSet.DataEngine, grid, WorkbookObj, WorksheetObj, F.Range.Location, WorkbookSet);
                         ts.MaxRows = maxRows;
-                        ts.UseApostropheInFrontOfStrings = UseApostropheInFrontOfStrings;
+                        ts.Table.UseApostropheInFrontOfStrings = UseApostropheInFrontOfStrings;
                         // Screen updating is suspended while formats are prepared and rows are
                         // written, and the format sheet must exist before UpdateFormats and
                         // Serialise run.

@@ -635,13 +635,9 @@ namespace TalmeVio.Excel.Addin
         return;
       }
 
-      var currChartId = 0;
-      // Each chart is removed by a running 1-based counter, not by its own id, so this loop relies
-      // on Charts.Remove taking that running position; iterating the clone keeps the loop valid
-      // while grid.Charts shrinks.
-      foreach (var chart in grid.CloneCharts()) //we're going to clear and reload the charts, so we clone them for safety
+      // Iterating a copy keeps the loop valid while grid.Charts shrinks.
+      foreach (var chart in grid.Charts.ToList()) //we're going to clear and reload the charts, so we clone them for safety
       {
-        currChartId++;
         // A null Result counts as success; only an explicit false shows the warning, and the chart
         // is still deleted afterwards.
         if (!(chart.Result ?? true))
@@ -650,7 +646,7 @@ namespace TalmeVio.Excel.Addin
         }
 
         chart.DeleteExcelChart(workSheet.ExcelWorksheet, WorkbookSet.Hwnd);
-        grid.Charts.Remove(currChartId);
+        grid.Charts.Remove(chart);
       }
       RefreshGrid(workSheet, grid, false);
     }

@@ -152,7 +152,7 @@ namespace TalmeVio.Excel.Addin
       }
       else if (oExcelWpfSmc != null)
       {
-        CopyControls_WPF(oExcelWpfSmc, (Excel.Model.Worksheet)((Excel.Model.Workbook)WorkbookSet.GetWorkbook()).GetSheetForSmallMultipleChart(chart), (ctl, sheet, rect) =>
+        CopyControls_WPF((TalmeVio.ViewModel.Interfaces.IDataContainer)oExcelWpfSmc, (Excel.Model.Worksheet)((Excel.Model.Workbook)WorkbookSet.GetWorkbook()).GetSheetForSmallMultipleChart(chart), (ctl, sheet, rect) =>
         {
           var newChart = CopySMC(chart, sheet, rect);
           return newChart.Guid;

@@ -40,7 +40,7 @@ namespace TalmeVio.Excel.Addin
                 ExcelDataReader d = new ExcelDataReader(obj, wb.CurrentCulture, new TalmeVio.Data.Access.DummyRowsetReaderHandler());
                 d.InitialiseColumns();
 
-                if (d.Columns.All(c => c.DataType == RowsetColumn.RowsetDataType.Text))
+                if (d.Columns.All(c => c.DataType == TalmeVio.Data.DataTypes.String))
                 {
                     obj.DataRangeHasHeaders = true;
                 }

@@ -307,7 +307,7 @@ namespace TalmeVio.Excel.Addin
                     Treemap tm = (e.Arguments as object[])[0] as Treemap;
                     // The control is looked up before the dialog opens; it is only used when the
                     // dialog returns OK.
-                    ITreemap ctrl = workbook.GetOleObject<ITreemap>(item => item.TreemapId == tm.TreemapId);
+                    ITreemap ctrl = workbook.GetOleObject<ITreemap>(item => item.Guid == tm.Guid);
                     bool isChanged = false;
                     if (tm.DataSourceType == DataSourceTypes.Cube)
                     {
@@ -596,7 +596,7 @@ namespace TalmeVio.Excel.Addin
                     string server = "";
                     string tenant = "";
                     //1. check if we have lordanor tenant details.
-                    var result = FormExtensions.ShowDialog<ILordanorTenantPicker>(owner: null, action: (ILordanorTenantPicker f) =>
+                    var result = FormExtensions.ShowDialog<ILordanorTenantPicker>(owner: null, getresult: (ILordanorTenantPicker f) =>
                     {
                         server = f.Server;
                         tenant = f.Tenant;
@@ -660,16 +660,16 @@ namespace TalmeVio.Excel.Addin
                 {
                     if (e.IncludeDescendents)
                     {
-                        xml = repositoryService.GetCubeCommentsWithDescByKey(webserver, e.CommentKeys, e.MergeComments, e.ExactMatch, e.DefaultMembers);
+                        xml = repositoryService.GetCubeCommentsWithDescByKeyAsync(webserver, e.CommentKeys, e.MergeComments, e.ExactMatch, e.DefaultMembers).GetAwaiter().GetResult();
                     }
                     else
                     {
-                        xml = repositoryService.GetCubeCommentsByKey(webserver, e.CommentKeys, e.MergeComments, e.ExactMatch);
+                        xml = repositoryService.GetCubeCommentsByKeyAsync(webserver, e.CommentKeys, e.MergeComments, e.ExactMatch).GetAwaiter().GetResult();
                     }
                 }
                 else
                 {
-                    xml = repositoryService.GetCubeComments(webserver, e.CommentKey, e.GridMembers.Xml, e.IncludeDescendents, e.MergeComments);
+                    xml = repositoryService.GetCubeCommentsAsync(webserver, e.CommentKey, e.GridMembers.Xml, e.IncludeDescendents, e.MergeComments).GetAwaiter().GetResult();
                 }
 
 
@@ -743,7 +743,7 @@ namespace TalmeVio.Excel.Addin
                 var repositoryService = ServiceProvider.Current.GetInstance<IRepositoryService>();
                 // The version call is made only to trigger authentication with the comment server
                 // before the batch of comment queries begins.
-                repositoryService.GetVersion(CubeCommentController.GetCommentWebServer(workbook));
+                repositoryService.GetVersionAsync(CubeCommentController.GetCommentWebServer(workbook), false).GetAwaiter().GetResult();
             }
         }
 

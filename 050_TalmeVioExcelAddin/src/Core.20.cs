@@ -249,7 +249,7 @@ namespace TalmeVio.Excel.Addin
 			TalmeVio.ViewModel.Interfaces.ISmallMultipleTaskPaneCommon taskPane;
 			// Cube charts use the dynamic or classic chart pane. Any other data source uses the
 			// table pane.
-			if (chart!.Chart.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
+			if (((TalmeVio.Model.SmallMultipleChart)chart!.Chart).DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
 			{
 				if (UseDynamicChartTaskPane)
 				{
@@ -280,7 +280,7 @@ namespace TalmeVio.Excel.Addin
 				if (_selectedSmallMultipleChart is not null && _selectedSmallMultipleChart.IsValid)
 				{
 					paneControl.CurrentPane = pane;
-					taskPane.SetContext(WorkbookSet, book!, _selectedSmallMultipleChart.Controller, forceUpdate);
+					taskPane.SetContext(WorkbookSet, book!, (TalmeVio.Controller.SmallMultipleChartController)_selectedSmallMultipleChart.Controller, forceUpdate);
 					taskPane.UpdateRequested += SmallMultiplePaneControl_UpdateRequested;
 					taskPane.RedrawRequested += SmallMultiplePaneControl_RedrawRequested;
 
@@ -356,7 +356,7 @@ namespace TalmeVio.Excel.Addin
 			TalmeVio.ViewModel.Interfaces.ISmallMultipleTaskPaneCommon taskPane;
 			// The pane is chosen by the same rule as UpdateSmallMultiplePane so the action reaches
 			// the pane that is actually shown.
-			if (chart!.Chart.DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
+			if (((TalmeVio.Model.SmallMultipleChart)chart!.Chart).DataSourceType == TalmeVio.Model.DataSourceTypes.Cube)
 			{
 				if (UseDynamicChartTaskPane)
 				{

@@ -64,13 +64,12 @@ namespace TalmeVio.Excel.Addin
 				// moves their linked ranges onto destsheet, while true leaves them pointing at the
 				// source.
 				var newGrid = CopyGrid(grd, (Model.Range) destsheet.Cells[grd.Position.Y, grd.Position.X],
-				                       !blnLeaveRanges, 
-				                       doIncludeShowLessOption: true, doIncludeExportOptions: false);
+				                       !blnLeaveRanges, false, false);
 
 				reports.Add(newGrid.Report);
 				linkedReports.Add(newGrid);
 
-				destwb.RefreshGrid(newGrid, updateGuidMappingInReportViewer: false, onlyRefreshRepeater: false);
+				destwb.RefreshGrid(newGrid);
 				// guidMap.Add throws on a duplicate key, so a source Guid appearing twice, or a
 				// guidMap already holding one from an earlier sheet, aborts the copy partway
 				// through.
@@ -80,8 +79,7 @@ namespace TalmeVio.Excel.Addin
 			foreach (Table tbl in srcsheet.Tables)
 			{
 				var newTable = CopyTable(tbl, (Model.Range) destsheet.Cells[tbl.Position.Y, tbl.Position.X],
-				                         !blnLeaveRanges,
-				                         doIncludeShowLessOption: true, doIncludeExportOptions: false);
+				                         !blnLeaveRanges);
 
 				reports.Add(newTable.Report);
 				linkedReports.Add(newTable);
@@ -92,8 +90,7 @@ namespace TalmeVio.Excel.Addin
 
 			foreach (QueryGenerator qg in srcsheet.QueryGenerators)
 			{
-				var newQueryGenerator = CopyQueryGenerator(qg, (Model.Range) destsheet.Cells[qg.Position.Y, qg.Position.X],
-				                                           !blnLeaveRanges, doIncludeExportOptions: false);
+				var newQueryGenerator = CopyQueryGenerator(qg, (Model.Range) destsheet.Cells[qg.Position.Y, qg.Position.X]);
 				reports.Add(newQueryGenerator.Report);
 				linkedReports.Add(newQueryGenerator);
 
@@ -333,7 +330,7 @@ namespace TalmeVio.Excel.Addin
 
 						if (cp.Range != null && cp.Range.Worksheet == srcsheet)
 						{
-							CellParameter newcp = new CellParameter(cp.Name, destsheet.Cells[cp.Range.GetAddress(include_local_sheet: true, attempt_use_names: true, wrap_spaces: false)]);
+							CellParameter newcp = new CellParameter(cp.Name, destsheet.Cells[cp.Range.GetAddress(true, true)]);
 
 							destwb.Parameters.Add(newcp);
 						}

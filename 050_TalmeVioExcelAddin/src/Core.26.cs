@@ -130,7 +130,7 @@ namespace TalmeVio.Excel.Addin
                         // Only the first generated formula is used for the header. When none is
                         // generated, success stays false and RecalcNoneArea stands in so that no
                         // refresh runs.
-                        var text = new MemberLookupSerialiser(WorkbookSet.DataEngine, gp.conn).GenerateMemberFormulae(new StringVariable(dimName), rows.MemberSelections).FirstOrDefault();
+                        var text = new MemberLookupSerialiser(WorkbookSet.DataEngine, gp.conn).GenerateMemberFormulae(dimName, rows.MemberSelections, false, false, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup, null).FirstOrDefault();
                         success = text != null;
                         newAxis = null;
                         if (success)
@@ -168,7 +168,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var active = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
                 if (freeRep == null)
                     return;
 
@@ -338,27 +338,27 @@ namespace TalmeVio.Excel.Addin
 
         internal void FreestyleDrillToLevel(int level)
         {
-            FreestyleDrillTo((c, cell) => c.DrillToLevel(cell, level));
+            FreestyleDrillTo((c, cell) => (c.DrillToLevel(cell, level, out var a, out var r), a, r));
         }
 
         internal void FreestyleDrillToDescendants()
         {
-            FreestyleDrillTo((c, cell) => c.DrillToDescendants(cell));
+            FreestyleDrillTo((c, cell) => (c.DrillToDescendants(cell, out var a, out var r), a, r));
         }
 
         internal void FreestyleDrillToLeaves()
         {
-            FreestyleDrillTo((c, cell) => c.DrillToLeaves(cell));
+            FreestyleDrillTo((c, cell) => (c.DrillToLeaves(cell, out var a, out var r), a, r));
         }
 
         internal void FreestyleDrillToParent()
         {
-            FreestyleDrillTo((c, cell) => c.DrillToParent(cell));
+            FreestyleDrillTo((c, cell) => (c.DrillToParent(cell, out var a, out var r), a, r));
         }
 
         internal void FreestyleDrillToParentAndSiblings()
         {
-            FreestyleDrillTo((c, cell) => c.DrillToParentAndSiblings(cell));
+            FreestyleDrillTo((c, cell) => (c.DrillToParentAndSiblings(cell, out var a, out var r), a, r));
         }
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var cell = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
 
                 if (freeRep == null)
                     return;
@@ -406,7 +406,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var cell = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
                 if (freeRep == null)
                     return;
 

@@ -763,9 +763,9 @@ namespace TalmeVio.Excel.Addin
             // The data source address, an orientation flag ("0" when the data runs in columns, "1"
             // otherwise) and the destination address are placed ahead of the chart's own
             // parameters. The chart's first parameter therefore moves to index 3.
-            parameters.InsertRange(0, new[] { chart.DataSource.GetAddressForFormula(), 
+            parameters.InsertRange(0, new[] { chart.DataSource.AddressForFormula, 
                 chart.DataInColumns ? "0" : "1",
-                chart.Destination.GetAddressForFormula(), });
+                chart.Destination.AddressForFormula, });
 
             // brackets issue for KPIBullet
             if (chart.ChartType == MicroChartTypes.KpiBullet)

@@ -137,7 +137,7 @@ namespace TalmeVio.Excel.Addin
 					{
 						// ExecuteLink reports every slicer, grid, free-form report and dynamic
 						// range it changed, so only those are refreshed afterwards.
-						if (LinkController.ExecuteLink(WorkbookSet.ActiveCell, 1, out List<DimensionSlicer> changedSlicers, out Dictionary<Grid, List<Range>> changedGrids, out Dictionary<FreestyleReport, List<Range>> changedFreestyles, out List<(Rectangle, object)> changedDynamicRanges))
+						if (LinkController.ExecuteLink(WorkbookSet.ActiveCell, 1, out List<DimensionSlicer> changedSlicers, out Dictionary<Grid, List<TalmeVio.Model.Range>> changedGrids, out Dictionary<FreestyleReport, List<TalmeVio.Model.Range>> changedFreestyles, out List<(Rectangle, object)> changedDynamicRanges))
 						{
 							UpdateChangedLinkObjects(wb, changedGrids, changedSlicers, changedFreestyles, changedDynamicRanges);
 							ShowViewportPopup(WorkbookSet.ActiveCell);
@@ -238,7 +238,7 @@ namespace TalmeVio.Excel.Addin
 					{
 						Grid oTestGrid;
 						List<MemberInfo> oCurrentMemberPath;
-						if (GetDataSlice(WorkbookSet.CreateRange(oPrecedent), out oTestGrid, out oCurrentMemberPath, oCalcMem.LinkedDimensions) && oTestGrid == oGrid)
+						if (GetDataSlice(WorkbookSet.CreateRange(oPrecedent), out oTestGrid, out oCurrentMemberPath, oCalcMem.LinkedDimensions, false) && oTestGrid == oGrid)
 						{
 							// Found a reference in the same grid
 							string[] oAddresses = null;
@@ -258,7 +258,7 @@ namespace TalmeVio.Excel.Addin
 							}
 							else
 							{
-								Debug.Assert(oCalcMem.LinkedMemberType.IsRegular());
+								Debug.Assert(!oCalcMem.LinkedMemberType.IsPositioned());
 
 								var sParamMembers = "";
 
@@ -521,7 +521,7 @@ namespace TalmeVio.Excel.Addin
 										if (!WorkbookSet.LicenseCheck.CanUseWriteback)
 											return;
 
-										GridController oGridController = GetGridController(WorkbookSet.GetWorkbook(oXLTarget.ExcelRange), oGrid);
+										var oGridController = GetGridController(WorkbookSet.GetWorkbook(oXLTarget.ExcelRange), oGrid);
 										HasMadeUpdate = oGridController.HandleCellChange(oXLTarget);
 
 										if (HasMadeUpdate)

@@ -826,7 +826,7 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
 
         if (FormExtensions.ShowDialog<IColourListEditor>(f =>
         {
-            f.SetContext(colours);
+            f.SetContext(colours, null);
         },
         f =>
         {

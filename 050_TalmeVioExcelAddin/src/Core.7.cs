@@ -128,6 +128,7 @@ namespace TalmeVio.Excel.Addin
 
             var conn = default(TalmeVio.Data.Connection);
             var hier = default(string);
+            var hierVar = default(IVariable<string>);
             var sels = default(IEnumerable<MemberSelection>);
             var insertAsText = false;
             var insertSingleCell = false;
@@ -136,13 +137,14 @@ namespace TalmeVio.Excel.Addin
 
             var ok = FormExtensions.ShowDialog<IInsertMemberLookup>(f =>
             {
-                f.Init(book, book.Connections, point, connID, Hier, point.Formula);
+                f.Init(book, book.Connections, point, connID, point.Formula);
 
             }, f =>
             {
                 conn = f.Connection;
                 destination = (Range)f.Destination.Range;
-                hier = f.Hierarchy;
+                hier = f.HierarchyUniqueName;
+                hierVar = f.HierarchyVariable;
                 sels = f.MemberSelections;
                 insertAsText = f.InsertAsText;
                 insertSingleCell = f.InsertSingleCell;
@@ -154,7 +156,7 @@ namespace TalmeVio.Excel.Addin
                 if (hier != null)
                 {
                     var serialiser = new MemberLookupSerialiser(WorkbookSet.DataEngine, conn);
-                    var forms = serialiser.GenerateMemberFormulae(new StringVariable(hier), sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
+                    var forms = serialiser.GenerateMemberFormulae(hier, hierVar, sels, insertAsText, insertSingleCell, TalmeVio.Model.Workbook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup, null);
 
                     using (new ExcelHideUpdate(this.WorkbookSet.Application))
                     {
@@ -360,15 +362,15 @@ namespace TalmeVio.Excel.Addin
         public Connection CheckHasConnection(bool NeedSpecificConnection, QueryTypes type, DatabaseCapabilities.Capabilities? requiredCapability)
         {
             var book = WorkbookSet.GetWorkbook();
-            var conns = (from Connection conn in book.Connections where conn.Type.DoCheck(type) == true && (requiredCapability.HasValue == false || WorkbookSet.DataEngine.DatabaseSourceManager.HasCapability(conn, requiredCapability.Value) == true) select conn).ToList();
+            var conns = (from Connection conn in book.Connections where (WorkbookSet.DataEngine.GetUsableQueryTypes(conn) & type) != 0 && (requiredCapability.HasValue == false || DatabaseCapabilities.Enabled(WorkbookSet.DataEngine, conn, requiredCapability.Value)) select conn).ToList();
 
             Connection selectedConn = null;
-            IDbConnection dbConn;
+            Connection dbConn;
             if (NeedSpecificConnection && book.ShowCubePickerForNewReport(WorkbookSet.DataEngine, conns, out dbConn))
             {
                 var ok = FormExtensions.ShowDialog<ICubePicker, IVueCubePicker>(UseVueUI, f =>
                 {
-                    f.DialogConnection = dbConn;
+                    f.SetOlapContext(conns, dbConn);
                 }, f =>
                 {
                     selectedConn = f.SelectedConnection;
@@ -394,7 +396,7 @@ namespace TalmeVio.Excel.Addin
 
             selectedConn = HandlePivotViewDefinition(selectedConn) as Connection;
 
-            if (selectedConn != null && type.DoCheck(selectedConn.Type) == false)
+            if (selectedConn != null && (WorkbookSet.DataEngine.GetUsableQueryTypes(selectedConn) & type) == 0)
             {
                 TalmeVio.Excel.UserInterface.MessageBox.Show(TextResources.GetString("ConnectionNotSuitable"));
                 selectedConn = null;

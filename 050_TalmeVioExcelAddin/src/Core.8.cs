@@ -336,7 +336,7 @@ namespace TalmeVio.Excel.Addin
 
 						foreach (var conn in newConnections)
 						{
-							ManageConnections.UpdateConnection(WorkbookSet, book, conn, false);
+							DoUpdateConnection(book, conn, false);
 						}
 
 						if (missingConnections.Count > 0)

@@ -529,12 +529,16 @@ namespace TalmeVio.Excel.Addin
 		/// <summary>Puts a pager on the active sheet once the pager editor is confirmed (on a dashboard sheet through the dashboard helper).</summary>
 		internal void InsertPager()
 		{
+			InsertPager(new Pager { Guid = Guid.NewGuid() });
+		}
+
+		private void InsertPager(Pager pager)
+		{
 			var wb = WorkbookSet.GetWorkbook();
 			var sheet = WorkbookSet.GetWorksheet();
 			if (wb == null || sheet == null)
 				return;
 
-			var pager = new Pager { Guid = Guid.NewGuid() };
 			if (!FormExtensions.ShowDialog<IPagerEditor>(f => f.SetContext(WorkbookSet, wb, pager), f => pager = f.Pager ?? pager).GetValueOrDefault())
 				return;
 

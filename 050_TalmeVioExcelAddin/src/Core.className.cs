@@ -153,7 +153,7 @@ namespace TalmeVio.Excel.Addin
                 {
                     foreach (var conn in workbook.Connections)
                     {
-                        UserInterface.Forms.ManageConnections.UpdateConnection(WorkbookSet, workbook, conn, false);
+                        DoUpdateConnection(workbook, conn, false);
                     }
 
                     RegisterCalculations(workbook);

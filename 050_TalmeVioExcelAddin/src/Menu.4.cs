@@ -294,7 +294,7 @@ namespace TalmeVio.Excel.Addin
                 // matched by the else-if chain above, unless that branch already returned.
                 if (strMenuItem == "gridmnuNamedSet")
                 {
-                    if (!oGrid.Report.Connection.Type.SesionCalcsSupportSets())
+                    if (!oGrid.Report.Connection.Type.SessionCalcsSupportSets())
                         return false;
                 }
 

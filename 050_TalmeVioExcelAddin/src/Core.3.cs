@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using TalmeVio.Excel.Controller;
 using TalmeVio.Excel.UserInterface;
 using TalmeVio.Excel.UserInterface.Forms;
+using TalmeVio.Excel.UserInterface.Forms.IncellCharts;
 using TalmeVio.Excel.UserInterface.Serialisers;
 using TalmeVio.Excel.UserInterface.Wpf.Controls.Excel;
 using TalmeVio.Excel.UserInterface.Wpf.Extensions;

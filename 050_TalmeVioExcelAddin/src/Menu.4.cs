@@ -195,7 +195,7 @@ namespace TalmeVio.Excel.Addin
                 case "tblmnuDrillMode":
                     return oTbl.HasBusinessTableTemplate;
                 case "tblmnuFilterZeros":
-                    return oTbl.Query is TabularDefinition.TabularReport;
+                    return oTbl.Query is TalmeVio.Data.TabularDefinition.TabularReport;
                 default:
                     return true;
             }

@@ -657,7 +657,7 @@ namespace TalmeVio.Excel.Addin
 				rangeList.Add(r);
 			}
 
-            sheet.CommentParameters = new WorkbookComments.WorkbookCommentParametersCollection(rangeList);
+            sheet.CommentParameters = new TalmeVio.Model.WorkbookComments.WorkbookCommentParametersCollection(rangeList);
 			wb.SetRefreshFormula("comments", sheet.CommentParameters);
 		}
 		#endregion

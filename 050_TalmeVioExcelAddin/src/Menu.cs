@@ -13,6 +13,7 @@ using TalmeVio.Excel.UserInterface;
 using TalmeVio.Model;
 using static TalmeVio.Model.DatabaseCapabilities;
 using TalmeVio.Model.Freestyle;
+using TalmeVio.Model.Analysis;
 using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Resources;
 using TalmeVio.View;

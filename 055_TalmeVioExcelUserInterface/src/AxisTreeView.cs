@@ -38,7 +38,7 @@ namespace TalmeVio.Excel.UserInterface
             // Filter matching ignores case and treats the filter as a regular expression, so
             // characters such as "." or "(" are not literal.
             _highlighter.Compare = StringComparison.CurrentCultureIgnoreCase;
-            _highlighter.SearchType = SearchStringTypes.RegularExpression;
+            _highlighter.SearchType = TalmeVio.Excel.UserInterface.Controls.Treeview.SearchStringTypes.RegularExpression;
         }
 
         protected AxisTree TreeBuilder

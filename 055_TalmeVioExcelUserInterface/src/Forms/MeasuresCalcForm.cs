@@ -26,7 +26,28 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_item = item;
 		}
 
-		public DialogResult ShowDialog(IWin32Window owner)
+		/// <summary>
+		/// A new calculation on the hierarchy, with no item to start from; after OK it is read from
+		/// Hierarchy, Mdx, Caption and FormatString.
+		/// </summary>
+		public MeasuresCalcForm(string hierarchy, Connection connection, WorkbookSet workbookSet)
+			: this(workbookSet.DataEngine.InitDimension(connection, hierarchy), connection, workbookSet, null)
+		{
+		}
+
+		/// <summary>The hierarchy of the calculation made (set after OK).</summary>
+		public string Hierarchy { get; private set; }
+
+		/// <summary>The MDX of the calculation made; null when the new selection is no calculation.</summary>
+		public string Mdx { get; private set; }
+
+		/// <summary>The caption of the calculation made.</summary>
+		public string Caption { get; private set; }
+
+		/// <summary>The format string of the calculation made; the calculations carry none, so null.</summary>
+		public string FormatString { get; private set; }
+
+		public DialogResult ShowDialog(IWin32Window owner = null)
 		{
 			MemberSelection selection = null;
 			bool? ok = FormExtensions.ShowDialog<IMeasuresCalcForm>(
@@ -36,6 +57,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			if (ok != true || selection == null)
 				return DialogResult.Cancel;
 			_dimension.MemberSelections.Insert(0, selection);
+			Hierarchy = _dimension.UniqueName;
+			if (selection.Item is CalculatedMember calc)
+			{
+				Mdx = _workbookSet.DataEngine.GetCommandText(_connection, calc);
+				Caption = calc.Caption;
+			}
 			return DialogResult.OK;
 		}
 

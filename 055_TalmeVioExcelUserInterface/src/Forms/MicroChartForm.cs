@@ -31,7 +31,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_init = f => f.InitMicroChartForm(workbook, connection, item, dimension);
 		}
 
-		public DialogResult ShowDialog(IWin32Window owner)
+		public DialogResult ShowDialog(IWin32Window owner = null)
 		{
 			bool? ok = FormExtensions.ShowDialog<IMicroChartForm>(_init, f => MicroChartMember = f.MicroChartMember, owner?.Handle ?? _workbookSet.Hwnd);
 			return ok == true ? DialogResult.OK : DialogResult.Cancel;

@@ -33,6 +33,16 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
 			_helper = new ExcelTableSerialiserCommon(wbs, book, sheet, _tbl, this);
 		}
 
+		/// <summary>
+		/// Text values are written with an apostrophe in front, so Excel keeps them as text; the
+		/// setting is the drillthrough table's.
+		/// </summary>
+		public bool UseApostropheInFrontOfStrings
+		{
+			get { return _tbl.UseApostropheInFrontOfStrings; }
+			set { _tbl.UseApostropheInFrontOfStrings = value; }
+		}
+
 		public override void Serialise()
 		{
 			_helper.Serialise(base.Serialise);

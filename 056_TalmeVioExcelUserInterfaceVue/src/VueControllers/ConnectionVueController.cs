@@ -306,7 +306,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 ConnectionViewModelBase dmConn = GetDataMashup(conn);
                 // The mashup is added without awaiting and is not stored in recent connections,
                 // unlike the other branches.
-                AddConnection(ConnectionCollection, dmConn);
+                AddConnection(ConnectionCollection, (ConnectionViewModel)dmConn);
                 return GetActiveConnections(null);
             }
             else if (ConnectionViewModel == null || isTypeDefined)
@@ -489,6 +489,15 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
             await Task.Run(async () => await ConnectImpl(vm, query));
         }
 
+        /// <summary>
+        /// Opens the connection: its databases are loaded, with a sign-in where the server asks
+        /// for one.
+        /// </summary>
+        private async Task ConnectImpl(ConnectionViewModel vm, Dictionary<string, string> query)
+        {
+            await vm.RefreshDatabases();
+        }
+
         private async Task<string> EditConnection(string json)
         {
             dynamic conn = JsonConvert.DeserializeObject(json);
@@ -599,7 +608,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         {
             return JsonConvert.SerializeObject(new
             {
-                envs = _options.DorriliaEnvironments.Select(o => new { Name = o.Name, Caption = o.Caption + $" ({o.Value.BaseUrl})" }),
+                envs = _options.DorriliaEnvironments.Select(o => new { Name = o.Name, Caption = o.Caption + $" ({((TalmeVio.Environments.Dorrilia.EnvironmentConfiguration)o.Value).BaseUrl})" }),
                 selectedEnv = _options.SelectedDorriliaEnvironment.Name,
                 disabled = DorriliaEnvironmentPickerDisabled
             });

@@ -63,7 +63,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
             TalmeVio.Excel.Model.WorkbookSet wbs = _wbs as TalmeVio.Excel.Model.WorkbookSet;
             if (wbs != null) {
                 using (GradientPickerForm fm = new GradientPickerForm()) {
-                    fm.Initialise(wbs, Editor.Gradient.Gradient);
+                    fm.Initialise(wbs, Editor.Chart.ValueColorGradient);
                     // The form edits the chart's gradient in place, so a redraw is requested only
                     // on OK.
                     if (fm.ShowDialog() == DialogResult.OK) {

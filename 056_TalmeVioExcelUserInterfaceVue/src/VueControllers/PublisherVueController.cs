@@ -101,7 +101,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 				PublisherViewModel.Repository.RootFolder = null;
 			}
 
-			await PublisherViewModel.Repository.DoConnect(true);
+			await PublisherViewModel.Repository.DoConnectAsync(true);
 
 			if (PublisherViewModel.Repository.HasServerMessage)
 				message = PublisherViewModel.Repository.ServerMessage;

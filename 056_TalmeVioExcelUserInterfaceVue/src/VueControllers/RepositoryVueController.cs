@@ -127,7 +127,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         Repository.IsConnected = false;
         Repository.RootFolder = null;
       }
-      await Repository.DoConnect(true);
+      await Repository.DoConnectAsync(true);
       if (Repository.HasServerMessage)
       {
         message = Repository.ServerMessage;
@@ -377,7 +377,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
       // latestversion selects the newest revision; otherwise the latest approved revision is
       // shown.
       version = latestversion ? item.MaxRevision : item.LatestRevision;
-      return WebServiceClient.ClientFactory.CombinePath(dhl.Repository.ResolveTalmeVioServer(Repository.ServerAddress, path), "WebForm/ShowReport.aspx");
+      return TalmeVio.WebServiceClient.ClientFactory.CombinePath(dhl.Repository.ResolveTalmeVioServer(Repository.ServerAddress, path), "WebForm/ShowReport.aspx");
     }
     protected override async Task<string> RepositorySearch(Dictionary<string, string> query)
     {

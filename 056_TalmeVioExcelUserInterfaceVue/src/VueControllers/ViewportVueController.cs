@@ -177,7 +177,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         /// </summary>
         private bool CanUseInViewport(Excel.Model.Shapes.Shape shp)
         {
-            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || dravoDor.IsCMoreChart(dhl.Workbook as Excel.Model.Workbook, shp);
+            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || shp.Type == TalmeVio.Model.Shapes.Types.Chart;
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             get
             {
-                return ViewModel.Slice;
+                return TalmeVio.View.Formulae.XL3LookupSerialiser.KeysToString(ViewModel.Slice);
             }
         }
 
@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         {
             // Call this after construction and before reading any member. It forwards the
             // connections, destination, connection ID, writeable flag and slice to the view model.
-            ViewModel.Init(connections, destinationAddress, connectionId, writeable, slice);
+            ViewModel.Init(connections, destinationAddress, connectionId, writeable, slice == null ? null : new TalmeVio.Model.CubeSlice(slice));
         }
 
         #endregion

@@ -183,7 +183,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
         /// The workbook's comments server is pointed at the repository for the duration of the
         /// publish and always restored in finally, even on error or early return.
         /// </summary>
-        private static void PublishBook(string Path, string Name, string Description)
+        private static async void PublishBook(string Path, string Name, string Description)
         {
             var book = WorkbookSet.GetWorkbook();
             var server = book.CommentsWebServer;
@@ -201,9 +201,9 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                     return;
                 }
 
-                var extension = ReportPublisherViewModel.GetFileExtension(ViewModel.Repository.IsSharepoint);
+                var extension = FileFormat.GetFileExtension(ViewModel.Repository.IsSharepoint ? FileFormats.WorkbookZip : FileFormats.Workbook);
 
-                if (!ViewModel.Repository.CheckOverwrite(Path, Name, extension))
+                if (!await ViewModel.Repository.CheckOverwriteAsync(Path, Name, extension))
                 {
                     return;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace TalmeVio.Excel.UserInterface.Controls.Treeview
@@ -21,7 +22,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treeview
         /// <summary>
         /// Search for the end of the string.
         /// </summary>
-        Suffix = 3
+        Suffix = 3,
+        /// <summary>
+        /// Search for the first match of the text read as a regular expression.
+        /// </summary>
+        RegularExpression
     }
 
     /// <summary>
@@ -118,6 +123,19 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treeview
             // ignore-case comparison gives 6.
             var index = string.IsNullOrEmpty(HighlightText) ? -1 :
                         SearchType == SearchStringTypes.Suffix ? nodeText.LastIndexOf(HighlightText, Compare) : nodeText.IndexOf(HighlightText, Compare);
+            var length = HighlightText?.Length ?? 0;
+            if (SearchType == SearchStringTypes.RegularExpression && !string.IsNullOrEmpty(HighlightText))
+            {
+                index = -1;
+                // A filter that is no valid expression (e.g. a lone "(") highlights nothing.
+                try
+                {
+                    var match = Regex.Match(nodeText, HighlightText, Compare.ToString().EndsWith("IgnoreCase") ? RegexOptions.IgnoreCase : RegexOptions.None);
+                    index = match.Success && match.Length > 0 ? match.Index : -1;
+                    length = match.Length;
+                }
+                catch (ArgumentException) { }
+            }
 
             e.Graphics.SmoothingMode = SmoothingMode.HighQuality;
             using (var forw = new SolidBrush(_tv.ForeColor))
@@ -136,8 +154,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treeview
                     // For "Sales Total" and "Tot": start is "Sales ", mid is "Tot" and end is
                     // "al". sm holds the width of start and sb the width of mid.
                     start = nodeText.Substring(0, index);
-                    mid = nodeText.Substring(index, HighlightText.Length);
-                    end = nodeText.Substring(index + HighlightText.Length);
+                    mid = nodeText.Substring(index, length);
+                    end = nodeText.Substring(index + length);
                     sm = e.Graphics.MeasureString(start, _tv.Font, Point.Empty, _sf);
                     sb = e.Graphics.MeasureString(mid, _tv.Font, Point.Empty, _sf);
                 }

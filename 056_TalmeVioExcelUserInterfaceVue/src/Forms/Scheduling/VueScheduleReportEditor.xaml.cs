@@ -35,7 +35,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms.Scheduling
             // Fudge the re-evaluation - Does the href evaluation
             vm.ServerAddress = vm.ServerAddress;
             // The controller is built only after the connect attempt completes.
-            await vm.DoConnect(false);
+            await vm.DoConnectAsync(false);
 
             // ReportDetails must be set through Init before the window loads, since the controller
             // is created from it here.

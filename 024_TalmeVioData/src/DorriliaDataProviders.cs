@@ -40,10 +40,7 @@ namespace TalmeVio.Data
                 ctx => new TalmeVio.Data.Dorrilia.DorriliaDataAccessor(
                     ctx.Culture,
                     ctx.Logger,
-                    ctx.HttpClient,
-                    httpClientTokenCustomiser: null,
-                    tokenSource: null,
-                    model: null));
+                    ctx.HttpClient));
 
             // Relational requests for the model data source are served by the OData connector.
             registrar.RegisterRelationalAlias(RelationalConnectionType.LordanorRelational, ConnectionType.Lordanor);

@@ -318,4 +318,20 @@ public static class StringExtensions
     {
         return new string(str.Where(c => c != '\r' && c != '\n').ToArray());
     }
+
+    /// <summary>
+    /// Text whose characters are bytes of the OEM code page (one byte a character, as a service
+    /// sends DOS-encoded text) decoded to Unicode. Text holding any character above 0xFF is
+    /// already Unicode and is returned unchanged.
+    /// </summary>
+    public static string OEMToUnicode(this string str)
+    {
+        if (str == null || str.Any(c => c > 0xFF))
+        {
+            return str;
+        }
+
+        var oem = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+        return oem.GetString(str.Select(c => (byte)c).ToArray());
+    }
 }

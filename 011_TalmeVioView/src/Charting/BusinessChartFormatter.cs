@@ -49,6 +49,16 @@ namespace TalmeVio.View.Charting
                 FormatSmallMultipleBusinessChart();
         }
 
+        /// <summary>
+        /// Clears the point overrides left by an earlier formatting, so the rules start from the
+        /// series' own settings.
+        /// </summary>
+        private void FormatSmallMultipleAreas()
+        {
+            foreach (var yser in SmallMultipleStandardSeries)
+                yser.Series.HasPointOverrides = false;
+        }
+
         private void FormatSmallMultipleAreas(int axis)
         {
             IEnumerable<IRule> rules = FindRules(axis);

@@ -204,7 +204,7 @@ namespace TalmeVio.Data.Dorrilia
             MultidimensionalQuery.IMember<string> mem = m;
             // A root member counts as the All member only when the hierarchy has an ALL_MEMBER;
             // otherwise roots are regular members.
-            int memType = m.parentMember == null && GetHierProp(conn, hierUn, "ALL_MEMBER") != null ? (int)MemberTypes.All : (int)MemberTypes.Regular;
+            int memType = m.parentMember == null && GetHierProp(conn, hierUn, "ALL_MEMBER") != null ? (int)TalmeVio.View.MemberType.MDMEMBER_TYPE_ALL : (int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR;
             var props = CreateMetadataDictionary();
             props["MEMBER_UNIQUE_NAME"] = GetMemberUniqueName(hierUn, m);
             props["MEMBER_NAME"] = m.name;
@@ -225,7 +225,7 @@ namespace TalmeVio.Data.Dorrilia
                 // Extra member properties are written last, so a property with a standard key
                 // overrides the value set above.
                 foreach (var mp in m.MemberProperties)
-                    props[mp.Key] = PropertyCollection.PropValToString(mp.Value, CurrentCulture);
+                    props[mp.Key] = Access.PropertyCollection.PropValToString(mp.Value, CurrentCulture);
             }
             return props;
         }
@@ -547,7 +547,7 @@ namespace TalmeVio.Data.Dorrilia
                                   .ToArray();
         }
         // The memberkey are the members within each dimension, used for queries
-        internal string[] GetDorriliaMembers(Dimension hier)
+        internal string[] GetDorriliaMembers(ReportDefinition.Dimension hier)
         {
             // Only the first selection is read, and only a member set yields keys; any other
             // selection gives an empty array.

@@ -84,8 +84,8 @@ namespace TalmeVio.Data.Dorrilia
 
             var queryStatusUrl = GetModuleUrl(conn) + "/" + queryType + "/" + queryReqResp.queryID + "/status";
 
-            Responses.QueryCode queryCode = Responses.QueryCode.QueryInProgress;
-            while (queryCode != Responses.QueryCode.Success)
+            QueryCode queryCode = QueryCode.QueryInProgress;
+            while (queryCode != QueryCode.Success)
             {
                 if (_queryStateManager.CancelCurrentOperation)
                 {
@@ -105,11 +105,11 @@ namespace TalmeVio.Data.Dorrilia
                 queryCode = queryStatResp.code;
                 switch (queryCode)
                 {
-                    case Responses.QueryCode.Success:
+                    case QueryCode.Success:
                         break;
-                    case Responses.QueryCode.QueryInvalid:
+                    case QueryCode.QueryInvalid:
                         throw new DataException("Query not found", 102);
-                    case Responses.QueryCode.MetadataStale:
+                    case QueryCode.MetadataStale:
                         throw new DataException("Stale data", 103);
                     default:
                         // Any code other than Success, QueryInvalid or MetadataStale counts as
@@ -134,7 +134,7 @@ namespace TalmeVio.Data.Dorrilia
                             // failed read.
                             if (queryType == "mutation")
                             {
-                                throw new WritebackException(response, WritebackException.Reasons.CanRetry, failure: queryStatResp);
+                                throw new WritebackException(response, WritebackException.Reasons.CanRetry, state: queryStatResp);
                             }
                             else
                             {
@@ -503,7 +503,7 @@ namespace TalmeVio.Data.Dorrilia
             // Groups by the hierarchy of one chosen member from the third axis. That member is
             // index 0 for three-axis instructions and index 1 otherwise. Each group is written
             // with its own mutate call.
-            foreach (var groups in Instructions.GroupBy(instr => GetMemberHierUniqueName(Conn, metadataMemo, instr.Axes.Length == 3 ? instr.Axes[2].Tuple[0] : instr.Axes[2].Tuple[1])).Select(groups => groups))
+            foreach (var groups in Instructions.GroupBy(instr => GetMemberHierUniqueName(Conn, metadataMemo, instr.Axes.Length == 3 ? instr.Tuple[0] : instr.Tuple[1])).Select(groups => groups))
             {
                 ExecuteWritebackUsingMutateApiGrouped(Conn, metadataMemo, groups, options, RetryValueMismatchWriteback);
             }
@@ -601,7 +601,7 @@ namespace TalmeVio.Data.Dorrilia
                         {
                             noCurrentValue = false,
                             modelId = modelId,
-                            viewIndex = viewIndex == null ? null : (long?)long.Parse(viewIndex, CultureInfo.InvariantCulture),
+                            viewIndex = viewIndex == null ? 0 : long.Parse(viewIndex, CultureInfo.InvariantCulture),
 
                             entityLongIds = Enumerable.Concat(new[] { moduleId }, mut.Select(mem => Convert.ToInt64(mem, CultureInfo.InvariantCulture))).ToArray(),
 
@@ -639,7 +639,7 @@ namespace TalmeVio.Data.Dorrilia
                 {
                     foreach (var cellChange in item.cellChanges)
                     {
-                        cellChange.viewIndex = (long?)long.Parse(viewIndex, CultureInfo.InvariantCulture);
+                        cellChange.viewIndex = long.Parse(viewIndex, CultureInfo.InvariantCulture);
                     }
                 }
                 // The config is rebuilt so the request body reflects the updated view indexes.

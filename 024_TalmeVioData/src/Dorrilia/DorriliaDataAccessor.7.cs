@@ -138,7 +138,7 @@ namespace TalmeVio.Data.Dorrilia
 					remember = false
 				};
 
-				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null, addPrivateApiPath: true, addSyncVersion: true));
+				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null));
 				// These calls are made before sign-in, so no authentication is attached.
 				privateApiConfig.auth = false;
 				privateApiConfig.method = HttpMethod.Post;
@@ -162,7 +162,7 @@ namespace TalmeVio.Data.Dorrilia
 					userEmail = email
 				};
 
-				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null, addPrivateApiPath: true, addSyncVersion: true));
+				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null));
 				privateApiConfig.auth = false;
 				privateApiConfig.method = HttpMethod.Post;
 				privateApiConfig.data = request;
@@ -170,7 +170,7 @@ namespace TalmeVio.Data.Dorrilia
 				var connections = JsonRequest<string[]>(Conn, "auth/api/1/sso/connections", privateApiConfig);
 				_logger.Information("SsoConnectionsRequest for {email} found {connections}", email, connections);
 
-				return new UserAuthenticationConfiguration(supportsBasicLogin: true, connections.Select(c => CreateSsoEndpoint(c)));
+				return new UserAuthenticationConfiguration(true, connections.Select(c => CreateSsoEndpoint(c)));
 			}
 		}
 		public override string GetSecurityTokenEndpoint(Connection Conn)
@@ -409,7 +409,7 @@ namespace TalmeVio.Data.Dorrilia
 									moduleConn.Cube = new StringVariable(module.entityLongId.ToString(CultureInfo.InvariantCulture));
 									moduleConn.Properties["XL3_CUBE_CAPTION"] = module.name;
 									// Throws if the module has no dimension for this list type.
-									var dim = module.AppliesTo.First(d => d.memberClass.entityLongId == listType);
+									var dim = module.AppliesTo.First(d => d.entityLongId == listType);
 									hier = FixUniqueNameParts(dim.name, dim.name);
 									lsConn = moduleConn;
 								}
@@ -689,7 +689,7 @@ namespace TalmeVio.Data.Dorrilia
 		{
 			string uris = uri.ToString();
 
-			return _graphQLClients.GetOrAdd(uris, u => new global::GraphQL.Client.Http.GraphQLHttpClient(u, new global::GraphQL.Client.Serializer.Newtonsoft.NewtonsoftJsonSerializer(), Net.GetHttpClient(true, false)));
+			return _graphQLClients.GetOrAdd(uris, u => new global::GraphQL.Client.Http.GraphQLHttpClient(new Uri(u), new global::GraphQL.Client.Serializer.Newtonsoft.NewtonsoftJsonSerializer(), Net.GetHttpClient(true, false)));
 		}
 
 		private ListItem AddListItem(Connection conn, string hierarchy, string parent, string name, string code = null)

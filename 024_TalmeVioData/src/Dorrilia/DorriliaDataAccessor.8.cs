@@ -517,7 +517,7 @@ namespace TalmeVio.Data.Dorrilia
             return item;
         }
 
-        private Module GetModuleForDimension(Connection conn, long dimensionEntityId)
+        private GraphQL.Module GetModuleForDimension(Connection conn, long dimensionEntityId)
         {
             var variables = new
             {
@@ -548,13 +548,13 @@ namespace TalmeVio.Data.Dorrilia
                             }
                         }";
 
-            var response = ExecuteGraphQLQuery<ModulesResponse>(conn, query, variables).Data.Modules;
+            var response = ExecuteGraphQLQuery<GraphQL.ModulesResponse>(conn, query, variables).Data.Modules;
 
             // If no module matches, indexing the empty result throws.
             return response[0];
         }
 
-        private LineItem[] GetLineItemsExtendedMetadata(Connection conn)
+        private GraphQL.LineItem[] GetLineItemsExtendedMetadata(Connection conn)
         {
             // The current cube value is used as the module's entity id.
             var variables = new
@@ -574,7 +574,7 @@ namespace TalmeVio.Data.Dorrilia
                             }
                         }";
 
-            var response = ExecuteGraphQLQuery<ModulesResponse>(conn, query, variables).Data.Modules;
+            var response = ExecuteGraphQLQuery<GraphQL.ModulesResponse>(conn, query, variables).Data.Modules;
 
             // Only the first returned module's line items are used.
             return response[0].LineItems;
@@ -657,7 +657,7 @@ namespace TalmeVio.Data.Dorrilia
             /// </summary>
             public readonly Dictionary<string, string> HierUniqueNameByMember = new Dictionary<string, string>(StringComparer.Ordinal);
             public readonly Dictionary<string, string> KeyByMember = new Dictionary<string, string>(StringComparer.Ordinal);
-            public readonly Dictionary<string, (string Type, string Format)> MeasureTypeByMember = new Dictionary<string, (string, string)>(StringComparer.Ordinal);
+            public readonly Dictionary<string, (string DataType, string PeriodType)> MeasureTypeByMember = new Dictionary<string, (string, string)>(StringComparer.Ordinal);
             public readonly Dictionary<string, HierarchyMembers> PicklistByMeasure = new Dictionary<string, HierarchyMembers>(StringComparer.Ordinal);
         }
 

@@ -42,7 +42,7 @@ namespace TalmeVio.Data.Dorrilia
                     // The status check runs while the monitored request is still pending, so it is
                     // a second call against the same connection; any exception from it is caught
                     // below rather than escaping the monitor.
-                    GetDatabaseStatusResponse stats = _accessor.GetDatabaseStatus(_conn);
+                    DatabaseStatus stats = _accessor.GetDatabaseStatus(_conn);
 
                     // prompt for cancel if the model is not available
                     return !stats.IsAvailable;

@@ -394,7 +394,7 @@ namespace TalmeVio.Data.Dorrilia
             {
                 string filterFormatString = null;
                 Dictionary<string, string> formatStrings = _accessor.GetMeasures(conn).ToDictionary(m => m["MEASURE_UNIQUE_NAME"], m => m["DEFAULT_FORMAT_STRING"]);
-                Dimension measuresDim = _report.MeasuresDimension;
+                var measuresDim = _report.MeasuresDimension;
 
                 // When the measures dimension is in the filter, the format string of its first
                 // filter member applies to all cells.

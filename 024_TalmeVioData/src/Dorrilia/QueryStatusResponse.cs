@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using Newtonsoft.Json;
 
 namespace TalmeVio.Data.Dorrilia
@@ -72,5 +75,25 @@ namespace TalmeVio.Data.Dorrilia
       /// </summary>
       public object[] tuple;
       public object value;
+      public string message;
+      public string failureReason;
+      public CellErrorReason reason;
+   }
+
+   /// <summary>
+   /// The structured reason the service gives for a failed cell, kept as sent.
+   /// </summary>
+   internal class CellErrorReason : Dictionary<string, object>
+   {
+      /// <summary>The reason as JSON, indented by the given number of spaces a level (0: one line).</summary>
+      public string ToJsonString(int indentation)
+      {
+         using (var text = new StringWriter(CultureInfo.InvariantCulture))
+         using (var writer = new JsonTextWriter(text) { Formatting = indentation > 0 ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, Indentation = indentation })
+         {
+            JsonSerializer.CreateDefault().Serialize(writer, this);
+            return text.ToString();
+         }
+      }
    }
 }

@@ -54,5 +54,20 @@ namespace TalmeVio.Collections
         {
             return items.FindRecursive(predicate, out _, getChildren);
         }
+
+        /// <summary>
+        /// Every combination taking one item from each list, in order (the cartesian product):
+        /// [[a,b],[c]] gives [[a,c],[b,c]]. No lists, or any empty list, gives no combinations.
+        /// </summary>
+        public static List<List<T>> Combine<T>(this List<List<T>> lists)
+        {
+            var result = lists.Count == 0 ? new List<List<T>>() : new List<List<T>> { new List<T>() };
+            foreach (var list in lists)
+            {
+                result = result.SelectMany(c => list.Select(i => new List<T>(c) { i })).ToList();
+            }
+
+            return result;
+        }
     }
 }

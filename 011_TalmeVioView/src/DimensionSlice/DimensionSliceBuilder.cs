@@ -1575,6 +1575,47 @@ namespace TalmeVio.View.DimensionSlice
                 RequireMemberInfoProps, out couldHaveChildren);
         }
 
+        /// <summary>
+        /// Children in an attribute path: the members of the lowest level of the attribute that
+        /// follows the ancestors (the slicer report's row dimension at that depth). They can have
+        /// children while another attribute follows in the path.
+        /// </summary>
+        private List<MemberInfo> GetDrillableAttributePathsChildren(string[] ancestors, out bool couldHaveChildren)
+        {
+            var conn = m_oSlicer.Report.Connection;
+            var path = m_oSlicer.Report.Axes[Axes.Rows].Dimensions;
+            int depth = ancestors?.Length ?? 0;
+            couldHaveChildren = depth + 1 < path.Count;
+            if (depth >= path.Count)
+                return new List<MemberInfo>();
+
+            var levelUn = m_oDataEngine.GetHierLevelsOrdered(conn, path[depth].UniqueName).Last()["LEVEL_UNIQUE_NAME"];
+            var display = couldHaveChildren ? MemberDisplayInfo.HasChildren : MemberDisplayInfo.None;
+            return m_oDataEngine.GetLevelMembers(conn, levelUn)
+                .Select(m => new MemberInfo(m["MEMBER_UNIQUE_NAME"], m["MEMBER_CAPTION"],
+                    int.Parse(m["LEVEL_NUMBER"], CultureInfo.InvariantCulture), display, null))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Limits a member search to what the slicer offers: its selection level, or the levels down
+        /// to its restricted level.
+        /// </summary>
+        public void ConfigureSearch(MemberSearchParameters searchParams)
+        {
+            var conn = m_oSlicer.Report.Connection;
+            if (!m_oSlicer.SelectionLevel.IsNullOrEmpty() && m_oSlicer.SelectionLevel != LeavesLevelName)
+            {
+                searchParams.MinimumLevel = m_oSlicer.SelectionLevel;
+                searchParams.MaximumLevel = m_oSlicer.SelectionLevel;
+            }
+            else if (m_oSlicer.RestrictLevels && m_oSlicer.Report.Axes[Axes.Rows].Dimensions.Count > 0)
+            {
+                searchParams.MaximumLevel = m_oDataEngine.GetLevelProp(conn, m_oSlicer.Report.Axes[Axes.Rows].Dimensions[0].UniqueName,
+                    m_oSlicer.RestrictLevelNumber, "LEVEL_UNIQUE_NAME");
+            }
+        }
+
         public List<object> GetChildren(Dictionary<string, object> parents,
             out LevelColumn childLevel, out bool couldHaveChildren)
         {

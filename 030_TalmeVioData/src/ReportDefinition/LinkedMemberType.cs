@@ -11,6 +11,7 @@ namespace TalmeVio.Data.ReportDefinition
         OnlyLinkedMembers,
         OnlyCalculation,
         LinkedMembersAndCalc,
-        None
+        None,
+        Maximum // linked to the member after which a chart leaves a gap (SmallMultipleChartJsonRenderer spacers)
     }
 }

@@ -345,6 +345,12 @@ namespace TalmeVio.Data
             return linkType == ReportDefinition.LinkedMemberType.FixedPosition || linkType == ReportDefinition.LinkedMemberType.EndPosition;
         }
 
+        /// <summary>A calculation linked to members rather than to a position on an axis.</summary>
+        public static bool IsRegular(this ReportDefinition.LinkedMemberType linkType)
+        {
+            return !linkType.IsPositioned();
+        }
+
         public static DataSet ToDataSet(this List<Dictionary<string, string>> rowset)
         {
             return new DataSet { Tables = { ToDataTable(rowset) } };

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace TalmeVio.Features
 {
     /// <summary>
@@ -8,5 +10,11 @@ namespace TalmeVio.Features
         bool GetBoolFeatureValue(string key, bool? defaultValue = null, LaunchDarklyContext context = null);
 
         int GetNumberFeatureValue(string key, int defaultValue, LaunchDarklyContext context = null);
+
+        /// <summary>Connection types the flags allow or deny; null when no flag says.</summary>
+        JsonTypes.ConnectionTypeOverride ConnectionTypeOverride { get; }
+
+        /// <summary>Connection types never offered; null when no flag says.</summary>
+        IEnumerable<string> ConnectionTypesAlwaysHidden { get; }
     }
 }

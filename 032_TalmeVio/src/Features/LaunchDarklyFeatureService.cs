@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace TalmeVio.Features
 {
@@ -24,6 +25,10 @@ namespace TalmeVio.Features
         {
             return defaultValue;
         }
+
+        public JsonTypes.ConnectionTypeOverride ConnectionTypeOverride => null;
+
+        public IEnumerable<string> ConnectionTypesAlwaysHidden => null;
 
         public void Dispose()
         {

@@ -221,17 +221,17 @@ namespace TalmeVio.Data.OData
                             //convert the value
                             switch (parmcol.DataType)
                             {
-                                case Relational.DataTypes.Number:
-                                    convVal = val.GetNumber();
+                                case DataTypes.Numeric:
+                                    convVal = ReaderHelper.GetNumber(val);
                                     break;
-                                case Relational.DataTypes.Logical:
-                                    convVal = val.GetBoolean();
+                                case DataTypes.Boolean:
+                                    convVal = ReaderHelper.GetBoolean(val);
                                     break;
-                                case Relational.DataTypes.DateTime:
-                                    convVal = val.GetDateTime();
+                                case DataTypes.DateTime:
+                                    convVal = ReaderHelper.GetDateTime(val);
                                     break;
                                 default:
-                                    convVal = val.GetString();
+                                    convVal = ReaderHelper.GetString(val);
                                     break;
                             }
 
@@ -284,10 +284,10 @@ namespace TalmeVio.Data.OData
             // Skip and Top are added only when set. A null value leaves the server's default
             // paging in place.
             if (Query.Skip != null)
-                q = (TClient)q.Skip((long)Query.Skip);
+                q = (TClient)q.Skip(Query.Skip.Value);
            
             if (Query.Top != null)
-                q = (TClient)q.Top((long)Query.Top);
+                q = (TClient)q.Top(Query.Top.Value);
         }
 
         public List<Dictionary<string, string>> GetTables(ITableQuery Query)
@@ -434,7 +434,7 @@ namespace TalmeVio.Data.OData
                 // query.
                 for (int i = 0; i < Query.SelectColumns.Count; i++)
                 {
-                    select.Add(schema[Query.SelectColumns[i].Name].CloneWithNewIndex(i));
+                    select.Add((RowsetSchemaColumn)schema[Query.SelectColumns[i].Name].CloneWithNewIndex(i));
                 }
                 return select;
             }

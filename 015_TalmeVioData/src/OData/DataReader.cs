@@ -51,10 +51,7 @@ namespace TalmeVio.Data.OData
                     {
                         RowsetSchemaColumn schemaCol = _schema[dataColI];
                         
-                        _handler.OnData(dataColI,
-                                        row,
-                                        ReadValueFor(dataRow, schemaCol)
-                                        );
+                        ReadValueFor(dataColI, row, dataRow, schemaCol);
                     }
 
                     // Row numbers are zero-based and count only rows actually read.
@@ -67,7 +64,7 @@ namespace TalmeVio.Data.OData
             _handler.OnEnd();
         }
 
-        Object ReadValueFor(IDictionary<String, Object> dataRow, RowsetSchemaColumn schemaCol)
+        void ReadValueFor(Int32 col, Int32 row, IDictionary<String, Object> dataRow, RowsetSchemaColumn schemaCol)
         {
             // A missing field leaves the value null, which is then passed to the converter for the
             // column type.
@@ -76,13 +73,17 @@ namespace TalmeVio.Data.OData
             switch (schemaCol.DataType)
             {
                 case DataTypes.Numeric:
-                    return ReaderHelper.GetNumber(val);
+                    _handler.OnData(col, row, ReaderHelper.GetNumber(val));
+                    break;
                 case DataTypes.DateTime:
-                    return ReaderHelper.GetDateTime(val);
+                    _handler.OnData(col, row, ReaderHelper.GetDateTime(val));
+                    break;
                 case DataTypes.Boolean:
-                    return ReaderHelper.GetBoolean(val);
+                    _handler.OnData(col, row, ReaderHelper.GetBoolean(val));
+                    break;
                 default:
-                    return ReaderHelper.GetString(val);
+                    _handler.OnData(col, row, ReaderHelper.GetString(val));
+                    break;
             }
         }
     }

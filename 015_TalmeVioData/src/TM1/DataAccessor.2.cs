@@ -281,8 +281,8 @@ namespace TalmeVio.Data.TM1
             // in SearchMembers, so it forces the MDX path. The identity properties UniqueName and
             // Name never reach this check. int.Parse throws if the type property is missing or not
             // numeric.
-            if (attrToSearchFor != null && base.GetMemberPropertiesByHierarchyForAllLevels(Conn, Hierarchy, allMeasurePropsRequired: false, numericOnly: false).
-                Any(p => p["PROPERTY_NAME"] == attrToSearchFor && int.Parse(p[Properties.MemberProperty.TM1_MEMBERPROPERTY_TYPE], CultureInfo.InvariantCulture) != (int)MDPROP_MEMBER.MDPROP_SYMBOLIC))
+            if (attrToSearchFor != null && base.GetMemberPropertiesByHierarchyForAllLevels(Conn, Hierarchy, false, false).
+                Any(p => p["PROPERTY_NAME"] == attrToSearchFor && int.Parse(p[Properties.TM1.MemberProperty.Type], CultureInfo.InvariantCulture) != (int)MDPROP_MEMBER.MDPROP_SYMBOLIC))
                 return false;
 
             return true;
@@ -296,9 +296,9 @@ namespace TalmeVio.Data.TM1
         private string GetCaptionAttribute(Connection Conn, string Hierarchy)
         {
             string alias = "Caption";
-            if (Conn.Properties.TryGetValue(Properties.Connection.XL3_USE_CUBE_ALIAS_AS_CAPTION, out string useCubeAlias) && SchemaStringToBool(useCubeAlias))
+            if (Conn.Properties.TryGetValue(Properties.Connection.UseCubeAliasAsCaption, out string useCubeAlias) && SchemaStringToBool(useCubeAlias))
             {
-                var hierarchyDefaultAlias = GetHierProp(Conn, Hierarchy, Properties.Hierarchy.TM1_DEFAULT_ALIAS);
+                var hierarchyDefaultAlias = GetHierProp(Conn, Hierarchy, Properties.TM1.Hierarchy.DefaultAlias);
                 // An empty default alias keeps the previous value instead of producing
                 // "Attributes/" with no name.
                 if (!hierarchyDefaultAlias.IsNullOrEmpty())
@@ -378,7 +378,7 @@ namespace TalmeVio.Data.TM1
 
         public override string GetNamedSetProp(Connection Conn, string UniqueName, string Prop)
         {
-            if (Prop == Properties.NamedSet.TM1_SET_CARDINALITY)
+            if (Prop == Properties.TM1.Set.Cardinality)
             {
                 // Cardinality is fetched lazily, one subset request per set, using the stored
                 // TM1_SET_SOURCE to pick the reference kind. An unknown or missing source throws.
@@ -473,13 +473,13 @@ namespace TalmeVio.Data.TM1
             {
                 ret = RetrieveProcesses(Conn);
 
-                TryCacheOlapRowset(Conn, Properties.ExecutableScript.SchemaGuid, Properties.ExecutableScript.XL3_UNIQUE_NAME, ret);
+                TryCacheOlapRowset(Conn, Properties.ExecutableScript.SchemaGuid, Properties.ExecutableScript.UniqueName, ret);
             }
 
             // The filter is applied after caching, so the cache holds every process. It drops
             // processes with no name and those whose names start with '}'. Checking for an empty
             // name first avoids indexing an empty string.
-            ret = ret.Where(s => !s[Properties.ExecutableScript.SCRIPT_NAME].IsNullOrEmpty() && s[Properties.ExecutableScript.SCRIPT_NAME][0] != '}').ToList();
+            ret = ret.Where(s => !s[Properties.ExecutableScript.Name].IsNullOrEmpty() && s[Properties.ExecutableScript.Name][0] != '}').ToList();
 
             return ret;
         }
@@ -493,15 +493,15 @@ namespace TalmeVio.Data.TM1
             foreach (var p in process.Parameters)
             {
                 var ret = CreateMetadataDictionary();
-                ret[Properties.ExecutableScriptParameter.SCRIPTPARAM_NAME] = p.Name;
-                ret[Properties.ExecutableScriptParameter.SCRIPTPARAM_TYPE] = "SCRIPTPARAMTYPE_VALUE";
+                ret[Properties.ExecutableScriptParameter.Name] = p.Name;
+                ret[Properties.ExecutableScriptParameter.Type] = "SCRIPTPARAMTYPE_VALUE";
                 // Every parameter is reported as a plain value parameter. Only the data type is
                 // mapped from the server's value type.
-                ret[Properties.ExecutableScriptParameter.SCRIPTPARAM_DATATYPE] =
+                ret[Properties.ExecutableScriptParameter.DataType] =
                     ((int)ValueTypeToDataType(p.Type)).
                     ToString(CultureInfo.InvariantCulture);
-                ret[Properties.ExecutableScriptParameter.SCRIPTPARAM_PROMPT] = p.Prompt;
-                ret[Properties.ExecutableScriptParameter.SCRIPTPARAM_VALUE] = ObjectToString(p.Value);
+                ret[Properties.ExecutableScriptParameter.Prompt] = p.Prompt;
+                ret[Properties.ExecutableScriptParameter.Value] = ObjectToString(p.Value);
                 parameters.Add(ret);
             }
             return parameters;
@@ -532,13 +532,13 @@ namespace TalmeVio.Data.TM1
             foreach (var process in response.Processes)
             {
                 var dict = CreateMetadataDictionary();
-                dict[Properties.ExecutableScript.CATALOG_NAME] = conn.Database.Value;
-                dict[Properties.ExecutableScript.CUBE_NAME] = conn.Cube.Value;
-                dict[Properties.ExecutableScript.SCRIPT_NAME] = process.Name;
-                dict[Properties.ExecutableScript.SCRIPT_CAPTION] = GetCaption(conn, process);
+                dict[Properties.ExecutableScript.Catalog] = conn.Database.Value;
+                dict[Properties.ExecutableScript.Cube] = conn.Cube.Value;
+                dict[Properties.ExecutableScript.Name] = process.Name;
+                dict[Properties.ExecutableScript.Caption] = GetCaption(conn, process);
                 // The unique key is catalog:cube:name. It is also the cache key column used at
                 // line 412.
-                dict[Properties.ExecutableScript.XL3_UNIQUE_NAME] = dict[Properties.ExecutableScript.CATALOG_NAME] + ":" + dict[Properties.ExecutableScript.CUBE_NAME] + ":" + dict[Properties.ExecutableScript.SCRIPT_NAME];
+                dict[Properties.ExecutableScript.UniqueName] = dict[Properties.ExecutableScript.Catalog] + ":" + dict[Properties.ExecutableScript.Cube] + ":" + dict[Properties.ExecutableScript.Name];
                 processArr.Add(dict);
             }
 
@@ -554,7 +554,7 @@ namespace TalmeVio.Data.TM1
             {
                 ret = RetrieveSandboxes(Conn);
 
-                TryCacheOlapRowset(Conn, Properties.Sandbox.SchemaGuid, Properties.Sandbox.SANDBOX_NAME, ret);
+                TryCacheOlapRowset(Conn, Properties.Sandbox.SchemaGuid, Properties.Sandbox.Name, ret);
             }
 
             return ret;
@@ -567,8 +567,8 @@ namespace TalmeVio.Data.TM1
             foreach (var sandbox in response.Sandboxes)
             {
                 var ret = CreateMetadataDictionary();
-                ret[Properties.Sandbox.SANDBOX_NAME] = sandbox.Name;
-                ret[Properties.Sandbox.SANDBOX_CAPTION] = GetCaption(conn, sandbox);
+                ret[Properties.Sandbox.Name] = sandbox.Name;
+                ret[Properties.Sandbox.Caption] = GetCaption(conn, sandbox);
                 sandboxList.Add(ret);
             }
             return sandboxList;
@@ -594,12 +594,12 @@ namespace TalmeVio.Data.TM1
             foreach (View view in response.Views)
             {
                 var dict = CreateMetadataDictionary();
-                dict[Properties.Cube.CATALOG_NAME] = conn.Database.Value;
-                dict[Properties.Cube.CUBE_NAME] = conn.Cube.Value;
-                dict[Properties.Dimension.VIEW_NAME] = view.Name;
-                dict[Properties.Dimension.VIEW_CAPTION] = GetCaption(conn, view);
-                dict[Properties.Dimension.TM1_VIEW_TYPE] = view.Type;
-                dict[Properties.Dimension.TM1_VIEW_ISPRIVATE] = TalmeVio.Data.Access.AccessorBase.BoolToSchemaString(viewsPath == "PrivateViews");
+                dict[Properties.View.Catalog] = conn.Database.Value;
+                dict[Properties.View.Cube] = conn.Cube.Value;
+                dict[Properties.View.Name] = view.Name;
+                dict[Properties.View.Caption] = GetCaption(conn, view);
+                dict[Properties.TM1.View.Type] = view.Type;
+                dict[Properties.TM1.View.IsPrivate] = TalmeVio.Data.Access.AccessorBase.BoolToSchemaString(viewsPath == "PrivateViews");
                 ret.Add(dict);
             }
         }
@@ -618,7 +618,7 @@ namespace TalmeVio.Data.TM1
                     var memberName = (string)Restrictions[8];
                     var member = new TalmeVio.Data.ReportDefinition.Member() { UniqueName = memberName };
                     var memSel = new MemberSelection(member);
-                    return GetMembersExec(Conn, memSel).FirstOrDefault();
+                    return GetMembersExec(Conn, memSel, (string)Restrictions[4], null, null).FirstOrDefault();
                 }
                 else if (Schema == Schemas.Alias)
                 {
@@ -663,7 +663,7 @@ namespace TalmeVio.Data.TM1
             var dim = GetHierProp(Conn, hier, "DIMENSION_UNIQUE_NAME");
             // Levels are sorted by numeric TM1 level number so each parent can be matched to its
             // level. A non-numeric number throws.
-            var levels = GetHierLevels(Conn, hier).OrderBy(l => int.Parse(l[Properties.Level.TM1_LEVEL_NUMBER], CultureInfo.InvariantCulture)).ToArray();
+            var levels = GetHierLevels(Conn, hier).OrderBy(l => int.Parse(l[Properties.TM1.Level.Number], CultureInfo.InvariantCulture)).ToArray();
 
             return mem.Element.Parents.Select(p => CreateParentMember(Conn, mem, p, hier, dim, levels)).ToList();
         }

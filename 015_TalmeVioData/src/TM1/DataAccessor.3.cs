@@ -271,13 +271,10 @@ using LumenWorks.Framework.IO.Csv;
 		{
 			// Legacy ExecuteMDX implementation. On axis 2 we supply a dummy expression so that it's easier to parse the response.
 
-			rep.Axes[Axes.Columns].MdxOverride = "{ }";
+			rep.Axes[Axes.Columns].MdxOverride = new StringVariable("{ }");
 			// The MDX text must be built after the column override is set, or the override is not
 			// part of the query.
 			string mdx = GetCommandText(rep); // << this is important, it handles hierarchynames, etc.
-
-			// Since we are selecting all from slicer, we can get full info on the selected members.
-			var info = GetSlicerSelectionInfo(rep.Connection, rep.Axes[Axes.Pages]);
 
 			// Do not replace member unique names in returned dictionary, CB expects them to be real element names
 

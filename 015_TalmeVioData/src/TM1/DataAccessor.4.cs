@@ -44,7 +44,7 @@ namespace TalmeVio.Data.TM1
 
 		private Task DeleteCellsetAsync(Connection Conn, string cellsetID)
 		{
-			ReferenceBase reference = new CellsetReference(cellsetID);
+			ObjectReference reference = new CellsetReference(cellsetID);
 			string Url = reference.GetReferencePath();
 			RequestConfiguration config = this.MakeConfig(HttpMethod.Delete);
 			return base.SendRequestAsync(Conn, Url, config);
@@ -52,7 +52,7 @@ namespace TalmeVio.Data.TM1
 
 		private void DeleteCellsetSync(Connection Conn, string cellsetID)
 		{
-			ReferenceBase reference = new CellsetReference(cellsetID);
+			ObjectReference reference = new CellsetReference(cellsetID);
 			string Url = reference.GetReferencePath();
 			RequestConfiguration config = this.MakeConfig(HttpMethod.Delete);
 			base.SendRequest(Conn, Url, config);
@@ -78,7 +78,7 @@ namespace TalmeVio.Data.TM1
 			if (te != null)
 			{
 				// OriginalMessage "An error occurred while sending the request. Authentication failed"
-				errorCode = (int)_XC.PoliteMessage.Error.ConnectionAuthenticationFailed;
+				errorCode = (int)TalmeVioErrorCodes.UnauthorisedException;
 				return true;
 			}
 
@@ -87,7 +87,7 @@ namespace TalmeVio.Data.TM1
 
 			if (ce != null)
 			{
-				errorCode = (int)_XC.PoliteMessage.Error.ConnectionAuthenticationFailed;
+				errorCode = (int)TalmeVioErrorCodes.UnauthorisedException;
 				return true;
 			}
 
@@ -120,7 +120,7 @@ namespace TalmeVio.Data.TM1
 		/// </summary>
 		public override object ExecuteNonQuery(Connection Conn, string Mdx)
 		{
-			this.ExecuteMDXCellsetQueryReader(Conn, Mdx, true);
+			this.ExecuteMDXCellset(Conn, "ExecuteMDX", Mdx, true);
 
 			return 0;
 		}
@@ -258,7 +258,7 @@ namespace TalmeVio.Data.TM1
 			Connection Conn = Report.Connection;
 
 			var mdxElements = new List<string>();
-			foreach (Dimension dimension in Report.Axes[0].Dimensions)
+			foreach (TalmeVio.Data.ReportDefinition.Dimension dimension in Report.Axes[0].Dimensions)
 			{
 				var selecteditems = dimension.MemberSets.SelectMany(set => set.MemberSelections).Select(sel => sel.Item).ToList();
 				// A dimension with no selections sends its default member as its title element.
@@ -302,7 +302,7 @@ namespace TalmeVio.Data.TM1
 			string viewName = view["VIEW_NAME"];
 			// Whether the view is private decides which reference path is built for it.
 			bool isPrivate = SchemaStringToBool(view["TM1_VIEW_ISPRIVATE"]);
-			ReferenceBase reference = new ViewReference(Conn.Cube!.Value, viewName!, isPrivate);
+			ObjectReference reference = new ViewReference(Conn.Cube!.Value, viewName!, isPrivate);
 
 			string SliceTupleSelectClause = this.GetCellsetExpansionString(Handler, Conn);
 
@@ -515,7 +515,7 @@ namespace TalmeVio.Data.TM1
 				par.EndOrdinal = endOrdinal;
 			}
 
-			ReferenceBase reference = new CellsetReference(wb.ServerResourceID!);
+			ObjectReference reference = new CellsetReference(wb.ServerResourceID!);
 			string Url = reference.GetReferencePath() + "/tm1.Update";
 
 			RequestConfiguration rConfig = this.MakeConfig(HttpMethod.Post, par);

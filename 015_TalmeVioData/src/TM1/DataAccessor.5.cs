@@ -281,13 +281,13 @@ namespace TalmeVio.Data.TM1
 			var url = refPath + operation;
 
 			//Create Rowset Convertor to handle converting the OData response
-			var rowsetConv = new DrillthroughQueryToRowsetReaderConvertor(base.CurrentCulture, Handler, this, conn);
+			var rowsetConv = new DrillthroughQueryToRowsetReaderConvertor(base.CurrentCulture, Handler, this, conn, null, null);
 
 			var queryString = GetCellsetExpansionString(rowsetConv, conn);
 			// The Execute operation is posted with an empty JSON object as its body.
 			var data = new object();
 			url = url + queryString;
-			RequestCellsetQueryReader(conn, url, HttpMethod.Post, data, true, rowsetConv);
+			RequestCellsetQueryReader(conn, url, HttpMethod.Post, data, true, rowsetConv, null, -1);
 		}
 
 		void ExecuteDrillthroughReaderUsingExecuteCubeDrillthrough(Report Report, int? MaxRows, Dictionary<string, string> drillthroughProcess, RowsetReaderHandler Handler)
@@ -348,7 +348,7 @@ namespace TalmeVio.Data.TM1
 			var rowsetConv = new DrillthroughQueryToRowsetReaderConvertor(base.CurrentCulture, Handler, this, conn, null, cubeName);
 			var queryString = GetCellsetExpansionString(rowsetConv, conn);
 			var operation = "ExecuteCubeDrillthrough" + queryString;
-			RequestCellsetQueryReader(conn, operation, HttpMethod.Post, execCubeDrillthroughParameters, true, rowsetConv);
+			RequestCellsetQueryReader(conn, operation, HttpMethod.Post, execCubeDrillthroughParameters, true, rowsetConv, null, -1);
 		}
 
 		Dictionary<string, string> GetDrillthroughProcess(Report rep)
@@ -651,7 +651,7 @@ namespace TalmeVio.Data.TM1
 						{
 							foreach (var element in axisSelection.Subset.Elements)
 							{
-								Member m = InitMember(rep.Connection, element.UniqueName);
+								ReportDefinition.Member m = InitMember(rep.Connection, element.UniqueName);
 								dim.MemberSelections.Add(new MemberSelection(m));
 							}
 						}

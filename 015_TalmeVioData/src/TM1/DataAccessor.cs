@@ -30,6 +30,8 @@ namespace TalmeVio.Data.TM1
         public DataAccessor(CultureInfo currentCulture) : base(currentCulture)
         {
             _httpClient = new HttpClientWrapper(Net.GetHttpClient(true, true));
+            // Spread codes typed by the user carry the user's decimal separator.
+            SpreadCodeRegexLocal = SpreadCodeRegex.Replace("\\.", Regex.Escape(currentCulture.NumberFormat.NumberDecimalSeparator));
         }
 
         protected override IHttpClient HttpClient => _httpClient;

@@ -285,6 +285,22 @@ namespace TalmeVio.Data.TM1
             Conn.Properties.Remove(Properties.TM1.Connection.SessionID);
         }
 
+        /// <summary>
+        /// A TM1 session that has timed out answers 401: the session is dropped and the request sent again with the
+        /// credentials, which opens a new one.
+        /// </summary>
+        protected override bool ShouldRetryCommandImpl(Connection Conn, Exception ex, out bool closeConnections)
+        {
+            if (Conn.Properties.ContainsKey(Properties.TM1.Connection.SessionID) &&
+                ex.FindException<HttpRequestExceptionWithDetails>(hex => hex.StatusCode == HttpStatusCode.Unauthorized) != null)
+            {
+                Conn.Properties.Remove(Properties.TM1.Connection.SessionID);
+                closeConnections = false;
+                return true;
+            }
+            return base.ShouldRetryCommandImpl(Conn, ex, out closeConnections);
+        }
+
         protected override void InitSession(Connection Conn, string key)
         {
             // The clone keeps the original connection's session and security caches alive for the session's calculations.
@@ -444,6 +460,8 @@ namespace TalmeVio.Data.TM1
                     return GetMembersExec(Conn, new ReportDefinition.MemberSelection(new ReportDefinition.Member { UniqueName = memberName }), hier, null, null);
                 if (Restrictions.Length > 5 && Restrictions[5] is string level)
                     return GetLevelMembersImpl(Conn, level);
+                if (hier != null)
+                    return GetMembersExec(Conn, new ReportDefinition.MemberSelection(new ReportDefinition.HierarchyMembers()), hier, null, null);
             }
 
             throw new NotSupportedException();

@@ -365,7 +365,7 @@ namespace SolreNix
                 ServiceProvider.RegisterLambda<Google.Apis.Http.IConfigurableHttpClientInitializer>(() => Authentication.GetCredentials());
 
                 //Our own query rewriter - This should probably be somewhere else, but we don't have an extension type mechanism
-                ServiceProvider.RegisterSingleton<IQueryRewriter>(new SqlQueryRewriter(new SqlProviderFactory {BulkLoadRelationalMetadataTree = defaultSettings.BulkLoadRelationalMetadataTree}));
+                ServiceProvider.RegisterSingleton<IQueryRewriter>(new SqlQueryController(TalmeVioLogger.Logger, defaultSettings));
 
                 //Global Crap for the View classes
                 ServiceProvider.RegisterType<TalmeVio.Model.BusinessChart, TalmeVio.Web.Mvc.Model.BusinessChart>();

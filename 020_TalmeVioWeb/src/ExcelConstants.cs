@@ -116,5 +116,17 @@ namespace TalmeVio.Web
             0XFFFFFF,
             0X000000
         };
+
+        /// <summary>
+        /// True when the palette colour at a 1-based Excel colour index (held as 0xBBGGRR) is dark enough that a
+        /// sheet tab shows its name in white; false for light colours and for indexes outside the palette.
+        /// </summary>
+        public static bool GetTabUseWhiteTextFromIndex(int colorIndex)
+        {
+            if (colorIndex < 1 || colorIndex > ExcelPalette.Length)
+                return false;
+            int c = ExcelPalette[colorIndex - 1];
+            return (c & 0xFF) * 299 + ((c >> 8) & 0xFF) * 587 + ((c >> 16) & 0xFF) * 114 < 128000;
+        }
     }
 }

@@ -328,7 +328,7 @@ namespace TalmeVio.Web.Site.UserControl
                 connstr = slicer.Query.Connection.Serialise('|');
                 // The tabular tree path assumes the first select column is a HierarchyColumn. The
                 // hierarchy is sent as "table|hierarchy".
-                HierarchyColumn hcol = (HierarchyColumn)slicer.Query.SelectColumns[0];
+                HierarchyColumn hcol = (HierarchyColumn)((TabularReport)slicer.Query).SelectColumns[0];
                 hier = hcol.TableName + "|" + hcol.HierarchyName;
             }
             else

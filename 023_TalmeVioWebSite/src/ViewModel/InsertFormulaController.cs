@@ -253,7 +253,7 @@ namespace TalmeVio.Web.Site.ViewModel
             {
                 MemberLookupSerialiser serialiser = new MemberLookupSerialiser(dhl.DataEngine, ViewModel.Connection);
                 formulae = serialiser.GenerateMemberFormulae(MemberLookup.Hierarchy.UniqueName, MemberLookup.Hierarchy.MemberSelections,
-                    MemberLookup.InsertAsText, MemberLookup.InsertSingleCell, ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup);
+                    MemberLookup.InsertAsText, MemberLookup.InsertSingleCell, ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup, null);
                 insertHorizontal = MemberLookup.InsertRight;
             }
             else if (Lookup != null)

@@ -143,6 +143,12 @@ namespace TalmeVio.ViewModel.VueControllers
             return false;
         }
 
+        /// <summary>
+        /// Keeps the token the page sent for the connection's sign-in; a host without a token cache keeps none.
+        /// </summary>
+        protected virtual void SetAuthTokenCache(Data.IConnection conn, string token)
+        { }
+
         private async Task<string> BrowseFile(Dictionary<string, string> query)
         {
             var t = query["type"];

@@ -19,6 +19,22 @@ namespace TalmeVio.ViewModel.VueControllers
     public InsertFormulaViewModel ViewModel { get; protected set; }
 
     /// <summary>
+    /// The view-model as each kind of formula; null when the dialog edits another kind.
+    /// </summary>
+    protected InsertMemberLookupViewModel MemberLookup => ViewModel as InsertMemberLookupViewModel;
+    protected InsertLookupViewModel Lookup => ViewModel as InsertLookupViewModel;
+    protected InsertMemberPropertyViewModel PropertyLookup => ViewModel as InsertMemberPropertyViewModel;
+    protected InsertMemberNavigateViewModel MemberNavigate => ViewModel as InsertMemberNavigateViewModel;
+
+    /// <summary>
+    /// Writes the dialog's formula into its destination cells and answers where it went; a host that keeps its
+    /// own cells (the web workbook) overrides this. The base has no cells to write, so it answers null.
+    /// </summary>
+    protected virtual string UpdateCellFormula() {
+      return null;
+    }
+
+    /// <summary>
     /// Adds the connection and hierarchy controllers, once, so their requests are served too.
     /// </summary>
     protected void CreateControllers(ConnectionVueController connection, HierarchyVueController hierarchy) {

@@ -339,7 +339,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
                 SpreadsheetGear.ISheet igSheet = this.Book.Workbook.Sheets[ws.Name];
                 string sheetTabColor = System.Drawing.ColorTranslator.ToHtml(igSheet.Tab.Color.ToNetColor());
                 // The colour index is shifted by one before the white-text lookup.
-                string fontTabColor = ExcelConstants.GetTabUseWhiteTextFromIndex(igSheet.Tab.ColorIndex + 1) ? "#FFFFFF" : "#000000";
+                string fontTabColor = TalmeVio.Web.ExcelConstants.GetTabUseWhiteTextFromIndex(igSheet.Tab.ColorIndex + 1) ? "#FFFFFF" : "#000000";
                 // Sheets that are not allowable are always reported hidden, whatever their
                 // workbook visibility.
                 SpreadsheetGear.SheetVisibility vis = WebRendererWS.IsAllowableSheet(ws.Name) ? igSheet.Visible : SpreadsheetGear.SheetVisibility.Hidden;

@@ -214,6 +214,26 @@ namespace TalmeVio.Web.Mvc.Controller
 		/// Every cell in the range must qualify. One non-writeable cell sends the whole range down
 		/// the plain set-value path.
 		/// </summary>
+		/// <summary>
+		/// The cells a write covers, each with its old and new value: a single cell gives itself; a block gives every
+		/// cell with the matching items of the old and new value arrays (a new value that is no array goes to each cell).
+		/// </summary>
+		private static IEnumerable<(TalmeVio.Model.Range, object, object)> FindWBRanges(TalmeVio.Model.Range rng, object oldValue, object newValue)
+		{
+			if (rng.RowCount == 1 && rng.ColumnCount == 1)
+			{
+				yield return (rng, oldValue, newValue);
+				yield break;
+			}
+			var olds = oldValue as object[,];
+			var news = newValue as object[,];
+			for (int r = 0; r < rng.RowCount; r++)
+				for (int c = 0; c < rng.ColumnCount; c++)
+					yield return (rng[r, c],
+						olds?[olds.GetLowerBound(0) + r, olds.GetLowerBound(1) + c],
+						news != null ? news[news.GetLowerBound(0) + r, news.GetLowerBound(1) + c] : newValue);
+		}
+
 		public bool CanWritebackToRange(TalmeVio.Model.Range rng)
 		{
 			return rng.All(c => CanWritebackToCell(c));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using TalmeVio;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Server;
@@ -65,6 +66,28 @@ namespace SolreNix.UserControl
 			sb.Append("]}");
 
 			return sb.ToString();
+		}
+
+		/// <summary>
+		/// Writes one column's filter selections in the shape MemberSelector gives a hierarchy's:
+		/// {"Table":..,"Column":..,"MemberSelections":[{"un":..,"cap":..,"objtype":"R"|"S"},..]}. Items that are neither
+		/// range nor slicer selections are left out.
+		/// </summary>
+		private void WriteMemberSelections(MemberColumn c, StringBuilder sb)
+		{
+			sb.Append("{\"Table\":" + c.TableName.EscapeString(true) + ",\"Column\":" + c.ColumnName.EscapeString(true) + ",\"MemberSelections\":[");
+			string selsep = "";
+			foreach (IFilterItem item in TableController.GetSelectionFilterCollection(c).Items)
+			{
+				string val = null, cap = null, objtype = null;
+				if (item is IArrayFilterItem)
+					GetMemberSelectionInfo(c, (dynamic)item, out val, out cap, out objtype);
+				if (objtype == null)
+					continue;
+				sb.Append(selsep + "{\"un\":" + val.EscapeString(true) + ",\"cap\":" + cap.EscapeString(true) + ",\"objtype\":\"" + objtype + "\"}");
+				selsep = ",";
+			}
+			sb.Append("]}");
 		}
 
 		/// <summary>

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Data.Common;
+using System.Linq;
 using Azure.Core;
 using Azure.Identity;
 using TalmeVio.Model;
@@ -39,5 +41,26 @@ namespace TalmeVio.Controller
                 SerialisableObject.SetXml(map, reader.ReadToEnd());
             return map;
         }
+
+        /// <summary>Whether another connection of the collection uses the changed connection's server and database.</summary>
+        public bool CanUpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn)
+            => OthersOnSameDatabase(connections, oldConn).Any();
+
+        /// <summary>Points the other connections on the old server and database at the new ones; returns them.</summary>
+        public List<TalmeVio.Data.Connection> UpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn, TalmeVio.Data.Connection newConn)
+        {
+            var others = OthersOnSameDatabase(connections, oldConn).ToList();
+            foreach (var c in others)
+            {
+                c.Server = new TalmeVio.StringVariable(newConn.Server.Value);
+                c.Database = new TalmeVio.StringVariable(newConn.Database.Value);
+            }
+            return others;
+        }
+
+        private static IEnumerable<TalmeVio.Data.Connection> OthersOnSameDatabase(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn)
+            => connections.Where(c => c != oldConn && c.Id != oldConn.Id && c.Type == oldConn.Type
+                && string.Equals(c.Server.Value, oldConn.Server.Value, System.StringComparison.OrdinalIgnoreCase)
+                && string.Equals(c.Database.Value, oldConn.Database.Value, System.StringComparison.OrdinalIgnoreCase));
     }
 }

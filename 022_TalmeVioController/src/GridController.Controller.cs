@@ -595,6 +595,21 @@ namespace TalmeVio.Controller
 			return true;
 		}
 
+		/// <summary>Sorts the innermost dimension of the axis by member caption; a given sorting is reused.</summary>
+		public bool ApplyGridSort(Axes axis, bool ascending, ref Sorting sort)
+		{
+			var dims = Report.Axes[axis].Dimensions;
+			if (dims.Count == 0)
+				return false;
+			var dim = dims[dims.Count - 1];
+			sort ??= new Sorting();
+			sort.Type = SortingType.Caption;
+			sort.Direction = new SortingDirectionVariable(ascending ? SortingDirection.Ascending : SortingDirection.Descending);
+			dim.SetFunctions.RemoveAll(f => f is Sorting);
+			dim.SetFunctions.Add(sort);
+			return true;
+		}
+
 		public bool ApplyGridRank(int member, bool column, bool top, int? count) => ApplyGridRank(member, column, top, count ?? 10, out _);
 
 		public bool ApplyGridRank(int member, bool column, bool top, int count, out Ranking rank)

@@ -16,7 +16,7 @@ using TalmeVio.Data.Sql.SqlServer;
 
 namespace TalmeVio.Controller
 {
-    public class SqlQueryController
+    public class SqlQueryController : IQueryRewriter
     {
         private readonly ITalmeVioLogger _logger;
         private readonly IUserSettings _settings;
@@ -79,6 +79,14 @@ namespace TalmeVio.Controller
                     return null;
             }
         }
+
+        /// <summary>
+        /// The sub-query a Mars database builds on: the SQL text of the query a column or aggregate query sits
+        /// directly on; null (the generator's own sub-select) for any other query.
+        /// </summary>
+        public string Rewrite(ColumnQuery query) => (query.Query as SqlQuery)?.CommandText;
+
+        public string Rewrite(AggregateQuery query) => (query.Query as SqlQuery)?.CommandText;
 
         /// <summary>The SQL dialect the query builder parses and writes for the connection type.</summary>
         public BaseSyntaxProvider GetSyntaxProvider(RelationalConnectionType type)

@@ -114,6 +114,11 @@ using System.Drawing;
 			return strWhiteLabel == "BRATEVIO";
 		}
 
+		public static bool IsTelnoRio(string strWhiteLabel)
+		{
+			return strWhiteLabel == "TELNORIO";
+		}
+
 		public static bool IsZenlaVel(string strWhiteLabel)
 		{
 			return strWhiteLabel == "ZENLAVEL";

@@ -2957,6 +2957,63 @@ namespace TalmeVio.Model
             writer.WriteEndElement();
         }
 
+        /// <summary>A copy of the chart list, for loops that remove charts from the grid.</summary>
+        public List<GridChart> CloneCharts() => Charts.ToList();
+
+        /// <summary>The custom MDX formula without its leading '=', as worksheet evaluation takes it.</summary>
+        public string GetCustomMdxFixedForEvaluation() => CustomMdx?.TrimStart('=');
+
+        /// <summary>
+        /// The settings the grid options editor shows, as a "gridoptions" element named like the editor's fields;
+        /// UpdateOptions reads the same form (fields left out keep their value).
+        /// </summary>
+        public XmlElement GetOptionsXml(XmlDocument doc)
+        {
+            var el = doc.CreateElement("gridoptions");
+            void Add(string name, object value) => el.AppendChild(doc.CreateElement(name)).InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
+            Add("autosize", AutoFitColumns);
+            Add("writebackrefreshtype", (int)WritebackRefreshType);
+            Add("title", Title);
+            Add("mergecolumncells", MergeColumnCells);
+            Add("mergerowcells", MergeRowCells);
+            Add("drillindicator", ShowDrillIndicator);
+            Add("indentdrilled", IndentDrilledMembers);
+            Add("indentspaces", IndentSpaces);
+            Add("mempropincell", MemberPropertyInSeperateCell);
+            Add("mempropdisplay", (int)MemberPropertyDisplayStyle);
+            Add("filtershidden", FiltersHidden);
+            return el;
+        }
+
+        public void UpdateOptions(string optionsXml)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(optionsXml);
+            UpdateOptions(doc.DocumentElement);
+        }
+
+        public void UpdateOptions(XmlElement options)
+        {
+            foreach (XmlElement e in options.ChildNodes.OfType<XmlElement>())
+            {
+                string v = e.InnerText;
+                switch (e.Name)
+                {
+                    case "autosize": AutoFitColumns = IsTrue(v); break;
+                    case "writebackrefreshtype": WritebackRefreshType = (WritebackRefreshTypes)int.Parse(v, CultureInfo.InvariantCulture); break;
+                    case "title": Title = v; break;
+                    case "mergecolumncells": MergeColumnCells = IsTrue(v); break;
+                    case "mergerowcells": MergeRowCells = IsTrue(v); break;
+                    case "drillindicator": ShowDrillIndicator = IsTrue(v); break;
+                    case "indentdrilled": IndentDrilledMembers = IsTrue(v); break;
+                    case "indentspaces": IndentSpaces = int.Parse(v, CultureInfo.InvariantCulture); break;
+                    case "mempropincell": MemberPropertyInSeperateCell = IsTrue(v); break;
+                    case "mempropdisplay": MemberPropertyDisplayStyle = (MemberPropertyDisplayStyles)int.Parse(v, CultureInfo.InvariantCulture); break;
+                    case "filtershidden": FiltersHidden = IsTrue(v); break;
+                }
+            }
+        }
+
         //used by Workbook to create a copy of the report to do checking for Breakouts
         public string GetFinalMDX(Worksheet oSheet)
         {

@@ -68,4 +68,33 @@ namespace TalmeVio.Model
         Bar = 0,
         Dot
     }
+
+    /// <summary>	Values that represent the scale shared by in-cell charts: Rows gives every series one minimum and maximum.	</summary>
+    public enum ChartUseCommonScale
+    {
+        Rows = 1
+    }
+
+    /// <summary>	Values that represent the marker of an in-cell dot plot.	</summary>
+    public enum InCellDotType
+    {
+        Dot = 0,
+        Circle
+    }
+
+    /// <summary>	Values that represent how equal dots of an in-cell dot plot are stacked.	</summary>
+    public enum InCellDotStackType
+    {
+        None = 0,
+        YPos,
+        Colour
+    }
+
+    /// <summary>	Values that represent what stacks the dots of an in-cell dot plot.	</summary>
+    public enum InCellDotStackValueType
+    {
+        Count = 0,
+        DataPos,
+        Jitter
+    }
 }

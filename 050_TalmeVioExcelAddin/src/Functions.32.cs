@@ -83,12 +83,12 @@ public static partial class Functions
 
                     act.Action = () =>
                     {
-                        ServiceProvider.Current.GetInstance<TalmeVio.Model.IRepositoryService>().AddCubeComment(
+                        ServiceProvider.Current.GetInstance<TalmeVio.Model.IRepositoryService>().AddCubeCommentAsync(
                             TalmeVio.Controller.CubeCommentController.GetCommentWebServer(book),
                             book.CommentsKeyToUse,
                             comment.Xml,
                             commentCtrl.GetParentMembers(connectionObject, comment.Members)
-                        );
+                        ).GetAwaiter().GetResult();
                     };
                     // The repository call inside the action captures book and connectionObject, so
                     // it uses their state at the time it runs.
@@ -436,6 +436,27 @@ public static partial class Functions
 
         return TalmeVio.Controller.SqlQueryController.TryGetRelationalCapableConnection(WorkbookSet.DataEngine, book, GetIntParameter(Connection), out ConnectionString, out conn, out relconn);
     }
+
+    /// <summary>
+    /// True only for a host that runs the functions online, where XL3RunSql may query through the callback with a
+    /// plain connection string; the desktop add-in never sets it.
+    /// </summary>
+    static bool _isExcelOnline;
+
+    /// <summary>The query table's own parameters, name → value as text; false without a query table or parameters.</summary>
+    static bool TryRetrieveSQLParameters(Excel.Model.QueryTable qt, out Dictionary<string, string> parameters)
+    {
+        parameters = qt?.Parameters?.ToDictionary(p => p.Name, p => Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture), StringComparer.OrdinalIgnoreCase);
+        return parameters is { Count: > 0 };
+    }
+
+    /// <summary>Writes the values used for a run back onto the query table's parameters of the same names.</summary>
+    static void SetSqlParameterValues(Excel.Model.QueryTable qt, Dictionary<string, string> parameters)
+    {
+        if (qt is null || parameters is null) return;
+        foreach (var p in parameters)
+            qt.SetParameterValue(p.Key, p.Value);
+    }
     [ExcelFunction(
         IsMacroType = true,
         IsExceptionSafe = true,
@@ -634,7 +655,11 @@ public static partial class Functions
 
                         var parameters = ExtractSQLParameters(Parameter1, Parameter2, Parameter3, Parameter4, Parameter5, Parameter6, Parameter7, Parameter8, Parameter9, Parameter10,
                             Parameter11, Parameter12, Parameter13, Parameter14, Parameter15, Parameter16, Parameter17, Parameter18, Parameter19, Parameter20,
-                            Parameter21, Parameter22, Parameter23, Parameter24, Parameter25, Parameter26, Parameter27);
+                            Parameter21, Parameter22, Parameter23, Parameter24, Parameter25, Parameter26, Parameter27)
+                            .Select((value, i) => (name: "@p" + (i + 1), value))
+                            .ToDictionary(p => p.name, p => Convert.ToString(p.value, System.Globalization.CultureInfo.InvariantCulture));
+                        // No @p values given: null, so the report's own parameters are used.
+                        if (parameters.Count == 0) parameters = null;
 
                         act.Action = () =>
                         {
@@ -643,7 +668,7 @@ public static partial class Functions
                                 // The string is built here, when the action runs, rather than at
                                 // evaluation, so it uses the connection's server, database and
                                 // credentials as they are at that moment.
-                                connectionString = WorkbookSet.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Port, conn.Database, conn.User, conn.Password, conn.UseIntegratedAuth);
+                                connectionString = WorkbookSet.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Port, conn.Database, conn.UserID, conn.Password, conn.UseIntegratedAuth);
                             }
 
                             var sqlParameters = parameters;

@@ -139,7 +139,7 @@ namespace TalmeVio.Excel.Addin
                                 if (map == null) break;
                                 IMap imap = workbook.GetOleObject<IMap>((o) =>
                                 {
-                                    return o.Element == map;
+                                    return o.Map == map;
                                 });
 
                                 if (imap == null)
@@ -258,7 +258,7 @@ namespace TalmeVio.Excel.Addin
 
                                 ITreemap iTreemap = workbook.GetOleObject<ITreemap>((o) =>
                                 {
-                                    return o.Element == treemap;
+                                    return o.Treemap == treemap;
                                 });
 
                                 if (iTreemap == null)
@@ -298,7 +298,7 @@ namespace TalmeVio.Excel.Addin
                                     // The match is by reference identity, so only the exact pager
                                     // instance found above counts, even if another element
                                     // compares equal.
-                                    return ReferenceEquals(o.Element, pager);
+                                    return o.Guid == pager.Guid;
                                 });
 
                                 if (iPager == null) break;
@@ -354,7 +354,7 @@ namespace TalmeVio.Excel.Addin
                                 // them.
                                 IDashboardLabel iLabel = workbook.GetOleObject<IDashboardLabel>((o) =>
                                 {
-                                    return o.ID == id;
+                                    return o.Label.Guid == id;
                                 });
 
                                 if (iLabel == null) break;
@@ -370,7 +370,7 @@ namespace TalmeVio.Excel.Addin
                                 // just re-apply filters.
                                 IPowerBIDataContainer iPowerBIDataContainer = workbook.GetOleObject<IPowerBIDataContainer>((o) =>
                                 {
-                                    return o.ID == id;
+                                    return o.Guid == id;
                                 });
 
                                 if (iPowerBIDataContainer == null) break;
@@ -399,7 +399,7 @@ namespace TalmeVio.Excel.Addin
                                     // Only small multiples that opt in to business-rule refreshes
                                     // are redrawn, and only their values. Every business chart is
                                     // redrawn.
-                                    foreach (var chart in worksheet.SmallMultipleCharts.Where(ch => ch.RefreshOnBusinessRulesDrivingCell == true))
+                                    foreach (var chart in worksheet.SmallMultipleCharts.Where(ch => ch.UseBusinessRules))
                                     {
                                         RefreshChart(workbook, chart, SmallMultipleChart.RefreshMode.Refresh);
                                     }
@@ -419,7 +419,7 @@ namespace TalmeVio.Excel.Addin
                                     // produces lowercase hyphenated digits. A GuidString stored in
                                     // another case or format never matches, and the link is
                                     // silently not found.
-                                    link = ((Worksheet)worksheet).PictureLinks.FirstOrDefault(l => l.GuidString == id.ToString());
+                                    link = ((Worksheet)worksheet).PictureLinks.FirstOrDefault(l => l.Guid == id);
 
                                     if (link != null)
                                     {

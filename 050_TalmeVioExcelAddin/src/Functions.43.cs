@@ -33,7 +33,7 @@ namespace TalmeVio.Excel.Addin {
             var color7 = GetColorInt(GetOptionalIntParameter(oColor7, -1));
             var color8 = GetColorInt(GetOptionalIntParameter(oColor8, -1));
             var percentiles = GetQualititiveRanges(InRows, oPercentiles, new double[] { 0, 25, 50, 75, 100 });
-            var axisType = GetOptionalIntParameter(oAxisType, (int)AxisType.Hidden);
+            var axisType = GetOptionalIntParameter(oAxisType, (int)InCellAxisLabelStyle.None);
             var min = GetOptionalDoubleParameter(oMin, 0d);
             var max = GetOptionalDoubleParameter(oMax, 0d);
             GetOptionalIntParameter(oUnits, 0);
@@ -71,9 +71,9 @@ namespace TalmeVio.Excel.Addin {
             string formulaResult = null;
             // An axis is built only when the axis type is not Hidden. Its text then becomes the
             // cell result in place of the label.
-            if (axisType != (int)AxisType.Hidden) {
+            if (axisType != (int)InCellAxisLabelStyle.None) {
                 // Every axis type other than Top and Bottom is treated as laid out in rows.
-                var axisInRows = (axisType != (int)AxisType.Top && axisType != (int)AxisType.Bottom);
+                var axisInRows = (axisType != (int)InCellAxisLabelStyle.Top && axisType != (int)InCellAxisLabelStyle.Bottom);
                 // CreateAxis receives min and max by reference and may change them. The queued
                 // drawing reads these variables when it runs, so it uses whatever values
                 // CreateAxis left behind.
@@ -287,7 +287,7 @@ namespace TalmeVio.Excel.Addin {
             var fontSize = GetOptionalIntParameter(oFontSize, -1);
             // Zeros are shown only for an explicit 1; the default -1 leaves them hidden.
             var showZeros = GetOptionalIntParameter(oShowZeros, -1) == 1;
-            var axisType = GetOptionalIntParameter(oAxisType, (int)AxisType.Hidden);
+            var axisType = GetOptionalIntParameter(oAxisType, (int)InCellAxisLabelStyle.None);
             var min = GetOptionalDoubleParameter(oMin, 0d);
             var max = GetOptionalDoubleParameter(oMax, 0d);
             GetOptionalIntParameter(oUnits, 0);
@@ -369,8 +369,8 @@ namespace TalmeVio.Excel.Addin {
 
 
             string formulaResult = null;
-            if (axisType != (int)AxisType.Hidden) {
-                var axisInRows = (axisType != (int)AxisType.Top && axisType != (int)AxisType.Bottom);
+            if (axisType != (int)InCellAxisLabelStyle.None) {
+                var axisInRows = (axisType != (int)InCellAxisLabelStyle.Top && axisType != (int)InCellAxisLabelStyle.Bottom);
                 formulaResult = CreateAxis(book, worksheetname, pt, axisType, longestBarLength, ref min, ref max, oUnits, axisInRows, tickMarks, tickMarkLabel, args.SharedState);
             }
 

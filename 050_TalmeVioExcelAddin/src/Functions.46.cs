@@ -1223,12 +1223,12 @@ namespace TalmeVio.Excel.Addin
                 if (e.HasCommentKeys)
                 {
                     // Get the comments using the comment keys
-                    cubeComments = repoService.GetCubeCommentsByKey(webServer, e.CommentKeys, e.Merge, e.ExactMatch);
+                    cubeComments = repoService.GetCubeCommentsByKeyAsync(webServer, e.CommentKeys, e.Merge, e.ExactMatch).GetAwaiter().GetResult();
                 }
                 else
                 {
                     // Get the comments using the comment key and members
-                    cubeComments = repoService.GetCubeComments(webServer, e.CommentKey, e.Members.Xml, e.IncludeDescendents, e.Merge);
+                    cubeComments = repoService.GetCubeCommentsAsync(webServer, e.CommentKey, e.Members.Xml, e.IncludeDescendents, e.Merge).GetAwaiter().GetResult();
                 }
 
                 // An empty response leaves e.Comments unchanged rather than assigning an empty

@@ -237,9 +237,11 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Type { get; set; }
     }
 
+    /// <summary>A built-in dialog: no one answers it in the stand-in, so Show gives ShowResult (false, as if cancelled).</summary>
     public partial class Dialog
     {
-        public dynamic Show(params object[] args) => null;
+        public bool ShowResult { get; set; }
+        public dynamic Show(params object[] args) => ShowResult;
     }
 
     public partial class DropDown
@@ -825,7 +827,6 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Workbook
     {
         public dynamic Author { get; set; }
-        public dynamic Colors { get; set; }
         public Connections Connections { get; } = new Connections();
         public dynamic CustomDocumentProperties { get; set; }
         public dynamic FileFormat { get; set; }
@@ -834,7 +835,6 @@ namespace Microsoft.Office.Interop.Excel
         public PivotCaches PivotCaches() => _pivotCaches;
         private readonly PivotCaches _pivotCaches = new PivotCaches();
         public dynamic Theme { get; set; }
-        public dynamic get_Colors(params object[] args) => null;
     }
 
     public partial class WorkbookConnection

@@ -25,6 +25,11 @@ namespace TalmeVio.Model.ExternalSource
         /// </summary>
         public List<string> SourceSheets { get; set; }
 
+        /// <summary>
+        /// Names the source (type, path and container), e.g. for a sign-in that continues on another request.
+        /// </summary>
+        public string Key => Type + ":" + Path + "/" + Container;
+
         public override void WriteXml(XmlWriter writer)
         {
             writer.WriteStartElement("externalsource");

@@ -43,24 +43,24 @@ namespace TalmeVio.Controller
         }
 
         /// <summary>Whether another connection of the collection uses the changed connection's server and database.</summary>
-        public bool CanUpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn)
+        public bool CanUpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.IConnection oldConn)
             => OthersOnSameDatabase(connections, oldConn).Any();
 
         /// <summary>Points the other connections on the old server and database at the new ones; returns them.</summary>
-        public List<TalmeVio.Data.Connection> UpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn, TalmeVio.Data.Connection newConn)
+        public List<TalmeVio.Data.Connection> UpdateOtherConnections(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.IConnection oldConn, TalmeVio.Data.IConnection newConn)
         {
             var others = OthersOnSameDatabase(connections, oldConn).ToList();
-            foreach (var c in others)
+            foreach (TalmeVio.Data.IConnection c in others)
             {
-                c.Server = new TalmeVio.StringVariable(newConn.Server.Value);
-                c.Database = new TalmeVio.StringVariable(newConn.Database.Value);
+                c.Server = newConn.Server;
+                c.Database = newConn.Database;
             }
             return others;
         }
 
-        private static IEnumerable<TalmeVio.Data.Connection> OthersOnSameDatabase(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.Connection oldConn)
-            => connections.Where(c => c != oldConn && c.Id != oldConn.Id && c.Type == oldConn.Type
-                && string.Equals(c.Server.Value, oldConn.Server.Value, System.StringComparison.OrdinalIgnoreCase)
-                && string.Equals(c.Database.Value, oldConn.Database.Value, System.StringComparison.OrdinalIgnoreCase));
+        private static IEnumerable<TalmeVio.Data.Connection> OthersOnSameDatabase(TalmeVio.Data.ConnectionCollection connections, TalmeVio.Data.IConnection oldConn)
+            => connections.Where(c => !ReferenceEquals(c, oldConn) && c.Id != oldConn.Id && Equals(((TalmeVio.Data.IConnection)c).Type, oldConn.Type)
+                && string.Equals(c.Server.Value, oldConn.Server, System.StringComparison.OrdinalIgnoreCase)
+                && string.Equals(c.Database.Value, oldConn.Database, System.StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TalmeVio.Data;
 using TalmeVio.Data.Relational;
 using TalmeVio.Data.Sql;
@@ -20,6 +21,19 @@ namespace TalmeVio.Controller
     {
         private readonly ITalmeVioLogger _logger;
         private readonly IUserSettings _settings;
+
+        private readonly DataEngine _de;
+        private readonly Workbook _book;
+
+        /// <summary>
+        /// Runs a workbook's SQL (XL3RunSql): on a query table, a relational connection or a connection string, and
+        /// refreshes the tables that show its results.
+        /// </summary>
+        public SqlQueryController(DataEngine de, Workbook book)
+        {
+            _de = de;
+            _book = book;
+        }
 
         /// <summary>
         /// Builds the query builder's providers (metadata, metadata tree, SQL syntax) for a relational connection type.
@@ -115,6 +129,87 @@ namespace TalmeVio.Controller
                     return new BigQuerySyntaxProvider();
                 default:
                     return new UniversalSyntaxProvider();
+            }
+        }
+
+        /// <summary>What XL3RunSql hands the callback when it has neither a query table nor a resolved connection.</summary>
+        public class QueryCallbackData
+        {
+            public QueryCallbackData(string connectionString, string name, List<TalmeVio.Model.Table> tables, string sql, string datasource, Dictionary<string, string> parameters)
+            {
+                ConnectionString = connectionString;
+                Name = name;
+                Tables = tables;
+                Sql = sql;
+                Datasource = datasource;
+                Parameters = parameters;
+            }
+
+            public string ConnectionString { get; }
+            public string Name { get; }
+            public List<TalmeVio.Model.Table> Tables { get; }
+            public string Sql { get; }
+            public string Datasource { get; }
+            public Dictionary<string, string> Parameters { get; }
+        }
+
+        /// <summary>Runs the query table's SQL on its connection with the given parameter values; the rows as XML.</summary>
+        public string GetDataFromQueryTable(QueryTable qt, Dictionary<string, string> parameters)
+            => RunSql(qt.Connection, string.IsNullOrEmpty(qt.Sql) ? qt.CommandText : qt.Sql, parameters);
+
+        /// <summary>Runs the SQL on the relational connection; the rows as XML.</summary>
+        public string ExecuteSql(RelationalConnection relconn, string sql, Dictionary<string, string> parameters)
+            => RunSql(relconn.ConnectionString.Value, sql, parameters);
+
+        /// <summary>Runs the callback's SQL on its plain connection string; the rows as XML.</summary>
+        public string GetDataFromOutsideQueryTableCallback<TQueryTable>(ref TQueryTable qt, QueryCallbackData data) where TQueryTable : QueryTable
+            => RunSql(data.ConnectionString, data.Sql, data.Parameters);
+
+        /// <summary>
+        /// Refreshes the tables that show the SQL's results once it has run; a result holding an SqlError throws its
+        /// message instead.
+        /// </summary>
+        public void UpdateDependentTables(IEnumerable<TalmeVio.Model.Table> tables, string data)
+        {
+            if (data != null && data.IndexOf("<SqlError", StringComparison.InvariantCulture) != -1)
+                throw new InvalidOperationException(System.Xml.Linq.XElement.Parse(data).Value);
+            foreach (var table in tables ?? Enumerable.Empty<TalmeVio.Model.Table>())
+                _book.RefreshTable(table);
+        }
+
+        /// <summary>
+        /// Runs the SQL with the values as named parameters (@p1…) and gives the rows as a DataTable's XML (with its
+        /// schema); a database error comes back as an SqlError element holding its message.
+        /// </summary>
+        private static string RunSql(string connstr, string sql, Dictionary<string, string> parameters)
+        {
+            try
+            {
+                using (var conn = QueryTable.GetConnection(connstr))
+                using (var comm = conn.CreateCommand())
+                {
+                    comm.CommandText = sql;
+                    foreach (var p in parameters ?? new Dictionary<string, string>())
+                    {
+                        var dp = comm.CreateParameter();
+                        dp.ParameterName = p.Key;
+                        dp.Value = (object)p.Value ?? DBNull.Value;
+                        comm.Parameters.Add(dp);
+                    }
+                    conn.Open();
+                    var table = new System.Data.DataTable("data");
+                    using (var reader = comm.ExecuteReader())
+                        table.Load(reader);
+                    using (var w = new System.IO.StringWriter())
+                    {
+                        table.WriteXml(w, System.Data.XmlWriteMode.WriteSchema);
+                        return w.ToString();
+                    }
+                }
+            }
+            catch (System.Data.Common.DbException ex)
+            {
+                return new System.Xml.Linq.XElement("SqlError", ex.Message).ToString();
             }
         }
 

@@ -383,7 +383,7 @@ namespace TalmeVio.Model
 		/// </summary>
 		/// <param name="connstr">Connection string</param>
 		/// <returns>An appropriate connection object</returns>
-		private static DbConnection GetConnection(string connstr)
+		public static DbConnection GetConnection(string connstr)
 		{
 			switch (GetConnectionType(connstr))
 			{

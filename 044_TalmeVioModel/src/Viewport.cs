@@ -79,6 +79,8 @@ namespace TalmeVio.Model
         public Color BackColor { get; set; }
         public Color BorderColor { get; set; }
         public int BorderWidth { get; set; }
+        /// <summary>The line of the border drawn with BorderColor and BorderWidth; None draws none.</summary>
+        public Borders.BorderStyles BorderStyle { get; set; } = Borders.BorderStyles.Solid;
         public CellFormat.HorizontalAlignments HorizontalAlignment { get; set; }
         public CellFormat.VerticalAlignments VerticalAlignment { get; set; }
 
@@ -193,6 +195,7 @@ namespace TalmeVio.Model
                     case "type": Type = (Types)System.Enum.Parse(typeof(Types), reader.Value); break;
                     case "bordercolor": BorderColor = ColorTranslator.FromHtml(reader.Value); break;
                     case "borderwidth": BorderWidth = int.Parse(reader.Value, CultureInfo.InvariantCulture); break;
+                    case "borderstyle": BorderStyle = (Borders.BorderStyles)System.Enum.Parse(typeof(Borders.BorderStyles), reader.Value); break;
                     case "backcolor": BackColor = ColorTranslator.FromHtml(reader.Value); break;
                 }
             }
@@ -242,6 +245,7 @@ namespace TalmeVio.Model
             writer.WriteAttributeString("type", Type.ToString());
             writer.WriteAttributeString("bordercolor", ColorTranslator.ToHtml(BorderColor));
             writer.WriteAttributeString("borderwidth", BorderWidth.ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("borderstyle", BorderStyle.ToString());
             writer.WriteAttributeString("backcolor", ColorTranslator.ToHtml(BackColor));
 
             writer.WriteElementString("left", Left.ToString(CultureInfo.InvariantCulture));

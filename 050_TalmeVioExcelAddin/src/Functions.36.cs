@@ -295,9 +295,7 @@ namespace TalmeVio.Excel.Addin
 
                                 IExcelPager iPager = workbook.GetOleObject<IExcelPager>((o) =>
                                 {
-                                    // The match is by reference identity, so only the exact pager
-                                    // instance found above counts, even if another element
-                                    // compares equal.
+                                    // The control is matched to the pager found above by its Guid.
                                     return o.Guid == pager.Guid;
                                 });
 

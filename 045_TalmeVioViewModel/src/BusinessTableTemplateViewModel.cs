@@ -44,6 +44,44 @@ namespace TalmeVio.ViewModel
 
         #endregion
 
+        /// <summary>
+        /// Edits the template of the table: every template type is offered (the user list folds
+        /// the plan/forecast variants into their base type), the time pickers start on the stored
+        /// hierarchies and levels, and the columns and rules are read from the template.
+        /// </summary>
+        public BusinessTableTemplateViewModel(ApplicationContext ctx, Table table) : base(ctx, table)
+        {
+            EditingObject = table;
+            Templates = Enum.GetOrderedValues<BusinessTableTemplate.PredefinedTypes>()
+                .Select(t => new PredfinedTemplate(ctx, t, EnumViewModelHelper.GetLocalCaption(t))).ToList();
+            UserTemplates = Templates.Where(t => t.Value != BusinessTableTemplate.PredefinedTypes.Ibcs2PL && t.Value != BusinessTableTemplate.PredefinedTypes.Ibcs2FC
+                && t.Value != BusinessTableTemplate.PredefinedTypes.Ibcs4PL && t.Value != BusinessTableTemplate.PredefinedTypes.Ibcs4FC).ToList();
+
+            ColumnsValidation = new ValidationViewModel();
+            RowsValidation = new ValidationViewModel();
+            RuleValidation = new ValidationViewModel();
+            CalculationValidation = new ValidationViewModel();
+
+            ApplyTemplate = new RelayCommand(_ => OnApplyTemplate());
+            CopyColumn = new RelayCommand(_ => OnCopyColumn(SelectedColumn), _ => CanCopyColumn(SelectedColumn));
+            DeleteColumn = new RelayCommand(_ => OnDeleteColumn(SelectedColumn), _ => CanDeleteColumn(SelectedColumn));
+
+            Connection conn = table.Report.Connection;
+            TimeYearPicker = new HierarchyAndLevelPickerViewModel(ctx, conn) { SelectedHierarchyUniqueName = Template.TimeYearHierarchy, SelectedLevelUniqueName = Template.TimeYearHierarchyYearLevel };
+            TimeMonthPicker = new HierarchyAndLevelPickerViewModel(ctx, conn) { SelectedHierarchyUniqueName = Template.TimeMonthHierarchy, SelectedLevelUniqueName = Template.TimeMonthHierarchyYearLevel };
+            TimeHierarchiesSeparate = !Template.TimeMonthHierarchy.IsNullOrEmpty() && (Template.TimeMonthHierarchy != Template.TimeYearHierarchy || Template.TimeMonthHierarchyYearLevel != Template.TimeYearHierarchyYearLevel);
+            TimeYearPicker.PropertyChanged += TimeYearPicker_PropertyChanged;
+            TimeMonthPicker.PropertyChanged += TimeMonthPicker_PropertyChanged;
+
+            _selectedTemplate = Templates.FirstOrDefault(t => t.Value == Template.OriginalTemplate) ?? Templates[0];
+            _userTemplateIsDate = _userTemplateIsScenarioPlan = true;
+            SetupSelectedUserTemplate();
+            PopulateColumns();
+            PopulateRuleMembers();
+            Report.PropertyChanged += Report_PropertyChanged;
+            SetupSelectedHierarchyPicker();
+        }
+
         public Table Table { get { return (Table)EditingObject; } }
 
         public BusinessTableTemplate Template { get { return Table.BusinessTableTemplate;} }
@@ -1114,6 +1152,18 @@ namespace TalmeVio.ViewModel
             if (column.IsRowMember)
                 return false;
             return true;
+        }
+
+        /// <summary>
+        /// Puts a copy of the column straight after it and selects the copy.
+        /// </summary>
+        internal void OnCopyColumn(BusinessTableTemplateColumnViewModel column)
+        {
+            if (!CanCopyColumn(column))
+                return;
+            int i = Columns.IndexOf(column) + 1;
+            Columns.Insert(i, SerialisableObject.Clone(column.Template));
+            SelectedColumn = Columns[i];
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace TalmeVio.ViewModel
             LinkTargetRange = new StringRangeViewModel( _ctx, null, true, null, false );
             LinkFriendlyNameRange = new StringRangeViewModel( _ctx, null, true, null, false );
 
-            var useableTypes = new List<LinkType> { LinkType.BothSingleAndBatch, LinkType.Interval, LinkType.ListUpdate };
+            var useableTypes = new List<LinkType> { LinkType.Hyperlink, LinkType.DoubleClick, LinkType.DoWritebackLink };
 
 			if ( EnableExecutableScripts )
                 useableTypes.Add( LinkType.ExecuteScript );

@@ -22,6 +22,14 @@ namespace TalmeVio.ViewModel
     /// </summary>
     public class ReportPublisherViewModel : ViewModelBase
     {
+        /// <summary>
+        /// The extension of the published file: a SharePoint link on SharePoint, else a workbook.
+        /// </summary>
+        public static string GetFileExtension(bool isSharepoint)
+        {
+            return FileFormat.GetFileExtension(isSharepoint ? FileFormats.SharepointLink : FileFormats.Workbook);
+        }
+
         public override string HelpUrl
         {
             get

@@ -229,6 +229,44 @@ namespace TalmeVio.ViewModel
 			FormExtensions.ShowDialog<ViewModel.Forms.IDataTableViewer>(f => f.Rowset = rs);
 		}
 
+		/// <summary>
+		/// Runs the query with generated columns and keeps them as the configured columns of the
+		/// response type (each field's path, caption and type); a column already configured for
+		/// the same path keeps its name and type.
+		/// </summary>
+		private void OnAutoGenerateColumns()
+		{
+			UpdateQuery();
+			bool isXml = RestQuery.ResponseType == RestQuery.ResponseTypes.Xml;
+			if (!isXml && RestQuery.ResponseType != RestQuery.ResponseTypes.Json)
+				return;
+
+			if (isXml) RestQuery.XmlConfig.AutoGenerateColumns = true; else RestQuery.JsonConfig.AutoGenerateColumns = true;
+			var reader = new RowsetReader();
+			DataEngine.ExecuteQueryReader(RestQuery, reader);
+
+			if (isXml)
+			{
+				var cols = new XmlConfiguration.ColumnDefinitionCollection();
+				cols.AddRange(reader.Rowset.Columns.Select(c => new XmlConfiguration.ColumnDefinition { XPath = c.FieldName, Name = c.Caption, DataType = c.DataType }));
+				UpdatePreviewColumns(cols);
+				RestQuery.XmlConfig.Columns.Clear();
+				RestQuery.XmlConfig.Columns.AddRange(cols);
+				RestQuery.XmlConfig.AutoGenerateColumns = false;
+			}
+			else
+			{
+				var cols = new JsonConfiguration.ColumnDefinitionCollection();
+				cols.AddRange(reader.Rowset.Columns.Select(c => new JsonConfiguration.ColumnDefinition { JPath = c.FieldName, Name = c.Caption, DataType = c.DataType }));
+				UpdatePreviewColumns(cols);
+				RestQuery.JsonConfig.Columns.Clear();
+				RestQuery.JsonConfig.Columns.AddRange(cols);
+				RestQuery.JsonConfig.AutoGenerateColumns = false;
+			}
+			BindColumns();
+			OnPropertyChanged(null);
+		}
+
 
 		private void OnPickQueryUrlRange()
 		{

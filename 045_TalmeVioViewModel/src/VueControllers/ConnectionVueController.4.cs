@@ -143,6 +143,12 @@ namespace TalmeVio.ViewModel.VueControllers
             return false;
         }
 
+        /// <summary>
+        /// Keeps a token the page signed in with for the connection; the Excel host keeps none.
+        /// </summary>
+        protected virtual void SetAuthTokenCache(Data.IConnection conn, string token)
+        { }
+
         private async Task<string> BrowseFile(Dictionary<string, string> query)
         {
             var t = query["type"];

@@ -71,7 +71,7 @@ namespace TalmeVio.ViewModel.VueControllers
                         break;
                     case OlapObjectType.Level:
                         // A Parse request on a level is treated as a Level selection.
-                        if (seltype == MemberSelectionType.Parse) seltype = MemberSelectionType.Level;
+                        if (seltype == MemberSelectionType.Member) seltype = MemberSelectionType.Level;
                         ret = new TalmeVio.Data.ReportDefinition.MemberSelection(
                             dhl.DataEngine.InitLevel(conn, uniqueName))
                         {
@@ -125,7 +125,7 @@ namespace TalmeVio.ViewModel.VueControllers
                         }
                         // Tabular measures ignore the requested selection type and offset, always
                         // using Parse with offset 0.
-                        ret = new MemberSelection(ms, MemberSelectionType.Parse, 0);
+                        ret = new MemberSelection(ms, MemberSelectionType.Member, 0);
                         break;
                     default:
                         // Unknown types throw here and end up logged, so the caller gets null.

@@ -19,6 +19,12 @@ namespace TalmeVio.ViewModel.VueControllers
     public InsertFormulaViewModel ViewModel { get; protected set; }
 
     /// <summary>
+    /// Builds the formula of the view-model and puts it in its destination; returns the formula
+    /// for the dialog. The Excel host writes the cell through its own dialog, so the base has none.
+    /// </summary>
+    protected virtual string UpdateCellFormula() => null;
+
+    /// <summary>
     /// Adds the connection and hierarchy controllers, once, so their requests are served too.
     /// </summary>
     protected void CreateControllers(ConnectionVueController connection, HierarchyVueController hierarchy) {

@@ -312,10 +312,10 @@ namespace TalmeVio.View
 
 						for (int i = 0; i < sheet.Grids.Count; i++)
 						{
-							// The list at index i is assumed to match sheet.Grids[i].
-							// FindEmbeddedObjects builds originalGrids from sheet.Grids in that
-							// order, with clones added at the end. The same pairing holds for
-							// tables and query generators below.
+							// The list at index i is assumed to match sheet.Grids[i]:
+							// FindEmbeddedObjects adds each template clone to originalGrids and
+							// its placed copy to sheet.Grids in the same order. The same pairing
+							// holds for tables and query generators below.
 							ClearGrid(destCell, sheet.Grids[i], originalGrids[i], totalOffset);
 						}
 
@@ -709,17 +709,17 @@ namespace TalmeVio.View
 			Rectangle srcRect = Repeater.RepeatRange.GetAreas()[0];
 			Rectangle renderArea = Repeater.RenderRange.GetAreas()[0];
 
-			originalGrids = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.Grids, sheet.Grids,
+			originalGrids = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.Grids, sheet.Grids, g => g.Clone(DataEngine, Workbook),
 				ClearCharts,
 				GridController.UpdateNewDuplicatedGrid,
 				ClearFormatting);
 
-			originalTables = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.Tables, sheet.Tables,
+			originalTables = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.Tables, sheet.Tables, t => t.Clone(DataEngine, Workbook),
 				ClearCharts,
 				TableController.UpdateNewDuplicatedTable,
 				ClearFormatting);
 
-			originalQueryGenerators = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.QueryGenerators, sheet.QueryGenerators,
+			originalQueryGenerators = FindEmbeddedObjects(destFirstCell, srcRect, renderArea, Repeater.RepeatRange.Worksheet.QueryGenerators, sheet.QueryGenerators, q => q.Clone(DataEngine, Workbook),
 				null,
 				QueryGeneratorController.UpdateNewDuplicatedQueryGenerator,
 				null);
@@ -731,10 +731,11 @@ namespace TalmeVio.View
 		/// <param name="destFirstCell">Destination worksheet of the grid</param>
 		/// <param name="srcRect">Source rectangle of the repeater</param>
 		/// <param name="renderArea">Render range area of the repeater</param>
+		/// <param name="clone">Clones an object into this workbook</param>
 		/// <param name="stripCharts">Optional delegate to strip charts</param>
 		/// <param name="setUpFormatting">Optional delegate to change initial formatting to for clearer results</param>
 		/// <returns>The cloned grid offset into the file</returns>
-		private List<T> FindEmbeddedObjects<T>(TalmeVio.Model.Range destFirstCell, Rectangle srcRect, Rectangle renderArea, IEnumerable<T> objects, IList<T> destinationObjects,
+		private List<T> FindEmbeddedObjects<T>(TalmeVio.Model.Range destFirstCell, Rectangle srcRect, Rectangle renderArea, IEnumerable<T> objects, IList<T> destinationObjects, Func<T, T> clone,
 			Action<T> stripCharts, Action<Workbook, T> setUpDuplicate, Action<T> setUpFormatting)
 			where T : IEmbeddedObject, ISerialisableObject, IDataSourcedObject, new()
 		{
@@ -749,17 +750,34 @@ namespace TalmeVio.View
 					continue;
 				}
 
-				foreach (Rectangle rict in obj.GetAreas().Where(a => a.IntersectsWith(renderArea)))
+				// Two copies are made once per object, however many of its areas fall in the render area:
+				// copiedObject keeps the template's place and is used to clear the old output from each
+				// block; placed is the copy on the output sheet at the object's place in the first block,
+				// which is serialised and moved down block by block. Both lists grow in the same order.
+				T copiedObject = default(T), placed = default(T);
+
+				foreach (Rectangle rict in obj.Areas.Where(a => a.IntersectsWith(renderArea)))
 				{
 					int ofsRow = rict.Y - srcRect.Y;
 					int ofsCol = rict.X - srcRect.X;
 
-					Grid grd = obj as Grid;
+					if (copiedObject == null)
+					{
+						copiedObject = clone(obj);
+						setUpDuplicate?.Invoke(Workbook, copiedObject);
+						result.Add(copiedObject);
+
+						placed = clone(obj);
+						setUpDuplicate?.Invoke(Workbook, placed);
+						placed.Location = destFirstCell.Worksheet.Cells[obj.Location.Offset(GetOffset(destFirstCell)).GetAreas()];
+						stripCharts?.Invoke(placed);
+						setUpFormatting?.Invoke(placed);
+						destinationObjects.Add(placed);
+					}
+
+					Grid grd = placed as Grid;
 					if (grd != null)
 					{
-						CellRangeLocation loc;
-						GridUtil.CalcGridCellRange(xl.TalmeVioAddInBookReportInformation.GetMemberProvider(Workbook), grd, out loc);
-
 						// So for nested renders data must be expanded
 						if (Repeater.GetParentRepeater() != null && Repeater.ResultRowsLayout == Repeater.ResultLayouts.One_Table)
 						{
@@ -771,42 +789,13 @@ namespace TalmeVio.View
 								grd.Report.Option_ExpandRowMemberSet = Options.ExpandSet.Full;
 							}
 						}
-						// The grid's cell range is moved from the template onto the output sheet
-						// by the area's offset within the repeat range. Driving ranges are then
+						// The grid's area is moved from the template onto the output sheet by the
+						// area's offset within the repeat range. Driving ranges inside it are then
 						// pointed at that moved range.
-						loc.Worksheet = destFirstCell.Worksheet.Name;
-						loc.ColumnStart += ofsCol;
-						loc.ColumnEnd += ofsCol;
-						loc.RowStart += ofsRow;
-						loc.RowEnd += ofsRow;
+						var destRg = destFirstCell.Worksheet.Cells[destFirstCell.Location + new Size(ofsCol, ofsRow), rict.Size];
 
-
-						// Unlike the RepeatContent can't use a delegate here as the rowset is queried
-						// so we need to do the ApplyLinkedRange in here directly
-						var destRg = destFirstCell.Worksheet.Cells[loc.RowStart, loc.ColumnStart, loc.RowEnd, loc.ColumnEnd];
-
-						DataEngine.UpdateDrivingRanges(grd.Report, destRg);
+						grd.Report.UpdateDrivingRanges(Repeater.RepeatRange.Worksheet.Cells[rict], destRg);
 					}
-
-					// Matching is by XmlId, so a second area of the same object joins the clone
-					// made for the first area.
-					T copiedObject = result.FirstOrDefault(r => r.XmlId == obj.XmlId);
-
-					if (copiedObject == null)
-					{
-						copiedObject = (T)obj.CloneXml(Workbook);
-						setUpDuplicate?.Invoke(Workbook, copiedObject);
-						result.Add(copiedObject);
-					}
-
-					copiedObject.HideIndicators = true;
-
-					// The area is given relative to the first block, as column and row offsets
-					// from the repeat range origin.
-					copiedObject.AddArea(destFirstCell.Worksheet.Name, ofsCol, ofsRow, ofsCol + rict.Width - 1, ofsRow + rict.Height - 1);
-
-					stripCharts?.Invoke(copiedObject);
-					setUpFormatting?.Invoke(copiedObject);
 				}
 			}
 

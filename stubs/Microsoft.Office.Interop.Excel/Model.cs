@@ -78,6 +78,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         public List<QueryTable> Items { get; } = new List<QueryTable>();
         public QueryTable this[object Index] => Items[Convert.ToInt32(Index) - 1];
+        public System.Collections.IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
     /// <summary>The parameters of a query table, 1-based.</summary>

@@ -30,6 +30,25 @@ namespace TalmeVio.Model
 
 		public bool PlotColumnsAsSeries { get; set; }
 
+		/// <summary>
+		/// Whether the chart was built correctly on the last refresh; null until it has been built.
+		/// </summary>
+		public bool? Result { get; set; }
+
+		/// <summary>
+		/// Deletes the sheet's chart objects named after this chart. The Excel window handle is not needed to delete.
+		/// </summary>
+		public void DeleteExcelChart(Microsoft.Office.Interop.Excel.Worksheet sheet, System.IntPtr hwnd)
+		{
+			dynamic charts = sheet.ChartObjects(System.Reflection.Missing.Value);
+			for (int i = (int)charts.Count; i >= 1; i--)
+			{
+				dynamic chart = sheet.ChartObjects(i);
+				if ((string)chart.Name == ChartName)
+					chart.Delete();
+			}
+		}
+
 		public override void WriteXml(XmlWriter writer)
 		{
 			writer.WriteStartElement("GridChart");

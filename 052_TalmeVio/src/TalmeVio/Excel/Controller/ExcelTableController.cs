@@ -2,6 +2,7 @@ using System;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Model;
+using TalmeVio.Model.PublishedFiles;
 using Workbook = TalmeVio.Model.Workbook;
 
 namespace TalmeVio.Excel.Controller
@@ -27,6 +28,14 @@ namespace TalmeVio.Excel.Controller
         public ExcelTableController(DataEngine de, Workbook book, Table tbl) : base(de, tbl)
         {
             Book = book;
+        }
+
+        /// <summary>Prepares a published table for insertion into this workbook: a new identity and the book's connection.</summary>
+        public PublishedTable ConvertFavouriteForInsert(PublishedTable fav)
+        {
+            fav.Table.Guid = Guid.NewGuid();
+            Book.UpdateConnection(fav.Table.Query);
+            return fav;
         }
     }
 }

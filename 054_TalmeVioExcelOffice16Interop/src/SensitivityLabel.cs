@@ -17,6 +17,19 @@ namespace TalmeVio.Excel.Office16Interop
         /// Raised if the user changes the labels on this workbook
         /// </summary>
         public event System.EventHandler<LabelChangedEventArgs> LabelChanged;
+
+        /// <summary>
+        /// Reads the workbook's current label and follows its changes.
+        /// </summary>
+        public SensitivityLabel(Workbook workbook)
+        {
+            _workbook = workbook;
+            var label = workbook.SensitivityLabel;
+            var info = label.GetLabel();
+            LabelName = info.LabelName;
+            LabelId = info.LabelId;
+            label.LabelChanged += SensitivityLabel_LabelChanged;
+        }
   
         /// <summary>
         /// Signature matches the Office Core label-changed callback. Only LabelName is refreshed

@@ -193,6 +193,7 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Sheets => Worksheets;
         public Names Names { get; }
         public Window Window { get; }
+        public Microsoft.Office.Core.SensitivityLabel SensitivityLabel { get; } = new Microsoft.Office.Core.SensitivityLabel();
         public dynamic ActiveSheet { get; internal set; }
         public bool Saved { get; set; } = true;
         public bool ReadOnly { get; set; }

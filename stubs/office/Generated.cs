@@ -64,6 +64,17 @@ namespace Microsoft.Office.Core
     public partial class LabelInfo
     {
         public dynamic LabelName { get; set; }
+        public string LabelId { get; set; }
+    }
+
+    public delegate void SensitivityLabelEvents_LabelChangedEventHandler(LabelInfo OldLabelInfo, LabelInfo NewLabelInfo, int HResult, object Context);
+
+    /// <summary>A document's sensitivity label: the label now set (none at first) and its change event.</summary>
+    public partial class SensitivityLabel
+    {
+        private LabelInfo _label = new LabelInfo { LabelName = "", LabelId = "" };
+        public event SensitivityLabelEvents_LabelChangedEventHandler LabelChanged;
+        public LabelInfo GetLabel() => _label;
     }
 
     public partial class LanguageSettings

@@ -177,40 +177,11 @@ namespace TalmeVio.Controller
                 _book.RefreshTable(table);
         }
 
-        /// <summary>
-        /// Runs the SQL with the values as named parameters (@p1…) and gives the rows as a DataTable's XML (with its
-        /// schema); a database error comes back as an SqlError element holding its message.
-        /// </summary>
+        /// <summary>Runs the SQL on the connection string; see <see cref="DataEngine.ExecuteSqlToXml"/>.</summary>
         private static string RunSql(string connstr, string sql, Dictionary<string, string> parameters)
         {
-            try
-            {
-                using (var conn = QueryTable.GetConnection(connstr))
-                using (var comm = conn.CreateCommand())
-                {
-                    comm.CommandText = sql;
-                    foreach (var p in parameters ?? new Dictionary<string, string>())
-                    {
-                        var dp = comm.CreateParameter();
-                        dp.ParameterName = p.Key;
-                        dp.Value = (object)p.Value ?? DBNull.Value;
-                        comm.Parameters.Add(dp);
-                    }
-                    conn.Open();
-                    var table = new System.Data.DataTable("data");
-                    using (var reader = comm.ExecuteReader())
-                        table.Load(reader);
-                    using (var w = new System.IO.StringWriter())
-                    {
-                        table.WriteXml(w, System.Data.XmlWriteMode.WriteSchema);
-                        return w.ToString();
-                    }
-                }
-            }
-            catch (System.Data.Common.DbException ex)
-            {
-                return new System.Xml.Linq.XElement("SqlError", ex.Message).ToString();
-            }
+            using (var conn = QueryTable.GetConnection(connstr))
+                return DataEngine.ExecuteSqlToXml(conn, sql, parameters);
         }
 
         /// <summary>

@@ -668,7 +668,7 @@ public static partial class Functions
                                 // The string is built here, when the action runs, rather than at
                                 // evaluation, so it uses the connection's server, database and
                                 // credentials as they are at that moment.
-                                connectionString = WorkbookSet.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Port, conn.Database, conn.UserID, conn.Password, conn.UseIntegratedAuth);
+                                connectionString = WorkbookSet.DataEngine.GenerateSQLConnectionString(conn.Type, conn.Server, conn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.Port, out var port) ? port : null, conn.Database, conn.UserID, conn.Password, conn.AuthenticationType == TalmeVio.Data.AuthenticationTypes.Windows);
                             }
 
                             var sqlParameters = parameters;

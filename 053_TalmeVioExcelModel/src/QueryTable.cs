@@ -26,6 +26,11 @@ namespace TalmeVio.Excel.Model
             return _excelQueryTable.Refresh(backgroundQuery);
         }
 
+        /// <summary>
+        /// The tables whose formulas take this query table's rows; they are refreshed after its SQL runs.
+        /// </summary>
+        public System.Collections.Generic.List<TalmeVio.Model.Table> TableFormulas { get; } = new System.Collections.Generic.List<TalmeVio.Model.Table>();
+
         public event CancelEventHandler BeforeRefresh;
 
         /// <summary>

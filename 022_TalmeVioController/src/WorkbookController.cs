@@ -319,6 +319,23 @@ namespace TalmeVio.Controller
             }
         }
 
+        /// <summary>
+        /// Puts the published connection's pivot database (when it has one) into the workbook in place of the one of the
+        /// same name, registered for the workbook's session, and links the connection to it.
+        /// </summary>
+        public void UpdateWebPivotDatabase(Connection connection, PublishedConnection pubConn)
+        {
+            var db = pubConn.PivotDatabase;
+            if (db == null)
+                return;
+            var pivotController = new PivotDataController(_de, _book);
+            var existing = _book.PivotDatabases[db.Name];
+            if (existing != null)
+                pivotController.RemoveDatabase(existing);
+            pivotController.AddDatabase(db);
+            connection.Properties["XL3_DB_GUID"] = db.Guid.ToString();
+        }
+
         public void UpdateWebSessionCalculations(Connection connection, PublishedConnection pubConn)
         {
             // drop the old calculations, and store the new ones.

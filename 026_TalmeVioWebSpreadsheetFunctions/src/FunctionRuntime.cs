@@ -3064,6 +3064,11 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             m_MicroChartRenderer.AddSparkDot(Worksheet, Arguments, Length, plotType, stackType, stackValueType, stackValues, Colour1, Colour2, Colour3, Colour4, Colour5, Colour6, Colour7, Colour8, min, max, ymin, ymax);
         }
 
+        public void AddSparkCandle(IWorksheet Worksheet, SparkCandleArguments Arguments, long Length, int Colour1, int Colour2, int Colour3, double? min, double? max)
+        {
+            m_MicroChartRenderer.AddSparkCandle(Worksheet, Arguments, Length, Colour1, Colour2, Colour3, min, max);
+        }
+
         public void AddHeatMapChart(IWorksheet Worksheet, MicroHeatmapArguments Arguments, string label)
         {
             m_MicroChartRenderer.AddHeatMap(Worksheet, Arguments, label);

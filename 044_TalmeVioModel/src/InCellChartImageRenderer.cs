@@ -880,5 +880,20 @@ namespace TalmeVio.Model
             // use single-bit text.
             return DrawBitmap(formats, fontSize, Colours[0], backColour, size, ExcelColours, 96, new PointF(1, 1), false, true);
         }
+
+        /// <summary>
+        /// A candle (low, open, close, high) drawn like a box plot.
+        /// </summary>
+        public static Bitmap GenerateCandleBitmap(double?[] vals, float fontSize, int Length, int[] Colours, double? min, double? max, double? prevCloseValue, int[] ExcelColours, int backColour, bool fmtsOnly, out InCellFormatterCollection formats)
+        {
+            formats = InCellChartRenderer.GenerateCandle(vals, Length, Colours, min, max, prevCloseValue);
+
+            if (fmtsOnly)
+                return null;
+
+            SizeF size = GetBarSize(fontSize, Length, 96);
+            size.Height = (float)Math.Ceiling(size.Height);
+            return DrawBitmap(formats, fontSize, Colours[0], backColour, size, ExcelColours, 96, new PointF(1, 1), false, true);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TalmeVio;
 using TalmeVio.Model;
 using TalmeVio.Model.PowerBI;
@@ -114,6 +115,16 @@ namespace SolreNix.WebForm
                 //load up the workbook
                 LoadReport();
             }
+        }
+
+        /// <summary>
+        /// Hands the available connections (descriptions, the default first) to the page's
+        /// connection picker; the user's choice reloads the page.
+        /// </summary>
+        private void HandleConnectionPicking(List<PbiConnection> availableConns)
+        {
+            var names = availableConns.OrderByDescending(c => c.IsDefault).Select(c => c.Description.EscapeString(true));
+            ClientScript.RegisterClientScriptBlock(GetType(), "XL3PowerBIGrid_PickConnection", "<script>pickConnection([" + string.Join(",", names) + "])</script>");
         }
 
         private void LoadReport()

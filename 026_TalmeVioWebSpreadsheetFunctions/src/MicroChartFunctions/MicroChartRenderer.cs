@@ -1796,6 +1796,27 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
             AddFormulaOutput(output);
         }
 
+        internal void AddSparkCandle(IWorksheet Sheet, SparkCandleArguments Arguments, long Length, int Colour1, int Colour2, int Colour3, double? min, double? max)
+        {
+            if (Arguments.Count == 0)
+                return;
+
+            var output = new ExternalMicrochartOutput(Sheet, Arguments.Select(arg => arg.Cell).ToList());
+
+            foreach (var arg in Arguments)
+            {
+                if (arg.Values == null) //No data, so no render info to add
+                    output.Renderers.Add(null);
+                else
+                    output.Renderers.Add(new RenderInfo(
+                        (MicroChartCellInfo cellInfo, bool fmtsOnly, out InCellFormatterCollection formats) => InCellChartImageRenderer.RotateBitmap(InCellChartImageRenderer.GenerateCandleBitmap(
+                                arg.Values, ConvertFontSize(MicroChartTypes.Pie, cellInfo.FontSize), (int)Length, new int[] { Colour1, Colour2, Colour3 }, min, max, arg.PrevCloseValue,
+                                ExcelColours, cellInfo.BackgroundColor, fmtsOnly, out formats), cellInfo.TextOrientation), MicroChartsFunctionType.Box, 0, (float)Length, 0));
+            }
+
+            this.m_ExternalOutputs.Add(output);
+        }
+
         internal void AddSparkDot(IWorksheet Sheet, MicroDotArguments Arguments, long Length, int plotType, int stackType, int stackValueType, double?[][] stackValues, int Colour1, int Colour2, int Colour3, int Colour4, int Colour5, int Colour6, int Colour7, int Colour8, double min, double max, double ymin, double ymax)
         {
             if (Arguments.Count == 0)

@@ -229,6 +229,18 @@ namespace TalmeVio.Web.Mvc.Controller
             ActivateRange(slicer.ActivateRangeOnSelection);
         }
 
+        /// <summary>
+        /// After a calculation, slicers whose output range now holds a different selection take
+        /// it up and are marked changed.
+        /// </summary>
+        private void EvaluateSlicers()
+        {
+            foreach (WebSheet sheet in Book.Worksheets)
+                foreach (DimensionSlicer slicer in sheet.AllDimensionSlicers)
+                    if (slicer.UpdateSelectionFromOutputRange(DataEngine))
+                        Book.DimensionSlicerChanged(slicer);
+        }
+
         private void ActivateRange(Range rng)
         { 
             if (rng != null)

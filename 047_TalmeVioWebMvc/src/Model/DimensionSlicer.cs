@@ -47,6 +47,19 @@ namespace TalmeVio.Web.Mvc.Model
         /// </summary>
         public List<string> MembersSelectedCaptions { get; set; }
         
+        /// <summary>
+        /// Writes the selected members to the output range, one per cell in order; cells beyond
+        /// the selection are emptied.
+        /// </summary>
+        public void ExecuteSlicerCriteria()
+        {
+            if (OutputRange == null)
+                return;
+            int i = 0;
+            foreach (Range cell in OutputRange)
+                cell.Value = i < MembersSelected.Count ? MembersSelected[i++] : null;
+        }
+
         /// <inheritdoc/>
         protected override ReadOnlyCollection<string> MembersRetrieved
         {

@@ -1040,6 +1040,19 @@ namespace TalmeVio.Web.Mvc.Model
             }
         }
 
+        /// <summary>
+        /// Runs a slicer's output writes, points its Excel name at the selection, then
+        /// recalculates the book.
+        /// </summary>
+        public void WebCalculate(DimensionSlicer slicer, System.Action writeOutputs)
+        {
+            writeOutputs();
+            if (slicer.ExcelName != null)
+                new TalmeVio.Controller.DimensionSlicerController(null, this).CreateExcelName(slicer, slicer.MembersSelected.ToList<object>());
+            DimensionSlicerChanged(slicer);
+            Calculate();
+        }
+
         void FuncRuntime_FunctionCalled(object sender, FunctionFiredEventArgs e)
         {
             // The function runtime manages its own hidden worksheet, just ignore

@@ -2181,6 +2181,22 @@ namespace TalmeVio.Data
             return GetAccessor(Conn).GetLevelMembers(Conn, Hierarchy, LevelNumber);
         }
 
+        /// <summary>
+        /// Unique names of the hierarchy's members from the given level (the root level when
+        /// null) down to the leaves, level by level.
+        /// </summary>
+        public IEnumerable<string> GetMembersWithDescendants(Connection Conn, string Hierarchy, int? Level)
+        {
+            var result = new List<string>();
+            for (int n = Level ?? 0; ; n++)
+            {
+                var members = GetLevelMembers(Conn, Hierarchy, n);
+                if (members == null || members.Count == 0)
+                    return result;
+                result.AddRange(members.Select(m => m["MEMBER_UNIQUE_NAME"]));
+            }
+        }
+
         public string GetLevelProp(Connection Conn, string UniqueName, string Prop)
         {
             return GetAccessor(Conn).GetLevelProp(Conn, UniqueName, Prop);

@@ -353,7 +353,7 @@ namespace TalmeVio.Web.Mvc.Controller
 
                 // check cells are writeable
                 if (eventArgs.Values.Any(write => !wbController.IsTupleWriteable(
-                        eventArgs.Connection, eventArgs.Options, write.Tuple, GetTupleWritebackInfo(eventArgs.Connection, write.Tuple))))
+                        eventArgs.Connection, eventArgs.Options, write.Tuple, ToUnqName(eventArgs.Connection, write.Tuple))))
                 {
                     throw new TalmeVio.Data.Access.WritebackException(
                             "Cell is not writeable", TalmeVio.Data.Access.WritebackException.Reasons.WritebackNotAllowed, null, null);
@@ -362,7 +362,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 // The transaction is recorded only when the write reports success.
                 if (wbController.WritebackCells(eventArgs))
                 {
-                    WritebackTransaction Writeback = new WritebackTransaction(eventArgs.Connection, eventArgs.Values);
+                    WritebackTransaction Writeback = new WritebackTransaction(eventArgs.Connection, eventArgs.Values, null);
                     Book.WritebackManager.Writes.Add(Writeback);
 
                     // The list on LastActionInfo is created lazily on the first successful write
@@ -388,23 +388,23 @@ namespace TalmeVio.Web.Mvc.Controller
         public void CellSetFormulaMemberLookup(string SheetName, int X, int Y, List<string> Members)
         {
             Workbook.ArgumentSnifferInfo.FormulaSniffingTypes functionType;
-            int ConnectionId; string[] Properties;
+            int ConnectionId; string Hierarchy;
             string[] HierarchyAnames;
             int? Index, Row_Col;
             string Sort; int? Level;
 
             Book.ArgumentSniffer.EvaluateXL3MemberFormula(
                 Book.ActiveWorksheet.Cells[Y, X], out functionType,
-                out ConnectionId, out Properties, out HierarchyAnames, out Index, out Row_Col,
+                out ConnectionId, out Hierarchy, out HierarchyAnames, out Index, out Row_Col,
                 out Sort, out Level);
 
-            string formula = FormulaController.XL3MemberFormula(functionType, ConnectionId, Properties, Members, Index, Row_Col, Sort,
+            string formula = FormulaController.XL3MemberFormula(functionType, ConnectionId, Hierarchy, Members, Index, Row_Col, Sort,
                 Level);
 
             Connection Connection = Book.Connections[ConnectionId];
             // With an empty member list the caption falls back to the first hierarchy name.
             // Otherwise it is the first member's caption.
-            string caption = Members.Count == 0 ? HierarchyAnames[0] : DataEngine.GetMemberProp(Connection, Members[0], "MEMBER_CAPTION");
+            string caption = Members.Count == 0 ? Hierarchy : DataEngine.GetMemberProp(Connection, Members[0], "MEMBER_CAPTION");
             // Y is zero-based, so the label adds one. X=0, Y=4 gives "A5".
             string CommandName = "Change cell " + TalmeVio.SpreadsheetCommon.ColumnLetter(X) + (Y + 1).ToString() + " to " + caption;
 
@@ -458,7 +458,7 @@ namespace TalmeVio.Web.Mvc.Controller
                     int? OldLevel;
 
                     Workbook.ArgumentSnifferInfo.FormulaSniffingTypes FormulaType;
-                    Book.ArgumentSniffer.EvaluateXL3MemberFormula(Book.Workbook.Worksheets[SheetName].Cells[Y, X],
+                    Book.ArgumentSniffer.EvaluateXL3MemberFormula(Book.Worksheets[SheetName].Cells[Y, X],
                         out FormulaType, out ConnectionId, out Properties,out HierarchyAnames, out Index, out RowOrCol,
                         out Sort, out OldLevel);
 
@@ -494,7 +494,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         OldLevel,
                         AdditionalPropertyArgument,
                         AdditionalSelectionArgument,
-                        DataEngine.GetHierarchyProp(Book.Connections[ConnectionId], HierarchyAnames[0], "MDX_LEVELNAME"),
+                        DataEngine.GetHierProp(Book.Connections[ConnectionId], HierarchyAnames[0], "MDX_LEVELNAME"),
                         FlexLevel,
                         CubeLevel
                         );
@@ -567,7 +567,7 @@ namespace TalmeVio.Web.Mvc.Controller
                     int? level;                   
 
                     Book.ArgumentSniffer.EvaluateXL3MemberFormula(
-                        Book.Workbook.Worksheets[sheetName].Cells[y, x], out functionType,
+                        Book.Worksheets[sheetName].Cells[y, x], out functionType,
                             out connectionId, out memberProperties, out hierarchyAnames, out index, out rowOrCol,
                                 out sortFilter, out level);
 

@@ -8,5 +8,11 @@ namespace TalmeVio.Features
         bool GetBoolFeatureValue(string key, bool? defaultValue = null, LaunchDarklyContext context = null);
 
         int GetNumberFeatureValue(string key, int defaultValue, LaunchDarklyContext context = null);
+
+        /// <summary>Connection types shown or hidden regardless of the usual rules; null decides nothing.</summary>
+        JsonTypes.ConnectionTypeOverride ConnectionTypeOverride { get; }
+
+        /// <summary>Connection types never shown; null hides none.</summary>
+        System.Collections.Generic.IEnumerable<string> ConnectionTypesAlwaysHidden { get; }
     }
 }

@@ -25,6 +25,10 @@ namespace TalmeVio.Features
             return defaultValue;
         }
 
+        public JsonTypes.ConnectionTypeOverride ConnectionTypeOverride => null;
+
+        public System.Collections.Generic.IEnumerable<string> ConnectionTypesAlwaysHidden => null;
+
         public void Dispose()
         {
         }

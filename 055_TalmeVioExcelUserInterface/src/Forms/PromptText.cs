@@ -60,6 +60,13 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			set => _textBox.ReadOnly = value;
 		}
 
+		/// <summary>Hides the typed characters.</summary>
+		public bool IsPassword
+		{
+			get => _textBox.UseSystemPasswordChar;
+			set => _textBox.UseSystemPasswordChar = value;
+		}
+
 		/// <summary>Shows the prompt and returns the text, or null when it was cancelled.</summary>
 		public static string ShowPrompt(string prompt, bool multiline)
 		{

@@ -130,6 +130,37 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				smcAxis.Hierarchies.Add(un);
 			}
 		}
+
+		/// <summary>
+		/// Gives the chart a report on the grid's connection: the grid's filters and the hierarchies used
+		/// keep the grid's selections; the grid's last column hierarchy gives the categories, its last row
+		/// hierarchy the series, the two combos the chart area columns and (unless wrapping) rows.
+		/// </summary>
+		public void SetupSmallMultiple(TalmeVio.Excel.Model.SmallMultipleChart smc)
+		{
+			string sectionsHierUn = rdSectionsHierarchy.Checked ? hierSections.UniqueName : null;
+			var report = _wbs.DataEngine.BuildReport(_grid.Report.Connection, false);
+			foreach (var use in new[] { (columnsHierUn, Axes.Rows), (rowsHierUn, Axes.Columns), (hierPages.UniqueName, Axes.Pages), (sectionsHierUn, Axes.Chapters) })
+			{
+				if (!String.IsNullOrEmpty(use.Item1) && report.TryFindDimension(use.Item1, out Dimension dim))
+				{
+					dim.CopyFrom(_grid.Report.FindDimension(use.Item1));
+					dim.Move(use.Item2);
+				}
+			}
+			foreach (Dimension filter in _grid.Report.Axes[Axes.Filters].Dimensions)
+			{
+				if (report.TryFindDimension(filter.UniqueName, out Dimension dim))
+					dim.CopyFrom(filter);
+			}
+			smc.Report = report;
+
+			SetHierarchy(smc.CategoryAxis, columnsHierUn);
+			SetHierarchy(smc.SeriesAxis, rowsHierUn);
+			SetHierarchy(smc.ChartAreaColumnAxis, hierPages.UniqueName);
+			SetHierarchy(smc.ChartAreaRowAxis, sectionsHierUn);
+			smc.WrapChartAreas = rdPagesWrap.Checked;
+		}
 		#endregion
 
 		#region Standard Stuff

@@ -20,7 +20,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
     [ComSourceInterfaces(typeof(IExcelPowerBIDashboardEvents))]
     [ComVisible(true)]
     [ExcelResizeableControl(DefaultSize = "500, 300")]
-    public class ExcelPowerBIDashboard : ExcelPowerBIDisplayObject, IExcelPowerBIDashboard
+    public class ExcelPowerBIDashboard : ExcelPowerBIDisplayObject, IExcelPowerBIDashboard, ViewModel.Interfaces.IPowerBIDashboard
     {
         public Dashboard Dashboard
         {

@@ -43,6 +43,12 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 
         public virtual Guid Guid => _guid;
 
+        /// <summary>Set by the add-in while it recreates the objects saved in a workbook being opened.</summary>
+        public static bool IsLoading { get; set; }
+
+        /// <summary>Raised, with the new control as sender, when Insert has placed a control on a sheet.</summary>
+        public static event EventHandler Inserted;
+
         protected virtual TalmeVio.Model.IFloatingObject FloatingObject => null;
 
         /// <summary>When on, the handles show and the control can be moved and sized on the sheet.</summary>
@@ -156,6 +162,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
             {
                 control.SetShape(ws.Shapes.Item(ole.Name));
                 control.Initialise(usingCppControlShim);
+                Inserted?.Invoke(control, EventArgs.Empty);
             }
             return control;
         }

@@ -225,7 +225,7 @@ namespace TalmeVio.ViewModel.VueControllers
 		/// cube.name, as GetConnectionInfoJson writes them). A missing or empty name leaves that
 		/// choice as the connection has it.
 		/// </summary>
-		private async Task SetDatabaseAndCube(ConnectionViewModel vm, dynamic d)
+		protected async Task SetDatabaseAndCube(ConnectionViewModel vm, dynamic d)
 		{
 			string database = HasProperty(d, "database") ? (string)d.database.name : null;
 			if (!string.IsNullOrEmpty(database))

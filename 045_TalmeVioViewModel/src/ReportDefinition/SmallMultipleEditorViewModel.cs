@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows.Input;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Model;
@@ -31,6 +32,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             _selectedChartType = ChartTypes.SelectMany(g => g.Children).OfType<SmallMultipleChartTypeViewModel>().FirstOrDefault(IsChartOfType);
             SetupXYZSelections();
             SetupSeriesSelectionControls();
+            EditTooltips = new RelayCommand(_ => OnEditTooltips(), _ => CanEditTooltips);
         }
 
         public SmallMultipleChart Chart { get; private set; }
@@ -152,6 +154,26 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         public bool CanEditTooltips => Chart.CustomChartType == CustomChartTypes.None;
 
+        public ICommand EditTooltips { get; private set; }
+
+        /// <summary>
+        /// The tooltips are the second member set of the XYZ dimension (see
+        /// SmallMultipleChart.HasTooltips); the member set editor edits it, added if missing.
+        /// </summary>
+        private void OnEditTooltips()
+        {
+            Dimension xyz;
+            if (!CanEditTooltips || !Report.Report.TryFindDimension(Chart.XYZHierarchy, out xyz))
+                return;
+            while (xyz.MemberSets.Count < 2)
+                xyz.MemberSets.Add(new MemberSet());
+            var sets = new List<MemberSetViewModel>();
+            var vm = new MemberSetViewModel(Context, xyz.MemberSets[1], sets, Report.Report, xyz);
+            sets.Add(vm);
+            if (MemberSetViewModel.ShowForm(vm, xyz, Report.Report))
+                OnPropertyChanged(null);
+        }
+
         public string EditTooltipsTooltip => GetString(CanEditTooltips ? "EditTooltips_Tooltip" : "EditTooltipsNotAvailable_Tooltip");
 
         public bool ShowXYZValues => !string.IsNullOrEmpty(Chart.XYZHierarchy);
@@ -175,8 +197,8 @@ namespace TalmeVio.ViewModel.ReportDefinition
         public MemberPickerViewModel YAxisSelection { get; protected set; }
         public MemberPickerViewModel ZAxisSelection { get; protected set; }
 
-        public MemberPickerViewModel FirstSeriesMemberSelection { get; private set; }
-        public MemberPickerViewModel SecondSeriesMemberSelection { get; private set; }
+        public MemberPickerViewModel FirstSeriesMemberSelection { get; set; }
+        public MemberPickerViewModel SecondSeriesMemberSelection { get; set; }
 
         /// <summary>
         /// Points the Y, X and Z pickers at the measures of the XYZ hierarchy, each holding the

@@ -38,6 +38,28 @@ namespace TalmeVio.ViewModel
         private List<ListItemViewModel<int>> _connScopeTypes;
         private ListItemViewModel<int> _selectedconnScopeType;
 
+        /// <summary>
+        /// Lists the workbook's connections (the first is picked), every rule type and the three
+        /// scopes; the hierarchy picked points the member selector at that hierarchy.
+        /// </summary>
+        public BusinessRulesViewModel(ApplicationContext ctx) : base(ctx)
+        {
+            Insert = new RelayCommand(_ => OnInsert(), _ => Connection != null && SelectedRuleType != null && SelectedConnectionScopeType != null);
+            HierarchyPicker = new HierarchyPickerViewModel(ctx);
+            HierarchyPicker.SelectedHierarchyChanged += HierarchyPicker_SelectedHierarchyChanged;
+            MemberSelector = new MemberSelectionControlViewModel();
+            RuleTypes = System.Enum.GetValues(typeof(RuleTypes)).Cast<RuleTypes>().Select(t => ListItemViewModel.Create(ctx, t)).ToList();
+            SelectedRuleType = RuleTypes.FirstOrDefault();
+            ConnectionScopeTypes = new List<ListItemViewModel<int>> {
+                ListItemViewModel.Create(ctx, ConnScope_AnyConn, GetString("AnyConnection")),
+                ListItemViewModel.Create(ctx, ConnScope_Database, GetString("Database")),
+                ListItemViewModel.Create(ctx, ConnScope_Cube, GetString("Cube"))
+            };
+            SelectedConnectionScopeType = ConnectionScopeTypes[0];
+            Connections = new ObservableCollection<ConnectionViewModelBase>(ctx.Workbook.Connections.Select(c => new MultiDimensionalConnectionViewModel(ctx, c)));
+            Connection = Connections.FirstOrDefault();
+        }
+
         public void MemberPicked(IOlapNode node)
         {
             MemberSelector.SelectedMembers.AddNodes(new[] { node });

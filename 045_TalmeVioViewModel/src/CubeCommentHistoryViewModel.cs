@@ -1,3 +1,4 @@
+using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Model.CubeComments;
@@ -11,6 +12,17 @@ namespace TalmeVio.ViewModel
     public class CubeCommentHistoryViewModel : ViewModelBase
     {
         public override string HelpUrl => "https://help.example/comment-on-cubes";
+
+        /// <summary>
+        /// Reads the comment's audit history from the workbook's comment server.
+        /// </summary>
+        public CubeCommentHistoryViewModel(ApplicationContext ctx, int commentId) : base(ctx)
+        {
+            CommentID = commentId;
+            Model = new CubeCommentHistory();
+            Model.Xml = _ctx.Repository.GetCubeCommentHistoryAsync(CubeCommentController.GetCommentWebServer(Workbook), commentId).Result;
+            History = new ObservableCollectionEx<CubeCommentAuditViewModel>(Model.Select(cmi));
+        }
 
 
         public CubeCommentHistory Model { get; private set; }

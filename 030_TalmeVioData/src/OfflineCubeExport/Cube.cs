@@ -1,6 +1,7 @@
 using System.Xml;
 using System.Linq;
 using System;
+using System.Threading.Tasks;
 using Serilog;
 
 using TalmeVio.Data.ReportDefinition;
@@ -122,5 +123,28 @@ namespace TalmeVio.Data.OfflineCubeExport
         /// returned.
         /// </summary>
         public Cube this[Guid guid] => this.FirstOrDefault(c => c.Guid == guid);
+
+        /// <summary>
+        /// Builds the cube on a worker task and adds it once the build succeeds. Nothing is built
+        /// when a cube already matches <paramref name="blocks"/>; a failed build is logged and the
+        /// cube stays out, so IsAdded is false.
+        /// </summary>
+        public async Task TryAddAsync(Cube cube, Func<Cube, bool> blocks, Action build)
+        {
+            if (this.Any(blocks))
+                return;
+            try
+            {
+                await Task.Run(build);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Offline cube {Name} could not be built", cube.Name);
+                return;
+            }
+            Add(cube);
+        }
+
+        public bool IsAdded(Cube cube) => Contains(cube);
     }
 }

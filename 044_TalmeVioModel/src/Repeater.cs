@@ -22,6 +22,16 @@ namespace TalmeVio.Model
             Grid = 3,
         }
 
+        /// <summary>
+        /// How the result rows of a nested repeater's blocks are laid out: each block in its own table,
+        /// or all blocks in one table (the nested data is then expanded in full).
+        /// </summary>
+        public enum ResultLayouts
+        {
+            Separate_Tables = 0,
+            One_Table = 1,
+        }
+
         public class DataSourceCollection : SerialisableObjectCollection<DataSource>
         {
             public DataSourceCollection() : base("datasources")
@@ -444,6 +454,22 @@ namespace TalmeVio.Model
 
         public Size GridSize { get; set; }
 
+        public ResultLayouts ResultRowsLayout { get; set; }
+
+        /// <summary>
+        /// The smallest other repeater on the same sheet whose repeat range contains this one's, or null.
+        /// </summary>
+        public Repeater GetParentRepeater()
+        {
+            var area = RepeatRange?.Area;
+            if (area == null || RepeatRange.Worksheet?.Repeaters == null) return null;
+
+            return RepeatRange.Worksheet.Repeaters
+                .Where(r => r != this && r.RepeatRange != null && r.RepeatRange.Area.Contains(area.Value))
+                .OrderBy(r => r.RepeatRange.Area.Width * r.RepeatRange.Area.Height)
+                .FirstOrDefault();
+        }
+
         /// <summary>
         /// Maps a flat item index onto the grid row by row. For example, with GridSize.Width 3,
         /// index 7 gives column 1 and row 2. A width of zero throws DivideByZeroException.
@@ -509,6 +535,10 @@ namespace TalmeVio.Model
 
                     case "layout":
                         Layout = (Repeater.Layouts)int.Parse(reader.Value, CultureInfo.InvariantCulture);
+                        break;
+
+                    case "resultrowslayout":
+                        ResultRowsLayout = (Repeater.ResultLayouts)int.Parse(reader.Value, CultureInfo.InvariantCulture);
                         break;
 
                     case "maxrepeatcount":
@@ -642,6 +672,7 @@ namespace TalmeVio.Model
             writer.WriteStartElement("repeater");
             writer.WriteAttributeString("guid", this.Guid.ToString());
             writer.WriteAttributeString("layout", ((int)this.Layout).ToString(CultureInfo.InvariantCulture));
+            writer.WriteAttributeString("resultrowslayout", ((int)this.ResultRowsLayout).ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("maxrepeatcount", this.MaxRepeatCount.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("left", this.Left.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("top", this.Top.ToString(CultureInfo.InvariantCulture));

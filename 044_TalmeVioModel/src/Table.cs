@@ -180,6 +180,17 @@ namespace TalmeVio.Model
         public bool RefreshOnReportLinkChange { get; set; }
 
         /// <summary>
+        /// Whether the table's last result is usable; Error when its query failed.
+        /// </summary>
+        public enum ResultModes
+        {
+            Normal,
+            Error
+        }
+
+        public ResultModes ResultMode { get; set; }
+
+        /// <summary>
         /// Controls whether the table is transposed.
         /// </summary>
         public bool Transpose

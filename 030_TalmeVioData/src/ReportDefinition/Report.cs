@@ -167,6 +167,10 @@ namespace TalmeVio.Data.ReportDefinition
 
         public CustomSelectionItem.MemberModes CustomSelectionItemMemberMode { get; set; }
 
+        public Options.ExpandSet Option_ExpandRowMemberSet { get; set; }
+
+        public Options.ExpandSet Option_ExpandColumnMemberSet { get; set; }
+
         public PushDownOperations PushDownOperations
         {
             get
@@ -312,6 +316,8 @@ namespace TalmeVio.Data.ReportDefinition
             LayoutOptions.WriteXml(writer);
 
             writer.WriteElementString("custselitemmemmode", ((int)CustomSelectionItemMemberMode).ToString());
+            writer.WriteElementString("expandrowmemberset", ((int)Option_ExpandRowMemberSet).ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("expandcolumnmemberset", ((int)Option_ExpandColumnMemberSet).ToString(CultureInfo.InvariantCulture));
 
             ConvertToNullValue.WriteXml(writer, "ConvertToNullValue");
             ConvertToNullOperator.WriteXml(writer, "ConvertToNullOperator");
@@ -480,6 +486,14 @@ namespace TalmeVio.Data.ReportDefinition
 
                     case "custselitemmemmode":
                         CustomSelectionItemMemberMode = (CustomSelectionItem.MemberModes)reader.ReadElementContentAsInt();
+                        break;
+
+                    case "expandrowmemberset":
+                        Option_ExpandRowMemberSet = (Options.ExpandSet)reader.ReadElementContentAsInt();
+                        break;
+
+                    case "expandcolumnmemberset":
+                        Option_ExpandColumnMemberSet = (Options.ExpandSet)reader.ReadElementContentAsInt();
                         break;
 
                     case "axes":

@@ -534,10 +534,20 @@ namespace TalmeVio.Controller
 				bdim.SetFunctions.Add(new Ranking { IsTop = new BoolVariable(rankTop), Count = new IntVariable(count), ExcludeZeroes = excludeZero });
 		}
 
+		/// <summary>As BreakoutReport, with a list of members for each formula hierarchy.</summary>
 		public void BreakoutReportFromFormula(string hierarchy, MemberSelectionCollection selections, bool doTop, bool excludeZero, int count,
-			IList<string> hierarchies, IList<string> members)
+			IList<string> hierarchies, IList<IEnumerable<string>> members)
 		{
-			BreakoutReport(hierarchy, selections, doTop, excludeZero, count, hierarchies, members);
+			for (int i = 0; i < hierarchies.Count; i++)
+			{
+				var dim = Report.FindDimension(hierarchies[i]);
+				if (dim == null || dim.UniqueName == hierarchy)
+					continue;
+				if (dim.Dimensions.Axis.ID != Axes.Filters)
+					dim.Move(Axes.Filters);
+				SelectMembers(dim, members[i], MemberSelectionType.Include);
+			}
+			BreakoutReport(hierarchy, selections, doTop, excludeZero, count, new string[0], new string[0]);
 		}
 
 		#endregion

@@ -452,14 +452,14 @@ namespace TalmeVio.Web.Mvc.Controller
                 {
                     int ConnectionId;
                     string[] Properties;
-                    string[] HierarchyAnames;
+                    string HierarchyAname;
                     int? Index, RowOrCol;
                     string Sort;
                     int? OldLevel;
 
                     Workbook.ArgumentSnifferInfo.FormulaSniffingTypes FormulaType;
                     Book.ArgumentSniffer.EvaluateXL3MemberFormula(Book.Worksheets[SheetName].Cells[Y, X],
-                        out FormulaType, out ConnectionId, out Properties,out HierarchyAnames, out Index, out RowOrCol,
+                        out FormulaType, out ConnectionId, out HierarchyAname, out Properties, out Index, out RowOrCol,
                         out Sort, out OldLevel);
 
                     // The neighbour is checked only when X+1 is inside the used range. The test is
@@ -479,38 +479,20 @@ namespace TalmeVio.Web.Mvc.Controller
                     // level starts at 1.
                     OldLevel = OldLevel == null ? 1 : OldLevel + 1;
 
-                    //clone these to ensure that the sorting takes place with respect to the previous arguments
-                    string[] AdditionalPropertyArgument = (string[])Book.ArgumentSniffer.AdditionalPropertyArguments.Clone();
-                    string[] AdditionalSelectionArgument = (string[])Book.ArgumentSniffer.AdditionalSelectionArguments.Clone();
-
+                    // The flex formula keeps the sniffed hierarchy, members and path; the level
+                    // is the requested flex level, else one deeper than the sniffed level.
                     string formula = FormulaController.XL3MemberFormula(
                         FormulaType,
                         ConnectionId,
+                        HierarchyAname,
                         Properties,
-                        new string[] { },   //Member hierarchies
                         Index,
                         RowOrCol,
                         Sort,
-                        OldLevel,
-                        AdditionalPropertyArgument,
-                        AdditionalSelectionArgument,
-                        DataEngine.GetHierProp(Book.Connections[ConnectionId], HierarchyAnames[0], "MDX_LEVELNAME"),
-                        FlexLevel,
-                        CubeLevel
-                        );
+                        FlexLevel ?? OldLevel);
 
-                    Dictionary<String, String> calculationList = new Dictionary<String, String>();
-                    calculationList = Book.ArgumentSniffer.FormulaEvaluationContext.SheetCalList;
-
-                    // Entries are keyed as sheet name, underscore, then the address of the
-                    // right-hand cell. An existing entry is overwritten rather than duplicated.
-                    if (calculationList.ContainsKey(SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y))))
-                        calculationList[SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y))] = formula;
-                    else
-                        calculationList.Add(SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y)), formula);
-                    // The new formula is registered against row Y, column X+1, matching the key
-                    // above.
-                    Book.FormulaReferences.AddFormulaReference(SheetName, Y, (X + 1), formula);
+                    // The new formula is written into row Y, column X+1.
+                    Book.Worksheets[SheetName].Cells[Y, X + 1].Formula = formula;
 
 
                     return;
@@ -561,15 +543,17 @@ namespace TalmeVio.Web.Mvc.Controller
                 {
                     Workbook.ArgumentSnifferInfo.FormulaSniffingTypes functionType;
                     int connectionId;
-                    string[] hierarchyAnames, memberProperties; 
+                    string hierarchyAname;
+                    string[] memberProperties;
                     string sortFilter;
                     int? index, rowOrCol;
                     int? level;                   
 
                     Book.ArgumentSniffer.EvaluateXL3MemberFormula(
                         Book.Worksheets[sheetName].Cells[y, x], out functionType,
-                            out connectionId, out memberProperties, out hierarchyAnames, out index, out rowOrCol,
+                            out connectionId, out hierarchyAname, out memberProperties, out index, out rowOrCol,
                                 out sortFilter, out level);
+                    string[] hierarchyAnames = { hierarchyAname };
 
                     var Connection = Book.Connections[connectionId];
                     var leafMembers = DataEngine.GetMembersWithDescendants(Connection, hierarchyAnames[0], level);
@@ -584,39 +568,10 @@ namespace TalmeVio.Web.Mvc.Controller
                         {
                             LocatingMembers.AddRange(leafMembers);
 
-                            result = GridSetupForLookupFormula(Connection, hierarchyAnames, 
-                                this.FormulaController.FormulaHierarchies(functionType, hierarchyAnames, LocatingMembers));
-                            
-                            Dimension d = result.Report.ValueAxis.Expression.Dimension;
-                            
-                            MemberSelection newMemberSelection = new MemberSelection(hierarchyAnames[0], LocatingMembers, false);
-
-                            List<int> delInt = new List<int>();
-                            int j = 0;
-
-                            // Indexes of default members on the looked-up hierarchy are collected
-                            // before the new selection is appended. They refer only to the earlier
-                            // entries.
-                            foreach (var m in d.DefaultMembers)
-                            {
-                                if (Connection.GetMemberDimension(m.Name).Name == hierarchyAnames[0])
-                                    delInt.Add(j);
-                                j++;
-                            }
-
-                            d.DefaultMembers.Add(newMemberSelection);
-
-                            foreach (var i in delInt)
-                            {
-                                // A default member is dropped only when the connection has a
-                                // selection for its dimension, or failing that for the member's
-                                // own dimension.
-                                Selection IsPresent= Connection.GetFirstSelection(d.DefaultMembers[i].Dimension);
-                                if (IsPresent == null)
-                                    IsPresent = Connection.GetFirstSelection(Connection.GetMemberDimension(d.DefaultMembers[i].Name));
-                                if (IsPresent != null)
-                                    d.DefaultMembers.RemoveAt(i);
-                            }
+                            // The lookup grid selects LocatingMembers on the hierarchy, replacing
+                            // its earlier (default) selections.
+                            result = GridSetupForLookupFormula(Connection, hierarchyAnames,
+                                new IEnumerable<string>[] { LocatingMembers });
                         }
                     }
 
@@ -689,22 +644,20 @@ namespace TalmeVio.Web.Mvc.Controller
                     // "HIER" placeholder.
                     if (!memberProperties[0].Contains("DESCENDANTSINCLUDED") && newdimen != "HIER")
                     {
-                        Selection Isdefault = Book.ArgumentSniffer.FormulaEvaluationContext.Connection.GetDescendantsMemberSelection(newdimen+".["+newdimen+".DefaultMember]");
-                        string Isdefault1 = Book.ArgumentSniffer.FormulaEvaluationContext.Connection.GetDescendantsMemberSelection(newdimen + ".[" + newdimen + ".DefaultMember]").Name;
+                        string Isdefault1 = DataEngine.GetHierProp(Connection, newdimen, "DEFAULT_MEMBER");
                         // Generation "0" marks the base generation. The cell formula is written
                         // back with its strings preserved rather than expanded further.
-                        if (Book.ArgumentSniffer.FormulaEvaluationContext.Connection.GetMemberPropertyObject(Isdefault1, "MEMBER_GENERATION") == "0")
+                        if (DataEngine.GetMemberProp(Connection, Isdefault1, "MEMBER_GENERATION") == "0")
                         //Restricting Expansion when down lower than base Generation in time dimension.. protects against "Exception has been thrown by the target of an invocation"
                         {
                             Worksheet ws = Book.GetSheetForGrid(result);
                             Point p = result.GetDataOrigin();
                             // The cell position is x and y offset from the new grid's data origin.
-                            WebBook.CellInfo ci = new WebBook.CellInfo(Book, ws, new Point(p.X + x, p.Y + y));
-                            ci.SetFormula(FormulaController.FormulaPreserveStrings(Book.ArgumentSniffer.CellEvaluationContext.Cell0.Formula));
+                            ws.Cells[p.Y + y, p.X + x].Formula = Book.Worksheets[sheetName].Cells[y, x].Formula;
                         }
                     }
 
-                    Book.ActiveGrid = result;
+                    Book.ActiveObject = result;
                     
                     return;
                 },

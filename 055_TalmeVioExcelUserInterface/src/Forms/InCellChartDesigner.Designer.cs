@@ -73,7 +73,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 _iconChart_HeatMapIcon1Operator, _iconChart_HeatMapIcon2Operator, _iconChart_HeatMapIcon3Operator, _iconChart_HeatMapIcon4Operator,
                 _iconChart_HeatMapColour1Operator, _iconChart_HeatMapColour2Operator, _iconChart_HeatMapColour3Operator, _iconChart_HeatMapColour4Operator })
             {
-                op.Items.AddRange(new object[] { ">=", ">" });
+                op.Items.AddRange(new object[] { ">=", ">", "<=", "<", "=", "<>" });
                 op.SelectedIndex = 0;
             }
             UpdateIconSets(_heatMap_Icon, _iconChart_HeatMapIcon1Type, _iconChart_HeatMapIcon2Type, _iconChart_HeatMapIcon3Type, _iconChart_HeatMapIcon4Type, _iconChart_HeatMapIcon5Type);

@@ -170,6 +170,61 @@ namespace TalmeVio.Data
             }
         }
 
+        /// <summary>
+        /// The engine that opened this connection (DataEngine.Connect) and the caches it builds for it; a connection not
+        /// opened that way has none.
+        /// </summary>
+        private Access.IDataAccessorProvider _cacheProvider;
+        private bool _memberCache;
+        private bool _olapCache;
+        private bool _cacheData;
+
+        internal void SetCache(Access.IDataAccessorProvider provider, bool memberCache, bool olapCache, bool cacheData)
+        {
+            this._cacheProvider = provider;
+            this._memberCache = memberCache;
+            this._olapCache = olapCache;
+            this._cacheData = cacheData;
+        }
+
+        /// <summary>
+        /// Builds the caches this connection was opened with: each rowset is read once through the connection's accessor,
+        /// which keeps it in the metadata cache. Nothing is built for a connection not opened by DataEngine.Connect, or
+        /// opened without caching its data.
+        /// </summary>
+        public System.Threading.Tasks.Task BuildCacheAsync(System.Threading.CancellationToken cancellationToken)
+        {
+            if (this._cacheProvider == null || !this._cacheData)
+            {
+                return System.Threading.Tasks.Task.CompletedTask;
+            }
+
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                var accessor = this._cacheProvider.GetAccessor(this);
+                if (this._olapCache)
+                {
+                    accessor.GetDimensions(this);
+                    accessor.GetHierarchies(this);
+                    accessor.GetMeasures(this);
+                }
+
+                // Levels belong to the structure and are also where the members are read from, level by level.
+                if (this._olapCache || this._memberCache)
+                {
+                    var levels = accessor.GetLevels(this);
+                    if (this._memberCache)
+                    {
+                        foreach (var level in levels)
+                        {
+                            cancellationToken.ThrowIfCancellationRequested();
+                            accessor.GetLevelMembers(this, level["LEVEL_UNIQUE_NAME"]);
+                        }
+                    }
+                }
+            }, cancellationToken);
+        }
+
         public ConnectionProperties PropertyVariables { get; private set; }
 
         public ISerialisableDictionary<string, string> Properties => this.PropertyVariables;

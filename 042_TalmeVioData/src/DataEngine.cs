@@ -4739,6 +4739,28 @@ namespace TalmeVio.Data
         }
 
         /// <summary>
+        /// Opens a connection to a cube file built from a connection of <paramref name="provider"/>: a server type given a
+        /// file path becomes the local-cube type (as a workbook's connection to a file does when it is read), and the
+        /// connection takes the cube the file holds. The cache flags are those <see cref="Connection.BuildCacheAsync"/>
+        /// builds for it through this engine.
+        /// </summary>
+        public Connection Connect(ConnectionType provider, string path, bool memberCache, bool olapCache, bool cacheData)
+        {
+            var type = provider.IsAnalysisServicesServer() ? ConnectionType.AnalysisServicesLocalCube : provider;
+            var conn = new Connection(type, path, null, null);
+
+            // A cube file holds the one cube it was built with.
+            var cube = GetCubes(conn).FirstOrDefault();
+            if (cube != null)
+            {
+                conn.Cube = new StringVariable(cube["CUBE_NAME"]);
+            }
+
+            conn.SetCache(this, memberCache, olapCache, cacheData);
+            return conn;
+        }
+
+        /// <summary>
         /// Clones metadata so it can be serialized out (only shallow clone, just the dictionary).
         /// </summary>
         /// <param name="metadata"></param>

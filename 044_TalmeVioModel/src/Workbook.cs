@@ -1112,6 +1112,79 @@ namespace TalmeVio.Model
             get;
         }
 
+        private WorkbookClients _clients;
+
+        /// <summary>
+        /// The services that answer the workbook: <see cref="WorkbookClients.CellService"/> answers its cells.
+        /// </summary>
+        public WorkbookClients Clients => _clients ?? (_clients = new WorkbookClients(this));
+
+        /// <summary>
+        /// Switches the workbook's editing state on before a change to all of it (a requery, a cache rebuild) and off after
+        /// it: while editing, grid formats are updated once, not after every grid (as <see cref="SuspendUpdateGridFormats"/>).
+        /// </summary>
+        public virtual System.Threading.Tasks.Task SetEditingStateAsync(bool editing)
+        {
+            if (editing)
+                BeginUpdateFormatsSuspension();
+            else
+                EndUpdateFormatsSuspension();
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Queries the whole workbook again: every grid is marked for refresh, the query client drops what it has cached
+        /// and the workbook calculates, so each cell asks its connection anew. The model holds no selection, so
+        /// <paramref name="limitToSelection"/> cannot be true here; <paramref name="sourceInfo"/> names the caller in the log.
+        /// </summary>
+        public virtual System.Threading.Tasks.Task QueryWorkbookAsync(System.Threading.CancellationToken cancellationToken, bool limitToSelection, object sourceInfo)
+        {
+            if (limitToSelection)
+                throw new NotSupportedException("The workbook model has no selection to limit the query to.");
+
+            cancellationToken.ThrowIfCancellationRequested();
+            _logger.Debug("Querying workbook {name} for {source}", Name, sourceInfo);
+
+            RefreshGrids(null);
+            QueryClient.ClearMetadata();
+            Calculate();
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The services that answer a workbook.
+        /// </summary>
+        public class WorkbookClients
+        {
+            public WorkbookClients(Workbook wb)
+            {
+                CellService = new WorkbookCellService(wb);
+            }
+
+            /// <summary>
+            /// Answers the workbook's cells.
+            /// </summary>
+            public WorkbookCellService CellService { get; }
+        }
+
+        /// <summary>
+        /// Answers the workbook's cells through its query client.
+        /// </summary>
+        public class WorkbookCellService
+        {
+            private readonly Workbook _wb;
+
+            public WorkbookCellService(Workbook wb)
+            {
+                _wb = wb;
+            }
+
+            /// <summary>
+            /// True when the workbook has a query client to answer its cells.
+            /// </summary>
+            public bool CanQueryWorkbook => _wb.QueryClient != null;
+        }
+
         public TM1Workbook TM1
         {
             get;

@@ -21,6 +21,9 @@ namespace TalmeVio.Data.OfflineCubeExport
             // carries a "guid" attribute.
             Guid = Guid.NewGuid();
             HideUnusedHierarchiesInUsedDimensions = false;
+            MemberCache = true;
+            OlapCache = true;
+            CacheData = true;
         }
 
         public Guid Guid { get; set; }
@@ -28,6 +31,21 @@ namespace TalmeVio.Data.OfflineCubeExport
         public string Path { get; set; }
         public Report Report { get; set; }
         public bool HideUnusedHierarchiesInUsedDimensions { get; set; }
+
+        /// <summary>
+        /// Whether a connection to the built file caches the members of every level of its cube.
+        /// </summary>
+        public bool MemberCache { get; set; }
+
+        /// <summary>
+        /// Whether a connection to the built file caches its cube's structure: dimensions, hierarchies, levels and measures.
+        /// </summary>
+        public bool OlapCache { get; set; }
+
+        /// <summary>
+        /// Whether a connection to the built file keeps what it reads in the cache at all; without it no cache is built.
+        /// </summary>
+        public bool CacheData { get; set; }
 
         // Return the connection from report
         public Connection Connection => Report?.Connection;

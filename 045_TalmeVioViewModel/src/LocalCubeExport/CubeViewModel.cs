@@ -438,7 +438,7 @@ namespace TalmeVio.ViewModel.LocalCubeExport
             // When this is chosen, the workbook is reconnected to the new local file, and the
             // requery and cache rebuild that follow run against it.
             if (ConnectToWorkbook)
-                Connection = DataEngine.Connect(Connection.Provider, Cube.Path, Cube.MemberCache, Cube.OlapCache, Cube.CacheData);
+                Connection = DataEngine.Connect(Connection.Type, Cube.Path, Cube.MemberCache, Cube.OlapCache, Cube.CacheData);
 
             // Editing state is switched on around the requery and cache rebuild. If either call
             // throws, it is never switched back off.

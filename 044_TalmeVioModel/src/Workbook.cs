@@ -1133,8 +1133,8 @@ namespace TalmeVio.Model
         }
 
         /// <summary>
-        /// Queries the whole workbook again: every grid is marked for refresh, the query client drops what it has cached
-        /// and the workbook calculates, so each cell asks its connection anew. The model holds no selection, so
+        /// Queries the whole workbook again: every grid is marked for refresh, the query client drops the metadata it has
+        /// read and the workbook calculates. The model holds no selection, so
         /// <paramref name="limitToSelection"/> cannot be true here; <paramref name="sourceInfo"/> names the caller in the log.
         /// </summary>
         public virtual System.Threading.Tasks.Task QueryWorkbookAsync(System.Threading.CancellationToken cancellationToken, bool limitToSelection, object sourceInfo)

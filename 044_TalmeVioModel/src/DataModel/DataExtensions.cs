@@ -16,7 +16,7 @@ namespace TalmeVio.Model.DataModel
         /// </summary>
         public static bool IsOfflineCube(this Connection conn, Workbook book) =>
             conn.Server.Value.EndsWith(".cub", StringComparison.OrdinalIgnoreCase) &&
-            conn.Properties.TryGetValue("CALROTIA_OFFLINE_CUBE_GUID", out var g) &&
+            conn.Properties.TryGetValue(TalmeVio.Data.Properties.Connection.OfflineCubeGuid, out var g) &&
             book.OfflineCubes[Guid.Parse(g)] != null;
 
         public static IEnumerable<Connection> GetUnderlyingConnections(this Connection conn)

@@ -1,8 +1,10 @@
 // Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): the application's built-in dialogs, formula
-// conversion between A1 and R1C1 references, and the workbook's 56-colour palette.
+// conversion between A1 and R1C1 references, the workbook's 56-colour palette, and the application's event connection
+// point (the add-in advises its event sink there).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Office.Interop.Excel
@@ -25,9 +27,21 @@ namespace Microsoft.Office.Interop.Excel
         public Dialog this[XlBuiltInDialog Index] => _items.TryGetValue(Index, out var d) ? d : _items[Index] = new Dialog();
     }
 
-    public partial class ApplicationClass
+    public partial class ApplicationClass : UCOMIConnectionPointContainer
     {
         public Dialogs Dialogs { get; } = new Dialogs();
+
+        private readonly Dictionary<Guid, ConnectionPoint> _connectionPoints = new Dictionary<Guid, ConnectionPoint>();
+
+        /// <summary>The connection point of an event interface (AppEvents): one per interface, made on first request.</summary>
+        public void FindConnectionPoint(ref Guid riid, out UCOMIConnectionPoint ppCP)
+        {
+            if (!_connectionPoints.TryGetValue(riid, out var point))
+                _connectionPoints[riid] = point = new ConnectionPoint(this, riid);
+            ppCP = point;
+        }
+
+        public void EnumConnectionPoints(out UCOMIEnumConnectionPoints ppEnum) => throw new NotSupportedException();
 
         /// <summary>
         /// Converts the cell references of a formula between A1 and R1C1 style, relative to RelativeTo (else the active
@@ -87,5 +101,22 @@ namespace Microsoft.Office.Interop.Excel
         });
 
         public dynamic get_Colors(object Index = null) => Colors[Index ?? Type.Missing];
+    }
+
+    /// <summary>An event connection point: holds the sinks advised to it, by cookie.</summary>
+    public class ConnectionPoint : UCOMIConnectionPoint
+    {
+        private readonly UCOMIConnectionPointContainer _container;
+        private readonly Guid _iid;
+        private readonly Dictionary<int, object> _sinks = new Dictionary<int, object>();
+        private int _lastCookie;
+
+        public ConnectionPoint(UCOMIConnectionPointContainer container, Guid iid) { _container = container; _iid = iid; }
+
+        public void Advise(object pUnkSink, out int pdwCookie) => _sinks[pdwCookie = ++_lastCookie] = pUnkSink;
+        public void Unadvise(int dwCookie) => _sinks.Remove(dwCookie);
+        public void GetConnectionInterface(out Guid pIID) => pIID = _iid;
+        public void GetConnectionPointContainer(out UCOMIConnectionPointContainer ppCPC) => ppCPC = _container;
+        public void EnumConnections(out UCOMIEnumConnections ppEnum) => throw new NotSupportedException();
     }
 }

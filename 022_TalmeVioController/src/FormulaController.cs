@@ -117,6 +117,84 @@ namespace TalmeVio.Controller
         }
 
         /// <summary>
+        /// Creates the member formula for a flex expand or drill of a sniffed member formula. The
+        /// hierarchy is the first member hierarchy, else the first member's; the flex path is the
+        /// cube level drilled to, else the sniffed path, else the hierarchy level; the flex set level
+        /// is the level expanded to, else FlexSetLevel. The additional arguments follow as strings.
+        /// </summary>
+        public string XL3MemberFormula(Workbook.ArgumentSnifferInfo.FormulaSniffingTypes formulaType, int ConnectionId, string[] Members, string[] MemberHierarchies, int? Format, int? Aggregation, string FlexPath, int? FlexSetLevel,
+            string[] AdditionalPropertyArguments, string[] AdditionalSelectionArguments, string HierarchyLevel, int? FlexLevel, string CubeLevel)
+        {
+            string hierarchy = MemberHierarchies.Length > 0 ? MemberHierarchies[0]
+                : DataEngine.GetMemberProp(Book.Connections[ConnectionId], Members[0], "HIERARCHY_UNIQUE_NAME");
+            string formula = XL3MemberFormula(formulaType, ConnectionId, hierarchy, Members, Format, Aggregation,
+                CubeLevel ?? FlexPath ?? HierarchyLevel, FlexLevel ?? FlexSetLevel);
+
+            var additional = AdditionalPropertyArguments.Concat(AdditionalSelectionArguments).Select(arg => SpreadsheetCommon.MakeStringForFormula(arg)).ToList();
+            if (additional.Count == 0)
+                return formula;
+            // The formula ends with ")", so the additional arguments go in before it.
+            return formula.Substring(0, formula.Length - 1) + Seperator + string.Join(Seperator, additional) + ")";
+        }
+
+        /// <summary>
+        /// Gives each hierarchy of a member formula its members, for a grid set up from the formula:
+        /// the multi-hierarchy formulas give a hierarchy the members whose unique names start with
+        /// it; the others name one hierarchy, which gets all the members.
+        /// </summary>
+        public IEnumerable<string>[] FormulaHierarchies(Workbook.ArgumentSnifferInfo.FormulaSniffingTypes formulaType, string[] Hierarchies, IEnumerable<string> Members)
+        {
+            if (formulaType == FormulaSniffingTypes.XL3MemberLookupMulti || formulaType == FormulaSniffingTypes.XL3MemberMulti)
+                return Hierarchies.Select(h => (IEnumerable<string>)Members.Where(m => m.StartsWith(h + ".", StringComparison.OrdinalIgnoreCase)).ToList()).ToArray();
+            return Hierarchies.Select(h => Members).ToArray();
+        }
+
+        /// <summary>
+        /// Returns the formula with each argument that is a reference or expression (no literal, no
+        /// nested call) replaced by the text it gives on the sniffed cell's sheet, so that the formula
+        /// keeps its members wherever it is written. Arguments that give no text are kept.
+        /// </summary>
+        public string FormulaPreserveStrings(string Formula)
+        {
+            int open = Formula.IndexOf('(');
+            if (open < 0 || !Formula.EndsWith(")"))
+                return Formula;
+
+            // Top-level arguments: commas inside strings or nested calls do not split.
+            var args = new List<string>();
+            int depth = 0, start = open + 1;
+            bool inString = false;
+            for (int i = open + 1; i < Formula.Length - 1; i++)
+            {
+                char c = Formula[i];
+                if (c == '"')
+                    inString = !inString;
+                else if (!inString && c == '(')
+                    depth++;
+                else if (!inString && c == ')')
+                    depth--;
+                else if (!inString && depth == 0 && c == ',')
+                {
+                    args.Add(Formula.Substring(start, i - start));
+                    start = i + 1;
+                }
+            }
+            args.Add(Formula.Substring(start, Formula.Length - 1 - start));
+
+            var sheet = Book.Worksheets[Book.ArgumentSniffer.CurrentWorksheet];
+            for (int i = 0; i < args.Count; i++)
+            {
+                string arg = args[i].Trim();
+                if (arg.Length == 0 || arg.StartsWith("\"") || arg.Contains("(")
+                    || double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                    continue;
+                if (sheet.EvaluateValue(arg) is string text)
+                    args[i] = SpreadsheetCommon.MakeStringForFormula(text);
+            }
+            return Formula.Substring(0, open + 1) + string.Join(",", args) + ")";
+        }
+
+        /// <summary>
         /// Creates an XL3MEMBER formula using a connectionId and hierarchy.
         /// </summary>
         /// <param name="ConnectionId">The connection to use</param>

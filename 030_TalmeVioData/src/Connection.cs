@@ -275,6 +275,37 @@ namespace TalmeVio.Data
         }
 
         /// <summary>
+        /// The hierarchy the member belongs to, read through the data engine (the member's
+        /// HIERARCHY_UNIQUE_NAME property).
+        /// </summary>
+        public ReportDefinition.Dimension GetMemberDimension(string MemberUniqueName)
+        {
+            var engine = ServiceProvider.Current.GetInstance<DataEngine>();
+            return engine.InitDimension(this, engine.GetMemberProp(this, MemberUniqueName, "HIERARCHY_UNIQUE_NAME"));
+        }
+
+        /// <summary>
+        /// The dimension's first member selection, else a selection of its default member on this
+        /// connection; null for no dimension or a dimension with neither.
+        /// </summary>
+        public ReportDefinition.MemberSelection GetFirstSelection(ReportDefinition.Dimension Dimension)
+        {
+            if (Dimension == null)
+            {
+                return null;
+            }
+
+            var selection = Dimension.CombinedMemberSelections.FirstOrDefault();
+            if (selection == null && !string.IsNullOrEmpty(Dimension.DefaultMember))
+            {
+                var member = ServiceProvider.Current.GetInstance<DataEngine>().InitMember(this, Dimension.DefaultMember);
+                selection = new ReportDefinition.MemberSelection(member, ReportDefinition.MemberSelectionType.Member, 0);
+            }
+
+            return selection;
+        }
+
+        /// <summary>
         /// Reads the connection element in either layout: id and name as attributes, or as child
         /// elements.
         /// </summary>

@@ -595,6 +595,28 @@ namespace TalmeVio.Model
             public string FlexPath { get; set; }
             public int? FlexSetLevel { get; set; }
 
+            /// <summary>
+            /// Arguments a member formula carries beyond its own, kept so that a formula made from it
+            /// (flex expand or drill) carries them too. The member functions sniffed here take none, so
+            /// they stay empty unless a sniff sets them.
+            /// </summary>
+            public string[] AdditionalPropertyArguments { get; set; } = new string[0];
+            public string[] AdditionalSelectionArguments { get; set; } = new string[0];
+
+            /// <summary>
+            /// What formulas made from sniffed ones are evaluated with.
+            /// </summary>
+            public FormulaEvaluationContextInfo FormulaEvaluationContext { get; } = new FormulaEvaluationContextInfo();
+
+            public class FormulaEvaluationContextInfo
+            {
+                /// <summary>
+                /// Formulas made for cells, keyed by sheet name, underscore and cell address (e.g.
+                /// "Sheet1_B5").
+                /// </summary>
+                public Dictionary<string, string> SheetCalList { get; } = new Dictionary<string, string>();
+            }
+
             //XL3SetProperty
             public string ObjectType { get; set; }
             public string ObjectName { get; set; }

@@ -293,6 +293,15 @@ namespace TalmeVio.Data.ReportDefinition
     public DimensionCollection Dimensions { get; private set; }
 
     /// <summary>
+    /// The member selections of the axis' outer dimension, whose Dimension is that dimension; null
+    /// when the axis has no dimension.
+    /// </summary>
+    public MemberSelectionCollection Expression
+    {
+      get { return Dimensions.Count == 0 ? null : Dimensions[0].MemberSelections; }
+    }
+
+    /// <summary>
     /// Collection of Member selections without a dimension.
     /// </summary>
     /// <remarks>

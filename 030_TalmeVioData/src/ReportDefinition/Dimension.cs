@@ -143,6 +143,11 @@ namespace TalmeVio.Data.ReportDefinition
         public List<MemberSelection> CombinedMemberSelections => MemberSets.SelectMany(set => set.MemberSelections).ToList();
 
         /// <summary>
+        /// Selections that stand for the members the dimension defaults to, in the order they were added.
+        /// </summary>
+        public List<MemberSelection> DefaultMembers { get; } = new List<MemberSelection>();
+
+        /// <summary>
         /// Attribute named by an old (V5) book's parents attribution for this dimension.
         /// </summary>
         public string ParentsAttr { get; set; }

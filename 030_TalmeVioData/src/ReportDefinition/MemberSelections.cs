@@ -17,6 +17,11 @@ namespace TalmeVio.Data.ReportDefinition
 		public MemberSelectionCollection MemberSelections { get { return Parent as MemberSelectionCollection; } }
 
 		/// <summary>
+		/// The dimension of the collection holding this selection; null when the selection is in none.
+		/// </summary>
+		public Dimension Dimension { get { return MemberSelections?.Dimension; } }
+
+		/// <summary>
 		/// The custom selection item.  Can be a Member or other MDX based selection.
 		/// </summary>
 		private SelectionItem _item;
@@ -150,6 +155,18 @@ namespace TalmeVio.Data.ReportDefinition
 		{
 			this.Item = oItem;
 			this.Offset = new IntVariable(0);
+		}
+
+		/// <summary>
+		/// A selection of the listed members of a hierarchy (the list item's unique name is the hierarchy's),
+		/// included, or excluded when Exclude is set.
+		/// </summary>
+		public MemberSelection(string Hierarchy, System.Collections.Generic.List<string> Members, bool Exclude) : this()
+		{
+			var list = new ListSelectionItem { UniqueName = Hierarchy };
+			list.Items.AddRange(Members);
+			this.Item = list;
+			this.SelectionType = Exclude ? MemberSelectionType.Exclude : MemberSelectionType.Include;
 		}
 
 		/// <summary>

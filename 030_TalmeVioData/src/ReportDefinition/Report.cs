@@ -141,6 +141,14 @@ namespace TalmeVio.Data.ReportDefinition
             }
         }
 
+        /// <summary>
+        /// The slicer (filter) axis, whose selections are the members the report's values are read at.
+        /// </summary>
+        public Axis ValueAxis
+        {
+            get { return Axes[TalmeVio.Data.ReportDefinition.Axes.Filters]; }
+        }
+
         public StringCollection CellProperties { get; private set; }
 
         public TupleCollection ExcludedTuples { get; private set; }

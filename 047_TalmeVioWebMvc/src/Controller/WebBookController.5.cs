@@ -479,20 +479,38 @@ namespace TalmeVio.Web.Mvc.Controller
                     // level starts at 1.
                     OldLevel = OldLevel == null ? 1 : OldLevel + 1;
 
-                    // The flex formula keeps the sniffed hierarchy, members and path; the level
-                    // is the requested flex level, else one deeper than the sniffed level.
+                    //clone these to ensure that the sorting takes place with respect to the previous arguments
+                    string[] AdditionalPropertyArgument = (string[])Book.ArgumentSniffer.AdditionalPropertyArguments.Clone();
+                    string[] AdditionalSelectionArgument = (string[])Book.ArgumentSniffer.AdditionalSelectionArguments.Clone();
+
                     string formula = FormulaController.XL3MemberFormula(
                         FormulaType,
                         ConnectionId,
-                        HierarchyAname,
                         Properties,
+                        new string[] { },   //Member hierarchies
                         Index,
                         RowOrCol,
                         Sort,
-                        FlexLevel ?? OldLevel);
+                        OldLevel,
+                        AdditionalPropertyArgument,
+                        AdditionalSelectionArgument,
+                        DataEngine.GetHierProp(Book.Connections[ConnectionId], HierarchyAname, "MDX_LEVELNAME"),
+                        FlexLevel,
+                        CubeLevel
+                        );
 
-                    // The new formula is written into row Y, column X+1.
-                    Book.Worksheets[SheetName].Cells[Y, X + 1].Formula = formula;
+                    Dictionary<String, String> calculationList = new Dictionary<String, String>();
+                    calculationList = Book.ArgumentSniffer.FormulaEvaluationContext.SheetCalList;
+
+                    // Entries are keyed as sheet name, underscore, then the address of the
+                    // right-hand cell. An existing entry is overwritten rather than duplicated.
+                    if (calculationList.ContainsKey(SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y))))
+                        calculationList[SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y))] = formula;
+                    else
+                        calculationList.Add(SheetName + "_" + SpreadsheetCommon.GetCellAddressFromRef(SpreadsheetCommon.GetBaseCellRef(SheetName, X + 1, Y)), formula);
+                    // The new formula is registered against row Y, column X+1, matching the key
+                    // above.
+                    Book.FormulaReferences.AddFormulaReference(SheetName, Y, (X + 1), formula);
 
 
                     return;
@@ -568,10 +586,39 @@ namespace TalmeVio.Web.Mvc.Controller
                         {
                             LocatingMembers.AddRange(leafMembers);
 
-                            // The lookup grid selects LocatingMembers on the hierarchy, replacing
-                            // its earlier (default) selections.
-                            result = GridSetupForLookupFormula(Connection, hierarchyAnames,
-                                new IEnumerable<string>[] { LocatingMembers });
+                            result = GridSetupForLookupFormula(Connection, hierarchyAnames, 
+                                this.FormulaController.FormulaHierarchies(functionType, hierarchyAnames, LocatingMembers));
+                            
+                            Dimension d = result.Report.ValueAxis.Expression.Dimension;
+                            
+                            MemberSelection newMemberSelection = new MemberSelection(hierarchyAnames[0], LocatingMembers, false);
+
+                            List<int> delInt = new List<int>();
+                            int j = 0;
+
+                            // Indexes of default members on the looked-up hierarchy are collected
+                            // before the new selection is appended. They refer only to the earlier
+                            // entries.
+                            foreach (var m in d.DefaultMembers)
+                            {
+                                if (Connection.GetMemberDimension(m.Item.UniqueName).UniqueName == hierarchyAnames[0])
+                                    delInt.Add(j);
+                                j++;
+                            }
+
+                            d.DefaultMembers.Add(newMemberSelection);
+
+                            foreach (var i in delInt)
+                            {
+                                // A default member is dropped only when the connection has a
+                                // selection for its dimension, or failing that for the member's
+                                // own dimension.
+                                MemberSelection IsPresent= Connection.GetFirstSelection(d.DefaultMembers[i].Dimension);
+                                if (IsPresent == null)
+                                    IsPresent = Connection.GetFirstSelection(Connection.GetMemberDimension(d.DefaultMembers[i].Item.UniqueName));
+                                if (IsPresent != null)
+                                    d.DefaultMembers.RemoveAt(i);
+                            }
                         }
                     }
 
@@ -653,7 +700,8 @@ namespace TalmeVio.Web.Mvc.Controller
                             Worksheet ws = Book.GetSheetForGrid(result);
                             Point p = result.GetDataOrigin();
                             // The cell position is x and y offset from the new grid's data origin.
-                            ws.Cells[p.Y + y, p.X + x].Formula = Book.Worksheets[sheetName].Cells[y, x].Formula;
+                            WebBook.CellInfo ci = new WebBook.CellInfo(Book, ws, new Point(p.X + x, p.Y + y));
+                            ci.SetFormula(FormulaController.FormulaPreserveStrings(Book.ArgumentSniffer.CurrentFormula));
                         }
                     }
 

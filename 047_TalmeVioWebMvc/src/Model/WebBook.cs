@@ -321,6 +321,55 @@ namespace TalmeVio.Web.Mvc.Model
         /// </summary>
         public TalmeVio.IGuidObject ActiveObject { get; set; }
 
+        /// <summary>
+        /// A cell of one of the book's sheets, at a position (X column, Y row).
+        /// </summary>
+        public class CellInfo
+        {
+            private readonly TalmeVio.Model.Worksheet _sheet;
+            private readonly Point _position;
+
+            public CellInfo(WebBook book, TalmeVio.Model.Worksheet sheet, Point position)
+            {
+                _sheet = sheet;
+                _position = position;
+            }
+
+            public void SetFormula(string formula)
+            {
+                _sheet.Cells[_position.Y, _position.X].Formula = formula;
+            }
+        }
+
+        private CellFormulaReferences m_FormulaReferences;
+
+        /// <summary>
+        /// The formulae the book's controller registers for cells (flex expand and drill).
+        /// </summary>
+        public CellFormulaReferences FormulaReferences
+        {
+            get { return m_FormulaReferences ?? (m_FormulaReferences = new CellFormulaReferences(this)); }
+        }
+
+        public class CellFormulaReferences
+        {
+            private readonly WebBook _book;
+
+            internal CellFormulaReferences(WebBook book)
+            {
+                _book = book;
+            }
+
+            /// <summary>
+            /// Puts the formula (in the book's list separator) in the cell at the row and column of
+            /// the named sheet.
+            /// </summary>
+            public void AddFormulaReference(string SheetName, int Row, int Column, string Formula)
+            {
+                _book.Worksheets[SheetName].Cells[Row, Column].FormulaLocal = Formula;
+            }
+        }
+
         public WebSheet ActiveWebSheet
         {
             get { return ActiveWorksheet as WebSheet; } ///Could be null, use with caution

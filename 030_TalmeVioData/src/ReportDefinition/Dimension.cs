@@ -142,10 +142,25 @@ namespace TalmeVio.Data.ReportDefinition
         /// </summary>
         public List<MemberSelection> CombinedMemberSelections => MemberSets.SelectMany(set => set.MemberSelections).ToList();
 
+        private List<MemberSelection> _defaultMembers;
+
         /// <summary>
-        /// Selections that stand for the members the dimension defaults to, in the order they were added.
+        /// Selections that stand for the members the dimension defaults to: at first its default
+        /// member (when it has one), then those added, in order.
         /// </summary>
-        public List<MemberSelection> DefaultMembers { get; } = new List<MemberSelection>();
+        public List<MemberSelection> DefaultMembers
+        {
+            get
+            {
+                if (_defaultMembers == null)
+                {
+                    _defaultMembers = new List<MemberSelection>();
+                    if (!string.IsNullOrEmpty(DefaultMember))
+                        _defaultMembers.Add(new MemberSelection(new Member { UniqueName = DefaultMember }, MemberSelectionType.Member, 0));
+                }
+                return _defaultMembers;
+            }
+        }
 
         /// <summary>
         /// Attribute named by an old (V5) book's parents attribution for this dimension.

@@ -163,10 +163,6 @@ namespace TalmeVio.Data.Dorrilia
             }
         }
 
-        /// <summary>A single sign-on provider of the environment, signed in to by name.</summary>
-        private UserAuthenticationConfiguration.SsoEndpoint CreateSsoEndpoint(string name)
-            => new UserAuthenticationConfiguration.SsoEndpoint(name, $"{CurrentEnvironment.BaseUrl}/auth/sso?connection={Uri.EscapeDataString(name)}");
-
         /// <summary>The model's modules, one cube each, keyed by module id. The module's JSON is kept for its dimensions and views.</summary>
         private List<Dictionary<string, string>> RetrieveCubes(Connection conn)
         {

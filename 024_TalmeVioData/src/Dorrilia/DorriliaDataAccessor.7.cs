@@ -149,7 +149,7 @@ namespace TalmeVio.Data.Dorrilia
 				// The "Dorrilia Basic" provider means password login is supported. Every other
 				// provider becomes an SSO endpoint.
 				var basicLogin = response.loginProviders.Any(x => x.name == "Dorrilia Basic");
-				var ssoProviders = response.loginProviders.Where(x => x.name != "Dorrilia Basic").Select(x => CreateSsoEndpoint(x.name));
+				var ssoProviders = response.loginProviders.Where(x => x.name != "Dorrilia Basic").Select(x => CreateSamlSsoEndpoint(x.name));
 
 				return new UserAuthenticationConfiguration(basicLogin, ssoProviders);
 			}
@@ -170,7 +170,7 @@ namespace TalmeVio.Data.Dorrilia
 				var connections = JsonRequest<string[]>(Conn, "auth/api/1/sso/connections", privateApiConfig);
 				_logger.Information("SsoConnectionsRequest for {email} found {connections}", email, connections);
 
-				return new UserAuthenticationConfiguration(true, connections.Select(c => CreateSsoEndpoint(c)));
+				return new UserAuthenticationConfiguration(true, connections.Select(c => CreateSamlSsoEndpoint(c)));
 			}
 		}
 		public override string GetSecurityTokenEndpoint(Connection Conn)

@@ -2970,7 +2970,7 @@ namespace TalmeVio.Model
         public XmlElement GetOptionsXml(XmlDocument doc)
         {
             var el = doc.CreateElement("gridoptions");
-            void Add(string name, object value) => el.AppendChild(doc.CreateElement(name)).InnerText = Convert.ToString(value, CultureInfo.InvariantCulture);
+            void Add(string name, object value) => el.AppendChild(doc.CreateElement(name)).InnerText = value is bool b ? BoolToString(b) : Convert.ToString(value, CultureInfo.InvariantCulture);
             Add("autosize", AutoFitColumns);
             Add("writebackrefreshtype", (int)WritebackRefreshType);
             Add("title", Title);

@@ -50,8 +50,6 @@ namespace TalmeVio.Data.AnalysisServices
 	public static class MemberPropertyOrigin
 	{
 		public const int UserDefined = 1;
-		public const int SystemEnabled = 2;
-		public const int SystemDisabled = 4;
 	}
 
 	/// <summary>

@@ -206,16 +206,6 @@ namespace TalmeVio.ViewModel
 
         internal void OnTimeSliderChanged() => TimeSliderChanged?.Invoke(this, EventArgs.Empty);
 
-        /// <summary>
-        /// Asks the host for the control that shows this slicer.
-        /// </summary>
-        public IDimensionSlicer RequestView()
-        {
-            var e = new EventArgsWithReturnValue<IDimensionSlicer>();
-            ViewRequested?.Invoke(this, e);
-            return e.Value;
-        }
-
         internal override void OnEdit()
         {
             AfterEdit?.Invoke(this, new AfterEditEventArgs(true));

@@ -6,7 +6,5 @@ namespace TalmeVio.Excel.Model
     public static class LabelOrientation
     {
         public const int Horizontal = 0;
-        public const int Upwards = -90;
-        public const int Downwards = 90;
     }
 }

@@ -51,8 +51,6 @@ namespace TalmeVio.Excel.UserInterface
 		protected virtual int GetDefaultDropDownHeight() => 106;
 		protected virtual int GetDefaultDropDownWidth() => Width;
 
-		public bool IsDropDownShown => _dropDown.Visible;
-
 		public void ShowDropDown()
 		{
 			if (_dropDown.Visible)

@@ -7,8 +7,8 @@ namespace TalmeVio.Excel.UserInterface.Wizard
 {
     /// <summary>
     /// Hosts WizardPages one at a time with Back / Next (Finish on the last page) / Cancel buttons.
-    /// A page's CloseFromNext / CloseFromBack handler may set e.Page to choose another page, or its
-    /// own page to stay. Next on the last page only raises CloseFromNext: the form closes itself.
+    /// A page's CloseFromNext handler may set e.Page to choose another page, or its own page to
+    /// stay. Next on the last page only raises CloseFromNext: the form closes itself.
     /// </summary>
     public class Wizard : UserControl
     {
@@ -52,10 +52,7 @@ namespace TalmeVio.Excel.UserInterface.Wizard
         {
             if (Page == null || _pageIndex == 0)
                 return;
-            var e = new PageEventArgs(Pages[_pageIndex - 1]);
-            Page.OnCloseFromBack(e);
-            if (e.Page != null && Pages.Contains(e.Page))
-                ActivatePage(Pages.IndexOf(e.Page));
+            ActivatePage(_pageIndex - 1);
         }
 
         private void ActivatePage(int index)
@@ -99,9 +96,7 @@ namespace TalmeVio.Excel.UserInterface.Wizard
         public bool IsFinishPage { get; set; }
 
         public event PageEventHandler CloseFromNext;
-        public event PageEventHandler CloseFromBack;
 
         protected internal virtual void OnCloseFromNext(PageEventArgs e) => CloseFromNext?.Invoke(this, e);
-        protected internal virtual void OnCloseFromBack(PageEventArgs e) => CloseFromBack?.Invoke(this, e);
     }
 }

@@ -5,7 +5,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 {
 	/// <summary>
 	/// A small button that drops a menu of common number formats; picking one sets
-	/// NumberFormat and raises NumberFormatChanged.
+	/// NumberFormat.
 	/// </summary>
 	public class NumberFormatPicker : Button
 	{
@@ -19,15 +19,13 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			foreach (string format in Formats)
 			{
 				var item = new ToolStripMenuItem(format);
-				item.Click += (s, e) => { NumberFormat = ((ToolStripMenuItem)s).Text; NumberFormatChanged?.Invoke(this, EventArgs.Empty); };
+				item.Click += (s, e) => NumberFormat = ((ToolStripMenuItem)s).Text;
 				_menu.Items.Add(item);
 			}
 		}
 
 		/// <summary>The format last picked; null until one is.</summary>
 		public string NumberFormat { get; set; }
-
-		public event EventHandler NumberFormatChanged;
 
 		protected override void OnClick(EventArgs e)
 		{

@@ -734,8 +734,6 @@ namespace TalmeVio.Controller
 
 		public bool CommitSelectedWrites(List<ValueTuple> writes) => CommitWrites(writes);
 
-		public void SubmitWritebackData(WritebackEventArgs writes) => SubmitWritebackData(writes, new Writeback.WritebackController(DataEngine, Book, Connection));
-
 		private bool SubmitWritebackData(WritebackEventArgs writes, Writeback.WritebackController wc)
 		{
 			writes.Target = Grid;

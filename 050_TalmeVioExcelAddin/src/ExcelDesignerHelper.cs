@@ -22,9 +22,6 @@ namespace TalmeVio.Excel.Addin
             _wbs = wbs;
         }
 
-        /// <summary>The objects the designer commands act on.</summary>
-        public IList<Model.IFloatingObject> Selected => _selected;
-
         public void EnterDesignMode(Workbook bk) => _selected.Clear();
 
         public void ExitDesignMode(Workbook bk) => _selected.Clear();

@@ -170,17 +170,13 @@ namespace TalmeVio.Excel.UserInterface
             return _treeview.GetNodeAt(_treeview.PointToClient(PointToScreen(pt))) as OlapTreeNode;
         }
 
-        public TreeViewHitTestInfo HitTest(Point pt) => _treeview.HitTest(pt);
-
         public void ClearSelection() => _treeview.ClearSelection();
 
         public bool AllowDrag { get => _treeview.AllowDrag; set => _treeview.AllowDrag = value; }
         public override bool AllowDrop { get => base.AllowDrop; set => base.AllowDrop = _treeview.AllowDrop = value; }
         public bool MultiSelect { get => _treeview.MultiSelect; set => _treeview.MultiSelect = value; }
         public bool ShowToolTips { get => _treeview.ShowNodeToolTips; set => _treeview.ShowNodeToolTips = value; }
-        public bool CheckBoxes { get => _treeview.CheckBoxes; set => _treeview.CheckBoxes = value; }
         public ImageList StateImageList { get => _treeview.StateImageList; set => _treeview.StateImageList = value; }
-        public CheckboxTreeViewOptions CheckboxTreeViewOptions => _treeview.CheckboxTreeViewOptions;
         public List<OlapObjectType> UnselectableNodeTypes => _treeview.UnselectableNodeTypes;
 
         /// <summary>Holds the tree's drawing until the returned object is disposed.</summary>

@@ -50,8 +50,6 @@ namespace TalmeVio.Collections
 
         public virtual void Sort(IComparer<T> comparer) => _items.Sort(comparer);
 
-        public void Reverse() => _items.Reverse();
-
         public T Find(Predicate<T> match) => _items.Find(match);
 
         public List<T> FindAll(Predicate<T> match) => _items.FindAll(match);
@@ -62,13 +60,7 @@ namespace TalmeVio.Collections
 
         public bool Exists(Predicate<T> match) => _items.Exists(match);
 
-        public bool TrueForAll(Predicate<T> match) => _items.TrueForAll(match);
-
         public void ForEach(Action<T> action) => _items.ForEach(action);
-
-        public List<T> GetRange(int index, int count) => _items.GetRange(index, count);
-
-        public List<TOutput> ConvertAll<TOutput>(Converter<T, TOutput> converter) => _items.ConvertAll(converter);
 
         public T[] ToArray() => _items.ToArray();
 

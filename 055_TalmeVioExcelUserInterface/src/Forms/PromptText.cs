@@ -87,8 +87,5 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		{
 			Buttons.Controls.Add(new Button { Text = "Web...", DialogResult = DialogResult.Retry, AutoSize = true });
 		}
-
-		/// <summary>True when the form was closed with the web button.</summary>
-		public bool WebClicked => DialogResult == DialogResult.Retry;
 	}
 }

@@ -89,9 +89,6 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			}
 		}
 
-		/// <summary>The hierarchy whose selections are edited; null when none is.</summary>
-		public Dimension Hierarchy => _hierarchy;
-
 		/// <summary>Edits the hierarchy's member selections.</summary>
 		public void SetContext(WorkbookSet workbookSet, Workbook workbook, Connection connection, Dimension hierarchy)
 		{

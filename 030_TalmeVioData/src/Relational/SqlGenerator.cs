@@ -361,7 +361,7 @@ namespace TalmeVio.Data.Relational
                     count++;
                 }
 
-                string nn = GetFieldExpression(field) + " Is " + EscapeValue(null);
+                string nn = GetFieldExpression(field) + " Is " + EscapeValue((object)null);
                 // A single value is written as "=", several as "In (...)", e.g. {1, null} gives
                 // "(f Is Null Or f = 1)".
                 string nv = GetFieldExpression(field) + (count == 1 ? " = " + os.ToString() : " In (" + os.ToString() + ")");

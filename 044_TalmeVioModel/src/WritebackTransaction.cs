@@ -16,6 +16,14 @@ namespace TalmeVio.Model
         private readonly IEnumerable<ValueTuple> m_values;
         private readonly System.IAsyncResult m_result;
 
+        /// <summary>
+        /// A write made synchronously, so there is no async result to wait for.
+        /// </summary>
+        public WritebackTransaction(Connection connection, IEnumerable<ValueTuple> values)
+            : this(connection, values, null)
+        {
+        }
+
         public WritebackTransaction(Connection connection, IEnumerable<ValueTuple> values, System.IAsyncResult result)
         {
             this.m_connection = connection;

@@ -362,7 +362,7 @@ namespace TalmeVio.Web.Mvc.Controller
                 // The transaction is recorded only when the write reports success.
                 if (wbController.WritebackCells(eventArgs))
                 {
-                    WritebackTransaction Writeback = new WritebackTransaction(eventArgs.Connection, eventArgs.Values, null);
+                    WritebackTransaction Writeback = new WritebackTransaction(eventArgs.Connection, eventArgs.Values);
                     Book.WritebackManager.Writes.Add(Writeback);
 
                     // The list on LastActionInfo is created lazily on the first successful write

@@ -59,9 +59,30 @@ namespace TalmeVio.Web.Host
 		readonly HttpListenerContext _context;
 
 		public ListenerWorkerRequest(HttpListenerContext context)
-			: base(Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'), context.Request.Url.Query.TrimStart('?'), TextWriter.Null)
+			: base(UriPath(context.Request).TrimStart('/'), context.Request.Url.Query.TrimStart('?'), TextWriter.Null)
 		{
 			_context = context;
+		}
+
+		/// <summary>
+		/// The names xsp serves a folder's request with (its MonoServerDefaultIndexFiles), in its order.
+		/// </summary>
+		static readonly string[] DefaultDocuments = { "index.aspx", "Default.aspx", "default.aspx", "index.html", "index.htm" };
+
+		/// <summary>
+		/// The request's path; a folder's request ("/") names the folder's default document, as under xsp.
+		/// </summary>
+		static string UriPath(HttpListenerRequest request)
+		{
+			string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
+			if (path.EndsWith("/"))
+			{
+				string folder = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, path.TrimStart('/'));
+				foreach (string name in DefaultDocuments)
+					if (File.Exists(System.IO.Path.Combine(folder, name)))
+						return path + name;
+			}
+			return path;
 		}
 
 		HttpListenerRequest Request => _context.Request;
@@ -70,7 +91,7 @@ namespace TalmeVio.Web.Host
 		public override string GetHttpVerbName() => Request.HttpMethod;
 		public override string GetHttpVersion() => "HTTP/" + Request.ProtocolVersion;
 		public override string GetRawUrl() => Request.RawUrl;
-		public override string GetUriPath() => Uri.UnescapeDataString(Request.Url.AbsolutePath);
+		public override string GetUriPath() => UriPath(Request);
 		public override string GetQueryString() => Request.Url.Query.TrimStart('?');
 		public override string GetRemoteAddress() => Request.RemoteEndPoint.Address.ToString();
 		public override int GetRemotePort() => Request.RemoteEndPoint.Port;

@@ -35,7 +35,7 @@ namespace TalmeVio.Web.Site.Extensions
 			}
 		}
 
-		public static System.Collections.Generic.List<Tuple<IExtensionFactory, Guid>> InstalledExtensions { get; private set; }
+		public static System.Collections.Generic.List<Tuple<IExtensionFactory, Guid>> InstalledExtensions { get; private set; } = new System.Collections.Generic.List<Tuple<IExtensionFactory, Guid>>();
 		private HttpServerUtility Server { get; set; }
 		private System.Collections.Generic.List<Tuple<IExtensionFactory, Guid>> TemporaryExtensions { get; set; }
 

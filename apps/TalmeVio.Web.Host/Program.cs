@@ -62,7 +62,22 @@ namespace TalmeVio.Web.Host
 			: base(UriPath(context.Request).TrimStart('/'), context.Request.Url.Query.TrimStart('?'), TextWriter.Null)
 		{
 			_context = context;
+			// SimpleWorkerRequest takes all after the page's first "/" as path info; the site's pages and services sit in
+			// folders, so the path splits after its first part that names a file ("/WebServices/WorkbookService.svc/GetMenus").
+			string path = UriPath(context.Request);
+			_filePath = path;
+			_pathInfo = "";
+			for (int end = path.IndexOf('/', 1); end > 0; end = path.IndexOf('/', end + 1))
+				if (File.Exists(System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, path.Substring(1, end - 1))))
+				{
+					_filePath = path.Substring(0, end);
+					_pathInfo = path.Substring(end);
+					break;
+				}
 		}
+
+		readonly string _filePath;
+		readonly string _pathInfo;
 
 		/// <summary>
 		/// The names xsp serves a folder's request with (its MonoServerDefaultIndexFiles), in its order.
@@ -92,6 +107,9 @@ namespace TalmeVio.Web.Host
 		public override string GetHttpVersion() => "HTTP/" + Request.ProtocolVersion;
 		public override string GetRawUrl() => Request.RawUrl;
 		public override string GetUriPath() => UriPath(Request);
+		public override string GetFilePath() => _filePath;
+		public override string GetPathInfo() => _pathInfo;
+		public override string GetFilePathTranslated() => System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, _filePath.TrimStart('/'));
 		public override string GetQueryString() => Request.Url.Query.TrimStart('?');
 		public override string GetRemoteAddress() => Request.RemoteEndPoint.Address.ToString();
 		public override int GetRemotePort() => Request.RemoteEndPoint.Port;

@@ -30,6 +30,7 @@ namespace TalmeVio.Tests.Web {
         Assert.Equal(new[] { folder + "/Budget.url: Budget" }, domain.List(folder));
       } finally {
         Directory.Delete(Path.Combine(site, "Repository", folder), true);
+        File.Delete(Path.Combine(site, "bin", "TalmeVio.Tests.dll"));
       }
     }
 

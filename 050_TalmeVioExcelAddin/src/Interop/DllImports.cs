@@ -37,8 +37,43 @@ namespace TalmeVio.Core.Interop
 		/// <summary>The native owner window of <paramref name="hWnd"/> (GetWindow with GW_OWNER), or IntPtr.Zero.</summary>
 		public static IntPtr GetOwnerWindow(IntPtr hWnd) => GetWindow(hWnd, 4);
 
-		[DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
-		public static extern int StrCmpLogicalW(string psz1, string psz2);
+		[DllImport("shlwapi.dll", CharSet = CharSet.Unicode, EntryPoint = "StrCmpLogicalW")]
+		private static extern int NativeStrCmpLogicalW(string psz1, string psz2);
+
+		private static bool _hasShlwapi = true;
+
+		/// <summary>
+		/// Windows' logical name order (runs of digits compare as numbers, the rest ignores case). Where shlwapi is missing
+		/// (off Windows) the same order is worked out here.
+		/// </summary>
+		public static int StrCmpLogicalW(string psz1, string psz2)
+		{
+			if (_hasShlwapi)
+			{
+				try { return NativeStrCmpLogicalW(psz1, psz2); }
+				catch (DllNotFoundException) { _hasShlwapi = false; }
+				catch (EntryPointNotFoundException) { _hasShlwapi = false; }
+			}
+			int i = 0, j = 0;
+			while (i < psz1.Length && j < psz2.Length)
+			{
+				int c;
+				if (char.IsDigit(psz1[i]) && char.IsDigit(psz2[j]))
+				{
+					int si = i, sj = j;
+					while (i < psz1.Length && char.IsDigit(psz1[i])) i++;
+					while (j < psz2.Length && char.IsDigit(psz2[j])) j++;
+					string a = psz1.Substring(si, i - si).TrimStart('0'), b = psz2.Substring(sj, j - sj).TrimStart('0');
+					c = a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.CompareOrdinal(a, b);
+				}
+				else
+				{
+					c = string.Compare(psz1, i++, psz2, j++, 1, StringComparison.CurrentCultureIgnoreCase);
+				}
+				if (c != 0) return c;
+			}
+			return (psz1.Length - i).CompareTo(psz2.Length - j);
+		}
 
 		[DllImport("gdi32.dll", CharSet = CharSet.Auto)]
 		public static extern IntPtr CreateDC(string driver, string device, string output, IntPtr initData);

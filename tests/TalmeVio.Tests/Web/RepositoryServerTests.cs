@@ -19,6 +19,7 @@ namespace TalmeVio.Tests.Web {
       string folder = "Test" + Guid.NewGuid().ToString("N");
       Directory.CreateDirectory(Path.Combine(site, "Repository", folder));
       File.WriteAllText(Path.Combine(site, "Repository", folder, "Budget.url"), "[InternetShortcut]\r\nURL=http://127.0.0.1/budget\r\nName=Budget\r\n");
+      File.WriteAllText(Path.Combine(site, "Repository", folder, "Actuals.url"), "[InternetShortcut]\r\nURL=http://127.0.0.1/actuals\r\nName=Actuals\r\n");
       File.Copy(Path.Combine(tests, "TalmeVio.Tests.dll"), Path.Combine(site, "bin", "TalmeVio.Tests.dll"), true);
       try {
         var domain = (SiteDomain)ApplicationHost.CreateApplicationHost(typeof(SiteDomain), "/", site);
@@ -27,7 +28,7 @@ namespace TalmeVio.Tests.Web {
         // error page of their licence check; the repository service itself checks no licence.
         Assert.Contains("The following error has occurred", domain.Get("Default.aspx"));
         Assert.False(domain.IsLicensed());
-        Assert.Equal(new[] { folder + "/Budget.url: Budget" }, domain.List(folder));
+        Assert.Equal(new[] { folder + "/Actuals.url: Actuals", folder + "/Budget.url: Budget" }, domain.List(folder));
       } finally {
         Directory.Delete(Path.Combine(site, "Repository", folder), true);
         File.Delete(Path.Combine(site, "bin", "TalmeVio.Tests.dll"));

@@ -133,7 +133,7 @@ namespace TalmeVio.Data.Providers
       // engine, which are not in this build: they are not registered.
       r.Register(ConnectionType.AnalysisServicesPivotDefinition, ctx => new XmlaDataAccessors.CubeBuilderDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinition)));
       r.Register(ConnectionType.AnalysisServicesPivotDefinitionWithParameters, ctx => new XmlaDataAccessors.CubeBuilderWithParametersDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinitionWithParameters)));
-      r.Register(ConnectionType.PivotTable, ctx => new PivotTable.DataAccessor(ctx.Culture));
+      r.Register(ConnectionType.PivotTable, ctx => CreatePivotTableAccessor(ctx));
       r.Register(ConnectionType.PowerPivot, ctx => new XmlaDataAccessors.PowerPivotDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerPivot)));
 
       // Power BI: the desktop's local engine, the service (XMLA endpoint or datasets) and the report server.
@@ -211,6 +211,21 @@ namespace TalmeVio.Data.Providers
       // BigQuery (Google.BigQuery.DataAccessor) is not registered: no part holds that accessor.
       r.Register(new[] { RelationalConnectionType.SparkSql, RelationalConnectionType.Databricks }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Exasol, ctx => new Sql.Exasol.DataAccessor(ctx.Culture));
+    }
+
+    /// <summary>
+    /// Creates the in-memory pivot accessor, which reads its databases' sources through the engine's table-query handlers.
+    /// </summary>
+    /// <param name="ctx">The context.</param>
+    /// <returns>A pivot table data accessor.</returns>
+    private static IDataAccessor CreatePivotTableAccessor(IDataAccessorContext ctx)
+    {
+      var accessor = new PivotTable.DataAccessor(ctx.Culture);
+      accessor.GetSchema += ctx.TableQueries.GetSchema;
+      accessor.GetCalculationDataType += ctx.TableQueries.GetCalculationDataType;
+      accessor.GetDataReader += ctx.TableQueries.ExecuteDataReader;
+      accessor.GetCommand += ctx.TableQueries.GetCommandText;
+      return accessor;
     }
 
     /// <summary>

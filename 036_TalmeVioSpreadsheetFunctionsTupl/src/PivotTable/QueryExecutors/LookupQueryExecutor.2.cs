@@ -5,6 +5,7 @@ using TalmeVio.Data;
 using TalmeVio.Data.Access;
 using TalmeVio.Data.AnalysisServices;
 using TalmeVio.SpreadsheetFunctions.Queries;
+using TupleSetInstruction = TalmeVio.Data.PivotTable.TupleSetInstruction;
 
 namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.PivotTable.QueryExecutors
 {

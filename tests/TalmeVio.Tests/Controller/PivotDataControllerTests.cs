@@ -1,0 +1,39 @@
+using System.Linq;
+using TalmeVio.Controller;
+using TalmeVio.Data;
+using TalmeVio.Data.Access;
+using TalmeVio.Data.PivotDefinition;
+using Xunit;
+
+namespace TalmeVio.Tests.Controller
+{
+	public class PivotDataControllerTests
+	{
+		private static (string[] hierarchies, string[] levelFields, string[] measures) Columns(params RowsetSchemaColumn[] columns)
+		{
+			var cube = new Cube();
+			new PivotDataController(null, null).AddColumns(cube, columns);
+			var hierarchies = cube.Dimensions.SelectMany(d => d.Hierarchies).ToArray();
+			return (hierarchies.Select(h => h.UniqueName).ToArray(), hierarchies.SelectMany(h => h.Levels).Select(l => l.Field).ToArray(),
+				cube.Measures.Select(m => $"{m.Aggregate} {m.Field} in {m.DisplayFolder}").ToArray());
+		}
+
+		[Fact]
+		public void AQuerysColumnsBecomeHierarchiesForTextAndSumAndAverageForNumbers()
+		{
+			// A repeated field (in another case) and a nameless one are dropped; a caption already taken gets an ordinal.
+			var cube = Columns(
+				new RowsetSchemaColumn(0, "OrderRegion", "OrderRegion", DataTypes.String),
+				new RowsetSchemaColumn(1, "Amount", "Amount", DataTypes.Numeric),
+				new RowsetSchemaColumn(2, "orderregion", "orderregion", DataTypes.String),
+				new RowsetSchemaColumn(3, "", "Blank", DataTypes.String),
+				new RowsetSchemaColumn(4, "Region2", "Order Region", DataTypes.String));
+			Assert.Equal(new[] { "[Order Region].[Order Region]", "[Order Region (2)].[Order Region (2)]" }, cube.hierarchies);
+			Assert.Equal(new[] { "OrderRegion", "Region2" }, cube.levelFields);
+			Assert.Equal(new[] { "Sum Amount in Amount", "Average Amount in Amount" }, cube.measures);
+
+			// Numbers alone still give the cube one hierarchy, from the first column.
+			Assert.Equal(new[] { "[Amount].[Amount]" }, Columns(new RowsetSchemaColumn(0, "Amount", "Amount", DataTypes.Numeric)).hierarchies);
+		}
+	}
+}

@@ -35,5 +35,23 @@ namespace TalmeVio.Tests.Controller
 			// Numbers alone still give the cube one hierarchy, from the first column.
 			Assert.Equal(new[] { "[Amount].[Amount]" }, Columns(new RowsetSchemaColumn(0, "Amount", "Amount", DataTypes.Numeric)).hierarchies);
 		}
+
+		[Fact]
+		public void FieldsGoneFromTheQueryTakeTheirLevelsEmptiedHierarchiesAndMeasuresWithThem()
+		{
+			var db = new Database();
+			db.Cubes.Add(new Cube());
+			var controller = new PivotDataController(null, null);
+			controller.AddColumns(db.Cubes[0], new[] {
+				new RowsetSchemaColumn(0, "Region", "Region", DataTypes.String),
+				new RowsetSchemaColumn(1, "Product", "Product", DataTypes.String),
+				new RowsetSchemaColumn(2, "Amount", "Amount", DataTypes.Numeric) });
+
+			controller.RemoveFields(db, new[] { "Product", "Amount" });
+
+			Assert.Equal(new[] { "[Region]" }, db.Cubes[0].Dimensions.Select(d => d.UniqueName));
+			Assert.Empty(db.Cubes[0].Measures);
+			Assert.Equal(new[] { "Region" }, controller.GetUsedFields(db));
+		}
 	}
 }

@@ -1075,7 +1075,7 @@ namespace TalmeVio.Data.PivotTable
 				// LAST_DATA_UPDATE here is the time of the query, not the stamp written when the
 				// pivot was built.
 				cubeMap.Add("LAST_DATA_UPDATE", DateTime.Now.ToString("G", CultureInfo.InvariantCulture)); // Date/time when the cube was last processed. Reflects any calculations to be performed as well.
-				cubeMap.Add("XL3_MEASURES_HIERARCHY_UNIQUE_NAME", "[Measures]"); // Given here: the base class would find it from the first measure, and CreateMeasures asks for it.
+				cubeMap.Add("XL3_MEASURES_HIERARCHY_UNIQUE_NAME", "[Measures]"); // Given here, as the base class would look for it among the measures, whose listing (CreateMeasures) asks for it in turn.
 				cubeProps.Add(cubeMap);
 			}
 

@@ -29,6 +29,7 @@ namespace TalmeVio.Web.Core
 
             DataEngine result = new DataEngine(currentCulture, null, null);
             StandardDataProviders.Register(result, options);
+            DorriliaDataProviders.Register(result);
 
             // Every engine created here shares the process-wide default memory cache.
             result.Cache = Cache;

@@ -192,6 +192,11 @@ namespace TalmeVio.Excel.Model
                             _de.UpdateFactoryTypes(typeOverrides);
                         }
 
+                        var providerOptions = new TalmeVio.Data.Providers.DataProviderOptions { Protocols = _de.Protocols };
+                        providerOptions.UpdateFactoryTypes(_de.FactoryTypes);
+                        TalmeVio.Data.Providers.StandardDataProviders.Register(_de, providerOptions);
+                        TalmeVio.Data.DorriliaDataProviders.Register(_de);
+
                         var connectionTypes = System.Enum.GetValues(typeof(TalmeVio.Data.ConnectionType)).Cast<TalmeVio.Data.ConnectionType>();
                         var relatonalConnections = System.Enum.GetValues(typeof(TalmeVio.Data.RelationalConnectionType)).Cast<TalmeVio.Data.RelationalConnectionType>();
 

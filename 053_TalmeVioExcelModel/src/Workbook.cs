@@ -1010,6 +1010,9 @@ namespace TalmeVio.Excel.Model
             this.QueryEngine.Serialise = true;
 
             UpdateSpreadsheetLocale();
+            TalmeVio.SpreadsheetFunctions.DorriliaQueryProviders.Register(this.QueryEngine, this, oDataEngine, this.QueryEngine.SpreadsheetCommon);
+            TalmeVio.SpreadsheetFunctions.AnalysisServicesQueryProviders.Register(this.QueryEngine, this, oDataEngine, this.QueryEngine.SpreadsheetCommon);
+            TalmeVio.SpreadsheetFunctions.StandardQueryProviders.Register(this.QueryEngine, this, oDataEngine, this.QueryEngine.SpreadsheetCommon);
 
             // The engine is reset and prepared before the exception handler is hooked up and the
             // workbook finishes construction.

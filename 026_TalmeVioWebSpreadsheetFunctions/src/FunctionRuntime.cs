@@ -350,6 +350,14 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             AddFunction(new CubeValue(this, true));
             AddFunction(new ExcelFunctions.Single(true));
             AddFunction(new ExcelFunctions.Single(false));
+            AddFunction(new ExcelFunctions.IfError(true));
+            AddFunction(new ExcelFunctions.IfError(false));
+            AddFunction(new ExcelFunctions.IfNA(true));
+            AddFunction(new ExcelFunctions.IfNA(false));
+            AddFunction(new ExcelFunctions.Ifs(true));
+            AddFunction(new ExcelFunctions.Ifs(false));
+            AddFunction(new ExcelFunctions.NumberValue(this, true));
+            AddFunction(new ExcelFunctions.NumberValue(this, false));
 
             //New Functions
             MicrochartMapper in_cellArgumentMapper = new MicrochartMapper();
@@ -404,6 +412,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             AddFunctions((f, p) => new MicroBar(f.m_MicroChartRenderer, new XL3SparkBarM(), "XL3SparkBarM", p), true);
 
             AddTM1Functions();
+            AddZebraFunctions();
             AddNotImplementedFunctions();
 
             //Added to make sure the datastructures are initialized

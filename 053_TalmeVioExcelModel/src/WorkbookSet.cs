@@ -194,6 +194,7 @@ namespace TalmeVio.Excel.Model
 
                         var providerOptions = new TalmeVio.Data.Providers.DataProviderOptions { Protocols = _de.Protocols };
                         providerOptions.UpdateFactoryTypes(_de.FactoryTypes);
+                        TalmeVio.Data.Providers.StandardDataProviders.Initialise(GetInstallPath());
                         TalmeVio.Data.Providers.StandardDataProviders.Register(_de, providerOptions);
                         TalmeVio.Data.DorriliaDataProviders.Register(_de);
 

@@ -513,25 +513,8 @@ namespace TalmeVio.Controller
 		public void BreakoutReport(string dimensionUniqueName, MemberSelectionCollection members, bool rankTop, bool excludeZero, int count,
 			IList<string> breakoutHierarchies, IList<string> breakoutMembers)
 		{
-			for (int i = 0; i < breakoutHierarchies.Count; i++)
-			{
-				var dim = Report.FindDimension(breakoutHierarchies[i]);
-				if (dim == null || dim.UniqueName == dimensionUniqueName)
-					continue;
-				if (dim.Dimensions.Axis.ID != Axes.Filters)
-					dim.Move(Axes.Filters);
-				SelectMembers(dim, new[] { breakoutMembers[i] }, MemberSelectionType.Include);
-			}
-			var bdim = Report.FindDimension(dimensionUniqueName);
-			if (bdim == null)
-				return;
-			if (bdim.Dimensions.Axis.ID != Axes.Rows)
-				bdim.Move(Axes.Rows, Report.Axes[Axes.Rows].Dimensions.FirstOrDefault());
-			bdim.Clear();
-			foreach (MemberSelection ms in members)
-				bdim.MemberSelections.Add(ms);
-			if (count > 0)
-				bdim.SetFunctions.Add(new Ranking { IsTop = new BoolVariable(rankTop), Count = new IntVariable(count), ExcludeZeroes = excludeZero });
+			BreakoutReportFromFormula(dimensionUniqueName, members, rankTop, excludeZero, count, breakoutHierarchies,
+				breakoutMembers.Select(m => (IEnumerable<string>)new[] { m }).ToList());
 		}
 
 		/// <summary>As BreakoutReport, with a list of members for each formula hierarchy.</summary>
@@ -547,7 +530,16 @@ namespace TalmeVio.Controller
 					dim.Move(Axes.Filters);
 				SelectMembers(dim, members[i], MemberSelectionType.Include);
 			}
-			BreakoutReport(hierarchy, selections, doTop, excludeZero, count, new string[0], new string[0]);
+			var bdim = Report.FindDimension(hierarchy);
+			if (bdim == null)
+				return;
+			if (bdim.Dimensions.Axis.ID != Axes.Rows)
+				bdim.Move(Axes.Rows, Report.Axes[Axes.Rows].Dimensions.FirstOrDefault());
+			bdim.Clear();
+			foreach (MemberSelection ms in selections)
+				bdim.MemberSelections.Add(ms);
+			if (count > 0)
+				bdim.SetFunctions.Add(new Ranking { IsTop = new BoolVariable(doTop), Count = new IntVariable(count), ExcludeZeroes = excludeZero });
 		}
 
 		#endregion

@@ -14,7 +14,7 @@ namespace TalmeVio.Web.Installer.Utility
         protected override string GetChromiumPath()
         {
             string exeDir = System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            return System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, @"..\bin", "Chromium"));
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(exeDir, "..", "bin", "Chromium"));
         }
     }
 }

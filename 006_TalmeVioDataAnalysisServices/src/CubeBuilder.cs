@@ -589,6 +589,7 @@ namespace TalmeVio.Data.AnalysisServices
 				case RelationalConnectionType.SQLServer:
 				case RelationalConnectionType.Oracle:
 				case RelationalConnectionType.ODBC:
+				case RelationalConnectionType.OLEDBSnowflake:
 					return true;
 				default:
 					return false;

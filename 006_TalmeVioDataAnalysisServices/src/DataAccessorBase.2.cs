@@ -152,30 +152,85 @@ namespace TalmeVio.Data.AnalysisServices
         internal ServerTypes GetServerType(ConnectionType connType, Version v)
         {
             // An explicit connection type always wins; the version is read only for types not
-            // listed here. Connection types named as a server type map to it.
+            // listed here.
             switch (connType)
             {
-                case ConnectionType.AnalysisServicesPivotDefinitionWithParameters:
-                    return ServerTypes.AS2008WithParameters;
-                case ConnectionType.GenericXmla:
-                case ConnectionType.GenericCom:
-                case ConnectionType.GenericOdbo:
-                    return ServerTypes.Generic;
-                case ConnectionType.TalmeVioDataProxy:
+                case ConnectionType.SapBW:
+                    return ServerTypes.EssbaseRest;
+                case ConnectionType.ISOLAPUtil:
+                    return ServerTypes.OLE;
+                case ConnectionType.DirectQueryAdoXmlaUnsecure:
+                    return ServerTypes.DirectQueryXMLA;
+                case ConnectionType.MondrianXmlaUnsecure:
+                    return ServerTypes.MondrianXmlaUnsecure;
+                case ConnectionType.AdomdNet:
+                    return ServerTypes.SicsOLEDB;
+                case ConnectionType.AdoXmlaUnsecure:
+                case ConnectionType.AdoXmlaSSO:
+                case ConnectionType.AdoXmlaKerberos:
+                    return ServerTypes.AS2008;
+                case ConnectionType.XmlaUnsecure:
+                case ConnectionType.TalmeVioRemoting:
                     return ServerTypes.Unknown;
-            }
-            if (System.Enum.TryParse(connType.ToString(), out ServerTypes named))
-                return named;
+                case ConnectionType.Mdds:
+                    return ServerTypes.MDDSXMLA;
+                case ConnectionType.Dummy:
+                case ConnectionType.DummyLocked:
+                    return ServerTypes.Dummy;
+                case ConnectionType.BWDM:
+                    return ServerTypes.BWDM;
+                case ConnectionType.Mock:
+                    return ServerTypes.Mock;
+                case ConnectionType.MockSpreadLocked:
+                    return ServerTypes.MockSpreadLocked;
+                case ConnectionType.Thinktank:
+                    return ServerTypes.Thinktank;
+                case ConnectionType.AdoNetUnsecure:
+                    return ServerTypes.AdoNetUnsecure;
+                case ConnectionType.AdoNetWindows:
+                    return ServerTypes.AdoNetWindows;
+                case ConnectionType.AdoXmlaWindows:
+                    return ServerTypes.AdoXmlaWindows;
+                case ConnectionType.AdoMdWindows:
+                    return ServerTypes.AdoMdWindows;
+                case ConnectionType.PowerBiCloudXmla:
+                    return ServerTypes.PowerBiXmla;
+                case ConnectionType.AacAdoXmlaUnsecure:
+                    return ServerTypes.AacAdoXmlaUnsecure;
+                case ConnectionType.BpcAdoXmlaUnsecure:
+                    return ServerTypes.BpcAdoXmlaUnsecure;
+                case ConnectionType.LocalDevelopment:
+                case ConnectionType.LocalDevelopmentLocked:
+                    return ServerTypes.LocalDevelopment;
+                case ConnectionType.PowerBiABFAdsUserAccessTokenXmla:
+                    return ServerTypes.PowerBiABFAdsUserAccessTokenXmla;
+                case ConnectionType.BigQuery:
+                    return ServerTypes.BigQuery;
+                case ConnectionType.SnowflakeXmla:
+                    return ServerTypes.SnowflakeXmla;
+                case ConnectionType.BigQueryWindows:
+                    return ServerTypes.BigQueryWindows;
+                case ConnectionType.DatabricksXmla:
+                    return ServerTypes.DatabricksXmla;
 
-            // Analysis Services: major version 8 is 2000, 9 is 2005, later ones 2008 and up.
-            switch (v?.Major ?? 0)
-            {
-                case 8:
-                    return ServerTypes.AS2000;
-                case 9:
-                    return ServerTypes.AS2005;
                 default:
-                    return v == null || v.Major < 8 ? ServerTypes.Unknown : ServerTypes.AS2008;
+                    // Only major versions 8 and 9 map to a specific type, for example version 9.0
+                    // gives MondrianXMLA4. Every other version, including 10 to 14, gives Unknown.
+                    switch (v.Major)
+                    {
+                        case 8:
+                            return ServerTypes.Mondrian;
+                        case 9:
+                            return ServerTypes.MondrianXMLA4;
+                        case 10:
+                        case 11:
+                        case 12:
+                        case 13:
+                        case 14:
+                            return ServerTypes.Unknown;
+                        default:
+                            return ServerTypes.Unknown;
+                    }
             }
         }
 
@@ -396,6 +451,8 @@ namespace TalmeVio.Data.AnalysisServices
                         return false;
                     }
                     return (type.IsAnalysisServices()
+                    || type == ConnectionType.BpcAdoXmlaUnsecure
+                    || type == ConnectionType.DatabricksXmla
                     || type.IsTalmeVioMultidimensional());
                 case "DAX_VAR":
                     return ((type.IsAnalysisServices()) && (GetServerMode(Conn) == ServerMode.Tabular) && (DaxSupportsVar(Conn)));

@@ -606,6 +606,12 @@ namespace TalmeVio.Data.AnalysisServices
 			case ConnectionType.PowerBiDesktop:
 			case ConnectionType.PowerBiCloudXmla:
 			case ConnectionType.AnalysisServicesTabularVertipaq:
+			case ConnectionType.LocalDataRetrieverModel:
+			case ConnectionType.LocalDataRetrieverRawData:
+			case ConnectionType.LocalDataRetriever2BIMData:
+			case ConnectionType.LocalDataRetriever2BIMMetadata:
+			case ConnectionType.MicrosoftAS2BIM:
+			case ConnectionType.MicrosoftAS2BIMData:
 				return QueryTypes.Mdx | QueryTypes.Dax;
 			case ConnectionType.PowerBiCloud:
 				return QueryTypes.Dax;

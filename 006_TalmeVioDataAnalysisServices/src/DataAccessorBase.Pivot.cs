@@ -685,6 +685,20 @@ namespace TalmeVio.Data.AnalysisServices
             {
                 switch (GetServerType(conn))
                 {
+                    case ServerTypes.SQLServerOlapDataMining:
+                    case ServerTypes.TABULAR:
+                    case ServerTypes.SQLServerOlapServer:
+                    case ServerTypes.SQLServer6:
+                    case ServerTypes.TABULARAZURE:
+                        return "[" + mempropname + "]";
+
+                    case ServerTypes.Infogrid:
+                        return mempropname;
+
+                    case ServerTypes.SQLServer7:
+                    case ServerTypes.SQLServer2000:
+                    case ServerTypes.SQLServer2005:
+                    case ServerTypes.SQLServer2012:
                     default:
                         // StartsWith is culture-sensitive and throws ArgumentNullException if
                         // dimension is null while level is set.
@@ -705,7 +719,10 @@ namespace TalmeVio.Data.AnalysisServices
 
             // For a level-scoped property, Infogrid prefixes the dimension and every other server
             // type prefixes the level. For example, level "[D].[L]" and "P" give "[D].[L].[P]".
-            return level + ".[" + mempropname + "]";
+            if (GetServerType(conn) == ServerTypes.Infogrid)
+                return dimension + ".[" + mempropname + "]";
+            else
+                return level + ".[" + mempropname + "]";
         }
         #endregion
     }

@@ -63,6 +63,11 @@ namespace TalmeVio.Data.Providers
 				case ConnectionType.PowerPivot:
 					return XmlaFactoryTypes.AdomdExcel;
 
+				case ConnectionType.ActiveReportsXmlaBaked:
+				case ConnectionType.ActiveReportsSSAS:
+				case ConnectionType.ActiveReportsSSASModel:
+					return XmlaFactoryTypes.Adomd10;
+
 				case ConnectionType.TalmeVioOlapOverHttp:
 					return XmlaFactoryTypes.TalmeVio;
 

@@ -320,7 +320,8 @@ namespace TalmeVio.SpreadsheetFunctions
         Working = 0,
         Number = 1,
         Text = 2,
-        Error = 3
+        Error = 3,
+        UniqueName = 4
     }
 
     /// <summary>

@@ -40,14 +40,29 @@ namespace TalmeVio.Data.Server
         {
             switch (type)
             {
-                // Every supported type (Analysis Services, its tabular and direct query kinds,
-                // Essbase) shares the single Analysis Services accessor; a new type must be added
+                // Every supported type, including the Denodo, Essbase and labeled direct query
+                // kinds, shares the single Analysis Services accessor; a new type must be added
                 // here or it is rejected.
                 case ConnectionType.AnalysisServices:
+                case ConnectionType.AnalysisServices2012:
+                case ConnectionType.AnalysisServices2014:
+                case ConnectionType.AnalysisServices2016:
+                case ConnectionType.AnalysisServices2019:
                 case ConnectionType.AnalysisServicesAzure:
                 case ConnectionType.AnalysisServicesTabularVertipaq:
                 case ConnectionType.AnalysisServicesTabularDirectQuery:
+                case ConnectionType.Denodo:
+                case ConnectionType.DenodoRelationalView:
+                case ConnectionType.DenodoView:
+                case ConnectionType.DenodoWebService:
                 case ConnectionType.Essbase:
+                case ConnectionType.HyperionFinancialReporting:
+                case ConnectionType.LabeledDirectQuery:
+                case ConnectionType.LabeledDirectQueryRetail:
+                case ConnectionType.LabeledDirectQuerySQL2005:
+                case ConnectionType.LabeledDirectQuerySQL2012:
+                case ConnectionType.LabeledDirectQuerySQL2014:
+                case ConnectionType.LabeledDirectQuerySQL2016:
                     return _AnalysisServicesServerAccessor;
             }
 

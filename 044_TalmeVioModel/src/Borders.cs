@@ -23,7 +23,8 @@ namespace TalmeVio.Model
       Dotted,
       Dashed,
       Double,
-      Unset
+      Unset,
+      DashDotDot
     }
 
     public enum BorderWeights

@@ -29,5 +29,6 @@ namespace TalmeVio.Model {
         ErrorsCondition,
         /// <summary>	An enum constant representing the no errors option.	</summary>
         NoErrorsCondition,
+        Text,
     }
 }

@@ -1050,7 +1050,10 @@ namespace TalmeVio.Model
                 XL3AttributeExpression,
                 TalmeVioSetNamedSets,
                 OutputWritebackDotJson,
-                WritebackDotJson
+                WritebackDotJson,
+                XL3MemberLookup_V4,
+                XL3RankValueLookup_V4,
+                XL3Lookup_V5
 
             }
 

@@ -903,6 +903,7 @@ namespace TalmeVio.Excel.Addin
                     break;
 
                 case LookupReturnTypes.Text:
+                case LookupReturnTypes.UniqueName:
                     returnValue = text;
                     break;
 

@@ -1017,6 +1017,7 @@ namespace TalmeVio.Excel.Model {
 
             switch (copyFromCfmt.Type) {
                 case TalmeVio.Model.ConditionalFormatType.CellValue:
+                case TalmeVio.Model.ConditionalFormatType.Text:
                 case TalmeVio.Model.ConditionalFormatType.BlanksCondition:
                 case TalmeVio.Model.ConditionalFormatType.NoBlanksCondition:
                 case TalmeVio.Model.ConditionalFormatType.ErrorsCondition:

@@ -1453,6 +1453,9 @@ namespace TalmeVio.Excel.Model
                     switch (this.FormulaSniffingType)
                     {
                         case FormulaSniffingTypes.XL3Lookup:
+                        case FormulaSniffingTypes.XL3MemberLookup_V4:
+                        case FormulaSniffingTypes.XL3RankValueLookup_V4: // old
+                        case FormulaSniffingTypes.XL3Lookup_V5:
                             SniffXL3Lookup(book, arguments);
                             book.ArgumentSniffer.Set = true;
                             break;

@@ -243,6 +243,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
                     switch (((MemberColumn)col.ReportColumn).SortOrder)
                     {
                         case MemberSortOrders.Ascending:
+                        case MemberSortOrders.Unsorted:
                         // Unsorted and unknown orders default to ascending.
                         default:
                             col.DaxColumn.SortAscending = true;

@@ -879,6 +879,13 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					{
 						switch (mbr.SelectionType)
 						{
+							case MemberSelectionType.Avg:
+							case MemberSelectionType.Max:
+							case MemberSelectionType.Med:
+							case MemberSelectionType.Min:
+							case MemberSelectionType.Stdev:
+							case MemberSelectionType.Sum:
+							case MemberSelectionType.Count:
 							case MemberSelectionType.Aggregate:
 								{
                                     changes.UpdateAt(MemberSelectionType.Member, i);

@@ -332,6 +332,12 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			switch (obj.SelectionType)
 			{
 				case MemberSelectionType.Member:
+				case MemberSelectionType.DefaultMember:
+				case MemberSelectionType.Future:
+				case MemberSelectionType.Past:
+				case MemberSelectionType.NoMember:
+				case MemberSelectionType.RelativeMember:
+				case MemberSelectionType.Parameter:
 					{
 						// && binds tighter than ||, so any DefaultMember item counts as unchanged
 						// regardless of its type check.

@@ -2156,6 +2156,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             switch (Conn.Type)
             {
                 case ConnectionType.SapBW:
+                case ConnectionType.SAP_BW_Offline:
                     props = "SAP VARIABLES";
                     break;
                 case ConnectionType.Essbase:

@@ -823,7 +823,9 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             // For these server types the default member is resolved to an actual unique name
             // through the DEFAULT_MEMBER property. All others use the .DefaultMember function.
             if (m_Query.ServerType == ServerTypes.AS2005 ||
-                m_Query.ServerType == ServerTypes.AS2008)
+                m_Query.ServerType == ServerTypes.AS2008 ||
+                m_Query.ServerType == ServerTypes.MSAS2012 ||
+                m_Query.ServerType == ServerTypes.MSAS2016)
                 bUseDefaultMemberWithProceduralTemplate = true;
 
             if (bUseDefaultMemberWithProceduralTemplate)

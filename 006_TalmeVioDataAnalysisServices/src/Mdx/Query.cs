@@ -1433,6 +1433,12 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					case ConnectionType.AnalysisServicesCom:
 					case ConnectionType.AnalysisServicesAzure:
 					case ConnectionType.AnalysisServicesLocalCube:
+					case ConnectionType.GhostLake:
+					case ConnectionType.SqlServerAnalysisServicesHttpMsm:
+					case ConnectionType.SqlServerAnalysisServicesXmlAMsm:
+					case ConnectionType.SqlServerAnalysisServicesXmlAEnterprise:
+					case ConnectionType.SqlServerAnalysisServicesXmlA:
+					case ConnectionType.SqlServerAnalysisServicesOffline:
 						{
 							return GetMdxAxisName(axes);
 						}
@@ -1456,12 +1462,18 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return "Rows";
 				case Axes.Pages:
 					return "Pages";
+				case Axes.Unknown:
+					break;
+				case Axes.QueryAxisCount:
+					break;
 				case Axes.Sections:
 					return "Sections";
 				case Axes.Chapters:
 					return "Chapters";
 				case Axes.Axis5:
 					return GetMdxAxisNumber(axes).ToString();
+				case Axes.QueryPlusSlicerAxes:
+					break;
 				default:
 					break;
 			}
@@ -1481,12 +1493,18 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 					return 1;
 				case Axes.Pages:
 					return 2;
+				case Axes.Unknown:
+					break;
+				case Axes.QueryAxisCount:
+					break;
 				case Axes.Sections:
 					return 3;
 				case Axes.Chapters:
 					return 4;
 				case Axes.Axis5:
 					return 5;
+				case Axes.QueryPlusSlicerAxes:
+					break;
 				default:
 					break;
 			}

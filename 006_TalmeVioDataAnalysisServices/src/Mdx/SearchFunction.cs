@@ -359,6 +359,8 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
             switch (this.m_Query.ServerType)
             {
                 case ServerTypes.AS2008:
+                case ServerTypes.MicrosoftSql2022Ssas:
+                case ServerTypes.MicrosoftSql2025Ssas:
                     // These server types test the level through the LEVEL_UNIQUE_NAME property
                     // string instead of the IS operator.
                     return hierarchy.UniqueName + ".CurrentMember.Properties(\"LEVEL_UNIQUE_NAME\") = \"" + levelUN + "\"";
@@ -414,6 +416,8 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 switch (this.m_Query.ServerType)
                 {
                     case ServerTypes.Generic:
+                    case ServerTypes.MSDASQL:
+                    case ServerTypes.MicrosoftCubeGenerator:
                         return "Lower";
                     default:
                         return "LCase";
@@ -443,6 +447,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
         {
             switch (this.m_Query.ServerType)
             {
+                case ServerTypes.MicrosoftCubeGenerator:
                 case ServerTypes.Generic:
                     // For these server types, captions are searched through MEMBER_NAME instead.
                     if (property == "MEMBER_CAPTION")

@@ -92,11 +92,14 @@ namespace TalmeVio.Data.Sql
                     switch (Conn.Type)
                     {
                         case RelationalConnectionType.SQLServer:
+                        case RelationalConnectionType.SQLServer_ODBC:
                         case RelationalConnectionType.Oracle:
                         case RelationalConnectionType.MySQL:
                         case RelationalConnectionType.Teradata:
                         case RelationalConnectionType.PostgreSQL:
+                        case RelationalConnectionType.Postgres_OLEDB:
                         case RelationalConnectionType.HDInsight:
+                        case RelationalConnectionType.HiveServer2_ODBC:
                         case RelationalConnectionType.HiveServer2EnterpriseEdition_ODBC:
                         case RelationalConnectionType.Vertica:
                         case RelationalConnectionType.Ingres:
@@ -111,10 +114,12 @@ namespace TalmeVio.Data.Sql
                     switch (Conn.Type)
                     {
                         case RelationalConnectionType.SQLServer:
+                        case RelationalConnectionType.SQLServer_ODBC:
                         case RelationalConnectionType.MySQL:
                         case RelationalConnectionType.Oracle:
                         case RelationalConnectionType.Teradata:
                         case RelationalConnectionType.PostgreSQL:
+                        case RelationalConnectionType.Postgres_OLEDB:
                         case RelationalConnectionType.Vertica:
                             return true;
                         default:
@@ -125,7 +130,8 @@ namespace TalmeVio.Data.Sql
                     return true;
                 case "TABLE_PARAMETERS":
                 {
-                    if (Conn.Type == RelationalConnectionType.SQLServer)
+                    if (Conn.Type == RelationalConnectionType.SQLServer
+                        || Conn.Type == RelationalConnectionType.SQLServer_ODBC)
                         return true;
                     break;
                 }
@@ -359,6 +365,7 @@ namespace TalmeVio.Data.Sql
             switch (Conn.Type)
             {
                 case RelationalConnectionType.SQLServer:
+                case RelationalConnectionType.SQLServer_ODBC:
                     comStrBld.Provider = "SQLOLEDB";
                     break;
                 case RelationalConnectionType.SQLServer7x_OLEDB:
@@ -1148,6 +1155,7 @@ namespace TalmeVio.Data.Sql
                     retVal = new Oracle.SqlGenerator(_currentCulture);
                     break;
                 case RelationalConnectionType.HDInsight:
+                case RelationalConnectionType.HiveServer2_ODBC:
                     retVal = new Hadoop.Hive.SqlGenerator(_currentCulture);
                     break;
                 case RelationalConnectionType.MySQL:
@@ -1173,6 +1181,7 @@ namespace TalmeVio.Data.Sql
                     retVal = new Snowflake.SqlGenerator(_currentCulture);
                     break;
                 case RelationalConnectionType.PostgreSQL:
+                case RelationalConnectionType.Postgres_OLEDB:
                     retVal = new PostgreSQL.SqlGenerator(_currentCulture);
                     break;
                 default:

@@ -20,7 +20,8 @@ namespace TalmeVio.Data.Access
         Multidimensional = 1,
         Relational = 2 | 4,
         Any = 1 | 2 | 4,
-        Collection = 0b1000
+        Collection = 0b1000,
+        CustomInstruction = 0b10000
 
     }
 }

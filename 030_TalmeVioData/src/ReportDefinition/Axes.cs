@@ -28,6 +28,8 @@ namespace TalmeVio.Data.ReportDefinition
         Visual = 19,
         Summary = 20,
         RowLabel = 21,
-        AreaLevel1 = 22
+        AreaLevel1 = 22,
+        QueryAxisCount = 23,
+        QueryPlusSlicerAxes = 24
     }
 }

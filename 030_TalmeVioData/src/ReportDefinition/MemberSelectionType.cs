@@ -61,6 +61,19 @@ namespace TalmeVio.Data.ReportDefinition
         Exclude,
         Custom,
         Pop_Up,
-        WhereTotalOlapValueIs
+        WhereTotalOlapValueIs,
+        Avg,
+        Max,
+        Med,
+        Min,
+        Stdev,
+        Sum,
+        Count,
+        DefaultMember,
+        Future,
+        Past,
+        NoMember,
+        RelativeMember,
+        Parameter
     }
 }

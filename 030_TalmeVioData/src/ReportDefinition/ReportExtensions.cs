@@ -37,6 +37,7 @@ namespace TalmeVio.Data.ReportDefinition
 				case DrillModes.Into:
 					return drillable.DrillAndReplaceMembers.MemberSelections.Any();
 
+				case DrillModes.NoDrill:
 				default:
 					throw new NotImplementedException($"'{drillMode}' is not a recognised {nameof(drillMode)}.");
 			}
@@ -56,6 +57,7 @@ namespace TalmeVio.Data.ReportDefinition
 				case DrillModes.Into:
 					return drillable.DrillAndReplaceMembers.MemberSelections.Any(x => x.Item.UniqueName == uniqueName);
 
+				case DrillModes.NoDrill:
 				default:
 					throw new NotImplementedException($"'{drillMode}' is not a recognised {nameof(drillMode)}.");
 			}

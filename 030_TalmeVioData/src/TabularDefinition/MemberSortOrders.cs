@@ -7,6 +7,7 @@ namespace TalmeVio.Data.TabularDefinition
   {
     Ascending,
     Descending,
-    Selected
+    Selected,
+    Unsorted
   }
 }

@@ -34,7 +34,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
         /// </summary>
         public override Data.Access.QueryTypes GetUsableQueryTypes(Connection Conn)
         {
-            return Data.Access.QueryTypes.Sql;
+            return Data.Access.QueryTypes.Sql | Data.Access.QueryTypes.CustomInstruction;
         }
 
         private bool UseRelationalAccessorForQuery(ITableQuery Query)

@@ -55,6 +55,7 @@ namespace TalmeVio.Web.Mvc.Model
                 case TalmeVio.Model.Borders.BorderStyles.Double: return SpreadsheetGear.LineStyle.Double;
                 case TalmeVio.Model.Borders.BorderStyles.Dashed: return SpreadsheetGear.LineStyle.Dash;
                 case TalmeVio.Model.Borders.BorderStyles.Dotted: return SpreadsheetGear.LineStyle.Dot;
+                case TalmeVio.Model.Borders.BorderStyles.DashDotDot: return SpreadsheetGear.LineStyle.DashDotDot;
                 default: throw new NotImplementedException();
             }
         }

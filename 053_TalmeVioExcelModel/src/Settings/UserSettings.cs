@@ -1014,7 +1014,8 @@ namespace TalmeVio.Excel.Model.Settings
 	    public void AddRecentRelationalConnection(RelationalConnection oNewConn)
 	    {
 			if (oNewConn.Type == RelationalConnectionType.JoinedTable ||
-		        oNewConn.Type == RelationalConnectionType.TalmeVioLinkedTable)
+		        oNewConn.Type == RelationalConnectionType.TalmeVioLinkedTable ||
+		        oNewConn.Type == RelationalConnectionType.TalmeVioInternal)
 				return; // Don't save relational connections used by TalmeVio internally.
 
 		    foreach (RelationalConnection Con in RecentRelationalConnections)

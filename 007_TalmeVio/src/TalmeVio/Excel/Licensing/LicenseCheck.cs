@@ -878,6 +878,20 @@ namespace TalmeVio.Excel.Licensing
                     case Data.ConnectionType.AnalysisServicesTabularVertipaq:
                     case Data.ConnectionType.AnalysisServicesTabularDirectQuery:
                     case Data.ConnectionType.AnalysisServicesSharepoint:
+                    case Data.ConnectionType.Analysis8MD:
+                    case Data.ConnectionType.Analysis2005:
+                    case Data.ConnectionType.Analysis2005MD:
+                    case Data.ConnectionType.Analysis2008:
+                    case Data.ConnectionType.Analysis2008MD:
+                    case Data.ConnectionType.Analysis2012:
+                    case Data.ConnectionType.Analysis2012MD:
+                    case Data.ConnectionType.Analysis2012MDM:
+                    case Data.ConnectionType.Analysis2014:
+                    case Data.ConnectionType.Analysis2014MD:
+                    case Data.ConnectionType.Analysis2014MDM:
+                    case Data.ConnectionType.Analysis2016:
+                    case Data.ConnectionType.Analysis2016MD:
+                    case Data.ConnectionType.Analysis2016MDM:
                     case Data.ConnectionType.AnalysisServicesAzure:
                         return CanConnectToAS;
 
@@ -907,6 +921,10 @@ namespace TalmeVio.Excel.Licensing
 
                     case Data.ConnectionType.AdaptivArtiQ:
                         return CanConnectToAdaptivArtiQ;
+
+                    case Data.ConnectionType.IM_Data:
+                        // This type is allowed only for the internal product descriptors.
+                        return IsInternal;
 
                     case Data.ConnectionType.Lordanor:
                         return CanConnectToLordanor;

@@ -277,7 +277,7 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			// Only the count matters here. The mapping is offered when the hierarchy has at least
 			// one member property, with average and slicer-only filtering both turned off.
-			return GetMemberPropertiesByHierarchy(Conn, Hierarchy, false, false).Count > 0;
+			return GetMemberPropertiesByHierarchy(Conn, Hierarchy, withAvg: false, OnlySlicerProps: false).Count > 0;
 		}
 
 		/// <summary>Gets a map of property values to unique names for a given provider/server.</summary>
@@ -742,7 +742,7 @@ namespace TalmeVio.Data.AnalysisServices
 				List<Dictionary<string, string>> list;
 				using (LockConnections())
 				{
-					using LessSpecificConnection lessSpecificConnection = GetLessSpecificConnection(Conn, true, true, true);
+					using LessSpecificConnection lessSpecificConnection = GetLessSpecificConnection(Conn, readOnly: true, openConnection: true, useLongTimeoutInsteadOfCache: true);
 					list = RetrieveServerModeRowset(lessSpecificConnection.Connection);
 				}
 				// A missing or empty rowset, or one without METADATA, gives the Default mode

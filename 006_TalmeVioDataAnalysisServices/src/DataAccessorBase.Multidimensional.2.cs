@@ -99,6 +99,18 @@ namespace TalmeVio.Data.AnalysisServices
             return new LessSpecificConnection(this, conn, clearDatabase, clearCube, newSession);
         }
 
+        /// <summary>
+        /// A connection to the server alone (no database or cube) for reading server-wide rowsets. A
+        /// smart one keeps the caller's session (and the properties copied with it); otherwise it gets
+        /// a session of its own. readOnly, openConnection and useLongTimeoutInsteadOfCache change
+        /// nothing: a less specific connection is only read from, the accessor opens it on first use,
+        /// and no timeout is kept on connections here.
+        /// </summary>
+        internal protected LessSpecificConnection GetLessSpecificConnection(Connection conn, bool readOnly = false, bool openConnection = false, bool useLongTimeoutInsteadOfCache = false, bool smart = false)
+        {
+            return GetLessSpecificConnection(conn, true, true, !smart);
+        }
+
         protected virtual void CopyLessSpecificConnectionSettings(Connection from, Connection to)
         {
         }

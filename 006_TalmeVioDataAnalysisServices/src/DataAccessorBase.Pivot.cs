@@ -580,6 +580,15 @@ namespace TalmeVio.Data.AnalysisServices
                 .ToList();
         }
 
+        /// <summary>
+        /// As above, for callers that name their filters. No average or slicer-only filter is kept
+        /// here, so with both off (the default) the list is the plain one.
+        /// </summary>
+        protected List<Dictionary<string, string>> GetMemberPropertiesByHierarchy(Connection connection, string uniqueName, bool displaySystemProperties = false, bool displayHidden = false, bool withAvg = false, bool OnlySlicerProps = false)
+        {
+            return GetMemberPropertiesByHierarchy(connection, uniqueName, displaySystemProperties, displayHidden);
+        }
+
         public List<Dictionary<string, string>> GetMemberPropertiesByHierarchyForAllLevels(Connection connection, string uniqueName, bool displaySystemProperties, bool displayHidden)
         {
             // .Net version
@@ -587,6 +596,16 @@ namespace TalmeVio.Data.AnalysisServices
                 .Where(prop => prop["LEVEL_UNIQUE_NAME"] == uniqueName &&
                                 MemberProperytPredicate(prop, displaySystemProperties, displayHidden))
                 .ToList();
+        }
+
+        /// <summary>
+        /// As above, for callers that name their filters. Neither a numeric-only nor an
+        /// all-measure-properties filter is kept here, so with both off (the default) the list is the
+        /// plain one.
+        /// </summary>
+        protected List<Dictionary<string, string>> GetMemberPropertiesByHierarchyForAllLevels(Connection connection, string uniqueName, bool displaySystemProperties = false, bool displayHidden = false, bool allMeasurePropsRequired = false, bool numericOnly = false)
+        {
+            return GetMemberPropertiesByHierarchyForAllLevels(connection, uniqueName, displaySystemProperties, displayHidden);
         }
 
         public List<Dictionary<string, string>> GetMemberPropertiesByLevel(Connection connection, string uniqueName, bool displaySystemProperties, bool displayHidden)

@@ -509,7 +509,7 @@ namespace TalmeVio.View
                                 memPropInfo[i] = enteredName;
                             }
                         }
-                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, false) && parts.Length == 3)
+                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
                         {
                             // we have an MDX-style property, e.g. [Cat].[Product].[Category].[Property First Char]
                             try

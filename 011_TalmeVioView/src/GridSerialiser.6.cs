@@ -508,9 +508,10 @@ namespace TalmeVio.View
         #region Public Methods
         /// <summary>
         /// The area is cleared before the data range name is deleted. The name may not exist, so
-        /// Delete is called through ?. and a missing name is not an error.
+        /// Delete is called through ?. and a missing name is not an error. With removeFromGridCollection
+        /// the grid is then taken off its sheet as well.
         /// </summary>
-        public void ClearGrid(bool preserveIndependentCalcs = false)
+        public void ClearGrid(bool preserveIndependentCalcs = false, bool removeFromGridCollection = false)
         {
             var sheet = this.book.GetSheetForGrid(this.grid);
 
@@ -522,6 +523,9 @@ namespace TalmeVio.View
             // Clearing WrittenCells keeps the grid's record in step with the sheet after the cells
             // have been wiped.
             this.grid.WrittenCells.Clear();
+
+            if (removeFromGridCollection)
+                sheet.Grids.Remove(this.grid);
         }
 
         /// <summary>

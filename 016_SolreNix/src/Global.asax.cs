@@ -398,7 +398,7 @@ namespace SolreNix
                         try
                         {
                             accessToken = adAuth.GetAccessTokenSilent(PowerBIController.Resource, PowerBIController.Scopes);
-                            webAuthenticationCache[WebAuthenticationTypes.ActiveDirectory, null, PowerBIController.Resource] = accessToken;
+                            webAuthenticationCache[WebAuthenticationTypes.ActiveDirectory, resource: PowerBIController.Resource] = accessToken;
                         }
                         catch
                         {

@@ -40,7 +40,10 @@ namespace TalmeVio.Data
                 ctx => new TalmeVio.Data.Dorrilia.DorriliaDataAccessor(
                     ctx.Culture,
                     ctx.Logger,
-                    ctx.HttpClient));
+                    ctx.HttpClient,
+                    httpClientTokenCustomiser: null,
+                    tokenSource: null,
+                    model: null));
 
             // Relational requests for the model data source are served by the OData connector.
             registrar.RegisterRelationalAlias(RelationalConnectionType.LordanorRelational, ConnectionType.Lordanor);

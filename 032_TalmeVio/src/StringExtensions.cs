@@ -197,14 +197,22 @@ public static class StringExtensions
         return GetNextUniqueOrdinal(baseString, maxLength, true, isUniqueFunc);
     }
 
+    /// <summary>
+    /// As below, giving null once maximumAttempts candidates have all been refused.
+    /// </summary>
+    public static string GetNextUniqueOrdinal(this string baseString, Predicate<string> conditionSatisfied, int maximumAttempts)
+    {
+        return GetNextUniqueOrdinal(baseString, null, true, conditionSatisfied, maximumAttempts);
+    }
+
     public static string GetNextUniqueOrdinal(this string baseString, int? maxLength, bool includeParens,
-        Predicate<string> isUniqueFunc)
+        Predicate<string> isUniqueFunc, int maximumAttempts = int.MaxValue)
     {
         int i = 1;
 
-        // Loops until isUniqueFunc accepts a candidate, so a predicate that never returns true
-        // never ends.
-        while (true)
+        // Loops until isUniqueFunc accepts a candidate, so without maximumAttempts a predicate that
+        // never returns true never ends.
+        while (i <= maximumAttempts)
         {
             // The first try is the bare base; later ones add " (2)", " (3)" or " 2", " 3" and so
             // on.
@@ -219,6 +227,7 @@ public static class StringExtensions
 
             i++;
         }
+        return null;
     }
 
     #region Internet Address Analysis

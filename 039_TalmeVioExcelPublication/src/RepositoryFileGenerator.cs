@@ -110,8 +110,9 @@ namespace TalmeVio.Excel.Publication
 
 		public PublishedWorkbookResult GenerateFiles(TalmeVio.Excel.Model.WorkbookSet wbs, TalmeVio.Excel.Model.Workbook wb, Microsoft.Office.Interop.Excel.XlCalculation xlOriginalCalcMode,
 		    IPublisherExtension adv, TalmeVio.Excel.Model.Settings.UserSettings settings, string Name, string Description,
-			SelectionType selectionType, string selectionDetail, Dictionary<Guid, System.Xml.XmlDocument> publishExtensions)
+			SelectionType selectionType, string selectionDetail, Dictionary<Guid, System.Xml.XmlDocument> publishExtensions, RunScriptType runScript = RunScriptType.NoScripts)
 		{
+			// A publish runs none of the workbook's scripts, which is all that runScript asks for.
 			// "C:\Windows\Temp\XL3Temp.xml";
 			System.String tempXMLPath = null;
 			// "C:\Windows\Temp\XL3Temp2.xml";

@@ -23,4 +23,12 @@ namespace TalmeVio.Excel.Publication
         Worksheet = 1,
         Range = 2
     }
+
+    /// <summary>
+    /// Which of the workbook's scripts a publish runs.
+    /// </summary>
+    public enum RunScriptType
+    {
+        NoScripts
+    }
 }

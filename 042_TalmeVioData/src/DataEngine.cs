@@ -1327,8 +1327,10 @@ namespace TalmeVio.Data
         /// Gets the configuration of the report after the engine has processed it, and usually reorders the sets etc.
         /// </summary>
         /// <param name="Conn"></param>
+        /// <param name="moveAllHiersToUnused"></param>
+        /// <param name="includeTechnicalGroups">Taken as given: the report holds the dimensions the accessor builds.</param>
         /// <returns></returns>
-        public Report BuildReport(Connection Conn, bool moveAllHiersToUnused = false)
+        public Report BuildReport(Connection Conn, bool moveAllHiersToUnused = false, bool includeTechnicalGroups = true)
         {
             var report = GetAccessor(Conn).BuildReport(Conn);
             if (moveAllHiersToUnused)

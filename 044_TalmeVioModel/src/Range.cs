@@ -751,7 +751,13 @@ namespace TalmeVio.Model
 		public bool SheetNameInAddress { get; set; }
 
 		public string GetAddress() => GetAddress(RowAbsolute, ColumnAbsolute, SheetNameInAddress);
-		public string GetAddress(bool blnRowAbsolute, bool blnColumnAbsolute) => GetAddress(blnRowAbsolute, blnColumnAbsolute, false);
+		/// <summary>
+		/// With include_local_sheet the range's own sheet is named in the address; with attempt_use_names
+		/// a named range gives its name (as in a formula). wrap_spaces is taken as given: each kind of
+		/// range writes its sheet name in its own way.
+		/// </summary>
+		public string GetAddress(bool blnRowAbsolute = true, bool blnColumnAbsolute = true, bool include_local_sheet = false, bool attempt_use_names = false, bool wrap_spaces = true) =>
+			attempt_use_names ? GetAddressForFormula(blnRowAbsolute, blnColumnAbsolute, include_local_sheet) : GetAddress(blnRowAbsolute, blnColumnAbsolute, include_local_sheet);
 		public string GetAddress(bool blnRowAbsolute, bool blnColumnAbsolute, bool blnIncludeSheetName) => GetAddress(blnRowAbsolute, blnColumnAbsolute, blnIncludeSheetName, ReferenceStyles.A1);
 
 		public virtual string GetAddressForFormula(bool blnRowAbsolute, bool blnColumnAbsolute, bool blnIncludeSheetName, ReferenceStyles refStyle = ReferenceStyles.A1)

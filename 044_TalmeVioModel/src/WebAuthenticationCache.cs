@@ -63,7 +63,7 @@ namespace TalmeVio.Model
         /// The getter throws KeyNotFoundException for a missing key; use TryGetValue when absence
         /// is expected.
         /// </summary>
-        public string this[WebAuthenticationTypes type, string endpoint, string resource]
+        public string this[WebAuthenticationTypes type, string endpoint = null, string resource = null]
         {
             get
             {

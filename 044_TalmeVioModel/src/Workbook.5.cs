@@ -556,7 +556,9 @@ namespace TalmeVio.Model
         ///<param name="oGrid">The Grid to refresh</param>
         ///<param name="CalledFromDrivingRange">Determines whether the request to refresh was explicitly requested by the user or not</param>
         ///<param name="CalledFromReportLink">Determines whether the request to refresh was as a result of a report link being applied or not</param>
-        public void RefreshGrid(Grid oGrid, bool CalledFromDrivingRange = false, bool CalledFromReportLink = false)
+        ///<param name="updateGuidMappingInReportViewer">Taken as given: no report viewer keeps a guid mapping here.</param>
+        ///<param name="onlyRefreshRepeater">Taken as given: the whole grid is refreshed.</param>
+        public void RefreshGrid(Grid oGrid, bool CalledFromDrivingRange = false, bool CalledFromReportLink = false, bool updateGuidMappingInReportViewer = false, bool onlyRefreshRepeater = false)
         {
             if (oGrid == null)
             {

@@ -83,7 +83,7 @@ namespace TalmeVio.ViewModel
         public void SetCommentFrame(CommentFrame frame)
         {
             EditingObject = CommentFrame = frame;
-            LimitByHoursRange = new DoubleRangeViewModel(_ctx, CommentFrame.HourLimit);
+            LimitByHoursRange = new DoubleRangeViewModel(_ctx, CommentFrame.HourLimit, allowEmpty: true);
 
             Workbook.SetRefreshFormula("commentframe", CommentFrame);
             OnPropertyChanged(null);

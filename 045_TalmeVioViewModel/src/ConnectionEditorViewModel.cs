@@ -226,8 +226,8 @@ namespace TalmeVio.ViewModel
             }
         }
 
-        public bool IsRecentConnection { get { return _isRecentConnection; } set { this.CompareAndUpdate(ref _isRecentConnection, value); } }
-        public bool IsNewConnection { get { return _isNewConnection; } set { this.CompareAndUpdate(ref _isNewConnection, value); } }
+        public bool IsRecentConnection { get { return _isRecentConnection; } set { this.CompareAndUpdate(ref _isRecentConnection, value, () => IsRecentConnection); } }
+        public bool IsNewConnection { get { return _isNewConnection; } set { this.CompareAndUpdate(ref _isNewConnection, value, () => IsNewConnection); } }
 
         public ConnectionViewModelBase RecentConnection
         {

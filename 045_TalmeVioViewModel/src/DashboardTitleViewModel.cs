@@ -42,12 +42,12 @@ namespace TalmeVio.ViewModel
             // After a new variable is picked, HasTooltip and TooltipValue are raised by hand since
             // both are computed from Button.Tooltip and nothing else notifies them. A variable
             // that is not an IVariable<string> is stored as null.
-            Tooltip = new StringRangeViewModel(_ctx, button.Tooltip, valueChanged: v =>
+            Tooltip = new StringRangeViewModel(_ctx, button.Tooltip, canFreezeRows: true, valueChanged: v =>
             {
                 button.Tooltip = v as IVariable<string>;
                 OnPropertyChanged(nameof(HasTooltip));
                 OnPropertyChanged(nameof(TooltipValue));
-            });
+            }, isTextLabel: false);
             // Adding to or removing from Outputs also updates button.Outputs; each view model maps
             // back to its model through Output.
             Outputs = new SyncedSerialisableObservableCollection<OutputParameter, ViewportOutputViewModel>(button.Outputs, m => new ViewportOutputViewModel(_ctx, m), vm => vm.Output);

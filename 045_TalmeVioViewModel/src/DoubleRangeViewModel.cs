@@ -6,11 +6,15 @@ namespace TalmeVio.ViewModel
 {
     public class DoubleRangeViewModel : RangeViewModel
     {
+        /// <summary>
+        /// allowEmpty lets the user clear the box (AllowNull), which leaves no value.
+        /// </summary>
         public DoubleRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
-                                    Action<IVariable> valueChanged = null, bool autoPickAllData = false) :
+                                    Action<IVariable> valueChanged = null, bool autoPickAllData = false, bool allowEmpty = false) :
             base(ctx, value, isSingleSelect, valueChanged, autoPickAllData)
         {
             IsDoubleVariable = true;
+            AllowNull = allowEmpty;
 
             // With neither a range nor a number, UseRange is false and GetVariable returns null.
             UseRange = ((Range != null) || (DoubleValue != null));

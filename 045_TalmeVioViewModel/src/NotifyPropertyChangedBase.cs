@@ -35,5 +35,12 @@ namespace TalmeVio.ViewModel
       this.OnPropertyChanged(property);
       return true;
     }
+
+    /// <summary>
+    /// As above, naming the property by the expression that reads it, e.g. () => Caption.
+    /// </summary>
+    internal bool CompareAndUpdate<T>(ref T backingField, T value, System.Linq.Expressions.Expression<System.Func<T>> property) {
+      return this.CompareAndUpdate(ref backingField, value, ((System.Linq.Expressions.MemberExpression) property.Body).Member.Name);
+    }
   }
 }

@@ -136,7 +136,7 @@ namespace TalmeVio.ViewModel
         /// literals.
         /// </summary>
         public RangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
-                              Action<IVariable> valueChanged = null, bool autoPickAllData = false) : base(ctx)
+                              Action<IVariable> valueChanged = null, bool autoPickAllData = false, bool acceptSingleCellOnly = false) : base(ctx)
         {
             if (value is RangeVariable)
             {
@@ -180,6 +180,14 @@ namespace TalmeVio.ViewModel
                     OnPropertyChanged(nameof(UseRange));
                 }
             }
+        }
+
+        /// <summary>
+        /// acceptSingleCellOnly (here and above) is taken as given: the picker accepts any range, one
+        /// cell or more. It is nullable here so that it never takes the place of isSingleSelect below.
+        /// </summary>
+        public RangeViewModel(ApplicationContext ctx, Range range, bool? acceptSingleCellOnly) : this(ctx, range)
+        {
         }
 
         /// <summary>

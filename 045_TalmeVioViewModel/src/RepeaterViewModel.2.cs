@@ -112,8 +112,8 @@ namespace TalmeVio.ViewModel
 
                     // Both range view models are rebuilt for every new data source so they never
                     // show the previous one's ranges; a null data source leaves them null.
-                    this.OutputRange = DataSource == null ? null : new RangeViewModel(Context, DataSource.OutputRange, isSingleSelect: false);
-                    this.CommandRange = DataSource == null ? null : new RangeViewModel(Context, DataSource.CustomQueryText, isSingleSelect: false);
+                    this.OutputRange = DataSource == null ? null : new RangeViewModel(Context, DataSource.OutputRange, acceptSingleCellOnly: false);
+                    this.CommandRange = DataSource == null ? null : new RangeViewModel(Context, DataSource.CustomQueryText, true, acceptSingleCellOnly: false);
                     if (DataSource?.CustomQueryText is StringRangeVariable)
                     {
                         this.UseRangeCommand = true;

@@ -208,7 +208,7 @@ namespace TalmeVio.ViewModel
             }
 
 
-            DefaultGeocodeingHint = new StringRangeViewModel(_ctx, Chart.JsOptions.DefaultGeocodeingHint);
+            DefaultGeocodeingHint = new StringRangeViewModel(_ctx, Chart.JsOptions.DefaultGeocodeingHint, isVariable:true);
 
             // Only the first business chart part is edited. The part passed in may be null when
             // the chart has no parts.

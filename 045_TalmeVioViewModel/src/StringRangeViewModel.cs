@@ -5,8 +5,13 @@ namespace TalmeVio.ViewModel
 {
     public class StringRangeViewModel : RangeViewModel
     {
+        /// <summary>
+        /// canFreezeRows, isTextLabel and isVariable are taken as given: the box always edits its value
+        /// as a variable in a text box, and freezes no rows.
+        /// </summary>
         public StringRangeViewModel(ApplicationContext ctx, IVariable value, bool isSingleSelect = false,
-                                    Action<IVariable> valueChanged = null, bool autoPickAllData = false) :
+                                    Action<IVariable> valueChanged = null, bool autoPickAllData = false,
+                                    bool canFreezeRows = false, bool isTextLabel = false, bool isVariable = false) :
             base(ctx, value, isSingleSelect, valueChanged, autoPickAllData)
         {
             IsStringVariable = true;

@@ -30,12 +30,17 @@ namespace TalmeVio.ViewModel
         private Func<TViewModel, TModel> _getModel;
         private Action<TViewModel> _initNewViewModel;
         private IEqualityComparer<TModel> _comparer;
+        private bool _updateExistingViewModels;
 
         /// <summary>
         /// Both lists share indexes: position i in the wrapped model list always matches position i
-        /// in the view-model list, and each method below changes the model list first.
+        /// in the view-model list, and each method below changes the model list first. With
+        /// updateExistingViewModels the view models are made by SetupObsCollection, which keeps those
+        /// it already holds; synchronisationCallback and filter are taken as given (null: no callback,
+        /// every model shown).
         /// </summary>
-        public SyncedObservableCollection(IList<TModel> wrappedCollection, Func<TModel, TViewModel> createViewModel, Func<TViewModel, TModel> getModel, Action<TViewModel> initNewViewModel = null, IEqualityComparer<TModel> comparer = null, bool delayPopulatingObsCollection = false)
+        public SyncedObservableCollection(IList<TModel> wrappedCollection, Func<TModel, TViewModel> createViewModel, Func<TViewModel, TModel> getModel, Action<TViewModel> initNewViewModel = null, IEqualityComparer<TModel> comparer = null, bool delayPopulatingObsCollection = false,
+            Action<TViewModel> synchronisationCallback = null, Func<TModel, bool> filter = null, bool updateExistingViewModels = false)
         {
             if (wrappedCollection == null)
             {
@@ -47,9 +52,10 @@ namespace TalmeVio.ViewModel
             _getModel = getModel;
             _initNewViewModel = initNewViewModel;
             _comparer = comparer ?? EqualityComparer<TModel>.Default;
+            _updateExistingViewModels = updateExistingViewModels;
 
             // Create an empty ObservableCollection, or create one based on the passed wrapped collection
-            if (delayPopulatingObsCollection)
+            if (delayPopulatingObsCollection || updateExistingViewModels)
             {
                 // When delayed, the view list stays empty until SetupObsCollection is called,
                 // while Count still reports the model count.
@@ -74,8 +80,9 @@ namespace TalmeVio.ViewModel
             // Suppression keeps the clear and re-add from being forwarded item by item to
             // CollectionChanged listeners.
             SuspendCollectionChangeNotification = true;
+            var existing = _updateExistingViewModels ? _obsCollection.ToList() : new List<TViewModel>();
             _obsCollection.Clear();
-            _obsCollection.AddRange(_wrappedCollection.Select(_createViewModel));
+            _obsCollection.AddRange(_wrappedCollection.Select(m => existing.FirstOrDefault(vm => _comparer.Equals(_getModel(vm), m)) ?? _createViewModel(m)));
             SuspendCollectionChangeNotification = false;
         }
 

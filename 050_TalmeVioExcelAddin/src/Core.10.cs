@@ -368,6 +368,15 @@ namespace TalmeVio.Excel.Addin
             return CopyGrid(grid, gridDest, blnMoveRanges, keepSerialisationInfo, true);
         }
 
+        /// <summary>
+        /// A copy that its caller refreshes, as a copied sheet's grids are. No show-less or export
+        /// options are kept on a grid here, so the two include flags leave nothing out.
+        /// </summary>
+        private Grid CopyGrid(Grid grid, Excel.Model.Range gridDest, bool blnMoveRanges, bool doIncludeShowLessOption, bool doIncludeExportOptions, bool keepSerialisationInfo = false)
+        {
+            return CopyGrid(grid, gridDest, blnMoveRanges, keepSerialisationInfo, false);
+        }
+
         private Grid CopyGrid(Grid grid, Excel.Model.Range gridDest, bool blnMoveRanges, bool keepSerialisationInfo, bool blnRefreshGrid)
         {
             using (ExcelSafeLocale.BeginSafeLocale())

@@ -64,12 +64,13 @@ namespace TalmeVio.Excel.Addin
 				// moves their linked ranges onto destsheet, while true leaves them pointing at the
 				// source.
 				var newGrid = CopyGrid(grd, (Model.Range) destsheet.Cells[grd.Position.Y, grd.Position.X],
-				                       !blnLeaveRanges, false, false);
+				                       !blnLeaveRanges, 
+				                       doIncludeShowLessOption: true, doIncludeExportOptions: false);
 
 				reports.Add(newGrid.Report);
 				linkedReports.Add(newGrid);
 
-				destwb.RefreshGrid(newGrid);
+				destwb.RefreshGrid(newGrid, updateGuidMappingInReportViewer: false, onlyRefreshRepeater: false);
 				// guidMap.Add throws on a duplicate key, so a source Guid appearing twice, or a
 				// guidMap already holding one from an earlier sheet, aborts the copy partway
 				// through.
@@ -79,7 +80,8 @@ namespace TalmeVio.Excel.Addin
 			foreach (Table tbl in srcsheet.Tables)
 			{
 				var newTable = CopyTable(tbl, (Model.Range) destsheet.Cells[tbl.Position.Y, tbl.Position.X],
-				                         !blnLeaveRanges);
+				                         !blnLeaveRanges,
+				                         doIncludeShowLessOption: true, doIncludeExportOptions: false);
 
 				reports.Add(newTable.Report);
 				linkedReports.Add(newTable);
@@ -330,7 +332,7 @@ namespace TalmeVio.Excel.Addin
 
 						if (cp.Range != null && cp.Range.Worksheet == srcsheet)
 						{
-							CellParameter newcp = new CellParameter(cp.Name, destsheet.Cells[cp.Range.GetAddress(true, true)]);
+							CellParameter newcp = new CellParameter(cp.Name, destsheet.Cells[cp.Range.GetAddress(include_local_sheet: true, attempt_use_names: true, wrap_spaces: false)]);
 
 							destwb.Parameters.Add(newcp);
 						}

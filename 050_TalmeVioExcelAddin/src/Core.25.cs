@@ -251,10 +251,11 @@ namespace TalmeVio.Excel.Addin
             }
         }
 
-        private FreestyleReport TryGetFreestyleReport( TalmeVio.Model.Range cell = null, bool lookAround = true )
+        private FreestyleReport TryGetFreestyleReport( TalmeVio.Model.Range cell = null, bool lookAround = true, bool warnIfNotPublished = false )
         {
             // The exact lookup at the cell comes first. The nearby search runs only when
-            // lookAround is set.
+            // lookAround is set. warnIfNotPublished is taken as given: a freestyle report has no
+            // published state here, so there is nothing to warn of.
             cell = cell ?? WorkbookSet.ActiveCell;
 
             FreestyleReport freeRep;

@@ -168,7 +168,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var active = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
                 if (freeRep == null)
                     return;
 
@@ -373,7 +373,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var cell = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
 
                 if (freeRep == null)
                     return;
@@ -406,7 +406,7 @@ namespace TalmeVio.Excel.Addin
                 var wb = WorkbookSet.GetWorkbook();
                 var cell = WorkbookSet.ActiveCell;
 
-                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell);
+                FreestyleReport freeRep = TryGetFreestyleReport(WorkbookSet.ActiveCell, warnIfNotPublished: false);
                 if (freeRep == null)
                     return;
 

@@ -393,14 +393,14 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
         // error: the message is shown and the save stops.
         if (!wbIsValid.HasValue)
         {
-            if(!FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), yesNoButtons: true, icon: System.Windows.MessageBoxImage.Warning).GetValueOrDefault())
+            if(!FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), warn: true).GetValueOrDefault())
             {
                 return;
             }
         }
         else if(!wbIsValid.Value)
         {
-            FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), icon: System.Windows.MessageBoxImage.Error);
+            FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), warn: false);
             return;
         }
 

@@ -137,7 +137,7 @@ namespace TalmeVio.Excel.Addin
 
             var ok = FormExtensions.ShowDialog<IInsertMemberLookup>(f =>
             {
-                f.Init(book, book.Connections, point, connID, point.Formula);
+                f.Init(book, book.Connections, point, connID, Hier, point.Formula);
 
             }, f =>
             {

@@ -340,8 +340,8 @@ namespace TalmeVio.Excel.Addin
 			Menus.UpdateRibbon(true);
 		}
 
-		/// <summary>A copy of the table at the destination cell, added to its sheet (its linked ranges moved there when moveRanges).</summary>
-		private Table CopyTable(Table tbl, ExcelModel.Range dest, bool moveRanges)
+		/// <summary>A copy of the table at the destination cell, added to its sheet (its linked ranges moved there when moveRanges). No show-less or export options are kept on a table here, so the two include flags leave nothing out.</summary>
+		private Table CopyTable(Table tbl, ExcelModel.Range dest, bool moveRanges, bool doIncludeShowLessOption = true, bool doIncludeExportOptions = true)
 		{
 			var copy = tbl.Clone(WorkbookSet.DataEngine, dest.Worksheet.Workbook);
 			copy.Guid = Guid.NewGuid();

@@ -1810,7 +1810,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 agg.InnerSet = ne;
 
                 var membername = query.DataEngine.FixMemberName(query.GetWithMemberCaption(), dimToSubtotal.UniqueName);
-                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, true, otherProps);
+                query.RegisterWithMember(dimToSubtotal.UniqueName, membername, agg.Mdx, otherProps: otherProps);
 
                 aggmdx = "IIF(" + membername + " = 0, NULL, " + membername + ")";
             }
@@ -1821,7 +1821,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
             // The outer member is always registered, either wrapping the helper member or holding
             // the aggregate directly.
-            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, true, otherProps);
+            query.RegisterWithMember(dimToSubtotal.UniqueName, dimToSubtotalMSN, aggmdx, otherProps: otherProps);
             return dimToSubtotalMSN;
         }
 

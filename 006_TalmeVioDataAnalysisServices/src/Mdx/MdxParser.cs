@@ -57,42 +57,61 @@ namespace TalmeVio.Data.Mdx
         /// <summary>
         /// Splits a unique name such as [Date].[Year].&amp;[2020] into its bracketed parts ("[Date]", "[Year]",
         /// "&amp;[2020]"); with unescapeParts the brackets and the key marker go and "]]" becomes "]". Gives
-        /// false when the name is not a dotted list of bracketed parts.
+        /// false when the name is not a dotted list of bracketed parts. Without checkBrackets a part may also
+        /// be bare text up to the next dot, as in [Product].[Category].Colour; with stripEnd whatever cannot
+        /// be read at the end is dropped and the parts before it are given.
         /// </summary>
-        public static bool TryParseUniqueNameParts(string uniqueName, out string[] parts, bool unescapeParts = false)
+        public static bool TryParseUniqueNameParts(string uniqueName, out string[] parts, bool unescapeParts = false, bool checkBrackets = true, bool stripEnd = false)
         {
-            parts = null;
+            var list = new List<string>();
+            bool complete = ReadUniqueNameParts(uniqueName, list, unescapeParts, checkBrackets);
+            parts = complete || (stripEnd && list.Count > 0) ? list.ToArray() : null;
+            return parts != null;
+        }
+
+        private static bool ReadUniqueNameParts(string uniqueName, List<string> list, bool unescapeParts, bool checkBrackets)
+        {
             if (string.IsNullOrEmpty(uniqueName))
                 return false;
-            var list = new List<string>();
             int i = 0;
             while (i < uniqueName.Length)
             {
                 int start = i;
                 if (uniqueName[i] == '&')
                     i++;
-                if (i >= uniqueName.Length || uniqueName[i] != '[')
-                    return false;
-                var name = new StringBuilder();
-                i++;
-                while (true)
+                if (!checkBrackets && i < uniqueName.Length && uniqueName[i] != '[' && uniqueName[i] != '.')
                 {
-                    if (i >= uniqueName.Length)
-                        return false;
-                    if (uniqueName[i] == ']')
-                    {
-                        if (i + 1 < uniqueName.Length && uniqueName[i + 1] == ']')
-                        {
-                            name.Append(']');
-                            i += 2;
-                            continue;
-                        }
-                        i++;
-                        break;
-                    }
-                    name.Append(uniqueName[i++]);
+                    int end = uniqueName.IndexOf('.', i);
+                    if (end == -1)
+                        end = uniqueName.Length;
+                    list.Add(uniqueName.Substring(unescapeParts ? i : start, end - (unescapeParts ? i : start)));
+                    i = end;
                 }
-                list.Add(unescapeParts ? name.ToString() : uniqueName.Substring(start, i - start));
+                else
+                {
+                    if (i >= uniqueName.Length || uniqueName[i] != '[')
+                        return false;
+                    var name = new StringBuilder();
+                    i++;
+                    while (true)
+                    {
+                        if (i >= uniqueName.Length)
+                            return false;
+                        if (uniqueName[i] == ']')
+                        {
+                            if (i + 1 < uniqueName.Length && uniqueName[i + 1] == ']')
+                            {
+                                name.Append(']');
+                                i += 2;
+                                continue;
+                            }
+                            i++;
+                            break;
+                        }
+                        name.Append(uniqueName[i++]);
+                    }
+                    list.Add(unescapeParts ? name.ToString() : uniqueName.Substring(start, i - start));
+                }
                 if (i < uniqueName.Length)
                 {
                     if (uniqueName[i] != '.' || i + 1 == uniqueName.Length)
@@ -100,7 +119,6 @@ namespace TalmeVio.Data.Mdx
                     i++;
                 }
             }
-            parts = list.ToArray();
             return true;
         }
 

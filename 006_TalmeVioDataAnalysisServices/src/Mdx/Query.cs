@@ -864,9 +864,14 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			WithObjectAdded(WithObjectTypes.Set, m_WithSets.Count - 1);
 		}
 
-		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible = true)
+		/// <summary>
+		/// otherProps are written after the definition, as MemberProperties are below. composite is
+		/// taken as given: a with member is written the same way whether or not it is built from
+		/// other members.
+		/// </summary>
+		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible = true, bool composite = false, Dictionary<string, string> otherProps = null)
 		{
-			RegisterWithMember(Dimension, Name, Definition, Visible, null);
+			RegisterWithMember(Dimension, Name, Definition, Visible, otherProps);
 		}
 
 		internal void RegisterWithMember(string Dimension, string Name, string Definition, bool Visible, Dictionary<string, string> MemberProperties)

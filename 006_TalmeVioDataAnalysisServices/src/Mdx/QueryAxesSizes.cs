@@ -59,12 +59,12 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                     // WITH MEMBER [Measures].[__XL3Axis0Count__] AS 
                     // __XL3WithSet0__.COUNT                  
                     //      
-                    RegisterWithMember(Report.MeasuresHierarchyUniqueName, withMemberName, axisSet.WithSetName + ".Count");
+                    RegisterWithMember(Report.MeasuresHierarchyUniqueName, withMemberName, axisSet.WithSetName + ".Count", composite: false);
                 }
                 else
                 {
                     // No paging required for this axis so set nominal number
-                    RegisterWithMember(Report.MeasuresHierarchyUniqueName, withMemberName, "-1");
+                    RegisterWithMember(Report.MeasuresHierarchyUniqueName, withMemberName, "-1", composite: false);
                 }
                 // Collected in axis order, so column i of the result belongs to the i-th counted
                 // axis.

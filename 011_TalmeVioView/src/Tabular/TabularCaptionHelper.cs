@@ -49,6 +49,7 @@ namespace TalmeVio.View.Tabular
 		/// <param name="culture"></param>
 		/// <param name="col">The column describing the column</param>
 		/// <param name="item">The filter item</param>
+		/// <param name="includeOperation">Whether the search or comparison operation goes before the caption</param>
 		/// <returns>The display caption string</returns>
 		public static string GetFilterItemCaption(
 			DataEngine de,
@@ -56,12 +57,15 @@ namespace TalmeVio.View.Tabular
 			CultureInfo culture,
 			Column col,
 			IFilterItem item,
-			bool showObjectDescription
+			bool showObjectDescription = false,
+			bool includeOperation = true
 		)
 		{
 			// The search prefix is checked before the comparison prefix, so an item implementing
 			// both interfaces gets only the search prefix when its SearchType is not None.
 			string ret = GetItemCaption(de, conn, culture, col, item, showObjectDescription);
+			if (!includeOperation)
+				return ret;
 			if (item is IStringFilterItem && ((IStringFilterItem)item).SearchType != SearchStringTypes.Unknown)
 			{
 				switch (((IStringFilterItem)item).SearchType)
@@ -98,7 +102,8 @@ namespace TalmeVio.View.Tabular
 
 		/// <summary>
 		/// Only And items on hierarchy columns get a tooltip, one line per child item; every other
-		/// combination returns null.
+		/// combination returns null. Each line shows its item's operation, so includeOperation is
+		/// taken as given.
 		/// </summary>
 		public static string GetFilterItemToolTip(
 			DataEngine de,
@@ -106,7 +111,8 @@ namespace TalmeVio.View.Tabular
 			CultureInfo culture,
 			Column col,
 			IFilterItem item,
-			bool showObjectDescription
+			bool showObjectDescription = false,
+			bool includeOperation = true
 		)
 		{
 			if (item is AndFilterItem && col is HierarchyColumn)

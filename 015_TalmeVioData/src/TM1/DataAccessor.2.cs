@@ -281,7 +281,7 @@ namespace TalmeVio.Data.TM1
             // in SearchMembers, so it forces the MDX path. The identity properties UniqueName and
             // Name never reach this check. int.Parse throws if the type property is missing or not
             // numeric.
-            if (attrToSearchFor != null && base.GetMemberPropertiesByHierarchyForAllLevels(Conn, Hierarchy, false, false).
+            if (attrToSearchFor != null && base.GetMemberPropertiesByHierarchyForAllLevels(Conn, Hierarchy, allMeasurePropsRequired: false, numericOnly: false).
                 Any(p => p["PROPERTY_NAME"] == attrToSearchFor && int.Parse(p[Properties.TM1.MemberProperty.Type], CultureInfo.InvariantCulture) != (int)MDPROP_MEMBER.MDPROP_SYMBOLIC))
                 return false;
 

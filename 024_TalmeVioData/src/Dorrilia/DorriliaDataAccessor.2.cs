@@ -46,13 +46,19 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
     /// <param name="cache">The user's cache, used to store user friendly names.</param>
     /// <param name="aliases">The user's collection of aliases, to translate aliased to original names.</param>
     /// <param name="queryStateManager">The query state manager, if not provided, the default one will be used.</param>
+    /// <param name="httpClientTokenCustomiser">Not used: the accessor adds its own token to each request.</param>
+    /// <param name="tokenSource">Not used: tokens come from the accessor's own sign-in.</param>
+    /// <param name="model">Not used: the model is read from the connection.</param>
     public DorriliaDataAccessor(
         CultureInfo currentCulture,
         ITalmeVioLogger logger = null,
         IHttpClient httpClient = null,
         IUserCache cache = null,
         IConnectionAliasCollection aliases = null,
-        IQueryStateManager queryStateManager = null) : base(currentCulture, logger, cache, aliases)
+        IQueryStateManager queryStateManager = null,
+        object httpClientTokenCustomiser = null,
+        object tokenSource = null,
+        object model = null) : base(currentCulture, logger, cache, aliases)
     {
         CreateHttpClient(httpClient);
 
@@ -458,6 +464,11 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
         return config ?? MakeConfig(null, monitor: false);
     }
 
+    /// <summary>
+    /// addPrivateApiPath and addSyncVersion are taken as given: the calls that set them go to auth/
+    /// paths, which GetUrl sends to the environment's base URL without any API path, and no sync
+    /// version is kept for a connection here.
+    /// </summary>
     private RequestConfiguration MakeConfig(
         Connection conn,
         HttpMethod method = null,
@@ -465,7 +476,9 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
         bool auth = true,
         bool useSession = true,
         bool getODataMetadata = false,
-        bool monitor = true)
+        bool monitor = true,
+        bool addPrivateApiPath = false,
+        bool addSyncVersion = false)
     {
         var config = new RequestConfiguration
         {

@@ -238,7 +238,7 @@ namespace TalmeVio.Data.Dorrilia
             // With retries off, a failure shows up at once. Listing workspaces is the whole
             // connectivity probe.
             using var retry = NoRetry(Conn);
-            using var conn = GetLessSpecificConnection(Conn, clearDatabase: true, clearCube: true, newSession: false);
+            using var conn = GetLessSpecificConnection(Conn, smart: true);
             RetrieveWorkspaces(conn.Connection);
         }
 
@@ -329,7 +329,7 @@ namespace TalmeVio.Data.Dorrilia
         public override List<Dictionary<string, string>> GetCatalogs(Connection Conn, string FolderPath = null)
         {
             using var iLock = LockConnections();
-            using var conn = GetLessSpecificConnection(Conn, clearDatabase: true, clearCube: true, newSession: false); // don't cache here because this is confusing to have two caches (one LessSpecific one, one unlessSpecific one)
+            using var conn = GetLessSpecificConnection(Conn, smart: true); // don't cache here because this is confusing to have two caches (one LessSpecific one, one unlessSpecific one)
 
             if (FolderPath == null)
                 return GetOlapRowset(conn.Connection, TalmeVio.Data.Access.Schemas.Catalogs, "CATALOG_NAME", 0);

@@ -138,7 +138,7 @@ namespace TalmeVio.Data.Dorrilia
 					remember = false
 				};
 
-				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null));
+				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null, addPrivateApiPath: true, addSyncVersion: true));
 				// These calls are made before sign-in, so no authentication is attached.
 				privateApiConfig.auth = false;
 				privateApiConfig.method = HttpMethod.Post;
@@ -162,7 +162,7 @@ namespace TalmeVio.Data.Dorrilia
 					userEmail = email
 				};
 
-				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null));
+				var privateApiConfig = ToDefaultPrivateApi(MakeConfig(Conn, null, null, addPrivateApiPath: true, addSyncVersion: true));
 				privateApiConfig.auth = false;
 				privateApiConfig.method = HttpMethod.Post;
 				privateApiConfig.data = request;

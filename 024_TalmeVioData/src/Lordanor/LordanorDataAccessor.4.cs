@@ -500,7 +500,7 @@ namespace TalmeVio.Data.Lordanor
             }
             // The query is built from the converted report when conversion ran, and from the
             // original report otherwise.
-            var model = CreateQueryGenerator(newReport).CreateModelQuery();
+            var model = CreateQueryGenerator(newReport).CreateModelQuery(useSessionCalculations: true);
             string xml = ToXml(model, true);
             return xml;
         }

@@ -85,7 +85,7 @@ namespace TalmeVio.Data.Access
 		protected virtual void GetMetadata(IDataAccessor accessor, Connection conn)
 		{
 			_hiers = accessor.GetHierarchies(conn);
-			_memprops = accessor.GetMemberProperties(conn, true, false);
+			_memprops = accessor.GetMemberProperties(conn, includeProperties: true, includeMemberCaption: false);
 
 		}
 

@@ -8,9 +8,11 @@ namespace TalmeVio.Data.MultidimensionalQuery
     {
         /// <summary>
         /// Yields every combination of keys, one per axis, in axis order; yields nothing when there
-        /// are no axes, or when any axis is empty. Example: axes {a,b} and {x} give [a,x], [b,x].
+        /// are no axes, or when any axis is empty. Example: axes {a,b} and {x} give [a,x], [b,x]. Without
+        /// canReturnEmpty an empty axis counts as one default key, so {a,b} and {} give [a,default],
+        /// [b,default].
         /// </summary>
-        public static IEnumerable<T[]> Crossjoin<T>(this IReadOnlyList<IEnumerable<T>> axisKeys, bool reuseOutputArray = false)
+        public static IEnumerable<T[]> Crossjoin<T>(this IReadOnlyList<IEnumerable<T>> axisKeys, bool reuseOutputArray = false, bool canReturnEmpty = true)
         {
             if (axisKeys.Count == 0)
             {
@@ -18,29 +20,29 @@ namespace TalmeVio.Data.MultidimensionalQuery
             }
             List<Func<T[], IEnumerable<T>>> generators = axisKeys.Select(ax => (Func<T[], IEnumerable<T>>)((T[] outer) => ax)).ToList();
             T[] currArr = new T[axisKeys.Count];
-            foreach (T[] item in Generate(generators, 0, currArr, reuseOutputArray))
+            foreach (T[] item in Generate(generators, 0, currArr, reuseOutputArray, canReturnEmpty))
                 yield return item;
         }
 
         /// <summary>
         /// Each generator receives the keys already chosen for earlier axes, so an axis may depend
-        /// on them.
+        /// on them. canReturnEmpty is as for Crossjoin.
         /// </summary>
-        public static IEnumerable<T[]> Generate<T>(IReadOnlyList<Func<T[], IEnumerable<T>>> axisGenerators, bool reuseOutputArray = false)
+        public static IEnumerable<T[]> Generate<T>(IReadOnlyList<Func<T[], IEnumerable<T>>> axisGenerators, bool reuseOutputArray = false, bool canReturnEmpty = true)
         {
             if (axisGenerators.Count == 0)
             {
                 yield break;
             }
             T[] intialArr = new T[axisGenerators.Count];
-            foreach (T[] item in Generate(axisGenerators, 0, intialArr, reuseOutputArray))
+            foreach (T[] item in Generate(axisGenerators, 0, intialArr, reuseOutputArray, canReturnEmpty))
             {
                 yield return item;
             }
         }
 
         //Recursively generate an array of members
-        private static IEnumerable<T[]> Generate<T>(IReadOnlyList<Func<T[], IEnumerable<T>>> axisGenerators, int depth, T[] currArr, bool reuseOutputArray)
+        private static IEnumerable<T[]> Generate<T>(IReadOnlyList<Func<T[], IEnumerable<T>>> axisGenerators, int depth, T[] currArr, bool reuseOutputArray, bool canReturnEmpty)
         {
             // The last axis yields output arrays; earlier axes recurse one level deeper.
             bool isLastDim = depth == axisGenerators.Count - 1;
@@ -50,7 +52,12 @@ namespace TalmeVio.Data.MultidimensionalQuery
             // the shared working array. Example: at depth 2 it receives the keys of axes 0 and 1.
             var prevArr = new T[depth];
             Array.Copy(currArr, 0, prevArr, 0, depth);
-            foreach (var key in generator(prevArr))
+            var keys = generator(prevArr);
+            if (!canReturnEmpty && !keys.Any())
+            {
+                keys = new[] { default(T) };
+            }
+            foreach (var key in keys)
             {
                 currArr[depth] = key;
                 if (isLastDim)
@@ -71,7 +78,7 @@ namespace TalmeVio.Data.MultidimensionalQuery
                 }
                 else
                 {
-                    foreach (var item in Generate(axisGenerators, depth + 1, currArr, reuseOutputArray))
+                    foreach (var item in Generate(axisGenerators, depth + 1, currArr, reuseOutputArray, canReturnEmpty))
                     {
                         yield return item;
                     }

@@ -56,8 +56,14 @@ namespace TalmeVio.ViewModel.Forms
         /// <param name="caption">Optional caption, defaults to application name</param>
         /// <param name="yesNoButtons">Yes and no buttons displayed</param>
         /// <param name="icon">Icon of the message box.</param>
-        public static bool? MessageBox(string text, string caption = null, bool yesNoButtons = false, MessageBoxImage icon = MessageBoxImage.None)
+        /// <param name="warn">When given, true asks a yes/no question under a warning icon and false reports an error.</param>
+        public static bool? MessageBox(string text, string caption = null, bool yesNoButtons = false, MessageBoxImage icon = MessageBoxImage.None, bool? warn = null)
         {
+            if (warn.HasValue)
+            {
+                yesNoButtons = warn.Value;
+                icon = warn.Value ? MessageBoxImage.Warning : MessageBoxImage.Error;
+            }
             var buttons = yesNoButtons ? MessageBoxButton.YesNo : MessageBoxButton.OK;
             return MessageBox(text, caption, buttons, icon);
         }

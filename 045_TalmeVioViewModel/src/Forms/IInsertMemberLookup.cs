@@ -15,6 +15,11 @@ namespace TalmeVio.ViewModel.Forms
 		void Init(Workbook book, ConnectionCollection connections, Range destinationAddress, int connectionId, string formula);
 
 		/// <summary>
+		/// As above, with the hierarchy already read from the formula (the form reads it from formula too).
+		/// </summary>
+		void Init(Workbook book, ConnectionCollection connections, Range destinationAddress, int connectionId, string hierarchy, string formula);
+
+		/// <summary>
 		/// These values describe what to insert and are read after the dialog.
 		/// </summary>
 		Connection Connection { get; }

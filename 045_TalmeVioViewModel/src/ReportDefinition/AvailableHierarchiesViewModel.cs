@@ -22,7 +22,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 
         public ObservableCollection<ListItemWithChildrenViewModelBase> SelectedItems { get; } = new ObservableCollection<ListItemWithChildrenViewModelBase>();
 
-        public AvailableHierarchiesViewModel(ApplicationContext ctx, Axis axis, Report rep) : base(ctx, axis, rep)
+        public AvailableHierarchiesViewModel(ApplicationContext ctx, Axis axis, Report rep) : base(ctx, axis, rep, allowMultiSelect: true)
         {
 
             Search = new AsyncCommand(async _ => await DoSearchAsync());

@@ -88,7 +88,11 @@ namespace TalmeVio.ViewModel.ReportDefinition
 		//###########################################################################
 		#region Selection Properties
 
-		public AxisViewModel(ApplicationContext ctx, Axis axis, Report rep , bool showNamedSets = false) : base(ctx)
+		/// <summary>
+		/// allowMultiSelect is taken as given: the axis tree lets the view select as it will, and a list
+		/// that drags several nodes at once says so through its own AllowMultiselect.
+		/// </summary>
+		public AxisViewModel(ApplicationContext ctx, Axis axis, Report rep , bool showNamedSets = false, bool allowMultiSelect = false) : base(ctx)
 		{
 			// Set up the Report and the underlying objects
 			Connection = rep.Connection;

@@ -111,7 +111,7 @@ namespace TalmeVio.ViewModel.ViewModels
         {
             _setFunctions = setFunctions;
 
-            this.Children = new SyncedObservableCollection<SetFunction, SetFunctionViewModel>(_setFunctions, m => new SetFunctionViewModel(_ctx, m, this.Children, Report, Dimension, ReportContext), vm => vm.Model as SetFunction, delayPopulatingObsCollection: true);
+            this.Children = new SyncedObservableCollection<SetFunction, SetFunctionViewModel>(_setFunctions, m => new SetFunctionViewModel(_ctx, m, this.Children, Report, Dimension, ReportContext), vm => vm.Model as SetFunction, synchronisationCallback: null, filter: null, updateExistingViewModels: true);
             this.Children.SetupObsCollection();
 
             //hook up events

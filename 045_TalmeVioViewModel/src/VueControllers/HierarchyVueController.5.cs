@@ -161,8 +161,8 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 item = (object)GetSelectionItemJson(sel.Item, conn, displayProperty, isMeasure),
                 selectionType = sel.SelectionType,
-                offset = GetRangeVariableJson(sel.Offset as IVariable),
-                offset2 = GetRangeVariableJson(sel.Offset2 as IVariable)
+                offset = GetRangeVariableJson(sel.Offset as IVariable, isNumeric: true),
+                offset2 = GetRangeVariableJson(sel.Offset2 as IVariable, isNumeric: true)
             };
         }
 

@@ -215,10 +215,11 @@ namespace TalmeVio.ViewModel.VueControllers
             return JsonConvert.SerializeObject(new { result = "ok" });
         }
 
-        public static object GetRangeVariableJson(IVariable val, bool showRangeName = true)
+        public static object GetRangeVariableJson(IVariable val, bool showRangeName = true, bool isNumeric = false)
         {
             // A null val returns null. A non-range variable returns a null address and sheet with
-            // its boxed value. A range returns its address or name with a null Value.
+            // its boxed value. A range returns its address or name with a null Value. isNumeric is
+            // taken as given: a number variable's boxed value is already sent as a number.
             RangeVariable range = val as RangeVariable;
             if (val == null) return null;
             // With showRangeName, a named range reports its name, for example "Sales" instead of

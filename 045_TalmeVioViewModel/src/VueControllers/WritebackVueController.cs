@@ -523,7 +523,8 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 
 			var report = Context.DataEngine.BuildReport(
-				connection
+				connection,
+				includeTechnicalGroups: false
 			);
 			// Adds the default member of each non-attribute dimension not already in the tuple,
 			// sorted by caption, so the details show the whole cell coordinate.

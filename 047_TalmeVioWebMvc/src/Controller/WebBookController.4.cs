@@ -541,7 +541,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				// We're regenerating the breakout, so remove the old one
 				Grid existingGrid = newSheet.Grids[0];
 				WebGridSerialiser wgs = new WebGridSerialiser(DataEngine, Book, newSheet, existingGrid, Grid.RefreshMode.ReplaceAll);
-				wgs.ClearGrid(); // XLC-22921 Remove all the cell highlights that the Breakout might have generated, but to stop an exception only remove the grid later
+				wgs.ClearGrid(removeFromGridCollection: false); // XLC-22921 Remove all the cell highlights that the Breakout might have generated, but to stop an exception only remove the grid later
 				newSheet.Grids.Remove(existingGrid);
 				Book.DependencyTree.RemoveAll(di => di.ID == existingGrid.Guid.ToString());
 			}

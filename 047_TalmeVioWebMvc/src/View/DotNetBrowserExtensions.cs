@@ -84,7 +84,7 @@ namespace TalmeVio.Web.Mvc.View
 			// Clears leftover storage folders derived from the root, deleting only those that
 			// resolve inside the root; a failed delete makes the condition false for that
 			// candidate.
-			settingsRootPath.GetNextUniqueOrdinal(null, f =>
+			settingsRootPath.GetNextUniqueOrdinal(maximumAttempts: 1000, conditionSatisfied: f =>
 			{
 				try
 				{

@@ -47,9 +47,10 @@ public partial class VueDynamicChartEditorWebView : UserControl
 
     /// <summary>
     /// The browser is rebuilt or refreshed only when forced, when the chart differs from the one
-    /// shown, or when nothing is bound yet.
+    /// shown, or when nothing is bound yet. enableControls and dragToPan are taken as given: the
+    /// editor's controls are always enabled and it does not pan the chart.
     /// </summary>
-    public void SetContext(WorkbookSet wbs, Workbook book, SmallMultipleChartController controller, bool forceUpdate, bool isTaskpane)
+    public void SetContext(WorkbookSet wbs, Workbook book, SmallMultipleChartController controller, bool forceUpdate = false, bool isTaskpane = false, bool enableControls = true, bool dragToPan = false)
     {
         if (forceUpdate || (_chart != controller?.Chart) || (this.ViewModel == null))
         {

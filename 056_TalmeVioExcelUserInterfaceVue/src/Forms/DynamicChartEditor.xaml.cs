@@ -26,7 +26,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.Forms
         /// </summary>
         public void SetContext(WorkbookSet wbs, Workbook book, TalmeVio.Controller.SmallMultipleChartController controller)
         {
-            _chartEditor.SetContext(wbs, book, controller, forceUpdate: true, isTaskpane: false);
+            _chartEditor.SetContext(wbs, book, controller, enableControls: true, dragToPan: false);
             this.InitialiseViewModel(_chartEditor.Controller.Editor);
         }
     }

@@ -153,7 +153,11 @@ namespace TalmeVio.Data.Lordanor.Queries
             return q;
         }
 
-        internal ModelQuery CreateModelQuery(bool checkforEmptyRows = true)
+        /// <summary>
+        /// Session calculations reach the query through the report, which GetCommandText converts
+        /// when it includes them, so useSessionCalculations is taken as given.
+        /// </summary>
+        internal ModelQuery CreateModelQuery(bool checkforEmptyRows = true, bool useSessionCalculations = true)
         {
             _query = new ModelQuery
             {

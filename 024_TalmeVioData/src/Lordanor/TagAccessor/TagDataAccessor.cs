@@ -84,7 +84,7 @@ namespace TalmeVio.Data.Lordanor.TagAccessor
 
         public string ResolveMember(Connection conn, string hierarchy, string mem)
         {
-            if (!MdxParser.TryParseUniqueNameParts(mem, out var parts))
+            if (!MdxParser.TryParseUniqueNameParts(mem, out var parts, stripEnd: true))
             {
                 throw new InvalidOperationException($"Invalid unique name {mem}");
             }

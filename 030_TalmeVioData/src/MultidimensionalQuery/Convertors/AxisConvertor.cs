@@ -896,9 +896,9 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             else
             {
                 var SimpleDimensions = SetExtenstions.Generate(
-                    DimensionConvertors.Take( lastSimpleDim ).Select( dim => new Func<TMember[], IEnumerable<TMember>>( outer => dim.GetMembers( outer ) ) ).ToArray());
+                    DimensionConvertors.Take( lastSimpleDim ).Select( dim => new Func<TMember[], IEnumerable<TMember>>( outer => dim.GetMembers( outer ) ) ).ToArray(), canReturnEmpty: true);
 
-                return SetExtenstions.Crossjoin( new[] { SimpleDimensions, tuples } ).Select( combination =>
+                return SetExtenstions.Crossjoin( new[] { SimpleDimensions, tuples }, canReturnEmpty: true ).Select( combination =>
                 {
                     var a = combination[0];
                     var b = combination[1];
@@ -947,7 +947,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
             // This crossjoins every position of every member. For example, a member listed at
             // positions 2 and 5 in a two-dimension tuple whose other member is at position 0
             // yields (0,2) and (0,5). The tuple therefore appears twice in the sorted output.
-            return SetExtenstions.Crossjoin( tuple.Select( ( tup, dimIdx ) => dimLookups[ dimIdx ].TryGetValue( tup.Member, out var grp ) ? grp.Select( pair => pair.Item2 ) : new int[] { -1 } ).ToArray() ).
+            return SetExtenstions.Crossjoin( tuple.Select( ( tup, dimIdx ) => dimLookups[ dimIdx ].TryGetValue( tup.Member, out var grp ) ? grp.Select( pair => pair.Item2 ) : new int[] { -1 } ).ToArray(), canReturnEmpty: false ).
                 Select( idxs => (tuple, idxs) );
         }
 

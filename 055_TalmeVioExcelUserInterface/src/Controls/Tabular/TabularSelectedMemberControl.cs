@@ -65,7 +65,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_conn, 
 				_workbook.CurrentCulture, 
 				_col, 
-				FilterItem
+				FilterItem, 
+				includeOperation: true
 			);
 
 			// Leaves about one average character of slack when trimming. For example, a 281 px
@@ -120,7 +121,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_workbook.CurrentCulture,
 				_col, 
 				FilterItem, 
-				false
+				includeOperation: true
 			);
 
 			// fall back to regular caption if no tooltip
@@ -129,7 +130,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 				_conn, 
 				_workbook.CurrentCulture, 
 				_col, 
-				FilterItem
+				FilterItem, 
+				includeOperation: true
 			);
 
 			// set the tooltip text

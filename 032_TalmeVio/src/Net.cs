@@ -165,10 +165,12 @@ public static class Net
     /// <remarks>
     /// DO NOT WRAP THIS IN A USING STATEMENT.
     /// Doing so defeats the point of it being here, as disposing doesn't remove the object, and
-    /// it's no longer useable afterwards
+    /// it's no longer useable afterwards. Every client follows redirects and leaves its connections
+    /// to the framework's pooling, so redirect and backgroundConnectionManagement ask for what is
+    /// already so.
     /// </remarks>
     /// <returns></returns>
-    public static HttpClient GetHttpClient(bool checkSslErrors = true, bool infiniteTimeout = false)
+    public static HttpClient GetHttpClient(bool checkSslErrors = true, bool infiniteTimeout = false, bool redirect = true, bool backgroundConnectionManagement = true)
     {
         // The returned client is shared by all callers. Changing its Timeout or default headers
         // affects every other user.

@@ -37,7 +37,7 @@ namespace TalmeVio.Data.Sql.Essbase
 
         private void CreateHttpClient()
         {
-            _httpClient = new HttpClientWrapper(Net.GetHttpClient(true, true));
+            _httpClient = new HttpClientWrapper(Net.GetHttpClient(redirect: true, backgroundConnectionManagement: true));
         }
 
         private Dictionary<string, string> _cookies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);

@@ -367,6 +367,7 @@ namespace TalmeVio.Data
         LabeledDirectQuerySQL2012,
         LabeledDirectQuerySQL2014,
         LabeledDirectQuerySQL2016,
+        Unknown,
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ namespace TalmeVio.Data.AnalysisServices.Dax
 		static List<QueryColumn> DeDupeColumns(List<QueryColumn> cols)
 		{
 			var validCols = new List<QueryColumn>();
-			var seen = new HashSet<string>((IEqualityComparer<string>)ApplicationCache.DefaultUniqueNameComparer);
+			var seen = new HashSet<string>((IEqualityComparer<string>)ApplicationCache.GetUniqueNameComparer(ConnectionType.Unknown, Access.Schemas.Columns));
 			foreach (QueryColumn col in cols)
 			{
 				var sb = new StringBuilder(50);

@@ -211,10 +211,6 @@ namespace TalmeVio.Web.Mvc.Controller
 		}
 
 		/// <summary>
-		/// Every cell in the range must qualify. One non-writeable cell sends the whole range down
-		/// the plain set-value path.
-		/// </summary>
-		/// <summary>
 		/// The cells a write covers, each with its old and new value: a single cell gives itself; a block gives every
 		/// cell with the matching items of the old and new value arrays (a new value that is no array goes to each cell).
 		/// </summary>
@@ -234,6 +230,10 @@ namespace TalmeVio.Web.Mvc.Controller
 						news != null ? news[news.GetLowerBound(0) + r, news.GetLowerBound(1) + c] : newValue);
 		}
 
+		/// <summary>
+		/// Every cell in the range must qualify. One non-writeable cell sends the whole range down
+		/// the plain set-value path.
+		/// </summary>
 		public bool CanWritebackToRange(TalmeVio.Model.Range rng)
 		{
 			return rng.All(c => CanWritebackToCell(c));

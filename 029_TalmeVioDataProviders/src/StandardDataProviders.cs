@@ -7,11 +7,14 @@ namespace TalmeVio.Data.Providers
   using TalmeVio.Data.AnalysisServices;
   using TalmeVio.Data.AnalysisServices.Settings;
   using TalmeVio.Data.Google.Analytics;
+  using TalmeVio.Data.Google.BigQuery;
   using TalmeVio.Data.Britevio;
   using TalmeVio.Data.InterSystems.Iris;
   using TalmeVio.Data.OData;
   using TalmeVio.Data.PivotTable;
   using TalmeVio.Data.ProxyClient;
+  using TalmeVio.Data.Qlik;
+  using TalmeVio.Data.Rest;
   using TalmeVio.Data.Salesforce;
   using TalmeVio.Data.Sql;
   using TalmeVio.Data.Sql.Essbase;
@@ -40,8 +43,8 @@ namespace TalmeVio.Data.Providers
       // Create the Xmla singleton (It will handle the exceptions internally)
       XmlaProviderFactories.EnsureXmlaSingleton();
 
-      // Qlik's custom XMLA reader (Qlik.DataAccessor.TryReadCustomXml) is not registered: no part
-      // holds a Qlik DataAccessor.
+      // Register Qlik as a custom XMLA
+      DataEngine.RegisterCustomXmlReader("qlik", Qlik.DataAccessor.TryReadCustomXml);
     }
 
     /// <summary>
@@ -185,18 +188,20 @@ namespace TalmeVio.Data.Providers
       // registration applies depends on how the registrar treats repeated types.
       r.Register(new[] { RelationalConnectionType.SQLServer, RelationalConnectionType.Azure, RelationalConnectionType.AzureSynapseAnalytics }, ctx => new Sql.SqlServer.DataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.OData, ctx => new OData.DataAccessor());
-      // Snowflake (Rest.DataAccessor) is not registered: no part holds that accessor.
+      r.Register(RelationalConnectionType.Snowflake, ctx => new Rest.DataAccessor(ctx.Culture));
       r.Register(new[] { RelationalConnectionType.PostgreSQL, RelationalConnectionType.AmazonRedshift }, ctx => new Sql.PostgreSQL.DataAccessor(ctx.Culture));
 
       // SAP HANA over ODBC goes to the generic SQL accessor rather than a dedicated one.
       r.Register(RelationalConnectionType.SapHana, ctx => new Sql.DataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Ingres, ctx => new Sql.Ingres.DataAccessor(ctx.Culture));
-      // Vertica (Sql.Vertica.DataAccessor) is not registered: no part holds that accessor.
+      r.Register(RelationalConnectionType.Vertica, ctx => new Sql.Vertica.DataAccessor(ctx.Culture));
 
       // Registered after the generic list so that, in JDBC mode, Teradata is never also in that
       // list.
-      // Teradata over JDBC (Sql.Teradata.DataAccessor) is not registered: no part holds that
-      // accessor.
+      if (teradataJdbc)
+      {
+        r.Register(RelationalConnectionType.Teradata, ctx => new Sql.Teradata.DataAccessor(ctx.Culture));
+      }
 
       // The second Salesforce constructor argument is always null here.
       r.Register(RelationalConnectionType.Salesforce, ctx => new Salesforce.DataAccessor(ctx.Culture, null));
@@ -208,7 +213,7 @@ namespace TalmeVio.Data.Providers
     /// <param name="r">The registrar.</param>
     private static void RegisterUnlicensedTableAccessors(IDataAccessorRegistrar r)
     {
-      // BigQuery (Google.BigQuery.DataAccessor) is not registered: no part holds that accessor.
+      r.Register(RelationalConnectionType.GoogleBigQuery, ctx => new Google.BigQuery.DataAccessor(ctx.Culture));
       r.Register(new[] { RelationalConnectionType.SparkSql, RelationalConnectionType.Databricks }, ctx => new Sql.Spark.SparkDataAccessor(ctx.Culture));
       r.Register(RelationalConnectionType.Exasol, ctx => new Sql.Exasol.DataAccessor(ctx.Culture));
     }

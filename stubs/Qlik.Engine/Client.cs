@@ -39,6 +39,8 @@ namespace Qlik.Sense.Client.Visualizations
 	public interface IPivottable
 	{
 		PivottableLayout Layout { get; }
+		/// <summary>While held, changes to the object are made as one batch before it lays out again.</summary>
+		IDisposable SuspendedLayout { get; }
 		PivottableProperties GetProperties();
 		IEnumerable<NxPivotPage> GetHyperCubePivotData(string path, IEnumerable<NxPage> pages);
 		void ClearSelections();

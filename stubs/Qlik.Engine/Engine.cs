@@ -1,8 +1,11 @@
 // Stand-in for the Qlik Sense .NET SDK engine API (Qlik.Engine), which no registry serves. The definition and layout
-// structures hold what they are given; IApp, GenericObject and Field are what an engine session hands out, and no
-// Qlik engine can be reached from here, so nothing in this stand-in makes one.
+// structures hold what they are given; IApp, GenericObject and Field are what an engine session hands out. Opening an
+// app (Location.App) really connects to the engine's WebSocket, so it fails as the SDK does when the engine can't be
+// reached; the stand-in speaks none of the engine's protocol, so where an engine answers it stops there too.
 using System;
 using System.Collections.Generic;
+using System.Net.WebSockets;
+using System.Threading;
 
 namespace Qlik.Engine
 {
@@ -133,9 +136,56 @@ namespace Qlik.Engine
 		public int cy { get; set; }
 	}
 
+	/// <summary>A hypercube dimension's fields (several for a drill-down group) and the one it shows.</summary>
+	public class NxDimensionInfo
+	{
+		public IEnumerable<string> GroupFieldDefs { get; set; }
+		public int GroupPos { get; set; }
+	}
+
 	public class HyperCube
 	{
 		public Size Size { get; set; }
+		public IEnumerable<NxDimensionInfo> DimensionInfo { get; set; }
+	}
+
+	/// <summary>One of a field's values: its element number, text and number (NaN for text only).</summary>
+	public class NxCell
+	{
+		public int ElemNumber { get; set; }
+		public string Text { get; set; }
+		public double Num { get; set; }
+	}
+
+	public class FieldInTableData
+	{
+		public string Name { get; set; }
+		public IEnumerable<string> Tags { get; set; }
+	}
+
+	/// <summary>A table of the app's data model and its fields.</summary>
+	public class TableRecord
+	{
+		public string Name { get; set; }
+		public IEnumerable<FieldInTableData> Fields { get; set; }
+	}
+
+	/// <summary>A master measure of the app's library.</summary>
+	public class MasterMeasure
+	{
+		public string Id { get; set; }
+		public string Title { get; set; }
+		public string Def { get; set; }
+		public string FormatString { get; set; }
+	}
+
+	/// <summary>A master dimension of the app's library: one field, or a drill-down group of several.</summary>
+	public class MasterDimension
+	{
+		public string Id { get; set; }
+		public string Title { get; set; }
+		public IEnumerable<string> FieldDefs { get; set; }
+		public IEnumerable<string> FieldLabels { get; set; }
 	}
 
 	public class Rect
@@ -186,6 +236,7 @@ namespace Qlik.Engine
 	{
 		bool LowLevelSelect(IEnumerable<int> values, bool toggleMode, bool softLock = false);
 		bool Clear();
+		IEnumerable<NxCell> GetValues();
 	}
 
 	public interface IApp : IDisposable
@@ -193,5 +244,52 @@ namespace Qlik.Engine
 		GenericObject CreateGenericSessionObject(GenericObjectProperties properties);
 		bool DestroyGenericSessionObject(string id);
 		Field GetField(string fieldName, string stateName = null);
+		IEnumerable<TableRecord> GetTablesAndKeys();
+		IEnumerable<MasterMeasure> GetMasterMeasures();
+		IEnumerable<MasterDimension> GetMasterDimensions();
+	}
+
+	/// <summary>Where an engine is: its address and the HTTP headers (e.g. a bearer token) its connection sends.</summary>
+	public interface ILocation
+	{
+		IDictionary<string, string> CustomHttpHeaders { get; }
+		IApp App(string appId);
+	}
+
+	public static class Location
+	{
+		public static ILocation FromUri(Uri uri)
+		{
+			return new EngineLocation(uri);
+		}
+
+		private class EngineLocation : ILocation
+		{
+			private readonly Uri _uri;
+
+			internal EngineLocation(Uri uri)
+			{
+				_uri = uri;
+			}
+
+			public IDictionary<string, string> CustomHttpHeaders { get; } = new Dictionary<string, string>();
+
+			/// <summary>
+			/// Opens the engine's WebSocket for the app (/app/{id}, ws or wss as the address is http or https); an engine
+			/// that can't be reached throws the socket's error.
+			/// </summary>
+			public IApp App(string appId)
+			{
+				var uri = new UriBuilder(_uri) { Scheme = _uri.Scheme == "https" || _uri.Scheme == "wss" ? "wss" : "ws", Path = "/app/" + Uri.EscapeDataString(appId ?? "") }.Uri;
+				using (var socket = new ClientWebSocket())
+				{
+					foreach (var header in CustomHttpHeaders)
+						socket.Options.SetRequestHeader(header.Key, header.Value);
+					socket.ConnectAsync(uri, CancellationToken.None).GetAwaiter().GetResult();
+					socket.Abort();
+				}
+				throw new NotSupportedException("The Qlik engine at " + uri + " answered, but this stand-in for the engine API speaks none of its protocol.");
+			}
+		}
 	}
 }

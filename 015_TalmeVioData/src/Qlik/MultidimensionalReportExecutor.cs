@@ -517,7 +517,7 @@ namespace TalmeVio.Data.Qlik
             foreach (var pair in dimDefDimensions.Zip(dimCubeDefs, (dim, dimDef) => (dim, dimDef)))
             {
                 if (pair.dim.MemberSets.SelectMany(set => set.MemberSelections, 
-                    (set, mem) => mem.Item).FindIndex(
+                    (set, mem) => mem.Item).ToList().FindIndex(
                     selItem => selItem is Member { UniqueName: var un } && un == pair.dim.DefaultMember) != -1)
                 {
                     pair.dimDef.ShowTotal = true;
@@ -760,7 +760,7 @@ namespace TalmeVio.Data.Qlik
 
             // Find if there is an alias resolver for Members
             _aliases =
-                Aliases.TryGetAliases(Connection, Schemas.Members, out var aliases) && aliases.HasAliases
+                _accessor.Aliases.TryGetAliases(Connection, Schemas.Members, out var aliases) && aliases.HasAliases
                     ? aliases as SchemaAliasByLevel
                     : null;
 
@@ -960,7 +960,7 @@ namespace TalmeVio.Data.Qlik
                 memName = _accessor.FixMemberName(memName, hierUn);
                 if (_aliases != null)
                 {
-                    memCap = _aliases.Resolve(memName, memCap, levelUn);
+                    memCap = _aliases.Resolve(memName, memCap, levelUn, null);
                 }
 
                 if (fmtStrings != null)
@@ -982,7 +982,7 @@ namespace TalmeVio.Data.Qlik
                     }
                 }
 
-                handler.OnAxes(axInt, tupleNo, memName, memCap, levelUn, levelInt, GetDisplayInfo(mem));
+                handler.OnAxes(axInt, tupleNo, memName, memCap, levelUn, levelInt, GetDisplayInfo(mem), null);
                 tupleNo++;
             }
         }
@@ -1064,9 +1064,9 @@ namespace TalmeVio.Data.Qlik
             // Dimensions up to the span of the first tuple are reported, then any remaining ones
             // up to the real count.
             for (int i = 0; i < dims.Count && i < maxCount; i++)
-                handler.OnAxesInfo(axInt, dims[i].UniqueName);
+                handler.OnAxesInfo(axInt, dims[i].UniqueName, null);
             for (int i = maxCount; i < repCount; i++)
-                handler.OnAxesInfo(axInt, dims[i].UniqueName);
+                handler.OnAxesInfo(axInt, dims[i].UniqueName, null);
         }
 
         private List<string> GetResultFields()

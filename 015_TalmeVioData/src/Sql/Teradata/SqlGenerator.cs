@@ -3,7 +3,7 @@ using System.Globalization;
 namespace TalmeVio.Data.Sql.Teradata
 {
     /// <summary>
-    /// Teradata dialect: row limits as SELECT TOP n; the rest is the base (ANSI) SQL.
+    /// Teradata dialect: row limits as SELECT TOP n, names in double quotes; the rest is the base (ANSI) SQL.
     /// </summary>
     public class SqlGenerator : Relational.SqlGenerator
     {
@@ -19,6 +19,14 @@ namespace TalmeVio.Data.Sql.Teradata
         protected override string GetLimitCommand(int? limit)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Teradata quotes names in double quotes (it has no bracketed names); a double quote inside is doubled.
+        /// </summary>
+        public override string EscapeField(string field)
+        {
+            return "\"" + field.Replace("\"", "\"\"") + "\"";
         }
     }
 }

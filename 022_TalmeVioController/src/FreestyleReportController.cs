@@ -2292,9 +2292,9 @@ namespace TalmeVio.Controller
 
 			var memFullRange = new Size(tmpFullRange.RowCount, tmpFullRange.ColumnCount);
 			var memLocRng = wsMem.Cells[memLoc, memFullRange];
-			// The size is swapped here, so this Copy is expected to transpose. Merged cells are
+			// The size is swapped here, so the block is pasted transposed. Merged cells are
 			// overwritten so the swapped shape isn't blocked.
-			tmpFullRange.Copy(memLocRng);
+			tmpFullRange.Copy(memLocRng, transpose: true, overwriteMerged: true);
 
 			// Place the hierarchies at their transposed positions
 			var hierColsLoc = new Point(refOrg.X + rowsOfMems, refOrg.Y);

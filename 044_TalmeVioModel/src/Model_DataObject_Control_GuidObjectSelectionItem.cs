@@ -524,7 +524,7 @@ namespace TalmeVio.Model {
             throw new NotImplementedException();
         }
 
-        public override void Copy(Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose) {
+        public override void Copy(Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose, bool overwriteMerged) {
             throw new NotImplementedException();
         }
 

@@ -437,10 +437,10 @@ namespace TalmeVio.Model
             _range.ClearContents();
         }
 
-        public override void Copy(Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose)
+        public override void Copy(Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose, bool overwriteMerged)
         {
             PreAccess();
-            _range.Copy(destination, pasteType, pasteOperation, skipBlanks, transpose);
+            _range.Copy(destination, pasteType, pasteOperation, skipBlanks, transpose, overwriteMerged);
         }
 
         public override void Dirty()

@@ -559,7 +559,10 @@ namespace TalmeVio.Model
 		public Range LastCell => RowCount == 1 && ColumnCount == 1 ? this : this[RowCount - 1, ColumnCount - 1];
 
 		public abstract void ClearComments();
-		public abstract void Copy(Range destination, PasteType pasteType = PasteType.All, PasteOperation pasteOperation = PasteOperation.None, bool skipBlanks = false, bool transpose = false);
+		/// <summary>
+		/// With overwriteMerged, cells merged at the destination are unmerged first, so the paste overwrites them.
+		/// </summary>
+		public abstract void Copy(Range destination, PasteType pasteType = PasteType.All, PasteOperation pasteOperation = PasteOperation.None, bool skipBlanks = false, bool transpose = false, bool overwriteMerged = false);
 		public abstract void Clear();
 		public abstract void ClearFormats();
 		public abstract void ClearContents();

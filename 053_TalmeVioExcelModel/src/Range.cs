@@ -786,7 +786,9 @@ namespace TalmeVio.Excel.Model {
         /// Goes through the clipboard. The destination has to be this concrete type or the cast
         /// throws.
         /// </summary>
-        public override void Copy(TalmeVio.Model.Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose) {
+        public override void Copy(TalmeVio.Model.Range destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose, bool overwriteMerged) {
+            if (overwriteMerged)
+                destination.UnMerge();
             ExcelRange.Copy();
             ((Range)destination).ExcelRange.PasteSpecial(ConvertPasteType(pasteType), ConvertPasteOperation(pasteOperation), skipBlanks, transpose);
         }

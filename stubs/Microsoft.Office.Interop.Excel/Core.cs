@@ -316,7 +316,6 @@ namespace Microsoft.Office.Interop.Excel
         public Range EntireRow => new Range(Worksheet, R1, 1, R2, 16384);
         public Range EntireColumn => new Range(Worksheet, 1, C1, 1048576, C2);
         public Range Areas => this;
-        public Range MergeArea => this;
 
         /// <summary>Cells[row, column] relative to this range (1-based); Rows[i] and Columns[i] give a whole row or column of it.</summary>
         [System.Runtime.CompilerServices.IndexerName("_Default")]

@@ -61,7 +61,6 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Width { get; set; }
         public dynamic Windows { get; set; }
         public dynamic WorksheetFunction { get; set; }
-        public dynamic get_International(params object[] args) => null;
     }
 
     public partial class Axis
@@ -569,7 +568,6 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic ClearComments(params object[] args) => null;
         public dynamic ColumnWidth { get; set; }
         public dynamic Comment { get; set; }
-        public dynamic Copy(params object[] args) => null;
         public dynamic CopyPicture(params object[] args) => null;
         public dynamic CurrentArray { get; set; }
         public dynamic Delete(params object[] args) => null;
@@ -593,11 +591,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Interior { get; set; }
         public dynamic Left { get; set; }
         public dynamic Locked { get; set; }
-        public dynamic MergeCells { get; set; }
         public dynamic Name { get; set; }
         public dynamic NavigateArrow(params object[] args) => null;
         public dynamic Orientation { get; set; }
-        public dynamic PasteSpecial(params object[] args) => null;
         public dynamic Precedents { get; set; }
         public dynamic RowHeight { get; set; }
         public dynamic ShowDependents(params object[] args) => null;

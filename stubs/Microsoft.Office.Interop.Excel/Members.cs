@@ -1,4 +1,4 @@
-// Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): window scrolling, sheet sizes, merging, chart points and
+// Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): window scrolling, sheet sizes, chart points and
 // series, gradient colour stops and the calculation state, kept in memory as the neighbouring stand-in members are; the
 // application's path, add-ins and command bars (none), macros run by name (those the host registers), the selected sheets
 // and the workbook's after-save event.
@@ -26,11 +26,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         public int ScrollRow { get; set; } = 1;
         public int ScrollColumn { get; set; } = 1;
-    }
-
-    public partial class Range
-    {
-        public void Merge(object Across = null) => MergeCells = true;
     }
 
     public partial class Point

@@ -807,8 +807,10 @@ namespace TalmeVio.Web.Mvc.Model
 			}
 		}
 
-		public override void Copy(TalmeVio.Model.Range destination, TalmeVio.Model.PasteType pasteType, TalmeVio.Model.PasteOperation pasteOperation, Boolean skipBlanks, Boolean transpose)
+		public override void Copy(TalmeVio.Model.Range destination, TalmeVio.Model.PasteType pasteType, TalmeVio.Model.PasteOperation pasteOperation, Boolean skipBlanks, Boolean transpose, Boolean overwriteMerged)
 		{
+			if (overwriteMerged)
+				destination.UnMerge();
 			_rng.Copy(((Range)destination)._rng, ConvertPasteType(pasteType), ConvertPasteOperation(pasteOperation), skipBlanks, transpose);
 		}
 

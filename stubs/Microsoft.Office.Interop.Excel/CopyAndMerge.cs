@@ -1,0 +1,86 @@
+// Stand-in for the Excel object model: copying ranges (to a destination, or through the clipboard and PasteSpecial, with
+// transpose and skip-blanks) and merged areas, which each sheet keeps.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    public partial class Worksheet
+    {
+        internal readonly List<Range> MergedAreas = new List<Range>();
+    }
+
+    public partial class Range
+    {
+        /// <summary>The range last copied without a destination.</summary>
+        private static Range _clipboard;
+
+        private bool Overlaps(Range area) => area.R1 <= R2 && area.R2 >= R1 && area.C1 <= C2 && area.C2 >= C1;
+
+        /// <summary>Copies to the destination's top-left cell; without one, to the clipboard.</summary>
+        public dynamic Copy(object Destination = null)
+        {
+            if (Destination is Range dest)
+                PasteTo(dest, XlPasteType.xlPasteAll, false, false);
+            else
+                _clipboard = this;
+            return true;
+        }
+
+        public dynamic PasteSpecial(XlPasteType Paste = XlPasteType.xlPasteAll, XlPasteSpecialOperation Operation = XlPasteSpecialOperation.xlPasteSpecialOperationNone, object SkipBlanks = null, object Transpose = null)
+        {
+            _clipboard?.PasteTo(this, Paste, SkipBlanks is bool s && s, Transpose is bool t && t);
+            return true;
+        }
+
+        private void PasteTo(Range dest, XlPasteType paste, bool skipBlanks, bool transpose)
+        {
+            bool contents = paste != XlPasteType.xlPasteFormats && paste != XlPasteType.xlPasteColumnWidths && paste != XlPasteType.xlPasteComments && paste != XlPasteType.xlPasteValidation;
+            bool formats = paste == XlPasteType.xlPasteAll || paste == XlPasteType.xlPasteAllExceptBorders || paste == XlPasteType.xlPasteFormats
+                || paste == XlPasteType.xlPasteFormulasAndNumberFormats || paste == XlPasteType.xlPasteValuesAndNumberFormats;
+            var source = Worksheet.CellStore.Where(kv => Contains(kv.Key) && !(skipBlanks && kv.Value.Value == null && kv.Value.Formula == null))
+                .ToDictionary(kv => transpose ? (dest.R1 + kv.Key.Column - C1, dest.C1 + kv.Key.Row - R1) : (dest.R1 + kv.Key.Row - R1, dest.C1 + kv.Key.Column - C1), kv => kv.Value);
+            int rows = R2 - R1 + 1, cols = C2 - C1 + 1;
+            var target = new Range(dest.Worksheet, dest.R1, dest.C1, dest.R1 + (transpose ? cols : rows) - 1, dest.C1 + (transpose ? rows : cols) - 1);
+            if (!skipBlanks)
+                foreach (var cell in dest.Worksheet.CellStore.Where(kv => target.Contains(kv.Key) && !source.ContainsKey(kv.Key)).Select(kv => kv.Value))
+                {
+                    if (contents) { cell.Value = null; cell.Formula = null; }
+                    if (formats) cell.NumberFormat = "General";
+                }
+            foreach (var kv in source)
+            {
+                var to = dest.Get(kv.Key.Item1, kv.Key.Item2, true);
+                if (contents) { to.Value = kv.Value.Value; to.Formula = paste == XlPasteType.xlPasteValues || paste == XlPasteType.xlPasteValuesAndNumberFormats ? null : kv.Value.Formula; }
+                if (formats) to.NumberFormat = kv.Value.NumberFormat;
+            }
+            dest.Worksheet.Parent.Saved = false;
+        }
+
+        /// <summary>True when the range lies in merged areas, false when it meets none, null when partly merged.</summary>
+        public dynamic MergeCells
+        {
+            get
+            {
+                var areas = Worksheet.MergedAreas.Where(Overlaps).ToList();
+                if (areas.Count == 0) return false;
+                long covered = areas.Sum(a => (long)(Math.Min(a.R2, R2) - Math.Max(a.R1, R1) + 1) * (Math.Min(a.C2, C2) - Math.Max(a.C1, C1) + 1));
+                return covered == (long)(R2 - R1 + 1) * (C2 - C1 + 1) ? (bool?)true : null;
+            }
+            set { if (value is bool merge && merge) Merge(); else UnMerge(); }
+        }
+
+        public void Merge(object Across = null)
+        {
+            UnMerge();
+            Worksheet.MergedAreas.Add(new Range(Worksheet, R1, C1, R2, C2));
+        }
+
+        /// <summary>Unmerges every merged area the range meets.</summary>
+        public void UnMerge() => Worksheet.MergedAreas.RemoveAll(Overlaps);
+
+        /// <summary>The merged area of the range's top-left cell, or the range itself.</summary>
+        public Range MergeArea => Worksheet.MergedAreas.FirstOrDefault(a => a.Contains((R1, C1))) ?? this;
+    }
+}

@@ -55,6 +55,11 @@ namespace TalmeVio.ViewModel
         public ILaunchDarklyFeatureService FeatureService => this._featureService;
 
         /// <summary>
+        /// The container the services are registered in (ServiceProvider's).
+        /// </summary>
+        public Autofac.ILifetimeScope IoC => ServiceProvider.Current.GetInstance<Autofac.ILifetimeScope>();
+
+        /// <summary>
         /// Static and shared process-wide, like LoadingDashboard.
         /// </summary>
         public static bool IsWeb { get; set; }

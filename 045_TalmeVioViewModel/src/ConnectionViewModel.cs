@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows.Input;
 
 using TalmeVio.Data;
@@ -8,6 +9,7 @@ using TalmeVio.Model.PublishedFiles;
 using TalmeVio.Repository;
 using TalmeVio.Resources;
 using TalmeVio.ViewModel.BaseClasses;
+using TalmeVio.ViewModel.VueControllers;
 
 namespace TalmeVio.ViewModel
 {
@@ -68,6 +70,26 @@ namespace TalmeVio.ViewModel
 				OnPickConnectionRange();
 			});
 		}
+
+		/// <summary>
+		/// The view model of a connection a Vue request loads by its id (ConnectionVueController.GetConnection), in the
+		/// request's core, with the workbook objects that use it.
+		/// </summary>
+		public ConnectionViewModel(VueCore core, IConnection connection, IReadOnlyList<object> usageStats, Dictionary<string, string> query)
+			: this(core.Application, connection)
+		{
+			Core = core;
+			UsageStats = usageStats;
+		}
+
+		public VueCore Core { get; }
+
+		/// <summary>
+		/// The id a Vue request asked for the connection by.
+		/// </summary>
+		public string Id => Core?.ConnectionDefinition.ConnectionId;
+
+		public IReadOnlyList<object> UsageStats { get; }
 
 		private void _ambConn_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
 		{

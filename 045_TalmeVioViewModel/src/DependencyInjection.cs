@@ -11,6 +11,7 @@ namespace TalmeVio.ViewModel
             // ApplicationContext already registered.
             var builder = new ContainerBuilder();
             builder.RegisterType<ApplicationContext>();
+            builder.RegisterType<Repository.ViewModel.WorkbookConnectionRepository>().As<Repository.ViewModel.IConnectionRepository>();
             ServiceProvider.RegisterTypes(builder);
         }
 

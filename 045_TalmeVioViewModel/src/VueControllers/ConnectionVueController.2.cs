@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Threading.Tasks;
+using Autofac;
 using TalmeVio.Data;
+using TalmeVio.Logging;
+using TalmeVio.Repository.ViewModel;
 
 namespace TalmeVio.ViewModel.VueControllers
 {
@@ -21,15 +25,44 @@ namespace TalmeVio.ViewModel.VueControllers
         public async Task<ConnectionViewModel> GetConnection(Dictionary<string, string> query, string json, bool authorise = true)
         {
             var timer = System.Diagnostics.Stopwatch.StartNew();
+
+            ConnectionViewModel connection = null;
             try
             {
-                // The workbook connection, the data-sourced object's connection or the JSON
-                // definition, as BuildConnectionFromJson finds them.
-                return await BuildConnectionFromJson(query, json, authorise);
+                // The raw id goes to the repository while the core is resolved from the
+                // URL-decoded id.
+                string id = (string)query["id"];
+
+                //instantiate the core from the stack
+                var core = GetDecoratedCore<ConnectionVueController>(WebUtility.UrlDecode(query["id"]));
+
+                IConnectionRepository rep = core.Application.IoC.Resolve<IConnectionRepository>();
+                var con = await rep.LoadConnection(id, core.Model, query, authorise);
+                connection = await Task.Run(() => new ConnectionViewModel(core, con.Connection, con.UsageStats, query));
+                return connection;
+            }
+            catch (Exception e)
+            {
+                throw WrapIfCancelException(query, e);
             }
             finally
             {
-                Serilog.Log.Debug("{Method} took {Elapsed} ms", nameof(GetConnection), timer.ElapsedMilliseconds);
+                // A null view model means loading failed or threw, so only the elapsed time is
+                // logged.
+                if (connection != null)
+                {
+                    // A connection with no id yet is logged as newly created; otherwise as a
+                    // refresh within its workbook.
+                    CreateViewModelLogEntry log = connection.Connection?.Id == null ? CreateViewModelLogEntry.CreateNewConnectionEntry(timer.ElapsedMilliseconds) :
+                        CreateViewModelLogEntry.RefreshConnectionEntry(timer.ElapsedMilliseconds, connection.Core.ConnectionDefinition.WorkbookId, connection.Id);
+
+                    log.WriteSerialisedData(ref timer, connection, query["id"].ToString(), WorkbookSession);
+                }
+                else
+                {
+                    WriteTimeToLog(ref timer, nameof(GetConnection));
+                }
+
             }
         }
 

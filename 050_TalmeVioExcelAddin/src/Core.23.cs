@@ -90,7 +90,8 @@ namespace TalmeVio.Excel.Addin
 
 			foreach (QueryGenerator qg in srcsheet.QueryGenerators)
 			{
-				var newQueryGenerator = CopyQueryGenerator(qg, (Model.Range) destsheet.Cells[qg.Position.Y, qg.Position.X]);
+				var newQueryGenerator = CopyQueryGenerator(qg, (Model.Range) destsheet.Cells[qg.Position.Y, qg.Position.X],
+				                                           !blnLeaveRanges);
 				reports.Add(newQueryGenerator.Report);
 				linkedReports.Add(newQueryGenerator);
 

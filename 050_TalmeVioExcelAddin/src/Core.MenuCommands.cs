@@ -352,12 +352,14 @@ namespace TalmeVio.Excel.Addin
 			return copy;
 		}
 
-		/// <summary>A copy of the query generator at the destination cell, added to its sheet.</summary>
-		private QueryGenerator CopyQueryGenerator(QueryGenerator gen, ExcelModel.Range dest)
+		/// <summary>A copy of the query generator at the destination cell, added to its sheet (its linked ranges on the source sheet moved to the destination sheet when moveRanges).</summary>
+		private QueryGenerator CopyQueryGenerator(QueryGenerator gen, ExcelModel.Range dest, bool moveRanges)
 		{
 			var copy = gen.Clone(WorkbookSet.DataEngine, dest.Worksheet.Workbook);
 			copy.Guid = Guid.NewGuid();
 			copy.Location = dest;
+			if (moveRanges)
+				copy.Query.UpdateDrivingRanges(gen.Location.Worksheet, dest.Worksheet);
 			dest.Worksheet.QueryGenerators.Add(copy);
 			return copy;
 		}

@@ -775,6 +775,8 @@ namespace TalmeVio.View
 						destinationObjects.Add(placed);
 					}
 
+					copiedObject.HideIndicators = true;
+
 					Grid grd = placed as Grid;
 					if (grd != null)
 					{

@@ -145,6 +145,7 @@ namespace TalmeVio.Model
         public bool ExpandSetsOnHeaders { get; set; }
 
         public bool HideDimensionLabelIndicators { get; set; }
+        public bool HideIndicators { get => HideDimensionLabelIndicators; set => HideDimensionLabelIndicators = value; }
         public bool RefreshOnLoad { get; set; }
         public bool RefreshOnDrivingCellChange { get; set; }
         public bool RefreshOnReportLinkChange { get; set; }

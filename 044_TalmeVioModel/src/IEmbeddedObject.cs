@@ -51,6 +51,9 @@ namespace TalmeVio.Model
         /// <summary>	Forces user set formatting to be kept instead of resetting formatting completely. </summary>
         bool LeaveUserFormatting { get; }
 
+        /// <summary>	Draws the object without its indicators, as the copies a repeater places are drawn. </summary>
+        bool HideIndicators { get; set; }
+
         /// <summary>	Gets a list of rectangles defining the areas in the sheet that belong to this.	</summary>
         ///
         /// <value>	The areas. </value>

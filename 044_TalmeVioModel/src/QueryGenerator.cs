@@ -343,6 +343,7 @@ namespace TalmeVio.Model
         public SerialisationInfo LastSerialiseInfo { get; set; }
 
         public bool LeaveUserFormatting { get => true; }
+        public bool HideIndicators { get; set; }
 
         public IEnumerable<Rectangle> Areas { get { return new Rectangle[] { Area }; } }
 

@@ -118,6 +118,7 @@ namespace TalmeVio.Model
             get;
             set;
         }
+        public bool HideIndicators { get; set; }
         public bool AutoFitColumns
         {
             get;

@@ -803,6 +803,7 @@ namespace TalmeVio.Model.Freestyle
         public bool AutoFitRows => false;
 
         public bool LeaveUserFormatting => true;
+        public bool HideIndicators { get; set; }
 
         public IEnumerable<Rectangle> Areas =>
             from r in Ranges

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
+using TalmeVio.Excel.Model.Customers;
 using TalmeVio.Excel.Model.Shapes;
 using TalmeVio.Model;
 using TalmeVio.Model.Shapes;
@@ -177,7 +178,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         /// </summary>
         private bool CanUseInViewport(Excel.Model.Shapes.Shape shp)
         {
-            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || shp.Type == TalmeVio.Model.Shapes.Types.Chart;
+            return shp.Type == TalmeVio.Model.Shapes.Types.Picture || dravoDor.IsCMoreChart(dhl.Workbook as Excel.Model.Workbook, shp);
         }
 
         /// <summary>

@@ -29,10 +29,10 @@ namespace TalmeVio.SpreadsheetFunctions
             var asQueryExecutor = new QueryExecutor(workbook, dataEngine, asQueryOptimiser);
 
             registrar.RegisterOptimiser(asQueryOptimiser, "asqueryopt", _analysisServicesTypes);
-            registrar.RegisterExecutor(asQueryExecutor, _analysisServicesTypes.Append(ConnectionType.EssbaseRest).ToArray());
+            registrar.RegisterExecutor(asQueryExecutor, _analysisServicesTypes.Append(ConnectionType.Essbase).ToArray());
             registrar.RegisterCalcFunctions(asQueryOptimiser);
 
-            registrar.RegisterOptimiser(new AnalysisServices.Essbase.Rest.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon), "essrestqueryopt", new []{ConnectionType.EssbaseRest});
+            registrar.RegisterOptimiser(new AnalysisServices.Essbase.Rest.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon), "essrestqueryopt", new []{ConnectionType.Essbase});
         }
     }
 }

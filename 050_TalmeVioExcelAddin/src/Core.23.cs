@@ -93,7 +93,7 @@ namespace TalmeVio.Excel.Addin
 			foreach (QueryGenerator qg in srcsheet.QueryGenerators)
 			{
 				var newQueryGenerator = CopyQueryGenerator(qg, (Model.Range) destsheet.Cells[qg.Position.Y, qg.Position.X],
-				                                           !blnLeaveRanges);
+				                                           !blnLeaveRanges, doIncludeExportOptions: false);
 				reports.Add(newQueryGenerator.Report);
 				linkedReports.Add(newQueryGenerator);
 

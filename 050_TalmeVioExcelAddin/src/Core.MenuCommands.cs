@@ -353,7 +353,7 @@ namespace TalmeVio.Excel.Addin
 		}
 
 		/// <summary>A copy of the query generator at the destination cell, added to its sheet (its linked ranges on the source sheet moved to the destination sheet when moveRanges).</summary>
-		private QueryGenerator CopyQueryGenerator(QueryGenerator gen, ExcelModel.Range dest, bool moveRanges)
+		private QueryGenerator CopyQueryGenerator(QueryGenerator gen, ExcelModel.Range dest, bool moveRanges, bool doIncludeExportOptions = true)
 		{
 			var copy = gen.Clone(WorkbookSet.DataEngine, dest.Worksheet.Workbook);
 			copy.Guid = Guid.NewGuid();

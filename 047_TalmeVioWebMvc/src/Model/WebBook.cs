@@ -913,7 +913,7 @@ namespace TalmeVio.Web.Mvc.Model
             internal CalcWrapper(WebBook book)
             {
                 _book = book;
-                TaskThreadContext context = ServiceProvider.Current.GetInstance<TaskThreadContext>();
+                TaskThreadContext context = (TaskThreadContext)ServiceProvider.Current.GetInstance<TalmeVio.TaskThreadContext>();
                 context.GatherContext();
                 _book.FuncRuntime.Queries.TaskThreadContext = context;
             }

@@ -114,7 +114,13 @@ namespace TalmeVio.Web.Mvc.View
 			try
 			{
 				// MeasureCellTextWidth .NET method likes to be running with a display, so we give it one here
-				hDC = DllImports.CreateDC("DISPLAY", null, null, IntPtr.Zero);
+				try
+				{
+					hDC = DllImports.CreateDC("DISPLAY", null, null, IntPtr.Zero);
+				}
+				// Where gdi32 is missing (off Windows) there is no device context: MeasureTextWidth measures through System.Drawing.
+				catch (DllNotFoundException) { }
+				catch (EntryPointNotFoundException) { }
 				foreach (IRange cell in m_range)
 				{
 					// Don't merge text if the column or row is hidden.
@@ -581,6 +587,13 @@ namespace TalmeVio.Web.Mvc.View
 
 		public float MeasureTextWidth(string text, Font font, IntPtr hDC)
 		{
+			if (hDC == IntPtr.Zero)
+			{
+				// No gdi32 here: the same text in the same font, measured by System.Drawing on a display-resolution (96 dpi) surface.
+				using (var image = new Bitmap(1, 1))
+				using (var graphics = Graphics.FromImage(image))
+					return graphics.MeasureString(text, font, PointF.Empty, StringFormat.GenericTypographic).Width;
+			}
 			// GetTextExtentPoint32 returns the size in logical units of the selected font on the
 			// device context.
 			DllImports.SelectObject(hDC, GetCachedHFont(font));

@@ -34,7 +34,7 @@ namespace Sustainsys.Saml2
 		public bool WantAuthnRequestsSigned { get; set; }
 		public ConfiguredAndLoadedSigningKeysCollection SigningKeys { get; } = new ConfiguredAndLoadedSigningKeysCollection();
 
-		public void ReadMetadata(EntityDescriptor metadata)
+		public void ReadMetadata(Metadata.ExtendedEntityDescriptor metadata)
 		{
 			foreach (var idp in metadata.RoleDescriptors.OfType<IdentityProviderSingleSignOnDescriptor>())
 				foreach (var key in idp.Keys.Where(k => k.Use == KeyType.Signing))
@@ -107,7 +107,15 @@ namespace Sustainsys.Saml2.Configuration
 
 namespace Sustainsys.Saml2.Metadata
 {
-	public class ExtendedEntityDescriptor : EntityDescriptor { }
+	/// <summary>
+	/// An identity provider's metadata: its entity id and role descriptors. It holds them itself rather than deriving from
+	/// the framework's EntityDescriptor, which Mono's System.IdentityModel lacks, so that classes holding one load there.
+	/// </summary>
+	public class ExtendedEntityDescriptor
+	{
+		public EntityId EntityId { get; set; }
+		public System.Collections.ObjectModel.Collection<RoleDescriptor> RoleDescriptors { get; } = new System.Collections.ObjectModel.Collection<RoleDescriptor>();
+	}
 
 	public static class MetadataLoader
 	{

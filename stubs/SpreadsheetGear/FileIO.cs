@@ -1,5 +1,6 @@
 // Stands in for SpreadsheetGear's workbook file reading and writing: hands on to ClosedXML for .xlsx files
-// (values, formulas, number formats, column widths, row heights, hidden rows and columns, defined names);
+// (values, formulas with their last results, number formats, column widths, row heights, hidden rows and columns,
+// defined names);
 // CSV and Unicode text are written as plain text.
 using System;
 using System.IO;
@@ -90,7 +91,45 @@ namespace SpreadsheetGear
                 }
                 foreach (var name in book.NameItems.Items)
                     xl.DefinedNames.Add(name.Name, name.RefersTo.TrimStart('='));
-                xl.SaveAs(stream);
+                var saved = new MemoryStream();
+                xl.SaveAs(saved);
+                WriteFormulaResults(book, saved);
+                saved.Position = 0;
+                saved.CopyTo(stream);
+            }
+        }
+
+        /// <summary>
+        /// Formula cells keep their last result beside the formula, as the engine saves them: ClosedXML writes only the
+        /// formula, so each one's result is put into the saved package.
+        /// </summary>
+        private static void WriteFormulaResults(Workbook book, MemoryStream saved)
+        {
+            using (var doc = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(saved, true))
+            {
+                var part = doc.WorkbookPart;
+                foreach (var entry in part.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>())
+                {
+                    var sheet = book.SheetItems.Items.FirstOrDefault(s => s.Name == entry.Name.Value);
+                    if (sheet == null) continue;
+                    var wsPart = (DocumentFormat.OpenXml.Packaging.WorksheetPart)part.GetPartById(entry.Id.Value);
+                    foreach (var c in wsPart.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Where(c => c.CellFormula != null))
+                    {
+                        string reference = c.CellReference.Value;
+                        int letters = reference.TakeWhile(char.IsLetter).Count();
+                        int column = reference.Take(letters).Aggregate(0, (n, l) => n * 26 + char.ToUpperInvariant(l) - 'A' + 1);
+                        var cell = sheet.GetCell(int.Parse(reference.Substring(letters)) - 1, column - 1, false);
+                        if (cell == null) continue;
+                        object result = Formula.CellValue(sheet, cell);
+                        c.CellValue = null;
+                        c.DataType = null;
+                        if (result is double d) c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(d.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+                        else if (result is bool b) { c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(b ? "1" : "0"); c.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.Boolean; }
+                        else if (result is ValueError e) { c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(Formula.ErrorText(e)); c.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.Error; }
+                        else if (result != null) { c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(Convert.ToString(result)); c.DataType = DocumentFormat.OpenXml.Spreadsheet.CellValues.String; }
+                    }
+                    wsPart.Worksheet.Save();
+                }
             }
         }
 

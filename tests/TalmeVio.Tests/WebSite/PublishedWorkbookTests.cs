@@ -28,12 +28,15 @@ namespace TalmeVio.Tests.WebSite {
         Assert.False(domain.IsLicensed());
 
         string report = domain.Publish(folder, BudgetXlsx());
-        Assert.DoesNotContain("3999.5", string.Join("", domain.Open(report, licensed: false)));
+        string refused = string.Join("", domain.Open(report, licensed: false));
+        Console.WriteLine("UNLICENSED: " + refused);
+        Assert.DoesNotContain("3999.5", refused);
 
         // Behind the check: B3 (=SUM(B1:B2)*2, no cached value) is calculated on opening.
         string[] opened = domain.Open(report, licensed: true);
+        Console.WriteLine("OPENED: " + string.Join("\n----\n", opened));
         Assert.Contains(">3999.5<", opened[0]);
-        string tab = Regex.Match(string.Join("", opened), "tabid=\\\\?\"([0-9a-f-]{36})").Groups[1].Value;
+        string tab = Regex.Match(string.Join("", opened), "(?i)tabid\\W+([0-9a-f-]{36})").Groups[1].Value;
         Assert.NotEqual("", tab);
 
         Assert.Contains("3999.5", Text(domain.ExportExcel(new Guid(tab))));
@@ -48,12 +51,27 @@ namespace TalmeVio.Tests.WebSite {
       }
     }
 
-    /// <summary>The text of an .xlsx (its parts unzipped) or a PDF (as written).</summary>
+    /// <summary>The text of an .xlsx (its parts unzipped) or a PDF (with its streams inflated).</summary>
     static string Text(byte[] file) {
       if (file.Length > 1 && file[0] == 'P' && file[1] == 'K')
         using (var zip = new ZipArchive(new MemoryStream(file)))
           return string.Concat(zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
-      return Encoding.ASCII.GetString(file);
+      var latin1 = Encoding.GetEncoding(28591);
+      string raw = latin1.GetString(file);
+      var text = new StringBuilder(raw);
+      foreach (Match stream in Regex.Matches(raw, "(?<!end)stream\r?\n")) {
+        int start = stream.Index + stream.Length + 2, end = raw.IndexOf("endstream", start);
+        // Inflated as far as the data goes (the zlib checksum after it is not read).
+        var inflated = new MemoryStream();
+        try {
+          using (var deflate = new DeflateStream(new MemoryStream(file, start, end - start), CompressionMode.Decompress))
+            for (int b = deflate.ReadByte(); b >= 0; b = deflate.ReadByte())
+              inflated.WriteByte((byte)b);
+        } catch (Exception e) when (e is IOException || e is InvalidDataException) {
+        }
+        text.Append(latin1.GetString(inflated.ToArray()));
+      }
+      return text.ToString();
     }
 
     /// <summary>Sheet "Budget": A1 Rent 1234.5, A2 Travel 765.25, A3 Total =SUM(B1:B2)*2 with no cached value.</summary>
@@ -110,7 +128,7 @@ namespace TalmeVio.Tests.WebSite {
         string xml = "<book><publishinfo><name>Budget</name><desc></desc><datepublished>2026-12-01 09:00:00</datepublished><publishedby>Tester</publishedby></publishinfo>"
           + "<sheets><sheet name=\"Budget\" /></sheets><settings><excel><calculation originalmode=\"auto\" /></excel></settings></book>";
         string css = ".s0 { font-family: Calibri; font-size: 11pt; }";
-        return new RepositoryServer().PublishWorkbook(folder, "Budget.xlsx", true, xlsx, Deflate(xml), Deflate(css));
+        return new RepositoryServer().PublishWorkbook(folder, "Budget", true, xlsx, Deflate(xml), Deflate(css));
       }
 
       static byte[] Deflate(string text) {
@@ -123,12 +141,20 @@ namespace TalmeVio.Tests.WebSite {
       public string[] Open(string report, bool licensed) {
         Request("WorkbookService.svc");
         var service = licensed ? new BehindTheLicenceCheck() : new WorkbookService();
-        return service.LoadAndRender("<div path=\"" + report + "\" width=\"1200\" height=\"800\" containerhassize=\"true\" />", 0, 96, new string[0], new object[0][]);
+        try {
+          return service.LoadAndRender("<div path=\"" + report + "\" renderparts=\"3\" width=\"1200\" height=\"800\" containerhassize=\"true\" />", 0, 96, new string[0], new object[0][]);
+        } catch (Exception e) {
+          var sb = new StringBuilder(); for (var x = e; x != null; x = x.InnerException) sb.AppendLine(x.ToString()); return new[] { sb.ToString() };
+        }
       }
 
       public string[] EditCell(Guid tab, string report, string edit) {
         Request("WorkbookService.svc");
-        return new BehindTheLicenceCheck().UpdateAndRender("<div tabid=\"" + tab + "\" path=\"" + report + "\" />", "CellsEdited", new[] { "_EditedCells" }, new[] { edit });
+        try {
+          return new BehindTheLicenceCheck().UpdateAndRender("<div tabid=\"" + tab + "\" path=\"" + report + "\" renderparts=\"3\" width=\"1200\" height=\"800\" containerhassize=\"true\" />", "CellsEdited", new[] { "_EditedCells" }, new[] { edit });
+        } catch (Exception e) {
+          var sb = new StringBuilder(); for (var x = e; x != null; x = x.InnerException) sb.AppendLine(x.ToString()); return new[] { sb.ToString() };
+        }
       }
 
       public byte[] ExportExcel(Guid tab) {

@@ -1,6 +1,7 @@
-// Stand-in for Sustainsys.Saml2 (SAML2 sign-in), which no registry serves. Identity provider metadata is read with the
-// framework's MetadataSerializer and authentication requests are written as SAML2 AuthnRequest XML, but no response
-// is ever accepted: GetClaims throws, as Sustainsys.Saml2 does for a response it cannot validate.
+// Stand-in for Sustainsys.Saml2 (SAML2 sign-in), which no registry serves. Identity provider metadata is read from its
+// XML and authentication requests are written as SAML2 AuthnRequest XML, but no response is ever accepted: GetClaims
+// throws, as Sustainsys.Saml2 does for a response it cannot validate. The System.IdentityModel types it hands over are
+// those of IdentityModel.cs beside it.
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Metadata;
@@ -34,7 +35,7 @@ namespace Sustainsys.Saml2
 		public bool WantAuthnRequestsSigned { get; set; }
 		public ConfiguredAndLoadedSigningKeysCollection SigningKeys { get; } = new ConfiguredAndLoadedSigningKeysCollection();
 
-		public void ReadMetadata(Metadata.ExtendedEntityDescriptor metadata)
+		public void ReadMetadata(EntityDescriptor metadata)
 		{
 			foreach (var idp in metadata.RoleDescriptors.OfType<IdentityProviderSingleSignOnDescriptor>())
 				foreach (var key in idp.Keys.Where(k => k.Use == KeyType.Signing))
@@ -107,26 +108,32 @@ namespace Sustainsys.Saml2.Configuration
 
 namespace Sustainsys.Saml2.Metadata
 {
-	/// <summary>
-	/// An identity provider's metadata: its entity id and role descriptors. It holds them itself rather than deriving from
-	/// the framework's EntityDescriptor, which Mono's System.IdentityModel lacks, so that classes holding one load there.
-	/// </summary>
-	public class ExtendedEntityDescriptor
-	{
-		public EntityId EntityId { get; set; }
-		public System.Collections.ObjectModel.Collection<RoleDescriptor> RoleDescriptors { get; } = new System.Collections.ObjectModel.Collection<RoleDescriptor>();
-	}
+	public class ExtendedEntityDescriptor : EntityDescriptor { }
 
 	public static class MetadataLoader
 	{
-		/// <summary>Reads identity provider metadata from a file.</summary>
+		static readonly XNamespace Md = "urn:oasis:names:tc:SAML:2.0:metadata", Ds = "http://www.w3.org/2000/09/xmldsig#";
+
+		/// <summary>Reads identity provider metadata from a file: the entity id, and each IDPSSODescriptor's single sign-on
+		/// services and keys (X.509 certificates).</summary>
 		public static ExtendedEntityDescriptor LoadIdp(string metadataLocation)
 		{
-			EntityDescriptor read;
-			using (var reader = XmlReader.Create(metadataLocation))
-				read = (EntityDescriptor)new MetadataSerializer { CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.None }.ReadMetadata(reader);
-			var result = new ExtendedEntityDescriptor { EntityId = read.EntityId };
-			foreach (var role in read.RoleDescriptors) result.RoleDescriptors.Add(role);
+			var entity = XDocument.Load(metadataLocation).Root;
+			var result = new ExtendedEntityDescriptor { EntityId = new EntityId((string)entity.Attribute("entityID")) };
+			foreach (var idp in entity.Elements(Md + "IDPSSODescriptor"))
+			{
+				var role = new IdentityProviderSingleSignOnDescriptor();
+				foreach (var sso in idp.Elements(Md + "SingleSignOnService"))
+					role.SingleSignOnServices.Add(new ProtocolEndpoint(new Uri((string)sso.Attribute("Binding")), new Uri((string)sso.Attribute("Location"))));
+				foreach (var key in idp.Elements(Md + "KeyDescriptor"))
+				{
+					var descriptor = new KeyDescriptor { Use = (string)key.Attribute("use") == "encryption" ? KeyType.Encryption : (string)key.Attribute("use") == "signing" ? KeyType.Signing : KeyType.Unspecified };
+					foreach (var certificate in key.Descendants(Ds + "X509Certificate"))
+						descriptor.KeyInfo.Add(new X509RawDataKeyIdentifierClause(Convert.FromBase64String(certificate.Value.Trim())));
+					role.Keys.Add(descriptor);
+				}
+				result.RoleDescriptors.Add(role);
+			}
 			return result;
 		}
 	}

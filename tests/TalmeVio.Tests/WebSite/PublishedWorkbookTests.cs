@@ -29,12 +29,13 @@ namespace TalmeVio.Tests.WebSite {
 
         string report = domain.Publish(folder, BudgetXlsx());
         string refused = string.Join("", domain.Open(report, licensed: false));
-        Console.WriteLine("UNLICENSED: " + refused);
+        Assert.Contains("ClientException", refused);
         Assert.DoesNotContain("3999.5", refused);
+        // Export by path loads the report itself, behind the scheduling licence check.
+        Assert.Contains("Invalid License", domain.ExportByPath(report));
 
         // Behind the check: B3 (=SUM(B1:B2)*2, no cached value) is calculated on opening.
         string[] opened = domain.Open(report, licensed: true);
-        Console.WriteLine("OPENED: " + string.Join("\n----\n", opened));
         Assert.Contains(">3999.5<", opened[0]);
         string tab = Regex.Match(string.Join("", opened), "(?i)tabid\\W+([0-9a-f-]{36})").Groups[1].Value;
         Assert.NotEqual("", tab);
@@ -144,7 +145,7 @@ namespace TalmeVio.Tests.WebSite {
         try {
           return service.LoadAndRender("<div path=\"" + report + "\" renderparts=\"3\" width=\"1200\" height=\"800\" containerhassize=\"true\" />", 0, 96, new string[0], new object[0][]);
         } catch (Exception e) {
-          var sb = new StringBuilder(); for (var x = e; x != null; x = x.InnerException) sb.AppendLine(x.ToString()); return new[] { sb.ToString() };
+          return new[] { e.ToString() };
         }
       }
 
@@ -153,13 +154,23 @@ namespace TalmeVio.Tests.WebSite {
         try {
           return new BehindTheLicenceCheck().UpdateAndRender("<div tabid=\"" + tab + "\" path=\"" + report + "\" renderparts=\"3\" width=\"1200\" height=\"800\" containerhassize=\"true\" />", "CellsEdited", new[] { "_EditedCells" }, new[] { edit });
         } catch (Exception e) {
-          var sb = new StringBuilder(); for (var x = e; x != null; x = x.InnerException) sb.AppendLine(x.ToString()); return new[] { sb.ToString() };
+          return new[] { e.ToString() };
         }
       }
 
       public byte[] ExportExcel(Guid tab) {
         Request("PrintRendererServer.svc");
         return new PrintRendererServer().RenderOpenReportAsStaticExcel(tab, "Budget", out _, out _);
+      }
+
+      public string ExportByPath(string report) {
+        Request("PrintRendererServer.svc");
+        try {
+          new PrintRendererServer().RenderReportAsStaticExcel(report, 0, "Budget", null, null, new string[0], new object[0][], null, null, out _, out _, out _);
+          return "rendered";
+        } catch (Exception e) {
+          return e.ToString();
+        }
       }
 
       public byte[] ExportPdf(Guid tab) {

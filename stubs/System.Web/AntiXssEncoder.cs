@@ -1,7 +1,7 @@
 // Stand-in for the framework's System.Web.Security.AntiXss.AntiXssEncoder (System.Web 4.5), which Mono's System.Web
-// lacks: HtmlSerialiser's CssEncode and HtmlAttributeEncode call it by its full name. Declared in this library, and
-// internal, it is the type those two calls bind to; it encodes as the framework's encoder does (letters and digits kept,
-// everything else escaped), so the serialiser's output means the same.
+// lacks: 023 HtmlSerialiser's CssEncode and HtmlAttributeEncode call it by its full name. Compiled into the library
+// (TalmeVio.csproj) and internal, it is the type those two calls bind to; it encodes as the framework's encoder does
+// (letters and digits kept, everything else escaped), so the serialiser's output means the same.
 using System.Globalization;
 using System.Text;
 

@@ -509,7 +509,7 @@ namespace TalmeVio.View
                                 memPropInfo[i] = enteredName;
                             }
                         }
-                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.AliasesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
+                        else if (DatabaseCapabilities.Enabled(dataEngine, conn, DatabaseCapabilities.Capabilities.MemberPropertiesByHierarchy) && MdxParser.TryParseUniqueNameParts(enteredName, out var parts, checkBrackets: false) && parts.Length == 3)
                         {
                             // we have an MDX-style property, e.g. [Cat].[Product].[Category].[Property First Char]
                             try
@@ -518,7 +518,7 @@ namespace TalmeVio.View
                                 // and the third is the property caption, which is matched ignoring
                                 // case.
                                 var hierarchyUniqueName = parts.Take(2).Join(".");
-                                var propCap = MdxParser.TryParseUniqueNameParts(parts[2], out var capParts, true) ? capParts[0] : parts[2];
+                                var propCap = MdxParser.UnescapeNamePart(parts[2]);
                                 var props = dataEngine.GetMemberPropertiesByHierarchy(grid.Report.Connection, hierarchyUniqueName)
                                     .FirstOrDefault(p => string.Equals(p["PROPERTY_CAPTION"], propCap, StringComparison.CurrentCultureIgnoreCase));
                                 if (props != null)

@@ -108,6 +108,15 @@ namespace TalmeVio.Excel.Publication
 			}
 		}
 
+		/// <summary>
+		/// As below, with the settings an application context holds (the add-in's are its user settings); the
+		/// selection detail and extensions may be left out, as for a whole workbook.
+		/// </summary>
+		public PublishedWorkbookResult GenerateFiles(TalmeVio.Excel.Model.WorkbookSet wbs, TalmeVio.Excel.Model.Workbook wb, Microsoft.Office.Interop.Excel.XlCalculation xlOriginalCalcMode,
+			IPublisherExtension adv, IUserSettings settings, string Name, string Description, SelectionType selectionType,
+			string selectionDetail = null, Dictionary<Guid, System.Xml.XmlDocument> publishExtensions = null, RunScriptType runScript = RunScriptType.NoScripts)
+			=> GenerateFiles(wbs, wb, xlOriginalCalcMode, adv, (TalmeVio.Excel.Model.Settings.UserSettings)settings, Name, Description, selectionType, selectionDetail, publishExtensions, runScript);
+
 		public PublishedWorkbookResult GenerateFiles(TalmeVio.Excel.Model.WorkbookSet wbs, TalmeVio.Excel.Model.Workbook wb, Microsoft.Office.Interop.Excel.XlCalculation xlOriginalCalcMode,
 		    IPublisherExtension adv, TalmeVio.Excel.Model.Settings.UserSettings settings, string Name, string Description,
 			SelectionType selectionType, string selectionDetail, Dictionary<Guid, System.Xml.XmlDocument> publishExtensions, RunScriptType runScript = RunScriptType.NoScripts)

@@ -21,7 +21,8 @@ namespace TalmeVio.Excel.Publication
     {
         Workbook = 0,
         Worksheet = 1,
-        Range = 2
+        Range = 2,
+        Whole = Workbook
     }
 
     /// <summary>

@@ -82,7 +82,8 @@ namespace TalmeVio.Model
 			TalmeVioTabularData,
 			TalmeVioTabularQueryDesign,
 			QlikStandardEngine,
-			ReferencingHierarchyRestriction
+			ReferencingHierarchyRestriction,
+			MemberPropertiesByHierarchy
         }
 		
 		/// <summary>

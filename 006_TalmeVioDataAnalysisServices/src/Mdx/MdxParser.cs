@@ -123,6 +123,12 @@ namespace TalmeVio.Data.Mdx
         }
 
         /// <summary>
+        /// One part of a unique name without its brackets, "]]" read as "]" ("[First Char]" gives "First Char");
+        /// bare text is given as it stands.
+        /// </summary>
+        public static string UnescapeNamePart(string part) => TryParseUniqueNameParts(part, out var parts, true) && parts.Length == 1 ? parts[0] : part;
+
+        /// <summary>
         /// As above; isKey tells whether the last part is a key (&amp;[...]).
         /// </summary>
         public static bool TryParseUniqueNameParts(string uniqueName, out string[] parts, bool unescapeParts, out bool isKey)

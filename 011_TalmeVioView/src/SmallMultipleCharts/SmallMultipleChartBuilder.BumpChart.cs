@@ -46,7 +46,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                     // Use the default member if none is chosen.
                     Member member = de.InitMember(SmallMultipleChart.Report.Connection, xyzDimension.DefaultMember);
 
-                    xyzDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member));
+                    xyzDimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.Member, false));
                 }
 
                 // Create a RankCalculatedMember that ranks by the XYZ hierarchy and measure.

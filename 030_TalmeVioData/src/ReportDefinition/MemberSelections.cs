@@ -298,5 +298,12 @@ namespace TalmeVio.Data.ReportDefinition
 		public MemberSelection(SelectionItem oItem, MemberSelectionType oType) : this(oItem, oType, 0)
 		{
 		}
+
+		/// <summary>
+		/// The member with the given selection type, or excluded when Exclude is set (as the member-list constructor).
+		/// </summary>
+		public MemberSelection(Member oMember, MemberSelectionType oType, bool Exclude) : this(oMember, Exclude ? MemberSelectionType.Exclude : oType, 0)
+		{
+		}
 	}
 }

@@ -11,7 +11,12 @@ namespace TalmeVio.ViewModel.Interfaces
     {
         void SetContext(WorkbookSet wbs);
         /// <summary>
-        /// The active cell decides what the pane shows.
+        /// The active cell decides what the pane shows; fullRefresh asks for a complete rebuild
+        /// rather than a partial one.
+        /// </summary>
+        void Refresh(Workbook book, Range activeCell, bool fullRefresh);
+        /// <summary>
+        /// A complete rebuild for the active cell, as the add-in asks for it.
         /// </summary>
         void Refresh(Workbook book, Range activeCell);
         event EventHandler<EventArgs> RefreshGrid;

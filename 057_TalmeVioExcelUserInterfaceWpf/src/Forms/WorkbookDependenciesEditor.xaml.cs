@@ -112,7 +112,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 				{
 					RepositoryFileGenerator generator = new Publication.RepositoryFileGenerator(null);
 					var generatedFiles = generator.GenerateFiles(ws, workbook, excelApp.Calculation,
-						null, (Excel.Model.Settings.UserSettings)_ctx.Settings, "name", "description", Publication.SelectionType.Workbook, null, null, runScript: RunScriptType.NoScripts);
+						null, _ctx.Settings, "name", "description", Publication.SelectionType.Whole, runScript: RunScriptType.NoScripts);
 				}
 			}
 			catch (Exception ex)

@@ -79,9 +79,18 @@ public partial class WritebackPane : TaskPaneControl, IWritebackPane
 
     public void Refresh(Workbook book, Range activeCell)
     {
-        // The active cell is stored before the refresh, so the reload sees the new cell.
+        Refresh(book, activeCell, true);
+    }
+
+    public void Refresh(Workbook book, Range activeCell, bool fullRefresh)
+    {
+        // The active cell is stored before the refresh, so the reload sees the new cell. A partial
+        // refresh keeps the writes already read and only tells the page to update its highlight.
         _ctrl.ActiveCell = activeCell;
-        Refresh(book);
+        if (fullRefresh)
+            Refresh(book);
+        else
+            UpdateTaskpane();
     }
 
     public async void SetContext(WorkbookSet wbs)

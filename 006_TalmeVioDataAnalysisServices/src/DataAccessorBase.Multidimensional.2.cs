@@ -259,7 +259,7 @@ namespace TalmeVio.Data.AnalysisServices
                         // Every member from this path is reported as regular, whatever its actual
                         // type.
                         item["MEMBER_TYPE"] = ((int)TalmeVio.View.MemberType.MDMEMBER_TYPE_REGULAR).ToString();
-                        if (mi.Props != null && mi.Props.Count > 0)
+                        if (mi.Props.IsNotNullOrEmpty())
                         {
                             foreach (var kp in mi.Props)
                             {

@@ -9,6 +9,11 @@ namespace TalmeVio
     /// </summary>
     public static class EnumerableExtensions
     {
+        /// <summary>
+        /// True when the collection is there and holds at least one item.
+        /// </summary>
+        public static bool IsNotNullOrEmpty<T>(this ICollection<T> source) => source != null && source.Count > 0;
+
         public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
             foreach (T item in source)

@@ -277,6 +277,8 @@ public static class StringExtensions
         return string.IsNullOrEmpty(str);
     }
 
+    public static bool IsNotNullOrEmpty(this string str) => !string.IsNullOrEmpty(str);
+
     public static string[] Split(this string str, string splitter, StringSplitOptions options = System.StringSplitOptions.None)
     {
         return str.Split(new[] { splitter }, options);

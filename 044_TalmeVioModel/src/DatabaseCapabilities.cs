@@ -83,7 +83,9 @@ namespace TalmeVio.Model
 			TalmeVioTabularQueryDesign,
 			QlikStandardEngine,
 			ReferencingHierarchyRestriction,
-			MemberPropertiesByHierarchy
+			MemberPropertiesByHierarchy,
+			ManagedWriteback,
+			TalmeVioMultiDimensionalData
         }
 		
 		/// <summary>

@@ -452,7 +452,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 oConn.Password = samlResponse;
               }
 
-              return !oConn.Password.IsNullOrEmpty();
+              return oConn.Password.IsNotNullOrEmpty();
             }
           
           case AuthenticationTypes.TalmeVioBroker: // SQF-298
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 oConn.Password = samlResponse;
               }
 
-              return !oConn.Password.IsNullOrEmpty();
+              return oConn.Password.IsNotNullOrEmpty();
             }
 
           case AuthenticationTypes.Windows:

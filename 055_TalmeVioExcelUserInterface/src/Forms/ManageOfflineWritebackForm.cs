@@ -109,7 +109,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                 // For a managed offline submit, go and fetch the orginal values again using the latest data. This makes sure the user
                 // has the latest available before he/she makes any decisions
-                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, selectedGrid.Report.Connection, DatabaseCapabilities.Capabilities.Writeback))
+                if (DatabaseCapabilities.Enabled(_workbookSet.DataEngine, selectedGrid.Report.Connection, DatabaseCapabilities.Capabilities.ManagedWriteback))
                 {
                     // If the refresh fails, the list is still built from the original values
                     // already held.

@@ -52,7 +52,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                                 {
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.SessionCalculations,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.WithMembersSessionCalculations,
-                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMdxCalculations,
+                                    TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalData,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioMultiDimensionalQueryDesign,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularData,
                                     TalmeVio.Model.DatabaseCapabilities.Capabilities.TalmeVioTabularQueryDesign,

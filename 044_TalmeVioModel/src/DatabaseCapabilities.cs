@@ -82,7 +82,10 @@ namespace TalmeVio.Model
 			TalmeVioTabularData,
 			TalmeVioTabularQueryDesign,
 			QlikStandardEngine,
-			ReferencingHierarchyRestriction
+			ReferencingHierarchyRestriction,
+			MemberPropertiesByHierarchy,
+			ManagedWriteback,
+			TalmeVioMultiDimensionalData
         }
 		
 		/// <summary>

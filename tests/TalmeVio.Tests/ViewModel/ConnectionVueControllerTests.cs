@@ -62,6 +62,25 @@ namespace TalmeVio.Tests.ViewModel
 		}
 
 		[Fact]
+		public async Task AConnectionADefinitionDescribesIsCreatedWithItsServerAndDatabase()
+		{
+			var ctrl = CreateController(Env("TALMEVIO_PG_PASSWORD", "talmevio"), out _);
+			var definition = new JObject
+			{
+				["id"] = "new", ["type"] = new JObject { ["type"] = "PostgreSQL", ["relational"] = true },
+				["server"] = new JObject { ["name"] = Env("TALMEVIO_PG_HOST", "127.0.0.1") },
+				["database"] = new JObject { ["name"] = Env("TALMEVIO_PG_DATABASE", "talmevio_test") },
+				["resolverType"] = new JObject { ["type"] = "None" }, ["requireslogon"] = true,
+				["userId"] = Env("TALMEVIO_PG_USER", "talmevio"), ["authenticationtype"] = "0", ["useConnectionStringOverride"] = false
+			};
+
+			dynamic info = JObject.Parse(await ctrl.HandleRequest("/getnewconnectioninfo", new Dictionary<string, string> { { "tabid", "1" } }, definition.ToString()));
+
+			Assert.Equal(Env("TALMEVIO_PG_HOST", "127.0.0.1"), (string)info.server.name);
+			Assert.Equal(Env("TALMEVIO_PG_DATABASE", "talmevio_test"), (string)info.database.name);
+		}
+
+		[Fact]
 		public async Task ASavedConnectionTheServerRefusesLoadsOnlyWithoutSignIn()
 		{
 			var ctrl = CreateController("not the password", out var saved);

@@ -5,11 +5,32 @@ namespace TalmeVio.Data.AnalysisServices
 {
 	/// <summary>
 	/// Which MDX features and rowset properties a kind of server supports. The plain base answers
-	/// for a basic MDX server; each server's class adds or removes features from the class it
-	/// derives from.
+	/// for a basic MDX server: its features, and the standard columns of the schema rowsets
+	/// (catalogs, cubes, dimensions, hierarchies, levels, measures, members, properties, sets,
+	/// KPIs) that every server returns. Each server's class adds or removes features from the
+	/// class it derives from; the optional columns (member types, hierarchy origins, measure
+	/// groups, display folders, format strings, update dates) stay features of those classes.
 	/// </summary>
 	public abstract class ProviderSupport : IProviderSupport
 	{
+		private static readonly HashSet<string> StandardRowsetColumns = new HashSet<string>
+		{
+			"CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "CUBE_TYPE", "CUBE_CAPTION", "DESCRIPTION",
+			"DIMENSION_NAME", "DIMENSION_UNIQUE_NAME", "DIMENSION_CAPTION", "DIMENSION_ORDINAL", "DIMENSION_TYPE",
+			"DIMENSION_CARDINALITY", "DEFAULT_HIERARCHY",
+			"HIERARCHY_NAME", "HIERARCHY_UNIQUE_NAME", "HIERARCHY_CAPTION", "HIERARCHY_CARDINALITY", "HIERARCHY_ORDINAL",
+			"DEFAULT_MEMBER", "ALL_MEMBER",
+			"LEVEL_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_CAPTION", "LEVEL_NUMBER", "LEVEL_CARDINALITY", "LEVEL_TYPE",
+			"MEASURE_NAME", "MEASURE_UNIQUE_NAME", "MEASURE_CAPTION", "MEASURE_AGGREGATOR", "DATA_TYPE", "NUMERIC_PRECISION",
+			"NUMERIC_SCALE", "MEASURE_UNITS", "EXPRESSION",
+			"MEMBER_ORDINAL", "MEMBER_NAME", "MEMBER_UNIQUE_NAME", "MEMBER_CAPTION", "MEMBER_KEY", "CHILDREN_CARDINALITY",
+			"PARENT_LEVEL", "PARENT_UNIQUE_NAME", "PARENT_COUNT",
+			"PROPERTY_NAME", "PROPERTY_CAPTION", "PROPERTY_TYPE", "PROPERTY_CONTENT_TYPE",
+			"SET_NAME", "SET_CAPTION", "SCOPE", "DIMENSIONS",
+			"KPI_NAME", "KPI_CAPTION", "KPI_VALUE", "KPI_GOAL", "KPI_STATUS", "KPI_TREND", "KPI_STATUS_GRAPHIC",
+			"KPI_TREND_GRAPHIC", "KPI_WEIGHT", "KPI_CURRENT_TIME_MEMBER", "KPI_PARENT_KPI_NAME",
+		};
+
 		private static readonly HashSet<string> PlainMdx = new HashSet<string>
 		{
 			"MDX", "ACTIONS", "VISUALTOTALS", "EXISTS", "EXISTING", "CUSTOM_CALCULATION_SUPPORT", "NULL_BETWEEN_OPERAND",
@@ -21,7 +42,7 @@ namespace TalmeVio.Data.AnalysisServices
 
 		public virtual bool SupportsRowsetProperty(string Property)
 		{
-			return PlainMdx.Contains(Property);
+			return PlainMdx.Contains(Property) || StandardRowsetColumns.Contains(Property);
 		}
 
 		/// <summary>Answers from <paramref name="supported"/>, else from the base.</summary>

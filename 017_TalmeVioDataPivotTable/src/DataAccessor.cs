@@ -59,6 +59,15 @@ namespace TalmeVio.Data.PivotTable
 			set { this._settings = (Settings)value; }
 		}
 
+		/// <summary>
+		/// The engine serves both its connection types (pivot views, and the in-memory views the add-in makes of relational
+		/// queries), so either is this one kind of server.
+		/// </summary>
+		protected override ConnectionType GetServerConnectionType(Connection Conn)
+		{
+			return ConnectionType.PivotTable;
+		}
+
 		private string GetDbKey(Database db)
 		{
 			return db.Guid.ToString();
@@ -234,9 +243,11 @@ namespace TalmeVio.Data.PivotTable
 
 		internal PivotBuilder CreatePivotBuilder(Connection conn)
 		{
-			// Every non-OLAP storage mode gets the relational builder, while the other dispatches
-			// in this class reject modes other than OLAP and ROLAP.
-			if (GetDatabase(conn).StorageMode != StorageModes.Molap)
+			// An in-memory view (a relational query's rows held by the engine) is built as OLAP is;
+			// every other non-OLAP storage mode gets the relational builder, while the other
+			// dispatches in this class reject modes other than these and ROLAP.
+			var mode = GetDatabase(conn).StorageMode;
+			if (mode != StorageModes.Molap && mode != StorageModes.InMemory)
 				return new RolapPivotBuilder(this);
 
 			return new PivotBuilder(this);
@@ -671,6 +682,7 @@ namespace TalmeVio.Data.PivotTable
 			switch (db.StorageMode)
 			{
 				case StorageModes.Molap:
+				case StorageModes.InMemory:
 					source = db.PreparedDataSource; // from schema
 					break;
 				case StorageModes.Rolap:
@@ -698,6 +710,7 @@ namespace TalmeVio.Data.PivotTable
 			switch (db.StorageMode)
 			{
 				case StorageModes.Molap:
+				case StorageModes.InMemory:
 					executor = new QueryExecution.ReportExecutor(this, Report);
 					break;
 
@@ -888,6 +901,7 @@ namespace TalmeVio.Data.PivotTable
 				switch (db.StorageMode)
 				{
 					case StorageModes.Molap:
+					case StorageModes.InMemory:
 						{
 							QueryExecution.TupleSetExecutor executor = new QueryExecution.TupleSetExecutor(this, Conn, tsi);
 

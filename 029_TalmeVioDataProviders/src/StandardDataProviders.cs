@@ -133,7 +133,7 @@ namespace TalmeVio.Data.Providers
       // engine, which are not in this build: they are not registered.
       r.Register(ConnectionType.AnalysisServicesPivotDefinition, ctx => new XmlaDataAccessors.CubeBuilderDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinition)));
       r.Register(ConnectionType.AnalysisServicesPivotDefinitionWithParameters, ctx => new XmlaDataAccessors.CubeBuilderWithParametersDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.AnalysisServicesPivotDefinitionWithParameters)));
-      r.Register(ConnectionType.PivotTable, ctx => CreatePivotTableAccessor(ctx));
+      r.Register(new[] { ConnectionType.PivotTable, ConnectionType.RelationalInMemory }, ctx => CreatePivotTableAccessor(ctx));
       r.Register(ConnectionType.PowerPivot, ctx => new XmlaDataAccessors.PowerPivotDataAccessor(ctx.Culture, xmla.GetFactory(ConnectionType.PowerPivot)));
 
       // Power BI: the desktop's local engine, the service (XMLA endpoint or datasets) and the report server.

@@ -1,6 +1,6 @@
 // Stand-in for the Excel object model (Microsoft.Office.Interop.Excel): a plain in-memory Application with workbooks,
-// worksheets, names and ranges holding values, formulas and number formats. Excel itself is not rebuilt: formulas are
-// kept as text, not calculated.
+// worksheets, names and ranges holding values, formulas and number formats. Excel itself is not rebuilt: formulas in
+// cells are kept as text, not calculated; Evaluate computes only what Evaluate.cs names.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -133,8 +133,8 @@ namespace Microsoft.Office.Interop.Excel
         public Range get_Range(object Cell1, object Cell2 = null) => ((Worksheet)ActiveSheet).get_Range(Cell1, Cell2);
         public void Calculate() { }
         public void CalculateFull() { }
-        /// <summary>Evaluates a reference ("Sheet1!A1" or a defined name) to its range; other formulas are not calculated.</summary>
-        public dynamic Evaluate(object Name) => ActiveWorkbook?.Resolve(Convert.ToString(Name)?.TrimStart('='));
+        /// <summary>Evaluates a formula on the active sheet, as far as Evaluate.cs calculates.</summary>
+        public dynamic Evaluate(object Name) => FormulaEvaluator.Evaluate(ActiveSheet as Worksheet, Convert.ToString(Name));
         /// <summary>The cells common to all ranges, or null when they do not overlap.</summary>
         public Range Intersect(Range Arg1, Range Arg2, params object[] rest)
         {
@@ -208,14 +208,12 @@ namespace Microsoft.Office.Interop.Excel
             if (Application.ActiveWorkbook == this) ((ApplicationClass)Application).ActiveWorkbook = Application.Workbooks.Items.LastOrDefault();
         }
 
-        /// <summary>A reference as text: "Sheet!A1", "A1" on the active sheet, or a defined name.</summary>
+        /// <summary>A reference as text: "Sheet!A1", "'My sheet'!A:A", "A1" on the active sheet, or a defined name.</summary>
         internal Range Resolve(string reference)
         {
             if (string.IsNullOrEmpty(reference)) return null;
-            var name = Names.Items.FirstOrDefault(n => string.Equals(n.Name, reference, StringComparison.OrdinalIgnoreCase));
-            if (name != null) return name.RefersToRange;
             var bang = reference.LastIndexOf('!');
-            var sheet = bang < 0 ? ActiveSheet as Worksheet : Worksheets.Item(reference.Substring(0, bang).Trim('\'', '='));
+            var sheet = bang < 0 ? ActiveSheet as Worksheet : Worksheets.Item(reference.Substring(0, bang).TrimStart('=').Trim('\'').Replace("''", "'"));
             return sheet?.get_Range(bang < 0 ? reference : reference.Substring(bang + 1));
         }
     }
@@ -238,7 +236,7 @@ namespace Microsoft.Office.Interop.Excel
         public new dynamic this[object index] => Item(index);
     }
 
-    internal class Cell
+    internal partial class Cell
     {
         public object Value, Formula, NumberFormat = "General";
     }
@@ -275,16 +273,29 @@ namespace Microsoft.Office.Interop.Excel
             var b = Cell2 as Range ?? Parse(Convert.ToString(Cell2));
             return new Range(this, Math.Min(a.R1, b.R1), Math.Min(a.C1, b.C1), Math.Max(a.R2, b.R2), Math.Max(a.C2, b.C2));
         }
+        /// <summary>Cells ("B2", "A1:C3"), whole columns ("A:C"), whole rows ("1:3"), or a name of the sheet or the book.</summary>
         private Range Parse(string address)
         {
-            var m = Regex.Match(address.Replace("$", ""), @"^([A-Za-z]+)(\d+)(?::([A-Za-z]+)(\d+))?$");
-            if (!m.Success)
+            var a = address.Replace("$", "");
+            var m = Regex.Match(a, @"^([A-Za-z]{1,3})(\d+)(?::([A-Za-z]{1,3})(\d+))?$");
+            if (m.Success)
             {
-                var named = Parent.Resolve(address);
-                return named ?? throw new ArgumentException("Not a reference: " + address);
+                int r1 = int.Parse(m.Groups[2].Value), c1 = ColumnNumber(m.Groups[1].Value);
+                int r2 = m.Groups[3].Success ? int.Parse(m.Groups[4].Value) : r1, c2 = m.Groups[3].Success ? ColumnNumber(m.Groups[3].Value) : c1;
+                return new Range(this, Math.Min(r1, r2), Math.Min(c1, c2), Math.Max(r1, r2), Math.Max(c1, c2));
             }
-            int r1 = int.Parse(m.Groups[2].Value), c1 = ColumnNumber(m.Groups[1].Value);
-            return m.Groups[3].Success ? new Range(this, r1, c1, int.Parse(m.Groups[4].Value), ColumnNumber(m.Groups[3].Value)) : new Range(this, r1, c1, r1, c1);
+            if ((m = Regex.Match(a, @"^([A-Za-z]{1,3}):([A-Za-z]{1,3})$")).Success)
+            {
+                int c1 = ColumnNumber(m.Groups[1].Value), c2 = ColumnNumber(m.Groups[2].Value);
+                return new Range(this, 1, Math.Min(c1, c2), 1048576, Math.Max(c1, c2));
+            }
+            if ((m = Regex.Match(a, @"^(\d+):(\d+)$")).Success)
+            {
+                int r1 = int.Parse(m.Groups[1].Value), r2 = int.Parse(m.Groups[2].Value);
+                return new Range(this, Math.Min(r1, r2), 1, Math.Max(r1, r2), 16384);
+            }
+            var name = Names.Items.Concat(Parent.Names.Items).FirstOrDefault(n => string.Equals(n.Name, address, StringComparison.OrdinalIgnoreCase));
+            return name?.RefersToRange ?? throw new ArgumentException("Not a reference: " + address);
         }
         internal static int ColumnNumber(string letters) => letters.ToUpperInvariant().Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1);
         internal static string ColumnLetters(int column) { var s = ""; for (; column > 0; column = (column - 1) / 26) s = (char)('A' + (column - 1) % 26) + s; return s; }
@@ -294,7 +305,8 @@ namespace Microsoft.Office.Interop.Excel
         public void Calculate() { }
         public void Protect(object Password = null, object DrawingObjects = null, object Contents = null, object Scenarios = null, object UserInterfaceOnly = null, params object[] rest) => ProtectContents = !(Contents is bool c) || c;
         public void Unprotect(object Password = null) => ProtectContents = false;
-        public dynamic Evaluate(object Name) => Parent.Resolve(Name is string s && s.Contains("!") ? s : this.Name + "!" + Convert.ToString(Name));
+        /// <summary>Evaluates a formula on this sheet, as far as Evaluate.cs calculates.</summary>
+        public dynamic Evaluate(object Name) => FormulaEvaluator.Evaluate(this, Convert.ToString(Name));
     }
 
     public partial class Range : IEnumerable
@@ -315,8 +327,8 @@ namespace Microsoft.Office.Interop.Excel
         public Range Columns => new Range(Worksheet, R1, C1, R2, C2, Kind.Columns);
         public Range EntireRow => new Range(Worksheet, R1, 1, R2, 16384);
         public Range EntireColumn => new Range(Worksheet, 1, C1, 1048576, C2);
-        public Range Areas => this;
-        public Range MergeArea => this;
+        /// <summary>The stand-in's ranges are rectangles: one area, the range itself.</summary>
+        public Areas Areas { get { var areas = new Areas(); areas.Items.Add(this); return areas; } }
 
         /// <summary>Cells[row, column] relative to this range (1-based); Rows[i] and Columns[i] give a whole row or column of it.</summary>
         [System.Runtime.CompilerServices.IndexerName("_Default")]
@@ -376,17 +388,24 @@ namespace Microsoft.Office.Interop.Excel
             if (!Worksheet.CellStore.TryGetValue((r, c), out var cell) && create) Worksheet.CellStore[(r, c)] = cell = new Cell();
             return cell;
         }
-        /// <summary>One cell's value, or a 1-based [rows, columns] array for several cells, as Excel hands them out.</summary>
-        private object Read(Func<Cell, object> part)
+        /// <summary>
+        /// One cell's value, or a 1-based [rows, columns] array for several cells, as Excel hands them out; an empty cell
+        /// reads as <paramref name="empty"/>.
+        /// </summary>
+        private object Read(Func<Cell, object> part, object empty = null)
         {
-            if (R1 == R2 && C1 == C2) { var cell = Get(R1, C1, false); return cell == null ? null : part(cell); }
+            if (R1 == R2 && C1 == C2) { var cell = Get(R1, C1, false); return (cell == null ? null : part(cell)) ?? empty; }
             int rows = R2 - R1 + 1, cols = C2 - C1 + 1;
             var values = (object[,])Array.CreateInstance(typeof(object), new[] { rows, cols }, new[] { 1, 1 });
+            if (empty != null)
+                for (int r = 1; r <= rows; r++) for (int c = 1; c <= cols; c++) values[r, c] = empty;
             foreach (var kv in Worksheet.CellStore)
                 if (kv.Key.Row >= R1 && kv.Key.Row <= R2 && kv.Key.Column >= C1 && kv.Key.Column <= C2)
-                    values[kv.Key.Row - R1 + 1, kv.Key.Column - C1 + 1] = part(kv.Value);
+                    values[kv.Key.Row - R1 + 1, kv.Key.Column - C1 + 1] = part(kv.Value) ?? empty;
             return values;
         }
+        /// <summary>Text entered with Excel's leading apostrophe is kept as text, without the apostrophe.</summary>
+        private static object Entered(object v) => v is string s && s.StartsWith("'") ? s.Substring(1) : v;
         private void Write(object value, Action<Cell, object> part)
         {
             if (value is Array a && a.Rank == 2)
@@ -398,13 +417,16 @@ namespace Microsoft.Office.Interop.Excel
             else foreach (var (r, c) in Positions()) part(Get(r, c, true), value);
             Worksheet.Parent.Saved = false;
         }
-        public dynamic Value2 { get => Read(c => c.Value); set => Write((object)value, (c, v) => { c.Value = v; c.Formula = null; }); }
+        public dynamic Value2 { get => Read(c => c.Value); set => Write((object)value, (c, v) => { c.Value = Entered(v); c.Formula = null; }); }
         public dynamic Value { get => Value2; set => Value2 = value; }
-        /// <summary>A formula is kept as text and not calculated; a constant written as formula becomes the value.</summary>
+        /// <summary>
+        /// A formula is kept as text and not calculated; a constant written as formula becomes the value. An empty cell's
+        /// formula is "", as in Excel.
+        /// </summary>
         public dynamic Formula
         {
-            get => Read(c => c.Formula ?? c.Value);
-            set => Write((object)value, (c, v) => { if (v is string s && s.StartsWith("=")) c.Formula = s; else { c.Formula = null; c.Value = v; } });
+            get => Read(c => c.Formula ?? c.Value, "");
+            set => Write((object)value, (c, v) => { if (v is string s && s.StartsWith("=")) c.Formula = s; else { c.Formula = null; c.Value = Entered(v); } });
         }
         public dynamic FormulaR1C1 { get => Formula; set => Formula = value; }
         public dynamic FormulaArray { get => Formula; set => Formula = value; }
@@ -414,13 +436,16 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic NumberFormatLocal { get => NumberFormat; set => NumberFormat = value; }
         public void Clear() => Worksheet.CellStore.Keys.Where(Contains).ToList().ForEach(k => Worksheet.CellStore.Remove(k));
         public void ClearContents() => Write(null, (c, v) => { c.Value = null; c.Formula = null; });
-        public void ClearFormats() => Write(null, (c, v) => c.NumberFormat = "General");
+        public void ClearFormats() => Write(null, (c, v) => { c.NumberFormat = "General"; c.Formats = null; });
         private bool Contains((int Row, int Column) k) => k.Row >= R1 && k.Row <= R2 && k.Column >= C1 && k.Column <= C2;
         public dynamic Select() { Worksheet.Selection = this; Worksheet.ActiveCell = new Range(Worksheet, R1, C1, R1, C1); Worksheet.Activate(); return true; }
         public dynamic Activate() => Select();
         public dynamic Calculate() => true;
         public void Dirty() { }
     }
+
+    /// <summary>The areas of a range, 1-based.</summary>
+    public partial class Areas : Collection<Range> { }
 
     public partial class Names : Collection<Name>
     {

@@ -51,7 +51,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic CalculateFullRebuild(params object[] args) => null;
         public dynamic DisplayCommentIndicator { get; set; }
         public dynamic Height { get; set; }
-        public dynamic LanguageSettings { get; set; }
+        public dynamic LanguageSettings { get; set; } = new Microsoft.Office.Core.LanguageSettings();
         public dynamic Left { get; set; }
         public dynamic ReferenceStyle { get; set; }
         public dynamic StandardFont { get; set; }
@@ -61,7 +61,24 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Width { get; set; }
         public dynamic Windows { get; set; }
         public dynamic WorksheetFunction { get; set; }
-        public dynamic get_International(params object[] args) => null;
+        /// <summary>Excel's international settings: English date and time codes, separators of the current culture.</summary>
+        public dynamic get_International(params object[] args)
+        {
+            var format = System.Globalization.CultureInfo.CurrentCulture;
+            switch (args.Length > 0 && args[0] is XlApplicationInternational item ? item : (XlApplicationInternational)0)
+            {
+                case XlApplicationInternational.xlYearCode: return "y";
+                case XlApplicationInternational.xlMonthCode: return "m";
+                case XlApplicationInternational.xlDayCode: return "d";
+                case XlApplicationInternational.xlHourCode: return "h";
+                case XlApplicationInternational.xlMinuteCode: return "m";
+                case XlApplicationInternational.xlSecondCode: return "s";
+                case XlApplicationInternational.xlDecimalSeparator: return format.NumberFormat.NumberDecimalSeparator;
+                case XlApplicationInternational.xlThousandsSeparator: return format.NumberFormat.NumberGroupSeparator;
+                case XlApplicationInternational.xlListSeparator: return format.TextInfo.ListSeparator;
+            }
+            return null;
+        }
     }
 
     public partial class Axis
@@ -83,10 +100,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Border
     {
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic LineStyle { get; set; }
-        public dynamic Weight { get; set; }
     }
 
     public partial class Borders
@@ -257,14 +270,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Font
     {
-        public dynamic Bold { get; set; }
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic Italic { get; set; }
-        public dynamic Name { get; set; }
-        public dynamic Size { get; set; }
-        public dynamic Strikethrough { get; set; }
-        public dynamic Underline { get; set; }
     }
 
     public partial class FormatColor
@@ -362,11 +367,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Interior
     {
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic Pattern { get; set; }
-        public dynamic PatternColor { get; set; }
-        public dynamic PatternColorIndex { get; set; }
     }
 
     public partial class LegendEntries
@@ -563,11 +563,8 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Range
     {
         public dynamic AddComment(params object[] args) => null;
-        public dynamic AutoFit(params object[] args) => null;
-        public dynamic Borders { get; set; }
         public dynamic Characters { get; set; }
         public dynamic ClearComments(params object[] args) => null;
-        public dynamic ColumnWidth { get; set; }
         public dynamic Comment { get; set; }
         public dynamic Copy(params object[] args) => null;
         public dynamic CopyPicture(params object[] args) => null;
@@ -581,34 +578,19 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic FillRight(params object[] args) => null;
         public dynamic FillUp(params object[] args) => null;
         public dynamic Find(params object[] args) => null;
-        public dynamic Font { get; set; }
         public dynamic FormatConditions { get; set; }
         public dynamic HasArray { get; set; }
-        public dynamic Height { get; set; }
-        public dynamic Hidden { get; set; }
-        public dynamic HorizontalAlignment { get; set; }
         public dynamic Hyperlinks { get; set; }
-        public dynamic IndentLevel { get; set; }
         public dynamic Insert(params object[] args) => null;
-        public dynamic Interior { get; set; }
-        public dynamic Left { get; set; }
-        public dynamic Locked { get; set; }
-        public dynamic MergeCells { get; set; }
         public dynamic Name { get; set; }
         public dynamic NavigateArrow(params object[] args) => null;
-        public dynamic Orientation { get; set; }
         public dynamic PasteSpecial(params object[] args) => null;
         public dynamic Precedents { get; set; }
-        public dynamic RowHeight { get; set; }
         public dynamic ShowDependents(params object[] args) => null;
         public dynamic Sort(params object[] args) => null;
         public dynamic SpecialCells(params object[] args) => null;
-        public dynamic Top { get; set; }
         public dynamic UseStandardWidth { get; set; }
         public dynamic Validation { get; set; }
-        public dynamic VerticalAlignment { get; set; }
-        public dynamic Width { get; set; }
-        public dynamic WrapText { get; set; }
         public dynamic get_Characters(params object[] args) => null;
     }
 

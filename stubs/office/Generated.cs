@@ -77,9 +77,15 @@ namespace Microsoft.Office.Core
         public LabelInfo GetLabel() => _label;
     }
 
+    /// <summary>The languages Office runs in: LanguageID[kind] is the LCID of the machine's UI culture for every kind.</summary>
     public partial class LanguageSettings
     {
+        public LanguageIDs LanguageID { get; } = new LanguageIDs();
 
+        public sealed class LanguageIDs
+        {
+            public int this[MsoAppLanguageID id] => System.Globalization.CultureInfo.CurrentUICulture.LCID;
+        }
     }
 
     public enum MsoAppLanguageID

@@ -79,12 +79,13 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
 					WorkbookSet.ConnectionCallbacks?.ValidateConnections(book, allowUserEditInvalidConnections, false);
 				foreach (var obj in book.SheetObjectsToRefresh.ToList())
 				{
-					if (obj is Grid grid && grid.Location != null)
+					// A grid added to a sheet has its position there; its location is set when it is first drawn.
+					if (obj is Grid grid && (grid.Location?.Worksheet ?? book.GetSheetForGrid(grid)) is Worksheet gridSheet)
 					{
 						if (grid.Report?.Connection?.Unavailable == true)
 							continue;
 						book.SheetObjectsToRefresh.Remove(obj);
-						SerialiseGrid(workbookSet.DataEngine, grid, workbookSet, book, (Worksheet)grid.Location.Worksheet, Grid.RefreshMode.ReplaceAll, LinkController.Instance, true);
+						SerialiseGrid(workbookSet.DataEngine, grid, workbookSet, book, gridSheet, Grid.RefreshMode.ReplaceAll, LinkController.Instance, true);
 					}
 					else if (obj is Table table && table.Location != null)
 					{

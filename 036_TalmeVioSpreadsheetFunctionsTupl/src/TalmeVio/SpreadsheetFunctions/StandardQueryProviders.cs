@@ -33,7 +33,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 // The same optimiser is passed to the executor, which takes it as its hierarchy
                 // name fixer for ranking queries.
                 var optimiser = new TupleSetQueries.PivotTable.TwoPassQueryOptimiser(workbook, dataEngine, spreadsheetCommon);
-                var connections = new[] { ConnectionType.PivotTable };
+                var connections = new[] { ConnectionType.PivotTable, ConnectionType.RelationalInMemory };
                 registrar.RegisterOptimiser(optimiser, "ptqueryopt", connections);
                 registrar.RegisterExecutor(new TupleSetQueries.PivotTable.QueryExecutor(workbook, dataEngine, optimiser), connections);
             }

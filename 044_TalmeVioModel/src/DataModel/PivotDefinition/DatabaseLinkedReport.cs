@@ -11,7 +11,7 @@ namespace TalmeVio.Model.DataModel.PivotDefinition
     /// Exposes a database as a linked report. Only the read-only views derived from its data source
     /// are supported.
     /// </summary>
-    public class DatabaseLinkedReport : ILinkedReport
+    public class DatabaseLinkedReport : ILinkedReport, IDataSourcedObject
     {
         private Database _database;
 

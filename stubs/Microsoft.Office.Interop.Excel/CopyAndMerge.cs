@@ -1,16 +1,11 @@
 // Stand-in for the Excel object model: copying ranges (to a destination, or through the clipboard and PasteSpecial, with
-// transpose and skip-blanks) and merged areas, which each sheet keeps.
+// transpose and skip-blanks), merging and unmerging (the merged areas each sheet keeps, Formats.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    public partial class Worksheet
-    {
-        internal readonly List<Range> MergedAreas = new List<Range>();
-    }
-
     public partial class Range
     {
         /// <summary>The range last copied without a destination.</summary>
@@ -58,19 +53,6 @@ namespace Microsoft.Office.Interop.Excel
             dest.Worksheet.Parent.Saved = false;
         }
 
-        /// <summary>True when the range lies in merged areas, false when it meets none, null when partly merged.</summary>
-        public dynamic MergeCells
-        {
-            get
-            {
-                var areas = Worksheet.MergedAreas.Where(Overlaps).ToList();
-                if (areas.Count == 0) return false;
-                long covered = areas.Sum(a => (long)(Math.Min(a.R2, R2) - Math.Max(a.R1, R1) + 1) * (Math.Min(a.C2, C2) - Math.Max(a.C1, C1) + 1));
-                return covered == (long)(R2 - R1 + 1) * (C2 - C1 + 1) ? (bool?)true : null;
-            }
-            set { if (value is bool merge && merge) Merge(); else UnMerge(); }
-        }
-
         public void Merge(object Across = null)
         {
             UnMerge();
@@ -80,7 +62,5 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Unmerges every merged area the range meets.</summary>
         public void UnMerge() => Worksheet.MergedAreas.RemoveAll(Overlaps);
 
-        /// <summary>The merged area of the range's top-left cell, or the range itself.</summary>
-        public Range MergeArea => Worksheet.MergedAreas.FirstOrDefault(a => a.Contains((R1, C1))) ?? this;
     }
 }

@@ -51,7 +51,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic CalculateFullRebuild(params object[] args) => null;
         public dynamic DisplayCommentIndicator { get; set; }
         public dynamic Height { get; set; }
-        public dynamic LanguageSettings { get; set; }
+        public dynamic LanguageSettings { get; set; } = new Microsoft.Office.Core.LanguageSettings();
         public dynamic Left { get; set; }
         public dynamic ReferenceStyle { get; set; }
         public dynamic StandardFont { get; set; }
@@ -82,10 +82,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Border
     {
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic LineStyle { get; set; }
-        public dynamic Weight { get; set; }
     }
 
     public partial class Borders
@@ -256,14 +252,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Font
     {
-        public dynamic Bold { get; set; }
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic Italic { get; set; }
-        public dynamic Name { get; set; }
-        public dynamic Size { get; set; }
-        public dynamic Strikethrough { get; set; }
-        public dynamic Underline { get; set; }
     }
 
     public partial class FormatColor
@@ -361,11 +349,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Interior
     {
-        public dynamic Color { get; set; }
-        public dynamic ColorIndex { get; set; }
-        public dynamic Pattern { get; set; }
-        public dynamic PatternColor { get; set; }
-        public dynamic PatternColorIndex { get; set; }
     }
 
     public partial class LegendEntries
@@ -562,11 +545,8 @@ namespace Microsoft.Office.Interop.Excel
     public partial class Range
     {
         public dynamic AddComment(params object[] args) => null;
-        public dynamic AutoFit(params object[] args) => null;
-        public dynamic Borders { get; set; }
         public dynamic Characters { get; set; }
         public dynamic ClearComments(params object[] args) => null;
-        public dynamic ColumnWidth { get; set; }
         public dynamic Comment { get; set; }
         public dynamic CopyPicture(params object[] args) => null;
         public dynamic CurrentArray { get; set; }
@@ -579,32 +559,18 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic FillRight(params object[] args) => null;
         public dynamic FillUp(params object[] args) => null;
         public dynamic Find(params object[] args) => null;
-        public dynamic Font { get; set; }
         public dynamic FormatConditions { get; set; }
         public dynamic HasArray { get; set; }
-        public dynamic Height { get; set; }
-        public dynamic Hidden { get; set; }
-        public dynamic HorizontalAlignment { get; set; }
         public dynamic Hyperlinks { get; set; }
-        public dynamic IndentLevel { get; set; }
         public dynamic Insert(params object[] args) => null;
-        public dynamic Interior { get; set; }
-        public dynamic Left { get; set; }
-        public dynamic Locked { get; set; }
         public dynamic Name { get; set; }
         public dynamic NavigateArrow(params object[] args) => null;
-        public dynamic Orientation { get; set; }
         public dynamic Precedents { get; set; }
-        public dynamic RowHeight { get; set; }
         public dynamic ShowDependents(params object[] args) => null;
         public dynamic Sort(params object[] args) => null;
         public dynamic SpecialCells(params object[] args) => null;
-        public dynamic Top { get; set; }
         public dynamic UseStandardWidth { get; set; }
         public dynamic Validation { get; set; }
-        public dynamic VerticalAlignment { get; set; }
-        public dynamic Width { get; set; }
-        public dynamic WrapText { get; set; }
         public dynamic get_Characters(params object[] args) => null;
     }
 

@@ -214,6 +214,10 @@ namespace TalmeVio.Data.AnalysisServices
                     return ServerTypes.DatabricksXmla;
 
                 default:
+                    // A connection type named as a server type is that server (the pivot engine,
+                    // icCube, Jedox, TM1…); the others go by version.
+                    if (System.Enum.TryParse(connType.ToString(), out ServerTypes named))
+                        return named;
                     // Only major versions 8 and 9 map to a specific type, for example version 9.0
                     // gives MondrianXMLA4. Every other version, including 10 to 14, gives Unknown.
                     switch (v.Major)

@@ -150,8 +150,7 @@ namespace TalmeVio.Data.AnalysisServices
             MemberFromCaptionOrKey_CachePolicy = new PolicyItem(-1, PolicyTypes.KeepUntilChanged);
 
             // The array is indexed by the ServerTypes value cast to int, so its length must exceed
-            // the largest such value. Server types with no entry stay null, and
-            // ProviderSupportsRowsetProperty would throw for them.
+            // the largest such value. Server types with no entry of their own get the generic one.
             ProviderSupport = new ProviderSupport[System.Enum.GetNames(typeof(ServerTypes)).Length];
             ProviderSupport[(int)ServerTypes.AS2000] = new AS2000ProviderSupport();
             ProviderSupport[(int)ServerTypes.AS2005] = new AS2005ProviderSupport();
@@ -181,6 +180,8 @@ namespace TalmeVio.Data.AnalysisServices
             ProviderSupport[(int)ServerTypes.KylinMondrian] = new KylinMondrianProviderSupport();
             ProviderSupport[(int)ServerTypes.Atoti] = new AtotiProviderSupport();
             ProviderSupport[(int)ServerTypes.EssbaseRest] = new EssbaseRestProviderSupport();
+            for (int i = 0; i < ProviderSupport.Length; i++)
+                ProviderSupport[i] = ProviderSupport[i] ?? ProviderSupport[(int)ServerTypes.Generic];
 
             // Settings load after the provider table is built and before any instance exists. A
             // missing file falls back to LoadDefaults, while a file that cannot be read or parsed

@@ -20,7 +20,7 @@ namespace TalmeVio.Tests.Web {
       Directory.CreateDirectory(Path.Combine(site, "Repository", folder));
       File.WriteAllText(Path.Combine(site, "Repository", folder, "Budget.url"), "[InternetShortcut]\r\nURL=http://127.0.0.1/budget\r\nName=Budget\r\n");
       File.WriteAllText(Path.Combine(site, "Repository", folder, "Actuals.url"), "[InternetShortcut]\r\nURL=http://127.0.0.1/actuals\r\nName=Actuals\r\n");
-      File.Copy(Path.Combine(tests, "TalmeVio.Tests.dll"), Path.Combine(site, "bin", "TalmeVio.Tests.dll"), true);
+      TalmeVio.Tests.Web.SiteBin.PlaceTestAssembly(tests, site);
       try {
         var domain = (SiteDomain)ApplicationHost.CreateApplicationHost(typeof(SiteDomain), "/", site);
 
@@ -31,7 +31,6 @@ namespace TalmeVio.Tests.Web {
         Assert.Equal(new[] { folder + "/Actuals.url: Actuals", folder + "/Budget.url: Budget" }, domain.List(folder));
       } finally {
         Directory.Delete(Path.Combine(site, "Repository", folder), true);
-        File.Delete(Path.Combine(site, "bin", "TalmeVio.Tests.dll"));
       }
     }
 

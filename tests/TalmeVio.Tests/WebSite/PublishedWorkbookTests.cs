@@ -20,7 +20,7 @@ namespace TalmeVio.Tests.WebSite {
       string site = Path.GetFullPath(Path.Combine(tests, "../../../../../016_SolreNix/src"));
       string folder = "Test" + Guid.NewGuid().ToString("N");
       Directory.CreateDirectory(Path.Combine(site, "Repository", folder));
-      File.Copy(Path.Combine(tests, "TalmeVio.Tests.dll"), Path.Combine(site, "bin", "TalmeVio.Tests.dll"), true);
+      TalmeVio.Tests.Web.SiteBin.PlaceTestAssembly(tests, site);
       try {
         var domain = (SiteDomain)ApplicationHost.CreateApplicationHost(typeof(SiteDomain), "/", site);
         // The site starts unlicensed: its pages and the workbook service refuse.
@@ -48,7 +48,6 @@ namespace TalmeVio.Tests.WebSite {
         Assert.Contains(">5530.5<", string.Join("", updated));
       } finally {
         Directory.Delete(Path.Combine(site, "Repository", folder), true);
-        File.Delete(Path.Combine(site, "bin", "TalmeVio.Tests.dll"));
       }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Excel object model: copying ranges (to a destination, or through the clipboard and PasteSpecial, with
-// transpose and skip-blanks), merging and unmerging (the merged areas each sheet keeps, Formats.cs).
+// transpose and skip-blanks), and merging (the merged areas each sheet keeps, Formats.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,8 +10,6 @@ namespace Microsoft.Office.Interop.Excel
     {
         /// <summary>The range last copied without a destination.</summary>
         private static Range _clipboard;
-
-        private bool Overlaps(Range area) => area.R1 <= R2 && area.R2 >= R1 && area.C1 <= C2 && area.C2 >= C1;
 
         /// <summary>Copies to the destination's top-left cell; without one, to the clipboard.</summary>
         public dynamic Copy(object Destination = null)
@@ -53,14 +51,7 @@ namespace Microsoft.Office.Interop.Excel
             dest.Worksheet.Parent.Saved = false;
         }
 
-        public void Merge(object Across = null)
-        {
-            UnMerge();
-            Worksheet.MergedAreas.Add(new Range(Worksheet, R1, C1, R2, C2));
-        }
-
-        /// <summary>Unmerges every merged area the range meets.</summary>
-        public void UnMerge() => Worksheet.MergedAreas.RemoveAll(Overlaps);
-
+        /// <summary>Merges the range into one area; merged areas it meets are unmerged first.</summary>
+        public void Merge(object Across = null) => MergeCells = true;
     }
 }

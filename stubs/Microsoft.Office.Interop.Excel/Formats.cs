@@ -17,7 +17,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly HashSet<int> HiddenRows = new HashSet<int>(), HiddenColumns = new HashSet<int>();
         internal readonly Dictionary<int, double> ColumnWidths = new Dictionary<int, double>(), RowHeights = new Dictionary<int, double>();
         internal readonly List<Range> MergedAreas = new List<Range>();
-        public double StandardWidth { get; set; } = 8.43;
+        internal const double StandardWidth = 8.43;
 
         internal double ColumnWidthOf(int column) => ColumnWidths.TryGetValue(column, out var w) ? w : StandardWidth;
         internal double RowHeightOf(int row) => RowHeights.TryGetValue(row, out var h) ? h : StandardHeight;
@@ -167,23 +167,17 @@ namespace Microsoft.Office.Interop.Excel
         public Range MergeArea => Worksheet.MergedAreas.FirstOrDefault(a => a.Contains((R1, C1))) ?? new Range(Worksheet, R1, C1, R1, C1);
     }
 
-    /// <summary>Format values of a range's cells under one prefix; one made with no range holds its own values.</summary>
+    /// <summary>Format values of a range's cells under one prefix.</summary>
     public abstract class CellFormatPart
     {
         private readonly Range _range;
         private readonly string _prefix;
-        private readonly Dictionary<string, object> _own = new Dictionary<string, object>();
 
         internal CellFormatPart(Range range, string prefix) { _range = range; _prefix = prefix; }
 
-        protected object Get(object fallback, [CallerMemberName] string name = null) =>
-            _range != null ? _range.GetFormat(_prefix + name, fallback) : _own.TryGetValue(name, out var v) ? v : fallback;
+        protected object Get(object fallback, [CallerMemberName] string name = null) => _range.GetFormat(_prefix + name, fallback);
 
-        protected void Set(object value, [CallerMemberName] string name = null)
-        {
-            if (value is Enum) value = Convert.ToInt32(value);
-            if (_range != null) _range.SetFormat(_prefix + name, value); else _own[name] = value;
-        }
+        protected void Set(object value, [CallerMemberName] string name = null) => _range.SetFormat(_prefix + name, value);
 
         /// <summary>The colour shown when no colour is set, and the index a part has when never set.</summary>
         protected abstract double NoColour { get; }
@@ -198,7 +192,7 @@ namespace Microsoft.Office.Interop.Excel
                 var ole = Convert.ToDouble(value);
                 Set(ole);
                 var palette = Palette();
-                Set(palette == null ? (object)1 : Enumerable.Range(1, palette.Length).OrderBy(i => Distance(palette[i - 1], ole)).First(), nameof(ColorIndex));
+                Set(Enumerable.Range(1, palette.Length).OrderBy(i => Distance(palette[i - 1], ole)).First(), nameof(ColorIndex));
             }
         }
 
@@ -210,13 +204,12 @@ namespace Microsoft.Office.Interop.Excel
                 int index = Convert.ToInt32(value);
                 Set(index);
                 var palette = Palette();
-                Set(index > 0 && palette != null ? palette[index - 1] : NoColour, nameof(Color));
+                Set(index > 0 ? palette[index - 1] : NoColour, nameof(Color));
             }
         }
 
         private double[] Palette()
         {
-            if (_range == null) return null;
             var all = (Array)_range.Worksheet.Parent.Colors[Type.Missing];
             return all.Cast<object>().Select(Convert.ToDouble).ToArray();
         }
@@ -231,7 +224,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Font : CellFormatPart
     {
-        public Font() : base(null, "Font.") { }
         internal Font(Range range) : base(range, "Font.") { }
         protected override double NoColour => 0;
         public dynamic Bold { get => Get(false); set => Set((object)value); }
@@ -244,7 +236,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Interior : CellFormatPart
     {
-        public Interior() : base(null, "Interior.") { }
         internal Interior(Range range) : base(range, "Interior.") { }
         protected override double NoColour => 16777215;
         protected override int NoIndex => (int)XlColorIndex.xlColorIndexNone;
@@ -257,7 +248,6 @@ namespace Microsoft.Office.Interop.Excel
 
     public partial class Border : CellFormatPart
     {
-        public Border() : base(null, "Border.") { }
         internal Border(Range range, XlBordersIndex index) : base(range, "Borders[" + (int)index + "].") { }
         protected override double NoColour => 0;
         public dynamic LineStyle { get => Get((int)XlLineStyle.xlLineStyleNone); set => Set((object)value); }

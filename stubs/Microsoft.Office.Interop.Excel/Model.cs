@@ -49,14 +49,12 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Value { get => RefersTo; set => RefersTo = value; }
     }
 
-    /// <summary>The border of each edge: a range's are held on its cells (Formats.cs), others are made on first use.</summary>
+    /// <summary>The border of each edge of a range, held on its cells (Formats.cs).</summary>
     public partial class Borders
     {
         private readonly Range _range;
-        private readonly Dictionary<XlBordersIndex, Border> _borders = new Dictionary<XlBordersIndex, Border>();
-        public Borders() { }
         internal Borders(Range range) { _range = range; }
-        public Border this[XlBordersIndex Index] => _range != null ? new Border(_range, Index) : _borders.TryGetValue(Index, out var b) ? b : _borders[Index] = new Border();
+        public Border this[XlBordersIndex Index] => new Border(_range, Index);
     }
 
     public delegate void ChartEvents_CalculateEventHandler();

@@ -10,12 +10,12 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace System.IdentityModel.Metadata
 {
-	public enum KeyType { Unspecified = 0, Signing, Encryption }
+	public enum KeyType { Unspecified = 0, Signing }
 
 	public class EntityId
 	{
 		public EntityId(string id) { Id = id; }
-		public string Id { get; set; }
+		public string Id { get; }
 	}
 
 	public abstract class RoleDescriptor
@@ -31,8 +31,8 @@ namespace System.IdentityModel.Metadata
 	public class ProtocolEndpoint
 	{
 		public ProtocolEndpoint(Uri binding, Uri location) { Binding = binding; Location = location; }
-		public Uri Binding { get; set; }
-		public Uri Location { get; set; }
+		public Uri Binding { get; }
+		public Uri Location { get; }
 	}
 
 	public class KeyDescriptor
@@ -50,7 +50,7 @@ namespace System.IdentityModel.Metadata
 
 namespace System.IdentityModel.Selectors
 {
-	public enum AudienceUriMode { Never = 0, Always, BearerKeyOnly }
+	public enum AudienceUriMode { Never = 0, Always }
 }
 
 namespace System.IdentityModel.Tokens
@@ -68,18 +68,17 @@ namespace System.IdentityModel.Tokens
 
 	public class SecurityKeyIdentifier : List<SecurityKeyIdentifierClause> { }
 
+	/// <summary>The audiences a response may be meant for; the stand-in accepts no response, so the mode is not kept and nothing is checked.</summary>
 	public class AudienceRestriction
 	{
-		public AudienceRestriction() : this(Selectors.AudienceUriMode.Always) { }
-		public AudienceRestriction(Selectors.AudienceUriMode audienceMode) { AudienceMode = audienceMode; }
-		public Selectors.AudienceUriMode AudienceMode { get; set; }
+		public AudienceRestriction(Selectors.AudienceUriMode audienceMode) { }
 		public Collection<Uri> AllowedAudienceUris { get; } = new Collection<Uri>();
 	}
 
 	public class Saml2NameIdentifier
 	{
 		public Saml2NameIdentifier(string name) { Value = name; }
-		public string Value { get; set; }
+		public string Value { get; }
 	}
 
 	public class Saml2Id

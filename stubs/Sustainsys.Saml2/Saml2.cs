@@ -95,7 +95,7 @@ namespace Sustainsys.Saml2.Configuration
 
 	public class IdentityConfiguration
 	{
-		public AudienceRestriction AudienceRestriction { get; set; } = new AudienceRestriction();
+		public AudienceRestriction AudienceRestriction { get; set; }
 	}
 
 	public class Options
@@ -127,7 +127,7 @@ namespace Sustainsys.Saml2.Metadata
 					role.SingleSignOnServices.Add(new ProtocolEndpoint(new Uri((string)sso.Attribute("Binding")), new Uri((string)sso.Attribute("Location"))));
 				foreach (var key in idp.Elements(Md + "KeyDescriptor"))
 				{
-					var descriptor = new KeyDescriptor { Use = (string)key.Attribute("use") == "encryption" ? KeyType.Encryption : (string)key.Attribute("use") == "signing" ? KeyType.Signing : KeyType.Unspecified };
+					var descriptor = new KeyDescriptor { Use = (string)key.Attribute("use") == "signing" ? KeyType.Signing : KeyType.Unspecified };
 					foreach (var certificate in key.Descendants(Ds + "X509Certificate"))
 						descriptor.KeyInfo.Add(new X509RawDataKeyIdentifierClause(Convert.FromBase64String(certificate.Value.Trim())));
 					role.Keys.Add(descriptor);

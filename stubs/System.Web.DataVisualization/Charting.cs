@@ -20,28 +20,28 @@ namespace System.Web.UI.DataVisualization.Charting
 
 	public enum AxisType { Primary = 0, Secondary }
 
-	public enum ChartDashStyle { NotSet = 0, Dash, DashDot, DashDotDot, Dot, Solid }
+	public enum ChartDashStyle { NotSet = 0, Dash, Dot, Solid }
 
 	public enum ChartHatchStyle { None = 0 }
 
-	public enum ChartImageFormat { Jpeg = 0, Png, Bmp, Tiff, Gif, Emf, EmfDual, EmfPlus }
+	public enum ChartImageFormat { Png }
 
-	public enum ChartImageType { Jpeg = 0, Png, Bmp, Emf }
+	public enum ChartImageType { Png }
 
-	public enum ChartValueType { Auto = 0, Double, Single, Int32, Int64, UInt32, UInt64, String, DateTime, Date, Time, DateTimeOffset }
+	public enum ChartValueType { Auto = 0, Double, String, DateTime, Date, Time }
 
 	public enum DateTimeIntervalType { Auto = 0, Number, Years, Months, Weeks, Days, Hours, Minutes, Seconds, Milliseconds, NotSet }
 
 	public enum GradientStyle { None = 0, LeftRight, TopBottom, Center, DiagonalLeft, DiagonalRight, HorizontalCenter, VerticalCenter }
 
-	public enum ImageStorageMode { UseHttpHandler = 0, UseImageLocation }
+	public enum ImageStorageMode { UseImageLocation }
 
 	[Flags]
-	public enum LabelAutoFitStyles { None = 0, IncreaseFont = 1, DecreaseFont = 2, StaggeredLabels = 4, LabelsAngleStep30 = 8, LabelsAngleStep45 = 16, LabelsAngleStep90 = 32, WordWrap = 64 }
+	public enum LabelAutoFitStyles { None = 0, DecreaseFont = 2, LabelsAngleStep90 = 32 }
 
-	public enum MarkerStyle { None = 0, Square, Circle, Diamond, Triangle, Cross, Star4, Star5, Star6, Star10 }
+	public enum MarkerStyle { None = 0, Square, Circle, Diamond, Triangle, Cross, Star5 }
 
-	public enum RenderType { ImageTag = 0, BinaryStreaming, ImageMap }
+	public enum RenderType { BinaryStreaming, ImageMap }
 
 	public enum SeriesChartType
 	{
@@ -50,7 +50,7 @@ namespace System.Web.UI.DataVisualization.Charting
 		RangeBar, RangeColumn, Radar, Polar, ErrorBar, BoxPlot, Renko, ThreeLineBreak, Kagi, PointAndFigure, Funnel, Pyramid
 	}
 
-	public enum TickMarkStyle { None = 0, OutsideArea, InsideArea, AcrossAxis }
+	public enum TickMarkStyle { None = 0, OutsideArea }
 
 	public abstract class ChartElement
 	{
@@ -82,7 +82,7 @@ namespace System.Web.UI.DataVisualization.Charting
 		public Color BackSecondaryColor { get; set; }
 		public string ImageLocation { get; set; }
 		public ImageStorageMode ImageStorageMode { get; set; }
-		public ChartImageType ImageType { get; set; } = ChartImageType.Png;
+		public ChartImageType ImageType { get; set; }
 		public bool IsMapEnabled { get; set; } = true;
 		public RenderType RenderType { get; set; }
 
@@ -92,7 +92,7 @@ namespace System.Web.UI.DataVisualization.Charting
 		/// <summary>Paints nothing on the graphics.</summary>
 		public void Paint(Graphics graphics, Rectangle position) { }
 
-		/// <summary>Saves a blank image of the chart's size in the format asked for.</summary>
+		/// <summary>Saves a blank PNG image of the chart's size.</summary>
 		public void SaveImage(Stream imageStream, ChartImageFormat format)
 		{
 			int width = Width.IsEmpty ? 300 : Math.Max(1, (int)Width.Value), height = Height.IsEmpty ? 300 : Math.Max(1, (int)Height.Value);
@@ -103,26 +103,13 @@ namespace System.Web.UI.DataVisualization.Charting
 					graphics.Clear(BackColor.IsEmpty ? Color.White : BackColor);
 					Paint(graphics, new Rectangle(0, 0, width, height));
 				}
-				image.Save(imageStream, ToImageFormat(format));
-			}
-		}
-
-		static ImageFormat ToImageFormat(ChartImageFormat format)
-		{
-			switch (format)
-			{
-				case ChartImageFormat.Jpeg: return ImageFormat.Jpeg;
-				case ChartImageFormat.Bmp: return ImageFormat.Bmp;
-				case ChartImageFormat.Tiff: return ImageFormat.Tiff;
-				case ChartImageFormat.Gif: return ImageFormat.Gif;
-				default: return ImageFormat.Png;
+				image.Save(imageStream, ImageFormat.Png);
 			}
 		}
 	}
 
 	public class ChartArea : ChartNamedElement
 	{
-		public ChartArea() { }
 		public ChartArea(string name) { Name = name; }
 		public Axis AxisX { get; } = new Axis();
 		public Axis AxisY { get; } = new Axis();
@@ -173,7 +160,7 @@ namespace System.Web.UI.DataVisualization.Charting
 		public Color LineColor { get; set; } = Color.Black;
 		public ChartDashStyle LineDashStyle { get; set; } = ChartDashStyle.Solid;
 		public int LineWidth { get; set; } = 1;
-		public LabelAutoFitStyles LabelAutoFitStyle { get; set; } = LabelAutoFitStyles.IncreaseFont | LabelAutoFitStyles.DecreaseFont | LabelAutoFitStyles.StaggeredLabels | LabelAutoFitStyles.LabelsAngleStep30 | LabelAutoFitStyles.WordWrap;
+		public LabelAutoFitStyles LabelAutoFitStyle { get; set; }
 		public LabelStyle LabelStyle { get; set; } = new LabelStyle();
 		public Grid MajorGrid { get; set; } = new Grid();
 		public Grid MinorGrid { get; set; } = new Grid { Enabled = false };
@@ -217,13 +204,9 @@ namespace System.Web.UI.DataVisualization.Charting
 		public bool TruncatedLabels { get; set; }
 	}
 
+	/// <summary>An axis label; its position and text are not kept, as nothing draws or reads them.</summary>
 	public class CustomLabel : ChartNamedElement
 	{
-		public CustomLabel() { }
-		public CustomLabel(double fromPosition, double toPosition, string text) { FromPosition = fromPosition; ToPosition = toPosition; Text = text; }
-		public double FromPosition { get; set; }
-		public double ToPosition { get; set; }
-		public string Text { get; set; } = "";
 		public string MapAreaAttributes { get; set; } = "";
 	}
 
@@ -231,7 +214,7 @@ namespace System.Web.UI.DataVisualization.Charting
 	{
 		public CustomLabel Add(double fromPosition, double toPosition, string text)
 		{
-			var label = new CustomLabel(fromPosition, toPosition, text);
+			var label = new CustomLabel();
 			Add(label);
 			return label;
 		}
@@ -239,7 +222,6 @@ namespace System.Web.UI.DataVisualization.Charting
 
 	public class Legend : ChartNamedElement
 	{
-		public Legend() { }
 		public Legend(string name) { Name = name; }
 		public bool Enabled { get; set; } = true;
 	}
@@ -257,8 +239,6 @@ namespace System.Web.UI.DataVisualization.Charting
 	public class Title : ChartNamedElement
 	{
 		Font _font;
-		public Title() { }
-		public Title(string text) { Text = text; }
 		public string Text { get; set; } = "";
 		public Font Font { get => _font ?? (_font = new Font(FontFamily.GenericSansSerif, 8f)); set => _font = value; }
 		public Color ForeColor { get; set; } = Color.Black;
@@ -339,8 +319,6 @@ namespace System.Web.UI.DataVisualization.Charting
 
 	public class DataPoint : DataPointCustomProperties
 	{
-		public DataPoint() { }
-		public DataPoint(double xValue, double[] yValues) { XValue = xValue; YValues = yValues; }
 		public double XValue { get; set; }
 		public double[] YValues { get; set; } = new double[1];
 		public bool IsEmpty { get; set; }

@@ -61,6 +61,7 @@ namespace TalmeVio.Data.Rest
             var request = new HttpRequestMessage(method, GetBaseUrl(conn) + pathAndQuery);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", GetToken(conn));
             request.Headers.UserAgent.ParseAdd("TalmeVio/1.0");
+            request.Headers.Accept.ParseAdd("application/json");
             return request;
         }
 
@@ -85,7 +86,7 @@ namespace TalmeVio.Data.Rest
             using (var request = CreateRequest(conn, HttpMethod.Post, StatementsPath + "?requestId=" + Guid.NewGuid().ToString("D")))
             {
                 request.Content = JsonContent(body);
-                result = SendJson<StatementResult>(_httpClient, request, cancellationToken);
+                result = Net.SendAndReturnFromJson<StatementResult>(_httpClient, request, new Net.SendRequestOptions { CancellationToken = cancellationToken }, _logger);
             }
 
             // 202: the statement is still running; its status is asked for until the result is there.
@@ -106,7 +107,7 @@ namespace TalmeVio.Data.Rest
             var path = StatementsPath + "/" + Uri.EscapeDataString(handle) + (partition.HasValue ? "?partition=" + partition.Value.ToString(CultureInfo.InvariantCulture) : "");
             using (var request = CreateRequest(conn, HttpMethod.Get, path))
             {
-                return SendJson<StatementResult>(_httpClient, request, cancellationToken);
+                return Net.SendAndReturnFromJson<StatementResult>(_httpClient, request, new Net.SendRequestOptions { CancellationToken = cancellationToken }, _logger);
             }
         }
 

@@ -17,9 +17,9 @@ namespace TalmeVio.Data.Rest
 {
     /// <summary>
     /// What the relational accessors of servers reached through a SQL API over HTTP share (Snowflake's SQL API,
-    /// BigQuery's REST API): the SQL in the server's dialect, the query's parameters bound as "?" values, the rows the
-    /// API returns handed to the reader, and JSON requests over HTTP whose failures throw
-    /// <see cref="HttpRequestExceptionWithDetails"/>. There is no ADO.NET connection to such a server.
+    /// BigQuery's REST API): the SQL in the server's dialect, the query's parameters bound as "?" values and the rows the
+    /// API returns handed to the reader; the requests go through <see cref="Net.SendAndReturnFromJson{T}(IHttpClient, HttpRequestMessage, Net.SendRequestOptions, ITalmeVioLogger)"/>.
+    /// There is no ADO.NET connection to such a server.
     /// </summary>
     public abstract class HttpSqlDataAccessorBase : IRelationalAccessor
     {
@@ -50,74 +50,21 @@ namespace TalmeVio.Data.Rest
         /// </summary>
         protected abstract void ExecuteStatement(RelationalConnection conn, string sql, IList<object> bindings, RowsetReaderHandler handler, CancellationToken cancellationToken);
 
-        /// <summary>
-        /// Sends <paramref name="request"/> and reads its JSON answer; an unsuccessful status throws
-        /// <see cref="HttpRequestExceptionWithDetails"/> with the server's error body.
-        /// </summary>
-        protected T SendJson<T>(IHttpClient client, HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Net.SanitizeUri(request.RequestUri);
-            request.Headers.Accept.ParseAdd("application/json");
-            var startTime = DateTimeOffset.UtcNow;
-            using (_logger.VerboseTimer("Sending {method} request to {url}", request.Method, request.RequestUri))
-            using (var response = client.SendAsync(request, cancellationToken).Result)
-            {
-                Net.CheckResponse(request, response, startTime);
-                return JsonConvert.DeserializeObject<T>(response.Content.ReadAsStringAsync().Result);
-            }
-        }
-
         protected static StringContent JsonContent(object body)
         {
             return new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
         }
 
         /// <summary>
-        /// Hands the columns and rows to the reader; a row's values are null, double, DateTime, bool or string.
+        /// Hands the columns and rows to the reader as a cached rowset is replayed; a row's values are null, double,
+        /// DateTime, bool or string.
         /// </summary>
         protected static void ReadRowset(RowsetReaderHandler handler, IList<RowsetColumn> columns, IEnumerable<object[]> rows)
         {
-            handler.OnBegin();
-            if (handler.ReadHeaders)
-            {
-                handler.OnBeforeHeaders();
-                foreach (var column in columns)
-                {
-                    handler.OnHeader(column);
-                }
-                handler.OnAfterHeaders();
-            }
-
-            if (handler.ReadData)
-            {
-                handler.OnBeforeData();
-                var r = 0;
-                foreach (var row in rows)
-                {
-                    for (var c = 0; c < columns.Count; c++)
-                    {
-                        switch (row[c] ?? columns[c].DataType)
-                        {
-                            case double d: handler.OnData(c, r, (double?)d); break;
-                            case DateTime dt: handler.OnData(c, r, (DateTime?)dt); break;
-                            case bool b: handler.OnData(c, r, (bool?)b); break;
-                            case string s: handler.OnData(c, r, s); break;
-                            case DataTypes.Numeric: handler.OnData(c, r, (double?)null); break;
-                            case DataTypes.DateTime: handler.OnData(c, r, (DateTime?)null); break;
-                            case DataTypes.Boolean: handler.OnData(c, r, (bool?)null); break;
-                            default: handler.OnData(c, r, (string)null); break;
-                        }
-                    }
-                    r++;
-                }
-                handler.OnAfterData();
-            }
-            handler.OnEnd();
-        }
-
-        private static ITableQuery GetRootQuery(ITableQuery Query)
-        {
-            return (Query as QueryModifier)?.GetRootQuery() ?? Query;
+            var rowset = new Rowset();
+            rowset.Columns.AddRange(columns);
+            rowset.Data.AddRange(rows);
+            new RowsetCacheReplayer(handler, rowset).ExecuteReader();
         }
 
         public string GetCommandText(ITableQuery Query)
@@ -127,7 +74,7 @@ namespace TalmeVio.Data.Rest
 
             // Query modifiers have their SQL generated in the dialect of the root query's connection.
             if (Query is QueryModifier)
-                return GetSqlGenerator(GetRootQuery(Query).RelationalConnection).GenerateSql(Query, null);
+                return GetSqlGenerator(Sql.DataAccessor.GetRootQuery(Query).RelationalConnection).GenerateSql(Query, null);
 
             throw new NotImplementedException();
         }
@@ -135,7 +82,7 @@ namespace TalmeVio.Data.Rest
         public string GetCommandTextWithoutParameters(ITableQuery Query)
         {
             string sql = GetCommandText(Query);
-            if (GetRootQuery(Query) is SqlQuery sqlQuery)
+            if (Sql.DataAccessor.GetRootQuery(Query) is SqlQuery sqlQuery)
             {
                 sql = GetSqlGenerator(sqlQuery.RelationalConnection).SubstituteParameters(sql, sqlQuery.Parameters, sqlQuery.EnclosedParameters);
             }
@@ -156,7 +103,7 @@ namespace TalmeVio.Data.Rest
         {
             var sql = GetCommandText(Query);
             var bindings = new List<object>();
-            var root = GetRootQuery(Query);
+            var root = Sql.DataAccessor.GetRootQuery(Query);
             if (root is SqlQuery sqlQuery)
             {
                 sql = BindParameters(sql, sqlQuery, bindings);

@@ -47,7 +47,7 @@ namespace TalmeVio.Data.Google.BigQuery
         {
             using (var request = new HttpRequestMessage(HttpMethod.Get, ApiUrl + path))
             {
-                return SendJson<T>(client, request, cancellationToken);
+                return Net.SendAndReturnFromJson<T>(client, request, new Net.SendRequestOptions { CancellationToken = cancellationToken }, _logger);
             }
         }
 
@@ -150,7 +150,7 @@ namespace TalmeVio.Data.Google.BigQuery
                     queryParameters = bindings.Select(GetParameter).ToArray(),
                     timeoutMs = (conn.CommandTimeout ?? 100) * 1000,
                 });
-                response = SendJson<QueryResponse>(client, request, cancellationToken);
+                response = Net.SendAndReturnFromJson<QueryResponse>(client, request, new Net.SendRequestOptions { CancellationToken = cancellationToken }, _logger);
             }
 
             string ResultsPath(string pageToken) => "projects/" + project + "/queries/" + Escape(response.JobReference.JobId)

@@ -40,11 +40,7 @@ namespace TalmeVio.Tests.Web {
     public class SiteDomain : MarshalByRefObject {
       public bool IsLicensed() => LicenseCheck.IsValid;
 
-      public string Get(string page) {
-        var answer = new StringWriter();
-        HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, "", answer));
-        return answer.ToString();
-      }
+      public string Get(string page) => TalmeVio.Tests.Web.SiteRequest.Get(page);
 
       public string[] List(string folder) {
         HttpContext.Current = new HttpContext(new SimpleWorkerRequest("WebServices/RepositoryServer.svc", "", TextWriter.Null));

@@ -104,11 +104,7 @@ namespace TalmeVio.Tests.WebSite {
 
       public bool IsLicensed() => LicenseCheck.IsValid;
 
-      public string Get(string page) {
-        var answer = new StringWriter();
-        HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, "", answer));
-        return answer.ToString();
-      }
+      public string Get(string page) => TalmeVio.Tests.Web.SiteRequest.Get(page);
 
       void Request(string service) {
         HttpContext.Current = new HttpContext(new SimpleWorkerRequest("WebServices/" + service, "", TextWriter.Null));

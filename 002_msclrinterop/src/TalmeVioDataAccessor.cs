@@ -240,9 +240,10 @@ namespace BrateVia
 
         private unsafe void LeaveLock(void* mutex, uint dwWaitResult)
         {
-            // Only a wait result of zero (the mutex was acquired) is followed by a release, so a
+            // Only a wait result of zero (the mutex was acquired) or 0x80 (acquired after being
+            // abandoned) is followed by a release, so a
             // failed or timed-out wait never releases a mutex this thread does not own.
-            if (dwWaitResult == 0u)
+            if (dwWaitResult == 0u || dwWaitResult == 0x80u)
             { NativeMethods.ReleaseMutex(mutex); }
         }
 

@@ -21,6 +21,7 @@ namespace TalmeVio.Web.Auth
         protected TalmeVioLogger _logger;
 
         private static readonly ConcurrentDictionary<string, OpenIdConnectConfiguration> _Cache = new ConcurrentDictionary<string, OpenIdConnectConfiguration>();
+        private static readonly ConcurrentDictionary<string, ConfigurationManager<OpenIdConnectConfiguration>> _ConfigManagers = new ConcurrentDictionary<string, ConfigurationManager<OpenIdConnectConfiguration>>();
         public JwtTokenValidator()
         {
             _logger = ServiceProvider.Current.GetInstance<TalmeVioLogger>();
@@ -29,11 +30,11 @@ namespace TalmeVio.Web.Auth
         private static OpenIdConnectConfiguration GetOidcConfig()
         {
             var oidcAddress = $"{AppSettings.AzureAuthorityUrl}/.well-known/openid-configuration";
-            return _Cache.GetOrAdd(oidcAddress, (u) =>
+            var configManager = _ConfigManagers.GetOrAdd(oidcAddress, (u) =>
             {
-                var configManager = new ConfigurationManager<OpenIdConnectConfiguration>(oidcAddress, new OpenIdConnectConfigurationRetriever());
-                return configManager.GetConfigurationAsync(CancellationToken.None).Result;
+                return new ConfigurationManager<OpenIdConnectConfiguration>(u, new OpenIdConnectConfigurationRetriever());
             });
+            return configManager.GetConfigurationAsync(CancellationToken.None).Result;
         }
 
         public virtual bool DoesRequestHaveToken(HttpRequest request)

@@ -330,7 +330,7 @@ namespace TalmeVio.Data.CubeBuilder
             process.SetAttribute("xmlns:ddl100_100", "http://schemas.microsoft.com/analysisservices/2008/engine/100/100");
 
             var obj = AddChild(doc, process, "Object");
-            AddChild(doc, obj, "DatabaseID", db.Cube.Connection.Cube.Value);
+            AddChild(doc, obj, "DatabaseID", db.Cube.Connection.Database.Value);
             AddChild(doc, process, "Type", "ProcessFull");
             AddChild(doc, process, "WriteBackTableCreation", "UseExisting");
 
@@ -1082,7 +1082,7 @@ namespace TalmeVio.Data.CubeBuilder
             // measures from index 3.
             int measFromCol = columnNames.Count - cube.Measures.Count;
 
-            var dateLevelColumns = from dim in cube.Dimensions from hier in dim.Hierarchies from lvl in hier.Levels where dim.DimensionType == Dimension.DimensionTypes.Time && (lvl.Type == Level.LevelTypes.Year || lvl.Type == Level.LevelTypes.Quarter || lvl.Type == Level.LevelTypes.Month || lvl.Type == Level.LevelTypes.Day) select dim.Caption + " " + lvl.Type.ToString();
+            var dateLevelColumns = from dim in cube.Dimensions from hier in dim.Hierarchies from lvl in hier.Levels where dim.DimensionType == Dimension.DimensionTypes.Time && (lvl.Type == Level.LevelTypes.Year || lvl.Type == Level.LevelTypes.Quarter || lvl.Type == Level.LevelTypes.Month || lvl.Type == Level.LevelTypes.Day) select hier.Caption + " " + lvl.Type.ToString();
             foreach (var column in dateLevelColumns)
             {
                 columnNames.InsertRange(measFromCol, new[] { column + " Key", column });

@@ -225,8 +225,11 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			// An entry counts as valid only while its file's creation time plus CacheDuration
 			// minutes lies ahead of now.
-			return _cubeCache.TryGetValue(info.Database.CacheKey, out var dbinfo)
-				&& File.GetCreationTime(dbinfo.Path).AddMinutes(info.Database.CacheDuration) > DateTime.Now;
+			lock (_cubeCache)
+			{
+				return _cubeCache.TryGetValue(info.Database.CacheKey, out var dbinfo)
+					&& File.GetCreationTime(dbinfo.Path).AddMinutes(info.Database.CacheDuration) > DateTime.Now;
+			}
 		}
 		private void BuildAndCacheCubeFile(Connection Conn, IXmlaConnection XmlaConn, DatabaseInfo info)
 		{
@@ -256,10 +259,15 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			// Each caller receives a private copy of the cached cube in Settings.Path, so deleting
 			// a session's files never removes the shared cached file.
-			var cacheDbInfo = _cubeCache[info.Database.CacheKey];
-			string path = Path.Combine(Settings.Path, Path.GetFileName(cacheDbInfo.Path));
-			Directory.CreateDirectory(Path.GetDirectoryName(path));
-			File.Copy(cacheDbInfo.Path, path, true);
+			DatabaseInfo cacheDbInfo;
+			string path;
+			lock (_cubeCache)
+			{
+				cacheDbInfo = _cubeCache[info.Database.CacheKey];
+				path = Path.Combine(Settings.Path, Guid.NewGuid().ToString("N"), Path.GetFileName(cacheDbInfo.Path));
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
+				File.Copy(cacheDbInfo.Path, path, true);
+			}
 			info.Path = path;
 			info.DatabaseName = cacheDbInfo.DatabaseName;
 			info.CubeName = cacheDbInfo.CubeName;

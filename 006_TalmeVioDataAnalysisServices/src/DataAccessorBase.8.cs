@@ -506,11 +506,19 @@ namespace TalmeVio.Data.AnalysisServices
         // the first 15 rows in ascending order. The outer TopN(5, …, 0) then keeps the last 5 of
         // those, which are rows 11–15. The final Order By puts them back in ascending order. With
         // Start=0 only the inner pass runs, and with Start=0 and Count=-1 no TopN is added at all.
+        if (Count == -1)
+        {
+          // All rows after Start: keep the last (row count - Start) rows in descending order.
+          daxQuery = "TopN(CountRows(" + daxQuery + ") - " + Start.ToString() + ", " + daxQuery + ", " + daxTopNOrder + ", 0)";
+        }
+        else
+        {
         int sum = (Start == 0 ? Count : Start + Count);
         daxQuery = "TopN(" + sum.ToString() + ", " + daxQuery + ", " + daxTopNOrder + ", 1)";
         if (Start > 0)
         {
           daxQuery = "TopN(" + Count.ToString() + ", " + daxQuery + ", " + daxTopNOrder + ", 0)";
+        }
         }
       }
 

@@ -760,7 +760,8 @@ namespace TalmeVio.Data.AnalysisServices
 				_taken = false;
 				_lockable = lockable;
 				Monitor.Enter(_lockable, ref _taken);
-
+				try
+				{
 				bool isCurrentUser;
 				if (ident == null)
 				{
@@ -782,6 +783,13 @@ namespace TalmeVio.Data.AnalysisServices
 					return;
 				}
 				_ctx = null;
+				}
+				catch
+				{
+					if (_taken)
+						Monitor.Exit(_lockable);
+					throw;
+				}
 			}
 
 			public void Dispose()

@@ -224,9 +224,8 @@ namespace TalmeVio.Data.AnalysisServices
                     //Get the level # for this level
                     object[] RestrictionsLevel = { Conn.Database.Value, null, Conn.Cube.Value, DimUn };
 
-                    // This call fixes the outer Restrictions array, not RestrictionsLevel, so the
-                    // level query runs on the array exactly as it was built.
-                    FixRestrictions(Conn, Restrictions);
+                    // The level restrictions are fixed before the level query runs.
+                    FixRestrictions(Conn, RestrictionsLevel);
 
                     foreach (Dictionary<string, string> Level in GetOlapRowset(Conn, Schemas.Levels, RestrictionsLevel))
                     {

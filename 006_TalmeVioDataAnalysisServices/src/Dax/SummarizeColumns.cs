@@ -37,8 +37,9 @@ internal class SummarizeColumns : Summarize, ICalculable
 
         if (Table != null)
         {
-            sbDax.Append(", ");
+            sbDax.Append(delim);
             Table.WriteDax(sbDax);
+            delim = ", ";
         }
 
         // With table filters on, filters are passed as separate arguments. Otherwise each aliased
@@ -47,27 +48,29 @@ internal class SummarizeColumns : Summarize, ICalculable
         {
             foreach (var f in Filters)
             {
-                sbDax.Append(", ");
+                sbDax.Append(delim);
                 f.WriteDax(sbDax);
+                delim = ", ";
             }
 
             foreach (var g in AliasedColumns)
             {
-                sbDax.Append(", ");
+                sbDax.Append(delim);
                 g.WriteAliasAndDax(sbDax);
+                delim = ", ";
             }
         }
         else
         {
             foreach (var g in AliasedColumns)
             {
-                sbDax.Append(", ");
+                sbDax.Append(delim);
                 AliasedColumnExpression.WriteAliasAndDaxWithFilterContext(m_Query, g, Filters, sbDax);
+                delim = ", ";
             }
         }
 
-        // An empty Columns list with no Table leaves a leading ", " before the first filter or
-        // alias.
+        // The first argument written, whatever its kind, carries no leading ", ".
         sbDax.Append(" )");
     }
 }

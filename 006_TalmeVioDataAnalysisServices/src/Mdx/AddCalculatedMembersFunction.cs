@@ -144,8 +144,8 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 			}
 
 			/// <summary>
-			/// Replaces the base behaviour: with no slice, the measures hierarchy's current member
-			/// is passed; with a slice, no expression is written at all.
+			/// Extends the base behaviour: with no slice, the measures hierarchy's current member
+			/// is passed; with a slice, the base slice tuple is written.
 			/// </summary>
 			protected override void WriteNumericExpression(StringBuilder sbMdx)
 			{
@@ -153,6 +153,10 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 				{
 					string measuresUniqueName = m_Query.DataEngine.GetCubeProp(m_Query.Report.Connection, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
 					sbMdx.Append(", " + measuresUniqueName + ".CurrentMember");
+				}
+				else
+				{
+					base.WriteNumericExpression(sbMdx);
 				}
 			}
 		}

@@ -117,6 +117,8 @@ namespace TalmeVio.Data.AnalysisServices.Mdx {
 						// 1 with levels 2 and 3 hidden targets level 4, so Descendants stops at
 						// level 3.
 						sb.Append(seperator + drilledMember.UniqueName + ", Descendants(" + drilledMember.UniqueName + ", " + levels[levelToExpendTo - 1]["LEVEL_UNIQUE_NAME"] + ", SELF_AND_BEFORE)");
+					} else {
+						continue;
 					}
 
 				} else {

@@ -605,7 +605,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 						{
 							resolvedTupMem.Add(new ResolvedRangeMember(selTuple[i], false, false));
 						}
-						else if (TryFixRangeMember(tupleSet.Dimensionality[i], selTuple[i], null, out resolvedMember, tupleSet.CustomSelectionItemMemberMode))
+						else if (TryFixRangeMember(dimensionality[i], selTuple[i], null, out resolvedMember, tupleSet.CustomSelectionItemMemberMode))
 						{
 							resolvedTupMem.Add(resolvedMember);
 						}

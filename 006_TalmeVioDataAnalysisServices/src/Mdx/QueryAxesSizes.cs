@@ -50,7 +50,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                 string withMemberName = DataEngine.FixMemberName("__XL3Axis" + i.ToString() + "Count__", Report.MeasuresHierarchyUniqueName);
                 // Only paged axes need a real count; the WITH SET must be registered first because
                 // the count member refers to its name.
-                if (axis.Paging.Enabled)
+                if (axis != null && axis.Paging.Enabled)
                 {
                     // Write the set
                     axisSet.WriteAsWithSet = true;

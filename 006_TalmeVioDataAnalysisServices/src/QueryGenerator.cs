@@ -13,8 +13,11 @@ namespace TalmeVio.Data.AnalysisServices
 		/// </summary>
 		public static string GetSafeCommentString(string comment)
 		{
+			string text = comment;
+			while (text.Contains("/*") || text.Contains("*/"))
+				text = text.Replace("/*", "").Replace("*/", "");
 			return Environment.NewLine + Environment.NewLine + "/*" + Environment.NewLine +
-				(comment.Replace("/*", "").Replace("*/", "")) +
+				text +
 				Environment.NewLine + "*/" + Environment.NewLine + Environment.NewLine;
 		}
 

@@ -662,9 +662,11 @@ namespace TalmeVio.Data.AnalysisServices
                             propertyName = propertyKey.ToUpper();
                         }
                         string propertyValue;
-                        // A property's error details overwrite the cell's error fields. valueOk is
-                        // unaffected, so the cell is not marked as failed.
-                        TryReadValue(out propertyValue, out errorNumber, out errorDescription);
+                        long propertyErrorNumber;
+                        string propertyErrorDescription;
+                        // A property's error details are kept apart from the cell's error fields.
+                        // valueOk is unaffected, so the cell is not marked as failed.
+                        TryReadValue(out propertyValue, out propertyErrorNumber, out propertyErrorDescription);
                         props.Add(propertyName, propertyValue);
                         break;
                 }
@@ -781,6 +783,8 @@ namespace TalmeVio.Data.AnalysisServices
                     value = GetBoolean(bytes, pos + 1) ? 1 : 0;
                     break;
                 case 16://DBTYPE_I1:
+                    value = unchecked((sbyte)GetByte(bytes, pos + 1));
+                    break;
                 case 17://DBTYPE_UI1:
                     value = GetByte(bytes, pos + 1);
                     break;
@@ -1775,6 +1779,8 @@ namespace TalmeVio.Data.AnalysisServices
                                         ReadKeys<bool>(md, bytes, GetBoolean, mems, b => b.ToString(_memberStringingCulture));
                                         break;
                                     case 16://DBTYPE_I1:
+                                        ReadKeys<sbyte>(md, bytes, (b, p) => unchecked((sbyte)GetByte(b, p)), mems);
+                                        break;
                                     case 17://DBTYPE_UI1:
                                         ReadKeys(md, bytes, GetByte, mems);
                                         break;

@@ -156,9 +156,9 @@ namespace TalmeVio.Data.AnalysisServices
                     break;
                 case "xsd:short":
                 case "xsd:unsignedShort":
-                    // unsignedShort values above 32767 fail short.TryParse, so they end up as
-                    // strings.
-                    if (short.TryParse(strVal, NumberStyles.Any, CultureInfo.InvariantCulture, out var s))
+                    // Parsed as int so that unsignedShort values above 32767 are kept as
+                    // numbers.
+                    if (int.TryParse(strVal, NumberStyles.Any, CultureInfo.InvariantCulture, out var s))
                     {
                         num = s;
                         return;
@@ -171,9 +171,9 @@ namespace TalmeVio.Data.AnalysisServices
                 case "xsd:nonNegativeInteger":
                 case "xsd:nonPositiveInteger":
                 case "xsd:unsignedInt":
-                    // Values outside the int range fail here, for example an unsignedInt of
-                    // 3000000000, and are passed on as strings.
-                    if (int.TryParse(strVal, NumberStyles.Any, CultureInfo.InvariantCulture, out var i))
+                    // Parsed as double so that values outside the int range, for example an
+                    // unsignedInt of 3000000000, are kept as numbers.
+                    if (double.TryParse(strVal, NumberStyles.Any, CultureInfo.InvariantCulture, out var i))
                     {
                         num = i;
                         return;

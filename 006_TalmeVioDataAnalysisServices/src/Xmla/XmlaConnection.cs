@@ -380,6 +380,10 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
                     }
                 }
             }
+            if(endSession) {
+                SessionID = null;
+                _sessionCookies = null;
+            }
             ResetState();
         }
 

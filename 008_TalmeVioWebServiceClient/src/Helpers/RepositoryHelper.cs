@@ -41,9 +41,9 @@ namespace TalmeVio.WebServiceClient.Helpers
                         var data = ms.ToArray();
 
                         var i = entry.FullName.LastIndexOf('/');
-                        // An entry at the archive root has no '/', so i is -1 and Substring(0, -1)
-                        // throws; every file must sit inside a folder.
-                        var folder = entry.FullName.Substring(0, i);
+                        // An entry at the archive root has no '/', so i is -1 and it is grouped
+                        // under an empty folder, which is later reported as a bad report.
+                        var folder = i < 0 ? string.Empty : entry.FullName.Substring(0, i);
                         var reportName = entry.FullName.Substring(i + 1);
 
                         if (!folderData.TryGetValue(folder, out var probe))

@@ -30,14 +30,19 @@ namespace TalmeVio.WebServiceClient.Helpers
 					using (var fileStream = entry.OpenReader())
 					{
 						byte[] file = new byte[fileStream.Length];
-						// A single Read call is relied on to fill the buffer; the cast limits an
-						// entry to int.MaxValue bytes.
-						fileStream.Read(file, 0, (int)fileStream.Length);
+						// Reads repeat until the buffer is full; an entry is limited to
+						// int.MaxValue bytes.
+						int read = 0;
+						int count;
+						while (read < file.Length && (count = fileStream.Read(file, read, file.Length - read)) > 0)
+						{
+							read += count;
+						}
 
 						int split = entry.FileName.LastIndexOf('/');
-						// Entries with no '/' give split -1, so Substring(0, -1) throws
-						// ArgumentOutOfRangeException; every file must sit in a folder.
-						string path = entry.FileName.Substring(0, split);
+						// Entries with no '/' give split -1 and an empty path, which is later
+						// reported as a bad report format.
+						string path = split >= 0 ? entry.FileName.Substring(0, split) : string.Empty;
 						string filePath = entry.FileName.Substring(split + 1);
 
 						// Entries sharing a directory are grouped; a repeated file name in one

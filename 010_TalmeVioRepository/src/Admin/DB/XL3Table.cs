@@ -175,9 +175,9 @@ namespace TalmeVio.Repository.Admin.DB
 				// ds.WriteXml emits its rows under that name.
 				Data.TableName = Name;
 				var ds = new DataSet("myset");
-				// A DataTable already held by another DataSet cannot be added here, so Data must
-				// be free-standing when written.
-				ds.Tables.Add(Data);
+				// A DataTable already held by another DataSet cannot be added here, so a copy of
+				// Data is written.
+				ds.Tables.Add(Data.Copy());
 				ds.WriteXml(writer);
 				writer.WriteEndElement();
 			}

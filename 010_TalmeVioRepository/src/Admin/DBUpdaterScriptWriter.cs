@@ -175,7 +175,7 @@ BEGIN
 ALTER TABLE [' + SchemaName + '].[' + TableName + '] ADD [' + ColumnName + '] ' +
 DataType +
 CASE 
-WHEN DataType IN ('Char', 'NChar', 'NVarChar', 'NVarChar(Max)', 'VarChar', 'VarChar(Max)', 'Binary', 'VarBinary(Max)') AND MaximumLength IS NOT NULL THEN '(' + CAST(MaximumLength AS NVARCHAR) + ')'
+WHEN DataType IN ('Char', 'NChar', 'NVarChar', 'NVarChar(Max)', 'VarChar', 'VarChar(Max)', 'Binary', 'VarBinary', 'VarBinary(Max)') AND MaximumLength IS NOT NULL THEN '(' + CAST(MaximumLength AS NVARCHAR) + ')'
 WHEN DataType IN ('DECIMAL', 'NUMERIC') AND NumericPrecision IS NOT NULL AND NumericScale IS NOT NULL THEN '(' + CAST(NumericPrecision AS NVARCHAR) + ',' + CAST(NumericScale AS NVARCHAR) + ')'
 ELSE ''
 END +
@@ -210,7 +210,7 @@ CAST(
 '[' + ColumnName + '] ' + 
 DataType +
 CASE 
-WHEN DataType IN ('Char', 'NChar', 'NVarChar', 'NVarChar(Max)', 'VarChar', 'VarChar(Max)', 'Binary', 'VarBinary(Max)') AND MaximumLength IS NOT NULL THEN '(' + CAST(MaximumLength AS NVARCHAR) + ')'
+WHEN DataType IN ('Char', 'NChar', 'NVarChar', 'NVarChar(Max)', 'VarChar', 'VarChar(Max)', 'Binary', 'VarBinary', 'VarBinary(Max)') AND MaximumLength IS NOT NULL THEN '(' + CAST(MaximumLength AS NVARCHAR) + ')'
 WHEN DataType IN ('DECIMAL', 'NUMERIC') AND NumericPrecision IS NOT NULL AND NumericScale IS NOT NULL THEN '(' + CAST(NumericPrecision AS NVARCHAR) + ',' + CAST(NumericScale AS NVARCHAR) + ')'
 ELSE ''
 END +
@@ -437,7 +437,7 @@ DROP TABLE #ObjectBackups;
 				PrepareCreateOrAlterTableScript();
 			}
 			CheckPermissionsOnObject(table.Name, table.Schema, table.Permissions);
-			CheckIndexes(table.Name, table.Indexes);
+			CheckIndexes(string.IsNullOrEmpty(table.Schema) ? "[" + table.Name + "]" : "[" + table.Schema + "].[" + table.Name + "]", table.Indexes);
 
 			GenerateInsertStatements(table);
 			foreach (XL3TextObject tgr in table.Triggers)
@@ -495,11 +495,12 @@ GO
 
 		protected override void CreateOrAlterUserDefinedFunction(XL3TextObject func)
 		{
-			// Both scalar (FN) and table-valued (TF) functions are checked, because either kind is
-			// dropped by DROP FUNCTION.
+			// Scalar (FN), table-valued (TF) and inline table-valued (IF) functions are checked,
+			// because each kind is dropped by DROP FUNCTION.
 			var query = @"GO 
 IF OBJECT_ID('" + func.Schema + "." + func.Name + @"', 'FN') IS NOT NULL 
 OR OBJECT_ID('" + func.Schema + "." + func.Name + @"', 'TF') IS NOT NULL 
+OR OBJECT_ID('" + func.Schema + "." + func.Name + @"', 'IF') IS NOT NULL 
 BEGIN 
 DROP FUNCTION " + func.Schema + "." + func.Name + @"; 
 END 
@@ -591,6 +592,9 @@ GO
 			var columnList = string.Join(", ", allColumns);
 
 			var pkColumns = uniqueIndex.Columns.Select(ic => $"[{ic.Name}]").ToList();
+			var identityColumns = table.Data.Columns.Cast<DataColumn>()
+				.Where(c => GetXL3Column(table, c)?.Identity == true)
+				.Select(c => $"[{c.ColumnName}]").ToList();
 
 			var totalRows = table.Data.Rows.Count;
 
@@ -626,19 +630,23 @@ GO
 					}
 					var sourceColumnList = string.Join(", ", sourceColumns);
 
-					// Matched rows have every non-key column overwritten. Rows not in the seed
-					// data are left untouched.
+					// Matched rows have every non-key, non-identity column overwritten. Rows not in
+					// the seed data are left untouched.
 					var mergeStatement = $@"MERGE {tableName} AS target
 USING (VALUES 
 {valuesClause}
 ) AS source ({sourceColumnList})
 ON ({BuildJoinCondition(pkColumns, "target", "source")})
 WHEN MATCHED THEN
-    UPDATE SET {BuildUpdateSetClause(sourceColumns, pkColumns)}
+    UPDATE SET {BuildUpdateSetClause(sourceColumns, pkColumns.Concat(identityColumns).ToList())}
 WHEN NOT MATCHED THEN
     INSERT ({columnList})
     VALUES ({BuildSourceColumns(sourceColumns)});
 ";
+					if (identityColumns.Count > 0)
+					{
+						mergeStatement = $"SET IDENTITY_INSERT {tableName} ON;\r\n" + mergeStatement + $"SET IDENTITY_INSERT {tableName} OFF;\r\n";
+					}
 
 					GenerateScript(mergeStatement);
 				}
@@ -662,6 +670,7 @@ WHEN NOT MATCHED THEN
 				columns.Add($"[{column.ColumnName}]");
 			}
 			var columnList = string.Join(", ", columns);
+			var hasIdentity = table.Data.Columns.Cast<DataColumn>().Any(c => GetXL3Column(table, c)?.Identity == true);
 
 			var totalRows = table.Data.Rows.Count;
 
@@ -689,6 +698,10 @@ WHEN NOT MATCHED THEN
 					var insertStatement = $@"INSERT INTO {tableName} ({columnList}) VALUES 
 {valuesClause};
 ";
+					if (hasIdentity)
+					{
+						insertStatement = $"SET IDENTITY_INSERT {tableName} ON;\r\n" + insertStatement + $"SET IDENTITY_INSERT {tableName} OFF;\r\n";
+					}
 					GenerateScript(insertStatement);
 				}
 			}
@@ -718,7 +731,7 @@ WHEN NOT MATCHED THEN
 			if (dataType == typeof(DateTime))
 			{
 				var dateTime = (DateTime)value;
-				return "'" + dateTime.ToString("yyyy-MM-dd HH:mm:ss.fff") + "'";
+				return "'" + dateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
 			}
 
 			if (dataType == typeof(bool))
@@ -741,7 +754,7 @@ WHEN NOT MATCHED THEN
 			if (dataType == typeof(DateTimeOffset))
 			{
 				var dateTimeOffset = (DateTimeOffset)value;
-				return "'" + dateTimeOffset.ToString("yyyy-MM-dd HH:mm:ss.fff zzz") + "'";
+				return "'" + dateTimeOffset.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture) + "'";
 			}
 
 			if (dataType == typeof(TimeSpan))
@@ -819,7 +832,7 @@ IF NOT EXISTS (
     from sys.indexes
     where name = '" + index.Name + @"' and object_id = object_id('" + tblName + @"')
 )
-CREATE " + (index.IsUnique ? "UNIQUE" : "") + " " + (index.IsClustered ? "CLUSTERED" : "NONCLUSTERED") + @" INDEX [" + index.Name + "] ON [" + tblName + "] (" + GetColumnsForIndex(index) + ");";
+CREATE " + (index.IsUnique ? "UNIQUE" : "") + " " + (index.IsClustered ? "CLUSTERED" : "NONCLUSTERED") + @" INDEX [" + index.Name + "] ON " + tblName + " (" + GetColumnsForIndex(index) + ");";
 				GenerateScript(columnIndex);
 			}
 		}

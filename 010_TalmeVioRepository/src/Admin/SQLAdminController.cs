@@ -135,17 +135,16 @@ namespace TalmeVio.Repository.Admin
             var success = RunActiveDirectoryUpdate(strDomain, false, out groups, out users);
             if (success && groups != null && groups.Count > 0 && users != null && users.Count > 0)
             {
-                var connstring = _conn.ConnectionString;
-                QueryTable.ExecuteProcedure(connstring, "adm_PurgeGroupsUsers", new object[,]{
+                QueryTable.ExecuteProcedure(_conn, "adm_PurgeGroupsUsers", new object[,]{
                     {"users", GetTable(users.Select(u=>u.SID))},
                     {"groups", GetTable(groups.Select(g=>g.SID))},
                 });
             }
 
-            QueryTable.ExecuteProcedure(_conn.ConnectionString, "ap_XL3_RebuildUserToGroups", new object[,]{
+            QueryTable.ExecuteProcedure(_conn, "ap_XL3_RebuildUserToGroups", new object[,]{
                 { "nWhoAmI", -1 }
             });
-            QueryTable.ExecuteProcedure(_conn.ConnectionString, "ap_XL3_RebuildFolderStructure", new object[,]{
+            QueryTable.ExecuteProcedure(_conn, "ap_XL3_RebuildFolderStructure", new object[,]{
                 { "nWhoAmI", -1 }
             });
 
@@ -465,7 +464,7 @@ namespace TalmeVio.Repository.Admin
                     RepositoryUser user = new RepositoryUser();
                     user.DisplayName = child.Name;
                     user.SID = GetSid(child);
-                    user.UserName = child.Username;
+                    user.UserName = child.Name;
                     if (child.Properties["mail"] != null && child.Properties["mail"].Count > 0)
                     {
                         user.Email = child.Properties["mail"][0].ToString();
@@ -522,7 +521,7 @@ namespace TalmeVio.Repository.Admin
 
                 using (DirectorySearcher mysearch = new DirectorySearcher(entry))
                 {
-                    mysearch.Filter = "(&(objectClass=Group)" + (string.IsNullOrEmpty(strFilter) ? "" : strFilter) + ")";
+                    mysearch.Filter = "(&(objectClass=Group)" + (string.IsNullOrEmpty(strFilter) || strFilter.ToLower() == "domainusers" ? "" : strFilter) + ")";
                     mysearch.PropertiesToLoad.Add("displayname");
                     mysearch.PropertiesToLoad.Add("objectSid");
                     mysearch.PageSize = 1000;

@@ -91,7 +91,10 @@ namespace TalmeVio.Repository.Admin
 							foreach (var file in ufolder.Files)
 								LoadReport(file, "-8", path);
 						}
-						catch {}
+						catch
+						{
+							throw;
+						}
 						finally
 						{
 							_sqlController = oldidentity;

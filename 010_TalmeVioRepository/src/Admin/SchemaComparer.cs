@@ -40,7 +40,15 @@ namespace TalmeVio.Repository.Admin
     {
         public override ColumnAttr Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
-            return JsonSerializer.Deserialize<ColumnAttr>(ref reader, options);
+            var readOptions = new JsonSerializerOptions(options);
+            for (int i = readOptions.Converters.Count - 1; i >= 0; i--)
+            {
+                if (readOptions.Converters[i] is ColumnConverter)
+                {
+                    readOptions.Converters.RemoveAt(i);
+                }
+            }
+            return JsonSerializer.Deserialize<ColumnAttr>(ref reader, readOptions);
         }
 
         /// <summary>

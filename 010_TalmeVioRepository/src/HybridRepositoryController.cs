@@ -154,12 +154,12 @@ namespace TalmeVio.Repository
             return _sqlController.AddImmediateRunSchedule(schedulePattern);
         }
         /// <summary>
-        /// Adding an item permission goes to the file-system controller, while updating or removing
-        /// one goes to SQL; a change to either routing must keep these paired calls consistent.
+        /// Adding, updating and removing an item permission all go to SQL; a change to any of
+        /// these routings must keep these paired calls consistent.
         /// </summary>
         public override void AddItemPermission(string path, string memberType, int memberID, string accessRight)
         {
-            _reportFileController.AddItemPermission(path, memberType, memberID, accessRight);
+            _sqlController.AddItemPermission(path, memberType, memberID, accessRight);
         }
         public override string AddReport(string Folder, string ReportName, bool IsXlsx, byte[] excel, byte[] xml, byte[] css)
         {
@@ -493,7 +493,7 @@ namespace TalmeVio.Repository
             _reportFileController.CopyFolder(folderPath, destPath);
         }
         /// <summary>
-        /// Removal is routed to SQL, unlike AddItemPermission, which goes to the file-system
+        /// Removal is routed to SQL, like AddItemPermission, which also goes to the SQL
         /// controller.
         /// </summary>
         public override void RemoveItemPermssion(string path, int permissionID)
@@ -538,7 +538,7 @@ namespace TalmeVio.Repository
             _sqlController.UpdateItemLiveVersion(path, liveversion);
         }
         /// <summary>
-        /// Updates go to SQL, unlike AddItemPermission, which goes to the file-system controller.
+        /// Updates go to SQL, like AddItemPermission, which also goes to the SQL controller.
         /// </summary>
         public override void UpdateItemPermission(string path, int permissionID, string memberType, int memberID, string accessRight)
         {

@@ -422,7 +422,7 @@ namespace TalmeVio.Repository
         private string GetTenantFromSchedule(Guid scheduleID)
         {
             var schedule = _defaultController.GetSchedule(scheduleID);
-            var tenant = _defaultController.GetScheduleFolders(null).SubFolders.FirstOrDefault(f => f.Path == schedule.FolderID.ToString());
+            var tenant = GetScheduleFolders(null).SubFolders.FirstOrDefault(f => f.Path == schedule.FolderID.ToString());
             if (tenant == null)
                 throw new Exception($"Invalid schedule  {scheduleID} or invalid tenant ({schedule.FolderID})");
             return tenant.Name;

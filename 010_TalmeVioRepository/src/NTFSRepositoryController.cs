@@ -474,24 +474,25 @@ namespace TalmeVio.Repository
 		public override void DeleteUnusedImages()
 		{
 			List<string> usedImages = new List<string>();
-			foreach (string reportPath in System.IO.Directory.EnumerateDirectories(m_RepositoryRootMapped))
+			foreach (string reportPath in new[] { m_RepositoryRootMapped }.Concat(System.IO.Directory.EnumerateDirectories(m_RepositoryRootMapped)))
             {
 				if(reportPath != m_RepositoryRootMapped + NTFSPath + "__pdfs__" &&
 				   reportPath != m_RepositoryRootMapped + NTFSPath + "__images__" &&
 				   reportPath != m_RepositoryRootMapped + NTFSPath + "__previewimages__" &&
 				   reportPath != m_RepositoryRootMapped + NTFSPath + "__talmevio__" )
 				{
-					foreach (string file in System.IO.Directory.EnumerateFiles(reportPath, "*.xml", System.IO.SearchOption.AllDirectories))
+					foreach (string file in System.IO.Directory.EnumerateFiles(reportPath, "*.xml", reportPath == m_RepositoryRootMapped ? System.IO.SearchOption.TopDirectoryOnly : System.IO.SearchOption.AllDirectories))
 					{
 						try
 						{
 							XmlDocument xmlDoc = new XmlDocument();
+							xmlDoc.XmlResolver = null;
 							xmlDoc.Load(file);
 							List<string> imgList = GetUsedImages(xmlDoc);
 							usedImages.AddRange(imgList.Select(img => m_ImageDirectoryMapped + NTFSPath + img));
 						}
 						catch
-						{ }
+						{ return; }
 					}
 				}
 			}
@@ -728,8 +729,12 @@ namespace TalmeVio.Repository
       /// <returns>Return true only if file access is configured and it is allowable otherwise false</returns>
       public bool CheckCustomPermissionsAllowed(string Path)
       {
-         return _permissions == null || _permissions.Folders.Any(
-            f => Path.Equals(f, StringComparison.CurrentCultureIgnoreCase) || Path.StartsWith(f + HTTPPath, StringComparison.CurrentCultureIgnoreCase));
+         if (_permissions == null)
+            return true;
+         string full = System.IO.Path.GetFullPath(m_RepositoryRootMapped + NTFSPath + Path.Replace(HTTPPath, NTFSPath)).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+         return _permissions.Folders.Any(
+            f => { string ff = System.IO.Path.GetFullPath(m_RepositoryRootMapped + NTFSPath + f.Replace(HTTPPath, NTFSPath)).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+                   return full.Equals(ff, StringComparison.CurrentCultureIgnoreCase) || full.StartsWith(ff + System.IO.Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase); });
       }
 
 	 
@@ -1145,6 +1150,7 @@ namespace TalmeVio.Repository
 		private void RenamePubInfo(string diskpath, string Name)
 		{
 			XmlDocument xmlDoc = new XmlDocument();
+			xmlDoc.XmlResolver = null;
 
 			xmlDoc.Load(diskpath);
 			XmlNode xn = xmlDoc.DocumentElement.SelectSingleNode("//publishinfo/name");
@@ -1291,7 +1297,10 @@ namespace TalmeVio.Repository
 		private string SanitisePath(string path)
 		{
 			var fullPath = System.IO.Path.GetFullPath(path);
-			if (!fullPath.StartsWith(m_RepositoryRootMapped))
+			var rootFull = System.IO.Path.GetFullPath(m_RepositoryRootMapped + NTFSPath);
+			if (!fullPath.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) &&
+			    !String.Equals(fullPath.TrimEnd(System.IO.Path.DirectorySeparatorChar),
+			                   rootFull.TrimEnd(System.IO.Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
 			{
 				throw new InvalidOperationException("Invalid path");
 			}

@@ -304,13 +304,16 @@ namespace TalmeVio.Web.Repository
         /// <returns></returns>
         public bool CheckCustomPermissionsAllowed(string Path)
         {
-            // Without a security configuration, every path is allowed. Otherwise the path must
-            // equal one of the user's folders or lie beneath one, using current-culture
-            // case-insensitive matching. For example, "Sales" allows "Sales/Q1" but not
-            // "SalesArchive", because the prefix test appends "/".
-            return (AppSettings.SecurityConfiguration == null || 
-                AppSettings.SecurityConfiguration.GetUserPermissions(Web.Security.Identity.GetCurrentIdentity().Name)
-	            .Folders.Any(f => Path.Equals(f, StringComparison.CurrentCultureIgnoreCase) || Path.StartsWith(f + "/", StringComparison.CurrentCultureIgnoreCase)));
+            // Without a security configuration, every path is allowed. Otherwise the path, resolved
+            // under the root, must equal one of the user's folders or lie beneath one, using
+            // current-culture case-insensitive matching. For example, "Sales" allows "Sales/Q1" but
+            // not "SalesArchive" or "Sales/../Secret", because the prefix test appends a separator.
+            if (AppSettings.SecurityConfiguration == null)
+                return true;
+            string full = System.IO.Path.GetFullPath(m_RepositoryRootMapped + "\\" + Path.Replace('/', '\\')).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+            return AppSettings.SecurityConfiguration.GetUserPermissions(Web.Security.Identity.GetCurrentIdentity().Name)
+	            .Folders.Any(f => { string ff = System.IO.Path.GetFullPath(m_RepositoryRootMapped + "\\" + f.Replace('/', '\\')).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+	                return full.Equals(ff, StringComparison.CurrentCultureIgnoreCase) || full.StartsWith(ff + System.IO.Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase); });
         }
 
         public String MapPath(String Path)
@@ -320,10 +323,11 @@ namespace TalmeVio.Web.Repository
                 throw new UnauthorizedAccessException("Access to " + Path + " is denied.");
             }
             // GetFullPath resolves ".." segments before the prefix test, so a request such as
-            // "Reports/../../web.config" resolves outside the root and is rejected. The permission
-            // check runs on the raw path first, so both checks must pass.
+            // "Reports/../../web.config" resolves outside the root and is rejected, as is a sibling
+            // such as "../Repository2". The permission check runs first, so both checks must pass.
             String FullPath = System.IO.Path.GetFullPath(m_RepositoryRootMapped + "\\" + Path.Replace('/', '\\'));
-            if (!FullPath.StartsWith(m_RepositoryRootMapped, StringComparison.OrdinalIgnoreCase))
+            String RootFull = System.IO.Path.GetFullPath(m_RepositoryRootMapped).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+            if (!FullPath.Equals(RootFull, StringComparison.OrdinalIgnoreCase) && !FullPath.StartsWith(RootFull + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Invalid path.");
             return FullPath;
         }

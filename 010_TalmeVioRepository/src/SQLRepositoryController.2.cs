@@ -254,7 +254,7 @@ namespace TalmeVio.Repository
                     var bytes = ms.ToArray();
 
                     var lastSeparator = entry.FullName.LastIndexOf('/');
-                    var directory = entry.FullName.Substring(0, lastSeparator);
+                    var directory = lastSeparator >= 0 ? entry.FullName.Substring(0, lastSeparator) : "";
                     var name = entry.FullName.Substring(lastSeparator + 1);
 
                     // Entries are grouped by directory, so files in the same folder share one

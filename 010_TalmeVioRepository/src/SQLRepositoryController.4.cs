@@ -103,7 +103,7 @@ namespace TalmeVio.Repository
         {
             var s = sch as Model.Scheduling.ReportSchedule;
 
-            if (sch != null)
+            if (s != null)
             {
                 // The next run time is computed before the insert so that dtNextRunTime sent below
                 // reflects the current recurrence settings.

@@ -571,18 +571,24 @@ namespace TalmeVio.Repository
 
         private void ExpandGroupMembers(DirectoryEntry entry, List<RepositoryUser> members, Guid scheduleGuid)
         {
+            ExpandGroupMembers(entry, members, scheduleGuid, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        }
+
+        private void ExpandGroupMembers(DirectoryEntry entry, List<RepositoryUser> members, Guid scheduleGuid, HashSet<string> visitedGroups)
+        {
             string sRoot = "";
             // The domain root is prefixed to each member path below so nested entries resolve
             // against the same domain.
             SQLAdminController.GetDomainRoot(entry.Path, out sRoot);
-            // Nested groups recurse without a visited set, so circular group membership would
-            // recurse without end.
+            // Nested groups recurse with a visited set, so each group is expanded once even when
+            // membership is circular.
             if (entry.SchemaClassName == "group")
             {
+                if (!visitedGroups.Add(entry.Path)) return;
                 foreach (var subEntry in SQLAdminController.GetGroupMembers(entry))
                 {
                     DirectoryEntry gEntry = new DirectoryEntry(sRoot + subEntry);
-                    ExpandGroupMembers(gEntry, members, scheduleGuid);
+                    ExpandGroupMembers(gEntry, members, scheduleGuid, visitedGroups);
                 }
             }
             else if (entry.SchemaClassName == "user" || entry.SchemaClassName.ToLower() == "inetorgperson" )

@@ -461,12 +461,15 @@ namespace TalmeVio.Web.Site.Scheduler
 
         /// <summary>
         /// Each tuple is (display name, locale, email). Users lacking a mail or display name are
-        /// skipped. Nested groups are expanded recursively, and duplicates by email keep their
+        /// skipped. Nested groups are expanded recursively with a visited set, so each group is
+        /// expanded once even when membership is circular, and duplicates by email keep their
         /// first occurrence. The locale is always empty here.
         /// </summary>
-        private async Task<List<Tuple<string, string, string>>> GetGroupMembers(GraphServiceClient graph, string id)
+        private async Task<List<Tuple<string, string, string>>> GetGroupMembers(GraphServiceClient graph, string id, HashSet<string> visitedGroups = null)
         {
             List<Tuple<string, string, string>> result = new List<Tuple<string, string, string>>();
+            visitedGroups = visitedGroups ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (!visitedGroups.Add(id)) return result;
             IGroupMembersCollectionWithReferencesPage membersPage = await graph.Groups[id].Members.Request().GetAsync();
             foreach (User u in membersPage.OfType<User>())
             {
@@ -477,7 +480,7 @@ namespace TalmeVio.Web.Site.Scheduler
             }
             foreach (Group grp in membersPage.OfType<Group>())
             {
-                List<Tuple<string, string, string>> memberGroupResult = await GetGroupMembers(graph, grp.Id);
+                List<Tuple<string, string, string>> memberGroupResult = await GetGroupMembers(graph, grp.Id, visitedGroups);
                 result.AddRange(memberGroupResult);
             }
             return result.DistinctBy(v => v.Item3).ToList();

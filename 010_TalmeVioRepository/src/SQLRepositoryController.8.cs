@@ -30,6 +30,7 @@ namespace TalmeVio.Repository
 			// Merge buckets are keyed by the joined member names. One CubeComment per key collects
 			// every other comment on the same intersection.
 			Dictionary<string, CubeComment> mergedcomments = new Dictionary<string, CubeComment>();
+			HashSet<string> mergedids = new HashSet<string>();
 
 			CubeCommentCollection results = new CubeCommentCollection();
 			foreach (DataRow row in comments.Rows)
@@ -112,10 +113,9 @@ namespace TalmeVio.Repository
 							// commas means a member name containing a comma will not be found.
 							string strParents = GetString(row["cparents"]);
 							CubeCommentMember fixmem = mem;
-							// Any grid member on the Measures hierarchy matches here whatever the
-							// parents are. So whenever the grid holds a measure, the first grid
-							// member wins and no member is removed.
-							CubeCommentMember parentmember = gridMembers.FirstOrDefault(n => strParents.Split(',').Contains(fixmem.Member) || n.Hierarchy == "Measures");
+							// A grid member matches when it is on the same hierarchy and is the
+							// member itself or one of the parents.
+							CubeCommentMember parentmember = gridMembers.FirstOrDefault(n => n.Hierarchy == fixmem.Hierarchy && (n.Member == fixmem.Member || strParents.Split(',').Contains(n.Member)));
 							if (parentmember != null)
 							{
 								key = key.Replace(mem.Member, parentmember.Member);
@@ -141,8 +141,8 @@ namespace TalmeVio.Repository
 						{
 							CubeComment mc = mergedcomments[key];
 							// The same comment can come back in several rows, for example once per
-							// parent. The ID check stops it from being appended to itself.
-							if (mc.CommentID != thiscomment.CommentID)
+							// parent. The ID checks stop it from being appended more than once.
+							if (mc.CommentID != thiscomment.CommentID && mergedids.Add(key + "\n" + thiscomment.CommentID))
 							{
 								mc.AppendComment(thiscomment);
 							}

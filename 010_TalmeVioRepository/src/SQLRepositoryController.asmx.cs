@@ -112,7 +112,7 @@ namespace TalmeVio.Repository
                 {
                     case AlertCommentPlaceholders.CommentText:
                     case AlertCommentPlaceholders.ReportPath:
-                        replacement = c?.Text ?? GetRepoPath(repoResult);
+                        replacement = c != null ? (c.Text ?? "") : GetRepoPath(repoResult);
                         break;
                     case AlertCommentPlaceholders.CreatedBy:
                     case AlertCommentPlaceholders.PublishedBy:

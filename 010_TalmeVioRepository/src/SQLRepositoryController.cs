@@ -794,8 +794,9 @@ namespace TalmeVio.Repository
             // Read the XML and extract info
 
             XmlDocument d = new XmlDocument();
+            d.XmlResolver = null;
             MemoryStream X = new MemoryStream(xml);
-            d.Load(new XmlTextReader(X));
+            d.Load(new XmlTextReader(X) { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null });
             var imgs = RepositoryController.GetUsedImages(d);
 
             string desc = "";

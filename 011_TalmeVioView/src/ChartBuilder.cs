@@ -911,6 +911,10 @@ namespace TalmeVio.View
             int underflowBinCount = 0;
             int overflowBinCount = 0;
 
+            // Regular bins start where their labels start: at the underflow limit when some
+            // values fall at or below it, otherwise at the data minimum.
+            var binOrigin = (settings.BinsUnderflowEnabled && min <= settings.BinsUnderflowValue) ? settings.BinsUnderflowValue : min;
+
             var binCounts = new List<int>();
             for (int i = 0; i < totCount; i++)
             {
@@ -922,9 +926,8 @@ namespace TalmeVio.View
                     overflowBinCount++;
                 else
                 {
-                    // Bin indices are always measured from the data minimum, whatever the
-                    // underflow setting.
-                    var totBinIndex = (v - min) / binSize;
+                    // Bin indices are measured from the same origin as the bin labels.
+                    var totBinIndex = (v - binOrigin) / binSize;
                     var binIndex = (int)totBinIndex;
 
                     // A value that lands exactly on a bin's upper edge is counted in the lower

@@ -476,14 +476,17 @@ namespace TalmeVio.View.Charting
             IntPtr hDC = DllImports.CreateDC("DISPLAY", null, null, IntPtr.Zero);
             DllImports.SIZE sz;
             IntPtr selFont = IntPtr.Zero;
+            IntPtr oldFont = IntPtr.Zero;
             try
             {
                 selFont = font.ToHfont();
-                DllImports.SelectObject(hDC, selFont);
+                oldFont = DllImports.SelectObject(hDC, selFont);
                 DllImports.GetTextExtentPoint32(hDC, text, text.Length, out sz);
             }
             finally
             {
+                if (oldFont != IntPtr.Zero)
+                    DllImports.SelectObject(hDC, oldFont);
                 if (selFont != IntPtr.Zero)
                     DllImports.DeleteObject(selFont);
                 if (hDC != IntPtr.Zero)

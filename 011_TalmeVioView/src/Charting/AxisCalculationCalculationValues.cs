@@ -223,8 +223,9 @@ namespace TalmeVio.View.Charting
       }
       else
       {
-        // With no non-zero data, the percent range is pinned to 0..0.
-        this.PercentageMinMax.Min = this.PercentageMinMax.Max = 0;
+        // With no non-zero data, the percent range takes in 0.
+        this.PercentageMinMax.UpdateMax(0);
+        this.PercentageMinMax.UpdateMin(0);
       }
     }
     public void Calculate()

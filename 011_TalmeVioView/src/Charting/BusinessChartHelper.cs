@@ -228,7 +228,7 @@ namespace TalmeVio.View.Charting
             double?[][] startAndValues = new double?[values.Length][];
             for (int i = 0; i < values.Length; i++)
             {
-                TalmeVio.Model.BusinessChart.PointTypes type = types[i];
+                TalmeVio.Model.BusinessChart.PointTypes type = i < types.Length ? types[i] : TalmeVio.Model.BusinessChart.PointTypes.None;
 
                 double startValue;
 

@@ -168,13 +168,13 @@ namespace TalmeVio.View.Charting
                 }
                 else
                 {
-                    // If the part series has no "series" style, allStyle stays null and the next
-                    // line dereferences it.
+                    // If the part series has no "series" style, allStyle stays null and the
+                    // template palette colour is used.
                     ser.Styles.TryGetValue("series", out var allStyle);
                     // The template palette wraps around by series index: with 4 palette colours,
                     // series 5 gets colour 1.
-                    Color colr = GetColor(allStyle.Color,
-                                          allStyle.BorderColor,
+                    Color colr = GetColor(allStyle?.Color,
+                                          allStyle?.BorderColor,
                                           _smc.Template.SeriesColors[i % _smc.Template.SeriesColors.Count]);
 
                     ResolveSeriesLabel(_smc, ser, i, _smc.SeriesNames);

@@ -204,7 +204,7 @@ namespace TalmeVio.View.DataView
       if (Query is IDataSourcedObject)
         return new ExcelDataReader((IDataSourcedObject)Query, _currentCulture, Handler);
       if (Query is IRangeContainer)
-        return new ExcelDataReader(((IRangeContainer)Query).Range, true, true, _currentCulture, null);
+        return new ExcelDataReader(((IRangeContainer)Query).Range, true, true, _currentCulture, Handler);
 
       throw new NotImplementedException();
     }

@@ -624,6 +624,7 @@ namespace TalmeVio.View.DataView
                 _sb.Append(token.Text);
                 _atLineStart = false;
                 _needsSpace = false;
+                NewLine(force: true);
             }
 
             private void EmitKeyword(Token token)

@@ -260,12 +260,13 @@ namespace TalmeVio.View.DataView {
 						thisRemoved += nRem;
 					}
 					if (subLvl && mwc.ChildCount > 1) {
-						SortAxis(ax, axis, hier, prevt + mwc.Count, prevt + mwc.Count + mwc.ChildCount - 1, out int nRem);
+						SortAxis(ax, axis, hier, prevt + mwc.Count - thisRemoved, prevt + mwc.Count + mwc.ChildCount - 1 - thisRemoved, out int nRem);
 						thisRemoved += nRem;
 					}
 					// Advance past this group by its size after any child calls removed tuples, so
 					// the next group starts where the compacted data now sits.
 					prevt += (mwc.Count + mwc.ChildCount - thisRemoved);
+					tuplesRemoved += thisRemoved;
 				}
 			}
 		}

@@ -1186,14 +1186,16 @@ namespace TalmeVio.View.DimensionSlice
             if (m_oSlicer.DisableMembersWithNoData)
             {
                 var mimoreader = (TalmeVio.Data.Readers.MemberInfoAndDataReader)meminfo;
+                // The reader's own row list keeps the query order, which the data rows follow.
+                var rowMembers = mms != null ? mms[0] : m_Members;
                 //Any members in the result, that were not supplied, were not intersected with a data point
-                for (int n=0; n<m_Members.Count; ++n)
+                for (int n=0; n<rowMembers.Count; ++n)
                 {
                     // Data rows line up with members by index. A missing or null row means the
                     // member has no data.
                     if (n >= mimoreader.Data.Count || mimoreader.Data[n] == null)
                     {
-                        m_Members[n].Props[MemberDisabled] = SerialisableObject.BoolToString(true);
+                        rowMembers[n].Props[MemberDisabled] = SerialisableObject.BoolToString(true);
                     }
                 }
 
@@ -1447,7 +1449,7 @@ namespace TalmeVio.View.DimensionSlice
             if (curDepth == 0) { m_TreeNodes.Add(newNode); }
             else
             {
-                int pardep = curDepth - 1;
+                int pardep = Math.Min(curDepth - 1, m_parents.Count - 1);
                 KeyValueTreeNode par = null;
                 for (; par == null && pardep >= 0; --pardep)
                 {

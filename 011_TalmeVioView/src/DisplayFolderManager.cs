@@ -70,9 +70,8 @@ namespace TalmeVio.View
         /// </summary>
         private void AddInternal(T childMetadata)
         {
-            // A null DisplayFolder throws here when a multipath separator is set; with no
-            // separator it is kept and the item becomes a leaf.
-            foreach (var parserResult in _multipathSep.HasValue
+            // A null DisplayFolder is kept unsplit and the item becomes a leaf.
+            foreach (var parserResult in _multipathSep.HasValue && childMetadata.DisplayFolder != null
                 ? childMetadata.DisplayFolder.Split(_multipathSep.Value)
                 : new[] { childMetadata.DisplayFolder })
             {

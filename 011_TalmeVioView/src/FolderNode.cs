@@ -58,7 +58,7 @@ namespace TalmeVio.View
         protected override void AddChildNodes()
         { 
             // Subfolders are always added first, ahead of leaf items.
-            Nodes.AddRange(_manager.GetFolders().Select(pair => CreateFolderNode(UniqueName, pair.Key, pair.Value)).ToArray());
+            Nodes.AddRange(_manager.GetFolders().Select(pair => CreateFolderNode(Path, pair.Key, pair.Value)).ToArray());
             if (Options.DisplayFoldersShowChildren)
             {
                 Nodes.AddRange(_manager.GetLeafNodes().Select(metadata => CreateLeafNode(metadata)).ToArray());

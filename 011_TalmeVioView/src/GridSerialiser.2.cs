@@ -124,7 +124,7 @@ namespace TalmeVio.View
                         // dimhighlightindex stays -1.
                         if (splitpos != -1 && int.TryParse(wantedDim.Substring(splitpos + 1), out dimhighlightindex))
                         {
-                            startPos = dimhighlightindex - 1;
+                            startPos = Math.Max(0, dimhighlightindex - 1);
                             endPos = dimhighlightindex;
                         }
 
@@ -384,7 +384,7 @@ namespace TalmeVio.View
 
                                     // The rule's member format range gives the row height, which
                                     // is applied to every found data row.
-                                    if (grid.UseFormatSheetRowHeights && namesHighlight.MemberFormatRange != null)
+                                    if (grid.UseFormatSheetRowHeights && namesHighlight.MemberFormatRange != null && rowptr != null)
                                     {
                                         // set the new row height of the data rows with the new withdth from the format sheet.
                                         // we need to do this because the data range refers to the width of the data column to the right of the member titles
@@ -652,7 +652,11 @@ namespace TalmeVio.View
                 else if (bTag)
                 {
                     // Tagged members are fetched once per rule and then matched by unique name.
-                    var uns = dataEngine.GetTagMembers(conn, sliceHierarchyUniqueNames[j], memUn.Substring(TagHighlightPrefix.Length))
+                    // Without resolved hierarchy names, every hierarchy on the axis is searched.
+                    var tagHierUns = sliceHierarchyUniqueNames != null
+                        ? new[] { sliceHierarchyUniqueNames[j] }
+                        : grid.MembersOnAxis(axis).Select(h => h.UniqueName).ToArray();
+                    var uns = tagHierUns.SelectMany(h => dataEngine.GetTagMembers(conn, h, memUn.Substring(TagHighlightPrefix.Length)))
                         .Select(m => m["MEMBER_UNIQUE_NAME"])
                         .ToHashSet();
                     result.Add((info) => uns.Contains(info.UniqueName));

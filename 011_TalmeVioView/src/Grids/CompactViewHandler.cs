@@ -96,9 +96,9 @@ namespace TalmeVio.View.Grids
                 _handler.OnAfterAxesInfo();
                 foreach (var ax in _grid.CompactLayoutInfo)
                 {
-                    // This throws if a compact axis received no axes info, because the indexer
-                    // needs the key.
-                    ax.Value.LowestLevelByHierarchy = new int[_axHierCount[ax.Key]];
+                    // A compact axis that received no axes info gets an empty array.
+                    _axHierCount.TryGetValue(ax.Key, out int hierCount);
+                    ax.Value.LowestLevelByHierarchy = new int[hierCount];
                 }
             }
 
@@ -331,9 +331,9 @@ namespace TalmeVio.View.Grids
                         calcInfo.rowMembersToWrite[calcInfo.grandTotalTupleIndex] = grandTotalRowMember;
                         calcInfo.rowMapping[calcInfo.grandTotalTupleIndex] = calcInfo.rowsToOutput - 1;
                     }
-                    // tupleCount counts only tuples that become a full output row. That count is
+                    // tupleCount counts every header line written, full or partial. That count is
                     // the size of this axis in the reduced cellset.
-                    calcInfo.tupleCount = calcInfo.rowMapping.Count(x => x != -1);
+                    calcInfo.tupleCount = calcInfo.rowsToOutput;
                 }
 
                 return true;
@@ -650,7 +650,7 @@ namespace TalmeVio.View.Grids
 
                 public override void OnFilterAxes(int DimensionIndex, string UniqueName)
                 {
-                    base.OnFilterAxes(DimensionIndex, UniqueName);
+                    _handler.OnFilterAxes(DimensionIndex, UniqueName);
                 }
 
                 public override void OnAxesInfo(int Axis, string UniqueName, List<string> Properties)
@@ -673,7 +673,7 @@ namespace TalmeVio.View.Grids
                 {
                     // Axes that are not compacted pass straight through. Compact axes are buffered
                     // one tuple at a time and written when the next tuple starts.
-                    if (Axis >= _outputInfos.Length || _outputInfos[Axis] == null)
+                    if (Axis < 0 || Axis >= _outputInfos.Length || _outputInfos[Axis] == null)
                     {
                         _handler.OnAxes(Axis, DimensionIndex, UniqueName, Caption, LevelName, LevelNumber, DisplayInfo, Properties);
                     }

@@ -70,7 +70,7 @@ namespace TalmeVio.View.Grids
 					{
 						this._handler.OnAxes(mi.Axis, mi.DimensionIndex, mi.UniqueName, mi.Caption, mi.LevelName, mi.LevelNumber, mi.DisplayInfo, mi.Properties);
 					}
-					else if (!_axesToCompact[mi.Axis])
+					else if (mi.Axis >= 0 && (mi.Axis >= _axesToCompact.Length || !_axesToCompact[mi.Axis]))
 					{
 						this._handler.OnAxes(mi.Axis, mi.DimensionIndex, mi.UniqueName, mi.Caption, mi.LevelName, mi.LevelNumber, mi.DisplayInfo, mi.Properties);
 					}

@@ -216,7 +216,7 @@ namespace TalmeVio.View
         private void CreateUsedRange(Size chartShape)
         {
             // Used to decide the height and width of the chart collection based on the datasource.
-            if (chartShape != Size.Empty)
+            if (chartShape.Width > (-1) && chartShape.Height > (-1))
             {
                 Point upperleftowc = InCellChart.Destination.Location;
                 InCellChart.UsedRange = InCellChart.Destination.Worksheet.Cells[upperleftowc.Y, upperleftowc.X, upperleftowc.Y + chartShape.Height, upperleftowc.X + chartShape.Width];

@@ -75,6 +75,8 @@ namespace TalmeVio.View
 
 		string ArgSep => ",";
 
+		private bool ArraysInRows => InRows == null || InRows.IsRange || InRows.Value;
+
 		/// <summary>
 		/// Trailing parameters that come out empty are dropped, so the function call ends after the
 		/// last argument that was actually set.
@@ -161,8 +163,8 @@ namespace TalmeVio.View
 		{
 			parameters.Add(ToFormulaArg(Values));
 			parameters.Add(ToFormulaArg(OutputRange));
-			// InRows defaults to true when unset. The array writers below read InRows.Value
-			// directly, so they need InRows to be non-null.
+			// InRows defaults to true when unset. The array writers below use the same default,
+			// and also treat a range reference as true.
 			parameters.Add(ToFormulaArg(InRows, true));
 		}
 
@@ -408,7 +410,7 @@ namespace TalmeVio.View
 		{
 			if (values == null || values.Length == 0) return "";
 
-			string sep = InRows.Value ? ";" : ",";
+			string sep = ArraysInRows ? ";" : ",";
 
 			return values.Select(v => toFormulaArg(v)).Join(sep, "{", "}");
 		}
@@ -430,7 +432,7 @@ namespace TalmeVio.View
 			var builder = new StringBuilder();
 			builder.Append("{"); // array record start
 
-			if (InRows.Value)
+			if (ArraysInRows)
 			{
 				string rowSep = "";
 				for (int row = 0; row < nRows; row++)

@@ -236,7 +236,10 @@ namespace TalmeVio.View
                         {
                             if (_useDefaultCredentialsForProxy)
                             {
-                                wc.UseDefaultCredentials = true;
+                                if (wc.Proxy != null)
+                                {
+                                    wc.Proxy.Credentials = CredentialCache.DefaultCredentials;
+                                }
                             }
 
                             // The request is signed with the key before download. Any failure here

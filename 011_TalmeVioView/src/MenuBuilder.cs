@@ -81,7 +81,7 @@ namespace TalmeVio.View
                 if (pth != null)
                 {
                     //expand to member menu
-                    for (int iSet = setIndex.HasValue ? setIndex.Value : 0; iSet < pth.FlexSets.Count; iSet++)
+                    for (int iSet = setIndex.HasValue ? Math.Max(setIndex.Value, 0) : 0; iSet < pth.FlexSets.Count; iSet++)
                     {
                         MenuItem flexset = new MenuItem();
                         result.ChildItems.Add(flexset);

@@ -22,12 +22,12 @@ namespace TalmeVio.View.SmallMultipleCharts {
 			int height = bounds.Height;
 
 			switch (legend.Position) {
-				// For Bottom the top edge moves down, and for Right the left edge moves right. Top
-				// and Left only shrink the size without moving the origin.
-				case Positions.Bottom: top += lh; height -= lh; break;
-				case Positions.Top: height -= lh; break;
-				case Positions.Right: left += lw; width -= lw; break;
-				case Positions.Left: width -= lw; break;
+				// For Top the top edge moves down, and for Left the left edge moves right. Bottom
+				// and Right only shrink the size without moving the origin.
+				case Positions.Bottom: height -= lh; break;
+				case Positions.Top: top += lh; height -= lh; break;
+				case Positions.Right: width -= lw; break;
+				case Positions.Left: left += lw; width -= lw; break;
 				default: break;
 			}
 

@@ -50,8 +50,8 @@ namespace TalmeVio.View.SmallMultipleCharts
                     return;
                 }
 
-                // The level number is parsed with the invariant culture and used as the
-                // parallel-period offset for every added selection.
+                // The level number is parsed with the invariant culture; every added selection
+                // uses a parallel-period offset of one period.
                 int periodLevelNumber = int.Parse(de.GetLevelProp(SmallMultipleChart.Report.Connection, periodLevelUniqueName, "LEVEL_NUMBER"), NumberStyles.Any, CultureInfo.InvariantCulture);
 
                 _addedSelections = new List<MemberSelection>();
@@ -81,7 +81,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                             // Each copy becomes a parallel-period selection for the prior period
                             // of its source.
                             addedMemberSelection.SelectionType = MemberSelectionType.LagMember;
-                            addedMemberSelection.Offset = new IntVariable(periodLevelNumber);
+                            addedMemberSelection.Offset = new IntVariable(1);
 
                             memSelCol.Add(addedMemberSelection);
                             

@@ -332,7 +332,7 @@ namespace TalmeVio.View.SmallMultipleCharts
                         {
                             FormatPointsByCategory();
                         }
-                        else if (SmallMultipleChart.RetrievedMembers != null && SmallMultipleChart.RetrievedMembers[0].Count > 0 && SmallMultipleChart.RetrievedMembers[0][0].Count == 1)
+                        else if (SmallMultipleChart.RetrievedMembers != null && SmallMultipleChart.RetrievedMembers.Count > 0 && SmallMultipleChart.RetrievedMembers[0].Count > 0 && SmallMultipleChart.RetrievedMembers[0][0].Count == 1)
                         {
                             FormatLinesToPoints();
                         }

@@ -47,7 +47,7 @@ namespace TalmeVio.View
                             StringToColor(title.font.foreColor), title.font.fontWeight == "bold", Color.Transparent,
                             Color.Transparent, 0, title.font.fontStyle, title.font.textDecoration, "center");
 
-                        if (title.orientation == -90d)
+                        if (tb != null && title.orientation == -90d)
                             RotateTextBox(tb);
                     }
                 }
@@ -89,6 +89,9 @@ namespace TalmeVio.View
                             var tb = AddLabel(group, pic, pxToPt, chart, new[] { axis.text }, left,
                                 top, width, height, x.ticks.font.fontSize, x.ticks.font.fontName, x.ticks.margin, 0, 0, 0, StringToColor(x.ticks.font.foreColor), axis.bold, Color.Transparent,
                                 Color.Transparent, 0, x.ticks.font.fontStyle, x.ticks.font.textDecoration, textAlignment);
+
+                            if (tb == null)
+                                continue;
 
                             // extra space to allow text to be centered
                             switch (x.ticks.orientation)

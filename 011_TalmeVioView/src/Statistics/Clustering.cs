@@ -156,11 +156,11 @@ namespace TalmeVio.View.Statistics
 				{
 					sd += (result[i][j] - mean) * (result[i][j] - mean);
 				}
-				sd /= result.Length;
+				sd = Math.Sqrt(sd / result.Length);
 
 				for (int i = 0; i < result.Length; ++i)
 				{
-					// Example: a column of 1 and 3 has mean 2 and sd (1+1)/2 = 1, giving -1 and 1.
+					// Example: a column of 1 and 3 has mean 2 and sd sqrt((1+1)/2) = 1, giving -1 and 1.
 					// A constant column gives 0/0 = NaN in every row.
 					result[i][j] = (result[i][j] - mean) / sd;
 				}

@@ -202,7 +202,7 @@ namespace TalmeVio.View.Tabular
 				}
 
 				int destColIdx = outputDataMap[i];
-				var baseRow = HeaderRowCount;
+				var baseRow = WriteHeaders ? HeaderRowCount : 0;
 				for (int j = 0; j < members.Count; j++)
 				{
 					var member = members[j];
@@ -211,8 +211,8 @@ namespace TalmeVio.View.Tabular
 
 					// The favourable rule is dropped for members explicitly listed in its own
 					// scope, in which case the signage rule decides.
-					IRule activeIncreaseInFavourRule = increaseInFavourRule?.Scope?.Applies(memberId) == true && increaseInFavourRule?.Scope?.GetMemberList(_de, conn)?.Contains(memberId) == true ? null : signageRule;
-					IRule activeIncreaseAgainstRule = signageRule?.Scope?.Applies(memberId) == true && signageRule?.Scope?.GetMemberList(_de, conn)?.Contains(memberId) == true ? null : increaseInFavourRule;
+					IRule activeIncreaseInFavourRule = increaseInFavourRule?.Scope?.Applies(memberId) == true && increaseInFavourRule?.Scope?.GetMemberList(_de, conn)?.Contains(memberId) == true ? null : increaseInFavourRule;
+					IRule activeIncreaseAgainstRule = signageRule?.Scope?.Applies(memberId) == true && signageRule?.Scope?.GetMemberList(_de, conn)?.Contains(memberId) == true ? null : signageRule;
 
 					string postFix = " ";
 
@@ -295,7 +295,7 @@ namespace TalmeVio.View.Tabular
 				decoratedColumns.Add(i);
 
 				int destColIdx = outputDataMap[i];
-				var baseRow = HeaderRowCount;
+				var baseRow = WriteHeaders ? HeaderRowCount : 0;
 				for (int j = 0; j < members.Count; j++)
 				{
 					var member = members[j];
@@ -369,13 +369,13 @@ namespace TalmeVio.View.Tabular
 						var valueConvertor = valueConvertors.FirstOrDefault(pair => pair.Item1.Scope.Applies(catHier[row].UniqueName)).Item2;
 						if (valueConvertor != null)
 						{
-							var val = ret[HeaderRowCount + row, destColIdx];
+							var val = ret[(WriteHeaders ? HeaderRowCount : 0) + row, destColIdx];
 							// Only double values are converted; text, null and other types pass
 							// through.
 							if (val is double dbl)
 							{
 								var convertedVal = valueConvertor.ConvertYValue(dbl, row);
-								ret[HeaderRowCount + row, destColIdx] = convertedVal;
+								ret[(WriteHeaders ? HeaderRowCount : 0) + row, destColIdx] = convertedVal;
 							}
 						}
 					}

@@ -21,6 +21,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
     private List<object[]> _rows;
     private List<RowsetColumn> _originalcolumns;
     private bool _isvalid;
+    private readonly HashSet<int> _subtotalrows = new();
 
     internal ColumnAsRowHeaderTableDisplayHelper(Table tbl, Worksheet sheet)
         : base(tbl, sheet)
@@ -36,6 +37,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
 
     internal override object[,] GetValuesToInsert(List<RowsetColumn> columns, List<object[]> rows)
     {
+        _subtotalrows.Clear();
         Validate(columns);
         if (!_isvalid)
         {
@@ -88,6 +90,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                     }
 
                     _rows.Add(totalRow);
+                    _subtotalrows.Add(rowAdd);
                     // The subtotal row gets no ColumnDisplayValues entry, so IsCustomRow treats it
                     // as an ordinary row.
                     rowAdd++;
@@ -198,6 +201,25 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
             _rows.Add(newrow);
             rowAdd++;
             currentLine++;
+        }
+
+        //add total row for the last section
+        if (currentLine > 1 && _tbl.ColumnDisplayInfo.Subtotals.Enabled)
+        {
+            var modifiableRows = _rows.TakeLast(currentLine).ToArray();
+            var totalRow = CreateSectionlessRow(rows[rows.Count - 1].Length);
+
+            for (int j = 0; j < totalRow.Length; j++)
+            {
+                if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.Numeric)
+                {
+                    totalRow[j] = modifiableRows.Where(sr => sr[j] is double).Select(sr => (double)sr[j]).Sum();
+                }
+            }
+
+            _rows.Add(totalRow);
+            _subtotalrows.Add(rowAdd);
+            rowAdd++;
         }
 
         // The base class lays out the reduced columns and rows, so width, captions and positions
@@ -351,10 +373,10 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
         int idx = 0;
         int textOffset = _tbl.ColumnDisplayInfo.ColumnCount;
         // idx advances only over data rows, because cellFormats holds entries for data rows only.
-        // A null entry does not advance idx, so later formats shift up by one row.
+        // A null entry still advances idx, so later formats stay on their own rows.
         for (int i = 0; i < rectData.Height; i++)
         {
-            if (!IsCustomRow(i))
+            if (!IsCustomRow(i) && !_subtotalrows.Contains(i))
             {
                 string[] row = cellFormats[idx];
                 if (row != null)
@@ -376,8 +398,8 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                             { }
                         }
                     }
-                    idx++;
                 }
+                idx++;
             }
         }
     }

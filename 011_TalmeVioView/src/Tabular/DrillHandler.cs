@@ -121,8 +121,8 @@ namespace TalmeVio.View.Tabular
 			_parentColIdx = _parentCol?.Index ?? -1;
 			_drilledColIdx = _drilledCol?.Index ?? -1;
 
-			// Used to shift data columns left, e.g. 6 input columns with 2 hidden gives output
-			// index = input index - 2.
+			// Count of drill columns left out of the output, e.g. 6 input columns with 2 hidden
+			// gives 4 output columns.
 			_hiddenColumnCount = _inputColumnCount - _outputColumnCount;
 		}
 
@@ -185,6 +185,24 @@ namespace TalmeVio.View.Tabular
 			return true;
 		}
 
+		private int OutputIndex(int idx)
+		{
+			if (_tbl.RelationalDrillInfo.ShowDrillInfoColumns)
+			{
+				return idx;
+			}
+
+			int shift = 0;
+			foreach (var h in new[] { _keyColIdx, _depthColIdx, _parentColIdx, _drilledColIdx })
+			{
+				if (h > -1 && h < idx)
+				{
+					shift++;
+				}
+			}
+			return idx - shift;
+		}
+
 		public override void OnData(int Column, int Row, double? Value)
 		{
 			CheckForNewRow(Row);
@@ -209,9 +227,8 @@ namespace TalmeVio.View.Tabular
 
 			if (ShouldOutputColumn(Column))
 			{
-				// This shift assumes hidden drill columns come before every shown column; a hidden
-				// column after a shown one would misplace values.
-				_rowData[Column - _hiddenColumnCount] = Value;
+				// Shown columns shift left by the number of hidden drill columns before them.
+				_rowData[OutputIndex(Column)] = Value;
 			}
 		}
 
@@ -248,7 +265,7 @@ namespace TalmeVio.View.Tabular
 
 			if (ShouldOutputColumn(Column))
 			{
-				_rowData[Column - _hiddenColumnCount] = Value;
+				_rowData[OutputIndex(Column)] = Value;
 			}
 		}
 
@@ -271,7 +288,7 @@ namespace TalmeVio.View.Tabular
 
 			if (ShouldOutputColumn(Column))
 			{
-				_rowData[Column - _hiddenColumnCount] = Value;
+				_rowData[OutputIndex(Column)] = Value;
 			}
 		}
 
@@ -290,7 +307,7 @@ namespace TalmeVio.View.Tabular
 
 			if (ShouldOutputColumn(Column))
 			{
-				_rowData[Column - _hiddenColumnCount] = Value;
+				_rowData[OutputIndex(Column)] = Value;
 			}
 		}
 

@@ -84,7 +84,10 @@ namespace TalmeVio.View.Tabular
             }
 
 	        if(_originalConvertPropsIntoCols.HasValue)
+	        {
 	            rep.LayoutOptions.ConvertRowMemberPropertiesToColumns = _originalConvertPropsIntoCols.Value;
+	            _originalConvertPropsIntoCols = null;
+	        }
 
             if(_originalDrillSortAxes != null)
             {
@@ -93,6 +96,7 @@ namespace TalmeVio.View.Tabular
                 // The handler is detached here, so a later serialisation does not add it a second
                 // time.
                 rep.LayoutOptions.DrillDownMoved -= SortHandler_DrillDownMoved;
+                _originalDrillSortAxes = null;
             }
 
 	        if(_originalServerCalcMemberCount.HasValue)
@@ -100,6 +104,7 @@ namespace TalmeVio.View.Tabular
 	            // Removes everything appended since preparation, keeping the members that were
 	            // present before.
 	            rep.ServerCalculatedMembers.RemoveRange(_originalServerCalcMemberCount.Value, rep.ServerCalculatedMembers.Count - _originalServerCalcMemberCount.Value);
+	            _originalServerCalcMemberCount = null;
 	        }
     	}
 
@@ -114,7 +119,15 @@ namespace TalmeVio.View.Tabular
             internal PrepareUndoer(OlapTableSerialiser ser)
             {
                 _ser = ser;
-                _ser.PrepareReport();
+                try
+                {
+                    _ser.PrepareReport();
+                }
+                catch
+                {
+                    _ser.ResetReport();
+                    throw;
+                }
             }
 
             public void Dispose()

@@ -439,6 +439,8 @@ namespace TalmeVio.View.Tabular
 				if (member == tupleMemberIndex)
 					base.OnData(Column, Row, Value);
 			}
+			else
+				base.OnData(Column, Row, Value);
 		}
 	}
 

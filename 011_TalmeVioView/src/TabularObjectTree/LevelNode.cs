@@ -54,7 +54,7 @@ namespace TalmeVio.View.TabularObjectTree
             List<object> members = de.GetColumnMembers(conn, Table, col);
             foreach (object d in members)
             {
-                yield return new MemberNode(Table, Hierarchy, col, d, hasChildren);
+                yield return new MemberNode(Table, Hierarchy, level["XL3_TABLEHIERLVL_NAME"], d, hasChildren);
             }
         }
     }

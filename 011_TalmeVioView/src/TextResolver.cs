@@ -62,7 +62,7 @@ namespace TalmeVio.View
                         // Moves the scan position by the change in length. Example: "%A1%" (4
                         // chars) at 0 replaced by "42" gives lastchar 3 + 2 - 4 = 1, and the
                         // search resumes after index 1.
-                        int nextfirst = lastchar + newLength - oldLength;
+                        int nextfirst = Math.Max(lastchar + newLength - oldLength, firstchar - 1);
                         firstchar = nextfirst < txt.Length ? txt.IndexOf('%', nextfirst + 1) : -1;
                         oldLength = newLength;
                     }

@@ -148,7 +148,7 @@ namespace TalmeVio.View
                     TNode parent = null;
                     // If a level is skipped (0 then 2), the search walks up to the nearest
                     // shallower remembered node, so the row hangs under the depth-0 node.
-                    for (int i = adjDepth - 1; parent == null && i >= 0; i--)
+                    for (int i = Math.Min(adjDepth, dataByDepth.Count) - 1; parent == null && i >= 0; i--)
                         parent = dataByDepth[i];
 
                     if (parent != null)

@@ -16,7 +16,7 @@ public static class VueReportGrid {
 		int rowOffset = report.Axes[Axes.Rows].Dimensions.Count;
 		List<VueGridCell> columnLayout = VueReportGrid.GetGridHeaders(de, report.Connection, report.Axes[Axes.Columns].Dimensions, rowOffset, true);
 		List<VueGridCell> rowLayout = VueReportGrid.GetGridHeaders(de, report.Connection, report.Axes[Axes.Rows].Dimensions, columnOffset, false);
-		List<VueGridCell> dataLayout = VueReportGrid.GetGridData(datareader, columnOffset, rowOffset);
+		List<VueGridCell> dataLayout = VueReportGrid.GetGridData(datareader, rowOffset, columnOffset);
 		VueReportGrid.ApplyMeasureFormatting(de, report, datareader, dataLayout);
 		List<VueGridCell> gridLayout = new List<VueGridCell>();
 		gridLayout.AddRange(columnLayout);

@@ -173,7 +173,7 @@ namespace TalmeVio.Collections
                 }
             }
 
-            return true;
+            return larger_set.SetEquals(smaller);
         }
 
         public static bool Contains<T>(T[]? a, T value)

@@ -10,12 +10,12 @@ namespace TalmeVio.Data.CsvClient
     {
         public CsvConnectionStringBuilder() { }
         public CsvConnectionStringBuilder(string connectionString) { ConnectionString = connectionString; }
-        public string DataSource { get { return this["Data Source"] as string; } set { this["Data Source"] = value; } }
+        public string DataSource { get { object v; TryGetValue("Data Source", out v); return v as string; } set { this["Data Source"] = value; } }
         /// <summary>
         /// Database is only the file name part of DataSource; for "dir/a.csv" it is "a.csv".
         /// </summary>
         public string Database { get { return Path.GetFileName(DataSource); } }
 
-        public string SchemaPath { get { return this["Schema Path"] as string; } set { this["Schema Path"] = value; } }
+        public string SchemaPath { get { object v; TryGetValue("Schema Path", out v); return v as string; } set { this["Schema Path"] = value; } }
     }
 }

@@ -585,7 +585,7 @@ namespace TalmeVio.Data.ApplicationInsights
 					// Schema rows may use the singular or the plural table name, so both "request"
 					// and "requests" match the prefix "request". The row's own spelling is then
 					// used in the query.
-					var row = schema.Tables[0].Rows.FirstOrDefault(r => ((string)r[0] == table || (string)r[0] == table + "s") && (string)r[1] == column);
+					var row = schema.Tables[0].Rows.FirstOrDefault(r => ((string)r[0] == table || (string)r[0] == table + "s" || (string)r[0] == GetTableNamePart(ColumnName)) && (string)r[1] == column);
 					if (row == null)
 					{
 						// If the schema has no such column, both values are cleared, and an empty

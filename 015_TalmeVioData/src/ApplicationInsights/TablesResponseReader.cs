@@ -35,15 +35,18 @@ namespace TalmeVio.Data.ApplicationInsights
       _handler.OnBegin();
 
       // Read all of the column headers.
+      var idx = 0;
+      foreach (var col in _table.Columns)
+      {
+        cols.Add(new RowsetColumn(idx++, col.ColumnName, col.ColumnName, GetDataType(col)));
+      }
+
       if (_handler.ReadHeaders)
       {
         _handler.OnBeforeHeaders();
 
-        var idx = 0;
-        foreach (var col in _table.Columns)
+        foreach (var rsCol in cols)
         {
-          var rsCol = new RowsetColumn(idx++, col.ColumnName, col.ColumnName, GetDataType(col));
-          cols.Add(rsCol);
           _handler.OnHeader(rsCol);
         }
 
@@ -57,8 +60,7 @@ namespace TalmeVio.Data.ApplicationInsights
 
         int curRow = 0;
         curRow = 0;
-        // Data types come from cols, which is filled only when headers are read; reading data
-        // without headers fails on the first cell.
+        // Data types come from cols, which is filled whether or not headers are read.
         while (curRow < _table.Rows.Length)
         {
           var row = _table.Rows[curRow];

@@ -2321,7 +2321,7 @@ namespace TalmeVio.Data.Britevio
 							dim2["DESCRIPTION"] = null;
 							dim2["DIMENSION_TYPE"] = RegularDimensionType.ToString(CultureInfo.InvariantCulture);
 							dim2["HIERARCHY_ORDINAL"] = hierOrd.ToString(CultureInfo.InvariantCulture);
-							dim2["DEFAULT_MEMBER"] = dim["HIERARCHY_UNIQUE_NAME"] + '.' + AccessorBase.FixUniqueNamePart(DefaultMemberName);
+							dim2["DEFAULT_MEMBER"] = dim2["HIERARCHY_UNIQUE_NAME"] + '.' + AccessorBase.FixUniqueNamePart(DefaultMemberName);
 							dim2["ALL_MEMBER"] = null;
 							dim2["HIERARCHY_ORIGIN"] = AccessorBase.GetHierOrigin(false, true).ToString(CultureInfo.InvariantCulture);
 							dim2["HIERARCHY_CARDINALITY"] = int.MaxValue.ToString(CultureInfo.InvariantCulture);
@@ -2964,6 +2964,10 @@ namespace TalmeVio.Data.Britevio
 					if (!hierMems.memberLookupByKey.TryGetValue(un, out HierarchyMember cm))
 					{
 						cm = CreateAndAddMem(hierMems, un, key, cap, lvl);
+					}
+					else if (cm.parentMember == pm)
+					{
+						return;
 					}
 					cm.parentMember = pm;
 					if (pm.children == null)

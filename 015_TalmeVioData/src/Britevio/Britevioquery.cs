@@ -155,9 +155,9 @@ namespace TalmeVio.Data.Britevio
         [JsonProperty(Order = 7, NullValueHandling = NullValueHandling.Ignore)]
         public Sorting[] sorting;
         /// <summary>
-        /// Has no Order, so Json.NET writes it before the ordered members.
+        /// Ordered after sorting, so Json.NET writes it after the members above.
         /// </summary>
-        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty(Order = 8, NullValueHandling = NullValueHandling.Ignore)]
         public bool? showEmptyGroups;
         /// <summary>
         /// Object to add Hierarchy information for the field
@@ -165,7 +165,7 @@ namespace TalmeVio.Data.Britevio
         /// <remarks>
         /// Use only with hierarchy dimensions
         /// </remarks>
-        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty(Order = 9, NullValueHandling = NullValueHandling.Ignore)]
         public SelectFieldHierarchy hierarchy;
 
         /// <summary>

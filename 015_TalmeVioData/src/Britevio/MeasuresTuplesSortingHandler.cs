@@ -86,8 +86,8 @@ namespace TalmeVio.Data.Britevio
                 var sortedColInfo = new (string, List<string>)[_colHierMap.Length];
                 for (int i = 0; i < _colHierMap.Length; i++)
                 {
-                    // The map tells where each input hierarchy goes in the output.
-                    sortedColInfo[_colHierMap[i]] = _colHierInfos[i];
+                    // The map tells which input hierarchy goes in each output position.
+                    sortedColInfo[i] = _colHierInfos[_colHierMap[i]];
                 }
 
                 foreach (var (UniqueName, Properties) in sortedColInfo)

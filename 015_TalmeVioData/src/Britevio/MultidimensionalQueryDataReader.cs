@@ -74,7 +74,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
         _resultHierarchies = new List<List<string>>();
 
         var measuresHierarchyUn = _accessor.GetCubeProp(_conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME");
-        var defaultLevelUniqueName = _accessor.GetLevelProp(_conn, measuresHierarchyUn, 0, "HIERARCHY_UNIQUE_NAME");
+        var defaultLevelUniqueName = _accessor.GetLevelProp(_conn, measuresHierarchyUn, 0, "LEVEL_UNIQUE_NAME");
         bool query_has_measures = Axis.QueryAxes.Contains(_rep.MeasuresDimension.Dimensions.Axis.ID);
 
         GatherQueryLayoutInfo(query, data, out var colInfos, out var rowInfos);
@@ -532,7 +532,7 @@ internal class MultidimensionalQueryDataReader : QueryDataReader
 
             var hierUn = hier["HIERARCHY_UNIQUE_NAME"];
 
-            var levels = _accessor.GetHierLevelsOrdered(_conn, hierUn).Select(lvl => lvl["HIERARCHY_UNIQUE_NAME"]).ToArray();
+            var levels = _accessor.GetHierLevelsOrdered(_conn, hierUn).Select(lvl => lvl["LEVEL_UNIQUE_NAME"]).ToArray();
 
             // Result headers are consumed in order, as many per hierarchy as it took query fields.
             // This assumes the result header order matches the query field order.

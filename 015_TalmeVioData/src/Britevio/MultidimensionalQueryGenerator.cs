@@ -53,6 +53,7 @@ namespace TalmeVio.Data.Britevio
 
       _report = report;
       _conn = report.Connection;
+      bool swapped = false;
 
       try
       {
@@ -63,6 +64,7 @@ namespace TalmeVio.Data.Britevio
           readerType = ReaderTypes.PivotTablePivoted;
           // Swap rows and columns, then we can treat everything the same.
           report.Axes.Swap( Axes.Columns, Axes.Rows );
+          swapped = true;
         }
 
         Query query = CreateBlankQuery();
@@ -100,9 +102,8 @@ namespace TalmeVio.Data.Britevio
       }
       finally
       {
-        // The swap is undone only while readerType is still PivotTablePivoted. ValidateLayout can
-        // change readerType, and then the report stays swapped.
-        if( readerType == ReaderTypes.PivotTablePivoted )
+        // The swap is undone whenever it was made, even if ValidateLayout changed readerType.
+        if( swapped )
         {
           // Swap back
           report.Axes.Swap( Axes.Columns, Axes.Rows );

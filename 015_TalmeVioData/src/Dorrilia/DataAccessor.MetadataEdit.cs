@@ -409,12 +409,11 @@ namespace TalmeVio.Data.Dorrilia
             if(level.isNumberedList)
             {
                 addItemInput.listEntityLongId = level.entityLongId;
-                // For numbered lists, items without a code are dropped and the count equals the
-                // number of codes, so a codeless item adds nothing and the [0] in AddListItem
-                // throws.
+                // For numbered lists, only the codes that are present are sent, while the count
+                // covers every requested item, so a codeless item is still added.
                 string[] codes = items.Where(item => item.Code != null).Select(item => item.Code).ToArray();
                 addItemInput.codes = codes;
-                addItemInput.numberOfItems = codes.Length;
+                addItemInput.numberOfItems = items.Length;
 
                 query = """
                     mutation AddListItems($addItemsInput: AddItemsToNumberedListInput!)

@@ -180,11 +180,11 @@ namespace TalmeVio.Data.Dorrilia
             if (entityListProperties.isNumberedList)
             {
                 parameter.listEntityLongId = entityListProperties.entityLongId;
-                // Numbered lists take only codes. Items with a null code are dropped, names are
-                // ignored, and the item count always equals the number of codes sent.
+                // Numbered lists take only codes. Items with a null code send no code, names are
+                // ignored, and the item count covers every requested item.
                 var codes = items.Where(item => item.code != null).Select(item => item.code).ToArray();
                 parameter.codes = codes;
-                parameter.numberOfItems = codes.Length;
+                parameter.numberOfItems = items.Length;
 
                 query = @"mutation AddListItems($addItemsInput: AddItemsToNumberedListInput!)
                         { 

@@ -89,7 +89,7 @@ namespace TalmeVio.Data.Google.Analytics
 
             // OrderBy is stable, so equal keys keep arrival order; mixing key types such as double
             // and DateTime makes the comparer throw.
-            foreach (var m in _mems.OrderBy(o => GetCompareObj(o)))
+            foreach (var m in _mems.OrderBy(o => GetCompareObj(o) is string).ThenBy(o => GetCompareObj(o)))
             {
                 // The runtime type picks the matching overload, so each value is re-emitted with
                 // the type it was read as.

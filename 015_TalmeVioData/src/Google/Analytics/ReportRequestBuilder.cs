@@ -608,7 +608,7 @@ namespace TalmeVio.Data.Google.Analytics
         private static string ToDateRangeString(DateTime dt)
         {
             // The API expects ISO form, e.g. 2024-03-05.
-            return dt.ToString("yyyy-MM-dd");
+            return dt.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
     }

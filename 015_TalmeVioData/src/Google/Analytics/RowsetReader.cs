@@ -14,8 +14,8 @@ namespace TalmeVio.Data.Google.Analytics
         RowsetReaderHandler _handler;
         Dictionary<string, string> _fieldCaptions;
         /// <summary>
-        /// Per metric position: 0 plain, or percent or time for scaling; null unless headers were
-        /// read.
+        /// Per metric position: 0 plain, or percent or time for scaling; null when the report has
+        /// no metric header entries.
         /// </summary>
         int[] _colTypes;
 
@@ -40,6 +40,10 @@ namespace TalmeVio.Data.Google.Analytics
         {
             _handler.OnBegin();
 
+            // Metric types are taken whether or not headers are read, so data is scaled the same.
+            _colTypes = _report.ColumnHeader?.MetricHeader?.MetricHeaderEntries?
+                .Select(m => m.Type == "PERCENT" ? ColumnTypePercent : m.Type == "TIME" ? ColumnTypeTime : 0).ToArray();
+
             if (_handler.ReadHeaders)
             {
                 _handler.OnBeforeHeaders();
@@ -60,10 +64,6 @@ namespace TalmeVio.Data.Google.Analytics
 
                 if (_report.ColumnHeader?.MetricHeader?.MetricHeaderEntries != null)
                 {
-                    int nMetric = 0;
-                    // _colTypes is filled here, so data reading relies on metric headers having
-                    // been read.
-                    _colTypes = new int[_report.ColumnHeader.MetricHeader.MetricHeaderEntries.Count];
                     foreach (var m in _report.ColumnHeader.MetricHeader.MetricHeaderEntries)
                     {
                         string caption;
@@ -75,11 +75,6 @@ namespace TalmeVio.Data.Google.Analytics
                         // columns below.
                         _handler.OnHeader(new RowsetColumn(nCol, m.Name, caption, Properties.Column.GetDataType(DataAccessor.GetCsdlDataType(m.Type)), 0));
                         nCol++;
-                        if (m.Type == "PERCENT")
-                            _colTypes[nMetric] = ColumnTypePercent;
-                        else if (m.Type == "TIME")
-                            _colTypes[nMetric] = ColumnTypeTime;
-                        nMetric++;
                     }
                 }
                 _handler.OnAfterHeaders();
@@ -114,7 +109,7 @@ namespace TalmeVio.Data.Google.Analytics
                                 // through as text.
                                 if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out d))
                                 {
-                                    switch (_colTypes[nColMetric])
+                                    switch (_colTypes?[nColMetric] ?? 0)
                                     {
                                         case ColumnTypePercent:
                                             d /= 100.0;

@@ -191,7 +191,7 @@ namespace TalmeVio.Data
 			foreach (KeyValuePair<string, string> q in config.query)
 			{
 				// Keys are not escaped, so they must already be valid in a URL.
-				sb.Append(separator + q.Key + "=" + Uri.EscapeUriString(q.Value));
+				sb.Append(separator + q.Key + "=" + Uri.EscapeDataString(q.Value));
 				separator = "&";
 			}
 			UriBuilder ub = new UriBuilder(uri) { Query = sb.ToString() };
@@ -438,7 +438,7 @@ namespace TalmeVio.Data
 				using (CancellationTokenSource timeoutCancellationTokenSource = new CancellationTokenSource(timeout))
 				using (CancellationTokenSource linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(uiCancellationTokenSource.Token, timeoutCancellationTokenSource.Token))
 				using (timeoutMonitor = CheckAndCreateTimeoutMonitor(req, config, uiCancellationTokenSource))
-				using (_logger.InformationTimer("Sending {method} request to {url}", req.Method, req.RequestUri).WithTarget(req.RequestUri))
+				using (_logger.InformationTimer("Sending {method} request to {url}", req.Method, Net.SanitizeUriForLogs(req.RequestUri)).WithTarget(req.RequestUri))
 				{
 					if (timeoutMonitor != null)
 					{
@@ -538,7 +538,7 @@ namespace TalmeVio.Data
 
 	        AddLoggingHeaders(config, req);
 
-            _logger.Verbose("Sending {method} request to {url}", req.Method, req.RequestUri);
+            _logger.Verbose("Sending {method} request to {url}", req.Method, Net.SanitizeUriForLogs(req.RequestUri));
             _logger.Information("Trace info: TraceId={TraceId:l}, SpanId={SpanId:l}");
 
             // Headers-only completion lets large bodies stream instead of being buffered.

@@ -216,7 +216,7 @@ namespace TalmeVio.Data
             {
                 // Only values are escaped, keys are appended as they are. The whole query string
                 // is replaced, not merged with the query already on the uri.
-                qs.Append(sep + query.Key + "=" + Uri.EscapeUriString(query.Value));
+                qs.Append(sep + query.Key + "=" + Uri.EscapeDataString(query.Value));
                 sep = "&";
             }
 
@@ -472,7 +472,7 @@ namespace TalmeVio.Data
                 timeoutMonitor = CheckAndCreateTimeoutMonitor(req, config, abortCancellationTokenSource);
                 using var monitor = timeoutMonitor;
 
-                using var timer = _logger.InformationTimer("Sending {method} request to {url}", req.Method, req.RequestUri).WithTarget(req.RequestUri).WithName(req.Method.Method + " " + req.RequestUri.Host);
+                using var timer = _logger.InformationTimer("Sending {method} request to {url}", req.Method, TalmeVio.Net.SanitizeUriForLogs(req.RequestUri)).WithTarget(req.RequestUri).WithName(req.Method.Method + " " + req.RequestUri.Host);
 
                 if (timeoutMonitor != null) {
                     timeoutMonitor.RequestTimeout += LivelinessMonitor_RequestTimeout;
@@ -538,7 +538,7 @@ namespace TalmeVio.Data
 
             AddLoggingHeaders(config, req);
 
-            _logger.Verbose("Sending {method} request to {url}", req.Method, req.RequestUri);
+            _logger.Verbose("Sending {method} request to {url}", req.Method, TalmeVio.Net.SanitizeUriForLogs(req.RequestUri));
 
             _logger.Information("Trace info: TraceId={TraceId:l}, SpanId={SpanId:l}");
 

@@ -316,7 +316,7 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 		Match match = Regex.Match(StringRequest(Conn, "version", requestConfiguration), "(\\d+\\.)?(\\d+\\.)?(\\d+\\.)?(\\d+)");
 		// With no version found, the server is assumed to be newest (int.MaxValue.0), so every
 		// version-gated property below reports as supported.
-		Version version = (match.Success ? new Version(match.Value) : new Version(int.MaxValue, 0));
+		Version version = (match.Success ? new Version(match.Value.Contains(".") ? match.Value : match.Value + ".0") : new Version(int.MaxValue, 0));
 		return version.ToString();
 	}
 

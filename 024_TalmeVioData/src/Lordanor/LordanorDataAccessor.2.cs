@@ -377,7 +377,7 @@ namespace TalmeVio.Data.Lordanor
             var mVersion = Regex.Match(returnedText, versionPattern);
             // If no version number is found, the version is int.MaxValue.0. Every version-gated
             // feature below then counts as supported.
-            return (mVersion.Success ? new Version(mVersion.Value) : new Version(int.MaxValue, 0)).ToString();
+            return (mVersion.Success ? new Version(mVersion.Value.Contains(".") ? mVersion.Value : mVersion.Value + ".0") : new Version(int.MaxValue, 0)).ToString();
         }
 
         public override bool GetConnectionSupportsProp(Connection Conn, string Property)

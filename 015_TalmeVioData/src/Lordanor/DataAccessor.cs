@@ -148,11 +148,11 @@ namespace TalmeVio.Data.Lordanor
         private bool CheckForInvalidRequest(string queryText)
         {
             // A table name only counts when it is preceded by a space, comma or open parenthesis.
-            // Text is lower-cased first, so "FROM App_DataSources" matches through "
-            // app_datasources".
+            // Text is lower-cased first and whitespace, dots and brackets become spaces, so
+            // "FROM [dbo].App_DataSources" matches through " app_datasources".
             foreach(var item in new string[]{"app_datasources", "app_filesystem", "app_filesystemsecurity", "app_modulesecurity"})
             {
-                var v = queryText.ToLower();
+                var v = Regex.Replace(queryText.ToLower(), @"[\s\.\[\]]", " ");
                 if (v.Contains(" " + item + " ") || v.Contains("(" + item + ")") || v.Contains("(" + item + " ") || v.Contains(" " + item + ")") ||
                     v.Contains("," + item + " ") || v.Contains("," + item + ",") || v.Contains(" " + item + ",") || v.Contains(" " + item) || v.Contains("," + item))
                     return true;
@@ -471,13 +471,14 @@ namespace TalmeVio.Data.Lordanor
                     if (type != null)
                     {
                         // Unrecognised or null type names leave the column at the DataTable
-                        // default of string. Int64 and Decimal are narrowed into int and double
-                        // columns.
+                        // default of string. Decimal is narrowed into a double column.
                         switch (type)
                         {
                             case "Int32":
-                            case "Int64":
                                 dc.DataType = typeof(int);
+                                break;
+                            case "Int64":
+                                dc.DataType = typeof(long);
                                 break;
                             case "String":
                                 dc.DataType = typeof(string);
@@ -521,17 +522,19 @@ namespace TalmeVio.Data.Lordanor
                             switch (typ)
                             {
                                 case "Int32":
-                                case "Int64":
                                     // A number outside the Int32 range throws here and fails the
                                     // whole table.
                                     val = Int32.Parse(str);
+                                    break;
+                                case "Int64":
+                                    val = Int64.Parse(str);
                                     break;
                                 case "String":
                                     val = str;
                                     break;
                                 case "Double":
                                 case "Decimal":
-                                    val = Double.Parse(str);
+                                    val = Double.Parse(str, CultureInfo.InvariantCulture);
                                     break;
                                 case "Boolean":
                                     val = Boolean.Parse(str);

@@ -348,11 +348,10 @@ namespace TalmeVio.Data.Lordanor
                                 dataColumn.DataType = typeof(string);
                                 break;
                             case "Int32":
-                            case "Int64":
-                                // Int64 values are also stored as int and parsed with int.Parse,
-                                // so a 64-bit value outside the Int32 range throws
-                                // OverflowException while the row is read.
                                 dataColumn.DataType = typeof(int);
+                                break;
+                            case "Int64":
+                                dataColumn.DataType = typeof(long);
                                 break;
                             case "Double":
                             case "Decimal":
@@ -380,8 +379,7 @@ namespace TalmeVio.Data.Lordanor
                     foreach (var f in row)
                     {
                         // The switch is on the CLR type name of the column, not on the service's
-                        // field type. An Int64 column already has type Int32 here, so only the
-                        // listed names take effect.
+                        // field type, so only the listed names take effect.
                         var type = resultDataTable.Columns[i].DataType.Name;
                         object val = f;
                         string s = f;
@@ -396,15 +394,17 @@ namespace TalmeVio.Data.Lordanor
                                     val = s;
                                     break;
                                 case "Int32":
-                                case "Int64":
                                     val = int.Parse(s);
+                                    break;
+                                case "Int64":
+                                    val = long.Parse(s);
                                     break;
                                 case "Double":
                                 case "Decimal":
-                                    // double.Parse and bool.Parse use the current culture and
+                                    // double.Parse reads the culture-neutral JSON text; it and bool.Parse
                                     // throw on text they cannot read. DateTime alone falls back to
                                     // the raw value when parsing fails.
-                                    val = double.Parse(s);
+                                    val = double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
                                     break;
                                 case "Boolean":
                                     val = bool.Parse(s);

@@ -93,7 +93,9 @@ namespace TalmeVio.Data.Qlik
                 var axis = _report.Axes[axisKey];
                 if (axis.MdxOverride != null)
                 {
+                    var dimsBefore = dims.Count;
                     AddAxisOverride(axis,  dims, overrideSelections);
+                    pos += dims.Count - dimsBefore;
                 }
                 else
                 {
@@ -406,10 +408,14 @@ namespace TalmeVio.Data.Qlik
                                                    string.Equals(m["MEASURE_CAPTION"], mem,
                                                        StringComparison.OrdinalIgnoreCase));
                             // A missing measure only throws when invalid members should warn;
-                            // otherwise null props reach CreateMeasure.
+                            // otherwise the measure is skipped.
                             if (measureProps == null && _report.WarnOnInvalidMembers)
                             {
                                 throw new MetadataException("Could not find the measure " + mem);
+                            }
+                            if (measureProps == null)
+                            {
+                                continue;
                             }
                             var caption = name;
                             OnMeasure(CreateMeasure(measureProps,caption, out var defn),caption, defn);

@@ -119,13 +119,17 @@ namespace TalmeVio.Data
 			{
 				combFilter = new OrFilterItem();
 			}
-			// The and/or filter is attached before its children. If it becomes the column's
-			// filter, the children are then added inside it by AddFilter.
+			// The and/or filter is attached before its children. The children are then added
+			// inside it through a separate column that holds it as its filter.
 			AddFilter(rep, selectColumns, field, combFilter);
+
+			var innerCol = GetFieldColumn(rep.Connection, field);
+			innerCol.Function = new TableFilter() { Filter = combFilter };
+			var innerColumns = new Dictionary<string, Column> { { field, innerCol } };
 
 			foreach (var c in logicalClause.Clauses)
 			{
-				WriteClause(rep, selectColumns, field, c);
+				WriteClause(rep, innerColumns, field, c);
 			}
 		}
 

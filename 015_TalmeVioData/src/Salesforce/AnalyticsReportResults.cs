@@ -106,10 +106,9 @@ namespace TalmeVio.Data.Salesforce
       }
 
       /// <summary>
-      /// A double, so a null aggregate in the JSON fails deserialization rather than reading as
-      /// missing.
+      /// A double; a null aggregate in the JSON is skipped and leaves the value at zero.
       /// </summary>
-      [JsonProperty("value")]
+      [JsonProperty("value", NullValueHandling = NullValueHandling.Ignore)]
       public double Value
       {
         get; set;

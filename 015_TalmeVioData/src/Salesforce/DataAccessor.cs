@@ -956,7 +956,22 @@ namespace TalmeVio.Data.Salesforce
                         repMeta.Division = GetValueOrFirst<string>(param.Variable);
                         break;
                     case "STANDARD":
-                        AddStandardFilters<string>(param, stdFilters, this.ParameterToString);
+                        switch (param.DataType)
+                        {
+                            case DataTypes.Numeric:
+                                AddStandardFilters<double>(param, stdFilters, this.ParameterToString);
+                                break;
+                            case DataTypes.DateTime:
+                                AddStandardFilters<DateTime>(param, stdFilters, this.ParameterToString);
+                                break;
+                            case DataTypes.Boolean:
+                                AddStandardFilters<bool>(param, stdFilters, this.ParameterToString);
+                                break;
+                            case DataTypes.String:
+                            default:
+                                AddStandardFilters<string>(param, stdFilters, this.ParameterToString);
+                                break;
+                        }
                         break;
                     case "CATEGORY_COLUMN":
                         // Remembers where this parameter's filters start, so the indices it adds

@@ -314,8 +314,7 @@ namespace TalmeVio.Data.Sql.Essbase
 			var columns = _result.slice.columns;
 
 			// Cell id is row h times columns plus c. For example, with 5 columns, h=1 and c=2 give
-			// id 7. Ids below the range are skipped. The first id past the range end stops the
-			// pass, because later ids only grow.
+			// id 7. Ids outside the range are skipped.
 			for ( int c = skipCols; c < columns; c++ )
 			{
 				for ( int h = 0; h < colHierCount; h++ )
@@ -324,9 +323,9 @@ namespace TalmeVio.Data.Sql.Essbase
 					if ( id < range.start )
 						continue;
 					if ( id >= range.end )
-						return;
+						continue;
 
-					var memberName = range.values[id];
+					var memberName = range.values[id - range.start];
 					var un = _accessor.FixMemberName( memberName, colHierUns[h] );
 					_handler.OnAxes( 0, h, un, memberName, null, 0, default, null );
 				}
@@ -350,7 +349,7 @@ namespace TalmeVio.Data.Sql.Essbase
 					if ( id >= range.end )
 						return;
 
-					var memberName = range.values[id];
+					var memberName = range.values[id - range.start];
 					var un = _accessor.FixMemberName( memberName, rowHierUns[h] );
 					_handler.OnAxes( 1, h, un, memberName, null, 0, default, null );
 				}

@@ -278,7 +278,7 @@ namespace TalmeVio.Data.Sql.Essbase
             // Only the second part of the unique name is sent as the parent. For example, with
             // parts ["Year", "Qtr1"], "Qtr1" is sent. The parse in TryParseUniqueNameParts must
             // produce at least two parts, or this throws.
-            var path = "outline/" + Conn.Database.Value + "/" + Conn.Cube.Value + "?parentUniqueName=" + parts[1];
+            var path = "outline/" + Conn.Database.Value + "/" + Conn.Cube.Value + "?parentUniqueName=" + Uri.EscapeDataString(parts[1]);
             if (start != 0 || count != Int32.MaxValue)
             {
                 path += string.Format("&offset={0}&limit={1}", start, count);
@@ -410,7 +410,7 @@ namespace TalmeVio.Data.Sql.Essbase
                     // fall back to session members, and null is returned if none matches.
                     if (parts.Length == 2)
                     {
-                        var path = "outline/" + Conn.Database.Value + "/" + Conn.Cube.Value + "/" + parts[1];
+                        var path = "outline/" + Conn.Database.Value + "/" + Conn.Cube.Value + "/" + Uri.EscapeDataString(parts[1]);
                         var memDetails = JsonRequest<MemberOutline>(Conn, path);
 
                         var dimName = GetDimensionName(memDetails);
@@ -712,6 +712,27 @@ namespace TalmeVio.Data.Sql.Essbase
         {
             _cookies[uri.Host] = cookie;
         }
+
+        private static string CookieKey(Connection conn, Uri uri)
+        {
+            return uri.Host + "\n" + conn.UserID;
+        }
+
+        bool TryGetCookie(Connection conn, Uri uri, out string cookie)
+        {
+            lock (_cookies)
+            {
+                return _cookies.TryGetValue(CookieKey(conn, uri), out cookie);
+            }
+        }
+
+        void SetCookie(Connection conn, Uri uri, string cookie)
+        {
+            lock (_cookies)
+            {
+                _cookies[CookieKey(conn, uri)] = cookie;
+            }
+        }
         
         protected override HttpRequestMessage CreateRequest(Connection conn, string path, RequestConfiguration config)
         {
@@ -759,7 +780,7 @@ namespace TalmeVio.Data.Sql.Essbase
                     // A stored cookie is only sent when the request asks for a session. The Basic
                     // credentials go out on every authenticated request either way, so a lost or
                     // expired cookie still authenticates.
-                    TryGetCookie(req.RequestUri, out cookie);
+                    TryGetCookie(conn, req.RequestUri, out cookie);
                 }
                 if (cookie != null)
                 {
@@ -806,7 +827,7 @@ namespace TalmeVio.Data.Sql.Essbase
                 // connection, not the exact request URL. This keeps cookies from different request
                 // paths on one server in a single jar.
                 var reqUri = new Uri(GetUrl(conn, "", config));
-                if (TryGetCookie(req.RequestUri, out var existingCookie) && existingCookie != null)
+                if (TryGetCookie(conn, req.RequestUri, out var existingCookie) && existingCookie != null)
                 {
                     // The stored cookie string is "name=value; name=value", so each part is one
                     // "name=value" pair. Splitting on ';' leaves a leading space on the later
@@ -832,9 +853,9 @@ namespace TalmeVio.Data.Sql.Essbase
                 // Set-Cookie with the same name overwrites the older value in the container.
                 var cookie = cookies.GetCookies(reqUri).Cast<Cookie>().Select(c => c.Name + "=" + c.Value)
                     .Join("; ");
-                // The cookie string is stored per host, so every connection to that host shares
-                // the session cookie, whatever user or port it uses.
-                SetCookie(req.RequestUri, cookie);
+                // The cookie string is stored per host and user, so connections to that host with
+                // the same user share the session cookie, whatever port they use.
+                SetCookie(conn, req.RequestUri, cookie);
             }
         }
     }

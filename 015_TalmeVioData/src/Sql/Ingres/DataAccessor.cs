@@ -40,7 +40,7 @@ namespace TalmeVio.Data.Sql.Ingres
 			builder.Database = string.IsNullOrEmpty(Conn.Database) ? "iidbdb" : Conn.Database;
 			// When PromptCredentials is false, no user or password is set here, whatever
 			// withCredentials says.
-			if(Conn.PromptCredentials)
+			if(Conn.PromptCredentials && withCredentials)
 			{
 				builder.UserID = Conn.PromptedUserID;
 				builder.Password = Conn.PromptedPassword;

@@ -64,9 +64,9 @@ namespace TalmeVio.Data.Sql.Oracle
 
         protected override string Right(string expression, int length)
         {
-            // A negative start counts from the end, so for 3 this gives Substr(x, -3), the last
-            // three characters.
-            return "Substr(" + expression + ", -" + length.ToString() + ")";
+            // A negative start counts from the end, so for 3 this gives Substr(x, -Least(Length(x), 3)),
+            // the last three characters, or the whole value when it is shorter.
+            return "Substr(" + expression + ", -Least(Length(" + expression + "), " + length.ToString() + "))";
         }
 
         protected override string GetYearNumberExpression(string fieldName)

@@ -28,7 +28,8 @@ namespace TalmeVio.Data.Sql.PostgreSQL
             {
                 cs.IntegratedSecurity = false;
                 cs.Username = Conn.PromptedUserID;
-                cs.Password = Conn.PromptedPassword;
+                if (withCredentials)
+                    cs.Password = Conn.PromptedPassword;
             }
             else
             {

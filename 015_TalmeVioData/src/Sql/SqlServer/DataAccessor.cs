@@ -37,7 +37,8 @@ namespace TalmeVio.Data.Sql.SqlServer
                 if(Conn.AuthenticationType == AuthenticationTypes.UsernamePassword)
                 {
                     builder.UserID = Conn.PromptedUserID;
-                    builder.Password = Conn.PromptedPassword;
+                    if (withCredentials)
+                        builder.Password = Conn.PromptedPassword;
                 }
             }
             else

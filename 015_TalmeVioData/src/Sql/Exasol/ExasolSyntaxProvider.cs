@@ -46,8 +46,8 @@ namespace TalmeVio.Data.Sql.Exasol
 				metadataField.Name = row["COLUMN_NAME"] as string;
 				metadataField.FieldTypeName = row["DATA_TYPE"] as string;
 				metadataField.FieldType = GetFieldType(row["TYPE_NAME"] as string);
-				// A missing or non-bool IS_NULLABLE counts as not nullable.
-				metadataField.Nullable = (row["IS_NULLABLE"] as bool?).GetValueOrDefault();
+				// ODBC gives IS_NULLABLE as the text "YES", "NO" or ""; only "YES" counts as nullable.
+				metadataField.Nullable = string.Equals(row["IS_NULLABLE"] as string, "YES", System.StringComparison.OrdinalIgnoreCase);
 				metadataField.PrimaryKey = primaryKeys.Contains(row["COLUMN_NAME"] as string);
 
 				fields.Fields.Add(metadataField);
@@ -129,26 +129,33 @@ namespace TalmeVio.Data.Sql.Exasol
 			MetadataItem schema = GetClosestSchema(table);
 
 			DataView fkView = new DataView(Constraints);
-			// One field per constraint row. A multi-column key therefore becomes several
-			// single-column entries that share a name.
+			// Rows of one constraint are gathered into one key, so a multi-column key keeps all
+			// its columns.
 			fkView.RowFilter = string.Format("CONSTRAINT_SCHEMA = '{0}' And CONSTRAINT_TABLE = '{1}' And CONSTRAINT_TYPE = 'FOREIGN KEY'", schema.Name, table.Name);
 
+			var keysByName = new Dictionary<string, MetadataForeignKey>();
 			foreach (DataRowView dr in fkView)
 			{
-				MetadataForeignKey metadataForeignKey = new MetadataForeignKey(foreignKeys);
+				string name = dr["CONSTRAINT_NAME"] as string;
+				MetadataForeignKey metadataForeignKey;
+				if (!keysByName.TryGetValue(name, out metadataForeignKey))
+				{
+					metadataForeignKey = new MetadataForeignKey(foreignKeys);
 
-				metadataForeignKey.Name = dr["CONSTRAINT_NAME"] as string;
-				metadataForeignKey.Cardinality = MetadataForeignKeyCardinality.Many;
+					metadataForeignKey.Name = name;
+					metadataForeignKey.Cardinality = MetadataForeignKeyCardinality.Many;
+
+					metadataForeignKey.ReferencedCardinality = MetadataForeignKeyCardinality.One;
+					// The referenced table is added before its schema; that order builds the qualified
+					// name.
+					metadataForeignKey.ReferencedObjectName.Add(dr["REFERENCED_TABLE"] as string, MetadataType.Table);
+					metadataForeignKey.ReferencedObjectName.Add(dr["REFERENCED_SCHEMA"] as string, MetadataType.Schema);
+
+					keysByName[name] = metadataForeignKey;
+					foreignKeys.ForeignKeys.Add(metadataForeignKey);
+				}
 				metadataForeignKey.Fields.Add(dr["COLUMN_NAME"] as string);
-
-				metadataForeignKey.ReferencedCardinality = MetadataForeignKeyCardinality.One;
-				// The referenced table is added before its schema; that order builds the qualified
-				// name.
-				metadataForeignKey.ReferencedObjectName.Add(dr["REFERENCED_TABLE"] as string, MetadataType.Table);
-				metadataForeignKey.ReferencedObjectName.Add(dr["REFERENCED_SCHEMA"] as string, MetadataType.Schema);
 				metadataForeignKey.ReferencedFields.Add(dr["REFERENCED_COLUMN"] as string);
-
-				foreignKeys.ForeignKeys.Add(metadataForeignKey);
 			}
 		}
 

@@ -46,7 +46,7 @@ namespace TalmeVio.Data.Sql.SapHana
             // PrimaryKey on the fields.
             if (tableOrView.Type == MetadataType.Table)
             {
-                foreach (DataRow row in GetResults("select \"COLUMN_NAME\" from \"CONSTRAINTS\" where \"SCHEMA_NAME\" = '" + Escape(schema.Name) + "' and \"TABLE_NAME\" = '" + Escape(tableOrView.Name) + "'").Rows)
+                foreach (DataRow row in GetResults("select \"COLUMN_NAME\" from \"CONSTRAINTS\" where \"SCHEMA_NAME\" = '" + Escape(schema.Name) + "' and \"TABLE_NAME\" = '" + Escape(tableOrView.Name) + "' and \"IS_PRIMARY_KEY\" = 'TRUE'").Rows)
                 {
                     if (row[0] != null && row[0] != DBNull.Value && row[0] is string)
                     {
@@ -64,7 +64,7 @@ namespace TalmeVio.Data.Sql.SapHana
                     Size = (drow["LENGTH"] as int?).GetValueOrDefault(),
                     Precision = (drow["LENGTH"] as int?).GetValueOrDefault(),
                     Scale = (drow["SCALE"] as int?).GetValueOrDefault(),
-                    Nullable = (drow["IS_NULLABLE"] as bool?).GetValueOrDefault(),
+                    Nullable = string.Equals(drow["IS_NULLABLE"] as string, "TRUE", StringComparison.OrdinalIgnoreCase),
                     PrimaryKey = primaryKeys.Contains(drow["COLUMN_NAME"] as string)
                 });
             }
@@ -211,20 +211,27 @@ namespace TalmeVio.Data.Sql.SapHana
                 { "SCHEMA_NAME", schema.Name },
                 { "TABLE_NAME", tableOrView.Name },
             };
+            var keysByName = new Dictionary<string, MetadataForeignKey>();
             foreach(DataRowView drow in GetResults("select \"CONSTRAINT_NAME\", \"SCHEMA_NAME\", \"TABLE_NAME\", \"COLUMN_NAME\", \"REFERENCED_SCHEMA_NAME\", \"REFERENCED_TABLE_NAME\", \"REFERENCED_COLUMN_NAME\" from \"REFERENTIAL_CONSTRAINTS\"", where))
             {
-                // Each row adds one single-column key, many on this side and one on the referenced
-                // side.
-                var fk = new MetadataForeignKey(foreignKeys) { Name = drow["CONSTRAINT_NAME"] as string, Cardinality = MetadataForeignKeyCardinality.Many };
+                // Rows of one constraint are gathered into one key, many on this side and one on
+                // the referenced side.
+                string name = drow["CONSTRAINT_NAME"] as string;
+                MetadataForeignKey fk;
+                if (!keysByName.TryGetValue(name, out fk))
+                {
+                    fk = new MetadataForeignKey(foreignKeys) { Name = name, Cardinality = MetadataForeignKeyCardinality.Many };
+
+                    fk.ReferencedObjectName.Add(drow["REFERENCED_TABLE_NAME"] as string, MetadataType.Table);
+                    fk.ReferencedObjectName.Add(drow["REFERENCED_SCHEMA_NAME"] as string, MetadataType.Schema);
+
+                    fk.ReferencedCardinality = MetadataForeignKeyCardinality.One;
+
+                    keysByName[name] = fk;
+                    foreignKeys.ForeignKeys.Add(fk);
+                }
                 fk.Fields.Add(drow["COLUMN_NAME"] as string);
-
-                fk.ReferencedObjectName.Add(drow["REFERENCED_TABLE_NAME"] as string, MetadataType.Table);
-                fk.ReferencedObjectName.Add(drow["REFERENCED_SCHEMA_NAME"] as string, MetadataType.Schema);
-
-                fk.ReferencedCardinality = MetadataForeignKeyCardinality.One;
                 fk.ReferencedFields.Add(drow["REFERENCED_COLUMN_NAME"] as string);
-
-                foreignKeys.ForeignKeys.Add(fk);
             }
         }
 

@@ -261,11 +261,11 @@ namespace TalmeVio.Data.TM1
 			foreach (TalmeVio.Data.ReportDefinition.Dimension dimension in Report.Axes[0].Dimensions)
 			{
 				var selecteditems = dimension.MemberSets.SelectMany(set => set.MemberSelections).Select(sel => sel.Item).ToList();
-				// A dimension with no selections sends its default member as its title element.
+				// A dimension with no selections sends no title element.
 				if (selecteditems.Count == 0)
 				{
 					// There are no selections for the dimension - these get excluded by the view filter rather than using the dimensions default member
-					mdxElements.Add(dimension.DefaultMember);
+					continue;
 				}
 				else
 				{

@@ -26,7 +26,7 @@ namespace TalmeVio.Data.TM1
 			var hier = GetHierProps(Conn, set["DIMENSIONS"]);
 
 			string cube = Conn.Cube.Value;
-			string dim = hier["HIERARCHY_NAME"];
+			string dim = GetDimProp(Conn, hier["DIMENSION_UNIQUE_NAME"], "DIMENSION_NAME");
 			string hierarchy = hier["HIERARCHY_NAME"];
 			string subset = set["TM1_SET_NAME"];
 

@@ -758,6 +758,7 @@ namespace TalmeVio.Data.TM1
 								if (propName == "Properties")
 								{
 									props = ReadProperties();
+									propName = null;
 								}
 								else
 								{
@@ -810,7 +811,7 @@ namespace TalmeVio.Data.TM1
 								switch (propName)
 								{
 									case "Value":
-										valNum = val;
+										valNum = (long)_reader.Value;
 										break;
 									case "Ordinal":
 										cellIndex = val;

@@ -370,7 +370,7 @@ namespace TalmeVio.Data.TM1
                 // final say.
                 var caption = DataAccessor.GetCaption(_conn, mem);
                 var aliasColName = GetAlias(axisID, dim);
-                if (aliasColName != null && mem.Attributes.TryGetValue(aliasColName, out object aliasValue) && aliasValue != null)
+                if (aliasColName != null && mem.Attributes != null && mem.Attributes.TryGetValue(aliasColName, out object aliasValue) && aliasValue != null)
                 {
                     caption = aliasValue.ToString();
                 }

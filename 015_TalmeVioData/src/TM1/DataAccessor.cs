@@ -320,6 +320,7 @@ namespace TalmeVio.Data.TM1
                     var hierPath = hierRef.GetReferencePath();
 
                     ((Attributes)attrConfig.data)["Caption"] = hier.Caption;
+                    JsonRequest<Response>(Conn, hierPath + AttributesPath, attrConfig);
 
                     // The hierarchy is read back from the server after the cube is created, so
                     // that member creation uses the server's unique name rather than the

@@ -88,6 +88,7 @@ namespace TalmeVio.Data.TM1
         public override void OnBeforeAxes()
         {
             _currentAxis = -1;
+            _members = null;
             _originalHandler.OnBeforeAxes();
         }
 

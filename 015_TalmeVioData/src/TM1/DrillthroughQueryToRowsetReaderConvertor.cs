@@ -97,7 +97,7 @@ namespace TalmeVio.Data.TM1
             {
                 _hasColumnsHierarchy = true;
             }
-            else if (Axis == 1 && !_hasColumnsHierarchy)
+            else if (Axis == 1 && !_hasColumnsHierarchy && !_hasDummyColumnsHierarchy)
             {
                 // no columns hierarchy in this query, so derive a columns hieararchy from the only axis, the rows axis
                 _hasDummyColumnsHierarchy = true;

@@ -354,7 +354,7 @@ namespace TalmeVio.Data.TM1
         {
             // The key has two parts; ParentName is always the Element here, so an edge is
             // addressed from its parent element.
-            return "Cubes(" + DataAccessor.EscapeForODataUrl(Cube) + ")/Dimensions(" + DataAccessor.EscapeForODataUrl(Dimension) + ")/Hierarchies(" + DataAccessor.EscapeForODataUrl(Hierarchy) + ")/Elements(" + DataAccessor.EscapeForODataUrl(Element) + ")/Edges(ParentName=" + DataAccessor.EscapeForODataUrl(Element) + ",ComponentName=" + DataAccessor.EscapeForODataUrl(Component) + ")";
+            return "Cubes(" + DataAccessor.EscapeForODataUrl(Cube) + ")/Dimensions(" + DataAccessor.EscapeForODataUrl(Dimension) + ")/Hierarchies(" + DataAccessor.EscapeForODataUrl(Hierarchy) + ")/Edges(ParentName=" + DataAccessor.EscapeForODataUrl(Element) + ",ComponentName=" + DataAccessor.EscapeForODataUrl(Component) + ")";
         }
     }
 

@@ -74,7 +74,7 @@ namespace TalmeVio.Data.TM1
         /// <summary>
         /// Gets or sets the list of objects that the attachments are attached to. Must be expanded to use.
         /// </summary>
-        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        [JsonProperty("Attachments", NullValueHandling = NullValueHandling.Ignore)]
         public Attachment[] Attachment { get; set; }
 
         /// <summary>

@@ -1122,7 +1122,7 @@ namespace SolreNix
             if (requestCookie == null)
             {
                 var appCookie = new HttpCookie(cookieName, cookieValue);
-                Response.Cookies.Add(appCookie);
+                HttpContext.Current.Request.Cookies.Set(appCookie);
             }
             else
             {

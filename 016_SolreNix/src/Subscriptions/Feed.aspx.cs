@@ -58,7 +58,7 @@ namespace SolreNix.Subscriptions
                         tw.WriteElementString("link", result.Link);
                         // Dates use a fixed 24-hour pattern, so the output does not depend on the
                         // current culture.
-                        tw.WriteElementString("pubDate", result.PubDate.ToString("yyyy-MM-dd HH:mm:ss"));
+                        tw.WriteElementString("pubDate", result.PubDate.ToUniversalTime().ToString("r"));
                         tw.WriteEndElement();  // End of item
                     }
 

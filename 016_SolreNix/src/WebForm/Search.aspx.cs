@@ -77,7 +77,7 @@ namespace SolreNix.WebForm
                             writer.WriteElementString("description", file.GetDescription(this.CurrentCulture));
                             writer.WriteElementString("link", ApplicationUrl + "/WebForm/ShowReport.aspx?rep=" + HttpUtility.UrlEncode(file.Path) +
                                 "&XL3ReportType=htmlfixed");
-                            writer.WriteElementString("pubDate", file.DatePublished.ToString("yyyy-MM-dd HH:mm:ss"));
+                            writer.WriteElementString("pubDate", file.DatePublished.ToUniversalTime().ToString("r"));
                             writer.WriteElementString("dc:creator", file.PublishedBy);
 
                             writer.WriteStartElement("media:content");
@@ -122,7 +122,7 @@ namespace SolreNix.WebForm
                                 writer.WriteElementString("description", file.GetDescription(this.CurrentCulture));
                                 writer.WriteElementString("link", ApplicationUrl + "/WebForm/ShowReport.aspx?rep=" + HttpUtility.UrlEncode(file.Path) +
                                     (!String.IsNullOrEmpty(resultType) ? "&XL3ReportType=" + resultType : ""));
-                                writer.WriteElementString("pubDate", file.DatePublished.ToString("yyyy-MM-dd HH:mm:ss"));
+                                writer.WriteElementString("pubDate", file.DatePublished.ToUniversalTime().ToString("r"));
                                 writer.WriteElementString("author", file.PublishedBy);
                                 writer.WriteStartElement("media", "thumbnail", "http://search.yahoo.com/mrss/");
                                 writer.WriteAttributeString("url", ApplicationUrl + "/Repository/" + file.Path.Replace(".xml", ".png"));

@@ -84,7 +84,7 @@ namespace SolreNix.UserControl.Dialogs
 				// In chronological order the new-comment box is moved above the scroller, and the
 				// scroller is pushed down to make room for it.
 				ctrls.Controls.Remove(newcomment);
-				ctrls.Controls.AddAt(this.Controls.IndexOf(commentareascroller), newcomment);
+				ctrls.Controls.AddAt(ctrls.Controls.IndexOf(commentareascroller), newcomment);
 				newcomment.Attributes["style"] = "width:670px;height:120px;font-family:Calibri;";
 				commentareascroller.Attributes["style"] = "overflow:auto;position:absolute;top:165px;bottom:1px;left:13px;right:14px;";
 			}

@@ -72,11 +72,11 @@ namespace SolreNix.UserControl.Dialogs
 			row.Attributes["connid"] = i.ToString();
 
 			cell = new TableCell();
-			cell.Text = ObjectDescriptionHelper.GetServerDescription(conn);
+			cell.Text = System.Web.HttpUtility.HtmlEncode(ObjectDescriptionHelper.GetServerDescription(conn));
 			row.Cells.Add(cell);
 
 			cell = new TableCell();
-			cell.Text = ObjectDescriptionHelper.GetDatabaseDescription(conn);
+			cell.Text = System.Web.HttpUtility.HtmlEncode(ObjectDescriptionHelper.GetDatabaseDescription(conn));
 			row.Cells.Add(cell);
 
 			cell = new TableCell();
@@ -102,11 +102,11 @@ namespace SolreNix.UserControl.Dialogs
 			row.Attributes["dbconnid"] = g.ToString();
 
 			cell = new TableCell();
-			cell.Text = conn.Server;
+			cell.Text = System.Web.HttpUtility.HtmlEncode(conn.Server);
 			row.Cells.Add(cell);
 
 			cell = new TableCell();
-			cell.Text = conn.Database;
+			cell.Text = System.Web.HttpUtility.HtmlEncode(conn.Database);
 			row.Cells.Add(cell);
 
 			cell = new TableCell();
@@ -128,11 +128,11 @@ namespace SolreNix.UserControl.Dialogs
 			row.Attributes["connid"] = i.ToString();
 
 			cell = new TableCell();
-			cell.Text = ObjectDescriptionHelper.GetServerDescription(conn);
+			cell.Text = System.Web.HttpUtility.HtmlEncode(ObjectDescriptionHelper.GetServerDescription(conn));
 			row.Cells.Add(cell);
 
 			cell = new TableCell();
-			cell.Text = ObjectDescriptionHelper.GetDatabaseDescription(conn);
+			cell.Text = System.Web.HttpUtility.HtmlEncode(ObjectDescriptionHelper.GetDatabaseDescription(conn));
 			row.Cells.Add(cell);
 
 			cell = new TableCell();

@@ -32,7 +32,10 @@ namespace SolreNix.WebForm {
         /// </summary>
         protected override void Render(HtmlTextWriter writer) {
             using (Bitmap bmp = DatabarSerialiser.Render(ColorTranslator.FromOle(this.color), ColorTranslator.FromOle(this.borderColor), ColorTranslator.FromOle(this.axisColor), false, false, this.axisPos, this.width, this.height)) {
-                bmp.Save(Response.OutputStream, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.IO.MemoryStream ms = new System.IO.MemoryStream()) {
+                    bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                    ms.WriteTo(Response.OutputStream);
+                }
             }
         }
 

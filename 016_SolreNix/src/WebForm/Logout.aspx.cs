@@ -70,7 +70,7 @@ namespace SolreNix.WebForm {
                 // end-session, then a local message page.
                 if (AppSettings.IsAppService) {
                     //Logout of Azure Authentication session
-                    Response.Redirect("/.auth/logout");
+                    Response.Redirect("/.auth/logout", false);
                 }
                 else if (AppSettings.AuthSsoType == "OIDC") {
                     // if we're logging out using OpenIDConnect, get the parameters we need for the endpoint

@@ -259,6 +259,10 @@ namespace SolreNix.WebForm.Scheduling
             {
                 errors.Add("Invalid from address.");
             }
+            catch (ArgumentException)
+            {
+                errors.Add("Invalid from address.");
+            }
 
             // Credentials are optional. If any of the three boxes has text, an account name and
             // matching passwords are required.
@@ -294,9 +298,9 @@ namespace SolreNix.WebForm.Scheduling
             smtpEdit.Port = nPort;
             smtpEdit.Server = this.serverName.Text;
             smtpEdit.UseSSL = this.useSsl.Checked;
-            // The password is always overwritten, so saving an existing server with empty password
-            // boxes stores an empty password.
-            smtpEdit.Password = this.password.Text;
+            // Empty password boxes keep the stored password unless the account name is cleared too.
+            if (!string.IsNullOrEmpty(this.password.Text) || string.IsNullOrEmpty(this.accountName.Text))
+                smtpEdit.Password = this.password.Text;
         }
 
         protected void testButton_Click(object sender, EventArgs e)

@@ -244,6 +244,7 @@ namespace SolreNix.WebForm.Scheduling
 				// Only the inputs are copied. scheduleGuid is left as it was, so whether the next
 				// save adds or updates depends on that existing value.
 				var currentSchedule = repository.GetSchedule(new Guid(cloneGuid.Value));
+				this.ClearRecurrenceInputs();
 				this.InitInputs((ReportSchedule)currentSchedule);
 
 				if (!string.IsNullOrEmpty(newName)) { scheduleName.Text = newName; }
@@ -251,6 +252,28 @@ namespace SolreNix.WebForm.Scheduling
 			catch (Exception ex)
 			{
 				ExceptionHandler.LogAndWriteError(ex, this.Response);
+			}
+		}
+
+		private void ClearRecurrenceInputs()
+		{
+			recurrenceType_none.Checked = recurrenceType_daily.Checked = recurrenceType_weekly.Checked = recurrenceType_monthly.Checked = false;
+			recurMonths_all.Checked = monthRecurDays_last.Checked = false;
+			foreach (DayOfWeek day in Enum.GetValues(typeof(DayOfWeek)))
+			{
+				CheckBox cb = FindControl("weeklyRecurrenceDays_" + day.ToString().ToLowerInvariant()) as CheckBox;
+				if (cb != null) { cb.Checked = false; }
+			}
+			for (int month = 1; month <= 12; month++)
+			{
+				DateTime dt = new DateTime(2000, month, 1);
+				CheckBox cb = FindControl("recurMonths_" + dt.ToString("MMMM", CultureInfo.CreateSpecificCulture("en-GB")).ToLowerInvariant()) as CheckBox;
+				if (cb != null) { cb.Checked = false; }
+			}
+			for (int day = 1; day <= 31; day++)
+			{
+				CheckBox cb = FindControl("monthRecurDays_" + day.ToString()) as CheckBox;
+				if (cb != null) { cb.Checked = false; }
 			}
 		}
 

@@ -442,6 +442,8 @@ namespace SolreNix.WebForm
 				// ForExcel is always passed as false here, so this path never transfers to
 				// ReportExcel.aspx.
 				var url = GetTransferUrl((string)this.ViewState["Report"], false);
+				if (url == null)
+					return;
 				var queryString = this.ViewState["QueryString"] as string;
 				if (!string.IsNullOrEmpty(queryString))
 					url += "?" + queryString;

@@ -151,7 +151,7 @@ namespace SolreNix.WebForm
             var requestHeaders = System.Web.HttpContext.Current.Request.Headers;
             if (AppSettings.AppServiceAllowAnonymous)
             {
-                if (requestHeaders.AllKeys.Contains(Auth.HeaderToken) && requestHeaders.AllKeys.Contains(Auth.HeaderImpersonate))
+                if (requestHeaders.AllKeys.Contains(Auth.HeaderToken, StringComparer.InvariantCultureIgnoreCase) && requestHeaders.AllKeys.Contains(Auth.HeaderImpersonate, StringComparer.InvariantCultureIgnoreCase))
                 {
                     return (HandleAppServiceImpersonation(RepoConnString) != null);
                 }
@@ -189,7 +189,7 @@ namespace SolreNix.WebForm
                     }
                     else
                     {
-                        endpoint = "/.auth/login/aad?post_login_redirect_uri=" + Uri.EscapeUriString(AppSettings.ApplicationUrl + "/WebForm/AuthPostLogin.aspx?ret=" + System.Web.HttpContext.Current.Request.Url?.ToString());
+                        endpoint = "/.auth/login/aad?post_login_redirect_uri=" + Uri.EscapeUriString(AppSettings.ApplicationUrl + "/WebForm/AuthPostLogin.aspx?ret=" + Uri.EscapeDataString(System.Web.HttpContext.Current.Request.Url?.ToString() ?? string.Empty));
                     }
                     System.Web.HttpContext.Current.Response.Redirect(endpoint);
                     System.Web.HttpContext.Current.Response.End();

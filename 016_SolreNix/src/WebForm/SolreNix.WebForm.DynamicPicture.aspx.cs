@@ -24,9 +24,12 @@ namespace SolreNix.WebForm
             }
 
             string contentType = "image/png";
-            if (Request.QueryString["ct"] != null)
+            string requestedType = Request.QueryString["ct"];
+            if (requestedType != null
+                && requestedType.StartsWith("image/", StringComparison.OrdinalIgnoreCase)
+                && requestedType.IndexOf("svg", StringComparison.OrdinalIgnoreCase) < 0)
             {
-                contentType = Request.QueryString["ct"];
+                contentType = requestedType;
             }
 
             Response.Cache.SetCacheability(responseCachebility);

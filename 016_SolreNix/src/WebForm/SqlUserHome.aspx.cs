@@ -300,9 +300,9 @@ namespace SolreNix.WebForm
                 HtmlAnchor emailLink = new HtmlAnchor();
                
                     emailLink.Title = GetString("EmailLink");
-                    // The whole link, query string included, is URL-encoded as the mail body, so
-                    // the report path inside it stays raw before encoding.
-                    emailLink.HRef = "mailto:?Body=" + HttpUtility.UrlEncode(applicationUrl + "?rep=" + rep.Path + "&toolbar=true");
+                    // The whole link, query string included, is URL-encoded as the mail body, and
+                    // the report path inside it is encoded first so it stays intact once decoded.
+                    emailLink.HRef = "mailto:?Body=" + HttpUtility.UrlEncode(applicationUrl + "?rep=" + HttpUtility.UrlEncode(rep.Path) + "&toolbar=true");
 
                     HtmlImage mailImg = new HtmlImage();
                     mailImg.Src = Path.CombinePath("Images/mail.png");

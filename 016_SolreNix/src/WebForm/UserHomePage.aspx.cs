@@ -204,7 +204,7 @@ namespace SolreNix.WebForm
                 HtmlAnchor emailLink = new HtmlAnchor();
 
                 emailLink.Title = GetString("EmailLink");
-                emailLink.HRef = "mailto:?Body=" + HttpUtility.UrlEncode(applicationUrl + "?rep=" + rep.Path + "&toolbar=true");
+                emailLink.HRef = "mailto:?Body=" + HttpUtility.UrlEncode(applicationUrl + "?rep=" + HttpUtility.UrlEncode(rep.Path) + "&toolbar=true");
 
                 HtmlImage mailImg = new HtmlImage();
                 mailImg.Src = Path.CombinePath("Images/mail.png");

@@ -151,8 +151,8 @@ namespace SolreNix.WebServices
 
                 string comma = "";
 
-                // JSON is built by hand; the numbers use the current culture's ToString, so a
-                // culture with a decimal comma would produce invalid JSON for lat and lng.
+                // JSON is built by hand; lat and lng are formatted with the invariant culture,
+                // so their decimal separator is always a dot.
                 result.Append("{\"zoom\":" + zoom.ToString() + ",\"minzoom\":" + minzoom.ToString() + ",\"maxzoom\":" + maxzoom.ToString() + ",");
                 result.Append("\"members\":[");
 
@@ -160,7 +160,7 @@ namespace SolreNix.WebServices
                 {
                     // Unique names and captions are escaped with JavaScriptStringEncode because
                     // member names may contain quotes or backslashes.
-                    result.Append(comma + "{\"un\":\"" + HttpUtility.JavaScriptStringEncode(member.UniqueName) + "\",\"cap\":\"" + HttpUtility.JavaScriptStringEncode(member.Caption) + "\",\"lat\":" + member.Location.Latitude.ToString() + ",\"lng\":" + member.Location.Longitude.ToString());
+                    result.Append(comma + "{\"un\":\"" + HttpUtility.JavaScriptStringEncode(member.UniqueName) + "\",\"cap\":\"" + HttpUtility.JavaScriptStringEncode(member.Caption) + "\",\"lat\":" + member.Location.Latitude.ToString(CultureInfo.InvariantCulture) + ",\"lng\":" + member.Location.Longitude.ToString(CultureInfo.InvariantCulture));
 
                     if (member.Marker != null && !string.IsNullOrEmpty(member.Marker.ImageUrl))
                     {

@@ -100,7 +100,7 @@ namespace SolreNix.WebServices
                     foreach (Hashtable _entries in ht)
                     {
                         // For each item
-                        foreach (DictionaryEntry KVPair in _entries)
+                        foreach (DictionaryEntry KVPair in (Hashtable)_entries.Clone())
                         {
                             // Cache entries wrap the stored object in a non-public Value property,
                             // which has to be unwrapped before its type can be tested.

@@ -33,16 +33,16 @@ namespace TalmeVio.Data.PivotTable
 
         public void Push(object r, Func<object, string, object> getValue)
         {
-            // The count field is read even when the sum is missing, so a null count with a
-            // non-null sum converts the decimal.MinValue fallback to ulong.
-            ulong vc = (ulong)ConvertHelper.ConvertToDecimal(getValue(r, countfield), decimal.MinValue);
+            // The count field is read even when the sum is missing; a null or unconvertible
+            // count also skips the row.
+            decimal vc = ConvertHelper.ConvertToDecimal(getValue(r, countfield), decimal.MinValue);
             decimal vs = ConvertHelper.ConvertToDecimal(getValue(r, sumfield), decimal.MinValue);
             // A missing or unconvertible sum skips the whole row, so its count is not added either
             // and the average only covers rows with a sum.
-            if (vs != decimal.MinValue)
+            if (vs != decimal.MinValue && vc != decimal.MinValue)
             {
                 total += vs;
-                count += vc;
+                count += (ulong)vc;
             }
         }
 

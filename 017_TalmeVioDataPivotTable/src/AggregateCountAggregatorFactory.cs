@@ -28,7 +28,7 @@ namespace TalmeVio.Data.PivotTable
         {
             // Each row adds the subtotal held in the count field, not 1, so rows that already hold
             // counts sum correctly at every level.
-            ulong vc = (ulong)ConvertHelper.ConvertToDecimal(getValue(r, countfield), decimal.MinValue);
+            ulong vc = (ulong)ConvertHelper.ConvertToDecimal(getValue(r, countfield), 0M);
             count += vc;
         }
 

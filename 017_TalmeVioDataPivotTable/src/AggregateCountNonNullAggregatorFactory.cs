@@ -31,9 +31,8 @@ namespace TalmeVio.Data.PivotTable
             // count, not 1.
             if (v != null && !(System.DBNull.Value.Equals(v)))
             {
-                // A non-null value that does not convert returns decimal.MinValue, which is then
-                // cast to ulong.
-                ulong vc = (ulong)ConvertHelper.ConvertToDecimal(v, decimal.MinValue);
+                // A non-null value that does not convert adds nothing.
+                ulong vc = (ulong)ConvertHelper.ConvertToDecimal(v, 0M);
                 count += vc;
             }
         }

@@ -82,7 +82,7 @@ namespace TalmeVio.Data.PivotTable.Calculations
 
             // The DataTable is shared by every later call of the delegate.
             return CompiledDotNetExpressions.GetOrAdd(newExpression,
-                (e) => { var ret = new CalculateDelegate(t => EvaluateExpression(t, e, dt)); return ret; });
+                (e) => { var ret = new CalculateDelegate(t => { lock (dt) return EvaluateExpression(t, e, dt); }); return ret; });
         }
 
 

@@ -107,7 +107,13 @@ namespace TalmeVio.Data.PivotTable
 
 		public override bool TryGetDatabase(Connection Conn, out Database Db)
 		{
-			Db = GetDatabase(Conn);
+			Db = null;
+			Dictionary<string, DatabaseInfo> dbs;
+			DatabaseInfo dbi;
+			string dbKey;
+			if (!_databases.TryGetValue(Conn.SessionID, out dbs) || !Conn.Properties.TryGetValue("XL3_DB_GUID", out dbKey) || !dbs.TryGetValue(dbKey, out dbi))
+				return false;
+			Db = dbi.Database;
 			return Db != null;
 		}
 
@@ -1579,7 +1585,7 @@ namespace TalmeVio.Data.PivotTable
 			StringComparison comp = WildcardHelper.GetCaseSensitivity(parameters.CaseSensitivity);
 			Func<string, string, StringComparison, bool> predicate = WildcardHelper.GetPredicate(parameters.SearchType);
 
-			return GetLevelMembers(Conn, Hierarchy, 0).Where(
+			return GetLevelMembers(Conn, Hierarchy, 1).Where(
 					(Dictionary<string, string> mem) =>
 						predicate(mem[parameters.Property], parameters.Value, comp)
 				).ToList();

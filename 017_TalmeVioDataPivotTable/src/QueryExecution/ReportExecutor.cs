@@ -113,9 +113,9 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			}
 			if (Axis.QueryAxes.Contains(measDim.Dimensions.Axis.ID))
 			{
-				// This counts member selections, not resolved measures, so one selection that
-				// expands to several measures still uses the single-measure reader.
-				if (measDim.MemberSelections.Count < 2) return new ReadSingleMeasure(measure);
+				// This counts resolved measures, so one selection that expands to several
+				// measures uses the multiple-measure reader.
+				if (measures.Length < 2) return new ReadSingleMeasure(measure);
 				return new ReadMultipleMeasures(measures);
 			}
 			throw new NotImplementedException();

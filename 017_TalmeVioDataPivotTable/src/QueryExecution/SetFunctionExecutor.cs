@@ -36,10 +36,9 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                 slice[pos] = val;
 
                 TValue value;
-                // When no value is found, the slot stays default, so the result can hold null
-                // entries for reference types.
-                if (TryGetValue(_pdv[slice], out value))
-                    res[i] = new CellValue<object, TValue>(val, value);
+                // Every member gets an entry, with the default value when none was found.
+                TryGetValue(_pdv[slice], out value);
+                res[i] = new CellValue<object, TValue>(val, value);
             }
            
             return res;
@@ -61,7 +60,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
                     slice[indexMap[j]] = val[j];
 
                 TValue value;
-                // Unlike the member overload, every tuple gets an entry, with the default value
+                // As in the member overload, every tuple gets an entry, with the default value
                 // when none was found.
                 TryGetValue(_pdv[slice], out value);
                 res[i] = new CellValue<object[], TValue>(val, value);

@@ -431,9 +431,9 @@ namespace TalmeVio.Data.PivotTable
             {
                 foreach (KeyValuePair<string, Relational.AggregateQuery.WhereClauseBase> whereclause in Wheres)
                 {
-                    // Set-function conditions are added directly rather than merged. A key already
-                    // present in query.Where is handled by that collection's Add.
-                    query.Where.Add(whereclause.Key, whereclause.Value);
+                    // Set-function conditions are merged, so a key already present in query.Where
+                    // is combined with the existing condition.
+                    this.MergeWhere(query, whereclause.Key, whereclause.Value);
                 }
             }
         }

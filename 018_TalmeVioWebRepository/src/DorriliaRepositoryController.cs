@@ -326,7 +326,7 @@ namespace TalmeVio.Web.Repository
                 if (file.FolderID == queriedFolder.FolderID)
                 {
                     // Direct file in the queried folder
-                    var repositoryFile = MapToRepositoryFile(file, rootPathInTypeRoot);
+                    var repositoryFile = MapToRepositoryFile(file, rootFolder.Path);
                     rootFolder.Files.Add(repositoryFile);
                 }
                 else if (folderById.TryGetValue(file.FolderID, out var folderNode))

@@ -41,8 +41,8 @@ namespace TalmeVio.Web.Repository {
     private DateTime m_LastAccessed;
 
     /// <summary>
-    /// Excluded from both binary and XML serialization; after deserialization this stays null,
-    /// because constructors do not run on that path.
+    /// Excluded from both binary and XML serialization; after binary deserialization an empty
+    /// collection is created, because constructors do not run on that path.
     /// </summary>
     [NonSerialized()]
     [XmlIgnore()]
@@ -77,6 +77,13 @@ namespace TalmeVio.Web.Repository {
     public File() {
       // GetName, GetDescription and the copy constructor use this collection without a null check.
       PublishDetails = new PublishDetailCollection();
+    }
+
+    [OnDeserialized()]
+    private void OnDeserializedFile(StreamingContext context) {
+      if (m_PublishDetails == null) {
+        m_PublishDetails = new PublishDetailCollection();
+      }
     }
 
     /// <summary>

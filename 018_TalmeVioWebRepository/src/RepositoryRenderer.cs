@@ -262,9 +262,9 @@ namespace TalmeVio.Web.Repository
                     break;
 
                 case FileFormats.ReportingServicesLink:
-                    // Unlike the other cases this is an image URL, not inline SVG, yet it is
-                    // appended as raw markup the same way.
-                    src = _ReportPicRS;
+                    // Unlike the other cases this is an img element pointing at the icon URL, not
+                    // inline SVG.
+                    src = "<img src=\"" + HttpUtility.HtmlAttributeEncode(_ReportPicRS) + "\">";
                     break;
 
                 case FileFormats.Analyticsbook:

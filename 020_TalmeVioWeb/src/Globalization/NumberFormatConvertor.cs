@@ -64,7 +64,7 @@ namespace TalmeVio.Web.Globalization
                       : s;
         }
 
-        //This object is only used for locking the dictionary during additions, it doesn't need to contain anything
+        //This object is only used for locking the dictionary during reads and additions, it doesn't need to contain anything
         private static readonly object Lockable = new object();
 
         /// <summary>
@@ -126,20 +126,15 @@ namespace TalmeVio.Web.Globalization
             string DictionaryKey = GetKey(NumberFormat,CultureFrom,CultureTo);
              string CachedValue;
 
-            //See if the value is known in our dictionary
-            if (!KnownConversions.TryGetValue(DictionaryKey, out CachedValue))
+            //See if the value is known in our dictionary; reads are locked too, as Dictionary is not safe to read during an add
+            lock (Lockable)
             {
-                //DictionaryKey not found, so lock the dictionary, as we are about to add a value
-                lock (Lockable)
+                if (!KnownConversions.TryGetValue(DictionaryKey, out CachedValue))
                 {
-                    //After the lock has finished, the value may exist, now it's locked, check the dictionary again.
-                    if (!KnownConversions.TryGetValue(DictionaryKey, out CachedValue))
-                    {
-                        //If the value isn't in there, build the appropriate replacement from the regex
-                        CachedValue = ConvertNumberFormat(NumberFormat, CultureFrom, CultureTo);
-                        //Add it to the dictionary
-                        KnownConversions.Add(DictionaryKey, CachedValue); //add has to be locked
-                    }
+                    //If the value isn't in there, build the appropriate replacement from the regex
+                    CachedValue = ConvertNumberFormat(NumberFormat, CultureFrom, CultureTo);
+                    //Add it to the dictionary
+                    KnownConversions.Add(DictionaryKey, CachedValue); //add has to be locked
                 }
             }
             return CachedValue;

@@ -20,8 +20,10 @@ namespace TalmeVio.Web
 			// but Microsoft treated ";" specially for no good reason to represent faulty code
 			// that can't correctly handle"NameOne=Val1;NameTwo=Val2" format GET parameters
 
-			// Let's see if we can find an occurance of "&KEY=" in the raw Url
-			int index = request.RawUrl.IndexOf("&" + key + "=", StringComparison.CurrentCultureIgnoreCase);
+			// Let's see if we can find an occurance of "?KEY=" or "&KEY=" in the raw Url
+			int index = request.RawUrl.IndexOf("?" + key + "=", StringComparison.CurrentCultureIgnoreCase);
+			if (index == -1)
+				index = request.RawUrl.IndexOf("&" + key + "=", StringComparison.CurrentCultureIgnoreCase);
 
 			if(request.RawUrl.IndexOf("&" + key + "=", index + 1, StringComparison.CurrentCultureIgnoreCase) == -1)
 				return false;

@@ -88,7 +88,7 @@ namespace TalmeVio.Excel.Installer.Utility
                     // Only OPEN, OPEN1, OPEN2 and so on are startup add-in entries; other option
                     // values are left alone.
                     openValueNames.RemoveAll(s => !s.StartsWith("OPEN", StringComparison.OrdinalIgnoreCase));
-                    openValueNames.Sort();
+                    openValueNames.Sort((a, b) => a.Length != b.Length ? a.Length.CompareTo(b.Length) : string.Compare(a, b, StringComparison.OrdinalIgnoreCase));
 
                     List<string> ourReferences = new List<string>();
                     // firstSpace ends up as the lowest of the first numbering gap and the slot of

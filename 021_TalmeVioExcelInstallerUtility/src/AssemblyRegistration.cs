@@ -85,7 +85,13 @@ namespace TalmeVio.Excel.Installer.Utility
         {
             // The runtime directory already ends in a backslash, so plain concatenation gives
             // ...\Framework\<ver>\RegAsm.exe.
-            return RuntimeEnvironment.GetRuntimeDirectory() + "RegAsm.exe";
+            var runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
+            var framework64Location = runtimeDirectory.LastIndexOf(@"Framework64\", StringComparison.InvariantCultureIgnoreCase);
+            if (framework64Location != -1)
+            {
+                runtimeDirectory = runtimeDirectory.Substring(0, framework64Location) + @"Framework\" + runtimeDirectory.Substring(framework64Location + @"Framework64\".Length);
+            }
+            return runtimeDirectory + "RegAsm.exe";
         }
 
         private static string GetRegasm64Location()
@@ -126,7 +132,7 @@ namespace TalmeVio.Excel.Installer.Utility
         }
 
         /// <summary>
-        /// Waits at most two seconds and never kills the process. The exit code is not read, and
+        /// Waits until the process exits and never kills it. The exit code is not read, and
         /// any failure, such as a missing executable, is swallowed.
         /// </summary>
         private static void RunCommandSilently(string command, string commandLine)
@@ -138,7 +144,7 @@ namespace TalmeVio.Excel.Installer.Utility
                     CreateNoWindow = true,
                     WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                 };
-                System.Diagnostics.Process.Start(startInfo).WaitForExit(2000);
+                System.Diagnostics.Process.Start(startInfo).WaitForExit();
             }
             catch
             {

@@ -294,10 +294,13 @@ namespace TalmeVio.Controller
 				linkitem.AddDrivingControl( srcctrl );
 
 				// smc always requires at least one row/col to perform retrieves
-				destLnkReport.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Columns].NonEmpty = true;
-				// Small multiple charts need at least one row and column to retrieve, so both axes
-				// are forced non-empty.
-				destLnkReport.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Rows].NonEmpty = true;
+				if ( destctrl.ContainedObject is SmallMultipleChart )
+				{
+					destLnkReport.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Columns].NonEmpty = true;
+					// Small multiple charts need at least one row and column to retrieve, so both axes
+					// are forced non-empty.
+					destLnkReport.Report.Axes[TalmeVio.Data.ReportDefinition.Axes.Rows].NonEmpty = true;
+				}
 			}
 
 			// Custom links run after the full link so they can override it.

@@ -93,7 +93,7 @@ namespace TalmeVio.Controller
 		}
 
 		/// <summary>
-		/// Every input is read as xlsx even for the .xls extension, and the result is always saved
+		/// Every input is read according to its own extension, and the result is always saved
 		/// as xlsx.
 		/// </summary>
 		public static byte[] MergeXls<T>( List<T> documents )
@@ -105,7 +105,9 @@ namespace TalmeVio.Controller
 			{
 				using ( var stream = new MemoryStream( workbook.FileBytes ) )
 				{
-					var wb = ExcelFile.Load( stream, GemBox.Spreadsheet.LoadOptions.XlsxDefault );
+					var wb = workbook.FileExtension.ToLower() == ".xls"
+						? ExcelFile.Load( stream )
+						: ExcelFile.Load( stream, GemBox.Spreadsheet.LoadOptions.XlsxDefault );
 					foreach ( var ws in wb.Worksheets )
 					{
 						// Sheets with the same name get a unique ordinal so copies from later

@@ -656,14 +656,16 @@ namespace TalmeVio.Controller
                             // is filled. Different hierarchy: the pair is cut out here, and the
                             // replace below inserts the new hierarchy after the old one.
                             if (oldHierarchy == hierarchy)
-                                strFormula = strFormula.Substring(0, index - 1)
+                                strFormula = strFormula.Substring(0, index)
                                     + strPattern + newCell.GetAddress(drillDir.Value != Directions.Vertical, drillDir.Value == Directions.Vertical)
-                                    + strFormula.Substring(lastIndex + 1);
+                                    + strFormula.Substring(lastIndex);
                             else
                                 strFormula = strFormula.Substring(0, index - 1) + strFormula.Substring(lastIndex);
                         }
                         if (oldHierarchy != hierarchy)
                             myCell.Formula = strFormula.Replace("\"" + oldHierarchy + "\"", "\"" + oldHierarchy + "\"" + "," + cell.GetAddress(true, true) + ",\"" + hierarchy + "\"");
+                        else if (strFormula != myCell.Formula)
+                            myCell.Formula = strFormula;
                     }
                 }
             }

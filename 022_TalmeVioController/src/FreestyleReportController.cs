@@ -1823,26 +1823,32 @@ namespace TalmeVio.Controller
 		}
 
 		/// <summary>
-		/// This undoes a drill up by inserting cells right after the clicked cell and pasting the
-		/// saved labels back. It assumes the columns or rows go after the cell.
+		/// This undoes a drill up by inserting cells next to the clicked cell and pasting the
+		/// saved labels and member infos back. The columns or rows go after the cell, or before
+		/// its original location on a reversed drill.
 		/// </summary>
 		void InsertDrillUpMembersExec(Range cell, Axes axis,
 			object[,] deletedMembers, List<MemberInfoList> deletedMemberInfos,
 			out Rectangle recalcArea)
 		{
 			var pt = cell.Location;
+			var reversed = freeRep.GetAxis(axis).DrillHierarchyReversed;
 			if (axis == Axes.Columns)
 			{
 				int top = freeRep.ColumnMembers.Row;
 				int rows = freeRep.ColumnMembers.RowCount + freeRep.DataArea.RowCount;
+				int count = deletedMembers.GetLength(1);
+				int start = reversed ? pt.X - count : pt.X + 1;
 
 				var insertCell = DrawingExtensions.RectangleFromRowAndColumn(
-					top, pt.X + 1, 
-					top + rows - 1, pt.X + deletedMembers.GetLength(1)
+					top, start, 
+					top + rows - 1, start + count - 1
 					);
+				int memStart = start - freeRep.ColumnMembers.Column;
 				InsertCells(axis, cell.Worksheet, insertCell);
+				RestoreMemberInfos(axis, memStart, deletedMemberInfos);
 
-				var pasteRng = new Rectangle(pt.X + 1, top, deletedMembers.GetLength(1), deletedMembers.GetLength(0));
+				var pasteRng = new Rectangle(start, top, deletedMembers.GetLength(1), deletedMembers.GetLength(0));
 				cell.Worksheet.Cells[pasteRng].Value = EscapeValues(deletedMembers);
 
 				recalcArea = new Rectangle(pasteRng.X, pasteRng.Y + pasteRng.Height, pasteRng.Width, 
@@ -1852,20 +1858,39 @@ namespace TalmeVio.Controller
 			{
 				int left = freeRep.RowMembers.Column;
 				int cols = freeRep.RowMembers.ColumnCount + freeRep.DataArea.ColumnCount;
+				int count = deletedMembers.GetLength(0);
+				int start = reversed ? pt.Y - count : pt.Y + 1;
 
 				var insertCell = DrawingExtensions.RectangleFromRowAndColumn(
-					pt.Y + 1, left,
-					pt.Y + deletedMembers.GetLength(0), left + cols - 1
+					start, left,
+					start + count - 1, left + cols - 1
 					);
+				int memStart = start - freeRep.RowMembers.Row;
 				InsertCells(axis, cell.Worksheet, insertCell);
+				RestoreMemberInfos(axis, memStart, deletedMemberInfos);
 
-				var pasteRng = new Rectangle(left, pt.Y + 1, deletedMembers.GetLength(1), deletedMembers.GetLength(0));
+				var pasteRng = new Rectangle(left, start, deletedMembers.GetLength(1), deletedMembers.GetLength(0));
 				cell.Worksheet.Cells[pasteRng].Value = EscapeValues(deletedMembers);
 
 				recalcArea = new Rectangle(pasteRng.X + pasteRng.Width, pasteRng.Y, 
 					freeRep.DataArea.ColumnCount, pasteRng.Height);
 			}
 			OnAfterReportAction();
+		}
+
+		private void RestoreMemberInfos(Axes axis, int memStart, List<MemberInfoList> savedInfos)
+		{
+			var allDimMembers = freeRep.MembersOnAxis(axis);
+			if (allDimMembers == null || savedInfos == null)
+				return;
+
+			for (int k = 0 ; k < allDimMembers.Count && k < savedInfos.Count ; k++)
+			{
+				var mLi = allDimMembers[k];
+				var saved = savedInfos[k];
+				for (int j = 0 ; j < saved.Count && memStart + j < mLi.Count ; j++)
+					mLi[memStart + j] = saved[j];
+			}
 		}
 
 		string[,] GetInsertValues<T>(Axes axis, List<T> members, Func<T, string> getMemText)

@@ -75,6 +75,7 @@ namespace TalmeVio.Controller.Lordanor
 
                 conn.Server = new StringVariable(newServer);
                 conn.Database = new StringVariable(newDatabase);
+                conn.Properties["XL3_FROM_LORDANOR_TENANT"] = newTenant;
             }
         }
 

@@ -152,7 +152,7 @@ namespace TalmeVio.Controller
 
 		public virtual List<Dimension> DrillMembers(List<GridMemberCell> cells)
 		{
-			return DrillMembers(cells, null);
+			return DrillMembers(cells, Report.DrillMode == DrillModes.Asymmetric ? GetOuterMembers(cells) : null);
 		}
 
 		public List<Dimension> DrillMembers(List<GridMemberCell> cells, List<string[]> outerMembers)
@@ -227,7 +227,7 @@ namespace TalmeVio.Controller
 			{
 				GridMemberCell cell = cells[i];
 				// outerMembers must hold one entry per cell in the same order; the plain
-				// DrillMembers overload passes null, which fails here if the report is in
+				// DrillMembers overload builds them with GetOuterMembers when the report is in
 				// ExpandAsymmetric mode.
 				string[] outerMem = outerMembers[i];
 				if (cell.MemberType == MemberInfo.MemberTypes.Member)

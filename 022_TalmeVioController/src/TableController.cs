@@ -789,8 +789,8 @@ namespace TalmeVio.Controller
               .ToList();
 
             List<string[]> outerMembers = null;
-            // Parent members are only collected when the drill mode returns them.
-            if (rep.DrillMode == DrillModes.DownReturnParentMembers)
+            // Outer members are only collected when the drill mode returns or uses them.
+            if (rep.DrillMode == DrillModes.DownReturnParentMembers || rep.DrillMode == DrillModes.Asymmetric)
                 outerMembers = GetOuterMembers(members);
 
             if (Table.Layout == Model.MultidimensionalLayouts.Compact && !Table.Report.UseDrillableAttributePaths) // NB Table.UseDrillableAttributePaths uses Table.Report.UseDrillableAttributePaths. DO NOT CHANGE TO TABLE.USEDRILLABLEATTRIBUTEPATHS - it is confusing because it has the same name as the report property

@@ -144,7 +144,8 @@ namespace TalmeVio.Controller
             if ( value is DimensionSlicerVariable )
             {
                 DimensionSlicerVariable dlv = value as DimensionSlicerVariable;
-                CheckAndAddGuid( sourceGuidsToAdd, name, dlv.Slicer.Guid );
+                if ( dlv.Slicer != null )
+                    CheckAndAddGuid( sourceGuidsToAdd, name, dlv.Slicer.Guid );
             }
         }
 

@@ -24,12 +24,14 @@ namespace TalmeVio.Controller
             {
                 var groupPrincipals = new GroupPrincipal(ctx);
                 groupPrincipals.Name = searchTerm;
-                var searcher = new PrincipalSearcher(groupPrincipals);
-                var principals = searcher.FindAll();
-
-                foreach (var principal in principals)
+                using (var searcher = new PrincipalSearcher(groupPrincipals))
+                using (var principals = searcher.FindAll())
                 {
-                    results.Add(new { Sid = principal.Sid, DisplayName = principal.DisplayName, AccountName = principal.UserPrincipalName });
+                    foreach (var principal in principals)
+                    {
+                        results.Add(new { Sid = principal.Sid, DisplayName = principal.DisplayName, AccountName = principal.UserPrincipalName });
+                        principal.Dispose();
+                    }
                 }
             }
 

@@ -38,7 +38,7 @@ namespace TalmeVio.Controller
             // which equals -1 only when the offset is zero.
             var datarow = _area.RowIndexes.IndexOf(targetRange.Row) + _area.RowOffset;
 
-            if (datarow >= _area.DataTable.Rows.Count || datarow == -1)
+            if (datarow >= _area.DataTable.Rows.Count || datarow == -1 || _area.RowIndexes.IndexOf(targetRange.Row) == -1)
             {
                 var newrow = _area.DataTable.NewRow();
                 foreach (DataColumn column in _area.DataTable.Columns)
@@ -227,6 +227,7 @@ namespace TalmeVio.Controller
         {
             using (var sqlconn = new OleDbConnection(_area.ConnectionString))
             using (var sqladapt = new OleDbDataAdapter())
+            using (var sqlbuilder = new OleDbCommandBuilder(sqladapt))
             {
                 if (String.IsNullOrEmpty(_area.UpdateTableSql))
                 {

@@ -110,12 +110,12 @@ namespace TalmeVio.Controller
             {
                 // Characters that are illegal in file paths become "-". For example, a date of
                 // "05/03/2024" becomes "05-03-2024".
-                datetime = Regex.Replace(datetime, @"[\/:*?""|<>]", "-");
-                date = Regex.Replace(date, @"[\/:*?""|<>]", "-");
-                time = Regex.Replace(time, @"[\/:*?""|<>]", "-");
-                mail = Regex.Replace(mail, @"[\/:*?""|<>]", "-");
-                group = Regex.Replace(group, @"[\/:*?""|<>]", "-");
-                roleName = Regex.Replace(roleName, @"[\/:*?""|<>]", "-");
+                datetime = Regex.Replace(datetime, @"[\\/:*?""|<>]", "-");
+                date = Regex.Replace(date, @"[\\/:*?""|<>]", "-");
+                time = Regex.Replace(time, @"[\\/:*?""|<>]", "-");
+                mail = Regex.Replace(mail, @"[\\/:*?""|<>]", "-");
+                group = Regex.Replace(group, @"[\\/:*?""|<>]", "-");
+                roleName = Regex.Replace(roleName, @"[\\/:*?""|<>]", "-");
             }
 
             // The order of replacements matters. %date% and %time% would match inside %datetime%

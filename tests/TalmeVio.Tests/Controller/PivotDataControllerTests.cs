@@ -2,8 +2,10 @@ using System.Linq;
 using TalmeVio.Controller;
 using TalmeVio.Data;
 using TalmeVio.Data.Access;
+using TalmeVio.Data.CubeBuilder;
 using TalmeVio.Data.PivotDefinition;
 using Xunit;
+using CD = TalmeVio.Model.CubeDefinition;
 
 namespace TalmeVio.Tests.Controller
 {
@@ -52,6 +54,23 @@ namespace TalmeVio.Tests.Controller
 			Assert.Equal(new[] { "[Region]" }, db.Cubes[0].Dimensions.Select(d => d.UniqueName));
 			Assert.Empty(db.Cubes[0].Measures);
 			Assert.Equal(new[] { "Region" }, controller.GetUsedFields(db));
+		}
+
+		[Fact]
+		public void ATimeHierarchyCaptionedApartFromItsDimensionFindsItsWritebackColumns()
+		{
+			var year = new CD.Level { Caption = "Year", Type = CD.Level.LevelTypes.Year };
+			var hier = new CD.Hierarchy { Caption = "Calendar" };
+			hier.Levels.Add(year);
+			var dim = new CD.Dimension { Caption = "Date", DimensionType = CD.Dimension.DimensionTypes.Time };
+			dim.Hierarchies.Add(hier);
+			var cube = new CD.Cube();
+			cube.Dimensions.Add(dim);
+
+			var layout = SpreadsheetCubeBuilder.GetWritebackWorksheetLayout(cube);
+			int col = SpreadsheetCubeBuilder.GetWritebackWorksheetColumn(layout, hier, year, out int keyCol);
+
+			Assert.Equal((0, 1), (keyCol, col));
 		}
 	}
 }

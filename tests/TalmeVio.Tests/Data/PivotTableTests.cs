@@ -21,5 +21,18 @@ namespace TalmeVio.Tests.Data {
       Assert.Equal(34m / 6, pd[Key.Empty].Value);
       Assert.Equal(6u, pd[Key.Empty].Count);
     }
+
+    [Fact]
+    public void AnAggregateCountCubeAddsNothingForRowsWithoutANumericCount() {
+      var rows = new[] {
+        new Dictionary<string, object> { ["Region"] = "North", ["N"] = 2 },
+        new Dictionary<string, object> { ["Region"] = "North", ["N"] = null },
+        new Dictionary<string, object> { ["Region"] = "North", ["N"] = "n/a" },
+      };
+      var pd = new PivotData(new[] { "Region" }, new AggregateCountAggregatorFactory("N"), rows,
+        (r, f) => ((Dictionary<string, object>)r)[f], false);
+
+      Assert.Equal(2UL, pd["North"].Value);
+    }
   }
 }

@@ -22,5 +22,20 @@ namespace TalmeVio.Tests.Data {
       Assert.Equal("me", named.UserID);
       Assert.Equal("secret", named.Password);
     }
+
+    [Fact]
+    public void AConnectionStringAskedForWithoutCredentialsLeavesThePromptedPasswordOut() {
+      // As the hosts do: the logger the accessors take from the service provider.
+      ServiceProvider.RegisterSingleton<ITalmeVioLogger>(new TalmeVioLogger(new LoggerConfiguration().CreateLogger()));
+      var cases = new (RelationalConnectionType type, TalmeVio.Data.Sql.DataAccessor accessor)[] {
+        (RelationalConnectionType.PostgreSQL, new TalmeVio.Data.Sql.PostgreSQL.DataAccessor(CultureInfo.InvariantCulture)),
+        (RelationalConnectionType.SQLServer, new TalmeVio.Data.Sql.SqlServer.DataAccessor(CultureInfo.InvariantCulture)),
+      };
+      foreach (var (type, accessor) in cases) {
+        var conn = new RelationalConnection(type, "db.example", "sales", true) { PromptedUserID = "me", PromptedPassword = "secret" };
+        Assert.Contains("secret", accessor.GetConnectionString(conn, true));
+        Assert.DoesNotContain("secret", accessor.GetConnectionString(conn, false));
+      }
+    }
   }
 }

@@ -84,5 +84,13 @@ namespace TalmeVio.Tests.Data {
 
       Assert.Equal(new[] { "cell 0 10.5 -", "cell 1 7 -", "cell 3 12.345 -" }, calls);
     }
+
+    [Fact]
+    public void AnErrorCellKeepsItsErrorWhenACellPropertyFollowsIt() {
+      var calls = Read(@"<OlapInfo><AxesInfo></AxesInfo><CellInfo><Value name=""VALUE""/><FmtValue name=""FORMATTED_VALUE""/></CellInfo></OlapInfo><Axes/>
+<CellData><Cell CellOrdinal=""0""><Value><Error><ErrorCode>3238658121</ErrorCode><Description>Division by zero</Description></Error></Value><FmtValue>#DIV/0!</FmtValue></Cell></CellData>").Calls;
+
+      Assert.Equal(new[] { "error 0 3238658121 Division by zero" }, calls);
+    }
   }
 }

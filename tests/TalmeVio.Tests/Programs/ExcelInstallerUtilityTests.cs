@@ -28,5 +28,26 @@ namespace TalmeVio.Tests.Programs {
         Registry.LocalMachine.DeleteSubKeyTree(InstallRoot, false);
       }
     }
+
+    [Fact]
+    public void RegKeepsEveryOtherAddinWhenExcelAlreadyHasTenOrMoreOpenEntries() {
+      using (var root = Registry.LocalMachine.CreateSubKey(InstallRoot))
+        root.SetValue("Path", "/opt/office16");
+      var others = Enumerable.Range(0, 11).Select(i => "\"/opt/other/Addin" + i + ".xla\"").ToArray();
+      using (var options = Registry.CurrentUser.CreateSubKey(Options))
+        for (int i = 0; i < others.Length; i++)
+          options.SetValue(i == 0 ? "OPEN" : "OPEN" + i, others[i]);
+      try {
+        Program.Main(new[] { "/reg", "/opt/talmevio" });
+        var values = OpenValues();
+        Assert.Contains("/R \"/opt/talmevio/TalmeVio.xll\"", values);
+        Assert.All(others, o => Assert.Contains(o, values));
+      } finally {
+        using (var options = Registry.CurrentUser.OpenSubKey(Options, true))
+          foreach (var name in options.GetValueNames().Where(n => n.StartsWith("OPEN")))
+            options.DeleteValue(name);
+        Registry.LocalMachine.DeleteSubKeyTree(InstallRoot, false);
+      }
+    }
   }
 }

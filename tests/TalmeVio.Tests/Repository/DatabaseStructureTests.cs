@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Text;
+using System.Xml;
 using TalmeVio.Repository.Admin.DB;
 using Xunit;
 
@@ -13,6 +15,19 @@ namespace TalmeVio.Tests.Repository {
       var system = db.Tables.First(t => t.Name == "XL3System");
       Assert.Equal("-1", system.Data.Rows[0]["nScheduleUserID"]);
       Assert.True(db.Tables.First(t => t.Name == "X3_CubeComments").Columns.First().Identity);
+    }
+
+    [Fact]
+    public void ATableReadFromTheSchemaResourceWritesBackWithItsRows() {
+      var db = new XL3Database("Repo");
+      db.Xml = XL3Database.DatabaseXML;
+      var system = db.Tables.First(t => t.Name == "XL3System");
+
+      var sb = new StringBuilder();
+      using (var writer = XmlWriter.Create(sb, new XmlWriterSettings { ConformanceLevel = ConformanceLevel.Fragment }))
+        system.WriteXml(writer);
+
+      Assert.Contains("<nScheduleUserID>-1</nScheduleUserID>", sb.ToString());
     }
   }
 }

@@ -73,24 +73,7 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
                 //add total row
                 if (currentLine > 1 && _tbl.ColumnDisplayInfo.Subtotals.Enabled)
                 {
-                    // These are the data rows of the section just closed, because currentLine
-                    // counts only the data rows added since its header.
-                    var modifiableRows = _rows.TakeLast(currentLine).ToArray();
-                    var totalRow = CreateSectionlessRow(row.Length);
-
-                    for (int j = 0; j < totalRow.Length; j++)
-                    {
-                        // Index j is shifted by ColumnCount because totalRow lacks the leading
-                        // columns. Non-double columns stay null, and nulls or non-double values
-                        // are skipped in the sum.
-                        if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.Numeric)
-                        {
-                            totalRow[j] = modifiableRows.Where(sr => sr[j] is double).Select(sr => (double)sr[j]).Sum();
-                        }
-                    }
-
-                    _rows.Add(totalRow);
-                    _subtotalrows.Add(rowAdd);
+                    AddTotalRow(currentLine, row.Length, rowAdd);
                     // The subtotal row gets no ColumnDisplayValues entry, so IsCustomRow treats it
                     // as an ordinary row.
                     rowAdd++;
@@ -206,25 +189,35 @@ internal class ColumnAsRowHeaderTableDisplayHelper : TableDisplayHelper
         //add total row for the last section
         if (currentLine > 1 && _tbl.ColumnDisplayInfo.Subtotals.Enabled)
         {
-            var modifiableRows = _rows.TakeLast(currentLine).ToArray();
-            var totalRow = CreateSectionlessRow(rows[rows.Count - 1].Length);
-
-            for (int j = 0; j < totalRow.Length; j++)
-            {
-                if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.Numeric)
-                {
-                    totalRow[j] = modifiableRows.Where(sr => sr[j] is double).Select(sr => (double)sr[j]).Sum();
-                }
-            }
-
-            _rows.Add(totalRow);
-            _subtotalrows.Add(rowAdd);
+            AddTotalRow(currentLine, rows[rows.Count - 1].Length, rowAdd);
             rowAdd++;
         }
 
         // The base class lays out the reduced columns and rows, so width, captions and positions
         // all exclude the leading columns.
         return base.GetValuesToInsert(_columns, _rows);
+    }
+
+    private void AddTotalRow(int currentLine, int rowLength, int rowAdd)
+    {
+        // These are the data rows of the section just closed, because currentLine
+        // counts only the data rows added since its header.
+        var modifiableRows = _rows.TakeLast(currentLine).ToArray();
+        var totalRow = CreateSectionlessRow(rowLength);
+
+        for (int j = 0; j < totalRow.Length; j++)
+        {
+            // Index j is shifted by ColumnCount because totalRow lacks the leading
+            // columns. Non-double columns stay null, and nulls or non-double values
+            // are skipped in the sum.
+            if (_tbl.QueryColumns[_tbl.ColumnDisplayInfo.ColumnCount + j].DataType == DataTypes.Numeric)
+            {
+                totalRow[j] = modifiableRows.Where(sr => sr[j] is double).Select(sr => (double)sr[j]).Sum();
+            }
+        }
+
+        _rows.Add(totalRow);
+        _subtotalrows.Add(rowAdd);
     }
 
     private object[] CreateSectionlessRow(int rowLength)

@@ -84,7 +84,9 @@ namespace TalmeVio.Controller.Scheduling
                     };
                     email.Attachments.Add(attachment);
                     //Best effort replace for server generated strings
-                    email.BodyHtml = email.BodyHtml?.Replace(att.MimeEntity.Headers["Content-Location"].Body, "cid:" + attachment.ContentId);
+                    var location = att.MimeEntity.Headers["Content-Location"];
+                    if (!string.IsNullOrEmpty(location?.Body))
+                        email.BodyHtml = email.BodyHtml?.Replace(location.Body, "cid:" + attachment.ContentId);
                 }
                 return email;
             }

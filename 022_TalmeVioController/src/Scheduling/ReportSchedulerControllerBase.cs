@@ -589,6 +589,11 @@ namespace TalmeVio.Controller.Scheduling
                 OverrideParameters = overrideParameters;
             }
 
+            public override int GetHashCode()
+            {
+                return Email == null ? 0 : StringComparer.InvariantCultureIgnoreCase.GetHashCode(Email.Address);
+            }
+
             public bool Equals(RecipientInfo other)
             {
                 // Checked first, so two recipients without addresses always stay separate.

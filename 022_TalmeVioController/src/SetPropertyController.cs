@@ -340,7 +340,7 @@ namespace TalmeVio.Controller {
         /// supported property is "target", and it is passed on to subscribers with the new value.
         /// </summary>
         private string SetDashboardProperty(string ObjectID, string Property, object[] Args) {
-            Dashboard dash = Book.Worksheets[ObjectID].Dashboard;
+            Dashboard dash = Book.Worksheets[ObjectID]?.Dashboard;
             if (dash == null) {
                 return "Unknown Dashboard";
             }
@@ -1489,7 +1489,7 @@ namespace TalmeVio.Controller {
         /// the range goes to or from null.
         /// </summary>
         private bool SetOutputRange(DimensionSlicer slicer, string addr) {
-            Worksheet sheet = Book.Worksheets.Where(s => s.AllDimensionSlicers.Contains(slicer)).First();
+            Worksheet sheet = Book.Worksheets.Where(s => s.AllDimensionSlicers.Contains(slicer)).FirstOrDefault();
             if (sheet == null) {
                 sheet = Book.Worksheets.FirstOrDefault(sh => sh.DimensionSlicerLists.Any(list => list.Slicers.Any(s => s.Slicer == slicer)));
             }

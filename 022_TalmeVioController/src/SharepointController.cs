@@ -155,7 +155,7 @@ namespace TalmeVio.Controller
 
         /// <summary>
         /// Entries whose path is null are skipped. Additional files are stored flat under their
-        /// file name only, so two paths ending in the same name collide in the archive.
+        /// file name only; a repeated name gets a numeric suffix so entries stay unique.
         /// </summary>
         private object CreateReport(string website, string destName, string destPath,
             List<Tuple<string, string>> filePathsAndNames, List<string> additionalFiles,
@@ -175,10 +175,17 @@ namespace TalmeVio.Controller
 
                 if (additionalFiles != null && additionalFiles.Count > 0)
                 {
+                    var usedNames = new HashSet<string>();
                     foreach (
                         var file in additionalFiles)
                     {
-                        zip.CreateEntryFromFile(file, Path.GetFileName(file));
+                        var entryName = Path.GetFileName(file);
+                        for (var i = 2; !usedNames.Add(entryName); i++)
+                        {
+                            entryName = Path.GetFileNameWithoutExtension(file) + " (" + i + ")" +
+                                        Path.GetExtension(file);
+                        }
+                        zip.CreateEntryFromFile(file, entryName);
                     }
                 }
             }, description, format, action);

@@ -169,8 +169,8 @@ namespace TalmeVio.Controller
             {
                 foreach (var namedRange in grid.NamedRanges)
                 {
-                    // ToList copies the options, so assigning a new variable into nrOptions
-                    // changes only the copy; renaming an existing option changes the shared
+                    // ToList copies the options, so a renamed member option is put back into the
+                    // named range's own options; renaming an existing option changes the shared
                     // object.
                     var nrOptions = namedRange.Options.OfType<IVariable<string>>().ToList();
                     var optionsCount = nrOptions.Count();
@@ -193,6 +193,7 @@ namespace TalmeVio.Controller
                                 if (memUpdate != null)
                                 {
                                     stringVariable.Value = memUpdate;
+                                    namedRange.Options[namedRange.Options.IndexOf(nrOptions[i])] = stringVariable;
                                 }
 
                                 nrOptions[i] = stringVariable;

@@ -222,7 +222,8 @@ namespace TalmeVio.Controller.Writeback
 			{
         vSb.AppendLine("\t@" + key + " nvarchar(255),");
 			}
-      vSb.AppendLine("\t@Value float");
+      vSb.AppendLine("\t@Value float" + (conn.TrackWritebackBatches ? "," : ""));
+      if (conn.TrackWritebackBatches) vSb.AppendLine("\t@XL3WritebackBatchID nvarchar(255)");
       vSb.AppendLine("AS");
       vSb.AppendLine();
       vSb.AppendLine("/* Implementation */");

@@ -167,7 +167,7 @@ namespace TalmeVio.Web.Site.Data
 			try
 			{
 				string folder = (string)Repository.GetRepositoryItemInformation(Repository.UserReportsFolderPath).Tables[@"Information"].Rows[0][@"cName"];
-				Repository.DeleteFile(folder, cachefileName + ".tokens", FileFormats.Unknown);
+				Repository.DeleteFile(folder, cachefileName, FileFormats.Unknown);
 				Repository.DeleteFile(folder, AdalTokenCacheFileName, FileFormats.Unknown);
 			}
 			catch (Exception exception)

@@ -1014,13 +1014,17 @@ namespace TalmeVio.Web.Site.FileRenderers
                 // 30 attempts at 50ms is about 1.5 seconds per file. Only IOException is retried.
                 // A file still unreadable after the last attempt is left out of the merge.
                 int count = 30;
+                byte[] data = null;
                 // Try for up to 1.5 sec to get the file - usually only takes a couple of attempts.
                 while (count-- > 0)
                 {
                     try
                     {
-                        byte[] data = File.ReadAllBytes(x);
-                        pdfsForPdf.Add(data);
+                        if (data == null)
+                        {
+                            data = File.ReadAllBytes(x);
+                            pdfsForPdf.Add(data);
+                        }
                         File.Delete(x); //tidy up
                         break;
                     }
@@ -1033,7 +1037,17 @@ namespace TalmeVio.Web.Site.FileRenderers
                 }
             }
 
-            return MergePdfsAndWritePageNumbers(pdfsForPdf, 0);
+            int totalPages = 0;
+            foreach (var pdf in pdfsForPdf)
+            {
+                using (var pdfStream = new MemoryStream(pdf))
+                using (var pdfDoc = GemBox.Pdf.PdfDocument.Load(pdfStream))
+                {
+                    totalPages += pdfDoc.Pages.Count;
+                }
+            }
+
+            return MergePdfsAndWritePageNumbers(pdfsForPdf, totalPages);
         }
         /// <summary>
         /// Text elements are searched recursively through groups. A match is found only when the

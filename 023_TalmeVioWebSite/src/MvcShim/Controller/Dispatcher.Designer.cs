@@ -978,7 +978,14 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             name = propagateBook.Book.PublicationInfo.Name;
 
-            return getFile(multisheetMembers, state);
+            try
+            {
+                return getFile(multisheetMembers, state);
+            }
+            finally
+            {
+                state.ReleaseBookForSaveToExcel();
+            }
         }
 
         public static byte[] GetMultisheetPdf(IDispatcherParameters param, out string name, out MvcWorkbook propagateBook)
@@ -1285,6 +1292,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
             byte[] excelXls;
             MvcWorkbook propagateBook = null;
+            PropagateState state = null;
 
             var ctx = param.Context;
             EventHandler<EventArgsWithReturnValue<System.Web.HttpContext>> ctxRequired = (s, e) =>
@@ -1308,7 +1316,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
                     propagateBook = CloneWebBookForPropagate(param, param.Controller.Book, rangeType, out renderer);
 
-                    PropagateState state = new PropagateState(param, propagateBook, renderer, false, true);
+                    state = new PropagateState(param, propagateBook, renderer, false, true);
 
                     var calculator = new PropagateController(param.DataEngine, TalmeVio.View.WorkbookExtensions.CreateNewGridTitle);
                     calculator.SlicerPopulationRequired += (sender, e) => Propagate_SlicerPopulationRequired(state, e);
@@ -1352,6 +1360,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             }
             finally
             {
+                if (state != null) state.ReleaseBookForSaveToExcel();
                 if (propagateBook != null)
                 {
                     param.OpenWorkbooks.Remove(propagateBook.Book.Guid);
@@ -2226,7 +2235,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             bool append = param.Mode == "toggle";
 
             var chart = (SmallMultipleChart)param.Controller.Book.FindSmallMultipleChart(chartId);
-            CheckSmallMultipleChartArea(chart, ref axis, ref dim);
+            CheckSmallMultipleChartArea(chart, ref page, ref section);
             param.Controller.SmallMultiplePointClick(chart, append, page, section, axis, dim);
         }
 
@@ -3422,10 +3431,11 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
                 int y = cellDef.Item3;
                 var value = cellDef.Item4;
 
-                bool isLookupRw = param.Controller.Book.Workbook.ActiveWorksheet.Cells[y, x].Formula.IndexOf("xl3lookuprw", StringComparison.InvariantCultureIgnoreCase) > -1;
+                var webSheet = param.Controller.Book.WebSheets[sheetName];
+                bool isLookupRw = webSheet.Worksheet.Cells[y, x].Formula.IndexOf("xl3lookuprw", StringComparison.InvariantCultureIgnoreCase) > -1;
                 bool isWriteback = false;
                 WebCellInfo cellInfo;
-                if (CellGrid.TryGetValue(param.Controller.Book.ActiveWebSheet.CellGrid, y, x, out cellInfo))
+                if (CellGrid.TryGetValue(webSheet.CellGrid, y, x, out cellInfo))
                 {
                     isWriteback = cellInfo.CellContentType.HasFlag(WebCellInfo.CellContentTypes.Writeback);
                 }
@@ -3905,6 +3915,15 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
             }
 
            
+
+            public void ReleaseBookForSaveToExcel()
+            {
+                if (this._bookForSaveToExcel == null) return;
+                Param.OpenWorkbooks.Remove(this._bookForSaveToExcel.Guid);
+                if (!String.IsNullOrWhiteSpace(this._bookForSaveToExcel.XmlFilePath))
+                    new Web.Repository.Repository().DeleteFile(TalmeVio.Model.PublishedFiles.FileFormats.Workbook, this._bookForSaveToExcel.XmlFilePath);
+                this._bookForSaveToExcel = null;
+            }
 
             public SpreadsheetGear.IWorkbook GetWorkbookForSaveToExcel()
             {

@@ -68,7 +68,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
         private double FindDouble(string Name)
         {
             string tmp = FindString(Name);
-            return Convert.ToDouble(tmp);
+            return Convert.ToDouble(tmp, System.Globalization.CultureInfo.InvariantCulture);
         }
         /// <summary>
         /// Helper method to read a GUID value from the request.

@@ -93,7 +93,7 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 
 
 
-            book.ActiveWorksheet.SmallMultipleCharts.Add(smc);
+            ws.SmallMultipleCharts.Add(smc);
             smc.Left = (float)0;
             smc.Top = (float)0;
             smc.Width = (float)400;

@@ -478,8 +478,10 @@ namespace TalmeVio.Web.Site
                         // Font Selection, we currently ignore these as using the font would make the text too wide for the textbox.
                         var endIndex = currentHeaderOrFooterText.IndexOf('"', ampIndex + 2);
                         var font = currentHeaderOrFooterText.Substring(ampIndex + 2, endIndex - ampIndex - 2);
-                        var fontName = font.Substring(0, font.IndexOf(','));
+                        var commaIndex = font.IndexOf(',');
+                        var fontName = commaIndex > -1 ? font.Substring(0, commaIndex) : font;
                         currentHeaderOrFooterText = ReplaceHeaderOrFooterVariable(currentHeaderOrFooterText, "", ampIndex, endIndex - ampIndex);
+                        ampIndex--;
                         break;
                     case 'P': // Page Number
                         currentHeaderOrFooterText = ReplaceHeaderOrFooterVariable(currentHeaderOrFooterText, PageNumber.ToString(), ampIndex, 1);
@@ -509,6 +511,7 @@ namespace TalmeVio.Web.Site
                     case 'X': // Subscript
                     case 'Y': // Superscript
                         currentHeaderOrFooterText = ReplaceHeaderOrFooterVariable(currentHeaderOrFooterText, "", ampIndex, 1);
+                        ampIndex--;
                         break;
                     case '&': // replace && with a single &
                         currentHeaderOrFooterText = ReplaceHeaderOrFooterVariable(currentHeaderOrFooterText, "&", ampIndex, 1);
@@ -596,11 +599,11 @@ namespace TalmeVio.Web.Site
                 var Zoom = GetZoom(sheet, ForPdf, webSheet, ExpandedPrintArea, PrintWidthInPoints, PrintHeightInPoints, out IgnorePageBreaks);
 
                 // Proportionally scale size of printable area
-                PrintWidthInPoints = PrintWidthInPoints * 100 / Zoom;
-                PrintHeightInPoints = PrintHeightInPoints * 100 / Zoom;
+                var ScaledPrintWidthInPoints = PrintWidthInPoints * 100 / Zoom;
+                var ScaledPrintHeightInPoints = PrintHeightInPoints * 100 / Zoom;
 
                 // Get block start positions
-                FindPageBreaks(sheet, PrintWidthInPoints, PrintHeightInPoints, webSheet, ExpandedPrintArea, IgnorePageBreaks, out var hBlockStarts, out var vBlockStarts);
+                FindPageBreaks(sheet, ScaledPrintWidthInPoints, ScaledPrintHeightInPoints, webSheet, ExpandedPrintArea, IgnorePageBreaks, out var hBlockStarts, out var vBlockStarts);
                 FindPageDimensions(sheet, webSheet, hBlockStarts, vBlockStarts, out var PrintAreaWidths, out var PrintAreaHeights);
                 CreatePrintAreas(pageRangeDefs, sheet, Zoom, hBlockStarts, vBlockStarts, PrintAreaWidths, PrintAreaHeights);
             }

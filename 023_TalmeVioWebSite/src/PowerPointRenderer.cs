@@ -1218,7 +1218,7 @@ namespace TalmeVio.Web.Site
 
             foreach (var slide in mvcWorkbook.Book.PublicationOptions.PowerPointSlides)
             {
-                if (allowed.Contains(slide.SourceRange.Worksheet.Name))
+                if (IsValid(slide) && allowed.Contains(slide.SourceRange.Worksheet.Name))
                     filteredSlides.Add(slide);
             }
 

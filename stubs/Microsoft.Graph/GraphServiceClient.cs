@@ -44,10 +44,13 @@ namespace Microsoft.Graph
 		public string Mail { get; set; }
 	}
 
-	public interface IGroupMembersCollectionWithReferencesPage : IList<DirectoryObject> { }
-	public interface IUserMemberOfCollectionWithReferencesPage : IList<DirectoryObject> { }
+	public interface IGroupMembersCollectionWithReferencesPage : IList<DirectoryObject> { DirectoryObjectsRequest NextPageRequest { get; } }
+	public interface IUserMemberOfCollectionWithReferencesPage : IList<DirectoryObject> { DirectoryObjectsRequest NextPageRequest { get; } }
 
-	public class DirectoryObjectsPage : Collection<DirectoryObject>, IGroupMembersCollectionWithReferencesPage, IUserMemberOfCollectionWithReferencesPage { }
+	public class DirectoryObjectsPage : Collection<DirectoryObject>, IGroupMembersCollectionWithReferencesPage, IUserMemberOfCollectionWithReferencesPage
+	{
+		public DirectoryObjectsRequest NextPageRequest { get; internal set; }
+	}
 
 	public class DirectoryObjectsRequest
 	{
@@ -64,8 +67,10 @@ namespace Microsoft.Graph
 			catch (HttpRequestException e) { throw new ServiceException("The Graph service at " + _url + " cannot be reached.", e); }
 			string body = await response.Content.ReadAsStringAsync();
 			if (!response.IsSuccessStatusCode) throw new ServiceException("Graph request failed (" + (int)response.StatusCode + "): " + body);
-			var page = new DirectoryObjectsPage();
-			foreach (JObject o in (JArray)JObject.Parse(body)["value"] ?? new JArray())
+			var json = JObject.Parse(body);
+			var next = (string)json["@odata.nextLink"];
+			var page = new DirectoryObjectsPage { NextPageRequest = next == null ? null : new DirectoryObjectsRequest(_client, next) };
+			foreach (JObject o in (JArray)json["value"] ?? new JArray())
 			{
 				string type = (string)o["@odata.type"];
 				DirectoryObject d = type == "#microsoft.graph.user" ? new User { DisplayName = (string)o["displayName"], Mail = (string)o["mail"] }

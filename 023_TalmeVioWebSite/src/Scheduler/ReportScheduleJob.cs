@@ -471,14 +471,20 @@ namespace TalmeVio.Web.Site.Scheduler
             visitedGroups = visitedGroups ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (!visitedGroups.Add(id)) return result;
             IGroupMembersCollectionWithReferencesPage membersPage = await graph.Groups[id].Members.Request().GetAsync();
-            foreach (User u in membersPage.OfType<User>())
+            List<DirectoryObject> allMembers = new List<DirectoryObject>(membersPage);
+            while (membersPage.NextPageRequest != null)
+            {
+                membersPage = await membersPage.NextPageRequest.GetAsync();
+                allMembers.AddRange(membersPage);
+            }
+            foreach (User u in allMembers.OfType<User>())
             {
                 if (!String.IsNullOrEmpty(u.Mail) && !String.IsNullOrEmpty(u.DisplayName))
                 {
                     result.Add(new Tuple<string, string, string>(u.DisplayName, "", u.Mail));
                 }
             }
-            foreach (Group grp in membersPage.OfType<Group>())
+            foreach (Group grp in allMembers.OfType<Group>())
             {
                 List<Tuple<string, string, string>> memberGroupResult = await GetGroupMembers(graph, grp.Id, visitedGroups);
                 result.AddRange(memberGroupResult);

@@ -31,8 +31,14 @@ namespace TalmeVio.Web.Site.Scheduler
                 }
                 RepositoryUser user = repo.GetScheduleUserDetails(sub.UserId);
 
-                // Only the first page of memberships is read; groups beyond it are not passed on.
-                List<string> memberOfIds = (await graph.Users[user.EmailAddress].MemberOf.Request().GetAsync()).Select(m => m.Id).ToList();
+                // Every page of memberships is read so that all groups are passed on.
+                var memberOfPage = await graph.Users[user.EmailAddress].MemberOf.Request().GetAsync();
+                List<string> memberOfIds = memberOfPage.Select(m => m.Id).ToList();
+                while (memberOfPage.NextPageRequest != null)
+                {
+                    memberOfPage = await memberOfPage.NextPageRequest.GetAsync();
+                    memberOfIds.AddRange(memberOfPage.Select(m => m.Id));
+                }
                 SubscriptionResult res = repo.GetAlertSubscriptionResult(reportid, sub, memberOfIds);
                 // A null result means the change does not concern this subscriber, so no email is
                 // sent.

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 
@@ -35,6 +36,11 @@ namespace TalmeVio.Web.Site.Scheduler
 		/// be triggered once the scheduler has left standby.
 		/// </summary>
 		private SchedulerControllerQueue _queuedjobs = new SchedulerControllerQueue();
+
+		/// <summary>
+		/// Allows only one UpdateJobs pass at a time
+		/// </summary>
+		private readonly SemaphoreSlim _updateJobsLock = new SemaphoreSlim(1, 1);
 
 		/// <summary>
 		/// The standard quartz factory
@@ -97,22 +103,30 @@ namespace TalmeVio.Web.Site.Scheduler
 			// Each queued run gets its own group, so repeated queues of the same name never
 			// collide on job key.
 			var runGuid = Guid.NewGuid().ToString();
-			// The status entry is created before scheduling, so the run shows as Waiting even if
-			// scheduling then fails.
+			// The status entry is created before scheduling, so the run shows as Waiting until it
+			// starts, or as Failed if scheduling fails.
 			var statItem = SendToJob.UpdateRunStatus(runGuid, SendToJob.RunStatus.Waiting, "Queued");
 			statItem.Name = name;
 
-			var job = JobBuilder.Create<SendToJob>()
-				.WithIdentity(name, runGuid)
-				.Build();
-			job.JobDataMap[ApplicationUrlKey] = _applicationURL;
-			job.JobDataMap["Path"] = path;
-			job.JobDataMap["RunID"] = runGuid;
-			job.JobDataMap["name"] = name;
+			try
+			{
+				var job = JobBuilder.Create<SendToJob>()
+					.WithIdentity(name, runGuid)
+					.Build();
+				job.JobDataMap[ApplicationUrlKey] = _applicationURL;
+				job.JobDataMap["Path"] = path;
+				job.JobDataMap["RunID"] = runGuid;
+				job.JobDataMap["name"] = name;
 
-			await _scheduler.ScheduleJob(job, TriggerBuilder.Create()
-				.StartNow()
-				.Build());
+				await _scheduler.ScheduleJob(job, TriggerBuilder.Create()
+					.StartNow()
+					.Build());
+			}
+			catch (Exception ex)
+			{
+				new LoggedException(ex).LogException();
+				SendToJob.UpdateRunStatus(runGuid, SendToJob.RunStatus.Failed, SendToJob.GetError(ex));
+			}
 		}
 
 		/// <summary>
@@ -446,6 +460,7 @@ namespace TalmeVio.Web.Site.Scheduler
 		/// </summary>
 		public async Task UpdateJobs()
 		{
+			await _updateJobsLock.WaitAsync();
 			try
 			{
 				using (new TemporaryIdentityImpersonator())
@@ -557,8 +572,8 @@ namespace TalmeVio.Web.Site.Scheduler
 
 					// Delete any groups we don't know about or are disabled e.g. removed or turned off
 					var groupNames = await _scheduler.GetJobGroupNames();
-					// Any other job group is deleted, including alert and queued SendTo jobs that
-					// are still waiting in their GUID groups.
+					// Any other job group is deleted, except non-durable one-off jobs such as alert
+					// and queued SendTo jobs that are still waiting in their GUID groups.
 					foreach (string groupName in groupNames)
 					{
 						// get the job keys within the group
@@ -566,6 +581,12 @@ namespace TalmeVio.Web.Site.Scheduler
 						foreach (JobKey jobKey in jobKeys)
 						{
 							var group = jobKey.Group;
+
+							var detail = await _scheduler.GetJobDetail(jobKey);
+							if (detail != null && !detail.Durable)
+							{
+								continue;
+							}
 
 							// Delete all jobs in group where the group is a schedulr id we don't know or know to be disabled
 							if (!knownGroups.Contains(group) || disabledGroups.Contains(group))
@@ -589,6 +610,10 @@ namespace TalmeVio.Web.Site.Scheduler
 			{
 				new LoggedException(ex).LogException();
 			}
+			finally
+			{
+				_updateJobsLock.Release();
+			}
 		}
 
 		private async Task<IJobDetail> AddOrUpdateTrigger<T>(string name, string groupid, IReadOnlyCollection<JobKey> existing, string cronExpr, ITrigger trigger, Action<IJobDetail> configureJob = null) where T : IJob
@@ -601,6 +626,10 @@ namespace TalmeVio.Web.Site.Scheduler
 				// Update, possible changed name etc
 				result = await _scheduler.GetJobDetail(existing.First());
 				configureJob?.Invoke(result);
+				if (configureJob != null)
+				{
+					await _scheduler.AddJob(result, true);
+				}
 				
 				if (trigger != null)
 				{
@@ -703,9 +732,10 @@ namespace TalmeVio.Web.Site.Scheduler
 					// deleted.
 					knownGroups.Add(groupid);
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
-					// suppress
+					// log the failure
+					new LoggedException(ex).LogException();
 				}
 			}
 		}

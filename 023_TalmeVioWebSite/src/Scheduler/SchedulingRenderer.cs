@@ -237,11 +237,12 @@ namespace TalmeVio.Web.Site.Scheduler
         {
             string tempReportName = null;
             string[] emailAddresses = null;
-            TryOpenAndRenderReport(commonParams, AreaParameters.Empty, SlicerParameters.None(), useRendererEventHelper: false, userID: null, render: () =>
+            TryOpenAndRenderReport(commonParams, AreaParameters.Empty, SlicerParameters.None(), useRendererEventHelper: false, userID: userID, render: () =>
             {
                 var ppr = new PowerPointRenderer(this);
                 ppr.RenderPowerPoint(OpenWorkbooks, m_Renderer.Book.Guid,
                     commonParams.MustBeTrueParamName, commonParams.EmailAddressesParamName, out var toAddresses);
+                emailAddresses = toAddresses;
                 tempReportName = ppr.Name;
                 return ppr.GetFile();
             }, out var file);
@@ -831,7 +832,7 @@ namespace TalmeVio.Web.Site.Scheduler
                 if (_parameters.TryGetValue(Name, out values))
                 {
                     // Only the first value of a parameter is exposed as a string.
-                    return values.FirstOrDefault().ToString();
+                    return values?.FirstOrDefault()?.ToString();
                 }
                 // Reserved name that passes the formulas-to-values flag to the multisheet
                 // dispatcher. A parameter with the same name takes precedence, because the

@@ -499,7 +499,7 @@ namespace TalmeVio.Web.Site.Scheduler
             }
         }
 
-        private static string GetError(Exception ex)
+        internal static string GetError(Exception ex)
         {
             // Hides exception text from status and history unless ShowErrorMessages is set.
             return AppSettings.ShowErrorMessages ? ex.Message : TextResources.GetString("AnErrorOccured");
@@ -633,13 +633,18 @@ namespace TalmeVio.Web.Site.Scheduler
 
         private static void LogReportRun(string runid, string report, string aspect, DateTime starttime, string status, string detail, int conncount, int gridcount)
         {
-            // Read outside the lock; assumes UpdateRunStatus has already created the entry for
+            // Read under the lock; assumes UpdateRunStatus has already created the entry for
             // this run ID.
-            var status1 = _runStatus.FirstOrDefault(s => s.ID == runid);
+            int historyid;
+            lock (_runStatus)
+            {
+                var status1 = _runStatus.FirstOrDefault(s => s.ID == runid);
+                historyid = status1.HistoryID;
+            }
             LogController.LogToDatabase("ap_XL3_SendToRunDetail",
                 new object[,]{
                     { "@nWhoAmI", -1 },
-                    { "historyid",status1.HistoryID },
+                    { "historyid",historyid },
                     { "creport", report },
                     { "caspect", aspect },
                     { "dtStart", starttime },

@@ -60,7 +60,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
           chk.Attributes["LINKED"] = "N";
           chk.Checked = m_Checkbox.Checked;
         }
-        chk.Text = m_Checkbox.Text;
+        chk.Text = HttpUtility.HtmlEncode(m_Checkbox.Text);
         chk.Enabled = m_Checkbox.Enabled;
 
         AddControlAttributes(chk);

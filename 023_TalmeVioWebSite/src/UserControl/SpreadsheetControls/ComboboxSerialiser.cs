@@ -87,8 +87,8 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                     selectedIndex -= 1;
                   }
                   // Indexes past the end leave the default selection; a cell value of 0 or less
-                  // gives a negative index, which is not checked here.
-                  if (selectedIndex < dd.Items.Count)
+                  // gives a negative index, which also leaves the default selection.
+                  if (selectedIndex >= 0 && selectedIndex < dd.Items.Count)
                   {
                     dd.SelectedIndex = selectedIndex;
                   }

@@ -184,7 +184,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                                     break;
 
                                 case XmlNodeType.Text:
-                                    sb.Append(FixCommentForJs(reader.Value));
+                                    sb.Append(FixCommentForJs(reader.Value).Replace("\"", "\\\""));
                                     break;
                             }
                         }
@@ -224,14 +224,14 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
                     case "Size":
                         sb.Append("font-size:");
-                        sb.Append(reader.Value);
+                        sb.Append(FixCommentForJs(System.Net.WebUtility.HtmlEncode(reader.Value)));
                         sb.Append("pt");
                         sb.Append(";");
                         break;
 
                     case "Color":
                         sb.Append("color:");
-                        sb.Append(reader.Value);
+                        sb.Append(FixCommentForJs(System.Net.WebUtility.HtmlEncode(reader.Value)));
                         sb.Append(";");
                         break;
                 }
@@ -241,7 +241,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
 		private static string FixCommentForHtml( string Comment )
         {
-            string result = Comment.Replace("\n", "<br />");
+            string result = System.Net.WebUtility.HtmlEncode(Comment).Replace("\n", "<br />");
 
             return result;
         }

@@ -248,9 +248,9 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             }
             else if (direction == DataBarDriection.Negative)
             {
-                // E.g. range -10..-2 in 80px with value -6: |(-6)+(-2)| / 8 * 80 = 80px, anchored
+                // E.g. range -10..-2 in 80px with value -6: |(-6)-(-2)| / 8 * 80 = 40px, anchored
                 // to the right edge.
-                barLength = (int)(Math.Round(Math.Abs(Value + localMaxValue) / (localMaxValue - localMinValue) * width));
+                barLength = (int)(Math.Round(Math.Abs(Value - localMaxValue) / (localMaxValue - localMinValue) * width));
                 axisPosition = 'x';
                 offset = "100% 3px";
                 reverseGradient = true;

@@ -45,7 +45,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             bool[] rowShowDetail = new bool[rowLevels.Length];
             int maxRowLevel = 0;
             //Not sure why we start at 1 but that's what the API does
-            for (int i = Range.Column; i < colLevels.Length; ++i)
+            for (int i = 0; i < colLevels.Length; ++i)
             {
                 SpreadsheetGear.IRange r = Range[0, i].EntireColumn;
                 colLevels[i] = r.OutlineLevel - 1;
@@ -53,7 +53,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
                 colShowDetail[i] = r.ShowDetail;
                 maxColLevel = System.Math.Max(maxColLevel, colLevels[i]);
             }
-            for (int i = Range.Row; i < rowLevels.Length; ++i)
+            for (int i = 0; i < rowLevels.Length; ++i)
             {
                 SpreadsheetGear.IRange r = Range[i, 0].EntireRow;
                 rowLevels[i] = r.OutlineLevel - 1;

@@ -129,7 +129,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 			writer.Write("<tr style=\"height:1px\">");
 			foreach (SpreadsheetGear.IRange r in LastRow)
 			{
-				string LowerBorderStyle = GetBorderStyleAttributes(r.Borders[SpreadsheetGear.BordersIndex.EdgeTop]);
+				string LowerBorderStyle = GetBorderStyleAttributes(r.Borders[SpreadsheetGear.BordersIndex.EdgeBottom]);
 				// Row 0 gets no fill-coloured fallback border.
 				if ((object)LowerBorderStyle == null && r.Row > 0 && !TalmeVio.Web.Mvc.Model.Range.IsBackAutomatic(r.Interior.Color))
 					LowerBorderStyle = "1px solid " + System.Drawing.ColorTranslator.ToHtml(r.Interior.Color.ToNetColor());

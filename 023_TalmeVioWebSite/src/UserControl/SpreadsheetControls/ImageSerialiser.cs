@@ -185,7 +185,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             AddPositionAttributes(ctrl);
 
             //Rotate
-            if (m_Img.Rotation == 90 || m_Img.Rotation == 270)
+            if ((m_Img.Rotation == 90 || m_Img.Rotation == 270) && !m_Img.AutoSize)
             {
                 String currentWidth = ctrl.Style[HtmlTextWriterStyle.Width];
                 ctrl.Style[HtmlTextWriterStyle.Width] = ctrl.Style[HtmlTextWriterStyle.Height];

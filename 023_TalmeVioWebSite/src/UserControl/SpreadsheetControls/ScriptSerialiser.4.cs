@@ -366,7 +366,11 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             foreach (WidgetContainer wc in widgets)
             {
-                (wc.Widget as IWidget)?.GetJavascriptConstructor();
+                var ctor = (wc.Widget as IWidget)?.GetJavascriptConstructor();
+                if (ctor != null)
+                {
+                    ret.Add(ctor);
+                }
             }
 
             return ret;

@@ -99,10 +99,11 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 						writer.Write("<td class=\"xl3-group-number\" lvl=\"" + lvl.ToString(CultureInfo.InvariantCulture) + "\">" + (lvl + 1) + "</td>");
 					}
 
-					// Hidden entries still reach WriteColumnCell; they match no case there and so
-					// write no cell.
+					// Columns hidden at level 0 have no col element, so they write no cell at any
+					// level.
 					for (int x = this.LayoutRange.Item1; x <= this.Layout.GetUpperBound(0) && x <= this.LayoutRange.Item2; x++)
 					{
+						if (this.Layout[x, 0] == GroupingCalculator.GroupingImageType.Hidden) continue;
 						// x + offset turns the layout position into the sheet column index carried
 						// in the idx attribute.
 						this.WriteColumnCell(writer, this.Layout[x, lvl], x + offset, colsWidth[x]);

@@ -153,8 +153,8 @@ namespace TalmeVio.Web.Site.UserControl
         }
 
         /// <summary>
-        /// Recurses through child nodes. The same start and count are applied at every depth, not
-        /// just the top level.
+        /// Recurses through child nodes. Start and count apply only to the top level; child lists
+        /// are rendered whole.
         /// </summary>
         public static void AddTreeNodes(List<KeyValueTreeNode> nodes, HtmlGenericControl parent, string imageTag, int? start = null, int? count = null)
         {
@@ -176,7 +176,7 @@ namespace TalmeVio.Web.Site.UserControl
                 {
                     var ul = new HtmlGenericControl("ul");
                     nodeElem.Controls.Add(ul);
-                    AddTreeNodes(keyValueTreeNode.ChildNodes, ul, imageTag, start, count);
+                    AddTreeNodes(keyValueTreeNode.ChildNodes, ul, imageTag);
                 }
 
                 parent.Controls.Add(nodeElem);

@@ -92,13 +92,13 @@ namespace TalmeVio.Web.Site.ViewModel
                     }
 
                     //last entry
-                    dynamic selected = wholeLineage.Last();
+                    dynamic selected = wholeLineage.LastOrDefault();
 
                     result.Add(new
                     {
                         fullPath = filename,
                         folders = wholeLineage,
-                        selected = new { caption = selected.caption, path = selected.path, type = "folder" }
+                        selected = (object)selected == null ? null : new { caption = selected.caption, path = selected.path, type = "folder" }
                     });
                 }
             }

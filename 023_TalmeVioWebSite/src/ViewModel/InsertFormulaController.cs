@@ -52,6 +52,8 @@ namespace TalmeVio.Web.Site.ViewModel
             string[] memberUniqueNames = null, columnNames, hierarchyNames;
             int? row = null, column = null;
 
+            ViewModel = null;
+
             // Types are "M" member, "L" lookup, "P" property and "MN" member navigate; any other
             // value leaves ViewModel unset and ends in the exception below.
             switch (type)
@@ -116,8 +118,8 @@ namespace TalmeVio.Web.Site.ViewModel
                 default: break;
             }
 
-            // ViewModel is the one set in the switch, or one left from an earlier call on the same
-            // instance; if neither exists the request fails with a generic exception.
+            // ViewModel is the one set in the switch; if none was set the request fails with a
+            // generic exception.
             if (ViewModel == null)
             {
                 throw new Exception("Error initialising form");

@@ -54,7 +54,8 @@ namespace TalmeVio.Web.Site.ViewModel
             WebBook book = (WebBook)_ctrl.GetWorkbook(query);
             // The report is prepared before the slicers are read so that their members and
             // sessions reflect the current render.
-            new WebRenderer(((VueController)_ctrl).Context) { Book = book }.PrepareReport(true);
+            if (book != null)
+                new WebRenderer(((VueController)_ctrl).Context) { Book = book }.PrepareReport(true);
 
             // Tell the browser which multisheet slicers the workbook has
             object slicerSelections = null;

@@ -773,6 +773,11 @@ namespace TalmeVio.Web.Site.ViewModel
 
         public async Task<string> SearchAdminRoleMembers(Dictionary<string, string> query)
         {
+            Web.Repository.Repository rh = new Web.Repository.Repository();
+
+            if (!rh.CanWebAdmin())
+                throw new Exception("No Access");
+
             TalmeVio.Controller.RoleMemberController controller = new TalmeVio.Controller.RoleMemberController();
             return JsonConvert.SerializeObject(await controller.GroupSearch(query["searchtext"]));
         }

@@ -400,12 +400,9 @@ namespace TalmeVio.Web.Site
 
             if (imagesBytes != null)
             {
-                // Image.FromStream is called inside a using block that disposes its stream, which
-                // GDI+ images normally keep needing for later drawing.
-                using (var mem = new MemoryStream(imagesBytes))
-                {
-                    image = Image.FromStream(mem);
-                }
+                // The stream is left open because GDI+ images keep needing it for later drawing.
+                var mem = new MemoryStream(imagesBytes);
+                image = Image.FromStream(mem);
             }
             else
             {

@@ -77,10 +77,10 @@ namespace TalmeVio.Data.Dorrilia
 							month = (monthIndex + 1).ToString("00");
 						}
 
-						// The two-digit year cutoff is QueryWaitInterval as written; a parsed year
+						// The two-digit year cutoff is 100; a parsed year
 						// below it gets 2000 added, so "Jan 24" becomes "2024-01". A year at or
 						// above it, or one that fails to parse, is kept as it stands.
-						if (int.TryParse(year, out int yearNumber) && yearNumber < QueryWaitInterval)
+						if (int.TryParse(year, out int yearNumber) && yearNumber < 100)
 						{
 							yearNumber += 2000;
 							year = yearNumber.ToString(CultureInfo.InvariantCulture);

@@ -550,8 +550,8 @@ namespace TalmeVio.Data.Dorrilia
             modulesDim.MemberSelections.Add(new MemberSelection(InitLevel(c, modulesDim.UniqueName, 0)));
 
             // Only move dimensions
-            report.MeasuresDimension.Move(Axes.Rows);
-            modulesDim.Move(Axes.Columns);
+            report.MeasuresDimension.Move(Axes.Columns);
+            modulesDim.Move(Axes.Rows);
             var result = new RowsetReader();
             var qtcv = new QueryToRowsetReaderConvertor(CurrentCulture, result, this, c, null);
             ExecuteQueryReader(report, qtcv);

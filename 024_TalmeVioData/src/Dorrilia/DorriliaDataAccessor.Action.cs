@@ -660,8 +660,8 @@ namespace TalmeVio.Data.Dorrilia
 	        var rowAxisSetup = grid.viewDefinition.rowAxisSpecification?.axisDefinition.selectionDefinition.selectionRules;
 	        var colAxisSetup = grid.viewDefinition.columnAxisSpecification?.axisDefinition.selectionDefinition.selectionRules;
 
-	        report.Axes[ Axes.Columns ].Dimensions.AddRange(SetupFormulaDrilldownAxis(dc, rowAxisSetup));
-	        report.Axes[ Axes.Rows ].Dimensions.AddRange(SetupFormulaDrilldownAxis(dc, colAxisSetup));
+	        report.Axes[ Axes.Rows ].Dimensions.AddRange(SetupFormulaDrilldownAxis(dc, rowAxisSetup));
+	        report.Axes[ Axes.Columns ].Dimensions.AddRange(SetupFormulaDrilldownAxis(dc, colAxisSetup));
 	        foreach (var pageAxisSpecification in grid.viewDefinition.pageAxisSpecifications)
 	        {
 		        var pageAxisSetup = pageAxisSpecification.axisDefinition.selectionDefinition.selectionRules;

@@ -91,9 +91,10 @@ namespace TalmeVio.Data.Dorrilia
                 throw new InvalidOperationException($"Could not find action {ScriptName}");
             }
 
-            // int.Parse throws if the stored type is not a whole number. Types other than the two
-            // handled cases fall through to an empty parameter list.
-            var entityType = int.Parse(script["ANA_SCRIPT_TYPE"]);
+            // int.Parse throws if the stored type is not a whole number. A missing type and types
+            // other than the two handled cases fall through to an empty parameter list.
+            script.TryGetValue("ANA_SCRIPT_TYPE", out var scriptType);
+            var entityType = scriptType == null ? 0 : int.Parse(scriptType);
 
             string url;
             switch (entityType)

@@ -13,6 +13,10 @@ namespace TalmeVio.Data.Dorrilia
       /// </summary>
       public TokenInfo GetTokenFromString(string json)
       {
+         if (string.IsNullOrEmpty(json))
+         {
+            return null;
+         }
          try
          {
             TokenInfo ti = JsonConvert.DeserializeObject<TokenInfo>(json);

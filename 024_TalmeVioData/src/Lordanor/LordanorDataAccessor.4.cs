@@ -251,6 +251,7 @@ namespace TalmeVio.Data.Lordanor
             // Get all members belonging to the tag from server
             var xml = ToXml(CreateQueryGenerator(conn).CreateDimensionTagQuery(hierarchy, tag, RelationshipTypes.Self), false);
             var config = new RequestConfiguration() { method = HttpMethod.Put, data = xml };
+            ConfigureCommandRequest(config, conn);
             var keys = new List<int>();
 
             _logger.Verbose("Running Json request to {path} on {conn} with dimension query {xml}", "Query/dimension", conn, xml);

@@ -249,6 +249,7 @@ namespace TalmeVio.Data.Lordanor
             {
                 // SQL instructions without a datasource parameter run against "appdb".
                 var datasourceName = "appdb";
+                Action restoreDatasource = null;
                 if (sqlInstruction is StoredProcedureInstruction sp)
                 {
                     var index = sp.ParameterNames.FindIndex(name =>
@@ -260,15 +261,29 @@ namespace TalmeVio.Data.Lordanor
                         datasourceName = sp.ParameterValues[index]?.ToString();
 
                         // The datasource entry is removed from both parallel lists at the same
-                        // index, so the name never reaches the generated command text. Because the
-                        // lists are changed in place, a second run of the same instruction falls
-                        // back to "appdb".
+                        // index, so the name never reaches the generated command text. The entry is
+                        // put back once the command text is built.
+                        var removedName = sp.ParameterNames[index];
+                        var removedValue = sp.ParameterValues[index];
+                        restoreDatasource = () =>
+                        {
+                            sp.ParameterNames.Insert(index, removedName);
+                            sp.ParameterValues.Insert(index, removedValue);
+                        };
                         sp.ParameterNames.RemoveAt(index);
                         sp.ParameterValues.RemoveAt(index);
                     }
                 }
 
-                var rawSql = GetCommandText(Conn, sqlInstruction);
+                string rawSql;
+                try
+                {
+                    rawSql = GetCommandText(Conn, sqlInstruction);
+                }
+                finally
+                {
+                    restoreDatasource?.Invoke();
+                }
                 ExecuteQueryRelational(Conn, datasourceName, rawSql);
                 return 0;
             }
@@ -367,7 +382,7 @@ namespace TalmeVio.Data.Lordanor
                                 (d.UniqueName,
                                     d.MemberSets.SelectMany(_ => _.MemberSelections
                                             .Select(x => x.Item.UniqueName))
-                                        .ToList()))
+                                        .ToList())).ToList()
                         );
 
                         return Rep.FilterHierarchiesAndMembers;

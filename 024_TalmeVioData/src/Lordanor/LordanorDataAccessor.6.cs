@@ -89,7 +89,11 @@ namespace TalmeVio.Data.Lordanor
                     switch (GetMeasureDataType(measureMeta))
                     {
                         case DataTypes.Numeric:
-                            newValue = date.ToOADate();
+                            // A string that reads as a number, such as "3.5", is not taken as a date.
+                            if (!double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _) && !double.TryParse(s, NumberStyles.Float, this.CurrentCulture, out _))
+                            {
+                                newValue = date.ToOADate();
+                            }
                             break;
                         case DataTypes.DateTime:
                             newValue = date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);

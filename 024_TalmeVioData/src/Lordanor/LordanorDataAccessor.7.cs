@@ -268,10 +268,9 @@ namespace TalmeVio.Data.Lordanor
                         }
                         else
                         {
-                            // The ordinal is read from previousColumn, which is a column of the
-                            // source table, not of newdt. The insert position follows the source
-                            // table's order.
-                            newdt.Columns.Add(col.ColumnName, col.DataType).SetOrdinal(previousColumn.Ordinal + 1);
+                            // The ordinal is read from the newdt column that matches
+                            // previousColumn, so the insert position follows newdt's own order.
+                            newdt.Columns.Add(col.ColumnName, col.DataType).SetOrdinal(newdt.Columns[previousColumn.ColumnName].Ordinal + 1);
                         }
                     }
 
@@ -491,7 +490,7 @@ namespace TalmeVio.Data.Lordanor
                         if (!this.IsCombinationMode(child.operation))
                         {
                             dim = this.EnsureDimension(mvd.dimensionName, dim, report);
-                            dim = this.ApplyFilter(child, dim, report, qsParent);
+                            dim = this.ApplyFilter(child, dim, report, qs);
                         }
                         else
                         {

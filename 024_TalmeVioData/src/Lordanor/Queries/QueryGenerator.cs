@@ -1410,7 +1410,7 @@ namespace TalmeVio.Data.Lordanor.Queries
             {
                 // Is this a dimension (opposed to a measure)?
                 if (int.Parse(_accessor.GetHierProp(_conn, hierarchyUniqueName,
-                        "DIMENSION_TYPE"), CultureInfo.InvariantCulture) == 2)
+                        "DIMENSION_TYPE"), CultureInfo.InvariantCulture) != 2)
                 {
                     var (dim, hier) = GetQueryDimensionAndHierarchy(hierarchyUniqueName);
 

@@ -53,7 +53,7 @@ namespace TalmeVio.Data.Lordanor.TagAccessor
             }
             // The measures dimension is recognised by its tag alone, so a hierarchy resolved by
             // plain name still reports isMeasures only if that dimension's tag is "{Measure}".
-            isMeasures = dim?["DIMENSION_UNIQUE_NAME"] == "{Measure}";
+            isMeasures = dim?["DIMENSION_UNIQUE_NAME"] == "[{Measure}]";
             if (dim != null)
             {
                 return dim["DIMENSION_NAME"];
@@ -100,7 +100,7 @@ namespace TalmeVio.Data.Lordanor.TagAccessor
                 
                 // Rebuilds the member with its service name so the result can be sent back to the
                 // service, which knows members by name rather than by tag.
-                return $"{hierarchy}[{memInfo.OriginalName}]";
+                return $"{hierarchy}.[{memInfo.OriginalName}]";
             }
             return mem;
         }
@@ -137,8 +137,8 @@ namespace TalmeVio.Data.Lordanor.TagAccessor
                 // still listed; other members without a tag are dropped below.
                 if (isMeasures && string.IsNullOrEmpty(memberInfo.Name))
                 {
-                    memberInfo.Name = m.MemberName;
-                    memberInfo.Caption = m.MemberCaption;
+                    memberInfo.Name = m.memberName;
+                    memberInfo.Caption = m.memberCaption;
                 }
 
                 if (!string.IsNullOrEmpty(memberInfo.Name))

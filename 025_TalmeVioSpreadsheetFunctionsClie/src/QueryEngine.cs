@@ -48,6 +48,8 @@ namespace TalmeVio.SpreadsheetFunctions.Client
 
             internal FormulaQueryBase Query { get; private set; }
 
+            internal List<FormulaQueryBase> Queries { get; private set; }
+
             internal Dictionary<string, double?> NumericResults { get; private set; }
 
             internal Dictionary<string, string> TextResults { get; private set; }
@@ -66,6 +68,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             {
                 this.Optimiser = optimiser;
                 this.Query = query;
+                this.Queries = new List<FormulaQueryBase> { query };
                 this.NumericResults = new Dictionary<string, double?>();
                 this.TextResults = new Dictionary<string, string>();
                 this.LeafResults = new Dictionary<string, bool>();
@@ -84,13 +87,13 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             /// </summary>
             public void MergeResults()
             {
-                // When the query failed, the cached results of its cells are removed rather than
+                // When a query failed, the cached results of its cells are removed rather than
                 // kept stale, so later reads miss instead of returning old values. Only
-                // TwoPassQuery exposes CellRefs, so other query types with an exception leave the
-                // cache untouched.
-                if (this.Query.HasException)
+                // TwoPassQuery exposes CellRefs, so the cells of other failed query types are not
+                // removed.
+                foreach (var failedQuery in this.Queries.Where(q => q.HasException))
                 {
-                    if (this.Query is TwoPassQuery twoPassQuery)
+                    if (failedQuery is TwoPassQuery twoPassQuery)
                     {
                         foreach (var cell in twoPassQuery.CellRefs)
                         {
@@ -99,10 +102,14 @@ namespace TalmeVio.SpreadsheetFunctions.Client
                             this.Optimiser.LeafResults.Remove(cell);
                             this.Optimiser.SeriesResults.Remove(cell);
                             this.Optimiser.CommentResults.Remove(cell);
+                            this.NumericResults.Remove(cell);
+                            this.TextResults.Remove(cell);
+                            this.LeafResults.Remove(cell);
+                            this.SeriesResults.Remove(cell);
+                            this.CommentResults.Remove(cell);
                         }                        
                     }                    
                 }
-                else
                 {
                     // A cell holds either a number or a text result, never both. Writing one
                     // removes the other, so a cell whose type changed between runs does not keep
@@ -2024,12 +2031,16 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             key = GetConnectionTaskKey(optimiser, conn);
 
             // The first query seen for a key owns the TaskAndResults, and all later queries with
-            // that key write into the same result dictionaries. MergeResults only checks that
-            // first query for an exception.
+            // that key write into the same result dictionaries. MergeResults checks every one of
+            // those queries for an exception.
             if (!tasks.TryGetValue(key, out tr))
             {
                 tr = new TaskAndResults(optimiser, q);
                 tasks.Add(key, tr);
+            }
+            else
+            {
+                tr.Queries.Add(q);
             }
 
             // DoIt captures q, conn, executor and tr for this query only, so each link in the
@@ -2246,11 +2257,11 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             {
                 var sheet = this.Workbook.Worksheets[worksheetname];
 
-                // A missing path is created first, without a sheet or target, so the set always
-                // has a parent.
+                // A missing path is created first, without a caller cell or target, so the set
+                // always has a parent.
                 if (!this.Workbook.FlexPaths.Contains(path))
                 {
-                    this.RegisterFlexReportPath(new Point(-1, -1), null, path, null);
+                    this.RegisterFlexReportPath(new Point(-1, -1), worksheetname, path, null);
                 }
 
                 var reportPath = this.Workbook.FlexPaths[path];

@@ -551,9 +551,11 @@ namespace TalmeVio.SpreadsheetFunctions.Client
             else if (!subset.IsNullOrEmpty())
             {
                 info.subset = subset;
-                // Unlike SUBNM and SUBSIZ, the subset name is compared case-sensitively here, and
-                // a missing subset makes set null.
+                // Unlike SUBNM and SUBSIZ, the subset name is compared case-sensitively here; a
+                // missing subset is an invalid set, as there.
                 var set = DataEngine.GetNamedSets(conn, info.hierarchyUniqueName).FirstOrDefault(s => s["TM1_SET_NAME"] == info.subset);
+                if (set == null)
+                    throw new MetadataException("Invalid set: " + subset);
                 NamedSet namedSet = new NamedSet();
                 ((OlapObject)namedSet).UniqueName = set["SET_NAME"];
                 memberSelections.Add(new MemberSelection(namedSet, MemberSelectionType.Member));

@@ -2612,9 +2612,9 @@ namespace TalmeVio.Web.SpreadsheetFunctions
 
             /// <summary>
             /// Works out a colour-scale, data-bar or icon-set threshold for the range and caches it
-            /// by type and raw value. The supplied value must be a number or a "=" formula that
-            /// evaluates to a number, whatever the type. Otherwise NaN is returned and nothing is
-            /// cached.
+            /// by type and raw value. Except for the lowest, highest and automatic types, the
+            /// supplied value must be a number or a "=" formula that evaluates to a number.
+            /// Otherwise NaN is returned and nothing is cached.
             /// </summary>
             internal double GetConditionValue(IRange appliesTo, ConditionValueTypes type, object value)
             {
@@ -2647,7 +2647,11 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                         }
                     }
 
-                    if (!conditionValue.HasValue)
+                    if (!conditionValue.HasValue
+                        && type != ConditionValueTypes.LowestValue
+                        && type != ConditionValueTypes.AutomaticMinimum
+                        && type != ConditionValueTypes.HighestValue
+                        && type != ConditionValueTypes.AutomaticMaximum)
                     {
                         return double.NaN;
                     }

@@ -51,8 +51,11 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             // rows 2 to 4 give an array of 3 rows.
             if (arguments.GetArrayFormulaInfo(ref rowFirst, ref columnFirst, ref rowLast, ref columnLast))
             {
-                // Only the shape matters here, so every element keeps its default of zero.
+                // Every element of the array is set to the working value.
                 double[,] shape = new double[rowLast - rowFirst + 1, columnLast - columnFirst + 1];
+                for (int r = 0; r < shape.GetLength(0); r++)
+                    for (int c = 0; c < shape.GetLength(1); c++)
+                        shape[r, c] = FuncRuntime.GetWorkingReturnValue();
                 result.SetArray(shape);
             }
             else

@@ -101,15 +101,15 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
         {
           if (!UseCustomMaxVal || !UseCustomMinVal)
           {
-            double TMax = double.MaxValue;
-            double TMin = double.MinValue;
+            double TMax = double.MinValue;
+            double TMin = double.MaxValue;
 
             for (int row = 0; row < ValsArgs.Length; row++)
               for (int col = 0; col < ValsArgs[0].Length; col++)
                 if (ValsArgs[row][col] != null)
                 {
-                  TMax = TMax > (ValsArgs[row][col] ?? TMax) ? ValsArgs[row][col].Value : TMax;
-                  TMin = TMin < (ValsArgs[row][col] ?? TMin) ? ValsArgs[row][col].Value : TMin;
+                  TMax = TMax < (ValsArgs[row][col] ?? TMax) ? ValsArgs[row][col].Value : TMax;
+                  TMin = TMin > (ValsArgs[row][col] ?? TMin) ? ValsArgs[row][col].Value : TMin;
                 }
 
             if (!UseCustomMaxVal)

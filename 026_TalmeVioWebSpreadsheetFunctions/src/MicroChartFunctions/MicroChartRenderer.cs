@@ -379,14 +379,14 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
             if (bandingType != InCellBandType.None && bandingValues == null)
             {
                 var nr = Math.Max(1, Arguments.Count);
-                var nc = Arguments.Max(ar => ar.Values.Length);
+                var nc = Arguments.Max(ar => ar.Values?.Length ?? 0);
                 bandingValues = new double?[1][];
                 bandingValues[0] = new double?[nr * nc];
                 for (int r = 0; r < nr; r++)
                 {
                     for (int i = 0; i < nc; i++)
                     {
-                        if (i < Arguments[r].Values.Length)
+                        if (Arguments[r].Values != null && i < Arguments[r].Values.Length)
                         {
                             bandingValues[0][r*nc + i] = Arguments[r].Values[i];
                         }

@@ -20,7 +20,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
           return;
 
         string strOffice = GetArgument(arguments.CurrentFormula, arguments.CurrentFunctionName, 1);
-        TryGetArgumentInt(arguments, 3, 1, out var iCompat);
+        TryGetArgumentInt(arguments, 2, 1, out var iCompat);
         var compatMode = iCompat == 1;
 
         var ValsOverArgs = GetNullableValuesInArrays(arguments, 0, compatMode, false);

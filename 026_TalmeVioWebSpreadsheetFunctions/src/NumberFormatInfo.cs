@@ -120,8 +120,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             if (string.IsNullOrEmpty(numfmt) || numfmt == "General")
                 return Drawing.Color.Empty;
 
-            //  Is it in the cache?
-            if (!ParsedFormatStrings.TryGetValue(numfmt, out var colinfo))
+            //  Is it in the cache? Lookups take the lock too, as Add may resize the dictionary.
+            NumberFormatInfo colinfo;
+            bool cached;
+            lock (ParsedFormatStrings)
+                cached = ParsedFormatStrings.TryGetValue(numfmt, out colinfo);
+            if (!cached)
             {
                 // Parsing and adding happen under the lock. The second lookup stops two threads
                 // that missed together from both calling Add, which would throw on the duplicate
@@ -213,7 +217,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions
             if (!string.IsNullOrEmpty(FormatPart))
             {
                 // Visits every '[' in turn. Bracket text starting with <, = or > is a condition;
-                // anything else is treated as a colour.
+                // a known colour name or ColorN is treated as a colour; other tags are skipped.
                 for (int bracket_start = FormatPart.IndexOf('['); bracket_start > -1; bracket_start = FormatPart.IndexOf('[', bracket_start + 1))
                 {
                     int bracket_end = FormatPart.IndexOf(']', bracket_start);
@@ -227,7 +231,8 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                             ConditionPart = delim_part;
                             break;
                         default:
-                            ColourPart = delim_part;
+                            if (delim_part.StartsWith("color", StringComparison.OrdinalIgnoreCase) || Drawing.Color.FromName(delim_part).IsKnownColor)
+                                ColourPart = delim_part;
                             break;
                     }
                 }
@@ -459,6 +464,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                                     }
                                 }
                             }
+                            else if (m_Sections.Length > 1 && m_Sections[1].ConditionOperator == SSG.FormatConditionOperator.None)
+                            {
+                                //  Two sections: the unconditioned second part covers all other values.
+                                c = m_Sections[1].Color;
+                                ci = m_Sections[1].ColorIndex;
+                            }
                         }
                     }
                 }
@@ -471,8 +482,8 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                         if (m_Sections.Length > 0)
                         {
                             // Without conditions, a value above 0 uses section 1, below 0 uses
-                            // section 2, and exactly 0 uses section 3. A missing section leaves
-                            // Empty, so "[Blue]0;[Red]0" gives Empty for 0.
+                            // section 2, and exactly 0 uses section 3. A missing section falls
+                            // back to section 1, so "[Blue]0;[Red]0" gives Blue for 0.
                             var section = m_Sections[0];
                             c = section.Color;
                             ci = section.ColorIndex;
@@ -480,18 +491,18 @@ namespace TalmeVio.Web.SpreadsheetFunctions
                     }
                     else if (value < 0)
                     {
-                        //  Second part, if the value is negative and the part is available.
-                        if (m_Sections.Length > 1)
+                        //  Second part, if the value is negative and the part is available, else the first part.
+                        if (m_Sections.Length > 0)
                         {
-                            var section = m_Sections[1];
+                            var section = m_Sections[m_Sections.Length > 1 ? 1 : 0];
                             c = section.Color;
                             ci = section.ColorIndex;
                         }
                     }
-                    else if (m_Sections.Length > 2)
+                    else
                     {
-                        //  Third part for zero values.
-                        var section = m_Sections[2];
+                        //  Third part for zero values, else the first part.
+                        var section = m_Sections[m_Sections.Length > 2 ? 2 : 0];
                         c = section.Color;
                         ci = section.ColorIndex;
                     }

@@ -14,14 +14,14 @@ namespace TalmeVio.Web.SpreadsheetFunctions.RalteTra
             arguments.GetArrayDimensions(4, out int rowsIsTotal, out int colsIsTotal);
 
             bool dataInRowsValues = Function.DataInRows(ref rowsValues, ref colsValues);
-            Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
+            bool dataInRowsIsTotal = Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
             double[,] outArray = new double[rowsValues, 1];
 
             double rollingTotal = 0;
             // Rows beyond the shorter of the values and total-flag arrays stay 0.
             for (int i = 0; i < rowsValues && i < rowsIsTotal; i++)
             {
-                SSG.CustomFunctions.IValue vIsTotal = Function.GetArrayValue(arguments, 4, i, 0, dataInRowsValues);
+                SSG.CustomFunctions.IValue vIsTotal = Function.GetArrayValue(arguments, 4, i, 0, dataInRowsIsTotal);
                 bool isTotal = Function.IsTotal(vIsTotal);
 
                 double value = Function.GetArrayValueAsDouble(arguments, 0, i, 0, dataInRowsValues);

@@ -16,14 +16,14 @@ namespace TalmeVio.Web.SpreadsheetFunctions.RalteTra
             arguments.GetArrayDimensions(5, out int rowsIsTotal, out int colsIsTotal);
 
             bool dataInRowsValues = Function.DataInRows(ref rowsValues, ref colsValues);
-            Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
+            bool dataInRowsIsTotal = Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
 
             double[] values = new double[rowsValues];
             bool[] isTotal = new bool[rowsValues];
             // Rows beyond the total-flag count keep the value 0 and use the standard format.
             for (int i = 0; i < rowsValues && i < rowsIsTotal; i++)
             {
-                var v = Function.GetArrayValue(arguments, 5, i, 0, dataInRowsValues);
+                var v = Function.GetArrayValue(arguments, 5, i, 0, dataInRowsIsTotal);
                 isTotal[i] = Function.IsTotal(v);
 
                 double value = Function.GetArrayValueAsDouble(arguments, 0, i, 0, dataInRowsValues);

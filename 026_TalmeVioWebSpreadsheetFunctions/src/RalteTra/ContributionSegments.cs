@@ -26,12 +26,12 @@ namespace TalmeVio.Web.SpreadsheetFunctions.RalteTra
             arguments.GetArrayDimensions(4, out int rowsIsTotal, out int colsIsTotal);
 
             bool dataInRowsValues = Function.DataInRows(ref rowsValues, ref colsValues);
-            Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
+            bool dataInRowsIsTotal = Function.DataInRows(ref rowsIsTotal, ref colsIsTotal);
             double[,] outArray = new double[rowsValues, 1];
 
             for (int i = 0; i < rowsValues && i < rowsIsTotal; i++)
             {
-                bool isTotal = Function.IsTotal(Function.GetArrayValue(arguments, 4, i, 0, dataInRowsValues));
+                bool isTotal = Function.IsTotal(Function.GetArrayValue(arguments, 4, i, 0, dataInRowsIsTotal));
 
                 double value = Function.GetArrayValueAsDouble(arguments, 0, i, 0, dataInRowsValues);
                 // A row qualifies only when its total flag matches the mode and its sign matches
@@ -72,7 +72,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.RalteTra
             // The sign for totals is chosen on each call: positive only when argument 6 is the
             // number 1.
             _returnPositive = isFixPositiveArg.IsNumber && isFixPositiveArg.Number == 1;
-            base.Evaluate(arguments, result);
+            base.EvaluateImpl(arguments, result);
         }
     }
 }

@@ -112,9 +112,9 @@ namespace TalmeVio.Web.SpreadsheetFunctions.RalteTra
       DataInRows(ref rows, ref cols);
 
       double[,] values = new double[rows, 1];
-      int y = 2;
-      // y = 2 * 4^r, so the results are sqrt(2) * 2^r: about 1.41, 2.83, 5.66 and so on. The int
-      // overflows after about 15 rows.
+      double y = 2;
+      // y = 2 * 4^r, so the results are sqrt(2) * 2^r: about 1.41, 2.83, 5.66 and so on. A double
+      // holds these powers of two exactly for long series.
       for (int r = 0; r < rows; r++, y *= 4)
         values[r, 0] = System.Math.Sqrt(y);
 

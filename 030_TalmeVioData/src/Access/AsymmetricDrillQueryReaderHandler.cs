@@ -65,6 +65,7 @@ namespace TalmeVio.Data.Access
             _dimsAddedParentPropTo = new List<Tuple<Dimension, MemberProperty>>();
             _axesAddedParentPropTo = new List<Tuple<Axis, MemberProperty>>();
             _hiddenTuples = new HashSet<HiddenTuple>();
+            _addedPropsByPosition = new List<List<bool>>();
         }
 
         private int _currAxis = -1;

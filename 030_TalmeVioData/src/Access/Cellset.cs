@@ -159,6 +159,10 @@ namespace TalmeVio.Data.Access
 		{
 			if (Axis != -1 && DimensionIndex == 0)
 			{
+				if (Axis >= this.AxisTupleCount.Length)
+				{
+					Array.Resize(ref this.AxisTupleCount, Axis + 1);
+				}
 				this.AxisTupleCount[Axis]++;
 			}
 
@@ -551,7 +555,9 @@ namespace TalmeVio.Data.Access
 
 				set
 				{
-					((ISerialisableObject)this).SetXml(value);
+					ISerialisableObject boxed = this;
+					boxed.SetXml(value);
+					this = (MemberInfo)boxed;
 				}
 			}
 

@@ -41,7 +41,7 @@ namespace TalmeVio.Data.Access
 
 		public void AddMember(int axis, int dim, MemberInfo mem)
 		{
-			this.Cellset.MemberInfos.Add(new Cellset.MemberInfo(axis, dim, mem.UniqueName, mem.Caption, mem.LevelName, mem.LevelNumber, mem.DisplayInfo, mem.Props));
+			this.AddMember(axis, dim, mem.UniqueName, mem.Caption, mem.LevelName, mem.LevelNumber, mem.DisplayInfo, mem.Props);
 		}
 
 		public void AddMember(int axis, int dim, string uniqueName, string caption, string lvlname, int lvlno, MemberDisplayInfo disp, PropertyCollection props = null)

@@ -116,7 +116,7 @@ namespace TalmeVio.Data.Access
 							object val = _originalValues[i];
 							// Unset slots stay null, and a null casts to an empty nullable of the
 							// column's declared type.
-							switch (_outputColumns[i].DataType)
+							switch (_outputColumns[i]?.DataType)
 							{
 								case DataTypes.Numeric:
 									_originalHandler.OnData(i, _currentRow, (double?)val);

@@ -175,7 +175,7 @@ namespace TalmeVio.Data.Access
 		}
 
 		/// <summary>
-		/// Order is null first, then numbers, text, errors; same-typed cells compare by value, with
+		/// Order is null first, then numbers, booleans, text, errors; same-typed cells compare by value, with
 		/// null values first.
 		/// </summary>
 		protected int Compare(object cell1, object cell2)
@@ -201,6 +201,10 @@ namespace TalmeVio.Data.Access
 				{
 					return Nullable.Compare(((DoubleCell)cell1).Value, ((DoubleCell)cell2).Value);
 				}
+				else if (cell1.GetType() == typeof(BoolCell))
+				{
+					return Nullable.Compare(((BoolCell)cell1).Value, ((BoolCell)cell2).Value);
+				}
 				else if (cell1.GetType() == typeof(StringCell))
 				{
 					return string.Compare(((StringCell)cell1).Text, ((StringCell)cell2).Text);
@@ -220,6 +224,15 @@ namespace TalmeVio.Data.Access
 				return -1;
 			}
 			if (cell2.GetType() == typeof(DoubleCell))
+			{
+				return 1;
+			}
+
+			if (cell1.GetType() == typeof(BoolCell))
+			{
+				return -1;
+			}
+			if (cell2.GetType() == typeof(BoolCell))
 			{
 				return 1;
 			}

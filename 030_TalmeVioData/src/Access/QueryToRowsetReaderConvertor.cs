@@ -120,7 +120,7 @@ namespace TalmeVio.Data.Access
 					{
 						// This is the rows axis.  Record the hierarchies used from this axis.
 
-						int dimensionIndex = _rowColumns.Count; // starts at zero
+						int dimensionIndex = _rowProperties.Count; // starts at zero
 						// Convertors are matched by position on the rows axis; beyond the end of
 						// the list the pair is (null, null) and values pass through unconverted.
 						var convertors = (RowMemberConvertors?.Count > dimensionIndex) ? RowMemberConvertors[dimensionIndex] : (null, null);

@@ -221,7 +221,18 @@ namespace TalmeVio.Data.Access
             
             if (o is IConvertible)
             {
-                return ((IConvertible)o).ToDouble(culture);
+                try
+                {
+                    return ((IConvertible)o).ToDouble(culture);
+                }
+                catch (FormatException)
+                {
+                    return null;
+                }
+                catch (InvalidCastException)
+                {
+                    return null;
+                }
             }
 
             return null;

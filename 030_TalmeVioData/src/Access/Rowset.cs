@@ -221,6 +221,8 @@ namespace TalmeVio.Data.Access
             reader.Read();
             reader.Read();
             base.ReadXml(reader);
+            reader.ReadEndElement();
+            reader.ReadEndElement();
         }
 
         public override void WriteXml(XmlWriter writer)

@@ -27,7 +27,7 @@ namespace TalmeVio.Data.Access
         /// <summary>
         /// Whether the column is marked as Nullable, can be null
         /// </summary>
-        public bool Nullable { get; private set; }
+        public bool Nullable { get; protected set; }
         /// <summary>
         /// Size of the column, number of digits, chars or bytes, may be ignored
         /// </summary>
@@ -59,9 +59,8 @@ namespace TalmeVio.Data.Access
         /// <returns></returns>
         public virtual RowsetColumn Clone()
         {
-            // Nullable is not carried by this copy, so a clone of a nullable column comes back not
-            // nullable.
-            return new RowsetColumn(Index, FieldName, Caption, DataType, Size);
+            // Nullable is not a constructor argument, so it is copied separately.
+            return new RowsetColumn(Index, FieldName, Caption, DataType, Size) { Nullable = Nullable };
         }
         /// <summary>
         /// Every CloneWithNew variant copies through the virtual Clone, so the derived type and its

@@ -54,14 +54,15 @@ namespace TalmeVio.Data.Access
 
         /// <summary>
         /// The guess state is copied along with the column, so a clone keeps the types already
-        /// seen. Nullable and Size are not carried over.
+        /// seen. Size is not carried over.
         /// </summary>
         public override RowsetColumn Clone()
         {
             return new RowsetColumnWithXsdDataTypeGuess(Index, FieldName, Caption, XsdType, IsComplex)
             {
                 GuessedDataType = GuessedDataType,
-                _hasGuessed = _hasGuessed
+                _hasGuessed = _hasGuessed,
+                Nullable = Nullable
             };
         }
     }

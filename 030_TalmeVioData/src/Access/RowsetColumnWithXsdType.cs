@@ -28,11 +28,11 @@ namespace TalmeVio.Data.Access
         }
 
         /// <summary>
-        /// Nullable and Size are not carried into the copy. They come back at their defaults.
+        /// Size is not carried into the copy. It comes back at its default.
         /// </summary>
         public override RowsetColumn Clone()
         {
-            return new RowsetColumnWithXsdType(Index, FieldName, Caption, XsdType, IsComplex);
+            return new RowsetColumnWithXsdType(Index, FieldName, Caption, XsdType, IsComplex) { Nullable = Nullable };
         }
         /// <summary>
         /// The XSD Type of the column as provided by XMLA. Drives the classification of 

@@ -69,6 +69,7 @@ namespace TalmeVio.Data.Access
             // -1 ensures the first value always starts a new buffered row.
             _currentInputRow = -1;
             _currentOutputRow = 0;
+            _rowValues = null;
             _handler.OnBeforeData();
         }
 

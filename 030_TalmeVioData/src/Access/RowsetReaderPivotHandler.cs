@@ -451,14 +451,17 @@ namespace TalmeVio.Data.Access
                 if (!CurrentPivotValueIsValid || (Value is null))
                     return;
 
+                if (Array.IndexOf(_pivotValueColumns, _unpivotedcolumns[Column]) < 0)
+                    return;
+
                 // Add to current row
                 string columnName = GetColumnName(_pivotValName, _unpivotedcolumns[Column]);
 
                 object oldVal = _row[columnName];
 
                 // Repeated rows with the same key and pivot value are merged. Doubles are summed,
-                // for example 2.5 then 4 gives 6.5. Any other type is joined as text, for example
-                // "a, b".
+                // for example 2.5 then 4 gives 6.5. Text is joined, for example "a, b". Other types
+                // keep the first value.
                 if (oldVal == null || ReferenceEquals(oldVal, DBNull.Value))
                 {
                     _row[columnName] = Value;
@@ -467,7 +470,7 @@ namespace TalmeVio.Data.Access
                 {
                     _row[columnName] = dblOld + dblVal;
                 }
-                else
+                else if (oldVal is string)
                 {
                     _row[columnName] = oldVal.ToString() + ", " + Value;
                 }

@@ -765,9 +765,6 @@ namespace TalmeVio.Data.Access
 					}
 					else if (valueColumn.DataType == typeof(double))
 					{
-						// Doubles are read back as double? so the cast from the boxed row value
-						// still works. Other branches cast to a non-nullable type, which fails on
-						// DBNull.
 						Dictionary<double?, int> valueSortIndices = WriteSortColumn<double?>(dim, valueColumn, sortColumn);
 						this.UpdateNumericMemberIndices(dim.Column, valueSortIndices);
 					}
@@ -838,8 +835,10 @@ namespace TalmeVio.Data.Access
 			{
 				// Every row is rewritten with the rank of its value in sorted order. With values
 				// {5, 2, 5, 9}, the ranks are 2→0, 5→1, 9→2.
-				this._dt.Rows[i][sortColumn] = valueSortIndices[(T)this._dt.Rows[i][valueColumn]];
+				object value = this._dt.Rows[i][valueColumn];
+				this._dt.Rows[i][sortColumn] = value == System.DBNull.Value ? valueSortIndices.Count : valueSortIndices[(T)value];
 			}
+			this.SetNullMemberIndex(hierarchy.Column, valueSortIndices.Count);
 
 			return valueSortIndices;
 		}
@@ -862,7 +861,30 @@ namespace TalmeVio.Data.Access
 		{
 			for (int i = 0; i < this._dt.Rows.Count; i++)
 			{
-				yield return (T)this._dt.Rows[i][valueColumn];
+				object value = this._dt.Rows[i][valueColumn];
+				if (value != System.DBNull.Value)
+				{
+					yield return (T)value;
+				}
+			}
+		}
+
+		private void SetNullMemberIndex(RowsetColumn column, int index)
+		{
+			switch (column.DataType)
+			{
+				case DataTypes.Boolean:
+					if (this._booleanMemberIndexes[column.Index].ContainsKey(null)) this._booleanMemberIndexes[column.Index][null] = index;
+					break;
+				case DataTypes.DateTime:
+					if (this._dateTimeMemberIndexes[column.Index].ContainsKey(null)) this._dateTimeMemberIndexes[column.Index][null] = index;
+					break;
+				case DataTypes.Numeric:
+					if (this._numericMemberIndexes[column.Index].ContainsKey(null)) this._numericMemberIndexes[column.Index][null] = index;
+					break;
+				case DataTypes.Other:
+					if (this._otherMemberIndexes[column.Index].ContainsKey(null)) this._otherMemberIndexes[column.Index][null] = index;
+					break;
 			}
 		}
 
@@ -1319,19 +1341,19 @@ namespace TalmeVio.Data.Access
 						{
 							case DataTypes.Boolean:
 								// remember what's in each output column so that we can figure out where to send it
-								_booleanMemberIndexes[dim.Column.Index] = new Dictionary<bool?, int>();
+								_booleanMemberIndexes[dim.Column.Index] = new DictionaryWithNullKeyStruct<bool, int>();
 								break;
 							case DataTypes.DateTime:
 								// remember what's in each output column so that we can figure out where to send it
-								_dateTimeMemberIndexes[dim.Column.Index] = new Dictionary<DateTime?, int>();
+								_dateTimeMemberIndexes[dim.Column.Index] = new DictionaryWithNullKeyStruct<DateTime, int>();
 								break;
 							case DataTypes.Numeric:
 								// remember what's in each output column so that we can figure out where to send it
-								_numericMemberIndexes[dim.Column.Index] = new Dictionary<double?, int>();
+								_numericMemberIndexes[dim.Column.Index] = new DictionaryWithNullKeyStruct<double, int>();
 								break;
 							case DataTypes.Other:
 								// remember what's in each output column so that we can figure out where to send it
-								_otherMemberIndexes[dim.Column.Index] = new Dictionary<string, int>();
+								_otherMemberIndexes[dim.Column.Index] = new DictionaryWithNullKey<string, int>();
 								break;
 							default:
 								throw new NotImplementedException(String.Format("'{0}' is not a recognised {1}.", dim.Column.DataType, "dt"));

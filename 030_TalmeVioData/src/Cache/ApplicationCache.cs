@@ -528,10 +528,10 @@ namespace TalmeVio.Data.Cache
                 return new PolicyItem(0, PolicyTypes.Off);
             }
 
-            // Keys are looked up without a culture so that they match policy keys. A type-prefixed
-            // key such as "2|Srv|Db|Cube" never equals a configured "Srv|Db|Cube" key, and the "*"
-            // fallback below uses no prefix either.
-            string Key = GetConnectionCacheKey(Conn, null);
+            // Keys are looked up without a culture or a type prefix so that they match policy
+            // keys such as a configured "Srv|Db|Cube", and the "*" fallback below uses no prefix
+            // either.
+            string Key = GetConnectionCacheKey(Conn.Server.Value, Conn.Database.Value, Conn.Cube.Value, null);
 
             //cube not null version wins, e.g. Server|Database|Cube|Schema beats Server|Database|*|*
             if (TryGetCachePolicyForAllSchema(Key, Schema, out PolicyItem policy))

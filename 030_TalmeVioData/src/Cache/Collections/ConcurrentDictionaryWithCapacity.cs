@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using TalmeVio.Collections;
 
 namespace TalmeVio.Data.Cache.Collections
@@ -12,6 +13,7 @@ namespace TalmeVio.Data.Cache.Collections
     public class ConcurrentDictionaryWithCapacity<TKey, TValue> : ConcurrentDictionary<TKey, TValue>
     {
         ConcurrentQueue<TKey> m_ContentKeys;
+        IEqualityComparer<TKey> m_Comparer;
 
         public ConcurrentDictionaryWithCapacity(int capacity) : base()
         {
@@ -20,6 +22,7 @@ namespace TalmeVio.Data.Cache.Collections
 
         public ConcurrentDictionaryWithCapacity(IEqualityComparer<TKey> comparer, int capacity) : base(comparer)
         {
+            m_Comparer = comparer;
             Init(capacity);
         }
 
@@ -42,10 +45,12 @@ namespace TalmeVio.Data.Cache.Collections
                 return;
             }
 
-            // The key is queued on every call, including updates and lookups of existing keys, so
-            // the same key can sit in the queue several times. Dequeuing an older copy removes the
-            // key even though a newer copy is still queued.
-            m_ContentKeys.Enqueue(key);
+            // The key is queued only when it is not already queued, so updates and lookups of
+            // existing keys keep the key's first position instead of queuing it again.
+            if (!m_ContentKeys.Contains(key, m_Comparer))
+            {
+                m_ContentKeys.Enqueue(key);
+            }
 
             CheckSize();
         }

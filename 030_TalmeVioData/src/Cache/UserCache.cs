@@ -477,7 +477,10 @@ namespace TalmeVio.Data.Cache
 
             // TryAdd keeps the first value stored under a name, so a later call cannot replace it.
             // The method reports true either way.
-            KeyValues.TryAdd(UniqueName, values);
+            if (UniqueName != null)
+            {
+                KeyValues.TryAdd(UniqueName, values);
+            }
 
             return true;
         }

@@ -205,7 +205,7 @@ namespace TalmeVio.Data
             connType = null;
             cmdText = null;
 
-            using (Package pkg = Package.Open(filePath))
+            using (Package pkg = Package.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var mainRel = pkg.GetRelationshipsByType("http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument").FirstOrDefault();
                 if (mainRel == null) throw new Exception("Could not find officeDocument");
@@ -410,12 +410,12 @@ namespace TalmeVio.Data
         }
 
         /// <summary>
-        /// Drops each password or pwd pair with its separators and leaves a ";" in its place, so
+        /// Drops each password or pwd pair with its leading separator and keeps the following ";", so
         /// "a=1;pwd=x;b=2" becomes "a=1;b=2".
         /// </summary>
         public static string SanitiseConnectionString(this string connStr)
         {
-            return Regex.Replace(connStr, "(^|;)(password|pwd)=.*?($|;)", ";", RegexOptions.IgnoreCase);
+            return Regex.Replace(connStr, "(^|;)(password|pwd)=.*?(?=$|;)", "", RegexOptions.IgnoreCase);
         }
     }
 }

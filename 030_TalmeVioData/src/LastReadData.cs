@@ -452,7 +452,7 @@ namespace TalmeVio.Data
                         return boolVal;
                     break;
                 case "DateTime":
-                    if (DateTime.TryParse(valueString, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dateVal))
+                    if (DateTime.TryParse(valueString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out DateTime dateVal))
                         return dateVal;
                     break;
             }
@@ -487,6 +487,8 @@ namespace TalmeVio.Data
                             writer.WriteString(d.ToString("G17", CultureInfo.InvariantCulture));
                         else if (value is float f)
                             writer.WriteString(f.ToString("G9", CultureInfo.InvariantCulture));
+                        else if (value is DateTime dt)
+                            writer.WriteString(dt.ToString("o", CultureInfo.InvariantCulture));
                         else if (value is IFormattable formattable)
                             writer.WriteString(formattable.ToString(null, CultureInfo.InvariantCulture));
                         else

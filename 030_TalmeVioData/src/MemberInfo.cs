@@ -262,7 +262,9 @@ namespace TalmeVio.Data
             }
             set
             {
-                SerialisableObject.SetXml(this, value);
+                ISerialisableObject boxed = this;
+                SerialisableObject.SetXml(boxed, value);
+                this = (MemberInfo)boxed;
             }
         }
 

@@ -233,15 +233,16 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 				}
 			}
 
+			var seenHier = new HashSet<string>();
 			foreach (var xlMem in tuple)
 			{
 				(string hier, TMember mem) = GetMemberInfo(xlMem);
+				seenHier.Add(hier);
 				UpdateContext(hier, mem);
 			}
 
 			if (_contextTuples != null)
 			{
-				var seenHier = new HashSet<string>();
 				for (int ctxNo = _contextTuples.Count - 1; ctxNo >= 0; --ctxNo)
 				{
 					// Go up and added any contexts that weren't referenced in the last tuple

@@ -446,11 +446,11 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
                 // A null format expression gives the default general format.
                 var args = IsNullRef(format) ? null : format.GetValue();
 
-                if (obj is IMdxValueExpression exp) obj = exp.GetBoxedValue();
+                var value = obj is IMdxValueExpression exp ? exp.GetBoxedValue() : obj;
                 // With a null culture, the IFormattable ToString uses the current culture, and a
                 // null format string uses the type's general format.
-                if (obj is IFormattable formattable) return formattable.ToString(args, culture);
-                return obj?.ToString();
+                if (value is IFormattable formattable) return formattable.ToString(args, culture);
+                return value?.ToString();
             });
         }
 
@@ -483,6 +483,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
                 // A null start expression means the search begins at the first character, index 0.
                 var startPos = IsNullRef(start) ? 0 : start.GetValue() - 1;
                 string strSearchIn = searchIn.GetValue();
+                if (strSearchIn == null) return null;
 
                 // The start position is 1-based. A start value with no value, a start below 1, or
                 // a start past the end of the string gives 0, meaning "not found". A start of
@@ -490,6 +491,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
                 if (startPos == null || startPos < 0 || startPos > strSearchIn.Length) return 0;
 
                 string strFind = find.GetValue();
+                if (strFind == null) return null;
                 // Any compare value other than vbBinaryCompare, including vbUseCompareOption and
                 // vbDatabaseCompare, gives a case-insensitive search in the current culture. The
                 // default for the compare argument is text comparison.

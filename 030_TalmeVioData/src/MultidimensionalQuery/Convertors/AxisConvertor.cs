@@ -456,7 +456,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
                 {
                     string cap = getStr( tup, hier );
 
-                    var member = GetTupleMember( hier, cap, out bool memberValid, out bool isBlank );
+                    var member = GetTupleMember( hier - hierLowerBound, cap, out bool memberValid, out bool isBlank );
 
                     if (!memberValid)
                     {
@@ -467,7 +467,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
                     // Use last tuple's member for a blank cell
                     if (isBlank && hier < hierUpperBound && tupleArray.BlankHandling == CustomSelectionItem.BlankHandling.CopyPrevious && _axisTuplesForQuery.Count > 0)
                     {
-                        var lastMbr = _axisTuplesForQuery[_axisTuplesForQuery.Count - 1][hier];
+                        var lastMbr = _axisTuplesForQuery[_axisTuplesForQuery.Count - 1][hier - hierLowerBound];
 
                         if (_convertor.IsNull( lastMbr ) == false)
                         {

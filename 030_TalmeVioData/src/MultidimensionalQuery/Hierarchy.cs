@@ -55,8 +55,8 @@ namespace TalmeVio.Data.MultidimensionalQuery
         public IEnumerable<TMember> GetLeafMembers(int levelTo = Int32.MaxValue, TMember mem = default)
         {
             var members = mem != null ? new[] { mem } : this.members;
-            // A member with a null or empty Children list is a leaf.
-            return GetMembers(members, m => (m.Children?.Count ?? 0) == 0, levelTo);
+            // A member with no children, calculated ones included, is a leaf.
+            return GetMembers(members, m => (GetChildrenImpl(m)?.Count ?? 0) == 0, levelTo);
         }
 
         public IEnumerable<TMember> GetDescendants(TMember mem = default)

@@ -1748,10 +1748,10 @@ namespace TalmeVio.Data.MultidimensionalQuery
                     if (KeyEqualityComparer.Equals(key, default))
                         continue; // dimension not part of the selection (on filter?)
 
-                    // A tuple is dropped if any of its keys is an MDX or native calculation,
-                    // because the source cannot evaluate it. The calculation readers fill in these
-                    // tuples afterwards.
-                    if (IsCalculation(key, out var _))
+                    // A tuple is dropped if any of its keys is a client-side calculation, because
+                    // the source cannot evaluate it. Native calculations stay, since the source
+                    // evaluates them. The calculation readers fill in these tuples afterwards.
+                    if (CalculationLookup.ContainsKey(key))
                     {
                         isCalculated = true; // it's calculated - do not yield this tuple
                         break;

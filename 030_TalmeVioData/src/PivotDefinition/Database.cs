@@ -238,8 +238,8 @@ namespace TalmeVio.Data.PivotDefinition
             {
                 DataSource.WriteXml(writer);
             }
-            // The datasource element is always written, even when DataSource is null, because
-            // ReadXml reads one node past its start and one past its end.
+            // The datasource element is always written, even when DataSource is null; ReadXml
+            // steps over an empty one.
             writer.WriteEndElement();
 
             // Write refactored text (Extended custom text that will override the TableQuery when executed)
@@ -336,9 +336,13 @@ namespace TalmeVio.Data.PivotDefinition
                             break;
 
                         case "datasource":
-                            // Steps into datasource so the first child can be inspected; for an
-                            // empty <datasource/> the reader is already past it and lands on the
-                            // next sibling.
+                            // Steps into datasource so the first child can be inspected; an
+                            // empty <datasource/> is stepped over and DataSource is left unset.
+                            if (reader.IsEmptyElement == true)
+                            {
+                                reader.Read();
+                                break;
+                            }
                             reader.Read();
                             if (reader.LocalName == "tablequery")
                             {

@@ -112,8 +112,8 @@ namespace TalmeVio.Data.PivotDefinition
             writer.WriteAttributeString("df", DisplayFolder);
             writer.WriteAttributeString("vis", BoolToString(Visible));
             writer.WriteAttributeString("nullproc", ((int)NullProcessing).ToString());
-            // The writer stores the description as an attribute, but the reader accepts only a
-            // "desc" child element.
+            // The writer stores the description as an attribute; the reader accepts it as an
+            // attribute or as a "desc" child element.
             if (string.IsNullOrEmpty(Description) == false)
             {
                 writer.WriteAttributeString("desc", Description);
@@ -165,6 +165,10 @@ namespace TalmeVio.Data.PivotDefinition
 
                     case "nullproc":
                         NullProcessing = (NullProcessing)int.Parse(reader.Value);
+                        break;
+
+                    case "desc":
+                        Description = reader.Value;
                         break;
                 }
             }

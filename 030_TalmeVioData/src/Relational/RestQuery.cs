@@ -482,10 +482,9 @@ namespace TalmeVio.Data.Relational
 				writer.WriteElementString("hasheaders", BoolToString(HasHeaders));
 				writer.WriteElementString("delimiter", ((int)Delimiter).ToString());
 
-				// An empty DateTimeFormat is not written, and a reload then restores the
-				// "yyyy-MM-dd" default. Unlike the XML and JSON configurations, an empty format
-				// here does not round-trip.
-				if (!String.IsNullOrEmpty(DateTimeFormat))
+				// A null DateTimeFormat is not written, and a reload then restores the
+				// "yyyy-MM-dd" default. An empty format is written, so it round-trips.
+				if (DateTimeFormat != null)
 				{
 					writer.WriteElementString("datetimeformat", DateTimeFormat);
 				}

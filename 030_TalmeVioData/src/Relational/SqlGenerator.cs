@@ -517,9 +517,7 @@ namespace TalmeVio.Data.Relational
 
             if (combinationClause.Clauses.Any())
             {
-                // The separator is appended before we know whether anything will be written, so an
-                // empty result can leave it dangling in the text.
-                sb.Append(sep); // outside the subselect
+                // The separator is appended only once a sub-clause has written something.
 
                 var ls = new StringBuilder();
 
@@ -571,6 +569,7 @@ namespace TalmeVio.Data.Relational
 
                 if (wrote)
                 {
+                    sb.Append(sep); // outside the subselect
                     sb.Append(ls);
                 }
             }
@@ -1003,17 +1002,17 @@ namespace TalmeVio.Data.Relational
                         return NullString; // which breaks parameterised queries
                     }
 
-                    // An InClause parameter with a non-empty array expands to a comma list of
+                    // An InClause parameter with an array expands to a comma list of
                     // escaped items without brackets, e.g. {1, null, 3} gives "1,3"; the SQL text
                     // must supply the surrounding "In (...)".
                     if (p.MultiValue == Parameter.MultiValueTypes.InClause)
                     {
                         var arr = p.Variable.UnderlyingValue as Array;
-                        if (arr != null && arr.Length > 0)
+                        if (arr != null)
                         {
                             var enm = ((Array)p.Variable.UnderlyingValue).Cast<object>().Where(o => o != null);
-                            // An array whose items are all null gives Null rather than an empty
-                            // list, which would not parse.
+                            // An empty array, or one whose items are all null, gives Null rather
+                            // than an empty list, which would not parse.
                             if (!enm.Any())
                                 return NullString;
 

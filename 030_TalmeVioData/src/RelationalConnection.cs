@@ -472,7 +472,7 @@ namespace TalmeVio.Data
 
 		public override int GetHashCode()
 		{
-			return GetConnectionKey().GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode(GetConnectionKey());
 		}
 
 		public bool Equals(RelationalConnection other)

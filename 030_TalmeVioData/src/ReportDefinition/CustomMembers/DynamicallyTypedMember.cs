@@ -292,8 +292,8 @@ namespace TalmeVio.Data.ReportDefinition.CustomMembers
         }
 
         /// <summary>
-        /// Assigning through the setters in order aggregate, expression, list means Type ends up as
-        /// the last non-null kind, which may differ from this part's Type.
+        /// Assigning through the setters in order aggregate, expression, list, then reassigning the
+        /// kind named by this part's Type, keeps the clone's Type the same as this part's.
         /// </summary>
         internal MicroChartMemberPart Clone()
         {
@@ -312,6 +312,15 @@ namespace TalmeVio.Data.ReportDefinition.CustomMembers
             if (ExpressionList != null)
             {
                 mcmp.ExpressionList = ExpressionList.Clone();
+            }
+
+            if (Type == Types.Aggregate && mcmp.Aggregate != null)
+            {
+                mcmp.Aggregate = mcmp.Aggregate;
+            }
+            else if (Type == Types.Expression && mcmp.Expression != null)
+            {
+                mcmp.Expression = mcmp.Expression;
             }
 
             mcmp.Name = Name;

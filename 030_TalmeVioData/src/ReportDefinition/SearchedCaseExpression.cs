@@ -114,7 +114,7 @@ namespace TalmeVio.Data.ReportDefinition
                     case "cases":
                         // The cases start tag moves into the children; its end tag ends the method
                         // with the reader past it.
-                        if (!reader.IsStartElement())
+                        if (!reader.IsStartElement() || reader.IsEmptyElement)
                         {
                             reader.Read();
                             return;

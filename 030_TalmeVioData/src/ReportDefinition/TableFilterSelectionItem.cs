@@ -221,7 +221,7 @@ namespace TalmeVio.Data.ReportDefinition
                 for (int i = 0; i < columns.Length; i++)
                 {
                     // Filters whose key matches no header are ignored.
-                    if (ColumnFilters.TryGetValue(columns[i], out var filter))
+                    if (columns[i] != null && ColumnFilters.TryGetValue(columns[i], out var filter))
                     {
                         // Null, int and enum filter values are dropped. The rest are compared as
                         // ToString text, ignoring case.

@@ -126,6 +126,7 @@ namespace TalmeVio.Data.ReportDefinition
             Orientation = tupleArray.Orientation;
             Dimensionality = tupleArray.Dimensionality;
             CustomSelectionItemMemberMode = tupleArray.CustomSelectionItemMemberMode;
+            BlankHandling = tupleArray.BlankHandling;
             Tuples = tupleArray.Tuples;
         }
 

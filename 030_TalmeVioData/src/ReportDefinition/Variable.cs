@@ -131,7 +131,7 @@ namespace TalmeVio.Data.ReportDefinition
                 Comparison = Comparison,
                 Value = Value,
                 Value2 = Value2,
-
+                UseCurrentDatabaseValue = UseCurrentDatabaseValue,
             };
         }
     }

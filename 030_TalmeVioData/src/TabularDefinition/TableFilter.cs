@@ -38,11 +38,14 @@ namespace TalmeVio.Data.TabularDefinition
 
 			// The filter is wrapped so the reader can pick its concrete type from the inner
 			// element.
-			writer.WriteStartElement(@"filter"); // This element has no namespace qualification
+			if (Filter != null)
+			{
+				writer.WriteStartElement(@"filter"); // This element has no namespace qualification
 
-			((System.Xml.Serialization.IXmlSerializable)Filter).WriteXml(writer);
+				((System.Xml.Serialization.IXmlSerializable)Filter).WriteXml(writer);
 
-			writer.WriteEndElement();
+				writer.WriteEndElement();
+			}
 
 			base.WriteXml(writer);
 

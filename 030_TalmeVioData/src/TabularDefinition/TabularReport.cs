@@ -669,7 +669,7 @@ namespace TalmeVio.Data.TabularDefinition
                         // Steps into the wrapper element, reads the inner function, then steps
                         // past the wrapper's end tag.
                         reader.Read();
-                        SelectFilter.ReadXml(reader);
+                        SelectFilter = TableFunction.ReadNew(reader);
                         reader.Read();
                         break;
                     case "wherefilters":

@@ -15,7 +15,7 @@ namespace TalmeVio.Data
             UserName = userName;
             UserNameIsPii = userNameIsPii;
         }
-        public string UserName { get; private set; }
-        public bool UserNameIsPii { get; private set; }
+        public string UserName { get; set; }
+        public bool UserNameIsPii { get; set; }
     }
 }

@@ -68,7 +68,7 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 		/// </summary>
 		public static bool IsXmlColon(string s, out string hierarchy, out string xml)
 		{
-			if (!string.IsNullOrEmpty(s) && s.StartsWith("XML:"))
+			if (!string.IsNullOrEmpty(s) && s.StartsWith("XML:") && s.IndexOf(":=") >= 4)
 			{
 				int colon = s.IndexOf(":=");
 				hierarchy = s.Substring(4, colon - 4);

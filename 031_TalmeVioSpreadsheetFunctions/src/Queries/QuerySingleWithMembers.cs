@@ -15,7 +15,7 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 
 		protected string[] Hierarchies;
 		private object _lockable = new object();
-		private string[] _withMems;
+		private volatile string[] _withMems;
 
 		#endregion
 
@@ -64,7 +64,7 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 		{
 			// One slot per hierarchy. A slot holds the first tuple's member if that member is a
 			// calculated member on its hierarchy, and is null otherwise.
-			_withMems = new string[firsttuple.Length];  // Store any With Member for use with AddTuple
+			string[] withMems = new string[firsttuple.Length];  // Store any With Member for use with AddTuple
 
 			for (int i = 0; i < firsttuple.Length; i++)
 			{
@@ -83,8 +83,9 @@ namespace TalmeVio.SpreadsheetFunctions.Queries
 						}
 					}
 				}
-				_withMems[i] = withMem;
+				withMems[i] = withMem;
 			}
+			_withMems = withMems;
 		}
 
 		private bool CheckWithMembers(

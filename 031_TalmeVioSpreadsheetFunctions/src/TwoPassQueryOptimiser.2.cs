@@ -499,12 +499,12 @@ namespace TalmeVio.SpreadsheetFunctions
                 {
                     LookupQuery query;
                     //Use the Unique Hierarchy values in order to work out the query 
-                    if (!TryGetQuery(ConnectionName, Hierarchies, Members, m_queriesByDim, out query))
+                    if (!TryGetQuery(ConnectionName, Hierarchies, UniqueNames, m_queriesByDim, out query))
                     {
                         query = CreateLookupQuery(ConnectionName, Hierarchies);
                         m_queriesByDim.Add(query);
                     }
-                    query.AddRequest(Members, CellRef);
+                    query.AddRequest(UniqueNames, CellRef);
                 }
             }
             else

@@ -118,8 +118,8 @@ namespace TalmeVio.SpreadsheetFunctions
 
 				StoreMemberLookup(ConnectionID, Hierarchy, un, caller, retVal);
 
-				// The writeability check uses the caller's text, not the resolved un.
-				IsLeaf = Workbook.CheckLeafMembers ? DataEngine.IsMemberWriteable(c, UniqueName) : false;
+				// The writeability check uses the resolved un.
+				IsLeaf = Workbook.CheckLeafMembers ? DataEngine.IsMemberWriteable(c, un) : false;
 
 				return retVal;
 			}

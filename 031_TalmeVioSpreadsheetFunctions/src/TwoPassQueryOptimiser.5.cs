@@ -97,7 +97,7 @@ namespace TalmeVio.SpreadsheetFunctions
 		{
 			string caption = cellValue == null ? null : cellValue.ToString();
 
-			// We scan multiple MemberLookups to find ones that match the UniqueName specified
+			// We scan multiple MemberLookups to find ones that match the cell's caption (and hierarchy, if specified)
 			var matches = m_MemberLookups
 					.SelectMany(connHiers => connHiers.Value,
 						(connHiers, hierMembers) => new { connHiers, hierMembers })
@@ -105,11 +105,11 @@ namespace TalmeVio.SpreadsheetFunctions
 						(a, membersByCaption) => new { a, membersByCaption })
 					.SelectMany(a => a.membersByCaption.Value,
 						(a, mem) => new { a, mem })
-					.Where(a => a.mem.UniqueName == hierUn)
+					.Where(a => a.a.membersByCaption.Key == caption && (hierUn == null || a.a.a.hierMembers.Key == hierUn))
 					.Select(a => new { conn = a.a.a.connHiers.Key, hier = a.a.a.hierMembers.Key, mem = a.mem })
 					.ToArray();
 
-			// No stored member has this unique name, so the cell's formula is not parsed at all.
+			// No stored member has this caption, so the cell's formula is not parsed at all.
 			if (matches.Length == 0)
 			{
 				member = null;

@@ -293,19 +293,8 @@ namespace TalmeVio.SpreadsheetFunctions
             List<string> mdxmems;
             string[] MemberUNs = CaptionsToUniqueNames(caller, ConnectionID, Hierarchies, Members, out mdxmems);
 
-            // KPI lookups always use the dictionary keyed by connection and hierarchies, whatever
-            // the server type.
-            LookupQuery.HashKeyByID key = new LookupQuery.HashKeyByID(ConnectionID, Hierarchies);
-            LookupQuery query;
-            if (!m_queries.TryGetValue(key, out query))
-                query = m_queries.GetOrAdd(key, k => CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs));
-            if (mdxmems != null)
-            {
-                lock (query.MdxColonWithMembers)
-                {
-                    query.MdxColonWithMembers.AddRange(mdxmems);
-                }
-            }
+            // KPI lookups choose the list or the dictionary by server type, as ordinary lookups do.
+            LookupQuery query = GetLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs, mdxmems);
             
             string cellRef = GenerateCellRef(ConnectionID, Hierarchies, Members, caller);
             query.AddRequest(MemberUNs, cellRef);

@@ -385,7 +385,7 @@ namespace TalmeVio
         }
 
         /// <summary>
-        ///   Convert #AARRGGBB, #RRGGBB, #ARGB, #RGB, rgba(0,0,0,0.0) to Color
+        ///   Convert #AARRGGBB, #RRGGBB, #RGBA, #RGB, rgba(0,0,0,0.0) to Color
         /// </summary>
         /// <param name = "htmlColor"></param>
         /// <returns></returns>
@@ -397,7 +397,7 @@ namespace TalmeVio
             {
                 if (htmlColor.Length == 5 || htmlColor.Length == 9)
                 {
-                    // For rendering showing #ARGB
+                    // For rendering showing #RGBA
                     if (htmlColor.Length == 5)
                     {
                         String red = Char.ToString(htmlColor[1]);
@@ -405,10 +405,10 @@ namespace TalmeVio
                         String blue = Char.ToString(htmlColor[3]);
                         String alpha = Char.ToString(htmlColor[4]);
 
-                        return System.Drawing.Color.FromArgb(Convert.ToInt32(red + red, 16),
+                        return System.Drawing.Color.FromArgb(Convert.ToInt32(alpha + alpha, 16),
+                            Convert.ToInt32(red + red, 16),
                             Convert.ToInt32(green + green, 16),
-                            Convert.ToInt32(blue + blue, 16),
-                            Convert.ToInt32(alpha + alpha, 16));
+                            Convert.ToInt32(blue + blue, 16));
                     }
 
                     // Eight hex digits are read as AARRGGBB, alpha first, unlike the

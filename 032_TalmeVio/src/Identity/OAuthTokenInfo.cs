@@ -61,7 +61,7 @@ namespace TalmeVio.Identity
             {
                 // Parse the text format if available
                 if (!ExpiresAtText.IsNullOrEmpty()
-                    && DateTime.TryParseExact(ExpiresAtText, "", CultureInfo.InvariantCulture,
+                    && DateTime.TryParse(ExpiresAtText, CultureInfo.InvariantCulture,
                         DateTimeStyles.None, out var dt))
                 {
                     return dt;

@@ -16,7 +16,7 @@ namespace TalmeVio {
 			return timeSpan.TotalMilliseconds;
 		}
 		public static DateTime MillisecondsToDate(double ms) {
-			DateTime dateTime = new DateTime(1970, 1, 1).ToUniversalTime();
+			DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			// One millisecond is 10,000 ticks; the fractional part below one tick is truncated by
 			// the long cast.
 			TimeSpan ts = new TimeSpan((long)(ms * 10000.0));

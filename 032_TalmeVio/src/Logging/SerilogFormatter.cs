@@ -9,8 +9,8 @@ using Serilog.Formatting;
 namespace TalmeVio.Logging
 {
     /// <summary>
-    /// Writes each event as one line-free JSON object with fixed timestamp, level and message
-    /// fields, then properties.
+    /// Writes each event as one JSON object on a line of its own, with fixed timestamp, level and
+    /// message fields, then properties.
     /// </summary>
     public sealed class JsonLogFormatter : ITextFormatter
     {
@@ -56,7 +56,7 @@ namespace TalmeVio.Logging
                 };
             }
 
-            output.Write(obj.ToString(Formatting.None));
+            output.WriteLine(obj.ToString(Formatting.None));
         }
 
         private static void WriteRenamed(

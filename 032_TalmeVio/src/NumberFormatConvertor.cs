@@ -754,7 +754,7 @@ namespace TalmeVio
             if (!value.IsInteger())
             {
                 // This is a .NET Cast to remove the part after the decimal place
-                int decimalPlacesRequired = value == 0 ? 0 : (int)Math.Log10(Math.Abs(value))+1;
+                int decimalPlacesRequired = value == 0 ? 0 : (int)Math.Floor(Math.Log10(Math.Abs(value)))+1;
                 if (decimalPlacesRequired < noSigDigits)
                 {
                     // With 4 significant digits, 12.345 needs 4 - 2 - 1 = 1 extra #, giving .0#,

@@ -264,8 +264,15 @@ namespace TalmeVio
 						}
 					}
 
+					// The JSON File entry is already served by the async File sink above, so its
+					// name is blanked and the reader skips it instead of adding a second File sink.
+					if (fileConfigProvider != null)
+					{
+						fileConfigProvider.Set($"Serilog:WriteTo:{fileConfigProviderIndex}:Name", string.Empty);
+					}
+
 					// Runs after the enrichers, the async File sink and the level override, so
-					// everything in the JSON Serilog section is added on top of them.
+					// everything else in the JSON Serilog section is added on top of them.
 					loggerConfiguration = loggerConfiguration.ReadFrom.Configuration(configuration);
 
 					TelemetryClient telemetryClient = null;

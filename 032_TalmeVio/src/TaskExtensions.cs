@@ -108,9 +108,14 @@ namespace TalmeVio
                         synch.EndMessageLoop();
                     }
                 }, null);
-            synch.BeginMessageLoop();
-
-            SynchronizationContext.SetSynchronizationContext(oldContext);
+            try
+            {
+                synch.BeginMessageLoop();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(oldContext);
+            }
         }
 
         public static T RunSync<T>(Func<Task<T>> task)
@@ -135,8 +140,14 @@ namespace TalmeVio
                         synch.EndMessageLoop();
                     }
                 }, null);
-            synch.BeginMessageLoop();
-            SynchronizationContext.SetSynchronizationContext(oldContext);
+            try
+            {
+                synch.BeginMessageLoop();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(oldContext);
+            }
             return ret;
         }
 

@@ -218,6 +218,7 @@ namespace TalmeVio
 
             if (isempty)
             {
+                Value = new T[l0, l1];
                 reader.Read();
                 return;
             }
@@ -248,6 +249,10 @@ namespace TalmeVio
                                 if (vals.Count != total)
                                     throw new Exception("Unexpected array dimensions");
                             }
+                            else
+                            {
+                                reader.Skip();
+                            }
 
                             T[,] arrayvals = new T[l0, l1];
                             for (int i = 0; i < vals.Count; i++)
@@ -260,6 +265,7 @@ namespace TalmeVio
                         }
                         break;
                     default:
+                        reader.Skip();
                         break;
                 }
             }

@@ -360,9 +360,12 @@ namespace TalmeVio.Xml.Serialization
          byte[] bytes;
          using (MemoryStream str = new MemoryStream())
          {
-            using (XmlWriter writer = XmlWriter.Create(str, GetDefaultWriteSettings()))
+            using (SerialisationCulture.BeginSerialisation())
             {
-               o.WriteXml(writer);
+               using (XmlWriter writer = XmlWriter.Create(str, GetDefaultWriteSettings()))
+               {
+                  o.WriteXml(writer);
+               }
             }
             // The bytes include the UTF-8 byte order mark written by the default settings.
             bytes = str.ToArray();

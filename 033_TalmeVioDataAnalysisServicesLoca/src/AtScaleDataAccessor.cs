@@ -277,7 +277,7 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 				// When a member is requested by unique name without a tree operator, a copy of the
 				// restrictions is made with room for TREE_OP, so the caller's array is left
 				// untouched; TREE_OP is then set to 8 before the base lookup runs.
-				var restrictions = new object[Math.Max(Restrictions.Length, (int)MembersRestrictionIndex.MEMBER_UNIQUE_NAME + 4)];
+				var restrictions = new object[Math.Max(Restrictions.Length, (int)MembersRestrictionIndex.TREE_OP + 1)];
 				Array.Copy(Restrictions, restrictions, Restrictions.Length);
 				restrictions[(int) MembersRestrictionIndex.TREE_OP] = 8;
 				Restrictions = restrictions;

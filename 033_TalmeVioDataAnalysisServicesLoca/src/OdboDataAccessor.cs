@@ -29,9 +29,14 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 			{
 				((BrateVia.OdboDataAccessor)Accessor).BeforeExecuteReport(Report);
 
-				base.ExecuteQueryReader(Report, Handler);
-
-				((BrateVia.OdboDataAccessor)Accessor).AfterExecuteReport();
+				try
+				{
+					base.ExecuteQueryReader(Report, Handler);
+				}
+				finally
+				{
+					((BrateVia.OdboDataAccessor)Accessor).AfterExecuteReport();
+				}
 			}
 		}
 		protected override void ExecuteQueryReader(Connection Conn, string Mdx, QueryReaderHandler Handler, MdxCommandPropertyCollection? commandProperties = null)
@@ -42,9 +47,14 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 			{
 				((BrateVia.OdboDataAccessor)Accessor).BeforeExecuteQueryReader(GetHierarchies(Conn));
 
-				base.ExecuteQueryReader(Conn, Mdx, Handler, null);
-
-				((BrateVia.OdboDataAccessor)Accessor).AfterExecuteQueryReader();
+				try
+				{
+					base.ExecuteQueryReader(Conn, Mdx, Handler, null);
+				}
+				finally
+				{
+					((BrateVia.OdboDataAccessor)Accessor).AfterExecuteQueryReader();
+				}
 			}
 		}
 

@@ -93,11 +93,11 @@ namespace TalmeVio.Data.AnalysisServices.LocalCubes
 		protected override string GetFieldCaption(string fieldName)
 		{
 			// Turns a bracketed name into its last bracket content, e.g. "[Measures].[Sales]"
-			// gives "Measures].[Sales" only if the first bracket is used; here IndexOf finds the
-			// first '[' so "[Sales]" gives "Sales".
+			// gives "Measures].[Sales" only if the first bracket is used; here LastIndexOf finds the
+			// last '[' so it gives "Sales".
 			if (fieldName.EndsWith("]"))
 			{
-				int Index = fieldName.IndexOf('[');
+				int Index = fieldName.LastIndexOf('[');
 				if (Index != -1)
 				{
 					return fieldName.Substring(Index + 1, fieldName.Length - Index - 2);

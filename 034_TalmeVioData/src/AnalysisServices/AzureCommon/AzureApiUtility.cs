@@ -78,6 +78,10 @@ namespace TalmeVio.Data.AnalysisServices.AzureCommon
                     }
                     throw new AggregateException(err.Code + "," + err.HttpStatusCode.ToString() + ": " + err.Message, newExceptions);
                 }
+                catch (AggregateException)
+                {
+                    throw;
+                }
                 catch
                 {
                     throw e;

@@ -262,8 +262,10 @@ namespace TalmeVio.Data.XmlaDataAccessors
 			else
 			{
 				InstanceInfo info;
-				// Assumes _instances is already populated; cube requests redirect the connection
-				// to the port of the instance that owns the catalog.
+				if (Schema == Schemas.Cubes)
+					CheckDatabases();
+				// Cube requests redirect the connection to the port of the instance that owns the
+				// catalog.
 				if (Schema == Schemas.Cubes && _instances.TryGetValue(Conn.Database.Value, out info))
 				{
 					UpdateConnectionFromInstance(Conn, info);

@@ -151,7 +151,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 			int levelNumber;
 
 			//if we are restricted by Level Number
-			if ((restrictions.Length > 6) && ((int)restrictions[6] == 0))
+			if ((restrictions.Length > 6) && (restrictions[6] != null) && ((int)restrictions[6] == 0))
 			{
 				newRestrictions = new object[restrictions.Length];
 				Array.Copy(restrictions, newRestrictions, restrictions.Length);
@@ -179,7 +179,7 @@ namespace TalmeVio.Data.XmlaDataAccessors
 		private string GetLevel(Connection conn, object[] restrictions)
 		{
 			//if we are restricted by Level Number
-			if (restrictions.Length > 6)
+			if ((restrictions.Length > 6) && (restrictions[6] != null))
 			{
 				string hier = restrictions[4] as string;
 				// Index 6 must hold a boxed int; the level is looked up among the levels of the

@@ -123,7 +123,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 			{
 				// Assumes one row position per tuple in query order; with no row axis, only one
 				// row exists.
-				Results[query.CellRefs[i]] = _results[i];
+				Results[query.CellRefs[i]] = _results[_results.Length == 1 ? 0 : i];
 			}
 		}
 

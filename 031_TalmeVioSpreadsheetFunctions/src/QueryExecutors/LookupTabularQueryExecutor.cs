@@ -140,11 +140,11 @@ namespace TalmeVio.SpreadsheetFunctions.QueryExecutors
             {
                 string measure = _measures[Column - _firstMeasureColumnIndex];
 
-                // With no member columns, the row stands for every tuple, and each cell that asks
-                // for this measure gets the value.
+                // With no member columns, the row stands for every tuple of this batch, and each
+                // cell that asks for this measure gets the value.
                 if (_firstMeasureColumnIndex == 0)
                 {
-                    for (int i = 0; i < LookupTabularQuery.CellRefs.Count; i++)
+                    for (int i = StartIndex; i < StartIndex + TupleCount; i++)
                     {
                         if (LookupTabularQuery.TupleMeasures[i] == measure)
                         {
@@ -185,11 +185,11 @@ namespace TalmeVio.SpreadsheetFunctions.QueryExecutors
         /// </summary>
         public override void OnAfterData()
         {
-            // If no rows came back, every cell in the query is set to no data, and any text result
+            // If no rows came back, every cell in this batch is set to no data, and any text result
             // is removed.
             if (!_anyData)
             {
-                for (int i = 0; i < LookupTabularQuery.CellRefs.Count; i++)
+                for (int i = StartIndex; i < StartIndex + TupleCount; i++)
                 {
                     string refKey = LookupTabularQuery.CellRefs[i];
                     m_numbericresults[refKey] = null;

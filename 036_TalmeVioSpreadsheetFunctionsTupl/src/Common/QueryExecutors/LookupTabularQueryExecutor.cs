@@ -110,7 +110,7 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Common.QueryExecutors
 				}
 				// Cells asking for the same member and measure combination share one key, so one
 				// result row fills all of them.
-				cellRefs.Add(this.LookupTabularQuery.CellRefs[i]);
+				cellRefs.Add(this.LookupTabularQuery.CellRefs[this.StartIndex + i]);
 			}
 
 			// Member columns are added in column-name order, so select columns keep their relative

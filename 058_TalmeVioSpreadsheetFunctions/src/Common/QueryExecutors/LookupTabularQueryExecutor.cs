@@ -113,9 +113,7 @@ namespace TalmeVio.SpreadsheetFunctions.Common.QueryExecutors
 					_memberToCellRefMapper.Add(key, cellList);
 				}
 
-				// CellRefs is indexed by idx without StartIndex, unlike Tuples and TupleMeasures
-				// above.
-				cellList.Add(LookupTabularQuery.CellRefs[idx]);
+				cellList.Add(LookupTabularQuery.CellRefs[StartIndex + idx]);
 			}
 
 			for (int colIdx = 0; colIdx < LookupTabularQuery.ColumnNames.Length; colIdx++)

@@ -103,17 +103,14 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Dorrilia
 		{
 			LookupQuery q;
 
-			// Checked again under the lock so two callers that miss at the same time don't both
-			// add the same query.
-			if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, this._lookups, out q))
+			// The search and the add both run under the lock, so the list is never read while
+			// another thread adds to it, and two callers cannot add the same query.
+			lock (this._lookups)
 			{
-				lock (this._lookups)
+				if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, this._lookups, out q))
 				{
-					if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, this._lookups, out q))
-					{
-						q = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
-						this._lookups.Add(q);
-					}
+					q = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
+					this._lookups.Add(q);
 				}
 			}
 			return q;

@@ -112,18 +112,15 @@ namespace TalmeVio.SpreadsheetFunctions.TupleSetQueries.Qlik
         }
         protected override LookupQuery GetLookupQuery(FormulaCell caller, int ConnectionID, string[] Hierarchies, string[] MemberUNs, List<string> mdxmems)
         {
-            // Double-checked lookup: the unlocked search avoids taking the lock in the common
-            // case, and the repeat search under the lock stops two threads from adding the same
-            // query.
-            if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out var query))
+            // The search and the add both run under the lock, so the list is never read while
+            // another thread adds to it, and two threads cannot add the same query.
+            LookupQuery query;
+            lock (_lookups)
             {
-                lock (_lookups)
+                if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out query))
                 {
-                    if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out query))
-                    {
-                        query = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
-                        _lookups.Add(query);
-                    }
+                    query = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
+                    _lookups.Add(query);
                 }
             }
             return query;

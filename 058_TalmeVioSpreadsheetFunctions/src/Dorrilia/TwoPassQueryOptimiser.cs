@@ -66,18 +66,16 @@ namespace TalmeVio.SpreadsheetFunctions.Dorrilia
 		protected override LookupQuery GetLookupQuery(FormulaCell caller, int ConnectionID, string[] Hierarchies, string[] MemberUNs, List<string> mdxmems)
 		{
 			// heap of queries
-			if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out var query))
+			// The search and the add both run under the lock, so the list is never read while
+			// another thread adds to it, and two threads cannot both create a query for the same
+			// members.
+			LookupQuery query;
+			lock (_lookups)
 			{
-				// Double-checked: the lock-free lookup handles the common case, and the check is
-				// repeated under the lock so two threads cannot both create a query for the same
-				// members.
-				lock (_lookups)
+				if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out query))
 				{
-					if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out query))
-					{
-						query = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
-						_lookups.Add(query);
-					}
+					query = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
+					_lookups.Add(query);
 				}
 			}
 

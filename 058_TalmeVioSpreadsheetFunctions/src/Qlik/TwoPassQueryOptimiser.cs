@@ -116,18 +116,15 @@ namespace TalmeVio.SpreadsheetFunctions.Qlik
 		{
 			LookupQuery q;
 
-			// Double-checked lookup: the unlocked check avoids locking when the query already
-			// exists, and the check inside the lock stops two threads adding the same query.
-			if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out q))
+			// The search and the add both run under the lock, so the list is never read while
+			// another thread adds to it, and two threads cannot add the same query.
+			lock (_lookups)
 			{
-				lock (_lookups)
+				if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out q))
 				{
-					if (!TryGetQuery(ConnectionID, Hierarchies, MemberUNs, _lookups, out q))
-					{
-						q = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
+					q = CreateLookupQuery(caller, ConnectionID, Hierarchies, MemberUNs);
 
-						_lookups.Add(q);
-					}
+					_lookups.Add(q);
 				}
 			}
 

@@ -47,14 +47,12 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Essbase.Rest {
         List<string> mdxmems ) {
       Queries.LookupQuery lq;
 
-      // Double-checked creation. The first search runs without the lock, and the second search
-      // inside the lock stops two callers from adding the same query twice.
-      if( !TryGetQuery( ConnectionID, Hierarchies, MemberUNs, _lookups, out lq ) ) {
-        lock( _lookups ) {
-          if( !TryGetQuery( ConnectionID, Hierarchies, MemberUNs, _lookups, out lq ) ) {
-            lq = CreateLookupQuery( caller, ConnectionID, Hierarchies, MemberUNs );
-            _lookups.Add( lq );
-          }
+      // The search and the add both run under the lock, so the list is never read while another
+      // thread adds to it, and two callers cannot add the same query twice.
+      lock( _lookups ) {
+        if( !TryGetQuery( ConnectionID, Hierarchies, MemberUNs, _lookups, out lq ) ) {
+          lq = CreateLookupQuery( caller, ConnectionID, Hierarchies, MemberUNs );
+          _lookups.Add( lq );
         }
       }
       return lq;

@@ -150,9 +150,8 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries {
         sb.Append(Delimiter + DefaultName);
         Delimiter = ",";
       }
-      // This uses the cube name directly rather than GetCubeName, so no proxy placeholder is
-      // substituted here.
-      sb.Append("} on 0 from [" + Conn.Cube.Value + "]");
+      // The cube name comes from GetCubeName, as in the other queries.
+      sb.Append("} on 0 from [" + GetCubeName(Conn) + "]");
 
       return sb.ToString();
     }

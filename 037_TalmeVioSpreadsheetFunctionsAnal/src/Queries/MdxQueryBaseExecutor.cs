@@ -66,14 +66,15 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
             // currentaxis.
             if (Axis != LastAxis)
             {
-                // currentaxis ends as the last list added, which is the list for Axis only when
-                // axes arrive in ascending order without revisiting an earlier one.
+                // Pads the outer list as needed, then points currentaxis at the list for Axis,
+                // whether it was just added or already existed.
                 while (m_axes.Count <= Axis)
                 {
                     currentaxis = new List<List<string>>();
                     m_axes.Add(currentaxis);
                 }
 
+                currentaxis = m_axes[Axis];
                 LastAxis = Axis;
             }
 

@@ -144,9 +144,14 @@ namespace TalmeVio.SpreadsheetFunctions.AnalysisServices.Queries
             {
                 string HierarchyUniqueName;
 
-                // Checked before and again inside the lock so concurrent callers for the same
-                // expression run the probe once, and Add never meets a duplicate key.
-                if(!SetHierarchies.TryGetValue(SetExpression, out HierarchyUniqueName))
+                // Checked under the lock before and again inside the probe's lock so concurrent
+                // callers for the same expression run the probe once, and Add never meets a duplicate key.
+                bool cached;
+                lock(SetHierarchies)
+                {
+                    cached = SetHierarchies.TryGetValue(SetExpression, out HierarchyUniqueName);
+                }
+                if(!cached)
                 {
                     lock(SetHierarchies)
                     {

@@ -217,6 +217,15 @@ namespace TalmeVio.Web.Config.Forms
             _GroupTable.Rows[0].EndEdit();
             _GroupTable.RejectChanges();
 
+            // A new group's blank row was never accepted, so RejectChanges removes it; a fresh
+            // blank row is added back without counting as an edit.
+            if (_GroupTable.Rows.Count == 0)
+            {
+                _GroupTable.RowChanged -= new DataRowChangeEventHandler(_GroupTable_RowChanged);
+                _GroupTable.Rows.Add(_GroupTable.NewRow());
+                _GroupTable.RowChanged += new DataRowChangeEventHandler(_GroupTable_RowChanged);
+            }
+
             UpdateManualFields();
 
             _hasChanges = false;

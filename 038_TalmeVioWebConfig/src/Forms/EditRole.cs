@@ -22,6 +22,7 @@ namespace TalmeVio.Web.Config.Forms
         private string _tableName;
         private SQLAdminController _admin;
         private int _roleID;
+        private bool _checksLoaded;
 
         public EditRole(SQLAdminController admin, int nRoleID)
         {
@@ -122,13 +123,17 @@ namespace TalmeVio.Web.Config.Forms
                     members.Add(new Tuple<string, string>(mrow["cSid"]?.ToString(), mrow["cPath"]?.ToString()));
                 }
                 roleMembersControl1.SetupMembers(members);
-                chkCanSchedule.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowScheduling"]);
-                chkCanAdminSchedule.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowSchedulingAdmin"]);
-                chkImportExport.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowImportExport"]);
-                chkCanSubscribe.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowSubscriptions"]);
-                chkCanTag.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowTagging"]);
-                chkWebAdmin.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowWebAdmin"]);
-                chkAllowEditTemplates.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowEditTemplates"]);
+                if (!_checksLoaded)
+                {
+                    chkCanSchedule.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowScheduling"]);
+                    chkCanAdminSchedule.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowSchedulingAdmin"]);
+                    chkImportExport.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowImportExport"]);
+                    chkCanSubscribe.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowSubscriptions"]);
+                    chkCanTag.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowTagging"]);
+                    chkWebAdmin.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowWebAdmin"]);
+                    chkAllowEditTemplates.Checked = SQLAdmin.EditSQLTable.IsTrue(row["cAllowEditTemplates"]);
+                    _checksLoaded = true;
+                }
             }
         }
 
@@ -169,6 +174,8 @@ namespace TalmeVio.Web.Config.Forms
             // back to the loaded values.
             _roleTable.Rows[0].EndEdit();
             _roleTable.RejectChanges();
+            _checksLoaded = false;
+            UpdateManualFields();
             _hasChanges = false;
         }
 

@@ -149,9 +149,10 @@ namespace TalmeVio.Web.Config.Forms
                     _useExchangeCheckbox.Checked = false;
                     _smtpServerTextbox.Text = GetApplicationSetting("ScheduleEmailServer");
                     // The up-down accepts only 1 to 65535. A stored number outside that range,
-                    // such as 0 or 70000, would make the assignment throw. A value that isn't a
-                    // number is skipped, and the default of 25 stays.
-                    if (int.TryParse(GetApplicationSetting("ScheduleEmailPort"), out var smtpPort))
+                    // such as 0 or 70000, is skipped, as is a value that isn't a number, and the
+                    // default of 25 stays.
+                    if (int.TryParse(GetApplicationSetting("ScheduleEmailPort"), out var smtpPort)
+                        && smtpPort >= _smtpPortUpDown.Minimum && smtpPort <= _smtpPortUpDown.Maximum)
                     {
                         _smtpPortUpDown.Value = smtpPort;
                     }

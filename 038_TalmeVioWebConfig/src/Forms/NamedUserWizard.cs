@@ -107,14 +107,34 @@ namespace TalmeVio.Web.Config.Forms
                     process.StartInfo.UseShellExecute = true;
                     process.StartInfo.Verb = "runas";
                     process.StartInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(_downloadedFileName);
-                    process.Start();
-                    process.WaitForExit();
-                    if(process.ExitCode == 0)
-                        labelDownload.Text = "Setup completed successfully";
-                    else
-                        labelDownload.Text = "Setup failed, Exit code:" + process.ExitCode.ToString();
-                    process.Close();
-                    wizardInstallSQLExpress.AllowNext = true;
+                    try
+                        {
+                        process.Start();
+                        }
+                    catch(Win32Exception ex)
+                        {
+                        labelDownload.Text = ex.Message;
+                        wizardInstallSQLExpress.AllowBack = true;
+                        return;
+                        }
+                    var waiter = new System.Threading.Thread(() => {
+                        process.WaitForExit();
+                        // The wizard may have been closed while setup ran.
+                        if(IsDisposed)
+                            return;
+                        BeginInvoke((MethodInvoker)delegate
+                            {
+                            if(process.ExitCode == 0)
+                                labelDownload.Text = "Setup completed successfully";
+                            else
+                                labelDownload.Text = "Setup failed, Exit code:" + process.ExitCode.ToString();
+                            process.Close();
+                            wizardInstallSQLExpress.AllowNext = true;
+                            wizardInstallSQLExpress.AllowBack = true;
+                            });
+                        });
+                    waiter.Start();
+                    return;
                     }
                 wizardInstallSQLExpress.AllowBack = true;
                 });
@@ -251,7 +271,7 @@ namespace TalmeVio.Web.Config.Forms
                     {
                     doc = XDocument.Load(ms);
                     }
-                foreach(XElement sqlconnectionElem in doc.Root.Elements("sqlconnections").Elements("sqlconnection"))
+                foreach(XElement sqlconnectionElem in doc.Root.Elements("sqlconnections").Elements("sqlconnection").ToList())
                     {
                     var connection = new RelationalConnection(RelationalConnectionType.SQLServer, new StringVariable(LocalDBController.GetLocalDBConnectionstring(_dbSuffix)));
                     string id = sqlconnectionElem.Attribute("id").Value;

@@ -621,7 +621,7 @@ namespace TalmeVio.Web.Config
                     // Opens the Windows Security properties page of the file-system Repository
                     // folder, where folder permissions are set. The button is disabled while SQL
                     // is on.
-                    SHObjectProperties(0, 2, _webserver.PhysicalPath(site, directory) + "\\Repository", "Security");
+                    SHObjectProperties(0, 2, Environment.ExpandEnvironmentVariables(_webserver.PhysicalPath(site, directory)) + "\\Repository", "Security");
                 }
             }
             catch (Exception ex)
@@ -1000,7 +1000,7 @@ namespace TalmeVio.Web.Config
                     var password = PromptText.ShowPrompt("Enter password for certificate", true);
                     if (!string.IsNullOrEmpty(password))
                     {
-                        var certLoc = _webserver.PhysicalPath(site, directory) + @"/Xml/Auth/certificate.pfx";
+                        var certLoc = Environment.ExpandEnvironmentVariables(_webserver.PhysicalPath(site, directory)) + @"/Xml/Auth/certificate.pfx";
                         var certLocImport = open.FileName;
                         // The case-insensitive comparison avoids deleting the source when it is
                         // already the target file.
@@ -1134,7 +1134,7 @@ namespace TalmeVio.Web.Config
             var site = ddlbWebsite.SelectedItem.ToString();
             var directory = ddlbDirectory.SelectedItem.ToString();
 
-            var cssPath = _webserver.PhysicalPath(site, directory) + "/Css/Customisation.css";
+            var cssPath = Environment.ExpandEnvironmentVariables(_webserver.PhysicalPath(site, directory)) + "/Css/Customisation.css";
             if (File.Exists(cssPath)) {
                 var cssContent = File.ReadAllText(cssPath);
                 string repColorStr = FindColorString(cssContent);
@@ -1157,7 +1157,7 @@ namespace TalmeVio.Web.Config
 
             if (site != null && directory != null)
             {
-                var cssPath = _webserver.PhysicalPath(site, directory) + "/Css/Customisation.css";
+                var cssPath = Environment.ExpandEnvironmentVariables(_webserver.PhysicalPath(site, directory)) + "/Css/Customisation.css";
                 if (File.Exists(cssPath)) {
                     var cssContent = File.ReadAllText(cssPath);
                     string repColorStr = FindColorString(cssContent);

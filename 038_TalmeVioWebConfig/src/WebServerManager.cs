@@ -256,7 +256,7 @@ namespace TalmeVio.Web.Config
 
 			if (virtualDirectory != null)
 			{
-				string path = virtualDirectory.PhysicalPath + @"\web.config";
+				string path = Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath) + @"\web.config";
 
 				XmlDocument doc = new System.Xml.XmlDocument();
 				doc.Load(path);
@@ -267,12 +267,18 @@ namespace TalmeVio.Web.Config
 				// applies.
 				if (string.IsNullOrEmpty(value))
 				{
-					settingNode.Attributes.RemoveNamedItem("targetFramework");
+					settingNode?.Attributes.RemoveNamedItem("targetFramework");
 				} 
 				else
 				{
 					// Appending an attribute with the same name replaces the existing one, so
 					// repeated calls leave a single value.
+					if (settingNode == null)
+					{
+						XmlNode systemWebNode = doc.SelectSingleNode("configuration/system.web");
+						settingNode = doc.CreateElement("httpRuntime");
+						systemWebNode.AppendChild(settingNode);
+					}
 					SetAttribute(doc, settingNode, "targetFramework", value);
 				}
 
@@ -301,7 +307,7 @@ namespace TalmeVio.Web.Config
 			if (virtualDirectory != null)
 			{
 				//webserver xml config will not have been updated yet
-				string path = virtualDirectory.PhysicalPath + @"\web.config";
+				string path = Environment.ExpandEnvironmentVariables(virtualDirectory.PhysicalPath) + @"\web.config";
 
 				XmlDocument doc = new System.Xml.XmlDocument();
 				doc.Load(path);

@@ -145,21 +145,20 @@ namespace TalmeVio.Excel.Publication
 			{
 				size = System.Convert.ToSingle(font.Size);
 			}
-			// Each style flag is added whenever the property is non-null, so a value of False
-			// still adds the style.
-			if (!XmlCommon.IsNull(font.Bold))
+			// Each style flag is added only when the property is non-null and set.
+			if (!XmlCommon.IsNull(font.Bold) && System.Convert.ToBoolean(font.Bold))
 			{
 				fontStyle |= System.Drawing.FontStyle.Bold;
 			}
-			if (!XmlCommon.IsNull(font.Italic))
+			if (!XmlCommon.IsNull(font.Italic) && System.Convert.ToBoolean(font.Italic))
 			{
 				fontStyle |= System.Drawing.FontStyle.Italic;
 			}
-			if (!XmlCommon.IsNull(font.Strikethrough))
+			if (!XmlCommon.IsNull(font.Strikethrough) && System.Convert.ToBoolean(font.Strikethrough))
 			{
 				fontStyle |= System.Drawing.FontStyle.Strikeout;
 			}
-			if (!XmlCommon.IsNull(font.Underline))
+			if (!XmlCommon.IsNull(font.Underline) && !Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(font.Underline, XlUnderlineStyle.xlUnderlineStyleNone, false))
 			{
 				fontStyle |= System.Drawing.FontStyle.Underline;
 			}

@@ -117,7 +117,7 @@ namespace TalmeVio.Data
         /// <summary>
         /// Headers, custom properties and query get new dictionaries so that callers can change the
         /// copy without touching the shared default; data and connection stay shared references.
-        /// Timeout is not copied, so a clone always starts with no timeout set.
+        /// Timeout is copied, so a clone keeps any timeout already set.
         /// </summary>
         public RequestConfiguration Clone()
         {
@@ -130,7 +130,8 @@ namespace TalmeVio.Data
                 auth = auth,
                 useSession = useSession,
                 getODataMetadata = getODataMetadata,
-                connection = connection
+                connection = connection,
+                Timeout = Timeout
             };
 
             if (headers != null)

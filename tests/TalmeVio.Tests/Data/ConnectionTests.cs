@@ -36,5 +36,10 @@ namespace TalmeVio.Tests.Data {
       Assert.Equal(((string)null, (string)null), (loaded.UserID, loaded.Password));
       Assert.Equal("30", loaded.Properties["timeout"]);
     }
+
+    [Fact]
+    public void EveryPasswordIsLeftOutOfALoggedConnectionString() {
+      Assert.Equal("a=1;b=2", "a=1;pwd=x;password=y;b=2".SanitiseConnectionString());
+    }
   }
 }

@@ -1,3 +1,4 @@
+using TalmeVio.Data.TabularDefinition;
 using TalmeVio.Data;
 using TalmeVio.Data.ReportDefinition;
 using TalmeVio.Xml.Serialization;
@@ -25,6 +26,17 @@ namespace TalmeVio.Tests.Data {
       var selection = loaded.Axes[Axes.Rows].Dimensions[0].MemberSets[0].MemberSelections[0];
       Assert.Equal(("[Region].[Region].&[N]", MemberSelectionType.NextX, 2), (((Member)selection.Item).UniqueName, selection.SelectionType, selection.Offset.Value));
       Assert.Equal("Budget", loaded.Connection.Cube.Value);
+    }
+
+    [Fact]
+    public void ASavedTableReportReadsBackWithItsPageFilter() {
+      var report = new TabularReport { SelectFilter = new TablePage { Skip = new IntVariable(5) } };
+
+      var loaded = new TabularReport();
+      using (new UnknownElementReader(DefaultUnknownElementReader.ReadCustomXml))
+        SerialisableObject.SetXml(loaded, SerialisableObject.GetXml(report));
+
+      Assert.Equal(5, Assert.IsType<TablePage>(loaded.SelectFilter).Skip.Value);
     }
   }
 }

@@ -21,5 +21,17 @@ namespace TalmeVio.Tests.Data {
         " Where (\"region\" Is Null Or \"region\" = 'North') And (Left(Lower(\"product\"),2) = 'ab')" +
         " Group By \"region\" Limit 10", sql);
     }
+
+    [Fact]
+    public void AnInClauseWithNoValuesLeavesNoWhere() {
+      var query = new AggregateQuery(new SqlQuery { CommandText = "select * from sales" });
+      query.GroupBy.Add("region");
+      query.Aggregates.Add(new AggregateQuery.Aggregate("amount", AggregateTypes.Sum, "total"));
+      query.Where["region"] = new AggregateQuery.CombinationClause { Clauses = { new AggregateQuery.InClause { Values = new object[0] } } };
+
+      var sql = new TalmeVio.Data.Sql.PostgreSQL.SqlGenerator(CultureInfo.InvariantCulture).GenerateSql(query, null);
+
+      Assert.Equal("Select \"region\", Sum(\"amount\") as \"total\" From (select * from sales) \"__xl3_table_alias__0\" Group By \"region\"", sql);
+    }
   }
 }

@@ -185,7 +185,15 @@ namespace TalmeVio.Excel.Publication
 		{
 			foreach (Microsoft.Office.Interop.Excel.Name name in rng.Worksheet.Names)
 			{
-				Microsoft.Office.Interop.Excel.Range nameRng = name.RefersToRange;
+				Microsoft.Office.Interop.Excel.Range nameRng;
+				try
+				{
+					nameRng = name.RefersToRange;
+				}
+				catch (System.Runtime.InteropServices.COMException)
+				{
+					continue;
+				}
 				if ((rng.Column == nameRng.Column) & (rng.Row == nameRng.Row) & (rng.Columns.Count == nameRng.Columns.Count) & (rng.Rows.Count == nameRng.Rows.Count))
 					return name;
 			}

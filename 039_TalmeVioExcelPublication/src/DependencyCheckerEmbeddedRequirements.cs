@@ -199,9 +199,9 @@ namespace TalmeVio.Excel.Publication
                 dictObjOutputs = new Dictionary<Guid, System.Collections.Generic.Dictionary<string, Microsoft.Office.Interop.Excel.Range>>();
                 // Need to unhide all sheets - they must all be visible to make dependent cells work out properly
                 string originalSheetName_ = Conversions.ToString(NewLateBinding.LateGet(OriginalWorkbook.ActiveSheet, null, "Name", new object[0], null, null, null));
+                Dictionary<string, Microsoft.Office.Interop.Excel.XlSheetVisibility> oSheetVis = null;
                 try
                 {
-                    Dictionary<string, Microsoft.Office.Interop.Excel.XlSheetVisibility> oSheetVis;
                     // Keeps only the sheets that were not visible, with their original state, so
                     // ReHideAllSheets restores just those.
                     oSheetVis = UnHideAllSheets();
@@ -214,10 +214,13 @@ namespace TalmeVio.Excel.Publication
                     Logging.Log("AddObjRequirementsFromViewports");
                     this.AddObjRequirementsFromViewports(dict, dictObjToUsedByRange, sheetObjRangesGetter, findObj);
                     Logging.Log("End GetObjRequirements");
-                    ReHideAllSheets(oSheetVis);
                 }
                 finally
                 {
+                    if (oSheetVis != null)
+                    {
+                        ReHideAllSheets(oSheetVis);
+                    }
                     NewLateBinding.LateCall(OriginalWorkbook.Sheets[originalSheetName_], null, "Activate", new object[0], null, null, null, true);
                 }
                 return dict;

@@ -88,7 +88,7 @@ public class ExcelXmlHelper
                             else if (TheChar == '/')
                             {
                                 // A '/' straight after '<' marks a close tag. Anywhere else it
-                                // marks a self-closing tag, which is recorded as open here, and
+                                // marks a self-closing tag, which is recorded as closed here, and
                                 // the rest of that tag is echoed as is.
                                 if (Conversions.ToString(fChar).CompareTo("<") == 0)
                                 {
@@ -97,7 +97,7 @@ public class ExcelXmlHelper
                                 else
                                 {
                                     m_ReadingTag = false;                                   //not a close tag
-                                    m_Nest[m_TagName.ToString()] = true;        //is an open tag
+                                    m_Nest[m_TagName.ToString()] = false;       //is a self-closing tag
                                 }
                             }
                             else if (Char.IsWhiteSpace(TheChar))
@@ -146,6 +146,8 @@ public class ExcelXmlHelper
                                     }
                                 case '>':
                                     {
+                                        if (fChar == '/')
+                                            m_Nest[m_TagName.ToString()] = false;
                                         BeginReadContent();
                                         break;
                                     }

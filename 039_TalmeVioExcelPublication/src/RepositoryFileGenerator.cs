@@ -104,7 +104,7 @@ namespace TalmeVio.Excel.Publication
 				// The scratch workbook is closed on success, failure or abort, even though
 				// GenerateFiles has already read everything it needs from it.
 				if (newWorkbook != null)
-					newWorkbook.Close();
+					newWorkbook.Close(false);
 			}
 		}
 

@@ -19,7 +19,7 @@ public class ServerAccessor : IServerAccessor
 
 	public List<string> GetRoles(Connection Conn, bool IncludeServerRoles, bool IncludeDatabaseRoles)
 	{
-		Microsoft.AnalysisServices.Server server = new Microsoft.AnalysisServices.Server();
+		using Microsoft.AnalysisServices.Server server = new Microsoft.AnalysisServices.Server();
 		server.Connect(GetAdomdConnectionString(Conn));
 		IEnumerable<Role> enumerable = (IncludeServerRoles ? server.Roles.Cast<Role>() : Enumerable.Empty<Role>());
 		// Requires the connection to name a database that exists on the server when database roles

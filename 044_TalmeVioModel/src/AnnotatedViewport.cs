@@ -147,6 +147,9 @@ namespace TalmeVio.Model
             // Cleared first so data from a previous read is not kept when the new XML leaves these
             // elements out.
             ManualSlideIndex = null;
+            Range = null;
+            SecondRange = null;
+            DriverRange = null;
             _documentData = null;
             _document = null;
 

@@ -179,6 +179,7 @@ namespace TalmeVio.Model.Charting
 			Maximum = null;
 			Minimum = null;
 			Crossing = null;
+			MatchScaleTo = Guid.Empty;
 
 			// Captured before walking the attributes, because once the reader sits on an attribute
 			// IsEmptyElement no longer describes the element.

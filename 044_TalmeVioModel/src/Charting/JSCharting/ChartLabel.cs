@@ -29,6 +29,11 @@ namespace TalmeVio.Model.Charting.JSCharting
 
 		List<Range> _cells;
 
+		public ChartLabel()
+		{
+			Guid = Guid.NewGuid();
+		}
+
 		public void SetDrivingRanges(List<Range> cells)
 		{
 			_cells = cells;
@@ -103,6 +108,7 @@ namespace TalmeVio.Model.Charting.JSCharting
 			// Element names written here must match the cases in ReadXml.
 			writer.WriteStartElement("chartlabel");
 
+			writer.WriteElementString("guid", Guid.ToString());
 			writer.WriteElementString("caption", Caption);
 			writer.WriteElementString("richtext", RichText);
 			writer.WriteElementString("html", Html);

@@ -385,6 +385,8 @@ namespace TalmeVio.Model
         {
             writer.WriteStartElement("commentframe");
 
+            writer.WriteAttributeString("guid", Guid.ToString());
+
             writer.WriteAttributeString("left", Left.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("top", Top.ToString(CultureInfo.InvariantCulture));
             writer.WriteAttributeString("width", Width.ToString(CultureInfo.InvariantCulture));
@@ -465,9 +467,11 @@ namespace TalmeVio.Model
 
             using (new UnknownElementReader(book.ReadCustomXml))
             {
-                // The copied XML keeps the Guid, so the clone has the same identity as the source.
                 result.Xml = base.Xml;
             }
+
+            // The copy gets its own identity, as the copy command finds the new frame by its Guid.
+            result.Guid = System.Guid.NewGuid();
 
             return result;
         }

@@ -321,7 +321,8 @@ namespace TalmeVio.Model
 				conn.Properties.Remove("*");
 				foreach (var item in oldProperties)
 				{
-					conn.Properties[item.Key] = item.Value;
+					if (!conn.Properties.ContainsKey(item.Key))
+						conn.Properties[item.Key] = item.Value;
 				}
 			}
 		}
@@ -585,6 +586,7 @@ namespace TalmeVio.Model
 					case "equals":
 						// Rules that appear outside a sqlconnectionmap are ignored.
 						if (sqlregexs != null) sqlregexs.Add(Tuple.Create(reader.LocalName, reader.ReadElementContentAsString()));
+						else reader.Skip();
 						break;
 
 					case "connectionstring":

@@ -123,8 +123,8 @@ namespace TalmeVio.Model.CubeComments
         {
             int hashcode = 17;
             hashcode = hashcode * 29 + Colour.GetHashCode();
-            // A null FontName throws here, even though Equals accepts null names.
-            hashcode = hashcode * 29 + FontName.GetHashCode();
+            // A null FontName hashes as 0, matching Equals, which accepts null names.
+            hashcode = hashcode * 29 + (FontName == null ? 0 : FontName.GetHashCode());
             hashcode = hashcode * 29 + FontSize.GetHashCode();
             hashcode = hashcode * 29 + FontStyle.GetHashCode();
             return hashcode;
@@ -137,9 +137,9 @@ namespace TalmeVio.Model.CubeComments
             writer.WriteElementString("start", Start.ToString());
             writer.WriteElementString("length", Length.ToString());
             writer.WriteElementString("fontname", FontName);
-            // Written with the current culture. A comma decimal separator can fail
-            // ReadElementContentAsFloat, which expects the XML number format.
-            writer.WriteElementString("fontsize", FontSize.ToString());
+            // Written with the invariant culture, so ReadElementContentAsFloat,
+            // which expects the XML number format, can read it back.
+            writer.WriteElementString("fontsize", FontSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // HTML form yields a name such as "Red" or a #RRGGBB value, and FromHtml reads both.
             writer.WriteElementString("colour", ColorTranslator.ToHtml(Colour));
             // Stored as the numeric flag combination, for example Bold|Italic = 3.

@@ -102,7 +102,7 @@ namespace TalmeVio.Model
                 // An override ending in "*" matches as a prefix; for example "Tablet*" matches
                 // "Tablet 10in". An exact single match wins outright, and no match falls back to
                 // all targets.
-                targets.AddRange(Targets.Where(t => t.Description == OverideTarget || (OverideTarget.EndsWith("*") && t.Description.StartsWith(OverideTarget.TrimEnd(new char[] { '*' })))));
+                targets.AddRange(Targets.Where(t => t.Description == OverideTarget || (OverideTarget.EndsWith("*") && t.Description != null && t.Description.StartsWith(OverideTarget.TrimEnd(new char[] { '*' })))));
                 if (targets.Count == 1)
                 {
                     return targets.First();
@@ -116,6 +116,7 @@ namespace TalmeVio.Model
             {
                 targets.AddRange(Targets);
             }
+            targets.RemoveAll(t => t.TargetID == -1);
             // Among targets matching orientation and lying strictly inside their bounds, the one
             // with the most bounds set wins. Failing that, the first target with the right
             // orientation is used, then the first target of all.
@@ -395,7 +396,7 @@ namespace TalmeVio.Model
                     {
                         if (driverControl.ContainedObject is TalmeVio.Model.Widgets.WidgetContainer wc)
                         {
-                            if (TryGetWidgetMembers(wc, hierarchy, out var members))
+                            if (TryGetWidgetMembers(wc, hierarchy, out var members) && members.Count > 0)
                             {
                                 return members;
                             }

@@ -79,7 +79,7 @@ namespace TalmeVio.Model
 				// yields each of its slicers, and other items yield their linked report.
 				foreach (Guid g in _drivingControls)
 				{
-					var item = Dashboard.Items.FirstOrDefault(i => i.Guid == g);
+					var item = Dashboard?.Items.FirstOrDefault(i => i.Guid == g);
 					if (item != null && item.ContainedObject is DimensionSlicerList)
 					{
 						var dimslists = item.ContainedObject as DimensionSlicerList;
@@ -128,7 +128,12 @@ namespace TalmeVio.Model
 		/// <returns></returns>
 		public override IList<string> GetMembers()
 		{
-            return Dashboard.GetActiveMembers(ParentHierarchy, Dashboard.Items.FirstOrDefault(i => i.Guid == DashboardControlGuid));
+            Dashboard d = Dashboard;
+            if (d == null)
+            {
+                return new List<string>();
+            }
+            return d.GetActiveMembers(ParentHierarchy, d.Items.FirstOrDefault(i => i.Guid == DashboardControlGuid));
 		}
 
 		/// <summary>
@@ -186,6 +191,11 @@ namespace TalmeVio.Model
                     // Existing entries are replaced, not merged; the loop ends at the closing
                     // drivingcontrols tag, and the Read after it steps past that tag.
                     _drivingControls.Clear();
+                    if (reader.IsEmptyElement)
+                    {
+                        reader.Read();
+                        break;
+                    }
                     reader.Read(); 
                     while (reader.LocalName != "drivingcontrols")
                     {

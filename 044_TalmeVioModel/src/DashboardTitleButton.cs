@@ -178,11 +178,11 @@ namespace TalmeVio.Model
                         if (data != null)
                         {
                             using (MemoryStream ms = new MemoryStream(data))
+                            using (Image loaded = System.Drawing.Image.FromStream(ms))
                             {
-                                // The stream is disposed here, while GDI+ images built by
-                                // Image.FromStream expect their stream to stay open for as long as
-                                // the image is used.
-                                Image = System.Drawing.Image.FromStream(ms);
+                                // GDI+ images built by Image.FromStream expect their stream to stay
+                                // open, so a copy that owns its own pixels is kept instead.
+                                Image = new Bitmap(loaded);
                             }
                         }
                         break;

@@ -510,7 +510,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             using (var ms = new MemoryStream())
             {
                 encoder.Save(ms);
-                img = System.Drawing.Image.FromStream(ms);
+                using (var loaded = System.Drawing.Image.FromStream(ms))
+                    img = new Bitmap(loaded);
             }
 
             return img as Bitmap;

@@ -356,8 +356,9 @@ document.addEventListener('mousedown', function (event)
             var match = System.Text.RegularExpressions.Regex.Match(result, "data:image/(?<type>.+?),(?<data>.+)");
             var inputBytes = Convert.FromBase64String(match.Groups["data"].Value.TrimEnd('"'));
             using (MemoryStream ms = new MemoryStream(inputBytes))
+            using (Image loaded = Image.FromStream(ms))
             {
-                return Image.FromStream(ms);
+                return new Bitmap(loaded);
             }
         }
         protected Image GetBrowserImage(int factor)

@@ -273,9 +273,9 @@ namespace TalmeVio.Model
 						return true;
 
 				case Capabilities.WritebackAllocationMethod:
-					// Tests the connection's own type rather than the resolved one, so a proxy
-					// server to Mondrian or Lordanor is not excluded here.
-					if (conn.Type == ConnectionType.Mondrian || conn.Type.IsLordanor())
+					// Tests the resolved type, so a proxy server to Mondrian or Lordanor is
+					// excluded here as well.
+					if (type == ConnectionType.Mondrian || type.IsLordanor())
 						return false;
 					else
 						return true;

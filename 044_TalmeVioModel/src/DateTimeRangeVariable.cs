@@ -50,8 +50,15 @@ namespace TalmeVio.Model
         case CellValueTypes.Number:
           // Numeric cells hold OLE Automation serial dates, so for example 45000.5 becomes noon on
           // the day with serial 45000.
-          output = DateTime.FromOADate((double)value);
-          return true;
+          try
+          {
+            output = DateTime.FromOADate((double)value);
+            return true;
+          }
+          catch (ArgumentException)
+          {
+          }
+          break;
         case CellValueTypes.Text:
           // Text is parsed with the current culture, so the same text can give different dates on
           // machines with different regional settings.

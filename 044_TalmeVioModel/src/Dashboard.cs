@@ -290,7 +290,7 @@ namespace TalmeVio.Model
 
             writer.WriteElementString("overidetarget", OverideTarget);
 
-            writer.WriteElementString("backcolour", BackColour.ToArgb().ToString());
+            writer.WriteElementString("backcolour", BackColour.ToArgb().ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             if (_activatedControls != null)
             {

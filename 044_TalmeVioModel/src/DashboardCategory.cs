@@ -42,7 +42,7 @@ namespace TalmeVio.Model
 			writer.WriteElementString("description", Description);
 			// Colour is stored as a signed ARGB integer, e.g. opaque red is written as -65536, and
 			// read back with FromArgb.
-			writer.WriteElementString("color", Color.ToArgb().ToString());
+			writer.WriteElementString("color", Color.ToArgb().ToString(System.Globalization.CultureInfo.InvariantCulture));
 			writer.WriteEndElement();
 		}
 

@@ -126,7 +126,7 @@ namespace TalmeVio.Model
 
 			writer.WriteElementString("borderthickness", BorderThickness.ToString(CultureInfo.InvariantCulture));
 
-			writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString());
+			writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString(CultureInfo.InvariantCulture));
 
 			writer.WriteElementString("displayzoom", BoolToString(DisplayZoomControls));
 			writer.WriteElementString("showaspopup", BoolToString(ShowAsPopup));

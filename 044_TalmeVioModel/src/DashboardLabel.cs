@@ -142,7 +142,7 @@ namespace TalmeVio.Model
 			// empty cell still has text to convert later.
 			writer.WriteElementString("richtext", RichText); //Always want to write this even if soon to have a RichText overwritten by Html, since Html won't support writing to an empty cell so may need converting next time it's opened.
 			writer.WriteElementString("html", Html);
-			writer.WriteElementString("backcolour", Backcolour.ToArgb().ToString());
+			writer.WriteElementString("backcolour", Backcolour.ToArgb().ToString(System.Globalization.CultureInfo.InvariantCulture));
 			writer.WriteElementString("verticalalignment", VerticalAlignment.ToString());
 			writer.WriteElementString("autosizetext", SerialisableObject.BoolToString(AutoSizeText));
 			writer.WriteElementString("orientation", Orientation.ToString());

@@ -227,8 +227,8 @@ namespace TalmeVio.Model
             writer.WriteElementString("itemaction", ItemAction);
 
             writer.WriteElementString("name", Name);
-            writer.WriteElementString("backcolour", BackColour.ToArgb().ToString());
-            writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString());
+            writer.WriteElementString("backcolour", BackColour.ToArgb().ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString(CultureInfo.InvariantCulture));
             if (Tooltip != null)
             {
                 Tooltip.WriteXml(writer, "tooltip");

@@ -327,7 +327,7 @@ namespace TalmeVio.Model
             writer.WriteStartElement("dimensionslicerlist");
 
             writer.WriteElementString("guid", this.Guid.ToString());
-            writer.WriteElementString("backcolour", this.Backcolour.ToArgb().ToString());
+            writer.WriteElementString("backcolour", this.Backcolour.ToArgb().ToString(CultureInfo.InvariantCulture));
             writer.WriteElementString("ishorizontal", BoolToString(IsHorizontal));
             writer.WriteElementString("showslicerpicker", BoolToString(ShowSlicerPicker));
             writer.WriteElementString("left", Left.ToString(CultureInfo.InvariantCulture));
@@ -338,7 +338,7 @@ namespace TalmeVio.Model
             writer.WriteElementString("print", BoolToString(PrintObject));
             writer.WriteElementString("visible", BoolToString(Visible));
 
-            writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString());
+            writer.WriteElementString("bordercolour", BorderColour.ToArgb().ToString(CultureInfo.InvariantCulture));
             writer.WriteElementString("borderthickness", BorderThickness.ToString(CultureInfo.InvariantCulture));
             writer.WriteElementString("halign", ((int)HorizontalAlignment).ToString(CultureInfo.InvariantCulture));
             writer.WriteElementString("valign", ((int)VerticalAlignment).ToString(CultureInfo.InvariantCulture));

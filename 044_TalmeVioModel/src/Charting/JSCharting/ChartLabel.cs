@@ -112,7 +112,7 @@ namespace TalmeVio.Model.Charting.JSCharting
 			writer.WriteElementString("caption", Caption);
 			writer.WriteElementString("richtext", RichText);
 			writer.WriteElementString("html", Html);
-			writer.WriteElementString("backcolour", Backcolour.ToArgb().ToString());
+			writer.WriteElementString("backcolour", Backcolour.ToArgb().ToString(System.Globalization.CultureInfo.InvariantCulture));
 			writer.WriteElementString("verticalalignment", VerticalAlignment.ToString());
 			writer.WriteElementString("autosizetext", BoolToString(AutoSizeText));
 			writer.WriteElementString("orientation", Orientation.ToString());

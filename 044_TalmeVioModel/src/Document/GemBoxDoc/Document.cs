@@ -28,26 +28,31 @@ namespace TalmeVio.Model.Document.GemBoxDoc
     }
 
     /// <summary>
-    /// New paragraphs go into the last section. A document with no sections gives null here, so the
-    /// Add call fails.
+    /// New paragraphs go into the last section. A document with no sections gets a new section
+    /// first.
     /// </summary>
     public override TalmeVio.Model.Document.Block AddBlock()
     {
       var section = _doc.Sections.LastOrDefault();
+      if (section == null)
+      {
+        section = new GemBox.Document.Section(_doc);
+        _doc.Sections.Add(section);
+      }
       var block = new GemBox.Document.Paragraph(_doc);
       section.Blocks.Add(block);
       return new Block(block);
     }
 
     /// <summary>
-    /// Clears only the last section, so blocks in earlier sections stay when CopyTo replaces
+    /// Clears every section, so no earlier blocks stay when CopyTo replaces
     /// content.
     /// </summary>
     public override void ClearBlocks()
     {
-      var section = _doc.Sections.LastOrDefault();
-      if (section.Blocks.Count > 0)
-        section.Blocks.Clear();
+      foreach (var section in _doc.Sections)
+        if (section.Blocks.Count > 0)
+          section.Blocks.Clear();
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace TalmeVio.Model
     /// </summary>
 	[Guid("1F45C752-E353-447E-9224-43C96766AB36")]
 	[ClassInterface(ClassInterfaceType.None)]
-	[ComDefaultInterface(typeof(FloatingObjectEventArgs))]                  
+	[ComDefaultInterface(typeof(IFloatingObjectEventArgs))]                  
 	[ComVisible(true)]
 	public class FloatingObjectEventArgs : EventArgs,
         IFloatingObjectEventArgs

@@ -380,9 +380,9 @@ namespace TalmeVio.Model.Freestyle
 
         public bool Intersects(Range rng)
         {
-            // UnionRange is null when no range is valid, and this overload does not check for
-            // that.
-            return UnionRange.Intersect(rng) != null;
+            // UnionRange is null when no range is valid, and then nothing intersects.
+            var union = UnionRange;
+            return union != null && union.Intersect(rng) != null;
         }
 
         public bool IsMemberCell(Range cell)

@@ -1619,7 +1619,7 @@ namespace TalmeVio.Model
 
                         if (idx == iDim)
                         {
-                            return new Rectangle(col, row + idx, 1, 1);
+                            return new Rectangle(col, row, 1, 1);
                         }
 
                         numCols++;

@@ -353,9 +353,9 @@ namespace TalmeVio.Model
 
 			if (oLastSliceHierarchyRange != null)
 			{
-				// Points one row below the last non-blank highlight (two rows on V9), which is
+				// Points one row below the last non-blank highlight, which is
 				// where AddSliceHighlight writes a new one.
-				oLastSliceRange = oLastSliceHierarchyRange.Offset(1 + iOffsetModifer, 0);
+				oLastSliceRange = oLastSliceHierarchyRange.Offset(1, 0);
 			}
 
 			return oList;
@@ -1307,9 +1307,12 @@ namespace TalmeVio.Model
 			{
 				// 1 for pre v9 starting offset :S plus offset of modified highlight
 				int iGridSliceHighlightsIndex = GridSliceHighlights.IndexOf( slice ) ;
+				if (iGridSliceHighlightsIndex < 0)
+				{
+					return;
+				}
 				// The row is found from the list index, assuming one sheet row per highlight with
-				// no gaps; an unknown slice gives index -1, which lands one row above the first
-				// highlight.
+				// no gaps; a slice not in the list is ignored.
 				Range lastSliceRange = m_oFormatsheet.Cells[FirstSliceHighlightHierarchyCell].Offset( iGridSliceHighlightsIndex, 0 );
 				m_oFormatsheet.DeleteRows( lastSliceRange.Row, lastSliceRange.Row );
 

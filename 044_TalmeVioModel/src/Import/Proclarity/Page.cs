@@ -224,6 +224,7 @@ namespace TalmeVio.Model.Import.Proclarity
 			if (reader.IsEmptyElement)
 			{
 				reader.Read();
+				return;
 			}
 
 			string caption = "";
@@ -309,6 +310,7 @@ namespace TalmeVio.Model.Import.Proclarity
 			if (reader.IsEmptyElement)
 			{
 				reader.Read();
+				return;
 			}
 
 			string caption = "";

@@ -52,6 +52,11 @@ namespace TalmeVio.Model.Import.Proclarity
           // Inside a Folder, skip to its nested Elements, if any, and recurse; afterwards skip to
           // the Folder closing tag and step past it.
           case "Folder":
+            if (reader.IsEmptyElement)
+            {
+              reader.Read();
+              break;
+            }
             reader.Read();
             while (reader.LocalName != "Elements" && reader.LocalName != "Folder")
             {

@@ -1662,8 +1662,9 @@ namespace TalmeVio.Model
         /// <param name="p">The percentile, from 0 to 100.</param>
         internal static double percentile(double[] sortedData, double p)
         {
-            // Fewer than two values always give 0, even when one value is present.
-            if (sortedData.Length <= 1) return 0;
+            // No values give 0, and a single value is returned for every percentile.
+            if (sortedData.Length == 0) return 0;
+            if (sortedData.Length == 1) return sortedData[0];
             if (p >= 100) return sortedData[sortedData.Length - 1];
             var cv = (sortedData.Length + 1) * p / 100;
 

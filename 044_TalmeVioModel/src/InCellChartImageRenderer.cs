@@ -71,17 +71,17 @@ namespace TalmeVio.Model
             // loop below still draws it.
             if (oRes.Count == 0)
             {
-                oRes.Add(new InCellFormatter(0, strText.Length, defaultColour));
+                oRes.Add(new InCellFormatter(1, strText.Length, defaultColour));
             }
             else
             {
                 InCellFormatter last = oRes.Last();
                 // A tail past the last run would otherwise never be drawn; it gets its own run in
-                // the default colour. For a 10-character text whose last run ends at 7, the added
-                // run covers 7 to 10.
-                if ((last.From + last.Length) < strText.Length)
+                // the default colour. From is 1-based, so for a 10-character text whose last run
+                // ends at character 7, the added run covers characters 8 to 10.
+                if ((last.From - 1 + last.Length) < strText.Length)
                 {
-                    oRes.Add(new InCellFormatter((last.From + last.Length), strText.Length - last.From - last.Length, defaultColour));
+                    oRes.Add(new InCellFormatter((last.From + last.Length), strText.Length - last.From - last.Length + 1, defaultColour));
                 }
             }
 
@@ -105,10 +105,9 @@ namespace TalmeVio.Model
                         {
                             if (f1.Length > 0)
                             {
-                                // The slice runs from currentTextLocation up to one before this
-                                // run's end (From + Length - 1), so each run draws one character
-                                // fewer than its Length; the next run resumes where this one
-                                // stopped.
+                                // From is 1-based, so the slice runs from currentTextLocation up
+                                // to this run's end (From - 1 + Length); the next run resumes
+                                // where this one stopped.
                                 string substr = strText.Substring(currentTextLocation, f1.From - currentTextLocation + f1.Length - 1);
                                 // Should now be aligned with the substring of the same length;
                                 currentTextLocation += substr.Length;
@@ -524,7 +523,7 @@ namespace TalmeVio.Model
 
         public static Bitmap GenerateLineBitmap(double?[] ArgVals, float fontSize, int colourLine, InCellLineType lineType, int scaleFactor, double? localMinValue, double? localMaxValue, InCellMissingValueType missingValueHandling, int[] ExcelColours, int backColour, bool fmtsOnly, out InCellFormatterCollection formats)
         {
-            return GenerateLineBitmap(ArgVals, fontSize, colourLine, -1, -1, 0, lineType, scaleFactor, -1, -1, -1, -1, -1, InCellNormalBandType.Custom, InCellNormalBandType.Custom, null, null, 0, -1, InCellRefLineType.Average, null, localMinValue, localMaxValue, -1, InCellMissingValueType.NoPlot, ExcelColours, backColour, -1, InCellBandType.None, null, null, null, fmtsOnly, out formats);
+            return GenerateLineBitmap(ArgVals, fontSize, colourLine, -1, -1, 0, lineType, scaleFactor, -1, -1, -1, -1, -1, InCellNormalBandType.Custom, InCellNormalBandType.Custom, null, null, 0, -1, InCellRefLineType.Average, null, localMinValue, localMaxValue, -1, missingValueHandling, ExcelColours, backColour, -1, InCellBandType.None, null, null, null, fmtsOnly, out formats);
         }
 
         public static Bitmap GenerateLineBitmap(double?[] ArgVals, float fontSize, int colourLine, int colourPoint, int colourPeriod, int periodLength, InCellLineType lineType, int scaleFactor, int colourOpen, int colourClose, int colourLow, int colourHigh, int colourNormalBand, InCellNormalBandType lowerBandType, InCellNormalBandType upperBandType, double[] lower, double[] upper, double standardDeviationFactor, int colourReference, InCellRefLineType referenceLineType, double?[] refval, double? localMinValue, double? localMaxValue, int colourArea, InCellMissingValueType missingValueHandling, int[] ExcelColours, int backColour, int colourNegPoint, InCellBandType bandType, double?[] bandValues, int[] bandColours, double[] percentiles, bool fmtsOnly, out InCellFormatterCollection formats)
@@ -623,7 +622,7 @@ namespace TalmeVio.Model
                 return GenerateBarBitmap(argvals, fontSize, IsStacked, length, colors, dataLabelAlignment, colourDataLabel, dataLabelNumberFormat, dataLabelFontName, dataLabelFontSize, showZeroBars, localMinValue, localMaxValue, ExcelColours, backColour, currentCulture, 0, null, fmtsOnly, out formats, inlineAxisType);
             }
 
-            formats = InCellChartRenderer.GenerateBar(argvals, IsStacked, length, colors, dataLabelAlignment, colourDataLabel, dataLabelNumberFormat, dataLabelFontName, dataLabelFontSize, showZeroBars, localMinValue, localMaxValue, currentCulture, 0, null, InCellInLineAxisType.None);
+            formats = InCellChartRenderer.GenerateBar(argvals, IsStacked, length, colors, dataLabelAlignment, colourDataLabel, dataLabelNumberFormat, dataLabelFontName, dataLabelFontSize, showZeroBars, localMinValue, localMaxValue, currentCulture, 0, null, inlineAxisType);
             if (fmtsOnly)
                 return null;
 

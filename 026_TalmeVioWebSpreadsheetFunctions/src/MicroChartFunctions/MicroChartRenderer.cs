@@ -1241,18 +1241,18 @@ namespace TalmeVio.Web.SpreadsheetFunctions.MicroChartFunctions
                     str = str.TrimStart('\'');
                 // The text is always fully covered. With no formatters one span covers all of it,
                 // and otherwise a trailing span in the cell font colour covers any text after the
-                // last formatter. Example: text of length 10 whose last formatter ends at 7 gets a
-                // span from 7 of length 3.
+                // last formatter. From is 1-based: text of length 10 whose last formatter ends at
+                // character 7 gets a span from 8 of length 3.
                 if (icfc.Count == 0)
                 {
-                    icfc.Add(new InCellFormatter(0, str.Length, defaultColour));
+                    icfc.Add(new InCellFormatter(1, str.Length, defaultColour));
                 }
                 else
                 {
                     var last = icfc.Last();
-                    if (last.From + last.Length < str.Length)
+                    if (last.From - 1 + last.Length < str.Length)
                     {
-                        icfc.Add(new InCellFormatter(last.From + last.Length, str.Length - last.From - last.Length, defaultColour));
+                        icfc.Add(new InCellFormatter(last.From + last.Length, str.Length - last.From - last.Length + 1, defaultColour));
                     }
                 }
 

@@ -1811,7 +1811,7 @@ namespace TalmeVio.Model
 			double? nLabelVal = values[1];
 			if (pointType.HasFlag(BusinessChart.PointTypes.Expense))
 				nLabelVal = -nLabelVal;
-			bool dataLabelBold = state.DataLabelBold[index];
+			bool dataLabelBold = state.DataLabelBold != null && state.DataLabelBold[index];
 			if (values[0] == null)
 			{
 				return oResult;
@@ -2436,7 +2436,7 @@ namespace TalmeVio.Model
 
 						// The mean band is given a height of about one line unit so that it shows
 						// as a thin stripe.
-						AddChar(GetLineBackgroundChar(nMeanPos.Value, nMeanPos.Value + ((double)(nMax - nMin) / (nMax * (double)InCellChartHelper.MaxLineValue)), nMax, nMin, 1, true), oSB, ref nCharPos);
+						AddChar(GetLineBackgroundChar(nMeanPos.Value, nMeanPos.Value + ((double)(nMax - nMin) / (double)InCellChartHelper.MaxLineValue), nMax, nMin, 1, true), oSB, ref nCharPos);
 						oResult.AddFormat(nCharPos, 1, oColourBands[2]);
 					}
 				}
@@ -3200,7 +3200,8 @@ namespace TalmeVio.Model
                     }
 					// The ramp restarts from the middle colour at the halfway point, so each half
 					// interpolates on its own.
-					var c = ColorPalette.Lerp(startclr, toclr, (float)(_i / (float)stepnum));
+					float t = midcolor == Color.Transparent ? _i / (float)stepnum : (_i < midstep ? _i / (float)midstep : (_i - midstep) / (float)(stepnum - midstep));
+					var c = ColorPalette.Lerp(startclr, toclr, t);
 					colors.Add(c);
 
 				}
@@ -3948,12 +3949,14 @@ namespace TalmeVio.Model
 			if (dataLabelsBold != null && dataLabelsBold.Length > 0)
 			{
 				state.DataLabelBold = new bool[args.Count];
+			}
 
 				for (int i = 0; i < args.Count; i++)
 				{
 					var arg = args[i];
 
-					state.DataLabelBold[i] = dataLabelsBold.GetArrayArgumentAtIndex(i);
+					if (dataLabelsBold != null && dataLabelsBold.Length > 0)
+						state.DataLabelBold[i] = dataLabelsBold.GetArrayArgumentAtIndex(i);
 
 					var val = getTotalValue(arg);
 					if (val != null)
@@ -3981,7 +3984,6 @@ namespace TalmeVio.Model
 						state.LabelWidth[i] = 0;
 					}
 				}
-			}
 
 			if (DataLabelAlign == InCellBarLabelType.Left || DataLabelAlign == InCellBarLabelType.Outside)
 			{

@@ -210,9 +210,9 @@ namespace TalmeVio.Model.Mobile
 			if (IsInt)
 				writer.WriteElementString("intvalue", this.IntValue.ToString());
 			if (IsDouble)
-				writer.WriteElementString("doublevalue", this.DoubleValue.ToString());
+				writer.WriteElementString("doublevalue", XmlConvert.ToString(this.DoubleValue.Value));
 			if (IsFloat)
-				writer.WriteElementString("floatvalue", this.FloatValue.ToString());
+				writer.WriteElementString("floatvalue", XmlConvert.ToString(this.FloatValue.Value));
 
 			writer.WriteEndElement();
 		}

@@ -88,9 +88,13 @@ namespace TalmeVio.Model.Mobile
 
 					// A memlist node is seen at both its start and its end tag, so this toggles
 					// between them: the first opens a list and the second stores it. An empty
-					// memlist element is seen only once, so it opens a list without storing it.
+					// memlist element is seen only once, so it stores an empty list at once.
 					case "memlist":
-						if (members == null)
+						if (reader.IsEmptyElement)
+						{
+							SlicerMembers.Add(new List<SlicerMember>());
+						}
+						else if (members == null)
 						{
 							members = new List<SlicerMember>();
 						}

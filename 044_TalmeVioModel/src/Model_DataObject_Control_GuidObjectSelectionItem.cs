@@ -96,7 +96,7 @@ namespace TalmeVio.Model {
                 if (reader.LocalName == "customselectionitem") { reader.Read(); return; }
                 // The guid text must be in a form the Guid constructor accepts, or a
                 // FormatException stops the read.
-                if (reader.LocalName == GuidType) _guid = new Guid(reader.ReadElementContentAsString());
+                if (reader.LocalName == GuidType) { _guid = new Guid(reader.ReadElementContentAsString()); UniqueName = _guid.ToString(); }
                 else ReadExtendedXml(reader);
             }
         }

@@ -106,7 +106,8 @@ namespace TalmeVio.Model {
                         byte[] bytes = Convert.FromBase64String(reader.ReadElementContentAsString());
                         if (bytes == null) continue;
                         using (MemoryStream stream = new MemoryStream(bytes))
-                            Image = Image.FromStream(stream);
+                        using (Image loaded = Image.FromStream(stream))
+                            Image = new Bitmap(loaded);
                         continue;
 
                     case "name": Name = reader.ReadElementContentAsString(); continue;

@@ -337,11 +337,11 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers {
             if (Guid.TryParse(query["guid"], out var overlayId)) {
                 var overlay = ViewModel.Overlays.FirstOrDefault(o => o.Overlay.Guid.Equals(overlayId));
                 if (overlay != null) {
-                    // The "url" parameter is raw base64 with no data-URI prefix. The stream is
-                    // disposed after Image.FromStream, which GDI+ requires to remain open for the
-                    // image's lifetime.
-                    using (var ms = new MemoryStream(Convert.FromBase64String(query["url"]))) {
-                        overlay.Image = Image.FromStream(ms);
+                    // The "url" parameter is raw base64 with no data-URI prefix. GDI+ needs the
+                    // stream of Image.FromStream kept open, so a copy that owns its pixels is kept.
+                    using (var ms = new MemoryStream(Convert.FromBase64String(query["url"])))
+                    using (var loaded = Image.FromStream(ms)) {
+                        overlay.Image = new Bitmap(loaded);
                         overlay.IsImage = true;
                     }
                 }

@@ -45,7 +45,8 @@ namespace TalmeVio.Model {
 
         /// <summary>
         /// A formula without "!" is first tried as a workbook-level name. Otherwise, or when that
-        /// fails, every sheet's names are compared after their own sheet prefix is cut off.
+        /// fails, the given sheet's names (or every sheet's, when no sheet is given) are compared
+        /// after their own sheet prefix is cut off.
         /// </summary>
         public static bool TryGetName(this Workbook wb, string formula, out IName name, out string nameSheet, out Name.Scopes scope)
         {
@@ -53,6 +54,7 @@ namespace TalmeVio.Model {
             // IndexOf returns -1 without "!", so the substring starts at 0 and the whole text is
             // kept; "Sheet1!Total" gives "Total".
             var nameText = formula.Substring(index + 1);
+            var sheetText = index >= 0 ? formula.Substring(0, index).Trim('\'').Replace("''", "'") : null;
 
             if (index == -1)
             {
@@ -64,10 +66,12 @@ namespace TalmeVio.Model {
                     return true;
                 }
             }
-            // The sheet part of the formula is never compared, so the first sheet holding a name
-            // of that text wins, even if another sheet was given.
+            // When the formula gives a sheet, only that sheet's names are compared; otherwise the
+            // first sheet holding a name of that text wins.
             foreach (Worksheet ws in wb.Worksheets)
             {
+                if (sheetText != null && !string.Equals(ws.Name, sheetText, System.StringComparison.OrdinalIgnoreCase))
+                    continue;
                 foreach (IName wsname in ws.Names)
                 {
                     if (wsname.Name.Substring(wsname.Name.IndexOf('!') + 1) == nameText)

@@ -349,7 +349,11 @@ namespace TalmeVio.Model
         {
             // We need to do this after we have read in both the paging Range and TotalSize Range, as UpdateCache overwrites TotalSize
             if (TotalSizeCell != null)
+            {
+                var position = Position;
                 UpdateCache(TotalSizeCell);
+                Position = position;
+            }
         }
 
         #endregion

@@ -509,22 +509,25 @@ namespace TalmeVio.Model
 			switch (DataType)
 			{
 				case QueryTableParameterDataType.XChar:
+				case QueryTableParameterDataType.WChar:
 				case QueryTableParameterDataType.Char:
 				case QueryTableParameterDataType.VarChar:
 					// Single quotes are doubled so the value stays one SQL string literal. For
 					// example, O'Neil becomes 'O''Neil'.
 					return "'" + val.ToString().Replace("'", "''") + "'";
 
+				case QueryTableParameterDataType.Date:
 				case QueryTableParameterDataType.Time:
+				case QueryTableParameterDataType.Timestamp:
 					// The text is parsed with the current culture but written with the invariant
 					// culture. Input that cannot be parsed throws FormatException.
 					return "'" + DateTime.Parse(val.ToString()).ToString(System.Globalization.CultureInfo.InvariantCulture) + "'";
 				case QueryTableParameterDataType.Double:
 					// Numbers are written with the invariant culture so the decimal separator is
 					// always '.', whatever the machine's locale.
-					return "'" + Convert.ToDouble(val).ToString(System.Globalization.CultureInfo.InvariantCulture) + "'";
+					return "'" + Convert.ToDouble(Value).ToString(System.Globalization.CultureInfo.InvariantCulture) + "'";
 				case QueryTableParameterDataType.Integer:
-					return "'" + Convert.ToInt32(val).ToString(System.Globalization.CultureInfo.InvariantCulture) + "'";
+					return "'" + Convert.ToInt32(Value).ToString(System.Globalization.CultureInfo.InvariantCulture) + "'";
 			}
 
 			// Return anything else as it is

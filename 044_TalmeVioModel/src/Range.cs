@@ -983,7 +983,7 @@ namespace TalmeVio.Model
 				else
 				{
 					//Multiple bangs in the address - likely sheet names are being returned
-					var pattern = "'?" + sheetName.Replace("'", "''") + "'?!";
+					var pattern = "'?" + Regex.Escape(sheetName.Replace("'", "''")) + "'?!";
 					sheetlessAddress = Regex.Replace(address, pattern, "");
 				}
 				return true;

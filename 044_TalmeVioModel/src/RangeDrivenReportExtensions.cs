@@ -339,13 +339,19 @@ namespace TalmeVio.Model
 
             protected override void OnFilter(Filter filt)
             {
-                // The update walk covers fewer filter inputs than the collecting walk: Value2,
-                // Texts, SearchType and CaseSensitivity ranges are listed by GetDrivingRanges but
-                // are not passed to the updater here.
+                // The update walk covers the same filter inputs as the collecting walk.
                 if ((filt.Value is DoubleRangeVariable))
                     CheckAndUpdateRange(((DoubleRangeVariable)filt.Value));
+                if ((filt.Value2 is DoubleRangeVariable))
+                    CheckAndUpdateRange(((DoubleRangeVariable)filt.Value2));
                 if ((filt.FilterOperation is ComparisonOperatorRangeVariable))
                     CheckAndUpdateRange(((ComparisonOperatorRangeVariable)filt.FilterOperation));
+                if ((filt.Texts is IRangeVariable))
+                    CheckAndUpdateRange(((IRangeVariable)filt.Texts));
+                if ((filt.SearchType is IRangeVariable))
+                    CheckAndUpdateRange(((IRangeVariable)filt.SearchType));
+                if ((filt.CaseSensitivity is IRangeVariable))
+                    CheckAndUpdateRange(((IRangeVariable)filt.CaseSensitivity));
             }
 
             protected override void OnSearch(Search search)

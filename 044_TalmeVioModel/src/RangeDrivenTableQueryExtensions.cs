@@ -119,8 +119,7 @@ namespace TalmeVio.Model
 			}
 
 			/// <summary>
-			/// Rankings are collected here but RangeObjectUpdateIterator has no OnRanking, so
-			/// ranking ranges are reported as driving ranges yet not updated when cells move.
+			/// Rankings are collected here and updated by RangeObjectUpdateIterator.OnRanking.
 			/// </summary>
 			protected override void OnRanking(TableRanking ranking)
 			{
@@ -281,6 +280,14 @@ namespace TalmeVio.Model
 					if (measure.Dax is StringRangeVariable variable)
 						CheckAndUpdateRange(variable);
 				}
+			}
+
+			protected override void OnRanking(TableRanking ranking)
+			{
+				if (ranking.IsTop is BoolRangeVariable boolrng)
+					_updater.CheckAndUpdateRange(boolrng);
+				if (ranking.Count is IntRangeVariable intrng)
+					_updater.CheckAndUpdateRange(intrng);
 			}
 
 			protected override void OnFilterItem(StringFilterItem item)

@@ -249,9 +249,14 @@ namespace TalmeVio.Model
 
         public override CustomSelectionItem Clone()
         {
-            // The copy shares the same Range object but not the address, sheet or name values read
+            // The copy shares the same Range object and the address, sheet and name values read
             // from XML.
-            return new RangeSelectionItem(Range);
+            var clone = new RangeSelectionItem(Range);
+            clone.m_strAddress = m_strAddress;
+            clone.m_strWorksheetName = m_strWorksheetName;
+            clone.m_strRangeName = m_strRangeName;
+            clone.m_RangeNameScope = m_RangeNameScope;
+            return clone;
         }
         #endregion
 

@@ -79,8 +79,12 @@ namespace TalmeVio.Model
 
         public override object UnderlyingValue
         {
-            // Unlike GetValues, this does not check RangeIsOK or a null intersection.
-            get { return GetRangeToCheck().Value; }
+            // Unlike GetValues, this does not check RangeIsOK.
+            get
+            {
+                Range range = GetRangeToCheck();
+                return range == null ? null : range.Value;
+            }
         }
 
 

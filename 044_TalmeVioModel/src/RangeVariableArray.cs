@@ -73,9 +73,9 @@ namespace TalmeVio.Model
 
     /// <summary>
     /// For ranges of 100 or more cells, Intersect can return null when the range lies outside the
-    /// used range, and this property does not check for that.
+    /// used range, and the value is then null.
     /// </summary>
-    public override object UnderlyingValue => GetRangeToCheck().Value;
+    public override object UnderlyingValue => GetRangeToCheck()?.Value;
 
     private Range GetRangeToCheck()
     {

@@ -118,7 +118,7 @@ namespace TalmeVio.Model
 
             /// <summary>
             /// Returns the cells whose change should trigger a refresh. With no query the list is
-            /// empty. Custom query text that is in use takes priority, so the normal data ranges
+            /// empty, except for a Range source, which returns its data range. Custom query text that is in use takes priority, so the normal data ranges
             /// are then ignored, even when the text is not range-backed and the list comes back
             /// empty.
             /// </summary>
@@ -126,7 +126,7 @@ namespace TalmeVio.Model
             {
                 if (Query == null)
                 {
-                    return new List<Range>();
+                    return DataSourceType == DataSourceTypes.Range ? GetDataDrivingRanges() : new List<Range>();
                 }
 
                 if (Query.SupportsCustomQueryText && HasCustomQueryText)

@@ -106,9 +106,10 @@ namespace TalmeVio.Model
                     case "destid":
                         this.DestinationID = new Guid(reader.ReadElementContentAsString());
                         continue;
-                    // An unknown name does not advance the reader, so any unexpected element or
-                    // text node keeps this loop spinning forever.
+                    // An unknown name is skipped, so any unexpected element or text node is
+                    // passed over.
                     default:
+                        reader.Skip();
                         continue;
                 }
             }
@@ -182,6 +183,7 @@ namespace TalmeVio.Model
                         this.DestinationID = new Guid(reader.ReadElementContentAsString());
                         continue;
                     default:
+                        reader.Skip();
                         continue;
                 }
             }
@@ -251,6 +253,7 @@ namespace TalmeVio.Model
                         this.DestinationID = new Guid(reader.ReadElementContentAsString());
                         continue;
                     default:
+                        reader.Skip();
                         continue;
                 }
             }

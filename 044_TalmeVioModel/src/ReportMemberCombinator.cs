@@ -92,23 +92,28 @@ namespace TalmeVio.Model
             }
             else
             {
+                try
+                {
                 //Perform a recursive query on all members in a MultiMemberSelection creating a new report for the query
                 foreach (var rep in RecurseMembers(0))
                 {
                     yield return rep;
                 }
-
+                }
+                finally
+                {
                 //Put original members back into MemberSelection so the report does not change because of query
                 foreach (var multiMem in MultiMembers)
                 {
-                    // The restore runs only when enumeration reaches the end; a caller that stops
-                    // early leaves the report holding the substitute dimensions.
+                    // The restore also runs when a caller stops early or an exception occurs,
+                    // once the enumerator is disposed.
                     var dim = Report.FindDimension(multiMem.Dimension.UniqueName);
                     var dims = dim.Dimensions;
                     dims.Remove(dim);
                     // Removing and adding may change the dimension's position within its parent
                     // list.
                     dims.Add(multiMem.Dimension);
+                }
                 }
             }
         }

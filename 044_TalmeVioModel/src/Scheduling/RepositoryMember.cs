@@ -37,6 +37,18 @@ namespace TalmeVio.Model.Scheduling
 		}
 
 		/// <summary>
+		/// Hash based on the MemberType and MemberID, consistent with Equals
+		/// </summary>
+		/// <returns></returns>
+		public override int GetHashCode()
+		{
+			unchecked
+			{
+				return (MemberID * 397) ^ (MemberType != null ? MemberType.GetHashCode() : 0);
+			}
+		}
+
+		/// <summary>
 		/// Read complete list of items, from xml
 		/// </summary>
 		/// <param name="reader"></param>

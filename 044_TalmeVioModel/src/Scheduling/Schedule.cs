@@ -187,6 +187,9 @@ namespace TalmeVio.Model.Scheduling
             if (FirstRunTime > currentTime)
                 currentTime = FirstRunTime;
 
+            if (currentTime == DateTime.MaxValue)
+                return DateTime.MaxValue;
+
             // The interval in whole days. Example: RecurEvery 2 gives a 14-day cycle, which counts
             // from FirstRunTime, not from a calendar week.
             int recurrenceInDays = RecurEvery*7;
@@ -247,7 +250,7 @@ namespace TalmeVio.Model.Scheduling
             // Searches the current year and up to four more, so a day only valid in a leap year,
             // such as 29 February, can still be found. If nothing is found, the result is
             // MaxValue.
-            for (int year = currentTime.Year; year <= currentTime.Year + 4; ++year)
+            for (int year = currentTime.Year; year <= currentTime.Year + 4 && year <= DateTime.MaxValue.Year; ++year)
             {
                 // The setter keeps months sorted, so the first candidate found is the earliest in
                 // the year.

@@ -499,7 +499,7 @@ namespace TalmeVio.Model
 			// fail, dt is left at default(DateTime), which equals DateTime.MinValue.
 			if (!DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out dt))
 				if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double dbl))
-					dt = DateTime.FromOADate(dbl);
+					try { dt = DateTime.FromOADate(dbl); } catch (ArgumentException) { dt = DateTime.MinValue; }
 
 			return dt;
 		}
@@ -561,9 +561,9 @@ namespace TalmeVio.Model
 			{
 				double output2;
 				ok = double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out output2);
-				// A number outside the OLE Automation date range makes FromOADate throw
-				// ArgumentException instead of returning false.
-				if (ok) output = DateTime.FromOADate(output2);
+				// A number outside the OLE Automation date range counts as a failed conversion.
+				if (ok)
+					try { output = DateTime.FromOADate(output2); } catch (ArgumentException) { ok = false; }
 			}
 
 			return ok;

@@ -35,8 +35,8 @@ namespace TalmeVio.Model.SqlArea
             this.HasRun = false;
             this.KeyColumns = new List<string>();
             this.FormulaBasedColumns = new List<string>();
-            // Empty Guid until one is read from XML; nothing shown here assigns a new one.
-            this.Guid = default(Guid);
+            // New Guid per instance; replaced by the one read from XML when loading.
+            this.Guid = Guid.NewGuid();
         }
 
         public SqlArea(Range formulaSource) : this()

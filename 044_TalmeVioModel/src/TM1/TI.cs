@@ -107,9 +107,8 @@ namespace TalmeVio.Model.TM1
       }
       else
       {
-        // Parameters is null until ReadXml has run, so this branch relies on the object having
-        // been read from XML first.
-        foreach (var p in Parameters)
+        // Parameters is null until ReadXml has run; in that case there is nothing to resolve.
+        foreach (var p in Parameters ?? Enumerable.Empty<Parameter>())
         {
           if (p.Formula != null)
           {

@@ -535,7 +535,7 @@ namespace TalmeVio.Model
             Charts = new TableChartCollection();
             Guid = Guid.NewGuid();
             DataEntryOptions = new TableDataEntryOptions();
-            // Compact layout starts on rows only; ReadXml adds the saved axes to this set.
+            // Compact layout starts on rows only; ReadXml replaces this set with the saved axes.
             CompactAxes = new HashSet<Axes>();
             CompactAxes.Add(Axes.Rows);
             // Runs last because it reads DisplayColumns and ColumnDisplayInfo, both created above.
@@ -1132,9 +1132,9 @@ namespace TalmeVio.Model
         {
             if (TableArea.Contains(p))
             {
-                // Assumes SpreadsheetColumns is filled and the table is not transposed; the
-                // point's X offset is used as the column index.
-                var col = SpreadsheetColumns[p.X - TablePosition.X];
+                // Assumes SpreadsheetColumns is filled; the column index follows the table's
+                // orientation.
+                var col = SpreadsheetColumns[GetColumnIndex(p)];
                 // Calculated columns are found by their field name, which holds the calculation
                 // Guid as a string.
                 calc = ClientCalculations.FirstOrDefault(c => c.Guid.ToString() == col.FieldName);

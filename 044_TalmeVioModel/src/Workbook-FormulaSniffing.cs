@@ -49,10 +49,10 @@ namespace TalmeVio.Model
 #region public
             public bool EvaluateDBRW(Range cell, bool ConvertToUniqueNames, out int ConnectionID, out string[] Hierarchies, out string[] Members)
             {
-                // DBR and DBRW share this entry point; only a formula that starts with "=DBR(" is
-                // sniffed as DBR, and every other formula, including a non-DBR one, is tried as
-                // DBRW and is rejected by the function-name check.
-                var sniffing = cell.Formula.StartsWith("=DBR(", StringComparison.OrdinalIgnoreCase) ? FormulaSniffingTypes.DBR : FormulaSniffingTypes.DBRW;
+                // DBR and DBRW share this entry point; only a formula that starts with "=DBR(",
+                // with or without the add-in prefix, is sniffed as DBR, and every other formula,
+                // including a non-DBR one, is tried as DBRW and is rejected by the function-name check.
+                var sniffing = cell.Formula.Replace("_xll.", "").StartsWith("=DBR(", StringComparison.OrdinalIgnoreCase) ? FormulaSniffingTypes.DBR : FormulaSniffingTypes.DBRW;
 
                 if (TrySniff(cell, sniffing, ConvertToUniqueNames))
                 {

@@ -116,17 +116,16 @@ namespace TalmeVio.Model
         /// <param name="connections"></param>
         public void RefreshConnectionObjects(IEnumerable<int> connections)
         {
-            // The objects are refreshed before the caches and calculations for those connections
-            // are cleared. The connections sequence is enumerated twice, once here and once in the
-            // loop below, so a lazy sequence is evaluated twice.
+            // The objects are refreshed after the caches and calculations for those connections
+            // are cleared. The connections sequence is enumerated twice, once in the loop below
+            // and once when the objects are refreshed, so a lazy sequence is evaluated twice.
             var connectedObjects = connections.SelectMany(connid => FindObjectsConnectedTo(connid), (int connid, object obj) => obj);
-            RefreshObjects(connectedObjects);
 
             foreach (var connid in connections)
             {
                 var connection = Connections[connid];
-                // Ids that resolve to no connection are skipped. Their objects have already been
-                // refreshed above.
+                // Ids that resolve to no connection are skipped. Their objects are still
+                // refreshed below.
                 if (connection != null)
                 {
                     // Clears the variable and engine caches before the session calculations are
@@ -149,6 +148,7 @@ namespace TalmeVio.Model
                     QueryClient.ClearMetadata(connection);
                 }
             }
+            RefreshObjects(connectedObjects);
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace TalmeVio.Model
                             TM1ViewConnection = worksheet.EvaluateValue(connArg) as string;
                         }
 
-                        if (TM1ViewConnection != null)
+                        if (TM1ViewConnection != null && TM1ViewConnection.Contains(":"))
                         {
                             // Parse the value to get DB and CUB for the required connection
                             // Value is db:cub

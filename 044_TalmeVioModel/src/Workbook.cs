@@ -688,7 +688,8 @@ namespace TalmeVio.Model
 			{
 				if (reader.LocalName =="type")
 					strSecondType=reader.ReadElementContentAsString();
-				reader.Read();
+				else
+					reader.Read();
 			}
 			reader.Read(); // skip this node
 			// A first type of "0" means no conversion for it; a fix-up is queued only if one of

@@ -404,12 +404,12 @@ namespace TalmeVio.ViewModel
                 {
                     // Any one of the fill properties being touched writes the whole fill, because
                     // colour and transparency are combined into one solid fill.
-                    if (UpdateProperty(nameof(ShapeFillType)) || UpdateProperty(nameof(ShapeFillColor)) || UpdateProperty(nameof(ShapeFillTrans)))
+                    if (UpdateProperty(nameof(ShapeFillType)) || UpdateProperty(nameof(ShapeFillColor)) || UpdateProperty(nameof(ShapeFillTrans)) || UpdateProperty(nameof(ShapeFillBackColor)) || UpdateProperty(nameof(ShapeFillPatternType)))
                     {
                         if (ShapeFillType != null)
                         {
-                            // Only Solid and None write a fill. Any other fill type leaves the
-                            // shape's fill as it is.
+                            // Only Solid, Pattern and None write a fill; Pattern edits an existing
+                            // pattern fill. Any other fill type leaves the shape's fill as it is.
                             switch (ShapeFillType.GetValueOrDefault())
                             {
                                 case FillTypeEnum.Solid:
@@ -423,6 +423,15 @@ namespace TalmeVio.ViewModel
                                         // comes back as 130.
                                         drawing.Color newcolor = System.Drawing.Color.FromArgb((int)((255 - 255 * (this.ShapeFillTrans ?? 0) / 100.0)), c.R, c.G, c.B);
                                         shapeS.Format.Fill.SetSolid(AnnotatedViewSerialiser.GetColor(newcolor));
+                                    }
+                                    break;
+
+                                case FillTypeEnum.Pattern:
+                                    if (shapeS.Format.Fill is PatternFillFormat patternFill && ShapeFillColor != null && ShapeFillBackColor != null && ShapeFillPatternType != null)
+                                    {
+                                        patternFill.PatternType = ShapeFillPatternType.Value;
+                                        patternFill.ForegroundColor = AnnotatedViewSerialiser.GetColor(ShapeFillColor.Value);
+                                        patternFill.BackgroundColor = AnnotatedViewSerialiser.GetColor(ShapeFillBackColor.Value);
                                     }
                                     break;
 

@@ -652,7 +652,7 @@ namespace TalmeVio.ViewModel
 
 		/// <summary>
 		/// A selection exists exactly when the stored rectangle is not RectangleF.Empty; clearing
-		/// the selection resets the rectangle but leaves SelectedShape set.
+		/// the selection resets the rectangle and SelectedShape.
 		/// </summary>
 		public bool HasSelection => _selectionLocation != RectangleF.Empty;
 
@@ -959,6 +959,7 @@ namespace TalmeVio.ViewModel
 		void ClearSelection()
 		{
 			AdditionalSelections.Clear();
+			SelectedShape = null;
 			SetSelection(RectangleF.Empty);
 		}
 

@@ -89,12 +89,12 @@ namespace TalmeVio.ViewModel
 
         public bool HasMaximumSize
         {
-            get { return Axis.MaximumSize.HasValue; }
+            get { return this.GetValue<int?>("MaximumSize").HasValue; }
             set
             {
                 // Turning the option on always resets the size to 1000, and turning it off clears
                 // it; both dependent properties are raised so the bound box updates.
-                Axis.MaximumSize = value ? 1000 : (int?)null;
+                SetValue(value ? 1000 : (int?)null, "MaximumSize");
                 OnPropertyChanged("HasMaximumSize");
                 OnPropertyChanged("MaximumSize");
             }
@@ -103,12 +103,12 @@ namespace TalmeVio.ViewModel
         public int MaximumSize
         {
             // Shows 0 when no maximum is set.
-            get { return Axis.MaximumSize ?? 0; }
+            get { return this.GetValue<int?>() ?? 0; }
             set
             {
                 // Writing any value, 0 included, turns the maximum on, but HasMaximumSize is not
                 // raised here.
-                Axis.MaximumSize = value;
+                SetValue((int?)value);
                 OnPropertyChanged("MaximumSize");
             }
         }

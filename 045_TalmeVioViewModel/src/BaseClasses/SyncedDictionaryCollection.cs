@@ -55,7 +55,7 @@ namespace TalmeVio.ViewModel.BaseClasses
 				// Setting replaces any item with this key by a new item appended at the end, so
 				// the key's position in the list moves to last.
 				this._dictionary[key] = value;
-				var oldKvp = this.FirstOrDefault(kvp => kvp.Key.Equals(key));
+				var oldKvp = this.FirstOrDefault(kvp => object.Equals(kvp.Key, key));
 				if (oldKvp != null)
 				{
 					base.Remove(oldKvp);

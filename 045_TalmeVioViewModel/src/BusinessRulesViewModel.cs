@@ -173,7 +173,7 @@ namespace TalmeVio.ViewModel
                     OnPropertyChanged(nameof(Connection));
 	                // The "as" cast gives null for a connection that is not a Data.Connection, and
 	                // that null goes on to the picker and the member selector.
-	                var olapConnection = Connection.Connection as Data.Connection;
+	                var olapConnection = Connection?.Connection as Data.Connection;
 					HierarchyPicker.SetContext(olapConnection, null, new string[0], null);
 					MemberSelector.Connection = olapConnection;
 
@@ -241,7 +241,9 @@ namespace TalmeVio.ViewModel
 			if(Connection == null)
 				return;
 
-	        var conn = (Data.Connection) Connection.Connection;
+	        var conn = Connection.Connection as Data.Connection;
+	        if (conn == null)
+		        return;
 
 	        // The AnyConn item is skipped, so its caption stays fixed.
 	        foreach (var item in ConnectionScopeTypes)

@@ -227,8 +227,8 @@ namespace TalmeVio.ViewModel.Charts
         {
             get
             {
-                // The cast truncates, so a fraction of a percent is dropped rather than rounded.
-                return (int)(BarWidth * 100);
+                // The value is rounded to the nearest whole percent.
+                return (int)Math.Round(BarWidth * 100);
             }
             set
             {

@@ -111,6 +111,8 @@ namespace TalmeVio.ViewModel.Charts
                     // EquationOrder is set before Type, so the Type change notifications for
                     // HasEquationOrder and the header see the new order.
                     Type = value.Value;
+                    OnPropertyChanged(nameof(HasEquationOrder));
+                    OnPropertyChanged(nameof(EquationOrderHeader));
                 }
             }
         }
@@ -200,8 +202,8 @@ namespace TalmeVio.ViewModel.Charts
         }
 
         /// <summary>
-        /// EquationOrder is changed and SetValue is used, but only a Type change raises this
-        /// property. A change in order alone does not update bindings to it.
+        /// EquationOrder is changed and SetValue is used, but only a Type or drop-down change raises
+        /// this property. A change in order alone does not update bindings to it.
         /// </summary>
         public bool HasEquationOrder => IsPolynomial || IsMovingAverage;
 

@@ -843,7 +843,7 @@ public partial class ConnectionCollectionViewModel : SerialisableObjectViewModel
 
         // work out that any guids remaining in the hashset can be removed, ie the connections were removed
         originalPivotDefGuids.ExceptWith(_mdconns
-                .Where(conn => conn.Type.IsPivotDefinition())
+                .Where(conn => conn.Type.IsPivotDefinition() && conn.Properties.ContainsKey("XL3_DB_GUID"))
                 .Select(conn => new Guid(conn.Properties["XL3_DB_GUID"])));
 
         // if any guids remain then remove the associated databases and connections

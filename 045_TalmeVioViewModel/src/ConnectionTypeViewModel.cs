@@ -901,12 +901,11 @@ namespace TalmeVio.ViewModel
         {
             // This check must run before the Connection check below. A TabularReport on an
             // Analysis Services connection yields "DAX", whereas the Connection branch would yield
-            // "MDX" for the same type. If tr.Connection is null, the call here throws instead of
-            // falling through.
+            // "MDX" for the same type. If tr.Connection is null, the check falls through.
             if (query is TabularReport tr &&
                 // DiscoverDimension(Query) is TOM, but TabularReport is AS
                 // Others could also be of type TabularReport.
-                tr.Connection.Type.IsAnalysisServices())
+                tr.Connection?.Type.IsAnalysisServices() == true)
                 return "DAX";
 
             // The relational connection wins when both connections are set, so such a query

@@ -272,8 +272,8 @@ namespace TalmeVio.ViewModel
             {
                 return true;
             }
-            string db = GetDatabase().Name;
-            string cube = HasCubes ? GetCube().Name : null;
+            string db = GetDatabase()?.Name;
+            string cube = HasCubes ? GetCube()?.Name : null;
             await RefreshDatabases();
             ConnectionDatabaseViewModel matchDb = Databases.FirstOrDefault(d => d.Name == db);
             ConnectionCubeViewModel matchCube = null;

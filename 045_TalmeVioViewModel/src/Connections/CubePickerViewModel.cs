@@ -301,6 +301,9 @@ namespace TalmeVio.ViewModel.Connections
                 // belonged to the previous cube.
                 CubeConnection.Cube = CubeConnection.Cubes.OfType<ConnectionCubeViewModel>().FirstOrDefault(c => c.Name == value);
                 SelectedView = null;
+                OnPropertyChanged(nameof(SelectedCubeName));
+                OnPropertyChanged(nameof(CubeDimensions));
+                OnPropertyChanged(nameof(CubeMeasures));
                 // Makes WPF re-evaluate the OK command's enabled state.
                 CommandManager.InvalidateRequerySuggested();
             }

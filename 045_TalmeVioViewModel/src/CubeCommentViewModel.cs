@@ -57,7 +57,7 @@ namespace TalmeVio.ViewModel
 			string filename = SelectedAttachment.Attachment.Name;
 			// The bytes are written only when the dialog returns true; a null result counts as
 			// cancelled.
-			if (FormExtensions.ShowDialog<IFilePicker>(f => { f.ForWriting = true; f.Filename = filename; }, f => filename = f.Filename, null, null).GetValueOrDefault())
+			if (data != null && FormExtensions.ShowDialog<IFilePicker>(f => { f.ForWriting = true; f.Filename = filename; }, f => filename = f.Filename, null, null).GetValueOrDefault())
 				File.WriteAllBytes(filename, data);
 		}
 		

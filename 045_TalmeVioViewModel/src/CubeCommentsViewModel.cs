@@ -129,7 +129,7 @@ namespace TalmeVio.ViewModel
 				// Permission is a single character compared by ordinal value; anything above 'B'
 				// allows adding. When the capability is enabled, 'Z' grants it outright; an empty
 				// result yields '\0', which denies it.
-				CanAddComments = Perm > 'B';
+				CanAddComments = canAddComments && Perm > 'B';
 			}
 		}
 
@@ -596,6 +596,11 @@ namespace TalmeVio.ViewModel
 					// The comment is looked up again by ID so the existing view model shows the
 					// refreshed data.
 					var cur = commentColl.FirstOrDefault(c => c.CommentID == _singleComment.Comment.CommentID);
+					if (cur == null)
+					{
+						this.Comments.Clear();
+						return;
+					}
 					_singleComment.Comment = cur;
 					_singleComment.Comments.Clear();
 					this.Comments.Clear();

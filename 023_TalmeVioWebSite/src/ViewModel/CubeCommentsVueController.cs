@@ -166,8 +166,9 @@ namespace TalmeVio.Web.Site.ViewModel
                 // _showDescendants, so that flag must be final before this line.
                 _key = _book.CommentsKeyToUse + CubeCommentController.GetCommentKey(gridmems, _showDescendants);
                 _vm = new CubeCommentsViewModel(dhl, conn, gridmems, allow, _showDescendants);      
-                // Adding is allowed only for a permission character ordered after 'B'.
-                _vm.CanAddComments = (c > 'B');
+                // Adding is allowed only where the grid allows comments and for a permission
+                // character ordered after 'B'.
+                _vm.CanAddComments = allow && (c > 'B');
                 _attachments = new Dictionary<string, Attachment>();
                 try
                 {

@@ -478,6 +478,9 @@ namespace TalmeVio.ViewModel
 		/// </summary>
 		private void ApplySettingToAllConfigsImpl()
 		{
+			if (ActiveTarget == null)
+				return;
+
 			foreach (var config in DashboardItem.Configs)
 			{
 				if (config.TargetID != ActiveConfig.TargetID)

@@ -158,7 +158,7 @@ namespace TalmeVio.ViewModel
 
 		private void OnAddFixedColumn()
 		{
-			FixedColumns.Add(0, 0);
+			FixedColumns?.Add(0, 0);
 		}
 
 		private void OnEditTargets()
@@ -400,6 +400,9 @@ namespace TalmeVio.ViewModel
 					LayoutNewItems();
 				}
 			}
+
+			if (e.PropertyName == nameof(DashboardItemViewModel.IsHidden))
+				OnPropertyChanged(nameof(HiddenItems));
 		}
 
 		/// <summary>

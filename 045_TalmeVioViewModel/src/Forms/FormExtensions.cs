@@ -246,7 +246,13 @@ namespace TalmeVio.ViewModel.Forms
 
                 // Configure.
                 if (configure != null)
-                    configure(frm);
+                {
+                    // Vue forms can only be configured once loaded.
+                    if (frm is IVueForm vfrm)
+                        vfrm.Loaded += (s, e) => configure(frm);
+                    else
+                        configure(frm);
+                }
 
                 // Show.
                 var ok = frm.ShowDialog();

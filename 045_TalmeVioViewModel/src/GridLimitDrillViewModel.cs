@@ -99,9 +99,13 @@ namespace TalmeVio.ViewModel
                     _hierarchy = value;
                     OnPropertyChanged("Hierarchy");
                     OnPropertyChanged("HierarchyCaption");
-                    // Levels are reloaded for the new hierarchy, but Level keeps its old name even
-                    // if that level is not in the new list.
+                    // Levels are reloaded for the new hierarchy, and Level is cleared if that level
+                    // is not in the new list.
                     UpdateLevels();
+                    if (!Levels.Any(l => l.Name == Level))
+                    {
+                        Level = null;
+                    }
 
                     // Add to the excluded hierarchies list
                     if (!_excludedHierarchies.Contains(Hierarchy))

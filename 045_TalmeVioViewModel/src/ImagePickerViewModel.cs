@@ -74,11 +74,12 @@ namespace TalmeVio.ViewModel
 		CancellationTokenSource _cancelSearch;
 		async Task OnSearch()
 		{
+			var cts = new CancellationTokenSource();
 			try
 			{
 				// The source is disposed when the search ends, and the finally block clears the
 				// field so OnCancelSearch cannot cancel a disposed source.
-				using (_cancelSearch = new CancellationTokenSource())
+				using (_cancelSearch = cts)
 				{
 					IsSearching = true;
 					SearchResults.Clear();
@@ -89,10 +90,10 @@ namespace TalmeVio.ViewModel
 					request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 					if (_ctx.Settings.UseProxyDefaultCredentials)
 						request.UseDefaultCredentials = true;
-					using (var response = await Net.GetResponseAsync(request,_cancelSearch.Token))
+					using (var response = await Net.GetResponseAsync(request,cts.Token))
 					{
 						// A cancel that comes after the response arrived still drops the results.
-						if (!_cancelSearch.Token.IsCancellationRequested)
+						if (!cts.Token.IsCancellationRequested)
 						{
 							// Used only when Colour is empty; otherwise the colour goes as six hex
 							// digits, so the default (77,130,184) gives "4D82B8".
@@ -108,7 +109,7 @@ namespace TalmeVio.ViewModel
 								{
 									var root = XDocument.Parse(sr.ReadToEnd()).Root;
 									// Each icon element needs an id attribute; if one is missing
-									// the read throws, and the exception is not caught here.
+									// the read throws and the search ends.
 									foreach (var id in root.Descendants("icon").Select(i => i.Attribute("id").Value))
 									{
 										string uri = "https://api.icons8.com/api/iconsets/download?id=" + id + 
@@ -121,13 +122,14 @@ namespace TalmeVio.ViewModel
 					}
 				}
 			}
-			catch (TaskCanceledException)
+			catch (Exception)
 			{
 				return;
 			}
 			finally
 			{
-				_cancelSearch = null;
+				if (_cancelSearch == cts)
+					_cancelSearch = null;
 				IsSearching = false;
 				// Raised after every search, including cancelled and failed ones, so listeners
 				// must not assume there are results.
@@ -136,22 +138,24 @@ namespace TalmeVio.ViewModel
 		}
 		public event EventHandler SearchFinished;
 
+		CancellationTokenSource _cancelDownload;
 		public async Task<byte[]> DownloadImage(int index)
 		{
+			var cts = new CancellationTokenSource();
 			try
 			{
-				// Shares the search's cancellation field, so CancelSearch also stops a download,
-				// and a download started during a search replaces its token.
-				using (_cancelSearch = new CancellationTokenSource())
+				// Has its own cancellation source, which CancelSearch also cancels, so
+				// CancelSearch also stops a download.
+				using (_cancelDownload = cts)
 				{
 					HttpWebRequest req = (HttpWebRequest)WebRequest.Create(SearchResults[index]);
 					req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 					if (_ctx.Settings.UseProxyDefaultCredentials)
 						req.UseDefaultCredentials = true;
 
-					using (var response = await Net.GetResponseAsync(req, _cancelSearch.Token))
+					using (var response = await Net.GetResponseAsync(req, cts.Token))
 					{
-						if (!_cancelSearch.Token.IsCancellationRequested)
+						if (!cts.Token.IsCancellationRequested)
 						{
 							using (MemoryStream ms = new MemoryStream())
 							{
@@ -163,6 +167,11 @@ namespace TalmeVio.ViewModel
 				}
 			}
 			catch { }
+			finally
+			{
+				if (_cancelDownload == cts)
+					_cancelDownload = null;
+			}
 			return null;
 		}
 
@@ -170,6 +179,8 @@ namespace TalmeVio.ViewModel
 		{
 			if (_cancelSearch != null)
 				_cancelSearch.Cancel();
+			if (_cancelDownload != null)
+				_cancelDownload.Cancel();
 		}
 		public ICommand Search { get; set; }
 		public ICommand CancelSearch { get; set; }

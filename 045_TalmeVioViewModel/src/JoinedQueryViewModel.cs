@@ -1038,7 +1038,7 @@ namespace TalmeVio.ViewModel
 			{
 				get
 				{
-					return this.Column.Caption;
+					return (this.Column == null) ? null : this.Column.Caption;
 				}
 			}
 
@@ -1046,7 +1046,7 @@ namespace TalmeVio.ViewModel
 			{
 				get
 				{
-					return this.Column.CaptionWithTable;
+					return (this.Column == null) ? null : this.Column.CaptionWithTable;
 				}
 			}
 		}

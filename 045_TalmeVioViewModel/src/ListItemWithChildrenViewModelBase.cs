@@ -166,9 +166,12 @@ namespace TalmeVio.ViewModel
                 // Materialise once so the same instances get the sync flags and are then added,
                 // instead of enumerating the source twice.
                 var l = items.ToArray();
-                foreach(var ip in l.OfType<ListItemWithChildrenViewModelBase>())
+                foreach(var ip in l.Where(i => i != null))
                 {
-                    ip.IsCheckedSyncedWithChildren = this.IsCheckedSyncedWithChildren;
+                    if (ip is ListItemWithChildrenViewModelBase p)
+                    {
+                        p.IsCheckedSyncedWithChildren = this.IsCheckedSyncedWithChildren;
+                    }
                     ip.IsChecked = this.IsChecked;
                 }
                 items = l;

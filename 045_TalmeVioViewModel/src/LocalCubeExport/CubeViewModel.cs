@@ -419,6 +419,9 @@ namespace TalmeVio.ViewModel.LocalCubeExport
             //    * There is at least one measure in the measure report
             //    * There is at least one dimension(so not just a cross join of measures)
 
+            AddMeasures(MeasureNodes);
+            AddDimensions(DimensionNodes, _preselectedHiers);
+
             var ok = Validate();
             if (!ok)
             {

@@ -277,7 +277,7 @@ namespace TalmeVio.ViewModel
             ShowManageSchedule(folder, sch, null);
         }
 
-        private void Repository_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private async void Repository_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "IsConnected")
             {
@@ -309,8 +309,8 @@ namespace TalmeVio.ViewModel
                 // Selecting a folder while copying takes it as the copy destination.
                 if (this.Repository.SelectedItem is RepositoryFolderItemViewModel && IsCopying)
                 {
-                    // Blocks the UI thread until the copy finishes.
-                    HandleCopyAsync().Wait();
+                    // Awaited so the UI thread stays free while the copy runs.
+                    await HandleCopyAsync();
                 }
             }
         }

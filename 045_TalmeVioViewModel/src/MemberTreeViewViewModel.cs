@@ -71,10 +71,20 @@ namespace TalmeVio.ViewModel
     /// members are fetched on a worker thread.
     /// </summary>
     private async void Init() {
-      if (this.Connection != null && this.Hierarchy != null) {
-        List<Dictionary<string, string>> memberList = await System.Threading.Tasks.Task.Factory.StartNew<List<Dictionary<string, string>>>((() => this.DataEngine.GetLevelMembers(this.Connection, this.Hierarchy, 0)));
+      int version = ++this._initVersion;
+      Connection? conn = this.Connection;
+      string? hier = this.Hierarchy;
+      if (conn != null && hier != null) {
+        List<Dictionary<string, string>> memberList;
+        try {
+          memberList = await System.Threading.Tasks.Task.Factory.StartNew<List<Dictionary<string, string>>>((() => this.DataEngine.GetLevelMembers(conn, hier, 0)));
+        } catch (System.Exception) {
+          return;
+        }
+        if (version != this._initVersion)
+          return;
         // Root members get a null parent. Items is replaced as a whole, so the tree rebinds once.
-        this.Items = new ObservableCollection<ViewModelBase>(memberList.Select((m => MemberViewModel.CreateMember(this.Context, null, this.Connection, m))));
+        this.Items = new ObservableCollection<ViewModelBase>(memberList.Select((m => MemberViewModel.CreateMember(this.Context, null, conn, m))));
       }
     }
 
@@ -93,5 +103,6 @@ namespace TalmeVio.ViewModel
     private bool _lvlMode;
     private Connection? _conn;
     private string? _hier;
+    private int _initVersion;
   }
 }

@@ -756,7 +756,7 @@ namespace TalmeVio.ViewModel
             // The selection is derived from the grid, not stored: it is the entry whose refresh
             // type and write-only flag both match. It is null if no entry matches, such as
             // write-only while online.
-            get => WritebackRefreshModes.FirstOrDefault(m => m.Value.RefreshType == Grid.WritebackRefreshType && m.Value.WriteOnlyMode == Grid.WritebackOptions.WriteOnlyMode);
+            get => WritebackRefreshModes.FirstOrDefault(m => m.Value.RefreshType == Grid.WritebackRefreshType && m.Value.WriteOnlyMode == WritebackOptions.WriteOnlyMode);
             set
             {
                 // A null selection from the binding is ignored, so the grid keeps its current

@@ -512,7 +512,7 @@ namespace TalmeVio.ViewModel.Options
             {
                 // Returns null when the current type/flag pair matches no entry, for example
                 // Refresh with write-only on.
-                return WritebackRefreshModes.FirstOrDefault(m => m.Value.RefreshType == WritebackRefreshType && m.Value.WriteOnlyMode == this.Report.WritebackOptions.WriteOnlyMode);
+                return WritebackRefreshModes.FirstOrDefault(m => m.Value.RefreshType == WritebackRefreshType && m.Value.WriteOnlyMode == this.WritebackOptions.WriteOnlyMode);
             }
             set
             {

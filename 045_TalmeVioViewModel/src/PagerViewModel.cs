@@ -76,8 +76,8 @@ namespace TalmeVio.ViewModel
                 if (int.TryParse(value, out int iPage))
                 {
                     // Input that is not a number, zero, negative or above the bound is ignored and
-                    // the page stays put. The bound is TotalSize, the result count, not PageCount.
-                    if (iPage > 0 && iPage <= Pager.TotalSize.Value)
+                    // the page stays put. The bound is PageCount, the number of pages.
+                    if (iPage > 0 && iPage <= Pager.PageCount)
                         Pager.CurrentPage = iPage - 1;
                 }
             }

@@ -248,7 +248,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
                     OnPropertyChanged("HierarchyAndLevelCanHaveCalculation");
                 }
             }
-            get { return Levels.FirstOrDefault()?.Field; }
+            get { return Levels?.FirstOrDefault()?.Field; }
         }
 
         public CalculationTypes HierarchyAndLevelCalculation
@@ -264,7 +264,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
                     OnPropertyChanged("HierarchyAndLevelCalculation");
                 }
             }
-            get { return Levels.FirstOrDefault()?.Calculation ?? CalculationTypes.None; }
+            get { return Levels?.FirstOrDefault()?.Calculation ?? CalculationTypes.None; }
         }
 
         public override bool CanHaveParentChildSetup
@@ -310,6 +310,6 @@ namespace TalmeVio.ViewModel.PivotDefinition
         /// This is false when there is no level, and also for parent-child hierarchies because
         /// Levels is null there.
         /// </summary>
-        public bool HierarchyAndLevelCanHaveCalculation { get { return Levels.FirstOrDefault()?.CanHaveCalculation == true; } }
+        public bool HierarchyAndLevelCanHaveCalculation { get { return Levels?.FirstOrDefault()?.CanHaveCalculation == true; } }
     }
 }

@@ -158,7 +158,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
             {
                 // Setting it to false does nothing; a measure stops being the default only when
                 // another measure becomes the default.
-                if (Cube.DefaultMeasure != this)
+                if (value && Cube.DefaultMeasure != this)
                 {
                     Cube.DefaultMeasure = this;
                     OnPropertyChanged("IsDefaultMeasure");

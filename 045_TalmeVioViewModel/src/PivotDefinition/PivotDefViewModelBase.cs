@@ -72,6 +72,11 @@ namespace TalmeVio.ViewModel.PivotDefinition
             // detaches the level view model.
             var lm = level.Level;
             var h = level.Hierarchy;
+            // The target is asked before the delete, so a refused move keeps the level.
+            if (dest != h && !CanAddLevel(dest))
+            {
+                return;
+            }
             level.Delete.Execute(false);
             AddLevel(dest, index, lm, h);
         }
@@ -99,7 +104,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
             DeDupeLevelNames(db);
         }
 
-        private void AddLevel(HierarchyViewModel dest, int index, Data.PivotDefinition.Level model, HierarchyViewModel oldhierarch = null)
+        private bool CanAddLevel(HierarchyViewModel dest)
         {
             // Mode checks only apply when the target hierarchy already has levels. The first level
             // is always added.
@@ -110,7 +115,7 @@ namespace TalmeVio.ViewModel.PivotDefinition
                     // ROLAP pivot views refuse multi-level hierarchies outright, and nothing is
                     // added.
                     FormExtensions.MessageBox(this.GetString("notValidForRolapPivotView"));
-                    return;
+                    return false;
                 }
                 if (dest.Database.TypeAndStorageMode == TypeAndStorageModes.PivotTableMolap)
                 {
@@ -118,10 +123,19 @@ namespace TalmeVio.ViewModel.PivotDefinition
                     // MOLAP. Declining or dismissing the dialog adds nothing.
                     if (FormExtensions.MessageBox(this.GetString("switchPivotViewMode"), null, true) != true)
                     {
-                        return;
+                        return false;
                     }
                     UpdateCubeMode(dest.Database);
                 }
+            }
+            return true;
+        }
+
+        private void AddLevel(HierarchyViewModel dest, int index, Data.PivotDefinition.Level model, HierarchyViewModel oldhierarch = null)
+        {
+            if (!CanAddLevel(dest))
+            {
+                return;
             }
             // UniqueName is reset so it can be assigned again for the new position. A moved level
             // therefore never keeps its old identity.

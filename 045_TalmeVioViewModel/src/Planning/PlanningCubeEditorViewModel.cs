@@ -484,7 +484,7 @@ namespace TalmeVio.ViewModel.Planning
 
 				// _parents holds the current path of ancestors by depth. A member joins as a child
 				// of the entry one depth above it; with no parent it becomes a root.
-				if (_parents.Count > 0 && LevelNumber - 1 < _parents.Count)
+				if (LevelNumber > 0 && _parents.Count > 0 && LevelNumber - 1 < _parents.Count)
 				{
 					var parentM = _parents[LevelNumber - 1];
 					if (parentM.Children == null)
@@ -499,6 +499,8 @@ namespace TalmeVio.ViewModel.Planning
 				else
 				{
 					Members.Add(newMem);
+					if (LevelNumber == 0)
+						_parents.Clear();
 					_parents.Add(newMem);
 				}
 			}

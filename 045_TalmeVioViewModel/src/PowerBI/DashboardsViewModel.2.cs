@@ -86,9 +86,10 @@ namespace TalmeVio.ViewModel.PowerBI
 			// With no dashboard there is no ID to put in the tiles URL, so the current tile list
 			// is left as it is.
 			if (SelectedDashboard == null) return;
+			var dashboard = SelectedDashboard;
 
 			List<TileViewModel> newTiles = new List<TileViewModel>();
-			var request = WebRequest.Create("https://api.powerbi.com/v1.0/myorg/dashboards/" + SelectedDashboard.ID + "/tiles");
+			var request = WebRequest.Create("https://api.powerbi.com/v1.0/myorg/dashboards/" + dashboard.ID + "/tiles");
 			request.Method = "GET";
 			request.ContentLength = 0;
 			request.Headers.Add("Authorization", String.Format("Bearer {0}", AccessToken));
@@ -103,7 +104,7 @@ namespace TalmeVio.ViewModel.PowerBI
 				   {
 					   Tile = new Tile
 					   {
-						   DashboardID = SelectedDashboard.ID,
+						   DashboardID = dashboard.ID,
 						   TileID = tile.id,
 						   Title = tile.title,
 						   EmbedUrl = tile.embedUrl,
@@ -115,6 +116,7 @@ namespace TalmeVio.ViewModel.PowerBI
 				   });
 			}
 
+			if (SelectedDashboard != dashboard) return;
 			Tiles = newTiles;
 			// Always selects the first tile, or null when the dashboard has none, replacing any
 			// earlier tile choice.

@@ -138,12 +138,13 @@ namespace TalmeVio.ViewModel.PowerBI
         private void Tables_ItemPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // A column picked in any table goes to the selected filter. Outputs are not updated
-            // this way.
+            // this way. A table whose selection clears (null) leaves the filter's column alone.
             if (e.PropertyName == nameof(TableViewModel.SelectedColumn))
             {
-                if (SelectedFilter != null)
+                var column = (sender as TableViewModel)?.SelectedColumn;
+                if (SelectedFilter != null && column != null)
                 {
-                    SelectedFilter.Column = (sender as TableViewModel)?.SelectedColumn;
+                    SelectedFilter.Column = column;
                 }
             }
         }

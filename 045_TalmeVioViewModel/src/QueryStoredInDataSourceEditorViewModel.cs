@@ -69,8 +69,11 @@ namespace TalmeVio.ViewModel
               _selectedQuery = value;
               // Inputs and pick lists are reloaded for each newly selected query, replacing the
               // previous lists.
-              RefreshParameters(SelectedQuery);
-              RefreshPicklists(SelectedQuery);
+              if (SelectedQuery != null)
+              {
+                RefreshParameters(SelectedQuery);
+                RefreshPicklists(SelectedQuery);
+              }
               OnPropertyChanged(nameof(SelectedQuery));
               OnPropertyChanged(nameof(IsQuerySelected));
             }
@@ -412,8 +415,7 @@ namespace TalmeVio.ViewModel
         Parameter = parm;
         Range = new RangeViewModel(Context, null, false, _ => CreateVariable());
         // The definition is rebuilt from the stored parameter, which copies its fields back onto
-        // it and, if the data type differs from the blank start, creates the value and comparison
-        // list.
+        // it; the comparison list is then built for its data type.
         ParameterDefinition = new QueryStoredInDataSourceParameterViewModel()
         {
           DataType = parm.DataType,
@@ -422,6 +424,7 @@ namespace TalmeVio.ViewModel
           Name = parm.Name,
           Caption = parm.Caption
         };
+        RefreshOperators();
       }
 
       private void RefreshOperators()

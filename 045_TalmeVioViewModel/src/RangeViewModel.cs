@@ -531,9 +531,11 @@ namespace TalmeVio.ViewModel
                 this.Range = null;
 
                 // Parses with the workbook culture first, then the invariant culture, so both
-                // "1,5" and "1.5" can be accepted where the workbook uses a comma decimal.
-                if (double.TryParse(strText, System.Globalization.NumberStyles.Any, Context.Workbook.CurrentCulture, out double value) ||
-                    double.TryParse(strText, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out value))
+                // "1,5" and "1.5" can be accepted where the workbook uses a comma decimal. Thousands
+                // separators are allowed only in a last pass, so "1.5" is not read as 15 there.
+                if (double.TryParse(strText, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, Context.Workbook.CurrentCulture, out double value) ||
+                    double.TryParse(strText, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value) ||
+                    double.TryParse(strText, System.Globalization.NumberStyles.Any, Context.Workbook.CurrentCulture, out value))
                 {
                     this.DoubleValue = value;
                     // These are here rather than in the DoubleAmount as that's not set when the edit event is raised.

@@ -21,10 +21,11 @@ namespace TalmeVio.ViewModel
             {
                 return _res;
             }
-            // The value is ignored and the field stays unchanged; the setter only raises change
-            // notification for every property, which the null name requests.
+            // The setter stores the value and raises change notification for every property,
+            // which the null name requests.
             set
             {
+                _res = value;
                 this.OnPropertyChanged(null); // All: Cell, ReferencedCell Message
             }
         }

@@ -80,9 +80,8 @@ namespace TalmeVio.ViewModel
                     this.RepeatRange = (this.Repeater == null) ? null : new RangeViewModel(this.Context, this.Repeater.RepeatRange, false, _ => this.ValidateFormulae());
                     this.RenderRange = (this.Repeater == null) ? null : new RangeViewModel(this.Context, this.Repeater.RenderRange, false);
                     this.IsVisibleRange = (this.Repeater == null) ? null : new RangeViewModel(this.Context, this.Repeater.IsVisibleRange, true);
-                    // This dereferences IsVisibleRange without a null check. It therefore assumes
-                    // a non-null Repeater whenever this line runs.
-                    this.HasIsVisibleRange = this.IsVisibleRange.Range != null;
+                    // With no Repeater there is no IsVisibleRange, so the flag is cleared.
+                    this.HasIsVisibleRange = this.IsVisibleRange?.Range != null;
                     this.PopulateDataSources();
 
                     // The controller is resolved per repeater and replaced whenever the Repeater
@@ -94,7 +93,7 @@ namespace TalmeVio.ViewModel
 
         private void PopulateDataSources(bool pickLast = false)
         {
-            this.DataSources = this.Repeater.DataSources.Select(ds => new RepeaterDataSourceViewModel(this.Context, this.Repeater, ds)).ToList();
+            this.DataSources = this.Repeater?.DataSources.Select(ds => new RepeaterDataSourceViewModel(this.Context, this.Repeater, ds)).ToList() ?? new List<RepeaterDataSourceViewModel>();
             // pickLast selects the data source that was just appended. Otherwise the first is
             // selected. With an empty list the selection becomes null.
             this.SelectedDataSource = pickLast ? this.DataSources.LastOrDefault() : this.DataSources.FirstOrDefault();

@@ -518,7 +518,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
 				MoveHierarchy(report, axesToRefresh, hierarchyToMove, e.TargetAxis, e.TargetIsSingleSelect, e.InsertBeforeUniqueName);
 				// This runs after the first move has already cleared the target axis, so the
 				// replaced hierarchy is read before that call and then moved to the old axis.
-				MoveHierarchy(report, axesToRefresh, hierarchyWeAreReplacing, oldAxis, e.TargetIsSingleSelect);
+				MoveHierarchy(report, axesToRefresh, hierarchyWeAreReplacing, oldAxis, false);
 			}
 			else
 			{

@@ -368,7 +368,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 MoveHierarchy(report, axesToRefresh, dimensionToInsert, e.TargetAxis, e.TargetIsSingleSelect, e.InsertBeforeUniqueName);
                 // The displaced dimension goes back to the axis the inserted one came from. If the
                 // target was empty, dimensionToMove is null and MoveHierarchy ignores it.
-                MoveHierarchy(report, axesToRefresh, dimensionToMove, sourceAxis, e.TargetIsSingleSelect, null);
+                MoveHierarchy(report, axesToRefresh, dimensionToMove, sourceAxis, false, null);
             }
             else
             {

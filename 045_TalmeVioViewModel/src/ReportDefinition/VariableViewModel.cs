@@ -56,7 +56,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
             UseUniqueNames = false;
             PickMembers = new RelayCommand(_ => OnPickMembers(), _ => CanPickMembers);
             PickMembers2 = new RelayCommand(_ => OnPickMembers2(), _ => CanPickMembers);
-            StringValue = new StringRangeViewModel(_ctx, Variable.Value, false, v =>OnStringValue(v), false);
+            StringValue = new StringRangeViewModel(_ctx, Variable?.Value, false, v =>OnStringValue(v), false);
 
         }
 
@@ -667,7 +667,7 @@ namespace TalmeVio.ViewModel.ReportDefinition
                 {
                     FormExtensions.MessageBox(string.Format(this.GetString("variableMandatory"), Name));
                 }
-                else
+                else if (v != null)
                 {
                     var s = new [] { v.ToString() };
                     SetValues(s, primary);

@@ -849,7 +849,7 @@ namespace TalmeVio.ViewModel
 
             if (destFolder == null)
             {
-                destFolder = (RepositoryFolderItemViewModel)RootFolder.Find(f => f.Children.Contains(SelectedItem));
+                destFolder = (RepositoryFolderItemViewModel)(RootFolder.Find(f => f.Children.Contains(SelectedItem)) ?? RootFolder);
             }
 
             // Every entry is added by the same cut or copy operation, so the first entry tells

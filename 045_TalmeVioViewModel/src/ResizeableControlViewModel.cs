@@ -178,6 +178,7 @@ namespace TalmeVio.ViewModel
                 {
                     _hideDesignitems = value;
                     OnPropertyChanged("HideDesignItems");
+                    OnPropertyChanged("ShowRuntimeContextMenu");
                     // ShowContextMenu depends on this value and on IsZoomed, so both setters
                     // notify it.
                     OnPropertyChanged("ShowContextMenu");

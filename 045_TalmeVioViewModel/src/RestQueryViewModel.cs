@@ -75,8 +75,11 @@ namespace TalmeVio.ViewModel
 					// The flags are set on the fields, not through the properties, so DelimChanged
 					// does not fire per flag. The OnPropertyChanged(null) call below refreshes
 					// every binding at once.
-					switch (RestQuery.CsvConfig.Delimiter)
+					_IsDelimTab = _IsDelimSemicolon = _IsDelimComma = _IsDelimSpace = _IsDelimCustom = false;
+					switch (RestQuery?.CsvConfig.Delimiter)
 					{
+						case null:
+							break;
 						case '\t':
 							_IsDelimTab = true;
 							break;
@@ -97,7 +100,8 @@ namespace TalmeVio.ViewModel
 					}
 					// The column collections wrap the new query's column lists. They must be
 					// rebuilt so edits go to the current query.
-					BindColumns();
+					if (RestQuery != null)
+						BindColumns();
 
 					OnPropertyChanged(null);
 				}

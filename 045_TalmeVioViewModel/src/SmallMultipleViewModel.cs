@@ -332,8 +332,7 @@ namespace TalmeVio.ViewModel
             }
             else
             {
-                // A point flagged neither subtotal nor total keeps the Total and Subtotal values
-                // left over from the previously selected point.
+                // A point flagged neither subtotal nor total clears the Total and Subtotal values.
                 if (busPtInfo.IsSubtotal)
                 {
                     WaterfallIsSubtotal = true;
@@ -343,6 +342,10 @@ namespace TalmeVio.ViewModel
                 {
                     WaterfallIsTotal = true;
                     WaterfallIsSubtotal = false;
+                }
+                else
+                {
+                    WaterfallIsTotal = WaterfallIsSubtotal = false;
                 }
                 WaterfallAutoTotalAfter = busPtInfo.AutoTotalAfter;
                 WaterfallNegate = busPtInfo.Negate;

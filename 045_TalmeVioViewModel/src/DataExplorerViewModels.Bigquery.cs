@@ -77,6 +77,7 @@ namespace TalmeVio.ViewModel
             }
         }
         private ObservableCollection<BigQueryDatasetViewModel> _datasets;
+        private int _datasetsLoadId;
         #endregion
 
         #region Methods
@@ -85,20 +86,24 @@ namespace TalmeVio.ViewModel
         /// </summary>
         private async Task UpdateDatasets()
         {
+            var loadId = ++_datasetsLoadId;
+            var query = this.Query;
             // Clear the existing list
-            if (this.Query == null)
+            if (query == null)
             {
                 this.Datasets = null;
                 return;
             }
 
             // Get a fresh list
-            this.Datasets = await Task.Factory.StartNew(() =>
+            var datasets = await Task.Factory.StartNew(() =>
             {
-                var list = new ObservableCollection<BigQueryDatasetViewModel>(this.DataEngine.GetDataSets(this.Query.RelationalConnection)
-                    .Select(x => new BigQueryDatasetViewModel(this.Context, this.Query, x)));
+                var list = new ObservableCollection<BigQueryDatasetViewModel>(this.DataEngine.GetDataSets(query.RelationalConnection)
+                    .Select(x => new BigQueryDatasetViewModel(this.Context, query, x)));
                 return list;
             }); ;
+            if (loadId == _datasetsLoadId)
+                this.Datasets = datasets;
         }
         #endregion
 

@@ -15,6 +15,7 @@ namespace TalmeVio.ViewModel
 	public class SoqlQueryViewModel : SimpleQueryViewModel<SoqlQueryTableViewModel>
 	{
         ObservableCollection<SoqlQueryTableViewModel> _tables;
+        private int _tablesLoadId;
 
         public SoqlQueryViewModel() { }
         public SoqlQueryViewModel(ApplicationContext ctx) : base(ctx) { }
@@ -72,11 +73,15 @@ namespace TalmeVio.ViewModel
         /// </summary>
         private async Task UpdateTables()
         {
-            if (Query == null)
+            var loadId = ++_tablesLoadId;
+            var query = Query;
+            if (query == null)
                 Tables = null;
             else
             {
-                Tables = await Task.Factory.StartNew(() => new ObservableCollection<SoqlQueryTableViewModel>(DataEngine.GetTables(Query).Select(d => new SoqlQueryTableViewModel(Context, Query, d))));
+                var tables = await Task.Factory.StartNew(() => new ObservableCollection<SoqlQueryTableViewModel>(DataEngine.GetTables(query).Select(d => new SoqlQueryTableViewModel(Context, query, d))));
+                if (loadId == _tablesLoadId)
+                    Tables = tables;
             }
         }
 

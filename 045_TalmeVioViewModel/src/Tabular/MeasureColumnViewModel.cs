@@ -146,11 +146,7 @@ namespace TalmeVio.ViewModel.Tabular
           break;
         case ComparisonOperators.Between:
         case ComparisonOperators.BetweenExclusive:
-          CombinationFilterItem cif;
-          if (op == ComparisonOperators.Between)
-            cif = new AndFilterItem();
-          else
-            cif = new OrFilterItem();
+          CombinationFilterItem cif = new AndFilterItem();
           var item1 = GetFilterItem(value1);
           ((IComparisonFilterItem)item1).Operator = op == ComparisonOperators.Between ? ComparisonOperators.GreaterThanOrEqualTo : ComparisonOperators.GreaterThan;
           cif.Items.Add(item1);

@@ -169,7 +169,7 @@ namespace TalmeVio.ViewModel.Utility
 
                         // Always allow direct redirection to the proxy url.
                         var authUrl =
-                            authenticateHeader.Parameter.Split(' ')
+                            authenticateHeader.Parameter?.Split(' ')
                                 .FirstOrDefault(kv => kv.StartsWith("authorization_uri", StringComparison.InvariantCultureIgnoreCase));
                         if (authUrl != null && authUrl.Contains("=")
                             && authUrl.Split('=')[1].Trim('"').StartsWith("https://login.windows.net", StringComparison.InvariantCultureIgnoreCase))
@@ -179,7 +179,7 @@ namespace TalmeVio.ViewModel.Utility
 
                         // Otherwise - try and get the authorization url from the header.
                         if (string.IsNullOrEmpty(location)
-                            && authenticateHeader.Parameter.StartsWith("realm=", StringComparison.InvariantCultureIgnoreCase)
+                            && authenticateHeader.Parameter?.StartsWith("realm=", StringComparison.InvariantCultureIgnoreCase) == true
                             && authenticateHeader.Scheme?.ToLower() != "basic" // if we don't skip this, the plugin will attempt to get its own auth url, by passing the bearer token to the credentials URL service
                             )
                         {

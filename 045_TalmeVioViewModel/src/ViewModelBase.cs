@@ -50,7 +50,7 @@ namespace TalmeVio.ViewModel
     /// Otherwise it switches to the new context.
     /// </summary>
     public void CheckAndUpdateContext(ApplicationContext ctx) {
-      if (Context.Workbook.IsValid && Context.Workbook == ctx.Workbook)
+      if (Context.Workbook != null && Context.Workbook.IsValid && Context.Workbook == ctx.Workbook)
         return;
       Context = ctx;
     }

@@ -749,9 +749,9 @@ namespace TalmeVio.ViewModel.ViewModels.AdvancedMemberSelections
             {
                 if (AxisFunction != null)
                 {
-                    // Writing Descending stores 0. The on state reads 1 or -1, so 0 also turns
-                    // sort by y value off.
-                    AxisFunction.QlikCubeDef.SortbyYValue = (char)(value == SortDirection.Ascending ? 1 : 0);
+                    // Writing Descending stores -1. The on state reads 1 or -1, so both
+                    // directions keep sort by y value on.
+                    AxisFunction.QlikCubeDef.SortbyYValue = value == SortDirection.Ascending ? 1 : -1;
                     OnPropertyChanged(nameof(SortByYValueDirection));
                 }
             }

@@ -659,16 +659,21 @@ namespace TalmeVio.ViewModel.ViewModels
          if (m is TalmeVio.Data.ReportDefinition.Search && Dimension.MemberSets.Count == 1)
          {
             var ms = Dimension.MemberSets.FirstOrDefault();
-            // SetFunctions.Count == 1 is checked before this search is added, so it refers to a
-            // function that is already present.
-            if (ms != null && ms.MemberSelections.Count == 0 && ms.SetFunctions.Count == 1)
+            // SetFunctions.Count == 0 is checked before this search is added, so it means the set
+            // has no function yet.
+            if (ms != null && ms.MemberSelections.Count == 0 && ms.SetFunctions.Count == 0)
             {
                if (FormExtensions.MessageBox(TextResources.GetString("searchAllMembers"), null, true) == true)
                {
                   ms.MemberSelections.Add(new MemberSelection(new HierarchyMembers()));
                   // Rebuilds the items so the set view model shows the new selection.
-                  // destCollection was resolved earlier and may now belong to the old view models.
+                  // A destCollection inside the old set view model is moved to the rebuilt one.
+                  var inSet = destCollection == Items?.FirstOrDefault()?.Children;
                   SetupItems();
+                  if (inSet)
+                  {
+                     destCollection = Items.First().Children;
+                  }
                }
             }
          }

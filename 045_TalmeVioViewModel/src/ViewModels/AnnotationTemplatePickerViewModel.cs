@@ -153,7 +153,9 @@ namespace TalmeVio.ViewModel.ViewModels
                 options.DpiX = 96;
                 options.DpiY = 96;
                 _doc.Save(mem, options);
-                Image = System.Drawing.Image.FromStream(mem);
+                mem.Position = 0;
+                using (var rendered = System.Drawing.Image.FromStream(mem))
+                    Image = new Bitmap(rendered);
             }
         }
 

@@ -34,7 +34,7 @@ namespace TalmeVio.ViewModel.ViewModels
                 case DataTypes.Numeric:
                     double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var d);
                     Value = d;
-                    Picker = new DoubleRangeViewModel(ctx, new DoubleVariable(d), true);
+                    Picker = new DoubleRangeViewModel(ctx, new DoubleVariable(d), true, OnValueChanged);
                     break;
                 default:
                     Value = value;
@@ -94,7 +94,7 @@ namespace TalmeVio.ViewModel.ViewModels
 
         private void OnValueChanged(IVariable v)
         {
-            Value = v.BoxedValue;
+            Value = v?.BoxedValue;
         }
     }
 }

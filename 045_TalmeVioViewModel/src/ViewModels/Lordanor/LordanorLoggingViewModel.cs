@@ -108,14 +108,14 @@ namespace TalmeVio.ViewModel.ViewModels.Lordanor
         /// </summary>
         public bool IsLoggingEnabled
         {
-            // Enabled means a logging id exists; any change of value, on or off, replaces the id
-            // with a new GUID.
+            // Enabled means a logging id exists; turning it on assigns a new GUID, turning it off
+            // clears the id.
             get => !string.IsNullOrEmpty(LoggingID);
             set
             {
                 if (IsLoggingEnabled != value)
                 {
-                    LoggingID = System.Guid.NewGuid().ToString();
+                    LoggingID = value ? System.Guid.NewGuid().ToString() : null;
                 }
             }
         }

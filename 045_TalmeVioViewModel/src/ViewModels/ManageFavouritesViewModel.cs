@@ -112,9 +112,9 @@ namespace TalmeVio.ViewModel.ViewModels
 
                 if (pgFile != null)
                 {
-                    // The check runs against stored names only, case-insensitively under the
+                    // The check runs against stored and staged names, case-insensitively under the
                     // current culture.
-                    if (FavouriteExists(connKey, newName))
+                    if (FavouriteExists(connKey, newName) || _renamedItems.Any(r => _favourites[connKey].Contains(r.Key) && string.Equals(r.Value, newName, System.StringComparison.CurrentCultureIgnoreCase)))
                     {
                         throw new System.Exception(TextResources.GetString("FavouriteExists"));
                     }

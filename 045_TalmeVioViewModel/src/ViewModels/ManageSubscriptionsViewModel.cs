@@ -58,6 +58,11 @@ namespace TalmeVio.ViewModel.ViewModels
         private void OnAdd()
         {
             // An id of -1 marks a subscription not yet created on the server.
+            if (Subscriptions is null)
+            {
+                return;
+            }
+
             AlertSubscription newSub = new AlertSubscription { SubscriptionId = -1 };
             // The name is the first "Subscription" ordinal not already used by another
             // subscription in the list.
@@ -71,13 +76,13 @@ namespace TalmeVio.ViewModel.ViewModels
             SelectedSubscription = null;
         }
 
-        private void Repository_PropertyChanged(object? sender, PropertyChangedEventArgs e)
+        private async void Repository_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             // Alerts are loaded only when a connection comes up, not when it drops.
             if (e.PropertyName == "IsConnected" && Repository.IsConnected)
             {
-                // Waits synchronously so the list is filled before the handler returns.
-                UpdateAlertsAsync().Wait();
+                // Awaits the load so the list is filled once the server responds.
+                await UpdateAlertsAsync();
             }
         }
 
@@ -130,8 +135,11 @@ namespace TalmeVio.ViewModel.ViewModels
             }
             else
             {
-                // The existing list is kept as it was when the server does not allow alert
+                // The existing list is cleared when the server does not allow alert
                 // subscriptions.
+                SelectedSubscription = null;
+                _alerts = null;
+                Subscriptions = null!;
                 CanSubscribeToAlerts = false;
             }
         }

@@ -98,7 +98,10 @@ namespace TalmeVio.ViewModel.ViewModels
                     _groupPropertiesByName = value;
                     OnPropertyChanged("GroupPropertiesByName");
                     // Grouping changes which rows exist (one row per name instead of per level),
-                    // so a filter refresh is not enough and the list is rebuilt.
+                    // so a filter refresh is not enough and the list is rebuilt. Grouped rows match
+                    // per-level entries, so only ungrouping splits hierarchy-wide ones to levels.
+                    if (!value && Connection != null && Hierarchy != null)
+                        ReportController.UpdateSelectedMemberProperties(DataEngine, Connection, Hierarchy, GroupPropertiesByName);
                     RepopulatePropertiesControl();
                 }
             }
@@ -169,13 +172,13 @@ namespace TalmeVio.ViewModel.ViewModels
         {
             if (Hierarchy != null)
             {
-                // Only rows that pass the current filter are written, so a selected row hidden by
-                // a filter is dropped from the report.
+                // All selected rows are written, including those hidden by a filter, in the
+                // view's sort order.
                 Hierarchy.MemberProperties.Clear();
                 Hierarchy.MemberProperties.AddRange(
-                    MemberPropertiesView.Cast<MemberPropertyViewModel>()
+                    _memberProperties
                         .Where(mpi => mpi.IsSelected)
-                        .OrderBy(mpi => mpi.Ordinal)
+                        .OrderBy(mpi => mpi, (IComparer<MemberPropertyViewModel>)MemberPropertiesView.CustomSort)
                         .Select(mpi => new MemberProperty(mpi.LevelUniqueName, mpi.Name))
                 );
             }

@@ -1048,12 +1048,14 @@ namespace TalmeVio.ViewModel.ViewModels
                 if (strAncestors.Count == 0)
                     return blnMemberFound;
 
-                // strRoot is read once and not updated inside this loop. If the first entry is not
-                // in the tree the loop strips every entry, leaving an empty list, and the later
-                // walk then stops after the first node.
+                // strRoot follows the first entry as this loop strips entries not in the tree. The
+                // target itself is always kept, so the later walk has a path to follow.
                 var strRoot = strAncestors.First();
-                while (strAncestors.Count > 0 && FindMember(TreeView.Children, strRoot) == null)
+                while (strAncestors.Count > 1 && FindMember(TreeView.Children, strRoot) == null)
+                {
                     strAncestors.RemoveAt(0);
+                    strRoot = strAncestors.First();
+                }
 
                 // With levels shown, the top of the tree holds level nodes rather than members, so
                 // the root member's level node has to be opened before its members can be matched.

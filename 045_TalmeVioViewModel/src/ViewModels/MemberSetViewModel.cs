@@ -30,7 +30,7 @@ namespace TalmeVio.ViewModel.ViewModels
                 EdgeDropLocation = EdgeDropLocationType.Center;
             }
 
-            if (EdgeDropLocationPreview == EdgeDropLocationType.BottomRight || EdgeDropLocationPreview == EdgeDropLocationType.TopRight)
+            else if (EdgeDropLocationPreview == EdgeDropLocationType.BottomRight || EdgeDropLocationPreview == EdgeDropLocationType.TopRight)
             {
                 EdgeDropLocation = EdgeDropLocationType.Right;
             }

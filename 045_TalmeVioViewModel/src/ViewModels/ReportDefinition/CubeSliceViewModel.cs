@@ -25,6 +25,8 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
         private string[] _includedHierarchies;
 
+        private bool _includedHierarchiesFromConnection;
+
         private string[] _excludedHierarchies;
 
         private bool _canUserEditHierarchy = true;
@@ -157,11 +159,11 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
         private void SetConnection(Connection conn)
         {
             Connection = conn;
-            if (conn != null && _includedHierarchies == null)
+            if (conn != null && (_includedHierarchies == null || _includedHierarchiesFromConnection))
             {
-                // Looked up only once: after the first connection the list is no longer null, so
-                // picking a different connection keeps the hierarchies of the first one.
+                // Looked up again for each connection when the list was not supplied by the caller.
                 _includedHierarchies = _ctx.DataEngine.GetHierarchies(conn).Select(d => d["HIERARCHY_UNIQUE_NAME"]).ToArray();
+                _includedHierarchiesFromConnection = true;
             }
             // Clear raises a Reset with no OldItems, so OnCollectionChanged does not remove
             // anything from Slice and the rows are rebuilt from it below.
@@ -277,7 +279,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
             Slice[hierarchy] = member;
             // Range variables are stored in the string dictionary by their Value text only.
             if (_sliceNoRanges != null)
-                _sliceNoRanges[hierarchy] = member.Value;
+                _sliceNoRanges[hierarchy] = member?.Value;
         }
 
         // The Description of the Connection

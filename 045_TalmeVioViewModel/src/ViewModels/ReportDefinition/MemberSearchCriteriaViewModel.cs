@@ -79,7 +79,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
                 // is used instead.
                 SelectedMemberProperty = MemberProperties.FirstOrDefault(mp => mp.Name == Search.Property) ?? MemberProperties.FirstOrDefault();
                 SelectedCaseSensitivity = EnumViewModelHelper.SetSelectedItem(CaseSensitivityTypes, Search.CaseSensitivity);
-                SelectedSearchType = EnumViewModelHelper.SetSelectedItem(SearchTypes, Search.SearchStringType);
+                SelectedSearchType = EnumViewModelHelper.SetSelectedItem(SearchTypes, Search.SearchStringType) ?? EnumViewModelHelper.SetSelectedItem(SearchTypes, SearchStringTypes.StartsWith);
                 ShowAdvanced = true;
             }
             else

@@ -132,7 +132,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
                 // Without a level, LEVEL_UNIQUE_NAME is always requested so results show the level
                 // of each member, unless it is the searched property and already added.
-                if (SearchCriteria.SelectedMemberProperty.Name != "LEVEL_UNIQUE_NAME")
+                if (SearchCriteria.SelectedMemberProperty?.Name != "LEVEL_UNIQUE_NAME")
                 {
                     metaData.Add(new MemberProperty((string)null, "LEVEL_UNIQUE_NAME"));
                 }

@@ -1117,7 +1117,7 @@ namespace TalmeVio.ViewModel.ViewModels.ReportDefinition
 
         private bool IsKpiChart()
         {
-            return TryGetKpiPart((MemberSelection.Item as MicroChartMember)?.Parts["value"], out KpiParts kpi, out string prefix);
+            return TryGetKpiPart((MemberSelection?.Item as MicroChartMember)?.Parts["value"], out KpiParts kpi, out string prefix);
         }
 
         private bool TryGetKpiPart(MicroChartMemberPart microChartMemberPart, out KpiParts kpiPart, out string prefix)

@@ -207,12 +207,10 @@ namespace TalmeVio.ViewModel.ViewModels.Subscriptions
                 dic.Add("%reportname%", GetString("alertRepoShortText"));
                 dic.Add("%datepublished%", GetString("alertRepoCreated"));
                 dic.Add("%changedescription%", GetString("alertRepoFormattedComment"));
-                // These combined keys use comment tags, so after the tag swap a repository
-                // template reads "%publishedby% %reportname%" and will not match them. The same
-                // template that matches one of these keys in comment mode becomes custom in
-                // repository mode.
-                dic.Add("%publishedby% %shorttext%", GetString("alertRepoAuthorText"));
-                dic.Add("%publishedby% %datecreated%", GetString("alertRepoAuthorCreated"));
+                // These combined keys use repository tags, so a template that matches one of
+                // the combined keys in comment mode still matches after the tag swap.
+                dic.Add("%publishedby% %reportname%", GetString("alertRepoAuthorText"));
+                dic.Add("%publishedby% %datepublished%", GetString("alertRepoAuthorCreated"));
 
                 // If any of the current selections are present in new list, replace with new tag
                 AuthorTemplate = ReplaceTags(AuthorTemplate, commentKeys, repoKeys);

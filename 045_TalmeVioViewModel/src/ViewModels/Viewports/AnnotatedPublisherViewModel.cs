@@ -111,6 +111,7 @@ namespace TalmeVio.ViewModel.ViewModels.Viewports
         }
 
         AnnotatedViewSerialiser _serialiser;
+        int _loadVersion;
 
         public ImageSource ImageSource
         {
@@ -125,6 +126,7 @@ namespace TalmeVio.ViewModel.ViewModels.Viewports
             if (Repository.SelectedItem is RepositoryMessageItemViewModel item)
             {
                 IsWaiting = true;
+                var version = ++_loadVersion;
 
                 try
                 {
@@ -136,6 +138,10 @@ namespace TalmeVio.ViewModel.ViewModels.Viewports
                     }
 
                     var viewport = await _ctx.Repository.GetMessageAsync(Repository.ServerAddress, item.Path, _ctx.Workbook);
+                    if (version != _loadVersion)
+                    {
+                        return true;
+                    }
                     _serialiser = new AnnotatedViewSerialiser(viewport);
 
                     AnnotatedViewport = new AnnotatedViewportViewModel(_ctx, viewport);
@@ -146,9 +152,12 @@ namespace TalmeVio.ViewModel.ViewModels.Viewports
                 }
                 finally
                 {
-                    // Resets the flag even if loading throws; the exception then propagates to the
-                    // async void handler.
-                    IsWaiting = false;
+                    // Resets the flag for the latest load even if loading throws; the exception then
+                    // propagates to the async void handler.
+                    if (version == _loadVersion)
+                    {
+                        IsWaiting = false;
+                    }
                 }
             }
 

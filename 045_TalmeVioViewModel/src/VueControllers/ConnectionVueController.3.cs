@@ -299,7 +299,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 caption = cube.Caption,
                 type = concube?.Type,
                 disabled = !cube.IsEnabled,
-                hasViews = views == null || !views.Any(),
+                hasViews = views != null && views.Any(),
                 views,
                 isLazyLoaded = false
             };

@@ -229,7 +229,7 @@ namespace TalmeVio.ViewModel.VueControllers
             if (success && autoApply)
             {
                 Editor.AcceptEdit();
-                ChartChanged(this, EventArgs.Empty);
+                ChartChanged?.Invoke(this, EventArgs.Empty);
             }
             return success;
         }

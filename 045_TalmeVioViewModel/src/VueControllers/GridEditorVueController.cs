@@ -309,10 +309,10 @@ namespace TalmeVio.ViewModel.VueControllers
 						}
 					}
 
-					// The array is sized by the full member count, but invalid tuples were
-					// skipped, so trailing slots stay null. Example: 2 dimensions and 5 members on
-					// Rows with 1 invalid tuple gives a 2x5 array whose last column is null.
-					var (dim, mem) = dmf.xf(dimCount, memCount);
+					// The array is sized by the count of kept tuples, so skipped tuples leave no
+					// null slots. Example: 2 dimensions and 5 members on Rows with 1 invalid tuple
+					// gives a 2x4 array.
+					var (dim, mem) = dmf.xf(dimCount, memList.FirstOrDefault()?.Count ?? 0);
 					members = new string[dim, mem];
 					// Now serialise into 2D configuration
 					for (int kd = 0; kd < memList.Length; kd++)

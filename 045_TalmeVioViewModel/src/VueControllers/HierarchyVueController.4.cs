@@ -541,9 +541,9 @@ namespace TalmeVio.ViewModel.VueControllers
 
             LoadChildren(nodes, tree, Hierarchy.Connection);
 
-            // Missing or unparsable includeLeaves adds no LEAVES entry. A missing key, however,
-            // throws at the indexer.
-            if (bool.TryParse(query["includeLeaves"], out bool includeLeaves) && includeLeaves)
+            // Missing or unparsable includeLeaves adds no LEAVES entry. A missing key is treated
+            // the same way.
+            if (query.TryGetValue("includeLeaves", out string includeLeavesValue) && bool.TryParse(includeLeavesValue, out bool includeLeaves) && includeLeaves)
             {
                 tree.Add(new { uniqueName = "LEAVES", caption = TextResources.GetString("simpDescendantsLowest") });
             }

@@ -76,7 +76,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 return JsonConvert.SerializeObject("ok");
             } else
             {
-                return JsonConvert.SerializeObject(new { Error = errors.Select(err => TextResources.GetString(err)).Join("\n") });
+                return JsonConvert.SerializeObject(new { Error = errors.Join("\n") });
             }
         }
 

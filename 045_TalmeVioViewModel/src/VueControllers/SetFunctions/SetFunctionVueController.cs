@@ -277,7 +277,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                     {
                         KeyValuePair<string, string> meas = _customMeasures.FirstOrDefault(m => m.Key == mems[0]);
 
-                        return GetCustomMemberJson(meas);
+                        if (meas.Key != null) return GetCustomMemberJson(meas);
                     }
                 }
             }
@@ -317,6 +317,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
             Data.ReportDefinition.Dimension measureHierarchy = GetMeasureFromSlice(filter.LeftDimensions);
             MemberPickerViewModel leftmeasure = new MemberPickerViewModel(dhl, Connection);
             leftmeasure.SetDimension(measureHierarchy, measureHierarchy.MemberSelections.First());
+            object leftmeasureJson = GetMeasureSelection(leftmeasure);
 
             Data.ReportDefinition.Dimension measureHierarchy2 = GetMeasureFromSlice(filter.RightDimensions);
             MemberPickerViewModel rightmeasure = new MemberPickerViewModel(dhl, Connection);
@@ -327,7 +328,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                 type                = "filter",
                 filtcondition       = GetRangeVariableJson(filter.FilterOperation),
 
-                leftmeasure         = GetMeasureSelection(leftmeasure),
+                leftmeasure         = leftmeasureJson,
                 leftcubeSlice       = GetCubeSliceJson(GetCubeSliceViewModel(filter.LeftDimensions)),
                 
                 rightmeasure        = GetMemberPickerSelectionJson(rightmeasure),
@@ -452,6 +453,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 
         private object GetNonEmptyDef(NonEmpty nonEmpty)
         {
+            MeasureHierarchy = null;
             CubeSlice = GetCubeSliceViewModel(nonEmpty.Slice);
 
             return new
@@ -463,6 +465,7 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 
         private object GetExistsDef(Exists exists)
         {
+            MeasureHierarchy = null;
             CubeSlice = GetCubeSliceViewModel(exists.Slice);
 
             return new

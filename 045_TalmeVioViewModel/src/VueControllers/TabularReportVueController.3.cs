@@ -33,7 +33,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 // already has a Value2; a measure without one never gains it here.
                 if (x.value2 != null && measure.Value2 != null)
                     measure.Value2 =
-                        GetRangeVariableFromJson<double>(x.value2);
+                        GetRangeVariableFromJson<IVariable<double>>(x.value2);
 
                 if (x.format != null)
                     measure.FormatString = (string)x.format;

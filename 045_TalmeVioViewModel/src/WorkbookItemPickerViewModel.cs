@@ -32,40 +32,39 @@ namespace TalmeVio.ViewModel
       foreach (var sheet in _book.Worksheets)
       {
         var sheetNode = new ListItemWithChildrenViewModelBase(_ctx, sheet.Name, null, false, "worksheet");
-        // The filter is called with the sheet's slicer list for every folder except viewports,
-        // which are added whenever the sheet has any.
+        // The filter is called with each folder's own item list before that folder is added.
         if (sheet.DimensionSlicers.Count > 0 && includeItem(sheet.DimensionSlicers))
         {
           sheetNode.Children.Add(CreateFolder(sheet.DimensionSlicers, GetString("SlicerPluralCaption"),
             i => new DimensionSlicerViewModel(_ctx, (DimensionSlicer)i)));
         }
-        if (sheet.SmallMultipleCharts.Count > 0 && includeItem(sheet.DimensionSlicers))
+        if (sheet.SmallMultipleCharts.Count > 0 && includeItem(sheet.SmallMultipleCharts))
         {
           sheetNode.Children.Add(CreateFolder(sheet.SmallMultipleCharts, GetString("mnugroupSmallMultiple"),
             i => new SmallMultipleViewModel(_ctx, (SmallMultipleChart)i)));
         }
-        if (sheet.Viewports.Count > 0)
+        if (sheet.Viewports.Count > 0 && includeItem(sheet.Viewports))
         {
           sheetNode.Children.Add(CreateFolder(sheet.Viewports, GetString("viewportPages"),
             i => new ViewportViewModel(_ctx, (Viewport)i)));
         }
-        if (sheet.PagedViewports.Count > 0 && includeItem(sheet.DimensionSlicers))
+        if (sheet.PagedViewports.Count > 0 && includeItem(sheet.PagedViewports))
         {
           sheetNode.Children.Add(CreateFolder(sheet.PagedViewports, GetString("pagedViewports"),
             i => new PagedViewportViewModel(_ctx, (PagedViewport)i)));
         }
-        if (sheet.Maps.Count > 0 && includeItem(sheet.DimensionSlicers))
+        if (sheet.Maps.Count > 0 && includeItem(sheet.Maps))
         {
           sheetNode.Children.Add(CreateFolder(sheet.Maps, GetString("Maps"),
             i => new MapViewModel(_ctx, (Map)i)));
         }
-        if (sheet.Treemaps.Count > 0 && includeItem(sheet.DimensionSlicers))
+        if (sheet.Treemaps.Count > 0 && includeItem(sheet.Treemaps))
         {
           sheetNode.Children.Add(CreateFolder(sheet.Treemaps, GetString("Treemaps"),
             i => new TreemapViewModel(_ctx, (Treemap)i)));
         }
         // Sheets with no non-empty folders are left out of the tree.
-        if (sheetNode.Children.Count > 0 && includeItem(sheet.DimensionSlicers))
+        if (sheetNode.Children.Count > 0)
           Sheets.Add(sheetNode);
       }
 

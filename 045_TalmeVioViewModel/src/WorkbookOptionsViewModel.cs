@@ -27,6 +27,7 @@ namespace TalmeVio.ViewModel
 		ExternalSourceCollection _externalSources;
 		private ConnectionViewModelBase _wbConnection;
 		private ConnectionViewModelBase _rangeConnection;
+		private List<SchedulingRenderRange> _schedulingRenderRangesAtStart;
 		public SyncedObservableCollection<ExternalSource, ExternalSourceViewModel> ExternalSources
 		{
 			get;
@@ -58,6 +59,7 @@ namespace TalmeVio.ViewModel
 
 			WebDownloadFilename = new StringRangeViewModel(ctx, workbook.WebDownloadFilename);
 			SchedulingImageRange = new RangeViewModel(ctx, workbook.SchedulingImageRange);
+			_schedulingRenderRangesAtStart = _wb.SchedulingRenderRanges.ToList();
 			// Render range rows receive this view model as their owner. Adds and removes go to the
 			// workbook list through the synced collection, and AcceptEdit on it commits row edits.
 			SchedulingRenderRanges = new SyncedObservableCollection<SchedulingRenderRange, SchedulingRenderRangeViewModel>(_wb.SchedulingRenderRanges, 
@@ -533,7 +535,7 @@ namespace TalmeVio.ViewModel
 
         /// <summary>
         /// The sub-option models are cancelled after the workbook connections are restored.
-        /// External sources and range rows need no rollback because they were edited on copies.
+        /// External sources need no rollback as they were edited on a copy; render ranges are put back.
         /// </summary>
         public override void CancelEdit()
         {
@@ -549,6 +551,12 @@ namespace TalmeVio.ViewModel
 			WritebackOptions.CancelEdit();
 			WorkbookSlicerOptions.CancelEdit();
 			DataEntryOptions.CancelEdit();
+
+			_wb.SchedulingRenderRanges.Clear();
+			foreach (var renderRange in _schedulingRenderRangesAtStart)
+			{
+				_wb.SchedulingRenderRanges.Add(renderRange);
+			}
 		}
 
 		public FormulaOptionsViewModel FormulaOptions { get; private set; }

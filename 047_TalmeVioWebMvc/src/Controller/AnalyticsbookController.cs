@@ -506,7 +506,7 @@ namespace TalmeVio.Web.Mvc.Controller
 				string hiername = _de.GetMemberProp(conn, member, "HIERARCHY_UNIQUE_NAME");
 				// Every drilled member's hierarchy must already be on a report axis, otherwise the
 				// drill is rejected before anything changes.
-				if ( !TryFindHierarchy( allHiers, hiername, out foundAxis, out hierIndex ) )
+				if ( !TryFindHierarchy( dapHiers, hiername, out foundAxis, out hierIndex ) )
 					throw new ArgumentException("Could not find " + hiername + ".");
 
 				drillToAxis = foundAxis ;

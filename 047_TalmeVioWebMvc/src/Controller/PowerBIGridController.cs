@@ -302,7 +302,7 @@ namespace TalmeVio.Web.Mvc.Controller
                                                    select d).Union(from d in rep.Axes[Axes.Rows].Dimensions
                                                                    select d).Union(from d in rep.Axes[Axes.Columns].Dimensions
                                                                                     select d)
-                        select h.UniqueName.Trim(new char[] { '[', ']' })).ToList<string>(), "~")) !=
+                        select h.UniqueName.Replace("].[", ".").Trim(new char[] { '[', ']' })).ToList<string>(), "~")) !=
                 (StringExtensions.Join((from f in filters.Union(rows.Union(cols)) select f).ToList<string>(), "~")))
             {
                 updated = true;

@@ -133,7 +133,9 @@ namespace TalmeVio.Web.Mvc.Controller
                 var act = CreateAction(actionCaption);
                 // Unlike a click, clearing empties the whole output range inside the recorded
                 // action.
-                tm.OutputRange.ClearContents();
+                foreach (var cell in tm.OutputRange) {
+                    SetCellValue(cell.Worksheet.Name, cell.Column, cell.Row, null, act);
+                }
                 ExecuteAndAddAction(act);
                 ActivateRange(tm.ActivateRangeOnSelection);
             }

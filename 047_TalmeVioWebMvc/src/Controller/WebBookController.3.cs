@@ -373,9 +373,30 @@ namespace TalmeVio.Web.Mvc.Controller
 
         private void DeleteSheet(string SheetName, TalmeVio.Controller.Action action)
         {
-            Command c = new Command(delegate () { DeleteSheetExec(SheetName); }, delegate () { return; });
+            int index = -1;
+            WebSheet deletedSheet = null;
+            SpreadsheetGear.IWorkbook savedBook = null;
+            Command c = new Command(delegate ()
+            {
+                deletedSheet = Book.WebSheets[SheetName];
+                index = Book.WebSheets.IndexOf(deletedSheet);
+                savedBook = SpreadsheetGear.Factory.GetWorkbook(Book.CurrentCulture);
+                Book.Workbook.Worksheets[SheetName].CopyBefore(savedBook.Worksheets[0]);
+                DeleteSheetExec(SheetName);
+            }, delegate () { RestoreSheetExec(SheetName, index, deletedSheet, savedBook); });
 
             action.Commands.Add(c);
+        }
+
+        private void RestoreSheetExec(string SheetName, int Index, WebSheet sheet, SpreadsheetGear.IWorkbook savedBook)
+        {
+            Book.WebSheets.Insert(Index, sheet);
+            if (Index < Book.Workbook.Worksheets.Count)
+                savedBook.Worksheets[0].CopyBefore(Book.Workbook.Worksheets[Index]);
+            else
+                savedBook.Worksheets[0].CopyAfter(Book.Workbook.Worksheets[Index - 1]);
+            Book.Workbook.Worksheets[Index].Name = SheetName;
+            sheet.Worksheet = Book.Workbook.Worksheets[Index];
         }
 
         private void AddSheetExec(string SheetName)

@@ -365,8 +365,9 @@ namespace TalmeVio.Web.Mvc.Controller
 
 		private void GridClearSetFunctions(Grid grd, Axes axis, int Member, Action action)
 		{
-			List<SetFunction> funcs = new List<SetFunction>();
-			funcs.AddRange(grd.Report.Axes[axis].SetFunctions);
+			Axes opAxis = (axis == Axes.Columns) ? Axes.Rows : Axes.Columns;
+			// ClearSetFunctions empties each dimension's list, so each dimension's list is kept for undo.
+			Dictionary<Dimension, List<SetFunction>> funcs = grd.Report.Axes[opAxis].Dimensions.ToDictionary(d => d, d => d.SetFunctions.ToList());
 
 			Command clearSetFunctionsCmd = new Command(delegate
 			{
@@ -374,7 +375,7 @@ namespace TalmeVio.Web.Mvc.Controller
 			},
 			delegate
 			{
-				GridSetFunctionAdd(grd, axis, funcs);
+				GridSetFunctionAdd(grd, funcs);
 			});
 
 			action.Commands.Add(clearSetFunctionsCmd);
@@ -391,11 +392,12 @@ namespace TalmeVio.Web.Mvc.Controller
 			OnAfterGridChanged(grd);
 		}
 
-		private void GridSetFunctionAdd(Grid grd, Axes axis, List<SetFunction> funcs)
+		private void GridSetFunctionAdd(Grid grd, Dictionary<Dimension, List<SetFunction>> funcs)
 		{
 			OnBeforeGridChanged(grd);
 
-			grd.Report.Axes[axis].SetFunctions.AddRange(funcs);
+			foreach (KeyValuePair<Dimension, List<SetFunction>> f in funcs)
+				f.Key.SetFunctions.AddRange(f.Value);
 
 			OnAfterGridChanged(grd);
 		}

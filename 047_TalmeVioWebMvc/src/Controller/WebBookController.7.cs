@@ -487,6 +487,7 @@ namespace TalmeVio.Web.Mvc.Controller
             string name = gridChart.ChartName;
             webSheet.Charts.RemoveAt(webSheet.Charts.FindIndex(
                 delegate(WebChart chart) { return chart.Name == name; }));
+            webSheet.Worksheet.Shapes[name].Delete();
             grd.Charts.RemoveAt(Index);
         }
         #endregion

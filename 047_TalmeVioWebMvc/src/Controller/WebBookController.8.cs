@@ -634,16 +634,17 @@ namespace TalmeVio.Web.Mvc.Controller
             c.SetupPicklist(r);
             if (!r.HasValidation)
                 return null;
-            // The picklist comes from the validation formula's source range. Only the first column
-            // is read, and its length is taken as the total element count. For example, a 3x1
+            // The picklist comes from the validation formula's source range. Every cell is read,
+            // row by row, so the value count is the total element count. For example, a 3x1
             // range gives 3 values.
             object[,] values = sheet.EvaluateRange(r.Validation.Formula1.TrimStart('=')).ValueArray;
             object[] res = new object[values.Length];
             int iLower0 = values.GetLowerBound(0);
             int iLower1 = values.GetLowerBound(1);
+            int iCols = values.GetLength(1);
             for (int i = 0; i < res.Length; i++)
             {
-                res[i] = values[iLower0 + i, iLower1];
+                res[i] = values[iLower0 + i / iCols, iLower1 + i % iCols];
             }
             return res;
         }

@@ -53,8 +53,7 @@ namespace TalmeVio.Web.Mvc.Model.Charting.Sparklines
 			Workbook.WriteRangeElement(writer, SourceData, false);
 			writer.WriteEndElement();
 
-			// Writes the sparklines, then the points. Axes are not written, so they read back as
-			// their defaults.
+			// Writes the sparklines, then the points, then the axes.
 			foreach (Sparkline s in this)
 			{
 				s.WriteXml(writer);
@@ -63,6 +62,11 @@ namespace TalmeVio.Web.Mvc.Model.Charting.Sparklines
 			if (Points != null)
 			{
 				Points.WriteXml(writer);
+			}
+
+			if (Axes != null)
+			{
+				Axes.WriteXml(writer);
 			}
 
 			writer.WriteEndElement();

@@ -29,14 +29,14 @@ namespace TalmeVio.Web.Mvc.Model
 
         public override string EmailSubject
         {
-            // Reads and writes Address rather than a separate subject value.
+            // Reads and writes the email subject of the hyperlink.
             get
             {
-                return _hyperlink.Address;
+                return _hyperlink.EmailSubject;
             }
             set
             {
-                _hyperlink.Address = value;
+                _hyperlink.EmailSubject = value;
             }
         }
 

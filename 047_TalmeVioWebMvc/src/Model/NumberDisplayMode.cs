@@ -156,8 +156,8 @@ namespace TalmeVio.Web.Mvc.Model
             writer.WriteElementString("aggtype", AggregationType.ToString());
             writer.WriteElementString("aggfunc", AggregationFunction.ToString());
             writer.WriteElementString("numberformat", NumberFormat);
-            // WriteXml names slice children "name" while AddXml and LoadXml use "member"; ReadXml
-            // takes children of any name.
+            // WriteXml names slice children "name" while AddXml uses "member"; ReadXml and LoadXml
+            // take children of any name.
             writer.WriteStartElement("pinnedslice");
             if(PinnedSlice != null)
                 foreach(string pinned in PinnedSlice)
@@ -167,8 +167,8 @@ namespace TalmeVio.Web.Mvc.Model
         }
 
         /// <summary>
-        /// Reads the same layout from a DOM node; only "member" children of pinnedslice count,
-        /// others are ignored.
+        /// Reads the same layout from a DOM node; every element child of pinnedslice counts,
+        /// whatever its name.
         /// </summary>
         public void LoadXml(XmlNode node)
         {
@@ -187,7 +187,7 @@ namespace TalmeVio.Web.Mvc.Model
                         NumberFormat = child.InnerText;
                         break;
                     case "pinnedslice":
-                        XmlNodeList memberNodes = child.SelectNodes("./" + "member");
+                        XmlNodeList memberNodes = child.SelectNodes("./*");
                         PinnedSlice = new List<string>();
                         for (int i = 0; i < memberNodes.Count; i++)
                             PinnedSlice.Add(memberNodes[i].InnerText);

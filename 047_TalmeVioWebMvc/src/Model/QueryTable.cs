@@ -93,9 +93,8 @@ namespace TalmeVio.Web.Mvc.Model
 
             if (!string.IsNullOrEmpty(Name) && TryGetName(sheet, Name, out name)) { return name; }
 
-            // ResultRangeRow and ResultRangeColumn are read as 1-based here and turned into the
-            // 0-based indexes that sheet.Range expects. With both at 0 this gives -1.
-            IRange rTarget = sheet.Range[ResultRangeRow - 1, ResultRangeColumn - 1];
+            // ResultRangeRow and ResultRangeColumn are 0-based, the same indexes that sheet.Range expects.
+            IRange rTarget = sheet.Range[ResultRangeRow, ResultRangeColumn];
             // Fallback: the first name whose range covers the top-left result cell is taken, even
             // if it refers to a larger or unrelated block.
             foreach (IName n in sheet.Names)
@@ -209,7 +208,7 @@ namespace TalmeVio.Web.Mvc.Model
 
         public override TalmeVio.Model.Range GetResultRange(TalmeVio.Model.Worksheet sheet)
         {
-            // Unlike GetNamedRange, this passes ResultRangeRow and ResultRangeColumn to Cells
+            // Like GetNamedRange, this passes ResultRangeRow and ResultRangeColumn to Cells
             // unchanged, without subtracting 1.
             return new Web.Mvc.Model.Range((WebBook)sheet.Workbook, (WebSheet)sheet,
                 ((WebSheet)sheet).Worksheet.Cells[ResultRangeRow, ResultRangeColumn, ResultRangeRow + ResultRangeRows - 1, ResultRangeColumn + ResultRangeColumns - 1]);
@@ -610,14 +609,13 @@ namespace TalmeVio.Web.Mvc.Model
                                     }
                                     else if (m_dataTable.Columns[i].DataType == typeof(System.DateTime))
                                     {
-                                        // Overflow DateTime values are written only into General
-                                        // cells. A formatted cell keeps its old contents, which
-                                        // were already cleared.
+                                        // Overflow DateTime values get the Date format only in
+                                        // General cells. A formatted cell keeps its format.
                                         if (range[r + rowOffset, nextCol].NumberFormatType == NumberFormatType.General)
                                         {
                                             range[r + rowOffset, nextCol].NumberFormat = "Date";
-                                            range[r + rowOffset, nextCol].Value = m_dataTable.Rows[r][i];
                                         }
+                                        range[r + rowOffset, nextCol].Value = m_dataTable.Rows[r][i];
                                     }
                                     else
                                     {

@@ -342,6 +342,7 @@ namespace TalmeVio.Web.Mvc.Model
                     catch
                     {
                     }
+                    c.Dispose();
                 }
                 if (this.Type == ConnectionType.OleDb)
                 {
@@ -354,6 +355,7 @@ namespace TalmeVio.Web.Mvc.Model
                     catch
                     {
                     }
+                    c.Dispose();
                 }
             }
         }
@@ -380,9 +382,9 @@ namespace TalmeVio.Web.Mvc.Model
                     // "flag=" are both skipped.
                     if (np.Length == 2 && np[1].Length > 0)
                     {
-                        // The name is trimmed and lowercased only for matching; SetProperty
-                        // receives the untrimmed np[0], so " Provider=x" is stored under the key "
-                        // provider".
+                        // The name is trimmed before storing and lowercased for matching, so
+                        // " Provider=x" is stored under the key "provider".
+                        np[0] = np[0].Trim();
                         var name = np[0].Trim().ToLower();
                         switch (name)
                         {

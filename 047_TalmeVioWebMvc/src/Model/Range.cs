@@ -733,6 +733,8 @@ namespace TalmeVio.Web.Mvc.Model
 				{
 					if(webCellInfo.OverrideFormat != null)
 					{
+						// Clone the override so we don't alter the original shared by other cells
+						webCellInfo.OverrideFormat = webCellInfo.OverrideFormat.Clone();
 						var borderDest = webCellInfo.OverrideFormat.Borders[edgeDest];
 						TalmeVio.Model.Border.CopyFrom(borderSrc, borderDest);
 					}

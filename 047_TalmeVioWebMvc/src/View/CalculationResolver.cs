@@ -80,13 +80,14 @@ namespace TalmeVio.Web.Mvc.View
 					}
 					else
 					{
-						Resolving = true;
+						Resolving = !CharIsInQuotes(Pos);
 					}
 					if (Resolving)
 					{
-						// Searching resumes from the same Start, so a member set containing the
-						// cell name would be matched again.
+						// Searching resumes after the inserted member set, so its own text is not
+						// matched again.
 						ResolvedFormula = ResolvedFormula.Substring(0, Pos) + cl.MemberSet + ResolvedFormula.Substring(Pos + cl.Name.Length);
+						Start = Pos + cl.MemberSet.Length;
 					}
 					else
 					{

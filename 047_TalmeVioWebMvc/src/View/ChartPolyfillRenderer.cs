@@ -858,6 +858,7 @@ namespace TalmeVio.Web.Mvc.View
             // Colours are searched downward by ARGB value from the starting colour until one is
             // found that is not in use. Each result is then reserved, so every mask colour is
             // unique.
+            lastColour = System.Drawing.Color.FromArgb(lastColour.ToArgb());
             while (_usedColours.Contains(lastColour))
             {
                 // Taking one from ARGB white (FFFFFFFF) gives FFFFFFFE, a near white that stays
@@ -933,7 +934,7 @@ namespace TalmeVio.Web.Mvc.View
         public Bitmap UpdateImage(Bitmap image, int hatchScaleFactor)
         {
             // When there is nothing to polyfill, just return the original image
-            if (!HasPolyfills)
+            if (!HasPolyfills && !_applyPieDonutLabels)
             {
                 return image;
             }
@@ -1134,7 +1135,7 @@ namespace TalmeVio.Web.Mvc.View
                         fontStyle |= System.Drawing.FontStyle.Italic;
                     }
 
-                    using (var f = new Font(labelformat.Name, (float)labelformat.Size * hatchScaleFactor, fontStyle))
+                    using (var f = new Font(labelformat.Name, (float)(labelformat.Size ?? SystemFonts.DefaultFont.SizeInPoints) * hatchScaleFactor, fontStyle))
                     {
                         // centred string replacement
                         var pt = new RectangleF((float)(midX + xc * scaler - 0.5 * rectangle.Width), (float)(midY + yc * scaler - 0.5 * rectangle.Height), rectangle.Width, rectangle.Height);
@@ -1376,9 +1377,9 @@ namespace TalmeVio.Web.Mvc.View
                 {
                     foreach (IRange kvp in range)
                     {
-                        // This cast throws if any cell in the values range is not numeric, such as
-                        // an empty cell or text.
-                        vals.Add((double)kvp.Value);
+                        // A cell in the values range that is not numeric, such as an empty cell
+                        // or text, counts as 0.
+                        vals.Add(kvp.Value is double ? (double)kvp.Value : 0d);
                     }
                 }
 
@@ -2117,6 +2118,10 @@ namespace TalmeVio.Web.Mvc.View
 
             if (catAxis == null)
             {
+                for (var i = 0; i < c.SeriesCollection.Count; ++i)
+                {
+                    c.SeriesCollection[i].XValues = _saveXValues[i];
+                }
                 return;
             }
 
@@ -2643,8 +2648,7 @@ namespace TalmeVio.Web.Mvc.View
                                 // then the values - they're a range!!
                                 var vals = chart.Sheet.EvaluateRange(currentSeries.Values.ToString().TrimStart('='));
                                 // Values are read from the evaluated range, so a literal array or
-                                // a failed evaluation leaves vals null, and the ColumnCount read
-                                // below throws.
+                                // a failed evaluation leaves vals null, and its cells stay empty.
                                 for (var c = 0; c < currentSeries.Points.Count; ++c)
                                 {
                                     if (c > 0)
@@ -2666,7 +2670,7 @@ namespace TalmeVio.Web.Mvc.View
                                     sf.Alignment = StringAlignment.Center;
                                     string xtext = "";
                                     IRange firstCell = null;
-                                    if (vals.ColumnCount > 1)
+                                    if (vals != null && vals.ColumnCount > 1)
                                     {
                                         if (vals.ColumnCount > c)
                                         {
@@ -2675,7 +2679,7 @@ namespace TalmeVio.Web.Mvc.View
                                     }
                                     else
                                     {
-                                        if (vals.RowCount > c)
+                                        if (vals != null && vals.RowCount > c)
                                         {
                                             firstCell = vals[c, 0];
                                         }

@@ -107,9 +107,8 @@ namespace TalmeVio.Web.Mvc.View
                         {
                             using (Font tinyFont = new Font("Calibri", 10))
                             {
-                                // The time sits 30 px lower than the name, so it shows under the
-                                // name rather than beside it.
-                                g.DrawString(CommentSerialiser.GetWhenDescription(c.Created), tinyFont, Brushes.Silver, new PointF(_frame.HideUserName ? x : xOffset + sz.Width, y + 30));
+                                // The time sits on the same line as the name, beside it.
+                                g.DrawString(CommentSerialiser.GetWhenDescription(c.Created), tinyFont, Brushes.Silver, new PointF(_frame.HideUserName ? x : xOffset + sz.Width, y));
                             }
                         }
                         y += (int)sz.Height + 5;
@@ -214,6 +213,7 @@ namespace TalmeVio.Web.Mvc.View
                 // The comment is rendered at the bitmap's dpi, so the image can be drawn at its
                 // own pixel size with no scaling.
                 doc.Save(commentMem, saveOptions);
+                commentMem.Position = 0;
                 using (Image commentImg = Image.FromStream(commentMem))
                 {
                     g.DrawImage(commentImg, new PointF(x, y));

@@ -339,7 +339,7 @@ namespace TalmeVio.Web.Mvc.View
 
                 // The GemBox image scale comes from the dpi relative to 96 and from the autosize
                 // factor, so the page is rendered at the item's pixel size.
-                options.MetafileScaleFactor = dpi / 96 * scaleFactor;
+                options.MetafileScaleFactor = dpi / 96F * scaleFactor;
 
                 using (var docMS = new MemoryStream())
                 {
@@ -565,7 +565,7 @@ namespace TalmeVio.Web.Mvc.View
                     PointF location = new PointF(0, 0);
                     int newlinecount = 0;
 
-                    while (true)
+                    while (!reader.EOF)
                     {
                         switch (reader.LocalName.ToLower())
                         {

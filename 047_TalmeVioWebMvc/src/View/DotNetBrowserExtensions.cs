@@ -14,7 +14,7 @@ namespace TalmeVio.Web.Mvc.View
 	internal static class DotNetBrowserExtensions
 	{
 		/// <summary>
-		/// Gets an image of the chart in the given browser from JS, waiting once for an asynchronous result if needed.
+		/// Gets an image of the chart in the given browser from JS, waiting for an asynchronous result if needed.
 		/// </summary>
 		/// <param name="browser">The browser containing the chart.</param>
 		/// <param name="factor">The size factor by which to increase the dimensions of the image.</param>
@@ -31,10 +31,15 @@ namespace TalmeVio.Web.Mvc.View
 
 				if (html == "async")
 				{
-					// Yields the thread briefly before asking for the asynchronous result; only
-					// one retry is made, so a still-pending result reaches the regex below.
-					Thread.Sleep(1);
-					jsValue = browser.ExecuteJavaScriptAndReturnValue("GetImageForPrintingAsync()");
+					// Yields the thread briefly between requests for the asynchronous result until
+					// it holds a data URI, for at most ten seconds.
+					var until = DateTime.UtcNow.AddSeconds(10);
+					do
+					{
+						Thread.Sleep(1);
+						jsValue = browser.ExecuteJavaScriptAndReturnValue("GetImageForPrintingAsync()");
+					}
+					while ((!jsValue.IsString() || !Regex.IsMatch(jsValue.AsString().Value, "data:image/(?<type>.+?),(?<data>.+)")) && DateTime.UtcNow < until);
 					html = jsValue.AsString().Value;
 				}
 

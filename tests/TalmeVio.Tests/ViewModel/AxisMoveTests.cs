@@ -39,5 +39,21 @@ namespace TalmeVio.Tests.ViewModel
 			Assert.Equal(new[] { "[Region]" }, On(report, Axes.Columns));
 			Assert.Equal(new[] { "[Date]" }, On(report, Axes.Rows));
 		}
+
+		[Fact]
+		public void TheHierarchySwappedOffASingleSelectAxisJoinsTheOthersOnTheSourceAxis()
+		{
+			var report = Grid(new[] { "[Region]", "[Product]" }, new[] { "[Date]" });
+			AxisViewModel.MoveObjects(new AxisViewModel.MoveObjectsEventArgs(new List<string> { "[Region]" }, new List<DragDropOlapNode>(), null, Axes.Columns, true), null, report);
+			Assert.Equal(new[] { "[Region]" }, On(report, Axes.Columns));
+			Assert.Equal(new[] { "[Product]", "[Date]" }, On(report, Axes.Rows));
+
+			// A business chart's series axis swaps the same way.
+			report = Grid(new[] { "[Region]", "[Product]" }, new[] { "[Date]" });
+			BusinessChartSeriesViewModel.MoveObjects(new BusinessChartSeriesViewModel.MoveObjectsEventArgs(new List<string> { "[Region]" }, new List<DragDropOlapNode>(), null, Axes.Columns, true), null, report);
+			Assert.Equal(new[] { "[Region]" }, On(report, Axes.Columns));
+			Assert.Equal(new[] { "[Product]", "[Date]" }, On(report, Axes.Rows));
+			Assert.Empty(On(report, Axes.Filters));
+		}
 	}
 }

@@ -18,5 +18,17 @@ namespace TalmeVio.Tests.ViewModel
 
 			Assert.Equal(new Dictionary<string, string> { { "Timeout", "60" }, { "Provider", "MSOLAP" } }, properties);
 		}
+
+		[Fact]
+		public void APropertyIsSetWhileANewGridRowHasNoKeyYet()
+		{
+			var properties = new Dictionary<string, string> { { "Timeout", "30" } };
+			var grid = new SyncedDictionaryCollection<string, string>(properties);
+			grid.Add(new KeyValueViewModel<string, string>());
+
+			grid["Locale"] = "1033";
+
+			Assert.Equal(new Dictionary<string, string> { { "Timeout", "30" }, { "Locale", "1033" } }, properties);
+		}
 	}
 }

@@ -145,8 +145,8 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising
                 foreach (int row in rowsToChart)
                 {
                     // This check comes before the add, so at most MaxSeries rows are collected.
-                    // dataToChart is still empty at this point.
-                    if (dataToChart.Count == m_wgc.MaxSeries)
+                    // rowMembersForCharting holds the rows collected so far.
+                    if (rowMembersForCharting.Count == m_wgc.MaxSeries)
                     {
                         ExceededMaxSeriesCount = true;
                         break;
@@ -208,7 +208,7 @@ namespace TalmeVio.Web.Mvc.View.GridSerialising
                     // Series index data is taken as an index into the charted columns or rows,
                     // matching the order of the series titles.
                     int sheetcol = columnsToChart[data];
-                    foreach (int row in rowsToChart)
+                    foreach (int row in rowsToChart.Take(rowMembersForCharting.Count))
                     {
                         TalmeVio.Model.Range dataCell = m_sheet.Cells[origin.Y + row, origin.X + sheetcol];
                         datalist.Add(dataCell);

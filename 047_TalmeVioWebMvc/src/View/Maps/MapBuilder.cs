@@ -51,10 +51,10 @@ namespace TalmeVio.Web.Mvc.View.Maps
             string mdx =
                 "Filter(" +
                 level.LevelUniqueName + ".Members, " +
-                map.Markers.Dimension + ".[" + level.LatitudeAttribute + "].MemberValue > " + lftlng.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                " and " + map.Markers.Dimension + ".[" + level.LatitudeAttribute + "].MemberValue < " + rgtlng.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                " and " + map.Markers.Dimension + ".[" + level.LongitudeAttribute + "].MemberValue > " + toplgt.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                " and " + map.Markers.Dimension + ".[" + level.LongitudeAttribute + "].MemberValue < " + botlat.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                map.Markers.Dimension + ".[" + level.LongitudeAttribute + "].MemberValue > " + lftlng.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                " and " + map.Markers.Dimension + ".[" + level.LongitudeAttribute + "].MemberValue < " + rgtlng.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                " and " + map.Markers.Dimension + ".[" + level.LatitudeAttribute + "].MemberValue > " + toplgt.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                " and " + map.Markers.Dimension + ".[" + level.LatitudeAttribute + "].MemberValue < " + botlat.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                 ")";
 
             var report = de.BuildReport(map.Connection, false);

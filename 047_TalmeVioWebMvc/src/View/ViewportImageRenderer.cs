@@ -132,7 +132,7 @@ namespace TalmeVio.Web.Mvc.View
 
 						case FloatingObjectTypes.ShapeGroup:
 							WebSheet sheet;
-							TalmeVio.Model.Shapes.GroupedShape groupShape = this.Book.FindGroupedShape(this.Book.ActiveWorksheet.Name, renderViewport.FloatingObjectID, out sheet);
+							TalmeVio.Model.Shapes.GroupedShape groupShape = this.Book.FindGroupedShape(renderViewport.FloatingObjectSheetName, renderViewport.FloatingObjectID, out sheet);
 							if (groupShape == null)
 								return null;
 

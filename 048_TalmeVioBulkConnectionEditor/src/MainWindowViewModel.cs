@@ -183,8 +183,7 @@ namespace TalmeVio.BulkConnectionEditor
         }
 
         /// <summary>
-        /// Only ordinary connections are taken out here; relational connection groups keep their
-        /// members after the workbook is gone.
+        /// Both ordinary and relational connections of the workbook are taken out of their groups.
         /// </summary>
         private void RemoveWorkbookFromConnections(SimpleWorkbook workbook)
         {
@@ -213,6 +212,27 @@ namespace TalmeVio.BulkConnectionEditor
             foreach (var item in toRemove)
             {
                 DistinctConnections.Remove(item);
+            }
+
+            List<MultipleRelationalConnectionViewModel> relationalToRemove = new List<MultipleRelationalConnectionViewModel>();
+            foreach (RelationalConnection connection in workbook.RelationalConnections)
+            {
+                foreach (var distinctConnection in DistinctRelationalConnections)
+                {
+                    if (distinctConnection.TryRemoveConnection(connection))
+                    {
+                        if (distinctConnection.IsEmpty)
+                        {
+                            relationalToRemove.Add(distinctConnection);
+                        }
+                        break;
+                    }
+                }
+            }
+
+            foreach (var item in relationalToRemove)
+            {
+                DistinctRelationalConnections.Remove(item);
             }
         }
 

@@ -437,8 +437,9 @@ namespace TalmeVio.BulkConnectionEditor
             }
             set
             {
-                // Writes the assigned dictionary to the connections but keeps the cached copy, so
-                // the getter still returns the previous instance.
+                // Writes the assigned dictionary to the connections and keeps it as the cached
+                // copy, so the getter returns the assigned instance.
+                _connectionProperties = value;
                 _connections.ForEach((connection) => SetPropertiesOnConnection(connection, value));
                 OnPropertyChanged();
             }

@@ -184,8 +184,8 @@ namespace TalmeVio.BulkConnectionEditor
 			get => this._connectionProperties ?? (this._connectionProperties = new SyncedDictionaryCollection<string, string>(ExampleConnection?.Properties.ToDictionary(pair => pair.Key, pair => pair.Value)));
 			set
 			{
-				// The setter does not store value in the cache, so the getter keeps returning the
-				// earlier list.
+				// The setter stores value in the cache, so the getter returns the list just assigned.
+				this._connectionProperties = value;
 				this._connections.ForEach(connection => this.SetPropertiesOnConnection(connection, value!));
 				this.OnPropertyChanged(nameof(ConnectionProperties));
 			}

@@ -53,9 +53,10 @@ namespace TalmeVio.Excel.Addin
             Point colOrigin = gridWithXl3Lookup.GetColumnsMemberOrigin();
             foreach (Dimension d in gridWithXl3Lookup.Report.Axes[Axes.Columns].Dimensions)
             {
-                // Column dimensions walk across from the columns member origin. Both parts of the
-                // reference are passed as absolute here.
-                AddHierarchyToSlice(slice, gridWithXl3Lookup, colOrigin, d, dimIndex, true, true, true);
+                // Column dimensions are laid out down the header rows from the columns member
+                // origin. The column part of the reference is left relative, so filling the lookup
+                // across follows each column's members.
+                AddHierarchyToSlice(slice, gridWithXl3Lookup, colOrigin, d, dimIndex, true, false, false);
                 dimIndex++;
             }
         }
@@ -106,7 +107,7 @@ namespace TalmeVio.Excel.Addin
             gridWithXl3Lookup = GetActiveGrid(WorkbookSet.ActiveCell);
 
             // check if the active cell is empty
-            if (gridWithXl3Lookup != null && WorkbookSet.ActiveCell.Formula == "=0")
+            if (gridWithXl3Lookup != null && string.IsNullOrEmpty(WorkbookSet.ActiveCell.Formula))
             {
                 // Use an empty slice to allow the user to chose the connection and if they want to save to the report
                 _Slice = new Dictionary<string, IVariable<string>>();
@@ -124,9 +125,13 @@ namespace TalmeVio.Excel.Addin
             else if(!GetFormulaSlice(activeCell, formula, out connection, out xl3slice, out isWriteable))
             {
                 _Slice = new Dictionary<string, IVariable<string>>();
-				// FirstOrDefault returns null when the workbook has no connections, and reading
-				// .Id then throws. This branch needs at least one connection.
-				connectionId = WorkbookSet.GetWorkbook().Connections.FirstOrDefault().Id;
+				// FirstOrDefault returns null when the workbook has no connections; the default
+				// connection id is kept then.
+				var firstConnection = WorkbookSet.GetWorkbook().Connections.FirstOrDefault();
+				if (firstConnection != null)
+				{
+					connectionId = firstConnection.Id;
+				}
             }
             else
             {

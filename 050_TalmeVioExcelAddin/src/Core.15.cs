@@ -108,6 +108,7 @@ namespace TalmeVio.Excel.Addin
         {
             Range oCell = WorkbookSet.ActiveCell;
             Grid oGrid = GetActiveGrid(oCell);
+            if (oCell == null || oGrid == null) return;
 
             Workbook oWB = WorkbookSet.GetWorkbook();
 
@@ -607,6 +608,10 @@ namespace TalmeVio.Excel.Addin
                     // takes its width and height from the default size for ExcelMap.
                     RectangleF rect = new RectangleF(l, t, size.Width, size.Height);
                     c = ExcelResizeableControl.InsertWpf(map, rect, null, null);
+                }
+                else
+                {
+                    c = ExcelResizeableControl.InsertWpf(map);
                 }
             }
             else

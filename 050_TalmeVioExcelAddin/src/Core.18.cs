@@ -471,11 +471,14 @@ namespace TalmeVio.Excel.Addin
                 insertAt = viewport.Range.FirstCell;
             }
 
-            // The Vue editor's result is not checked, so a cancel there still inserts the viewport
-            // at the last insertAt; only the Windows Forms path returns on cancel.
+            // Both the Vue editor and the Windows Forms path return on cancel without inserting
+            // the viewport.
             if (UseVueUI)
             {
-                FormExtensions.ShowDialog<IVueViewportEditor>(f => f.Init(viewport, insertAt), f => { insertAt = f.InsertAt; });
+                if (!FormExtensions.ShowDialog<IVueViewportEditor>(f => f.Init(viewport, insertAt), f => { insertAt = f.InsertAt; }).GetValueOrDefault())
+                {
+                    return;
+                }
             }
             else
             {

@@ -378,7 +378,16 @@ namespace TalmeVio.Excel.Addin
 					Model.Range range = (Excel.Model.Range)dock.Key;
 					range.Worksheet.Activate();
 					range.ExcelRange.Select();
-					AddDimensionSlicerControl(workbook, range.Worksheet, dock.Value).RefreshSlicerWithInitialSelection(false);
+					range.Worksheet.DimensionSlicers.Add(dock.Value);
+					var slicerOcx = AddDimensionSlicerControl(workbook, range.Worksheet, dock.Value);
+					if (slicerOcx != null)
+					{
+						slicerOcx.RefreshSlicerWithInitialSelection(false);
+					}
+					else
+					{
+						workbook.SetRefreshFormula("dimensionslicer", dock.Value);
+					}
 
 				}
 				foreach (var dock in frm.TreeMapsAdded)

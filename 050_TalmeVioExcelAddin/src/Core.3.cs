@@ -416,9 +416,11 @@ namespace TalmeVio.Excel.Addin
                 }
                 else
                 {
-                    // The cast assumes editcol came from a TabularReport. Only that branch of
+                    // editcol came from a TabularReport, either the table's query or, for a joined
+                    // query, the sub-query owning the clicked column. Only that branch of
                     // GetEditableTableObject and the Where branch set editcol.
-                    TabularReport q = (TabularReport)oTbl.Query;
+                    TabularReport q = oTbl.Query as TabularReport
+                        ?? (TabularReport)((JoinedQuery)oTbl.Query).Queries[((JoinedQueryRowsetColumn)oColumn).QueryGuid].Query;
                     blnContinue = EditTabularColumn(currentWorkbook, editcol, pos, q);
                     blnCancel = true;
                 }

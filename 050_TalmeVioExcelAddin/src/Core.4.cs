@@ -322,6 +322,7 @@ namespace TalmeVio.Excel.Addin
 				try
 				{
 					// Loop through the precedents to see if they are part of our table
+					var ParamReplacements = new List<Tuple<string, string>>();
 					foreach (Microsoft.Office.Interop.Excel.Range oPrecedent in oTarget.ExcelRange.DirectPrecedents /* must be from COM object */)
 					{
 						Range oRange = WorkbookSet.GetRange(oPrecedent);
@@ -333,11 +334,13 @@ namespace TalmeVio.Excel.Addin
 							// Found a reference in the same table
 							var sFormulaAddress = oPrecedent.get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, oTarget.ExcelRange);
 							// Each precedent address inside this table becomes "{FieldName}" of
-							// its column. Replacement runs in precedent order with no length
-							// ordering.
-							oFormula = oFormula.Replace(sFormulaAddress, "{" + col.FieldName + "}");
+							// its column. Replacement runs with the longest addresses first.
+							ParamReplacements.Add(Tuple.Create(sFormulaAddress, "{" + col.FieldName + "}"));
 						}
 					}
+
+					foreach (var oReplacement in ParamReplacements.OrderByDescending(t => t.Item1.Length))
+						oFormula = oFormula.Replace(oReplacement.Item1, oReplacement.Item2);
 				}
 				catch
 				{

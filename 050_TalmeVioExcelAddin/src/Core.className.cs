@@ -835,9 +835,9 @@ namespace TalmeVio.Excel.Addin
                     }
                 }
 
-                // Null is checked before conversion; an unrecognised operator string makes
+                // Null or empty is checked before conversion; an unrecognised operator string makes
                 // GetOperator throw.
-                if (strExpression != null && controller.ApplyGridFilter(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, GetOperator(strExpression), dblValue))
+                if (!string.IsNullOrEmpty(strExpression) && controller.ApplyGridFilter(GetMemberIndex(oGrid, blnCol, oTarget), blnCol, GetOperator(strExpression), dblValue))
                 {
                     wb.RefreshGrid(oGrid);
                     RefreshRequiredReports(wb);

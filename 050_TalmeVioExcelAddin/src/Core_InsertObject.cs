@@ -259,7 +259,7 @@ namespace TalmeVio.Excel.Addin
             },
             delegate (ViewModel.Interfaces.ICommentFrame ctl, Model.Worksheet sh)
             {
-                ctl.RefreshComments();
+                ctl?.RefreshComments();
             });
         }
 
@@ -510,6 +510,7 @@ namespace TalmeVio.Excel.Addin
             {
                 if (selector.ShowDialog() != DialogResult.OK)
                 {
+                    e.Cancel = true;
                     return;
                 }
                 dataSourceType = selector.DataSourceType;
@@ -526,6 +527,7 @@ namespace TalmeVio.Excel.Addin
             {
                 if (!TryGetConnection(out IConnection connection))
                 {
+                    e.Cancel = true;
                     return;
                 }
 

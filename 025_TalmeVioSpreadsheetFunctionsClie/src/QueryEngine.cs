@@ -2344,7 +2344,7 @@ namespace TalmeVio.SpreadsheetFunctions.Client
         public string GetConnectionInfo(int connection, string info, bool captions = false)
         {
             var conn = this.Workbook.Connections[connection];
-            switch (info.ToLower())
+            switch (info?.ToLower())
             {
                 case "server":
                     if (!captions)

@@ -60,7 +60,7 @@ namespace TalmeVio.Excel.Addin
 
 				// An omitted or null info item is passed on as null rather than as text, so the
 				// query engine decides what a blank item means.
-				return book.QueryEngine.GetConnectionInfo(connection, info != null ? info.ToString() : null, bshowcaption);
+				return book.QueryEngine.GetConnectionInfo(connection, info != null && !(info is ExcelMissing) ? info.ToString() : null, bshowcaption);
 
 			}
 			catch (Exception ex)

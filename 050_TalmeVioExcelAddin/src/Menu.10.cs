@@ -143,8 +143,8 @@ namespace TalmeVio.Excel.Addin
 				{
 					this.m_oAllFavourites.Clear();
 				}
-				// Tracks which collection keys have been seen; a new key starts a fresh list under
-				// its caption.
+				// Tracks which collection keys have been seen; a new key adds to the list under its
+				// caption, starting one when there is none yet.
 				Dictionary<string, Menu.SubMenuInfo> dictionary = new Dictionary<string, Menu.SubMenuInfo>();
 				foreach (KeyValuePair<string, List<PublishedFile>> keyValuePair in this.m_oWorkbookSet.UserSettings.Favourites)
 				{
@@ -171,12 +171,15 @@ namespace TalmeVio.Excel.Addin
 							if (!dictionary.TryGetValue(favouriteCollectionKey, out subMenuInfo))
 							{
 								dictionary.Add(favouriteCollectionKey, subMenuInfo);
-								List<PublishedFile> list = new List<PublishedFile>();
+								List<PublishedFile> list;
+								// A list already stored under this caption is reused, so collection
+								// keys with the same caption share one group.
+								if (!this.m_oAllFavourites.TryGetValue(connectionCaption, out list))
+								{
+									list = new List<PublishedFile>();
+									this.m_oAllFavourites[connectionCaption] = list;
+								}
 								list.Add(publishedFile);
-								// Assigning by indexer replaces any list already stored under this
-								// caption, so two collection keys with the same caption keep only
-								// the later key's items.
-								this.m_oAllFavourites[connectionCaption] = list;
 							}
 							else
 							{

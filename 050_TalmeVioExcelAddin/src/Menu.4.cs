@@ -625,7 +625,7 @@ namespace TalmeVio.Excel.Addin
                 // The temporary bitmap only wraps the unmanaged buffer. The copy made inside the
                 // using block owns its own pixels, which is why the buffer can be freed in finally
                 // after returning.
-                using (var btm = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format1bppIndexed, ptr))
+                using (var btm = new System.Drawing.Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppArgb, ptr))
                 {
                     return new System.Drawing.Bitmap(btm);
                 }

@@ -12,6 +12,7 @@ namespace TalmeVio.Excel.Addin.Win32
     public class EnumWindows
     {
         public ArrayList Windows = new ArrayList();
+        private Hashtable seen_children = new Hashtable();
         public EnumWindows(bool print_to_log)
         {
             Windows.Clear();
@@ -54,6 +55,12 @@ namespace TalmeVio.Excel.Addin.Win32
 
         private bool enum_child_window_call_back(IntPtr hwnd, int parent_id)
         {
+            // A descendant already listed under its direct parent is skipped when an ancestor's
+            // enumeration reaches it again.
+            if (seen_children.ContainsKey(hwnd))
+                return true;
+            seen_children.Add(hwnd, null);
+
             Window window = default(Window);
 
             window.level = ((Window)Windows[parent_id]).level + 1;

@@ -366,7 +366,7 @@ namespace TalmeVio.Excel.Addin.Advanced.TaskPanes
                 return null;
             }
             // The returned value is typed as T, the pane's content type.
-            return ctpWrapper.CustomTaskPane.ContentControl;
+            return (T)ctpWrapper.CustomTaskPane.ContentControl;
 
         }
 

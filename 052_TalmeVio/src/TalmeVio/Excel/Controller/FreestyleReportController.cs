@@ -312,9 +312,9 @@ namespace TalmeVio.Excel.Controller
 					{
 						object value = values[dimension, rank];
 						object newValue = null;
-						// A null cell becomes a lone apostrophe, which the sheet shows as an empty
-						// text cell.
-						if (value == null)
+						// A null cell or the "(null)" placeholder becomes a lone apostrophe, which
+						// the sheet shows as an empty text cell.
+						if (value == null || "(null)".Equals(value))
 						{
 							newValue = "'";
 						}

@@ -179,7 +179,7 @@ namespace TalmeVio.Excel.Controller
 			var colAddr = SpreadsheetCommon.ColumnLetter(cell.Column);
 			// The tail needs a non-digit or the end of the text, so the address does not also
 			// match longer row numbers that start with the same digits.
-			return @"[!:]?\$?" + colAddr + @"\$?" + rowAddr + @"([^0-9]|\z)";
+			return @"[!:]?\$?(?<![A-Za-z])" + colAddr + @"\$?" + rowAddr + @"([^0-9]|\z)";
 		}
 
 		#endregion

@@ -313,14 +313,20 @@ namespace TalmeVio.Excel.Controller
                     bool goingToDisableHistogramAxes = false;
                     if (id.Equals("x0"))
                     {
-                        prevHeight = Chart.XAxisTextHeightPx;
-
                         if (!Chart.IsXYChart)
                             goingToDisableHistogramAxes = true;
                     }
-                    else if (id.Equals("y0"))
+
+                    // Snapshot the axis that ResizeElementExec will actually resize.
+                    string axisId = id;
+                    if (Chart.Chart.IsBar)
+                        axisId = id == "x0" ? "y0" : "x0";
+
+                    if (axisId.Equals("x0"))
+                        prevHeight = Chart.XAxisTextHeightPx;
+                    else if (axisId.Equals("y0"))
                         prevWidth = Chart.YAxisTextWidthPx;
-                    else if (id.Equals("y1"))
+                    else if (axisId.Equals("y1"))
                         prevWidth = Chart.Y2AxisTextWidthPx;
 
                     if (goingToDisableHistogramAxes)
@@ -342,7 +348,21 @@ namespace TalmeVio.Excel.Controller
                     // Undo passes the same autoLayout as execute, so undoing an x0 resize on a
                     // non-XY chart still leaves the X label auto layout off. Previous sizes are
                     // floats truncated to int here.
-                    ResizeElementExec(elementType, id, (int)prevWidth, (int)prevHeight, autoLayout);
+                    if (elementType == "legend")
+                    {
+                        // The legend snapshot is already in points, so it is restored directly.
+                        Chart.Template.Legend.Height = (int)prevHeight;
+                        Chart.Template.Legend.Width = (int)prevWidth;
+                        Chart.Template.Legend.AutoLayout = false;
+                    }
+                    else if (elementType == "title")
+                    {
+                        // The title snapshot is already converted, so it is restored directly.
+                        if (id.Equals("3"))
+                            Chart.TitleHeightPx = prevHeight;
+                    }
+                    else
+                        ResizeElementExec(elementType, id, (int)prevWidth, (int)prevHeight, autoLayout);
                 });
 
             action.Commands.Add(cmd);

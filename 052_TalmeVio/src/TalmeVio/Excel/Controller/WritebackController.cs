@@ -160,9 +160,8 @@ namespace TalmeVio.Excel.Controller
                     // formula is read again inside the loop.
                     UndoSilently(targetRange);
                     Excel.Model.Range rng = null;
-                    // Values of the current selection, read after the undo; they are matched to
-                    // changed cells by list position, so this assumes both follow the same cell
-                    // order.
+                    // Values of the current selection, read after the undo; when they can be read,
+                    // each changed cell's own restored value is used as its old value.
                     var oldValues = book.SelectionValueArray?.Cast<object>().ToArray();
                     for (int i = 0; i < changedCells.Count; i++)
                     {
@@ -228,10 +227,10 @@ namespace TalmeVio.Excel.Controller
                         {
 
                             
-                            if (oldValues != null && i < oldValues.Length)
+                            if (oldValues != null)
                             {
                                 hasOldValue = true;
-                                oldValue = oldValues[i];
+                                oldValue = c.Cell.Value;
                                 if (oldValue is IFormattable)
                                 {
                                     // Formattable old values are written in invariant culture so
@@ -282,6 +281,8 @@ namespace TalmeVio.Excel.Controller
                         // SheetChange from handling them recursively.
                         _rewritingCellFormulae = true;
                         object causesWriteball = null;
+                        try
+                        {
 
                         using (new ExcelHideUpdate(targetRange.ExcelRange.Application, SuspendItems.ScreenUpdating))
                         {
@@ -294,7 +295,11 @@ namespace TalmeVio.Excel.Controller
                             // every sheet change.
                             c.Cell.Formula = formula;
                         }
-                        _rewritingCellFormulae = false;
+                        }
+                        finally
+                        {
+                            _rewritingCellFormulae = false;
+                        }
                         // Anything other than TRUE counts as a failed writeback for this cell and
                         // adds it to errorCell.
                         if (!(causesWriteball is bool) || !(bool)causesWriteball)

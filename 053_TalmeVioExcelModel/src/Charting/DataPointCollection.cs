@@ -42,22 +42,27 @@ namespace TalmeVio.Excel.Model.Charting
         }
         public override void DataBind(System.Collections.IEnumerable dataSource, string xField, string yFields, string otherFields)
         {
+            _datapoints.Clear();
             _points.DataBind(dataSource, xField, yFields, otherFields);
         }
         public override void DataBindXY(System.Collections.IEnumerable xValue, params System.Collections.IEnumerable[] yValues)
         {
+            _datapoints.Clear();
             _points.DataBindXY(xValue, yValues);
         }
         public override void DataBindXY(System.Collections.IEnumerable xValue, string xField, System.Collections.IEnumerable yValue, string yFields)
         {
+            _datapoints.Clear();
             _points.DataBindXY(xValue, xField, yValue, yFields);
         }
         public override void DataBindY(params System.Collections.IEnumerable[] yValue)
         {
+            _datapoints.Clear();
             _points.DataBindY(yValue);
         }
         public override void DataBindY(System.Collections.IEnumerable yValue, string yFields)
         {
+            _datapoints.Clear();
             _points.DataBindY(yValue, yFields);
         }
         public override int Count   

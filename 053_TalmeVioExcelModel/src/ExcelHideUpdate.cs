@@ -390,7 +390,7 @@ namespace TalmeVio.Excel.Model
                     {
                         m_oExcel.Calculate();
                     }
-                    catch (COMException ex) when (ex.HResult == -2146827284)
+                    catch (COMException ex)
                     {
                         _logger.Error(ex, "Error trying to calculate in ResumeAll");
                     }

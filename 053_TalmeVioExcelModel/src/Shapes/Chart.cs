@@ -60,14 +60,14 @@ namespace TalmeVio.Excel.Model.Shapes
             {
                 using(ExcelSafeLocale.BeginSafeLocale())
                 {
-                    return _chart.ChartType;
+                    return (Model.Shapes.XlChartType)_chart.ChartType;
                 }
             }
             set
             {
                 using(ExcelSafeLocale.BeginSafeLocale())
                 {
-                    _chart.ChartType = value;
+                    _chart.ChartType = (Excel.XlChartType)value;
                 }
             }
         }

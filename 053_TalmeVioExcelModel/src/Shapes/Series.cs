@@ -43,14 +43,14 @@ namespace TalmeVio.Excel.Model.Shapes
             {
                 using(ExcelSafeLocale.BeginSafeLocale())
                 {
-                    return _series.ChartType;
+                    return (Model.Shapes.XlChartType)_series.ChartType;
                 }
             }
             set
             {
                 using(ExcelSafeLocale.BeginSafeLocale())
                 {
-                    _series.ChartType = value;
+                    _series.ChartType = (Excel.XlChartType)value;
                 }
             }
         }

@@ -128,7 +128,7 @@ namespace TalmeVio.Excel.Model.Shapes
             {
                 using(ExcelSafeLocale.BeginSafeLocale())
                 {
-                    return _shape.Type;
+                    return (Model.Shapes.Types)_shape.Type;
                 }
             }
         }

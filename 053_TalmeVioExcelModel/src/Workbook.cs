@@ -190,7 +190,7 @@ namespace TalmeVio.Excel.Model
                                 }
                                 else
                                 {
-                                    continue;
+                                    break;
                                 }
 
                                 break;
@@ -206,7 +206,7 @@ namespace TalmeVio.Excel.Model
                                 }
                                 else
                                 {
-                                    continue;
+                                    break;
                                 }
                                 break;
 
@@ -223,7 +223,7 @@ namespace TalmeVio.Excel.Model
                                 }
                                 else
                                 {
-                                    continue;
+                                    break;
                                 }
                                 break;
                         }
@@ -351,6 +351,7 @@ namespace TalmeVio.Excel.Model
 
                     if (val == null)
                     {
+                        addr = addr.Offset(1, 0);
                         continue;
                     }
 
@@ -358,6 +359,7 @@ namespace TalmeVio.Excel.Model
 
                     if (string.IsNullOrEmpty(str))
                     {
+                        addr = addr.Offset(1, 0);
                         continue;
                     }
 

@@ -209,14 +209,15 @@ namespace TalmeVio.Excel.Model {
                 object objBefore = wsBefore == null ? Type.Missing : ((Worksheet)wsBefore).ExcelWorksheet;
                 object objAfter = wsAfter == null ? Type.Missing : ((Worksheet)wsAfter).ExcelWorksheet;
                 ExcelWorksheet.Copy(objBefore, objAfter);
-                var excelSheet = ((Worksheet)book.Worksheets.First(sheet => !sheetNames.Contains(sheet.Name))).ExcelWorksheet;
+                var copySheet = (Worksheet)book.Worksheets.First(sheet => !sheetNames.Contains(sheet.Name));
+                var excelSheet = copySheet.ExcelWorksheet;
                 excelSheet.Name = newName;
 
                 // When TalmeVio objects should not come along, RemoveSheetUserControls runs with
                 // justHide false and alwaysDelete true, so matching shapes are deleted rather than
                 // hidden.
                 if(!copyTalmeVioObjects) {
-                    RemoveSheetUserControls(false, true);
+                    copySheet.RemoveSheetUserControls(false, true);
                 }
             }
         }
@@ -754,18 +755,18 @@ namespace TalmeVio.Excel.Model {
             double[] firstPercentile = null;
             // If banding is requested without explicit band values, every series' values are
             // pooled into one flat array. For 3 series of 12 points the array holds 36 slots, with
-            // series 1 at indexes 12 to 23. This path reads Values[idx] up to the longest series
-            // for every argument.
+            // series 1 at indexes 12 to 23. A shorter or missing series leaves the rest of its
+            // slots null.
             if(bandingType != InCellBandType.None && bandingValues == null) {
                 // copy all values to a new temporary band property.
                 Int32 arrayCount = Math.Max(1, Arguments.Count);
-                Int32 arrayLength = Arguments.Max(ar => ar.Values.Length);
+                Int32 arrayLength = Arguments.Max(ar => ar.Values?.Length ?? 0);
 
                 bandingValues = new Double?[1][];
                 bandingValues[0] = new double?[arrayCount * arrayLength];
                 for(int arr = 0; arr < arrayCount; arr++) {
                     for(int idx = 0; idx < arrayLength; idx++) {
-                        bandingValues[0][(arr * arrayLength) + idx] = Arguments[arr].Values[idx];
+                        bandingValues[0][(arr * arrayLength) + idx] = Arguments[arr].Values != null && idx < Arguments[arr].Values.Length ? Arguments[arr].Values[idx] : null;
                     }
                 }
             }

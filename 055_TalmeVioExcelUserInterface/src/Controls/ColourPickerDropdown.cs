@@ -186,7 +186,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         protected virtual void OnAfterSelect(EventArgs e)
         {
             // Add to TalmeVio recent colours collection (if not cleared)
-            if (this.Colour != this.NoneColor)
+            if (this.Colour.ToArgb() != this.NoneColor.ToArgb())
             {
                 // The recent list receives the opaque RGB with the MaxRecentColours limit, so
                 // entries never carry the slider's transparency.

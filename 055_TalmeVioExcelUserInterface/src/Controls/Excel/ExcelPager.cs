@@ -539,15 +539,18 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 
             try
             {
-                // With a TotalSizeCell the full refresh runs. Otherwise only the output cells and
-                // dependent reports are updated, and the button states and page box are left as
-                // they are.
+                // With a TotalSizeCell the full refresh runs. Otherwise only the button states,
+                // the output cells and dependent reports are updated, and the page box is left as
+                // it is.
                 if (_pager.TotalSizeCell != null)
                 {
                     RefreshPager();
                 }
                 else
                 {
+                    butFirst.Enabled = butPrev.Enabled = btnFirstV.Enabled = btnPrevV.Enabled = _pager.HasPagesBefore;
+                    butLast.Enabled = butNext.Enabled = btnLastV.Enabled = btnNextV.Enabled = _pager.HasPagesAfter;
+
                     OutputCells();
 
                     _workbook.RefreshReportFromPaging(_pager);

@@ -32,7 +32,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 
         protected override string HostUrl
         {
-            get { return "http://dashboards.example/html/PowerBIDashboardHost.html"; }
+            get { return "https://dashboards.example/html/PowerBIDashboardHost.html"; }
         }
 
         protected override string EmbedUrl

@@ -513,6 +513,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             {
                 CheckTypedAddress(TypedText);
                 e.Handled = true;
+                e.SuppressKeyPress = true;
             }
         }
 

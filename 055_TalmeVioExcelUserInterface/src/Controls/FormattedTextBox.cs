@@ -396,9 +396,9 @@ namespace TalmeVio.Excel.UserInterface.Controls
 					if (nDir != 0)
 					{
 						int	i = 1;
-						// Moving forward, the search starts two characters past the bracket. A
-						// partner directly next to it is therefore not seen.
-						int nCharMatchingSearch = nInitialSelectionStart+ ((nDir == 1) ? 1 : 0)  + nDir;
+						// The search starts one character past the bracket in the search
+						// direction.
+						int nCharMatchingSearch = nInitialSelectionStart + nDir;
 						while (nCharMatchingSearch >= 0 && nCharMatchingSearch < acStr.Length)
 						{
 							// Counts nesting: each repeat of the starting bracket needs one more
@@ -454,6 +454,11 @@ namespace TalmeVio.Excel.UserInterface.Controls
 				catch (Exception)
 				{
 					// Don't worry about errors here.
+					m_blnInFormat = false;
+
+					int	WM_SETREDRAW = 0xB;
+					DllImports.SendMessage(this.Handle, WM_SETREDRAW, true, IntPtr.Zero);
+					Invalidate();
 				}
 
 				base.OnTextChanged(e);

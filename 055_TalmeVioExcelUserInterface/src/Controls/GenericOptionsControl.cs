@@ -94,13 +94,13 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
                     if (oPI.PropertyType == typeof(string))
                     {
-                        AddLabel(TextResources.GetString(oPI.Name));
-                        AddTextBox(oPI.Name, oCurrent == null ? "(Null)" : oCurrent.ToString());
+                        AddLabel(oPI.Name);
+                        AddTextBox(oPI.Name, oCurrent == null ? string.Empty : oCurrent.ToString());
                     }
 
                     if (oPI.PropertyType == typeof(int))
                     {
-                        AddLabel(TextResources.GetString(oPI.Name));
+                        AddLabel(oPI.Name);
                         AddNumControl(oPI.Name, (int)oCurrent);
                     }
                 }
@@ -123,7 +123,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         {
             NumericUpDown num = new NumericUpDown();
             num.Name = strName;
-            num.Maximum = decimal.MaxValue;
+            num.Maximum = int.MaxValue;
             num.Minimum = 0;
 
             // Zero and negative values leave the control at its Minimum of 0.

@@ -74,7 +74,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.ImageLists
 		{
 			// Handle the webrepository connection which otherwise would look like a normal repositoryconnection
 			if (Conn.Properties.TryGetValue("XL3_CONNECTION_TYPE", out string sType) && sType == "webrepository")
-				return 8;
+				return 12;
 
 			// The position of the default arm does not matter in a C# switch. Any type without its
 			// own case, including SapBW and the ones listed after it, still gets its own case

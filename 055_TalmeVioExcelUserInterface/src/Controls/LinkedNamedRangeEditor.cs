@@ -141,7 +141,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         {
             // These column indexes follow the designer's column order: name 0, description 1, edit
             // 2, delete 3. Clicks in the name and description columns do nothing.
-            if (e.ColumnIndex == NR_EDIT_COL)
+            if (e.ColumnIndex == NR_EDIT_COL && e.RowIndex >= 0)
             {
                 var item = _namedRanges[e.RowIndex];
                 // The description is refreshed only when the editor reports OK.
@@ -150,7 +150,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     UpdateItem(item);
                 }
             }
-            else if (e.ColumnIndex == NR_DEL_COL)
+            else if (e.ColumnIndex == NR_DEL_COL && e.RowIndex >= 0)
             {
                 if (MessageBox.Show(TextResources.GetString("deleteNamedRangeCheck"), TextResources.GetString("TalmeVio"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {

@@ -80,6 +80,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			if (SuspendChangeEvents)
 			{
 				// Suspended 
+				_ItemSelectionChangedTimer.Stop();
 			}
 			else if (_ItemSelectionChangedTimer.Enabled)
 			{
@@ -103,6 +104,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			if (SuspendChangeEvents)
 			{
 				// Suspended 
+				_SelectedIndexChangedTimer.Stop();
 			}
 			else if (_SelectedIndexChangedTimer.Enabled)
 			{

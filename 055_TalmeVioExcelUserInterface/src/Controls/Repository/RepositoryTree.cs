@@ -534,8 +534,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.Repository
                     case SelectionTypes.Connection:
                     case SelectionTypes.Grid:
                     case SelectionTypes.SqlQuery:
-                        // For an item at the top level, Parent is null, so this throws a
-                        // NullReferenceException.
+                        // For an item at the top level, Parent is null, so the root path is returned.
+                        if (SelectedNode.Parent == null)
+                        {
+                            return string.Empty;
+                        }
                         return ((RepositoryNode)SelectedNode.Parent).Path;
                 }
 

@@ -105,6 +105,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
             _workbookSet = null;
             _connection = null;
             _hierarchy = null;
+            _fullItemList = null;
 
             _membersListView.Items.Clear();
         }

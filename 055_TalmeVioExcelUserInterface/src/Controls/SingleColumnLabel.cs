@@ -23,9 +23,8 @@ namespace TalmeVio.Excel.UserInterface.Controls
                 return;
             }
 
-            // A null in either argument clears both values, leaving an empty placeholder rather
-            // than the given text.
-            if (column == null || emptyAxisText == null)
+            // A null placeholder clears both values, leaving an empty placeholder.
+            if (emptyAxisText == null)
             {
                 Clear();
                 return;

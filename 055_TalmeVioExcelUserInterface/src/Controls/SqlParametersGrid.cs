@@ -211,10 +211,10 @@ namespace TalmeVio.Excel.UserInterface.Controls
                     parameterName = parameterName + unnamedParameterCounter++;
                 }
 
-                // Rows with no name or no IVariable value are not carried over. A later row with
-                // the same name overwrites an earlier one, and keys here match exactly, including
-                // case.
-                if (!string.IsNullOrEmpty(parameterName) && value != null)
+                // Rows with no name or no IVariable value are not carried over. The first row with
+                // a given name is kept and later ones are ignored, and keys here match exactly,
+                // including case.
+                if (!string.IsNullOrEmpty(parameterName) && value != null && !existingParameters.ContainsKey(parameterName))
                 {
                     existingParameters[parameterName] = new Tuple<IVariable, Parameter.MultiValueTypes>(value, multiValue);
                 }

@@ -149,6 +149,14 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
 			{
 				return;
 			}
+			if(mc == null)
+			{
+				_conn = conn;
+				Clear();
+				txtNumFmt.Text = string.Empty;
+				EnableRangeControls();
+				return;
+			}
 			try {
 				_inSetup = true;
 

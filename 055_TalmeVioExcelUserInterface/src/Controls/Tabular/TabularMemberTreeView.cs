@@ -365,9 +365,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Tabular
         /// if null, will generate nodes for each level at this height</param>
         public void SetHierarchyImpl(string table, string hierarchy, MemberColumn[] levelsToShow, IEnumerable<object> values)
         {
-            // A repeated call with the same table and hierarchy and no level list is skipped; any
-            // level list always repopulates, since it is compared by reference anyway.
-            if (table == _table && hierarchy == _hierarchy && levelsToShow == null)
+            // A repeated call with the same table and hierarchy and no level list, when none was
+            // set before either, is skipped; any level list always repopulates, since it is
+            // compared by reference anyway.
+            if (table == _table && hierarchy == _hierarchy && levelsToShow == null && _levelsToShow == null)
                 return;
 
             _table = table;

@@ -67,7 +67,8 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes.Comments
             CommentID = comment.ID;
             // WhoImage must be non-null, because MemoryStream rejects a null buffer.
             using (var stream = new MemoryStream(comment.WhoImage))
-                picUser.Image = (Bitmap)Image.FromStream(stream);
+            using (var image = Image.FromStream(stream))
+                picUser.Image = new Bitmap(image);
             lblWho.Text = comment.Who;
             lblWhen.Text = CommentSerialiser.GetWhenDescription(comment.When);
             // Allow Sheet not to be set

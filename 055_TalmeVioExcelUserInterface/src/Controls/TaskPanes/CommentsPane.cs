@@ -164,7 +164,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			using (var suspender = new ControlFlowContainer.ControlUpdateSuspender(flowComments))
 			{
 				suspender.SuspendControlRedrawing();
-				flowComments.Controls.Clear();
+				flowComments.Controls.ClearAndDispose();
 
 				// Newest comments are listed first.
 				foreach (WorkbookComment comment in list.OrderByDescending(com => com.When))

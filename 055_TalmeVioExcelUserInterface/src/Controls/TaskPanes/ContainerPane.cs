@@ -107,7 +107,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			this.newTableSMCPane = this.NewWpfTaskPane(ServiceProvider.Current.GetInstance<ITableSmallMultipleTaskPane>(), "newSMCPane", 1);
 			this.smallMultipleTablePane.Visible = false;
 
-			this.smcFormattingPane = this.NewWpfTaskPane(ServiceProvider.Current.GetInstance<ITableSmallMultipleTaskPane>(), "SMCFormattingPane", 1);
+			this.smcFormattingPane = this.NewWpfTaskPane(ServiceProvider.Current.GetInstance<ISmallMultipleFormattingPane>(), "SMCFormattingPane", 1);
 
 			this.vueTabularPane = this.NewWpfTaskPane(ServiceProvider.Current.GetInstance<IVueTableEditorTaskPane>(), "vueTabularPane", 0);
 			this.tableTemplatePane = this.NewWpfTaskPane(ServiceProvider.Current.GetInstance<IVueTableTemplateTaskpane>(), "vueTableTemplatePane", 0);

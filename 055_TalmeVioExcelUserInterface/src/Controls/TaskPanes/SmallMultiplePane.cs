@@ -147,9 +147,14 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
 			smallMultipleChartTypePicker1.DataEngine = _workbookset?.DataEngine;
 			// Setting Checked raises chkAutoApply_CheckedChanged only if the value actually
 			// changes. That handler writes the value back to user settings.
-			chkAutoApply.Checked = _workbookset.UserSettings.TaskPaneAutoApply;
+			if (_workbookset != null)
+			{
+				UpdatingUI = true;
+				chkAutoApply.Checked = _workbookset.UserSettings.TaskPaneAutoApply;
+				UpdatingUI = false;
 
-			gradientPicker.Init(_workbookset);
+				gradientPicker.Init(_workbookset);
+			}
 
 			// UpdateControls builds _chartCopy, so it must come before ValidateChart.
 			// ValidateChart just clears the error icons while the copy is null.

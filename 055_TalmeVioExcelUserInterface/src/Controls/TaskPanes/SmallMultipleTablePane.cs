@@ -125,7 +125,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
       _workbookset = (WorkbookSet)workbookset;
       _workbook = (Workbook)workbook;
       _controller = controller;
+      UpdatingUI = true;
       chkAutoApply.Checked = _workbookset.UserSettings.TaskPaneAutoApply;
+      UpdatingUI = false;
+      _applyButton.Enabled = !chkAutoApply.Checked;
 
       gradientPicker.Init(_workbookset);
 
@@ -731,10 +734,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
     {
       // Copies the list views into the chart first so validation sees the current layout. This
       // also rebuilds MeasureColumns.
-      UpdateChartFromListViews();
+      if (_chartCopy != null)
+        UpdateChartFromListViews();
 
       // Wrapping only makes sense with a column axis and no row axis.
-      chkWrapAreas.Enabled = SmallMultipleChart.AxisDefined(_chartCopy.ChartAreaColumnAxis) && !(SmallMultipleChart.AxisDefined(_chartCopy.ChartAreaRowAxis));
+      chkWrapAreas.Enabled = _chartCopy != null && SmallMultipleChart.AxisDefined(_chartCopy.ChartAreaColumnAxis) && !(SmallMultipleChart.AxisDefined(_chartCopy.ChartAreaRowAxis));
 
       // All markers are cleared first so errors that have been fixed disappear.
       errCategories.SetError(_columnsList, null);
@@ -1087,6 +1091,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
       if (InSetup == false)
       {
         // Turn the legend on if we have a series axis
+        UpdateAxisFromListView(_rowsList, _chartCopy.SeriesAxis);
         _chartCopy.Template.Legend.Enabled = SmallMultipleChart.AxisDefined(_chartCopy.SeriesAxis);
       }
 

@@ -113,9 +113,11 @@ namespace TalmeVio.Excel.UserInterface.Controls.TaskPanes
             _controller = controller;
 
             // Changing Checked here raises chkAutoApply_CheckedChanged before the new UI
-            // controller is built, so DoAutoApply at that point runs against the previous
-            // _uicontroller, or validates to false if there is none.
+            // controller is built, so UpdatingUI is set to keep DoAutoApply from running
+            // against the previous _uicontroller at that point.
+            UpdatingUI = true;
             chkAutoApply.Checked = _workbookset.UserSettings.TaskPaneAutoApply;
+            UpdatingUI = false;
 
             // Handlers are detached before the controls are rebuilt and attached again only after
             // UpdateControls. Removing first also keeps repeated SetContext calls from subscribing

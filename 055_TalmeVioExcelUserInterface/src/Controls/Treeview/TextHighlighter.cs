@@ -138,7 +138,10 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treeview
             }
 
             e.Graphics.SmoothingMode = SmoothingMode.HighQuality;
-            using (var forw = new SolidBrush(_tv.ForeColor))
+            var selected = (e.State & TreeNodeStates.Selected) != 0;
+            if (selected)
+                e.Graphics.FillRectangle(SystemBrushes.Highlight, e.Bounds);
+            using (var forw = new SolidBrush(selected ? SystemColors.HighlightText : _tv.ForeColor))
             {
                 string start, mid, end;
                 SizeF sb, sm;

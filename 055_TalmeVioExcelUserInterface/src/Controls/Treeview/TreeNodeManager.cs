@@ -34,6 +34,7 @@ namespace TalmeVio.Excel.UserInterface.Controls.Treeview
                 // Keeps its own copy of the node so the stored snapshot is independent of the live
                 // tree. Clearing the TreeView later leaves it intact.
                 N = (TreeNode)n.Clone();
+                N.Nodes.Clear();
                 // Children stays null for leaf nodes, and every reader checks for that.
                 if (n.Nodes.Count > 0)
                 {

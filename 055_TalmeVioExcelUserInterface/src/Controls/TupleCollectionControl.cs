@@ -352,7 +352,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
         private void dgvTuples_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             // Column 1 is the delete button column, by designer order.
-            if (e.ColumnIndex == 1)
+            if (e.ColumnIndex == 1 && e.RowIndex >= 0)
             {
                 m_oDeletedItems.Add(m_GridItemsSource[e.RowIndex].Tuple);
                 m_GridItemsSource.RemoveAt(e.RowIndex);
@@ -416,6 +416,7 @@ namespace TalmeVio.Excel.UserInterface.Controls
 
             UpdateTupleList();
 
+            dgvTuples.CurrentCell = dgvTuples.Rows[b].Cells[0];
             dgvTuples.Rows[b].Selected = true;
             UpdateSliceItem(b);
         }

@@ -59,14 +59,24 @@ namespace TalmeVio.Excel.UserInterface
 			base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
 			var ctrl = DataGridView.EditingControl as DataGridViewHierarchyEditingControl;
 			if (ctrl != null) {
-				// The reused editing control is subscribed only once; otherwise each edit would
-				// add another handler.
+				// The reused editing control is subscribed once per edit; DetachEditingControl
+				// removes the handler so the next edited cell can subscribe.
 				if (!ctrl.hooked) {
 					ctrl.OptionsUpdated += OnOptionsUpdated;
 					ctrl.hooked = true;
 				}
 				ctrl.Value = Value;
 			}
+		}
+
+		public override void DetachEditingControl ()
+		{
+			var ctrl = DataGridView?.EditingControl as DataGridViewHierarchyEditingControl;
+			if (ctrl != null && ctrl.hooked) {
+				ctrl.OptionsUpdated -= OnOptionsUpdated;
+				ctrl.hooked = false;
+			}
+			base.DetachEditingControl();
 		}
 
 		public event EventHandler<EventArgs<OlapNodeOptions>> OptionsUpdated;

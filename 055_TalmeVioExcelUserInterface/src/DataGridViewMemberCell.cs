@@ -72,8 +72,8 @@ namespace TalmeVio.Excel.UserInterface
 			base.InitializeEditingControl(rowIndex, initialFormattedValue, dataGridViewCellStyle);
 			var ctrl = DataGridView.EditingControl as DataGridViewMemberEditingControl;
 			if (ctrl != null) {
-				// The grid reuses its editing control across cells, so the flag keeps
-				// OptionsUpdated from being subscribed again on every edit.
+				// The reused editing control is subscribed once per edit; DetachEditingControl
+				// removes the handler so the next edited cell can subscribe.
 				if (!ctrl.hooked) {
 					ctrl.OptionsUpdated += OnOptionsUpdated;
 					ctrl.hooked = true;
@@ -94,6 +94,16 @@ namespace TalmeVio.Excel.UserInterface
 					);
 				}
 			}
+		}
+
+		public override void DetachEditingControl ()
+		{
+			var ctrl = DataGridView?.EditingControl as DataGridViewMemberEditingControl;
+			if (ctrl != null && ctrl.hooked) {
+				ctrl.OptionsUpdated -= OnOptionsUpdated;
+				ctrl.hooked = false;
+			}
+			base.DetachEditingControl();
 		}
 
 		public event EventHandler<EventArgs<OlapNodeOptions>> OptionsUpdated;

@@ -18,6 +18,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
     {
         TalmeVio.Model.Workbook workbook;
 
+        private string originalName;
+
         private ExcelRangePicker cell;
         private Label label1;
         private Button ok;
@@ -75,6 +77,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
         {            
             // Init must run before the form is shown, because ValidateChildren reads workbook.
             workbook = oWorkbookSet.GetWorkbook();
+            originalName = param != null ? param.Name : null;
             TalmeVio.Model.Range selectedRange;
             if (param != null )
             {
@@ -114,9 +117,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 return false;
             }
 
-            // A non-null lookup means the name is taken. This check applies to edits as well as
-            // new parameters.
-            if (workbook.Parameters[ParameterName] != null)
+            // A non-null lookup means the name is taken. When editing, keeping the parameter's own
+            // name is allowed.
+            if (workbook.Parameters[ParameterName] != null
+                && !string.Equals(ParameterName, originalName, StringComparison.Ordinal))
             {
                 MessageBox.Show(TextResources.GetString("cellParamAlreadyExists"));
                 return false;

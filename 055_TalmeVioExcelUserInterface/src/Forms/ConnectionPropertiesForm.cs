@@ -76,8 +76,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				var ret = new Dictionary<string, string>();
 				foreach (DataRow row in _props.Rows)
 				{
-					string pn = (string)row[0];
-					string pv = (string)row[1];
+					string pn = row[0] as string;
+					string pv = row[1] as string;
 					if (!string.IsNullOrEmpty(pn))
 					{ ret.Add(pn, pv); }
 				}

@@ -152,8 +152,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			dtAggregates.Rows.Add(new object[] { AggregateTypes.Count.ToString(), "Count" });
 			dtAggregates.Rows.Add(new object[] { AggregateTypes.None.ToString(), "Aggregate" });
 			dgvcolMeasureAggregate.DataSource = dtAggregates;
-			dgvcolMeasureAggregate.DisplayMember = "aggregate";
-			dgvcolMeasureAggregate.ValueMember = "caption";
+			dgvcolMeasureAggregate.DisplayMember = "caption";
+			dgvcolMeasureAggregate.ValueMember = "aggregate";
 		}
 		protected override int? HelpButtonBottom { get { return 13; } }
 
@@ -494,7 +494,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			}
 			int priorscroll = dgvDimensionFields.FirstDisplayedScrollingRowIndex;
 			dgvDimensionFields.DataSource = dt;
-			if (priorscroll > -1)
+			if (priorscroll > -1 && dgvDimensionFields.RowCount > 0)
 			{
 				// The prior scroll position is clamped to the new last row: an index of 15 with 10
 				// rows becomes 9.
@@ -1784,7 +1784,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		}
 		private void wizCalculations_CloseFromNext(object sender, TalmeVio.Excel.UserInterface.Wizard.PageEventArgs e)
 		{
-			PopulateCalculations();
+			if (!PopulateCalculations())
+			{
+				e.Page = wizCalculations;
+				return;
+			}
 			Cube cub = PopulateCube();
 			BuildCube(cub);
 		}

@@ -429,6 +429,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			_grid.Report.Axes[Data.ReportDefinition.Axes.Columns].ExcludeCalcMembers =
 					_grid.Report.Axes[Data.ReportDefinition.Axes.Rows].ExcludeCalcMembers = ExcludeCalcMems;
 			_grid.Report.WhereClauseStyle = WhereClauseStyle;
+			_grid.Report.DrillMode = DrillMode;
 			_grid.Report.UseDefaultMemberForEmptySelections = UseDefaultMemberForEmptySelections;
 			// An empty title-like entry clears the default member type rather than storing an
 			// empty string.

@@ -196,7 +196,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 									mem = new RangeSelectionItem(((StringRangeVariable)variable).Range);
 								}
 
-								if (variable is StringRangeVariableArray)
+								else if (variable is StringRangeVariableArray)
 								{
 									mem = new RangeSelectionItem(((StringRangeVariableArray)variable).Range);
 								}

@@ -198,9 +198,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
             SetControlValue(5, _columnChart_PeriodColour);
             SetControlValue(6, _columnChart_NegativePeriodColour);
 
-            // This assumes parameter 7 is within _columnChart_PeriodLength's range, because
-            // assigning NumericUpDown.Value outside it throws.
-            _columnChart_PeriodLength.Value = GetIntParameter(7, 3);
+            // UK Excel can return -1 for the month length, so it is mapped to 0 as for the line
+            // chart. A value outside _columnChart_PeriodLength's range falls back to the default.
+            var columnPeriodDays = GetIntParameter(7, 3);
+            SetControlValue((columnPeriodDays == -1 ? 0 : columnPeriodDays).ToString(System.Globalization.CultureInfo.InvariantCulture), _columnChart_PeriodLength, 3);
             // The period is enabled when either the positive or the negative period colour is set.
             // Unlike the line chart, the period length is not checked.
             if (!_columnChart_PeriodColour.Color.IsEmpty || !_columnChart_NegativePeriodColour.Color.IsEmpty)

@@ -313,7 +313,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
             // The common axis parameters sit after the compare-specific ones at 4 to 9, so their
             // indices start at 10.
-            InitCommonAxisControls(16, 12, 13, 15, 14, true, 10, 11);
+            InitCommonAxisControls(16, 12, 13, 14, 15, true, 10, 11);
         }
 
         private void InitForLolliplot()

@@ -319,7 +319,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
             Set(p, 4, GetPickerValue(_compare_othervals));
             Set(p, 5, Number(_compare_Length.Value));
             SetColours(p, 6, _compare_poscol, _compare_val2pos, _compare_negcol, _compare_val2neg);
-            GetCommonAxisParameters(p, 16, 12, 13, 15, 14, true, 10, 11);
+            GetCommonAxisParameters(p, 16, 12, 13, 14, 15, true, 10, 11);
         }
 
         private void GetCommonAxisParameters(IList<string> p, int titleNumber, int tickPositionNumber, int majorNumber, int minorNumber,

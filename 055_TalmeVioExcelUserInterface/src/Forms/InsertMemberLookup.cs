@@ -310,7 +310,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
                             }
                         }
-                        listAxisResults.Clear();
+                        listAxisResults = new List<List<string>>();
                         listAxisResults.Add(listMembers);
                     }
 

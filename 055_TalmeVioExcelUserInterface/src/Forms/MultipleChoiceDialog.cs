@@ -147,7 +147,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 this.Size = size;
             }
 
-            ((Button)this.AcceptButton).Focus();
+            ((Button)this.AcceptButton)?.Focus();
         }
 
         /// <summary>

@@ -373,7 +373,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 			m_oSettings.MaxPublishedRows = (int)_maxPublishedRows.Value;
 			m_oSettings.LogPublishing = _logPublishing.Checked;
 			// Timeouts of 0 cause the WCF binding to break
-			if ( _webServiceSendTimeout.Value == 1 )
+			if ( _webServiceSendTimeout.Value <= 1 )
 			{
 				m_oSettings.WebServiceSendTimeout = 1;
 				// ClientFactory.SendTimeout is assigned here as well as stored, so the new timeout

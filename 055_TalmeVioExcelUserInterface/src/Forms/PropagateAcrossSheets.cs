@@ -297,8 +297,9 @@ namespace TalmeVio.Excel.UserInterface.Forms
                         chkUpdateGridRanges.Checked = oAdvanced.MoveGridRanges;
                         chkNewWorkbook.Checked = oAdvanced.NewWorkbook;
 
-                        PrepareResults();
                         DialogResult = DialogResult.OK;
+                        PrepareResults();
+                        if (DialogResult == DialogResult.None) Visible = true;
                     }
                     else
                     {

@@ -497,7 +497,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 		/// </summary>
 		private bool UpdateConnection(bool forcePrompt)
 		{
-			if (_connection == null)
+			if (_connection == null || _connection.Type != ConnectionType)
 			{
 				_connection = new RelationalConnection(ConnectionType, ConnectionStringVariable);
 			}
@@ -508,8 +508,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 			_connection.PromptCredentials = this.chkPromptLogin.Checked;
 
-			// The typed user name and password are copied only when prompting is on.
-			if (_connection.PromptCredentials)
+			// The typed user name and password are copied only when prompting is off.
+			if (!_connection.PromptCredentials)
 			{
 				_connection.PromptedUserID = this.txtUserName.Text;
 				_connection.PromptedPassword = this.txtPassword.Text;
@@ -528,8 +528,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 
 		private void butOK_Click(object sender, EventArgs e)
 		{
-			UpdateConnection(false);
-			if (_connection == null)
+			if (!UpdateConnection(false))
 			{
 				//don't close
 				DialogResult = DialogResult.None;

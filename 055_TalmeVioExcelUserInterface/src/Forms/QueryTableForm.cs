@@ -221,9 +221,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
             // Editing a cell-bound query table keeps its own connection. The combo only displays
             // the string and cannot be used to switch.
             cboConnection.Enabled = false;
+            cboConnection.SelectedIndexChanged -= cboConnection_SelectedIndexChanged;
             cboConnection.Items.Clear();
             cboConnection.Items.Add(_connection.ConnectionString.Value);
             cboConnection.SelectedIndex = 0;
+            cboConnection.SelectedIndexChanged += cboConnection_SelectedIndexChanged;
             
             //Now populate the controls
             try
@@ -234,8 +236,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
             }
             catch (OleDbException)
             {
-                // Only OleDbException is caught here. The user may pick another connection, and if
-                // they cancel, _connection keeps the value built above.
+                // The user may pick another connection, and if they cancel, _connection keeps the
+                // value built above.
+                GetConnection();
+            }
+            catch (OdbcException)
+            {
                 GetConnection();
             }
             // Assigning the builder's SQL can raise SQLUpdated, which writes the builder's text
@@ -384,6 +390,10 @@ namespace TalmeVio.Excel.UserInterface.Forms
                     queryBuilder.RefreshMetadata();
                 }
                 catch (OleDbException)
+                {
+                    GetConnection();
+                }
+                catch (OdbcException)
                 {
                     GetConnection();
                 }

@@ -140,8 +140,11 @@ namespace TalmeVio.Excel.UserInterface.Forms
             switch (connection.WritebackSettingType)
             {
                 case ConnectionWritebackSettingType.ConnectionId:
-                    // Requires an item to be selected in _connectionsCombo.
-                    connection.WritebackConnectionId = _connectionsCombo.SelectedItem.Id;
+                    // With no item selected in _connectionsCombo, the stored connection ID is kept.
+                    if (_connectionsCombo.SelectedItem != null)
+                    {
+                        connection.WritebackConnectionId = _connectionsCombo.SelectedItem.Id;
+                    }
                     break;
                 case ConnectionWritebackSettingType.ServerDatabase:
                     SqlConnectionStringBuilder csb = new SqlConnectionStringBuilder();

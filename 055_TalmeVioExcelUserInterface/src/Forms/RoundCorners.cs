@@ -586,8 +586,8 @@ namespace TalmeVio.Excel.UserInterface.Forms
         }
 
         /// <summary>
-        /// Returns the tagged shapes on the range's sheet whose top-left cell lies in any area of
-        /// the range. This includes ranges with several areas.
+        /// Returns the tagged shapes on the range's sheet whose inner corner cell (the corner that
+        /// faces into the range) lies in any area of the range. This includes ranges with several areas.
         /// </summary>
         private List<Excel.Shape> GetCorners(Model.Range excelRange)
         {
@@ -598,7 +598,15 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 if (curShape.AlternativeText.StartsWith("@XL3CORNER"))
                 {
                     Model.Range shpCell = new Model.Range(_wbs.GetWorksheet(curShape.TopLeftCell), curShape.TopLeftCell);
-                    if (excelRange.GetAreas().Count(rect => rect.Contains(shpCell.Location)) > 0)
+                    Model.Range shpEndCell = new Model.Range(_wbs.GetWorksheet(curShape.BottomRightCell), curShape.BottomRightCell);
+                    // AddCorner lets a corner stick out of the range on its outer sides, so the cell under
+                    // its inner corner is tested: bottom-right for TL, bottom-left for TR, top-left for BR,
+                    // top-right for BL.
+                    bool left = curShape.AlternativeText.EndsWith("TL") || curShape.AlternativeText.EndsWith("BL");
+                    bool top = curShape.AlternativeText.EndsWith("TL") || curShape.AlternativeText.EndsWith("TR");
+                    System.Drawing.Point innerCell = new System.Drawing.Point(left ? shpEndCell.Location.X : shpCell.Location.X,
+                                                                              top ? shpEndCell.Location.Y : shpCell.Location.Y);
+                    if (excelRange.GetAreas().Count(rect => rect.Contains(innerCell)) > 0)
                     {
                         foundCorners.Add(curShape);
                     }

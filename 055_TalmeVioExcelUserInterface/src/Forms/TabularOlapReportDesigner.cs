@@ -166,6 +166,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
                 // The hierarchies are copied to an array before moving, because each Move changes
                 // the axis collections that the lists are built from.
                 var hier = PopulateControl.Hierarchies == null ? null : PopulateControl.Hierarchies.ToArray();
+                if (hier != null)
                 foreach (var dim in hier)
                 {
                     dim.Move(axis);

@@ -132,6 +132,18 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
       // must receive one through the Viewport property before OK.
       TalmeVio.Excel.Model.Viewport excelViewport = (TalmeVio.Excel.Model.Viewport)_vp;
 
+      // A floating object viewport needs a selected object on a worksheet. Without one the dialog
+      // stays open and _vp is left untouched.
+      if (rdViewportRange.Checked != true)
+      {
+        var selectedNode = DropDownWrapperItemHelper.GetSelectedValue<TreeNode>(tvFloatingObject);
+        if (selectedNode == null || FloatingObjectTreeView.GetParentWorksheetNode(selectedNode) == null)
+        {
+          this.DialogResult = DialogResult.None;
+          return;
+        }
+      }
+
       // Clear every source field first, so that switching between range and floating object leaves
       // nothing from the old kind behind.
       _vp.Range = null;
@@ -198,8 +210,8 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
         }
         else
         {
-          // This keeps the dialog open, because the OK button's DialogResult is OK. The remaining
-          // settings below are still written to _vp.
+          // This keeps the dialog open, because the OK button's DialogResult is OK. The check at
+          // the top of this method normally returns before this point.
           this.DialogResult = DialogResult.None;
         }
       }

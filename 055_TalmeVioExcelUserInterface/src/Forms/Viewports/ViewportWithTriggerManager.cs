@@ -71,7 +71,7 @@ namespace TalmeVio.Excel.UserInterface.Forms.Viewports
 
         private void _valueUpdatesGrid_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {            
-            if (e.ColumnIndex == _deleteButtonColumn.Index)
+            if (e.ColumnIndex == _deleteButtonColumn.Index && e.RowIndex >= 0)
             {
                 //The last row has no data, can't be deleted anyway!
                 DeleteRow(e.RowIndex);

@@ -103,14 +103,13 @@ namespace TalmeVio.Excel.UserInterface
                     return $"{location} - {dimension?.Caption ?? "No hierarchy"}";
 
                 case DataSourceTypes.Tabular:
-                    if (dimensionSlicer.Query is TabularReport report)
+                    if (dimensionSlicer.Query is TabularReport report && report.SelectColumns.Count > 0)
                     {
-                        // The last selected column is the one named in the caption. An empty
-                        // SelectColumns list would make this index out of range.
+                        // The last selected column is the one named in the caption.
                         Column col = report.SelectColumns[report.SelectColumns.Count - 1];
                         return $"{location} - {col.Caption}";
                     }
-                    // A tabular slicer whose Query is not a TabularReport keeps the bare location.
+                    // A tabular slicer whose Query is not a TabularReport, or has no selected columns, keeps the bare location.
                     break;
             }
 

@@ -64,11 +64,10 @@ namespace TalmeVio.Web.Mvc.View
                 case DataSourceTypes.Tabular:
 
 
-                    if (slicer.Query is TabularReport)
+                    if (slicer.Query is TabularReport && ((TabularReport)slicer.Query).SelectColumns.Count > 0)
                     {
                         TabularReport tabularReport = (TabularReport)slicer.Query;
-                        // Uses the last selected column; an empty SelectColumns list makes this
-                        // index -1.
+                        // Uses the last selected column.
                         Column column = tabularReport.SelectColumns[tabularReport.SelectColumns.Count - 1];
                         caption += " - " + column.Caption;
                     }

@@ -140,6 +140,7 @@ namespace TalmeVio.Excel.UserInterface
 		{
 			ddlbMemberTree.Clear();
 			butRange.Clear();
+			IsRange = false;
 		}
 
 		[Browsable(false)]

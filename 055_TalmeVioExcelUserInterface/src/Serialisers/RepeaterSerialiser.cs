@@ -278,8 +278,8 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
 
                     ISeries series;
                     // The total flags are read before the type switch, because a bar chart has no
-                    // IsTotal points. Only funnel charts are scanned here.
-                    if (tempchart.Chart.ChartType == XlChartType.xlFunnel)
+                    // IsTotal points. Only waterfall charts are scanned here.
+                    if (tempchart.Chart.ChartType == XlChartType.xlWaterfall)
                     {
                         var firstSeries = tempchart.Chart.SeriesCollection.FirstOrDefault();
                         var intSeries = ((Series)firstSeries).ExcelSeries;
@@ -428,7 +428,7 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
             // we want to look up the information from somewhere.. this could be anywhere, but in order to do
             // this properly we should put it somewhere that isn't affected by the ranges the repeater has in it.
             // The repeater might be replaced by a new sheet, but this is back in the old sheet that we don't touch.
-            // It does have the disadvantage that we can overwrite something on this sheet.
+            // It does temporarily use a cell on this sheet, whose previous content is put back afterwards.
             // The original approach was to create a cell name with a guid in it.. but that appears to not work
             // in Excel, whereas it was accepted by my Excel.. we still need to  convert , and other chars to
             // . chars, as the culture of the formula may have different arguments to what it actually takes.
@@ -461,10 +461,12 @@ namespace TalmeVio.Excel.UserInterface.Serialisers
             // findCell is now a free cell reference in the formula
             
             // set the formula, to let Excel parse the references properly, for the culture info our formula is likely in
+            var findCellOriginalFormula = findCell.Formula;
             findCell.Formula = formula;
 
             // get the direct precedents -
             var dps = ((Model.Range)findCell).DirectPrecedents;
+            findCell.Formula = findCellOriginalFormula;
 
             if (dps == null)
                 return; // No direct precedents

@@ -416,7 +416,7 @@ public class EditSessionMemberControl : EditSessionMdxControl
         var data = e.Data.GetData(typeof(OlapTreeNode)) as OlapTreeNode;
         if (data == null) { return; }
         // Nodes of other types are ignored.
-        if (data.Type != OlapObjectType.Measures && data.Type != OlapObjectType.Dimension) { return; }
+        if (data.Type != OlapObjectType.Member) { return; }
 
         _parentMemberTextbox.Text = data.UniqueName;
         MakeParentHierarchyMatchParentMember();

@@ -78,8 +78,8 @@ namespace TalmeVio.Excel.UserInterface
         
         public void ResetState( TreeView treeView )
 		{
-		    // Matching begins at TopNode and only moves forward through its siblings.
-		    var nextNode = treeView.TopNode;
+		    // Matching begins at the first root node and only moves forward through its siblings.
+		    var nextNode = treeView.Nodes.OfType<TreeNode>().FirstOrDefault();
 		    if (nextNode == null)
                 return;
 

@@ -244,7 +244,15 @@ namespace TalmeVio.Excel.UserInterface.Vue.Controls
             try
             {
                 _inUpdateRequest = true;
-                await Application.Current.Dispatcher.InvokeAsync(UpdateBusyImage);
+                try
+                {
+                    await await Application.Current.Dispatcher.InvokeAsync(UpdateBusyImage);
+                }
+                catch (Exception ex)
+                {
+                    // A failed snapshot must not stop the update.
+                    _logger.Error(ex, "Error in UpdateBusyImage");
+                }
                 var ev = UpdateRequested;
                 ev?.Invoke(this, EventArgs.Empty);
             }

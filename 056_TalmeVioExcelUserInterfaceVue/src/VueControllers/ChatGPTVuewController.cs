@@ -96,6 +96,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                     {
                         data.AppendLine(string.Join(",", ln));
                         ln.Clear();
+                        curRow = item.Row;
                     }
 
                     switch (nItem.ValueType)

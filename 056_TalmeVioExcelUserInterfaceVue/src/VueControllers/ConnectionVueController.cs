@@ -288,19 +288,20 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
             // We may have already opened a connection calling into this function as user hits done/ok and we double up (eg. datamashup duplicates)
             // If we have, update the current connection as needed, otherwise we will create a new one
-            if (ConnectionViewModel != null && IsRelationalConnectionDef(conn, out defType))
+            bool isRelationalDef = IsRelationalConnectionDef(conn, out defType);
+            if (ConnectionViewModel != null && isRelationalDef)
             {
                 // Flags that the incoming definition's type differs from the open connection's, so
                 // a fresh connection is built instead of cloning the current one.
-                isTypeDefined = defType != (RelationalConnectionType)ConnectionViewModel.ConnectionType;
+                isTypeDefined = !defType.Equals(ConnectionViewModel.ConnectionType);
             }
             else if (ConnectionViewModel != null && IsDimensionConnectionDef(conn, out dimType))
             {
-                isTypeDefined = dimType != (ConnectionType)ConnectionViewModel.ConnectionType;
+                isTypeDefined = !dimType.Equals(ConnectionViewModel.ConnectionType);
             }
 
-            // defType keeps its default unless the relational check above ran and succeeded, so a
-            // data mashup is only recognised while a connection is already open.
+            // defType is set by the relational check above, so a data mashup is recognised
+            // whether or not a connection is already open.
             if (defType == RelationalConnectionType.JoinedTable)
             {
                 ConnectionViewModelBase dmConn = GetDataMashup(conn);

@@ -29,6 +29,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         private ExecuteScriptViewModel _viewmodel = null;
         private ExecutableScriptInstruction _instr = null;
         private LordanorSignalR signalR;
+        private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
         public ExecuteScriptVueController(ApplicationContext ctx, ExecuteScriptViewModel vm, ExecutableScriptInstruction instr = null)
             : base(ctx, new VueController(ctx)) // null base controller so that only our version of CloseForm() will be used, and not ViewFormController.CloseForm()
@@ -308,9 +309,9 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         void InvokeSetMessage(ToastNotification msg)
         {
-            // Dispatcher.CurrentDispatcher belongs to whichever thread raised the event, so this
-            // runs on that thread rather than being marshalled to the UI thread.
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            // The dispatcher captured when the controller was created belongs to the UI thread, so
+            // this is marshalled there from whichever thread raised the event.
+            _dispatcher.Invoke(() =>
             {
                 // only pass through the message if it is for this particular batch
                 if (_viewmodel.ExecuteResult is CalcScriptResult calcResult && IsRelevantMessage(calcResult))

@@ -257,10 +257,9 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 calcItms.Add((string)byMem);
             }
 
-            // The same JSON payload is enumerated as a list of member names above and read for a
-            // uniqueName property here, so it must support both shapes; the collected list itself
-            // is not passed on.
-            var uniqueName = (string)parmsIn.uniqueName;
+            // The payload is a list of member names; the first one seeds the calculation form and
+            // the rest of the collected list is not passed on.
+            var uniqueName = calcItms.Count > 0 ? calcItms[0] : null;
             var itm = DataEngine.InitMember(Hierarchy.Connection, uniqueName);
             using (MeasuresCalcForm measuresCalcForm = new MeasuresCalcForm(measuresDim, Hierarchy.Connection, _wbs, itm))
             {

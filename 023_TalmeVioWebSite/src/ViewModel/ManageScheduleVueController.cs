@@ -105,8 +105,7 @@ namespace TalmeVio.Web.Site.ViewModel
 
         protected override string GetScheduleRunMessages(Dictionary<string, string> query)
         {
-            // The run id must fit in a short; larger values throw OverflowException.
-            short runId = Int16.Parse(query["runId"]);
+            int runId = Int32.Parse(query["runId"]);
             return JsonConvert.SerializeObject(_repo.GetScheduleRunMessages(Schedule.Guid, runId));
         }
 

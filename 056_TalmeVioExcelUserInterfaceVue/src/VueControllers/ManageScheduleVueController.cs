@@ -97,7 +97,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 		}
 		protected override string GetScheduleRunMessages(Dictionary<string, string> query)
 		{
-			int runId = short.Parse(query["runId"]);
+			int runId = int.Parse(query["runId"]);
 			using (RepositoryServerClient client = WebServiceClient.GetRepositoryClient(ServerAddress))
 			{
 				return JsonConvert.SerializeObject(client.GetScheduleRunMessages(Schedule.Guid, runId));

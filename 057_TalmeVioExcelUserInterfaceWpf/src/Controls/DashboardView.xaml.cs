@@ -660,10 +660,10 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
                 }
                 else
                 {
-                    dimension = this.gridLayout.RowDefinitions[row].ActualHeight;
+                    dimension = this.gridLayout.RowDefinitions[row].ActualHeight.DUIToPoints();
                 }
 
-                dimension = dimension + e.VerticalChange;
+                dimension = dimension + e.VerticalChange.DUIToPoints();
 
 
                 this.ViewModel.FixedRows[row] = Math.Max(5,(int)dimension);
@@ -692,10 +692,10 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
                 }
                 else
                 {
-                    dimension = this.gridLayout.ColumnDefinitions[column].ActualWidth;
+                    dimension = this.gridLayout.ColumnDefinitions[column].ActualWidth.DUIToPoints();
                 }
 
-                dimension = dimension + e.HorizontalChange;
+                dimension = dimension + e.HorizontalChange.DUIToPoints();
 
                 this.ViewModel.FixedColumns[column] = Math.Max(5,(int)dimension);
 
@@ -928,6 +928,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
                 }
             }
 
+            if (this.ViewModel.FixedRows.ContainsKey(this._activeRow))
+            {
+                this.ViewModel.FixedRows.Remove(this._activeRow);
+            }
+
             foreach (KeyValueViewModel<int, int> row in this.ViewModel.FixedRows.ToArray())
             {
                 if (row.Key > this._activeRow)
@@ -1016,6 +1021,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls
                         }
                     }
                 }
+            }
+
+            if (this.ViewModel.FixedColumns.ContainsKey(this._activeColumn))
+            {
+                this.ViewModel.FixedColumns.Remove(this._activeColumn);
             }
 
             foreach (KeyValueViewModel<int, int> col in this.ViewModel.FixedColumns.ToArray())

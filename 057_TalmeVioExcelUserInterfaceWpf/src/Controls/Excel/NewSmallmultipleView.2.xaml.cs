@@ -218,7 +218,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                 // stack up.
                 if (ViewModel != null) ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
                 DataContext = value;
-                Formats = new SmallMultipleFormats() {smc = ViewModel.SmallMultipleChart};
+                Formats = new SmallMultipleFormats() {smc = ViewModel?.SmallMultipleChart};
                 if (ViewModel != null) ViewModel.PropertyChanged += ViewModel_PropertyChanged;
             }
         }

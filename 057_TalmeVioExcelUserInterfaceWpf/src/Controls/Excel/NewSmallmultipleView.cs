@@ -204,7 +204,6 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
                     smcView.AnalyseMenuItem.IsEnabled = IsPoint;
                     smcView.AnalyseMenuItem.Visibility = Visibility.Visible;
-                    smcView.AnalyseMenuItem.IsEnabled = false;
                     // The Analyse submenu is rebuilt on every open, so clearing it first stops
                     // items from piling up.
                     smcView.AnalyseMenuItem.Items.Clear();

@@ -212,7 +212,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     // The adorner wraps the generated item container but resizes its first visual
                     // child; if the container has no children yet, no adorner is added.
                     UIElement container = overlayControls.ItemContainerGenerator.ContainerFromItem(ViewModel.ActiveOverlay) as UIElement;
-                    if (VisualTreeHelper.GetChildrenCount(container) > 0)
+                    if (container != null && VisualTreeHelper.GetChildrenCount(container) > 0)
                     {
                         UIElement itemOfInterest = VisualTreeHelper.GetChild(container, 0) as UIElement;
 

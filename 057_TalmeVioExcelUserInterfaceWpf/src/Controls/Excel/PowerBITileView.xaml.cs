@@ -69,7 +69,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
 
             //Microsoft need valid url to allow iframe insterstitial. However,
             //no need of real content, as the tile is rendered by script once the page has loaded
-            webBrowser.Navigate("http://www.tilehost.example/html/PowerBITileHost.html");
+            webBrowser.Navigate("https://www.tilehost.example/html/PowerBITileHost.html");
         }
 
         /// <summary>
@@ -81,7 +81,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         {
             // Only a load of the host page triggers the script call, so other navigations in the
             // same browser never call loadPowerBITile.
-            if (e.Uri.Host == "www.tilehost.example" &&
+            if (e.Uri.Scheme == "https" &&
+                e.Uri.Host == "www.tilehost.example" &&
                 e.Uri.LocalPath == "/html/PowerBITileHost.html")
             {
                 //get the filters from the underlying PBI Model

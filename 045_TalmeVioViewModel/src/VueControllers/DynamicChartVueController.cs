@@ -269,10 +269,9 @@ namespace TalmeVio.ViewModel.VueControllers
                     Editor.OnAxisUpdated(Axes.Rows);
 
                     // The member count is the highest calculation column index across every series
-                    // of every part, plus one; for example, indices 0, 1 and 3 give 4 members. Max
-                    // throws when no series has a calculation column, so the business chart must
-                    // have at least one.
-                    var xyzcount = Editor.Chart.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).Max() + 1;
+                    // of every part, plus one; for example, indices 0, 1 and 3 give 4 members. With
+                    // no calculation column at all the count is 0.
+                    var xyzcount = Editor.Chart.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).DefaultIfEmpty(-1).Max() + 1;
                     AddMemberPickerSelections(dim, xyzcount, Editor.FirstSeriesMemberSelection, Editor.SecondSeriesMemberSelection);
                 }
             }

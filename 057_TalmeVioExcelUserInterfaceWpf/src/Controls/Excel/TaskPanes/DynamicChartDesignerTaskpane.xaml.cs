@@ -308,7 +308,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                 if (sc != null)
                 {
                     // Assume that the Calc cols are used by at most the members going through the colour shading dimension:
-                    var colourShadingCount = _chartCopy.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).Max() + 1;
+                    var colourShadingCount = _chartCopy.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).DefaultIfEmpty(-1).Max() + 1;
                     AddMembePickerSelections(sc, colourShadingCount, this.ViewModel.SmallMultipleEditorViewModel.FirstSeriesMemberSelection, this.ViewModel.SmallMultipleEditorViewModel.SecondSeriesMemberSelection);
                 }
             }
@@ -335,6 +335,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                     {
                         // If we've changed report, make sure the chart doesn't persist because of its selection state, so clear any selection
                         Clear();
+                        IgnoreUpdateRequest = false;
                     }
                 }
                 catch

@@ -138,7 +138,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
         /// </summary>
         public void SetContext(TalmeVio.Model.WorkbookSet? wbs, TalmeVio.Model.Workbook? book, SmallMultipleChartController? controller, bool forceUpdate)
         {
-            if (forceUpdate || _chart != controller.Chart || _viewmodel == null)
+            if (forceUpdate || _chart != controller?.Chart || _viewmodel == null)
             {
                 // The designer pane is passed the same context unless it has asked to ignore
                 // update requests.
@@ -284,9 +284,9 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
         /// </summary>
         public void UpdateChartLayout()
         {
-            _viewmodel.PropertyChanged -= DynamicChartTaskPane_PropertyChanged;
+            _viewmodel.ChartChanged -= DynamicChartTaskPane_PropertyChanged;
             _viewmodel.ResizeDesignElement();
-            _viewmodel.PropertyChanged += DynamicChartTaskPane_PropertyChanged;
+            _viewmodel.ChartChanged += DynamicChartTaskPane_PropertyChanged;
         }
         /// <summary>
         /// Submit on press Return. Without this function you can have the control and the 

@@ -256,7 +256,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                 {
                     // The series count is the highest calculation column index plus one. For
                     // example, columns 0, 1 and 1 give 2 series, so both series pickers are used.
-                    int reqdSeries = _chartCopy.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).Max() + 1;
+                    int reqdSeries = _chartCopy.BusinessChart.Parts.SelectMany(part => part.Series, (part, ser) => new { part, ser }).SelectMany(a => a.ser.CalculationColumns, (a, calc) => calc).DefaultIfEmpty(-1).Max() + 1;
                     AddMembePickerSelections(compareBy, reqdSeries,  ViewModel.SmallMultipleEditorViewModel.FirstSeriesMemberSelection, ViewModel.SmallMultipleEditorViewModel.SecondSeriesMemberSelection);
                 }
             }
@@ -279,6 +279,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel.TaskPanes
                     else
                     {
                         Clear();
+                        IgnoreUpdateRequest = false;
                     }
                 }
                 catch

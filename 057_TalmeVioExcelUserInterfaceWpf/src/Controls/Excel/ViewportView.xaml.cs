@@ -309,9 +309,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
                     editingBox.Visibility = Visibility.Visible;
                     editingBox.Focus();
 
-                    // RegisterClassHandler adds a handler for every Window, and class handlers
-                    // cannot be removed. Each call adds another one for the rest of the process.
-                    System.Windows.EventManager.RegisterClassHandler(typeof(Window), Keyboard.KeyUpEvent, new KeyEventHandler(GlobalKeyUp));
+                    // The handler is added to the hosting window only, and any earlier copy is
+                    // removed first, so repeated edits keep a single handler.
+                    Window host = Window.GetWindow(this);
+                    host?.RemoveHandler(Keyboard.KeyUpEvent, new KeyEventHandler(GlobalKeyUp));
+                    host?.AddHandler(Keyboard.KeyUpEvent, new KeyEventHandler(GlobalKeyUp));
                 }
             }
 

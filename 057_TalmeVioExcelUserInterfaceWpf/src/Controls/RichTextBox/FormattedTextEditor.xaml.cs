@@ -109,10 +109,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.RichTextBox
             if (d is FormattedTextEditor ctrl)
             {
                 // Rebuilds the whole document from EditingText plus every format, so any unsaved
-                // edits in the box are replaced. EditingFormats must be non-null when this runs,
-                // because the loop has no null check.
+                // edits in the box are replaced. A null EditingFormats gives the text with no
+                // formats.
                 CubeComment comment = new();
                 comment.Text = ctrl.EditingText;
+                if (ctrl.EditingFormats != null)
                 foreach (CubeCommentFormat format in ctrl.EditingFormats)
                 {
                     comment.Formats.Add(format);
@@ -172,8 +173,9 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.RichTextBox
 
         void FontFamily_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Assumes one item is added. A selection change that only removes items would throw
-            // here, unlike the font-size handler, which checks Count.
+            // A selection change that only removes items applies nothing, like the font-size
+            // handler, which checks Count.
+            if (e.AddedItems.Count == 0) return;
             var newFontFamily = (FontFamily)e.AddedItems[0];
             ApplyPropertyValueToSelectedText(TextElement.FontFamilyProperty, newFontFamily);
         }
@@ -523,11 +525,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.RichTextBox
             link.Inlines.Add("@" + selectedItem.Caption);
             link.NavigateUri = new("mail:" + selectedItem.Name);
 
-            // Adds a trailing space after the link, then puts the caret at the link end again.
+            // Adds a trailing space after the link, then puts the caret after that space.
             // selectedItem is assumed non-null, so a click or Enter with no selection would throw.
-            _richTextBox.CaretPosition = link.ContentEnd;
+            _richTextBox.CaretPosition = link.ElementEnd;
             _richTextBox.CaretPosition.InsertTextInRun(" ");
-            _richTextBox.CaretPosition = link.ContentEnd;
+            _richTextBox.CaretPosition = link.ElementEnd.GetNextInsertionPosition(LogicalDirection.Forward) ?? link.ElementEnd;
 
         }
 

@@ -174,11 +174,14 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 
 					foreach (GemBox.Presentation.TextParagraph textParagraph in textShape.Text.Paragraphs)
 					{
-						// An empty paragraph ends the whole import, so later paragraphs are not
-						// loaded.
+						// An empty paragraph is loaded as a blank plain paragraph and ends any
+						// open list.
 						if (textParagraph.Elements.Count == 0)
 						{
-							return;
+							listStack.Clear();
+							prevDepth = 0;
+							_editor.Document.Blocks.Add(new System.Windows.Documents.Paragraph());
+							continue;
 						}
 
 						var wpfParagraph = new System.Windows.Documents.Paragraph();
@@ -199,7 +202,10 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
 							{
 								if (depth < prevDepth)
 								{
-									listStack.Pop();
+									while (listStack.Count > 1 && listStack.Count > depth + 1)
+									{
+										listStack.Pop();
+									}
                                     list = listStack.Peek();
 								}
 								else

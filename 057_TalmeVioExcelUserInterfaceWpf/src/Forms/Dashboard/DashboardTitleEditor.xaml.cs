@@ -97,10 +97,12 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms.Dashboard
 
         private void FontFamily_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Unlike the font size handler, this assumes at least one added item and throws if the
-            // selection is cleared.
-            System.Windows.Media.FontFamily fontFamily = (System.Windows.Media.FontFamily)e.AddedItems[0];
-            ApplyPropertyValueToSelectedText(TextElement.FontFamilyProperty, fontFamily);
+            // Like the font size handler, nothing is applied when the selection is cleared.
+            if (e.AddedItems.Count > 0)
+            {
+                System.Windows.Media.FontFamily fontFamily = (System.Windows.Media.FontFamily)e.AddedItems[0];
+                ApplyPropertyValueToSelectedText(TextElement.FontFamilyProperty, fontFamily);
+            }
         }
 
         private void FontSize_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -263,12 +263,11 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 if (IsLordanor)
                 {
                     signalR = new LordanorSignalR(dhl.DataEngine, Connection);
-                    // Each server message goes to the page and also clears the view model's
-                    // Running flag, whichever batch the message belongs to.
+                    // Each server message goes to the page; a message for this batch also clears
+                    // the view model's Running flag.
                     signalR.Message += (s, e) =>
                     {
                         InvokeSetMessage(e.Data);
-                        _viewmodel.Running = false;
                     };
                     // The connection is started before the script is executed, so progress
                     // messages sent right after the batch starts are not lost.
@@ -317,6 +316,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 if (_viewmodel.ExecuteResult is CalcScriptResult calcResult && IsRelevantMessage(calcResult))
                 {
                     InvokeSetMessage(new { progress = msg.Type == ToastType.Success ? new { statusMessage = msg.Message } : null, alertMessage = msg.Message });
+                    _viewmodel.Running = false;
                 }
 
                 // Messages without an operation id can only be matched by their text, so any

@@ -42,12 +42,11 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                 if (connection.Type.IsLordanor())
                 {
                     signalR = new LordanorSignalR(_ctx.DataEngine, connection);
-                    // A pushed message marks the run as no longer running, because with SignalR
-                    // the final outcome arrives here rather than from the Execute call.
+                    // A pushed notice that finishes this run marks it as no longer running, because
+                    // with SignalR the final outcome arrives here rather than from the Execute call.
                     signalR.Message += (s, e) =>
                     {
                         SetMessage(e.Data);
-	                    vm.Running = false;
                     };
                     // The hub is started before the script runs so that no completion notice is
                     // missed.
@@ -101,6 +100,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
                         : ValidationViewModel.States.None;
 
                     SetMessage(msg.Message, state);
+                    ViewModel.Running = false;
                 }
                 
                 bool isCalcFinished(CalcScriptResult calcResult)

@@ -41,8 +41,8 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             _htmlInterop = new HtmlInteropClass();
             _htmlInterop.SlicersSelected += _htmlInterop_SlicersSelected;
 
-            // The report path is placed into the query string without URL encoding.
-            string accessstring = $"{webServer}/WebForm/Scheduling/MultiSheetSlicerSelection.aspx?path={reportPath}&newui={useNewUI.ToString()}";
+            // The report path is URL encoded before it is placed into the query string.
+            string accessstring = $"{webServer}/WebForm/Scheduling/MultiSheetSlicerSelection.aspx?path={HttpUtility.UrlEncode(reportPath)}&newui={useNewUI.ToString()}";
 
             _initialSelections = initialSelections;
 
@@ -77,6 +77,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Forms
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error in ScheduleMultiSheetConfig_Loaded");
+                return;
             }
             // Scripts registered here run before any page script on every document, so the page
             // can call window.external.SlicerSelection as soon as it loads.

@@ -209,7 +209,7 @@ namespace TalmeVio.Excel.UserInterface.Wpf
 			ctrl.FontFamily = new DFFontFamily(font.FontFamily.Name);
 			// Going through the "pt" suffix converts points to WPF units; the invariant culture
 			// keeps a dot as the decimal separator.
-			ctrl.FontSize = (double)(new DFFontSysUnitConv()).ConvertFrom(font.SizeInPoints.ToString(CultureInfo.InvariantCulture) + "pt");
+			ctrl.FontSize = (double)(new DFFontSysUnitConv()).ConvertFromInvariantString(font.SizeInPoints.ToString(CultureInfo.InvariantCulture) + "pt");
 			ctrl.FontStretch = DFFontStretches.Normal;
 			ctrl.FontStyle = font.Italic ? DFFontStyles.Italic : DFFontStyles.Normal;
 			ctrl.FontWeight = font.Bold ? DFFontWeights.Bold : DFFontWeights.Normal;

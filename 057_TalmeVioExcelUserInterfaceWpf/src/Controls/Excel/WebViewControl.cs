@@ -48,14 +48,21 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
             get { return this._webView2; }
         }
         /// <summary>
-        /// Callers cannot await this; it returns before Source is set.
+        /// Callers cannot await this; it returns before Source is set, and logs a failed setup.
         /// </summary>
         protected async void Navigate(string url)
         {
-            using (_logger.WriteThreadInfo("CompleteSetup"))
-                await CompleteSetup();
+            try
+            {
+                using (_logger.WriteThreadInfo("CompleteSetup"))
+                    await CompleteSetup();
 
-            _webView2.Source = new Uri(url);
+                _webView2.Source = new Uri(url);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Error in Navigate()");
+            }
         }
         protected async Task LoadHtml(string html)
         {
@@ -328,6 +335,7 @@ document.addEventListener('mousedown', function (event)
             catch
             {
             }
+            this._lastImage = null;
             try
             {
                 using (var stream = new System.IO.MemoryStream())
@@ -336,7 +344,9 @@ document.addEventListener('mousedown', function (event)
                     // reports the new image.
                     await this._webView2.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, stream);
 
-                    this._lastImage = (Bitmap)Image.FromStream(stream);
+                    stream.Position = 0;
+                    using (var captured = Image.FromStream(stream))
+                        this._lastImage = new Bitmap(captured);
                     this.OnDataChanged();
                 }
                 return true;

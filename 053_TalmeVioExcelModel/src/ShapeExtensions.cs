@@ -47,10 +47,13 @@ namespace TalmeVio.Excel.Model
             {
                 // An alpha image!
                 using (var ms = (data.GetData("PNG") as System.IO.MemoryStream))
-                using (Image alphaImage = Image.FromStream(ms))
                 {
-                    // GDI+ needs the stream kept open, so a copy that owns its pixels is returned.
-                    return new Bitmap(alphaImage);
+                    if (ms == null) return Clipboard.GetImage();
+                    using (Image alphaImage = Image.FromStream(ms))
+                    {
+                        // GDI+ needs the stream kept open, so a copy that owns its pixels is returned.
+                        return new Bitmap(alphaImage);
+                    }
                 }
             }
             else if (Clipboard.ContainsImage())

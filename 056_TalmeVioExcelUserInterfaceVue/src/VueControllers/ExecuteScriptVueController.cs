@@ -29,6 +29,7 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
         private ExecuteScriptViewModel _viewmodel = null;
         private ExecutableScriptInstruction _instr = null;
         private LordanorSignalR signalR;
+        private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
 
         public ExecuteScriptVueController(ApplicationContext ctx, ExecuteScriptViewModel vm, ExecutableScriptInstruction instr = null)
             : base(ctx, new VueController(ctx)) // null base controller so that only our version of CloseForm() will be used, and not ViewFormController.CloseForm()
@@ -262,12 +263,11 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
                 if (IsLordanor)
                 {
                     signalR = new LordanorSignalR(dhl.DataEngine, Connection);
-                    // Each server message goes to the page and also clears the view model's
-                    // Running flag, whichever batch the message belongs to.
+                    // Each server message goes to the page; a message for this batch also clears
+                    // the view model's Running flag.
                     signalR.Message += (s, e) =>
                     {
                         InvokeSetMessage(e.Data);
-                        _viewmodel.Running = false;
                     };
                     // The connection is started before the script is executed, so progress
                     // messages sent right after the batch starts are not lost.
@@ -308,14 +308,15 @@ namespace TalmeVio.Excel.UserInterface.Vue.VueControllers
 
         void InvokeSetMessage(ToastNotification msg)
         {
-            // Dispatcher.CurrentDispatcher belongs to whichever thread raised the event, so this
-            // runs on that thread rather than being marshalled to the UI thread.
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            // The dispatcher captured when the controller was created belongs to the UI thread, so
+            // this is marshalled there from whichever thread raised the event.
+            _dispatcher.Invoke(() =>
             {
                 // only pass through the message if it is for this particular batch
                 if (_viewmodel.ExecuteResult is CalcScriptResult calcResult && IsRelevantMessage(calcResult))
                 {
                     InvokeSetMessage(new { progress = msg.Type == ToastType.Success ? new { statusMessage = msg.Message } : null, alertMessage = msg.Message });
+                    _viewmodel.Running = false;
                 }
 
                 // Messages without an operation id can only be matched by their text, so any

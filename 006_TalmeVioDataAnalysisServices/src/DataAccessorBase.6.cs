@@ -200,16 +200,16 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			Guid memberByProperty = Schemas.MemberByProperty;
 			PolicyItem cachePolicy = GetCachePolicy(Conn, Schemas.Members);
-			string text = Hierarchy + ".[" + PropCaption + "]";
+			string cacheKey = Hierarchy + ".[" + PropCaption + "]";
 			// Property values are cached per connection under the hierarchy name joined with the
 			// property caption, so the same value looked up through two different captions gets
 			// two separate cache entries.
-			if (!_UserCache.TryGetValue(Conn, memberByProperty, text, cachePolicy, out ConcurrentDictionary<string, string> value))
+			if (!_UserCache.TryGetValue(Conn, memberByProperty, cacheKey, cachePolicy, out ConcurrentDictionary<string, string> cachedNames))
 			{
 				// A newly created map is registered in the cache right away and then filled in
 				// place below, so the results of this call reach the cache without a second store.
-				value = new ConcurrentDictionary<string, string>(StringComparer);
-				TryCacheValue(Conn, cachePolicy, memberByProperty, text, value);
+				cachedNames = new ConcurrentDictionary<string, string>(StringComparer);
+				TryCacheValue(Conn, cachePolicy, memberByProperty, cacheKey, cachedNames);
 			}
 			Dictionary<string, string> propToUn = CreateMetadataDictionary();
 			HashSet<string> propValsToQuery = new HashSet<string>(StringComparer);
@@ -220,24 +220,24 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (propValsToQuery.Contains(memPropVal))
 				{
-					value[memPropVal] = (propToUn[memPropVal] = mem.UniqueName);
+					cachedNames[memPropVal] = (propToUn[memPropVal] = mem.UniqueName);
 					propValsToQuery.Remove(memPropVal);
 				}
 			}
-			foreach (string propVal2 in PropValues)
+			foreach (string requestedValue in PropValues)
 			{
 				// A cached null marks a value that was already looked up and found to have no
 				// member. It is left out of the result, and it is not queried again.
-				if (value.TryGetValue(propVal2, out var item))
+				if (cachedNames.TryGetValue(requestedValue, out var cachedName))
 				{
-					if (item != null)
+					if (cachedName != null)
 					{
-						propToUn[propVal2] = item;
+						propToUn[requestedValue] = cachedName;
 					}
 				}
 				else
 				{
-					propValsToQuery.Add(propVal2);
+					propValsToQuery.Add(requestedValue);
 				}
 			}
 			// When every requested value is already cached, either as a name or as a null, the
@@ -248,14 +248,14 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			// A member can match a requested value through its caption or through any of its
 			// property values, so every one of them is checked against the pending set.
-			foreach (MemberInfo item2 in RetrieveUniqueNamesForPropertyValues(Conn, Hierarchy, propValsToQuery, PropCaption))
+			foreach (MemberInfo member in RetrieveUniqueNamesForPropertyValues(Conn, Hierarchy, propValsToQuery, PropCaption))
 			{
-				TryStoreRetrievedMember(item2, item2.Caption);
-				if (item2.Props != null)
+				TryStoreRetrievedMember(member, member.Caption);
+				if (member.Props != null)
 				{
-					foreach (string memPropVal in item2.Props.Values)
+					foreach (string memPropVal in member.Props.Values)
 					{
-						TryStoreRetrievedMember(item2, memPropVal);
+						TryStoreRetrievedMember(member, memPropVal);
 					}
 				}
 			}
@@ -266,7 +266,7 @@ namespace TalmeVio.Data.AnalysisServices
 			{
 				if (!propToUn.ContainsKey(propVal))
 				{
-					value[propVal] = null;
+					cachedNames[propVal] = null;
 				}
 			}
 			return propToUn;
@@ -630,8 +630,8 @@ namespace TalmeVio.Data.AnalysisServices
 			}
 			// The value 2 is compared against the integer cast of ServerMode that GetDatabaseProp
 			// returns for this property. Any other mode gives MDX only.
-			int num = Convert.ToInt32(GetDatabaseProp(Conn, "CALROTIA_SERVER_MODE"));
-			if (num == 2)
+			int serverMode = Convert.ToInt32(GetDatabaseProp(Conn, "CALROTIA_SERVER_MODE"));
+			if (serverMode == (int)ServerMode.Tabular)
 			{
 				switch ((ServerTabularMode)Convert.ToInt32(GetDatabaseProp(Conn, "CALROTIA_TABULAR_MODE")))
 				{
@@ -745,25 +745,25 @@ namespace TalmeVio.Data.AnalysisServices
 				{
 					return ServerMode.Multidimensional;
 				}
-				List<Dictionary<string, string>> list;
+				List<Dictionary<string, string>> metadataRows;
 				using (LockConnections())
 				{
 					using LessSpecificConnection lessSpecificConnection = GetLessSpecificConnection(Conn, readOnly: true, openConnection: true, useLongTimeoutInsteadOfCache: true);
-					list = RetrieveServerModeRowset(lessSpecificConnection.Connection);
+					metadataRows = RetrieveServerModeRowset(lessSpecificConnection.Connection);
 				}
 				// A missing or empty rowset, or one without METADATA, gives the Default mode
 				// instead of an error.
-				if (list == null || list.Count == 0 || !list[0].ContainsKey("METADATA"))
+				if (metadataRows == null || metadataRows.Count == 0 || !metadataRows[0].ContainsKey("METADATA"))
 				{
 					return ServerMode.Multidimensional;
 				}
 				// An unrecognised ServerMode setting also gives Default.
-				string text = DataAccessorBase.ReadSetting(list[0]["METADATA"], "ddl300:ServerMode");
-				if (text == "SharePoint")
+				string serverModeSetting = DataAccessorBase.ReadSetting(metadataRows[0]["METADATA"], "ddl300:ServerMode");
+				if (serverModeSetting == "SharePoint")
 				{
 					return ServerMode.SharePoint;
 				}
-				if (text == "Tabular")
+				if (serverModeSetting == "Tabular")
 				{
 					return ServerMode.Tabular;
 				}
@@ -781,11 +781,11 @@ namespace TalmeVio.Data.AnalysisServices
 		{
 			try
 			{
-				List<Dictionary<string, string>> list = RetrieveDatabaseTabularModeRowset(Conn);
-				if (list != null && list.Count > 0)
+				List<Dictionary<string, string>> metadataRows = RetrieveDatabaseTabularModeRowset(Conn);
+				if (metadataRows != null && metadataRows.Count > 0)
 				{
 					// A missing or unknown DirectQueryMode setting counts as InMemory.
-					switch (DataAccessorBase.ReadSetting(list[0]["METADATA"], "ddl300_300:DirectQueryMode"))
+					switch (DataAccessorBase.ReadSetting(metadataRows[0]["METADATA"], "ddl300_300:DirectQueryMode"))
 					{
 					case "InMemoryWithDirectQuery":
 						return ServerTabularMode.InMemoryWithDirectQuery;

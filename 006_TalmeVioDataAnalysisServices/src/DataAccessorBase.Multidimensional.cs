@@ -364,24 +364,24 @@ namespace TalmeVio.Data.AnalysisServices
 
 		protected List<Dictionary<string, string>> GetCachedOlapRowset(Connection Conn, Guid Schema, List<string> KnownObjects, string UniqueNameField, int UniqueNameRestrictionPosition)
 		{
-			var set = new HashSet<string>(ApplicationCache.GetUniqueNameComparer(Conn.Type, Schema));
-			var list = new List<Dictionary<string, string>>();
+			var seenUniqueNames = new HashSet<string>(ApplicationCache.GetUniqueNameComparer(Conn.Type, Schema));
+			var rows = new List<Dictionary<string, string>>();
 
-			foreach (string on in KnownObjects)
+			foreach (string knownObject in KnownObjects)
 			{
-				if (TryGetOlapRow(Conn, Schema, on, UniqueNameRestrictionPosition, true, out var row))
+				if (TryGetOlapRow(Conn, Schema, knownObject, UniqueNameRestrictionPosition, true, out var row))
 				{
 					// Rows are deduplicated on the unique-name field, using the connection's
 					// comparer. Two known names that resolve to the same object therefore yield
 					// one row. That can make the count fall short and force a refetch in
 					// GetOlapRowset.
-					if (set.Add(row[UniqueNameField]))
+					if (seenUniqueNames.Add(row[UniqueNameField]))
 					{
-						list.Add(row);
+						rows.Add(row);
 					}
 				}
 			}
-			return list;
+			return rows;
 		}
 
 		public List<Dictionary<string, string>> RetrieveOlapRowset(Connection Conn, Guid Schema, object[] Restrictions)

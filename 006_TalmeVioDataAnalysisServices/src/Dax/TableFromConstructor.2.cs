@@ -50,17 +50,17 @@ internal class TableFromConstructor : TableExpression
     {
         var data = Data.Value;
         // Bounds are read from the array, so arrays that do not start at zero are written in full.
-        var fr = data.GetLowerBound(0);
-        var to = data.GetUpperBound(0);
-        var fc = data.GetLowerBound(1);
-        var tc = data.GetUpperBound(1);
+        var firstRow = data.GetLowerBound(0);
+        var lastRow = data.GetUpperBound(0);
+        var firstColumn = data.GetLowerBound(1);
+        var lastColumn = data.GetUpperBound(1);
 
-        var rdelim = "";
-        for (var r = fr; r <= to; r++)
+        var rowDelim = "";
+        for (var r = firstRow; r <= lastRow; r++)
         {
-            sbDax.Append(rdelim + "(");
+            sbDax.Append(rowDelim + "(");
             var delim = "";
-            for (var c = fc; c <= tc; c++)
+            for (var c = firstColumn; c <= lastColumn; c++)
             {
                 // ColumnTypes is indexed by the array's column index, so a non-zero lower bound
                 // needs matching entries in ColumnTypes.
@@ -75,7 +75,7 @@ internal class TableFromConstructor : TableExpression
                 delim = ", ";
             }
             sbDax.Append(")");
-            rdelim = ", ";
+            rowDelim = ", ";
         }
     }
 
@@ -85,10 +85,10 @@ internal class TableFromConstructor : TableExpression
     /// </summary>
     private void WriteRows(StringBuilder sbDax)
     {
-        var rdelim = "";
+        var rowDelim = "";
         foreach (var r in Rows)
         {
-            sbDax.Append(rdelim + "(");
+            sbDax.Append(rowDelim + "(");
             var delim = "";
             for(var i = 0; i < r.Length; i++)
             {
@@ -103,7 +103,7 @@ internal class TableFromConstructor : TableExpression
                 delim = ", ";
             }
             sbDax.Append(")");
-            rdelim = ", ";
+            rowDelim = ", ";
         }
     }
 }

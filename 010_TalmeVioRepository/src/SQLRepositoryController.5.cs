@@ -13,13 +13,13 @@ namespace TalmeVio.Repository
         /// </summary>
         public override void AdminAddOrUpdateRole(dynamic role, List<object> members)
         {
-            List<Tuple<string, string, string>> members2 = new List<Tuple<string, string, string>>();
+            List<Tuple<string, string, string>> memberRows = new List<Tuple<string, string, string>>();
 
             foreach (dynamic d in members)
             {
                 // Each member must expose sid, path and description as strings; a missing member
                 // or a non-string value throws at run time, so nothing is sent to the database.
-                members2.Add(new Tuple<string, string, string>((string)d.sid, (string)d.path, (string)d.description));
+                memberRows.Add(new Tuple<string, string, string>((string)d.sid, (string)d.path, (string)d.description));
             }
 
             // Flags are sent as "Y"/"N" because the procedure takes them as character columns;
@@ -38,7 +38,7 @@ namespace TalmeVio.Repository
                 { "callowtagging", ((bool)role.allowtagging) ? "Y" : "N" },
                 { "callowwebadmin", ((bool)role.allowwebadmin) ? "Y" : "N" },
                 { "calloweditemplates", ((bool)role.alloweditemplates) ? "Y" : "N" },
-                { "members", CreateParameterTable(members2) },
+                { "members", CreateParameterTable(memberRows) },
             });
         }
 

@@ -71,10 +71,10 @@ namespace TalmeVio.Repository
             {
                 // A user is dropped only when the lookup returns a row whose cAllowTagging is "N";
                 // a SID with no row, or any other flag value, keeps the user taggable.
-                var table2 = ExecuteProcedure(_connectionString, "ap_Xl3_ValidateUserSID", new object[,] { { "@sid", item.SID }, { "fromservice", "Y" } });
-                if (table2.Rows.Count > 0)
+                var userTable = ExecuteProcedure(_connectionString, "ap_Xl3_ValidateUserSID", new object[,] { { "@sid", item.SID }, { "fromservice", "Y" } });
+                if (userTable.Rows.Count > 0)
                 {
-                    if (GetString(table2.Rows[0]["cAllowTagging"]) == "N")
+                    if (GetString(userTable.Rows[0]["cAllowTagging"]) == "N")
                     {
                         members.Remove(item);
                     }

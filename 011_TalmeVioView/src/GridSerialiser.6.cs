@@ -188,11 +188,11 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
                 double?[] value = null;
 
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -240,11 +240,11 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
                 double? value = null;
 
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -297,9 +297,9 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -346,9 +346,9 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -384,11 +384,11 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
                 string[] value = null;
 
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -420,11 +420,11 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
                 string value = null;
 
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -454,9 +454,9 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {
@@ -485,9 +485,9 @@ namespace TalmeVio.View
             if (idx == -1) 
                 return null;
 
-            for (int cell1 = 0; cell1 < Cells.Count; cell1++)
+            for (int cellIndex = 0; cellIndex < Cells.Count; cellIndex++)
             {
-                string[] vals = Cells[cell1].Values;
+                string[] vals = Cells[cellIndex].Values;
 
                 if (idx < vals.Length)
                 {

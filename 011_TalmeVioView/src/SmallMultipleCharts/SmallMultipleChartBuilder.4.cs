@@ -382,11 +382,10 @@ namespace TalmeVio.View.SmallMultipleCharts
 				backcolors = new Color[SmallMultipleChart.Template.ChartArea.BackColorGridRange.RowCount,
 					SmallMultipleChart.Template.ChartArea.BackColorGridRange.ColumnCount];
 
-				for (int count = 0; count < SmallMultipleChart.Template.ChartArea.BackColorGridRange.RowCount; count++)
-					for (int count2 = 0; count2 < SmallMultipleChart.Template.ChartArea.BackColorGridRange.ColumnCount; count2++)
+				for (int row = 0; row < SmallMultipleChart.Template.ChartArea.BackColorGridRange.RowCount; row++)
+					for (int column = 0; column < SmallMultipleChart.Template.ChartArea.BackColorGridRange.ColumnCount; column++)
 					{
-						var c = SmallMultipleChart.Template.ChartArea.BackColorGridRange[count, count2].BackColor;
-						backcolors[count, count2] = c;
+						backcolors[row, column] = SmallMultipleChart.Template.ChartArea.BackColorGridRange[row, column].BackColor;
 					}
 			}
 			foreach (ChartArea ca in Chart.ChartAreas)
@@ -394,7 +393,7 @@ namespace TalmeVio.View.SmallMultipleCharts
 		}
 
 
-		void we()
+		void FixupAxesAutoScale()
 		{
 			var axcalc = CreateAxisCalculation(SmallMultipleChart, SizeF.Empty);
 			axcalc.FixupAutoScaleAll();

@@ -622,16 +622,16 @@ namespace TalmeVio.View.Treemaps
                     if (Value != null)
                     {
                         int[] coords = GetCoordinatesFromTotalSizes(m_TotalSizes, CellIndex);
-                        double num = (double)Value;
+                        double cellValue = (double)Value;
                         if (coords[0] == 0)
                         {
-                            Sizes[coords[1]] = num;
+                            Sizes[coords[1]] = cellValue;
                             SizeFormatStrings[coords[1]] = FormatString;
                             FoundSize = true;
                         }
                         else if (coords[0] == 1)
                         {
-                            Colors[coords[1]] = num;
+                            Colors[coords[1]] = cellValue;
                             ColorFormatStrings[coords[1]] = FormatString;
                         }
                         else
@@ -639,7 +639,7 @@ namespace TalmeVio.View.Treemaps
                             var extraidx = coords[0] - 2;
                             // ExtraNumbers exists only when there are more than two columns, which
                             // is exactly when this branch can run.
-                            ExtraNumbers[coords[1]][extraidx] = num;
+                            ExtraNumbers[coords[1]][extraidx] = cellValue;
                             ExtraNumbersFormatStrings[coords[1]][extraidx] = FormatString;
                         }
                     }
@@ -1733,34 +1733,34 @@ namespace TalmeVio.View.Treemaps
         private double MungeValue(double wantedsmallvalue)
         {
             var expectedOrder = (int)Math.Round(Math.Log10(wantedsmallvalue));
-            double num2 = Math.Pow(10d, (double)expectedOrder);
-            var diff = Math.Abs(wantedsmallvalue - num2);
+            double rounded = Math.Pow(10d, expectedOrder);
+            var diff = Math.Abs(wantedsmallvalue - rounded);
 
-            if (num2 < wantedsmallvalue)
+            if (rounded < wantedsmallvalue)
             {
-                var nextUp = num2 * 2.5;
+                var nextUp = rounded * 2.5;
                 while (Math.Abs(wantedsmallvalue - nextUp) < diff)
                 {
-                    num2 = nextUp;
-                    diff = Math.Abs(wantedsmallvalue - num2);
-                    nextUp = num2 * 2;
+                    rounded = nextUp;
+                    diff = Math.Abs(wantedsmallvalue - rounded);
+                    nextUp = rounded * 2;
                 }
             }
-            else if (num2 > wantedsmallvalue)
+            else if (rounded > wantedsmallvalue)
             {
                 for (int i = 0; i < 2; i++)
                 {
-                    var nextDown = num2 / 2d;
+                    var nextDown = rounded / 2d;
                     if (!(Math.Abs(wantedsmallvalue - nextDown) < diff))
                     {
                         break;
                     }
-                    num2 = nextDown;
-                    diff = Math.Abs(wantedsmallvalue - num2);
+                    rounded = nextDown;
+                    diff = Math.Abs(wantedsmallvalue - rounded);
                 }
             }
 
-            return num2;
+            return rounded;
         }
 
         /// <summary>
@@ -2041,22 +2041,22 @@ namespace TalmeVio.View.Treemaps
                 return;
 
             int area = firstChild.Width * firstChild.Height;
-            Size b = new Size(30, 30);
-            int num4 = b.Width * b.Height;
+            Size boxSize = new Size(30, 30);
+            int boxArea = boxSize.Width * boxSize.Height;
 
             // Value a 30x30 box would show. Example: size 1000 in a 100x100 rectangle gives
             // 1000/10000·900 = 90, which MungeValue rounds to 100. The box area is then
             // 100/1000·10000 = 1000 px, giving a square about 32x31.
-            double wantedsmallvalue = ((double)firstChild.AbsSize.Value) / ((double)area) * ((double)num4);
+            double wantedsmallvalue = firstChild.AbsSize.Value / area * boxArea;
 
             wantedsmallvalue = MungeValue(wantedsmallvalue);
             var d = (wantedsmallvalue / firstChild.AbsSize.Value) * area;
 
-            int num4a = (int)Math.Round(Math.Sqrt(d * (((double)b.Width) / ((double)b.Height))));
-            int num2 = (int)Math.Round((double)(d / ((double)num4a)));
+            int scaleWidth = (int)Math.Round(Math.Sqrt(d * (((double)boxSize.Width) / ((double)boxSize.Height))));
+            int scaleHeight = (int)Math.Round(d / scaleWidth);
 
-            SmallScale = new ScaleBox(new Size(num4a, num2), wantedsmallvalue);
-            LargeScale = new ScaleBox(new Size(num4a * 2, num2 * 2), wantedsmallvalue * 4);
+            SmallScale = new ScaleBox(new Size(scaleWidth, scaleHeight), wantedsmallvalue);
+            LargeScale = new ScaleBox(new Size(scaleWidth * 2, scaleHeight * 2), wantedsmallvalue * 4);
         }
 
         private TreemapValue FindRecursive(List<TreemapValue> values)

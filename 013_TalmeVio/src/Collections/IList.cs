@@ -163,17 +163,17 @@ namespace TalmeVio.Collections
                 smaller = l1;
             }
 
-            var larger_set = new HashSet<T>(larger);
+            var largerSet = new HashSet<T>(larger);
 
             for (int i = 0; i < smaller.Count; i++)
             {
-                if (!larger_set.Contains(smaller[i]))
+                if (!largerSet.Contains(smaller[i]))
                 {
                     return false;
                 }
             }
 
-            return larger_set.SetEquals(smaller);
+            return largerSet.SetEquals(smaller);
         }
 
         public static bool Contains<T>(T[]? a, T value)
@@ -229,10 +229,10 @@ namespace TalmeVio.Collections
 
         public static void Swap<T>(IList<T> list, int idx1, int idx2)
         {
-            var obj1 = list[idx1];
+            var first = list[idx1];
 
             list[idx1] = list[idx2];
-            list[idx2] = obj1;
+            list[idx2] = first;
         }
 
         /// <summary>

@@ -68,12 +68,12 @@ namespace TalmeVio.Data.Google.Analytics
 
     private string GetGoogleReportType(Connection conn)
     {
-      string str;
+      string reportType;
       // Report type defaults to "ga" when the connection sets no GOOGLE_REPORT_TYPE; it picks the
       // metadata column list.
-      if (!conn.Properties.TryGetValue("GOOGLE_REPORT_TYPE", out str))
-        str = "ga";
-      return str;
+      if (!conn.Properties.TryGetValue("GOOGLE_REPORT_TYPE", out reportType))
+        reportType = "ga";
+      return reportType;
     }
 
     protected override void ExecuteDataReader(Connection Conn, string Mdx, Action<IDataReader> action)
@@ -104,45 +104,45 @@ namespace TalmeVio.Data.Google.Analytics
 
     private Dictionary<string, string> CreateCatalogEntry(AccountSummary acc)
     {
-      Dictionary<string, string> dictionary = this.CreateMetadataDictionary();
-      dictionary.Add("CATALOG_NAME", acc.Id);
-      dictionary.Add("XL3_CATALOG_CAPTION", acc.Name);
-      dictionary.Add("DESCRIPTION", (string) null);
-      dictionary.Add("ROLES", (string) null);
-      dictionary.Add("DATE_MODIFIED", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture));
-      return dictionary;
+      Dictionary<string, string> catalog = this.CreateMetadataDictionary();
+      catalog.Add("CATALOG_NAME", acc.Id);
+      catalog.Add("XL3_CATALOG_CAPTION", acc.Name);
+      catalog.Add("DESCRIPTION", (string) null);
+      catalog.Add("ROLES", (string) null);
+      catalog.Add("DATE_MODIFIED", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture));
+      return catalog;
     }
 
     private Dictionary<string, string> CreateCubeEntry(AccountSummary acc, WebPropertySummary prop)
     {
-      Dictionary<string, string> dictionary = this.CreateMetadataDictionary();
-      dictionary.Add("CATALOG_NAME", acc.Id);
-      dictionary.Add("CUBE_NAME", prop.Id);
-      dictionary.Add("CUBE_TYPE", prop.Kind);
-      dictionary.Add("IS_DRILLTHROUGH_ENABLED", AccessorBase.BoolToSchemaString(false));
-      dictionary.Add("IS_WRITE_ENABLED", AccessorBase.BoolToSchemaString(false));
-      dictionary.Add("LAST_DATA_UPDATE", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture));
-      dictionary.Add("DESCRIPTION", (string) null);
-      dictionary.Add("CUBE_CAPTION", prop.Name);
-      return dictionary;
+      Dictionary<string, string> cube = this.CreateMetadataDictionary();
+      cube.Add("CATALOG_NAME", acc.Id);
+      cube.Add("CUBE_NAME", prop.Id);
+      cube.Add("CUBE_TYPE", prop.Kind);
+      cube.Add("IS_DRILLTHROUGH_ENABLED", AccessorBase.BoolToSchemaString(false));
+      cube.Add("IS_WRITE_ENABLED", AccessorBase.BoolToSchemaString(false));
+      cube.Add("LAST_DATA_UPDATE", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", (IFormatProvider) CultureInfo.InvariantCulture));
+      cube.Add("DESCRIPTION", (string) null);
+      cube.Add("CUBE_CAPTION", prop.Name);
+      return cube;
     }
 
     private Dictionary<string, string> CreateCubeViewEntry(AccountSummary acc, WebPropertySummary cub, ProfileSummary prof)
     {
-      Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-      metadataDictionary.Add("CATALOG_NAME", acc.Id);
-      metadataDictionary.Add("CUBE_NAME", cub.Id);
-      metadataDictionary.Add("CUBEVIEW_NAME", prof.Id);
-      metadataDictionary.Add("CUBEVIEW_CAPTION", prof.Name);
-      return metadataDictionary;
+      Dictionary<string, string> cubeView = this.CreateMetadataDictionary();
+      cubeView.Add("CATALOG_NAME", acc.Id);
+      cubeView.Add("CUBE_NAME", cub.Id);
+      cubeView.Add("CUBEVIEW_NAME", prof.Id);
+      cubeView.Add("CUBEVIEW_CAPTION", prof.Name);
+      return cubeView;
     }
 
     private Dictionary<string, string> CreateSegmentEntry(global::Google.Apis.Analytics.v3.Data.Segment seg)
     {
-      Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-      metadataDictionary.Add("XL3_GA_SEG_NAME", seg.SegmentId);
-      metadataDictionary.Add("XL3_GA_SEG_CAPTION", seg.Name);
-      return metadataDictionary;
+      Dictionary<string, string> segment = this.CreateMetadataDictionary();
+      segment.Add("XL3_GA_SEG_NAME", seg.SegmentId);
+      segment.Add("XL3_GA_SEG_CAPTION", seg.Name);
+      return segment;
     }
 
     /// <summary>Method to retrieve OLEDB Rowset data as implemented by the server</summary>
@@ -187,33 +187,33 @@ namespace TalmeVio.Data.Google.Analytics
     {
       // Tables are the distinct groups of visible dimensions only; groups that hold only metrics
       // or deprecated dimensions get no table.
-      IEnumerable<string> strings = this.GetService(Conn).Metadata.Columns.List(this.GetGoogleReportType(Conn)).Execute().Items.Where<global::Google.Apis.Analytics.v3.Data.Column>((Func<global::Google.Apis.Analytics.v3.Data.Column, bool>) (c =>
+      IEnumerable<string> groups = this.GetService(Conn).Metadata.Columns.List(this.GetGoogleReportType(Conn)).Execute().Items.Where<global::Google.Apis.Analytics.v3.Data.Column>((Func<global::Google.Apis.Analytics.v3.Data.Column, bool>) (c =>
       {
         if (c.Attributes["type"] == "DIMENSION")
           return !DataAccessor.IsHidden(c);
         return false;
       })).Select<global::Google.Apis.Analytics.v3.Data.Column, string>((Func<global::Google.Apis.Analytics.v3.Data.Column, string>) (c => c.Attributes["group"])).Distinct<string>();
-      List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
+      List<Dictionary<string, string>> tables = new List<Dictionary<string, string>>();
       // Index 0 is kept for the Segments table, so metadata groups start at 1.
       int idx = 0;
-      list.Add(this.CreateSegmentsTable(idx));
+      tables.Add(this.CreateSegmentsTable(idx));
       ++idx;
-      foreach (string table in strings)
+      foreach (string table in groups)
       {
-        Dictionary<string, string> dictionary = this.CreateMetadataDictionary();
-        dictionary["XL3_TABLE_NAME"] = table;
-        dictionary["XL3_TABLE_CAPTION"] = table;
-        dictionary["XL3_TABLE_QUERY_NAME"] = table;
-        dictionary["XL3_TABLE_QUERY_NAME_UD"] = table;
-        dictionary["XL3_TABLE_INDEX"] = idx.ToString();
-        dictionary["XL3_TABLE_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
-        dictionary["XL3_KEY_COLUMN"] = (string) null;
-        dictionary["XL3_TABLE_CONTENTS"] = (string) null;
-        dictionary["XL3_ENTITY_TYPE"] = (string) null;
-        list.Add(dictionary);
+        Dictionary<string, string> tableEntry = this.CreateMetadataDictionary();
+        tableEntry["XL3_TABLE_NAME"] = table;
+        tableEntry["XL3_TABLE_CAPTION"] = table;
+        tableEntry["XL3_TABLE_QUERY_NAME"] = table;
+        tableEntry["XL3_TABLE_QUERY_NAME_UD"] = table;
+        tableEntry["XL3_TABLE_INDEX"] = idx.ToString();
+        tableEntry["XL3_TABLE_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
+        tableEntry["XL3_KEY_COLUMN"] = (string) null;
+        tableEntry["XL3_TABLE_CONTENTS"] = (string) null;
+        tableEntry["XL3_ENTITY_TYPE"] = (string) null;
+        tables.Add(tableEntry);
         ++idx;
       }
-      return list;
+      return tables;
     }
 
     /// <summary>Method to get the correct account identifiers</summary>
@@ -279,13 +279,13 @@ namespace TalmeVio.Data.Google.Analytics
       CustomMetrics customMetrics = service.Management.CustomMetrics.List(accountId, webPropertyId).Execute();
       CustomDimensions customDimensions = service.Management.CustomDimensions.List(accountId, webPropertyId).Execute();
       IList<global::Google.Apis.Analytics.v3.Data.Column> items = service.Metadata.Columns.List(this.GetGoogleReportType(Conn)).Execute().Items;
-      List<Dictionary<string, string>> dictionaryList = new List<Dictionary<string, string>>();
-      Dictionary<string, int> dictionary1 = new Dictionary<string, int>();
-      bool flag = false;
+      List<Dictionary<string, string>> columns = new List<Dictionary<string, string>>();
+      Dictionary<string, int> lastIndexByGroup = new Dictionary<string, int>();
+      bool dateRangeAdded = false;
       // The Segments placeholder column always comes first at index 0, ahead of every metadata
       // column.
       Dictionary<string, string> segmentsColumn = this.CreateSegmentsColumn();
-      dictionaryList.Add(segmentsColumn);
+      columns.Add(segmentsColumn);
       foreach (global::Google.Apis.Analytics.v3.Data.Column column in (IEnumerable<global::Google.Apis.Analytics.v3.Data.Column>) items)
       {
         string name = column.Id;
@@ -296,63 +296,63 @@ namespace TalmeVio.Data.Google.Analytics
         bool isHidden = DataAccessor.IsHidden(column);
         int idx;
         // First column of a group gets index 0; later ones continue from the last index recorded
-        // for that group in dictionary1. Example: group "Time" last stored at 3, so the next Time
+        // for that group in lastIndexByGroup. Example: group "Time" last stored at 3, so the next Time
         // column gets 4.
-        if (!dictionary1.TryGetValue(table, out idx))
+        if (!lastIndexByGroup.TryGetValue(table, out idx))
           idx = 0;
         else
           ++idx;
         // The Date Range column is injected once, just before the first time-hierarchy column met,
         // and takes that column's index; the real column then shifts up by one. Example: if
         // ga:date would be index 2, Date Range becomes 2 and ga:date becomes 3.
-        if (!flag && DataAccessor.IsHierarchyInTimeDimension(name))
+        if (!dateRangeAdded && DataAccessor.IsHierarchyInTimeDimension(name))
         {
           Dictionary<string, string> dateRangeColumn = this.CreateDateRangeColumn(table, idx);
-          dictionaryList.Add(dateRangeColumn);
+          columns.Add(dateRangeColumn);
           ++idx;
-          flag = true;
+          dateRangeAdded = true;
         }
-        Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-        metadataDictionary["XL3_COLUMN_NAME"] = name;
-        metadataDictionary["XL3_COLUMN_CAPTION"] = caption;
-        metadataDictionary["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType(column.Attributes["dataType"]);
-        metadataDictionary["XL3_GA_COLUMN_DATATYPE"] = column.Attributes["dataType"];
-        metadataDictionary["XL3_TABLE_NAME"] = table;
-        metadataDictionary["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-        metadataDictionary["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-        metadataDictionary["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-        metadataDictionary["XL3_FORMAT_STRING"] = this.GetDefaultFormatString(column.Attributes["dataType"]);
-        metadataDictionary["XL3_ORDER_BY_COLUMN"] = DataAccessor.GetOrderByColumn(name);
-        metadataDictionary["XL3_COLUMN_INDEX"] = idx.ToString();
-        metadataDictionary["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(isHidden);
-        metadataDictionary["XL3_COLUMN_USAGE"] = ((int) type).ToString();
-        metadataDictionary["XL3_COLUMN_SUMMARY"] = column.Attributes["description"];
-        metadataDictionary["XL3_COLUMN_LONGDESC"] = (string) null;
-        metadataDictionary["XL3_COLUMN_DATACATEGORY"] = (string) null;
-        metadataDictionary["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
-        string str = (string) null;
-        // TryGetValue leaves str null when the attribute is missing, which is read as not allowed
-        // in segments.
-        column.Attributes.TryGetValue("allowedInSegments", out str);
-        metadataDictionary["XL3_GA_ALLOWED_IN_SEGMENTS"] = AccessorBase.BoolToSchemaString(str == "true");
+        Dictionary<string, string> columnEntry = this.CreateMetadataDictionary();
+        columnEntry["XL3_COLUMN_NAME"] = name;
+        columnEntry["XL3_COLUMN_CAPTION"] = caption;
+        columnEntry["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType(column.Attributes["dataType"]);
+        columnEntry["XL3_GA_COLUMN_DATATYPE"] = column.Attributes["dataType"];
+        columnEntry["XL3_TABLE_NAME"] = table;
+        columnEntry["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+        columnEntry["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+        columnEntry["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+        columnEntry["XL3_FORMAT_STRING"] = this.GetDefaultFormatString(column.Attributes["dataType"]);
+        columnEntry["XL3_ORDER_BY_COLUMN"] = DataAccessor.GetOrderByColumn(name);
+        columnEntry["XL3_COLUMN_INDEX"] = idx.ToString();
+        columnEntry["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(isHidden);
+        columnEntry["XL3_COLUMN_USAGE"] = ((int) type).ToString();
+        columnEntry["XL3_COLUMN_SUMMARY"] = column.Attributes["description"];
+        columnEntry["XL3_COLUMN_LONGDESC"] = (string) null;
+        columnEntry["XL3_COLUMN_DATACATEGORY"] = (string) null;
+        columnEntry["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
+        string allowedInSegments = null;
+        // TryGetValue leaves allowedInSegments null when the attribute is missing, which is read as not
+        // allowed in segments.
+        column.Attributes.TryGetValue("allowedInSegments", out allowedInSegments);
+        columnEntry["XL3_GA_ALLOWED_IN_SEGMENTS"] = AccessorBase.BoolToSchemaString(allowedInSegments == "true");
         // A column carrying both template index attributes is a template such as ga:goalXXStarts;
         // it is expanded into one column per index, and the template itself is never emitted.
         if (column.Attributes.ContainsKey("minTemplateIndex") && column.Attributes.ContainsKey("maxTemplateIndex"))
         {
-          // idx is passed by reference and ends one past the last expanded column, but dictionary1
+          // idx is passed by reference and ends one past the last expanded column, but lastIndexByGroup
           // is not updated on this branch, so the next column in the same group restarts from the
           // index stored before the template.
-          this.AddTemplateColumns(column, name, table, caption, type, dictionaryList, ref idx, goals, customMetrics, customDimensions);
+          this.AddTemplateColumns(column, name, table, caption, type, columns, ref idx, goals, customMetrics, customDimensions);
         }
         else
         {
-          dictionaryList.Add(metadataDictionary);
+          columns.Add(columnEntry);
           // Records the last index used in this group so the next column of the same group
           // continues from it.
-          dictionary1[table] = idx;
+          lastIndexByGroup[table] = idx;
         }
       }
-      return dictionaryList;
+      return columns;
     }
 
     /// <summary>
@@ -365,54 +365,54 @@ namespace TalmeVio.Data.Google.Analytics
 
     private void AddTemplateColumns(global::Google.Apis.Analytics.v3.Data.Column col, string name, string table, string caption, TableColumnTypes type, List<Dictionary<string, string>> columns, ref int idx, Goals goals, CustomMetrics metrics, CustomDimensions dimensions)
     {
-      int num1 = int.Parse(col.Attributes["minTemplateIndex"], (IFormatProvider) CultureInfo.InvariantCulture);
-      int num2 = int.Parse(col.Attributes["maxTemplateIndex"], (IFormatProvider) CultureInfo.InvariantCulture);
-      Func<int, Tuple<string, string, string, string>> func;
+      int minIndex = int.Parse(col.Attributes["minTemplateIndex"], CultureInfo.InvariantCulture);
+      int maxIndex = int.Parse(col.Attributes["maxTemplateIndex"], CultureInfo.InvariantCulture);
+      Func<int, Tuple<string, string, string, string>> describeColumn;
       // The expansion function is chosen once per template and called once per index in the loop
       // below.
       if (name == "ga:dimensionXX")
       {
-        func = (Func<int, Tuple<string, string, string, string>>) (t =>
+        describeColumn = (t =>
         {
-          string str = t.ToString((IFormatProvider) CultureInfo.InvariantCulture);
-          string tname = name.Replace("XX", str);
+          string indexText = t.ToString(CultureInfo.InvariantCulture);
+          string tname = name.Replace("XX", indexText);
           global::Google.Apis.Analytics.v3.Data.CustomDimension customDimension = ((IEnumerable<global::Google.Apis.Analytics.v3.Data.CustomDimension>) dimensions.Items).FirstOrDefault<global::Google.Apis.Analytics.v3.Data.CustomDimension>((Func<global::Google.Apis.Analytics.v3.Data.CustomDimension, bool>) (d =>
           {
             return d.Id == tname;
           }));
           if (customDimension == null)
             return (Tuple<string, string, string, string>) null;
-          string name1 = customDimension.Name;
+          string columnCaption = customDimension.Name;
           string folder = (string) null;
           string attribute = col.Attributes["dataType"];
-          return Tuple.Create<string, string, string, string>(tname, name1, attribute, folder);
+          return Tuple.Create<string, string, string, string>(tname, columnCaption, attribute, folder);
         });
       }
       else if (name == "ga:metricXX")
       {
-        func = (Func<int, Tuple<string, string, string, string>>) (t =>
+        describeColumn = (t =>
         {
-          string str = t.ToString((IFormatProvider) CultureInfo.InvariantCulture);
-          string tname = name.Replace("XX", str);
+          string indexText = t.ToString(CultureInfo.InvariantCulture);
+          string tname = name.Replace("XX", indexText);
           global::Google.Apis.Analytics.v3.Data.CustomMetric customMetric = ((IEnumerable<global::Google.Apis.Analytics.v3.Data.CustomMetric>) metrics.Items).FirstOrDefault<global::Google.Apis.Analytics.v3.Data.CustomMetric>((Func<global::Google.Apis.Analytics.v3.Data.CustomMetric, bool>) (g =>
           {
             return g.Id == tname;
           }));
           if (customMetric == null)
             return (Tuple<string, string, string, string>) null;
-          string name1 = customMetric.Name;
+          string columnCaption = customMetric.Name;
           string folder = (string) null;
           // Custom metrics take their data type from the metric's own Type rather than from the
           // template column.
-          string type1 = customMetric.Type;
-          return Tuple.Create<string, string, string, string>(tname, name1, type1, folder);
+          string dataType = customMetric.Type;
+          return Tuple.Create<string, string, string, string>(tname, columnCaption, dataType, folder);
         });
       }
       else if (DataAccessor.IsColumnGoalTemplate(name))
       {
-        func = (Func<int, Tuple<string, string, string, string>>) (t =>
+        describeColumn = (t =>
         {
-          string numAsStr = t.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+          string numAsStr = t.ToString(CultureInfo.InvariantCulture);
           string tname = name.Replace("XX", numAsStr);
           global::Google.Apis.Analytics.v3.Data.Goal goal = ((IEnumerable<global::Google.Apis.Analytics.v3.Data.Goal>) goals.Items).FirstOrDefault<global::Google.Apis.Analytics.v3.Data.Goal>((Func<global::Google.Apis.Analytics.v3.Data.Goal, bool>) (g =>
           {
@@ -424,58 +424,58 @@ namespace TalmeVio.Data.Google.Analytics
             return (Tuple<string, string, string, string>) null;
           // Caption joins goal name and expanded template caption. Example: goal "Signup" with
           // caption "Goal XX Starts" at index 3 gives "Signup (Goal 3 Starts)".
-          string name1 = goal.Name + " (" + caption.Replace("XX", numAsStr) + ")";
+          string columnCaption = goal.Name + " (" + caption.Replace("XX", numAsStr) + ")";
           // The display folder is the group plus the goal name. Backslashes in the goal name
           // become "/" so they are not read as further folder levels.
           string folder = table + "\\" + goal.Name.Replace("\\", "/");
           string attribute = col.Attributes["dataType"];
-          return Tuple.Create<string, string, string, string>(tname, name1, attribute, folder);
+          return Tuple.Create<string, string, string, string>(tname, columnCaption, attribute, folder);
         });
       }
       else
       {
         // Any other template (content groups, for example) is expanded for every index with no
         // lookup, so it is never skipped.
-        func = (Func<int, Tuple<string, string, string, string>>) (t =>
+        describeColumn = (t =>
         {
-          string str = t.ToString((IFormatProvider) CultureInfo.InvariantCulture);
-          string name1 = name.Replace("XX", str);
-          string caption1 = caption.Replace("XX", str);
+          string indexText = t.ToString(CultureInfo.InvariantCulture);
+          string columnName = name.Replace("XX", indexText);
+          string columnCaption = caption.Replace("XX", indexText);
           string folder = (string) null;
           string attribute = col.Attributes["dataType"];
-          return Tuple.Create<string, string, string, string>(name1, caption1, attribute, folder);
+          return Tuple.Create<string, string, string, string>(columnName, columnCaption, attribute, folder);
         });
       }
       // Inclusive range from minTemplateIndex to maxTemplateIndex. Example: min 1, max 20 gives up
       // to 20 columns, ga:goal1Starts to ga:goal20Starts. If min exceeds max, nothing is added.
-      for (int t = num1; t <= num2; ++t)
+      for (int t = minIndex; t <= maxIndex; ++t)
       {
-        Tuple<string, string, string, string> tuple = func(t);
+        Tuple<string, string, string, string> tuple = describeColumn(t);
         // A null tuple means no custom dimension, custom metric or goal exists for this index; it
         // is skipped and uses up no index, so indexes stay contiguous.
         if (tuple != null)
         {
-          Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-          metadataDictionary["XL3_COLUMN_NAME"] = tuple.Item1;
-          metadataDictionary["XL3_COLUMN_CAPTION"] = tuple.Item2;
-          metadataDictionary["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType(tuple.Item3);
-          metadataDictionary["XL3_TABLE_NAME"] = table;
-          metadataDictionary["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
-          metadataDictionary["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
-          metadataDictionary["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
-          metadataDictionary["XL3_FORMAT_STRING"] = this.GetDefaultFormatString(col.Attributes["dataType"]);
-          metadataDictionary["XL3_ORDER_BY_COLUMN"] = DataAccessor.GetOrderByColumn(tuple.Item1);
-          metadataDictionary["XL3_COLUMN_INDEX"] = idx.ToString();
-          metadataDictionary["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
-          metadataDictionary["XL3_COLUMN_USAGE"] = ((int) type).ToString();
-          metadataDictionary["XL3_COLUMN_SUMMARY"] = col.Attributes["description"];
-          metadataDictionary["XL3_COLUMN_LONGDESC"] = (string) null;
-          metadataDictionary["XL3_COLUMN_DATACATEGORY"] = (string) null;
-          metadataDictionary["XL3_COLUMN_DISPLAYFOLDER"] = tuple.Item4;
-          string str;
-          col.Attributes.TryGetValue("allowedInSegments", out str);
-          metadataDictionary["XL3_GA_ALLOWED_IN_SEGMENTS"] = AccessorBase.BoolToSchemaString(str == "true");
-          columns.Add(metadataDictionary);
+          Dictionary<string, string> columnEntry = this.CreateMetadataDictionary();
+          columnEntry["XL3_COLUMN_NAME"] = tuple.Item1;
+          columnEntry["XL3_COLUMN_CAPTION"] = tuple.Item2;
+          columnEntry["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType(tuple.Item3);
+          columnEntry["XL3_TABLE_NAME"] = table;
+          columnEntry["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
+          columnEntry["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
+          columnEntry["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, tuple.Item1, type);
+          columnEntry["XL3_FORMAT_STRING"] = this.GetDefaultFormatString(col.Attributes["dataType"]);
+          columnEntry["XL3_ORDER_BY_COLUMN"] = DataAccessor.GetOrderByColumn(tuple.Item1);
+          columnEntry["XL3_COLUMN_INDEX"] = idx.ToString();
+          columnEntry["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
+          columnEntry["XL3_COLUMN_USAGE"] = ((int) type).ToString();
+          columnEntry["XL3_COLUMN_SUMMARY"] = col.Attributes["description"];
+          columnEntry["XL3_COLUMN_LONGDESC"] = (string) null;
+          columnEntry["XL3_COLUMN_DATACATEGORY"] = (string) null;
+          columnEntry["XL3_COLUMN_DISPLAYFOLDER"] = tuple.Item4;
+          string allowedInSegments;
+          col.Attributes.TryGetValue("allowedInSegments", out allowedInSegments);
+          columnEntry["XL3_GA_ALLOWED_IN_SEGMENTS"] = AccessorBase.BoolToSchemaString(allowedInSegments == "true");
+          columns.Add(columnEntry);
           // Only emitted columns advance the shared index, which the caller reads back through the
           // ref parameter.
           idx = idx + 1;
@@ -489,18 +489,18 @@ namespace TalmeVio.Data.Google.Analytics
     /// <returns>Table definition dictionary</returns>
     private Dictionary<string, string> CreateSegmentsTable(int idx)
     {
-      string str = "Segments";
-      Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-      metadataDictionary["XL3_TABLE_NAME"] = str;
-      metadataDictionary["XL3_TABLE_CAPTION"] = str;
-      metadataDictionary["XL3_TABLE_QUERY_NAME"] = str;
-      metadataDictionary["XL3_TABLE_QUERY_NAME_UD"] = str;
-      metadataDictionary["XL3_TABLE_INDEX"] = idx.ToString();
-      metadataDictionary["XL3_TABLE_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
-      metadataDictionary["XL3_KEY_COLUMN"] = (string) null;
-      metadataDictionary["XL3_TABLE_CONTENTS"] = (string) null;
-      metadataDictionary["XL3_ENTITY_TYPE"] = (string) null;
-      return metadataDictionary;
+      string tableName = DataAccessor.SegmentsTableName;
+      Dictionary<string, string> table = this.CreateMetadataDictionary();
+      table["XL3_TABLE_NAME"] = tableName;
+      table["XL3_TABLE_CAPTION"] = tableName;
+      table["XL3_TABLE_QUERY_NAME"] = tableName;
+      table["XL3_TABLE_QUERY_NAME_UD"] = tableName;
+      table["XL3_TABLE_INDEX"] = idx.ToString();
+      table["XL3_TABLE_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
+      table["XL3_KEY_COLUMN"] = (string) null;
+      table["XL3_TABLE_CONTENTS"] = (string) null;
+      table["XL3_ENTITY_TYPE"] = (string) null;
+      return table;
     }
 
     /// <summary>Creates the Segments column placeholder, used when creating a member filter
@@ -510,25 +510,25 @@ namespace TalmeVio.Data.Google.Analytics
     {
       string name = DataAccessor.SegmentsColumnName;
       TableColumnTypes type = TableColumnTypes.Standard;
-      string str = "Segments";
-      Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-      metadataDictionary["XL3_COLUMN_NAME"] = DataAccessor.SegmentsColumnName;
-      metadataDictionary["XL3_COLUMN_CAPTION"] = "Segments";
-      metadataDictionary["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType("STRING");
-      metadataDictionary["XL3_TABLE_NAME"] = str;
-      metadataDictionary["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(str, name, type);
-      metadataDictionary["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(str, name, type);
-      metadataDictionary["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(str, name, type);
-      metadataDictionary["XL3_FORMAT_STRING"] = (string) null;
-      metadataDictionary["XL3_ORDER_BY_COLUMN"] = (string) null;
-      metadataDictionary["XL3_COLUMN_INDEX"] = 0.ToString();
-      metadataDictionary["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
-      metadataDictionary["XL3_COLUMN_USAGE"] = ((int) type).ToString();
-      metadataDictionary["XL3_COLUMN_SUMMARY"] = (string) null;
-      metadataDictionary["XL3_COLUMN_LONGDESC"] = (string) null;
-      metadataDictionary["XL3_COLUMN_DATACATEGORY"] = (string) null;
-      metadataDictionary["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
-      return metadataDictionary;
+      string tableName = DataAccessor.SegmentsTableName;
+      Dictionary<string, string> column = this.CreateMetadataDictionary();
+      column["XL3_COLUMN_NAME"] = DataAccessor.SegmentsColumnName;
+      column["XL3_COLUMN_CAPTION"] = "Segments";
+      column["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType("STRING");
+      column["XL3_TABLE_NAME"] = tableName;
+      column["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(tableName, name, type);
+      column["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(tableName, name, type);
+      column["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(tableName, name, type);
+      column["XL3_FORMAT_STRING"] = (string) null;
+      column["XL3_ORDER_BY_COLUMN"] = (string) null;
+      column["XL3_COLUMN_INDEX"] = 0.ToString();
+      column["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
+      column["XL3_COLUMN_USAGE"] = ((int) type).ToString();
+      column["XL3_COLUMN_SUMMARY"] = (string) null;
+      column["XL3_COLUMN_LONGDESC"] = (string) null;
+      column["XL3_COLUMN_DATACATEGORY"] = (string) null;
+      column["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
+      return column;
     }
 
     /// <summary>Creates the Date Range column used to control additional behaviour in the 
@@ -538,24 +538,24 @@ namespace TalmeVio.Data.Google.Analytics
     {
       string name = DataAccessor.DateRangeColumnName;
       TableColumnTypes type = TableColumnTypes.Standard;
-      Dictionary<string, string> metadataDictionary = this.CreateMetadataDictionary();
-      metadataDictionary["XL3_COLUMN_NAME"] = DataAccessor.DateRangeColumnName;
-      metadataDictionary["XL3_COLUMN_CAPTION"] = "Date Range";
-      metadataDictionary["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType("STRING");
-      metadataDictionary["XL3_TABLE_NAME"] = table;
-      metadataDictionary["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-      metadataDictionary["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-      metadataDictionary["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
-      metadataDictionary["XL3_FORMAT_STRING"] = (string) null;
-      metadataDictionary["XL3_ORDER_BY_COLUMN"] = (string) null;
-      metadataDictionary["XL3_COLUMN_INDEX"] = idx.ToString();
-      metadataDictionary["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
-      metadataDictionary["XL3_COLUMN_USAGE"] = ((int) type).ToString();
-      metadataDictionary["XL3_COLUMN_SUMMARY"] = (string) null;
-      metadataDictionary["XL3_COLUMN_LONGDESC"] = (string) null;
-      metadataDictionary["XL3_COLUMN_DATACATEGORY"] = (string) null;
-      metadataDictionary["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
-      return metadataDictionary;
+      Dictionary<string, string> column = this.CreateMetadataDictionary();
+      column["XL3_COLUMN_NAME"] = DataAccessor.DateRangeColumnName;
+      column["XL3_COLUMN_CAPTION"] = "Date Range";
+      column["XL3_COLUMN_DATATYPE"] = DataAccessor.GetCsdlDataType("STRING");
+      column["XL3_TABLE_NAME"] = table;
+      column["XL3_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+      column["XL3_COLUMN_QUERY_NAME_UD"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+      column["XL3_TABLE_AND_COLUMN_QUERY_NAME"] = DataAccessorBase.GetColumnQueryName(table, name, type);
+      column["XL3_FORMAT_STRING"] = (string) null;
+      column["XL3_ORDER_BY_COLUMN"] = (string) null;
+      column["XL3_COLUMN_INDEX"] = idx.ToString();
+      column["XL3_COLUMN_HIDDEN"] = AccessorBase.BoolToSchemaString(false);
+      column["XL3_COLUMN_USAGE"] = ((int) type).ToString();
+      column["XL3_COLUMN_SUMMARY"] = (string) null;
+      column["XL3_COLUMN_LONGDESC"] = (string) null;
+      column["XL3_COLUMN_DATACATEGORY"] = (string) null;
+      column["XL3_COLUMN_DISPLAYFOLDER"] = (string) null;
+      return column;
     }
 
     /// <summary>Method to return the column schema dictionary for the given column</summary>
@@ -565,10 +565,10 @@ namespace TalmeVio.Data.Google.Analytics
     internal Dictionary<string, string> GetColumn(Connection conn, string colName)
     {
       // Throws MetadataException instead of returning null when the name is unknown.
-      Dictionary<string, string> dictionary = this.GetColumns(conn).FirstOrDefault<Dictionary<string, string>>((Func<Dictionary<string, string>, bool>) (c => c["XL3_COLUMN_NAME"] == colName));
-      if (dictionary == null)
+      Dictionary<string, string> column = this.GetColumns(conn).FirstOrDefault<Dictionary<string, string>>((Func<Dictionary<string, string>, bool>) (c => c["XL3_COLUMN_NAME"] == colName));
+      if (column == null)
         throw new MetadataException("Invalid column name: " + colName);
-      return dictionary;
+      return column;
     }
 
     /// <summary>
@@ -845,7 +845,7 @@ namespace TalmeVio.Data.Google.Analytics
       ColumnQuery columnQuery = Query as ColumnQuery;
       // The Date Range column has no data at the service, so member queries on it return an empty
       // rowset instead of calling the API.
-      if (columnQuery != null && columnQuery.Column == "xl3:dateRange")
+      if (columnQuery != null && columnQuery.Column == DataAccessor.DateRangeColumnName)
       {
         DataAccessor.ReadEmptyRowset(Handler);
       }
@@ -853,7 +853,7 @@ namespace TalmeVio.Data.Google.Analytics
       {
         // Segment members come from the segment list in the management API, not from a report
         // request.
-        if (columnQuery != null && columnQuery.Column == "ga:segment")
+        if (columnQuery != null && columnQuery.Column == DataAccessor.SegmentsColumnName)
         {
           this.ReadSegments(Query, Handler);
           return;
@@ -894,10 +894,10 @@ namespace TalmeVio.Data.Google.Analytics
       List<Dictionary<string, string>> olapRowset = this.GetOlapRowset(Query.Connection, Schemas.Segments);
       Rowset rowset = new Rowset();
       rowset.Columns.Add(new RowsetColumn(0, DataAccessor.SegmentsColumnName, DataAccessor.SegmentsColumnName, DataTypes.String, 0));
-      foreach (Dictionary<string, string> dictionary in olapRowset)
+      foreach (Dictionary<string, string> segment in olapRowset)
         ((List<object[]>) rowset.Data).Add(new object[1]
         {
-          (object) dictionary["XL3_GA_SEG_CAPTION"]
+          (object) segment["XL3_GA_SEG_CAPTION"]
         });
       new RowsetCacheReplayer(Handler, rowset).ExecuteReader();
     }
@@ -995,11 +995,11 @@ namespace TalmeVio.Data.Google.Analytics
       {
         List<Dictionary<string, string>> columns = this.GetColumns(tabularReport.Connection);
         RowsetSchema rowsetSchema = new RowsetSchema();
-        int num = 0;
-        foreach (Dictionary<string, string> dictionary in columns)
+        int ordinal = 0;
+        foreach (Dictionary<string, string> column in columns)
         {
-          ((List<RowsetSchemaColumn>) rowsetSchema).Add(new RowsetSchemaColumn(num, dictionary["XL3_COLUMN_NAME"], dictionary["XL3_COLUMN_NAME"], Properties.Column.GetDataType(dictionary["XL3_COLUMN_DATATYPE"])));
-          ++num;
+          ((List<RowsetSchemaColumn>) rowsetSchema).Add(new RowsetSchemaColumn(ordinal, column["XL3_COLUMN_NAME"], column["XL3_COLUMN_NAME"], Properties.Column.GetDataType(column["XL3_COLUMN_DATATYPE"])));
+          ++ordinal;
         }
         return rowsetSchema;
       }

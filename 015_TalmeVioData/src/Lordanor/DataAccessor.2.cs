@@ -54,10 +54,10 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 	private string GetUrl(Connection conn, string path, RequestConfiguration config)
 	{
 		string baseAddress;
-		string value;
+		string useServerUrl;
 		// When useServerUrl is set, the request goes to the server address even if a tenant is
 		// chosen; without a tenant, the server address is the only URL available.
-		if (config.customProperties != null && config.customProperties.TryGetValue("useServerUrl", out value) && bool.Parse(value))
+		if (config.customProperties != null && config.customProperties.TryGetValue("useServerUrl", out useServerUrl) && bool.Parse(useServerUrl))
 		{
 			baseAddress = conn.Server.Value;
 		}
@@ -76,13 +76,13 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 	{
 		// The web API URL is cached in the connection properties as a non-persisted key, so the
 		// catalog lookup runs once per connection and is never saved.
-		if (!((IDictionary<string, string>)conn.Properties).TryGetValue("XL3_WEB_API_URL", out var value))
+		if (!((IDictionary<string, string>)conn.Properties).TryGetValue("XL3_WEB_API_URL", out var webApiUrl))
 		{
-			value = GetCatalogProps(conn)["WEB_API_URL"];
-			((IDictionary<string, string>)conn.Properties)["XL3_WEB_API_URL"] = value;
+			webApiUrl = GetCatalogProps(conn)["WEB_API_URL"];
+			((IDictionary<string, string>)conn.Properties)["XL3_WEB_API_URL"] = webApiUrl;
 			conn.Properties.NonPersistedKeys.Add("XL3_WEB_API_URL");
 		}
-		return value;
+		return webApiUrl;
 	}
 
 	private string GetCultureForConn(Connection conn)
@@ -141,9 +141,9 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 				((ILogger)this._logger).Verbose("ConfigureRequest to Impersonate");
 				impersonator.ConfigureRequest(httpRequestMessage);
 			}
-			else if (((IDictionary<string, string>)conn.Properties).TryGetValue("XL3_SECURITYTOKEN", out var value2))
+			else if (((IDictionary<string, string>)conn.Properties).TryGetValue("XL3_SECURITYTOKEN", out var token))
 			{
-				httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", value2);
+				httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 			}
 		}
 		httpRequestMessage.Method = config.method;
@@ -157,8 +157,8 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 			}
 			else
 			{
-				string value3 = JsonConvert.SerializeObject(config.data);
-				httpRequestMessage.Content = new StringContent(value3);
+				string json = JsonConvert.SerializeObject(config.data);
+				httpRequestMessage.Content = new StringContent(json);
 				// StringContent sets a text/plain content type with a charset by default; it is
 				// removed first because adding a second Content-Type would throw.
 				httpRequestMessage.Content.Headers.Remove("Content-Type");
@@ -175,13 +175,13 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 			return false;
 		}
 		// The challenger flag is cached on the connection like the web API URL and is not saved.
-		if (!((IDictionary<string, string>)conn.Properties).TryGetValue("IS_FCR_CHALLENGER", out var value))
+		if (!((IDictionary<string, string>)conn.Properties).TryGetValue("IS_FCR_CHALLENGER", out var isChallenger))
 		{
-			Dictionary<string, string> dictionary = GetCatalogProps(conn);
-			value = ((IDictionary<string, string>)conn.Properties)["IS_FCR_CHALLENGER"] = dictionary["IS_FCR_CHALLENGER"];
+			Dictionary<string, string> catalogProps = GetCatalogProps(conn);
+			isChallenger = ((IDictionary<string, string>)conn.Properties)["IS_FCR_CHALLENGER"] = catalogProps["IS_FCR_CHALLENGER"];
 			conn.Properties.NonPersistedKeys.Add("IS_FCR_CHALLENGER");
 		}
-		return AnalysisServices.DataAccessorBase.SchemaStringToBool(value);
+		return AnalysisServices.DataAccessorBase.SchemaStringToBool(isChallenger);
 	}
 
 	public override void OnAfterSendSuccessful(Connection conn, RequestConfiguration config, HttpRequestMessage req, HttpResponseMessage resp)
@@ -201,10 +201,10 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 		{
 			return true;
 		}
-		ExceptionInfo errorObj2 = errorObj as ExceptionInfo;
-		if (errorObj2 != null)
+		ExceptionInfo exceptionInfo = errorObj as ExceptionInfo;
+		if (exceptionInfo != null)
 		{
-			error = ExToErr(errorObj2);
+			error = ExToErr(exceptionInfo);
 			return true;
 		}
 		if (!json.IsNullOrEmpty())
@@ -347,24 +347,24 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 	/// </summary>
 	private bool GetFeatureFlag(Connection conn, string flagName, bool defaultValue)
 	{
-		TimeSpan timeSpan = TimeSpan.FromSeconds(60.0);
-		string value = conn.Database.Value;
-		if (value.IsNullOrEmpty())
+		TimeSpan flagExpirationInterval = TimeSpan.FromSeconds(60.0);
+		string tenant = conn.Database.Value;
+		if (tenant.IsNullOrEmpty())
 		{
 			return defaultValue;
 		}
-		(string, string) key = (value, flagName);
+		(string, string) key = (tenant, flagName);
 		// The age is measured against local DateTime.Now, so clock changes can shorten or extend a
 		// cache entry.
-		if (_featureFlags.TryGetValue(key, out var value2) && DateTime.Now - value2.Item2 <= timeSpan)
+		if (_featureFlags.TryGetValue(key, out var cachedFlag) && DateTime.Now - cachedFlag.Item2 <= flagExpirationInterval)
 		{
-			return value2.Item1;
+			return cachedFlag.Item1;
 		}
 		// A failed lookup returns the default and that default is cached too, so the service is
 		// not asked again for 60 seconds.
-		bool flag = RetrieveFeatureFlag(conn, flagName, defaultValue);
-		_featureFlags[key] = (flag, DateTime.Now);
-		return flag;
+		bool flagValue = RetrieveFeatureFlag(conn, flagName, defaultValue);
+		_featureFlags[key] = (flagValue, DateTime.Now);
+		return flagValue;
 	}
 
 	private bool RetrieveFeatureFlag(Connection conn, string flagName, bool defaultValue)
@@ -511,10 +511,10 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 		{
 			if (Schema == Schemas.Members)
 			{
-				string text = (string)Restrictions[8];
-				if (!MdxParser.TryParseUniqueNameParts(text, out var parts, true, out bool isKey))
+				string memberUniqueName = (string)Restrictions[8];
+				if (!MdxParser.TryParseUniqueNameParts(memberUniqueName, out var parts, true, out bool isKey))
 				{
-					throw new InvalidOperationException("Invalid unique name " + text);
+					throw new InvalidOperationException("Invalid unique name " + memberUniqueName);
 				}
 				// Only three-part names (dimension, hierarchy, member) are resolved here; other
 				// forms fall through to session members.
@@ -529,24 +529,24 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 					// members are fetched.
 					uniqueName = GetHierProp(Conn, uniqueName, "HIERARCHY_UNIQUE_NAME");
 					HierarchyMembers hierarchyMembers = GetHierarchyMembers(Conn, uniqueName);
-					string text2 = parts[2];
-					MemberInfo value = null;
+					string memberName = parts[2];
+					MemberInfo member = null;
 					// For a key-form name the member is first looked up by integer key; on failure
 					// it is looked up by name, then through the hierarchy's own lookup, and "*"
 					// finally maps to the synthetic all member.
-					if (!isKey || !int.TryParse(text2, NumberStyles.Any, CultureInfo.InvariantCulture, out var result) || !hierarchyMembers.memberLookupByKey.TryGetValue(result, out value))
+					if (!isKey || !int.TryParse(memberName, NumberStyles.Any, CultureInfo.InvariantCulture, out var key) || !hierarchyMembers.memberLookupByKey.TryGetValue(key, out member))
 					{
-						if (!hierarchyMembers.memberLookupByName.TryGetValue(text2, out value) && !hierarchyMembers.TryGetValue(text2, out value) && text2 == "*")
+						if (!hierarchyMembers.memberLookupByName.TryGetValue(memberName, out member) && !hierarchyMembers.TryGetValue(memberName, out member) && memberName == "*")
 						{
-							value = GetAllMemberInfo();
+							member = GetAllMemberInfo();
 						}
 					}
-					if (value != null)
+					if (member != null)
 					{
 						return CreateMember(Conn, uniqueName, value);
 					}
 				}
-				if (this.TryCreateSessionMemberMetadata(Conn, text, out var dict))
+				if (this.TryCreateSessionMemberMetadata(Conn, memberUniqueName, out var dict))
 				{
 					return dict;
 				}
@@ -572,12 +572,12 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 
 	private static MemberInfo GetAllMemberInfo()
 	{
-		MemberInfo val = new MemberInfo();
-		val.Name = "*";
-		val.Caption = "*";
-		val.Key = AllMemberKey;
-		val.Level = 1;
-		return val;
+		MemberInfo allMember = new MemberInfo();
+		allMember.Name = "*";
+		allMember.Caption = "*";
+		allMember.Key = AllMemberKey;
+		allMember.Level = 1;
+		return allMember;
 	}
 
 	protected override bool TryConvertException(Exception originalEx, out Exception newException)
@@ -588,48 +588,48 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 
 	private List<Dictionary<string, string>> RetrieveCatalogs(Connection conn)
 	{
-		List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-		TenantInfo[] array = this.JsonRequest<TenantInfo[]>(conn, "Security/UserTenants", null);
-		foreach (TenantInfo tenantInfo in array)
+		List<Dictionary<string, string>> catalogs = new List<Dictionary<string, string>>();
+		TenantInfo[] tenants = this.JsonRequest<TenantInfo[]>(conn, "Security/UserTenants", null);
+		foreach (TenantInfo tenantInfo in tenants)
 		{
-			Dictionary<string, string> dictionary = base.CreateMetadataDictionary();
-			dictionary["CATALOG_NAME"] = tenantInfo.name;
-			dictionary["XL3_CATALOG_CAPTION"] = tenantInfo.name;
-			dictionary["DESCRIPTION"] = null;
-			dictionary["ROLES"] = null;
-			dictionary["DATE_MODIFIED"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-			dictionary["WEB_API_URL"] = tenantInfo.webApiUrl;
-			dictionary["SSAS_CS"] = tenantInfo.analysisServicesCS;
-			dictionary["IS_FCR_CHALLENGER"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(tenantInfo.isFCRChallenger);
-			dictionary["IS_AXL_CHALLENGER"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(tenantInfo.isAXLChallenger);
-			dictionary["JSON"] = JsonConvert.SerializeObject((object)tenantInfo);
-			list.Add(dictionary);
+			Dictionary<string, string> catalog = base.CreateMetadataDictionary();
+			catalog["CATALOG_NAME"] = tenantInfo.name;
+			catalog["XL3_CATALOG_CAPTION"] = tenantInfo.name;
+			catalog["DESCRIPTION"] = null;
+			catalog["ROLES"] = null;
+			catalog["DATE_MODIFIED"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+			catalog["WEB_API_URL"] = tenantInfo.webApiUrl;
+			catalog["SSAS_CS"] = tenantInfo.analysisServicesCS;
+			catalog["IS_FCR_CHALLENGER"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(tenantInfo.isFCRChallenger);
+			catalog["IS_AXL_CHALLENGER"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(tenantInfo.isAXLChallenger);
+			catalog["JSON"] = JsonConvert.SerializeObject((object)tenantInfo);
+			catalogs.Add(catalog);
 		}
-		return list;
+		return catalogs;
 	}
 
 	internal virtual List<Dictionary<string, string>> RetrieveCubes(Connection conn)
 	{
-		List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-		ModelInfo[] array = this.JsonRequest<ModelInfo[]>(conn, "Metadata/model", null);
-		foreach (ModelInfo model in array)
+		List<Dictionary<string, string>> cubes = new List<Dictionary<string, string>>();
+		ModelInfo[] models = this.JsonRequest<ModelInfo[]>(conn, "Metadata/model", null);
+		foreach (ModelInfo model in models)
 		{
 			// managedModel is forced to false before the row is built, so MANAGED is always false
 			// and the stored JSON carries the same value.
 			model.managedModel = false;
-			Dictionary<string, string> item = base.CreateMetadataDictionary();
-			item["CATALOG_NAME"] = conn.Database.Value;
-			item["CUBE_NAME"] = model.modelName;
-			item["CUBE_TYPE"] = "CUBE";
-			item["IS_DRILLTHROUGH_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(true);
-			item["IS_WRITE_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(true);
-			item["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-			item["DESCRIPTION"] = null;
-			item["CUBE_CAPTION"] = model.modelName;
-			item["MANAGED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(model.managedModel);
-			item["ISDEFAULTCONSOL"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(model.defaultConsolidationModel);
-			item["JSON"] = JsonConvert.SerializeObject((object)model);
-			list.Add(item);
+			Dictionary<string, string> cube = base.CreateMetadataDictionary();
+			cube["CATALOG_NAME"] = conn.Database.Value;
+			cube["CUBE_NAME"] = model.modelName;
+			cube["CUBE_TYPE"] = "CUBE";
+			cube["IS_DRILLTHROUGH_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(true);
+			cube["IS_WRITE_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(true);
+			cube["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+			cube["DESCRIPTION"] = null;
+			cube["CUBE_CAPTION"] = model.modelName;
+			cube["MANAGED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(model.managedModel);
+			cube["ISDEFAULTCONSOL"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(model.defaultConsolidationModel);
+			cube["JSON"] = JsonConvert.SerializeObject((object)model);
+			cubes.Add(cube);
 			// Each model's views are listed right after it as read-only virtual cubes.
 			if (model.modelViews == null)
 			{
@@ -638,38 +638,37 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 			ModelViewInfo[] modelViews = model.modelViews;
 			foreach (ModelViewInfo modelViewInfo in modelViews)
 			{
-				Dictionary<string, string> item2 = base.CreateMetadataDictionary();
-				item2["CATALOG_NAME"] = conn.Database.Value;
-				item2["CUBE_NAME"] = modelViewInfo.viewName;
-				item2["CUBE_TYPE"] = "VIRTUAL CUBE";
-				item2["IS_DRILLTHROUGH_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(false);
-				item2["IS_WRITE_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(false);
-				item2["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-				item2["DESCRIPTION"] = null;
-				item2["CUBE_CAPTION"] = modelViewInfo.viewName;
-				item2["JSON"] = JsonConvert.SerializeObject((object)modelViewInfo);
+				Dictionary<string, string> viewCube = base.CreateMetadataDictionary();
+				viewCube["CATALOG_NAME"] = conn.Database.Value;
+				viewCube["CUBE_NAME"] = modelViewInfo.viewName;
+				viewCube["CUBE_TYPE"] = "VIRTUAL CUBE";
+				viewCube["IS_DRILLTHROUGH_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(false);
+				viewCube["IS_WRITE_ENABLED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(false);
+				viewCube["LAST_DATA_UPDATE"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+				viewCube["DESCRIPTION"] = null;
+				viewCube["CUBE_CAPTION"] = modelViewInfo.viewName;
+				viewCube["JSON"] = JsonConvert.SerializeObject((object)modelViewInfo);
 				// MANAGED is null for views, which RetrieveCubes can only set false for models.
-				item2["MANAGED"] = null;
-				list.Add(item2);
+				viewCube["MANAGED"] = null;
+				cubes.Add(viewCube);
 			}
 		}
-		return list;
+		return cubes;
 	}
 
 	internal virtual List<Dictionary<string, string>> RetrieveDimensions(Connection conn)
 	{
 		Dictionary<string, ModelDimensionInfo> cubeDimensions = GetCubeDimensions(conn);
-		List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-		DimensionInfo[] array = this.JsonRequest<DimensionInfo[]>(conn, "Metadata/dimension", null);
-		int num = 0;
+		List<Dictionary<string, string>> dimensions = new List<Dictionary<string, string>>();
+		DimensionInfo[] dimensionInfos = this.JsonRequest<DimensionInfo[]>(conn, "Metadata/dimension", null);
+		int ordinal = 0;
 		// Only set for virtual cubes; for a plain model the hidden-axis filter below is skipped.
 		TryGetModelViewInfo(conn, out var view);
-		DimensionInfo[] array2 = array;
-		foreach (DimensionInfo dimensionInfo in array2)
+		foreach (DimensionInfo dimensionInfo in dimensionInfos)
 		{
 			// Dimensions not in the current cube are skipped, so DIMENSION_ORDINAL counts only the
 			// rows that are emitted.
-			if (!cubeDimensions.TryGetValue(dimensionInfo.dimensionName, out var value))
+			if (!cubeDimensions.TryGetValue(dimensionInfo.dimensionName, out var modelDimension))
 			{
 				continue;
 			}
@@ -680,41 +679,41 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 			{
 				continue;
 			}
-			Dictionary<string, string> item = base.CreateMetadataDictionary();
-			item["DIMENSION_UNIQUE_NAME"] = AnalysisServices.DataAccessorBase.FixUniqueNamePart(dimensionInfo.dimensionName);
-			item["DIMENSION_NAME"] = dimensionInfo.dimensionName;
-			item["DIMENSION_CAPTION"] = dimensionInfo.dimensionName;
-			item["DESCRIPTION"] = null;
-			item["DEFAULT_HIERARCHY"] = AnalysisServices.DataAccessorBase.FixUniqueNameParts(new string[2] { dimensionInfo.dimensionName, "DefaultHierarchy" });
-			item["DIMENSION_TYPE"] = Convert(dimensionInfo.dimensionType).ToString(CultureInfo.InvariantCulture);
-			item["DIMENSION_ORDINAL"] = num.ToString(CultureInfo.InvariantCulture);
+			Dictionary<string, string> row = base.CreateMetadataDictionary();
+			row["DIMENSION_UNIQUE_NAME"] = AnalysisServices.DataAccessorBase.FixUniqueNamePart(dimensionInfo.dimensionName);
+			row["DIMENSION_NAME"] = dimensionInfo.dimensionName;
+			row["DIMENSION_CAPTION"] = dimensionInfo.dimensionName;
+			row["DESCRIPTION"] = null;
+			row["DEFAULT_HIERARCHY"] = AnalysisServices.DataAccessorBase.FixUniqueNameParts(new string[2] { dimensionInfo.dimensionName, "DefaultHierarchy" });
+			row["DIMENSION_TYPE"] = Convert(dimensionInfo.dimensionType).ToString(CultureInfo.InvariantCulture);
+			row["DIMENSION_ORDINAL"] = ordinal.ToString(CultureInfo.InvariantCulture);
 			if (dimensionInfo.hierarchies != null && dimensionInfo.hierarchies.TryGetFirst((HierarchyInfo h) => h.isDefaultHierarchy, out var first))
 			{
 				string hierarchyName = (first.hierarchyName.IsNullOrEmpty() ? "DefaultHierarchy" : first.hierarchyName);
-				item["DEFAULT_HIERARCHY"] = AnalysisServices.DataAccessorBase.FixUniqueNameParts(new string[2] { dimensionInfo.dimensionName, hierarchyName });
+				row["DEFAULT_HIERARCHY"] = AnalysisServices.DataAccessorBase.FixUniqueNameParts(new string[2] { dimensionInfo.dimensionName, hierarchyName });
 			}
-			item["JSON"] = JsonConvert.SerializeObject((object)dimensionInfo);
-			item["LORDANOR_TYPE"] = ((int)dimensionInfo.dimensionType).ToString(CultureInfo.InvariantCulture);
-			item["LORDANOR_TIME_BASED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(dimensionInfo.timeBasedHierarchies);
-			// A null value comes from views, whose dimensions are registered without
+			row["JSON"] = JsonConvert.SerializeObject((object)dimensionInfo);
+			row["LORDANOR_TYPE"] = ((int)dimensionInfo.dimensionType).ToString(CultureInfo.InvariantCulture);
+			row["LORDANOR_TIME_BASED"] = AnalysisServices.DataAccessorBase.BoolToSchemaString(dimensionInfo.timeBasedHierarchies);
+			// A null modelDimension comes from views, whose dimensions are registered without
 			// ModelDimensionInfo; these get role "0".
-			if (value != null)
+			if (modelDimension != null)
 			{
-				item["ROLE"] = value.role;
+				row["ROLE"] = modelDimension.role;
 			}
 			else
 			{
-				item["ROLE"] = "0";
+				row["ROLE"] = "0";
 			}
-			list.Add(item);
-			num++;
+			dimensions.Add(row);
+			ordinal++;
 		}
-		return list;
+		return dimensions;
 	}
 
 	private Dictionary<string, ModelDimensionInfo> GetCubeDimensions(Connection conn)
 	{
-		Dictionary<string, ModelDimensionInfo> dictionary = new Dictionary<string, ModelDimensionInfo>();
+		Dictionary<string, ModelDimensionInfo> cubeDimensions = new Dictionary<string, ModelDimensionInfo>();
 		string cubeProp = GetCubeProp(conn, "JSON");
 		ModelInfo modelInfo = JsonConvert.DeserializeObject<ModelInfo>(cubeProp);
 		// The cube JSON is read as a model first; if it carries no dimensions it is read again as
@@ -725,7 +724,7 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 			foreach (ModelDimensionInfo modelDimensionInfo in dimensionInfo)
 			{
 				// Dictionary.Add throws if the same dimension name appears twice in the cube JSON.
-				dictionary.Add(modelDimensionInfo.dimensionName, modelDimensionInfo);
+				cubeDimensions.Add(modelDimensionInfo.dimensionName, modelDimensionInfo);
 			}
 		}
 		else
@@ -736,11 +735,11 @@ public partial class DataAccessor : HttpJsonDataAccessorBase, IRelationalAccesso
 				ModelViewDimensionInfo[] modelViewDimensions = modelViewInfo.modelViewDimensions;
 				foreach (ModelViewDimensionInfo modelViewDimensionInfo in modelViewDimensions)
 				{
-					dictionary.Add(modelViewDimensionInfo.dimensionName, null);
+					cubeDimensions.Add(modelViewDimensionInfo.dimensionName, null);
 				}
 			}
 		}
-		return dictionary;
+		return cubeDimensions;
 	}
 
 	/// <summary>

@@ -49,22 +49,22 @@ namespace TalmeVio.Data.Lordanor
 
                 foreach (var item in set.Tuple)
                 {
-                    Dictionary<string, string> dict = GetMemberProps(Conn, item);
+                    Dictionary<string, string> memberProps = GetMemberProps(Conn, item);
 
-                    string hiervalue = dict["HIERARCHY_UNIQUE_NAME"];
+                    string hiervalue = memberProps["HIERARCHY_UNIQUE_NAME"];
                     var dimValue = hierarchyToDimName[hiervalue];
 
-                    string keyvalue = dict["MEMBER_KEY"];
+                    string keyvalue = memberProps["MEMBER_KEY"];
 
                     dimClause.Add(dimValue);
                     // Member keys must parse as invariant integers; a non-numeric key throws
                     // FormatException and aborts the whole writeback before any request is sent.
                     keys.Add(int.Parse(keyvalue, CultureInfo.InvariantCulture));
-                    names?.Add(dict["MEMBER_NAME"]);
+                    names?.Add(memberProps["MEMBER_NAME"]);
 
                     if (hiervalue == dsMeasureHierarchyUniqueName)
                     {
-                        measureMeta = dict;
+                        measureMeta = memberProps;
                     }
                 }
 

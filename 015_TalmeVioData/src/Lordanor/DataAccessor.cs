@@ -150,11 +150,11 @@ namespace TalmeVio.Data.Lordanor
             // A table name only counts when it is preceded by a space, comma or open parenthesis.
             // Text is lower-cased first and whitespace, dots and brackets become spaces, so
             // "FROM [dbo].App_DataSources" matches through " app_datasources".
-            foreach(var item in new string[]{"app_datasources", "app_filesystem", "app_filesystemsecurity", "app_modulesecurity"})
+            foreach(var tableName in new string[]{"app_datasources", "app_filesystem", "app_filesystemsecurity", "app_modulesecurity"})
             {
-                var v = Regex.Replace(queryText.ToLower(), @"[\s\.\[\]]", " ");
-                if (v.Contains(" " + item + " ") || v.Contains("(" + item + ")") || v.Contains("(" + item + " ") || v.Contains(" " + item + ")") ||
-                    v.Contains("," + item + " ") || v.Contains("," + item + ",") || v.Contains(" " + item + ",") || v.Contains(" " + item) || v.Contains("," + item))
+                var normalizedQuery = Regex.Replace(queryText.ToLower(), @"[\s\.\[\]]", " ");
+                if (normalizedQuery.Contains(" " + tableName + " ") || normalizedQuery.Contains("(" + tableName + ")") || normalizedQuery.Contains("(" + tableName + " ") || normalizedQuery.Contains(" " + tableName + ")") ||
+                    normalizedQuery.Contains("," + tableName + " ") || normalizedQuery.Contains("," + tableName + ",") || normalizedQuery.Contains(" " + tableName + ",") || normalizedQuery.Contains(" " + tableName) || normalizedQuery.Contains("," + tableName))
                     return true;
             }
             return false;
@@ -513,34 +513,34 @@ namespace TalmeVio.Data.Lordanor
                         // type name the backend sent.
                         var typ = dt.Columns[i].DataType.Name;
                         dynamic val = v;
-                        string str = (string)v;
+                        string valueText = (string)v;
 
                         // A null or empty value is never assigned, so the cell stays DBNull
                         // whatever the column type.
-                        if (!string.IsNullOrEmpty(str))
+                        if (!string.IsNullOrEmpty(valueText))
                         {
                             switch (typ)
                             {
                                 case "Int32":
                                     // A number outside the Int32 range throws here and fails the
                                     // whole table.
-                                    val = Int32.Parse(str);
+                                    val = Int32.Parse(valueText);
                                     break;
                                 case "Int64":
-                                    val = Int64.Parse(str);
+                                    val = Int64.Parse(valueText);
                                     break;
                                 case "String":
-                                    val = str;
+                                    val = valueText;
                                     break;
                                 case "Double":
                                 case "Decimal":
-                                    val = Double.Parse(str, CultureInfo.InvariantCulture);
+                                    val = Double.Parse(valueText, CultureInfo.InvariantCulture);
                                     break;
                                 case "Boolean":
-                                    val = Boolean.Parse(str);
+                                    val = Boolean.Parse(valueText);
                                     break;
                                 case "DateTime":
-                                    if (DateTime.TryParse(str, out var dateTimeValue))
+                                    if (DateTime.TryParse(valueText, out var dateTimeValue))
                                     {
                                         val = dateTimeValue;
                                     }

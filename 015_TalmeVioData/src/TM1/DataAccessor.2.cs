@@ -515,10 +515,10 @@ namespace TalmeVio.Data.TM1
         {
             if (val == null)
                 return null;
-            else if (val is double val1)
-                return val1.ToString(CultureInfo.InvariantCulture);
-            else if (val is long val2)
-                return val2.ToString(CultureInfo.InvariantCulture);
+            else if (val is double doubleValue)
+                return doubleValue.ToString(CultureInfo.InvariantCulture);
+            else if (val is long longValue)
+                return longValue.ToString(CultureInfo.InvariantCulture);
             else
                 return val.ToString();
         }
@@ -531,15 +531,15 @@ namespace TalmeVio.Data.TM1
             var response = JsonRequest<ProcessesResponse>(conn, query);
             foreach (var process in response.Processes)
             {
-                var dict = CreateMetadataDictionary();
-                dict[Properties.ExecutableScript.Catalog] = conn.Database.Value;
-                dict[Properties.ExecutableScript.Cube] = conn.Cube.Value;
-                dict[Properties.ExecutableScript.Name] = process.Name;
-                dict[Properties.ExecutableScript.Caption] = GetCaption(conn, process);
+                var script = CreateMetadataDictionary();
+                script[Properties.ExecutableScript.Catalog] = conn.Database.Value;
+                script[Properties.ExecutableScript.Cube] = conn.Cube.Value;
+                script[Properties.ExecutableScript.Name] = process.Name;
+                script[Properties.ExecutableScript.Caption] = GetCaption(conn, process);
                 // The unique key is catalog:cube:name. It is also the cache key column used at
                 // line 412.
-                dict[Properties.ExecutableScript.UniqueName] = dict[Properties.ExecutableScript.Catalog] + ":" + dict[Properties.ExecutableScript.Cube] + ":" + dict[Properties.ExecutableScript.Name];
-                processArr.Add(dict);
+                script[Properties.ExecutableScript.UniqueName] = script[Properties.ExecutableScript.Catalog] + ":" + script[Properties.ExecutableScript.Cube] + ":" + script[Properties.ExecutableScript.Name];
+                processArr.Add(script);
             }
 
             return processArr;
@@ -593,14 +593,14 @@ namespace TalmeVio.Data.TM1
             var response = JsonRequest<ViewsResponse>(conn, query);
             foreach (View view in response.Views)
             {
-                var dict = CreateMetadataDictionary();
-                dict[Properties.View.Catalog] = conn.Database.Value;
-                dict[Properties.View.Cube] = conn.Cube.Value;
-                dict[Properties.View.Name] = view.Name;
-                dict[Properties.View.Caption] = GetCaption(conn, view);
-                dict[Properties.TM1.View.Type] = view.Type;
-                dict[Properties.TM1.View.IsPrivate] = TalmeVio.Data.Access.AccessorBase.BoolToSchemaString(viewsPath == "PrivateViews");
-                ret.Add(dict);
+                var viewRow = CreateMetadataDictionary();
+                viewRow[Properties.View.Catalog] = conn.Database.Value;
+                viewRow[Properties.View.Cube] = conn.Cube.Value;
+                viewRow[Properties.View.Name] = view.Name;
+                viewRow[Properties.View.Caption] = GetCaption(conn, view);
+                viewRow[Properties.TM1.View.Type] = view.Type;
+                viewRow[Properties.TM1.View.IsPrivate] = TalmeVio.Data.Access.AccessorBase.BoolToSchemaString(viewsPath == "PrivateViews");
+                ret.Add(viewRow);
             }
         }
 

@@ -151,7 +151,7 @@ using LumenWorks.Framework.IO.Csv;
 
 		private List<Dictionary<string, string>> GetMembersExec(Report rep, TalmeVio.Data.ReportDefinition.Dimension hier, bool knownHierarchy)
 		{
-			List<Dictionary<string, string>> list = null;
+			List<Dictionary<string, string>> members = null;
 
 			var scs = GetSessionConnection(rep.Connection);
 
@@ -198,33 +198,33 @@ using LumenWorks.Framework.IO.Csv;
 			// do a NON_EMPTY attempt first to include calcmembers
 			if (calcMemberMightExist)
 			{
-				// Any failure is swallowed on purpose. list stays null and the plain query below
+				// Any failure is swallowed on purpose. members stays null and the plain query below
 				// runs instead, so a calculated-member attempt never fails the whole lookup.
 				try
 				{
 					hier.Dimensions.Axis.ExcludeCalcMembers = false;
-					list = GetMembersExec(rep);
+					members = GetMembersExec(rep);
 				}
 				catch
 				{
 				}
 			}
 
-			// list is null either when no calculated member was possible or when the attempt above
+			// members is null either when no calculated member was possible or when the attempt above
 			// threw.
-			if (list == null)
+			if (members == null)
 			{
 				// The fallback always excludes calculated members and goes through the
 				// set-expression path when the server supports it.
 				hier.Dimensions.Axis.ExcludeCalcMembers = true;
-				list = GetMembersExec(rep.Connection, hier);
+				members = GetMembersExec(rep.Connection, hier);
 			}
 
 			// Alias captions are applied here, after either path, so both result shapes get the
 			// same fixes.
-			FixMetadata(rep.Connection, Schemas.Members, list);
+			FixMetadata(rep.Connection, Schemas.Members, members);
 
-			return list;
+			return members;
 		}
 
 		protected override void FixMetadata(Connection Conn, Guid Schema, List<Dictionary<string, string>> Rowset)

@@ -101,8 +101,8 @@ namespace TalmeVio.Data.TM1
 
                 internal void OnMember(Member mem)
                 {
-                    var dict = _accessor.CreateMember(_conn, mem, hierUN, dimUN, hierLevelCount);
-                    members.Add(dict);
+                    var memberRow = _accessor.CreateMember(_conn, mem, hierUN, dimUN, hierLevelCount);
+                    members.Add(memberRow);
                 }
             }
         }
@@ -472,9 +472,9 @@ namespace TalmeVio.Data.TM1
                             stringVal = mem.Level.Number.ToString(_accessor.CurrentCulture);
                             break;
                         case "CHILDREN_CARDINALITY":
-                            var num = GetChildCardinality(mem);
-                            untypedVal = num;
-                            stringVal = num.ToString(_accessor.CurrentCulture);
+                            var childCount = GetChildCardinality(mem);
+                            untypedVal = childCount;
+                            stringVal = childCount.ToString(_accessor.CurrentCulture);
                             break;
 
                         default:

@@ -525,8 +525,8 @@ namespace TalmeVio.Data.TM1
                 var dimUn = GetHierProp(Conn, Member.Hierarchy, "DIMENSION_UNIQUE_NAME");
                 var dimName = GetDimProp(Conn, dimUn, "DIMENSION_NAME");
                 var hierName = GetHierProp(Conn, Member.Hierarchy, "HIERARCHY_NAME");
-                var path2 = new ElementReference(Conn.Cube.Value, dimName, hierName, element.Name).GetReferencePath();
-                var newMember = JsonRequest<Element>(Conn, path2);
+                var elementPath = new ElementReference(Conn.Cube.Value, dimName, hierName, element.Name).GetReferencePath();
+                var newMember = JsonRequest<Element>(Conn, elementPath);
 
                 CopyData(Conn, Member.CopyDataFrom, newMember.UniqueName, Member.CopyDataPercentageChange);
             }

@@ -728,7 +728,7 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 		/// <returns>List of processed objects.</returns>
 		private List<T> ApplySets<T>(string[] hierarchies, SetFunctionCollection setFunctionCollection, AxisContext context, IEnumerable<T> items, Func<ISetFunctionProcessor, IEnumerable<T>, IEnumerable<T>> process, Action<List<T>, List<T>, SetFunctionCombinationModes> combine)
 		{
-			List<T> list = null;
+			List<T> accumulated = null;
 			// Set functions are applied from last to first. Each function's nested set functions
 			// are applied to its own output before combining, and the earlier function's list
 			// receives the accumulated one through combine.
@@ -742,13 +742,13 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				{
 					setList = ApplySets(hierarchies, setFunc.SetFunctions, context, setList, process, combine);
 				}
-				if (list != null)
+				if (accumulated != null)
 				{
-					combine(setList, list, setFunc.CombinationMode);
+					combine(setList, accumulated, setFunc.CombinationMode);
 				}
-				list = setList;
+				accumulated = setList;
 			}
-			return list;
+			return accumulated;
 		}
 
 		protected virtual ISetFunctionProcessor GetSetProcessor(string[] hierarchies, SetFunction setFunc, AxisContext context)
@@ -854,16 +854,16 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 			switch (mode)
 			{
 				case SetFunctionCombinationModes.Union:
-					var set = new HashSet<object>(list1);
-					list1.AddRange(list2.Where(o => !set.Contains(o)));
+					var existing = new HashSet<object>(list1);
+					list1.AddRange(list2.Where(o => !existing.Contains(o)));
 					break;
 				case SetFunctionCombinationModes.Intersection:
-					var set2 = new HashSet<object>(list2);
-					list1.RemoveAll(o => !(set2.Contains(o)));
+					var toKeep = new HashSet<object>(list2);
+					list1.RemoveAll(o => !(toKeep.Contains(o)));
 					break;
 				case SetFunctionCombinationModes.Exclude:
-					var set3 = new HashSet<object>(list2);
-					list1.RemoveAll(o => (set3.Contains(o)));
+					var toRemove = new HashSet<object>(list2);
+					list1.RemoveAll(o => (toRemove.Contains(o)));
 					break;
 				default:
 					throw new NotImplementedException();
@@ -877,16 +877,16 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 				case SetFunctionCombinationModes.Union:
 					// Tuples are compared by value through ValueKey, because arrays otherwise
 					// compare by reference.
-					var set = new HashSet<ValueKey>(list1.Select(o => new ValueKey(o)));
-					list1.AddRange(list2.Where(o => !set.Contains(new ValueKey(o))));
+					var existing = new HashSet<ValueKey>(list1.Select(o => new ValueKey(o)));
+					list1.AddRange(list2.Where(o => !existing.Contains(new ValueKey(o))));
 					break;
 				case SetFunctionCombinationModes.Intersection:
-					var set2 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
-					list1.RemoveAll(o => !set2.Contains(new ValueKey(o)));
+					var toKeep = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
+					list1.RemoveAll(o => !toKeep.Contains(new ValueKey(o)));
 					break;
 				case SetFunctionCombinationModes.Exclude:
-					var set3 = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
-					list1.RemoveAll(o => set3.Contains(new ValueKey(o)));
+					var toRemove = new HashSet<ValueKey>(list2.Select(o => new ValueKey(o)));
+					list1.RemoveAll(o => toRemove.Contains(new ValueKey(o)));
 					break;
 				default:
 					throw new NotImplementedException();
@@ -913,12 +913,12 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 
 		private List<string> GetMembers(DataAccessor.HierarchyMetadata m, MemberSelectionCollection mems)
 		{
-			List<string> mems2 = new List<string>();
+			List<string> members = new List<string>();
 			foreach (MemberSelection mem in mems)
 			{
-				AddMembers(m, mem, mems2);
+				AddMembers(m, mem, members);
 			}
-			return mems2;
+			return members;
 		}
 
 		private List<string> GetMembers(DataAccessor.HierarchyMetadata m, MemberSelection mem)
@@ -930,12 +930,12 @@ namespace TalmeVio.Data.PivotTable.QueryExecution
 
 		private static List<string> GetMembersWithoutContext(DataAccessor accessor, Connection conn, string hierarchy, MemberSelectionCollection mems)
 		{
-			List<string> mems2 = new List<string>();
+			List<string> members = new List<string>();
 			foreach (MemberSelection mem in mems)
 			{
-				AddMembersWithoutContext(accessor, conn, hierarchy, mem, mems2);
+				AddMembersWithoutContext(accessor, conn, hierarchy, mem, members);
 			}
-			return mems2;
+			return members;
 		}
 
 		private static List<string> GetMembersWithoutContext(DataAccessor accessor, Connection conn, string hierarchy, MemberSelection mem)

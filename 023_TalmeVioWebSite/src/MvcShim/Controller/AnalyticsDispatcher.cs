@@ -197,13 +197,13 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			// the calculation dimension. With no format, no highlight is added.
 			if (!string.IsNullOrEmpty(format))
 			{
-				List<string> list = new List<string>();
-				List<string> list2 = new List<string>();
+				List<string> hierarchies = new List<string>();
+				List<string> members = new List<string>();
 				CellFormat cellFormat = new CellFormat();
 				cellFormat.NumberFormat = format;
-				list.Add("TalmeVioCalculation");
-				list2.Add(name);
-				param.Analyticsbook.Controller.AddSliceHighlight(list, list2, null, cellFormat);
+				hierarchies.Add("TalmeVioCalculation");
+				members.Add(name);
+				param.Analyticsbook.Controller.AddSliceHighlight(hierarchies, members, null, cellFormat);
 			}
 		}
 
@@ -265,11 +265,11 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			int[] ids = param.IDs;
 			// Mode must be an integer string, or int.Parse throws before the layout is touched.
 			DrillModes drillModes = (DrillModes)int.Parse(param.Mode);
-			int num = param.FindInt("pagemems");
-			int num2 = param.FindInt("sectionmems");
+			int pageMembers = param.FindInt("pagemems");
+			int sectionMembers = param.FindInt("sectionmems");
 			// Wrapping is on only when the value is exactly 1.
-			bool flag = param.FindInt("wrapchartareas") == 1;
-			param.Analyticsbook.Controller.UpdateLayout(sheet, sheet.Layout, layoutType, ids, drillModes, num, num2, flag);
+			bool wrapChartAreas = param.FindInt("wrapchartareas") == 1;
+			param.Analyticsbook.Controller.UpdateLayout(sheet, sheet.Layout, layoutType, ids, drillModes, pageMembers, sectionMembers, wrapChartAreas);
 		}
 
 		private static void DimensionSlicerSelectionChanged(AnalyticsDispatcherParameterBase param)
@@ -285,68 +285,68 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			// This is a working copy of every hierarchy that has selections. Each hierarchy found
 			// on a visible axis is removed from it, and whatever is left ends up on the hidden
 			// axis.
-			Dictionary<string, MemberSelectionCollection> dictionary = new Dictionary<string, MemberSelectionCollection>();
-			foreach (KeyValuePair<string, MemberSelectionCollection> keyValuePair in allHierarchyMembers)
+			Dictionary<string, MemberSelectionCollection> unplacedHierarchies = new Dictionary<string, MemberSelectionCollection>();
+			foreach (KeyValuePair<string, MemberSelectionCollection> hierarchyMembers in allHierarchyMembers)
 			{
-				dictionary.Add(keyValuePair.Key, keyValuePair.Value);
+				unplacedHierarchies.Add(hierarchyMembers.Key, hierarchyMembers.Value);
 			}
-			Axes[] array = new Axes[] { Axes.Filters, Axes.Columns, Axes.Rows, Axes.Pages, Axes.Sections, Axes.User };
-			Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>> dictionary2 = new Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>>();
-			foreach (Axes axes in array)
+			Axes[] allAxes = new Axes[] { Axes.Filters, Axes.Columns, Axes.Rows, Axes.Pages, Axes.Sections, Axes.User };
+			Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>> hierarchiesByAxis = new Dictionary<Axes, List<AnalyticsbookController.HierarchyInfo>>();
+			foreach (Axes axis in allAxes)
 			{
-				string[] axisHierarchies = param.GetAxisHierarchies(axes);
+				string[] axisHierarchies = param.GetAxisHierarchies(axis);
 				// An axis the client did not send is left out of the result entirely, not sent as
 				// an empty list.
 				if (axisHierarchies != null)
 				{
-					List<AnalyticsbookController.HierarchyInfo> list = new List<AnalyticsbookController.HierarchyInfo>(axisHierarchies.Length);
+					List<AnalyticsbookController.HierarchyInfo> hierarchyInfos = new List<AnalyticsbookController.HierarchyInfo>(axisHierarchies.Length);
 					// Only the slicer axis carries "requires slicer" flags. Every other axis gets
 					// an all-false array of matching length.
-					bool[] array3 = ((axes == Axes.Filters) ? param.GetAxisHierarchiesRequiresSlicers(axes) : new bool[axisHierarchies.Length]);
+					bool[] requiresSlicers = ((axis == Axes.Filters) ? param.GetAxisHierarchiesRequiresSlicers(axis) : new bool[axisHierarchies.Length]);
 					for (int j = 0; j < axisHierarchies.Length; j++)
 					{
-						string text = axisHierarchies[j];
+						string hierarchy = axisHierarchies[j];
 						// A flags array that is missing or shorter than the hierarchy list counts
 						// as false for the uncovered positions.
-						bool flag = array3 != null && j < array3.Length && array3[j];
+						bool requiresSlicer = requiresSlicers != null && j < requiresSlicers.Length && requiresSlicers[j];
 						MemberSelectionCollection memberSelectionCollection;
 						// A hierarchy may sit on an axis without any member selections. In that
 						// case it is built without a selection collection.
-						allHierarchyMembers.TryGetValue(text, out memberSelectionCollection);
-						dictionary.Remove(text);
+						allHierarchyMembers.TryGetValue(hierarchy, out memberSelectionCollection);
+						unplacedHierarchies.Remove(hierarchy);
 						AnalyticsbookController.HierarchyInfo hierarchyInfo;
 						if (memberSelectionCollection == null)
 						{
-							hierarchyInfo = new AnalyticsbookController.HierarchyInfo(text, flag);
+							hierarchyInfo = new AnalyticsbookController.HierarchyInfo(hierarchy, requiresSlicer);
 						}
 						else
 						{
-							hierarchyInfo = new AnalyticsbookController.HierarchyInfo(text, flag, memberSelectionCollection);
+							hierarchyInfo = new AnalyticsbookController.HierarchyInfo(hierarchy, requiresSlicer, memberSelectionCollection);
 						}
-						list.Add(hierarchyInfo);
+						hierarchyInfos.Add(hierarchyInfo);
 					}
-					dictionary2.Add(axes, list);
+					hierarchiesByAxis.Add(axis, hierarchyInfos);
 				}
 			}
 			// These hierarchies have selections but appear on no axis. They are kept on the hidden
 			// axis so their selections still apply. For example, selections for A, B and C with
 			// only A and B placed would put C alone on Hidden.
-			if (dictionary.Count > 0)
+			if (unplacedHierarchies.Count > 0)
 			{
-				List<AnalyticsbookController.HierarchyInfo> list2 = new List<AnalyticsbookController.HierarchyInfo>(dictionary.Count);
-				foreach (KeyValuePair<string, MemberSelectionCollection> keyValuePair2 in dictionary)
+				List<AnalyticsbookController.HierarchyInfo> hiddenHierarchyInfos = new List<AnalyticsbookController.HierarchyInfo>(unplacedHierarchies.Count);
+				foreach (KeyValuePair<string, MemberSelectionCollection> hierarchyMembers in unplacedHierarchies)
 				{
 					// Hidden hierarchies never require a slicer.
-					list2.Add(new AnalyticsbookController.HierarchyInfo(keyValuePair2.Key, false, keyValuePair2.Value));
+					hiddenHierarchyInfos.Add(new AnalyticsbookController.HierarchyInfo(hierarchyMembers.Key, false, hierarchyMembers.Value));
 				}
-				dictionary2.Add(Axes.Unused, list2);
+				hierarchiesByAxis.Add(Axes.Unused, hiddenHierarchyInfos);
 			}
-			param.Analyticsbook.Controller.ApplySelections(dictionary2);
+			param.Analyticsbook.Controller.ApplySelections(hierarchiesByAxis);
 		}
 
 		private static IEnumerable<string> GetMembersFromPoints(AnalyticsDispatcherParameterBase param, Grid grid)
 		{
-			List<string> list = new List<string>();
+			List<string> members = new List<string>();
 			foreach (Point point in param.Points)
 			{
 				MemberInfo memberInfo;
@@ -356,10 +356,10 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 				}
 				if (memberInfo.MemberType == MemberInfo.MemberTypes.Member)
 				{
-					list.Add(memberInfo.UniqueName);
+					members.Add(memberInfo.UniqueName);
 				}
 			}
-			return list;
+			return members;
 		}
 
 		private static void KeepOnlyGrid(AnalyticsDispatcherParameterBase param)
@@ -398,11 +398,11 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			Point point = new Point(param.X, param.Y);
 			string name = param.Name;
 			int id = param.ID;
-			Axes axes;
-			int num;
-			int num2;
-			grid.GetMemberPosition(point, out axes, out num, out num2);
-			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axes, num2);
+			Axes axis;
+			int dimension;
+			int member;
+			grid.GetMemberPosition(point, out axis, out dimension, out member);
+			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axis, member);
 			param.Analyticsbook.Controller.DrillAcross(membersAtPosition, name, id);
 		}
 
@@ -413,25 +413,25 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		/// </summary>
 		private static string[] GetMembersAtPosition(Grid grid, Axes axis, int mem)
 		{
-			List<MemberInfoList> list;
+			List<MemberInfoList> levels;
 			switch (axis)
 			{
 				case Axes.Columns:
-					list = grid.MembersOnColumns;
+					levels = grid.MembersOnColumns;
 					break;
 				case Axes.Rows:
-					list = grid.MembersOnRows;
+					levels = grid.MembersOnRows;
 					break;
 				default:
 					throw new ArgumentException();
 			}
-			string[] array = new string[list.Count];
-			for (int i = 0; i < list.Count; i++)
+			string[] uniqueNames = new string[levels.Count];
+			for (int i = 0; i < levels.Count; i++)
 			{
 				// mem must be within range for every level, or an index exception is thrown.
-				array[i] = list[i][mem].UniqueName;
+				uniqueNames[i] = levels[i][mem].UniqueName;
 			}
-			return array;
+			return uniqueNames;
 		}
 
 		private static void DrillSmallMultipleChartPoint(AnalyticsDispatcherParameterBase param)
@@ -468,8 +468,8 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		{
 			SmallMultipleChart smallMultipleChart = (SmallMultipleChart)param.Analyticsbook.Book.ActiveSheet.Layout.FindControl(param.Guid);
 			// Title ID 3 maps to retrieved-members axis 2, and every other ID maps to axis 3.
-			int num = ((param.ID == 3) ? 2 : 3);
-			AnalyticsDispatcher.DrillSmallMultipleChart(param, smallMultipleChart, num, param.X);
+			int axis = ((param.ID == 3) ? 2 : 3);
+			AnalyticsDispatcher.DrillSmallMultipleChart(param, smallMultipleChart, axis, param.X);
 		}
 
 		/// <summary>
@@ -479,10 +479,10 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 		/// </summary>
 		private static void DrillSmallMultipleChart(AnalyticsDispatcherParameterBase param, SmallMultipleChart smc, int axis, int pt)
 		{
-			List<MemberInfoList> list = smc.RetrievedMembers[axis];
-			for (int i = 0; i < list.Count; i++)
+			List<MemberInfoList> levels = smc.RetrievedMembers[axis];
+			for (int i = 0; i < levels.Count; i++)
 			{
-				string uniqueName = list[i][pt].UniqueName;
+				string uniqueName = levels[i][pt].UniqueName;
 				param.Analyticsbook.Controller.Drill(uniqueName, false);
 			}
 		}
@@ -505,33 +505,33 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			Grid grid = (Grid)param.Analyticsbook.Book.ActiveSheet.Layout.FindControl(param.Panel);
 			Point point = new Point(param.X, param.Y);
 			string type = param.Type;
-			Axes axes;
-			int num;
-			int num2;
-			grid.GetMemberPosition(point, out axes, out num, out num2);
-			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axes, num2);
+			Axes axis;
+			int dimension;
+			int member;
+			grid.GetMemberPosition(point, out axis, out dimension, out member);
+			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axis, member);
 			// The sort is applied across from the clicked header: a column header orders the rows
 			// by that column, and a row header orders the columns.
-			axes = AnalyticsDispatcher.GetOppositeAxis(axes);
-			param.Analyticsbook.Controller.SortAxis(axes, type, membersAtPosition);
+			axis = AnalyticsDispatcher.GetOppositeAxis(axis);
+			param.Analyticsbook.Controller.SortAxis(axis, type, membersAtPosition);
 		}
 
 		private static void RankGridAxis(AnalyticsDispatcherParameterBase param)
 		{
 			Grid grid = (Grid)param.Analyticsbook.Book.ActiveSheet.Layout.FindControl(param.Panel);
 			Point point = new Point(param.X, param.Y);
-			bool flag = param.Type == "TOP";
+			bool top = param.Type == "TOP";
 			int id = param.ID;
-			Axes axes;
-			int num;
-			int num2;
-			grid.GetMemberPosition(point, out axes, out num, out num2);
-			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axes, num2);
+			Axes axis;
+			int dimension;
+			int member;
+			grid.GetMemberPosition(point, out axis, out dimension, out member);
+			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axis, member);
 			// The rank, like the sort, applies to the axis opposite the clicked header. "TOP"
 			// selects top ranking and any other type the other direction. ID is the count passed
 			// through unchanged.
-			axes = AnalyticsDispatcher.GetOppositeAxis(axes);
-			param.Analyticsbook.Controller.RankAxis(axes, flag, id, membersAtPosition);
+			axis = AnalyticsDispatcher.GetOppositeAxis(axis);
+			param.Analyticsbook.Controller.RankAxis(axis, top, id, membersAtPosition);
 		}
 
 		private static void FilterGridAxis(AnalyticsDispatcherParameterBase param)
@@ -540,28 +540,28 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			Point point = new Point(param.X, param.Y);
 			ComparisonOperators @operator = Dispatcher.GetOperator(param.Type);
 			double value = param.Value;
-			Axes axes;
-			int num;
-			int num2;
-			grid.GetMemberPosition(point, out axes, out num, out num2);
-			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axes, num2);
+			Axes axis;
+			int dimension;
+			int member;
+			grid.GetMemberPosition(point, out axis, out dimension, out member);
+			string[] membersAtPosition = AnalyticsDispatcher.GetMembersAtPosition(grid, axis, member);
 			// The filter compares values along the clicked tuple and applies to the opposite axis.
-			axes = AnalyticsDispatcher.GetOppositeAxis(axes);
-			param.Analyticsbook.Controller.FilterAxis(axes, @operator, value, membersAtPosition);
+			axis = AnalyticsDispatcher.GetOppositeAxis(axis);
+			param.Analyticsbook.Controller.FilterAxis(axis, @operator, value, membersAtPosition);
 		}
 
 		private static void ClearAxisSetFuncs(AnalyticsDispatcherParameterBase param)
 		{
 			Grid grid = (Grid)param.Analyticsbook.Book.ActiveSheet.Layout.FindControl(param.Panel);
 			Point point = new Point(param.X, param.Y);
-			Axes axes;
-			int num;
-			int num2;
-			grid.GetMemberPosition(point, out axes, out num, out num2);
+			Axes axis;
+			int dimension;
+			int member;
+			grid.GetMemberPosition(point, out axis, out dimension, out member);
 			// The clicked position is used only to find its axis. All set functions on the
 			// opposite axis are cleared.
-			axes = AnalyticsDispatcher.GetOppositeAxis(axes);
-			param.Analyticsbook.Controller.ClearAxisSetFuncs(axes);
+			axis = AnalyticsDispatcher.GetOppositeAxis(axis);
+			param.Analyticsbook.Controller.ClearAxisSetFuncs(axis);
 		}
 
 		private static void SmallMultipleChartSetChartType(AnalyticsDispatcherParameterBase param)
@@ -675,21 +675,21 @@ namespace TalmeVio.Web.Site.MvcShim.Controller
 			{
 				return;
 			}
-			string text;
+			string fileName;
 			// The download is named after the publication when it has a non-empty name, and "My
 			// Report" otherwise.
 			if (param.Analyticsbook.Book.PublicationInfo != null && !string.IsNullOrEmpty(param.Analyticsbook.Book.PublicationInfo.Name))
 			{
-				text = param.Analyticsbook.Book.PublicationInfo.Name;
+				fileName = param.Analyticsbook.Book.PublicationInfo.Name;
 			}
 			else
 			{
-				text = "My Report";
+				fileName = "My Report";
 			}
 			// The extension and MIME type come from the workbook's own file format, so they match
 			// the bytes sent.
 			string fileExtension = param.Analyticsbook.Book.WebBook.Workbook.FileFormat.GetFileExtension();
-			Response.WriteAttachment(context.Response, MimeTypes.GetMimeType(fileExtension, true), text, fileExtension, excelXls);
+			Response.WriteAttachment(context.Response, MimeTypes.GetMimeType(fileExtension, true), fileName, fileExtension, excelXls);
 		}
 	}
 }

@@ -280,12 +280,12 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
             // Use the sizes pushed into the workbook settings
             slicers.SetDpi(this.Book.WindowInfo.Dpi);
             System.Drawing.Size size = TalmeVio.Model.WorkbookDimensionSlicerCollection.DefaultSize;
-            DockPositions dockPostion = DockPositions.Right;
+            DockPositions dockPosition = DockPositions.Right;
 
             // When the pane is docked, its size comes from the slicers, converted from points to
             // pixels; otherwise the default size and right docking are sent.
             if (this.Book.DimensionSlicers.DockPosition != DockPositions.Unknown) {
-                dockPostion = this.Book.DimensionSlicers.DockPosition;
+                dockPosition = this.Book.DimensionSlicers.DockPosition;
                 System.Drawing.Size rawsize = slicers.SizeWithoutAdornments;
                 size = new System.Drawing.Size((int)this.Book.WindowInfo.PointToPixel(rawsize.Width), (int)this.Book.WindowInfo.PointToPixel(rawsize.Height));
             }
@@ -300,16 +300,16 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls {
             List<object> slicerList;
             // The slicer list is created inline so the loop below can fill the object already
             // stored under "Slicers".
-            Dictionary<string, object> obj = new Dictionary<string, object> { { "visible", slicerPaneIsVisible }, { "dockPosition", (int)dockPostion }, { "size", TalmeVio.JavaScript.ToJavaScript(size) }, { "Slicers", slicerList = new List<object>() } };
+            Dictionary<string, object> slicerPane = new Dictionary<string, object> { { "visible", slicerPaneIsVisible }, { "dockPosition", (int)dockPosition }, { "size", TalmeVio.JavaScript.ToJavaScript(size) }, { "Slicers", slicerList = new List<object>() } };
 
             for (int i = 0; i < this.Book.DimensionSlicers.Count; i++) {
                 // The slicer's index in the workbook collection is passed through, so order here
                 // must match the workbook's.
-                TalmeVio.Web.Mvc.Model.DimensionSlicer ws = (TalmeVio.Web.Mvc.Model.DimensionSlicer)this.Book.DimensionSlicers[i].Slicer;
-                slicerList.Add(this.WriteSlicer(ws, i));
+                TalmeVio.Web.Mvc.Model.DimensionSlicer slicer = (TalmeVio.Web.Mvc.Model.DimensionSlicer)this.Book.DimensionSlicers[i].Slicer;
+                slicerList.Add(this.WriteSlicer(slicer, i));
             }
 
-            return obj;
+            return slicerPane;
         }
 
         private List<object> WriteDimensionSlicersInit(Worksheet sheet) {

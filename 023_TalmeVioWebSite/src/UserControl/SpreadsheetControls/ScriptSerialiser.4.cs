@@ -301,17 +301,17 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
 
             // idx is the zero-based position in the emitted list, so the script can match entries
             // by enumeration order.
-            int num = 0;
+            int index = 0;
 
             foreach (var vpt in vpts)
             {
                 ret.Add(new Dictionary<string, object>
                 {
-                    { "idx", num },
+                    { "idx", index },
                     { "guid", vpt.Viewport.Guid.ToString() }
                 });
 
-                ++num;
+                ++index;
             }
             return ret;
         }

@@ -341,14 +341,14 @@ public partial class DorriliaDataAccessor : HttpJsonDataAccessorBase, IMdqDataAc
     private Dictionary<string, string> ReadLabelPageResponse(LabelPageResponse pageResponse)
     {
         //Assume page length of 1
-        var dict = new Dictionary<string, string>(pageResponse.entityLongIDs[0].Length);
+        var labelsById = new Dictionary<string, string>(pageResponse.entityLongIDs[0].Length);
 
         for (int ii = 0; ii < pageResponse.entityLongIDs[0].Length; ii++)
         {
-            dict[pageResponse.entityLongIDs[0][ii].ToString()] = pageResponse.labels[0][ii];
+            labelsById[pageResponse.entityLongIDs[0][ii].ToString()] = pageResponse.labels[0][ii];
         }
 
-        return dict;
+        return labelsById;
     }
 
     #endregion

@@ -472,23 +472,23 @@ namespace TalmeVio.Data.Dorrilia
 
         public override Dictionary<string, string> GetCatalogCubeMetadataProps(Connection Conn)
         {
-            var dictionary = base.GetCatalogCubeMetadataProps(Conn);
+            var cubeProps = base.GetCatalogCubeMetadataProps(Conn);
             // The flag property stops AddCustomCatalogProps from re-entering this method for the
             // same connection. The finally block clears the flag even if retrieval throws.
-            if (!dictionary.ContainsKey("XL3_MODEL_FUNC_AREAS") &&
+            if (!cubeProps.ContainsKey("XL3_MODEL_FUNC_AREAS") &&
                 !Conn.Properties.ContainsKey("XL3RetrievingExtraProps"))
             {
                 try
                 {
                     Conn.Properties.Add("XL3RetrievingExtraProps", AccessorBase.BoolToSchemaString(true));
-                    AddCustomCatalogProps(Conn, dictionary);
+                    AddCustomCatalogProps(Conn, cubeProps);
                 }
                 finally
                 {
                     Conn.Properties.Remove("XL3RetrievingExtraProps");
                 }
             }
-            return dictionary;
+            return cubeProps;
         }
 
         private (List<string[]> moduleNames, List<string[]> moduleFuncAreas, List<string[]> moduleDims)
@@ -504,9 +504,9 @@ namespace TalmeVio.Data.Dorrilia
 
             var response = JsonRequest<ModelUrl>(conn, $"customers/{customerId}/workspaces/{workspaceId}/models/{modelId}/url", config);
 
-            var uri1 = new Uri(response.coreUrl);
+            var coreUri = new Uri(response.coreUrl);
             // The last segment of the core URL path is dropped. For example, "/a/b/c" gives "a/b".
-            var core = uri1.LocalPath.TrimStart('/').Split('/');
+            var core = coreUri.LocalPath.TrimStart('/').Split('/');
             var url = core.Take(core.Length - 1).Join("/");
 
             // Model actions - metadata export

@@ -83,11 +83,11 @@ namespace TalmeVio.Data.Dorrilia
                     // A single root is treated as an "All" member only when it has children; a
                     // lone leaf member is still the default but not an All member.
                     case 1:
-                        var memberInfo0 = GetMemberUniqueName(hierId, memberInfo.members[0]);
+                        var rootUniqueName = GetMemberUniqueName(hierId, memberInfo.members[0]);
                         var listInfo = listInfos.FirstOrDefault(li => li.entityLongId == ParseEntityLongId(dimension["ANA_ID"]));
                         var hasTopLevel = listInfo == null ? memberInfo.members[0].children?.Any() == true : listInfo.HasTopLevel;
-                        hierarchyInfo["ALL_MEMBER"] = hasTopLevel ? memberInfo0 : null;
-                        hierarchyInfo["DEFAULT_MEMBER"] = memberInfo0;
+                        hierarchyInfo["ALL_MEMBER"] = hasTopLevel ? rootUniqueName : null;
+                        hierarchyInfo["DEFAULT_MEMBER"] = rootUniqueName;
                         break;
                     // With several roots there is no All member, and the first returned member
                     // becomes the default.
@@ -242,7 +242,7 @@ namespace TalmeVio.Data.Dorrilia
                 // "#,##0.00;(#,##0.00);-".
                 var fmtStr = new StringBuilder(format.groupingSeparator == "NONE" ? "0" : "#,##0");
                 if (format.decimalPlaces > 0) { fmtStr.Append('.').Append("0".Repeat(format.decimalPlaces)); }
-                string formatPattern0, formatPatternNeg0;
+                string zeroSection, negativeSection;
                 switch (format.unitsDisplayType)
                 {
                     case "CURRENCY_SYMBOL":
@@ -261,15 +261,15 @@ namespace TalmeVio.Data.Dorrilia
                 // The percent sign is appended after any currency prefix, so both can be present
                 // in one pattern.
                 if (format.unitsType == "PERCENTAGE") { fmtStr.Append('%'); }
-                if (format.negativeNumberNotation == "PARENTHESES") { formatPatternNeg0 = '(' + fmtStr.ToString() + ')'; }
-                else { formatPatternNeg0 = '-' + fmtStr.ToString(); }
+                if (format.negativeNumberNotation == "PARENTHESES") { negativeSection = '(' + fmtStr.ToString() + ')'; }
+                else { negativeSection = '-' + fmtStr.ToString(); }
                 switch (format.zeroFormat)
                 {
-                    case "HYPHEN": formatPattern0 = "-"; break;
-                    case "BLANK": formatPattern0 = ""; break;
-                    default: formatPattern0 = fmtStr.ToString(); break;
+                    case "HYPHEN": zeroSection = "-"; break;
+                    case "BLANK": zeroSection = ""; break;
+                    default: zeroSection = fmtStr.ToString(); break;
                 }
-                return $"{fmtStr.ToString()};{formatPatternNeg0};{formatPattern0}";
+                return $"{fmtStr.ToString()};{negativeSection};{zeroSection}";
             }
             // Only DATE and NUMBER get a format; any other data type yields null.
             return null;
@@ -391,7 +391,7 @@ namespace TalmeVio.Data.Dorrilia
             {
                 return ret;
             }
-            else if (dimId == "XL3Values")
+            else if (dimId == ValuesDimensionID)
             {
                 var values = new Member[] {
                     new Member(){
@@ -458,7 +458,7 @@ namespace TalmeVio.Data.Dorrilia
                     {
                         // Capacity is the property count, or zero when the member has no property
                         // values, in which case an empty dictionary is returned.
-                        Dictionary<string, object> dict = new Dictionary<string, object>(mem.propertiesValues?.Length ?? 0, StringComparer);
+                        Dictionary<string, object> propertyValues = new Dictionary<string, object>(mem.propertiesValues?.Length ?? 0, StringComparer);
                         if (mem.propertiesValues != null)
                         {
                             foreach (var prop in mem.propertiesValues)
@@ -477,7 +477,7 @@ namespace TalmeVio.Data.Dorrilia
                                             if (prop.itemValue != null &&
                                                 double.TryParse(prop.itemValue, NumberStyles.Any, CultureInfo.InvariantCulture, out var numVal))
                                             {
-                                                (dict)[prop.memberPropertyId] = numVal;
+                                                propertyValues[prop.memberPropertyId] = numVal;
                                                 setString = false;
                                             }
                                             break;
@@ -485,7 +485,7 @@ namespace TalmeVio.Data.Dorrilia
                                             if (prop.itemValue != null &&
                                                 DateTime.TryParseExact(prop.itemValue, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dateVal))
                                             {
-                                                dict[prop.memberPropertyId] = dateVal;
+                                                propertyValues[prop.memberPropertyId] = dateVal;
                                                 setString = false;
                                             }
                                             break;
@@ -496,7 +496,7 @@ namespace TalmeVio.Data.Dorrilia
                                             if (prop.itemValue != null &&
                                                 bool.TryParse(prop.itemValue, out var boolVal))
                                             {
-                                                (dict)[prop.memberPropertyId] = boolVal;
+                                                propertyValues[prop.memberPropertyId] = boolVal;
                                                 setString = false;
                                             }
                                             break;
@@ -509,16 +509,16 @@ namespace TalmeVio.Data.Dorrilia
                                         ignoreMinus1 &&
                                         prop.itemValue == "-1")
                                     {
-                                        (dict)[prop.memberPropertyId] = null;   // To decide consistently what value it should be when there is no data, we need to check what happens for all property types if we set them all to null, and are there any we'd prefer not to set to null.
+                                        propertyValues[prop.memberPropertyId] = null;   // To decide consistently what value it should be when there is no data, we need to check what happens for all property types if we set them all to null, and are there any we'd prefer not to set to null.
                                     }
                                     else
                                     {
-                                        (dict)[prop.memberPropertyId] = prop.itemValue;
+                                        propertyValues[prop.memberPropertyId] = prop.itemValue;
                                     }
                                 }
                             }
                         }
-                        return dict;
+                        return propertyValues;
                     });
                 }
                 else
@@ -551,7 +551,7 @@ namespace TalmeVio.Data.Dorrilia
 
         internal DimensionResponse GetDimensionDefinition(Connection conn, string dimId)
         {
-            if (dimId == "XL3Values") return null;
+            if (dimId == ValuesDimensionID) return null;
             string url = GetModuleUrl(conn) + $"/dimensions/{dimId}";
             var config = ToPrivateApi(MakeConfig(conn, null, null, true, true));
             var response = JsonRequest<DimensionResponse>(conn, url, config);

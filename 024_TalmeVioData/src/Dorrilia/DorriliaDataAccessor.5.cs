@@ -533,7 +533,7 @@ namespace TalmeVio.Data.Dorrilia
         internal string[] GetDorriliaDimensions(Connection conn, Axis axis)
         {
             // The XL3Values hierarchy is excluded; it has no dimension on the service.
-            var valuesHierUn = FixUniqueNameParts("XL3Values", "XL3Values");
+            var valuesHierUn = FixUniqueNameParts(ValuesDimensionName, ValuesHierarchyName);
             return axis.Dimensions.Where(d => d.UniqueName != valuesHierUn)
                                   .Select(d => GetHierProp(conn, d.UniqueName, "ANA_ID"))
                                   .ToArray();
@@ -541,7 +541,7 @@ namespace TalmeVio.Data.Dorrilia
         // The memberkey are the members within each dimension, used for queries
         internal string[][] GetDorriliaMembers(Axis axis)
         {
-            var valuesHierUn = FixUniqueNameParts("XL3Values", "XL3Values");
+            var valuesHierUn = FixUniqueNameParts(ValuesDimensionName, ValuesHierarchyName);
             return axis.Dimensions.Where(d => d.UniqueName != valuesHierUn)
                                   .Select(d => GetDorriliaMembers(d))
                                   .ToArray();
@@ -559,7 +559,7 @@ namespace TalmeVio.Data.Dorrilia
 
         internal bool HasValuesDimension(Axis axis)
         {
-            var valuesHierUn = FixUniqueNameParts("XL3Values", "XL3Values");
+            var valuesHierUn = FixUniqueNameParts(ValuesDimensionName, ValuesHierarchyName);
             return axis.Dimensions.Any(d => d.UniqueName == valuesHierUn);
         }
 

@@ -368,7 +368,7 @@ namespace TalmeVio.Data.Dorrilia
         {
             return new WritebackMetadataMemo
             {
-                ValueHierUniqueName = GetDimensions(Conn).FirstOrDefault(d => d[DAXColumns.DimName] == "XL3Values")?[DAXColumns.DefaultHierarchy],
+                ValueHierUniqueName = GetDimensions(Conn).FirstOrDefault(d => d[DAXColumns.DimName] == ValuesDimensionName)?[DAXColumns.DefaultHierarchy],
                 MeasHierUniqueName = GetCubeProp(Conn, "XL3_MEASURES_HIERARCHY_UNIQUE_NAME")
             };
         }
@@ -437,7 +437,7 @@ namespace TalmeVio.Data.Dorrilia
         /// </summary>
         private IEnumerable<string> GetRealTuple(Connection Conn, IEnumerable<string> tuple)
         {
-            var valueHierUn = GetDimensions(Conn).FirstOrDefault(d => d[DAXColumns.DimName] == "XL3Values")?[DAXColumns.DefaultHierarchy];
+            var valueHierUn = GetDimensions(Conn).FirstOrDefault(d => d[DAXColumns.DimName] == ValuesDimensionName)?[DAXColumns.DefaultHierarchy];
 
             if (valueHierUn == null)
             {
@@ -595,8 +595,8 @@ namespace TalmeVio.Data.Dorrilia
                         var newv = instrAndMut.mut[1][1];
                         // Double values are sent as numbers and everything else as text. A null
                         // value becomes null text.
-                        var newLong = current is double v1 ? new CellChange{ currentValue = v1} : new CellChange { currentText = current?.ToString()};
-                        var newValNotNull = newv is double v2 ? new CellChange { newValue = v2 } : new CellChange { asText=true, newText = newv?.ToString() };
+                        var newLong = current is double currentNumber ? new CellChange{ currentValue = currentNumber} : new CellChange { currentText = current?.ToString()};
+                        var newValNotNull = newv is double newNumber ? new CellChange { newValue = newNumber } : new CellChange { asText=true, newText = newv?.ToString() };
                         return new CellChange
                         {
                             noCurrentValue = false,

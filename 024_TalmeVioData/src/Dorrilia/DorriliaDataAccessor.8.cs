@@ -101,11 +101,11 @@ namespace TalmeVio.Data.Dorrilia
                 dt = DateTime.FromOADate(value);
             else if (o is string str)
             {
-                if (double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
-                    dt = DateTime.FromOADate(d);
-                else if (DateTime.TryParse(str, CultureInfo.CurrentCulture, DateTimeStyles.None, out var d1) ||
-                         DateTime.TryParse(str, CultureInfo.InvariantCulture, DateTimeStyles.None, out d1))
-                    dt = d1;
+                if (double.TryParse(str, NumberStyles.Any, CultureInfo.InvariantCulture, out var oaDate))
+                    dt = DateTime.FromOADate(oaDate);
+                else if (DateTime.TryParse(str, CultureInfo.CurrentCulture, DateTimeStyles.None, out var parsedDate) ||
+                         DateTime.TryParse(str, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDate))
+                    dt = parsedDate;
             }
 
             // A double, or a string that parses as a number, is read as an OLE Automation date, so

@@ -100,14 +100,14 @@ namespace TalmeVio.Data.Dorrilia
             switch (entityType)
             {
                 // START Import Metadata
-                case 112:
+                case (int)EntityTypeCode.Import:
                     var import = JsonConvert.DeserializeObject<ImportDefinition>(script["ANA_SCRIPT_JSON"]);
                     url = GetModelUrl(Conn, false) + "/imports/" + import.id + "/validate";
                     break;
                 // END Import Metadata
 
                 // START Process Metadata
-                case 118:
+                case (int)EntityTypeCode.Process:
                     var process = JsonConvert.DeserializeObject<ProcessDefinition>(script["ANA_SCRIPT_JSON"]);
                     url = GetModelUrl(Conn, false) + "/processes/" + process.id + "/validate";
                     break;
@@ -261,10 +261,10 @@ namespace TalmeVio.Data.Dorrilia
             string path = GetRefreshUrl(Conn);
             // This call goes through JsonRequest directly, not JsonRefreshRequest, so the serial
             // number in this response is not stored on the cube properties.
-            var response1 = JsonRequest<ViewRequestSetResponse>(Conn, path, conf);
-            var idToLabel = CreateIDToLabelMapping(response1);
+            var response = JsonRequest<ViewRequestSetResponse>(Conn, path, conf);
+            var idToLabel = CreateIDToLabelMapping(response);
 
-            var responseTable = ReadRefreshResponse(response1);
+            var responseTable = ReadRefreshResponse(response);
 
             List<string[]> cloudIDMapping = new List<string[]>();
             List<string[]> dimensionIDMapping = new List<string[]>();
@@ -368,19 +368,19 @@ namespace TalmeVio.Data.Dorrilia
             string path = GetRefreshUrl(Conn);
             // This call goes through JsonRefreshRequest, so a non-zero serial number in the
             // response updates ANA_CUBE_MODDEFSERNO.
-            var response1 = JsonRefreshRequest(Conn, path, conf);
+            var response = JsonRefreshRequest(Conn, path, conf);
 
             var result = new List<Dictionary<string, string>>();
-            var responseTable = ReadRefreshResponse(response1);
+            var responseTable = ReadRefreshResponse(response);
 
             // Only entity types in this set are turned into script rows. Every other row is
             // skipped.
             var executableScripts = new HashSet<int>
             {
-                118,
-                112,
-                116,
-                117
+                (int)EntityTypeCode.Process,
+                (int)EntityTypeCode.Import,
+                (int)EntityTypeCode.Export,
+                (int)EntityTypeCode.OtherAction
             };
 
             foreach (DataRow row in responseTable.Rows)

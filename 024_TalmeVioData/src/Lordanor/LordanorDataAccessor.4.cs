@@ -386,30 +386,30 @@ namespace TalmeVio.Data.Lordanor
             var valueObject = ActiveVariables.FirstOrDefault(v => v.Name == EffectiveDateVariableName)?.Value;
             if (valueObject != null)
             {
-                if (valueObject is IVariable<DateTime> dv)
+                if (valueObject is IVariable<DateTime> dateVariable)
                 {
-                    var value = dv.Value;
+                    var value = dateVariable.Value;
                     // DateTime.MinValue counts as unset and falls through to null, not to today.
                     if (value != DateTime.MinValue)
                         return value;
                 }
-                else if (valueObject is IVariable<string> sv)
+                else if (valueObject is IVariable<string> stringVariable)
                 {
-                    var value = sv.Value;
+                    var value = stringVariable.Value;
                     // A date string is tried first and then an OLE Automation serial number, so
                     // "45000" becomes the date 45000 days after 30 Dec 1899.
                     if (DateTime.TryParse(value, CurrentCulture, DateTimeStyles.None, out var dt))
                         return dt;
-                    if (double.TryParse(value, NumberStyles.Any, CurrentCulture, out var d))
-                        return DateTime.FromOADate(d);
+                    if (double.TryParse(value, NumberStyles.Any, CurrentCulture, out var oaDate))
+                        return DateTime.FromOADate(oaDate);
                 }
-                else if (valueObject is IVariable<int> iv)
+                else if (valueObject is IVariable<int> intVariable)
                 {
-                    return DateTime.FromOADate(iv.Value);
+                    return DateTime.FromOADate(intVariable.Value);
                 }
-                else if (valueObject is IVariable<double> dv2)
+                else if (valueObject is IVariable<double> doubleVariable)
                 {
-                    return DateTime.FromOADate(dv2.Value);
+                    return DateTime.FromOADate(doubleVariable.Value);
                 }
                 return null;
             }

@@ -315,13 +315,13 @@ namespace TalmeVio.Data.Lordanor
 
             foreach (var item in response)
             {
-                var dict = new Dictionary<string, string>();
+                var datasource = new Dictionary<string, string>();
 
-                dict["Name"] = item.name;
-                dict["Provider"] = item.provider;
-                dict["Type"] = item.type;
+                datasource["Name"] = item.name;
+                datasource["Provider"] = item.provider;
+                datasource["Type"] = item.type;
                 
-                resultList.Add(dict);
+                resultList.Add(datasource);
             }
 
             return resultList;

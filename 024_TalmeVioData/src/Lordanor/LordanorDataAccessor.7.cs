@@ -124,15 +124,15 @@ namespace TalmeVio.Data.Lordanor
                                 // This cast throws InvalidCastException if an array element is not
                                 // an object. The exception is not caught here, so it ends the
                                 // drill-back.
-                                var obj = (Newtonsoft.Json.Linq.JObject)item;
-                                ProcessDrillbackJObject(newdt, obj, newrow);
+                                var arrayObject = (Newtonsoft.Json.Linq.JObject)item;
+                                ProcessDrillbackJObject(newdt, arrayObject, newrow);
 
                                 // Every element except the last is committed here, and a fresh row
                                 // is started for the next one. The last element's row is added by
                                 // the common Rows.Add after the loop. Example: an array of 3
                                 // objects gives rows added at elements 1 and 2 and after the loop,
                                 // so 3 rows in total.
-                                if (obj != jArray.Last())
+                                if (arrayObject != jArray.Last())
                                 {
                                     newdt.Rows.Add(newrow);
                                     newrow = ProcessRow(newdt, r);

@@ -135,14 +135,14 @@ namespace TalmeVio.Data.Lordanor
 				// folder.
 				var calcScriptPath = calcScript.fullPath.TrimStart('/').Split('/');
 				var displayFolder = calcScriptPath.Take(calcScriptPath.Length - 1).Join(@"\");
-				var dict = CreateMetadataDictionary();
-				dict["CATALOG_NAME"] = Conn.Database.Value;
-				dict["CUBE_NAME"] = Conn.Cube.Value;
-				dict["SCRIPT_NAME"] = calcScript.fullPath;
-				dict["DISPLAY_FOLDER"] = displayFolder;
-				dict["SCRIPT_CAPTION"] = calcScript.name;
-				dict["XL3_UNIQUE_NAME"] = calcScript.fullPath;
-				resultList.Add(dict);
+				var script = CreateMetadataDictionary();
+				script["CATALOG_NAME"] = Conn.Database.Value;
+				script["CUBE_NAME"] = Conn.Cube.Value;
+				script["SCRIPT_NAME"] = calcScript.fullPath;
+				script["DISPLAY_FOLDER"] = displayFolder;
+				script["SCRIPT_CAPTION"] = calcScript.name;
+				script["XL3_UNIQUE_NAME"] = calcScript.fullPath;
+				resultList.Add(script);
 			}
 
 			return resultList;
@@ -310,8 +310,8 @@ namespace TalmeVio.Data.Lordanor
 
 		internal static (bool, object) TryGetDateProp(Data.MemberInfo mi, string propName)
 		{
-			if (mi.Props?.TryGetValue(propName, out object obj) ?? false)
-				if (obj is DateTime dt)
+			if (mi.Props?.TryGetValue(propName, out object propValue) ?? false)
+				if (propValue is DateTime dt)
 					return (true, dt);
 			return (false, null);
 		}

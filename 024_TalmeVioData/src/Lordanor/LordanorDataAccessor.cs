@@ -100,12 +100,12 @@ namespace TalmeVio.Data.Lordanor
         /// </summary>
         private bool CheckForInvalidRequest(string queryText)
         {
-            string[] slist = new string[] { "app_datasources", "app_filesystem", "app_filesystemsecurity", "app_modulesecurity" };
-            foreach (string f in slist)
+            string[] restrictedTables = new string[] { "app_datasources", "app_filesystem", "app_filesystemsecurity", "app_modulesecurity" };
+            foreach (string tableName in restrictedTables)
             {
                 // Match the table name wherever it starts an identifier, whatever precedes it
                 // (whitespace, brackets, quotes, schema qualifiers, comments, ...).
-                if (Regex.IsMatch(queryText, @"(?<![\w@#$])" + Regex.Escape(f), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+                if (Regex.IsMatch(queryText, @"(?<![\w@#$])" + Regex.Escape(tableName), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                     return true;
             }
 

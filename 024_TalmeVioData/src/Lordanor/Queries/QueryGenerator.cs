@@ -50,7 +50,7 @@ namespace TalmeVio.Data.Lordanor.Queries
             IVariable variable = ActiveVariables.FirstOrDefault(v => v.Name == "UseKeysInQueries")?.Value;
             // The variable may be stored as a bool or as a schema string. Any other type, or no
             // variable at all, leaves key queries off.
-            _useDimKeysInQuery = variable is IVariable<bool> v1 && v1.Value || variable is IVariable<string> v2 && Data.Access.AccessorBase.SchemaStringToBool(v2.Value);
+            _useDimKeysInQuery = variable is IVariable<bool> boolVariable && boolVariable.Value || variable is IVariable<string> stringVariable && Data.Access.AccessorBase.SchemaStringToBool(stringVariable.Value);
         }
 
         private IEnumerable<Variable> ActiveVariables => _rep?.ActiveVariables ?? _conn.ActiveVariables;
@@ -525,11 +525,11 @@ namespace TalmeVio.Data.Lordanor.Queries
                     Union levels = new Union();
                     // LEVEL_NUMBER is zero-based and the server level is one-based, hence the +1
                     // below. With no maximum, the range runs to the deepest level. Example:
-                    // minimum level number 1 and CALROTIA_LEVEL_COUNT 4 give num 1 and num2 3, so
+                    // minimum level number 1 and CALROTIA_LEVEL_COUNT 4 give minLevel 1 and maxLevel 3, so
                     // levels 2, 3 and 4 are selected.
-                    int num = setFunc.MinimumLevel.IsNullOrEmpty() ? 0 : int.Parse(_accessor.GetLevelProp(_conn, setFunc.MinimumLevel, "LEVEL_NUMBER"), CultureInfo.InvariantCulture);
-                    int num2 = setFunc.MaximumLevel.IsNullOrEmpty() ? int.Parse(_accessor.GetHierProp(_conn, hierarchy, "CALROTIA_LEVEL_COUNT"), CultureInfo.InvariantCulture) - 1 : int.Parse(_accessor.GetLevelProp(_conn, setFunc.MaximumLevel, "LEVEL_NUMBER"), CultureInfo.InvariantCulture);
-                    for (int i = num; i <= num2; i++)
+                    int minLevel = setFunc.MinimumLevel.IsNullOrEmpty() ? 0 : int.Parse(_accessor.GetLevelProp(_conn, setFunc.MinimumLevel, "LEVEL_NUMBER"), CultureInfo.InvariantCulture);
+                    int maxLevel = setFunc.MaximumLevel.IsNullOrEmpty() ? int.Parse(_accessor.GetHierProp(_conn, hierarchy, "CALROTIA_LEVEL_COUNT"), CultureInfo.InvariantCulture) - 1 : int.Parse(_accessor.GetLevelProp(_conn, setFunc.MaximumLevel, "LEVEL_NUMBER"), CultureInfo.InvariantCulture);
+                    for (int i = minLevel; i <= maxLevel; i++)
                     {
                         levels.Add(new Level { Number = i + 1, Relationship = RelationshipTypes.Self });
                     }

@@ -17,22 +17,18 @@ using ValueType = SpreadsheetGear.CustomFunctions.ValueType;
 			{
 				var formula = arguments.CurrentFormula;
 
-				object[,] array1 = GetArray(arguments, 0);
-				object[,] array2 = null;
+				object[,] data = GetArray(arguments, 0);
+				object[,] filter = null;
 
 				if (arguments.Count > 1)
 				{
-					array2 = GetArray(arguments, 1);
+					filter = GetArray(arguments, 1);
 				}
 
 				// A null first array leaves the result unset rather than reporting an error.
-				if (array1 != null)
+				if (data != null)
 				{
-					object[,] input = array1;
-					object[,] H3Keys = array2;
-					var result1 = Queries.XL3Jsonify( input, H3Keys);
-
-					result.Text = result1;
+					result.Text = Queries.XL3Jsonify(data, filter);
 				}
 			}
 			catch (Exception ex)

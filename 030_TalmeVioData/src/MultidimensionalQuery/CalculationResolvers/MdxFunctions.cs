@@ -1835,8 +1835,8 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 				}
 				Dictionary<string, string> lvlProps = Accessor.GetLevelProps(Connection, lvl);
 				hier = lvlProps["HIERARCHY_UNIQUE_NAME"];
-				int num = int.Parse(lvlProps["LEVEL_NUMBER"], CultureInfo.InvariantCulture);
-				mems = GetMembersAtLevel(hier, num);
+				int levelNumber = int.Parse(lvlProps["LEVEL_NUMBER"], CultureInfo.InvariantCulture);
+				mems = GetMembersAtLevel(hier, levelNumber);
 			}
 			else
 			{
@@ -2587,8 +2587,8 @@ namespace TalmeVio.Data.MultidimensionalQuery.CalculationResolvers
 					}
 				}
 
-				TMember member1 = _resolver.CurrentMember(current.Hierarchy, Filters, Tuples);
-				return (current.Hierarchy, member1);
+				TMember resolvedMember = _resolver.CurrentMember(current.Hierarchy, Filters, Tuples);
+				return (current.Hierarchy, resolvedMember);
 			} 
 			if (member is DefaultMember<TMember, TKey> def)
 				return (def.Hierarchy, _resolver.DefaultMember(def.Hierarchy));

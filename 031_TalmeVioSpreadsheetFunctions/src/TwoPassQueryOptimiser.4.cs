@@ -98,10 +98,10 @@ namespace TalmeVio.SpreadsheetFunctions
 								MdxColonMemberDefinitions.Add(withMemberDefinition);
 								UniqueName = tempMemName;
 							}
-							else if (HasCalcMeasures && m_CalcMeasures.TryGetValue(Member, out CalcMemberFunctionBase cmun5))
+							else if (HasCalcMeasures && m_CalcMeasures.TryGetValue(Member, out CalcMemberFunctionBase calcMeasure))
 							{
 								// Calcmeasure
-								UniqueName = cmun5.ResolveWithMemberUniqueName(DataEngine, conn);
+								UniqueName = calcMeasure.ResolveWithMemberUniqueName(DataEngine, conn);
 							}
 							// Check if it is a "Dimension Alias"
 							else if (!DataEngine.TryGetUniqueNameFromAlias(conn, HierUP, Member, out UniqueName))
@@ -385,8 +385,7 @@ namespace TalmeVio.SpreadsheetFunctions
 			//Currently assumes [Worksheet!]Column[Row]
 			string rowRef = (row + 1).ToString();
 			string colRef = SpreadsheetCommon.ColumnLetter(col);
-			var reg = new Regex("[ " + argDelim + "!\\(]\\$?" + colRef + @"\$?" + rowRef + "[ " + argDelim + @"\)]", RegexOptions.IgnoreCase);
-			return reg;
+			return new Regex("[ " + argDelim + "!\\(]\\$?" + colRef + @"\$?" + rowRef + "[ " + argDelim + @"\)]", RegexOptions.IgnoreCase);
 		}
 
 		private static Regex MakeRegEx(NamedRange name, char argDelim)

@@ -167,8 +167,7 @@ namespace TalmeVio.SpreadsheetFunctions
                 }
             }
 
-            LookupTabularQuery lt = new LookupTabularQuery(ConnectionID, Columns, ClmnDataTypes);
-            return lt;
+            return new LookupTabularQuery(ConnectionID, Columns, ClmnDataTypes);
         }
 
         /// <summary>

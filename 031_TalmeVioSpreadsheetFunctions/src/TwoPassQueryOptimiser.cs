@@ -520,11 +520,11 @@ namespace TalmeVio.SpreadsheetFunctions
 						if (dict == null)
 						{
 							// 1st level - by conn
-							int key1 = Convert.ToInt32(reader.GetAttribute(0));
+							int connectionID = Convert.ToInt32(reader.GetAttribute(0));
 
 							dict = new ConcurrentSet<string>();
 							// always read these, as they just add to the number of lookups we've got so far
-							m_KpiMemberLookups.TryAdd(key1, dict);
+							m_KpiMemberLookups.TryAdd(connectionID, dict);
 							if (reader.IsEmptyElement)
 								dict = null; // stop reading
 						}

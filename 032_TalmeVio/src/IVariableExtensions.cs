@@ -5,23 +5,23 @@ namespace TalmeVio {
 
 	public static class IVariableExtensions {
 		public static T[] GetValuesOfType<T>(this IVariable v) {
-			Object obj = v.UnderlyingValue;
+			Object value = v.UnderlyingValue;
 			// An array already of T[] is returned as is, not copied, so callers share the
 			// underlying storage.
-			if (obj is T[] ts) {
-				return ts;
+			if (value is T[] values) {
+				return values;
 			}
-			if (obj is Array array) {
+			if (value is Array array) {
 				// Elements not of type T, including nulls, are dropped, so the result can be
 				// shorter than the source array.
 				return array.OfType<T>().ToArray();
 			}
-			if (!(obj is T)) {
+			if (!(value is T)) {
 				return new T[0];
 			}
 			return new T[]
 		{
-			(T)obj
+			(T)value
 		};
 		}
 		public static Array GetValuesArray(this IVariable v) {
@@ -30,8 +30,7 @@ namespace TalmeVio {
 			Array array = underlyingValue as Array;
 			Array result;
 			if (array == null) {
-				Object[] array2 = new Object[] { underlyingValue };
-				result = array2;
+				result = new Object[] { underlyingValue };
 			} else {
 				result = array;
 			}
@@ -43,8 +42,7 @@ namespace TalmeVio {
 			if (boxedValue == null) {
 				result = null;
 			} else {
-				string text = boxedValue.ToString();
-				result = text;
+				result = boxedValue.ToString();
 			}
 			return result;
 		}

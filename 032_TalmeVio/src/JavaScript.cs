@@ -8,19 +8,19 @@ namespace TalmeVio {
 
 	public static class JavaScript {
 		public static double DateToMilliseconds(DateTime dt) {
-			DateTime dt2 = new DateTime(1970, 1, 1);
-			DateTime dateTime = dt.ToUniversalTime();
+			DateTime epoch = new DateTime(1970, 1, 1);
+			DateTime utcTime = dt.ToUniversalTime();
 			// Local times are converted to UTC first; the epoch itself is treated as unspecified
 			// kind, so no offset is applied to it.
-			TimeSpan timeSpan = new TimeSpan(dateTime.Ticks - dt2.Ticks);
-			return timeSpan.TotalMilliseconds;
+			TimeSpan sinceEpoch = new TimeSpan(utcTime.Ticks - epoch.Ticks);
+			return sinceEpoch.TotalMilliseconds;
 		}
 		public static DateTime MillisecondsToDate(double ms) {
-			DateTime dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			// One millisecond is 10,000 ticks; the fractional part below one tick is truncated by
 			// the long cast.
-			TimeSpan ts = new TimeSpan((long)(ms * 10000.0));
-			return dateTime.Add(ts);
+			TimeSpan elapsed = new TimeSpan((long)(ms * 10000.0));
+			return epoch.Add(elapsed);
 		}
 		public static string WriteJsonPropStart(string Property) {
 			return "\"" + Property + "\":";
@@ -37,79 +37,71 @@ namespace TalmeVio {
 				// EscapeString.
 				result = text.EscapeString(true);
 			} else if (o is double) {
-				double num = (double)o;
-				result = num.ToString(CultureInfo.InvariantCulture);
+				result = ((double)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is bool) {
-				bool flag = (bool)o;
 				// bool.ToString gives "True" or "False", which is lowered to match JavaScript
 				// literals.
-				result = flag.ToString(CultureInfo.InvariantCulture).ToLower();
+				result = ((bool)o).ToString(CultureInfo.InvariantCulture).ToLower();
 			} else if (o is DateTime) {
-				DateTime dt = (DateTime)o;
-				result = JavaScript.WriteDate(dt);
+				result = JavaScript.WriteDate((DateTime)o);
 			} else if (o is int) {
-				int num2 = (int)o;
-				result = num2.ToString(CultureInfo.InvariantCulture);
+				result = ((int)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is long) {
-				long num3 = (long)o;
-				result = num3.ToString(CultureInfo.InvariantCulture);
+				result = ((long)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is short) {
-				short num4 = (short)o;
-				result = num4.ToString(CultureInfo.InvariantCulture);
+				result = ((short)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is float) {
-				float num5 = (float)o;
-				result = num5.ToString(CultureInfo.InvariantCulture);
+				result = ((float)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is decimal) {
-				decimal num6 = (decimal)o;
-				result = num6.ToString(CultureInfo.InvariantCulture);
+				result = ((decimal)o).ToString(CultureInfo.InvariantCulture);
 			} else if (o is IDictionary dictionary) {
 				StringBuilder stringBuilder = new StringBuilder("{");
-				string text2 = "";
-				foreach (object obj in dictionary) {
-					DictionaryEntry dictionaryEntry = (DictionaryEntry)obj;
+				string separator = "";
+				foreach (object item in dictionary) {
+					DictionaryEntry entry = (DictionaryEntry)item;
 					// Keys go through WriteObject as well, so a numeric key is written unquoted,
 					// e.g. {1:"a"}.
 					stringBuilder.Append(string.Concat(new string[]
 				{
-					text2,
-					JavaScript.WriteObject(dictionaryEntry.Key),
+					separator,
+					JavaScript.WriteObject(entry.Key),
 					":",
-					JavaScript.WriteObject(dictionaryEntry.Value)
+					JavaScript.WriteObject(entry.Value)
 				}));
-					text2 = ",";
+					separator = ",";
 				}
 				stringBuilder.Append("}");
 				result = stringBuilder.ToString();
 			} else if (o is object[,]) {
 				object[,] array = (object[,])o;
-				int lowerBound = array.GetLowerBound(0);
-				int upperBound = array.GetUpperBound(0);
-				int lowerBound2 = array.GetLowerBound(1);
-				int upperBound2 = array.GetUpperBound(1);
-				StringBuilder stringBuilder2 = new StringBuilder("[");
-				string text3 = "";
-				for (int i = lowerBound; i <= upperBound; i++) {
-					stringBuilder2.Append(text3 + "[");
-					string text4 = "";
-					for (int j = lowerBound2; j <= upperBound2; j++) {
-						stringBuilder2.Append(text4 + JavaScript.WriteObject(array[i, j]));
-						text4 = ",";
+				int firstRow = array.GetLowerBound(0);
+				int lastRow = array.GetUpperBound(0);
+				int firstColumn = array.GetLowerBound(1);
+				int lastColumn = array.GetUpperBound(1);
+				StringBuilder stringBuilder = new StringBuilder("[");
+				string rowSeparator = "";
+				for (int i = firstRow; i <= lastRow; i++) {
+					stringBuilder.Append(rowSeparator + "[");
+					string separator = "";
+					for (int j = firstColumn; j <= lastColumn; j++) {
+						stringBuilder.Append(separator + JavaScript.WriteObject(array[i, j]));
+						separator = ",";
 					}
-					stringBuilder2.Append("]");
-					text3 = ",";
+					stringBuilder.Append("]");
+					rowSeparator = ",";
 				}
-				stringBuilder2.Append("]");
-				result = stringBuilder2.ToString();
+				stringBuilder.Append("]");
+				result = stringBuilder.ToString();
 			} else if (o is IEnumerable) {
 				IEnumerable enumerable = (IEnumerable)o;
-				StringBuilder stringBuilder3 = new StringBuilder("[");
-				string text5 = "";
-				foreach (object o2 in enumerable) {
-					stringBuilder3.Append(text5 + JavaScript.WriteObject(o2));
-					text5 = ",";
+				StringBuilder stringBuilder = new StringBuilder("[");
+				string separator = "";
+				foreach (object item in enumerable) {
+					stringBuilder.Append(separator + JavaScript.WriteObject(item));
+					separator = ",";
 				}
-				stringBuilder3.Append("]");
-				result = stringBuilder3.ToString();
+				stringBuilder.Append("]");
+				result = stringBuilder.ToString();
 			} else {
 				// Unhandled types emit the JavaScript undefined literal, which is not valid JSON.
 				result = "undefined";
@@ -133,16 +125,16 @@ namespace TalmeVio {
 		});
 		}
 		public static object ReadObject(string s) {
-			double num;
+			double number;
 			object result;
 			// Numbers win over booleans, and NumberStyles.Any also accepts thousands separators
 			// and currency symbols in the invariant culture.
-			if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out num)) {
-				result = num;
+			if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out number)) {
+				result = number;
 			} else {
-				bool flag;
-				if (bool.TryParse(s, out flag)) {
-					result = flag;
+				bool boolean;
+				if (bool.TryParse(s, out boolean)) {
+					result = boolean;
 				} else {
 					result = s;
 				}

@@ -72,8 +72,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				{
 					ensureHierarchyInUniqueNames = this._settings.EnsureHierarchyInUniqueNames;
 				}
-				bool? flag = ensureHierarchyInUniqueNames;
-				return flag.GetValueOrDefault(false);
+				return ensureHierarchyInUniqueNames.GetValueOrDefault(false);
 			}
 		}
 
@@ -90,21 +89,20 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				{
 					captionType = this._settings.CaptionType;
 				}
-				EssbaseSettings.CaptionTypes? result = captionType;
-				return (result != null) ? result.GetValueOrDefault() : EssbaseSettings.CaptionTypes.Caption;
+				return (captionType != null) ? captionType.GetValueOrDefault() : EssbaseSettings.CaptionTypes.Caption;
 			}
 		}
 
 		protected override void AddStandardConnectionProperties(Connection Conn, StringBuilder sb)
 		{
 			base.AddStandardConnectionProperties(Conn, sb);
-			string text = "Provider=Essbase;";
+			string dataSourceInfo = "Provider=Essbase;";
 			string essbaseAnalyticServer = EssbaseDataAccessor.GetEssbaseAnalyticServer(Conn);
 			if (!essbaseAnalyticServer.IsNullOrEmpty())
 			{
-				text = text + "Data Source=" + essbaseAnalyticServer + ";";
+				dataSourceInfo = dataSourceInfo + "Data Source=" + essbaseAnalyticServer + ";";
 			}
-			DataAccessorBase.TryAddPropToConnectionString(Conn, sb, "DataSourceInfo", text);
+			DataAccessorBase.TryAddPropToConnectionString(Conn, sb, "DataSourceInfo", dataSourceInfo);
 		}
 
 		private static string GetEssbaseAnalyticServer(Connection Conn)
@@ -143,23 +141,23 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		private static string GetEssbaseCubeName(string cub)
 		{
 			// Strips anything up to the first dot, e.g. "App.Db" gives "Db".
-			int num = cub.IndexOf('.');
-			if (num != -1)
+			int dotIndex = cub.IndexOf('.');
+			if (dotIndex != -1)
 			{
-				cub = cub.Substring(num + 1);
+				cub = cub.Substring(dotIndex + 1);
 			}
 			return cub;
 		}
 
 		protected override DataSet GetSchemaDataSet(Connection conn, TalmeVio.Data.AnalysisServices.Xmla.IXmlaConnection connection, Guid Schema, object[] Restrictions)
 		{
-			string empty;
+			string convertedName;
 			TalmeVio.Data.AnalysisServices.Xmla.IXmlaRestrictionCollection restrictionCollection;
-			if (!this.TryConvertRestrictions(Schema, Restrictions, out empty, out restrictionCollection))
+			if (!this.TryConvertRestrictions(Schema, Restrictions, out convertedName, out restrictionCollection))
 			{
 				return base.GetSchemaDataSet(conn, connection, Schema, Restrictions);
 			}
-			return connection.GetSchemaDataSet(empty, restrictionCollection);
+			return connection.GetSchemaDataSet(convertedName, restrictionCollection);
 		}
 
 		protected override void FixMetadata(Connection Conn, Guid Schema, List<Dictionary<string, string>> Rowset)
@@ -191,8 +189,8 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			if (Schema == Schemas.Members)
 			{
-				HashSet<string> hashSet = this.GetLowestLevelUniqueNames(Conn);
-				this.FixMemberMetadata(Conn, Row, hashSet);
+				HashSet<string> lowestLevels = this.GetLowestLevelUniqueNames(Conn);
+				this.FixMemberMetadata(Conn, Row, lowestLevels);
 			}
 			else if (Schema == Schemas.Hierarchies)
 			{
@@ -212,13 +210,13 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		/// </summary>
 		private HashSet<string> GetLowestLevelUniqueNames(Connection conn)
 		{
-			HashSet<string> hashSet;
-			if (!this._levelIsLowestByConnection.TryGetValue(conn.GetConnectionKey(), out hashSet))
+			HashSet<string> lowestLevels;
+			if (!this._levelIsLowestByConnection.TryGetValue(conn.GetConnectionKey(), out lowestLevels))
 			{
-				hashSet = this.FindLowestLevels(conn);
-				this._levelIsLowestByConnection[conn.GetConnectionKey()] = hashSet;
+				lowestLevels = this.FindLowestLevels(conn);
+				this._levelIsLowestByConnection[conn.GetConnectionKey()] = lowestLevels;
 			}
-			return hashSet;
+			return lowestLevels;
 		}
 
 		/// <summary>
@@ -236,17 +234,17 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 									  hier = hierGroup.Key,
 									  lowestno = hierGroup.Max((props) => Convert.ToInt32(props["LEVEL_NUMBER"]))
 								  }).ToArray();
-			HashSet<string> hashSet = new HashSet<string>();
-			foreach (Dictionary<string, string> dictionary in levels)
+			HashSet<string> lowestLevels = new HashSet<string>();
+			foreach (Dictionary<string, string> level in levels)
 			{
-				string hier = dictionary["HIERARCHY_UNIQUE_NAME"];
-				int no = Convert.ToInt32(dictionary["LEVEL_NUMBER"]);
-				if (lowestNoByHier.Any((x) => x.hier == hier && x.lowestno == no))
+				string hier = level["HIERARCHY_UNIQUE_NAME"];
+				int levelNumber = Convert.ToInt32(level["LEVEL_NUMBER"]);
+				if (lowestNoByHier.Any((x) => x.hier == hier && x.lowestno == levelNumber))
 				{
-					hashSet.Add(dictionary["LEVEL_UNIQUE_NAME"]);
+					lowestLevels.Add(level["LEVEL_UNIQUE_NAME"]);
 				}
 			}
-			return hashSet;
+			return lowestLevels;
 		}
 
 		private void FixMemberMetadata(Connection conn, Dictionary<string, string> row, HashSet<string> lowestLevels)
@@ -258,13 +256,13 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				row["CHILDREN_CARDINALITY"] = "1";
 			}
 			string mem = row["MEMBER_UNIQUE_NAME"];
-			string text;
-			row.TryGetValue("PARENT_UNIQUE_NAME", out text);
+			string parent;
+			row.TryGetValue("PARENT_UNIQUE_NAME", out parent);
 			// A member listed as its own parent is treated as a root, so the parent is cleared
 			// both in the row and for the unique-name step below.
-			if (text == mem)
+			if (parent == mem)
 			{
-				text = null;
+				parent = null;
 				row["PARENT_UNIQUE_NAME"] = null;
 			}
 			EssbaseSettings.CaptionTypes captionType = this.CaptionType;
@@ -272,10 +270,10 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			{
 				if (captionType == EssbaseSettings.CaptionTypes.Caption)
 				{
-					string text2;
-					if (row.TryGetValue("MEMBER_ALIAS", out text2) && !text2.IsNullOrEmpty())
+					string alias;
+					if (row.TryGetValue(MemberAlias, out alias) && !alias.IsNullOrEmpty())
 					{
-						row["MEMBER_CAPTION"] = text2;
+						row["MEMBER_CAPTION"] = alias;
 					}
 				}
 			}
@@ -292,23 +290,23 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				{
 					row["MEMBER_UNIQUE_NAME"] = EssbaseDataAccessor.MakeFullUniqueName(hier, mem);
 				}
-				if (!text.IsNullOrEmpty() && !EssbaseDataAccessor.IsFullUniqueName(text))
+				if (!parent.IsNullOrEmpty() && !EssbaseDataAccessor.IsFullUniqueName(parent))
 				{
-					row["PARENT_UNIQUE_NAME"] = EssbaseDataAccessor.MakeFullUniqueName(hier, text);
+					row["PARENT_UNIQUE_NAME"] = EssbaseDataAccessor.MakeFullUniqueName(hier, parent);
 				}
 			}
 		}
 
 		private void FixMeasureMetadata(Connection conn, Dictionary<string, string> row, string hier)
 		{
-			string text = row["MEASURE_UNIQUE_NAME"];
+			string measureUniqueName = row["MEASURE_UNIQUE_NAME"];
 			if (this.CaptionType == EssbaseSettings.CaptionTypes.UniqueNameAlone)
 			{
-				row["MEASURE_CAPTION"] = EssbaseDataAccessor.GetCaptionFromUniqueName(text);
+				row["MEASURE_CAPTION"] = EssbaseDataAccessor.GetCaptionFromUniqueName(measureUniqueName);
 			}
-			if (this.EnsureHierarchyInUniqueNames && !EssbaseDataAccessor.IsFullUniqueName(text))
+			if (this.EnsureHierarchyInUniqueNames && !EssbaseDataAccessor.IsFullUniqueName(measureUniqueName))
 			{
-				row["MEASURE_UNIQUE_NAME"] = EssbaseDataAccessor.MakeFullUniqueName(hier, text);
+				row["MEASURE_UNIQUE_NAME"] = EssbaseDataAccessor.MakeFullUniqueName(hier, measureUniqueName);
 			}
 		}
 
@@ -336,21 +334,21 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		/// </summary>
 		internal static string GetCaptionFromUniqueName(string un)
 		{
-			int num = un.Length;
+			int segmentEnd = un.Length;
 			// Steps back two characters each pass and repeats while the found ']' is preceded by
 			// another ']', so an escaped "]]" inside a name is not taken as a segment end.
 			do
 			{
-				num -= 2;
-				num = un.LastIndexOf(']', num);
+				segmentEnd -= 2;
+				segmentEnd = un.LastIndexOf(']', segmentEnd);
 			}
-			while (num > 0 && un[num - 1] == ']');
-			if (num != -1)
+			while (segmentEnd > 0 && un[segmentEnd - 1] == ']');
+			if (segmentEnd != -1)
 			{
-				int num2 = un.IndexOf('[', num);
-				if (num2 != -1)
+				int segmentStart = un.IndexOf('[', segmentEnd);
+				if (segmentStart != -1)
 				{
-					un = un.Substring(num2);
+					un = un.Substring(segmentStart);
 				}
 			}
 			// Input with no brackets, or whose last segment is not fully bracketed, is returned
@@ -383,23 +381,23 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			// Dimension type values are compared as their decimal strings, since schema rows store
 			// every column as text.
-			string measTypeStr = 2.ToString();
-			string text = 3.ToString();
+			string measTypeStr = ((int)DimensionTypes.Measures).ToString();
+			string standardTypeStr = ((int)DimensionTypes.Standard).ToString();
 			// Only the first dimension reported with the measures type counts; a hierarchy that
 			// claims that type but belongs to another dimension is set to the other type value
 			// instead.
-			Dictionary<string, string> dictionary = (from d in this.GetDimensions(Conn)
+			Dictionary<string, string> measuresDimension = (from d in this.GetDimensions(Conn)
 													 where d["DIMENSION_TYPE"] == measTypeStr
 													 select d).FirstOrDefault<Dictionary<string, string>>();
-			if (dictionary != null)
+			if (measuresDimension != null)
 			{
-				if (Row["DIMENSION_UNIQUE_NAME"] == dictionary["DIMENSION_UNIQUE_NAME"])
+				if (Row["DIMENSION_UNIQUE_NAME"] == measuresDimension["DIMENSION_UNIQUE_NAME"])
 				{
 					Row["DIMENSION_TYPE"] = measTypeStr;
 				}
 				else if (Row["DIMENSION_TYPE"] == measTypeStr)
 				{
-					Row["DIMENSION_TYPE"] = text;
+					Row["DIMENSION_TYPE"] = standardTypeStr;
 				}
 			}
 			base.FixHierarchyMetadata(Conn, Row);
@@ -459,13 +457,13 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				{
 					return lvl;
 				}
-				int num;
+				int levelNumber;
 				// With NumberStyles.None this parses only plain digits; since this branch is
 				// reached only when lvl starts with '[', the parse never succeeds for any lvl that
 				// gets here.
-				if (int.TryParse(lvl, NumberStyles.None, CultureInfo.InvariantCulture, out num))
+				if (int.TryParse(lvl, NumberStyles.None, CultureInfo.InvariantCulture, out levelNumber))
 				{
-					return dim + ".Levels(" + num.ToString(CultureInfo.InvariantCulture) + ")";
+					return dim + ".Levels(" + levelNumber.ToString(CultureInfo.InvariantCulture) + ")";
 				}
 				return dim + "." + lvl;
 			}
@@ -479,54 +477,54 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		/// </summary>
 		public override string GetMemberUniqueNameFromCaptionOrKey(Connection Conn, string Hierarchy, string CaptionOrKey)
 		{
-			string text;
-			bool flag;
-			if (this.TryGetMemberUniqueNameFromCaptionOrKeyFromCache(Conn, Hierarchy, CaptionOrKey, out text, out flag))
+			string uniqueName;
+			bool fromCache;
+			if (this.TryGetMemberUniqueNameFromCaptionOrKeyFromCache(Conn, Hierarchy, CaptionOrKey, out uniqueName, out fromCache))
 			{
-				return text;
+				return uniqueName;
 			}
 			if (this.IsMemberUniqueName(CaptionOrKey))
 			{
 				return CaptionOrKey;
 			}
-			text = this.GetMemberUniqueNameFromUniqueNameOrDisplayName(Conn, Hierarchy, CaptionOrKey);
-			if (text != null)
+			uniqueName = this.GetMemberUniqueNameFromUniqueNameOrDisplayName(Conn, Hierarchy, CaptionOrKey);
+			if (uniqueName != null)
 			{
-				this.TryCacheMemberUniqueNameFromCaptionOrKey(Conn, Hierarchy, CaptionOrKey, text);
-				return text;
+				this.TryCacheMemberUniqueNameFromCaptionOrKey(Conn, Hierarchy, CaptionOrKey, uniqueName);
+				return uniqueName;
 			}
 			return base.GetMemberUniqueNameFromCaptionOrKey(Conn, Hierarchy, CaptionOrKey);
 		}
 
 		private string GetMemberUniqueNameFromUniqueNameOrDisplayName(Connection Conn, string Hierarchy, string CaptionOrKey)
 		{
-			string memberUniqueNameFromUniqueName;
+			string uniqueName;
 			// A leading '[' suggests a unique name, so that lookup is tried first; otherwise
 			// display-name matching comes first. Both orders try both lookups.
 			if (!CaptionOrKey.IsNullOrEmpty() && CaptionOrKey[0] == '[')
 			{
-				memberUniqueNameFromUniqueName = this.GetMemberUniqueNameFromUniqueName(Conn, Hierarchy, CaptionOrKey);
-				if (memberUniqueNameFromUniqueName != null)
+				uniqueName = this.GetMemberUniqueNameFromUniqueName(Conn, Hierarchy, CaptionOrKey);
+				if (uniqueName != null)
 				{
-					return memberUniqueNameFromUniqueName;
+					return uniqueName;
 				}
-				memberUniqueNameFromUniqueName = this.GetMemberUniqueNameFromDisplayName(Conn, Hierarchy, CaptionOrKey);
-				if (memberUniqueNameFromUniqueName != null)
+				uniqueName = this.GetMemberUniqueNameFromDisplayName(Conn, Hierarchy, CaptionOrKey);
+				if (uniqueName != null)
 				{
-					return memberUniqueNameFromUniqueName;
+					return uniqueName;
 				}
 			}
 			else
 			{
-				memberUniqueNameFromUniqueName = this.GetMemberUniqueNameFromDisplayName(Conn, Hierarchy, CaptionOrKey);
-				if (memberUniqueNameFromUniqueName != null)
+				uniqueName = this.GetMemberUniqueNameFromDisplayName(Conn, Hierarchy, CaptionOrKey);
+				if (uniqueName != null)
 				{
-					return memberUniqueNameFromUniqueName;
+					return uniqueName;
 				}
-				memberUniqueNameFromUniqueName = this.GetMemberUniqueNameFromUniqueName(Conn, Hierarchy, CaptionOrKey);
-				if (memberUniqueNameFromUniqueName != null)
+				uniqueName = this.GetMemberUniqueNameFromUniqueName(Conn, Hierarchy, CaptionOrKey);
+				if (uniqueName != null)
 				{
-					return memberUniqueNameFromUniqueName;
+					return uniqueName;
 				}
 			}
 			return null;
@@ -561,7 +559,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		/// </summary>
 		private string GetMemberUniqueNameFromDisplayName(Connection Conn, string Hierarchy, string CaptionOrKey)
 		{
-			object[] array = new object[]
+			object[] restrictions = new object[]
 			{
 				Conn.Database.Value,
 				null,
@@ -574,12 +572,12 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				null,
 				CaptionOrKey
 			};
-			string memberFromRestrictions = this.GetMemberFromRestrictions(Conn, array);
+			string memberFromRestrictions = this.GetMemberFromRestrictions(Conn, restrictions);
 			if (memberFromRestrictions != null)
 			{
 				return memberFromRestrictions;
 			}
-			array = new object[]
+			restrictions = new object[]
 			{
 				Conn.Database.Value,
 				null,
@@ -590,23 +588,23 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				null,
 				CaptionOrKey
 			};
-			memberFromRestrictions = this.GetMemberFromRestrictions(Conn, array);
+			memberFromRestrictions = this.GetMemberFromRestrictions(Conn, restrictions);
 			if (memberFromRestrictions != null)
 			{
 				return memberFromRestrictions;
 			}
-			string[] array2 = new string[]
+			string[] aliasProperties = new string[]
 			{
-				"MEMBER_ALIAS"
+				MemberAlias
 			};
-			MemberSearchParameters MemberParameters = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.Exact, CaseSensitivities.Insensitive);
-			foreach (string Property in array2)
+			MemberSearchParameters searchParameters = new MemberSearchParameters(CaptionOrKey, SearchStringTypes.Exact, CaseSensitivities.Insensitive);
+			foreach (string property in aliasProperties)
 			{
-				MemberParameters.Property = Property;
-				List<Dictionary<string, string>> list = this.SearchMembers(Conn, Hierarchy, MemberParameters, null);
-				if (list.Count == 1)
+				searchParameters.Property = property;
+				List<Dictionary<string, string>> matches = this.SearchMembers(Conn, Hierarchy, searchParameters, null);
+				if (matches.Count == 1)
 				{
-					return list[0]["MEMBER_UNIQUE_NAME"];
+					return matches[0]["MEMBER_UNIQUE_NAME"];
 				}
 			}
 			return null;
@@ -616,10 +614,10 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			// Restrictions are adjusted in place before the row is fetched.
 			base.FixRestrictions(Conn, Restrictions);
-			Dictionary<string, string> dictionary = base.RetrieveOlapRow(Conn, Schemas.Members, Restrictions);
-			if (dictionary != null)
+			Dictionary<string, string> row = base.RetrieveOlapRow(Conn, Schemas.Members, Restrictions);
+			if (row != null)
 			{
-				return dictionary["MEMBER_UNIQUE_NAME"];
+				return row["MEMBER_UNIQUE_NAME"];
 			}
 			return null;
 		}
@@ -637,8 +635,8 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			{
 				a.ExcludeCalcMembers = true;
 			});
-			string memberProp = this.GetMemberProp(Conn, UniqueName, "HIERARCHY_UNIQUE_NAME");
-			Dimension dimension = rep.FindDimension(memberProp);
+			string hierarchyUniqueName = this.GetMemberProp(Conn, UniqueName, "HIERARCHY_UNIQUE_NAME");
+			Dimension dimension = rep.FindDimension(hierarchyUniqueName);
 			dimension.Move(Axes.Rows);
 			Member member = this.InitMember(Conn, UniqueName);
 			dimension.MemberSelections.Add(new MemberSelection(member, MemberSelectionType.All, 0));
@@ -658,7 +656,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			}
 			// Unless the measures hierarchy is the one being listed, measures are put on columns
 			// with an empty set, so the query returns members without cell data.
-			if (memberProp != rep.MeasuresHierarchyUniqueName)
+			if (hierarchyUniqueName != rep.MeasuresHierarchyUniqueName)
 			{
 				Dimension measuresDimension = rep.MeasuresDimension;
 				measuresDimension.Move(Axes.Columns);
@@ -682,12 +680,12 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 
 		private HashSet<string> GetDrilledMembers(Report rep)
 		{
-			HashSet<string> hashSet = new HashSet<string>();
+			HashSet<string> drilledMembers = new HashSet<string>();
 			// A report with its own MDX override gets no drill tracking, because drilled members
 			// come from the dimension selections.
 			if (!rep.MdxOverride.IsNullOrEmpty())
 			{
-				return hashSet;
+				return drilledMembers;
 			}
 			foreach (Axes axOrd in Axis.QueryAxes)
 			{
@@ -698,23 +696,23 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 					{
 						foreach (DrilledMember drilledMember in dim.GetDistinctDrilledMembers(rep.DrillMode))
 						{
-							hashSet.Add(drilledMember.UniqueName);
+							drilledMembers.Add(drilledMember.UniqueName);
 						}
 					}
 				}
 			}
-			return hashSet;
+			return drilledMembers;
 		}
 
 		public override void ExecuteQueryReader(Report Report, QueryReaderHandler Handler)
 		{
 			HashSet<string> drilledMembers = this.GetDrilledMembers(Report);
-			bool flag = Report.CellProperties.Contains("UPDATEABLE");
+			bool includeUpdateable = Report.CellProperties.Contains("UPDATEABLE");
 			// Non-short-circuit '|' is used, but both operands are plain values, so the result is
 			// the same as '||'.
-			if (drilledMembers.Count > 0 | flag)
+			if (drilledMembers.Count > 0 | includeUpdateable)
 			{
-				Handler = new EssbaseDrilldownReaderHandler(Handler, drilledMembers, flag);
+				Handler = new EssbaseDrilldownReaderHandler(Handler, drilledMembers, includeUpdateable);
 			}
 			base.ExecuteQueryReader(Report, Handler);
 		}
@@ -741,7 +739,7 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			return new List<string>
 			{
 				"MEMBER_NAME",
-				"MEMBER_ALIAS"
+				MemberAlias
 			};
 		}
 
@@ -773,15 +771,15 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 
 		private static void LoadResNames()
 		{
-			foreach (string text in typeof(EssbaseDataAccessor).Assembly.GetManifestResourceNames())
+			foreach (string resourceName in typeof(EssbaseDataAccessor).Assembly.GetManifestResourceNames())
 			{
-				if (text.EndsWith("EssbaseUpdateDataTemplate.xml"))
+				if (resourceName.EndsWith("EssbaseUpdateDataTemplate.xml"))
 				{
-					EssbaseDataAccessor._updateDataResName = text;
+					EssbaseDataAccessor._updateDataResName = resourceName;
 				}
-				else if (text.EndsWith("EssbasePerformTemplate.xml"))
+				else if (resourceName.EndsWith("EssbasePerformTemplate.xml"))
 				{
-					EssbaseDataAccessor._performResName = text;
+					EssbaseDataAccessor._performResName = resourceName;
 				}
 			}
 		}
@@ -822,16 +820,16 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			// password.
 			if (Conn.RequiresPassword.Value)
 			{
-				XmlNode xmlNode = doc.DocumentElement.SelectSingleNode("x:Header/oractx:Parameters", nsm);
-				xmlNode.ChildNodes[0].InnerText = Conn.UserID;
-				xmlNode.ChildNodes[1].InnerText = Conn.Password;
+				XmlNode parametersNode = doc.DocumentElement.SelectSingleNode("x:Header/oractx:Parameters", nsm);
+				parametersNode.ChildNodes[0].InnerText = Conn.UserID;
+				parametersNode.ChildNodes[1].InnerText = Conn.Password;
 			}
 		}
 
 		private static void SetCube(Connection Conn, XmlDocument doc, XmlNamespaceManager nsm)
 		{
-			XmlNodeList xmlNodeList = doc.DocumentElement.SelectNodes("x:Body/ess:updateData/ess:arg0/urid", nsm);
-			string[] array = new string[]
+			XmlNodeList uridNodes = doc.DocumentElement.SelectNodes("x:Body/ess:updateData/ess:arg0/urid", nsm);
+			string[] names = new string[]
 			{
 				EssbaseDataAccessor.GetEssbaseAnalyticServer(Conn),
 				EssbaseDataAccessor.GetEssbaseApplication(Conn),
@@ -839,9 +837,9 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			};
 			// The first three urid nodes receive server, application and cube in that order; the
 			// template must contain at least three.
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < names.Length; i++)
 			{
-				xmlNodeList[i].Attributes["name"].Value = array[i];
+				uridNodes[i].Attributes["name"].Value = names[i];
 			}
 		}
 
@@ -849,52 +847,52 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			foreach (ValueTuple valueTuple in Instructions)
 			{
-				string[] Member = (from mem in valueTuple.Tuple
+				string[] members = (from mem in valueTuple.Tuple
 								   select this.GetMemberProp(Conn, mem, "MEMBER_UNIQUE_NAME")).ToArray<string>();
 				XmlNamespaceManager xmlNamespaceManager;
 				XmlDocument doc = EssbaseDataAccessor.LoadDocumentFromResource(EssbaseDataAccessor.UpdateDataResName, out xmlNamespaceManager);
 				EssbaseDataAccessor.SetAuth(Conn, doc, xmlNamespaceManager);
 				EssbaseDataAccessor.SetCube(Conn, doc, xmlNamespaceManager);
-				XmlElement xmlElement = (XmlElement)doc.DocumentElement.SelectSingleNode("x:Body/ess:updateData/ess:arg2", xmlNamespaceManager);
+				XmlElement gridElement = (XmlElement)doc.DocumentElement.SelectSingleNode("x:Body/ess:updateData/ess:arg2", xmlNamespaceManager);
 				// The update grid is always two rows: row 0 holds a blank corner cell then members
 				// 1..n-1 as column headers, row 1 holds member 0 as the row header, the new value,
 				// then blanks. E.g. a 3-member tuple gives row 0 = [blank, m1, m2] and row 1 =
 				// [m0, value, blank].
-				int num = 2;
-				int num2 = Member.Length;
-				xmlElement.SetAttribute("rowCount", num.ToString());
-				xmlElement.SetAttribute("columnCount", num2.ToString());
-				// Shared cursor into Member; MakeMember advances it, so headers are taken in order
+				int rowCount = 2;
+				int columnCount = members.Length;
+				gridElement.SetAttribute("rowCount", rowCount.ToString());
+				gridElement.SetAttribute("columnCount", columnCount.ToString());
+				// Shared cursor into members; MakeMember advances it, so headers are taken in order
 				// m1..m(n-1) on row 0 and m0 is taken last, on row 1.
-				int num3 = 0;
-				for (int i = 0; i < num; i++)
+				int memberIndex = 0;
+				for (int i = 0; i < rowCount; i++)
 				{
-					XmlElement xmlElement2 = doc.CreateElement("row");
-					xmlElement.AppendChild(xmlElement2);
-					for (int j = 0; j < num2; j++)
+					XmlElement rowElement = doc.CreateElement("row");
+					gridElement.AppendChild(rowElement);
+					for (int j = 0; j < columnCount; j++)
 					{
 						if (i == 0)
 						{
 							if (j == 0)
 							{
-								xmlElement2.AppendChild(this.MakeEmpty(doc));
+								rowElement.AppendChild(this.MakeEmpty(doc));
 							}
 							else
 							{
-								xmlElement2.AppendChild(this.MakeMember(doc, Member, ref num3));
+								rowElement.AppendChild(this.MakeMember(doc, members, ref memberIndex));
 							}
 						}
 						else if (j == 0)
 						{
-							xmlElement2.AppendChild(this.MakeMember(doc, Member, ref num3));
+							rowElement.AppendChild(this.MakeMember(doc, members, ref memberIndex));
 						}
 						else if (j == 1)
 						{
-							xmlElement2.AppendChild(this.MakeObject(doc, valueTuple.NewValue));
+							rowElement.AppendChild(this.MakeObject(doc, valueTuple.NewValue));
 						}
 						else
 						{
-							xmlElement2.AppendChild(this.MakeEmpty(doc));
+							rowElement.AppendChild(this.MakeEmpty(doc));
 						}
 					}
 				}
@@ -907,9 +905,9 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			// The async call runs on a pool thread and is waited on there, so a captured
 			// synchronization context from the caller cannot deadlock the blocking wait.
-			Task<string> result = Task.Factory.StartNew<string>(() => this.CallWebServiceAsync(Conn, service, doc).Result);
-			result.Wait();
-			return result.Result;
+			Task<string> task = Task.Factory.StartNew<string>(() => this.CallWebServiceAsync(Conn, service, doc).Result);
+			task.Wait();
+			return task.Result;
 		}
 
 		private async Task<string> CallWebServiceAsync(Connection Conn, string service, XmlDocument doc)
@@ -936,50 +934,50 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 
 		private XmlElement MakeEmpty(XmlDocument doc)
 		{
-			XmlElement xmlElement = doc.CreateElement("cells");
-			XmlElement xmlElement2 = doc.CreateElement("text");
-			XmlElement xmlElement3 = doc.CreateElement("contentType");
-			xmlElement3.InnerText = "blank";
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement.AppendChild(xmlElement3);
-			return xmlElement;
+			XmlElement cellElement = doc.CreateElement("cells");
+			XmlElement valueElement = doc.CreateElement("text");
+			XmlElement contentTypeElement = doc.CreateElement("contentType");
+			contentTypeElement.InnerText = "blank";
+			cellElement.AppendChild(valueElement);
+			cellElement.AppendChild(contentTypeElement);
+			return cellElement;
 		}
 
 		private XmlElement MakeString(XmlDocument doc, string value)
 		{
-			XmlElement xmlElement = doc.CreateElement("cells");
-			XmlElement xmlElement2 = doc.CreateElement("text");
-			XmlElement xmlElement3 = doc.CreateElement("contentType");
-			xmlElement2.InnerText = value;
-			xmlElement3.InnerText = "string";
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement.AppendChild(xmlElement3);
-			return xmlElement;
+			XmlElement cellElement = doc.CreateElement("cells");
+			XmlElement valueElement = doc.CreateElement("text");
+			XmlElement contentTypeElement = doc.CreateElement("contentType");
+			valueElement.InnerText = value;
+			contentTypeElement.InnerText = "string";
+			cellElement.AppendChild(valueElement);
+			cellElement.AppendChild(contentTypeElement);
+			return cellElement;
 		}
 
 		private XmlElement MakeMember(XmlDocument doc, string[] mems, ref int memIdx)
 		{
-			XmlElement xmlElement = doc.CreateElement("cells");
-			XmlElement xmlElement2 = doc.CreateElement("member");
-			XmlElement xmlElement3 = doc.CreateElement("contentType");
-			xmlElement2.InnerText = mems[memIdx];
-			xmlElement3.InnerText = "member";
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement.AppendChild(xmlElement3);
+			XmlElement cellElement = doc.CreateElement("cells");
+			XmlElement valueElement = doc.CreateElement("member");
+			XmlElement contentTypeElement = doc.CreateElement("contentType");
+			valueElement.InnerText = mems[memIdx];
+			contentTypeElement.InnerText = "member";
+			cellElement.AppendChild(valueElement);
+			cellElement.AppendChild(contentTypeElement);
 			memIdx++;
-			return xmlElement;
+			return cellElement;
 		}
 
 		private XmlElement MakeNumber(XmlDocument doc, double value)
 		{
-			XmlElement xmlElement = doc.CreateElement("cells");
-			XmlElement xmlElement2 = doc.CreateElement("data");
-			XmlElement xmlElement3 = doc.CreateElement("contentType");
-			xmlElement2.InnerText = value.ToString(CultureInfo.InvariantCulture);
-			xmlElement3.InnerText = "double";
-			xmlElement.AppendChild(xmlElement2);
-			xmlElement.AppendChild(xmlElement3);
-			return xmlElement;
+			XmlElement cellElement = doc.CreateElement("cells");
+			XmlElement valueElement = doc.CreateElement("data");
+			XmlElement contentTypeElement = doc.CreateElement("contentType");
+			valueElement.InnerText = value.ToString(CultureInfo.InvariantCulture);
+			contentTypeElement.InnerText = "double";
+			cellElement.AppendChild(valueElement);
+			cellElement.AppendChild(contentTypeElement);
+			return cellElement;
 		}
 
 		private XmlElement MakeObject(XmlDocument doc, object value)
@@ -1012,27 +1010,27 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 			XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(xmlDocument.NameTable);
 			xmlNamespaceManager.AddNamespace("env", "http://schemas.xmlsoap.org/soap/envelope/");
 			xmlNamespaceManager.AddNamespace("ora", "http://essbase.webservices.oracle");
-			string text = null;
-			XmlNode xmlNode = xmlDocument.DocumentElement.SelectSingleNode("env:Body/env:Fault/faultcode", xmlNamespaceManager);
-			if (xmlNode != null)
+			string message = null;
+			XmlNode faultCodeNode = xmlDocument.DocumentElement.SelectSingleNode("env:Body/env:Fault/faultcode", xmlNamespaceManager);
+			if (faultCodeNode != null)
 			{
-				text = text + xmlNode.InnerText + Environment.NewLine;
+				message = message + faultCodeNode.InnerText + Environment.NewLine;
 			}
-			XmlNode xmlNode2 = xmlDocument.DocumentElement.SelectSingleNode("env:Body/env:Fault/faultstring", xmlNamespaceManager);
-			if (xmlNode2 != null)
+			XmlNode faultStringNode = xmlDocument.DocumentElement.SelectSingleNode("env:Body/env:Fault/faultstring", xmlNamespaceManager);
+			if (faultStringNode != null)
 			{
-				text = text + xmlNode2.InnerText + Environment.NewLine;
+				message = message + faultStringNode.InnerText + Environment.NewLine;
 			}
-			foreach (object obj in xmlDocument.DocumentElement.SelectNodes("env:Body/env:Fault/detail/ora:EssWSException/Message", xmlNamespaceManager))
+			foreach (object messageObject in xmlDocument.DocumentElement.SelectNodes("env:Body/env:Fault/detail/ora:EssWSException/Message", xmlNamespaceManager))
 			{
-				XmlNode node = (XmlNode)obj;
-				text = text + ((node != null) ? node.InnerText : null) + Environment.NewLine;
+				XmlNode messageNode = (XmlNode)messageObject;
+				message = message + ((messageNode != null) ? messageNode.InnerText : null) + Environment.NewLine;
 			}
-			if (text.IsNullOrEmpty())
+			if (message.IsNullOrEmpty())
 			{
-				text = "An unknown error occured.";
+				message = "An unknown error occured.";
 			}
-			return new Exception(text);
+			return new Exception(message);
 		}
 
 		private int ExecuteNonQuery(Connection Conn, ExecutableScriptInstruction Instruction)
@@ -1057,9 +1055,9 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				// Runtime variables are listed as name=value; pairs inside one single-quoted
 				// string.
 				stringBuilder.Append(" with runtimesubvars '");
-				foreach (KeyValuePair<string, TalmeVio.IVariable> keyValuePair in Instruction.Variables)
+				foreach (KeyValuePair<string, TalmeVio.IVariable> variable in Instruction.Variables)
 				{
-					stringBuilder.Append(EssbaseDataAccessor.EscapeQuotes(keyValuePair.Key) + "=" + EssbaseDataAccessor.EscapeVariable(keyValuePair.Value.UnderlyingValue) + ";");
+					stringBuilder.Append(EssbaseDataAccessor.EscapeQuotes(variable.Key) + "=" + EssbaseDataAccessor.EscapeVariable(variable.Value.UnderlyingValue) + ";");
 				}
 				stringBuilder.Append("'");
 			}
@@ -1118,25 +1116,25 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 				// Booleans are written as TRUE or FALSE.
 				return ((bool)boxedValue).ToString(CultureInfo.InvariantCulture).ToUpper();
 			}
-			string text = boxedValue as string;
-			if (text == null)
+			string stringValue = boxedValue as string;
+			if (stringValue == null)
 			{
 				return "\"" + EssbaseDataAccessor.EscapeQuotes(boxedValue.ToString()) + "\"";
 			}
 			// Values starting with '@' and values prefixed "MAXL:" (prefix stripped, any case) are
 			// inserted unquoted and unescaped; other strings are quoted and escaped.
-			if (text.Length > 0)
+			if (stringValue.Length > 0)
 			{
-				if (text[0] == '@')
+				if (stringValue[0] == '@')
 				{
-					return text;
+					return stringValue;
 				}
-				if (text.StartsWith("MAXL:", StringComparison.OrdinalIgnoreCase))
+				if (stringValue.StartsWith("MAXL:", StringComparison.OrdinalIgnoreCase))
 				{
-					return text.Substring("MAXL:".Length);
+					return stringValue.Substring("MAXL:".Length);
 				}
 			}
-			return "\"" + EssbaseDataAccessor.EscapeQuotes(text) + "\"";
+			return "\"" + EssbaseDataAccessor.EscapeQuotes(stringValue) + "\"";
 		}
 
 		public override List<Dictionary<string, string>> GetExecutableScripts(Connection Conn)
@@ -1158,19 +1156,19 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 
 		private List<Dictionary<string, string>> RetrieveExecutableScripts(Connection Conn)
 		{
-			List<Dictionary<string, string>> list = new List<Dictionary<string, string>>();
-			List<Dictionary<string, string>> collection = this.ExecuteMaxLDisplay(Conn, "display calculation on application " + EssbaseDataAccessor.EscapeApplicationName(EssbaseDataAccessor.GetEssbaseApplication(Conn)), new Func<string, string>(EssbaseDataAccessor.MapCalculationItemNames));
-			List<Dictionary<string, string>> collection2 = this.ExecuteMaxLDisplay(Conn, "display calculation on database " + EssbaseDataAccessor.EscapeApplicationName(EssbaseDataAccessor.GetEssbaseApplication(Conn)) + "." + EssbaseDataAccessor.EscapeCubeName(EssbaseDataAccessor.GetEssbaseCubeName(Conn)), new Func<string, string>(EssbaseDataAccessor.MapCalculationItemNames));
-			list.AddRange(collection);
-			list.AddRange(collection2);
-			foreach (Dictionary<string, string> dictionary in list)
+			List<Dictionary<string, string>> scripts = new List<Dictionary<string, string>>();
+			List<Dictionary<string, string>> applicationScripts = this.ExecuteMaxLDisplay(Conn, "display calculation on application " + EssbaseDataAccessor.EscapeApplicationName(EssbaseDataAccessor.GetEssbaseApplication(Conn)), new Func<string, string>(EssbaseDataAccessor.MapCalculationItemNames));
+			List<Dictionary<string, string>> databaseScripts = this.ExecuteMaxLDisplay(Conn, "display calculation on database " + EssbaseDataAccessor.EscapeApplicationName(EssbaseDataAccessor.GetEssbaseApplication(Conn)) + "." + EssbaseDataAccessor.EscapeCubeName(EssbaseDataAccessor.GetEssbaseCubeName(Conn)), new Func<string, string>(EssbaseDataAccessor.MapCalculationItemNames));
+			scripts.AddRange(applicationScripts);
+			scripts.AddRange(databaseScripts);
+			foreach (Dictionary<string, string> script in scripts)
 			{
-				dictionary["SCRIPT_CAPTION"] = dictionary["SCRIPT_NAME"];
+				script["SCRIPT_CAPTION"] = script["SCRIPT_NAME"];
 				// The unique name is application:database:script; application-level scripts may
 				// carry an empty or null database part.
-				dictionary["XL3_UNIQUE_NAME"] = dictionary["CATALOG_NAME"] + ":" + dictionary["CUBE_NAME"] + ":" + dictionary["SCRIPT_NAME"];
+				script["XL3_UNIQUE_NAME"] = script["CATALOG_NAME"] + ":" + script["CUBE_NAME"] + ":" + script["SCRIPT_NAME"];
 			}
-			return list;
+			return scripts;
 		}
 
 		private string ExecuteMaxLCommand(Connection Conn, string command)
@@ -1192,40 +1190,40 @@ namespace TalmeVio.Data.XmlaDataAccessors.Essbase
 		{
 			XmlNamespaceManager nsm;
 			XmlDocument xmlDocument = EssbaseDataAccessor.LoadDocument(xml, out nsm);
-			XmlElement xmlElement = xmlDocument.DocumentElement.SelectSingleNode("x:Body/ess:performResponse", nsm) as XmlElement;
+			XmlElement responseElement = xmlDocument.DocumentElement.SelectSingleNode("x:Body/ess:performResponse", nsm) as XmlElement;
 			List<Dictionary<string, string>> result = new List<Dictionary<string, string>>();
-			if (xmlElement != null)
+			if (responseElement != null)
 			{
 				// The first child element of the response is the header row; its cell texts,
 				// mapped through keyMapper, become the column keys for every later row.
-				bool flag = true;
-				List<string> list = new List<string>();
-				foreach (object obj in xmlElement.ChildNodes)
+				bool isHeaderRow = true;
+				List<string> keys = new List<string>();
+				foreach (object rowNode in responseElement.ChildNodes)
 				{
-					XmlElement xmlElement2 = (XmlElement)obj;
-					Dictionary<string, string> dictionary = null;
-					if (!flag)
+					XmlElement rowElement = (XmlElement)rowNode;
+					Dictionary<string, string> row = null;
+					if (!isHeaderRow)
 					{
-						dictionary = base.CreateMetadataDictionary();
-						result.Add(dictionary);
+						row = base.CreateMetadataDictionary();
+						result.Add(row);
 					}
-					int num = 0;
-					foreach (object obj2 in xmlElement2.ChildNodes)
+					int column = 0;
+					foreach (object cellNode in rowElement.ChildNodes)
 					{
-						XmlElement xmlElement3 = (XmlElement)obj2;
-						if (flag)
+						XmlElement cellElement = (XmlElement)cellNode;
+						if (isHeaderRow)
 						{
-							list.Add(keyMapper(xmlElement3.InnerText));
+							keys.Add(keyMapper(cellElement.InnerText));
 						}
 						else
 						{
 							// Cells marked xsi:nil become null rather than an empty string. A data
 							// row with more cells than the header throws.
-							dictionary[list[num]] = (xmlElement3.HasAttribute("nil", "http://www.w3.org/2001/XMLSchema-instance") ? null : xmlElement3.InnerText);
+							row[keys[column]] = (cellElement.HasAttribute("nil", "http://www.w3.org/2001/XMLSchema-instance") ? null : cellElement.InnerText);
 						}
-						num++;
+						column++;
 					}
-					flag = false;
+					isHeaderRow = false;
 				}
 			}
 			return result;

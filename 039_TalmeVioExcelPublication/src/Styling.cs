@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         public string CreateStyles(XmlDocument bookdoc, XmlElement booknode, Microsoft.Office.Interop.Excel.Application App, Microsoft.Office.Interop.Excel.Workbook oWorkbook, string OriginalBookName, SelectionType eSelectionType, string strSelectionDetail, List<string> colSheetsForViewports, Dictionary<string, XmlElement> dictSheetNameToElement, XmlDocument exceldoc, XmlNamespaceManager NsMgr)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> styleNameMap = new Dictionary<string, string>();
             this.m_BookDoc = bookdoc;
             this.m_BookNode = booknode;
             this.m_ExcelBook = exceldoc;
@@ -85,23 +85,22 @@ namespace TalmeVio.Excel.Publication
             // Hyperlink or Followed Hyperlink style sets a font colour.
             this.m_LinkColour = "#0000FF";
             this.m_FollowedLinkColour = "#800080";
-            string result = this.CreateStyleSheet(ref dictionary);
-            this.AddStylePositions(dictionary);
+            string cssPath = this.CreateStyleSheet(ref styleNameMap);
+            this.AddStylePositions(styleNameMap);
             this.AddLinkStyle();
-            return result;
+            return cssPath;
         }
 
         private string GetTempPath()
         {
             // The same file name is used on every run, so concurrent runs sharing a temp folder
             // would write into one file.
-            string text = this.m_TempDir + "temp.css";
-            return text;
+            return this.m_TempDir + "temp.css";
         }
 
         private string CreateStyleSheet(ref Dictionary<string, string> styleNameMap)
         {
-            XmlNodeList xmlNodeList = this.m_ExcelBook.DocumentElement.SelectNodes("./ss:Styles/ss:Style", this.m_NsMgr);
+            XmlNodeList styleNodes = this.m_ExcelBook.DocumentElement.SelectNodes("./ss:Styles/ss:Style", this.m_NsMgr);
             string tempPath = this.GetTempPath();
             string result;
             // The temp CSS file is truncated here and later appended to by
@@ -113,12 +112,12 @@ namespace TalmeVio.Excel.Publication
                 Dictionary<string, Dictionary<string, string>> dictStylesByNewName = new Dictionary<string, Dictionary<string, string>>();
                 // The class number counts every Style node, including ones skipped for lacking an
                 // ID, so class names follow document order.
-                long num = 0L;
+                long styleIndex = 0L;
                 this.WriteDefaultCellStyle(textWriter);
-                foreach (XmlElement xmlElement in xmlNodeList)
+                foreach (XmlElement styleElement in styleNodes)
                 {
-                    this.WriteCssStyle(textWriter, xmlElement, num, styleNameMap, dictStylesByNewName, defaultStyle);
-                    num = checked(num + 1L);
+                    this.WriteCssStyle(textWriter, styleElement, styleIndex, styleNameMap, dictStylesByNewName, defaultStyle);
+                    styleIndex = checked(styleIndex + 1L);
                 }
                 result = tempPath;
             }
@@ -131,7 +130,7 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void WriteDefaultCellStyle(TextWriter writer)
         {
-            this.WriteCssStyleFromDictionary(writer, "sC", this.GetDefaultCellStyle());
+            this.WriteCssStyleFromDictionary(writer, DEFAULT_CELL_STYLE_NAME, this.GetDefaultCellStyle());
         }
 
         /// <summary>
@@ -261,64 +260,64 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void WriteCssStyle(TextWriter writer, XmlElement style, long styleIndex, Dictionary<string, string> styleNameMap, Dictionary<string, Dictionary<string, string>> dictStylesByNewName, Dictionary<string, string> BlankStyle)
         {
-            XmlAttribute xmlAttribute = style.Attributes["ss:ID"];
-            if (xmlAttribute == null)
+            XmlAttribute idAttribute = style.Attributes["ss:ID"];
+            if (idAttribute == null)
             {
                 return;
             }
-            string value = xmlAttribute.Value;
+            string styleId = idAttribute.Value;
             string parentName = null;
             this.TryGetAttributeValue(style, "ss:Parent", ref parentName);
-            string text;
-            bool flag;
+            string className;
+            bool isDefaultStyle;
             // The Default style is always named sDef; every other style becomes s plus its
             // position, e.g. the fifth Style node becomes s4.
-            if (Operators.CompareString(value, "Default", false) == 0)
+            if (Operators.CompareString(styleId, "Default", false) == 0)
             {
-                text = "sDef";
-                flag = true;
+                className = DEFAULT_STYLE_NAME;
+                isDefaultStyle = true;
             }
             else
             {
-                text = "s" + XmlCommon.LongToString(styleIndex);
-                flag = false;
+                className = "s" + XmlCommon.LongToString(styleIndex);
+                isDefaultStyle = false;
             }
             // If the same ID appears twice, the first class name is reused.
-            if (styleNameMap.ContainsKey(value))
+            if (styleNameMap.ContainsKey(styleId))
             {
-                text = styleNameMap[value];
+                className = styleNameMap[styleId];
             }
             else
             {
-                styleNameMap.Add(value, text);
+                styleNameMap.Add(styleId, className);
             }
-            string text2 = "";
-            if (this.TryGetAttributeValue(style, "ss:Name", ref text2))
+            string styleName = "";
+            if (this.TryGetAttributeValue(style, "ss:Name", ref styleName))
             {
-                if (Operators.CompareString(text2, "Hyperlink", false) == 0)
+                if (Operators.CompareString(styleName, "Hyperlink", false) == 0)
                 {
-                    this.m_HyperLinkStyle = text;
-                    XmlElement xmlElement = (XmlElement)style.SelectSingleNode("Font");
-                    if (xmlElement != null)
+                    this.m_HyperLinkStyle = className;
+                    XmlElement fontElement = (XmlElement)style.SelectSingleNode("Font");
+                    if (fontElement != null)
                     {
-                        string text3 = null;
-                        if (this.TryGetAttributeValue(xmlElement, "ss:Color", ref text3))
+                        string colour = null;
+                        if (this.TryGetAttributeValue(fontElement, "ss:Color", ref colour))
                         {
-                            this.m_LinkColour = text3;
+                            this.m_LinkColour = colour;
                         }
                     }
                 }
                 else
                 {
-                    if (Operators.CompareString(text2, "Followed Hyperlink", false) == 0)
+                    if (Operators.CompareString(styleName, "Followed Hyperlink", false) == 0)
                     {
-                        XmlElement xmlElement = (XmlElement)style.SelectSingleNode("Font");
-                        if (xmlElement != null)
+                        XmlElement fontElement = (XmlElement)style.SelectSingleNode("Font");
+                        if (fontElement != null)
                         {
-                            string text3 = null;
-                            if (this.TryGetAttributeValue(xmlElement, "ss:Color", ref text3))
+                            string colour = null;
+                            if (this.TryGetAttributeValue(fontElement, "ss:Color", ref colour))
                             {
-                                this.m_FollowedLinkColour = text3;
+                                this.m_FollowedLinkColour = colour;
                             }
                         }
                     }
@@ -326,21 +325,21 @@ namespace TalmeVio.Excel.Publication
             }
             // These flags record which sections the style defines, in the order Interior, Font,
             // Borders, Alignment, so inheritance fills only the missing sections.
-            bool flag2 = false;
-            bool flag3 = false;
-            bool flag4 = false;
-            bool flag5 = false;
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            string text4 = "left";
-            string text5 = "bottom";
-            foreach (XmlElement xmlElement in style.ChildNodes)
+            bool hasInterior = false;
+            bool hasFont = false;
+            bool hasBorders = false;
+            bool hasAlignment = false;
+            Dictionary<string, string> cssProperties = new Dictionary<string, string>();
+            string hAlign = "left";
+            string vAlign = "bottom";
+            foreach (XmlElement sectionElement in style.ChildNodes)
             {
-                if (xmlElement.NodeType != XmlNodeType.Element)
+                if (sectionElement.NodeType != XmlNodeType.Element)
                 {
                     continue;
                 }
-                string name = xmlElement.Name;
-                string text3 = null;
+                string name = sectionElement.Name;
+                string attributeValue = null;
                 if (Operators.CompareString(name, "Interior", false) != 0)
                 {
                     if (Operators.CompareString(name, "Font", false) != 0)
@@ -354,202 +353,202 @@ namespace TalmeVio.Excel.Publication
                         }
                         else
                         {
-                            flag4 = true;
-                            foreach (XmlElement xmlElement2 in xmlElement.ChildNodes)
+                            hasBorders = true;
+                            foreach (XmlElement borderElement in sectionElement.ChildNodes)
                             {
-                                if (xmlElement2.NodeType != XmlNodeType.Element)
+                                if (borderElement.NodeType != XmlNodeType.Element)
                                 {
                                     continue;
                                 }
-                                string text8 = null;
-                                string text9 = null;
-                                string text10 = null;
-                                string text11 = null;
-                                this.TryGetAttributeValue(xmlElement2, "ss:Position", ref text8);
-                                if (!this.TryGetAttributeValue(xmlElement2, "ss:Color", ref text10))
+                                string position = null;
+                                string weight = null;
+                                string borderColour = null;
+                                string lineStyle = null;
+                                this.TryGetAttributeValue(borderElement, "ss:Position", ref position);
+                                if (!this.TryGetAttributeValue(borderElement, "ss:Color", ref borderColour))
                                 {
-                                    text10 = "#000000";
+                                    borderColour = "#000000";
                                 }
-                                if (!this.TryGetAttributeValue(xmlElement2, "ss:LineStyle", ref text11))
+                                if (!this.TryGetAttributeValue(borderElement, "ss:LineStyle", ref lineStyle))
                                 {
-                                    text11 = "Continuous";
+                                    lineStyle = "Continuous";
                                 }
                                 // A border with no weight is drawn 1px, and a Continuous line
                                 // without a weight is shown as dotted.
-                                if (!this.TryGetAttributeValue(xmlElement2, "ss:Weight", ref text9))
+                                if (!this.TryGetAttributeValue(borderElement, "ss:Weight", ref weight))
                                 {
-                                    text9 = "1";
-                                    if (Operators.CompareString(text11, "Continuous", false) == 0)
+                                    weight = "1";
+                                    if (Operators.CompareString(lineStyle, "Continuous", false) == 0)
                                     {
-                                        text11 = "Dot";
+                                        lineStyle = "Dot";
                                     }
                                 }
-                                text11 = this.ExcelLineStyleToCss(text11);
+                                lineStyle = this.ExcelLineStyleToCss(lineStyle);
                                 // The Position value is lower-cased into the property name, so
                                 // Left becomes border-left; a repeated position throws on Add.
-                                dictionary.Add("border-" + Strings.LCase(text8), text9 + "px " + text11 + " " + text10);
+                                cssProperties.Add("border-" + Strings.LCase(position), weight + "px " + lineStyle + " " + borderColour);
                             }
                             continue;
                         }
-                        flag5 = true;
-                        if (this.TryGetAttributeValue(xmlElement, "ss:Horizontal", ref text3))
+                        hasAlignment = true;
+                        if (this.TryGetAttributeValue(sectionElement, "ss:Horizontal", ref attributeValue))
                         {
-                            string text17 = Strings.LCase(text3);
-                            text4 = this.ExcelHAlignToCss(text17);
-                            dictionary.Add("text-align", text4);
-                            if (this.TryGetAttributeValue(xmlElement, "ss:Indent", ref text3))
+                            string horizontal = Strings.LCase(attributeValue);
+                            hAlign = this.ExcelHAlignToCss(horizontal);
+                            cssProperties.Add("text-align", hAlign);
+                            if (this.TryGetAttributeValue(sectionElement, "ss:Indent", ref attributeValue))
                             {
                                 // The indent pads on the side named by the horizontal alignment,
                                 // e.g. Indent 2 with Left gives padding-left:26px.
-                                dictionary.Add("padding-" + text17, this.ExcelIndentToCssPadding(text3) + "px");
+                                cssProperties.Add("padding-" + horizontal, this.ExcelIndentToCssPadding(attributeValue) + "px");
                             }
                         }
-                        if (this.TryGetAttributeValue(xmlElement, "ss:Vertical", ref text3))
+                        if (this.TryGetAttributeValue(sectionElement, "ss:Vertical", ref attributeValue))
                         {
-                            text5 = this.ExcelVAlignToCss(Strings.LCase(text3));
-                            dictionary.Add("vertical-align", text5);
+                            vAlign = this.ExcelVAlignToCss(Strings.LCase(attributeValue));
+                            cssProperties.Add("vertical-align", vAlign);
                         }
-                        int num;
-                        if (this.TryGetAttributeValue(xmlElement, "ss:Rotate", ref text3) && int.TryParse(text3, NumberStyles.Any, CultureInfo.InvariantCulture, out num))
+                        int rotation;
+                        if (this.TryGetAttributeValue(sectionElement, "ss:Rotate", ref attributeValue) && int.TryParse(attributeValue, NumberStyles.Any, CultureInfo.InvariantCulture, out rotation))
                         {
                             // The rotation sign is flipped; at plus or minus 90 both alignments
                             // are set to null, which WriteCssStyleFromDictionary leaves out and
                             // which also blocks a later inherited value.
-                            num = checked(0 - num);
-                            if (num == -90 || num == 90)
+                            rotation = checked(0 - rotation);
+                            if (rotation == -90 || rotation == 90)
                             {
-                                dictionary["text-align"] = null;
-                                dictionary["vertical-align"] = null;
+                                cssProperties["text-align"] = null;
+                                cssProperties["vertical-align"] = null;
                             }
                         }
                         // Stacked vertical text swaps the axes: horizontal left/right becomes
                         // vertical top/bottom, and vertical top/bottom becomes left/right text
                         // alignment, with middle and center as defaults.
-                        if (this.TryGetAttributeValue(xmlElement, "ss:VerticalText", ref text3) && Operators.CompareString(text3, "1", false) == 0)
+                        if (this.TryGetAttributeValue(sectionElement, "ss:VerticalText", ref attributeValue) && Operators.CompareString(attributeValue, "1", false) == 0)
                         {
-                            dictionary.Add("writing-mode", "vertical-lr");
-                            dictionary.Add("text-orientation", "upright");
-                            string value2;
-                            dictionary.TryGetValue("text-align", out value2);
-                            string value3;
-                            dictionary.TryGetValue("vertical-align", out value3);
-                            string value4 = "middle";
-                            if (Operators.CompareString(value2, "left", false) != 0)
+                            cssProperties.Add("writing-mode", "vertical-lr");
+                            cssProperties.Add("text-orientation", "upright");
+                            string textAlign;
+                            cssProperties.TryGetValue("text-align", out textAlign);
+                            string verticalAlign;
+                            cssProperties.TryGetValue("vertical-align", out verticalAlign);
+                            string stackedVerticalAlign = "middle";
+                            if (Operators.CompareString(textAlign, "left", false) != 0)
                             {
-                                if (Operators.CompareString(value2, "right", false) == 0)
+                                if (Operators.CompareString(textAlign, "right", false) == 0)
                                 {
-                                    value4 = "bottom";
+                                    stackedVerticalAlign = "bottom";
                                 }
                             }
                             else
                             {
-                                value4 = "top";
+                                stackedVerticalAlign = "top";
                             }
-                            string value5 = "center";
-                            if (Operators.CompareString(value3, "top", false) != 0)
+                            string stackedTextAlign = "center";
+                            if (Operators.CompareString(verticalAlign, "top", false) != 0)
                             {
-                                if (Operators.CompareString(value3, "bottom", false) == 0)
+                                if (Operators.CompareString(verticalAlign, "bottom", false) == 0)
                                 {
-                                    value5 = "right";
+                                    stackedTextAlign = "right";
                                 }
                             }
                             else
                             {
-                                value5 = "left";
+                                stackedTextAlign = "left";
                             }
-                            dictionary["text-align"] = value5;
-                            dictionary["vertical-align"] = value4;
-                            dictionary["letter-spacing"] = "0.5em";
+                            cssProperties["text-align"] = stackedTextAlign;
+                            cssProperties["vertical-align"] = stackedVerticalAlign;
+                            cssProperties["letter-spacing"] = "0.5em";
                         }
                         continue;
                     }
-                    flag3 = true;
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Color", ref text3))
+                    hasFont = true;
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Color", ref attributeValue))
                     {
-                        dictionary.Add("color", text3);
+                        cssProperties.Add("color", attributeValue);
                     }
-                    if (this.TryGetAttributeValue(xmlElement, "ss:FontName", ref text3))
+                    if (this.TryGetAttributeValue(sectionElement, "ss:FontName", ref attributeValue))
                     {
                         // Font names containing a space are quoted so the CSS font-family stays
                         // one name.
-                        if (!string.IsNullOrEmpty(text3) && text3.IndexOf(' ') > -1)
+                        if (!string.IsNullOrEmpty(attributeValue) && attributeValue.IndexOf(' ') > -1)
                         {
-                            text3 = "'" + text3 + "'";
+                            attributeValue = "'" + attributeValue + "'";
                         }
-                        dictionary.Add("font-family", text3);
+                        cssProperties.Add("font-family", attributeValue);
                     }
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Size", ref text3))
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Size", ref attributeValue))
                     {
-                        dictionary.Add("font-size", text3 + "pt");
+                        cssProperties.Add("font-size", attributeValue + "pt");
                     }
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Bold", ref text3) && Operators.CompareString(text3, "1", false) == 0)
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Bold", ref attributeValue) && Operators.CompareString(attributeValue, "1", false) == 0)
                     {
-                        dictionary.Add("font-weight", "bold");
+                        cssProperties.Add("font-weight", "bold");
                     }
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Italic", ref text3) && Operators.CompareString(text3, "1", false) == 0)
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Italic", ref attributeValue) && Operators.CompareString(attributeValue, "1", false) == 0)
                     {
-                        dictionary.Add("font-style", "italic");
+                        cssProperties.Add("font-style", "italic");
                     }
-                    string text6 = null;
-                    string text7 = null;
-                    if (this.TryGetAttributeValue(xmlElement, "ss:StrikeThrough", ref text3) && Operators.CompareString(text3, "1", false) == 0)
+                    string textDecoration = null;
+                    string separator = null;
+                    if (this.TryGetAttributeValue(sectionElement, "ss:StrikeThrough", ref attributeValue) && Operators.CompareString(attributeValue, "1", false) == 0)
                     {
-                        text6 = text6 + text7 + "line-through";
-                        text7 = " ";
+                        textDecoration = textDecoration + separator + "line-through";
+                        separator = " ";
                     }
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Underline", ref text3))
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Underline", ref attributeValue))
                     {
-                        if (Operators.CompareString(text3, "Single", false) == 0 || Operators.CompareString(text3, "SingleAccounting", false) == 0)
+                        if (Operators.CompareString(attributeValue, "Single", false) == 0 || Operators.CompareString(attributeValue, "SingleAccounting", false) == 0)
                         {
-                            text6 = text6 + text7 + "underline";
-                            text7 = " ";
+                            textDecoration = textDecoration + separator + "underline";
+                            separator = " ";
                         }
                         else
                         {
-                            if (Operators.CompareString(text3, "Double", false) == 0 || Operators.CompareString(text3, "DoubleAccounting", false) == 0)
+                            if (Operators.CompareString(attributeValue, "Double", false) == 0 || Operators.CompareString(attributeValue, "DoubleAccounting", false) == 0)
                             {
-                                text6 = text6 + text7 + "underline";
-                                text7 = " ";
+                                textDecoration = textDecoration + separator + "underline";
+                                separator = " ";
                             }
                         }
                     }
-                    if (!string.IsNullOrEmpty(text6))
+                    if (!string.IsNullOrEmpty(textDecoration))
                     {
-                        dictionary.Add("text-decoration", text6);
+                        cssProperties.Add("text-decoration", textDecoration);
                     }
                     // Sub and superscript apply only when Alignment has not already set
                     // vertical-align in this style.
-                    if (this.TryGetAttributeValue(xmlElement, "ss:VerticalAlign", ref text3) && !dictionary.ContainsKey("vertical-align"))
+                    if (this.TryGetAttributeValue(sectionElement, "ss:VerticalAlign", ref attributeValue) && !cssProperties.ContainsKey("vertical-align"))
                     {
-                        if (Operators.CompareString(text3, "Subscript", false) == 0)
+                        if (Operators.CompareString(attributeValue, "Subscript", false) == 0)
                         {
-                            dictionary.Add("vertical-align", "sub");
+                            cssProperties.Add("vertical-align", "sub");
                         }
                         else
                         {
-                            if (Operators.CompareString(text3, "Superscript", false) == 0)
+                            if (Operators.CompareString(attributeValue, "Superscript", false) == 0)
                             {
-                                dictionary.Add("vertical-align", "super");
+                                cssProperties.Add("vertical-align", "super");
                             }
                         }
                     }
                 }
                 else
                 {
-                    flag2 = true;
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Color", ref text3))
+                    hasInterior = true;
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Color", ref attributeValue))
                     {
-                        dictionary.Add("background-color", text3);
+                        cssProperties.Add("background-color", attributeValue);
                     }
-                    string text12 = null;
-                    string text13 = null;
-                    int num = 0;
+                    string patternName = null;
+                    string patternColour = null;
+                    int patternId = 0;
                     // A pattern image is added only for a known pattern that also has a colour;
                     // Solid and unknown names keep just the background colour.
-                    if (this.TryGetAttributeValue(xmlElement, "ss:Pattern", ref text12) && this.TryGetAttributeValue(xmlElement, "ss:PatternColor", ref text13) && this.PatternNameToConst(text12, ref num))
+                    if (this.TryGetAttributeValue(sectionElement, "ss:Pattern", ref patternName) && this.TryGetAttributeValue(sectionElement, "ss:PatternColor", ref patternColour) && this.PatternNameToConst(patternName, ref patternId))
                     {
-                        this.CheckAndAddPattern(num, text13);
-                        dictionary.Add("background-image", "url('" + this.GetPatternUrl(num, text13) + "')");
+                        this.CheckAndAddPattern(patternId, patternColour);
+                        cssProperties.Add("background-image", "url('" + this.GetPatternUrl(patternId, patternColour) + "')");
                     }
                 }
             }
@@ -557,33 +556,33 @@ namespace TalmeVio.Excel.Publication
             // its parent inherits nothing from it.
             if (Strings.Len(parentName) > 0 && styleNameMap.ContainsKey(parentName) && dictStylesByNewName.ContainsKey(styleNameMap[parentName]))
             {
-                this.UpdateStyleFromParent(dictStylesByNewName[styleNameMap[parentName]], dictionary, flag2, flag3, flag4, flag5);
+                this.UpdateStyleFromParent(dictStylesByNewName[styleNameMap[parentName]], cssProperties, hasInterior, hasFont, hasBorders, hasAlignment);
             }
             // The workbook default style is applied only after the Default style has been
             // processed, so styles before it fall straight back to BlankStyle.
-            this.UpdateStyleDefaults(BlankStyle, dictionary, flag3, flag2);
-            if (flag)
+            this.UpdateStyleDefaults(BlankStyle, cssProperties, hasFont, hasInterior);
+            if (isDefaultStyle)
             {
-                this.m_WorkbookDefaultStyle = dictionary;
+                this.m_WorkbookDefaultStyle = cssProperties;
             }
-            this.WriteCssStyleFromDictionary(writer, text, dictionary);
+            this.WriteCssStyleFromDictionary(writer, className, cssProperties);
             // The dictionary is stored under its class name for children that name this style as
             // parent.
-            if (!dictStylesByNewName.ContainsKey(text))
+            if (!dictStylesByNewName.ContainsKey(className))
             {
-                dictStylesByNewName.Add(text, dictionary);
+                dictStylesByNewName.Add(className, cssProperties);
             }
         }
 
         private void ConvertAlignment(int rot, ref string halign, ref string valign)
         {
-            string text = halign;
-            string text2 = valign;
+            string originalHAlign = halign;
+            string originalVAlign = valign;
             if (rot == -90)
             {
-                if (Operators.CompareString(text, "left", false) != 0)
+                if (Operators.CompareString(originalHAlign, "left", false) != 0)
                 {
-                    if (Operators.CompareString(text, "right", false) == 0)
+                    if (Operators.CompareString(originalHAlign, "right", false) == 0)
                     {
                         valign = "bottom";
                     }
@@ -592,9 +591,9 @@ namespace TalmeVio.Excel.Publication
                 {
                     valign = "top";
                 }
-                if (Operators.CompareString(text2, "top", false) != 0)
+                if (Operators.CompareString(originalVAlign, "top", false) != 0)
                 {
-                    if (Operators.CompareString(text2, "bottom", false) != 0)
+                    if (Operators.CompareString(originalVAlign, "bottom", false) != 0)
                     {
                         return;
                     }
@@ -611,9 +610,9 @@ namespace TalmeVio.Excel.Publication
             {
                 if (rot == 90)
                 {
-                    if (Operators.CompareString(text, "left", false) != 0)
+                    if (Operators.CompareString(originalHAlign, "left", false) != 0)
                     {
-                        if (Operators.CompareString(text, "right", false) == 0)
+                        if (Operators.CompareString(originalHAlign, "right", false) == 0)
                         {
                             valign = "top";
                         }
@@ -622,9 +621,9 @@ namespace TalmeVio.Excel.Publication
                     {
                         valign = "bottom";
                     }
-                    if (Operators.CompareString(text2, "top", false) != 0)
+                    if (Operators.CompareString(originalVAlign, "top", false) != 0)
                     {
-                        if (Operators.CompareString(text2, "bottom", false) != 0)
+                        if (Operators.CompareString(originalVAlign, "bottom", false) != 0)
                         {
                             return;
                         }
@@ -645,128 +644,127 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private bool PatternNameToConst(string patName, ref int patID)
         {
-            string text = patName;
             bool result;
-            if (Operators.CompareString(text, "Gray75", false) == 0)
+            if (Operators.CompareString(patName, "Gray75", false) == 0)
             {
                 patID = -4126;
                 result = true;
             }
             else
             {
-                if (Operators.CompareString(text, "Gray50", false) == 0)
+                if (Operators.CompareString(patName, "Gray50", false) == 0)
                 {
                     patID = -4125;
                     result = true;
                 }
                 else
                 {
-                    if (Operators.CompareString(text, "Gray25", false) == 0)
+                    if (Operators.CompareString(patName, "Gray25", false) == 0)
                     {
                         patID = -4124;
                         result = true;
                     }
                     else
                     {
-                        if (Operators.CompareString(text, "Gray125", false) == 0)
+                        if (Operators.CompareString(patName, "Gray125", false) == 0)
                         {
                             patID = 17;
                             result = true;
                         }
                         else
                         {
-                            if (Operators.CompareString(text, "Gray0625", false) == 0)
+                            if (Operators.CompareString(patName, "Gray0625", false) == 0)
                             {
                                 patID = 18;
                                 result = true;
                             }
                             else
                             {
-                                if (Operators.CompareString(text, "HorzStripe", false) == 0)
+                                if (Operators.CompareString(patName, "HorzStripe", false) == 0)
                                 {
                                     patID = -4128;
                                     result = true;
                                 }
                                 else
                                 {
-                                    if (Operators.CompareString(text, "VertStripe", false) == 0)
+                                    if (Operators.CompareString(patName, "VertStripe", false) == 0)
                                     {
                                         patID = -4166;
                                         result = true;
                                     }
                                     else
                                     {
-                                        if (Operators.CompareString(text, "ReverseDiagStripe", false) == 0)
+                                        if (Operators.CompareString(patName, "ReverseDiagStripe", false) == 0)
                                         {
                                             patID = -4121;
                                             result = true;
                                         }
                                         else
                                         {
-                                            if (Operators.CompareString(text, "DiagStripe", false) == 0)
+                                            if (Operators.CompareString(patName, "DiagStripe", false) == 0)
                                             {
                                                 patID = -4162;
                                                 result = true;
                                             }
                                             else
                                             {
-                                                if (Operators.CompareString(text, "DiagCross", false) == 0)
+                                                if (Operators.CompareString(patName, "DiagCross", false) == 0)
                                                 {
                                                     patID = 9;
                                                     result = true;
                                                 }
                                                 else
                                                 {
-                                                    if (Operators.CompareString(text, "ThickDiagCross", false) == 0)
+                                                    if (Operators.CompareString(patName, "ThickDiagCross", false) == 0)
                                                     {
                                                         patID = 10;
                                                         result = true;
                                                     }
                                                     else
                                                     {
-                                                        if (Operators.CompareString(text, "ThinHorzStripe", false) == 0)
+                                                        if (Operators.CompareString(patName, "ThinHorzStripe", false) == 0)
                                                         {
                                                             patID = 11;
                                                             result = true;
                                                         }
                                                         else
                                                         {
-                                                            if (Operators.CompareString(text, "ThinVertStripe", false) == 0)
+                                                            if (Operators.CompareString(patName, "ThinVertStripe", false) == 0)
                                                             {
                                                                 patID = 12;
                                                                 result = true;
                                                             }
                                                             else
                                                             {
-                                                                if (Operators.CompareString(text, "ThinReverseDiagStripe", false) == 0)
+                                                                if (Operators.CompareString(patName, "ThinReverseDiagStripe", false) == 0)
                                                                 {
                                                                     patID = 13;
                                                                     result = true;
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (Operators.CompareString(text, "ThinDiagStripe", false) == 0)
+                                                                    if (Operators.CompareString(patName, "ThinDiagStripe", false) == 0)
                                                                     {
                                                                         patID = 14;
                                                                         result = true;
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (Operators.CompareString(text, "ThinHorzCross", false) == 0)
+                                                                        if (Operators.CompareString(patName, "ThinHorzCross", false) == 0)
                                                                         {
                                                                             patID = 15;
                                                                             result = true;
                                                                         }
                                                                         else
                                                                         {
-                                                                            if (Operators.CompareString(text, "ThinDiagCross", false) == 0)
+                                                                            if (Operators.CompareString(patName, "ThinDiagCross", false) == 0)
                                                                             {
                                                                                 patID = 16;
                                                                                 result = true;
                                                                             }
                                                                             else
                                                                             {
-                                                                                if (Operators.CompareString(text, "Solid", false) == 0)
+                                                                                if (Operators.CompareString(patName, "Solid", false) == 0)
                                                                                 {
                                                                                     patID = -1;
                                                                                     result = false;
@@ -801,8 +799,8 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void CheckAndAddPattern(int patID, string patCol)
         {
-            int num = checked(this.m_Patterns.Count - 1);
-            for (int i = 0; i <= num; i = checked(i + 1))
+            int lastIndex = checked(this.m_Patterns.Count - 1);
+            for (int i = 0; i <= lastIndex; i = checked(i + 1))
             {
                 Pattern pattern = this.m_Patterns[i];
                 if (pattern.patternID == patID & Operators.CompareString(pattern.colour, patCol, false) == 0)
@@ -810,10 +808,10 @@ namespace TalmeVio.Excel.Publication
                     return;
                 }
             }
-            Pattern pattern2 = default(Pattern);
-            pattern2.patternID = patID;
-            pattern2.colour = patCol;
-            this.m_Patterns.Add(pattern2);
+            Pattern newPattern = default(Pattern);
+            newPattern.patternID = patID;
+            newPattern.colour = patCol;
+            this.m_Patterns.Add(newPattern);
         }
 
         /// <summary>
@@ -867,8 +865,7 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private string ExcelIndentToCssPadding(string Indent)
         {
-            string result = XmlCommon.LongToString(checked(Conversions.ToLong(Indent) * 12L + 2L));
-            return result;
+            return XmlCommon.LongToString(checked(Conversions.ToLong(Indent) * EXCEL_INDENT_PADDING + EXCEL_DEFAULT_PADDING));
         }
 
         /// <summary>
@@ -877,42 +874,42 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void UpdateStyleFromParent(Dictionary<string, string> dictFrom, Dictionary<string, string> dictTo, bool ChildHasInterior, bool ChildHasFont, bool ChildHasBorders, bool ChildHasAlignment)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> inheritedKeys = new Dictionary<string, string>();
             if (!ChildHasInterior)
             {
-                dictionary.Add("background-color", "");
+                inheritedKeys.Add("background-color", "");
             }
             if (!ChildHasFont)
             {
-                dictionary.Add("color", "");
-                dictionary.Add("font-family", "");
-                dictionary.Add("font-size", "");
-                dictionary.Add("font-weight", "");
-                dictionary.Add("font-style", "");
-                dictionary.Add("text-decoration", "");
+                inheritedKeys.Add("color", "");
+                inheritedKeys.Add("font-family", "");
+                inheritedKeys.Add("font-size", "");
+                inheritedKeys.Add("font-weight", "");
+                inheritedKeys.Add("font-style", "");
+                inheritedKeys.Add("text-decoration", "");
             }
             if (!ChildHasBorders)
             {
-                dictionary.Add("border-top", "");
-                dictionary.Add("border-bottom", "");
-                dictionary.Add("border-left", "");
-                dictionary.Add("border-right", "");
+                inheritedKeys.Add("border-top", "");
+                inheritedKeys.Add("border-bottom", "");
+                inheritedKeys.Add("border-left", "");
+                inheritedKeys.Add("border-right", "");
             }
             if (!ChildHasAlignment)
             {
-                dictionary.Add("text-align", "");
-                dictionary.Add("padding-left", "");
-                dictionary.Add("padding-right", "");
-                dictionary.Add("vertical-align", "");
+                inheritedKeys.Add("text-align", "");
+                inheritedKeys.Add("padding-left", "");
+                inheritedKeys.Add("padding-right", "");
+                inheritedKeys.Add("vertical-align", "");
             }
-            using (Dictionary<string, string>.KeyCollection.Enumerator enumerator = dictionary.Keys.GetEnumerator())
+            using (Dictionary<string, string>.KeyCollection.Enumerator keyEnumerator = inheritedKeys.Keys.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (keyEnumerator.MoveNext())
                 {
-                    object current = enumerator.Current;
-                    if (dictFrom.ContainsKey(Conversions.ToString(current)) && !dictTo.ContainsKey(Conversions.ToString(current)))
+                    object key = keyEnumerator.Current;
+                    if (dictFrom.ContainsKey(Conversions.ToString(key)) && !dictTo.ContainsKey(Conversions.ToString(key)))
                     {
-                        dictTo.Add(Conversions.ToString(current), dictFrom[Conversions.ToString(current)]);
+                        dictTo.Add(Conversions.ToString(key), dictFrom[Conversions.ToString(key)]);
                     }
                 }
             }
@@ -931,11 +928,11 @@ namespace TalmeVio.Excel.Publication
                     this.CopyStyles(dictTo, "background-");
                 }
             }
-            using (Dictionary<string, string>.KeyCollection.Enumerator enumerator = dictDefault.Keys.GetEnumerator())
+            using (Dictionary<string, string>.KeyCollection.Enumerator keyEnumerator = dictDefault.Keys.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (keyEnumerator.MoveNext())
                 {
-                    string key = enumerator.Current;
+                    string key = keyEnumerator.Current;
                     if (!dictTo.ContainsKey(key))
                     {
                         dictTo.Add(key, dictDefault[key]);
@@ -950,14 +947,14 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void CopyStyles(Dictionary<string, string> dictTo, string prefix)
         {
-            using (Dictionary<string, string>.KeyCollection.Enumerator enumerator = this.m_WorkbookDefaultStyle.Keys.GetEnumerator())
+            using (Dictionary<string, string>.KeyCollection.Enumerator keyEnumerator = this.m_WorkbookDefaultStyle.Keys.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (keyEnumerator.MoveNext())
                 {
-                    string text = enumerator.Current;
-                    if (text.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase) & !dictTo.ContainsKey(text))
+                    string key = keyEnumerator.Current;
+                    if (key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase) & !dictTo.ContainsKey(key))
                     {
-                        dictTo.Add(text, this.m_WorkbookDefaultStyle[text]);
+                        dictTo.Add(key, this.m_WorkbookDefaultStyle[key]);
                     }
                 }
             }
@@ -965,12 +962,12 @@ namespace TalmeVio.Excel.Publication
 
         private void OverwriteStyleDefaults(Dictionary<string, string> dictFrom, Dictionary<string, string> dictTo)
         {
-            using (Dictionary<string, string>.KeyCollection.Enumerator enumerator = dictFrom.Keys.GetEnumerator())
+            using (Dictionary<string, string>.KeyCollection.Enumerator keyEnumerator = dictFrom.Keys.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (keyEnumerator.MoveNext())
                 {
-                    object current = enumerator.Current;
-                    dictTo[Conversions.ToString(current)] = dictFrom[Conversions.ToString(current)];
+                    object key = keyEnumerator.Current;
+                    dictTo[Conversions.ToString(key)] = dictFrom[Conversions.ToString(key)];
                 }
             }
         }
@@ -978,17 +975,17 @@ namespace TalmeVio.Excel.Publication
         private void WriteCssStyleFromDictionary(TextWriter writer, string name, Dictionary<string, string> d)
         {
             writer.WriteLine("." + name + "{");
-            using (Dictionary<string, string>.KeyCollection.Enumerator enumerator = d.Keys.GetEnumerator())
+            using (Dictionary<string, string>.KeyCollection.Enumerator keyEnumerator = d.Keys.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (keyEnumerator.MoveNext())
                 {
-                    object obj = enumerator.Current;
-                    string text = d[Conversions.ToString(obj)];
+                    object key = keyEnumerator.Current;
+                    string value = d[Conversions.ToString(key)];
                     // Empty and null values are left out of the CSS, which is how a property is
                     // cleared.
-                    if (text != null && Strings.Len(text) > 0)
+                    if (value != null && Strings.Len(value) > 0)
                     {
-                        writer.WriteLine(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(obj, ":"), text), ";"));
+                        writer.WriteLine(Operators.ConcatenateObject(Operators.ConcatenateObject(Operators.ConcatenateObject(key, ":"), value), ";"));
                     }
                 }
             }
@@ -1000,16 +997,16 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private bool TryGetAttributeValue(XmlElement node, string AttributeName, ref string val)
         {
-            XmlAttribute xmlAttribute = node.Attributes[AttributeName];
+            XmlAttribute attribute = node.Attributes[AttributeName];
             bool result;
-            if (xmlAttribute == null)
+            if (attribute == null)
             {
                 val = "";
                 result = false;
             }
             else
             {
-                val = xmlAttribute.Value;
+                val = attribute.Value;
                 result = true;
             }
             return result;
@@ -1017,21 +1014,20 @@ namespace TalmeVio.Excel.Publication
 
         private string ExcelLineStyleToCss(string linestyle)
         {
-            string text = linestyle;
             string result;
-            if (Operators.CompareString(text, "Continuous", false) != 0)
+            if (Operators.CompareString(linestyle, "Continuous", false) != 0)
             {
-                if (Operators.CompareString(text, "Dot", false) != 0)
+                if (Operators.CompareString(linestyle, "Dot", false) != 0)
                 {
-                    if (Operators.CompareString(text, "DashDot", false) != 0)
+                    if (Operators.CompareString(linestyle, "DashDot", false) != 0)
                     {
-                        if (Operators.CompareString(text, "DashDotDot", false) != 0)
+                        if (Operators.CompareString(linestyle, "DashDotDot", false) != 0)
                         {
-                            if (Operators.CompareString(text, "Dash", false) != 0)
+                            if (Operators.CompareString(linestyle, "Dash", false) != 0)
                             {
-                                if (Operators.CompareString(text, "SlantDashDot", false) != 0)
+                                if (Operators.CompareString(linestyle, "SlantDashDot", false) != 0)
                                 {
-                                    if (Operators.CompareString(text, "Double", false) != 0)
+                                    if (Operators.CompareString(linestyle, "Double", false) != 0)
                                     {
                                         result = "solid";
                                     }
@@ -1077,13 +1073,13 @@ namespace TalmeVio.Excel.Publication
             // The link colours always start non-empty, so the styles element is always added.
             if (Strings.Len(this.m_HyperLinkStyle) > 0 | Strings.Len(this.m_LinkColour) > 0 | Strings.Len(this.m_FollowedLinkColour) > 0)
             {
-                XmlElement xmlElement = this.m_BookDoc.CreateElement("styles");
-                XmlElement xmlElement2 = this.m_BookDoc.CreateElement("hyperlink");
-                XmlCommon.SetAttribute(xmlElement2, "style", this.m_HyperLinkStyle);
-                XmlCommon.SetAttribute(xmlElement2, "color", this.m_LinkColour);
-                XmlCommon.SetAttribute(xmlElement2, "followcolor", this.m_FollowedLinkColour);
-                xmlElement.AppendChild(xmlElement2);
-                this.m_BookNode.AppendChild(xmlElement);
+                XmlElement stylesElement = this.m_BookDoc.CreateElement("styles");
+                XmlElement hyperlinkElement = this.m_BookDoc.CreateElement("hyperlink");
+                XmlCommon.SetAttribute(hyperlinkElement, "style", this.m_HyperLinkStyle);
+                XmlCommon.SetAttribute(hyperlinkElement, "color", this.m_LinkColour);
+                XmlCommon.SetAttribute(hyperlinkElement, "followcolor", this.m_FollowedLinkColour);
+                stylesElement.AppendChild(hyperlinkElement);
+                this.m_BookNode.AppendChild(stylesElement);
             }
         }
 
@@ -1091,12 +1087,12 @@ namespace TalmeVio.Excel.Publication
         {
             this.m_dictSheetNameToElement = dictSheetNameToElement;
             this.m_BookDoc = bookdoc;
-            using (IEnumerator<TalmeVio.Model.Worksheet> enumerator = this._wb.Worksheets.GetEnumerator())
+            using (IEnumerator<TalmeVio.Model.Worksheet> sheetEnumerator = this._wb.Worksheets.GetEnumerator())
             {
-                while (enumerator.MoveNext())
+                while (sheetEnumerator.MoveNext())
                 {
-                    TalmeVio.Excel.Model.Worksheet worksheet = (TalmeVio.Excel.Model.Worksheet)enumerator.Current;
-                    XmlElement xmlElement = this.m_dictSheetNameToElement[worksheet.Name];
+                    TalmeVio.Excel.Model.Worksheet worksheet = (TalmeVio.Excel.Model.Worksheet)sheetEnumerator.Current;
+                    XmlElement sheetElement = this.m_dictSheetNameToElement[worksheet.Name];
                     TalmeVio.Excel.Model.Range range;
                     if (this.m_eSelectionType == SelectionType.Range)
                     {
@@ -1110,25 +1106,25 @@ namespace TalmeVio.Excel.Publication
                     // reaches one past the last selected column.
                     long lMaxCol = checked(range.Column + range.ColumnCount);
                     long lMaxRow = checked(range.Row + range.RowCount);
-                    this.AddCellSizes(worksheet.ExcelWorksheet, xmlElement, lMaxCol, lMaxRow);
+                    this.AddCellSizes(worksheet.ExcelWorksheet, sheetElement, lMaxCol, lMaxRow);
                 }
             }
         }
 
         private void AddStylePositions(Dictionary<string, string> dictStyles)
         {
-            XmlNodeList xmlNodeList = this.m_ExcelBook.DocumentElement.SelectNodes("./ss:Worksheet", this.m_NsMgr);
-            foreach (XmlElement xmlElement in xmlNodeList)
+            XmlNodeList worksheetNodes = this.m_ExcelBook.DocumentElement.SelectNodes("./ss:Worksheet", this.m_NsMgr);
+            foreach (XmlElement worksheetElement in worksheetNodes)
             {
-                string value = xmlElement.Attributes["ss:Name"].Value;
-                if (this.AddStylesForWorksheet(value))
+                string sheetName = worksheetElement.Attributes["ss:Name"].Value;
+                if (this.AddStylesForWorksheet(sheetName))
                 {
-                    Worksheet worksheet = (Worksheet)((_Workbook)this.m_oWorkBook).Worksheets[value];
-                    XmlElement xmlElement2 = this.m_dictSheetNameToElement[value];
+                    Worksheet worksheet = (Worksheet)((_Workbook)this.m_oWorkBook).Worksheets[sheetName];
+                    XmlElement pubSheetElement = this.m_dictSheetNameToElement[sheetName];
                     Range range;
                     if (this.m_eSelectionType == SelectionType.Range)
                     {
-                        range = ((_Worksheet)worksheet).get_Range((object)this.m_strSelectionDetail, Missing.Value);
+                        range = ((_Worksheet)worksheet).get_Range(this.m_strSelectionDetail, Missing.Value);
                     }
                     else
                     {
@@ -1138,8 +1134,8 @@ namespace TalmeVio.Excel.Publication
                     // columns ends at column 6.
                     long lMaxCol = checked(range.Column + range.Columns.Count - 1);
                     long lMaxRow = checked(range.Row + range.Rows.Count - 1);
-                    this.AddSheetStylePositions(dictStyles, xmlElement, xmlElement2, lMaxCol, lMaxRow);
-                    this.AddCellSizes((Worksheet)((_Workbook)this.m_oWorkBook).Sheets[value], xmlElement2, lMaxCol, lMaxRow);
+                    this.AddSheetStylePositions(dictStyles, worksheetElement, pubSheetElement, lMaxCol, lMaxRow);
+                    this.AddCellSizes((Worksheet)((_Workbook)this.m_oWorkBook).Sheets[sheetName], pubSheetElement, lMaxCol, lMaxRow);
                 }
             }
         }
@@ -1156,12 +1152,12 @@ namespace TalmeVio.Excel.Publication
             {
                 TalmeVio.Excel.Model.WorksheetCollection worksheets = this.Workbook.Worksheets;
                 // A sheet produced by any repeater on any worksheet is also skipped.
-                IEnumerable<TalmeVio.Model.Repeater> enumerable = worksheets.SelectMany<TalmeVio.Model.Worksheet, TalmeVio.Model.Repeater, TalmeVio.Model.Repeater>(ws => ws.Repeaters, (ws, rep) => rep);
-                using (IEnumerator<TalmeVio.Model.Repeater> enumerator = enumerable.GetEnumerator())
+                IEnumerable<TalmeVio.Model.Repeater> repeaters = worksheets.SelectMany<TalmeVio.Model.Worksheet, TalmeVio.Model.Repeater, TalmeVio.Model.Repeater>(ws => ws.Repeaters, (ws, rep) => rep);
+                using (IEnumerator<TalmeVio.Model.Repeater> repeaterEnumerator = repeaters.GetEnumerator())
                 {
-                    while (enumerator.MoveNext())
+                    while (repeaterEnumerator.MoveNext())
                     {
-                        if (Operators.CompareString(enumerator.Current.GetWorksheetName(), sheetName, false) == 0)
+                        if (Operators.CompareString(repeaterEnumerator.Current.GetWorksheetName(), sheetName, false) == 0)
                         {
                             result = false;
                             return result;
@@ -1175,55 +1171,53 @@ namespace TalmeVio.Excel.Publication
 
         private void AddCellSizes(Worksheet sheet, XmlElement PubSheetNode, long lMaxCol, long lMaxRow)
         {
-            double height = (double)((_Worksheet)sheet).StandardHeight;
-            double num = 48.0;
+            double standardHeight = (double)((_Worksheet)sheet).StandardHeight;
+            double standardWidth = 48.0;
             // Scans from the last column back to find one still on the standard width; 48 is kept
             // if none is found.
-            long num2 = (long)((_Worksheet)sheet).Columns.Count;
-            while (num2 >= 1L)
+            long scanColumn = ((_Worksheet)sheet).Columns.Count;
+            while (scanColumn >= 1L)
             {
-                Range range = (Range)((_Worksheet)sheet).Cells[1, num2];
+                Range range = (Range)((_Worksheet)sheet).Cells[1, scanColumn];
                 if (Conversions.ToBoolean(range.UseStandardWidth))
                 {
-                    num = Conversions.ToDouble(range.Width);
+                    standardWidth = Conversions.ToDouble(range.Width);
                     break;
                 }
-                num2 = checked(num2 + -1L);
+                scanColumn = checked(scanColumn + -1L);
             }
-            XmlCommon.SetAttribute(PubSheetNode, "standardwidth", XmlCommon.DoubleToString(num));
-            XmlCommon.SetAttribute(PubSheetNode, "standardheight", XmlCommon.DoubleToString(height));
-            XmlElement xmlElement = this.m_BookDoc.CreateElement("columns");
-            PubSheetNode.AppendChild(xmlElement);
-            long num3 = lMaxCol;
-            for (long num4 = 1L; num4 <= num3; num4 = checked(num4 + 1L))
+            XmlCommon.SetAttribute(PubSheetNode, "standardwidth", XmlCommon.DoubleToString(standardWidth));
+            XmlCommon.SetAttribute(PubSheetNode, "standardheight", XmlCommon.DoubleToString(standardHeight));
+            XmlElement sizesElement = this.m_BookDoc.CreateElement("columns");
+            PubSheetNode.AppendChild(sizesElement);
+            for (long index = 1L; index <= lMaxCol; index = checked(index + 1L))
             {
-                Range range = (Range)((_Worksheet)sheet).Cells[1, num4];
-                double num5 = Conversions.ToDouble(range.Width);
+                Range range = (Range)((_Worksheet)sheet).Cells[1, index];
+                double size = Conversions.ToDouble(range.Width);
                 // Only columns whose width differs from the standard width are written, with
                 // zero-based indexes.
-                if (num5 != num)
+                if (size != standardWidth)
                 {
-                    XmlElement xmlElement2 = this.m_BookDoc.CreateElement("column");
-                    XmlCommon.SetAttribute(xmlElement2, "index", XmlCommon.LongToString(checked(num4 - 1L)));
-                    XmlCommon.SetAttribute(xmlElement2, "width", XmlCommon.VariantToString(num5));
-                    xmlElement.AppendChild(xmlElement2);
+                    XmlElement sizeElement = this.m_BookDoc.CreateElement("column");
+                    XmlCommon.SetAttribute(sizeElement, "index", XmlCommon.LongToString(checked(index - 1L)));
+                    XmlCommon.SetAttribute(sizeElement, "width", XmlCommon.VariantToString(size));
+                    sizesElement.AppendChild(sizeElement);
                 }
             }
-            xmlElement = this.m_BookDoc.CreateElement("rows");
-            PubSheetNode.AppendChild(xmlElement);
-            long num6 = lMaxRow;
-            for (long num4 = 1L; num4 <= num6; num4 = checked(num4 + 1L))
+            sizesElement = this.m_BookDoc.CreateElement("rows");
+            PubSheetNode.AppendChild(sizesElement);
+            for (long index = 1L; index <= lMaxRow; index = checked(index + 1L))
             {
-                Range range = (Range)((_Worksheet)sheet).Cells[num4, 1];
-                double num5 = Conversions.ToDouble(range.Height);
+                Range range = (Range)((_Worksheet)sheet).Cells[index, 1];
+                double size = Conversions.ToDouble(range.Height);
                 // Only rows whose height differs from the sheet's standard height are written,
                 // with zero-based indexes.
-                if (num5 != height)
+                if (size != standardHeight)
                 {
-                    XmlElement xmlElement2 = this.m_BookDoc.CreateElement("row");
-                    XmlCommon.SetAttribute(xmlElement2, "index", XmlCommon.LongToString(checked(num4 - 1L)));
-                    XmlCommon.SetAttribute(xmlElement2, "height", XmlCommon.VariantToString(num5));
-                    xmlElement.AppendChild(xmlElement2);
+                    XmlElement sizeElement = this.m_BookDoc.CreateElement("row");
+                    XmlCommon.SetAttribute(sizeElement, "index", XmlCommon.LongToString(checked(index - 1L)));
+                    XmlCommon.SetAttribute(sizeElement, "height", XmlCommon.VariantToString(size));
+                    sizesElement.AppendChild(sizeElement);
                 }
             }
         }
@@ -1259,82 +1253,82 @@ namespace TalmeVio.Excel.Publication
                         string cssName = dictStyles[style];
                         LinearGradient linearGradient = range.Interior.Gradient as LinearGradient;
                         RectangularGradient rectangularGradient = range.Interior.Gradient as RectangularGradient;
-                        string text = null;
+                        string cssRule = null;
                         ColorStops colorStops = null;
                         if (!Information.IsNothing(linearGradient))
                         {
                             // Excel measures the gradient angle from a different origin than CSS
                             // linear-gradient, so 90 is added and the result wrapped into 0..359;
                             // for example a Degree of 300 becomes 390 and then 30deg.
-                            double num = linearGradient.Degree;
-                            num += 90.0;
-                            if (num >= 360.0)
+                            double angle = linearGradient.Degree;
+                            angle += 90.0;
+                            if (angle >= 360.0)
                             {
-                                num -= 360.0;
+                                angle -= 360.0;
                             }
-                            text = "." + cssName + "{background:linear-gradient(" + num.ToString(CultureInfo.InvariantCulture) + "deg";
+                            cssRule = "." + cssName + "{background:linear-gradient(" + angle.ToString(CultureInfo.InvariantCulture) + "deg";
                             colorStops = linearGradient.ColorStops;
                         }
                         else
                         {
                             if (!Information.IsNothing(rectangularGradient))
                             {
-                                string text2;
-                                string text3;
+                                string centreX;
+                                string centreY;
                                 // A rectangle left of 0.5 is treated as a centred radial fill;
                                 // otherwise the corner is picked from which edges equal 1, with 0%
                                 // 0% as the fallback.
                                 if (rectangularGradient.RectangleLeft == 0.5)
                                 {
-                                    text2 = "50%";
-                                    text3 = "50%";
+                                    centreX = "50%";
+                                    centreY = "50%";
                                 }
                                 else
                                 {
-                                    bool flag = rectangularGradient.RectangleLeft == 1.0;
-                                    bool flag2 = rectangularGradient.RectangleRight == 1.0;
-                                    bool flag3 = rectangularGradient.RectangleTop == 1.0;
-                                    bool flag4 = rectangularGradient.RectangleBottom == 1.0;
-                                    if (flag && flag2 && flag3 && flag4)
+                                    bool leftIsOne = rectangularGradient.RectangleLeft == 1.0;
+                                    bool rightIsOne = rectangularGradient.RectangleRight == 1.0;
+                                    bool topIsOne = rectangularGradient.RectangleTop == 1.0;
+                                    bool bottomIsOne = rectangularGradient.RectangleBottom == 1.0;
+                                    if (leftIsOne && rightIsOne && topIsOne && bottomIsOne)
                                     {
-                                        text2 = "100%";
-                                        text3 = "100%";
+                                        centreX = "100%";
+                                        centreY = "100%";
                                     }
                                     else
                                     {
-                                        if (flag && flag2)
+                                        if (leftIsOne && rightIsOne)
                                         {
-                                            text2 = "100%";
-                                            text3 = "0%";
+                                            centreX = "100%";
+                                            centreY = "0%";
                                         }
                                         else
                                         {
-                                            if (flag3 && flag4)
+                                            if (topIsOne && bottomIsOne)
                                             {
-                                                text2 = "0%";
-                                                text3 = "100%";
+                                                centreX = "0%";
+                                                centreY = "100%";
                                             }
                                             else
                                             {
-                                                text2 = "0%";
-                                                text3 = "0%";
+                                                centreX = "0%";
+                                                centreY = "0%";
                                             }
                                         }
                                     }
                                 }
-                                text = string.Concat(new string[]
+                                cssRule = string.Concat(new string[]
                                 {
                                     ".",
                                     cssName,
                                     "{background:radial-gradient(farthest-corner at ",
-                                    text2,
+                                    centreX,
                                     " ",
-                                    text3
+                                    centreY
                                 });
                                 colorStops = rectangularGradient.ColorStops;
                             }
                         }
-                        if (!Information.IsNothing(text))
+                        if (!Information.IsNothing(cssRule))
                         {
                             if (!Information.IsNothing(colorStops))
                             {
@@ -1343,16 +1337,16 @@ namespace TalmeVio.Excel.Publication
                                 // 1 to Count inclusive.
                                 for (int i = 1; i <= count; i = checked(i + 1))
                                 {
-                                    text = text + "," + XmlCommon.toRGB(Conversions.ToLong(colorStops[i].Color));
+                                    cssRule = cssRule + "," + XmlCommon.toRGB(Conversions.ToLong(colorStops[i].Color));
                                 }
                             }
-                            text += ");}";
+                            cssRule += ");}";
                             // The rule is appended (second argument true) to the stylesheet
                             // written by CreateStyleSheet, so this must run after that file has
                             // been closed.
                             using (TextWriter textWriter = new StreamWriter(this.GetTempPath(), true))
                             {
-                                textWriter.WriteLine(text);
+                                textWriter.WriteLine(cssRule);
                             }
                         }
                     }
@@ -1365,17 +1359,17 @@ namespace TalmeVio.Excel.Publication
 
         private void AddSheetStylePositions(Dictionary<string, string> dictStyles, XmlElement sheet, XmlElement PubSheetNode, long lMaxCol, long lMaxRow)
         {
-            string value = PubSheetNode.GetAttribute("name");
-            XmlElement xmlElement = (XmlElement)sheet.SelectSingleNode("./ss:Table", this.m_NsMgr);
-            if (xmlElement != null)
+            string sheetName = PubSheetNode.GetAttribute("name");
+            XmlElement tableElement = (XmlElement)sheet.SelectSingleNode("./ss:Table", this.m_NsMgr);
+            if (tableElement != null)
             {
-                XmlElement xmlElement2 = this.m_BookDoc.CreateElement("stylepos");
-                XmlElement xmlElement3 = this.m_BookDoc.CreateElement("charformats");
-                PubSheetNode.AppendChild(xmlElement2);
-                PubSheetNode.AppendChild(xmlElement3);
-                Dictionary<string, XmlElement> dictionary = new Dictionary<string, XmlElement>();
-                Worksheet worksheet = (Worksheet)((_Workbook)this.m_oWorkBook).Worksheets[value];
-                TalmeVio.Model.Worksheet worksheet2 = this.Workbook.Worksheets[value];
+                XmlElement stylePosElement = this.m_BookDoc.CreateElement("stylepos");
+                XmlElement charFormatsElement = this.m_BookDoc.CreateElement("charformats");
+                PubSheetNode.AppendChild(stylePosElement);
+                PubSheetNode.AppendChild(charFormatsElement);
+                Dictionary<string, XmlElement> styleNodes = new Dictionary<string, XmlElement>();
+                Worksheet worksheet = (Worksheet)((_Workbook)this.m_oWorkBook).Worksheets[sheetName];
+                TalmeVio.Model.Worksheet modelWorksheet = this.Workbook.Worksheets[sheetName];
                 checked
                 {
                     try
@@ -1383,7 +1377,7 @@ namespace TalmeVio.Excel.Publication
                         // Grid and table Location refers to live cells; it is turned into a plain
                         // Position while the sheet is walked, and the finally block rebuilds
                         // Location from Position even if the walk throws.
-                        foreach (TalmeVio.Model.Grid grid in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Grid>)worksheet2.Grids))
+                        foreach (TalmeVio.Model.Grid grid in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Grid>)modelWorksheet.Grids))
                         {
                             if (grid.Location != null)
                             {
@@ -1391,7 +1385,7 @@ namespace TalmeVio.Excel.Publication
                                 grid.Location = null;
                             }
                         }
-                        foreach (TalmeVio.Model.Table table in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Table>)worksheet2.Tables))
+                        foreach (TalmeVio.Model.Table table in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Table>)modelWorksheet.Tables))
                         {
                             if (table.Location != null)
                             {
@@ -1399,130 +1393,130 @@ namespace TalmeVio.Excel.Publication
                                 table.Location = null;
                             }
                         }
-                        string text = null;
-                        string text2 = null;
+                        string attributeText = null;
+                        string spanText = null;
                         string styleAttribute = null;
-                        if (this.TryGetAttributeValue(xmlElement, "ss:StyleID", ref styleAttribute))
+                        if (this.TryGetAttributeValue(tableElement, "ss:StyleID", ref styleAttribute))
                         {
                             // A style on the table itself is recorded with x and y both -1,
                             // meaning it applies to the whole sheet.
-                            this.AddPosNode(xmlElement2, dictionary, dictStyles, -1L, -1L, styleAttribute);
+                            this.AddPosNode(stylePosElement, styleNodes, dictStyles, -1L, -1L, styleAttribute);
                         }
-                        XmlNodeList xmlNodeList = xmlElement.SelectNodes("./ss:Column", this.m_NsMgr);
-                        XmlNodeList xmlNodeList2 = xmlElement.SelectNodes("./ss:Row", this.m_NsMgr);
-                        long num = 0L;
-                        long num2 = 0L;
-                        foreach (XmlElement xmlElement4 in xmlNodeList)
+                        XmlNodeList columnNodes = tableElement.SelectNodes("./ss:Column", this.m_NsMgr);
+                        XmlNodeList rowNodes = tableElement.SelectNodes("./ss:Row", this.m_NsMgr);
+                        long row = 0L;
+                        long column = 0L;
+                        foreach (XmlElement columnElement in columnNodes)
                         {
-                            if (this.TryGetAttributeValue(xmlElement4, "ss:Index", ref text))
+                            if (this.TryGetAttributeValue(columnElement, "ss:Index", ref attributeText))
                             {
                                 // ss:Index is a one-based absolute position; without it the
                                 // element follows straight on from the previous one.
-                                num2 = Conversions.ToLong(text);
+                                column = Conversions.ToLong(attributeText);
                             }
                             else
                             {
-                                num2 += 1L;
+                                column += 1L;
                             }
                             // Elements are in ascending order, so once past the selection's last
                             // column the rest can be skipped.
-                            if (num2 > lMaxCol)
+                            if (column > lMaxCol)
                             {
                                 break;
                             }
-                            long num4;
-                            if (this.TryGetAttributeValue(xmlElement4, "ss:Span", ref text2))
+                            long spanCount;
+                            if (this.TryGetAttributeValue(columnElement, "ss:Span", ref spanText))
                             {
                                 // ss:Span counts extra columns after the first, so a Span of 2
                                 // covers 3 columns.
-                                num4 = Conversions.ToLong(text2) + 1L;
+                                spanCount = Conversions.ToLong(spanText) + 1L;
                             }
                             else
                             {
-                                num4 = 1L;
+                                spanCount = 1L;
                             }
-                            if (this.TryGetAttributeValue(xmlElement4, "ss:StyleID", ref styleAttribute))
+                            if (this.TryGetAttributeValue(columnElement, "ss:StyleID", ref styleAttribute))
                             {
                                 // For column styles the row counter is still 0 here, which
                                 // CheckNonSpreadsheetMLStyles clamps to row 1.
-                                this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, num, num2, dictStyles);
-                                long num5 = num4 - 1L;
-                                for (long num6 = 0L; num6 <= num5; num6 += 1L)
+                                this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, row, column, dictStyles);
+                                long lastOffset = spanCount - 1L;
+                                for (long offset = 0L; offset <= lastOffset; offset += 1L)
                                 {
                                     // Column style positions are zero-based with y -1, meaning the
                                     // whole column.
-                                    this.AddPosNode(xmlElement2, dictionary, dictStyles, num2 - 1L + num6, -1L, styleAttribute);
+                                    this.AddPosNode(stylePosElement, styleNodes, dictStyles, column - 1L + offset, -1L, styleAttribute);
                                 }
                             }
                         }
-                        // The counters are reset because rows use their own sequence; num2 is
-                        // reused as the column inside each row.
-                        num = 0L;
-                        num2 = 0L;
-                        foreach (XmlElement xmlElement5 in xmlNodeList2)
+                        // The counters are reset because rows use their own sequence; column is
+                        // reused for the cells inside each row.
+                        row = 0L;
+                        column = 0L;
+                        foreach (XmlElement rowElement in rowNodes)
                         {
-                            if (this.TryGetAttributeValue(xmlElement5, "ss:Index", ref text))
+                            if (this.TryGetAttributeValue(rowElement, "ss:Index", ref attributeText))
                             {
-                                num = Conversions.ToLong(text);
+                                row = Conversions.ToLong(attributeText);
                             }
                             else
                             {
-                                num += 1L;
+                                row += 1L;
                             }
-                            if (num > lMaxRow)
+                            if (row > lMaxRow)
                             {
                                 break;
                             }
-                            long num4;
-                            if (this.TryGetAttributeValue(xmlElement5, "ss:Span", ref text2))
+                            long spanCount;
+                            if (this.TryGetAttributeValue(rowElement, "ss:Span", ref spanText))
                             {
-                                num4 = Conversions.ToLong(text2) + 1L;
+                                spanCount = Conversions.ToLong(spanText) + 1L;
                             }
                             else
                             {
-                                num4 = 1L;
+                                spanCount = 1L;
                             }
-                            if (this.TryGetAttributeValue(xmlElement5, "ss:StyleID", ref styleAttribute))
+                            if (this.TryGetAttributeValue(rowElement, "ss:StyleID", ref styleAttribute))
                             {
-                                this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, num, num2, dictStyles);
-                                long num7 = num4 - 1L;
-                                for (long num8 = 0L; num8 <= num7; num8 += 1L)
+                                this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, row, column, dictStyles);
+                                long lastOffset = spanCount - 1L;
+                                for (long offset = 0L; offset <= lastOffset; offset += 1L)
                                 {
                                     // Row style positions are zero-based with x -1, meaning the
                                     // whole row.
-                                    this.AddPosNode(xmlElement2, dictionary, dictStyles, -1L, num - 1L + num8, styleAttribute);
+                                    this.AddPosNode(stylePosElement, styleNodes, dictStyles, -1L, row - 1L + offset, styleAttribute);
                                 }
                             }
                             // Cell indexes restart at the first column for every row.
-                            num2 = 0L;
-                            foreach (object obj in xmlElement5.ChildNodes)
+                            column = 0L;
+                            foreach (object cellNode in rowElement.ChildNodes)
                             {
-                                XmlElement xmlElement6 = (XmlElement)obj;
-                                if (xmlElement6.NodeType == XmlNodeType.Element)
+                                XmlElement cellElement = (XmlElement)cellNode;
+                                if (cellElement.NodeType == XmlNodeType.Element)
                                 {
-                                    if (this.TryGetAttributeValue(xmlElement6, "ss:Index", ref text))
+                                    if (this.TryGetAttributeValue(cellElement, "ss:Index", ref attributeText))
                                     {
-                                        num2 = Conversions.ToLong(text);
+                                        column = Conversions.ToLong(attributeText);
                                     }
                                     else
                                     {
-                                        num2 += 1L;
+                                        column += 1L;
                                     }
-                                    if (num2 > lMaxCol)
+                                    if (column > lMaxCol)
                                     {
                                         break;
                                     }
                                     bool coveredByObject = false;
-                                    using (IEnumerator<IEmbeddedObject> enumerator4 = worksheet2.EmbeddedObjects.GetEnumerator())
+                                    using (IEnumerator<IEmbeddedObject> objectEnumerator = modelWorksheet.EmbeddedObjects.GetEnumerator())
                                     {
-                                        while (enumerator4.MoveNext())
+                                        while (objectEnumerator.MoveNext())
                                         {
-                                            IEmbeddedObject embeddedObject = enumerator4.Current;
+                                            IEmbeddedObject embeddedObject = objectEnumerator.Current;
                                             // Cells under a placed object that does not keep user
                                             // formatting get neither a style position nor
                                             // rich-text runs; the point is zero-based (column,
                                             // row).
-                                            if (!embeddedObject.LeaveUserFormatting && embeddedObject.Intersects(new System.Drawing.Point((int)(num2 - 1L), (int)(num - 1L))))
+                                            if (!embeddedObject.LeaveUserFormatting && embeddedObject.Intersects(new System.Drawing.Point((int)(column - 1L), (int)(row - 1L))))
                                             {
                                                 coveredByObject = true;
                                                 break;
@@ -1531,35 +1525,35 @@ namespace TalmeVio.Excel.Publication
                                     }
                                     if (!coveredByObject)
                                     {
-                                        if (this.TryGetAttributeValue(xmlElement6, "ss:StyleID", ref styleAttribute))
+                                        if (this.TryGetAttributeValue(cellElement, "ss:StyleID", ref styleAttribute))
                                         {
-                                            this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, num, num2, dictStyles);
-                                            this.AddPosNode(xmlElement2, dictionary, dictStyles, num2 - 1L, num - 1L, styleAttribute);
+                                            this.CheckNonSpreadsheetMLStyles(styleAttribute, worksheet, row, column, dictStyles);
+                                            this.AddPosNode(stylePosElement, styleNodes, dictStyles, column - 1L, row - 1L, styleAttribute);
                                         }
-                                        foreach (XmlElement xmlElement7 in xmlElement6.ChildNodes)
+                                        foreach (XmlElement dataElement in cellElement.ChildNodes)
                                         {
-                                            if (xmlElement7.NodeType == XmlNodeType.Element && (Operators.CompareString(xmlElement7.Name, "Data", false) == 0 || Operators.CompareString(xmlElement7.Name, "ss:Data", false) == 0) && this.CellDataHasCharFormatting(xmlElement7))
+                                            if (dataElement.NodeType == XmlNodeType.Element && (Operators.CompareString(dataElement.Name, "Data", false) == 0 || Operators.CompareString(dataElement.Name, "ss:Data", false) == 0) && this.CellDataHasCharFormatting(dataElement))
                                             {
                                                 // Cells drawn with a chart font are left out of the
                                                 // rich-text output.
-                                                if (this.CellIsMicroChartsOutput(value, num, num2))
+                                                if (this.CellIsMicroChartsOutput(sheetName, row, column))
                                                 {
                                                     continue;
                                                 }
-                                                XmlElement xmlElement8 = this.m_BookDoc.CreateElement("charformat");
-                                                XmlCommon.SetAttribute(xmlElement8, "x", XmlCommon.LongToString(num2 - 1L));
-                                                XmlCommon.SetAttribute(xmlElement8, "y", XmlCommon.LongToString(num - 1L));
-                                                this.AddCharFormatLengths(xmlElement8, xmlElement7);
-                                                xmlElement3.AppendChild(xmlElement8);
+                                                XmlElement charFormatElement = this.m_BookDoc.CreateElement("charformat");
+                                                XmlCommon.SetAttribute(charFormatElement, "x", XmlCommon.LongToString(column - 1L));
+                                                XmlCommon.SetAttribute(charFormatElement, "y", XmlCommon.LongToString(row - 1L));
+                                                this.AddCharFormatLengths(charFormatElement, dataElement);
+                                                charFormatsElement.AppendChild(charFormatElement);
                                             }
                                         }
                                     }
                                     // A merged cell spans MergeAcross extra columns, so the
                                     // counter is advanced past them and the next unindexed cell
                                     // lands after the merge.
-                                    if (this.TryGetAttributeValue(xmlElement6, "ss:MergeAcross", ref text))
+                                    if (this.TryGetAttributeValue(cellElement, "ss:MergeAcross", ref attributeText))
                                     {
-                                        num2 = num2 + Conversions.ToLong(text);
+                                        column = column + Conversions.ToLong(attributeText);
                                     }
                                 }
                             }
@@ -1570,13 +1564,13 @@ namespace TalmeVio.Excel.Publication
                     }
                     finally
                     {
-                        foreach (TalmeVio.Model.Grid grid2 in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Grid>)worksheet2.Grids))
+                        foreach (TalmeVio.Model.Grid grid in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Grid>)modelWorksheet.Grids))
                         {
-                            grid2.Location = worksheet2.Cells[grid2.Position];
+                            grid.Location = modelWorksheet.Cells[grid.Position];
                         }
-                        foreach (TalmeVio.Model.Table table2 in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Table>)worksheet2.Tables))
+                        foreach (TalmeVio.Model.Table table in ((TalmeVio.Collections.OverridableList<TalmeVio.Model.Table>)modelWorksheet.Tables))
                         {
-                            table2.Location = worksheet2.Cells[table2.Position];
+                            table.Location = modelWorksheet.Cells[table.Position];
                         }
                     }
                 }
@@ -1585,25 +1579,25 @@ namespace TalmeVio.Excel.Publication
 
         private void AddPosNode(XmlElement StylePosNode, Dictionary<string, XmlElement> StyleNodes, Dictionary<string, string> StyleNames, long X, long Y, string StyleName)
         {
-            string text = null;
-            if (StyleNames.TryGetValue(StyleName, out text))
+            string cssName = null;
+            if (StyleNames.TryGetValue(StyleName, out cssName))
             {
-                XmlElement xmlElement;
+                XmlElement styleElement;
                 if (StyleNodes.ContainsKey(StyleName))
                 {
-                    xmlElement = StyleNodes[StyleName];
+                    styleElement = StyleNodes[StyleName];
                 }
                 else
                 {
-                    xmlElement = this.m_BookDoc.CreateElement("style");
-                    XmlCommon.SetAttribute(xmlElement, "name", text);
-                    StyleNodes.Add(StyleName, xmlElement);
-                    StylePosNode.AppendChild(xmlElement);
+                    styleElement = this.m_BookDoc.CreateElement("style");
+                    XmlCommon.SetAttribute(styleElement, "name", cssName);
+                    StyleNodes.Add(StyleName, styleElement);
+                    StylePosNode.AppendChild(styleElement);
                 }
-                XmlElement xmlElement2 = this.m_BookDoc.CreateElement("pos");
-                XmlCommon.SetAttribute(xmlElement2, "x", XmlCommon.LongToString(X));
-                XmlCommon.SetAttribute(xmlElement2, "y", XmlCommon.LongToString(Y));
-                xmlElement.AppendChild(xmlElement2);
+                XmlElement posElement = this.m_BookDoc.CreateElement("pos");
+                XmlCommon.SetAttribute(posElement, "x", XmlCommon.LongToString(X));
+                XmlCommon.SetAttribute(posElement, "y", XmlCommon.LongToString(Y));
+                styleElement.AppendChild(posElement);
             }
         }
 
@@ -1649,28 +1643,28 @@ namespace TalmeVio.Excel.Publication
                 if (Strings.Len(range.Text) > 0)
                 {
                     long count = range.get_Characters(Missing.Value, Missing.Value).Count;
-                    string fontName = Conversions.ToString(range.get_Characters(1, 1).Font.Name);
-                    string text = Conversions.ToString(range.get_Characters(count / 3.0, 1).Font.Name);
-                    string text2 = Conversions.ToString(range.get_Characters(checked(count * 2L) / 3.0, 1).Font.Name);
-                    string text3 = Conversions.ToString(range.get_Characters(count, 1).Font.Name);
-                    long num = 0L;
-                    if (this.IsMicrochartFont(fontName))
+                    string firstFont = Conversions.ToString(range.get_Characters(1, 1).Font.Name);
+                    string oneThirdFont = Conversions.ToString(range.get_Characters(count / 3.0, 1).Font.Name);
+                    string twoThirdsFont = Conversions.ToString(range.get_Characters(checked(count * 2L) / 3.0, 1).Font.Name);
+                    string lastFont = Conversions.ToString(range.get_Characters(count, 1).Font.Name);
+                    long chartFontCount = 0L;
+                    if (this.IsMicrochartFont(firstFont))
                     {
-                        num = checked(num + 1L);
+                        chartFontCount = checked(chartFontCount + 1L);
                     }
-                    if (this.IsMicrochartFont(text))
+                    if (this.IsMicrochartFont(oneThirdFont))
                     {
-                        num = checked(num + 1L);
+                        chartFontCount = checked(chartFontCount + 1L);
                     }
-                    if (this.IsMicrochartFont(text2))
+                    if (this.IsMicrochartFont(twoThirdsFont))
                     {
-                        num = checked(num + 1L);
+                        chartFontCount = checked(chartFontCount + 1L);
                     }
-                    if (this.IsMicrochartFont(text3))
+                    if (this.IsMicrochartFont(lastFont))
                     {
-                        num = checked(num + 1L);
+                        chartFontCount = checked(chartFontCount + 1L);
                     }
-                    result = (num > 2L);
+                    result = (chartFontCount > 2L);
                 }
                 else
                 {
@@ -1701,26 +1695,26 @@ namespace TalmeVio.Excel.Publication
         /// </summary>
         private void AddCharFormatLengths(XmlElement charformat, XmlElement currentNode)
         {
-            foreach (XmlNode xmlNode in currentNode.ChildNodes)
+            foreach (XmlNode childNode in currentNode.ChildNodes)
             {
-                if (xmlNode.NodeType == XmlNodeType.Text)
+                if (childNode.NodeType == XmlNodeType.Text)
                 {
-                    if (Strings.Len(xmlNode.InnerText) > 0)
+                    if (Strings.Len(childNode.InnerText) > 0)
                     {
-                        long num = Conversions.ToLong(xmlNode.InnerText);
-                        if (num > 0L)
+                        long length = Conversions.ToLong(childNode.InnerText);
+                        if (length > 0L)
                         {
-                            XmlElement xmlElement = this.m_BookDoc.CreateElement("chars");
-                            XmlCommon.SetAttribute(xmlElement, "len", XmlCommon.LongToString(num));
-                            charformat.AppendChild(xmlElement);
+                            XmlElement charsElement = this.m_BookDoc.CreateElement("chars");
+                            XmlCommon.SetAttribute(charsElement, "len", XmlCommon.LongToString(length));
+                            charformat.AppendChild(charsElement);
                         }
                     }
                 }
                 else
                 {
-                    if (xmlNode.NodeType == XmlNodeType.Element)
+                    if (childNode.NodeType == XmlNodeType.Element)
                     {
-                        this.AddCharFormatLengths(charformat, (XmlElement)xmlNode);
+                        this.AddCharFormatLengths(charformat, (XmlElement)childNode);
                     }
                 }
             }

@@ -21,13 +21,13 @@ public class ServerAccessor : IServerAccessor
 	{
 		using Microsoft.AnalysisServices.Server server = new Microsoft.AnalysisServices.Server();
 		server.Connect(GetAdomdConnectionString(Conn));
-		IEnumerable<Role> enumerable = (IncludeServerRoles ? server.Roles.Cast<Role>() : Enumerable.Empty<Role>());
+		IEnumerable<Role> serverRoles = (IncludeServerRoles ? server.Roles.Cast<Role>() : Enumerable.Empty<Role>());
 		// Requires the connection to name a database that exists on the server when database roles
 		// are requested.
-		IEnumerable<Role> enumerable2 = (IncludeDatabaseRoles ? server.Databases[Conn.Database.Value].Roles.Cast<Role>() : Enumerable.Empty<Role>());
+		IEnumerable<Role> databaseRoles = (IncludeDatabaseRoles ? server.Databases[Conn.Database.Value].Roles.Cast<Role>() : Enumerable.Empty<Role>());
 		// Roles with the same name on the server and in the database appear only once, in
 		// first-seen order.
-		return enumerable.Concat(enumerable2).Select((Role r) => r.Name).Distinct()
+		return serverRoles.Concat(databaseRoles).Select((Role r) => r.Name).Distinct()
 			.ToList();
 	}
 

@@ -1304,9 +1304,9 @@ namespace TalmeVio.Model
 
         public bool Intersects(Rectangle r)
         {
-            foreach (Rectangle r2 in this.Areas)
+            foreach (Rectangle area in this.Areas)
             {
-                if (r2.IntersectsWith(r))
+                if (area.IntersectsWith(r))
                     return true;
             }
             return false;
@@ -1829,10 +1829,7 @@ namespace TalmeVio.Model
             {
                 if (HasBeenExecuted && EmptyCellset)
                 {
-                    int w1 = ColumnDimensionCount;
-                    int w2 = RowDimensionCount;
-                    int ret = w1 + w2;
-                    return ret; // may appear larger than necessary but doesn't matter for generated SHAPE function
+                    return ColumnDimensionCount + RowDimensionCount; // may appear larger than necessary but doesn't matter for generated SHAPE function
                 }
                 return DataWidth;
             }

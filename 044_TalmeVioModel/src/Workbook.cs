@@ -260,13 +260,13 @@ namespace TalmeVio.Model
                     break;
                 case "range":
                     {
-                        string name2 = reader.GetAttribute("rangename");
+                        string rangeName = reader.GetAttribute("rangename");
                         Name.Scopes scope = TalmeVio.Model.Name.Scopes.Workbook;
                         bool useRangeAbs = false;
 			
                         // The scope attribute is read only when a range name is present; a name
                         // without a scope attribute makes int.Parse throw.
-                        if (!string.IsNullOrEmpty(name2))
+                        if (!string.IsNullOrEmpty(rangeName))
                         {
                             scope = (Name.Scopes)int.Parse(reader.GetAttribute("rangenamescope"));
                         }
@@ -275,7 +275,7 @@ namespace TalmeVio.Model
 	                // without it load as fully absolute addresses.
 	                if (!strUseRangeAbs.IsNullOrEmpty())
 	                        useRangeAbs=SerialisableObject.IsTrue(strUseRangeAbs);
-                        Range rng = GetRangeWhileLoading(reader.GetAttribute("worksheet"), reader.GetAttribute("address"), name2, scope , useRangeAbs);
+                        Range rng = GetRangeWhileLoading(reader.GetAttribute("worksheet"), reader.GetAttribute("address"), rangeName, scope , useRangeAbs);
                         // Skip moves past the whole range element, including any children, so the
                         // caller's loop resumes at the next sibling.
                         reader.Skip();

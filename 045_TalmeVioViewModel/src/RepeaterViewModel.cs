@@ -404,15 +404,15 @@ namespace TalmeVio.ViewModel
                 this.ClickableAreas = TalmeVio.ViewModel.ViewportViewModel.FindCells(ranges.First().Item3, "xl3link").ToList();
 
                 //Calculate offset for fences
-                var rng0 = ranges.First().Item3;
-                var startPoint = rng0.Location;
+                var firstRange = ranges.First().Item3;
+                var startPoint = firstRange.Location;
                 // Maps a point inside the render ranges onto the destination area: the offset is
                 // destination minus source origin. For example, a first render cell at column 2,
                 // row 3 and a first destination cell at column 10, row 3 give an offset of (8, 0).
                 startPoint = new Point(ser.FirstDestinationCell.X - startPoint.X, ser.FirstDestinationCell.Y - startPoint.Y);
 
                 //We'll reuse a single image as much as possible (creating each on separately lead to problems with fonts)
-                var rng9 = ranges.Last().Item3.LastCell;
+                var lastCell = ranges.Last().Item3.LastCell;
                 int grpRow = -1;
                 int itmRow = -1;
                 int itmColumn = -1;
@@ -436,7 +436,7 @@ namespace TalmeVio.ViewModel
                             img?.Dispose();
 
                             var firstCell = item.Item3[0, 0].Offset(startPoint);
-                            img = firstCell.Worksheet.Cells[firstCell.Row, firstCell.Column, rng9.Row, rng9.Column].GetBitmap();
+                            img = firstCell.Worksheet.Cells[firstCell.Row, firstCell.Column, lastCell.Row, lastCell.Column].GetBitmap();
                             // The snapshot's top edge becomes the new zero for the vertical pixel
                             // offset. The rectangle is therefore recomputed below against this new
                             // origin.
@@ -548,14 +548,14 @@ namespace TalmeVio.ViewModel
             {
                 // A merged cell is resolved to its first cell, because the link lookup is done on
                 // that cell.
-                var rng2 = cell.IsInMerge ? cell.FirstCell : cell;
+                var linkCell = cell.IsInMerge ? cell.FirstCell : cell;
                 // Handlers decide whether the link is followed. With no subscriber, args.Value
                 // keeps its default.
-                if (this.OnLinkActivateRequired(rng2, clickCount))
+                if (this.OnLinkActivateRequired(linkCell, clickCount))
                 {
                     // Only repeater links trigger the follow-up action. A double click passes no
                     // action, so only the event fires.
-                    if (this.Workbook.QueryClient.TryGetLink(rng2.Worksheet.Name, rng2.Column, rng2.Row, out TalmeVio.Model.SpreadsheetFunctions.Link link)
+                    if (this.Workbook.QueryClient.TryGetLink(linkCell.Worksheet.Name, linkCell.Column, linkCell.Row, out TalmeVio.Model.SpreadsheetFunctions.Link link)
                         && link.LinkType == TalmeVio.Model.SpreadsheetFunctions.LinkType.RepeaterLink
                         && onAfterActivate != null)
                     {

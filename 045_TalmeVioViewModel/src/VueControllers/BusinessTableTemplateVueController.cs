@@ -181,10 +181,10 @@ namespace TalmeVio.ViewModel.VueControllers
         {
             // query["template"] throws KeyNotFoundException when the panel omits the "template"
             // parameter.
-            var temp = Enum.ParseEnum<BusinessTableTemplate.PredefinedTypes>(query["template"]);
+            var templateType = Enum.ParseEnum<BusinessTableTemplate.PredefinedTypes>(query["template"]);
             // When no user template has the parsed value, FirstOrDefault sets SelectedUserTemplate
             // to null rather than keeping the previous selection.
-            this.ViewModel.SelectedUserTemplate = this.ViewModel.UserTemplates.FirstOrDefault(t => t.Value == temp);
+            this.ViewModel.SelectedUserTemplate = this.ViewModel.UserTemplates.FirstOrDefault(t => t.Value == templateType);
 
             OnTableChanged();
 

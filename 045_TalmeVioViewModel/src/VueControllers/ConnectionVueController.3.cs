@@ -140,7 +140,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
         protected virtual string GetConnectionTypes()
         {
-            List<Object> lcto = new List<Object>();
+            List<Object> connectionTypes = new List<Object>();
 
             // Initialize data (mostly default selected/choices) from the server first to set them directly on them passed object
             ConnectionViewModel connVM = new ConnectionViewModel(dhl, null);
@@ -153,9 +153,9 @@ namespace TalmeVio.ViewModel.VueControllers
                 ConnectionTypeViewModel ctVM = new ConnectionTypeViewModel(dhl, ConnectionType.MultiTennantA, ResolverTypes.None);
                 connVM.SelectedConnectionType = ctVM;
 
-                lcto.Add(GetConnectionTypeJson(ctVM, true));
-                lcto.Add(GetConnectionTypeJson(new ConnectionTypeViewModel(dhl, RelationalConnectionType.Ixnelia, ResolverTypes.None)));
-                return JsonConvert.SerializeObject(lcto);
+                connectionTypes.Add(GetConnectionTypeJson(ctVM, true));
+                connectionTypes.Add(GetConnectionTypeJson(new ConnectionTypeViewModel(dhl, RelationalConnectionType.Ixnelia, ResolverTypes.None)));
+                return JsonConvert.SerializeObject(connectionTypes);
             }
             else if (WhiteLabelController.IsBritevio(dhl.LicenseCheck.WhiteLabelType))
             {
@@ -186,10 +186,10 @@ namespace TalmeVio.ViewModel.VueControllers
                 // SelectedConnectionType is read without a null check, so every edition that
                 // reaches this loop must leave a selection on connVM.
                 bool isSelect = (connVM.SelectedConnectionType.Type == t.Type);
-                lcto.Add(GetConnectionTypeJson(t, isSelect));
+                connectionTypes.Add(GetConnectionTypeJson(t, isSelect));
             }
 
-            return JsonConvert.SerializeObject(lcto);
+            return JsonConvert.SerializeObject(connectionTypes);
         }
 
         private async Task<string> CheckConnection(Dictionary<string, string> query, string json)
@@ -222,14 +222,14 @@ namespace TalmeVio.ViewModel.VueControllers
             List<object> cubes = new List<object>();
             ConnectionViewModel vm = await GetConnection(query, json);
 
-            TalmeVio.Data.Connection tmp = vm.Connection as TalmeVio.Data.Connection;
-            if (tmp != null)
+            TalmeVio.Data.Connection dataConnection = vm.Connection as TalmeVio.Data.Connection;
+            if (dataConnection != null)
             {
                 // For providers that authenticate per database, an explicit
                 // authedperdatabase=false aborts with an exception whose message is the marker
                 // "AuthPerDatabase". A missing key lets the listing go ahead. A value that is not
                 // "true" or "false" makes bool.Parse throw.
-                if (dhl.DataEngine.GetConnectionSupportsProp(tmp, "XL3_AUTHPERDB"))
+                if (dhl.DataEngine.GetConnectionSupportsProp(dataConnection, "XL3_AUTHPERDB"))
                 {
                     if (query.ContainsKey("authedperdatabase"))
                     {

@@ -151,22 +151,22 @@ namespace TalmeVio.ViewModel.VueControllers
 
         private async Task<string> BrowseFile(Dictionary<string, string> query)
         {
-            var t = query["type"];
+            var typeName = query["type"];
             var vm = new ConnectionViewModel(dhl, null);
             // Names are matched against ConnectionType first, so a name present in both enums
             // resolves as a dimensional type.
-            if (System.Enum.TryParse<ConnectionType>(t, out var ct))
+            if (System.Enum.TryParse<ConnectionType>(typeName, out var ct))
             {
                 vm.SetConnectionType(ct);
             }
-            else if (System.Enum.TryParse<RelationalConnectionType>(t, out var rct))
+            else if (System.Enum.TryParse<RelationalConnectionType>(typeName, out var rct))
             {
                 vm.SetConnectionType(rct);
             }
             else
             {
                 // Unknown type names fail here, before any file dialog is shown.
-                throw new Exception($"Unexpected connection type '{t}'");
+                throw new Exception($"Unexpected connection type '{typeName}'");
             }
             string filename = "";
             if (FormExtensions.ShowDialog<IFilePicker>(d =>

@@ -47,23 +47,22 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 			if (query.ContainsKey("objectId") && query["objectId"] != null)
 			{
-				Workbook workbook2 = this._ctrl.GetWorkbook(query);
-				if (workbook2 != null)
+				Workbook workbook = this._ctrl.GetWorkbook(query);
+				if (workbook != null)
 				{
 					// A malformed objectId throws here. A well-formed one that matches no object
 					// falls through to the JSON path.
 					Guid objGuid = new Guid(query["objectId"]);
 					// Searches every worksheet's data-sourced objects. Objects that are not
 					// IGuidObject can never match.
-					IDataSourcedObject dataSourcedObject = ((from ws in workbook2.Worksheets
+					IDataSourcedObject dataSourcedObject = ((from ws in workbook.Worksheets
 					from o in ws.DataSourcedObjects
 					select new { ws, o }).Where(a =>
 					{
 						IGuidObject guidObject = a.o as IGuidObject;
 						return guidObject != null && guidObject.Guid == objGuid;
 					}).Select(a => a.o)).FirstOrDefault();
-					bool flag = dataSourcedObject != null;
-					if (flag)
+					if (dataSourcedObject != null)
 					{
 						return new ConnectionViewModel(base.dhl, dataSourcedObject.Report.Connection);
 					}
@@ -76,74 +75,64 @@ namespace TalmeVio.ViewModel.VueControllers
 			{
 				AutoLoadCubesIfOnlyOneDatabase = false
 			};
-			bool flag2 = HasProperty(d, "connId");
-			if (flag2)
+			if (HasProperty(d, "connId"))
 			{
 				viewModel.ConnectionID = d.connId;
 			}
-			RelationalConnectionType isRelational;
+			RelationalConnectionType relationalType;
 			// A relational type takes precedence. The dimension check runs only when the
 			// definition is not relational.
-			bool flag3 = this.IsRelationalConnectionDef(d, out isRelational);
-			if (flag3)
+			if (this.IsRelationalConnectionDef(d, out relationalType))
 			{
-				viewModel.SetConnectionType(isRelational);
+				viewModel.SetConnectionType(relationalType);
 			}
 			else
 			{
-				ConnectionType isOlapConnection;
-				bool flag4 = this.IsDimensionConnectionDef(d, out isOlapConnection);
-				if (flag4)
+				ConnectionType dimensionType;
+				if (this.IsDimensionConnectionDef(d, out dimensionType))
 				{
-					viewModel.SetConnectionType(isOlapConnection);
+					viewModel.SetConnectionType(dimensionType);
 				}
 			}
 			viewModel.Server = d.server.name;
-			ResolverTypes resolverTypes;
+			ResolverTypes resolverType;
 			// An unknown or missing resolver type name leaves ResolverType at its default instead
 			// of failing.
-			bool flag5 = System.Enum.TryParse<ResolverTypes>((string)d.resolverType.type, out resolverTypes);
-			if (flag5)
+			if (System.Enum.TryParse<ResolverTypes>((string)d.resolverType.type, out resolverType))
 			{
-				viewModel.ResolverType = resolverTypes;
+				viewModel.ResolverType = resolverType;
 			}
-			bool flag6 = d.properties != null;
-			if (flag6)
+			if (d.properties != null)
 			{
 				this.AddConnectionProperties(viewModel, d.properties, d.propertiesNonPersistedKeys);
 			}
 			viewModel.LimitTenants = false;
 			// requireslogon and authenticationtype are cast without null checks, so the JSON must
 			// carry both. authenticationtype is sent as a numeric string, for example "2".
-			viewModel.RequiresLogon = new bool?((bool)d.requireslogon);
-			bool flag7 = viewModel.RequiresLogon.Value;
-			if (flag7)
+			viewModel.RequiresLogon = (bool)d.requireslogon;
+			if (viewModel.RequiresLogon.Value)
 			{
 				string userId = (string)d.userId;
-				bool flag8 = !userId.IsNullOrEmpty();
-				if (flag8)
+				if (!userId.IsNullOrEmpty())
 				{
 					viewModel.Connection.Username = userId;
 				}
 			}
-			viewModel.AuthenticationType = new AuthenticationTypes?((AuthenticationTypes)int.Parse((string)d.authenticationtype));
+			viewModel.AuthenticationType = (AuthenticationTypes)int.Parse((string)d.authenticationtype);
 			viewModel.ExtraInfo = d.extrainfo;
-			bool flag9 = IsUploadedConnection(json);
-			if (flag9)
+			if (IsUploadedConnection(json))
 			{
 				// The SAP HANA tenant fields are read only for uploaded connections.
 				viewModel.IsSapHanaMultiTenant = (bool)d.isSapHanaMultiTenant;
 				viewModel.SapHanaDatabase = d.sapHanaDatabase;
 			}
-			TalmeVio.Data.Connection _conn;
-			if ((_conn = (viewModel.Connection as TalmeVio.Data.Connection)) != null)
+			if (viewModel.Connection is TalmeVio.Data.Connection dataConnection)
 			{
-				bool flag11 = _conn.Type == ConnectionType.Excel;
-				if (flag11)
+				if (dataConnection.Type == ConnectionType.Excel)
 				{
 					// Excel connections always require logon. Authentication is checked on the
 					// current dispatcher, and any credentials in the JSON are ignored.
-					viewModel.RequiresLogon = new bool?(true);
+					viewModel.RequiresLogon = true;
 					DataAccessAuthenticationChecker access = ServiceProvider.Current.GetInstance<DataAccessAuthenticationChecker>();
 					await Dispatcher.CurrentDispatcher.InvokeAsync(new System.Action(() => access.TryAccessWithInteractiveSignIn(viewModel.Connection)));
 				}
@@ -151,15 +140,14 @@ namespace TalmeVio.ViewModel.VueControllers
 				{
 					if (!string.IsNullOrEmpty((string)d.userId))
 					{
-						_conn.UserID = d.userId;
+						dataConnection.UserID = d.userId;
 						// The user name is saved so it can be reused, but the password is only set
 						// on the connection.
-						this.SaveUserName(_conn, (string)d.userId);
+						this.SaveUserName(dataConnection, (string)d.userId);
 					}
-					bool flag12 = !string.IsNullOrEmpty((string)d.password);
-					if (flag12)
+					if (!string.IsNullOrEmpty((string)d.password))
 					{
-						_conn.Password = d.password;
+						dataConnection.Password = d.password;
 					}
 				}
 			}
@@ -180,33 +168,31 @@ namespace TalmeVio.ViewModel.VueControllers
 			}
 			ConnectionTypeViewModel connectionType = new ConnectionTypeViewModel(base.dhl, viewModel.ConnectionType, viewModel.ResolverType);
 			viewModel.UseConnectionStringOverride = (bool)d.useConnectionStringOverride;
-			bool flag13 = viewModel.UseConnectionStringOverride && d.customConnectionString != null;
+			bool hasOverrideString = viewModel.UseConnectionStringOverride && d.customConnectionString != null;
 			// A type that has a custom connection string always reads it, even when the override
 			// flag is off.
-			if (flag13 || connectionType.HasCustomConnectionString)
+			if (hasOverrideString || connectionType.HasCustomConnectionString)
 			{
 				viewModel.CustomConnectionString = this.GetRangeVariableFromJson<IVariable<string>>(d.customConnectionString);
 			}
-			ConnectionType? connectionType2 = viewModel.ConnectionType as ConnectionType?;
-			bool flag14 = connectionType2 != null && connectionType2.GetValueOrDefault() == ConnectionType.File;
+			ConnectionType? nonRelationalType = viewModel.ConnectionType as ConnectionType?;
+			bool isFileConnection = nonRelationalType != null && nonRelationalType.GetValueOrDefault() == ConnectionType.File;
 			// File connections point to a repository file whose path comes from database.name.
 			// They skip connecting and database selection.
-			if (flag14)
+			if (isFileConnection)
 			{
-				ApplicationContext dhl = base.dhl;
 				string name = (string)d.server.name;
 				bool isOnlineRepository = false;
 				RepositoryFile file = new RepositoryFile
 				{
 					Path = (string)d.database.name
 				};
-				RepositoryConnectionItemViewModel repositoryConnectionItemViewModel = new RepositoryConnectionItemViewModel(dhl, name, isOnlineRepository, file);
+				RepositoryConnectionItemViewModel repositoryConnectionItemViewModel = new RepositoryConnectionItemViewModel(base.dhl, name, isOnlineRepository, file);
 				viewModel.SetPublishedConnection(repositoryConnectionItemViewModel);
 			}
 			else
 			{
-				bool flag15 = viewModel.Connection != null && authorise;
-				if (flag15)
+				if (viewModel.Connection != null && authorise)
 				{
 					// The connection is made only when the caller asks for authorisation. Its
 					// properties are then copied back into the view model.

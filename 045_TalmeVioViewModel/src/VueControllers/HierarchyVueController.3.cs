@@ -56,9 +56,9 @@ namespace TalmeVio.ViewModel.VueControllers
                         {
                             // For slicers and active cells the unique name carries a Guid. A
                             // malformed one throws, which is logged and gives null.
-                            var g = book.FindGrid(Guid.Parse(uniqueName));
+                            var grid = book.FindGrid(Guid.Parse(uniqueName));
                             ret = new TalmeVio.Data.ReportDefinition.MemberSelection(
-                                new TalmeVio.Model.ActiveCellSelectionItem(book, g, h.UniqueName),
+                                new TalmeVio.Model.ActiveCellSelectionItem(book, grid, h.UniqueName),
                                 seltype, offset);
                         }
                         else
@@ -88,10 +88,10 @@ namespace TalmeVio.ViewModel.VueControllers
                             // Custom xml elements are read only while this reader is in scope.
                             using (new UnknownElementReader(book.ReadCustomXml))
                             {
-                                SelectionItem.TryReadSelectionItem(h, (string)item.xml, out SelectionItem? ss);
-                                if (ss != null)
+                                SelectionItem.TryReadSelectionItem(h, (string)item.xml, out SelectionItem? selectionItem);
+                                if (selectionItem != null)
                                 {
-                                    ret = new TalmeVio.Data.ReportDefinition.MemberSelection(ss, seltype, offset);
+                                    ret = new TalmeVio.Data.ReportDefinition.MemberSelection(selectionItem, seltype, offset);
                                 }
                                 // Leaves the switch after the reader is disposed, so InitMember is
                                 // never reached for xml items.

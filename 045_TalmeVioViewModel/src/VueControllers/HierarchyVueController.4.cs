@@ -186,9 +186,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
             // The indexer throws if AddHierarchy added nothing for this key, which happens when an
             // override does not add it.
-            HierarchyViewModel hierarchyViewModel = _hierarchies[connHierTup];
-
-            return hierarchyViewModel;
+            return _hierarchies[connHierTup];
         }
 
         protected async Task<string> GetMemberTree(Dictionary<string, string> query, string connJson, bool refreshTree = true)
@@ -432,8 +430,8 @@ namespace TalmeVio.ViewModel.VueControllers
             {
                 // For a hierarchy node, the default hierarchy is read from a dimension property
                 // and its caption is looked up from it.
-                string _defaultLevel = dataEngine.GetDimProp(conn, c.UniqueName, "XL3_DEFAULT_HIERARCHY");
-                string _defaultCaption = dataEngine.GetHierProp(conn, _defaultLevel, "HIERARCHY_CAPTION");
+                string defaultHierarchy = dataEngine.GetDimProp(conn, c.UniqueName, "XL3_DEFAULT_HIERARCHY");
+                string defaultCaption = dataEngine.GetHierProp(conn, defaultHierarchy, "HIERARCHY_CAPTION");
                 return new
                 {
                     uniqueName = c.UniqueName,
@@ -444,8 +442,8 @@ namespace TalmeVio.ViewModel.VueControllers
                     imageType = c.ImageType.ToString(),
                     defaultLevel = new
                     {
-                        uniqueName = _defaultLevel,
-                        caption = _defaultCaption
+                        uniqueName = defaultHierarchy,
+                        caption = defaultCaption
                     }
                 };
             }

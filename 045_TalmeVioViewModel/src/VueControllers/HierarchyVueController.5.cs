@@ -159,7 +159,7 @@ namespace TalmeVio.ViewModel.VueControllers
         {
             return new
             {
-                item = (object)GetSelectionItemJson(sel.Item, conn, displayProperty, isMeasure),
+                item = GetSelectionItemJson(sel.Item, conn, displayProperty, isMeasure),
                 selectionType = sel.SelectionType,
                 offset = GetRangeVariableJson(sel.Offset as IVariable, isNumeric: true),
                 offset2 = GetRangeVariableJson(sel.Offset2 as IVariable, isNumeric: true)

@@ -32,7 +32,7 @@ namespace TalmeVio.ViewModel.VueControllers
         private string GetMemberSelectionsFromPaste(Dictionary<string, string> query, string json )
         {
             List<MemberSelection> memberSelections = new List<MemberSelection>();
-            List<string> UnmatchedMembers = new List<string>();
+            List<string> unmatchedMembers = new List<string>();
             dynamic jMembers = JsonConvert.DeserializeObject(json);
             var connection = Hierarchy.Connection;
             var hierUn = query["hierarchy"];
@@ -74,7 +74,7 @@ namespace TalmeVio.ViewModel.VueControllers
                         }
                         catch
                         {
-                            UnmatchedMembers.Add(s);
+                            unmatchedMembers.Add(s);
                         }
                     }
                 }
@@ -82,7 +82,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
             // query must contain "displayProperty", or a KeyNotFoundException is thrown after all
             // the entries have been resolved.
-            return JsonConvert.SerializeObject(new { memberSelections = GetMemberSelectionsJson(memberSelections, connection, query["displayProperty"]), unmatchedMembers = UnmatchedMembers });
+            return JsonConvert.SerializeObject(new { memberSelections = GetMemberSelectionsJson(memberSelections, connection, query["displayProperty"]), unmatchedMembers = unmatchedMembers });
 
         }
 

@@ -47,12 +47,11 @@ namespace TalmeVio.ViewModel.VueControllers
             // JSON array.
             if (type == OlapObjectType.Hierarchy || type == OlapObjectType.Dimension)
             {
-                IEnumerable<MemberSelection> list = await GetFolderSelection(workbook, hierVM, param);
-                members.AddRange(list.Select(m => GetMemberSelectionJson(m, hierVM.Connection, displayProp)));
+                IEnumerable<MemberSelection> folderSelections = await GetFolderSelection(workbook, hierVM, param);
+                members.AddRange(folderSelections.Select(m => GetMemberSelectionJson(m, hierVM.Connection, displayProp)));
             }
 
-            string s = JsonConvert.SerializeObject(members);
-            return s;
+            return JsonConvert.SerializeObject(members);
         }
 
         /// <summary>
@@ -68,8 +67,8 @@ namespace TalmeVio.ViewModel.VueControllers
 
             List<object> members = new List<object>();
 
-            HierarchyViewModel hierNames = await GetHierarchyViewModel(query, connJson);
-            HierarchyTreeViewModel tree = hierNames.MemberSelections.TreeView;
+            HierarchyViewModel hierarchyVM = await GetHierarchyViewModel(query, connJson);
+            HierarchyTreeViewModel tree = hierarchyVM.MemberSelections.TreeView;
 
             string[] measureGroup = new string[] { };
 
@@ -82,8 +81,8 @@ namespace TalmeVio.ViewModel.VueControllers
             // The list is replaced only when the count differs or the first name differs, so an
             // unchanged single-group or empty filter leaves the view model untouched; with no
             // "measuregroup" key the filter becomes an empty array.
-            if ((hierNames != null && hierNames.VisibleMeasureGroups.Count != measureGroup.Length) || (hierNames?.VisibleMeasureGroups.FirstOrDefault() != measureGroup.FirstOrDefault()))
-                hierNames.SetVisibleMeasureGroups(measureGroup);
+            if ((hierarchyVM != null && hierarchyVM.VisibleMeasureGroups.Count != measureGroup.Length) || (hierarchyVM?.VisibleMeasureGroups.FirstOrDefault() != measureGroup.FirstOrDefault()))
+                hierarchyVM.SetVisibleMeasureGroups(measureGroup);
 
             SetTreeMaxLevel(query, tree);
 
@@ -129,7 +128,7 @@ namespace TalmeVio.ViewModel.VueControllers
                 // is set again so the nodes are rebuilt for that setting.
                 if (tree.HierarchiesShowLevels != dhl.Settings.ShowLevelsInMemberTree)
                 {
-                    tree.SetOlapContext(hierNames.Connection, ((OlapObject)hierNames.Hierarchy).UniqueName, null, wb, true);
+                    tree.SetOlapContext(hierarchyVM.Connection, ((OlapObject)hierarchyVM.Hierarchy).UniqueName, null, wb, true);
                 }
 
                 // Only the literal "false" hides levels; members are then shown so the tree is not
@@ -161,7 +160,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     // from an earlier call.
                     node.IsSelected = IsNodeSelected(node, query);
 
-                    members.Add(CreateJsonNode(dhl.DataEngine, hierNames.Connection, node, null, displayProp));
+                    members.Add(CreateJsonNode(dhl.DataEngine, hierarchyVM.Connection, node, null, displayProp));
                 }
             }
 

@@ -297,10 +297,10 @@ namespace TalmeVio.ViewModel.VueControllers
 
 		private string SetHierarchyFromJson(Dictionary<string, string> query, string json)
 		{
-			dynamic obj = JsonConvert.DeserializeObject(json);
+			dynamic hierarchyDef = JsonConvert.DeserializeObject(json);
 			// The dynamic JSON object is applied to the current hierarchy's dimension, then the
 			// selected-members view is refreshed so the reply reflects the new selections.
-			SetHierarchyFromJson(_ctrl.GetWorkbook(query), Hierarchy.Connection, Hierarchy.Report, obj, Hierarchy.Hierarchy);
+			SetHierarchyFromJson(_ctrl.GetWorkbook(query), Hierarchy.Connection, Hierarchy.Report, hierarchyDef, Hierarchy.Hierarchy);
 			Hierarchy.MemberSelections.SelectedMembers.Refresh();
 			return JsonConvert.SerializeObject("ok");
 		}

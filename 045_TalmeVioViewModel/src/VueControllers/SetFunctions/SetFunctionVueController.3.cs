@@ -29,9 +29,8 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 			{
 				TalmeVio.Data.ReportDefinition.ListSelectionItem listSelectionItem = new TalmeVio.Data.ReportDefinition.ListSelectionItem();
 				listSelectionItem.Items.Add((string)measureSel.uniqueName);
-				TalmeVio.Data.ReportDefinition.ListSelectionItem selectedItem = listSelectionItem;
 				dimension.MemberSelections.Add(new TalmeVio.Data.ReportDefinition.MemberSelection(
-					selectedItem,
+					listSelectionItem,
 					TalmeVio.Data.ReportDefinition.MemberSelectionType.Member,
 					0));
 			}
@@ -53,9 +52,9 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 				// Filter rows left without a hierarchy are skipped, so they add no dimension.
 				if (!string.IsNullOrEmpty(item.Hierarchy))
 				{
-					TalmeVio.Data.ReportDefinition.Dimension dimension2 = dhl.DataEngine.InitDimension(this.Connection, item.Hierarchy);
-					dimension2.MemberSelections.Add(item.MemberPicker.GetMemberSelection());
-					slice.Add(dimension2);
+					TalmeVio.Data.ReportDefinition.Dimension filterDimension = dhl.DataEngine.InitDimension(this.Connection, item.Hierarchy);
+					filterDimension.MemberSelections.Add(item.MemberPicker.GetMemberSelection());
+					slice.Add(filterDimension);
 				}
 			}
 		}

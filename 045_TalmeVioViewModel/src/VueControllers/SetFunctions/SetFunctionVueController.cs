@@ -193,12 +193,11 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
                 if (dim.UniqueName == MeasureHierarchy?.UniqueName) continue;
                 if (dim.MemberSelections.Count > 0)
                 {
-                    IVariable<string> var = BusinessTableTemplateViewModel.GetSelection(dim);
-                    slice.Add(dim.UniqueName, var);
+                    IVariable<string> selection = BusinessTableTemplateViewModel.GetSelection(dim);
+                    slice.Add(dim.UniqueName, selection);
                 }
             }
-            CubeSliceViewModel sliceViewModel = new CubeSliceViewModel(dhl, Connection, slice);
-            return sliceViewModel;
+            return new CubeSliceViewModel(dhl, Connection, slice);
         }
 
         private string GetCustomMeasures(Dictionary<string, string> query)
@@ -314,14 +313,14 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
         {
             // Each call to GetMeasureFromSlice overwrites MeasureHierarchy. After the right-hand
             // call, the field holds the right side's hierarchy.
-            Data.ReportDefinition.Dimension measureHierarchy = GetMeasureFromSlice(filter.LeftDimensions);
+            Data.ReportDefinition.Dimension leftMeasureHierarchy = GetMeasureFromSlice(filter.LeftDimensions);
             MemberPickerViewModel leftmeasure = new MemberPickerViewModel(dhl, Connection);
-            leftmeasure.SetDimension(measureHierarchy, measureHierarchy.MemberSelections.First());
+            leftmeasure.SetDimension(leftMeasureHierarchy, leftMeasureHierarchy.MemberSelections.First());
             object leftmeasureJson = GetMeasureSelection(leftmeasure);
 
-            Data.ReportDefinition.Dimension measureHierarchy2 = GetMeasureFromSlice(filter.RightDimensions);
+            Data.ReportDefinition.Dimension rightMeasureHierarchy = GetMeasureFromSlice(filter.RightDimensions);
             MemberPickerViewModel rightmeasure = new MemberPickerViewModel(dhl, Connection);
-            rightmeasure.SetDimension(measureHierarchy2, measureHierarchy2.MemberSelections.First());
+            rightmeasure.SetDimension(rightMeasureHierarchy, rightMeasureHierarchy.MemberSelections.First());
 
             return new
             {

@@ -21,16 +21,16 @@ namespace TalmeVio.ViewModel.VueControllers
         /// </summary>
         MeasureColumnViewModel FindMeasure(String json)
         {
-            dynamic dyn = JsonConvert.DeserializeObject(json);
+            dynamic measureDef = JsonConvert.DeserializeObject(json);
 
             // A missing aggregate property and an explicit JSON null both read as null here, so
             // both take the lookup without an aggregate.
-            if (dyn.aggregate!=null)
+            if (measureDef.aggregate!=null)
             {
-                return Editor.ColumnSets.FindMeasure((string)dyn.table, (string)dyn.column, (string)dyn.caption, Enum.ParseEnum<TabularAggregateTypes>((string)dyn.aggregate));
+                return Editor.ColumnSets.FindMeasure((string)measureDef.table, (string)measureDef.column, (string)measureDef.caption, Enum.ParseEnum<TabularAggregateTypes>((string)measureDef.aggregate));
             } else
             {
-                return Editor.ColumnSets.FindMeasure((string)dyn.table, (string)dyn.column, (string)dyn.caption);
+                return Editor.ColumnSets.FindMeasure((string)measureDef.table, (string)measureDef.column, (string)measureDef.caption);
             }
         }
 
@@ -40,7 +40,7 @@ namespace TalmeVio.ViewModel.VueControllers
 
             if (measure!=null)
             {
-                string json = JsonConvert.SerializeObject(
+                return JsonConvert.SerializeObject(
                     new
                     {
                         tableName = measure.TableName,
@@ -53,9 +53,6 @@ namespace TalmeVio.ViewModel.VueControllers
                         formatString = measure.FormatString
                     }
                 ) ;
-                
-
-                return json;
             } else
             {
                 // A missing measure is reported by throwing rather than by returning empty JSON.

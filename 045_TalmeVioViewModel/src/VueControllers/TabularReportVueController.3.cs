@@ -17,26 +17,26 @@ namespace TalmeVio.ViewModel.VueControllers
     {
         private string SetMeasure(Dictionary<string, string> query, string json)
         {
-            dynamic x = JsonConvert.DeserializeObject(json);
+            dynamic measureDef = JsonConvert.DeserializeObject(json);
             var measure = FindMeasure(query);
             if (measure != null)
             {
                 measure.ComparisonOperator =
-                    Enum.ParseEnum<ComparisonOperators>((string)x.comparisonOperator);
+                    Enum.ParseEnum<ComparisonOperators>((string)measureDef.comparisonOperator);
 
                 // Keys missing from the JSON leave the measure's current values in place.
-                if (x.value1 != null)
+                if (measureDef.value1 != null)
                     measure.Value1 =
-                        GetRangeVariableFromJson<IVariable<double>>(x.value1);
+                        GetRangeVariableFromJson<IVariable<double>>(measureDef.value1);
 
                 // The second threshold is replaced only when the client sends one and the measure
                 // already has a Value2; a measure without one never gains it here.
-                if (x.value2 != null && measure.Value2 != null)
+                if (measureDef.value2 != null && measure.Value2 != null)
                     measure.Value2 =
-                        GetRangeVariableFromJson<IVariable<double>>(x.value2);
+                        GetRangeVariableFromJson<IVariable<double>>(measureDef.value2);
 
-                if (x.format != null)
-                    measure.FormatString = (string)x.format;
+                if (measureDef.format != null)
+                    measure.FormatString = (string)measureDef.format;
             }
 
             // This runs even when no measure matches the query, so the table is marked changed

@@ -50,7 +50,7 @@ namespace TalmeVio.ViewModel.VueControllers
     private string AddFilterItems( Dictionary<string, string> query, string selections )
     {
       // Use dynamic to cast new items into a JSON object
-      dynamic array = JsonConvert.DeserializeObject( selections );
+      dynamic selectionDefs = JsonConvert.DeserializeObject( selections );
       var items = new List<object>();
       ColumnViewModel column;
       // A request naming a column filters on that column; otherwise the hierarchy lookup is used.
@@ -63,7 +63,7 @@ namespace TalmeVio.ViewModel.VueControllers
         column = Editor.ColumnSets.FindHierarchy( query[ "table" ], query[ "hierarchy" ] );
       }
 
-      foreach( dynamic s in array )
+      foreach( dynamic s in selectionDefs )
       {
         object item;
         // An item carrying non-empty xml is read from that xml; otherwise its value is built from

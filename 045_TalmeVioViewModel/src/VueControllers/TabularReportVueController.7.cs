@@ -78,9 +78,7 @@ namespace TalmeVio.ViewModel.VueControllers
                     }
                 }
             }
-            var str = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-
-            return str;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(result);
         }
 
         IEnumerable<DimensionSlicer> GetSlicers(Dictionary<string, string> query, MemberColumn column)
@@ -92,13 +90,12 @@ namespace TalmeVio.ViewModel.VueControllers
             // A slicer matches only when its query is a tabular report whose first select column
             // is a member column with the same table and column name; other select columns are
             // ignored.
-            var slicerList = filter.GetSlicers(slicer => slicer.DataSourceType == DataSourceTypes.Tabular
+            return filter.GetSlicers(slicer => slicer.DataSourceType == DataSourceTypes.Tabular
                 && slicer.Query is TabularReport
                 && ((TabularReport)slicer.Query).SelectColumns.Any()
                 && ((TabularReport)slicer.Query).SelectColumns[0] is MemberColumn
                 && ((MemberColumn)((TabularReport)slicer.Query).SelectColumns[0]).TableName == column.TableName
                 && ((MemberColumn)((TabularReport)slicer.Query).SelectColumns[0]).ColumnName == column.ColumnName);
-            return slicerList;
         }
 
         /// <summary>
@@ -107,9 +104,7 @@ namespace TalmeVio.ViewModel.VueControllers
         /// </summary>
         string SetColumnProperties(string json)
         {
-            var data = JsonConvert.DeserializeObject(json);
-
-            dynamic d = data;
+            dynamic d = JsonConvert.DeserializeObject(json);
 
             string tableName = d.table;
             string columnName = d.column;

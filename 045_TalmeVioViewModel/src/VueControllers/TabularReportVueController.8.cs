@@ -84,7 +84,7 @@ namespace TalmeVio.ViewModel.VueControllers
             dynamic message = JsonConvert.DeserializeObject(json);
             if (Editor.ColumnSets.FindColumn((string)message.table, (string)message.column, (string)message.caption) is ColumnViewModel column)
             {
-                var newCaption = (string) query["name"];
+                var newCaption = query["name"];
                 // Both the view model and the underlying column get the new caption, so they stay
                 // in step. No OnTableChanged runs, and the reply is only "ok".
                 column.Column.Caption = column.Caption = newCaption;
@@ -111,22 +111,22 @@ namespace TalmeVio.ViewModel.VueControllers
             }
             else
             {
-                string hierarcyName = query["hierarchy"];
-                Editor.ColumnSets.FindHierarchy(table, hierarcyName);
-                var members = dhl.DataEngine.SearchHierarchyMembers(Editor.Connection, table, hierarcyName, value,
+                string hierarchyName = query["hierarchy"];
+                Editor.ColumnSets.FindHierarchy(table, hierarchyName);
+                var members = dhl.DataEngine.SearchHierarchyMembers(Editor.Connection, table, hierarchyName, value,
                     SearchStringTypes.Contains, true);
                 foreach (var kvp in members)
                 {
                     var levelName = kvp.Key;
                     // The level number comes from the level's XL3_TABLEHIERLVL_NUMBER field.
                     // int.Parse throws if it is not numeric.
-                    var levelLevel = int.Parse(dhl.DataEngine.GetTableHierarchyLevel(Editor.Connection, table, hierarcyName,
+                    var levelNumber = int.Parse(dhl.DataEngine.GetTableHierarchyLevel(Editor.Connection, table, hierarchyName,
                         levelName)["XL3_TABLEHIERLVL_NUMBER"]);
 
                     foreach (var member in kvp.Value)
                     {
                         dynamic s = member;
-                        result.Add(GetColumnMemberTreeNodeJson(s, levelLevel, levelName));
+                        result.Add(GetColumnMemberTreeNodeJson(s, levelNumber, levelName));
                     }
                 }
             }

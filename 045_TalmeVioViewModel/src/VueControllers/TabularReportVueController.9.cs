@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.VueControllers
 		{
 			// Returns JSON: the member count of the requested column, or -1 when the query has no
 			// "column" key.
-			var ds = dhl.DataEngine;
+			var dataEngine = dhl.DataEngine;
 
 			// The "table" key is required; a query without it throws KeyNotFoundException before
 			// any lookup.
@@ -30,7 +30,7 @@ namespace TalmeVio.ViewModel.VueControllers
 			{
 				var columnName = query["column"];
 
-				var columnRowCounts = ds.GetColumnMemberCounts(Editor.Connection, tableName);
+				var columnRowCounts = dataEngine.GetColumnMemberCounts(Editor.Connection, tableName);
 
 				// An unknown column name is an error, not -1, so callers can tell "no column
 				// asked" from "bad column".

@@ -146,13 +146,13 @@ namespace TalmeVio.ViewModel.VueControllers
 
         private string GetTabularDefinition()
         {
-            var obj = new
+            var definition = new
             {
                 SelectColumns = Editor.SelectColumns.Select(c => TabularTreeVue.GetColumnJson(Editor.Connection, c, true)),
                 WhereColumns = Editor.WhereColumns.Select(c => TabularTreeVue.GetColumnJson(Editor.Connection, c, true)),
                 CanAggregate = Editor.CanAggregate
             };
-            return Newtonsoft.Json.JsonConvert.SerializeObject(obj);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(definition);
         }
 
         private string GetColumnMembers(Dictionary<string, string> query)

@@ -79,14 +79,14 @@ namespace TalmeVio.ViewModel.VueControllers
                     // is then widened to an array variable, so a linked cell range becomes a
                     // range-backed list.
                     StringRangeViewModel atvm = new StringRangeViewModel(dhl, new StringArrayVariable(), true);
-                    atvm.CheckTypedAddress((string)rangevariable.range.address); IVariable<string> singel_file_var = atvm.GetVariable();
+                    atvm.CheckTypedAddress((string)rangevariable.range.address); IVariable<string> resolvedVariable = atvm.GetVariable();
                     // If the address resolved to a linked range, the whole range is wrapped so
                     // each cell becomes a list entry. Otherwise the single resolved string becomes
                     // a one-element list.
-                    if (singel_file_var is IRangeVariable RefVar)
-                        return (T)(object)new StringRangeVariableArray(((IRangeContainer)RefVar).Range);
+                    if (resolvedVariable is IRangeVariable linkedRange)
+                        return (T)(object)new StringRangeVariableArray(((IRangeContainer)linkedRange).Range);
                     else
-                        return (T)(object)new StringArrayVariable(new string[] { singel_file_var.Value });
+                        return (T)(object)new StringArrayVariable(new string[] { resolvedVariable.Value });
                 }
                 else if (HasProperty(rangevariable, "value"))
                 {

@@ -20,7 +20,7 @@ namespace TalmeVio.ViewModel.VueControllers
         /// </summary>
         public static bool HasProperty(dynamic tocheck, string name)
         {
-            return tocheck is JObject obj && obj.TryGetValue(name, out JToken t) && t.ToObject<object>() != null;
+            return tocheck is JObject jsonObject && jsonObject.TryGetValue(name, out JToken token) && token.ToObject<object>() != null;
         }
 
         /// <summary>

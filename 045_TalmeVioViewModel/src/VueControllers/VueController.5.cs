@@ -40,8 +40,8 @@ namespace TalmeVio.ViewModel.VueControllers
             {// current member selected
                 // The CurrentMember placeholder stands for whichever member is current when the
                 // report is evaluated, rather than a fixed unique name.
-                MemberSelection ccm = new MemberSelection(new CurrentMember(), MemberSelectionType.Exclude, 0);
-                picker.MemberSelected(ccm);
+                MemberSelection currentMemberSelection = new MemberSelection(new CurrentMember(), MemberSelectionType.Exclude, 0);
+                picker.MemberSelected(currentMemberSelection);
             }
             else if (!string.IsNullOrEmpty((string)def.uniqueName))
             {//it's memberselection type variable from spreadsheet

@@ -57,8 +57,8 @@ namespace TalmeVio.Web.Mvc.Controller
             }
             // Zip stops at the shortest input, so a value array smaller than the range leaves the
             // trailing cells out of the result, and extra values are dropped.
-            var l1 = rng.Zip(oldValues, (cell, oldValFromArray) => (cell, oldValFromArray));
-            return l1.Zip(newValues, (pair, newValFromArray) => (pair.cell, pair.oldValFromArray, newValFromArray));
+            var cellsWithOldValues = rng.Zip(oldValues, (cell, oldValFromArray) => (cell, oldValFromArray));
+            return cellsWithOldValues.Zip(newValues, (pair, newValFromArray) => (pair.cell, pair.oldValFromArray, newValFromArray));
         }
 
         /// <summary>

@@ -622,7 +622,7 @@ namespace TalmeVio.Web.Mvc.Controller
                         }
                     }
 
-                    int i0=0;
+                    int commaIndex=0;
                     memberProperties[0] = memberProperties[0].Trim();
                     int IndexOfHier = 0;
                     string newProperties = memberProperties[0];
@@ -653,9 +653,9 @@ namespace TalmeVio.Web.Mvc.Controller
                             // first comma is kept.
                             if (newProperties.Contains("PROPERTY")|| newProperties.Contains("RESET"))
                             {
-                                i0 = newProperties.IndexOf(',');
-                                if(i0 != -1)
-                                    newProperties = newProperties.Substring(0, i0);
+                                commaIndex = newProperties.IndexOf(',');
+                                if(commaIndex != -1)
+                                    newProperties = newProperties.Substring(0, commaIndex);
                             }
                             newProperties = newProperties.Trim();
 
@@ -675,9 +675,9 @@ namespace TalmeVio.Web.Mvc.Controller
                             if (newProperties.EndsWith(",")) newProperties = newProperties.Remove(newProperties.Length - 1);
                             if (newProperties.Contains("PROPERTY") || newProperties.Contains("RESET"))
                             {
-                                i0 = newProperties.IndexOf(',');
-                                if (i0 != -1)
-                                    newProperties = newProperties.Substring(0, i0);
+                                commaIndex = newProperties.IndexOf(',');
+                                if (commaIndex != -1)
+                                    newProperties = newProperties.Substring(0, commaIndex);
                             }
                             newProperties = newProperties.Trim();
                             newdimen = newProperties.Split(new[] { '.' })[1];
@@ -975,12 +975,12 @@ namespace TalmeVio.Web.Mvc.Controller
                     TalmeVio.Controller.TrackChangesController.HandleChange(Book, ssCell.Worksheet.Name, changedAreas.ToArray());
                 }
 
-                double height2 = ssCell.EntireRow.Height;
+                double newHeight = ssCell.EntireRow.Height;
                 // Only growth is handled. A row grown from 15 to 30 points inserts 15 points of
                 // space below it, pushing moving ranges down, and shrinking is ignored.
-                if (height2 > height)
+                if (newHeight > height)
                 {
-                    float extend = (float)(height2 - height);
+                    float extend = (float)(newHeight - height);
 
                     WebSheet ws = Book.WebSheets[ssCell.Worksheet.Name];
                     ws.SetRowHeight(ssCell, (ws.RowHeight(ssCell) + extend));

@@ -400,15 +400,15 @@ namespace TalmeVio.Web.Mvc.View
 
 				// Ideally this value should not be persisted to the database, because it can be different
 				// from the stored value, confusing whether a fallback occurred.
-				if (conn is Connection c2)
+				if (conn is Connection dataConnection)
 				{
 					// Connection and RelationalConnection keep non-persisted keys in different
 					// collections, so each type is handled on its own.
-					c2.Properties.NonPersistedKeys.Add("XL3_SIGNINTYPE");
+					dataConnection.Properties.NonPersistedKeys.Add("XL3_SIGNINTYPE");
 				}
-				else if (conn is RelationalConnection c3)
+				else if (conn is RelationalConnection relationalConnection)
 				{
-					c3.Properties.NonPersistedKeys.Add("XL3_SIGNINTYPE");
+					relationalConnection.Properties.NonPersistedKeys.Add("XL3_SIGNINTYPE");
 				}
 
 				return false;

@@ -113,36 +113,36 @@ public partial class WebRendererWS : IRendererWS
 				}
 				else
 				{
-					object value2 = range.Value;
-					if (value2 is object[,] list)
+					object rangeValue = range.Value;
+					if (rangeValue is object[,] cellValues)
 					{
-						List<object> list2 = new List<object>(list.Length);
-						int num = 0;
-						int num2 = 0;
-						foreach (object item in list)
+						List<object> values = new List<object>(cellValues.Length);
+						int lastNonNullIndex = 0;
+						int index = 0;
+						foreach (object item in cellValues)
 						{
-							list2.Add(item);
+							values.Add(item);
 							if (item != null)
 							{
-								num = num2;
+								lastNonNullIndex = index;
 							}
-							num2++;
+							index++;
 						}
 						// Trailing nulls are trimmed: for cells {1, null, 3, null, null} the last
 						// non-null index is 2, so the value becomes {1, null, 3}. Interior nulls
 						// stay. When every cell is null the index stays 0, so one null element is
 						// kept and the array is never empty.
-						if (num < list2.Count - 1)
+						if (lastNonNullIndex < values.Count - 1)
 						{
-							list2.RemoveRange(num + 1, list2.Count - 1 - num);
+							values.RemoveRange(lastNonNullIndex + 1, values.Count - 1 - lastNonNullIndex);
 						}
-						value = list2.ToArray();
+						value = values.ToArray();
 					}
 					else
 					{
 						// A single-cell range returns a scalar, not a 2-D array, so it is wrapped
 						// into a one-element array.
-						value = new object[1] { value2 };
+						value = new object[1] { rangeValue };
 					}
 				}
 				cellParameter.UpdateCurrentValue(value);
@@ -161,15 +161,15 @@ public partial class WebRendererWS : IRendererWS
 	/// </summary>
 	private void PrepareQueryTables(TalmeVio.Model.Pager.PagerRenderTypes pagerRenderType, List<QueryTable> QueriesRan)
 	{
-		bool flag = false;
+		bool refreshed = false;
 		foreach (WebSheet worksheet in Book.Worksheets)
 		{
-			IWorksheet worksheet2 = Book.Workbook.Worksheets[worksheet.Name];
+			IWorksheet workbookSheet = Book.Workbook.Worksheets[worksheet.Name];
 			foreach (QueryTable queryTable in worksheet.QueryTables)
 			{
-				if (RunQueryTable(worksheet, worksheet2, queryTable))
+				if (RunQueryTable(worksheet, workbookSheet, queryTable))
 				{
-					flag = true;
+					refreshed = true;
 					QueriesRan.Add(queryTable);
 				}
 			}
@@ -177,16 +177,15 @@ public partial class WebRendererWS : IRendererWS
 		TalmeVio.Model.Table[] tablesRefreshedByRunSql = Book.GetTablesRefreshedByRunSql();
 		if (tablesRefreshedByRunSql.Length != 0)
 		{
-			TalmeVio.Model.Table[] array = tablesRefreshedByRunSql;
-			foreach (TalmeVio.Model.Table tbl in array)
+			foreach (TalmeVio.Model.Table tbl in tablesRefreshedByRunSql)
 			{
 				RenderTable(tbl, pagerRenderType);
-				flag = true;
+				refreshed = true;
 			}
 		}
 		// The RunSql list is cleared even when it was empty, so each table renders once per call.
 		Book.ClearTablesRefreshedByRunSql();
-		if (flag)
+		if (refreshed)
 		{
 			Book.Calculate();
 		}
@@ -243,90 +242,90 @@ public partial class WebRendererWS : IRendererWS
 			worksheet.RecalcMicrochartColumnWidths();
 			if (worksheet.ColumnsToAutoFit != null && worksheet.ColumnsToAutoFit.Count > 0)
 			{
-				int[] array = worksheet.ColumnsToAutoFit.ToArray();
-				foreach (int num in array)
+				int[] columnIndexes = worksheet.ColumnsToAutoFit.ToArray();
+				foreach (int column in columnIndexes)
 				{
 					// Indexes beyond the workbook's column limit are skipped, because Cells would
 					// not accept them.
-					if (num >= Book.Workbook.WorkbookSet.MaxColumns)
+					if (column >= Book.Workbook.WorkbookSet.MaxColumns)
 					{
 						continue;
 					}
-					IWorksheet worksheet2 = Book.Workbook.Worksheets[worksheet.Name];
-					IRange entireColumn = worksheet2.Cells[0, num].EntireColumn;
-					float num2 = worksheet.ColumnWidth(entireColumn);
+					IWorksheet workbookSheet = Book.Workbook.Worksheets[worksheet.Name];
+					IRange entireColumn = workbookSheet.Cells[0, column].EntireColumn;
+					float oldWidth = worksheet.ColumnWidth(entireColumn);
 					if (worksheet.ColumnHidden(entireColumn))
 					{
 						continue;
 					}
 					entireColumn.AutoFit();
-					float num3 = (float)entireColumn.Width;
-					if (worksheet.ColumnInfo.TryGetValue(num, out var value) && value.MaxIndentLevel > 0)
+					float newWidth = (float)entireColumn.Width;
+					if (worksheet.ColumnInfo.TryGetValue(column, out var columnInfo) && columnInfo.MaxIndentLevel > 0)
 					{
 						// Indentation is not counted by AutoFit, so the pixels for the deepest
 						// indent level are converted to points and added.
-						num3 += Book.WindowInfo.PixelToPoint(CssWriter.GetIndentPixels(value.MaxIndentLevel));
+						newWidth += Book.WindowInfo.PixelToPoint(CssWriter.GetIndentPixels(columnInfo.MaxIndentLevel));
 					}
-					if (worksheet.MicrochartColumnWidths.TryGetValue(num, out var value2))
+					if (worksheet.MicrochartColumnWidths.TryGetValue(column, out var microchartWidth))
 					{
 						// The microchart width is in pixels plus cell padding. It is converted to
 						// points and wins only when it is wider than the fitted text.
-						value2 += ((BoxModelElement)DefaultCssCellPadding).Width / Book.WindowInfo.PointToPixelRatio;
-						if (value2 > num3)
+						microchartWidth += ((BoxModelElement)DefaultCssCellPadding).Width / Book.WindowInfo.PointToPixelRatio;
+						if (microchartWidth > newWidth)
 						{
-							num3 = value2;
+							newWidth = microchartWidth;
 						}
 					}
 					// This tolerance avoids rewriting widths and shifting space for rounding
 					// noise.
-					if (Math.Abs(num3 - num2) > 0.001)
+					if (Math.Abs(newWidth - oldWidth) > 0.001)
 					{
-						worksheet.SetColumnWidth(entireColumn, num3);
-						float num4 = num2;
+						worksheet.SetColumnWidth(entireColumn, newWidth);
+						float offset = oldWidth;
 						// The offset starts at the old width of this column and then adds every
 						// column to its left. The delta in width is then inserted there, so
 						// floating objects to the right shift.
-						for (int j = 0; j < num; j++)
+						for (int j = 0; j < column; j++)
 						{
-							num4 += worksheet.ColumnWidth(worksheet2.Cells[0, j]);
+							offset += worksheet.ColumnWidth(workbookSheet.Cells[0, j]);
 						}
-						worksheet.InsertHorizontalSpace(num4, num3 - num2, WebSheet.SpaceInsertionMode.MovingRange);
+						worksheet.InsertHorizontalSpace(offset, newWidth - oldWidth, WebSheet.SpaceInsertionMode.MovingRange);
 					}
 				}
 			}
 			if (worksheet.RowsToAutoFit != null && worksheet.RowsToAutoFit.Count > 0)
 			{
 				Dictionary<int, double> correctColumnWidths = worksheet.SetCorrectColumnWidths();
-				int[] array = worksheet.RowsToAutoFit.ToArray();
-				foreach (int num5 in array)
+				int[] rowIndexes = worksheet.RowsToAutoFit.ToArray();
+				foreach (int row in rowIndexes)
 				{
-					if (num5 >= Book.Workbook.WorkbookSet.MaxRows)
+					if (row >= Book.Workbook.WorkbookSet.MaxRows)
 					{
 						continue;
 					}
-					IWorksheet worksheet3 = Book.Workbook.Worksheets[worksheet.Name];
-					IRange entireRow = worksheet3.Cells[num5, 0].EntireRow;
-					float num6 = worksheet.RowHeight(entireRow);
+					IWorksheet workbookSheet = Book.Workbook.Worksheets[worksheet.Name];
+					IRange entireRow = workbookSheet.Cells[row, 0].EntireRow;
+					float oldHeight = worksheet.RowHeight(entireRow);
 					if (!worksheet.RowHidden(entireRow))
 					{
 						entireRow.AutoFit();
-						float num7 = (float)Math.Ceiling(entireRow.Height);
-						if (Math.Abs(num7 - num6) > 0.1)
+						float newHeight = (float)Math.Ceiling(entireRow.Height);
+						if (Math.Abs(newHeight - oldHeight) > 0.1)
 						{
 							// After rounding the height up, about one point per ten is added, less
 							// one. For example, 37 becomes 37 + 3 - 1 = 39, and 8 becomes 8 + 0 -
 							// 1 = 7.
-							num7 += (int)num7 / 10 - 1;
-							worksheet.SetRowHeight(entireRow, num7);
+							newHeight += (int)newHeight / 10 - 1;
+							worksheet.SetRowHeight(entireRow, newHeight);
 							// The offset starts at the old height and then adds the rows above
 							// this one. Space is inserted by the change in height, and the rows
 							// that follow move down.
-							float num8 = num6;
-							for (int l = 0; l < num5; l++)
+							float offset = oldHeight;
+							for (int l = 0; l < row; l++)
 							{
-								num8 += worksheet.RowHeight(worksheet3.Cells[l, 0]);
+								offset += worksheet.RowHeight(workbookSheet.Cells[l, 0]);
 							}
-							worksheet.InsertVerticalSpace(num8, num7 - num6, WebSheet.SpaceInsertionMode.MovingRange);
+							worksheet.InsertVerticalSpace(offset, newHeight - oldHeight, WebSheet.SpaceInsertionMode.MovingRange);
 						}
 					}
 					// Row auto-fit can change column widths, so the widths captured before the
@@ -380,31 +379,31 @@ public partial class WebRendererWS : IRendererWS
 			// its Guid, or shows it through a valid viewport. A floating viewport is checked
 			// against the sheet it floats from. A range viewport is checked against the range's
 			// sheet, or by named-range name and scope when the range is no longer valid.
-			foreach (WebViewport allViewport in webSheet.AllViewports)
+			foreach (WebViewport viewport in webSheet.AllViewports)
 			{
-				if (!allViewport.IsValid)
+				if (!viewport.IsValid)
 				{
 					continue;
 				}
-				if (allViewport.Type == TalmeVio.Model.Viewport.Types.Floating)
+				if (viewport.Type == TalmeVio.Model.Viewport.Types.Floating)
 				{
-					WebSheet webSheet2 = Book.WebSheets[allViewport.FloatingObjectSheetName];
-					if (getSheetObjects(webSheet2).Contains(obj) || getRequirements(webSheet2).Contains(obj.Guid))
+					WebSheet floatingSheet = Book.WebSheets[viewport.FloatingObjectSheetName];
+					if (getSheetObjects(floatingSheet).Contains(obj) || getRequirements(floatingSheet).Contains(obj.Guid))
 					{
 						return true;
 					}
 				}
-				else if (allViewport.Range != null)
+				else if (viewport.Range != null)
 				{
-					if (allViewport.Range.IsValid)
+					if (viewport.Range.IsValid)
 					{
-						WebSheet webSheet3 = (WebSheet)allViewport.Range.Worksheet;
-						if (getSheetObjects(webSheet3).Contains(obj) || getRequirements(webSheet3).Contains(obj.Guid))
+						WebSheet rangeSheet = (WebSheet)viewport.Range.Worksheet;
+						if (getSheetObjects(rangeSheet).Contains(obj) || getRequirements(rangeSheet).Contains(obj.Guid))
 						{
 							return true;
 						}
 					}
-					else if (!string.IsNullOrEmpty(allViewport.Range.Name) && obj.NamedRanges.Any((ILinkedNamedRange onr) => onr.Scope == allViewport.Range.NameScope && onr.Name == allViewport.Range.Name))
+					else if (!string.IsNullOrEmpty(viewport.Range.Name) && obj.NamedRanges.Any((ILinkedNamedRange onr) => onr.Scope == viewport.Range.NameScope && onr.Name == viewport.Range.Name))
 					{
 						return true;
 					}
@@ -423,32 +422,32 @@ public partial class WebRendererWS : IRendererWS
 		{
 			CalculateIfRequired(item, ReportInputTypes.DrivenRange);
 		}
-		IRange range2 = sheet.EvaluateRange(range);
-		if (range2 == null)
+		IRange cells = sheet.EvaluateRange(range);
+		if (cells == null)
 		{
 			return null;
 		}
 		// A calculate is also run unless the range is known to hold only constants.
-		if (!range2.HasFormulaDefined || range2.HasFormula)
+		if (!cells.HasFormulaDefined || cells.HasFormula)
 		{
 			CalculateIfRequired(item, ReportInputTypes.DrivenRange);
 		}
-		List<string> list = new List<string>();
-		foreach (IRange item2 in range2)
+		List<string> strings = new List<string>();
+		foreach (IRange cell in cells)
 		{
-			string text = item2.Text;
+			string text = cell.Text;
 			// A blank display text falls back to the raw value only when asked. Empty strings are
 			// never added to the list.
-			if (string.IsNullOrEmpty(text) && UseValueForBlanks && item2.Value != null)
+			if (string.IsNullOrEmpty(text) && UseValueForBlanks && cell.Value != null)
 			{
-				text = item2.Value.ToString();
+				text = cell.Value.ToString();
 			}
 			if (!string.IsNullOrEmpty(text))
 			{
-				list.Add(text);
+				strings.Add(text);
 			}
 		}
-		return list;
+		return strings;
 	}
 
 	protected void CalculateIfRequired(DependentItem item, ReportInputTypes inputTypes)
@@ -470,11 +469,11 @@ public partial class WebRendererWS : IRendererWS
 				// Post-calculate actions can change cells. Whenever any action returns true, the
 				// book is calculated again, and this repeats until no action asks for another
 				// pass.
-				bool flag = true;
-				while (flag)
+				bool calculateAgain = true;
+				while (calculateAgain)
 				{
 					Book.Calculate();
-					flag = false;
+					calculateAgain = false;
 					if (Book.PostCalculateActions.Count <= 0)
 					{
 						continue;
@@ -484,7 +483,7 @@ public partial class WebRendererWS : IRendererWS
 						Book.PostCalculateActions.Executing = true;
 						foreach (Func<bool> postCalculateAction in Book.PostCalculateActions)
 						{
-							flag |= postCalculateAction();
+							calculateAgain |= postCalculateAction();
 						}
 						continue;
 					}
@@ -541,8 +540,8 @@ public partial class WebRendererWS : IRendererWS
 			// items that have run.
 			foreach (DependentItem.DependentItemAncestor ancestor in item.Ancestors)
 			{
-				int num = m_DependencyItemsRunSinceCalculate.FindIndex((DependentItem runItem) => runItem.ItemType == ancestor.ItemType && runItem.ID == ancestor.ID);
-				if (num > -1)
+				int runIndex = m_DependencyItemsRunSinceCalculate.FindIndex((DependentItem runItem) => runItem.ItemType == ancestor.ItemType && runItem.ID == ancestor.ID);
+				if (runIndex > -1)
 				{
 					return true;
 				}

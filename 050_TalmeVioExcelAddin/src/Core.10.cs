@@ -319,10 +319,10 @@ namespace TalmeVio.Excel.Addin
                     }
                 }
 
-                foreach (var newKv in gridRanges)
+                foreach (var gridRange in gridRanges)
                 {
-                    var grid = newKv.Key;
-                    var gridCells = new Excel.Model.Range(WorkbookSet.GetWorksheet(newKv.Value), newKv.Value);
+                    var grid = gridRange.Key;
+                    var gridCells = new Excel.Model.Range(WorkbookSet.GetWorksheet(gridRange.Value), gridRange.Value);
                     var controller = new GridController(WorkbookSet.DataEngine, wb, grid);
                     controller.ExcludeTuples(gridCells);
                     wb.RefreshGrid(grid);

@@ -201,15 +201,15 @@ namespace TalmeVio.Excel.Addin
                 // breakout dimension itself.
                 if (oGrid.Report.FindDimension(oBreakoutDim.UniqueName).Dimensions.Axis.ID == Axes.Unused)
                 {
-                    var nd = oNewReport.FindDimension(oBreakoutDim.UniqueName);
+                    var newReportDim = oNewReport.FindDimension(oBreakoutDim.UniqueName);
                     var selection = new MemberSelection(new DefaultMember());
-                    if (nd == oBreakoutDim)
+                    if (newReportDim == oBreakoutDim)
                     {
                         selection.SelectionType = breakoutSelection.SelectionType;
                         selection.Offset = breakoutSelection.Offset;
                     }
 
-                    nd.MemberSelections.Add(selection);
+                    newReportDim.MemberSelections.Add(selection);
                 }
 
                 // The measures hierarchy name comes from a cube property and may not be found, so

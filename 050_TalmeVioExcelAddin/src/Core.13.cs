@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                 if (ClearColumnsAndRows)
                 {
                     grd = WorkbookSet.GetGrid(ActiveCell);
-                    ExcelGridController excelGridController = (ExcelGridController) this.GetGridController(book, grd);
+                    ExcelGridController excelGridController = this.GetGridController(book, grd);
                     excelGridController.ClearSetFunctions(Data.ReportDefinition.Axes.Columns);
                     excelGridController.ClearSetFunctions(Data.ReportDefinition.Axes.Rows);
                 }

@@ -189,10 +189,10 @@ namespace TalmeVio.Excel.Addin
         return;
       }
 
-      var GridController = GetGridController(grid.Location.Worksheet.Workbook, grid);
+      var gridController = GetGridController(grid.Location.Worksheet.Workbook, grid);
       // The grid is redrawn only when the commit reports success, so a failed commit leaves the
       // grid showing its pending writes.
-      if (GridController.CommitWrites())
+      if (gridController.CommitWrites())
       {
         RefreshGrid(grid.Location.Worksheet, grid, false);
       }
@@ -523,7 +523,7 @@ namespace TalmeVio.Excel.Addin
     {
       var oGrid = GetActiveGrid(WorkbookSet.ActiveCell);
       var oWB = WorkbookSet.GetWorkbook();
-      var Worksht = WorkbookSet.GetWorksheet();
+      var worksheet = WorkbookSet.GetWorksheet();
 
       if (oGrid != null)
       {
@@ -534,13 +534,13 @@ namespace TalmeVio.Excel.Addin
         // the chart's first default.
         foreach (var dim in oGrid.Report.Axes[Axes.Rows].Dimensions.Union(oGrid.Report.Axes[Axes.Columns].Dimensions))
         {
-          var dim2 = new GridChartDimension();
-          dim2.UniqueName = dim.UniqueName;
-          dim2.Level = 0;
-          gc.Dimensions.Add(dim2);
+          var chartDimension = new GridChartDimension();
+          chartDimension.UniqueName = dim.UniqueName;
+          chartDimension.Level = 0;
+          gc.Dimensions.Add(chartDimension);
         }
 
-        using (var oform = new GridChartForm(WorkbookSet, oGrid.Report.Connection, gc, Worksht))
+        using (var oform = new GridChartForm(WorkbookSet, oGrid.Report.Connection, gc, worksheet))
         {
           var dialogResult = oform.ShowDialog();
 
@@ -550,11 +550,11 @@ namespace TalmeVio.Excel.Addin
             {
               var oldChart = oform.SelectedChart;
 
-              var oChartObjs = Worksht.ExcelWorksheet.ChartObjects(System.Reflection.Missing.Value);
+              var oChartObjs = worksheet.ExcelWorksheet.ChartObjects(System.Reflection.Missing.Value);
               var oOrigin = oGrid.GetDataOrigin();
               // The anchor cell is on the grid's top row, one column past the right edge of the
               // data area, so the chart never covers the grid's values.
-              var oRng = (TalmeVio.Excel.Model.Range)Worksht.Cells[oGrid.Position.Y, oOrigin.X + oGrid.DataWidth + 1];
+              var oRng = (TalmeVio.Excel.Model.Range)worksheet.Cells[oGrid.Position.Y, oOrigin.X + oGrid.DataWidth + 1];
               var initX = oRng.ExcelRange.Left;
               var initY = oRng.ExcelRange.Top;
 
@@ -567,7 +567,7 @@ namespace TalmeVio.Excel.Addin
               // only afterwards.
               ExcelChartHelper.CopyChart(oldChart.Chart, oEco.Chart, oform.GetWB(), oWB.ExcelWorkbook);
 
-              var hh = oEco.Height;
+              var originalHeight = oEco.Height;
               // Each extra chart on the same grid is offset by 50 points down and right, so with
               // two existing charts the new one sits 100 points below and right of the first cell
               // past the data.
@@ -577,17 +577,17 @@ namespace TalmeVio.Excel.Addin
               if (oEco.Height == 0)
               {
                 oEco.Top = 0;
-                oEco.Height = hh;
+                oEco.Height = originalHeight;
               }
 
-              var ww = oEco.Width;
+              var originalWidth = oEco.Width;
               oEco.Left = initX + oGrid.Charts.Count * 50;
               // Same recovery for width: a zero width after the move puts the chart at the left
               // edge and restores the earlier width.
               if (oEco.Width == 0)
               {
                 oEco.Left = 0;
-                oEco.Width = ww;
+                oEco.Width = originalWidth;
               }
 
               oEco.Name = gc.ChartName;
@@ -601,7 +601,7 @@ namespace TalmeVio.Excel.Addin
               // The chart definition is added to the grid only after the Excel chart exists, so
               // the count used for the offsets above excludes this chart.
               oGrid.Charts.Add(gc);
-              RefreshGrid(Worksht, oGrid, false);
+              RefreshGrid(worksheet, oGrid, false);
               RefreshRequiredReports();
               oEco.TopLeftCell.Show();
 
@@ -618,7 +618,7 @@ namespace TalmeVio.Excel.Addin
         // back to the report sheet rather than the form's workbook.
         WorkbookSet.Activate(hideUpdate);
         oWB.Activate();
-        Worksht.Activate();
+        worksheet.Activate();
       }
     }
 

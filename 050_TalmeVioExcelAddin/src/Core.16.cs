@@ -385,16 +385,16 @@ namespace TalmeVio.Excel.Addin
                 // Default size 360 by 216 is used unless more than one cell is selected, in which
                 // case the control takes the selection's width and height and sits at the active
                 // cell.
-                var  widthh = 360f;
-                var  heightt = 216f;
+                var  width = 360f;
+                var  height = 216f;
 
                 if (WorkbookSet.SelectedRange?.Count > 1)
                 {    
-                    widthh = (float)WorkbookSet.SelectedRange.Width;
-                    heightt = (float)WorkbookSet.SelectedRange.Height;
+                    width = (float)WorkbookSet.SelectedRange.Width;
+                    height = (float)WorkbookSet.SelectedRange.Height;
                 }
 
-                var size = new RectangleF((float)WorkbookSet.ActiveCell.Left, (float)WorkbookSet.ActiveCell.Top, widthh, heightt);
+                var size = new RectangleF((float)WorkbookSet.ActiveCell.Left, (float)WorkbookSet.ActiveCell.Top, width, height);
                 return AddNewSmallMultipleControl(oWB, oSheet, smc, size);
             }
 

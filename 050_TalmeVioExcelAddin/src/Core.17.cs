@@ -196,17 +196,17 @@ namespace TalmeVio.Excel.Addin
 
     internal void InsertSmallMultiplesForCube(Action<Excel.Model.SmallMultipleChart>? configureSetup = null, Action<Excel.Model.SmallMultipleChart>? configureAppearance = null)
     {
-      var cnnct = CheckHasConnection(true, QueryTypes.Relational, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
+      var conn = CheckHasConnection(true, QueryTypes.Relational, TalmeVio.Model.DatabaseCapabilities.Capabilities.ChartShowSummary);
       if (WorkbookSet.ActiveCell == null)
       {
         return;
       }
 
-      if (cnnct != null)
+      if (conn != null)
       {
         var chart = new Excel.Model.SmallMultipleChart();
         chart.SetNewChartDefaults();
-        TalmeVio.Excel.Controller.ExcelSmallMultipleChartController.SetupNewCubeChart(WorkbookSet.DataEngine, cnnct, chart, WorkbookSet.UserSettings);
+        TalmeVio.Excel.Controller.ExcelSmallMultipleChartController.SetupNewCubeChart(WorkbookSet.DataEngine, conn, chart, WorkbookSet.UserSettings);
         configureSetup?.Invoke(chart);
 
         InsertSmallMultipleChart(chart);

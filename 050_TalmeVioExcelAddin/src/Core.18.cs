@@ -427,10 +427,10 @@ namespace TalmeVio.Excel.Addin
 
                 // Every child viewport is given the same size as the paged viewport so pages fill
                 // the whole control.
-                foreach (TalmeVio.Model.Viewport vpx2 in vp.Viewports)
+                foreach (TalmeVio.Model.Viewport childViewport in vp.Viewports)
                 {
-                    vpx2.Width = newSize.Width;
-                    vpx2.Height = newSize.Height;
+                    childViewport.Width = newSize.Width;
+                    childViewport.Height = newSize.Height;
                 }
                 sheet.PagedViewports.Add(vp);
 

@@ -178,15 +178,15 @@ namespace TalmeVio.Excel.Addin
                 // same row as its location.
                 if (vals is object[,])
                 {
-                    var vals2 = (object[,])vals;
-                    var lb = vals2.GetLowerBound(0);
-                    var ub = vals2.GetUpperBound(0);
-                    var colIdx = vals2.GetLowerBound(1);
+                    var valueArray = (object[,])vals;
+                    var lb = valueArray.GetLowerBound(0);
+                    var ub = valueArray.GetUpperBound(0);
+                    var colIdx = valueArray.GetLowerBound(1);
                     // One location per row. For example, bounds 1..10 give 10 entries.
                     locations = new string[ub - lb + 1];
                     for (int r = 0; r < locations.Length; r++)
                     {
-                        var v = vals2[lb + r, colIdx];
+                        var v = valueArray[lb + r, colIdx];
                         locations[r] = v == null ? null : v.ToString();
                     }
                 }
@@ -502,17 +502,17 @@ namespace TalmeVio.Excel.Addin
 
                     var affectedSlicers = new List<DimensionSlicer>();
 
-                    foreach (var kvp in e.Comment.Parameters)
+                    foreach (var parameter in e.Comment.Parameters)
                     {
                         // Each parameter is a cell reference and a value. Only cells whose value
                         // actually changes are written, and only those cells mark slicers for an
                         // update.
-                        var rng = sheet.EvaluateRange(kvp.Item1);
+                        var rng = sheet.EvaluateRange(parameter.Item1);
                         if (rng != null)
                         {
-                            if (rng.Value != kvp.Item2)
+                            if (rng.Value != parameter.Item2)
                             {
-                                rng.Value = kvp.Item2;
+                                rng.Value = parameter.Item2;
                                 foreach (var affectedSlicer in dcon.GetSlicersOutputtingAt(rng))
                                 {
                                     // A slicer fed by several changed cells is added once, so it
@@ -600,12 +600,12 @@ namespace TalmeVio.Excel.Addin
                 TaskPaneFactory.FormulaDrilldownPane.MakeVisible(true, Application.ActiveWindow, true);
             }
 
-            var war = pane.HostedControl as ViewModel.Interfaces.IFormulaDrilldownPane;
-            war.SetContext(formulaDrilldown);
+            var drilldownPane = pane.HostedControl as ViewModel.Interfaces.IFormulaDrilldownPane;
+            drilldownPane.SetContext(formulaDrilldown);
             // The handler is removed before being added, so repeated calls never leave more than
             // one subscription on the same pane.
-            war.ExportFormulaDrilldownRequested -= FormulaDrilldownPane_ExportFormulaDrilldownRequested;
-            war.ExportFormulaDrilldownRequested += FormulaDrilldownPane_ExportFormulaDrilldownRequested;
+            drilldownPane.ExportFormulaDrilldownRequested -= FormulaDrilldownPane_ExportFormulaDrilldownRequested;
+            drilldownPane.ExportFormulaDrilldownRequested += FormulaDrilldownPane_ExportFormulaDrilldownRequested;
 
             return pane;
         }

@@ -498,7 +498,7 @@ namespace TalmeVio.Excel.Addin
 			// All formula text handling below runs inside the safe locale scope.
 			using (Excel.Model.ExcelSafeLocale.BeginSafeLocale())
 			{
-				var Workbook = WorkbookSet.GetWorkbook();
+				var workbook = WorkbookSet.GetWorkbook();
 				var rng = WorkbookSet.ActiveCell;
 				bool showedMemberLookup = false;
 
@@ -528,7 +528,7 @@ namespace TalmeVio.Excel.Addin
 							else if (strFormula.StartsWith("=xl3flexmember("))
 								strFormulaName = "XL3FlexMember";
 
-							objInsertMemberLookup.InitInsertMemberLookup(WorkbookSet, Workbook);
+							objInsertMemberLookup.InitInsertMemberLookup(WorkbookSet, workbook);
 							objInsertMemberLookup.EditExisting(rng, strFormulaName);
 
 							if (objInsertMemberLookup.ShowDialog() == DialogResult.OK)
@@ -539,8 +539,8 @@ namespace TalmeVio.Excel.Addin
 								//need to be rerun so check here and move over to the appropriate function
 								if (strFormulaName == "XL3FlexMember")
 								{
-									Workbook.FlexPaths.CheckEditedCell(rng);
-									TryRerunFlexReports(Workbook);
+									workbook.FlexPaths.CheckEditedCell(rng);
+									TryRerunFlexReports(workbook);
 								}
 								// Recalculates only when the user confirmed the dialog. Cancel
 								// leaves the workbook unchanged.
@@ -632,20 +632,20 @@ namespace TalmeVio.Excel.Addin
 
 
 					//Flip to the dimension axes to make life easy later
-					var dimension2 = slicerReport.FindDimension(dimension);
-					dimension2.Move(Axes.Filters);
+					var slicerDimension = slicerReport.FindDimension(dimension);
+					slicerDimension.Move(Axes.Filters);
 
 
 					Level level;
 					// A hierarchy without an All member gets its first level (index 0) selected
 					// explicitly.
-					if (WorkbookSet.DataEngine.GetHierProp(slicerReport.Connection, dimension2.UniqueName, "ALL_MEMBER") == null)
+					if (WorkbookSet.DataEngine.GetHierProp(slicerReport.Connection, slicerDimension.UniqueName, "ALL_MEMBER") == null)
 					{
-						string levelUniqueName = WorkbookSet.DataEngine.GetLevelProp(slicerReport.Connection, dimension2.UniqueName, 0, "LEVEL_UNIQUE_NAME")!;
+						string levelUniqueName = WorkbookSet.DataEngine.GetLevelProp(slicerReport.Connection, slicerDimension.UniqueName, 0, "LEVEL_UNIQUE_NAME")!;
 						level = WorkbookSet.DataEngine.InitLevel(slicerReport.Connection, levelUniqueName);
 
 						//Add it to the report, it gets added back in FillInDerivedProperties later
-						dimension2.MemberSelections.Add(new MemberSelection(level));
+						slicerDimension.MemberSelections.Add(new MemberSelection(level));
 					}
 
 

@@ -64,12 +64,12 @@ namespace TalmeVio.Excel.Addin
 			{
 				// After Paste the copy still carries the source name; it is found by that name and
 				// renamed, so the source sheet keeps its original shape name.
-				Excel.Shape shp2 = destSheet.ExcelWorksheet.Shapes.Item(picLink.Name);
-				shp2.Name = newPicLink.Name;
+				Excel.Shape pastedShape = destSheet.ExcelWorksheet.Shapes.Item(picLink.Name);
+				pastedShape.Name = newPicLink.Name;
 				// Paste does not place the copy at the source position, so Left and Top are copied
 				// across explicitly.
-				shp2.Left = shp.Left;
-				shp2.Top = shp.Top;
+				pastedShape.Left = shp.Left;
+				pastedShape.Top = shp.Top;
 			}
 			catch
 			{
@@ -186,7 +186,7 @@ namespace TalmeVio.Excel.Addin
 				if (frame == null)
 				{
 					frame = worksheet.Shapes.AddShape(MsoAutoShapeType.msoShapeFrame, 0, 0,
-						(float)size.Width, (float)size.Height);
+						size.Width, size.Height);
 				}
 
 				frame.Top = 0;
@@ -200,8 +200,8 @@ namespace TalmeVio.Excel.Addin
 					// Shape sizes are in points, while the device sizes above are in pixels;
 					// points = pixels * 72 / DPI. At 96 DPI a 1024 x 700 frame becomes 768 x 525
 					// points.
-					frame.Width = (float)(size.Width) * 72.0f / gr.DpiX;
-					frame.Height = (float)(size.Height) * 72.0f / gr.DpiY;
+					frame.Width = size.Width * 72.0f / gr.DpiX;
+					frame.Height = size.Height * 72.0f / gr.DpiY;
 				}
 
 				frame.LockAspectRatio = MsoTriState.msoTrue;

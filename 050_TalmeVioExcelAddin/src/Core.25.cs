@@ -71,9 +71,9 @@ namespace TalmeVio.Excel.Addin
             {
                 // A view is matched when the hash code of its VIEW_NAME, as a string, equals
                 // strOption. If no connection or no view matches, nothing is inserted.
-                var view = (from v2 in WorkbookSet.DataEngine.GetViews(conn)
-                            where v2["VIEW_NAME"].GetHashCode().ToString() == strOption
-                            select v2).FirstOrDefault();
+                var view = (from viewInfo in WorkbookSet.DataEngine.GetViews(conn)
+                            where viewInfo["VIEW_NAME"].GetHashCode().ToString() == strOption
+                            select viewInfo).FirstOrDefault();
                 if (view != null)
                 {
                     var freq = new Grid

@@ -177,9 +177,9 @@ namespace TalmeVio.Excel.Addin
 					System.Windows.Interop.HwndSource owningSource = System.Windows.Interop.HwndSource.FromHwnd(ownerHWnd);
 					// When the owner handle belongs to a WPF window, the owner is set directly.
 					// Otherwise the owner is attached by handle.
-					if (owningSource?.RootVisual is System.Windows.Window owner2)
+					if (owningSource?.RootVisual is System.Windows.Window ownerWindow)
 					{
-						w.Owner = owner2;
+						w.Owner = ownerWindow;
 						return;
 					}
 					WindowInteropHelper wih = new WindowInteropHelper(w);

@@ -231,7 +231,7 @@ namespace TalmeVio.Excel.Addin
 				try
 				{
 					// Loop through the precedents to see if they are part of our grid
-					var ParamReplacements = new List<Tuple<string, string>>();
+					var paramReplacements = new List<Tuple<string, string>>();
 					// DirectPrecedents is read from the interop range itself. A precedent belongs
 					// to this grid only when GetDataSlice resolves it to the same Grid instance.
 					foreach (Microsoft.Office.Interop.Excel.Range oPrecedent in oTarget.DirectPrecedents /* must be from COM object */)
@@ -284,7 +284,7 @@ namespace TalmeVio.Excel.Addin
 							{
 								foreach (var oAddress in oAddresses)
 								{
-									ParamReplacements.Add(Tuple.Create(oAddress, oParamValue));
+									paramReplacements.Add(Tuple.Create(oAddress, oParamValue));
 								}
 							}
 						}
@@ -293,7 +293,7 @@ namespace TalmeVio.Excel.Addin
 					// Apply the longest addresses first, so a short reference such as "A1" cannot
 					// rewrite part of a longer one such as "Sheet1!A1" or "A10" before that one is
 					// matched.
-					foreach (var oReplacement in ParamReplacements.OrderByDescending(t => t.Item1.Length))
+					foreach (var oReplacement in paramReplacements.OrderByDescending(t => t.Item1.Length))
 					{
 						var searchText = oReplacement.Item1;
 						var replaceText = oReplacement.Item2;
@@ -322,7 +322,7 @@ namespace TalmeVio.Excel.Addin
 				try
 				{
 					// Loop through the precedents to see if they are part of our table
-					var ParamReplacements = new List<Tuple<string, string>>();
+					var paramReplacements = new List<Tuple<string, string>>();
 					foreach (Microsoft.Office.Interop.Excel.Range oPrecedent in oTarget.ExcelRange.DirectPrecedents /* must be from COM object */)
 					{
 						Range oRange = WorkbookSet.GetRange(oPrecedent);
@@ -335,11 +335,11 @@ namespace TalmeVio.Excel.Addin
 							var sFormulaAddress = oPrecedent.get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, oTarget.ExcelRange);
 							// Each precedent address inside this table becomes "{FieldName}" of
 							// its column. Replacement runs with the longest addresses first.
-							ParamReplacements.Add(Tuple.Create(sFormulaAddress, "{" + col.FieldName + "}"));
+							paramReplacements.Add(Tuple.Create(sFormulaAddress, "{" + col.FieldName + "}"));
 						}
 					}
 
-					foreach (var oReplacement in ParamReplacements.OrderByDescending(t => t.Item1.Length))
+					foreach (var oReplacement in paramReplacements.OrderByDescending(t => t.Item1.Length))
 						oFormula = oFormula.Replace(oReplacement.Item1, oReplacement.Item2);
 				}
 				catch

@@ -387,20 +387,20 @@ public partial class Core : IDisposable, IClearDataEngineCacheProvider, IConnect
 
         var  workbookController = new WorkbookDataEntryController(workbook);
 
-        var wbIsValidInvalidInvalidMessage = new List<string>();
-        var wbIsValid = workbookController.IsWorkbookValid(wbIsValidInvalidInvalidMessage);
+        var invalidMessages = new List<string>();
+        var wbIsValid = workbookController.IsWorkbookValid(invalidMessages);
         // A null validity result is a warning: the user may confirm to continue. False is an
         // error: the message is shown and the save stops.
         if (!wbIsValid.HasValue)
         {
-            if(!FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), warn: true).GetValueOrDefault())
+            if(!FormExtensions.MessageBox(invalidMessages.Join(Environment.NewLine), warn: true).GetValueOrDefault())
             {
                 return;
             }
         }
         else if(!wbIsValid.Value)
         {
-            FormExtensions.MessageBox(wbIsValidInvalidInvalidMessage.Join(Environment.NewLine), warn: false);
+            FormExtensions.MessageBox(invalidMessages.Join(Environment.NewLine), warn: false);
             return;
         }
 

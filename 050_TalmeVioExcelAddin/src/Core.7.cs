@@ -411,9 +411,9 @@ namespace TalmeVio.Excel.Addin
             if (extended != null && extended.Type.HasSeparateConnectionPerObject())
             {
                 // Make a copy so we can use this object for different things
-                var conn2 = new Connection();
-                conn2.CopyFrom(extended);
-                return conn2;
+                var copy = new Connection();
+                copy.CopyFrom(extended);
+                return copy;
             }
 
             return conn;

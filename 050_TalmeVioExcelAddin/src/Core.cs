@@ -100,9 +100,9 @@ namespace TalmeVio.Excel.Addin
                 // One feature-service instance is registered under both its concrete type and its
                 // interface. Either lookup then returns the same object and shares its context and
                 // state.
-                LaunchDarklyFeatureService laucnhDarklyService1 = new LaunchDarklyFeatureService(GetLaunchDarklyContext());
-                ServiceProvider.RegisterSingleton(laucnhDarklyService1);
-                ServiceProvider.RegisterSingleton<ILaunchDarklyFeatureService>(laucnhDarklyService1);
+                LaunchDarklyFeatureService launchDarklyService = new LaunchDarklyFeatureService(GetLaunchDarklyContext());
+                ServiceProvider.RegisterSingleton(launchDarklyService);
+                ServiceProvider.RegisterSingleton<ILaunchDarklyFeatureService>(launchDarklyService);
 
                 WorkbookSet.InvalidWorkbookRemoved += WorkbookSet_InvalidWorkbookRemoved;
 
@@ -180,8 +180,8 @@ namespace TalmeVio.Excel.Addin
                 // A throwaway logon form supplies a Graphics object to read the screen DPI from.
                 // The comparisons are strict, so at 96 DPI base, 120 (125%) is not high DPI and
                 // 180 is not very high DPI.
-                var te = new FormsLogon() as System.Windows.Forms.Control;
-                using (var g = te.CreateGraphics())
+                var logonForm = new FormsLogon() as System.Windows.Forms.Control;
+                using (var g = logonForm.CreateGraphics())
                 {
                     Menus.HighDpi = g.DpiX > 120;
                     WorkbookSet.VeryHighDpi = g.DpiX > 180;

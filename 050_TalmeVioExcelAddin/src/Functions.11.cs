@@ -45,7 +45,7 @@ namespace TalmeVio.Excel.Addin
 			// instead of an array.
 			if (args == null) return null;
 
-			string[] rtn = new string[argIndexes.Length];
+			string[] argumentValues = new string[argIndexes.Length];
 			TalmeVio.Model.Worksheet ws = null;
 			for (int i = 0; i < argIndexes.Length; i++)
 			{
@@ -78,11 +78,11 @@ namespace TalmeVio.Excel.Addin
 								ws = book.Worksheets[worksheetname];
 							object result = ws.EvaluateValue(book.QueryEngine.SpreadsheetCommon.GlobalizeFormula("=" + arg));
 							if (result != null)
-								rtn[i] = result.ToString();
+								argumentValues[i] = result.ToString();
 						}
 						else if (directString != null)
 						{
-							rtn[i] = directString;
+							argumentValues[i] = directString;
 						}
 						else
 						{
@@ -93,20 +93,20 @@ namespace TalmeVio.Excel.Addin
 							{
 								// Text that resolves to no range is returned as written, so bare
 								// names fall through unchanged.
-								rtn[i] = arg;
+								argumentValues[i] = arg;
 							}
 							else
 							{
 								object value = range.Value;
 								if (value != null)
-									rtn[i] = value.ToString();
+									argumentValues[i] = value.ToString();
 							}
 						}
 					}
 				}
 			}
 
-			return rtn;
+			return argumentValues;
 		}
 
 		// Try evaluate range, support excel 2010 +R1C2 

@@ -56,7 +56,7 @@ namespace TalmeVio.Excel.Addin
 			}
 
 			//Check the MDX tuple.
-			GetSlicerTuple(out string[] hierchys, out string[] members, hiermems);
+			GetSlicerTuple(out string[] hierarchies, out string[] members, hiermems);
 
 			//Call the Query engine for this.
 			try
@@ -67,7 +67,7 @@ namespace TalmeVio.Excel.Addin
 				// KpiLookup fills number and value as out arguments, so they are only valid after
 				// the call returns; all three results go to GetLookupReturnValue along with the
 				// caller's position.
-				return GetLookupReturnValue(book.QueryEngine.KpiLookup(GetCaller(formula, sheetName, caller), connection, kpiname, kpipart, hierchys, members, out number, out value), number, value, book, sheetName, caller.ColumnFirst, caller.RowFirst);
+				return GetLookupReturnValue(book.QueryEngine.KpiLookup(GetCaller(formula, sheetName, caller), connection, kpiname, kpipart, hierarchies, members, out number, out value), number, value, book, sheetName, caller.ColumnFirst, caller.RowFirst);
 			}
 			catch (MetadataException ex)
 			{

@@ -22,9 +22,9 @@ namespace TalmeVio.Excel.Addin
         private static object XL3MdxDataSeries_Impl(int connection, object mdxSetExpression, string measure, params object[] hiermems)
         {
             ExcelReference caller;
-            string fullbookname, sheetname, address;
+            string fullbookname, sheetname, formula;
 
-            GetCallerInfo(out caller, out fullbookname, out sheetname, out address);
+            GetCallerInfo(out caller, out fullbookname, out sheetname, out formula);
             TalmeVio.Excel.Model.Workbook currentBook = GetWorkbook(fullbookname);
             if (currentBook == null)
             {
@@ -44,18 +44,18 @@ namespace TalmeVio.Excel.Addin
             // shows in the cell instead of failing the whole formula.
             if (conn == null) return "#con!";
 
-            string[] slicerTuples, slicerMembers;
+            string[] slicerHierarchies, slicerMembers;
             // The trailing hierarchy/member arguments are turned into slicer tuples and members
             // before the query; they are passed to the engine alongside the set expression.
-            GetSlicerTuple(out slicerTuples, out slicerMembers, hiermems);
+            GetSlicerTuple(out slicerHierarchies, out slicerMembers, hiermems);
             try
             {
-                string kqlFormula;
-                double?[] extraValues;
-                // The engine also returns extra values and a formula string; both go to the array
-                // builder together with the numbers.
-                var numbers = currentBook.QueryEngine.MdxDataSeries(GetCaller(address, sheetname, caller), conn.Id, expString, measure, slicerTuples, slicerMembers, out extraValues, out kqlFormula);
-                return GetLookupArrayReturnValue(numbers, extraValues, kqlFormula, currentBook);
+                string error;
+                double?[] values;
+                // The engine also returns the values and an error text; both go to the array
+                // builder together with the lookup state.
+                var returnType = currentBook.QueryEngine.MdxDataSeries(GetCaller(formula, sheetname, caller), conn.Id, expString, measure, slicerHierarchies, slicerMembers, out values, out error);
+                return GetLookupArrayReturnValue(returnType, values, error, currentBook);
             }
             catch (MetadataException e)
             {
@@ -103,16 +103,16 @@ namespace TalmeVio.Excel.Addin
                 var col = GetOptionalIntParameter(column);
                 var rw = GetOptionalIntParameter(row);
 
-                int cl = !col.HasValue ? 1 : col.Value;
-                int rwx = !rw.HasValue ? 1 : rw.Value;
+                int columnIndex = !col.HasValue ? 1 : col.Value;
+                int rowIndex = !rw.HasValue ? 1 : rw.Value;
 
                 // The optional column and row are 1-based as entered in a cell and default to 1;
-                // the query engine takes 0-based offsets, so Column 3, Row 2 becomes cl = 2, rwx =
-                // 1.
-                cl--; rwx--;
+                // the query engine takes 0-based offsets, so Column 3, Row 2 becomes columnIndex =
+                // 2, rowIndex = 1.
+                columnIndex--; rowIndex--;
                 double? result;
                 string errorMessage, formatCode;
-                if (currentBook.QueryEngine.GetMdxLookup(connId, expString, cl, rwx, out result, out formatCode, out errorMessage))
+                if (currentBook.QueryEngine.GetMdxLookup(connId, expString, columnIndex, rowIndex, out result, out formatCode, out errorMessage))
                 {
                     // A non-null format code takes precedence over the value, so the cell shows
                     // the format code even when a numeric result was also produced.
@@ -181,8 +181,7 @@ namespace TalmeVio.Excel.Addin
 
                 // The two-dimensional array is returned directly so that a CSE array formula can
                 // spread it over the selected cells.
-                object[,] result = currentBook.QueryEngine.GetMdxArrayLookup(connId, expString, memHandling);
-                return (result);
+                return currentBook.QueryEngine.GetMdxArrayLookup(connId, expString, memHandling);
             }
             catch (MetadataException ex)
             {
@@ -236,8 +235,7 @@ namespace TalmeVio.Excel.Addin
                 // Header handling defaults to 0 when the optional argument is omitted.
                 int tabHandling = GetOptionalIntParameter(headerHandling) ?? 0;
 
-                object[,] result = currentBook.QueryEngine.GetSqlArrayLookup(connId, expString, tabHandling);
-                return (result);
+                return currentBook.QueryEngine.GetSqlArrayLookup(connId, expString, tabHandling);
             }
             catch (MetadataException ex)
             {

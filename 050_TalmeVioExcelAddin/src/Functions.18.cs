@@ -226,14 +226,14 @@ public static partial class Functions
             // 4 and Member 3 is at index 5.
             return XL3DoWriteback_Impl(PerformWriteback, 0d, value, connection, new object?[] { hierarchy1, member1, hierarchy2, member2, hierarchy3, member3, hierarchy4, member4, hierarchy5, member5, hierarchy6, member6, hierarchy7, member7, hierarchy8, member8, hierarchy9, member9, hierarchy10, member10, hierarchy11, member11, hierarchy12, member12, hierarchy13, member13, hierarchy14, member14, hierarchy15, member15, hierarchy16, member16, hierarchy17, member17, hierarchy18, member18, hierarchy19, member19, hierarchy20, member20, hierarchy21, member21, hierarchy22, member22, hierarchy23, member23, hierarchy24, member24, hierarchy25, member25, hierarchy26, member26, hierarchy27, member27, hierarchy28, member28, hierarchy29, member29, hierarchy30, member30, hierarchy31, member31, hierarchy32, member32, hierarchy33, member33, hierarchy34, member34, hierarchy35, member35, hierarchy36, member36, hierarchy37, member37, hierarchy38, member38, hierarchy39, member39, hierarchy40, member40, hierarchy41, member41, hierarchy42, member42, hierarchy43, member43, hierarchy44, member44, hierarchy45, member45, hierarchy46, member46, hierarchy47, member47, hierarchy48, member48, hierarchy49, member49, hierarchy50, member50, hierarchy51, member51, hierarchy52, member52, hierarchy53, member53, hierarchy54, member54, hierarchy55, member55, hierarchy56, member56, hierarchy57, member57, hierarchy58, member58, hierarchy59, member59, hierarchy60, member60, hierarchy61, member61, hierarchy62, member62, hierarchy63, member63, hierarchy64, member64, hierarchy65, member65, hierarchy66, member66, hierarchy67, member67, hierarchy68, member68, hierarchy69, member69, hierarchy70, member70, hierarchy71, member71, hierarchy72, member72, hierarchy73, member73, hierarchy74, member74, hierarchy75, member75, hierarchy76, member76, hierarchy77, member77, hierarchy78, member78, hierarchy79, member79, hierarchy80, member80, hierarchy81, member81, hierarchy82, member82, hierarchy83, member83, hierarchy84, member84, hierarchy85, member85, hierarchy86, member86, hierarchy87, member87, hierarchy88, member88, hierarchy89, member89, hierarchy90, member90, hierarchy91, member91, hierarchy92, member92, hierarchy93, member93, hierarchy94, member94, hierarchy95, member95, hierarchy96, member96, hierarchy97, member97, hierarchy98, member98, hierarchy99, member99, hierarchy100, member100 });
         }
-        catch (Exception loException)
+        catch (Exception ex)
         {
             // The exception is reported before the result value is built. Reporting therefore
             // happens even if building the value fails afterwards.
-            OnFunctionException(loException);
+            OnFunctionException(ex);
             // The value returned here becomes the cell's result, so a failed writeback shows up in
             // the cell rather than stopping recalculation of the sheet.
-            return FormulaExceptionThrown(loException);
+            return FormulaExceptionThrown(ex);
         }
     }
 }

@@ -339,8 +339,8 @@ namespace TalmeVio.Excel.Addin
                 }
                 catch (InvalidCastException)
                 {
-                    var result = WorkbookSet.GetWorksheet();
-                    info = new SheetInfo(result.Name, result.Workbook.Name);
+                    var activeSheet = WorkbookSet.GetWorksheet();
+                    info = new SheetInfo(activeSheet.Name, activeSheet.Workbook.Name);
                 }
                 // Add throws if the key already exists; this relies on the TryGetValue miss above
                 // with no other insert in between.

@@ -23,10 +23,10 @@ namespace TalmeVio.Excel.Addin
                     if (Object.Equals(initialValue, value)) return true;
                     ExcelDna.Integration.ExcelReference reference;
                     string workbookFullName;
-                    string workbookName;
+                    string sheetName;
                     string formula;
 
-                    GetCallerInfo(out reference, out workbookFullName, out workbookName, out formula);
+                    GetCallerInfo(out reference, out workbookFullName, out sheetName, out formula);
 
                     // try to find the Workbook that relates to this workbook. We don't want to create a new one as there won't be the correct connections.
                     currentWorkbook = GetWorkbook(workbookFullName);
@@ -34,7 +34,7 @@ namespace TalmeVio.Excel.Addin
                     // built for it.
                     if (currentWorkbook == null)
                     {
-                        return HandleBookIsUnknown(workbookFullName, workbookName, reference.ColumnFirst, reference.RowFirst);
+                        return HandleBookIsUnknown(workbookFullName, sheetName, reference.ColumnFirst, reference.RowFirst);
                     }
 
                     string DoWritebackFormula = currentWorkbook.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3DOWRITEBACK", 0);
@@ -50,7 +50,7 @@ namespace TalmeVio.Excel.Addin
                     if (!Boolean.TryParse(DoWritebackFormula, out doWriteback))
                     {
                         // probably got an address/range - tell it where it's writing back to - details held in WritebackEventArgs
-                        doWritebackHasLocation = GetAddressInfo(currentWorkbook, DoWritebackFormula, workbookName, out location_Sheet, out location_Point);
+                        doWritebackHasLocation = GetAddressInfo(currentWorkbook, DoWritebackFormula, sheetName, out location_Sheet, out location_Point);
                         if (PerformWriteback is bool bValue) doWriteback = bValue;
                     }
                     // Queues only on the query engine's first pass, and only when the cell holds a
@@ -66,20 +66,20 @@ namespace TalmeVio.Excel.Addin
                             return "#con!";
                         }
 
-                        string[] axes = null;
-                        string[] tuples = null;
-                        GetSlicerTuple(out axes, out tuples, hiermems);
+                        string[] hierarchies = null;
+                        string[] members = null;
+                        GetSlicerTuple(out hierarchies, out members, hiermems);
 
                         // Lookup the uniquename for the caption.
-                        System.Collections.Generic.IList<string> list = currentWorkbook.QueryEngine.CaptionsToUniqueNames(GetCaller(formula, workbookName, reference), connection, axes, tuples);
+                        System.Collections.Generic.IList<string> uniqueNames = currentWorkbook.QueryEngine.CaptionsToUniqueNames(GetCaller(formula, sheetName, reference), connection, hierarchies, members);
 
                         var writebackController = new TalmeVio.Controller.Writeback.WritebackController(WorkbookSet.DataEngine, currentWorkbook, connObject);
 
                         // Checked before any tuple is built, so an unwriteable cell queues nothing
                         // and shows FALSE.
-                        if (!writebackController.IsTupleWriteable(connObject, currentWorkbook.WritebackOptions, list.ToArray(), axes)) return false;
+                        if (!writebackController.IsTupleWriteable(connObject, currentWorkbook.WritebackOptions, uniqueNames.ToArray(), hierarchies)) return false;
 
-                        TalmeVio.Data.ValueTuple tuple = new TalmeVio.Data.ValueTuple(initialValue, value, list.ToArray(), currentWorkbook.WritebackOptions.SpreadMethod, currentWorkbook.WritebackOptions.WeightExpression);
+                        TalmeVio.Data.ValueTuple tuple = new TalmeVio.Data.ValueTuple(initialValue, value, uniqueNames.ToArray(), currentWorkbook.WritebackOptions.SpreadMethod, currentWorkbook.WritebackOptions.WeightExpression);
                         TalmeVio.Model.WritebackEventArgs args = new TalmeVio.Model.WritebackEventArgs(connObject, currentWorkbook.WritebackOptions, tuple);
                         args.HasDoWritebackLocation = doWritebackHasLocation;
                         args.DoWritebackSheet = location_Sheet;

@@ -30,7 +30,7 @@ namespace TalmeVio.Excel.Addin
         {
             try
             {
-                GetCallerInfo( out ExcelReference reference, out string bookname, out string sheet, out string function );
+                GetCallerInfo( out ExcelReference reference, out string bookname, out string sheet, out string formula );
 
                 Workbook book = GetWorkbook( bookname );
 
@@ -63,20 +63,20 @@ namespace TalmeVio.Excel.Addin
                     return "#con!";
                 }
 
-                GetSlicerTuple( out string[] hierarchies, out string[] uniquenames, hiermems );
+                GetSlicerTuple( out string[] hierarchies, out string[] members, hiermems );
 
                 object result;
 
                 try
                 {
-                    string fault;
+                    string text;
 
                     // The lookup value is computed before any writable cell or highlight is
                     // recorded, so a MetadataException ends the call with nothing registered.
                     result = GetLookupReturnValue(
-                        book.QueryEngine.LookupRW(GetCaller(function, sheet, reference),connection,hierarchies, uniquenames, out double? dvalue, out fault),
-                        dvalue, 
-                        fault,
+                        book.QueryEngine.LookupRW(GetCaller(formula, sheet, reference),connection,hierarchies, members, out double? value, out text),
+                        value, 
+                        text,
                         book,
                         sheet,
                         reference.ColumnFirst,
@@ -107,7 +107,7 @@ namespace TalmeVio.Excel.Addin
                     {
                         // Both outsideConstraint and isLeaf must be true to highlight; a false
                         // return from TryGetIsLeaf unhighlights the cell whatever isLeaf holds.
-                        outsideConstraint = book.QueryEngine.TryGetIsLeaf( connection, GetCaller( function, sheet, reference ), out isLeaf );
+                        outsideConstraint = book.QueryEngine.TryGetIsLeaf( connection, GetCaller( formula, sheet, reference ), out isLeaf );
                     }
 
                     // Only reached on a later pass, so highlight state is never changed on the
@@ -148,7 +148,7 @@ namespace TalmeVio.Excel.Addin
         {
             try
             {
-                GetCallerInfo( out ExcelReference reference, out string bookname, out string sheet, out string function1 );
+                GetCallerInfo( out ExcelReference reference, out string bookname, out string sheet, out string formula );
 
                 Workbook book = GetWorkbook( bookname );
 
@@ -173,14 +173,14 @@ namespace TalmeVio.Excel.Addin
 
                 // A single hierarchy/member pair is turned into the same hierarchy and unique-name
                 // arrays that the lookup builds from its params list.
-                GetSlicerTuple( out string[] hierarchies, out string[] uniquenames, hierarchy, member );
+                GetSlicerTuple( out string[] hierarchies, out string[] members, hierarchy, member );
 
                 // The query receives conn.Id rather than the index the user supplied.
                 return book.QueryEngine.GetMemberSet(
-                    GetCaller( function1, sheet, reference ),
+                    GetCaller( formula, sheet, reference ),
                     conn.Id,
                     hierarchies,
-                    uniquenames,
+                    members,
                     setFunction,
                     param );
             }

@@ -17,28 +17,28 @@ namespace TalmeVio.Excel.Addin
           object rankMembers,
           params object[] hiermems)
         {
-            GetCallerInfo(out var reference, out var workbookName, out var sheetName, out var bookId);
+            GetCallerInfo(out var reference, out var workbookName, out var sheetName, out var formula);
             TalmeVio.Excel.Model.Workbook workbook = GetWorkbook(workbookName);
             // An unknown workbook is handled here, before any parameter is read.
             if (workbook == null)
                 return HandleBookIsUnknown(workbookName, sheetName, reference.ColumnFirst, reference.RowFirst);
             // The connection argument is an index into the workbook's connections, not a name.
-            TalmeVio.Data.Connection connection1 = workbook.Connections[GetIntParameter(connection)];
-            if (connection1 == null)
+            TalmeVio.Data.Connection dataConnection = workbook.Connections[GetIntParameter(connection)];
+            if (dataConnection == null)
                 return "#con!";
-            int intParameter1 = GetIntParameter(position);
-            int intParameter2 = GetIntParameter(topOrBottom);
-            int intParameter3 = GetIntParameter(maxCount);
-            string stringParameter1 = GetStringParameter(measure);
-            string stringParameter2 = GetStringParameter(rankHierarchy);
-            string stringParameter3 = GetStringParameter(rankMembers);
-            GetSlicerTuple(out string[] tuple1, out string[] tuple2, hiermems);
+            int rankIndex = GetIntParameter(position);
+            int rankingType = GetIntParameter(topOrBottom);
+            int rankCount = GetIntParameter(maxCount);
+            string measureName = GetStringParameter(measure);
+            string hierarchyName = GetStringParameter(rankHierarchy);
+            string memberSet = GetStringParameter(rankMembers);
+            GetSlicerTuple(out string[] hierarchies, out string[] members, hiermems);
             try
             {
                 string member;
                 string error;
                 // The caller is passed so the engine can tie the result to this cell.
-                switch (workbook.QueryEngine.GetRankMember(GetCaller(bookId, sheetName, reference), connection1.Id, intParameter1, intParameter2, intParameter3, stringParameter1, stringParameter2, stringParameter3, tuple1, tuple2, out member, out error))
+                switch (workbook.QueryEngine.GetRankMember(GetCaller(formula, sheetName, reference), dataConnection.Id, rankIndex, rankingType, rankCount, measureName, hierarchyName, memberSet, hierarchies, members, out member, out error))
                 {
                     case SpreadsheetFunctions.RankingReturnTypes.MemberFound:
                         return member;

@@ -14,15 +14,15 @@ namespace TalmeVio.Excel.Addin
             , object rankHierarchy, object rankMembers, params object[] hiermems)
         {
             // Get information
-            GetCallerInfo(out ExcelReference xre, out string xrbook, out string ws, out string sp);
+            GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetName, out string formula);
 
-            TalmeVio.Excel.Model.Workbook xlWorkbook = GetWorkbook(xrbook);
+            TalmeVio.Excel.Model.Workbook xlWorkbook = GetWorkbook(bookName);
 
             if (xlWorkbook == null)
             {
                 // An unregistered book is handled before any parameter is read, reporting the
                 // calling cell's column and row.
-                return HandleBookIsUnknown(xrbook, ws, xre.ColumnFirst, xre.RowFirst);
+                return HandleBookIsUnknown(bookName, sheetName, caller.ColumnFirst, caller.RowFirst);
             }
 
             // The connection argument is an index into the workbook's connections; a missing entry
@@ -34,12 +34,12 @@ namespace TalmeVio.Excel.Addin
                 return "#con!";
             }
 
-            int pos = GetIntParameter(position);
-            int tob = GetIntParameter(topOrBottom);
-            int max = GetIntParameter(maxCount);
-            string measure2 = GetStringParameter(measure);
-            string rh2 = GetStringParameter(rankHierarchy);
-            string rm2 = GetStringParameter(rankMembers);
+            int rankIndex = GetIntParameter(position);
+            int rankingType = GetIntParameter(topOrBottom);
+            int rankCount = GetIntParameter(maxCount);
+            string measureName = GetStringParameter(measure);
+            string hierarchyName = GetStringParameter(rankHierarchy);
+            string memberSet = GetStringParameter(rankMembers);
 
             // Split argument into pairs of dims and members
             GetSlicerTuple(out string[] dimArr, out string[] memArr, hiermems);
@@ -49,8 +49,8 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 // Get the value
-                switch (xlWorkbook.QueryEngine.GetRankValue(GetCaller(sp, ws, xre), conn.Id,
-                    pos, tob, max, measure2, rh2, rm2, dimArr, memArr, out double? dValue, out string sValue))
+                switch (xlWorkbook.QueryEngine.GetRankValue(GetCaller(formula, sheetName, caller), conn.Id,
+                    rankIndex, rankingType, rankCount, measureName, hierarchyName, memberSet, dimArr, memArr, out double? dValue, out string sValue))
                 {
                     // Return error or result based on type
                     case RankingReturnTypes.MemberFound:
@@ -108,21 +108,21 @@ namespace TalmeVio.Excel.Addin
             // get formula from cell
             try
             {
-                GetCallerInfo(out ExcelReference xre, out string xrbook, out string ws, out string sp);
+                GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetName, out string formula);
 
                 // Get the the current book 
-                TalmeVio.Excel.Model.Workbook book = GetWorkbook(xrbook);
+                TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookName);
                 if (book == null)
                 {
-                    return HandleBookIsUnknown(xrbook, ws, xre.ColumnFirst, xre.RowFirst);
+                    return HandleBookIsUnknown(bookName, sheetName, caller.ColumnFirst, caller.RowFirst);
                 }
 
-                string cellformula = book.Worksheets[ws].Cells[xre.RowFirst, xre.ColumnFirst].FormulaLocal;
+                string cellformula = book.Worksheets[sheetName].Cells[caller.RowFirst, caller.ColumnFirst].FormulaLocal;
 
                 // The formula is reread from the caller's own cell rather than using memaddr, so
                 // argument 0 is taken as the literal reference text and not its evaluated value.
                 string cell = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(cellformula, "XL3ACTIVECELLVALUE", 0);
-                double? result = book.QueryEngine.GetGridActiveCellValue(cell, ws);
+                double? result = book.QueryEngine.GetGridActiveCellValue(cell, sheetName);
 
                 if (result != null)
                 {

@@ -26,7 +26,7 @@ namespace TalmeVio.Excel.Addin
         {
             try
             {
-                GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetName, out string xlc);
+                GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetName, out string formula);
 
                 // A workbook that is not registered is handed off with the caller's sheet and
                 // cell, so no query runs for it.
@@ -48,7 +48,7 @@ namespace TalmeVio.Excel.Addin
 
                 // A missing format becomes 0, so the engine always receives a format code; found
                 // reports whether the members were located and drives the highlight below.
-                var result = book.QueryEngine.GetMember(GetCaller(xlc, sheetName, caller),
+                var result = book.QueryEngine.GetMember(GetCaller(formula, sheetName, caller),
                     connection, hierarchy, members, fmt is null ? 0 : (int)fmt, 0, out bool found);
 
                 // Highlight to indicate leaf or non leaf is enabled

@@ -17,19 +17,19 @@ namespace TalmeVio.Excel.Addin
         private static object XL3CubeComment_Impl(bool isLastComment, int connection, params object[] hiermems)
         {
             ExcelReference caller;
-            string fullBookName;
-            string fullBookPath;
-            string sheetName;
+            string workbookName;
+            string worksheetName;
+            string formula;
 
-            GetCallerInfo(out caller, out fullBookName, out fullBookPath, out sheetName);
+            GetCallerInfo(out caller, out workbookName, out worksheetName, out formula);
 
             // A null model means the workbook isn't registered with the add-in, so the lookup
             // can't run.
-            Workbook excelWorkbookModel = GetWorkbook(fullBookName);
+            Workbook excelWorkbookModel = GetWorkbook(workbookName);
 
             if (excelWorkbookModel == null)
             {
-                return HandleBookIsUnknown(fullBookName, fullBookPath, caller.ColumnFirst, caller.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, caller.ColumnFirst, caller.RowFirst);
             }
 
             // While in-cell chart insertions are running, the function returns null and does no
@@ -59,7 +59,7 @@ namespace TalmeVio.Excel.Addin
                 // A zero return means the lookup hasn't completed, so the cell shows WorkingValue
                 // until it does.
                 if (excelWorkbookModel.QueryEngine.CubeCommentLookup(
-                    GetCaller(sheetName, fullBookPath, caller),
+                    GetCaller(formula, worksheetName, caller),
                     isLastComment,
                     connection,
                     rowTuple,

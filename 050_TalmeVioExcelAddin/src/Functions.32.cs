@@ -16,15 +16,15 @@ public static partial class Functions
     {
         try
         {
-            ExcelReference callRef; string callerName, project, commandText; GetCallerInfo(out callRef, out project, out callerName, out commandText);
-            Excel.Model.Workbook book = GetWorkbook(project);
+            ExcelReference callRef; string worksheetName, workbookName, formula; GetCallerInfo(out callRef, out workbookName, out worksheetName, out formula);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
 
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
-            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(commandText, "XL3DOCOMMENT", 0);
+            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3DOCOMMENT", 0);
 
             bool doesComment = false;
             TalmeVio.Model.Worksheet resetSheet = null;
@@ -36,7 +36,7 @@ public static partial class Functions
             // is posted.
             if (!bool.TryParse(toCalculate, out doesComment))
             {
-                GetAddressInfo(book, toCalculate, callerName, out resetSheet, out resetPoint);
+                GetAddressInfo(book, toCalculate, worksheetName, out resetSheet, out resetPoint);
                 if (performComment is bool)
                 {
                     doesComment = (bool)performComment;
@@ -54,7 +54,7 @@ public static partial class Functions
                         return "#con!";
                     }
 
-                    GetSlicerTuple(out string[] slicerTuple, out string[] _selectedTuple, hiermems); 
+                    GetSlicerTuple(out string[] hierarchyCaptions, out string[] memberCaptions, hiermems); 
 
                     var commentCtrl = new TalmeVio.Controller.CubeCommentController(Functions.WorkbookSet.DataEngine, book);
                     var comment = commentCtrl.ReadHtml(commentHtml.ToString());
@@ -63,7 +63,7 @@ public static partial class Functions
                     // Captions from the calling cell and the slicer tuples are turned into unique
                     // names. Each name is then flagged as the hierarchy default when it equals
                     // DEFAULT_MEMBER.
-                    var uniqueNames = book.QueryEngine.CaptionsToUniqueNames(GetCaller(commandText, callerName, callRef), connection, slicerTuple, _selectedTuple);
+                    var uniqueNames = book.QueryEngine.CaptionsToUniqueNames(GetCaller(formula, worksheetName, callRef), connection, hierarchyCaptions, memberCaptions);
 
                     foreach (var uniqueName in uniqueNames)
                     {
@@ -121,21 +121,21 @@ public static partial class Functions
     {
         try
         {
-            ExcelReference callRef; string callerName, project, commandText; GetCallerInfo(out callRef, out project, out callerName, out commandText);
-            Excel.Model.Workbook book = GetWorkbook(project);
+            ExcelReference callRef; string worksheetName, workbookName, callerFormula; GetCallerInfo(out callRef, out workbookName, out worksheetName, out callerFormula);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
 
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
             // The formula is read from the calling cell itself, so the first argument is taken as
             // text, for example a grid reference, and not as its evaluated value.
-            var formula = book.Worksheets[callerName].Cells[callRef.RowFirst, callRef.ColumnFirst].FormulaLocal;
+            var formula = book.Worksheets[worksheetName].Cells[callRef.RowFirst, callRef.ColumnFirst].FormulaLocal;
 
             string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3GRIDCOMMENT", 0);
             // The comment number defaults to 1 when it is omitted.
-            return book.QueryEngine.GetGridComment(toCalculate, callerName, GetOptionalIntParameter(commentNumber) ?? 1);
+            return book.QueryEngine.GetGridComment(toCalculate, worksheetName, GetOptionalIntParameter(commentNumber) ?? 1);
 
         }
         catch (Exception ex)
@@ -161,12 +161,12 @@ public static partial class Functions
     {
         try
         {
-            ExcelReference callRef; string callerName, project, commandText; GetCallerInfo(out callRef, out project, out callerName, out commandText);
-            Excel.Model.Workbook book = GetWorkbook(project);
+            ExcelReference callRef; string worksheetName, workbookName, callerFormula; GetCallerInfo(out callRef, out workbookName, out worksheetName, out callerFormula);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
 
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
             string memaddrOrGridStr = GetOptionalStringParameter(memaddrOrGrid);
@@ -179,14 +179,14 @@ public static partial class Functions
             if (memaddrOrGridStr is not null && memAxisInt is not null && memDimensionInt is not null && memIndexInt is not null)
                 return book.QueryEngine.GetGridMember(memaddrOrGridStr, memAxisInt.Value, memDimensionInt.Value, memIndexInt.Value);
 
-            var formula = book.Worksheets[callerName].Cells[callRef.RowFirst, callRef.ColumnFirst].FormulaLocal;
+            var formula = book.Worksheets[worksheetName].Cells[callRef.RowFirst, callRef.ColumnFirst].FormulaLocal;
             string source = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3GRIDMEMBER", 0);
             // If the first argument was written as an XL3Address call, its evaluated string is
             // used in place of the raw formula text.
             if (source.StartsWith("xl3address", StringComparison.InvariantCultureIgnoreCase))
                 source = memaddrOrGridStr;
 
-            return book.QueryEngine.GetGridMember(source, callerName);
+            return book.QueryEngine.GetGridMember(source, worksheetName);
         }
         catch (Exception ex)
         {
@@ -239,12 +239,12 @@ public static partial class Functions
                 return "#license!";
 
 
-            ExcelReference callRef; string callerName, project; GetCallerInfo(out callRef, out project, out callerName);
-            Excel.Model.Workbook book = GetWorkbook(project);
+            ExcelReference callRef; string worksheetName, workbookName; GetCallerInfo(out callRef, out workbookName, out worksheetName);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
 
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
             if (!TryGetRelationalConnectionString(book, connection, out string connectionString))
@@ -313,16 +313,15 @@ public static partial class Functions
             if (!AreQueryTableFunctionsAllowed())
                 return "#license!";
 
-            ExcelReference callRef; string callerName, project; GetCallerInfo(out callRef, out project, out callerName);
+            ExcelReference callRef; string worksheetName, workbookName; GetCallerInfo(out callRef, out workbookName, out worksheetName);
 
-            Excel.Model.Workbook book = GetWorkbook(project);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
-            // The variable holds the SQL text, not a connection string.
-            string connectionString = GetStringParameter(SQL);
+            string commandText = GetStringParameter(SQL);
 
             if (!TryGetQueryTable(sheetName, queryTableName, out Excel.Model.QueryTable qt) || qt is null)
                 return "#args!";
@@ -331,9 +330,9 @@ public static partial class Functions
             string msg = null;
             // The same unchanged-value check as the connection setter: an identical SQL statement
             // causes no refresh.
-            if (qt.CommandText != connectionString)
+            if (qt.CommandText != commandText)
             {
-                qt.CommandText = connectionString;
+                qt.CommandText = commandText;
                 res = TryRefreshQueryTable(qt, out msg);
             }
 
@@ -364,12 +363,12 @@ public static partial class Functions
             if (!AreQueryTableFunctionsAllowed())
                 return "#license!";
 
-            ExcelReference callRef; string callerName, project; GetCallerInfo(out callRef, out project, out callerName);
+            ExcelReference callRef; string worksheetName, workbookName; GetCallerInfo(out callRef, out workbookName, out worksheetName);
 
-            Excel.Model.Workbook book = GetWorkbook(project);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
             if (!TryGetQueryTable(sheetName, queryTableName, out Excel.Model.QueryTable qt) || qt is null)
@@ -549,12 +548,12 @@ public static partial class Functions
             if (!AreQueryTableFunctionsAllowed())
                 return "#license!";
 
-            ExcelReference callRef; string callerName, project, commandText; GetCallerInfo(out callRef, out project, out callerName, out commandText);
+            ExcelReference callRef; string worksheetName, workbookName, formula; GetCallerInfo(out callRef, out workbookName, out worksheetName, out formula);
 
-            Excel.Model.Workbook book = GetWorkbook(project);
+            Excel.Model.Workbook book = GetWorkbook(workbookName);
             if (book is null)
             {
-                return HandleBookIsUnknown(project, callerName, callRef.ColumnFirst, callRef.RowFirst);
+                return HandleBookIsUnknown(workbookName, worksheetName, callRef.ColumnFirst, callRef.RowFirst);
             }
 
             // A string argument is used as the connection string as it stands. Any other value is
@@ -567,7 +566,7 @@ public static partial class Functions
             string strDatasource = GetOptionalStringParameter(datasource, "");
 
 
-            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(commandText, "XL3RUNSQL", 0);
+            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQL", 0);
 
             bool doesSql = false;
             TalmeVio.Model.Worksheet resetSheet = null;
@@ -578,7 +577,7 @@ public static partial class Functions
             // reset it, and the evaluated argument decides whether the query runs.
             if (!bool.TryParse(toCalculate, out doesSql))
             {
-                GetAddressInfo(book, toCalculate, callerName, out resetSheet, out resetPoint);
+                GetAddressInfo(book, toCalculate, worksheetName, out resetSheet, out resetPoint);
                 doesSql = GetBoolParameterLooselyTyped(ExecuteSql);
             }
 

@@ -489,16 +489,16 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference formulaCaller;
-                string formula;
+                string bookName;
                 string worksheetname;
-                string functionName;
+                string formula;
 
                 // Get information about the caller
-                GetCallerInfo(out formulaCaller, out formula, out worksheetname, out functionName);
-                Workbook book = GetWorkbook(formula);
+                GetCallerInfo(out formulaCaller, out bookName, out worksheetname, out formula);
+                Workbook book = GetWorkbook(bookName);
 
                 if (book == null)
-                    return HandleBookIsUnknown(formula, worksheetname, formulaCaller.ColumnFirst, formulaCaller.RowFirst);
+                    return HandleBookIsUnknown(bookName, worksheetname, formulaCaller.ColumnFirst, formulaCaller.RowFirst);
 
                 // Missing and empty cells become null before conversion to JSON; without this they
                 // would reach the serializer as Excel-DNA marker objects.
@@ -545,15 +545,15 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference formulaCaller;
-                string formula;
+                string bookName;
                 string worksheetname;
-                string functionName;
+                string formula;
                 // Get information about the caller
-                GetCallerInfo(out formulaCaller, out formula, out worksheetname, out functionName);
-                Workbook book = GetWorkbook(formula);
+                GetCallerInfo(out formulaCaller, out bookName, out worksheetname, out formula);
+                Workbook book = GetWorkbook(bookName);
 
                 if (book == null)
-                    return HandleBookIsUnknown(formula, worksheetname, formulaCaller.ColumnFirst, formulaCaller.RowFirst);
+                    return HandleBookIsUnknown(bookName, worksheetname, formulaCaller.ColumnFirst, formulaCaller.RowFirst);
 
                 string strDictionary = GetStringParameter(dictionary);
                 string strTerm = GetStringParameter(term);
@@ -771,11 +771,11 @@ namespace TalmeVio.Excel.Addin
         static bool TryGetQueryTable(string sheetName, string queryTableName, out QueryTable queryTable)
         {
             ExcelReference formulaCaller;
-            string formula;
+            string bookName;
             string worksheetname;
 
-            GetCallerInfo(out formulaCaller, out formula, out worksheetname);
-            Workbook book = GetWorkbook(formula);
+            GetCallerInfo(out formulaCaller, out bookName, out worksheetname);
+            Workbook book = GetWorkbook(bookName);
 
             if (book == null)
             {

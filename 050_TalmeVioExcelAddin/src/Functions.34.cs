@@ -132,7 +132,7 @@ namespace TalmeVio.Excel.Addin
                 // The default is SingleClick, used when Link Type is omitted, not an integer, 1,
                 // or any number outside 2 to 9. Bad input therefore never raises an error here.
                 LinkType linkTypeEnum = LinkType.HyperLink_1;
-                int? typeInt = (int?)GetOptionalIntParameter(linkType);
+                int? typeInt = GetOptionalIntParameter(linkType);
                 if (typeInt.HasValue)
                 {
                     // These numbers are the user-facing contract for the Link Type argument, so
@@ -408,14 +408,14 @@ namespace TalmeVio.Excel.Addin
                 QueryEngine queryEngine = book.QueryEngine;
 
                 Dictionary<string, object> queryParameters = null;
-                string report2;
+                string reportUrl;
 
                 // When no web server address is configured, the link points at "about:blank". In
                 // that case no parameters are collected and queryParameters stays null when it is
                 // passed to RegisterLink.
                 if (string.IsNullOrEmpty(WorkbookSet.UserSettings.WebServerAddress))
                 {
-                    report2 = "about:blank";
+                    reportUrl = "about:blank";
                 }
                 else
                 {
@@ -458,7 +458,7 @@ namespace TalmeVio.Excel.Addin
                     var controller = new TalmeVio.Excel.Controller.FormulaController(WorkbookSet.DataEngine, book);
                     // The final URL comes from the configured server address, the report string
                     // and the collected parameters.
-                    report2 = controller.GenerateXL3WebReportUrl(WorkbookSet.UserSettings.WebServerAddress, GetStringParameter(report), queryParameters);
+                    reportUrl = controller.GenerateXL3WebReportUrl(WorkbookSet.UserSettings.WebServerAddress, GetStringParameter(report), queryParameters);
                 }
 
                 Link link;
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.Addin
                 // at all.
                 Link newLink = queryEngine.RegisterLink(worksheetname,
                     caller.ColumnFirst, caller.RowFirst,
-                    report2,
+                    reportUrl,
                     false,
                     LinkType.WebReportLink,
                     queryParameters,
@@ -483,7 +483,7 @@ namespace TalmeVio.Excel.Addin
                 if (linkNameObject == null)
                 {
                     // No name passed, use Link Location
-                    return report2;
+                    return reportUrl;
                 }
 
                 // String was passed, check if its a range

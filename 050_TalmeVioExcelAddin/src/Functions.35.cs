@@ -22,7 +22,7 @@ public static partial class Functions
 
         try
         {
-            GetCallerInfo(out var caller, out var workbookName, out var sheetName, out var workSheetNameError);
+            GetCallerInfo(out var caller, out var workbookName, out var sheetName, out var formula);
 
             // Find out what the workbook is.
             workbook = GetWorkbook(workbookName);
@@ -51,7 +51,7 @@ public static partial class Functions
 
                         // Argument index 2 is the spy area; it is resolved against the caller's
                         // sheet when no sheet is given.
-                        var spyRange = GetParameterAsRange(2, sheetName, workSheetNameError, workbook, "XL3Spy");
+                        var spyRange = GetParameterAsRange(2, sheetName, formula, workbook, "XL3Spy");
                         Core.GetGridController(workbook, grid).HandleRangeBasedWriteback(spyRange);
                         break;
                     }
@@ -64,7 +64,7 @@ public static partial class Functions
                             return "XL3Spy - Freestyle Report not found";
                         }
 
-                        var spyRange = GetParameterAsRange(2, sheetName, workSheetNameError, workbook, "XL3Spy");
+                        var spyRange = GetParameterAsRange(2, sheetName, formula, workbook, "XL3Spy");
 
                         FreestyleReportController controller = new(WorkbookSet.DataEngine, workbook, report);
                         controller.HandleRangeBasedWriteback(spyRange);

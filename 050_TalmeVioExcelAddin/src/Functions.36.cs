@@ -170,8 +170,7 @@ namespace TalmeVio.Excel.Addin
                             {
                                 // Grid lookup wins. The table is tried only when no grid has this
                                 // id, and the result may still be null.
-                                IGuidObject originalObject = workbook.FindGrid(id) ?? (IGuidObject)workbook.FindTable(id);
-                                IGuidObject refreshObject = originalObject;
+                                IGuidObject refreshObject = workbook.FindGrid(id) ?? (IGuidObject)workbook.FindTable(id);
                                 workbook.RefreshObjectNamedRanges(refreshObject);
                                 break;
                             }

@@ -367,7 +367,7 @@ namespace TalmeVio.Excel.Addin
             bool bRefreshGrids;
             bool bRefreshTables;
             bool bRefreshSlicers;
-            bool bRrefreshSmallMultiples;
+            bool bRefreshSmallMultiples;
             bool bRefreshTreemaps;
 
             ExcelReference caller;
@@ -386,14 +386,14 @@ namespace TalmeVio.Excel.Addin
                 && (refreshSmallMultiples == ExcelMissing.Value || refreshSmallMultiples == ExcelEmpty.Value)
                 && (refreshTreemaps == ExcelMissing.Value || refreshTreemaps == ExcelEmpty.Value))
             {
-                bRefreshGrids = bRefreshTables = bRefreshSlicers = bRrefreshSmallMultiples = bRefreshTreemaps = true;
+                bRefreshGrids = bRefreshTables = bRefreshSlicers = bRefreshSmallMultiples = bRefreshTreemaps = true;
             }
             else
             {
                 bRefreshGrids = GetOptionalBoolParameter(refreshGrids, false);
                 bRefreshTables = GetOptionalBoolParameter(refreshTables, false);
                 bRefreshSlicers = GetOptionalBoolParameter(refreshSlicers, false);
-                bRrefreshSmallMultiples = GetOptionalBoolParameter(refreshSmallMultiples, false);
+                bRefreshSmallMultiples = GetOptionalBoolParameter(refreshSmallMultiples, false);
                 bRefreshTreemaps = GetOptionalBoolParameter(refreshTreemaps, false);
             }
 
@@ -401,7 +401,7 @@ namespace TalmeVio.Excel.Addin
             {
                 // A null sheetName comes from XL3RefreshObjects. XL3RefreshSheetObjects passes the
                 // name it was given.
-                book.RefreshTypedObjects(sheetName, bRefreshGrids, bRefreshTables, bRefreshSlicers, bRrefreshSmallMultiples, bRefreshTreemaps);
+                book.RefreshTypedObjects(sheetName, bRefreshGrids, bRefreshTables, bRefreshSlicers, bRefreshSmallMultiples, bRefreshTreemaps);
             });
 
             return true;

@@ -73,18 +73,18 @@ namespace TalmeVio.Excel.Addin
 			{
 				// Get worksheet, workbook and address
 				string worksheetname;
-				ExcelReference paddress;
-				string wbname;
+				ExcelReference caller;
+				string workbookName;
 				string formula;
 				// The caller's formula text is kept because a reset of a trigger cell is found by
 				// parsing this formula's own arguments.
-				GetCallerInfo(out paddress, out wbname, out worksheetname, out formula);
-				var book = GetWorkbook(wbname);
+				GetCallerInfo(out caller, out workbookName, out worksheetname, out formula);
+				var book = GetWorkbook(workbookName);
 				// An unknown workbook is reported from the caller's cell position instead of
 				// throwing, so the cell still gets a result.
 				if (book == null)
 				{
-					return HandleBookIsUnknown(wbname, worksheetname, paddress.ColumnFirst, paddress.RowFirst);
+					return HandleBookIsUnknown(workbookName, worksheetname, caller.ColumnFirst, caller.RowFirst);
 				}
 				// While in-cell chart formulae are being inserted, recalculation can call this
 				// function again; returning null makes it do nothing during that phase.
@@ -199,18 +199,18 @@ namespace TalmeVio.Excel.Addin
 				list.Add(GetOptionalObjectParm(param99));
 
 				//Remove trailing nulls
-				int i = 0;
+				int lastIndex = 0;
 				for (var n = list.Count - 1; n >= 0; n--)
 				{
 					if (list[n] != null)
 					{
-						i = n;
+						lastIndex = n;
 						break;
 					}
 				}
-				// Removes everything after the last non-null slot. With i = 2 and 100 items this
+				// Removes everything after the last non-null slot. With lastIndex = 2 and 100 items this
 				// removes 97, leaving 3.
-				list.RemoveRange(i + 1, list.Count - i - 1);
+				list.RemoveRange(lastIndex + 1, list.Count - lastIndex - 1);
 
 				// Each handler below only touches objects in this book. A handler that throws
 				// fails the whole call, which ends in the catch at the bottom.
@@ -219,11 +219,11 @@ namespace TalmeVio.Excel.Addin
 				{
 					// A dashboard that is no longer in the book is ignored without error. Only a
 					// "target" change needs a redraw.
-					var it = ExcelDashboardHelper.GetDashboard(e.Guid, book);
-					if (it == null)
+					var dashboard = ExcelDashboardHelper.GetDashboard(e.Guid, book);
+					if (dashboard == null)
 						return;
 					if (e.Property == "target")
-						it.RedrawDashboard();
+						dashboard.RedrawDashboard();
 					return;
 				};
 				setprop.ChartPropertyChange += (sender, e) =>
@@ -243,21 +243,21 @@ namespace TalmeVio.Excel.Addin
 							var v = (Object[])e.Value;
 							// Interop collections are one-based, so series 0 from the model is
 							// SeriesCollection(1).
-							var s = chart.SeriesCollection(((int)v[0] + 1));
+							var series = chart.SeriesCollection(((int)v[0] + 1));
 							// Office stores colours as OLE values, not as ARGB, so the colour is
 							// converted before it is assigned.
-							s.Format.Fill.ForeColor.RGB = System.Drawing.ColorTranslator.ToOle((DrawingColor)v[1]);
+							series.Format.Fill.ForeColor.RGB = System.Drawing.ColorTranslator.ToOle((DrawingColor)v[1]);
 							break;
 						}
 						case "seriesbordercolor": {
 							var v = (Object[])e.Value;
-							var s = chart.SeriesCollection(((int)v[0] + 1));
-							s.Border.Color = System.Drawing.ColorTranslator.ToOle((DrawingColor)v[1]);
+							var series = chart.SeriesCollection(((int)v[0] + 1));
+							series.Border.Color = System.Drawing.ColorTranslator.ToOle((DrawingColor)v[1]);
 							break;
 						}
 						case "seriesdatalabels": {
 							var v = (Object[])e.Value;
-							var s = chart.SeriesCollection(((int)v[0] + 1));
+							var series = chart.SeriesCollection(((int)v[0] + 1));
 							// v[1] is a cell address text resolved on the caller's worksheet, not
 							// on the chart's own sheet.
 							var range = book.Worksheets[worksheetname].Cells[(string)v[1]];
@@ -267,20 +267,20 @@ namespace TalmeVio.Excel.Addin
 							// ignored. An empty cell gives an empty label.
 							foreach (TalmeVio.Model.Range element in range)
 							{
-								if (index > s.Points.Count)
+								if (index > series.Points.Count)
 									break;
-								if (s.Points[index].DataLabel != null)
-									s.Points[index].DataLabel.Text = element.Value?.ToString() ?? "";
+								if (series.Points[index].DataLabel != null)
+									series.Points[index].DataLabel.Text = element.Value?.ToString() ?? "";
 								index++;
 							}
 							// Points left over when the range is shorter than the series are
 							// blanked. Otherwise they would keep labels from an earlier call. For
 							// example, 3 cells on a 5-point series label points 1–3 and clear
 							// points 4 and 5.
-							while (index <= s.Points.Count)
+							while (index <= series.Points.Count)
 							{
-								if (s.Points[index].DataLabel != null)
-									s.Points[index].DataLabel.Text = "";
+								if (series.Points[index].DataLabel != null)
+									series.Points[index].DataLabel.Text = "";
 								index++;
 							}
 							break;
@@ -388,12 +388,12 @@ namespace TalmeVio.Excel.Addin
 				};
 				setprop.PowerBIPropertyChange += (sender, e) =>
 				{
-					var ow = book.GetOleObject<IExcelPowerBIDisplayObject>(o => o.DisplayObject.Guid == e.Object.Guid);
+					var powerBIObject = book.GetOleObject<IExcelPowerBIDisplayObject>(o => o.DisplayObject.Guid == e.Object.Guid);
 					// Only the "activepage" property is handled, and a non-string value arrives as
 					// null.
-					if (ow != null && e.Property == "activepage")
+					if (powerBIObject != null && e.Property == "activepage")
 					{
-						ow.SetActivePage(e.Value as string);
+						powerBIObject.SetActivePage(e.Value as string);
 					}
 				};
 				setprop.PagedViewportPropertyChange += (sender, e) =>
@@ -427,13 +427,13 @@ namespace TalmeVio.Excel.Addin
 				};
 				setprop.SmallMultipleChartPropertyChange += (_, e) =>
 				{
-					var ow = book.GetOleObject<INewSmallMultipleChart>(x => x.Guid == e.Object.Guid);
+					var chartObject = book.GetOleObject<INewSmallMultipleChart>(x => x.Guid == e.Object.Guid);
 
 					// Only a null "Highlights" value clears highlights. Other values are not
 					// handled in this handler.
-					if (e.Property == "Highlights" && e.Value == null && ow is not null)
+					if (e.Property == "Highlights" && e.Value == null && chartObject is not null)
 					{
-						ow.ClearHighlights();
+						chartObject.ClearHighlights();
 					}
 				};
 
@@ -452,18 +452,18 @@ namespace TalmeVio.Excel.Addin
 					{
 						// The reset is queued as a formula action, not written here, because a
 						// worksheet function cannot safely write cells during recalculation.
-						var fa = new FormulaAction();
-						fa.ResetWorksheet = ws;
-						fa.ResetLocation = location;
+						var resetAction = new FormulaAction();
+						resetAction.ResetWorksheet = ws;
+						resetAction.ResetLocation = location;
 						// The trigger cell is set back to FALSE so the same trigger can fire
 						// again.
-						fa.ResetValue = false;
+						resetAction.ResetValue = false;
 						// No extra work is needed beyond the reset itself, so the action body is
 						// empty.
-						fa.Action = () =>
+						resetAction.Action = () =>
 						{
 						};
-						book.AddFormulaAction(fa);
+						book.AddFormulaAction(resetAction);
 					}
 				}
 

@@ -22,19 +22,19 @@ namespace TalmeVio.Excel.Addin
 		/// </summary>
 		private static Chart FindChart(LegacyBook book, string worksheetname, string chartName)
 		{
-			Chart ws = ((TalmeVio.Excel.Model.Worksheet)book.Worksheets[worksheetname]).FindExcelChart(chartName);
-			if (ws == null)
+			Chart chart = ((TalmeVio.Excel.Model.Worksheet)book.Worksheets[worksheetname]).FindExcelChart(chartName);
+			if (chart == null)
 			{
-				foreach (TalmeVio.Model.Worksheet w in book.Worksheets)
+				foreach (TalmeVio.Model.Worksheet worksheet in book.Worksheets)
 				{
-					ws = ((TalmeVio.Excel.Model.Worksheet)w).FindExcelChart(chartName);
+					chart = ((TalmeVio.Excel.Model.Worksheet)worksheet).FindExcelChart(chartName);
 					// Stops at the first match, so when several sheets hold a chart with the same
 					// name, the earliest one in the collection wins.
-					if (ws != null) break;
+					if (chart != null) break;
 				}
 			}
 
-			return ws;
+			return chart;
 		}
 
 		[ExcelFunction(IsMacroType = true, IsExceptionSafe = true, Category = "DorriliaXL", Description = "Return connection info")]
@@ -48,7 +48,7 @@ namespace TalmeVio.Excel.Addin
 			{
 				// The caller's book name finds the add-in's workbook model. The sheet, column and
 				// row are needed only to report an unknown book.
-				GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetname, out string fullBookName);
+				GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetname, out string formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookName);
 				// A workbook the add-in has not loaded is answered through HandleBookIsUnknown,
@@ -92,16 +92,16 @@ namespace TalmeVio.Excel.Addin
 			try
 			{
 				// The domain is left out unless the flag is given as true.
-				var fdomain = GetOptionalBoolParameter(includeDomain, false);
+				var includeDomainFlag = GetOptionalBoolParameter(includeDomain, false);
 
 				var user = WindowsIdentity.GetCurrent().Name; //Eg DOMAIN\USERNAME
 
-				if (!fdomain)
+				if (!includeDomainFlag)
 				{
 					// Only the text after the first backslash is kept. For example, "CORP\jsmith"
 					// becomes "jsmith", and a name with no backslash is returned whole.
-					int i = user.IndexOf('\\');
-					if (i > -1) user = user.Substring(i + 1);
+					int separatorIndex = user.IndexOf('\\');
+					if (separatorIndex > -1) user = user.Substring(separatorIndex + 1);
 				}
 
 				return user;
@@ -413,7 +413,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetname, out string fullBookName);
+				GetCallerInfo(out ExcelReference caller, out string bookName, out string sheetname, out string formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookName);
 				if (book == null) return HandleBookIsUnknown(bookName, sheetname, caller.ColumnFirst, caller.RowFirst);
@@ -640,13 +640,13 @@ namespace TalmeVio.Excel.Addin
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3FlexMember:
 						// These member-style handlers also get the calling cell, built from the
-						// full book name, the sheet and the caller reference. The other handlers
+						// caller's formula, the sheet and the caller reference. The other handlers
 						// get only the book and the argument list.
-						book.ArgumentSniffer.SniffXL3FlexMemberLookup(book, GetCaller(fullBookName, sheetname, caller), list);
+						book.ArgumentSniffer.SniffXL3FlexMemberLookup(book, GetCaller(formula, sheetname, caller), list);
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberLookup:
-						book.ArgumentSniffer.SniffXL3MemberLookup(book, GetCaller(fullBookName, sheetname, caller), list);
+						book.ArgumentSniffer.SniffXL3MemberLookup(book, GetCaller(formula, sheetname, caller), list);
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3Member:
@@ -654,7 +654,7 @@ namespace TalmeVio.Excel.Addin
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberAlias:
-						book.ArgumentSniffer.SniffXL3MemberAlias(book, GetCaller(fullBookName, sheetname, caller), list);
+						book.ArgumentSniffer.SniffXL3MemberAlias(book, GetCaller(formula, sheetname, caller), list);
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3ValueRankLookup:
@@ -666,7 +666,7 @@ namespace TalmeVio.Excel.Addin
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3MemberNavigate:
-						book.ArgumentSniffer.SniffXL3MemberNavigate(book, GetCaller(fullBookName, sheetname, caller), list);
+						book.ArgumentSniffer.SniffXL3MemberNavigate(book, GetCaller(formula, sheetname, caller), list);
 						break;
 
 					case LegacyBook.ArgumentSnifferInfo.FormulaSniffingTypes.XL3PropertyLookup:

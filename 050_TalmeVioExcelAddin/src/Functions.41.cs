@@ -196,7 +196,7 @@
           {
             // if this is a string with the working... value then assume calcultions have been
             // delayed
-            if (oData is string && ((string)(oData)).ToString() == WorkingValue)
+            if (oData is string && (string)oData == WorkingValue)
             {
               return WorkingValue;
             }
@@ -276,26 +276,26 @@
           // with a common scale calculate min and max over the whole data
           if (commonscale == 1)
           {
-            double min2 = (from vals in values select (from val in vals select (val.HasValue ? val.Value : Double.MaxValue)).Min()).Min();
-            double max2 = (from vals in values select (from val in vals select (val.HasValue ? val.Value : Double.MinValue)).Max()).Max();
+            double commonMin = (from vals in values select (from val in vals select (val.HasValue ? val.Value : Double.MaxValue)).Min()).Min();
+            double commonMax = (from vals in values select (from val in vals select (val.HasValue ? val.Value : Double.MinValue)).Max()).Max();
 
-            usemin = min2 != Double.MaxValue;
-            usemax = max2 != Double.MinValue;
+            usemin = commonMin != Double.MaxValue;
+            usemax = commonMax != Double.MinValue;
 
             if (usemin)
             {
-              min = CreateNullableDoubleArray(min2);
+              min = CreateNullableDoubleArray(commonMin);
             }
             
             if (usemax)
             {
-              max = CreateNullableDoubleArray(max2);
+              max = CreateNullableDoubleArray(commonMax);
             }
           }
 
           // pick up arguments that are specific to drawing bands such as percentile bands
           // if this formula specified bands then pick up parameters values that apply to the bands
-          object[,] bandData1 = oBandData as object[,];
+          object[,] bandData = oBandData as object[,];
           Double?[][] bandvalues = null;
           InCellBandType bandType = InCellBandType.None;
           int[] bandCols = null;
@@ -303,18 +303,18 @@
           // The LowerBounds argument does double duty. A text value beginning with "band" (any
           // case) selects a band chart instead of a lower bound. It is still passed to
           // TryGetArgumentNormalBandArray above.
-          string bandType2 = GetOptionalStringParameter(oLowerBounds, null);
+          string bandTypeText = GetOptionalStringParameter(oLowerBounds, null);
           // see if this is going to be a band representation of data
-          if (bandType2 != null && bandType2.ToLower().StartsWith("band"))
+          if (bandTypeText != null && bandTypeText.ToLower().StartsWith("band"))
           {
-            if (bandData1 != null)
+            if (bandData != null)
             {
-              bandvalues = GetNullableDoubles(InRows, bandData1);
+              bandvalues = GetNullableDoubles(InRows, bandData);
             }
 
             // Only the exact text "bandfill" gives a filled band. Any other "band..." text falls
             // back to a band line.
-            if (bandType2.ToLower() == "bandfill")
+            if (bandTypeText.ToLower() == "bandfill")
             {
               bandType = InCellBandType.Fill;
             }
@@ -351,7 +351,7 @@
             }
 
             // arguments for drawing the sparkline
-            MicroLineArguments arr = new MicroLineArguments();
+            MicroLineArguments args = new MicroLineArguments();
 
             // want to move cell for sparkline drawing when rows or columns are different
             int movx = InRows == 0 ? 1 : 0;
@@ -362,23 +362,22 @@
             {
               // Only the first entry of each row of the min and max arrays is used per series. A
               // series past the end of these arrays gets no limit.
-              Double? mi = min != null && min.Length > i ? min[i][0] : null;
-              Double? ma = max != null && max.Length > i ? max[i][0] : null;
-              MicroLineArgument ad = new MicroLineArgument(pt, values[i], null, null, mi, ma, null);
-              arr.Add(ad);
+              Double? rowMin = min != null && min.Length > i ? min[i][0] : null;
+              Double? rowMax = max != null && max.Length > i ? max[i][0] : null;
+              args.Add(new MicroLineArgument(pt, values[i], null, null, rowMin, rowMax, null));
               pt = new Point(pt.X + movx, pt.Y + movy);
             }
 
             // The sheet-wide min and max come from the first entry only. The 0 fallback is
             // harmless because usemin or usemax is false whenever it applies.
-            Double? d1 = usemin && min != null && min.Length > 0 && min[0].Length > 0 ? min[0][0] : null;
-            Double? d2 = usemax && max != null && max.Length > 0 && max[0].Length > 0 ? max[0][0] : null;
+            Double? lower = usemin && min != null && min.Length > 0 && min[0].Length > 0 ? min[0][0] : null;
+            Double? upper = usemax && max != null && max.Length > 0 && max[0].Length > 0 ? max[0][0] : null;
 
-            sheet.AddSparkLine(null, arr, linecolor, pointcolor, periodcolor,
+            sheet.AddSparkLine(null, args, linecolor, pointcolor, periodcolor,
             periodlength, linetype, scalefactor, startcolor, endcolor,
             mincolor, maxcolor, normalbandcolor, usestddevlower, lowerbounds,
             usestddevupper, upperbounds, 0, refvaluecolor, useavgref,
-            refvals, usemin, d1 ?? 0, usemax, d2 ?? 0, missingvaluehandling, areacolor, negpointcolor, bandType, bandvalues, bandCols, percentiles);
+            refvals, usemin, lower ?? 0, usemax, upper ?? 0, missingvaluehandling, areacolor, negpointcolor, bandType, bandvalues, bandCols, percentiles);
           });
 
           // return value inserted now

@@ -71,15 +71,15 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference caller;
-                string reference;
+                string workbookName;
                 string formula;
 
-                GetCallerInfo(out caller, out reference, out worksheetname, out formula);
+                GetCallerInfo(out caller, out workbookName, out worksheetname, out formula);
 
-                book = GetWorkbook(reference);
+                book = GetWorkbook(workbookName);
                 if (book == null)
                 {
-                    return HandleBookIsUnknown(reference, worksheetname, caller.ColumnFirst, caller.RowFirst);
+                    return HandleBookIsUnknown(workbookName, worksheetname, caller.ColumnFirst, caller.RowFirst);
                 }
 
                 // This is a volatile function because it updates the local cell is data set, therefore don't return if 
@@ -127,25 +127,25 @@ namespace TalmeVio.Excel.Addin
                     // Without that colour, oRefValues is ignored.
                     if (refvaluecolor != -1)
                     {
-                        string s = oRefValues as string;
-                        double[][] d = GetDoubles(InRows, oRefValues);
+                        string refValuesText = oRefValues as string;
+                        double[][] refValueArrays = GetDoubles(InRows, oRefValues);
 
-                        if (s != null)
+                        if (refValuesText != null)
                         {
                             // Text starting with "@AVG" or "average", in any letter case under the
                             // current culture, asks for an average line instead of fixed values.
                             // Other text gives neither an average line nor values.
-                            if (s.StartsWith("@AVG", StringComparison.CurrentCultureIgnoreCase) ||
-                                s.StartsWith("average", StringComparison.CurrentCultureIgnoreCase))
+                            if (refValuesText.StartsWith("@AVG", StringComparison.CurrentCultureIgnoreCase) ||
+                                refValuesText.StartsWith("average", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 useavgref = true;
                             }
                         }
-                        else if (d != null)
+                        else if (refValueArrays != null)
                         {
                             // Only the first series of reference values is used. An empty result
                             // means no reference line values.
-                            refvals = d.Length == 0 ? null : d[0];
+                            refvals = refValueArrays.Length == 0 ? null : refValueArrays[0];
                         }
                     }
 
@@ -208,8 +208,7 @@ namespace TalmeVio.Excel.Addin
                             Nullable<double> minval = min != null && min.Length > a ? min[a][0] : (default(Nullable<double>));
                             Nullable<double> maxval = max != null && max.Length > a ? max[a][0] : (default(Nullable<double>));
 
-                            MicroColumnArgument arg = new MicroColumnArgument(pt, values[a], minval, maxval, null);
-                            args.Add(arg);
+                            args.Add(new MicroColumnArgument(pt, values[a], minval, maxval, null));
 
                             pt = new Drawing.Point(pt.X + di, pt.Y + dj);
                         }
@@ -217,12 +216,12 @@ namespace TalmeVio.Excel.Addin
                         // The global scale values come only from the first series' bound. A null
                         // there becomes 0, and a missing array gives 0 with the matching flag
                         // false.
-                        double usemin2 = usemin && min != null && min.Length > 0 && min[0].Length > 0 ? min[0][0] ?? 0f : 0f;
-                        double usemax2 = usemax && max != null && max.Length > 0 && max[0].Length > 0 ? max[0][0] ?? 0f : 0f;
+                        double scaleMin = usemin && min != null && min.Length > 0 && min[0].Length > 0 ? min[0][0] ?? 0f : 0f;
+                        double scaleMax = usemax && max != null && max.Length > 0 && max[0].Length > 0 ? max[0][0] ?? 0f : 0f;
 
                         // Add our chart
                         outputsheet.AddMicroColumn(null, args, barcolor, barnegcolor, periodcolor, periodnegcolor, periodlength,
-                            startcolor, endcolor, mincolor, maxcolor, refvaluecolor, useavgref, refvals, usemin, usemin2, usemax, usemax2, columnWidth);
+                            startcolor, endcolor, mincolor, maxcolor, refvaluecolor, useavgref, refvals, usemin, scaleMin, usemax, scaleMax, columnWidth);
 
                     });
 
@@ -248,20 +247,20 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference caller;
-                string reference;
-                string formula;
+                string workbookName;
+                string worksheetName;
 
-                GetCallerInfo(out caller, out reference, out formula);
+                GetCallerInfo(out caller, out workbookName, out worksheetName);
 
-                Workbook book = GetWorkbook(reference);
+                Workbook book = GetWorkbook(workbookName);
                 if (book == null)
                 {
-                    return HandleBookIsUnknown(reference, formula, caller.ColumnFirst, caller.RowFirst);
+                    return HandleBookIsUnknown(workbookName, worksheetName, caller.ColumnFirst, caller.RowFirst);
                 }
 
                 Drawing.Point pt = new Drawing.Point(caller.ColumnFirst, caller.RowFirst);
 
-                return XL3SparkColumnsMImpl(book, formula, pt, oData, oMin, oMax);
+                return XL3SparkColumnsMImpl(book, worksheetName, pt, oData, oMin, oMax);
             }
             catch (Exception e) { OnFunctionException(e); return FormulaExceptionThrown(e); }
         }
@@ -285,8 +284,8 @@ namespace TalmeVio.Excel.Addin
             double max = GetOptionalDoubleParameter(oMax, double.NaN);
             bool usemax = !Double.IsNaN(max);
 
-            Nullable<double> imin = usemin ? new Nullable<double>(min) : default(Nullable<double>);
-            Nullable<double> imax = usemax ? new Nullable<double>(max) : default(Nullable<double>);
+            Nullable<double> nullableMin = usemin ? new Nullable<double>(min) : default(Nullable<double>);
+            Nullable<double> nullableMax = usemax ? new Nullable<double>(max) : default(Nullable<double>);
 
             // Orientation is inferred from the shape of the data, not passed in.
             Nullable<double>[][] values = GetNullableDoubles(IsDataInRows(data), data);
@@ -314,8 +313,8 @@ namespace TalmeVio.Excel.Addin
                    -1,
                    -1, -1,
                    -1,
-                   imin,
-                   imax,
+                   nullableMin,
+                   nullableMax,
 
 
                    InCellRefLineType.None, null, 1);
@@ -413,17 +412,17 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference caller;
-                string reference;
+                string workbookName;
                 string worksheetname;
                 string formula;
 
 
-                GetCallerInfo(out caller, out reference, out worksheetname, out formula);
+                GetCallerInfo(out caller, out workbookName, out worksheetname, out formula);
 
-                Workbook book = GetWorkbook(reference);
+                Workbook book = GetWorkbook(workbookName);
                 if (book == null)
                 {
-                    return HandleBookIsUnknown(reference, worksheetname, caller.ColumnFirst, caller.RowFirst);
+                    return HandleBookIsUnknown(workbookName, worksheetname, caller.ColumnFirst, caller.RowFirst);
                 }
 
                 // This is a volatile function because it updates the local cell is data set, therefore don't return if 
@@ -591,8 +590,7 @@ namespace TalmeVio.Excel.Addin
                int dj = InRows != 0 ? 1 : 0;
                foreach (Nullable<double>[] vals in values)
                {
-                   MicroDotArgument arg = new MicroDotArgument(outputpt, vals);
-                   args.Add(arg);
+                   args.Add(new MicroDotArgument(outputpt, vals));
 
                    outputpt = new Drawing.Point(outputpt.X + di, outputpt.Y + dj);
                }
@@ -693,17 +691,17 @@ namespace TalmeVio.Excel.Addin
             try
             {
                 ExcelReference caller;
-                string reference;
+                string workbookName;
                 string worksheetname;
                 string formula;
 
 
-                GetCallerInfo(out caller, out reference, out worksheetname, out formula);
+                GetCallerInfo(out caller, out workbookName, out worksheetname, out formula);
 
-                Workbook book = GetWorkbook(reference);
+                Workbook book = GetWorkbook(workbookName);
                 if (book == null)
                 {
-                    return HandleBookIsUnknown(reference, worksheetname, caller.ColumnFirst, caller.RowFirst);
+                    return HandleBookIsUnknown(workbookName, worksheetname, caller.ColumnFirst, caller.RowFirst);
                 }
 
                 // This is a volatile function because it updates the local cell is data set, therefore don't return if 

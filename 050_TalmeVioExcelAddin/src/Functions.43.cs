@@ -93,8 +93,7 @@ namespace TalmeVio.Excel.Addin {
                 // Each series gets its own box chart, starting at the output cell and stepping
                 // along the orientation.
                 foreach (var currentValues in values) {
-                    var argument = new MicroBoxArgument(outputpt, currentValues);
-                    args.Add(argument);
+                    args.Add(new MicroBoxArgument(outputpt, currentValues));
                     outputpt = new System.Drawing.Point(outputpt.X + colAdjust, outputpt.Y + rowAdjust);
                 }
 
@@ -207,16 +206,16 @@ namespace TalmeVio.Excel.Addin {
             try {
                 ExcelReference reference;
 
-                string addin;
+                string workbookName;
                 string worksheetname;
                 string formula;
                 // The formula text is fetched as well because the output location is read from it,
                 // not from the oOutput value.
-                GetCallerInfo(out reference, out addin, out worksheetname, out formula);
+                GetCallerInfo(out reference, out workbookName, out worksheetname, out formula);
                 {
-                    var book = GetWorkbook(addin);
+                    var book = GetWorkbook(workbookName);
                     if (book == null) {
-                        return HandleBookIsUnknown(addin, worksheetname, reference.ColumnFirst, reference.RowFirst);
+                        return HandleBookIsUnknown(workbookName, worksheetname, reference.ColumnFirst, reference.RowFirst);
                     }
                     // While queued drawings are running, or a recalculation was caused by them,
                     // the cell keeps its current value. Nothing is parsed or queued again on that
@@ -228,8 +227,8 @@ namespace TalmeVio.Excel.Addin {
                     var pt = new System.Drawing.Point(reference.ColumnFirst, reference.RowFirst);
                     // The argument at index 1 of the caller's formula is read as text to get the
                     // output address. Empty or missing text yields "#Err!".
-                    var argumentBook = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, functionName, 1);
-                    if (String.IsNullOrEmpty(argumentBook)) {
+                    var outputAddress = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, functionName, 1);
+                    if (String.IsNullOrEmpty(outputAddress)) {
                         return "#Err!";
                     }
 
@@ -237,7 +236,7 @@ namespace TalmeVio.Excel.Addin {
                     System.Drawing.Point outputpt;
                     // An address that cannot be resolved to a sheet and point also returns
                     // "#Err!", before any drawing is queued.
-                    if (!GetAddressInfo(book, argumentBook, worksheetname, out outputsheet, out outputpt)) {
+                    if (!GetAddressInfo(book, outputAddress, worksheetname, out outputsheet, out outputpt)) {
                         return "#Err!";
                     }
 
@@ -353,9 +352,7 @@ namespace TalmeVio.Excel.Addin {
                 // A series without a matching reverse flag, because the flag range is shorter or
                 // absent, is drawn without reversal.
                 var reverseRow = reverseFormattingValues != null && index < reverseFormattingValues.Length && reverseFormattingValues[index];
-                var argument = new MicroBarArgument(outputpt, currentValues, reverseRow);
-
-                args.Add(argument);
+                args.Add(new MicroBarArgument(outputpt, currentValues, reverseRow));
                 outputpt = new System.Drawing.Point(outputpt.X + colAdjust, outputpt.Y + rowAdjust);
                 index++;
             }
@@ -405,13 +402,13 @@ namespace TalmeVio.Excel.Addin {
             try {
                 ExcelReference reference;
 
-                string addin;
+                string workbookName;
                 string worksheetname;
-                GetCallerInfo(out reference, out addin, out worksheetname);
+                GetCallerInfo(out reference, out workbookName, out worksheetname);
                 {
-                    var book = GetWorkbook(addin);
+                    var book = GetWorkbook(workbookName);
                     if (book == null) {
-                        return HandleBookIsUnknown(addin, worksheetname, reference.ColumnFirst, reference.RowFirst);
+                        return HandleBookIsUnknown(workbookName, worksheetname, reference.ColumnFirst, reference.RowFirst);
                     }
                     var pt = new System.Drawing.Point(reference.ColumnFirst, reference.RowFirst);
 
@@ -451,13 +448,13 @@ namespace TalmeVio.Excel.Addin {
                 book.InCellChartFormulae.PendingInsertions[GetIncellChartKey(worksheetname, pt, false)] = () => {
                     book.Worksheets[worksheetname].Cells[pt].FontFamily = fontName;
                 };
-                var s = icf.Value;
+                var barText = icf.Value;
                 // The first character of the rendered text is removed when the text is longer than
                 // one character. A single character is returned as it is.
-                if (s.Length > 1) {
-                    s = s.Substring(1);
+                if (barText.Length > 1) {
+                    barText = barText.Substring(1);
                 }
-                return s;
+                return barText;
             }
             else {
                 return "";
@@ -493,13 +490,13 @@ namespace TalmeVio.Excel.Addin {
         private static object XL3SparkWinLose_Core(string functionName, object oData, object oOutput, int InRows, object oWinColor, object oLoseColor, object oDrawColor, object oLabel) {
             try {
                 ExcelReference reference;
-                string addin;
+                string workbookName;
                 string worksheetname;
                 string formula;
-                GetCallerInfo(out reference, out addin, out worksheetname, out formula);
-                var book = GetWorkbook(addin);
+                GetCallerInfo(out reference, out workbookName, out worksheetname, out formula);
+                var book = GetWorkbook(workbookName);
                 if (book == null) {
-                    return HandleBookIsUnknown(addin, worksheetname, reference.ColumnFirst, reference.RowFirst);
+                    return HandleBookIsUnknown(workbookName, worksheetname, reference.ColumnFirst, reference.RowFirst);
                 }
                 // While insertions are running, or a recalculation was caused by them, the
                 // existing value is returned without queuing again.
@@ -538,8 +535,7 @@ namespace TalmeVio.Excel.Addin {
                     var rowAdjust = InRows == 0 ? 0 : 1;
 
                     foreach (var currentValues in values) {
-                        var argument = new MicroWinLoseArgument(outputPt, currentValues);
-                        args.Add(argument);
+                        args.Add(new MicroWinLoseArgument(outputPt, currentValues));
                         outputPt = new System.Drawing.Point(outputPt.X + colAdjust, outputPt.Y + rowAdjust);
                     }
 
@@ -569,13 +565,13 @@ namespace TalmeVio.Excel.Addin {
             try {
                 ExcelReference reference;
 
-                string addin;
+                string workbookName;
                 string worksheetname;
-                GetCallerInfo(out reference, out addin, out worksheetname);
+                GetCallerInfo(out reference, out workbookName, out worksheetname);
                 {
-                    var book = GetWorkbook(addin);
+                    var book = GetWorkbook(workbookName);
                     if (book == null) {
-                        return HandleBookIsUnknown(addin, worksheetname, reference.ColumnFirst, reference.RowFirst);
+                        return HandleBookIsUnknown(workbookName, worksheetname, reference.ColumnFirst, reference.RowFirst);
                     }
                     var pt = new System.Drawing.Point(reference.ColumnFirst, reference.RowFirst);
 

@@ -238,8 +238,7 @@ public static partial class Functions
 					value2 = i < refvaluesArray.GetUpperBound(0) ? refvaluesArray[i][0] : refvaluesArray[refvaluesArray.GetUpperBound(0)][0];
 				}
 
-				MicroCompareChartArgument argument = new MicroCompareChartArgument(outputpt, valuesArray[i][0], value2);
-				arguments.Add(argument);
+				arguments.Add(new MicroCompareChartArgument(outputpt, valuesArray[i][0], value2));
 				// Each value goes to the next cell along the output orientation. When InRows is 0
 				// the cells advance by column; otherwise they advance by row. Because outputpt is
 				// captured by the delegate, it has moved past the last point once the loop
@@ -511,8 +510,7 @@ public static partial class Functions
 
 				// A point with no matching reverse-formatting entry is drawn normally.
 				bool isReversedFormatted = reverseFormattingArray is not null && valueIdx < reverseFormattingArray.Length ? reverseFormattingArray[valueIdx] : false;
-				MicroLolliplotArgument argument = new MicroLolliplotArgument(outputpt, valuesArray[valueIdx][0], value2, isReversedFormatted);
-				arguments.Add(argument);
+				arguments.Add(new MicroLolliplotArgument(outputpt, valuesArray[valueIdx][0], value2, isReversedFormatted));
 				outputpt = new Point(outputpt.X + xIncrement, outputpt.Y + yIncrement);
 			}
 

@@ -93,12 +93,12 @@ namespace TalmeVio.Excel.Addin
 				// Consecutive outputs move one column right when InRows is 0 and one row down
 				// otherwise. For example, with InRows 0 and a start of (3,5), three values are
 				// placed at (3,5), (4,5) and (5,5).
-				int r = InRows == 0 ? 1 : 0;
-				int s = InRows == 0 ? 0 : 1;
+				int colAdjust = InRows == 0 ? 1 : 0;
+				int rowAdjust = InRows == 0 ? 0 : 1;
 
 				for (int j = 0; j < values.Length; j++)
 				{
-					Nullable<double>[] qr = (qualranges == null || qualranges.Length <= j) ? null : MakeNullable(qualranges[j]);
+					Nullable<double>[] seriesRanges = (qualranges == null || qualranges.Length <= j) ? null : MakeNullable(qualranges[j]);
 					// Per-series optional values are taken from index j only when that many were
 					// supplied; otherwise they stay null. The drawing code therefore receives
 					// nulls for series beyond the supplied lists instead of an index error.
@@ -106,13 +106,11 @@ namespace TalmeVio.Excel.Addin
 					Nullable<double> refVal = (referencevalues != null && referencevalues.Length > j) ? new Nullable<double>(referencevalues[j][0]) : new Nullable<double>();
 					Nullable<double> refVal2 = (referencevalues2 != null && referencevalues2.Length > j) ? new Nullable<double>(referencevalues2[j][0]) : new Nullable<double>();
 					Nullable<double> projVal = (projectionvalues != null && projectionvalues.Length > j) ? new Nullable<double>(projectionvalues[j][0]) : new Nullable<double>();
-					MicroBulletArgument argument = new MicroBulletArgument(outputpt, values[j][0], qr, rangeOrder, refVal, refVal2, projVal);
-
-					arguments.Add(argument);
+					arguments.Add(new MicroBulletArgument(outputpt, values[j][0], seriesRanges, rangeOrder, refVal, refVal2, projVal));
 
 					// outputpt is a captured parameter, so it advances in place. Running the
 					// lambda a second time would start from the shifted point.
-					outputpt = new Point(outputpt.X + r, outputpt.Y + s);
+					outputpt = new Point(outputpt.X + colAdjust, outputpt.Y + rowAdjust);
 				}
 
 				// The chart-wide reference, projection and second reference values come only from
@@ -177,7 +175,7 @@ namespace TalmeVio.Excel.Addin
 			string label;
 			try
 			{
-				GetCallerInfo(out caller, out string bookname, out worksheetname, out output);
+				GetCallerInfo(out caller, out string bookname, out worksheetname, out string formula);
 
 				book = GetWorkbook(bookname);
 				if (book == null)
@@ -208,7 +206,7 @@ namespace TalmeVio.Excel.Addin
 				// The Output argument is taken from the caller's formula text, as its first
 				// argument, rather than from oOutput. An empty result means the location could not
 				// be found.
-				output = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(output, functionName, 1);
+				output = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, functionName, 1);
 				if (string.IsNullOrEmpty(output))
 					return "#Err!";
 
@@ -225,18 +223,16 @@ namespace TalmeVio.Excel.Addin
 
 					MicroPieArguments arguments = new MicroPieArguments();
 
-					int r = InRows == 0 ? 1 : 0;
-					int s = InRows == 0 ? 0 : 1;
+					int colAdjust = InRows == 0 ? 1 : 0;
+					int rowAdjust = InRows == 0 ? 0 : 1;
 
 					// Each row or column of data becomes one pie, and all of that series' values
 					// go into the same pie.
 					for (int j = 0; j < values.Length; j++)
 					{
-						MicroPieArgument argument = new MicroPieArgument(pt, values[j]);
+						arguments.Add(new MicroPieArgument(pt, values[j]));
 
-						arguments.Add(argument);
-
-						pt = new Point(pt.X + r, pt.Y + s);
+						pt = new Point(pt.X + colAdjust, pt.Y + rowAdjust);
 					}
 
 					sheet.AddMicroPieChart(null, arguments, col1, col2, col3, col4, col5, col6, col7, col8, label);
@@ -306,7 +302,7 @@ namespace TalmeVio.Excel.Addin
 			int colourorder;
 			try
 			{
-				GetCallerInfo(out caller, out string bookname, out worksheetname, out output);
+				GetCallerInfo(out caller, out string bookname, out worksheetname, out string formula);
 
 				book = GetWorkbook(bookname);
 				if (book == null)
@@ -399,7 +395,7 @@ namespace TalmeVio.Excel.Addin
 				values = GetNullableDoubles(InRows, miniData);
 				altvalues = GetNullableDoubles(InRows, minialtData);
 
-				output = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(output, functionName, 1);
+				output = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, functionName, 1);
 				if (string.IsNullOrEmpty(output))
 					return "#Err!";
 
@@ -411,11 +407,11 @@ namespace TalmeVio.Excel.Addin
 					if (!GetAddressInfo(book, output, worksheetname, out sheet, out pt))
 						return;
 
-					int s;
+					int rowAdjust;
 					MicroIconArguments arguments;
 					arguments = new MicroIconArguments();
-					int r = InRows == 0 ? 1 : 0;
-					s = InRows == 0 ? 0 : 1;
+					int colAdjust = InRows == 0 ? 1 : 0;
+					rowAdjust = InRows == 0 ? 0 : 1;
 
 					for (int col = 0; col < values.Length; col++)
 					{
@@ -429,23 +425,20 @@ namespace TalmeVio.Excel.Addin
 							// The range order is looked up per series and item. Where none was
 							// supplied for that position it is null rather than the chart-wide
 							// default.
-							Nullable<double> ranOrder = (RangeOrders != null && RangeOrders.Length > col && RangeOrders[col].Length > row) ?
+							Nullable<double> rangeOrder = (RangeOrders != null && RangeOrders.Length > col && RangeOrders[col].Length > row) ?
 													new Nullable<double>(RangeOrders[col][row]) : new Nullable<double>();
 
 							// Icons are laid out over a grid. With InRows 0, series index col
 							// moves along X and the item index row moves along Y; InRows 1 swaps
 							// the two. For example, with InRows 0, col 2 and row 1 from (1,1), the
 							// icon is placed at (3,2).
-							Point origin = new Point(pt.X + r * col + s * row, pt.Y + r * row + s * col);
-							Nullable<double> val1 = (Nullable<double>)column[row];
-							Nullable<double> order = (Nullable<double>)ranOrder;
+							Point origin = new Point(pt.X + colAdjust * col + rowAdjust * row, pt.Y + colAdjust * row + rowAdjust * col);
+							Nullable<double> val1 = column[row];
 							// A series or item beyond the alt data gets a null alt value, so a
 							// short alt range simply leaves those icons without alternative
 							// colouring.
-							Nullable<double> altval = (row >= altcolumn.Length) ? (Nullable<double>)null : (Nullable<double>)altcolumn[row];
-							MicroIconArgument argument = new MicroIconArgument(origin, val1, null, order, null, null, altval);
-
-							arguments.Add(argument);
+							Nullable<double> altval = (row >= altcolumn.Length) ? (Nullable<double>)null : altcolumn[row];
+							arguments.Add(new MicroIconArgument(origin, val1, null, rangeOrder, null, null, altval));
 						}
 					}
 					double borderval1 = (borders1 == null || borders1.Length == 0 || borders1[0].Length == 0) ? 0 : borders1[0][0];

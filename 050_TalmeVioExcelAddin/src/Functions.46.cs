@@ -226,16 +226,16 @@ namespace TalmeVio.Excel.Addin
                 categorytype = Enumerable.Repeat(BusinessChartHelper.GetPointType(PointTypes.None), originalValues.Length).ToArray();
             }
 
-            var type = BusinessChartHelper.GetWaterfallValuesAndTypes(originalValues, categorytype, expenseSign, revenueSign);
-            double?[][] in_values = type.Item1;
-            PointTypes[] pt_types = type.Item2;
+            var waterfall = BusinessChartHelper.GetWaterfallValuesAndTypes(originalValues, categorytype, expenseSign, revenueSign);
+            double?[][] waterfallValues = waterfall.Item1;
+            PointTypes[] pointTypes = waterfall.Item2;
                        
             //in case min and max are not supplied - get the current min and max value of expected values
-            if (!true.Equals(WasArgumentPassed(oMin)) || !true.Equals(WasArgumentPassed(oMax)))
+            if (!WasArgumentPassed(oMin) || !WasArgumentPassed(oMax))
             {
-                var waterFallMinMax = BusinessChartHelper.GetWaterfallMinMax(in_values);
-                if (!true.Equals(WasArgumentPassed(oMin))) { min = waterFallMinMax.Min; }
-                if (!true.Equals(WasArgumentPassed(oMax))) { max = waterFallMinMax.Max; }
+                var waterFallMinMax = BusinessChartHelper.GetWaterfallMinMax(waterfallValues);
+                if (!WasArgumentPassed(oMin)) { min = waterFallMinMax.Min; }
+                if (!WasArgumentPassed(oMax)) { max = waterFallMinMax.Max; }
             }
 
             // With equal bounds, the bar scale would divide by a zero span. Falling back to 0 to 1
@@ -249,24 +249,23 @@ namespace TalmeVio.Excel.Addin
 
             // calculate shared state
             var args = new MicroWaterfallArguments();
-            // Only one of modrow and modcol is 1. With InRows 0, each point moves one column to
+            // Only one of xStep and yStep is 1. With InRows 0, each point moves one column to
             // the right (X increases). Otherwise each point moves one row down (Y increases).
-            int modrow = 1;
-            int modcol = 1;
+            int xStep = 1;
+            int yStep = 1;
             if (InRows == 0)
             {
-                modcol = 0;
+                yStep = 0;
             }
             else
             {
-                modrow = 0;
+                xStep = 0;
             }
-            for (int i = 0; i < in_values.Length; i++)
+            for (int i = 0; i < waterfallValues.Length; i++)
             {               
-                var arg = new MicroWaterfallArgument(outputpt, in_values[i], pt_types[i]);
-                args.Add(arg);
+                args.Add(new MicroWaterfallArgument(outputpt, waterfallValues[i], pointTypes[i]));
                 // After the loop, outputpt points one step past the last data point.
-                outputpt = new Point(outputpt.X + modrow, outputpt.Y + modcol);
+                outputpt = new Point(outputpt.X + xStep, outputpt.Y + yStep);
             }
             // datalabelalign is cast directly to InCellBarLabelType, so the integer must be a
             // valid member of that enum.
@@ -276,12 +275,12 @@ namespace TalmeVio.Excel.Addin
             args.SharedState.CellFontSize = range.FontSize;
 
             // create the axis
-            string ret = null;
+            string axisText = null;
             // An axis type of 0 means no axis. Types 1 and 2 disable automatic rounding of min and
             // max, and all other non-zero types enable it.
             if (axistype != 0)
             {
-                ret = CreateAxis(book, worksheetname, pt, axistype, longestbarlength, ref min, ref max, oUnits, axistype != 1 && axistype != 2, tickmarks, tickmarklabel, args.SharedState);
+                axisText = CreateAxis(book, worksheetname, pt, axistype, longestbarlength, ref min, ref max, oUnits, axistype != 1 && axistype != 2, tickmarks, tickmarklabel, args.SharedState);
             }
 
             // Insert the chart at the end of the calc pass
@@ -306,12 +305,12 @@ namespace TalmeVio.Excel.Addin
 
             // The cell shows the axis text when an axis was created. Otherwise it shows the label,
             // or "InCell Chart" when no label was given.
-            if (ret == null)
+            if (axisText == null)
             {
                 return label != null ? label : "InCell Chart";
             }
 
-            return ret;
+            return axisText;
         }
         #endregion
 
@@ -470,17 +469,17 @@ namespace TalmeVio.Excel.Addin
                 // Extract the worksheet an address
                 string worksheetname;
                 string targetaddress;
-                int i = address.IndexOf('!');
-                if (i > -1)
+                int separatorIndex = address.IndexOf('!');
+                if (separatorIndex > -1)
                 {
-                    worksheetname = address.Substring(0, i);
+                    worksheetname = address.Substring(0, separatorIndex);
                     if (worksheetname.StartsWith("'"))
                     {
                         // For a quoted name, the outer quotes are removed and doubled quotes are
                         // unescaped. For example, 'My ''Data'''!B2 gives the sheet name My 'Data'.
                         worksheetname = worksheetname.Substring(1, worksheetname.Length - 2).Replace("''", "'"); // Strip any quotes around the worksheet name
                     }
-                    targetaddress = address.Substring(i + 1);
+                    targetaddress = address.Substring(separatorIndex + 1);
                 }
                 else
                 {
@@ -776,13 +775,13 @@ namespace TalmeVio.Excel.Addin
             double?[][] ret = new double?[data.Length][];
             for (int i = 0; i < data.Length; i++)
             {
-                var data1 = data[i];
-                var data2 = new double?[data1.Length];
-                for (int j = 0; j < data1.Length; j++)
+                var sourceRow = data[i];
+                var targetRow = new double?[sourceRow.Length];
+                for (int j = 0; j < sourceRow.Length; j++)
                 {
-                    data2[j] = data1[j];
+                    targetRow[j] = sourceRow[j];
                 }
-                ret[i] = data2;
+                ret[i] = targetRow;
             }
             return ret;
         }
@@ -802,14 +801,14 @@ namespace TalmeVio.Excel.Addin
             double[][] ret = new double[data.Length][];
             for (int i = 0; i < data.Length; i++)
             {
-                var data1 = data[i];
-                var data2 = new double[data1.Length];
-                for (int j = 0; j < data1.Length; j++)
+                var sourceRow = data[i];
+                var targetRow = new double[sourceRow.Length];
+                for (int j = 0; j < sourceRow.Length; j++)
                 {
                     // Null entries become 0, so nullability is lost in this conversion.
-                    data2[j] = data1[j] ?? 0;
+                    targetRow[j] = sourceRow[j] ?? 0;
                 }
-                ret[i] = data2;
+                ret[i] = targetRow;
             }
             return ret;
         }
@@ -917,18 +916,18 @@ namespace TalmeVio.Excel.Addin
                         // returning true.
                         if (str.ToLower().StartsWith("average") && str.Length > 7)
                         {
-                            double num;
-                            if (double.TryParse(str.Substring(7), NumberStyles.Any, CultureInfo.InvariantCulture, out num))
+                            double offset;
+                            if (double.TryParse(str.Substring(7), NumberStyles.Any, CultureInfo.InvariantCulture, out offset))
                             {
-                                values[0][0] = num;
+                                values[0][0] = offset;
                             }
                         }
                         else
                         {
-                            double num;
-                            if (str.Length > 4 && double.TryParse(str.Substring(4), NumberStyles.Any, CultureInfo.InvariantCulture, out num))
+                            double offset;
+                            if (str.Length > 4 && double.TryParse(str.Substring(4), NumberStyles.Any, CultureInfo.InvariantCulture, out offset))
                             {
-                                values[0][0] = num;
+                                values[0][0] = offset;
                             }
                         }
 
@@ -1020,14 +1019,14 @@ namespace TalmeVio.Excel.Addin
                 {
                     _reentrancyLock = true;
 
-                    bool hasnottwopassfomulae = true;
+                    bool hasNoTwoPassFormulae = true;
                     bool firstPass = true;
                     foreach (Workbook book in WorkbookSet)
                     {
                         if (book.HasTwoPassCells)
                         {
                             // 2 pass (continuation) - We need to do event handling later as we may not know if this call to calculate will cause more calculations to occur
-                            hasnottwopassfomulae = false;
+                            hasNoTwoPassFormulae = false;
                         }
                         else
                         {
@@ -1042,7 +1041,7 @@ namespace TalmeVio.Excel.Addin
                     }
 
                     // If theres no two pass formulae we need to do the post-calculation steps in this pass
-                    if (hasnottwopassfomulae)
+                    if (hasNoTwoPassFormulae)
                     {
                         FirePostCalcEvents();
                         return;
@@ -1068,7 +1067,7 @@ namespace TalmeVio.Excel.Addin
                                 catch
                                 {
                                     // Mark the 2pass formulas dirty so that a recalc is forced before the next save.
-                                    book.DirtyTwoPassCells(out bool dummy);
+                                    book.DirtyTwoPassCells(out _);
                                 }
                                 finally
                                 {

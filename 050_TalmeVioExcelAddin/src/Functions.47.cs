@@ -123,8 +123,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				// When the calling workbook is not registered, the result comes from
@@ -172,7 +172,7 @@ namespace TalmeVio.Excel.Addin
 					// The raw lookup result, the numeric cell value and its formatting string are
 					// combined together with the calling cell's position. This lets
 					// GetLookupReturnValue produce the final worksheet value.
-					return GetLookupReturnValue(book.QueryEngine.TabularLookup(GetCaller(bookPath, sheetName, caller), connection, measure, columns, members, out cellValue, out formattingString), cellValue, formattingString, book, sheetName, caller.ColumnFirst, caller.RowFirst);
+					return GetLookupReturnValue(book.QueryEngine.TabularLookup(GetCaller(formula, sheetName, caller), connection, measure, columns, members, out cellValue, out formattingString), cellValue, formattingString, book, sheetName, caller.ColumnFirst, caller.RowFirst);
 				}
 				catch (MetadataException me)
 				{
@@ -297,8 +297,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -353,8 +353,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -372,7 +372,7 @@ namespace TalmeVio.Excel.Addin
 					// Get the lookup
 					double? cellValue;
 					string formattingString;
-					returnValue = GetLookupReturnValue(book.QueryEngine.TM1.DBR(GetCaller(bookPath, sheetName, caller), connection, mems, out cellValue, out formattingString), cellValue, formattingString, book, sheetName, caller.ColumnFirst, caller.RowFirst);
+					returnValue = GetLookupReturnValue(book.QueryEngine.TM1.DBR(GetCaller(formula, sheetName, caller), connection, mems, out cellValue, out formattingString), cellValue, formattingString, book, sheetName, caller.ColumnFirst, caller.RowFirst);
 				}
 				catch (MetadataException)
 				{
@@ -400,8 +400,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -425,7 +425,7 @@ namespace TalmeVio.Excel.Addin
 					// Get the lookup
 					double? cellValue;
 					string formattingString;
-					returnValue = GetLookupReturnValue(book.QueryEngine.TM1.DBRSingle(GetCaller(bookPath, sheetName, caller),
+					returnValue = GetLookupReturnValue(book.QueryEngine.TM1.DBRSingle(GetCaller(formula, sheetName, caller),
 					                                                                  conn, mems, out cellValue, out formattingString), cellValue, formattingString, book, sheetName, caller.ColumnFirst, caller.RowFirst);
 				}
 				catch (MetadataException)
@@ -458,8 +458,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -470,7 +470,7 @@ namespace TalmeVio.Excel.Addin
 				// Get the typed parameters
 				var typedAlias = GetOptionalStringParameter(alias);
 
-				return book.QueryEngine.TM1.SUBNM(GetCaller(bookPath, sheetName, caller), dimension, subset, sel, typedAlias);
+				return book.QueryEngine.TM1.SUBNM(GetCaller(formula, sheetName, caller), dimension, subset, sel, typedAlias);
 			}
 			catch (Exception ex)
 			{
@@ -494,8 +494,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -506,7 +506,7 @@ namespace TalmeVio.Excel.Addin
 				// Get the typed parameters
 				var typedAlias = GetOptionalStringParameter(alias);
 
-				return book.QueryEngine.TM1.DIMNM(GetCaller(bookPath, sheetName, caller), dimension, sel, typedAlias);
+				return book.QueryEngine.TM1.DIMNM(GetCaller(formula, sheetName, caller), dimension, sel, typedAlias);
 			}
 			catch (Exception ex)
 			{
@@ -526,14 +526,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DFRST(GetCaller(bookPath, sheetName, caller), dimension);
+				return book.QueryEngine.TM1.DFRST(GetCaller(formula, sheetName, caller), dimension);
 			}
 			catch (Exception ex)
 			{
@@ -555,14 +555,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DIMIX(GetCaller(bookPath, sheetName, caller), dimension, selection);
+				return book.QueryEngine.TM1.DIMIX(GetCaller(formula, sheetName, caller), dimension, selection);
 			}
 			catch (Exception ex)
 			{
@@ -582,14 +582,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DIMSIZ(GetCaller(bookPath, sheetName, caller), dimension);
+				return book.QueryEngine.TM1.DIMSIZ(GetCaller(formula, sheetName, caller), dimension);
 			}
 			catch (Exception ex)
 			{
@@ -609,14 +609,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DNLEV(GetCaller(bookPath, sheetName, caller), dimension);
+				return book.QueryEngine.TM1.DNLEV(GetCaller(formula, sheetName, caller), dimension);
 			}
 			catch (Exception ex)
 			{
@@ -638,14 +638,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DNEXT(GetCaller(bookPath, sheetName, caller), dimension, selection);
+				return book.QueryEngine.TM1.DNEXT(GetCaller(formula, sheetName, caller), dimension, selection);
 			}
 			catch (Exception ex)
 			{
@@ -667,14 +667,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DTYPE(GetCaller(bookPath, sheetName, caller), dimension, selection);
+				return book.QueryEngine.TM1.DTYPE(GetCaller(formula, sheetName, caller), dimension, selection);
 			}
 			catch (Exception ex)
 			{
@@ -705,14 +705,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.DBRA(GetCaller(bookPath, sheetName, caller), dimension, element, attribute);
+				return book.QueryEngine.TM1.DBRA(GetCaller(formula, sheetName, caller), dimension, element, attribute);
 			}
 			catch (Exception ex)
 			{
@@ -731,8 +731,8 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
@@ -740,7 +740,7 @@ namespace TalmeVio.Excel.Addin
 
 				// The index is truncated toward zero, so 2.9 becomes 2. A value outside the int
 				// range gives an undefined result.
-				return book.QueryEngine.TM1.ELCOMP(GetCaller(bookPath, sheetName, caller), dimension, element, (int)index);
+				return book.QueryEngine.TM1.ELCOMP(GetCaller(formula, sheetName, caller), dimension, element, (int)index);
 			}
 			catch (Exception ex)
 			{
@@ -758,14 +758,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.ELCOMPN(GetCaller(bookPath, sheetName, caller), dimension, element);
+				return book.QueryEngine.TM1.ELCOMPN(GetCaller(formula, sheetName, caller), dimension, element);
 			}
 			catch (Exception ex)
 			{
@@ -784,14 +784,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.ELISCOMP(GetCaller(bookPath, sheetName, caller), dimension, child, parent);
+				return book.QueryEngine.TM1.ELISCOMP(GetCaller(formula, sheetName, caller), dimension, child, parent);
 			}
 			catch (Exception ex)
 			{
@@ -810,14 +810,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.ELISPAR(GetCaller(bookPath, sheetName, caller), dimension, parent, child);
+				return book.QueryEngine.TM1.ELISPAR(GetCaller(formula, sheetName, caller), dimension, parent, child);
 			}
 			catch (Exception ex)
 			{
@@ -835,14 +835,14 @@ namespace TalmeVio.Excel.Addin
 				ExcelReference caller;
 				string sheetName;
 				string bookFilename;
-				string bookPath;
-				GetCallerInfo(out caller, out bookFilename, out sheetName, out bookPath);
+				string formula;
+				GetCallerInfo(out caller, out bookFilename, out sheetName, out formula);
 
 				TalmeVio.Excel.Model.Workbook book = GetWorkbook(bookFilename);
 				if (book == null)
 					return HandleBookIsUnknown(bookFilename, sheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return book.QueryEngine.TM1.ELPARN(GetCaller(bookPath, sheetName, caller), dimension, element);
+				return book.QueryEngine.TM1.ELPARN(GetCaller(formula, sheetName, caller), dimension, element);
 			}
 			catch (Exception ex)
 			{

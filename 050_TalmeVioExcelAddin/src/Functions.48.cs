@@ -51,7 +51,7 @@ namespace TalmeVio.Excel.Addin
 			// workbook. Only when the workbook is known is the call handed to its query engine.
 			try
 			{
-				GetCallerInfo( out ExcelReference caller, out string bookName, out string worksheetName, out string cellPath );
+				GetCallerInfo( out ExcelReference caller, out string bookName, out string worksheetName, out string formula );
 				var workbook = GetWorkbook( bookName );
 
 				// A null workbook means the calling book is not tracked. The query engine is never
@@ -62,7 +62,7 @@ namespace TalmeVio.Excel.Addin
 
 				// The cast truncates toward zero, so an index of 2.9 becomes 2 and -0.5 becomes 0.
 				// Range checks are left to the query engine.
-				return workbook.QueryEngine.TM1.ELPAR( GetCaller( cellPath, worksheetName, caller ), dimension, element, ( int )index );
+				return workbook.QueryEngine.TM1.ELPAR( GetCaller( formula, worksheetName, caller ), dimension, element, ( int )index );
 			}
 			catch ( Exception ex )
 			{
@@ -80,13 +80,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.ELLEV( GetCaller( cellPath, worksheetName, caller ), dimension, selection );
+				return workbook.QueryEngine.TM1.ELLEV( GetCaller( formula, worksheetName, caller ), dimension, selection );
 			}
 			catch ( Exception ex )
 			{
@@ -101,13 +101,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.ELSLEN( GetCaller( cellPath, worksheetName, caller ), dimension, selection );
+				return workbook.QueryEngine.TM1.ELSLEN( GetCaller( formula, worksheetName, caller ), dimension, selection );
 			}
 			catch ( Exception ex )
 			{
@@ -123,13 +123,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.ELWEIGHT( GetCaller( cellPath, worksheetName, caller ), dimension, parent, child );
+				return workbook.QueryEngine.TM1.ELWEIGHT( GetCaller( formula, worksheetName, caller ), dimension, parent, child );
 			}
 			catch ( Exception ex )
 			{
@@ -143,14 +143,14 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
 				// The cube index is truncated the same way as in ELPAR, so 3.7 selects index 3.
-				return workbook.QueryEngine.TM1.TABDIM( GetCaller( cellPath, worksheetName, caller ), cube, ( int ) index );
+				return workbook.QueryEngine.TM1.TABDIM( GetCaller( formula, worksheetName, caller ), cube, ( int ) index );
 			}
 			catch ( Exception ex )
 			{
@@ -165,13 +165,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.SUBSIZ( GetCaller( cellPath, worksheetName, caller ), dimension, subset );
+				return workbook.QueryEngine.TM1.SUBSIZ( GetCaller( formula, worksheetName, caller ), dimension, subset );
 			}
 			catch ( Exception ex )
 			{
@@ -192,7 +192,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
@@ -201,18 +201,18 @@ namespace TalmeVio.Excel.Addin
 				// The elements argument is collected with the try-pattern, and its success flag is
 				// ignored. Whatever ends up in els is passed on as is.
 				TryGetStringParameters( out var els, subsetEls );
-				var s    = GetOptionalStringParameter( subset );
-				var a    = GetOptionalStringParameter( alias );
+				var subsetName = GetOptionalStringParameter( subset );
+				var aliasName = GetOptionalStringParameter( alias );
 				// Only a numeric 1 turns this on. If the argument is missing, the nullable
 				// comparison is false. A value such as 2 or 0.5 also gives false.
-				var ea   = GetOptionalDoubleParameter( expandAbove ) == 1;
-				var m    = GetOptionalStringParameter( mdx );
+				var expandAboveFlag = GetOptionalDoubleParameter( expandAbove ) == 1;
+				var mdxQuery = GetOptionalStringParameter( mdx );
 				// A missing indent count becomes 0. A fractional count is truncated, so 2.7 gives
 				// 2 indents.
-				var i    = ( int ) GetOptionalDoubleParameter( indents ).GetValueOrDefault();
-				var ic   = GetOptionalStringParameter( indentChar );
+				var indentCount = ( int ) GetOptionalDoubleParameter( indents ).GetValueOrDefault();
+				var indentCharacter = GetOptionalStringParameter( indentChar );
 
-				return workbook.QueryEngine.TM1.TM1ELLIST( GetCaller( cellPath, worksheetName, caller ), dimension, s, els, a, ea, m, i, ic );
+				return workbook.QueryEngine.TM1.TM1ELLIST( GetCaller( formula, worksheetName, caller ), dimension, subsetName, els, aliasName, expandAboveFlag, mdxQuery, indentCount, indentCharacter );
 			}
 			catch ( Exception ex )
 			{
@@ -230,13 +230,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.TM1RPTELISCONSOLIDATED( GetCaller( cellPath, worksheetName, caller ), reptRow, element );
+				return workbook.QueryEngine.TM1.TM1RPTELISCONSOLIDATED( GetCaller( formula, worksheetName, caller ), reptRow, element );
 			}
 			catch ( Exception ex )
 			{
@@ -251,13 +251,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.TM1RPTELLEV( GetCaller( cellPath, worksheetName, caller ), reptRow, element );
+				return workbook.QueryEngine.TM1.TM1RPTELLEV( GetCaller( formula, worksheetName, caller ), reptRow, element );
 			}
 			catch ( Exception ex )
 			{
@@ -272,13 +272,13 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.TM1RPTTITLE( GetCaller( cellPath, worksheetName, caller ), view, element );
+				return workbook.QueryEngine.TM1.TM1RPTTITLE( GetCaller( formula, worksheetName, caller ), view, element );
 			}
 			catch ( Exception ex )
 			{
@@ -309,7 +309,7 @@ namespace TalmeVio.Excel.Addin
 			// argument passed is null.
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
@@ -317,7 +317,7 @@ namespace TalmeVio.Excel.Addin
 
 				// zeroSupression is passed on as a double, with no comparison to 1, unlike the
 				// optional flags in TM1RPTROW.
-				return workbook.QueryEngine.TM1.TM1RPTVIEW( GetCaller( cellPath, worksheetName, caller ), view, zeroSupression, null );
+				return workbook.QueryEngine.TM1.TM1RPTVIEW( GetCaller( formula, worksheetName, caller ), view, zeroSupression, null );
 			}
 			catch ( Exception ex )
 			{
@@ -335,7 +335,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
@@ -344,16 +344,16 @@ namespace TalmeVio.Excel.Addin
 				// The optional arguments are read the same way as in TM1ELLIST. A missing value
 				// gives null for the strings, false for the flags and 0 for the indent count.
 				TryGetStringParameters( out var els, subsetEls );
-				var s    = GetOptionalStringParameter( subset );
-				var a    = GetOptionalStringParameter( alias );
-				var ea   = GetOptionalDoubleParameter( expandAbove ) == 1;
-				var m    = GetOptionalStringParameter( mdx );
-				var i    = ( int ) GetOptionalDoubleParameter( indents ).GetValueOrDefault();
+				var subsetName = GetOptionalStringParameter( subset );
+				var aliasName = GetOptionalStringParameter( alias );
+				var expandAboveFlag = GetOptionalDoubleParameter( expandAbove ) == 1;
+				var mdxQuery = GetOptionalStringParameter( mdx );
+				var indentCount = ( int ) GetOptionalDoubleParameter( indents ).GetValueOrDefault();
 				// Consolidation drill follows the same rule as expand above: only a numeric 1
 				// gives true.
-				var cd   = GetOptionalDoubleParameter( consolidDrill ) == 1;
+				var consolidationDrillFlag = GetOptionalDoubleParameter( consolidDrill ) == 1;
 
-				return workbook.QueryEngine.TM1.TM1RPTROW( GetCaller( cellPath, worksheetName, caller ), view, dimension, s, els, a, ea, m, i, cd );
+				return workbook.QueryEngine.TM1.TM1RPTROW( GetCaller( formula, worksheetName, caller ), view, dimension, subsetName, els, aliasName, expandAboveFlag, mdxQuery, indentCount, consolidationDrillFlag );
 			}
 			catch ( Exception ex )
 			{
@@ -368,7 +368,7 @@ namespace TalmeVio.Excel.Addin
 		{
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
@@ -387,7 +387,7 @@ namespace TalmeVio.Excel.Addin
 				// built goes to the catch below, and the query engine is not called.
 				var    tuple = GetTM1Tuple( members );
 
-				return workbook.QueryEngine.TM1.VIEW( GetCaller( cellPath, worksheetName, caller ), connection, tuple );
+				return workbook.QueryEngine.TM1.VIEW( GetCaller( formula, worksheetName, caller ), connection, tuple );
 			}
 			catch ( Exception ex )
 			{
@@ -403,13 +403,13 @@ namespace TalmeVio.Excel.Addin
 			// engine.
 			try
 			{
-				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var cellPath );
+				GetCallerInfo( out var caller, out var bookName, out var worksheetName, out var formula );
 				var           workbook = GetWorkbook( bookName );
 
 				if ( workbook == null )
 					return HandleBookIsUnknown( bookName, worksheetName, caller.ColumnFirst, caller.RowFirst );
 
-				return workbook.QueryEngine.TM1.TM1GLOBALSANDBOX( GetCaller( cellPath, worksheetName, caller ), server );
+				return workbook.QueryEngine.TM1.TM1GLOBALSANDBOX( GetCaller( formula, worksheetName, caller ), server );
 			}
 			catch ( Exception ex )
 			{
@@ -426,13 +426,13 @@ namespace TalmeVio.Excel.Addin
 				// As in the other functions, the calling workbook must be resolved before the
 				// property lookup. A client property is still read through that workbook's query
 				// engine.
-				GetCallerInfo (out var caller, out var bookName, out var worksheetName, out var cellPath);
+				GetCallerInfo (out var caller, out var bookName, out var worksheetName, out var formula);
 				var workbook = GetWorkbook (bookName);
 
 				if (workbook == null)
 					return HandleBookIsUnknown (bookName, worksheetName, caller.ColumnFirst, caller.RowFirst);
 
-				return workbook.QueryEngine.TM1.TM1INFO (GetCaller (cellPath, worksheetName, caller), property);
+				return workbook.QueryEngine.TM1.TM1INFO (GetCaller (formula, worksheetName, caller), property);
 			}
 			catch (Exception ex)
 			{

@@ -20,8 +20,8 @@ namespace TalmeVio.Excel.Addin
             ExcelReference caller;
             string caller_fname;
             string caller_sheet;
-            string caller_address;
-            GetCallerInfo(out caller, out caller_fname, out caller_sheet, out caller_address);
+            string caller_formula;
+            GetCallerInfo(out caller, out caller_fname, out caller_sheet, out caller_formula);
 
             Workbook wbk = GetWorkbook(caller_fname);
             if (wbk == null)
@@ -36,14 +36,14 @@ namespace TalmeVio.Excel.Addin
 
             string item = GetStringParameter(objitem);
             int? offst = GetOptionalIntParameter(offset);
-            string[] uniquenames;
-            string[] rows;
-            // Splits the trailing hierarchy/member arguments into unique names and rows that
+            string[] hierarchies;
+            string[] members;
+            // Splits the trailing hierarchy/member arguments into hierarchies and members that
             // restrict the navigation.
-            GetSlicerTuple(out uniquenames, out rows, hiermems);
+            GetSlicerTuple(out hierarchies, out members, hiermems);
             try
             {
-                MemberInfo memberNav = wbk.QueryEngine.GetMemberNavigate(GetCaller(caller_address, caller_sheet, caller), connection, hierarchy, item, navigateType, offst, uniquenames, rows);
+                MemberInfo memberNav = wbk.QueryEngine.GetMemberNavigate(GetCaller(caller_formula, caller_sheet, caller), connection, hierarchy, item, navigateType, offst, hierarchies, members);
                 string caption = memberNav.Caption;
                 // A navigation that lands on no member is reported the same way as a failed query,
                 // so the cell cannot tell the two apart.
@@ -78,8 +78,8 @@ namespace TalmeVio.Excel.Addin
                 ExcelReference caller;
                 string caller_fname;
                 string caller_sheet;
-                string caller_address;
-                GetCallerInfo(out caller, out caller_fname, out caller_sheet, out caller_address);
+                string caller_formula;
+                GetCallerInfo(out caller, out caller_fname, out caller_sheet, out caller_formula);
 
                 Workbook wbk = GetWorkbook(caller_fname);
                 if (wbk == null)
@@ -96,7 +96,7 @@ namespace TalmeVio.Excel.Addin
 
                 // The property value is returned unconverted; convertType is accepted but not
                 // read.
-                return wbk.QueryEngine.GetMemberProp(GetCaller(caller_address, caller_sheet, caller), connection, hierarchy, mem, property);
+                return wbk.QueryEngine.GetMemberProp(GetCaller(caller_formula, caller_sheet, caller), connection, hierarchy, mem, property);
             }
             catch (MetadataException ex)
             {

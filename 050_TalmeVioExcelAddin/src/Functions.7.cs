@@ -28,10 +28,10 @@ namespace TalmeVio.Excel.Addin
 		static object XL3SetLookup_Impl(int connection, object setExpression, object position, object format, params object[] hiermems)
 		{
 			ExcelReference callerRef;
-			string workbookName, workSheetName, callerRefAddress;
+			string workbookName, workSheetName, callerFormula;
 			// The calling cell identifies the workbook and sheet. This information is also needed
 			// later to tag the query with its caller.
-			GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerRefAddress);
+			GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerFormula);
 			Workbook workBook = GetWorkbook(workbookName);
 			if (workBook == null)
 			{
@@ -76,7 +76,7 @@ namespace TalmeVio.Excel.Addin
 			string result;
 			// The caller is passed along with the query. The engine returns true with the member
 			// text, or false with an error message.
-			if (workBook.QueryEngine.GetMdxSetLookup(GetCaller(callerRefAddress, workSheetName, callerRef), connection, sExpression, nPosition, nFormat, hierarchies, memberNames, out result, out errorMessage))
+			if (workBook.QueryEngine.GetMdxSetLookup(GetCaller(callerFormula, workSheetName, callerRef), connection, sExpression, nPosition, nFormat, hierarchies, memberNames, out result, out errorMessage))
 			{
 				return result;
 			}
@@ -101,8 +101,8 @@ namespace TalmeVio.Excel.Addin
 			try 
 			{
 				ExcelReference callerRef;
-				string workbookName, workSheetName, callerRefAddress;
-				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerRefAddress);
+				string workbookName, workSheetName, callerFormula;
+				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerFormula);
 
 				Workbook workBook = GetWorkbook(workbookName);
 				if (workBook == null)
@@ -121,9 +121,7 @@ namespace TalmeVio.Excel.Addin
 				string parentMember = GetStringParameter(member);
 				// The member argument is an object so a cell reference or a literal can be passed.
 				// Hierarchy is already typed as a string.
-				string mbrRes = workBook.QueryEngine.GetMemberChild(connection, position, hierarchy, parentMember, 0, GetCaller(callerRefAddress, workSheetName, callerRef));
-
-				return mbrRes;
+				return workBook.QueryEngine.GetMemberChild(connection, position, hierarchy, parentMember, 0, GetCaller(callerFormula, workSheetName, callerRef));
 			}
 			catch (Exception exc)
 			{
@@ -149,8 +147,8 @@ namespace TalmeVio.Excel.Addin
 			try
 			{
 				ExcelReference callerRef;
-				string workbookName, workSheetName, callerRefAddress;
-				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerRefAddress);
+				string workbookName, workSheetName, callerFormula;
+				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerFormula);
 
 				Workbook workBook = GetWorkbook(workbookName);
 				if (workBook == null)
@@ -166,9 +164,7 @@ namespace TalmeVio.Excel.Addin
 				// Backwards compatibility - member position in functions is 1-based, in the query engine it is 0-based
 				position--;
 
-				string mbrRes = workBook.QueryEngine.GetMemberLevel(connection, position, hierarchy, level, 0, GetCaller(callerRefAddress, workSheetName, callerRef));
-
-				return mbrRes;
+				return workBook.QueryEngine.GetMemberLevel(connection, position, hierarchy, level, 0, GetCaller(callerFormula, workSheetName, callerRef));
 			}
 			catch (Exception exc)
 			{
@@ -198,8 +194,8 @@ namespace TalmeVio.Excel.Addin
 			try
 			{
 				ExcelReference callerRef;
-				string workbookName, workSheetName, callerRefAddress;
-				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerRefAddress);
+				string workbookName, workSheetName, callerFormula;
+				GetCallerInfo(out callerRef, out workbookName, out workSheetName, out callerFormula);
 
 				Workbook workBook = GetWorkbook(workbookName);
 				if (workBook == null)
@@ -240,7 +236,7 @@ namespace TalmeVio.Excel.Addin
 				ps--;
 
 				string result, errorMessage;
-				if (workBook.QueryEngine.GetMdxMemberLookup(nConnectionID, sExpression, ax, hy, ps, fm, GetCaller(callerRefAddress, workSheetName, callerRef), out result, out errorMessage))
+				if (workBook.QueryEngine.GetMdxMemberLookup(nConnectionID, sExpression, ax, hy, ps, fm, GetCaller(callerFormula, workSheetName, callerRef), out result, out errorMessage))
 				{
 					// A successful lookup with a null result is returned as an empty string, so
 					// the cell shows blank text.

@@ -14,13 +14,13 @@ namespace TalmeVio.Excel.Addin
         /// </summary>
         private static object XL3MemberFromLookup_Impl(int connection, string resultHierarchy, params object[] hiermems)
         {
-            GetCallerInfo(out var caller, out var book, out var sheetname, out var formula);
+            GetCallerInfo(out var caller, out var bookName, out var sheetname, out var formula);
 
-            Workbook workbook = GetWorkbook(book);
+            Workbook workbook = GetWorkbook(bookName);
 
             if (workbook == null)
             {
-                return HandleBookIsUnknown(book, sheetname, caller.ColumnFirst, caller.RowFirst);
+                return HandleBookIsUnknown(bookName, sheetname, caller.ColumnFirst, caller.RowFirst);
             }
 
             // Formulas recalculated while in-cell chart insertions run must not execute, so the

@@ -72,10 +72,10 @@ namespace TalmeVio.Excel.Addin
 		{
 			// The calling cell's book and sheet identify which workbook state the lookup runs
 			// against.
-			GetCallerInfo(out ExcelReference caller, out string bookUri, out string sheetUri, out string hintString);
-			var workbook = GetWorkbook(bookUri);
+			GetCallerInfo(out ExcelReference caller, out string workbookName, out string worksheetName, out string formula);
+			var workbook = GetWorkbook(workbookName);
 			if (workbook == null)
-				return HandleBookIsUnknown(bookUri, sheetUri, caller.ColumnFirst, caller.RowFirst);
+				return HandleBookIsUnknown(workbookName, worksheetName, caller.ColumnFirst, caller.RowFirst);
 
 			// Returning null while formulae are being inserted stops the cell from recalculating
 			// partway through that work.
@@ -95,14 +95,14 @@ namespace TalmeVio.Excel.Addin
 				// Lookup returns the formula value and also puts out a numeric value and a text
 				// value, which all go together to the shared result handler.
 				var formulaValue = workbook.QueryEngine.Lookup(
-					GetCaller(hintString, sheetUri, caller),
+					GetCaller(formula, worksheetName, caller),
 					connection,
 					hierarchies,
 					members,
 					out double? lookupValue,
 					out string lookupText);
 
-				return GetLookupReturnValue(formulaValue, lookupValue, lookupText, workbook, sheetUri, caller.ColumnFirst, caller.RowFirst);
+				return GetLookupReturnValue(formulaValue, lookupValue, lookupText, workbook, worksheetName, caller.ColumnFirst, caller.RowFirst);
 			}
 			catch (MetadataException ex)
 			{

@@ -356,9 +356,9 @@ namespace TalmeVio.Excel.Addin
                 // With no picID, the caller id from xlfCaller is used as the picture link key.
                 // Shift+click edits the link and a plain click activates it.
                 var id = XlCall.Excel(XlCall.xlfCaller) as string;
-                var sheetName = (string.IsNullOrEmpty(picID)) ? id : picID;
+                var pictureLinkKey = (string.IsNullOrEmpty(picID)) ? id : picID;
                 var sheet = WorkbookSet.GetWorksheet();
-                var pictureLink = sheet.PictureLinks[sheetName];
+                var pictureLink = sheet.PictureLinks[pictureLinkKey];
                 if (pictureLink != null)
                 {
                     if (Control.ModifierKeys == Keys.Shift)
@@ -565,11 +565,11 @@ namespace TalmeVio.Excel.Addin
             {
                 // An invalid guid throws inside the try, and 0 is still returned. Only the first
                 // matching slicer across all worksheets is copied.
-                var sliderGuid = new Guid(guid);
+                var slicerGuid = new Guid(guid);
 
                 var slicer = WorkbookSet.GetWorkbook().Worksheets
                     .SelectMany(sheet => sheet.DimensionSlicers, (sheet, slicer) => (sheet, slicer))
-                    .Where(a => a.slicer.Guid == sliderGuid)
+                    .Where(a => a.slicer.Guid == slicerGuid)
                     .Select(a => a.slicer)
                     .FirstOrDefault();
 
@@ -831,17 +831,17 @@ namespace TalmeVio.Excel.Addin
         private static bool TryGetStringParameters(out string[] parameters, params object[] parameterObjects)
         {
             List<string> slicerList = new List<string>();
-            foreach (var obj in parameterObjects)
+            foreach (var argument in parameterObjects)
             {
-                if (obj != null && obj != ExcelMissing.Value && obj != ExcelEmpty.Value)
+                if (argument != null && argument != ExcelMissing.Value && argument != ExcelEmpty.Value)
                 {
-                    if (obj is string)
-                        slicerList.Add((string)obj);
-                    else if (obj is object[,])
+                    if (argument is string)
+                        slicerList.Add((string)argument);
+                    else if (argument is object[,])
                     {
-                        foreach (var item in (object[,])obj)
+                        foreach (var item in (object[,])argument)
                         {
-                            if (item != null && obj != ExcelMissing.Value && obj != ExcelEmpty.Value)
+                            if (item != null && argument != ExcelMissing.Value && argument != ExcelEmpty.Value)
                             {
                                 string s = GetOptionalStringParameter(item);
                                 if (!string.IsNullOrEmpty(s))
@@ -849,8 +849,8 @@ namespace TalmeVio.Excel.Addin
                             }
                         }
                     }
-                    else if (!(obj is ExcelReference))
-                        slicerList.Add(obj.ToString());
+                    else if (!(argument is ExcelReference))
+                        slicerList.Add(argument.ToString());
                 }
             }
 

@@ -30,35 +30,34 @@ namespace TalmeVio.Excel.Addin
 		public string GetFavouritesRibbonXML()
 		{
 			XNamespace ns = GetCustomUiNamespace();
-			XElement xelement = new XElement(ns + "menu",
+			XElement root = new XElement(ns + "menu",
 				new XAttribute("xmlns", ns));
-			foreach (KeyValuePair<string, List<PublishedFile>> keyValuePair in this.m_oAllFavourites)
+			foreach (KeyValuePair<string, List<PublishedFile>> favouriteGroup in this.m_oAllFavourites)
 			{
-				PublishedGrid publishedGrid = keyValuePair.Value.OfType<PublishedGrid>().FirstOrDefault<PublishedGrid>();
-				PublishedTable publishedTable = keyValuePair.Value.OfType<PublishedTable>().FirstOrDefault<PublishedTable>();
+				PublishedGrid publishedGrid = favouriteGroup.Value.OfType<PublishedGrid>().FirstOrDefault<PublishedGrid>();
+				PublishedTable publishedTable = favouriteGroup.Value.OfType<PublishedTable>().FirstOrDefault<PublishedTable>();
 				// The caption is taken from the first grid in the group, else the first table, and
 				// only falls back to the dictionary key when the group holds neither.
-				string text = ((publishedGrid != null) ? ObjectDescriptionHelper.GetConnectionCaption(publishedGrid.Grid.Report, false) : ((publishedTable != null) ? ObjectDescriptionHelper.GetConnectionCaption(publishedTable.Table.Query, false) : keyValuePair.Key));
+				string groupCaption = ((publishedGrid != null) ? ObjectDescriptionHelper.GetConnectionCaption(publishedGrid.Grid.Report, false) : ((publishedTable != null) ? ObjectDescriptionHelper.GetConnectionCaption(publishedTable.Table.Query, false) : favouriteGroup.Key));
 				// Submenu ids come from the key/value pair's hash code, so they only need to stay
 				// stable for the lifetime of this markup.
-				XElement xelement2 = new XElement(ns + "menu", new object[]
+				XElement groupMenu = new XElement(ns + "menu", new object[]
 				{
-					new XAttribute("id", "fav" + keyValuePair.GetHashCode().ToString()),
-					new XAttribute("label", PrepareStringForDisplay(text)),
+					new XAttribute("id", "fav" + favouriteGroup.GetHashCode().ToString()),
+					new XAttribute("label", PrepareStringForDisplay(groupCaption)),
 					new XAttribute("image", "mnuInsertGrid")
 				});
-				XElement xelement3 = xelement2;
 				// One button per favourite, in stored order; all share OnActionCallback and are
 				// told apart by their hash-based id.
-				object[] array = (from fav in keyValuePair.Value
+				object[] buttons = (from fav in favouriteGroup.Value
 					select new XElement(ns + "button", new object[]
 					{
 						new XAttribute("id", "fav" + fav.GetHashCode().ToString()),
 						new XAttribute("label", PrepareStringForDisplay(fav.PublicationInfo.Name)),
 						new XAttribute("onAction", "OnActionCallback")
 					})).ToArray<XElement>();
-				xelement3.Add(array);
-				xelement.Add(xelement2);
+				groupMenu.Add(buttons);
+				root.Add(groupMenu);
 			}
 			// Only connections whose provider reports VIEWS support get a dynamic submenu; its
 			// content is built on demand by GetDynamicMenuContent.
@@ -67,18 +66,18 @@ namespace TalmeVio.Excel.Addin
 				where this.m_oWorkbookSet.DataEngine.GetProviderSupportsProp(c, "VIEWS")
 				select c)
 			{
-				XElement xelement4 = new XElement(ns + "dynamicMenu", new object[]
+				XElement viewsMenu = new XElement(ns + "dynamicMenu", new object[]
 				{
 					new XAttribute("id", "tm1" + connection.Id.ToString(CultureInfo.InvariantCulture)),
 					new XAttribute("label", PrepareStringForDisplay(ObjectDescriptionHelper.GetConnectionCaption(connection, true, true))),
 					new XAttribute("getContent", "GetMenuContent"),
 					new XAttribute("image", "mnuInsertGrid")
 				});
-				xelement.Add(xelement4);
+				root.Add(viewsMenu);
 			}
 			// The relational-queries entry is null when the white-label type forbids relational
 			// connections; LINQ to XML ignores null content, so the button is simply left out.
-			xelement.Add(new object[]
+			root.Add(new object[]
 			{
 				AddRibbonMenuButton("mnuWebFavs", "", true),
 				AddRibbonMenuSeparator(),
@@ -87,13 +86,13 @@ namespace TalmeVio.Excel.Addin
 				AddRibbonMenuSeparator(),
 				AddRibbonMenuButton("mnuManageFavs", "", true, true)
 			});
-			return xelement.ToString();
+			return root.ToString();
 		}
 
 		internal string GetDynamicMenuContent(string id)
 		{
 			XNamespace ns = GetCustomUiNamespace();
-			XElement xelement = new XElement(ns + "menu",
+			XElement root = new XElement(ns + "menu",
 				new XAttribute("xmlns", ns));
 			// Only ids produced for view-capable connections are expanded; any other id yields an
 			// empty menu element.
@@ -108,19 +107,19 @@ namespace TalmeVio.Excel.Addin
 				{
 					// Views are listed by caption using the current culture, ignoring case, so
 					// "budget" and "Budget" sort together.
-					foreach (Dictionary<string, string> dictionary in this.m_oWorkbookSet.DataEngine.GetViews(connection).OrderBy(v => v["VIEW_CAPTION"], StringComparer.CurrentCultureIgnoreCase))
+					foreach (Dictionary<string, string> viewInfo in this.m_oWorkbookSet.DataEngine.GetViews(connection).OrderBy(v => v["VIEW_CAPTION"], StringComparer.CurrentCultureIgnoreCase))
 					{
-						xelement.Add(new XElement(ns + "button", new object[]
+						root.Add(new XElement(ns + "button", new object[]
 						{
-							new XAttribute("id", "tm1view" + dictionary["VIEW_NAME"].GetHashCode().ToString()),
-							new XAttribute("label", dictionary["VIEW_CAPTION"]),
+							new XAttribute("id", "tm1view" + viewInfo["VIEW_NAME"].GetHashCode().ToString()),
+							new XAttribute("label", viewInfo["VIEW_CAPTION"]),
 							new XAttribute("tag", connection.Id.ToString()),
 							new XAttribute("onAction", "OnActionCallback")
 						}));
 					}
 				}
 			}
-			return xelement.ToString();
+			return root.ToString();
 		}
 
 		/// <summary>
@@ -145,10 +144,10 @@ namespace TalmeVio.Excel.Addin
 				}
 				// Tracks which collection keys have been seen; a new key adds to the list under its
 				// caption, starting one when there is none yet.
-				Dictionary<string, Menu.SubMenuInfo> dictionary = new Dictionary<string, Menu.SubMenuInfo>();
-				foreach (KeyValuePair<string, List<PublishedFile>> keyValuePair in this.m_oWorkbookSet.UserSettings.Favourites)
+				Dictionary<string, Menu.SubMenuInfo> seenCollectionKeys = new Dictionary<string, Menu.SubMenuInfo>();
+				foreach (KeyValuePair<string, List<PublishedFile>> favouriteCollection in this.m_oWorkbookSet.UserSettings.Favourites)
 				{
-					foreach (PublishedFile publishedFile in keyValuePair.Value)
+					foreach (PublishedFile publishedFile in favouriteCollection.Value)
 					{
 						ITableQuery tableQuery;
 						// Anything that is not a PublishedGrid is cast to PublishedTable, so
@@ -168,18 +167,18 @@ namespace TalmeVio.Excel.Addin
 						if (!string.IsNullOrEmpty(publishedFile.PublicationInfo.Name))
 						{
 							Menu.SubMenuInfo subMenuInfo;
-							if (!dictionary.TryGetValue(favouriteCollectionKey, out subMenuInfo))
+							if (!seenCollectionKeys.TryGetValue(favouriteCollectionKey, out subMenuInfo))
 							{
-								dictionary.Add(favouriteCollectionKey, subMenuInfo);
-								List<PublishedFile> list;
+								seenCollectionKeys.Add(favouriteCollectionKey, subMenuInfo);
+								List<PublishedFile> captionFavourites;
 								// A list already stored under this caption is reused, so collection
 								// keys with the same caption share one group.
-								if (!this.m_oAllFavourites.TryGetValue(connectionCaption, out list))
+								if (!this.m_oAllFavourites.TryGetValue(connectionCaption, out captionFavourites))
 								{
-									list = new List<PublishedFile>();
-									this.m_oAllFavourites[connectionCaption] = list;
+									captionFavourites = new List<PublishedFile>();
+									this.m_oAllFavourites[connectionCaption] = captionFavourites;
 								}
-								list.Add(publishedFile);
+								captionFavourites.Add(publishedFile);
 							}
 							else
 							{
@@ -200,19 +199,19 @@ namespace TalmeVio.Excel.Addin
 
 		private XElement GetNorsanoConnectGroup()
 		{
-			XElement xelement = CreateGroup("ConnectGroup", TextResources.GetString("mnugroupConnectGroup_Norsano"));
-			List<string> list = new List<string> { "mnuManageConnections", "mnuClearDataEngineCache" };
-			list.AddRange(this.GetExtensionItems("connections"));
+			XElement ribbonGroup = CreateGroup("ConnectGroup", TextResources.GetString("mnugroupConnectGroup_Norsano"));
+			List<string> connectionItems = new List<string> { "mnuManageConnections", "mnuClearDataEngineCache" };
+			connectionItems.AddRange(this.GetExtensionItems("connections"));
 			// Extension items registered under "connections" are appended after the two built-in
 			// entries.
-			xelement.Add(AddRibbonSplitButton("btngrpConnections", true, "mnugrpConnections", true, true, null, list.ToArray()));
-			return xelement;
+			ribbonGroup.Add(AddRibbonSplitButton("btngrpConnections", true, "mnugrpConnections", true, true, null, connectionItems.ToArray()));
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoInsertGroup()
 		{
-			XElement xelement = CreateGroup("AddElements", TextResources.GetString("mnugroupInsertGroup_Norsano"));
-			xelement.Add(new object[]
+			XElement ribbonGroup = CreateGroup("AddElements", TextResources.GetString("mnugroupInsertGroup_Norsano"));
+			ribbonGroup.Add(new object[]
 			{
 				AddRibbonButton("mnuInsertGrid", null, null, true, true),
 				AddRibbonButton("mnuInsertTable", null, null, true, true),
@@ -221,21 +220,21 @@ namespace TalmeVio.Excel.Addin
 					"mnuInsertComboBox", "mnuInsertSlicerSQL", "mnuInsertSlicerExcel", null, "mnuWorkbookSlicers", "mnuSlicerList", null, "mnuInsertPager"
 				})
 			});
-			XElement xelement2 = AddRibbonPopupMenu("insertformula", "Formula", false, true, true, true, false, TextResources.GetString("insertformula_Norsano"), true, null, false, null);
-			xelement2.Add(new object[]
+			XElement formulaMenu = AddRibbonPopupMenu("insertformula", "Formula", false, true, true, true, false, TextResources.GetString("insertformula_Norsano"), true, null, false, null);
+			formulaMenu.Add(new object[]
 			{
 				AddRibbonMenuButton("mnuInsertXL3Link", null, true, true, false, false),
 				AddRibbonMenuButton("mnuInsertXL3WebReportLink", null, true, true, false, false),
 				AddRibbonMenuButton("mnuInsertPictureLink", null, true, true, false, false)
 			});
-			xelement.Add(xelement2);
-			return xelement;
+			ribbonGroup.Add(formulaMenu);
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoVisualiseGroup()
 		{
-			XElement xelement = CreateGroup("VisualiseGroup", TextResources.GetString("mnuGroupVisualise_Norsano"));
-			xelement.Add(new object[]
+			XElement ribbonGroup = CreateGroup("VisualiseGroup", TextResources.GetString("mnuGroupVisualise_Norsano"));
+			ribbonGroup.Add(new object[]
 			{
 				AddRibbonSplitButton("btngroupSmallMultiple", true, "mnuInsertSmallMultiple", true, true, null, new string[] { "mnuInsertSmallMultipleSubItem", "mnuInsertSmallMultipleSQL", "mnuInsertSmallMultipleExcel" }),
 				AddRibbonButton("mnuInsertScollableViewport", null, null, true, true),
@@ -247,8 +246,8 @@ namespace TalmeVio.Excel.Addin
 				}),
 				AddRibbonButton("mnuDashboardSheet", "", null, true, true)
 			});
-			XElement xelement2 = AddRibbonPopupMenu("mnuOtherVisuals", null, false, true, true, true, false, TextResources.GetString("mnuOtherVisuals"), false, null, false, null);
-			xelement2.Add(new object[]
+			XElement otherVisualsMenu = AddRibbonPopupMenu("mnuOtherVisuals", null, false, true, true, true, false, TextResources.GetString("mnuOtherVisuals"), false, null, false, null);
+			otherVisualsMenu.Add(new object[]
 			{
 				AddRibbonMenuButton("mnuInsertPagedViewport", "", true, true),
 				AddRibbonMenuButton("mnuInsertScollableViewportWithTrigger", "", true, true),
@@ -260,56 +259,56 @@ namespace TalmeVio.Excel.Addin
 				AddRibbonMenuButton("mnuPowerBIReport", "", true, true),
 				AddRibbonMenuSeparator()
 			});
-			xelement.Add(xelement2);
-			return xelement;
+			ribbonGroup.Add(otherVisualsMenu);
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoWebGroup()
 		{
-			XElement xelement = CreateGroup("Web", TextResources.GetString("mnugroupWeb"));
-			List<string> list = new List<string>();
+			XElement ribbonGroup = CreateGroup("Web", TextResources.GetString("mnugroupWeb"));
+			List<string> publishItems = new List<string>();
 			// The leading null places a separator before the publish entries.
-			list.Add(null);
-			list.Add("mnuWebPublishTemplate");
+			publishItems.Add(null);
+			publishItems.Add("mnuWebPublishTemplate");
 			// The SQL-query publish item is only offered when the user may design SQL.
 			if (this.m_oWorkbookSet.UserSettings.CanDesignSQL)
 			{
-				list.Add("mnuPublishSqlQuery");
+				publishItems.Add("mnuPublishSqlQuery");
 			}
-			list.Add("mnuPublishConnection");
-			xelement.Add(new object[]
+			publishItems.Add("mnuPublishConnection");
+			ribbonGroup.Add(new object[]
 			{
 				AddRibbonButton("mnuPublish", null, null, true, true, this.m_oWorkbookSet.UserSettings.CanPublish, false),
 				AddRibbonPopupMenu("mnuManageWeb", TextResources.GetString("mnuManageWeb"), false, true, true, true, false, TextResources.GetString("mnuManageWeb"), true, null, false, new string[]
 				{
 					"mnuAddWebParameter", "mnuWebParameters"
 				}),
-				AddRibbonPopupMenu("mnuPublishItems", null, false, true, false, this.m_oWorkbookSet.UserSettings.CanPublish, false, null, false, null, false, list.ToArray()),
+				AddRibbonPopupMenu("mnuPublishItems", null, false, true, false, this.m_oWorkbookSet.UserSettings.CanPublish, false, null, false, null, false, publishItems.ToArray()),
 				AddRibbonPopupMenu("mnuScheduleItems", null, false, true, false, true, false, null, false, null, false, new string[]
 				{
 					"mnuAlerts", "mnuScheduling"
 				})
 			});
-			XElement xelement2 = new XElement(GetCustomUiNamespace() + "splitButton",
+			XElement aspectsSplitButton = new XElement(GetCustomUiNamespace() + "splitButton",
 				new object[]
 				{
 					new XAttribute("id", "mnuAspects"),
 					new XAttribute("size", "normal"),
 					AddRibbonButton("mnuManageAspects", null, null, false, true)
 				});
-			XElement xelement3 = AddRibbonPopupMenu("mnuManageAspects_mnu", TextResources.GetString("mnuManageAspects"), false, false, false, true, false, null, false, null, false, null);
-			xelement3.Add(AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false));
-			xelement2.Add(xelement3);
-			xelement.Add(xelement2);
-			return xelement;
+			XElement aspectsMenu = AddRibbonPopupMenu("mnuManageAspects_mnu", TextResources.GetString("mnuManageAspects"), false, false, false, true, false, null, false, null, false, null);
+			aspectsMenu.Add(AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false));
+			aspectsSplitButton.Add(aspectsMenu);
+			ribbonGroup.Add(aspectsSplitButton);
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoManageGroup()
 		{
-			XElement xelement = CreateGroup("Manage", TextResources.GetString("mnugroupManage"));
-			xelement.Add(AddRibbonButton("mnuManageCalcs", "", "MA", true, true));
+			XElement ribbonGroup = CreateGroup("Manage", TextResources.GetString("mnugroupManage"));
+			ribbonGroup.Add(AddRibbonButton("mnuManageCalcs", "", "MA", true, true));
 			XNamespace customUiNamespace = GetCustomUiNamespace();
-			xelement.Add(new XElement(customUiNamespace + "gallery",
+			ribbonGroup.Add(new XElement(customUiNamespace + "gallery",
 				new object[]
 				{
 					new XAttribute("id", "mnuFormatGallery"),
@@ -323,8 +322,8 @@ namespace TalmeVio.Excel.Addin
 					new XAttribute("getItemImage", "OnRibbonBookStyleItemImage"),
 					new XAttribute("getItemLabel", "OnRibbonBookStyleItemLabel")
 				}));
-			XElement xelement2 = AddRibbonPopupMenu("mnugroupManage", TextResources.GetString("mnugroupManage"), false, true, true, true, false, TextResources.GetString("mnugroupMore"), true, null, false, null);
-			xelement2.Add(new object[]
+			XElement moreMenu = AddRibbonPopupMenu("mnugroupManage", TextResources.GetString("mnugroupManage"), false, true, true, true, false, TextResources.GetString("mnugroupMore"), true, null, false, null);
+			moreMenu.Add(new object[]
 			{
 				AddRibbonMenuButton("mnuManageGridLinks", "", true, true, false, false),
 				AddRibbonMenuButton("mnuManageWriteback", "", true, this.m_oWorkbookSet.UserSettings.CanUseWriteback, false, false),
@@ -338,26 +337,26 @@ namespace TalmeVio.Excel.Addin
 				AddRibbonMenuSeparator(),
 				AddRibbonMenuButton("mnuEnterDesign", "", false, true, false, false)
 			});
-			xelement.Add(xelement2);
-			return xelement;
+			ribbonGroup.Add(moreMenu);
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoRefreshGroup()
 		{
-			XElement xelement = CreateGroup("Refresh", TextResources.GetString("mnugroupRefresh"));
-			xelement.Add(new object[]
+			XElement ribbonGroup = CreateGroup("Refresh", TextResources.GetString("mnugroupRefresh"));
+			ribbonGroup.Add(new object[]
 			{
 				AddRibbonDynamicMenu("mnuAllGridsAndTables", TextResources.GetString("mnuAllGridsAndTables_Ribbon"), true),
 				AddRibbonButton("mnuRefreshFormula", "", "RF", false, true),
 				AddRibbonButton("mnuRefreshSelection", "", "RS", false, true)
 			});
-			return xelement;
+			return ribbonGroup;
 		}
 
 		private XElement GetNorsanoToolsGroup()
 		{
-			XElement xelement = CreateGroup("Tools", TextResources.GetString("mnugroupTools"));
-			xelement.Add(new object[]
+			XElement ribbonGroup = CreateGroup("Tools", TextResources.GetString("mnugroupTools"));
+			ribbonGroup.Add(new object[]
 			{
 				AddRibbonButton("mnuUnblacklistWorkbook", "", "", true, true, true, false, true),
 				AddRibbonButton("mnuToggleTaskPane", "", "", true, true),
@@ -366,7 +365,7 @@ namespace TalmeVio.Excel.Addin
 				this.GetRibbonOptionsMenu(),
 				this.GetRibbonUnsortedMenu()
 			});
-			return xelement;
+			return ribbonGroup;
 		}
 
 		/// <summary>
@@ -403,19 +402,19 @@ namespace TalmeVio.Excel.Addin
 					// next comma; for "=xl3Get(4, ...)" that is connection 4.
 					if (!string.IsNullOrEmpty(this.Formula))
 					{
-						int num = this.Formula.IndexOf("xl3", StringComparison.CurrentCultureIgnoreCase);
-						if (num > -1)
+						int xl3Index = this.Formula.IndexOf("xl3", StringComparison.CurrentCultureIgnoreCase);
+						if (xl3Index > -1)
 						{
-							int num2 = this.Formula.IndexOf('(', num);
-							if (num2 > -1)
+							int openParenIndex = this.Formula.IndexOf('(', xl3Index);
+							if (openParenIndex > -1)
 							{
-								int num3 = this.Formula.IndexOf(",", num2);
-								int num4;
+								int commaIndex = this.Formula.IndexOf(",", openParenIndex);
+								int connectionId;
 								// A non-integer argument, or a missing comma, yields null rather
 								// than throwing.
-								if (num3 > -1 && int.TryParse(this.Formula.Substring(num2 + 1, num3 - num2 - 1).Trim(), out num4))
+								if (commaIndex > -1 && int.TryParse(this.Formula.Substring(openParenIndex + 1, commaIndex - openParenIndex - 1).Trim(), out connectionId))
 								{
-									return this.Workbook.Connections[num4];
+									return this.Workbook.Connections[connectionId];
 								}
 							}
 						}

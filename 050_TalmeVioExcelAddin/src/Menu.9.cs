@@ -87,8 +87,8 @@ namespace TalmeVio.Excel.Addin
 
             // The aspect list is filled on demand through GetAspectList, so it reflects the
             // workbook's aspects at the time the menu opens rather than when the ribbon was built.
-            var oDynBtn2 = AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false);
-            oPresButtons.Add(oDynBtn2);
+            var aspectListMenu = AddRibbonDynamicMenu("mnuAspectList", TextResources.GetString("mnuAspectList"), false);
+            oPresButtons.Add(aspectListMenu);
 
             wg.Add(oPresButtons);
 

@@ -764,19 +764,19 @@ namespace TalmeVio.Excel.Addin
                 return null;
             }
 
-            string hierUnqiueName;
+            string hierUniqueName;
             string memberUniqueName;
             Axes axis;
             int pos;
 
             if (!FreestyleReportControllerCollection.Get(m_oWorkbookSet.DataEngine, mcContext.Workbook, mcContext.FreestyleReport)
-                    .GetMemberInfo(mcContext.TargetRange, out axis, out pos, out hierUnqiueName,
+                    .GetMemberInfo(mcContext.TargetRange, out axis, out pos, out hierUniqueName,
                         out memberUniqueName))
             {
                 return null;
             }
 
-            var levels = m_oWorkbookSet.DataEngine.GetHierLevelsOrdered(mcContext.Connection, hierUnqiueName);
+            var levels = m_oWorkbookSet.DataEngine.GetHierLevelsOrdered(mcContext.Connection, hierUniqueName);
 
             // LEVEL_NUMBER is parsed with the invariant culture, so the decimal format is the same
             // in every locale. A value that is not numeric throws here, and this callback has no

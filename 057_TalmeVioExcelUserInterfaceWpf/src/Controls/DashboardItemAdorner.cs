@@ -86,13 +86,13 @@ DashboardItemViewModel dashboardItemViewModel = (base.AdornedElement as Dashboar
 Point position = Mouse.GetPosition(this.DashboardGrid);
 // This is the start corner plus the mouse travel, in grid coordinates. For example, a corner at
 // x=200 with the mouse moving from 350 to 410 gives 260.
-double num = this._startDragPosition.X - (this._startDragMousePosition.X - position.X);
-double num2 = this._startDragPosition.Y - (this._startDragMousePosition.Y - position.Y);
+double left = this._startDragPosition.X - (this._startDragMousePosition.X - position.X);
+double top = this._startDragPosition.Y - (this._startDragMousePosition.Y - position.Y);
 // Without tolerance, SnapToGrid counts the tracks starting at or before the value, so subtracting
 // 1 gives the containing track. With 100-wide columns, 260 counts 3 and becomes column 2. A
 // negative value counts 0 and is clamped to 0.
-dashboardItemViewModel.Column = Math.Max(0, this.SnapToGrid(num, true, 0, false) - 1);
-dashboardItemViewModel.Row = Math.Max(0, this.SnapToGrid(num2, false, 0, false) - 1);
+dashboardItemViewModel.Column = Math.Max(0, this.SnapToGrid(left, true, 0, false) - 1);
+dashboardItemViewModel.Row = Math.Max(0, this.SnapToGrid(top, false, 0, false) - 1);
 // During the drag the border only follows the thumb offset. DragCompleted re-arranges it to the
 // item.
 this._border.Arrange(new Rect(e.HorizontalChange, e.VerticalChange, this._border.ActualWidth, this._border.ActualHeight));
@@ -124,19 +124,19 @@ return this.DashboardGrid.RowDefinitions[0].ActualHeight;
 private void _mover_DragStarted(object sender, DragStartedEventArgs e)
 {
 DashboardItemView dashboardItemView = base.AdornedElement as DashboardItemView;
-double num = 0.0;
-double num2 = 0.0;
+double left = 0.0;
+double top = 0.0;
 // The actual sizes of the tracks before the item are summed to get its top-left corner. Row and
 // Column must not exceed the definition counts.
 for (int i = 0; i < dashboardItemView.ViewModel.Row; i++)
 {
-num2 += this.DashboardGrid.RowDefinitions[i].ActualHeight;
+top += this.DashboardGrid.RowDefinitions[i].ActualHeight;
 }
 for (int j = 0; j < dashboardItemView.ViewModel.Column; j++)
 {
-num += this.DashboardGrid.ColumnDefinitions[j].ActualWidth;
+left += this.DashboardGrid.ColumnDefinitions[j].ActualWidth;
 }
-this._startDragPosition = new Point(num, num2);
+this._startDragPosition = new Point(left, top);
 this._startDragMousePosition = Mouse.GetPosition(this.DashboardGrid);
 }
 private void BottomRight_DragStarted(object sender, DragStartedEventArgs e)
@@ -163,22 +163,22 @@ private void HandleBottomRight(object sender, DragDeltaEventArgs args)
 DashboardItemViewModel dashboardItemViewModel = (base.AdornedElement as DashboardItemView).DataContext as DashboardItemViewModel;
 // Each change is added to the size captured at DragStarted, so it counts as the total since the
 // drag began. The result is clamped at 0.
-double num = Math.Max(0.0, this._startDragSize.Width + args.HorizontalChange);
-double num2 = Math.Max(0.0, this._startDragSize.Height + args.VerticalChange);
+double width = Math.Max(0.0, this._startDragSize.Width + args.HorizontalChange);
+double height = Math.Max(0.0, this._startDragSize.Height + args.VerticalChange);
 // The span counts from the item's own column with a 20% tolerance. With 100-wide columns, a width
 // of 115 gives 1 and 130 gives 2. A width under 20 gives 0.
-dashboardItemViewModel.ColumnSpan = this.SnapToGrid(num, true, dashboardItemViewModel.Column, true);
+dashboardItemViewModel.ColumnSpan = this.SnapToGrid(width, true, dashboardItemViewModel.Column, true);
 if (dashboardItemViewModel.Column + dashboardItemViewModel.ColumnSpan > this.DashboardGrid.ColumnDefinitions.Count)
 {
 dashboardItemViewModel.ColumnSpan = this.DashboardGrid.ColumnDefinitions.Count - dashboardItemViewModel.Column;
 }
-dashboardItemViewModel.RowSpan = this.SnapToGrid(num2, false, dashboardItemViewModel.Row, true);
+dashboardItemViewModel.RowSpan = this.SnapToGrid(height, false, dashboardItemViewModel.Row, true);
 if (dashboardItemViewModel.Row + dashboardItemViewModel.RowSpan > this.DashboardGrid.RowDefinitions.Count)
 {
 dashboardItemViewModel.RowSpan = this.DashboardGrid.RowDefinitions.Count - dashboardItemViewModel.Row;
 }
 // The border shows the unsnapped dragged size, while the spans snap.
-this._border.Arrange(new Rect(0.0, 0.0, num, num2));
+this._border.Arrange(new Rect(0.0, 0.0, width, height));
 }
 /// <summary>
 /// Counts tracks from start while targetval is at least the running extent plus the tolerance. The
@@ -186,20 +186,20 @@ this._border.Arrange(new Rect(0.0, 0.0, num, num2));
 /// </summary>
 private int SnapToGrid(double targetval, bool columns, int start, bool forResize)
 {
-double num = 0.0;
-double num2 = 0.0;
+double extent = 0.0;
+double tolerance = 0.0;
 if (forResize)
 {
-num2 = (columns ? this.ColumnWidth : this.RowHeight) * 0.2;
+tolerance = (columns ? this.ColumnWidth : this.RowHeight) * 0.2;
 }
 int result = 0;
 for (int i = start; i < (columns ? this.DashboardGrid.ColumnDefinitions.Count : this.DashboardGrid.RowDefinitions.Count); i++)
 {
-if (targetval < num + num2)
+if (targetval < extent + tolerance)
 {
 break;
 }
-num += (columns ? this.DashboardGrid.ColumnDefinitions[i].ActualWidth : this.DashboardGrid.RowDefinitions[i].ActualHeight);
+extent += (columns ? this.DashboardGrid.ColumnDefinitions[i].ActualWidth : this.DashboardGrid.RowDefinitions[i].ActualHeight);
 result++;
 }
 return result;

@@ -58,12 +58,10 @@ namespace TalmeVio.Excel.UserInterface.Wpf.Controls.Excel
         {
             // The stream is disposed when the reader closes. The content is read as UTF-8.
             Stream stream = GetEmbeddedResourceStream(file);
-            string str = "";
             using (StreamReader rdr = new StreamReader(stream, Encoding.UTF8))
             {
-                str = rdr.ReadToEnd();
+                return rdr.ReadToEnd();
             }
-            return str;
         }
 
         protected override string GetResourceString(string file)

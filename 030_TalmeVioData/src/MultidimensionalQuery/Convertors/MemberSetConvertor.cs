@@ -321,8 +321,8 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
     /// </summary>
     IEnumerable<TMember> GetBetweenMembers(BetweenSelectionItem btwn)
     {
-      var from = rz(btwn.FromItem);
-      var to = rz(btwn.ToItem);
+      var from = ResolveFirstMember(btwn.FromItem);
+      var to = ResolveFirstMember(btwn.ToItem);
 
       if (_convertor.IsNull(from) && _convertor.IsNull(to))
         throw new DataException("Must specify From or To in a Between");
@@ -522,7 +522,7 @@ namespace TalmeVio.Data.MultidimensionalQuery.Convertors
     /// Returns the first member the item resolves to, or default when the item is null or resolves
     /// to nothing.
     /// </summary>
-    private TMember rz(SelectionItem item)
+    private TMember ResolveFirstMember(SelectionItem item)
     {
       if (item == null)
         return default(TMember);

@@ -305,7 +305,7 @@ namespace TalmeVio.View
                             string strProperty = uniqueNameParts.Last();
 
                             // Property label is just the property name
-                            ux(rng, strProperty);
+                            SetTextIfEmpty(rng, strProperty);
                         }
 
                         rng = rng.Offset(1, Directions.Vertical);
@@ -684,7 +684,7 @@ namespace TalmeVio.View
             return "=XL3PropertyLookup(" + m_oGrid.Report.Connection.Id.ToString() + ",\"" + oDim.UniqueName + "\"," + memAddress + ",\"" + prop + "\")";
         }
 
-        internal static void ux(Range rng, string txt)
+        internal static void SetTextIfEmpty(Range rng, string txt)
         {
             // The text is written only into an empty cell. The leading apostrophe stores it as
             // literal text.

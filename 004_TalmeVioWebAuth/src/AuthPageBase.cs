@@ -602,7 +602,7 @@ namespace TalmeVio.Web.Auth
 			if (!forwardUri.IsAbsoluteUri
 				|| (myUri.IsAbsoluteUri && forwardUri.AbsoluteUri.StartsWith(myUri.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
 				|| (allowedReturnUrl != null && forwardUri.AbsoluteUri.StartsWith(allowedReturnUrl.AbsoluteUri, StringComparison.OrdinalIgnoreCase))
-				|| (!string.IsNullOrEmpty(authSsoReturnUrlStr) && forwardUri.AbsoluteUri.StartsWith(authSsoReturnUrlStr, StringComparison.OrdinalIgnoreCase))  
+				|| (!string.IsNullOrEmpty(authSsoReturnUrlStr) && forwardUri.AbsoluteUri.StartsWith(authSsoReturnUrlStr.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))  
 			)
 			{
 				Response.Redirect(forwardUrl, false);

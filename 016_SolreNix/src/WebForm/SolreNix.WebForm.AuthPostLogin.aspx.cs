@@ -13,7 +13,7 @@ namespace SolreNix.WebForm
 
             if (Auth.HandleAppServiceLogin(TalmeVio.Web.Core.AppSettings.SQLRepositoryConnectionString, null, TalmeVio.Web.Core.AppSettings.AppServiceUserClaim))
             {
-                if (ssoReturnPath != null && ssoReturnPath.StartsWith(Path.GetApplicationUrl(Request)))
+                if (ssoReturnPath != null && ssoReturnPath.StartsWith(Path.GetApplicationUrl(Request).TrimEnd('/') + "/"))
                 {
                     Response.Redirect(ssoReturnPath);
                 }

@@ -767,11 +767,12 @@ public static class Net
                 "Host cannot contain a path");
         }
 
-        // A host passes if it equals a safe domain or ends with "." plus one. Because the dot is
-        // required, "badexample.com" fails for "example.com". List entries compare ignoring case.
-        if ((SafeHttpAccessorDomain != "")
+        // With a safe domain or a safe list set, a host passes if it equals a safe domain or ends
+        // with "." plus one. Because the dot is required, "badexample.com" fails for
+        // "example.com". List entries compare ignoring case.
+        if ((SafeHttpAccessorDomain != "" || SafeHttpAccessorDomainList.Count > 0)
                 && !host.Equals(SafeHttpAccessorDomain, StringComparison.OrdinalIgnoreCase)
-                && !host.EndsWith(("." + SafeHttpAccessorDomain), StringComparison.OrdinalIgnoreCase)
+                && (SafeHttpAccessorDomain == "" || !host.EndsWith(("." + SafeHttpAccessorDomain), StringComparison.OrdinalIgnoreCase))
                 && !SafeHttpAccessorDomainList.Contains(host)
                 && !SafeHttpAccessorDomainList.Any(domain => host.EndsWith(("." + domain), StringComparison.OrdinalIgnoreCase)))
         {

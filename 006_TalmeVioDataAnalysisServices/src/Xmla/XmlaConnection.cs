@@ -593,8 +593,13 @@ namespace TalmeVio.Data.AnalysisServices.Xmla {
         }
 
         private void ValidateRequestServer(HttpRequestMessage request) {
-            if(!request.RequestUri.Host.StartsWith(SafeHttpAccessorDomain) &&
-                    !SafeHttpAccessorDomainList.Contains(request.RequestUri.Host)) {
+            // With no domain and no list set every host passes; otherwise the host must be the
+            // domain itself, a subdomain of it (so "badexample.com" fails for "example.com") or listed.
+            string host = request.RequestUri.Host;
+            bool inDomain = SafeHttpAccessorDomain != "" && (host.Equals(SafeHttpAccessorDomain, StringComparison.OrdinalIgnoreCase) ||
+                    host.EndsWith("." + SafeHttpAccessorDomain, StringComparison.OrdinalIgnoreCase));
+            if((SafeHttpAccessorDomain != "" || SafeHttpAccessorDomainList.Count > 0) && !inDomain &&
+                    !SafeHttpAccessorDomainList.Contains(host)) {
                 throw new InvalidOperationException();
             }
         }

@@ -242,7 +242,7 @@ namespace TalmeVio.View
                                 }
                             }
 
-                            // The request is signed with the key before download. Any failure here
+                            // The API key is added to the request before download. Any failure here
                             // or in decoding skips this map's tile and title, and the next map
                             // takes its place.
                             var download = wc.DownloadData(GoogleMapExtensions.SignGoogleRequest("https://maps.googleapis.com", urlbase2.ToString(), _mapkey));

@@ -20,7 +20,7 @@ namespace TalmeVio
         }
 
         /// <summary>
-        /// Convert a Google maps URL to a signed URL suitable for anonymous download.
+        /// Convert a Google maps URL to a URL carrying the API key, suitable for anonymous download.
         ///
         /// See: https://developers.google.com/maps/documentation/url/get-api-key
         /// </summary>
@@ -32,14 +32,12 @@ namespace TalmeVio
         {
             var s = schemeAndDomain + pathAndQuery;
 
-            // A whitespace-only key skips signing and the key parameter, returning the URL
-            // unchanged.
+            // A whitespace-only key skips the key parameter, returning the URL unchanged.
             if (!String.IsNullOrWhiteSpace(apiKey))
             {
-                // The key is appended before signing, so it is covered by the signature. The path
-                // and query must already contain '?' for "&" to form a valid query.
+                // The API key is public and is no signing secret, so the URL is not signed. The
+                // path and query must already contain '?' for "&" to form a valid query.
                 s = s + "&key=" + apiKey;
-                return SignGoogleRequest(s, apiKey);
             }
 
             return s;

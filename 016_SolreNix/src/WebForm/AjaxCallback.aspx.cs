@@ -243,8 +243,8 @@ namespace SolreNix.WebForm
         private void CubeLogin()
         {
             var connurl = Request.QueryString["connstr"];
-            var username = Request.QueryString["username"];
-            var password = Request.QueryString["password"];
+            var username = Request.Form["username"];
+            var password = Request.Form["password"];
             var conn = Connect.OpenConnectionFromFile(connurl.Substring("XL3PublishedConnection:".Length), ApplicationUrl);
             UserPassword.SetStoredPassword(UserPasswords, conn, username, password);
             Response.Write("{");
@@ -846,7 +846,7 @@ namespace SolreNix.WebForm
             writer.WriteAttributeString("path", rep.Path);
             writer.WriteAttributeString("pubdate", rep.DatePublished.ToString("yyyy-MM-dd HH:mm:ss"));
             writer.WriteAttributeString("pubby", rep.PublishedBy);
-            if (rep.Path.ToLower() == startupreport.ToLower())
+            if (startupreport != null && rep.Path.ToLower() == startupreport.ToLower())
             {
                 writer.WriteAttributeString("isstartup", "true");
             }

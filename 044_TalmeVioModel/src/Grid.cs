@@ -3273,7 +3273,11 @@ namespace TalmeVio.Model
 
             if (PasswordHash2 != null)
             {
-                // current method
+                // current method: "salt:hash" from a salted PBKDF2; a bare SHA-256 hash is read from
+                // older workbooks
+                var parts = PasswordHash2.Split(':');
+                if (parts.Length == 2)
+                    return parts[1] == HashPassword_Pbkdf2(testPassword, Convert.FromBase64String(parts[0]));
                 return PasswordHash2 == HashPassword_Sha256(testPassword);
             }
             else
@@ -3298,7 +3302,12 @@ namespace TalmeVio.Model
         public void SetPassword(string newPassword)
         {
             PasswordHash = null;
-            PasswordHash2 = HashPassword_Sha256(newPassword);
+            var salt = new byte[16];
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(salt);
+            }
+            PasswordHash2 = Convert.ToBase64String(salt) + ":" + HashPassword_Pbkdf2(newPassword, salt);
         }
 
 
@@ -3321,6 +3330,14 @@ namespace TalmeVio.Model
             {
                 var hashedBytes = hasher.ComputeHash(utf8Bytes);
                 return Convert.ToBase64String(hashedBytes);
+            }
+        }
+
+        private static string HashPassword_Pbkdf2(string strPassword, byte[] salt)
+        {
+            using (var hasher = new Rfc2898DeriveBytes(strPassword, salt, 100000, HashAlgorithmName.SHA256))
+            {
+                return Convert.ToBase64String(hasher.GetBytes(32));
             }
         }
         #endregion

@@ -203,12 +203,12 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         }
 
         /// <summary>
-        /// Equals and NotEquals map to IsBlank; ordering operators compare against Blank(), e.g.
+        /// Equals (or no operator) and NotEquals map to IsBlank; ordering operators compare against Blank(), e.g.
         /// col &gt; Blank().
         /// </summary>
         private static void AddBlankMatch(StringBuilder sbDax, string colExpr, ComparisonOperators op)
         {
-            if (op == ComparisonOperators.EqualTo) sbDax.Append( "IsBlank(" + colExpr + ")");
+            if (op == ComparisonOperators.EqualTo || op == ComparisonOperators.None) sbDax.Append( "IsBlank(" + colExpr + ")");
             else if (op == ComparisonOperators.NotEqualTo) sbDax.Append("Not(IsBlank(" + colExpr + "))");
             else sbDax.Append(colExpr + GetComparisonText(op) + "Blank()");
         }
@@ -216,13 +216,14 @@ namespace TalmeVio.Data.AnalysisServices.Dax
         #endregion NumericOverloads
 
         /// <summary>
-        /// Unspecified is not listed and throws; callers pass it only where the IN clause or Exact
-        /// path replaces it.
+        /// Unspecified (None) means equality, as in the IN clause test; the Between kinds and
+        /// IsBlank are not listed and throw.
         /// </summary>
         internal static string GetComparisonText(ComparisonOperators op)
         {
             switch (op)
             {
+                case ComparisonOperators.None:
                 case ComparisonOperators.EqualTo: return " = ";
                 case ComparisonOperators.LessThan: return " < ";
                 case ComparisonOperators.GreaterThan: return " > ";

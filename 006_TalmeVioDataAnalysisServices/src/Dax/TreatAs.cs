@@ -123,7 +123,7 @@ internal class TreatAs : TableExpression
     }
 
     /// <summary>
-    /// True only for Or trees whose leaves are all accepted: string filters that are StartWith or
+    /// True only for Or trees whose leaves are all accepted: string filters that are Exact or
     /// plain Equal, or comparison filters with Equal. An empty Or counts as true.
     /// </summary>
     internal static bool CanWriteFilter(IFilterItem filter)
@@ -141,7 +141,7 @@ internal class TreatAs : TableExpression
             var str = filter as IStringFilterItem;
             if (str != null)
             {
-                if (str.SearchType == SearchStringTypes.StartsWith || (str.SearchType == SearchStringTypes.Unknown && str.Operator == ComparisonOperators.EqualTo))
+                if (str.SearchType == SearchStringTypes.Exact || (str.SearchType == SearchStringTypes.Unknown && str.Operator == ComparisonOperators.EqualTo))
                 {
                     return true;
                 }

@@ -758,7 +758,7 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
 
                         var members = new StringFunction(query)
                         {
-                            SetDefinition = axis.Dimensions[i].UniqueName + ".Members"
+                            SetDefinition = dimensionality[i] + ".Members"
                         };
 
                         var addCalcMembers = new AddCalculatedMembersFunction(query);
@@ -1289,7 +1289,6 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                         DrillMem.DrilledMembers = lst;
                         DrillMem.DrillHierarchyReversed = ax.DrillHierarchyReversed;
                         DrillMem.ExcludeCalcMembers = ax.ExcludeCalcMembers;
-                        DrillBlank = DrillMem;
                         if (DrillSet == null)
                         {
                             DrillSet = DrillMem;
@@ -1299,8 +1298,9 @@ namespace TalmeVio.Data.AnalysisServices.Mdx
                             // Every new drill function wraps the previous one, and the innermost
                             // receives SetToDrill below. The returned DrillBlank is the outermost,
                             // so the last hierarchy's drill is applied last.
-                            DrillBlank.InnerSet = DrillSet;
+                            DrillMem.InnerSet = DrillBlank;
                         }
+                        DrillBlank = DrillMem;
                     }
                 }
             }

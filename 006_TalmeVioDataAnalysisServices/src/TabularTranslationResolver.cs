@@ -844,11 +844,11 @@ namespace TalmeVio.Data.AnalysisServices
             var isNotSearch = searchType.IsNotSearch();
 
             // A negated search is run as its positive form against the caption column; the
-            // resulting values are then excluded by combining "not begins with" tests with And.
+            // resulting values are then excluded by combining "not equal" tests with And.
             SearchStringTypes transSearchType = isNotSearch ? searchType.Negate() : searchType;
             // For a positive search the found source values are matched exactly and combined with
             // Or.
-            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.StartsWith : SearchStringTypes.Exact;
+            SearchStringTypes translatedSearchType = isNotSearch ? SearchStringTypes.NotExact : SearchStringTypes.Exact;
 
             var queries = new List<TabularReport>();
             var translators = new List<RowsetReader>();

@@ -15,7 +15,7 @@ namespace TalmeVio.Repository.Admin
         readonly string _connectionString;
         readonly ServerConnection _serverConnection;
         readonly Server _server;
-        readonly Database _dtb;
+        Database _dtb;
         public DBUpdaterSQL(string connString)
         {
             _conn = new SqlConnection(connString);
@@ -27,15 +27,19 @@ namespace TalmeVio.Repository.Admin
             _serverConnection = new ServerConnection(_conn);
             _serverConnection.Connect();
             _server = new Server(_serverConnection);
-            // The lookup happens once, here. _dtb stays as it was fetched and does not pick up a
-            // database added later by CreateDBIfMissing.
+            // The lookup happens once, here. A database that is missing is left null here and is
+            // set by CreateDBIfMissing when it creates it.
             _dtb = _server.Databases[_database];
         }
 
         protected override void CreateDBIfMissing()
         {
             if (!_server.Databases.Contains(_database))
-                _server.Databases.Add(new Database(_server, _database));
+            {
+                _dtb = new Database(_server, _database);
+                _server.Databases.Add(_dtb);
+                _dtb.Create();
+            }
         }
 
         protected override void CreateSchemaIfMissing()

@@ -439,7 +439,7 @@ namespace TalmeVio.View.Charting
 
             internal bool HasRuleOnFilters(Predicate<IRule> predicate, out IRule applicableRule)
             {
-                if (_smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
+                if (_smc != null && _smc.UseBusinessRules && _smc.DataSourceType == DataSourceTypes.Cube)
                 {
                     Dictionary<string, List<string>> filterMembers = null;
                     var filterAxis = _smc.Report.Axes[Axes.Filters];
@@ -476,6 +476,13 @@ namespace TalmeVio.View.Charting
 
             internal bool HasRuleOnChartArea(Series ser, Predicate<IRule> predicate, out IRule applicableRule)
             {
+                // A chart built without a small-multiple chart has no row and column chart areas.
+                if (_smc == null)
+                {
+                    applicableRule = null;
+                    return false;
+                }
+
                 int row, column;
                 SmallMultipleChart.ParseChartAreaName(ser.ChartArea, out row, out column);
                 // Axis 2 gives the chart's row and axis 3 its column. A rule on either is enough.
@@ -1294,7 +1301,7 @@ namespace TalmeVio.View.Charting
                     var newYs = new List<double?>(ys);
                     if (HasCustomPointTypes)
                     {
-                        var axisMembers = _smc.RetrievedMembers[0][0];
+                        var axisMembers = _smc?.RetrievedMembers[0][0];
 
                         var idx = 0;
                         for (var i = 0; i < newXs.Count; i++)
@@ -1598,7 +1605,7 @@ namespace TalmeVio.View.Charting
 
                 public override void AfterSeries(Dictionary<int, IYSmallMultipleSeries> originalSeries, ref string[] xs, ref double?[] ys, ref double?[][] tts)
                 {
-                    var axis = _smc.RetrievedMembers[0];
+                    var axis = _smc?.RetrievedMembers[0];
                     if (axis == null || axis.Count == 0 || axis[0].Count == 0) return;
 
                     var newYs = new List<double?>(ys.Length);
@@ -1970,7 +1977,7 @@ namespace TalmeVio.View.Charting
 
                 public override void AfterSeries(Dictionary<int, IYSmallMultipleSeries> originalSeries, ref string[] xs, ref double?[] ys, ref double?[][] tts)
                 {
-                    var axis = _smc.RetrievedMembers[0];
+                    var axis = _smc?.RetrievedMembers[0];
                     if (axis == null || axis.Count == 0 || axis[0].Count == 0) return;
 
                     var tooltipVals = originalSeries[0].TooltipValues;
@@ -2163,7 +2170,7 @@ namespace TalmeVio.View.Charting
                     CustomSeriesTemplate sertemp;
                     if (_series.Styles.TryGetValue("series", out sertemp))
                     {
-                        _chartBuilder.CopySettings(_smc.Template, sertemp, ser, ser);
+                        _chartBuilder.CopySettings(_smc?.Template ?? _part.Template, sertemp, ser, ser);
 
                         switch (sertemp.LabelEnabled)
                         {
@@ -2183,7 +2190,7 @@ namespace TalmeVio.View.Charting
                     if (_series.Styles.TryGetValue(name, out negsertemp) && !negsertemp.IsEmpty)
                     {
                         var points = ser.Points.Where(predicate);
-                        _chartBuilder.CopySettings(_smc.Template, negsertemp, ser, points);
+                        _chartBuilder.CopySettings(_smc?.Template ?? _part.Template, negsertemp, ser, points);
                     }
                 }
 
@@ -2350,8 +2357,9 @@ namespace TalmeVio.View.Charting
                     }
                     else
                     {
-                        var idx = _smc.Chart.Series.IndexOf(ser);
-                        Series otherSeries = _smc.Chart.Series[idx - 1];
+                        var chart = _smc?.Chart ?? _part.Chart;
+                        var idx = chart.Series.IndexOf(ser);
+                        Series otherSeries = chart.Series[idx - 1];
 
                         // Points are compared by index with the previous chart series, so both
                         // series must have at least as many points.

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using TalmeVio.Data;
+using TalmeVio.Data.ReportDefinition;
 
 namespace TalmeVio.View.SmallMultipleCharts
 {
@@ -34,6 +36,13 @@ namespace TalmeVio.View.SmallMultipleCharts
                 // Restores NonEmpty after the base restore, the reverse of the order used in
                 // SetupReport.
                 base.RestoreReport(de);
+
+                SmallMultipleChart.SeriesAxis.NonEmpty = _seriesNonEmpty;
+            }
+
+            internal override void RestoreReport(DataEngine de, Dictionary<Axes, IEnumerable<Dimension>> originalSetup)
+            {
+                base.RestoreReport(de, originalSetup);
 
                 SmallMultipleChart.SeriesAxis.NonEmpty = _seriesNonEmpty;
             }

@@ -99,14 +99,13 @@ namespace TalmeVio.View.DimensionSlice
     {
       // Two ways to match: an SSAS slicer whose first filter-axis dimension has this unique name,
       // or a relational SqlQuery slicer whose CompatibleHierarchy equals it. The excluded slicer
-      // is only skipped on the SSAS branch, so a relational match is returned even when it is the
-      // excluded one.
+      // is skipped on both branches.
       return GetSlicers(slicer =>
         (slicer.DataSourceType == DataSourceTypes.Cube
         && slicer.Report.Axes[Axes.Filters].Dimensions.Any()
         && slicer.Report.Axes[Axes.Filters].Dimensions[0].UniqueName == dimension
         && slicer != excludedSlicer)|| 
-         (slicer.DataSourceType== DataSourceTypes.TableQuery && slicer.Query is TalmeVio.Data.Relational.SqlQuery && ((TalmeVio.Data.Relational.SqlQuery)slicer.Query).CompatibleHierarchy == dimension)
+         (slicer.DataSourceType== DataSourceTypes.TableQuery && slicer.Query is TalmeVio.Data.Relational.SqlQuery && ((TalmeVio.Data.Relational.SqlQuery)slicer.Query).CompatibleHierarchy == dimension && slicer != excludedSlicer)
         );
     }
 

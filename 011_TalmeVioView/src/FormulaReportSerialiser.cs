@@ -638,8 +638,8 @@ namespace TalmeVio.View
                         foreach (string prop in propNames)
                         {
                             // Property cells run perpendicular to the member run. For a column
-                            // member they go right, and for a row member they go down.
-                            propCell = propCell.Offset(1, blnIsCols ? Directions.Horizontal : Directions.Vertical);
+                            // member they go down, and for a row member they go right.
+                            propCell = propCell.Offset(1, blnIsCols ? Directions.Vertical : Directions.Horizontal);
                             propCell.Formula = GetMemberPropertyLookupFormula(oDim, prop, propMemberAddress);
                         }
                     }

@@ -942,8 +942,8 @@ namespace TalmeVio.View
                     foreach (var line in titleLines)
                     {
                         cellCursor.Formula = line;
-                        // Each further title line goes into the next cell to the right.
-                        cellCursor = cellCursor.Offset(1, Directions.Horizontal);
+                        // Each further title line goes into the next cell down.
+                        cellCursor = cellCursor.Offset(1, Directions.Vertical);
                     }
                 }
 

@@ -1620,11 +1620,11 @@ namespace TalmeVio.View.Grids
                 return;
             case Grid.BooleanRenderTypes.IntWithCheckboxFormat:
             case Grid.BooleanRenderTypes.Int:
-                // TickBox passes no format string; Number passes the tick/box format. Either way,
-                // true is sent as 1 and false as 0.
+                // The tick-box type passes the tick/box format; the number type passes no format
+                // string. Either way, true is sent as 1 and false as 0.
                 OnCell(CellIndex,
                             Bool.HasValue ? (Bool.Value ? 1 : 0) : (double?)null,
-                            m_Grid.BooleanRenderType == Grid.BooleanRenderTypes.IntWithCheckboxFormat ? null : TickCrossNumberFormat,
+                            m_Grid.BooleanRenderType == Grid.BooleanRenderTypes.IntWithCheckboxFormat ? TickCrossNumberFormat : null,
                             Properties);
                 break;
             case Grid.BooleanRenderTypes.Text:

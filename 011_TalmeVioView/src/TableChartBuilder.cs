@@ -44,7 +44,7 @@ namespace TalmeVio.View
             int dataColumnCount = -1;
             for (int i = _table.SpreadsheetColumns.Count - 1; i >= 0; --i)
             {
-                if (_table.SpreadsheetColumns[i].DataType != DataTypes.String)
+                if (_table.SpreadsheetColumns[i].DataType == DataTypes.String)
                     break;
 
                 dataColumnCount = i;

@@ -118,14 +118,14 @@ namespace TalmeVio.View.Tabular
         }
 
         /// <summary>
-        /// Column names are recorded only when the wrapped handler reads headers. Otherwise
-        /// _orderedColumns stays empty.
+        /// Column names are always recorded, because SaveKey reads them for every data cell, even
+        /// when the wrapped handler does not read headers.
         /// </summary>
         public override void OnHeader(RowsetColumn Column)
         {
+            _orderedColumns.Add(Column.FieldName);
 			if(_originalHandler.ReadHeaders)
 			{
-                _orderedColumns.Add(Column.FieldName);
 				_originalHandler.OnHeader(Column);
 			}
         }

@@ -382,7 +382,7 @@ namespace TalmeVio.Data.ApplicationInsights
 
         string GetComparison(MemberColumn memCol, object val, IComparisonFilterItem compOp)
         {
-            return GetColumnFieldName(memCol) + GetComparison(compOp.Operator) + EscapeString(val);
+            return GetColumnFieldName(memCol) + GetComparison(compOp) + EscapeString(val);
         }
 
         SearchStringTypes GetStringOperator(IStringFilterItem strOp)
@@ -429,9 +429,9 @@ namespace TalmeVio.Data.ApplicationInsights
 
                 case SearchStringTypes.Contains:
                 case SearchStringTypes.NotContains:
-                    // Contains and ContainsNot both emit substringof with the field name first and
-                    // the value second.
-                    comp = "substringof(" + GetColumnFieldName(memCol) + ", " + EscapeString(val) + ")";
+                    // Contains and ContainsNot both emit substringof with the value first and the
+                    // field name second.
+                    comp = "substringof(" + EscapeString(val) + ", " + GetColumnFieldName(memCol) + ")";
                     break;
 
                 case SearchStringTypes.Exact:

@@ -125,13 +125,12 @@ namespace TalmeVio.Data.OData
                 case EdmPrimitiveTypeKind.Int32:
                 case EdmPrimitiveTypeKind.Int64:
                 case EdmPrimitiveTypeKind.Byte:
-                // DateTimeOffset and Time are treated as numbers, not dates; only DateTime maps to
-                // Date.
-                case EdmPrimitiveTypeKind.DateTimeOffset:
-                case EdmPrimitiveTypeKind.Time:
                     return DataTypes.Numeric;
+                // DateTimeOffset maps to Date like DateTime; Time is a time span and is read as text.
+                case EdmPrimitiveTypeKind.DateTimeOffset:
                 case EdmPrimitiveTypeKind.DateTime:
                     return DataTypes.DateTime;
+                case EdmPrimitiveTypeKind.Time:
                 default:
                     return DataTypes.Other;
             }

@@ -123,10 +123,10 @@ namespace TalmeVio.Data.OData
                 case EdmPrimitiveTypeKind.Int32:
                 case EdmPrimitiveTypeKind.Int64:
                 case EdmPrimitiveTypeKind.Byte:
-                case EdmPrimitiveTypeKind.DateTimeOffset:
                 case EdmPrimitiveTypeKind.Decimal:
                     return DataTypes.Numeric;
-                // Only the version 4 Date kind maps to Date; DateTimeOffset is read as a number.
+                // The version 4 Date and DateTimeOffset kinds map to Date.
+                case EdmPrimitiveTypeKind.DateTimeOffset:
                 case EdmPrimitiveTypeKind.Date:
                     return DataTypes.DateTime;
                 default:

@@ -259,6 +259,11 @@ namespace TalmeVio.Data.Access
                 return DateTime.FromOADate((double)o);
             }
 
+            if (o is DateTimeOffset)
+            {
+                return ((DateTimeOffset)o).LocalDateTime;
+            }
+
             DateTime date;
             // Other values are parsed from their ToString text with the invariant culture; text
             // that does not parse gives null.

@@ -41,7 +41,7 @@ namespace TalmeVio.Data.Sql.Spark
 
                     break;
                 default:
-                    FillItem(item, loadTypes);
+                    base.FillCustomItem(item, loadTypes);
                     break;
             }
         }

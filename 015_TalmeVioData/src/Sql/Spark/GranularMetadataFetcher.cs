@@ -63,8 +63,8 @@ namespace TalmeVio.Data.Sql.Spark
                     }
                     break;
                 default:
-                    // Other item types go back through the base dispatcher.
-                    FillItem(item, loadTypes);
+                    // Other item types are left to the base class, which loads nothing for them.
+                    base.FillCustomItem(item, loadTypes);
                     break;
             }
         }

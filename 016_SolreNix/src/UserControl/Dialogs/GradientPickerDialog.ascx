@@ -5,11 +5,11 @@
 <input type="text" id="startColor" runat="server" />
 <input type="button" id="swapStartEnd" runat="server" />
 <input type="text" id="endColor" runat="server" />
-<input type="radio" id="centreLow" runat="server" />
-<input type="radio" id="centreMidLow" runat="server" />
-<input type="radio" id="centreMiddle" runat="server" />
-<input type="radio" id="centreMidHigh" runat="server" />
-<input type="radio" id="centreHigh" runat="server" />
+<input type="radio" id="centreLow" runat="server" value="1" />
+<input type="radio" id="centreMidLow" runat="server" value="3" />
+<input type="radio" id="centreMiddle" runat="server" value="0" />
+<input type="radio" id="centreMidHigh" runat="server" value="4" />
+<input type="radio" id="centreHigh" runat="server" value="2" />
 <input type="radio" id="gradSegments" runat="server" />
 <select id="segmentPicker" runat="server"></select>
 <input type="radio" id="gradBands" runat="server" />

@@ -38,6 +38,10 @@ namespace SolreNix.UserControl.Dialogs
                 {
                     this.gradSegments.Checked = true;
                 }
+                else if (Gradient.GradientType == ColorGradient.GradientTypes.Banded)
+                {
+                    this.gradBands.Checked = true;
+                }
 
                 // The select's option order matters: index 1 means HSL, and index 0 covers every
                 // other colour system.

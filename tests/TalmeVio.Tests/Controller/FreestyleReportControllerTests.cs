@@ -1,11 +1,8 @@
 using System.Drawing;
-using System.Globalization;
 using System.Linq;
-using Serilog;
 using TalmeVio.Data;
 using TalmeVio.Model.Freestyle;
 using Xunit;
-using ExcelApplication = Microsoft.Office.Interop.Excel.ApplicationClass;
 
 namespace TalmeVio.Tests.Controller
 {
@@ -14,12 +11,8 @@ namespace TalmeVio.Tests.Controller
 		[Fact]
 		public void TransposeSwapsTheAxesOverMergedCells()
 		{
-			// The add-in's workbook over a book of the stand-in Excel, as the add-in wraps one; the controller takes its
-			// logger from the service provider.
-			var logger = new TalmeVioLogger(new LoggerConfiguration().CreateLogger());
-			ServiceProvider.RegisterSingleton(logger);
-			var de = new DataEngine(CultureInfo.InvariantCulture, logger);
-			var book = new TalmeVio.Excel.Model.Workbook(new ExcelApplication().Workbooks.Add(), de, CultureInfo.InvariantCulture, 1033, null);
+			// The controller takes its logger from the service provider.
+			var book = StandInWorkbook.Create(out var de);
 			var cells = book.Worksheets[0].Cells;
 
 			// Two column hierarchies over three column members, one row hierarchy over three row members; a note merged

@@ -3,7 +3,7 @@ using Serilog;
 using TalmeVio.Data;
 using ExcelApplication = Microsoft.Office.Interop.Excel.ApplicationClass;
 
-namespace TalmeVio.Tests.View
+namespace TalmeVio.Tests
 {
 	/// <summary>The add-in's workbook over a book of the stand-in Excel, as the add-in wraps one; the logger is registered
 	/// with the service provider, where the views take it from.</summary>

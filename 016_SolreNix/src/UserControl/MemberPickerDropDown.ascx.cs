@@ -37,6 +37,7 @@ namespace SolreNix.UserControl
 
             if (!string.IsNullOrEmpty(Member) && this.Connection != null)
             {
+                memun.Value = Member;
                 mem.Value = DataEngine.GetMemberProp(Connection, Member, "MEMBER_CAPTION");
             }
         }

@@ -903,7 +903,7 @@ namespace TalmeVio.Web.Repository
             var utf8Encoding = new UTF8Encoding();
             // The text is encoded as UTF-8 without a byte order mark before it is stored.
             var byteXml = utf8Encoding.GetBytes(text);
-            return AddFile(Folder, ReportName, byteXml, FileFormats.None);
+            return AddFile(Folder, ReportName, byteXml, fileFormat);
         }
 
         public String AddFile(String Folder, String ReportName, byte[] xml, FileFormats fileFormat)

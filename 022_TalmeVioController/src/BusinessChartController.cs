@@ -510,21 +510,21 @@ namespace TalmeVio.Controller
                     // Bar charts reverse the category axis so that the first category is shown at
                     // the top.
                     part.Template.ChartArea.AxisX.IsReversed = part.Template.ChartArea.AxisX2.IsReversed = isBar;
-                    // Set any marker sizes and styles that are wrong for the type used.
+                    // Fill in any marker sizes and styles the type needs that the series lacks.
                     foreach (var sr in part.Series)
                     {
                         CustomSeriesTemplate sert;
                         if (sr.Styles.TryGetValue("series", out sert))
                         {
                             var ms = GetMarkerSize(part.ChartType, sr.ChartType, sr.ChartTypeEx);
-                            // The size is replaced only when exactly one side is null. Two present
-                            // values are left unchanged, and two nulls need no change.
-                            if (!sert.MarkerSize.HasValue != !ms.HasValue)      // replace null
+                            // The size is filled in only when the series has none and the type
+                            // supplies one. A size already present is left unchanged.
+                            if (!sert.MarkerSize.HasValue && ms.HasValue)      // replace null
                                 sert.MarkerSize = ms;
                             var st = GetMarkerStyle(part.ChartType, sr.ChartType, sr.ChartTypeEx);
-                            // The same rule as for the marker size applies here. A style the user
-                            // has already set is kept, as long as the type also supplies one.
-                            if (!sert.MarkerStyle.HasValue != !st.HasValue)      // replace null
+                            // The same rule as for the marker size applies here. A style already
+                            // set is kept.
+                            if (!sert.MarkerStyle.HasValue && st.HasValue)      // replace null
                                 sert.MarkerStyle = st;
                         }
                     }

@@ -286,8 +286,10 @@ namespace TalmeVio.Controller
 
 					if (Table.DataEntryOptions.ValidateRowOutput != null && Table.DataEntryOptions.ValidateRowOutput.IsValid)
 					{
-						// pass the values of the row to the validation output.
+						// pass the values of the row to the validation output, and recalculate so the
+						// row check reflects this row.
 						Table.DataEntryOptions.ValidateRowOutput.Value = rowRange.Value;
+						this.Calculate();
 					}
 
 					if (Table.DataEntryOptions.ValidateRowCheck?.Value == false)

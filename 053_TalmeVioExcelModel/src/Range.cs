@@ -1131,7 +1131,7 @@ namespace TalmeVio.Excel.Model {
                     var colour = ExcelRange.Interior;
                     // DBNull comes back when the cells have mixed patterns; that case is shown as
                     // Automatic.
-                    return (colour.Pattern == DBNull.Value ? Patterns.Automatic : FormatConvertor.Convert((XlPattern)colour.Pattern));
+                    return (colour.Pattern is DBNull ? Patterns.Automatic : FormatConvertor.Convert((XlPattern)colour.Pattern));
                 }
             }
             set {

@@ -1386,7 +1386,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
         private bool GetImageTag(IRange Cell, bool HasCellInfo, WebCellInfo info, out string CellText)
         {
             // A microchart
-            if (this.CellHasContent(WebCellInfo.CellContentTypes.MicrochartFormula))
+            if (HasCellInfo && (info.CellContentType & WebCellInfo.CellContentTypes.MicrochartFormula) == WebCellInfo.CellContentTypes.MicrochartFormula)
             {
                 CellText = GetImageTag(Cell, info.FunctionInfo);
                 return true;

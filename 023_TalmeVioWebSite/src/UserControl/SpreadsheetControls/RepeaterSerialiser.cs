@@ -68,18 +68,18 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             string display;
             switch (_repeater.RenderLayout)
             {
-                case Repeater.Layouts.Grid:
+                case Repeater.Layouts.HorizontalWrap:
                     display = "inline-block";
                     break;
-                case Repeater.Layouts.Vertical:
-                case Repeater.Layouts.HorizontalWrap:
-                    display = "inline-block"; //to get 100% width
-                    // nowrap keeps the inline-block items on one line; for HorizontalWithWrap,
+                case Repeater.Layouts.Horizontal:
+                case Repeater.Layouts.Grid:
+                    display = "inline-block";
+                    // nowrap keeps the inline-block items on one line; for Grid,
                     // line breaks come only from the explicit br elements added per grid row.
                     divScroller.Style["white-space"] = "nowrap";
                     break;
-                case Repeater.Layouts.Horizontal:
-                    display = "block";
+                case Repeater.Layouts.Vertical:
+                    display = "block"; //to get 100% width
                     break;
                 default:
                     throw new NotImplementedException("Unknown Repeater.Layout");
@@ -89,7 +89,7 @@ namespace TalmeVio.Web.Site.UserControl.SpreadsheetControls
             var curRow = -1;
             foreach (var range in ser.GetRenderRanges())
             {
-                if (_repeater.RenderLayout == Repeater.Layouts.HorizontalWrap)
+                if (_repeater.RenderLayout == Repeater.Layouts.Grid)
                 {
                     var gridLocation = _repeater.GetItemGridLocation(range.Item1);
                     // A break is inserted whenever the grid row changes, which assumes items

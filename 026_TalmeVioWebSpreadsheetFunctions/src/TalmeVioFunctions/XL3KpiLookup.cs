@@ -45,7 +45,7 @@ namespace TalmeVio.Web.SpreadsheetFunctions.TalmeVioFunctions
                 var lookupResult = Queries.KpiLookup (GetCaller (arguments), ConnectionID, KPiName, strMemberType, hiers, mems, out double? val, out string strVal);
                 switch (lookupResult)
                 {
-                    // None means the result is not ready yet, so the cell shows a working marker
+                    // Working means the result is not ready yet, so the cell shows a working marker
                     // instead of a value.
                     case LookupReturnTypes.Working:
                         SetResultToWorking (result);

@@ -138,8 +138,8 @@ namespace TalmeVio.Data.Alias
                         writer.WriteEndElement();
                     }
                 }
+                writer.WriteEndElement();
             }
-            writer.WriteEndElement();
 
             writer.WriteEndElement();
         }

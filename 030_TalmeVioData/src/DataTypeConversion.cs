@@ -275,19 +275,19 @@ namespace TalmeVio.Data
         return null;
       }
 
-      // Any text that reads as an invariant-culture number is taken as an OLE Automation date,
-      // e.g. "45000" becomes 16 Mar 2023. This check comes first, so purely numeric date text
-      // never reaches the culture parse.
-      if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double oaDate))
-      {
-        return DateTime.FromOADate(oaDate);
-      }
-
-      // The exact format is tried before the general culture parse, so text matching the format is
-      // read by it even when the culture would read it differently.
+      // The exact format is tried first, so text matching the format is read by it even when it is
+      // purely numeric or the culture would read it differently.
       if (formatString != null && DateTime.TryParseExact(s, formatString, culture, DateTimeStyles.None, out DateTime dt))
       {
         return dt;
+      }
+
+      // Any other text that reads as an invariant-culture number is taken as an OLE Automation
+      // date, e.g. "45000" becomes 16 Mar 2023, so purely numeric date text never reaches the
+      // culture parse.
+      if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double oaDate))
+      {
+        return DateTime.FromOADate(oaDate);
       }
 
       // The last fallback throws FormatException on text it cannot read.

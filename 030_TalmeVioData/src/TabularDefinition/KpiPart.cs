@@ -33,11 +33,12 @@ namespace TalmeVio.Data.TabularDefinition
 		/// <param name="writer"></param>
 		public override void WriteXml(XmlWriter writer)
 		{
-			// Unlike Measure, no measurename attribute is read back, so only table and column
+			// Unlike Measure, no measurename attribute is read back, so only table, column and part
 			// identify a KPI part.
 			writer.WriteStartElement(@"kpipart");
 			writer.WriteAttributeString(@"tablename", TableName);
 			writer.WriteAttributeString(@"columnname", ColumnName);
+			writer.WriteAttributeString(@"part", ((int)Part).ToString());
 
 			base.WriteXml(writer);
 
@@ -66,6 +67,9 @@ namespace TalmeVio.Data.TabularDefinition
 						break;
 					case @"columnname":
 						ColumnName = reader.Value;
+						break;
+					case @"part":
+						Part = (KpiParts)Convert.ToInt32(reader.Value);
 						break;
 				}
 			}

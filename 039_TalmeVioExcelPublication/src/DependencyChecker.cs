@@ -849,12 +849,11 @@ namespace TalmeVio.Excel.Publication
                     bool bInclude = false;
 
                     depItem = new DependentMap(ws.Name);
+                    // Every map that joins the graph needs its ID, including one with output cells only.
+                    depItem.Guid = map.Guid.ToString();
                     if (map.DataSourceType == DataSourceTypes.TableQuery)
                     {
                         bInclude = true;
-                        // Guid is set only for query-backed maps, so a map with output cells only
-                        // keeps a null ID.
-                        depItem.Guid = map.Guid.ToString();
                         foreach (var rng in map.GetDrivingRanges())
                         {
                             AddSourceAndLogRange(rng, colRanges, depItem, map.Guid);

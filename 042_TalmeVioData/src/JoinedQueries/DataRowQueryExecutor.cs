@@ -44,9 +44,8 @@ namespace TalmeVio.Data.JoinedQueries
                         {
                             var fromColIdx = columnFrom[0];
                             var toColIdx = columnTo[0];
-                            // When both key columns are of unknown type, keys are read with "as
-                            // string", so a non-string cell becomes a null key. Enumerable.Join
-                            // and GroupJoin never match null keys.
+                            // When both key columns are text, keys are compared with the join's
+                            // case-sensitivity comparer.
                             if (columns[fromColIdx].DataType == DataTypes.String && rowset.Columns[toColIdx].DataType == DataTypes.String)
                             {
                                 var stringComparer = comparer;

@@ -207,6 +207,11 @@ namespace TalmeVio.Model
                 writer.WriteAttributeString("formatstring", FormatString);
             }
 
+            if (RelatedMeasure != null)
+            {
+                writer.WriteAttributeString("relatedmeasure", RelatedMeasure);
+            }
+
             writer.WriteElementString("categorycolumn",
                                     CategoryColumn.ToString(CultureInfo.InvariantCulture));
 
@@ -278,6 +283,9 @@ namespace TalmeVio.Model
                         break;
                     case "formatstring":
                         FormatString = reader.Value;
+                        break;
+                    case "relatedmeasure":
+                        RelatedMeasure = reader.Value;
                         break;
                 }
             }

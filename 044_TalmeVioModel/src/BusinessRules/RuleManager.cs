@@ -858,6 +858,7 @@ namespace TalmeVio.Model.BusinessRules
 					{
 						return CreatePositionComparisonRule<IbcsPastYearFormattingRuleAction>(rt, ComparisonOperators.GreaterThanOrEqualTo);
 					}
+				case RuleTypes.Current:
 				case RuleTypes.Actual:
 					{
 						return CreateRule<SetRuleScope, IbcsFormattingRuleAction>(rt);

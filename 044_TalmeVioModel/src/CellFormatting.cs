@@ -119,14 +119,14 @@ namespace TalmeVio.Model
                     Format.LineAlignment = StringAlignment.Center;
                     break;
                 case VerticalAlignments.Top:
-                    // Top maps to Far, and Automatic and Bottom map to Near, so this is not the
-                    // same as the vertical mapping in GetContentAlignment.
-                    Format.LineAlignment = StringAlignment.Far;
+                    // Top maps to Near, and Automatic and Bottom map to Far, the same as the
+                    // vertical mapping in GetContentAlignment.
+                    Format.LineAlignment = StringAlignment.Near;
                     break;
                 case VerticalAlignments.Automatic:
                 case VerticalAlignments.Bottom:
                 default:
-                    Format.LineAlignment = StringAlignment.Near;
+                    Format.LineAlignment = StringAlignment.Far;
                     break;
             }
 

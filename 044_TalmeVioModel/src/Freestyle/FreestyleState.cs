@@ -19,8 +19,8 @@ namespace TalmeVio.Model.Freestyle
             }
 
             return FreestyleAxisState.Equals(Headers, other.Headers) && 
-                   Columns.Equals(other.Columns) && 
-                   Rows.Equals(other.Rows)  &&
+                   FreestyleAxisState.Equals(Columns, other.Columns) && 
+                   FreestyleAxisState.Equals(Rows, other.Rows)  &&
                    Xml == other.Xml;
         }
     }

@@ -926,27 +926,21 @@ namespace TalmeVio.Model
         /// </summary>
         private void ConvertSqlConnections()
         {
-            // Versions are checked newest first so each fixup stage runs only for files older than
-            // it: a file saved by 8.x gets only the V9 fixup, while one saved by 7.x gets the V9
-            // fixup and then the V8 fixup. A null VersionSavedBy compares as lower than any
-            // Version, so such a file gets both.
+            // Each fixup stage runs only for files older than it: a file saved by 8.x gets only the
+            // V9 fixup, while one saved by 7.x gets the V8 fixup and then the V9 fixup. A null
+            // VersionSavedBy compares as lower than any Version, so such a file gets both.
             if (VersionSavedBy >= new System.Version(9, 0, 0, 0))
             {
                 // No need to fixup anything. This must have been saved by V9 or later.
                 return;
             }
 
-            // The V9 fixup runs before the V8 fixup, so the SQL query tables are relinked after
-            // the SQL Server connection types and flags have been rewritten.
+            // The V8 fixup runs before the V9 fixup, so the SQL query tables are relinked while
+            // their connections still match the unconverted ones, which the V9 fixup then rewrites.
+            if (!(VersionSavedBy >= new System.Version(8, 0, 0, 0)))
+                V8Fixup();
+
             V9Fixup();
-
-            if (VersionSavedBy >= new System.Version(8, 0, 0, 0))
-            {
-                // No need to fixup anything. This must have been saved by V8 or later.
-                return;
-            }
-
-            V8Fixup();
         }
 
         private void V9Fixup()

@@ -353,6 +353,10 @@ namespace TalmeVio.ViewModel
         {
             if (Columns.Count == 0)
                 return;
+            // A new member column gets one empty caption slot for each caption row the other
+            // columns have, so every column has the same caption count. It is read before any
+            // columns are removed, as the removal may leave none.
+            int captionCount = Columns[0].CaptionTemplates.Count;
             List<string> hiersOnRows = Report.Rows.Children.Select(GetHierarchyUniqueName).ToList();
 
             // The position of the first row-member column is noted before any are removed. If none
@@ -381,9 +385,6 @@ namespace TalmeVio.ViewModel
             Connection conn = Table.Report.Connection;
             var tempController = new BusinessTableTemplateController(DataEngine, Workbook, Template);
 
-            // A new member column gets one empty caption slot for each caption row the other
-            // columns have, so every column has the same caption count.
-            int captionCount = Columns[0].CaptionTemplates.Count;
             for (int i = 0; i < hiersOnRows.Count; i++)
             {
                 if (!Columns.Any(col => col.IsRowMember && col.Template.RowMemberIndex == i))

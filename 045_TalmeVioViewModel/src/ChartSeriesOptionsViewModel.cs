@@ -439,14 +439,14 @@ namespace TalmeVio.ViewModel
 
         public override void AcceptEdit()
         {
-            // An explicit choice of automatic interval writes NaN to the axis before the base
+            base.AcceptEdit();
+
+            // An explicit choice of automatic interval writes NaN to the axis after the base
             // accept copies edited values, so a leftover typed Interval cannot win; when the
             // checkbox was never touched the field stays null and the stored interval is left
             // alone.
             if (_isIntervalAuto ?? false)
                 Axis.Interval = double.NaN;
-
-            base.AcceptEdit();
 
             if (this.Series != null)
             {

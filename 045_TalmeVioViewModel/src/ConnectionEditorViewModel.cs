@@ -113,15 +113,15 @@ namespace TalmeVio.ViewModel
 
         public override async void AcceptEdit()
         {
+            // The guard blocks re-entry while an earlier accept is still awaiting validation; it is
+            // checked outside the try so only the accept that set it clears it in the finally block.
+            if (_acceptingEdit)
+                return;
+
+            _acceptingEdit = true;
+
             try
             {
-                // The guard blocks re-entry while an earlier accept is still awaiting validation;
-                // the finally block clears it on every exit path.
-                if (_acceptingEdit)
-                    return;
-
-                _acceptingEdit = true;
-
                 // Accepting is refused while a connection attempt is in progress; the finally
                 // block still resets the guard.
                 if (Connection.IsConnecting)

@@ -1526,7 +1526,7 @@ namespace TalmeVio.ViewModel
                 }
                 if (HasPatAuthenticationType)
                 {
-                    yield return new KeyValueViewModel<AuthenticationTypes, string>(new KeyValuePair<AuthenticationTypes, string>(TalmeVio.Data.AuthenticationTypes.Cookies, this.GetString("AuthenticationTypes.Pat")));
+                    yield return new KeyValueViewModel<AuthenticationTypes, string>(new KeyValuePair<AuthenticationTypes, string>(TalmeVio.Data.AuthenticationTypes.Pat, this.GetString("AuthenticationTypes.Pat")));
                 }
             }
         }

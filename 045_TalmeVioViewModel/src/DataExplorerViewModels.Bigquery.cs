@@ -158,7 +158,11 @@ namespace TalmeVio.ViewModel
                 return null;
             }
 
-            return new List<ListItemViewModelBase>(this.DataEngine.GetTables(this._query).Select(x => new BigQueryTableViewModel(this.Context, this._query, x)));
+            // The query lists the tables of every dataset of the project; only this dataset's own are
+            // its children (a table's dataset ID is the dataset's short name).
+            return new List<ListItemViewModelBase>(this.DataEngine.GetTables(this._query)
+                .Where(x => x["GBQ_TABLE_DATASET_ID"] == this._dict["GBQ_DATASET_NAME"])
+                .Select(x => new BigQueryTableViewModel(this.Context, this._query, x)));
         }
         #endregion
     }

@@ -54,7 +54,6 @@ namespace TalmeVio.ViewModel.PivotDefinition
 
         void OnEditParameters()
         {
-            Database.Type = ConnectionType.AnalysisServicesLocalCube;
             FormExtensions.ShowDialog<IPivotViewParameterEditor>(f => f.SetContext(Database.DataSource as SqlQuery));
         }
 

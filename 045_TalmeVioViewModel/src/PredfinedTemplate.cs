@@ -26,11 +26,11 @@ namespace TalmeVio.ViewModel
                     HasActual = HasPlan = true;
                     break;
                 case PredefinedTypes.ActualsTrendWithPeriod:
-                    HasActual = true;
+                    HasActual = HasForecast = true;
                     HasDateScenarioToggle = true;
                     break;
                 case PredefinedTypes.ActualPlanForecastOverTime:
-                    HasActual = HasPlan = true;
+                    HasActual = HasPlan = HasForecast = true;
                     HasDateScenarioToggle = true;
                     break;
                 case PredefinedTypes.ActualForecastVarianceHTML:

@@ -162,8 +162,8 @@ namespace TalmeVio.ViewModel
         /// <summary>
         /// Copies settings from another connection when one qualifies; otherwise guesses the
         /// hierarchy and levels from cube metadata. If no date hierarchy is found, the settings are
-        /// left unchanged. The model is written directly, so no change notification is raised for
-        /// the level properties.
+        /// left unchanged. The model is written directly, then the picker, Levels and the level
+        /// properties are brought up to date with it.
         /// </summary>
         public void AutoDetectSettings()
         {
@@ -175,6 +175,7 @@ namespace TalmeVio.ViewModel
                 CalcSettings.QuartersLevel = source.QuartersLevel;
                 CalcSettings.MonthsLevel = source.MonthsLevel;
 
+                ShowDetectedSettings();
                 return;
             }
             
@@ -187,6 +188,23 @@ namespace TalmeVio.ViewModel
             CalcSettings.YearsLevel = years;
             CalcSettings.QuartersLevel = quarters;
             CalcSettings.MonthsLevel = months;
+            ShowDetectedSettings();
+        }
+
+        /// <summary>
+        /// Shows the settings written by AutoDetectSettings: the picker takes the time hierarchy
+        /// without its change handler, which would blank the levels, and Levels is rebuilt for it.
+        /// </summary>
+        void ShowDetectedSettings()
+        {
+            HierarchyPicker.PropertyChanged -= HierarchyPicker_PropertyChanged;
+            HierarchyPicker.SelectedHierarchy = CalcSettings.TimeHierarchy;
+            HierarchyPicker.PropertyChanged += HierarchyPicker_PropertyChanged;
+
+            PopulateLevels();
+            OnPropertyChanged("YearsLevel");
+            OnPropertyChanged("QuartersLevel");
+            OnPropertyChanged("MonthsLevel");
         }
 
         /// <summary>

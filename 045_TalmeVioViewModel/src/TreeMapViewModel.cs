@@ -247,9 +247,9 @@ namespace TalmeVio.ViewModel
                         string tooltip = null;
                         foreach (TreemapValue tm in rects)
                         {
-                            // For sources other than XL3 and Query, the depth limit also counts as
-                            // lowest. This test ignores topPlottingLevel.
-                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.Range && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels - 1));
+                            // For sources other than XL3 and Query, the depth limit, moved down by
+                            // topPlottingLevel, also counts as lowest.
+                            bool isLowest = (tm.Depth == deepest) || (Treemap.DataSourceType != DataSourceTypes.Range && Treemap.DataSourceType != DataSourceTypes.TableQuery && tm.Depth >= (Treemap.PlotMaxLevels + topPlottingLevel - 1));
                             // Parent rectangles are shown only when ParentPlottingModes.AllPlotted
                             // is set.
                             if (isLowest || Treemap.ParentPlottingMode == TalmeVio.Model.Treemap.ParentPlottingModes.OverPlot)

@@ -474,13 +474,11 @@ namespace TalmeVio.Data.ApplicationInsights
             {
                 case ComparisonOperators.EqualTo: return " eq ";
 
-                // Each operator is emitted as its mirror, so a MoreThan item yields " lt ": the
-                // field sits on the left of the expression, so this inverts the condition as read
-                // left to right.
-                case ComparisonOperators.GreaterThan: return " lt ";
-                case ComparisonOperators.LessThan: return " gt ";
-                case ComparisonOperators.GreaterThanOrEqualTo: return " le ";
-                case ComparisonOperators.LessThanOrEqualTo: return " ge ";
+                // The field sits on the left of the expression, so each operator is emitted as it reads.
+                case ComparisonOperators.GreaterThan: return " gt ";
+                case ComparisonOperators.LessThan: return " lt ";
+                case ComparisonOperators.GreaterThanOrEqualTo: return " ge ";
+                case ComparisonOperators.LessThanOrEqualTo: return " le ";
                 case ComparisonOperators.NotEqualTo: return " ne ";
             }
 

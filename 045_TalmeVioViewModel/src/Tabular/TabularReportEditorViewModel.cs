@@ -392,10 +392,10 @@ namespace TalmeVio.ViewModel.Tabular
 			if (compfilteritem != null)
 			{
 				mnu.Add("= " + TextResources.GetString("ComparisonOperators.Equals"), ComparisonOperators.EqualTo);
-				mnu.Add("< " + TextResources.GetString("ComparisonOperators.LessThan"), ComparisonOperators.GreaterThan);
-				mnu.Add("<= " + TextResources.GetString("ComparisonOperators.LessThanOrEqualTo"), ComparisonOperators.GreaterThanOrEqualTo);
-				mnu.Add("> " + TextResources.GetString("ComparisonOperators.GreaterThan"), ComparisonOperators.LessThan);
-				mnu.Add(">= " + TextResources.GetString("ComparisonOperators.GreaterThanOrEqualTo"), ComparisonOperators.LessThanOrEqualTo);
+				mnu.Add("< " + TextResources.GetString("ComparisonOperators.LessThan"), ComparisonOperators.LessThan);
+				mnu.Add("<= " + TextResources.GetString("ComparisonOperators.LessThanOrEqualTo"), ComparisonOperators.LessThanOrEqualTo);
+				mnu.Add("> " + TextResources.GetString("ComparisonOperators.GreaterThan"), ComparisonOperators.GreaterThan);
+				mnu.Add(">= " + TextResources.GetString("ComparisonOperators.GreaterThanOrEqualTo"), ComparisonOperators.GreaterThanOrEqualTo);
 				mnu.Add("<> " + TextResources.GetString("ComparisonOperators.NotEqualTo"), ComparisonOperators.NotEqualTo);
 
 				if (compfilteritem is IStringFilterItem)

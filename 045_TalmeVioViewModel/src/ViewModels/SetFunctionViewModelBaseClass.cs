@@ -299,8 +299,9 @@ namespace TalmeVio.ViewModel.ViewModels
 
                 case EdgeDropLocationType.Left:
                 case EdgeDropLocationType.Right:
-                    // Right inserts after this item. Insert comes before Remove, so when both sit
-                    // in the same list the index is taken before removal shifts it.
+                    // Right inserts after this item. Remove comes before Insert, so when both sit
+                    // in the same list the index is taken after removal has shifted it.
+                    item.ParentCollection.Remove(item);
                     int index = ParentCollection.IndexOf(this as T);
                     if (location == EdgeDropLocationType.Right)
                     {
@@ -308,7 +309,6 @@ namespace TalmeVio.ViewModel.ViewModels
                     }
 
                     ParentCollection.Insert(index, item);
-                    item.ParentCollection.Remove(item);
                     // The item's parent collection is updated last because Remove above still
                     // needs the old one.
                     item.ParentCollection = ParentCollection;

@@ -225,11 +225,11 @@ namespace TalmeVio.ViewModel.VueControllers
 
 				// Rows and columns swap by axis: on COLUMNS the first index walks hierarchies and
 				// the second walks tuples; on other axes it is the reverse. A null array gives
-				// bounds 0..0.
+				// bounds 0..-1, so no tuples are produced.
 				int dimLb = mems?.GetLowerBound(ax == Axes.Columns ? 0 : 1) ?? 0;
-				int dimUb = mems?.GetUpperBound(ax == Axes.Columns ? 0 : 1) ?? 0;
+				int dimUb = mems?.GetUpperBound(ax == Axes.Columns ? 0 : 1) ?? -1;
 				int tupLb = mems?.GetLowerBound(ax == Axes.Columns ? 1 : 0) ?? 0;
-				int tupUb = mems?.GetUpperBound(ax == Axes.Columns ? 1 : 0) ?? 0;
+				int tupUb = mems?.GetUpperBound(ax == Axes.Columns ? 1 : 0) ?? -1;
 
 				(int, int) dfi(int dimIdx, int memIdx) => ax == Axes.Columns ? (dimIdx, memIdx) : (memIdx, dimIdx);
 

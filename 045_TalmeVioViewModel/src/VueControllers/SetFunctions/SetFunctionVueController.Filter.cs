@@ -26,8 +26,8 @@ namespace TalmeVio.ViewModel.VueControllers.SetFunctions
 
             if (def.valueComparisonType == 1)
             {
-                // Only the type changes here, so Value keeps the 0 from the reset.
-                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseValue;
+                // Code 1 is UseNull: only the type changes here, so Value keeps the 0 from the reset.
+                filter.ValueComparisonType = Filter.ValueComparisonTypes.UseNull;
             }
             else if (def.valueComparisonType == -1)
             {

@@ -588,10 +588,10 @@ namespace TalmeVio.Web.Mvc.Controller
                 if (aspect == null)
                 {
                     aspect = new Model.WorkbookAspect();
+                    Book.UserAspects.Add(aspect);
                 }                  
                 aspect.Name = name;
                 aspect.SaveParameters(Book);
-                Book.UserAspects.Add(aspect);
                 Book.ActiveAspect = aspect;
                 if (isDefault)
                 {

@@ -40,7 +40,7 @@ namespace TalmeVio.Web.Mvc.Controller
         {
             // Removal updates the grid, the sheet and the worksheet shape together so that all
             // three stay in step. The shape is found by the chart's name.
-            grid.Charts.Remove(gridchart);
+            grid?.Charts.Remove(gridchart);
             sheet.Charts.Remove(chart);
             sheet.Worksheet.Shapes[chart.Name].Delete();
         }
@@ -52,7 +52,7 @@ namespace TalmeVio.Web.Mvc.Controller
         private void InsertChartExec(WebSheet sheet, Grid grid, GridChart gridchart, WebChart chart)
         {
             sheet.Charts.Add(chart);
-            grid.Charts.Add(gridchart);
+            grid?.Charts.Add(gridchart);
             sheet.Worksheet.Shapes.AddChart(0, 0, 100, 100).Name = chart.Name;
         }
         #endregion

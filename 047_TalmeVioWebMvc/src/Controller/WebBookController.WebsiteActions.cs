@@ -874,11 +874,11 @@ namespace TalmeVio.Web.Mvc.Controller
 			WebChart chart = sheet.Charts[Index];
 			String name = chart.Name;
 
-			// The sheet variable is replaced by the one ChartIsGridChart returns.
-			Book.ChartIsGridChart(chart, out sheet, out grid, out gridChart);
+			// The chart stays on its own sheet; grid and gridChart stay null for a chart outside any grid.
+			Book.ChartIsGridChart(chart, out _, out grid, out gridChart);
 
 			// The current position is computed here but not used below.
-			int currentPos = grid.Charts.IndexOf(gridChart);
+			int currentPos = grid?.Charts.IndexOf(gridChart) ?? -1;
 
 			Command cmd = new Command(
 				   delegate ()

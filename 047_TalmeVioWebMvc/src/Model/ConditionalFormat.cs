@@ -226,7 +226,8 @@ namespace TalmeVio.Web.Mvc.Model {
                 return CellFormat.DoFormatting.Off;
             }
             set {
-                if (value == CellFormat.DoFormatting.On) _fmtcnd.Font.Underline = SpreadsheetGear.UnderlineStyle.Single;
+                // Any value other than Yes writes an explicit no underline.
+                _fmtcnd.Font.Underline = value == CellFormat.DoFormatting.On ? SpreadsheetGear.UnderlineStyle.Single : SpreadsheetGear.UnderlineStyle.None;
             }
         }
 

@@ -30,9 +30,8 @@ namespace TalmeVio.Web.Mvc.Model
             {
                 case SpreadsheetGear.LineStyle.Double: return BorderStyles.Double;
                 case SpreadsheetGear.LineStyle.DashDotDot: return BorderStyles.Dashed;
-                // Continuous, DashDot and Dash all become Dash. A continuous border read in and
-                // written back therefore comes out dashed.
-                case SpreadsheetGear.LineStyle.Continuous:
+                case SpreadsheetGear.LineStyle.Continuous: return BorderStyles.Solid;
+                // DashDot and Dash both become Dash.
                 case SpreadsheetGear.LineStyle.DashDot:
                 case SpreadsheetGear.LineStyle.Dash: return BorderStyles.Dashed;
                 // SlantDashDot falls back to Dot. Writing it back gives LineStyle.Dot.
@@ -44,7 +43,7 @@ namespace TalmeVio.Web.Mvc.Model
         }
 
         /// <summary>
-        /// Only the five model styles listed here are accepted. Any other value, including one
+        /// Only the six model styles listed here are accepted. Any other value, including one
         /// added to the enum later, throws NotImplementedException.
         /// </summary>
         public static SpreadsheetGear.LineStyle Convert(TalmeVio.Model.Borders.BorderStyles val)
@@ -52,6 +51,7 @@ namespace TalmeVio.Web.Mvc.Model
             switch (val)
             {
                 case TalmeVio.Model.Borders.BorderStyles.None: return SpreadsheetGear.LineStyle.None;
+                case TalmeVio.Model.Borders.BorderStyles.Solid: return SpreadsheetGear.LineStyle.Continuous;
                 case TalmeVio.Model.Borders.BorderStyles.Double: return SpreadsheetGear.LineStyle.Double;
                 case TalmeVio.Model.Borders.BorderStyles.Dashed: return SpreadsheetGear.LineStyle.Dash;
                 case TalmeVio.Model.Borders.BorderStyles.Dotted: return SpreadsheetGear.LineStyle.Dot;

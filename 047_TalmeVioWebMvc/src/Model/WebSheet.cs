@@ -2397,10 +2397,9 @@ namespace TalmeVio.Web.Mvc.Model
         public override void InsertCells(int row1Offset, int column1Offset, int row2Offset, int column2Offset, TalmeVio.Collections.InsertShiftDirection direction, InsertedValueHandling valueHandling)
         {
             IRange Area = Worksheet.Cells[row1Offset, column1Offset, row2Offset, column2Offset];
-            // A shift-down request maps to a right shift in the spreadsheet and anything else to a
-            // down shift; InsertCells depends on this exact mapping, so change it only together
-            // with the branches below.
-            SpreadsheetGear.InsertShiftDirection ssInsertDirection = direction == TalmeVio.Collections.InsertShiftDirection.Down ? SpreadsheetGear.InsertShiftDirection.Right : SpreadsheetGear.InsertShiftDirection.Down;
+            // A shift-down request maps to a down shift in the spreadsheet and anything else to a
+            // right shift, the same way the cell grid and the branches below shift.
+            SpreadsheetGear.InsertShiftDirection ssInsertDirection = direction == TalmeVio.Collections.InsertShiftDirection.Down ? SpreadsheetGear.InsertShiftDirection.Down : SpreadsheetGear.InsertShiftDirection.Right;
             Area.Insert(ssInsertDirection);
             CellGrid.InsertCells(row1Offset, column1Offset, row2Offset, column2Offset, direction, valueHandling);
 

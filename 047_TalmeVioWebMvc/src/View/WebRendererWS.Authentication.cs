@@ -374,10 +374,10 @@ namespace TalmeVio.Web.Mvc.View
 
 				// Fall back to the interactive sign-in type to account
 				// for errors due to mismatching service and DAC versions.
-				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.Standard;
+				var signInType = TalmeVio.Data.Properties.Connection.SignInTypes.ForcePrompt;
 				string signInTypeAsString;
-				// A missing or non-numeric XL3_SIGNINTYPE is treated as Default and changed to
-				// Interactive below. A stored Default also becomes Interactive. Any other parsed
+				// A missing or non-numeric XL3_SIGNINTYPE is treated as Interactive. A stored
+				// Default also becomes Interactive. Any other parsed
 				// value rethrows the original exception, so the fallback happens only once.
 				if (conn.Properties.TryGetValue("XL3_SIGNINTYPE", out signInTypeAsString)
 					&& int.TryParse(signInTypeAsString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var signInTypeAsInt))

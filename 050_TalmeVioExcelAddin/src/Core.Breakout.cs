@@ -113,7 +113,12 @@ namespace TalmeVio.Excel.Addin
                                 // Warn the user the breakout member has multiple selections.
                                 if (MessageBox.Show(String.Format(TextResources.GetString("breakoutWarningStaticMultiSelectionFormat"), oDim.Caption),
                                     TextResources.GetString("Breakout"), MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
+                                {
+                                    // The new grid, not drawn yet, and the links made for it so far are taken away again.
+                                    RemoveGrid(oWB, breakoutDestination.Worksheet, oNewGrid, false);
+                                    new ReportLinkController(oWB).DeleteLinkedReport(oNewGrid);
                                     return;
+                                }
                             }
 
                             if (oGrid.FiltersHidden)
@@ -121,7 +126,12 @@ namespace TalmeVio.Excel.Addin
                                 // Warn the user that the filters are hidden so they may be breaking out on multiple values that are hidden.
                                 if (MessageBox.Show(String.Format(TextResources.GetString("breakoutWarningStaticFiltersHiddenFormat"), oDim.Caption),
                                     TextResources.GetString("Breakout"), MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) == DialogResult.Cancel)
+                                {
+                                    // The new grid, not drawn yet, and the links made for it so far are taken away again.
+                                    RemoveGrid(oWB, breakoutDestination.Worksheet, oNewGrid, false);
+                                    new ReportLinkController(oWB).DeleteLinkedReport(oNewGrid);
                                     return;
+                                }
                             }
 
                             using (new UnknownElementReader(oWB.ReadCustomXml))

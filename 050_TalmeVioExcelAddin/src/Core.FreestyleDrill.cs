@@ -45,7 +45,7 @@ namespace TalmeVio.Excel.Addin
         /// <summary>
         /// Opens the member picker for the active cell of a free-form report and writes the chosen
         /// members back. The starting dimension and members come from the controller's member info,
-        /// or, failing that, from a header cell's member formula. A header cell takes the column
+        /// or, failing that, from a header cell's member formula. A header cell takes the header
         /// branch and is rewritten as a formula, while any other member cell goes through
         /// PickMembers.
         /// </summary>
@@ -86,9 +86,9 @@ namespace TalmeVio.Excel.Addin
                     var member = freeRep.HeaderMembers?.Intersect(selectedCell);
                     if (member != null && wb.ArgumentSniffer.EvaluateXL3MemberFormula(selectedCell, out tag, out dim, out dimName, out gp.memsSelected, out _, out _))
                     {
-                        // A header member is treated as a column axis so that the edit below
-                        // rewrites the header formula instead of picking members.
-                        axes = Axes.Columns;
+                        // A header member takes the header axis, as GetMemberInfo gives it, so that
+                        // the edit below rewrites the header formula instead of picking members.
+                        axes = Axes.Header;
                     }
                     else
                         return;
@@ -124,7 +124,7 @@ namespace TalmeVio.Excel.Addin
                     Rectangle area;
                     Axes? newAxis;
 
-                    if (axes == Axes.Columns)
+                    if (axes == Axes.Header)
                     {
                         var rows = gp.rep.FindDimension(dimName);
                         // Only the first generated formula is used for the header. When none is

@@ -217,7 +217,11 @@ namespace TalmeVio.Excel.Addin
 
 			using (TalmeVio.Excel.UserInterface.Forms.Tabular.TabularReportDesigner frm = new TalmeVio.Excel.UserInterface.Forms.Tabular.TabularReportDesigner(WorkbookSet, WorkbookSet.GetWorkbook(), conn, 0))
 			{
-				frm.ShowDialog();
+				// The column listed is the first one the user puts in the designed table.
+				if (frm.ShowDialog() == System.Windows.Forms.DialogResult.OK && (frm.Table?.Query as TalmeVio.Data.TabularDefinition.TabularReport)?.SelectColumns.FirstOrDefault() is TalmeVio.Data.TabularDefinition.Column column)
+				{
+					nodeInfo = new Dictionary<string, string> { { "XL3_TABLE_NAME", column.TableName }, { "XL3_COLUMN_NAME", column.ColumnName } };
+				}
 			}
 			if (nodeInfo == null)
 			{
@@ -227,7 +231,7 @@ namespace TalmeVio.Excel.Addin
 			// below is addressed from this cached range.
 			Model.Range range = WorkbookSet.ActiveCell; //need to cache this as it will be lost when treed to be used.
 			bool isColumn = true;
-			List<object> members = WorkbookSet.DataEngine.GetColumnMembers(conn, nodeInfo["XL3_TABLE_NAME"], nodeInfo["XL3_COLUMN_NAME"], 0, hierarchyUidToUse);
+			List<object> members = WorkbookSet.DataEngine.GetColumnMembers(conn, nodeInfo["XL3_TABLE_NAME"], nodeInfo["XL3_COLUMN_NAME"], 0, -1);
 			if (isColumn)
 			{
 				object[,] o = new object[members.Count, 1];

@@ -464,12 +464,9 @@ namespace TalmeVio.Excel.Addin
                 // be resolved through an instance that is shutting down.
                 AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
 
-                // Only host shutdown disposes here. In other disconnect modes the events stay
-                // advised and the core stays alive.
-                if (disconnectMode == Extensibility.ext_DisconnectMode.ext_dm_HostShutdown)
-                {
-                    OnBeginShutdown(ref custom);
-                }
+                // Every disconnect mode unhooks the events and disposes the core before the
+                // application reference is dropped, so no later Excel event reaches the add-in.
+                OnBeginShutdown(ref custom);
                 m_oExcelApp = null;
             }
             catch (Exception ex)

@@ -97,9 +97,9 @@ namespace TalmeVio.Excel.Addin
                     bool isLeaf;
                     bool outsideConstraint;
 
-                    if ( book.WritebackOptions.AtLevel == WritebackAtLevel.LowestOnly )
+                    if ( book.WritebackOptions.AtLevel != WritebackAtLevel.LowestOnly )
                     {
-                        // In leaves-only mode the TryGetIsLeaf query is skipped and every writable
+                        // Outside leaves-only mode the TryGetIsLeaf query is skipped and every writable
                         // cell counts as leaf data, so all of them get highlighted.
                         outsideConstraint = isLeaf = true;
                     }

@@ -191,14 +191,14 @@ namespace TalmeVio.Excel.Addin
 
 				if (!TryGetDataArray(oData, out object[,] miniData, false, false))
 					return "#Err!";
-				col1 = GetColorInt(GetOptionalIntParameter(oColor1, 1));
-				col2 = GetColorInt(GetOptionalIntParameter(oColor2, 1));
-				col3 = GetColorInt(GetOptionalIntParameter(oColor3, 1));
-				col4 = GetColorInt(GetOptionalIntParameter(oColor4, 1));
-				col5 = GetColorInt(GetOptionalIntParameter(oColor5, 1));
-				col6 = GetColorInt(GetOptionalIntParameter(oColor6, 1));
-				col7 = GetColorInt(GetOptionalIntParameter(oColor7, 1));
-				col8 = GetColorInt(GetOptionalIntParameter(oColor8, 1));
+				col1 = GetColorInt(GetOptionalIntParameter(oColor1, 17));
+				col2 = GetColorInt(GetOptionalIntParameter(oColor2, 18));
+				col3 = GetColorInt(GetOptionalIntParameter(oColor3, 19));
+				col4 = GetColorInt(GetOptionalIntParameter(oColor4, 20));
+				col5 = GetColorInt(GetOptionalIntParameter(oColor5, 21));
+				col6 = GetColorInt(GetOptionalIntParameter(oColor6, 22));
+				col7 = GetColorInt(GetOptionalIntParameter(oColor7, 23));
+				col8 = GetColorInt(GetOptionalIntParameter(oColor8, 24));
 				label = GetOptionalStringParameter(oLabel, null);
 
 				values = GetNullableDoubles(InRows, miniData);

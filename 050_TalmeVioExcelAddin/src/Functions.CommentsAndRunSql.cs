@@ -566,7 +566,7 @@ public static partial class Functions
             string strDatasource = GetOptionalStringParameter(datasource, "");
 
 
-            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQL", 0);
+            string toCalculate = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, fromRunSQL2 ? "XL3RUNSQL2" : "XL3RUNSQL", 0);
 
             bool doesSql = false;
             TalmeVio.Model.Worksheet resetSheet = null;

@@ -113,7 +113,7 @@ namespace TalmeVio.Excel.Addin
                 // Begin processing the request
                 var refreshMode = SQLAreaController.CheckAreaNeedsRunning(area, blnForceRequery, parms);
 
-                if (refreshMode != SqlAreaRefreshType.None)
+                if (blnSubmit || refreshMode != SqlAreaRefreshType.None)
                 {
                     // Work is queued only on the query engine's first pass, so later recalculation
                     // passes in the same cycle add nothing.
@@ -158,9 +158,9 @@ namespace TalmeVio.Excel.Addin
                                             }
                                         }
                                     }
-                                    // refreshMode was captured when the action was queued; this
-                                    // check repeats the outer one and is always true when the
-                                    // action runs.
+                                    // refreshMode was captured when the action was queued; it
+                                    // is None when the action was queued only to submit, and
+                                    // then no requery runs.
                                     if (refreshMode != SqlAreaRefreshType.None)
                                     {
                                         // Hide the Excel Application whilst we update the workbook.
@@ -359,9 +359,9 @@ namespace TalmeVio.Excel.Addin
                 if (!TryGetRelationalCapableConnection(book, Connection, out ConnectionString, out conn, out relconn))
                     return "#con!";
 
-                // The trigger argument is located under the XL3RUNSQL name although the function
-                // is XL3RunSqlProc; the reset cell depends on this lookup finding argument 0.
-                string triggerParameter = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQL", 0);
+                // The trigger argument is located under the function's own name; the reset cell
+                // depends on this lookup finding argument 0.
+                string triggerParameter = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQLPROC", 0);
 
                 bool blnForceRequery = false;
                 Worksheet sheet = null;
@@ -676,9 +676,9 @@ namespace TalmeVio.Excel.Addin
                 if (!TryGetRelationalCapableConnection(book, Connection, out ConnectionString, out conn, out relconn))
                     return "#con!";
 
-                // This uses the same XL3RUNSQL argument lookup as XL3RunSqlProc, so both functions
-                // share the trigger handling.
-                string triggerParameter = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQL", 0);
+                // The trigger is found as in XL3RunSqlProc, under this function's own name, so both
+                // functions share the trigger handling.
+                string triggerParameter = book.QueryEngine.SpreadsheetCommon.ParseFormulaLocalArgument(formula, "XL3RUNSQLPROC2", 0);
 
                 bool blnForceRequery = false;
                 Worksheet sheet = null;

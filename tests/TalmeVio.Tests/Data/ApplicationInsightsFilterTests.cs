@@ -33,5 +33,12 @@ namespace TalmeVio.Tests.Data
 		{
 			Assert.Contains("\"filter\":\"(substringof('Win', os))\"", GetJson(new StringFilterItem(new StringVariable("Win")) { SearchType = SearchStringTypes.Contains }));
 		}
+
+		// The field stands on the left, so a less-than item reads "os lt value".
+		[Fact]
+		public void ALessThanItemFiltersOnLessThan()
+		{
+			Assert.Contains("\"filter\":\"(os lt '10')\"", GetJson(new IntFilterItem(new IntVariable(10)) { Operator = TalmeVio.ComparisonOperators.LessThan }));
+		}
 	}
 }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TalmeVio.Tests.WebSite {
   public class SpreadsheetControlsTests {
-    static WebBook NewBook() {
+    internal static WebBook NewBook() {
       var logger = new TalmeVioLogger(new LoggerConfiguration().CreateLogger());
       ServiceProvider.RegisterSingleton(logger);
       ServiceProvider.RegisterSingleton<ITalmeVioLogger>(logger);

@@ -26,7 +26,7 @@ namespace TalmeVio.Tests.ViewModel
 			};
 		}
 
-		// the detected settings reach the picker and the level choices.
+		// The detected settings reach the picker and the level choices.
 		[Fact]
 		public void AutoDetectShowsTheHierarchyAndLevelsItCopied()
 		{

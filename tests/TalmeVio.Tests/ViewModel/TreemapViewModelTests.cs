@@ -22,7 +22,7 @@ namespace TalmeVio.Tests.ViewModel
 			return area;
 		}
 
-		// after a drill the cached areas start one level down, and the depth limit moves down with them.
+		// After a drill the cached areas start one level down, and the depth limit moves down with them.
 		[Fact]
 		public void AfterADrillOnlyTheLowestAreasAreDrawnWhenParentsAreNotPlotted()
 		{

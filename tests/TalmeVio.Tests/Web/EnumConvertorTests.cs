@@ -6,7 +6,7 @@ namespace TalmeVio.Tests.Web {
   public class EnumConvertorTests {
     [Fact]
     public void ASolidBorderIsReadAsSolidAndWrittenBackSolid() {
-      // a continuous (ordinary solid) workbook border was read as Dashed and written back as Dash.
+      // A continuous (ordinary solid) workbook border reads as Solid and writes back as Continuous.
       BorderStyles read = EnumConvertor.Convert(SpreadsheetGear.LineStyle.Continuous);
 
       Assert.Equal(BorderStyles.Solid, read);

@@ -21,7 +21,7 @@ namespace TalmeVio.Tests.Web {
 
     [Fact]
     public void SettingUnderlineOffOnAnUnderliningRuleClearsIt() {
-      // Off left the underline in place, so the rule kept underlining and still read On.
+      // Off clears the underline, so the rule stops underlining and reads Off.
       IFont font = Factory.GetWorkbookSet(CultureInfo.InvariantCulture).Workbooks.Add().Worksheets[0].Cells["A1"].Font;
       font.Underline = UnderlineStyle.Single;
       var rule = new TalmeVio.Web.Mvc.Model.ConditionalFormat(null, (IFormatCondition)new FontOnlyCondition(font).GetTransparentProxy());

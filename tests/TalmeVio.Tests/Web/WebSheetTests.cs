@@ -7,7 +7,7 @@ namespace TalmeVio.Tests.Web {
   public class WebSheetTests {
     [Fact]
     public void InsertingACellWithShiftDownMovesTheSheetCellDown() {
-      // shift-down was sent to the spreadsheet as shift-right, while the cell grid shifted down.
+      // Shift-down moves the sheet cell down, as the cell grid shifts.
       SpreadsheetGear.IWorksheet ssg = SpreadsheetGear.Factory.GetWorkbookSet(CultureInfo.InvariantCulture).Workbooks.Add().Worksheets[0];
       ssg.Cells["A1"].Value = "x";
       var sheet = new WebSheet(TalmeVio.Tests.WebSite.SpreadsheetControlsTests.NewBook(), ssg);

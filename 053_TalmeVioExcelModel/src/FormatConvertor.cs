@@ -149,10 +149,12 @@ namespace TalmeVio.Excel.Model
             {
                 switch (i)
                 {
-                    // Only single underline counts as ON; double and accounting underline styles
-                    // fall to MIXED, and "none" also lands in MIXED rather than OFF.
+                    // Only single underline counts as ON and "none" as OFF; double and accounting
+                    // underline styles fall to MIXED.
                     case (int)XlUnderlineStyle.xlUnderlineStyleSingle:
                         return DoFormatting.On;
+                    case (int)XlUnderlineStyle.xlUnderlineStyleNone:
+                        return DoFormatting.Off;
                     default:
                         return DoFormatting.Automatic;
                 }

@@ -1403,7 +1403,7 @@ namespace TalmeVio.Excel.Model {
         public override CellFormat.DoFormatting Underline {
             get {
                 using (ExcelSafeLocale.BeginSafeLocale()) {
-                    var underline = FormatConvertor.ConvertFontFormatting(ExcelRange.Font.Underline);
+                    var underline = GetDoFormatting(ExcelRange.Font.Underline);
                     // With overriding on, anything but an explicit underline is reported as Hide.
                     if (this.Worksheet.Workbook.AllowFormatToOverride.GetValueOrDefault() && underline != CellFormat.DoFormatting.On) {
                         underline = CellFormat.DoFormatting.Off;

@@ -696,11 +696,8 @@ namespace TalmeVio.Model
 
             //Number format
             string finalNumberFormat = SetPropertyObject.NumberFormat;
-            // With UseSource the value must be neither empty nor "General". With KeepOriginal it
-            // must be empty and equal to "General", which cannot both hold, so the number format
-            // is never filled in that mode.
-            if ((!string.IsNullOrEmpty(finalNumberFormat) == UseSource) //Not empty & use source
-                && (finalNumberFormat != "General" == UseSource)) //AND Not General and Use Source
+            // A number format counts as set when it is neither empty nor "General".
+            if ((!string.IsNullOrEmpty(finalNumberFormat) && finalNumberFormat != "General") == UseSource)
             {
                 Destination.NumberFormat = Source.NumberFormat;
             }

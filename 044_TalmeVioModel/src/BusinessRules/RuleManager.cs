@@ -72,13 +72,16 @@ namespace TalmeVio.Model.BusinessRules
 		/// <summary>
 		/// Orders the objects as exact database+cube matches, then database-only (empty cube), then
 		/// global (both empty). A row with a database but no cube on a different database, or with
-		/// a cube but no database, matches none of the groups and is dropped. Comparisons use the
-		/// current culture and ignore case.
+		/// a cube but no database, matches none of the groups and is dropped. The database and cube
+		/// may be given by name or by caption. Comparisons use the current culture and ignore case.
 		/// </summary>
 		private static IEnumerable<T> GetObjectsForConnectionInPreferredOrder<T>(Connection conn, IEnumerable<T> objects, Func<T, ICubeRestrictedObject> getRestricedObj)
 		{
-			IEnumerable<T> exactMatches = from x in objects.Select(o => new { o, ro = getRestricedObj(o) }) where string.Equals(x.ro.Database, conn.Database.Value, StringComparison.CurrentCultureIgnoreCase) && string.Equals(x.ro.Cube, conn.Cube.Value, StringComparison.CurrentCultureIgnoreCase) select x.o;
-			IEnumerable<T> databaseMatches = from x in objects.Select(o => new { o, ro = getRestricedObj(o) }) where string.Equals(x.ro.Database, conn.Database.Value, StringComparison.CurrentCultureIgnoreCase) && x.ro.Cube.IsNullOrEmpty() select x.o;
+			conn.Properties.TryGetValue("XL3_DATABASE_CAPTION", out string connDbCaption);
+			conn.Properties.TryGetValue("XL3_CUBE_CAPTION", out string connCubeCaption);
+			bool IsNameOrCaption(string s, string name, string caption) => string.Equals(s, name, StringComparison.CurrentCultureIgnoreCase) || (!s.IsNullOrEmpty() && string.Equals(s, caption, StringComparison.CurrentCultureIgnoreCase));
+			IEnumerable<T> exactMatches = from x in objects.Select(o => new { o, ro = getRestricedObj(o) }) where IsNameOrCaption(x.ro.Database, conn.Database.Value, connDbCaption) && IsNameOrCaption(x.ro.Cube, conn.Cube.Value, connCubeCaption) select x.o;
+			IEnumerable<T> databaseMatches = from x in objects.Select(o => new { o, ro = getRestricedObj(o) }) where IsNameOrCaption(x.ro.Database, conn.Database.Value, connDbCaption) && x.ro.Cube.IsNullOrEmpty() select x.o;
 			IEnumerable<T> globalMatches = from x in objects.Select(o => new { o, ro = getRestricedObj(o) }) where x.ro.Database.IsNullOrEmpty() && x.ro.Cube.IsNullOrEmpty() select x.o;
 			return exactMatches.Concat(databaseMatches).Concat(globalMatches);
 		}

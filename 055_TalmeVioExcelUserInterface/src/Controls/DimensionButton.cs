@@ -732,15 +732,15 @@ namespace TalmeVio.Excel.UserInterface.Controls
 		}
 
 		/// <summary>
-		/// Axis2 maps to Columns and Axis1 to Rows; any other axis needs the general Edit
-		/// permission.
+		/// Columns maps to ColumnMembers and Rows to RowMembers; any other axis falls back to
+		/// ColumnMembers.
 		/// </summary>
 		private static TalmeVio.Model.GridPermissions GetEditPermission(TalmeVio.Data.ReportDefinition.Axes ax)
 		{
 			GridPermissions dim;
 			switch (ax)
 			{
-				case TalmeVio.Data.ReportDefinition.Axes.Pages:
+				case TalmeVio.Data.ReportDefinition.Axes.Columns:
 					dim = GridPermissions.ColumnMembers; break;
 				case TalmeVio.Data.ReportDefinition.Axes.Rows:
 					dim = GridPermissions.RowMembers; break;

@@ -161,14 +161,16 @@ namespace TalmeVio.Excel.UserInterface.Controls.Excel
 			decimal value;
 			if (decimal.TryParse(txtAddress.Text, out value))	// explicitly not look for currency symbols etc
 			{
-				// An out-of-range number only has its text replaced by the nearest bound. numVal
-				// is assigned only in-range values, which avoids the NumericUpDown exception.
+				// An out-of-range number is replaced by the nearest bound, which avoids the
+				// NumericUpDown exception. The explicit update rewrites the text and clears
+				// IsRange even when the number is unchanged and ValueChanged does not fire.
 				if (value < Minimum)
-					txtAddress.Text = Minimum.ToString();
+					numVal.Value = Minimum;
 				else if (value > Maximum)
-					txtAddress.Text = Maximum.ToString();
+					numVal.Value = Maximum;
 				else
 					numVal.Value = value;
+				UpdateAddressWithValue();
 			}
 			else
 			{

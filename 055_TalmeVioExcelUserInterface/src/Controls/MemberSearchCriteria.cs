@@ -265,16 +265,18 @@ namespace TalmeVio.Excel.UserInterface.Controls
 			}
 			set
 			{
+				// A "Not" type the provider does not offer falls back to STARTSWITH, like an
+				// unknown type.
 				switch (value)
 				{
 					case SearchStringTypes.StartsWith: ddlbType.SelectedIndex = 0; break;
 					case SearchStringTypes.Exact: ddlbType.SelectedIndex = 1; break;
 					case SearchStringTypes.Contains: ddlbType.SelectedIndex = 2; break;
 					case SearchStringTypes.EndsWith: ddlbType.SelectedIndex = 3; break;
-					case SearchStringTypes.NotStartsWith: ddlbType.SelectedIndex = 4; break;
-					case SearchStringTypes.NotExact: ddlbType.SelectedIndex = 5; break;
-					case SearchStringTypes.NotContains: ddlbType.SelectedIndex = 6; break;
-					case SearchStringTypes.NotEndsWith: ddlbType.SelectedIndex = 7; break;
+					case SearchStringTypes.NotStartsWith when ddlbType.Items.Count > 4: ddlbType.SelectedIndex = 4; break;
+					case SearchStringTypes.NotExact when ddlbType.Items.Count > 5: ddlbType.SelectedIndex = 5; break;
+					case SearchStringTypes.NotContains when ddlbType.Items.Count > 6: ddlbType.SelectedIndex = 6; break;
+					case SearchStringTypes.NotEndsWith when ddlbType.Items.Count > 7: ddlbType.SelectedIndex = 7; break;
 					default: ddlbType.SelectedIndex = 0; break;
 				}
 			}

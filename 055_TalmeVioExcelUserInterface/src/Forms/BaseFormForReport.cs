@@ -214,11 +214,14 @@ namespace TalmeVio.Excel.UserInterface.Forms
         /// </summary>
         internal void RefreshAxis(Axes axis)
         {
-            // Of the tree views, only the filter tree is redrawn here.
+            // The filter and unused trees are redrawn here.
             switch (axis)
             {
                 case Axes.Filters:
                     axisFilters.UpdateTreeView();
+                    break;
+                case Axes.Unused:
+                    axisUnused.UpdateTreeView();
                     break;
             }
 

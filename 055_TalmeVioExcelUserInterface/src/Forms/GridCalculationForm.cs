@@ -170,12 +170,12 @@ namespace TalmeVio.Excel.UserInterface.Forms
             if (this.m_blnOnCols)
             {
                 int intRow = this.m_oGrid.GetDataOrigin().Y;
-                m_oStartRange = (Excel.Model.Range)this.m_oStartRange.Offset(intRow - this.m_oStartRange.Row, TalmeVio.Model.Directions.Horizontal);
+                m_oStartRange = (Excel.Model.Range)this.m_oStartRange.Offset(intRow - this.m_oStartRange.Row, TalmeVio.Model.Directions.Vertical);
             }
             else
             {
                 int intCol = this.m_oGrid.GetDataOrigin().X;
-                m_oStartRange = (Excel.Model.Range)this.m_oStartRange.Offset(intCol - this.m_oStartRange.Column, TalmeVio.Model.Directions.Vertical);
+                m_oStartRange = (Excel.Model.Range)this.m_oStartRange.Offset(intCol - this.m_oStartRange.Column, TalmeVio.Model.Directions.Horizontal);
             }
 
             try

@@ -55,16 +55,17 @@ namespace TalmeVio.Excel.UserInterface.Forms
         }
 
         /// <summary>
-        /// Only stores its arguments: it calls neither InitializeComponent nor SetContext, unlike
-        /// the other two constructors.
+        /// The given members are added to the selection as if dragged across from the list.
         /// </summary>
-        public SimpleMemberPicker(WorkbookSet wbs, Workbook wb, Report report, Dimension dim, IEnumerable<MemberNode> members)
+        public SimpleMemberPicker(WorkbookSet wbs, Workbook wb, Report report, Dimension dim, IEnumerable<MemberNode> members) : this()
         {
             _workbookSet = wbs;
             _workbook = wb;
             _report = report;
             _hierarchy = dim;
             _prepopulatedmems = members;
+            SetContext(wbs, wb, report.Connection, dim);
+            _selectedMembersControl.AddItems(members.Select(m => new OlapTreeNode(m)).ToArray());
         }
 
         private void SetContext(WorkbookSet workbookSet, Workbook workbook, Connection conn, Dimension hierarchy)

@@ -82,7 +82,7 @@ namespace TalmeVio.Excel.UserInterface.Forms
 				var reportDefinition = new TalmeVio.Data.ReportDefinition.Report();
 				var tabularReport = new TalmeVio.Data.TabularDefinition.TabularReport();
 
-				TableController.CopySettings(_tbl, _tbl.Report, _tbl.Query, tableDefaults, tableDefaults.Report, tabularReport);
+				TableController.CopySettings(_tbl, _tbl.Report, _tbl.Query, tableDefaults, reportDefinition, tabularReport);
 				tableDefaults.Report = reportDefinition;
 
 				_wbs.UserSettings.TableDefaults = tableDefaults;

@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using TalmeVio.Model.PowerBI;
+using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.PowerBI
 {
@@ -34,9 +35,17 @@ namespace TalmeVio.ViewModel.PowerBI
 		/// Dashboards are fetched only once an access token exists, since both requests send it as
 		/// a bearer header.
 		/// </summary>
-		protected override void AccessTokenSet()
+		protected override async void AccessTokenSet()
 		{
-			UpdateDashboards();
+			// A failed request or an unreadable reply is shown rather than dropped.
+			try
+			{
+				await UpdateDashboards();
+			}
+			catch (Exception ex)
+			{
+				FormExtensions.MessageBox(ex);
+			}
 		}
 
 		public enum PickModes { Dashboard, Tile }

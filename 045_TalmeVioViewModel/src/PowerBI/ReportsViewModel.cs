@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using TalmeVio.Model.PowerBI;
+using TalmeVio.ViewModel.Forms;
 
 namespace TalmeVio.ViewModel.PowerBI
 {
@@ -25,10 +26,18 @@ namespace TalmeVio.ViewModel.PowerBI
         {
         }
 
-        protected override void AccessTokenSet()
+        protected override async void AccessTokenSet()
         {
-            // The task is not awaited, so the token setter returns before the list arrives.
-            UpdateReports();
+            // The token setter returns before the list arrives; a failed request or an unreadable
+            // reply is shown rather than dropped.
+            try
+            {
+                await UpdateReports();
+            }
+            catch (Exception ex)
+            {
+                FormExtensions.MessageBox(ex);
+            }
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using TalmeVio.Data;
@@ -83,7 +84,7 @@ namespace TalmeVio.ViewModel.ViewModels.Calculations
 					// here and falls into the catch path.
 					dictMembers.Add(hierarchy, unbaseMemberUName);
 				}
-				catch
+				catch (Exception e) when (e is TalmeVio.Data.Access.MetadataException || e is ArgumentException)
 				{
 					var calc = Grid.Report.ClientCalculatedMembers.FirstOrDefault(c => c.UniqueName == unbaseMemberUName);
 					if (calc != null)

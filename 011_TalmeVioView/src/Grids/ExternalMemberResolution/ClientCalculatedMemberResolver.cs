@@ -455,8 +455,8 @@ namespace TalmeVio.View.Grids.ExternalMemberResolution
 				int whole = Axis == Axes.Columns ? grd.VisibleHeight : grd.VisibleWidth;
 				string[] formulae = new string[whole];
 				// Starts at the data origin moved to the stored line, then steps along that line.
-				Range range = sheet.Cells[grd.GetDataOrigin()].Offset(insertion.IndependentFormulasPosition, Axis == Axes.Columns ? Directions.Vertical : Directions.Horizontal);
-				Directions newDir = Axis == Axes.Columns ? Directions.Horizontal : Directions.Vertical;
+				Range range = sheet.Cells[grd.GetDataOrigin()].Offset(insertion.IndependentFormulasPosition, Axis == Axes.Columns ? Directions.Horizontal : Directions.Vertical);
+				Directions newDir = Axis == Axes.Columns ? Directions.Vertical : Directions.Horizontal;
 				for (int r = 0; r < whole; r++)
 				{
 					formulae[r] = range.FormulaR1C1;

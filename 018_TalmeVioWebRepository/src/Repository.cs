@@ -1452,11 +1452,11 @@ namespace TalmeVio.Web.Repository
 
                             Folder childFolder = new Folder();
                             parent.SubFolders.Add(childFolder);
+                            // The child's Path is set before its recursive read, from its name
+                            // attribute, so its own subfolders can build on it. For example,
+                            // parent "Finance" and child "Q1" give "Finance/Q1".
+                            childFolder.Path = String.IsNullOrEmpty(parent.Path) ? reader.GetAttribute("name") : parent.Path + "/" + reader.GetAttribute("name");
                             ReadXml(reader, childFolder);
-                            // The child's Path is set only after its recursive read finishes,
-                            // because its Name comes from its attributes. For example, parent
-                            // "Finance" and child "Q1" give "Finance/Q1".
-                            childFolder.Path = String.IsNullOrEmpty(parent.Path) ? childFolder.Name : parent.Path + "/" + childFolder.Name;
                             // Child files get their paths here, once the folder's own path is
                             // known. Files directly under the root are never given a path.
                             foreach (File childFile in childFolder.Reports)

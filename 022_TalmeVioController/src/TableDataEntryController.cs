@@ -103,7 +103,7 @@ namespace TalmeVio.Controller
 			{
 				// Each new cell copies the formula and format of the cell directly above, so the
 				// new row keeps the row pattern.
-				var checkRow = r.Offset(-1, Directions.Horizontal);
+				var checkRow = r.Offset(-1, Directions.Vertical);
 				if (checkRow.HasFormula)
 				{
 					r.FormulaR1C1 = checkRow.FormulaR1C1;

@@ -46,9 +46,9 @@ namespace TalmeVio.Controller
             if (cell.Count > 1)
                 cell = cell[0, 0];             // Only search around 1 cell
 
-            // For the waterfall definition, a seed cell holding an error value is moved one column
-            // right before the search starts.
-            if (cell.ValueType == CellValueTypes.Error &&
+            // For the waterfall definition, an empty seed cell is moved one column right before
+            // the search starts.
+            if (cell.ValueType == CellValueTypes.Empty &&
                 HasWaterfall(def))
                 cell = cell.Offset(1, Directions.Horizontal);         // start at the next column
 
@@ -57,14 +57,14 @@ namespace TalmeVio.Controller
             var dn = Directions.Vertical;
             var r = Directions.Horizontal;
             var up = cell;
-            // This walks up and then down from the seed while the neighbouring cell is not an
-            // error. It stops at the sheet edges, row 0 and MaxRows.
+            // This walks up and then down from the seed while the neighbouring cell is not
+            // empty. It stops at the sheet edges, row 0 and MaxRows.
             while (up.Row > 0 &&
-                up.Offset(-1, dn).ValueType != CellValueTypes.Error)
+                up.Offset(-1, dn).ValueType != CellValueTypes.Empty)
                 up = up.Offset(-1, dn);
               var down = cell;
             while (down.Row < cell.Worksheet.MaxRows &&
-                down.Offset(1, dn).ValueType != CellValueTypes.Error)
+                down.Offset(1, dn).ValueType != CellValueTypes.Empty)
                 down = down.Offset(1, dn);
 
             // The left and right scans start from the topmost row found, not from the seed. That
@@ -72,10 +72,10 @@ namespace TalmeVio.Controller
             var left = up;
             var right = up;
             while (left.Column > 0 &&
-                left.Offset(-1, r).ValueType != CellValueTypes.Error)
+                left.Offset(-1, r).ValueType != CellValueTypes.Empty)
                 left = left.Offset(-1, r);
               while (right.Column < cell.Worksheet.MaxColumns &&
-                right.Offset(1, r).ValueType != CellValueTypes.Error)
+                right.Offset(1, r).ValueType != CellValueTypes.Empty)
                 right = right.Offset(1, r);
             
             // The guessed block covers the rows found above and below, across the columns found on

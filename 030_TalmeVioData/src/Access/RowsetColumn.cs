@@ -31,7 +31,7 @@ namespace TalmeVio.Data.Access
         /// <summary>
         /// Size of the column, number of digits, chars or bytes, may be ignored
         /// </summary>
-        public int Size { get; private set; }
+        public int Size { get; protected set; }
         /// <summary>
         /// Constructor of a Rowset Column
         /// </summary>

@@ -54,7 +54,7 @@ namespace TalmeVio.Data.Access
 
         /// <summary>
         /// The guess state is copied along with the column, so a clone keeps the types already
-        /// seen. Size is not carried over.
+        /// seen, along with Nullable and Size.
         /// </summary>
         public override RowsetColumn Clone()
         {
@@ -62,7 +62,8 @@ namespace TalmeVio.Data.Access
             {
                 GuessedDataType = GuessedDataType,
                 _hasGuessed = _hasGuessed,
-                Nullable = Nullable
+                Nullable = Nullable,
+                Size = Size
             };
         }
     }

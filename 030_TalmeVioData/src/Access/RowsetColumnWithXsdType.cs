@@ -28,11 +28,11 @@ namespace TalmeVio.Data.Access
         }
 
         /// <summary>
-        /// Size is not carried into the copy. It comes back at its default.
+        /// Nullable and Size are carried into the copy.
         /// </summary>
         public override RowsetColumn Clone()
         {
-            return new RowsetColumnWithXsdType(Index, FieldName, Caption, XsdType, IsComplex) { Nullable = Nullable };
+            return new RowsetColumnWithXsdType(Index, FieldName, Caption, XsdType, IsComplex) { Nullable = Nullable, Size = Size };
         }
         /// <summary>
         /// The XSD Type of the column as provided by XMLA. Drives the classification of 

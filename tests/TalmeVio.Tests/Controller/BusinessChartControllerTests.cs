@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using TalmeVio.Controller;
 using TalmeVio.Model;
 using TalmeVio.Model.Charting;
@@ -23,6 +24,26 @@ namespace TalmeVio.Tests.Controller
 
 			Assert.Equal(14, series.Styles["series"].MarkerSize);
 			Assert.Equal(MarkerStyle.Circle, series.Styles["series"].MarkerStyle);
+		}
+
+		[Fact]
+		public void GuessDataTakesTheBlockUpToTheBlankCellsAroundIt()
+		{
+			var book = StandInWorkbook.Create(out _);
+			var cells = book.Worksheets[0].Cells;
+			cells["B2"].Value = "Month";
+			cells["C2"].Value = "Sales";
+			cells["B3"].Value = "Jan";
+			cells["C3"].Value = 10.0;
+			cells["B4"].Value = "Feb";
+			cells["C4"].Value = 12.0;
+
+			Range data = null;
+			var hasHeaders = false;
+			Assert.True(Task.Run(() => BusinessChartController.GuessData(cells["C3"], BusinessChart.ChartDefs.Trend, out data, out hasHeaders, out _)).Wait(5000));
+
+			Assert.Equal("B2:C4", data.GetAddress(false, false));
+			Assert.True(hasHeaders);
 		}
 	}
 }

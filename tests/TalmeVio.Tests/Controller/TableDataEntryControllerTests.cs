@@ -55,5 +55,30 @@ namespace TalmeVio.Tests.Controller
 			// Only the blank row fails.
 			Assert.Single(messages);
 		}
+
+		[Fact]
+		public void AddedRowTakesTheFormulaOfTheCellAbove()
+		{
+			var book = StandInWorkbook.Create(out _);
+			var sheet = book.Worksheets[0];
+			var cells = sheet.Cells;
+			// The new row is given the empty-row format; a new book has read no formats, so one is given.
+			var formats = (Dictionary<GridFormatType, CellFormat>)typeof(GridFormats)
+				.GetField("m_oCellFormats", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(book.GridFormats);
+			formats[GridFormatType.TableDataEntryStyleEmptyRow] = new CellFormat();
+
+			// A two-column table at B1: header in B1:C1, one row in B2:C2 whose second column is a formula.
+			var table = new Table { Position = new Point(1, 0), SpreadsheetDataCount = 1 };
+			table.DisplayColumns.Add(new RowsetColumn(0, "Name", "Name", DataTypes.Other));
+			table.DisplayColumns.Add(new RowsetColumn(1, "Total", "Total", DataTypes.Other));
+			table.RecalcColumns();
+			cells["B2"].Value = "Bikes";
+			cells["C2"].FormulaR1C1 = "=RC[-1]";
+
+			new TableDataEntryController(table, null, sheet).HandleAddRow();
+
+			// The new row B3:C3 follows the row above it.
+			Assert.Equal("=RC[-1]", cells["C3"].FormulaR1C1);
+		}
 	}
 }

@@ -19,5 +19,16 @@ namespace TalmeVio.Tests.Model
 				Assert.Equal(StringAlignment.Far, automatic.LineAlignment);
 			}
 		}
+
+		[Fact]
+		public void MergingWithKeepOriginalFillsAMissingNumberFormat()
+		{
+			var source = new CellFormat { NumberFormat = "#,##0.00" };
+			var destination = new CellFormat();
+
+			CellFormat.Merge(source, destination, true);
+
+			Assert.Equal("#,##0.00", destination.NumberFormat);
+		}
 	}
 }

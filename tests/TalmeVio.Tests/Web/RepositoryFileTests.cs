@@ -26,5 +26,18 @@ namespace TalmeVio.Tests.Web {
         Directory.Delete(root, true);
       }
     }
+
+    [Fact]
+    public void FoldersTwoLevelsDownGetTheirFullPath() {
+      // ReadXml reads only the given XML; no controller is needed.
+      var repository = (TalmeVio.Web.Repository.Repository)FormatterServices.GetUninitializedObject(typeof(TalmeVio.Web.Repository.Repository));
+
+      var root = (TalmeVio.Web.Repository.Folder)repository.ReadXml(
+        "<folder name=\"root\"><folder name=\"Finance\"><folder name=\"Q1\"><file name=\"Budget.xlsx\"/></folder></folder></folder>");
+
+      var q1 = root.SubFolders[0].SubFolders[0];
+      Assert.Equal("Finance/Q1", q1.Path);
+      Assert.Equal("Finance/Q1/Budget.xlsx", q1.Reports[0].Path);
+    }
   }
 }
